@@ -1,0 +1,558 @@
+using static TallaRen.MELRADEXBaseSource;
+using JalmeDor;
+using BraleLix;
+using LandaRia;
+using MELRADEXStdEnumLib;
+using MELRADEXStdBaseWLib;
+using System;
+using System.Diagnostics;
+using System.Linq;
+using System.Runtime.CompilerServices;
+using System.ServiceModel;
+using System.ServiceModel.Discovery;
+using System.Threading;
+using System.Threading.Tasks;
+using System.Timers;
+using System.Xml.Linq;
+
+namespace TallaRen
+{
+    public class MELRADEXCommunicatorSetWCF: ISPICommunicatorSet, IDisposable
+    {
+        internal static MELRADEXCommunicatorSetWCF s_CommunicatorSet;
+
+        MELRADEXConnectorSet m_ConnectorSet;
+
+        private AnnouncementService _m_AnnouncementService;
+        private ServiceHost m_AnnouncementServiceHost;
+
+        private AnnouncementService m_AnnouncementService
+        {
+            [DebuggerNonUserCode()]
+            get
+            {
+                return _m_AnnouncementService;
+            }
+            [DebuggerNonUserCode(), MethodImpl(MethodImplOptions.Synchronized)]
+            set
+            {
+                if (_m_AnnouncementService != null)
+                {
+                    _m_AnnouncementService.OfflineAnnouncementReceived -= m_AnnouncementService_OfflineAnnouncementReceived;
+                    _m_AnnouncementService.OnlineAnnouncementReceived -= m_AnnouncementService_OnlineAnnouncementReceived;
+                }
+                _m_AnnouncementService = value;
+                if (value != null)
+                {
+                    _m_AnnouncementService.OfflineAnnouncementReceived += m_AnnouncementService_OfflineAnnouncementReceived;
+                    _m_AnnouncementService.OnlineAnnouncementReceived += m_AnnouncementService_OnlineAnnouncementReceived;
+                }
+            }
+        }
+
+        private void m_Timer_Elapsed(object sender, ElapsedEventArgs e)
+        {
+            MELRADEXBaseSource.cMELRADEX.RunAsTask<bool>(() =>
+            {
+                return true;
+            });
+        }
+
+        private string ModuleName = "MELRADEXCommunicatorSetWCF";
+        MELRADEXMutexTraced ListenForAnnouncements_LockAnnounce = new MELRADEXMutexTraced("LockAnnounce");
+
+        public MELRADEXCommunicatorSetWCF(MELRADEXBase clsMELRADEX, MELRADEXConnectorSet ConnectorSet)
+        {
+            MELRADEXBaseSource.cMELRADEX = clsMELRADEX;
+            int indent = 0;
+            try
+            {
+                indent = MELRADEXBaseSource.cMELRADEX.MELRADEXEnter(ModuleName + ".new", MELRADEXBase.EnterExitTraceLevels.Basic);
+                MELRADEXBaseSource.cMELRADEX.TraceDLLVersion();
+                s_CommunicatorSet = this;
+                m_ConnectorSet = ConnectorSet;
+                m_HubCallback = new HubCallback();
+                m_JrnlCallback = new MELRADEXFileJrnlCallback();
+                m_StatusCallback = new StatusCallback(m_ConnectorSet);
+            }
+            catch (Exception ex) { MELRADEX_AssertErrAttach(ex); throw; }
+            finally { MELRADEXBaseSource.cMELRADEX.MELRADEXExit(indent); }
+        }
+
+        private HubCallback _m_HubCallback;
+        private HubCallback m_HubCallback
+        {
+            [DebuggerNonUserCode()]
+            get
+            {
+                return _m_HubCallback;
+            }
+            [DebuggerNonUserCode(), MethodImpl(MethodImplOptions.Synchronized)]
+            set
+            {
+                if (_m_HubCallback != null)
+                {
+                    _m_HubCallback.Statuses -= m_HubStatusCallback_Statuses;
+                    _m_HubCallback.DBUpdates -= m_HubStatusCallback_DBUpdates;
+                    _m_HubCallback.HubResponse -= m_HubCallback_HubResponse;
+                }
+                _m_HubCallback = value;
+                if (value != null)
+                {
+                    _m_HubCallback.Statuses += m_HubStatusCallback_Statuses;
+                    _m_HubCallback.DBUpdates += m_HubStatusCallback_DBUpdates;
+                    _m_HubCallback.HubResponse += m_HubCallback_HubResponse;
+                }
+            }
+        }
+
+        internal HubCallback HubCallback
+        {
+            get { return m_HubCallback; }
+        }
+
+        public void ListenForAnnouncements()
+        {
+            int indent = 0;
+            DiscoveryClient ds = null;
+            try
+            {
+                indent = MELRADEXBaseSource.cMELRADEX.MELRADEXEnter(ModuleName + ".ListenForAnnouncements", MELRADEXBase.EnterExitTraceLevels.Basic);
+
+                ListenForAnnouncements_LockAnnounce.WaitOne();
+                if (m_AnnouncementService == null)
+                {
+                    // My service:
+                    m_AnnouncementService = new AnnouncementService();
+
+                    m_AnnouncementServiceHost = new ServiceHost(m_AnnouncementService);
+
+                    // Listen for announcements:
+                    var announcementEndpoint = new UdpAnnouncementEndpoint();
+                    m_AnnouncementServiceHost.AddServiceEndpoint(announcementEndpoint);
+                    m_AnnouncementServiceHost.Open();
+                }
+
+                // Find: our IHUB Service by scanning the standard endpoints:
+                ds = new DiscoveryClient(new UdpDiscoveryEndpoint());
+                int I = 0;
+                do
+                {
+                    I++;
+                    try
+                    {
+                        FindCriteria FindCriteria = new FindCriteria(typeof(ISPIHub));
+                        FindResponse findResponse = ds.Find(FindCriteria);
+                        foreach (EndpointDiscoveryMetadata metadata in findResponse.Endpoints)
+                        {
+                            ProcessAnnouncement(metadata);
+                        }
+                        break;
+                    }
+                    catch (Exception ex)
+                    {
+                        MELRADEX_AssertErrAttach(ex);
+                        Thread.Sleep(60000);
+                    }
+                } while (I < 4);
+            }
+            catch (Exception ex) { MELRADEX_AssertErrAttach(ex); }
+            finally
+            {
+                if (ds != null)
+                {
+                    ds.Close();
+                    ds = null;
+                }
+                MELRADEXBaseSource.cMELRADEX.MELRADEXExit(indent);
+                ListenForAnnouncements_LockAnnounce.ReleaseMutex();
+            }
+        }
+
+        private void ProcessAnnouncement(EndpointDiscoveryMetadata Metadata)
+        {
+            int indent = 0;
+            try
+            {
+                indent = MELRADEXBaseSource.cMELRADEX.MELRADEXEnter(ModuleName + ".ProcessAnnouncement", MELRADEXBase.EnterExitTraceLevels.Basic);
+
+                if (Metadata.Extensions.Count == 0)
+                {
+                    if (cMELRADEX.cMELRADEXLog.LogIsActive) cMELRADEX.cMELRADEXLog.InsertMsg(string.Format("Ignoring online announcement without Extensions for address {0}", Metadata.Address), true, true);
+                    
+                    return;
+                }
+
+                String HostName = Metadata.Extensions.Elements("ComServerName").FirstOrDefault().Value;
+                MFTEnums.BindingTypes BindingType = MFTEnums.BindingTypes.TCP;
+                Enum.TryParse<MFTEnums.BindingTypes>(Metadata.Extensions.Elements("BindingType").FirstOrDefault().Value, out BindingType);
+                MFTEnums.EncryptionTypes EncryptionType = MFTEnums.EncryptionTypes.NotSet;
+                Enum.TryParse<MFTEnums.EncryptionTypes>(Metadata.Extensions.Elements("EncryptionType").FirstOrDefault().Value, out EncryptionType);
+                int PortNumber = Metadata.Address.Uri.Port;
+                if (Metadata.Extensions.Elements("Port").FirstOrDefault().Value.Length > 0)
+                {
+                    PortNumber = Convert.ToInt32(Metadata.Extensions.Elements("Port").FirstOrDefault().Value);
+                }
+                string AccessName = Metadata.Extensions.Elements("AccessName").FirstOrDefault().Value;
+                if (string.IsNullOrEmpty(AccessName))
+                {
+                    AccessName = Metadata.Address.Uri.DnsSafeHost;
+                }
+                MFTEnums.Server_ServiceConfigsFlags ServiceConfigsFlags = MFTEnums.Server_ServiceConfigsFlags.NotSet;
+                if (Metadata.Extensions.Elements("ServiceConfigFlags").FirstOrDefault().Value.Length > 0)
+                {
+                    Enum.TryParse<MFTEnums.Server_ServiceConfigsFlags>(Metadata.Extensions.Elements("ServiceConfigFlags").FirstOrDefault().Value, out ServiceConfigsFlags);
+                }
+                string AgentVersion = Metadata.Extensions.Elements("AssemblyVersion").FirstOrDefault().Value;
+
+                if (string.IsNullOrEmpty(AccessName) || (HostName ?? string.Empty).Length == 0)
+                {
+                    if (cMELRADEX.cMELRADEXLog.LogIsActive) cMELRADEX.cMELRADEXLog.InsertMsg("Ignoring announcement because AccessName or ComServerName is missing. ", true, true);
+                    return;
+                }
+
+                if (BindingType == MFTEnums.BindingTypes.NamedPipe && HostName.ToUpperInvariant() != MachineName.LocalMachine.ComputerNameUpper)
+                {
+                    if (cMELRADEX.cMELRADEXLog.LogIsActive) cMELRADEX.cMELRADEXLog.InsertMsg("Ignoring announcement for Named Pipes from a different machine. ", true, true);
+                    return;
+                }                      
+
+                // If the target computer is not one of our supported products then ignore, but be sure to reverse the logic if remote agent will be supported.
+                MELRADEXBase.ProductIds ProductId = MELRADEXBase.ProductIds.ProIM1;
+                MFTEnums.AgentConfig_Flags AgentConfigsFlags = MFTEnums.AgentConfig_Flags.NotSet;                
+                if (Metadata.Extensions.Elements("ProductId").FirstOrDefault().Value.Length > 0)
+                {
+                    try
+                    {
+                        Enum.TryParse<MELRADEXBase.ProductIds>(Metadata.Extensions.Elements("ProductId").FirstOrDefault().Value, out ProductId);
+                        Enum.TryParse<MFTEnums.AgentConfig_Flags>(Metadata.Extensions.Elements("AgentConfigFlags").FirstOrDefault().Value, out AgentConfigsFlags);
+                    }
+
+                    catch (Exception)
+                    {
+
+                    }
+                }
+                switch (m_ConnectorSet.clsMELRADEXComConfig.ProductId)
+                {
+                    case MELRADEXBase.ProductIds.Cmd36User:
+                    case MELRADEXBase.ProductIds.Cmd36Platf:
+                    case MELRADEXBase.ProductIds.IMSvrBrkr:
+                        if (ProductId != MELRADEXBase.ProductIds.IMSvrBrkr)
+                        {
+                            if (cMELRADEX.cMELRADEXLog.LogIsActive) cMELRADEX.cMELRADEXLog.InsertMsg(string.Format("Ignoring announcement from ProductId={0} on {1}", ProductId, HostName), true, true);
+                            return;
+                        }
+                        break;
+                    default:
+                        if (cMELRADEX.cMELRADEXLog.LogIsActive) cMELRADEX.cMELRADEXLog.InsertMsg(string.Format("Ignoring announcement from ProductId={0} on {1}", ProductId, HostName), true, true);
+                        return;
+                }
+
+                // Find the existing connector or create new connector object of matching productId.
+                MELRADEXConnector Connector = null;
+                if (cMELRADEX.cMELRADEXLog.LogIsActive) cMELRADEX.cMELRADEXLog.InsertMsg(String.Format("Processing Discover for AccessName={0}, ComServerName={1}\r\n" + 
+                    "PortNumber={2}, BindingType={3}, EncryptionType={4}, ServiceConfigFlags={5}, AgentVersion={6}\r\n" +
+                    "ProductId={7}, AgentConfigFlags={8}",
+                    AccessName, HostName, PortNumber, BindingType.ToString(), EncryptionType.ToString(), ServiceConfigsFlags.ToString(),
+                    AgentVersion, ProductId, AgentConfigsFlags
+                    ), true, true);
+
+                Connector = m_ConnectorSet.FindConnectorByComputerName(HostName.ToUpperInvariant());
+                if (Connector == null)
+                {
+                    m_ConnectorSet.clsMELRADEXComConfig.FindOrCreateServiceConfig(HostName, AccessName, MFTEnums.AgentConfig_Flags.Announced | AgentConfigsFlags, BindingType, EncryptionType, PortNumber);
+                    Connector = m_ConnectorSet.FindOrCreateConnector(HostName, BindingType);
+                }
+                else
+                {
+                    m_ConnectorSet.clsMELRADEXComConfig.AddConnection(HostName, AccessName, MFTEnums.AgentConfig_Flags.Announced | AgentConfigsFlags, BindingType, EncryptionType, PortNumber);
+                }
+                Connector.AutoDiscovered = true;
+                if ((ServiceConfigsFlags & MFTEnums.Server_ServiceConfigsFlags.MFTHub) != 0)
+                {
+                    if (Connector.IsMFTHub == false)
+                    {
+                        Connector.IsMFTHub = true;
+                    }
+                }
+                m_ConnectorSet.SignalAgentDiscovered(Connector);
+            }
+            catch (Exception ex) { MELRADEX_AssertErrAttach(ex); throw; }
+            finally { MELRADEXBaseSource.cMELRADEX.MELRADEXExit(indent); }
+        }
+
+        private void m_AnnouncementService_OnlineAnnouncementReceived(object sender, AnnouncementEventArgs e)
+        {
+            int indent = 0;
+            try
+            {
+                m_ConnectorSet.TraceToAgent(false);
+                indent = MELRADEXBaseSource.cMELRADEX.MELRADEXEnter(ModuleName + ".m_AnnouncementService_OnlineAnnouncementReceived", MELRADEXBase.EnterExitTraceLevels.Basic);
+
+                EndpointDiscoveryMetadata Metadata = e.EndpointDiscoveryMetadata;
+                FindCriteria FindCriteria = new FindCriteria(typeof(ISPIHub));
+                
+                if (!FindCriteria.IsMatch(Metadata))
+                {
+                    if (cMELRADEX.cMELRADEXLog.LogIsActive) cMELRADEX.cMELRADEXLog.InsertMsg(string.Format("Ignoring online announcement for non-FileIOService, {0}", Metadata.Address), true, true);
+                    return;
+                }
+
+                ProcessAnnouncement(Metadata);
+
+            }
+            catch (Exception ex) { MELRADEX_AssertErrAttach(ex); }
+            finally { MELRADEXBaseSource.cMELRADEX.MELRADEXExit(indent); }
+        }
+
+        private void m_AnnouncementService_OfflineAnnouncementReceived(object sender, AnnouncementEventArgs e)
+        {
+            int indent = 0;
+            try
+            {
+                m_ConnectorSet.TraceToAgent(false);
+
+                indent = MELRADEXBaseSource.cMELRADEX.MELRADEXEnter(ModuleName + ".m_AnnouncementService_OfflineAnnouncementReceived", MELRADEXBase.EnterExitTraceLevels.Basic);
+
+                EndpointDiscoveryMetadata Metadata = e.EndpointDiscoveryMetadata;
+                FindCriteria FindCriteria = new FindCriteria(typeof(ISPIHub));
+
+                if (!FindCriteria.IsMatch(Metadata))
+                {
+                    if (cMELRADEX.cMELRADEXLog.LogIsActive) cMELRADEX.cMELRADEXLog.InsertMsg(string.Format("Ignoring offline announcement for {0}", Metadata.Address), true, true);
+                    return;
+                }
+
+                if (Metadata.Extensions.Count == 0)
+                {
+                    if (cMELRADEX.cMELRADEXLog.LogIsActive) cMELRADEX.cMELRADEXLog.InsertMsg(string.Format("Ignoring online announcement without Extensions for address {0}", Metadata.Address), true, true);
+                    return;
+                }
+
+                string LocalMachineSid = Metadata.Extensions.Elements("LocalMachineSid").FirstOrDefault().Value;
+                String HostName = Metadata.Extensions.Elements("ComServerName").FirstOrDefault().Value;
+                MFTEnums.BindingTypes BindingType = MFTEnums.BindingTypes.TCP;
+                Enum.TryParse<MFTEnums.BindingTypes>(Metadata.Extensions.Elements("BindingType").FirstOrDefault().Value, out BindingType);
+                MFTEnums.EncryptionTypes EncryptionType = MFTEnums.EncryptionTypes.NotSet;
+                Enum.TryParse<MFTEnums.EncryptionTypes>(Metadata.Extensions.Elements("EncryptionType").FirstOrDefault().Value, out EncryptionType);
+                int PortNumber = Metadata.Address.Uri.Port;
+                if (Metadata.Extensions.Elements("Port").FirstOrDefault().Value.Length > 0)
+                {
+                    PortNumber = Convert.ToInt32(Metadata.Extensions.Elements("Port").FirstOrDefault().Value);
+                }
+                string AccessName = Metadata.Extensions.Elements("AccessName").FirstOrDefault().Value;
+                if (string.IsNullOrEmpty(AccessName))
+                {
+                    AccessName = Metadata.Address.Uri.DnsSafeHost;
+                }
+                MFTEnums.Server_ServiceConfigsFlags ServiceConfigsFlags = MFTEnums.Server_ServiceConfigsFlags.NotSet;
+                if (Metadata.Extensions.Elements("ServiceConfigFlags").FirstOrDefault().Value.Length > 0)
+                {
+                    Enum.TryParse<MFTEnums.Server_ServiceConfigsFlags>(Metadata.Extensions.Elements("ServiceConfigFlags").FirstOrDefault().Value, out ServiceConfigsFlags);
+                }
+                string AgentVersion = Metadata.Extensions.Elements("AssemblyVersion").FirstOrDefault().Value;
+                                
+                // Find the existing connector.
+                MELRADEXConnector ServiceItem = m_ConnectorSet.FindConnectorByComputerName(HostName);
+                
+                if (ServiceItem != null)
+                {
+                    if (cMELRADEX.cMELRADEXLog.LogIsActive) cMELRADEX.cMELRADEXLog.InsertMsg(string.Format("Connection to {0} if now offline. ", Metadata.Address.Uri), true, true);
+
+                    // Don't block the announcement thread
+                    string LocalLogTaskId = cMELRADEX.LogTaskId;
+                    cMELRADEX.StartNewTask(() =>
+                    {
+                        cMELRADEX.LogTaskId = LocalLogTaskId;
+                        ServiceItem.DropConnection();
+                    }, TaskCreationOptions.None);
+                }
+                else
+                {
+                    if (cMELRADEX.cMELRADEXLog.LogIsActive) cMELRADEX.cMELRADEXLog.InsertMsg(string.Format("Service on {0}, not in our ServiceSet has gone offline.", Metadata.Address.Uri), true, true);
+                }
+
+            }
+            catch (Exception ex) { MELRADEX_AssertErrAttach(ex); }
+            finally { MELRADEXBaseSource.cMELRADEX.MELRADEXExit(indent); }
+        }
+
+        private void m_HubStatusCallback_DBUpdates(JalmeDor.MFTDBUpdates MFTDBUpdates)
+        {
+            string LocalLogTaskId = cMELRADEX.LogTaskId;
+
+            MELRADEXConnector RequestorConnector = null;
+            m_ConnectorSet.ConnectorsById.TryGetValue(MFTDBUpdates.RequesterConnectorId, out RequestorConnector);
+            m_ConnectorSet.SignalHubDBUpdates(MFTDBUpdates);
+            if (RequestorConnector != null)
+            {
+                RequestorConnector.HubLastMsgTime = DateTime.UtcNow;
+            }
+
+            cMELRADEX.LogTaskId = LocalLogTaskId;
+        }
+        private void m_HubCallback_HubResponse(JalmeDor.MFTHubResponse Response)
+        {
+            int indent = 0;
+            string LocalLogTaskId = cMELRADEX.LogTaskId;
+
+            m_ConnectorSet.TraceToAgent(false);
+
+            try
+            {
+                indent = MELRADEXBaseSource.cMELRADEX.MELRADEXEnter(ModuleName + ".m_HubCallback_HubResponse", MELRADEXBase.EnterExitTraceLevels.Basic);
+
+                MELRADEXConnector item = null;
+                if (m_ConnectorSet.ConnectorsById.TryGetValue(Response.RequesterConnectorId, out item))
+                {
+                    item.HubLastMsgTime = DateTime.UtcNow;
+                }
+
+                AsyncRequestItem Request = AsyncRequestItem.FindByKey(Response.RequestId);
+                if (Request != null)
+                {
+                    if (cMELRADEX.cMELRADEXLog.LogIsActive) cMELRADEX.cMELRADEXLog.InsertMsg(string.Format("Response received for RequestId={0}", Response.RequestId.ToString()), true, true);
+                    Request.HubResponse = Response;
+                    Request.CompletionEvent.Set();
+                }
+                else
+                {
+                    MELRADEXException exA = new MELRADEXException(MELRADEXBaseSource.cMELRADEX, true, null, 0, "Callback response failed to match any outstanding request. ", MELRADEXBase.EventSeverity.Error, MELRADEXBase.EventCategory.Unknown, "");
+                    if (cMELRADEX.cMELRADEXLog.LogIsActive) cMELRADEX.cMELRADEXLog.InsertMsg(Response.ToString(), true, true);
+                }
+                return;
+            }
+            catch (Exception ex) { MELRADEX_AssertErrAttach(ex); }
+            finally
+            {
+                MELRADEXBaseSource.cMELRADEX.MELRADEXExit(indent);
+                cMELRADEX.LogTaskId = LocalLogTaskId;
+            }
+        }
+        private void m_HubStatusCallback_Statuses(MFTFileStatusPkg FileStatusPkg)
+        {
+            string LocalLogTaskId = cMELRADEX.LogTaskId;
+
+            m_ConnectorSet.SignalHubStatuses(FileStatusPkg);
+            
+            MELRADEXConnector RequestorConnector = null;
+            m_ConnectorSet.ConnectorsById.TryGetValue(FileStatusPkg.RequesterConnectorId, out RequestorConnector);
+            if (RequestorConnector != null)
+            {
+                RequestorConnector.HubLastMsgTime = DateTime.UtcNow;
+            }
+        
+            cMELRADEX.LogTaskId = LocalLogTaskId;
+        }
+        private MELRADEXFileJrnlCallback m_JrnlCallback;
+        internal MELRADEXFileJrnlCallback JrnlCallback
+        {
+            get { return m_JrnlCallback; }
+        }
+
+        private StatusCallback m_StatusCallback;
+        internal StatusCallback StatusCallback
+        {
+            get { return m_StatusCallback; }
+        }
+
+        public bool SaveFileIOResponse(FileTaskRequest Response)
+        {
+            AsyncRequestItem Request = AsyncRequestItem.FindByKey(Response.RequestId);
+            if (Request == null)
+            {
+                return false;
+            }
+            if (cMELRADEX.cMELRADEXLog.LogIsActive) cMELRADEX.cMELRADEXLog.InsertMsg(string.Format("Response received for RequestId={0}", Response.RequestId.ToString()), true, true);
+            if (Request.CompletionEvent != null)
+            {
+                // Don't loose the Async flag
+                Response.Flags |= (Request.FileTaskRequest.Flags & FileTaskRequest.RequestFlags.Asynchronous);
+                Request.FileTaskRequest = Response;
+                Request.CompletionEvent.Set();
+            }
+
+            return true;
+        }
+
+        public void FileIORequestAborted(Guid RequestId)
+        {
+            int indent = 0;
+
+            try
+            {
+                indent = MELRADEXBaseSource.cMELRADEX.MELRADEXEnter(ModuleName + ".FileIORequestAborted", MELRADEXBase.EnterExitTraceLevels.Basic);
+
+                lock (AsyncRequestItem.s_LockLists)
+                {
+                    AsyncRequestItem Request = AsyncRequestItem.FindByKey(RequestId);
+                    if (Request != null)
+                    {
+                        if ((Request.FileTaskRequest != null) && (Request.CompletionEvent != null) && (Request.Ex == null))
+                        {
+                            Request.Ex = new MELRADEXException(MELRADEXBaseSource.cMELRADEX, true, null, 0,
+                                string.Format("Aborting RequestId={0}, ComServerName={1}, ComServiceAccessName={2}", RequestId.ToString(), Request.FileTaskRequest.ComServerName, Request.FileTaskRequest.ComServiceAccessName),
+                                MELRADEXBase.EventSeverity.Warning, MELRADEXBase.EventCategory.CommunicationsOut,
+                                "");
+                            Request.CompletionEvent.Set();
+                        }
+                    }
+                }
+            }
+            catch (Exception ex) { MELRADEX_AssertErrAttach(ex); }
+            finally { MELRADEXBaseSource.cMELRADEX.MELRADEXExit(indent); }
+
+        }
+
+        #region "IDisposable"
+        bool disposedValue = false;
+        protected virtual void Dispose(bool disposing)
+        {
+            if (!this.disposedValue)
+            {
+                this.disposedValue = true;
+                if (disposing)
+                {
+                    int indent = 0;
+                    try
+                    {
+                        indent = MELRADEXBaseSource.cMELRADEX.MELRADEXEnter(ModuleName + ".Dispose", MELRADEXBase.EnterExitTraceLevels.Basic);
+
+                        if (m_AnnouncementServiceHost != null)
+                        {
+                            try
+                            {
+                                if (m_AnnouncementServiceHost.State == CommunicationState.Opened || m_AnnouncementServiceHost.State == CommunicationState.Opening)
+                                {
+                                    m_AnnouncementServiceHost.Close();
+                                }
+                            }
+                            catch (Exception)
+                            {
+                                // Shutting down
+                            }
+                            m_AnnouncementServiceHost = null;
+                            if (m_AnnouncementService != null)
+                            {
+                                m_AnnouncementService = null;
+                            }
+                        }
+
+                        return;
+                    }
+                    catch (Exception ex) { MELRADEX_AssertErrAttach(ex); return; }
+                    finally { MELRADEXBaseSource.cMELRADEX.MELRADEXExit(indent); }
+                }
+            }
+        }
+
+        public void Dispose()
+        {
+            Dispose(true);
+            GC.SuppressFinalize(this);
+        }
+        #endregion
+
+    }
+}

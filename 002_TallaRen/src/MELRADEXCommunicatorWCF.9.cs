@@ -1,0 +1,665 @@
+using System;
+using System.Collections.Concurrent;
+using System.ServiceModel;
+using System.ServiceModel.Channels;
+using System.ServiceModel.Discovery;
+using System.Net.Security;
+using System.Threading;
+using System.Threading.Tasks;
+using System.Runtime.CompilerServices;
+using LandaRia;
+using MELRADEXStdBaseWLib;
+using BraleLix;
+using MELRADEXServiceBusLib;
+using MELRADEXComConfigLib;
+using JalmeDor;
+using MELRADEXCryptoLib;
+using VelvaTec;
+using static LandaRia.MELRADEXBase;
+using static BraleLix.MELRADEXConnector;
+using System.Linq;
+
+namespace TallaRen
+{
+    public partial class MELRADEXCommunicatorWCF : ISPICommunicator, IDisposable
+    {
+        #region FileIO Communications
+
+        /// <summary>
+        /// Sends a File I/O response back to the client that issued the request.
+        /// </summary>
+        public async Task<bool> FileIOResponseAsync(FileTaskRequest Request)
+        {
+            // Awaiting a zero delay keeps the method body async even though every send below runs
+            // synchronously or on a worker.
+            await Task.Delay(0);
+            int OldTraceLevel = 0;
+            bool fEntered = false;
+            MELRADEXException MELRADEXEx = default;
+            var LogTaskId = MELRADEXBaseSource.cMELRADEX.LogTaskId;
+            if (!string.IsNullOrEmpty(Request.JobDisplayId))
+            {
+                if (MELRADEXBaseSource.cMELRADEX.MELRADEXProgramId == MELRADEXProgramIds.IOAgent ||
+                    MELRADEXBaseSource.cMELRADEX.MELRADEXProgramId == MELRADEXProgramIds.IOManagerHubService)
+                {
+                    if (MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.LogIsActive)
+                    {
+                        MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.InsertMsg($"Tracing FileIOResponse to {Request.JobDisplayId}", true, true);
+                    }
+                    MELRADEXBaseSource.cMELRADEX.LogTaskId = Request.JobDisplayId;
+                }
+            }
+
+            bool Retry = false;
+            int RetryCount = 0;
+            do
+            {
+                // Every pass after the first marks the request as a resend.
+                if (Retry)
+                {
+                    Request.Flags2 |= FileTaskRequest.RequestFlags2.MELRADEXResend;
+                }
+
+                Retry = false;
+                try
+                {
+                    OldTraceLevel = MELRADEXBaseSource.cMELRADEX.MELRADEXEnter(this.ModuleName + ".FileIOResponseAsync");
+                    FileIOConnectionSet.FileIOIncrementTotalActiveRequests(Request.FileAction);
+                    fEntered = true;
+
+                    // A request keeps the order and time already assigned to it only while it is
+                    // interleaved and its order is non-zero; every other request gets the next
+                    // value from the shared counter, so responses can be ranked by RequestOrder.
+                    if ((Request.Flags & FileTaskRequest.RequestFlags.Interleaved) == 0 || Request.RequestOrder == 0L)
+                    {
+                        Request.RequestOrder = Interlocked.Increment(ref FileTaskRequest.s_RequestOrder);
+                        Request.WhenToProcess = DateTime.UtcNow;
+                    }
+
+                    // The interleaved flag is cleared after use, so a retry pass through this loop
+                    // takes a fresh order number.
+                    Request.Flags &= ~(FileTaskRequest.RequestFlags.Interleaved);
+
+                    // Programs other than the agent and hub clear both route flags when on the
+                    // local machine and otherwise route via the first callback. The agent and hub
+                    // choose the route by the action, using the forwarded action when the request
+                    // is GetChildren.
+                    if (MELRADEXBaseSource.cMELRADEX.MELRADEXProgramId != MELRADEXProgramIds.IOAgent && MELRADEXBaseSource.cMELRADEX.MELRADEXProgramId != MELRADEXProgramIds.IOManagerHubService)
+                    {
+                        if (m_Connector.OnLocalMachine == true)
+                        {
+                            Request.Flags &= ~(FileTaskRequest.RequestFlags.RouteViaCallback | FileTaskRequest.RequestFlags.RouteViaCallback2);
+                        }
+                        else
+                        {
+                            Request.Flags = (Request.Flags & ~(FileTaskRequest.RequestFlags.RouteViaCallback | FileTaskRequest.RequestFlags.RouteViaCallback2)) | FileTaskRequest.RequestFlags.RouteViaCallback;
+                        }
+                    }
+                    else
+                    {
+                        var FileAction = Request.FileAction == FileTaskRequest.ActionRequests.GetChildren ? Request.ForwardedFileAction : Request.FileAction;
+                        switch (FileAction)
+                        {
+                            case FileTaskRequest.ActionRequests.Copy:
+                            case FileTaskRequest.ActionRequests.Transfer:
+                                // A copy or transfer whose source path lies on this machine goes
+                                // back via the first callback; any other source uses the second
+                                // callback, and the receiver tells them apart by the TaskId or
+                                // TaskIdR header.
+                                if (Request.ActionPaths[Request.SourcePathIdx].ComServerNameUpper == MachineName.LocalMachine.ComputerNameUpper)
+                                {
+                                    Request.Flags = (Request.Flags & ~(FileTaskRequest.RequestFlags.RouteViaCallback | FileTaskRequest.RequestFlags.RouteViaCallback2)) | FileTaskRequest.RequestFlags.RouteViaCallback;
+                                }
+                                else
+                                {
+                                    Request.Flags = (Request.Flags & ~(FileTaskRequest.RequestFlags.RouteViaCallback | FileTaskRequest.RequestFlags.RouteViaCallback2)) | FileTaskRequest.RequestFlags.RouteViaCallback2;
+                                }
+                                break;
+                            case FileTaskRequest.ActionRequests.Content:
+                            case FileTaskRequest.ActionRequests.CreatePath:
+                            case FileTaskRequest.ActionRequests.FileInfo:
+                            case FileTaskRequest.ActionRequests.Rename:
+                            case FileTaskRequest.ActionRequests.Delete:
+                                if (m_Connector.OnLocalMachine == true)
+                                {
+                                    Request.Flags &= ~(FileTaskRequest.RequestFlags.RouteViaCallback | FileTaskRequest.RequestFlags.RouteViaCallback2);
+                                }
+                                else
+                                {
+                                    Request.Flags = (Request.Flags & ~(FileTaskRequest.RequestFlags.RouteViaCallback | FileTaskRequest.RequestFlags.RouteViaCallback2)) | FileTaskRequest.RequestFlags.RouteViaCallback;
+                                }
+                                break;
+                            case FileTaskRequest.ActionRequests.IndexFilesInArchive:
+                                if (m_Connector.OnLocalMachine == true)
+                                {
+                                    Request.Flags &= ~(FileTaskRequest.RequestFlags.RouteViaCallback | FileTaskRequest.RequestFlags.RouteViaCallback2);
+                                }
+                                else
+                                {
+                                    Request.Flags = (Request.Flags & ~(FileTaskRequest.RequestFlags.RouteViaCallback | FileTaskRequest.RequestFlags.RouteViaCallback2)) | FileTaskRequest.RequestFlags.RouteViaCallback2;
+                                }
+                                break;
+                            default:
+                                if (m_Connector.OnLocalMachine == true)
+                                {
+                                    Request.Flags &= ~(FileTaskRequest.RequestFlags.RouteViaCallback | FileTaskRequest.RequestFlags.RouteViaCallback2);
+                                }
+                                else
+                                {
+                                    Request.Flags = (Request.Flags & ~(FileTaskRequest.RequestFlags.RouteViaCallback | FileTaskRequest.RequestFlags.RouteViaCallback2)) | FileTaskRequest.RequestFlags.RouteViaCallback;
+                                }
+                                break;
+                        }
+                    }
+
+                    // The first test already catches every empty SourceId with a direct
+                    // connection, so the branch below it is reached only when one of these two
+                    // conditions changes; a non-empty SourceId, or an empty one without direct
+                    // connection or hub, goes to the callback branch.
+                    if ((Request.SourceId == Guid.Empty && m_Connector.UseDirectConnection == true) ||
+                        (m_Connector.IsHubService == true && Request.SourceId == Guid.Empty))
+                    {
+                        FileIOReturnResponseViaServiceClient(Request);
+                    }
+                    else if (Request.SourceId == Guid.Empty && m_Connector.UseDirectConnection == true)
+                    {
+                        var LocalRequest = Request.Clone(false, true, true);
+                        LocalRequest.ForwardedFileAction = Request.ForwardedFileAction;
+                        Request.CloneReferences(LocalRequest);
+
+                        if (MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.LogIsActive)
+                        {
+                            MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.InsertMsg($"FileIOReturnResponseViaServiceClient via worker for RequestId={Request.RequestId}", true, true);
+                        }
+
+                        var LocalLogTaskId = MELRADEXBaseSource.cMELRADEX.LogTaskId;
+                        MELRADEXBaseSource.cMELRADEX.StartNewTask(() =>
+                        {
+                            MELRADEXBaseSource.cMELRADEX.LogTaskId = LocalLogTaskId;
+                            FileIOReturnResponseViaServiceClient(LocalRequest);
+                            m_ConnectorSet.ReleaseBuffers(LocalRequest);
+                        }
+                        );
+                    }
+                    else
+                    {
+                        if (MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.LogIsActive)
+                        {
+                            MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.InsertMsg($"Returning response via callback to SourceId={Request.SourceId}" + "\r\n" + Request, true, true);
+                        }
+
+                        CallbackStatus CallbackStatus = null;
+                        if (Request.SourceId == Guid.Empty)
+                        {
+                            CallbackStatus = FileIOConnectionSet.FindAnyCallbackConnectionToAgent();
+                            if (CallbackStatus != null)
+                            {
+                                Request.SourceId = FileIOConnectionSet.SourceIdFromSessionId(CallbackStatus.SessionId);
+                            }
+                        }
+                        else
+                        {
+                            CallbackStatus = FileIOConnectionSet.FindCallbackConnectionForSourceId(Request.SourceId);
+                        }
+
+                        if (CallbackStatus == null)
+                        {
+                            throw new MELRADEXException(MELRADEXBaseSource.cMELRADEX, null, 0, $"No callback connection is available from {MachineName.LocalMachine.ComputerName} to {ComputerName}. ", EventSeverity.Error, EventCategory.FileIO_CallbackNotAvailable);
+                        }
+
+                        // The send runs on a worker against a clone, so the caller's Request can
+                        // be reused or released once this method returns; the worker releases the
+                        // clone's buffers when it finishes.
+                        var LocalRequest2 = Request.Clone(false, true, true);
+                        LocalRequest2.ForwardedFileAction = Request.ForwardedFileAction;
+                        Request.CloneReferences(LocalRequest2);
+
+                        if (MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.LogIsActive)
+                        {
+                            MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.InsertMsg($"FileIOResponseViaCallback via worker for RequestId={Request.RequestId}", true, true);
+                        }
+
+                        // The counter is decremented here and fEntered cleared because the
+                        // worker's own send increments and decrements it again; without this the
+                        // finally block would decrement a second time.
+                        FileIOConnectionSet.FileIODecrementTotalActiveRequests();
+                        fEntered = false;
+                        // The log task id is captured before the worker starts because the worker
+                        // runs on another thread and would otherwise log under whatever id that
+                        // thread holds.
+                        var LocalLogTaskId = MELRADEXBaseSource.cMELRADEX.LogTaskId;
+                        MELRADEXBaseSource.cMELRADEX.StartNewTask(() =>
+                        {
+                            MELRADEXBaseSource.cMELRADEX.LogTaskId = LocalLogTaskId;
+                            FileIOResponseViaCallback(LocalRequest2, true, CallbackStatus);
+                        }
+                        );
+                    }
+                }
+                catch (Exception ex)
+                {
+                    // Returning from inside the try still runs the finally block, and the finally
+                    // block can set Retry, but the return ends the loop anyway. So any exception
+                    // makes this method return false without another attempt.
+                    MELRADEXEx = SaveCommunicationsException(ex, 0, false, "Error while sending File I/O response. ");
+                    return false;
+                }
+                finally
+                {
+                    if (fEntered == true && FileIOConnectionSet != null)
+                    {
+                        FileIOConnectionSet.FileIODecrementTotalActiveRequests();
+                    }
+
+                    AsyncRequestItem Item = null;
+                    // ShouldTransmissionBeRetried decides whether to loop again, using the saved
+                    // exception and the running retry count.
+                    Retry = ShouldTransmissionBeRetried(ref MELRADEXEx, ref Item, ref RetryCount, m_ConnectorSet.clsMELRADEXComConfig.ServiceName_FileIOService, false);
+
+                    MELRADEXBaseSource.cMELRADEX.MELRADEXExit(OldTraceLevel);
+                }
+            }
+            while (Retry);
+            // LogTaskId was changed above for agent and hub programs, so the caller's value is
+            // restored before returning.
+            MELRADEXBaseSource.cMELRADEX.LogTaskId = LogTaskId;
+            return true;
+        }
+
+        /// <summary>
+        /// This sends one response over an existing WCF callback channel and retries failed sends.
+        /// When CallbackStatus is null it looks up a channel by SourceId, or takes any agent
+        /// channel when SourceId is empty. When UsingClone is true it releases the Response buffers
+        /// afterwards.
+        /// </summary>
+        private void FileIOResponseViaCallback(FileTaskRequest Response, bool UsingClone, CallbackStatus CallbackStatus)
+        {
+            int OldTraceLevel = 0;
+            MELRADEXException MELRADEXEx = null;
+
+            // A RequestId is always set, because it goes into the RequestId message header below.
+            if (Response.RequestId == Guid.Empty)
+            {
+                Response.RequestId = Guid.NewGuid();
+            }
+
+            bool Retry = false;
+            int RetryCount = 0;
+            do
+            {
+                if (Retry == true)
+                {
+                    Response.Flags2 |= FileTaskRequest.RequestFlags2.MELRADEXResend;
+                }
+
+                Retry = false;
+                try
+                {
+                    OldTraceLevel = MELRADEXBaseSource.cMELRADEX.MELRADEXEnter(ModuleName + ".FileIOResponseViaCallback");
+                    FileIOConnectionSet.FileIOIncrementTotalActiveRequests(Response.FileAction);
+
+                    if (CallbackStatus == null)
+                    {
+                        if (Response.SourceId == Guid.Empty)
+                        {
+                            CallbackStatus = FileIOConnectionSet.FindAnyCallbackConnectionToAgent();
+                            if (CallbackStatus != null)
+                            {
+                                Response.SourceId = FileIOConnectionSet.SourceIdFromSessionId(CallbackStatus.SessionId);
+                            }
+                        }
+                        else
+                        {
+                            CallbackStatus = FileIOConnectionSet.FindCallbackConnectionForSourceId(Response.SourceId);
+                        }
+
+                        if (CallbackStatus == null)
+                        {
+                            MELRADEXEx = new MELRADEXException(MELRADEXBaseSource.cMELRADEX, null, 0, $"No callback connection is available from {MachineName.LocalMachine.ComputerName} to {ComputerName}. ", EventSeverity.Error, EventCategory.FileIO_CallbackNotAvailable);
+
+                            // The break leaves the do-while without a retry; the finally block
+                            // still runs with this exception.
+                            break;
+                        }
+                    }
+
+                    // Bandwidth is throttled only for a remote connector and only when a system,
+                    // connector or per-request limit is above zero. The serialized size is the
+                    // number of bytes charged against that limit.
+                    if (m_Connector.ComputerNameUpper != MachineName.LocalMachine.ComputerNameUpper)
+                    {
+                        if (m_ConnectorSet.SystemLimitBytesPerMS > 0.0 || m_Connector.LimitBytesPerMS > 0.0 || Response.PeakBandwidth > 0)
+                        {
+                            m_ConnectorSet.ThrottleSend((int)SerializeHelper.SerializedSize<FileTaskRequest>(Response), m_Connector, Response.PeakBandwidth, Response.JobId);
+                        }
+                    }
+
+                    // The custom headers have to be set inside an OperationContextScope built on
+                    // the callback's context, so they attach to this outgoing callback message.
+                    using (new OperationContextScope(CallbackStatus.OperationContext))
+                    {
+                        MELRADEXMsgHeader<Guid>.SetCurrent("JobId", Response.JobId);
+                        MELRADEXMsgHeader<Guid>.SetCurrent("RequestId", Response.RequestId);
+                        // Only one task-id header is sent, named after the route flag, and none is
+                        // sent when neither flag is set.
+                        if ((Response.Flags & FileTaskRequest.RequestFlags.RouteViaCallback) != 0)
+                        {
+                            MELRADEXMsgHeader<Guid>.SetCurrent("TaskId", Response.OriginFileTaskId);
+                        }
+                        else if ((Response.Flags & FileTaskRequest.RequestFlags.RouteViaCallback2) != 0)
+                        {
+                            MELRADEXMsgHeader<Guid>.SetCurrent("TaskIdR", Response.OriginFileTaskId);
+                        }
+                        MELRADEXMsgHeader<string>.SetCurrent("SourceMachine", MachineName.LocalMachine.ComputerNameUpper);
+                        MELRADEXMsgHeader<string>.SetCurrent("DestMachine", m_Connector.ComputerNameUpper);
+                        MELRADEXMsgHeader<Guid>.SetCurrent("SourceId", m_ConnectorSet.SourceId);
+                        CallbackStatus.OperationContext.Channel.OperationTimeout = TimeSpan.FromSeconds(m_Connector.ResolvedTimeoutSeconds);
+
+                        if (MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.LogIsActive)
+                        {
+                            MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.InsertMsg($"FileIOResponse for {CallbackStatus.DisplayName}, SourceId={Response.SourceId}, RequestId={Response.RequestId}, SessionId={CallbackStatus.OperationContext.SessionId}", true, true);
+                        }
+
+                        IFileIOCallback Callback = CallbackStatus.OperationContext.GetCallbackChannel<IFileIOCallback>();
+                        MELRADEXMsgHeader<string>.SetCurrent("Action", "FileIOResponseWithReply");
+                        Callback.FileIOResponseWithReply(Response);
+
+                        // LastIOTime is updated only after a successful send.
+                        CallbackStatus.LastIOTime = DateTime.UtcNow;
+                    }
+                }
+                catch (Exception ex)
+                {
+                    MELRADEXEx = SaveCommunicationsException(ex, 0, (CallbackStatus != null ? true : false), "Error while sending FileIOResponse. ");
+                }
+                finally
+                {
+                    FileIOConnectionSet.FileIODecrementTotalActiveRequests();
+
+                    AsyncRequestItem Item = null;
+                    // A message counts as chained whenever a callback channel was found, and that
+                    // is passed on to the retry decision.
+                    bool IsChainedMsg = (CallbackStatus != null ? true : false);
+                    Retry = ShouldTransmissionBeRetried(ref MELRADEXEx, ref Item, ref RetryCount, m_ConnectorSet.clsMELRADEXComConfig.ServiceName_FileIOService, IsChainedMsg);
+                    // The busy callback is released and set to null on every pass, so a retry
+                    // looks it up again from SourceId.
+                    if (CallbackStatus != null)
+                    {
+                        FileIOConnectionSet.ReleaseBusyCallback(CallbackStatus);
+                        CallbackStatus = null;
+                    }
+                    MELRADEXBaseSource.cMELRADEX.MELRADEXExit(OldTraceLevel);
+                }
+            }
+            while (Retry == true);
+
+            if (UsingClone == true)
+            {
+                m_ConnectorSet.ReleaseBuffers(Response);
+            }
+        }
+
+        /// <summary>
+        /// This returns the response over the hub service bus when this side is the hub, and
+        /// otherwise over a pooled direct connection. Failures are logged and swallowed, never
+        /// rethrown.
+        /// </summary>
+        private void FileIOReturnResponseViaServiceClient(FileTaskRequest Response)
+        {
+            MELRADEXException MELRADEXEx = null;
+            int OldTraceLevel = 0;
+            try
+            {
+                OldTraceLevel = MELRADEXBaseSource.cMELRADEX.MELRADEXEnter(this.ModuleName + ".FileIOReturnResponseViaServiceClient");
+
+                if (MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.LogIsActive)
+                {
+                    MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.InsertMsg("Response: " + Response, true, true);
+                }
+
+                bool Retry = false;
+                var RetryCount = 0;
+                var LogTaskId = MELRADEXBaseSource.cMELRADEX.LogTaskId;
+                if (m_Connector.UseDirectConnection == false)
+                {
+                    throw new NotImplementedException("FileIOReturnResponseViaServiceClient is not supported when using callbacks. ");
+                }
+                else
+                {
+                    do
+                    {
+                        if (Retry == true)
+                        {
+                            Response.Flags2 |= FileTaskRequest.RequestFlags2.MELRADEXResend;
+                        }
+
+                        Retry = false;
+                        FileIOConnectionItem FoundConnection = null;
+                        try
+                        {
+                            if (m_Connector.IsHubService == true)
+                            {
+                                Response.ViaServiceBus = true;
+                                SPIIOBus.FileIOResponseViaService(Response);
+                                MELRADEXBaseSource.cMELRADEX.LogTaskId = LogTaskId;
+                            }
+                            else
+                            {
+                                // The last argument asks for a synchronous connection when
+                                // MaxNetLoad is strictly between 0 and 100, or when async sends
+                                // are not allowed.
+                                FoundConnection = FileIOConnectionSet.FindDirectConnection(Response.JobDisplayId, Response.JobId, (Response.MaxNetLoad < 100 && Response.MaxNetLoad > 0) || !m_AllowAsync);
+                                if (FoundConnection == null)
+                                {
+                                    throw new MELRADEXException(MELRADEXBaseSource.cMELRADEX, null, 0, $"No direct connection is available from {MachineName.LocalMachine.ComputerName} to {ComputerName}. ", EventSeverity.Error, EventCategory.FileIO_CallbackNotAvailable);
+                                }
+
+                                FoundConnection.FileIOReturnResponseViaServiceClient(Response);
+                            }
+                        }
+                        catch (Exception ex)
+                        {
+                            MELRADEXBaseSource.cMELRADEX.LogTaskId = LogTaskId;
+                            MELRADEXEx = SaveCommunicationsException(ex, 0, false);
+                        }
+                        finally
+                        {
+                            AsyncRequestItem Item = null;
+                            Retry = ShouldTransmissionBeRetried(ref MELRADEXEx, ref Item, ref RetryCount, m_ConnectorSet.clsMELRADEXComConfig.ServiceName_FileIOService, false);
+
+                            if (FoundConnection != null)
+                            {
+                                // The direct connection goes back to the pool marked as healthy
+                                // only when this attempt raised no exception.
+                                FileIOConnectionSet.ReleaseBusyDirectConnection(FoundConnection, MELRADEXEx == null ? true : false);
+                                FoundConnection = null;
+                            }
+                        }
+                    }
+                    while (Retry);
+                }
+                return;
+            }
+            catch (Exception ex)
+            {
+                MELRADEXEx = SaveCommunicationsException(ex, 0);
+                return;
+            }
+            finally
+            {
+                if (MELRADEXEx != null)
+                {
+                    if (MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.LogIsActive)
+                    {
+                        MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.InsertMsg($"Response dropped due to exception: {Response}", true, true);
+                    }
+
+                    // Either category makes the connector drop its connections, so a later send
+                    // sets up a fresh route instead of reusing one that just failed.
+                    if (MELRADEXEx.EventCategory == EventCategory.FileIO_CallbackNotAvailable || (int)MELRADEXEx.EventCategory == 149)
+                    {
+                        m_Connector.DropConnections();
+                    }
+                }
+
+                MELRADEXBaseSource.cMELRADEX.MELRADEXExit(OldTraceLevel);
+            }
+        }
+
+        #endregion
+
+        #region FileIO Communications
+
+        /// <summary>
+        /// Asynchronously establishes a connection to the specified MELRADEX I/O Service.
+        /// </summary>
+        public async Task<ConnectToServiceResponse> FileIOConnectToHubAsync(Guid JobId, string JobDisplayId)
+        {
+            // Awaiting a zero delay keeps this method async ahead of its early return.
+            await Task.Delay(0);
+            ConnectToServiceResponse Response = new ConnectToServiceResponse();
+
+            // A non-null response pointer means the bus is already connected, so an empty
+            // response, meaning success, is returned without connecting again.
+            if (SPIIOBus.ptrFileIOResponse != null) // If already connected to a service, use existing connection configuration
+            {
+                return Response;
+            }
+
+            int OldTraceLevel = 0;
+            var LogTaskId = MELRADEXBaseSource.cMELRADEX.LogTaskId;
+
+            try
+            {
+                OldTraceLevel = MELRADEXBaseSource.cMELRADEX.MELRADEXEnter(this.ModuleName + ".FileIOConnectToHubAsync");
+
+                m_ServiceBusIOCallback = new FileIOCallback(m_ConnectorSet, m_Connector);
+                
+                // Both bus delegates are wired before ConnectToService, so any request or response
+                // arriving during the connect has a handler.
+                SPIIOBus.ptrFileIORequestViaCallback = m_ServiceBusIOCallback.FileIORequestViaCallback;
+                SPIIOBus.ptrFileIOResponse = m_ServiceBusIOCallback.ProcessFileIOResponse;
+                FileIOConnectData ConnectData = new FileIOConnectData
+                {
+                    Flags = FileIOConnectData.ConnectFlags.None,
+                    PublicCert = "",
+                    ComputerName = MachineName.LocalMachine.ComputerName,
+                    ProductId = m_ConnectorSet.clsMELRADEXComConfig.ProductId,
+                    ProgramId = MELRADEXBaseSource.cMELRADEX.MELRADEXProgramId,
+                    VersionString = MELRADEXBaseSource.MELRADEX_AssemblyFileVersion(),
+                    VersionInt = m_ConnectorSet.ClientVersionInt,
+                    JobKey = m_ConnectorSet.JobKey
+                };
+                if (MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.LogIsActive)
+                {
+                    MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.InsertMsg("ConnectToService message with MELRADEXComServiceSetLib version: \r\n" + ConnectData, true, true);
+                }
+                var ConnectToServiceResponse = SPIIOBus.ConnectToService((int)MELRADEXBaseSource.cMELRADEX.MELRADEXProgramId, m_ConnectorSet.LocalServiceItem.AccessName, JobId, JobDisplayId, ConnectData);
+                MELRADEXBaseSource.cMELRADEX.LogTaskId = LogTaskId;
+
+                if (MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.LogIsActive)
+                {
+                    MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.InsertMsg("ConnectToService Response with GalveZo version: \r\n" + ConnectToServiceResponse, true, true);
+                }
+                if (ConnectToServiceResponse.ExData != null)
+                {
+                    Response.MELRADEXEx = ConnectToServiceResponse.ExData.CreateMELRADEXException(MELRADEXBaseSource.cMELRADEX);
+                    return Response;
+                }
+                else
+                {
+                    // A change of the hub's public certificate clears the processed values under
+                    // their lock, because values handled under the old certificate no longer
+                    // apply.
+                    if (m_Connector.PublicCert != ConnectToServiceResponse.PublicCert)
+                    {
+                        lock (m_ProcessedValues)
+                        {
+                            m_ProcessedValues.Clear();
+                        }
+                    }
+                    m_Connector.PublicCert = ConnectToServiceResponse.PublicCert;
+
+                    // The service status is refreshed only after a connect with no error.
+                    await GetIOServiceStatusAsync(false, true);
+                }
+                return Response;
+            }
+            catch (Exception ex)
+            {
+                MELRADEXBaseSource.cMELRADEX.LogTaskId = LogTaskId;
+                Response.MELRADEXEx = SaveCommunicationsException(ex, 0, false, "Error occurred while trying to create a connection. ");
+                return Response;
+            }
+            finally
+            {
+                MELRADEXBaseSource.cMELRADEX.LogTaskId = LogTaskId;
+                MELRADEXBaseSource.cMELRADEX.MELRADEXExit(OldTraceLevel);
+            }
+        }
+        #endregion
+
+        /// <summary>
+        /// This resolves the service by discovery and then connects. Lookup errors and the
+        /// design-time hub case come back inside the response's exception instead of being thrown.
+        /// </summary>
+        public async Task<ConnectToServiceResponse> FileIOConnectAsync(bool TestConnect, Guid JobId, string JobDisplayId, Guid AgentConfigId, bool RetryTimeouts, bool FromHubService)
+        {
+            int OldTraceLevel = 0;
+
+            ConnectToServiceResponse Response;
+            try
+            {
+                OldTraceLevel = MELRADEXBaseSource.cMELRADEX.MELRADEXEnter($"{this.ModuleName}.{nameof(FileIOConnectAsync)}");
+
+                if (MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.LogIsActive)
+                {
+                    MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.InsertMsg($"SourceId={m_ConnectorSet.SourceId}", true, true);
+                }
+
+                if (FromHubService == false)
+                {
+                    var response = LookupService(m_Connector.ServiceName, JobId);
+                    // An empty discovery result on a non-hub connector during a real connect
+                    // returns the design-time-hub information only when invalidating the session
+                    // fails. When it succeeds, control falls through to the generic failure below.
+                    if (TestConnect == false && (string.IsNullOrEmpty(response.DiscoveryXML) && !m_Connector.IsHubService))
+                    {
+                        if (InvalidateAgentManagerSessionv2() == false)
+                        {
+                            Response = new ConnectToServiceResponse();
+                            Response.MELRADEXEx = new MELRADEXException(MELRADEXBaseSource.cMELRADEX, null, 0, null, EventSeverity.Information, EventCategory.Common_AgentDesignTimeHub);
+                            return Response;
+                        }
+                    }
+                    else if (response.ExData != null)
+                    {
+                        Response = new ConnectToServiceResponse();
+                        Response.MELRADEXEx = response.ExData.CreateMELRADEXException(MELRADEXBaseSource.cMELRADEX);
+                        return Response;
+                    }
+                    else
+                    {
+                        return await ConnectUsingDiscoveryInfoAsync(JobId, JobDisplayId, TestConnect, response.DiscoveryXML, RetryTimeouts);
+                    }
+                }
+            }
+            finally
+            {
+                MELRADEXBaseSource.cMELRADEX.MELRADEXExit(OldTraceLevel);
+            }
+
+            // This point is reached when FromHubService is true or after a successful session
+            // invalidation, and both cases report a connect failure.
+            Response = new ConnectToServiceResponse();
+            Response.MELRADEXEx = new MELRADEXException(MELRADEXBaseSource.cMELRADEX, null, 0, "Failed to connect to file I/O service.");
+            return Response;
+        }
+
+        public void Dispose()
+        {
+            Dispose(true);
+            GC.SuppressFinalize(this);
+        }
+    }
+}

@@ -1,0 +1,55 @@
+using System;
+using System.Windows;
+using System.Windows.Controls;
+
+namespace MFTDesktop
+{
+    public partial class ServerFolderMachinesControl : UserControl
+    {
+        private bool m_ControlLoaded = false;
+        private bool EventsSubscribed = false;
+
+        #region Constructor(s)
+
+        /// <summary>
+        /// Applies the theme on the first load only; exceptions go to DebugNotify instead of
+        /// escaping the event.
+        /// </summary>
+        private void ServerFolderMachinesControl_Loaded(object sender, RoutedEventArgs e)
+        {
+            try
+            {
+                if (!m_ControlLoaded)
+                {
+                    Globals.g_WPFThemes.SetControlToTheme(this);
+                    Globals.g_WPFThemes.SetPanelToTheme(panelPage, null, null, null, true, true, false);
+                    m_ControlLoaded = true;
+                }
+            }
+            catch (Exception ex)
+            {
+                Globals.g_WPFThemes.DebugNotify(ex, this);
+            }
+        }
+
+        public ServerFolderMachinesControl()
+        {
+            this.InitializeComponent();
+            this.SubscribeToEvents();
+        }
+
+        /// <summary>
+        /// Guarded so the Loaded handler is attached only once per instance.
+        /// </summary>
+        private void SubscribeToEvents()
+        {
+            if (EventsSubscribed)
+                return;
+            EventsSubscribed = true;
+
+            Loaded += new RoutedEventHandler(ServerFolderMachinesControl_Loaded);
+        }
+
+        #endregion // Constructor(s)
+    }
+}
