@@ -16,7 +16,7 @@ namespace TallaRen
     {
         internal ManualResetEvent CompletionEvent = new ManualResetEvent(false);
 
-        internal MELRADEXException Ex { get; set; }
+        internal SPIException Ex { get; set; }
 
         private static List<AsyncCommand> m_ActiveCommands = new List<AsyncCommand>();
         private static object m_LockActiveCommands = new object();
@@ -156,11 +156,11 @@ namespace TallaRen
                 }
                 // Logged when no pending command matches, for example a reply that arrives after
                 // Dispose or after a second completion.
-                MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.InsertMsg(String.Format("Failed to find RequestId={0} to provide command completion status. ", Command.RequestId) + "\r\n" + Command.ToString());
+                SPIBaseSource.cSPI.cSPILog.InsertMsg(String.Format("Failed to find RequestId={0} to provide command completion status. ", Command.RequestId) + "\r\n" + Command.ToString());
             }
         }
 
-        internal static void AbortCommands(MELRADEXConnector Connector)
+        internal static void AbortCommands(SPIConnector Connector)
         {
             lock (m_LockActiveCommands)
             {
@@ -176,9 +176,9 @@ namespace TallaRen
                         if (ac.CommandResponse.ExData == null
                             && ac.CompletionEvent.WaitOne(0) == false)
                         {
-                            ac.Ex = new MELRADEXException(MELRADEXBaseSource.cMELRADEX, false, null, 0, String.Format("Aborting command due to loss of connection to service on {0}. ", Connector.DisplayTraceName), MELRADEXBase.EventSeverity.Critical, MELRADEXBase.EventCategory.RemoteConnectionFailure, "");
+                            ac.Ex = new SPIException(SPIBaseSource.cSPI, false, null, 0, String.Format("Aborting command due to loss of connection to service on {0}. ", Connector.DisplayTraceName), SPIBase.EventSeverity.Critical, SPIBase.EventCategory.RemoteConnectionFailure, "");
                             ac.CompletionEvent.Set();
-                            MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.InsertMsg(String.Format("Forced completion of RequestId={0} due to connection loss. ", ac.CommandResponse.RequestId) + "\r\n" + ac.CommandResponse.ToString());
+                            SPIBaseSource.cSPI.cSPILog.InsertMsg(String.Format("Forced completion of RequestId={0} due to connection loss. ", ac.CommandResponse.RequestId) + "\r\n" + ac.CommandResponse.ToString());
                         }
                     }
                 }

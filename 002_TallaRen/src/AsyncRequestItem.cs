@@ -3,10 +3,10 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Text;
 using LandaRia;
-using MELRADEXStdBaseWLib;
+using SPIStdBaseWLib;
 using BraleLix;
 using JalmeDor;
-using MELRADEXStdEnumLib.MELRADEXEnum;
+using SPIStdEnumLib.MELRADEXEnum;
 using System.Threading;
 using System.Xml.Linq;
 
@@ -19,14 +19,14 @@ namespace TallaRen
         public enum ServiceTypes
         {
             FileIOService = 1,
-            MELRADEXFileJrnl = 2,
-            MELRADEXStatus = 3,
-            MELRADEXHub = 4,
+            SPIFileJrnl = 2,
+            SPIStatus = 3,
+            SPIHub = 4,
             TestConnection = 5
         }
-        private BraleLix.MELRADEXConnector _Connector;
+        private BraleLix.SPIConnector _Connector;
         private AsyncRequestItem.ServiceTypes _ServiceType;
-        private readonly MELRADEXCommunicatorWCF m_Communicator;
+        private readonly SPICommunicatorWCF m_Communicator;
         private readonly MELRADEXConnectorSet m_ConnectorSet;
 
         private static Dictionary<Guid, AsyncRequestItem> s_Requests = new Dictionary<Guid, AsyncRequestItem>();
@@ -51,9 +51,9 @@ namespace TallaRen
                 {
                     s_Requests.Remove(Key);
 
-                    if (MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.LogIsActive)
+                    if (SPIBaseSource.cSPI.cSPILog.LogIsActive)
                     {
-                        MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.InsertMsg(string.Format(
+                        SPIBaseSource.cSPI.cSPILog.InsertMsg(string.Format(
                             "AsyncRequestItem.DequeueRequest ServiceType={0}, Key={1}, ComServiceItem={2}",
                             req.ServiceType.ToString(), Key, req.Connector.DisplayTraceName), true);
                     }
@@ -73,20 +73,20 @@ namespace TallaRen
             }
             return req;
         }
-        internal static void AbortActiveRequests(MELRADEXCommunicatorWCF Communicator)
+        internal static void AbortActiveRequests(SPICommunicatorWCF Communicator)
         {
             int iCtr = 0;
 
             try
             {
-                iCtr = MELRADEXBaseSource.cMELRADEX.MELRADEXEnter("AsyncRequestItem.AbortActiveRequests",
-                    MELRADEXBase.EnterExitTraceLevels.Enter);
+                iCtr = SPIBaseSource.cSPI.SPIEnter("AsyncRequestItem.AbortActiveRequests",
+                    SPIBase.EnterExitTraceLevels.Enter);
 
                 lock (s_LockLists)
                 {
-                    if (MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.LogIsActive)
+                    if (SPIBaseSource.cSPI.cSPILog.LogIsActive)
                     {
-                        MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.InsertMsg(string.Format(
+                        SPIBaseSource.cSPI.cSPILog.InsertMsg(string.Format(
                             "{0:n0} requests waiting for a response from all agents", s_Requests.Count), true);
                     }
 
@@ -101,9 +101,9 @@ namespace TallaRen
                             reqItem.Ex == null &&
                             !reqItem.CompletionEvent.WaitOne(0)))
                         {
-                            if (MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.LogIsActive)
+                            if (SPIBaseSource.cSPI.cSPILog.LogIsActive)
                             {
-                                MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.InsertMsg(string.Format(
+                                SPIBaseSource.cSPI.cSPILog.InsertMsg(string.Format(
                                                 "Terminating active request on {0}, Service={1}, Key={2}",
                                                 Communicator.ComputerName, reqItem.ServiceType, pair.Key), true);
                             }
@@ -111,9 +111,9 @@ namespace TallaRen
                             //
                             // Notify the main thread that the request has been cancelled...
                             //
-                            reqItem.Ex = new MELRADEXException(MELRADEXBaseSource.cMELRADEX,
-                                MELRADEXBase.EventSeverity.Err,
-                                MELRADEXBase.EventCategory.ConnectCallback,
+                            reqItem.Ex = new SPIException(SPIBaseSource.cSPI,
+                                SPIBase.EventSeverity.Err,
+                                SPIBase.EventCategory.ConnectCallback,
                                 string.Format("{0} is not connected to the Communications Agent on '{1}'. ",
                                     MachineName.LocalMachine.ComputerName, Communicator.ComputerName));
 
@@ -128,8 +128,8 @@ namespace TallaRen
                                     reqItem.FileTaskRequest.ex = reqItem.Ex;
                                 }
 
-                                if (MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.LogIsActive)
-                                    MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.InsertMsg(
+                                if (SPIBaseSource.cSPI.cSPILog.LogIsActive)
+                                    SPIBaseSource.cSPI.cSPILog.InsertMsg(
                                         "Terminating: " + reqItem.FileTaskRequest.ToString(), true);
                             }
 
@@ -140,12 +140,12 @@ namespace TallaRen
             }
             catch (Exception xcp)
             {
-                MELRADEXBaseSource.MELRADEX_AssertErrAttach(xcp);
+                SPIBaseSource.SPI_AssertErrAttach(xcp);
                 throw;
             }
             finally
             {
-                MELRADEXBaseSource.cMELRADEX.MELRADEXExit(iCtr);
+                SPIBaseSource.cSPI.SPIExit(iCtr);
             }
         }
         internal static void AbortJobRequests(Guid JobId)
@@ -154,8 +154,8 @@ namespace TallaRen
 
             try
             {
-                iCtr = MELRADEXBaseSource.cMELRADEX.MELRADEXEnter("ASyncRequestItem.AbortJobRequests",
-                    MELRADEXBase.EnterExitTraceLevels.Enter);
+                iCtr = SPIBaseSource.cSPI.SPIEnter("ASyncRequestItem.AbortJobRequests",
+                    SPIBase.EnterExitTraceLevels.Enter);
 
                 lock (s_LockLists)
                 {
@@ -169,13 +169,13 @@ namespace TallaRen
                                 reqItem.Ex == null &&
                                 !reqItem.CompletionEvent.WaitOne(0) && reqItem.Ex == null))
                             {
-                                MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.InsertMsg(
+                                SPIBaseSource.cSPI.cSPILog.InsertMsg(
                                     string.Format("AbortJobRequests terminating active RequestId={0} on {1}",
                                         req.RequestId, req.ComServerName), true);
 
-                                reqItem.Ex = new MELRADEXException(MELRADEXBaseSource.cMELRADEX,
-                                    MELRADEXBase.EventSeverity.Warning,
-                                    MELRADEXBase.EventCategory.JobManagement,
+                                reqItem.Ex = new SPIException(SPIBaseSource.cSPI,
+                                    SPIBase.EventSeverity.Warning,
+                                    SPIBase.EventCategory.JobManagement,
                                     string.Format("Request to {0} terminated due to job cancel. ",
                                         req.ComServerName));
                                 reqItem.CompletionEvent.Set();
@@ -186,12 +186,12 @@ namespace TallaRen
             }
             catch (Exception xcp)
             {
-                MELRADEXBaseSource.MELRADEX_AssertErrAttach(xcp);
+                SPIBaseSource.SPI_AssertErrAttach(xcp);
                 throw;
             }
             finally
             {
-                MELRADEXBaseSource.cMELRADEX.MELRADEXExit(iCtr);
+                SPIBaseSource.cSPI.SPIExit(iCtr);
             }
         }
 
@@ -200,7 +200,7 @@ namespace TallaRen
         /// </summary>
         /// <param name="Connector"></param>
         /// <returns>true is a file copy request is outstanding</returns>
-        internal static bool AnyCopyRequests(BraleLix.MELRADEXConnector Connector)
+        internal static bool AnyCopyRequests(BraleLix.SPIConnector Connector)
         {
             lock (s_LockLists)
             {
@@ -225,11 +225,11 @@ namespace TallaRen
             }
             return false;
         }
-        internal DateTime LastSQLActionActivityCheck = MELRADEXBase.DBDateZero;
-        internal DateTime PriorSQLActionActivityCheck = MELRADEXBase.DBDateZero;
-        internal DateTime LastFileCopyTestTime = MELRADEXBase.DBDateZero;
+        internal DateTime LastSQLActionActivityCheck = SPIBase.DBDateZero;
+        internal DateTime PriorSQLActionActivityCheck = SPIBase.DBDateZero;
+        internal DateTime LastFileCopyTestTime = SPIBase.DBDateZero;
 
-        internal static int NumQueuedNonCopyRequests(BraleLix.MELRADEXConnector Connector)
+        internal static int NumQueuedNonCopyRequests(BraleLix.SPIConnector Connector)
         {
             int count = 0;
 
@@ -247,7 +247,7 @@ namespace TallaRen
             }
             return count;
         }
-        internal static void CheckCopyProgress(BraleLix.MELRADEXConnector Connector)
+        internal static void CheckCopyProgress(BraleLix.SPIConnector Connector)
         {
             lock (s_LockLists)
             {
@@ -262,9 +262,9 @@ namespace TallaRen
                         {
                             if (req.IsCopyAction || req.FileAction == FileTaskRequest.ActionRequests.ListPathAndSQLText)
                             {
-                                if (MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.LogIsActive)
+                                if (SPIBaseSource.cSPI.cSPILog.LogIsActive)
                                 {
-                                    MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.InsertMsg(string.Format(
+                                    SPIBaseSource.cSPI.cSPILog.InsertMsg(string.Format(
                                         "CheckCopyProgress RequestId={0}, LastFileCopyBytesTransmitted={1:n0}, " +
                                         "PriorFileCopyBytesTransmitted={2:n0}\r\n" +
                                         "LastFileCopyTestTime.ToLocalTime={3:yyyy-MM-dd HH:mm:ss}, " +
@@ -286,10 +286,10 @@ namespace TallaRen
                                 if ((item.LastFileCopyBytesTransmitted <= item.PriorFileCopyBytesTransmitted) &&
                                     (!(((req.FileAction == FileTaskRequest.ActionRequests.ExecSQLText) ||
                                         (req.FileAction == FileTaskRequest.ActionRequests.ListPathAndSQLText)) &&
-                                        (item.LastSQLActionActivityCheck != MELRADEXBase.DBDateZero) &&
+                                        (item.LastSQLActionActivityCheck != SPIBase.DBDateZero) &&
                                         (item.LastSQLActionActivityCheck > item.PriorSQLActionActivityCheck))))
                                 {
-                                    if (item.LastFileCopyTestTime == MELRADEXBase.DBDateZero)
+                                    if (item.LastFileCopyTestTime == SPIBase.DBDateZero)
                                         item.LastFileCopyTestTime = DateTime.UtcNow;
 
                                     int IOProgressTimeoutMinutes = 15;
@@ -300,13 +300,13 @@ namespace TallaRen
 
                                     if (item.LastFileCopyTestTime.AddMinutes(IOProgressTimeoutMinutes) < DateTime.UtcNow)
                                     {
-                                        item.Ex = new MELRADEXException(MELRADEXBaseSource.cMELRADEX,
+                                        item.Ex = new SPIException(SPIBaseSource.cSPI,
                                             true, null, 0,
                                             string.Format("{0} failed to report progress on a file copy operation after {1:n0} minutes. ",
                                                 Connector.DisplayTraceName,
                                                 (DateTime.UtcNow.Subtract(item.LastFileCopyTestTime)).TotalMinutes),
-                                            MELRADEXBase.EventSeverity.Err,
-                                            MELRADEXBase.EventCategory.FileIO);
+                                            SPIBase.EventSeverity.Err,
+                                            SPIBase.EventCategory.FileIO);
                                         item.Ex.AppValue1 = 8;
                                     }
                                 }
@@ -321,7 +321,7 @@ namespace TallaRen
 
                         if (req.FileAction == FileTaskRequest.ActionRequests.GetVersion)
                         {
-                            if (item.LastFileCopyTestTime == MELRADEXBase.DBDateZero)
+                            if (item.LastFileCopyTestTime == SPIBase.DBDateZero)
                                 item.LastFileCopyTestTime = DateTime.UtcNow;
 
                             int DeltaProgressTimeoutMinutes = 2;
@@ -332,13 +332,13 @@ namespace TallaRen
 
                             if (item.LastFileCopyTestTime.AddMinutes(DeltaProgressTimeoutMinutes) < DateTime.UtcNow)
                             {
-                                item.Ex = new MELRADEXException(MELRADEXBaseSource.cMELRADEX,
+                                item.Ex = new SPIException(SPIBaseSource.cSPI,
                                     true, null, 0,
                                     string.Format("{0} failed to report progress on a delta file copy operation after {1:n0} minutes. ",
                                         Connector.DisplayTraceName,
                                         (DateTime.UtcNow.Subtract(item.LastFileCopyTestTime)).TotalMinutes),
-                                    MELRADEXBase.EventSeverity.Err,
-                                    MELRADEXBase.EventCategory.FileIO);
+                                    SPIBase.EventSeverity.Err,
+                                    SPIBase.EventCategory.FileIO);
                                 item.Ex.AppValue1 = 8;
 
                                 //
@@ -351,7 +351,7 @@ namespace TallaRen
                 }
             }
         }
-        internal static AsyncRequestItem FindRequest(MELRADEXCommunicatorWCF Communicator)
+        internal static AsyncRequestItem FindRequest(SPICommunicatorWCF Communicator)
         {
             AsyncRequestItem reqFound = null;
 
@@ -362,8 +362,8 @@ namespace TallaRen
                 {
                     if (reqItem.m_Communicator == Communicator && reqItem.Ex == null)
                     {
-                        reqItem.Ex = new MELRADEXException(MELRADEXBaseSource.cMELRADEX,
-                                MELRADEXBase.EventSeverity.Err, MELRADEXBase.EventCategory.ConnectCallback,
+                        reqItem.Ex = new SPIException(SPIBaseSource.cSPI,
+                                SPIBase.EventSeverity.Err, SPIBase.EventCategory.ConnectCallback,
                                 string.Format("{0} is not connected to the Communications Agent on '{1}'. ",
                                     MachineName.LocalMachine.ComputerName, Communicator.ComputerName));
                         return reqItem;
@@ -373,7 +373,7 @@ namespace TallaRen
             return reqFound;
         }
 
-        internal MELRADEXException Ex { get; set; }
+        internal SPIException Ex { get; set; }
 
         internal MFTHubResponse HubResponse { get; set; }
 
@@ -389,7 +389,7 @@ namespace TallaRen
             }
         }
 
-        internal MELRADEXConnector Connector
+        internal SPIConnector Connector
         {
             get
             {
@@ -416,7 +416,7 @@ namespace TallaRen
         internal long PriorDeltaActivityCounter = 0;
         internal string ConfigXML = null;
 
-        public AsyncRequestItem(BraleLix.MELRADEXConnector Connector, MELRADEXCommunicatorWCF Communicator ,
+        public AsyncRequestItem(BraleLix.SPIConnector Connector, SPICommunicatorWCF Communicator ,
             MELRADEXConnectorSet ConnectorSet ,ServiceTypes ServiceType, Guid RequestId)
         {
             _Connector = Connector;
@@ -429,9 +429,9 @@ namespace TallaRen
             {
                 s_Requests.Add(RequestId, this);
             }
-            if (MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.LogIsActive)
+            if (SPIBaseSource.cSPI.cSPILog.LogIsActive)
             {
-                MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.InsertMsg(string.Format(
+                SPIBaseSource.cSPI.cSPILog.InsertMsg(string.Format(
                     "AsyncRequestItem.New ServiceType={0}, Key={1}, Machine={2}",
                     ServiceType.ToString(), Key, Connector.DisplayTraceName), true);
             }
@@ -528,13 +528,13 @@ namespace TallaRen
                 if ((int)(FileStatus.Flags & FileActionStatus.StatusFlags.SubFileErr) != 0)
                     reqItem.LastFileCopyBytesTransmitted = -1;
 
-                if (MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.LogIsActive)
-                    MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.InsertMsg(string.Format("Updated copy progress for RequestId={0} to Bytes copied plus transmitted={1:n0}", reqItem.FileTaskRequest.RequestId, reqItem.LastFileCopyBytesTransmitted), true);
+                if (SPIBaseSource.cSPI.cSPILog.LogIsActive)
+                    SPIBaseSource.cSPI.cSPILog.InsertMsg(string.Format("Updated copy progress for RequestId={0} to Bytes copied plus transmitted={1:n0}", reqItem.FileTaskRequest.RequestId, reqItem.LastFileCopyBytesTransmitted), true);
 
             }
         }
 
-        internal static void DeltaProgressUpdated(BraleLix.MELRADEXConnector Connector, Guid RequestId)
+        internal static void DeltaProgressUpdated(BraleLix.SPIConnector Connector, Guid RequestId)
         {
             lock (s_LockLists)
             {

@@ -3,7 +3,7 @@ using System;
 using System.Collections.Generic;
 using System.ServiceModel;
 using JalmeDor;
-using MELRADEXComConfigLib;
+using SPIComConfigLib;
 using LandaRia;
 
 namespace TallaRen
@@ -12,7 +12,7 @@ namespace TallaRen
     {
         public OperationContext OperationContext { get; set; }
         public LinkedListNode<CallbackStatus> CallbackListNode { get; set; }
-        public DateTime LastIOTime { get; set; } = MELRADEXBase.DBDateZero;
+        public DateTime LastIOTime { get; set; } = SPIBase.DBDateZero;
         public string DisplayName { get; set; }
         public int ClientVersion { get; set; }
         public string ParentComputerName
@@ -25,7 +25,7 @@ namespace TallaRen
         public FileIOConnectionSet.CallbackConnectionSet ParentCallbackConnectionSet { get; set; }
         public string SessionId { get; set; }
 
-        public CallbackStatus(MELRADEXConnector Connector, MELRADEXConnectorSet ConnectorSet, FileIOConnectionSet.CallbackConnectionSet CallbackConnectionSet, OperationContext OperationContext, int ClientVersion, string SessionId)
+        public CallbackStatus(SPIConnector Connector, MELRADEXConnectorSet ConnectorSet, FileIOConnectionSet.CallbackConnectionSet CallbackConnectionSet, OperationContext OperationContext, int ClientVersion, string SessionId)
         {
             this.ParentCallbackConnectionSet = CallbackConnectionSet;
             this.OperationContext = OperationContext;

@@ -19,17 +19,17 @@ namespace TallaRen
         private bool ValidateServerCertificate(object sender, X509Certificate cert, X509Chain chain, SslPolicyErrors SSLError)
         {
             bool acceptCertificate = false;
-            string PriorLogTaskId = MELRADEXBaseSource.cMELRADEX.LogTaskId;
+            string PriorLogTaskId = SPIBaseSource.cSPI.LogTaskId;
 
-            MELRADEXBaseSource.cMELRADEX.LogTaskId = CertLogTaskId;
+            SPIBaseSource.cSPI.LogTaskId = CertLogTaskId;
             acceptCertificate = (SSLError == SslPolicyErrors.None) || (cert.Subject == m_SubjectName);
-            if (MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.LogIsActive)
+            if (SPIBaseSource.cSPI.cSPILog.LogIsActive)
             {
-                MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.InsertMsg(string.Format(
+                SPIBaseSource.cSPI.cSPILog.InsertMsg(string.Format(
                     "ValidateServerCertificate={0} for Subject={1}",
                     acceptCertificate, m_SubjectName), true);
             }
-            MELRADEXBaseSource.cMELRADEX.LogTaskId = PriorLogTaskId;
+            SPIBaseSource.cSPI.LogTaskId = PriorLogTaskId;
             return acceptCertificate;
         }
 
@@ -38,7 +38,7 @@ namespace TallaRen
 
         public static void Enable(string SubjectName)
         {
-            CertLogTaskId = MELRADEXBaseSource.cMELRADEX.LogTaskId;
+            CertLogTaskId = SPIBaseSource.cSPI.LogTaskId;
             s_CurrentPolicy = new CertificatePolicyValidator(SubjectName);
         }
     }

@@ -1,7 +1,7 @@
 using System;
 using System.ServiceModel;
 using LandaRia;
-using static MELRADEXBaseSource;
+using static SPIBaseSource;
 namespace TallaRen
 {
     /// <summary>
@@ -36,14 +36,14 @@ namespace TallaRen
         internal event PingCopyBlockTaskEventHandler PingCopyBlockTask = null;
 
         internal readonly BraleLix.MELRADEXConnectorSet ParentServiceSet = null;
-        internal readonly BraleLix.MELRADEXConnector Connector = null;
+        internal readonly BraleLix.SPIConnector Connector = null;
 
         /// <summary>
         /// The connector set and the connector are kept read-only. ProcessFileIOResponse calls the
         /// set without a null check, and CallbackGetServiceStatus calls the connector without a
         /// null check.
         /// </summary>
-        public FileIOCallback(BraleLix.MELRADEXConnectorSet ConnectorSet, BraleLix.MELRADEXConnector Connector)
+        public FileIOCallback(BraleLix.MELRADEXConnectorSet ConnectorSet, BraleLix.SPIConnector Connector)
         {
             ParentServiceSet = ConnectorSet;
             this.Connector = Connector;
@@ -53,15 +53,15 @@ namespace TallaRen
         {
             // The WCF callback thread only starts the work through RunAsTask, and
             // ProcessFileIOResponse does the tagging and queueing.
-            cMELRADEX.RunAsTask(() => { ProcessFileIOResponse(Request);  return true; });
+            cSPI.RunAsTask(() => { ProcessFileIOResponse(Request);  return true; });
         }
         internal void ProcessFileIOResponse(JalmeDor.FileTaskRequest Request)
         {
             // The log task id is switched to the request's display id only for the SPICOM_LOCAL or
             // UNKNOWN program ids. For any other program id, the current log task id is kept.
-            if (cMELRADEX.MELRADEXProgramId == MELRADEXBase.MELRADEXProgramIds.SPICOM_LOCAL || cMELRADEX.MELRADEXProgramId == MELRADEXBase.MELRADEXProgramIds.UNKNOWN)
+            if (cSPI.SPIProgramId == SPIBase.SPIProgramIds.SPICOM_LOCAL || cSPI.SPIProgramId == SPIBase.SPIProgramIds.UNKNOWN)
             {
-                cMELRADEX.LogTaskId = Request.JobDisplayId;
+                cSPI.LogTaskId = Request.JobDisplayId;
             }
             // Tag the request with the connector it came in on before it is queued, so the request
             // carries its source connector.
@@ -107,7 +107,7 @@ namespace TallaRen
         }
         public void BrowseResponse(JalmeDor.BrowseRequest BrowseRequest)
         {
-            cMELRADEX.RunAsTask(() => { ProcessBrowseResponse(BrowseRequest); return true; });
+            cSPI.RunAsTask(() => { ProcessBrowseResponse(BrowseRequest); return true; });
         }
         internal void ProcessBrowseResponse(JalmeDor.BrowseRequest BrowseRequest)
         {
@@ -138,16 +138,16 @@ namespace TallaRen
         {
             // Same start-a-task pattern as FileIOResponse. Errors in the request handling are
             // recorded on the request itself.
-            cMELRADEX.RunAsTask(() => { ProcessFileIORequestViaCallback(Request); return true; });
+            cSPI.RunAsTask(() => { ProcessFileIORequestViaCallback(Request); return true; });
         }
         public void ProcessFileIORequestViaCallback(JalmeDor.FileTaskRequest Request)
         {
             try
             {
-                if (cMELRADEX.MELRADEXProgramId == MELRADEXBase.MELRADEXProgramIds.SPICOM_LOCAL ||
-                    cMELRADEX.MELRADEXProgramId == MELRADEXBase.MELRADEXProgramIds.UNKNOWN)
+                if (cSPI.SPIProgramId == SPIBase.SPIProgramIds.SPICOM_LOCAL ||
+                    cSPI.SPIProgramId == SPIBase.SPIProgramIds.UNKNOWN)
                 {
-                    cMELRADEX.LogTaskId = Request.JobDisplayId;
+                    cSPI.LogTaskId = Request.JobDisplayId;
                 }
 
                 Request.ServiceItem = Connector;
@@ -161,18 +161,18 @@ namespace TallaRen
                 }
                 else
                 {
-                    cMELRADEX.cMELRADEXLog.InsertMsg(Request.ToString(), true, true);
+                    cSPI.cSPILog.InsertMsg(Request.ToString(), true, true);
                     // The warning goes into Request.ex rather than being thrown, so the failure
                     // travels with the request object and this one-way call does not fault.
-                    Request.ex = new LandaRia.MELRADEXException(cMELRADEX, null, 0, "Could not queue to service. ", MELRADEXBase.EventSeverity.WARNING, MELRADEXBase.EventCategory.CPI);
+                    Request.ex = new LandaRia.SPIException(cSPI, null, 0, "Could not queue to service. ", SPIBase.EventSeverity.WARNING, SPIBase.EventCategory.CPI);
                 }
             }
             catch (Exception e)
             {
-                MELRADEX_AssertErrAttach(e, "", "");
+                SPI_AssertErrAttach(e, "", "");
                 // An exception here is stored on the request, not rethrown. The call already runs
                 // on a background task, so a rethrow would have no caller to reach.
-                Request.ex = new LandaRia.MELRADEXException(cMELRADEX, e, 0, "Exception caught.", MELRADEXBase.EventSeverity.ERROR, MELRADEXBase.EventCategory.CPI);
+                Request.ex = new LandaRia.SPIException(cSPI, e, 0, "Exception caught.", SPIBase.EventSeverity.ERROR, SPIBase.EventCategory.CPI);
             }
         }
 
@@ -187,7 +187,7 @@ namespace TallaRen
             // is subscribed.
             if (ConnectionStatusChange != null)
             {
-                cMELRADEX.RunAsTask(() => { ConnectionStatusChange(ConnectionStatus); return true; });
+                cSPI.RunAsTask(() => { ConnectionStatusChange(ConnectionStatus); return true; });
             }
         }
 
@@ -205,7 +205,7 @@ namespace TallaRen
         {
             if (PingCopyBlockTask != null)
             {
-                cMELRADEX.RunAsTask(() => { PingCopyBlockTask(TaskId); return true; });
+                cSPI.RunAsTask(() => { PingCopyBlockTask(TaskId); return true; });
             }
         }
 
@@ -239,15 +239,15 @@ namespace TallaRen
         {
             // The reply is always null. These WithReply forms return only after RunAsTask gives
             // back the lambda's result.
-            return cMELRADEX.RunAsTask(() => { ProcessBrowseResponse(BrowseRequest); return (JalmeDor.FileTaskRequestReply)null; });
+            return cSPI.RunAsTask(() => { ProcessBrowseResponse(BrowseRequest); return (JalmeDor.FileTaskRequestReply)null; });
         }
         public JalmeDor.ConnectionStatus CallbackConnectionStatusWithReply(JalmeDor.ConnectionStatus ConnectionStatus)
         {
-            return cMELRADEX.RunAsTask(() => { CallbackConnectionStatus(ConnectionStatus); return (JalmeDor.ConnectionStatus)null; });
+            return cSPI.RunAsTask(() => { CallbackConnectionStatus(ConnectionStatus); return (JalmeDor.ConnectionStatus)null; });
         }
         public string CallbackPingCopyBlockTaskWithReply(Guid TaskId)
         {
-            return cMELRADEX.RunAsTask(() => { CallbackPingCopyBlockTask(TaskId); return (string)null; });
+            return cSPI.RunAsTask(() => { CallbackPingCopyBlockTask(TaskId); return (string)null; });
         }
         public JalmeDor.FileTaskRequestReply EndBrowseResponseWithReply(IAsyncResult result)
         {
@@ -273,11 +273,11 @@ namespace TallaRen
         {
             // This passes through FileIORequestViaCallback, which starts a further task. Because
             // of that, the null reply can come back before the request has been queued.
-            return cMELRADEX.RunAsTask(() => { FileIORequestViaCallback(Request); return (JalmeDor.FileTaskRequestReply)null; });
+            return cSPI.RunAsTask(() => { FileIORequestViaCallback(Request); return (JalmeDor.FileTaskRequestReply)null; });
         }
         public JalmeDor.FileTaskRequestReply FileIOResponseWithReply(JalmeDor.FileTaskRequest Request)
         {
-            return cMELRADEX.RunAsTask(() => { ProcessFileIOResponse(Request); return (JalmeDor.FileTaskRequestReply)null; });
+            return cSPI.RunAsTask(() => { ProcessFileIOResponse(Request); return (JalmeDor.FileTaskRequestReply)null; });
         }
         public void CallbackMELRADEXSerialized(JalmeDor.MELRADEXSerialized MELRADEXSerialized)
         {
@@ -311,21 +311,21 @@ namespace TallaRen
         {
             // The connect result is returned to the remote caller. Any exception rethrown in
             // ProcessCallbackConnectToService comes out through RunAsTask.
-            return cMELRADEX.RunAsTask(() => { return ProcessCallbackConnectToService(Type, AccessName, JobId, JobDisplayId, ClientData); });
+            return cSPI.RunAsTask(() => { return ProcessCallbackConnectToService(Type, AccessName, JobId, JobDisplayId, ClientData); });
         }
         public JalmeDor.FileIOConnectData ProcessCallbackConnectToService(int Type, string AccessName, Guid JobId, string JobDisplayId, JalmeDor.FileIOConnectData ClientData)
         {
-            string LogTaskId = cMELRADEX.LogTaskId;
+            string LogTaskId = cSPI.LogTaskId;
             // A null or empty JobDisplayId leaves the current log task id as it is, so the log is
             // never retagged with a blank id.
-            if ((JobDisplayId ?? string.Empty).Length > 0) cMELRADEX.LogTaskId = JobDisplayId;
+            if ((JobDisplayId ?? string.Empty).Length > 0) cSPI.LogTaskId = JobDisplayId;
             try
             {
                 return MELRADEXServiceBusLib.SPIIOBus.ConnectToService(Type, AccessName, JobId, JobDisplayId, ClientData);
             }
             catch (Exception e)
             {
-                MELRADEX_AssertErrAttach(e, "", "");
+                SPI_AssertErrAttach(e, "", "");
                 // Rethrow after attaching the error so the caller on the other side still gets the
                 // fault; with IncludeExceptionDetailInFaults set on this class, WCF puts the
                 // exception detail into that fault.
@@ -335,7 +335,7 @@ namespace TallaRen
             {
                 // Put back the log task id saved on entry, whether the bus call returned or threw,
                 // so one connect request's display id does not stay on later log lines.
-                cMELRADEX.LogTaskId = LogTaskId;
+                cSPI.LogTaskId = LogTaskId;
             }
         }
 
@@ -351,7 +351,7 @@ namespace TallaRen
 
         public JalmeDor.FileActionStatus[] CallbackGetCopyProgress(JalmeDor.CopyProgressRequest CopyProgressRequest)
         {
-            return cMELRADEX.RunAsTask(() => { return MELRADEXServiceBusLib.SPIIOBus.GetCopyProgress(CopyProgressRequest); });
+            return cSPI.RunAsTask(() => { return MELRADEXServiceBusLib.SPIIOBus.GetCopyProgress(CopyProgressRequest); });
         }
 
         public IAsyncResult BeginCallbackGetCopyProgress(JalmeDor.CopyProgressRequest CopyProgressRequest, AsyncCallback callback, object asyncState)
@@ -379,7 +379,7 @@ namespace TallaRen
 
         public JalmeDor.MELRADEXExceptionData CallbackExecuteRequest(JalmeDor.RequestTrace Request)
         {
-            return cMELRADEX.RunAsTask(() => { return MELRADEXServiceBusLib.SPIIOBus.ExecuteRequest(Request); });
+            return cSPI.RunAsTask(() => { return MELRADEXServiceBusLib.SPIIOBus.ExecuteRequest(Request); });
         }
 
         public IAsyncResult BeginCallbackExecuteRequest(JalmeDor.RequestTrace Request, AsyncCallback callback, object asyncState)
@@ -394,17 +394,17 @@ namespace TallaRen
 
         public JalmeDor.IOServiceStatus CallbackGetServiceStatus(Guid JobId, int ProgramType, string RequestorMachine)
         {
-            return cMELRADEX.RunAsTask(() =>
+            return cSPI.RunAsTask(() =>
                 {
                     // The log task id is saved before the bus call and restored after the status
                     // is stored. This is not in a finally block, so if GetServiceStatus or
                     // FileIOSaveServiceStatus throws, the id is not put back.
-                    string LogTaskId = cMELRADEX.LogTaskId;
+                    string LogTaskId = cSPI.LogTaskId;
                     JalmeDor.IOServiceStatus RetVal = MELRADEXServiceBusLib.SPIIOBus.GetServiceStatus(JobId, ProgramType, RequestorMachine);
                     // Store the returned status on this callback's own connector before the status
                     // is returned to the caller.
                     Connector.FileIOSaveServiceStatus(RetVal, 0.0);
-                    cMELRADEX.LogTaskId = LogTaskId;
+                    cSPI.LogTaskId = LogTaskId;
                     return RetVal;
                 });
         }
@@ -421,7 +421,7 @@ namespace TallaRen
 
         public JalmeDor.MELRADEXExceptionData CallbackSetCredentials(JalmeDor.MELRADEXCredentials Credentials)
         {
-            return cMELRADEX.RunAsTask(() => { return MELRADEXServiceBusLib.SPIIOBus.SetCredentials(Credentials); });
+            return cSPI.RunAsTask(() => { return MELRADEXServiceBusLib.SPIIOBus.SetCredentials(Credentials); });
         }
 
         public IAsyncResult BeginCallbackSetCredentials(JalmeDor.MELRADEXCredentials Credentials, AsyncCallback callback, object asyncState)

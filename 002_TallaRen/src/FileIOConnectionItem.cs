@@ -11,7 +11,7 @@ using JalmeDor;
 using SPIStdEnumLib;
 using VelvaTec;
 using BraleLix;
-using TallaRen.SPIFileIOProxy;
+using TallaRen.MELRADEXFileIOProxy;
 
 namespace TallaRen
 {
@@ -19,15 +19,15 @@ namespace TallaRen
     {
         private FileIOConnectionSet m_FileIOConnectionSet = null;
         private BraleLix.SPIConnector m_Connector = null;
-        private BraleLix.SPIConnectorSet m_ConnectorSet = null;
+        private BraleLix.MELRADEXConnectorSet m_ConnectorSet = null;
         private SPICommunicatorWCF m_Communicator = null;
-        private SPIFileIOProxy.FileIOServiceClient _m_FileIOClient;
+        private MELRADEXFileIOProxy.FileIOServiceClient _m_FileIOClient;
         private ICommunicationObject _m_FileSvcClientICom;
         private FileIOCallback _m_FileIOCallback;
         //for when end job
         internal System.Collections.Generic.LinkedListNode<FileIOConnectionItem> BusyConnectionNode { get; set; }
 
-        private SPIFileIOProxy.FileIOServiceClient m_FileIOClient
+        private MELRADEXFileIOProxy.FileIOServiceClient m_FileIOClient
         {
             [System.Diagnostics.DebuggerNonUserCode()]
             get
@@ -148,7 +148,7 @@ namespace TallaRen
         CommunicationState _FileIOClientState = CommunicationState.Closed;
         System.DateTime _LastMessageTime = SPIBase.DBDateSafeMax;
 
-        public FileIOConnectionItem(SPIConnector Connector, SPIConnectorSet ConnectorSet, SPICommunicatorWCF Communicator, bool IsUdp, FileIOConnectionSet FileIOConnectionSet)
+        public FileIOConnectionItem(SPIConnector Connector, MELRADEXConnectorSet ConnectorSet, SPICommunicatorWCF Communicator, bool IsUdp, FileIOConnectionSet FileIOConnectionSet)
         {
             m_Connector = Connector;
             m_ConnectorSet = ConnectorSet;
@@ -248,11 +248,11 @@ namespace TallaRen
                     if (SPIBaseSource.cSPI.cSPILog.LogIsActive) SPIBaseSource.cSPI.cSPILog.InsertMsg($"{this.DisplayName} Sending DisconnectFromService EndJob={EndJob}, SessionId={m_FileIOClient.InnerChannel.SessionId}", true, true);
                     using (new OperationContextScope(m_FileIOClient.InnerChannel))
                     {
-                        SPIMsgHeader<Guid>.SetCurrent("JobId", m_ConnectorSet.JobId);
-                        SPIMsgHeader<string>.SetCurrent("Action", "DisconnectFromService");
-                        SPIMsgHeader<string>.SetCurrent("DestMachine", m_Connector.ComputerNameUpper);
-                        SPIMsgHeader<string>.SetCurrent("SourceMachine", SPIStdBaseWLib.MachineName.LocalMachine.ComputerNameUpper);
-                        SPIMsgHeader<Guid>.SetCurrent("SourceId", m_ConnectorSet.SourceId);
+                        MELRADEXMsgHeader<Guid>.SetCurrent("JobId", m_ConnectorSet.JobId);
+                        MELRADEXMsgHeader<string>.SetCurrent("Action", "DisconnectFromService");
+                        MELRADEXMsgHeader<string>.SetCurrent("DestMachine", m_Connector.ComputerNameUpper);
+                        MELRADEXMsgHeader<string>.SetCurrent("SourceMachine", SPIStdBaseWLib.MachineName.LocalMachine.ComputerNameUpper);
+                        MELRADEXMsgHeader<Guid>.SetCurrent("SourceId", m_ConnectorSet.SourceId);
                         if (EndJob)
                         {
                             m_FileIOClient.DisconnectFromService(m_ConnectorSet.JobId);
@@ -326,7 +326,7 @@ namespace TallaRen
                     {
                         SPIBaseSource.cSPI.cSPILog.InsertMsg("Ignoring request because DroppingConnections=True", true, true);
                     }
-                    Response.SPIEx = new SPIException(SPIBaseSource.cSPI, null, 0, "Dropping all connections. ", SPIBase.EventSeverity.Error, SPIBase.EventCategory.SessionEnd);
+                    Response.MELRADEXEx = new SPIException(SPIBaseSource.cSPI, null, 0, "Dropping all connections. ", SPIBase.EventSeverity.Error, SPIBase.EventCategory.SessionEnd);
                     break;
                 }
                 try
@@ -339,7 +339,7 @@ namespace TallaRen
                             // This is a no-op except when it's induced by an event
                             GetIOServiceStatus();
                         }
-                        Response.SPIEx = null;
+                        Response.MELRADEXEx = null;
                         break;
                     }
                     if (FileIOConnectToService_FirstAttempt)
@@ -359,9 +359,9 @@ namespace TallaRen
                     this.DestConnection = DestConnection;
                     if (FileIOBinding is null)
                     {
-                        if (Response.SPIEx is null)
+                        if (Response.MELRADEXEx is null)
                         {
-                            Response.SPIEx = new SPIException(SPIBaseSource.cSPI, null, 0, "No outbound connection is available. ", SPIBase.EventSeverity.Error, SPIBase.EventCategory.NoOutboundConnection);
+                            Response.MELRADEXEx = new SPIException(SPIBaseSource.cSPI, null, 0, "No outbound connection is available. ", SPIBase.EventSeverity.Error, SPIBase.EventCategory.NoOutboundConnection);
                         }
                         break;
                     }
@@ -376,7 +376,7 @@ namespace TallaRen
                         m_FileIOClient = null;
                         m_FileSvcClientICom = null;
                     }
-                    m_FileIOClient = new SPIFileIOProxy.FileIOServiceClient(Callback, FileIOBinding, EndPoint);
+                    m_FileIOClient = new MELRADEXFileIOProxy.FileIOServiceClient(Callback, FileIOBinding, EndPoint);
                     SPIBaseSource.cSPI.cSPILog.InsertMsg("Client created. ");
                     // BValid Values: Negotiate, None, Default, Delegation, Impersonation, Identification
                     SPIStdEnumLib.MFTEnums.EncryptionTypes EncryptionType = DestConnection.EncryptionTypeResolved;
@@ -406,11 +406,11 @@ namespace TallaRen
                     m_FileSvcClientICom = m_FileIOClient;
                     using (new OperationContextScope(m_FileIOClient.InnerChannel))
                     {
-                        SPIMsgHeader<Guid>.SetCurrent("JobId", JobId);
-                        SPIMsgHeader<string>.SetCurrent("Action", "ConnectToService");
-                        SPIMsgHeader<string>.SetCurrent("DestMachine", m_Connector.ComputerNameUpper);
-                        SPIMsgHeader<string>.SetCurrent("SourceMachine", SPIStdBaseWLib.MachineName.LocalMachine.ComputerNameUpper);
-                        SPIMsgHeader<Guid>.SetCurrent("SourceId", m_ConnectorSet.SourceId);
+                        MELRADEXMsgHeader<Guid>.SetCurrent("JobId", JobId);
+                        MELRADEXMsgHeader<string>.SetCurrent("Action", "ConnectToService");
+                        MELRADEXMsgHeader<string>.SetCurrent("DestMachine", m_Connector.ComputerNameUpper);
+                        MELRADEXMsgHeader<string>.SetCurrent("SourceMachine", SPIStdBaseWLib.MachineName.LocalMachine.ComputerNameUpper);
+                        MELRADEXMsgHeader<Guid>.SetCurrent("SourceId", m_ConnectorSet.SourceId);
                         if (SPIBaseSource.cSPI.cSPILog.LogIsActive)
                         {
                             SPIBaseSource.cSPI.cSPILog.InsertMsg($"SourceId={m_ConnectorSet.SourceId}, JobId={JobId}", true, true);
@@ -455,8 +455,8 @@ namespace TallaRen
 
                         if (Response2.ExData is object)
                         {
-                            Response.SPIEx = Response2.ExData.CreateSPIException(SPIBaseSource.cSPI);
-                            if (Response.SPIEx.EventCategory != SPIBase.EventCategory.LocalServicesNotRunning && Response.SPIEx.EventCategory != SPIBase.EventCategory.NoInterServiceCredentials)
+                            Response.MELRADEXEx = Response2.ExData.CreateMELRADEXException(SPIBaseSource.cSPI);
+                            if (Response.MELRADEXEx.EventCategory != SPIBase.EventCategory.LocalServicesNotRunning && Response.MELRADEXEx.EventCategory != SPIBase.EventCategory.NoInterServiceCredentials)
                             {
                                 this.LastMessageTime = m_ConnectorSet.BlockPingsTime; // MFTSERV-1192 Wait for a while before pinging.
                             }
@@ -464,7 +464,7 @@ namespace TallaRen
                         }
                         if (((Response2.Flags & FileIOConnectData.ConnectFlags.NotAnMFTService) != 0))
                         {
-                            Response.SPIEx = new SPIException(SPIBaseSource.cSPI, null, 0, $"The communications service on '{m_Connector.DisplayTraceName}' is at version level {Response2.VersionString} and does not support this client program version of {SPIBaseSource.SPI_AssemblyFileVersion()}. ", SPIBase.EventSeverity.Error, SPIBase.EventCategory.Unauthenticated);
+                            Response.MELRADEXEx = new SPIException(SPIBaseSource.cSPI, null, 0, $"The communications service on '{m_Connector.DisplayTraceName}' is at version level {Response2.VersionString} and does not support this client program version of {SPIBaseSource.SPI_AssemblyFileVersion()}. ", SPIBase.EventSeverity.Error, SPIBase.EventCategory.Unauthenticated);
                             this.LastMessageTime = m_ConnectorSet.BlockPingsTime; // MFTSERV-1192 Wait for a while before pinging.
                             m_FileIOClient.Abort();
                             m_FileIOClient = null;
@@ -477,7 +477,7 @@ namespace TallaRen
                             {
                                 if ((Response2.VersionInt < m_ConnectorSet.MinSuppoortedAgentVersion))
                                 {
-                                    Response.SPIEx = new SPIException(SPIBaseSource.cSPI, null, 0, $"The communications service on '{this.DisplayName}' is at version level {Response2.VersionString}. {m_ConnectorSet.MinSuppoortedAgentVersionString} is the minimum version supported by this client program, version={SPIBaseSource.SPI_AssemblyFileVersion()}. ", SPIBase.EventSeverity.Error, SPIBase.EventCategory.Unauthenticated);
+                                    Response.MELRADEXEx = new SPIException(SPIBaseSource.cSPI, null, 0, $"The communications service on '{this.DisplayName}' is at version level {Response2.VersionString}. {m_ConnectorSet.MinSuppoortedAgentVersionString} is the minimum version supported by this client program, version={SPIBaseSource.SPI_AssemblyFileVersion()}. ", SPIBase.EventSeverity.Error, SPIBase.EventCategory.Unauthenticated);
                                     this.LastMessageTime = m_ConnectorSet.BlockPingsTime; // MFTSERV-1192 Wait for a while before pinging.
                                     m_FileIOClient.Abort();
                                     m_FileIOClient = null;
@@ -493,7 +493,7 @@ namespace TallaRen
                                     }
                                     else
                                     {
-                                        Response.SPIEx = new SPIException(SPIBaseSource.cSPI, null, 0, $"The service product ({SPIBaseSource.cSPI.SPI_ProductNameAndVersionFromId(Response2.ProductId)}) is not compatible with the client product ({SPIBaseSource.cSPI.SPI_ProductNameAndVersionFromId(m_ConnectorSet.clsSPIComConfig.ProductId)}) on {m_Connector.DisplayTraceName}. ", SPIBase.EventSeverity.Error, SPIBase.EventCategory.Unauthenticated);
+                                        Response.MELRADEXEx = new SPIException(SPIBaseSource.cSPI, null, 0, $"The service product ({SPIBaseSource.cSPI.SPI_ProductNameAndVersionFromId(Response2.ProductId)}) is not compatible with the client product ({SPIBaseSource.cSPI.SPI_ProductNameAndVersionFromId(m_ConnectorSet.clsSPIComConfig.ProductId)}) on {m_Connector.DisplayTraceName}. ", SPIBase.EventSeverity.Error, SPIBase.EventCategory.Unauthenticated);
                                         this.LastMessageTime = m_ConnectorSet.BlockPingsTime; // MFTSERV-1192 Wait for a while before pinging.
                                         m_FileIOClient.Abort();
                                         m_FileIOClient = null;
@@ -508,7 +508,7 @@ namespace TallaRen
                                 }
                                 else
                                 {
-                                    Response.SPIEx = new SPIException(SPIBaseSource.cSPI, null, 0, $"The service product ({SPIBaseSource.cSPI.SPI_ProductNameAndVersionFromId(Response2.ProductId)}) is not compatible with the client product ({SPIBaseSource.cSPI.SPI_ProductNameAndVersionFromId(m_ConnectorSet.clsSPIComConfig.ProductId)}) on {m_Connector.DisplayTraceName}. ", SPIBase.EventSeverity.Error, SPIBase.EventCategory.Unauthenticated);
+                                    Response.MELRADEXEx = new SPIException(SPIBaseSource.cSPI, null, 0, $"The service product ({SPIBaseSource.cSPI.SPI_ProductNameAndVersionFromId(Response2.ProductId)}) is not compatible with the client product ({SPIBaseSource.cSPI.SPI_ProductNameAndVersionFromId(m_ConnectorSet.clsSPIComConfig.ProductId)}) on {m_Connector.DisplayTraceName}. ", SPIBase.EventSeverity.Error, SPIBase.EventCategory.Unauthenticated);
                                     this.LastMessageTime = m_ConnectorSet.BlockPingsTime; // MFTSERV-1192 Wait for a while before pinging.
                                     m_FileIOClient.Abort();
                                     m_FileIOClient = null;
@@ -517,7 +517,7 @@ namespace TallaRen
                                 }
                             }
                         }
-                        Response.SPIEx = null;
+                        Response.MELRADEXEx = null;
                         SPIBaseSource.cSPI.cSPILog.InsertMsg("ConnectToFileIOService successfully connected, so far. ");
                         // Don't wait too long for File I/O callback!
                         m_FileIOClient.InnerChannel.OperationTimeout = TimeSpan.FromSeconds(m_Connector.ResolvedTimeoutSeconds);
@@ -554,8 +554,8 @@ namespace TallaRen
 
                     foreach (JalmeDor.RequestTrace Request in FileIOTraceRequestList)
                     {
-                        Response.SPIEx = FileIOTraceRequest(Request);
-                        if (Response.SPIEx is object)
+                        Response.MELRADEXEx = FileIOTraceRequest(Request);
+                        if (Response.MELRADEXEx is object)
                         {
                             break;
                         }
@@ -564,7 +564,7 @@ namespace TallaRen
                 }
                 catch (Exception ex)
                 {
-                    Response.SPIEx = m_Communicator.SaveCommunicationsException(ex, 0, false, "Error occurred while trying to create a connection. ");
+                    Response.MELRADEXEx = m_Communicator.SaveCommunicationsException(ex, 0, false, "Error occurred while trying to create a connection. ");
                 }
                 finally
                 {
@@ -574,18 +574,18 @@ namespace TallaRen
                         RetryMax = 10;
                     }
                     AsyncRequestItem BusyConnectionRequestItem = null;
-                    SPIException RetryEx = Response.SPIEx;
+                    SPIException RetryEx = Response.MELRADEXEx;
                     ShouldRetry = m_Communicator.ShouldTransmissionBeRetried(ref RetryEx, ref BusyConnectionRequestItem, ref RetryMax, m_ConnectorSet.clsSPIComConfig.ServiceName_FileIOService);
-                    Response.SPIEx = RetryEx;
+                    Response.MELRADEXEx = RetryEx;
                 }
-                if (ShouldRetry == false && Response.SPIEx is object)
+                if (ShouldRetry == false && Response.MELRADEXEx is object)
                 {
                     // All code paths that get here should be where communication cannot be established, so mark it as failed.
                     m_Connector.MarkConnectionAsFailed();
                 }
             }
-            while (FileIOBinding is object && (ShouldRetry || Response.SPIEx is object || false));
-            if ((Response.SPIEx is null))
+            while (FileIOBinding is object && (ShouldRetry || Response.MELRADEXEx is object || false));
+            if ((Response.MELRADEXEx is null))
             {
                 if (m_FileIOClient is object)
                 {
@@ -718,7 +718,7 @@ namespace TallaRen
                 SPI_ENTER = SPIBaseSource.cSPI.SPIEnter(this.ModuleName + ".FileIOSendRequest", SPIBase.EnterExitTraceLevels.Entry);
                 m_IsBusy = true;
                 m_FileIOConnectionSet.FileIOIncrementTotalActiveRequests(FileTaskRequest.ActionRequests.SourceClient);
-                SPIFileIOProxy.FileIOServiceClient curFileIOClient = m_FileIOClient;
+                MELRADEXFileIOProxy.FileIOServiceClient curFileIOClient = m_FileIOClient;
                 if (Request.RequestId == Guid.Empty)
                 {
                     Request.RequestId = Guid.NewGuid();
@@ -772,20 +772,20 @@ namespace TallaRen
                 {
                     using (new OperationContextScope(curFileIOClient.InnerChannel))
                     {
-                        SPIMsgHeader<Guid>.SetCurrent("JobId", Request.JobId);
-                        SPIMsgHeader<Guid>.SetCurrent("RequestId", Request.RequestId);
+                        MELRADEXMsgHeader<Guid>.SetCurrent("JobId", Request.JobId);
+                        MELRADEXMsgHeader<Guid>.SetCurrent("RequestId", Request.RequestId);
                         if ((Request.Flags & FileTaskRequest.FileTaskRequestFlags.IsResponse) != 0)
                         {
-                            SPIMsgHeader<Guid>.SetCurrent("TaskId", Request.OriginFileTaskId);
+                            MELRADEXMsgHeader<Guid>.SetCurrent("TaskId", Request.OriginFileTaskId);
                         }
                         else if ((Request.Flags & FileTaskRequest.FileTaskRequestFlags.IsPullResponse) != 0)
                         {
-                            SPIMsgHeader<Guid>.SetCurrent("TaskIdR", Request.OriginFileTaskId);
+                            MELRADEXMsgHeader<Guid>.SetCurrent("TaskIdR", Request.OriginFileTaskId);
                         }
-                        SPIMsgHeader<string>.SetCurrent("DestMachine", m_Connector.ComputerNameUpper);
-                        SPIMsgHeader<string>.SetCurrent("SourceMachine", SPIStdBaseWLib.MachineName.LocalMachine.ComputerNameUpper);
-                        SPIMsgHeader<Guid>.SetCurrent("SourceId", m_ConnectorSet.SourceId);
-                        SPIMsgHeader<string>.SetCurrent("Action", "FileIORequestWithReply");
+                        MELRADEXMsgHeader<string>.SetCurrent("DestMachine", m_Connector.ComputerNameUpper);
+                        MELRADEXMsgHeader<string>.SetCurrent("SourceMachine", SPIStdBaseWLib.MachineName.LocalMachine.ComputerNameUpper);
+                        MELRADEXMsgHeader<Guid>.SetCurrent("SourceId", m_ConnectorSet.SourceId);
+                        MELRADEXMsgHeader<string>.SetCurrent("Action", "FileIORequestWithReply");
                         curFileIOClient.FileIORequestWithReply(Request);
                     }
                 }
@@ -813,7 +813,7 @@ namespace TallaRen
             {
                 SPI_ENTER = SPIBaseSource.cSPI.SPIEnter(this.ModuleName + ".FileIOBrowse", SPIBase.EnterExitTraceLevels.Entry);
                 m_IsBusy = true;
-                SPIFileIOProxy.FileIOServiceClient curFileIOClient = m_FileIOClient;
+                MELRADEXFileIOProxy.FileIOServiceClient curFileIOClient = m_FileIOClient;
                 if (Request.RequestId == Guid.Empty)
                 {
                     Request.RequestId = Guid.NewGuid();
@@ -826,12 +826,12 @@ namespace TallaRen
                 using (new OperationContextScope(curFileIOClient.InnerChannel))
                 {
 
-                    SPIMsgHeader<Guid>.SetCurrent("JobId", m_ConnectorSet.JobId);
-                    SPIMsgHeader<Guid>.SetCurrent("RequestId", Request.RequestId);
-                    SPIMsgHeader<string>.SetCurrent("DestMachine", m_Connector.ComputerNameUpper);
-                    SPIMsgHeader<string>.SetCurrent("SourceMachine", SPIStdBaseWLib.MachineName.LocalMachine.ComputerNameUpper);
-                    SPIMsgHeader<Guid>.SetCurrent("SourceId", m_ConnectorSet.SourceId);
-                    SPIMsgHeader<string>.SetCurrent("Action", "BrowseWithReply");
+                    MELRADEXMsgHeader<Guid>.SetCurrent("JobId", m_ConnectorSet.JobId);
+                    MELRADEXMsgHeader<Guid>.SetCurrent("RequestId", Request.RequestId);
+                    MELRADEXMsgHeader<string>.SetCurrent("DestMachine", m_Connector.ComputerNameUpper);
+                    MELRADEXMsgHeader<string>.SetCurrent("SourceMachine", SPIStdBaseWLib.MachineName.LocalMachine.ComputerNameUpper);
+                    MELRADEXMsgHeader<Guid>.SetCurrent("SourceId", m_ConnectorSet.SourceId);
+                    MELRADEXMsgHeader<string>.SetCurrent("Action", "BrowseWithReply");
                     curFileIOClient.BrowseWithReply(Request);
                 }
 
@@ -848,7 +848,7 @@ namespace TallaRen
             }
         }
 
-        internal void FileIOSetCredentials(JalmeDor.SPICredentials Credentials)
+        internal void FileIOSetCredentials(JalmeDor.MELRADEXCredentials Credentials)
         {
             int SPI_ENTER = 0;
             SPIException fioEx = null;
@@ -856,7 +856,7 @@ namespace TallaRen
             {
                 SPI_ENTER = SPIBaseSource.cSPI.SPIEnter(this.ModuleName + ".FileIOSetCredentials", SPIBase.EnterExitTraceLevels.Entry);
                 m_IsBusy = true;
-                SPIFileIOProxy.FileIOServiceClient curFileIOClient = m_FileIOClient;
+                MELRADEXFileIOProxy.FileIOServiceClient curFileIOClient = m_FileIOClient;
                 if (FileIOConnected == false)
                 {
                     string Msg = $"{SPIStdBaseWLib.MachineName.LocalMachine.ComputerName} does not have a connection with the Communications Agent I/O Service on '{m_Connector.DisplayTraceName}'. ";
@@ -864,15 +864,15 @@ namespace TallaRen
                 }
                 using (new OperationContextScope(curFileIOClient.InnerChannel))
                 {
-                    SPIMsgHeader<Guid>.SetCurrent("JobId", Credentials.JobId);
-                    SPIMsgHeader<string>.SetCurrent("Action", "SetCredentials");
-                    SPIMsgHeader<string>.SetCurrent("DestMachine", m_Connector.ComputerNameUpper);
-                    SPIMsgHeader<string>.SetCurrent("SourceMachine", SPIStdBaseWLib.MachineName.LocalMachine.ComputerNameUpper);
-                    SPIMsgHeader<Guid>.SetCurrent("SourceId", m_ConnectorSet.SourceId);
-                    SPIExceptionData Response = curFileIOClient.SetCredentials(Credentials);
+                    MELRADEXMsgHeader<Guid>.SetCurrent("JobId", Credentials.JobId);
+                    MELRADEXMsgHeader<string>.SetCurrent("Action", "SetCredentials");
+                    MELRADEXMsgHeader<string>.SetCurrent("DestMachine", m_Connector.ComputerNameUpper);
+                    MELRADEXMsgHeader<string>.SetCurrent("SourceMachine", SPIStdBaseWLib.MachineName.LocalMachine.ComputerNameUpper);
+                    MELRADEXMsgHeader<Guid>.SetCurrent("SourceId", m_ConnectorSet.SourceId);
+                    MELRADEXExceptionData Response = curFileIOClient.SetCredentials(Credentials);
                     if (Response is object)
                     {
-                        fioEx = Response.CreateSPIException(SPIBaseSource.cSPI);
+                        fioEx = Response.CreateMELRADEXException(SPIBaseSource.cSPI);
                     }
                 }
                 if (fioEx is object)
@@ -1055,7 +1055,7 @@ namespace TallaRen
                         {
                             if (ConnectionStatus.exData is object)
                             {
-                                RequestItem.Ex = ConnectionStatus.exData.CreateSPIException(SPIBaseSource.cSPI);
+                                RequestItem.Ex = ConnectionStatus.exData.CreateMELRADEXException(SPIBaseSource.cSPI);
                             }
                             RequestItem.CompletionEvent.Set();
                         }
@@ -1085,7 +1085,7 @@ namespace TallaRen
             try
             {
                 m_IsBusy = true;
-                SPIFileIOProxy.FileIOServiceClient curFileIOClient = m_FileIOClient;
+                MELRADEXFileIOProxy.FileIOServiceClient curFileIOClient = m_FileIOClient;
                 if (curFileIOClient is null)
                 {
                     return;
@@ -1109,20 +1109,20 @@ namespace TallaRen
                 }
                 using (new OperationContextScope(curFileIOClient.InnerChannel))
                 {
-                    SPIMsgHeader<Guid>.SetCurrent("JobId", Response.JobId);
-                    SPIMsgHeader<Guid>.SetCurrent("RequestId", Response.RequestId);
+                    MELRADEXMsgHeader<Guid>.SetCurrent("JobId", Response.JobId);
+                    MELRADEXMsgHeader<Guid>.SetCurrent("RequestId", Response.RequestId);
                     if ((Response.Flags & FileTaskRequest.FileTaskRequestFlags.IsResponse) != 0)
                     {
-                        SPIMsgHeader<Guid>.SetCurrent("TaskId", Response.OriginFileTaskId);
+                        MELRADEXMsgHeader<Guid>.SetCurrent("TaskId", Response.OriginFileTaskId);
                     }
                     else if ((Response.Flags & FileTaskRequest.FileTaskRequestFlags.IsPullResponse) != 0)
                     {
-                        SPIMsgHeader<Guid>.SetCurrent("TaskIdR", Response.OriginFileTaskId);
+                        MELRADEXMsgHeader<Guid>.SetCurrent("TaskIdR", Response.OriginFileTaskId);
                     }
-                    SPIMsgHeader<string>.SetCurrent("DestMachine", m_Connector.ComputerNameUpper);
-                    SPIMsgHeader<string>.SetCurrent("SourceMachine", SPIStdBaseWLib.MachineName.LocalMachine.ComputerNameUpper);
-                    SPIMsgHeader<Guid>.SetCurrent("SourceId", m_ConnectorSet.SourceId);
-                    SPIMsgHeader<string>.SetCurrent("Action", "FileIOResponseViaServiceWithReply");
+                    MELRADEXMsgHeader<string>.SetCurrent("DestMachine", m_Connector.ComputerNameUpper);
+                    MELRADEXMsgHeader<string>.SetCurrent("SourceMachine", SPIStdBaseWLib.MachineName.LocalMachine.ComputerNameUpper);
+                    MELRADEXMsgHeader<Guid>.SetCurrent("SourceId", m_ConnectorSet.SourceId);
+                    MELRADEXMsgHeader<string>.SetCurrent("Action", "FileIOResponseViaServiceWithReply");
                     curFileIOClient.FileIOResponseViaServiceWithReply(Response);
                 }
             }
@@ -1212,7 +1212,7 @@ namespace TallaRen
             {
                 SPI_ENTER = SPIBaseSource.cSPI.SPIEnter(this.ModuleName + ".FileIOPingCopyBlockTask", SPIBase.EnterExitTraceLevels.Entry);
                 m_IsBusy = true;
-                SPIFileIOProxy.FileIOServiceClient curFileIOClient = m_FileIOClient;
+                MELRADEXFileIOProxy.FileIOServiceClient curFileIOClient = m_FileIOClient;
                 if (FileIOConnected == false)
                 {
                     string Msg = $"{SPIStdBaseWLib.MachineName.LocalMachine.ComputerName} does not have a connection with the Communications Agent I/O Service on '{m_Connector.DisplayTraceName}'. ";
@@ -1220,12 +1220,12 @@ namespace TallaRen
                 }
                 using (new OperationContextScope(curFileIOClient.InnerChannel))
                 {
-                    SPIMsgHeader<Guid>.SetCurrent("JobId", JobId);
-                    SPIMsgHeader<string>.SetCurrent("Action", "PingCopyBlockTask");
-                    SPIMsgHeader<Guid>.SetCurrent("TaskId", TaskId);
-                    SPIMsgHeader<string>.SetCurrent("DestMachine", m_Connector.ComputerNameUpper);
-                    SPIMsgHeader<string>.SetCurrent("SourceMachine", SPIStdBaseWLib.MachineName.LocalMachine.ComputerNameUpper);
-                    SPIMsgHeader<Guid>.SetCurrent("SourceId", m_ConnectorSet.SourceId);
+                    MELRADEXMsgHeader<Guid>.SetCurrent("JobId", JobId);
+                    MELRADEXMsgHeader<string>.SetCurrent("Action", "PingCopyBlockTask");
+                    MELRADEXMsgHeader<Guid>.SetCurrent("TaskId", TaskId);
+                    MELRADEXMsgHeader<string>.SetCurrent("DestMachine", m_Connector.ComputerNameUpper);
+                    MELRADEXMsgHeader<string>.SetCurrent("SourceMachine", SPIStdBaseWLib.MachineName.LocalMachine.ComputerNameUpper);
+                    MELRADEXMsgHeader<Guid>.SetCurrent("SourceId", m_ConnectorSet.SourceId);
                     curFileIOClient.PingCopyBlockTask(TaskId);
                 }
             }
@@ -1249,15 +1249,15 @@ namespace TallaRen
             {
                 SPI_ENTER = SPIBaseSource.cSPI.SPIEnter(this.ModuleName + ".GetIOServiceStatus", SPIBase.EnterExitTraceLevels.Entry);
                 m_IsBusy = true;
-                SPIFileIOProxy.FileIOServiceClient curFileIOClient = m_FileIOClient;
+                MELRADEXFileIOProxy.FileIOServiceClient curFileIOClient = m_FileIOClient;
                 double LastLocalTransactionTime = SPIStdBaseWLib.SPIBaseW.HighResTimer();
                 using (new OperationContextScope(curFileIOClient.InnerChannel))
                 {
-                    SPIMsgHeader<Guid>.SetCurrent("JobId", m_ConnectorSet.JobId);
-                    SPIMsgHeader<string>.SetCurrent("Action", "GetServiceStatus");
-                    SPIMsgHeader<string>.SetCurrent("DestMachine", m_Connector.ComputerNameUpper);
-                    SPIMsgHeader<string>.SetCurrent("SourceMachine", SPIStdBaseWLib.MachineName.LocalMachine.ComputerNameUpper);
-                    SPIMsgHeader<Guid>.SetCurrent("SourceId", m_ConnectorSet.SourceId);
+                    MELRADEXMsgHeader<Guid>.SetCurrent("JobId", m_ConnectorSet.JobId);
+                    MELRADEXMsgHeader<string>.SetCurrent("Action", "GetServiceStatus");
+                    MELRADEXMsgHeader<string>.SetCurrent("DestMachine", m_Connector.ComputerNameUpper);
+                    MELRADEXMsgHeader<string>.SetCurrent("SourceMachine", SPIStdBaseWLib.MachineName.LocalMachine.ComputerNameUpper);
+                    MELRADEXMsgHeader<Guid>.SetCurrent("SourceId", m_ConnectorSet.SourceId);
                     IOServiceStatus = curFileIOClient.GetServiceStatus(m_ConnectorSet.JobId, (int)SPIBaseSource.cSPI.SPIProgramId, SPIStdBaseWLib.MachineName.LocalMachine.ComputerName);
                 }
                 this.LastMessageTime = DateTime.UtcNow;
@@ -1291,7 +1291,7 @@ namespace TallaRen
             try
             {
                 m_IsBusy = true;
-                SPIFileIOProxy.FileIOServiceClient curFileIOClient = m_FileIOClient;
+                MELRADEXFileIOProxy.FileIOServiceClient curFileIOClient = m_FileIOClient;
                 if (CopyProgressRequest.RequestId == Guid.Empty)
                 {
                     CopyProgressRequest.RequestId = Guid.NewGuid();
@@ -1303,12 +1303,12 @@ namespace TallaRen
                     GetMore = false;
                     using (new OperationContextScope(curFileIOClient.InnerChannel))
                     {
-                        SPIMsgHeader<Guid>.SetCurrent("JobId", m_ConnectorSet.JobId);
-                        SPIMsgHeader<Guid>.SetCurrent("RequestId", CopyProgressRequest.RequestId);
-                        SPIMsgHeader<string>.SetCurrent("Action", "GetCopyProgress");
-                        SPIMsgHeader<string>.SetCurrent("DestMachine", m_Connector.ComputerNameUpper);
-                        SPIMsgHeader<string>.SetCurrent("SourceMachine", SPIStdBaseWLib.MachineName.LocalMachine.ComputerNameUpper);
-                        SPIMsgHeader<Guid>.SetCurrent("SourceId", m_ConnectorSet.SourceId);
+                        MELRADEXMsgHeader<Guid>.SetCurrent("JobId", m_ConnectorSet.JobId);
+                        MELRADEXMsgHeader<Guid>.SetCurrent("RequestId", CopyProgressRequest.RequestId);
+                        MELRADEXMsgHeader<string>.SetCurrent("Action", "GetCopyProgress");
+                        MELRADEXMsgHeader<string>.SetCurrent("DestMachine", m_Connector.ComputerNameUpper);
+                        MELRADEXMsgHeader<string>.SetCurrent("SourceMachine", SPIStdBaseWLib.MachineName.LocalMachine.ComputerNameUpper);
+                        MELRADEXMsgHeader<Guid>.SetCurrent("SourceId", m_ConnectorSet.SourceId);
                         if (SPIBaseSource.cSPI.cSPILog.LogIsActive) SPIBaseSource.cSPI.cSPILog.InsertMsg(CopyProgressRequest.ToString(), true, true);
                         FileActionStatus[] ReceivedFileActionStatuses = curFileIOClient.GetCopyProgress(CopyProgressRequest);
                         if (ReceivedFileActionStatuses is object && ReceivedFileActionStatuses.Length > 0)
@@ -1353,7 +1353,7 @@ namespace TallaRen
             {
                 SPI_ENTER = SPIBaseSource.cSPI.SPIEnter(this.ModuleName + "." + System.Reflection.MethodBase.GetCurrentMethod().Name, SPIBase.EnterExitTraceLevels.Entry);
                 m_IsBusy = true;
-                SPIFileIOProxy.FileIOServiceClient curFileIOClient = m_FileIOClient;
+                MELRADEXFileIOProxy.FileIOServiceClient curFileIOClient = m_FileIOClient;
                 if (Request.RequestId == Guid.Empty)
                 {
                     Request.RequestId = Guid.NewGuid();
@@ -1363,16 +1363,16 @@ namespace TallaRen
                     if (SPIBaseSource.cSPI.cSPILog.LogIsActive) SPIBaseSource.cSPI.cSPILog.InsertMsg(Request.ToString(), true, true);
                     using (new OperationContextScope(curFileIOClient.InnerChannel))
                     {
-                        SPIMsgHeader<Guid>.SetCurrent("JobId", Request.JobId);
-                        SPIMsgHeader<Guid>.SetCurrent("RequestId", Request.RequestId);
-                        SPIMsgHeader<string>.SetCurrent("Action", "ExecuteRequest");
-                        SPIMsgHeader<string>.SetCurrent("DestMachine", m_Connector.ComputerNameUpper);
-                        SPIMsgHeader<string>.SetCurrent("SourceMachine", SPIStdBaseWLib.MachineName.LocalMachine.ComputerNameUpper);
-                        SPIMsgHeader<Guid>.SetCurrent("SourceId", m_ConnectorSet.SourceId);
-                        SPIExceptionData Response = curFileIOClient.ExecuteRequest(Request);
+                        MELRADEXMsgHeader<Guid>.SetCurrent("JobId", Request.JobId);
+                        MELRADEXMsgHeader<Guid>.SetCurrent("RequestId", Request.RequestId);
+                        MELRADEXMsgHeader<string>.SetCurrent("Action", "ExecuteRequest");
+                        MELRADEXMsgHeader<string>.SetCurrent("DestMachine", m_Connector.ComputerNameUpper);
+                        MELRADEXMsgHeader<string>.SetCurrent("SourceMachine", SPIStdBaseWLib.MachineName.LocalMachine.ComputerNameUpper);
+                        MELRADEXMsgHeader<Guid>.SetCurrent("SourceId", m_ConnectorSet.SourceId);
+                        MELRADEXExceptionData Response = curFileIOClient.ExecuteRequest(Request);
                         if (Response is object)
                         {
-                            returnEx = Response.CreateSPIException(SPIBaseSource.cSPI);
+                            returnEx = Response.CreateMELRADEXException(SPIBaseSource.cSPI);
                         }
                     }
                 }
@@ -1401,7 +1401,7 @@ namespace TallaRen
             {
                 SPI_ENTER = SPIBaseSource.cSPI.SPIEnter(ModuleName + ".FileIOTestOutboundConnection", SPIBase.EnterExitTraceLevels.Entry);
                 m_IsBusy = true;
-                SPIFileIOProxy.FileIOServiceClient curFileIOClient = m_FileIOClient;
+                MELRADEXFileIOProxy.FileIOServiceClient curFileIOClient = m_FileIOClient;
                 if (FileIOConnected == false)
                 {
                     string Msg = $"{SPIStdBaseWLib.MachineName.LocalMachine.ComputerName} does not have a connection with the Communications Agent I/O Service on '{m_Connector.DisplayTraceName}'. ";
@@ -1411,16 +1411,16 @@ namespace TallaRen
                 if (SPIBaseSource.cSPI.cSPILog.LogIsActive) SPIBaseSource.cSPI.cSPILog.InsertMsg($"RequestId={RequestId}, DestComputerName={DestComputerName}, DestConfigId={DestConfigId}, Options={Options}", true, true);
                 using (new OperationContextScope(curFileIOClient.InnerChannel))
                 {
-                    SPIMsgHeader<Guid>.SetCurrent("JobId", m_ConnectorSet.JobId);
-                    SPIMsgHeader<Guid>.SetCurrent("RequestId", RequestId);
-                    SPIMsgHeader<string>.SetCurrent("Action", "TestOutboundConnection");
-                    SPIMsgHeader<string>.SetCurrent("DestMachine", m_Connector.ComputerNameUpper);
-                    SPIMsgHeader<string>.SetCurrent("SourceMachine", SPIStdBaseWLib.MachineName.LocalMachine.ComputerNameUpper);
-                    SPIMsgHeader<Guid>.SetCurrent("SourceId", m_ConnectorSet.SourceId);
-                    SPIExceptionData Response = curFileIOClient.TestOutboundConnection(RequestId, m_ConnectorSet.JobDisplayId, DestComputerName, DestConfigId, (int)Options);
+                    MELRADEXMsgHeader<Guid>.SetCurrent("JobId", m_ConnectorSet.JobId);
+                    MELRADEXMsgHeader<Guid>.SetCurrent("RequestId", RequestId);
+                    MELRADEXMsgHeader<string>.SetCurrent("Action", "TestOutboundConnection");
+                    MELRADEXMsgHeader<string>.SetCurrent("DestMachine", m_Connector.ComputerNameUpper);
+                    MELRADEXMsgHeader<string>.SetCurrent("SourceMachine", SPIStdBaseWLib.MachineName.LocalMachine.ComputerNameUpper);
+                    MELRADEXMsgHeader<Guid>.SetCurrent("SourceId", m_ConnectorSet.SourceId);
+                    MELRADEXExceptionData Response = curFileIOClient.TestOutboundConnection(RequestId, m_ConnectorSet.JobDisplayId, DestComputerName, DestConfigId, (int)Options);
                     if (Response is object)
                     {
-                        returnEx = Response.CreateSPIException(SPIBaseSource.cSPI);
+                        returnEx = Response.CreateMELRADEXException(SPIBaseSource.cSPI);
 
                         return returnEx;
                     }
@@ -1452,7 +1452,7 @@ namespace TallaRen
             {
                 SPI_ENTER = SPIBaseSource.cSPI.SPIEnter(ModuleName + ".FileIOBrowseResponse", SPIBase.EnterExitTraceLevels.Entry);
                 m_IsBusy = true;
-                SPIFileIOProxy.FileIOServiceClient curFileIOClient = m_FileIOClient;
+                MELRADEXFileIOProxy.FileIOServiceClient curFileIOClient = m_FileIOClient;
                 if (FileIOConnected == false)
                 {
                     string Msg = $"{SPIStdBaseWLib.MachineName.LocalMachine.ComputerName} does not have a connection with the Communications Agent I/O Service on '{m_Connector.DisplayTraceName}'. ";
@@ -1460,12 +1460,12 @@ namespace TallaRen
                 }
                 using (new OperationContextScope(curFileIOClient.InnerChannel))
                 {
-                    SPIMsgHeader<Guid>.SetCurrent("JobId", m_ConnectorSet.JobId);
-                    SPIMsgHeader<Guid>.SetCurrent("RequestId", BrowseResponse.RequestId);
-                    SPIMsgHeader<string>.SetCurrent("DestMachine", m_Connector.ComputerNameUpper);
-                    SPIMsgHeader<string>.SetCurrent("SourceMachine", SPIStdBaseWLib.MachineName.LocalMachine.ComputerNameUpper);
-                    SPIMsgHeader<Guid>.SetCurrent("SourceId", m_ConnectorSet.SourceId);
-                    SPIMsgHeader<string>.SetCurrent("Action", "BrowseResponse");
+                    MELRADEXMsgHeader<Guid>.SetCurrent("JobId", m_ConnectorSet.JobId);
+                    MELRADEXMsgHeader<Guid>.SetCurrent("RequestId", BrowseResponse.RequestId);
+                    MELRADEXMsgHeader<string>.SetCurrent("DestMachine", m_Connector.ComputerNameUpper);
+                    MELRADEXMsgHeader<string>.SetCurrent("SourceMachine", SPIStdBaseWLib.MachineName.LocalMachine.ComputerNameUpper);
+                    MELRADEXMsgHeader<Guid>.SetCurrent("SourceId", m_ConnectorSet.SourceId);
+                    MELRADEXMsgHeader<string>.SetCurrent("Action", "BrowseResponse");
                     curFileIOClient.BrowseResponseDirect(BrowseResponse);
                 }
 

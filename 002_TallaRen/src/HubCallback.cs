@@ -30,7 +30,7 @@ namespace TallaRen
             {
                 // The handler runs on a separate task, so the hub's call returns without waiting
                 // for it; handler exceptions do not reach the hub.
-                MELRADEXBaseSource.cMELRADEX.RunAsTask<bool>(() => { Statuses(FileStatusPkg); return true; });
+                SPIBaseSource.cSPI.RunAsTask<bool>(() => { Statuses(FileStatusPkg); return true; });
             }
         }
 
@@ -45,7 +45,7 @@ namespace TallaRen
         /// </summary>
         public string CallbackStatusesWithReply(MFTFileStatusPkg FileStatusPkg)
         {
-            return MELRADEXBaseSource.cMELRADEX.RunAsTask(() => {
+            return SPIBaseSource.cSPI.RunAsTask(() => {
                 CallbackStatuses(FileStatusPkg);
                 return "";
             });
@@ -56,7 +56,7 @@ namespace TallaRen
             if (DBUpdates != null)
             {
                 // The hub always receives null, whether or not a handler is subscribed.
-                MELRADEXBaseSource.cMELRADEX.RunAsTask<bool>(() => { DBUpdates(MFTDBUpdates); return true; });
+                SPIBaseSource.cSPI.RunAsTask<bool>(() => { DBUpdates(MFTDBUpdates); return true; });
             }
             return null;
         }
@@ -66,7 +66,7 @@ namespace TallaRen
             if (HubResponse != null)
             {
                 // If no handler is subscribed, the response is dropped without any trace.
-                MELRADEXBaseSource.cMELRADEX.RunAsTask<bool>(() => { HubResponse(Response); return true; });
+                SPIBaseSource.cSPI.RunAsTask<bool>(() => { HubResponse(Response); return true; });
             }
             return null;
         }

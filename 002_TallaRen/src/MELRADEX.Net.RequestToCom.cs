@@ -11,11 +11,11 @@ using BraleLix;
 
 namespace TallaRen
 {
-	public partial class MELRADEXCommunicatorWCF : ISPICommunicator
+	public partial class SPICommunicatorWCF : ISPICommunicator
 	{
-		public async Task<MELRADEXConnector.ConnectToServiceResponse> FileIOConnectToServiceAsync(Guid JobId, string JobDisplayId, bool TestConnect, Guid AgentConfigId, bool RetryTimeouts, bool FromHubService)
+		public async Task<SPIConnector.ConnectToServiceResponse> FileIOConnectToServiceAsync(Guid JobId, string JobDisplayId, bool TestConnect, Guid AgentConfigId, bool RetryTimeouts, bool FromHubService)
 		{
-			MELRADEXConnector.ConnectToServiceResponse ConnectToServiceResponse = new MELRADEXConnector.ConnectToServiceResponse();
+			SPIConnector.ConnectToServiceResponse ConnectToServiceResponse = new SPIConnector.ConnectToServiceResponse();
 			int nEnterId = 0;
 			
 			if (this.m_Connector.IsHubService)
@@ -26,15 +26,15 @@ namespace TallaRen
 			// Suppresss logging to a buffer.
 			// Otherwise, the logging can be very noisy, especially for the agent, 
 			// and can result in tens of thousands of lines of log file output just from this function. 
-			int nBufferedLinesMax = MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.BufferedLinesMax;
+			int nBufferedLinesMax = SPIBaseSource.cSPI.cSPILog.BufferedLinesMax;
 			// Capped at 30 buffered lines for this call; the finally restores the saved limit even
 			// on failure.
-			MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.BufferedLinesMax = 30;
+			SPIBaseSource.cSPI.cSPILog.BufferedLinesMax = 30;
 			try {
-				nEnterId = MELRADEXBaseSource.cMELRADEX.MELRADEXEnter(this.ModuleName + ".FileIOConnectToServiceAsync");
-				if (MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.LogIsActive)
+				nEnterId = SPIBaseSource.cSPI.SPIEnter(this.ModuleName + ".FileIOConnectToServiceAsync");
+				if (SPIBaseSource.cSPI.cSPILog.LogIsActive)
 				{
-					MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.InsertMsg(String.Format("{0}, TestConnect={1}, AgentConfigId={2}, RetryTimeouts={3}", this.m_Connector.DisplayTraceName, TestConnect, AgentConfigId, RetryTimeouts));
+					SPIBaseSource.cSPI.cSPILog.InsertMsg(String.Format("{0}, TestConnect={1}, AgentConfigId={2}, RetryTimeouts={3}", this.m_Connector.DisplayTraceName, TestConnect, AgentConfigId, RetryTimeouts));
 				}
 
 				// Every path, including an early return or an exception, decrements this count in
@@ -43,7 +43,7 @@ namespace TallaRen
 
 				// The file I/O server or agent must not open a client connection to its own local
 				// agent.
-				if (MELRADEXBaseSource.cMELRADEX.MELRADEXProgramId == MELRADEXBase.MELRADEXProgramIds.FIOSvr || MELRADEXBaseSource.cMELRADEX.MELRADEXProgramId == MELRADEXBase.MELRADEXProgramIds.FIOAgt)
+				if (SPIBaseSource.cSPI.SPIProgramId == SPIBase.SPIProgramIds.FIOSvr || SPIBaseSource.cSPI.SPIProgramId == SPIBase.SPIProgramIds.FIOAgt)
 				{
 					if (this.m_Connector.OnLocalMachine)
 					{
@@ -78,19 +78,19 @@ namespace TallaRen
 					this.m_Connector.FileIOConnectionDropEventNeeded = true;
 				}
 					
-				MELRADEXBaseSource.cMELRADEX.MELRADEXExit(nEnterId);
-				MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.BufferedLinesMax = nBufferedLinesMax;
+				SPIBaseSource.cSPI.SPIExit(nEnterId);
+				SPIBaseSource.cSPI.cSPILog.BufferedLinesMax = nBufferedLinesMax;
 			}
 		}
 
-		public async Task<MELRADEXConnector.ConnectToServiceResponse> JrnlConnectToServiceAsync(Guid AgentConfigId, bool RetryTimeouts)
+		public async Task<SPIConnector.ConnectToServiceResponse> JrnlConnectToServiceAsync(Guid AgentConfigId, bool RetryTimeouts)
 		{
 			int nEnterId = 0;
-			MELRADEXConnector.ConnectToServiceResponse ConnectToServiceResponse = new MELRADEXConnector.ConnectToServiceResponse();
-			MELRADEXFileJrnlProxy.MELRADEXFileJrnlClient JrnlClient = null;
+			SPIConnector.ConnectToServiceResponse ConnectToServiceResponse = new SPIConnector.ConnectToServiceResponse();
+			SPIFileJrnlProxy.SPIFileJrnlClient JrnlClient = null;
 			ServiceModel.EndpointAddress EndPoint = null;
 			ServiceModel.Channels.Binding Binding = null;
-			MELRADEXComConfigLib.OutboundConnection DestConnection;
+			SPIComConfigLib.OutboundConnection DestConnection;
 			bool bInitialConnection = true;
 			bool bWasConnected = false;
 			bool bWasDown = false;
@@ -102,7 +102,7 @@ namespace TallaRen
 			
 			try
 			{
-				nEnterId = MELRADEXBaseSource.cMELRADEX.MELRADEXEnter(this.ModuleName + ".JrnlConnectToServiceAsync");
+				nEnterId = SPIBaseSource.cSPI.SPIEnter(this.ModuleName + ".JrnlConnectToServiceAsync");
 
 				// Held for the whole call and released in the outer finally, so only one thread at
 				// a time builds or replaces the shared journal client.
@@ -113,7 +113,7 @@ namespace TallaRen
 				bWasConnected = this.JrnlConnected();
 				// Read before the loop, since the loop rewrites JrnlLastMsgTime; it decides below
 				// whether a first connection or a recovery is signalled.
-				bWasDown = this.m_Connector.JrnlLastMsgTime == MELRADEXBase.DBDateSafeMax;
+				bWasDown = this.m_Connector.JrnlLastMsgTime == SPIBase.DBDateSafeMax;
 
 				while (true)
 				{
@@ -121,11 +121,11 @@ namespace TallaRen
 
 					if (this.DroppingConnections)
 					{
-						if (MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.LogIsActive)
+						if (SPIBaseSource.cSPI.cSPILog.LogIsActive)
 						{
-							MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.InsertMsg("Ignoring request because DroppingConnections=True");
+							SPIBaseSource.cSPI.cSPILog.InsertMsg("Ignoring request because DroppingConnections=True");
 						}
-						ConnectToServiceResponse.MELRADEXEx = new MELRADEXException(MELRADEXBaseSource.cMELRADEX, null, 0, "Dropping all connections. ", MELRADEXBase.EventSeverity.Warning, MELRADEXBase.EventCategory.PingRequest, "");
+						ConnectToServiceResponse.MELRADEXEx = new SPIException(SPIBaseSource.cSPI, null, 0, "Dropping all connections. ", SPIBase.EventSeverity.Warning, SPIBase.EventCategory.PingRequest, "");
 
 						break;
 					}
@@ -140,7 +140,7 @@ namespace TallaRen
 						{
 							if (MELRADEXServiceBusLib.MELRADEXJrnlBus.GetJournalOperationContext(this.m_Connector.ComputerNameUpper) == null)
 							{
-								ConnectToServiceResponse.MELRADEXEx = new MELRADEXException(MELRADEXBaseSource.cMELRADEX, null, 0, "No callback connection exists. ", MELRADEXBase.EventSeverity.Warning, MELRADEXBase.EventCategory.Other, "");
+								ConnectToServiceResponse.MELRADEXEx = new SPIException(SPIBaseSource.cSPI, null, 0, "No callback connection exists. ", SPIBase.EventSeverity.Warning, SPIBase.EventCategory.Other, "");
 							}
 							break;
 						}
@@ -158,7 +158,7 @@ namespace TallaRen
 							// DBDateSafeMax marks the destination as down; moving it three minutes
 							// ahead keeps other requests from treating it as down while this
 							// attempt runs.
-							if (this.m_Connector.JrnlLastMsgTime == MELRADEXBase.DBDateSafeMax)
+							if (this.m_Connector.JrnlLastMsgTime == SPIBase.DBDateSafeMax)
 							{
 								this.m_Connector.JrnlLastMsgTime = DateTime.UtcNow.AddMinutes(3);
 							}
@@ -173,13 +173,13 @@ namespace TallaRen
 						if (!this.m_Connector.IsHubService)
 						{
 							// Set the host and the service port number or named pipe name.
-							MELRADEXComConfigLib.OutboundConnection _DestConnection = null;
-							Binding = this.CreateEndPointAndBinding(this.m_ConnectorSet.clsMELRADEXComConfig.ServiceName_JrnlService, ref EndPoint, AgentConfigId, ref _DestConnection);
+							SPIComConfigLib.OutboundConnection _DestConnection = null;
+							Binding = this.CreateEndPointAndBinding(this.m_ConnectorSet.clsSPIComConfig.ServiceName_JrnlService, ref EndPoint, AgentConfigId, ref _DestConnection);
 							if (Binding == null)
 							{
 								if (ConnectToServiceResponse.MELRADEXEx == null)
 								{
-									ConnectToServiceResponse.MELRADEXEx = new MELRADEXException(MELRADEXBaseSource.cMELRADEX, null, 0, "No outbound connection is available. ", MELRADEXBase.EventSeverity.Warning, MELRADEXBase.EventCategory.Other, "");
+									ConnectToServiceResponse.MELRADEXEx = new SPIException(SPIBaseSource.cSPI, null, 0, "No outbound connection is available. ", SPIBase.EventSeverity.Warning, SPIBase.EventCategory.Other, "");
 								}
 								bConnectFailed = true;
 							}
@@ -189,8 +189,8 @@ namespace TallaRen
 								
 								ServiceModel.InstanceContext instanceContext = new ServiceModel.InstanceContext(MELRADEXCommunicatorSetWCF.s_CommunicatorSet.JrnlCallback);
 
-								MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.InsertMsg("Creating journal client for: " + EndPoint.Uri.ToString());
-								JrnlClient = new MELRADEXFileJrnlProxy.MELRADEXFileJrnlClient(instanceContext, Binding, EndPoint);
+								SPIBaseSource.cSPI.cSPILog.InsertMsg("Creating journal client for: " + EndPoint.Uri.ToString());
+								JrnlClient = new SPIFileJrnlProxy.SPIFileJrnlClient(instanceContext, Binding, EndPoint);
 								// A paired agent gets its own client, closed at the end of this
 								// call; only the default connection is kept in m_JrnlClient, and
 								// the old client is aborted so its channel is not left open.
@@ -204,7 +204,7 @@ namespace TallaRen
 									this.m_JrnlDestConnection = DestConnection;
 								}
 
-								MELRADEXStdEnumLib.MFTEnums.EncryptionTypes EncryptionType = DestConnection.EncryptionTypeResolved;
+								SPIStdEnumLib.MFTEnums.EncryptionTypes EncryptionType = DestConnection.EncryptionTypeResolved;
 
 								if (Binding is ServiceModel.NetNamedPipeBinding)
 								{
@@ -212,7 +212,7 @@ namespace TallaRen
 									// It is the identity of the host and process that is represented by the proxy.
 									JrnlClient.ClientCredentials.Windows.AllowedImpersonationLevel = System.Security.Principal.TokenImpersonationLevel.Impersonation; // Allows the service to impersonate the client.
 								}
-								else if (EncryptionType == MELRADEXStdEnumLib.MFTEnums.EncryptionTypes.CertificateConstant)
+								else if (EncryptionType == SPIStdEnumLib.MFTEnums.EncryptionTypes.CertificateConstant)
 								{
 									// Client Credentials are the identity of the client/host from which you are making the calls.
 									// It is the identity of the host and process that is represented by the proxy.
@@ -222,13 +222,13 @@ namespace TallaRen
 									JrnlClient.ClientCredentials.ServiceCertificate.Authentication.CertificateValidationMode = ServiceModel.Security.X509CertificateValidationMode.ChainTrust;
 									JrnlClient.ClientCredentials.ServiceCertificate.Authentication.RevocationMode = System.Security.Cryptography.X509Certificates.X509RevocationMode.NoCheck;
 								}
-								else if (EncryptionType == MELRADEXStdEnumLib.MFTEnums.EncryptionTypes.MutualCertificate)
+								else if (EncryptionType == SPIStdEnumLib.MFTEnums.EncryptionTypes.MutualCertificate)
 								{
 									// Client Credentials are the identity of the client/host from which you are making the calls.
 									// It is the identity of the host and process that is represented by the proxy.
 									JrnlClient.ClientCredentials.Windows.AllowedImpersonationLevel = System.Security.Principal.TokenImpersonationLevel.Impersonation; // Allows the service to impersonate the client.
 								}
-								else if (EncryptionType == MELRADEXStdEnumLib.MFTEnums.EncryptionTypes.None)
+								else if (EncryptionType == SPIStdEnumLib.MFTEnums.EncryptionTypes.None)
 								{
 									JrnlClient.ClientCredentials.Windows.AllowedImpersonationLevel = System.Security.Principal.TokenImpersonationLevel.Anonymous;
 								}
@@ -250,7 +250,7 @@ namespace TallaRen
 							JalmeDor.JrnlServiceStatus JrnlServiceStatus = await this.JrnlGetServiceStatusAsync(JrnlClient, true, RetryTimeouts);
 							if ((JrnlServiceStatus.Flags & JalmeDor.JrnlServiceStatus.FlagsEnum.ProtocolVersionNotSupported) != 0)
 							{
-								ConnectToServiceResponse.MELRADEXEx = new MELRADEXException(MELRADEXBaseSource.cMELRADEX, null, 0, String.Format("The communications service on '{0}' is at version level {1} and does not support this client program version of {2}. ", this.m_Connector.DisplayTraceName, JrnlServiceStatus.ServiceVersionString, MELRADEXBaseSource.MELRADEX_AssemblyFileVersion()), MELRADEXBase.EventSeverity.Warning, MELRADEXBase.EventCategory.Fault, "");
+								ConnectToServiceResponse.MELRADEXEx = new SPIException(SPIBaseSource.cSPI, null, 0, String.Format("The communications service on '{0}' is at version level {1} and does not support this client program version of {2}. ", this.m_Connector.DisplayTraceName, JrnlServiceStatus.ServiceVersionString, SPIBaseSource.SPI_AssemblyFileVersion()), SPIBase.EventSeverity.Warning, SPIBase.EventCategory.Fault, "");
 								
 								// Block all requests for this destinaton for a while. 
 								this.m_Connector.JrnlLastMsgTime = this.m_ConnectorSet.BlockPingsTime;
@@ -267,10 +267,10 @@ namespace TallaRen
 								// ParseVersionString output is packed into one integer compared
 								// against MinSuppoortedAgentVersion; zero means the string gave no
 								// version, and then the minimum check is skipped.
-								Int32 nMajorMinor24bit = MELRADEXBaseSource.cMELRADEX.BytesToInt(MELRADEXBaseSource.cMELRADEX.ParseVersionString(JrnlServiceStatus.ServiceVersionString));
+								Int32 nMajorMinor24bit = SPIBaseSource.cSPI.BytesToInt(SPIBaseSource.cSPI.ParseVersionString(JrnlServiceStatus.ServiceVersionString));
 								if (nMajorMinor24bit > 0 && nMajorMinor24bit < this.m_ConnectorSet.MinSuppoortedAgentVersion)
 								{
-									ConnectToServiceResponse.MELRADEXEx = new MELRADEXException(MELRADEXBaseSource.cMELRADEX, null, 0, String.Format("The communications service on '{0}' is at version level {1}. {2} is the minimum version supported by this client program, version={3}. ", this.m_Connector.DisplayTraceName, JrnlServiceStatus.ServiceVersionString, this.m_ConnectorSet.MinSuppoortedAgentVersionString, MELRADEXBaseSource.MELRADEX_AssemblyFileVersion()), MELRADEXBase.EventSeverity.Warning, MELRADEXBase.EventCategory.Fault, "");
+									ConnectToServiceResponse.MELRADEXEx = new SPIException(SPIBaseSource.cSPI, null, 0, String.Format("The communications service on '{0}' is at version level {1}. {2} is the minimum version supported by this client program, version={3}. ", this.m_Connector.DisplayTraceName, JrnlServiceStatus.ServiceVersionString, this.m_ConnectorSet.MinSuppoortedAgentVersionString, SPIBaseSource.SPI_AssemblyFileVersion()), SPIBase.EventSeverity.Warning, SPIBase.EventCategory.Fault, "");
 									
 									// Block all requests for this destinaton for a while. 
 									this.m_Connector.JrnlLastMsgTime = this.m_ConnectorSet.BlockPingsTime;
@@ -289,7 +289,7 @@ namespace TallaRen
 						{
 							ConnectToServiceResponse.MELRADEXEx = null;
 
-							MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.InsertMsg("JrnlConnectToService successfully connected, so far. ");
+							SPIBaseSource.cSPI.cSPILog.InsertMsg("JrnlConnectToService successfully connected, so far. ");
 
 							// The operation timeout is set only after the status call, so the
 							// version check ran under the binding's own timeout.
@@ -306,7 +306,7 @@ namespace TallaRen
 							
 							// When nothing is queued a single default trace request is built from
 							// the connector set, except in the MFT program.
-							if (JrnlTraceRequests.Count == 0 && (!MELRADEXBaseSource.cMELRADEX.IsMFT))
+							if (JrnlTraceRequests.Count == 0 && (!SPIBaseSource.cSPI.IsMFT))
 							{
 								JalmeDor.RequestTrace JrnlTraceRequest = new JalmeDor.RequestTrace();
 
@@ -331,12 +331,12 @@ namespace TallaRen
 
 								if ((JrnlTraceRequest.RequesterMachine ?? String.Empty).Length == 0)
 								{
-									JrnlTraceRequest.RequesterMachine = MELRADEXStdBaseWLib.MachineName.LocalMachine.ComputerName;
+									JrnlTraceRequest.RequesterMachine = SPIStdBaseWLib.MachineName.LocalMachine.ComputerName;
 								}
 
-								if ((this.ComputerConfig.ServiceConfigsFlags & MELRADEXComConfigLib.ComputerConfig.ServiceConfigsFlagEnum.FileIO_ServiceRunning) != 0)
+								if ((this.ComputerConfig.ServiceConfigsFlags & SPIComConfigLib.ComputerConfig.ServiceConfigsFlagEnum.FileIO_ServiceRunning) != 0)
 								{
-									if ((this.ComputerConfig.ServiceConfigsFlags & MELRADEXComConfigLib.ComputerConfig.ServiceConfigsFlagEnum.FileIO_HubService) != 0)
+									if ((this.ComputerConfig.ServiceConfigsFlags & SPIComConfigLib.ComputerConfig.ServiceConfigsFlagEnum.FileIO_HubService) != 0)
 									{
 										JrnlTraceRequest.RequestType = JalmeDor.RequestTrace.RequestTypes.FromHubService;
 									}
@@ -352,9 +352,9 @@ namespace TallaRen
 
 								if (this.m_Connector.OnLocalMachine) 
 								{
-									JrnlTraceRequest.TraceFolder = MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.LogFolder;
+									JrnlTraceRequest.TraceFolder = SPIBaseSource.cSPI.cSPILog.LogFolder;
 								} 
-								else if (!MELRADEXBaseSource.cMELRADEX.IsMFT)
+								else if (!SPIBaseSource.cSPI.IsMFT)
 								{
 									JrnlTraceRequest.TraceFolder = "";
 								} 
@@ -389,11 +389,11 @@ namespace TallaRen
 							nTotalSeconds = 10;
 						}
 						AsyncRequestItem AsyncRequest = null;
-						MELRADEXException MELRADEXEx = null; 
+						SPIException MELRADEXEx = null; 
 						// The retry decision replaces whatever exception the attempt recorded:
 						// ShouldTransmissionBeRetried fills a fresh MELRADEXEx, so an error from
 						// the try block survives only if it hands one back.
-						bWasNotFoundError = this.ShouldTransmissionBeRetried(ref MELRADEXEx, ref AsyncRequest, ref nTotalSeconds, this.m_ConnectorSet.clsMELRADEXComConfig.ServiceName_JrnlService, false, 3);
+						bWasNotFoundError = this.ShouldTransmissionBeRetried(ref MELRADEXEx, ref AsyncRequest, ref nTotalSeconds, this.m_ConnectorSet.clsSPIComConfig.ServiceName_JrnlService, false, 3);
 						ConnectToServiceResponse.MELRADEXEx = MELRADEXEx;
 					}
 					
@@ -430,7 +430,7 @@ namespace TallaRen
 							} 
 							else
 							{
-								this.m_ConnectorSet.SignalConnectionRecovered(this.m_Connector, this.m_ConnectorSet.clsMELRADEXComConfig.ServiceName_JrnlService);
+								this.m_ConnectorSet.SignalConnectionRecovered(this.m_Connector, this.m_ConnectorSet.clsSPIComConfig.ServiceName_JrnlService);
 							}
 						}
 						this.m_Connector.HadSuccessfulConnect = true;
@@ -456,29 +456,29 @@ namespace TallaRen
 			}
 			catch (Exception ProcessingException)
 			{
-				MELRADEXBaseSource.MELRADEX_AssertErrAttach(ProcessingException, "", "");
+				SPIBaseSource.SPI_AssertErrAttach(ProcessingException, "", "");
 				throw;
 			}
 			finally
 			{
-				if (!bWasConnected && MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.LogIsActive)
+				if (!bWasConnected && SPIBaseSource.cSPI.cSPILog.LogIsActive)
 				{
-					MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.InsertMsg(this.ToString());
+					SPIBaseSource.cSPI.cSPILog.InsertMsg(this.ToString());
 				}
-				if (nEnterId > 0) {MELRADEXBaseSource.cMELRADEX.MELRADEXExit(nEnterId);}
+				if (nEnterId > 0) {SPIBaseSource.cSPI.SPIExit(nEnterId);}
 
 				this.m_LockJrnlClient.ReleaseMutex();
 			}
 		}
 
-		public async Task<MELRADEXConnector.ConnectToServiceResponse> JrnlTestConnectionAsync(Guid AgentConfigId)
+		public async Task<SPIConnector.ConnectToServiceResponse> JrnlTestConnectionAsync(Guid AgentConfigId)
 		{
 			int nEnterId = 0;
-			MELRADEXConnector.ConnectToServiceResponse ConnectToServiceResponse = null;
+			SPIConnector.ConnectToServiceResponse ConnectToServiceResponse = null;
 			
 			try
 			{
-				nEnterId = MELRADEXBaseSource.cMELRADEX.MELRADEXEnter(this.ModuleName + ".JrnlTestConnectionAsync");
+				nEnterId = SPIBaseSource.cSPI.SPIEnter(this.ModuleName + ".JrnlTestConnectionAsync");
 
 				ConnectToServiceResponse = await this.JrnlConnectToServiceAsync(AgentConfigId, false);
 				// When the default connection was already up, the connect call built nothing new,
@@ -493,7 +493,7 @@ namespace TallaRen
 					}
 					catch (Exception Ex)
 					{
-						ConnectToServiceResponse.MELRADEXEx = new MELRADEXException(MELRADEXBaseSource.cMELRADEX, Ex, 0, "", MELRADEXBase.EventSeverity.Warning, MELRADEXBase.EventCategory.Connection, "");
+						ConnectToServiceResponse.MELRADEXEx = new SPIException(SPIBaseSource.cSPI, Ex, 0, "", SPIBase.EventSeverity.Warning, SPIBase.EventCategory.Connection, "");
 					}
 				}
 
@@ -501,19 +501,19 @@ namespace TallaRen
 			}
 			catch (Exception Ex)
 			{
-				MELRADEXBaseSource.MELRADEX_AssertErrAttach(Ex, "", "");
+				SPIBaseSource.SPI_AssertErrAttach(Ex, "", "");
 				if (ConnectToServiceResponse == null)
 				{
-					ConnectToServiceResponse = new MELRADEXConnector.ConnectToServiceResponse();
+					ConnectToServiceResponse = new SPIConnector.ConnectToServiceResponse();
 				}
 				// The caught exception is attached first, and the last recorded exception is then
 				// returned in place of throwing.
-				ConnectToServiceResponse.MELRADEXEx = MELRADEXBaseSource.cMELRADEX.MELRADEXErr_LastException;
+				ConnectToServiceResponse.MELRADEXEx = SPIBaseSource.cSPI.SPIErr_LastException;
 				return ConnectToServiceResponse;
 			}
 			finally 
 			{
-				MELRADEXBaseSource.cMELRADEX.MELRADEXExit(nEnterId);
+				SPIBaseSource.cSPI.SPIExit(nEnterId);
 			}
 		}
 	}

@@ -2,7 +2,7 @@ using System;
 using System.Linq;
 using System.Text;
 using System.Reflection;
-using MELRADEXStdBaseWLib;
+using SPIStdBaseWLib;
 using System.IO;
 using LandaRia;
 using System.Diagnostics;
@@ -12,54 +12,54 @@ using System.Globalization;
 /// <summary> This is the common source code section that is shared between MELRADEX dlls.
 /// To use, define the base class with it's specific interface.
 /// </summary>
-internal static class MELRADEXBaseSource
+internal static class SPIBaseSource
 {
     /// <summary>
     /// Shared by every caller in the process; the getter creates it on first use and the setter
     /// refuses to replace it once it is set.
     /// </summary>
-    private static MELRADEXBase _cMELRADEX = null;
+    private static SPIBase _cSPI = null;
 
     /// <summary> Make Wrapper class to contain all module-specific variables and methods. </summary>
-    internal static MELRADEXBase cMELRADEX
+    internal static SPIBase cSPI
     {
         get
         {
             // The check and create are not locked, so two threads arriving together can each build
             // an instance and the last write wins.
-            if ((_cMELRADEX == null))
+            if ((_cSPI == null))
             {
-                _cMELRADEX = new MELRADEXBase("MELRADEX", default(MELRADEXBase.ProductIds), MELRADEX_ProductVersion(), MELRADEX_AssemblyFileVersion());
+                _cSPI = new SPIBase("MELRADEX", default(SPIBase.ProductIds), SPI_ProductVersion(), SPI_AssemblyFileVersion());
             }
-            return _cMELRADEX;
+            return _cSPI;
         }
         set
         {
             // Null is always accepted, which lets a caller clear the instance so the next get
             // builds a fresh one. A non-null value is only stored while nothing is set.
             if (((value == null)
-                        || (_cMELRADEX == null)))
+                        || (_cSPI == null)))
             {
-                _cMELRADEX = value;
+                _cSPI = value;
             }
             else
             {
                 // Setting the same instance again is silent. Only a different one is logged, with
                 // the caller's stack, and then ignored.
-                if ((value != _cMELRADEX))
+                if ((value != _cSPI))
                 {
-                    _cMELRADEX.cMELRADEXLog.InsertMsg(string.Format("Attempt to change instance of MELRADEXBase from Instance={0} to {1} ignored. ", _cMELRADEX.InstanceId.ToString(), value.InstanceId.ToString()) + System.Environment.NewLine + MELRADEXBase.StackTrace(true, 1));
+                    _cSPI.cSPILog.InsertMsg(string.Format("Attempt to change instance of MELRADEXBase from Instance={0} to {1} ignored. ", _cSPI.InstanceId.ToString(), value.InstanceId.ToString()) + System.Environment.NewLine + SPIBase.StackTrace(true, 1));
                 }
             }
         }
     }
 
     /// <summary> Flag to see if MELRADEXBase was initialized. </summary>
-    internal static bool IsMELRADEXCommonInitialized
+    internal static bool IsSPICommonInitialized
     {
         get
         {
-            return _cMELRADEX != null;
+            return _cSPI != null;
         }
     }
 
@@ -136,12 +136,12 @@ internal static class MELRADEXBaseSource
         // resource throw now, in MELRADEX_Msg, which turns messages off.
         if ((m_TextResourceMgr == null))
         {
-            MELRADEX_MsgEnabled = false;
+            SPI_MsgEnabled = false;
         }
         else
         {
             // Lookup a message to test the ResourceManager
-            MELRADEX_Msg("xlxll");
+            SPI_Msg("xlxll");
         }
         return m_TextResourceMgr;
     }
@@ -154,28 +154,28 @@ internal static class MELRADEXBaseSource
     /// <param name="Key">Key to message format string in resource file.</param>
     /// <returns>Message=message format string after making any variable substitutions. </returns>
     /// <remarks></remarks>
-    private static bool m_MELRADEX_MsgEnabled = true;
+    private static bool m_SPI_MsgEnabled = true;
     /// <summary>
     /// Reading this calls TextResourceMgr, which can reach MELRADEX_Msg. Once lookup fails the flag
     /// stays false until it is set again.
     /// </summary>
-    internal static bool MELRADEX_MsgEnabled
+    internal static bool SPI_MsgEnabled
     {
         get
         {
             if ((TextResourceMgr() == null))
             {
-                m_MELRADEX_MsgEnabled = false;
+                m_SPI_MsgEnabled = false;
             }
-            return m_MELRADEX_MsgEnabled;
+            return m_SPI_MsgEnabled;
         }
         set
         {
-            m_MELRADEX_MsgEnabled = value;
+            m_SPI_MsgEnabled = value;
         }
     }
     private static readonly CultureInfo m_EnglishCultureInfo = new CultureInfo("en-US");
-    internal static string MELRADEX_Msg(string Key)
+    internal static string SPI_Msg(string Key)
     {
         string sMsg = null;
         try
@@ -198,12 +198,12 @@ internal static class MELRADEXBaseSource
                 // On non-English UI cultures with active logging, the English text is also logged
                 // so logs stay readable. _cMELRADEX is checked first so this never creates the
                 // shared instance as a side effect.
-                if (((CultureInfo.CurrentUICulture.Name.StartsWith("en-") == false) && _cMELRADEX != null && cMELRADEX.cMELRADEXLog.LogIsActive))
+                if (((CultureInfo.CurrentUICulture.Name.StartsWith("en-") == false) && _cSPI != null && cSPI.cSPILog.LogIsActive))
                 {
                     string sEn = rManager.GetString(Key, m_EnglishCultureInfo);
                     if ((sEn != sMsg))
                     {
-                        _cMELRADEX.cMELRADEXLog.InsertMsg("MELRADEX_Msg " + Key + "=" + sEn.ToString());
+                        _cSPI.cSPILog.InsertMsg("MELRADEX_Msg " + Key + "=" + sEn.ToString());
                     }
                 }
             }
@@ -213,21 +213,21 @@ internal static class MELRADEXBaseSource
             // Errors are reported only when the shared instance already exists, because
             // MELRADEX_AssertErrAttach would otherwise construct it while messages are still being
             // set up.
-            if ((IsMELRADEXCommonInitialized))
+            if ((IsSPICommonInitialized))
             {
-                MELRADEX_AssertErrAttach(ex, "");
+                SPI_AssertErrAttach(ex, "");
             }
             // A missing resource set will not appear later, so messages are turned off to stop
             // further failing lookups.
-            MELRADEX_MsgEnabled = false;
+            SPI_MsgEnabled = false;
             sMsg = "Undefined Msg: " + Key;
         }
         // No notification that is a problem.
         catch (Exception ex)
         {
-            if ((IsMELRADEXCommonInitialized))
+            if ((IsSPICommonInitialized))
             {
-                MELRADEX_AssertErrAttach(ex, "");
+                SPI_AssertErrAttach(ex, "");
             }
             sMsg = "Undefined Msg: " + Key;
         }
@@ -243,7 +243,7 @@ internal static class MELRADEXBaseSource
     /// <param name="CultureInfo">Preffered language to use to return the message.</param>
     /// <returns>Message=messae format string after making any variable substitutions. </returns>
     /// <remarks></remarks>
-    internal static string MELRADEX_Msg(string Key, CultureInfo CultureInfo)
+    internal static string SPI_Msg(string Key, CultureInfo CultureInfo)
     {
         string sMsg = null;
         try
@@ -262,31 +262,31 @@ internal static class MELRADEXBaseSource
             }
             else
             {
-                if (((CultureInfo.CurrentUICulture.Name.StartsWith("en-") == false) && _cMELRADEX != null && cMELRADEX.cMELRADEXLog.LogIsActive))
+                if (((CultureInfo.CurrentUICulture.Name.StartsWith("en-") == false) && _cSPI != null && cSPI.cSPILog.LogIsActive))
                 {
                     string sEn = rManager.GetString(Key, m_EnglishCultureInfo);
                     if ((sEn != sMsg))
                     {
-                        _cMELRADEX.cMELRADEXLog.InsertMsg("MELRADEX_Msg " + Key + "=" + sEn.ToString());
+                        _cSPI.cSPILog.InsertMsg("MELRADEX_Msg " + Key + "=" + sEn.ToString());
                     }
                 }
             }
         }
         catch (MissingManifestResourceException ex)
         {
-            if ((IsMELRADEXCommonInitialized))
+            if ((IsSPICommonInitialized))
             {
-                MELRADEX_AssertErrAttach(ex, "");
+                SPI_AssertErrAttach(ex, "");
             }
-            MELRADEX_MsgEnabled = false;
+            SPI_MsgEnabled = false;
             sMsg = "Undefined Msg: " + Key;
         }
         // No notification that is a problem.
         catch (Exception ex)
         {
-            if ((IsMELRADEXCommonInitialized))
+            if ((IsSPICommonInitialized))
             {
-                MELRADEX_AssertErrAttach(ex, "");
+                SPI_AssertErrAttach(ex, "");
             }
             sMsg = "Undefined Msg: " + Key;
         }
@@ -299,7 +299,7 @@ internal static class MELRADEXBaseSource
     /// <param name="Inserts">Optional strings to insert in the message using {0}..{9}.</param>
     /// <returns></returns>
     /// <remarks></remarks>
-    internal static string MELRADEX_Msg(int MsgNumber, params string[] Inserts)
+    internal static string SPI_Msg(int MsgNumber, params string[] Inserts)
     {
         // Starts as "" so the finally block has nothing to log unless an English form was found.
         string sEnMsg = "";
@@ -317,7 +317,7 @@ internal static class MELRADEXBaseSource
             }
             else
             {
-                if (((CultureInfo.CurrentUICulture.Name.StartsWith("en-") == false) && _cMELRADEX != null && cMELRADEX.cMELRADEXLog.LogIsActive))
+                if (((CultureInfo.CurrentUICulture.Name.StartsWith("en-") == false) && _cSPI != null && cSPI.cSPILog.LogIsActive))
                 {
                     sEnMsg = rManager.GetString(MsgNumber.ToString(), m_EnglishCultureInfo);
                 }
@@ -387,19 +387,19 @@ internal static class MELRADEXBaseSource
         // Not much can be done at this point.
         catch (MissingManifestResourceException ex)
         {
-            if ((IsMELRADEXCommonInitialized))
+            if ((IsSPICommonInitialized))
             {
-                MELRADEX_AssertErrAttach(ex, "");
+                SPI_AssertErrAttach(ex, "");
             }
-            MELRADEX_MsgEnabled = false;
+            SPI_MsgEnabled = false;
             sMsg = "Undefined Msg: " + MsgNumber.ToString();
         }
         // Not much can be done at this point. Ignore any exception, send back the error message.
         catch (Exception ex)
         {
-            if ((IsMELRADEXCommonInitialized))
+            if ((IsSPICommonInitialized))
             {
-                MELRADEX_AssertErrAttach(ex, "");
+                SPI_AssertErrAttach(ex, "");
             }
             sMsg = "Undefined Msg: " + MsgNumber.ToString();
         }
@@ -407,9 +407,9 @@ internal static class MELRADEXBaseSource
         {
             // Runs on every path, so the English form is logged even after a FormatException was
             // handled.
-            if ((!string.IsNullOrWhiteSpace(sEnMsg) && _cMELRADEX != null && cMELRADEX.cMELRADEXLog.LogIsActive))
+            if ((!string.IsNullOrWhiteSpace(sEnMsg) && _cSPI != null && cSPI.cSPILog.LogIsActive))
             {
-                cMELRADEX.cMELRADEXLog.InsertMsg(sEnMsg);
+                cSPI.cSPILog.InsertMsg(sEnMsg);
             }
         }
         return sMsg;
@@ -420,7 +420,7 @@ internal static class MELRADEXBaseSource
     /// <param name="RaiseError">True to have the routine create an exception instead of returning false.</param>
     /// <returns></returns>
     /// <remarks></remarks>
-    internal static bool MELRADEX_MsgToken(ulong Token, bool RaiseError = true)
+    internal static bool SPI_MsgToken(ulong Token, bool RaiseError = true)
     {
         {
             // Get the SNK file Public Key used to create this file and compare it with the known SNK file value.
@@ -449,7 +449,7 @@ internal static class MELRADEXBaseSource
     /// Recorded here, soif assembly location has .exe removed from ProductVersion, when MELRADEX_SetSecurityInfo is called.
     /// on the executable, it will return the true version number of the .exe without "+sha1" at the end.</summary>
     /// <returns>Product version to display or "(Unknown)" on error. </returns>
-    internal static string MELRADEX_ProductVersion()
+    internal static string SPI_ProductVersion()
     {
         string MELRADEX_ProductVersionRet;
 
@@ -468,9 +468,9 @@ internal static class MELRADEXBaseSource
         }
         catch (Exception ex)
         {
-            if ((_cMELRADEX != null))
+            if ((_cSPI != null))
             {
-                _cMELRADEX.MELRADEX_ErrAttach(0, "", false, -1, false, default(MELRADEXBase.EventSeverity), default(MELRADEXBase.EventCategory), ex, "");
+                _cSPI.SPI_ErrAttach(0, "", false, -1, false, default(SPIBase.EventSeverity), default(SPIBase.EventCategory), ex, "");
             }
             MELRADEX_ProductVersionRet = "(Unknown)";
         }
@@ -481,7 +481,7 @@ internal static class MELRADEXBaseSource
     /// from the MELRADEX dll and not from the MELRADEXBase class _cMELRADEX. </summary>
     /// <returns>On success returns the FileVersion string.
     /// On error returns the empty string.</returns>
-    internal static string MELRADEX_AssemblyFileVersion()
+    internal static string SPI_AssemblyFileVersion()
     {
 
         // We are looking at the dlls version here, so we can't call any cMELRADEX methods.
@@ -492,9 +492,9 @@ internal static class MELRADEXBaseSource
         }
         catch (Exception ex)
         {
-            if ((_cMELRADEX != null))
+            if ((_cSPI != null))
             {
-                _cMELRADEX.MELRADEX_ErrAttach(0, "", false, -1, false, default(MELRADEXBase.EventSeverity), default(MELRADEXBase.EventCategory), ex, "");
+                _cSPI.SPI_ErrAttach(0, "", false, -1, false, default(SPIBase.EventSeverity), default(SPIBase.EventCategory), ex, "");
             }
             return "";
         }
@@ -505,19 +505,19 @@ internal static class MELRADEXBaseSource
     /// <param name="Exception">Exception to attach to the MELRADEX_Class SentinelException. Required.</param>
     /// <param name="Desc">Optional descriptive string to insert in message.</param>
     /// <param name="Suffix">Optional attachment to the end of the errors message.  Exception message is automatically placed after it.</param>
-    internal static MELRADEXException MELRADEX_AssertErrAttach(Exception Exception, string Desc = "", string Suffix = "")
+    internal static SPIException SPI_AssertErrAttach(Exception Exception, string Desc = "", string Suffix = "")
     {
 
         // Records the error on the current thread, then reads back the exception that was built
         // from it.
-        cMELRADEX.MELRADEX_ErrAttach(0, Desc, false, -1, false, default(MELRADEXBase.EventSeverity), default(MELRADEXBase.EventCategory), Exception, Suffix);
-        MELRADEXException ret = cMELRADEX.MELRADEX_ThreadException;
+        cSPI.SPI_ErrAttach(0, Desc, false, -1, false, default(SPIBase.EventSeverity), default(SPIBase.EventCategory), Exception, Suffix);
+        SPIException ret = cSPI.SPI_ThreadException;
 
         // Critical or worse flushes buffered log lines from all threads so they are written out if
         // the process ends.
-        if (ret.EventSeverity >= MELRADEXBase.EventSeverity.Critical)
+        if (ret.EventSeverity >= SPIBase.EventSeverity.Critical)
         {
-            cMELRADEX.cMELRADEXLog.FlushBufferedLinesAllThreads();
+            cSPI.cSPILog.FlushBufferedLinesAllThreads();
         }
 
         return ret;
@@ -532,24 +532,24 @@ internal static class MELRADEXBaseSource
             // read.
             if ((string.IsNullOrWhiteSpace(_AppPath)))
             {
-                _AppPath = cMELRADEX.MELRADEX_GetAppPath();
+                _AppPath = cSPI.SPI_GetAppPath();
                 // In debug mode, known product ids use a fixed install folder ending in a
                 // separator. Other ids keep the path from MELRADEX_GetAppPath.
-                if (((cMELRADEX.DebugMode == true)))
+                if (((cSPI.DebugMode == true)))
                 {
-                    switch (cMELRADEX.MELRADEX_ProductId)
+                    switch (cSPI.SPI_ProductId)
                     {
-                        case MELRADEXBase.ProductIds.SentinelMFT:
-                        case MELRADEXBase.ProductIds.SentinelMFTBeta:
-                        case MELRADEXBase.ProductIds.SentinelMFTV8:
-                        case MELRADEXBase.ProductIds.SentinelMFTBetaV8:
+                        case SPIBase.ProductIds.SentinelMFT:
+                        case SPIBase.ProductIds.SentinelMFTBeta:
+                        case SPIBase.ProductIds.SentinelMFTV8:
+                        case SPIBase.ProductIds.SentinelMFTBetaV8:
                             _AppPath = @"C:\Program Files (x86)\Northwind Tools\SureSync MFT" + Path.DirectorySeparatorChar;
                             break;
-                        case MELRADEXBase.ProductIds.SentinelSureSync:
-                        case MELRADEXBase.ProductIds.SentinelSureSyncBeta:
-                        case MELRADEXBase.ProductIds.SentinelSureSyncV8:
-                        case MELRADEXBase.ProductIds.SentinelSureSyncBetaV8:
-                        case MELRADEXBase.ProductIds.SentinelSureAgent:
+                        case SPIBase.ProductIds.SentinelSureSync:
+                        case SPIBase.ProductIds.SentinelSureSyncBeta:
+                        case SPIBase.ProductIds.SentinelSureSyncV8:
+                        case SPIBase.ProductIds.SentinelSureSyncBetaV8:
+                        case SPIBase.ProductIds.SentinelSureAgent:
                             _AppPath = @"C:\Program Files (x86)\Northwind Tools\SureSync 9" + Path.DirectorySeparatorChar;
                             break;
                     }

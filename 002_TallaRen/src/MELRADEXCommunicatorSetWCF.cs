@@ -1,9 +1,9 @@
-using static TallaRen.MELRADEXBaseSource;
+using static TallaRen.SPIBaseSource;
 using JalmeDor;
 using BraleLix;
 using LandaRia;
-using MELRADEXStdEnumLib;
-using MELRADEXStdBaseWLib;
+using SPIStdEnumLib;
+using SPIStdBaseWLib;
 using System;
 using System.Diagnostics;
 using System.Linq;
@@ -52,7 +52,7 @@ namespace TallaRen
 
         private void m_Timer_Elapsed(object sender, ElapsedEventArgs e)
         {
-            MELRADEXBaseSource.cMELRADEX.RunAsTask<bool>(() =>
+            SPIBaseSource.cSPI.RunAsTask<bool>(() =>
             {
                 return true;
             });
@@ -61,22 +61,22 @@ namespace TallaRen
         private string ModuleName = "MELRADEXCommunicatorSetWCF";
         MELRADEXMutexTraced ListenForAnnouncements_LockAnnounce = new MELRADEXMutexTraced("LockAnnounce");
 
-        public MELRADEXCommunicatorSetWCF(MELRADEXBase clsMELRADEX, MELRADEXConnectorSet ConnectorSet)
+        public MELRADEXCommunicatorSetWCF(SPIBase clsSPI, MELRADEXConnectorSet ConnectorSet)
         {
-            MELRADEXBaseSource.cMELRADEX = clsMELRADEX;
+            SPIBaseSource.cSPI = clsSPI;
             int indent = 0;
             try
             {
-                indent = MELRADEXBaseSource.cMELRADEX.MELRADEXEnter(ModuleName + ".new", MELRADEXBase.EnterExitTraceLevels.Basic);
-                MELRADEXBaseSource.cMELRADEX.TraceDLLVersion();
+                indent = SPIBaseSource.cSPI.SPIEnter(ModuleName + ".new", SPIBase.EnterExitTraceLevels.Basic);
+                SPIBaseSource.cSPI.TraceDLLVersion();
                 s_CommunicatorSet = this;
                 m_ConnectorSet = ConnectorSet;
                 m_HubCallback = new HubCallback();
                 m_JrnlCallback = new MELRADEXFileJrnlCallback();
                 m_StatusCallback = new StatusCallback(m_ConnectorSet);
             }
-            catch (Exception ex) { MELRADEX_AssertErrAttach(ex); throw; }
-            finally { MELRADEXBaseSource.cMELRADEX.MELRADEXExit(indent); }
+            catch (Exception ex) { SPI_AssertErrAttach(ex); throw; }
+            finally { SPIBaseSource.cSPI.SPIExit(indent); }
         }
 
         private HubCallback _m_HubCallback;
@@ -117,7 +117,7 @@ namespace TallaRen
             DiscoveryClient ds = null;
             try
             {
-                indent = MELRADEXBaseSource.cMELRADEX.MELRADEXEnter(ModuleName + ".ListenForAnnouncements", MELRADEXBase.EnterExitTraceLevels.Basic);
+                indent = SPIBaseSource.cSPI.SPIEnter(ModuleName + ".ListenForAnnouncements", SPIBase.EnterExitTraceLevels.Basic);
 
                 ListenForAnnouncements_LockAnnounce.WaitOne();
                 if (m_AnnouncementService == null)
@@ -151,12 +151,12 @@ namespace TallaRen
                     }
                     catch (Exception ex)
                     {
-                        MELRADEX_AssertErrAttach(ex);
+                        SPI_AssertErrAttach(ex);
                         Thread.Sleep(60000);
                     }
                 } while (I < 4);
             }
-            catch (Exception ex) { MELRADEX_AssertErrAttach(ex); }
+            catch (Exception ex) { SPI_AssertErrAttach(ex); }
             finally
             {
                 if (ds != null)
@@ -164,7 +164,7 @@ namespace TallaRen
                     ds.Close();
                     ds = null;
                 }
-                MELRADEXBaseSource.cMELRADEX.MELRADEXExit(indent);
+                SPIBaseSource.cSPI.SPIExit(indent);
                 ListenForAnnouncements_LockAnnounce.ReleaseMutex();
             }
         }
@@ -174,11 +174,11 @@ namespace TallaRen
             int indent = 0;
             try
             {
-                indent = MELRADEXBaseSource.cMELRADEX.MELRADEXEnter(ModuleName + ".ProcessAnnouncement", MELRADEXBase.EnterExitTraceLevels.Basic);
+                indent = SPIBaseSource.cSPI.SPIEnter(ModuleName + ".ProcessAnnouncement", SPIBase.EnterExitTraceLevels.Basic);
 
                 if (Metadata.Extensions.Count == 0)
                 {
-                    if (cMELRADEX.cMELRADEXLog.LogIsActive) cMELRADEX.cMELRADEXLog.InsertMsg(string.Format("Ignoring online announcement without Extensions for address {0}", Metadata.Address), true, true);
+                    if (cSPI.cSPILog.LogIsActive) cSPI.cSPILog.InsertMsg(string.Format("Ignoring online announcement without Extensions for address {0}", Metadata.Address), true, true);
                     
                     return;
                 }
@@ -207,24 +207,24 @@ namespace TallaRen
 
                 if (string.IsNullOrEmpty(AccessName) || (HostName ?? string.Empty).Length == 0)
                 {
-                    if (cMELRADEX.cMELRADEXLog.LogIsActive) cMELRADEX.cMELRADEXLog.InsertMsg("Ignoring announcement because AccessName or ComServerName is missing. ", true, true);
+                    if (cSPI.cSPILog.LogIsActive) cSPI.cSPILog.InsertMsg("Ignoring announcement because AccessName or ComServerName is missing. ", true, true);
                     return;
                 }
 
                 if (BindingType == MFTEnums.BindingTypes.NamedPipe && HostName.ToUpperInvariant() != MachineName.LocalMachine.ComputerNameUpper)
                 {
-                    if (cMELRADEX.cMELRADEXLog.LogIsActive) cMELRADEX.cMELRADEXLog.InsertMsg("Ignoring announcement for Named Pipes from a different machine. ", true, true);
+                    if (cSPI.cSPILog.LogIsActive) cSPI.cSPILog.InsertMsg("Ignoring announcement for Named Pipes from a different machine. ", true, true);
                     return;
                 }                      
 
                 // If the target computer is not one of our supported products then ignore, but be sure to reverse the logic if remote agent will be supported.
-                MELRADEXBase.ProductIds ProductId = MELRADEXBase.ProductIds.ProIM1;
+                SPIBase.ProductIds ProductId = SPIBase.ProductIds.ProIM1;
                 MFTEnums.AgentConfig_Flags AgentConfigsFlags = MFTEnums.AgentConfig_Flags.NotSet;                
                 if (Metadata.Extensions.Elements("ProductId").FirstOrDefault().Value.Length > 0)
                 {
                     try
                     {
-                        Enum.TryParse<MELRADEXBase.ProductIds>(Metadata.Extensions.Elements("ProductId").FirstOrDefault().Value, out ProductId);
+                        Enum.TryParse<SPIBase.ProductIds>(Metadata.Extensions.Elements("ProductId").FirstOrDefault().Value, out ProductId);
                         Enum.TryParse<MFTEnums.AgentConfig_Flags>(Metadata.Extensions.Elements("AgentConfigFlags").FirstOrDefault().Value, out AgentConfigsFlags);
                     }
 
@@ -233,25 +233,25 @@ namespace TallaRen
 
                     }
                 }
-                switch (m_ConnectorSet.clsMELRADEXComConfig.ProductId)
+                switch (m_ConnectorSet.clsSPIComConfig.ProductId)
                 {
-                    case MELRADEXBase.ProductIds.Cmd36User:
-                    case MELRADEXBase.ProductIds.Cmd36Platf:
-                    case MELRADEXBase.ProductIds.IMSvrBrkr:
-                        if (ProductId != MELRADEXBase.ProductIds.IMSvrBrkr)
+                    case SPIBase.ProductIds.Cmd36User:
+                    case SPIBase.ProductIds.Cmd36Platf:
+                    case SPIBase.ProductIds.IMSvrBrkr:
+                        if (ProductId != SPIBase.ProductIds.IMSvrBrkr)
                         {
-                            if (cMELRADEX.cMELRADEXLog.LogIsActive) cMELRADEX.cMELRADEXLog.InsertMsg(string.Format("Ignoring announcement from ProductId={0} on {1}", ProductId, HostName), true, true);
+                            if (cSPI.cSPILog.LogIsActive) cSPI.cSPILog.InsertMsg(string.Format("Ignoring announcement from ProductId={0} on {1}", ProductId, HostName), true, true);
                             return;
                         }
                         break;
                     default:
-                        if (cMELRADEX.cMELRADEXLog.LogIsActive) cMELRADEX.cMELRADEXLog.InsertMsg(string.Format("Ignoring announcement from ProductId={0} on {1}", ProductId, HostName), true, true);
+                        if (cSPI.cSPILog.LogIsActive) cSPI.cSPILog.InsertMsg(string.Format("Ignoring announcement from ProductId={0} on {1}", ProductId, HostName), true, true);
                         return;
                 }
 
                 // Find the existing connector or create new connector object of matching productId.
-                MELRADEXConnector Connector = null;
-                if (cMELRADEX.cMELRADEXLog.LogIsActive) cMELRADEX.cMELRADEXLog.InsertMsg(String.Format("Processing Discover for AccessName={0}, ComServerName={1}\r\n" + 
+                SPIConnector Connector = null;
+                if (cSPI.cSPILog.LogIsActive) cSPI.cSPILog.InsertMsg(String.Format("Processing Discover for AccessName={0}, ComServerName={1}\r\n" + 
                     "PortNumber={2}, BindingType={3}, EncryptionType={4}, ServiceConfigFlags={5}, AgentVersion={6}\r\n" +
                     "ProductId={7}, AgentConfigFlags={8}",
                     AccessName, HostName, PortNumber, BindingType.ToString(), EncryptionType.ToString(), ServiceConfigsFlags.ToString(),
@@ -261,12 +261,12 @@ namespace TallaRen
                 Connector = m_ConnectorSet.FindConnectorByComputerName(HostName.ToUpperInvariant());
                 if (Connector == null)
                 {
-                    m_ConnectorSet.clsMELRADEXComConfig.FindOrCreateServiceConfig(HostName, AccessName, MFTEnums.AgentConfig_Flags.Announced | AgentConfigsFlags, BindingType, EncryptionType, PortNumber);
+                    m_ConnectorSet.clsSPIComConfig.FindOrCreateServiceConfig(HostName, AccessName, MFTEnums.AgentConfig_Flags.Announced | AgentConfigsFlags, BindingType, EncryptionType, PortNumber);
                     Connector = m_ConnectorSet.FindOrCreateConnector(HostName, BindingType);
                 }
                 else
                 {
-                    m_ConnectorSet.clsMELRADEXComConfig.AddConnection(HostName, AccessName, MFTEnums.AgentConfig_Flags.Announced | AgentConfigsFlags, BindingType, EncryptionType, PortNumber);
+                    m_ConnectorSet.clsSPIComConfig.AddConnection(HostName, AccessName, MFTEnums.AgentConfig_Flags.Announced | AgentConfigsFlags, BindingType, EncryptionType, PortNumber);
                 }
                 Connector.AutoDiscovered = true;
                 if ((ServiceConfigsFlags & MFTEnums.Server_ServiceConfigsFlags.MFTHub) != 0)
@@ -278,8 +278,8 @@ namespace TallaRen
                 }
                 m_ConnectorSet.SignalAgentDiscovered(Connector);
             }
-            catch (Exception ex) { MELRADEX_AssertErrAttach(ex); throw; }
-            finally { MELRADEXBaseSource.cMELRADEX.MELRADEXExit(indent); }
+            catch (Exception ex) { SPI_AssertErrAttach(ex); throw; }
+            finally { SPIBaseSource.cSPI.SPIExit(indent); }
         }
 
         private void m_AnnouncementService_OnlineAnnouncementReceived(object sender, AnnouncementEventArgs e)
@@ -288,22 +288,22 @@ namespace TallaRen
             try
             {
                 m_ConnectorSet.TraceToAgent(false);
-                indent = MELRADEXBaseSource.cMELRADEX.MELRADEXEnter(ModuleName + ".m_AnnouncementService_OnlineAnnouncementReceived", MELRADEXBase.EnterExitTraceLevels.Basic);
+                indent = SPIBaseSource.cSPI.SPIEnter(ModuleName + ".m_AnnouncementService_OnlineAnnouncementReceived", SPIBase.EnterExitTraceLevels.Basic);
 
                 EndpointDiscoveryMetadata Metadata = e.EndpointDiscoveryMetadata;
                 FindCriteria FindCriteria = new FindCriteria(typeof(ISPIHub));
                 
                 if (!FindCriteria.IsMatch(Metadata))
                 {
-                    if (cMELRADEX.cMELRADEXLog.LogIsActive) cMELRADEX.cMELRADEXLog.InsertMsg(string.Format("Ignoring online announcement for non-FileIOService, {0}", Metadata.Address), true, true);
+                    if (cSPI.cSPILog.LogIsActive) cSPI.cSPILog.InsertMsg(string.Format("Ignoring online announcement for non-FileIOService, {0}", Metadata.Address), true, true);
                     return;
                 }
 
                 ProcessAnnouncement(Metadata);
 
             }
-            catch (Exception ex) { MELRADEX_AssertErrAttach(ex); }
-            finally { MELRADEXBaseSource.cMELRADEX.MELRADEXExit(indent); }
+            catch (Exception ex) { SPI_AssertErrAttach(ex); }
+            finally { SPIBaseSource.cSPI.SPIExit(indent); }
         }
 
         private void m_AnnouncementService_OfflineAnnouncementReceived(object sender, AnnouncementEventArgs e)
@@ -313,20 +313,20 @@ namespace TallaRen
             {
                 m_ConnectorSet.TraceToAgent(false);
 
-                indent = MELRADEXBaseSource.cMELRADEX.MELRADEXEnter(ModuleName + ".m_AnnouncementService_OfflineAnnouncementReceived", MELRADEXBase.EnterExitTraceLevels.Basic);
+                indent = SPIBaseSource.cSPI.SPIEnter(ModuleName + ".m_AnnouncementService_OfflineAnnouncementReceived", SPIBase.EnterExitTraceLevels.Basic);
 
                 EndpointDiscoveryMetadata Metadata = e.EndpointDiscoveryMetadata;
                 FindCriteria FindCriteria = new FindCriteria(typeof(ISPIHub));
 
                 if (!FindCriteria.IsMatch(Metadata))
                 {
-                    if (cMELRADEX.cMELRADEXLog.LogIsActive) cMELRADEX.cMELRADEXLog.InsertMsg(string.Format("Ignoring offline announcement for {0}", Metadata.Address), true, true);
+                    if (cSPI.cSPILog.LogIsActive) cSPI.cSPILog.InsertMsg(string.Format("Ignoring offline announcement for {0}", Metadata.Address), true, true);
                     return;
                 }
 
                 if (Metadata.Extensions.Count == 0)
                 {
-                    if (cMELRADEX.cMELRADEXLog.LogIsActive) cMELRADEX.cMELRADEXLog.InsertMsg(string.Format("Ignoring online announcement without Extensions for address {0}", Metadata.Address), true, true);
+                    if (cSPI.cSPILog.LogIsActive) cSPI.cSPILog.InsertMsg(string.Format("Ignoring online announcement without Extensions for address {0}", Metadata.Address), true, true);
                     return;
                 }
 
@@ -354,35 +354,35 @@ namespace TallaRen
                 string AgentVersion = Metadata.Extensions.Elements("AssemblyVersion").FirstOrDefault().Value;
                                 
                 // Find the existing connector.
-                MELRADEXConnector ServiceItem = m_ConnectorSet.FindConnectorByComputerName(HostName);
+                SPIConnector ServiceItem = m_ConnectorSet.FindConnectorByComputerName(HostName);
                 
                 if (ServiceItem != null)
                 {
-                    if (cMELRADEX.cMELRADEXLog.LogIsActive) cMELRADEX.cMELRADEXLog.InsertMsg(string.Format("Connection to {0} if now offline. ", Metadata.Address.Uri), true, true);
+                    if (cSPI.cSPILog.LogIsActive) cSPI.cSPILog.InsertMsg(string.Format("Connection to {0} if now offline. ", Metadata.Address.Uri), true, true);
 
                     // Don't block the announcement thread
-                    string LocalLogTaskId = cMELRADEX.LogTaskId;
-                    cMELRADEX.StartNewTask(() =>
+                    string LocalLogTaskId = cSPI.LogTaskId;
+                    cSPI.StartNewTask(() =>
                     {
-                        cMELRADEX.LogTaskId = LocalLogTaskId;
+                        cSPI.LogTaskId = LocalLogTaskId;
                         ServiceItem.DropConnection();
                     }, TaskCreationOptions.None);
                 }
                 else
                 {
-                    if (cMELRADEX.cMELRADEXLog.LogIsActive) cMELRADEX.cMELRADEXLog.InsertMsg(string.Format("Service on {0}, not in our ServiceSet has gone offline.", Metadata.Address.Uri), true, true);
+                    if (cSPI.cSPILog.LogIsActive) cSPI.cSPILog.InsertMsg(string.Format("Service on {0}, not in our ServiceSet has gone offline.", Metadata.Address.Uri), true, true);
                 }
 
             }
-            catch (Exception ex) { MELRADEX_AssertErrAttach(ex); }
-            finally { MELRADEXBaseSource.cMELRADEX.MELRADEXExit(indent); }
+            catch (Exception ex) { SPI_AssertErrAttach(ex); }
+            finally { SPIBaseSource.cSPI.SPIExit(indent); }
         }
 
         private void m_HubStatusCallback_DBUpdates(JalmeDor.MFTDBUpdates MFTDBUpdates)
         {
-            string LocalLogTaskId = cMELRADEX.LogTaskId;
+            string LocalLogTaskId = cSPI.LogTaskId;
 
-            MELRADEXConnector RequestorConnector = null;
+            SPIConnector RequestorConnector = null;
             m_ConnectorSet.ConnectorsById.TryGetValue(MFTDBUpdates.RequesterConnectorId, out RequestorConnector);
             m_ConnectorSet.SignalHubDBUpdates(MFTDBUpdates);
             if (RequestorConnector != null)
@@ -390,20 +390,20 @@ namespace TallaRen
                 RequestorConnector.HubLastMsgTime = DateTime.UtcNow;
             }
 
-            cMELRADEX.LogTaskId = LocalLogTaskId;
+            cSPI.LogTaskId = LocalLogTaskId;
         }
         private void m_HubCallback_HubResponse(JalmeDor.MFTHubResponse Response)
         {
             int indent = 0;
-            string LocalLogTaskId = cMELRADEX.LogTaskId;
+            string LocalLogTaskId = cSPI.LogTaskId;
 
             m_ConnectorSet.TraceToAgent(false);
 
             try
             {
-                indent = MELRADEXBaseSource.cMELRADEX.MELRADEXEnter(ModuleName + ".m_HubCallback_HubResponse", MELRADEXBase.EnterExitTraceLevels.Basic);
+                indent = SPIBaseSource.cSPI.SPIEnter(ModuleName + ".m_HubCallback_HubResponse", SPIBase.EnterExitTraceLevels.Basic);
 
-                MELRADEXConnector item = null;
+                SPIConnector item = null;
                 if (m_ConnectorSet.ConnectorsById.TryGetValue(Response.RequesterConnectorId, out item))
                 {
                     item.HubLastMsgTime = DateTime.UtcNow;
@@ -412,38 +412,38 @@ namespace TallaRen
                 AsyncRequestItem Request = AsyncRequestItem.FindByKey(Response.RequestId);
                 if (Request != null)
                 {
-                    if (cMELRADEX.cMELRADEXLog.LogIsActive) cMELRADEX.cMELRADEXLog.InsertMsg(string.Format("Response received for RequestId={0}", Response.RequestId.ToString()), true, true);
+                    if (cSPI.cSPILog.LogIsActive) cSPI.cSPILog.InsertMsg(string.Format("Response received for RequestId={0}", Response.RequestId.ToString()), true, true);
                     Request.HubResponse = Response;
                     Request.CompletionEvent.Set();
                 }
                 else
                 {
-                    MELRADEXException exA = new MELRADEXException(MELRADEXBaseSource.cMELRADEX, true, null, 0, "Callback response failed to match any outstanding request. ", MELRADEXBase.EventSeverity.Error, MELRADEXBase.EventCategory.Unknown, "");
-                    if (cMELRADEX.cMELRADEXLog.LogIsActive) cMELRADEX.cMELRADEXLog.InsertMsg(Response.ToString(), true, true);
+                    SPIException exA = new SPIException(SPIBaseSource.cSPI, true, null, 0, "Callback response failed to match any outstanding request. ", SPIBase.EventSeverity.Error, SPIBase.EventCategory.Unknown, "");
+                    if (cSPI.cSPILog.LogIsActive) cSPI.cSPILog.InsertMsg(Response.ToString(), true, true);
                 }
                 return;
             }
-            catch (Exception ex) { MELRADEX_AssertErrAttach(ex); }
+            catch (Exception ex) { SPI_AssertErrAttach(ex); }
             finally
             {
-                MELRADEXBaseSource.cMELRADEX.MELRADEXExit(indent);
-                cMELRADEX.LogTaskId = LocalLogTaskId;
+                SPIBaseSource.cSPI.SPIExit(indent);
+                cSPI.LogTaskId = LocalLogTaskId;
             }
         }
         private void m_HubStatusCallback_Statuses(MFTFileStatusPkg FileStatusPkg)
         {
-            string LocalLogTaskId = cMELRADEX.LogTaskId;
+            string LocalLogTaskId = cSPI.LogTaskId;
 
             m_ConnectorSet.SignalHubStatuses(FileStatusPkg);
             
-            MELRADEXConnector RequestorConnector = null;
+            SPIConnector RequestorConnector = null;
             m_ConnectorSet.ConnectorsById.TryGetValue(FileStatusPkg.RequesterConnectorId, out RequestorConnector);
             if (RequestorConnector != null)
             {
                 RequestorConnector.HubLastMsgTime = DateTime.UtcNow;
             }
         
-            cMELRADEX.LogTaskId = LocalLogTaskId;
+            cSPI.LogTaskId = LocalLogTaskId;
         }
         private MELRADEXFileJrnlCallback m_JrnlCallback;
         internal MELRADEXFileJrnlCallback JrnlCallback
@@ -464,7 +464,7 @@ namespace TallaRen
             {
                 return false;
             }
-            if (cMELRADEX.cMELRADEXLog.LogIsActive) cMELRADEX.cMELRADEXLog.InsertMsg(string.Format("Response received for RequestId={0}", Response.RequestId.ToString()), true, true);
+            if (cSPI.cSPILog.LogIsActive) cSPI.cSPILog.InsertMsg(string.Format("Response received for RequestId={0}", Response.RequestId.ToString()), true, true);
             if (Request.CompletionEvent != null)
             {
                 // Don't loose the Async flag
@@ -482,7 +482,7 @@ namespace TallaRen
 
             try
             {
-                indent = MELRADEXBaseSource.cMELRADEX.MELRADEXEnter(ModuleName + ".FileIORequestAborted", MELRADEXBase.EnterExitTraceLevels.Basic);
+                indent = SPIBaseSource.cSPI.SPIEnter(ModuleName + ".FileIORequestAborted", SPIBase.EnterExitTraceLevels.Basic);
 
                 lock (AsyncRequestItem.s_LockLists)
                 {
@@ -491,17 +491,17 @@ namespace TallaRen
                     {
                         if ((Request.FileTaskRequest != null) && (Request.CompletionEvent != null) && (Request.Ex == null))
                         {
-                            Request.Ex = new MELRADEXException(MELRADEXBaseSource.cMELRADEX, true, null, 0,
+                            Request.Ex = new SPIException(SPIBaseSource.cSPI, true, null, 0,
                                 string.Format("Aborting RequestId={0}, ComServerName={1}, ComServiceAccessName={2}", RequestId.ToString(), Request.FileTaskRequest.ComServerName, Request.FileTaskRequest.ComServiceAccessName),
-                                MELRADEXBase.EventSeverity.Warning, MELRADEXBase.EventCategory.CommunicationsOut,
+                                SPIBase.EventSeverity.Warning, SPIBase.EventCategory.CommunicationsOut,
                                 "");
                             Request.CompletionEvent.Set();
                         }
                     }
                 }
             }
-            catch (Exception ex) { MELRADEX_AssertErrAttach(ex); }
-            finally { MELRADEXBaseSource.cMELRADEX.MELRADEXExit(indent); }
+            catch (Exception ex) { SPI_AssertErrAttach(ex); }
+            finally { SPIBaseSource.cSPI.SPIExit(indent); }
 
         }
 
@@ -517,7 +517,7 @@ namespace TallaRen
                     int indent = 0;
                     try
                     {
-                        indent = MELRADEXBaseSource.cMELRADEX.MELRADEXEnter(ModuleName + ".Dispose", MELRADEXBase.EnterExitTraceLevels.Basic);
+                        indent = SPIBaseSource.cSPI.SPIEnter(ModuleName + ".Dispose", SPIBase.EnterExitTraceLevels.Basic);
 
                         if (m_AnnouncementServiceHost != null)
                         {
@@ -541,8 +541,8 @@ namespace TallaRen
 
                         return;
                     }
-                    catch (Exception ex) { MELRADEX_AssertErrAttach(ex); return; }
-                    finally { MELRADEXBaseSource.cMELRADEX.MELRADEXExit(indent); }
+                    catch (Exception ex) { SPI_AssertErrAttach(ex); return; }
+                    finally { SPIBaseSource.cSPI.SPIExit(indent); }
                 }
             }
         }

@@ -16,7 +16,7 @@ namespace TallaRen
     /// Client Required code that can perform service operations connecting to the service and calling the service.
     /// This is a specialized class that can be customized for a particular Client contract and callback contract pair.
     /// </summary>
-    public partial class MELRADEXCommunicatorWCF : BraleLix.ISPICommunicator
+    public partial class SPICommunicatorWCF : BraleLix.ISPICommunicator
     {
         /// <summary>
         /// Connects the status proxy, checks the service version and resends pending trace
@@ -25,7 +25,7 @@ namespace TallaRen
         /// proxy is closed before returning. Errors are returned in Response.MELRADEXEx rather than
         /// thrown. m_LockStatusClient is held from the wait below until each return.
         /// </summary>
-        public async Task<BraleLix.MELRADEXConnector.ConnectToServiceResponse> StatusConnectToServiceAsync(Guid AgentConfigId, bool RetryTimeouts = false, bool AutoPubSubscribe = false)
+        public async Task<BraleLix.SPIConnector.ConnectToServiceResponse> StatusConnectToServiceAsync(Guid AgentConfigId, bool RetryTimeouts = false, bool AutoPubSubscribe = false)
         {
             int TimeSpanMsec = 0;
 
@@ -33,7 +33,7 @@ namespace TallaRen
             // running straight on.
             await Task.Delay(TimeSpanMsec);
 
-            var Response = new BraleLix.MELRADEXConnector.ConnectToServiceResponse();
+            var Response = new BraleLix.SPIConnector.ConnectToServiceResponse();
 
             var ConnectedBefore = false;
 
@@ -48,14 +48,14 @@ namespace TallaRen
             int ClientTraceDepth;
             System.ServiceModel.EndpointAddress endpointClientStatus;
             System.ServiceModel.Channels.Binding endpointBinding;
-            MELRADEXStatusProxy.MELRADEXStatusClient try0;
+            SPIStatusProxy.MELRADEXStatusClient try0;
             bool dataCollectionRequired;
             int ZeroConfigTrans;
 
             endpointClientStatus = null;
             dataCollectionRequired = true;
 
-            ClientTraceDepth = MELRADEXBaseSource.cMELRADEX.MELRADEXEnter(ModuleName + ".StatusConnectToServiceAsync");
+            ClientTraceDepth = SPIBaseSource.cSPI.SPIEnter(ModuleName + ".StatusConnectToServiceAsync");
             // Every return after this point must call ReleaseMutex and MELRADEXExit first, as the
             // early returns inside the loop do.
             m_LockStatusClient.WaitOne();
@@ -85,9 +85,9 @@ namespace TallaRen
                     // attempts.
                     if (DroppingConnections)
                     {
-                        if (MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.LogIsActive)
+                        if (SPIBaseSource.cSPI.cSPILog.LogIsActive)
                         {
-                            MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.InsertMsg("Ignoring request because DroppingConnection=True", true, true);
+                            SPIBaseSource.cSPI.cSPILog.InsertMsg("Ignoring request because DroppingConnection=True", true, true);
                         }
                         break;
                     }
@@ -103,11 +103,11 @@ namespace TallaRen
                             if (!m_Connector.UseDirectConnection)
                             {
                                 var serviceOperationContext = MELRADEXServiceBusLib.MELRADEXStatusBus.GetServiceOperationContext(m_Connector.ComputerNameUpper, m_ConnectorSet.SourceId);
-                                if (serviceOperationContext == null && MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.LogIsActive)
+                                if (serviceOperationContext == null && SPIBaseSource.cSPI.cSPILog.LogIsActive)
                                 {
-                                    MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.InsertMsg($"{ComputerName} is not connected to the status service.", true, true);
+                                    SPIBaseSource.cSPI.cSPILog.InsertMsg($"{ComputerName} is not connected to the status service.", true, true);
                                 }
-                                MELRADEXBaseSource.cMELRADEX.MELRADEXExit(ClientTraceDepth);
+                                SPIBaseSource.cSPI.SPIExit(ClientTraceDepth);
                                 m_LockStatusClient.ReleaseMutex();
                                 return Response;
                             }
@@ -120,7 +120,7 @@ namespace TallaRen
                                 if (StatusConnected())
                                 {
                                     // Already connected.
-                                    MELRADEXBaseSource.cMELRADEX.MELRADEXExit(ClientTraceDepth);
+                                    SPIBaseSource.cSPI.SPIExit(ClientTraceDepth);
                                     m_LockStatusClient.ReleaseMutex();
                                     return Response;
                                 };
@@ -136,7 +136,7 @@ namespace TallaRen
                                 // The max value marks "never heard from". Setting it one minute
                                 // ahead keeps the first ping check from treating the agent as
                                 // silent before it has had a chance to reply.
-                                if (m_Connector.StatusLastMsgTime == LandaRia.MELRADEXBase.DBDateSafeMax)
+                                if (m_Connector.StatusLastMsgTime == LandaRia.SPIBase.DBDateSafeMax)
                                     m_Connector.StatusLastMsgTime = DateTime.UtcNow.AddMinutes(Convert.ToDouble(1));
 
                             }
@@ -148,7 +148,7 @@ namespace TallaRen
 
                             if (!leaveLoop)
                             {
-                                MELRADEXComConfigLib.OutboundConnection outboundConn;
+                                SPIComConfigLib.OutboundConnection outboundConn;
                                 // Response.MELRADEXEx is still set from the previous pass here.
                                 // For a dest exchange, a failure in that pass leaves the binding
                                 // null, which ends the loop.
@@ -161,7 +161,7 @@ namespace TallaRen
                                 {
                                     // Look for an outbound connection and its binding.
                                     outboundConn = null;
-                                    endpointBinding = CreateEndPointAndBinding(m_ConnectorSet.clsMELRADEXComConfig.ServiceName_StatusService, ref endpointClientStatus, AgentConfigId, ref outboundConn);
+                                    endpointBinding = CreateEndPointAndBinding(m_ConnectorSet.clsSPIComConfig.ServiceName_StatusService, ref endpointClientStatus, AgentConfigId, ref outboundConn);
                                     Response.DestConnection = outboundConn;
                                 }
 
@@ -171,18 +171,18 @@ namespace TallaRen
                                 {
                                     if (Response.MELRADEXEx == null)
                                     {
-                                        Response.MELRADEXEx = new LandaRia.MELRADEXException(MELRADEXBaseSource.cMELRADEX, null, 0, "No outbound connection is available. ", LandaRia.MELRADEXBase.EventSeverity.MELRADEXErr, LandaRia.MELRADEXBase.EventCategory.SPICAT_ZONE);
+                                        Response.MELRADEXEx = new LandaRia.SPIException(SPIBaseSource.cSPI, null, 0, "No outbound connection is available. ", LandaRia.SPIBase.EventSeverity.SPIErr, LandaRia.SPIBase.EventCategory.SPICAT_ZONE);
                                     }
                                 }
                                 else
                                 {
                                     // This call will only set up proxy parameters, it should not use any network transport right away.
                                     var tryctx = new InstanceContext(MELRADEXCommunicatorSetWCF.s_CommunicatorSet.StatusCallback);
-                                    MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.InsertMsg("Creating Status client for: " + endpointClientStatus.Uri.ToString(), true, true);
+                                    SPIBaseSource.cSPI.cSPILog.InsertMsg("Creating Status client for: " + endpointClientStatus.Uri.ToString(), true, true);
                                     // Building the proxy does not open the channel. The first
                                     // network traffic comes from StatusGetServiceStatusAsync
                                     // below.
-                                    try0 = new MELRADEXStatusProxy.MELRADEXStatusClient(tryctx, endpointBinding, endpointClientStatus);
+                                    try0 = new SPIStatusProxy.MELRADEXStatusClient(tryctx, endpointBinding, endpointClientStatus);
 
 
                                     // Only the real proxy replaces m_StatusClient. The old one is
@@ -213,16 +213,16 @@ namespace TallaRen
                                         {
                                             withBlock.ClientCredentials.Windows.AllowedImpersonationLevel = System.Security.Principal.TokenImpersonationLevel.Impersonation;
                                         }
-                                        else if (encryptionType == MELRADEXStdEnumLib.MFTEnums.EncryptionTypes.AES256_Cert_Windows_SaltedCredentialsBasic)
+                                        else if (encryptionType == SPIStdEnumLib.MFTEnums.EncryptionTypes.AES256_Cert_Windows_SaltedCredentialsBasic)
                                         {
                                             // only file jrnl status server is windows https
                                             withBlock.ClientCredentials.Windows.AllowedImpersonationLevel = System.Security.Principal.TokenImpersonationLevel.Anonymous; // this is just for WCF TCP over cert dual
                                         }
-                                        else if (encryptionType == MELRADEXStdEnumLib.MFTEnums.EncryptionTypes.AES256_Cert_Windows_SaltedWindows)
+                                        else if (encryptionType == SPIStdEnumLib.MFTEnums.EncryptionTypes.AES256_Cert_Windows_SaltedWindows)
                                         {
                                             withBlock.ClientCredentials.Windows.AllowedImpersonationLevel = System.Security.Principal.TokenImpersonationLevel.Impersonation;
                                         }
-                                        else if (encryptionType == MELRADEXStdEnumLib.MFTEnums.EncryptionTypes.None)
+                                        else if (encryptionType == SPIStdEnumLib.MFTEnums.EncryptionTypes.None)
                                         {
                                             withBlock.ClientCredentials.Windows.AllowedImpersonationLevel = System.Security.Principal.TokenImpersonationLevel.Anonymous;
                                         }
@@ -239,7 +239,7 @@ namespace TallaRen
                                     var response = await StatusGetServiceStatusAsync(true, RetryTimeouts, JalmeDor.StatusServiceStatus.Status_Flags.None, try0);
                                     if ((response.Flags & JalmeDor.StatusServiceStatus.Status_Flags.VersionMismatch) != 0)
                                     {
-                                        Response.MELRADEXEx = new LandaRia.MELRADEXException(MELRADEXBaseSource.cMELRADEX, null, 0, $"The communications service on '{m_Connector.DisplayTraceName}' is at version level {response.ServiceVersionString} and does not support this client program version of {MELRADEXBaseSource.MELRADEX_AssemblyFileVersion()}. ", LandaRia.MELRADEXBase.EventSeverity.MELRADEXErr, LandaRia.MELRADEXBase.EventCategory.SPICAT_RUNTIME);
+                                        Response.MELRADEXEx = new LandaRia.SPIException(SPIBaseSource.cSPI, null, 0, $"The communications service on '{m_Connector.DisplayTraceName}' is at version level {response.ServiceVersionString} and does not support this client program version of {SPIBaseSource.SPI_AssemblyFileVersion()}. ", LandaRia.SPIBase.EventSeverity.SPIErr, LandaRia.SPIBase.EventCategory.SPICAT_RUNTIME);
                                         // On a version failure, pings are held back until
                                         // BlockPingsTime, so an incompatible service is not polled
                                         // again right away.
@@ -251,17 +251,17 @@ namespace TallaRen
                                         // A value of 0 or less skips the minimum-version check. A
                                         // version string that cannot be used therefore does not
                                         // reject the service.
-                                        var intVersion = MELRADEXBaseSource.cMELRADEX.BytesToInt(MELRADEXBaseSource.cMELRADEX.ParseVersionString(response.ServiceVersionString));
+                                        var intVersion = SPIBaseSource.cSPI.BytesToInt(SPIBaseSource.cSPI.ParseVersionString(response.ServiceVersionString));
                                         if (intVersion > 0 && intVersion < m_ConnectorSet.MinSuppoortedAgentVersion)
                                         {
-                                            Response.MELRADEXEx = new LandaRia.MELRADEXException(MELRADEXBaseSource.cMELRADEX, null, 0, $"The communications service on '{m_Connector.DisplayTraceName}' is at version level {response.ServiceVersionString}. {m_ConnectorSet.MinSuppoortedAgentVersionString} is the minimum version supported by this client program, version={MELRADEXBaseSource.MELRADEX_AssemblyFileVersion()}. ", LandaRia.MELRADEXBase.EventSeverity.MELRADEXErr, LandaRia.MELRADEXBase.EventCategory.SPICAT_RUNTIME);
+                                            Response.MELRADEXEx = new LandaRia.SPIException(SPIBaseSource.cSPI, null, 0, $"The communications service on '{m_Connector.DisplayTraceName}' is at version level {response.ServiceVersionString}. {m_ConnectorSet.MinSuppoortedAgentVersionString} is the minimum version supported by this client program, version={SPIBaseSource.SPI_AssemblyFileVersion()}. ", LandaRia.SPIBase.EventSeverity.SPIErr, LandaRia.SPIBase.EventCategory.SPICAT_RUNTIME);
                                             m_Connector.StatusLastMsgTime = m_ConnectorSet.BlockPingsTime;
                                             try0.Close();
                                         }
                                         else
                                         {
                                             Response.MELRADEXEx = null;
-                                            MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.InsertMsg("StatusConnectToService successfully connected, so far. ", true, true);
+                                            SPIBaseSource.cSPI.cSPILog.InsertMsg("StatusConnectToService successfully connected, so far. ", true, true);
 
                                             // Example: ResolvedTimeoutSeconds = 30 gives each
                                             // later operation on this proxy a 30 second limit.
@@ -326,7 +326,7 @@ namespace TallaRen
                         AsyncReqItem = null;
                         // Can also rule that the attempt should be retried, which restarts the
                         // loop. The final 3 is passed on with the service name.
-                        StatusTransmissionShouldBeRetried = ShouldTransmissionBeRetried(ref ex, ref AsyncReqItem, ref ZeroConfigTrans, m_ConnectorSet.clsMELRADEXComConfig.ServiceName_StatusService, false, 3);
+                        StatusTransmissionShouldBeRetried = ShouldTransmissionBeRetried(ref ex, ref AsyncReqItem, ref ZeroConfigTrans, m_ConnectorSet.clsSPIComConfig.ServiceName_StatusService, false, 3);
                         Response.MELRADEXEx = ex;
                     }
 
@@ -395,10 +395,10 @@ namespace TallaRen
             };
 
             // The communicator state is logged only when it was not connected before this call.
-            if (!ConnectedBefore == true && MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.LogIsActive)
-                MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.InsertMsg(this.ToString(), true, true);
+            if (!ConnectedBefore == true && SPIBaseSource.cSPI.cSPILog.LogIsActive)
+                SPIBaseSource.cSPI.cSPILog.InsertMsg(this.ToString(), true, true);
 
-            MELRADEXBaseSource.cMELRADEX.MELRADEXExit(ClientTraceDepth);
+            SPIBaseSource.cSPI.SPIExit(ClientTraceDepth);
 
             m_LockStatusClient.ReleaseMutex();
 
@@ -414,7 +414,7 @@ namespace TallaRen
     /// Implement methods here that the service needs to call back on.
     /// </summary>
     [CallbackBehavior(UseSynchronizationContext = false, IncludeExceptionDetailInFaults = true, ConcurrencyMode = ConcurrencyMode.Reentrant)]
-    internal class MELRADEXFileJrnlCallback : MELRADEXFileJrnlProxy.ISPIFileJrnlCallback
+    internal class MELRADEXFileJrnlCallback : SPIFileJrnlProxy.ISPIFileJrnlCallback
     {
         /// <summary>
         /// Events raised on callbacks from the journal service. Handlers run through RunAsTask, not
@@ -444,7 +444,7 @@ namespace TallaRen
             bool SendMoreEvents = false;
             if (MonitorEvents != null)
             {
-                MELRADEXBaseSource.cMELRADEX.RunAsTask(() =>
+                SPIBaseSource.cSPI.RunAsTask(() =>
                 {
                     // SendMoreEvents is captured by the lambda, and the handler writes it through
                     // ref.
@@ -459,7 +459,7 @@ namespace TallaRen
         {
             if (QueryJournal != null)
             {
-                MELRADEXBaseSource.cMELRADEX.RunAsTask(() =>
+                SPIBaseSource.cSPI.RunAsTask(() =>
                 {
                     QueryJournal(ResponseQuery);    // Dispatch event has synchronous execution fix.
                     return true;
@@ -473,7 +473,7 @@ namespace TallaRen
             // and the callback is then dropped.
             if (Response != null)
             {
-                MELRADEXBaseSource.cMELRADEX.RunAsTask(() =>
+                SPIBaseSource.cSPI.RunAsTask(() =>
                 {
                     Response(ResponseReq);        // Dispatch event has synchronous execution fix.
                     return true;
@@ -528,7 +528,7 @@ namespace TallaRen
             // the service.
             if (LockListFromService != null)
             {
-                MELRADEXBaseSource.cMELRADEX.RunAsTask(() =>
+                SPIBaseSource.cSPI.RunAsTask(() =>
                  {
                      LockListFromService(LockList);    // Dispatch event has synchronous execution fix.
                      return true;
@@ -561,7 +561,7 @@ namespace TallaRen
         {
             // The reply is always null. It only confirms receipt and carries no result from the
             // handler.
-            MELRADEXBaseSource.cMELRADEX.RunAsTask(() =>
+            SPIBaseSource.cSPI.RunAsTask(() =>
             {
                 CallbackLockList(LockList);
                 return true;
@@ -571,7 +571,7 @@ namespace TallaRen
         }
         public string CallbackQueryJournalWithReply(JalmeDor.ResponseQueryJournal ResponseQuery)
         {
-            MELRADEXBaseSource.cMELRADEX.RunAsTask(() =>
+            SPIBaseSource.cSPI.RunAsTask(() =>
             {
                 CallbackQueryJournal(ResponseQuery);
                 return true;
@@ -580,7 +580,7 @@ namespace TallaRen
         }
         public string CallbackResponseWithReply(JalmeDor.ResponseToRequest ResponseReq)
         {
-            MELRADEXBaseSource.cMELRADEX.RunAsTask(() =>
+            SPIBaseSource.cSPI.RunAsTask(() =>
             {
                 CallbackResponse(ResponseReq);
                 return true;
@@ -609,7 +609,7 @@ namespace TallaRen
         {
             // The service gets back the error data that ProcessCallbackQueueRequest returns. Null
             // means the request was queued.
-            return MELRADEXBaseSource.cMELRADEX.RunAsTask(() =>
+            return SPIBaseSource.cSPI.RunAsTask(() =>
             {
                 return ProcessCallbackQueueRequest(Request);
             });
@@ -625,12 +625,12 @@ namespace TallaRen
             {
                 // Only the journal programs realign LogTaskId. Other programs keep their own log
                 // numbering.
-                if (MELRADEXBaseSource.cMELRADEX.MELRADEXProgramId == LandaRia.MELRADEXBase.MELRADEXProgramIds.MELRADEXJrnl || MELRADEXBaseSource.cMELRADEX.MELRADEXProgramId == LandaRia.MELRADEXBase.MELRADEXProgramIds.MELRADEXJrnlPrvt)
+                if (SPIBaseSource.cSPI.SPIProgramId == LandaRia.SPIBase.SPIProgramIds.MELRADEXJrnl || SPIBaseSource.cSPI.SPIProgramId == LandaRia.SPIBase.SPIProgramIds.MELRADEXJrnlPrvt)
                 {
 
                     // Set program track log line counter to jrnl track id so that bus to client log tracking lines up properly.
                     // This allows correct logging across laptop sleep disconnect/connections.
-                    MELRADEXBaseSource.cMELRADEX.LogTaskId = Request.JobDisplayId;
+                    SPIBaseSource.cSPI.LogTaskId = Request.JobDisplayId;
                 }
 
                 // With no parent set or no handler, the request is logged and an error is
@@ -639,16 +639,16 @@ namespace TallaRen
                     RetrySend = ParentServiceSet.JrnlQueueRequest(Request);
                 else
                 {
-                    MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.InsertMsg(Request.ToString(), true, true);
-                    RetrySend = new JalmeDor.MELRADEXExceptionData(new LandaRia.MELRADEXException(MELRADEXBaseSource.cMELRADEX, null, 0, $"Could not queue to service.", LandaRia.MELRADEXBase.EventSeverity.MELRADEXErr, LandaRia.MELRADEXBase.EventCategory.SPICAT_JRNL_BUS));
+                    SPIBaseSource.cSPI.cSPILog.InsertMsg(Request.ToString(), true, true);
+                    RetrySend = new JalmeDor.MELRADEXExceptionData(new LandaRia.SPIException(SPIBaseSource.cSPI, null, 0, $"Could not queue to service.", LandaRia.SPIBase.EventSeverity.SPIErr, LandaRia.SPIBase.EventCategory.SPICAT_JRNL_BUS));
                 }
             }
             catch (Exception ex)
             {
                 // Exceptions are turned into error data and never reach WCF, so the callback
                 // channel is not faulted by a handler failure.
-                MELRADEXBaseSource.MELRADEX_AssertErrAttach(ex, "", "");
-                RetrySend = new JalmeDor.MELRADEXExceptionData(new LandaRia.MELRADEXException(MELRADEXBaseSource.cMELRADEX, ex, 0, "Exception caught.", LandaRia.MELRADEXBase.EventSeverity.MELRADEXErrAttach, LandaRia.MELRADEXBase.EventCategory.SPICAT_JRNL_BUS));
+                SPIBaseSource.SPI_AssertErrAttach(ex, "", "");
+                RetrySend = new JalmeDor.MELRADEXExceptionData(new LandaRia.SPIException(SPIBaseSource.cSPI, ex, 0, "Exception caught.", LandaRia.SPIBase.EventSeverity.MELRADEXErrAttach, LandaRia.SPIBase.EventCategory.SPICAT_JRNL_BUS));
             }
             return RetrySend;
         }
@@ -683,7 +683,7 @@ namespace TallaRen
 
         public string CallbackExchangeLockListsWithReply(JalmeDor.LockList LockList)
         {
-            return MELRADEXBaseSource.cMELRADEX.RunAsTask(() =>
+            return SPIBaseSource.cSPI.RunAsTask(() =>
             {
                 MELRADEXServiceBusLib.MELRADEXJrnlBus.ExchangeLockLists(LockList);
                 // An empty string is the reply for a completed exchange.
@@ -705,7 +705,7 @@ namespace TallaRen
         {
             // Same rules as CallbackQueueRequest: null means the request was accepted, and error
             // data asks the service to resend.
-            return MELRADEXBaseSource.cMELRADEX.RunAsTask(() =>
+            return SPIBaseSource.cSPI.RunAsTask(() =>
             {
                 return ProcessCallbackExecuteRequest(Request);
             });
@@ -719,12 +719,12 @@ namespace TallaRen
 
             try
             {
-                if (MELRADEXBaseSource.cMELRADEX.MELRADEXProgramId == LandaRia.MELRADEXBase.MELRADEXProgramIds.MELRADEXJrnl || MELRADEXBaseSource.cMELRADEX.MELRADEXProgramId == LandaRia.MELRADEXBase.MELRADEXProgramIds.MELRADEXJrnlPrvt)
+                if (SPIBaseSource.cSPI.SPIProgramId == LandaRia.SPIBase.SPIProgramIds.MELRADEXJrnl || SPIBaseSource.cSPI.SPIProgramId == LandaRia.SPIBase.SPIProgramIds.MELRADEXJrnlPrvt)
                 {
 
                     // Set program track log line counter to jrnl track id so that bus to client log tracking lines up properly.
                     // This allows correct logging across laptop sleep disconnect/connections.
-                    MELRADEXBaseSource.cMELRADEX.LogTaskId = Request.JobDisplayId;
+                    SPIBaseSource.cSPI.LogTaskId = Request.JobDisplayId;
                 }
 
                 // Mirrors ProcessCallbackQueueRequest, but uses JrnlExecuteRequest. The error text
@@ -733,14 +733,14 @@ namespace TallaRen
                     RetrySend = ParentServiceSet.JrnlExecuteRequest(Request);
                 else
                 {
-                    MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.InsertMsg(Request.ToString(), true, true);
-                    RetrySend = new JalmeDor.MELRADEXExceptionData(new LandaRia.MELRADEXException(MELRADEXBaseSource.cMELRADEX, null, 0, $"Could not queue to service.", LandaRia.MELRADEXBase.EventSeverity.MELRADEXErr, LandaRia.MELRADEXBase.EventCategory.SPICAT_JRNL_BUS));
+                    SPIBaseSource.cSPI.cSPILog.InsertMsg(Request.ToString(), true, true);
+                    RetrySend = new JalmeDor.MELRADEXExceptionData(new LandaRia.SPIException(SPIBaseSource.cSPI, null, 0, $"Could not queue to service.", LandaRia.SPIBase.EventSeverity.SPIErr, LandaRia.SPIBase.EventCategory.SPICAT_JRNL_BUS));
                 }
             }
             catch (Exception ex)
             {
-                MELRADEXBaseSource.MELRADEX_AssertErrAttach(ex, "", "");
-                RetrySend = new JalmeDor.MELRADEXExceptionData(new LandaRia.MELRADEXException(MELRADEXBaseSource.cMELRADEX, ex, 0, "Exception caught.", LandaRia.MELRADEXBase.EventSeverity.MELRADEXErrAttach, LandaRia.MELRADEXBase.EventCategory.SPICAT_JRNL_BUS));
+                SPIBaseSource.SPI_AssertErrAttach(ex, "", "");
+                RetrySend = new JalmeDor.MELRADEXExceptionData(new LandaRia.SPIException(SPIBaseSource.cSPI, ex, 0, "Exception caught.", LandaRia.SPIBase.EventSeverity.MELRADEXErrAttach, LandaRia.SPIBase.EventCategory.SPICAT_JRNL_BUS));
             }
             return RetrySend;
         }
@@ -757,7 +757,7 @@ namespace TallaRen
 
         public JalmeDor.JrnlServiceStatus CallbackGetServiceStatus(Guid JobId, int ProgramType, string RequestorMachine, string ClientVersionString, int ClientFlags)
         {
-            return MELRADEXBaseSource.cMELRADEX.RunAsTask(() =>
+            return SPIBaseSource.cSPI.RunAsTask(() =>
             {
                 // Answers the service's status query from the local journal bus, with every
                 // argument passed through unchanged.

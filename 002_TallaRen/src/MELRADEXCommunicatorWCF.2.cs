@@ -15,21 +15,21 @@ using System.ComponentModel;
 using System.Runtime.CompilerServices;
 using System.ProcessExtension;
 
-using MELRADEXStdBaseWLib; 
+using SPIStdBaseWLib; 
 using LandaRia;
-using MELRADEXStdEnumLib;
-using MELRADEXCryptoLib;
+using SPIStdEnumLib;
+using SPICryptoLib;
 using JalviLia;
 using VelvaTec;
 
-using MELRADEXComConfigLib;
+using SPIComConfigLib;
 using JalmeDor;
 using MELRADEXServiceBusLib;
 using BraleLix;
 
 namespace TallaRen
 {
-	public partial class MELRADEXCommunicatorWCF : ISPICommunicator, IDisposable
+	public partial class SPICommunicatorWCF : ISPICommunicator, IDisposable
 	{
 		/// <summary>
 		/// Decides whether a failed transmission should be sent again. It takes the exception from
@@ -37,18 +37,18 @@ namespace TallaRen
 		/// being dropped, the link is not direct, the error is not a communications error, or the
 		/// program is terminating.
 		/// </summary>
-		internal bool ShouldTransmissionBeRetried(ref LandaRia.MELRADEXException MELRADEXEx, ref AsyncRequestItem AsyncReq, ref int RetryCount, string ServiceName, bool ViaCallback = false, int RetryLimit = 3)
+		internal bool ShouldTransmissionBeRetried(ref LandaRia.SPIException MELRADEXEx, ref AsyncRequestItem AsyncReq, ref int RetryCount, string ServiceName, bool ViaCallback = false, int RetryLimit = 3)
 		{
 			if (AsyncReq != null)
 			{
 				if (AsyncReq.Ex != null && MELRADEXEx == null)
 				{
 					MELRADEXEx = AsyncReq.Ex;
-					if (MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.LogIsActive) MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.InsertMsg(string.Format("AsyncReq Exception Returned: " + MELRADEXEx.ToString()), true, true);
+					if (SPIBaseSource.cSPI.cSPILog.LogIsActive) SPIBaseSource.cSPI.cSPILog.InsertMsg(string.Format("AsyncReq Exception Returned: " + MELRADEXEx.ToString()), true, true);
 				}
 				// The async request is released here for every service but FileIO, before any
 				// retry decision, so callers must not use AsyncReq after this returns.
-				if (ServiceName != m_ConnectorSet.clsMELRADEXComConfig.ServiceName_FileIOService)
+				if (ServiceName != m_ConnectorSet.clsSPIComConfig.ServiceName_FileIOService)
 				{
 					MELRADEXCommunicatorSetWCF.s_CommunicatorSet.FileIORequestAborted(AsyncReq.Key);
 					AsyncReq.Dispose();
@@ -66,14 +66,14 @@ namespace TallaRen
 				return false;
 			if (this.IsCommunicationsException(MELRADEXEx) == false)
 				return false;
-			if (MELRADEXBaseSource.cMELRADEX.MELRADEX_TerminateProgram)
+			if (SPIBaseSource.cSPI.SPI_TerminateProgram)
 				return false;
 
 			bool Retry = false;
 
 			// CommCommError and categories 145 and 147 never reach the retry rules, so Retry stays
 			// false and the connection is dropped below unless this is the FileIO service.
-			if (MELRADEXEx.EventCategory != MELRADEXBase.EventCategory.CommCommError
+			if (MELRADEXEx.EventCategory != SPIBase.EventCategory.CommCommError
 			&& (int)MELRADEXEx.EventCategory != 145
 			&& (int)MELRADEXEx.EventCategory != 147
 				)
@@ -97,7 +97,7 @@ namespace TallaRen
 				// 3, passes 1 to 3 may retry and the fourth failure stops here.
 				if (RetryCount >= RetryLimit)
 				{
-					if (MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.LogIsActive) MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.InsertMsg(string.Format("No retry will be attempted because RetryCount={0:n0} ", RetryCount), true, true);
+					if (SPIBaseSource.cSPI.cSPILog.LogIsActive) SPIBaseSource.cSPI.cSPILog.InsertMsg(string.Format("No retry will be attempted because RetryCount={0:n0} ", RetryCount), true, true);
 					Retry = false;
 				}
 				else
@@ -105,45 +105,45 @@ namespace TallaRen
 					RetryCount++;
 
 					string m = MELRADEXEx.Message;
-					if (MELRADEXEx.EventCategory == (MELRADEXBase.EventCategory)127 || MELRADEXEx.EventCategory == MELRADEXBase.EventCategory.CommSocketTimedout)//Invalid message probably due to disconnect - try again
+					if (MELRADEXEx.EventCategory == (SPIBase.EventCategory)127 || MELRADEXEx.EventCategory == SPIBase.EventCategory.CommSocketTimedout)//Invalid message probably due to disconnect - try again
 					{
 						// Timeouts and category 127 get one retry only; on the second failure the
 						// category becomes CommCommError so the caller treats it as a hard
 						// connection error.
 						if (RetryCount <= 1)
 						{
-							if (MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.LogIsActive) MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.InsertMsg(string.Format("Retrying {0}. RetryCount={1:n0}", MELRADEXEx.EventCategory, RetryCount), true, true);
+							if (SPIBaseSource.cSPI.cSPILog.LogIsActive) SPIBaseSource.cSPI.cSPILog.InsertMsg(string.Format("Retrying {0}. RetryCount={1:n0}", MELRADEXEx.EventCategory, RetryCount), true, true);
 							Retry = true;
 						}
 						else
-							MELRADEXEx.EventCategory = MELRADEXBase.EventCategory.CommCommError;//=122
+							MELRADEXEx.EventCategory = SPIBase.EventCategory.CommCommError;//=122
 					}
 					else if (m.Contains("Sockets.SocketException") && m.Contains("forcibly closed"))
 					{	//System.Net.Sockets.SocketException forcibly closed by remote host
-						if (MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.LogIsActive) MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.InsertMsg(string.Format("Retrying Sockets.SocketException for forcibly closed. RetryCount={0:n0}", RetryCount), true, true);
+						if (SPIBaseSource.cSPI.cSPILog.LogIsActive) SPIBaseSource.cSPI.cSPILog.InsertMsg(string.Format("Retrying Sockets.SocketException for forcibly closed. RetryCount={0:n0}", RetryCount), true, true);
 						Retry = true;
 					}
 					else if (m.Contains("CommunicationObjectFaultedException"))
 					{
-						if (MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.LogIsActive) MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.InsertMsg(string.Format("Retrying CommunicationObjectFaultedException. RetryCount={0:n0}", RetryCount), true, true);
+						if (SPIBaseSource.cSPI.cSPILog.LogIsActive) SPIBaseSource.cSPI.cSPILog.InsertMsg(string.Format("Retrying CommunicationObjectFaultedException. RetryCount={0:n0}", RetryCount), true, true);
 						// The message says retry, but a faulted channel is not resent here; the
 						// connection is dropped below instead.
 						Retry = false;
 					}
 					else if (m.Contains("ServiceModel.CommunicationException"))
 					{
-						if (MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.LogIsActive) MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.InsertMsg(string.Format("Retrying ServiceModel.CommunicationException. RetryCount={0:n0}", RetryCount), true, true);
+						if (SPIBaseSource.cSPI.cSPILog.LogIsActive) SPIBaseSource.cSPI.cSPILog.InsertMsg(string.Format("Retrying ServiceModel.CommunicationException. RetryCount={0:n0}", RetryCount), true, true);
 						Retry = true;
 					}
 					else if (m.Contains("ServiceModel.CommunicationObjectAbortedException"))
 					{
-						if (MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.LogIsActive) MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.InsertMsg(string.Format("Retrying ServiceModel.CommunicationObjectAbortedException. RetryCount={0:n0}", RetryCount), true, true);
+						if (SPIBaseSource.cSPI.cSPILog.LogIsActive) SPIBaseSource.cSPI.cSPILog.InsertMsg(string.Format("Retrying ServiceModel.CommunicationObjectAbortedException. RetryCount={0:n0}", RetryCount), true, true);
 						// An aborted channel is resent only on the callback path.
 						Retry = ViaCallback;
 					}
 					else if (m.Contains("SessionKeyExpiredException"))
 					{
-						if (MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.LogIsActive) MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.InsertMsg(string.Format("Retrying SessionKeyExpiredException. RetryCount={0:n0}", RetryCount), true, true);
+						if (SPIBaseSource.cSPI.cSPILog.LogIsActive) SPIBaseSource.cSPI.cSPILog.InsertMsg(string.Format("Retrying SessionKeyExpiredException. RetryCount={0:n0}", RetryCount), true, true);
 						// Undoing the increment above keeps a key renewal from using up a retry,
 						// so a run of expired keys can repeat the loop without reaching
 						// RetryLimit.
@@ -152,7 +152,7 @@ namespace TallaRen
 					}
 					else if (m.Contains("SecuritySessionKeyIsStale"))
 					{
-						if (MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.LogIsActive) MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.InsertMsg(string.Format("Retrying SecuritySessionKeyIsStale. RetryCount={0:n0}", RetryCount), true, true);
+						if (SPIBaseSource.cSPI.cSPILog.LogIsActive) SPIBaseSource.cSPI.cSPILog.InsertMsg(string.Format("Retrying SecuritySessionKeyIsStale. RetryCount={0:n0}", RetryCount), true, true);
 						RetryCount--; //This exception doesn't count on retry limit                     
 						Retry = true;
 					}
@@ -170,7 +170,7 @@ namespace TallaRen
 			{
 				// Only the FileIO service keeps its connection after a final failure; every other
 				// service drops this one connection.
-				if (ServiceName != m_ConnectorSet.clsMELRADEXComConfig.ServiceName_FileIOService)
+				if (ServiceName != m_ConnectorSet.clsSPIComConfig.ServiceName_FileIOService)
 					DropSingleConnection(MELRADEXEx, ServiceName);
 				return false;
 			}
@@ -182,9 +182,9 @@ namespace TallaRen
 		/// </summary>
 		internal void ResetConnectionList()
 		{
-			foreach (MELRADEXComConfigLib.OutboundConnection oc in this.ComputerConfig.AvailableConnectionConfigs)
+			foreach (SPIComConfigLib.OutboundConnection oc in this.ComputerConfig.AvailableConnectionConfigs)
 			{
-				oc.LastDestFailureTime = LandaRia.MELRADEXBase.DBDateZero;
+				oc.LastDestFailureTime = LandaRia.SPIBase.DBDateZero;
 			}
 		}
 
@@ -200,10 +200,10 @@ namespace TallaRen
 			int RoutineIdx = 0;
 			JrnlConnected();
 
-			LandaRia.MELRADEXException ExConnect = null;
+			LandaRia.SPIException ExConnect = null;
 			bool ClientLocked = false;
 			bool Repeat = false; int RetryCount = 0;
-			string SaveLogTaskId = MELRADEXBaseSource.cMELRADEX.LogTaskId;
+			string SaveLogTaskId = SPIBaseSource.cSPI.LogTaskId;
 
 			do
 			{
@@ -216,12 +216,12 @@ namespace TallaRen
 
 				try
 				{
-					RoutineIdx = MELRADEXBaseSource.cMELRADEX.MELRADEXEnter(ModuleName + ".JrnlQueueQueryJournalAsync");
+					RoutineIdx = SPIBaseSource.cSPI.SPIEnter(ModuleName + ".JrnlQueueQueryJournalAsync");
 					this.m_LockJrnlClient.WaitOne();
 					ClientLocked = true;
 					Interlocked.Increment(ref m_ActiveRequestCount);
 
-					if (MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.LogIsActive) MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.InsertMsg(MonitorRequest.ToString(), true, true);
+					if (SPIBaseSource.cSPI.cSPILog.LogIsActive) SPIBaseSource.cSPI.cSPILog.InsertMsg(MonitorRequest.ToString(), true, true);
 					if (m_Connector.IsHubService)
 					{
 						// The client mutex is released before the hub call so a slow bus request
@@ -230,17 +230,17 @@ namespace TallaRen
 						ClientLocked = false;
 						MELRADEXExceptionData ExResponse = null;
 						ExResponse = MELRADEXServiceBusLib.MELRADEXJrnlBus.QueueRequest(MonitorRequest);
-						MELRADEXBaseSource.cMELRADEX.LogTaskId = SaveLogTaskId;
+						SPIBaseSource.cSPI.LogTaskId = SaveLogTaskId;
 						if (ExResponse != null)
 						{
-							ExConnect = ExResponse.CreateMELRADEXException(MELRADEXBaseSource.cMELRADEX);
+							ExConnect = ExResponse.CreateMELRADEXException(SPIBaseSource.cSPI);
 						}
 					}
 					else if (m_Connector.UseDirectConnection == false)
 					{
 						OperationContext Context = MELRADEXServiceBusLib.MELRADEXJrnlBus.GetJournalOperationContext(m_Connector.ComputerNameUpper);
 						if (Context == null)
-							throw new LandaRia.MELRADEXException(MELRADEXBaseSource.cMELRADEX, null, 0, string.Format("No Journal callback connection is available to {0}. ", ComputerName), MELRADEXBase.EventSeverity.Err, MELRADEXBase.EventCategory.CommCommError);
+							throw new LandaRia.SPIException(SPIBaseSource.cSPI, null, 0, string.Format("No Journal callback connection is available to {0}. ", ComputerName), SPIBase.EventSeverity.Err, SPIBase.EventCategory.CommCommError);
 
 						ISPIFileJrnlCallback Callback = Context.GetCallbackChannel<ISPIFileJrnlCallback>();
 						using (new OperationContextScope(Context))
@@ -249,7 +249,7 @@ namespace TallaRen
 							MELRADEXMsgHeader<System.Guid>.SetCurrent("RequestId", MonitorRequest.RequestId);
 							MELRADEXMsgHeader<string>.SetCurrent("Action", "QueueRequest");
 							MELRADEXMsgHeader<string>.SetCurrent("DestMachine", m_Connector.ComputerNameUpper);
-							MELRADEXMsgHeader<string>.SetCurrent("SourceMachine", MELRADEXStdBaseWLib.MachineName.LocalMachine.ComputerNameUpper);
+							MELRADEXMsgHeader<string>.SetCurrent("SourceMachine", SPIStdBaseWLib.MachineName.LocalMachine.ComputerNameUpper);
 							MELRADEXMsgHeader<System.Guid>.SetCurrent("SourceId", this.m_ConnectorSet.SourceId);
 
 							Context.Channel.OperationTimeout = TimeSpan.FromSeconds(m_Connector.ResolvedTimeoutSeconds);
@@ -257,7 +257,7 @@ namespace TallaRen
 							m_Connector.JrnlLastMsgTime = DateTime.UtcNow;
 							if (ExResponse != null)
 							{
-								ExConnect = ExResponse.CreateMELRADEXException(MELRADEXBaseSource.cMELRADEX);
+								ExConnect = ExResponse.CreateMELRADEXException(SPIBaseSource.cSPI);
 							}
 						}
 					}
@@ -266,7 +266,7 @@ namespace TallaRen
 						MELRADEXExceptionData ExResponse = null;
 						// The client reference is taken while the mutex is held and used after
 						// release, so a client swapped out meanwhile does not affect this send.
-						MELRADEXFileJrnlProxy.MELRADEXFileJrnlClient LocalClient = this.m_JrnlClient;
+						SPIFileJrnlProxy.SPIFileJrnlClient LocalClient = this.m_JrnlClient;
 						m_LockJrnlClient.ReleaseMutex();
 						ClientLocked = false;
 						using (new OperationContextScope(LocalClient.InnerChannel))
@@ -275,7 +275,7 @@ namespace TallaRen
 							MELRADEXMsgHeader<System.Guid>.SetCurrent("RequestId", MonitorRequest.RequestId);
 							MELRADEXMsgHeader<string>.SetCurrent("Action", "QueueRequest");
 							MELRADEXMsgHeader<string>.SetCurrent("DestMachine", m_Connector.ComputerNameUpper);
-							MELRADEXMsgHeader<string>.SetCurrent("SourceMachine", MELRADEXStdBaseWLib.MachineName.LocalMachine.ComputerNameUpper);
+							MELRADEXMsgHeader<string>.SetCurrent("SourceMachine", SPIStdBaseWLib.MachineName.LocalMachine.ComputerNameUpper);
 							MELRADEXMsgHeader<System.Guid>.SetCurrent("SourceId", this.m_ConnectorSet.SourceId);
 
 							ExResponse = LocalClient.QueueRequest(MonitorRequest);
@@ -283,7 +283,7 @@ namespace TallaRen
 						}
 						if (ExResponse != null)
 						{
-							ExConnect = ExResponse.CreateMELRADEXException(MELRADEXBaseSource.cMELRADEX);
+							ExConnect = ExResponse.CreateMELRADEXException(SPIBaseSource.cSPI);
 						}
 						else if (JrnlConnected()) m_Connector.JrnlLastMsgTime = DateTime.UtcNow;
 					}
@@ -293,7 +293,7 @@ namespace TallaRen
 				{
 					// LogTaskId is restored first because the failed call may have changed it
 					// before the exception is recorded.
-					MELRADEXBaseSource.cMELRADEX.LogTaskId = SaveLogTaskId;
+					SPIBaseSource.cSPI.LogTaskId = SaveLogTaskId;
 					ExConnect = SaveCommunicationsException(e);
 				}
 				finally
@@ -302,11 +302,11 @@ namespace TallaRen
 						AsyncRequestItem AsyncReq = null;
 						// The retry decision is made in finally so every outcome, caught or not,
 						// is checked; ExConnect is cleared here when a retry is chosen.
-						Repeat = ShouldTransmissionBeRetried(ref ExConnect, ref AsyncReq, ref RetryCount, m_ConnectorSet.clsMELRADEXComConfig.ServiceName_JrnlService);
+						Repeat = ShouldTransmissionBeRetried(ref ExConnect, ref AsyncReq, ref RetryCount, m_ConnectorSet.clsSPIComConfig.ServiceName_JrnlService);
 					}
 
 					Interlocked.Decrement(ref m_ActiveRequestCount);
-					MELRADEXBaseSource.cMELRADEX.MELRADEXExit(RoutineIdx);
+					SPIBaseSource.cSPI.SPIExit(RoutineIdx);
 					// The mutex is still held only when an exception came before one of the
 					// branches released it.
 					if (ClientLocked)
@@ -328,13 +328,13 @@ namespace TallaRen
 		/// </summary>
 		internal void ProcessRequestCompletionEvent(Object sender, System.ComponentModel.AsyncCompletedEventArgs e, string SourceDesc, MELRADEXExceptionData Ex = null)
 		{
-			string SaveLogTaskId = MELRADEXBaseSource.cMELRADEX.LogTaskId;
+			string SaveLogTaskId = SPIBaseSource.cSPI.LogTaskId;
 
 			m_ConnectorSet.TraceToAgent(false);
 			try
 			{
 				Interlocked.Increment(ref m_ActiveRequestCount);
-				MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.InsertMsg(string.Format("ProcessRequestCompletionEvent SourceDesc={0} e.Canceled={1}", SourceDesc, e.Cancelled), true, true);
+				SPIBaseSource.cSPI.cSPILog.InsertMsg(string.Format("ProcessRequestCompletionEvent SourceDesc={0} e.Canceled={1}", SourceDesc, e.Cancelled), true, true);
 
 				if (e.UserState != null && e.UserState.GetType() == typeof(AsyncRequestItem))
 				{
@@ -349,7 +349,7 @@ namespace TallaRen
 							// category CommCanceled.
 							if (e.Cancelled && e.Error == null)
 							{
-								ari.Ex = new LandaRia.MELRADEXException(MELRADEXBaseSource.cMELRADEX, null, 0, string.Format("{0} transmission aborted on '{1}'. ", SourceDesc, this.m_Connector.DisplayTraceName), MELRADEXBase.EventSeverity.Err, MELRADEXBase.EventCategory.CommSendRequest);
+								ari.Ex = new LandaRia.SPIException(SPIBaseSource.cSPI, null, 0, string.Format("{0} transmission aborted on '{1}'. ", SourceDesc, this.m_Connector.DisplayTraceName), SPIBase.EventSeverity.Err, SPIBase.EventCategory.CommSendRequest);
 							}
 							else if (e.Error != null)
 							{
@@ -357,13 +357,13 @@ namespace TallaRen
 								if (e.Cancelled)
 								{
 									ari.Ex.AddMessage("Operation was canceled. ");
-									ari.Ex.EventSeverity = MELRADEXBase.EventSeverity.Warning;
-									ari.Ex.EventCategory = MELRADEXBase.EventCategory.CommCanceled;
+									ari.Ex.EventSeverity = SPIBase.EventSeverity.Warning;
+									ari.Ex.EventCategory = SPIBase.EventCategory.CommCanceled;
 								}
 							}
 							else if (Ex != null)
 							{
-								ari.Ex = Ex.CreateMELRADEXException(MELRADEXBaseSource.cMELRADEX);
+								ari.Ex = Ex.CreateMELRADEXException(SPIBaseSource.cSPI);
 							}
 							else if (e is TallaRen.MELRADEXFileIOProxy.GetCopyProgressCompletedEventArgs)
 							{
@@ -375,19 +375,19 @@ namespace TallaRen
 								TallaRen.MELRADEXFileIOProxy.GetServiceStatusCompletedEventArgs gssce = (TallaRen.MELRADEXFileIOProxy.GetServiceStatusCompletedEventArgs)e;
 								ari.IOServiceStatus = gssce.Result;
 							}
-							else if (e is TallaRen.MELRADEXFileJrnlProxy.GetServiceStatusCompletedEventArgs)
+							else if (e is TallaRen.SPIFileJrnlProxy.GetServiceStatusCompletedEventArgs)
 							{
-								TallaRen.MELRADEXFileJrnlProxy.GetServiceStatusCompletedEventArgs gssce = (TallaRen.MELRADEXFileJrnlProxy.GetServiceStatusCompletedEventArgs)e;
+								TallaRen.SPIFileJrnlProxy.GetServiceStatusCompletedEventArgs gssce = (TallaRen.SPIFileJrnlProxy.GetServiceStatusCompletedEventArgs)e;
 								ari.JrnlServiceStatus = gssce.Result;
 							}
-							else if (e is TallaRen.MELRADEXStatusProxy.GetConfigurationCompletedEventArgs)
+							else if (e is TallaRen.SPIStatusProxy.GetConfigurationCompletedEventArgs)
 							{
-								TallaRen.MELRADEXStatusProxy.GetConfigurationCompletedEventArgs gcex = (TallaRen.MELRADEXStatusProxy.GetConfigurationCompletedEventArgs)e;
+								TallaRen.SPIStatusProxy.GetConfigurationCompletedEventArgs gcex = (TallaRen.SPIStatusProxy.GetConfigurationCompletedEventArgs)e;
 								ari.ConfigXML = gcex.Result;
 							}
-							else if (e is TallaRen.MELRADEXStatusProxy.GetServiceStatusCompletedEventArgs)
+							else if (e is TallaRen.SPIStatusProxy.GetServiceStatusCompletedEventArgs)
 							{
-								TallaRen.MELRADEXStatusProxy.GetServiceStatusCompletedEventArgs gssce = (TallaRen.MELRADEXStatusProxy.GetServiceStatusCompletedEventArgs)e;
+								TallaRen.SPIStatusProxy.GetServiceStatusCompletedEventArgs gssce = (TallaRen.SPIStatusProxy.GetServiceStatusCompletedEventArgs)e;
 								ari.StatusServiceStatus = gssce.Result;
 							}
 							// CanDisposeEvent is set before Set so a waiter woken by the event can
@@ -399,31 +399,31 @@ namespace TallaRen
 				}
 				else if (e.Error != null)
 				{
-					MELRADEXBaseSource.cMELRADEX.MELRADEX_ErrAttach(0, "", false, -1, false, (MELRADEXBase.EventSeverity)0, (MELRADEXBase.EventCategory)0, e.Error);
+					SPIBaseSource.cSPI.SPI_ErrAttach(0, "", false, -1, false, (SPIBase.EventSeverity)0, (SPIBase.EventCategory)0, e.Error);
 				}
 			}
 			catch (Exception e1)
 			{
-				MELRADEXBaseSource.MELRADEX_AssertErrAttach(e1);
+				SPIBaseSource.SPI_AssertErrAttach(e1);
 			}
 			finally
 			{
 				Interlocked.Decrement(ref m_ActiveRequestCount);
-				MELRADEXBaseSource.cMELRADEX.LogTaskId = SaveLogTaskId;
+				SPIBaseSource.cSPI.LogTaskId = SaveLogTaskId;
 			}
 
 		}
-		private LandaRia.MELRADEXException CompletionException(Exception ex, string SourceDesc)
+		private LandaRia.SPIException CompletionException(Exception ex, string SourceDesc)
 		{
-			MELRADEXBase.EventCategory category = MELRADEXBase.EventCategory.CommError;
+			SPIBase.EventCategory category = SPIBase.EventCategory.CommError;
 			// CommunicationObjectAbortedException derives from CommunicationException, so both map
 			// to CommSendRequest, and timeouts map to CommSocketTimedout, the category
 			// ShouldTransmissionBeRetried retries once.
 			if (ex is System.ServiceModel.CommunicationObjectAbortedException || ex is System.ServiceModel.CommunicationException)
-				category = MELRADEXBase.EventCategory.CommSendRequest;
+				category = SPIBase.EventCategory.CommSendRequest;
 			else if (ex is System.TimeoutException)
-				category = MELRADEXBase.EventCategory.CommSocketTimedout;
-			LandaRia.MELRADEXException rspie1 = new LandaRia.MELRADEXException(MELRADEXBaseSource.cMELRADEX, true, ex, 0, string.Format("Error from {0} on {1}. ", SourceDesc, this.m_Connector.DisplayTraceName), MELRADEXBase.EventSeverity.Err, category);
+				category = SPIBase.EventCategory.CommSocketTimedout;
+			LandaRia.SPIException rspie1 = new LandaRia.SPIException(SPIBaseSource.cSPI, true, ex, 0, string.Format("Error from {0} on {1}. ", SourceDesc, this.m_Connector.DisplayTraceName), SPIBase.EventSeverity.Err, category);
 			return rspie1;
 		}
 
@@ -437,16 +437,16 @@ namespace TallaRen
 		/// means the shared m_JrnlClient. Returns null without trying when connections are being
 		/// dropped.
 		/// </summary>
-		internal async Task<JrnlServiceStatus> JrnlGetServiceStatusAsync(MELRADEXFileJrnlProxy.MELRADEXFileJrnlClient LocalClient, bool SkipConnect = false, bool RetryTimeouts = true)
+		internal async Task<JrnlServiceStatus> JrnlGetServiceStatusAsync(SPIFileJrnlProxy.SPIFileJrnlClient LocalClient, bool SkipConnect = false, bool RetryTimeouts = true)
 		{
 			await Task.Delay(0);
 			JrnlServiceStatus tempJrnlGetServiceStatus = null;
 			int RoutineIdx = 0;
 			bool ClientLocked = false;
 			bool Repeat = false; int RetryCount = 0;
-			string SaveLogTaskId = MELRADEXBaseSource.cMELRADEX.LogTaskId;
+			string SaveLogTaskId = SPIBaseSource.cSPI.LogTaskId;
 
-			LandaRia.MELRADEXException ExConnect = null;
+			LandaRia.SPIException ExConnect = null;
 			do
 			{
 				if (DroppingConnections)
@@ -457,7 +457,7 @@ namespace TallaRen
 				Repeat = false;
 				try
 				{
-					RoutineIdx = MELRADEXBaseSource.cMELRADEX.MELRADEXEnter(ModuleName + ".JrnlGetServiceStatusAsync");
+					RoutineIdx = SPIBaseSource.cSPI.SPIEnter(ModuleName + ".JrnlGetServiceStatusAsync");
 					this.m_LockJrnlClient.WaitOne();
 					ClientLocked = true;
 
@@ -465,14 +465,14 @@ namespace TallaRen
 					if (SkipConnect == false && !JrnlConnected())
 					{
 						if (m_Connector.UseDirectConnection == false)
-							throw new LandaRia.MELRADEXException(MELRADEXBaseSource.cMELRADEX, null, 0, "No journal callback connection is available. ", MELRADEXBase.EventSeverity.Err, MELRADEXBase.EventCategory.CommCommError);
+							throw new LandaRia.SPIException(SPIBaseSource.cSPI, null, 0, "No journal callback connection is available. ", SPIBase.EventSeverity.Err, SPIBase.EventCategory.CommCommError);
 
-						MELRADEXConnector.ConnectToServiceResponse rc = await JrnlConnectToServiceAsync(new Guid(), RetryTimeouts);
+						SPIConnector.ConnectToServiceResponse rc = await JrnlConnectToServiceAsync(new Guid(), RetryTimeouts);
 						if (rc.MELRADEXEx != null)
 							throw rc.MELRADEXEx;
 					}
 
-					double StartPerfTime = MELRADEXBaseW.HighResTimer();
+					double StartPerfTime = SPIBaseW.HighResTimer();
 					JrnlGetServiceStatus_CallNum++;
 					// Transaction monitor info is asked for only on every tenth call, for example
 					// call 10, 20, 30.
@@ -480,20 +480,20 @@ namespace TallaRen
 					JrnlServiceStatus.JrnlStatus_Flags tempFlags = 0;
 					if (IncludeTMInfo)
 						tempFlags |= JrnlServiceStatus.JrnlStatus_Flags.RequestTransactionMonitorInfo;
-					string AssemblyFileVersion = MELRADEXBaseSource.MELRADEX_AssemblyFileVersion();
+					string AssemblyFileVersion = SPIBaseSource.SPI_AssemblyFileVersion();
 					if (m_Connector.IsHubService)
 					{
 						m_LockJrnlClient.ReleaseMutex();
 						ClientLocked = false;
-						tempJrnlGetServiceStatus = MELRADEXJrnlBus.GetServiceStatus(m_ConnectorSet.JobId, (int)MELRADEXBaseSource.cMELRADEX.MELRADEXProgramId, MELRADEXStdBaseWLib.MachineName.LocalMachine.ComputerName, AssemblyFileVersion, (int)tempFlags);
-						MELRADEXBaseSource.cMELRADEX.LogTaskId = SaveLogTaskId;
-						if (MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.LogIsActive) MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.InsertMsg(m_Connector.DisplayTraceName + ": " + tempJrnlGetServiceStatus.ToString(), true, true);
+						tempJrnlGetServiceStatus = MELRADEXJrnlBus.GetServiceStatus(m_ConnectorSet.JobId, (int)SPIBaseSource.cSPI.SPIProgramId, SPIStdBaseWLib.MachineName.LocalMachine.ComputerName, AssemblyFileVersion, (int)tempFlags);
+						SPIBaseSource.cSPI.LogTaskId = SaveLogTaskId;
+						if (SPIBaseSource.cSPI.cSPILog.LogIsActive) SPIBaseSource.cSPI.cSPILog.InsertMsg(m_Connector.DisplayTraceName + ": " + tempJrnlGetServiceStatus.ToString(), true, true);
 					}
 					else if (m_Connector.UseDirectConnection == false)
 					{
 						OperationContext Context = MELRADEXServiceBusLib.MELRADEXJrnlBus.GetJournalOperationContext(m_Connector.ComputerNameUpper);
 						if (Context == null)
-							throw new LandaRia.MELRADEXException(MELRADEXBaseSource.cMELRADEX, null, 0, string.Format("No Journal callback connection is available to {0}. ", ComputerName), MELRADEXBase.EventSeverity.Err, MELRADEXBase.EventCategory.CommCommError);
+							throw new LandaRia.SPIException(SPIBaseSource.cSPI, null, 0, string.Format("No Journal callback connection is available to {0}. ", ComputerName), SPIBase.EventSeverity.Err, SPIBase.EventCategory.CommCommError);
 
 						ISPIFileJrnlCallback Callback = Context.GetCallbackChannel<ISPIFileJrnlCallback>();
 						using (new OperationContextScope(Context))
@@ -501,14 +501,14 @@ namespace TallaRen
 							MELRADEXMsgHeader<System.Guid>.SetCurrent("JobId", m_ConnectorSet.JobId);
 							MELRADEXMsgHeader<string>.SetCurrent("Action", "GetServiceStatus");
 							MELRADEXMsgHeader<string>.SetCurrent("DestMachine", m_Connector.ComputerNameUpper);
-							MELRADEXMsgHeader<string>.SetCurrent("SourceMachine", MELRADEXStdBaseWLib.MachineName.LocalMachine.ComputerNameUpper);
+							MELRADEXMsgHeader<string>.SetCurrent("SourceMachine", SPIStdBaseWLib.MachineName.LocalMachine.ComputerNameUpper);
 							MELRADEXMsgHeader<System.Guid>.SetCurrent("SourceId", this.m_ConnectorSet.SourceId);
 
 							Context.Channel.OperationTimeout = TimeSpan.FromSeconds(m_Connector.ResolvedTimeoutSeconds);
-							tempJrnlGetServiceStatus = Callback.CallbackGetServiceStatus(m_ConnectorSet.JobId, (int)MELRADEXBaseSource.cMELRADEX.MELRADEXProgramId, MELRADEXStdBaseWLib.MachineName.LocalMachine.ComputerName, AssemblyFileVersion, (int)tempFlags);
-							MELRADEXBaseSource.cMELRADEX.LogTaskId = SaveLogTaskId;
+							tempJrnlGetServiceStatus = Callback.CallbackGetServiceStatus(m_ConnectorSet.JobId, (int)SPIBaseSource.cSPI.SPIProgramId, SPIStdBaseWLib.MachineName.LocalMachine.ComputerName, AssemblyFileVersion, (int)tempFlags);
+							SPIBaseSource.cSPI.LogTaskId = SaveLogTaskId;
 						}
-						if (MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.LogIsActive) MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.InsertMsg(m_Connector.DisplayTraceName + ": " + tempJrnlGetServiceStatus.ToString(), true, true);
+						if (SPIBaseSource.cSPI.cSPILog.LogIsActive) SPIBaseSource.cSPI.cSPILog.InsertMsg(m_Connector.DisplayTraceName + ": " + tempJrnlGetServiceStatus.ToString(), true, true);
 					}
 					else
 					{
@@ -521,10 +521,10 @@ namespace TallaRen
 							MELRADEXMsgHeader<System.Guid>.SetCurrent("JobId", m_ConnectorSet.JobId);
 							MELRADEXMsgHeader<string>.SetCurrent("Action", "GetServiceStatus");
 							MELRADEXMsgHeader<string>.SetCurrent("DestMachine", m_Connector.ComputerNameUpper);
-							MELRADEXMsgHeader<string>.SetCurrent("SourceMachine", MELRADEXStdBaseWLib.MachineName.LocalMachine.ComputerNameUpper);
+							MELRADEXMsgHeader<string>.SetCurrent("SourceMachine", SPIStdBaseWLib.MachineName.LocalMachine.ComputerNameUpper);
 							MELRADEXMsgHeader<System.Guid>.SetCurrent("SourceId", this.m_ConnectorSet.SourceId);
 
-							tempJrnlGetServiceStatus = LocalClient.GetServiceStatus(m_ConnectorSet.JobId, (int)MELRADEXBaseSource.cMELRADEX.MELRADEXProgramId, MELRADEXStdBaseWLib.MachineName.LocalMachine.ComputerName, AssemblyFileVersion, (int)tempFlags);
+							tempJrnlGetServiceStatus = LocalClient.GetServiceStatus(m_ConnectorSet.JobId, (int)SPIBaseSource.cSPI.SPIProgramId, SPIStdBaseWLib.MachineName.LocalMachine.ComputerName, AssemblyFileVersion, (int)tempFlags);
 						}
 						// A null status from the direct client is taken to mean the proxy was
 						// built without the protobuf behaviour, not that the service is down.
@@ -534,13 +534,13 @@ namespace TallaRen
 							ComputePingTime(StartPerfTime);
 						if (m_Connector.OnLocalMachine == false)
 						{
-							double ElapsedMS = MELRADEXBaseW.HighResTimer() - StartPerfTime;
+							double ElapsedMS = SPIBaseW.HighResTimer() - StartPerfTime;
 							// Half the round trip is taken as the one-way delay. With a 40 ms
 							// round trip, the server's time is compared with local now minus 20
 							// ms.
 							m_Connector.ServerTimeDiff = tempJrnlGetServiceStatus.CurrentUTCTime - DateTime.UtcNow.AddMilliseconds(-ElapsedMS / 2.0);
 						}
-						if (MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.LogIsActive) MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.InsertMsg(m_Connector.DisplayTraceName + ": " + tempJrnlGetServiceStatus.ToString() + "\r\n" + string.Format("ServerTimeDiff={0}", m_Connector.ServerTimeDiff), true, true);
+						if (SPIBaseSource.cSPI.cSPILog.LogIsActive) SPIBaseSource.cSPI.cSPILog.InsertMsg(m_Connector.DisplayTraceName + ": " + tempJrnlGetServiceStatus.ToString() + "\r\n" + string.Format("ServerTimeDiff={0}", m_Connector.ServerTimeDiff), true, true);
 
 						if (JrnlConnected())
 							m_Connector.JrnlLastMsgTime = DateTime.UtcNow;
@@ -549,7 +549,7 @@ namespace TallaRen
 				}
 				catch (Exception e)
 				{
-					MELRADEXBaseSource.cMELRADEX.LogTaskId = SaveLogTaskId;
+					SPIBaseSource.cSPI.LogTaskId = SaveLogTaskId;
 
 					ExConnect = SaveCommunicationsException(e);
 				}
@@ -561,10 +561,10 @@ namespace TallaRen
 						RetryCount = 10;
 					{
 						AsyncRequestItem tempar = null;
-						Repeat = ShouldTransmissionBeRetried(ref ExConnect, ref tempar, ref RetryCount, m_ConnectorSet.clsMELRADEXComConfig.ServiceName_JrnlService);
+						Repeat = ShouldTransmissionBeRetried(ref ExConnect, ref tempar, ref RetryCount, m_ConnectorSet.clsSPIComConfig.ServiceName_JrnlService);
 					}
 					Interlocked.Decrement(ref m_ActiveRequestCount);
-					MELRADEXBaseSource.cMELRADEX.MELRADEXExit(RoutineIdx);
+					SPIBaseSource.cSPI.SPIExit(RoutineIdx);
 					if (ClientLocked)
 					{
 						this.m_LockJrnlClient.ReleaseMutex();

@@ -8,25 +8,25 @@ using System.Diagnostics.CodeAnalysis;
 using System.ServiceModel; // WCF
 
 
-using MELRADEXBaseSource;
+using SPIBaseSource;
 using LandaRia;
-using MELRADEXStdBaseWLib;
-using MELRADEXStdEnumLib;
+using SPIStdBaseWLib;
+using SPIStdEnumLib;
 using MELRADEXServiceBusLib;
 using BraleLix;
-using MELRADEXComConfigLib;
+using SPIComConfigLib;
 using JalmeDor;
 using VelvaTec;
 
-using TallaRen.MELRADEXFileJrnlProxy;
+using TallaRen.SPIFileJrnlProxy;
 
 namespace TallaRen
 {
-    public partial class MELRADEXCommunicatorWCF : ISPICommunicator
+    public partial class SPICommunicatorWCF : ISPICommunicator
     {
 
 
-        public async Task<MELRADEXException> JrnlTraceRequestAsync(RequestTrace Request)
+        public async Task<SPIException> JrnlTraceRequestAsync(RequestTrace Request)
         {
 
             // Task.Delay(0) returns an already completed task, so the await does not yield and the
@@ -35,18 +35,18 @@ namespace TallaRen
 
             // Returns an exception instead of throwing it, so callers always get a completed task.
             // A null result means success or an ignored request.
-            MELRADEXException clsEx = null;
+            SPIException clsEx = null;
             Int32 RoutineIdx = 0;
             // Tracks whether the client mutex is held, so the finally block releases it only when
             // an exit path left it taken.
             Boolean LockJrnlWasReleased = true;
-            string SaveLogTaskId = cMELRADEX.LogTaskId;
+            string SaveLogTaskId = cSPI.LogTaskId;
 
             clsEx = null;
 
             try
             {
-                RoutineIdx = cMELRADEX.MELRADEXEnter(ModuleName + ".JrnlTraceRequestAsync", MELRADEXBase.EnterExitTraceLevels.MethodDetail);
+                RoutineIdx = cSPI.SPIEnter(ModuleName + ".JrnlTraceRequestAsync", SPIBase.EnterExitTraceLevels.MethodDetail);
 
 
                 // The mutex is held only long enough to count the request and take a stable
@@ -59,7 +59,7 @@ namespace TallaRen
                 // exceptions, leaves the active request count balanced.
                 Interlocked.Increment(ref m_ActiveRequestCount);
 
-                MELRADEXFileJrnlClient clsJrnlClient = m_JrnlClient;
+                SPIFileJrnlClient clsJrnlClient = m_JrnlClient;
 
                 m_LockJrnlClient.ReleaseMutex();
                 LockJrnlWasReleased = true;
@@ -94,12 +94,12 @@ namespace TallaRen
                 // caller set.
                 if (m_Connector.OnLocalMachine)
                 {
-                    Request.TraceFolder = cMELRADEX.cMELRADEXLog.LogFolder;
+                    Request.TraceFolder = cSPI.cSPILog.LogFolder;
 
                 }
                 else
                 {
-                    if (cMELRADEX.IsMFT == false)
+                    if (cSPI.IsMFT == false)
                     {
                         Request.TraceFolder = "";
                     }
@@ -112,12 +112,12 @@ namespace TallaRen
                 {
                     // Bitwise OR adds the TraceLock level and keeps the detail bits already
                     // requested.
-                    Request.LogDetailLevel = Request.LogDetailLevel | MELRADEXEnums.LogDetailLevels.TraceLock;
+                    Request.LogDetailLevel = Request.LogDetailLevel | SPIEnums.LogDetailLevels.TraceLock;
                 }
 
-                if (cMELRADEX.cMELRADEXLog.LogIsActive == true)
+                if (cSPI.cSPILog.LogIsActive == true)
                 {
-                    cMELRADEX.cMELRADEXLog.InsertMsg(Request.ToString(), true, true);
+                    cSPI.cSPILog.InsertMsg(Request.ToString(), true, true);
                 }
 
 
@@ -126,11 +126,11 @@ namespace TallaRen
                     MELRADEXExceptionData ed = MELRADEXJrnlBus.ExecuteRequest(Request);
                     // The in-process bus call can change the shared LogTaskId, so it is restored
                     // before logging continues.
-                    cMELRADEX.LogTaskId = SaveLogTaskId;
+                    cSPI.LogTaskId = SaveLogTaskId;
 
                     if (!(ed == null))
                     {
-                        clsEx = ed.CreateMELRADEXException(cMELRADEX);
+                        clsEx = ed.CreateMELRADEXException(cSPI);
                     }
                 }
                 else if (JrnlConnected() == true)
@@ -157,7 +157,7 @@ namespace TallaRen
                             if (!(ed == null))
                             {
 
-                                clsEx = ed.CreateMELRADEXException(cMELRADEX);
+                                clsEx = ed.CreateMELRADEXException(cSPI);
                                 // A failed direct send returns here, before the request list below
                                 // is touched. The finally block still drops the connection unless
                                 // this is a StopTrace.
@@ -175,13 +175,13 @@ namespace TallaRen
                         OperationContext clsOC = MELRADEXJrnlBus.GetJournalOperationContext(m_Connector.ComputerNameUpper);
                         if (clsOC == null)
                         {
-                            throw new MELRADEXException(cMELRADEX, null, 0, String.Format("No Journal callback connection is available to {0}. "
-                                , ComputerName), MELRADEXBase.EventSeverity.Error, MELRADEXBase.EventCategory.CommunicationError);
+                            throw new SPIException(cSPI, null, 0, String.Format("No Journal callback connection is available to {0}. "
+                                , ComputerName), SPIBase.EventSeverity.Error, SPIBase.EventCategory.CommunicationError);
                         }
 
-                        if (cMELRADEX.cMELRADEXLog.LogIsActive == true)
+                        if (cSPI.cSPILog.LogIsActive == true)
                         {
-                            cMELRADEX.cMELRADEXLog.InsertMsg("Executing via Callback. ", true, true);
+                            cSPI.cSPILog.InsertMsg("Executing via Callback. ", true, true);
                         }
 
 
@@ -207,7 +207,7 @@ namespace TallaRen
 
                             if (!(ed == null))
                             {
-                                clsEx = ed.CreateMELRADEXException(cMELRADEX);
+                                clsEx = ed.CreateMELRADEXException(cSPI);
                             }
 
                         }
@@ -219,12 +219,12 @@ namespace TallaRen
                 }
                 else
                 {
-                    if (cMELRADEX.cMELRADEXLog.LogIsActive == true)
+                    if (cSPI.cSPILog.LogIsActive == true)
                     {
                         // When disconnected, nothing is sent and clsEx stays null. Execution still
                         // falls through, so the request is recorded below and kept for when the
                         // peer reconnects.
-                        cMELRADEX.cMELRADEXLog.InsertMsg("Ignoring request because JrnlConnected=False", true, true);
+                        cSPI.cSPILog.InsertMsg("Ignoring request because JrnlConnected=False", true, true);
                     }
 
 
@@ -296,16 +296,16 @@ namespace TallaRen
                 return clsEx;
             }
 
-            catch (MELRADEXException ex)
+            catch (SPIException ex)
             {
-                cMELRADEX.LogTaskId = SaveLogTaskId;
+                cSPI.LogTaskId = SaveLogTaskId;
                 clsEx = ex;
                 return clsEx;
             }
 
             catch (Exception ex)
             {
-                cMELRADEX.LogTaskId = SaveLogTaskId;
+                cSPI.LogTaskId = SaveLogTaskId;
                 clsEx = SaveCommunicationsException(ex, 0, false, "Error while setting tracing. ");
                 return clsEx;
             }
@@ -323,11 +323,11 @@ namespace TallaRen
                 {
                     // A failed non-stop request drops the journal connection so the next call
                     // reconnects. A failed stop leaves the connection up.
-                    DropSingleConnection(clsEx, m_ConnectorSet.clsMELRADEXComConfig.ServiceName_JrnlService);
+                    DropSingleConnection(clsEx, m_ConnectorSet.clsSPIComConfig.ServiceName_JrnlService);
 
                 }
 
-                cMELRADEX.MELRADEXExit(RoutineIdx);
+                cSPI.SPIExit(RoutineIdx);
 
                 if (LockJrnlWasReleased == false)
                 {
@@ -350,7 +350,7 @@ namespace TallaRen
 
             try
             {
-                RoutineIdx = cMELRADEX.MELRADEXEnter(ModuleName + ".JrnlTraceStartStopAsync", MELRADEXBase.EnterExitTraceLevels.MethodDetail);
+                RoutineIdx = cSPI.SPIEnter(ModuleName + ".JrnlTraceStartStopAsync", SPIBase.EnterExitTraceLevels.MethodDetail);
 
                 if (RequestType == RequestTrace.RequestTypes.NotInitialized)
                 {
@@ -365,9 +365,9 @@ namespace TallaRen
                 {
                     if (RequestType == RequestTrace.RequestTypes.StopTrace)
                     {
-                        if (cMELRADEX.cMELRADEXLog.LogIsActive == true)
+                        if (cSPI.cSPILog.LogIsActive == true)
                         {
-                            cMELRADEX.cMELRADEXLog.InsertMsg("Ignore stop trace request because of TraceAllJobsJrnl", true, true);
+                            cSPI.cSPILog.InsertMsg("Ignore stop trace request because of TraceAllJobsJrnl", true, true);
                         }
 
 
@@ -394,7 +394,7 @@ namespace TallaRen
                 else
                 {
                     // For MFT, no job identity or title is copied from the connector set.
-                    if (cMELRADEX.IsMFT == false)
+                    if (cSPI.IsMFT == false)
                     {
                         if (!string.IsNullOrEmpty(m_ConnectorSet.TraceTitle))
                         {
@@ -429,11 +429,11 @@ namespace TallaRen
 
                 if (m_Connector.OnLocalMachine)
                 {
-                    clsReq.TraceFolder = cMELRADEX.cMELRADEXLog.LogFolder;
+                    clsReq.TraceFolder = cSPI.cSPILog.LogFolder;
                 }
                 else
                 {
-                    if (cMELRADEX.IsMFT == false)
+                    if (cSPI.IsMFT == false)
                     {
                         clsReq.TraceFolder = "";
                     }
@@ -453,7 +453,7 @@ namespace TallaRen
             }
             finally
             {
-                cMELRADEX.MELRADEXExit(RoutineIdx);
+                cSPI.SPIExit(RoutineIdx);
             }
         }
 
@@ -470,12 +470,12 @@ namespace TallaRen
             Int32 RoutineIdx = 0;
             Boolean TempBool = JrnlConnected();
 
-            MELRADEXException clsExConnect = null;
+            SPIException clsExConnect = null;
 
             Boolean ClientLocked = false;
             Boolean RedoTransmission = false;
             Int32 RetryCount = 0;
-            string SaveLogTaskId = cMELRADEX.LogTaskId;
+            string SaveLogTaskId = cSPI.LogTaskId;
 
             tempJrnlMonitorEvents = false;
 
@@ -497,15 +497,15 @@ namespace TallaRen
                 {
 
                     // Enter and Exit are paired per pass, since both run once in every iteration.
-                    RoutineIdx = cMELRADEX.MELRADEXEnter(ModuleName + ".JrnlMonitorEventsAsync", MELRADEXBase.EnterExitTraceLevels.MethodDetail);
+                    RoutineIdx = cSPI.SPIEnter(ModuleName + ".JrnlMonitorEventsAsync", SPIBase.EnterExitTraceLevels.MethodDetail);
 
                     m_LockJrnlClient.WaitOne();
                     ClientLocked = true;
 
                     Interlocked.Increment(ref m_ActiveRequestCount);
 
-                    MELRADEXConnector.ConnectToServiceResponse clsReturn;
-                    MELRADEXFileJrnlClient clsJrnlClient;
+                    SPIConnector.ConnectToServiceResponse clsReturn;
+                    SPIFileJrnlClient clsJrnlClient;
 
 
 
@@ -528,9 +528,9 @@ namespace TallaRen
                         Events.RequestId = Guid.NewGuid();
                     }
 
-                    if (cMELRADEX.cMELRADEXLog.LogIsActive == true)
+                    if (cSPI.cSPILog.LogIsActive == true)
                     {
-                        cMELRADEX.cMELRADEXLog.InsertMsg(Events.ToString(), true, true);
+                        cSPI.cSPILog.InsertMsg(Events.ToString(), true, true);
                     }
 
                     if (m_Connector.IsHubService == true)
@@ -542,7 +542,7 @@ namespace TallaRen
                         ClientLocked = false;
 
                         tempJrnlMonitorEvents = MELRADEXJrnlBus.MonitorEvents(Events);
-                        cMELRADEX.LogTaskId = SaveLogTaskId;
+                        cSPI.LogTaskId = SaveLogTaskId;
 
 
                         // continue still runs finally. With no error recorded, the loop then ends.
@@ -610,7 +610,7 @@ namespace TallaRen
 
                 catch (Exception ex)
                 {
-                    cMELRADEX.LogTaskId = SaveLogTaskId;
+                    cSPI.LogTaskId = SaveLogTaskId;
                     clsExConnect = SaveCommunicationsException(ex, 0, false, "");
 
                 }
@@ -620,11 +620,11 @@ namespace TallaRen
                     AsyncRequestItem clsAsyncRequestItem = null;
                     // The retry decision runs on every exit from the try, including success, with
                     // a limit argument of 3. It may change clsExConnect through its ref parameter.
-                    RedoTransmission = ShouldTransmissionBeRetried(ref clsExConnect, ref clsAsyncRequestItem, ref RetryCount, m_ConnectorSet.clsMELRADEXComConfig.ServiceName_JrnlService, false, 3);
+                    RedoTransmission = ShouldTransmissionBeRetried(ref clsExConnect, ref clsAsyncRequestItem, ref RetryCount, m_ConnectorSet.clsSPIComConfig.ServiceName_JrnlService, false, 3);
 
                     Interlocked.Decrement(ref m_ActiveRequestCount);
 
-                    cMELRADEX.MELRADEXExit(RoutineIdx);
+                    cSPI.SPIExit(RoutineIdx);
 
                     if (ClientLocked == true)
                     {
@@ -659,12 +659,12 @@ namespace TallaRen
             Int32 RoutineIdx = 0;
             Boolean TempBool = JrnlConnected();
 
-            MELRADEXException clsExConnect = null;
+            SPIException clsExConnect = null;
 
             Boolean ClientLocked = false;
             Boolean RedoTransmission = false;
             Int32 RetryCount = 0;
-            string SaveLogTaskId = cMELRADEX.LogTaskId;
+            string SaveLogTaskId = cSPI.LogTaskId;
 
             do
             {
@@ -680,15 +680,15 @@ namespace TallaRen
                 try
                 {
 
-                    RoutineIdx = cMELRADEX.MELRADEXEnter(ModuleName + ".JrnlQueueMonRequestAsync", MELRADEXBase.EnterExitTraceLevels.MethodDetail);
+                    RoutineIdx = cSPI.SPIEnter(ModuleName + ".JrnlQueueMonRequestAsync", SPIBase.EnterExitTraceLevels.MethodDetail);
 
                     m_LockJrnlClient.WaitOne();
                     ClientLocked = true;
 
                     Interlocked.Increment(ref m_ActiveRequestCount);
 
-                    MELRADEXConnector.ConnectToServiceResponse clsReturn;
-                    MELRADEXFileJrnlClient clsJrnlClient;
+                    SPIConnector.ConnectToServiceResponse clsReturn;
+                    SPIFileJrnlClient clsJrnlClient;
 
 
 
@@ -711,7 +711,7 @@ namespace TallaRen
 
                     // Outside MFT, the job identity always comes from the connector set and
                     // overwrites any caller values.
-                    if (cMELRADEX.IsMFT == false)
+                    if (cSPI.IsMFT == false)
                     {
                         MonRequest.JobId = m_ConnectorSet.JobId;
                         MonRequest.JobKey = m_ConnectorSet.JobKey;
@@ -736,9 +736,9 @@ namespace TallaRen
 
                     MonRequest.ComServiceId = m_Connector.ComServerGuid;
 
-                    if (cMELRADEX.cMELRADEXLog.LogIsActive == true)
+                    if (cSPI.cSPILog.LogIsActive == true)
                     {
-                        cMELRADEX.cMELRADEXLog.InsertMsg(MonRequest.ToString(), true, true);
+                        cSPI.cSPILog.InsertMsg(MonRequest.ToString(), true, true);
                     }
 
                     if (m_Connector.IsHubService == true)
@@ -747,14 +747,14 @@ namespace TallaRen
                         ClientLocked = false;
 
                         MELRADEXExceptionData clsEx = MELRADEXJrnlBus.QueueRequest(MonRequest);
-                        cMELRADEX.LogTaskId = SaveLogTaskId;
+                        cSPI.LogTaskId = SaveLogTaskId;
 
 
                         // A service-side error is recorded rather than thrown, so the finally
                         // block can still decide on a retry.
                         if (clsEx != null)
                         {
-                            clsExConnect = clsEx.CreateMELRADEXException(cMELRADEX);
+                            clsExConnect = clsEx.CreateMELRADEXException(cSPI);
 
                             continue;
                         }
@@ -773,8 +773,8 @@ namespace TallaRen
                             OperationContext clsOC = MELRADEXJrnlBus.GetJournalOperationContext(m_Connector.ComputerNameUpper);
                             if (clsOC == null)
                             {
-                                throw new MELRADEXException(cMELRADEX, null, 0, String.Format("No Journal callback connection is available to {0}. "
-                                    , ComputerName), MELRADEXBase.EventSeverity.Error, MELRADEXBase.EventCategory.CommunicationError);
+                                throw new SPIException(cSPI, null, 0, String.Format("No Journal callback connection is available to {0}. "
+                                    , ComputerName), SPIBase.EventSeverity.Error, SPIBase.EventCategory.CommunicationError);
                             }
 
                             ISPIFileJrnlCallback clsCallback = clsOC.GetCallbackChannel<ISPIFileJrnlCallback>();
@@ -799,7 +799,7 @@ namespace TallaRen
 
                                 if (ed != null)
                                 {
-                                    clsExConnect = ed.CreateMELRADEXException(cMELRADEX);
+                                    clsExConnect = ed.CreateMELRADEXException(cSPI);
                                 }
                                 // continue runs finally. An error set just above may then trigger
                                 // a retry, or is thrown after the loop.
@@ -829,7 +829,7 @@ namespace TallaRen
 
                                 if (ed != null)
                                 {
-                                    clsExConnect = ed.CreateMELRADEXException(cMELRADEX);
+                                    clsExConnect = ed.CreateMELRADEXException(cSPI);
                                     // An error from the direct call takes the same retry route as
                                     // the callback path.
                                     continue;
@@ -853,7 +853,7 @@ namespace TallaRen
 
                 catch (Exception ex)
                 {
-                    cMELRADEX.LogTaskId = SaveLogTaskId;
+                    cSPI.LogTaskId = SaveLogTaskId;
                     clsExConnect = SaveCommunicationsException(ex, 0, false, "");
 
                     return false;
@@ -862,11 +862,11 @@ namespace TallaRen
                 {
 
                     AsyncRequestItem clsAsyncRequestItem = null;
-                    RedoTransmission = ShouldTransmissionBeRetried(ref clsExConnect, ref clsAsyncRequestItem, ref RetryCount, m_ConnectorSet.clsMELRADEXComConfig.ServiceName_JrnlService, false, 3);
+                    RedoTransmission = ShouldTransmissionBeRetried(ref clsExConnect, ref clsAsyncRequestItem, ref RetryCount, m_ConnectorSet.clsSPIComConfig.ServiceName_JrnlService, false, 3);
 
                     Interlocked.Decrement(ref m_ActiveRequestCount);
 
-                    cMELRADEX.MELRADEXExit(RoutineIdx);
+                    cSPI.SPIExit(RoutineIdx);
 
                     if (ClientLocked == true)
                     {
@@ -904,12 +904,12 @@ namespace TallaRen
             Int32 RoutineIdx = 0;
             Boolean TempBool = JrnlConnected();
 
-            MELRADEXException clsExConnect = null;
+            SPIException clsExConnect = null;
             Boolean ClientLocked = false;
             Boolean RedoTransmission = false;
             Int32 RetryCount = 0;
 
-            string SaveLogTaskId = cMELRADEX.LogTaskId;
+            string SaveLogTaskId = cSPI.LogTaskId;
 
             do
             {
@@ -918,7 +918,7 @@ namespace TallaRen
                 try
                 {
 
-                    RoutineIdx = cMELRADEX.MELRADEXEnter(ModuleName + ".JrnlResponseAsync", MELRADEXBase.EnterExitTraceLevels.MethodDetail);
+                    RoutineIdx = cSPI.SPIEnter(ModuleName + ".JrnlResponseAsync", SPIBase.EnterExitTraceLevels.MethodDetail);
 
 
                     m_LockJrnlClient.WaitOne();
@@ -926,8 +926,8 @@ namespace TallaRen
 
                     Interlocked.Increment(ref m_ActiveRequestCount);
 
-                    MELRADEXConnector.ConnectToServiceResponse clsReturn;
-                    MELRADEXFileJrnlClient clsJrnlClient;
+                    SPIConnector.ConnectToServiceResponse clsReturn;
+                    SPIFileJrnlClient clsJrnlClient;
 
 
 
@@ -949,22 +949,22 @@ namespace TallaRen
                         Response.RequestId = Guid.NewGuid();
                     }
 
-                    if (cMELRADEX.cMELRADEXLog.LogIsActive == true)
+                    if (cSPI.cSPILog.LogIsActive == true)
                     {
-                        cMELRADEX.cMELRADEXLog.InsertMsg(Response.ToString(), true, true);
+                        cSPI.cSPILog.InsertMsg(Response.ToString(), true, true);
                     }
 
                     if (m_Connector.IsHubService == true)
                     {
                         // This message is written even when logging is inactive, without the
                         // LogIsActive check used elsewhere.
-                        cMELRADEX.cMELRADEXLog.InsertMsg("IsHubService Is True.", true, true);
+                        cSPI.cSPILog.InsertMsg("IsHubService Is True.", true, true);
 
                         m_LockJrnlClient.ReleaseMutex();
                         ClientLocked = false;
 
                         MELRADEXJrnlBus.Response(Response);
-                        cMELRADEX.LogTaskId = SaveLogTaskId;
+                        cSPI.LogTaskId = SaveLogTaskId;
 
                         continue;
                     }
@@ -1026,7 +1026,7 @@ namespace TallaRen
 
                 catch (Exception ex)
                 {
-                    cMELRADEX.LogTaskId = SaveLogTaskId;
+                    cSPI.LogTaskId = SaveLogTaskId;
                     clsExConnect = SaveCommunicationsException(ex, 0, false, "");
 
                 }
@@ -1036,12 +1036,12 @@ namespace TallaRen
                     AsyncRequestItem clsAsyncRequestItem = null;
                     // The retry decision runs on every exit from the try. Any error it leaves in
                     // clsExConnect is thrown after the loop.
-                    RedoTransmission = ShouldTransmissionBeRetried(ref clsExConnect, ref clsAsyncRequestItem, ref RetryCount, m_ConnectorSet.clsMELRADEXComConfig.ServiceName_JrnlService, false, 3);
+                    RedoTransmission = ShouldTransmissionBeRetried(ref clsExConnect, ref clsAsyncRequestItem, ref RetryCount, m_ConnectorSet.clsSPIComConfig.ServiceName_JrnlService, false, 3);
 
 
                     Interlocked.Decrement(ref m_ActiveRequestCount);
 
-                    cMELRADEX.MELRADEXExit(RoutineIdx);
+                    cSPI.SPIExit(RoutineIdx);
 
                     if (ClientLocked == true)
                     {

@@ -8,18 +8,18 @@ using System.Threading;
 using System.Threading.Tasks;
 using BraleLix;
 using MELRADEXServiceBusLib;
-using MELRADEXStdEnumLib;
+using SPIStdEnumLib;
 using VelvaTec;
 using IxlaLia;
 using JalviLia;
 using JalmeDor;
-using MELRADEXComConfigLib;
+using SPIComConfigLib;
 using LandaRia;
-using MELRADEXStdBaseWLib;
+using SPIStdBaseWLib;
 
 namespace TallaRen
 {
-	public partial class MELRADEXCommunicatorWCF : BraleLix.ISPICommunicator, IDisposable
+	public partial class SPICommunicatorWCF : BraleLix.ISPICommunicator, IDisposable
 	{
 		#region IDisposable Support 
 		
@@ -34,9 +34,9 @@ namespace TallaRen
 					var RoutineIdx = 0;
 					try
 					{
-						RoutineIdx = MELRADEXBaseSource.cMELRADEX.MELRADEXEnter(ModuleName + ".Dispose", MELRADEXBase.EnterExitTraceLevels.eeEntryExit);
-						if (MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.LogIsActive)
-							MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.InsertMsg("m_ActiveRequestCount=" + string.Format("{0:n0}", m_ActiveRequestCount), true, true);
+						RoutineIdx = SPIBaseSource.cSPI.SPIEnter(ModuleName + ".Dispose", SPIBase.EnterExitTraceLevels.eeEntryExit);
+						if (SPIBaseSource.cSPI.cSPILog.LogIsActive)
+							SPIBaseSource.cSPI.cSPILog.InsertMsg("m_ActiveRequestCount=" + string.Format("{0:n0}", m_ActiveRequestCount), true, true);
 
 						DropConnection(false, false);
 						if (m_LockHubClient != null)
@@ -47,11 +47,11 @@ namespace TallaRen
 					}
 					catch (Exception e)
 					{
-						MELRADEXBaseSource.MELRADEX_AssertErrAttach(e, "", "");
+						SPIBaseSource.SPI_AssertErrAttach(e, "", "");
 					}
 					finally
 					{
-						MELRADEXBaseSource.cMELRADEX.MELRADEXExit(RoutineIdx);
+						SPIBaseSource.cSPI.SPIExit(RoutineIdx);
 					}
 				}
 			}
@@ -68,11 +68,11 @@ namespace TallaRen
 
 			var RoutineIdx = 0;
 			JrnlConnected();
-			LandaRia.MELRADEXException ExConnect = null;
+			LandaRia.SPIException ExConnect = null;
 			bool ClientLocked = false;
 			bool e = false;
 			int RetryCount = 0;
-			string SaveLogTaskId = MELRADEXBaseSource.cMELRADEX.LogTaskId;
+			string SaveLogTaskId = SPIBaseSource.cSPI.LogTaskId;
 
 			do
 			{
@@ -86,7 +86,7 @@ namespace TallaRen
 				e = false;
 				try
 				{
-					RoutineIdx = MELRADEXBaseSource.cMELRADEX.MELRADEXEnter(ModuleName + ".JrnlSendLockListAsync");
+					RoutineIdx = SPIBaseSource.cSPI.SPIEnter(ModuleName + ".JrnlSendLockListAsync");
 
 					//This locks all of the clients for this MELRADEXCommunicatorWCF process to the Journal.
 					//In addition it locks all access to the job for MELRADEXConnectionSet.
@@ -96,10 +96,10 @@ namespace TallaRen
 					ClientLocked = true;
 					Interlocked.Increment(ref m_ActiveRequestCount);
 
-					MELRADEXFileJrnlProxy.MELRADEXFileJrnlClient client;
+					SPIFileJrnlProxy.SPIFileJrnlClient client;
 					if (!JrnlConnected())
 					{
-						MELRADEXConnector.ConnectToServiceResponse o = await JrnlConnectToServiceAsync(Guid.Empty, true);
+						SPIConnector.ConnectToServiceResponse o = await JrnlConnectToServiceAsync(Guid.Empty, true);
 						if ((o.MELRADEXEx != null))
 						{
 							throw o.MELRADEXEx;
@@ -112,7 +112,7 @@ namespace TallaRen
 					JobLockList.ClientVersion = m_ConnectorSet.ClientVersionInt;
 					JobLockList.ComServiceId = m_Connector.ComServerGuid;
 					JobLockList.TimeStamp = DateTime.UtcNow;
-					if (!(MELRADEXBaseSource.cMELRADEX.IsMFT))
+					if (!(SPIBaseSource.cSPI.IsMFT))
 					{
 						JobLockList.BlockNumber = m_NextLockListBlockNumber;
 						m_NextLockListBlockNumber = (long)(m_NextLockListBlockNumber + 1);
@@ -124,7 +124,7 @@ namespace TallaRen
 						m_LockJrnlClient.ReleaseMutex();
 						ClientLocked = false;					
 						MELRADEXServiceBusLib.MELRADEXJrnlBus.ExchangeLockLists(JobLockList);
-						MELRADEXBaseSource.cMELRADEX.LogTaskId = SaveLogTaskId;
+						SPIBaseSource.cSPI.LogTaskId = SaveLogTaskId;
 						// In a do/while loop, continue jumps to the while test, so this ends the
 						// attempt as a success and still runs the finally block, where the retry
 						// decision, counter decrement and trace exit happen.
@@ -135,7 +135,7 @@ namespace TallaRen
 						OperationContext callbackcontext = MELRADEXServiceBusLib.MELRADEXJrnlBus.GetJournalOperationContext(m_Connector.ComputerNameUpper);
 						if (callbackcontext == null)
 						{
-							throw new LandaRia.MELRADEXException(MELRADEXBaseSource.cMELRADEX,null,0, "No Journal callback connection is available to " + ComputerName + ". ", MELRADEXBase.EventSeverity.esFatal, MELRADEXBase.EventCategory.ecUnknown, "");
+							throw new LandaRia.SPIException(SPIBaseSource.cSPI,null,0, "No Journal callback connection is available to " + ComputerName + ". ", SPIBase.EventSeverity.esFatal, SPIBase.EventCategory.ecUnknown, "");
 						}
 						ISPIFileJrnlCallback callback = callbackcontext.GetCallbackChannel<ISPIFileJrnlCallback>();
 						using (OperationContextScope scope = new OperationContextScope(callbackcontext))
@@ -190,7 +190,7 @@ namespace TallaRen
 				}
 				catch (Exception ex)
 				{
-					MELRADEXBaseSource.cMELRADEX.LogTaskId = SaveLogTaskId;
+					SPIBaseSource.cSPI.LogTaskId = SaveLogTaskId;
 					ExConnect = SaveCommunicationsException(ex, 0, false, "Error occurred while sending lock list. ");
 				}
 				finally
@@ -199,9 +199,9 @@ namespace TallaRen
 					// The retry decision is made in finally so it sees either the exception saved
 					// in catch or a null one on success. It may replace or clear ExConnect;
 					// whatever remains after the loop is thrown to the caller.
-					e = ShouldTransmissionBeRetried(ref ExConnect, ref DummyAsyncRequestItem, ref RetryCount, m_ConnectorSet.clsMELRADEXComConfig.ServiceName_JrnlService, false, 3);
+					e = ShouldTransmissionBeRetried(ref ExConnect, ref DummyAsyncRequestItem, ref RetryCount, m_ConnectorSet.clsSPIComConfig.ServiceName_JrnlService, false, 3);
 					Interlocked.Decrement(ref m_ActiveRequestCount);
-					MELRADEXBaseSource.cMELRADEX.MELRADEXExit(RoutineIdx);
+					SPIBaseSource.cSPI.SPIExit(RoutineIdx);
 					if (ClientLocked)
 					{
 						m_LockJrnlClient.ReleaseMutex();
@@ -230,12 +230,12 @@ namespace TallaRen
 			{
 				if (StatusConnected() && DateTime.UtcNow < EndRetries)
 				{
-					MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.InsertMsg(m_Connector.DisplayTraceName + " StatusCommandWait retrying wait because the connection appears to be active. ");
+					SPIBaseSource.cSPI.cSPILog.InsertMsg(m_Connector.DisplayTraceName + " StatusCommandWait retrying wait because the connection appears to be active. ");
 				}
 				else
 				{
 					StatusAbortClient();
-					AsyncCommand.Ex = new LandaRia.MELRADEXException(MELRADEXBaseSource.cMELRADEX, true, null,0 ,m_Connector.TimeoutMessage(StartTime) + "Service=Status Service. ", MELRADEXBase.EventSeverity.esFatal, MELRADEXBase.EventCategory.ecNetwork, "");
+					AsyncCommand.Ex = new LandaRia.SPIException(SPIBaseSource.cSPI, true, null,0 ,m_Connector.TimeoutMessage(StartTime) + "Service=Status Service. ", SPIBase.EventSeverity.esFatal, SPIBase.EventCategory.ecNetwork, "");
 				}
 			}
 		}
@@ -287,7 +287,7 @@ namespace TallaRen
 			var RoutineIdx = 0;
 			try
 			{
-				RoutineIdx = MELRADEXBaseSource.cMELRADEX.MELRADEXEnter(ModuleName + "." + System.Reflection.MethodBase.GetCurrentMethod().Name);
+				RoutineIdx = SPIBaseSource.cSPI.SPIEnter(ModuleName + "." + System.Reflection.MethodBase.GetCurrentMethod().Name);
 
 				m_Connector.RetrievedSchedulerList = false;
 				if (StatusConnected() && ! AlreadyDropped)
@@ -314,10 +314,10 @@ namespace TallaRen
 						}
 						catch (Exception ex)
 						{
-							MELRADEXBaseSource.cMELRADEX.MELRADEX_ErrAttach(0, "", false, -1, false, default(MELRADEXBase.EventSeverity), default(MELRADEXBase.EventCategory), ex, "");
+							SPIBaseSource.cSPI.SPI_ErrAttach(0, "", false, -1, false, default(SPIBase.EventSeverity), default(SPIBase.EventCategory), ex, "");
 						}
 					}
-					if (MELRADEXBaseSource.cMELRADEX.MELRADEXProgramId != MELRADEXBase.MELRADEXProgramIds.MELRADEX_SQLCoordinatorService_enum && MELRADEXBaseSource.cMELRADEX.MELRADEXProgramId != MELRADEXBase.MELRADEXProgramIds.MELRADEX_JrnlSvc_enum)
+					if (SPIBaseSource.cSPI.SPIProgramId != SPIBase.SPIProgramIds.MELRADEX_SQLCoordinatorService_enum && SPIBaseSource.cSPI.SPIProgramId != SPIBase.SPIProgramIds.MELRADEX_JrnlSvc_enum)
 					{
 						if (m_Connector.StatusTracingService != JalmeDor.RequestTrace.RequestTypes.DisableTracing && m_Connector.StatusTracingService != JalmeDor.RequestTrace.RequestTypes.ExternalService)
 						{
@@ -343,27 +343,27 @@ namespace TallaRen
 					{
 						StatusAbortClient();
 					}
-					if (MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.LogIsActive)
-						MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.InsertMsg("Status connection dropped. ");
+					if (SPIBaseSource.cSPI.cSPILog.LogIsActive)
+						SPIBaseSource.cSPI.cSPILog.InsertMsg("Status connection dropped. ");
 
 					// This test only ensures that the connection has to have been ok at some point in the past.
 					if (m_StatusConnectionDropEventNeeded)
 					{
 						m_StatusConnectionDropEventNeeded = false;
-						var SaveLogTaskId = MELRADEXBaseSource.cMELRADEX.LogTaskId;
+						var SaveLogTaskId = SPIBaseSource.cSPI.LogTaskId;
 						m_ConnectorSet.SignalConnectionLost(m_Connector, null);
-						MELRADEXBaseSource.cMELRADEX.LogTaskId = SaveLogTaskId;
+						SPIBaseSource.cSPI.LogTaskId = SaveLogTaskId;
 					}
 				}
 				m_StatusClient = null;
 			}
 			catch (Exception e)
 			{
-				MELRADEXBaseSource.MELRADEX_AssertErrAttach(e, "", "");
+				SPIBaseSource.SPI_AssertErrAttach(e, "", "");
 			}
 			finally
 			{
-				MELRADEXBaseSource.cMELRADEX.MELRADEXExit(RoutineIdx);
+				SPIBaseSource.cSPI.SPIExit(RoutineIdx);
 				m_LockStatusClient.ReleaseMutex();
 			}
 		}
@@ -379,20 +379,20 @@ namespace TallaRen
 
 			var RoutineIdx = 0;
 			StatusConnected();
-			LandaRia.MELRADEXException ExConnect = null;
+			LandaRia.SPIException ExConnect = null;
 
 			tempStatusGetConfigDB = null;
 			bool ClientLocked = false;
 			bool e = false;
 			int RetryCount = 0;
-			string SaveLogTaskId = MELRADEXBaseSource.cMELRADEX.LogTaskId;
+			string SaveLogTaskId = SPIBaseSource.cSPI.LogTaskId;
 
 			do
 			{
 				e = false;
 				try
 				{
-					RoutineIdx = MELRADEXBaseSource.cMELRADEX.MELRADEXEnter(ModuleName + ".StatusGetConfigDBAsync");
+					RoutineIdx = SPIBaseSource.cSPI.SPIEnter(ModuleName + ".StatusGetConfigDBAsync");
 
 					// This locks all of the clients for this MELRADEXCommunicatorWCF process to the Status Service.
 					// In addition it locks all access to the job for MELRADEXConnectionSet.
@@ -401,8 +401,8 @@ namespace TallaRen
 					m_LockStatusClient.WaitOne();
 					ClientLocked = true;
 					Interlocked.Increment(ref m_ActiveRequestCount);
-					if (MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.LogIsActive)
-						MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.InsertMsg("Options=" + Options.ToString());
+					if (SPIBaseSource.cSPI.cSPILog.LogIsActive)
+						SPIBaseSource.cSPI.cSPILog.InsertMsg("Options=" + Options.ToString());
 					// Callback (non-direct) connections cannot fetch the configuration; this
 					// throws into the catch and goes through the normal retry decision.
 					if (!m_Connector.UseDirectConnection)
@@ -413,14 +413,14 @@ namespace TallaRen
 					if (m_Connector.IsHubService)
 					{
 						ConfigDBXml = MELRADEXServiceBusLib.MELRADEXStatusBus.GetConfiguration(Convert.ToInt32(Options));
-						MELRADEXBaseSource.cMELRADEX.LogTaskId = SaveLogTaskId;
+						SPIBaseSource.cSPI.LogTaskId = SaveLogTaskId;
 					}
 					else
 					{
-						MELRADEXStatusProxy.MELRADEXStatusClient client;
+						SPIStatusProxy.MELRADEXStatusClient client;
 						if (!StatusConnected())
 						{
-							MELRADEXConnector.ConnectToServiceResponse o = await StatusConnectToServiceAsync(Guid.Empty, true, true);
+							SPIConnector.ConnectToServiceResponse o = await StatusConnectToServiceAsync(Guid.Empty, true, true);
 							if ((o.MELRADEXEx != null))
 							{
 								throw o.MELRADEXEx;
@@ -462,25 +462,25 @@ namespace TallaRen
 						if (rowTarget != null)
 						{
 							// Verify that we just imported a date for Guid.Empty.
-							AdjustTime = rowTarget.DBDateZero - LandaRia.MELRADEXBase.DBDateZero;
+							AdjustTime = rowTarget.DBDateZero - LandaRia.SPIBase.DBDateZero;
 						}
 						else
 						{
 							AdjustTime = IxlaLia.MELRADEXAdoNet.FindAdjustTime(tempStatusGetConfigDB);
 							if (AdjustTime != TimeSpan.Zero)
 							{
-								MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.InsertMsg("TimeAdjustment=" + AdjustTime + " set from scanning dataset. ");
+								SPIBaseSource.cSPI.cSPILog.InsertMsg("TimeAdjustment=" + AdjustTime + " set from scanning dataset. ");
 							}
 						}
 						if (AdjustTime != TimeSpan.Zero)
 						{
 							IxlaLia.MELRADEXAdoNet.AdjustTimeValues(AdjustTime, tempStatusGetConfigDB);
 						}
-						m_ConnectorSet.clsMELRADEXComConfig.ValidateConfigDB(tempStatusGetConfigDB);
+						m_ConnectorSet.clsSPIComConfig.ValidateConfigDB(tempStatusGetConfigDB);
 						// Bit 1 of the options sets flag bit 8 on every agent config row.
 						if ((Convert.ToInt32(Options) & 1) != 0)
 						{
-							foreach (DBAgentConfig.AgentConfigsRow ac in ((MELRADEXComConfigLib.DBAgentConfig.AgentConfigsDataTable) tempStatusGetConfigDB.AgentConfigs).Rows)
+							foreach (DBAgentConfig.AgentConfigsRow ac in ((SPIComConfigLib.DBAgentConfig.AgentConfigsDataTable) tempStatusGetConfigDB.AgentConfigs).Rows)
 							{
 								ac.Flags |= 8;
 							}
@@ -493,16 +493,16 @@ namespace TallaRen
 				}
 				catch (Exception ex)
 				{
-					MELRADEXBaseSource.cMELRADEX.LogTaskId = SaveLogTaskId;
+					SPIBaseSource.cSPI.LogTaskId = SaveLogTaskId;
 					ExConnect = SaveCommunicationsException(ex, 0, false);
 				}
 				finally
 				{
 					AsyncRequestItem DummyAsyncRequestItem = null;
-					e = ShouldTransmissionBeRetried(ref ExConnect, ref DummyAsyncRequestItem, ref RetryCount, m_ConnectorSet.clsMELRADEXComConfig.ServiceName_StatusService, false, 3);
+					e = ShouldTransmissionBeRetried(ref ExConnect, ref DummyAsyncRequestItem, ref RetryCount, m_ConnectorSet.clsSPIComConfig.ServiceName_StatusService, false, 3);
 
 					Interlocked.Decrement(ref m_ActiveRequestCount);
-					MELRADEXBaseSource.cMELRADEX.MELRADEXExit(RoutineIdx);
+					SPIBaseSource.cSPI.SPIExit(RoutineIdx);
 					if (ClientLocked)
 					{
 						m_LockStatusClient.ReleaseMutex();
@@ -526,7 +526,7 @@ namespace TallaRen
 			return await StatusGetServiceStatusAsync(false, true, ClientFlags, null);
 		}
 
-		internal async Task<JalmeDor.StatusServiceStatus> StatusGetServiceStatusAsync(bool SkipConnect, bool RetryTimeouts, JalmeDor.StatusServiceStatus.Status_Flags ClientFlags, MELRADEXStatusProxy.MELRADEXStatusClient LocalClient)
+		internal async Task<JalmeDor.StatusServiceStatus> StatusGetServiceStatusAsync(bool SkipConnect, bool RetryTimeouts, JalmeDor.StatusServiceStatus.Status_Flags ClientFlags, SPIStatusProxy.MELRADEXStatusClient LocalClient)
 		{
 
 			await Task.Delay(0);
@@ -534,13 +534,13 @@ namespace TallaRen
 
 			var RoutineIdx = 0;
 			StatusConnected();
-			LandaRia.MELRADEXException ExConnect = null;
+			LandaRia.SPIException ExConnect = null;
 
 			tempStatusGetServiceStatus = null;
 			bool ClientLocked = false;
 			bool e = false;
 			int RetryCount = 0;
-			string SaveLogTaskId = MELRADEXBaseSource.cMELRADEX.LogTaskId;
+			string SaveLogTaskId = SPIBaseSource.cSPI.LogTaskId;
 
 			do
 			{
@@ -556,27 +556,27 @@ namespace TallaRen
 				ExConnect = null;
 				try
 				{
-					RoutineIdx = MELRADEXBaseSource.cMELRADEX.MELRADEXEnter(ModuleName + ".StatusGetServiceStatusAsync");
+					RoutineIdx = SPIBaseSource.cSPI.SPIEnter(ModuleName + ".StatusGetServiceStatusAsync");
 
 					m_LockStatusClient.WaitOne();
 					ClientLocked = true;
 					Interlocked.Increment(ref m_ActiveRequestCount);
 					if (!SkipConnect && !StatusConnected())
 					{
-						MELRADEXConnector.ConnectToServiceResponse o = await StatusConnectToServiceAsync(Guid.Empty, RetryTimeouts, true);
+						SPIConnector.ConnectToServiceResponse o = await StatusConnectToServiceAsync(Guid.Empty, RetryTimeouts, true);
 						if ((o.MELRADEXEx != null))
 						{
 							throw o.MELRADEXEx;
 						}
 					}
-					double dTimer1 = MELRADEXBaseW.HighResTimer();
-					string sAssemblyVersion = MELRADEXBaseSource.MELRADEX_AssemblyFileVersion();
+					double dTimer1 = SPIBaseW.HighResTimer();
+					string sAssemblyVersion = SPIBaseSource.SPI_AssemblyFileVersion();
 					if (m_Connector.IsHubService)
 					{
-						tempStatusGetServiceStatus = MELRADEXServiceBusLib.MELRADEXStatusBus.GetServiceStatus(m_ConnectorSet.JobId, Convert.ToInt32(MELRADEXBaseSource.cMELRADEX.MELRADEXProgramId), MachineName.LocalMachine.ComputerName, sAssemblyVersion, Convert.ToInt32(ClientFlags));
-						MELRADEXBaseSource.cMELRADEX.LogTaskId = SaveLogTaskId;
-						if (MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.LogIsActive)
-							MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.InsertMsg(m_Connector.DisplayTraceName + ": " + tempStatusGetServiceStatus.ToString());
+						tempStatusGetServiceStatus = MELRADEXServiceBusLib.MELRADEXStatusBus.GetServiceStatus(m_ConnectorSet.JobId, Convert.ToInt32(SPIBaseSource.cSPI.SPIProgramId), MachineName.LocalMachine.ComputerName, sAssemblyVersion, Convert.ToInt32(ClientFlags));
+						SPIBaseSource.cSPI.LogTaskId = SaveLogTaskId;
+						if (SPIBaseSource.cSPI.cSPILog.LogIsActive)
+							SPIBaseSource.cSPI.cSPILog.InsertMsg(m_Connector.DisplayTraceName + ": " + tempStatusGetServiceStatus.ToString());
 						continue;
 					}
 					else if (!m_Connector.UseDirectConnection)
@@ -584,7 +584,7 @@ namespace TallaRen
 						OperationContext callbackcontext = MELRADEXServiceBusLib.MELRADEXStatusBus.GetServiceOperationContext(m_Connector.ComputerNameUpper, m_ConnectorSet.SourceId);
 						if (callbackcontext == null)
 						{
-							throw new LandaRia.MELRADEXException(MELRADEXBaseSource.cMELRADEX,null,0, String.Format("{0} does not have a callback connection to the Status service on {1}. ", MachineName.LocalMachine.ComputerName,	ComputerName), MELRADEXBase.EventSeverity.esFatal, MELRADEXBase.EventCategory.ecUnknown, "");
+							throw new LandaRia.SPIException(SPIBaseSource.cSPI,null,0, String.Format("{0} does not have a callback connection to the Status service on {1}. ", MachineName.LocalMachine.ComputerName,	ComputerName), SPIBase.EventSeverity.esFatal, SPIBase.EventCategory.ecUnknown, "");
 						}
 						ISPIStatusCallback callback = callbackcontext.GetCallbackChannel<ISPIStatusCallback>();
 						using (OperationContextScope scope = new OperationContextScope(callbackcontext))
@@ -595,7 +595,7 @@ namespace TallaRen
 							JalmeDor.MELRADEXMsgHeader<System.String>.SetCurrent("SourceMachine", MachineName.LocalMachine.ComputerNameUpper);
 							JalmeDor.MELRADEXMsgHeader<System.Guid>.SetCurrent("SourceId", m_ConnectorSet.SourceId);
 							callbackcontext.Channel.OperationTimeout = TimeSpan.FromSeconds(m_Connector.ResolvedTimeoutSeconds);
-							tempStatusGetServiceStatus = callback.CallbackGetServiceStatus(m_ConnectorSet.JobId, Convert.ToInt32(MELRADEXBaseSource.cMELRADEX.MELRADEXProgramId), MachineName.LocalMachine.ComputerName, sAssemblyVersion, Convert.ToInt32(ClientFlags));
+							tempStatusGetServiceStatus = callback.CallbackGetServiceStatus(m_ConnectorSet.JobId, Convert.ToInt32(SPIBaseSource.cSPI.SPIProgramId), MachineName.LocalMachine.ComputerName, sAssemblyVersion, Convert.ToInt32(ClientFlags));
 						}
 					}
 					else
@@ -614,7 +614,7 @@ namespace TallaRen
 							JalmeDor.MELRADEXMsgHeader<System.String>.SetCurrent("DestMachine", m_Connector.ComputerNameUpper);
 							JalmeDor.MELRADEXMsgHeader<System.String>.SetCurrent("SourceMachine", MachineName.LocalMachine.ComputerNameUpper);
 							JalmeDor.MELRADEXMsgHeader<System.Guid>.SetCurrent("SourceId", m_ConnectorSet.SourceId);
-							tempStatusGetServiceStatus = LocalClient.GetServiceStatus(m_ConnectorSet.JobId, Convert.ToInt32(MELRADEXBaseSource.cMELRADEX.MELRADEXProgramId), MachineName.LocalMachine.ComputerName, sAssemblyVersion, Convert.ToInt32(ClientFlags));
+							tempStatusGetServiceStatus = LocalClient.GetServiceStatus(m_ConnectorSet.JobId, Convert.ToInt32(SPIBaseSource.cSPI.SPIProgramId), MachineName.LocalMachine.ComputerName, sAssemblyVersion, Convert.ToInt32(ClientFlags));
 						}
 						// A null reply over a direct connection is treated as a client setup
 						// error, not as empty status.
@@ -632,7 +632,7 @@ namespace TallaRen
 					}
 					if (!m_Connector.OnLocalMachine)
 					{
-						double Ping = MELRADEXBaseW.HighResTimer() - dTimer1;
+						double Ping = SPIBaseW.HighResTimer() - dTimer1;
 						// Estimates the remote clock offset by assuming the reply was stamped
 						// halfway through the round trip. Example: Ping of 40 ms means the
 						// server's CurrentUTCTime is compared against local UtcNow minus 20 ms, so
@@ -640,8 +640,8 @@ namespace TallaRen
 						// Skipped on the local machine, where the offset is taken as unchanged.
 						m_Connector.ServerTimeDiff = tempStatusGetServiceStatus.CurrentUTCTime - DateTime.UtcNow.AddMilliseconds(-Ping / 2);
 					}
-					if (MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.LogIsActive)
-						MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.InsertMsg(m_Connector.DisplayTraceName + ": " + tempStatusGetServiceStatus.ToString() + "\r\n" + "ServerTimeDiff=" + m_Connector.ServerTimeDiff);
+					if (SPIBaseSource.cSPI.cSPILog.LogIsActive)
+						SPIBaseSource.cSPI.cSPILog.InsertMsg(m_Connector.DisplayTraceName + ": " + tempStatusGetServiceStatus.ToString() + "\r\n" + "ServerTimeDiff=" + m_Connector.ServerTimeDiff);
 
 					// The agent version is filled only once, when still zero, from the service
 					// version string in the status reply.
@@ -649,7 +649,7 @@ namespace TallaRen
 					{
 						// Remote computer's Agent versions is not found.
 						m_Connector.FileSvcDLLVersion = tempStatusGetServiceStatus.ServiceVersionString;
-						m_Connector.AgentVersion = MELRADEXBaseSource.cMELRADEX.BytesToInt(MELRADEXBaseSource.cMELRADEX.ParseVersionString(m_Connector.FileSvcDLLVersion));
+						m_Connector.AgentVersion = SPIBaseSource.cSPI.BytesToInt(SPIBaseSource.cSPI.ParseVersionString(m_Connector.FileSvcDLLVersion));
 					}
 					if (StatusConnected())
 					{
@@ -661,7 +661,7 @@ namespace TallaRen
 				}
 				catch (Exception ex)
 				{
-					MELRADEXBaseSource.cMELRADEX.LogTaskId = SaveLogTaskId;
+					SPIBaseSource.cSPI.LogTaskId = SaveLogTaskId;
 					ExConnect = SaveCommunicationsException(ex, 0, false);
 				}
 				finally
@@ -674,9 +674,9 @@ namespace TallaRen
 						RetryCount = 10;
 					}
 					AsyncRequestItem DummyAsyncRequestItem = null;
-					e = ShouldTransmissionBeRetried(ref ExConnect, ref DummyAsyncRequestItem, ref RetryCount, m_ConnectorSet.clsMELRADEXComConfig.ServiceName_StatusService, false, 3);
+					e = ShouldTransmissionBeRetried(ref ExConnect, ref DummyAsyncRequestItem, ref RetryCount, m_ConnectorSet.clsSPIComConfig.ServiceName_StatusService, false, 3);
 					System.Threading.Interlocked.Decrement(ref m_ActiveRequestCount);
-					MELRADEXBaseSource.cMELRADEX.MELRADEXExit(RoutineIdx);
+					SPIBaseSource.cSPI.SPIExit(RoutineIdx);
 					if (ClientLocked)
 					{
 						m_LockStatusClient.ReleaseMutex();

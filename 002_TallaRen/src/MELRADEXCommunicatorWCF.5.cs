@@ -8,16 +8,16 @@ using JalmeDor;
 using BraleLix;
 using LandaRia;
 using IxlaLia;
-using TallaRen.MELRADEXStatusProxy;
+using TallaRen.SPIStatusProxy;
 using MELRADEXServiceBusLib;
-using MELRADEXStdBaseWLib;
-using MELRADEXStdEnumLib;
-using MELRADEXComConfigLib;
+using SPIStdBaseWLib;
+using SPIStdEnumLib;
+using SPIComConfigLib;
 using System.Threading.Tasks;
 
 namespace TallaRen
 {
-    public partial class MELRADEXCommunicatorWCF : ISPICommunicator, IDisposable
+    public partial class SPICommunicatorWCF : ISPICommunicator, IDisposable
     {
         public async Task<bool> StatusMergeConfigAsync(string ConnectionDB, 
             string JobDisplayId, 
@@ -36,13 +36,13 @@ namespace TallaRen
             int RoutineIdx = 0;
             StatusConnected();
 
-            MELRADEXException ExConnect = null;
+            SPIException ExConnect = null;
             bool ClientLocked = false;
             bool RetryTransmission = false;
             int RetryCount = 0;
             string SaveLogTaskId = "";
 
-            SaveLogTaskId = MELRADEXBaseSource.cMELRADEX.LogTaskId;
+            SaveLogTaskId = SPIBaseSource.cSPI.LogTaskId;
             // Each pass is one full attempt to send the whole configuration. A continue inside the
             // try still runs the finally block, which decides through RetryTransmission whether
             // another pass follows.
@@ -51,7 +51,7 @@ namespace TallaRen
                 RetryTransmission = false;
                 try
                 {
-                    RoutineIdx = MELRADEXBaseSource.cMELRADEX.MELRADEXEnter(ModuleName + ".StatusMergeConfigAsync");
+                    RoutineIdx = SPIBaseSource.cSPI.SPIEnter(ModuleName + ".StatusMergeConfigAsync");
 
                     // The lock covers only the choice and connection of the client or callback
                     // channel. It is released before any segment is sent so long transfers do not
@@ -76,8 +76,8 @@ namespace TallaRen
                         // exception recorded.
                         if (StatusOpContext == null)
                         {
-                            if (MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.LogIsActive)
-                                MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.InsertMsg(String.Format("Client {0} is not connected to the status service.",
+                            if (SPIBaseSource.cSPI.cSPILog.LogIsActive)
+                                SPIBaseSource.cSPI.cSPILog.InsertMsg(String.Format("Client {0} is not connected to the status service.",
                                     ComputerName),
                                     true);
 
@@ -122,7 +122,7 @@ namespace TallaRen
                     // Agents below the version built from these bytes get the whole string in one
                     // call. Only newer agents get segments of at most 32768 characters.
                     int MaxSegmentCharacters = 32768;
-                    if (m_Connector.AgentVersion < MELRADEXBaseSource.cMELRADEX.BytesToInt(new byte[] { 8, 0, 10, 0 }))
+                    if (m_Connector.AgentVersion < SPIBaseSource.cSPI.BytesToInt(new byte[] { 8, 0, 10, 0 }))
                     {
                         MaxSegmentCharacters = int.MaxValue;
                     }
@@ -180,8 +180,8 @@ namespace TallaRen
                                         // rather than a client owned by this method.
                                         StatusOpContext.Channel.OperationTimeout = TimeSpan.FromSeconds(m_Connector.ResolvedTimeoutSeconds);
 
-                                        if (MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.LogIsActive)
-                                            MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.InsertMsg(
+                                        if (SPIBaseSource.cSPI.cSPILog.LogIsActive)
+                                            SPIBaseSource.cSPI.cSPILog.InsertMsg(
                                                 $"Calling MergeConfigCallback IdxStringStart={IdxStringStart:n0}, Options={Options}");
 
                                         CallExceptionData = CallbackToStatus.MergeConfigCallback(ConnectionDB.Substring(IdxStringStart),
@@ -224,8 +224,8 @@ namespace TallaRen
 
                                         StatusOpContext.Channel.OperationTimeout = TimeSpan.FromSeconds(m_Connector.ResolvedTimeoutSeconds);
 
-                                        if (MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.LogIsActive)
-                                            MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.InsertMsg(
+                                        if (SPIBaseSource.cSPI.cSPILog.LogIsActive)
+                                            SPIBaseSource.cSPI.cSPILog.InsertMsg(
                                                 $"Calling MergeConfigCallback IdxStringStart={IdxStringStart:n0}, Options={Options}");
 
                                         CallExceptionData = CallbackToStatus.MergeConfigCallback(
@@ -240,19 +240,19 @@ namespace TallaRen
                         // remaining segments are not sent.
                         if (CallExceptionData != null)
                         {
-                            if (MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.LogIsActive)
-                                MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.InsertMsg("Error from MergeConfig: " +
+                            if (SPIBaseSource.cSPI.cSPILog.LogIsActive)
+                                SPIBaseSource.cSPI.cSPILog.InsertMsg("Error from MergeConfig: " +
                                                                      CallExceptionData.ToString());
 
                             // Only severities above 30, or any error when running as the converter
                             // program, become an exception and can trigger a retry. Lesser errors
                             // are logged only, yet the send still counts as failed.
                             if (((int) CallExceptionData.EventSeverity > 30) ||
-                                (MELRADEXBaseSource.cMELRADEX.MELRADEXProgramId ==
-                                 LandaRia.MELRADEXBase.MELRADEXProgramIds.MELRADEXComCnvtrProgram))
+                                (SPIBaseSource.cSPI.SPIProgramId ==
+                                 LandaRia.SPIBase.SPIProgramIds.MELRADEXComCnvtrProgram))
                             {
 
-                                ExConnect = CallExceptionData.CreateMELRADEXException(MELRADEXBaseSource.cMELRADEX);
+                                ExConnect = CallExceptionData.CreateMELRADEXException(SPIBaseSource.cSPI);
                             }
 
                             // SegmentFailed skips the success bookkeeping below, so
@@ -283,25 +283,25 @@ namespace TallaRen
                 {
                     // Restores the log task id in case the failing call changed it before
                     // throwing.
-                    MELRADEXBaseSource.cMELRADEX.LogTaskId = SaveLogTaskId;
+                    SPIBaseSource.cSPI.LogTaskId = SaveLogTaskId;
                     ExConnect = SaveCommunicationsException(Ex, 0, false, "Error while sending configuration values. ");
                     continue;
                 }
 
                 finally
                 {
-                    MELRADEXBaseSource.cMELRADEX.LogTaskId = SaveLogTaskId;
+                    SPIBaseSource.cSPI.LogTaskId = SaveLogTaskId;
                     AsyncRequestItem clsAsyncRequest = null;
                     // This helper receives ExConnect by reference and its result alone controls
                     // whether the outer loop repeats. Because ExConnect is passed by reference,
                     // the value thrown after the loop is whatever it leaves behind.
                     RetryTransmission = ShouldTransmissionBeRetried(ref ExConnect,
                         ref clsAsyncRequest,
-                        ref RetryCount, m_ConnectorSet.clsMELRADEXComConfig.ServiceName_StatusService, false, 3);
+                        ref RetryCount, m_ConnectorSet.clsSPIComConfig.ServiceName_StatusService, false, 3);
 
                     Interlocked.Decrement(ref m_ActiveRequestCount);
 
-                    MELRADEXBaseSource.cMELRADEX.MELRADEXExit(RoutineIdx);
+                    SPIBaseSource.cSPI.SPIExit(RoutineIdx);
 
                     // The lock is released here only when an exception or early continue happened
                     // before the normal release.
@@ -336,13 +336,13 @@ namespace TallaRen
             int RoutineIdx = 0;
             StatusConnected();
 
-            MELRADEXException ExConnect = null;
+            SPIException ExConnect = null;
             bool ClientLocked = false;
             bool RetryTransmission = false;
             int RetryCount = 0;
             string SaveLogTaskId = "";
 
-            SaveLogTaskId = MELRADEXBaseSource.cMELRADEX.LogTaskId;
+            SaveLogTaskId = SPIBaseSource.cSPI.LogTaskId;
 
             do
             {
@@ -358,7 +358,7 @@ namespace TallaRen
                 RetryTransmission = false;
                 try
                 {
-                    RoutineIdx = MELRADEXBaseSource.cMELRADEX.MELRADEXEnter(ModuleName + ".StatusPublishAsync");
+                    RoutineIdx = SPIBaseSource.cSPI.SPIEnter(ModuleName + ".StatusPublishAsync");
 
                     m_LockStatusClient.WaitOne();
                     ClientLocked = true;
@@ -379,8 +379,8 @@ namespace TallaRen
                         }
                     }
 
-                    if (MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.LogIsActive)
-                        MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.InsertMsg(PublisherInfo.ToString());
+                    if (SPIBaseSource.cSPI.cSPILog.LogIsActive)
+                        SPIBaseSource.cSPI.cSPILog.InsertMsg(PublisherInfo.ToString());
 
                     // For a hub service the update goes over the service bus, and ViaServiceBus
                     // marks it as such. The status client below is not used on this path.
@@ -389,10 +389,10 @@ namespace TallaRen
                         PublisherInfo.ViaServiceBus = true;
                         MELRADEXExceptionData clsMELRADEXExceptionData = MELRADEXStatusBus.Publish(PublisherInfo);
 
-                        MELRADEXBaseSource.cMELRADEX.LogTaskId = SaveLogTaskId;
+                        SPIBaseSource.cSPI.LogTaskId = SaveLogTaskId;
                         if (clsMELRADEXExceptionData != null)
                         {
-                            ExConnect = clsMELRADEXExceptionData.CreateMELRADEXException(MELRADEXBaseSource.cMELRADEX);
+                            ExConnect = clsMELRADEXExceptionData.CreateMELRADEXException(SPIBaseSource.cSPI);
                         }
 
                         continue;//Retry loop
@@ -440,7 +440,7 @@ namespace TallaRen
                         MELRADEXExceptionData PublisherResponseData = LocalStatusClient.Publish(PublisherInfo);
                         if (PublisherResponseData != null)
                         {
-                            ExConnect = PublisherResponseData.CreateMELRADEXException(MELRADEXBaseSource.cMELRADEX);
+                            ExConnect = PublisherResponseData.CreateMELRADEXException(SPIBaseSource.cSPI);
                             continue; //Retry loop
                         }
 
@@ -454,7 +454,7 @@ namespace TallaRen
                 }
                 catch (Exception Ex)
                 {
-                    MELRADEXBaseSource.cMELRADEX.LogTaskId = SaveLogTaskId;
+                    SPIBaseSource.cSPI.LogTaskId = SaveLogTaskId;
                     ExConnect = SaveCommunicationsException(Ex, 0, false, "");
                     continue;
                 }
@@ -463,12 +463,12 @@ namespace TallaRen
                 {
                     AsyncRequestItem clsAsyncRequest = null;
                     RetryTransmission = ShouldTransmissionBeRetried(ref ExConnect,ref clsAsyncRequest, 
-                        ref RetryCount, m_ConnectorSet.clsMELRADEXComConfig.ServiceName_StatusService, false, 3);
+                        ref RetryCount, m_ConnectorSet.clsSPIComConfig.ServiceName_StatusService, false, 3);
 
                     Interlocked.Decrement(ref m_ActiveRequestCount);
 
 
-                    MELRADEXBaseSource.cMELRADEX.MELRADEXExit(RoutineIdx);
+                    SPIBaseSource.cSPI.SPIExit(RoutineIdx);
 
                     if (ClientLocked)
                     {
@@ -496,7 +496,7 @@ namespace TallaRen
             int RoutineIdx = 0;
             StatusConnected();
 
-            MELRADEXException ExConnect = null;
+            SPIException ExConnect = null;
 
             // This check comes before any lock or counter change, so an early return leaves
             // nothing to undo.
@@ -510,7 +510,7 @@ namespace TallaRen
             string SaveLogTaskId = "";
 
 
-            SaveLogTaskId = MELRADEXBaseSource.cMELRADEX.LogTaskId;
+            SaveLogTaskId = SPIBaseSource.cSPI.LogTaskId;
 
             do
             {
@@ -522,15 +522,15 @@ namespace TallaRen
                 RetryTransmission = false;
                 try
                 {
-                    RoutineIdx = MELRADEXBaseSource.cMELRADEX.MELRADEXEnter(ModuleName + ".SendSavedPublish");
+                    RoutineIdx = SPIBaseSource.cSPI.SPIEnter(ModuleName + ".SendSavedPublish");
 
                     m_LockStatusClient.WaitOne();
                     ClientLocked = true;
 
                     Interlocked.Increment(ref m_ActiveRequestCount);
 
-                    if (MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.LogIsActive)
-                        MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.InsertMsg(SavedPublisherInfo.ToString());
+                    if (SPIBaseSource.cSPI.cSPILog.LogIsActive)
+                        SPIBaseSource.cSPI.cSPILog.InsertMsg(SavedPublisherInfo.ToString());
 
                     // Setting ViaServiceBus here changes the saved copy itself, so later resends
                     // keep it set.
@@ -539,10 +539,10 @@ namespace TallaRen
                         SavedPublisherInfo.ViaServiceBus = true;
                         MELRADEXExceptionData clsMELRADEXExceptionData = MELRADEXStatusBus.Publish(SavedPublisherInfo);
 
-                        MELRADEXBaseSource.cMELRADEX.LogTaskId = SaveLogTaskId;
+                        SPIBaseSource.cSPI.LogTaskId = SaveLogTaskId;
                         if (clsMELRADEXExceptionData != null)
                         {
-                            ExConnect = clsMELRADEXExceptionData.CreateMELRADEXException(MELRADEXBaseSource.cMELRADEX);
+                            ExConnect = clsMELRADEXExceptionData.CreateMELRADEXException(SPIBaseSource.cSPI);
                         }
 
                         continue; //Next retry loop
@@ -584,7 +584,7 @@ namespace TallaRen
                         MELRADEXExceptionData PublisherResponseData = LocalStatusClient.Publish(SavedPublisherInfo);
                         if (PublisherResponseData != null)
                         {
-                            ExConnect = PublisherResponseData.CreateMELRADEXException(MELRADEXBaseSource.cMELRADEX);
+                            ExConnect = PublisherResponseData.CreateMELRADEXException(SPIBaseSource.cSPI);
                             continue; //Retry loop
                         }
 
@@ -595,7 +595,7 @@ namespace TallaRen
                 }
                 catch (Exception Ex)
                 {
-                    MELRADEXBaseSource.cMELRADEX.LogTaskId = SaveLogTaskId;
+                    SPIBaseSource.cSPI.LogTaskId = SaveLogTaskId;
                     ExConnect = SaveCommunicationsException(Ex, 0, false, "");
                     continue;
                 }
@@ -604,11 +604,11 @@ namespace TallaRen
                 {
                     AsyncRequestItem clsAsyncRequest = null;
                     RetryTransmission = ShouldTransmissionBeRetried(ref ExConnect,ref clsAsyncRequest, 
-                        ref RetryCount, m_ConnectorSet.clsMELRADEXComConfig.ServiceName_StatusService, false, 3);
+                        ref RetryCount, m_ConnectorSet.clsSPIComConfig.ServiceName_StatusService, false, 3);
 
                     Interlocked.Decrement(ref m_ActiveRequestCount);
 
-                    MELRADEXBaseSource.cMELRADEX.MELRADEXExit(RoutineIdx);
+                    SPIBaseSource.cSPI.SPIExit(RoutineIdx);
 
                     if (ClientLocked)
                     {

@@ -8,18 +8,18 @@ using System.ServiceModel.Channels;
 using System.Linq;
 
 using LandaRia;
-using MELRADEXStdBaseWLib;
-using MELRADEXBaseSource;
+using SPIStdBaseWLib;
+using SPIBaseSource;
 using JalmeDor;
-using MELRADEXComConfigLib;
+using SPIComConfigLib;
 using BraleLix;
 using MELRADEXServiceBusLib;
 using ISPIStatusCallback = JalmeDor.ISPIStatusCallback;
-using TallaRen.MELRADEXStatusProxy;
+using TallaRen.SPIStatusProxy;
 
 namespace TallaRen
 {
-    public partial class MELRADEXCommunicatorWCF : ISPICommunicator, IDisposable
+    public partial class SPICommunicatorWCF : ISPICommunicator, IDisposable
     {
         /// <summary>
         ///     Sends a command to the configured communcations machine. 
@@ -35,7 +35,7 @@ namespace TallaRen
             int RoutineIdx = 0;
             StatusConnected();
 
-            MELRADEXException ExConnect = null;
+            SPIException ExConnect = null;
 
             AsyncCommand StartedCommand = null;
 
@@ -43,7 +43,7 @@ namespace TallaRen
 
             bool Retry = false;
             int RetryCount = 0;
-            String SaveLogTaskId = cMELRADEX.LogTaskId;
+            String SaveLogTaskId = cSPI.LogTaskId;
 
             do
             {
@@ -54,7 +54,7 @@ namespace TallaRen
                 Retry = false;
                 try
                 {
-                    RoutineIdx = cMELRADEX.MELRADEXEnter(ModuleName + ".StatusSendCommandAsync");
+                    RoutineIdx = cSPI.SPIEnter(ModuleName + ".StatusSendCommandAsync");
 
                     // The mutex is held only long enough to check the connection and take a
                     // snapshot of the client. It is released before any segment is sent, so one
@@ -71,7 +71,7 @@ namespace TallaRen
                     {
                         // If the connection has dropped, it is re-established here before any
                         // request fields are filled in.
-                        MELRADEXConnector.ConnectToServiceResponse ConnectToResponse = await StatusConnectToServiceAsync(Guid.Empty, true, true);
+                        SPIConnector.ConnectToServiceResponse ConnectToResponse = await StatusConnectToServiceAsync(Guid.Empty, true, true);
 
                         if (ConnectToResponse.MELRADEXEx != null) throw ConnectToResponse.MELRADEXEx;
                     }
@@ -115,12 +115,12 @@ namespace TallaRen
                         // other value is translated before it is sent.
                         if (!CommandRequest.RequesterGroups.StartsWith("*"))
                         {
-                            CommandRequest.RequesterGroups = MELRADEXCryptoLib.MELRADEXCrypto.Symmetric.TranslateTo(CommandRequest.RequesterGroups, 0);
+                            CommandRequest.RequesterGroups = SPICryptoLib.SPICrypto.Symmetric.TranslateTo(CommandRequest.RequesterGroups, 0);
                         }
                     }
 
                     CommandRequest.RequesterJobId = m_ConnectorSet.JobId;
-                    CommandRequest.ProgramType = cMELRADEX.MELRADEXProgramId;
+                    CommandRequest.ProgramType = cSPI.SPIProgramId;
 
                     StartedCommand = AsyncCommand.StartingCommand(CommandRequest);  // After this call there should not be any exits until we are done, or finally is run. 
 
@@ -135,20 +135,20 @@ namespace TallaRen
                         CommandRequest.Flags &= ~CommandRequest.CommandFlags.MoreCommandDataAvailable;
                         CommandRequest.ViaServiceBus = true;
 
-                        if (cMELRADEX.cMELRADEXLog.LogIsActive)
+                        if (cSPI.cSPILog.LogIsActive)
                         {
-                            cMELRADEX.cMELRADEXLog.InsertMsg(CommandRequest.ToString(), true);
+                            cSPI.cSPILog.InsertMsg(CommandRequest.ToString(), true);
                         }
 
                         MELRADEXExceptionData ExData = MELRADEXStatusBus.SendCommand(CommandRequest);
 
                         // The bus call can change LogTaskId, so it is restored before any further
                         // logging.
-                        cMELRADEX.LogTaskId = SaveLogTaskId;
+                        cSPI.LogTaskId = SaveLogTaskId;
 
                         if (ExData != null)
                         {
-                            ExConnect = ExData.CreateMELRADEXException(cMELRADEX);
+                            ExConnect = ExData.CreateMELRADEXException(cSPI);
                             // continue in a do-while jumps to the while (Retry) test. The finally
                             // block runs first and decides from ExConnect whether to go round
                             // again.
@@ -207,9 +207,9 @@ namespace TallaRen
                                 else
                                     CommandRequest.Flags = CommandRequest.Flags | CommandRequest.CommandFlags.MoreCommandDataAvailable;
 
-                                if (cMELRADEX.cMELRADEXLog.LogIsActive)
+                                if (cSPI.cSPILog.LogIsActive)
                                 {
-                                    cMELRADEX.cMELRADEXLog.InsertMsg(CommandRequest.ToString(), true);
+                                    cSPI.cSPILog.InsertMsg(CommandRequest.ToString(), true);
                                 }
                                 // The headers are set inside a fresh OperationContextScope for
                                 // each segment, so every message carries the JobId, RequestId and
@@ -227,7 +227,7 @@ namespace TallaRen
 
                                     if (exData != null)
                                     {
-                                        ExConnect = exData.CreateMELRADEXException(cMELRADEX);
+                                        ExConnect = exData.CreateMELRADEXException(cSPI);
                                         SendFailed = true;
                                         // break leaves the segment loop only. SendFailed then
                                         // routes the attempt to the retry decision in finally.
@@ -283,9 +283,9 @@ namespace TallaRen
                                 else
                                     CommandRequest.Flags = CommandRequest.Flags | CommandRequest.CommandFlags.MoreCommandDataAvailable;
 
-                                if (cMELRADEX.cMELRADEXLog.LogIsActive)
+                                if (cSPI.cSPILog.LogIsActive)
                                 {
-                                    cMELRADEX.cMELRADEXLog.InsertMsg(CommandRequest.ToString(), true);
+                                    cSPI.cSPILog.InsertMsg(CommandRequest.ToString(), true);
                                 }
                                 using (new OperationContextScope((IContextChannel)LocalStatusClient.InnerChannel))
                                 {
@@ -300,7 +300,7 @@ namespace TallaRen
 
                                     if (exData != null)
                                     {
-                                        ExConnect = exData.CreateMELRADEXException(cMELRADEX);
+                                        ExConnect = exData.CreateMELRADEXException(cSPI);
                                         return false;
                                     }
                                 }
@@ -325,9 +325,9 @@ namespace TallaRen
 
                                 if (CommandRequest.NumberOfSegments > 1)
                                 {
-                                    if (cMELRADEX.cMELRADEXLog.LogIsActive)
+                                    if (cSPI.cSPILog.LogIsActive)
                                     {
-                                        cMELRADEX.cMELRADEXLog.InsertMsg(String.Format("Sending SegmentNumber={0:n0}, NumberOfSegments={1:n0}", CommandRequest.SegmentNumber, CommandRequest.NumberOfSegments), true);
+                                        cSPI.cSPILog.InsertMsg(String.Format("Sending SegmentNumber={0:n0}, NumberOfSegments={1:n0}", CommandRequest.SegmentNumber, CommandRequest.NumberOfSegments), true);
                                     }
                                 }
 
@@ -349,9 +349,9 @@ namespace TallaRen
                                     SendCommandText = "";
                                     CommandRequest.Flags = CommandRequest.Flags & ~CommandRequest.CommandFlags.MoreCommandDataAvailable;
                                 }
-                                if (cMELRADEX.cMELRADEXLog.LogIsActive)
+                                if (cSPI.cSPILog.LogIsActive)
                                 {
-                                    cMELRADEX.cMELRADEXLog.InsertMsg(CommandRequest.ToString(), true);
+                                    cSPI.cSPILog.InsertMsg(CommandRequest.ToString(), true);
                                 }
                                 using (new OperationContextScope((IContextChannel)LocalStatusClient.InnerChannel))
                                 {
@@ -366,7 +366,7 @@ namespace TallaRen
 
                                     if (ExData != null)
                                     {
-                                        ExConnect = ExData.CreateMELRADEXException(cMELRADEX);
+                                        ExConnect = ExData.CreateMELRADEXException(cSPI);
                                         SendFailed = true;
                                         break;
                                     }
@@ -404,7 +404,7 @@ namespace TallaRen
                 {
                     // LogTaskId may have changed during the failed call, so it is restored before
                     // the error is recorded.
-                    cMELRADEX.LogTaskId = SaveLogTaskId;
+                    cSPI.LogTaskId = SaveLogTaskId;
                     ExConnect = SaveCommunicationsException(ex, 0, false, "Error occurred while trying to send a command. ");
                 }
                 finally
@@ -412,7 +412,7 @@ namespace TallaRen
                     AsyncRequestItem AsyncItem = null;
                     // This decides whether to retry. ExConnect is passed by reference and may be
                     // changed by the call. RetryCount carries the attempt count across iterations.
-                    Retry = ShouldTransmissionBeRetried(ref ExConnect, ref AsyncItem, ref RetryCount, m_ConnectorSet.clsMELRADEXComConfig.ServiceName_StatusService);
+                    Retry = ShouldTransmissionBeRetried(ref ExConnect, ref AsyncItem, ref RetryCount, m_ConnectorSet.clsSPIComConfig.ServiceName_StatusService);
 
                     // An ExData already set during this attempt is kept. Otherwise the recorded
                     // exception is copied into it, so the caller finds the error on the request
@@ -424,7 +424,7 @@ namespace TallaRen
                             CommandRequest.ExData = new MELRADEXExceptionData(ExConnect);
                         }
                     }
-                    if (cMELRADEX.cMELRADEXLog.LogIsActive)
+                    if (cSPI.cSPILog.LogIsActive)
                     {
                         // The reply is logged only for the final attempt, and never for shutdown,
                         // which returned without a reply.
@@ -432,7 +432,7 @@ namespace TallaRen
                         {
                             if (CommandRequest.CommandType != CommandRequest.CommandTypes.MelradexCommandShutdown)
                             {
-                                cMELRADEX.cMELRADEXLog.InsertMsg("Reply: " + CommandRequest.ToString(), true);
+                                cSPI.cSPILog.InsertMsg("Reply: " + CommandRequest.ToString(), true);
                             }
                         }
                     }
@@ -446,7 +446,7 @@ namespace TallaRen
 
                     Interlocked.Decrement(ref m_ActiveRequestCount);
 
-                    cMELRADEX.MELRADEXExit(RoutineIdx);
+                    cSPI.SPIExit(RoutineIdx);
 
                     if (ClientLocked)
                     {
@@ -463,19 +463,19 @@ namespace TallaRen
             return true;
         }
 
-        public async Task<MELRADEXException> StatusTraceRequestAsync(RequestTrace Request)
+        public async Task<SPIException> StatusTraceRequestAsync(RequestTrace Request)
         {
             await Task.Delay(0);
 
             int RoutineIdx = 0;
             bool HaveClientLock = false;
-            String SaveLogTaskId = cMELRADEX.LogTaskId;
+            String SaveLogTaskId = cSPI.LogTaskId;
 
-            MELRADEXException ExConnect = null;
+            SPIException ExConnect = null;
 
             try
             {
-                RoutineIdx = cMELRADEX.MELRADEXEnter(ModuleName + ".StatusTraceRequestAsync");
+                RoutineIdx = cSPI.SPIEnter(ModuleName + ".StatusTraceRequestAsync");
 
                 // As in StatusSendCommandAsync, the mutex only guards taking a snapshot of the
                 // client. HaveClientLock tells finally whether it still has to be released.
@@ -499,27 +499,27 @@ namespace TallaRen
                 // one the folder is cleared unless IsMFT is set.
                 if (m_Connector.OnLocalMachine)
                 {
-                    Request.TraceFolder = cMELRADEX.cMELRADEXLog.LogFolder;
+                    Request.TraceFolder = cSPI.cSPILog.LogFolder;
                 }
                 else
                 {
-                    if (!cMELRADEX.IsMFT) Request.TraceFolder = "";
+                    if (!cSPI.IsMFT) Request.TraceFolder = "";
                 }
 
-                if (cMELRADEX.cMELRADEXLog.LogIsActive)
+                if (cSPI.cSPILog.LogIsActive)
                 {
-                    cMELRADEX.cMELRADEXLog.InsertMsg(Request.ToString(), true);
+                    cSPI.cSPILog.InsertMsg(Request.ToString(), true);
                 }
 
                 if (m_Connector.IsHubService)
                 {
                     MELRADEXExceptionData ExData = MELRADEXStatusBus.TraceRequest(Request);
 
-                    cMELRADEX.LogTaskId = SaveLogTaskId;
+                    cSPI.LogTaskId = SaveLogTaskId;
 
                     if (ExData != null)
                     {
-                        ExConnect = ExData.CreateMELRADEXException(cMELRADEX);
+                        ExConnect = ExData.CreateMELRADEXException(cSPI);
                         return ExConnect;
                     }
                 }
@@ -551,7 +551,7 @@ namespace TallaRen
 
                                     if (exData != null)
                                     {
-                                        ExConnect = exData.CreateMELRADEXException(cMELRADEX);
+                                        ExConnect = exData.CreateMELRADEXException(cSPI);
                                         return ExConnect;
                                     }
                                 }
@@ -572,7 +572,7 @@ namespace TallaRen
 
                                 if (exData != null)
                                 {
-                                    ExConnect = exData.CreateMELRADEXException(cMELRADEX);
+                                    ExConnect = exData.CreateMELRADEXException(cSPI);
                                     return ExConnect;
                                 }
                             }
@@ -595,15 +595,15 @@ namespace TallaRen
                 }
                 return null;
             }
-            catch (MELRADEXException ex)
+            catch (SPIException ex)
             {
-                cMELRADEX.LogTaskId = SaveLogTaskId;
+                cSPI.LogTaskId = SaveLogTaskId;
                 ExConnect = ex;
                 return ExConnect;
             }
             catch (Exception ex)
             {
-                cMELRADEX.LogTaskId = SaveLogTaskId;
+                cSPI.LogTaskId = SaveLogTaskId;
                 ExConnect = SaveCommunicationsException(ex, 0, false, "Error while setting tracing. ");
                 return ExConnect;
             }
@@ -615,12 +615,12 @@ namespace TallaRen
                 // ending tracing never tears down the connection.
                 if (ExConnect != null && Request.RequestType != RequestTrace.RequestTypes.MelradexServiceTraceStop)
                 {
-                    String ServiceName = m_ConnectorSet.clsMELRADEXComConfig.ServiceName_StatusService;
+                    String ServiceName = m_ConnectorSet.clsSPIComConfig.ServiceName_StatusService;
 
                     DropSingleConnection(ExConnect, ServiceName);
                 }
 
-                cMELRADEX.MELRADEXExit(RoutineIdx);
+                cSPI.SPIExit(RoutineIdx);
 
                 if (HaveClientLock)
                 {
@@ -641,7 +641,7 @@ namespace TallaRen
             int RoutineIdx = 0;
             StatusConnected();
 
-            MELRADEXException ExConnect = null;
+            SPIException ExConnect = null;
             bool Retry = false;
             int RetryCount = 0;
 
@@ -654,7 +654,7 @@ namespace TallaRen
                 Retry = false;
                 try
                 {
-                    RoutineIdx = cMELRADEX.MELRADEXEnter(ModuleName + ".StatusSubscribeAsync");
+                    RoutineIdx = cSPI.SPIEnter(ModuleName + ".StatusSubscribeAsync");
 
                     m_LockStatusClient.WaitOne();
 
@@ -670,11 +670,11 @@ namespace TallaRen
                         // A restore attempt while disconnected is skipped. continue goes straight
                         // to finally and the retry test.
                         if ((SubscribeRequest.DetailsNeeded & SubscribeRequest.StatusDetailFlags.MelradexSubscriptionSaveForRestore) != 0) continue;
-                        MELRADEXConnector.ConnectToServiceResponse ConnectToResponse = await StatusConnectToServiceAsync(Guid.Empty, true, true);
+                        SPIConnector.ConnectToServiceResponse ConnectToResponse = await StatusConnectToServiceAsync(Guid.Empty, true, true);
                         if (ConnectToResponse.MELRADEXEx != null) throw ConnectToResponse.MELRADEXEx;
                     }
 
-                    MELRADEXException MeException = null;
+                    SPIException MeException = null;
 
                     if ((SubscribeRequest.DetailsNeeded & SubscribeRequest.StatusDetailFlags.MelradexSubscriptionSaveForRestore) == 0)
                     {
@@ -713,9 +713,9 @@ namespace TallaRen
                     }
 
                     AsyncRequestItem AsyncItem = null;
-                    Retry = ShouldTransmissionBeRetried(ref ExConnect, ref AsyncItem, ref RetryCount, m_ConnectorSet.clsMELRADEXComConfig.ServiceName_StatusService);
+                    Retry = ShouldTransmissionBeRetried(ref ExConnect, ref AsyncItem, ref RetryCount, m_ConnectorSet.clsSPIComConfig.ServiceName_StatusService);
 
-                    cMELRADEX.MELRADEXExit(RoutineIdx);
+                    cSPI.SPIExit(RoutineIdx);
 
                     m_LockStatusClient.ReleaseMutex();
                 }
@@ -726,7 +726,7 @@ namespace TallaRen
             {
                 // Errors at HeadEnd severity or above abort the client before the exception is
                 // thrown to the caller.
-                if (ExConnect.EventSeverity >= MELRADEXException.Severities.HeadEnd)
+                if (ExConnect.EventSeverity >= SPIException.Severities.HeadEnd)
                 {
                     StatusAbortClient();
                 }
@@ -740,13 +740,13 @@ namespace TallaRen
         /// </summary>
         /// <param name="SubscribeRequest">A fully populated status subscription. </param>
         /// <returns>MELRADEXException if there is an error. </returns>
-        private MELRADEXException SendSavedSubscribeRequest(SubscribeRequest SubscribeRequest)
+        private SPIException SendSavedSubscribeRequest(SubscribeRequest SubscribeRequest)
         {
-            MELRADEXException ReturnMELRADEXException = null;
+            SPIException ReturnMELRADEXException = null;
             int RoutineIdx = 0;
             StatusConnected();
 
-            MELRADEXException ExConnect = null;
+            SPIException ExConnect = null;
             ReturnMELRADEXException = null;
 
             // A null request means nothing was saved, so null is returned with no error.
@@ -759,7 +759,7 @@ namespace TallaRen
             bool Retry;
             int RetryCount = 0;
 
-            String SaveLogTaskId = cMELRADEX.LogTaskId;
+            String SaveLogTaskId = cSPI.LogTaskId;
             do
             {
                 // Every attempt, including the first, gets a new RequestId, so a retried
@@ -770,7 +770,7 @@ namespace TallaRen
 
                 try
                 {
-                    RoutineIdx = cMELRADEX.MELRADEXEnter(ModuleName + ".SendSavedSubscribeRequest");
+                    RoutineIdx = cSPI.SPIEnter(ModuleName + ".SendSavedSubscribeRequest");
 
                     m_LockStatusClient.WaitOne();
                     HaveClientLock = true;
@@ -778,9 +778,9 @@ namespace TallaRen
 
                     if (SubscribeRequest.RequestId == Guid.Empty) SubscribeRequest.RequestId = Guid.NewGuid();
 
-                    if (cMELRADEX.cMELRADEXLog.LogIsActive)
+                    if (cSPI.cSPILog.LogIsActive)
                     {
-                        cMELRADEX.cMELRADEXLog.InsertMsg(SubscribeRequest.ToString(), true);
+                        cSPI.cSPILog.InsertMsg(SubscribeRequest.ToString(), true);
                     }
 
                     if (m_Connector.IsHubService)
@@ -789,11 +789,11 @@ namespace TallaRen
                         SubscribeRequest.ViaServiceBus = true;
                         MELRADEXExceptionData ExData = MELRADEXStatusBus.Subscribe(SubscribeRequest);
 
-                        cMELRADEX.LogTaskId = SaveLogTaskId;
+                        cSPI.LogTaskId = SaveLogTaskId;
 
                         if (ExData != null)
                         {
-                            ExConnect = ExData.CreateMELRADEXException(cMELRADEX);
+                            ExConnect = ExData.CreateMELRADEXException(cSPI);
                         }
                     }
                     else
@@ -826,20 +826,20 @@ namespace TallaRen
                                 // ExConnect, where they may be retried and are finally thrown.
                                 // Lower severities are returned to the caller as informational
                                 // messages.
-                                if (exData.EventSeverity > LandaRia.MELRADEXException.Severities.SingleCall)
+                                if (exData.EventSeverity > LandaRia.SPIException.Severities.SingleCall)
                                 {
-                                    ExConnect = exData.CreateMELRADEXException(cMELRADEX);
-                                    if (cMELRADEX.cMELRADEXLog.LogIsActive)
+                                    ExConnect = exData.CreateMELRADEXException(cSPI);
+                                    if (cSPI.cSPILog.LogIsActive)
                                     {
-                                        cMELRADEX.cMELRADEXLog.InsertMsg("Error Returned: " + ExConnect.ToString(), true);
+                                        cSPI.cSPILog.InsertMsg("Error Returned: " + ExConnect.ToString(), true);
                                     }
                                 }
                                 else
                                 {
-                                    ReturnMELRADEXException = exData.CreateMELRADEXException(cMELRADEX);
-                                    if (cMELRADEX.cMELRADEXLog.LogIsActive)
+                                    ReturnMELRADEXException = exData.CreateMELRADEXException(cSPI);
+                                    if (cSPI.cSPILog.LogIsActive)
                                     {
-                                        cMELRADEX.cMELRADEXLog.InsertMsg("Message response: " + ReturnMELRADEXException.Message, true);
+                                        cSPI.cSPILog.InsertMsg("Message response: " + ReturnMELRADEXException.Message, true);
                                     }
                                 }
                             }
@@ -849,17 +849,17 @@ namespace TallaRen
                 }
                 catch (Exception e)
                 {
-                    cMELRADEX.LogTaskId = SaveLogTaskId;
+                    cSPI.LogTaskId = SaveLogTaskId;
                     ExConnect = SaveCommunicationsException(e, 0, false);
                 }
                 finally
                 {
                     AsyncRequestItem AsyncItem = null;
-                    Retry = ShouldTransmissionBeRetried(ref ExConnect, ref AsyncItem, ref RetryCount, m_ConnectorSet.clsMELRADEXComConfig.ServiceName_StatusService);
+                    Retry = ShouldTransmissionBeRetried(ref ExConnect, ref AsyncItem, ref RetryCount, m_ConnectorSet.clsSPIComConfig.ServiceName_StatusService);
 
                     Interlocked.Decrement(ref m_ActiveRequestCount);
 
-                    cMELRADEX.MELRADEXExit(RoutineIdx);
+                    cSPI.SPIExit(RoutineIdx);
 
                     if (HaveClientLock)
                     {

@@ -10,25 +10,25 @@ using System.ServiceModel.Dispatcher;
 using System.Configuration;
 using ProtoBuf.ServiceModel;
 using JalmeDor;
-using MELRADEXComConfigLib;
+using SPIComConfigLib;
 using BraleLix;
-using MELRADEXCryptoLib;
+using SPICryptoLib;
 using MELRADEXServiceBusLib;
 using JalviLia;
 using LandaRia;
-using MELRADEXStdEnumLib;
-using MELRADEXStdBaseWLib;
+using SPIStdEnumLib;
+using SPIStdBaseWLib;
 
 namespace TallaRen
 {
-    public partial class MELRADEXCommunicatorWCF : ISPICommunicator, IDisposable
+    public partial class SPICommunicatorWCF : ISPICommunicator, IDisposable
     {
-        public async Task<MELRADEXConnector.ConnectToServiceResponse> FileIOConnectToServiceAsync(Guid AgentConfigId, Guid JobId, string JobDisplayId = "", bool RetryTimeouts = true, bool TestConnect = false, bool FromHubService = false)
+        public async Task<SPIConnector.ConnectToServiceResponse> FileIOConnectToServiceAsync(Guid AgentConfigId, Guid JobId, string JobDisplayId = "", bool RetryTimeouts = true, bool TestConnect = false, bool FromHubService = false)
         {
             // Completes synchronously. The parameters other than JobId and JobDisplayId are not
             // used here.
             await Task.Delay(0);
-            MELRADEXConnector.ConnectToServiceResponse response = null;
+            SPIConnector.ConnectToServiceResponse response = null;
 
             response = await FileIOConnectToHubAsync(JobId, JobDisplayId);
             return response;
@@ -38,11 +38,11 @@ namespace TallaRen
         /// Hub connections take the first server connector's config and register interest in the
         /// job. The result is reported through response instead of being thrown.
         /// </summary>
-        private async Task<MELRADEXConnector.ConnectToServiceResponse> FileIOConnectToHubAsync(Guid JobId, string JobDisplayId)
+        private async Task<SPIConnector.ConnectToServiceResponse> FileIOConnectToHubAsync(Guid JobId, string JobDisplayId)
         {
             await Task.Delay(0);
-            MELRADEXConnector.ConnectToServiceResponse response = new MELRADEXConnector.ConnectToServiceResponse();
-            int RoutineIdx = MELRADEXBaseSource.cMELRADEX.MELRADEXEnter(ModuleName + ".FileIOConnectToHubAsync");
+            SPIConnector.ConnectToServiceResponse response = new SPIConnector.ConnectToServiceResponse();
+            int RoutineIdx = SPIBaseSource.cSPI.SPIEnter(ModuleName + ".FileIOConnectToHubAsync");
             try
             {
                 response.MELRADEXEx = null;
@@ -60,7 +60,7 @@ namespace TallaRen
             }
             finally
             {
-                MELRADEXBaseSource.cMELRADEX.MELRADEXExit(RoutineIdx);
+                SPIBaseSource.cSPI.SPIExit(RoutineIdx);
             }
             return response;
         }
@@ -70,10 +70,10 @@ namespace TallaRen
             IOServiceStatus Response = null;
             int RoutineIdx = 0;
             FileIOConnected();
-            MELRADEXException MELRADEXEx = null;
+            SPIException MELRADEXEx = null;
             bool TryAgain;
             int RetryCount = 0;
-            string SaveLogTaskId = MELRADEXBaseSource.cMELRADEX.LogTaskId;
+            string SaveLogTaskId = SPIBaseSource.cSPI.LogTaskId;
 
             do
             {
@@ -88,7 +88,7 @@ namespace TallaRen
                 FileIOConnectionItem FileIOConnection = null;
                 try
                 {
-                    RoutineIdx = MELRADEXBaseSource.cMELRADEX.MELRADEXEnter(ModuleName + ".GetIOServiceStatusAsync");
+                    RoutineIdx = SPIBaseSource.cSPI.SPIEnter(ModuleName + ".GetIOServiceStatusAsync");
                     Interlocked.Increment(ref m_ActiveRequestCount);
                     // SkipConnect skips the connect step. A client set for direct connections but
                     // with none open fails at once instead.
@@ -96,7 +96,7 @@ namespace TallaRen
                     {
                         if (!m_Connector.FileIOConnected)
                         {
-                            MELRADEXConnector.ConnectToServiceResponse result = await FileIOConnectToServiceAsync(Guid.Empty, Guid.Empty, "", RetryTimeouts);
+                            SPIConnector.ConnectToServiceResponse result = await FileIOConnectToServiceAsync(Guid.Empty, Guid.Empty, "", RetryTimeouts);
                             if (result.MELRADEXEx != null)
                             {
                                 MELRADEXEx = result.MELRADEXEx;
@@ -106,17 +106,17 @@ namespace TallaRen
                     else if (!m_Connector.IsHubService && m_Connector.UseDirectConnection && !FileIOConnectionSet.FileIOAnyDirectConnections())
                     {
                         string msg = $"{MachineName.LocalMachine.ComputerName} does not have a direct connection with the Communications Agent I/O Service on '{m_Connector.DisplayTraceName}'. ";
-                        throw new MELRADEXException(MELRADEXBaseSource.cMELRADEX, false, null, 0, msg, MELRADEXBase.EventSeverity.Error, MELRADEXBase.EventCategory.CommunicationClient);
+                        throw new SPIException(SPIBaseSource.cSPI, false, null, 0, msg, SPIBase.EventSeverity.Error, SPIBase.EventCategory.CommunicationClient);
                     }
 
                     if (MELRADEXEx == null)
                     {
                         if (m_Connector.IsHubService)
                         {
-                            Response = SPIIOBus.GetServiceStatus(m_ConnectorSet.JobId, (int)MELRADEXBaseSource.cMELRADEX.MELRADEXProgramId, MachineName.LocalMachine.ComputerName);
+                            Response = SPIIOBus.GetServiceStatus(m_ConnectorSet.JobId, (int)SPIBaseSource.cSPI.SPIProgramId, MachineName.LocalMachine.ComputerName);
                             // The hub call can change the log task id, so it is restored straight
                             // after.
-                            MELRADEXBaseSource.cMELRADEX.LogTaskId = SaveLogTaskId;
+                            SPIBaseSource.cSPI.LogTaskId = SaveLogTaskId;
                             FileIOSaveServiceStatus(Response, 0);
                         }
                         else if (!m_Connector.UseDirectConnection)
@@ -127,7 +127,7 @@ namespace TallaRen
                                 FileIOCallbackConnection = FileIOConnectionSet.FindCallbackConnectionForSourceId(Guid.Empty);
                                 if (FileIOCallbackConnection == null)
                                 {
-                                    throw new MELRADEXException(MELRADEXBaseSource.cMELRADEX, null, 0, $"No callback connection is available from {MachineName.LocalMachine.ComputerName} to {ComputerName}. ", MELRADEXBase.EventSeverity.Error, MELRADEXBase.EventCategory.CommunicationClient);
+                                    throw new SPIException(SPIBaseSource.cSPI, null, 0, $"No callback connection is available from {MachineName.LocalMachine.ComputerName} to {ComputerName}. ", SPIBase.EventSeverity.Error, SPIBase.EventCategory.CommunicationClient);
                                 }
 
                                 IFileIOCallback callBackClient = FileIOCallbackConnection.OperationContext.GetCallbackChannel<IFileIOCallback>();
@@ -142,13 +142,13 @@ namespace TallaRen
                                     // The callback channel's timeout is set for each call from the
                                     // connector's resolved timeout.
                                     FileIOCallbackConnection.OperationContext.Channel.OperationTimeout = TimeSpan.FromSeconds(m_Connector.ResolvedTimeoutSeconds);
-                                    Response = callBackClient.CallbackGetServiceStatus(m_ConnectorSet.JobId, (int)MELRADEXBaseSource.cMELRADEX.MELRADEXProgramId, MachineName.LocalMachine.ComputerName);
+                                    Response = callBackClient.CallbackGetServiceStatus(m_ConnectorSet.JobId, (int)SPIBaseSource.cSPI.SPIProgramId, MachineName.LocalMachine.ComputerName);
                                 }
                                 FileIOSaveServiceStatus(Response, 0);
                             }
                             catch (Exception ex)
                             {
-                                MELRADEXBaseSource.MELRADEX_AssertErrAttach(ex);
+                                SPIBaseSource.SPI_AssertErrAttach(ex);
                                 throw;
                             }
                             finally
@@ -166,7 +166,7 @@ namespace TallaRen
                             FileIOConnection = FileIOConnectionSet.FindDirectConnection("", m_ConnectorSet.JobId, false);
                             if (FileIOConnection == null)
                             {
-                                throw new MELRADEXException(MELRADEXBaseSource.cMELRADEX, null, 0, $"No direct connection is available from {MachineName.LocalMachine.ComputerName} to {ComputerName}. ", MELRADEXBase.EventSeverity.Error, MELRADEXBase.EventCategory.CommunicationClient);
+                                throw new SPIException(SPIBaseSource.cSPI, null, 0, $"No direct connection is available from {MachineName.LocalMachine.ComputerName} to {ComputerName}. ", SPIBase.EventSeverity.Error, SPIBase.EventCategory.CommunicationClient);
                             }
 
                             Response = FileIOConnection.GetIOServiceStatus();
@@ -175,7 +175,7 @@ namespace TallaRen
                 }
                 catch (Exception ex3)
                 {
-                    MELRADEXBaseSource.cMELRADEX.LogTaskId = SaveLogTaskId;
+                    SPIBaseSource.cSPI.LogTaskId = SaveLogTaskId;
                     MELRADEXEx = SaveCommunicationsException(ex3, 0, false);
                 }
                 finally
@@ -188,7 +188,7 @@ namespace TallaRen
                     }
 
                     AsyncRequestItem AsyncReqItem = null;
-                    TryAgain = ShouldTransmissionBeRetried(ref MELRADEXEx, ref AsyncReqItem, ref RetryCount, m_ConnectorSet.clsMELRADEXComConfig.ServiceName_FileIOService);
+                    TryAgain = ShouldTransmissionBeRetried(ref MELRADEXEx, ref AsyncReqItem, ref RetryCount, m_ConnectorSet.clsSPIComConfig.ServiceName_FileIOService);
                     // A direct connection is released after the retry decision. The second
                     // argument tells the set whether the call succeeded.
                     if (FileIOConnection != null)
@@ -199,7 +199,7 @@ namespace TallaRen
                     // The decrement in finally matches the increment made on each pass, so
                     // m_ActiveRequestCount stays balanced even when a pass throws.
                     Interlocked.Decrement(ref m_ActiveRequestCount);
-                    MELRADEXBaseSource.cMELRADEX.MELRADEXExit(RoutineIdx);
+                    SPIBaseSource.cSPI.SPIExit(RoutineIdx);
                 }
             } while (TryAgain);
             // The last error is thrown only after retries are used up, and only the last attempt's
@@ -235,20 +235,20 @@ namespace TallaRen
                     {
                         // Time Difference Between Local And Server Machines
                         double PingTime;
-                        PingTime = MELRADEXBaseW.HighResTimer() - StartTime;
+                        PingTime = SPIBaseW.HighResTimer() - StartTime;
                         // Assume latency each way is equal and about half the ping time.
                         m_Connector.ServerTimeDiff = ServiceStatus.CurrentUTCTime - DateTime.UtcNow.AddMilliseconds(-PingTime / 2);
                     }
                 }
             }
 
-            if (MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.LogIsActive)
+            if (SPIBaseSource.cSPI.cSPILog.LogIsActive)
             {
-                MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.InsertMsg(m_Connector.DisplayTraceName + ": " + ServiceStatus + "\r\n" + $"ServerTimeDiff={m_Connector.ServerTimeDiff}");
+                SPIBaseSource.cSPI.cSPILog.InsertMsg(m_Connector.DisplayTraceName + ": " + ServiceStatus + "\r\n" + $"ServerTimeDiff={m_Connector.ServerTimeDiff}");
             }
 
             m_Connector.FileSvcDLLVersion = ServiceStatus.ServiceVersionString;
-            m_Connector.AgentVersion = MELRADEXBaseSource.cMELRADEX.BytesToInt(MELRADEXBaseSource.cMELRADEX.ParseVersionString(m_Connector.FileSvcDLLVersion));
+            m_Connector.AgentVersion = SPIBaseSource.cSPI.BytesToInt(SPIBaseSource.cSPI.ParseVersionString(m_Connector.FileSvcDLLVersion));
             m_Connector.SystemFeatureFlags = ServiceStatus.SystemFeatureFlags;
             m_Connector.OSVersionString = ServiceStatus.OSVersionString;
             m_Connector.RDCVersion = ServiceStatus.RDCVersion;
@@ -282,7 +282,7 @@ namespace TallaRen
             await Task.Delay(0);
             FileTaskRequest FileTaskRequestEx = Request;
             int RoutineIdx = 0;
-            bool BufferLogLines = MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.BufferedLinesMax > 0;
+            bool BufferLogLines = SPIBaseSource.cSPI.cSPILog.BufferedLinesMax > 0;
             AsyncRequestItem AsyncReqItem = null;
             string SuffixMsg = "";
 
@@ -294,7 +294,7 @@ namespace TallaRen
                 AllowAsync = false;
             }
 
-            string SaveLogTaskId = MELRADEXBaseSource.cMELRADEX.LogTaskId;
+            string SaveLogTaskId = SPIBaseSource.cSPI.LogTaskId;
             CallbackStatus FileIOCallbackConnection = null;
             try
             {
@@ -303,13 +303,13 @@ namespace TallaRen
                 // and not for requests forwarded from the hub.
                 if (!string.IsNullOrEmpty(Request.JobDisplayId) && !FromHubService)
                 {
-                    if (MELRADEXBaseSource.cMELRADEX.MELRADEXProgramId == MELRADEXBase.MELRADEXProgramIds.MELRADEXClient || MELRADEXBaseSource.cMELRADEX.MELRADEXProgramId == MELRADEXBase.MELRADEXProgramIds.SPIUI)
+                    if (SPIBaseSource.cSPI.SPIProgramId == SPIBase.SPIProgramIds.MELRADEXClient || SPIBaseSource.cSPI.SPIProgramId == SPIBase.SPIProgramIds.SPIUI)
                     {
-                        MELRADEXBaseSource.cMELRADEX.LogTaskId = Request.JobDisplayId;                        
+                        SPIBaseSource.cSPI.LogTaskId = Request.JobDisplayId;                        
                     }
                 }
 
-                RoutineIdx = MELRADEXBaseSource.cMELRADEX.MELRADEXEnter(ModuleName + ".FileIOFileTaskRequestAsync");
+                RoutineIdx = SPIBaseSource.cSPI.SPIEnter(ModuleName + ".FileIOFileTaskRequestAsync");
                 if (Request.ActionPaths != null)
                 {
                     foreach (ActionPath AP in Request.ActionPaths)
@@ -331,7 +331,7 @@ namespace TallaRen
 
                             // Per-path credentials are run through the communicator of that path's
                             // server, not this one, whenever that server has a public certificate.
-                            MELRADEXConnector OtherConnector = m_ConnectorSet.FindConnectorByComputerName(AP.ComServerName);
+                            SPIConnector OtherConnector = m_ConnectorSet.FindConnectorByComputerName(AP.ComServerName);
                             if ((OtherConnector != null))
                             {
                                 if (AP.AgentVersion == 0)
@@ -339,10 +339,10 @@ namespace TallaRen
                                 if (!string.IsNullOrEmpty(OtherConnector.PublicCert))
                                 {
                                     ISPICommunicator communicator = m_ConnectorSet.FindCommunicatorByComputerName(AP.ComServerName);
-                                    AP.AgentReg1 = ((MELRADEXCommunicatorWCF)communicator).ProcessValue(AP.AgentReg1);
-                                    AP.AgentReg2 = ((MELRADEXCommunicatorWCF)communicator).ProcessValue(AP.AgentReg2);
-                                    AP.PathUserId = ((MELRADEXCommunicatorWCF)communicator).ProcessValue(AP.PathUserId);
-                                    AP.PathPassword = ((MELRADEXCommunicatorWCF)communicator).ProcessValue(AP.PathPassword);
+                                    AP.AgentReg1 = ((SPICommunicatorWCF)communicator).ProcessValue(AP.AgentReg1);
+                                    AP.AgentReg2 = ((SPICommunicatorWCF)communicator).ProcessValue(AP.AgentReg2);
+                                    AP.PathUserId = ((SPICommunicatorWCF)communicator).ProcessValue(AP.PathUserId);
+                                    AP.PathPassword = ((SPICommunicatorWCF)communicator).ProcessValue(AP.PathPassword);
                                 }
                             }
                         }
@@ -368,7 +368,7 @@ namespace TallaRen
 
                 // TaskFinishTime is reset to the database zero date until a response fills it in.
                 Request.TaskStartTime = DateTime.UtcNow;
-                Request.TaskFinishTime = LandaRia.MELRADEXBase.DBDateZero;
+                Request.TaskFinishTime = LandaRia.SPIBase.DBDateZero;
 
                 // Add origin and destination references, but don't update if already [properly] defined.
                 if ((Request.OriginServiceAccessName ?? "").Length == 0)
@@ -386,26 +386,26 @@ namespace TallaRen
                     Request.ComServerName = ComputerName;
                 }
 
-                if (MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.LogIsActive)
+                if (SPIBaseSource.cSPI.cSPILog.LogIsActive)
                 {
                     if (Request.SourceId == Guid.Empty && m_Connector.UseDirectConnection)
                     {
                         if (m_Connector.IsHubService)
                         {
-                            MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.InsertMsg($"Sending to {m_Connector.DisplayTraceName} with MELRADEXServiceBus: " + "\r\n" + Request);
+                            SPIBaseSource.cSPI.cSPILog.InsertMsg($"Sending to {m_Connector.DisplayTraceName} with MELRADEXServiceBus: " + "\r\n" + Request);
                         }
                         else
                         {
-                            MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.InsertMsg($"Sending to {m_Connector.DisplayTraceName} with direct client: " + "\r\n" + Request);
+                            SPIBaseSource.cSPI.cSPILog.InsertMsg($"Sending to {m_Connector.DisplayTraceName} with direct client: " + "\r\n" + Request);
                         }
                     }
                     else if (Request.FileAction == FileTaskRequest.ActionRequests.FileTrans)
                     {
-                        MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.InsertMsg($"Sending via callback to job for forwarding to {Request.ComServerName}({Request.ComServiceAccessName}). " + "\r\n" + Request);
+                        SPIBaseSource.cSPI.cSPILog.InsertMsg($"Sending via callback to job for forwarding to {Request.ComServerName}({Request.ComServiceAccessName}). " + "\r\n" + Request);
                     }
                     else
                     {
-                        MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.InsertMsg($"Sending via callback. This is expected to be {Request.ComServerName}({Request.ComServiceAccessName}). " + "\r\n" + Request);
+                        SPIBaseSource.cSPI.cSPILog.InsertMsg($"Sending via callback. This is expected to be {Request.ComServerName}({Request.ComServiceAccessName}). " + "\r\n" + Request);
                     }
                 }
 
@@ -452,7 +452,7 @@ namespace TallaRen
                     if (m_Connector.IsHubService)
                     {
                         SPIIOBus.FileIORequest(Request);
-                        MELRADEXBaseSource.cMELRADEX.LogTaskId = SaveLogTaskId;
+                        SPIBaseSource.cSPI.LogTaskId = SaveLogTaskId;
                     }
                     else
                     {
@@ -467,7 +467,7 @@ namespace TallaRen
                             FileIOCallbackConnection = FileIOConnectionSet.FindCallbackConnectionForSourceId(Request.SourceId);
                             if (FileIOCallbackConnection == null)
                             {
-                                throw new MELRADEXException(MELRADEXBaseSource.cMELRADEX, null, 0, $"No callback connection is available from {MachineName.LocalMachine.ComputerName} to {ComputerName}. ", MELRADEXBase.EventSeverity.Error, MELRADEXBase.EventCategory.CommunicationClient);
+                                throw new SPIException(SPIBaseSource.cSPI, null, 0, $"No callback connection is available from {MachineName.LocalMachine.ComputerName} to {ComputerName}. ", SPIBase.EventSeverity.Error, SPIBase.EventCategory.CommunicationClient);
                             }
                         }
                         else if (!m_Connector.UseDirectConnection)
@@ -479,7 +479,7 @@ namespace TallaRen
                             }
                             else
                             {
-                                throw new MELRADEXException(MELRADEXBaseSource.cMELRADEX, null, 0, $"No callback connection is available from {MachineName.LocalMachine.ComputerName} to {ComputerName}. ", MELRADEXBase.EventSeverity.Error, MELRADEXBase.EventCategory.CommunicationClient);
+                                throw new SPIException(SPIBaseSource.cSPI, null, 0, $"No callback connection is available from {MachineName.LocalMachine.ComputerName} to {ComputerName}. ", SPIBase.EventSeverity.Error, SPIBase.EventCategory.CommunicationClient);
                             }
                         }
 
@@ -500,21 +500,21 @@ namespace TallaRen
                             Request.CloneReferences(LocalRequest);
 
                             FileTaskRequestEx.ex = null;
-                            if (MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.LogIsActive)
+                            if (SPIBaseSource.cSPI.cSPILog.LogIsActive)
                             {
-                                MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.InsertMsg($"Sending RequestId={Request.RequestId} to worker thread. ");
+                                SPIBaseSource.cSPI.cSPILog.InsertMsg($"Sending RequestId={Request.RequestId} to worker thread. ");
                             }
 
                             // The worker thread keeps the log task id, suffix and callback in
                             // locals. FileIOCallbackConnection is set to null so the finally block
                             // here does not release a callback the worker still uses.
-                            LocalLogTaskId = MELRADEXBaseSource.cMELRADEX.LogTaskId;
+                            LocalLogTaskId = SPIBaseSource.cSPI.LogTaskId;
                             LocalSuffixMsg = SuffixMsg;
                             LocalCallbackStatus = FileIOCallbackConnection;
                             FileIOCallbackConnection = null;
-                            MELRADEXBaseSource.cMELRADEX.StartNewTask(new Action(() =>
+                            SPIBaseSource.cSPI.StartNewTask(new Action(() =>
                             {
-                                MELRADEXBaseSource.cMELRADEX.LogTaskId = LocalLogTaskId;
+                                SPIBaseSource.cSPI.LogTaskId = LocalLogTaskId;
                                 CallbackStatus LocalFileIOCallbackConnection = LocalCallbackStatus;
                                 FileIOTrySend(LocalRequest, UsingClone, ref LocalFileIOCallbackConnection, LocalSuffixMsg, true);
                             }));
@@ -602,9 +602,9 @@ namespace TallaRen
                                 EndTime = DateTime.UtcNow.AddMilliseconds(TimeOut);
                             }
 
-                            if (MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.LogIsActive)
+                            if (SPIBaseSource.cSPI.cSPILog.LogIsActive)
                             {
-                                MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.InsertMsg($"Timeout={TimeOut:n0}ms");
+                                SPIBaseSource.cSPI.cSPILog.InsertMsg($"Timeout={TimeOut:n0}ms");
                             }
                         }
                         else
@@ -645,16 +645,16 @@ namespace TallaRen
                             FileIOCallbackConnection = null;
                         }
 
-                        if (MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.LogIsActive)
+                        if (SPIBaseSource.cSPI.cSPILog.LogIsActive)
                         {
-                            MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.InsertMsg($"EndRetries={EndTime.ToLocalTime():yyyy-MM-dd HH:mm:ss}");
+                            SPIBaseSource.cSPI.cSPILog.InsertMsg($"EndRetries={EndTime.ToLocalTime():yyyy-MM-dd HH:mm:ss}");
                         }
 
                         FileIOWait(AsyncReqItem, EndTime, LocalContext);
                         WaitedForResponse = true;
                         // One local retry only, and only on a CommTimeout: LocalRetryCount < 1
                         // lets the request be resent at most once.
-                        if (AsyncReqItem.Ex != null && LocalRetryCount < 1 && AsyncReqItem.Ex.EventCategory == MELRADEXBase.EventCategory.CommTimeout)
+                        if (AsyncReqItem.Ex != null && LocalRetryCount < 1 && AsyncReqItem.Ex.EventCategory == SPIBase.EventCategory.CommTimeout)
                         {
                             // Callback-routed requests retry only if a callback connection to the
                             // same source still exists; resending with none would fail straight
@@ -696,7 +696,7 @@ namespace TallaRen
             }
             catch (Exception ex2)
             {
-                MELRADEXBaseSource.cMELRADEX.LogTaskId = SaveLogTaskId;
+                SPIBaseSource.cSPI.LogTaskId = SaveLogTaskId;
                 FileTaskRequestEx.ex = SaveCommunicationsException(ex2, 0, Request.SourceId != Guid.Empty || !m_Connector.UseDirectConnection, SuffixMsg);
             }
             finally
@@ -726,7 +726,7 @@ namespace TallaRen
                                 // software on the far side.
                                 if (IsCommunicationsException(AP.ResultEx))
                                 {
-                                    MELRADEXConnector OtherConnector = m_ConnectorSet.FindConnectorByComputerName(AP.ComServerName);
+                                    SPIConnector OtherConnector = m_ConnectorSet.FindConnectorByComputerName(AP.ComServerName);
                                     // A communication error on a path owned by another connector,
                                     // or by the local machine, is marked NotAttempted. Only paths
                                     // on this connector's own remote server are marked as Network
@@ -734,12 +734,12 @@ namespace TallaRen
                                     if (OtherConnector.OnLocalMachine || !object.ReferenceEquals(OtherConnector, m_Connector))
                                     {
                                         AP.ActionResult = ActionPath.ActionResults.NotAttempted;
-                                        AP.ResultEx.EventCategory = MELRADEXBase.EventCategory.CommunicationDisabled;
+                                        AP.ResultEx.EventCategory = SPIBase.EventCategory.CommunicationDisabled;
                                     }
                                     else
                                     {
                                         AP.ActionResult = ActionPath.ActionResults.Network;
-                                        AP.ResultEx.EventCategory = MELRADEXBase.EventCategory.CommunicationClient;
+                                        AP.ResultEx.EventCategory = SPIBase.EventCategory.CommunicationClient;
                                     }
                                 }
                                 else
@@ -760,9 +760,9 @@ namespace TallaRen
                 }
 
                 // Log for all but MELRADEXService because logging happened as received in the parent routine.
-                if (ResponseExpected == true && MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.LogIsActive && MELRADEXBaseSource.cMELRADEX.MELRADEXProgramId != MELRADEXBase.MELRADEXProgramIds.MELRADEXService)
+                if (ResponseExpected == true && SPIBaseSource.cSPI.cSPILog.LogIsActive && SPIBaseSource.cSPI.SPIProgramId != SPIBase.SPIProgramIds.MELRADEXService)
                 {
-                    MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.InsertMsg("I/O Response: " + "\r\n" + FileTaskRequestEx);
+                    SPIBaseSource.cSPI.cSPILog.InsertMsg("I/O Response: " + "\r\n" + FileTaskRequestEx);
                 }
 
                 if (AsyncReqItem != null)
@@ -770,18 +770,18 @@ namespace TallaRen
                     AsyncReqItem.Dispose();
                     AsyncReqItem = null;
                 }
-                MELRADEXBaseSource.cMELRADEX.MELRADEXExit(RoutineIdx);
+                SPIBaseSource.cSPI.SPIExit(RoutineIdx);
             }
 
             // Buffered log lines are flushed when buffering was on at entry. Otherwise buffering
             // is switched off so no lines stay held.
             if (BufferLogLines)
             {
-                MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.FlushBufferedLines();
+                SPIBaseSource.cSPI.cSPILog.FlushBufferedLines();
             }
             else
             {
-                MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.BufferedLinesMax = 0;
+                SPIBaseSource.cSPI.cSPILog.BufferedLinesMax = 0;
             }
 
             return FileTaskRequestEx;

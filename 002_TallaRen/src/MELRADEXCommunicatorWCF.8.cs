@@ -12,11 +12,11 @@ using JalmeDor;
 using BraleLix;
 using VelvaTec;
 using LandaRia;
-using MELRADEXStdBaseWLib;
+using SPIStdBaseWLib;
 
 namespace TallaRen
 {
-    public partial class MELRADEXCommunicatorWCF : ISPICommunicator, IDisposable
+    public partial class SPICommunicatorWCF : ISPICommunicator, IDisposable
     {
         /// <summary>
         /// Blocks until the request completes, fails or is declared lost. Waits in 15 second slices
@@ -82,15 +82,15 @@ namespace TallaRen
                         int LastCount;
                         // A live connection keeps the wait going until EndRetries, unless the
                         // program is terminating; the loop can run many 15 second slices.
-                        if (ConnectionOK && DateTime.UtcNow < EndRetries && MELRADEXBaseSource.cMELRADEX.MELRADEX_TerminateProgram == false)
+                        if (ConnectionOK && DateTime.UtcNow < EndRetries && SPIBaseSource.cSPI.SPI_TerminateProgram == false)
                         {
                             if (AsyncReq.FileTaskRequest != null)
                             {
-                                MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.InsertMsg($"{ComputerName} FileIOWait retrying wait because the connection appears to be active with RequestId={AsyncReq.FileTaskRequest.RequestId.ToString()}, via Callback={AsyncReq.FileTaskRequest.SourceId != Guid.Empty ||  !m_Connector.UseDirectConnection} ");
+                                SPIBaseSource.cSPI.cSPILog.InsertMsg($"{ComputerName} FileIOWait retrying wait because the connection appears to be active with RequestId={AsyncReq.FileTaskRequest.RequestId.ToString()}, via Callback={AsyncReq.FileTaskRequest.SourceId != Guid.Empty ||  !m_Connector.UseDirectConnection} ");
                             }
                             else
                             {
-                                MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.InsertMsg($"{ComputerName} FileIOWait retrying wait because the connection appears to be active. ");
+                                SPIBaseSource.cSPI.cSPILog.InsertMsg($"{ComputerName} FileIOWait retrying wait because the connection appears to be active. ");
                             }
                             continue;
                         }
@@ -101,11 +101,11 @@ namespace TallaRen
                             EndRetries = EndRetries.AddMinutes(5);
                             if (AsyncReq.FileTaskRequest != null)
                             {
-                                MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.InsertMsg($"{ComputerName} FileIOWait extending wait because other requests completed. RequestId={AsyncReq.FileTaskRequest.RequestId.ToString()}, via Callback={AsyncReq.FileTaskRequest.SourceId != Guid.Empty ||  !m_Connector.UseDirectConnection} ");
+                                SPIBaseSource.cSPI.cSPILog.InsertMsg($"{ComputerName} FileIOWait extending wait because other requests completed. RequestId={AsyncReq.FileTaskRequest.RequestId.ToString()}, via Callback={AsyncReq.FileTaskRequest.SourceId != Guid.Empty ||  !m_Connector.UseDirectConnection} ");
                             }
                             else
                             {
-                                MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.InsertMsg($"{ComputerName} FileIOWait extending wait because other requests completed. ");
+                                SPIBaseSource.cSPI.cSPILog.InsertMsg($"{ComputerName} FileIOWait extending wait because other requests completed. ");
                             }
                             continue;
                         }
@@ -113,20 +113,20 @@ namespace TallaRen
                         {
                             if (DisplayError)
                             {
-                                AsyncReq.Ex = new MELRADEXException(MELRADEXBaseSource.cMELRADEX, true, null, 0, $"Callback connection to '{TargetName}' from '{MachineName.LocalMachine.ComputerName}' was lost. ", MELRADEXBase.EventSeverity.MELRADEX_Error, MELRADEXBase.EventCategory.MELRADEX_Connection);
+                                AsyncReq.Ex = new SPIException(SPIBaseSource.cSPI, true, null, 0, $"Callback connection to '{TargetName}' from '{MachineName.LocalMachine.ComputerName}' was lost. ", SPIBase.EventSeverity.MELRADEX_Error, SPIBase.EventCategory.MELRADEX_Connection);
                             }
                             else
                             {
-                                AsyncReq.Ex = new MELRADEXException(MELRADEXBaseSource.cMELRADEX, true, null, 0, $"'{MachineName.LocalMachine.ComputerName}' lost its connection to '{ComputerName}'. ", MELRADEXBase.EventSeverity.MELRADEX_Error, MELRADEXBase.EventCategory.MELRADEX_Connection);
+                                AsyncReq.Ex = new SPIException(SPIBaseSource.cSPI, true, null, 0, $"'{MachineName.LocalMachine.ComputerName}' lost its connection to '{ComputerName}'. ", SPIBase.EventSeverity.MELRADEX_Error, SPIBase.EventCategory.MELRADEX_Connection);
                             }
                         }
-                        else if(MELRADEXBaseSource.cMELRADEX.MELRADEX_TerminateProgram)
+                        else if(SPIBaseSource.cSPI.SPI_TerminateProgram)
                         {
-                            AsyncReq.Ex = new MELRADEXException(MELRADEXBaseSource.cMELRADEX, true, null, 0, $"Program is terminating", MELRADEXBase.EventSeverity.MELRADEX_Error, MELRADEXBase.EventCategory.MELRADEX_Terminating);
+                            AsyncReq.Ex = new SPIException(SPIBaseSource.cSPI, true, null, 0, $"Program is terminating", SPIBase.EventSeverity.MELRADEX_Error, SPIBase.EventCategory.MELRADEX_Terminating);
                         }
                         else
                         {
-                            AsyncReq.Ex = new MELRADEXException(MELRADEXBaseSource.cMELRADEX, true, null, 0, m_Connector.TimeoutMessage(StartTime, true, DisplayError, TargetName) + "Service=File I/O Service. ", MELRADEXBase.EventSeverity.MELRADEX_Error, MELRADEXBase.EventCategory.MELRADEX_Timeout);
+                            AsyncReq.Ex = new SPIException(SPIBaseSource.cSPI, true, null, 0, m_Connector.TimeoutMessage(StartTime, true, DisplayError, TargetName) + "Service=File I/O Service. ", SPIBase.EventSeverity.MELRADEX_Error, SPIBase.EventCategory.MELRADEX_Timeout);
                         }
                     }
                     AsyncReq.CanDisposeEvent = AsyncReq.CanDisposeEvent || AsyncReq.Ex == null;
@@ -141,18 +141,18 @@ namespace TallaRen
         /// throw. CallbackStatus is passed by reference; the caller keeps it unless it was released
         /// here.
         /// </summary>
-        private MELRADEXException FileIOTrySend(FileTaskRequest Request, bool UsingClone, ref CallbackStatus CallbackStatus, string SuffixMsg, bool AsWorker)
+        private SPIException FileIOTrySend(FileTaskRequest Request, bool UsingClone, ref CallbackStatus CallbackStatus, string SuffixMsg, bool AsWorker)
         {
-            MELRADEXException FunctionReturn = null;
+            SPIException FunctionReturn = null;
             int EtwEnter = 0;
-            MELRADEXException Ex = null;
+            SPIException Ex = null;
             bool UsedOneWaySend = false;
 
             FunctionReturn = null;
 
             try
             {
-                EtwEnter = MELRADEXBaseSource.cMELRADEX.MELRADEXEnter(ModuleName + ".FileIOTrySend");
+                EtwEnter = SPIBaseSource.cSPI.SPIEnter(ModuleName + ".FileIOTrySend");
                 if (Request.IsCopyAction == false)
                 {
                     // Copy actions are left out of m_ActiveRequestCount; the matching decrement in
@@ -160,7 +160,7 @@ namespace TallaRen
                     // path.
                     Interlocked.Increment(ref m_ActiveRequestCount);
                 }
-                if (MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.LogIsActive) MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.InsertMsg($"RequestId={Request.RequestId}, UsingClone={UsingClone}");
+                if (SPIBaseSource.cSPI.cSPILog.LogIsActive) SPIBaseSource.cSPI.cSPILog.InsertMsg($"RequestId={Request.RequestId}, UsingClone={UsingClone}");
 
                 bool DoRetryFileIORequest = false;
                 var RetryCount = 0;
@@ -195,7 +195,7 @@ namespace TallaRen
                         {
                             // Thrown outside the inner try, so it skips the retry logic and the
                             // outer catch returns it.
-                            throw new MELRADEXException(MELRADEXBaseSource.cMELRADEX, null, 0, $"No callback connection is available from {MachineName.LocalMachine.ComputerName} to {ComputerName}. ", MELRADEXBase.EventSeverity.MELRADEX_Error, MELRADEXBase.EventCategory.MELRADEX_Connection);
+                            throw new SPIException(SPIBaseSource.cSPI, null, 0, $"No callback connection is available from {MachineName.LocalMachine.ComputerName} to {ComputerName}. ", SPIBase.EventSeverity.MELRADEX_Error, SPIBase.EventCategory.MELRADEX_Connection);
                         }
                     }
                     try
@@ -231,7 +231,7 @@ namespace TallaRen
                                             CallbackStatus = FileIOConnectionSet.FindCallbackConnectionForSourceId(Request.SourceId);
                                             if (CallbackStatus == null)
                                             {
-                                                throw new MELRADEXException(MELRADEXBaseSource.cMELRADEX, null, 0, $"No callback connection is available from {MachineName.LocalMachine.ComputerName} to {ComputerName}. ", MELRADEXBase.EventSeverity.MELRADEX_Error, MELRADEXBase.EventCategory.MELRADEX_Connection);
+                                                throw new SPIException(SPIBaseSource.cSPI, null, 0, $"No callback connection is available from {MachineName.LocalMachine.ComputerName} to {ComputerName}. ", SPIBase.EventSeverity.MELRADEX_Error, SPIBase.EventCategory.MELRADEX_Connection);
                                             }
                                         }
                                     }
@@ -257,7 +257,7 @@ namespace TallaRen
                                         TargetService = ConnectionSet.FindDirectConnection(Request.JobDisplayId, JobId, Request.MaxNetLoad < 100 && Request.MaxNetLoad > 0 || !m_AllowAsync);
                                         if (TargetService == null)
                                         {
-                                            throw new MELRADEXException(MELRADEXBaseSource.cMELRADEX, null, 0, $"No direct connection is available from {MachineName.LocalMachine.ComputerName} to {m_Connector.DisplayTraceName}. ", MELRADEXBase.EventSeverity.MELRADEX_Error, MELRADEXBase.EventCategory.MELRADEX_Connection);
+                                            throw new SPIException(SPIBaseSource.cSPI, null, 0, $"No direct connection is available from {MachineName.LocalMachine.ComputerName} to {m_Connector.DisplayTraceName}. ", SPIBase.EventSeverity.MELRADEX_Error, SPIBase.EventCategory.MELRADEX_Connection);
                                         }
 
                                     }
@@ -281,7 +281,7 @@ namespace TallaRen
                             {
                                 // For the local and comms services, refuse to send to this same
                                 // machine so that a service never waits on itself.
-                                if (MELRADEXBaseSource.cMELRADEX.MELRADEXProgramId == MELRADEXBase.MELRADEXProgramIds.LocalService || MELRADEXBaseSource.cMELRADEX.MELRADEXProgramId == MELRADEXBase.MELRADEXProgramIds.CommsService)
+                                if (SPIBaseSource.cSPI.SPIProgramId == SPIBase.SPIProgramIds.LocalService || SPIBaseSource.cSPI.SPIProgramId == SPIBase.SPIProgramIds.CommsService)
                                 {
                                     // This is a precaution. 
                                     // This should never happen as the above code win either find a call back connection or find a direct connection to some other machine
@@ -293,7 +293,7 @@ namespace TallaRen
                                     // immediately.
                                     if (m_Connector.OnLocalMachine)
                                     {
-                                        MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.InsertMsg($"LocalService DisplayTraceName={m_ConnectorSet.LocalServiceItem.DisplayTraceName}");
+                                        SPIBaseSource.cSPI.cSPILog.InsertMsg($"LocalService DisplayTraceName={m_ConnectorSet.LocalServiceItem.DisplayTraceName}");
                                         throw new ApplicationException("Attempting to send a message to our own service. ");
                                     }
                                 }
@@ -329,7 +329,7 @@ namespace TallaRen
                         AsyncRequestItem AsyncReq = null;
                         // This may clear or replace Ex and advances RetryCount, so it must run
                         // before the release and keep-alive steps that test Ex.
-                        DoRetryFileIORequest = ShouldTransmissionBeRetried(ref Ex, ref AsyncReq, ref RetryCount, m_ConnectorSet.clsMELRADEXComConfig.ServiceName_FileIOService, CallbackStatus != null, MaxRetries);
+                        DoRetryFileIORequest = ShouldTransmissionBeRetried(ref Ex, ref AsyncReq, ref RetryCount, m_ConnectorSet.clsSPIComConfig.ServiceName_FileIOService, CallbackStatus != null, MaxRetries);
 
                         if (Ex == null && TargetService != null && TargetService.FileIOConnected)
                         {
@@ -365,13 +365,13 @@ namespace TallaRen
                 } while (DoRetryFileIORequest);
 
             }
-            catch (MELRADEXException Rethrow)
+            catch (SPIException Rethrow)
             {
                 Ex = Rethrow;
             }
             catch (Exception ex)
             {
-                Ex = new MELRADEXException(MELRADEXBaseSource.cMELRADEX, ex, 0, "", MELRADEXBase.EventSeverity.MELRADEX_Error, MELRADEXBase.EventCategory.MELRADEX_Communication);
+                Ex = new SPIException(SPIBaseSource.cSPI, ex, 0, "", SPIBase.EventSeverity.MELRADEX_Error, SPIBase.EventCategory.MELRADEX_Communication);
             }
             finally
             {
@@ -411,7 +411,7 @@ namespace TallaRen
                     // 2018/10/10 release a local request buffer if there is one
                     m_ConnectorSet.ReleaseBuffers(Request);
                 }
-                MELRADEXBaseSource.cMELRADEX.MELRADEXExit(EtwEnter);
+                SPIBaseSource.cSPI.SPIExit(EtwEnter);
             }
             return FunctionReturn;
         }
@@ -428,7 +428,7 @@ namespace TallaRen
 
             try
             {
-                EtwEnter = MELRADEXBaseSource.cMELRADEX.MELRADEXEnter(ModuleName + ".FileIOSendCallback");
+                EtwEnter = SPIBaseSource.cSPI.SPIEnter(ModuleName + ".FileIOSendCallback");
 
                 this.FileIOConnectionSet.FileIOIncrementTotalActiveRequests();
 
@@ -439,7 +439,7 @@ namespace TallaRen
                     Request.RequestId = Guid.NewGuid();
                 }
 
-                if (MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.LogIsActive) MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.InsertMsg($"FileAction={Request.FileAction}, RequestId={Request.RequestId}");
+                if (SPIBaseSource.cSPI.cSPILog.LogIsActive) SPIBaseSource.cSPI.cSPILog.InsertMsg($"FileAction={Request.FileAction}, RequestId={Request.RequestId}");
 
 				// Now we know the size of the request we ought to throttle the raw data if specified.
 
@@ -475,7 +475,7 @@ namespace TallaRen
 					// Every call on this shared callback channel gets the connector timeout.
 					CallbackStatus.OperationContext.Channel.OperationTimeout = TimeSpan.FromSeconds(m_Connector.ResolvedTimeoutSeconds);
 
-                    if (MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.LogIsActive) MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.InsertMsg($"FileIORequestViaCallback for {CallbackStatus.DisplayName}, SourceId={Request.SourceId}, SessionId={CallbackStatus.OperationContext.SessionId}");
+                    if (SPIBaseSource.cSPI.cSPILog.LogIsActive) SPIBaseSource.cSPI.cSPILog.InsertMsg($"FileIORequestViaCallback for {CallbackStatus.DisplayName}, SourceId={Request.SourceId}, SessionId={CallbackStatus.OperationContext.SessionId}");
 
                     IFileIOCallback FileIOCallback = CallbackStatus.OperationContext.GetCallbackChannel<IFileIOCallback>();
                     MELRADEXMsgHeader<string>.SetCurrent("Action", "FileIORequestViaCallbackWithReply");
@@ -487,7 +487,7 @@ namespace TallaRen
             }
             catch (Exception ex)
             {
-                MELRADEXBaseSource.MELRADEX_AssertErrAttach(ex);
+                SPIBaseSource.SPI_AssertErrAttach(ex);
 
                 return ex;
             }
@@ -497,7 +497,7 @@ namespace TallaRen
                 // would still decrement.
                 this.FileIOConnectionSet.FileIODecrementTotalActiveRequests();
 
-                MELRADEXBaseSource.cMELRADEX.MELRADEXExit(EtwEnter);
+                SPIBaseSource.cSPI.SPIExit(EtwEnter);
             }
         }
 
@@ -512,21 +512,21 @@ namespace TallaRen
             await Task.Delay(0);
 
             // The ping can change LogTaskId, so the old value is restored on each return path.
-            var OldLogTaskId = MELRADEXBaseSource.cMELRADEX.LogTaskId;
+            var OldLogTaskId = SPIBaseSource.cSPI.LogTaskId;
 
             int ETWPing = 0;
 
-            MELRADEXException Ex = null;
+            SPIException Ex = null;
             FileIOConnectionItem TargetService = null;
 
             try
             {
-                ETWPing = MELRADEXBaseSource.cMELRADEX.MELRADEXEnter(ModuleName + "." + MethodBase.GetCurrentMethod().Name);
+                ETWPing = SPIBaseSource.cSPI.SPIEnter(ModuleName + "." + MethodBase.GetCurrentMethod().Name);
 
                 if (m_Connector.IsHubService)
                 {
                     MELRADEXServiceBusLib.SPIIOBus.PingCopyBlockTask(TaskId);
-                    MELRADEXBaseSource.cMELRADEX.LogTaskId = OldLogTaskId;
+                    SPIBaseSource.cSPI.LogTaskId = OldLogTaskId;
 
                     return true;
                 }
@@ -538,7 +538,7 @@ namespace TallaRen
                     TargetService = FileIOConnectionSet.FindDirectConnection("", JobId, false);
                     if (TargetService == null)
                     {
-                        throw new MELRADEXException(MELRADEXBaseSource.cMELRADEX, null, 0, $"No direct connection is available from {MachineName.LocalMachine.ComputerName} to {ComputerName}. ", MELRADEXBase.EventSeverity.MELRADEX_Error, MELRADEXBase.EventCategory.MELRADEX_Connection);
+                        throw new SPIException(SPIBaseSource.cSPI, null, 0, $"No direct connection is available from {MachineName.LocalMachine.ComputerName} to {ComputerName}. ", SPIBase.EventSeverity.MELRADEX_Error, SPIBase.EventCategory.MELRADEX_Connection);
                     }
 
                     TargetService.FileIOPingCopyBlockTask(TaskId, JobId);
@@ -574,7 +574,7 @@ namespace TallaRen
                             }
                             if (CallbackStatus == null)
                             {
-                                throw new MELRADEXException(MELRADEXBaseSource.cMELRADEX, null, 0, $"No callback connection is available from {MachineName.LocalMachine.ComputerName} to {ComputerName}. ", MELRADEXBase.EventSeverity.MELRADEX_Error, MELRADEXBase.EventCategory.MELRADEX_Connection);
+                                throw new SPIException(SPIBaseSource.cSPI, null, 0, $"No callback connection is available from {MachineName.LocalMachine.ComputerName} to {ComputerName}. ", SPIBase.EventSeverity.MELRADEX_Error, SPIBase.EventCategory.MELRADEX_Connection);
                             }
 
                             // Counted here but decremented in the finally even when no callback
@@ -592,13 +592,13 @@ namespace TallaRen
 
                                 CallbackStatus.OperationContext.Channel.OperationTimeout = TimeSpan.FromSeconds(m_Connector.ResolvedTimeoutSeconds);
 
-                                if (MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.LogIsActive) MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.InsertMsg($"CallbackPingCopyBlockTask for {CallbackStatus.DisplayName}, SourceId={SourceId}, SessionId={CallbackStatus.OperationContext.SessionId}");
+                                if (SPIBaseSource.cSPI.cSPILog.LogIsActive) SPIBaseSource.cSPI.cSPILog.InsertMsg($"CallbackPingCopyBlockTask for {CallbackStatus.DisplayName}, SourceId={SourceId}, SessionId={CallbackStatus.OperationContext.SessionId}");
 
-                                var Start = MELRADEXBaseW.HighResTimer();
+                                var Start = SPIBaseW.HighResTimer();
 
                                 IFileIOCallback FileIOCallback = CallbackStatus.OperationContext.GetCallbackChannel<IFileIOCallback>();
                                 FileIOCallback.CallbackPingCopyBlockTask(TaskId);
-                                MELRADEXBaseSource.cMELRADEX.LogTaskId = OldLogTaskId;
+                                SPIBaseSource.cSPI.LogTaskId = OldLogTaskId;
 
                                 CallbackStatus.LastIOTime = DateTime.UtcNow;
 
@@ -608,7 +608,7 @@ namespace TallaRen
                         }
                         catch (Exception ex)
                         {
-                            MELRADEXBaseSource.cMELRADEX.LogTaskId = OldLogTaskId;
+                            SPIBaseSource.cSPI.LogTaskId = OldLogTaskId;
                             Ex = SaveCommunicationsException(ex, 0, CallbackStatus != null);
                             // The return value is set here, but the finally still runs and can
                             // decide to retry, which starts the loop again.
@@ -618,7 +618,7 @@ namespace TallaRen
                         {
                             this.FileIOConnectionSet.FileIODecrementTotalActiveRequests();
                             AsyncRequestItem AsyncReq = null;
-                            DoRetryFileIORequest = ShouldTransmissionBeRetried(ref Ex, ref AsyncReq, ref RetryCount, m_ConnectorSet.clsMELRADEXComConfig.ServiceName_FileIOService, CallbackStatus != null);
+                            DoRetryFileIORequest = ShouldTransmissionBeRetried(ref Ex, ref AsyncReq, ref RetryCount, m_ConnectorSet.clsSPIComConfig.ServiceName_FileIOService, CallbackStatus != null);
                             if (CallbackStatus != null)
                             {
                                 // Released after every attempt, so each retry looks up a callback
@@ -629,14 +629,14 @@ namespace TallaRen
                     } while (DoRetryFileIORequest);
                 }
             }
-            catch(MELRADEXException Rethrow)
+            catch(SPIException Rethrow)
             {
-                MELRADEXBaseSource.cMELRADEX.LogTaskId = OldLogTaskId;
+                SPIBaseSource.cSPI.LogTaskId = OldLogTaskId;
                 Ex = Rethrow;
             }
             catch(Exception ex)
             {
-                MELRADEXBaseSource.cMELRADEX.LogTaskId = OldLogTaskId;
+                SPIBaseSource.cSPI.LogTaskId = OldLogTaskId;
                 Ex = SaveCommunicationsException(ex, 0, false);
             }
             finally
@@ -647,7 +647,7 @@ namespace TallaRen
                     FileIOConnectionSet.ReleaseBusyDirectConnection(TargetService, Ex == null ? true : false);
                     TargetService = null;
                 }
-                MELRADEXBaseSource.cMELRADEX.MELRADEXExit(ETWPing);
+                SPIBaseSource.cSPI.SPIExit(ETWPing);
             }
             if (Ex != null)
             {

@@ -8,20 +8,20 @@ using System.Threading;
 using System.Threading.Tasks;
 using System.Runtime.CompilerServices;
 using LandaRia;
-using MELRADEXStdBaseWLib;
+using SPIStdBaseWLib;
 using BraleLix;
 using MELRADEXServiceBusLib;
-using MELRADEXComConfigLib;
+using SPIComConfigLib;
 using JalmeDor;
-using MELRADEXCryptoLib;
+using SPICryptoLib;
 using VelvaTec;
-using static LandaRia.MELRADEXBase;
-using static BraleLix.MELRADEXConnector;
+using static LandaRia.SPIBase;
+using static BraleLix.SPIConnector;
 using System.Linq;
 
 namespace TallaRen
 {
-    public partial class MELRADEXCommunicatorWCF : ISPICommunicator, IDisposable
+    public partial class SPICommunicatorWCF : ISPICommunicator, IDisposable
     {
         #region FileIO Communications
 
@@ -35,18 +35,18 @@ namespace TallaRen
             await Task.Delay(0);
             int OldTraceLevel = 0;
             bool fEntered = false;
-            MELRADEXException MELRADEXEx = default;
-            var LogTaskId = MELRADEXBaseSource.cMELRADEX.LogTaskId;
+            SPIException MELRADEXEx = default;
+            var LogTaskId = SPIBaseSource.cSPI.LogTaskId;
             if (!string.IsNullOrEmpty(Request.JobDisplayId))
             {
-                if (MELRADEXBaseSource.cMELRADEX.MELRADEXProgramId == MELRADEXProgramIds.IOAgent ||
-                    MELRADEXBaseSource.cMELRADEX.MELRADEXProgramId == MELRADEXProgramIds.IOManagerHubService)
+                if (SPIBaseSource.cSPI.SPIProgramId == SPIProgramIds.IOAgent ||
+                    SPIBaseSource.cSPI.SPIProgramId == SPIProgramIds.IOManagerHubService)
                 {
-                    if (MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.LogIsActive)
+                    if (SPIBaseSource.cSPI.cSPILog.LogIsActive)
                     {
-                        MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.InsertMsg($"Tracing FileIOResponse to {Request.JobDisplayId}", true, true);
+                        SPIBaseSource.cSPI.cSPILog.InsertMsg($"Tracing FileIOResponse to {Request.JobDisplayId}", true, true);
                     }
-                    MELRADEXBaseSource.cMELRADEX.LogTaskId = Request.JobDisplayId;
+                    SPIBaseSource.cSPI.LogTaskId = Request.JobDisplayId;
                 }
             }
 
@@ -63,7 +63,7 @@ namespace TallaRen
                 Retry = false;
                 try
                 {
-                    OldTraceLevel = MELRADEXBaseSource.cMELRADEX.MELRADEXEnter(this.ModuleName + ".FileIOResponseAsync");
+                    OldTraceLevel = SPIBaseSource.cSPI.SPIEnter(this.ModuleName + ".FileIOResponseAsync");
                     FileIOConnectionSet.FileIOIncrementTotalActiveRequests(Request.FileAction);
                     fEntered = true;
 
@@ -84,7 +84,7 @@ namespace TallaRen
                     // local machine and otherwise route via the first callback. The agent and hub
                     // choose the route by the action, using the forwarded action when the request
                     // is GetChildren.
-                    if (MELRADEXBaseSource.cMELRADEX.MELRADEXProgramId != MELRADEXProgramIds.IOAgent && MELRADEXBaseSource.cMELRADEX.MELRADEXProgramId != MELRADEXProgramIds.IOManagerHubService)
+                    if (SPIBaseSource.cSPI.SPIProgramId != SPIProgramIds.IOAgent && SPIBaseSource.cSPI.SPIProgramId != SPIProgramIds.IOManagerHubService)
                     {
                         if (m_Connector.OnLocalMachine == true)
                         {
@@ -167,15 +167,15 @@ namespace TallaRen
                         LocalRequest.ForwardedFileAction = Request.ForwardedFileAction;
                         Request.CloneReferences(LocalRequest);
 
-                        if (MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.LogIsActive)
+                        if (SPIBaseSource.cSPI.cSPILog.LogIsActive)
                         {
-                            MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.InsertMsg($"FileIOReturnResponseViaServiceClient via worker for RequestId={Request.RequestId}", true, true);
+                            SPIBaseSource.cSPI.cSPILog.InsertMsg($"FileIOReturnResponseViaServiceClient via worker for RequestId={Request.RequestId}", true, true);
                         }
 
-                        var LocalLogTaskId = MELRADEXBaseSource.cMELRADEX.LogTaskId;
-                        MELRADEXBaseSource.cMELRADEX.StartNewTask(() =>
+                        var LocalLogTaskId = SPIBaseSource.cSPI.LogTaskId;
+                        SPIBaseSource.cSPI.StartNewTask(() =>
                         {
-                            MELRADEXBaseSource.cMELRADEX.LogTaskId = LocalLogTaskId;
+                            SPIBaseSource.cSPI.LogTaskId = LocalLogTaskId;
                             FileIOReturnResponseViaServiceClient(LocalRequest);
                             m_ConnectorSet.ReleaseBuffers(LocalRequest);
                         }
@@ -183,9 +183,9 @@ namespace TallaRen
                     }
                     else
                     {
-                        if (MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.LogIsActive)
+                        if (SPIBaseSource.cSPI.cSPILog.LogIsActive)
                         {
-                            MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.InsertMsg($"Returning response via callback to SourceId={Request.SourceId}" + "\r\n" + Request, true, true);
+                            SPIBaseSource.cSPI.cSPILog.InsertMsg($"Returning response via callback to SourceId={Request.SourceId}" + "\r\n" + Request, true, true);
                         }
 
                         CallbackStatus CallbackStatus = null;
@@ -204,7 +204,7 @@ namespace TallaRen
 
                         if (CallbackStatus == null)
                         {
-                            throw new MELRADEXException(MELRADEXBaseSource.cMELRADEX, null, 0, $"No callback connection is available from {MachineName.LocalMachine.ComputerName} to {ComputerName}. ", EventSeverity.Error, EventCategory.FileIO_CallbackNotAvailable);
+                            throw new SPIException(SPIBaseSource.cSPI, null, 0, $"No callback connection is available from {MachineName.LocalMachine.ComputerName} to {ComputerName}. ", EventSeverity.Error, EventCategory.FileIO_CallbackNotAvailable);
                         }
 
                         // The send runs on a worker against a clone, so the caller's Request can
@@ -214,9 +214,9 @@ namespace TallaRen
                         LocalRequest2.ForwardedFileAction = Request.ForwardedFileAction;
                         Request.CloneReferences(LocalRequest2);
 
-                        if (MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.LogIsActive)
+                        if (SPIBaseSource.cSPI.cSPILog.LogIsActive)
                         {
-                            MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.InsertMsg($"FileIOResponseViaCallback via worker for RequestId={Request.RequestId}", true, true);
+                            SPIBaseSource.cSPI.cSPILog.InsertMsg($"FileIOResponseViaCallback via worker for RequestId={Request.RequestId}", true, true);
                         }
 
                         // The counter is decremented here and fEntered cleared because the
@@ -227,10 +227,10 @@ namespace TallaRen
                         // The log task id is captured before the worker starts because the worker
                         // runs on another thread and would otherwise log under whatever id that
                         // thread holds.
-                        var LocalLogTaskId = MELRADEXBaseSource.cMELRADEX.LogTaskId;
-                        MELRADEXBaseSource.cMELRADEX.StartNewTask(() =>
+                        var LocalLogTaskId = SPIBaseSource.cSPI.LogTaskId;
+                        SPIBaseSource.cSPI.StartNewTask(() =>
                         {
-                            MELRADEXBaseSource.cMELRADEX.LogTaskId = LocalLogTaskId;
+                            SPIBaseSource.cSPI.LogTaskId = LocalLogTaskId;
                             FileIOResponseViaCallback(LocalRequest2, true, CallbackStatus);
                         }
                         );
@@ -254,15 +254,15 @@ namespace TallaRen
                     AsyncRequestItem Item = null;
                     // ShouldTransmissionBeRetried decides whether to loop again, using the saved
                     // exception and the running retry count.
-                    Retry = ShouldTransmissionBeRetried(ref MELRADEXEx, ref Item, ref RetryCount, m_ConnectorSet.clsMELRADEXComConfig.ServiceName_FileIOService, false);
+                    Retry = ShouldTransmissionBeRetried(ref MELRADEXEx, ref Item, ref RetryCount, m_ConnectorSet.clsSPIComConfig.ServiceName_FileIOService, false);
 
-                    MELRADEXBaseSource.cMELRADEX.MELRADEXExit(OldTraceLevel);
+                    SPIBaseSource.cSPI.SPIExit(OldTraceLevel);
                 }
             }
             while (Retry);
             // LogTaskId was changed above for agent and hub programs, so the caller's value is
             // restored before returning.
-            MELRADEXBaseSource.cMELRADEX.LogTaskId = LogTaskId;
+            SPIBaseSource.cSPI.LogTaskId = LogTaskId;
             return true;
         }
 
@@ -275,7 +275,7 @@ namespace TallaRen
         private void FileIOResponseViaCallback(FileTaskRequest Response, bool UsingClone, CallbackStatus CallbackStatus)
         {
             int OldTraceLevel = 0;
-            MELRADEXException MELRADEXEx = null;
+            SPIException MELRADEXEx = null;
 
             // A RequestId is always set, because it goes into the RequestId message header below.
             if (Response.RequestId == Guid.Empty)
@@ -295,7 +295,7 @@ namespace TallaRen
                 Retry = false;
                 try
                 {
-                    OldTraceLevel = MELRADEXBaseSource.cMELRADEX.MELRADEXEnter(ModuleName + ".FileIOResponseViaCallback");
+                    OldTraceLevel = SPIBaseSource.cSPI.SPIEnter(ModuleName + ".FileIOResponseViaCallback");
                     FileIOConnectionSet.FileIOIncrementTotalActiveRequests(Response.FileAction);
 
                     if (CallbackStatus == null)
@@ -315,7 +315,7 @@ namespace TallaRen
 
                         if (CallbackStatus == null)
                         {
-                            MELRADEXEx = new MELRADEXException(MELRADEXBaseSource.cMELRADEX, null, 0, $"No callback connection is available from {MachineName.LocalMachine.ComputerName} to {ComputerName}. ", EventSeverity.Error, EventCategory.FileIO_CallbackNotAvailable);
+                            MELRADEXEx = new SPIException(SPIBaseSource.cSPI, null, 0, $"No callback connection is available from {MachineName.LocalMachine.ComputerName} to {ComputerName}. ", EventSeverity.Error, EventCategory.FileIO_CallbackNotAvailable);
 
                             // The break leaves the do-while without a retry; the finally block
                             // still runs with this exception.
@@ -355,9 +355,9 @@ namespace TallaRen
                         MELRADEXMsgHeader<Guid>.SetCurrent("SourceId", m_ConnectorSet.SourceId);
                         CallbackStatus.OperationContext.Channel.OperationTimeout = TimeSpan.FromSeconds(m_Connector.ResolvedTimeoutSeconds);
 
-                        if (MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.LogIsActive)
+                        if (SPIBaseSource.cSPI.cSPILog.LogIsActive)
                         {
-                            MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.InsertMsg($"FileIOResponse for {CallbackStatus.DisplayName}, SourceId={Response.SourceId}, RequestId={Response.RequestId}, SessionId={CallbackStatus.OperationContext.SessionId}", true, true);
+                            SPIBaseSource.cSPI.cSPILog.InsertMsg($"FileIOResponse for {CallbackStatus.DisplayName}, SourceId={Response.SourceId}, RequestId={Response.RequestId}, SessionId={CallbackStatus.OperationContext.SessionId}", true, true);
                         }
 
                         IFileIOCallback Callback = CallbackStatus.OperationContext.GetCallbackChannel<IFileIOCallback>();
@@ -380,7 +380,7 @@ namespace TallaRen
                     // A message counts as chained whenever a callback channel was found, and that
                     // is passed on to the retry decision.
                     bool IsChainedMsg = (CallbackStatus != null ? true : false);
-                    Retry = ShouldTransmissionBeRetried(ref MELRADEXEx, ref Item, ref RetryCount, m_ConnectorSet.clsMELRADEXComConfig.ServiceName_FileIOService, IsChainedMsg);
+                    Retry = ShouldTransmissionBeRetried(ref MELRADEXEx, ref Item, ref RetryCount, m_ConnectorSet.clsSPIComConfig.ServiceName_FileIOService, IsChainedMsg);
                     // The busy callback is released and set to null on every pass, so a retry
                     // looks it up again from SourceId.
                     if (CallbackStatus != null)
@@ -388,7 +388,7 @@ namespace TallaRen
                         FileIOConnectionSet.ReleaseBusyCallback(CallbackStatus);
                         CallbackStatus = null;
                     }
-                    MELRADEXBaseSource.cMELRADEX.MELRADEXExit(OldTraceLevel);
+                    SPIBaseSource.cSPI.SPIExit(OldTraceLevel);
                 }
             }
             while (Retry == true);
@@ -406,20 +406,20 @@ namespace TallaRen
         /// </summary>
         private void FileIOReturnResponseViaServiceClient(FileTaskRequest Response)
         {
-            MELRADEXException MELRADEXEx = null;
+            SPIException MELRADEXEx = null;
             int OldTraceLevel = 0;
             try
             {
-                OldTraceLevel = MELRADEXBaseSource.cMELRADEX.MELRADEXEnter(this.ModuleName + ".FileIOReturnResponseViaServiceClient");
+                OldTraceLevel = SPIBaseSource.cSPI.SPIEnter(this.ModuleName + ".FileIOReturnResponseViaServiceClient");
 
-                if (MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.LogIsActive)
+                if (SPIBaseSource.cSPI.cSPILog.LogIsActive)
                 {
-                    MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.InsertMsg("Response: " + Response, true, true);
+                    SPIBaseSource.cSPI.cSPILog.InsertMsg("Response: " + Response, true, true);
                 }
 
                 bool Retry = false;
                 var RetryCount = 0;
-                var LogTaskId = MELRADEXBaseSource.cMELRADEX.LogTaskId;
+                var LogTaskId = SPIBaseSource.cSPI.LogTaskId;
                 if (m_Connector.UseDirectConnection == false)
                 {
                     throw new NotImplementedException("FileIOReturnResponseViaServiceClient is not supported when using callbacks. ");
@@ -441,7 +441,7 @@ namespace TallaRen
                             {
                                 Response.ViaServiceBus = true;
                                 SPIIOBus.FileIOResponseViaService(Response);
-                                MELRADEXBaseSource.cMELRADEX.LogTaskId = LogTaskId;
+                                SPIBaseSource.cSPI.LogTaskId = LogTaskId;
                             }
                             else
                             {
@@ -451,7 +451,7 @@ namespace TallaRen
                                 FoundConnection = FileIOConnectionSet.FindDirectConnection(Response.JobDisplayId, Response.JobId, (Response.MaxNetLoad < 100 && Response.MaxNetLoad > 0) || !m_AllowAsync);
                                 if (FoundConnection == null)
                                 {
-                                    throw new MELRADEXException(MELRADEXBaseSource.cMELRADEX, null, 0, $"No direct connection is available from {MachineName.LocalMachine.ComputerName} to {ComputerName}. ", EventSeverity.Error, EventCategory.FileIO_CallbackNotAvailable);
+                                    throw new SPIException(SPIBaseSource.cSPI, null, 0, $"No direct connection is available from {MachineName.LocalMachine.ComputerName} to {ComputerName}. ", EventSeverity.Error, EventCategory.FileIO_CallbackNotAvailable);
                                 }
 
                                 FoundConnection.FileIOReturnResponseViaServiceClient(Response);
@@ -459,13 +459,13 @@ namespace TallaRen
                         }
                         catch (Exception ex)
                         {
-                            MELRADEXBaseSource.cMELRADEX.LogTaskId = LogTaskId;
+                            SPIBaseSource.cSPI.LogTaskId = LogTaskId;
                             MELRADEXEx = SaveCommunicationsException(ex, 0, false);
                         }
                         finally
                         {
                             AsyncRequestItem Item = null;
-                            Retry = ShouldTransmissionBeRetried(ref MELRADEXEx, ref Item, ref RetryCount, m_ConnectorSet.clsMELRADEXComConfig.ServiceName_FileIOService, false);
+                            Retry = ShouldTransmissionBeRetried(ref MELRADEXEx, ref Item, ref RetryCount, m_ConnectorSet.clsSPIComConfig.ServiceName_FileIOService, false);
 
                             if (FoundConnection != null)
                             {
@@ -489,9 +489,9 @@ namespace TallaRen
             {
                 if (MELRADEXEx != null)
                 {
-                    if (MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.LogIsActive)
+                    if (SPIBaseSource.cSPI.cSPILog.LogIsActive)
                     {
-                        MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.InsertMsg($"Response dropped due to exception: {Response}", true, true);
+                        SPIBaseSource.cSPI.cSPILog.InsertMsg($"Response dropped due to exception: {Response}", true, true);
                     }
 
                     // Either category makes the connector drop its connections, so a later send
@@ -502,7 +502,7 @@ namespace TallaRen
                     }
                 }
 
-                MELRADEXBaseSource.cMELRADEX.MELRADEXExit(OldTraceLevel);
+                SPIBaseSource.cSPI.SPIExit(OldTraceLevel);
             }
         }
 
@@ -527,11 +527,11 @@ namespace TallaRen
             }
 
             int OldTraceLevel = 0;
-            var LogTaskId = MELRADEXBaseSource.cMELRADEX.LogTaskId;
+            var LogTaskId = SPIBaseSource.cSPI.LogTaskId;
 
             try
             {
-                OldTraceLevel = MELRADEXBaseSource.cMELRADEX.MELRADEXEnter(this.ModuleName + ".FileIOConnectToHubAsync");
+                OldTraceLevel = SPIBaseSource.cSPI.SPIEnter(this.ModuleName + ".FileIOConnectToHubAsync");
 
                 m_ServiceBusIOCallback = new FileIOCallback(m_ConnectorSet, m_Connector);
                 
@@ -544,26 +544,26 @@ namespace TallaRen
                     Flags = FileIOConnectData.ConnectFlags.None,
                     PublicCert = "",
                     ComputerName = MachineName.LocalMachine.ComputerName,
-                    ProductId = m_ConnectorSet.clsMELRADEXComConfig.ProductId,
-                    ProgramId = MELRADEXBaseSource.cMELRADEX.MELRADEXProgramId,
-                    VersionString = MELRADEXBaseSource.MELRADEX_AssemblyFileVersion(),
+                    ProductId = m_ConnectorSet.clsSPIComConfig.ProductId,
+                    ProgramId = SPIBaseSource.cSPI.SPIProgramId,
+                    VersionString = SPIBaseSource.SPI_AssemblyFileVersion(),
                     VersionInt = m_ConnectorSet.ClientVersionInt,
                     JobKey = m_ConnectorSet.JobKey
                 };
-                if (MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.LogIsActive)
+                if (SPIBaseSource.cSPI.cSPILog.LogIsActive)
                 {
-                    MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.InsertMsg("ConnectToService message with MELRADEXComServiceSetLib version: \r\n" + ConnectData, true, true);
+                    SPIBaseSource.cSPI.cSPILog.InsertMsg("ConnectToService message with MELRADEXComServiceSetLib version: \r\n" + ConnectData, true, true);
                 }
-                var ConnectToServiceResponse = SPIIOBus.ConnectToService((int)MELRADEXBaseSource.cMELRADEX.MELRADEXProgramId, m_ConnectorSet.LocalServiceItem.AccessName, JobId, JobDisplayId, ConnectData);
-                MELRADEXBaseSource.cMELRADEX.LogTaskId = LogTaskId;
+                var ConnectToServiceResponse = SPIIOBus.ConnectToService((int)SPIBaseSource.cSPI.SPIProgramId, m_ConnectorSet.LocalServiceItem.AccessName, JobId, JobDisplayId, ConnectData);
+                SPIBaseSource.cSPI.LogTaskId = LogTaskId;
 
-                if (MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.LogIsActive)
+                if (SPIBaseSource.cSPI.cSPILog.LogIsActive)
                 {
-                    MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.InsertMsg("ConnectToService Response with GalveZo version: \r\n" + ConnectToServiceResponse, true, true);
+                    SPIBaseSource.cSPI.cSPILog.InsertMsg("ConnectToService Response with GalveZo version: \r\n" + ConnectToServiceResponse, true, true);
                 }
                 if (ConnectToServiceResponse.ExData != null)
                 {
-                    Response.MELRADEXEx = ConnectToServiceResponse.ExData.CreateMELRADEXException(MELRADEXBaseSource.cMELRADEX);
+                    Response.MELRADEXEx = ConnectToServiceResponse.ExData.CreateMELRADEXException(SPIBaseSource.cSPI);
                     return Response;
                 }
                 else
@@ -587,14 +587,14 @@ namespace TallaRen
             }
             catch (Exception ex)
             {
-                MELRADEXBaseSource.cMELRADEX.LogTaskId = LogTaskId;
+                SPIBaseSource.cSPI.LogTaskId = LogTaskId;
                 Response.MELRADEXEx = SaveCommunicationsException(ex, 0, false, "Error occurred while trying to create a connection. ");
                 return Response;
             }
             finally
             {
-                MELRADEXBaseSource.cMELRADEX.LogTaskId = LogTaskId;
-                MELRADEXBaseSource.cMELRADEX.MELRADEXExit(OldTraceLevel);
+                SPIBaseSource.cSPI.LogTaskId = LogTaskId;
+                SPIBaseSource.cSPI.SPIExit(OldTraceLevel);
             }
         }
         #endregion
@@ -610,11 +610,11 @@ namespace TallaRen
             ConnectToServiceResponse Response;
             try
             {
-                OldTraceLevel = MELRADEXBaseSource.cMELRADEX.MELRADEXEnter($"{this.ModuleName}.{nameof(FileIOConnectAsync)}");
+                OldTraceLevel = SPIBaseSource.cSPI.SPIEnter($"{this.ModuleName}.{nameof(FileIOConnectAsync)}");
 
-                if (MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.LogIsActive)
+                if (SPIBaseSource.cSPI.cSPILog.LogIsActive)
                 {
-                    MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.InsertMsg($"SourceId={m_ConnectorSet.SourceId}", true, true);
+                    SPIBaseSource.cSPI.cSPILog.InsertMsg($"SourceId={m_ConnectorSet.SourceId}", true, true);
                 }
 
                 if (FromHubService == false)
@@ -628,14 +628,14 @@ namespace TallaRen
                         if (InvalidateAgentManagerSessionv2() == false)
                         {
                             Response = new ConnectToServiceResponse();
-                            Response.MELRADEXEx = new MELRADEXException(MELRADEXBaseSource.cMELRADEX, null, 0, null, EventSeverity.Information, EventCategory.Common_AgentDesignTimeHub);
+                            Response.MELRADEXEx = new SPIException(SPIBaseSource.cSPI, null, 0, null, EventSeverity.Information, EventCategory.Common_AgentDesignTimeHub);
                             return Response;
                         }
                     }
                     else if (response.ExData != null)
                     {
                         Response = new ConnectToServiceResponse();
-                        Response.MELRADEXEx = response.ExData.CreateMELRADEXException(MELRADEXBaseSource.cMELRADEX);
+                        Response.MELRADEXEx = response.ExData.CreateMELRADEXException(SPIBaseSource.cSPI);
                         return Response;
                     }
                     else
@@ -646,13 +646,13 @@ namespace TallaRen
             }
             finally
             {
-                MELRADEXBaseSource.cMELRADEX.MELRADEXExit(OldTraceLevel);
+                SPIBaseSource.cSPI.SPIExit(OldTraceLevel);
             }
 
             // This point is reached when FromHubService is true or after a successful session
             // invalidation, and both cases report a connect failure.
             Response = new ConnectToServiceResponse();
-            Response.MELRADEXEx = new MELRADEXException(MELRADEXBaseSource.cMELRADEX, null, 0, "Failed to connect to file I/O service.");
+            Response.MELRADEXEx = new SPIException(SPIBaseSource.cSPI, null, 0, "Failed to connect to file I/O service.");
             return Response;
         }
 

@@ -1,14 +1,14 @@
 using ProtoBuf.ServiceModel;
 using TallaRen.MELRADEXFileIOProxy;
-using TallaRen.MELRADEXFileJrnlProxy;
+using TallaRen.SPIFileJrnlProxy;
 using TallaRen.MELRADEXHubProxy;
-using TallaRen.MELRADEXStatusProxy;
+using TallaRen.SPIStatusProxy;
 using JalmeDor;
-using MELRADEXComConfigLib;
+using SPIComConfigLib;
 using BraleLix;
 using LandaRia;
-using MELRADEXStdBaseWLib;
-using MELRADEXStdEnumLib;
+using SPIStdBaseWLib;
+using SPIStdEnumLib;
 using System;
 using System.Linq;
 using System.Threading;
@@ -19,13 +19,13 @@ using System.ServiceModel.Description;
 using System.Security.Principal;
 using System.ServiceModel.Security;
 using System.Runtime.CompilerServices;
-using static TallaRen.MELRADEXBaseSource;
-using static LandaRia.MELRADEXBase;
-using static MELRADEXStdEnumLib.MFTEnums;
+using static TallaRen.SPIBaseSource;
+using static LandaRia.SPIBase;
+using static SPIStdEnumLib.MFTEnums;
 
 namespace TallaRen
 {
-    public partial class MELRADEXCommunicatorWCF : ISPICommunicator
+    public partial class SPICommunicatorWCF : ISPICommunicator
     {
 
         /// <summary>
@@ -50,21 +50,21 @@ namespace TallaRen
                 {
                     if (m_Connector.OnLocalMachine && FileIOConnected())
                         return;
-                    DropSingleConnection(Request.ex, m_ConnectorSet.clsMELRADEXComConfig.ServiceName_FileIOService);
+                    DropSingleConnection(Request.ex, m_ConnectorSet.clsSPIComConfig.ServiceName_FileIOService);
                     return;
 
                 }
 
 
-                var ConnectionWCF = (MELRADEXCommunicatorWCF)m_ConnectorSet.FindCommunicatorByComputerName(Request.ComServerName);
+                var ConnectionWCF = (SPICommunicatorWCF)m_ConnectorSet.FindCommunicatorByComputerName(Request.ComServerName);
                 ConnectionWCF.DropSingleConnection(Request.ex,
-                    m_ConnectorSet.clsMELRADEXComConfig.ServiceName_FileIOService);
+                    m_ConnectorSet.clsSPIComConfig.ServiceName_FileIOService);
 
 
             }
             catch (Exception e1)
             {
-                cMELRADEX.MELRADEX_ErrAttach(0, "", false, -1, false, default(EventSeverity), default(EventCategory), e1, "");
+                cSPI.SPI_ErrAttach(0, "", false, -1, false, default(EventSeverity), default(EventCategory), e1, "");
 
             }
 
@@ -76,17 +76,17 @@ namespace TallaRen
         /// a drop is in progress are ignored. An unknown name raises ArgumentException, which the
         /// catch below attaches and does not propagate.
         /// </summary>
-        internal void DropSingleConnection(LandaRia.MELRADEXException exMELRADEX, string ServiceName)
+        internal void DropSingleConnection(LandaRia.SPIException exMELRADEX, string ServiceName)
         {
             int r1 = 0;
             try
             {
-                r1 = cMELRADEX.MELRADEXEnter(ModuleName + ".DropSingleConnection");
+                r1 = cSPI.SPIEnter(ModuleName + ".DropSingleConnection");
 
                 if (!IsCommunicationsException(exMELRADEX))
                 {
-                    if (cMELRADEX.cMELRADEXLog.LogIsActive)
-                        cMELRADEX.cMELRADEXLog.InsertMsg("Not a connection loss exception:" +
+                    if (cSPI.cSPILog.LogIsActive)
+                        cSPI.cSPILog.InsertMsg("Not a connection loss exception:" +
                             Environment.NewLine + exMELRADEX.ToString(), true, true);
                     return;
                 }
@@ -94,39 +94,39 @@ namespace TallaRen
                 if (DroppingConnections)
                 {
                     {
-                        if (cMELRADEX.cMELRADEXLog.LogIsActive)
-                            cMELRADEX.cMELRADEXLog.InsertMsg("Ignoring since DroppingConnections=True.", true, true);
+                        if (cSPI.cSPILog.LogIsActive)
+                            cSPI.cSPILog.InsertMsg("Ignoring since DroppingConnections=True.", true, true);
                     }
                     return;
                 }
 
 
 
-                if (ServiceName == m_ConnectorSet.clsMELRADEXComConfig.ServiceName_FileIOService)
+                if (ServiceName == m_ConnectorSet.clsSPIComConfig.ServiceName_FileIOService)
                 {
                     {
                         // All direct FileIO connections are dropped before the loss is signalled
                         // with the original exception.
-                        FileIOConnectionSet.DropAllDirectConnections(cMELRADEX.MELRADEX_TerminateProgram);
+                        FileIOConnectionSet.DropAllDirectConnections(cSPI.SPI_TerminateProgram);
                     }
                     m_ConnectorSet.SignalConnectionLost(m_Connector, exMELRADEX);
                     return;
 
                 }
 
-                if (ServiceName == m_ConnectorSet.clsMELRADEXComConfig.ServiceName_JrnlService)
+                if (ServiceName == m_ConnectorSet.clsSPIComConfig.ServiceName_JrnlService)
                 {
                     JrnlDropConnection();
                     return;
                 }
 
-                if (ServiceName == m_ConnectorSet.clsMELRADEXComConfig.ServiceName_StatusService)
+                if (ServiceName == m_ConnectorSet.clsSPIComConfig.ServiceName_StatusService)
                 {
                     StatusDropConnection();
                     return;
                 }
 
-                if (ServiceName == m_ConnectorSet.clsMELRADEXComConfig.ServiceName_HubService)
+                if (ServiceName == m_ConnectorSet.clsSPIComConfig.ServiceName_HubService)
                 {
                     DropConnection(false, true);
                     return;
@@ -138,11 +138,11 @@ namespace TallaRen
             }
             catch (Exception e1)
             {
-                MELRADEXBaseSource.MELRADEX_AssertErrAttach(e1);
+                SPIBaseSource.SPI_AssertErrAttach(e1);
             }
             finally
             {
-                cMELRADEX.MELRADEXExit(r1);
+                cSPI.SPIExit(r1);
             }
         }
 
@@ -160,7 +160,7 @@ namespace TallaRen
 
             try
             {
-                r1 = cMELRADEX.MELRADEXEnter(ModuleName + ".JrnlDropConnection");
+                r1 = cSPI.SPIEnter(ModuleName + ".JrnlDropConnection");
 
                 if (m_JrnlClient != null)
                     try
@@ -180,8 +180,8 @@ namespace TallaRen
                         m_JrnlClient = null;
                     }
 
-                if (cMELRADEX.cMELRADEXLog.LogIsActive)
-                    cMELRADEX.cMELRADEXLog.InsertMsg("Journal connection dropped.", true, true);
+                if (cSPI.cSPILog.LogIsActive)
+                    cSPI.cSPILog.InsertMsg("Journal connection dropped.", true, true);
 
                 if (m_JrnlConnectionDropEventNeeded)
                 {
@@ -189,20 +189,20 @@ namespace TallaRen
                     // per flag being set. LogTaskId is saved and put back so this thread's log
                     // task id is the same after the signal.
                     m_JrnlConnectionDropEventNeeded = false;
-                    var ZTaskId = cMELRADEX.LogTaskId;
+                    var ZTaskId = cSPI.LogTaskId;
                     m_ConnectorSet.SignalConnectionLost(m_Connector, null);
-                    cMELRADEX.LogTaskId = ZTaskId;
+                    cSPI.LogTaskId = ZTaskId;
                 }
 
             }
             catch (Exception e1)
             {
-                MELRADEXBaseSource.MELRADEX_AssertErrAttach(e1);
+                SPIBaseSource.SPI_AssertErrAttach(e1);
                 throw;
             }
             finally
             {
-                cMELRADEX.MELRADEXExit(r1);
+                cSPI.SPIExit(r1);
                 m_LockJrnlClient.ReleaseMutex();
             }
         }
@@ -219,8 +219,8 @@ namespace TallaRen
                   (m_JrnlClient.State != CommunicationState.Faulted))
             {
                 m_JrnlClient.Abort();
-                if (cMELRADEX.cMELRADEXLog.LogIsActive)
-                    cMELRADEX.cMELRADEXLog.InsertMsg(string.Format("{0} JrnlAbortClient", m_Connector.DisplayTraceName), true, true);
+                if (cSPI.cSPILog.LogIsActive)
+                    cSPI.cSPILog.InsertMsg(string.Format("{0} JrnlAbortClient", m_Connector.DisplayTraceName), true, true);
             }
         }
 
@@ -233,7 +233,7 @@ namespace TallaRen
 
             try
             {
-                using (var CLock = new MELRADEXMutexWait(m_LockStatusClient))
+                using (var CLock = new SPIMutexWait(m_LockStatusClient))
                 {
                     if ((m_StatusClient != null)
                         &&
@@ -241,8 +241,8 @@ namespace TallaRen
                           (m_StatusClient.State != CommunicationState.Faulted))
                     {
                         m_StatusClient.Abort();
-                        if (cMELRADEX.cMELRADEXLog.LogIsActive)
-                            cMELRADEX.cMELRADEXLog.InsertMsg(string.Format("{0} StatusAbortClient", m_Connector.DisplayTraceName), true, true);
+                        if (cSPI.cSPILog.LogIsActive)
+                            cSPI.cSPILog.InsertMsg(string.Format("{0} StatusAbortClient", m_Connector.DisplayTraceName), true, true);
                     }
                 }
             }
@@ -269,8 +269,8 @@ namespace TallaRen
                     (m_HubClient.State != CommunicationState.Faulted))
                 {
                     m_HubClient.Abort();
-                    if (cMELRADEX.cMELRADEXLog.LogIsActive)
-                        cMELRADEX.cMELRADEXLog.InsertMsg(string.Format("{0} HubAbortClient", m_Connector.ComputerNameUpper), true, true);
+                    if (cSPI.cSPILog.LogIsActive)
+                        cSPI.cSPILog.InsertMsg(string.Format("{0} HubAbortClient", m_Connector.ComputerNameUpper), true, true);
                 }
             }
             catch (Exception)
@@ -315,16 +315,16 @@ namespace TallaRen
 
         private void m_HubClientICom_Faulted(object sender, EventArgs e)
         {
-            if (cMELRADEX.cMELRADEXLog.LogIsActive)
-                cMELRADEX.cMELRADEXLog.InsertMsg(string.Format("MELRADEXHub on {0} Faulted", m_Connector.ComputerNameUpper), true, true);
+            if (cSPI.cSPILog.LogIsActive)
+                cSPI.cSPILog.InsertMsg(string.Format("MELRADEXHub on {0} Faulted", m_Connector.ComputerNameUpper), true, true);
             // After a fault, the next reconnect is pushed 20 seconds out.
             m_Connector.NextReconnectTime = DateTime.UtcNow.AddSeconds(20);
         }
 
         private void m_HubClientICom_Closed(object sender, EventArgs e)
         {
-            if (cMELRADEX.cMELRADEXLog.LogIsActive)
-                cMELRADEX.cMELRADEXLog.InsertMsg(string.Format("MELRADEXHub on {0} Closed", m_Connector.ComputerNameUpper), true, true);
+            if (cSPI.cSPILog.LogIsActive)
+                cSPI.cSPILog.InsertMsg(string.Format("MELRADEXHub on {0} Closed", m_Connector.ComputerNameUpper), true, true);
         }
 
         /// <summary>
@@ -355,13 +355,13 @@ namespace TallaRen
                 if (AsyncReq.Ex != null)
                     return;
 
-                if (HubConnected() && (DateTime.UtcNow < EndRetries) && !cMELRADEX.MELRADEX_TerminateProgram)
+                if (HubConnected() && (DateTime.UtcNow < EndRetries) && !cSPI.SPI_TerminateProgram)
                 {
-                    cMELRADEX.cMELRADEXLog.InsertMsg(string.Format("{0} HubWait retrying wait because the connection appears to be active. ", m_Connector.ComputerNameUpper), true, true);
+                    cSPI.cSPILog.InsertMsg(string.Format("{0} HubWait retrying wait because the connection appears to be active. ", m_Connector.ComputerNameUpper), true, true);
                     continue;
                 }
 
-                AsyncReq.Ex = new MELRADEXException(cMELRADEX, true, null, 0, m_Connector.TimeoutMessage(StartTime, WaitIsForResponse, false, "") + "Service=Hub Service. ",
+                AsyncReq.Ex = new SPIException(cSPI, true, null, 0, m_Connector.TimeoutMessage(StartTime, WaitIsForResponse, false, "") + "Service=Hub Service. ",
                     EventSeverity.Error, EventCategory.Communications, "");
             }
 
@@ -376,10 +376,10 @@ namespace TallaRen
         /// the await on the service status; both are released only at the end. DropConnection takes
         /// the same two in the reverse order, so its wait for the hub lock is kept to 15 ms.
         /// </summary>
-        public async Task<LandaRia.MELRADEXException> HubConnectToServiceAsync(Guid AgentConfigId, bool RetryTimeouts = true)
+        public async Task<LandaRia.SPIException> HubConnectToServiceAsync(Guid AgentConfigId, bool RetryTimeouts = true)
         {
 
-            MELRADEXException ReturnedEx = null;
+            SPIException ReturnedEx = null;
             bool ReturnValue = false;
             EndpointAddress EndPoint = null;
             bool FirstAttempt = true;
@@ -388,7 +388,7 @@ namespace TallaRen
             // without yielding.
             await Task.Delay(0);
 
-            int r1 = cMELRADEX.MELRADEXEnter(ModuleName + ".HubConnectToServiceAsync");
+            int r1 = cSPI.SPIEnter(ModuleName + ".HubConnectToServiceAsync");
 
             m_LockHubClient.WaitOne();
             m_LockConnections.WaitOne();
@@ -410,7 +410,7 @@ namespace TallaRen
                 {
                     var S = "The BravaDor Communications service is shutting down. " +
                         String.Format("Server={0}", ComputerName);
-                    ReturnedEx = new MELRADEXException(cMELRADEX, EventSeverity.Warning, EventCategory.ClosedOrNotFound, S);
+                    ReturnedEx = new SPIException(cSPI, EventSeverity.Warning, EventCategory.ClosedOrNotFound, S);
                     break;
                 }
 
@@ -434,19 +434,19 @@ namespace TallaRen
                         FirstAttempt = false;
                         // DBDateSafeMax is the value DropConnection leaves after a drop. On the
                         // first attempt it is replaced with a time 2 minutes ahead.
-                        if (m_Connector.HubLastMsgTime == MELRADEXBase.DBDateSafeMax)
+                        if (m_Connector.HubLastMsgTime == SPIBase.DBDateSafeMax)
                             m_Connector.HubLastMsgTime = DateTime.UtcNow.AddMinutes(2);
                     }
 
                     BindingObject = null;
                     OutboundConnection OutboundConnection = null;
                     BindingObject = CreateEndPointAndBinding(
-                        m_ConnectorSet.clsMELRADEXComConfig.ServiceName_HubService, ref EndPoint, AgentConfigId, ref OutboundConnection);
+                        m_ConnectorSet.clsSPIComConfig.ServiceName_HubService, ref EndPoint, AgentConfigId, ref OutboundConnection);
                     if (BindingObject == null)
                     {
                         {
                             if (ReturnedEx == null)
-                                ReturnedEx = new MELRADEXException(cMELRADEX, null, 0, "No outbound connection is available. ", EventSeverity.Error, EventCategory.ClosedOrNotFound);
+                                ReturnedEx = new SPIException(cSPI, null, 0, "No outbound connection is available. ", EventSeverity.Error, EventCategory.ClosedOrNotFound);
                             goto LoopExit;
                         }
                     }
@@ -454,7 +454,7 @@ namespace TallaRen
 
                     var InstanceContext = new InstanceContext(MELRADEXCommunicatorSetWCF.s_CommunicatorSet.HubCallback);
 
-                    cMELRADEX.cMELRADEXLog.InsertMsg("Creating Hub client for: " + EndPoint.Uri.ToString(), true, true);
+                    cSPI.cSPILog.InsertMsg("Creating Hub client for: " + EndPoint.Uri.ToString(), true, true);
 
                     // The previous client is aborted before it is replaced, so it does not stay
                     // open alongside the new one.
@@ -514,29 +514,29 @@ namespace TallaRen
                     // client is closed and no retry of success is possible on this pass.
                     if ((SvrStatus.Flags & MFTServiceStatus.Status_Flags.SvrStatusInUse) != 0)
                     {
-                        ReturnedEx = new MELRADEXException(cMELRADEX, null, 0, String.Format(
+                        ReturnedEx = new SPIException(cSPI, null, 0, String.Format(
                             "The communications service on '{0}' is at version level {1} and does not support this client program version of {2}. ",
-                            ComputerName, SvrStatus.ServiceVersionString, MELRADEXBaseSource.MELRADEX_AssemblyFileVersion()
+                            ComputerName, SvrStatus.ServiceVersionString, SPIBaseSource.SPI_AssemblyFileVersion()
                             ), EventSeverity.Error, EventCategory.IOErrors);
 
-                        m_Connector.HubLastMsgTime = MELRADEXBase.DBDateSafeMax.AddDays(-1);
+                        m_Connector.HubLastMsgTime = SPIBase.DBDateSafeMax.AddDays(-1);
                         m_HubClient.Close();
                         goto LoopExit;
                     }
 
 
-                    int ConnectVerInt = cMELRADEX.BytesToInt(cMELRADEX.ParseVersionString(SvrStatus.ServiceVersionString));
+                    int ConnectVerInt = cSPI.BytesToInt(cSPI.ParseVersionString(SvrStatus.ServiceVersionString));
                     // A version that parses to 0 skips the minimum check. Only a positive value
                     // below MinSuppoortedAgentVersion is rejected.
                     if ((ConnectVerInt > 0) && (ConnectVerInt < m_ConnectorSet.MinSuppoortedAgentVersion))
                     {
-                        ReturnedEx = new MELRADEXException(cMELRADEX, null, 0, String.Format(
+                        ReturnedEx = new SPIException(cSPI, null, 0, String.Format(
                             "The communications service on '{0}' is at version level {1}. {2} is the minimum version supported by this client program, version={3}. ",
-                            ComputerName, SvrStatus.ServiceVersionString, m_ConnectorSet.MinSuppoortedAgentVersionString, MELRADEXBaseSource.MELRADEX_AssemblyFileVersion()
+                            ComputerName, SvrStatus.ServiceVersionString, m_ConnectorSet.MinSuppoortedAgentVersionString, SPIBaseSource.SPI_AssemblyFileVersion()
                             ), EventSeverity.Error, EventCategory.IOErrors);
 
 
-                        m_Connector.HubLastMsgTime = MELRADEXBase.DBDateSafeMax.AddDays(-1);
+                        m_Connector.HubLastMsgTime = SPIBase.DBDateSafeMax.AddDays(-1);
                         m_HubClient.Close();
                         goto LoopExit;
                     }
@@ -544,7 +544,7 @@ namespace TallaRen
                     ReturnedEx = null;
                     ReturnValue = true;
 
-                    this.cMELRADEX.cMELRADEXLog.InsertMsg("HubConnectToService successfully connected. ", true, true);
+                    this.cSPI.cSPILog.InsertMsg("HubConnectToService successfully connected. ", true, true);
                     // The configured timeout applies only after the status check has succeeded;
                     // the status call itself runs with the binding's own timeout. For example,
                     // ResolvedTimeoutSeconds = 60 gives a one-minute limit per call.
@@ -567,7 +567,7 @@ namespace TallaRen
                         RetryCount = 10;
                     AsyncRequestItem AsyncReq = null;
                     NeedRetry = ShouldTransmissionBeRetried(ref ReturnedEx, ref AsyncReq, ref RetryCount,
-                        m_ConnectorSet.clsMELRADEXComConfig.ServiceName_HubService, false, 3);
+                        m_ConnectorSet.clsSPIComConfig.ServiceName_HubService, false, 3);
 
                 }
 
@@ -594,7 +594,7 @@ namespace TallaRen
                 m_Connector.ReportConnectionLost = true;
 
             m_Connector.HubLastMsgTime = DateTime.UtcNow.AddSeconds(-16);   // Don't want to try immediately after failure, but we want to update it.
-            cMELRADEX.MELRADEXExit(r1);
+            cSPI.SPIExit(r1);
 
 
             m_LockConnections.ReleaseMutex();
@@ -618,18 +618,18 @@ namespace TallaRen
 
             int r1 = 0;
             HubConnected();
-            MELRADEXException ExConnect = null;
+            SPIException ExConnect = null;
             bool ClientLocked = false;
             bool NeedRetry = false;
             int RetryCount = 0;
-            var OldTaskId = cMELRADEX.LogTaskId;
+            var OldTaskId = cSPI.LogTaskId;
 
             do
             {
                 NeedRetry = false;
                 try
                 {
-                    r1 = cMELRADEX.MELRADEXEnter(ModuleName + ".HubUIUpdatesAsync");
+                    r1 = cSPI.SPIEnter(ModuleName + ".HubUIUpdatesAsync");
                     m_LockHubClient.WaitOne();
                     ClientLocked = true;
                     Interlocked.Increment(ref m_ActiveRequestCount);
@@ -645,8 +645,8 @@ namespace TallaRen
                     m_LockHubClient.ReleaseMutex();
                     ClientLocked = false;
 
-                    if (cMELRADEX.cMELRADEXLog.LogIsActive)
-                        cMELRADEX.cMELRADEXLog.InsertMsg(MFTDBUpdates.ToString(), true, true);
+                    if (cSPI.cSPILog.LogIsActive)
+                        cSPI.cSPILog.InsertMsg(MFTDBUpdates.ToString(), true, true);
 
                     // Headers set here apply only to calls made inside this scope.
                     using (var Scope = new OperationContextScope(ZHubClient.InnerChannel))
@@ -664,7 +664,7 @@ namespace TallaRen
                 }
                 catch (Exception e1)
                 {
-                    cMELRADEX.LogTaskId = OldTaskId;
+                    cSPI.LogTaskId = OldTaskId;
                     ExConnect = SaveCommunicationsException(e1, 0, false, "Error occurred while trying to send a command. ");
                 }
                 finally
@@ -674,9 +674,9 @@ namespace TallaRen
                     // request count and the lock are all paired per attempt. When every attempt
                     // fails, Result stays null and the exception is not returned.
                     NeedRetry = ShouldTransmissionBeRetried(ref ExConnect, ref AsyncReq, ref RetryCount,
-                        m_ConnectorSet.clsMELRADEXComConfig.ServiceName_HubService, false, 3);
+                        m_ConnectorSet.clsSPIComConfig.ServiceName_HubService, false, 3);
                     Interlocked.Decrement(ref m_ActiveRequestCount);
-                    cMELRADEX.MELRADEXExit(r1);
+                    cSPI.SPIExit(r1);
                     if (ClientLocked)
                     {
                         m_LockHubClient.ReleaseMutex();
@@ -695,19 +695,19 @@ namespace TallaRen
         /// returns null without sending. Failures come back as a returned exception rather than a
         /// thrown one.
         /// </summary>
-        public async Task<MELRADEXException> HubTraceRequestAsync(MFTTraceRequest Request)
+        public async Task<SPIException> HubTraceRequestAsync(MFTTraceRequest Request)
         {
             await Task.Delay(0);
 
             int r1 = 0;
             bool ClientLocked = false;
 
-            var OldTaskId = cMELRADEX.LogTaskId;
+            var OldTaskId = cSPI.LogTaskId;
 
             {
                 try
                 {
-                    r1 = cMELRADEX.MELRADEXEnter(ModuleName + ".HubTraceRequestAsync");
+                    r1 = cSPI.SPIEnter(ModuleName + ".HubTraceRequestAsync");
 
                     m_LockHubClient.WaitOne();
                     ClientLocked = true;
@@ -716,8 +716,8 @@ namespace TallaRen
                     m_LockHubClient.ReleaseMutex();
                     ClientLocked = false;
 
-                    if (cMELRADEX.cMELRADEXLog.LogIsActive)
-                        cMELRADEX.cMELRADEXLog.InsertMsg(Request.ToString(), true, true);
+                    if (cSPI.cSPILog.LogIsActive)
+                        cSPI.cSPILog.InsertMsg(Request.ToString(), true, true);
 
                     if (!HubConnected())
                         return null;
@@ -732,25 +732,25 @@ namespace TallaRen
                         JalmeDor.MELRADEXMsgHeader<Guid>.SetCurrent("SourceId", m_ConnectorSet.SourceId, null);
 
                         var Response = LocalClient.TraceRequest(Request);
-                        cMELRADEX.LogTaskId = OldTaskId;
+                        cSPI.LogTaskId = OldTaskId;
 
                         // A non-null response carries the service-side error and is turned into a
                         // local exception.
                         if (Response != null)
-                            return Response.CreateMELRADEXException(cMELRADEX);
+                            return Response.CreateMELRADEXException(cSPI);
                     }
 
                     return null;
                 }
                 catch (Exception e1)
                 {
-                    cMELRADEX.LogTaskId = OldTaskId;
-                    return new MELRADEXException("Unexpected exception. ", e1);
+                    cSPI.LogTaskId = OldTaskId;
+                    return new SPIException("Unexpected exception. ", e1);
                 }
                 finally
                 {
                     Interlocked.Decrement(ref m_ActiveRequestCount);
-                    cMELRADEX.MELRADEXExit(r1);
+                    cSPI.SPIExit(r1);
                     if (ClientLocked)
                     {
                         m_LockHubClient.ReleaseMutex();
@@ -771,7 +771,7 @@ namespace TallaRen
             /// </summary>
             try
             {
-                r1 = cMELRADEX.MELRADEXEnter(ModuleName + ".DropConnection");
+                r1 = cSPI.SPIEnter(ModuleName + ".DropConnection");
 
                 m_LockConnections.WaitOne();
 
@@ -780,7 +780,7 @@ namespace TallaRen
                 // obtained.
                 m_Connector.DroppingConnections = true;
                 m_Connector.PingBusy = true;
-                m_Connector.HubLastMsgTime = MELRADEXBase.DBDateSafeMax;
+                m_Connector.HubLastMsgTime = SPIBase.DBDateSafeMax;
 
                 if (!AllowRecovery)
                     m_Connector.HubConnectionWasAttempted = false;
@@ -817,7 +817,7 @@ namespace TallaRen
                     }
                     catch (Exception e1)
                     {
-                        MELRADEX_AssertErrAttach(e1);
+                        SPI_AssertErrAttach(e1);
                         throw;
                     }
                     finally
@@ -828,7 +828,7 @@ namespace TallaRen
             }
             catch (Exception e1)
             {
-                MELRADEX_AssertErrAttach(e1);
+                SPI_AssertErrAttach(e1);
             }
             finally
             {
@@ -838,14 +838,14 @@ namespace TallaRen
                     m_Connector.HubLastMsgTime = DateTime.UtcNow;
                 else
                 {
-                    m_Connector.HubLastMsgTime = MELRADEXBase.DBDateSafeMax;
+                    m_Connector.HubLastMsgTime = SPIBase.DBDateSafeMax;
                     m_Connector.HubConnectionWasAttempted = false;
                 }
 
                 m_Connector.PingBusy = false;
                 m_Connector.DroppingConnections = false;
 
-                cMELRADEX.MELRADEXExit(r1);
+                cSPI.SPIExit(r1);
                 m_LockConnections.ReleaseMutex();
             }
 

@@ -13,23 +13,23 @@ using System.ServiceModel.Description;
 using System.Threading;
 using System.Threading.Tasks;
 
-using MELRADEXComConfigLib;
+using SPIComConfigLib;
 using JalmeDor;
 using BraleLix;
-using MELRADEXCryptoLib;
+using SPICryptoLib;
 using IxlaLia;
 using VelvaTec;
 using MELRADEXServiceBusLib;
 using LandaRia;
-using MELRADEXStdBaseWLib;
+using SPIStdBaseWLib;
 
 using TallaRen.MELRADEXHubProxy;
-using TallaRen.MELRADEXStatusProxy;
-using TallaRen.MELRADEXFileJrnlProxy;
+using TallaRen.SPIStatusProxy;
+using TallaRen.SPIFileJrnlProxy;
 
 namespace TallaRen
 {
-    public partial class MELRADEXCommunicatorWCF : ISPICommunicator, IDisposable
+    public partial class SPICommunicatorWCF : ISPICommunicator, IDisposable
     {
         #region === Properties ===
         #region Hub Connection
@@ -56,8 +56,8 @@ namespace TallaRen
                 {
                     return ResultsValue;
                 }
-                var Temp = new MELRADEXCrypto.Data { Text = Item };
-                using (var Crypto = new MELRADEXCrypto.Asymmetric())
+                var Temp = new SPICrypto.Data { Text = Item };
+                using (var Crypto = new SPICrypto.Asymmetric())
                 {
                     ResultsValue = "*7" + Crypto.Encrypt(Temp, m_Connector.PublicCert).Base64;
                 }
@@ -205,9 +205,9 @@ namespace TallaRen
         private CommunicationState _JrnlClientState = CommunicationState.Closed;
         private MELRADEXMutexTraced m_LockJrnlClient = new MELRADEXMutexTraced("m_LockJrnlClient");
 
-        private MELRADEXFileJrnlClient _m_JrnlClient;
+        private SPIFileJrnlClient _m_JrnlClient;
         [DebuggerNonUserCode]
-        private MELRADEXFileJrnlClient m_JrnlClient
+        private SPIFileJrnlClient m_JrnlClient
         {
             get => _m_JrnlClient;
             // The setter is synchronized so handlers move from the old client to the new one
@@ -320,7 +320,7 @@ namespace TallaRen
         {
             // The elapsed time is also pushed to the connector so it can see the link latency. It
             // is measured against the same timer as StartTime.
-            m_LastPingTime = MELRADEXBaseW.HighResTimer() - StartTime;
+            m_LastPingTime = SPIBaseW.HighResTimer() - StartTime;
             m_Connector.Latency = m_LastPingTime;
         }
         #endregion
@@ -359,7 +359,7 @@ namespace TallaRen
         /// </summary>
         private void m_StatusClientICom_Faulted(object sender, EventArgs e)
         {
-            MELRADEXBaseSource.cMELRADEX.RunAsTask(() =>
+            SPIBaseSource.cSPI.RunAsTask(() =>
             {
                 ProcessStatusClientICom_Faulted(sender, e);
                 return true;
@@ -370,23 +370,23 @@ namespace TallaRen
         {
             // Logging may change LogTaskId, so it is saved and restored to keep the caller's log
             // context.
-            var SaveLogTaskId = MELRADEXBaseSource.cMELRADEX.LogTaskId;
+            var SaveLogTaskId = SPIBaseSource.cSPI.LogTaskId;
 
             m_ConnectorSet.TraceToAgent(false);
 
-            if (MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.LogIsActive)
+            if (SPIBaseSource.cSPI.cSPILog.LogIsActive)
             {
-                MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.InsertMsg($"MELRADEXStatus on {m_Connector.DisplayTraceName} Faulted", true, true);
+                SPIBaseSource.cSPI.cSPILog.InsertMsg($"MELRADEXStatus on {m_Connector.DisplayTraceName} Faulted", true, true);
             }
             // A fault pushes the next reconnect attempt 20 seconds out to avoid reconnecting in a
             // tight loop. A plain Close does not delay reconnects.
             m_Connector.NextReconnectTime = DateTime.UtcNow.AddSeconds(20);
-            MELRADEXBaseSource.cMELRADEX.LogTaskId = SaveLogTaskId;
+            SPIBaseSource.cSPI.LogTaskId = SaveLogTaskId;
         }
 
         private void m_StatusClientICom_Closed(object sender, EventArgs e)
         {
-            MELRADEXBaseSource.cMELRADEX.RunAsTask(() =>
+            SPIBaseSource.cSPI.RunAsTask(() =>
             {
                 ProcessStatusClientICom_Closed(sender, e);
                 return true;
@@ -395,15 +395,15 @@ namespace TallaRen
 
         private void ProcessStatusClientICom_Closed(object sender, EventArgs e)
         {
-            var SaveLogTaskId = MELRADEXBaseSource.cMELRADEX.LogTaskId;
+            var SaveLogTaskId = SPIBaseSource.cSPI.LogTaskId;
 
             m_ConnectorSet.TraceToAgent(false);
 
-            if (MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.LogIsActive)
+            if (SPIBaseSource.cSPI.cSPILog.LogIsActive)
             {
-                MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.InsertMsg($"MELRADEXStatus on {m_Connector.DisplayTraceName} Closed", true, true);
+                SPIBaseSource.cSPI.cSPILog.InsertMsg($"MELRADEXStatus on {m_Connector.DisplayTraceName} Closed", true, true);
             }
-            MELRADEXBaseSource.cMELRADEX.LogTaskId = SaveLogTaskId;
+            SPIBaseSource.cSPI.LogTaskId = SaveLogTaskId;
         }
 
         /// <summary>
@@ -411,9 +411,9 @@ namespace TallaRen
         /// bring down the WCF callback thread. Reading e.Result throws when the call failed, which
         /// the catch absorbs.
         /// </summary>
-        private void m_StatusClient_GetServiceStatusCompleted(object sender, MELRADEXStatusProxy.GetServiceStatusCompletedEventArgs e)
+        private void m_StatusClient_GetServiceStatusCompleted(object sender, SPIStatusProxy.GetServiceStatusCompletedEventArgs e)
         {
-            MELRADEXBaseSource.cMELRADEX.RunAsTask(() =>
+            SPIBaseSource.cSPI.RunAsTask(() =>
             {
                 try
                 {
@@ -426,9 +426,9 @@ namespace TallaRen
             });
         }
 
-        private void m_StatusClient_PublisherCompleted(object sender, MELRADEXStatusProxy.PublishCompletedEventArgs e)
+        private void m_StatusClient_PublisherCompleted(object sender, SPIStatusProxy.PublishCompletedEventArgs e)
         {
-            MELRADEXBaseSource.cMELRADEX.RunAsTask(() =>
+            SPIBaseSource.cSPI.RunAsTask(() =>
             {
                 try
                 {
@@ -447,16 +447,16 @@ namespace TallaRen
         /// </summary>
         private void m_StatusClient_RestartServiceCompleted(object sender, System.ComponentModel.AsyncCompletedEventArgs e)
         {
-            MELRADEXBaseSource.cMELRADEX.RunAsTask(() =>
+            SPIBaseSource.cSPI.RunAsTask(() =>
             {
                 ProcessRequestCompletionEvent(sender, e, "Restart Service");
                 return true;
             });
         }
 
-        private void m_StatusClient_SendCommandCompleted(object sender, MELRADEXStatusProxy.SendCommandCompletedEventArgs e)
+        private void m_StatusClient_SendCommandCompleted(object sender, SPIStatusProxy.SendCommandCompletedEventArgs e)
         {
-            MELRADEXBaseSource.cMELRADEX.RunAsTask(() =>
+            SPIBaseSource.cSPI.RunAsTask(() =>
             {
                 try
                 {
@@ -469,9 +469,9 @@ namespace TallaRen
             });
         }
 
-        private void m_StatusClient_SendCommandCompletionCompleted(object sender, MELRADEXStatusProxy.SendCommandCompletionCompletedEventArgs e)
+        private void m_StatusClient_SendCommandCompletionCompleted(object sender, SPIStatusProxy.SendCommandCompletionCompletedEventArgs e)
         {
-            MELRADEXBaseSource.cMELRADEX.RunAsTask(() =>
+            SPIBaseSource.cSPI.RunAsTask(() =>
             {
                 try
                 {
@@ -484,9 +484,9 @@ namespace TallaRen
             });
         }
 
-        private void m_StatusClient_SendConfigurationCompleted(object sender, MELRADEXStatusProxy.SendConfigurationCompletedEventArgs e)
+        private void m_StatusClient_SendConfigurationCompleted(object sender, SPIStatusProxy.SendConfigurationCompletedEventArgs e)
         {
-            MELRADEXBaseSource.cMELRADEX.RunAsTask(() =>
+            SPIBaseSource.cSPI.RunAsTask(() =>
             {
                 try
                 {
@@ -499,9 +499,9 @@ namespace TallaRen
             });
         }
 
-        private void m_StatusClient_SubscribeCompleted(object sender, MELRADEXStatusProxy.SubscribeCompletedEventArgs e)
+        private void m_StatusClient_SubscribeCompleted(object sender, SPIStatusProxy.SubscribeCompletedEventArgs e)
         {
-            MELRADEXBaseSource.cMELRADEX.RunAsTask(() =>
+            SPIBaseSource.cSPI.RunAsTask(() =>
             {
                 try
                 {
@@ -514,9 +514,9 @@ namespace TallaRen
             });
         }
 
-        private void m_StatusClient_TraceRequestCompleted(object sender, MELRADEXStatusProxy.TraceRequestCompletedEventArgs e)
+        private void m_StatusClient_TraceRequestCompleted(object sender, SPIStatusProxy.TraceRequestCompletedEventArgs e)
         {
-            MELRADEXBaseSource.cMELRADEX.RunAsTask(() =>
+            SPIBaseSource.cSPI.RunAsTask(() =>
             {
                 try
                 {
@@ -534,16 +534,16 @@ namespace TallaRen
         // Journal Client Support
         private void m_JrnlClient_ExchangeLockListsCompleted(object sender, AsyncCompletedEventArgs e)
         {
-            MELRADEXBaseSource.cMELRADEX.RunAsTask(() =>
+            SPIBaseSource.cSPI.RunAsTask(() =>
             {
                 ProcessRequestCompletionEvent(sender, e, "Exchange Locks");
                 return true;
             });
         }
 
-        private void m_JrnlClient_ExecuteRequestCompleted(object sender, MELRADEXFileJrnlProxy.ExecuteRequestCompletedEventArgs e)
+        private void m_JrnlClient_ExecuteRequestCompleted(object sender, SPIFileJrnlProxy.ExecuteRequestCompletedEventArgs e)
         {
-            MELRADEXBaseSource.cMELRADEX.RunAsTask(() =>
+            SPIBaseSource.cSPI.RunAsTask(() =>
             {
                 try
                 {
@@ -556,9 +556,9 @@ namespace TallaRen
             });
         }
 
-        private void m_JrnlClient_GetServiceStatusCompleted(object sender, MELRADEXFileJrnlProxy.GetServiceStatusCompletedEventArgs e)
+        private void m_JrnlClient_GetServiceStatusCompleted(object sender, SPIFileJrnlProxy.GetServiceStatusCompletedEventArgs e)
         {
-            MELRADEXBaseSource.cMELRADEX.RunAsTask(() =>
+            SPIBaseSource.cSPI.RunAsTask(() =>
             {
                 try
                 {
@@ -571,9 +571,9 @@ namespace TallaRen
             });
         }
 
-        private void m_JrnlClient_QueueRequestCompleted(object sender, MELRADEXFileJrnlProxy.QueueRequestCompletedEventArgs e)
+        private void m_JrnlClient_QueueRequestCompleted(object sender, SPIFileJrnlProxy.QueueRequestCompletedEventArgs e)
         {
-            MELRADEXBaseSource.cMELRADEX.RunAsTask(() =>
+            SPIBaseSource.cSPI.RunAsTask(() =>
             {
                 try
                 {
@@ -620,7 +620,7 @@ namespace TallaRen
         /// </summary>
         private void m_JrnlClientICom_Faulted(object sender, EventArgs e)
         {
-            MELRADEXBaseSource.cMELRADEX.RunAsTask(() =>
+            SPIBaseSource.cSPI.RunAsTask(() =>
             {
                 ProcessJrnlClientICom_Faulted(sender, e);
                 return true;
@@ -629,20 +629,20 @@ namespace TallaRen
 
         private void ProcessJrnlClientICom_Faulted(object sender, EventArgs e)
         {
-            var SaveLogTaskId = MELRADEXBaseSource.cMELRADEX.LogTaskId;
+            var SaveLogTaskId = SPIBaseSource.cSPI.LogTaskId;
 
             m_ConnectorSet.TraceToAgent(false);
-            if (MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.LogIsActive)
+            if (SPIBaseSource.cSPI.cSPILog.LogIsActive)
             {
-                MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.InsertMsg($"MELRADEXFileJrnl on {m_Connector.DisplayTraceName} Faulted", true, true);
+                SPIBaseSource.cSPI.cSPILog.InsertMsg($"MELRADEXFileJrnl on {m_Connector.DisplayTraceName} Faulted", true, true);
             }
             m_Connector.NextReconnectTime = DateTime.UtcNow.AddSeconds(20);
-            MELRADEXBaseSource.cMELRADEX.LogTaskId = SaveLogTaskId;
+            SPIBaseSource.cSPI.LogTaskId = SaveLogTaskId;
         }
 
         private void m_JrnlClientICom_Closed(object sender, EventArgs e)
         {
-            MELRADEXBaseSource.cMELRADEX.RunAsTask(() =>
+            SPIBaseSource.cSPI.RunAsTask(() =>
             {
                 ProcessJrnlClientICom_Closed(sender, e);
                 return true;
@@ -651,14 +651,14 @@ namespace TallaRen
 
         private void ProcessJrnlClientICom_Closed(object sender, EventArgs e)
         {
-            var SaveLogTaskId = MELRADEXBaseSource.cMELRADEX.LogTaskId;
+            var SaveLogTaskId = SPIBaseSource.cSPI.LogTaskId;
             
             m_ConnectorSet.TraceToAgent(false);
-            if (MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.LogIsActive)
+            if (SPIBaseSource.cSPI.cSPILog.LogIsActive)
             {
-                MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.InsertMsg($"MELRADEXFileJrnl on {m_Connector.DisplayTraceName} Closed", true, true);
+                SPIBaseSource.cSPI.cSPILog.InsertMsg($"MELRADEXFileJrnl on {m_Connector.DisplayTraceName} Closed", true, true);
             }
-            MELRADEXBaseSource.cMELRADEX.LogTaskId = SaveLogTaskId;
+            SPIBaseSource.cSPI.LogTaskId = SaveLogTaskId;
         }
         #endregion
         #region ISPICommunicator
@@ -670,9 +670,9 @@ namespace TallaRen
         /// </summary>
         private Dictionary<String, String> m_ProcessedValues = new Dictionary<string, string>(256, StringComparer.OrdinalIgnoreCase);
         internal Dictionary<String, String> ProcessedValues = new Dictionary<string, string>(256, StringComparer.OrdinalIgnoreCase);
-        private MELRADEXConnector m_Connector;
+        private SPIConnector m_Connector;
         private MELRADEXConnectorSet m_ConnectorSet;
-        internal MELRADEXComConfig clsMELRADEXComConfig;
+        internal SPIComConfig clsSPIComConfig;
         private MELRADEXHubClient m_HubClient;
         private ICommunicationObject _m_HubClientICom;
         private FileIOCallback m_ServiceBusIOCallback;
@@ -696,7 +696,7 @@ namespace TallaRen
         private bool m_JrnlConnectionDropEventNeeded = false;
         private bool m_StatusConnectionDropEventNeeded = false;
 
-        public MELRADEXCommunicatorWCF(MELRADEXConnector Connector, MELRADEXConnectorSet ConnectorSet, MELRADEXComConfig ComConfig)
+        public SPICommunicatorWCF(SPIConnector Connector, MELRADEXConnectorSet ConnectorSet, SPIComConfig ComConfig)
         {
             m_Connector = Connector;
             // ComputerName reads from m_Connector, so the connector has to be assigned before this
@@ -705,10 +705,10 @@ namespace TallaRen
             var RoutineIdx = 0;
             try
             {
-                RoutineIdx = MELRADEXBaseSource.cMELRADEX.MELRADEXEnter(ModuleName + ".New");
+                RoutineIdx = SPIBaseSource.cSPI.SPIEnter(ModuleName + ".New");
                 m_Connector = Connector;
                 m_ConnectorSet = ConnectorSet;
-                clsMELRADEXComConfig = ComConfig;
+                clsSPIComConfig = ComConfig;
                 m_LockHubClient.MutexName = "m_LockHubClient." + ComputerName;
                 // Turns on the certificate validation policy named "SureSyncSSL" before any
                 // channel is opened.
@@ -716,12 +716,12 @@ namespace TallaRen
             }
             catch (Exception ex)
             {
-                MELRADEXBaseSource.MELRADEX_AssertErrAttach(ex, "", "");
+                SPIBaseSource.SPI_AssertErrAttach(ex, "", "");
                 throw;
             }
             finally
             {
-                MELRADEXBaseSource.cMELRADEX.MELRADEXExit(RoutineIdx);
+                SPIBaseSource.cSPI.SPIExit(RoutineIdx);
             }
         }
         #endregion
@@ -738,13 +738,13 @@ namespace TallaRen
             MELRADEXExceptionData Result = null;
             var RoutineIdx = 0;
             HubConnected();
-            MELRADEXException ExConnect = null;
+            SPIException ExConnect = null;
             bool ClientLocked = false;
             bool Transmit = false;
             var RetryCount = 0;
 
             // For Retry situations, save the taskid at time of call to this procedure
-            var SaveLogTaskId = MELRADEXBaseSource.cMELRADEX.LogTaskId;
+            var SaveLogTaskId = SPIBaseSource.cSPI.LogTaskId;
             Result = null;
             do
             {
@@ -753,11 +753,11 @@ namespace TallaRen
                 Result = null;
                 try
                 {
-                    RoutineIdx = MELRADEXBaseSource.cMELRADEX.MELRADEXEnter((ModuleName + ".HubFileStatusRequestAsync"));
+                    RoutineIdx = SPIBaseSource.cSPI.SPIEnter((ModuleName + ".HubFileStatusRequestAsync"));
 
-                    if (MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.LogIsActive)
+                    if (SPIBaseSource.cSPI.cSPILog.LogIsActive)
                     {
-                        MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.InsertMsg(Request.ToString(), true, true);
+                        SPIBaseSource.cSPI.cSPILog.InsertMsg(Request.ToString(), true, true);
                     }
 
                     // The hub lock is held only while checking or reconnecting and capturing the
@@ -801,7 +801,7 @@ namespace TallaRen
                 }
                 catch (Exception ex)
                 {
-                    MELRADEXBaseSource.cMELRADEX.LogTaskId = SaveLogTaskId;
+                    SPIBaseSource.cSPI.LogTaskId = SaveLogTaskId;
                     ExConnect = SaveCommunicationsException(ex, 0, false, "Error occurred while trying to send a command. ");
                 }
                 finally
@@ -809,7 +809,7 @@ namespace TallaRen
                     AsyncRequestItem ARI = null;
                     // Decides whether to retry and may clear or replace ExConnect and advance
                     // RetryCount. It must run before ExConnect is turned into the result.
-                    Transmit = ShouldTransmissionBeRetried(ref ExConnect, ref ARI, ref RetryCount, m_ConnectorSet.clsMELRADEXComConfig.ServiceName_HubService);
+                    Transmit = ShouldTransmissionBeRetried(ref ExConnect, ref ARI, ref RetryCount, m_ConnectorSet.clsSPIComConfig.ServiceName_HubService);
 
                     Interlocked.Decrement(ref m_ActiveRequestCount);
 
@@ -818,7 +818,7 @@ namespace TallaRen
                         Result = new MELRADEXExceptionData(ExConnect);
                     }
 
-                    MELRADEXBaseSource.cMELRADEX.MELRADEXExit(RoutineIdx);
+                    SPIBaseSource.cSPI.SPIExit(RoutineIdx);
                     // Releases the lock only if an exception struck while it was still held, so it
                     // is never released twice.
                     if (ClientLocked)

@@ -14,7 +14,7 @@ using System.Security.Principal;
 using JalmeDor;
 using SPIComConfigLib;
 using BraleLix;
-using TallaRen.SPIHubProxy;
+using TallaRen.MELRADEXHubProxy;
 using IxlaLia;
 using LandaRia;
 using SPIStdBaseWLib;
@@ -84,11 +84,11 @@ namespace TallaRen
                     // made within it.
                     using (new OperationContextScope((IContextChannel)LocalhubClient.InnerChannel))
                     {
-                        SPIMsgHeader<Guid>.SetCurrent("JobId", m_ConnectorSet.JobId);
-                        SPIMsgHeader<string>.SetCurrent("Action", "GetServiceStatus");
-                        SPIMsgHeader<string>.SetCurrent("DestMachine", m_Connector.ComputerNameUpper);
-                        SPIMsgHeader<string>.SetCurrent("SourceMachine", MachineName.LocalMachine.ComputerNameUpper);
-                        SPIMsgHeader<Guid>.SetCurrent("SourceId", m_ConnectorSet.SourceId);
+                        MELRADEXMsgHeader<Guid>.SetCurrent("JobId", m_ConnectorSet.JobId);
+                        MELRADEXMsgHeader<string>.SetCurrent("Action", "GetServiceStatus");
+                        MELRADEXMsgHeader<string>.SetCurrent("DestMachine", m_Connector.ComputerNameUpper);
+                        MELRADEXMsgHeader<string>.SetCurrent("SourceMachine", MachineName.LocalMachine.ComputerNameUpper);
+                        MELRADEXMsgHeader<Guid>.SetCurrent("SourceId", m_ConnectorSet.SourceId);
                         tempHubGetServiceStatus = LocalhubClient.GetServiceStatus(m_ConnectorSet.JobId, (int)SPIBaseSource.cSPI.SPIProgramId, MachineName.LocalMachine.ComputerName, LocalVersion, (int)ClientFlags);
                     }
                     if (SkipConnect == false)
@@ -500,16 +500,16 @@ namespace TallaRen
                     AsyncReq.CanDisposeEvent = true;
                     using (new OperationContextScope((IContextChannel)LocalhubClient.InnerChannel))
                     {
-                        SPIMsgHeader<Guid>.SetCurrent("JobId", m_ConnectorSet.JobId);
-                        SPIMsgHeader<Guid>.SetCurrent("RequestId", Request.RequestId);
-                        SPIMsgHeader<string>.SetCurrent("Action", "HubRequest");
-                        SPIMsgHeader<string>.SetCurrent("DestMachine", ComputerName);
-                        SPIMsgHeader<string>.SetCurrent("SourceMachine", MachineName.LocalMachine.ComputerNameUpper);
-                        SPIMsgHeader<Guid>.SetCurrent("SourceId", m_ConnectorSet.SourceId);
-                        SPIExceptionData Ede = LocalhubClient.HubRequest(Request);
+                        MELRADEXMsgHeader<Guid>.SetCurrent("JobId", m_ConnectorSet.JobId);
+                        MELRADEXMsgHeader<Guid>.SetCurrent("RequestId", Request.RequestId);
+                        MELRADEXMsgHeader<string>.SetCurrent("Action", "HubRequest");
+                        MELRADEXMsgHeader<string>.SetCurrent("DestMachine", ComputerName);
+                        MELRADEXMsgHeader<string>.SetCurrent("SourceMachine", MachineName.LocalMachine.ComputerNameUpper);
+                        MELRADEXMsgHeader<Guid>.SetCurrent("SourceId", m_ConnectorSet.SourceId);
+                        MELRADEXExceptionData Ede = LocalhubClient.HubRequest(Request);
                         if (!ReferenceEquals(Ede, null))
                         {
-                            ExConnect = Ede.CreateSPIException(SPIBaseSource.cSPI);
+                            ExConnect = Ede.CreateMELRADEXException(SPIBaseSource.cSPI);
                             // A continue inside try still runs the finally block, which decides
                             // MustRetry. The loop repeats only if ShouldTransmissionBeRetried asks
                             // for it, because MustRetry was set false at the top of the pass.

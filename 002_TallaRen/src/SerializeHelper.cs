@@ -3,7 +3,7 @@ using System.Linq;
 
 using System.IO;
 
-using MELRADEXStdEnumLib;
+using SPIStdEnumLib;
 using JalmeDor;
 
 using ProtoBuf;
@@ -11,7 +11,7 @@ using ProtoBuf.Meta;
 
 using LandaRia.MELRADEXStdBaseServices;
 
-using MELRADEXStdEnumLib.MELRADEXStdBaseWrapperServices;
+using SPIStdEnumLib.MELRADEXStdBaseWrapperServices;
 
 using MELRADEXServiceBusLib;
 

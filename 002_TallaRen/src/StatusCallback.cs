@@ -8,10 +8,10 @@ using JalmeDor;
 
 using System.ServiceModel;
 
-using TraceFlags = LandaRia.MELRADEXBase.EnterExitTraceLevels;
-using EventLogEntryType = LandaRia.MELRADEXLog.eTypeLogEntry;
+using TraceFlags = LandaRia.SPIBase.EnterExitTraceLevels;
+using EventLogEntryType = LandaRia.SPILog.eTypeLogEntry;
 using MELRADEXInternal_ConstantsStrings_Lib;
-using MELRADEXStdBaseWLib;
+using SPIStdBaseWLib;
 using MELRADEXServiceBusLib;
 using BraleLix;
 
@@ -25,7 +25,7 @@ namespace TallaRen
     /// must therefore not assume any thread.
     /// </summary>
     [CallbackBehavior(ConcurrencyMode = ConcurrencyMode.Reentrant, UseSynchronizationContext = false, IncludeExceptionDetailInFaults = true)]
-    class StatusCallback : MELRADEXStatusProxy.ISPIStatusCallback
+    class StatusCallback : SPIStatusProxy.ISPIStatusCallback
     {
         #region Fields
 
@@ -56,7 +56,7 @@ namespace TallaRen
 
         #region Proxy interface
 
-        IAsyncResult MELRADEXStatusProxy.ISPIStatusCallback.BeginCallbackStatusPublisherRequest(PublisherRequest StatusNeedChangeInfo, AsyncCallback callback, object asyncState)
+        IAsyncResult SPIStatusProxy.ISPIStatusCallback.BeginCallbackStatusPublisherRequest(PublisherRequest StatusNeedChangeInfo, AsyncCallback callback, object asyncState)
         {
             return BeginCallbackStatusPublisherRequest(StatusNeedChangeInfo, callback, asyncState); 
         }
@@ -64,7 +64,7 @@ namespace TallaRen
         {
             throw new NotImplementedException("BeginCallbackStatusPublisherRequest is not implemented. ");
         }
-        void MELRADEXStatusProxy.ISPIStatusCallback.CallbackStatusPublisherRequest(PublisherRequest StatusNeedChangeInfo)
+        void SPIStatusProxy.ISPIStatusCallback.CallbackStatusPublisherRequest(PublisherRequest StatusNeedChangeInfo)
         {
             CallbackStatusPublisherRequest(StatusNeedChangeInfo); 
         }
@@ -75,14 +75,14 @@ namespace TallaRen
             // is dropped silently.
             if (StatusPublisherRequest != null)
             {
-                MELRADEXBaseSource.cMELRADEX.RunAsTask(() =>
+                SPIBaseSource.cSPI.RunAsTask(() =>
                 {
                     StatusPublisherRequest(StatusNeedChangeInfo);
                     return true; 
                 }); 
             }
         }
-        void MELRADEXStatusProxy.ISPIStatusCallback.EndCallbackObjectChanged(IAsyncResult result)
+        void SPIStatusProxy.ISPIStatusCallback.EndCallbackObjectChanged(IAsyncResult result)
         {
             EndCallbackObjectChanged(result); 
         }
@@ -90,7 +90,7 @@ namespace TallaRen
         {
             throw new NotImplementedException("EndCallbackObjectChanged is not implemented. ");
         }
-        void MELRADEXStatusProxy.ISPIStatusCallback.EndCallbackStatusPublisherRequest(IAsyncResult result)
+        void SPIStatusProxy.ISPIStatusCallback.EndCallbackStatusPublisherRequest(IAsyncResult result)
         {
             EndCallbackStatusPublisherRequest(result); 
         }
@@ -127,7 +127,7 @@ namespace TallaRen
         {
             if (StatusCommand != null)
             {
-                MELRADEXBaseSource.cMELRADEX.RunAsTask(() =>
+                SPIBaseSource.cSPI.RunAsTask(() =>
                 {
                     StatusCommand(CommandRequest, ComServiceId);
                     return true; 
@@ -138,7 +138,7 @@ namespace TallaRen
         {
             if (StatusCommandCompleted != null)
             {
-                MELRADEXBaseSource.cMELRADEX.RunAsTask(() =>
+                SPIBaseSource.cSPI.RunAsTask(() =>
                 {
                     StatusCommandCompleted(CommandRequest, ComServiceId);
                     return true; 
@@ -149,7 +149,7 @@ namespace TallaRen
         {
             if (StatusObjectChange != null)
             {
-                MELRADEXBaseSource.cMELRADEX.RunAsTask(() =>
+                SPIBaseSource.cSPI.RunAsTask(() =>
                 {
                     StatusObjectChange(ObjectChange, ComServiceId);
                     return true;
@@ -160,7 +160,7 @@ namespace TallaRen
         {
             if (StatusPackagesEvent != null)
             {
-                MELRADEXBaseSource.cMELRADEX.RunAsTask(() =>
+                SPIBaseSource.cSPI.RunAsTask(() =>
                 {
                     StatusPackagesEvent(StatusPackages, ComServiceId);
                     return true;
@@ -189,7 +189,7 @@ namespace TallaRen
                 // The null check happens once here. Handlers added later are not seen by this
                 // call, and a handler removed between the check and the task run can leave the
                 // event null when the task invokes it.
-                MELRADEXBaseSource.cMELRADEX.RunAsTask(() =>
+                SPIBaseSource.cSPI.RunAsTask(() =>
                 {
                     StatusLicenseUpdate(ServiceLicenses, TempCallbackLicenseUpdate);
                     return true;
@@ -208,7 +208,7 @@ namespace TallaRen
             OperationContext Context = OperationContext.Current;
             // The OperationContext is captured on the WCF thread before the task starts, because
             // OperationContext.Current is thread-bound and would not be visible inside the task.
-            return MELRADEXBaseSource.cMELRADEX.RunAsTask(() =>
+            return SPIBaseSource.cSPI.RunAsTask(() =>
             {
                 MELRADEXExceptionData MELRADEXExData = ProcessMergeConfigCallback(ConnectionDB, JobDisplayId, Options, Context); 
                 return MELRADEXExData;  
@@ -224,21 +224,21 @@ namespace TallaRen
             // LogTaskId is saved so it can be put back in the finally block. The service id is set
             // first and replaced by the job display id only when that id is non-empty, so log
             // lines carry the most specific task id available.
-            AssertJobId = MELRADEXBaseSource.cMELRADEX.LogTaskId;
+            AssertJobId = SPIBaseSource.cSPI.LogTaskId;
             try
             {
-                MELRADEXBaseSource.cMELRADEX.LogTaskId = m_ConnectorSet.ServiceLogTaskId; 
+                SPIBaseSource.cSPI.LogTaskId = m_ConnectorSet.ServiceLogTaskId; 
                 // A null JobDisplayId is treated as empty, so only a non-empty id replaces the
                 // service log task id.
                 if ((JobDisplayId??"").Length>0)
                 {
-                    MELRADEXBaseSource.cMELRADEX.LogTaskId = JobDisplayId; 
+                    SPIBaseSource.cSPI.LogTaskId = JobDisplayId; 
                 }
 
                 // The enter count starts at 0 and is assigned only when MELRADEXEnter returns. If
                 // an earlier step throws, MELRADEXExit in the finally block still receives a
                 // value.
-                MELRADEXEnterCount = MELRADEXBaseSource.cMELRADEX.MELRADEXEnter("StatusCallback.ProcessMergeConfigCallback", TraceFlags.Low);
+                MELRADEXEnterCount = SPIBaseSource.cSPI.SPIEnter("StatusCallback.ProcessMergeConfigCallback", TraceFlags.Low);
 
                 string SourceMachine = "";
                 string SessionId = "";         
@@ -256,7 +256,7 @@ namespace TallaRen
             }
             catch (Exception SPIWCFEx)
             {
-                MELRADEXBaseSource.MELRADEX_AssertErrAttach(SPIWCFEx, LandaRia.MELRADEXStd.ProgramError, ""); 
+                SPIBaseSource.SPI_AssertErrAttach(SPIWCFEx, LandaRia.MELRADEXStd.ProgramError, ""); 
                 // Any exception is turned into MELRADEXExceptionData and returned as data instead
                 // of being rethrown, so the calling service gets the error in the reply rather
                 // than as a fault.
@@ -266,8 +266,8 @@ namespace TallaRen
             {
                 // Exit comes before LogTaskId is restored, so the exit trace is still written
                 // under the job's task id.
-                MELRADEXBaseSource.cMELRADEX.MELRADEXExit(MELRADEXEnterCount);
-                MELRADEXBaseSource.cMELRADEX.LogTaskId = AssertJobId;
+                SPIBaseSource.cSPI.SPIExit(MELRADEXEnterCount);
+                SPIBaseSource.cSPI.LogTaskId = AssertJobId;
             }
 
             return MELRADEXExData;
@@ -424,7 +424,7 @@ namespace TallaRen
 
         public void CallbackMELRADEXSerialized(MELRADEXSerialized MELRADEXSerialized)
         {
-            MELRADEXBaseSource.cMELRADEX.RunAsTask(() =>
+            SPIBaseSource.cSPI.RunAsTask(() =>
             {
                // Deserialization and dispatch run off the WCF thread. The log insert and any
                // deserialization error are handled inside the task, not in the caller.
@@ -439,21 +439,21 @@ namespace TallaRen
             int MELRADEXEnterCount = 0;
             string AssertJobId;
 
-            AssertJobId = MELRADEXBaseSource.cMELRADEX.LogTaskId;
+            AssertJobId = SPIBaseSource.cSPI.LogTaskId;
             try
             {
                 // ProcessCallbackMELRADEXSerialized logs under the service task id, because a
                 // serialized envelope carries no job display id. The previous id is restored in
                 // the finally block.
-                MELRADEXBaseSource.cMELRADEX.LogTaskId = m_ConnectorSet.ServiceLogTaskId; 
+                SPIBaseSource.cSPI.LogTaskId = m_ConnectorSet.ServiceLogTaskId; 
             
-               MELRADEXEnterCount = MELRADEXBaseSource.cMELRADEX.MELRADEXEnter("StatusCallback.ProcessCallbackMELRADEXSerialized", TraceFlags.Low);
+               MELRADEXEnterCount = SPIBaseSource.cSPI.SPIEnter("StatusCallback.ProcessCallbackMELRADEXSerialized", TraceFlags.Low);
 
                // The serialized message is formatted only when logging is active, which avoids the
                // cost of ToString otherwise.
-               if (MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.LogIsActive)
+               if (SPIBaseSource.cSPI.cSPILog.LogIsActive)
                {
-                   MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.InsertMsg(MELRADEXSerialized.ToString(), true, true);
+                   SPIBaseSource.cSPI.cSPILog.InsertMsg(MELRADEXSerialized.ToString(), true, true);
                }
 
                // Only StatusPackages sent with the Callback method are handled. Any other type or
@@ -485,12 +485,12 @@ namespace TallaRen
             {
                 // Errors here are only logged. Because this path returns void, the sender never
                 // learns that processing failed.
-                MELRADEXBaseSource.MELRADEX_AssertErrAttach(SPIWCFEx, LandaRia.MELRADEXStd.ProgramError, "");
+                SPIBaseSource.SPI_AssertErrAttach(SPIWCFEx, LandaRia.MELRADEXStd.ProgramError, "");
             }
             finally
             {
-                MELRADEXBaseSource.cMELRADEX.MELRADEXExit(MELRADEXEnterCount);
-                MELRADEXBaseSource.cMELRADEX.LogTaskId = AssertJobId;
+                SPIBaseSource.cSPI.SPIExit(MELRADEXEnterCount);
+                SPIBaseSource.cSPI.LogTaskId = AssertJobId;
             }
         }
 
@@ -546,7 +546,7 @@ namespace TallaRen
         /// </summary>
         public StatusServiceStatus CallbackGetServiceStatus(Guid JobId, int ProgramType, string RequestorMachine, string ClientVersionString, int ClientFlags)
         {
-            return MELRADEXBaseSource.cMELRADEX.RunAsTask(() =>
+            return SPIBaseSource.cSPI.RunAsTask(() =>
             {
                 return MELRADEXStatusBus.GetServiceStatus(JobId, ProgramType, RequestorMachine, ClientVersionString,ClientFlags);
             }); 
@@ -574,7 +574,7 @@ namespace TallaRen
         /// </summary>
         public void CallbackRestartService(string AuthKey)
         {
-            MELRADEXBaseSource.cMELRADEX.RunAsTask(() =>
+            SPIBaseSource.cSPI.RunAsTask(() =>
             {
                 MELRADEXStatusBus.RestartService(AuthKey);
                 return true;

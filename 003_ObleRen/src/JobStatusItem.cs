@@ -6,9 +6,9 @@ using System.Linq;
 using System.Windows;
 using System.Xml.Serialization;
 using System.Text;
-using MELRADEXBaseSource;
+using SPIBaseSource;
 using LandaRia;
-using MELRADEXStdEnumLib;     //Configuration Services common enum functions
+using SPIStdEnumLib;     //Configuration Services common enum functions
 
 namespace ObleRen
 {
@@ -40,8 +40,8 @@ namespace ObleRen
             // nothing.
             if (PropertyChanged != null)
             {
-                if (cMELRADEX.cMELRADEXLog.LogIsActive)
-                    cMELRADEX.cMELRADEXLog.InsertMsg(String.Format("JobStatusItem changed {0}", name), true, true);
+                if (cSPI.cSPILog.LogIsActive)
+                    cSPI.cSPILog.InsertMsg(String.Format("JobStatusItem changed {0}", name), true, true);
 
                 PropertyChanged(this, new PropertyChangedEventArgs(name));
             }
@@ -67,7 +67,7 @@ namespace ObleRen
         public bool HasChanges { get; set; }
 
         //Application Id, for determining which COM interface to use.
-        public MELRADEXBase.ProductIds ProductId { get; set; }
+        public SPIBase.ProductIds ProductId { get; set; }
 
         //From MELRADEXSyncRepSource.cMELRADEXWorkSet.ScheduleList
         public Guid ComServiceId { get; set; }
@@ -250,8 +250,8 @@ namespace ObleRen
         }
 
         //lkpSyncObjectType, job type
-        private MELRADEXEnums.SyncObjectTypes _JobType;
-        public MELRADEXEnums.SyncObjectTypes JobType
+        private SPIEnums.SyncObjectTypes _JobType;
+        public SPIEnums.SyncObjectTypes JobType
         {
             get
             {
@@ -280,12 +280,12 @@ namespace ObleRen
             {
                 switch (JobType)
                 {
-                    case MELRADEXEnums.SyncObjectTypes.Schedule:
+                    case SPIEnums.SyncObjectTypes.Schedule:
                         {
                             return "Schedule";
                         }
 
-                    case MELRADEXEnums.SyncObjectTypes.RTScheduler:
+                    case SPIEnums.SyncObjectTypes.RTScheduler:
                         {
                             // An MFT real-time job shows as "Job" even when it is also a sync
                             // endpoint, because IsMFT is checked first.
@@ -340,7 +340,7 @@ namespace ObleRen
                         // Example: schedule "Nightly", job "Copy", step 2 of 3 gives "Nightly", a
                         // new line, then "Copy (Job 2 of 3)". Step text is added only for the
                         // Schedule job type.
-                        if (NumSteps > 1 && JobType == MELRADEXEnums.SyncObjectTypes.Schedule)
+                        if (NumSteps > 1 && JobType == SPIEnums.SyncObjectTypes.Schedule)
                         {
                             return ScheduleName + Environment.NewLine + RelationName + String.Format(" (Job {0} of {1})", StepNum, NumSteps);
                         }
@@ -380,7 +380,7 @@ namespace ObleRen
             get
             {
                 //For endpoints and job types without a schedule, hide the schedule time.
-                if (IsSyncEndpoint || (JobType != MELRADEXEnums.SyncObjectTypes.Schedule && JobType != MELRADEXEnums.SyncObjectTypes.AlertSchedule))
+                if (IsSyncEndpoint || (JobType != SPIEnums.SyncObjectTypes.Schedule && JobType != SPIEnums.SyncObjectTypes.AlertSchedule))
                     return "Collapsed";
                 else
                     return "Visible";
@@ -400,20 +400,20 @@ namespace ObleRen
                 if (RuleSetId != Guid.Empty)
                 {
                     //Groups first.
-                    if (JobType == MELRADEXEnums.SyncObjectTypes.Schedule)
+                    if (JobType == SPIEnums.SyncObjectTypes.Schedule)
                         JobSort += 15;
                     else
                         JobSort += 10;
                 }
-                else if (JobType == MELRADEXEnums.SyncObjectTypes.RTScheduler)
+                else if (JobType == SPIEnums.SyncObjectTypes.RTScheduler)
                 {
                     JobSort += 20;
                 }
-                else if (JobType == MELRADEXEnums.SyncObjectTypes.Schedule)
+                else if (JobType == SPIEnums.SyncObjectTypes.Schedule)
                 {
                     JobSort += 30;
                 }
-                else if (JobType == MELRADEXEnums.SyncObjectTypes.AlertSchedule)
+                else if (JobType == SPIEnums.SyncObjectTypes.AlertSchedule)
                 {
                     JobSort += 40;
                 }
@@ -427,8 +427,8 @@ namespace ObleRen
         }
 
         //From MELRADEXSyncRepSource.cMELRADEXWorkSet.JobStatusList.JobStatus.
-        private MELRADEXEnums.JobObjectStatus _JobStatus;
-        public MELRADEXEnums.JobObjectStatus JobStatus
+        private SPIEnums.JobObjectStatus _JobStatus;
+        public SPIEnums.JobObjectStatus JobStatus
         {
             get
             {
@@ -443,7 +443,7 @@ namespace ObleRen
                     // JobStatusPrior records the first status reached after NotRun and then stays
                     // put until something outside this setter resets it to NotRun. Setting the
                     // status to NotRun leaves JobStatusPrior at NotRun.
-                    if (JobStatusPrior == MELRADEXEnums.JobObjectStatus.NotRun)
+                    if (JobStatusPrior == SPIEnums.JobObjectStatus.NotRun)
                     {
                         //Save last status in case job completes later.
                         JobStatusPrior = _JobStatus;
@@ -474,10 +474,10 @@ namespace ObleRen
         }
 
         //JobStatus when started.
-        public MELRADEXEnums.JobObjectStatus JobStatusPrior { get; set; }
+        public SPIEnums.JobObjectStatus JobStatusPrior { get; set; }
 
         //Job time this row was updated by scheduler.
-        private DateTime _JobStartTime = MELRADEXBase.DBDateZero;
+        private DateTime _JobStartTime = SPIBase.DBDateZero;
         public DateTime JobStartTime
         {
             get
@@ -527,7 +527,7 @@ namespace ObleRen
             {
                 // DBDateZero is returned unconverted, so callers can keep comparing the result
                 // with the sentinel.
-                if (_JobStartTime == MELRADEXBase.DBDateZero)
+                if (_JobStartTime == SPIBase.DBDateZero)
                 {
                     //Don't adjust if it's not used.
                     return _JobStartTime;
@@ -541,7 +541,7 @@ namespace ObleRen
 
 
         //JobCompletedTime, MELRADEXSyncRepSource.cMELRADEXWorkSet.JobStatusList.JobCompletedTime
-        private DateTime _JobCompletedTime = MELRADEXBase.DBDateZero;
+        private DateTime _JobCompletedTime = SPIBase.DBDateZero;
         public DateTime JobCompletedTime
         {
             get
@@ -571,7 +571,7 @@ namespace ObleRen
             {
                 // DBDateZero is returned unconverted, so callers can keep comparing the result
                 // with the sentinel.
-                if (_JobCompletedTime == MELRADEXBase.DBDateZero)
+                if (_JobCompletedTime == SPIBase.DBDateZero)
                 {
                     //Don't adjust if it's not used.
                     return _JobCompletedTime;
@@ -584,7 +584,7 @@ namespace ObleRen
         }
 
         //From MELRADEXSyncRepSource.cMELRADEXWorkSet.ScheduleList.NextExecution
-        private DateTime _NextExecution = MELRADEXBase.DBDateZero;
+        private DateTime _NextExecution = SPIBase.DBDateZero;
         public DateTime NextExecution
         {
             get
@@ -835,15 +835,15 @@ namespace ObleRen
             {
                 // A running job is measured against UtcNow, so JobStartTime is expected to hold
                 // UTC. JobStartTimeLocal converts from UTC for display on the same basis.
-                if (IsBusy && _JobStartTime > MELRADEXBase.DBDateZero)
-                    return MELRADEXBase.RoundSeconds((DateTime.UtcNow - _JobStartTime), 1);
+                if (IsBusy && _JobStartTime > SPIBase.DBDateZero)
+                    return SPIBase.RoundSeconds((DateTime.UtcNow - _JobStartTime), 1);
                 else
                 {
                     // If the completion time is older than the start time, as with a job that has
                     // started again, the duration is zero rather than negative. With both times at
                     // DBDateZero the result is also zero.
                     if (_JobCompletedTime >= _JobStartTime)
-                        return MELRADEXBase.RoundSeconds((_JobCompletedTime - _JobStartTime), 1);
+                        return SPIBase.RoundSeconds((_JobCompletedTime - _JobStartTime), 1);
                     else
                         return TimeSpan.Zero;
                 }
@@ -995,7 +995,7 @@ namespace ObleRen
             {
                 // A sync endpoint that is Waiting counts as busy, because it is watching for
                 // changes rather than idle.
-                return MELRADEXEnums.JobObjectStatusIsBusy(JobStatus) || (JobStatus == MELRADEXEnums.JobObjectStatus.Waiting && IsSyncEndpoint);
+                return SPIEnums.JobObjectStatusIsBusy(JobStatus) || (JobStatus == SPIEnums.JobObjectStatus.Waiting && IsSyncEndpoint);
             }
         }
 
@@ -1054,7 +1054,7 @@ namespace ObleRen
                 {
                     // Fills both caches in one call. The out argument writes _JobIconType
                     // directly, and the return value becomes _StatusIconName.
-                    _StatusIconName = MELRADEXEnums.StatusIconInfo(JobType, JobStatus, (RuleSetId != Guid.Empty), IsSQLProtect, IsSyncEndpoint, out _JobIconType);
+                    _StatusIconName = SPIEnums.StatusIconInfo(JobType, JobStatus, (RuleSetId != Guid.Empty), IsSQLProtect, IsSyncEndpoint, out _JobIconType);
                 }
 
                 return _JobIconType;
@@ -1082,7 +1082,7 @@ namespace ObleRen
                 {
                     // Same call as in JobIconType, so whichever property is read first fills the
                     // cache for both.
-                    _StatusIconName = MELRADEXEnums.StatusIconInfo(JobType, JobStatus, (RuleSetId != Guid.Empty), IsSQLProtect, IsSyncEndpoint, out _JobIconType);
+                    _StatusIconName = SPIEnums.StatusIconInfo(JobType, JobStatus, (RuleSetId != Guid.Empty), IsSQLProtect, IsSyncEndpoint, out _JobIconType);
                 }
 
                 return _StatusIconName;
@@ -1097,9 +1097,9 @@ namespace ObleRen
                 string msg = null;
 
                 // A Schedule row that is busy gets no text at all, and the method returns null.
-                if (MELRADEXEnums.JobObjectStatusIsBusy(JobStatus))
+                if (SPIEnums.JobObjectStatusIsBusy(JobStatus))
                 {
-                    if (JobType != MELRADEXEnums.SyncObjectTypes.Schedule)
+                    if (JobType != SPIEnums.SyncObjectTypes.Schedule)
                     {
                         msg = string.Format("Job Enabled: {0:g}", JobStartTimeLocal);
                     }
@@ -1109,14 +1109,14 @@ namespace ObleRen
                     // For Schedule rows msg stays null here. If the disabled line is then added,
                     // the result starts with a new line, because concatenating null gives an empty
                     // string.
-                    if (JobType != MELRADEXEnums.SyncObjectTypes.Schedule)
+                    if (JobType != SPIEnums.SyncObjectTypes.Schedule)
                     {
                         msg = string.Format("Job Last Enabled: {0:g}", JobStartTimeLocal);
                     }
 
                     // The disabled time appears only for a Stopped job with a completion time that
                     // has been set.
-                    if (JobCompletedTime != MELRADEXBase.DBDateZero && JobStatus == MELRADEXEnums.JobObjectStatus.Stopped)
+                    if (JobCompletedTime != SPIBase.DBDateZero && JobStatus == SPIEnums.JobObjectStatus.Stopped)
                     {
                         msg = msg + Environment.NewLine + string.Format("Job Disabled: {0:g}", JobCompletedTimeLocal);
                     }
@@ -1385,7 +1385,7 @@ namespace ObleRen
             get
             {
                 // Display text for the raw byte count, and it is raised together with BytesCopied.
-                return cMELRADEX.MELRADEX_FormatByteCount(BytesCopied);
+                return cSPI.SPI_FormatByteCount(BytesCopied);
             }
         }
 
@@ -1505,8 +1505,8 @@ namespace ObleRen
 
                     // Logged on every change to ItemsAdded, whether it comes from the scheduler or
                     // from a child's delta.
-                    if (cMELRADEX.cMELRADEXLog.LogIsActive)
-                        cMELRADEX.cMELRADEXLog.InsertMsg(String.Format("ScheduleName={0}, ItemsAdded={1:n0}", ScheduleName, _ItemsAdded), true, true);
+                    if (cSPI.cSPILog.LogIsActive)
+                        cSPI.cSPILog.InsertMsg(String.Format("ScheduleName={0}, ItemsAdded={1:n0}", ScheduleName, _ItemsAdded), true, true);
 
                     OnPropertyChanged("ItemsAdded");
                     OnPropertyChanged("NumActions");
@@ -1719,7 +1719,7 @@ namespace ObleRen
             {
                 // Display text for the raw byte count, and it is raised together with
                 // BytesTransmitted.
-                return cMELRADEX.MELRADEX_FormatByteCount(BytesTransmitted);
+                return cSPI.SPI_FormatByteCount(BytesTransmitted);
             }
         }
 
@@ -1885,8 +1885,8 @@ namespace ObleRen
 
                     // The message uses JobPackageLine, so it contains a line break between the
                     // schedule and job names.
-                    if (cMELRADEX.cMELRADEXLog.LogIsActive)
-                        cMELRADEX.cMELRADEXLog.InsertMsg(String.Format("{0} HubActiveActions={1:n0}", JobPackageLine, HubActiveActions), true, true);
+                    if (cSPI.cSPILog.LogIsActive)
+                        cSPI.cSPILog.InsertMsg(String.Format("{0} HubActiveActions={1:n0}", JobPackageLine, HubActiveActions), true, true);
 
                     OnPropertyChanged("HubActiveActions");
                 }
@@ -1990,7 +1990,7 @@ namespace ObleRen
             {
                 // Display text for the raw byte count, and it is raised together with
                 // QueuedDestBytes.
-                return cMELRADEX.MELRADEX_FormatByteCount(QueuedDestBytes);
+                return cSPI.SPI_FormatByteCount(QueuedDestBytes);
             }
         }
 
@@ -2506,7 +2506,7 @@ namespace ObleRen
         /// <summary>
         /// Null until assigned, and both display methods check for that before using it.
         /// </summary>
-        public Dictionary<string, MELRADEXEnums.PermissionGrantedFlags> GroupPermissions { get; set; }
+        public Dictionary<string, SPIEnums.PermissionGrantedFlags> GroupPermissions { get; set; }
 
         public bool PromptForStartComment { get; set; }
         public string PromptForStartMessage { get; set; }
@@ -2656,7 +2656,7 @@ namespace ObleRen
                 Data.AppendLine();
                 Data.Append("GroupPermissions:");
 
-                foreach (KeyValuePair<string, MELRADEXEnums.PermissionGrantedFlags> _data in GroupPermissions)
+                foreach (KeyValuePair<string, SPIEnums.PermissionGrantedFlags> _data in GroupPermissions)
                 {
                     Data.AppendLine();
                     Data.AppendFormat("Group={0}, Permissions={1}", _data.Key, _data.Value);
@@ -2844,8 +2844,8 @@ namespace ObleRen
                 return;
 
             // The message records the direction before any counts change.
-            if (cMELRADEX.cMELRADEXLog.LogIsActive)
-                cMELRADEX.cMELRADEXLog.InsertMsg(String.Format("UpdateParentCounts ScheduleName={0}, Increment={1}", ScheduleName, Increment), true, true);
+            if (cSPI.cSPILog.LogIsActive)
+                cSPI.cSPILog.InsertMsg(String.Format("UpdateParentCounts ScheduleName={0}, Increment={1}", ScheduleName, Increment), true, true);
 
             // Precondition: ParentNode is already set. True adds this child's current totals to
             // the parent, and false takes them away. Each += or -= goes through the parent's
@@ -2958,7 +2958,7 @@ namespace ObleRen
             PriorSchedTotalAlerts = SchedTotalAlerts;
             PriorTotalAlerts = TotalAlerts;
 
-            if (cMELRADEX.cMELRADEXLog.LogIsActive)
+            if (cSPI.cSPILog.LogIsActive)
             {
                 StringBuilder Msg = new StringBuilder(4096);
 
@@ -2971,7 +2971,7 @@ namespace ObleRen
 
                 // Logs the parent's totals after this child's values have been added or removed.
                 ParentNode.DisplayCounts(Msg);
-                cMELRADEX.cMELRADEXLog.InsertMsg(Msg.ToString(), true, true);
+                cSPI.cSPILog.InsertMsg(Msg.ToString(), true, true);
             }
         }
 

@@ -6,7 +6,7 @@ using System.Transactions;
 using Microsoft.Data.SqlClient;
 using System.Data.OleDb;
 using LandaRia;
-using static MELRADEXBaseSource;
+using static SPIBaseSource;
 using DString = System.String;
 
 namespace IxlaLia
@@ -48,11 +48,11 @@ namespace IxlaLia
                 // path only logs and does not close the connections.
                 if (FromFinalize)
                 {
-                    cMELRADEX.cMELRADEXLog.InsertMsg("MELRADEXAdoNet.Finalize called", true, true);
+                    cSPI.cSPILog.InsertMsg("MELRADEXAdoNet.Finalize called", true, true);
                 }
                 else
                 {
-                    IndentIndex = cMELRADEX.MELRADEXEnter("MELRADEXAdoNet.Dispose");
+                    IndentIndex = cSPI.SPIEnter("MELRADEXAdoNet.Dispose");
                     // Prepared commands are released before the connections they use are closed
                     // and disposed.
                     ClearPreparedCmds();
@@ -67,15 +67,15 @@ namespace IxlaLia
                         OleDBConnection.Dispose();
                         OleDBConnection = null;
                     }
-                    cMELRADEX.cMELRADEXLog.InsertMsg("ADO.Net Database opens=" + Convert.ToString(DBOpenCount), true, true);
-                    cMELRADEX.cMELRADEXLog.InsertMsg("ADO.Net Database open failures=" + Convert.ToString(DBOpenFails), true, true);
-                    cMELRADEX.MELRADEXExit(IndentIndex);
+                    cSPI.cSPILog.InsertMsg("ADO.Net Database opens=" + Convert.ToString(DBOpenCount), true, true);
+                    cSPI.cSPILog.InsertMsg("ADO.Net Database open failures=" + Convert.ToString(DBOpenFails), true, true);
+                    cSPI.SPIExit(IndentIndex);
                 }
             }
             catch (Exception ex)
             {
                 // Errors are logged and swallowed, so Dispose never throws to its caller.
-                MELRADEX_AssertErrAttach(ex);
+                SPI_AssertErrAttach(ex);
             }
         }
         /// <summary>Release all of our pre-prepared commands.</summary>
@@ -160,7 +160,7 @@ namespace IxlaLia
             }
             catch (Exception ex)
             {
-                MELRADEX_AssertErrAttach(ex);
+                SPI_AssertErrAttach(ex);
                 throw;
             }
             finally
@@ -183,7 +183,7 @@ namespace IxlaLia
             SqlTransaction TransSQLServer;
             try
             {
-                IndentIndex = cMELRADEX.MELRADEXEnter("MELRADEXAdoNet.CommitTransaction");
+                IndentIndex = cSPI.SPIEnter("MELRADEXAdoNet.CommitTransaction");
                 // TransactionScope mode is turned off for servers other than SQL Server 2005
                 // before any level is unwound.
                 if (!(IsSqlServer2005))
@@ -246,7 +246,7 @@ namespace IxlaLia
                 /// Check for final completion of commit.
                 if (m_TransNestIndex < 0)
                 {
-                    m_TransStartTime = MELRADEXBase.DateZero;
+                    m_TransStartTime = SPIBase.DateZero;
                 }
             }
             catch (Exception ex)
@@ -261,21 +261,21 @@ namespace IxlaLia
                     }
                     catch (Exception e2)
                     {
-                        MELRADEX_AssertErrAttach(e2);
+                        SPI_AssertErrAttach(e2);
                     }
                 }
                 // The level is lowered again even though the TransactionScope branch already
                 // lowered it before failing. A failed scope commit can therefore drop the index by
                 // two.
                 m_TransNestIndex -= 1;
-                MELRADEX_AssertErrAttach(ex);
+                SPI_AssertErrAttach(ex);
                 throw;
             }
             finally
             {
-                if (cMELRADEX.cMELRADEXLog.LogIsActive)
+                if (cSPI.cSPILog.LogIsActive)
                 {
-                    cMELRADEX.cMELRADEXLog.InsertMsg("New transaction nesting level=" + Convert.ToString(TransactionNestingLevel), true, true);
+                    cSPI.cSPILog.InsertMsg("New transaction nesting level=" + Convert.ToString(TransactionNestingLevel), true, true);
                 }
                 // Ownership is released only at the outermost level. Until then, TransactionActive
                 // stays true for this thread alone.
@@ -283,7 +283,7 @@ namespace IxlaLia
                 {
                     m_TransactionThreadId = 0;
                 }
-                cMELRADEX.MELRADEXExit(IndentIndex);
+                cSPI.SPIExit(IndentIndex);
                 // This matches a WaitOne taken when the transaction began, so every call on the
                 // owning thread releases the mutex once, including the early return. Callers on
                 // other threads return before the try and never reach this.
@@ -303,7 +303,7 @@ namespace IxlaLia
             int IndentIndex = 0;
             try
             {
-                IndentIndex = cMELRADEX.MELRADEXEnter("MELRADEXAdoNet.RollbackTransaction");
+                IndentIndex = cSPI.SPIEnter("MELRADEXAdoNet.RollbackTransaction");
                 if (!(IsSqlServer2005))
                 {
                     m_UseTransactionScope = false;
@@ -325,7 +325,7 @@ namespace IxlaLia
                         }
                         catch (Exception ex)
                         {
-                            MELRADEX_AssertErrAttach(ex);
+                            SPI_AssertErrAttach(ex);
                         }
                     }
                     else if (m_SQLServer)
@@ -361,12 +361,12 @@ namespace IxlaLia
                 /// Check for final completion of rollback.
                 if (m_TransNestIndex < 0)
                 {
-                    m_TransStartTime = MELRADEXBase.DateZero;
+                    m_TransStartTime = SPIBase.DateZero;
                 }
             }
             catch (Exception ex)
             {
-                MELRADEX_AssertErrAttach(ex);
+                SPI_AssertErrAttach(ex);
                 if (m_TransNestIndex >= 0 && m_UseTransactionScope)
                 {
                     try
@@ -375,22 +375,22 @@ namespace IxlaLia
                     }
                     catch (Exception e2)
                     {
-                        MELRADEX_AssertErrAttach(e2);
+                        SPI_AssertErrAttach(e2);
                     }
                 }
                 m_TransNestIndex -= 1;
             }
             finally
             {
-                if (cMELRADEX.cMELRADEXLog.LogIsActive)
+                if (cSPI.cSPILog.LogIsActive)
                 {
-                    cMELRADEX.cMELRADEXLog.InsertMsg("New transaction nesting level=" + Convert.ToString(TransactionNestingLevel), true, true);
+                    cSPI.cSPILog.InsertMsg("New transaction nesting level=" + Convert.ToString(TransactionNestingLevel), true, true);
                 }
                 if (m_TransNestIndex < 0)
                 {
                     m_TransactionThreadId = 0;
                 }
-                cMELRADEX.MELRADEXExit(IndentIndex);
+                cSPI.SPIExit(IndentIndex);
                 LockAdoNet.ReleaseMutex();
             }
         }
@@ -454,9 +454,9 @@ namespace IxlaLia
                 }
                 OleCommand.CommandText = SB.ToString();
                 /// Support OleDB command where table name, but no semi-colon terminator required. i.e. DELETE dbo.CommBill
-                if ((MELRADEXBase.Left(OleCommand.CommandText, 12) ?? "").ToUpper() == "DELETE FROM ")
+                if ((SPIBase.Left(OleCommand.CommandText, 12) ?? "").ToUpper() == "DELETE FROM ")
 				{
-					OleCommand.CommandText = "DELETE * FROM " + MELRADEXBase.Mid(OleCommand.CommandText, 13);
+					OleCommand.CommandText = "DELETE * FROM " + SPIBase.Mid(OleCommand.CommandText, 13);
 				}
                 // CommandType is mapped case by case. Any value not listed leaves the OLE DB
                 // command's existing type unchanged.
@@ -476,7 +476,7 @@ namespace IxlaLia
 			}
 			catch (Exception ex)
 			{
-				MELRADEX_AssertErrAttach(ex);
+				SPI_AssertErrAttach(ex);
 				throw;
 			}
 			finally
@@ -524,7 +524,7 @@ namespace IxlaLia
             {
                 // An '@' token that has no matching SqlParameter stops the whole conversion. Text
                 // such as an email address in a literal would trigger this as well.
-                throw new Exception(string.Format(MELRADEX_Msg(2934), SQLParamName));
+                throw new Exception(string.Format(SPI_Msg(2934), SQLParamName));
             }
         }
         /// <summary>Display a .NET Data Row in a friendlier format, including Original version if available.</summary>
@@ -566,7 +566,7 @@ namespace IxlaLia
                         }
                         else
                         {
-                            SB.Append(MELRADEXBase.DisplayObject(Row[Col.Ordinal, DataRowVersion.Original]));
+                            SB.Append(SPIBase.DisplayObject(Row[Col.Ordinal, DataRowVersion.Original]));
                         }
                     }
                     else if (Convert.IsDBNull(Row[Col.Ordinal]))
@@ -579,23 +579,23 @@ namespace IxlaLia
                             if (!(Convert.IsDBNull(Row[Col.Ordinal, DataRowVersion.Original])))
                             {
                                 SB.Append(", Original=");
-                                SB.Append(MELRADEXBase.DisplayObject((Row[Col.Ordinal, DataRowVersion.Original])));
+                                SB.Append(SPIBase.DisplayObject((Row[Col.Ordinal, DataRowVersion.Original])));
                             }
                         }
                     }
                     else
                     {
-                        SB.Append(MELRADEXBase.DisplayObject((Row[Col.Ordinal])));
+                        SB.Append(SPIBase.DisplayObject((Row[Col.Ordinal])));
                         if (Row.RowState == DataRowState.Modified && Row.HasVersion(DataRowVersion.Original))
                         {
                             if (Convert.IsDBNull(Row[Col.Ordinal, DataRowVersion.Original]))
                             {
                                 SB.Append(", Original=<DBNull>");
                             }
-                            else if (MELRADEXBase.DisplayObject(Row[Col.Ordinal]) != MELRADEXBase.DisplayObject(Row[Col.Ordinal, DataRowVersion.Original]))
+                            else if (SPIBase.DisplayObject(Row[Col.Ordinal]) != SPIBase.DisplayObject(Row[Col.Ordinal, DataRowVersion.Original]))
                             {
                                 SB.Append(", Original=");
-                                SB.Append(MELRADEXBase.DisplayObject(Row[Col.Ordinal, DataRowVersion.Original]));
+                                SB.Append(SPIBase.DisplayObject(Row[Col.Ordinal, DataRowVersion.Original]));
                             }
                         }
                     }
@@ -605,7 +605,7 @@ namespace IxlaLia
             }
 			catch (Exception ex)
 			{
-				MELRADEX_AssertErrAttach(ex);
+				SPI_AssertErrAttach(ex);
 				throw;
 			}
 			return Result;
@@ -712,7 +712,7 @@ namespace IxlaLia
                     }
                 }
             }
-            Result += Environment.NewLine + MELRADEXException.MELRADEX_ExceptionMessage(ex);
+            Result += Environment.NewLine + SPIException.SPI_ExceptionMessage(ex);
             return Result;
         }
         /// <summary>Check for modification and "Accept" if there's no real change in the data. This is needed if a synchronize command doesn't find anything to update.</summary>
@@ -720,13 +720,13 @@ namespace IxlaLia
         /// <param name="ModDataRow">Datarow we're investigating if it actually was updated or not.</param>
         public void VerifyRowChanged(DataTable ModTable, DataRow ModDataRow)
         {
-            VerifyRowChanged(cMELRADEX, ModTable, ModDataRow);
+            VerifyRowChanged(cSPI, ModTable, ModDataRow);
         }
         /// <summary>Check for modification and "Accept" if there's no real change in the data. This is needed if a synchronize command doesn't find anything to update.</summary>
         /// <param name="clsMELRADEX">MELRADEXBase object for logging.</param>
         /// <param name="ModTable">Table that's being updated.</param>
         /// <param name="ModDataRow">Datarow we're investigating if it actually was updated or not.</param>
-        public static void VerifyRowChanged(MELRADEXBase clsMELRADEX, DataTable ModTable, DataRow ModDataRow)
+        public static void VerifyRowChanged(SPIBase clsSPI, DataTable ModTable, DataRow ModDataRow)
         {
             if (ModTable == null)
             {
@@ -765,7 +765,7 @@ namespace IxlaLia
                         }
                         else if (Col.DataType == typeof(DString))
                         {
-                            if (MELRADEXBase.DisplayObject(ModDataRow[Col, DataRowVersion.Current]) != MELRADEXBase.DisplayObject(ModDataRow[Col, DataRowVersion.Original]))
+                            if (SPIBase.DisplayObject(ModDataRow[Col, DataRowVersion.Current]) != SPIBase.DisplayObject(ModDataRow[Col, DataRowVersion.Original]))
                             {
                                 return;
                             }
@@ -835,17 +835,17 @@ namespace IxlaLia
                 // AcceptChanges runs only after every column has matched. This makes Original
                 // equal to Current and marks the row Unchanged, so a later update skips it.
                 ModDataRow.AcceptChanges();
-                if (clsMELRADEX != null)
+                if (clsSPI != null)
                 {
-                    if (clsMELRADEX.cMELRADEXLog.LogIsActive)
+                    if (clsSPI.cSPILog.LogIsActive)
                     {
-                        clsMELRADEX.cMELRADEXLog.InsertMsg("VerifyRowChanged: Row state reset to Unchanged for Table=" + ModTable.TableName, true, true);
+                        clsSPI.cSPILog.InsertMsg("VerifyRowChanged: Row state reset to Unchanged for Table=" + ModTable.TableName, true, true);
                     }
                 }
             }
             catch (Exception ex)
             {
-                MELRADEX_AssertErrAttach(ex);
+                SPI_AssertErrAttach(ex);
                 throw;
             }
         }
@@ -879,7 +879,7 @@ namespace IxlaLia
             }
             catch (Exception ex)
             {
-                MELRADEX_AssertErrAttach(ex);
+                SPI_AssertErrAttach(ex);
                 throw;
             }
             return Result;
@@ -937,7 +937,7 @@ namespace IxlaLia
             }
             catch (Exception ex)
             {
-                MELRADEX_AssertErrAttach(ex);
+                SPI_AssertErrAttach(ex);
                 throw;
             }
             return Result;
@@ -978,7 +978,7 @@ namespace IxlaLia
             }
             catch (Exception ex)
             {
-                MELRADEX_AssertErrAttach(ex);
+                SPI_AssertErrAttach(ex);
                 throw;
             }
             return Result;
@@ -1002,7 +1002,7 @@ namespace IxlaLia
             }
             catch (Exception ex)
             {
-                MELRADEX_AssertErrAttach(ex);
+                SPI_AssertErrAttach(ex);
                 throw;
             }
             return Result;
@@ -1043,7 +1043,7 @@ namespace IxlaLia
             }
             catch (Exception ex)
             {
-                MELRADEX_AssertErrAttach(ex);
+                SPI_AssertErrAttach(ex);
                 throw;
             }
         }
@@ -1062,7 +1062,7 @@ namespace IxlaLia
                 {
                     SB.Append(SQLParam.ParameterName);
                     SB.Append('=');
-                    SB.Append(MELRADEXBase.DisplayObject(SQLParam.Value));
+                    SB.Append(SPIBase.DisplayObject(SQLParam.Value));
                     SB.Append(",Size=");
                     SB.Append(SQLParam.Size.ToString());
                     SB.Append(",DbType=");
@@ -1092,7 +1092,7 @@ namespace IxlaLia
             }
             catch (Exception ex)
             {
-                MELRADEX_AssertErrAttach(ex);
+                SPI_AssertErrAttach(ex);
                 throw;
             }
             return Result;

@@ -17,7 +17,7 @@ namespace SPICommunicatorgRPCLib
     private GRPCContracts.SPIAgent_gRPC.SPIAgent_gRPCClient  m_Client = null;
     private int m_ActiveRequestCount = 0;
     internal SPIComConfigLib.SPIComConfig clsSPIComConfig;
-    private BraleLix.SPIConnectorSet m_ConnectorSet;
+    private BraleLix.MELRADEXConnectorSet m_ConnectorSet;
 
     public System.ServiceModel.CommunicationState HubClientState()
     {
@@ -54,14 +54,14 @@ namespace SPICommunicatorgRPCLib
     }
 
     private string ModuleName = "SPICommunicatorgRPC";
-    private LandaRia.SPIMutexTraced m_LockClient = new LandaRia.SPIMutexTraced("m_LockClient");
-    private LandaRia.SPIMutexTraced m_LockConnections = new LandaRia.SPIMutexTraced("m_LockConnections");
+    private LandaRia.MELRADEXMutexTraced m_LockClient = new LandaRia.MELRADEXMutexTraced("m_LockClient");
+    private LandaRia.MELRADEXMutexTraced m_LockConnections = new LandaRia.MELRADEXMutexTraced("m_LockConnections");
     private System.ServiceModel.CommunicationState _HubClientState = System.ServiceModel.CommunicationState.Closed;
 
     //communications constructor
     public SPICommunicatorgRPC(
       BraleLix.SPIConnector Connector, 
-      BraleLix.SPIConnectorSet ConnectorSet,
+      BraleLix.MELRADEXConnectorSet ConnectorSet,
       SPIComConfigLib.SPIComConfig ComConfig)
     {
       m_Connector = Connector;
@@ -118,9 +118,9 @@ namespace SPICommunicatorgRPCLib
     ///<summary>
     ///Transmit a MFTFileStatusRequest and return a SPIExceptionData containing any exception that was generated at the other end.
     ///</summary>
-    public JalmeDor.SPIExceptionData HubFileStatusRequest(JalmeDor.MFTFileStatusRequest Request)
+    public JalmeDor.MELRADEXExceptionData HubFileStatusRequest(JalmeDor.MFTFileStatusRequest Request)
     {
-      JalmeDor.SPIExceptionData ReturnedEx=null;
+      JalmeDor.MELRADEXExceptionData ReturnedEx=null;
       bool ConnectOk = HubConnected(); //this does a HubLastMsgTime update
 
       LandaRia.SPIException ExConnect=null;
@@ -160,9 +160,9 @@ namespace SPICommunicatorgRPCLib
       } while (retryConnecting);
       return ReturnedEx;
     }
-    public JalmeDor.SPIExceptionData HubUIUpdates(JalmeDor.MFTDBUpdates MFTDBUpdates)
+    public JalmeDor.MELRADEXExceptionData HubUIUpdates(JalmeDor.MFTDBUpdates MFTDBUpdates)
     {
-      JalmeDor.SPIExceptionData ReturnedEx = null;
+      JalmeDor.MELRADEXExceptionData ReturnedEx = null;
       HubConnected(); //this does a HubLastMsgTime update
       LandaRia.SPIException ExConnect = null;
 
@@ -1010,25 +1010,25 @@ namespace SPICommunicatorgRPCLib
     /// dropped. Every false result after the null and dropping checks signals the connection as
     /// lost.
     /// </summary>
-    internal bool ShouldTransmissionBeRetried(ref LandaRia.SPIException SPIEx, ref int RetryCount, string ServiceName)
+    internal bool ShouldTransmissionBeRetried(ref LandaRia.SPIException MELRADEXEx, ref int RetryCount, string ServiceName)
     {
       // A null exception returns before SignalConnectionLost, so the connection is not reported
       // lost.
-      if (SPIEx == null) return false;
+      if (MELRADEXEx == null) return false;
 
       if (m_Connector.DroppingConnections)
         return false;
 
-      if (!IsCommunicationsException(SPIEx))
+      if (!IsCommunicationsException(MELRADEXEx))
         return false;
 
       bool ReTry = false;
       // Networking and categories 145 and 147 never retry. Any other communications category
       // retries at most three times per RetryCount: RetryCount 0, 1 and 2 become 1, 2 and 3, and a
       // fourth call is refused.
-      if (SPIEx.EventCategory != LandaRia.SPIBase.EventCategory.Networking
-          && (int)SPIEx.EventCategory != 145 //This is a HTTP Response event from waiting too long
-          && (int)SPIEx.EventCategory != 147 //Arg outofRange Exception from Routing service
+      if (MELRADEXEx.EventCategory != LandaRia.SPIBase.EventCategory.Networking
+          && (int)MELRADEXEx.EventCategory != 145 //This is a HTTP Response event from waiting too long
+          && (int)MELRADEXEx.EventCategory != 147 //Arg outofRange Exception from Routing service
           )
       {
         if (RetryCount >= 3)
@@ -1041,7 +1041,7 @@ namespace SPICommunicatorgRPCLib
         else
         {
           RetryCount += 1;
-          string Msg = SPIEx.Message;
+          string Msg = MELRADEXEx.Message;
           if (Msg.Contains("Sockets.SocketException"))
           {
             if (SPIBaseSource.cSPI.cSPILog.LogIsActive)
@@ -1087,8 +1087,8 @@ namespace SPICommunicatorgRPCLib
           else if (SPIBaseSource.cSPI.SPI_TerminateProgram==false)
           {
             //The client made a Network request, but the call timed out.
-            if (SPIEx.EventCategory == LandaRia.SPIBase.EventCategory.Call)
-              SPIEx.EventCategory = LandaRia.SPIBase.EventCategory.Networking;
+            if (MELRADEXEx.EventCategory == LandaRia.SPIBase.EventCategory.Call)
+              MELRADEXEx.EventCategory = LandaRia.SPIBase.EventCategory.Networking;
           }
         }
       }
@@ -1096,11 +1096,11 @@ namespace SPICommunicatorgRPCLib
       {
         // On a retry the exception is cleared so the caller does not report it, and
         // SignalConnectionLost is skipped.
-        SPIEx = null;
+        MELRADEXEx = null;
         return true;
       }
       //If this exception should not trigger a retry then signal that the connection was lost.
-      m_Connector.SignalConnectionLost(SPIEx, null);
+      m_Connector.SignalConnectionLost(MELRADEXEx, null);
       return false;
     }
 
@@ -1152,7 +1152,7 @@ namespace SPICommunicatorgRPCLib
       GC.SuppressFinalize(this);
     }
 
-    public async System.Threading.Tasks.Task<JalmeDor.SPIExceptionData> HubFileStatusRequestAsync(JalmeDor.MFTFileStatusRequest Request)
+    public async System.Threading.Tasks.Task<JalmeDor.MELRADEXExceptionData> HubFileStatusRequestAsync(JalmeDor.MFTFileStatusRequest Request)
     {
       int RoutineIdx = 0;
       try
@@ -1166,12 +1166,12 @@ namespace SPICommunicatorgRPCLib
         {
           return null;
         }
-        return new JalmeDor.SPIExceptionData(ResponseEx.CreateSPIException(SPIBaseSource.cSPI));
+        return new JalmeDor.MELRADEXExceptionData(ResponseEx.CreateMELRADEXException(SPIBaseSource.cSPI));
       }
       catch (Exception ex)
       {
         // Local failures are returned in the result, not thrown, the same as remote errors.
-        return new JalmeDor.SPIExceptionData(ex);
+        return new JalmeDor.MELRADEXExceptionData(ex);
       }
       finally
       {
@@ -1179,7 +1179,7 @@ namespace SPICommunicatorgRPCLib
       }
     }
 
-    public async System.Threading.Tasks.Task<JalmeDor.SPIExceptionData> HubUIUpdatesAsync(JalmeDor.MFTDBUpdates MFTDBUpdates)
+    public async System.Threading.Tasks.Task<JalmeDor.MELRADEXExceptionData> HubUIUpdatesAsync(JalmeDor.MFTDBUpdates MFTDBUpdates)
     {
       int RoutineIdx = 0;
       try
@@ -1192,11 +1192,11 @@ namespace SPICommunicatorgRPCLib
         {
           return null;
         }
-        return new JalmeDor.SPIExceptionData(ResponseEx.CreateSPIException(SPIBaseSource.cSPI));
+        return new JalmeDor.MELRADEXExceptionData(ResponseEx.CreateMELRADEXException(SPIBaseSource.cSPI));
       }
       catch (Exception ex)
       {
-        return new JalmeDor.SPIExceptionData(ex);
+        return new JalmeDor.MELRADEXExceptionData(ex);
       }
       finally
       {
@@ -1222,7 +1222,7 @@ namespace SPICommunicatorgRPCLib
         {
           return null;
         }
-        return ResponseEx.CreateSPIException(SPIBaseSource.cSPI);
+        return ResponseEx.CreateMELRADEXException(SPIBaseSource.cSPI);
       }
       catch (Exception ex)
       {

@@ -43,7 +43,7 @@ namespace JalmeDor
         /// </summary>
         public LandaRia.SPIException ResultEx { set; get; }
         [DataMember(Order = 7)]
-        public SPIExceptionData ResultExData { set; get; }
+        public MELRADEXExceptionData ResultExData { set; get; }
         [DataMember(Order = 8)]
         public string ComServiceAccessName { set; get; }
         [DataMember(Order = 9)]
@@ -63,7 +63,7 @@ namespace JalmeDor
         /// </summary>
         public FileHistoryFlags FileHistFlags { set; get; }
         [DataMember(Order = 15)]
-        public SPIFileRequest.SPI_File_Request_Flags OpenFlags { set; get; }
+        public MELRADEXFileRequest.MELRADEX_File_Request_Flags OpenFlags { set; get; }
         [DataMember(Order = 16)]
         public SPIFileRequest2 SuperOpenParams { set; get; }
         [DataMember(Order = 17)]
@@ -71,7 +71,7 @@ namespace JalmeDor
         [DataMember(Order = 18)]
         public TimeSpan AgentTimeDiff { get; set; }
         [DataMember(Order = 19)]
-        public SPIFtpProperties FtpProperties { get; set; }
+        public MELRADEXFtpProperties FtpProperties { get; set; }
         [DataMember(Order = 21)]
         public SPIStdEnumLib.SPIEnums.TokenPrivileges RequiredPrivileges { get; set; }
         [DataMember(Order=22)]

@@ -12,8 +12,8 @@ namespace JalmeDor
     [DataContract(Namespace = "http://BravaDor.com/FileIOService")]
     [KnownType(typeof(ShellObject))]
     [KnownType(typeof(SPISQLServer))]
-    [KnownType(typeof(SPISqlBackupFile))]
-    [KnownType(typeof(SPISqlDatabase))]
+    [KnownType(typeof(MELRADEXSqlBackupFile))]
+    [KnownType(typeof(MELRADEXSqlDatabase))]
     [KnownType(typeof(CloudObject))]
     public class BrowseRequest
     {
@@ -34,7 +34,7 @@ namespace JalmeDor
         [DataMember(Order = 8)]
         public string AgentReg2 { get; set; }
         [DataMember(Order = 9)]
-        public SPIExceptionData ExceptionData { get; set; }
+        public MELRADEXExceptionData ExceptionData { get; set; }
         [DataMember(Order = 10)]
         public Guid RequestId { get; set; }
         [DataMember(Order = 11)]

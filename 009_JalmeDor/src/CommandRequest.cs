@@ -5,7 +5,7 @@ using System.Text;
 
 using System.Collections.Generic;
 using System.Runtime.Serialization;
-using MELRADEXStdEnumLib;
+using SPIStdEnumLib;
 using LandaRia;
 
 namespace JalmeDor
@@ -87,7 +87,7 @@ public partial class CommandRequest
     [DataMember(Order = 1)]
     public CommandTypes CommandType { get; set; }
     [DataMember(Order = 2)]
-    public MELRADEXBase.MELRADEXProgramIds ProgramType { get; set; }
+    public SPIBase.SPIProgramIds ProgramType { get; set; }
     [DataMember(Order = 3)]
     public Guid RequestId { get; set; }
     [DataMember(Order = 4)]
@@ -178,7 +178,7 @@ public partial class CommandRequest
     [DataMember(Order = 17)]
     public string CommandText { get; set; }
     [DataMember(Order = 18)]
-    public MELRADEXEnums.PermissionGrantedFlags PermissionsGranted { get; set; }
+    public SPIEnums.PermissionGrantedFlags PermissionsGranted { get; set; }
     /// <summary>
     /// Bit values must stay distinct powers of two so they can be combined, for example
     /// ReturnLogDetails | ReturnLogWithoutDeletes = 0x90.

@@ -34,7 +34,7 @@ public partial class ConnectionResponse
     /// Public field without DataMember, so it is not transmitted; only MELRADEXExData crosses the
     /// wire.
     /// </summary>
-    public MELRADEXException MELRADEXEx;
+    public SPIException MELRADEXEx;
     [DataMember(Order = 2)]
     public MELRADEXExceptionData MELRADEXExData { get; set; }
     [DataMember(Order = 3)]

@@ -3,7 +3,7 @@ using System.Linq;
 using System.Runtime.Serialization;
 using System.Text;
 using LandaRia;
-using MELRADEXStdEnumLib;
+using SPIStdEnumLib;
 
 namespace JalmeDor
 {
@@ -273,8 +273,8 @@ namespace JalmeDor
 		/// </summary>
 		public FileActionStatus()
 		{
-			StartTime = MELRADEXBase.DBDateZero;
-			LastActionActivityCheck = MELRADEXBase.DBDateZero;
+			StartTime = SPIBase.DBDateZero;
+			LastActionActivityCheck = SPIBase.DBDateZero;
 		}
 	}
 }

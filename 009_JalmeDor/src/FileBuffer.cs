@@ -3,7 +3,7 @@ using System.Linq;
 using System.Text;
 using System.Runtime.Serialization;
 using LandaRia;
-using MELRADEXStdEnumLib;
+using SPIStdEnumLib;
 
 namespace JalmeDor
 {

@@ -58,13 +58,13 @@ namespace JalmeDor
         public string ConnectionConfig { get; set; }
 
         [DataMember(Order = 9)]
-        public MELRADEXBase.ProductIds ProductId { get; set; }
+        public SPIBase.ProductIds ProductId { get; set; }
 
         [DataMember(Order = 10)]
         public int VersionInt { get; set; }
 
         [DataMember(Order = 11)]
-        public MELRADEXBase.MELRADEXProgramIds ProgramId { get; set; }
+        public SPIBase.SPIProgramIds ProgramId { get; set; }
 
         public override string ToString()
         {

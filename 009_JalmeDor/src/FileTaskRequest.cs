@@ -6,11 +6,11 @@ using System.Threading;
 using System.Text;
 
 using LandaRia;
-using MELRADEXStdEnumLib;
+using SPIStdEnumLib;
 
 using VelvaTec;
 
-using MELRADEXCryptoLib;
+using SPICryptoLib;
 
 
 namespace JalmeDor
@@ -25,10 +25,10 @@ namespace JalmeDor
     //  the DataContract and continuing with the highest "Order" values, we accomplish the desired compatibility with older assemblies.
 
     [DataContract]
-    [KnownType(typeof(MELRADEXFindData))]
+    [KnownType(typeof(SPIFindData))]
     [KnownType(typeof(ServerInfo))]
     [KnownType(typeof(MELRADEXPathRequest))]
-    [KnownType(typeof(MELRADEXFileUtility))]
+    [KnownType(typeof(SPIFileUtility))]
     [KnownType(typeof(FileBuffer))]
     [KnownType(typeof(MELRADEXVolumeInfoData))]
     [KnownType(typeof(DeltaRequest))]
@@ -238,7 +238,7 @@ namespace JalmeDor
             // request stamps that read time.
             get
             {
-                if (_WhenToProcess <= MELRADEXBase.DBDateZero)
+                if (_WhenToProcess <= SPIBase.DBDateZero)
                     _WhenToProcess = DateTime.SpecifyKind(DateTime.UtcNow, DateTimeKind.Unspecified);
 
                 return _WhenToProcess;
@@ -337,10 +337,10 @@ namespace JalmeDor
         public string AgentReg2 { get; set; }
 
         [DataMember(Order = 32)]
-        public MELRADEXFileUtility FileUtility { get; set; }
+        public SPIFileUtility FileUtility { get; set; }
 
         [DataMember(Order = 33)]
-        public MELRADEXFindData FindData { get; set; }
+        public SPIFindData FindData { get; set; }
 
         [DataMember(Order = 34)]
         public ServerInfo ServerInfo { get; set; }
@@ -418,7 +418,7 @@ namespace JalmeDor
         public string SymKey { get; set; }
 
         [DataMember(Order = 55)]
-        public MELRADEXCryptoLib.MELRADEXCrypto.Symmetric.Provider SymKeyType { get; set; } = MELRADEXCryptoLib.MELRADEXCrypto.Symmetric.Provider.Aes;
+        public SPICryptoLib.SPICrypto.Symmetric.Provider SymKeyType { get; set; } = SPICryptoLib.SPICrypto.Symmetric.Provider.Aes;
 
         [DataMember(Order = 56)]
         public bool UseUdpTransport { get; set; }
@@ -427,7 +427,7 @@ namespace JalmeDor
         public RequestFlags2 Flags2 { get; set; }
 
         [DataMember(Order = 58)]
-        public List<MELRADEXFindData> FindDataList { get; set; }
+        public List<SPIFindData> FindDataList { get; set; }
 
         // the upper-case version of the COM Server name.
         public string ComServerNameUpper { get; set; }
@@ -471,7 +471,7 @@ namespace JalmeDor
         }
         private DateTime _JrnlStartTime;
 
-        public MELRADEXException ex { get; set; }
+        public SPIException ex { get; set; }
 
         public int OpenRetriesAllowed { get; set; }
 
@@ -603,11 +603,11 @@ namespace JalmeDor
 
         public int RuleNum { get; set; }
 
-        public MELRADEXEnums.MonitorChangeEvents ChangeEvent { get; set; }
+        public SPIEnums.MonitorChangeEvents ChangeEvent { get; set; }
 
-        public MELRADEXEnums.USN_ReasonCodes MonReason { get; set; }
+        public SPIEnums.USN_ReasonCodes MonReason { get; set; }
 
-        public MELRADEXBase.EventCategory RetryReason { get; set; }
+        public SPIBase.EventCategory RetryReason { get; set; }
 
         public int TriggerPathIdx { get; set; }
 
@@ -666,7 +666,7 @@ namespace JalmeDor
                 x = QueuePriority.CompareTo(other.QueuePriority);
                 if (x == 0)
                 { 
-                    if (WhenToProcess > MELRADEXBase.DBDateZero && other.WhenToProcess > MELRADEXBase.DBDateZero)
+                    if (WhenToProcess > SPIBase.DBDateZero && other.WhenToProcess > SPIBase.DBDateZero)
                     // we need to leave normal sorted requests in their current order to ensure fairness
                     {
                         x = WhenToProcess.CompareTo(other.WhenToProcess);
@@ -725,7 +725,7 @@ namespace JalmeDor
                 if (x == 0)
                 {
                     // we need to leave normal sorted requests in their current order to ensure fairness
-                    if (WhenToProcess > MELRADEXBase.DBDateZero && other.WhenToProcess > MELRADEXBase.DBDateZero)
+                    if (WhenToProcess > SPIBase.DBDateZero && other.WhenToProcess > SPIBase.DBDateZero)
                     {
                         x = WhenToProcess.CompareTo(other.WhenToProcess);
                     }
@@ -748,16 +748,16 @@ namespace JalmeDor
         public FileTaskRequest()
             : base()
         {
-            TaskQueueTime = MELRADEXBase.DBDateZero;
+            TaskQueueTime = SPIBase.DBDateZero;
             SourcePathIdx = -1;
             ActionPaths = new ActionPath[0];
             OriginFileTaskId = Guid.Empty;
             DestinationFileTaskId = Guid.Empty;
             TriggerPathIdx = -1;
-            EventTime = MELRADEXBase.DBDateZero;
-            JrnlStartTime = MELRADEXBase.DBDateZero;
-            TaskStartTime = MELRADEXBase.DBDateZero;
-            TaskFinishTime = MELRADEXBase.DBDateZero;
+            EventTime = SPIBase.DBDateZero;
+            JrnlStartTime = SPIBase.DBDateZero;
+            TaskStartTime = SPIBase.DBDateZero;
+            TaskFinishTime = SPIBase.DBDateZero;
 
             _InstanceId = System.Threading.Interlocked.Increment(ref s_InstanceId);
         }   // New
@@ -788,10 +788,10 @@ namespace JalmeDor
 
         public override string ToString()
         {
-            return ToString(MELRADEXStdEnumLib.MELRADEXEnums.LogDetailLevels.Essential);
+            return ToString(SPIStdEnumLib.SPIEnums.LogDetailLevels.Essential);
         }
 
-        public string ToString(MELRADEXEnums.LogDetailLevels DetailLevel)
+        public string ToString(SPIEnums.LogDetailLevels DetailLevel)
         {
             StringBuilder sb = new StringBuilder(4096);
             string WhoAmI = "FileTaskRequest ";
@@ -964,7 +964,7 @@ namespace JalmeDor
 
             if (this.FindDataList != null)
             {
-                foreach (MELRADEXFindData d in this.FindDataList)
+                foreach (SPIFindData d in this.FindDataList)
                 {
                     sb.Append(Environment.NewLine);
                     sb.Append(Environment.NewLine);

@@ -3,7 +3,7 @@ using System.Linq;
 using System.Runtime.Serialization;
 using System.Text;
 using LandaRia;
-using MELRADEXStdEnumLib;
+using SPIStdEnumLib;
 
 namespace JalmeDor
 {
@@ -35,7 +35,7 @@ namespace JalmeDor
 		public long FileSize { get; set; }
 
 		[DataMember(Order = 7)]
-		public MELRADEXEnums.ArchInternalTypes ArchiveType { get; set; }
+		public SPIEnums.ArchInternalTypes ArchiveType { get; set; }
 		[DataMember(Order = 8)]
 		public WinAPIs.FileAttributes FileAttributes { get; set; }
 
@@ -45,8 +45,8 @@ namespace JalmeDor
 		/// </summary>
 		public FileVersion()
 		{
-			ModDate = MELRADEXBase.DBDateZero;
-			CreateDate = MELRADEXBase.DBDateZero;
+			ModDate = SPIBase.DBDateZero;
+			CreateDate = SPIBase.DBDateZero;
 		}
 
 		public override string ToString()

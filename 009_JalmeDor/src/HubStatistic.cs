@@ -39,7 +39,7 @@ namespace JalmeDor
 		/// The initializer runs only on construction. DataContractSerializer skips it, so a message
 		/// without TimeStamp yields DateTime.MinValue.
 		/// </summary>
-		DateTime _TimeStamp = MELRADEXBase.DBDateZero;
+		DateTime _TimeStamp = SPIBase.DBDateZero;
 
 		/// <summary>
 		/// ToLocalTime treats a value of Unspecified kind as UTC.

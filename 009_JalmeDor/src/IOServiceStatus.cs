@@ -111,9 +111,9 @@ namespace JalmeDor
 		/// </summary>
 		public IOServiceStatus()
 		{
-			this.DBDateZero        = MELRADEXBase.DBDateZero;
-			this.CurrentUTCTime    = MELRADEXBase.DBDateZero;
-			this.ServiceStartTime  = MELRADEXBase.DBDateZero;
+			this.DBDateZero        = SPIBase.DBDateZero;
+			this.CurrentUTCTime    = SPIBase.DBDateZero;
+			this.ServiceStartTime  = SPIBase.DBDateZero;
 		}
 	}
 }

@@ -3,8 +3,8 @@ using System.Linq;
 using System.Runtime.Serialization;
 using System.Text;
 using LandaRia;
-using MELRADEXStdEnumLib;
-using MELRADEXStdEnumLib.Extensions;
+using SPIStdEnumLib;
+using SPIStdEnumLib.Extensions;
 using System.Xml.Serialization;
 
 namespace JalmeDor
@@ -32,7 +32,7 @@ namespace JalmeDor
 		/// the element in the serialized XML.
 		/// </summary>
 		[DataMember(Order = 10)]
-		public MELRADEXEnums.JobObjectStatus ObjectStatus { get; set; }
+		public SPIEnums.JobObjectStatus ObjectStatus { get; set; }
 
 		[Flags]
 		public enum JobGroupStatus_Flags

@@ -4,7 +4,7 @@ using System.Collections.Generic;
 using System.Runtime;
 using System.Runtime.Serialization;
 using System.Text;
-using static MELRADEXStdEnumLib.MELRADEXEnums;
+using static SPIStdEnumLib.SPIEnums;
 
 namespace JalmeDor
 {
@@ -309,7 +309,7 @@ namespace JalmeDor
       /// Every timestamp starts at MELRADEXBase.DBDateZero instead of DateTime.MinValue, passing
       /// through the setters so the Kind is Unspecified.
       /// </summary>
-      public JobStatus() { this.JobStartTime = MELRADEXBase.DBDateZero; this.JobCompletedTime = MELRADEXBase.DBDateZero; this.NextExecution = MELRADEXBase.DBDateZero; this.RelationStartTime = MELRADEXBase.DBDateZero; }
+      public JobStatus() { this.JobStartTime = SPIBase.DBDateZero; this.JobCompletedTime = SPIBase.DBDateZero; this.NextExecution = SPIBase.DBDateZero; this.RelationStartTime = SPIBase.DBDateZero; }
       #endregion Public Methods
    }//eof class
 

@@ -3,7 +3,7 @@ using System;
 using System.Runtime;
 using System.Runtime.Serialization;
 using System.Text;
-using static MELRADEXStdEnumLib.MELRADEXEnums;
+using static SPIStdEnumLib.SPIEnums;
 
 namespace JalmeDor
 {
@@ -56,7 +56,7 @@ namespace JalmeDor
       }
 
 
-      public JrnlJobStatistics() { this.JobStart = MELRADEXBase.DBDateZero; }
+      public JrnlJobStatistics() { this.JobStart = SPIBase.DBDateZero; }
       public int ClassSize
       {
          get

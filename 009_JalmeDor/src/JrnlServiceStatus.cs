@@ -4,7 +4,7 @@ using System.Collections.Generic;
 using System.Runtime;
 using System.Runtime.Serialization;
 using System.Text;
-using static MELRADEXStdEnumLib.MELRADEXEnums;
+using static SPIStdEnumLib.SPIEnums;
 
 namespace JalmeDor
 {
@@ -135,7 +135,7 @@ namespace JalmeDor
          return sb.ToString();
       }
 
-      public JrnlServiceStatus() { this.CurrentUTCTime = MELRADEXBase.DBDateZero; this.DBDateZero = MELRADEXBase.DBDateZero; this.ServiceStartTime = MELRADEXBase.DBDateZero; }
+      public JrnlServiceStatus() { this.CurrentUTCTime = SPIBase.DBDateZero; this.DBDateZero = SPIBase.DBDateZero; this.ServiceStartTime = SPIBase.DBDateZero; }
 
       public int ClassSize
       {

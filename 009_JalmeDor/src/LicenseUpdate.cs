@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.Runtime;
 using System.Runtime.Serialization;
 using System.Text;
-using static LandaRia.MELRADEXBase;
+using static LandaRia.SPIBase;
 
 namespace JalmeDor
 {

@@ -52,7 +52,7 @@ namespace JalmeDor
 
         public LockList()
         {
-            TimeStamp = LandaRia.MELRADEXBase.DBDateZero;
+            TimeStamp = LandaRia.SPIBase.DBDateZero;
         }
 
 
@@ -395,8 +395,8 @@ namespace JalmeDor
 
         public LockStatus()
         {
-            LockStartTime = LandaRia.MELRADEXBase.DBDateZero;
-            NextLockTestTime = LandaRia.MELRADEXBase.DBDateZero;
+            LockStartTime = LandaRia.SPIBase.DBDateZero;
+            NextLockTestTime = LandaRia.SPIBase.DBDateZero;
         }
 
         private DateTime _LockStartTime;
@@ -591,7 +591,7 @@ namespace JalmeDor
             {
                 sb.Append(Environment.NewLine);
                 sb.Append(spaces + "    ");
-                sb.AppendFormat("BlockedUsers={0}", LandaRia.MELRADEXBase.DisplayArray(BlockedUsers, true));
+                sb.AppendFormat("BlockedUsers={0}", LandaRia.SPIBase.DisplayArray(BlockedUsers, true));
             }
 
 

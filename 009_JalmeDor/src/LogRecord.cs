@@ -28,9 +28,9 @@ namespace JalmeDor
         [System.Runtime.Serialization.DataMember(Order=2)]
         public int EventNum { get; set; }
         [System.Runtime.Serialization.DataMember(Order=3)]
-        public MELRADEXBase.EventSeverity EventSeverity { get; set; }
+        public SPIBase.EventSeverity EventSeverity { get; set; }
         [System.Runtime.Serialization.DataMember(Order=4)]
-        public MELRADEXBase.EventCategory EventCategory { get; set; }
+        public SPIBase.EventCategory EventCategory { get; set; }
         [System.Runtime.Serialization.DataMember(Order=5)]
         public int MsgNum { get; set; }
         [System.Runtime.Serialization.DataMember(Order=6)]

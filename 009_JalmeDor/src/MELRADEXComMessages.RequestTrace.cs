@@ -70,7 +70,7 @@ namespace JalmeDor
         /// The level of detail to provide when logging data.
         ///</summary>
         [DataMember(Order = 6)]
-        public MELRADEXStdEnumLib.MELRADEXEnums.LogDetailLevels LogDetailLevel { get; set; }
+        public SPIStdEnumLib.SPIEnums.LogDetailLevels LogDetailLevel { get; set; }
         [DataMember(Order = 7)]
         public string TraceFolder { get; set; }
 

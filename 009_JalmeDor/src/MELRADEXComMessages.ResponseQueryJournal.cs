@@ -143,7 +143,7 @@ namespace JalmeDor
             // Byte counts go through FormatByteCount for readable sizes. The USNs are printed in
             // hex.
             sb.Append(string.Format("    USNCurrentEnd=0x{0:x}, JournalSize={1}, AgeOldest={2}, MaximumSize={3}, AllocationDelta={4}, FirstUSN=0x{5:x}",
-                this.USNCurrentEnd, MELRADEXBase.FormatByteCount(this.JournalSize), this.AgeOldest, MELRADEXBase.FormatByteCount(this.MaximumSize), MELRADEXBase.FormatByteCount(this.AllocationDelta), this.FirstUSN));
+                this.USNCurrentEnd, SPIBase.FormatByteCount(this.JournalSize), this.AgeOldest, SPIBase.FormatByteCount(this.MaximumSize), SPIBase.FormatByteCount(this.AllocationDelta), this.FirstUSN));
             sb.Append(Environment.NewLine);
             sb.Append(string.Format("    MinValidUSN=0x{0:x}, MaxValidUSN=0x{1:x}, RequestId={2}, ComServiceId={3}, VolumeId={4:n0}",
                 MinValidUSN, MaxValidUSN, RequestId.ToString(), ComServiceId.ToString(), VolumeId));

@@ -136,7 +136,7 @@ namespace JalmeDor
         /// MELRADEXEx has no DataMember attribute, so it is never serialized. A receiver sees only
         /// MELRADEXExData.
         /// </summary>
-        public MELRADEXException MELRADEXEx;
+        public SPIException MELRADEXEx;
         ///<summary>
         /// If the there was a fatal condition in the service, then this string will contain that information.
         ///</summary>
@@ -347,9 +347,9 @@ namespace JalmeDor
         /// </summary>
         public ServiceStatusResponse()
         {
-            this.CurrentUTCTime = MELRADEXBase.DBDateZero;
-            this.DBDateZero = MELRADEXBase.DBDateZero;
-            this.ServiceStartTime = MELRADEXBase.DBDateZero;
+            this.CurrentUTCTime = SPIBase.DBDateZero;
+            this.DBDateZero = SPIBase.DBDateZero;
+            this.ServiceStartTime = SPIBase.DBDateZero;
         }
 
     }

@@ -25,7 +25,7 @@ namespace JalmeDor
         /// Builds from a Win32 find record. Dates are repaired first, then either converted to UTC
         /// or shifted by the zone offset; the two adjustments never both apply.
         /// </summary>
-        public MELRADEXFindDataMember(MELRADEXStdEnumLib.WinAPIs.WIN32_FIND_DATA WinFindData, bool ConvertToUTC = false, bool FixZone = false)
+        public MELRADEXFindDataMember(SPIStdEnumLib.WinAPIs.WIN32_FIND_DATA WinFindData, bool ConvertToUTC = false, bool FixZone = false)
         {
             m_FileName = WinFindData.cFileName;
             m_FileAttributes = WinFindData.dwFileAttributes;
@@ -33,7 +33,7 @@ namespace JalmeDor
             m_LastAccessTime = WinFindData.ftLastAccessTime;
             m_LastWriteTime = WinFindData.ftLastWriteTime;
             // The size arrives as two 32-bit halves and is joined into one 64-bit value.
-            FileSize = MELRADEXBase.MELRADEX_IntegersToLong(WinFindData.nFileSizeHigh, WinFindData.nFileSizeLow);
+            FileSize = SPIBase.SPI_IntegersToLong(WinFindData.nFileSizeHigh, WinFindData.nFileSizeLow);
             // This must run before the time conversion so that out-of-range FILETIMEs are clamped
             // before DateTime.FromFileTime sees them.
             FixBadDates();
@@ -47,13 +47,13 @@ namespace JalmeDor
         /// <summary>
         /// Attribute data has no file name, so FileName keeps its empty default.
         /// </summary>
-        public MELRADEXFindDataMember(MELRADEXStdEnumLib.WinAPIs.WIN32_FILE_ATTRIBUTE_DATA WinFindData, bool ConvertToUTC = false, bool FixZone = false)
+        public MELRADEXFindDataMember(SPIStdEnumLib.WinAPIs.WIN32_FILE_ATTRIBUTE_DATA WinFindData, bool ConvertToUTC = false, bool FixZone = false)
         {
             m_FileAttributes = WinFindData.dwFileAttributes;
             m_CreationTime = WinFindData.ftCreationTime;
             m_LastAccessTime = WinFindData.ftLastAccessTime;
             m_LastWriteTime = WinFindData.ftLastWriteTime;
-            FileSize = MELRADEXBase.MELRADEX_IntegersToLong(WinFindData.nFileSizeHigh, WinFindData.nFileSizeLow);
+            FileSize = SPIBase.SPI_IntegersToLong(WinFindData.nFileSizeHigh, WinFindData.nFileSizeLow);
             FixBadDates();
 
             if (ConvertToUTC)
@@ -68,14 +68,14 @@ namespace JalmeDor
         /// </summary>
         private void FixBadDates()
         {
-            if (m_LastWriteTime < MELRADEXBase.MinFileTime)
+            if (m_LastWriteTime < SPIBase.MinFileTime)
                 m_LastWriteTime = m_CreationTime;
-            if (m_LastWriteTime < MELRADEXBase.MinFileTime || m_LastWriteTime > MELRADEXBase.MaxFileTime)
-                m_LastWriteTime = MELRADEXBase.MinFileTime;
-            if (m_CreationTime < MELRADEXBase.MinFileTime || m_CreationTime > MELRADEXBase.MaxFileTime)
-                m_CreationTime = MELRADEXBase.MinFileTime;
-            if (m_LastAccessTime < MELRADEXBase.MinFileTime || m_LastAccessTime > MELRADEXBase.MaxFileTime)
-                m_LastAccessTime = MELRADEXBase.MinFileTime;
+            if (m_LastWriteTime < SPIBase.MinFileTime || m_LastWriteTime > SPIBase.MaxFileTime)
+                m_LastWriteTime = SPIBase.MinFileTime;
+            if (m_CreationTime < SPIBase.MinFileTime || m_CreationTime > SPIBase.MaxFileTime)
+                m_CreationTime = SPIBase.MinFileTime;
+            if (m_LastAccessTime < SPIBase.MinFileTime || m_LastAccessTime > SPIBase.MaxFileTime)
+                m_LastAccessTime = SPIBase.MinFileTime;
         }
 
         /// <summary>
@@ -116,8 +116,8 @@ namespace JalmeDor
         private long m_CreationTime { get; set; }
         public long ftCreationTime { get => m_CreationTime; set => m_CreationTime = value; }
 
-        private DateTime _ArchiveCreateDate = MELRADEXBase.DBDateZero;
-        private DateTime _ArchiveEventDate = MELRADEXBase.DBDateZero;
+        private DateTime _ArchiveCreateDate = SPIBase.DBDateZero;
+        private DateTime _ArchiveEventDate = SPIBase.DBDateZero;
         /// <summary>
         /// A stored 0 reads back as DBDateZero. Setting a date at or before DBDateZero stores 0.
         /// The getter reads the value as UTC, but the setter stores value.ToFileTime(), which
@@ -128,12 +128,12 @@ namespace JalmeDor
             get
             {
                 if (m_CreationTime == 0)
-                    return MELRADEXBase.DBDateZero;
+                    return SPIBase.DBDateZero;
                 return DateTime.FromFileTimeUtc(m_CreationTime);
             }
             set
             {
-                if (value <= MELRADEXBase.DBDateZero)
+                if (value <= SPIBase.DBDateZero)
                     m_CreationTime = 0;
                 else
                     m_CreationTime = value.ToFileTime();
@@ -150,12 +150,12 @@ namespace JalmeDor
             get
             {
                 if (m_LastAccessTime == 0)
-                    return MELRADEXBase.DBDateZero;
+                    return SPIBase.DBDateZero;
                 return DateTime.FromFileTimeUtc(m_LastAccessTime);
             }
             set
             {
-                if (value <= MELRADEXBase.DBDateZero)
+                if (value <= SPIBase.DBDateZero)
                     m_LastAccessTime = 0;
                 else
                     m_LastAccessTime = value.ToFileTime();
@@ -171,12 +171,12 @@ namespace JalmeDor
             get
             {
                 if (m_LastWriteTime == 0)
-                    return MELRADEXBase.DBDateZero;
+                    return SPIBase.DBDateZero;
                 return DateTime.FromFileTimeUtc(m_LastWriteTime);
             }
             set
             {
-                if (value <= MELRADEXBase.DBDateZero)
+                if (value <= SPIBase.DBDateZero)
                     m_LastWriteTime = 0;
                 else
                     m_LastWriteTime = value.ToFileTime();
@@ -184,8 +184,8 @@ namespace JalmeDor
         }
 
         [DataMember(Order = 4)]
-        private MELRADEXStdEnumLib.WinAPIs.FileAttributes m_FileAttributes { get; set; }
-        public MELRADEXStdEnumLib.WinAPIs.FileAttributes dwFileAttributes { get => m_FileAttributes; set => m_FileAttributes = value; }
+        private SPIStdEnumLib.WinAPIs.FileAttributes m_FileAttributes { get; set; }
+        public SPIStdEnumLib.WinAPIs.FileAttributes dwFileAttributes { get => m_FileAttributes; set => m_FileAttributes = value; }
 
         /// <summary>
         /// Direct cast between the Win32 and System.IO attribute enums, so their numeric values are
@@ -199,7 +199,7 @@ namespace JalmeDor
             }
             set
             {
-                m_FileAttributes = (MELRADEXStdEnumLib.WinAPIs.FileAttributes)value;
+                m_FileAttributes = (SPIStdEnumLib.WinAPIs.FileAttributes)value;
             }
         }
 

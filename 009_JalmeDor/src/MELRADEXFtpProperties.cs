@@ -454,10 +454,10 @@ namespace JalmeDor
             SB.Append(Environment.NewLine);
 
             SB.Append(Spaces + "    ");
-            SB.AppendFormat("AllowedTlsCipherSuites={0}", (MELRADEXStdEnumLib.MELRADEXEnums.TlsCipherSuite)AllowedTlsCipherSuites);
-            SB.AppendFormat(", AllowedTlsProtocols={0}", (MELRADEXStdEnumLib.MELRADEXEnums.TlsVersion)AllowedTlsProtocols);
+            SB.AppendFormat("AllowedTlsCipherSuites={0}", (SPIStdEnumLib.SPIEnums.TlsCipherSuite)AllowedTlsCipherSuites);
+            SB.AppendFormat(", AllowedTlsProtocols={0}", (SPIStdEnumLib.SPIEnums.TlsVersion)AllowedTlsProtocols);
             SB.AppendFormat(", FtpConnectionType={0}", (ConnectionType)FtpConnectionType);
-            SB.AppendFormat(", FtpSecurityType={0}", (MELRADEXStdEnumLib.MELRADEXEnums.SslMode)FtpSecurityType);
+            SB.AppendFormat(", FtpSecurityType={0}", (SPIStdEnumLib.SPIEnums.SslMode)FtpSecurityType);
             SB.Append(Environment.NewLine);
 
             SB.Append(Spaces + "    ");

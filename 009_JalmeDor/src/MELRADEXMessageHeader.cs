@@ -51,7 +51,7 @@ namespace JalmeDor
         public bool IsReply { get; set; }
 
         [DataMember(Order = 8)]
-        public MELRADEXBase.MELRADEXProgramIds RequesterProgramType { get; set; }
+        public SPIBase.SPIProgramIds RequesterProgramType { get; set; }
 
         [DataMember(Order = 9)]
         public string SenderIPAddress { get; set; }

@@ -11,7 +11,7 @@ using System.Runtime.Serialization;
 
 using VelvaTec;
 using LandaRia;
-using MELRADEXStdEnumLib;
+using SPIStdEnumLib;
 
 namespace JalmeDor
 {

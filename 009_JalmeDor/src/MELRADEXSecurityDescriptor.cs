@@ -7,8 +7,8 @@ using System.IO;
 using System.Security.AccessControl;
 using System.Security.Principal; // For the IdentityReference class.
 
-using static MELRADEXStdEnumLib.WinAPIs;
-using MELRADEXStdEnumLib;
+using static SPIStdEnumLib.WinAPIs;
+using SPIStdEnumLib;
 using VelvaTec;
 
 namespace JalmeDor

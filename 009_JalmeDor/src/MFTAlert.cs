@@ -31,7 +31,7 @@ namespace JalmeDor
         public Int64 DestInstanceId { get; set; }
 
         [System.Runtime.Serialization.DataMember(Order=8)]
-        public MELRADEXStdEnumLib.MFTEnums.Alert_Flags Flags { get; set; }
+        public SPIStdEnumLib.MFTEnums.Alert_Flags Flags { get; set; }
 
         [System.Runtime.Serialization.DataMember(Order=9)]
         public Boolean IsResolved { get; set; }
@@ -51,13 +51,13 @@ namespace JalmeDor
         public byte LastAction { get; set; }
 
         [System.Runtime.Serialization.DataMember(Order=13)]
-        public LandaRia.MELRADEXBase.EventSeverity EventSeverity { get; set; }
+        public LandaRia.SPIBase.EventSeverity EventSeverity { get; set; }
 
         [System.Runtime.Serialization.DataMember(Order=14)]
-        public LandaRia.MELRADEXBase.EventCategory EventCategory { get; set; }
+        public LandaRia.SPIBase.EventCategory EventCategory { get; set; }
 
         [System.Runtime.Serialization.DataMember(Order=15)]
-        public MELRADEXStdEnumLib.MFTEnums.AlertFilter_FilterTypes AlertType { get; set; }
+        public SPIStdEnumLib.MFTEnums.AlertFilter_FilterTypes AlertType { get; set; }
 
         [System.Runtime.Serialization.DataMember(Order=16)]
         public int LastError { get; set; }

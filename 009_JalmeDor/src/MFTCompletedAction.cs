@@ -2,8 +2,8 @@ using System;
 using System.Runtime.Serialization;
 using System.Text;
 using LandaRia;
-using MELRADEXStdEnumLib;
-using static MELRADEXStdEnumLib.MFTEnums;
+using SPIStdEnumLib;
+using static SPIStdEnumLib.MFTEnums;
 
 namespace JalmeDor
 {
@@ -67,10 +67,10 @@ namespace JalmeDor
 		public QueuedAction_ActionCodes LastAction { get; set; }
 
 		[DataMember(Order = 14)]
-		public MELRADEXBase.EventSeverity EventSeverity { get; set; }
+		public SPIBase.EventSeverity EventSeverity { get; set; }
 
 		[DataMember(Order = 15)]
-		public MELRADEXBase.EventCategory EventCategory { get; set; }
+		public SPIBase.EventCategory EventCategory { get; set; }
 
 		[DataMember(Order = 16)]
 		public double Duration { get; set; }

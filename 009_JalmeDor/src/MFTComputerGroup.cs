@@ -1,7 +1,7 @@
 using System;
 using System.Runtime.Serialization;
 using System.Text;
-using static MELRADEXStdEnumLib.MFTEnums;
+using static SPIStdEnumLib.MFTEnums;
 
 namespace JalmeDor
 {

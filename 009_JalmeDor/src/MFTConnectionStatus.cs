@@ -41,7 +41,7 @@ namespace JalmeDor
 		public ConnectionStatuses MFTConnStatus { get; set; }
 
 		[DataMember(Order = 4)]
-		public MELRADEXException exData { get; set; } = null;
+		public SPIException exData { get; set; } = null;
 
 		[DataMember(Order = 5)]
 		public string ViaMachineName { get; set; } = "";

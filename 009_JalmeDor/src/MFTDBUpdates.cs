@@ -26,7 +26,7 @@ namespace JalmeDor
 		/// Carries no DataMember, so it is never serialized and stays local to the process that set
 		/// it.
 		/// </summary>
-		public MELRADEXException MELRADEXEx;
+		public SPIException MELRADEXEx;
 
 		#region DataMembers
 		[DataMember(Order = 1)]
@@ -39,7 +39,7 @@ namespace JalmeDor
 		public List<MFTDBUpdate> DBUpdates { get; set; }
 
 		[DataMember(Order = 4)]
-		public MELRADEXBase.MELRADEXProgramIds RequesterProgramType { get; set; }
+		public SPIBase.SPIProgramIds RequesterProgramType { get; set; }
 
 		[DataMember(Order = 5)]
 		public string RequesterUserId { get; set; }

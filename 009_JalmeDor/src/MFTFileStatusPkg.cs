@@ -43,7 +43,7 @@ namespace JalmeDor
         /// This field has no DataMember attribute, so it is not serialized and never reaches the
         /// client.
         /// </summary>
-        public LandaRia.MELRADEXException MELRADEXEx;
+        public LandaRia.SPIException MELRADEXEx;
 
         /// <summary>
         /// The DataMember Order values fix the element order on the wire. Changing them or reusing

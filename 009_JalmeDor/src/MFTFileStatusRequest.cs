@@ -115,7 +115,7 @@ namespace JalmeDor
     public MFTFileStatusRequest_Flags Flags { get; set; }                              // used to request only certain types of responses
 
     [DataMember( Order = 9  )]
-    public MELRADEXBase.MELRADEXProgramIds RequesterProgramType { get; set; }                    // diagnostic intent only
+    public SPIBase.SPIProgramIds RequesterProgramType { get; set; }                    // diagnostic intent only
 
     [DataMember( Order = 10 )]
     public Guid RequesterJobId { get; set; }
@@ -145,7 +145,7 @@ namespace JalmeDor
     /// Defaults to the lowest database date so that a request that never sets LowDate covers
     /// everything from the start.
     /// </summary>
-    private DateTime _LowDate  = MELRADEXBase.DBDateZero;
+    private DateTime _LowDate  = SPIBase.DBDateZero;
     /// <summary>
     /// The setter keeps the clock reading but drops Local or Utc kind, so serialization writes no
     /// offset and no peer shifts the value into its own time zone.
@@ -156,7 +156,7 @@ namespace JalmeDor
     /// <summary>
     /// Defaults to the highest date treated as safe, so an unset upper bound leaves the range open.
     /// </summary>
-    private DateTime _HighDate = MELRADEXBase.DBDateSafeMax;
+    private DateTime _HighDate = SPIBase.DBDateSafeMax;
     [DataMember( Order = 33 )]
     public DateTime HighDate { get { return _HighDate; }  set { _HighDate = DateTime.SpecifyKind( value, DateTimeKind.Unspecified ); } }
 
@@ -180,7 +180,7 @@ namespace JalmeDor
     public long FileId { get; set; }                                                   // if tied to specific file or folder
 
     [DataMember( Order = 42 )]
-    public MELRADEXBase.EventSeverity EventSeverity { get; set; }
+    public SPIBase.EventSeverity EventSeverity { get; set; }
 
     [DataMember( Order = 43 )]
     public string AlteredBy { get; set; }

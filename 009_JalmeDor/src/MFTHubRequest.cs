@@ -153,7 +153,7 @@ namespace JalmeDor
     // ----------------------------------------
     // diagnostics
     [DataMember( Order = 40 )]
-    public MELRADEXBase.MELRADEXProgramIds RequesterProgramType { get; set; }
+    public SPIBase.SPIProgramIds RequesterProgramType { get; set; }
 
     [DataMember( Order = 41 )]
     public string RequesterUserId { get; set; }     // must be domain\user format. Used to determine access level
@@ -180,7 +180,7 @@ namespace JalmeDor
         {
         // The string is turned into bytes and the bytes into an int, so whatever
         // ConvertVersionStringToBytes returns for a null or malformed string decides the result.
-        return MELRADEXBase.ConvertBytesToInt( MELRADEXBase.ConvertVersionStringToBytes( ClientVersionString ) );
+        return SPIBase.ConvertBytesToInt( SPIBase.ConvertVersionStringToBytes( ClientVersionString ) );
         }
       }
 

@@ -54,7 +54,7 @@ namespace JalmeDor
     /// A plain field with no DataMember, so it never goes over the wire; only MELRADEXExData and
     /// Message reach the other side.
     /// </summary>
-    public MELRADEXException MELRADEXEx;
+    public SPIException MELRADEXEx;
 
     /// <summary>
     /// Order 7 is not used, so a new member can take it without shifting any other element.

@@ -1,4 +1,4 @@
-using MELRADEXStdEnumLib;
+using SPIStdEnumLib;
 using LandaRia;
 using System;
 using System.Linq;

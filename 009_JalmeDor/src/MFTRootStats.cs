@@ -6,7 +6,7 @@ using System.Security.Principal;
 using System.Runtime.Serialization;
 using System.CodeDom.Compiler;
 using System.ServiceModel;
-using MELRADEXStdEnumLib;
+using SPIStdEnumLib;
 using System.ServiceModel.Channels;
 
 namespace JalmeDor  
@@ -219,7 +219,7 @@ namespace JalmeDor
         /// Permisssions granted to current login user.
         /// </summary>
         [DataMember(Order = 29)]
-        public MELRADEXEnums.PermissionGrantedFlags PermissionsGranted { get; set; }
+        public SPIEnums.PermissionGrantedFlags PermissionsGranted { get; set; }
 
         /// <summary>
         /// Number of unresolved alerts.
@@ -249,7 +249,7 @@ namespace JalmeDor
         /// Full JobObjectStatus value.
         /// </summary>
         [DataMember(Order = 34)]
-        public MELRADEXEnums.JobObjectStatus RootPathStatus { get; set; }
+        public SPIEnums.JobObjectStatus RootPathStatus { get; set; }
 
         /// <summary>
         /// Total file data bytes copied by server (not accounting for delta update or other savings).

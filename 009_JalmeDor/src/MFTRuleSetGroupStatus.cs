@@ -1,5 +1,5 @@
 using System;
-using MELRADEXStdEnumLib;
+using SPIStdEnumLib;
 using System.ServiceModel;
 using System.Runtime.Serialization;
 using System.Text;
@@ -30,9 +30,9 @@ namespace JalmeDor
         [DataMember(Order = 5)]
         public MFTRootStats GroupStatistics { get; set; }
         [DataMember(Order = 6)]
-        public MELRADEXEnums.PermissionGrantedFlags PermissionsGranted { get; set; }
+        public SPIEnums.PermissionGrantedFlags PermissionsGranted { get; set; }
         [DataMember(Order = 7)]
-        public MELRADEXEnums.JobObjectStatus GroupStatus { get; set; }
+        public SPIEnums.JobObjectStatus GroupStatus { get; set; }
 
         [DataMember(Order = 20)]
         public DateTime LastStartTime

@@ -3,7 +3,7 @@ using System.Runtime.Serialization;
 using System.Text;
 using System.ServiceModel;
 using System.ServiceModel.Channels;
-using MELRADEXStdEnumLib;
+using SPIStdEnumLib;
 
 namespace JalmeDor
 {
@@ -28,7 +28,7 @@ namespace JalmeDor
         [DataMember(Order = 5)]
         public bool IsEnabled { get; set; }
         [DataMember(Order = 6)]
-        public MELRADEXEnums.PermissionGrantedFlags PermissionsGranted { get; set; }
+        public SPIEnums.PermissionGrantedFlags PermissionsGranted { get; set; }
         /// <summary>
         /// Order 7 is not used. Member order decides wire order, so changing these numbers breaks
         /// compatibility with existing peers.
@@ -40,7 +40,7 @@ namespace JalmeDor
         [DataMember(Order = 10)]
         public int NumDelayedStateScans { get; set; }
         [DataMember(Order = 11)]
-        public MELRADEXEnums.JobObjectStatus RuleSetStatus { get; set; }
+        public SPIEnums.JobObjectStatus RuleSetStatus { get; set; }
         [DataMember(Order = 12)]
         public string DesktopFolderName { get; set; }
         [DataMember(Order = 13)]
@@ -71,7 +71,7 @@ namespace JalmeDor
         }
 
         [DataMember(Order = 23)]
-        public MELRADEXEnums.SyncObjectTypes JobType { get; set; }
+        public SPIEnums.SyncObjectTypes JobType { get; set; }
 
         public int ClassSize
         {

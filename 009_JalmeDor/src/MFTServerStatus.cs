@@ -62,7 +62,7 @@ namespace JalmeDor
             sb.Append("    ");
             // The cast only changes how the value is shown. Bits with no named member appear as a
             // number.
-            sb.AppendFormat("ServerFlags={0}", (MELRADEXStdEnumLib.MFTEnums.Server_Flags)this.ServerFlags);
+            sb.AppendFormat("ServerFlags={0}", (SPIStdEnumLib.MFTEnums.Server_Flags)this.ServerFlags);
             sb.AppendFormat(", Flags={0}", this.Flags);
 
             if (this.ServerStatistics != null)

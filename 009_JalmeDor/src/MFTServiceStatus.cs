@@ -93,9 +93,9 @@ namespace JalmeDor
         /// </summary>
         public MFTServiceStatus()
         {
-            this.CurrentUTCTime = LandaRia.MELRADEXBase.DBDateZero;
-            this.DBDateZero = LandaRia.MELRADEXBase.DBDateZero;
-            this.ServiceStartTime = LandaRia.MELRADEXBase.DBDateZero;
+            this.CurrentUTCTime = LandaRia.SPIBase.DBDateZero;
+            this.DBDateZero = LandaRia.SPIBase.DBDateZero;
+            this.ServiceStartTime = LandaRia.SPIBase.DBDateZero;
         }
 
         /// <summary>

@@ -1,4 +1,4 @@
-using MELRADEXStdEnumLib;
+using SPIStdEnumLib;
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -66,7 +66,7 @@ namespace JalmeDor
         /// DBDateZero means no scan time is set, and ToString leaves the time out in that case.
         /// </summary>
         [DataMember(Order = 8)]
-        public DateTime WhenToScan { get; set; } = LandaRia.MELRADEXBase.DBDateZero;
+        public DateTime WhenToScan { get; set; } = LandaRia.SPIBase.DBDateZero;
         [DataMember(Order = 9)]
         public List<Guid> RootPathIdList { get; set; }
         [DataMember(Order = 10)]
@@ -87,7 +87,7 @@ namespace JalmeDor
             SB.AppendFormat("Subfolder={0}", Subfolder);
             SB.AppendFormat(", DelayReason={0}", DelayReason);
             SB.AppendFormat(", Retries={0:n0}", Retries);
-            if (WhenToScan != LandaRia.MELRADEXBase.DBDateZero)
+            if (WhenToScan != LandaRia.SPIBase.DBDateZero)
                 {
                 SB.AppendFormat(", WhenToScan.ToLocalTime={0:yyyy-MM-dd HH:mm:ss}", WhenToScan.ToLocalTime());
                 }

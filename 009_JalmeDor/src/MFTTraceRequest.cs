@@ -1,4 +1,4 @@
-using MELRADEXStdEnumLib;
+using SPIStdEnumLib;
 using System;
 using System.Runtime.Serialization;
 using System.Text;
@@ -41,7 +41,7 @@ namespace JalmeDor
         [DataMember(Order = 5)]
         public RequestTypes RequestType { get; set; }
         [DataMember(Order = 6)]
-        public MELRADEXEnums.LogDetailLevels LogDetailLevel { get; set; }
+        public SPIEnums.LogDetailLevels LogDetailLevel { get; set; }
         [DataMember(Order = 7)]
         public string TraceFolder { get; set; }
         [DataMember(Order = 8)]

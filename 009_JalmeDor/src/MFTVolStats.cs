@@ -2,7 +2,7 @@ using System;
 using System.Linq;
 using System.Text;
 using System.Runtime.Serialization;
-using MELRADEXStdEnumLib;
+using SPIStdEnumLib;
 
 namespace JalmeDor
     {

@@ -28,7 +28,7 @@ namespace JalmeDor
         public MachineLicense()
         {
             ActivationId = Guid.Empty;
-            Expiration = MELRADEXBase.DBDateZero;
+            Expiration = SPIBase.DBDateZero;
             ComputerName = "";
             NICMAC = "";
             SID = "";
@@ -146,7 +146,7 @@ namespace JalmeDor
 
 
         [System.Runtime.Serialization.DataMember(Order=18)]
-        public MELRADEXException Exception;
+        public SPIException Exception;
 
 
         [System.Runtime.Serialization.DataMember(Order=19)]

@@ -1,4 +1,4 @@
-using MELRADEXStdEnumLib;
+using SPIStdEnumLib;
 using System;
 using System.IO;
 using System.Linq;
@@ -51,10 +51,10 @@ namespace JalmeDor
         /// <summary>
         /// DBDateZero marks a date that has not been set.
         /// </summary>
-        private DateTime _ModificationDate = LandaRia.MELRADEXBase.DBDateZero;
-        private DateTime _FileCreationDate = LandaRia.MELRADEXBase.DBDateZero;
-        private DateTime _ArchiveCreateDate = LandaRia.MELRADEXBase.DBDateZero;
-        private DateTime _ArchiveEventDate = LandaRia.MELRADEXBase.DBDateZero;
+        private DateTime _ModificationDate = LandaRia.SPIBase.DBDateZero;
+        private DateTime _FileCreationDate = LandaRia.SPIBase.DBDateZero;
+        private DateTime _ArchiveCreateDate = LandaRia.SPIBase.DBDateZero;
+        private DateTime _ArchiveEventDate = LandaRia.SPIBase.DBDateZero;
 
         [DataMember(Order=1)]
         public int RelationId { get; set; }
@@ -75,7 +75,7 @@ namespace JalmeDor
         [DataMember(Order=9)]
         public Int64 EventTimestamp { get; set; }
         [DataMember(Order = 10)]
-        public MELRADEXEnums.USN_ReasonCodes USN_ReasonCode { get; set; }
+        public SPIEnums.USN_ReasonCodes USN_ReasonCode { get; set; }
         [DataMember(Order = 11)]
         public WinAPIs.FileAttributes FileAttributes { get; set; }
         /// <summary>

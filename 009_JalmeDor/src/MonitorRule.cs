@@ -3,7 +3,7 @@ using System.Text;
 
 using System.IO;
 using System.Runtime.Serialization;
-using MELRADEXStdEnumLib.WinAPIs;
+using SPIStdEnumLib.WinAPIs;
 
 
 namespace JalmeDor
@@ -77,13 +77,13 @@ namespace JalmeDor
 
 
         [DataMember(Order = 3)]
-        public MELRADEXStdEnumLib.WinAPIs.FileAttributes IncludeAttr { get; set; }
+        public SPIStdEnumLib.WinAPIs.FileAttributes IncludeAttr { get; set; }
         /// <summary>
         /// Same stored value seen as the System.IO type; setting either property changes both.
         /// </summary>
         public System.IO.FileAttributes IncludeIOAttr { get { return IncludeAttr; } set { IncludeAttr = value; } }
         [DataMember(Order = 4)]
-        public MELRADEXStdEnumLib.WinAPIs.FileAttributes ExcludeAttr { get; set; }
+        public SPIStdEnumLib.WinAPIs.FileAttributes ExcludeAttr { get; set; }
         public System.IO.FileAttributes ExcludeIOAttr { get { return ExcludeAttr; } set { ExcludeAttr = value; } }
 
         [DataMember(Order = 5)]

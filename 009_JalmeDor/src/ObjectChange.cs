@@ -4,7 +4,7 @@ using System.Text;
 using System.Runtime.Serialization;
 
 using LandaRia;
-using MELRADEXStdEnumLib;
+using SPIStdEnumLib;
 
 
 namespace JalmeDor
@@ -59,7 +59,7 @@ namespace JalmeDor
         #region Properties
 
         [DataMember(Order = 1)]
-        public MELRADEXEnums.PropertyPageTypes PropertyType { get; set; }
+        public SPIEnums.PropertyPageTypes PropertyType { get; set; }
 
         [DataMember(Order = 2)]
         public Int32 FolderId { get; set; }
@@ -86,7 +86,7 @@ namespace JalmeDor
         public Guid DBGuid { get; set; }
 
         [DataMember(Order = 8)]
-        public MELRADEXEnums.JobObjectStatus NewStatus {get; set;}
+        public SPIEnums.JobObjectStatus NewStatus {get; set;}
 
         [DataMember(Order = 9)]
         public ObjChangeFlags Flags { get; set; }
@@ -113,7 +113,7 @@ namespace JalmeDor
         public Int32 ServerId  { get; set; }
 
         [DataMember(Order = 15)]
-        public MELRADEXBase.MELRADEXProgramIds PublisherType { get; set; }
+        public SPIBase.SPIProgramIds PublisherType { get; set; }
         [DataMember(Order = 16)]
         public Guid RuleSetId { get; set; }
         [DataMember(Order = 17)]
@@ -252,7 +252,7 @@ namespace JalmeDor
         {
             // Starts from the shared zero date instead of DateTime.MinValue and goes through the
             // setter so its Kind is Unspecified.
-            NextExecution = MELRADEXBase.DBDateZero;
+            NextExecution = SPIBase.DBDateZero;
         }
 
         #endregion

@@ -40,7 +40,7 @@ namespace JalmeDor
         /// <summary>
         /// Not a data member, so it is never serialized; only MELRADEXExData crosses the wire.
         /// </summary>
-        public MELRADEXException MELRADEXEx;
+        public SPIException MELRADEXEx;
 
         #endregion
 

@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Runtime.Serialization;
 using System.Text;
-using MELRADEXStdEnumLib;
+using SPIStdEnumLib;
 using LandaRia;
 using VelvaTec;
 
@@ -18,7 +18,7 @@ namespace JalmeDor
     public class PublisherInfo
     {
         [DataMember(Order = 1)]
-        public MELRADEXBase.MELRADEXProgramIds PublisherType { get; set; }
+        public SPIBase.SPIProgramIds PublisherType { get; set; }
         [DataMember(Order = 2)]
         public SubscribeRequest.StatusDetailFlags PublisherDetailLevel { get; set; }
         [DataMember(Order = 3)]
@@ -82,7 +82,7 @@ namespace JalmeDor
         [DataMember(Order = 32)]
         public Guid RequestId { get; set; }
         [DataMember(Order = 33)]
-        public Dictionary<string, MELRADEXEnums.PermissionGrantedFlags> PermissionsDictionary { get; set; }
+        public Dictionary<string, SPIEnums.PermissionGrantedFlags> PermissionsDictionary { get; set; }
         /// <summary>
         /// Order 34 is currently the highest, so the next member added should take 35.
         /// </summary>
@@ -155,7 +155,7 @@ namespace JalmeDor
             {
                 if ((StatusNeeded & StatusChangeFlags.PermissionsDictionary) != 0)
                 {
-                    ReturnObject.PermissionsDictionary = new Dictionary<string, MELRADEXEnums.PermissionGrantedFlags>(this.PermissionsDictionary);
+                    ReturnObject.PermissionsDictionary = new Dictionary<string, SPIEnums.PermissionGrantedFlags>(this.PermissionsDictionary);
                 }
                 else
                 {
@@ -760,14 +760,14 @@ namespace JalmeDor
                 ss.Append(Environment.NewLine);
                 ss.Append(Environment.NewLine);
                 ss.Append("RemoteToLocalScheduleId: ");
-                ss.Append(MELRADEXBase.DisplayDictionary(RemoteToLocalScheduleId, true));
+                ss.Append(SPIBase.DisplayDictionary(RemoteToLocalScheduleId, true));
             }
             if (this.RemoteToLocalExecId != null)
             {
                 ss.Append(Environment.NewLine);
                 ss.Append(Environment.NewLine);
                 ss.Append("RemoteToLocalExecId: ");
-                ss.Append(MELRADEXBase.DisplayDictionary(RemoteToLocalExecId, true));
+                ss.Append(SPIBase.DisplayDictionary(RemoteToLocalExecId, true));
             }
             if (DBConnectInfo != null)
             {
@@ -781,7 +781,7 @@ namespace JalmeDor
                 ss.Append(Environment.NewLine);
                 ss.Append(Environment.NewLine);
                 ss.Append("PermissionsDictionary: ");
-                ss.Append(MELRADEXBase.DisplayDictionary(PermissionsDictionary, false));
+                ss.Append(SPIBase.DisplayDictionary(PermissionsDictionary, false));
             }
 
             if (this.JobStatus != null)
@@ -1013,7 +1013,7 @@ namespace JalmeDor
             }
             if (PermissionsDictionary != null)
             {
-                ReturnObject.PermissionsDictionary = new Dictionary<string, MELRADEXEnums.PermissionGrantedFlags>(this.PermissionsDictionary);
+                ReturnObject.PermissionsDictionary = new Dictionary<string, SPIEnums.PermissionGrantedFlags>(this.PermissionsDictionary);
             }
             if (JobStatus != null)
             {

@@ -227,7 +227,7 @@ namespace JalmeDor
         }
         [DataMember(Order = 11)] public byte[] SecurityDescriptor { get; set; }
         [DataMember(Order = 12)] public WinAPIs.SECURITY_INFORMATION SecInfo { get; set; }
-        [DataMember(Order = 13)] public SPISecurityDescriptor.SPI_SecurityDescriptor_Flags SecFlags { get; set; }
+        [DataMember(Order = 13)] public MELRADEXSecurityDescriptor.MELRADEX_SecurityDescriptor_Flags SecFlags { get; set; }
         [DataMember(Order = 14)] public int NetType { get; set; }
         [DataMember(Order = 15)] public SPI_File_Request_Flags2 Flags { get; set; }
         /// <summary>
@@ -334,7 +334,7 @@ namespace JalmeDor
             }
             else if (DetailLevel.HasFlag(SPIEnums.LogDetailLevels.FilesDetailed))
             {
-                RetVal += SPISecurityDescriptor.TraceSecurityDescriptor(SecurityDescriptor: new System.Security.AccessControl.CommonSecurityDescriptor(false, false, SecurityDescriptor, 0), Indent: Indent + 4);
+                RetVal += MELRADEXSecurityDescriptor.TraceSecurityDescriptor(SecurityDescriptor: new System.Security.AccessControl.CommonSecurityDescriptor(false, false, SecurityDescriptor, 0), Indent: Indent + 4);
             }
             else
             {

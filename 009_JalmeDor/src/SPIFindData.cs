@@ -20,7 +20,7 @@ namespace JalmeDor
         [DataMember(Order = 1)] public SPIFindData_Requests RequestType { get; set; }
         [DataMember(Order = 2)] public int ErrorCode{ get; set; }
         [DataMember(Order = 3)] public int NetType { get; set; }
-        [DataMember(Order = 4)] public VelvaTec.SPIPathInfo SearchPath { get; set; }
+        [DataMember(Order = 4)] public VelvaTec.MELRADEXPathInfo SearchPath { get; set; }
         [DataMember(Order = 5)] public bool IsArchivePath { get; set; }
         [DataMember(Order = 6)] public bool IsFTPPath { get; set; }
         [DataMember(Order = 7)] public WinAPIs.SECURITY_INFORMATION SecurityToReturn { get; set; }
@@ -28,14 +28,14 @@ namespace JalmeDor
         /// IsRequired, so the member must be present on the wire. The constructor sets an empty
         /// array so a new instance serializes with an empty list, not null.
         /// </summary>
-        [DataMember(Order = 8, IsRequired=true)] public SPIFindDataMember[] FindDataMembers { get; set; }
+        [DataMember(Order = 8, IsRequired=true)] public MELRADEXFindDataMember[] FindDataMembers { get; set; }
         [DataMember(Order = 9)] public int FilesToReturn { get; set; }
         [DataMember(Order = 10)] public SPIFindData_Flags Flags { get; set; }
         [DataMember(Order = 11)] public SPIEnums.TokenPrivileges RequiredPrivileges { get; set; }
         [DataMember(Order = 12)] public string ServerName { get; set; }
         [DataMember(Order = 13)] public string PathUserName { get; set; }
         [DataMember(Order = 14)] public string PathPassword { get; set; }
-        [DataMember(Order = 15)] public SPIFtpProperties FtpProperties { get; set; }
+        [DataMember(Order = 15)] public MELRADEXFtpProperties FtpProperties { get; set; }
         [DataMember(Order = 16)] public Int32 Version { get; set; }
         [DataMember(Order = 17)] public System.Guid FileIOGuid { get; set; }
         [DataMember(Order = 18)] public int StorageType { get; set; }
@@ -62,7 +62,7 @@ namespace JalmeDor
 
             if ((FindDataMembers != null))
             {
-                RetVal.FindDataMembers = new SPIFindDataMember[(FindDataMembers.GetUpperBound(0) + 1)];
+                RetVal.FindDataMembers = new MELRADEXFindDataMember[(FindDataMembers.GetUpperBound(0) + 1)];
 
                 for (int i = 0; i < FindDataMembers.Length; i += 1)
                 {
@@ -111,7 +111,7 @@ namespace JalmeDor
 
         public SPIFindData()
         {
-            FindDataMembers = new SPIFindDataMember[0];
+            FindDataMembers = new MELRADEXFindDataMember[0];
         }
 
         /// <summary>
@@ -221,7 +221,7 @@ namespace JalmeDor
             if ((FindDataMembers != null) && FindDataMembers.Length > 0)
             {
                 StrBuild.Append(Environment.NewLine);
-                foreach (SPIFindDataMember v in FindDataMembers)
+                foreach (MELRADEXFindDataMember v in FindDataMembers)
                 {
                     StrBuild.Append(Environment.NewLine);
                     if (v == null)

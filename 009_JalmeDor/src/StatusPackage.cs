@@ -5,7 +5,7 @@ using System.Text;
 using System.ServiceModel;
 using System.Runtime.Serialization;
 using LandaRia;
-using MELRADEXStdEnumLib;
+using SPIStdEnumLib;
 
 namespace JalmeDor
 {
@@ -42,7 +42,7 @@ namespace JalmeDor
         private int _ClassSize;
 
         [DataMember(Order = 1)]
-        public MELRADEXBase.MELRADEXProgramIds    PublisherType { get; set; }
+        public SPIBase.SPIProgramIds    PublisherType { get; set; }
 
         [DataMember(Order = 2)]
         public string                   PublisherMachine { get; set; }
@@ -98,7 +98,7 @@ namespace JalmeDor
         /// <summary>
         /// Not a DataMember, so it is never sent and arrives as default on the receiving side.
         /// </summary>
-        public DateTime                 LastChangeDate { get; set; } = MELRADEXBase.DBDateZero;  // Any changes to any Classes?
+        public DateTime                 LastChangeDate { get; set; } = SPIBase.DBDateZero;  // Any changes to any Classes?
 
         [DataMember(Order = 19)]
         public Guid                     RuleSetId { get; set; }

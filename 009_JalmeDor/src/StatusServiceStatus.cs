@@ -2,7 +2,7 @@ using System;
 using System.Text;
 using System.Runtime.Serialization;
 using System.ServiceModel;
-using MELRADEXStdEnumLib;
+using SPIStdEnumLib;
 using LandaRia;
 
 namespace JalmeDor
@@ -39,9 +39,9 @@ namespace JalmeDor
         /// </summary>
         public StatusServiceStatus()
         {
-            CurrentUTCTime = MELRADEXBase.DBDateZero;
-            DBDateZero = MELRADEXBase.DBDateZero;
-            ServiceStartTime = MELRADEXBase.DBDateZero;
+            CurrentUTCTime = SPIBase.DBDateZero;
+            DBDateZero = SPIBase.DBDateZero;
+            ServiceStartTime = SPIBase.DBDateZero;
         }
 
         [DataMember(Order = 1)]

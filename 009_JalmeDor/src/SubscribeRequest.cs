@@ -3,7 +3,7 @@ using System.Runtime.Serialization;
 using System.Text;
 
 using LandaRia;
-using MELRADEXStdEnumLib;
+using SPIStdEnumLib;
 using VelvaTec;
 
 namespace JalmeDor
@@ -14,7 +14,7 @@ namespace JalmeDor
     {
         /// lets service tell type of requestor for logging
         [DataMember(Order = 1)]
-        public MELRADEXBase.MELRADEXProgramIds SubscriberType { get; set; }
+        public SPIBase.SPIProgramIds SubscriberType { get; set; }
 
         /// <summary>
         /// Flags enum: values are single bits so several details can be requested in one message

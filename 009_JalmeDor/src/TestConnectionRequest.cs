@@ -3,7 +3,7 @@ using System.Runtime.Serialization;
 using System.Text;
 
 using LandaRia;
-using MELRADEXStdEnumLib;
+using SPIStdEnumLib;
 using VelvaTec;
 
 namespace JalmeDor

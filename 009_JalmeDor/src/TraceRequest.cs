@@ -3,9 +3,9 @@ using System.Runtime.Serialization;
 using System.Text;
 
 using LandaRia;
-using MELRADEXStdEnumLib;
+using SPIStdEnumLib;
 using VelvaTec;
-using static MELRADEXStdEnumLib.MELRADEXEnums;
+using static SPIStdEnumLib.SPIEnums;
 
 namespace JalmeDor
 {

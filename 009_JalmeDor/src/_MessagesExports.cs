@@ -7,9 +7,9 @@ using System.Runtime.Serialization;
 using System.ServiceModel;
 using System.Text;
 using LandaRia;
-using MELRADEXStdBaseWLib;
-using MELRADEXStdEnumLib;
-using WinAPIs = MELRADEXStdEnumLib.WinAPIs;
+using SPIStdBaseWLib;
+using SPIStdEnumLib;
+using WinAPIs = SPIStdEnumLib.WinAPIs;
 using VelvaTec;
 
 namespace JalmeDor
@@ -141,7 +141,7 @@ namespace JalmeDor
                 // ParseName alone with no ancestors in front. The single & runs every comparison,
                 // so all the Mid and Left calls execute even after one fails. ParseName must not
                 // be null here.
-                if (ParseName.StartsWith(@"\\") || (MELRADEXBase.Mid(ParseName, 2, 1) == ":" & MELRADEXBase.Left(ParseName, 1) != ":" & MELRADEXBase.Mid(ParseName, 3, 1) != ":"))
+                if (ParseName.StartsWith(@"\\") || (SPIBase.Mid(ParseName, 2, 1) == ":" & SPIBase.Left(ParseName, 1) != ":" & SPIBase.Mid(ParseName, 3, 1) != ":"))
                 {
                     //Is root path - not combine with ParentObject path
                     Result = ParseName;
@@ -565,7 +565,7 @@ namespace JalmeDor
         [DataMember(Order = 1)]
         public string MachineNameUpper { get; set; }
         [DataMember(Order = 2)]
-        public MELRADEXEnums.TokenPrivileges RequiredPrivileges { get; set; }
+        public SPIEnums.TokenPrivileges RequiredPrivileges { get; set; }
         [DataMember(Order = 3)]
         public CredentialFlags Flags { get; set; }
         [DataMember(Order = 4)]
@@ -664,9 +664,9 @@ namespace JalmeDor
         [DataMember(Order = 3)]
         public string StackTrace { get; set; }
         [DataMember(Order = 4)]
-        public MELRADEXBase.EventSeverity EventSeverity { get; set; }
+        public SPIBase.EventSeverity EventSeverity { get; set; }
         [DataMember(Order = 5)]
-        public MELRADEXBase.EventCategory EventCategory { get; set; }
+        public SPIBase.EventCategory EventCategory { get; set; }
         [DataMember(Order = 6)]
         public string InnerExceptionText { get; set; }
         [DataMember(Order = 7)]
@@ -682,7 +682,7 @@ namespace JalmeDor
         /// Copies the exception's fields into a form that crosses the service boundary. The inner
         /// exception travels as text only.
         /// </summary>
-        public MELRADEXExceptionData(MELRADEXException MELRADEXEx)
+        public MELRADEXExceptionData(SPIException MELRADEXEx)
         {
             ErrNumber = MELRADEXEx.ErrNumber;
             Message = MELRADEXEx.Message;
@@ -694,7 +694,7 @@ namespace JalmeDor
 
             if (MELRADEXEx.InnerException != null)
             {
-                InnerExceptionText = MELRADEXException.MELRADEX_ExceptionMessage(MELRADEXEx.InnerException);
+                InnerExceptionText = SPIException.SPI_ExceptionMessage(MELRADEXEx.InnerException);
             }
         }
 
@@ -707,9 +707,9 @@ namespace JalmeDor
         /// way as in the constructor above. cMELRADEX may be null, as the single-argument overload
         /// passes.
         /// </summary>
-        public MELRADEXExceptionData(MELRADEXBase cMELRADEX, Exception ex)
+        public MELRADEXExceptionData(SPIBase cSPI, Exception ex)
         {
-            MELRADEXException MELRADEXEx = new MELRADEXException(cMELRADEX, ex, 0, "", (MELRADEXBase.EventSeverity)50, (MELRADEXBase.EventCategory)133, "");
+            SPIException MELRADEXEx = new SPIException(cSPI, ex, 0, "", (SPIBase.EventSeverity)50, (SPIBase.EventCategory)133, "");
 
             ErrNumber = MELRADEXEx.ErrNumber;
             Message = MELRADEXEx.Message;
@@ -721,7 +721,7 @@ namespace JalmeDor
 
             if (MELRADEXEx.InnerException != null)
             {
-                InnerExceptionText = MELRADEXException.MELRADEX_ExceptionMessage(MELRADEXEx.InnerException);
+                InnerExceptionText = SPIException.SPI_ExceptionMessage(MELRADEXEx.InnerException);
             }
         }
 
@@ -729,13 +729,13 @@ namespace JalmeDor
         /// The parameter names shadow the properties, hence this. The stack trace is taken at the
         /// call site, and InnerExceptionText, AppValue1 and AppValue2 keep their defaults.
         /// </summary>
-        public MELRADEXExceptionData(int ErrNumber, string Message, MELRADEXBase.EventSeverity EventSeverity, MELRADEXBase.EventCategory EventCategory)
+        public MELRADEXExceptionData(int ErrNumber, string Message, SPIBase.EventSeverity EventSeverity, SPIBase.EventCategory EventCategory)
         {
             this.ErrNumber = ErrNumber;
             this.Message = Message;
             this.EventSeverity = EventSeverity;
             this.EventCategory = EventCategory;
-            StackTrace = MELRADEXBase.StackTrace(false, 1);
+            StackTrace = SPIBase.StackTrace(false, 1);
         }
 
         public override string ToString()
@@ -764,7 +764,7 @@ namespace JalmeDor
             }
             else if (ErrNumber < 0)
             {
-                ErrText = string.Format(", DLLErrNumber={0} 0x{0:x} {1}", -ErrNumber, MELRADEXBaseW.DecodeAPIError(-ErrNumber));
+                ErrText = string.Format(", DLLErrNumber={0} 0x{0:x} {1}", -ErrNumber, SPIBaseW.DecodeAPIError(-ErrNumber));
             }
 
             // AppValue1 and AppValue2 are left out when they are zero.
@@ -824,7 +824,7 @@ namespace JalmeDor
             return Result.ToString();
         }
 
-        public MELRADEXException CreateMELRADEXException(MELRADEXBase cMELRADEX)
+        public SPIException CreateMELRADEXException(SPIBase cSPI)
         {
             string Msg = Message;
 
@@ -835,7 +835,7 @@ namespace JalmeDor
                 Msg = Msg + Environment.NewLine + InnerExceptionText;
             }
 
-            return new MELRADEXException(cMELRADEX, EventSeverity, EventCategory, Msg, ErrNumber, StackTrace, false, null)
+            return new SPIException(cSPI, EventSeverity, EventCategory, Msg, ErrNumber, StackTrace, false, null)
             {
                 AppValue1 = AppValue1,
                 AppValue2 = AppValue2
@@ -868,11 +868,11 @@ namespace JalmeDor
         [DataMember(Order = 4)]
         public long LastWriteTime { get; set; }
         [DataMember(Order = 5)]
-        public MELRADEXEnums.AccessFlags FileAccess { get; set; }
+        public SPIEnums.AccessFlags FileAccess { get; set; }
         [DataMember(Order = 6)]
-        public MELRADEXEnums.ShareFlags FileShareMode { get; set; }
+        public SPIEnums.ShareFlags FileShareMode { get; set; }
         [DataMember(Order = 7)]
-        public MELRADEXEnums.CreationFlags FileDisposition { get; set; }
+        public SPIEnums.CreationFlags FileDisposition { get; set; }
         [DataMember(Order = 8)]
         public int FileFlagsAttr { get; set; }
 
@@ -892,7 +892,7 @@ namespace JalmeDor
         [DataMember(Order = 14)]
         public MELRADEXPathInfo DeltaPath { get; set; }
         [DataMember(Order = 15)]
-        public MELRADEXFileRequest2 FileRequest2 { get; set; }
+        public SPIFileRequest2 FileRequest2 { get; set; }
         [DataMember(Order = 16)]
         public int Version { get; set; }
 

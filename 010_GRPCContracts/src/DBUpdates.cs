@@ -91,7 +91,7 @@ namespace GRPCContracts
         public System.Guid RequestId
 
         {
-            get { return LandaRia.MELRADEXBase.CreateGuidFromString(RequestIdString); }
+            get { return LandaRia.SPIBase.CreateGuidFromString(RequestIdString); }
             set { RequestIdString = value.ToString(); }
         }
 
@@ -112,12 +112,12 @@ namespace GRPCContracts
         public const int RequesterProgramTypeIntFieldNumber = 4;
         private int requesterProgramTypeInt_;
 
-        public LandaRia.MELRADEXBase.MELRADEXProgramIds RequesterProgramType
+        public LandaRia.SPIBase.SPIProgramIds RequesterProgramType
 
         {
             // The cast accepts any int, so a value not named in MELRADEXProgramIds is kept as a
             // number.
-            get { return (LandaRia.MELRADEXBase.MELRADEXProgramIds)RequesterProgramTypeInt; }
+            get { return (LandaRia.SPIBase.SPIProgramIds)RequesterProgramTypeInt; }
             set { RequesterProgramTypeInt = (int)value; }
         }
 
@@ -136,7 +136,7 @@ namespace GRPCContracts
         public System.Guid RequesterConnectorId
 
         {
-            get { return LandaRia.MELRADEXBase.CreateGuidFromString(RequesterConnectorIdString); }
+            get { return LandaRia.SPIBase.CreateGuidFromString(RequesterConnectorIdString); }
             set { RequesterConnectorIdString = value.ToString(); }
         }
 
@@ -153,7 +153,7 @@ namespace GRPCContracts
         public System.Guid DBGuid
 
         {
-            get { return LandaRia.MELRADEXBase.CreateGuidFromString(DBGuidString); }
+            get { return LandaRia.SPIBase.CreateGuidFromString(DBGuidString); }
             set { DBGuidString = value.ToString(); }
         }
 

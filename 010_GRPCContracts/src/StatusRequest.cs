@@ -32,7 +32,7 @@ namespace GRPCContracts
 
         public static StatusRequest CreateStatusRequest(
             System.Guid JobId,
-            MELRADEXBase.MELRADEXProgramIds RequesterProgramType,
+            SPIBase.SPIProgramIds RequesterProgramType,
             string RequesterMachine,
             string ClientVersionString,
             MFTServerStatus_Flags ClientFlags,
@@ -52,10 +52,10 @@ namespace GRPCContracts
         }
 
         // Convenience accessors for JobId
-        public System.Guid JobId { get { return MELRADEXBase.CreateGuidFromString(JobIdString); } set { JobIdString = value.ToString(); } }
+        public System.Guid JobId { get { return SPIBase.CreateGuidFromString(JobIdString); } set { JobIdString = value.ToString(); } }
 
         // Helper accessor to get requester program type as enum instead of int
-        public MELRADEXBase.MELRADEXProgramIds RequesterProgramType { get { return (MELRADEXBase.MELRADEXProgramIds)RequesterProgramTypeInt; } set { RequesterProgramTypeInt = (int)value; } }
+        public SPIBase.SPIProgramIds RequesterProgramType { get { return (SPIBase.SPIProgramIds)RequesterProgramTypeInt; } set { RequesterProgramTypeInt = (int)value; } }
 
         // Helper accessor to get ClientStatusFlags as enum instead of int
         public MFTServerStatus_Flags ClientFlags { get { return (MFTServerStatus_Flags)ClientFlagsInt; } set { ClientFlagsInt = (int)value; } }

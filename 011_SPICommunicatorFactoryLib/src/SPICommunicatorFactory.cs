@@ -13,14 +13,14 @@ namespace SPICommunicatorFactoryLib
 		/// One set serves the HTTP, IPC and named-pipe bindings, so whichever of the three asks
 		/// first decides the arguments it is built with.
 		/// </summary>
-		private SPICommunicatorSetWCF m_CommunicatorSetWCF;
+		private MELRADEXCommunicatorSetWCF m_CommunicatorSetWCF;
 
 		private SPICommunicatorSetgRPC m_CommunicatorSetgRPC;
 
 		/// <summary>
 		/// Unlike the sets, a new communicator is built on every call.
 		/// </summary>
-		public ISPICommunicator GetCommunicator(SPIConnector Connector, SPIConnectorSet ConnectorSet, MFTEnums.BindingTypes BindingType, SPIComConfigLib.SPIComConfig ComConfig)
+		public ISPICommunicator GetCommunicator(SPIConnector Connector, MELRADEXConnectorSet ConnectorSet, MFTEnums.BindingTypes BindingType, SPIComConfigLib.SPIComConfig ComConfig)
 		{
 			switch (BindingType)
 			{
@@ -42,26 +42,26 @@ namespace SPICommunicatorFactoryLib
 		/// Sets are cached per factory instance, one per transport. Once a set exists, later calls
 		/// return it and ignore their clsSPI and ConnectorSet arguments.
 		/// </summary>
-		public ISPICommunicatorSet GetCommunicatorSet(SPIBase clsSPI, MFTEnums.BindingTypes BindingType, SPIConnectorSet ConnectorSet)
+		public ISPICommunicatorSet GetCommunicatorSet(SPIBase clsSPI, MFTEnums.BindingTypes BindingType, MELRADEXConnectorSet ConnectorSet)
 		{
 			switch (BindingType)
 			{
 			case MFTEnums.BindingTypes.BindBasicHttpBinding:
 				if (m_CommunicatorSetWCF == null)
 				{
-					m_CommunicatorSetWCF = new SPICommunicatorSetWCF(clsSPI, ConnectorSet);
+					m_CommunicatorSetWCF = new MELRADEXCommunicatorSetWCF(clsSPI, ConnectorSet);
 				}
 				return m_CommunicatorSetWCF;
 			case MFTEnums.BindingTypes.BindBasicIPCBinding:
 				if (m_CommunicatorSetWCF == null)
 				{
-					m_CommunicatorSetWCF = new SPICommunicatorSetWCF(clsSPI, ConnectorSet);
+					m_CommunicatorSetWCF = new MELRADEXCommunicatorSetWCF(clsSPI, ConnectorSet);
 				}
 				return m_CommunicatorSetWCF;
 			case MFTEnums.BindingTypes.BindBasicNamedPipeBinding:
 				if (m_CommunicatorSetWCF == null)
 				{
-					m_CommunicatorSetWCF = new SPICommunicatorSetWCF(clsSPI, ConnectorSet);
+					m_CommunicatorSetWCF = new MELRADEXCommunicatorSetWCF(clsSPI, ConnectorSet);
 				}
 				return m_CommunicatorSetWCF;
 			case MFTEnums.BindingTypes.BindBasicGrpcBinding:

@@ -1,6 +1,6 @@
 namespace MFTDbHistoryLib;
 
-using MELRADEXStdEnumLib;
+using SPIStdEnumLib;
 
 using System;
 using System.Text;

@@ -270,7 +270,7 @@ namespace MFTDbHistoryLib
 
             if (SPIBaseSource.cSPI.SPI_TerminateProgram)
             {
-               Response.SPIEx = new SPIException(SPIBaseSource.cSPI, null, 0, "Program is terminating.", EventSeverity.Information, EventCategory.Abort);
+               Response.MELRADEXEx = new SPIException(SPIBaseSource.cSPI, null, 0, "Program is terminating.", EventSeverity.Information, EventCategory.Abort);
                return Response;
             }
             SqlConnectionStringBuilder SQLconnStrBldr = new SqlConnectionStringBuilder();
@@ -321,7 +321,7 @@ namespace MFTDbHistoryLib
             }
             catch (Exception ex)
             {
-               Response.SPIEx = new SPIException(SPIBaseSource.cSPI, ex, 0,
+               Response.MELRADEXEx = new SPIException(SPIBaseSource.cSPI, ex, 0,
                         string.Format("Unable to open the MFT History database {0} {1}. ",
                                       SQLInstanceName, DatabaseName),
                         EventSeverity.Stopping, EventCategory.SQLDatabaseError);
@@ -331,7 +331,7 @@ namespace MFTDbHistoryLib
             // whose GUID is also empty.
             if (await ControlValueGetAsync("HubDBGuid", Guid.Empty) != this.HubDBGuid)
             {
-               Response.SPIEx = new SPIException(SPIBaseSource.cSPI, null, 0,
+               Response.MELRADEXEx = new SPIException(SPIBaseSource.cSPI, null, 0,
                            string.Format("The MFT History database {0} {1} is not linked to the MFT Hub database. ",
                                          SQLInstanceName, DatabaseName),
                            EventSeverity.Stopping, EventCategory.SQLDatabaseError);
@@ -341,7 +341,7 @@ namespace MFTDbHistoryLib
             // another's.
             if (await ControlValueGetAsync("DbId", 0) != DbId)
             {
-               Response.SPIEx = new SPIException(SPIBaseSource.cSPI, null, 0,
+               Response.MELRADEXEx = new SPIException(SPIBaseSource.cSPI, null, 0,
                            string.Format("The MFT History database {0} {1} does not have the correct database id. ",
                                          SQLInstanceName, DatabaseName),
                            EventSeverity.Stopping, EventCategory.SQLDatabaseError);
@@ -412,11 +412,11 @@ namespace MFTDbHistoryLib
          }
          catch (SPIException ex)
          {
-            Response.SPIEx = ex;
+            Response.MELRADEXEx = ex;
          }
          catch (Exception ex)
          {
-            Response.SPIEx = new SPIException(SPIBaseSource.cSPI, true, ex, 0,
+            Response.MELRADEXEx = new SPIException(SPIBaseSource.cSPI, true, ex, 0,
                                               "Unable to open the MFT History database. ",
                                               EventSeverity.Error, EventCategory.SQLDatabaseException);
          }
@@ -429,12 +429,12 @@ namespace MFTDbHistoryLib
             // SPIException failures keep their own severity. Any other exception is wrapped as an
             // Error. Either way it is written to the event log, and the response is returned
             // rather than thrown.
-            if (Response.SPIEx != null)
+            if (Response.MELRADEXEx != null)
             {
                DBProviderConnectionString = SaveDBProviderConnectionString;
                using (SPIBaseW clsSPIW = new SPIBaseW(SPIBaseSource.cSPI))
                {
-                  clsSPIW.SPI_LogEvent(Response.SPIEx.ToString(), EventLogEntryType.Error, 0);
+                  clsSPIW.SPI_LogEvent(Response.MELRADEXEx.ToString(), EventLogEntryType.Error, 0);
                }
             }
             SPIBaseSource.cSPI.SPIExit(RoutineIdx);
@@ -619,7 +619,7 @@ namespace MFTDbHistoryLib
                         }
                         if (NumTableExist == 1)
                         {
-                           Response.SPIEx = new SPIException(SPIBaseSource.cSPI, null, 0,
+                           Response.MELRADEXEx = new SPIException(SPIBaseSource.cSPI, null, 0,
                                                              string.Format("The database ({0}, {1}) already contains MFT History tables. ",
                                                                            SQLInstanceName, DatabaseName),
                                                              EventSeverity.Error, EventCategory.Abort);
@@ -636,7 +636,7 @@ namespace MFTDbHistoryLib
                         }
                         if (NumTableExist != 1)
                         {
-                           Response.SPIEx = new SPIException(SPIBaseSource.cSPI, null, 0,
+                           Response.MELRADEXEx = new SPIException(SPIBaseSource.cSPI, null, 0,
                                                              string.Format("The database ({0}, {1}) contains user tables and cannot be used. ",
                                                                            SQLInstanceName, DatabaseName),
                                                              EventSeverity.Error, EventCategory.Abort);
@@ -743,7 +743,7 @@ namespace MFTDbHistoryLib
          }
          catch (Exception ex)
          {
-            Response.SPIEx = new SPIException(SPIBaseSource.cSPI, ex, 0, "",
+            Response.MELRADEXEx = new SPIException(SPIBaseSource.cSPI, ex, 0, "",
                                               EventSeverity.Error, EventCategory.SQLDatabaseException);
          }
          finally
@@ -852,7 +852,7 @@ namespace MFTDbHistoryLib
 
          // SuspendExecutionStrategy is set on a static configuration, not on this context. The
          // most recent call applies to every context.
-         SPIEntityConfiguration.SuspendExecutionStrategy = SuspendExecutionStrategy;
+         MELRADEXEntityConfiguration.SuspendExecutionStrategy = SuspendExecutionStrategy;
          if (SPIBaseSource.cSPI.cSPILog.LogIsActive)
             SPIBaseSource.cSPI.cSPILog.InsertMsg(string.Format("Created MFTEntitiesContext. DbId={0:n0}, DefaultTimeout={1:n0}, " +
                                                                "SuspendExecutionStrategy={2}, IsolationLevel={3}",
@@ -890,7 +890,7 @@ namespace MFTDbHistoryLib
          if (IsolationLevel != IsolationLevel.ReadCommitted)
             SetIsolationLevel(IsolationLevel, EntitiesContext.MFTHistoryEntities);
 
-         SPIEntityConfiguration.SuspendExecutionStrategy = SuspendExecutionStrategy;
+         MELRADEXEntityConfiguration.SuspendExecutionStrategy = SuspendExecutionStrategy;
          if (SPIBaseSource.cSPI.cSPILog.LogIsActive)
             SPIBaseSource.cSPI.cSPILog.InsertMsg(string.Format("DbId={0:n0}, NumActiveContexts={1:n0}, DefaultTimeout={2:n0}, " +
                                                                "SuspendExecutionStrategy={3}, IsolationLevel={4}",
@@ -2013,7 +2013,7 @@ namespace MFTDbHistoryLib
       // ******************************************************************************
       public class CreateHistoryDatabaseResponse
       {
-         public SPIException SPIEx { get; set; }
+         public SPIException MELRADEXEx { get; set; }
          public Guid HistoryDBGuid { get; set; }
       }
       /// <summary>
@@ -2034,7 +2034,7 @@ namespace MFTDbHistoryLib
       }
       public class InitializeHistoryDBResponse
       {
-         public SPIException SPIEx { get; set; }
+         public SPIException MELRADEXEx { get; set; }
          public bool DBUpgraded { get; set; }
       }
    }

@@ -5,7 +5,7 @@ using System.Data.Entity.Infrastructure;
 namespace MFTDbHistoryLib
 {
 	/// <summary>NOTE: You must change your connection string in app.Config to have the proper connection string and provider.  Verify the SQLserver is configured to allow either connection type in you deployment case.</summary>
-	[DbConfigurationType(typeof(SPIEntityConfiguration))]
+	[DbConfigurationType(typeof(MELRADEXEntityConfiguration))]
 	public class MFTHistoryEntities : DbContext
 	{
 		/// <summary>

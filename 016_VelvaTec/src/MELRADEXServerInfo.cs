@@ -1,8 +1,8 @@
 using Microsoft.Win32.SafeHandles;
 using RDCInterop;
 using LandaRia;
-using MELRADEXStdBaseWLib;
-using MELRADEXStdEnumLib;
+using SPIStdBaseWLib;
+using SPIStdEnumLib;
 using System;
 using System.Diagnostics;
 using System.IO;
@@ -11,11 +11,11 @@ using System.Runtime.InteropServices.ComTypes;
 using System.Security.Principal;
 using System.Text;
 using System.Threading;
-using static LandaRia.MELRADEXBase;
-using static MELRADEXStdBaseWLib.MELRADEXBaseW;
-using static MELRADEXStdEnumLib.MELRADEXEnums;
-using static MELRADEXStdEnumLib.WinAPIs;
-using static VelvaTec.MELRADEXBaseSource;
+using static LandaRia.SPIBase;
+using static SPIStdBaseWLib.SPIBaseW;
+using static SPIStdEnumLib.SPIEnums;
+using static SPIStdEnumLib.WinAPIs;
+using static VelvaTec.SPIBaseSource;
 
 namespace VelvaTec
 {
@@ -69,12 +69,12 @@ namespace VelvaTec
 
         try
         {
-          MELRADEXLogId = cMELRADEX.MELRADEXEnter("MELRADEXServerInfo.ServerName_Set", EnterExitTraceLevels.Medium);
+          MELRADEXLogId = cSPI.SPIEnter("MELRADEXServerInfo.ServerName_Set", EnterExitTraceLevels.Medium);
 
           SetLastError(0);
           m_LastError = 0;
           m_SvrInfo = new ServerInfo();
-          m_SvrInfo.Flags = ServerInfo.MELRADEXServerInfoFlags.MELRADEX_Server_Info_Flag_IsServer;
+          m_SvrInfo.Flags = ServerInfo.SPIServerInfoFlags.MELRADEX_Server_Info_Flag_IsServer;
 
           // Prefix it with \\
           if (string.IsNullOrEmpty(value))
@@ -145,8 +145,8 @@ namespace VelvaTec
               }
               else
               {
-                if (cMELRADEX.cMELRADEXLog.LogIsActive)
-                  cMELRADEX.cMELRADEXLog.InsertMsg($"Error={m_LastError} from WNetGetResourceInformation for server={m_SvrInfo.ServerName}.", true, true);
+                if (cSPI.cSPILog.LogIsActive)
+                  cSPI.cSPILog.InsertMsg($"Error={m_LastError} from WNetGetResourceInformation for server={m_SvrInfo.ServerName}.", true, true);
 
                 RetryError = true;
               }
@@ -187,8 +187,8 @@ namespace VelvaTec
                   RetryApi = true;
                 }
 
-                if (cMELRADEX.cMELRADEXLog.LogIsActive)
-                  cMELRADEX.cMELRADEXLog.InsertMsg($"Error={m_LastError} from WNetGetResourceParent for server={Parent.lpRemoteName}.", true, true);
+                if (cSPI.cSPILog.LogIsActive)
+                  cSPI.cSPILog.InsertMsg($"Error={m_LastError} from WNetGetResourceParent for server={Parent.lpRemoteName}.", true, true);
               }
             } while (RetryApi);
           }
@@ -214,8 +214,8 @@ namespace VelvaTec
             m_SvrInfo.NetType = 0;
             m_SvrInfo.ProviderVersion = 0;
 
-            if (cMELRADEX.cMELRADEXLog.LogIsActive)
-              cMELRADEX.cMELRADEXLog.InsertMsg($"WNetGetNetworkInformation Error={Err}, ProviderNm={CurProvider}" + Environment.NewLine + NetInfoStruct.ToString(), true, true);
+            if (cSPI.cSPILog.LogIsActive)
+              cSPI.cSPILog.InsertMsg($"WNetGetNetworkInformation Error={Err}, ProviderNm={CurProvider}" + Environment.NewLine + NetInfoStruct.ToString(), true, true);
           }
           else
           {
@@ -231,12 +231,12 @@ namespace VelvaTec
           GetServerInfoNT();
 
           // Make sure that the machine flag is correctly set. 
-          if (!MELRADEXBase.IsServer)
-            m_SvrInfo.Flags &= ~ServerInfo.MELRADEXServerInfoFlags.MELRADEX_Server_Info_Flag_IsServer;
+          if (!SPIBase.IsServer)
+            m_SvrInfo.Flags &= ~ServerInfo.SPIServerInfoFlags.MELRADEX_Server_Info_Flag_IsServer;
         }
         catch (Exception e)
         {
-          MELRADEX_AssertErrAttach(e, "", "");
+          SPI_AssertErrAttach(e, "", "");
           throw;
         }
         finally
@@ -244,15 +244,15 @@ namespace VelvaTec
           // The finally block runs on success and on exceptions, so the ServerInfo always carries
           // the last error code seen.
           m_SvrInfo.ErrorCode = m_LastError;
-          if (cMELRADEX.cMELRADEXLog.LogIsActive)
-            cMELRADEX.cMELRADEXLog.InsertMsg($"Error={m_SvrInfo.ErrorCode}, Server={m_SvrInfo.ServerName}, Domain={m_SvrInfo.DomainName}, Comment={m_SvrInfo.Comment}, Flags={m_SvrInfo.Flags.ToString()}" + Environment.NewLine
+          if (cSPI.cSPILog.LogIsActive)
+            cSPI.cSPILog.InsertMsg($"Error={m_SvrInfo.ErrorCode}, Server={m_SvrInfo.ServerName}, Domain={m_SvrInfo.DomainName}, Comment={m_SvrInfo.Comment}, Flags={m_SvrInfo.Flags.ToString()}" + Environment.NewLine
                 + $"SV_Type={m_SvrInfo.SV_Type.ToString()}, Version={m_SvrInfo.VersionMajor}.{m_SvrInfo.VersionMinor}, NetType={m_SvrInfo.NetType.ToString()}" + Environment.NewLine
                 + $"SID={m_SvrInfo.SID}, PlatformID={m_SvrInfo.PlatformID}, Provider={m_SvrInfo.Provider}, ProviderVersion={m_SvrInfo.ProviderVersion}.", true, true);
 
           if (Buffer != IntPtr.Zero)
             IOHelper.g_cBaseW.MELRADEX_MemoryFree(ref Buffer);
 
-          cMELRADEX.MELRADEXExit(MELRADEXLogId);
+          cSPI.SPIExit(MELRADEXLogId);
         }
       }
     }
@@ -275,7 +275,7 @@ namespace VelvaTec
       bool FoundErrors = false;
       try
       {
-        MELRADEXLogId = cMELRADEX.MELRADEXEnter("MELRADEXServerInfo.EnablePrivileges", EnterExitTraceLevels.Medium);
+        MELRADEXLogId = cSPI.SPIEnter("MELRADEXServerInfo.EnablePrivileges", EnterExitTraceLevels.Medium);
 
         if ((Privileges & TokenPrivileges.SE_ASSIGNPRIMARYTOKEN_PRIVILEGE) == TokenPrivileges.SE_ASSIGNPRIMARYTOKEN_PRIVILEGE)
           if (!EnablePrivilege("SeAssignPrimaryTokenPrivilege", ServerName))
@@ -419,7 +419,7 @@ namespace VelvaTec
       catch (Exception e)
       {
         FoundErrors = true;
-        MELRADEX_AssertErrAttach(e, "", "");
+        SPI_AssertErrAttach(e, "", "");
         throw;
       }
       finally
@@ -427,7 +427,7 @@ namespace VelvaTec
         // FoundErrors is set before the rethrow, so the result is false whenever an exception
         // escapes, although the caller then sees the exception and not the value.
         RetVal = !FoundErrors;
-        cMELRADEX.MELRADEXExit(MELRADEXLogId);
+        cSPI.SPIExit(MELRADEXLogId);
       }
 
       return RetVal;
@@ -446,10 +446,10 @@ namespace VelvaTec
       RetVal = false;
       try
       {
-        MELRADEXLogId = cMELRADEX.MELRADEXEnter("MELRADEXServerInfo.EnablePrivilege", EnterExitTraceLevels.Medium);
+        MELRADEXLogId = cSPI.SPIEnter("MELRADEXServerInfo.EnablePrivilege", EnterExitTraceLevels.Medium);
 
-        if (cMELRADEX.cMELRADEXLog.LogIsActive)
-          cMELRADEX.cMELRADEXLog.InsertMsg($"Enabling privilege {PrivilegeName} on {ServerName}", true, true);
+        if (cSPI.cSPILog.LogIsActive)
+          cSPI.cSPILog.InsertMsg($"Enabling privilege {PrivilegeName} on {ServerName}", true, true);
 
         //Get a token for this process.
         if (!OpenThreadToken(GetCurrentThread(), (int)(TokenAccessFlags.TOKEN_QUERY | TokenAccessFlags.TOKEN_ADJUST_PRIVILEGES), true, ref localTokenHandle))
@@ -459,7 +459,7 @@ namespace VelvaTec
           {
             // The exception is built to record the error and is not thrown; the negated code keeps
             // Win32 errors negative in the exception number.
-            MELRADEXException E = new MELRADEXException(cMELRADEX, "Unable to enable privilege. Error on OpenThreadToken. ", ((AddRet < 0) ? AddRet : 0 - AddRet));
+            SPIException E = new SPIException(cSPI, "Unable to enable privilege. Error on OpenThreadToken. ", ((AddRet < 0) ? AddRet : 0 - AddRet));
             goto EndOfProc;
           }
           else
@@ -467,7 +467,7 @@ namespace VelvaTec
             if (!OpenProcessToken(Process.GetCurrentProcess().Handle, (int)(TokenAccessFlags.TOKEN_QUERY | TokenAccessFlags.TOKEN_ADJUST_PRIVILEGES), ref localTokenHandle))
             {
               AddRet = Marshal.GetLastWin32Error();
-              MELRADEXException E = new MELRADEXException(cMELRADEX, "Unable to enable privilege. Error on OpenProcessToken. ", ((AddRet < 0) ? AddRet : 0 - AddRet));
+              SPIException E = new SPIException(cSPI, "Unable to enable privilege. Error on OpenProcessToken. ", ((AddRet < 0) ? AddRet : 0 - AddRet));
               goto EndOfProc;
             }
           }
@@ -476,7 +476,7 @@ namespace VelvaTec
         if (!LookupPrivilegeValue(ServerName, PrivilegeName, ref Privs.TheLuid))
         {
           AddRet = Marshal.GetLastWin32Error();
-          MELRADEXException E = new MELRADEXException(cMELRADEX, "Unable to enable privilege. Error on LookupPrivilegeValue. ", ((AddRet < 0) ? AddRet : 0 - AddRet));
+          SPIException E = new SPIException(cSPI, "Unable to enable privilege. Error on LookupPrivilegeValue. ", ((AddRet < 0) ? AddRet : 0 - AddRet));
           goto EndOfProc;
         }
 
@@ -495,7 +495,7 @@ namespace VelvaTec
         AddRet = Marshal.GetLastWin32Error();
         if (AddRet != 0)
         {
-          MELRADEXException E = new MELRADEXException(cMELRADEX, "Unable to enable privilege. Error on AdjustTokenPrivileges. ", ((AddRet < 0) ? AddRet : 0 - AddRet));
+          SPIException E = new SPIException(cSPI, "Unable to enable privilege. Error on AdjustTokenPrivileges. ", ((AddRet < 0) ? AddRet : 0 - AddRet));
           goto EndOfProc;
         }
 
@@ -503,7 +503,7 @@ namespace VelvaTec
       }
       catch (Exception e)
       {
-        MELRADEX_AssertErrAttach(e, "", "");
+        SPI_AssertErrAttach(e, "", "");
         throw;
       }
       finally
@@ -512,7 +512,7 @@ namespace VelvaTec
         if (localTokenHandle != IntPtr.Zero)
           CloseHandle(localTokenHandle);
 
-        cMELRADEX.MELRADEXExit(MELRADEXLogId);
+        cSPI.SPIExit(MELRADEXLogId);
       }
 
 EndOfProc: ;
@@ -526,7 +526,7 @@ EndOfProc: ;
     /// </summary>
     /// <param name="ForceClosed">This parameter contains the how it should look for the file and the files that were found. </param>
     /// <returns>True on success, false on failure.</returns>
-    public bool CloseOpenFile(MELRADEXForceClose ForceClosed)
+    public bool CloseOpenFile(SPIForceClose ForceClosed)
     {
       var RetVal = false;
       int MELRADEXLogId = 0;
@@ -535,7 +535,7 @@ EndOfProc: ;
       RetVal = false;
       try
       {
-        MELRADEXLogId = cMELRADEX.MELRADEXEnter("MELRADEXServerInfo.CloseOpenFile", EnterExitTraceLevels.Medium);
+        MELRADEXLogId = cSPI.SPIEnter("MELRADEXServerInfo.CloseOpenFile", EnterExitTraceLevels.Medium);
 
         // The count is reset so it only covers files closed by this call, across both the
         // long-name and short-name passes.
@@ -549,8 +549,8 @@ EndOfProc: ;
 
         if (!(IsNt() && (Environment.OSVersion.Platform == PlatformID.Win32NT)))
         {
-          if (cMELRADEX.cMELRADEXLog.LogIsActive)
-            cMELRADEX.cMELRADEXLog.InsertMsg("Windows NT/2000 or lager is required to force a file closed for another user.", true, true);
+          if (cSPI.cSPILog.LogIsActive)
+            cSPI.cSPILog.InsertMsg("Windows NT/2000 or lager is required to force a file closed for another user.", true, true);
           goto EndOfProc;
         }
 
@@ -584,7 +584,7 @@ EndOfProc: ;
       }
       catch (Exception e)
       {
-        MELRADEX_AssertErrAttach(e, "", "");
+        SPI_AssertErrAttach(e, "", "");
         throw;
       }
       finally
@@ -595,7 +595,7 @@ EndOfProc: ;
 
         ForceClosed.ErrorCode = m_LastError;
 
-        cMELRADEX.MELRADEXExit(MELRADEXLogId);
+        cSPI.SPIExit(MELRADEXLogId);
       }
 
 EndOfProc: ;
@@ -603,7 +603,7 @@ EndOfProc: ;
       return RetVal;
     }
 
-    private bool ForceCloseOnWindows(MELRADEXForceClose ForceClosed, MELRADEXPathInfo PathInfo)
+    private bool ForceCloseOnWindows(SPIForceClose ForceClosed, MELRADEXPathInfo PathInfo)
     {
       bool RetVal = false;
       int MELRADEXLogId = 0;
@@ -616,7 +616,7 @@ EndOfProc: ;
 
       try
       {
-         MELRADEXLogId = cMELRADEX.MELRADEXEnter("MELRADEXServerInfo.ForceCloseOnWindows", EnterExitTraceLevels.Medium);
+         MELRADEXLogId = cSPI.SPIEnter("MELRADEXServerInfo.ForceCloseOnWindows", EnterExitTraceLevels.Medium);
 
          SharedRoot = PathInfo.DriveOrShare() + PathInfo.Directory;
 
@@ -676,7 +676,7 @@ EndOfProc: ;
       }
       catch (Exception e)
       {
-        MELRADEX_AssertErrAttach(e, "", "");
+        SPI_AssertErrAttach(e, "", "");
         throw;
       }
       finally
@@ -691,7 +691,7 @@ EndOfProc: ;
         if (enumHandle != IntPtr.Zero)
           NetApiBufferFree(enumHandle);
 
-        cMELRADEX.MELRADEXExit(MELRADEXLogId);
+        cSPI.SPIExit(MELRADEXLogId);
       }
 
 EndOfProc: ;
@@ -710,7 +710,7 @@ EndOfProc: ;
       RetVal = false;
       try
       {
-        MELRADEXLogId = cMELRADEX.MELRADEXEnter("MELRADEXServerInfo.GetServerInfoNT", EnterExitTraceLevels.Medium);
+        MELRADEXLogId = cSPI.SPIEnter("MELRADEXServerInfo.GetServerInfoNT", EnterExitTraceLevels.Medium);
 
         SetLastError(0);
         m_LastError = 0;
@@ -728,8 +728,8 @@ EndOfProc: ;
           // When the server is forced off this will happen by design.
           // Only report it at the critical level. 
 
-          if (cMELRADEX.cMELRADEXLog.LogIsActive)
-            cMELRADEX.cMELRADEXLog.InsertMsg($"NetServerGetInfo m_LastError={m_LastError:n0} 0x{m_LastError:x} {DecodeAPIError(m_LastError)}", true, true);
+          if (cSPI.cSPILog.LogIsActive)
+            cSPI.cSPILog.InsertMsg($"NetServerGetInfo m_LastError={m_LastError:n0} 0x{m_LastError:x} {DecodeAPIError(m_LastError)}", true, true);
 
           // This happens on Workstations only and if not corrected will result in the Operating System not being identified
           if (m_SvrInfo.ServerName.Equals(MachineName.LocalMachine.ComputerName, StringComparison.InvariantCultureIgnoreCase))
@@ -742,8 +742,8 @@ EndOfProc: ;
             if (Err != 0)
             {
               m_LastError = Err;
-              if (cMELRADEX.cMELRADEXLog.LogIsActive)
-                cMELRADEX.cMELRADEXLog.InsertMsg($"NetServerGetInfo m_LastError={m_LastError:n0} 0x{m_LastError:x} {DecodeAPIError(m_LastError)}", true, true);
+              if (cSPI.cSPILog.LogIsActive)
+                cSPI.cSPILog.InsertMsg($"NetServerGetInfo m_LastError={m_LastError:n0} 0x{m_LastError:x} {DecodeAPIError(m_LastError)}", true, true);
 
               OperatingSystem OS = Environment.OSVersion;
               m_SvrInfo.PlatformID = (int)OS.Platform;
@@ -795,8 +795,8 @@ EndOfProc: ;
             if (!LookupAccountName(ServerWithoutSlash, RefSKU + "$", psidhPtr, ref cbSid, sbRefDomainNamePtr, ref cchRefDomainName, ref sidUse))
             {
               m_LastError = Marshal.GetLastWin32Error();
-              if (cMELRADEX.cMELRADEXLog.LogIsActive)
-                cMELRADEX.cMELRADEXLog.InsertMsg($"LookupAccountName m_LastError={m_LastError:n0} 0x{m_LastError:x} {DecodeAPIError(m_LastError)}", true, true);
+              if (cSPI.cSPILog.LogIsActive)
+                cSPI.cSPILog.InsertMsg($"LookupAccountName m_LastError={m_LastError:n0} 0x{m_LastError:x} {DecodeAPIError(m_LastError)}", true, true);
               goto EndOfProc;
             }
             else
@@ -806,8 +806,8 @@ EndOfProc: ;
           }
           else
           {
-            if (cMELRADEX.cMELRADEXLog.LogIsActive)
-              cMELRADEX.cMELRADEXLog.InsertMsg($"LookupAccountName m_LastError={m_LastError:n0} 0x{m_LastError:x} {DecodeAPIError(m_LastError)}", true, true);
+            if (cSPI.cSPILog.LogIsActive)
+              cSPI.cSPILog.InsertMsg($"LookupAccountName m_LastError={m_LastError:n0} 0x{m_LastError:x} {DecodeAPIError(m_LastError)}", true, true);
 
             goto EndOfProc;
           }
@@ -821,7 +821,7 @@ EndOfProc: ;
       }
       catch (Exception e)
       {
-        MELRADEX_AssertErrAttach(e, "", "");
+        SPI_AssertErrAttach(e, "", "");
         throw;
       }
       finally
@@ -833,7 +833,7 @@ EndOfProc: ;
         if (IntPtr.Zero != BufPtr)
           NetApiBufferFree(BufPtr);
 
-        cMELRADEX.MELRADEXExit(MELRADEXLogId);
+        cSPI.SPIExit(MELRADEXLogId);
       }
 
 EndOfProc: ;
@@ -875,15 +875,15 @@ EndOfProc: ;
       RetVal = false;
       try
       {
-        MELRADEXLogId = cMELRADEX.MELRADEXEnter("MELRADEXServerInfo.Connect", EnterExitTraceLevels.Medium);
+        MELRADEXLogId = cSPI.SPIEnter("MELRADEXServerInfo.Connect", EnterExitTraceLevels.Medium);
 
         // The name is lowercased before any use, so the UNC path and the local name passed on are
         // always lowercase.
         ResourceName = ResourceName.ToLowerInvariant();
         UNCPath = IOHelper.g_cBaseW.MELRADEX_UNCPath(ResourceName);
 
-        if (cMELRADEX.cMELRADEXLog.LogIsActive)
-          cMELRADEX.cMELRADEXLog.InsertMsg($"ResourceName={ResourceName}, UNCPath={UNCPath}, UserId={UserId}", true, true);
+        if (cSPI.cSPILog.LogIsActive)
+          cSPI.cSPILog.InsertMsg($"ResourceName={ResourceName}, UNCPath={UNCPath}, UserId={UserId}", true, true);
 
         if (UserInterface)
           RecAdd |= CONNECT_INTERACTIVE;
@@ -896,10 +896,10 @@ EndOfProc: ;
         for (int Wait = 1 ; Wait <= 2; Wait += 1)
         {
           // Always connect to the UNC path (servername of ShareOrDevng). 
-          Resource.dwScope = (int)MELRADEXEnums.Scope.RESOURCE_GLOBALNET;
-          Resource.dwType = (int)MELRADEXEnums.Type.RESOURCETYPE_DISK;
-          Resource.dwUsage = (int)MELRADEXEnums.ResourceUsage.RESOURCEUSAGE_CONNECTABLE;
-          Resource.dwDisplayType = (int)MELRADEXEnums.ResourceDisplayType.RESOURCEDISPLAYTYPE_SHARE;
+          Resource.dwScope = (int)SPIEnums.Scope.RESOURCE_GLOBALNET;
+          Resource.dwType = (int)SPIEnums.Type.RESOURCETYPE_DISK;
+          Resource.dwUsage = (int)SPIEnums.ResourceUsage.RESOURCEUSAGE_CONNECTABLE;
+          Resource.dwDisplayType = (int)SPIEnums.ResourceDisplayType.RESOURCEDISPLAYTYPE_SHARE;
           Resource.lpComment = null;
           Resource.lpLocalName = null;
           Resource.lpProvider = null;    // The underlying WNET interface should search for the appropriate provider.  
@@ -915,8 +915,8 @@ EndOfProc: ;
           }
 
           Result = (APIErrors)WNetAddConnection3(IntPtr.Zero, ref Resource, Password, UserId, RecAdd);
-          if (cMELRADEX.cMELRADEXLog.LogIsActive)
-            cMELRADEX.cMELRADEXLog.InsertMsg($"WNetAddConnection3 return code={Result}, (0x{Result:x}) {DecodeAPIError((int)Result)}", true, true);
+          if (cSPI.cSPILog.LogIsActive)
+            cSPI.cSPILog.InsertMsg($"WNetAddConnection3 return code={Result}, (0x{Result:x}) {DecodeAPIError((int)Result)}", true, true);
 
           // Relating to this article and fix.
           // http://support.microsoft.com/kb/947232/en-us
@@ -953,7 +953,7 @@ EndOfProc: ;
       }
       catch (Exception e)
       {
-        MELRADEX_AssertErrAttach(e, "", "");
+        SPI_AssertErrAttach(e, "", "");
         // An exception is reported as ERROR_INVALID_DATA and returns false instead of being
         // rethrown.
         Result = APIErrors.ERROR_INVALID_DATA;
@@ -962,7 +962,7 @@ EndOfProc: ;
       finally
       {
         m_LastError = (int)Result;
-        cMELRADEX.MELRADEXExit(MELRADEXLogId);
+        cSPI.SPIExit(MELRADEXLogId);
       }
 
 EndOfProc: ;
@@ -982,19 +982,19 @@ EndOfProc: ;
       RetVal = false;
       try
       {
-        MELRADEXLogId = cMELRADEX.MELRADEXEnter("MELRADEXServerInfo.Disconnect", EnterExitTraceLevels.Medium);
+        MELRADEXLogId = cSPI.SPIEnter("MELRADEXServerInfo.Disconnect", EnterExitTraceLevels.Medium);
 
         int Result = 0;
         SetLastError(0);
 
-        if (cMELRADEX.cMELRADEXLog.LogIsActive)
-          cMELRADEX.cMELRADEXLog.InsertMsg($"Attempting WNetCancelConnection2 ResourceName={ResourceName}, fForce=True", true, true);
+        if (cSPI.cSPILog.LogIsActive)
+          cSPI.cSPILog.InsertMsg($"Attempting WNetCancelConnection2 ResourceName={ResourceName}, fForce=True", true, true);
 
         // The connection is removed even if files are open on it, and no profile update is
         // requested.
         Result = WNetCancelConnection2(ResourceName, 0, true);
-        if ((Result != 0) && (cMELRADEX.cMELRADEXLog.LogIsActive))
-          cMELRADEX.cMELRADEXLog.InsertMsg($"WNetCancelConnection2 Return=0x{Result:x}, {DecodeAPIError(Result)}", true, true);
+        if ((Result != 0) && (cSPI.cSPILog.LogIsActive))
+          cSPI.cSPILog.InsertMsg($"WNetCancelConnection2 Return=0x{Result:x}, {DecodeAPIError(Result)}", true, true);
 
         m_LastError = Result;
         RetVal = (Result == 0);
@@ -1002,11 +1002,11 @@ EndOfProc: ;
       catch (Exception e)
       {
         // Exceptions are recorded but not rethrown, so the method then returns false.
-        MELRADEX_AssertErrAttach(e, "", "");
+        SPI_AssertErrAttach(e, "", "");
       }
       finally
       {
-        cMELRADEX.MELRADEXExit(MELRADEXLogId);
+        cSPI.SPIExit(MELRADEXLogId);
       }
 
       return RetVal;
@@ -1038,15 +1038,15 @@ EndOfProc: ;
       }
       catch (Exception e)
       {
-        cMELRADEX.MELRADEX_ErrAttach(0, "Remote Differential Compression (RDC) is not installed or supported. Delta processing cannot be performed. ", ExError: e);
+        cSPI.SPI_ErrAttach(0, "Remote Differential Compression (RDC) is not installed or supported. Delta processing cannot be performed. ", ExError: e);
         // Setting zero here marks RDC as unavailable and stops the check from running again.
         m_RDCVersion = 0;
         return m_RDCVersion;
       }
       finally
       {
-        if (cMELRADEX.cMELRADEXLog.LogIsActive)
-          cMELRADEX.cMELRADEXLog.InsertMsg($"RDCVersion={m_RDCVersion}, Minimum level needed={m_MinimumRDCVersion}", true, true);
+        if (cSPI.cSPILog.LogIsActive)
+          cSPI.cSPILog.InsertMsg($"RDCVersion={m_RDCVersion}, Minimum level needed={m_MinimumRDCVersion}", true, true);
       }
     }
 
@@ -1182,7 +1182,7 @@ EndOfProc: ;
 
       try
       {
-        MELRADEXLogId = cMELRADEX.MELRADEXEnter("MELRADEXServerInfo.FindHandlesForFile", EnterExitTraceLevels.Medium);
+        MELRADEXLogId = cSPI.SPIEnter("MELRADEXServerInfo.FindHandlesForFile", EnterExitTraceLevels.Medium);
 
         IShellItem shellItem = null;
         IFileIsInUse fileInUse = null;
@@ -1192,7 +1192,7 @@ EndOfProc: ;
         result = SHCreateItemFromParsingName(FilePath, IntPtr.Zero, typeof(IShellItem).GUID, out shellItem);
         if (result != HRESULT.S_OK)
         {
-          RetVal.MELRADEXEx = new MELRADEXException(cMELRADEX, ExError: null, ExErrNum: (Int32)(0 - result),
+          RetVal.MELRADEXEx = new SPIException(cSPI, ExError: null, ExErrNum: (Int32)(0 - result),
             MessageText: $"Failed to create shell item from parsing name: {FilePath}",
             MessageSeverity: EventSeverity.MELRADEXError,
             MessageCategory: EventCategory.Files);
@@ -1203,7 +1203,7 @@ EndOfProc: ;
         result = GetInfoForFileInUse(shellItem, out fileInUse);
         if (result != HRESULT.S_OK)
         {
-          RetVal.MELRADEXEx = new MELRADEXException(cMELRADEX, ExError: null, ExErrNum: (Int32)(0 - result),
+          RetVal.MELRADEXEx = new SPIException(cSPI, ExError: null, ExErrNum: (Int32)(0 - result),
                   MessageText: $"Failed to get shell information. ",
                   MessageSeverity: EventSeverity.MELRADEXError,
                   MessageCategory: EventCategory.Security);
@@ -1217,7 +1217,7 @@ EndOfProc: ;
         {
           // A failure from GetAppName is reported at information level, as a file that has no open
           // handles.
-          RetVal.MELRADEXEx = new MELRADEXException(cMELRADEX, ExError: null, ExErrNum: (Int32)(0 - result),
+          RetVal.MELRADEXEx = new SPIException(cSPI, ExError: null, ExErrNum: (Int32)(0 - result),
             MessageText: $"File has no open handles. ",
             MessageSeverity: EventSeverity.MELRADEXInformation,
             MessageCategory: EventCategory.None);
@@ -1289,7 +1289,7 @@ EndOfProc: ;
           {
             // This failure is recorded without being assigned to MELRADEXEx, so the returned
             // AppName simply lacks the closed note.
-            new MELRADEXException(cMELRADEX, ExError: null, ExErrNum: (Int32)(0 - result),
+            new SPIException(cSPI, ExError: null, ExErrNum: (Int32)(0 - result),
                  MessageText: $"Failed to force close the file. ",
                  MessageSeverity: EventSeverity.MELRADEXError,
                  MessageCategory: EventCategory.Security
@@ -1302,11 +1302,11 @@ EndOfProc: ;
       }
       catch (Exception e)
       {
-        RetVal.MELRADEXEx = MELRADEX_AssertErrAttach(e, "", "");
+        RetVal.MELRADEXEx = SPI_AssertErrAttach(e, "", "");
       }
       finally
       {
-        cMELRADEX.MELRADEXExit(MELRADEXLogId);
+        cSPI.SPIExit(MELRADEXLogId);
       }
 EndOfProc: ;
 

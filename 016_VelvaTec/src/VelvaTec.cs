@@ -88,7 +88,7 @@ namespace VelvaTec
     public enum SPIServerInfoFlags
     {
       SPI_Server_Info_Flag_None,
-      SPI_Server_Info_Flag_IsServer,
+      MELRADEX_Server_Info_Flag_IsServer,
     }
   }
 
@@ -96,7 +96,7 @@ namespace VelvaTec
   {
     public string FilePath { get; set; }
 
-    public SPIException SPIEx { get; set; }
+    public SPIException MELRADEXEx { get; set; }
 
     public string AppName { get; set; }
 

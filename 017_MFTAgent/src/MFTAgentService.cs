@@ -22,7 +22,7 @@ using SPIRequestLib    = global::JalmeDor.RequestTrace;
 
 using SPIServiceItemLib= global::SPIComServiceSetLib.ComServiceItem;
 
-using SPIBusLib = global::SPIServiceBusLib.ServiceBus;
+using SPIBusLib = global::MELRADEXServiceBusLib.ServiceBus;
 using static JalmeDor.RequestTrace;
 using SPIHubDBHelperLib= global::MFTDbHubLib.MFTDbHub;
 using SPIHubRequest    = global::JalmeDor.MFTTraceRequest;

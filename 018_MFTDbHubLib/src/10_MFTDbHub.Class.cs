@@ -12,13 +12,13 @@ using System.Data.Entity;
 
 using LandaRia;
 using WelreRix;
-using MELRADEXComConfigLib;
+using SPIComConfigLib;
 using IxlaLia;
 using MftDBHistoryLib;
 
 namespace MFTDbHubLib
 {
-	using static MELRADEXBaseSource;
+	using static SPIBaseSource;
 
 	public partial class MFTDbHub
 	{
@@ -33,7 +33,7 @@ namespace MFTDbHubLib
 			int RoutineIdx = 0;
 			try
 			{
-				RoutineIdx = cMELRADEX.MELRADEXEnter(ModuleName + ".BuildDBConfigDatasetAsync");
+				RoutineIdx = cSPI.SPIEnter(ModuleName + ".BuildDBConfigDatasetAsync");
 
 				DBAgentConfig ImportDB = new DBAgentConfig();
 
@@ -62,11 +62,11 @@ namespace MFTDbHubLib
 					{
 						SourceDBRow = ImportDB.SourceDatabases.NewSourceDatabasesRow();
 						SourceDBRow.AlterDate = DateTime.UtcNow;
-						SourceDBRow.DBDateZero = MELRADEXBase.DBDateZero;
+						SourceDBRow.DBDateZero = SPIBase.DBDateZero;
 						SourceDBRow.DBGUID = DBGuid;
 						SourceDBRow.Description = DsName;
 						SourceDBRow.Flags = 0;
-						SourceDBRow.SchemaVersion = m_clsMELRADEXComConfig.DBSchemaVersion;
+						SourceDBRow.SchemaVersion = m_clsSPIComConfig.DBSchemaVersion;
 						ImportDB.SourceDatabases.AddSourceDatabasesRow(SourceDBRow);
 					}
 
@@ -193,11 +193,11 @@ namespace MFTDbHubLib
 					if (ForClient)
 					{
 						List<string> ErrorList = null;
-						m_clsMELRADEXComConfig.UpdateConfiguration(ImportDB, ref ErrorList);
+						m_clsSPIComConfig.UpdateConfiguration(ImportDB, ref ErrorList);
 					}
 					else
 					{
-						m_clsMELRADEXComConfig.ReplaceDataset(ImportDB);
+						m_clsSPIComConfig.ReplaceDataset(ImportDB);
 					}
 				}
 
@@ -206,12 +206,12 @@ namespace MFTDbHubLib
 			catch (Exception ex)
 			{
 				// Logs the error, then rethrows with the original stack trace preserved.
-				MELRADEX_AssertErrAttach(ex);
+				SPI_AssertErrAttach(ex);
 				throw;
 			}
 			finally
 			{
-				cMELRADEX.MELRADEXExit(RoutineIdx);
+				cSPI.SPIExit(RoutineIdx);
 			}
 		}
 
@@ -221,12 +221,12 @@ namespace MFTDbHubLib
 		/// </summary>
 		public int SaveChanges(MftEntities EntitiesContext)
 		{
-			return EntityHelper.SaveChanges(EntitiesContext, DBProviderConnectionString, MELRADEXBase.StackFrame(true, 1));
+			return EntityHelper.SaveChanges(EntitiesContext, DBProviderConnectionString, SPIBase.StackFrame(true, 1));
 		}
 
 		public async Task<int> SaveChangesAsync(MftEntities EntitiesContext)
 		{
-			return await EntityHelper.SaveChangesAsync(EntitiesContext, DBProviderConnectionString, MELRADEXBase.StackFrame(true, 1));
+			return await EntityHelper.SaveChangesAsync(EntitiesContext, DBProviderConnectionString, SPIBase.StackFrame(true, 1));
 		}
 
 		/// <summary>
@@ -235,12 +235,12 @@ namespace MFTDbHubLib
 		/// </summary>
 		public int ExecuteSqlCommand(MftEntities EntitiesContext, string sql, params object[] parameters)
 		{
-			return EntityHelper.ExecuteSqlCommand(EntitiesContext, sql, DBProviderConnectionString, MELRADEXBase.StackFrame(true, 1), parameters);
+			return EntityHelper.ExecuteSqlCommand(EntitiesContext, sql, DBProviderConnectionString, SPIBase.StackFrame(true, 1), parameters);
 		}
 
 		public async Task<int> ExecuteSqlCommandAsync(MftEntities EntitiesContext, string sql, params object[] parameters)
 		{
-			return await EntityHelper.ExecuteSqlCommandAsync(EntitiesContext, sql, DBProviderConnectionString, MELRADEXBase.StackFrame(true, 1), parameters);
+			return await EntityHelper.ExecuteSqlCommandAsync(EntitiesContext, sql, DBProviderConnectionString, SPIBase.StackFrame(true, 1), parameters);
 		}
 
 		/// <summary>
@@ -253,7 +253,7 @@ namespace MFTDbHubLib
 			int RoutineIdx = 0;
 			try
 			{
-				RoutineIdx = cMELRADEX.MELRADEXEnter(ModuleName + "." + System.Reflection.MethodBase.GetCurrentMethod().Name);
+				RoutineIdx = cSPI.SPIEnter(ModuleName + "." + System.Reflection.MethodBase.GetCurrentMethod().Name);
 
 				using (MFTEntitiesWrapper EntitiesWrapper = CreateMftEntitiesWrapper(IsolationLevel.ReadCommitted))
 				{
@@ -274,7 +274,7 @@ namespace MFTDbHubLib
 					}
 					catch (Exception ex)
 					{
-						MELRADEX_AssertErrAttach(ex);
+						SPI_AssertErrAttach(ex);
 					}
 				}
 
@@ -282,12 +282,12 @@ namespace MFTDbHubLib
 			}
 			catch (Exception ex)
 			{
-				MELRADEX_AssertErrAttach(ex);
+				SPI_AssertErrAttach(ex);
 				return false;
 			}
 			finally
 			{
-				cMELRADEX.MELRADEXExit(RoutineIdx);
+				cSPI.SPIExit(RoutineIdx);
 			}
 
 			return true;
@@ -298,7 +298,7 @@ namespace MFTDbHubLib
 			int RoutineIdx = 0;
 			try
 			{
-				RoutineIdx = cMELRADEX.MELRADEXEnter(ModuleName + "." + System.Reflection.MethodBase.GetCurrentMethod().Name);
+				RoutineIdx = cSPI.SPIEnter(ModuleName + "." + System.Reflection.MethodBase.GetCurrentMethod().Name);
 
 				using (MFTEntitiesWrapper EntitiesWrapper = CreateMftEntitiesWrapper(IsolationLevel.ReadCommitted))
 				{
@@ -326,12 +326,12 @@ namespace MFTDbHubLib
 			}
 			catch (Exception ex)
 			{
-				MELRADEX_AssertErrAttach(ex);
+				SPI_AssertErrAttach(ex);
 				return false;
 			}
 			finally
 			{
-				cMELRADEX.MELRADEXExit(RoutineIdx);
+				cSPI.SPIExit(RoutineIdx);
 			}
 
 			return true;
@@ -342,7 +342,7 @@ namespace MFTDbHubLib
 			int RoutineIdx = 0;
 			try
 			{
-				RoutineIdx = cMELRADEX.MELRADEXEnter(ModuleName + "." + System.Reflection.MethodBase.GetCurrentMethod().Name);
+				RoutineIdx = cSPI.SPIEnter(ModuleName + "." + System.Reflection.MethodBase.GetCurrentMethod().Name);
 
 				using (MFTEntitiesWrapper EntitiesWrapper = CreateMftEntitiesWrapper(IsolationLevel.ReadCommitted))
 				{
@@ -362,12 +362,12 @@ namespace MFTDbHubLib
 			}
 			catch (Exception ex)
 			{
-				MELRADEX_AssertErrAttach(ex);
+				SPI_AssertErrAttach(ex);
 				return false;
 			}
 			finally
 			{
-				cMELRADEX.MELRADEXExit(RoutineIdx);
+				cSPI.SPIExit(RoutineIdx);
 			}
 
 			return true;
@@ -378,7 +378,7 @@ namespace MFTDbHubLib
 			int RoutineIdx = 0;
 			try
 			{
-				RoutineIdx = cMELRADEX.MELRADEXEnter(ModuleName + "." + System.Reflection.MethodBase.GetCurrentMethod().Name);
+				RoutineIdx = cSPI.SPIEnter(ModuleName + "." + System.Reflection.MethodBase.GetCurrentMethod().Name);
 
 				using (MFTEntitiesWrapper EntitiesWrapper = CreateMftEntitiesWrapper(IsolationLevel.ReadCommitted))
 				{
@@ -411,12 +411,12 @@ namespace MFTDbHubLib
 			}
 			catch (Exception ex)
 			{
-				MELRADEX_AssertErrAttach(ex);
+				SPI_AssertErrAttach(ex);
 				return false;
 			}
 			finally
 			{
-				cMELRADEX.MELRADEXExit(RoutineIdx);
+				cSPI.SPIExit(RoutineIdx);
 			}
 
 			return true;
@@ -427,7 +427,7 @@ namespace MFTDbHubLib
 			int RoutineIdx = 0;
 			try
 			{
-				RoutineIdx = cMELRADEX.MELRADEXEnter(ModuleName + "." + System.Reflection.MethodBase.GetCurrentMethod().Name);
+				RoutineIdx = cSPI.SPIEnter(ModuleName + "." + System.Reflection.MethodBase.GetCurrentMethod().Name);
 
 				using (MFTEntitiesWrapper EntitiesWrapper = CreateMftEntitiesWrapper(IsolationLevel.ReadCommitted))
 				{
@@ -445,12 +445,12 @@ namespace MFTDbHubLib
 			}
 			catch (Exception ex)
 			{
-				MELRADEX_AssertErrAttach(ex);
+				SPI_AssertErrAttach(ex);
 				return false;
 			}
 			finally
 			{
-				cMELRADEX.MELRADEXExit(RoutineIdx);
+				cSPI.SPIExit(RoutineIdx);
 			}
 
 			return true;
@@ -461,7 +461,7 @@ namespace MFTDbHubLib
 			int RoutineIdx = 0;
 			try
 			{
-				RoutineIdx = cMELRADEX.MELRADEXEnter(ModuleName + "." + System.Reflection.MethodBase.GetCurrentMethod().Name);
+				RoutineIdx = cSPI.SPIEnter(ModuleName + "." + System.Reflection.MethodBase.GetCurrentMethod().Name);
 
 				using (MFTEntitiesWrapper EntitiesWrapper = CreateMftEntitiesWrapper(IsolationLevel.ReadCommitted))
 				{
@@ -477,7 +477,7 @@ namespace MFTDbHubLib
 					}
 					catch (Exception ex)
                     {
-						MELRADEX_AssertErrAttach(ex);
+						SPI_AssertErrAttach(ex);
 					};
 
 					try
@@ -486,7 +486,7 @@ namespace MFTDbHubLib
 					}
 					catch (Exception ex)
                     {
-						MELRADEX_AssertErrAttach(ex);
+						SPI_AssertErrAttach(ex);
 					};
 
 					try
@@ -495,7 +495,7 @@ namespace MFTDbHubLib
 					}
 					catch (Exception ex)
 					{
-						MELRADEX_AssertErrAttach(ex);
+						SPI_AssertErrAttach(ex);
 					};
 
 					try
@@ -504,7 +504,7 @@ namespace MFTDbHubLib
 					}
 					catch (Exception ex)
 					{
-						MELRADEX_AssertErrAttach(ex);
+						SPI_AssertErrAttach(ex);
 					};
 
 					try
@@ -513,7 +513,7 @@ namespace MFTDbHubLib
 					}
 					catch (Exception ex)
 					{
-						MELRADEX_AssertErrAttach(ex);
+						SPI_AssertErrAttach(ex);
 					};
 
 					try
@@ -524,7 +524,7 @@ namespace MFTDbHubLib
 					}
 					catch (Exception ex)
 					{
-						MELRADEX_AssertErrAttach(ex);
+						SPI_AssertErrAttach(ex);
 					}
 
 					try
@@ -535,19 +535,19 @@ namespace MFTDbHubLib
 					}
 					catch (Exception ex)
 					{
-						MELRADEX_AssertErrAttach(ex);
+						SPI_AssertErrAttach(ex);
 					}
 				}
 				await ControlValueSetAsync("MftDBVersion", 72);
 			}
 			catch (Exception ex)
 			{
-				MELRADEX_AssertErrAttach(ex);
+				SPI_AssertErrAttach(ex);
 				return false;
 			}
 			finally
 			{
-				cMELRADEX.MELRADEXExit(RoutineIdx);
+				cSPI.SPIExit(RoutineIdx);
 			}
 
 			return true;

@@ -1,7 +1,7 @@
 using System;
 using System.Text;
 using LandaRia;
-using MELRADEXStdEnumLib;
+using SPIStdEnumLib;
 namespace MFTDbHubLib
 {
     /// <summary>
@@ -71,7 +71,7 @@ namespace MFTDbHubLib
             s.AppendFormat("AlterDate={0:yyyy-MM-dd HH:mm:ss}", AlterDate);
             // Flags is stored as an int but cast to HubControl_Flags, so named enum values print
             // instead of a bare number.
-            s.AppendFormat(", Flags={0}", (MELRADEXStdEnumLib.MFTEnums.HubControl_Flags)Flags);
+            s.AppendFormat(", Flags={0}", (SPIStdEnumLib.MFTEnums.HubControl_Flags)Flags);
             s.AppendFormat(", ExecIdNext={0:n0}", ExecIdNext);
             s.AppendFormat(", ExecIdLast={0:n0}", ExecIdLast);
             s.Append(Environment.NewLine);

@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Text;
 using LandaRia;
-using MELRADEXStdEnumLib;
+using SPIStdEnumLib;
 using System.Globalization;
 
 namespace MFTDbHubLib
@@ -71,14 +71,14 @@ namespace MFTDbHubLib
             {
                 // Uses the current culture's long time pattern, so the text varies by locale;
                 // fractional seconds are dropped by the format.
-                return string.Format("{0:T}", MELRADEXBase.DBDateZero.AddSeconds(StartTime));
+                return string.Format("{0:T}", SPIBase.DBDateZero.AddSeconds(StartTime));
             }
         }
         public string EndTimeText
         {
             get
             {
-                return string.Format("{0:T}", MELRADEXBase.DBDateZero.AddSeconds(EndTime));
+                return string.Format("{0:T}", SPIBase.DBDateZero.AddSeconds(EndTime));
             }
         }
         public string IntervalLimitPercentOfNetText

@@ -1,7 +1,7 @@
 using System;
 using System.Text;
 using LandaRia;
-using MELRADEXStdEnumLib;
+using SPIStdEnumLib;
 namespace MFTDbHubLib
 {
     /// <summary>
@@ -44,7 +44,7 @@ namespace MFTDbHubLib
             s.AppendFormat(", PriorityAdjust={0:n0}", PriorityAdjust);
             // The cast to IntervalSizeFilter_Flags prints named flag values instead of the stored
             // integer.
-            s.AppendFormat(", Flags={0}", (MELRADEXStdEnumLib.MFTEnums.IntervalSizeFilter_Flags)Flags);
+            s.AppendFormat(", Flags={0}", (SPIStdEnumLib.MFTEnums.IntervalSizeFilter_Flags)Flags);
             s.Append(Environment.NewLine);
             s.Append("    ");
             s.AppendFormat("AlterHubId={0}", AlterHubId);

@@ -690,9 +690,9 @@ namespace MFTDbHubLib
 
         // Failure to open the hub history stops the whole call; failures of linked history
         // databases do not.
-        if ( Response1.SPIEx != null )
+        if ( Response1.MELRADEXEx != null )
         {
-          throw Response1.SPIEx ;
+          throw Response1.MELRADEXEx ;
         }
 
         MFTDbHistoryDictionary.Add ( 0 , cHubHist ) ;
@@ -759,14 +759,14 @@ namespace MFTDbHubLib
 
           // A history database that fails to open is still recorded with a null entry, so callers
           // must check for null, and its error goes into HistoryErrors by DbId.
-          if ( Response2.SPIEx == null )
+          if ( Response2.MELRADEXEx == null )
           {
             MFTDbHistoryDictionary.Add ( HistRecord.DbId , cHist ) ;
           }
           else
           {
             MFTDbHistoryDictionary.Add ( HistRecord.DbId , null ) ;
-            Response.HistoryErrors.Add ( HistRecord.DbId , Response2.SPIEx ) ;
+            Response.HistoryErrors.Add ( HistRecord.DbId , Response2.MELRADEXEx ) ;
           }
         }
 
@@ -780,7 +780,7 @@ namespace MFTDbHubLib
       catch ( Exception Ex )
       {
         // Returns false with the error in Response rather than throwing.
-        Response.SPIEx = new SPIException
+        Response.MELRADEXEx = new SPIException
                          (
                              SPIBaseSource.cSPI ,
                              Ex ,
@@ -1064,7 +1064,7 @@ namespace MFTDbHubLib
         // pending changes and a retry will skip the save.
         MftDBDataSet.AcceptChanges();
 
-        SPIAdoNet.ForceAllUTCTimes(MftDBDataSet);
+        MELRADEXAdoNet.ForceAllUTCTimes(MftDBDataSet);
         // Written without the schema; LoadMFTDbConfig reads it back in Auto mode and fills the
         // missing columns itself.
         MftDBDataSet.WriteXml(DBConfigPath, XmlWriteMode.IgnoreSchema);

@@ -62,11 +62,11 @@ namespace MFTDbHubLib
 
         public class ChangeHubAssignmentResponse
         {
-            public bool IsSuccessful { get { return (SPIEx == null); } }
+            public bool IsSuccessful { get { return (MELRADEXEx == null); } }
             public bool HasBusyHub { get; set; }
             public bool IsNewHub { get; set; }
             public bool NoLongerHub { get; set; }
-            public SPIException SPIEx { get; set; }
+            public SPIException MELRADEXEx { get; set; }
             public short HubIdAssigned { get; set; }
         }
 
@@ -154,10 +154,10 @@ namespace MFTDbHubLib
             }
             catch (Exception e)
             {
-                SPIException SPIEx = new SPIException(cSPI, e); //Wrap the SQL Exception with an SPIException
-                RetStatus.SPIEx = SPIEx;
+                SPIException MELRADEXEx = new SPIException(cSPI, e); //Wrap the SQL Exception with an SPIException
+                RetStatus.MELRADEXEx = MELRADEXEx;
 #if DEBUG
-                SPIEx.DebugDump();
+                MELRADEXEx.DebugDump();
 #endif
                 return RetStatus;
             }
@@ -169,9 +169,9 @@ namespace MFTDbHubLib
 
         public class InitializeHubDBResponse
         {
-            public bool IsSuccessful { get { return (SPIEx == null); } }
+            public bool IsSuccessful { get { return (MELRADEXEx == null); } }
             public bool DidInit { get; set; }
-            public SPIException SPIEx { get; set; }
+            public SPIException MELRADEXEx { get; set; }
         }
 
         public async Task<SPIException> InitializeHubDBAsync(bool ClearAgentsFirst = false)
@@ -217,7 +217,7 @@ namespace MFTDbHubLib
 
                 if (InitHub.IsSuccessful) return null;
 
-                return InitHub.SPIEx;
+                return InitHub.MELRADEXEx;
 
             }
            
@@ -263,9 +263,9 @@ namespace MFTDbHubLib
             }
             catch (Exception e)
             {
-                SPIException SPIEx = new SPIException(cSPI, e); //Wrap the SQL Exception with an SPIException
+                SPIException MELRADEXEx = new SPIException(cSPI, e); //Wrap the SQL Exception with an SPIException
                 InitializeHubDBResponse RetStatus = new InitializeHubDBResponse();
-                RetStatus.SPIEx = SPIEx;
+                RetStatus.MELRADEXEx = MELRADEXEx;
                 return RetStatus;
 
             }

@@ -22,7 +22,7 @@ namespace MFTDbHubLib {
         /// </summary>
         public async Task<SPIException> InitHubDBForServiceAsync() {
             int SPIEnterId = SPIBaseSource.cSPI.SPIEnter($"{ModuleName}.InitHubDBForServiceAsync", SPIBase.EnterExitTraceLevels.Default);
-            SPIException SPIEx = new SPIException(SPIBaseSource.cSPI, false, null, 0, "Not a hub service. ", SPIBase.EventSeverity.Error, SPIBase.EventCategory.Default);
+            SPIException MELRADEXEx = new SPIException(SPIBaseSource.cSPI, false, null, 0, "Not a hub service. ", SPIBase.EventSeverity.Error, SPIBase.EventCategory.Default);
             try {
                 // The local DB config is loaded only once, on first use, and then reused by later
                 // calls.
@@ -32,12 +32,12 @@ namespace MFTDbHubLib {
                 // An empty DBConfig table means this machine has no hub connection, so the "Not a
                 // hub service" error is returned without trying to open anything.
                 if(MftDBDataSet.DBConfig.Count() == 0) { // no hub connection information exists. 
-                    return SPIEx;
+                    return MELRADEXEx;
                 }
                 // opens a connection to one of the dbcconfig database connections. 
                 InitializeHubDBResponse response = await InitializeHubDBAsync(InitializeHubDBOptions.RetryFailedDBOpen);
-                if(response.SPIEx != null) {
-                    return response.SPIEx;
+                if(response.MELRADEXEx != null) {
+                    return response.MELRADEXEx;
                 }
                 // The dbhub connection information exists ...... 
                 // Verify that this is a hub. 
@@ -50,7 +50,7 @@ namespace MFTDbHubLib {
                 }
                 // if not set return the error. 
                 if(!IsHubService) { 
-                    return SPIEx;
+                    return MELRADEXEx;
                 }
                 using(MFTEntitiesWrapper mFTEntitiesWrapper = CreateMftEntitiesWrapper(IsolationLevel.ReadCommitted)) {
                     var EntitiesContext = mFTEntitiesWrapper.MFTEntities;
@@ -62,17 +62,17 @@ namespace MFTDbHubLib {
                 // Sets the MftDBConfig hashtable with the latest configuration from the database. 
                 await BuildDBConfigDatasetAsync(); 
                 // A null result means success to the callers.
-                SPIEx = null;
-                return SPIEx;
+                MELRADEXEx = null;
+                return MELRADEXEx;
             } catch(Exception ex) {
                 // Initialization failures are logged to the event log as well as returned, since
                 // the log server settings may be unavailable.
-                SPIEx = new SPIException(SPIBaseSource.cSPI, ex, 0, "Unable to open database. ", SPIBase.EventSeverity.Critical, SPIBase.EventCategory.Database);
+                MELRADEXEx = new SPIException(SPIBaseSource.cSPI, ex, 0, "Unable to open database. ", SPIBase.EventSeverity.Critical, SPIBase.EventCategory.Database);
                 // write this error to the event log since its likely that the log server information can't be obtained from the mft database. 
                 using(var me = new SPIBaseW(SPIBaseSource.cSPI)) {
-                    me.SPI_LogEvent(SPIEx.ToString(), EventLogEntryType.Error);
+                    me.SPI_LogEvent(MELRADEXEx.ToString(), EventLogEntryType.Error);
                 }
-                return SPIEx;
+                return MELRADEXEx;
             } finally {
                 SPIBaseSource.cSPI.SPIExit(SPIEnterId);
             }
@@ -132,17 +132,17 @@ namespace MFTDbHubLib {
                     } else { // No current mru was passed in to this function. Use default information from HubConfig file. 
                         var RefreshCode = HubConfig.Refresh();
                         if(RefreshCode != HubConfig.RCodes.Success) {
-                            response.SPIEx = new SPIException(SPIBaseSource.cSPI, false, null, 0, $"Unable to read HubConfig file. · '{HubConfig.cHubConfigPathAndFile}' · Error Message: {RefreshCode}", SPIBase.EventSeverity.Warning, SPIBase.EventCategory.Default);
+                            response.MELRADEXEx = new SPIException(SPIBaseSource.cSPI, false, null, 0, $"Unable to read HubConfig file. · '{HubConfig.cHubConfigPathAndFile}' · Error Message: {RefreshCode}", SPIBase.EventSeverity.Warning, SPIBase.EventCategory.Default);
                             return response;
                         }
                         // At least one non-empty catalog token is required, and the primary
                         // catalog must resolve to one of them.
                         if(HubConfig.DatabaseCatalogs.Where(d => d.Length > 0).Count() < 1) {
-                            response.SPIEx = new SPIException(SPIBaseSource.cSPI, false, null, 0, $"No tokens found in hubconfig file: {HubConfig.cHubConfigPathAndFile}", SPIBase.EventSeverity.Warning, SPIBase.EventCategory.Default);
+                            response.MELRADEXEx = new SPIException(SPIBaseSource.cSPI, false, null, 0, $"No tokens found in hubconfig file: {HubConfig.cHubConfigPathAndFile}", SPIBase.EventSeverity.Warning, SPIBase.EventCategory.Default);
                             return response;
                         }
                         if(HubConfig.PrimaryDatabaseCatalog == ""){
-                            response.SPIEx = new SPIException(SPIBaseSource.cSPI, false, null, 0, $"Hubconfig file: cPrimaryDBConfig does not contain an index to an existing token.", SPIBase.EventSeverity.Warning, SPIBase.EventCategory.Default);
+                            response.MELRADEXEx = new SPIException(SPIBaseSource.cSPI, false, null, 0, $"Hubconfig file: cPrimaryDBConfig does not contain an index to an existing token.", SPIBase.EventSeverity.Warning, SPIBase.EventCategory.Default);
                             return response;
                         }
                         // The new row is created from the HubConfig primary catalog and location,
@@ -166,7 +166,7 @@ namespace MFTDbHubLib {
                             MFTEntities = new MftEntities(DBConfigRow.ConnectionString);
                             UpdateEntitiesConnection();
                         } catch(Exception Ex) {
-                            response.SPIEx = new SPIException(SPIBaseSource.cSPI, Ex, 0, $"Create (or load) the hub database using sql script AddDatabase.sql. Error: {Ex.Message}", SPIBase.EventSeverity.Warning, SPIBase.EventCategory.Default);
+                            response.MELRADEXEx = new SPIException(SPIBaseSource.cSPI, Ex, 0, $"Create (or load) the hub database using sql script AddDatabase.sql. Error: {Ex.Message}", SPIBase.EventSeverity.Warning, SPIBase.EventCategory.Default);
                             return response;
                         }
                     }
@@ -180,7 +180,7 @@ namespace MFTDbHubLib {
                             }
                             await Connection.OpenAsync();
                         } catch(Exception Ex) {
-                            response.SPIEx = new SPIException(SPIBaseSource.cSPI, Ex, 0, $"Configuration error: {Ex.Message}. DataSource='{ConnectionStringMRULocation}'; InitialCatalog='{ConnectionStringMRUCatalog}'", SPIBase.EventSeverity.Warning, SPIBase.EventCategory.Default);
+                            response.MELRADEXEx = new SPIException(SPIBaseSource.cSPI, Ex, 0, $"Configuration error: {Ex.Message}. DataSource='{ConnectionStringMRULocation}'; InitialCatalog='{ConnectionStringMRUCatalog}'", SPIBase.EventSeverity.Warning, SPIBase.EventCategory.Default);
                             // With RetryFailedDBOpen set, a failed open waits 2 seconds and then
                             // restarts the whole loop body, which rebuilds the config row. The
                             // attempt is given up once retryCount exceeds cRetrys. For example,
@@ -207,28 +207,28 @@ namespace MFTDbHubLib {
                         // procedures, views. Each step assumes the objects from the steps before
                         // it exist. The first step that fails stops the chain, leaves DBStatus as
                         // NotInitialized and returns its error.
-                        response.SPIEx = await CreateDatabasesIfNotExistsAsync(Connection);
-                        if(response.SPIEx != null) {
+                        response.MELRADEXEx = await CreateDatabasesIfNotExistsAsync(Connection);
+                        if(response.MELRADEXEx != null) {
                             DBStatus = DBStatusCode.NotInitialized;
                             return response;
                         }
-                        response.SPIEx = await CreateSchemasIfNotExistsAsync(Connection);
-                        if(response.SPIEx != null) {
+                        response.MELRADEXEx = await CreateSchemasIfNotExistsAsync(Connection);
+                        if(response.MELRADEXEx != null) {
                             DBStatus = DBStatusCode.NotInitialized;
                             return response;
                         }
-                        response.SPIEx = await CreateTablesIfNotExistsAsync(Connection);
-                        if(response.SPIEx != null) {
+                        response.MELRADEXEx = await CreateTablesIfNotExistsAsync(Connection);
+                        if(response.MELRADEXEx != null) {
                             DBStatus = DBStatusCode.NotInitialized;
                             return response;
                         }
-                        response.SPIEx = await CreateStoredProceduresIfNotExistsAsync(Connection);
-                        if(response.SPIEx != null) {
+                        response.MELRADEXEx = await CreateStoredProceduresIfNotExistsAsync(Connection);
+                        if(response.MELRADEXEx != null) {
                             DBStatus = DBStatusCode.NotInitialized;
                             return response;
                         }
-                        response.SPIEx = await CreateViewsIfNotExistsAsync(Connection);
-                        if(response.SPIEx != null) {
+                        response.MELRADEXEx = await CreateViewsIfNotExistsAsync(Connection);
+                        if(response.MELRADEXEx != null) {
                             DBStatus = DBStatusCode.NotInitialized;
                             return response;
                         }
@@ -265,7 +265,7 @@ namespace MFTDbHubLib {
                         // Update the mft database (DatabaseVersion table) to the current version. 
                         await UpdateDatabaseVersionAsync();
        
-                        response.SPIEx = null;
+                        response.MELRADEXEx = null;
 
                         // Only a connection that did not come from an existing DBConfig entry gets
                         // an AgentRunning row. A matched MRU connection skips this block.
@@ -313,9 +313,9 @@ namespace MFTDbHubLib {
                     // Any error not handled above ends the loop without a retry. It is also
                     // written to the event log, because the log server may be unreachable without
                     // this database.
-                    response.SPIEx = new SPIException(SPIBaseSource.cSPI, ex, 0, "Unable to open database. ", SPIBase.EventSeverity.Critical, SPIBase.EventCategory.Database);
+                    response.MELRADEXEx = new SPIException(SPIBaseSource.cSPI, ex, 0, "Unable to open database. ", SPIBase.EventSeverity.Critical, SPIBase.EventCategory.Database);
                     using(var me = new SPIBaseW(SPIBaseSource.cSPI)) {
-                        me.SPI_LogEvent(response.SPIEx.ToString(), EventLogEntryType.Error);
+                        me.SPI_LogEvent(response.MELRADEXEx.ToString(), EventLogEntryType.Error);
                     }
                     return response;
                 }

@@ -27,7 +27,7 @@ public partial class MFTDbHub
 {
     public class InitializeHubDBResponse
     {
-        public SPIException SPIEx = null;
+        public SPIException MELRADEXEx = null;
     }
 
     public async Task<InitializeHubDBResponse> InitializeHubDBAsync( DbMRUItem MRUItem, InitializeHubDBOptions Options )
@@ -125,7 +125,7 @@ public partial class MFTDbHub
             // Checked on every retry, so shutdown is not delayed by the retry loop.
             if (SPIBaseSource.cSPI.SPI_TerminateProgram)
             {
-                IHR.SPIEx = new SPIException(SPIBaseSource.cSPI, null, 0, "Program is terminating.", 
+                IHR.MELRADEXEx = new SPIException(SPIBaseSource.cSPI, null, 0, "Program is terminating.", 
                     SPIBase.EventSeverity.ErrorLogOnly, SPIBase.EventCategory.System);
 
                 return IHR;
@@ -600,13 +600,13 @@ public partial class MFTDbHub
                 }
             }
         }
-        catch (SPIException SPIEx)
+        catch (SPIException MELRADEXEx)
         {
-            IHR.SPIEx = SPIEx;
+            IHR.MELRADEXEx = MELRADEXEx;
         }
         catch (Exception ex)
         {
-            IHR.SPIEx = new SPIException(SPIBaseSource.cSPI, true, ex, 0, "Unable to open the MFT database. ", 
+            IHR.MELRADEXEx = new SPIException(SPIBaseSource.cSPI, true, ex, 0, "Unable to open the MFT database. ", 
                 SPIBase.EventSeverity.Error, SPIBase.EventCategory.System);
         }
         finally
@@ -619,12 +619,12 @@ public partial class MFTDbHub
 
             // On failure the previous connection string is restored, so a failed open leaves an
             // earlier working connection usable. The error is then written to the event log.
-            if (IHR.SPIEx != null)
+            if (IHR.MELRADEXEx != null)
             {
                 this.DBProviderConnectionString = PriorConnectionString;
 
                 using (SPIStdBaseWLib.SPIBaseW temp1 = new SPIStdBaseWLib.SPIBaseW(SPIBaseSource.cSPI))
-                    temp1.SPI_LogEvent(IHR.SPIEx.ToString(), System.Diagnostics.EventLogEntryType.Error, 0);
+                    temp1.SPI_LogEvent(IHR.MELRADEXEx.ToString(), System.Diagnostics.EventLogEntryType.Error, 0);
             }
 
             SPIBaseSource.cSPI.SPIExit(iTrace);

@@ -272,7 +272,7 @@ namespace MFTDbHubLib
 
             // This setting is shared by all contexts, not only the one created here, and the last
             // caller's value wins.
-            SPIEntityConfiguration.SuspendExecutionStrategy = SuspendExecutionStrategy;
+            MELRADEXEntityConfiguration.SuspendExecutionStrategy = SuspendExecutionStrategy;
 
             if (SPIBaseSource.cSPI.cSPILog.LogIsActive)
                 SPIBaseSource.cSPI.cSPILog.InsertMsg(string.Format("Created MFTEntitiesContext. DefaultTimeout={0:n0}, SuspendExecutionStrategy={1}, IsolationLevel={2}",
@@ -318,7 +318,7 @@ namespace MFTDbHubLib
                 SetIsolationLevel(IsolationLevel, rVal.MFTEntities);
             }
 
-            SPIEntityConfiguration.SuspendExecutionStrategy = SuspendExecutionStrategy;
+            MELRADEXEntityConfiguration.SuspendExecutionStrategy = SuspendExecutionStrategy;
 
             if (SPIBaseSource.cSPI.cSPILog.LogIsActive)
                 SPIBaseSource.cSPI.cSPILog.InsertMsg(string.Format("NumActiveContexts={0:n0}, DefaultTimeout={1:n0}, SuspendExecutionStrategy={2}, IsolationLevel={3}",
@@ -579,7 +579,7 @@ namespace MFTDbHubLib
                                 // database, and nothing is changed.
                                 if ((Convert.ToInt32(await SQLCmd.ExecuteScalarAsync())) > 0)
                                 {
-                                    Response.SPIEx = new SPIException(SPIBaseSource.cSPI, null, 0, string.Format("The database ({0}, {1}) contains user tables and cannot be used. ", SQLInstanceName, DatabaseName),
+                                    Response.MELRADEXEx = new SPIException(SPIBaseSource.cSPI, null, 0, string.Format("The database ({0}, {1}) contains user tables and cannot be used. ", SQLInstanceName, DatabaseName),
                                         SPIBase.EventSeverity.severe, SPIBase.EventCategory.DataAndFiles);
                                     return Response;
                                 }
@@ -894,9 +894,9 @@ namespace MFTDbHubLib
                 MFTDBHistory.CreateHistoryDatabaseResponse HistResponse = await (new MFTDBHistory(SPIBaseSource.cSPI, HubId, HubDBGuid, HubModel.hubN)).CreateHistoryDatabaseAsync(MFTDBHistory.InitializeHistoryDBOptions.None, SQLInstanceName,
                     DatabaseName, "", Register1, Register2, FailoverServer);
 
-                if (HistResponse.SPIEx != null)
+                if (HistResponse.MELRADEXEx != null)
                 {
-                    Response.SPIEx = HistResponse.SPIEx;
+                    Response.MELRADEXEx = HistResponse.MELRADEXEx;
                     return Response;
                 }
                 Response.HistoryDBCreated = true;
@@ -906,7 +906,7 @@ namespace MFTDbHubLib
             {
                 // Any failure, including partial creation, is reported through the response and
                 // not rethrown.
-                Response.SPIEx = new SPIException(SPIBaseSource.cSPI, ex, 0, "", SPIBase.EventSeverity.severe, SPIBase.EventCategory.Database);
+                Response.MELRADEXEx = new SPIException(SPIBaseSource.cSPI, ex, 0, "", SPIBase.EventSeverity.severe, SPIBase.EventCategory.Database);
                 return Response;
             }
             finally

@@ -32,7 +32,7 @@ namespace MFTDbHubLib
 
         public class CreateHubDatabaseResponse
         {
-            public SPIException SPIEx { get; set; }
+            public SPIException MELRADEXEx { get; set; }
             public bool HubDBCreated { get; set; }
             public bool HistoryDBCreated { get; set; }
         }
@@ -45,7 +45,7 @@ namespace MFTDbHubLib
 
         public class InitializeHubDBResponse
         {
-            public SPIException SPIEx { get; set; }
+            public SPIException MELRADEXEx { get; set; }
             public bool DBUpgraded { get; set; }
             public bool AllHistoryDatabasesInitialized { get; set; }
             public Dictionary<int, SPIException> HistoryErrors { get; set; } = new Dictionary<int, SPIException>();
@@ -56,12 +56,12 @@ namespace MFTDbHubLib
             public bool NoLongerHub { get; set; }
             public bool HasBusyHub { get; set; }
             public short HubIdAssigned { get; set; }
-            public SPIException SPIEx { get; set; }
+            public SPIException MELRADEXEx { get; set; }
         }
 
         public class DeleteResponse
         {
-            public SPIException SPIEx { get; set; }
+            public SPIException MELRADEXEx { get; set; }
             public SPIException HistorySPIEx { get; set; }
         }
 
@@ -175,7 +175,7 @@ namespace MFTDbHubLib
                 }
 
                 // Did something bad happen?
-                if (InitResponse != null && InitResponse.SPIEx != null) throw InitResponse.SPIEx;
+                if (InitResponse != null && InitResponse.MELRADEXEx != null) throw InitResponse.MELRADEXEx;
 
                 return cDBHist;
             }
@@ -216,7 +216,7 @@ namespace MFTDbHubLib
 
                     if (RootRecord == null)
                     {
-                        Response.SPIEx = new SPIException(SPIBaseSource.cSPI, null, 0,
+                        Response.MELRADEXEx = new SPIException(SPIBaseSource.cSPI, null, 0,
                             string.Format("The RootPath record for RootPathId={0} was not found. ", RootPathId));
                         // Not-found and still-enabled cases are reported through Response.SPIEx
                         // rather than thrown, so callers must check it; nothing has been changed
@@ -230,7 +230,7 @@ namespace MFTDbHubLib
                     // Do not allow removing an Active rule set or Root Path.
                     if (RuleSetRecord != null && RuleSetRecord.IsEnabled && RootRecord.IsEnabled)
                     {
-                        Response.SPIEx = new SPIException(SPIBaseSource.cSPI, null, 0,
+                        Response.MELRADEXEx = new SPIException(SPIBaseSource.cSPI, null, 0,
                             string.Format("The RootPath '{0}' must be disabled before it can be deleted. ", RootRecord.Path),
                                 SPIBase.EventSeverity.eumWarningLight, SPIBase.EventCategory.eumAbortQuestion);
                         return Response;
@@ -293,9 +293,9 @@ namespace MFTDbHubLib
                             // A history connection failure does not stop the delete: the error is
                             // kept in HistorySPIEx, SPIEx stays null, and the history rows for
                             // this root path are left in place.
-                            if (InitStatus.SPIEx != null)
+                            if (InitStatus.MELRADEXEx != null)
                             {
-                                Response.HistorySPIEx = InitStatus.SPIEx;
+                                Response.HistorySPIEx = InitStatus.MELRADEXEx;
                                 clsHistory = null;
                             }
                         }
@@ -370,7 +370,7 @@ namespace MFTDbHubLib
             {
                 // Any exception, including a history or decryption failure, is returned in SPIEx
                 // instead of thrown, so earlier saved steps stay committed.
-                Response.SPIEx = new SPIException(SPIBaseSource.cSPI, XC, 0, "Unable to delete Root Path");
+                Response.MELRADEXEx = new SPIException(SPIBaseSource.cSPI, XC, 0, "Unable to delete Root Path");
                 return Response;
             }
             finally
@@ -406,7 +406,7 @@ namespace MFTDbHubLib
                             "RuleSetRecord");
                     if (RuleSetRecord == null)
                     {
-                        Response.SPIEx = new SPIException(SPIBaseSource.cSPI, null, 0,
+                        Response.MELRADEXEx = new SPIException(SPIBaseSource.cSPI, null, 0,
                             string.Format("The RuleSet record for RuleSetId={0} was not found. ", RuleSetId));
                         return Response;
                     }
@@ -414,7 +414,7 @@ namespace MFTDbHubLib
                     // regardless of its root paths' state.
                     if (RuleSetRecord.IsEnabled)
                     {
-                        Response.SPIEx = new SPIException(SPIBaseSource.cSPI, null, 0,
+                        Response.MELRADEXEx = new SPIException(SPIBaseSource.cSPI, null, 0,
                             string.Format("The Rule Set '{0}' must be disabled before it can be deleted. ", RuleSetRecord.RuleSetName), 
                                 SPIBase.EventSeverity.eumWarningLight, SPIBase.EventCategory.eumAbortQuestion); // Ask client to take action.
                         return Response;
@@ -437,9 +437,9 @@ namespace MFTDbHubLib
                 foreach (Guid RootPathId in RootPathIdList)
                 {
                     ResponseRP = await DeleteRootPathFromDBAsync(RootPathId);
-                    if (ResponseRP.SPIEx != null)
+                    if (ResponseRP.MELRADEXEx != null)
                     {
-                        Response.SPIEx = ResponseRP.SPIEx;
+                        Response.MELRADEXEx = ResponseRP.MELRADEXEx;
                         return Response;
                     }
                 }
@@ -476,7 +476,7 @@ namespace MFTDbHubLib
             }
             catch (Exception XC)
             {
-                Response.SPIEx = new SPIException(SPIBaseSource.cSPI, XC, 0, "Unable to delete Root Path");
+                Response.MELRADEXEx = new SPIException(SPIBaseSource.cSPI, XC, 0, "Unable to delete Root Path");
                 return Response;
             }
             finally
@@ -520,7 +520,7 @@ namespace MFTDbHubLib
                     HistDBRecord.DBServer, HistDBRecord.DBFailoverServer, HistDBRecord.DBDatabase, ServerName, Password);
                 // Initialization errors are dropped here; the caller sees only a null result and
                 // cannot tell a missing record from a failed connection.
-                if (InitStatus.SPIEx != null) clsHistory = null;
+                if (InitStatus.MELRADEXEx != null) clsHistory = null;
             }
 
             return clsHistory;

@@ -12,13 +12,13 @@ using System.Data;
 using System.Security.Cryptography.X509Certificates;
 using WelreRix;
 using LandaRia;
-using MELRADEXStdEnumLib;
+using SPIStdEnumLib;
 using System.Data.SqlClient;
 using System.IO;
-using MELRADEXCryptoLib;
+using SPICryptoLib;
 using System.Security.Cryptography;
 using static IxlaLia.SPIDBHelpers;
-using static LandaRia.MELRADEXBase;
+using static LandaRia.SPIBase;
 
 
 namespace MFTDbHubLib {
@@ -379,7 +379,7 @@ namespace MFTDbHubLib {
         public virtual DbSet<ShareGroupAccessKey> ShareGroupAccessKeys { get; set; }
         public virtual DbSet<ShareGroup> ShareGroups { get; set; }
         public virtual DbSet<SmtpProfile> SmtpProfiles { get; set; }
-        public virtual DbSet<MELRADEX_Control> MELRADEX_Controls { get; set; }
+        public virtual DbSet<SPI_Control> SPI_Controls { get; set; }
         public virtual DbSet<StagingArea> StagingAreas { get; set; }
         public virtual DbSet<Tombstone> Tombstones { get; set; }
         public virtual DbSet<TriggerAction> TriggerActions { get; set; }
@@ -529,8 +529,8 @@ namespace MFTDbHubLib {
             lSB.AppendFormat ("Flags={0}", (MFTEnums.HistoryDatabase_Flags)this.Flags);
             // Only the first two characters of each DBReg value are written, so the full stored
             // strings stay out of logs.
-            lSB.AppendFormat (", DBReg1={0}", MELRADEXBase.Left(this.DBReg1, 2));
-            lSB.AppendFormat (", DBReg2={0}", MELRADEXBase.Left(this.DBReg2, 2));
+            lSB.AppendFormat (", DBReg1={0}", SPIBase.Left(this.DBReg1, 2));
+            lSB.AppendFormat (", DBReg2={0}", SPIBase.Left(this.DBReg2, 2));
             lSB.Append (Environment.NewLine);
             lSB.Append ("    ");
             lSB.AppendFormat ("AlterHubId={0}", this.AlterHubId);

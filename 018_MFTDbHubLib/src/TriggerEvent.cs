@@ -3,7 +3,7 @@ using System;
 using System.Data.Entity;
 using System.Linq;
 using System.Text;
-using static MELRADEXStdEnumLib.MFTEnums;
+using static SPIStdEnumLib.MFTEnums;
 
 namespace MFTDbHubLib
 {

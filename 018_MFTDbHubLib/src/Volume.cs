@@ -4,7 +4,7 @@ using System.Collections.Generic;
 using System.Data.Entity;
 using System.Linq;
 using System.Text;
-using static MELRADEXStdEnumLib.MFTEnums;
+using static SPIStdEnumLib.MFTEnums;
 
 namespace MFTDbHubLib
 {

@@ -91,7 +91,7 @@ namespace MFTDbUILib
             Register1 = "";
             try
             {
-                TraceLevel = MELRADEXBaseSource.cMELRADEX.MELRADEXEnter("AgentCredentialsWindow.GetAgentCredentials", LandaRia.MELRADEXBase.EnterExitTraceLevels.Main);
+                TraceLevel = SPIBaseSource.cSPI.SPIEnter("AgentCredentialsWindow.GetAgentCredentials", LandaRia.SPIBase.EnterExitTraceLevels.Main);
                 // The certificate group is collapsed in XAML and is only shown through this
                 // method.
                 ServerPanel.Visibility = Visibility.Visible;
@@ -167,7 +167,7 @@ namespace MFTDbUILib
             }
             finally
             {
-                MELRADEXBaseSource.cMELRADEX.MELRADEXExit(TraceLevel);
+                SPIBaseSource.cSPI.SPIExit(TraceLevel);
             }
             return RV;
         }
@@ -177,7 +177,7 @@ namespace MFTDbUILib
             var TraceLevel = 0;
             try
             {
-                TraceLevel = MELRADEXBaseSource.cMELRADEX.MELRADEXEnter("AgentCredentialsWindow.cmdCancel_Click", LandaRia.MELRADEXBase.EnterExitTraceLevels.Main);
+                TraceLevel = SPIBaseSource.cSPI.SPIEnter("AgentCredentialsWindow.cmdCancel_Click", LandaRia.SPIBase.EnterExitTraceLevels.Main);
                 DialogResult = false;
             }
             catch (Exception ex)
@@ -186,7 +186,7 @@ namespace MFTDbUILib
             }
             finally
             {
-                MELRADEXBaseSource.cMELRADEX.MELRADEXExit(TraceLevel);
+                SPIBaseSource.cSPI.SPIExit(TraceLevel);
             }
         }
 
@@ -195,7 +195,7 @@ namespace MFTDbUILib
             var TraceLevel = 0;
             try
             {
-                TraceLevel = MELRADEXBaseSource.cMELRADEX.MELRADEXEnter("AgentCredentialsWindow.cmdSave_Click", LandaRia.MELRADEXBase.EnterExitTraceLevels.Main);
+                TraceLevel = SPIBaseSource.cSPI.SPIEnter("AgentCredentialsWindow.cmdSave_Click", LandaRia.SPIBase.EnterExitTraceLevels.Main);
                 // Only spaces are trimmed here, and the trimmed values are what get compared and
                 // encrypted. Tabs and other whitespace stay in the user name and passwords.
                 txtUserName.Text = (txtUserName.Text ?? string.Empty).Trim(' ');
@@ -230,8 +230,8 @@ namespace MFTDbUILib
                 }
 
                 // Only the encrypted forms are kept in fields and handed back to the caller.
-                m_EncryptedUserName = MELRADEXCryptoLib.MELRADEXCrypto.Symmetric.TranslateTo(txtUserName.Text, 1);
-                m_EncryptedPassword = MELRADEXCryptoLib.MELRADEXCrypto.Symmetric.TranslateTo(txtPassword.Password, 2);
+                m_EncryptedUserName = SPICryptoLib.SPICrypto.Symmetric.TranslateTo(txtUserName.Text, 1);
+                m_EncryptedPassword = SPICryptoLib.SPICrypto.Symmetric.TranslateTo(txtPassword.Password, 2);
                 DialogResult = true;
             }
             catch (Exception ex)
@@ -240,7 +240,7 @@ namespace MFTDbUILib
             }
             finally
             {
-                MELRADEXBaseSource.cMELRADEX.MELRADEXExit(TraceLevel);
+                SPIBaseSource.cSPI.SPIExit(TraceLevel);
             }
         }
 
@@ -251,7 +251,7 @@ namespace MFTDbUILib
             var TraceLevel = 0;
             try
             {
-                TraceLevel = MELRADEXBaseSource.cMELRADEX.MELRADEXEnter("AgentCredentialsWindow.comboCertFindType_SelectionChanged", LandaRia.MELRADEXBase.EnterExitTraceLevels.Main);
+                TraceLevel = SPIBaseSource.cSPI.SPIEnter("AgentCredentialsWindow.comboCertFindType_SelectionChanged", LandaRia.SPIBase.EnterExitTraceLevels.Main);
                 // SelectedValue is null when nothing is selected, so it is checked before the
                 // cast.
                 if (comboCertFindType.SelectedValue != null && (X509FindType)comboCertFindType.SelectedValue == X509FindType.FindByTimeNotYetValid)
@@ -269,7 +269,7 @@ namespace MFTDbUILib
             }
             finally
             {
-                MELRADEXBaseSource.cMELRADEX.MELRADEXExit(TraceLevel);
+                SPIBaseSource.cSPI.SPIExit(TraceLevel);
             }
         }
         private void CredentialsWindow_Loaded(object sender, RoutedEventArgs e)
@@ -277,7 +277,7 @@ namespace MFTDbUILib
             var TraceLevel = 0;
             try
             {
-                TraceLevel = MELRADEXBaseSource.cMELRADEX.MELRADEXEnter("AgentCredentialsWindow.CredentialsWindow_Loaded", LandaRia.MELRADEXBase.EnterExitTraceLevels.Main);
+                TraceLevel = SPIBaseSource.cSPI.SPIEnter("AgentCredentialsWindow.CredentialsWindow_Loaded", LandaRia.SPIBase.EnterExitTraceLevels.Main);
                 MFTDbUI.g_WPFThemes.SetWindowToTheme(this);
 
                 MFTDbUI.g_WPFThemes.SetPanelToTheme(panelPage);
@@ -299,11 +299,11 @@ namespace MFTDbUILib
             }
             catch (Exception ex)
             {
-                MELRADEXBaseSource.MELRADEX_AssertErrAttach(ex);
+                SPIBaseSource.SPI_AssertErrAttach(ex);
             }
             finally
             {
-                MELRADEXBaseSource.cMELRADEX.MELRADEXExit(TraceLevel);
+                SPIBaseSource.cSPI.SPIExit(TraceLevel);
             }
         }
 

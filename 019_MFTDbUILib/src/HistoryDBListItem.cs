@@ -48,7 +48,7 @@ namespace MFTDbUILib
 		{
 			// The cast to long comes before the multiply because int overflows past 2047 MB. For
 			// example, 10000 MB is 10485760000 bytes.
-			get { return MELRADEXBaseSource.cMELRADEX.MELRADEX_FormatByteCount((long)DBSizeInMB * 1024 * 1024); } // Convert MB to bytes for display.
+			get { return SPIBaseSource.cSPI.SPI_FormatByteCount((long)DBSizeInMB * 1024 * 1024); } // Convert MB to bytes for display.
 		}
 		public string DisplayName
 		{
@@ -74,7 +74,7 @@ namespace MFTDbUILib
 			int RoutineIdx = 0;
 			try
 			{
-				RoutineIdx = MELRADEXBaseSource.cMELRADEX.MELRADEXEnter(ModuleName + ".LoadHistoryDBListAsync");
+				RoutineIdx = SPIBaseSource.cSPI.SPIEnter(ModuleName + ".LoadHistoryDBListAsync");
 				HistoryDBList.Clear();
 
 				using (var EntitiesWrapper = MFTDbUI.g_MFTDBHub.CreateMftEntitiesWrapper(System.Data.IsolationLevel.ReadCommitted, false))
@@ -108,7 +108,7 @@ namespace MFTDbUILib
 
 					HistoryDBList.Add(NewDBItem);
 
-					NewDBItem.cHistDB = new MFTDBHistory(MELRADEXBaseSource.cMELRADEX, MFTDbUI.g_MFTDBHub.HubId, MFTDbUI.g_MFTDBHub.HubDBGuid);
+					NewDBItem.cHistDB = new MFTDBHistory(SPIBaseSource.cSPI, MFTDbUI.g_MFTDBHub.HubId, MFTDbUI.g_MFTDBHub.HubDBGuid);
 					// Unlike the extra databases, this has no local catch. A failure here, or
 					// while loading its jobs, ends the whole load with false.
 					await NewDBItem.cHistDB.InitializeHistoryDBAsync(MFTDBHistory.InitializeHistoryDBOptions.LoadDatabaseCreds, cSqlCSB.DataSource, cSqlCSB.FailoverPartner, cSqlCSB.InitialCatalog, cSqlCSB.UserID, cSqlCSB.Password);
@@ -150,9 +150,9 @@ namespace MFTDbUILib
 						// doesn't stop the rest of the list from loading.
 						try
 						{
-							NewDBItem.cHistDB = new MFTDBHistory(MELRADEXBaseSource.cMELRADEX, MFTDbUI.g_MFTDBHub.HubId, MFTDbUI.g_MFTDBHub.HubDBGuid, DBHist.DbId);
-							var UsrName = MELRADEXCryptoLib.MELRADEXCrypto.Symmetric.TranslateFrom(DBHist.DBReg1, 1);
-							var Pwd = MELRADEXCryptoLib.MELRADEXCrypto.Symmetric.TranslateFrom(DBHist.DBReg2, 2);
+							NewDBItem.cHistDB = new MFTDBHistory(SPIBaseSource.cSPI, MFTDbUI.g_MFTDBHub.HubId, MFTDbUI.g_MFTDBHub.HubDBGuid, DBHist.DbId);
+							var UsrName = SPICryptoLib.SPICrypto.Symmetric.TranslateFrom(DBHist.DBReg1, 1);
+							var Pwd = SPICryptoLib.SPICrypto.Symmetric.TranslateFrom(DBHist.DBReg2, 2);
 							await NewDBItem.cHistDB.InitializeHistoryDBAsync(MFTDBHistory.InitializeHistoryDBOptions.LoadDatabaseCreds, DBHist.DBServer, DBHist.DBFailoverServer, DBHist.DBDatabase, UsrName, Pwd);
 
 							using (var HistWrapper = NewDBItem.cHistDB.CreateMFTHistoryEntitiesWrapper(System.Data.IsolationLevel.ReadCommitted, false))
@@ -175,7 +175,7 @@ namespace MFTDbUILib
 						}
 						catch (Exception e)
 						{
-							MELRADEXBaseSource.MELRADEX_AssertErrAttach(e);
+							SPIBaseSource.SPI_AssertErrAttach(e);
 							// += keeps any "SQL Express" text already set. This message is also
 							// set when the failure happened while loading jobs, not only while
 							// connecting.
@@ -192,7 +192,7 @@ namespace MFTDbUILib
 			}
 			finally
 			{
-				MELRADEXBaseSource.cMELRADEX.MELRADEXExit(RoutineIdx);
+				SPIBaseSource.cSPI.SPIExit(RoutineIdx);
 			}
 		}
 
@@ -206,7 +206,7 @@ namespace MFTDbUILib
 			int RoutineIdx = 0;
 			try
 			{
-				RoutineIdx = MELRADEXBaseSource.cMELRADEX.MELRADEXEnter(ModuleName + ".LoadJobsForHistoryAsync");
+				RoutineIdx = SPIBaseSource.cSPI.SPIEnter(ModuleName + ".LoadJobsForHistoryAsync");
 				// First, find all unique combinations of RuleSetId's and Desktop folder names.  A deleted/re-created job will create a new DesktopFolder entry,
 				// and result in the same folder being listed multiple times in the tree view.
 				var JobsForHistoryLst = await EntityHelper.ExecuteLinqQueryAsync(
@@ -315,12 +315,12 @@ namespace MFTDbUILib
 			}
 			catch (Exception e)
 			{
-				MELRADEXBaseSource.MELRADEX_AssertErrAttach(e);
+				SPIBaseSource.SPI_AssertErrAttach(e);
 				throw;
 			}
 			finally
 			{
-				MELRADEXBaseSource.cMELRADEX.MELRADEXExit(RoutineIdx);
+				SPIBaseSource.cSPI.SPIExit(RoutineIdx);
 			}
 		}
 

@@ -60,7 +60,7 @@ namespace MFTDbUILib
             int TraceHandle = 0;
             try
             {
-                TraceHandle = MELRADEXBaseSource.cMELRADEX.MELRADEXEnter(ModuleName + ".Window_Loaded", MELRADEXBase.EnterExitTraceLevels.iTraceLevel_0_Normal);
+                TraceHandle = SPIBaseSource.cSPI.SPIEnter(ModuleName + ".Window_Loaded", SPIBase.EnterExitTraceLevels.iTraceLevel_0_Normal);
                 // Binding to itself here lets the XAML reach DestinationList and
                 // SelectedDestination once the list is already set.
                 this.DataContext = this;
@@ -71,7 +71,7 @@ namespace MFTDbUILib
             }
             finally
             {
-                MELRADEXBaseSource.cMELRADEX.MELRADEXExit(TraceHandle);
+                SPIBaseSource.cSPI.SPIExit(TraceHandle);
             }
         }
 
@@ -80,7 +80,7 @@ namespace MFTDbUILib
             int TraceHandle = 0;
             try
             {
-                TraceHandle = MELRADEXBaseSource.cMELRADEX.MELRADEXEnter(ModuleName + ".GetDestinationHistoryDB", MELRADEXBase.EnterExitTraceLevels.iTraceLevel_0_Normal);
+                TraceHandle = SPIBaseSource.cSPI.SPIEnter(ModuleName + ".GetDestinationHistoryDB", SPIBase.EnterExitTraceLevels.iTraceLevel_0_Normal);
 
                 // Assign the list before ShowDialog: it has no change notification, so the combo
                 // box only sees it if it is set before the Loaded handler binds the window.
@@ -100,7 +100,7 @@ namespace MFTDbUILib
             }
             finally
             {
-                MELRADEXBaseSource.cMELRADEX.MELRADEXExit(TraceHandle);
+                SPIBaseSource.cSPI.SPIExit(TraceHandle);
             }
         }
 
@@ -109,7 +109,7 @@ namespace MFTDbUILib
             int TraceHandle = 0;
             try
             {
-                TraceHandle = MELRADEXBaseSource.cMELRADEX.MELRADEXEnter(ModuleName + ".cmdStart_Click", MELRADEXBase.EnterExitTraceLevels.iTraceLevel_0_Normal);
+                TraceHandle = SPIBaseSource.cSPI.SPIEnter(ModuleName + ".cmdStart_Click", SPIBase.EnterExitTraceLevels.iTraceLevel_0_Normal);
                 // Validate the fields
                 if (this.SelectedDestination == null)
                 {
@@ -127,7 +127,7 @@ namespace MFTDbUILib
             }
             finally
             {
-                MELRADEXBaseSource.cMELRADEX.MELRADEXExit(TraceHandle);
+                SPIBaseSource.cSPI.SPIExit(TraceHandle);
             }
         }
 

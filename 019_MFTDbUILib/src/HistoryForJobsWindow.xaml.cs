@@ -13,7 +13,7 @@ using System.Windows.Input;
 
 namespace MFTDbUILib
 {
-   using static MELRADEXBaseSource;
+   using static SPIBaseSource;
 
    /// <summary>
    /// Interaction logic for HistoryForJobsWindow.xaml
@@ -75,9 +75,9 @@ namespace MFTDbUILib
             if (value != _BusyTaskMessage)
             {
                _BusyTaskMessage = value;
-               if (cMELRADEX.cMELRADEXLog.LogIsActive)
+               if (cSPI.cSPILog.LogIsActive)
                {
-                  cMELRADEX.cMELRADEXLog.InsertMsg("BusyTaskMessage=" + _BusyTaskMessage, true, true);
+                  cSPI.cSPILog.InsertMsg("BusyTaskMessage=" + _BusyTaskMessage, true, true);
                }
                // Null and "" both mean idle.
                bool BusyState = !string.IsNullOrEmpty(_BusyTaskMessage);
@@ -136,11 +136,11 @@ namespace MFTDbUILib
          {
             if (_BusyProgressMessage != value)
             {
-               if (cMELRADEX.cMELRADEXLog.LogIsActive)
+               if (cSPI.cSPILog.LogIsActive)
                {
                   if ((value ?? "").Length > 0)
                   {
-                     cMELRADEX.cMELRADEXLog.InsertMsg("BusyProgressMessage=" + value, true, true);
+                     cSPI.cSPILog.InsertMsg("BusyProgressMessage=" + value, true, true);
                   }
                }
                _BusyProgressMessage = value;
@@ -196,12 +196,12 @@ namespace MFTDbUILib
          int RoutineIdx = 0;
          try
          {
-            RoutineIdx = cMELRADEX.MELRADEXEnter(ModuleName + ".Window_Loaded");
+            RoutineIdx = cSPI.SPIEnter(ModuleName + ".Window_Loaded");
             // The window is its own binding source for the busy texts and the database list.
             DataContext = this;
             // The elapsed-time loop runs on its own long-running task for the life of the window;
             // Window_Closing ends it.
-            m_TimerTask = cMELRADEX.StartNewTask(() =>
+            m_TimerTask = cSPI.StartNewTask(() =>
             {
                TimerTask();
             }, TaskCreationOptions.LongRunning);
@@ -225,7 +225,7 @@ namespace MFTDbUILib
          {
             // Runs on every path, so the busy indicator is always turned off after loading.
             BusyTaskMessage = "";
-            cMELRADEX.MELRADEXExit(RoutineIdx);
+            cSPI.SPIExit(RoutineIdx);
          }
       }
 
@@ -234,7 +234,7 @@ namespace MFTDbUILib
          int RoutineIdx = 0;
          try
          {
-            RoutineIdx = cMELRADEX.MELRADEXEnter(ModuleName + ".cmdCancel_Click");
+            RoutineIdx = cSPI.SPIEnter(ModuleName + ".cmdCancel_Click");
             // False tells the caller nothing changed.
             DialogResult = false;
             Close();
@@ -245,7 +245,7 @@ namespace MFTDbUILib
          }
          finally
          {
-            cMELRADEX.MELRADEXExit(RoutineIdx);
+            cSPI.SPIExit(RoutineIdx);
          }
       }
 
@@ -260,7 +260,7 @@ namespace MFTDbUILib
             // it is not possible to move a job to the same database.  On exit from this process, all
             // jobs in HistoryDBListItem.JobsList will have been moved to the destination database.
             // The IsSelected attribute in the JobHistoryItem indicates jobs selected for movement.
-            RoutineIdx = cMELRADEX.MELRADEXEnter(ModuleName + ".cmdMoveHistory_Click");
+            RoutineIdx = cSPI.SPIEnter(ModuleName + ".cmdMoveHistory_Click");
 
             // A database is a source when at least one of its jobs is ticked. SelectedJobs is
             // reset for every database, so an earlier run's selection does not carry over.
@@ -318,7 +318,7 @@ namespace MFTDbUILib
             }
             catch (Exception Ex)
             {
-               MELRADEXBaseSource.MELRADEX_AssertErrAttach(Ex);
+               SPIBaseSource.SPI_AssertErrAttach(Ex);
             }
             m_NumJobsToMove = 0;
             m_NumJobsMoved = 0;
@@ -482,11 +482,11 @@ namespace MFTDbUILib
                }
                catch (Exception Ex)
                {
-                  MELRADEXBaseSource.MELRADEX_AssertErrAttach(Ex);
+                  SPIBaseSource.SPI_AssertErrAttach(Ex);
                }
             }
             BusyTaskMessage = "";
-            cMELRADEX.MELRADEXExit(RoutineIdx);
+            cSPI.SPIExit(RoutineIdx);
          }
       }
 
@@ -512,7 +512,7 @@ namespace MFTDbUILib
          int RoutineIdx = 0;
          try
          {
-            RoutineIdx = cMELRADEX.MELRADEXEnter(ModuleName + ".MoveJobAsync");
+            RoutineIdx = cSPI.SPIEnter(ModuleName + ".MoveJobAsync");
             StringBuilder sb = new StringBuilder(4096);
             foreach (JobHistoryItem j in JobsToMove)
             {
@@ -622,13 +622,13 @@ namespace MFTDbUILib
             int WriteBatch = TakeValue / 10;
             foreach (int RootGroupIdToMove in RootGroupIdsToMove)
             {
-               if (m_BusyCancelRequested || cMELRADEX.MELRADEX_TerminateProgram)
+               if (m_BusyCancelRequested || cSPI.SPI_TerminateProgram)
                {
                   return false;
                }
-               if (cMELRADEX.cMELRADEXLog.LogIsActive)
+               if (cSPI.cSPILog.LogIsActive)
                {
-                  cMELRADEX.cMELRADEXLog.InsertMsg(string.Format("Processing RootGroupId={0:n0}", RootGroupIdToMove));
+                  cSPI.cSPILog.InsertMsg(string.Format("Processing RootGroupId={0:n0}", RootGroupIdToMove));
                }
                #region "Cleanup old destination"
                // Deletes this group's rows from the destination first, so rows left there by an
@@ -735,7 +735,7 @@ namespace MFTDbUILib
                // before, so no row is read twice and no offset scan is needed.
                while (true)
                {
-                  if (m_BusyCancelRequested || cMELRADEX.MELRADEX_TerminateProgram)
+                  if (m_BusyCancelRequested || cSPI.SPI_TerminateProgram)
                   {
                      return false;
                   }
@@ -810,8 +810,8 @@ namespace MFTDbUILib
                // before the hub is changed.
                if (m_GroupCopiedFileIdDefinitions != m_GroupSourceFileIdDefinitions)
                {
-                  throw new LandaRia.MELRADEXException(cMELRADEX, null, 0, string.Format("Failed to copy all FileIdDefinitions for RootGroup={0:n0}", RootGroupIdToMove),
-                     LandaRia.MELRADEXBase.EventSeverity.Error, LandaRia.MELRADEXBase.EventCategory.Database, "");
+                  throw new LandaRia.SPIException(cSPI, null, 0, string.Format("Failed to copy all FileIdDefinitions for RootGroup={0:n0}", RootGroupIdToMove),
+                     LandaRia.SPIBase.EventSeverity.Error, LandaRia.SPIBase.EventCategory.Database, "");
                }
                #endregion
                #region "Move FileState records"
@@ -821,7 +821,7 @@ namespace MFTDbUILib
 
                while (true)
                {
-                  if (m_BusyCancelRequested || cMELRADEX.MELRADEX_TerminateProgram)
+                  if (m_BusyCancelRequested || cSPI.SPI_TerminateProgram)
                   {
                      return false;
                   }
@@ -899,7 +899,7 @@ namespace MFTDbUILib
                Guid LastFolderScanId = Guid.Empty;
                while (true)
                {
-                  if (m_BusyCancelRequested || cMELRADEX.MELRADEX_TerminateProgram)
+                  if (m_BusyCancelRequested || cSPI.SPI_TerminateProgram)
                   {
                      return false;
                   }
@@ -992,9 +992,9 @@ namespace MFTDbUILib
             // are copied job by job once all root groups of the closure are done.
             foreach (JobHistoryItem JobInfo in JobsToMove)
             {
-               if (cMELRADEX.cMELRADEXLog.LogIsActive)
+               if (cSPI.cSPILog.LogIsActive)
                {
-                  cMELRADEX.cMELRADEXLog.InsertMsg(string.Format("Processing RuleSetId={0}", JobInfo.RuleSetId));
+                  cSPI.cSPILog.InsertMsg(string.Format("Processing RuleSetId={0}", JobInfo.RuleSetId));
                }
                Guid RuleSetIdToMove = JobInfo.RuleSetId;
                var RootPathIdsForJob = new List<Guid>();
@@ -1060,7 +1060,7 @@ namespace MFTDbUILib
                long LastCompletedActionId = 0;
                while (true)
                {
-                  if (m_BusyCancelRequested || cMELRADEX.MELRADEX_TerminateProgram)
+                  if (m_BusyCancelRequested || cSPI.SPI_TerminateProgram)
                   {
                      return false;
                   }
@@ -1116,7 +1116,7 @@ namespace MFTDbUILib
 
                while (true)
                {
-                  if (m_BusyCancelRequested || cMELRADEX.MELRADEX_TerminateProgram)
+                  if (m_BusyCancelRequested || cSPI.SPI_TerminateProgram)
                   {
                      return false;
                   }
@@ -1172,7 +1172,7 @@ namespace MFTDbUILib
                int LastDestArchiveNumber = 0;
                while (true)
                {
-                  if (m_BusyCancelRequested || cMELRADEX.MELRADEX_TerminateProgram)
+                  if (m_BusyCancelRequested || cSPI.SPI_TerminateProgram)
                   {
                      return false;
                   }
@@ -1228,7 +1228,7 @@ namespace MFTDbUILib
                Guid LastStateScanId = Guid.Empty;
                while (true)
                {
-                  if (m_BusyCancelRequested || cMELRADEX.MELRADEX_TerminateProgram)
+                  if (m_BusyCancelRequested || cSPI.SPI_TerminateProgram)
                   {
                      return false;
                   }
@@ -1308,7 +1308,7 @@ namespace MFTDbUILib
                // each one.
                foreach (var RootPathId in RootPathIdsForJob)
                {
-                  if (m_BusyCancelRequested || cMELRADEX.MELRADEX_TerminateProgram)
+                  if (m_BusyCancelRequested || cSPI.SPI_TerminateProgram)
                   {
                      return false;
                   }
@@ -1316,7 +1316,7 @@ namespace MFTDbUILib
                   long LastFileId = 0;
                   while (true)
                   {
-                     if (m_BusyCancelRequested || cMELRADEX.MELRADEX_TerminateProgram)
+                     if (m_BusyCancelRequested || cSPI.SPI_TerminateProgram)
                      {
                         return false;
                      }
@@ -1410,7 +1410,7 @@ namespace MFTDbUILib
             }
             catch (Exception Ex)
             {
-               MELRADEXBaseSource.MELRADEX_AssertErrAttach(Ex);
+               SPIBaseSource.SPI_AssertErrAttach(Ex);
             }
             // Source cleanup runs after the hub already points at the destination. A stop here
             // still returns true: the move is complete and only source rows may remain.
@@ -1443,7 +1443,7 @@ namespace MFTDbUILib
          }
          catch (Exception Ex)
          {
-            MELRADEXBaseSource.MELRADEX_AssertErrAttach(Ex);
+            SPIBaseSource.SPI_AssertErrAttach(Ex);
             throw;
          }
          finally
@@ -1463,13 +1463,13 @@ namespace MFTDbUILib
                }
                catch (Exception Ex)
                {
-                  MELRADEXBaseSource.MELRADEX_AssertErrAttach(Ex);
+                  SPIBaseSource.SPI_AssertErrAttach(Ex);
                }
             }
             // Clearing the progress text also clears m_BusyAction, so the next job's first
             // progress message has no old action line.
             BusyProgressMessage = "";
-            cMELRADEX.MELRADEXExit(RoutineIdx);
+            cSPI.SPIExit(RoutineIdx);
          }
       }
 
@@ -1484,7 +1484,7 @@ namespace MFTDbUILib
          int RoutineIdx = 0;
          try
          {
-            RoutineIdx = cMELRADEX.MELRADEXEnter(ModuleName + ".CleanupRootGroupAsync " + DBDescription);
+            RoutineIdx = cSPI.SPIEnter(ModuleName + ".CleanupRootGroupAsync " + DBDescription);
             using (var HistWrapper = cHistDB.CreateMFTHistoryEntitiesWrapper(System.Data.IsolationLevel.ReadCommitted, false))
             {
                var HistContext = HistWrapper.MFTHistoryEntities;
@@ -1494,14 +1494,14 @@ namespace MFTDbUILib
                m_BusyAction = string.Format("Deleting QueuedFolderScans from {0} database for RootGroupId={1:n0}...", DBDescription, RootGroupId);
                UpdateProgressMessage(0, Guid.Empty);
                await cHistDB.ExecuteSqlCommandAsync(HistContext, "Delete QueuedFolderScans Where RootGroupId=@P0 ", RootGroupId);
-               if (m_BusyCancelRequested || cMELRADEX.MELRADEX_TerminateProgram)
+               if (m_BusyCancelRequested || cSPI.SPI_TerminateProgram)
                {
                   return false;
                }
                m_BusyAction = string.Format("Deleting RootCheckpoints from {0} database for RootGroupId={1:n0}...", DBDescription, RootGroupId);
                UpdateProgressMessage(0, Guid.Empty);
                await cHistDB.ExecuteSqlCommandAsync(HistContext, "Delete RootCheckpoints Where RootGroupId=@P0 ", RootGroupId);
-               if (m_BusyCancelRequested || cMELRADEX.MELRADEX_TerminateProgram)
+               if (m_BusyCancelRequested || cSPI.SPI_TerminateProgram)
                {
                   return false;
                }
@@ -1516,12 +1516,12 @@ namespace MFTDbUILib
          }
          catch (Exception Ex)
          {
-            MELRADEXBaseSource.MELRADEX_AssertErrAttach(Ex);
+            SPIBaseSource.SPI_AssertErrAttach(Ex);
             throw;
          }
          finally
          {
-            cMELRADEX.MELRADEXExit(RoutineIdx);
+            cSPI.SPIExit(RoutineIdx);
          }
       }
 
@@ -1536,7 +1536,7 @@ namespace MFTDbUILib
          int RoutineIdx = 0;
          try
          {
-            RoutineIdx = cMELRADEX.MELRADEXEnter(ModuleName + ".CleanupRuleSetDataAsync " + DBDescription);
+            RoutineIdx = cSPI.SPIEnter(ModuleName + ".CleanupRuleSetDataAsync " + DBDescription);
             using (var HistWrapper = cHistDB.CreateMFTHistoryEntitiesWrapper(System.Data.IsolationLevel.ReadCommitted, false))
             {
                var HistContext = HistWrapper.MFTHistoryEntities;
@@ -1545,14 +1545,14 @@ namespace MFTDbUILib
                m_BusyAction = string.Format("Deleting CompletedActions from {0} database for {1}...", DBDescription, JobName);
                UpdateProgressMessage(0, Guid.Empty);
                await cHistDB.ExecuteSqlCommandAsync(HistContext, "Delete CompletedActions Where RuleSetId=@P0 ", RuleSetId);
-               if (m_BusyCancelRequested || cMELRADEX.MELRADEX_TerminateProgram)
+               if (m_BusyCancelRequested || cSPI.SPI_TerminateProgram)
                {
                   return false;
                }
                m_BusyAction = string.Format("Deleting QueuedActions from {0} database for {1}...", DBDescription, JobName);
                UpdateProgressMessage(0, Guid.Empty);
                await cHistDB.ExecuteSqlCommandAsync(HistContext, "Delete QueuedActions Where RuleSetId=@P0 ", RuleSetId);
-               if (m_BusyCancelRequested || cMELRADEX.MELRADEX_TerminateProgram)
+               if (m_BusyCancelRequested || cSPI.SPI_TerminateProgram)
                {
                   return false;
                }
@@ -1562,7 +1562,7 @@ namespace MFTDbUILib
                m_BusyAction = string.Format("Deleting JobStatistics from {0} database for {1}...", DBDescription, JobName);
                UpdateProgressMessage(0, Guid.Empty);
                await cHistDB.ExecuteSqlCommandAsync(HistContext, "Delete JobStatistics Where RuleSetId=@P0 ", RuleSetId);
-               if (m_BusyCancelRequested || cMELRADEX.MELRADEX_TerminateProgram)
+               if (m_BusyCancelRequested || cSPI.SPI_TerminateProgram)
                {
                   return false;
                }
@@ -1573,12 +1573,12 @@ namespace MFTDbUILib
                   RuleSetId);
                foreach (var RootPathId in RootPathIdsForJob)
                {
-                  if (m_BusyCancelRequested || cMELRADEX.MELRADEX_TerminateProgram)
+                  if (m_BusyCancelRequested || cSPI.SPI_TerminateProgram)
                   {
                      return false;
                   }
 
-                  if (m_BusyCancelRequested || cMELRADEX.MELRADEX_TerminateProgram)
+                  if (m_BusyCancelRequested || cSPI.SPI_TerminateProgram)
                   {
                      return false;
                   }
@@ -1594,12 +1594,12 @@ namespace MFTDbUILib
          }
          catch (Exception Ex)
          {
-            MELRADEXBaseSource.MELRADEX_AssertErrAttach(Ex);
+            SPIBaseSource.SPI_AssertErrAttach(Ex);
             throw;
          }
          finally
          {
-            cMELRADEX.MELRADEXExit(RoutineIdx);
+            cSPI.SPIExit(RoutineIdx);
          }
       }
 
@@ -1612,7 +1612,7 @@ namespace MFTDbUILib
          int RoutineIdx = 0;
          try
          {
-            RoutineIdx = cMELRADEX.MELRADEXEnter(ModuleName + ".Window_Closing");
+            RoutineIdx = cSPI.SPIEnter(ModuleName + ".Window_Closing");
             m_FormIsClosing = true;
             m_BusyTimer.Stop();
             if (m_TimerTask != null)
@@ -1628,7 +1628,7 @@ namespace MFTDbUILib
          }
          finally
          {
-            cMELRADEX.MELRADEXExit(RoutineIdx);
+            cSPI.SPIExit(RoutineIdx);
          }
       }
 
@@ -1642,8 +1642,8 @@ namespace MFTDbUILib
          int RoutineIdx = 0;
          try
          {
-            RoutineIdx = cMELRADEX.MELRADEXEnter(ModuleName + ".TimerTask");
-            while (cMELRADEX.MELRADEX_TerminateProgram == false && m_FormIsClosing == false)
+            RoutineIdx = cSPI.SPIEnter(ModuleName + ".TimerTask");
+            while (cSPI.SPI_TerminateProgram == false && m_FormIsClosing == false)
             {
                // Returns early when Window_Closing sets the event, otherwise after 1,000 ms.
                m_TimerWait.WaitOne(1000);
@@ -1651,7 +1651,7 @@ namespace MFTDbUILib
                {
                   if (m_BusyTimer.Elapsed.TotalSeconds >= 2)
                   {
-                     BusyElapsedMessage = "Duration: " + LandaRia.MELRADEXBase.TimeSpanDisplayShort(m_BusyTimer.Elapsed);
+                     BusyElapsedMessage = "Duration: " + LandaRia.SPIBase.TimeSpanDisplayShort(m_BusyTimer.Elapsed);
                   }
                }
             }
@@ -1662,7 +1662,7 @@ namespace MFTDbUILib
          }
          finally
          {
-            cMELRADEX.MELRADEXExit(RoutineIdx);
+            cSPI.SPIExit(RoutineIdx);
          }
       }
 
@@ -1755,7 +1755,7 @@ namespace MFTDbUILib
 
          try
          {
-            RoutineIdx = cMELRADEX.MELRADEXEnter(ModuleName + ".cmdRemoveHistoryDatabase_Click");
+            RoutineIdx = cSPI.SPIEnter(ModuleName + ".cmdRemoveHistoryDatabase_Click");
             #region "Delete History Database Reference"
             var DBItem = (HistoryDBListItem)gridDatabases.SelectedItem;
             if (DBItem == null)
@@ -1804,7 +1804,7 @@ namespace MFTDbUILib
          }
          finally
          {
-            cMELRADEX.MELRADEXExit(RoutineIdx);
+            cSPI.SPIExit(RoutineIdx);
          }
       }
       #region "Other Window and Tab Control Procedures"
@@ -1817,7 +1817,7 @@ namespace MFTDbUILib
          int RoutineIdx = 0;
          try
          {
-            RoutineIdx = cMELRADEX.MELRADEXEnter(ModuleName + ".btnBusyCancel_Click");
+            RoutineIdx = cSPI.SPIEnter(ModuleName + ".btnBusyCancel_Click");
             m_BusyCancelRequested = true;
          }
          catch (Exception Ex)
@@ -1826,7 +1826,7 @@ namespace MFTDbUILib
          }
          finally
          {
-            cMELRADEX.MELRADEXExit(RoutineIdx);
+            cSPI.SPIExit(RoutineIdx);
          }
       }
       #endregion
@@ -1868,7 +1868,7 @@ namespace MFTDbUILib
          int RoutineIdx = 0;
          try
          {
-            RoutineIdx = cMELRADEX.MELRADEXEnter(ModuleName + ".ValidateRootPathGroups");
+            RoutineIdx = cSPI.SPIEnter(ModuleName + ".ValidateRootPathGroups");
             List<RootQueryItem> RootPathList;
             using (var EntitiesWrapper = MFTDbUI.g_MFTDBHub.CreateMftEntitiesWrapper(System.Data.IsolationLevel.ReadCommitted, false))
             {
@@ -1965,8 +1965,8 @@ namespace MFTDbUILib
                   // with it the window's loading.
                   if(FileToProcess == null)
                   {
-                     throw new LandaRia.MELRADEXException(cMELRADEX, null, 0, string.Format("FileId={0:n0} for RootPath={1} was not found. ", RootItem.RootFileId, RootItem.RootPathId),
-                        LandaRia.MELRADEXBase.EventSeverity.Error, LandaRia.MELRADEXBase.EventCategory.Database, "");
+                     throw new LandaRia.SPIException(cSPI, null, 0, string.Format("FileId={0:n0} for RootPath={1} was not found. ", RootItem.RootFileId, RootItem.RootPathId),
+                        LandaRia.SPIBase.EventSeverity.Error, LandaRia.SPIBase.EventCategory.Database, "");
                   }
                   if (await ValidateRootParents(FileToProcess, HistContext, RootItem) == false)
                   {
@@ -1986,7 +1986,7 @@ namespace MFTDbUILib
          }
          finally
          {
-            cMELRADEX.MELRADEXExit(RoutineIdx);
+            cSPI.SPIExit(RoutineIdx);
          }
       }
 
@@ -2002,15 +2002,15 @@ namespace MFTDbUILib
          int RoutineIdx = 0;
          try
          {
-            RoutineIdx = cMELRADEX.MELRADEXEnter(ModuleName + ".ValidateRootParents");
+            RoutineIdx = cSPI.SPIEnter(ModuleName + ".ValidateRootParents");
             // Null or 0 marks the top of the tree.
             if (FileToProcess.ParentFolderId == null || FileToProcess.ParentFolderId == 0)
             {
                return true;
             }
-            if (cMELRADEX.cMELRADEXLog.LogIsActive)
+            if (cSPI.cSPILog.LogIsActive)
             {
-               cMELRADEX.cMELRADEXLog.InsertMsg(string.Format("Examining RootGroupId={0:n0}, FileId={1:n0}, ParentFolderId={2:n0}, FullPath={3}",
+               cSPI.cSPILog.InsertMsg(string.Format("Examining RootGroupId={0:n0}, FileId={1:n0}, ParentFolderId={2:n0}, FullPath={3}",
                   RootQueryItem.RootGroupId, FileToProcess.FileId, FileToProcess.ParentFolderId.GetValueOrDefault(), FileToProcess.FullPath));
             }
             MFTDbHistoryLib.FileIdDefinition NextFileToProcess = await WelreRix.EntityHelper.ExecuteLinqQueryAsync(async () =>
@@ -2049,9 +2049,9 @@ namespace MFTDbUILib
                   }, "ExistingRoot");
                   if (ExistingRoot == null)
                   {
-                     if (cMELRADEX.cMELRADEXLog.LogIsActive)
+                     if (cSPI.cSPILog.LogIsActive)
                      {
-                        cMELRADEX.cMELRADEXLog.InsertMsg(string.Format("RootPathId={0} was not found. ", RootQueryItem.RootPathId));
+                        cSPI.cSPILog.InsertMsg(string.Format("RootPathId={0} was not found. ", RootQueryItem.RootPathId));
                      }
                      return true;
                   }
@@ -2069,12 +2069,12 @@ namespace MFTDbUILib
          }
          catch (Exception Ex)
          {
-            MELRADEXBaseSource.MELRADEX_AssertErrAttach(Ex);
+            SPIBaseSource.SPI_AssertErrAttach(Ex);
             throw;
          }
          finally
          {
-            cMELRADEX.MELRADEXExit(RoutineIdx);
+            cSPI.SPIExit(RoutineIdx);
          }
       }
       /// <summary>
@@ -2087,7 +2087,7 @@ namespace MFTDbUILib
          int RoutineIdx = 0;
          try
          {
-            RoutineIdx = cMELRADEX.MELRADEXEnter(ModuleName + ".ReplaceRootPathAsync");
+            RoutineIdx = cSPI.SPIEnter(ModuleName + ".ReplaceRootPathAsync");
             if (ExistingRoot.RootGroupId <= 0)
             {
                return ExistingRoot.RootPathId;
@@ -2127,9 +2127,9 @@ namespace MFTDbUILib
                StorageType = ExistingRoot.StorageType,
                VolumeId = ExistingRoot.VolumeId
             };
-            if (cMELRADEX.cMELRADEXLog.LogIsActive)
+            if (cSPI.cSPILog.LogIsActive)
             {
-               cMELRADEX.cMELRADEXLog.InsertMsg(string.Format("Deleting RootPathId={0}, RootGroupId={1:n0}, Adding RootPathId={2}, Path={3}",
+               cSPI.cSPILog.InsertMsg(string.Format("Deleting RootPathId={0}, RootGroupId={1:n0}, Adding RootPathId={2}, Path={3}",
                   ExistingRoot.RootPathId, ExistingRoot.RootGroupId, NewRootPath.RootPathId, NewRootPath.Path));
             }
             // The copy is saved first, so the RulePaths update has an existing row to point at
@@ -2146,12 +2146,12 @@ namespace MFTDbUILib
          }
          catch (Exception Ex)
          {
-            MELRADEXBaseSource.MELRADEX_AssertErrAttach(Ex);
+            SPIBaseSource.SPI_AssertErrAttach(Ex);
             throw;
          }
          finally
          {
-            cMELRADEX.MELRADEXExit(RoutineIdx);
+            cSPI.SPIExit(RoutineIdx);
          }
       }
       #endregion

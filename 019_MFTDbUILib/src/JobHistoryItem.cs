@@ -1,6 +1,6 @@
 using System;
 using System.Collections.Generic;
-using MELRADEXBaseSource = LandaRia.MELRADEXBase;
+using SPIBaseSource = LandaRia.SPIBase;
 using MFTDbHubLib;
 using WelreRix;
 
@@ -49,7 +49,7 @@ namespace MFTDbUILib
                     + QueuedFolderScansRowCount * 800
                     + CompletedActionsRowCount * 800
                     + JobStatisticsRowCount * 400);
-                string Ans = MELRADEXBaseSource.cMELRADEX.MELRADEX_FormatByteCount(Bytes, false, false);
+                string Ans = SPIBaseSource.cSPI.SPI_FormatByteCount(Bytes, false, false);
                 return Ans;
             }
         }

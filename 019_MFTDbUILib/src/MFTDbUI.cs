@@ -6,13 +6,13 @@ using System.Windows;
 using System.Windows.Controls;
 using SPIWPFLib;
 using LandaRia;
-using static LandaRia.MELRADEXBase;
+using static LandaRia.SPIBase;
 using System.Threading;
 using System.IO;
 using System.Diagnostics;
 using System.Windows.Forms;
 using WelreRix;
-using MELRADEXStdBaseWLib;
+using SPIStdBaseWLib;
 using MFTDbHubLib;
 using System.Data.Entity;
 
@@ -29,29 +29,29 @@ namespace MFTDbUILib
         internal static WPFTheme g_WPFThemes;
 
         // Constructor
-        public MFTDbUI(MELRADEXBase clsMELRADEX, WPFTheme WPFThemes, MFTDbHub clsMFTDbHub)
+        public MFTDbUI(SPIBase clsSPI, WPFTheme WPFThemes, MFTDbHub clsMFTDbHub)
         {
-            cMELRADEX = clsMELRADEX;
+            cSPI = clsSPI;
             g_WPFThemes = WPFThemes;
             int RoutineIdx = 0;
 
             // Trace Entry
             try
             {
-                RoutineIdx = cMELRADEX.MELRADEXEnter(ModuleName + ".new");
+                RoutineIdx = cSPI.SPIEnter(ModuleName + ".new");
                 g_MFTDBHub = clsMFTDbHub;
-                cMELRADEX.TraceDLLVersion();
+                cSPI.TraceDLLVersion();
             }
 
             catch (Exception ex)
             {
-                MELRADEXBase.MELRADEX_AssertErrAttach(ex);
+                SPIBase.SPI_AssertErrAttach(ex);
                 throw;
             }
 
             finally
             {
-                cMELRADEX.MELRADEXExit(RoutineIdx);
+                cSPI.SPIExit(RoutineIdx);
             }
         }
 
@@ -63,7 +63,7 @@ namespace MFTDbUILib
             // Trace Entry
             try
             {
-                RoutineIdx = cMELRADEX.MELRADEXEnter(ModuleName + ".DisplayHelpTopic");
+                RoutineIdx = cSPI.SPIEnter(ModuleName + ".DisplayHelpTopic");
 
                 // If no ID is specified, use default
                 if (string.IsNullOrEmpty(HelpTopicId)) HelpTopicId = "1";
@@ -72,11 +72,11 @@ namespace MFTDbUILib
                 string LangId = Thread.CurrentThread.CurrentUICulture.TwoLetterISOLanguageName.ToLower();
                 // Looks for a help file for the UI language first, for example "fr\MFT.fr.chm",
                 // and falls back to "MFT.chm" in the application folder.
-                string ChmPath = MELRADEXBase.AppPath + LangId + "\\MFT." + LangId + ".chm";
-                if (!File.Exists(ChmPath)) ChmPath = MELRADEXBase.AppPath + "MFT.chm";
+                string ChmPath = SPIBase.AppPath + LangId + "\\MFT." + LangId + ".chm";
+                if (!File.Exists(ChmPath)) ChmPath = SPIBase.AppPath + "MFT.chm";
 
                 // Specify the current folder for the help system.
-                Environment.CurrentDirectory = cMELRADEX.MELRADEX_GetDirFromPath(ChmPath);
+                Environment.CurrentDirectory = cSPI.SPI_GetDirFromPath(ChmPath);
 
                 // Display the help system.
                 Help.ShowHelp(new System.Windows.Forms.Form(), ChmPath, HelpNavigator.TopicId, HelpTopicId);
@@ -90,7 +90,7 @@ namespace MFTDbUILib
 
             finally
             {
-                cMELRADEX.MELRADEXExit(RoutineIdx);
+                cSPI.SPIExit(RoutineIdx);
             }
         }
 
@@ -106,7 +106,7 @@ namespace MFTDbUILib
 
             try
             {
-                RoutineIdx = cMELRADEX.MELRADEXEnter(ModuleName + ".DisplayOpenDatabaseDialogAsync");
+                RoutineIdx = cSPI.SPIEnter(ModuleName + ".DisplayOpenDatabaseDialogAsync");
 
                 string InstanceName = "";
                 string CalledFrom = "";
@@ -134,7 +134,7 @@ namespace MFTDbUILib
                     // Return an exception if the user canceled the dialog.
                     if (newOpenDatabaseWindow.DialogResult == false)
                     {
-                        Response.MELRADEXEx = new MELRADEXException(cMELRADEX, null, HelpContext: 0, "Database open dialog was canceled. ",
+                        Response.MELRADEXEx = new SPIException(cSPI, null, HelpContext: 0, "Database open dialog was canceled. ",
                             EventSeverity.Warning, EventCategory.UserInput);
                         return Response;
                     }
@@ -165,7 +165,7 @@ namespace MFTDbUILib
                             // Stored for the caller, but continue shows the dialog again, so it is
                             // cleared at 215 if a later attempt succeeds.
                             Response.MELRADEXEx = response.MELRADEXEx;
-                            g_WPFThemes.DisplayAlert(MELRADEXException.MELRADEX_ExceptionMessage(response.MELRADEXEx), null, null, WindowStartupLocation.CenterOwner, null, 400);
+                            g_WPFThemes.DisplayAlert(SPIException.SPI_ExceptionMessage(response.MELRADEXEx), null, null, WindowStartupLocation.CenterOwner, null, 400);
                             continue;
                         }
                     }
@@ -187,13 +187,13 @@ namespace MFTDbUILib
             catch (Exception ex)
             {
                 // Exceptions are returned in the response instead of being thrown to the caller.
-                Response.MELRADEXEx = new MELRADEXException(cMELRADEX, ex);
+                Response.MELRADEXEx = new SPIException(cSPI, ex);
                 return Response;
             }
 
             finally
             {
-                cMELRADEX.MELRADEXExit(RoutineIdx);
+                cSPI.SPIExit(RoutineIdx);
             }
         }
 
@@ -209,18 +209,18 @@ namespace MFTDbUILib
 
             try
             {
-                RoutineIdx = cMELRADEX.MELRADEXEnter(ModuleName + ".DisplayCreateHistoryDialog");
+                RoutineIdx = cSPI.SPIEnter(ModuleName + ".DisplayCreateHistoryDialog");
                 // The busy check may ask the user a question and reset hub states before the
                 // dialog opens.
                 if(IsAnyHubBusy() == true)
                 {
-                    Response.MELRADEXEx = new MELRADEXException(cMELRADEX, null, HelpContext: 0, "A Hub service is active. ", EventSeverity.Warning, EventCategory.UserInput);
+                    Response.MELRADEXEx = new SPIException(cSPI, null, HelpContext: 0, "A Hub service is active. ", EventSeverity.Warning, EventCategory.UserInput);
                     return Response;
                 }
                 // The HistoryUpdate mark is set to this machine's name before the dialog opens and
                 // cleared in finally. Both calls are discarded, so the dialog does not wait for
                 // the write to finish.
-                _ = cMELRADEX.ExecuteAsyncFunction<bool>(() => g_MFTDBHub.ControlValueSetAsync("HistoryUpdate", MachineName.LocalMachine.ComputerNameUpper));
+                _ = cSPI.ExecuteAsyncFunction<bool>(() => g_MFTDBHub.ControlValueSetAsync("HistoryUpdate", MachineName.LocalMachine.ComputerNameUpper));
 
                 // Prepare to display the create history dialog box.
                 CreateHistoryDBWindow newCreateHistoryDBWindow = new CreateHistoryDBWindow();
@@ -240,7 +240,7 @@ namespace MFTDbUILib
                 // Return an exception if the user canceled the dialog.
                 if (newCreateHistoryDBWindow.DialogResult == false)
                 {
-                    Response.MELRADEXEx = new MELRADEXException(cMELRADEX, null, HelpContext: 0, "Database open dialog was canceled. ",
+                    Response.MELRADEXEx = new SPIException(cSPI, null, HelpContext: 0, "Database open dialog was canceled. ",
                         EventSeverity.Warning, EventCategory.UserInput);
                     return Response;
                 }
@@ -253,7 +253,7 @@ namespace MFTDbUILib
             // Return the exception that was captured when something went wrong.
             catch (Exception ex)
             {
-                Response.MELRADEXEx = new MELRADEXException(cMELRADEX, ex);
+                Response.MELRADEXEx = new SPIException(cSPI, ex);
                 return Response;
             }
 
@@ -261,8 +261,8 @@ namespace MFTDbUILib
             {
                 // Clearing runs on every exit path, including cancel and exceptions. It also runs
                 // when the busy check returned early, before the mark was set.
-                _ = cMELRADEX.ExecuteAsyncFunction<bool>(()=> g_MFTDBHub.ControlValueSetAsync("HistoryUpdate", ""));
-                cMELRADEX.MELRADEXExit(RoutineIdx);
+                _ = cSPI.ExecuteAsyncFunction<bool>(()=> g_MFTDBHub.ControlValueSetAsync("HistoryUpdate", ""));
+                cSPI.SPIExit(RoutineIdx);
             }
         }
         // Display the dialog for updating the history database.
@@ -273,14 +273,14 @@ namespace MFTDbUILib
 
             try
             {
-                RoutineIdx = cMELRADEX.MELRADEXEnter(ModuleName + ".DisplayUpdateHistoryDialog");
+                RoutineIdx = cSPI.SPIEnter(ModuleName + ".DisplayUpdateHistoryDialog");
 
                 if (IsAnyHubBusy() == true)
                 {
-                    Response.MELRADEXEx = new MELRADEXException(cMELRADEX, null, HelpContext: 0, "A Hub service is active. ", EventSeverity.Warning, EventCategory.UserInput);
+                    Response.MELRADEXEx = new SPIException(cSPI, null, HelpContext: 0, "A Hub service is active. ", EventSeverity.Warning, EventCategory.UserInput);
                     return Response;
                 }
-                _ = cMELRADEX.ExecuteAsyncFunction<bool>(() => g_MFTDBHub.ControlValueSetAsync("HistoryUpdate", MachineName.LocalMachine.ComputerNameUpper));
+                _ = cSPI.ExecuteAsyncFunction<bool>(() => g_MFTDBHub.ControlValueSetAsync("HistoryUpdate", MachineName.LocalMachine.ComputerNameUpper));
 
                 // Prepare to display the update history dialog box.
                 UpdateDBHistoryWindow newUpdateDBHistoryWindow = new UpdateDBHistoryWindow();
@@ -300,7 +300,7 @@ namespace MFTDbUILib
                 // Return an exception if the user canceled the dialog.
                 if (newUpdateDBHistoryWindow.DialogResult == false)
                 {
-                    Response.MELRADEXEx = new MELRADEXException(cMELRADEX, null, HelpContext: 0, 
+                    Response.MELRADEXEx = new SPIException(cSPI, null, HelpContext: 0, 
                         "Dialog was canceled. ",
                         EventSeverity.Warning, EventCategory.UserInput);
                     return Response;
@@ -313,14 +313,14 @@ namespace MFTDbUILib
             // Return the exception that was captured when something went wrong.
             catch (Exception ex)
             {
-                Response.MELRADEXEx = new MELRADEXException(cMELRADEX, ex);
+                Response.MELRADEXEx = new SPIException(cSPI, ex);
                 return Response;
             }
 
             finally
             {
-                _ = cMELRADEX.ExecuteAsyncFunction<bool>(() => g_MFTDBHub.ControlValueSetAsync("HistoryUpdate", ""));
-                cMELRADEX.MELRADEXExit(RoutineIdx);
+                _ = cSPI.ExecuteAsyncFunction<bool>(() => g_MFTDBHub.ControlValueSetAsync("HistoryUpdate", ""));
+                cSPI.SPIExit(RoutineIdx);
             }
         }
 
@@ -333,18 +333,18 @@ namespace MFTDbUILib
 
             try
             {
-                RoutineIdx = cMELRADEX.MELRADEXEnter(ModuleName + ".ManageHistoryDatabasesAsync");
+                RoutineIdx = cSPI.SPIEnter(ModuleName + ".ManageHistoryDatabasesAsync");
                 // Returns an empty response; the passed hub is not used.
                 return Response;
             }
             catch (System.Exception ex)
             {
-                Response.MELRADEXEx = new MELRADEXException(cMELRADEX, ex);
+                Response.MELRADEXEx = new SPIException(cSPI, ex);
                 return Response;
             }
             finally
             {
-                cMELRADEX.MELRADEXExit(RoutineIdx);
+                cSPI.SPIExit(RoutineIdx);
             }
         }
 
@@ -353,7 +353,7 @@ namespace MFTDbUILib
             int RoutineIdx = 0;
             try
             {
-                RoutineIdx = cMELRADEX.MELRADEXEnter(ModuleName + ".DisplayMoveHistoryDialog");
+                RoutineIdx = cSPI.SPIEnter(ModuleName + ".DisplayMoveHistoryDialog");
 
                 // Returns false without telling the caller whether the hub was busy or the user
                 // canceled.
@@ -362,10 +362,10 @@ namespace MFTDbUILib
                     return false;
                 }
 
-                _ = cMELRADEX.ExecuteAsyncFunction<bool>(() => g_MFTDBHub.ControlValueSetAsync("HistoryUpdate", MachineName.LocalMachine.ComputerNameUpper));
+                _ = cSPI.ExecuteAsyncFunction<bool>(() => g_MFTDBHub.ControlValueSetAsync("HistoryUpdate", MachineName.LocalMachine.ComputerNameUpper));
                 // NeedHistoryCleanup is set to true here and this method never resets it, unlike
                 // HistoryUpdate.
-                _ = cMELRADEX.ExecuteAsyncFunction<bool>(() => g_MFTDBHub.ControlValueSetAsync("NeedHistoryCleanup", true));
+                _ = cSPI.ExecuteAsyncFunction<bool>(() => g_MFTDBHub.ControlValueSetAsync("NeedHistoryCleanup", true));
 
                 // Display a dialog box to select job/jobgroup 
                 HistoryForJobsWindow wnd = new HistoryForJobsWindow();
@@ -383,8 +383,8 @@ namespace MFTDbUILib
             }
             finally
             {
-                _ = cMELRADEX.ExecuteAsyncFunction<bool>(()=>g_MFTDBHub.ControlValueSetAsync("HistoryUpdate", ""));
-                cMELRADEX.MELRADEXExit(RoutineIdx);
+                _ = cSPI.ExecuteAsyncFunction<bool>(()=>g_MFTDBHub.ControlValueSetAsync("HistoryUpdate", ""));
+                cSPI.SPIExit(RoutineIdx);
             }
         }
 
@@ -397,7 +397,7 @@ namespace MFTDbUILib
             int RoutineIdx = 0;
             try
             {
-                RoutineIdx = cMELRADEX.MELRADEXEnter(ModuleName + ".IsAnyHubBusy");
+                RoutineIdx = cSPI.SPIEnter(ModuleName + ".IsAnyHubBusy");
 
                 MFTDbHubLib.MFTEntitiesWrapper MFTEntitiesWrapper;
                 using (MFTEntitiesWrapper = g_MFTDBHub.CreateMftEntitiesWrapper(System.Data.IsolationLevel.ReadCommitted))
@@ -434,12 +434,12 @@ namespace MFTDbUILib
             }
             catch (Exception ex)
             {
-                MELRADEXBase.MELRADEX_AssertErrAttach(ex);
+                SPIBase.SPI_AssertErrAttach(ex);
                 throw;
             }
             finally
             {
-                cMELRADEX.MELRADEXExit(RoutineIdx);
+                cSPI.SPIExit(RoutineIdx);
             }
         }
 
@@ -449,7 +449,7 @@ namespace MFTDbUILib
             /// Null means success; a warning-level exception is used to report cancellation and an
             /// active hub.
             /// </summary>
-            public MELRADEXException MELRADEXEx { get; set; }
+            public SPIException MELRADEXEx { get; set; }
             public bool HubDBOpened { get; set; }
         }
 

@@ -23,13 +23,13 @@ using System.Threading;
 using System.Runtime.CompilerServices;
 
 using SPIWPFLib;
-using MELRADEXStdBaseWLib;
+using SPIStdBaseWLib;
 using LandaRia;
 using MftDbLib;
-using MELRADEXComConfigLib;
-using MELRADEXComServiceSetLib;
-using MELRADEXStdEnumLib;
-using MELRADEXCryptoLib;
+using SPIComConfigLib;
+using SPIComServiceSetLib;
+using SPIStdEnumLib;
+using SPICryptoLib;
 using WelreRix;
 using MFTLicenseLib;
 using MFTObjSecurityLib;
@@ -56,7 +56,7 @@ namespace MFTDesktop
 
 			try
             {
-                RoutineIdx = MELRADEXBaseSource.cMELRADEX.MELRADEXEnter("AppInitializeMFTDestktop.AppInitAsync");
+                RoutineIdx = SPIBaseSource.cSPI.SPIEnter("AppInitializeMFTDestktop.AppInitAsync");
 
 				// ============================================================
 				//
@@ -94,7 +94,7 @@ namespace MFTDesktop
 				//
 				// ============================================================
 
-				MELRADEXBaseSource.MELRADEX_MsgToken(        // "Opening database..."
+				SPIBaseSource.SPI_MsgToken(        // "Opening database..."
 					13306382653999214680, true);   
 
 				Globals.g_SplashWindow.LoadStatus = "Opening database...";
@@ -105,11 +105,11 @@ namespace MFTDesktop
 				//   the opportunity to update the databse configuration. We do that by attempting to open the
 				//   database before some of the objects are constructed, so they know that we are connected.
 				// 
-				MELRADEXComConfig clsMELRADEXComConfig = new MELRADEXComConfig(MELRADEXBaseSource.cMELRADEX, 0);
+				SPIComConfig clsSPIComConfig = new SPIComConfig(SPIBaseSource.cSPI, 0);
 
 				// The database is opened before security, licensing and the connectors are built,
 				// because they read Globals.g_cMFTDb.
-				if( ! await InitializeDatabaseAsync( clsMELRADEXComConfig ) )
+				if( ! await InitializeDatabaseAsync( clsSPIComConfig ) )
 				{
 					return false;		
 				}
@@ -122,8 +122,8 @@ namespace MFTDesktop
 				// - Use database connection for reading certain registry values.
 				//
 				// ============================================================
-                LoadDesktopOptions(MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.LogIsActive &&
-                                   !MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.LogIsOpen() &&
+                LoadDesktopOptions(SPIBaseSource.cSPI.cSPILog.LogIsActive &&
+                                   !SPIBaseSource.cSPI.cSPILog.LogIsOpen() &&
                                    !m_paramTraceWrap);
 
 
@@ -135,19 +135,19 @@ namespace MFTDesktop
 				// - Connector set defines I/O Connectors.
 				// 
 				// ============================================================
-				clsMELRADEXComConfig.InitServiceConfig2( false, false );
+				clsSPIComConfig.InitServiceConfig2( false, false );
 
 				// ServiceSet must be built before ConnectorSet, because the connector set takes
 				// ServiceSet.JobId.
 				Globals.ServiceSet = new ComServiceSet(
-					MELRADEXBaseSource.cMELRADEX,
-					clsMELRADEXComConfig );
+					SPIBaseSource.cSPI,
+					clsSPIComConfig );
 
 				Globals.ServiceSet.JobDisplayId = "MFTDesktop";
 
 			    Globals.ConnectorSet = new MFTConnectorSet(
-					MELRADEXBaseSource.cMELRADEX, 
-					clsMELRADEXComConfig,
+					SPIBaseSource.cSPI, 
+					clsSPIComConfig,
 					Globals.ServiceSet.JobId,
 					Globals.g_WPFThemes);
 
@@ -161,7 +161,7 @@ namespace MFTDesktop
 				// 
 				// ============================================================
 				Globals.g_ObjSecurity = new MFTObjSecurity( 
-					MELRADEXBaseSource.cMELRADEX,
+					SPIBaseSource.cSPI,
 					Globals.g_cSPIW,
 					Globals.g_cMFTDb );
 
@@ -235,7 +235,7 @@ namespace MFTDesktop
 				// 
 				// ============================================================
 				Globals.g_cSyncLicense = new SyncLicense( 
-					MELRADEXBaseSource.cMELRADEX,
+					SPIBaseSource.cSPI,
                     Globals.g_cMFTDb,
                     Globals.ServiceSet,
                     Globals.g_WPFThemes);
@@ -262,15 +262,15 @@ namespace MFTDesktop
             {
                 // A trace is started before the error is attached, so the failure is recorded even
                 // when tracing was off.
-                MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.LogStart( true, true, 0 );
-				MELRADEXBaseSource.MELRADEX_AssertErrAttach( e );
+                SPIBaseSource.cSPI.cSPILog.LogStart( true, true, 0 );
+				SPIBaseSource.SPI_AssertErrAttach( e );
                 return false;
 			}
 			finally 
             {
                 // This runs on every path, including the early false returns, so each Enter is
                 // paired with an Exit.
-                MELRADEXBaseSource.cMELRADEX.MELRADEXExit( RoutineIdx );
+                SPIBaseSource.cSPI.SPIExit( RoutineIdx );
             }
 
 		}
@@ -300,7 +300,7 @@ namespace MFTDesktop
 
             try
             {
-                RoutineIdx = MELRADEXBaseSource.cMELRADEX.MELRADEXEnter( "AppInitializeMFTDestktop.ProcessCommandLine" );
+                RoutineIdx = SPIBaseSource.cSPI.SPIEnter( "AppInitializeMFTDestktop.ProcessCommandLine" );
 
 				// ============================================================
 				//  Establish command operands.
@@ -313,19 +313,19 @@ namespace MFTDesktop
 				sCommandLine = Environment.CommandLine;
 
 				//	Parse off first operand, which is the program name.
-				sOperand = Convert.ToString( MELRADEXBaseSource.cMELRADEX.MELRADEX_ParseDelimitedString( ref sCommandLine, " " ) ).Trim( ' ' );
+				sOperand = Convert.ToString( SPIBaseSource.cSPI.SPI_ParseDelimitedString( ref sCommandLine, " " ) ).Trim( ' ' );
 
 				//	Process each operand.
 				while (( sCommandLine ?? String.Empty ).Length != 0 )
 				{
 					//	Parse off an operand.
-					sOperand = Convert.ToString( MELRADEXBaseSource.cMELRADEX.MELRADEX_ParseDelimitedString( ref sCommandLine, " " ) ).Trim( ' ' );
+					sOperand = Convert.ToString( SPIBaseSource.cSPI.SPI_ParseDelimitedString( ref sCommandLine, " " ) ).Trim( ' ' );
 					// Repeated blanks produce empty operands, which are skipped.
 					if (( sOperand ?? String.Empty ).Length == 0 )
 						continue;
 
 					//	Identify the keyword.
-					sKeyword = ( MELRADEXBase.Left( sOperand, 2 ) ?? String.Empty ).ToUpper();
+					sKeyword = ( SPIBase.Left( sOperand, 2 ) ?? String.Empty ).ToUpper();
 
 					//  Get value following keyword, if any.
                     String value;
@@ -334,8 +334,8 @@ namespace MFTDesktop
 						// The value starts at the third character and is parsed again up to a
 						// blank. For example, "/Pc:\logs" gives the keyword "/P" and the value
 						// "c:\logs".
-						value = MELRADEXBase.Mid( sOperand, 3 );
-						sValue = Convert.ToString( MELRADEXBaseSource.cMELRADEX.MELRADEX_ParseDelimitedString( ref value, " " ) ).Trim( ' ' );
+						value = SPIBase.Mid( sOperand, 3 );
+						sValue = Convert.ToString( SPIBaseSource.cSPI.SPI_ParseDelimitedString( ref value, " " ) ).Trim( ' ' );
 					}
 					else
 					{
@@ -349,7 +349,7 @@ namespace MFTDesktop
 						case "/?" :
 							// Display basic help.
 							//
-							sbMsg.Append( String.Format( "{0} operands", MELRADEXBaseSource.cMELRADEX.MELRADEX_ProgramName ));
+							sbMsg.Append( String.Format( "{0} operands", SPIBaseSource.cSPI.SPI_ProgramName ));
 							sbMsg.Append( Environment.NewLine );
 							sbMsg.Append( "Operands are identified by case insensitive keywords, separated by blanks. " );
 							sbMsg.Append( "Values for a keyword must follow immediately with no space. " );
@@ -437,7 +437,7 @@ namespace MFTDesktop
 							{
 								sbMsg.Append( 
 									String.Format( "Unable to set culture to {0}. ", sValue ));
-								sbMsg.Append( MELRADEXException.MELRADEX_ExceptionMessage( e ) );
+								sbMsg.Append( SPIException.SPI_ExceptionMessage( e ) );
 							}
 
 							continue;
@@ -459,15 +459,15 @@ namespace MFTDesktop
 							}
 							else if (( sValue ?? String.Empty ).ToUpper() == "M" )
 							{
-								MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.MemoryStatsStart();
+								SPIBaseSource.cSPI.cSPILog.MemoryStatsStart();
 							}
 							else if (( sValue ?? String.Empty ).ToUpper() == "TB" )
 							{
-								MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.DetailLevel = 1792;
+								SPIBaseSource.cSPI.cSPILog.DetailLevel = 1792;
 							}
 							else if (( sValue ?? String.Empty ).ToUpper() == "TH" )
 							{
-								MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.DetailLevel = 1536;
+								SPIBaseSource.cSPI.cSPILog.DetailLevel = 1536;
 							}
 							else if (( sValue ?? String.Empty ).Length == 0 )
 							{
@@ -512,7 +512,7 @@ namespace MFTDesktop
 							{
 								// An empty /D value switches on DebugMode instead of naming a
 								// database.
-								MELRADEXBaseSource.cMELRADEX.DebugMode=true;
+								SPIBaseSource.cSPI.DebugMode=true;
 							}
 							else if (( m_paramSQLDB ?? String.Empty ).Length > 0 )
 							{
@@ -570,16 +570,16 @@ namespace MFTDesktop
 				//	 processes might start traces themselves.
 				//
 				// ============================================================
-			    MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.LogFolder = sBuild;
+			    SPIBaseSource.cSPI.cSPILog.LogFolder = sBuild;
 
 				// A wrap trace wins over a plain /T or /TA when both are given.
 				if ( m_paramTraceWrap == true )
 				{
-					MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.LogStart( true, true, 1000 );
+					SPIBaseSource.cSPI.cSPILog.LogStart( true, true, 1000 );
 				}
 				else if ( TraceSpecified )
 				{
-					MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.LogStart( true, true, 0 );
+					SPIBaseSource.cSPI.cSPILog.LogStart( true, true, 0 );
 				}
 
 				// ============================================================
@@ -601,12 +601,12 @@ namespace MFTDesktop
             }
             catch ( Exception e )
             {
-				MELRADEXBaseSource.MELRADEX_AssertErrAttach( e );
+				SPIBaseSource.SPI_AssertErrAttach( e );
                 Globals.g_WPFThemes.DebugNotify( e, null, "" );
             }
             finally 
             {
-                MELRADEXBaseSource.cMELRADEX.MELRADEXExit( RoutineIdx );
+                SPIBaseSource.cSPI.SPIExit( RoutineIdx );
             }
 
             return b;
@@ -619,7 +619,7 @@ namespace MFTDesktop
 		//
 		// ============================================================
 
-		private async Task<bool> InitializeDatabaseAsync( MELRADEXComConfig clsMELRADEXComConfig )
+		private async Task<bool> InitializeDatabaseAsync( SPIComConfig clsSPIComConfig )
 		{
 			bool retVal = false;
             int RoutineIdx = 0;
@@ -633,14 +633,14 @@ namespace MFTDesktop
                 //	 when the original MFT UserInterface becomes unsupported.
                 // ==============================================================
 
-				RoutineIdx = MELRADEXBaseSource.cMELRADEX.MELRADEXEnter( "AppInitializeMFTDestktop.InitializeDatabaseAsync" );
+				RoutineIdx = SPIBaseSource.cSPI.SPIEnter( "AppInitializeMFTDestktop.InitializeDatabaseAsync" );
 
 				// MftDb is constructed before validation so that its MRU list can be inspected.
-				Globals.g_cMFTDb = new MftDb( MELRADEXBaseSource.cMELRADEX, clsMELRADEXComConfig, Globals.g_WPFThemes, "");
+				Globals.g_cMFTDb = new MftDb( SPIBaseSource.cSPI, clsSPIComConfig, Globals.g_WPFThemes, "");
 
 				// Is there a database name to open with URI runtime arguments?
 				//
-				MELRADEXException exc = null;
+				SPIException exc = null;
 
 				// Both branches start with a full validation. Only when an MRU entry exists does a
 				// failure fall back to ValidateConfig, and only then can the agent-start flag be
@@ -786,12 +786,12 @@ namespace MFTDesktop
 			}
 			catch( Exception exc )
 			{
-				MELRADEXBaseSource.MELRADEX_AssertErrAttach( exc );
+				SPIBaseSource.SPI_AssertErrAttach( exc );
                 Globals.g_WPFThemes.DebugNotify( exc, null, "" );
 			}
 			finally
             {
-                MELRADEXBaseSource.cMELRADEX.MELRADEXExit( RoutineIdx );
+                SPIBaseSource.cSPI.SPIExit( RoutineIdx );
             }
 
             return retVal;
@@ -810,7 +810,7 @@ namespace MFTDesktop
                     
 			try
             {
-                RoutineIdx = MELRADEXBaseSource.cMELRADEX.MELRADEXEnter( "AppInitializeMFTDestktop.LoadDesktopOptions" );
+                RoutineIdx = SPIBaseSource.cSPI.SPIEnter( "AppInitializeMFTDestktop.LoadDesktopOptions" );
 
 
 				// ============================================================
@@ -819,7 +819,7 @@ namespace MFTDesktop
 				// - Defaults to values specified in Globals object constructor.
 				// ============================================================ 
 				tRegKeyApp = Microsoft.Win32.Registry.CurrentUser.OpenSubKey( 
-					MELRADEXBaseSource.cMELRADEX.ProductRegBaseKeyWithVer + "\\MFTDesktop", false );
+					SPIBaseSource.cSPI.ProductRegBaseKeyWithVer + "\\MFTDesktop", false );
             
 				// The key is missing on a first run. Creating it lets the reads below return null
 				// rather than fail.
@@ -827,14 +827,14 @@ namespace MFTDesktop
 				{
 					// First time they have run the app, registry key is not present!
 					tRegKeyApp = Microsoft.Win32.Registry.CurrentUser.CreateSubKey( 
-						MELRADEXBaseSource.cMELRADEX.ProductRegBaseKeyWithVer + "\\MFTDesktop" );
+						SPIBaseSource.cSPI.ProductRegBaseKeyWithVer + "\\MFTDesktop" );
 
 					if ( tRegKeyApp == null )
 					{
-						MELRADEXBaseSource.cMELRADEX.MELRADEX_ErrAttach( 1010,
+						SPIBaseSource.cSPI.SPI_ErrAttach( 1010,
 							"Unable to open registry key: " +
-							MELRADEXBaseSource.cMELRADEX.ProductRegBaseKeyWithVer + "\\Desktop", false );
-						MELRADEXBaseSource.cMELRADEX.MELRADEX_ErrRaise();
+							SPIBaseSource.cSPI.ProductRegBaseKeyWithVer + "\\Desktop", false );
+						SPIBaseSource.cSPI.SPI_ErrRaise();
 					}
 				}
 
@@ -856,9 +856,9 @@ namespace MFTDesktop
 				string sLogFolder = ( tRegKeyApp.GetValue( "UITraceFolder" ) == null ? null : Convert.ToString( tRegKeyApp.GetValue( "UITraceFolder" ) ) ) ?? "";
 				// A log that is already open keeps its folder. Only an unopened log takes the
 				// registry folder, and an absent value makes it "".
-				if ( !MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.LogIsOpen() )
+				if ( !SPIBaseSource.cSPI.cSPILog.LogIsOpen() )
 				{
-					MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.LogFolder = sLogFolder;
+					SPIBaseSource.cSPI.cSPILog.LogFolder = sLogFolder;
 				}
             
 				if ( traceUserInterface == true )
@@ -870,12 +870,12 @@ namespace MFTDesktop
 					if ( traceUserInterfaceWrap == true )
 					{
 						// Previous Wrap shutdown state restored...
-						MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.LogStart( true, true, 1000 );
+						SPIBaseSource.cSPI.cSPILog.LogStart( true, true, 1000 );
 					}
 					else
 					{
 						// Previous trace shutdown state restored...
-						MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.LogStart( true, true );
+						SPIBaseSource.cSPI.cSPILog.LogStart( true, true );
 					}
 				}
 				else
@@ -885,7 +885,7 @@ namespace MFTDesktop
 					if( StartupTraceActive )
 					{
 						// Load DB found trace active state.
-						MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.LogStop();
+						SPIBaseSource.cSPI.cSPILog.LogStop();
 					}
 				}
 
@@ -898,7 +898,7 @@ namespace MFTDesktop
 
 			catch ( Exception e )
 			{
-				MELRADEXBaseSource.MELRADEX_AssertErrAttach( e );
+				SPIBaseSource.SPI_AssertErrAttach( e );
 			}
 			finally 
 			{
@@ -909,7 +909,7 @@ namespace MFTDesktop
 					tRegKeyApp.Close();
 					tRegKeyApp = null;
 				}
-				MELRADEXBaseSource.cMELRADEX.MELRADEXExit( RoutineIdx );
+				SPIBaseSource.cSPI.SPIExit( RoutineIdx );
 			}
 			
 		}
@@ -953,7 +953,7 @@ namespace MFTDesktop
 							}
 							else if ( sc.Status == ServiceControllerStatus.Running ) 
 							{
-								MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.InsertMsg( sc.ServiceName + " service successfully started. ", true, true );
+								SPIBaseSource.cSPI.cSPILog.InsertMsg( sc.ServiceName + " service successfully started. ", true, true );
 								break;
 							}
 							else if ( sc.Status == ServiceControllerStatus.StartPending ) 
@@ -969,15 +969,15 @@ namespace MFTDesktop
 							else
 							{
 
-								Globals.g_cSPIW.MELRADEX_LogEvent(
-									String.Format(MELRADEXBaseSource.MELRADEX_Msg( 5045 ), sc.ServiceName), EventLogEntryType.Warning, 0);  
+								Globals.g_cSPIW.SPI_LogEvent(
+									String.Format(SPIBaseSource.SPI_Msg( 5045 ), sc.ServiceName), EventLogEntryType.Warning, 0);  
 							}
 						}
 						catch ( Exception e )
 						{
-							if ( MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.LogIsActive )
+							if ( SPIBaseSource.cSPI.cSPILog.LogIsActive )
 							{
-								MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.InsertMsg(
+								SPIBaseSource.cSPI.cSPILog.InsertMsg(
 									string.Format("Error stopping service {0} - {1}", ServiceName, e.Message), true, true );
 							}
 							// Any exception from a status call or control request ends the attempt
@@ -994,11 +994,11 @@ namespace MFTDesktop
 			{
 				// InvalidOperationException is attached without an assert, unlike other
 				// exceptions. Both cases return false.
-				MELRADEXBaseSource.cMELRADEX.MELRADEX_ErrAttach( 0, "", false, -1, false, 0, 0, e );
+				SPIBaseSource.cSPI.SPI_ErrAttach( 0, "", false, -1, false, 0, 0, e );
 			}
 			catch ( Exception e )
 			{
-				MELRADEXBaseSource.MELRADEX_AssertErrAttach( e, 
+				SPIBaseSource.SPI_AssertErrAttach( e, 
 					string.Format( "Error attempting to start service={0} on {1}", ServiceName, MachineName.LocalMachine.ComputerName ));
 			}
 

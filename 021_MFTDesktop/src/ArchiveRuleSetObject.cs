@@ -87,7 +87,7 @@ namespace MFTDesktop
             int functionReturnValue = 0;
             try
             {
-                functionReturnValue = MELRADEXBaseSource.cMELRADEX.MELRADEXEnter(ModuleName + ".ApplyUpdates", MELRADEXBase.EnterExitTraceLevels.Full);
+                functionReturnValue = SPIBaseSource.cSPI.SPIEnter(ModuleName + ".ApplyUpdates", SPIBase.EnterExitTraceLevels.Full);
 
                 // Outside wizard mode the user must confirm first, because saving may trigger a
                 // rescan of archive thinning; declining returns before any rule is written, and
@@ -128,7 +128,7 @@ namespace MFTDesktop
 
                 AsWizard = false;
                 OnPropertyChanged("HasChanges");
-                MELRADEXBaseSource.cMELRADEX.MELRADEXExit(functionReturnValue);
+                SPIBaseSource.cSPI.SPIExit(functionReturnValue);
             }
         }
 
@@ -138,7 +138,7 @@ namespace MFTDesktop
 
             try
             {
-                functionReturnValue = MELRADEXBaseSource.cMELRADEX.MELRADEXEnter(ModuleName + ".CancelUpdates", MELRADEXBase.EnterExitTraceLevels.Full);
+                functionReturnValue = SPIBaseSource.cSPI.SPIEnter(ModuleName + ".CancelUpdates", SPIBase.EnterExitTraceLevels.Full);
 
                 foreach (ArchiveRuleObject iActiveArchiveRule in m_ArchiveRules)
                 {
@@ -165,7 +165,7 @@ namespace MFTDesktop
                 // Raised in finally so the UI refreshes its changed state even when the cancel
                 // fails partway.
                 RaiseHasChanges();
-                MELRADEXBaseSource.cMELRADEX.MELRADEXExit(functionReturnValue);
+                SPIBaseSource.cSPI.SPIExit(functionReturnValue);
             }
         }
         public override bool CreateWithWizard(WizardOptionFlags WizardOptions = WizardOptionFlags.None)
@@ -231,7 +231,7 @@ namespace MFTDesktop
             int functionReturnValue = 0;
             try
             {
-                functionReturnValue = MELRADEXBaseSource.cMELRADEX.MELRADEXEnter(ModuleName + ".CreateNewArchiveRule", MELRADEXBase.EnterExitTraceLevels.Full);
+                functionReturnValue = SPIBaseSource.cSPI.SPIEnter(ModuleName + ".CreateNewArchiveRule", SPIBase.EnterExitTraceLevels.Full);
 
                 // A null entity marks a new rule; it is only added to the list and selected after
                 // its wizard call returns without throwing.
@@ -250,7 +250,7 @@ namespace MFTDesktop
             }
             finally
             {
-                MELRADEXBaseSource.cMELRADEX.MELRADEXExit(functionReturnValue);
+                SPIBaseSource.cSPI.SPIExit(functionReturnValue);
             }
         }
 
@@ -261,7 +261,7 @@ namespace MFTDesktop
 
             try
             {
-                functionReturnValue = MELRADEXBaseSource.cMELRADEX.MELRADEXEnter(ModuleName + ".DeleteSelectedArchiveRule", MELRADEXBase.EnterExitTraceLevels.Full);
+                functionReturnValue = SPIBaseSource.cSPI.SPIEnter(ModuleName + ".DeleteSelectedArchiveRule", SPIBase.EnterExitTraceLevels.Full);
 
                 if (SelectedArchiveRule == null)
                     return;
@@ -281,7 +281,7 @@ namespace MFTDesktop
             }
             finally
             {
-                MELRADEXBaseSource.cMELRADEX.MELRADEXExit(functionReturnValue);
+                SPIBaseSource.cSPI.SPIExit(functionReturnValue);
             }
         }
 

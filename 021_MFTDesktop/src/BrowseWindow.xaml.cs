@@ -1232,7 +1232,7 @@ namespace MFTDesktop
                 // Spaces are trimmed and the trailing backslash removed, for example " D:\data\ "
                 // becomes "D:\data".
                 txtPath.Text = SPIBaseSource.cSPI.SPI_NoBackslashAtEnd((txtPath.Text ?? string.Empty).Trim(' '), "");
-                var pi = new SPIPathInfo(txtPath.Text, false, false, 0, true, (int)SelectedAgent.NetType, SelectedAgent.ServerName);
+                var pi = new MELRADEXPathInfo(txtPath.Text, false, false, 0, true, (int)SelectedAgent.NetType, SelectedAgent.ServerName);
 
             }
             catch (Exception ex)
@@ -1349,7 +1349,7 @@ namespace MFTDesktop
                     {
                         if (SPIBaseSource.cSPI.cSPILog.LogIsActive)
                         {
-                            SPIBaseSource.cSPI.cSPILog.InsertMsg($"{m_BrowseRequest.ExceptionData.CreateSPIException(SPIBaseSource.cSPI).ToString()}");
+                            SPIBaseSource.cSPI.cSPILog.InsertMsg($"{m_BrowseRequest.ExceptionData.CreateMELRADEXException(SPIBaseSource.cSPI).ToString()}");
                         }
 
                         Globals.DisplayAlert($"Error enumerating containers on {SelectedStorage.ServerName} - {m_BrowseRequest.ExceptionData.Message}", this, null,
@@ -1749,7 +1749,7 @@ namespace MFTDesktop
                 var imgRelation = (Viewbox)Application.Current.Resources["RelationsIcon"];
 
                 //2. Setup our Rooted paths
-                var pip = new SPIPathInfo();
+                var pip = new MELRADEXPathInfo();
                 foreach (var p in RootPaths)
                 {
                     var Path = "\\";
@@ -1784,7 +1784,7 @@ namespace MFTDesktop
                             Server serv = null;
                             if (AgentDictionary.TryGetValue(ServerID, out serv))
                             {
-                                pip = new SPIPathInfo(SPIBaseSource.cSPI.SPI_BackslashAtEnd(Path, "\\"), true, false, 0, true,
+                                pip = new MELRADEXPathInfo(SPIBaseSource.cSPI.SPI_BackslashAtEnd(Path, "\\"), true, false, 0, true,
                                                                             (int)serv.NetType, serv.ServerName);
 
                                 var br = new FileTaskRequest((int)MFTEnums.ActiveTasks.DoFolderList);

@@ -23,11 +23,11 @@ using System.Windows.Shapes;
 using System.Windows.Threading;
 using System.Data;
 using System.Data.Common;
-using static MELRADEXBaseSource;
+using static SPIBaseSource;
 using SPIEMailLib;
 using WelreRix;
 using LandaRia;
-using MELRADEXStdEnumLib;
+using SPIStdEnumLib;
 
 using Telerik.Windows.Controls;
 using Telerik.Windows.Controls.GridView;
@@ -98,8 +98,8 @@ namespace MFTDesktop
                 }
 
                 _BusyTaskMessage = value;
-                if (cMELRADEX.cMELRADEXLog.LogIsActive)
-                    cMELRADEX.cMELRADEXLog.InsertMsg("BusyTaskMessage: " + _BusyTaskMessage);
+                if (cSPI.cSPILog.LogIsActive)
+                    cSPI.cSPILog.InsertMsg("BusyTaskMessage: " + _BusyTaskMessage);
                 // Null or empty means not busy. Any other text shows the indicator.
                 Boolean IsBusy = (_BusyTaskMessage ?? "").Length > 0;
                 // Progress text is cleared only when busy state flips. It is not cleared when one
@@ -126,12 +126,12 @@ namespace MFTDesktop
             {
                 // Values set before the common layer is initialized are dropped. They are neither
                 // stored nor shown.
-                if ((_BusyProgressMessage != value) && IsMELRADEXCommonInitialized)
+                if ((_BusyProgressMessage != value) && IsSPICommonInitialized)
                 {
-                    if (cMELRADEX.cMELRADEXLog.LogIsActive)
+                    if (cSPI.cSPILog.LogIsActive)
                     {
                         if ((value ?? "").Length > 0)
-                            cMELRADEX.cMELRADEXLog.InsertMsg("BusyProgressMessage=" + value);
+                            cSPI.cSPILog.InsertMsg("BusyProgressMessage=" + value);
                     }
                     _BusyProgressMessage = value;
                     if (Dispatcher.CheckAccess())
@@ -166,7 +166,7 @@ namespace MFTDesktop
             Int32 Token = 0;
             try
             {
-                Token = cMELRADEX.MELRADEXEnter(ModuleName + "." + MethodBase.GetCurrentMethod().Name);
+                Token = cSPI.SPIEnter(ModuleName + "." + MethodBase.GetCurrentMethod().Name);
 
                 // Bindings resolve against this window. This runs during ShowDialog, after
                 // DisplayForEndpointGroup has set the IsSource and IsDestination defaults, so the
@@ -189,7 +189,7 @@ namespace MFTDesktop
             }
             finally
             {
-                cMELRADEX.MELRADEXExit(Token);
+                cSPI.SPIExit(Token);
             }
         }
  
@@ -202,7 +202,7 @@ namespace MFTDesktop
             Int32 Token = 0;
             try
             {
-                Token = cMELRADEX.MELRADEXEnter(ModuleName + "." + MethodBase.GetCurrentMethod().Name);
+                Token = cSPI.SPIEnter(ModuleName + "." + MethodBase.GetCurrentMethod().Name);
 
                 // Defaults are set before ShowDialog, because the check boxes pick them up only at
                 // Loaded. If the group is neither archive, source nor destination, both stay false
@@ -242,7 +242,7 @@ namespace MFTDesktop
             }
             finally
             {
-                cMELRADEX.MELRADEXExit(Token);
+                cSPI.SPIExit(Token);
             }
         }
         #endregion
@@ -253,7 +253,7 @@ namespace MFTDesktop
             Int32 Token = 0;
             try
             {
-                Token = cMELRADEX.MELRADEXEnter(ModuleName + "." + MethodBase.GetCurrentMethod().Name);
+                Token = cSPI.SPIEnter(ModuleName + "." + MethodBase.GetCurrentMethod().Name);
 
                 this.Close();
             }
@@ -263,7 +263,7 @@ namespace MFTDesktop
             }
             finally
             {
-                cMELRADEX.MELRADEXExit(Token);
+                cSPI.SPIExit(Token);
             }
         }
         #endregion
@@ -273,7 +273,7 @@ namespace MFTDesktop
             Int32 Token = 0;
             try
             {
-                Token = cMELRADEX.MELRADEXEnter(ModuleName + "." + MethodBase.GetCurrentMethod().Name);
+                Token = cSPI.SPIEnter(ModuleName + "." + MethodBase.GetCurrentMethod().Name);
 
                 // Create a ruleset for this computer.
                 RuleSetObject RuleSetObject = new RuleSetObject(null, m_DestinationGroup.DesktopFolderEntity.DesktopFolderId, m_DestinationGroup);
@@ -406,7 +406,7 @@ namespace MFTDesktop
                 // Clearing the message hides the indicator on every exit path: success, validation
                 // return or exception.
                 BusyTaskMessage = "";
-                cMELRADEX.MELRADEXExit(Token);
+                cSPI.SPIExit(Token);
             }
         }
 
@@ -415,7 +415,7 @@ namespace MFTDesktop
             Int32 Token = 0;
             try
             {
-                Token = cMELRADEX.MELRADEXEnter(ModuleName + "." + MethodBase.GetCurrentMethod().Name);
+                Token = cSPI.SPIEnter(ModuleName + "." + MethodBase.GetCurrentMethod().Name);
 
                 // The checks run before the busy indicator is shown, so a failed check needs no
                 // cleanup.
@@ -461,7 +461,7 @@ namespace MFTDesktop
             }
             finally
             {
-                cMELRADEX.MELRADEXExit(Token);
+                cSPI.SPIExit(Token);
             }
         }
         
@@ -470,7 +470,7 @@ namespace MFTDesktop
             Int32 Token = 0;
             try
             {
-                Token = cMELRADEX.MELRADEXEnter(ModuleName + "." + MethodBase.GetCurrentMethod().Name);
+                Token = cSPI.SPIEnter(ModuleName + "." + MethodBase.GetCurrentMethod().Name);
 
                 // Only index 0 starts the add-computer flow. Other picks go through the
                 // SelectedAgent binding.
@@ -487,7 +487,7 @@ namespace MFTDesktop
             }
             finally
             {
-                cMELRADEX.MELRADEXExit(Token);
+                cSPI.SPIExit(Token);
             }
         }
 

@@ -9,10 +9,10 @@ using MFTConnectorLib;
 using MftDbLib;
 using Rebex.Net;
 using LandaRia;
-using MELRADEXStdBaseWLib;
+using SPIStdBaseWLib;
 using System.Linq;
 using System.Linq.Expressions;
-using MELRADEXBaseSource;  
+using SPIBaseSource;  
 
 namespace MFTDesktop
 {
@@ -40,7 +40,7 @@ namespace MFTDesktop
         private Guid m_SavedFtpProfileId = Guid.Empty;
         private ObservableCollection<MftDbLib.FtpProfile> m_FtpProfiles = new ObservableCollection<MftDbLib.FtpProfile>();
         private MftDbLib.FtpProfile m_FtpProfile;
-        private MELRADEXFileIOShared.MELRADEXFtpProperties.ConnectionType m_ConnectionType;
+        private SPIFileIOShared.MELRADEXFtpProperties.ConnectionType m_ConnectionType;
         private int m_PortNumber;
         private int m_FtpSecurity;
         private bool m_UseTLS10;
@@ -100,7 +100,7 @@ namespace MFTDesktop
         /// Switching protocol overwrites PortNumber with 22 for SFTP or 21 for anything else,
         /// replacing any custom port already typed.
         /// </summary>
-        public MELRADEXFileIOShared.MELRADEXFtpProperties.ConnectionType ConnectionType
+        public SPIFileIOShared.MELRADEXFtpProperties.ConnectionType ConnectionType
         {
             get { return m_ConnectionType; }
             set
@@ -108,7 +108,7 @@ namespace MFTDesktop
                 if (value != m_ConnectionType)
                 {
                     m_ConnectionType = value;
-                    if (value == MELRADEXFileIOShared.MELRADEXFtpProperties.ConnectionType.SFTP)
+                    if (value == SPIFileIOShared.MELRADEXFtpProperties.ConnectionType.SFTP)
                     {
                         PortNumber = 22;
                     }
@@ -443,11 +443,11 @@ namespace MFTDesktop
                 {
                     FtpConnectionType item = new FtpConnectionType();
                     item.DisplayName = "FTP";
-                    item.Type = MELRADEXFileIOShared.MELRADEXFtpProperties.ConnectionType.FTP;
+                    item.Type = SPIFileIOShared.MELRADEXFtpProperties.ConnectionType.FTP;
                     m_ConnectionTypes.Add(item);
                     item = new FtpConnectionType();
                     item.DisplayName = "SFTP";
-                    item.Type = MELRADEXFileIOShared.MELRADEXFtpProperties.ConnectionType.SFTP;
+                    item.Type = SPIFileIOShared.MELRADEXFtpProperties.ConnectionType.SFTP;
                     m_ConnectionTypes.Add(item);
                 }
 
@@ -457,7 +457,7 @@ namespace MFTDesktop
         }
         public class FtpConnectionType
         {
-            public MELRADEXFileIOShared.MELRADEXFtpProperties.ConnectionType Type { get; set; }
+            public SPIFileIOShared.MELRADEXFtpProperties.ConnectionType Type { get; set; }
 
             public string DisplayName { get; set; }
         }
@@ -617,7 +617,7 @@ namespace MFTDesktop
             bool TlsProtocolChanged = false;
             try
             {
-                MELRADEXProcId = cMELRADEX.MELRADEXEnter("FtpOptions.ApplyUpdates");
+                MELRADEXProcId = cSPI.SPIEnter("FtpOptions.ApplyUpdates");
                 ValidateProfile();
                 // On validation errors nothing is written, and the alert lists every message from
                 // Error.
@@ -756,7 +756,7 @@ namespace MFTDesktop
                     // The audit fields are stamped on every save, even if no tracked field
                     // changed.
                     m_FtpProfile.AlterDate = DateTime.UtcNow;
-                    m_FtpProfile.AlterUser = MELRADEXBaseW.UserAndMachineNames;
+                    m_FtpProfile.AlterUser = SPIBaseW.UserAndMachineNames;
                     m_FtpProfile.AlterHubId = Globals.g_DBHubId;
                     Globals.g_cMFTDb.SaveChanges(AgentEntities);
                 }
@@ -794,7 +794,7 @@ namespace MFTDesktop
                 // Runs on every path, including validation failure and exceptions, so the save and
                 // cancel state is refreshed.
                 OnPropertyChanged("HasChanges", true);
-                cMELRADEX.MELRADEXExit(MELRADEXProcId);
+                cSPI.SPIExit(MELRADEXProcId);
             }
         }
 
@@ -845,7 +845,7 @@ namespace MFTDesktop
             Result = false;
             try
             {
-                MELRADEXProcId = cMELRADEX.MELRADEXEnter("FtpOptions.CreateWithWizard");
+                MELRADEXProcId = cSPI.SPIEnter("FtpOptions.CreateWithWizard");
                 m_SavedFtpProfileId = m_SelectedFtpProfileId;
                 SelectedFtpProfileId = Guid.Empty;
                 AsWizard = true;
@@ -864,7 +864,7 @@ namespace MFTDesktop
             finally
             {
                 OnPropertyChanged("EnableDetailGrid", true);
-                cMELRADEX.MELRADEXExit(MELRADEXProcId);
+                cSPI.SPIExit(MELRADEXProcId);
             }
         }
 
@@ -879,7 +879,7 @@ namespace MFTDesktop
             result = false;
             try
             {
-                MELRADEXProcId = cMELRADEX.MELRADEXEnter("FtpOptions.DeleteItem");
+                MELRADEXProcId = cSPI.SPIEnter("FtpOptions.DeleteItem");
                 using (MFTEntitiesWrapper EntitiesWrapper = Globals.g_cMFTDb.CreateMftEntitiesWrapper(IsolationLevel.ReadCommitted))
                 {
                     MftEntities AgentEntities = EntitiesWrapper.MFTEntities;
@@ -918,7 +918,7 @@ namespace MFTDesktop
             }
             finally
             {
-                cMELRADEX.MELRADEXExit(MELRADEXProcId);
+                cSPI.SPIExit(MELRADEXProcId);
             }
         }
 
@@ -951,7 +951,7 @@ namespace MFTDesktop
             int MELRADEXProcId = 0;
             try
             {
-                MELRADEXProcId = cMELRADEX.MELRADEXEnter("FtpOptions.SetOriginalValues");
+                MELRADEXProcId = cSPI.SPIEnter("FtpOptions.SetOriginalValues");
                 m_OriginalHash.Clear();
                 m_ChangedHash.Clear();
                 ClearPropertyErrors();
@@ -1019,7 +1019,7 @@ namespace MFTDesktop
                 m_ProfileName = m_FtpProfile.ProfileName;
                 CacheOriginalPropertyValue("ProfileName", RaiseChangeEvents);
 
-                m_ConnectionType = (MELRADEXFileIOShared.MELRADEXFtpProperties.ConnectionType)m_FtpProfile.ConnectionType;
+                m_ConnectionType = (SPIFileIOShared.MELRADEXFtpProperties.ConnectionType)m_FtpProfile.ConnectionType;
                 CacheOriginalPropertyValue("ConnectionType", RaiseChangeEvents);
 
                 m_PortNumber = m_FtpProfile.Port;
@@ -1093,7 +1093,7 @@ namespace MFTDesktop
             finally
             {
                 OnPropertyChanged("SecureControlsVisibility", true);
-                cMELRADEX.MELRADEXExit(MELRADEXProcId);
+                cSPI.SPIExit(MELRADEXProcId);
             }
         }
 
@@ -1114,7 +1114,7 @@ namespace MFTDesktop
                 m_FtpProfile = new FtpProfile();
                 m_FtpProfile.FtpProfileId = System.Guid.NewGuid();
                 m_FtpProfile.ProfileName = "New FTP Profile " + m_FtpProfile.FtpProfileId.ToString();
-                m_FtpProfile.ConnectionType = (int)(MELRADEXFileIOShared.MELRADEXFtpProperties.ConnectionType.FTP);
+                m_FtpProfile.ConnectionType = (int)(SPIFileIOShared.MELRADEXFtpProperties.ConnectionType.FTP);
                 m_FtpProfile.HostName = "127.0.0.1";
                 m_FtpProfile.Port = 21;
                 m_FtpProfile.CertificateHash = "";
@@ -1129,7 +1129,7 @@ namespace MFTDesktop
                 m_FtpProfile.SSHFingerPrint = "";
                 m_FtpProfile.Passive = true;
                 m_FtpProfile.Flags = 4;
-                m_FtpProfile.AlterUser = MELRADEXBaseW.UserAndMachineNames;
+                m_FtpProfile.AlterUser = SPIBaseW.UserAndMachineNames;
                 m_FtpProfile.AlterDate = DateTime.UtcNow;
                 m_FtpProfile.AlterHubId = Globals.g_DBHubId;
                 m_FtpProfile.TlsProtocols = 0;
@@ -1191,7 +1191,7 @@ namespace MFTDesktop
             int MELRADEXProcId = 0;
             try
             {
-                MELRADEXProcId = cMELRADEX.MELRADEXEnter("FtpOptions.ValidateProfile");
+                MELRADEXProcId = cSPI.SPIEnter("FtpOptions.ValidateProfile");
                 ValidateProfileName();
                 return;
 
@@ -1205,7 +1205,7 @@ namespace MFTDesktop
             }
             finally
             {
-                cMELRADEX.MELRADEXExit(MELRADEXProcId);
+                cSPI.SPIExit(MELRADEXProcId);
             }
         }
 

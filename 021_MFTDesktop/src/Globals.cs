@@ -237,7 +237,7 @@ namespace MFTDesktop
                 Updates.Flags = MFTConnectorLib.MFTDBUpdates.MFTDBUpdates_Flags.NotAnEcho;
                 Updates.RequestId = Guid.NewGuid();
 
-                SPIFileIOShared.SPIExceptionData ExData = HubConnector.HubUIUpdates(Updates);
+                SPIFileIOShared.MELRADEXExceptionData ExData = HubConnector.HubUIUpdates(Updates);
                 if (ExData != null) {
                     if (SPIBaseSource.cSPI.cSPILog.LogIsActive) SPIBaseSource.cSPI.cSPILog.InsertMsg("Error sending database updates - " + ExData.ToString(), true, true);
                 }
@@ -353,7 +353,7 @@ namespace MFTDesktop
             }
         }
 
-        private static void ServiceSet_ConnectionLost(SPIComServiceSetLib.ComServiceItem ServiceItem, LandaRia.SPIException exSPI, string ServiceName)
+        private static void ServiceSet_ConnectionLost(SPIComServiceSetLib.ComServiceItem ServiceItem, LandaRia.SPIException exMELRADEX, string ServiceName)
         {   int PerfHandle = 0;
             try
             {   PerfHandle = SPIBaseSource.cSPI.SPIEnter(ModuleName + "." + MethodBase.GetCurrentMethod().Name);
@@ -409,7 +409,7 @@ namespace MFTDesktop
             }
         }
 
-        private static void ConnectorSet_ConnectionLost(MFTConnectorLib.MFTConnector Hub, LandaRia.SPIException exSPI)
+        private static void ConnectorSet_ConnectionLost(MFTConnectorLib.MFTConnector Hub, LandaRia.SPIException exMELRADEX)
         {   int PerfHandle = 0;
             try
             {   PerfHandle = SPIBaseSource.cSPI.SPIEnter(ModuleName + "." + MethodBase.GetCurrentMethod().Name);

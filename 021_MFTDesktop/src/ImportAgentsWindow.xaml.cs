@@ -1,6 +1,6 @@
 using MftDbLib;
 using SPIStdEnumLib.MFTEnums;
-using SPICloudServices;
+using MELRADEXCloudServices;
 using SPIComServiceSetLib;
 using SPICryptoLib;
 using SPIFileIOShared;

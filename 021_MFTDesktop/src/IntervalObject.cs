@@ -32,7 +32,7 @@ using MftDbLib;
 using MFTLicenseLib;
 using SPIComServiceSetLib;
 using NorriVik;
-using SPICloudServices;
+using MELRADEXCloudServices;
 using SPICryptoLib;
 using Telerik.Windows.Controls.GridView;
 using Rebex.Net;

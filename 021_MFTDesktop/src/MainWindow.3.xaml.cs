@@ -454,7 +454,7 @@ namespace MFTDesktop
                 MFTDBUpdates Msg = new MFTDBUpdates();
                 Msg.Flags = MFTDBUpdates.MFTDBUpdates_Flags.SyncronizeNow;
                 Msg.RequestId = System.Guid.NewGuid();
-                SPIFileIOShared.SPIExceptionData s1 = Globals.HubConnector.HubUIUpdates(Msg);
+                SPIFileIOShared.MELRADEXExceptionData s1 = Globals.HubConnector.HubUIUpdates(Msg);
                 if (s1 != null)
                 {
                     if (SPIBaseSource.cSPI.cSPILog.LogIsActive)

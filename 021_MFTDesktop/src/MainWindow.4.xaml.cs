@@ -85,7 +85,7 @@ namespace MFTDesktop
                     // only that one error is reported.
                     foreach (RuleSet RuleSet in RuleSets)
                     {
-                        SPIExceptionData    MessageEx = await StartSchedulesForRuleSets(RuleSet, ScheduleItem.ScheduleId);
+                        MELRADEXExceptionData    MessageEx = await StartSchedulesForRuleSets(RuleSet, ScheduleItem.ScheduleId);
                         if (MessageEx != null)
                         {
                             ErrorMessage = string.Format("Error starting Schedule {0} on Job {1}: \r\n{2}", ScheduleItem.ObjectName, RuleSet.RuleSetName, MessageEx.Message);
@@ -102,21 +102,21 @@ namespace MFTDesktop
 
                     // Only one of the three ids is filled per request; the others stay Guid.Empty,
                     // and the hub tells the target kind by which one is set.
-                    SPIExceptionData    MessageEx = await SendStartSchedule(Guid.Empty, Guid.Empty, RootPath.RootPathId);
+                    MELRADEXExceptionData    MessageEx = await SendStartSchedule(Guid.Empty, Guid.Empty, RootPath.RootPathId);
                     if (MessageEx != null)
                         ErrorMessage = string.Format("Error starting Schedule for root: \r\n{0}", MessageEx.Message);
                 }
                 else if (Globals.g_MFTDesktopRoots.SelectedTreeItem.NodeType == MFTTreeNode.MFTNodeType.RuleSet)
                 {
                     RuleSetObject RuleSetItem = (RuleSetObject)Globals.g_MFTDesktopRoots.SelectedTreeItem.NodeObject;
-                    SPIExceptionData MessageEx = await SendStartSchedule(Guid.Empty, RuleSetItem.RuleSetId, Guid.Empty);
+                    MELRADEXExceptionData MessageEx = await SendStartSchedule(Guid.Empty, RuleSetItem.RuleSetId, Guid.Empty);
                     if (MessageEx != null)
                         ErrorMessage = string.Format("Error starting Schedule(s) for Job {0}: \r\n{1}", RuleSetItem.ObjectName, MessageEx.Message);
                 }
                 else if (Globals.g_MFTDesktopRoots.SelectedTreeItem.NodeType == MFTTreeNode.MFTNodeType.JobGroup)
                 {
                     DesktopFolderObject GroupItem = (DesktopFolderObject)Globals.g_MFTDesktopRoots.SelectedTreeItem.NodeObject;
-                    SPIExceptionData MessageEx = await SendStartSchedule(GroupItem.DesktopFolderId, Guid.Empty, Guid.Empty);
+                    MELRADEXExceptionData MessageEx = await SendStartSchedule(GroupItem.DesktopFolderId, Guid.Empty, Guid.Empty);
                     if (MessageEx != null)
                         ErrorMessage = string.Format("Error starting Schedule(s) for Group {0}: \r\n{1}", GroupItem.ObjectName, MessageEx.Message);
                 }
@@ -146,9 +146,9 @@ namespace MFTDesktop
         }
 
 
-        private async Task<SPIExceptionData> StartSchedulesForRuleSets(RuleSet RuleSetEntity, Guid ScheduleId)
+        private async Task<MELRADEXExceptionData> StartSchedulesForRuleSets(RuleSet RuleSetEntity, Guid ScheduleId)
         {
-            SPIExceptionData    MessageEx = null;
+            MELRADEXExceptionData    MessageEx = null;
             int                 RoutineIdx = 0;
 
             try
@@ -191,10 +191,10 @@ namespace MFTDesktop
         }
 
 
-        private async Task<SPIExceptionData> SendStartSchedule(Guid GroupId, Guid RuleSetId, Guid RootPathId)
+        private async Task<MELRADEXExceptionData> SendStartSchedule(Guid GroupId, Guid RuleSetId, Guid RootPathId)
         {
             int                 RoutineIdx = 0;
-            SPIExceptionData    MessageEx = null;
+            MELRADEXExceptionData    MessageEx = null;
 
             try
             {
@@ -619,13 +619,13 @@ namespace MFTDesktop
                     Licensed = true;
                 else
                 {
-                    NorriVik.SPILicense.SPI_LicenseSummary LicenseSummary = Globals.g_cSyncLicense.cSPILicense.LicenseSummary(ProductIds.SureSyncMFT);
+                    NorriVik.MELRADEXLicense.MELRADEX_LicenseSummary LicenseSummary = Globals.g_cSyncLicense.cSPILicense.LicenseSummary(ProductIds.SureSyncMFT);
 
                     // Licensed becomes true as soon as any one hub passes; a later failing hub
                     // only adds to the alert text and never sets it back to false.
                     foreach (string HubServerName in HubServerNames)
                     {
-                        NorriVik.SPILicense.SPI_ActiveMachine  LicenseMachine = null;
+                        NorriVik.MELRADEXLicense.MELRADEX_ActiveMachine  LicenseMachine = null;
                         if (LicenseSummary.ActiveMachines != null)
                             LicenseMachine = LicenseSummary.ActiveMachines.Values.Where(m => m.ComputerName.ToUpperInvariant() == HubServerName).FirstOrDefault();
 

@@ -230,7 +230,7 @@ namespace MFTDesktop
                 //Display exception data if any
                 if (Command.ExData != null)
                 {
-                    SPIFileIOShared.SPIExceptionData Data = Command.ExData;
+                    SPIFileIOShared.MELRADEXExceptionData Data = Command.ExData;
 
                     if (Data.EventSeverity == SPIBase.EventSeverity.Error)
                         Globals.g_WPFThemes.DisplayAlert(

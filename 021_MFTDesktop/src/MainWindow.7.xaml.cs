@@ -33,7 +33,7 @@ using NorriVik;
 using WelreRix.Queries;
 using MFTDesktop.UserControls.Schedules;
 using SPIStdEnumLib;
-using SPICloudServices;
+using MELRADEXCloudServices;
 using System.Data.Entity;
 using Telerik.Windows.Data;
 using Telerik.Windows.Controls.RibbonView;

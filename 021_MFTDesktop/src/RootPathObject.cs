@@ -1825,7 +1825,7 @@ namespace MFTDesktop
             ServerId = this.AgentId;
             if (Path.StartsWith(@"\\"))
             {
-               SPIPathInfo FilePathInfo = new SPIPathInfo(Path, false);
+               MELRADEXPathInfo FilePathInfo = new MELRADEXPathInfo(Path, false);
                string sStrippedServer = FilePathInfo.ServerName(false);
                var machine = ServerObject.FindOrCreateServer(Path, sStrippedServer);
                if (machine is null)
@@ -2407,7 +2407,7 @@ namespace MFTDesktop
       private bool PathExists()
       {
          bool bExists = false;
-         SPIPathInfo RootPathInfo;
+         MELRADEXPathInfo RootPathInfo;
 
          bExists = false;
          try
@@ -2433,7 +2433,7 @@ namespace MFTDesktop
 
             // Connected to service. Normalize the path, so we know
             // if we were given a drive letter or a share.
-            RootPathInfo = new SPIPathInfo(SPIBaseSource.cSPI.SPI_BackslashAtEnd(m_Path, @"\"), true, false, 0, true);
+            RootPathInfo = new MELRADEXPathInfo(SPIBaseSource.cSPI.SPI_BackslashAtEnd(m_Path, @"\"), true, false, 0, true);
 
             // This is what we will send to the agent.
             if (RootPathInfo.LastError != 0)
@@ -2725,7 +2725,7 @@ namespace MFTDesktop
                      continue;
 
                   // Check for overlap.
-                  var RootPathInfo2 = new SPIPathInfo(m_Path, false);
+                  var RootPathInfo2 = new MELRADEXPathInfo(m_Path, false);
                   string sTempExisting = SPIBaseSource.cSPI.SPI_BackslashAtEnd(RootPathInfo2.Directory + RootPathInfo2.FileNameAndExt, @"\").ToUpperInvariant();
                   string sTempNewPath = SPIBaseSource.cSPI.SPI_BackslashAtEnd(RootPathItem.Path, @"\").ToUpperInvariant();
                   if (!(sTempNewPath.StartsWith(sTempExisting) || sTempExisting.StartsWith(sTempNewPath)))
@@ -3042,7 +3042,7 @@ namespace MFTDesktop
       {
          string sTemp = null;
          int intLogRet = 0;
-         SPIPathInfo FilePathInfo = null;
+         MELRADEXPathInfo FilePathInfo = null;
 
          try
          {
@@ -3066,7 +3066,7 @@ namespace MFTDesktop
                   return;
                }
 
-               FilePathInfo = new SPIPathInfo(sTemp, false, false, 0, true);
+               FilePathInfo = new MELRADEXPathInfo(sTemp, false, false, 0, true);
             }
 
             if (FilePathInfo != null)
@@ -3769,7 +3769,7 @@ namespace MFTDesktop
       /// </summary>
       private void ValidateAndBuildBackupRoot()
       {
-         SPIPathInfo FilePathInfo;
+         MELRADEXPathInfo FilePathInfo;
 
          try
          {
@@ -3789,7 +3789,7 @@ namespace MFTDesktop
             }
 
 
-            FilePathInfo = new SPIPathInfo(m_BackupPath, false);
+            FilePathInfo = new MELRADEXPathInfo(m_BackupPath, false);
 
             string sTemp = SPIBaseSource.cSPI.SPI_BackslashAtEnd(m_BackupPath, @"\");
             string sTemp2 = SPIBaseSource.cSPI.SPI_BackslashAtEnd(m_Path, @"\");

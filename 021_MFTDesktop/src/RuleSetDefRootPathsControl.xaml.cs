@@ -216,7 +216,7 @@ namespace MFTDesktop
             {
                 // Enter and Exit bracket the whole handler. The finally block guarantees the
                 // matching Exit on every path, including the early return.
-                iHandle = MELRADEXBaseSource.cMELRADEX.MELRADEXEnter(ModuleName + ".rgvRootPaths_MouseDoubleClick");
+                iHandle = SPIBaseSource.cSPI.SPIEnter(ModuleName + ".rgvRootPaths_MouseDoubleClick");
 
                 FrameworkElement element = e.OriginalSource as FrameworkElement;
                 if (element != null)
@@ -250,7 +250,7 @@ namespace MFTDesktop
             }
             finally
             {
-                MELRADEXBaseSource.cMELRADEX.MELRADEXExit(iHandle);
+                SPIBaseSource.cSPI.SPIExit(iHandle);
             }
         }
         #endregion

@@ -1,7 +1,7 @@
 using System;
 using System.Windows;
 using System.Windows.Controls;
-using MELRADEXBaseSource;
+using SPIBaseSource;
 using SPIWPFLib;
 using Microsoft.Win32;
 using MFTSchedulerTaskLayer;
@@ -118,11 +118,11 @@ namespace MFTDesktop
                 // The text before the first space is taken as the file name. WorkScriptPath is
                 // passed by ref, so the call may change it, and its later value is what gets
                 // appended after the chosen file.
-                string _FileName = cMELRADEX.MELRADEX_ParseDelimitedString(ref WorkScriptPath, " ").Trim();
+                string _FileName = cSPI.SPI_ParseDelimitedString(ref WorkScriptPath, " ").Trim();
 
                 Microsoft.Win32.OpenFileDialog _New = new Microsoft.Win32.OpenFileDialog();
                 _New.Title = "Browse Batch/Script Files";
-                _New.FileName = cMELRADEX.MELRADEX_GetFileFromPath(_FileName);
+                _New.FileName = cSPI.SPI_GetFileFromPath(_FileName);
                 _New.Filter = "Batch file (*.bat)|*.bat|Programs (*.exe)|*.exe|Windows Scripting Host (*.vbs)|*.vbs|Batch & Script Files (*.bat; *.vbs)|*.Bat; *.Vbs|All Files|*.*";
                 // Index 4 is the fourth filter entry, "Batch & Script Files", because FilterIndex
                 // counts from 1.
@@ -133,11 +133,11 @@ namespace MFTDesktop
                 if (!(string.IsNullOrEmpty(WorkScriptPath)))
                 {
                     // inital browse directory - if there was one enetered, MELRADEX_GetDirFromPath works with files and directories
-                    _New.InitialDirectory = cMELRADEX.MELRADEX_GetDirFromPath(_FileName);
+                    _New.InitialDirectory = cSPI.SPI_GetDirFromPath(_FileName);
                 }
                 else
                 {
-                    _New.InitialDirectory = cMELRADEX.SharedDataFolderForProductVersion;
+                    _New.InitialDirectory = cSPI.SharedDataFolderForProductVersion;
                 }
 
                 Nullable<bool> _Result = _New.ShowDialog(Window.GetWindow(this));

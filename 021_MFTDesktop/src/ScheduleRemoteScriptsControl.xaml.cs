@@ -108,7 +108,7 @@ namespace MFTDesktop
                 }
                 if (dlg.ShowDialog(Window.GetWindow(this)) == true)
                 {
-                    dlg.FileName = Globals.g_cSPIW.SPI_UNCPath(dlg.FileName);
+                    dlg.FileName = Globals.g_cSPIW.MELRADEX_UNCPath(dlg.FileName);
                     // Quoting keeps a path with spaces as one token, so the next browse splits it
                     // the same way. For example, picking C:\a b\x.bat with remainder "-v" gives
                     // "\"C:\a b\x.bat\" -v".

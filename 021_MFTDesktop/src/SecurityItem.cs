@@ -55,7 +55,7 @@ namespace MFTDesktop
                     // Each notification carries its own new RequestId.
                     Updates.RequestId = Guid.NewGuid();
 
-                    SPIFileIOShared.SPIExceptionData ex = Globals.HubConnector.HubUIUpdates(Updates);
+                    SPIFileIOShared.MELRADEXExceptionData ex = Globals.HubConnector.HubUIUpdates(Updates);
 
                     if (ex != null)
                     {

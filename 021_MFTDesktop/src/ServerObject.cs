@@ -170,7 +170,7 @@ namespace MFTDesktop
                     }
                 }
                 //******
-                VelvaTec.SPIPathInfo PathInfo = null;
+                VelvaTec.MELRADEXPathInfo PathInfo = null;
                 // ServerName cannot be empty here unless the UNC path had an empty host part. Only
                 // then is the agent asked to resolve the path.
                 if (string.IsNullOrEmpty(ServerName) && AgentServer != null)
@@ -191,13 +191,13 @@ namespace MFTDesktop
                     if (Exc != null)
                     {
                         //try to build a path for a local server without a agent record. 
-                        PathInfo = new SPIPathInfo(Path, false, false, 0, false, 0);
+                        PathInfo = new MELRADEXPathInfo(Path, false, false, 0, false, 0);
                     }
                 }
                 else
                 {
                     //try to build a path for a local server without a agent record.  
-                    PathInfo = new SPIPathInfo(Path, false, false, 0, false, 0);
+                    PathInfo = new MELRADEXPathInfo(Path, false, false, 0, false, 0);
                 }
                 //******
                 ServerName = PathInfo.ServerName(false);
@@ -1665,14 +1665,14 @@ namespace MFTDesktop
             }
         }
 
-        private List<SPICloudServices.AmazonS3.S3RegionName> _AmazonRegionNames = new List<SPICloudServices.AmazonS3.S3RegionName>();
-        public List<SPICloudServices.AmazonS3.S3RegionName> AmazonRegionNames
+        private List<MELRADEXCloudServices.AmazonS3.S3RegionName> _AmazonRegionNames = new List<MELRADEXCloudServices.AmazonS3.S3RegionName>();
+        public List<MELRADEXCloudServices.AmazonS3.S3RegionName> AmazonRegionNames
         {
             get
             {
                 if (_AmazonRegionNames == null || _AmazonRegionNames.Count == 0)
                 {
-                    _AmazonRegionNames = SPICloudServices.AmazonS3.AmazonRegionNames;
+                    _AmazonRegionNames = MELRADEXCloudServices.AmazonS3.AmazonRegionNames;
                 }
                 return _AmazonRegionNames;
             }

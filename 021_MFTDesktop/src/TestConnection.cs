@@ -231,10 +231,10 @@ namespace MFTDesktop
                         // The connector's connections are dropped before the call so that the hub
                         // update is carried over a new connection.
                         cConnector.DropConnections();
-                        SPIExceptionData spiED = cConnector.HubUIUpdates(cUpdates);
+                        MELRADEXExceptionData spiED = cConnector.HubUIUpdates(cUpdates);
                         if (spiED != null)
                         {
-                            cSPIE = spiED.CreateSPIException(SPIBaseSource.cSPI);
+                            cSPIE = spiED.CreateMELRADEXException(SPIBaseSource.cSPI);
                             if (ExitMessage.Length > 0) ExitMessage.Append("\r\n\r\n");
                             if (cConfig.BindingType == MFTEnums.BindingTypes.NamedPipes)
                             {

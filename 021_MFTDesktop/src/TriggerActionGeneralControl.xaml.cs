@@ -76,7 +76,7 @@ namespace MFTDesktop {
 
                 // ShowDialog returns bool?, and only an explicit false counts as cancel.
                 if (BrowseFile.ShowDialog(Window.GetWindow(this)) != false) {
-                    BrowseFile.FileName = Globals.g_cSPIW.SPI_UNCPath(BrowseFile.FileName);
+                    BrowseFile.FileName = Globals.g_cSPIW.MELRADEX_UNCPath(BrowseFile.FileName);
 
                     // Quoting keeps a path with spaces as one token ahead of the trailing text.
                     lResult = $"\"{BrowseFile.FileName}\" {WorkScriptPath}";

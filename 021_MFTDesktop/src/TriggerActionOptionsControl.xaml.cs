@@ -8,7 +8,7 @@ using SPIWPFLib;
 using MftDbLib;
 using MFTCommonLib;
 using MFTLicenseLib;
-using MELRADEXComConfigLib;
+using SPIComConfigLib;
 using System.Globalization;
 
 namespace MFTDesktop

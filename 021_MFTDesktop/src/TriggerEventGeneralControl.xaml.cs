@@ -8,7 +8,7 @@ using SPIWPFLib;
 using MftDbLib;
 using MFTCommonLib;
 using MFTLicenseLib;
-using MELRADEXComConfigLib;
+using SPIComConfigLib;
 
 namespace MFTDesktop
 {

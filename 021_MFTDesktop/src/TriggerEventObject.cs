@@ -5,7 +5,7 @@ using MFTLicenseLib;
 using MftObjSecurityLib;
 using Rebex.Net;
 using SPIBaseSource;
-using SPICloudServices;
+using MELRADEXCloudServices;
 using SPIComConfigLib;
 using SPIEMailLib;
 using WelreRix;

@@ -7,8 +7,8 @@ using SPIWPFLib;
 using MftDbLib;
 using MFTCommonLib;
 using MFTLicenseLib;
-using MELRADEXComConfigLib;
-using MELRADEXStdEnumLib;
+using SPIComConfigLib;
+using SPIStdEnumLib;
 using WelreRix;
 
 

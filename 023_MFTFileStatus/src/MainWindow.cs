@@ -24,7 +24,7 @@ namespace MFTFileStatus
     using Telerik.Windows.Controls.GridView;
     using Telerik.Windows.Controls.TabControl;
     using Telerik.Windows.Data;
-    using static MELRADEXBaseSource;
+    using static SPIBaseSource;
     #endregion
 
     /// <summary>
@@ -172,9 +172,9 @@ namespace MFTFileStatus
                     }
 
                     _BusyTaskMessage = value;
-                    if (MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.LogIsActive)
+                    if (SPIBaseSource.cSPI.cSPILog.LogIsActive)
                     {
-                        MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.InsertMsg(string.Format("BusyTaskMessage: {0}", _BusyTaskMessage), true);
+                        SPIBaseSource.cSPI.cSPILog.InsertMsg(string.Format("BusyTaskMessage: {0}", _BusyTaskMessage), true);
                     }
                     // A null or empty message means idle, and any text means busy.
                     bool NewValue = (_BusyTaskMessage ?? "").Length > 0;
@@ -211,12 +211,12 @@ namespace MFTFileStatus
             set
             {
                 // Values set before the common library is initialized are dropped, not stored.
-                if ((_BusyProgressMessage != value) && MELRADEXBaseSource.IsMELRADEXCommonInitialized)
+                if ((_BusyProgressMessage != value) && SPIBaseSource.IsSPICommonInitialized)
                 {
-                    if (MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.LogIsActive)
+                    if (SPIBaseSource.cSPI.cSPILog.LogIsActive)
                     {
                         if ((value ?? "").Length > 0)
-                            MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.InsertMsg("BusyProgressMessage=" + value, true);
+                            SPIBaseSource.cSPI.cSPILog.InsertMsg("BusyProgressMessage=" + value, true);
                     }
                     _BusyProgressMessage = value;
                     // The field changes on any thread, but the notification is always raised on
@@ -237,7 +237,7 @@ namespace MFTFileStatus
         {
             get
             {
-                return MELRADEXBaseSource.cMELRADEX.ProductName;
+                return SPIBaseSource.cSPI.ProductName;
             }
         }
 
@@ -247,7 +247,7 @@ namespace MFTFileStatus
             {
                 // The product version is followed by this assembly's file build number in
                 // parentheses. For example, a build part of 57 yields "... (57)".
-                return MELRADEXBaseSource.MELRADEX_ProductVersion() + " (" + FileVersionInfo.GetVersionInfo(Assembly.GetExecutingAssembly().Location).FileBuildPart.ToString() + ")";
+                return SPIBaseSource.SPI_ProductVersion() + " (" + FileVersionInfo.GetVersionInfo(Assembly.GetExecutingAssembly().Location).FileBuildPart.ToString() + ")";
             }
         }
 
@@ -310,23 +310,23 @@ namespace MFTFileStatus
         /// </summary>
         public MainWindow()
         {
-            MELRADEXBase.ProductIds ProductIdHere = MELRADEXBase.ProductIds.MFT;
+            SPIBase.ProductIds ProductIdHere = SPIBase.ProductIds.MFT;
             string ProductNameHere = "SureSync MFT";
             // Order matters here. cMELRADEX must exist before the theme object, which receives it,
             // and the theme must exist before InitializeComponent.
-            MELRADEXBaseSource.cMELRADEX = new MELRADEXBase(ProductNameHere, ProductIdHere, MELRADEXBaseSource.MELRADEX_ProductVersion(),
-                MELRADEXBaseSource.MELRADEX_AssemblyFileVersion(), true, MELRADEXBase.MELRADEXProgramIds.MFTFileStatus);
-            Globals.g_WPFThemes = new SPIWPFLib.WPFTheme(cMELRADEX, Application.Current, "");
+            SPIBaseSource.cSPI = new SPIBase(ProductNameHere, ProductIdHere, SPIBaseSource.SPI_ProductVersion(),
+                SPIBaseSource.SPI_AssemblyFileVersion(), true, SPIBase.SPIProgramIds.MFTFileStatus);
+            Globals.g_WPFThemes = new SPIWPFLib.WPFTheme(cSPI, Application.Current, "");
             InitializeComponent();
 
-            cMELRADEX.cMELRADEXLog.StartFileNameWithDate = false;
-            cMELRADEX.cMELRADEXLog.LogFileNamePrefix = MELRADEXBaseSource.cMELRADEX.ProductTracePrefix + "FileStatus";
-            cMELRADEX.cMELRADEXLog.LogStart(true, true, 1000);
+            cSPI.cSPILog.StartFileNameWithDate = false;
+            cSPI.cSPILog.LogFileNamePrefix = SPIBaseSource.cSPI.ProductTracePrefix + "FileStatus";
+            cSPI.cSPILog.LogStart(true, true, 1000);
 
             int RoutineIdx = 0;
             try
             {
-                RoutineIdx = cMELRADEX.MELRADEXEnter("MainWindow.New");
+                RoutineIdx = cSPI.SPIEnter("MainWindow.New");
                 Globals.g_WPFThemes.SetWindowToTheme(this);
                 // g_MainWindow is set before AppInit runs, so the global already refers to this
                 // window during initialization.
@@ -348,7 +348,7 @@ namespace MFTFileStatus
                 // Events are subscribed in finally, so they are attached even when initialization
                 // fails or throws.
                 this.SubscribeToEvents();
-                cMELRADEX.MELRADEXExit(RoutineIdx);
+                cSPI.SPIExit(RoutineIdx);
             }
         }
 
@@ -357,9 +357,9 @@ namespace MFTFileStatus
             int RoutineIdx = 0;
             try
             {
-                RoutineIdx = cMELRADEX.MELRADEXEnter("MainWindow.MainWindow_Closed");
+                RoutineIdx = cSPI.SPIEnter("MainWindow.MainWindow_Closed");
                 MainWindow_Closed_FromClosing = true;
-                cMELRADEX.MELRADEX_TerminateProgram = true;
+                cSPI.SPI_TerminateProgram = true;
 
                 // Each set is disposed and nulled only if present, so a repeated close or a
                 // partial start does not dispose twice.
@@ -376,14 +376,14 @@ namespace MFTFileStatus
             }
             catch (Exception ex)
             {
-                MELRADEXBaseSource.MELRADEX_AssertErrAttach(ex);
+                SPIBaseSource.SPI_AssertErrAttach(ex);
             }
             finally
             {
-                cMELRADEX.MELRADEXExit(RoutineIdx);
+                cSPI.SPIExit(RoutineIdx);
                 // The log is stopped last, after MELRADEXExit, so the exit of this handler is
                 // still traced.
-                cMELRADEX.cMELRADEXLog.LogStop();
+                cSPI.cSPILog.LogStop();
             }
         }
 
@@ -392,7 +392,7 @@ namespace MFTFileStatus
             int RoutineIdx = 0;
             try
             {
-                RoutineIdx = cMELRADEX.MELRADEXEnter("MainWindow.MainWindow_Loaded");
+                RoutineIdx = cSPI.SPIEnter("MainWindow.MainWindow_Loaded");
                 Globals.g_WPFThemes.SetControlToTheme(this);
                 // Saved size and state are restored before the window is fitted onto the screen.
                 RegistryValuesGet();
@@ -438,9 +438,9 @@ namespace MFTFileStatus
                 }
             }
 
-            catch (MELRADEXException ex)
+            catch (SPIException ex)
             {
-                Globals.DisplayAlert(MELRADEXException.MELRADEX_ExceptionMessage(ex));
+                Globals.DisplayAlert(SPIException.SPI_ExceptionMessage(ex));
             }
 
             catch (Exception ex)
@@ -450,7 +450,7 @@ namespace MFTFileStatus
 
             finally
             {
-                cMELRADEX.MELRADEXExit(RoutineIdx);
+                cSPI.SPIExit(RoutineIdx);
             }
         }
 
@@ -459,7 +459,7 @@ namespace MFTFileStatus
             int RoutineIdx = 0;
             try
             {
-                RoutineIdx = cMELRADEX.MELRADEXEnter($"MainWindow.{MethodBase.GetCurrentMethod().Name}");
+                RoutineIdx = cSPI.SPIEnter($"MainWindow.{MethodBase.GetCurrentMethod().Name}");
                 Globals.g_LogQueryObject.SelectedQuery = StartupQuery;
                 Globals.g_MainWindow.BusyTaskStart("Querying Hub Service...");
                 HubStatus SelectedHub = (HubStatus)Globals.g_MainWindow.comboCompletedActionsHubs.SelectedItem;
@@ -471,7 +471,7 @@ namespace MFTFileStatus
             }
             finally
             {
-                cMELRADEX.MELRADEXExit(RoutineIdx);
+                cSPI.SPIExit(RoutineIdx);
             }
         }
 
@@ -486,7 +486,7 @@ namespace MFTFileStatus
             {
                 // The address is built from ProductName. Failures to start a browser are reported,
                 // not thrown.
-                System.Diagnostics.Process.Start("http://" + MELRADEXBaseSource.cMELRADEX.ProductName + ".com");
+                System.Diagnostics.Process.Start("http://" + SPIBaseSource.cSPI.ProductName + ".com");
             }
             catch (Exception ex)
             {
@@ -499,17 +499,17 @@ namespace MFTFileStatus
             int RoutineIdx = 0;
             try
             {
-                RoutineIdx = cMELRADEX.MELRADEXEnter("MainWindow.DefineHubService_Executed");
+                RoutineIdx = cSPI.SPIEnter("MainWindow.DefineHubService_Executed");
                 ObservableCollection<MELRADEXClientConfigLib.SchedulerServiceItem> SchedulerServiceItems = new ObservableCollection<MELRADEXClientConfigLib.SchedulerServiceItem>();
                 using (MELRADEXClientConfigLib.MELRADEXClientConfig MELRADEXClientForm = new MELRADEXClientConfigLib.MELRADEXClientConfig(
-                    MELRADEXBaseSource.cMELRADEX,
+                    SPIBaseSource.cSPI,
                     Globals.ServiceSet, Globals.g_WPFThemes, SchedulerServiceItems, null,
                     this.Dispatcher, this.Icon))
                 {
                     MELRADEXClientForm.ConfigureConnections();
                     // The configured service list is cleared before LoadHubServers rebuilds the
                     // hub list.
-                    Globals.ServiceSet.clsMELRADEXComConfig.ServiceConfigList().Clear();
+                    Globals.ServiceSet.clsSPIComConfig.ServiceConfigList().Clear();
                     // Resetting to -1 lets the next tab visit auto-select a hub again, because the
                     // selection logic only acts on an index of -1.
                     this.comboFileBrowseHubs.SelectedIndex = -1;
@@ -520,9 +520,9 @@ namespace MFTFileStatus
                 }
             }
 
-            catch (MELRADEXException ex)
+            catch (SPIException ex)
             {
-                Globals.g_WPFThemes.DisplayAlert(MELRADEXException.MELRADEX_ExceptionMessage(ex), this);
+                Globals.g_WPFThemes.DisplayAlert(SPIException.SPI_ExceptionMessage(ex), this);
             }
 
             catch (Exception ex)
@@ -532,7 +532,7 @@ namespace MFTFileStatus
 
             finally
             {
-                cMELRADEX.MELRADEXExit(RoutineIdx);
+                cSPI.SPIExit(RoutineIdx);
             }
         }
 
@@ -541,7 +541,7 @@ namespace MFTFileStatus
             int RoutineIdx = 0;
             try
             {
-                RoutineIdx = cMELRADEX.MELRADEXEnter("MainWindow.Refresh_Executed");
+                RoutineIdx = cSPI.SPIEnter("MainWindow.Refresh_Executed");
                 Globals.g_StatusProvider.LoadServersAndRuleSets(this.SelectedHubServer, null);
             }
             catch (Exception ex)
@@ -553,7 +553,7 @@ namespace MFTFileStatus
             }
             finally
             {
-                cMELRADEX.MELRADEXExit(RoutineIdx);
+                cSPI.SPIExit(RoutineIdx);
             }
         }
 
@@ -562,14 +562,14 @@ namespace MFTFileStatus
             int RoutineIdx = 0;
             try
             {
-                RoutineIdx = cMELRADEX.MELRADEXEnter("MainWindow.ribbonBar_SelectionChanged");
+                RoutineIdx = cSPI.SPIEnter("MainWindow.ribbonBar_SelectionChanged");
                 if (ribbonBar.SelectedTab == null)
                 {
                     return;
                 }
-                if (cMELRADEX.cMELRADEXLog.LogIsActive)
+                if (cSPI.cSPILog.LogIsActive)
                 {
-                    cMELRADEX.cMELRADEXLog.InsertMsg(string.Format("Selecting Tab={0}", ribbonBar.SelectedTab.Name), true);
+                    cSPI.cSPILog.InsertMsg(string.Format("Selecting Tab={0}", ribbonBar.SelectedTab.Name), true);
                 }
                 // Every content control is collapsed first, so exactly one is visible after the
                 // switch. Controls not created yet are null and skipped.
@@ -758,7 +758,7 @@ namespace MFTFileStatus
             }
             finally
             {
-                cMELRADEX.MELRADEXExit(RoutineIdx);
+                cSPI.SPIExit(RoutineIdx);
             }
         }
 
@@ -768,19 +768,19 @@ namespace MFTFileStatus
             int RoutineIdx = 0;
             try
             {
-                RoutineIdx = cMELRADEX.MELRADEXEnter("MainWindow.RegistryValuesGet");
+                RoutineIdx = cSPI.SPIEnter("MainWindow.RegistryValuesGet");
                 // The key is opened read-only. If it is missing, it is created so the reads below
                 // fall back to their defaults.
                 Key = Registry.CurrentUser.OpenSubKey(
-                    cMELRADEX.ProductRegBaseKeyWithVer + @"\MFTFileStatus", false);
+                    cSPI.ProductRegBaseKeyWithVer + @"\MFTFileStatus", false);
                 if (Key == null)
                 {
                     Key = Registry.CurrentUser.CreateSubKey(
-                    cMELRADEX.ProductRegBaseKeyWithVer + @"\MFTFileStatus");
+                    cSPI.ProductRegBaseKeyWithVer + @"\MFTFileStatus");
                     if (Key == null)
                     {
-                        cMELRADEX.MELRADEX_ErrAttach(1010, MELRADEX_Msg(2872) + cMELRADEX.ProductRegBaseKeyWithVer + @"\SyncStatusE");
-                        cMELRADEX.MELRADEX_ErrRaise();
+                        cSPI.SPI_ErrAttach(1010, SPI_Msg(2872) + cSPI.ProductRegBaseKeyWithVer + @"\SyncStatusE");
+                        cSPI.SPI_ErrRaise();
                     }
                 }
 
@@ -822,7 +822,7 @@ namespace MFTFileStatus
                 }
                 catch (Exception ex)
                 {
-                    MELRADEXBaseSource.MELRADEX_AssertErrAttach(ex);
+                    SPIBaseSource.SPI_AssertErrAttach(ex);
                 }
             }
             catch (Exception ex)
@@ -836,7 +836,7 @@ namespace MFTFileStatus
                     Key.Close();
                     Key = null;
                 }
-                cMELRADEX.MELRADEXExit(RoutineIdx);
+                cSPI.SPIExit(RoutineIdx);
             }
         }
 
@@ -846,19 +846,19 @@ namespace MFTFileStatus
             int RoutineIdx = 0;
             try
             {
-                RoutineIdx = cMELRADEX.MELRADEXEnter("MainWindow.RegistryValuesSet");
+                RoutineIdx = cSPI.SPIEnter("MainWindow.RegistryValuesSet");
                 // The key is opened writable, unlike in RegistryValuesGet. If it is missing, it is
                 // created.
                 Key = Registry.CurrentUser.OpenSubKey(
-                    cMELRADEX.ProductRegBaseKeyWithVer + @"\MFTFileStatus", true);
+                    cSPI.ProductRegBaseKeyWithVer + @"\MFTFileStatus", true);
                 if (Key == null)
                 {
                     Key = Registry.CurrentUser.CreateSubKey(
-                    cMELRADEX.ProductRegBaseKeyWithVer + @"\MFTFileStatus");
+                    cSPI.ProductRegBaseKeyWithVer + @"\MFTFileStatus");
                     if (Key == null)
                     {
-                        cMELRADEX.MELRADEX_ErrAttach(1010, MELRADEX_Msg(2872) + cMELRADEX.ProductRegBaseKeyWithVer + @"\SyncStatusE");
-                        cMELRADEX.MELRADEX_ErrRaise();
+                        cSPI.SPI_ErrAttach(1010, SPI_Msg(2872) + cSPI.ProductRegBaseKeyWithVer + @"\SyncStatusE");
+                        cSPI.SPI_ErrRaise();
                     }
                 }
 
@@ -867,7 +867,7 @@ namespace MFTFileStatus
                 // restore size.
                 if (WindowState == WindowState.Normal)
                 {
-                    cMELRADEX.cMELRADEXLog.InsertMsg(string.Format("Height={0}, Width={1}", Height, Width), true);
+                    cSPI.cSPILog.InsertMsg(string.Format("Height={0}, Width={1}", Height, Width), true);
                     if (Height > 0)
                     {
                         // The checked cast throws OverflowException beyond the int range;
@@ -877,7 +877,7 @@ namespace MFTFileStatus
                         Key.SetValue("WinWidth", checked((int)Width));
                     }
                 }
-                cMELRADEX.cMELRADEXLog.InsertMsg("WindowState=" + WindowState.ToString(), true);
+                cSPI.cSPILog.InsertMsg("WindowState=" + WindowState.ToString(), true);
                 // The state is stored as its number, which RegistryValuesGet compares numerically.
                 Key.SetValue("WinStateNum", Convert.ToInt32(WindowState));
 
@@ -894,7 +894,7 @@ namespace MFTFileStatus
                     Key.Close();
                     Key = null;
                 }
-                cMELRADEX.MELRADEXExit(RoutineIdx);
+                cSPI.SPIExit(RoutineIdx);
             }
         }
 
@@ -904,18 +904,18 @@ namespace MFTFileStatus
             int RoutineIdx = 0;
             try
             {
-                RoutineIdx = cMELRADEX.MELRADEXEnter("MainWindow.MainWindow_Closing");
+                RoutineIdx = cSPI.SPIEnter("MainWindow.MainWindow_Closing");
                 // Settings are saved in Closing, before MainWindow_Closed disposes the service and
                 // connector sets.
                 RegistryValuesSet();
             }
             catch (Exception ex)
             {
-                MELRADEXBaseSource.MELRADEX_AssertErrAttach(ex);
+                SPIBaseSource.SPI_AssertErrAttach(ex);
             }
             finally
             {
-                cMELRADEX.MELRADEXExit(RoutineIdx);
+                cSPI.SPIExit(RoutineIdx);
             }
         }
 
@@ -931,18 +931,18 @@ namespace MFTFileStatus
             int RoutineIdx = 0;
             try
             {
-                RoutineIdx = cMELRADEX.MELRADEXEnter("MainWindow.ViewEntStatus_Executed");
+                RoutineIdx = cSPI.SPIEnter("MainWindow.ViewEntStatus_Executed");
                 string FlagBuffer = "";
                 // AppPath is concatenated directly, so it must end with a path separator. The
                 // whole path is quoted in case it contains spaces.
                 string ProcessName = "\"" + AppPath + "MFTEntStatus.exe\"";
-                if (cMELRADEX.cMELRADEXLog.LogFolder.Length > 0)
+                if (cSPI.cSPILog.LogFolder.Length > 0)
                 {
-                    FlagBuffer = FlagBuffer + " /P\"" + cMELRADEX.cMELRADEXLog.LogFolder + "\"";
+                    FlagBuffer = FlagBuffer + " /P\"" + cSPI.cSPILog.LogFolder + "\"";
                 }
-                if (cMELRADEX.cMELRADEXLog.LogIsActive)
+                if (cSPI.cSPILog.LogIsActive)
                 {
-                    if (!cMELRADEX.cMELRADEXLog.LogIsOpen())
+                    if (!cSPI.cSPILog.LogIsOpen())
                     {
                         FlagBuffer = FlagBuffer + " /TW";
                     }
@@ -953,11 +953,11 @@ namespace MFTFileStatus
                     // Bit 256 takes precedence over bit 1024. For example, with log folder
                     // C:\Logs, an active and open log, and DetailLevel 1280, the arguments are `
                     // /P"C:\Logs" /T /TTB`.
-                    if ((cMELRADEX.cMELRADEXLog.DetailLevel & 256) != 0)
+                    if ((cSPI.cSPILog.DetailLevel & 256) != 0)
                     {
                         FlagBuffer = FlagBuffer + " /TTB";
                     }
-                    else if ((cMELRADEX.cMELRADEXLog.DetailLevel & 1024) != 0)
+                    else if ((cSPI.cSPILog.DetailLevel & 1024) != 0)
                     {
                         FlagBuffer = FlagBuffer + " /TTH";
                     }
@@ -968,17 +968,17 @@ namespace MFTFileStatus
                 {
                     EntryStatus.StartInfo.FileName = ProcessName;
                     EntryStatus.StartInfo.Arguments = FlagBuffer;
-                    if (cMELRADEX.cMELRADEXLog.LogIsActive)
+                    if (cSPI.cSPILog.LogIsActive)
                     {
-                        cMELRADEX.cMELRADEXLog.InsertMsg("Start Process: " + EntryStatus.StartInfo.FileName + " " + EntryStatus.StartInfo.Arguments, true);
+                        cSPI.cSPILog.InsertMsg("Start Process: " + EntryStatus.StartInfo.FileName + " " + EntryStatus.StartInfo.Arguments, true);
                     }
                     EntryStatus.Start();
                 }
             }
 
-            catch (MELRADEXException ex)
+            catch (SPIException ex)
             {
-                Globals.g_WPFThemes.DisplayAlert(MELRADEXException.MELRADEX_ExceptionMessage(ex), this);
+                Globals.g_WPFThemes.DisplayAlert(SPIException.SPI_ExceptionMessage(ex), this);
             }
 
             catch (Exception ex)
@@ -988,7 +988,7 @@ namespace MFTFileStatus
 
             finally
             {
-                cMELRADEX.MELRADEXExit(RoutineIdx);
+                cSPI.SPIExit(RoutineIdx);
             }
         }
 
@@ -997,7 +997,7 @@ namespace MFTFileStatus
             int RoutineIdx = 0;
             try
             {
-                RoutineIdx = cMELRADEX.MELRADEXEnter($"MainWindowViewDetailStatus_Executed.");
+                RoutineIdx = cSPI.SPIEnter($"MainWindowViewDetailStatus_Executed.");
 
                 TreeNodeObject SelectedNode = null;
                 if (Globals.g_SelectedTabType == Globals.TabType.RootPathSummary)
@@ -1041,7 +1041,7 @@ namespace MFTFileStatus
             }
             finally
             {
-                cMELRADEX.MELRADEXExit(RoutineIdx);
+                cSPI.SPIExit(RoutineIdx);
             }
         }
 
@@ -1050,7 +1050,7 @@ namespace MFTFileStatus
             int RoutineIdx = 0;
             try
             {
-                RoutineIdx = cMELRADEX.MELRADEXEnter($"MainWindow.ViewDetailStatus_CanExecute", MELRADEXBase.EnterExitTraceLevels.Debug);
+                RoutineIdx = cSPI.SPIEnter($"MainWindow.ViewDetailStatus_CanExecute", SPIBase.EnterExitTraceLevels.Debug);
                 e.CanExecute = false;
                 TreeNodeObject SelectedNode = null;
                 if (Globals.g_SelectedTabType == Globals.TabType.RootPathSummary)
@@ -1089,7 +1089,7 @@ namespace MFTFileStatus
             }
             finally
             {
-                cMELRADEX.MELRADEXExit(RoutineIdx);
+                cSPI.SPIExit(RoutineIdx);
             }
         }
 
@@ -1098,7 +1098,7 @@ namespace MFTFileStatus
             int RoutineIdx = 0;
             try
             {
-                RoutineIdx = cMELRADEX.MELRADEXEnter($"MainWindow.EnableRoot_CanExecute", MELRADEXBase.EnterExitTraceLevels.Debug);
+                RoutineIdx = cSPI.SPIEnter($"MainWindow.EnableRoot_CanExecute", SPIBase.EnterExitTraceLevels.Debug);
                 e.CanExecute = false;
                 if ((Globals.g_SelectedTabType != Globals.TabType.RootPathSummary) ||
                     (ctlRootStatusTree == null) ||
@@ -1124,7 +1124,7 @@ namespace MFTFileStatus
             }
             finally
             {
-                cMELRADEX.MELRADEXExit(RoutineIdx);
+                cSPI.SPIExit(RoutineIdx);
             }
         }
 
@@ -1133,7 +1133,7 @@ namespace MFTFileStatus
             int RoutineIdx = 0;
             try
             {
-                RoutineIdx = cMELRADEX.MELRADEXEnter($"MainWindow.DisableRoot_CanExecute", MELRADEXBase.EnterExitTraceLevels.Debug);
+                RoutineIdx = cSPI.SPIEnter($"MainWindow.DisableRoot_CanExecute", SPIBase.EnterExitTraceLevels.Debug);
                 e.CanExecute = false;
                 if ((Globals.g_SelectedTabType != Globals.TabType.RootPathSummary) ||
                     (ctlRootStatusTree == null) ||
@@ -1157,7 +1157,7 @@ namespace MFTFileStatus
             }
             finally
             {
-                cMELRADEX.MELRADEXExit(RoutineIdx);
+                cSPI.SPIExit(RoutineIdx);
             }
         }
 
@@ -1166,7 +1166,7 @@ namespace MFTFileStatus
             int RoutineIdx = 0;
             try
             {
-                RoutineIdx = cMELRADEX.MELRADEXEnter("MainWindow.EnableRoot_Executed");
+                RoutineIdx = cSPI.SPIEnter("MainWindow.EnableRoot_Executed");
                 // The selection, tab and visibility checks are left to EnableRoot_CanExecute.
                 TreeNodeObject SelectedNode = (TreeNodeObject)ctlRootStatusTree.StatusTree.SelectedItem;
                 if (SelectedNode == null)
@@ -1201,7 +1201,7 @@ namespace MFTFileStatus
             }
             finally
             {
-                cMELRADEX.MELRADEXExit(RoutineIdx);
+                cSPI.SPIExit(RoutineIdx);
             }
         }
 
@@ -1210,7 +1210,7 @@ namespace MFTFileStatus
             int RoutineIdx = 0;
             try
             {
-                RoutineIdx = cMELRADEX.MELRADEXEnter("MainWindow.DisableRoot_Executed");
+                RoutineIdx = cSPI.SPIEnter("MainWindow.DisableRoot_Executed");
 
                 TreeNodeObject SelectedNode = (TreeNodeObject)ctlRootStatusTree.StatusTree.SelectedItem;
                 if (SelectedNode == null)
@@ -1245,7 +1245,7 @@ namespace MFTFileStatus
             }
             finally
             {
-                cMELRADEX.MELRADEXExit(RoutineIdx);
+                cSPI.SPIExit(RoutineIdx);
             }
         }
 
@@ -1254,7 +1254,7 @@ namespace MFTFileStatus
             int RoutineIdx = 0;
             try
             {
-                RoutineIdx = cMELRADEX.MELRADEXEnter($"MainWindow.EnableRuleSet_CanExecute", MELRADEXBase.EnterExitTraceLevels.Debug);
+                RoutineIdx = cSPI.SPIEnter($"MainWindow.EnableRuleSet_CanExecute", SPIBase.EnterExitTraceLevels.Debug);
                 e.CanExecute = false;
                 if ((Globals.g_SelectedTabType != Globals.TabType.RuleSets) ||
                     (ctlBrowseRuleSetsControl == null) ||
@@ -1292,7 +1292,7 @@ namespace MFTFileStatus
             }
             finally
             {
-                cMELRADEX.MELRADEXExit(RoutineIdx);
+                cSPI.SPIExit(RoutineIdx);
             }
         }
 
@@ -1301,7 +1301,7 @@ namespace MFTFileStatus
             int RoutineIdx = 0;
             try
             {
-                RoutineIdx = cMELRADEX.MELRADEXEnter($"MainWindow.DisableRuleSet_CanExecute", MELRADEXBase.EnterExitTraceLevels.Debug);
+                RoutineIdx = cSPI.SPIEnter($"MainWindow.DisableRuleSet_CanExecute", SPIBase.EnterExitTraceLevels.Debug);
                 e.CanExecute = false;
                 if ((Globals.g_SelectedTabType != Globals.TabType.RuleSets) ||
                     (ctlBrowseRuleSetsControl == null) ||
@@ -1335,7 +1335,7 @@ namespace MFTFileStatus
             }
             finally
             {
-                cMELRADEX.MELRADEXExit(RoutineIdx);
+                cSPI.SPIExit(RoutineIdx);
             }
         }
 
@@ -1344,7 +1344,7 @@ namespace MFTFileStatus
             int RoutineIdx = 0;
             try
             {
-                RoutineIdx = cMELRADEX.MELRADEXEnter("MainWindow.EnableRuleSet_Executed");
+                RoutineIdx = cSPI.SPIEnter("MainWindow.EnableRuleSet_Executed");
                 TreeNodeObject SelectedNode = (TreeNodeObject)this.ctlBrowseRuleSetsControl.treeBrowseRuleSets.SelectedItem;
                 if (SelectedNode == null)
                     return;
@@ -1360,9 +1360,9 @@ namespace MFTFileStatus
                 }
                 if (RuleSetStatus == null)
                 {
-                    if (MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.LogIsActive)
+                    if (SPIBaseSource.cSPI.cSPILog.LogIsActive)
                     {
-                        MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.InsertMsg("RuleSet was not found. ", true);
+                        SPIBaseSource.cSPI.cSPILog.InsertMsg("RuleSet was not found. ", true);
                     }
                     return;
                 }
@@ -1371,7 +1371,7 @@ namespace MFTFileStatus
                 RuleSetEnableDisable.Owner = this;
                 bool bPreservehLocks = false;
                 bool bIsRemoving = ((RuleSetStatus.MFTRuleSetStatus.RuleSetFlags & MFTRuleSet.RuleSetFlags.RemoveThisRuleSet) != 0);
-                MELRADEXStdEnumLib.MELRADEXEnums.JobObjectStatus eStatus = RuleSetStatus.ObjectStatus;
+                SPIStdEnumLib.SPIEnums.JobObjectStatus eStatus = RuleSetStatus.ObjectStatus;
                 // The dialog decides the actual request type. Unassigned means the user cancelled.
                 // bPreservehLocks comes back through the ref parameter.
                 MFTHubRequest.RequestTypes ReqType = RuleSetEnableDisable.DisplayEnableDisableDialog(bIsRemoving, RuleSetStatus.JobType, eStatus, ref bPreservehLocks, RuleSetStatus.ObjectName, 1, 1, Globals.g_MainWindow.Icon);
@@ -1396,7 +1396,7 @@ namespace MFTFileStatus
             }
             finally
             {
-                cMELRADEX.MELRADEXExit(RoutineIdx);
+                cSPI.SPIExit(RoutineIdx);
             }
         }
 
@@ -1405,7 +1405,7 @@ namespace MFTFileStatus
             int RoutineIdx = 0;
             try
             {
-                RoutineIdx = cMELRADEX.MELRADEXEnter("MainWindow.DisableRuleSet_Executed");
+                RoutineIdx = cSPI.SPIEnter("MainWindow.DisableRuleSet_Executed");
                 TreeNodeObject SelectedNode = (TreeNodeObject)this.ctlBrowseRuleSetsControl.treeBrowseRuleSets.SelectedItem;
                 if (SelectedNode == null)
                     return;
@@ -1421,9 +1421,9 @@ namespace MFTFileStatus
                 }
                 if (RuleSetStatus == null)
                 {
-                    if (MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.LogIsActive)
+                    if (SPIBaseSource.cSPI.cSPILog.LogIsActive)
                     {
-                        MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.InsertMsg("RuleSet was not found. ", true);
+                        SPIBaseSource.cSPI.cSPILog.InsertMsg("RuleSet was not found. ", true);
                     }
                     return;
                 }
@@ -1432,7 +1432,7 @@ namespace MFTFileStatus
                 RuleSetEnableDisable.Owner = this;
                 bool bPreservehLocks = false;
                 bool bIsRemoving = ((RuleSetStatus.MFTRuleSetStatus.RuleSetFlags & MFTRuleSet.RuleSetFlags.RemoveThisRuleSet) != 0);
-                MELRADEXStdEnumLib.MELRADEXEnums.JobObjectStatus eStatus = RuleSetStatus.ObjectStatus;
+                SPIStdEnumLib.SPIEnums.JobObjectStatus eStatus = RuleSetStatus.ObjectStatus;
                 MFTHubRequest.RequestTypes ReqType = RuleSetEnableDisable.DisplayEnableDisableDialog(bIsRemoving, RuleSetStatus.JobType, eStatus, ref bPreservehLocks, RuleSetStatus.ObjectName, 1, 1, Globals.g_MainWindow.Icon);
                 if (ReqType == MFTHubRequest.RequestTypes.Unassigned)
                     return;
@@ -1457,7 +1457,7 @@ namespace MFTFileStatus
             }
             finally
             {
-                cMELRADEX.MELRADEXExit(RoutineIdx);
+                cSPI.SPIExit(RoutineIdx);
             }
         }
 
@@ -1467,7 +1467,7 @@ namespace MFTFileStatus
             int RoutineIdx = 0;
             try
             {
-                RoutineIdx = cMELRADEX.MELRADEXEnter("MainWindow.btnQueryCompletedFilter_Click");
+                RoutineIdx = cSPI.SPIEnter("MainWindow.btnQueryCompletedFilter_Click");
                 CompletedActionsFilterWindow FilterLogQueryWindow = new CompletedActionsFilterWindow();
                 FilterLogQueryWindow.Owner = this;
                 FilterLogQueryWindow.ShowDialog();
@@ -1479,7 +1479,7 @@ namespace MFTFileStatus
             }
             finally
             {
-                cMELRADEX.MELRADEXExit(RoutineIdx);
+                cSPI.SPIExit(RoutineIdx);
             }
         }
 
@@ -1488,7 +1488,7 @@ namespace MFTFileStatus
             int RoutineIdx = 0;
             try
             {
-                RoutineIdx = cMELRADEX.MELRADEXEnter("MainWindow.btnQueryCompletedActions_Click");
+                RoutineIdx = cSPI.SPIEnter("MainWindow.btnQueryCompletedActions_Click");
                 Globals.g_LogQueryObject.RebindLogGrid();
                 Globals.g_MainWindow.BusyTaskStart("Querying Hub Service...");
                 // Awaiting a short background delay hands the UI thread back to the dispatcher for
@@ -1509,7 +1509,7 @@ namespace MFTFileStatus
             }
             finally
             {
-                cMELRADEX.MELRADEXExit(RoutineIdx);
+                cSPI.SPIExit(RoutineIdx);
             }
         }
 
@@ -1518,7 +1518,7 @@ namespace MFTFileStatus
             int RoutineIdx = 0;
             try
             {
-                RoutineIdx = cMELRADEX.MELRADEXEnter($"MainWindow.{MethodBase.GetCurrentMethod().Name}");
+                RoutineIdx = cSPI.SPIEnter($"MainWindow.{MethodBase.GetCurrentMethod().Name}");
                 AlertsFilterWindow FilterLogQueryWindow = new AlertsFilterWindow();
                 FilterLogQueryWindow.Owner = this;
                 FilterLogQueryWindow.ShowDialog();
@@ -1530,7 +1530,7 @@ namespace MFTFileStatus
             }
             finally
             {
-                cMELRADEX.MELRADEXExit(RoutineIdx);
+                cSPI.SPIExit(RoutineIdx);
             }
         }
 
@@ -1539,7 +1539,7 @@ namespace MFTFileStatus
             int RoutineIdx = 0;
             try
             {
-                RoutineIdx = cMELRADEX.MELRADEXEnter($"MainWindow.{MethodBase.GetCurrentMethod().Name}");
+                RoutineIdx = cSPI.SPIEnter($"MainWindow.{MethodBase.GetCurrentMethod().Name}");
                 // The alerts query runs on a pool thread. This handler starts no busy indicator.
                 System.Threading.Tasks.Task.Factory.StartNew(() => {
                     Globals.g_AlertsQueryObject.ExecuteAlertsQuery();
@@ -1552,7 +1552,7 @@ namespace MFTFileStatus
             }
             finally
             {
-                cMELRADEX.MELRADEXExit(RoutineIdx);
+                cSPI.SPIExit(RoutineIdx);
             }
         }
 
@@ -1561,7 +1561,7 @@ namespace MFTFileStatus
             int RoutineIdx = 0;
             try
             {
-                RoutineIdx = cMELRADEX.MELRADEXEnter($"MainWindow.{MethodBase.GetCurrentMethod().Name}", MELRADEXBase.EnterExitTraceLevels.Debug);
+                RoutineIdx = cSPI.SPIEnter($"MainWindow.{MethodBase.GetCurrentMethod().Name}", SPIBase.EnterExitTraceLevels.Debug);
                 e.CanExecute = false;
                 // Only the ActionLog and History tabs can export; every other tab leaves
                 // CanExecute false. g_SelectedTabType is set to these values only after the
@@ -1589,7 +1589,7 @@ namespace MFTFileStatus
 
             finally
             {
-                cMELRADEX.MELRADEXExit(RoutineIdx);
+                cSPI.SPIExit(RoutineIdx);
             }
         }
 
@@ -1598,7 +1598,7 @@ namespace MFTFileStatus
             int RoutineIdx = 0;
             try
             {
-                RoutineIdx = cMELRADEX.MELRADEXEnter($"MainWindow.{MethodBase.GetCurrentMethod().Name}");
+                RoutineIdx = cSPI.SPIEnter($"MainWindow.{MethodBase.GetCurrentMethod().Name}");
                 string SaveFileName = "";
                 switch (Globals.g_SelectedTabType)
                 {
@@ -1688,7 +1688,7 @@ namespace MFTFileStatus
 
             finally
             {
-                cMELRADEX.MELRADEXExit(RoutineIdx);
+                cSPI.SPIExit(RoutineIdx);
             }
 
         }
@@ -1698,7 +1698,7 @@ namespace MFTFileStatus
             int RoutineIdx = 0;
             try
             {
-                RoutineIdx = cMELRADEX.MELRADEXEnter($"MainWindow.{MethodBase.GetCurrentMethod().Name}", MELRADEXBase.EnterExitTraceLevels.Debug);
+                RoutineIdx = cSPI.SPIEnter($"MainWindow.{MethodBase.GetCurrentMethod().Name}", SPIBase.EnterExitTraceLevels.Debug);
                 e.CanExecute = false;
                 switch (Globals.g_SelectedTabType)
                 {
@@ -1723,7 +1723,7 @@ namespace MFTFileStatus
 
             finally
             {
-                cMELRADEX.MELRADEXExit(RoutineIdx);
+                cSPI.SPIExit(RoutineIdx);
             }
         }
 
@@ -1732,7 +1732,7 @@ namespace MFTFileStatus
             int RoutineIdx = 0;
             try
             {
-                RoutineIdx = cMELRADEX.MELRADEXEnter($"MainWindow.{MethodBase.GetCurrentMethod().Name}");
+                RoutineIdx = cSPI.SPIEnter($"MainWindow.{MethodBase.GetCurrentMethod().Name}");
                 string SaveFileName = "";
                 switch (Globals.g_SelectedTabType)
                 {
@@ -1819,7 +1819,7 @@ namespace MFTFileStatus
 
             finally
             {
-                cMELRADEX.MELRADEXExit(RoutineIdx);
+                cSPI.SPIExit(RoutineIdx);
             }
         }
 
@@ -1835,7 +1835,7 @@ namespace MFTFileStatus
             int RoutineIdx = 0;
             try
             {
-                RoutineIdx = cMELRADEX.MELRADEXEnter($"MainWindow.{MethodBase.GetCurrentMethod().Name}");
+                RoutineIdx = cSPI.SPIEnter($"MainWindow.{MethodBase.GetCurrentMethod().Name}");
                 m_ActionLogControl.ShowExportColumns();
                 GridViewExportOptions ExportOptions = new GridViewExportOptions() { Format = Telerik.Windows.Controls.ExportFormat.Html, ShowColumnHeaders = true, ShowColumnFooters = false, ShowGroupFooters = false };
                 // The format comes from the file extension, compared case-insensitively. "Log.TXT"
@@ -1868,7 +1868,7 @@ namespace MFTFileStatus
             {
                 // The path is cleared even when the export throws, so a stale path is not reused.
                 Globals.g_LogQueryObject.ExportPath = "";
-                cMELRADEX.MELRADEXExit(RoutineIdx);
+                cSPI.SPIExit(RoutineIdx);
             }
         }
 
@@ -1884,7 +1884,7 @@ namespace MFTFileStatus
             int RoutineIdx = 0;
             try
             {
-                RoutineIdx = cMELRADEX.MELRADEXEnter($"MainWindow.{MethodBase.GetCurrentMethod().Name}");
+                RoutineIdx = cSPI.SPIEnter($"MainWindow.{MethodBase.GetCurrentMethod().Name}");
                 m_JobHistoryControl.ShowExportColumns();
                 GridViewExportOptions ExportOptions = new GridViewExportOptions() { Format = Telerik.Windows.Controls.ExportFormat.Html, ShowColumnHeaders = true, ShowColumnFooters = false, ShowGroupFooters = false };
                 // The extension rule is the same as in ExportActionsReady: .csv or .txt gives CSV,
@@ -1916,7 +1916,7 @@ namespace MFTFileStatus
             finally
             {
                 Globals.g_JobHistoryQueryObject.ExportPath = "";
-                cMELRADEX.MELRADEXExit(RoutineIdx);
+                cSPI.SPIExit(RoutineIdx);
             }
         }
 
@@ -1927,7 +1927,7 @@ namespace MFTFileStatus
             string HelpTopicIdString = "1050";
             try
             {
-                RoutineIdx = cMELRADEX.MELRADEXEnter($"MainWindow.Help_Click");
+                RoutineIdx = cSPI.SPIEnter($"MainWindow.Help_Click");
                 if (!string.IsNullOrEmpty(this.HelpTopicId))
                 {
                     HelpTopicIdString = this.HelpTopicId;
@@ -1941,7 +1941,7 @@ namespace MFTFileStatus
             }
             finally
             {
-                cMELRADEX.MELRADEXExit(RoutineIdx);
+                cSPI.SPIExit(RoutineIdx);
             }
         }
 
@@ -1950,7 +1950,7 @@ namespace MFTFileStatus
             int RoutineIdx = 0;
             try
             {
-                RoutineIdx = cMELRADEX.MELRADEXEnter($"MainWindow.{MethodBase.GetCurrentMethod().Name}", MELRADEXBase.EnterExitTraceLevels.Debug);
+                RoutineIdx = cSPI.SPIEnter($"MainWindow.{MethodBase.GetCurrentMethod().Name}", SPIBase.EnterExitTraceLevels.Debug);
             }
 
             catch (Exception ex)
@@ -1960,7 +1960,7 @@ namespace MFTFileStatus
 
             finally
             {
-                cMELRADEX.MELRADEXExit(RoutineIdx);
+                cSPI.SPIExit(RoutineIdx);
             }
 
         }
@@ -1970,7 +1970,7 @@ namespace MFTFileStatus
             int RoutineIdx = 0;
             try
             {
-                RoutineIdx = cMELRADEX.MELRADEXEnter($"MainWindow.{MethodBase.GetCurrentMethod().Name}");
+                RoutineIdx = cSPI.SPIEnter($"MainWindow.{MethodBase.GetCurrentMethod().Name}");
             }
             catch (Exception ex)
             {
@@ -1978,7 +1978,7 @@ namespace MFTFileStatus
             }
             finally
             {
-                cMELRADEX.MELRADEXExit(RoutineIdx);
+                cSPI.SPIExit(RoutineIdx);
             }
 
         }
@@ -1988,7 +1988,7 @@ namespace MFTFileStatus
             int RoutineIdx = 0;
             try
             {
-                RoutineIdx = cMELRADEX.MELRADEXEnter($"MainWindow.{MethodBase.GetCurrentMethod().Name}", MELRADEXBase.EnterExitTraceLevels.Debug);
+                RoutineIdx = cSPI.SPIEnter($"MainWindow.{MethodBase.GetCurrentMethod().Name}", SPIBase.EnterExitTraceLevels.Debug);
             }
             catch (Exception ex)
             {
@@ -1996,7 +1996,7 @@ namespace MFTFileStatus
             }
             finally
             {
-                cMELRADEX.MELRADEXExit(RoutineIdx);
+                cSPI.SPIExit(RoutineIdx);
             }
 
         }
@@ -2006,7 +2006,7 @@ namespace MFTFileStatus
             int RoutineIdx = 0;
             try
             {
-                RoutineIdx = cMELRADEX.MELRADEXEnter($"MainWindow.{MethodBase.GetCurrentMethod().Name}");
+                RoutineIdx = cSPI.SPIEnter($"MainWindow.{MethodBase.GetCurrentMethod().Name}");
             }
             catch (Exception ex)
             {
@@ -2014,7 +2014,7 @@ namespace MFTFileStatus
             }
             finally
             {
-                cMELRADEX.MELRADEXExit(RoutineIdx);
+                cSPI.SPIExit(RoutineIdx);
             }
 
         }
@@ -2027,7 +2027,7 @@ namespace MFTFileStatus
             e.CanExecute = false;
             try
             {
-                RoutineIdx = cMELRADEX.MELRADEXEnter($"MainWindow.{MethodBase.GetCurrentMethod().Name}", MELRADEXBase.EnterExitTraceLevels.Debug);
+                RoutineIdx = cSPI.SPIEnter($"MainWindow.{MethodBase.GetCurrentMethod().Name}", SPIBase.EnterExitTraceLevels.Debug);
                 TreeNodeObject SelectedNode = null;
                 if (Globals.g_SelectedTabType == Globals.TabType.BrowseFiles)
                 {
@@ -2047,7 +2047,7 @@ namespace MFTFileStatus
             }
             finally
             {
-                cMELRADEX.MELRADEXExit(RoutineIdx);
+                cSPI.SPIExit(RoutineIdx);
             }
 
         }
@@ -2057,7 +2057,7 @@ namespace MFTFileStatus
             int RoutineIdx = 0;
             try
             {
-                RoutineIdx = cMELRADEX.MELRADEXEnter($"MainWindow.{MethodBase.GetCurrentMethod().Name}");
+                RoutineIdx = cSPI.SPIEnter($"MainWindow.{MethodBase.GetCurrentMethod().Name}");
                 HubStatus HubServer = (HubStatus)Globals.g_MainWindow.comboCompletedActionsHubs.SelectedItem;
                 // The history query runs on a pool thread.
                 System.Threading.Tasks.Task.Factory.StartNew(() => {
@@ -2072,7 +2072,7 @@ namespace MFTFileStatus
             }
             finally
             {
-                cMELRADEX.MELRADEXExit(RoutineIdx);
+                cSPI.SPIExit(RoutineIdx);
             }
         }
 
@@ -2100,7 +2100,7 @@ namespace MFTFileStatus
             string HelpTopicIdString = "1050";
             try
             {
-                RoutineIdx = cMELRADEX.MELRADEXEnter($"MainWindow.{MethodBase.GetCurrentMethod().Name}");
+                RoutineIdx = cSPI.SPIEnter($"MainWindow.{MethodBase.GetCurrentMethod().Name}");
                 if (!string.IsNullOrEmpty(this.HelpTopicId))
                 {
                     HelpTopicIdString = this.HelpTopicId;
@@ -2114,7 +2114,7 @@ namespace MFTFileStatus
             }
             finally
             {
-                cMELRADEX.MELRADEXExit(RoutineIdx);
+                cSPI.SPIExit(RoutineIdx);
             }
         }
 

@@ -82,15 +82,15 @@ namespace MFTLicenseLib
                 SyncLicense.SaveLicenseChangeResponse Response = await m_cSyncLicense.SaveLicenseChangesAsync(true);
                 foreach(SPIBase.ProductIds PID in m_cSyncLicense.cSPILicense.ProductsAllowingActivation)
                 {
-                    SPILicense.SPI_LicenseSummary cSummary = m_cSyncLicense.cSPILicense.LicenseSummary(PID);
+                    MELRADEXLicense.MELRADEX_LicenseSummary cSummary = m_cSyncLicense.cSPILicense.LicenseSummary(PID);
                     if ((cSummary.ActiveMachines != null))
                     {
-                        foreach (KeyValuePair<string, SPILicense.SPI_ActiveMachine> Entry in cSummary.ActiveMachines)
+                        foreach (KeyValuePair<string, MELRADEXLicense.MELRADEX_ActiveMachine> Entry in cSummary.ActiveMachines)
                         {
                             cItem = new ServerActivationItem(m_cSyncLicense);
 
                             StringBuilder cTempStatus = new StringBuilder(256);
-                            SPILicense.SPI_ActiveMachine cMachine = Entry.Value;
+                            MELRADEXLicense.MELRADEX_ActiveMachine cMachine = Entry.Value;
                             // Status precedence: primary-licence machines are licensed or
                             // deactivated, then trial, then temporary-licence machines, then the
                             // rest; only deactivated primary machines add to NumDeactivated.
@@ -106,13 +106,13 @@ namespace MFTLicenseLib
                                     NumDeactivated++;
                                 }
                             }
-                            else if ((cMachine.Flags & SPILicense.Activations_Flags.Demo) != 0)
+                            else if ((cMachine.Flags & MELRADEXLicense.Activations_Flags.Demo) != 0)
                             {
                                 cTempStatus.Append("Trial License");
                             }
                             else if (cMachine.FromTempLicense)
                             {
-                                if ((cMachine.Flags & SPILicense.Activations_Flags.TestWebCon) != 0)
+                                if ((cMachine.Flags & MELRADEXLicense.Activations_Flags.TestWebCon) != 0)
                                 {
                                     cTempStatus.Append(SPIBaseSource.SPI_Msg((int)SPIBaseSource.SPI_MsgNbrs.LSC_needactiv2));
                                 }
@@ -123,7 +123,7 @@ namespace MFTLicenseLib
                             }
                             else
                             {
-                                if ((cMachine.Flags & SPILicense.Activations_Flags.TestWebCon) != 0)
+                                if ((cMachine.Flags & MELRADEXLicense.Activations_Flags.TestWebCon) != 0)
                                 {
                                     cTempStatus.Append(SPIBaseSource.SPI_Msg((int)SPIBaseSource.SPI_MsgNbrs.LSC_needactiv3));
                                 }
@@ -309,20 +309,20 @@ namespace MFTLicenseLib
             try
             {
                 RoutineIdx = SPIBaseSource.cSPI.SPIEnter(ModuleName + ".PrepareActivationExportAsync", SPIBase.EnterExitTraceLevels.Full);
-                foreach (KeyValuePair<SPIBase.ProductIds, SPILicense.SPI_LicenseSummary> Entry in m_cSyncLicense.cSPILicense.LicenseSummaries)
+                foreach (KeyValuePair<SPIBase.ProductIds, MELRADEXLicense.MELRADEX_LicenseSummary> Entry in m_cSyncLicense.cSPILicense.LicenseSummaries)
                 {
                     if (Entry.Value.ActiveMachines != null)
                     {
-                        foreach (KeyValuePair<string, SPILicense.SPI_ActiveMachine> Data in Entry.Value.ActiveMachines)
+                        foreach (KeyValuePair<string, MELRADEXLicense.MELRADEX_ActiveMachine> Data in Entry.Value.ActiveMachines)
                         {
-                            SPILicense.SPI_ActiveMachine cMachine = Data.Value;
+                            MELRADEXLicense.MELRADEX_ActiveMachine cMachine = Data.Value;
                             // Flags left over from an earlier request are cleared on every machine
                             // of every product before the current grid choices are applied, so
                             // only the rows ticked now are sent; each summary touched is marked
                             // UpdatePending so the cleared flags get saved.
-                            if ((cMachine.Flags & (SPILicense.Activations_Flags.ActivationNeeded | SPILicense.Activations_Flags.DeactivationRequested)) != 0)
+                            if ((cMachine.Flags & (MELRADEXLicense.Activations_Flags.ActivationNeeded | MELRADEXLicense.Activations_Flags.DeactivationRequested)) != 0)
                             {
-                                cMachine.Flags &= ~(SPILicense.Activations_Flags.ActivationNeeded | SPILicense.Activations_Flags.DeactivationRequested);
+                                cMachine.Flags &= ~(MELRADEXLicense.Activations_Flags.ActivationNeeded | MELRADEXLicense.Activations_Flags.DeactivationRequested);
                                 Entry.Value.UpdatePending = true;
                             }
                         }
@@ -338,14 +338,14 @@ namespace MFTLicenseLib
                     {
                         if (ServerActivation.RequestDeactivation)
                         {
-                            SPILicense.SPI_LicenseSummary Summary = m_cSyncLicense.cSPILicense.LicenseSummary(ServerActivation.ProductId);
+                            MELRADEXLicense.MELRADEX_LicenseSummary Summary = m_cSyncLicense.cSPILicense.LicenseSummary(ServerActivation.ProductId);
 
                             Summary.UpdatePending = true;
                             // A machine is moved onto the temporary licence with the request flag
                             // so the request appears in TempLicenseXML, which is what the
                             // activation call and the export form send.
                             Summary.ActiveMachines[ServerActivation.Key].FromTempLicense = true;
-                            Summary.ActiveMachines[ServerActivation.Key].Flags |= SPILicense.Activations_Flags.DeactivationRequested;
+                            Summary.ActiveMachines[ServerActivation.Key].Flags |= MELRADEXLicense.Activations_Flags.DeactivationRequested;
 
                             // For this product the machine is forced to count as one workstation
                             // and no servers, so it is listed as a workstation once the list is
@@ -361,12 +361,12 @@ namespace MFTLicenseLib
                     {
                         if (ServerActivation.RequestActivation)
                         {
-                            SPILicense.SPI_LicenseSummary Summary = m_cSyncLicense.cSPILicense.LicenseSummary(ServerActivation.ProductId);
+                            MELRADEXLicense.MELRADEX_LicenseSummary Summary = m_cSyncLicense.cSPILicense.LicenseSummary(ServerActivation.ProductId);
 
                             Summary.UpdatePending = true;
-                            SPILicense.SPI_ActiveMachine cMachine = Summary.ActiveMachines[ServerActivation.Key];
+                            MELRADEXLicense.MELRADEX_ActiveMachine cMachine = Summary.ActiveMachines[ServerActivation.Key];
                             cMachine.FromTempLicense = true;
-                            cMachine.Flags |= SPILicense.Activations_Flags.ActivationNeeded;
+                            cMachine.Flags |= MELRADEXLicense.Activations_Flags.ActivationNeeded;
                             if (ServerActivation.ProductId == SPIBase.ProductIds.WorkstationEnterprise)
                             {
                                 cMachine.ServerCount = 0;

@@ -171,7 +171,7 @@ namespace MFTLicenseLib
                 {
                     // Loads the license only to inspect its counts and is disposed before anything
                     // is stored.
-                    using (SPILicense cLic = new SPILicense(SPIBaseSource.cSPI))
+                    using (MELRADEXLicense cLic = new MELRADEXLicense(SPIBaseSource.cSPI))
                     {
                         cLic.LoadLicenseString(LicenseString, false);
                         // Zero servers and zero workstations for the current product marks a

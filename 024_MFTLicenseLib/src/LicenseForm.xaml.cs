@@ -8,7 +8,7 @@ using System.Windows.Diagnostics;
 using System.Windows.Data;
 using System.Windows.Input;
 using System.Windows.Media.Imaging;
-using MELRADEXCryptoLib;
+using SPICryptoLib;
 using NorriVik;
 using LandaRia;
 using SPIWPFLib;
@@ -98,7 +98,7 @@ namespace MFTLicenseLib
             {
 				// Unlike the other entry points, this method has no finally block, so MELRADEXExit
 				// is never called for this RoutineIdx.
-				RoutineIdx = MELRADEXBaseSource.cMELRADEX.MELRADEXEnter("LicenseForm.DisplayLicensesAsync");
+				RoutineIdx = SPIBaseSource.cSPI.SPIEnter("LicenseForm.DisplayLicensesAsync");
 
 				this.m_cSyncLicense = clsSyncLicense;
 
@@ -139,7 +139,7 @@ namespace MFTLicenseLib
 
             try
             {
-                RoutineIdx = MELRADEXBaseSource.cMELRADEX.MELRADEXEnter("LicenseForm.LoadLicenseDisplayAsync");
+                RoutineIdx = SPIBaseSource.cSPI.SPIEnter("LicenseForm.LoadLicenseDisplayAsync");
                                
                 // Passing true replaces the caller's LicMsg with the result of the cloud refresh.
                 // Both button handlers pass true after their dialogs close, so the grid shows the
@@ -151,35 +151,35 @@ namespace MFTLicenseLib
                 }
 
                 txtLicensedCompany.Content = $"Organization: {m_cSyncLicense.LicensedCompany}";
-                txtLicenseGroup.Content = $"License Group: {m_cSyncLicense.cMELRADEXLicense.LicensedGroupName}";
+                txtLicenseGroup.Content = $"License Group: {m_cSyncLicense.cSPILicense.LicensedGroupName}";
                 txtOrgId.Content = $"Id: {m_cSyncLicense.LicensedOrgId}";
                 // The collection is the source for the grid's view, so clearing it empties the
                 // grid before the rows are rebuilt.
                 this.m_Licenses.Clear();
 
-                var cAllowedProducts = m_cSyncLicense.cMELRADEXLicense.ProductsAllowingActivation;
+                var cAllowedProducts = m_cSyncLicense.cSPILicense.ProductsAllowingActivation;
                 // The three counts read here are local to this block and are never used
                 // afterwards. Taking them out changes nothing, as long as LicenseSummary has no
                 // side effects.
-                if (cAllowedProducts.Contains(MELRADEXBase.ProductIds.mstProduct_MFT_Upload) || cAllowedProducts.Contains(MELRADEXBase.ProductIds.mstProduct_MFT_Server))
+                if (cAllowedProducts.Contains(SPIBase.ProductIds.mstProduct_MFT_Upload) || cAllowedProducts.Contains(SPIBase.ProductIds.mstProduct_MFT_Server))
                 {
-                    var cLicSummary = m_cSyncLicense.cMELRADEXLicense.LicenseSummary(MELRADEXBase.ProductIds.mstProduct_MFT_Server);
+                    var cLicSummary = m_cSyncLicense.cSPILicense.LicenseSummary(SPIBase.ProductIds.mstProduct_MFT_Server);
                     int SvrLicenses = cLicSummary.Servers;
 
-                    cLicSummary = m_cSyncLicense.cMELRADEXLicense.LicenseSummary(MELRADEXBase.ProductIds.mstProduct_MFT_Upload);
+                    cLicSummary = m_cSyncLicense.cSPILicense.LicenseSummary(SPIBase.ProductIds.mstProduct_MFT_Upload);
                     int UploadLicenses = cLicSummary.Servers;
 
-                    cLicSummary = m_cSyncLicense.cMELRADEXLicense.LicenseSummary(MELRADEXBase.ProductIds.mstProduct_MFT_ProSigner);
+                    cLicSummary = m_cSyncLicense.cSPILicense.LicenseSummary(SPIBase.ProductIds.mstProduct_MFT_ProSigner);
                     int RelayLicenses = cLicSummary.Servers;
                 }
 
                 strMessages = "";
                 MELRADEXLicense.MELRADEX_LicenseSummary   stLicSummary;
-                foreach (var cPair in this.m_cSyncLicense.cMELRADEXLicense.LicenseSummaries)
+                foreach (var cPair in this.m_cSyncLicense.cSPILicense.LicenseSummaries)
                 {
-                    if (MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.LogIsActive == true)
+                    if (SPIBaseSource.cSPI.cSPILog.LogIsActive == true)
                     {
-                        MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.InsertMsg($"Product={cPair.Key.ToString()} {cPair.Value.ToString()}", true, true);
+                        SPIBaseSource.cSPI.cSPILog.InsertMsg($"Product={cPair.Key.ToString()} {cPair.Value.ToString()}", true, true);
                     }
 
                     licItem = null;
@@ -187,13 +187,13 @@ namespace MFTLicenseLib
                     bool blnDisplayThisProduct = false;
                     switch (cPair.Key)
                     {
-                        case MELRADEXBase.ProductIds.mstProduct_MFT_Server:
-                        case MELRADEXBase.ProductIds.mstProduct_MFT_Upload:
-                        case MELRADEXBase.ProductIds.mstProduct_MFT_ProSigner:
+                        case SPIBase.ProductIds.mstProduct_MFT_Server:
+                        case SPIBase.ProductIds.mstProduct_MFT_Upload:
+                        case SPIBase.ProductIds.mstProduct_MFT_ProSigner:
 
                             // All three MFT products depend on MFT Server being allowed. If only
                             // MFT Upload is allowed, they show only when they have seats or usage.
-                            blnDisplayThisProduct = cAllowedProducts.Contains(MELRADEXBase.ProductIds.mstProduct_MFT_Server);
+                            blnDisplayThisProduct = cAllowedProducts.Contains(SPIBase.ProductIds.mstProduct_MFT_Server);
                             break;
                     }
                     // A row is added when the product is one of the three MFT ids and MFT Server
@@ -206,7 +206,7 @@ namespace MFTLicenseLib
                     || stLicSummary.Workstations > 0
                     || stLicSummary.Servers > 0)
                     {
-                        strName = MELRADEXBaseSource.cMELRADEX.MELRADEX_ProductNameAndVersionFromId(cPair.Key);
+                        strName = SPIBaseSource.cSPI.SPI_ProductNameAndVersionFromId(cPair.Key);
 
                         licItem = new LicenseItem();
                         licItem.ProductName = strName;
@@ -215,7 +215,7 @@ namespace MFTLicenseLib
                         // The date is shown only when it is a real date and the product has at
                         // least one server or workstation seat. Otherwise Expiration is left unset
                         // and the cell stays blank.
-                        if (stLicSummary.Expiration != MELRADEXBase.DateZero && stLicSummary.Expiration != MELRADEXBase.DBDateZero && stLicSummary.Expiration < MELRADEXBase.DBDateSafeMax)
+                        if (stLicSummary.Expiration != SPIBase.DateZero && stLicSummary.Expiration != SPIBase.DBDateZero && stLicSummary.Expiration < SPIBase.DBDateSafeMax)
                         {
                             if ((stLicSummary.Servers + stLicSummary.Workstations) > 0)
                             {
@@ -239,11 +239,11 @@ namespace MFTLicenseLib
                             // blank.
                             if (stLicSummary.Limit1TotalCurrent >= stLicSummary.Limit1Total)
                             {
-                                licItem.BytesLeft = MELRADEXBaseSource.MELRADEX_Msg(4137);
+                                licItem.BytesLeft = SPIBaseSource.SPI_Msg(4137);
                             }
                             else
                             {
-                                licItem.BytesLeft = MELRADEXBaseSource.cMELRADEX.MELRADEX_ByteCountToString(stLicSummary.Limit1Total - stLicSummary.Limit1TotalCurrent);
+                                licItem.BytesLeft = SPIBaseSource.cSPI.SPI_ByteCountToString(stLicSummary.Limit1Total - stLicSummary.Limit1TotalCurrent);
                             }
                         }
                         else
@@ -267,7 +267,7 @@ namespace MFTLicenseLib
                         // value and below DBDateSafeMax, which is the same test used for the
                         // Expiration column.
                         if (((stLicSummary.Servers + stLicSummary.Workstations) - (stLicSummary.TrialServers + stLicSummary.TrialWrksta)) > 0
-                            && stLicSummary.Expiration != MELRADEXBase.DateZero && stLicSummary.Expiration != MELRADEXBase.DBDateZero && stLicSummary.Expiration < MELRADEXBase.DBDateSafeMax)
+                            && stLicSummary.Expiration != SPIBase.DateZero && stLicSummary.Expiration != SPIBase.DBDateZero && stLicSummary.Expiration < SPIBase.DBDateSafeMax)
                         {
                             // The Expiration column starts hidden in the XAML and is only ever
                             // switched on here. It stays visible for later reloads of this form,
@@ -280,11 +280,11 @@ namespace MFTLicenseLib
                             lngDaysUntilExpiration = (stLicSummary.Expiration - DateTime.Today).Days;
                             if (lngDaysUntilExpiration < 20)
                             {
-                                strMessages += $"{string.Format(MELRADEXBaseSource.MELRADEX_Msg(3218), strName, lngDaysUntilExpiration.ToString(), stLicSummary.Expiration.ToShortDateString())}" + Environment.NewLine;
+                                strMessages += $"{string.Format(SPIBaseSource.SPI_Msg(3218), strName, lngDaysUntilExpiration.ToString(), stLicSummary.Expiration.ToShortDateString())}" + Environment.NewLine;
                             }
                             else
                             {
-                                strMessages += $"{string.Format(MELRADEXBaseSource.MELRADEX_Msg(3219), strName, stLicSummary.Expiration.ToShortDateString())}" + Environment.NewLine;
+                                strMessages += $"{string.Format(SPIBaseSource.SPI_Msg(3219), strName, stLicSummary.Expiration.ToShortDateString())}" + Environment.NewLine;
                             }
                         }
 
@@ -292,18 +292,18 @@ namespace MFTLicenseLib
                         // both paid and trial seats adds two expiry messages, one from each
                         // message pair.
                         if ((stLicSummary.TrialServers + stLicSummary.TrialWrksta) > 0
-                            && stLicSummary.Expiration != MELRADEXBase.DateZero && stLicSummary.Expiration != MELRADEXBase.DBDateZero && stLicSummary.Expiration < MELRADEXBase.DBDateSafeMax)
+                            && stLicSummary.Expiration != SPIBase.DateZero && stLicSummary.Expiration != SPIBase.DBDateZero && stLicSummary.Expiration < SPIBase.DBDateSafeMax)
                         {
                             ExpireColumn.IsVisible = true;
                             licItem.DisplayAlertIcon = true;
                             lngDaysUntilExpiration = (stLicSummary.Expiration - DateTime.Today).Days;
                             if (lngDaysUntilExpiration < 20)
                             {
-                                strMessages += $"{string.Format(MELRADEXBaseSource.MELRADEX_Msg(3220), strName, lngDaysUntilExpiration.ToString(), stLicSummary.Expiration.ToShortDateString())}" + Environment.NewLine;
+                                strMessages += $"{string.Format(SPIBaseSource.SPI_Msg(3220), strName, lngDaysUntilExpiration.ToString(), stLicSummary.Expiration.ToShortDateString())}" + Environment.NewLine;
                             }
                             else
                             {
-                                strMessages += $"{string.Format(MELRADEXBaseSource.MELRADEX_Msg(3221), strName, stLicSummary.Expiration.ToShortDateString())}" + Environment.NewLine;
+                                strMessages += $"{string.Format(SPIBaseSource.SPI_Msg(3221), strName, stLicSummary.Expiration.ToShortDateString())}" + Environment.NewLine;
                             }
                         }
                     }
@@ -311,7 +311,7 @@ namespace MFTLicenseLib
                         this.m_Licenses.Add(licItem);
                 }
 
-                stLicSummary = m_cSyncLicense.cMELRADEXLicense.LicenseSummary(MELRADEXBase.ProductIds.mstProduct_MFT_Server);
+                stLicSummary = m_cSyncLicense.cSPILicense.LicenseSummary(SPIBase.ProductIds.mstProduct_MFT_Server);
                 // The "no licences" text is used only when no other message was produced, so
                 // overuse or expiry messages are never replaced by it.
                 if ((strMessages ?? string.Empty).Length == 0 && (stLicSummary.Servers + stLicSummary.Workstations) == 0)
@@ -333,7 +333,7 @@ namespace MFTLicenseLib
                     txtMsgs.Visibility = Visibility.Collapsed;
                 }
 
-                Title = MELRADEXBaseSource.cMELRADEX.ProductName + MELRADEXBaseSource.MELRADEX_Msg(3222);
+                Title = SPIBaseSource.cSPI.ProductName + SPIBaseSource.SPI_Msg(3222);
 
                 // Display activation summary
                 int intTotalActivated = 0;
@@ -342,7 +342,7 @@ namespace MFTLicenseLib
                 // The totals cover only products that allow activation. NumActivated fills the two
                 // machine counts through ref, so they are reset to zero for each product before
                 // they are added.
-                foreach (MELRADEXBase.ProductIds enumItem in cAllowedProducts)
+                foreach (SPIBase.ProductIds enumItem in cAllowedProducts)
                 {
                     int cntOfActivatedPraetorianMachines = 0;
                     int cntOfActivatedSecureDataPortalMachines = 0;
@@ -353,9 +353,9 @@ namespace MFTLicenseLib
                 }
                 // The SecureDataPortal part is added only when that total is positive. The
                 // Praetorian line is always shown, even when its count is zero.
-                txtActivations.Text = $"{String.Format(MELRADEXBaseSource.MELRADEX_Msg(6436), intTotalActivated)}"
-                        + ((intTotalActivatedSecureDataPortal > 0) ? String.Format(MELRADEXBaseSource.MELRADEX_Msg(6437), intTotalActivatedSecureDataPortal) : "") + "\r\n"
-                        + $"{String.Format(MELRADEXBaseSource.MELRADEX_Msg(6445), intTotalActivatedPraetorian)}"
+                txtActivations.Text = $"{String.Format(SPIBaseSource.SPI_Msg(6436), intTotalActivated)}"
+                        + ((intTotalActivatedSecureDataPortal > 0) ? String.Format(SPIBaseSource.SPI_Msg(6437), intTotalActivatedSecureDataPortal) : "") + "\r\n"
+                        + $"{String.Format(SPIBaseSource.SPI_Msg(6445), intTotalActivatedPraetorian)}"
                     ;
                 return true;
             }
@@ -366,7 +366,7 @@ namespace MFTLicenseLib
             }
             finally
             {
-                MELRADEXBaseSource.cMELRADEX.MELRADEXExit(RoutineIdx);
+                SPIBaseSource.cSPI.SPIExit(RoutineIdx);
             }
         }
 
@@ -409,7 +409,7 @@ namespace MFTLicenseLib
                 {
                     return;
                 }
-                MELRADEXBase.ProductIds intProductId = ((LicenseItem)this.rgvLicenses.SelectedItem).ProductId;
+                SPIBase.ProductIds intProductId = ((LicenseItem)this.rgvLicenses.SelectedItem).ProductId;
 
                 // Product ids below zero are not listed.
                 if (intProductId < 0)
@@ -427,7 +427,7 @@ namespace MFTLicenseLib
                 // An empty machine list is replaced by a message naming the product.
                 if ((sbActivationsList.Length == 0))
                 {
-                    sbActivationsList.AppendFormat(MELRADEXBaseSource.MELRADEX_Msg(6181), MELRADEXBaseSource.cMELRADEX.MELRADEX_ProductNameAndVersionFromId(intProductId));
+                    sbActivationsList.AppendFormat(SPIBaseSource.SPI_Msg(6181), SPIBaseSource.cSPI.SPI_ProductNameAndVersionFromId(intProductId));
                 }
 
                 // Show the results
@@ -449,7 +449,7 @@ namespace MFTLicenseLib
 
             try
             {
-                RoutineIdx = MELRADEXBaseSource.cMELRADEX.MELRADEXEnter("LicenseForm.ImportLicense_Click");
+                RoutineIdx = SPIBaseSource.cSPI.SPIEnter("LicenseForm.ImportLicense_Click");
 
                 // The form is disabled while the child dialog and the refresh run, so clicks
                 // cannot start a second reload. The finally block turns it back on even if
@@ -475,7 +475,7 @@ namespace MFTLicenseLib
             {
                 this.IsEnabled = true;
 
-                MELRADEXBaseSource.cMELRADEX.MELRADEXExit(RoutineIdx);
+                SPIBaseSource.cSPI.SPIExit(RoutineIdx);
             }
         }
 
@@ -489,7 +489,7 @@ namespace MFTLicenseLib
 
             try
             {
-                RoutineIdx = MELRADEXBaseSource.cMELRADEX.MELRADEXEnter("LicenseForm.Activations_Click");
+                RoutineIdx = SPIBaseSource.cSPI.SPIEnter("LicenseForm.Activations_Click");
 
                 this.IsEnabled = false;
 
@@ -507,7 +507,7 @@ namespace MFTLicenseLib
             {
                 this.IsEnabled = true;
 
-                MELRADEXBaseSource.cMELRADEX.MELRADEXExit(RoutineIdx);
+                SPIBaseSource.cSPI.SPIExit(RoutineIdx);
             }
         }
 
@@ -525,7 +525,7 @@ namespace MFTLicenseLib
             try
             {
                 System.Reflection.MethodBase Method = System.Reflection.MethodBase.GetCurrentMethod();
-                RoutineIdx = MELRADEXBaseSource.cMELRADEX.MELRADEXEnter(ModuleName + "." + Method.Name);
+                RoutineIdx = SPIBaseSource.cSPI.SPIEnter(ModuleName + "." + Method.Name);
 
                 SyncLicense.g_WPFThemes.SetWindowToTheme(this);
 
@@ -552,7 +552,7 @@ namespace MFTLicenseLib
             }
             finally
             {
-                MELRADEXBaseSource.cMELRADEX.MELRADEXExit(RoutineIdx);
+                SPIBaseSource.cSPI.SPIExit(RoutineIdx);
             }
         }
 

@@ -18,7 +18,7 @@ using SPIComServiceSetLib;
 using SPIStdEnumLib;
 using SPIWPFLib;
 using VelvaTec;
-using static NorriVik.SPILicense;
+using static NorriVik.MELRADEXLicense;
 using SV_101_TYPES = SPIStdEnumLib.WinAPIs.SV_101_TYPES;
 using ProductFlags = SPIStdEnumLib.MFTEnums.ProductFlags;
 using AgentConfig_Flags = SPIStdEnumLib.MFTEnums.AgentConfig_Flags;
@@ -38,20 +38,20 @@ namespace MFTLicenseLib
 
         public event GettingServerInfoEventHandler GettingServerInfo;
 
-        public SPILicense cSPILicense
+        public MELRADEXLicense cSPILicense
         {
             get
             {
                 if (m_cSPILicense == null)
                 {
-                    m_cSPILicense = new SPILicense(SPIBaseSource.cSPI);
+                    m_cSPILicense = new MELRADEXLicense(SPIBaseSource.cSPI);
                     m_cSPILicense.LicenseSummary(SPIBase.ProductIds.MFTDesktop);
                 }
                 return m_cSPILicense;
             }
         }
 
-        public SPIMutexTraced LockLicenses = new SPIMutexTraced("LockLicenses");
+        public MELRADEXMutexTraced LockLicenses = new MELRADEXMutexTraced("LockLicenses");
 
         /// <summary>
         /// A user interface requires a theme. Without a user interface, a theme is created when
@@ -106,7 +106,7 @@ namespace MFTLicenseLib
         private const int ServerFlag_NeedLicenseUpdate = 4;
         private const int ServerFlag_NeedServerLicense = 8388608;
 
-        private SPILicense m_cSPILicense;
+        private MELRADEXLicense m_cSPILicense;
         private SPICrypto m_cCrypto;
         private static string ModuleName = "SyncLicense";
         private bool m_DisplayedNoLicenseMsg;
@@ -341,11 +341,11 @@ namespace MFTLicenseLib
             List<SPIBase.ProductIds> LicPrimProductIds = cSPILicense.ProductsAllowingActivation;
             if (LicPrimProductIds.Contains(SPIBase.ProductIds.MFTDesktopApps) || LicPrimProductIds.Contains(SPIBase.ProductIds.MFTDesktop))
             {
-                SPI_LicenseSummary ClientSummary = cSPILicense.LicenseSummary(SPIBase.ProductIds.MftDesktopAppsMFT);
+                MELRADEX_LicenseSummary ClientSummary = cSPILicense.LicenseSummary(SPIBase.ProductIds.MftDesktopAppsMFT);
                 ClientSummary.Servers = ClientSummary.Servers;
-                SPI_LicenseSummary DesktopSummary = cSPILicense.LicenseSummary(SPIBase.ProductIds.MFTDesktop);
+                MELRADEX_LicenseSummary DesktopSummary = cSPILicense.LicenseSummary(SPIBase.ProductIds.MFTDesktop);
                 DesktopSummary.Servers = DesktopSummary.Servers;
-                SPI_LicenseSummary ServersOnlySummary = cSPILicense.LicenseSummary(SPIBase.ProductIds.MFTServerOnlyLic);
+                MELRADEX_LicenseSummary ServersOnlySummary = cSPILicense.LicenseSummary(SPIBase.ProductIds.MFTServerOnlyLic);
                 ServersOnlySummary.Servers = ServersOnlySummary.Servers;
             }
 
@@ -561,12 +561,12 @@ namespace MFTLicenseLib
                 // Temp-license activations whose machine is no longer in ServerUses have their
                 // counts zeroed. The summary is then saved before recounting so those machines
                 // stop consuming licenses.
-                foreach (KeyValuePair<SPIBase.ProductIds, SPI_LicenseSummary> Pair in cSPILicense.LicenseSummaries)
+                foreach (KeyValuePair<SPIBase.ProductIds, MELRADEX_LicenseSummary> Pair in cSPILicense.LicenseSummaries)
                 {
-                    SPI_LicenseSummary LicSummary = Pair.Value;
+                    MELRADEX_LicenseSummary LicSummary = Pair.Value;
                     if (UsesServersTable(Pair.Key) && LicSummary.ActiveMachines != null)
                     {
-                        foreach (SPI_ActiveMachine ActiveMachine in LicSummary.ActiveMachines.Values)
+                        foreach (MELRADEX_ActiveMachine ActiveMachine in LicSummary.ActiveMachines.Values)
                         {
                             if (ActiveMachine.FromTempLicense == true)
                             {
@@ -589,15 +589,15 @@ namespace MFTLicenseLib
 
                 // Used counts are rebuilt from activated machines first. CountUsage later adds
                 // machines without activations on top of these totals.
-                foreach (KeyValuePair<SPIBase.ProductIds, SPI_LicenseSummary> Pair in cSPILicense.LicenseSummaries)
+                foreach (KeyValuePair<SPIBase.ProductIds, MELRADEX_LicenseSummary> Pair in cSPILicense.LicenseSummaries)
                 {
-                    SPI_LicenseSummary LicSummary = Pair.Value;
+                    MELRADEX_LicenseSummary LicSummary = Pair.Value;
                     LicSummary.UsedServers = 0;
                     LicSummary.UsedWrksta = 0;
                     LicSummary.UsedUndetermined = 0;
                     if (LicSummary.ActiveMachines != null)
                     {
-                        foreach (SPI_ActiveMachine ActivationValue in LicSummary.ActiveMachines.Values)
+                        foreach (MELRADEX_ActiveMachine ActivationValue in LicSummary.ActiveMachines.Values)
                         {
                             // Only machines with a real activation and a non-zero count are
                             // counted. Deactivated primary-license machines are logged and
@@ -683,7 +683,7 @@ namespace MFTLicenseLib
                             // AND keeps only the FileClient bit before MFTServer is added.
                             if ((ServerItem.ProductUse & (int)ProductFlags.FileClient) != 0 && !ServerIdsNeedingServerLicense.Contains(ServerItem.ServerId))
                             {
-                                SPI_LicenseSummary ServerSummary = cSPILicense.LicenseSummary(SPIBase.ProductIds.MFTServerOnlyLic);
+                                MELRADEX_LicenseSummary ServerSummary = cSPILicense.LicenseSummary(SPIBase.ProductIds.MFTServerOnlyLic);
                                 if ((ServerSummary.Servers - ServerSummary.UsedServers) > 0)
                                 {
                                     ServerItem.ProductUse = ServerItem.ProductUse & (int)ProductFlags.FileClient;
@@ -768,7 +768,7 @@ namespace MFTLicenseLib
         /// </summary>
         private void CountUsage(Server ServerEntity, SPIBase.ProductIds ProductId, ProductFlags ValidLicFlag)
         {
-            SPI_LicenseSummary LicenseSummary = cSPILicense.LicenseSummary(ProductId);
+            MELRADEX_LicenseSummary LicenseSummary = cSPILicense.LicenseSummary(ProductId);
             bool IsServer = true;
             // Only MftDesktopAppsMFT is charged as a workstation. Every other product is charged
             // as a server.
@@ -777,11 +777,11 @@ namespace MFTLicenseLib
             // The key comparison ignores case, matching the upper-case name comparisons used
             // elsewhere.
             if (LicenseSummary.ActiveMachines == null)
-                LicenseSummary.ActiveMachines = new Dictionary<string, SPI_ActiveMachine>(32, StringComparer.OrdinalIgnoreCase);
-            SPI_ActiveMachine ActivationValue = LicenseSummary.FindActiveMachine("", "", ServerEntity.ServerName);
+                LicenseSummary.ActiveMachines = new Dictionary<string, MELRADEX_ActiveMachine>(32, StringComparer.OrdinalIgnoreCase);
+            MELRADEX_ActiveMachine ActivationValue = LicenseSummary.FindActiveMachine("", "", ServerEntity.ServerName);
             if (ActivationValue == null)
             {
-                ActivationValue = new SPI_ActiveMachine();
+                ActivationValue = new MELRADEX_ActiveMachine();
                 ActivationValue.ActivationId = Guid.Empty;
                 ActivationValue.ComputerName = ServerEntity.ServerName;
                 ActivationValue.Flags = 0;
@@ -828,7 +828,7 @@ namespace MFTLicenseLib
                     // Unknown-type machines are tallied separately, but the Expired test compares
                     // UsedServers, so they never raise the server count.
                     if (LicenseSummary.UsedServers > (LicenseSummary.Servers - LicenseSummary.TrialServers))
-                        ActivationValue.Flags = ActivationValue.Flags | SPILicense.Activations_Flags.Expired;
+                        ActivationValue.Flags = ActivationValue.Flags | MELRADEXLicense.Activations_Flags.Expired;
                 }
 
                 else if (IsServer)
@@ -839,7 +839,7 @@ namespace MFTLicenseLib
                     // For example, with Servers 10 and TrialServers 2, the 9th counted server is
                     // marked Expired.
                     if (LicenseSummary.UsedServers > (LicenseSummary.Servers - LicenseSummary.TrialServers))
-                        ActivationValue.Flags = ActivationValue.Flags | SPILicense.Activations_Flags.Expired;
+                        ActivationValue.Flags = ActivationValue.Flags | MELRADEXLicense.Activations_Flags.Expired;
                     else if (LicenseSummary.UsedServers <= (LicenseSummary.Servers - LicenseSummary.TempServers))
                         LicenseSummary.Expiration = SPIBase.DBDateZero;
                 }
@@ -850,19 +850,19 @@ namespace MFTLicenseLib
                     if (ActivationValue.WorkstationCount == 0)
                         ActivationValue.WorkstationCount = 1;
                     if (LicenseSummary.UsedWrksta > (LicenseSummary.Workstations - LicenseSummary.TrialWrksta))
-                        ActivationValue.Flags = ActivationValue.Flags | SPILicense.Activations_Flags.Expired;
+                        ActivationValue.Flags = ActivationValue.Flags | MELRADEXLicense.Activations_Flags.Expired;
                     else if (LicenseSummary.UsedWrksta <= (LicenseSummary.Workstations - LicenseSummary.TempWorkstations))
                         LicenseSummary.Expiration = SPIBase.DBDateZero;
                 }
             }
             bool ServerActivationRequired = LicenseSummary.ActivationRequired;
-            if ((ActivationValue.Flags & SPILicense.Activations_Flags.Expired) != 0)
+            if ((ActivationValue.Flags & MELRADEXLicense.Activations_Flags.Expired) != 0)
                 ServerActivationRequired = false;
             // An activation is requested only for a known-type machine that has neither a primary
             // nor a temporary activation. An activation already marked Expired never requires one.
             if (ServerActivationRequired & ServerEntity.SV_Type != (int)SV_101_TYPES.SV_TYPE_UNKNOWN & ActivationValue.FromPrimaryLicense == false && ActivationValue.FromTempLicense == false)
             {
-                ActivationValue.Flags = ActivationValue.Flags | SPILicense.Activations_Flags.PendingActivation;
+                ActivationValue.Flags = ActivationValue.Flags | MELRADEXLicense.Activations_Flags.PendingActivation;
                 if (LicenseSummary.TempActivationDays > 0)
                     ActivationValue.Expiration = DateTime.Today.AddDays(LicenseSummary.TempActivationDays);
                 else if (LicenseSummary.Expiration > DateTime.Today)
@@ -878,7 +878,7 @@ namespace MFTLicenseLib
                 // temporary period and no primary activation is refused. So is one past its
                 // expiration. Refused machines get ServerFlag_NeedServerLicense and are left
                 // unlicensed.
-                if ((LicenseSummary.LicOptions & SPILicense.LicDate_Option.NoGrace) == 0 | (ActivationValue.Flags & SPILicense.Activations_Flags.PendingActivation) != 0)
+                if ((LicenseSummary.LicOptions & MELRADEXLicense.LicDate_Option.NoGrace) == 0 | (ActivationValue.Flags & MELRADEXLicense.Activations_Flags.PendingActivation) != 0)
                 {
                     if ((LicenseSummary.TempActivationDays == 0 && !(ActivationValue.FromPrimaryLicense)) || (ActivationValue.Expiration != SPIBase.DBDateZero && ActivationValue.Expiration <= DateTime.Today))
                     {
@@ -936,11 +936,11 @@ namespace MFTLicenseLib
             // reported.
             DateTime ExpWarnDate = DateTime.Today.AddDays(5);
             bool CheckServers = cSPILicense.LicenseSummary(SPIBase.ProductIds.MFTDesktop).Servers > 0;
-            foreach (KeyValuePair<SPIBase.ProductIds, SPI_LicenseSummary> Pair in cSPILicense.LicenseSummaries)
+            foreach (KeyValuePair<SPIBase.ProductIds, MELRADEX_LicenseSummary> Pair in cSPILicense.LicenseSummaries)
             {
                 if (ProductId == SPIBase.ProductIds.Undetermined || Pair.Key == ProductId)
                 {
-                    SPI_LicenseSummary LicSummary = Pair.Value;
+                    MELRADEX_LicenseSummary LicSummary = Pair.Value;
                     if (ReturnExpiring)
                     {
                         if ((LicSummary.Servers + LicSummary.Workstations) > 0 && LicSummary.Expiration != SPIBase.DBDateZero && LicSummary.Expiration < ExpWarnDate)
@@ -955,9 +955,9 @@ namespace MFTLicenseLib
                         if (LicSummary.ActiveMachines != null)
                         {
                             StringBuilder Expiring = new StringBuilder(256);
-                            foreach (KeyValuePair<string, SPI_ActiveMachine> KeyPair in LicSummary.ActiveMachines)
+                            foreach (KeyValuePair<string, MELRADEX_ActiveMachine> KeyPair in LicSummary.ActiveMachines)
                             {
-                                SPI_ActiveMachine ActivationValue = KeyPair.Value;
+                                MELRADEX_ActiveMachine ActivationValue = KeyPair.Value;
                                 if ((ActivationValue.ServerCount + ActivationValue.WorkstationCount) > 0)
                                 {
                                     if (ActivationValue.IsLicensed && ActivationValue.Expiration != SPIBase.DBDateZero && ActivationValue.Expiration < ExpWarnDate)
@@ -1005,9 +1005,9 @@ namespace MFTLicenseLib
                                 StringBuilder Licensed = new StringBuilder(256);
                                 StringBuilder Unlicensed = new StringBuilder(256);
                                 StringBuilder Deactivated = new StringBuilder(256);
-                                foreach (KeyValuePair<string, SPI_ActiveMachine> KeyPair in new SortedDictionary<string, SPI_ActiveMachine>(Pair.Value.ActiveMachines))
+                                foreach (KeyValuePair<string, MELRADEX_ActiveMachine> KeyPair in new SortedDictionary<string, MELRADEX_ActiveMachine>(Pair.Value.ActiveMachines))
                                 {
-                                    SPI_ActiveMachine ActivationValue = KeyPair.Value;
+                                    MELRADEX_ActiveMachine ActivationValue = KeyPair.Value;
                                     if (ActivationValue.ServerCount > 0 & IsServer || ActivationValue.ServerCount <= 0 && !IsServer)
                                     {
                                         if (ReturnLicensed && ActivationValue.IsLicensed)
@@ -1028,7 +1028,7 @@ namespace MFTLicenseLib
                                             }
 
                                             Licensed.Append(ActivationValue.ComputerName);
-                                            if ((ActivationValue.Flags & SPILicense.Activations_Flags.PendingActivation) != 0)
+                                            if ((ActivationValue.Flags & MELRADEXLicense.Activations_Flags.PendingActivation) != 0)
                                             {
                                                 if (!(ActivationValue.FromPrimaryLicense))
                                                     Licensed.Append(SPIBaseSource.SPI_Msg(4175));
@@ -1046,14 +1046,14 @@ namespace MFTLicenseLib
                                                 Unlicensed.Append("\r\n");
                                                 if (IsServer)
                                                 {
-                                                    if ((ActivationValue.Flags & SPILicense.Activations_Flags.PendingActivation) != 0)
+                                                    if ((ActivationValue.Flags & MELRADEXLicense.Activations_Flags.PendingActivation) != 0)
                                                         Unlicensed.Append(string.Format(SPIBaseSource.SPI_Msg(4176), SPIBaseSource.cSPI.SPI_ProductNameAndVersionFromId(Pair.Key)));
                                                     else
                                                         Unlicensed.Append(string.Format(SPIBaseSource.SPI_Msg(4153), SPIBaseSource.cSPI.SPI_ProductNameAndVersionFromId(Pair.Key)));
                                                 }
                                                 else
                                                 {
-                                                    if ((ActivationValue.Flags & SPILicense.Activations_Flags.PendingActivation) != 0)
+                                                    if ((ActivationValue.Flags & MELRADEXLicense.Activations_Flags.PendingActivation) != 0)
                                                         Unlicensed.Append(string.Format(SPIBaseSource.SPI_Msg(5352), SPIBaseSource.cSPI.SPI_ProductNameAndVersionFromId(Pair.Key)));
                                                     else
                                                         Unlicensed.Append(string.Format(SPIBaseSource.SPI_Msg(4154), SPIBaseSource.cSPI.SPI_ProductNameAndVersionFromId(Pair.Key)));
@@ -1123,7 +1123,7 @@ namespace MFTLicenseLib
             {
                 RoutineIdx = SPIBaseSource.cSPI.SPIEnter(ModuleName + ".SaveLicenseChangesAsync");
 
-                foreach (KeyValuePair<SPIBase.ProductIds, SPI_LicenseSummary> Pair in cSPILicense.LicenseSummaries)
+                foreach (KeyValuePair<SPIBase.ProductIds, MELRADEX_LicenseSummary> Pair in cSPILicense.LicenseSummaries)
                 {
                     if (Pair.Value.UpdatePending)
                     {
@@ -1275,12 +1275,12 @@ namespace MFTLicenseLib
             {
                 RoutineIdx = SPIBaseSource.cSPI.SPIEnter(ModuleName + ".NumActivated");
 
-                SPI_LicenseSummary LicenseSummary = cSPILicense.LicenseSummary(ProdId);
+                MELRADEX_LicenseSummary LicenseSummary = cSPILicense.LicenseSummary(ProdId);
                 if (LicenseSummary.ActiveMachines != null)
                 {
-                    foreach (KeyValuePair<string, SPI_ActiveMachine> ActivationValue in LicenseSummary.ActiveMachines)
+                    foreach (KeyValuePair<string, MELRADEX_ActiveMachine> ActivationValue in LicenseSummary.ActiveMachines)
                     {
-                        SPI_ActiveMachine Activation = ActivationValue.Value;
+                        MELRADEX_ActiveMachine Activation = ActivationValue.Value;
                         if (Activation.FromPrimaryLicense && !Activation.IsLicensed)
                         {
                             NumDeactivated += 1;
@@ -1289,7 +1289,7 @@ namespace MFTLicenseLib
                         {
                             if (Activation.FromPrimaryLicense)
                                 Response += 1;
-                            else if (Activation.FromTempLicense && (Activation.Flags & SPILicense.Activations_Flags.PendingActivation) != 0 && (Activation.Flags & SPILicense.Activations_Flags.Expired) == 0)
+                            else if (Activation.FromTempLicense && (Activation.Flags & MELRADEXLicense.Activations_Flags.PendingActivation) != 0 && (Activation.Flags & MELRADEXLicense.Activations_Flags.Expired) == 0)
                                 NumNeedActivation += 1;
                         }
                     }
@@ -1453,7 +1453,7 @@ namespace MFTLicenseLib
         {
             StringBuilder Ret = new StringBuilder(8192);
 
-            foreach (KeyValuePair<SPIBase.ProductIds, SPI_LicenseSummary> Pair in cSPILicense.LicenseSummaries)
+            foreach (KeyValuePair<SPIBase.ProductIds, MELRADEX_LicenseSummary> Pair in cSPILicense.LicenseSummaries)
             {
                 Ret.AppendFormat("Product={0}", Pair.Key.ToString());
                 Ret.Append("\r\n");

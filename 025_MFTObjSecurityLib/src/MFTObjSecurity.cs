@@ -51,7 +51,7 @@ namespace MFTObjSecurityLib
         private MFTDbHub MFTDb;
         private SPICryptoLib.SPICrypto cCrypto;
         private SPIStdBaseWLib.SPIBaseW cSPIW;
-        private SPIMutexTraced LockShared = new SPIMutexTraced("m_LockShared");
+        private MELRADEXMutexTraced LockShared = new MELRADEXMutexTraced("m_LockShared");
         private SPIEnums.PermissionGrantedFlags EffectiveRights_LastEffectiveRights = SPIEnums.PermissionGrantedFlags.NotSet;
         private string EffectiveRights_LastGroupString = "";
         private Guid EffectiveRights_LastRuleSetId = Guid.Empty;
@@ -748,7 +748,7 @@ namespace MFTObjSecurityLib
                 WinAPIs.SID_NAME_USE peUse = WinAPIs.SID_NAME_USE.SidTypeInvalid;
 
 
-                domainSid = cSPIW.SPI_MemoryAllocate(pcbDomainSid);
+                domainSid = cSPIW.MELRADEX_MemoryAllocate(pcbDomainSid);
                 if (WinAPIs.CreateWellKnownSid(SidType, ModalsInfo.ptrDomainId, domainSid, ref pcbDomainSid))
                 {
                     int accountBufferSize = 255, domainBufferSize = 255;
@@ -789,7 +789,7 @@ namespace MFTObjSecurityLib
                 }
                 if (domainSid != IntPtr.Zero)
                 {
-                    cSPIW.SPI_MemoryFree(ref domainSid);
+                    cSPIW.MELRADEX_MemoryFree(ref domainSid);
                     domainSid = IntPtr.Zero;
                 }
                 SPIBaseSource.cSPI.SPIExit(logid_);

@@ -70,7 +70,7 @@ namespace MFTUtil
         /// <summary>
         /// Database opened for all active code.
         /// </summary>
-        internal static SPIAdoNet cAdoNet;
+        internal static MELRADEXAdoNet cAdoNet;
         internal static SyncDBAccess cSyncDBAccess;
         internal static SyncSQLDB g_Sync9DBAccess;
         internal static SPIBaseW g_cSPIW;

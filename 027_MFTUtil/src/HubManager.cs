@@ -1,6 +1,6 @@
 using WelreRix;
 using LandaRia;
-using MELRADEXStdBaseWLib;
+using SPIStdBaseWLib;
 using MELRADEXStdGlobalLib;
 using System;
 using System.Diagnostics.CodeAnalysis;
@@ -11,7 +11,7 @@ using System.Security.AccessControl;
 using System.Security.Cryptography;
 using System.Threading;
 using System.Windows;
-using static MELRADEXBaseSource;
+using static SPIBaseSource;
 
 namespace MFTUtil
 {
@@ -47,7 +47,7 @@ namespace MFTUtil
                 // new one.
                 if (_JournalJobKey == Guid.Empty)
                 {
-                    using (MELRADEXMutexWait cMutexWait = new MELRADEXMutexWait(m_LockHubRecord))
+                    using (SPIMutexWait cMutexWait = new SPIMutexWait(m_LockHubRecord))
                     {
                         if (_JournalJobKey == Guid.Empty)
                         {
@@ -87,7 +87,7 @@ namespace MFTUtil
             int iFn = 0;
             try
             {
-                iFn = cMELRADEX.MELRADEXEnter(ModuleName + "." + MethodBase.GetCurrentMethod().Name, LandaRia.MELRADEXBase.EnterExitTraceLevels.Tracelevel1);
+                iFn = cSPI.SPIEnter(ModuleName + "." + MethodBase.GetCurrentMethod().Name, LandaRia.SPIBase.EnterExitTraceLevels.Tracelevel1);
 
 
                 using (MftDbLib.MFTEntitiesWrapper cEntitiesWrapper = Globals.g_cMFTDb.CreateMftEntitiesWrapper(System.Data.IsolationLevel.ReadCommitted))
@@ -221,22 +221,22 @@ namespace MFTUtil
 
                     Globals.g_cMFTDb.SaveChanges(cEntitiesContext);
 
-                    if (MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.LogIsActive)
+                    if (SPIBaseSource.cSPI.cSPILog.LogIsActive)
                     {
-                        MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.InsertMsg(m_HubControl.ToString(), true);
+                        SPIBaseSource.cSPI.cSPILog.InsertMsg(m_HubControl.ToString(), true);
                     }
                 }
             }
             catch (Exception exc)
             {
-                MELRADEX_AssertErrAttach(exc, "", "");
+                SPI_AssertErrAttach(exc, "", "");
                 // The error is logged and then thrown again, so the service does not run without a
                 // hub record.
                 throw;
             }
             finally
             {
-                cMELRADEX.MELRADEXExit(iFn);
+                cSPI.SPIExit(iFn);
             }
         }
 
@@ -251,7 +251,7 @@ namespace MFTUtil
             // A lock alone is not enough when another hub shares the database. Ranges are claimed
             // from the master record, and this hub's own row is updated in SQL, so both stay
             // correct after a restart.
-            using (MELRADEXMutexWait cMutexWait = new MELRADEXMutexWait(m_LockHubRecord))
+            using (SPIMutexWait cMutexWait = new SPIMutexWait(m_LockHubRecord))
             {
                 // FileIds are handed out from a block of 200 held in memory. The database is only
                 // touched when the block runs out, not on every call.
@@ -290,9 +290,9 @@ namespace MFTUtil
                 ++m_HubControl.FileIdNext;
             }
 
-            if (MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.LogIsActive)
+            if (SPIBaseSource.cSPI.cSPILog.LogIsActive)
             {
-                MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.InsertMsg(String.Format("GetNewFileId FileId={0:n0}", iFileId), true);
+                SPIBaseSource.cSPI.cSPILog.InsertMsg(String.Format("GetNewFileId FileId={0:n0}", iFileId), true);
             }
 
             return iFileId;
@@ -331,7 +331,7 @@ namespace MFTUtil
         {
             Int64 iCompletionId = 0;
 
-            using (MELRADEXMutexWait cMutexWait = new MELRADEXMutexWait(m_LockHubRecord))
+            using (SPIMutexWait cMutexWait = new SPIMutexWait(m_LockHubRecord))
             {
                 // This works the same way as GetNewFileId: blocks of 200 are served from memory,
                 // and a new range of 10000 is claimed when fewer than 200 ids remain.
@@ -362,9 +362,9 @@ namespace MFTUtil
                 ++m_HubControl.CompletionIdNext;
             }
 
-            if (MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.LogIsActive)
+            if (SPIBaseSource.cSPI.cSPILog.LogIsActive)
             {
-                MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.InsertMsg(String.Format("GetNewCompletionId CompletionId={0:n0}", iCompletionId), true);
+                SPIBaseSource.cSPI.cSPILog.InsertMsg(String.Format("GetNewCompletionId CompletionId={0:n0}", iCompletionId), true);
             }
 
             return iCompletionId;
@@ -418,7 +418,7 @@ namespace MFTUtil
         {
             int iServerId = 0;
 
-            using (MELRADEXMutexWait cMutexWait = new MELRADEXMutexWait(m_LockHubRecord))
+            using (SPIMutexWait cMutexWait = new SPIMutexWait(m_LockHubRecord))
             {
                 using (MftDbLib.MFTEntitiesWrapper cEntitiesWrapper = Globals.g_cMFTDb.CreateMftEntitiesWrapper(System.Data.IsolationLevel.ReadCommitted))
                 {
@@ -441,9 +441,9 @@ namespace MFTUtil
                 ++m_HubControl.ServerIdNext;
             }
 
-            if (MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.LogIsActive)
+            if (SPIBaseSource.cSPI.cSPILog.LogIsActive)
             {
-                MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.InsertMsg(String.Format("GetNewServerId ServerId={0:n0}", iServerId), true);
+                SPIBaseSource.cSPI.cSPILog.InsertMsg(String.Format("GetNewServerId ServerId={0:n0}", iServerId), true);
             }
 
             return iServerId;
@@ -474,7 +474,7 @@ namespace MFTUtil
         {
             int iVolumeId = 0;
 
-            using (MELRADEXMutexWait cMutexWait = new MELRADEXMutexWait(m_LockHubRecord))
+            using (SPIMutexWait cMutexWait = new SPIMutexWait(m_LockHubRecord))
             {
                 using (MftDbLib.MFTEntitiesWrapper cEntitiesWrapper = Globals.g_cMFTDb.CreateMftEntitiesWrapper(System.Data.IsolationLevel.ReadCommitted))
                 {
@@ -497,9 +497,9 @@ namespace MFTUtil
                 ++m_HubControl.VolumeIdNext;
             }
 
-            if (MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.LogIsActive)
+            if (SPIBaseSource.cSPI.cSPILog.LogIsActive)
             {
-                MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.InsertMsg(String.Format("GetNewVolumeId VolumeId={0:n0}", iVolumeId), true);
+                SPIBaseSource.cSPI.cSPILog.InsertMsg(String.Format("GetNewVolumeId VolumeId={0:n0}", iVolumeId), true);
             }
 
             return iVolumeId;
@@ -531,7 +531,7 @@ namespace MFTUtil
         {
             Int64 iRuleSetInstanceId;
 
-            using (MELRADEXMutexWait cMutexWait = new MELRADEXMutexWait(m_LockHubRecord))
+            using (SPIMutexWait cMutexWait = new SPIMutexWait(m_LockHubRecord))
             {
                 using (MftDbLib.MFTEntitiesWrapper cEntitiesWrapper = Globals.g_cMFTDb.CreateMftEntitiesWrapper(System.Data.IsolationLevel.ReadCommitted))
                 {
@@ -552,9 +552,9 @@ namespace MFTUtil
                 }
             }
 
-            if (MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.LogIsActive)
+            if (SPIBaseSource.cSPI.cSPILog.LogIsActive)
             {
-                MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.InsertMsg(String.Format("GetNewRuleSetInstanceId RuleSetInstanceId={0:n0}", iRuleSetInstanceId), true);
+                SPIBaseSource.cSPI.cSPILog.InsertMsg(String.Format("GetNewRuleSetInstanceId RuleSetInstanceId={0:n0}", iRuleSetInstanceId), true);
             }
 
             return iRuleSetInstanceId;
@@ -570,7 +570,7 @@ namespace MFTUtil
             int iFn = 0;
             try
             {
-                iFn = cMELRADEX.MELRADEXEnter(ModuleName + "." + MethodBase.GetCurrentMethod().Name, LandaRia.MELRADEXBase.EnterExitTraceLevels.Tracelevel1);
+                iFn = cSPI.SPIEnter(ModuleName + "." + MethodBase.GetCurrentMethod().Name, LandaRia.SPIBase.EnterExitTraceLevels.Tracelevel1);
 
                 using (MftDbLib.MFTEntitiesWrapper cEntitiesWrapper = Globals.g_cMFTDb.CreateMftEntitiesWrapper(System.Data.IsolationLevel.ReadCommitted))
                 {
@@ -596,11 +596,11 @@ namespace MFTUtil
             {
                 // Errors are logged but not thrown again, so shutdown goes on even if the database
                 // cannot be reached.
-                MELRADEX_AssertErrAttach(exc, "", "");
+                SPI_AssertErrAttach(exc, "", "");
             }
             finally
             {
-                cMELRADEX.MELRADEXExit(iFn);
+                cSPI.SPIExit(iFn);
             }
         }
     }

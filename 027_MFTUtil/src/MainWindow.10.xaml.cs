@@ -530,7 +530,7 @@ namespace MFTUtil
                     targetRootPath.Path = rdr.GetString(rp_Path);
 
                     string driveShare = "";
-                    SPIPathInfo spi = new SPIPathInfo(targetRootPath.Path, false, false, 0, false, 0, "");
+                    MELRADEXPathInfo spi = new MELRADEXPathInfo(targetRootPath.Path, false, false, 0, false, 0, "");
                     bool isFTP = targetRootPath.Path.StartsWith("ftp", StringComparison.InvariantCultureIgnoreCase);
 
                     // This storage type is used for the volume lookup below. The final value is

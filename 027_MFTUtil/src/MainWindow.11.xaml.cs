@@ -18,7 +18,7 @@ using SyncDBLib;
 using SyncSQLDBLib;
 
 using LandaRia;
-using MELRADEXStdEnumLib;
+using SPIStdEnumLib;
 using WelreRix;
 using SPIWPFLib;
 using MFTObjSecurityLib;
@@ -57,7 +57,7 @@ namespace MFTUtil
             try
             {
 
-                hMELRADEXTag = MELRADEXBaseSource.cMELRADEX.MELRADEXEnter("MainWindow.ConvertV9Rules", MELRADEXBase.EnterExitTraceLevels.LEVEL_1);
+                hMELRADEXTag = SPIBaseSource.cSPI.SPIEnter("MainWindow.ConvertV9Rules", SPIBase.EnterExitTraceLevels.LEVEL_1);
                 BusyTaskMessage = "Converting RelationRules...";
 
                 Copy_ResetCounter();
@@ -148,9 +148,9 @@ namespace MFTUtil
                     if (m_MigratedRelationRoots.TryGetValue(trp.OldRelationId, out rs) == false)
                     {
                         string tmpStr1 = String.Format("Could not find MFT Job for SureSync RelationId={0}. Rule skipped. ", trp.OldRelationId);
-                        if (MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.LogIsActive)
+                        if (SPIBaseSource.cSPI.cSPILog.LogIsActive)
                         {
-                            MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.InsertMsg(tmpStr1, true, true);
+                            SPIBaseSource.cSPI.cSPILog.InsertMsg(tmpStr1, true, true);
                         }
                         SetStatusMessage(tmpStr1);
                         continue;
@@ -183,9 +183,9 @@ namespace MFTUtil
                             break;
                         default:
                             string tmpStr1 = String.Format("Unsupported rule method {0}. Rule skipped. ", hMethod);
-                            if (MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.LogIsActive)
+                            if (SPIBaseSource.cSPI.cSPILog.LogIsActive)
                             {
-                                MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.InsertMsg(tmpStr1, true, true);
+                                SPIBaseSource.cSPI.cSPILog.InsertMsg(tmpStr1, true, true);
                             }
                             SetStatusMessage(tmpStr1);
                             continue;
@@ -438,9 +438,9 @@ namespace MFTUtil
                             // This is normal if the ArchiveRule was for a skipped job like an Options Job.
                             //
                             string tmpStr1 = String.Format("Archive Rule not found for SureSync ArchiveRuleId={0}. You must set your Archive Rule manually. ", crArchiveRuleId);
-                            if (MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.LogIsActive)
+                            if (SPIBaseSource.cSPI.cSPILog.LogIsActive)
                             {
-                                MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.InsertMsg(tmpStr1, true, true);
+                                SPIBaseSource.cSPI.cSPILog.InsertMsg(tmpStr1, true, true);
                             }
                             SetStatusMessage(tmpStr1);
                             tr.ArchiveRuleId = Guid.Empty;
@@ -453,7 +453,7 @@ namespace MFTUtil
 
                     // A null or zero restore date in the source is normalized through
                     // MELRADEX_UseDBDateZero.
-                    tr.RestoreDate = MELRADEX_UseDBDateZero(rdos.GetValue(RestoreDateCol),false);  // date restore at
+                    tr.RestoreDate = SPI_UseDBDateZero(rdos.GetValue(RestoreDateCol),false);  // date restore at
 
                     bool isRelativeDate = rdos.GetBoolean(DateRelativeCol);
                     if (isRelativeDate == false)
@@ -462,14 +462,14 @@ namespace MFTUtil
                         tr.DateLow = rdos.GetDateTime(DateLowCol);
                         // Absolute dates earlier than DBDateZero are clamped up to it, so the
                         // target never holds a date below the DB floor.
-                        if (tr.DateLow < LandaRia.MELRADEXBase.DBDateZero)
+                        if (tr.DateLow < LandaRia.SPIBase.DBDateZero)
                         {
-                            tr.DateLow = LandaRia.MELRADEXBase.DBDateZero;
+                            tr.DateLow = LandaRia.SPIBase.DBDateZero;
                         }
                         tr.DateHigh = rdos.GetDateTime(DateHighCol);
-                        if (tr.DateHigh < LandaRia.MELRADEXBase.DBDateZero)
+                        if (tr.DateHigh < LandaRia.SPIBase.DBDateZero)
                         {
-                            tr.DateHigh = LandaRia.MELRADEXBase.DBDateZero;
+                            tr.DateHigh = LandaRia.SPIBase.DBDateZero;
                         }
                         // Only RelativeMinutesHigh is zeroed here, twice over. RelativeMinutesLow
                         // keeps whatever value the new Rule object starts with.
@@ -478,8 +478,8 @@ namespace MFTUtil
                     }
                     else
                     {
-                        tr.DateHigh = MELRADEXBase.DBDateZero;
-                        tr.DateLow = MELRADEXBase.DBDateZero;
+                        tr.DateHigh = SPIBase.DBDateZero;
+                        tr.DateLow = SPIBase.DBDateZero;
                         DateTime dtEarly = rdos.GetDateTime(DateLowCol);
                         // For relative dates only the time of day of the stored values is kept, as
                         // whole minutes since midnight. Example: a stored 1899-12-30 02:30 becomes
@@ -524,9 +524,9 @@ namespace MFTUtil
                             // and copy it to v9 and don't bother making it a customer option.
                             //
                             string tmpStr1 = String.Format("Root path for RelationId={0}, RuleNumber={1}, RootPathId={2} was not found. RulePath was Not migrated.", rp.RelationId, rp.RuleNumber, rp.RootPathId);
-                            if (MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.LogIsActive)
+                            if (SPIBaseSource.cSPI.cSPILog.LogIsActive)
                             {
-                                MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.InsertMsg(tmpStr1, true, true);
+                                SPIBaseSource.cSPI.cSPILog.InsertMsg(tmpStr1, true, true);
                             }
                             SetStatusMessage(tmpStr1);
                             // Leaving with break abandons every remaining RelationRulePath for
@@ -598,7 +598,7 @@ namespace MFTUtil
             }
             catch (Exception ex)
             {
-                MELRADEXBaseSource.MELRADEX_AssertErrAttach(ex);
+                SPIBaseSource.SPI_AssertErrAttach(ex);
                 throw;
             }
             finally
@@ -621,7 +621,7 @@ namespace MFTUtil
                     cnuSource = null;
                 }
 
-                MELRADEXBaseSource.cMELRADEX.MELRADEXExit(hMELRADEXTag);
+                SPIBaseSource.cSPI.SPIExit(hMELRADEXTag);
             }
         }
 
@@ -639,12 +639,12 @@ namespace MFTUtil
             try
             {
 
-                hMELRADEXTag = MELRADEXBaseSource.cMELRADEX.MELRADEXEnter("MainWindow." + System.Reflection.MethodBase.GetCurrentMethod().Name, MELRADEXBase.EnterExitTraceLevels.LEVEL_1);
+                hMELRADEXTag = SPIBaseSource.cSPI.SPIEnter("MainWindow." + System.Reflection.MethodBase.GetCurrentMethod().Name, SPIBase.EnterExitTraceLevels.LEVEL_1);
                 BusyTaskMessage = "Creating default security...";
 
                 Copy_ResetCounter();
 
-                MFTObjSecurity objSecurity = new MFTObjSecurity(MELRADEXBaseSource.cMELRADEX, Globals.g_cSPIW, Globals.g_cMFTDb);
+                MFTObjSecurity objSecurity = new MFTObjSecurity(SPIBaseSource.cSPI, Globals.g_cSPIW, Globals.g_cMFTDb);
 
                 // The wrapper is disposed right after the defaults are generated. Nothing in this
                 // block is saved through it here.
@@ -717,12 +717,12 @@ namespace MFTUtil
             }
             catch (Exception ex)
             {
-                MELRADEXBaseSource.MELRADEX_AssertErrAttach(ex);
+                SPIBaseSource.SPI_AssertErrAttach(ex);
                 throw;
             }
             finally
             {
-                MELRADEXBaseSource.cMELRADEX.MELRADEXExit(hMELRADEXTag);
+                SPIBaseSource.cSPI.SPIExit(hMELRADEXTag);
             }
         }
 
@@ -741,7 +741,7 @@ namespace MFTUtil
 
             try
             {
-                hMELRADEXTag = MELRADEXBaseSource.cMELRADEX.MELRADEXEnter("MainWindow.ConvertV9ControlTable", MELRADEXBase.EnterExitTraceLevels.LEVEL_1);
+                hMELRADEXTag = SPIBaseSource.cSPI.SPIEnter("MainWindow.ConvertV9ControlTable", SPIBase.EnterExitTraceLevels.LEVEL_1);
                 BusyTaskMessage = "Converting Control Table.";
 
                 Copy_ResetCounter();
@@ -772,7 +772,7 @@ namespace MFTUtil
                         continue;
                     }
 
-                    MftDbLib.MELRADEX_Control sc = new MftDbLib.MELRADEX_Control();
+                    MftDbLib.SPI_Control sc = new MftDbLib.SPI_Control();
                     if(tName == "PurgeLogInterval")
                     {
                         sc.ItemName = "LogRetention";
@@ -797,11 +797,11 @@ namespace MFTUtil
                     }
                     if (rdos.IsDBNull(DateValueCol) == true)
                     {
-                        sc.DateValue = MELRADEXBase.DBDateZero;
+                        sc.DateValue = SPIBase.DBDateZero;
                     }
                     else
                     {
-                        sc.DateValue = MELRADEX_UseDBDateZero(rdos.GetValue(DateValueCol), false);
+                        sc.DateValue = SPI_UseDBDateZero(rdos.GetValue(DateValueCol), false);
                     }
                     if (rdos.IsDBNull(FloatValueCol) == true)
                     {
@@ -843,7 +843,7 @@ namespace MFTUtil
             }
             catch (Exception ex)
             {
-                MELRADEXBaseSource.MELRADEX_AssertErrAttach(ex);
+                SPIBaseSource.SPI_AssertErrAttach(ex);
                 throw;
             }
             finally
@@ -866,7 +866,7 @@ namespace MFTUtil
                     cnSource = null;
                 }
 
-                MELRADEXBaseSource.cMELRADEX.MELRADEXExit(hMELRADEXTag);
+                SPIBaseSource.cSPI.SPIExit(hMELRADEXTag);
             }
         }
         #endregion

@@ -1,10 +1,10 @@
 using MftDbLib;
 using Microsoft.Win32;
-using MELRADEXBaseSource;
-using MELRADEXCryptoLib;
+using SPIBaseSource;
+using SPICryptoLib;
 using SPIDBCommon;
 using LandaRia;
-using MELRADEXStdEnumLib;
+using SPIStdEnumLib;
 using SPIWPFLib;
 using SyncDBLib;
 using SyncDBServiceSource.Database;
@@ -44,7 +44,7 @@ namespace MFTUtil
             DbDataReader? recTable = null;
             try
             {
-                iMELRADEXErrCookie = cMELRADEX.MELRADEXEnter("MainWindow.ConvertV8Schedules");
+                iMELRADEXErrCookie = cSPI.SPIEnter("MainWindow.ConvertV8Schedules");
 
                 BusyTaskMessage = "Copying Schedules...";
                 Copy_ResetCounter();
@@ -200,23 +200,23 @@ namespace MFTUtil
                         scriptOnFinish = recTable.GetString(ScriptOnFinish_Index);
                     }
 
-                    var bSrcDesktopFolderFlags = (Int32)MELRADEXStdEnumLib.MFTEnums.DesktopFolders_Flags.Active;
+                    var bSrcDesktopFolderFlags = (Int32)SPIStdEnumLib.MFTEnums.DesktopFolders_Flags.Active;
                     // A schedule flagged to skip the daily stats reset is marked
                     // ExcludeFromSummary on its new desktop folder.
                     if (((int)ScheduleFlags & (int)SureSyncEnums.SchedulesFlags.NO_DAILY_STATS_RESET) != 0)
                     {
-                        bSrcDesktopFolderFlags |= (Int32)MELRADEXStdEnumLib.MFTEnums.DesktopFolders_Flags.ExcludeFromSummary;
+                        bSrcDesktopFolderFlags |= (Int32)SPIStdEnumLib.MFTEnums.DesktopFolders_Flags.ExcludeFromSummary;
                     }
 
                     var NewIntervalSetId = Guid.Empty;
 
                     if (ScheduleType == SureSyncEnums.ScheduleTypes.manual) // Job Schedule
                     {
-                        bSrcDesktopFolderFlags |= (Int32)MELRADEXStdEnumLib.MFTEnums.DesktopFolders_Flags.IsSchedule;
+                        bSrcDesktopFolderFlags |= (Int32)SPIStdEnumLib.MFTEnums.DesktopFolders_Flags.IsSchedule;
                         // Both Hold and Done source statuses map to JobOnHold.
                         if (Status == SureSyncEnums.ScheduleStatus_Hold || Status == SureSyncEnums.ScheduleStatus_Done)
                         {
-                            bSrcDesktopFolderFlags |= (Int32)MELRADEXStdEnumLib.MFTEnums.DesktopFolders_Flags.JobOnHold;
+                            bSrcDesktopFolderFlags |= (Int32)SPIStdEnumLib.MFTEnums.DesktopFolders_Flags.JobOnHold;
                         }
 
                         // A job schedule with no interval and no scripts carries nothing that a
@@ -227,9 +227,9 @@ namespace MFTUtil
                             NewIntervalSetId = Globals.g_ManualStartSchedule.ScheduleId;
 
                             var Termination = String.Format("Jobs in Schedule '{0}' will be changed to use the Manual Start Schedule.", szName);
-                            if(cMELRADEX.cMELRADEXLog.LogIsActive)
+                            if(cSPI.cSPILog.LogIsActive)
                             {
-                                cMELRADEX.cMELRADEXLog.InsertMsg(Termination, true, true);
+                                cSPI.cSPILog.InsertMsg(Termination, true, true);
                             }
                             SetStatusMessage(Termination);
                         }
@@ -277,7 +277,7 @@ namespace MFTUtil
                         SchedDesktopFolderRec.AlterDate = DateTime.UtcNow;
                         SchedDesktopFolderRec.AlterUser = "Upgrade";
                         SchedDesktopFolderRec.DesktopFolderId = System.Guid.NewGuid();
-                        SchedDesktopFolderRec.Flags = (Int32)MELRADEXStdEnumLib.MFTEnums.DesktopFolders_Flags.Active;
+                        SchedDesktopFolderRec.Flags = (Int32)SPIStdEnumLib.MFTEnums.DesktopFolders_Flags.Active;
                         SchedDesktopFolderRec.FolderDescription = "";
                         // The Root entry must exist in every migrated folder list, since both the
                         // subfolder name and its parent come from it.
@@ -313,9 +313,9 @@ namespace MFTUtil
                     // set comes from the earlier migration.
                     if (ScheduleType == SureSyncEnums.ScheduleTypes.scheduler)
                     {
-                        if (cMELRADEX.cMELRADEXLog.LogIsActive)
+                        if (cSPI.cSPILog.LogIsActive)
                         {
-                            cMELRADEX.cMELRADEXLog.InsertMsg(String.Format("Monitor for ScheduleId={0:n0} for {1}", intScheduleId, szName), true, true);
+                            cSPI.cSPILog.InsertMsg(String.Format("Monitor for ScheduleId={0:n0} for {1}", intScheduleId, szName), true, true);
                         }
                         continue;
                     }
@@ -461,8 +461,8 @@ namespace MFTUtil
                     }
                     else
                     {
-                        rec.RepeatInterval = Convert.ToInt32(cMELRADEX.MELRADEX_DBDuration(recTable.GetDateTime(RepeatInterval_Index)));
-                        rec.RepeatUntil = Convert.ToInt32(cMELRADEX.MELRADEX_DBDuration(recTable.GetDateTime(RepeatUntil_Index)));
+                        rec.RepeatInterval = Convert.ToInt32(cSPI.SPI_DBDuration(recTable.GetDateTime(RepeatInterval_Index)));
+                        rec.RepeatUntil = Convert.ToInt32(cSPI.SPI_DBDuration(recTable.GetDateTime(RepeatUntil_Index)));
                     }
                     if (m_SourceDBVersion >= 50)
                     {
@@ -481,15 +481,15 @@ namespace MFTUtil
                         // Databases before version 50 store the schedule interval in the Interval
                         // column and have no SchedInterval column.
                         rec.SchedInterval = Convert.ToByte(recTable.GetValue(Interval_Index));
-                        rec.RunTime = Convert.ToInt32(cMELRADEX.MELRADEX_DBDuration(recTable.GetDateTime(RunTime_Index)));
-                        DateTime RecordTime = MELRADEX_UseDBDateZero(recTable.GetValue(Terminate_Index));
+                        rec.RunTime = Convert.ToInt32(cSPI.SPI_DBDuration(recTable.GetDateTime(RunTime_Index)));
+                        DateTime RecordTime = SPI_UseDBDateZero(recTable.GetValue(Terminate_Index));
                         rec.TermTime = Convert.ToInt32(RecordTime.TimeOfDay.TotalSeconds);
                         // Schedules from databases before version 50 always get bit 8 set, no
                         // matter what their source flags say.
                         rec.Flags |= 8;
-                        rec.LocalScriptWait = Convert.ToInt16(cMELRADEX.MELRADEX_DBDuration(recTable.GetDateTime(ScriptWait_Index)));
+                        rec.LocalScriptWait = Convert.ToInt16(cSPI.SPI_DBDuration(recTable.GetDateTime(ScriptWait_Index)));
                         rec.RemoteScriptWait = rec.LocalScriptWait;
-                        rec.RetryWait = Convert.ToInt32(cMELRADEX.MELRADEX_DBDuration(recTable.GetDateTime(RetryWait_Index)));
+                        rec.RetryWait = Convert.ToInt32(cSPI.SPI_DBDuration(recTable.GetDateTime(RetryWait_Index)));
                     }
 
                     // the schedule option flags keep their bit values
@@ -526,7 +526,7 @@ namespace MFTUtil
                     var DesktopRootFolderId = intDesktopFolderId;
                     var DesktopFolderMigrationId = 0;
                     var SourceScheduleId = intScheduleId;
-                    var RootFolderFlags = MELRADEXStdEnumLib.MFTEnums.DesktopRootNodeTypes.NoDesktopRoot;
+                    var RootFolderFlags = SPIStdEnumLib.MFTEnums.DesktopRootNodeTypes.NoDesktopRoot;
                     var RootFolderGuid = Guid.Empty;
                     var NewDesktopFolderGuid = Guid.Empty;
                     var MigrateScheduleId = rec.ScheduleId;
@@ -542,9 +542,9 @@ namespace MFTUtil
                                               0, 
                                               NewJobId, 
                                               MigrateScheduleId);
-                    if (cMELRADEX.cMELRADEXLog.LogIsActive)
+                    if (cSPI.cSPILog.LogIsActive)
                     {
-                        cMELRADEX.cMELRADEXLog.InsertMsg(String.Format("Converted Schedule for ScheduleId={0:n0} to ScheduleId={1} for {2}", intScheduleId, NewIntervalSetId, szName), true, true);
+                        cSPI.cSPILog.InsertMsg(String.Format("Converted Schedule for ScheduleId={0:n0} to ScheduleId={1} for {2}", intScheduleId, NewIntervalSetId, szName), true, true);
                     }
 
                     continue;
@@ -563,7 +563,7 @@ namespace MFTUtil
             }
             catch (Exception ex)
             {
-                cMELRADEX.MELRADEX_AssertErrAttach(ex, "", "");
+                cSPI.SPI_AssertErrAttach(ex, "", "");
                 throw;
             }
             finally
@@ -573,7 +573,7 @@ namespace MFTUtil
                     recTable.Close();
                     recTable = null;
                 }
-                cMELRADEX.MELRADEXExit(iMELRADEXErrCookie);
+                cSPI.SPIExit(iMELRADEXErrCookie);
             }
         }
 
@@ -587,7 +587,7 @@ namespace MFTUtil
             DbDataReader? recTable = null;
             try
             {
-                iMELRADEXErrCookie = cMELRADEX.MELRADEXEnter("MainWindow.ConvertV8DesktopFolders");
+                iMELRADEXErrCookie = cSPI.SPIEnter("MainWindow.ConvertV8DesktopFolders");
 
                 // Databases before version 50 have no DesktopFolders table. A single root group is
                 // registered under source id 0 and becomes the default for every schedule.
@@ -688,13 +688,13 @@ namespace MFTUtil
                         {
                             m_DefaultDesktopFolderList = DesktopFolderRefDict;
                         }
-                        if (cMELRADEX.cMELRADEXLog.LogIsActive)
+                        if (cSPI.cSPILog.LogIsActive)
                         {
-                            cMELRADEX.cMELRADEXLog.InsertMsg(String.Format("Converting FolderId={0:n0} to DesktopFolderId={1} for {2}", intSourceId, DesktopFolderRec.DesktopFolderId, DesktopFolderRec.FolderName), true, true);
+                            cSPI.cSPILog.InsertMsg(String.Format("Converting FolderId={0:n0} to DesktopFolderId={1} for {2}", intSourceId, DesktopFolderRec.DesktopFolderId, DesktopFolderRec.FolderName), true, true);
                         }
                         // Security is copied from the source folder onto the new folder id, with
                         // no schedule or job attached.
-                        ConvertV8SecurityForANode(intSourceId, 0, 0, MELRADEXStdEnumLib.MFTEnums.DesktopRootNodeTypes.NoDesktopRoot, DesktopFolderRec.DesktopFolderId, Guid.Empty, 0, Guid.Empty, Guid.Empty);
+                        ConvertV8SecurityForANode(intSourceId, 0, 0, SPIStdEnumLib.MFTEnums.DesktopRootNodeTypes.NoDesktopRoot, DesktopFolderRec.DesktopFolderId, Guid.Empty, 0, Guid.Empty, Guid.Empty);
                     }
                     else
                     {
@@ -712,7 +712,7 @@ namespace MFTUtil
             }
             catch (Exception ex)
             {
-                cMELRADEX.MELRADEX_AssertErrAttach(ex, "", "");
+                cSPI.SPI_AssertErrAttach(ex, "", "");
                 throw;
             }
             finally
@@ -722,7 +722,7 @@ namespace MFTUtil
                     recTable.Close();
                     recTable = null;
                 }
-                cMELRADEX.MELRADEXExit(iMELRADEXErrCookie);
+                cSPI.SPIExit(iMELRADEXErrCookie);
             }
         }
     }

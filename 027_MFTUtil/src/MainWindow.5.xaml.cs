@@ -245,7 +245,7 @@ namespace MFTUtil
 					// Convert Path
 					newRootPath.Path = MaxTextValue(drdr.GetString(RootPathOrdinal), "Root Path=" + drdr.GetString(RootPathOrdinal), true);
 					string UncDrive = "";
-					VelvaTec.SPIPathInfo pinfo = new SPIPathInfo(newRootPath.Path);
+					VelvaTec.MELRADEXPathInfo pinfo = new MELRADEXPathInfo(newRootPath.Path);
 					// Any path starting with "ftp", in any case, is treated as FTP storage.
 					bool DoesRootUseFtp = newRootPath.Path.StartsWith("ftp", StringComparison.InvariantCultureIgnoreCase);
 					newRootPath.StorageType = (short)MFTEnums.StorageTypes.Local;

@@ -729,7 +729,7 @@ namespace MFTUtil
                     Globals.cAdoNet = null;
                 }
 
-                Globals.cAdoNet = new SPIAdoNet(SPIBaseSource.cSPI);
+                Globals.cAdoNet = new MELRADEXAdoNet(SPIBaseSource.cSPI);
                 Globals.cSyncDBAccess = new SyncDBAccess(SPIBaseSource.cSPI, Globals.cAdoNet);
 
                 var opendatabase = new OpenDatabase();

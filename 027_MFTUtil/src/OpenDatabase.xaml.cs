@@ -5,11 +5,11 @@ using System.Windows.Controls;
 using System.Windows.Input;
 using System.Windows.Shapes;
 using Microsoft.Win32;
-using MELRADEXBaseSource = MELRADEXStdBaseWLib;
+using SPIBaseSource = SPIStdBaseWLib;
 using SPIO = VelvaTec;
-using MELRADEXException = LandaRia.MELRADEXException;
+using SPIException = LandaRia.SPIException;
 using MFTCommonLib;
-using MELRADEXStdEnumLib;
+using SPIStdEnumLib;
 using System.Data.SqlClient;
 using SyncDBLib;
 using SyncSQLDBLib;
@@ -20,7 +20,7 @@ using System.Security.Permissions;
 using System.Security;
 using IxlaLia;
 using System.Windows.Interop;
-using MELRADEXCryptoLib;
+using SPICryptoLib;
 using LandaRia;
 
 namespace MFTUtil
@@ -80,7 +80,7 @@ namespace MFTUtil
             {
                 // The returned token must reach MELRADEXExit in the finally block, including on
                 // the early returns after validation alerts.
-                lngPos = MELRADEXBaseSource.cMELRADEX.MELRADEXEnter(ModuleName + "." + nameof(Continue_Click), (MELRADEXBase.EnterExitTraceLevels)MELRADEXBase.EnterExitTraceLevels.Routine);
+                lngPos = SPIBaseSource.cSPI.SPIEnter(ModuleName + "." + nameof(Continue_Click), (SPIBase.EnterExitTraceLevels)SPIBase.EnterExitTraceLevels.Routine);
 
                 // Normalise first so that every check below, and the value saved later, sees the
                 // trimmed UNC form rather than the raw text.
@@ -106,7 +106,7 @@ namespace MFTUtil
                     // Accept only a UNC path ("\\server\share\...") or a drive path whose second
                     // character is a colon ("C:\..."). Mid is used with a 1-based start here, so
                     // position 2 is the colon in "C:". A relative name like "db.mdb" is rejected.
-                    if (!(txtDbPath.Text.StartsWith("\\\\") || MELRADEXBase.Mid(txtDbPath.Text, 2, 1) == ":"))
+                    if (!(txtDbPath.Text.StartsWith("\\\\") || SPIBase.Mid(txtDbPath.Text, 2, 1) == ":"))
                     {
                         Globals.g_WPFThemes.DisplayAlert("You must specify a full path and file name for your database. ", this, null, WindowStartupLocation.CenterOwner, null);
                         txtDbPath.Focus();
@@ -199,8 +199,8 @@ namespace MFTUtil
                     {
                         // Different second arguments are used for the account (1) and the password
                         // (2). The reader of Register1/Register2 must use the matching value.
-                        Account = MELRADEXCrypto.Symmetric.TranslateTo(Account, 1);
-                        Password = MELRADEXCrypto.Symmetric.TranslateTo(Password, 2);
+                        Account = SPICrypto.Symmetric.TranslateTo(Account, 1);
+                        Password = SPICrypto.Symmetric.TranslateTo(Password, 2);
                     }
                 }
 
@@ -258,9 +258,9 @@ namespace MFTUtil
                 // Only a rejected SQL login with an account entered gets the friendlier message.
                 // Windows-auth failures and other SQL errors are shown as they are.
                 if ((txtAccount.Text.Trim() ?? string.Empty).Length > 0 && ex.Message.Contains("Login failed")) {
-                    var newex = new MELRADEXException(MELRADEXBaseSource.cMELRADEX, ex, 0,
+                    var newex = new SPIException(SPIBaseSource.cSPI, ex, 0,
                         "Your SQL account login was rejected. Make sure your have enabled SQL account logins on your database server. ",
-                        MELRADEXBase.EventSeverity.Critical, MELRADEXBase.EventCategory.AddModifyDelete, "");
+                        SPIBase.EventSeverity.Critical, SPIBase.EventCategory.AddModifyDelete, "");
                     Globals.g_WPFThemes.DebugNotify(newex, this);
                 }
                 else
@@ -277,7 +277,7 @@ namespace MFTUtil
             }
             finally
             {
-                MELRADEXBaseSource.cMELRADEX.MELRADEXExit(lngPos);
+                SPIBaseSource.cSPI.SPIExit(lngPos);
             }
         }
 
@@ -428,7 +428,7 @@ namespace MFTUtil
                 // An empty path starts the picker in the shared data folder.
                 if ((txtDbPath.Text ?? string.Empty).Length == 0)
                 {
-                    txtDbPath.Text = MELRADEXBaseSource.cMELRADEX.SharedDataFolderForProductVersion;
+                    txtDbPath.Text = SPIBaseSource.cSPI.SharedDataFolderForProductVersion;
                 }
 
                 txtDbPath.Text = Globals.g_cSPIW.MELRADEX_UNCPath(txtDbPath.Text);
@@ -436,10 +436,10 @@ namespace MFTUtil
                 // FileName to pre-fill, e.g. "...\Data\" plus ProductName plus ".mdb".
                 if (txtDbPath.Text.EndsWith("\\"))
                 {
-                    txtDbPath.Text = txtDbPath.Text + MELRADEXBaseSource.cMELRADEX.ProductName + ".mdb";
+                    txtDbPath.Text = txtDbPath.Text + SPIBaseSource.cSPI.ProductName + ".mdb";
                 }
-                cdlg.InitialDirectory = MELRADEXBaseSource.cMELRADEX.MELRADEX_GetDirFromPath(txtDbPath.Text, addNBS: true);
-                cdlg.FileName = MELRADEXBaseSource.cMELRADEX.MELRADEX_GetFileFromPath(txtDbPath.Text);
+                cdlg.InitialDirectory = SPIBaseSource.cSPI.SPI_GetDirFromPath(txtDbPath.Text, addNBS: true);
+                cdlg.FileName = SPIBaseSource.cSPI.SPI_GetFileFromPath(txtDbPath.Text);
 
                 if (rbExistingAccess.IsChecked == true)
                 {
@@ -479,13 +479,13 @@ namespace MFTUtil
 
             try
             {
-                lngPos = MELRADEXBaseSource.cMELRADEX.MELRADEXEnter(ModuleName + "." + nameof(OpenExistingOldSureSyncDB), MELRADEXBase.EnterExitTraceLevels.Routine);
+                lngPos = SPIBaseSource.cSPI.SPIEnter(ModuleName + "." + nameof(OpenExistingOldSureSyncDB), SPIBase.EnterExitTraceLevels.Routine);
 
                 this.Title = "Open an Exiting SureSync Database";
                 m_DBOpenType = OpenType.OpenOldExisting;
                 // Pre-fills the default Jet file location. Checking the Jet radio button then
                 // raises Checked, which runs EnableControls.
-                txtDbPath.Text = MELRADEXBaseSource.cMELRADEX.SharedDataFolderForProductVersion + MELRADEXBaseSource.cMELRADEX.ProductName + ".mdb";
+                txtDbPath.Text = SPIBaseSource.cSPI.SharedDataFolderForProductVersion + SPIBaseSource.cSPI.ProductName + ".mdb";
                 txtDbPath.Text = Globals.g_cSPIW.MELRADEX_UNCPath(txtDbPath.Text);
                 txtDbName.Text = "SureSync";
                 rbExistingAccess.IsChecked = true;
@@ -506,7 +506,7 @@ namespace MFTUtil
             }
             finally
             {
-                MELRADEXBaseSource.cMELRADEX.MELRADEXExit(lngPos);
+                SPIBaseSource.cSPI.SPIExit(lngPos);
             }
 
             return returnValue;
@@ -520,7 +520,7 @@ namespace MFTUtil
 
             try
             {
-                lngPos = MELRADEXBaseSource.cMELRADEX.MELRADEXEnter(ModuleName + "." + nameof(OpenExistingSureSyncDB), MELRADEXBase.EnterExitTraceLevels.Routine);
+                lngPos = SPIBaseSource.cSPI.SPIEnter(ModuleName + "." + nameof(OpenExistingSureSyncDB), SPIBase.EnterExitTraceLevels.Routine);
 
                 this.Title = "Open an Exiting SureSync Database";
                 m_DBOpenType = OpenType.OpenExisting;
@@ -550,7 +550,7 @@ namespace MFTUtil
             }
             finally
             {
-                MELRADEXBaseSource.cMELRADEX.MELRADEXExit(lngPos);
+                SPIBaseSource.cSPI.SPIExit(lngPos);
             }
 
             return returnValue;

@@ -47,7 +47,7 @@ namespace JalmeDor
         /// <summary>
         /// An unset snapshot carries the base library's zero date instead of default(DateTime).
         /// </summary>
-        private DateTime _TimeStamp = MELRADEXBase.DBDateZero;
+        private DateTime _TimeStamp = SPIBase.DBDateZero;
         private string _HubName;
         private long _HubQueuedFolderScans;
         private long _HubQueuedStateScans;

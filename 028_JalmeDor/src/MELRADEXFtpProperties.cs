@@ -3,7 +3,7 @@ using System.Security;
 using System.Runtime.Serialization;
 using System.ServiceModel;
 using System.Text;
-using MELRADEXStdEnumLib;
+using SPIStdEnumLib;
 
 // see https://www.codeproject.com/Articles/27942/How-to-Use-Data-Contract-Version-Tolerance-for-Bac
 // see https://www.codeproject.com/Articles/32608/WCF-Extensible-Object-Data-Contract-Pattern-for-Ve
@@ -365,10 +365,10 @@ namespace JalmeDor
             e.Append( Environment.NewLine );
             e.Append( LeadSpaces + "    " );
 
-            e.AppendFormat( "AllowedTlsCipherSuites={0}", (MELRADEXEnums.TlsCipherSuite)AllowedTlsCipherSuites );
-            e.AppendFormat( ", AllowedTlsProtocols={0}", ( MELRADEXEnums.TlsVersion ) AllowedTlsProtocols );
+            e.AppendFormat( "AllowedTlsCipherSuites={0}", (SPIEnums.TlsCipherSuite)AllowedTlsCipherSuites );
+            e.AppendFormat( ", AllowedTlsProtocols={0}", ( SPIEnums.TlsVersion ) AllowedTlsProtocols );
             e.AppendFormat( ", FtpConnectionType={0}", ( ConnectionType ) FtpConnectionType );
-            e.AppendFormat( ", FtpSecurityType={0}", ( MELRADEXEnums.SslMode ) FtpSecurityType );
+            e.AppendFormat( ", FtpSecurityType={0}", ( SPIEnums.SslMode ) FtpSecurityType );
 
             e.Append( Environment.NewLine );
             e.Append( LeadSpaces + "    " );

@@ -38,7 +38,7 @@ namespace JalmeDor
         public bool IsReply { set; get; }
 
         [DataMember(Order = 8)]
-        public MELRADEXBase.MELRADEXProgramIds RequesterProgramType { set; get; }
+        public SPIBase.SPIProgramIds RequesterProgramType { set; get; }
 
         [DataMember(Order = 9)]
         public string SenderIPAddress { set; get; }

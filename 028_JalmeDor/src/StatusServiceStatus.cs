@@ -126,9 +126,9 @@ namespace JalmeDor
         /// </summary>
         public StatusServiceStatus()
         {
-            CurrentUTCTime = MELRADEXBase.DBDateZero;
-            DBDateZero = MELRADEXBase.DBDateZero;
-            ServiceStartTime = MELRADEXBase.DBDateZero;
+            CurrentUTCTime = SPIBase.DBDateZero;
+            DBDateZero = SPIBase.DBDateZero;
+            ServiceStartTime = SPIBase.DBDateZero;
         }
     } // class StatusServiceStatus
 } // namespace JalmeDor

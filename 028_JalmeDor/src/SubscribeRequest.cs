@@ -129,7 +129,7 @@ namespace JalmeDor
         public Guid RequestId { get; set; }
 
         [DataMember(Order = 1)]
-        public MELRADEXBase.MELRADEXProgramIds SubscriberType { get; set; }
+        public SPIBase.SPIProgramIds SubscriberType { get; set; }
         
         #region ToString, Clone, New
         public override string ToString()

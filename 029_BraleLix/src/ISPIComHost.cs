@@ -19,14 +19,14 @@ namespace BraleLix
         /// Each call returns the host's error data rather than throwing, and runs on the calling
         /// thread.
         /// </summary>
-        SPIExceptionData HostTraceRequest(MFTTraceRequest Request);
-        SPIExceptionData HostFileStatusRequest(MFTFileStatusRequest Request);
-        SPIExceptionData HostUIUpdates(MFTDBUpdates MFTDBUpdates);
+        MELRADEXExceptionData HostTraceRequest(MFTTraceRequest Request);
+        MELRADEXExceptionData HostFileStatusRequest(MFTFileStatusRequest Request);
+        MELRADEXExceptionData HostUIUpdates(MFTDBUpdates MFTDBUpdates);
         /// <summary>
         /// Called with the requester's job, program type, machine, version and flags so the host
         /// can build a status for that caller.
         /// </summary>
         MFTServiceStatus HostGetServiceStatus(Guid JobId, int RequesterProgramType, string RequesterMachine, string ClientVersionString, int ClientFlags);
-        SPIExceptionData HostHubRequest(MFTHubRequest Request);
+        MELRADEXExceptionData HostHubRequest(MFTHubRequest Request);
     }
 }

@@ -13,8 +13,8 @@ namespace BraleLix
     /// </summary>
     public interface ISPICommunicator : IDisposable
     {
-        Task<SPIExceptionData> HubFileStatusRequestAsync(MFTFileStatusRequest Request);
-        Task<SPIExceptionData> HubUIUpdatesAsync(MFTDBUpdates MFTDBUpdates);
+        Task<MELRADEXExceptionData> HubFileStatusRequestAsync(MFTFileStatusRequest Request);
+        Task<MELRADEXExceptionData> HubUIUpdatesAsync(MFTDBUpdates MFTDBUpdates);
         CommunicationState HubClientState();
         bool HubConnected();
         bool JrnlConnected();

@@ -13,10 +13,10 @@ namespace BraleLix
         /// Both connector and connector set are passed, so the communicator belongs to one
         /// connector within its set.
         /// </summary>
-        ISPICommunicator GetCommunicator(SPIConnector Connector, SPIConnectorSet ConnectorSet, MFTEnums.BindingTypes BindingType, SPIComConfig ComConfig);
+        ISPICommunicator GetCommunicator(SPIConnector Connector, MELRADEXConnectorSet ConnectorSet, MFTEnums.BindingTypes BindingType, SPIComConfig ComConfig);
         /// <summary>
         /// The set is built for one binding type and connector set.
         /// </summary>
-        ISPICommunicatorSet GetCommunicatorSet(SPIBase clsSPI, MFTEnums.BindingTypes BindingType, SPIConnectorSet ConnectorSet);
+        ISPICommunicatorSet GetCommunicatorSet(SPIBase clsSPI, MFTEnums.BindingTypes BindingType, MELRADEXConnectorSet ConnectorSet);
     }
 }

@@ -1,7 +1,7 @@
-using MELRADEXCryptoLib;
+using SPICryptoLib;
 using LandaRia;
-using MELRADEXStdBaseWLib;
-using MELRADEXStdEnumLib;
+using SPIStdBaseWLib;
+using SPIStdEnumLib;
 using System;
 using System.Collections;
 using System.Collections.Concurrent;
@@ -11,8 +11,8 @@ using System.Security.Principal;
 using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
-using static MELRADEXStdEnumLib.MELRADEXEnums;
-using static MELRADEXStdEnumLib.MFTEnums;
+using static SPIStdEnumLib.SPIEnums;
+using static SPIStdEnumLib.MFTEnums;
 namespace BraleLix
 {
     /// <summary>
@@ -24,7 +24,7 @@ namespace BraleLix
     {
         private string ModuleName = "MELRADEXConnectorSet";
         private string GetEncryptedUserGroups_SavedUserGroups = null;
-        private MELRADEXCrypto m_cMELRADEXCrypto;
+        private SPICrypto m_cMELRADEXCrypto;
         /// <summary>
         /// This event is never reset. Once Dispose sets it, every later wait returns at once, and
         /// the loop exits on disposedValue.
@@ -32,7 +32,7 @@ namespace BraleLix
         private readonly ManualResetEvent m_TimerWait = new ManualResetEvent(false);
         private Task m_TimerTask = null;
         private int m_TimerConnectInterval = 0;
-        private Queue<MELRADEXConnector> m_PingQueue = new Queue<MELRADEXConnector>();
+        private Queue<SPIConnector> m_PingQueue = new Queue<SPIConnector>();
         /// <summary>
         /// The maximum count of 1 limits the number of pings in flight to one. See PingQueueTask
         /// and PingServices.
@@ -57,15 +57,15 @@ namespace BraleLix
         // Used for version reporting...
         internal byte[] ClientVersion;
         public int ClientVersionInt = 0;
-        private MELRADEXStdEnumLib.MELRADEXEnums.LogDetailLevels _LogDetailLevel = MELRADEXStdEnumLib.MELRADEXEnums.LogDetailLevels.NoDetail;
+        private SPIStdEnumLib.SPIEnums.LogDetailLevels _LogDetailLevel = SPIStdEnumLib.SPIEnums.LogDetailLevels.NoDetail;
         private List<System.Threading.WaitHandle> m_OrphanedWaitHandles = new List<System.Threading.WaitHandle>();  // events left when request disposed before signal
-        private Dictionary<string, MELRADEXConnector> m_ConnectorsByName = new Dictionary<string, MELRADEXConnector>(StringComparer.InvariantCultureIgnoreCase);
-        public ConcurrentDictionary<Guid, MELRADEXConnector> ConnectorsById = new ConcurrentDictionary<Guid, MELRADEXConnector>();
+        private Dictionary<string, SPIConnector> m_ConnectorsByName = new Dictionary<string, SPIConnector>(StringComparer.InvariantCultureIgnoreCase);
+        public ConcurrentDictionary<Guid, SPIConnector> ConnectorsById = new ConcurrentDictionary<Guid, SPIConnector>();
         private Guid _SourceId;
         // CommunicatorFactory
         internal ISPICommunicatorFactory CommunicatorFactory;
         // Main connection configuration.
-        public MELRADEXComConfigLib.MELRADEXComConfig clsMELRADEXComConfig { get; set; }
+        public SPIComConfigLib.SPIComConfig clsSPIComConfig { get; set; }
         // Minimum supported agent version (used to inform users if service needs upgrade)
         public int MinSuppoortedAgentVersion { get; set; }
         public string MinSuppoortedAgentVersionString { get; set; }
@@ -73,7 +73,7 @@ namespace BraleLix
         public string TraceTitle { get; set; }
         // List of active jobs, shared by all.
         public HashSet<Guid> JobIdList { get; set; }
-        public MELRADEXEnums.LogDetailLevels LogDetailLevel
+        public SPIEnums.LogDetailLevels LogDetailLevel
         {
             get
             {
@@ -85,7 +85,7 @@ namespace BraleLix
                 if (value != _LogDetailLevel)
                 {
                     _LogDetailLevel = value;
-                    MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.InsertMsg("LogDetailLevel=" + _LogDetailLevel.ToString(), true, true);
+                    SPIBaseSource.cSPI.cSPILog.InsertMsg("LogDetailLevel=" + _LogDetailLevel.ToString(), true, true);
                 }
             }
         }
@@ -93,20 +93,20 @@ namespace BraleLix
         /// Returns a copy taken under the lock. Callers can enumerate it while other threads add or
         /// remove connectors.
         /// </summary>
-        public List<MELRADEXConnector> ConnectorList
+        public List<SPIConnector> ConnectorList
         {
             get
             {
-                List<MELRADEXConnector> l_ConnectorList = null;
+                List<SPIConnector> l_ConnectorList = null;
                 lock (m_ConnectorsByName)
                 {
-                    l_ConnectorList = new List<MELRADEXConnector>(m_ConnectorsByName.Values);
+                    l_ConnectorList = new List<SPIConnector>(m_ConnectorsByName.Values);
                 }
                 return l_ConnectorList;
             }
         }
-        private MELRADEXConnector _LocalServiceItem = null;
-        public MELRADEXConnector LocalServiceItem
+        private SPIConnector _LocalServiceItem = null;
+        public SPIConnector LocalServiceItem
         {
             get
             {
@@ -115,21 +115,21 @@ namespace BraleLix
                 if (_LocalServiceItem == null)
                 {
                     _LocalServiceItem = this.FindOrCreateConnector(
-                        MELRADEXStdBaseWLib.MachineName.LocalMachine.ComputerName,
+                        SPIStdBaseWLib.MachineName.LocalMachine.ComputerName,
                         BindingTypes.TCPBinding,
                         Server_ServiceConfigsFlags.None,
-                        MELRADEXStdBaseWLib.MachineName.LocalMachine.ComputerName,
+                        SPIStdBaseWLib.MachineName.LocalMachine.ComputerName,
                         AgentConfig_Flags.Default
                     );
 
                     //MachineLocal can figure out who to connect to...
-                    if (MELRADEXBaseSource.cMELRADEX.MELRADEXProgramId == MELRADEXBaseSource.MELRADEXProgramIds.MachineLocal_Service)
+                    if (SPIBaseSource.cSPI.SPIProgramId == SPIBaseSource.SPIProgramIds.MachineLocal_Service)
                     {
                         // Only the MachineLocal service marks the local connector for direct
                         // connect.
                         _LocalServiceItem.AttemptDirectConnect = true;
                     }
-                    MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.InsertMsg("New LocalServiceItem set.", true, true);
+                    SPIBaseSource.cSPI.cSPILog.InsertMsg("New LocalServiceItem set.", true, true);
                 }
                 return _LocalServiceItem;
             }
@@ -182,30 +182,30 @@ namespace BraleLix
             get
             {
                 // False only in the HubService. See TimerTask for how this limits pings.
-                return MELRADEXBaseSource.cMELRADEX.MELRADEXProgramId != MELRADEXBaseSource.MELRADEXProgramIds.HubService;
+                return SPIBaseSource.cSPI.SPIProgramId != SPIBaseSource.SPIProgramIds.HubService;
             }
         }
         // Which service module needs to handle communications.
         public ISPICommunicatorSet CommunicatorSet { get; set; }
         // Find BindingTypes.ConnectionInfo by ServerName.
-        public MELRADEXConnector FindConnectorByComputerName(string ComputerName)
+        public SPIConnector FindConnectorByComputerName(string ComputerName)
         {
-            MELRADEXConnector ServiceItem = null;
+            SPIConnector ServiceItem = null;
             lock (m_ConnectorsByName)
             {
                 // The dictionary already ignores case, and the key is uppercased too. A null name
                 // throws before the lock is used.
                 m_ConnectorsByName.TryGetValue(ComputerName.ToUpperInvariant(), out ServiceItem);
             }
-            if (MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.LogIsActive)
+            if (SPIBaseSource.cSPI.cSPILog.LogIsActive)
             {
                 if (ServiceItem != null)
                 {
-                    MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.InsertMsg(string.Format("FindConnectorByComputerName Found {0}", ServiceItem.ComputerNameUpper), true, true);
+                    SPIBaseSource.cSPI.cSPILog.InsertMsg(string.Format("FindConnectorByComputerName Found {0}", ServiceItem.ComputerNameUpper), true, true);
                 }
                 else
                 {
-                    MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.InsertMsg(string.Format("FindConnectorByComputerName did not find {0}", ComputerName), true, true);
+                    SPIBaseSource.cSPI.cSPILog.InsertMsg(string.Format("FindConnectorByComputerName did not find {0}", ComputerName), true, true);
                 }
             }
             return ServiceItem;
@@ -213,7 +213,7 @@ namespace BraleLix
         public ISPICommunicator FindCommunicatorByComputerName(string ComputerName)
         {
             ISPICommunicator Communicator = null;
-            MELRADEXConnector ServiceItem = null;
+            SPIConnector ServiceItem = null;
             lock (m_ConnectorsByName)
             {
                 if (m_ConnectorsByName.TryGetValue(ComputerName.ToUpperInvariant(), out ServiceItem))
@@ -223,21 +223,21 @@ namespace BraleLix
                     Communicator = ServiceItem.m_Communicator;
                 }
             }
-            if (MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.LogIsActive)
+            if (SPIBaseSource.cSPI.cSPILog.LogIsActive)
             {
                 if (ServiceItem != null)
                 {
-                    MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.InsertMsg(string.Format("FindConnectorByComputerName Found {0}", ServiceItem.ComputerNameUpper), true, true);
+                    SPIBaseSource.cSPI.cSPILog.InsertMsg(string.Format("FindConnectorByComputerName Found {0}", ServiceItem.ComputerNameUpper), true, true);
                 }
                 else
                 {
-                    MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.InsertMsg(string.Format("FindConnectorByComputerName did not find {0}", ComputerName), true, true);
+                    SPIBaseSource.cSPI.cSPILog.InsertMsg(string.Format("FindConnectorByComputerName did not find {0}", ComputerName), true, true);
                 }
             }
             return Communicator;
         }
         // Find or create a new Service Item
-        public MELRADEXConnector FindOrCreateConnector(
+        public SPIConnector FindOrCreateConnector(
             string ComputerName,
             BindingTypes BindingType = BindingTypes.TCPBinding,
             Server_ServiceConfigsFlags ServiceFlags = Server_ServiceConfigsFlags.None,
@@ -248,18 +248,18 @@ namespace BraleLix
             int RoutineIdx = 0;
             try
             {
-                RoutineIdx = MELRADEXBaseSource.cMELRADEX.MELRADEXEnter(ModuleName + ".FindOrCreateConnector");
+                RoutineIdx = SPIBaseSource.cSPI.SPIEnter(ModuleName + ".FindOrCreateConnector");
                 // Lookup and insert happen under one lock, so concurrent callers asking for the
                 // same name get the same connector. The parameters other than the name apply only
                 // when the connector is created.
                 lock (m_ConnectorsByName)
                 {
-                    MELRADEXConnector ServiceItem = null;
+                    SPIConnector ServiceItem = null;
                     if (m_ConnectorsByName.TryGetValue(ComputerName.ToUpperInvariant(), out ServiceItem))
                     {
                         return ServiceItem;
                     }
-                    ServiceItem = new MELRADEXConnector(ComputerName, AccessName, this, ConfigFlags, BindingType, ServiceFlags);
+                    ServiceItem = new SPIConnector(ComputerName, AccessName, this, ConfigFlags, BindingType, ServiceFlags);
                     m_ConnectorsByName.Add(ServiceItem.ComputerNameUpper, ServiceItem);
                     // ConnectorsById is filled under the same lock as the name map. The two maps
                     // stay in step for adds made here.
@@ -269,28 +269,28 @@ namespace BraleLix
             }
             catch (Exception ex)
             {
-                MELRADEXBaseSource.MELRADEX_AssertErrAttach(ex);
+                SPIBaseSource.SPI_AssertErrAttach(ex);
                 throw;
             }
             finally
             {
-                MELRADEXBaseSource.cMELRADEX.MELRADEXExit(RoutineIdx);
+                SPIBaseSource.cSPI.SPIExit(RoutineIdx);
             }
         }
         // Remove ConnectionInfo from the dictionary (this is rare case, used only when backup server is not the primary)
-        public void RemoveConnector(MELRADEXConnector ServiceItem)
+        public void RemoveConnector(SPIConnector ServiceItem)
         {
             int RoutineIdx = 0;
             try
             {
-                RoutineIdx = MELRADEXBaseSource.cMELRADEX.MELRADEXEnter(ModuleName + ".RemoveConnector");
+                RoutineIdx = SPIBaseSource.cSPI.SPIEnter(ModuleName + ".RemoveConnector");
                 // The connection is dropped before the connector leaves both maps. It is disposed
                 // afterwards, outside the lock.
                 ServiceItem.DropConnection();
                 lock (m_ConnectorsByName)
                 {
                     m_ConnectorsByName.Remove(ServiceItem.ComputerNameUpper);
-                    MELRADEXConnector rServiceItem = null;
+                    SPIConnector rServiceItem = null;
                     ConnectorsById.TryRemove(ServiceItem.ConnectorId, out rServiceItem);
                 }
                 ServiceItem.Dispose();
@@ -299,12 +299,12 @@ namespace BraleLix
             }
             catch (Exception ex)
             {
-                MELRADEXBaseSource.MELRADEX_AssertErrAttach(ex);
+                SPIBaseSource.SPI_AssertErrAttach(ex);
                 throw;
             }
             finally
             {
-                MELRADEXBaseSource.cMELRADEX.MELRADEXExit(RoutineIdx);
+                SPIBaseSource.cSPI.SPIExit(RoutineIdx);
             }
         }
         public string MapToLocalMachine(string HostName)
@@ -321,7 +321,7 @@ namespace BraleLix
                 case "<LOCAL HOST>":
                 case "(LOCAL HOST)":
                 case "":
-                    return MELRADEXStdBaseWLib.MachineName.LocalMachine.ComputerName;
+                    return SPIStdBaseWLib.MachineName.LocalMachine.ComputerName;
                 default:
                     return HostName;
             }
@@ -338,7 +338,7 @@ namespace BraleLix
             int RoutineIdx = 0;
             try
             {
-                RoutineIdx = MELRADEXBaseSource.cMELRADEX.MELRADEXEnter(ModuleName + ".GetEncryptedUserGroups");
+                RoutineIdx = SPIBaseSource.cSPI.SPIEnter(ModuleName + ".GetEncryptedUserGroups");
                 int nNamePos = 0;
                 WindowsIdentity uCurrent = null;
 
@@ -349,7 +349,7 @@ namespace BraleLix
                 // below.
                 if (String.IsNullOrEmpty(sDomain))
                 {
-                    sDomain = MELRADEXStdBaseWLib.MachineName.LocalMachine.ComputerName;
+                    sDomain = SPIStdBaseWLib.MachineName.LocalMachine.ComputerName;
                 }
 
                 // The result is a comma-separated list starting with DOMAIN/USER. Each group
@@ -358,21 +358,21 @@ namespace BraleLix
                 sbRet.Append(sDomain + "/" + Environment.UserName);
 
                 // Get user group membership
-                MELRADEXBaseSource.cMELRADEX.MELRADEX_ErrClear();
+                SPIBaseSource.cSPI.SPI_ErrClear();
                 uCurrent = WindowsIdentity.GetCurrent();
                 if (uCurrent.IsSystem)
                 {
-                    if (MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.LogIsActive)
+                    if (SPIBaseSource.cSPI.cSPILog.LogIsActive)
                     {
-                        MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.InsertMsg("Running as a system account.", true, true);
+                        SPIBaseSource.cSPI.cSPILog.InsertMsg("Running as a system account.", true, true);
                     }
                     sbRet.Append("System");
                 }
                 else
                 {
-                    if (MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.LogIsActive)
+                    if (SPIBaseSource.cSPI.cSPILog.LogIsActive)
                     {
-                        MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.InsertMsg(string.Format("{0:n0} Groups found", uCurrent.Groups.Count), true, true);
+                        SPIBaseSource.cSPI.cSPILog.InsertMsg(string.Format("{0:n0} Groups found", uCurrent.Groups.Count), true, true);
                     }
 
                     string sGroup = null;
@@ -416,11 +416,11 @@ namespace BraleLix
                                     // On a machine not joined to a domain, the domain equals the
                                     // computer name. The SID entry is then also written under the
                                     // computer name.
-                                    if (MELRADEXStdBaseWLib.MachineName.LocalMachine.ComputerNameUpper == sDomain.ToUpperInvariant())
+                                    if (SPIStdBaseWLib.MachineName.LocalMachine.ComputerNameUpper == sDomain.ToUpperInvariant())
                                     {
                                         // ...support a local user belonging to a group that exists both on the local machine and our domain by name
                                         sbRet.Append(",");
-                                        sbRet.Append(MELRADEXStdBaseWLib.MachineName.LocalMachine.ComputerName);
+                                        sbRet.Append(SPIStdBaseWLib.MachineName.LocalMachine.ComputerName);
                                         sbRet.Append("/");
                                         sbRet.Append("{" + GroupSid.Value + "}");
                                     }
@@ -433,18 +433,18 @@ namespace BraleLix
                                 sbRet.Append(sGroup);
                                 if (!GroupSid.IsAccountSid())
                                 {
-                                    if (MELRADEXBaseSource.cMELRADEX.DebugMode)
+                                    if (SPIBaseSource.cSPI.DebugMode)
                                     {
-                                        MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.InsertMsg(string.Format("GroupName={0} is groupSecurityID={1}", sGroup, GroupSid.Value), true, true);
+                                        SPIBaseSource.cSPI.cSPILog.InsertMsg(string.Format("GroupName={0} is groupSecurityID={1}", sGroup, GroupSid.Value), true, true);
                                     }
                                 }
                             }
                         }
                         catch (Exception ex)
                         {
-                            if (MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.LogIsActive)
+                            if (SPIBaseSource.cSPI.cSPILog.LogIsActive)
                             {
-                                MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.InsertMsg(LandaRia.MELRADEXException.MELRADEX_ExceptionMessage(ex), true, true);
+                                SPIBaseSource.cSPI.cSPILog.InsertMsg(LandaRia.SPIException.SPI_ExceptionMessage(ex), true, true);
                             }
                         }
                     }
@@ -456,20 +456,20 @@ namespace BraleLix
                 // Only a non-empty list is encrypted.
                 if (!String.IsNullOrEmpty(GetEncryptedUserGroups_SavedUserGroups))
                 {
-                    GetEncryptedUserGroups_SavedUserGroups = MELRADEXCryptoLib.MELRADEXCrypto.Symmetric.TranslateTo(GetEncryptedUserGroups_SavedUserGroups, 0);
+                    GetEncryptedUserGroups_SavedUserGroups = SPICryptoLib.SPICrypto.Symmetric.TranslateTo(GetEncryptedUserGroups_SavedUserGroups, 0);
                 }
 
                 return GetEncryptedUserGroups_SavedUserGroups;
             }
             catch (Exception ex)
             {
-                MELRADEXBaseSource.MELRADEX_AssertErrAttach(ex);
+                SPIBaseSource.SPI_AssertErrAttach(ex);
                 // Any failure returns an empty string instead of throwing.
                 return "";
             }
             finally
             {
-                MELRADEXBaseSource.cMELRADEX.MELRADEXExit(RoutineIdx);
+                SPIBaseSource.cSPI.SPIExit(RoutineIdx);
             }
         }
         // Periodically queue pings to connectors that have been quiet, and release completed orphaned events...
@@ -480,8 +480,8 @@ namespace BraleLix
             try
             {
                 TraceToAgent();
-                RoutineIdx = MELRADEXBaseSource.cMELRADEX.MELRADEXEnter(ModuleName + ".TimerTask");
-                while (!MELRADEXBaseSource.cMELRADEX.MELRADEX_TerminateProgram && !this.disposedValue)
+                RoutineIdx = SPIBaseSource.cSPI.SPIEnter(ModuleName + ".TimerTask");
+                while (!SPIBaseSource.cSPI.SPI_TerminateProgram && !this.disposedValue)
                 {
                     // The first wait is always 30 s. The loop switches to m_TimerConnectInterval
                     // only after a pass has seen some connector that is not hub-connected. Until
@@ -491,14 +491,14 @@ namespace BraleLix
                     {
                         Interval = m_TimerConnectInterval;
                     }
-                    if (MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.LogIsActive)
+                    if (SPIBaseSource.cSPI.cSPILog.LogIsActive)
                     {
-                        MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.InsertMsg(string.Format("{0}.{1} waiting on Interval={2:n0}", ModuleName, "TimerTask", Interval), true, true);
+                        SPIBaseSource.cSPI.cSPILog.InsertMsg(string.Format("{0}.{1} waiting on Interval={2:n0}", ModuleName, "TimerTask", Interval), true, true);
                     }
                     m_TimerWait.WaitOne(Interval);
                     // Checked again after the wait because Dispose sets m_TimerWait to wake this
                     // loop early.
-                    if (MELRADEXBaseSource.cMELRADEX.MELRADEX_TerminateProgram || this.disposedValue)
+                    if (SPIBaseSource.cSPI.SPI_TerminateProgram || this.disposedValue)
                     {
                         return;
                     }
@@ -508,7 +508,7 @@ namespace BraleLix
                     DateTime MinusFifteen = DateTime.UtcNow.AddSeconds(-15);
                     lock (m_ConnectorsByName)
                     {
-                        foreach (MELRADEXConnector ServiceItem in m_ConnectorsByName.Values)
+                        foreach (SPIConnector ServiceItem in m_ConnectorsByName.Values)
                         {
                             if (!ServiceItem.HubConnected)
                             {
@@ -540,11 +540,11 @@ namespace BraleLix
                                         {
                                             // LogTaskId is read here and applied inside the new
                                             // task, so that task logs under the caller's id.
-                                            string LocalLogTaskId = MELRADEXBaseSource.cMELRADEX.LogTaskId;
-                                            m_PingTask = MELRADEXBaseSource.cMELRADEX.StartNewTask(
+                                            string LocalLogTaskId = SPIBaseSource.cSPI.LogTaskId;
+                                            m_PingTask = SPIBaseSource.cSPI.StartNewTask(
                                                 () =>
                                                 {
-                                                    MELRADEXBaseSource.cMELRADEX.LogTaskId = LocalLogTaskId;
+                                                    SPIBaseSource.cSPI.LogTaskId = LocalLogTaskId;
                                                     PingQueueTask();
                                                 },
                                                 TaskCreationOptions.None
@@ -573,9 +573,9 @@ namespace BraleLix
                         if (m_OrphanedWaitHandles.Count != OrphanCnt)
                         {
                             // Let us know when a leak starts to happen
-                            if (MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.LogIsActive)
+                            if (SPIBaseSource.cSPI.cSPILog.LogIsActive)
                             {
-                                MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.InsertMsg(string.Format("{0:n0} Orphaned events released. ", OrphanCnt - m_OrphanedWaitHandles.Count), true, true);
+                                SPIBaseSource.cSPI.cSPILog.InsertMsg(string.Format("{0:n0} Orphaned events released. ", OrphanCnt - m_OrphanedWaitHandles.Count), true, true);
                             }
                         }
                     }
@@ -588,13 +588,13 @@ namespace BraleLix
                 // can break pending waits.
                 if (!this.disposedValue)
                 {
-                    MELRADEXBaseSource.MELRADEX_AssertErrAttach(ex);
+                    SPIBaseSource.SPI_AssertErrAttach(ex);
                 }
                 return;
             }
             finally
             {
-                MELRADEXBaseSource.cMELRADEX.MELRADEXExit(RoutineIdx);
+                SPIBaseSource.cSPI.SPIExit(RoutineIdx);
             }
         }
         private void PingQueueTask()
@@ -603,10 +603,10 @@ namespace BraleLix
             try
             {
                 TraceToAgent();
-                RoutineIdx = MELRADEXBaseSource.cMELRADEX.MELRADEXEnter(ModuleName + ".PingQueueTask");
+                RoutineIdx = SPIBaseSource.cSPI.SPIEnter(ModuleName + ".PingQueueTask");
                 while (true)
                 {
-                    MELRADEXConnector ServiceToTest = null;
+                    SPIConnector ServiceToTest = null;
                     lock (m_PingQueue)
                     {
                         // The task clears its own slot under the lock only when the queue is
@@ -618,7 +618,7 @@ namespace BraleLix
                         }
                         ServiceToTest = m_PingQueue.Dequeue();
                     }
-                    if (MELRADEXBaseSource.cMELRADEX.MELRADEX_TerminateProgram || this.disposedValue)
+                    if (SPIBaseSource.cSPI.SPI_TerminateProgram || this.disposedValue)
                     {
                         break;
                     }
@@ -628,15 +628,15 @@ namespace BraleLix
                     m_PingQueueSemaphore.WaitOne();
                     // Checked again because the wait for the slot can last as long as the ping
                     // before it.
-                    if (MELRADEXBaseSource.cMELRADEX.MELRADEX_TerminateProgram || this.disposedValue)
+                    if (SPIBaseSource.cSPI.SPI_TerminateProgram || this.disposedValue)
                     {
                         break;
                     }
-                    string LocalLogTaskId = MELRADEXBaseSource.cMELRADEX.LogTaskId;
-                    MELRADEXBaseSource.cMELRADEX.StartNewTask(
+                    string LocalLogTaskId = SPIBaseSource.cSPI.LogTaskId;
+                    SPIBaseSource.cSPI.StartNewTask(
                         async () =>
                         {
-                            MELRADEXBaseSource.cMELRADEX.LogTaskId = LocalLogTaskId;
+                            SPIBaseSource.cSPI.LogTaskId = LocalLogTaskId;
                             await PingServices(ServiceToTest);
                         },
                         TaskCreationOptions.None
@@ -646,24 +646,24 @@ namespace BraleLix
             }
             catch (Exception ex)
             {
-                MELRADEXBaseSource.MELRADEX_AssertErrAttach(ex);
+                SPIBaseSource.SPI_AssertErrAttach(ex);
                 return;
             }
             finally
             {
-                MELRADEXBaseSource.cMELRADEX.MELRADEXExit(RoutineIdx);
+                SPIBaseSource.cSPI.SPIExit(RoutineIdx);
             }
         }
-        private async Task<bool> PingServices(MELRADEXConnector ServiceItem)
+        private async Task<bool> PingServices(SPIConnector ServiceItem)
         {
             int RoutineIdx = 0;
             TraceToAgent();
             try
             {
-                RoutineIdx = MELRADEXBaseSource.cMELRADEX.MELRADEXEnter(ModuleName + ".PingServices");
-                if (MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.LogIsActive)
+                RoutineIdx = SPIBaseSource.cSPI.SPIEnter(ModuleName + ".PingServices");
+                if (SPIBaseSource.cSPI.cSPILog.LogIsActive)
                 {
-                    MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.InsertMsg(string.Format("Pinging {0}, HadSuccessfulConnect={1}", ServiceItem.ComputerName, ServiceItem.HadSuccessfulConnect), true, true);
+                    SPIBaseSource.cSPI.cSPILog.InsertMsg(string.Format("Pinging {0}, HadSuccessfulConnect={1}", ServiceItem.ComputerName, ServiceItem.HadSuccessfulConnect), true, true);
                 }
                 DateTime MinusFifteen = DateTime.UtcNow.AddSeconds(-15.0);
                 bool ConnRecovered = false;
@@ -690,7 +690,7 @@ namespace BraleLix
                             // clears PingBusy and returns the semaphore count.
                             return false;
                         }
-                        if (MELRADEXBaseSource.cMELRADEX.MELRADEX_TerminateProgram || this.disposedValue)
+                        if (SPIBaseSource.cSPI.SPI_TerminateProgram || this.disposedValue)
                         {
                             return false;
                         }
@@ -699,14 +699,14 @@ namespace BraleLix
                         if (ServiceItem.HubConnected & WasFaulted)
                         {
                             ConnRecovered = true;
-                            RecoveredServiceName = clsMELRADEXComConfig.ServiceName_HubService;
+                            RecoveredServiceName = clsSPIComConfig.ServiceName_HubService;
                         }
                     }
                     catch (Exception ex)
                     {
                         if (ServiceItem.HubLastMsgTime == BlockPingsTime)
                         {
-                            LandaRia.MELRADEXException exMELRADEX = new LandaRia.MELRADEXException(MELRADEXBaseSource.cMELRADEX, ex);
+                            LandaRia.SPIException exMELRADEX = new LandaRia.SPIException(SPIBaseSource.cSPI, ex);
                             ServiceItem.SignalConnectionLost(exMELRADEX);
                         }
                         else
@@ -714,9 +714,9 @@ namespace BraleLix
                             // We are having trouble connecting, so spare the log
                             // Likely our PING just happened to conflict with someone sending msgs out to test that the
                             // link is working, after they restarted. This is breaking, but they did it to themselves...
-                            if (MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.LogIsActive)
+                            if (SPIBaseSource.cSPI.cSPILog.LogIsActive)
                             {
-                                MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.InsertMsg("Ignoring fault after recovery: " + Environment.NewLine + ex.ToString(), true, true);
+                                SPIBaseSource.cSPI.cSPILog.InsertMsg("Ignoring fault after recovery: " + Environment.NewLine + ex.ToString(), true, true);
                             }
                         }
                     }
@@ -726,17 +726,17 @@ namespace BraleLix
                 }
                 if (ConnRecovered)
                 {
-                    string LocalLogTaskId = MELRADEXBaseSource.cMELRADEX.LogTaskId;
+                    string LocalLogTaskId = SPIBaseSource.cSPI.LogTaskId;
                     // A handler may change LogTaskId, so it is saved before the event and put back
                     // after it.
                     ConnectionRecovered?.Invoke(ServiceItem, RecoveredServiceName);
-                    MELRADEXBaseSource.cMELRADEX.LogTaskId = LocalLogTaskId;
+                    SPIBaseSource.cSPI.LogTaskId = LocalLogTaskId;
                 }
                 return true;
             }
             catch (Exception ex)
             {
-                MELRADEXBaseSource.MELRADEX_AssertErrAttach(ex);
+                SPIBaseSource.SPI_AssertErrAttach(ex);
                 return false;
             }
             finally
@@ -744,24 +744,24 @@ namespace BraleLix
                 // This finally is the only place shown that clears PingBusy and returns the ping
                 // slot. Every exit path from this method must pass through it.
                 ServiceItem.PingBusy = false;
-                MELRADEXBaseSource.cMELRADEX.MELRADEXExit(RoutineIdx);
+                SPIBaseSource.cSPI.SPIExit(RoutineIdx);
                 m_PingQueueSemaphore.Release();
             }
         }
         public void TraceToAgent(bool SkipMFT = false)
         {
             // With SkipMFT set, Fsp products leave the log task id as it is.
-            if (SkipMFT && MELRADEXBaseSource.cMELRADEX.ProductCategory == MELRADEXBaseSource.ProductCategories.Fsp)
+            if (SkipMFT && SPIBaseSource.cSPI.ProductCategory == SPIBaseSource.ProductCategories.Fsp)
             {
                 return;
             }
 
             // Only the agent services switch to ServiceLogTaskId. Other programs keep their
             // current log task id.
-            if (MELRADEXBaseSource.cMELRADEX.MELRADEXProgramId == MELRADEXBaseSource.MELRADEXProgramIds.AgentService
-                || MELRADEXBaseSource.cMELRADEX.MELRADEXProgramId == MELRADEXBaseSource.MELRADEXProgramIds.AgentService2)
+            if (SPIBaseSource.cSPI.SPIProgramId == SPIBaseSource.SPIProgramIds.AgentService
+                || SPIBaseSource.cSPI.SPIProgramId == SPIBaseSource.SPIProgramIds.AgentService2)
             {
-                MELRADEXBaseSource.cMELRADEX.LogTaskId = ServiceLogTaskId;
+                SPIBaseSource.cSPI.LogTaskId = ServiceLogTaskId;
             }
         }
         // This client has a event wait, setup event.Set in Dispose, so this class can
@@ -782,25 +782,25 @@ namespace BraleLix
             int RoutineIdx = 0;
             try
             {
-                RoutineIdx = MELRADEXBaseSource.cMELRADEX.MELRADEXEnter(ModuleName + ".OrphanWaitHandle");
+                RoutineIdx = SPIBaseSource.cSPI.SPIEnter(ModuleName + ".OrphanWaitHandle");
                 lock (m_OrphanedWaitHandles)
                 {
                     // The orphan list is swept each time a handle is added, as well as on every
                     // timer pass, so signaled handles are disposed soon without waiting for the
                     // timer.
                     m_OrphanedWaitHandles.Add(WaitHandleToOrphan);
-                    if (MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.LogIsActive)
+                    if (SPIBaseSource.cSPI.cSPILog.LogIsActive)
                     {
-                        MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.InsertMsg(string.Format("Saving un-signaled event as an orphan. OrphanedWaitHandles.Count={0:n0}", m_OrphanedWaitHandles.Count), true, true);
+                        SPIBaseSource.cSPI.cSPILog.InsertMsg(string.Format("Saving un-signaled event as an orphan. OrphanedWaitHandles.Count={0:n0}", m_OrphanedWaitHandles.Count), true, true);
                     }
                     // Release completed, orphaned events...
                     for (int i = m_OrphanedWaitHandles.Count - 1; i >= 0; i--)
                     {
                         if (m_OrphanedWaitHandles[i].WaitOne(0) == true)
                         {
-                            if (MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.LogIsActive)
+                            if (SPIBaseSource.cSPI.cSPILog.LogIsActive)
                             {
-                                MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.InsertMsg(string.Format("Releasing orphaned event. OrphanedWaitHandles.Count={0:n0}", (m_OrphanedWaitHandles.Count - 1)), true, true);
+                                SPIBaseSource.cSPI.cSPILog.InsertMsg(string.Format("Releasing orphaned event. OrphanedWaitHandles.Count={0:n0}", (m_OrphanedWaitHandles.Count - 1)), true, true);
                             }
                             m_OrphanedWaitHandles[i].Dispose();
                             m_OrphanedWaitHandles[i] = null;
@@ -811,12 +811,12 @@ namespace BraleLix
             }
             catch (Exception ex)
             {
-                MELRADEXBaseSource.MELRADEX_AssertErrAttach(ex);
+                SPIBaseSource.SPI_AssertErrAttach(ex);
                 throw;
             }
             finally
             {
-                MELRADEXBaseSource.cMELRADEX.MELRADEXExit(RoutineIdx);
+                SPIBaseSource.cSPI.SPIExit(RoutineIdx);
             }
         }
         #region throttling
@@ -841,7 +841,7 @@ namespace BraleLix
         private Dictionary<Guid, double> ThrottleSend_JobThrottles = new Dictionary<Guid, double>();
         private double ThrottleSend_NewWaiterDelay = 0.0;
         // delay plus some is spread over all the new waiters
-        public void ThrottleSend(int BytesToSend, MELRADEXConnector Connector, double JobLimitBytesPerMS = 0, Guid? JobId = null)
+        public void ThrottleSend(int BytesToSend, SPIConnector Connector, double JobLimitBytesPerMS = 0, Guid? JobId = null)
         {
             // Reading LocalServiceItem creates the local connector on first use. The SystemLimit
             // properties also read its ComputerConfig.
@@ -861,7 +861,7 @@ namespace BraleLix
             {
                 double WaitMS = 0.0;
                 bool MustWait = false;
-                double PerfHR = MELRADEXStdBaseWLib.MELRADEXBaseW.HighResTimer();
+                double PerfHR = SPIStdBaseWLib.SPIBaseW.HighResTimer();
                 lock (ThrottleSend_LockThrottling)
                 {
                     double ConnectorNextWriteAllowed = Connector.NextWriteAllowed;
@@ -912,9 +912,9 @@ namespace BraleLix
                             // Rebook from now, not from the old deadline. Idle time is not saved
                             // up as credit for a later burst.
                             ThrottleSend_SystemNextWriteAllowed = PerfHR + BytesToSend / SystemLimitBytesPerMS;
-                            if (MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.LogIsActive)
+                            if (SPIBaseSource.cSPI.cSPILog.LogIsActive)
                             {
-                                MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.InsertMsg(string.Format("Sending {0:n0} bytes to {1}. System send duration={2:n3}ms", BytesToSend, Connector.ComputerName, BytesToSend / SystemLimitBytesPerMS), true, true);
+                                SPIBaseSource.cSPI.cSPILog.InsertMsg(string.Format("Sending {0:n0} bytes to {1}. System send duration={2:n3}ms", BytesToSend, Connector.ComputerName, BytesToSend / SystemLimitBytesPerMS), true, true);
                             }
                         }
                         // Same rule for the destination: cleared first, rebooked only when this
@@ -923,9 +923,9 @@ namespace BraleLix
                         if (Connector.LimitBytesPerMS != 0.0)
                         {
                             Connector.NextWriteAllowed = PerfHR + BytesToSend / Connector.LimitBytesPerMS;
-                            if (MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.LogIsActive)
+                            if (SPIBaseSource.cSPI.cSPILog.LogIsActive)
                             {
-                                MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.InsertMsg(string.Format("Sending {0:n0} bytes to {1}. Destination send duration={2:n3}ms", BytesToSend, Connector.ComputerName, BytesToSend / Connector.LimitBytesPerMS), true, true);
+                                SPIBaseSource.cSPI.cSPILog.InsertMsg(string.Format("Sending {0:n0} bytes to {1}. Destination send duration={2:n3}ms", BytesToSend, Connector.ComputerName, BytesToSend / Connector.LimitBytesPerMS), true, true);
                             }
                         }
                         if (JobLimitBytesPerMS != 0.0 && JobId != null && JobId != System.Guid.Empty)
@@ -939,9 +939,9 @@ namespace BraleLix
                                 ThrottleSend_JobThrottles.Add(JobId.Value, 0);
                             }
                             ThrottleSend_JobThrottles[JobId.Value] = PerfHR + BytesToSend / JobLimitBytesPerMS;
-                            if (MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.LogIsActive)
+                            if (SPIBaseSource.cSPI.cSPILog.LogIsActive)
                             {
-                                MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.InsertMsg(string.Format("Sending {0:n0} bytes to {1}. Job send duration={2:n3}ms", BytesToSend, Connector.ComputerName, BytesToSend / JobLimitBytesPerMS), true, true);
+                                SPIBaseSource.cSPI.cSPILog.InsertMsg(string.Format("Sending {0:n0} bytes to {1}. Job send duration={2:n3}ms", BytesToSend, Connector.ComputerName, BytesToSend / JobLimitBytesPerMS), true, true);
                             }
                         }
                     }
@@ -953,9 +953,9 @@ namespace BraleLix
                     break; // deliver bytes...
                 }
                 // Do not hold lock when waiting...
-                if (MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.LogIsActive)
+                if (SPIBaseSource.cSPI.cSPILog.LogIsActive)
                 {
-                    MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.InsertMsg(string.Format(@"Write to {0} waiting {1:n3}ms, ", Connector.ComputerName, WaitMS)
+                    SPIBaseSource.cSPI.cSPILog.InsertMsg(string.Format(@"Write to {0} waiting {1:n3}ms, ", Connector.ComputerName, WaitMS)
                         + Environment.NewLine
                         + string.Format(@"    JobLimitBytesPerMS={0:n0}, SystemLimitBytesPerMS={1:n0}", JobLimitBytesPerMS, SystemLimitBytesPerMS)
                         , true, true);
@@ -963,7 +963,7 @@ namespace BraleLix
                 // The sleep happens outside the lock, so other senders can still check and book.
                 // After waking, the loop tests again because another caller may have booked the
                 // link in the meantime.
-                MELRADEXBaseW.SleepHighRes(WaitMS, false);
+                SPIBaseW.SleepHighRes(WaitMS, false);
             }
         }
         #endregion throttling
@@ -975,12 +975,12 @@ namespace BraleLix
             {
                 // In the agent services, the log task id is switched to the job's display id
                 // before the routine is entered, so the whole call logs under that job.
-                if (MELRADEXBaseSource.cMELRADEX.MELRADEXProgramId == MELRADEXBaseSource.MELRADEXProgramIds.AgentService
-                    || MELRADEXBaseSource.cMELRADEX.MELRADEXProgramId == MELRADEXBaseSource.MELRADEXProgramIds.AgentService2)
+                if (SPIBaseSource.cSPI.SPIProgramId == SPIBaseSource.SPIProgramIds.AgentService
+                    || SPIBaseSource.cSPI.SPIProgramId == SPIBaseSource.SPIProgramIds.AgentService2)
                 {
-                    MELRADEXBaseSource.cMELRADEX.LogTaskId = Response.JobDisplayId;
+                    SPIBaseSource.cSPI.LogTaskId = Response.JobDisplayId;
                 }
-                RoutineIdx = MELRADEXBaseSource.cMELRADEX.MELRADEXEnter(ModuleName + ".EnqueueFileIOResponse");
+                RoutineIdx = SPIBaseSource.cSPI.SPIEnter(ModuleName + ".EnqueueFileIOResponse");
                 // Later steps and the receiver can rely on ActionPaths being non-null, even if it
                 // is empty.
                 if (Response.ActionPaths == null)
@@ -992,7 +992,7 @@ namespace BraleLix
                 //
                 if (Response.exData != null)
                 {
-                    Response.ex = Response.exData.CreateMELRADEXException(MELRADEXBaseSource.cMELRADEX);
+                    Response.ex = Response.exData.CreateMELRADEXException(SPIBaseSource.cSPI);
                     Response.exData = null;
                 }
                 // Each ActionPath is moved to the index named by its IdxPath. The array is resized
@@ -1019,7 +1019,7 @@ namespace BraleLix
                             }
                             if (ActionPath.ResultExData != null)
                             {
-                                ActionPath.ResultEx = ActionPath.ResultExData.CreateMELRADEXException(MELRADEXBaseSource.cMELRADEX);
+                                ActionPath.ResultEx = ActionPath.ResultExData.CreateMELRADEXException(SPIBaseSource.cSPI);
                                 ActionPath.ResultExData = null;
                             }
                         }
@@ -1050,10 +1050,10 @@ namespace BraleLix
                         && Response.FileAction != JalmeDor.FileTaskRequest.ActionRequests.ForwardedRequest
                         )
                     {
-                        LandaRia.MELRADEXException spie = new LandaRia.MELRADEXException(MELRADEXBaseSource.cMELRADEX, true, null, 0, "Callback response failed to match any outstanding request. ");
-                        if (MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.LogIsActive)
+                        LandaRia.SPIException spie = new LandaRia.SPIException(SPIBaseSource.cSPI, true, null, 0, "Callback response failed to match any outstanding request. ");
+                        if (SPIBaseSource.cSPI.cSPILog.LogIsActive)
                         {
-                            MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.InsertMsg(Response.ToString(), true, true);
+                            SPIBaseSource.cSPI.cSPILog.InsertMsg(Response.ToString(), true, true);
                         }
                     }
                     else
@@ -1066,11 +1066,11 @@ namespace BraleLix
                         string ComputerName = Response.OriginComServerName;
                         // OriginComServerName is used only when its flag bit is set. Otherwise the
                         // response is routed by ComServerName.
-                        if ((Response.Flags & MELRADEXBaseSource.FileTaskFlags.OriginComServerName) == 0)
+                        if ((Response.Flags & SPIBaseSource.FileTaskFlags.OriginComServerName) == 0)
                         {
                             ComputerName = Response.ComServerName;
                         }
-                        MELRADEXConnector ComService = this.FindConnectorByComputerName(ComputerName);
+                        SPIConnector ComService = this.FindConnectorByComputerName(ComputerName);
                         // Work arriving from another machine is rewritten as ForwardedRequest,
                         // with the first action kept in ForwardedFileAction. A request already
                         // marked as forwarded is left as it is.
@@ -1086,24 +1086,24 @@ namespace BraleLix
                             // handler can reply over it.
                             Response.ServiceItem = ComService;
                         }
-                        string LocalLogTaskId = MELRADEXBaseSource.cMELRADEX.LogTaskId;
+                        string LocalLogTaskId = SPIBaseSource.cSPI.LogTaskId;
                         if (CopyBlockEvent != null)
                         {
                             CopyBlockEvent(Response);
                         }
-                        MELRADEXBaseSource.cMELRADEX.LogTaskId = LocalLogTaskId;
+                        SPIBaseSource.cSPI.LogTaskId = LocalLogTaskId;
                     }
                 }
                 return;
             }
             catch (Exception ex)
             {
-                MELRADEXBaseSource.MELRADEX_AssertErrAttach(ex);
+                SPIBaseSource.SPI_AssertErrAttach(ex);
                 throw;
             }
             finally
             {
-                MELRADEXBaseSource.cMELRADEX.MELRADEXExit(RoutineIdx);
+                SPIBaseSource.cSPI.SPIExit(RoutineIdx);
             }
         }
         public void ReleaseBuffers(JalmeDor.FileTaskRequest Request)
@@ -1144,21 +1144,21 @@ namespace BraleLix
             }
         }
         #endregion file-io
-        public void SignalAgentDiscovered(MELRADEXConnector Connector)
+        public void SignalAgentDiscovered(SPIConnector Connector)
         {
             this.AgentDiscovered?.Invoke(Connector);
         }
-        public void SignalAgentConnectionEstablished(MELRADEXConnector ServiceItem)
+        public void SignalAgentConnectionEstablished(SPIConnector ServiceItem)
         {
-            string LocalTaskId = MELRADEXBaseSource.cMELRADEX.LogTaskId;
+            string LocalTaskId = SPIBaseSource.cSPI.LogTaskId;
             this.ConnectionEstablished?.Invoke(ServiceItem);
-            MELRADEXBaseSource.cMELRADEX.LogTaskId = LocalTaskId;
+            SPIBaseSource.cSPI.LogTaskId = LocalTaskId;
         }
-        public void SignalConnectionRecovered(MELRADEXConnector ServiceItem, string RecoveredServiceName)
+        public void SignalConnectionRecovered(SPIConnector ServiceItem, string RecoveredServiceName)
         {
-            string LocalTaskId = MELRADEXBaseSource.cMELRADEX.LogTaskId;
+            string LocalTaskId = SPIBaseSource.cSPI.LogTaskId;
             this.ConnectionRecovered?.Invoke(ServiceItem, RecoveredServiceName);
-            MELRADEXBaseSource.cMELRADEX.LogTaskId = LocalTaskId;
+            SPIBaseSource.cSPI.LogTaskId = LocalTaskId;
         }
         #region PubSub Events
 
@@ -1169,16 +1169,16 @@ namespace BraleLix
             JalmeDor.MFTDBUpdates MFTDBUpdates);
 
         public delegate void AgentDiscoveredEventHandler(
-            MELRADEXConnector Connector);
+            SPIConnector Connector);
 
         public delegate void ConnectionLostEventHandler(
-            MELRADEXConnector Connector, LandaRia.MELRADEXException exMELRADEX);
+            SPIConnector Connector, LandaRia.SPIException exMELRADEX);
 
         public delegate void ConnectionRecoveredEventHandler(
-            MELRADEXConnector Connector, string RecoveredServiceName);
+            SPIConnector Connector, string RecoveredServiceName);
 
         public delegate void ConnectionEstablishedEventHandler(
-            MELRADEXConnector Connector);
+            SPIConnector Connector);
 
         public delegate void StatusObjectChangeEventHandler(
             JalmeDor.ObjectChange ObjectChange,
@@ -1212,19 +1212,19 @@ namespace BraleLix
             JalmeDor.ResponseToRequest ResponseReq);
 
         public delegate void DelayFileCopiesChangedEventHandler(
-            MELRADEXConnector ComService);
+            SPIConnector ComService);
 
         public delegate void SessionDroppedEventHandler(
-            MELRADEXConnector ServiceItem, LandaRia.MELRADEXException exMELRADEX, string ServiceName, string SessionId);
+            SPIConnector ServiceItem, LandaRia.SPIException exMELRADEX, string ServiceName, string SessionId);
 
         public delegate void FileIOLastCallbackChannelDroppedEventHandler(
-            MELRADEXConnector ServiceItem, Guid SourceId, LandaRia.MELRADEXBase.MELRADEXProgramIds ProgramId);
+            SPIConnector ServiceItem, Guid SourceId, LandaRia.SPIBase.SPIProgramIds ProgramId);
 
         public delegate void FileIOCallbackChannelSavedEventHandler(
-            MELRADEXConnector ServiceItem, Guid SourceId);
+            SPIConnector ServiceItem, Guid SourceId);
 
         public delegate void PingCopyBlockTaskEventHandler(
-            MELRADEXConnector ServiceItem, Guid TaskId);
+            SPIConnector ServiceItem, Guid TaskId);
 
         public delegate void CopyBlockEventEventHandler(
             JalmeDor.FileTaskRequest Request);
@@ -1323,27 +1323,27 @@ namespace BraleLix
             this.Response?.Invoke(ResponseReq);
         }
         // For Job and Request contexts only
-        public void SignalDelayFileCopiesChanged(MELRADEXConnector ComService)
+        public void SignalDelayFileCopiesChanged(SPIConnector ComService)
         {
             this.DelayFileCopiesChanged?.Invoke(ComService);
         }
 
-        public void SignalSessionDropped(MELRADEXConnector ServiceItem, LandaRia.MELRADEXException exMELRADEX, string ServiceName, string SessionId)
+        public void SignalSessionDropped(SPIConnector ServiceItem, LandaRia.SPIException exMELRADEX, string ServiceName, string SessionId)
         {
             this.SessionDropped?.Invoke(ServiceItem, exMELRADEX, ServiceName, SessionId);
         }
 
-        public void SignalFileIOLastCallbackChannelDropped(MELRADEXConnector ServiceItem, Guid SourceId, LandaRia.MELRADEXBase.MELRADEXProgramIds ProgramId)
+        public void SignalFileIOLastCallbackChannelDropped(SPIConnector ServiceItem, Guid SourceId, LandaRia.SPIBase.SPIProgramIds ProgramId)
         {
             this.FileIOLastCallbackChannelDropped?.Invoke(ServiceItem, SourceId, ProgramId);
         }
 
-        public void SignalFileIOCallbackChannelSaved(MELRADEXConnector ServiceItem, Guid SourceId)
+        public void SignalFileIOCallbackChannelSaved(SPIConnector ServiceItem, Guid SourceId)
         {
             this.FileIOCallbackChannelSaved?.Invoke(ServiceItem, SourceId);
         }
 
-        public void SignalPingCopyBlockTask(MELRADEXConnector ServiceItem, Guid TaskId)
+        public void SignalPingCopyBlockTask(SPIConnector ServiceItem, Guid TaskId)
         {
             this.PingCopyBlockTask?.Invoke(ServiceItem, TaskId);
         }
@@ -1355,16 +1355,16 @@ namespace BraleLix
         #endregion
 
         #region Connection Statuses
-        public void SignalConnectionEstablished(MELRADEXConnector Connector)
+        public void SignalConnectionEstablished(SPIConnector Connector)
         {
             this.ConnectionEstablished?.Invoke(Connector);
         }
 
-        public void SignalConnectionLost(MELRADEXConnector Connector, LandaRia.MELRADEXException exMELRADEX)
+        public void SignalConnectionLost(SPIConnector Connector, LandaRia.SPIException exMELRADEX)
         {
-            string LocalTaskId = MELRADEXBaseSource.cMELRADEX.LogTaskId;
+            string LocalTaskId = SPIBaseSource.cSPI.LogTaskId;
             // This entry is written even when LogIsActive is false.
-            MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.InsertMsg(string.Format("SignalConnectionLost Connector={0}", Connector.ComputerName), true, true);
+            SPIBaseSource.cSPI.cSPILog.InsertMsg(string.Format("SignalConnectionLost Connector={0}", Connector.ComputerName), true, true);
             // Active requests are aborted on every call. The ConnectionLost event, though, is
             // raised only while ReportConnectionLost is true, and is then switched off. Repeated
             // losses raise the event once until that flag is set again.
@@ -1375,7 +1375,7 @@ namespace BraleLix
             }
             Connector.ReportConnectionLost = false;
             ConnectionLost?.Invoke(Connector, exMELRADEX);
-            MELRADEXBaseSource.cMELRADEX.LogTaskId = LocalTaskId;
+            SPIBaseSource.cSPI.LogTaskId = LocalTaskId;
         }
         #endregion
         #region Dispose, etc.
@@ -1398,7 +1398,7 @@ namespace BraleLix
                     int RoutineIdx = 0;
                     try
                     {
-                        RoutineIdx = MELRADEXBaseSource.cMELRADEX.MELRADEXEnter(ModuleName + ".Dispose");
+                        RoutineIdx = SPIBaseSource.cSPI.SPIEnter(ModuleName + ".Dispose");
                         // Setting the event wakes TimerTask at once. The Wait below then returns
                         // without sitting out the timer interval.
                         m_TimerWait.Set();
@@ -1416,7 +1416,7 @@ namespace BraleLix
                         }
                         // ConnectorList returns a copy, so each connector is disposed without
                         // holding the m_ConnectorsByName lock.
-                        foreach (MELRADEXConnector ConnectionInfo in ConnectorList)
+                        foreach (SPIConnector ConnectionInfo in ConnectorList)
                         {
                             ConnectionInfo.Dispose();
                         }
@@ -1427,11 +1427,11 @@ namespace BraleLix
                     }
                     catch (Exception ex)
                     {
-                        MELRADEXBaseSource.MELRADEX_AssertErrAttach(ex);
+                        SPIBaseSource.SPI_AssertErrAttach(ex);
                     }
                     finally
                     {
-                        MELRADEXBaseSource.cMELRADEX.MELRADEXExit(RoutineIdx);
+                        SPIBaseSource.cSPI.SPIExit(RoutineIdx);
                     }
                 }
             }

@@ -23,7 +23,7 @@ namespace BraleLix
 
 		private string ModuleName = "SPIConnector";
 
-		private SPIConnectorSet m_ConnectorSet;
+		private MELRADEXConnectorSet m_ConnectorSet;
 		public int ActiveRequestCount;
 		/// <summary>
 		/// The last-message times start at the safe maximum date, which marks that no message has
@@ -626,7 +626,7 @@ namespace BraleLix
 		public int AgentVersion { get; set; }
 		public string FileSvcDLLVersion { get; set; }
 
-		internal SPIConnector(string HubName, string AccessName, SPIConnectorSet ConnectorSet, MFTEnums.AgentConfig_Flags ConfigFlags, SPIStdEnumLib.MFTEnums.BindingTypes BindingType, SPIStdEnumLib.MFTEnums.Server_ServiceConfigsFlags ServiceFlags)
+		internal SPIConnector(string HubName, string AccessName, MELRADEXConnectorSet ConnectorSet, MFTEnums.AgentConfig_Flags ConfigFlags, SPIStdEnumLib.MFTEnums.BindingTypes BindingType, SPIStdEnumLib.MFTEnums.Server_ServiceConfigsFlags ServiceFlags)
 		{
 			ModuleName = ModuleName + "[" + HubName + "]";
 			var x = 0;
@@ -692,12 +692,12 @@ namespace BraleLix
 		/// <param name="Request"></param>
 		/// <returns></returns>
 		/// <remarks></remarks>
-		public SPIExceptionData HubFileStatusRequest(MFTFileStatusRequest Request)
+		public MELRADEXExceptionData HubFileStatusRequest(MFTFileStatusRequest Request)
 		{
 			return SPIBaseSource.cSPI.ExecuteAsyncFunction(() => HubFileStatusRequestAsync(Request));
 		}
 
-		public async Task<SPIExceptionData> HubFileStatusRequestAsync(MFTFileStatusRequest Request)
+		public async Task<MELRADEXExceptionData> HubFileStatusRequestAsync(MFTFileStatusRequest Request)
 		{
 			Request.RequesterConnectorId = ConnectorId;
 			Request.RequesterJobId = m_ConnectorSet.JobId;
@@ -731,12 +731,12 @@ namespace BraleLix
 		/// <param name="MFTDBUpdates"></param>
 		/// <returns></returns>
 		/// <remarks></remarks>
-		public SPIExceptionData HubUIUpdates(MFTDBUpdates MFTDBUpdates)
+		public MELRADEXExceptionData HubUIUpdates(MFTDBUpdates MFTDBUpdates)
 		{
 			return SPIBaseSource.cSPI.ExecuteAsyncFunction(() => HubUIUpdatesAsync(MFTDBUpdates));
 		}
 
-		public async Task<SPIExceptionData> HubUIUpdatesAsync(MFTDBUpdates MFTDBUpdates)
+		public async Task<MELRADEXExceptionData> HubUIUpdatesAsync(MFTDBUpdates MFTDBUpdates)
 		{
 			MFTDBUpdates.RequesterConnectorId = ConnectorId;
 			if (string.IsNullOrEmpty(MFTDBUpdates.RequesterUserId))
@@ -826,7 +826,7 @@ namespace BraleLix
 			return await this.m_Communicator.HubGetServiceStatusAsync(SkipConnect, RetryTimeouts, ClientFlags);
 		}
 
-		public void SignalConnectionLost(SPIException exSPI, OperationContext Context)
+		public void SignalConnectionLost(SPIException exMELRADEX, OperationContext Context)
 		{
 			// Does nothing unless ReportConnectionLost has been set, and the check runs before any
 			// trace entry is made.
@@ -838,7 +838,7 @@ namespace BraleLix
 			{
 				z = SPIBaseSource.cSPI.SPIEnter(ModuleName + ".SignalConnectionLost", SPIBase.EnterExitTraceLevels.cSPILogTraceLevelDetails);
 
-				if (!IsDroppedConnection(exSPI))
+				if (!IsDroppedConnection(exMELRADEX))
 					return;
 				// As soon as this flag is set we should be able to considered it safe to 
 				// create a new connection and any request using an older connection should
@@ -858,7 +858,7 @@ namespace BraleLix
 					// shut this connection down and let the client callback
 					this.DropConnection(true, true);
 
-					this.m_ConnectorSet.SignalConnectionLost(this, exSPI);
+					this.m_ConnectorSet.SignalConnectionLost(this, exMELRADEX);
 				}, TaskCreationOptions.None);
 			}
 
@@ -1031,34 +1031,34 @@ namespace BraleLix
 
 		public bool JrnlConnectToService()
 		{
-			return (JrnlConnectToService(AgentConfigId: Guid.Empty, RetryTimeouts: true).SPIEx is null);
+			return (JrnlConnectToService(AgentConfigId: Guid.Empty, RetryTimeouts: true).MELRADEXEx is null);
 		}
 
 		public bool JrnlConnectToService(ref SPIException returnedEx)
 		{
 			var response = JrnlConnectToService(AgentConfigId: Guid.Empty, RetryTimeouts: true);
-			returnedEx = response.SPIEx;
-			return (response.SPIEx is null);
+			returnedEx = response.MELRADEXEx;
+			return (response.MELRADEXEx is null);
 		}
 
 		public bool JrnlConnectToService(Guid AgentConfigId, ref SPIException returnedEx)
 		{
 			var response = JrnlConnectToService(AgentConfigId, RetryTimeouts: true);
-			returnedEx = response.SPIEx;
-			return (response.SPIEx is null);
+			returnedEx = response.MELRADEXEx;
+			return (response.MELRADEXEx is null);
 		}
 
 		private bool JrnlConnectToService(bool RetryTimeouts, Guid AgentConfigId, ref SPIException returnedEx, ref OutboundConnection DestConnection)
 		{
 			var response = JrnlConnectToService(AgentConfigId, RetryTimeouts);
-			returnedEx = response.SPIEx;
+			returnedEx = response.MELRADEXEx;
 			DestConnection = response.DestConnection;
-			return (response.SPIEx is null);
+			return (response.MELRADEXEx is null);
 		}
 
 		public class ConnectToServiceResponse
 		{
-			public SPIException SPIEx { get; set; }
+			public SPIException MELRADEXEx { get; set; }
 			public OutboundConnection DestConnection { get; set; }
 		}
 
@@ -1480,7 +1480,7 @@ namespace BraleLix
 			var Response = this.StatusConnectToService(AgentConfigId, false, false);
 			// If the agent config is empty then we were connecting to the same place we are now previously connected so check to see
 			// if we still have the same connection
-			if (Response.DestConnection is null && AgentConfigId == Guid.Empty && Response.SPIEx is null && StatusConnected)
+			if (Response.DestConnection is null && AgentConfigId == Guid.Empty && Response.MELRADEXEx is null && StatusConnected)
 			{
 				Response.DestConnection = this.StatusDestConnection;
 				try
@@ -1490,7 +1490,7 @@ namespace BraleLix
 
 				catch (Exception ex)
 				{
-					Response.SPIEx = new LandaRia.SPIException(SPIBaseSource.cSPI, ex, 0, "", SPIBase.EventSeverity.Critical, SPIBase.EventCategory.SPI_Program_Assert_NonFatal, "");
+					Response.MELRADEXEx = new LandaRia.SPIException(SPIBaseSource.cSPI, ex, 0, "", SPIBase.EventSeverity.Critical, SPIBase.EventCategory.SPI_Program_Assert_NonFatal, "");
 				}
 			}
 

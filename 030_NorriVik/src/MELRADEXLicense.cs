@@ -12,11 +12,11 @@ using System.Text;
 using System.Threading;
 using System.Xml;
 using LandaRia;
-using MELRADEXCryptoLib;
-using MELRADEXStdBaseWLib;
+using SPICryptoLib;
+using SPIStdBaseWLib;
 using NorriVik.Properties;
-using NorriVik.MELRADEXLicServ;
-using ProductIds = LandaRia.MELRADEXBase.ProductIds;
+using NorriVik.SPILicServ;
+using ProductIds = LandaRia.SPIBase.ProductIds;
 
 namespace NorriVik
 {
@@ -76,7 +76,7 @@ namespace NorriVik
 
       private const string ModuleName = "MELRADEXLicense";
 
-      internal MELRADEXCrypto g_cCrypto;
+      internal SPICrypto g_cCrypto;
       private int m_LicensedOrgId;
       private ProductIds m_PrimaryProductId;
       private Dictionary<ProductIds, MELRADEX_LicenseSummary> m_LicenseSummaries;
@@ -85,8 +85,8 @@ namespace NorriVik
       private string m_PrimaryLicenseString;
       private DBLicense m_TempLicenseDB;
       private string[] MELRADEX_ValidateProdSerial_LicExcludes;
-      private HashSet<MELRADEXBase.ProductIds> _AllProductsAllowingActivation;
-      public HashSet<MELRADEXBase.ProductIds> AllProductsAllowingActivation
+      private HashSet<SPIBase.ProductIds> _AllProductsAllowingActivation;
+      public HashSet<SPIBase.ProductIds> AllProductsAllowingActivation
       {
          get
          {
@@ -187,7 +187,7 @@ namespace NorriVik
 
       public bool HasAnyLockingLicenses()
       {
-         if (MELRADEXBaseSource.cMELRADEX.IsMFT)
+         if (SPIBaseSource.cSPI.IsMFT)
          {
             return true; // MELRADEXCryptLock is in the base product
          }
@@ -203,12 +203,12 @@ namespace NorriVik
             return false;
          }
 
-         return (A.Expiration == MELRADEXBase.DBDateZero || A.Expiration > DateTime.UtcNow) && (A.Servers > 0 || A.Workstations > 0);
+         return (A.Expiration == SPIBase.DBDateZero || A.Expiration > DateTime.UtcNow) && (A.Servers > 0 || A.Workstations > 0);
       }
 
       public bool HasAnyArchivingLicenses()
       {
-         if (MELRADEXBaseSource.cMELRADEX.IsMFT)
+         if (SPIBaseSource.cSPI.IsMFT)
          {
             return true; // MELRADEXCryptLock is in the base product
          }
@@ -224,7 +224,7 @@ namespace NorriVik
             return false;
          }
 
-         return (A.Expiration == MELRADEXBase.DBDateZero || A.Expiration > DateTime.UtcNow) && (A.Servers > 0 || A.Workstations > 0);
+         return (A.Expiration == SPIBase.DBDateZero || A.Expiration > DateTime.UtcNow) && (A.Servers > 0 || A.Workstations > 0);
       }
 
       public Dictionary<ProductIds, MELRADEX_LicenseSummary> LicenseSummaries
@@ -265,7 +265,7 @@ namespace NorriVik
                {
                   if (LicenseRow.RowState != DataRowState.Deleted)
                   {
-                     if (LicenseRow.Expiration == MELRADEXBase.DBDateZero || LicenseRow.Expiration > DateTime.Today)
+                     if (LicenseRow.Expiration == SPIBase.DBDateZero || LicenseRow.Expiration > DateTime.Today)
                      {
                         if (LicenseRow.IsValid && LicenseRow.ServerCount + LicenseRow.WorkstationCount > 0)
                         {
@@ -288,30 +288,30 @@ namespace NorriVik
       }
       public MELRADEXMutexTraced LockLicenses = new MELRADEXMutexTraced("m_LockLicenses");
 
-      public MELRADEXLicense(MELRADEXBase clsMELRADEX)
+      public MELRADEXLicense(SPIBase clsSPI)
       {
          int iEL = 0;
 
          try
          {
-            MELRADEXBaseSource.cMELRADEX = clsMELRADEX;
-            iEL = MELRADEXBaseSource.cMELRADEX.MELRADEXEnter(ModuleName + "." + System.Reflection.MethodBase.GetCurrentMethod().Name);
-            MELRADEXBaseSource.cMELRADEX.TraceDLLVersion();
+            SPIBaseSource.cSPI = clsSPI;
+            iEL = SPIBaseSource.cSPI.SPIEnter(ModuleName + "." + System.Reflection.MethodBase.GetCurrentMethod().Name);
+            SPIBaseSource.cSPI.TraceDLLVersion();
             // -------------------------------------------------------------
-            g_cCrypto = new MELRADEXCrypto(MELRADEXBaseSource.cMELRADEX);
-            MELRADEXBaseSource.MELRADEX_MsgToken(15335191286947571110UL);
+            g_cCrypto = new SPICrypto(SPIBaseSource.cSPI);
+            SPIBaseSource.SPI_MsgToken(15335191286947571110UL);
             return;
             // -------------------------------------------------------------
          }
          catch (Exception MELRADEXEx_Current)
          {
             // -------------------------------------------------------------
-            MELRADEXBaseSource.MELRADEX_AssertErrAttach(MELRADEXEx_Current);
+            SPIBaseSource.SPI_AssertErrAttach(MELRADEXEx_Current);
             throw;
          }
          finally
          {
-            MELRADEXBaseSource.cMELRADEX.MELRADEXExit(iEL);
+            SPIBaseSource.cSPI.SPIExit(iEL);
          }
       }
 
@@ -331,16 +331,16 @@ namespace NorriVik
 
          try
          {
-            iEL = MELRADEXBaseSource.cMELRADEX.MELRADEXEnter(ModuleName + "." + System.Reflection.MethodBase.GetCurrentMethod().Name);
+            iEL = SPIBaseSource.cSPI.SPIEnter(ModuleName + "." + System.Reflection.MethodBase.GetCurrentMethod().Name);
             // -------------------------------------------------------------
             if (IsTempLicense)
             {
                ReturnExpired = false; // temp expiration is meaningless
             }
 
-            MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.InsertMsg(string.Format("IsTempLicense={0}, ReturnExpired={1}", IsTempLicense, ReturnExpired));
+            SPIBaseSource.cSPI.cSPILog.InsertMsg(string.Format("IsTempLicense={0}, ReturnExpired={1}", IsTempLicense, ReturnExpired));
 
-            MELRADEXBaseSource.MELRADEX_MsgToken(15335191286947571110UL);
+            SPIBaseSource.SPI_MsgToken(15335191286947571110UL);
             if (!IsTempLicense)
             {
                m_LicenseSummaries = new Dictionary<ProductIds, MELRADEX_LicenseSummary>();
@@ -352,16 +352,16 @@ namespace NorriVik
             DBLicense LicenseDB = new DBLicense();
             LicenseDB.ReadXml(LicTR);
             LicenseDB.AcceptChanges();
-            MELRADEXCrypto.Signing Signer;
+            SPICrypto.Signing Signer;
             if (IsTempLicense)
             {
                m_TempLicenseDB = LicenseDB;
 
                if (m_PrimaryLicenseDB.LicensePackages[0].OrgId != m_TempLicenseDB.LicensePackages[0].OrgId)
                {
-                  if (MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.LogIsActive)
+                  if (SPIBaseSource.cSPI.cSPILog.LogIsActive)
                   {
-                     MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.InsertMsg(string.Format("Temp license OrgId={0} does not match permanent OrgId={1}", m_TempLicenseDB.LicensePackages[0].OrgId, m_PrimaryLicenseDB.LicensePackages[0].OrgId));
+                     SPIBaseSource.cSPI.cSPILog.InsertMsg(string.Format("Temp license OrgId={0} does not match permanent OrgId={1}", m_TempLicenseDB.LicensePackages[0].OrgId, m_PrimaryLicenseDB.LicensePackages[0].OrgId));
                   }
 
                   CreateTempLicenseDB(LicenseString);
@@ -395,33 +395,33 @@ namespace NorriVik
                throw new ApplicationException("Invalid License File Version. ");
             }
 
-            Signer = new MELRADEXCrypto.Signing();
+            Signer = new SPICrypto.Signing();
             if (IsTempLicense)
             {
                if (!Signer.VerifyXMLSignature(LicenseString, LicenseDB.LicensePackages[0].PublicKey))
                {
                   Signer = null;
-                  throw new MELRADEXException(MELRADEXBaseSource.cMELRADEX, MELRADEXBaseSource.MELRADEX_Msg(4124), 0);
+                  throw new SPIException(SPIBaseSource.cSPI, SPIBaseSource.SPI_Msg(4124), 0);
                }
             }
             else if (!Signer.VerifyXMLSignature(LicenseString, Resources.MELRADEXLicenseKeyPublic))
             {
                Signer = null;
-               throw new MELRADEXException(MELRADEXBaseSource.cMELRADEX, MELRADEXBaseSource.MELRADEX_Msg(4124), 0);
+               throw new SPIException(SPIBaseSource.cSPI, SPIBaseSource.SPI_Msg(4124), 0);
             }
 
             Signer = null;
-            if (LicenseDB.LicensePackages[0].IsDBDateZeroNull()) LicenseDB.LicensePackages[0].DBDateZero = MELRADEXBase.DBDateZero;
+            if (LicenseDB.LicensePackages[0].IsDBDateZeroNull()) LicenseDB.LicensePackages[0].DBDateZero = SPIBase.DBDateZero;
             // Adjust computed license dates for timezone differences
-            TimeSpan TimeAdj = LicenseDB.LicensePackages[0].DBDateZero - MELRADEXBase.DBDateZero;
+            TimeSpan TimeAdj = LicenseDB.LicensePackages[0].DBDateZero - SPIBase.DBDateZero;
             if (System.Math.Abs(TimeAdj.TotalMinutes) > 1)
             {
                DataHelper.AdjustTimeValues(TimeAdj, LicenseDB);
             }
 
-            if (MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.LogIsActive && MELRADEXBaseSource.cMELRADEX.DebugMode)
+            if (SPIBaseSource.cSPI.cSPILog.LogIsActive && SPIBaseSource.cSPI.DebugMode)
             {
-               MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.InsertMsg("LicenseDB:" + "\r\n" + DataHelper.DisplayDatasetRows(LicenseDB));
+               SPIBaseSource.cSPI.cSPILog.InsertMsg("LicenseDB:" + "\r\n" + DataHelper.DisplayDatasetRows(LicenseDB));
             }
 
             DBLicense.LicensesRow[] LicenseRows = (DBLicense.LicensesRow[])LicenseDB.Licenses.Select();
@@ -447,9 +447,9 @@ namespace NorriVik
                ProductIds ProductId = (ProductIds)LicenseRow.ProductIntId;
                if (IsTempLicense && m_PrimaryLicenseDB.Licenses.FindByLicenseId(LicenseRow.LicenseId) == null)
                {
-                  if (MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.LogIsActive)
+                  if (SPIBaseSource.cSPI.cSPILog.LogIsActive)
                   {
-                     MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.InsertMsg(string.Format("Removing temporary LicenseId={0}", LicenseRow.LicenseId));
+                     SPIBaseSource.cSPI.cSPILog.InsertMsg(string.Format("Removing temporary LicenseId={0}", LicenseRow.LicenseId));
                   }
                   // Delete records from temporary license that don't have a primary license parent
                   foreach (DBLicense.ActivationsRow ActivationRow in LicenseDB.Activations.Where(a => a.LicenseId == LicenseRow.LicenseId))
@@ -480,7 +480,7 @@ namespace NorriVik
                      {
                         LicenseRow.LicenseType = (int)LicenseType.Trial;
                      }
-                     else if (LicenseRow.Expiration != MELRADEXBase.DBDateZero)
+                     else if (LicenseRow.Expiration != SPIBase.DBDateZero)
                      {
                         LicenseRow.LicenseType = (int)LicenseType.Temporary;
                      }
@@ -488,7 +488,7 @@ namespace NorriVik
 
                   MELRADEX_LicenseSummary SummaryRecord = LicenseSummary(ProductId);
                   bool IsExpired = false;
-                  if (LicenseRow.Expiration > MELRADEXBase.DBDateZero && LicenseRow.Expiration <= DateTime.Today)
+                  if (LicenseRow.Expiration > SPIBase.DBDateZero && LicenseRow.Expiration <= DateTime.Today)
                   {
                      IsExpired = true;
                      if (IsTempLicense)
@@ -508,7 +508,7 @@ namespace NorriVik
                                  SummaryRecord.TrialWrksta -= LicenseRow.WorkstationCount;
                               }
 
-                              if (LicenseRow.Expiration == MELRADEXBase.DBDateZero)
+                              if (LicenseRow.Expiration == SPIBase.DBDateZero)
                                  continue;
 
                               SummaryRecord.TempServers -= LicenseRow.ServerCount;
@@ -526,13 +526,13 @@ namespace NorriVik
 
                      if (!ReturnExpired)
                      {
-                        MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.InsertMsg(string.Format("A License for '{0}', ID={1}, expired on {2:yyyy-MM-dd} and has been ignored. ", MELRADEXBaseSource.cMELRADEX.MELRADEX_ProductNameFromId(ProductId), LicenseRow.LicenseId.ToString(), LicenseRow.Expiration));
+                        SPIBaseSource.cSPI.cSPILog.InsertMsg(string.Format("A License for '{0}', ID={1}, expired on {2:yyyy-MM-dd} and has been ignored. ", SPIBaseSource.cSPI.SPI_ProductNameFromId(ProductId), LicenseRow.LicenseId.ToString(), LicenseRow.Expiration));
                      }
                   }
 
                   if (!IsExpired || ReturnExpired)
                   {
-                     if (SummaryRecord.Expiration <= MELRADEXBase.DBDateZero || LicenseRow.Expiration < SummaryRecord.Expiration && LicenseRow.Expiration != MELRADEXBase.DBDateZero)
+                     if (SummaryRecord.Expiration <= SPIBase.DBDateZero || LicenseRow.Expiration < SummaryRecord.Expiration && LicenseRow.Expiration != SPIBase.DBDateZero)
                      {
                         SummaryRecord.Expiration = DateTime.SpecifyKind(LicenseRow.Expiration, DateTimeKind.Unspecified);
                      }
@@ -564,7 +564,7 @@ namespace NorriVik
                            SummaryRecord.TrialWrksta += LicenseRow.WorkstationCount;
                         }
 
-                        if (LicenseRow.Expiration != MELRADEXBase.DBDateZero)
+                        if (LicenseRow.Expiration != SPIBase.DBDateZero)
                         {
                            SummaryRecord.TempServers += LicenseRow.ServerCount;
                            SummaryRecord.TempWorkstations += LicenseRow.WorkstationCount;
@@ -613,8 +613,8 @@ namespace NorriVik
                      ActivatedMachine.ActivationId = ActRec.ActivationId;
                      ActivatedMachine.Expiration = DateTime.SpecifyKind(ActRec.Expiration, DateTimeKind.Unspecified);
                      if (!LicenseRow.ActivationRequired)
-                        ActivatedMachine.Expiration = DateTime.SpecifyKind(MELRADEXBase.DBDateZero, DateTimeKind.Unspecified);
-                     if (ActivatedMachine.Expiration == MELRADEXBase.DBDateZero || DateTime.Today < ActivatedMachine.Expiration)
+                        ActivatedMachine.Expiration = DateTime.SpecifyKind(SPIBase.DBDateZero, DateTimeKind.Unspecified);
+                     if (ActivatedMachine.Expiration == SPIBase.DBDateZero || DateTime.Today < ActivatedMachine.Expiration)
                      {
                         ActivatedMachine.ServerCount = ActRec.ServerCount;
                         ActivatedMachine.WorkstationCount = ActRec.WorkstationCount;
@@ -695,12 +695,12 @@ namespace NorriVik
                      }
 
                      MELRADEX_ActiveMachine ExistingMachine;
-                     ActivatedMachine.IsLicensed = !IsExpired && (ActivatedMachine.Expiration == MELRADEXBase.DBDateZero || DateTime.Today < ActivatedMachine.Expiration) && (ActRec.IsValid || ActivatedMachine.FromTempLicense);
+                     ActivatedMachine.IsLicensed = !IsExpired && (ActivatedMachine.Expiration == SPIBase.DBDateZero || DateTime.Today < ActivatedMachine.Expiration) && (ActRec.IsValid || ActivatedMachine.FromTempLicense);
 
-                     if (ActivatedMachine.IsLicensed && LicenseRow.Expiration == MELRADEXBase.DBDateZero)
+                     if (ActivatedMachine.IsLicensed && LicenseRow.Expiration == SPIBase.DBDateZero)
                      {
                         // permanent license should over-ride activation record expiration
-                        ActivatedMachine.Expiration = MELRADEXBase.DBDateZero;
+                        ActivatedMachine.Expiration = SPIBase.DBDateZero;
                      }
 
                      ExistingMachine = SummaryRecord.FindActiveMachine(ActivatedMachine.NICMAC, ActivatedMachine.SID, ActivatedMachine.ComputerName);
@@ -739,20 +739,20 @@ namespace NorriVik
          }
          catch (Exception MELRADEXEx_Current)
          {
-            MELRADEXBaseSource.MELRADEX_AssertErrAttach(MELRADEXEx_Current);
+            SPIBaseSource.SPI_AssertErrAttach(MELRADEXEx_Current);
             throw;
          }
          finally
          {
-            if (MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.LogIsActive && MELRADEXBaseSource.cMELRADEX.DebugMode)
+            if (SPIBaseSource.cSPI.cSPILog.LogIsActive && SPIBaseSource.cSPI.DebugMode)
             {
-               MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.InsertMsg("PrimaryProduct=" + PrimaryProductId.ToString());
+               SPIBaseSource.cSPI.cSPILog.InsertMsg("PrimaryProduct=" + PrimaryProductId.ToString());
                foreach (KeyValuePair<ProductIds, MELRADEX_LicenseSummary> cc in m_LicenseSummaries)
                {
-                  MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.InsertMsg(cc.Key.ToString() + " " + cc.Value.ToString());
+                  SPIBaseSource.cSPI.cSPILog.InsertMsg(cc.Key.ToString() + " " + cc.Value.ToString());
                }
             }
-            MELRADEXBaseSource.cMELRADEX.MELRADEXExit(iEL);
+            SPIBaseSource.cSPI.SPIExit(iEL);
          }
       }
 
@@ -788,7 +788,7 @@ namespace NorriVik
 
          try
          {
-            iEL = MELRADEXBaseSource.cMELRADEX.MELRADEXEnter(ModuleName + "." + System.Reflection.MethodBase.GetCurrentMethod().Name);
+            iEL = SPIBaseSource.cSPI.SPIEnter(ModuleName + "." + System.Reflection.MethodBase.GetCurrentMethod().Name);
             // -------------------------------------------------------------
             m_TempLicenseDB = (DBLicense)m_PrimaryLicenseDB.Copy();
             m_TempLicenseDB.LicenseRequest.Clear();
@@ -806,7 +806,7 @@ namespace NorriVik
                {
                   m_TempLicenseDB.Licenses.Rows.Remove(item);
                }
-               else if (item.Expiration > MELRADEXBase.DBDateZero && item.Expiration <= DateTime.Today)
+               else if (item.Expiration > SPIBase.DBDateZero && item.Expiration <= DateTime.Today)
                {
                   m_TempLicenseDB.Licenses.Rows.Remove(item);
                }
@@ -849,13 +849,13 @@ namespace NorriVik
                   {
                      DateTime NewExpirationDate;
                      NewExpirationDate = DateTime.Today.AddDays(LicenseRow.TempLicenseDays);
-                     if (NewExpirationDate < LicenseRow.Expiration || LicenseRow.Expiration == MELRADEXBase.DBDateZero)
+                     if (NewExpirationDate < LicenseRow.Expiration || LicenseRow.Expiration == SPIBase.DBDateZero)
                      {
                         LicenseRow.Expiration = NewExpirationDate;
                      }
                   }
 
-                  if (LicenseRow.Expiration > MELRADEXBase.DBDateZero && LicenseRow.Expiration <= DateTime.Today)
+                  if (LicenseRow.Expiration > SPIBase.DBDateZero && LicenseRow.Expiration <= DateTime.Today)
                   {
                   }
                   else
@@ -864,7 +864,7 @@ namespace NorriVik
                      SummaryRecord.Limit1TotalCurrent += LicenseRow.Limit1Total;
                      SummaryRecord.Limit2TotalCurrent += LicenseRow.Limit2Total;
                      SummaryRecord.Limit3TotalCurrent += LicenseRow.Limit3Total;
-                     if (SummaryRecord.Expiration == MELRADEXBase.DBDateZero || LicenseRow.Expiration < SummaryRecord.Expiration)
+                     if (SummaryRecord.Expiration == SPIBase.DBDateZero || LicenseRow.Expiration < SummaryRecord.Expiration)
                      {
                         SummaryRecord.Expiration = DateTime.SpecifyKind(LicenseRow.Expiration, DateTimeKind.Unspecified);
                      }
@@ -923,11 +923,11 @@ namespace NorriVik
                         ActivatedMachine.Limit1Current = ActRow.Limit1;
                         ActivatedMachine.Limit2Current = ActRow.Limit2;
                         ActivatedMachine.Limit3Current = ActRow.Limit3;
-                        ActivatedMachine.IsLicensed = ActivatedMachine.Expiration == MELRADEXBase.DBDateZero || DateTime.Today < ActivatedMachine.Expiration;
-                        if (ActivatedMachine.IsLicensed && LicenseRow.Expiration == MELRADEXBase.DBDateZero)
+                        ActivatedMachine.IsLicensed = ActivatedMachine.Expiration == SPIBase.DBDateZero || DateTime.Today < ActivatedMachine.Expiration;
+                        if (ActivatedMachine.IsLicensed && LicenseRow.Expiration == SPIBase.DBDateZero)
                         {
                            // permanent license should over-ride activation record expiration
-                           ActivatedMachine.Expiration = MELRADEXBase.DBDateZero;
+                           ActivatedMachine.Expiration = SPIBase.DBDateZero;
                         }
 
                         MELRADEX_ActiveMachine ExistingMachine = SummaryRecord.FindActiveMachine(ActivatedMachine.NICMAC, ActivatedMachine.SID, ActivatedMachine.ComputerName);
@@ -943,10 +943,10 @@ namespace NorriVik
                               ExistingMachine.IsLicensed = true;
                               ExistingMachine.FromTempLicense = true;
                               ExistingMachine.FromPrimaryLicense = false;
-                              if (ActivatedMachine.IsLicensed && LicenseRow.Expiration == MELRADEXBase.DBDateZero)
+                              if (ActivatedMachine.IsLicensed && LicenseRow.Expiration == SPIBase.DBDateZero)
                               {
                                  // permanent license should over-ride activation record expiration
-                                 ActivatedMachine.Expiration = MELRADEXBase.DBDateZero;
+                                 ActivatedMachine.Expiration = SPIBase.DBDateZero;
                               }
                            }
                         }
@@ -965,12 +965,12 @@ namespace NorriVik
          }
          catch (Exception MELRADEXEx_Current)
          {
-            MELRADEXBaseSource.MELRADEX_AssertErrAttach(MELRADEXEx_Current);
+            SPIBaseSource.SPI_AssertErrAttach(MELRADEXEx_Current);
             throw;
          }
          finally
          {
-            MELRADEXBaseSource.cMELRADEX.MELRADEXExit(iEL);
+            SPIBaseSource.cSPI.SPIExit(iEL);
          }
       }
       // O---------------------------------------------------------------------O
@@ -979,34 +979,34 @@ namespace NorriVik
          int iEL = 0;
          try
          {
-            iEL = MELRADEXBaseSource.cMELRADEX.MELRADEXEnter(ModuleName + "." + System.Reflection.MethodBase.GetCurrentMethod().Name);
+            iEL = SPIBaseSource.cSPI.SPIEnter(ModuleName + "." + System.Reflection.MethodBase.GetCurrentMethod().Name);
             StringReader LicTR;
             DBLicense LicenseDB;
-            MELRADEXCrypto.Signing Signer;
+            SPICrypto.Signing Signer;
             LicTR = new StringReader(TempLicenseString);
             LicenseDB = new DBLicense();
             LicenseDB.ReadXml(LicTR);
             LicenseDB.AcceptChanges();
             LicTR.Dispose();
             LicTR = null;
-            Signer = new MELRADEXCrypto.Signing();
+            Signer = new SPICrypto.Signing();
             if (!Signer.VerifyXMLSignature(TempLicenseString, LicenseDB.LicensePackages[0].PublicKey))
             {
-               throw new MELRADEXException(MELRADEXBaseSource.cMELRADEX, MELRADEXBaseSource.MELRADEX_Msg(4124), 0);
+               throw new SPIException(SPIBaseSource.cSPI, SPIBaseSource.SPI_Msg(4124), 0);
             }
 
             if (LicenseDB.LicensePackages[0].OrgId != m_LicensedOrgId.ToString())
             {
-               if (MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.LogIsActive)
+               if (SPIBaseSource.cSPI.cSPILog.LogIsActive)
                {
-                  MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.InsertMsg(string.Format("Ignoring temporary license file for OrgId={0}. Perm OrgId={1}", LicenseDB.LicensePackages[0].OrgId, m_LicensedOrgId));
+                  SPIBaseSource.cSPI.cSPILog.InsertMsg(string.Format("Ignoring temporary license file for OrgId={0}. Perm OrgId={1}", LicenseDB.LicensePackages[0].OrgId, m_LicensedOrgId));
                }
 
                return;
             }
-            if (LicenseDB.LicensePackages[0].IsDBDateZeroNull()) LicenseDB.LicensePackages[0].DBDateZero = MELRADEXBase.DBDateZero;
+            if (LicenseDB.LicensePackages[0].IsDBDateZeroNull()) LicenseDB.LicensePackages[0].DBDateZero = SPIBase.DBDateZero;
             // Adjust computed license dates for timezone differences; The license server has different time than the client
-            TimeSpan TimeAdj = LicenseDB.LicensePackages[0].DBDateZero - MELRADEXBase.DBDateZero;
+            TimeSpan TimeAdj = LicenseDB.LicensePackages[0].DBDateZero - SPIBase.DBDateZero;
             if (System.Math.Abs(TimeAdj.TotalMinutes) > 1)
             {
                DataHelper.AdjustTimeValues(TimeAdj, LicenseDB);
@@ -1058,12 +1058,12 @@ namespace NorriVik
                   if (MyLicenseRow.TempLicenseDays != 0)
                   {
                      DateTime NewExpirationDate = DateTime.Today.AddDays(MyLicenseRow.TempLicenseDays);
-                     if (NewExpirationDate < MyLicenseRow.Expiration || MyLicenseRow.Expiration == MELRADEXBase.DBDateZero)
+                     if (NewExpirationDate < MyLicenseRow.Expiration || MyLicenseRow.Expiration == SPIBase.DBDateZero)
                      {
                         MyLicenseRow.Expiration = NewExpirationDate;
                      }
 
-                     if (LicenseRow.Expiration != MELRADEXBase.DBDateZero && LicenseRow.Expiration < MyLicenseRow.Expiration)
+                     if (LicenseRow.Expiration != SPIBase.DBDateZero && LicenseRow.Expiration < MyLicenseRow.Expiration)
                      {
                         MyLicenseRow.Expiration = LicenseRow.Expiration;
                      }
@@ -1098,10 +1098,10 @@ namespace NorriVik
                                  ExistingActRow.Limit2 = TempActRow.Limit2;
                                  ExistingActRow.Limit3 = TempActRow.Limit3;
                                  ExistingActRow.AlterDate = DateTime.UtcNow;
-                                 ExistingActRow.AlteredBy = MELRADEXBaseSource.cMELRADEX.MELRADEX_GetLogonId();
-                                 if (MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.LogIsActive)
+                                 ExistingActRow.AlteredBy = SPIBaseSource.cSPI.SPI_GetLogonId();
+                                 if (SPIBaseSource.cSPI.cSPILog.LogIsActive)
                                  {
-                                    MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.InsertMsg(string.Format("Adding ActivationsRow with counters ActivationId={0}, SystemId1={1}, LicenseId={2}", ExistingActRow.ActivationId, ExistingActRow.SystemId1, ExistingActRow.LicenseId));
+                                    SPIBaseSource.cSPI.cSPILog.InsertMsg(string.Format("Adding ActivationsRow with counters ActivationId={0}, SystemId1={1}, LicenseId={2}", ExistingActRow.ActivationId, ExistingActRow.SystemId1, ExistingActRow.LicenseId));
                                  }
 
                                  m_TempLicenseDB.Activations.AddActivationsRow(ExistingActRow);
@@ -1109,7 +1109,7 @@ namespace NorriVik
                            }
                            else if (ProductAllowsActivation)
                            {
-                              if (TempActRow.Expiration != MELRADEXBase.DBDateZero && TempActRow.Expiration < DateTime.Today)
+                              if (TempActRow.Expiration != SPIBase.DBDateZero && TempActRow.Expiration < DateTime.Today)
                               {
                                  if (cTrialProdsWithCurrentLics.Contains(LicenseRow.ProductId))
                                  {
@@ -1122,15 +1122,15 @@ namespace NorriVik
                               {
                                  NewActRow = m_TempLicenseDB.Activations.NewActivationsRow();
                                  DataHelper.CopyDataRow(LicenseDB.Activations, TempActRow, NewActRow);
-                                 if (PrimaryLicenseRow.Expiration > NewActRow.Expiration && NewActRow.Expiration != MELRADEXBase.DBDateZero)
+                                 if (PrimaryLicenseRow.Expiration > NewActRow.Expiration && NewActRow.Expiration != SPIBase.DBDateZero)
                                  {
                                     NewActRow.Expiration = PrimaryLicenseRow.Expiration;
                                  }
 
                                  NewActRow.LicenseId = PrimaryLicenseRow.LicenseId;
-                                 if (MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.LogIsActive)
+                                 if (SPIBaseSource.cSPI.cSPILog.LogIsActive)
                                  {
-                                    MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.InsertMsg(string.Format("Adding ActivationsRow primary clone ActivationId={0}, SystemId1={1}, LicenseId={2}", NewActRow.ActivationId, NewActRow.SystemId1, NewActRow.LicenseId));
+                                    SPIBaseSource.cSPI.cSPILog.InsertMsg(string.Format("Adding ActivationsRow primary clone ActivationId={0}, SystemId1={1}, LicenseId={2}", NewActRow.ActivationId, NewActRow.SystemId1, NewActRow.LicenseId));
                                  }
 
                                  m_TempLicenseDB.Activations.AddActivationsRow(NewActRow);
@@ -1146,12 +1146,12 @@ namespace NorriVik
          }
          catch (Exception MELRADEXEx_Current)
          {
-            MELRADEXBaseSource.MELRADEX_AssertErrAttach(MELRADEXEx_Current);
+            SPIBaseSource.SPI_AssertErrAttach(MELRADEXEx_Current);
             throw;
          }
          finally
          {
-            MELRADEXBaseSource.cMELRADEX.MELRADEXExit(iEL);
+            SPIBaseSource.cSPI.SPIExit(iEL);
          }
       }
       // O---------------------------------------------------------------------O
@@ -1163,7 +1163,7 @@ namespace NorriVik
          ExpiredLicenseRow = null;
          foreach (DBLicense.LicensesRow L in LicRows)
          {
-            if (L.Expiration != MELRADEXBase.DBDateZero && L.Expiration < DateTime.Today)
+            if (L.Expiration != SPIBase.DBDateZero && L.Expiration < DateTime.Today)
             {
                if (ExpiredLicenseRow == null)
                {
@@ -1202,7 +1202,7 @@ namespace NorriVik
 
                // Count current activation records in the temporary license
                var TempCounts = from a in m_TempLicenseDB.Activations
-                                where a.LicenseId == SearchLicenseId && a.IsValid && a.ServerCount + a.WorkstationCount > 0 && (a.Expiration == MELRADEXBase.DBDateZero || a.Expiration >= DateTime.Today)
+                                where a.LicenseId == SearchLicenseId && a.IsValid && a.ServerCount + a.WorkstationCount > 0 && (a.Expiration == SPIBase.DBDateZero || a.Expiration >= DateTime.Today)
                                 group a by a.LicenseId into g
                                 let NumServers = g.Sum(e => e.ServerCount)
                                 let NumWrk = g.Sum(e => e.WorkstationCount)
@@ -1242,7 +1242,7 @@ namespace NorriVik
                LicenseRow = LicRows[0];
             }
 
-            MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.InsertMsg(string.Format("No license available to permit activating machine name '{0}'. ", ComputerName));
+            SPIBaseSource.cSPI.cSPILog.InsertMsg(string.Format("No license available to permit activating machine name '{0}'. ", ComputerName));
          }
 
          return LicenseRow;
@@ -1257,12 +1257,12 @@ namespace NorriVik
 
          try
          {
-            iEL = MELRADEXBaseSource.cMELRADEX.MELRADEXEnter(ModuleName + "." + System.Reflection.MethodBase.GetCurrentMethod().Name);
+            iEL = SPIBaseSource.cSPI.SPIEnter(ModuleName + "." + System.Reflection.MethodBase.GetCurrentMethod().Name);
 
             RSACryptoServiceProvider RSAC = new RSACryptoServiceProvider();
             m_TempLicenseDB.LicensePackages[0].PublicKey = RSAC.ToXmlString(false);
             m_TempLicenseDB.AcceptChanges();
-            retval = new MELRADEXCrypto.Signing().SignXmlDocument(m_TempLicenseDB.GetXml(), RSAC.ToXmlString(true));
+            retval = new SPICrypto.Signing().SignXmlDocument(m_TempLicenseDB.GetXml(), RSAC.ToXmlString(true));
             foreach(var item in LicenseSummaries)
             {
                item.Value.UpdatePending = false;
@@ -1271,12 +1271,12 @@ namespace NorriVik
          }
          catch (Exception MELRADEXEx_Current)
          {
-            MELRADEXBaseSource.MELRADEX_AssertErrAttach(MELRADEXEx_Current);
+            SPIBaseSource.SPI_AssertErrAttach(MELRADEXEx_Current);
             throw;
          }
          finally
          {
-            MELRADEXBaseSource.cMELRADEX.MELRADEXExit(iEL);
+            SPIBaseSource.cSPI.SPIExit(iEL);
          }
       }
 
@@ -1288,19 +1288,19 @@ namespace NorriVik
 
          try
          {
-            iEL = MELRADEXBaseSource.cMELRADEX.MELRADEXEnter(ModuleName + "." + System.Reflection.MethodBase.GetCurrentMethod().Name);
+            iEL = SPIBaseSource.cSPI.SPIEnter(ModuleName + "." + System.Reflection.MethodBase.GetCurrentMethod().Name);
 
             retval = m_PrimaryLicenseString;
             return retval;
          }
          catch (Exception MELRADEXEx_Current)
          {
-            MELRADEXBaseSource.MELRADEX_AssertErrAttach(MELRADEXEx_Current);
+            SPIBaseSource.SPI_AssertErrAttach(MELRADEXEx_Current);
             throw;
          }
          finally
          {
-            MELRADEXBaseSource.cMELRADEX.MELRADEXExit(iEL);
+            SPIBaseSource.cSPI.SPIExit(iEL);
          }
       }
 
@@ -1319,27 +1319,27 @@ namespace NorriVik
          MELRADEXLicenseServiceSoapClient Client = null;
          try
          {
-            iEL = MELRADEXBaseSource.cMELRADEX.MELRADEXEnter(ModuleName + "." + System.Reflection.MethodBase.GetCurrentMethod().Name);
+            iEL = SPIBaseSource.cSPI.SPIEnter(ModuleName + "." + System.Reflection.MethodBase.GetCurrentMethod().Name);
 
             SignedLicense = "";
 
             Client = ConnectToLicenseService();
-            MELRADEXCrypto.Data EncryptedResult = new MELRADEXCrypto.Data();
+            SPICrypto.Data EncryptedResult = new SPICrypto.Data();
 
-            using (MELRADEXCrypto.Asymmetric Asym = new MELRADEXCrypto.Asymmetric())
+            using (SPICrypto.Asymmetric Asym = new SPICrypto.Asymmetric())
             {
                Asym.SetKeyFromXML(Client.MELRADEXLicenseServicePublicKey());
-               var Message = new MELRADEXEncryptedMessage();
-               Message.EncryptType = (byte)MELRADEXCrypto.Symmetric.Provider.AesManaged;
-               using (MELRADEXCrypto.Symmetric Sym = new MELRADEXCrypto.Symmetric((MELRADEXCrypto.Symmetric.Provider)Message.EncryptType, false))
+               var Message = new SPIEncryptedMessage();
+               Message.EncryptType = (byte)SPICrypto.Symmetric.Provider.AesManaged;
+               using (SPICrypto.Symmetric Sym = new SPICrypto.Symmetric((SPICrypto.Symmetric.Provider)Message.EncryptType, false))
                {
-                  MELRADEXCrypto.Data SymKey = new MELRADEXCrypto.Data(Sym.Key.Bytes);
-                  MELRADEXCrypto.Data SymIV = new MELRADEXCrypto.Data(Sym.IntializationVector.Bytes);
+                  SPICrypto.Data SymKey = new SPICrypto.Data(Sym.Key.Bytes);
+                  SPICrypto.Data SymIV = new SPICrypto.Data(Sym.IntializationVector.Bytes);
                   Message.SymmetricKey = Asym.Encrypt(SymKey).Bytes;
                   Message.SymmetricIV = Asym.Encrypt(SymIV).Bytes;
-                  MELRADEXCrypto.Data RequestData = new MELRADEXCrypto.Data(RequestDB.GetXml());
+                  SPICrypto.Data RequestData = new SPICrypto.Data(RequestDB.GetXml());
                   Message.Data = Sym.Encrypt(RequestData).Bytes;
-                  MELRADEXCrypto.Data LicenseResponse = new MELRADEXCrypto.Data();
+                  SPICrypto.Data LicenseResponse = new SPICrypto.Data();
                   LicenseResponse.Bytes = Client.LicenseRequest(Message);
                   EncryptedResult = Sym.Decrypt(LicenseResponse);
                   RequestData.Clear();
@@ -1348,9 +1348,9 @@ namespace NorriVik
                }
             }
 
-            if (!new MELRADEXCrypto.Signing().VerifyXMLSignature(EncryptedResult.Text, Resources.MELRADEXLicenseKeyPublic))
+            if (!new SPICrypto.Signing().VerifyXMLSignature(EncryptedResult.Text, Resources.MELRADEXLicenseKeyPublic))
             {
-               throw new MELRADEXException(MELRADEXBaseSource.cMELRADEX, MELRADEXBaseSource.MELRADEX_Msg(4127), 0);
+               throw new SPIException(SPIBaseSource.cSPI, SPIBaseSource.SPI_Msg(4127), 0);
             }
 
             SignedLicense = EncryptedResult.Text;
@@ -1361,13 +1361,13 @@ namespace NorriVik
             TimeSpan TimeAdj = new TimeSpan();
             if (RetDB.LicensePackages != null && RetDB.LicensePackages.Rows.Count > 0)
             {
-               if (RetDB.LicensePackages[0].IsDBDateZeroNull()) RetDB.LicensePackages[0].DBDateZero = MELRADEXBase.DBDateZero;
-               TimeAdj = RetDB.LicensePackages[0].DBDateZero - MELRADEXBase.DBDateZero;
+               if (RetDB.LicensePackages[0].IsDBDateZeroNull()) RetDB.LicensePackages[0].DBDateZero = SPIBase.DBDateZero;
+               TimeAdj = RetDB.LicensePackages[0].DBDateZero - SPIBase.DBDateZero;
             }
             else
             {
-               if (RetDB.LicenseRequest[0].IsDBDateZeroNull()) RetDB.LicenseRequest[0].DBDateZero = MELRADEXBase.DBDateZero;
-               TimeAdj = RetDB.LicenseRequest[0].DBDateZero - MELRADEXBase.DBDateZero;
+               if (RetDB.LicenseRequest[0].IsDBDateZeroNull()) RetDB.LicenseRequest[0].DBDateZero = SPIBase.DBDateZero;
+               TimeAdj = RetDB.LicenseRequest[0].DBDateZero - SPIBase.DBDateZero;
             }
 
             if (System.Math.Abs(TimeAdj.TotalMinutes) > 1)
@@ -1382,7 +1382,7 @@ namespace NorriVik
          }
          catch (Exception MELRADEXEx_Current)
          {
-            MELRADEXBaseSource.MELRADEX_AssertErrAttach(MELRADEXEx_Current);
+            SPIBaseSource.SPI_AssertErrAttach(MELRADEXEx_Current);
             RetDB = null;
             throw;
          }
@@ -1394,7 +1394,7 @@ namespace NorriVik
                Client = null;
             }
 
-            MELRADEXBaseSource.cMELRADEX.MELRADEXExit(iEL);
+            SPIBaseSource.cSPI.SPIExit(iEL);
          }
       }
 
@@ -1415,7 +1415,7 @@ namespace NorriVik
                ServiceBinding.AllowCookies = true;
                ServiceBinding.Security.Mode = BasicHttpSecurityMode.Transport;
                ServiceBinding.UseDefaultWebProxy = true;
-               TimeSpan ServiceTimeout = MELRADEXBaseSource.cMELRADEX.DebugMode ? TimeSpan.MaxValue : TimeSpan.FromSeconds(30);
+               TimeSpan ServiceTimeout = SPIBaseSource.cSPI.DebugMode ? TimeSpan.MaxValue : TimeSpan.FromSeconds(30);
                ServiceBinding.OpenTimeout = ServiceTimeout;
                ServiceBinding.SendTimeout = ServiceTimeout;
                ServiceBinding.ReceiveTimeout = ServiceTimeout;
@@ -1425,7 +1425,7 @@ namespace NorriVik
             }
             catch (Exception MELRADEXEx_Current)
             {
-               MELRADEXBaseSource.MELRADEX_AssertErrAttach(MELRADEXEx_Current);
+               SPIBaseSource.SPI_AssertErrAttach(MELRADEXEx_Current);
                continue;
             }
             break;
@@ -1433,15 +1433,15 @@ namespace NorriVik
 
          if (UrlIdx >= ServiceUrls.Length - 1)
          {
-            MELRADEXBaseSource.cMELRADEX.MELRADEX_ErrRaise();
+            SPIBaseSource.cSPI.SPI_ErrRaise();
          }
 
          if (Client.ServiceVersion() != 1)
          {
-            throw new ApplicationException(MELRADEXBaseSource.MELRADEX_Msg(4126));
+            throw new ApplicationException(SPIBaseSource.SPI_Msg(4126));
          }
 
-         MELRADEXBaseSource.MELRADEX_MsgToken(15335191286947571110UL);
+         SPIBaseSource.SPI_MsgToken(15335191286947571110UL);
          return Client;
       }
       // End MELRADEXLicCalls
@@ -1476,12 +1476,12 @@ namespace NorriVik
          retval = false;
          try
          {
-            iEL = MELRADEXBaseSource.cMELRADEX.MELRADEXEnter(ModuleName + "." + System.Reflection.MethodBase.GetCurrentMethod().Name);
+            iEL = SPIBaseSource.cSPI.SPIEnter(ModuleName + "." + System.Reflection.MethodBase.GetCurrentMethod().Name);
             retval = false;
             if (MELRADEX_ValidateProdSerial_LicExcludes == null || MELRADEX_ValidateProdSerial_LicExcludes.Length == 0)
             {
                MELRADEX_ValidateProdSerial_LicExcludes = new string[0];
-               string FileName = MELRADEXBaseSource.cMELRADEX.MELRADEX_GetAppPath() + "MELRADEXInit5A.bin";
+               string FileName = SPIBaseSource.cSPI.SPI_GetAppPath() + "MELRADEXInit5A.bin";
                if (System.IO.File.Exists(FileName))
                {
                   var TF = new System.IO.FileStream(FileName, System.IO.FileMode.Open, System.IO.FileAccess.Read);
@@ -1523,7 +1523,7 @@ namespace NorriVik
             LicData = ProdSerial;
             for (int i = 0; i <= 4; i++)
             {
-               string Token = MELRADEXBaseSource.cMELRADEX.MELRADEX_ParseDelimitedString(ref LicData, "-");
+               string Token = SPIBaseSource.cSPI.SPI_ParseDelimitedString(ref LicData, "-");
                if ((Token ?? "").Length == 0)
                {
                   FailReason = "Hyphen delimiter is missing. ";
@@ -1539,16 +1539,16 @@ namespace NorriVik
 
             ProdSerial = $"{SerialParts[0]:000000}-{SerialParts[1]:00000}-{SerialParts[2]:000000}-{SerialParts[3]:00000}-{SerialParts[4]:00000}";
             LicData = $"{SerialParts[0]:000000}{SerialParts[1]:00000}{SerialParts[2]:000000}{SerialParts[3]:00000}{SerialParts[4]:00000}";
-            LicData = MELRADEXBase.Mid(LicData, 6, 2) + MELRADEXBase.Mid(LicData, 15, 2) + MELRADEXBase.Mid(LicData, 1, 2) + MELRADEXBase.Mid(LicData, 10, 5) + MELRADEXBase.Mid(LicData, 17, 2) + MELRADEXBase.Mid(LicData, 21, 3) + MELRADEXBase.Mid(LicData, 8, 2) + MELRADEXBase.Mid(LicData, 24, 2) + MELRADEXBase.Mid(LicData, 3, 3) + MELRADEXBase.Mid(LicData, 26, 2) + MELRADEXBase.Mid(LicData, 19, 2);
+            LicData = SPIBase.Mid(LicData, 6, 2) + SPIBase.Mid(LicData, 15, 2) + SPIBase.Mid(LicData, 1, 2) + SPIBase.Mid(LicData, 10, 5) + SPIBase.Mid(LicData, 17, 2) + SPIBase.Mid(LicData, 21, 3) + SPIBase.Mid(LicData, 8, 2) + SPIBase.Mid(LicData, 24, 2) + SPIBase.Mid(LicData, 3, 3) + SPIBase.Mid(LicData, 26, 2) + SPIBase.Mid(LicData, 19, 2);
             // Encoded License variables extracted from license data
-            Yera = System.Convert.ToInt16(MELRADEXBase.Mid(LicData, 20, 2));
-            Hash2 = System.Convert.ToInt16(MELRADEXBase.Mid(LicData, 25, 2));
-            Hash1 = System.Convert.ToInt16(MELRADEXBase.Mid(LicData, 27, 1));
+            Yera = System.Convert.ToInt16(SPIBase.Mid(LicData, 20, 2));
+            Hash2 = System.Convert.ToInt16(SPIBase.Mid(LicData, 25, 2));
+            Hash1 = System.Convert.ToInt16(SPIBase.Mid(LicData, 27, 1));
             // Hash License Digits, and check it's hash
             int LimitLoop = LicData.Length - 3;
             for (Ptr = 1; Ptr <= LimitLoop; Ptr++)
             {
-               HashSum += Ptr * Convert.ToInt16(MELRADEXBase.Mid(LicData, Ptr, 1));
+               HashSum += Ptr * Convert.ToInt16(SPIBase.Mid(LicData, Ptr, 1));
             }
 
             if (HashSum / 11 % 100 != Hash2)
@@ -1564,16 +1564,16 @@ namespace NorriVik
             }
 
             // Decode Variables
-            EncodedLicOptions = System.Convert.ToInt32(MELRADEXBase.Mid(LicData, 22, 3));
+            EncodedLicOptions = System.Convert.ToInt32(SPIBase.Mid(LicData, 22, 3));
             YearVar = Yera % 31;
             LicOptions = EncodedLicOptions - YearVar;
-            ProductId = System.Convert.ToInt32(MELRADEXBase.Mid(LicData, 2, 2)) - Yera / 3;
-            SerialVar = System.Convert.ToInt32(MELRADEXBase.Mid(LicData, 1, 1) + MELRADEXBase.Mid(LicData, 6, 6));
+            ProductId = System.Convert.ToInt32(SPIBase.Mid(LicData, 2, 2)) - Yera / 3;
+            SerialVar = System.Convert.ToInt32(SPIBase.Mid(LicData, 1, 1) + SPIBase.Mid(LicData, 6, 6));
             Sequence = SerialVar - 120746 - Yera * 5;
             if ((LicOptions & 64) != 0)
             {
                // server
-               ServerCount = System.Convert.ToInt32(MELRADEXBase.Mid(LicData, 4, 2) + MELRADEXBase.Mid(LicData, 12, 3)) - Yera % 10;
+               ServerCount = System.Convert.ToInt32(SPIBase.Mid(LicData, 4, 2) + SPIBase.Mid(LicData, 12, 3)) - Yera % 10;
                if (ServerCount < 90)
                {
                   FailReason = "ServerCount is too low. ";
@@ -1584,11 +1584,11 @@ namespace NorriVik
             }
             else
             {
-               ServerCount = System.Convert.ToInt32(MELRADEXBase.Mid(LicData, 4, 2)) - Yera % 10;
-               ClientCount = System.Convert.ToInt32(MELRADEXBase.Mid(LicData, 12, 3)) - 5 - Yera / 2;
+               ServerCount = System.Convert.ToInt32(SPIBase.Mid(LicData, 4, 2)) - Yera % 10;
+               ClientCount = System.Convert.ToInt32(SPIBase.Mid(LicData, 12, 3)) - 5 - Yera / 2;
             }
             // uses LicOptions
-            ExpDate = System.Convert.ToInt32(MELRADEXBase.Mid(LicData, 15, 5)) - 257 - Yera * Yera / 7;
+            ExpDate = System.Convert.ToInt32(SPIBase.Mid(LicData, 15, 5)) - 257 - Yera * Yera / 7;
             if (ExpDate >= 90000)
             {
                ExpDate += 1900000;
@@ -1601,7 +1601,7 @@ namespace NorriVik
             if (ExpDate == 0)
             {
                // 0 Expire date
-               ExpireDate = MELRADEXBase.DBDateZero;
+               ExpireDate = SPIBase.DBDateZero;
             }
             else
             {
@@ -1655,7 +1655,7 @@ namespace NorriVik
             else
             {
                // Create initial folder
-               string DirPath = MELRADEXBaseSource.cMELRADEX.MELRADEX_GetDirFromPath(DBFilePath);
+               string DirPath = SPIBaseSource.cSPI.SPI_GetDirFromPath(DBFilePath);
                if (System.IO.Directory.Exists(DirPath) == false)
                {
                   System.IO.Directory.CreateDirectory(DirPath);
@@ -1677,13 +1677,13 @@ namespace NorriVik
             }
             else
             {
-               RegValue = MELRADEXBaseSource.cMELRADEX.MELRADEX_StringFromObj(DBRow["Register5"]);
+               RegValue = SPIBaseSource.cSPI.SPI_StringFromObj(DBRow["Register5"]);
             }
 
             if (!string.IsNullOrEmpty(RegValue))
             {
-               LicData = MELRADEXCrypto.Symmetric.MELRADEX_Decrypt(RegValue, (int)MELRADEXCrypto.Symmetric.Provider.RC2, "<ENCRYPTION_KEY>");
-               DateTime DTDBZ = MELRADEXBase.DBDateZero;
+               LicData = SPICrypto.Symmetric.MELRADEX_Decrypt(RegValue, (int)SPICrypto.Symmetric.Provider.RC2, "<ENCRYPTION_KEY>");
+               DateTime DTDBZ = SPIBase.DBDateZero;
                if (DateTime.TryParse(LicData, out DTDBZ))
                {
                   LIPDate = DTDBZ.AddDays(30);
@@ -1698,7 +1698,7 @@ namespace NorriVik
                LIPDate = DateTime.UtcNow.AddDays(30);
                // save today's date
                LicData = DateTime.UtcNow.ToShortDateString();
-               LicData = MELRADEXCrypto.Symmetric.MELRADEX_Encrypt(LicData, (int)MELRADEXCrypto.Symmetric.Provider.RC2, "<ENCRYPTION_KEY>");
+               LicData = SPICrypto.Symmetric.MELRADEX_Encrypt(LicData, (int)SPICrypto.Symmetric.Provider.RC2, "<ENCRYPTION_KEY>");
                DBRow["Register5"] = LicData;
                InitDataDB.AcceptChanges();
                DataHelper.ForceAllUTCTimes(InitDataDB);
@@ -1713,7 +1713,7 @@ namespace NorriVik
                   }
                   catch (Exception MELRADEXEx_Ignored)
                   {
-                     MELRADEXBaseSource.cMELRADEX.MELRADEX_ErrAttach(0, "", false, -1, false, MELRADEXBase.EventSeverity.Success, MELRADEXBase.EventCategory.Success, MELRADEXEx_Ignored, "");
+                     SPIBaseSource.cSPI.SPI_ErrAttach(0, "", false, -1, false, SPIBase.EventSeverity.Success, SPIBase.EventCategory.Success, MELRADEXEx_Ignored, "");
                      if (DateTime.UtcNow < CutOff)
                      {
                         NeedTryCatch = true;
@@ -1742,7 +1742,7 @@ namespace NorriVik
          }
          catch (Exception MELRADEXEx_Current)
          {
-            MELRADEXBaseSource.MELRADEX_AssertErrAttach(MELRADEXEx_Current);
+            SPIBaseSource.SPI_AssertErrAttach(MELRADEXEx_Current);
             throw;
          }
          finally
@@ -1752,7 +1752,7 @@ namespace NorriVik
                FailReason = "";
             }
 
-            MELRADEXBaseSource.cMELRADEX.MELRADEXExit(iEL);
+            SPIBaseSource.cSPI.SPIExit(iEL);
          }
       }
       // O---------------------------------------------------------------------O
@@ -1761,7 +1761,7 @@ namespace NorriVik
          int iEL = 0;
          try
          {
-            iEL = MELRADEXBaseSource.cMELRADEX.MELRADEXEnter(ModuleName + "." + System.Reflection.MethodBase.GetCurrentMethod().Name);
+            iEL = SPIBaseSource.cSPI.SPIEnter(ModuleName + "." + System.Reflection.MethodBase.GetCurrentMethod().Name);
             MELRADEX_LicenseSummary SummaryRecord = LicenseSummary(ProductId);
             SummaryRecord.UsedServers = 0;
             SummaryRecord.UsedUndetermined = 0;
@@ -1773,27 +1773,27 @@ namespace NorriVik
                   if (ActivatedMachine.IsLicensed || (!ActivatedMachine.FromPrimaryLicense))
                   {
                      SummaryRecord.UsedServers = SummaryRecord.UsedServers + ActivatedMachine.ServerCount;
-                     if ((ActivatedMachine.Flags & Activations_Flags.FromServerLicense) == 0 || (!(MELRADEXBaseSource.cMELRADEX.MELRADEX_ProductId == ProductIds.ClipperWeb || MELRADEXBaseSource.cMELRADEX.MELRADEX_ProductId == ProductIds.FormFusionWeb || MELRADEXBaseSource.cMELRADEX.MELRADEX_ProductId == ProductIds.MailLogWeb)))
+                     if ((ActivatedMachine.Flags & Activations_Flags.FromServerLicense) == 0 || (!(SPIBaseSource.cSPI.SPI_ProductId == ProductIds.ClipperWeb || SPIBaseSource.cSPI.SPI_ProductId == ProductIds.FormFusionWeb || SPIBaseSource.cSPI.SPI_ProductId == ProductIds.MailLogWeb)))
                         SummaryRecord.UsedWrksta = SummaryRecord.UsedWrksta + ActivatedMachine.WorkstationCount;
                   }
                }
             }
 
-            if (MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.LogIsActive)
+            if (SPIBaseSource.cSPI.cSPILog.LogIsActive)
             {
-               MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.InsertMsg(System.String.Format("ProductId={0}, Servers={1:n0}, UsedServers={2:n0}, Workstations={3:n0}, UsedWrksta={4:n0}", ProductId.ToString(), SummaryRecord.Servers, SummaryRecord.UsedServers, SummaryRecord.Workstations, SummaryRecord.UsedWrksta));
+               SPIBaseSource.cSPI.cSPILog.InsertMsg(System.String.Format("ProductId={0}, Servers={1:n0}, UsedServers={2:n0}, Workstations={3:n0}, UsedWrksta={4:n0}", ProductId.ToString(), SummaryRecord.Servers, SummaryRecord.UsedServers, SummaryRecord.Workstations, SummaryRecord.UsedWrksta));
             }
 
             return;
          }
          catch (Exception MELRADEXEx_Current)
          {
-            MELRADEXBaseSource.MELRADEX_AssertErrAttach(MELRADEXEx_Current);
+            SPIBaseSource.SPI_AssertErrAttach(MELRADEXEx_Current);
             throw;
          }
          finally
          {
-            MELRADEXBaseSource.cMELRADEX.MELRADEXExit(iEL);
+            SPIBaseSource.cSPI.SPIExit(iEL);
          }
       }
       // -----------------------------------------------------------------------------
@@ -1803,7 +1803,7 @@ namespace NorriVik
 
          try
          {
-            iEL = MELRADEXBaseSource.cMELRADEX.MELRADEXEnter(ModuleName + "." + System.Reflection.MethodBase.GetCurrentMethod().Name);
+            iEL = SPIBaseSource.cSPI.SPIEnter(ModuleName + "." + System.Reflection.MethodBase.GetCurrentMethod().Name);
             if (Limit2Increment == 0M && Limit1Increment == 0M && Limit3Increment == 0M)
             {
                return;
@@ -1843,12 +1843,12 @@ namespace NorriVik
          }
          catch (Exception MELRADEXEx_Current)
          {
-            MELRADEXBaseSource.cMELRADEX.MELRADEX_ErrAttach(0, "", false, -1, false, MELRADEXBase.EventSeverity.Success, MELRADEXBase.EventCategory.Success, MELRADEXEx_Current, "");
+            SPIBaseSource.cSPI.SPI_ErrAttach(0, "", false, -1, false, SPIBase.EventSeverity.Success, SPIBase.EventCategory.Success, MELRADEXEx_Current, "");
             throw;
          }
          finally
          {
-            MELRADEXBaseSource.cMELRADEX.MELRADEXExit(iEL);
+            SPIBaseSource.cSPI.SPIExit(iEL);
          }
       }
       // -----------------------------------------------------------------------------
@@ -1858,7 +1858,7 @@ namespace NorriVik
 
          try
          {
-            iEL = MELRADEXBaseSource.cMELRADEX.MELRADEXEnter(ModuleName + "." + System.Reflection.MethodBase.GetCurrentMethod().Name);
+            iEL = SPIBaseSource.cSPI.SPIEnter(ModuleName + "." + System.Reflection.MethodBase.GetCurrentMethod().Name);
             LockLicenses.WaitOne();
             UnsavedChanges = false;
             NumActivated = 0;
@@ -1890,21 +1890,21 @@ namespace NorriVik
                   {
                      NextLic[0].Limit1Total = SummaryRecord.Limit1TotalCurrent;
                      NextLic[0].AlterDate = DateTime.UtcNow;
-                     NextLic[0].AlteredBy = MELRADEXBaseSource.cMELRADEX.MELRADEX_GetLogonId();
+                     NextLic[0].AlteredBy = SPIBaseSource.cSPI.SPI_GetLogonId();
                   }
 
                   if (NextLic[0].Limit2Total != SummaryRecord.Limit2TotalCurrent)
                   {
                      NextLic[0].Limit2Total = SummaryRecord.Limit2TotalCurrent;
                      NextLic[0].AlterDate = DateTime.UtcNow;
-                     NextLic[0].AlteredBy = MELRADEXBaseSource.cMELRADEX.MELRADEX_GetLogonId();
+                     NextLic[0].AlteredBy = SPIBaseSource.cSPI.SPI_GetLogonId();
                   }
 
                   if (NextLic[0].Limit3Total != SummaryRecord.Limit3TotalCurrent)
                   {
                      NextLic[0].Limit3Total = SummaryRecord.Limit3TotalCurrent;
                      NextLic[0].AlterDate = DateTime.UtcNow;
-                     NextLic[0].AlteredBy = MELRADEXBaseSource.cMELRADEX.MELRADEX_GetLogonId();
+                     NextLic[0].AlteredBy = SPIBaseSource.cSPI.SPI_GetLogonId();
                   }
                   // We don't want any subsequently applied older temp licenses messing up our counters; They would mess up the current temp license when merged in
                   for (int L = 1, loopTo = NextLic.Count - 1; L <= loopTo; L++)
@@ -1931,7 +1931,7 @@ namespace NorriVik
                               DBLicense.ActivationsRow NewRow = m_TempLicenseDB.Activations.NewActivationsRow();
                               DataHelper.CopyDataRow(m_PrimaryLicenseDB.Activations, MyActRow, NewRow);
                               NewRow.AlterDate = DateTime.UtcNow;
-                              NewRow.AlteredBy = MELRADEXBaseSource.cMELRADEX.MELRADEX_GetLogonId();
+                              NewRow.AlteredBy = SPIBaseSource.cSPI.SPI_GetLogonId();
                               NewRow.Flags = (int)ActMachine.Flags;
                               NewRow.Limit1 = 0M;
                               NewRow.Limit2 = 0M;
@@ -1957,9 +1957,9 @@ namespace NorriVik
                                  UnsavedChanges = true;
                               }
 
-                              if (MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.LogIsActive)
+                              if (SPIBaseSource.cSPI.cSPILog.LogIsActive)
                               {
-                                 MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.InsertMsg(string.Format("Adding ActivationsRow ActivationId={0}, SystemId1={1}, LicenseId={2}", NewRow.ActivationId, NewRow.SystemId1, NewRow.LicenseId));
+                                 SPIBaseSource.cSPI.cSPILog.InsertMsg(string.Format("Adding ActivationsRow ActivationId={0}, SystemId1={1}, LicenseId={2}", NewRow.ActivationId, NewRow.SystemId1, NewRow.LicenseId));
                               }
 
                               m_TempLicenseDB.Activations.AddActivationsRow(NewRow);
@@ -2002,7 +2002,7 @@ namespace NorriVik
                                     NewRow = m_TempLicenseDB.Activations.NewActivationsRow();
                                     DataHelper.CopyDataRow(m_PrimaryLicenseDB.Activations, PrimaryRow, NewRow);
                                     NewRow.AlterDate = DateTime.UtcNow;
-                                    NewRow.AlteredBy = MELRADEXBaseSource.cMELRADEX.MELRADEX_GetLogonId();
+                                    NewRow.AlteredBy = SPIBaseSource.cSPI.SPI_GetLogonId();
                                     NewRow.Limit1 = 0M;
                                     NewRow.Limit2 = 0M;
                                     NewRow.Limit3 = 0M;
@@ -2027,9 +2027,9 @@ namespace NorriVik
                                        m_TempLicenseDB.Activations.Rows.Remove(OldRow);
                                     }
 
-                                    if (MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.LogIsActive)
+                                    if (SPIBaseSource.cSPI.cSPILog.LogIsActive)
                                     {
-                                       MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.InsertMsg(string.Format("Adding ActivationsRow ActivationId={0}, SystemId1={1}, LicenseId={2}", NewRow.ActivationId, NewRow.SystemId1, NewRow.LicenseId));
+                                       SPIBaseSource.cSPI.cSPILog.InsertMsg(string.Format("Adding ActivationsRow ActivationId={0}, SystemId1={1}, LicenseId={2}", NewRow.ActivationId, NewRow.SystemId1, NewRow.LicenseId));
                                     }
 
                                     m_TempLicenseDB.Activations.AddActivationsRow(NewRow);
@@ -2041,11 +2041,11 @@ namespace NorriVik
                               {
                                  NewRow = m_TempLicenseDB.Activations.NewActivationsRow();
                                  NewRow.AlterDate = DateTime.UtcNow;
-                                 NewRow.AlteredBy = MELRADEXBaseSource.cMELRADEX.MELRADEX_GetLogonId();
+                                 NewRow.AlteredBy = SPIBaseSource.cSPI.SPI_GetLogonId();
                                  NewRow.ActivationId = System.Guid.NewGuid();
                                  NewRow.ActivationDate = DateTime.UtcNow;
                                  NewRow.CreatedBy = NewRow.AlteredBy;
-                                 NewRow.Expiration = MELRADEXBase.DBDateZero;
+                                 NewRow.Expiration = SPIBase.DBDateZero;
                                  NewRow.Flags = (int)ActMachine.Flags;
                                  NewRow.IsValid = true;
                                  NewRow.LicenseId = PrimaryLicenseRow.LicenseId;
@@ -2066,9 +2066,9 @@ namespace NorriVik
                                  // this field cannot be empty
                                  NewRow.SystemIdValue5 = "";
                                  NewRow.WorkstationCount = ActMachine.WorkstationCount;
-                                 if (MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.LogIsActive)
+                                 if (SPIBaseSource.cSPI.cSPILog.LogIsActive)
                                  {
-                                    MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.InsertMsg(string.Format("Adding ActivationsRow ActivationId={0}, SystemId1={1}, LicenseId={2}", NewRow.ActivationId, NewRow.SystemId1, NewRow.LicenseId));
+                                    SPIBaseSource.cSPI.cSPILog.InsertMsg(string.Format("Adding ActivationsRow ActivationId={0}, SystemId1={1}, LicenseId={2}", NewRow.ActivationId, NewRow.SystemId1, NewRow.LicenseId));
                                  }
 
                                  m_TempLicenseDB.Activations.AddActivationsRow(NewRow);
@@ -2082,9 +2082,9 @@ namespace NorriVik
                            NewRow.Expiration = ActMachine.Expiration;
                            if (NewRow.LicenseId != PrimaryLicenseRow.LicenseId)
                            {
-                              if (MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.LogIsActive)
+                              if (SPIBaseSource.cSPI.cSPILog.LogIsActive)
                               {
-                                 MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.InsertMsg($"Product={ProductIntId}, ActivationId={NewRow.ActivationId}, changed LicenseId from {NewRow.LicenseId} to {PrimaryLicenseRow.LicenseId}");
+                                 SPIBaseSource.cSPI.cSPILog.InsertMsg($"Product={ProductIntId}, ActivationId={NewRow.ActivationId}, changed LicenseId from {NewRow.LicenseId} to {PrimaryLicenseRow.LicenseId}");
                               }
 
                               NewRow.LicenseId = PrimaryLicenseRow.LicenseId;
@@ -2094,7 +2094,7 @@ namespace NorriVik
                            NewRow.Limit2 = ActMachine.Limit2Current;
                            NewRow.Limit3 = ActMachine.Limit3Current;
                            NewRow.AlterDate = DateTime.UtcNow;
-                           NewRow.AlteredBy = MELRADEXBaseSource.cMELRADEX.MELRADEX_GetLogonId();
+                           NewRow.AlteredBy = SPIBaseSource.cSPI.SPI_GetLogonId();
                            NewRow.SystemId1 = (short)SystemIdTypes.ComputerName;
                            NewRow.SystemId2 = (short)SystemIdTypes.SID;
                            NewRow.SystemId3 = 0;
@@ -2140,7 +2140,7 @@ namespace NorriVik
                            }
                            else if (ActMachine.FromTempLicense && (ActMachine.Flags & Activations_Flags.MachineActivationRequired) != 0 && (ActMachine.Flags & Activations_Flags.FromTrial) == 0)
                            {
-                              if ((ActMachine.Flags & Activations_Flags.FromServerLicense) == 0 || (!(MELRADEXBaseSource.cMELRADEX.MELRADEX_ProductId == ProductIds.ClipperWeb || MELRADEXBaseSource.cMELRADEX.MELRADEX_ProductId == ProductIds.FormFusionWeb || MELRADEXBaseSource.cMELRADEX.MELRADEX_ProductId == ProductIds.MailLogWeb)))
+                              if ((ActMachine.Flags & Activations_Flags.FromServerLicense) == 0 || (!(SPIBaseSource.cSPI.SPI_ProductId == ProductIds.ClipperWeb || SPIBaseSource.cSPI.SPI_ProductId == ProductIds.FormFusionWeb || SPIBaseSource.cSPI.SPI_ProductId == ProductIds.MailLogWeb)))
                               {
                                  NumNeedActivation += 1;
                               }
@@ -2155,9 +2155,9 @@ namespace NorriVik
             {
                ProductIds ProductIntId = SummaryInfo.Key;
                ComputeUsageFromActivations(ProductIntId);
-               if (MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.LogIsActive)
+               if (SPIBaseSource.cSPI.cSPILog.LogIsActive)
                {
-                  MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.InsertMsg(string.Format("LicenseSummary entry Key={0}", SummaryInfo.Key.ToString()) + "\r\n" + SummaryInfo.Value.ToString());
+                  SPIBaseSource.cSPI.cSPILog.InsertMsg(string.Format("LicenseSummary entry Key={0}", SummaryInfo.Key.ToString()) + "\r\n" + SummaryInfo.Value.ToString());
                }
             }
 
@@ -2167,12 +2167,12 @@ namespace NorriVik
          }
          catch (Exception MELRADEXEx_Current)
          {
-            MELRADEXBaseSource.MELRADEX_AssertErrAttach(MELRADEXEx_Current);
+            SPIBaseSource.SPI_AssertErrAttach(MELRADEXEx_Current);
             return false;
          }
          finally
          {
-            MELRADEXBaseSource.cMELRADEX.MELRADEXExit(iEL);
+            SPIBaseSource.cSPI.SPIExit(iEL);
             LockLicenses.ReleaseMutex();
          }
       }
@@ -2246,7 +2246,7 @@ namespace NorriVik
          bool Saved = false;
          try
          {
-            iEL = MELRADEXBaseSource.cMELRADEX.MELRADEXEnter(ModuleName + "." + System.Reflection.MethodBase.GetCurrentMethod().Name);
+            iEL = SPIBaseSource.cSPI.SPIEnter(ModuleName + "." + System.Reflection.MethodBase.GetCurrentMethod().Name);
 
             foreach (KeyValuePair<ProductIds, MELRADEX_LicenseSummary> SummaryInfo in LicenseSummaries)
             {
@@ -2266,7 +2266,7 @@ namespace NorriVik
             if (Saved || ForceWrite)
             {
 
-               string DataPath = MELRADEXBaseSource.cMELRADEX.SharedDataFolderForProductVersion;
+               string DataPath = SPIBaseSource.cSPI.SharedDataFolderForProductVersion;
 
                if (!Directory.Exists(DataPath))
                {
@@ -2280,9 +2280,9 @@ namespace NorriVik
 
                File.WriteAllText(DataPath + LicFileName, PrimaryLicenseXML(), new UTF8Encoding(true, true));
 
-               if (MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.LogIsActive)
+               if (SPIBaseSource.cSPI.cSPILog.LogIsActive)
                {
-                  MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.InsertMsg(string.Format("Saved: {0}", DataPath + LicFileName));
+                  SPIBaseSource.cSPI.cSPILog.InsertMsg(string.Format("Saved: {0}", DataPath + LicFileName));
                }
 
                string TempLicense = TempLicenseXML();
@@ -2293,9 +2293,9 @@ namespace NorriVik
 
                File.WriteAllText(DataPath + TempLicFileName, TempLicense, new UTF8Encoding(true, true));
 
-               if (MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.LogIsActive)
+               if (SPIBaseSource.cSPI.cSPILog.LogIsActive)
                {
-                  MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.InsertMsg(string.Format("Saved: {0}", DataPath + TempLicFileName));
+                  SPIBaseSource.cSPI.cSPILog.InsertMsg(string.Format("Saved: {0}", DataPath + TempLicFileName));
                }
 
                if (File.Exists(AuditFilePath))
@@ -2310,12 +2310,12 @@ namespace NorriVik
          }
          catch (Exception MELRADEXEx_Current)
          {
-            MELRADEXBaseSource.MELRADEX_AssertErrAttach(MELRADEXEx_Current);
+            SPIBaseSource.SPI_AssertErrAttach(MELRADEXEx_Current);
             throw;
          }
          finally
          {
-            MELRADEXBaseSource.cMELRADEX.MELRADEXExit(iEL);
+            SPIBaseSource.cSPI.SPIExit(iEL);
          }
       }
 
@@ -2332,9 +2332,9 @@ namespace NorriVik
 
          try
          {
-            iEL = MELRADEXBaseSource.cMELRADEX.MELRADEXEnter(ModuleName + "." + System.Reflection.MethodBase.GetCurrentMethod().Name);
+            iEL = SPIBaseSource.cSPI.SPIEnter(ModuleName + "." + System.Reflection.MethodBase.GetCurrentMethod().Name);
 
-            MELRADEX_LicenseSummary SummaryRecord = LicenseSummary(MELRADEXBaseSource.cMELRADEX.MELRADEX_ProductId);
+            MELRADEX_LicenseSummary SummaryRecord = LicenseSummary(SPIBaseSource.cSPI.SPI_ProductId);
             DateTime Today = DateTime.Today;
             SummaryRecord.UsedServers = 0;
             SummaryRecord.UsedWrksta = 0;
@@ -2346,7 +2346,7 @@ namespace NorriVik
 
             foreach (MELRADEX_ActiveMachine ActivatedMachine in SummaryRecord.ActiveMachines.Values)
             {
-               if (ActivatedMachine.Expiration != MELRADEXBase.DBDateZero && ActivatedMachine.Expiration <= Today)
+               if (ActivatedMachine.Expiration != SPIBase.DBDateZero && ActivatedMachine.Expiration <= Today)
                {
                   ActivatedMachine.IsLicensed = false;
                }
@@ -2374,7 +2374,7 @@ namespace NorriVik
                CurrentMachine = new MELRADEX_ActiveMachine();
                CurrentMachine.ActivationId = System.Guid.NewGuid();
                CurrentMachine.ComputerName = MachineName.LocalMachine.ComputerName;
-               CurrentMachine.Expiration = DateTime.SpecifyKind(MELRADEXBase.DBDateZero, DateTimeKind.Unspecified);
+               CurrentMachine.Expiration = DateTime.SpecifyKind(SPIBase.DBDateZero, DateTimeKind.Unspecified);
                CurrentMachine.Flags = Activations_Flags.None;
                CurrentMachine.FromTempLicense = false;
                CurrentMachine.FromPrimaryLicense = false;
@@ -2412,7 +2412,7 @@ namespace NorriVik
                CurrentMachine.Flags = CurrentMachine.Flags | Activations_Flags.MachineActivationRequired;
                CurrentMachine.FromTempLicense = true; // Activated machines that become inactivated, will use grace period
                SummaryRecord.UpdatePending = true;
-               if (CurrentMachine.Expiration == MELRADEXBase.DBDateZero)
+               if (CurrentMachine.Expiration == SPIBase.DBDateZero)
                {
                   if (SummaryRecord.TempActivationDays > 0)
                   {
@@ -2424,13 +2424,13 @@ namespace NorriVik
                   }
                }
             }
-            else if (NewMachine && ProductsAllowingActivation.Contains(MELRADEXBaseSource.cMELRADEX.MELRADEX_ProductId))
+            else if (NewMachine && ProductsAllowingActivation.Contains(SPIBaseSource.cSPI.SPI_ProductId))
             {
                CurrentMachine.FromTempLicense = true;
                SummaryRecord.UpdatePending = true;
             }
 
-            if (SummaryRecord.Expiration != MELRADEXBase.DBDateZero && SummaryRecord.Expiration < CurrentMachine.Expiration)
+            if (SummaryRecord.Expiration != SPIBase.DBDateZero && SummaryRecord.Expiration < CurrentMachine.Expiration)
             {
                CurrentMachine.Expiration = DateTime.SpecifyKind(SummaryRecord.Expiration, DateTimeKind.Unspecified);
                SummaryRecord.UpdatePending = true;
@@ -2438,12 +2438,12 @@ namespace NorriVik
 
             if (bActivation)
             {
-               if ((SummaryRecord.TempActivationDays == 0 && (!CurrentMachine.FromPrimaryLicense)) || (CurrentMachine.Expiration != MELRADEXBase.DBDateZero && CurrentMachine.Expiration <= Today))
+               if ((SummaryRecord.TempActivationDays == 0 && (!CurrentMachine.FromPrimaryLicense)) || (CurrentMachine.Expiration != SPIBase.DBDateZero && CurrentMachine.Expiration <= Today))
                {
                   return;
                }
             }
-            else if (SummaryRecord.Expiration != MELRADEXBase.DBDateZero && DateTime.UtcNow >= SummaryRecord.Expiration)
+            else if (SummaryRecord.Expiration != SPIBase.DBDateZero && DateTime.UtcNow >= SummaryRecord.Expiration)
             {
                // license no longer licenses a machine
                return;
@@ -2469,21 +2469,21 @@ namespace NorriVik
                }
             }
 
-            if (MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.LogIsActive)
+            if (SPIBaseSource.cSPI.cSPILog.LogIsActive)
             {
-               MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.InsertMsg(SummaryRecord.ToString());
+               SPIBaseSource.cSPI.cSPILog.InsertMsg(SummaryRecord.ToString());
             }
 
             return;
          }
          catch (Exception MELRADEXEx_Current)
          {
-            MELRADEXBaseSource.MELRADEX_AssertErrAttach(MELRADEXEx_Current);
+            SPIBaseSource.SPI_AssertErrAttach(MELRADEXEx_Current);
             throw;
          }
          finally
          {
-            MELRADEXBaseSource.cMELRADEX.MELRADEXExit(iEL);
+            SPIBaseSource.cSPI.SPIExit(iEL);
          }
       }
 
@@ -2562,7 +2562,7 @@ namespace NorriVik
          public MELRADEX_ActiveMachine()
          {
             ActivationId = System.Guid.Empty;
-            Expiration = MELRADEXBase.DBDateZero;
+            Expiration = SPIBase.DBDateZero;
             ComputerName = "";
             NICMAC = "";
             SID = "";
@@ -2596,7 +2596,7 @@ namespace NorriVik
 
          public MELRADEX_LicenseSummary()
          {
-            Expiration = MELRADEXBase.DBDateZero;
+            Expiration = SPIBase.DBDateZero;
          }
 
          public override string ToString()
@@ -2656,13 +2656,13 @@ namespace NorriVik
 
          try
          {
-            iEL = MELRADEXBaseSource.cMELRADEX.MELRADEXEnter(ModuleName + "." + System.Reflection.MethodBase.GetCurrentMethod().Name);
+            iEL = SPIBaseSource.cSPI.SPIEnter(ModuleName + "." + System.Reflection.MethodBase.GetCurrentMethod().Name);
 
-            string DataPath = MELRADEXBaseSource.cMELRADEX.SharedDataFolderForProductVersion;
+            string DataPath = SPIBaseSource.cSPI.SharedDataFolderForProductVersion;
             string LicText = "";
-            if (MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.LogIsActive)
+            if (SPIBaseSource.cSPI.cSPILog.LogIsActive)
             {
-               MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.InsertMsg(string.Format("LicFilePath={0}", DataPath + LicFileName));
+               SPIBaseSource.cSPI.cSPILog.InsertMsg(string.Format("LicFilePath={0}", DataPath + LicFileName));
             }
 
             if (File.Exists(DataPath + LicFileName))
@@ -2676,30 +2676,30 @@ namespace NorriVik
 
             if (LicText.Length == 0)
             {
-               if (MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.LogIsActive)
+               if (SPIBaseSource.cSPI.cSPILog.LogIsActive)
                {
-                  MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.InsertMsg(string.Format("TrialPath={0}", MELRADEXBaseSource.AppPath + TrialFileName));
+                  SPIBaseSource.cSPI.cSPILog.InsertMsg(string.Format("TrialPath={0}", SPIBaseSource.AppPath + TrialFileName));
                }
 
-               if (File.Exists(MELRADEXBaseSource.AppPath + TrialFileName))
+               if (File.Exists(SPIBaseSource.AppPath + TrialFileName))
                {
-                  LicText = File.ReadAllText(MELRADEXBaseSource.AppPath + TrialFileName);
+                  LicText = File.ReadAllText(SPIBaseSource.AppPath + TrialFileName);
                   if (!LicText.StartsWith("<?"))
                   {
-                     LicText = File.ReadAllText(MELRADEXBaseSource.AppPath + TrialFileName, new UnicodeEncoding());
+                     LicText = File.ReadAllText(SPIBaseSource.AppPath + TrialFileName, new UnicodeEncoding());
                   }
                }
-               else if (MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.LogIsActive)
+               else if (SPIBaseSource.cSPI.cSPILog.LogIsActive)
                {
-                  MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.InsertMsg(string.Format("{0} was not found. ", MELRADEXBaseSource.AppPath + TrialFileName));
+                  SPIBaseSource.cSPI.cSPILog.InsertMsg(string.Format("{0} was not found. ", SPIBaseSource.AppPath + TrialFileName));
                }
             }
 
             LoadLicenseString(LicText);
             string TempLicText = "";
-            if (MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.LogIsActive)
+            if (SPIBaseSource.cSPI.cSPILog.LogIsActive)
             {
-               MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.InsertMsg(string.Format("TempLicFilePath={0}", DataPath + TempLicFileName));
+               SPIBaseSource.cSPI.cSPILog.InsertMsg(string.Format("TempLicFilePath={0}", DataPath + TempLicFileName));
             }
 
             if (File.Exists(DataPath + TempLicFileName))
@@ -2717,9 +2717,9 @@ namespace NorriVik
                {
                   TempLicText = File.ReadAllText(AuditFilePath, new UnicodeEncoding());
                }
-               if (MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.LogIsActive)
+               if (SPIBaseSource.cSPI.cSPILog.LogIsActive)
                {
-                  MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.InsertMsg("Loaded audit file.");
+                  SPIBaseSource.cSPI.cSPILog.InsertMsg("Loaded audit file.");
                }
             }
 
@@ -2757,12 +2757,12 @@ namespace NorriVik
          }
          catch (Exception MELRADEXEx_Current)
          {
-            MELRADEXBaseSource.MELRADEX_AssertErrAttach(MELRADEXEx_Current);
+            SPIBaseSource.SPI_AssertErrAttach(MELRADEXEx_Current);
             throw;
          }
          finally
          {
-            MELRADEXBaseSource.cMELRADEX.MELRADEXExit(iEL);
+            SPIBaseSource.cSPI.SPIExit(iEL);
          }
       }
 
@@ -2774,7 +2774,7 @@ namespace NorriVik
 
          try
          {
-            iEL = MELRADEXBaseSource.cMELRADEX.MELRADEXEnter(ModuleName + "." + System.Reflection.MethodBase.GetCurrentMethod().Name);
+            iEL = SPIBaseSource.cSPI.SPIEnter(ModuleName + "." + System.Reflection.MethodBase.GetCurrentMethod().Name);
             foreach (DBLicense.ActivationsRow ActRow1 in LookupActivationsTable.Rows)
             {
                if (ActRow1.RowState != DataRowState.Deleted)
@@ -2782,7 +2782,7 @@ namespace NorriVik
                   DBLicense.LicensesRow LicenseRow = LookupLicensesTable.FindByLicenseId(ActRow1.LicenseId);
                   if (LicenseRow.IsValid)
                   {
-                     if (!(LicenseRow.Expiration != MELRADEXBase.DBDateZero && LicenseRow.Expiration < DateTime.Today))
+                     if (!(LicenseRow.Expiration != SPIBase.DBDateZero && LicenseRow.Expiration < DateTime.Today))
                      {
                         if (!LicenseRow.IsTrial)
                         {
@@ -2811,12 +2811,12 @@ namespace NorriVik
          }
          catch (Exception MELRADEXEx_Current)
          {
-            MELRADEXBaseSource.MELRADEX_AssertErrAttach(MELRADEXEx_Current);
+            SPIBaseSource.SPI_AssertErrAttach(MELRADEXEx_Current);
             throw;
          }
          finally
          {
-            MELRADEXBaseSource.cMELRADEX.MELRADEXExit(iEL);
+            SPIBaseSource.cSPI.SPIExit(iEL);
          }
       }
       public DBLicense.ActivationsRow FindActivationsRow(ProductIds ProductIntId, DBLicense.ActivationsRow MatchActivationsRow, DBLicense.ActivationsDataTable LookupActivationsTable, DBLicense.LicensesDataTable LookupLicensesTable)
@@ -2827,7 +2827,7 @@ namespace NorriVik
 
          try
          {
-            iEL = MELRADEXBaseSource.cMELRADEX.MELRADEXEnter(ModuleName + "." + System.Reflection.MethodBase.GetCurrentMethod().Name);
+            iEL = SPIBaseSource.cSPI.SPIEnter(ModuleName + "." + System.Reflection.MethodBase.GetCurrentMethod().Name);
             MELRADEX_ActiveMachine ComparingActRow = new MELRADEX_ActiveMachine();
             SystemIdValueFromRow(ComparingActRow, (SystemIdTypes)MatchActivationsRow.SystemId1, MatchActivationsRow.SystemIdValue1);
             SystemIdValueFromRow(ComparingActRow, (SystemIdTypes)MatchActivationsRow.SystemId2, MatchActivationsRow.SystemIdValue2);
@@ -2839,12 +2839,12 @@ namespace NorriVik
          }
          catch (Exception MELRADEXEx_Current)
          {
-            MELRADEXBaseSource.MELRADEX_AssertErrAttach(MELRADEXEx_Current);
+            SPIBaseSource.SPI_AssertErrAttach(MELRADEXEx_Current);
             throw;
          }
          finally
          {
-            MELRADEXBaseSource.cMELRADEX.MELRADEXExit(iEL);
+            SPIBaseSource.cSPI.SPIExit(iEL);
          }
       }
 
@@ -2856,12 +2856,12 @@ namespace NorriVik
          StringBuilder sbFormatLicenseSummary = new StringBuilder(4096);
          try
          {
-            iEL = MELRADEXBaseSource.cMELRADEX.MELRADEXEnter(ModuleName + "." + System.Reflection.MethodBase.GetCurrentMethod().Name);
+            iEL = SPIBaseSource.cSPI.SPIEnter(ModuleName + "." + System.Reflection.MethodBase.GetCurrentMethod().Name);
             DBLicense.LicensesRow[] LicenseRows = (DBLicense.LicensesRow[])LicenseDB.Licenses.Select("IsValid=1", "ProductIntId, AlterDate");
-            DateTime NextExpiration = MELRADEXBase.DBDateZero;
+            DateTime NextExpiration = SPIBase.DBDateZero;
             FormatLicenses(LicenseRows, LicenseDB, ProductsTable, sbFormatLicenseSummary, true, ref NextExpiration, IncludeActivations);
             FormatLicenses(LicenseRows, LicenseDB, ProductsTable, sbFormatLicenseSummary, false, ref NextExpiration, IncludeActivations);
-            if (NextExpiration != MELRADEXBase.DBDateZero)
+            if (NextExpiration != SPIBase.DBDateZero)
             {
                sbFormatLicenseSummary.Append("\r\n");
                sbFormatLicenseSummary.AppendLine(string.Format("Your next license expiration date is {0:yyyy-MM-dd}. ", NextExpiration));
@@ -2869,13 +2869,13 @@ namespace NorriVik
          }
          catch (Exception MELRADEXEx_Current)
          {
-            MELRADEXBaseSource.MELRADEX_AssertErrAttach(MELRADEXEx_Current);
+            SPIBaseSource.SPI_AssertErrAttach(MELRADEXEx_Current);
             throw;
          }
          finally
          {
             retval = sbFormatLicenseSummary.ToString();
-            MELRADEXBaseSource.cMELRADEX.MELRADEXExit(iEL);
+            SPIBaseSource.cSPI.SPIExit(iEL);
          }
          return retval;
       }
@@ -2901,7 +2901,7 @@ namespace NorriVik
                         lastProductId = LicenseRow.ProductId;
                      }
 
-                     if (NextExpiration == MELRADEXBase.DBDateZero || LicenseRow.Expiration < NextExpiration)
+                     if (NextExpiration == SPIBase.DBDateZero || LicenseRow.Expiration < NextExpiration)
                      {
                         if (LicenseRow.Expiration >= DateTime.UtcNow)
                            NextExpiration = LicenseRow.Expiration;
@@ -2930,47 +2930,47 @@ namespace NorriVik
             Msg.Append("\r\n");
          }
 
-         Msg.AppendLine(string.Format(MELRADEXBaseSource.MELRADEX_Msg(4832), ProductRow.ProductFullName) + "\t");
-         int TotalServers = (from l in LicensesForProduct where l.Expiration == MELRADEXBase.DBDateZero || l.Expiration >= CurDate select l.ServerCount).Sum();
-         int TotalWrksta = (from l in LicensesForProduct where l.Expiration == MELRADEXBase.DBDateZero || l.Expiration >= CurDate select l.WorkstationCount).Sum();
+         Msg.AppendLine(string.Format(SPIBaseSource.SPI_Msg(4832), ProductRow.ProductFullName) + "\t");
+         int TotalServers = (from l in LicensesForProduct where l.Expiration == SPIBase.DBDateZero || l.Expiration >= CurDate select l.ServerCount).Sum();
+         int TotalWrksta = (from l in LicensesForProduct where l.Expiration == SPIBase.DBDateZero || l.Expiration >= CurDate select l.WorkstationCount).Sum();
          if (TotalServers > 0 && TotalWrksta > 0)
          {
-            Msg.AppendLine(string.Format(MELRADEXBaseSource.MELRADEX_Msg(4829), ProductRow.ProductFullName, TotalServers, TotalWrksta) + "\t");
+            Msg.AppendLine(string.Format(SPIBaseSource.SPI_Msg(4829), ProductRow.ProductFullName, TotalServers, TotalWrksta) + "\t");
          }
          else if (TotalServers > 0)
          {
-            Msg.AppendLine(string.Format(MELRADEXBaseSource.MELRADEX_Msg(4830), ProductRow.ProductFullName, TotalServers) + "\t");
+            Msg.AppendLine(string.Format(SPIBaseSource.SPI_Msg(4830), ProductRow.ProductFullName, TotalServers) + "\t");
          }
          else
          {
-            Msg.AppendLine(string.Format(MELRADEXBaseSource.MELRADEX_Msg(4831), ProductRow.ProductFullName, TotalWrksta) + "\t");
+            Msg.AppendLine(string.Format(SPIBaseSource.SPI_Msg(4831), ProductRow.ProductFullName, TotalWrksta) + "\t");
          }
 
-         int TrialServers = (from l in LicensesForProduct where l.IsTrial && (l.Expiration == MELRADEXBase.DBDateZero || l.Expiration >= CurDate) select l.ServerCount).Sum();
-         int TrialWrksta = (from l in LicensesForProduct where l.IsTrial && (l.Expiration == MELRADEXBase.DBDateZero || l.Expiration >= CurDate) select l.WorkstationCount).Sum();
+         int TrialServers = (from l in LicensesForProduct where l.IsTrial && (l.Expiration == SPIBase.DBDateZero || l.Expiration >= CurDate) select l.ServerCount).Sum();
+         int TrialWrksta = (from l in LicensesForProduct where l.IsTrial && (l.Expiration == SPIBase.DBDateZero || l.Expiration >= CurDate) select l.WorkstationCount).Sum();
          if (TrialServers > 0 && TrialWrksta > 0)
          {
-            Msg.AppendLine(string.Format(MELRADEXBaseSource.MELRADEX_Msg(6877), TrialServers, TrialWrksta) + "\t");
+            Msg.AppendLine(string.Format(SPIBaseSource.SPI_Msg(6877), TrialServers, TrialWrksta) + "\t");
          }
          else if (TrialServers > 0)
          {
-            Msg.AppendLine(string.Format(MELRADEXBaseSource.MELRADEX_Msg(6878), TrialServers) + "\t");
+            Msg.AppendLine(string.Format(SPIBaseSource.SPI_Msg(6878), TrialServers) + "\t");
          }
          else if (TrialWrksta > 0)
          {
-            Msg.AppendLine(string.Format(MELRADEXBaseSource.MELRADEX_Msg(6879), TrialWrksta) + "\t");
+            Msg.AppendLine(string.Format(SPIBaseSource.SPI_Msg(6879), TrialWrksta) + "\t");
          }
 
          foreach (DBLicense.LicensesRow LicenseRow in LicensesForProduct)
          {
-            if (LicenseRow.Expiration != MELRADEXBase.DBDateZero && LicenseRow.Expiration >= CurDate)
+            if (LicenseRow.Expiration != SPIBase.DBDateZero && LicenseRow.Expiration >= CurDate)
             {
                Msg.AppendFormat("A license expires on {0:yyyy-MM-dd} for {1:n0} servers and {2:n0} workstations. ", LicenseRow.Expiration, LicenseRow.ServerCount, LicenseRow.WorkstationCount);
                if (LicenseRow.IsTrial)
                {
                   if (LicenseRow.TempLicenseDays > 0) // days temporarily unlocked for
                   {
-                     Msg.AppendFormat(MELRADEXBaseSource.MELRADEX_Msg(6881), LicenseRow.TempLicenseDays);
+                     Msg.AppendFormat(SPIBaseSource.SPI_Msg(6881), LicenseRow.TempLicenseDays);
                   }
                }
 
@@ -2981,7 +2981,7 @@ namespace NorriVik
 
          if ((from l in LicensesForProduct where l.ActivationRequired select true).FirstOrDefault())
          {
-            Msg.AppendLine(MELRADEXBaseSource.MELRADEX_Msg(4838));
+            Msg.AppendLine(SPIBaseSource.SPI_Msg(4838));
          }
 
          if (IncludeActivations && ProductRow.ActivationRequired)
@@ -2992,15 +2992,15 @@ namespace NorriVik
             int TotalWrkstaActs = (from a in Activations where a.IsValid select Convert.ToInt32(a.WorkstationCount)).Sum();
             if (TotalServers > 0 && TotalWrksta > 0)
             {
-               Msg.AppendLine(string.Format(MELRADEXBaseSource.MELRADEX_Msg(6882), TotalServerActs, TotalServers, TotalWrkstaActs, TotalWrksta, ProductRow.ProductFullName) + "\t");
+               Msg.AppendLine(string.Format(SPIBaseSource.SPI_Msg(6882), TotalServerActs, TotalServers, TotalWrkstaActs, TotalWrksta, ProductRow.ProductFullName) + "\t");
             }
             else if (TotalServers > 0)
             {
-               Msg.AppendLine(string.Format(MELRADEXBaseSource.MELRADEX_Msg(6883), TotalServerActs, TotalServers, ProductRow.ProductFullName) + "\t");
+               Msg.AppendLine(string.Format(SPIBaseSource.SPI_Msg(6883), TotalServerActs, TotalServers, ProductRow.ProductFullName) + "\t");
             }
             else
             {
-               Msg.AppendLine(string.Format(MELRADEXBaseSource.MELRADEX_Msg(6884), TotalWrkstaActs, TotalWrksta, ProductRow.ProductFullName) + "\t");
+               Msg.AppendLine(string.Format(SPIBaseSource.SPI_Msg(6884), TotalWrkstaActs, TotalWrksta, ProductRow.ProductFullName) + "\t");
             }
 
             foreach (DBLicense.ActivationsRow ActivationRow in Activations)
@@ -3030,12 +3030,12 @@ namespace NorriVik
          MustDisplay = false;
          try
          {
-            iEL = MELRADEXBaseSource.cMELRADEX.MELRADEXEnter(ModuleName + "." + System.Reflection.MethodBase.GetCurrentMethod().Name);
-            string ProductName = MELRADEXBaseSource.cMELRADEX.MELRADEX_ProductNameAndVersionFromId(MELRADEXBaseSource.cMELRADEX.MELRADEX_ProductId);
+            iEL = SPIBaseSource.cSPI.SPIEnter(ModuleName + "." + System.Reflection.MethodBase.GetCurrentMethod().Name);
+            string ProductName = SPIBaseSource.cSPI.SPI_ProductNameAndVersionFromId(SPIBaseSource.cSPI.SPI_ProductId);
             List<ProductVersionInfo> ListPVI = GetProductVersions();
             if ((RunningVersionString ?? "").Length == 0)
             {
-               RunningVersionString = MELRADEXBaseSource.MELRADEX_ProductVersion();
+               RunningVersionString = SPIBaseSource.SPI_ProductVersion();
             }
 
             string[] VersionParts = RunningVersionString.Split('.');
@@ -3066,7 +3066,7 @@ namespace NorriVik
                }
                else
                {
-                  saErr += string.Format(MELRADEXBaseSource.MELRADEX_Msg(6887), ProductName, RunningVersionString);
+                  saErr += string.Format(SPIBaseSource.SPI_Msg(6887), ProductName, RunningVersionString);
                   return saErr;
                }
             }
@@ -3088,25 +3088,25 @@ namespace NorriVik
             if (RunningMajor != ListPVI[J].MajorVersion || RunningMinor != ListPVI[J].MinorVersion || RunningSP < ListPVI[J].CurrentVersion)
             {
                MustDisplay = true;
-               saErr = saErr + string.Format(MELRADEXBaseSource.MELRADEX_Msg(6888), RunningVersionString, ProductName) + string.Format(MELRADEXBaseSource.MELRADEX_Msg(6889), ListPVI[J].MajorVersion, ListPVI[J].MinorVersion, ListPVI[J].CurrentVersion, ListPVI[J].CurrentRelease);
+               saErr = saErr + string.Format(SPIBaseSource.SPI_Msg(6888), RunningVersionString, ProductName) + string.Format(SPIBaseSource.SPI_Msg(6889), ListPVI[J].MajorVersion, ListPVI[J].MinorVersion, ListPVI[J].CurrentVersion, ListPVI[J].CurrentRelease);
             }
             else if (ReturnInternalBuilds)
             {
                if ((ListPVI[J].Flags & ProductVersionInfo.ProductVersionInfo_Flags.InternalBuild) != 0)
                {
-                  saErr += string.Format(MELRADEXBaseSource.MELRADEX_Msg(6890), ListPVI[J].MajorVersion, ListPVI[J].MinorVersion, ListPVI[J].CurrentVersion, ListPVI[J].CurrentRelease);
+                  saErr += string.Format(SPIBaseSource.SPI_Msg(6890), ListPVI[J].MajorVersion, ListPVI[J].MinorVersion, ListPVI[J].CurrentVersion, ListPVI[J].CurrentRelease);
                }
                else
                {
-                  saErr += string.Format(MELRADEXBaseSource.MELRADEX_Msg(6891), ProductName, RunningVersionString);
+                  saErr += string.Format(SPIBaseSource.SPI_Msg(6891), ProductName, RunningVersionString);
                }
             }
             else
             {
-               saErr += string.Format(MELRADEXBaseSource.MELRADEX_Msg(6891), ProductName, RunningVersionString);
+               saErr += string.Format(SPIBaseSource.SPI_Msg(6891), ProductName, RunningVersionString);
             }
 
-            if (ListPVI[I].SupportEndDate != MELRADEXBase.DBDateZero)
+            if (ListPVI[I].SupportEndDate != SPIBase.DBDateZero)
             {
                MustDisplay = true;
                if (DateTime.Today > ListPVI[I].SupportEndDate)
@@ -3127,19 +3127,19 @@ namespace NorriVik
 
             if ((ListPVI[J].UpdateURL ?? "").Length > 0)
             {
-               saErr = saErr + Environment.NewLine + string.Format(MELRADEXBaseSource.MELRADEX_Msg(6894), ListPVI[J].UpdateURL);
+               saErr = saErr + Environment.NewLine + string.Format(SPIBaseSource.SPI_Msg(6894), ListPVI[J].UpdateURL);
             }
 
             return saErr;
          }
          catch (Exception MELRADEXEx_Current)
          {
-            MELRADEXBaseSource.MELRADEX_AssertErrAttach(MELRADEXEx_Current);
+            SPIBaseSource.SPI_AssertErrAttach(MELRADEXEx_Current);
             throw;
          }
          finally
          {
-            MELRADEXBaseSource.cMELRADEX.MELRADEXExit(iEL);
+            SPIBaseSource.cSPI.SPIExit(iEL);
          }
       }
       // -----------------------------------------------------------------------------
@@ -3154,16 +3154,16 @@ namespace NorriVik
          retval = null;
          try
          {
-            iEL = MELRADEXBaseSource.cMELRADEX.MELRADEXEnter(ModuleName + "." + System.Reflection.MethodBase.GetCurrentMethod().Name);
+            iEL = SPIBaseSource.cSPI.SPIEnter(ModuleName + "." + System.Reflection.MethodBase.GetCurrentMethod().Name);
             if (ProductIntId == ProductIds.None)
             {
-               ProductIntId = MELRADEXBaseSource.cMELRADEX.MELRADEX_ProductId;
+               ProductIntId = SPIBaseSource.cSPI.SPI_ProductId;
             }
 
             Client = ConnectToLicenseService();
-            List<NorriVik.MELRADEXLicServ.ProductVersionInfo> ListPVI = Client.GetProductVersions(System.Convert.ToInt32(ProductIntId));
+            List<NorriVik.SPILicServ.ProductVersionInfo> ListPVI = Client.GetProductVersions(System.Convert.ToInt32(ProductIntId));
             retval = new List<ProductVersionInfo>();
-            foreach (NorriVik.MELRADEXLicServ.ProductVersionInfo PVI in ListPVI)
+            foreach (NorriVik.SPILicServ.ProductVersionInfo PVI in ListPVI)
             {
                var PV = new ProductVersionInfo();
                PV.CurrentRelease = PVI.CurrentRelease;
@@ -3183,7 +3183,7 @@ namespace NorriVik
          }
          catch (Exception MELRADEXEx_Current)
          {
-            MELRADEXBaseSource.MELRADEX_AssertErrAttach(MELRADEXEx_Current);
+            SPIBaseSource.SPI_AssertErrAttach(MELRADEXEx_Current);
             throw;
          }
          finally
@@ -3194,7 +3194,7 @@ namespace NorriVik
                Client = null;
             }
 
-            MELRADEXBaseSource.cMELRADEX.MELRADEXExit(iEL);
+            SPIBaseSource.cSPI.SPIExit(iEL);
          }
       }
 
@@ -3206,15 +3206,15 @@ namespace NorriVik
          DBLicense RequestDB = null;
          try
          {
-            iEL = MELRADEXBaseSource.cMELRADEX.MELRADEXEnter(ModuleName + "." + System.Reflection.MethodBase.GetCurrentMethod().Name);
+            iEL = SPIBaseSource.cSPI.SPIEnter(ModuleName + "." + System.Reflection.MethodBase.GetCurrentMethod().Name);
             Messages = "";
             StringReader LicTR;
             LicTR = new StringReader(TempLicenseXML);
             RequestDB = new DBLicense();
             RequestDB.ReadXml(LicTR);
             // Adjust computed license dates for timezone differences...
-            if (RequestDB.LicensePackages[0].IsDBDateZeroNull()) RequestDB.LicensePackages[0].DBDateZero = MELRADEXBase.DBDateZero;
-            TimeSpan TimeAdj = RequestDB.LicensePackages[0].DBDateZero - MELRADEXBase.DBDateZero;
+            if (RequestDB.LicensePackages[0].IsDBDateZeroNull()) RequestDB.LicensePackages[0].DBDateZero = SPIBase.DBDateZero;
+            TimeSpan TimeAdj = RequestDB.LicensePackages[0].DBDateZero - SPIBase.DBDateZero;
             if (System.Math.Abs(TimeAdj.TotalMinutes) > 1)
             {
                DataHelper.AdjustTimeValues(TimeAdj, RequestDB);
@@ -3224,7 +3224,7 @@ namespace NorriVik
             LicTR = null;
             RequestDB.LicenseRequest.Clear();
             var ThreadCulture = Thread.CurrentThread.CurrentUICulture;
-            RequestDB.LicenseRequest.AddLicenseRequestRow((int)LicenseRequestType.ActivateLicenses, ThreadCulture.Name, MELRADEXBaseSource.cMELRADEX.MELRADEX_GetLogonId(), "", "", "", 0, 0, "", MELRADEXBase.DBDateZero);
+            RequestDB.LicenseRequest.AddLicenseRequestRow((int)LicenseRequestType.ActivateLicenses, ThreadCulture.Name, SPIBaseSource.cSPI.SPI_GetLogonId(), "", "", "", 0, 0, "", SPIBase.DBDateZero);
             RequestDB.AcceptChanges();
             DBLicense LicResponseDB = null;
             string SignedLicense = "";
@@ -3232,7 +3232,7 @@ namespace NorriVik
             // O-----------------------O V Activate V O-----------------------O
             if (LicResponseDB == null)
             {
-               throw new ApplicationException(MELRADEXBaseSource.MELRADEX_Msg(4179));
+               throw new ApplicationException(SPIBaseSource.SPI_Msg(4179));
             }
 
             retval = LicResponseDB.LicenseRequest[0].ResultCode == 0;
@@ -3248,14 +3248,14 @@ namespace NorriVik
          }
          catch (Exception MELRADEXEx_Current)
          {
-            MELRADEXBaseSource.MELRADEX_AssertErrAttach(MELRADEXEx_Current);
+            SPIBaseSource.SPI_AssertErrAttach(MELRADEXEx_Current);
             retval = false;
-            Messages = MELRADEXBaseSource.MELRADEX_Msg(4180) + "\r\n" + MELRADEXBaseSource.cMELRADEX.MELRADEXErr_Description + "\r\nSource=" + MELRADEXEx_Current.StackTrace + "\r\n" + Messages;
+            Messages = SPIBaseSource.SPI_Msg(4180) + "\r\n" + SPIBaseSource.cSPI.SPIErr_Description + "\r\nSource=" + MELRADEXEx_Current.StackTrace + "\r\n" + Messages;
             return retval;
          }
          finally
          {
-            MELRADEXBaseSource.cMELRADEX.MELRADEXExit(iEL);
+            SPIBaseSource.cSPI.SPIExit(iEL);
          }
       }
 
@@ -3271,7 +3271,7 @@ namespace NorriVik
 
          try
          {
-            iEL = MELRADEXBaseSource.cMELRADEX.MELRADEXEnter(ModuleName + "." + System.Reflection.MethodBase.GetCurrentMethod().Name + " FromFinalize=" + FromFinalize);
+            iEL = SPIBaseSource.cSPI.SPIEnter(ModuleName + "." + System.Reflection.MethodBase.GetCurrentMethod().Name + " FromFinalize=" + FromFinalize);
             if (!FromFinalize)
             {
                if (m_LicenseSummaries != null)
@@ -3297,12 +3297,12 @@ namespace NorriVik
          }
          catch (Exception MELRADEXEx_Current)
          {
-            MELRADEXBaseSource.MELRADEX_AssertErrAttach(MELRADEXEx_Current);
+            SPIBaseSource.SPI_AssertErrAttach(MELRADEXEx_Current);
             return;
          }
          finally
          {
-            MELRADEXBaseSource.cMELRADEX.MELRADEXExit(iEL);
+            SPIBaseSource.cSPI.SPIExit(iEL);
          }
       }
       ~MELRADEXLicense()

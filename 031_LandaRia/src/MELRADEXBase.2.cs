@@ -1,11 +1,11 @@
 namespace LandaRia
 {
-    public partial class MELRADEXBase
+    public partial class SPIBase
     {
         /// <summary>
         /// Values for program ID's
         /// </summary>
-        public enum MELRADEXProgramIds
+        public enum SPIProgramIds
         {
             Unknown = 0,
             Miscellaneous = 1,
@@ -15,16 +15,16 @@ namespace LandaRia
             SyncStatus = 5,
             SyncPreview = 6,
             SyncCmd = 7,
-            MELRADEXAlert = 8,
+            SPIAlert = 8,
             SyncStatusD = 9,
             ComService = 10,
             SyncLockStatus = 11,
             SyncSchedMgr = 12,
             SyncEndpoint = 13,              // Formerly MELRADEX_ConfigService.exe
-            MELRADEXComConfig = 14,
+            SPIComConfig = 14,
             SelbeVex = 15,
             SyncLog = 17,  
-            MELRADEXRemoteCmd = 18,
+            SPIRemoteCmd = 18,
             SyncEndpointAgent = 19,
             MFTStatus = 20,
             Website = 21,
@@ -73,7 +73,7 @@ namespace LandaRia
         /// <summary>
         /// Values that DLLs can use for positive return codes.
         /// </summary>
-        public enum MELRADEXErrCodes
+        public enum SPIErrCodes
         {
             UserCancel = 1001,                      // Operation canceled by user
             FileNotFound = 1002,                    // Cannot open path 'stuff'
@@ -124,7 +124,7 @@ namespace LandaRia
             NotFiniteNumber = 1043,
             ObjectDisposed = 1044,
             Overflow = 1045,
-            MELRADEXException = 1046,
+            SPIException = 1046,
             DataConstraint = 1047,
             DataException = 1048,
             DBConcurrency = 1049,
@@ -151,7 +151,7 @@ namespace LandaRia
         /// <summary>
         /// Additonal options that can be set to control execution
         /// </summary>
-        public enum MELRADEXAppOption
+        public enum SPIAppOption
         {
             None = 0,
             Turbo = 1
@@ -285,12 +285,12 @@ namespace LandaRia
             MFTClient = 2,
             SureSync = 3,
             SyncLockStatus = 4,
-            MELRADEXComService = 5,
+            SPIComService = 5,
             MigratePro = 6,
             SQLProtect = 7,
             SyncEndpoint = 9,
             MFTHub = 10,
-            MELRADEXSyncWeb = 11,
+            SPISyncWeb = 11,
         } // ProductCategories
     }
 }

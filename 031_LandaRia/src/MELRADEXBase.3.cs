@@ -27,11 +27,11 @@ using System.Xml.Serialization;
 
 namespace LandaRia
 {
-    public partial class MELRADEXBase
+    public partial class SPIBase
     {
         private string _ProductRegBaseKey;
         private string _ProductRegBaseKeyWithVer;
-        public string MELRADEXRegBaseKey { get { return @"Software\BravaDor"; } }
+        public string SPIRegBaseKey { get { return @"Software\BravaDor"; } }
 
         /// <summary>
         /// Computed lazily from ProductName on first read; a blank value set later forces it to be
@@ -41,7 +41,7 @@ namespace LandaRia
         {
             get
             {
-                if (string.IsNullOrWhiteSpace(this._ProductRegBaseKey)) { this._ProductRegBaseKey = MELRADEXRegBaseKey + @"\" + ProductName; }
+                if (string.IsNullOrWhiteSpace(this._ProductRegBaseKey)) { this._ProductRegBaseKey = SPIRegBaseKey + @"\" + ProductName; }
                 return this._ProductRegBaseKey;
             }
 
@@ -67,9 +67,9 @@ namespace LandaRia
                     // at 0.
                     int.TryParse(m_ProductVersion.Split('.')[0], out ProductMajorVer);
                     if ( ProductMajorVer == 0)
-                        this._ProductRegBaseKeyWithVer = MELRADEXRegBaseKey + @"\" + ProductName;
+                        this._ProductRegBaseKeyWithVer = SPIRegBaseKey + @"\" + ProductName;
                     else
-                        this._ProductRegBaseKeyWithVer = MELRADEXRegBaseKey + @"\" + ProductName + ProductMajorVer.ToString();
+                        this._ProductRegBaseKeyWithVer = SPIRegBaseKey + @"\" + ProductName + ProductMajorVer.ToString();
                 }
                 return this._ProductRegBaseKeyWithVer;
             }
@@ -100,7 +100,7 @@ namespace LandaRia
                     // to the caller.
                     try { return OSVersionHelper.IsWindowsServer; }
                     catch (System.Exception Exc)
-                    { MELRADEXBaseSource.MELRADEX_AssertErrAttach(Exc);  return false; }
+                    { SPIBaseSource.SPI_AssertErrAttach(Exc);  return false; }
                 }
                 else
                     return true;     // Assume Unix server mode
@@ -121,26 +121,26 @@ namespace LandaRia
         /// Setting this to true also cancels MELRADEXAppCancelSource, so every task holding
         /// MELRADEXAppCancelToken sees cancellation; setting the same value again does nothing.
         /// </summary>
-        public bool MELRADEX_TerminateProgram
+        public bool SPI_TerminateProgram
         {
-            get { return _MELRADEX_TerminateProgram; }
+            get { return _SPI_TerminateProgram; }
             set
             {
-                if (value != _MELRADEX_TerminateProgram)
+                if (value != _SPI_TerminateProgram)
                 {
-                    _MELRADEX_TerminateProgram = value;
+                    _SPI_TerminateProgram = value;
                     // The log line includes the caller's stack so it shows which code requested
                     // termination.
-                    cMELRADEXLog.InsertMsg($"MELRADEX_TerminateProgram={_MELRADEX_TerminateProgram} from {StackTrace(true, 1)}", true);
+                    cSPILog.InsertMsg($"MELRADEX_TerminateProgram={_SPI_TerminateProgram} from {StackTrace(true, 1)}", true);
 
-                    if (_MELRADEX_TerminateProgram)
-                        MELRADEXAppCancelSource.Cancel();
+                    if (_SPI_TerminateProgram)
+                        SPIAppCancelSource.Cancel();
                 }
             }
         }
 
-        public int MELRADEX_ErrorCountCritical { get; set; }
-        public int MELRADEX_ErrorCountWarnings { get; set; }
+        public int SPI_ErrorCountCritical { get; set; }
+        public int SPI_ErrorCountWarnings { get; set; }
 
 
         /// <summary>
@@ -158,7 +158,7 @@ namespace LandaRia
                 // With no product id the category stays None instead of throwing from
                 // ProductCategoryFromId.
                 if (_ProductCategory == ProductCategories.None && _ProductId != ProductIds.None)
-                    _ProductCategory = ProductCategoryFromId(MELRADEX_ProductId);
+                    _ProductCategory = ProductCategoryFromId(SPI_ProductId);
                 return _ProductCategory;
             }
         }
@@ -191,10 +191,10 @@ namespace LandaRia
                 case ProductIds.SyncLockStatus9:
                     return ProductCategories.SyncLockStatus;
 
-                case ProductIds.MELRADEXComService7:
-                case ProductIds.MELRADEXComService8:
-                case ProductIds.MELRADEXComService9:
-                    return ProductCategories.MELRADEXComService;
+                case ProductIds.SPIComService7:
+                case ProductIds.SPIComService8:
+                case ProductIds.SPIComService9:
+                    return ProductCategories.SPIComService;
 
                 case ProductIds.SQLProtect7:
                 case ProductIds.SQLProtect8:
@@ -216,8 +216,8 @@ namespace LandaRia
                 case ProductIds.MFTHub:
                     return ProductCategories.MFTHub;
 
-                case ProductIds.MELRADEXSyncWeb:
-                    return ProductCategories.MELRADEXSyncWeb;
+                case ProductIds.SPISyncWeb:
+                    return ProductCategories.SPISyncWeb;
 
                 default:
                     // The message reports the instance's own product id, not the Id argument, so
@@ -227,7 +227,7 @@ namespace LandaRia
         }
 
 
-        public string ProductTracePrefix { get { return ProductTracePrefixFromId(MELRADEX_ProductId); } }
+        public string ProductTracePrefix { get { return ProductTracePrefixFromId(SPI_ProductId); } }
 
 
         /// <summary>
@@ -239,14 +239,14 @@ namespace LandaRia
             {
                 case ProductIds.SureSync8:
                 case ProductIds.SyncLockStatus8:
-                case ProductIds.MELRADEXComService8:
+                case ProductIds.SPIComService8:
                 case ProductIds.SQLProtect8:
                 case ProductIds.SyncEndpoint8:
                     return "SS8";
 
                 case ProductIds.SureSync9:
                 case ProductIds.SyncLockStatus9:
-                case ProductIds.MELRADEXComService9:
+                case ProductIds.SPIComService9:
                 case ProductIds.SQLProtect9:
                 case ProductIds.SyncEndpoint9:
                     return "SS9";
@@ -257,7 +257,7 @@ namespace LandaRia
                 case ProductIds.MFTBasic:
                     return "MFT";
 
-                case ProductIds.MELRADEXSyncWeb:
+                case ProductIds.SPISyncWeb:
                     return "SWeb";
 
                 default:
@@ -271,24 +271,24 @@ namespace LandaRia
         /// This value is interrogated to allow routines in this module to determine
         /// which program is calling it.
         /// </summary>
-        private readonly MELRADEXProgramIds _MELRADEXProgramId;
-        public MELRADEXProgramIds MELRADEXProgramId { get { return _MELRADEXProgramId; } }
+        private readonly SPIProgramIds _SPIProgramId;
+        public SPIProgramIds SPIProgramId { get { return _SPIProgramId; } }
 
         /// <summary>
         /// Additional options that can be set to control program execution.
         /// </summary>
-        public MELRADEXAppOption MELRADEXAppOptions { get; set; }
+        public SPIAppOption SPIAppOptions { get; set; }
 
 
         /// <summary>
         /// Generic integer option # 1 that can be set to control program execution.
         /// </summary>
-        public int MELRADEXAppOptionInt1 { get; set; }
+        public int SPIAppOptionInt1 { get; set; }
 
         /// <summary>
         /// Generic integer option # 2 that can be set to control program execution.
         /// </summary>
-        public int MELRADEXAppOptionInt2 { get; set; }
+        public int SPIAppOptionInt2 { get; set; }
 
 
         /// <summary>
@@ -315,7 +315,7 @@ namespace LandaRia
         /// </summary>
         private static int s_LastExecutionId;
 
-        public const int MELRADEXEncrypt_OverXC = 1;
+        public const int SPIEncrypt_OverXC = 1;
 
         private const int FORMAT_MESSAGE_FROM_SYSTEM = 0x1000;
         private const int FORMAT_MESSAGE_IGNORE_INSERTS = 0x200;
@@ -376,7 +376,7 @@ namespace LandaRia
         /// <summary>
         /// Convert the UTC 'Zulu' date/time value to local date/time.
         /// </summary>
-        public DateTime MELRADEX_UTCtoLocalTime(ref DateTime UTCTime)
+        public DateTime SPI_UTCtoLocalTime(ref DateTime UTCTime)
         {
             if (UTCTime == DateZero || UTCTime == DBDateZero)
                 return UTCTime;
@@ -388,7 +388,7 @@ namespace LandaRia
         /// <summary>
         /// Convert the local date/time value to UTC date/time.
         /// </summary>
-        public DateTime MELRADEX_LocalTimeToUTC(ref DateTime LocalTime)
+        public DateTime SPI_LocalTimeToUTC(ref DateTime LocalTime)
         {
             if (LocalTime == DateZero || LocalTime == DBDateZero)
                 return LocalTime;
@@ -403,7 +403,7 @@ namespace LandaRia
         /// Duration is in seconds. Example: 3725 gives "1:02:05". With ShowDays, 90061 gives
         /// "1:01:01:01". Hours are not padded unless days are shown.
         /// </summary>
-        public string MELRADEX_FormatDuration(double Duration, bool ShowDays = false, bool ShowSeconds = true, bool ShowMilliSeconds = false)
+        public string SPI_FormatDuration(double Duration, bool ShowDays = false, bool ShowSeconds = true, bool ShowMilliSeconds = false)
         {
             var RetStr = new StringBuilder(128);
             double Temp;
@@ -452,7 +452,7 @@ namespace LandaRia
         /// Returns the folder part of a path, keeping the UNC share or drive root. Example:
         /// "C:\a\b.txt" gives "C:\a" and "\\srv\share\x" gives "\\srv\share". Throws on null.
         /// </summary>
-        public string MELRADEX_GetDirFromPath(string Path, bool BackSlashAtEnd = false)
+        public string SPI_GetDirFromPath(string Path, bool BackSlashAtEnd = false)
         {
             string TempStr;
             int RootLen, i;
@@ -515,7 +515,7 @@ namespace LandaRia
         /// Strips the last extension, e.g. "a.b.txt" gives "a.b"; a name with no dot is returned as
         /// is.
         /// </summary>
-        public string MELRADEX_GetFileNameFromFile(string File)
+        public string SPI_GetFileNameFromFile(string File)
         {
             var CharPos = File.LastIndexOf(".") + 1;
             if (CharPos == 0)
@@ -530,7 +530,7 @@ namespace LandaRia
         /// Returns the text after the last dot, e.g. "x.txt" gives "txt". Names shorter than 3
         /// characters, with no dot, or ending in a dot give "".
         /// </summary>
-        public string MELRADEX_GetExtFromFile(string FileName)
+        public string SPI_GetExtFromFile(string FileName)
         {
             var RetVal = "";
             var FileLen = FileName.Length;
@@ -550,7 +550,7 @@ namespace LandaRia
         /// Returns the last path segment, e.g. "C:\a\b.txt" gives "b.txt" and "C:\a\" gives "a".
         /// Throws on null.
         /// </summary>
-        public string MELRADEX_GetFileFromPath(string Path)
+        public string SPI_GetFileFromPath(string Path)
         {
             string RetStr = "";
             string TempStr = Path.Trim(' ');
@@ -587,7 +587,7 @@ namespace LandaRia
         /// Returns DirSep alone for blank input. A path already ending in "/" or "\" is kept even
         /// when DirSep is different.
         /// </summary>
-        public string MELRADEX_BackslashAtEnd(string Path, string DirSep = @"\")
+        public string SPI_BackslashAtEnd(string Path, string DirSep = @"\")
         {
             if ( string.IsNullOrWhiteSpace(Path))
                 return DirSep;
@@ -604,7 +604,7 @@ namespace LandaRia
         /// result, it is appended, which keeps "C:" from losing its root, e.g. "C:\" with ":\"
         /// gives "C:\".
         /// </summary>
-        public string MELRADEX_NoBackslashAtEnd(string Path, string RootDelimiter = "")
+        public string SPI_NoBackslashAtEnd(string Path, string RootDelimiter = "")
         {
             if (string.IsNullOrWhiteSpace(Path))
                 return "";
@@ -636,7 +636,7 @@ namespace LandaRia
         /// Example: input "a,\"b,c\",d" returns "a", then "b,c", then "d". Double quotes inside a
         /// quoted field are collapsed to one.
         /// </summary>
-        public string MELRADEX_ParseDelimitedString(ref string InputStr, string Delimiter = ",")
+        public string SPI_ParseDelimitedString(ref string InputStr, string Delimiter = ",")
         {
             // With a space delimiter, leading and trailing blanks would otherwise produce empty
             // fields.
@@ -702,7 +702,7 @@ namespace LandaRia
         /// Truncates at the first NUL, as for a fixed-size C buffer; a string with no NUL is
         /// returned unchanged.
         /// </summary>
-        public static string MELRADEX_CstrToVBstr(string CString)
+        public static string SPI_CstrToVBstr(string CString)
         {
             var NullPos = CString.IndexOf('\0') + 1;
             if (NullPos > 0)
@@ -716,7 +716,7 @@ namespace LandaRia
         /// Rounds by way of double and Int32, e.g. (2.345, 2) gives 2.35. Values scaled beyond
         /// Int32 range throw OverflowException, and Convert.ToInt32 rounds halves to even.
         /// </summary>
-        public decimal MELRADEX_Round(decimal Value, int Decimals)
+        public decimal SPI_Round(decimal Value, int Decimals)
         {
             if (Decimals >= 0)
                 return (decimal)(Convert.ToInt32((double)Value * Math.Pow(10.0, Decimals)) / Math.Pow(10.0, Decimals));
@@ -725,7 +725,7 @@ namespace LandaRia
         }
 
 
-        public string MELRADEX_GetLogonId()
+        public string SPI_GetLogonId()
         {
             return System.Environment.UserName;
         }
@@ -734,7 +734,7 @@ namespace LandaRia
         /// Joins two 32-bit halves into one long, keeping LowInt's bits unsigned, e.g. (1, -1)
         /// gives 0x1FFFFFFFF.
         /// </summary>
-        public static long MELRADEX_IntegersToLong(int HighInt, int LowInt)
+        public static long SPI_IntegersToLong(int HighInt, int LowInt)
         {
             long LowLong;
 
@@ -755,7 +755,7 @@ namespace LandaRia
         /// Inverse of MELRADEX_IntegersToLong: splits the value into signed high and low halves
         /// with their bits unchanged.
         /// </summary>
-        public static void MELRADEX_LongToIntegers(ref int HighInt, ref int LowInt, long LongValue)
+        public static void SPI_LongToIntegers(ref int HighInt, ref int LowInt, long LongValue)
         {
             var HighLong = (long)(LongValue >> 32);
 
@@ -776,7 +776,7 @@ namespace LandaRia
 
 
 
-        public string MELRADEX_FormatByteCount(long NumBytes, bool IsDir = false, bool IsDrive = false, bool ExplorerRules = false)
+        public string SPI_FormatByteCount(long NumBytes, bool IsDir = false, bool IsDrive = false, bool ExplorerRules = false)
         {
             return FormatByteCount(NumBytes, IsDir, IsDrive, ExplorerRules);
         }
@@ -824,7 +824,7 @@ namespace LandaRia
         /// <summary>
         /// True for NT 5.2 and later; 5.0 and 5.1 are excluded.
         /// </summary>
-        public bool MELRADEX_IsWin2003()
+        public bool SPI_IsWin2003()
         {
             var OSInfo = System.Environment.OSVersion;
 
@@ -834,14 +834,14 @@ namespace LandaRia
             return IsWin2003;
         }
 
-        public bool MELRADEX_IsVista()
+        public bool SPI_IsVista()
         {
             var OSInfo = System.Environment.OSVersion;
 
             return OSInfo.Platform == System.PlatformID.Win32NT && OSInfo.Version.Major >= 6;
         }
 
-        public bool MELRADEX_IsWin7()
+        public bool SPI_IsWin7()
         {
             var OSInfo = System.Environment.OSVersion;
 
@@ -990,19 +990,19 @@ namespace LandaRia
 
 
 
-        public int MELRADEX_WinMajor()
+        public int SPI_WinMajor()
         {
             return System.Environment.OSVersion.Version.Major;
         }
 
 
-        public int MELRADEX_WinMinor()
+        public int SPI_WinMinor()
         {
             return System.Environment.OSVersion.Version.Minor;
         }
 
 
-        public static string MELRADEX_HexStringFromBytes(byte[] InputBytes)
+        public static string SPI_HexStringFromBytes(byte[] InputBytes)
         {
             return DisplayHexFromBytes(InputBytes);
         }
@@ -1053,7 +1053,7 @@ namespace LandaRia
         /// Parses strings like "1.5 GB", "20M" or "512bytes" using binary multipliers, e.g. "2K"
         /// gives 2048. Returns false for an empty string, and throws on null.
         /// </summary>
-        public bool MELRADEX_StringToByteCount(string ByteStr, ref decimal NumBytes)
+        public bool SPI_StringToByteCount(string ByteStr, ref decimal NumBytes)
         {
             int ByteMult;
             decimal DblNumBytes;
@@ -1139,7 +1139,7 @@ namespace LandaRia
         /// Long version of the parser: the fraction is truncated toward zero by the cast, e.g.
         /// "1.5K" gives 1536 and "0.3K" gives 307.
         /// </summary>
-        public bool MELRADEX_StringToByteCount(string ByteStr, ref long NumBytes)
+        public bool SPI_StringToByteCount(string ByteStr, ref long NumBytes)
         {
             int ByteMult;
             decimal DblNumBytes;
@@ -1219,7 +1219,7 @@ namespace LandaRia
         /// <summary>
         /// Decimal version: 1536 gives "2KB" under n0 rounding and 1.5 million bytes gives "1.4MB".
         /// </summary>
-        public string MELRADEX_ByteCountToString(decimal NumBytes)
+        public string SPI_ByteCountToString(decimal NumBytes)
         {
             string RetVal;
 
@@ -1235,7 +1235,7 @@ namespace LandaRia
             return RetVal;
         }
 
-        public string MELRADEX_ByteCountToString(long NumBytes)
+        public string SPI_ByteCountToString(long NumBytes)
         {
             string RetVal;
 
@@ -1257,28 +1257,28 @@ namespace LandaRia
         /// stream closes, so the caller must keep the returned stream open to hold the lock.
         /// Returns null when another process already holds it.
         /// </summary>
-        public FileStream MELRADEX_FileLockSet(string Path)
+        public FileStream SPI_FileLockSet(string Path)
         {
             int ProgLevel = 0;
             FileStream RetVal = null;
 
             try
             {
-                ProgLevel = MELRADEXEnter("MELRADEXBase.MELRADEX_FileLockSet", EnterExitTraceLevels.Normal);
+                ProgLevel = SPIEnter("MELRADEXBase.MELRADEX_FileLockSet", EnterExitTraceLevels.Normal);
                 // The 16-byte buffer is enough because the file is used only as a lock and is
                 // never written.
                 RetVal = new FileStream(Path, FileMode.Create, FileAccess.ReadWrite, FileShare.Read, 16, FileOptions.DeleteOnClose);
-                cMELRADEXLog.InsertMsg($"MELRADEX_FileLockSet Locked Path={Path}");
+                cSPILog.InsertMsg($"MELRADEX_FileLockSet Locked Path={Path}");
             }
             catch (DirectoryNotFoundException Exc)
             {
-                MELRADEXException MELRADEXExc = new MELRADEXException("", Exc);
-                if (!MELRADEXBaseSource.MELRADEX_MsgEnabled)
+                SPIException MELRADEXExc = new SPIException("", Exc);
+                if (!SPIBaseSource.SPI_MsgEnabled)
                     MELRADEXExc.SetMessage("Unable to access lock folder. Path=" + Path);
                 else
                     MELRADEXExc.SetMessage("Unable to access lock folder. Path=" + Path);
-                MELRADEXExc.EventCategory = MELRADEXBase.EventCategory.NotFound;
-                MELRADEXExc.EventSeverity = MELRADEXBase.EventSeverity.Event_JobFail;
+                MELRADEXExc.EventCategory = SPIBase.EventCategory.NotFound;
+                MELRADEXExc.EventSeverity = SPIBase.EventSeverity.Event_JobFail;
                 // A missing folder is raised as a job failure, because retrying cannot succeed.
                 throw MELRADEXExc;
             }
@@ -1286,16 +1286,16 @@ namespace LandaRia
             {
                 // Sharing conflicts are recorded but not thrown; the null return tells the caller
                 // the lock is taken.
-                MELRADEX_ErrAttach(0, "MELRADEX_FileLockSet Unable to lock Path=" + Path, false, -1, false, MELRADEXBase.EventSeverity.Event_None, MELRADEXBase.EventCategory.None, Exc);
+                SPI_ErrAttach(0, "MELRADEX_FileLockSet Unable to lock Path=" + Path, false, -1, false, SPIBase.EventSeverity.Event_None, SPIBase.EventCategory.None, Exc);
             }
             catch (Exception Exc)
             {
-                MELRADEX_ErrAttach(0, "", false, -1, false, MELRADEXBase.EventSeverity.Event_None, MELRADEXBase.EventCategory.None, Exc);
+                SPI_ErrAttach(0, "", false, -1, false, SPIBase.EventSeverity.Event_None, SPIBase.EventCategory.None, Exc);
                 throw;
             }
             finally
             {
-                MELRADEXExit(ProgLevel);
+                SPIExit(ProgLevel);
             }
             return RetVal;
         }
@@ -1303,13 +1303,13 @@ namespace LandaRia
         private readonly Random m_Random = new Random();
 
 
-        public void MELRADEX_SleepRandom(int MinDuration, int MaxDuration)
+        public void SPI_SleepRandom(int MinDuration, int MaxDuration)
         {
             // Sleeps at least MinDuration and less than MaxDuration milliseconds.
             Thread.Sleep(GetRandomNumber(MinDuration, MaxDuration));
         }
 
-        public string MELRADEX_LogEventAppName { get; set; } = "";
+        public string SPI_LogEventAppName { get; set; } = "";
 
 
         /// <summary>
@@ -1321,7 +1321,7 @@ namespace LandaRia
         // For log file routines
         // This subroutine maintains a per thread list of currently executing routines
         // Used in trap routines to attach list to error messages.
-        public int MELRADEXEnter(string RoutineName, EnterExitTraceLevels Trace = EnterExitTraceLevels.Normal)
+        public int SPIEnter(string RoutineName, EnterExitTraceLevels Trace = EnterExitTraceLevels.Normal)
         {
             // Pushes a routine onto this task's call list and returns its depth. The caller must
             // pass that depth to MELRADEXExit, normally in finally, so that any deeper entries
@@ -1357,8 +1357,8 @@ namespace LandaRia
                     break;
             }
 
-            if (cMELRADEXLog.LogIsActive && RoutineEntry.TraceStack)
-                cMELRADEXLog.InsertMsg("Enter " + RoutineName, true);
+            if (cSPILog.LogIsActive && RoutineEntry.TraceStack)
+                cSPILog.InsertMsg("Enter " + RoutineName, true);
 
             TaskStatus.ProgFlow.Add(RoutineEntry);
 
@@ -1366,9 +1366,9 @@ namespace LandaRia
 
             // At most every 7 minutes, entries for threads that have ended are pruned,
             // piggybacking on ordinary Enter calls.
-            if ( DateTime.UtcNow > MELRADEX_RoutinePush_NextThreadRelease )
+            if ( DateTime.UtcNow > SPI_RoutinePush_NextThreadRelease )
             {
-                MELRADEX_RoutinePush_NextThreadRelease = DateTime.UtcNow.AddMinutes(7);
+                SPI_RoutinePush_NextThreadRelease = DateTime.UtcNow.AddMinutes(7);
                 ReleaseInactiveThreads();
             }
 
@@ -1382,7 +1382,7 @@ namespace LandaRia
         /// </summary>
         /// <value></value>
         /// <returns></returns>
-        public bool MELRADEX_TraceStack
+        public bool SPI_TraceStack
         {
             get
             {
@@ -1411,7 +1411,7 @@ namespace LandaRia
         /// Used in trap routines to attach list to error messages.
         /// </summary>
         /// <param name="RoutinePushLevel"></param>
-        public void MELRADEXExit(int RoutinePushLevel)
+        public void SPIExit(int RoutinePushLevel)
         {
             // Pops back to RoutinePushLevel, discarding any deeper entries left by exits that were
             // skipped. 0 means the top entry.
@@ -1430,7 +1430,7 @@ namespace LandaRia
             // thrown, because this runs in finally blocks.
             if (RoutinePushLevel <= 0 || RoutinePushLevel > TaskStatus.ProgFlow.Count)
             {
-                if (cMELRADEXLog.LogIsActive)
+                if (cSPILog.LogIsActive)
                 {
                     StringBuilder Flow = new StringBuilder(4096);
                     if (TaskStatus.ProgFlow.Count >= 1)
@@ -1443,7 +1443,7 @@ namespace LandaRia
                             Flow.AppendFormat("    {0}", Item.RoutineName);
                         }
                     }
-                    cMELRADEXLog.InsertMsg($"Invalid MELRADEXExit index={RoutinePushLevel:n0}" + Environment.NewLine + StackTrace(true, 1) + Flow.ToString(), true);
+                    cSPILog.InsertMsg($"Invalid MELRADEXExit index={RoutinePushLevel:n0}" + Environment.NewLine + StackTrace(true, 1) + Flow.ToString(), true);
                 }
 
                 return;
@@ -1454,19 +1454,19 @@ namespace LandaRia
             // Removes the given level and everything above it, e.g. level 2 of 5 leaves one entry.
             TaskStatus.ProgFlow.RemoveRange(RoutinePushLevel - 1, TaskStatus.ProgFlow.Count - RoutinePushLevel + 1);
 
-            if (cMELRADEXLog.LogIsActive && Entry.TraceStack)
+            if (cSPILog.LogIsActive && Entry.TraceStack)
             {
                 // The stopwatch is stopped only when the exit is logged; an untraced entry is
                 // simply dropped.
                 Entry.RoutineStopwatch.Stop();
-                cMELRADEXLog.InsertMsg("Exit  " + Entry.RoutineName + " Dur=" + FormatDuration(Entry.RoutineStopwatch.Elapsed.TotalMilliseconds), true);
+                cSPILog.InsertMsg("Exit  " + Entry.RoutineName + " Dur=" + FormatDuration(Entry.RoutineStopwatch.Elapsed.TotalMilliseconds), true);
             }
         } // MELRADEXExit
 
-        public int MELRADEX_StackEntries { get { return CurrentTaskStatus.ProgFlow.Count; } }
+        public int SPI_StackEntries { get { return CurrentTaskStatus.ProgFlow.Count; } }
 
 
-        public bool MELRADEX_VerifyEmptyRoutineTrace()
+        public bool SPI_VerifyEmptyRoutineTrace()
         {
             return CurrentTaskStatus.ProgFlow.Count < 1;
         }
@@ -1475,7 +1475,7 @@ namespace LandaRia
         /// <summary>
         /// Lists the routines from outermost to innermost, separated by commas.
         /// </summary>
-        public string MELRADEX_DumpRoutineTrace()
+        public string SPI_DumpRoutineTrace()
         {
             string RetVal = "";
 
@@ -1495,11 +1495,11 @@ namespace LandaRia
         /// <summary>
         /// This routine clears the per thread E data object
         /// </summary>
-        public void MELRADEX_ErrClear()
+        public void SPI_ErrClear()
         {
             // Replaces rather than resets the task's error, so any references held elsewhere keep
             // the old one.
-            CurrentTaskStatus.TaskException = new MELRADEXException(this);
+            CurrentTaskStatus.TaskException = new SPIException(this);
         }
 
 
@@ -1508,7 +1508,7 @@ namespace LandaRia
         /// appends to the existing error instead of replacing it. DLLErrorCode is stored as a
         /// negative number so it cannot collide with MELRADEX codes.
         /// </summary>
-        public void MELRADEX_ErrAttach
+        public void SPI_ErrAttach
             (int Number = 0, string Desc = "", bool RaiseIt = false, int DLLErrorCode = -1,
              bool AddToSaved = false, EventSeverity EventSeverity = EventSeverity.Event_None,
              EventCategory EventCategory = EventCategory.None, Exception Exception = null, string Suffix = "")
@@ -1529,30 +1529,30 @@ namespace LandaRia
 
                 // An existing MELRADEXException is kept as is, and Number, Desc and Suffix are
                 // ignored.
-                if (Exception != null && Exception is MELRADEXException)
+                if (Exception != null && Exception is SPIException)
                 {
-                    MELRADEX_ThreadException = (MELRADEXException)Exception;
-                    if (cMELRADEXLog.LogIsActive)
+                    SPI_ThreadException = (SPIException)Exception;
+                    if (cSPILog.LogIsActive)
                     {
-                        string LogMsg = MELRADEX_ThreadException.ToString();
+                        string LogMsg = SPI_ThreadException.ToString();
                         // Process resource counts are added once for warnings and worse; the
                         // "Threads=" check stops them being repeated when the same exception is
                         // attached again.
-                        if (MELRADEX_ThreadException.EventSeverity >= EventSeverity.Event_Warning && !MELRADEX_ThreadException.Message.Contains("Threads="))
+                        if (SPI_ThreadException.EventSeverity >= EventSeverity.Event_Warning && !SPI_ThreadException.Message.Contains("Threads="))
                         {
                             Process CurProc = Process.GetCurrentProcess();
                             LogMsg += Environment.NewLine + $"Threads={CurProc.Threads.Count:n0}, HandleCount={CurProc.HandleCount:n0}, PrivateMemorySize={FormatByteCount(CurProc.PrivateMemorySize64)}, WorkingSet={FormatByteCount(CurProc.WorkingSet64)}";
                         }
-                        cMELRADEXLog.InsertMsg(LogMsg, true);
+                        cSPILog.InsertMsg(LogMsg, true);
                     }
 
                     if (RaiseIt)
-                        throw MELRADEX_ThreadException;
+                        throw SPI_ThreadException;
                 }
                 else
                 {
-                    MELRADEXException MELRADEXExc = new MELRADEXException(this, true, Exception, Number, Desc, EventSeverity, EventCategory, Suffix);
-                    MELRADEX_ThreadException = MELRADEXExc;
+                    SPIException MELRADEXExc = new SPIException(this, true, Exception, Number, Desc, EventSeverity, EventCategory, Suffix);
+                    SPI_ThreadException = MELRADEXExc;
 
                     if (RaiseIt)
                         throw MELRADEXExc;
@@ -1561,7 +1561,7 @@ namespace LandaRia
             else
             // Need to preserve existing exception information and add new information
             {
-                MELRADEXException MELRADEXError = MELRADEX_ThreadException;
+                SPIException MELRADEXError = SPI_ThreadException;
 
                 // Appends to the task's current error, which CurrentTaskStatus always provides.
                 MELRADEXError.AddNew(Exception, Number, Desc, EventSeverity, EventCategory, Suffix);
@@ -1575,16 +1575,16 @@ namespace LandaRia
         /// <summary>
         /// Routine to start normal process exception handling
         /// </summary>
-        public void MELRADEX_ErrRaise()
+        public void SPI_ErrRaise()
         {
             var TaskStatus = CurrentTaskStatus;
             // Guarantees a non-zero number on the thrown error, so catchers can tell it is a
             // failure.
             if (TaskStatus.TaskException.ErrNumber == 0)
-                TaskStatus.TaskException.ErrNumber = (int)MELRADEXErrCodes.Fail;    // Set to indicate general error if exception has not yet been attached
+                TaskStatus.TaskException.ErrNumber = (int)SPIErrCodes.Fail;    // Set to indicate general error if exception has not yet been attached
 
-            if (cMELRADEXLog.LogIsActive)
-                cMELRADEXLog.InsertMsg($"Raising error #{TaskStatus.TaskException.ErrNumber}: {MELRADEXException.MELRADEX_ExceptionMessage(TaskStatus.TaskException)}; StackTrace={TaskStatus.TaskException.StackTrace}", true);
+            if (cSPILog.LogIsActive)
+                cSPILog.InsertMsg($"Raising error #{TaskStatus.TaskException.ErrNumber}: {SPIException.SPI_ExceptionMessage(TaskStatus.TaskException)}; StackTrace={TaskStatus.TaskException.StackTrace}", true);
 
             throw TaskStatus.TaskException;
         } // MELRADEX_ErrRaise
@@ -1600,7 +1600,7 @@ namespace LandaRia
         /// </summary>
         /// <param name="ObjVal"></param>
         /// <returns></returns>
-        public string MELRADEX_StringFromObj(object ObjVal)
+        public string SPI_StringFromObj(object ObjVal)
         {
             // Both null and DBNull become "" so database values can be concatenated directly.
             if (ObjVal is null)
@@ -1611,28 +1611,28 @@ namespace LandaRia
                 return ObjVal is string ? (string)ObjVal : Convert.ToString(ObjVal);
         }
 
-        private string MELRADEX_GetAppPath_ApplPath;
+        private string SPI_GetAppPath_ApplPath;
 
         /// <summary>
         /// Returns the executable's folder with a trailing backslash, cached after the first call.
         /// </summary>
-        public string MELRADEX_GetAppPath()
+        public string SPI_GetAppPath()
         {
             try
             {
-                if (!string.IsNullOrWhiteSpace(MELRADEX_GetAppPath_ApplPath))
-                    return MELRADEX_GetAppPath_ApplPath;
+                if (!string.IsNullOrWhiteSpace(SPI_GetAppPath_ApplPath))
+                    return SPI_GetAppPath_ApplPath;
 
-                this.MELRADEX_GetAppPath_ApplPath = MELRADEX_BackslashAtEnd(Path.GetDirectoryName(Process.GetCurrentProcess().MainModule.FileName), @"\");
+                this.SPI_GetAppPath_ApplPath = SPI_BackslashAtEnd(Path.GetDirectoryName(Process.GetCurrentProcess().MainModule.FileName), @"\");
 
             }
             catch (System.Exception Exc)
             {
-                MELRADEX_ErrAttach(0, "", false, -1, false, EventSeverity.Event_None, EventCategory.None, Exc);
+                SPI_ErrAttach(0, "", false, -1, false, EventSeverity.Event_None, EventCategory.None, Exc);
                 throw;
             }
 
-            return MELRADEX_GetAppPath_ApplPath;
+            return SPI_GetAppPath_ApplPath;
         }
 
 
@@ -1641,7 +1641,7 @@ namespace LandaRia
         /// to. Dates after 2000 are read as a time of day only. DateZero is midnight today, so the
         /// first branch gives a large negative number.
         /// </summary>
-        public double MELRADEX_DBDuration(DateTime DateVal)
+        public double SPI_DBDuration(DateTime DateVal)
         {
             if (DateVal < new DateTime(1899, 12, 30))
                 return DateVal.Subtract(DateZero).TotalSeconds;
@@ -1658,7 +1658,7 @@ namespace LandaRia
         /// A negative NumCharacters reads up to the NUL terminator, and 0 returns "". Otherwise one
         /// trailing NUL is dropped.
         /// </summary>
-        public string MELRADEX_MarshalString(IntPtr ptrString, int NumCharacters = -1)
+        public string SPI_MarshalString(IntPtr ptrString, int NumCharacters = -1)
         {
             string ReturnString;
             if (NumCharacters < 0)
@@ -1680,7 +1680,7 @@ namespace LandaRia
         /// characters but compared against BufferSize/2, so only the first half of the buffer is
         /// scanned. An empty entry or a missing NUL ends the scan.
         /// </summary>
-        public string[] MELRADEX_MarshalMultiString(IntPtr ptrBuffer, int BufferSize)
+        public string[] SPI_MarshalMultiString(IntPtr ptrBuffer, int BufferSize)
         {
             string MultiString = Marshal.PtrToStringUni(ptrBuffer, BufferSize);
 
@@ -1707,7 +1707,7 @@ namespace LandaRia
             return ReturnArray;
         }
 
-        public string MELRADEX_DisplayArray(string[] StringArray, bool SingleLine = false)
+        public string SPI_DisplayArray(string[] StringArray, bool SingleLine = false)
         {
             return DisplayArray(StringArray, SingleLine);
         }
@@ -1743,7 +1743,7 @@ namespace LandaRia
         /// Wraps "[" and "#" in brackets so they match literally in SQL LIKE patterns, e.g. "a#1"
         /// gives "a[#]1".
         /// </summary>
-        public string MELRADEX_RemoveLikeCharacters(string InputStr)
+        public string SPI_RemoveLikeCharacters(string InputStr)
         {
             var OuputStr = new StringBuilder(CMaxFilePath);
 
@@ -1761,7 +1761,7 @@ namespace LandaRia
         }
 
 
-        public string MELRADEX_DumpMemory(IntPtr ptrMemory, int NumBytes)
+        public string SPI_DumpMemory(IntPtr ptrMemory, int NumBytes)
         {
             return DisplayMemory(ptrMemory, NumBytes);
         }
@@ -1904,7 +1904,7 @@ namespace LandaRia
         }
 
 
-        public string MELRADEX_TimeSpanDisplay(TimeSpan Interval, bool FractionalSeconds = false)
+        public string SPI_TimeSpanDisplay(TimeSpan Interval, bool FractionalSeconds = false)
         {
             return TimeSpanDisplay(Interval, true, FractionalSeconds);
         }
@@ -1927,7 +1927,7 @@ namespace LandaRia
 
             if (Interval.Days != 0)
             {
-                if (!MELRADEXBaseSource.MELRADEX_MsgEnabled)
+                if (!SPIBaseSource.SPI_MsgEnabled)
                 {
                     if (Interval.Days > 1)
                         RetVal.AppendFormat("{0:n0} days", Interval.Days);
@@ -1949,7 +1949,7 @@ namespace LandaRia
             {
                 if (RetVal.Length > 1)
                     RetVal.Append(", ");
-                if (!MELRADEXBaseSource.MELRADEX_MsgEnabled)
+                if (!SPIBaseSource.SPI_MsgEnabled)
                 {
                     if (Interval.Hours != 1)
                         RetVal.AppendFormat("{0:n0} hours", Interval.Hours);
@@ -1973,7 +1973,7 @@ namespace LandaRia
                 {
                     if (RetVal.Length > 1)
                         RetVal.Append(", ");
-                    if (!MELRADEXBaseSource.MELRADEX_MsgEnabled)
+                    if (!SPIBaseSource.SPI_MsgEnabled)
                     {
                         // Under 5 minutes the minutes are shown with one decimal, e.g. 2m 30s
                         // gives "2.5 minutes".
@@ -2012,7 +2012,7 @@ namespace LandaRia
                         if (RetVal.Length > 1)
                             RetVal.Append(", ");
                         RetVal.Append(DispSeconds.ToString("0.000"));
-                        if (!MELRADEXBaseSource.MELRADEX_MsgEnabled)
+                        if (!SPIBaseSource.SPI_MsgEnabled)
                         {
                             if (DispSeconds != 1.0)
                                 RetVal.Append(" seconds");
@@ -2035,7 +2035,7 @@ namespace LandaRia
                         if (RetVal.Length > 1)
                             RetVal.Append(", ");
                         RetVal.Append(Interval.Seconds.ToString());
-                        if (!MELRADEXBaseSource.MELRADEX_MsgEnabled)
+                        if (!SPIBaseSource.SPI_MsgEnabled)
                         {
                             if (Interval.Seconds != 1)
                                 RetVal.Append(" seconds");
@@ -2062,13 +2062,13 @@ namespace LandaRia
         /// </summary>
         /// <param name="Estimate"></param>
         /// <returns></returns>
-        public string MELRADEX_DescribeEstimate(ref TimeSpan Estimate)
+        public string SPI_DescribeEstimate(ref TimeSpan Estimate)
         {
-            if (TimeSpan.Compare(Estimate, MELRADEX_MinimumEstimate) <= 0)
+            if (TimeSpan.Compare(Estimate, SPI_MinimumEstimate) <= 0)
                 return "";
 
             string RetVal;
-            if (!MELRADEXBaseSource.MELRADEX_MsgEnabled)
+            if (!SPIBaseSource.SPI_MsgEnabled)
             {
                 var Days = Estimate.Days;
                 if (Days > 1)
@@ -2091,19 +2091,19 @@ namespace LandaRia
             {
                 var Days = Estimate.Days;
                 if (Days > 1)
-                    return MELRADEXBaseSource.MELRADEX_Msg(string.Format("{0:n0} days remaining", Days));
+                    return SPIBaseSource.SPI_Msg(string.Format("{0:n0} days remaining", Days));
 
                 var Hours = Estimate.Hours + Days * 24;
                 if (Hours > 1)
-                    return MELRADEXBaseSource.MELRADEX_Msg(string.Format("{0:n0} hours remaining", Hours));
+                    return SPIBaseSource.SPI_Msg(string.Format("{0:n0} hours remaining", Hours));
 
                 var Minutes = Estimate.Minutes + Hours * 60;
                 if (Minutes > 1)
-                    return MELRADEXBaseSource.MELRADEX_Msg(string.Format("{0:n0} minutes remaining", Minutes));
+                    return SPIBaseSource.SPI_Msg(string.Format("{0:n0} minutes remaining", Minutes));
 
                 var Seconds = Estimate.Seconds + Minutes * 60;
                 Seconds = ((Seconds + 5) / 10) * 10;        // Round seconds to ten seconds
-                RetVal = MELRADEXBaseSource.MELRADEX_Msg(string.Format("{0:n0} seconds remaining", Seconds));
+                RetVal = SPIBaseSource.SPI_Msg(string.Format("{0:n0} seconds remaining", Seconds));
             }
             return RetVal;
         }
@@ -2112,7 +2112,7 @@ namespace LandaRia
         /// Removes the text inside parentheses but keeps the parentheses, e.g. "f(int a)" gives
         /// "f()". An unclosed "(" keeps everything after it.
         /// </summary>
-        public static string MELRADEX_RemoveStringsInParens(string InString)
+        public static string SPI_RemoveStringsInParens(string InString)
         {
             if (string.IsNullOrWhiteSpace(InString))
                 return "";
@@ -2145,7 +2145,7 @@ namespace LandaRia
         }
 
 
-        public string MELRADEX_DisplayObject(object Obj)
+        public string SPI_DisplayObject(object Obj)
         {
             return DisplayObject(Obj);
         }
@@ -2200,7 +2200,7 @@ namespace LandaRia
         /// </summary>
         public static bool s_UseAsyncLocal = true;
 
-        private DateTime MELRADEX_RoutinePush_NextThreadRelease = DateTime.UtcNow.AddMinutes(7);
+        private DateTime SPI_RoutinePush_NextThreadRelease = DateTime.UtcNow.AddMinutes(7);
 
 
         /// <summary>
@@ -2225,10 +2225,10 @@ namespace LandaRia
                                 TaskStatus = new TaskStatus();
                                 TaskStatus.TaskKey = TaskKey;
                                 TaskStatus.ManagedThreadId = Thread.CurrentThread.ManagedThreadId;
-                                TaskStatus.cMELRADEXLog = null;
+                                TaskStatus.cSPILog = null;
                                 TaskStatus.LogTaskId = "";
                                 TaskStatus.SessionId = "";
-                                TaskStatus.TaskException = new MELRADEXException(this);
+                                TaskStatus.TaskException = new SPIException(this);
                                 m_TaskDictionary.Add(TaskKey, TaskStatus);
                             }
                             else
@@ -2245,7 +2245,7 @@ namespace LandaRia
         }
 
 
-        internal void AddLogReference (string TaskKey, MELRADEXLog Log)
+        internal void AddLogReference (string TaskKey, SPILog Log)
         {
             lock (m_TaskDictionary)
             {
@@ -2255,7 +2255,7 @@ namespace LandaRia
             }
         }
 
-        internal void RemoveLogReference(string TaskKey, MELRADEXLog Log)
+        internal void RemoveLogReference(string TaskKey, SPILog Log)
         {
             lock (m_TaskDictionary)
             {
@@ -2274,7 +2274,7 @@ namespace LandaRia
         {
             string TaskKey = CurrentTaskKey();
 
-            List<MELRADEXLog> LogsToDelete = null;
+            List<SPILog> LogsToDelete = null;
 
             // Get list of Logs that were associated with this task
             lock (m_TaskDictionary)
@@ -2283,12 +2283,12 @@ namespace LandaRia
                 if (!m_TaskDictionary.TryGetValue(TaskKey, out TaskStatus))
                     return;
 
-                LogsToDelete = new List<MELRADEXLog>(TaskStatus.AssociatedLogs);
+                LogsToDelete = new List<SPILog>(TaskStatus.AssociatedLogs);
                 TaskStatus.AssociatedLogs.Clear();
             }
 
             // Remove the association of these taskId with the log
-            foreach ( MELRADEXLog Log in LogsToDelete)
+            foreach ( SPILog Log in LogsToDelete)
                 Log.TaskReleaseByKey(TaskKey);
 
             // Remove the task information from our dictionary
@@ -2303,17 +2303,17 @@ namespace LandaRia
             public string TaskKey { get; set; }
             public int ManagedThreadId { get; set; }
             public string LogTaskId { get; set; }
-            public MELRADEXException TaskException { get; set; }
-            public MELRADEXLog cMELRADEXLog { get; set; }
+            public SPIException TaskException { get; set; }
+            public SPILog cSPILog { get; set; }
             public string SessionId { get; set; }
             public List<ProgFlowStackEntry> ProgFlow { get; set; } = new List<ProgFlowStackEntry>(16);
-            public List<MELRADEXLog> AssociatedLogs { get; } = new List<MELRADEXLog>(4);
+            public List<SPILog> AssociatedLogs { get; } = new List<SPILog>(4);
         }
 
 
         class TaskLogStatus
         {
-            public MELRADEXLog cMELRADEXLog;
+            public SPILog cSPILog;
             public DateTime LogTaskId_LastAccess;
         }
 
@@ -2328,7 +2328,7 @@ namespace LandaRia
 
         class LogToRelease
         {
-            public MELRADEXLog cLog;
+            public SPILog cLog;
             public bool DisposeLog;
             public HashSet<string> TaskIdsToRelease = new HashSet<string>();
         }
@@ -2367,13 +2367,13 @@ namespace LandaRia
                             // task logs exist.
                             if (TaskStatus.TaskKey.StartsWith("M") || m_TaskLogs.Count == 0)
                             {
-                                if (TaskStatus.cMELRADEXLog != null)
+                                if (TaskStatus.cSPILog != null)
                                 {
                                     LogToRelease LogToRelease = null;
-                                    if (!LogsToRelease.TryGetValue(TaskStatus.cMELRADEXLog.UniqueId, out LogToRelease))
+                                    if (!LogsToRelease.TryGetValue(TaskStatus.cSPILog.UniqueId, out LogToRelease))
                                     {
                                         LogToRelease = new LogToRelease();
-                                        LogToRelease.cLog = TaskStatus.cMELRADEXLog;
+                                        LogToRelease.cLog = TaskStatus.cSPILog;
                                         LogToRelease.DisposeLog = false;
                                         LogsToRelease.Add(LogToRelease.cLog.UniqueId, LogToRelease);
                                     }
@@ -2383,10 +2383,10 @@ namespace LandaRia
                                     if (string.IsNullOrEmpty(TaskStatus.LogTaskId))
                                         LogToRelease.DisposeLog = true;
                                 }
-                                else if (m_MELRADEXLog != null && !LogsToRelease.ContainsKey(m_MELRADEXLog.UniqueId))
+                                else if (m_SPILog != null && !LogsToRelease.ContainsKey(m_SPILog.UniqueId))
                                 {
                                     LogToRelease LogToRelease = new LogToRelease();
-                                    LogToRelease.cLog = m_MELRADEXLog;
+                                    LogToRelease.cLog = m_SPILog;
                                     LogToRelease.DisposeLog = false;
                                     LogToRelease.TaskIdsToRelease.Add(TaskStatus.TaskKey);
                                     LogsToRelease.Add(LogToRelease.cLog.UniqueId, LogToRelease);
@@ -2412,7 +2412,7 @@ namespace LandaRia
         }
 
 
-        public string MELRADEX_DisplayDictionary(IDictionary Dictionary, bool SingleLine = false)
+        public string SPI_DisplayDictionary(IDictionary Dictionary, bool SingleLine = false)
         {
             return DisplayDictionary(Dictionary, SingleLine);
         }
@@ -2473,7 +2473,7 @@ namespace LandaRia
         }
 
 
-        public string MELRADEX_DisplayCollection(ICollection Collection, bool SingleLine = false)
+        public string SPI_DisplayCollection(ICollection Collection, bool SingleLine = false)
         {
             return DisplayCollection(Collection, SingleLine);
         }
@@ -2540,7 +2540,7 @@ namespace LandaRia
         }
 
 
-        public string MELRADEX_GetComputerName()
+        public string SPI_GetComputerName()
         {
             return System.Environment.MachineName;
         }
@@ -2558,12 +2558,12 @@ namespace LandaRia
             {
                 if (string.IsNullOrWhiteSpace(m_ProductName))
                 {
-                    if (MELRADEX_ProductId == ProductIds.None)
+                    if (SPI_ProductId == ProductIds.None)
                         m_ProductName = "MELRADEX";
                     else if (ProductCategory == ProductCategories.MFTHub || ProductCategory == ProductCategories.MFTServer)
                         m_ProductName = "SureSync MFT";
                     else
-                        m_ProductName = MELRADEX_ProductNameFromId(MELRADEX_ProductId);
+                        m_ProductName = SPI_ProductNameFromId(SPI_ProductId);
                 }
 
                 return m_ProductName;
@@ -2576,7 +2576,7 @@ namespace LandaRia
         }
 
         private readonly string m_ProgramName = "";
-        public string MELRADEX_ProgramName { get { return m_ProgramName; } }
+        public string SPI_ProgramName { get { return m_ProgramName; } }
 
         /// <summary>
         /// Calls the managed-cleanup path despite its false argument, because true means the call
@@ -2599,11 +2599,11 @@ namespace LandaRia
             {
                 if (FromFinalize == false)
                 {
-                    ProgLevel = MELRADEXEnter("MELRADEXBase.Dispose");
+                    ProgLevel = SPIEnter("MELRADEXBase.Dispose");
                     // The status line is written before Disposing is set, while the per-task log
                     // is still in use.
-                    if (cMELRADEXLog.LogIsActive) cMELRADEXLog.InsertMsg(SystemStatusMessage());
-                    MELRADEXExit(ProgLevel);
+                    if (cSPILog.LogIsActive) cSPILog.InsertMsg(SystemStatusMessage());
+                    SPIExit(ProgLevel);
 
                     // From here on cMELRADEXLog returns only the shared log, so messages written
                     // during teardown cannot revive task logs being disposed.
@@ -2620,7 +2620,7 @@ namespace LandaRia
 
                     while (DateTime.UtcNow < EndTime)
                     {
-                        MELRADEXLog cLogFile = null;
+                        SPILog cLogFile = null;
                         lock (m_TaskDictionary)
                         {
                             // Each pass removes entries up to the first one with a named log, then
@@ -2629,9 +2629,9 @@ namespace LandaRia
                             {
                                 TaskStatus TaskStatus = m_TaskDictionary[TaskKey];
                                 m_TaskDictionary.Remove(TaskKey);
-                                if ( TaskStatus.cMELRADEXLog != null && !string.IsNullOrWhiteSpace(TaskStatus.LogTaskId) && m_TaskLogs.ContainsKey(TaskStatus.LogTaskId))
+                                if ( TaskStatus.cSPILog != null && !string.IsNullOrWhiteSpace(TaskStatus.LogTaskId) && m_TaskLogs.ContainsKey(TaskStatus.LogTaskId))
                                 {
-                                    cLogFile = TaskStatus.cMELRADEXLog;
+                                    cLogFile = TaskStatus.cSPILog;
                                     m_TaskLogs.Remove(TaskStatus.LogTaskId);
                                     break;
                                 }
@@ -2641,8 +2641,8 @@ namespace LandaRia
                         if (cLogFile is null)
                             break;
 
-                        if (object.ReferenceEquals(cLogFile, m_MELRADEXLog))
-                            m_MELRADEXLog = null;
+                        if (object.ReferenceEquals(cLogFile, m_SPILog))
+                            m_SPILog = null;
                         // Setting BufferedLineCount to 0 before flushing makes sure nothing stays
                         // buffered past Dispose.
                         cLogFile.BufferedLineCount = 0;
@@ -2653,12 +2653,12 @@ namespace LandaRia
                     // Second pass: named logs no task referenced any more.
                     while (DateTime.UtcNow < EndTime)
                     {
-                        MELRADEXLog cLogFile = null;
+                        SPILog cLogFile = null;
                         lock (m_TaskDictionary)
                         {
                             foreach (string LogTaskId in new List<string>(m_TaskLogs.Keys))
                             {
-                                cLogFile = m_TaskLogs[LogTaskId].cMELRADEXLog;
+                                cLogFile = m_TaskLogs[LogTaskId].cSPILog;
                                 m_TaskLogs.Remove(LogTaskId);
                                 if (cLogFile != null)
                                     break;
@@ -2668,8 +2668,8 @@ namespace LandaRia
                         if (cLogFile is null)
                             break;
 
-                        if (object.ReferenceEquals(cLogFile, m_MELRADEXLog))
-                            m_MELRADEXLog = null;
+                        if (object.ReferenceEquals(cLogFile, m_SPILog))
+                            m_SPILog = null;
                         cLogFile.BufferedLineCount = 0;
                         cLogFile.FlushBufferedLinesAllThreads();
                         cLogFile.Dispose();
@@ -2679,7 +2679,7 @@ namespace LandaRia
                     {
                         try
                         {
-                            MELRADEXAppCancelSource.Dispose();
+                            SPIAppCancelSource.Dispose();
                             AppDomain.CurrentDomain.UnhandledException -= UnhandledExceptionHandler;
                             TaskScheduler.UnobservedTaskException -= HandleUnobserveredTaskExceptions;
                             m_TrappingUnhandledExceptions = false;
@@ -2687,16 +2687,16 @@ namespace LandaRia
                         catch (Exception) { }
                     }
 
-                    if (m_MELRADEXLog != null)
+                    if (m_SPILog != null)
                     {
-                        MELRADEXLog LocalMELRADEXLog = m_MELRADEXLog;
-                        m_MELRADEXLog = null;
+                        SPILog LocalMELRADEXLog = m_SPILog;
+                        m_SPILog = null;
                         LocalMELRADEXLog.Dispose();
                     }
 
                     // Clears the shared static reference only if it points at this instance.
-                    if (MELRADEXBaseSource.IsMELRADEXCommonInitialized && object.ReferenceEquals(MELRADEXBaseSource.cMELRADEX, this))
-                        MELRADEXBaseSource.cMELRADEX = null;
+                    if (SPIBaseSource.IsSPICommonInitialized && object.ReferenceEquals(SPIBaseSource.cSPI, this))
+                        SPIBaseSource.cSPI = null;
                 }
             }
             catch (Exception)
@@ -2713,28 +2713,28 @@ namespace LandaRia
         /// Threads that use MELRADEX routines that cuase TraceCPUUsageForProcess to be called,
         /// Should make sure a LogTaskId has been set upon entry.
         /// </summary>
-        private MELRADEXLog m_MELRADEXLog;
+        private SPILog m_SPILog;
         /// <summary>
         /// Returns the current task's named log if it has one, otherwise the shared log, created on
         /// demand.
         /// </summary>
-        public MELRADEXLog cMELRADEXLog
+        public SPILog cSPILog
         {
             get
             {
                 if (Disposing)
                 {
-                    if (m_MELRADEXLog == null)
-                        m_MELRADEXLog = new MELRADEXLog(this);
-                    return m_MELRADEXLog;
+                    if (m_SPILog == null)
+                        m_SPILog = new SPILog(this);
+                    return m_SPILog;
                 }
 
                 var TaskStatus = CurrentTaskStatus;
-                if (TaskStatus.cMELRADEXLog != null)
-                    return TaskStatus.cMELRADEXLog;
-                if (m_MELRADEXLog == null)
-                    m_MELRADEXLog = new MELRADEXLog(this);
-                return m_MELRADEXLog;
+                if (TaskStatus.cSPILog != null)
+                    return TaskStatus.cSPILog;
+                if (m_SPILog == null)
+                    m_SPILog = new SPILog(this);
+                return m_SPILog;
             }
         }
 
@@ -2776,17 +2776,17 @@ namespace LandaRia
                         if (!m_TaskLogs.TryGetValue(value, out TaskLogStatus))
                         {
                             TaskLogStatus = new TaskLogStatus();
-                            TaskLogStatus.cMELRADEXLog = new MELRADEXLog(this);
-                            TaskLogStatus.cMELRADEXLog.LogFileNamePrefix = value;
+                            TaskLogStatus.cSPILog = new SPILog(this);
+                            TaskLogStatus.cSPILog.LogFileNamePrefix = value;
                             m_TaskLogs.Add(value, TaskLogStatus);
                         }
-                        TaskStatus.cMELRADEXLog = TaskLogStatus.cMELRADEXLog;
+                        TaskStatus.cSPILog = TaskLogStatus.cSPILog;
                         TaskLogStatus.LogTaskId_LastAccess = DateTime.UtcNow;
                     }
                 }
                 else if (!string.IsNullOrWhiteSpace(TaskStatus.LogTaskId))
                 {
-                    TaskStatus.cMELRADEXLog = null;
+                    TaskStatus.cSPILog = null;
                 }
 
                 TaskStatus.LogTaskId = (value ?? "");
@@ -2809,13 +2809,13 @@ namespace LandaRia
 
             if (!string.IsNullOrWhiteSpace(CurLogTaskId))
             {
-                MELRADEXLog cLogFile = null;
+                SPILog cLogFile = null;
                 lock (m_TaskDictionary)
                 {
                     TaskLogStatus TaskLogStatus = null;
                     if (m_TaskLogs.TryGetValue(CurLogTaskId, out TaskLogStatus))
                     {
-                        cLogFile = TaskLogStatus.cMELRADEXLog;
+                        cLogFile = TaskLogStatus.cSPILog;
                         m_TaskLogs.Remove(CurLogTaskId);
                     }
 
@@ -2824,7 +2824,7 @@ namespace LandaRia
                         if ( Entry.LogTaskId == CurLogTaskId )
                         {
                             Entry.LogTaskId = "";
-                            Entry.cMELRADEXLog = null;
+                            Entry.cSPILog = null;
                         }
                     }
                 }
@@ -2840,9 +2840,9 @@ namespace LandaRia
         }
 
 
-        public CancellationTokenSource MELRADEXAppCancelSource = new CancellationTokenSource();
+        public CancellationTokenSource SPIAppCancelSource = new CancellationTokenSource();
 
-        public CancellationToken MELRADEXAppCancelToken;
+        public CancellationToken SPIAppCancelToken;
 
 
         /// <summary>
@@ -2858,16 +2858,16 @@ namespace LandaRia
         private readonly string m_AssemblyVersion = "";
 
 
-        private bool _MELRADEX_TerminateProgram;
+        private bool _SPI_TerminateProgram;
 
 
-        public int MELRADEX_ErrorCountMaxCritical { get; set; } = 5;
+        public int SPI_ErrorCountMaxCritical { get; set; } = 5;
 
 
-        public int MELRADEX_ErrorCountMaxWarnings { get; set; } = 200;
+        public int SPI_ErrorCountMaxWarnings { get; set; } = 200;
 
 
-        public const int MELRADEX_DefaultWrapTraceSize = 1000;
+        public const int SPI_DefaultWrapTraceSize = 1000;
 
 
 
@@ -2883,19 +2883,19 @@ namespace LandaRia
             SureSync3 = 3,                       // SureSync v3
             SureSync4 = 4,                       // SureSync v4
             Archive = 5,                         // SureSync 4 Archive Sync Option
-            MELRADEXAgent4 = 6,                       // SureSync Agent v4
+            SPIAgent4 = 6,                       // SureSync Agent v4
             SureSyncOnLine = 7,                  // SureSync Online Service v4
             BootBack = 8,                        // BootBack v1
             Archive4 = 9,                        // SureSync Archive v4
             AdvOpenFile = 10,                    // ERS Advanced Open File v1
             SureSync5 = 11,                      // SureSync v5
-            MELRADEXAgent5 = 12,                      // SureSync Agent v5
+            SPIAgent5 = 12,                      // SureSync Agent v5
             ArchiveOnLine = 14,                  // SureSync Archive Online Service v5
             Archive5 = 15,                       // SureSync Archive v5
             SysWideLock = 16,
             MigratePro = 17,                     // MigratePro v1
             SureSync6 = 18,                      // SureSync v6
-            MELRADEXAgent6 = 19,                      // SureSync Agent v6
+            SPIAgent6 = 19,                      // SureSync Agent v6
             Archive6 = 20,                       // SureSync Archive v6
             ICM = 21,                            // ICM v2
             SysWideLock6 = 22,                   // System-wide Open File Lock v6
@@ -2905,8 +2905,8 @@ namespace LandaRia
             SysWideLock7 = 27,                   // System-wide Locking Agent v7
             SyncLockStatus7 = 28,                // SureSync LockStatus v7
             MigratePro2 = 29,                    // MigratePro v6
-            MELRADEXComService6 = 30,                 // MELRADEX Communications Agent v6
-            MELRADEXComService7 = 31,                 // MELRADEX Communications Agent v7
+            SPIComService6 = 30,                 // MELRADEX Communications Agent v6
+            SPIComService7 = 31,                 // MELRADEX Communications Agent v7
             MigratePro7 = 32,                    // MigratePro v7
             SQLProtect7 = 33,                    // SQLProtect v7
             SyncEndpoint7 = 35,                  // SureSync Endpoint v7 (Controller v7)
@@ -2916,17 +2916,17 @@ namespace LandaRia
             Archive8 = 39,                       // SureSync ArchiveSync v8
             SysWideLock8 = 40,                   // System-wide Locking Agent v8
             SyncLockStatus8 = 41,                // SureSync LockStatus v8
-            MELRADEXComService8 = 42,                 // MELRADEX Communications Agent v8
+            SPIComService8 = 42,                 // MELRADEX Communications Agent v8
             MigratePro8 = 43,                    // MigratePro v8
             SQLProtect8 = 44,                    // SQLProtect v8
             SyncEndpoint8 = 46,                  // SureSync Endpoint v8 (Controller v8)
             MFTHub = 47,                         // SureSync MFT Hub
-            MELRADEXSyncWeb = 49,                    // SureSync Status Web
+            SPISyncWeb = 49,                    // SureSync Status Web
             SureSync9 = 50,                      // SureSync v9
             Archive9 = 51,                       // SureSync ArchiveSync v9
             SysWideLock9 = 52,                   // System-wide Locking Agent v9
             SyncLockStatus9 = 53,                // SureSync LockStatus v9
-            MELRADEXComService9 = 54,                 // SureSync Communications Agent v9
+            SPIComService9 = 54,                 // SureSync Communications Agent v9
             SQLProtect9 = 55,                    // SQLProtect v9
             SyncEndpoint9 = 56,                  // SureSync Endpoint v9 (Controller v9)
             MFTBasic = 57,                       // SureSync MFT Basic
@@ -2941,7 +2941,7 @@ namespace LandaRia
         /// the adapter modules.  However in cases where external config programs are updating information within
         /// an archive, or within SureSync's branch folder, the product has to determine which product it is.
         /// </summary>
-        public ProductIds MELRADEX_ProductId { get { return _ProductId; }
+        public ProductIds SPI_ProductId { get { return _ProductId; }
             set
             {
                 _ProductId = value;
@@ -2950,7 +2950,7 @@ namespace LandaRia
         }
 
 
-        public string MELRADEX_ProductNameFromId(ProductIds ProductId)
+        public string SPI_ProductNameFromId(ProductIds ProductId)
         {
             string Str;
 
@@ -2976,7 +2976,7 @@ namespace LandaRia
                     Str = "SureSync ArchiveSync Option";
                     break;
 
-                case ProductIds.MELRADEXAgent4:
+                case ProductIds.SPIAgent4:
                     Str = "MELRADEXAgent";
                     break;
 
@@ -3004,8 +3004,8 @@ namespace LandaRia
                     Str = "SureSync";
                     break;
 
-                case ProductIds.MELRADEXAgent5:
-                case ProductIds.MELRADEXAgent6:
+                case ProductIds.SPIAgent5:
+                case ProductIds.SPIAgent6:
                     Str = "MELRADEXAgent";
                     break;
 
@@ -3047,10 +3047,10 @@ namespace LandaRia
                     Str = "SyncLockStatus";
                     break;
 
-                case ProductIds.MELRADEXComService6:
-                case ProductIds.MELRADEXComService7:
-                case ProductIds.MELRADEXComService8:
-                case ProductIds.MELRADEXComService9:
+                case ProductIds.SPIComService6:
+                case ProductIds.SPIComService7:
+                case ProductIds.SPIComService8:
+                case ProductIds.SPIComService9:
                     Str = "Communications Agent";
                     break;
 
@@ -3082,7 +3082,7 @@ namespace LandaRia
                     Str = "MFT Hub";
                     break;
 
-                case ProductIds.MELRADEXSyncWeb:
+                case ProductIds.SPISyncWeb:
                     Str = "SureSync Status Web";
                     break;
 
@@ -3095,9 +3095,9 @@ namespace LandaRia
         }
 
 
-        public string MELRADEX_ProductNameAndVersionFromId(ProductIds ProductId)
+        public string SPI_ProductNameAndVersionFromId(ProductIds ProductId)
         {
-            var Str = MELRADEX_ProductNameFromId(ProductId);
+            var Str = SPI_ProductNameFromId(ProductId);
 
             switch (ProductId)
             {
@@ -3114,7 +3114,7 @@ namespace LandaRia
                     break;
 
                 case ProductIds.SureSync4:
-                case ProductIds.MELRADEXAgent4:
+                case ProductIds.SPIAgent4:
                 case ProductIds.Archive4:
                     Str = Str + " v4.1";
                     break;
@@ -3136,18 +3136,18 @@ namespace LandaRia
                     break;
 
                 case ProductIds.SureSync5:
-                case ProductIds.MELRADEXAgent5:
+                case ProductIds.SPIAgent5:
                 case ProductIds.Archive5:
                 case ProductIds.SysWideLock:
                     Str = Str + " v5";
                     break;
 
                 case ProductIds.SureSync6:
-                case ProductIds.MELRADEXAgent6:
+                case ProductIds.SPIAgent6:
                 case ProductIds.Archive6:
                 case ProductIds.SysWideLock6:
                 case ProductIds.SyncLockStatus6:
-                case ProductIds.MELRADEXComService6:
+                case ProductIds.SPIComService6:
                     Str = Str + " v6";
                     break;
 
@@ -3155,7 +3155,7 @@ namespace LandaRia
                 case ProductIds.Archive7:
                 case ProductIds.SysWideLock7:
                 case ProductIds.SyncLockStatus7:
-                case ProductIds.MELRADEXComService7:
+                case ProductIds.SPIComService7:
                 case ProductIds.MigratePro7:
                 case ProductIds.SQLProtect7:
                 case ProductIds.SyncEndpoint7:
@@ -3166,7 +3166,7 @@ namespace LandaRia
                 case ProductIds.Archive8:
                 case ProductIds.SysWideLock8:
                 case ProductIds.SyncLockStatus8:
-                case ProductIds.MELRADEXComService8:
+                case ProductIds.SPIComService8:
                 case ProductIds.MigratePro8:
                 case ProductIds.SQLProtect8:
                 case ProductIds.SyncEndpoint8:
@@ -3177,7 +3177,7 @@ namespace LandaRia
                 case ProductIds.Archive9:
                 case ProductIds.SysWideLock9:
                 case ProductIds.SyncLockStatus9:
-                case ProductIds.MELRADEXComService9:
+                case ProductIds.SPIComService9:
                 case ProductIds.SQLProtect9:
                 case ProductIds.SyncEndpoint9:
                     Str = Str + " v9";
@@ -3186,7 +3186,7 @@ namespace LandaRia
                 case ProductIds.MFTServer:
                 case ProductIds.MFTClient:
                 case ProductIds.MFTHub:
-                case ProductIds.MELRADEXSyncWeb:
+                case ProductIds.SPISyncWeb:
                 case ProductIds.MFTBasic:
                     Str = Str + "";
                     break;
@@ -3202,18 +3202,18 @@ namespace LandaRia
 
 
         public bool NoUserInterface { get { return m_NoUserInterface; } set { m_NoUserInterface = value; } }
-        public TimeSpan MELRADEX_MinimumEstimate { get; set; } = new TimeSpan(0, 0, 5);
+        public TimeSpan SPI_MinimumEstimate { get; set; } = new TimeSpan(0, 0, 5);
 
 
 
-        public EventSeverity MELRADEXErr_EventSeverity { get { return this.MELRADEX_ThreadException.EventSeverity; } set { this.MELRADEX_ThreadException.EventSeverity = value; } }
+        public EventSeverity SPIErr_EventSeverity { get { return this.SPI_ThreadException.EventSeverity; } set { this.SPI_ThreadException.EventSeverity = value; } }
 
         /// <summary>
         /// This method sets a value used to assist product log file entries.
         /// </summary>
-        public EventCategory MELRADEXErr_EventCategory { get { return this.MELRADEX_ThreadException.EventCategory; } set { this.MELRADEX_ThreadException.EventCategory = value; } }
+        public EventCategory SPIErr_EventCategory { get { return this.SPI_ThreadException.EventCategory; } set { this.SPI_ThreadException.EventCategory = value; } }
 
-        public int MELRADEXErr_Number
+        public int SPIErr_Number
         {
             get { return this.CurrentTaskStatus.TaskException.ErrNumber; }
             set { this.CurrentTaskStatus.TaskException.ErrNumber = value; }
@@ -3226,27 +3226,27 @@ namespace LandaRia
         /// in the description.
         /// </summary>
         /// <value></value>
-        public string MELRADEXErr_Description
+        public string SPIErr_Description
         {
-            get { return MELRADEXException.MELRADEX_ExceptionMessage(this.CurrentTaskStatus.TaskException); }
+            get { return SPIException.SPI_ExceptionMessage(this.CurrentTaskStatus.TaskException); }
             set { this.CurrentTaskStatus.TaskException.SetMessage(value); }
         }
 
-        public MELRADEXException MELRADEX_ThreadException { get { return this.CurrentTaskStatus.TaskException; } set { this.CurrentTaskStatus.TaskException = value; } }
+        public SPIException SPI_ThreadException { get { return this.CurrentTaskStatus.TaskException; } set { this.CurrentTaskStatus.TaskException = value; } }
 
         /// <summary>
         /// This property fromt eh threads data area will normally be left but
         /// can be set at any time.  Automatically includes the whole call stack.
         /// </summary>
         /// <value></value>
-        public string MELRADEXErr_Source { get { return CurrentTaskStatus.TaskException.StackTrace; } }
+        public string SPIErr_Source { get { return CurrentTaskStatus.TaskException.StackTrace; } }
 
         /// <summary>
         /// This value returns an object that describes the last exception that
         /// occurred in the last method invoked by the thread.
         /// </summary>
         /// <value></value>
-        public MELRADEXException MELRADEXErr_LastException { get { return this.CurrentTaskStatus.TaskException; } }
+        public SPIException SPIErr_LastException { get { return this.CurrentTaskStatus.TaskException; } }
 
         #endregion
 
@@ -3292,7 +3292,7 @@ namespace LandaRia
 
             try
             {
-                ProgLevel = MELRADEXEnter("MELRADEXBase.ReplaceFileContents", EnterExitTraceLevels.Normal);
+                ProgLevel = SPIEnter("MELRADEXBase.ReplaceFileContents", EnterExitTraceLevels.Normal);
 
 
                 // The stream is closed only when the write succeeds; an exception leaves it for
@@ -3311,12 +3311,12 @@ namespace LandaRia
             }
             catch (Exception Exc)
             {
-                MELRADEXBaseSource.MELRADEX_AssertErrAttach(Exc);
+                SPIBaseSource.SPI_AssertErrAttach(Exc);
                 throw;
             }
             finally
             {
-                MELRADEXExit(ProgLevel);
+                SPIExit(ProgLevel);
             }
         }
 
@@ -3343,14 +3343,14 @@ namespace LandaRia
         /// Sums file sizes under the folder. A missing folder is logged and gives 0; other errors
         /// are rethrown.
         /// </summary>
-        public long MELRADEX_BytesInFolder(string FolderPath, bool ProcessSubfolders = true)
+        public long SPI_BytesInFolder(string FolderPath, bool ProcessSubfolders = true)
         {
             int ProgLevel = 0;
             long RetVal = 0;
 
             try
             {
-                ProgLevel = MELRADEXEnter("MELRADEXBase.MELRADEX_BytesInFolder", EnterExitTraceLevels.Normal);
+                ProgLevel = SPIEnter("MELRADEXBase.MELRADEX_BytesInFolder", EnterExitTraceLevels.Normal);
 
                 SearchOption SearchDepth = SearchOption.AllDirectories;
                 if (!ProcessSubfolders)
@@ -3368,16 +3368,16 @@ namespace LandaRia
             }
             catch (DirectoryNotFoundException Exc)
             {
-                MELRADEXBaseSource.MELRADEX_AssertErrAttach(Exc);
+                SPIBaseSource.SPI_AssertErrAttach(Exc);
             }
             catch (Exception Exc)
             {
-                MELRADEXBaseSource.MELRADEX_AssertErrAttach(Exc);
+                SPIBaseSource.SPI_AssertErrAttach(Exc);
                 throw;
             }
             finally
             {
-                MELRADEXExit(ProgLevel);
+                SPIExit(ProgLevel);
             }
 
             return RetVal;
@@ -3389,14 +3389,14 @@ namespace LandaRia
         /// </summary>
         /// <param name="CultureName"></param>
         /// <returns></returns>
-        public CultureInfo MELRADEX_LookupCulture(string CultureName)
+        public CultureInfo SPI_LookupCulture(string CultureName)
         {
             int ProgLevel = 0;
             CultureInfo RetVal = null;
 
             try
             {
-                ProgLevel = MELRADEXEnter("MELRADEXBase.MELRADEX_LookupCulture", EnterExitTraceLevels.Normal);
+                ProgLevel = SPIEnter("MELRADEXBase.MELRADEX_LookupCulture", EnterExitTraceLevels.Normal);
 
                 if (string.IsNullOrWhiteSpace(CultureName))
                     return RetVal;
@@ -3413,19 +3413,19 @@ namespace LandaRia
                         || BestMatch == Culture.NativeName.ToUpperInvariant())
                     {
                         RetVal = Culture;
-                        cMELRADEXLog.InsertMsg($"Found CultureName={Culture.Name} from Display Name={CultureName}.");
+                        cSPILog.InsertMsg($"Found CultureName={Culture.Name} from Display Name={CultureName}.");
                         break;
                     }
                 }
             }
             catch (Exception Exc)
             {
-                MELRADEXBaseSource.MELRADEX_AssertErrAttach(Exc);
+                SPIBaseSource.SPI_AssertErrAttach(Exc);
                 RetVal = CultureInfo.CurrentCulture;
             }
             finally
             {
-                MELRADEXExit(ProgLevel);
+                SPIExit(ProgLevel);
             }
             return RetVal;
         }
@@ -3519,7 +3519,7 @@ namespace LandaRia
 
 
 
-        public string MELRADEX_FormalName(string FirstName, string LastName, string MiddleName = "", string NameSuffix = "", string Honors = "", string NamePrefix = "")
+        public string SPI_FormalName(string FirstName, string LastName, string MiddleName = "", string NameSuffix = "", string Honors = "", string NamePrefix = "")
         {
             var Str1 = new StringBuilder(CMaxFilePath);
 
@@ -3571,7 +3571,7 @@ namespace LandaRia
 
             try
             {
-                ProgLevel = MELRADEXEnter("MELRADEXBase.ValidEMailAddress", EnterExitTraceLevels.Normal);
+                ProgLevel = SPIEnter("MELRADEXBase.ValidEMailAddress", EnterExitTraceLevels.Normal);
 
                 if (string.IsNullOrWhiteSpace(EMailAddress))
                     return false;
@@ -3580,12 +3580,12 @@ namespace LandaRia
             }
             catch (Exception Exc)
             {
-                MELRADEXBaseSource.MELRADEX_AssertErrAttach(Exc);
+                SPIBaseSource.SPI_AssertErrAttach(Exc);
                 throw;
             }
             finally
             {
-                MELRADEXExit(ProgLevel);
+                SPIExit(ProgLevel);
             }
             return RetVal;
         }
@@ -3607,7 +3607,7 @@ namespace LandaRia
                     if (string.IsNullOrWhiteSpace(RetVal))
                         RetVal = "c:\\Traces";
                 }
-                return MELRADEX_NoBackslashAtEnd(RetVal);
+                return SPI_NoBackslashAtEnd(RetVal);
             }
         }
 
@@ -3667,7 +3667,7 @@ namespace LandaRia
             // Copy the settings data from the prior version or unlock data from common data folder.
             // SureSync v8 stored unlock codes and licensing in the common data. This changed to v9 app data.
             // However, MELRADEXComService v8 still uses common data for this data.
-            if (ProductCategory == ProductCategories.SureSync || MELRADEX_ProductId == ProductIds.MELRADEXComService9)
+            if (ProductCategory == ProductCategories.SureSync || SPI_ProductId == ProductIds.SPIComService9)
                 return false;
 
             string PriorFolder = SharedDataFolderForPriorProductVersion;
@@ -3739,7 +3739,7 @@ namespace LandaRia
             var ST = new StackTrace(SkipFrames, NeedFileInfo);
             // Assumes one text line per frame; frame indexes and text lines are matched by
             // position.
-            string[] Lines = MELRADEX_RemoveStringsInParens(ST.ToString()).Split(new string[] { System.Environment.NewLine },
+            string[] Lines = SPI_RemoveStringsInParens(ST.ToString()).Split(new string[] { System.Environment.NewLine },
                                                                             StringSplitOptions.RemoveEmptyEntries);
 
             for (int i = 0; i < ST.FrameCount; i++)
@@ -3781,7 +3781,7 @@ namespace LandaRia
         public static string StackFrame(bool NeedFileInfo, int SkipFrames = 1)
         {
             var ST = new StackTrace(SkipFrames, NeedFileInfo);
-            string[] Lines = MELRADEX_RemoveStringsInParens(ST.ToString()).Split(new string[] { System.Environment.NewLine }, 2,
+            string[] Lines = SPI_RemoveStringsInParens(ST.ToString()).Split(new string[] { System.Environment.NewLine }, 2,
                                                                             StringSplitOptions.RemoveEmptyEntries);
 
             if (Lines.Length == 0)
@@ -3885,12 +3885,12 @@ namespace LandaRia
         /// <summary>
         /// Reports the version of the calling assembly, not of this library.
         /// </summary>
-        public static string MELRADEX_AssemblyFileVersion()
+        public static string SPI_AssemblyFileVersion()
         {
             return FileVersionInfo.GetVersionInfo(Assembly.GetCallingAssembly().Location).FileVersion;
         }
 
-        public static string MELRADEX_ProductVersion()
+        public static string SPI_ProductVersion()
         {
             return FileVersionInfo.GetVersionInfo(Assembly.GetCallingAssembly().Location).ProductVersion;
         }
@@ -3904,7 +3904,7 @@ namespace LandaRia
             HashSet<string> VisitedTasks = new HashSet<string>();
             while (true)
             {
-                MELRADEXLog LogFile = null;
+                SPILog LogFile = null;
                 lock (m_TaskDictionary)
                 {
                     foreach (var Entry in m_TaskLogs)
@@ -3912,9 +3912,9 @@ namespace LandaRia
                         if (!VisitedTasks.Contains(Entry.Key))
                         {
                             VisitedTasks.Add(Entry.Key);
-                            if (Entry.Value.cMELRADEXLog != null && Entry.Value.cMELRADEXLog.LogIsActive)
+                            if (Entry.Value.cSPILog != null && Entry.Value.cSPILog.LogIsActive)
                             {
-                                LogFile = Entry.Value.cMELRADEXLog;
+                                LogFile = Entry.Value.cSPILog;
                                 break;
                             }
                         }
@@ -3928,8 +3928,8 @@ namespace LandaRia
                 LogFile.FlushBufferedLinesSince(double.MaxValue);
             }
 
-            cMELRADEXLog.DumpWrapTrace(false);
-            cMELRADEXLog.FlushBufferedLinesSince(double.MaxValue);
+            cSPILog.DumpWrapTrace(false);
+            cSPILog.FlushBufferedLinesSince(double.MaxValue);
         }
 
         public byte[] ParseVersionString(string VersionString)
@@ -4005,8 +4005,8 @@ namespace LandaRia
         public void MoveFileWithRetry(string SourceFileName, string DestFileName)
         {
             DateTime EndTime = DateTime.UtcNow.AddSeconds(15);
-            if (cMELRADEXLog.LogIsActive)
-                cMELRADEXLog.InsertMsg($"Moving '{SourceFileName}' to '{DestFileName}'");
+            if (cSPILog.LogIsActive)
+                cSPILog.InsertMsg($"Moving '{SourceFileName}' to '{DestFileName}'");
 
             while (true)
             {
@@ -4319,13 +4319,13 @@ namespace LandaRia
 
         public void TraceDLLVersion()
         {
-            if (cMELRADEXLog.LogIsActive)
+            if (cSPILog.LogIsActive)
             {
                 Assembly entryAssembly = Assembly.GetEntryAssembly();
                 string CurProgram = "";
                 if (entryAssembly != null)
                     CurProgram = Path.GetFileName(entryAssembly.Location) + ", ";
-                cMELRADEXLog.InsertMsg($"{CurProgram}{Path.GetFileName(Assembly.GetCallingAssembly().Location)}, MELRADEX_AssemblyFileVersion={FileVersionInfo.GetVersionInfo(Assembly.GetCallingAssembly().Location).FileVersion}" );
+                cSPILog.InsertMsg($"{CurProgram}{Path.GetFileName(Assembly.GetCallingAssembly().Location)}, MELRADEX_AssemblyFileVersion={FileVersionInfo.GetVersionInfo(Assembly.GetCallingAssembly().Location).FileVersion}" );
             }
         }
 
@@ -4352,7 +4352,7 @@ namespace LandaRia
 
             try
             {
-                using (MELRADEXMutexWait NetWaitLock = new MELRADEXMutexWait(this.TraceCPUUsageForProcess_LockRoutine))
+                using (SPIMutexWait NetWaitLock = new SPIMutexWait(this.TraceCPUUsageForProcess_LockRoutine))
                 {
                     if (m_CPUCounter == null && !m_CPUCounterInitializing)
                     {
@@ -4404,15 +4404,15 @@ namespace LandaRia
                         MachineCPUPercent = NewMachineCPU;
                     }
 
-                    if (cMELRADEXLog.LogIsActive && LogForce)
-                        cMELRADEXLog.InsertMsg($"Process CPU Usage={TraceCPUUsageForProcess_LastPercent:n1}%, Machine CPU={MachineCPUPercent:n1}%, TotalProcessorTime={TotalProcessTime}, UserProcessorTime={CurrentProcess.UserProcessorTime}, ProcessorCount={Environment.ProcessorCount:n0}, Interval Duration={ElapsedSeconds:n1} secs");
+                    if (cSPILog.LogIsActive && LogForce)
+                        cSPILog.InsertMsg($"Process CPU Usage={TraceCPUUsageForProcess_LastPercent:n1}%, Machine CPU={MachineCPUPercent:n1}%, TotalProcessorTime={TotalProcessTime}, UserProcessorTime={CurrentProcess.UserProcessorTime}, ProcessorCount={Environment.ProcessorCount:n0}, Interval Duration={ElapsedSeconds:n1} secs");
 
                     return TraceCPUUsageForProcess_LastPercent;
                 }
             }
             catch (Exception Exc)
             {
-                MELRADEXBaseSource.cMELRADEX.MELRADEX_ErrAttach(0, "", false, -1, false, EventSeverity.Event_Trace, EventCategory.None, Exc);
+                SPIBaseSource.cSPI.SPI_ErrAttach(0, "", false, -1, false, EventSeverity.Event_Trace, EventCategory.None, Exc);
                 return TraceCPUUsageForProcess_LastPercent;
             }
         }
@@ -4426,9 +4426,9 @@ namespace LandaRia
                 // The first NextValue of a rate counter is always 0, so it is read once here to
                 // prime it.
                 m_CPUCounter.NextValue();
-                if (cMELRADEXLog.LogIsActive)
-                    cMELRADEXLog.InsertMsg("m_CPUCounter has been initialized. ");
-                using (MELRADEXMutexWait NetWaitLock = new MELRADEXMutexWait(this.TraceCPUUsageForProcess_LockRoutine))
+                if (cSPILog.LogIsActive)
+                    cSPILog.InsertMsg("m_CPUCounter has been initialized. ");
+                using (SPIMutexWait NetWaitLock = new SPIMutexWait(this.TraceCPUUsageForProcess_LockRoutine))
                 {
                     m_CPUCounterInitializing = false;
                 }
@@ -4436,7 +4436,7 @@ namespace LandaRia
             catch (Exception Exc)
             {
                 m_CPUCounter = null;
-                MELRADEXBaseSource.MELRADEX_AssertErrAttach(Exc);
+                SPIBaseSource.SPI_AssertErrAttach(Exc);
             }
         }
 
@@ -4493,7 +4493,7 @@ namespace LandaRia
         }
 
 
-        public static int MELRADEXThreadId
+        public static int SPIThreadId
         {
             get
             {
@@ -4536,7 +4536,7 @@ namespace LandaRia
             int ThisProgLevel = 0;
             try
             {
-                ThisProgLevel = MELRADEXBaseSource.cMELRADEX.MELRADEXEnter("MELRADEXBase." + MethodInfo.GetCurrentMethod().Name);
+                ThisProgLevel = SPIBaseSource.cSPI.SPIEnter("MELRADEXBase." + MethodInfo.GetCurrentMethod().Name);
 
                 const int FORMAT_MESSAGE_FROM_HMODULE = 0x800;
 
@@ -4582,7 +4582,7 @@ namespace LandaRia
                 }
                 // NETWORK SPECIFIC ERRORS
                 else if (APIErrorCode == ERROR_EXTENDED_ERROR)
-                    ErrMsg.Append(MELRADEX_GetNetError());
+                    ErrMsg.Append(SPI_GetNetError());
                 else
                 {
                     int Args = 0;
@@ -4594,18 +4594,18 @@ namespace LandaRia
             }
             catch (Exception Exc)
             {
-                MELRADEXBaseSource.MELRADEX_AssertErrAttach(Exc);
+                SPIBaseSource.SPI_AssertErrAttach(Exc);
                 RetVal = "(Unable to decode API Error Code.) ";
             }
             finally
             {
-                MELRADEXBaseSource.cMELRADEX.MELRADEXExit(ThisProgLevel);
+                SPIBaseSource.cSPI.SPIExit(ThisProgLevel);
             }
 
             return RetVal;
         }
 
-        static string MELRADEX_GetNetError()
+        static string SPI_GetNetError()
         {
             if (!IsWindows)
                 return "";
@@ -4716,7 +4716,7 @@ namespace LandaRia
         /// Converts a 'Legacy' SureLinkerLib wildcard style pattern match spec
         /// into something that works with the Regular Expression method.
         /// </summary>
-        public static bool MELRADEXLike(string text, string pattern)
+        public static bool SPILike(string text, string pattern)
         {
             if (string.IsNullOrEmpty(pattern))
                 return false;
@@ -4752,7 +4752,7 @@ namespace LandaRia
 
 
 
-        public static bool MELRADEXIsDate(object expression)
+        public static bool SPIIsDate(object expression)
         {
             if (expression is null)
                 return false;
@@ -4770,7 +4770,7 @@ namespace LandaRia
         /// Accepts numbers in the current culture, hex prefixed by "0x" or "&amp;H", and
         /// "true"/"false".
         /// </summary>
-        public static bool MELRADEXIsNumeric(object expression)
+        public static bool SPIIsNumeric(object expression)
         { 
             if (expression is null)
                 return false;
@@ -4805,43 +4805,43 @@ namespace LandaRia
         }
 
 
-        public void MELRADEX_LogEvent(string LogMessage, EventLogEntryType EventType, int EventID = 0)
+        public void SPI_LogEvent(string LogMessage, EventLogEntryType EventType, int EventID = 0)
         {
-            MELRADEX_LogEvent(LogMessage, true, EventType, EventID);
+            SPI_LogEvent(LogMessage, true, EventType, EventID);
         }
 
         /// <summary>
         /// Writes to the Windows Application log under MELRADEX_LogEventAppName, or the program
         /// name when that is blank. Failures, such as an unregistered source, are swallowed.
         /// </summary>
-        internal void MELRADEX_LogEvent(string LogMessage, bool AllowTrace, EventLogEntryType EventType, int EventID = 0)
+        internal void SPI_LogEvent(string LogMessage, bool AllowTrace, EventLogEntryType EventType, int EventID = 0)
         {
             if (!IsWindows)
                 return;
 
             try
             {
-                if (string.IsNullOrWhiteSpace(MELRADEX_LogEventAppName))
-                    MELRADEX_LogEventAppName = MELRADEX_ProgramName;
+                if (string.IsNullOrWhiteSpace(SPI_LogEventAppName))
+                    SPI_LogEventAppName = SPI_ProgramName;
 
                 using (EventLog evtLog = new EventLog("Application"))
                 {
-                    evtLog.Source = MELRADEX_LogEventAppName;
-                    evtLog.MachineName = MELRADEX_GetComputerName();
+                    evtLog.Source = SPI_LogEventAppName;
+                    evtLog.MachineName = SPI_GetComputerName();
 
-                    LogMessage = $"{MELRADEX_ProgramName} ({AssemblyVersion}): " + Environment.NewLine + LogMessage;
+                    LogMessage = $"{SPI_ProgramName} ({AssemblyVersion}): " + Environment.NewLine + LogMessage;
 
                     if (EventID != 0)
                     {
                         evtLog.WriteEntry(LogMessage, EventType, EventID);
                         if (AllowTrace)
-                            cMELRADEXLog.InsertMsg("MELRADEX_LogEvent: EventType=" + EventType.ToString() + ", EventId=" + EventID.ToString() + ", Message=" + LogMessage);
+                            cSPILog.InsertMsg("MELRADEX_LogEvent: EventType=" + EventType.ToString() + ", EventId=" + EventID.ToString() + ", Message=" + LogMessage);
                     }
                     else
                     {
                         evtLog.WriteEntry(LogMessage, EventType);
                         if (AllowTrace)
-                            cMELRADEXLog.InsertMsg("MELRADEX_LogEvent: EventType=" + EventType.ToString() + ", Message=" + LogMessage);
+                            cSPILog.InsertMsg("MELRADEX_LogEvent: EventType=" + EventType.ToString() + ", Message=" + LogMessage);
                     }
                 }
             }
@@ -4948,14 +4948,14 @@ namespace LandaRia
         /// Deletes old "*.MELRADEX_Log" files but always keeps the newest of each name series when
         /// all are old. Returns null on success, or the error instead of throwing.
         /// </summary>
-        public MELRADEXException PurgeObsoleteTraces(string TracePath, DateTime OldestToKeep)
+        public SPIException PurgeObsoleteTraces(string TracePath, DateTime OldestToKeep)
         {
             int ProgDepth = 0;
             int RetVal = 0;
 
             try
             {
-                ProgDepth = MELRADEXEnter("MELRADEXBase.PurgeObsoleteTraces");
+                ProgDepth = SPIEnter("MELRADEXBase.PurgeObsoleteTraces");
                 if (!Directory.Exists(TracePath))
                     return null;
 
@@ -4965,8 +4965,8 @@ namespace LandaRia
                 List<FileInfo> FilesToDelete = new List<FileInfo>();
                 List<FileInfo> FileList = FileInfos.OrderBy(f => f.FullName).ToList();
 
-                if (cMELRADEXLog.LogIsActive)
-                    cMELRADEXLog.InsertMsg($"{FileList.Count:n0} log files will be examined. ");
+                if (cSPILog.LogIsActive)
+                    cSPILog.InsertMsg($"{FileList.Count:n0} log files will be examined. ");
 
                 var CurPrefix = "";
                 var CurFile = (FileInfo)null;
@@ -5029,14 +5029,14 @@ namespace LandaRia
                     { 
                         File.Delete(FileToDelete.FullName);
                         RetVal++;
-                        if (cMELRADEXLog.LogIsActive)
-                            cMELRADEXLog.InsertMsg($"ModDate={FileToDelete.LastWriteTime:yyyy-MM-dd HH:mm:ss} deleted {FileToDelete.FullName}");
+                        if (cSPILog.LogIsActive)
+                            cSPILog.InsertMsg($"ModDate={FileToDelete.LastWriteTime:yyyy-MM-dd HH:mm:ss} deleted {FileToDelete.FullName}");
                     }
                     catch (Exception Exc)
                     { 
-                        MELRADEX_ErrAttach(0, "", false, -1, false, MELRADEXBase.EventSeverity.Event_None, MELRADEXBase.EventCategory.None, Exc);
-                        if (cMELRADEXLog.LogIsActive)
-                            cMELRADEXLog.InsertMsg($"Failed to delete ModDate={FileToDelete.LastWriteTime:yyyy-MM-dd HH:mm:ss}, {FileToDelete.FullName}" + Environment.NewLine + "    " + MELRADEXException.MELRADEX_ExceptionMessage(MELRADEXErr_LastException));
+                        SPI_ErrAttach(0, "", false, -1, false, SPIBase.EventSeverity.Event_None, SPIBase.EventCategory.None, Exc);
+                        if (cSPILog.LogIsActive)
+                            cSPILog.InsertMsg($"Failed to delete ModDate={FileToDelete.LastWriteTime:yyyy-MM-dd HH:mm:ss}, {FileToDelete.FullName}" + Environment.NewLine + "    " + SPIException.SPI_ExceptionMessage(SPIErr_LastException));
                     }
                 }
 
@@ -5044,11 +5044,11 @@ namespace LandaRia
             }
             catch (Exception Exc)
             {
-                return new MELRADEXException(this, Exc, 0, "Failed to purge obsolete traces. ", EventSeverity.Event_Warning, EventCategory.Exception);
+                return new SPIException(this, Exc, 0, "Failed to purge obsolete traces. ", EventSeverity.Event_Warning, EventCategory.Exception);
             }
             finally
             {
-                MELRADEXExit(ProgDepth);
+                SPIExit(ProgDepth);
             }
         }
     }

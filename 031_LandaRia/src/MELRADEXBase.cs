@@ -13,7 +13,7 @@ namespace LandaRia
     /// Basic .Net version of MELRADEX Base and Wrap-Trace 
     /// </summary>
 
-    public partial class MELRADEXBase : System.IDisposable
+    public partial class SPIBase : System.IDisposable
     {
         private const string ModuleName = "MELRADEXBase";
 
@@ -23,21 +23,21 @@ namespace LandaRia
         private static extern int GetCurrentThreadId();
 
 
-        public MELRADEXBase(string ProductName, ProductIds ProductId, string ProductVersion, string AssemblyVersion, bool HasUserInterface = true, MELRADEXProgramIds ProgramId = MELRADEXProgramIds.Unknown)
+        public SPIBase(string ProductName, ProductIds ProductId, string ProductVersion, string AssemblyVersion, bool HasUserInterface = true, SPIProgramIds ProgramId = SPIProgramIds.Unknown)
         {
             m_ProductName = ProductName;
             _ProductId = ProductId;
-            _MELRADEXProgramId = ProgramId;
+            _SPIProgramId = ProgramId;
             m_ProductVersion = ProductVersion;
             m_AssemblyVersion = AssemblyVersion;
             m_NoUserInterface = !HasUserInterface;
 
             try
             {
-                MELRADEXAppCancelToken = MELRADEXAppCancelSource.Token;
+                SPIAppCancelToken = SPIAppCancelSource.Token;
                 // Falls back to "MELRADEX" when the main module cannot be read or the file name
                 // has no dot (LastIndexOf returns -1 and Substring throws).
-                m_ProgramName = MELRADEX_GetFileFromPath(Process.GetCurrentProcess().MainModule.FileName);
+                m_ProgramName = SPI_GetFileFromPath(Process.GetCurrentProcess().MainModule.FileName);
                 m_ProgramName = m_ProgramName.Substring(0, m_ProgramName.LastIndexOf('.'));
             }
             catch (Exception)
@@ -47,10 +47,10 @@ namespace LandaRia
 
             // The first instance created before common initialization becomes the shared instance
             // used by static helpers.
-            if (!MELRADEXBaseSource.IsMELRADEXCommonInitialized)
-                MELRADEXBaseSource.cMELRADEX = this;
+            if (!SPIBaseSource.IsSPICommonInitialized)
+                SPIBaseSource.cSPI = this;
 
-            MELRADEXBaseSource.MELRADEX_MsgToken(14194554857475423291ul, true);
+            SPIBaseSource.SPI_MsgToken(14194554857475423291ul, true);
 
             try
             {
@@ -80,7 +80,7 @@ namespace LandaRia
         {
             // Records the failure as an application-level exception before the process may
             // terminate.
-            this.MELRADEX_ErrAttach(0, $"Unhandled Exception, IsTerminating={args.IsTerminating}", false, -1, false, MELRADEXBase.EventSeverity.Event_AppFail, MELRADEXBase.EventCategory.Exception, (Exception)args.ExceptionObject);
+            this.SPI_ErrAttach(0, $"Unhandled Exception, IsTerminating={args.IsTerminating}", false, -1, false, SPIBase.EventSeverity.Event_AppFail, SPIBase.EventCategory.Exception, (Exception)args.ExceptionObject);
             // Dumps buffered trace lines from all task logs while the process is still running.
             this.DumpWrapTracesForAllTasks();
         }
@@ -93,7 +93,7 @@ namespace LandaRia
                 // if the logging below throws.
                 args.SetObserved();
 
-                this.MELRADEX_ErrAttach(0, $"UnobservedTaskException caught. ", false, -1, false, MELRADEXBase.EventSeverity.Event_AppFail, MELRADEXBase.EventCategory.Exception, args.Exception);
+                this.SPI_ErrAttach(0, $"UnobservedTaskException caught. ", false, -1, false, SPIBase.EventSeverity.Event_AppFail, SPIBase.EventCategory.Exception, args.Exception);
                 // Flushes every task's wrap trace so the lines leading up to the failure reach the
                 // log files.
                 this.DumpWrapTracesForAllTasks();

@@ -7,7 +7,7 @@ using System.Linq;
 
 using System.Threading;
 
-using MELRADEXBaseSource;
+using SPIBaseSource;
 
 namespace LandaRia
 {
@@ -188,7 +188,7 @@ namespace LandaRia
                 {
                     if (m_WaitingWriteCount > 0 || m_WaitingUpgradeCount > 0)
                     {
-                        if (cMELRADEX.cMELRADEXLog.LogIsActive) cMELRADEX.cMELRADEXLog.InsertMsg("Release next task due to unexpected deadlock on FIFO lock. " +
+                        if (cSPI.cSPILog.LogIsActive) cSPI.cSPILog.InsertMsg("Release next task due to unexpected deadlock on FIFO lock. " +
                             string.Format("{0}-{1:n0}, m_NumActiveLocks={2:n0}", this.LockName, this.m_LockId, this.m_NumActiveLocks) + Environment.NewLine +
                             string.Format("    RecursiveReadCount={0:n0}, RecursiveUpgradeCount={1:n0}, RecursiveWriteCount={2:n0}, m_WaitingTasks.Count={3:n0}", m_LockObject.RecursiveReadCount, m_LockObject.RecursiveUpgradeCount, m_LockObject.RecursiveWriteCount, m_WaitingTasks.Count) + Environment.NewLine +
                             string.Format("    WaitingReadCount={0:n0}, WaitingUpgradeCount={1:n0}, WaitingWriteCount={2:n0}", this.WaitingReadCount, this.WaitingUpgradeCount, this.WaitingWriteCount));
@@ -217,13 +217,13 @@ namespace LandaRia
             if (m_ThrottleReadLocks.CurrentCount == 0)
             {
                 Stopwatch stopwatch = Stopwatch.StartNew();
-                if (cMELRADEX.cMELRADEXLog.LogIsActive) cMELRADEX.cMELRADEXLog.InsertMsg(string.Format("Waiting on MaxLocks for {0}-{1:n0}, m_MaxReadLocks={2:n0}, CurrentCount={3:n0}", this.LockName, this.m_LockId, m_MaxReadLocks, m_ThrottleReadLocks.CurrentCount));
+                if (cSPI.cSPILog.LogIsActive) cSPI.cSPILog.InsertMsg(string.Format("Waiting on MaxLocks for {0}-{1:n0}, m_MaxReadLocks={2:n0}, CurrentCount={3:n0}", this.LockName, this.m_LockId, m_MaxReadLocks, m_ThrottleReadLocks.CurrentCount));
 
                 m_ThrottleReadLocks.Wait();
                 stopwatch.Stop();
 
-                if (cMELRADEX.cMELRADEXLog.LogIsActive) cMELRADEX.cMELRADEXLog.InsertMsg(string.Format("MaxLocks wait for {0}-{1:n0}, Duration={2}, m_MaxReadLocks={3:n0}, CurrentCount={4:n0}", this.LockName, this.m_LockId,
-                    MELRADEXBase.FormatDuration(stopwatch.Elapsed.TotalMilliseconds), m_MaxReadLocks, m_ThrottleReadLocks.CurrentCount));
+                if (cSPI.cSPILog.LogIsActive) cSPI.cSPILog.InsertMsg(string.Format("MaxLocks wait for {0}-{1:n0}, Duration={2}, m_MaxReadLocks={3:n0}, CurrentCount={4:n0}", this.LockName, this.m_LockId,
+                    SPIBase.FormatDuration(stopwatch.Elapsed.TotalMilliseconds), m_MaxReadLocks, m_ThrottleReadLocks.CurrentCount));
 
             }
 
@@ -406,8 +406,8 @@ namespace LandaRia
                 // queuing would then deadlock on itself.
                 if (m_WaitingTasks.Count > 0 && !m_LockObject.IsWriteLockHeld && !m_LockObject.IsUpgradeableReadLockHeld) // there is a wait list and it is unexpectedly not blocking the write lock
                 {
-                    if (cMELRADEX.cMELRADEXLog.LogIsActive)
-                        cMELRADEX.cMELRADEXLog.InsertMsg(string.Format("Waiting for WriteLock {0}-{1:n0}, m_WaitingTasks.Count={2:n0}, CurrentReadCount={3:n0}",
+                    if (cSPI.cSPILog.LogIsActive)
+                        cSPI.cSPILog.InsertMsg(string.Format("Waiting for WriteLock {0}-{1:n0}, m_WaitingTasks.Count={2:n0}, CurrentReadCount={3:n0}",
                                                              this.LockName, this.m_LockId, m_WaitingTasks.Count, m_LockObject.CurrentReadCount) + Environment.NewLine +
                                                  string.Format("    WaitingReadCount={0:n0}, WaitingUpgradeCount={1:n0}, WaitingWriteCount={2:n0}",
                                                                this.WaitingReadCount, this.WaitingUpgradeCount, this.WaitingWriteCount) + this.AddCaller());
@@ -424,8 +424,8 @@ namespace LandaRia
                 }
                 else if (!m_LockObject.TryEnterWriteLock(0))
                 {
-                    if (cMELRADEX.cMELRADEXLog.LogIsActive)
-                        cMELRADEX.cMELRADEXLog.InsertMsg(string.Format("Waiting for WriteLock {0}-{1:n0}, m_WaitingTasks.Count={2:n0}, CurrentReadCount={3:n0}",
+                    if (cSPI.cSPILog.LogIsActive)
+                        cSPI.cSPILog.InsertMsg(string.Format("Waiting for WriteLock {0}-{1:n0}, m_WaitingTasks.Count={2:n0}, CurrentReadCount={3:n0}",
                                                              this.LockName, this.m_LockId, m_WaitingTasks.Count, m_LockObject.CurrentReadCount) + this.AddCaller());
 
                     lockWaitStopwatch = Stopwatch.StartNew();
@@ -459,12 +459,12 @@ namespace LandaRia
             this.IncrementLockCount();
 
 
-            if (cMELRADEX.cMELRADEXLog.LogIsActive)
+            if (cSPI.cSPILog.LogIsActive)
             {
                 if (TraceWriteLocks || (lockWaitStopwatch != null && lockWaitStopwatch.Elapsed.TotalMilliseconds > 0))
                 {
-                    cMELRADEX.cMELRADEXLog.InsertMsg(string.Format("EnterWriteLock locked {0}-{1:n0}, LockWait={2}, m_NumActiveLocks={3:n0}",
-                                                          this.LockName, this.m_LockId, lockWaitStopwatch == null ? "0.0ms" : MELRADEXBase.FormatDuration(lockWaitStopwatch.Elapsed.TotalMilliseconds), this.m_NumActiveLocks) + Environment.NewLine +
+                    cSPI.cSPILog.InsertMsg(string.Format("EnterWriteLock locked {0}-{1:n0}, LockWait={2}, m_NumActiveLocks={3:n0}",
+                                                          this.LockName, this.m_LockId, lockWaitStopwatch == null ? "0.0ms" : SPIBase.FormatDuration(lockWaitStopwatch.Elapsed.TotalMilliseconds), this.m_NumActiveLocks) + Environment.NewLine +
                                             string.Format("    RecursiveReadCount={0:n0}, RecursiveUpgradeCount={1:n0}, RecursiveWriteCount={2:n0}, m_WaitingTasks.Count={3:n0}", m_LockObject.RecursiveReadCount, m_LockObject.RecursiveUpgradeCount, m_LockObject.RecursiveWriteCount, m_WaitingTasks.Count) + Environment.NewLine +
                                             string.Format("    WaitingReadCount={0:n0}, WaitingUpgradeCount={1:n0}, WaitingWriteCount={2:n0}", this.WaitingReadCount, this.WaitingUpgradeCount, this.WaitingWriteCount));
                 }
@@ -513,8 +513,8 @@ namespace LandaRia
                     if (!m_LockObject.IsUpgradeableReadLockHeld && !m_LockObject.IsWriteLockHeld)
                     {
 
-                        if (cMELRADEX.cMELRADEXLog.LogIsActive)
-                            cMELRADEX.cMELRADEXLog.InsertMsg(string.Format("Waiting for UpgradeableReadLock {0}-{1:n0}, m_WaitingTasks.Count={2:n0}", this.LockName, this.m_LockId, m_WaitingTasks.Count) + Environment.NewLine +
+                        if (cSPI.cSPILog.LogIsActive)
+                            cSPI.cSPILog.InsertMsg(string.Format("Waiting for UpgradeableReadLock {0}-{1:n0}, m_WaitingTasks.Count={2:n0}", this.LockName, this.m_LockId, m_WaitingTasks.Count) + Environment.NewLine +
                                                    string.Format("    WaitingReadCount={0:n0}, WaitingUpgradeCount={1:n0}, WaitingWriteCount={2:n0}",
                                                                  this.WaitingReadCount, this.WaitingUpgradeCount, this.WaitingWriteCount) + this.AddCaller());
 
@@ -533,7 +533,7 @@ namespace LandaRia
                 if (waitTask == null && !m_LockObject.TryEnterUpgradeableReadLock(0))
                 {
 
-                    MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.InsertMsg(string.Format("Waiting for UpgradeableReadLock {0}-{1:n0}, m_WaitingTasks.Count={2:n0}", this.LockName, this.m_LockId, m_WaitingTasks.Count) + this.AddCaller());
+                    SPIBaseSource.cSPI.cSPILog.InsertMsg(string.Format("Waiting for UpgradeableReadLock {0}-{1:n0}, m_WaitingTasks.Count={2:n0}", this.LockName, this.m_LockId, m_WaitingTasks.Count) + this.AddCaller());
 
                     lockWaitStopwatch = Stopwatch.StartNew();
                     waitTask = new WaitTaskInfo { WaitEvent = new ManualResetEvent(false), IsUpgradeableLock = true, ManagedThreadId = Thread.CurrentThread.ManagedThreadId };
@@ -564,12 +564,12 @@ namespace LandaRia
             this.IncrementLockCount();
 
 
-            if (cMELRADEX.cMELRADEXLog.LogIsActive)
+            if (cSPI.cSPILog.LogIsActive)
             {
                 if (TraceWriteLocks || (lockWaitStopwatch != null && lockWaitStopwatch.Elapsed.TotalMilliseconds > 0))
                 {
-                    cMELRADEX.cMELRADEXLog.InsertMsg(string.Format("EnterUpgradeableReadLock locked {0}-{1:n0}, LockWait={2}, m_NumActiveLocks={3:n0}",
-                                                          this.LockName, this.m_LockId, lockWaitStopwatch == null ? "0.0ms" : MELRADEXBase.FormatDuration(lockWaitStopwatch.Elapsed.TotalMilliseconds), this.m_NumActiveLocks) + Environment.NewLine +
+                    cSPI.cSPILog.InsertMsg(string.Format("EnterUpgradeableReadLock locked {0}-{1:n0}, LockWait={2}, m_NumActiveLocks={3:n0}",
+                                                          this.LockName, this.m_LockId, lockWaitStopwatch == null ? "0.0ms" : SPIBase.FormatDuration(lockWaitStopwatch.Elapsed.TotalMilliseconds), this.m_NumActiveLocks) + Environment.NewLine +
                                             string.Format("    RecursiveReadCount={0:n0}, RecursiveUpgradeCount={1:n0}, RecursiveWriteCount={2:n0}", m_LockObject.RecursiveReadCount, m_LockObject.RecursiveUpgradeCount, m_LockObject.RecursiveWriteCount) + Environment.NewLine +
                                             string.Format("    CurrentReadCount={0:n0}, m_WaitingTasks.Count={1:n0}", m_LockObject.CurrentReadCount, m_WaitingTasks.Count) + Environment.NewLine +
                                             string.Format("    WaitingReadCount={0:n0}, WaitingUpgradeCount={1:n0}, WaitingWriteCount={2:n0}", this.WaitingReadCount, this.WaitingUpgradeCount, this.WaitingWriteCount));
@@ -619,8 +619,8 @@ namespace LandaRia
                     if (!m_LockObject.IsReadLockHeld && !m_LockObject.IsUpgradeableReadLockHeld && !m_LockObject.IsWriteLockHeld)
                     {
 
-                        if (cMELRADEX.cMELRADEXLog.LogIsActive)
-                            cMELRADEX.cMELRADEXLog.InsertMsg(string.Format("Waiting for ReadLock {0}-{1:n0}, m_WaitingTasks.Count={2:n0}", this.LockName, this.m_LockId, m_WaitingTasks.Count) + Environment.NewLine +
+                        if (cSPI.cSPILog.LogIsActive)
+                            cSPI.cSPILog.InsertMsg(string.Format("Waiting for ReadLock {0}-{1:n0}, m_WaitingTasks.Count={2:n0}", this.LockName, this.m_LockId, m_WaitingTasks.Count) + Environment.NewLine +
                                                    string.Format("    WaitingReadCount={0:n0}, WaitingUpgradeCount={1:n0}, WaitingWriteCount={2:n0}",
                                                                  this.WaitingReadCount, this.WaitingUpgradeCount, this.WaitingWriteCount) + this.AddCaller());
 
@@ -645,8 +645,8 @@ namespace LandaRia
                 if (waitTask == null && !m_LockObject.TryEnterReadLock(0))
                 {
                     
-                    if (cMELRADEX.cMELRADEXLog.LogIsActive)
-                        cMELRADEX.cMELRADEXLog.InsertMsg(string.Format("Waiting for ReadLock {0}-{1:n0}, m_WaitingTasks.Count={2:n0}", this.LockName, this.m_LockId, m_WaitingTasks.Count) + this.AddCaller());
+                    if (cSPI.cSPILog.LogIsActive)
+                        cSPI.cSPILog.InsertMsg(string.Format("Waiting for ReadLock {0}-{1:n0}, m_WaitingTasks.Count={2:n0}", this.LockName, this.m_LockId, m_WaitingTasks.Count) + this.AddCaller());
 
 
                     lockWaitStopwatch = Stopwatch.StartNew();
@@ -686,10 +686,10 @@ namespace LandaRia
 
             if (this.TraceReadLocks || (lockWaitStopwatch != null && lockWaitStopwatch.Elapsed.TotalMilliseconds > 0))
             {
-                if (cMELRADEX.cMELRADEXLog.LogIsActive)
+                if (cSPI.cSPILog.LogIsActive)
                 {
-                    cMELRADEX.cMELRADEXLog.InsertMsg(string.Format("EnterReadLock locked {0}-{1:n0}, LockWait={2}, m_NumActiveLocks={3:n0}",
-                                                          this.LockName, this.m_LockId, lockWaitStopwatch == null ? "0.0ms" : MELRADEXBase.FormatDuration(lockWaitStopwatch.Elapsed.TotalMilliseconds), this.m_NumActiveLocks) + Environment.NewLine +
+                    cSPI.cSPILog.InsertMsg(string.Format("EnterReadLock locked {0}-{1:n0}, LockWait={2}, m_NumActiveLocks={3:n0}",
+                                                          this.LockName, this.m_LockId, lockWaitStopwatch == null ? "0.0ms" : SPIBase.FormatDuration(lockWaitStopwatch.Elapsed.TotalMilliseconds), this.m_NumActiveLocks) + Environment.NewLine +
                                             string.Format("    RecursiveReadCount={0:n0}, RecursiveUpgradeCount={1:n0}, RecursiveWriteCount={2:n0}", m_LockObject.RecursiveReadCount, m_LockObject.RecursiveUpgradeCount, m_LockObject.RecursiveWriteCount) + Environment.NewLine +
                                             string.Format("    CurrentReadCount={0:n0}, m_WaitingTasks.Count={1:n0}", m_LockObject.CurrentReadCount, m_WaitingTasks.Count) + Environment.NewLine +
                                             string.Format("    WaitingReadCount={0:n0}, WaitingUpgradeCount={1:n0}, WaitingWriteCount={2:n0}", this.WaitingReadCount, this.WaitingUpgradeCount, this.WaitingWriteCount));
@@ -722,7 +722,7 @@ namespace LandaRia
                 m_NumActiveLocks -= 1;
                 if (m_NumActiveLocks == 0) this.OwningManagedThreadId = 0;
 
-                if (cMELRADEX.cMELRADEXLog.LogIsActive && TraceWriteLocks)
+                if (cSPI.cSPILog.LogIsActive && TraceWriteLocks)
                 {
                     // The hold time is logged only at the outermost write exit. Nested exits log
                     // the recursion counts instead.
@@ -730,12 +730,12 @@ namespace LandaRia
                     {
                         m_LockStopwatch.Stop();
 
-                        cMELRADEX.cMELRADEXLog.InsertMsg(string.Format("ExitWriteLock {0}-{1:n0}, LockDuration={2}, WaitingReadCount={3:n0}, m_WaitingUpgradeCount={4:n0}, m_WaitingWriteCount={5:n0}",
-                                                              this.LockName, this.m_LockId, MELRADEXBase.FormatDuration(m_LockStopwatch.Elapsed), this.WaitingReadCount, m_WaitingUpgradeCount, m_WaitingWriteCount));
+                        cSPI.cSPILog.InsertMsg(string.Format("ExitWriteLock {0}-{1:n0}, LockDuration={2}, WaitingReadCount={3:n0}, m_WaitingUpgradeCount={4:n0}, m_WaitingWriteCount={5:n0}",
+                                                              this.LockName, this.m_LockId, SPIBase.FormatDuration(m_LockStopwatch.Elapsed), this.WaitingReadCount, m_WaitingUpgradeCount, m_WaitingWriteCount));
                     }
                     else
                     {
-                        cMELRADEX.cMELRADEXLog.InsertMsg(string.Format("ExitWriteLock {0}-{1:n0}, m_NumActiveLocks={2:n0}, WaitingReadCount={3:n0}, m_WaitingUpgradeCount={4:n0}, m_WaitingWriteCount={5:n0}",
+                        cSPI.cSPILog.InsertMsg(string.Format("ExitWriteLock {0}-{1:n0}, m_NumActiveLocks={2:n0}, WaitingReadCount={3:n0}, m_WaitingUpgradeCount={4:n0}, m_WaitingWriteCount={5:n0}",
                                                               this.LockName, this.m_LockId, this.m_NumActiveLocks, this.WaitingReadCount, m_WaitingUpgradeCount, m_WaitingWriteCount) + Environment.NewLine +
                                              string.Format("    RecursiveReadCount={0:n0}, RecursiveUpgradeCount={1:n0}, RecursiveWriteCount={2:n0}", this.RecursiveReadCount, this.RecursiveUpgradeCount, this.RecursiveWriteCount));
                     }
@@ -774,19 +774,19 @@ namespace LandaRia
                 if (m_NumActiveLocks == 0) this.OwningManagedThreadId = 0;
 
 
-                if (cMELRADEX.cMELRADEXLog.LogIsActive && TraceWriteLocks)
+                if (cSPI.cSPILog.LogIsActive && TraceWriteLocks)
                 {
                     if (m_LockObject.RecursiveUpgradeCount <= 1)
                     {
                         m_LockStopwatch.Stop();
 
-                        cMELRADEX.cMELRADEXLog.InsertMsg(string.Format("ExitUpgradeableReadLock {0}-{1:n0}, LockDuration={2}, WaitingReadCount={3:n0}, m_WaitingUpgradeCount={4:n0}, m_WaitingWriteCount={5:n0}",
-                                                              this.LockName, this.m_LockId, MELRADEXBase.FormatDuration(m_LockStopwatch.Elapsed), this.WaitingReadCount, m_WaitingUpgradeCount, m_WaitingWriteCount) + Environment.NewLine +
+                        cSPI.cSPILog.InsertMsg(string.Format("ExitUpgradeableReadLock {0}-{1:n0}, LockDuration={2}, WaitingReadCount={3:n0}, m_WaitingUpgradeCount={4:n0}, m_WaitingWriteCount={5:n0}",
+                                                              this.LockName, this.m_LockId, SPIBase.FormatDuration(m_LockStopwatch.Elapsed), this.WaitingReadCount, m_WaitingUpgradeCount, m_WaitingWriteCount) + Environment.NewLine +
                                              string.Format("    m_WaitingTasks.Count={0:n0}, CurrentReadCount={1:n0}, m_ReadEventInWaitingTasks={2}, m_NumActiveLocks={3:n0}", m_WaitingTasks.Count, m_LockObject.CurrentReadCount, m_ReadEventInWaitingTasks, m_NumActiveLocks));
                     }
                     else
                     {
-                        cMELRADEX.cMELRADEXLog.InsertMsg(string.Format("ExitUpgradeableReadLock {0}-{1:n0}, WaitingReadCount={2:n0}, m_WaitingUpgradeCount={3:n0}, m_WaitingWriteCount={4:n0}",
+                        cSPI.cSPILog.InsertMsg(string.Format("ExitUpgradeableReadLock {0}-{1:n0}, WaitingReadCount={2:n0}, m_WaitingUpgradeCount={3:n0}, m_WaitingWriteCount={4:n0}",
                                                               this.LockName, this.m_LockId, this.WaitingReadCount, m_WaitingUpgradeCount, m_WaitingWriteCount) + Environment.NewLine +
                                              string.Format("    RecursiveReadCount={0:n0}, RecursiveUpgradeCount={1:n0}, RecursiveWriteCount={2:n0}", m_LockObject.RecursiveReadCount, m_LockObject.RecursiveUpgradeCount, m_LockObject.RecursiveWriteCount) + Environment.NewLine +
                                              string.Format("    m_WaitingTasks.Count={0:n0}, CurrentReadCount={1:n0}, m_ReadEventInWaitingTasks={2}, m_NumActiveLocks={3:n0}", m_WaitingTasks.Count, m_LockObject.CurrentReadCount, m_ReadEventInWaitingTasks, m_NumActiveLocks));
@@ -833,19 +833,19 @@ namespace LandaRia
                 if (m_NumActiveLocks == 0) this.OwningManagedThreadId = 0;
 
 
-                if (cMELRADEX.cMELRADEXLog.LogIsActive && TraceReadLocks)
+                if (cSPI.cSPILog.LogIsActive && TraceReadLocks)
                 {
                     if (m_LockObject.RecursiveReadCount <= 1)
                     {
                         m_LockStopwatch.Stop();
 
-                        cMELRADEX.cMELRADEXLog.InsertMsg(string.Format("ExitReadLock {0}-{1:n0}, LockDuration={2}, WaitingReadCount={3:n0}, m_WaitingUpgradeCount={4:n0}, m_WaitingWriteCount={5:n0}",
-                                                              this.LockName, this.m_LockId, MELRADEXBase.FormatDuration(m_LockStopwatch.Elapsed), this.WaitingReadCount, m_WaitingUpgradeCount, m_WaitingWriteCount) + Environment.NewLine +
+                        cSPI.cSPILog.InsertMsg(string.Format("ExitReadLock {0}-{1:n0}, LockDuration={2}, WaitingReadCount={3:n0}, m_WaitingUpgradeCount={4:n0}, m_WaitingWriteCount={5:n0}",
+                                                              this.LockName, this.m_LockId, SPIBase.FormatDuration(m_LockStopwatch.Elapsed), this.WaitingReadCount, m_WaitingUpgradeCount, m_WaitingWriteCount) + Environment.NewLine +
                                                                string.Format("    m_WaitingTasks.Count={0:n0}, CurrentReadCount={1:n0}, m_ReadEventInWaitingTasks={2}, m_NumActiveLocks={3:n0}", m_WaitingTasks.Count, m_LockObject.CurrentReadCount, m_ReadEventInWaitingTasks, m_NumActiveLocks));
                     }
                     else
                     {
-                        cMELRADEX.cMELRADEXLog.InsertMsg(string.Format("ExitReadLock {0}-{1:n0}, WaitingReadCount={2:n0}, m_WaitingUpgradeCount={3:n0}, m_WaitingWriteCount={4:n0}",
+                        cSPI.cSPILog.InsertMsg(string.Format("ExitReadLock {0}-{1:n0}, WaitingReadCount={2:n0}, m_WaitingUpgradeCount={3:n0}, m_WaitingWriteCount={4:n0}",
                                                               this.LockName, this.m_LockId, this.WaitingReadCount, m_WaitingUpgradeCount, m_WaitingWriteCount) + Environment.NewLine +
                                              string.Format("    RecursiveReadCount={0:n0}, RecursiveUpgradeCount={1:n0}, RecursiveWriteCount={2:n0}", m_LockObject.RecursiveReadCount, m_LockObject.RecursiveUpgradeCount, m_LockObject.RecursiveWriteCount) + Environment.NewLine +
                                              string.Format("    m_WaitingTasks.Count={0:n0}, CurrentReadCount={1:n0}, m_ReadEventInWaitingTasks={2}, m_NumActiveLocks={3:n0}", m_WaitingTasks.Count, m_LockObject.CurrentReadCount, m_ReadEventInWaitingTasks, m_NumActiveLocks));
@@ -892,12 +892,12 @@ namespace LandaRia
 
             if (DisplayCaller)
             {
-                s = ", " + MELRADEXBase.StackFrame(true, 3);
+                s = ", " + SPIBase.StackFrame(true, 3);
                 // When the caller is a wrapper method, the frame one level higher is shown, so the
                 // log names the real call site.
                 if (s.Contains("MELRADEXReaderWriterWait"))
                 {
-                    s = ", " + MELRADEXBase.StackFrame(true, 4);
+                    s = ", " + SPIBase.StackFrame(true, 4);
                 }
             }
             else
@@ -965,19 +965,19 @@ namespace LandaRia
                     }
 
 
-                    if (cMELRADEX.cMELRADEXLog.LogIsActive)
+                    if (cSPI.cSPILog.LogIsActive)
                     {
                         if (waitTask.WaitEvent == null)
                         {
-                            cMELRADEX.cMELRADEXLog.InsertMsg(string.Format("{0} {1}-{2} released task for Read, m_WaitingTasks.Count={3:n0}", "ReleaseNextWaitingTask", this.LockName, this.m_LockId, this.m_WaitingTasks.Count));
+                            cSPI.cSPILog.InsertMsg(string.Format("{0} {1}-{2} released task for Read, m_WaitingTasks.Count={3:n0}", "ReleaseNextWaitingTask", this.LockName, this.m_LockId, this.m_WaitingTasks.Count));
                         }
                         else if (waitTask.IsWriteLock)
                         {
-                            cMELRADEX.cMELRADEXLog.InsertMsg(string.Format("{0} {1}-{2} released task for Write, ThreadId={3}, m_WaitingTasks.Count={4:n0}", "ReleaseNextWaitingTask", this.LockName, this.m_LockId, waitTask.ManagedThreadId, this.m_WaitingTasks.Count));
+                            cSPI.cSPILog.InsertMsg(string.Format("{0} {1}-{2} released task for Write, ThreadId={3}, m_WaitingTasks.Count={4:n0}", "ReleaseNextWaitingTask", this.LockName, this.m_LockId, waitTask.ManagedThreadId, this.m_WaitingTasks.Count));
                         }
                         else /* waitTask.IsUpgradeableLock */
                         {
-                            cMELRADEX.cMELRADEXLog.InsertMsg(string.Format("{0} {1}-{2} released task for Upgradeable, ThreadId={3}, m_WaitingTasks.Count={4:n0}", "ReleaseNextWaitingTask", this.LockName, this.m_LockId, waitTask.ManagedThreadId, this.m_WaitingTasks.Count));
+                            cSPI.cSPILog.InsertMsg(string.Format("{0} {1}-{2} released task for Upgradeable, ThreadId={3}, m_WaitingTasks.Count={4:n0}", "ReleaseNextWaitingTask", this.LockName, this.m_LockId, waitTask.ManagedThreadId, this.m_WaitingTasks.Count));
                         }
                     }
 

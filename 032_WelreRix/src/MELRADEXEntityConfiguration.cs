@@ -37,8 +37,8 @@ namespace WelreRix {
                 // context stores nothing and logs nothing.
                 if ((oVal == null && value) || (oVal != null && Convert.ToBoolean(oVal) != value)) {
                     CallContext.LogicalSetData("SuspendExecutionStrategy", value);
-                    if (MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.LogIsActive) {
-                        MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.InsertMsg(string.Format("SuspendExecutionStrategy={0}", value), true, true);
+                    if (SPIBaseSource.cSPI.cSPILog.LogIsActive) {
+                        SPIBaseSource.cSPI.cSPILog.InsertMsg(string.Format("SuspendExecutionStrategy={0}", value), true, true);
                         
                     }
                 }

@@ -32,7 +32,7 @@ namespace WelreRix {
         protected override bool ShouldRetryOn(Exception exception) {
             int iTrace = 0;
             try {
-                iTrace = MELRADEXBaseSource.cMELRADEX.MELRADEXEnter(ModuleName + ".ShouldRetryOn", LandaRia.MELRADEXBase.EnterExitTraceLevels.MethodEnterExit);
+                iTrace = SPIBaseSource.cSPI.SPIEnter(ModuleName + ".ShouldRetryOn", LandaRia.SPIBase.EnterExitTraceLevels.MethodEnterExit);
 
                 // Sqlexception 
                 SqlException sqlException = EntityHelper.FindSQLException(exception);
@@ -43,8 +43,8 @@ namespace WelreRix {
                 }
 
                 if (exception is EntityCommandExecutionException || exception is CommitFailedException ) {
-                    if (MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.LogIsActive) {
-                        MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.InsertMsg("Saving exception time in s_TransactionCommitErrors", true, true);
+                    if (SPIBaseSource.cSPI.cSPILog.LogIsActive) {
+                        SPIBaseSource.cSPI.cSPILog.InsertMsg("Saving exception time in s_TransactionCommitErrors", true, true);
                     }
                     // The dictionary is shared across threads, so every read and write happens
                     // under this lock; one entry per managed thread id, the later failure
@@ -110,18 +110,18 @@ namespace WelreRix {
                     }
                 }
 
-                if (MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.LogIsActive) {
-                    MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.InsertMsg(string.Format("ShouldRetryOn={0}", bRetry ) + Environment.NewLine + sb.ToString() + Environment.NewLine +
-                         LandaRia.MELRADEXException.MELRADEX_ExceptionMessage(exception), true, true);
+                if (SPIBaseSource.cSPI.cSPILog.LogIsActive) {
+                    SPIBaseSource.cSPI.cSPILog.InsertMsg(string.Format("ShouldRetryOn={0}", bRetry ) + Environment.NewLine + sb.ToString() + Environment.NewLine +
+                         LandaRia.SPIException.SPI_ExceptionMessage(exception), true, true);
                 }
 
                 // Severe errors are written to the event log and passed to the host only when a
                 // callback is registered; otherwise they reach just the trace log.
                 if (bSevere && EntityHelper.SevereDBErrorCallback != null) {
                     sb.Insert(0, "Unable to access the database." + Environment.NewLine);
-                    sb.Append(LandaRia.MELRADEXException.MELRADEX_ExceptionMessage(sqlException));
-                    using (var melradexBaseW = new MELRADEXStdBaseWLib.MELRADEXBaseW(MELRADEXBaseSource.cMELRADEX)) {
-                        melradexBaseW.MELRADEX_LogEvent(sb.ToString(), EventLogEntryType.Error, 0);
+                    sb.Append(LandaRia.SPIException.SPI_ExceptionMessage(sqlException));
+                    using (var melradexBaseW = new SPIStdBaseWLib.SPIBaseW(SPIBaseSource.cSPI)) {
+                        melradexBaseW.SPI_LogEvent(sb.ToString(), EventLogEntryType.Error, 0);
                     }
                     EntityHelper.SevereDBErrorCallback(sb.ToString());
                 }
@@ -129,11 +129,11 @@ namespace WelreRix {
                 return bRetry;
             }
             catch (Exception ex) {
-                MELRADEXBaseSource.MELRADEX_AssertErrAttach(ex, "", "");
+                SPIBaseSource.SPI_AssertErrAttach(ex, "", "");
                 return false;
             }
             finally {
-                MELRADEXBaseSource.cMELRADEX.MELRADEXExit(iTrace);
+                SPIBaseSource.cSPI.SPIExit(iTrace);
             }
         }
     }

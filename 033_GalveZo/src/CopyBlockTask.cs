@@ -5,15 +5,15 @@ using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
 using LandaRia;
-using MELRADEXStdEnumLib;
+using SPIStdEnumLib;
 using JalmeDor;
-using MELRADEXCryptoLib;
+using SPICryptoLib;
 using MELRADEXServiceBusLib;
 using JalviLia;
 
 namespace GalveZo
 {
-	using static MELRADEXBaseSource;
+	using static SPIBaseSource;
 
 	/// <summary>
 	/// Receives the ordered data blocks for one origin file task and writes them to every
@@ -23,7 +23,7 @@ namespace GalveZo
 	/// </summary>
 	class CopyBlockTask : IDisposable
 	{
-		public delegate MELRADEXException CopyBlockRequestComplete(JalmeDor.FileTaskRequest Request);
+		public delegate SPIException CopyBlockRequestComplete(JalmeDor.FileTaskRequest Request);
 		public delegate void CopyBlockTaskTerminatedEventHandler(Guid Id);
 		public event CopyBlockTaskTerminatedEventHandler CopyBlockTaskTerminated;
 
@@ -35,10 +35,10 @@ namespace GalveZo
 		private class CopyState
 		{
 			public FileIOItem FIOItem { get; set; }
-			public MELRADEXException CopyError { get; set; }
+			public SPIException CopyError { get; set; }
 			public int PathIdx { get; set; }
 			public CopyStats Stats { get; set; }
-			public MELRADEXCrypto.Hash.Provider HashProvider { get; set; }
+			public SPICrypto.Hash.Provider HashProvider { get; set; }
 			public float DestLimitBytesPerMS { get; set; }
 			public string DestMachineUpper { get; set; }
 		}
@@ -48,7 +48,7 @@ namespace GalveZo
 
 		public Guid SourceId { get; private set; }
 
-		internal MELRADEXComServiceSetLib.ComServiceItem AgentSupplyingData;
+		internal SPIComServiceSetLib.ComServiceItem AgentSupplyingData;
 
 		private string ModuleName = "CopyBlockTask";
 
@@ -61,7 +61,7 @@ namespace GalveZo
 		private static MELRADEXMutexTraced s_LockAltStreamCopies = new MELRADEXMutexTraced("s_LockAltStreamCopies", false);
 
 		private Queue<JalmeDor.FileTaskRequest> m_BufferQueue = new Queue<FileTaskRequest>();
-		private MELRADEXReaderWriterLockSlim m_LockBufferQueue = new MELRADEXReaderWriterLockSlim("m_LockBufferQueue", System.Threading.LockRecursionPolicy.SupportsRecursion);
+		private SPIReaderWriterLockSlim m_LockBufferQueue = new SPIReaderWriterLockSlim("m_LockBufferQueue", System.Threading.LockRecursionPolicy.SupportsRecursion);
 		private SortedList<int, FileTaskRequest> m_BuffersOutOfSequence = new SortedList<int, FileTaskRequest>();
 		private System.Threading.ManualResetEvent m_BufferAvailable = new System.Threading.ManualResetEvent(false);
 		private List<CopyState> m_FileCopyStates = new List<CopyState>();
@@ -86,13 +86,13 @@ namespace GalveZo
 				if (value != m_CancelCopy)
 				{
 					m_CancelCopy = value;
-					cMELRADEX.cMELRADEXLog.InsertMsg(ModuleName 
+					cSPI.cSPILog.InsertMsg(ModuleName 
 						+ string.Format("CancelCopy={0}, OriginFileTaskId={1}", value, m_OriginFileTaskId.ToString()));
 					if (value)
 					{
 						// The worker checks this when it finds CancelCopy set. If it is empty, the
 						// worker treats the cancel as spurious and clears it.
-						m_CanceledBy = MELRADEXBase.StackTrace(true, 2);
+						m_CanceledBy = SPIBase.StackTrace(true, 2);
 						if (m_BufferAvailable != null)
 						{
 							m_BufferAvailable.Set();
@@ -117,14 +117,14 @@ namespace GalveZo
 			set
 			{
 				m_LastActivityTime = value;
-				if (cMELRADEX.cMELRADEXLog.LogIsActive)
+				if (cSPI.cSPILog.LogIsActive)
 				{
-					string SaveTaskId = cMELRADEX.LogTaskId;
-					cMELRADEX.LogTaskId = m_JobDisplayId;
-					cMELRADEX.cMELRADEXLog.InsertMsg(
+					string SaveTaskId = cSPI.LogTaskId;
+					cSPI.LogTaskId = m_JobDisplayId;
+					cSPI.cSPILog.InsertMsg(
 						string.Format("{0} LastActivityTime.ToLocalTime={1:yyyy-MM-dd HH:mm:ss}",
 						ModuleName, LastActivityTime.ToLocalTime()));
-					cMELRADEX.LogTaskId = SaveTaskId;
+					cSPI.LogTaskId = SaveTaskId;
 				}
 			}
 		}
@@ -139,7 +139,7 @@ namespace GalveZo
 		internal string AffectedPrimaryFileName { get; private set; }
 		private FileTask m_LocalFileTask = null;
 		private bool m_CountedAsBusyFileCopy = false;
-		private MELRADEXCrypto.Symmetric m_SymCrypto = null;
+		private SPICrypto.Symmetric m_SymCrypto = null;
 		private System.Threading.ThreadPriority m_ThreadPriority = 0;
 
 		private System.Timers.Timer _m_MissingBlockTimer;
@@ -187,14 +187,14 @@ namespace GalveZo
 			int EnterTicks = 0;
 			try
 			{
-				EnterTicks = cMELRADEX.MELRADEXEnter(this.ModuleName + ".New");
+				EnterTicks = cSPI.SPIEnter(this.ModuleName + ".New");
 				AffectedSubfolder = TriggeringRequest.Subfolder ?? "";
 				AffectedPrimaryFileName = TriggeringRequest.PrimaryFileName ?? "";
 				SourceId = TriggeringRequest.SourceId;
 				AgentSupplyingData = FileIOGlobals.g_cFileIOService.ServiceSet.FindServiceByComputerName(TriggeringRequest.OriginComServerName);
-				if (cMELRADEX.cMELRADEXLog.LogIsActive)
+				if (cSPI.cSPILog.LogIsActive)
 				{
-					cMELRADEX.cMELRADEXLog.InsertMsg(
+					cSPI.cSPILog.InsertMsg(
 						string.Format("JobId={0}, SourceId={1}, OriginFileTaskId={2}", JobId, SourceId, OriginFileTaskId) + Environment.NewLine
 						 + string.Format("IsLocalSource={0}, AffectedSubfolder={1}, AffectedPrimaryFileName={2}", LocalFileTask != null, AffectedSubfolder, AffectedPrimaryFileName));
 				}
@@ -207,17 +207,17 @@ namespace GalveZo
 				}
 				// The worker starts inside the constructor, so the fields it reads must already be
 				// assigned above this line.
-				m_WorkerTask = cMELRADEX.StartNewTask(() => { CopyBlockThread(); }
+				m_WorkerTask = cSPI.StartNewTask(() => { CopyBlockThread(); }
 					, TaskCreationOptions.LongRunning);
 			}
 			catch (Exception ex)
 			{
-				MELRADEX_AssertErrAttach(ex);
+				SPI_AssertErrAttach(ex);
 				throw;
 			}
 			finally
 			{
-				cMELRADEX.MELRADEXExit(EnterTicks);
+				cSPI.SPIExit(EnterTicks);
 			}
 		}
 
@@ -232,9 +232,9 @@ namespace GalveZo
 			m_SavedRequestComplete = m_RequestComplete;
 			m_RequestComplete = RequestComplete;
 			m_LocalFileTask = LocalFileTask;
-			if (cMELRADEX.cMELRADEXLog.LogIsActive)
+			if (cSPI.cSPILog.LogIsActive)
 			{
-				cMELRADEX.cMELRADEXLog.InsertMsg(ModuleName + string.Format(" SetupForLocal TaskId={0}", m_LocalFileTask.TaskId));
+				cSPI.cSPILog.InsertMsg(ModuleName + string.Format(" SetupForLocal TaskId={0}", m_LocalFileTask.TaskId));
 			}
 		}
 
@@ -250,9 +250,9 @@ namespace GalveZo
 			int EnterTicks = 0;
 			try
 			{
-				cMELRADEX.LogTaskId = this.m_JobDisplayId;
-				cMELRADEX.cMELRADEXLog.BufferedLinesMax = ServiceBus.DefaultBufferedLinesMax;
-				EnterTicks = cMELRADEX.MELRADEXEnter(this.ModuleName + ".CopyBlockThread");
+				cSPI.LogTaskId = this.m_JobDisplayId;
+				cSPI.cSPILog.BufferedLinesMax = ServiceBus.DefaultBufferedLinesMax;
+				EnterTicks = cSPI.SPIEnter(this.ModuleName + ".CopyBlockThread");
 
 				m_WorkerThreadId = Environment.CurrentManagedThreadId;
 				var twpp = m_ThreadPriority;
@@ -277,9 +277,9 @@ namespace GalveZo
 						break;
 				}
 
-				if (cMELRADEX.cMELRADEXLog.LogIsActive)
+				if (cSPI.cSPILog.LogIsActive)
 				{
-					cMELRADEX.cMELRADEXLog.InsertMsg(
+					cSPI.cSPILog.InsertMsg(
 						string.Format("Processing file writes for FileIaskId={0}, IsLocalTask={1}", OriginFileTaskId, m_LocalFileTask != null));
 				}
 
@@ -302,18 +302,18 @@ namespace GalveZo
 						if((m_CanceledBy ?? string.Empty).Length == 0 )
 						{
 							CancelCopy = false;
-							if (cMELRADEX.cMELRADEXLog.LogIsActive)
+							if (cSPI.cSPILog.LogIsActive)
 							{
-								cMELRADEX.cMELRADEXLog.InsertMsg("**** CopyBlockThread reset Cancel because m_CanceledBy was not set. " + m_CanceledBy);
+								cSPI.cSPILog.InsertMsg("**** CopyBlockThread reset Cancel because m_CanceledBy was not set. " + m_CanceledBy);
 							}
 						}
 						else
 						{
-							if (cMELRADEX.cMELRADEXLog.LogIsActive)
+							if (cSPI.cSPILog.LogIsActive)
 							{
-								cMELRADEX.cMELRADEXLog.InsertMsg("CopyBlockThread canceled by: " + m_CanceledBy);
+								cSPI.cSPILog.InsertMsg("CopyBlockThread canceled by: " + m_CanceledBy);
 							}
-							using (MELRADEXReaderWriterWait.CreateWriteLock(m_LockBufferQueue))
+							using (SPIReaderWriterWait.CreateWriteLock(m_LockBufferQueue))
 							{
 								// Clears queued requests without releasing their buffers. The
 								// finally block clears the queue again.
@@ -325,9 +325,9 @@ namespace GalveZo
 					if (Request != null)
 					{
 						m_ProcessingRequest = true;
-						if (cMELRADEX.cMELRADEXLog.LogIsActive)
+						if (cSPI.cSPILog.LogIsActive)
 						{
-							cMELRADEX.cMELRADEXLog.InsertMsg(
+							cSPI.cSPILog.InsertMsg(
 								string.Format("CopyBlockThread processing RequestId={0}", Request.RequestId));
 						}
 
@@ -359,12 +359,12 @@ namespace GalveZo
 										if (acntPath.FileIOGuid == Guid.Empty)
 										{
 											acntPath.ActionResult = JalmeDor.ActionPath.ActionResults.FileException;
-											acntPath.ResultEx = new MELRADEXException(cMELRADEX, null, 0, "FileIOGuid not passed.  Cannot process write.", MELRADEXBase.EventSeverity.Error, MELRADEXBase.EventCategory.InternalError);
-											if (cMELRADEX.cMELRADEXLog.LogIsActive)
+											acntPath.ResultEx = new SPIException(cSPI, null, 0, "FileIOGuid not passed.  Cannot process write.", SPIBase.EventSeverity.Error, SPIBase.EventCategory.InternalError);
+											if (cSPI.cSPILog.LogIsActive)
 											{
-												cMELRADEX.cMELRADEXLog.InsertMsg(
+												cSPI.cSPILog.InsertMsg(
 													string.Format("FileIOGuid not passed for AcntPath idx={0}", acntPath.IdxPath));
-												cMELRADEX.cMELRADEXLog.InsertMsg(Request.ToString());
+												cSPI.cSPILog.InsertMsg(Request.ToString());
 											}
 											DidValidationError = true;
 										}
@@ -379,7 +379,7 @@ namespace GalveZo
 											if (FileIOClass == null)
 											{
 												acntPath.ActionResult = JalmeDor.ActionPath.ActionResults.FileException;
-												acntPath.ResultEx = new MELRADEXException(cMELRADEX, null, 0, string.Format("FileIOItem {0} does not exist.", acntPath.FileIOGuid), MELRADEXBase.EventSeverity.Error, MELRADEXBase.EventCategory.InternalError);
+												acntPath.ResultEx = new SPIException(cSPI, null, 0, string.Format("FileIOItem {0} does not exist.", acntPath.FileIOGuid), SPIBase.EventSeverity.Error, SPIBase.EventCategory.InternalError);
 												DidValidationError = true;
 											}
 											else
@@ -394,21 +394,21 @@ namespace GalveZo
 												// default when neither flag is set.
 												if ((Request.Flags & FileTaskRequest.FileTaskSendFlags.UseSHA256ToHashFile) != 0)
 												{
-													CopyStateAdd.HashProvider = MELRADEXCrypto.Hash.Provider.SHA256;
+													CopyStateAdd.HashProvider = SPICrypto.Hash.Provider.SHA256;
 												}
 												else if ((Request.Flags & FileTaskRequest.FileTaskSendFlags.UseMD5ToHashFile) != 0)
 												{
-													CopyStateAdd.HashProvider = MELRADEXCrypto.Hash.Provider.MD5;
+													CopyStateAdd.HashProvider = SPICrypto.Hash.Provider.MD5;
 												}
 												else
 												{
-													CopyStateAdd.HashProvider = MELRADEXCrypto.Hash.Provider.SHA1;
+													CopyStateAdd.HashProvider = SPICrypto.Hash.Provider.SHA1;
 												}
 												CopyStateAdd.DestLimitBytesPerMS = acntPath.DestLimitBytesPerMS;
 												CopyStateAdd.DestMachineUpper = acntPath.ServerName.ToUpperInvariant();
-												if (cMELRADEX.cMELRADEXLog.LogIsActive)
+												if (cSPI.cSPILog.LogIsActive)
 												{
-													cMELRADEX.cMELRADEXLog.InsertMsg(
+													cSPI.cSPILog.InsertMsg(
 														string.Format("New CopyState created with HashProvider={0}, Path={1}, FileIOGuid={2}"
 															, CopyStateAdd.HashProvider, FileIOClass.FilePath, CopyStateAdd.FIOItem.FileIOGuid));
 												}
@@ -459,23 +459,23 @@ namespace GalveZo
 								{
 									if ((object)m_SymCrypto == null)
 									{
-										m_SymCrypto = new MELRADEXCrypto.Symmetric(Request.SymKeyType, true);
+										m_SymCrypto = new SPICrypto.Symmetric(Request.SymKeyType, true);
 									}
 									var SymKey = FileIOGlobals.g_cFileIOService.GetSymKey(Request.SymKey);
 									byte[] DataInIdx = null;
-									MELRADEXCrypto.Data CryptoDataIN;
+									SPICrypto.Data CryptoDataIN;
 									// When the payload fills the whole array from offset 0, the
 									// array is decrypted as is. Otherwise the payload bytes are
 									// first copied into a pooled buffer.
 									if (FileBuf.Buffer.Length == FileBuf.DataInBuffer && FileBuf.BufferOffset == 0)
 									{
-										CryptoDataIN = new MELRADEXCrypto.Data(FileBuf.Buffer);
+										CryptoDataIN = new SPICrypto.Data(FileBuf.Buffer);
 									}
 									else
 									{
 										DataInIdx = BufferManager.GetBuffer(FileBuf.DataInBuffer - 1);
 										System.Array.Copy(FileBuf.Buffer, FileBuf.BufferOffset, DataInIdx, 0, FileBuf.DataInBuffer);
-										CryptoDataIN = new MELRADEXCrypto.Data(DataInIdx);
+										CryptoDataIN = new SPICrypto.Data(DataInIdx);
 									}
 
 									var DecryptedData = m_SymCrypto.Decrypt(CryptoDataIN);
@@ -507,7 +507,7 @@ namespace GalveZo
 												// Internal-category errors keep the path alive. The
 												// error is cleared on the FileIOItem, so writing
 												// continues on that path.
-												if (AcntPath.ResultEx.EventCategory != MELRADEXBase.EventCategory.MELRADEXInternal)
+												if (AcntPath.ResultEx.EventCategory != SPIBase.EventCategory.MELRADEXInternal)
 												{
 													AcntPath.ActionResult = ActionPath.ActionResults.Discarded;
 													m_FileCopyStates.RemoveAt(i);
@@ -558,9 +558,9 @@ namespace GalveZo
 										// when its error is internal, informational, or no more
 										// severe than Warning.
 										if (FileCopyState.CopyError == null
-											|| FileCopyState.CopyError.EventCategory == MELRADEXBase.EventCategory.MELRADEXInternal
-											|| FileCopyState.CopyError.EventCategory == MELRADEXBase.EventCategory.MELRADEXInformation
-											|| ((int)FileCopyState.CopyError.EventSeverity) <= (int)MELRADEXBase.EventSeverity.Warning)
+											|| FileCopyState.CopyError.EventCategory == SPIBase.EventCategory.MELRADEXInternal
+											|| FileCopyState.CopyError.EventCategory == SPIBase.EventCategory.MELRADEXInformation
+											|| ((int)FileCopyState.CopyError.EventSeverity) <= (int)SPIBase.EventSeverity.Warning)
 										{
 											AcntPath.CopyStats = FileCopyState.Stats.Clone();
 											if ((FileBuf.BlockType & FileBuffer.sectDescFlags.EndCopyOnFile) != 0)
@@ -608,7 +608,7 @@ namespace GalveZo
 			}
 			catch (Exception ex)
 			{
-				MELRADEX_AssertErrAttach(ex);
+				SPI_AssertErrAttach(ex);
 				CancelCopy = true;
 				return;
 			}
@@ -616,7 +616,7 @@ namespace GalveZo
 			{
 				try
 				{
-					using (MELRADEXReaderWriterWait.CreateWriteLock(m_LockBufferQueue))
+					using (SPIReaderWriterWait.CreateWriteLock(m_LockBufferQueue))
 					{
 						m_BufferQueue.Clear();
 					}
@@ -641,12 +641,12 @@ namespace GalveZo
 				}
 				catch (Exception ex)
 				{
-					MELRADEX_AssertErrAttach(ex);
+					SPI_AssertErrAttach(ex);
 				}
 				// Logging is restored after Dispose, which sets and restores BufferedLinesMax
 				// itself.
-				cMELRADEX.cMELRADEXLog.BufferedLinesMax = 0;
-				cMELRADEX.MELRADEXExit(EnterTicks);
+				cSPI.cSPILog.BufferedLinesMax = 0;
+				cSPI.SPIExit(EnterTicks);
 			}
 		}
 
@@ -664,8 +664,8 @@ namespace GalveZo
 			bool SendErrCompletion = false;
 			try
 			{
-				cMELRADEX.LogTaskId = this.m_JobDisplayId;
-				EnterTicks = cMELRADEX.MELRADEXEnter(this.ModuleName + ".EnqueueBuffer");
+				cSPI.LogTaskId = this.m_JobDisplayId;
+				EnterTicks = cSPI.SPIEnter(this.ModuleName + ".EnqueueBuffer");
 				if(FromLocal)
 				{
 					Request.RequestOrder = EnqueueBuffer_LocalRequestOrder;
@@ -674,9 +674,9 @@ namespace GalveZo
 				}
 				else if(Request.RequestOrder <= EnqueueBuffer_LocalRequestOrder)
 				{
-					if (cMELRADEX.cMELRADEXLog.LogIsActive)
+					if (cSPI.cSPILog.LogIsActive)
 					{
-						cMELRADEX.cMELRADEXLog.InsertMsg("Ignoring old buffer received. " + Environment.NewLine + Request.ToString());
+						cSPI.cSPILog.InsertMsg("Ignoring old buffer received. " + Environment.NewLine + Request.ToString());
 					}
 					return;
 				}
@@ -688,23 +688,23 @@ namespace GalveZo
 					CancelCopy = true;
 					return;
 				}
-				using (MELRADEXReaderWriterWait.CreateWriteLock(m_LockBufferQueue))
+				using (SPIReaderWriterWait.CreateWriteLock(m_LockBufferQueue))
 				{
 					LastActivityTime = DateTime.UtcNow;
 
 					FileBuffer FileBuf = Request.Buffer;
 
-					if (cMELRADEX.cMELRADEXLog.LogIsActive)
+					if (cSPI.cSPILog.LogIsActive)
 					{
-						cMELRADEX.cMELRADEXLog.InsertMsg(string.Format("Enqueuing SequenceNumber={0:n0}, BlockOffset={1:n0}, ParentRequestId={2}, m_BufferQueue.Count={3:n0}", FileBuf.SequenceNumber, FileBuf.BlockOffset, Request.ParentRequestId, m_BufferQueue.Count) + Environment.NewLine
+						cSPI.cSPILog.InsertMsg(string.Format("Enqueuing SequenceNumber={0:n0}, BlockOffset={1:n0}, ParentRequestId={2}, m_BufferQueue.Count={3:n0}", FileBuf.SequenceNumber, FileBuf.BlockOffset, Request.ParentRequestId, m_BufferQueue.Count) + Environment.NewLine
 							+ string.Format("Expected Sequence={0:n0}, m_BuffersOutOfSequence.Count={1:n0}", LastSequenceNumberQueued + 1, m_BuffersOutOfSequence.Count));
 					}
 
 					if (CancelCopy)
 					{
-						if (cMELRADEX.cMELRADEXLog.LogIsActive)
+						if (cSPI.cSPILog.LogIsActive)
 						{
-							cMELRADEX.cMELRADEXLog.InsertMsg("Buffer dropped due to cancellation in process.");
+							cSPI.cSPILog.InsertMsg("Buffer dropped due to cancellation in process.");
 						}
 						return;
 					}
@@ -717,26 +717,26 @@ namespace GalveZo
 					}
 					if (FileBuf.SequenceNumber != LastSequenceNumberQueued + 1)
 					{
-						if (cMELRADEX.cMELRADEXLog.LogIsActive)
+						if (cSPI.cSPILog.LogIsActive)
 						{
-							cMELRADEX.cMELRADEXLog.InsertMsg(
+							cSPI.cSPILog.InsertMsg(
 								string.Format("Block is out of sequence: Expected={0:n0}, Received:{1:n0}. ", LastSequenceNumberQueued + 1, FileBuf.SequenceNumber));
 						}
 
 						if (FileBuf.SequenceNumber <= LastSequenceNumberQueued)
 						{
-							if (cMELRADEX.cMELRADEXLog.LogIsActive)
+							if (cSPI.cSPILog.LogIsActive)
 							{
-								cMELRADEX.cMELRADEXLog.InsertMsg(
+								cSPI.cSPILog.InsertMsg(
 									string.Format("Ignoring duplicate buffer sequence received. Sequence number={0}", FileBuf.SequenceNumber));
 							}
 							return;
 						}
 						else if (m_BuffersOutOfSequence.ContainsKey(FileBuf.SequenceNumber))
 						{
-							if (cMELRADEX.cMELRADEXLog.LogIsActive)
+							if (cSPI.cSPILog.LogIsActive)
 							{
-								cMELRADEX.cMELRADEXLog.InsertMsg(
+								cSPI.cSPILog.InsertMsg(
 									string.Format("Ignoring duplicate buffer sequence received. Sequence number={0}", FileBuf.SequenceNumber));
 							}
 							return;
@@ -771,9 +771,9 @@ namespace GalveZo
 						{
 							CancelCopy = true;
 							string ErrMsg = string.Format("Buffer dropped or received out of sequence. Looking for={0:n0}, Last received={1:n0}", LastSequenceNumberQueued + 1, FileBuf.SequenceNumber);
-							if(cMELRADEX.cMELRADEXLog.LogIsActive)
+							if(cSPI.cSPILog.LogIsActive)
 							{
-								cMELRADEX.cMELRADEXLog.InsertMsg(ErrMsg);
+								cSPI.cSPILog.InsertMsg(ErrMsg);
 							}
 							// The halt is reported at most once per task. Later overflowing blocks
 							// are dropped silently.
@@ -783,7 +783,7 @@ namespace GalveZo
 								Request.Buffer = null;
 								Request.FileBuffers = null;
 								Request.FileAction = FileTaskRequest.ActionRequests.FileBufferDiscarded;
-								var EventEx = new MELRADEXException(cMELRADEX, null, 0, ErrMsg, MELRADEXBase.EventSeverity.Error, MELRADEXBase.EventCategory.FileProcessingHalt);
+								var EventEx = new SPIException(cSPI, null, 0, ErrMsg, SPIBase.EventSeverity.Error, SPIBase.EventCategory.FileProcessingHalt);
 								foreach (ActionPath acntPath in Request.ActionPaths.Where(ap => ap != null))
 								{
 									acntPath.ActionResult = ActionPath.ActionResults.FileException;
@@ -803,9 +803,9 @@ namespace GalveZo
 					else
 					{
 						m_BufferQueue.Enqueue(Request);
-						if (cMELRADEX.cMELRADEXLog.LogIsActive)
+						if (cSPI.cSPILog.LogIsActive)
 						{
-							cMELRADEX.cMELRADEXLog.InsertMsg(
+							cSPI.cSPILog.InsertMsg(
 								string.Format("EnqueueBuffer RequestId={0}, WhenToProcess.ToLocalTime={1:yyyy-MM-dd HH:mm:ss}, RequestOrder={2:n0}"
 									, Request.RequestId, Request.WhenToProcess.ToLocalTime(), Request.RequestOrder));
 						}
@@ -818,9 +818,9 @@ namespace GalveZo
 							m_LowestMissingSequenceNumber = 0;
 							if (m_ResendsRequested > 0)
 							{
-								if(cMELRADEX.cMELRADEXLog.LogIsActive)
+								if(cSPI.cSPILog.LogIsActive)
 								{
-									cMELRADEX.cMELRADEXLog.InsertMsg(string.Format("Number of resend block requests made = {0}", m_ResendsRequested));
+									cSPI.cSPILog.InsertMsg(string.Format("Number of resend block requests made = {0}", m_ResendsRequested));
 								}
 							}
 						}
@@ -850,9 +850,9 @@ namespace GalveZo
 									LastSequenceNumberQueued = FileBuf.SequenceNumber;
 								}
 
-								if (cMELRADEX.cMELRADEXLog.LogIsActive)
+								if (cSPI.cSPILog.LogIsActive)
 								{
-									cMELRADEX.cMELRADEXLog.InsertMsg(
+									cSPI.cSPILog.InsertMsg(
 										string.Format("Enqueued from out of sequence queue, Buffer sequence={0:n0}, out of sequence count={1:n0}" + Environment.NewLine
 											+ "RequestId={2}, WhenToProcess.ToLocalTime={3:yyyy-MM-dd HH:mm:ss}, RequestOrder={4:n0}"
 											, FileBuf.SequenceNumber, m_BuffersOutOfSequence.Count
@@ -874,7 +874,7 @@ namespace GalveZo
 			}
 			catch (Exception ex)
 			{
-				MELRADEX_AssertErrAttach(ex);
+				SPI_AssertErrAttach(ex);
 			}
 			finally
 			{
@@ -883,7 +883,7 @@ namespace GalveZo
 					m_RequestComplete(Request);
 					m_CopyBlockErrorReturned = true;
 				}
-				cMELRADEX.MELRADEXExit(EnterTicks);
+				cSPI.SPIExit(EnterTicks);
 			}
 		}
 
@@ -898,11 +898,11 @@ namespace GalveZo
 			int EnterTicks = 0;
 			try
 			{
-				EnterTicks = cMELRADEX.MELRADEXEnter(this.ModuleName + ".DequeueBuffer");
+				EnterTicks = cSPI.SPIEnter(this.ModuleName + ".DequeueBuffer");
 				while (TryRequest == null)
 				{
 					bool RequestIsCompleted = false;
-					using (MELRADEXReaderWriterWait.CreateWriteLock(m_LockBufferQueue))
+					using (SPIReaderWriterWait.CreateWriteLock(m_LockBufferQueue))
 					{
 						if (CancelCopy)
 						{
@@ -919,9 +919,9 @@ namespace GalveZo
 						{
 							m_ProcessingRequest = true;
 							TryRequest = m_BufferQueue.Dequeue();
-							if (cMELRADEX.cMELRADEXLog.LogIsActive)
+							if (cSPI.cSPILog.LogIsActive)
 							{
-								cMELRADEX.cMELRADEXLog.InsertMsg(
+								cSPI.cSPILog.InsertMsg(
 									string.Format("DequeueBuffer RequestId={0}, WhenToProcess.ToLocalTime={1:yyyy-MM-dd HH:mm:ss}, RequestOrder={2:n0}, m_BufferQueue.Count={3:n0}"
 										, TryRequest.RequestId, TryRequest.WhenToProcess.ToLocalTime(), TryRequest.RequestOrder, m_BufferQueue.Count));
 							}
@@ -952,13 +952,13 @@ namespace GalveZo
 							ResumeRequest.TaskQueueTime = DateTime.UtcNow;
 							ResumeRequest.DestinationFileTaskId = ResumeRequest.OriginFileTaskId;
 
-							if (cMELRADEX.cMELRADEXLog.LogIsActive)
+							if (cSPI.cSPILog.LogIsActive)
 							{
-								cMELRADEX.cMELRADEXLog.InsertMsg(
+								cSPI.cSPILog.InsertMsg(
 									string.Format("Sending resume for Buffer. SequenceNumber={0:n0}, m_BufferQueue.Count={1:n0}, RequestId={2}, ParentRequestId={3}"
 									, ResumeRequest.Buffer.SequenceNumber, m_BufferQueue.Count, ResumeRequest.RequestId.ToString(), ResumeRequest.ParentRequestId.ToString()));
 							}
-							MELRADEXException ResumeEx = null;
+							SPIException ResumeEx = null;
 							if(m_LocalFileTask != null)
 							{
 								m_LocalFileTask.PauseOrResumeDestWriter(ResumeRequest, false);
@@ -969,7 +969,7 @@ namespace GalveZo
 							}
 							if (ResumeEx != null)
 							{
-								cMELRADEX.cMELRADEXLog.InsertMsg(
+								cSPI.cSPILog.InsertMsg(
 									string.Format("Exception returned trying to resume sends - {0}", ResumeEx));
 							}
 						}
@@ -981,17 +981,17 @@ namespace GalveZo
 			}
 			catch (System.Threading.ThreadAbortException ex)
 			{
-				MELRADEX_AssertErrAttach(ex);
+				SPI_AssertErrAttach(ex);
 				return null;
 			}
 			catch (Exception ex)
 			{
-				MELRADEX_AssertErrAttach(ex);
+				SPI_AssertErrAttach(ex);
 				return null;
 			}
 			finally
 			{
-				cMELRADEX.MELRADEXExit(EnterTicks);
+				cSPI.SPIExit(EnterTicks);
 			}
 		}
 
@@ -1008,14 +1008,14 @@ namespace GalveZo
 			Success = true;
 			try
 			{
-				cMELRADEX.LogTaskId = this.m_JobDisplayId;
-				cMELRADEXLogBufferedLinesMax = cMELRADEX.cMELRADEXLog.BufferedLinesMax;
-				cMELRADEX.cMELRADEXLog.BufferedLinesMax = ServiceBus.DefaultBufferedLinesMax;
-				EnterTicks = cMELRADEX.MELRADEXEnter(this.ModuleName + ".WriteToFile");
+				cSPI.LogTaskId = this.m_JobDisplayId;
+				cMELRADEXLogBufferedLinesMax = cSPI.cSPILog.BufferedLinesMax;
+				cSPI.cSPILog.BufferedLinesMax = ServiceBus.DefaultBufferedLinesMax;
+				EnterTicks = cSPI.SPIEnter(this.ModuleName + ".WriteToFile");
 
-				if (cMELRADEX.cMELRADEXLog.LogIsActive)
+				if (cSPI.cSPILog.LogIsActive)
 				{
-					cMELRADEX.cMELRADEXLog.InsertMsg("Writing buffer: " + FileBuf.ToString());
+					cSPI.cSPILog.InsertMsg("Writing buffer: " + FileBuf.ToString());
 				}
 
 				JobState.LastJobReference = DateTime.UtcNow;
@@ -1135,18 +1135,18 @@ namespace GalveZo
 			}
 			catch (Exception ex)
 			{
-				MELRADEX_AssertErrAttach(ex);
+				SPI_AssertErrAttach(ex);
 				Success = false;
 				foreach (CopyState FileCopyState in m_FileCopyStates)
 				{
-					FileCopyState.CopyError = new MELRADEXException(cMELRADEX, ex, 0, "", MELRADEXBase.EventSeverity.Error, MELRADEXBase.EventCategory.FileIO);
+					FileCopyState.CopyError = new SPIException(cSPI, ex, 0, "", SPIBase.EventSeverity.Error, SPIBase.EventCategory.FileIO);
 				}
 				return Success;
 			}
 			finally
 			{
-				cMELRADEX.MELRADEXExit(EnterTicks);
-				cMELRADEX.cMELRADEXLog.BufferedLinesMax = cMELRADEXLogBufferedLinesMax;
+				cSPI.SPIExit(EnterTicks);
+				cSPI.cSPILog.BufferedLinesMax = cMELRADEXLogBufferedLinesMax;
 			}
 		}
 		/// <summary>
@@ -1167,9 +1167,9 @@ namespace GalveZo
 				FileBuf.SequenceNumber = m_FileCopyStates[0].FIOItem.LastWriteBlockSeqNumber+1;
 
 				FileBuf.BytesProcessed = 0;
-					if (cMELRADEX.cMELRADEXLog.LogIsActive)
+					if (cSPI.cSPILog.LogIsActive)
 					{
-						cMELRADEX.cMELRADEXLog.InsertMsg("FlushWriteBuffer: " + FileBuf.ToString());
+						cSPI.cSPILog.InsertMsg("FlushWriteBuffer: " + FileBuf.ToString());
 					}
 
 					if (m_FileCopyStates.Count == 1)
@@ -1189,7 +1189,7 @@ namespace GalveZo
 								}
 								else
 								{
-									FileCopyState.CopyError = new MELRADEXException(cMELRADEX, null, 0 - FileCopyState.FIOItem.LastError, string.Format("WriteToFile error={0} on path.", FileCopyState.FIOItem.LastError), MELRADEXBase.EventSeverity.Error, MELRADEXBase.EventCategory.FileIO);
+									FileCopyState.CopyError = new SPIException(cSPI, null, 0 - FileCopyState.FIOItem.LastError, string.Format("WriteToFile error={0} on path.", FileCopyState.FIOItem.LastError), SPIBase.EventSeverity.Error, SPIBase.EventCategory.FileIO);
 								}
 								Success = false;
 								return Success;
@@ -1213,14 +1213,14 @@ namespace GalveZo
 							if (FileCopyStateWithinLoop.CopyError == null)
 							{
 								FileCopyStateWithinLoop.FIOItem.TraceLogId = m_JobDisplayId;
-								if (cMELRADEX.cMELRADEXLog.LogIsActive)
+								if (cSPI.cSPILog.LogIsActive)
 								{
-									cMELRADEX.cMELRADEXLog.InsertMsg(string.Format("Starting task for Write for FileBuf.SequenceNumber={0:n0}"
+									cSPI.cSPILog.InsertMsg(string.Format("Starting task for Write for FileBuf.SequenceNumber={0:n0}"
 										, FileBuf.SequenceNumber));
 								}
-								Task<FileIOItem.WriteResult> FWTask = cMELRADEX.StartNewTaskWithResult(() =>
+								Task<FileIOItem.WriteResult> FWTask = cSPI.StartNewTaskWithResult(() =>
 								{
-									cMELRADEX.LogTaskId = this.m_JobDisplayId;
+									cSPI.LogTaskId = this.m_JobDisplayId;
 									return FileCopyStateWithinLoop.FIOItem.Write(FileBuf.Buffer
 									, FileBuf.DataInBuffer
 									, FileBuf.BlockType
@@ -1256,8 +1256,8 @@ namespace GalveZo
 
 							if (!CurrentTask.IsCompleted)
 							{
-								FileCopyState.CopyError = new MELRADEXException(cMELRADEX, null, 0,
-									string.Format(MELRADEX_Msg(5787), FileBufferTimeout.TotalSeconds, FileCopyState.FIOItem.FilePath), MELRADEXBase.EventSeverity.Error, MELRADEXBase.EventCategory.InternalError);
+								FileCopyState.CopyError = new SPIException(cSPI, null, 0,
+									string.Format(SPI_Msg(5787), FileBufferTimeout.TotalSeconds, FileCopyState.FIOItem.FilePath), SPIBase.EventSeverity.Error, SPIBase.EventCategory.InternalError);
 								Success = false;
 							}
 							else
@@ -1276,7 +1276,7 @@ namespace GalveZo
 
 									else
 									{
-										FileCopyState.CopyError = new MELRADEXException(cMELRADEX, null, 0 - FileCopyState.FIOItem.LastError, string.Format("WriteToFile error={0} on path.", FileCopyState.FIOItem.LastError), MELRADEXBase.EventSeverity.Error, MELRADEXBase.EventCategory.FileIO);
+										FileCopyState.CopyError = new SPIException(cSPI, null, 0 - FileCopyState.FIOItem.LastError, string.Format("WriteToFile error={0} on path.", FileCopyState.FIOItem.LastError), SPIBase.EventSeverity.Error, SPIBase.EventCategory.FileIO);
 									}
 									Success = false;
 								}
@@ -1288,9 +1288,9 @@ namespace GalveZo
 									cStats.BytesProcessedAllStreams = FileCopyState.FIOItem.AllStreamsSum;
 									cStats.BytesProcessedDataStream = FileCopyState.FIOItem.DataStreamSum;
 									cStats.BytesCopied = cStats.BytesCopied + FileBuf.BytesProcessed;
-									if (cMELRADEX.cMELRADEXLog.LogIsActive)
+									if (cSPI.cSPILog.LogIsActive)
 									{
-										cMELRADEX.cMELRADEXLog.InsertMsg(
+										cSPI.cSPILog.InsertMsg(
 											string.Format("FileCopyState.PathIdx={0:n0}, ", FileCopyState.PathIdx) + cStats.ToString());
 									}
 								}
@@ -1301,7 +1301,7 @@ namespace GalveZo
 			}
 			catch (Exception ex)
 			{
-				MELRADEX_AssertErrAttach(ex);
+				SPI_AssertErrAttach(ex);
 				throw;
 			}
 			finally
@@ -1322,10 +1322,10 @@ namespace GalveZo
 					int SaveBufferedLinesMax = 0;
 					try
 					{
-						cMELRADEX.LogTaskId = this.m_JobDisplayId;
-						SaveBufferedLinesMax = cMELRADEX.cMELRADEXLog.BufferedLinesMax;
-						cMELRADEX.cMELRADEXLog.BufferedLinesMax = ServiceBus.DefaultBufferedLinesMax;
-						EnterTicks = cMELRADEX.MELRADEXEnter(this.ModuleName + ".Dispose");
+						cSPI.LogTaskId = this.m_JobDisplayId;
+						SaveBufferedLinesMax = cSPI.cSPILog.BufferedLinesMax;
+						cSPI.cSPILog.BufferedLinesMax = ServiceBus.DefaultBufferedLinesMax;
+						EnterTicks = cSPI.SPIEnter(this.ModuleName + ".Dispose");
 
 						CancelCopy = true;
 
@@ -1358,7 +1358,7 @@ namespace GalveZo
 								}
 								catch (Exception ex)
 								{
-									MELRADEX_AssertErrAttach(ex);
+									SPI_AssertErrAttach(ex);
 								}
 							}
 							m_WorkerTask = null;
@@ -1369,7 +1369,7 @@ namespace GalveZo
 							FileIOItem.ReleaseFileIOForFileTaskId(this.OriginFileTaskId);
 						}
 
-						using (MELRADEXReaderWriterWait.CreateWriteLock(m_LockBufferQueue))
+						using (SPIReaderWriterWait.CreateWriteLock(m_LockBufferQueue))
 						{
 							m_BufferQueue.Clear();
 						}
@@ -1426,12 +1426,12 @@ namespace GalveZo
 					}
 					catch (Exception ex)
 					{
-						MELRADEX_AssertErrAttach(ex);
+						SPI_AssertErrAttach(ex);
 					}
 					finally
 					{
-						cMELRADEX.MELRADEXExit(EnterTicks);
-						cMELRADEX.cMELRADEXLog.BufferedLinesMax = SaveBufferedLinesMax;
+						cSPI.SPIExit(EnterTicks);
+						cSPI.cSPILog.BufferedLinesMax = SaveBufferedLinesMax;
 					}
 				}
 
@@ -1451,7 +1451,7 @@ namespace GalveZo
 		public override string ToString()
 		{
 			StringBuilder sb = new StringBuilder(2048);
-			using (MELRADEXReaderWriterWait.CreateReadLock(this.m_LockBufferQueue))
+			using (SPIReaderWriterWait.CreateReadLock(this.m_LockBufferQueue))
 			{
 				sb.AppendFormat("CopyBlockTask JobDisplayId={0}, JobId={1}", JobState.JobDisplayId, JobState.JobId);
 				sb.Append(Environment.NewLine);
@@ -1470,13 +1470,13 @@ namespace GalveZo
 			int EnterTicks = 0;
 			try
 			{
-				EnterTicks = cMELRADEX.MELRADEXEnter(this.ModuleName + ".WaitBeforeClose");
+				EnterTicks = cSPI.SPIEnter(this.ModuleName + ".WaitBeforeClose");
 				DateTime TimeoutTime = DateTime.UtcNow.AddSeconds(15);
 				while(true)
 				{
 					if(DateTime.UtcNow >= TimeoutTime)
 					{
-						throw new MELRADEXException(cMELRADEX, null, 0, "Failed to complete file operations before file close. " );
+						throw new SPIException(cSPI, null, 0, "Failed to complete file operations before file close. " );
 					}
 					if (this.CancelCopy)
 					{
@@ -1491,12 +1491,12 @@ namespace GalveZo
 			}
 			catch (Exception ex)
 			{
-				MELRADEX_AssertErrAttach(ex);
+				SPI_AssertErrAttach(ex);
 				throw;
 			}
 			finally
 			{
-				cMELRADEX.MELRADEXExit(EnterTicks);
+				cSPI.SPIExit(EnterTicks);
 			}
 
 		}
@@ -1509,9 +1509,9 @@ namespace GalveZo
 				if (value != _SkipInactivityCheck)
 				{ 
 					_SkipInactivityCheck = value;
-					if (cMELRADEX.cMELRADEXLog.LogIsActive)
+					if (cSPI.cSPILog.LogIsActive)
 					{
-						cMELRADEX.cMELRADEXLog.InsertMsg(ModuleName + string.Format(" SkipInactivityCheck={0}", value));
+						cSPI.cSPILog.InsertMsg(ModuleName + string.Format(" SkipInactivityCheck={0}", value));
 					}
 					this.LastActivityTime = DateTime.UtcNow;
 				}
@@ -1530,10 +1530,10 @@ namespace GalveZo
 			{
 				return;
 			}
-			string OriginalTaskId = cMELRADEX.LogTaskId;
+			string OriginalTaskId = cSPI.LogTaskId;
 			try
 			{
-				using (MELRADEXReaderWriterWait.CreateWriteLock(this.m_LockBufferQueue))
+				using (SPIReaderWriterWait.CreateWriteLock(this.m_LockBufferQueue))
 				{
 					TimeSpan TimeOut = TimeSpan.FromMinutes(5);
 					if (m_BufferQueue.Count > 0)
@@ -1556,10 +1556,10 @@ namespace GalveZo
 
 						if (ExpectingUdp)
 						{
-							cMELRADEX.LogTaskId = m_JobDisplayId;
-							if (cMELRADEX.cMELRADEXLog.LogIsActive)
+							cSPI.LogTaskId = m_JobDisplayId;
+							if (cSPI.cSPILog.LogIsActive)
 							{
-								cMELRADEX.cMELRADEXLog.InsertMsg(ModuleName + string.Format(".InactivityCheck Forcing close due to connection loss. " + Environment.NewLine
+								cSPI.cSPILog.InsertMsg(ModuleName + string.Format(".InactivityCheck Forcing close due to connection loss. " + Environment.NewLine
 									+ "LastActivityTime.ToLocalTime={0:yyyy-MM-dd HH:mm:ss}, BufferQueue.Count={1:n0}, m_BuffersOutOfSequence.Count={2:n0}, CancelCopy={3}, OriginFileTaskId={4}"
 									, m_LastActivityTime.ToLocalTime(), m_BufferQueue.Count, m_BuffersOutOfSequence.Count, CancelCopy, OriginFileTaskId));
 							}
@@ -1571,10 +1571,10 @@ namespace GalveZo
 
 					if (DateTime.UtcNow - m_LastActivityTime > TimeOut)
 					{
-						cMELRADEX.LogTaskId = m_JobDisplayId;
-						if (cMELRADEX.cMELRADEXLog.LogIsActive)
+						cSPI.LogTaskId = m_JobDisplayId;
+						if (cSPI.cSPILog.LogIsActive)
 						{
-							cMELRADEX.cMELRADEXLog.InsertMsg(ModuleName + string.Format(".InactivityCheck Forcing close due to inactivity. " + Environment.NewLine
+							cSPI.cSPILog.InsertMsg(ModuleName + string.Format(".InactivityCheck Forcing close due to inactivity. " + Environment.NewLine
 								+ "LastActivityTime.ToLocalTime={0:yyyy-MM-dd HH:mm:ss}, BufferQueue.Count={1:n0}, m_BuffersOutOfSequence.Count={2:n0}, CancelCopy={3}, OriginFileTaskId={4}"
 								, m_LastActivityTime.ToLocalTime(), m_BufferQueue.Count, m_BuffersOutOfSequence.Count, CancelCopy, OriginFileTaskId));
 						}
@@ -1585,15 +1585,15 @@ namespace GalveZo
 			}
 			catch (Exception ex)
 			{
-				MELRADEX_AssertErrAttach(ex);
+				SPI_AssertErrAttach(ex);
 			}
 			finally
 			{
-				cMELRADEX.LogTaskId = OriginalTaskId;
+				cSPI.LogTaskId = OriginalTaskId;
 			}
 		}
 
-		private DateTime m_LastResendRequestTime = MELRADEXBase.DBDateZero;
+		private DateTime m_LastResendRequestTime = SPIBase.DBDateZero;
 		private int RequestBufferResend_m_LastSequenceRequested = 0;
 		/// <summary>
 		/// Asks the sender to resend starting from the lowest missing block, or to resend
@@ -1631,9 +1631,9 @@ namespace GalveZo
 				ResendRequest.TaskQueueTime = DateTime.UtcNow;
 				ResendRequest.DestinationFileTaskId = ResendRequest.OriginFileTaskId;
 
-				if (cMELRADEX.cMELRADEXLog.LogIsActive)
+				if (cSPI.cSPILog.LogIsActive)
 				{
-					cMELRADEX.cMELRADEXLog.InsertMsg(
+					cSPI.cSPILog.InsertMsg(
 						string.Format("Requesting resend for Buffer. SequenceNumber={0:n0}, m_BufferQueue.Count={1:n0}, RequestId={2}, ParentRequestId={3}"
 						, ResendRequest.Buffer.SequenceNumber, m_BufferQueue.Count, ResendRequest.RequestId.ToString(), ResendRequest.ParentRequestId.ToString()));
 				}
@@ -1642,7 +1642,7 @@ namespace GalveZo
 				++m_ResendsRequested;
 				if (ResendEx != null)
 				{
-					cMELRADEX.cMELRADEXLog.InsertMsg(
+					cSPI.cSPILog.InsertMsg(
 						string.Format("Exception returned trying to request resend - {0}", ResendEx));
 				}
 
@@ -1658,7 +1658,7 @@ namespace GalveZo
 		private void m_MissingBlockTimer_Elapsed(object sender, System.Timers.ElapsedEventArgs e)
 		{
 			// The work runs on a separate task so the timer callback returns at once.
-			cMELRADEX.RunAsTask(() =>
+			cSPI.RunAsTask(() =>
 			{
 				ProcessMissingBlockTimer_Elapsed(sender, e);
 				return true;
@@ -1675,7 +1675,7 @@ namespace GalveZo
 			try
 			{
 				bool ResendAll = false;
-				using (MELRADEXReaderWriterWait.CreateWriteLock(this.m_LockBufferQueue))
+				using (SPIReaderWriterWait.CreateWriteLock(this.m_LockBufferQueue))
 				{
 					if (this.CancelCopy)
 					{
@@ -1716,7 +1716,7 @@ namespace GalveZo
 			}
 			catch (Exception ex)
 			{
-				MELRADEX_AssertErrAttach(ex);
+				SPI_AssertErrAttach(ex);
 				return;
 			}
 

@@ -3,12 +3,12 @@ using MELRADEXCloudServices;
 using VelvaTec;
 using MELRADEXServiceBusLib;
 using LandaRia;
-using MELRADEXStdBaseWLib;
-using MELRADEXStdEnumLib;
+using SPIStdBaseWLib;
+using SPIStdEnumLib;
 using System;
 using System.IO;
-using static JalmeDor.MELRADEXFileRequest2;
-using static MELRADEXStdBaseWLib.MELRADEXBaseW;
+using static JalmeDor.SPIFileRequest2;
+using static SPIStdBaseWLib.SPIBaseW;
 using System.Security.AccessControl;
 using System.Runtime.InteropServices.ComTypes;
 using System.Runtime.InteropServices;
@@ -26,28 +26,28 @@ namespace GalveZo
         /// m_LastError is still zero at the end. The finally block always copies m_LastError into
         /// RequestInfo.ErrorCode.
         /// </summary>
-        bool CloseSuccess(MELRADEXFileUtility RequestInfo, CopyStats CopyStats, MELRADEXPathInfo BackupFolderPath, ActionPath ActnPath, FileTaskRequest FileTask)
+        bool CloseSuccess(SPIFileUtility RequestInfo, CopyStats CopyStats, MELRADEXPathInfo BackupFolderPath, ActionPath ActnPath, FileTaskRequest FileTask)
         {
             int Now = 0;
             bool IsFileCreated = false;
             bool UseVirtual = false;
             // Saves the caller's log buffer limit so the finally block can put it back, whichever
             // path leaves the method.
-            int TimeOut = MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.BufferedLinesMax;
+            int TimeOut = SPIBaseSource.cSPI.cSPILog.BufferedLinesMax;
             bool retval;
 
             try
             {
                 // Every goto Done leaves the try block, so the finally still runs. It records the
                 // error code and restores this limit on early exits too.
-                MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.BufferedLinesMax = ServiceBus.DefaultBufferedLinesMax;
-                Now = MELRADEXBaseSource.cMELRADEX.MELRADEXEnter(ModuleName + ".CloseSuccess", MELRADEXBase.EnterExitTraceLevels.Entry);
-                if (MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.LogIsActive)
-                    MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.InsertMsg(RequestInfo.ToString() + System.Environment.NewLine + ActnPath.ToString(), true, true);
+                SPIBaseSource.cSPI.cSPILog.BufferedLinesMax = ServiceBus.DefaultBufferedLinesMax;
+                Now = SPIBaseSource.cSPI.SPIEnter(ModuleName + ".CloseSuccess", SPIBase.EnterExitTraceLevels.Entry);
+                if (SPIBaseSource.cSPI.cSPILog.LogIsActive)
+                    SPIBaseSource.cSPI.cSPILog.InsertMsg(RequestInfo.ToString() + System.Environment.NewLine + ActnPath.ToString(), true, true);
                 // A file opened with GENERIC_WRITE is treated as the destination being created.
                 // Any other open is a source being read, which takes the !IsFileCreated branch
                 // further down.
-                IsFileCreated = (m_OpenDesiredAccess & MELRADEXEnums.AccessFlags.GENERIC_WRITE) != 0;
+                IsFileCreated = (m_OpenDesiredAccess & SPIEnums.AccessFlags.GENERIC_WRITE) != 0;
 
                 // The delta object is released before any close or rename work begins.
                 if (m_MELRADEXDelta != null)
@@ -71,7 +71,7 @@ namespace GalveZo
                     // With no valid handle on non-cloud storage there is nothing to close locally.
                     // A pending S3 multipart or memory-stream write is still completed first, so
                     // buffered data is not dropped.
-                    if (ActnPath.StorageType != MELRADEXEnums.StorageTypes.Azure && ActnPath.StorageType != MELRADEXEnums.StorageTypes.AWS_S3)
+                    if (ActnPath.StorageType != SPIEnums.StorageTypes.Azure && ActnPath.StorageType != SPIEnums.StorageTypes.AWS_S3)
                     {
                         if (m_AmazonS3Services != null)
                         {
@@ -90,20 +90,20 @@ namespace GalveZo
                 // leaves it closed. The checks are ordered, so the first flag that matches wins.
                 if (IsFileCreated)
                 {
-                    if ((m_FileRequest2.Flags & MELRADEX_File_Request_Flags2.TIMESTAMPS_ONLY) != 0)
+                    if ((m_FileRequest2.Flags & SPI_File_Request_Flags2.TIMESTAMPS_ONLY) != 0)
                     {
                         UseVirtual = true;
                     }
-                    else if ((m_FileRequest2.Flags & MELRADEX_File_Request_Flags2.COMPRESSED) != 0)
+                    else if ((m_FileRequest2.Flags & SPI_File_Request_Flags2.COMPRESSED) != 0)
                     {
                         m_FileRequest2.NewIOAttributes |= System.IO.FileAttributes.Compressed;
                         UseVirtual = true;
                     }
-                    else if ((m_FileRequest2.Flags & MELRADEX_File_Request_Flags2.RECOVERY) != 0)
+                    else if ((m_FileRequest2.Flags & SPI_File_Request_Flags2.RECOVERY) != 0)
                     {
                         UseVirtual = false;
                     }
-                    else if ((m_FileRequest2.Flags & MELRADEX_File_Request_Flags2.EFS) != 0)
+                    else if ((m_FileRequest2.Flags & SPI_File_Request_Flags2.EFS) != 0)
                     {
                         // The EFS branch strips the Compressed bit from the final attributes.
                         m_FileRequest2.NewIOAttributes &= ~System.IO.FileAttributes.Compressed;
@@ -115,7 +115,7 @@ namespace GalveZo
 
                 // This runs only while the source handle is still open with READ_ATTRIBUTES. VSS
                 // sources, EFS sources and created targets are left out.
-                if ((m_FileRequest2.Flags & MELRADEX_File_Request_Flags2.UPDATE_LAST_ACCESS_TIME) != 0 && !IsFileCreated && !m_IsEFSFileFormat && !m_UseVSS && (m_OpenDesiredAccess & MELRADEXEnums.AccessFlags.READ_ATTRIBUTES) != 0)
+                if ((m_FileRequest2.Flags & SPI_File_Request_Flags2.UPDATE_LAST_ACCESS_TIME) != 0 && !IsFileCreated && !m_IsEFSFileFormat && !m_UseVSS && (m_OpenDesiredAccess & SPIEnums.AccessFlags.READ_ATTRIBUTES) != 0)
                 {
                     System.Runtime.InteropServices.ComTypes.FILETIME ftNewAccess = new System.Runtime.InteropServices.ComTypes.FILETIME();
                     // A FILETIME of 0xFFFFFFFF in both halves tells SetFileTime to stop updating
@@ -129,13 +129,13 @@ namespace GalveZo
                     System.Runtime.InteropServices.ComTypes.FILETIME ftModify = new System.Runtime.InteropServices.ComTypes.FILETIME();
                     if (WinAPIs.SetFileTime(m_FileHandle, ref ftCreate, ref ftNewAccess, ref ftModify))
                     {
-                        if (MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.LogIsActive)
-                            MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.InsertMsg("SetFileTime success on source file to preserve Last Access Time", true, true);
+                        if (SPIBaseSource.cSPI.cSPILog.LogIsActive)
+                            SPIBaseSource.cSPI.cSPILog.InsertMsg("SetFileTime success on source file to preserve Last Access Time", true, true);
                     }
-                    else if (MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.LogIsActive)
+                    else if (SPIBaseSource.cSPI.cSPILog.LogIsActive)
                     {
                         int err = Marshal.GetLastWin32Error();
-                        MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.InsertMsg(String.Format("SetFileTime failed to preserve Last Access Time. Error=0x{0:x} {1}", err, MELRADEXBaseW.DecodeAPIError(err)), true, true);
+                        SPIBaseSource.cSPI.cSPILog.InsertMsg(String.Format("SetFileTime failed to preserve Last Access Time. Error=0x{0:x} {1}", err, SPIBaseW.DecodeAPIError(err)), true, true);
                     }
                 }
 
@@ -147,26 +147,26 @@ namespace GalveZo
                 // Cloud targets are closed by their own routines, and the result depends only on
                 // the error they leave. The local rename, security and attribute steps below do
                 // not apply to them.
-                if (ActnPath.StorageType == MELRADEXEnums.StorageTypes.Azure)
+                if (ActnPath.StorageType == SPIEnums.StorageTypes.Azure)
                 {
                     CloseAzureBlob(m_IsArchiveSource, RequestInfo, CopyStats, FileTask, ActnPath, false);
                     retval = (m_LastError == 0);
                     goto Done;
                 }
 
-                if (ActnPath.StorageType == MELRADEXEnums.StorageTypes.AWS_S3)
+                if (ActnPath.StorageType == SPIEnums.StorageTypes.AWS_S3)
                 {
                     CloseAmazon(m_IsArchiveSource, RequestInfo, CopyStats, FileTask, ActnPath, false);
                     retval = (m_LastError == 0);
                     goto Done;
                 }
 
-                bool IsCloud = ((RequestInfo.Flags & MELRADEXFileUtility.FileUtilityFlags.REMOTE_SAVE) != 0);
+                bool IsCloud = ((RequestInfo.Flags & SPIFileUtility.FileUtilityFlags.REMOTE_SAVE) != 0);
 
                 CloseFile(CopyStats, IsCloud);
                 // The OVERWRITE_REMOTE_INVALID_FILE request ends here with failure even when the
                 // close itself worked.
-                if (m_LastError != 0 || (RequestInfo.Flags & MELRADEXFileUtility.FileUtilityFlags.OVERWRITE_REMOTE_INVALID_FILE) != 0)
+                if (m_LastError != 0 || (RequestInfo.Flags & SPIFileUtility.FileUtilityFlags.OVERWRITE_REMOTE_INVALID_FILE) != 0)
                 {
                     retval = false;
                     goto Done;
@@ -176,27 +176,27 @@ namespace GalveZo
                 // up again. A failure here is recorded but does not skip the access-time step.
                 if (!IsFileCreated)
                 {
-                    if ((m_FileRequest2.Flags & MELRADEX_File_Request_Flags2.INCREMENTAL) != 0 && (m_FileRequest2.CurIOAttributes & System.IO.FileAttributes.Archive) != 0)
+                    if ((m_FileRequest2.Flags & SPI_File_Request_Flags2.INCREMENTAL) != 0 && (m_FileRequest2.CurIOAttributes & System.IO.FileAttributes.Archive) != 0)
                     {
-                        if (!MELRADEXStdEnumLib.WinAPIs.SetFileAttributes(m_FilePathInfo.InternalPath(false), m_FileRequest2.CurIOAttributes & ~System.IO.FileAttributes.Archive))
+                        if (!SPIStdEnumLib.WinAPIs.SetFileAttributes(m_FilePathInfo.InternalPath(false), m_FileRequest2.CurIOAttributes & ~System.IO.FileAttributes.Archive))
                         {
                             m_LastError = (WinAPIs.APIErrors)Marshal.GetLastWin32Error();
-                            RequestInfo.EventCategory = MELRADEXBase.EventCategory.FILEIO_FILEASSIGN_I;
-                            if (MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.LogIsActive)
+                            RequestInfo.EventCategory = SPIBase.EventCategory.FILEIO_FILEASSIGN_I;
+                            if (SPIBaseSource.cSPI.cSPILog.LogIsActive)
                             {
-                                MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.InsertMsg(string.Format("SetFileAttributes failed. Error={0} {1}", m_LastError, DecodeAPIError((int)m_LastError)), true, true);
+                                SPIBaseSource.cSPI.cSPILog.InsertMsg(string.Format("SetFileAttributes failed. Error={0} {1}", m_LastError, DecodeAPIError((int)m_LastError)), true, true);
                             }
                         }
-                        else if (MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.LogIsActive)
+                        else if (SPIBaseSource.cSPI.cSPILog.LogIsActive)
                         {
-                            MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.InsertMsg("SetFileAttributes cleared Archive attribute on source", true, true);
+                            SPIBaseSource.cSPI.cSPILog.InsertMsg("SetFileAttributes cleared Archive attribute on source", true, true);
                         }
                     }
                     // When the handle lacked READ_ATTRIBUTES, the access time could not be kept
                     // through the handle above. It is written back by path instead, but only when
                     // a saved value exists.
-                    if ((m_OpenDesiredAccess & MELRADEXEnums.AccessFlags.READ_ATTRIBUTES) == 0
-                    && (m_FileRequest2.Flags & MELRADEX_File_Request_Flags2.UPDATE_LAST_ACCESS_TIME) != 0 && m_FileRequest2.NewLastAccessTime != 0)
+                    if ((m_OpenDesiredAccess & SPIEnums.AccessFlags.READ_ATTRIBUTES) == 0
+                    && (m_FileRequest2.Flags & SPI_File_Request_Flags2.UPDATE_LAST_ACCESS_TIME) != 0 && m_FileRequest2.NewLastAccessTime != 0)
                     {
                         SetFileTimes(m_FilePathInfo, m_FileRequest2);
                     }
@@ -205,9 +205,9 @@ namespace GalveZo
                 }
                 #region Set Directory Attributes
                 // Root-level files have no parent folder to inherit from.
-                if ((m_FileRequest2.Flags & MELRADEX_File_Request_Flags2.INHERIT_ATTRIBUTES) != 0 && m_FilePathInfo.Directory != "\\")
+                if ((m_FileRequest2.Flags & SPI_File_Request_Flags2.INHERIT_ATTRIBUTES) != 0 && m_FilePathInfo.Directory != "\\")
                 {
-                    var PrentDirAttributes = (System.IO.FileAttributes)MELRADEXStdEnumLib.WinAPIs.GetFileAttributes(MELRADEXBaseSource.cMELRADEX.MELRADEX_GetDirFromPath(m_FilePathInfo.InternalPath(false), false));
+                    var PrentDirAttributes = (System.IO.FileAttributes)SPIStdEnumLib.WinAPIs.GetFileAttributes(SPIBaseSource.cSPI.SPI_GetDirFromPath(m_FilePathInfo.InternalPath(false), false));
                     // Keeps NotContentIndexed only when the parent folder has it. For example, if
                     // the parent lacks it, the mask is ~NotContentIndexed | 0 and the bit is
                     // cleared. Every other attribute bit is left as it was.
@@ -215,13 +215,13 @@ namespace GalveZo
                 }
                 #endregion
                 #region Overwrite destination
-                if ((m_FileRequest2.Flags & MELRADEX_File_Request_Flags2.REPLACE_EXISTING) != 0 && ActnPath.StorageType != MELRADEXEnums.StorageTypes.Azure && ActnPath.StorageType != MELRADEXEnums.StorageTypes.AWS_S3)
+                if ((m_FileRequest2.Flags & SPI_File_Request_Flags2.REPLACE_EXISTING) != 0 && ActnPath.StorageType != SPIEnums.StorageTypes.Azure && ActnPath.StorageType != SPIEnums.StorageTypes.AWS_S3)
                 {
                     // Once more than 5000 timer units have passed since the open, ASYNCHRONOUS is
                     // dropped. The existence check below then runs.
-                    if ((MELRADEXBaseW.HighResTimer() - m_TimeOfOpen) > 5000)
+                    if ((SPIBaseW.HighResTimer() - m_TimeOfOpen) > 5000)
                     {
-                        m_FileRequest2.Flags &= ~MELRADEX_File_Request_Flags2.ASYNCHRONOUS;
+                        m_FileRequest2.Flags &= ~SPI_File_Request_Flags2.ASYNCHRONOUS;
 
                     }
                     // If this object holds a lock on the file being replaced, that lock must be
@@ -230,10 +230,10 @@ namespace GalveZo
                     {
                         m_DestLock.Close();
                         m_DestLock = null;
-                        if (MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.LogIsActive)
-                            MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.InsertMsg("Closed lock on file to replace", true, true);
+                        if (SPIBaseSource.cSPI.cSPILog.LogIsActive)
+                            SPIBaseSource.cSPI.cSPILog.InsertMsg("Closed lock on file to replace", true, true);
                     }
-                    else if ((m_FileRequest2.Flags & MELRADEX_File_Request_Flags2.ASYNCHRONOUS) == 0)
+                    else if ((m_FileRequest2.Flags & SPI_File_Request_Flags2.ASYNCHRONOUS) == 0)
                     {
                         long TmpSize = 0;
                         long TmpChksum = 0;
@@ -244,12 +244,12 @@ namespace GalveZo
                             // On an MFT source a missing target is acceptable and the error is
                             // cleared. Any other error stops the call. Off MFT, any failure stops
                             // the call.
-                            if (MELRADEXBaseSource.cMELRADEX.IsMFT) // In Master file Metafile overwrite check is needed for writing $UpCase, etc
+                            if (SPIBaseSource.cSPI.IsMFT) // In Master file Metafile overwrite check is needed for writing $UpCase, etc
                             {
                                 if (m_LastError != WinAPIs.APIErrors.FileNotFound)
                                 {
                                     if( m_LastError == WinAPIs.APIErrors.InvalidData)
-                                        RequestInfo.EventCategory = MELRADEXBase.EventCategory.ERROR_SECURITY;
+                                        RequestInfo.EventCategory = SPIBase.EventCategory.ERROR_SECURITY;
                                     retval = false;
                                     goto Done;
                                 }
@@ -258,14 +258,14 @@ namespace GalveZo
                             else
                             {
                                 if (m_LastError == WinAPIs.APIErrors.FileNotFound || m_LastError == WinAPIs.APIErrors.InvalidData)
-                                    RequestInfo.EventCategory = MELRADEXBase.EventCategory.ERROR_SECURITY;
+                                    RequestInfo.EventCategory = SPIBase.EventCategory.ERROR_SECURITY;
                                 retval = false;
                                 goto Done;
                             }
                         }
                     }
                     #region Security
-                    if ((m_FileRequest2.Flags & MELRADEX_File_Request_Flags2.IN_LINE_SECURITY) != 0)
+                    if ((m_FileRequest2.Flags & SPI_File_Request_Flags2.IN_LINE_SECURITY) != 0)
                     {
                         MELRADEXSecurityDescriptor FileSecInfo = new MELRADEXSecurityDescriptor();
                         FileSecInfo.Flags = m_FileRequest2.SecFlags;
@@ -278,21 +278,21 @@ namespace GalveZo
                         bool IsFileDir = false;
                         // Only ZIP and ZIP64 extract targets are handled as directories for
                         // security.
-                        if ((RequestInfo.Flags & MELRADEXFileUtility.FileUtilityFlags.EXTRACTOPEN) != 0)  //Only expand archives should receive no access security
+                        if ((RequestInfo.Flags & SPIFileUtility.FileUtilityFlags.EXTRACTOPEN) != 0)  //Only expand archives should receive no access security
                         {
-                            MELRADEXEnums.ArchInternalTypes ArchType = ArchiveExtractType(m_DestinationPathInfo.FileNameAndExt);
-                            if (ArchType == MELRADEXEnums.ArchInternalTypes.ZIP || ArchType == MELRADEXEnums.ArchInternalTypes.ZIP64)
+                            SPIEnums.ArchInternalTypes ArchType = ArchiveExtractType(m_DestinationPathInfo.FileNameAndExt);
+                            if (ArchType == SPIEnums.ArchInternalTypes.ZIP || ArchType == SPIEnums.ArchInternalTypes.ZIP64)
                                 IsFileDir = true;
                         }
                         if ( GetSecurityDescriptor(FileSecInfo, IsFileDir, false))
                         {
                             if (!SetSecurityDescriptor(FileSecInfo, IsFileDir, false, m_FilePathInfo))
                             {
-                                RequestInfo.EventCategory = MELRADEXBase.EventCategory.ERROR_IOREG;
+                                RequestInfo.EventCategory = SPIBase.EventCategory.ERROR_IOREG;
                             }
                         }
                         else
-                            RequestInfo.EventCategory = MELRADEXBase.EventCategory.ERROR_IOREG;
+                            RequestInfo.EventCategory = SPIBase.EventCategory.ERROR_IOREG;
                     }
                     // A read-only destination would block MOVEFILE_REPLACE_EXISTING. ReadOnly is
                     // removed first, and the cached attributes are updated only if that works.
@@ -303,13 +303,13 @@ namespace GalveZo
                         if (WinAPIs.SetFileAttributes(m_DestinationPathInfo.InternalPath(false), SrcAttributes))
                         {
                             m_FileRequest2.CurIOAttributes = SrcAttributes;
-                            if (MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.LogIsActive)
-                                MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.InsertMsg(String.Format("SetFileAttributes successfully reset Read-Only on destination."), true, true);
+                            if (SPIBaseSource.cSPI.cSPILog.LogIsActive)
+                                SPIBaseSource.cSPI.cSPILog.InsertMsg(String.Format("SetFileAttributes successfully reset Read-Only on destination."), true, true);
                         }
-                        else if (MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.LogIsActive)
+                        else if (SPIBaseSource.cSPI.cSPILog.LogIsActive)
                         {
                             int err = Marshal.GetLastWin32Error();
-                            MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.InsertMsg(String.Format("SetFileAttributes failed on Read-Only reset. Error=0x{0:x} {1}", err, MELRADEXBaseW.DecodeAPIError(err)), true, true);
+                            SPIBaseSource.cSPI.cSPILog.InsertMsg(String.Format("SetFileAttributes failed on Read-Only reset. Error=0x{0:x} {1}", err, SPIBaseW.DecodeAPIError(err)), true, true);
                         }
                     }
                     #endregion
@@ -318,7 +318,7 @@ namespace GalveZo
                 #region Rename Temporary file
                 WinAPIs.MoveFileOptions fOptions = 0;
                 // Without REPLACE_EXISTING the rename fails when the destination exists.
-                if ((m_FileRequest2.Flags & MELRADEX_File_Request_Flags2.REPLACE_EXISTING) != 0)
+                if ((m_FileRequest2.Flags & SPI_File_Request_Flags2.REPLACE_EXISTING) != 0)
                     fOptions = WinAPIs.MoveFileOptions.MOVEFILE_REPLACE_EXISTING;
 
                 bool bRenamedExisting = false;
@@ -331,7 +331,7 @@ namespace GalveZo
                 {
                     ActnPath.SuperOpenParams.BkupFileCreateDate = TmpFileCreateDate;
                     ActnPath.FRN = CurFRN;
-                    if (( RequestInfo.Flags & MELRADEXFileUtility.FileUtilityFlags.EXTRACTOPEN)!= 0)
+                    if (( RequestInfo.Flags & SPIFileUtility.FileUtilityFlags.EXTRACTOPEN)!= 0)
                     {
                         // For extract targets that are denied access or shared, open handles on
                         // the destination are force-closed. Read-only is cleared again, and the
@@ -341,7 +341,7 @@ namespace GalveZo
                             MELRADEXServerInfo ServerClose = new MELRADEXServerInfo();
                             // An empty server name is passed to CloseOpenFile.
                             ServerClose.ServerName = "";
-                            MELRADEXForceClose FileClose = new MELRADEXForceClose();
+                            SPIForceClose FileClose = new SPIForceClose();
                             FileClose.ErrorCode = 0;
                             FileClose.FilesClosed = 0;
                             FileClose.Flags = 0;
@@ -383,7 +383,7 @@ namespace GalveZo
                     // first because DeleteFile can overwrite m_LastError.
                     if (m_LastError != 0)
                     {
-                        RequestInfo.EventCategory = MELRADEXBase.EventCategory.ERROR_DATACENTER_READWRITE;
+                        RequestInfo.EventCategory = SPIBase.EventCategory.ERROR_DATACENTER_READWRITE;
                         WinAPIs.APIErrors Err = m_LastError;
                         bool DeleterFileExists = false;
                         DeleteFile(m_FilePathInfo, CopyStats, out DeleterFileExists);
@@ -399,32 +399,32 @@ namespace GalveZo
                     if (ActnPath != null && bRenamedExisting)
                         ActnPath.OpenFlags |= JalmeDor.MELRADEXFileRequest.MELRADEX_File_Request_Flags.PATH_SET_TARGET_FORCED;
                     // On MFT, a replaced invalid resilient file zeroes the cached last write time.
-                    if (MELRADEXBaseSource.cMELRADEX.IsMFT && WasInvalidResilent)
+                    if (SPIBaseSource.cSPI.IsMFT && WasInvalidResilent)
                     {
                         ActnPath.SuperOpenParams.CurLastWriteTime = 0;
                     }
                 }
                 #endregion
                 #region Validate or Set Archive dates if there's an archive
-                if ((RequestInfo.Flags & MELRADEXFileUtility.FileUtilityFlags.EXTRACTOPEN) != 0)
+                if ((RequestInfo.Flags & SPIFileUtility.FileUtilityFlags.EXTRACTOPEN) != 0)
                 {
-                    MELRADEXEnums.ArchInternalTypes ArchType = ArchiveExtractType(m_DestinationPathInfo.FileNameAndExt);
-                    if (ArchType == MELRADEXEnums.ArchInternalTypes.ZIP || ArchType == MELRADEXEnums.ArchInternalTypes.ZIP64 || ArchType == MELRADEXEnums.ArchInternalTypes.RAXOL)
+                    SPIEnums.ArchInternalTypes ArchType = ArchiveExtractType(m_DestinationPathInfo.FileNameAndExt);
+                    if (ArchType == SPIEnums.ArchInternalTypes.ZIP || ArchType == SPIEnums.ArchInternalTypes.ZIP64 || ArchType == SPIEnums.ArchInternalTypes.RAXOL)
                     {
                         // An archive with no event date takes the later of its modification and
                         // create dates. Non-ZIP types use the current UTC time instead.
-                        if (m_FileRequest2.NewEventDate <= MELRADEXBase.DBDateZero)
+                        if (m_FileRequest2.NewEventDate <= SPIBase.DBDateZero)
                         {
                             m_FileRequest2.NewEventDate = m_FileRequest2.NewModificationDate;
                             if (m_FileRequest2.NewEventDate < m_FileRequest2.NewCreateDate)
                                 m_FileRequest2.NewEventDate = m_FileRequest2.NewCreateDate;
-                            if(ArchType != MELRADEXEnums.ArchInternalTypes.ZIP)
+                            if(ArchType != SPIEnums.ArchInternalTypes.ZIP)
                                 m_FileRequest2.NewEventDate = DateTime.UtcNow; // the date could get filled with the MFT maximum date like 12/31/9999, which is not valid for the EQR
                         }
-                        if (!SetArchiveDates(m_DestinationPathInfo, ActnPath.StorageType == MELRADEXEnums.StorageTypes.AWS_S3 || ActnPath.StorageType == MELRADEXEnums.StorageTypes.Azure || ActnPath.StorageType == MELRADEXEnums.StorageTypes.MCSP, m_FileRequest2.NewCreateDate, m_FileRequest2.NewEventDate))
+                        if (!SetArchiveDates(m_DestinationPathInfo, ActnPath.StorageType == SPIEnums.StorageTypes.AWS_S3 || ActnPath.StorageType == SPIEnums.StorageTypes.Azure || ActnPath.StorageType == SPIEnums.StorageTypes.MCSP, m_FileRequest2.NewCreateDate, m_FileRequest2.NewEventDate))
                         {
-                            if (MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.LogIsActive && MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.LogIsActive)
-                                MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.InsertMsg(String.Format("SetArchiveDates for archive failed with error={0}", m_LastError), true, true);
+                            if (SPIBaseSource.cSPI.cSPILog.LogIsActive && SPIBaseSource.cSPI.cSPILog.LogIsActive)
+                                SPIBaseSource.cSPI.cSPILog.InsertMsg(String.Format("SetArchiveDates for archive failed with error={0}", m_LastError), true, true);
                         }
                     }
                 }
@@ -447,18 +447,18 @@ namespace GalveZo
                 {
                     // EFS files with a read-only security flag do not get security applied. The
                     // call is marked failed with a FILE_SECURITY category.
-                    if (IsEFS && (m_FileRequest2.SecFlags & (JalmeDor.MELRADEXFileRequest2.FileSecurityFlags.READONLY | JalmeDor.MELRADEXFileRequest2.FileSecurityFlags.READONLY_FOLDER)) != 0)
+                    if (IsEFS && (m_FileRequest2.SecFlags & (JalmeDor.SPIFileRequest2.FileSecurityFlags.READONLY | JalmeDor.SPIFileRequest2.FileSecurityFlags.READONLY_FOLDER)) != 0)
                     {
                         m_LastError = WinAPIs.APIErrors.Unknown;
-                        RequestInfo.EventCategory = MELRADEXBase.EventCategory.FILE_SECURITY;
+                        RequestInfo.EventCategory = SPIBase.EventCategory.FILE_SECURITY;
                     }
                     else
                     {
                         bool IsFileDir = false;
-                        if ((RequestInfo.Flags & MELRADEXFileUtility.FileUtilityFlags.EXTRACTOPEN ) != 0)
+                        if ((RequestInfo.Flags & SPIFileUtility.FileUtilityFlags.EXTRACTOPEN ) != 0)
                         {
-                            MELRADEXEnums.ArchInternalTypes ArchType = ArchiveExtractType(m_DestinationPathInfo.FileNameAndExt);
-                            if (ArchType == MELRADEXEnums.ArchInternalTypes.ZIP || ArchType == MELRADEXEnums.ArchInternalTypes.ZIP64)
+                            SPIEnums.ArchInternalTypes ArchType = ArchiveExtractType(m_DestinationPathInfo.FileNameAndExt);
+                            if (ArchType == SPIEnums.ArchInternalTypes.ZIP || ArchType == SPIEnums.ArchInternalTypes.ZIP64)
                                 IsFileDir = true;
                         }
                         if (m_FileRequest2.SecurityDescriptor != null)
@@ -476,12 +476,12 @@ namespace GalveZo
                         // written a second time.
                         if (m_SecurityStreamWritten)
                         {
-                            if (MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.LogIsActive)
-                                MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.InsertMsg("The security stream has already been written. ", true, true);
+                            if (SPIBaseSource.cSPI.cSPILog.LogIsActive)
+                                SPIBaseSource.cSPI.cSPILog.InsertMsg("The security stream has already been written. ", true, true);
                         }
-                        else if (!SetSecurityDescriptor(FileSecInfo, IsFileDir, (ActnPath.StorageType == MELRADEXEnums.StorageTypes.AWS_S3 || ActnPath.StorageType == MELRADEXEnums.StorageTypes.Azure || ActnPath.StorageType == MELRADEXEnums.StorageTypes.MCSP), m_DestinationPathInfo))
+                        else if (!SetSecurityDescriptor(FileSecInfo, IsFileDir, (ActnPath.StorageType == SPIEnums.StorageTypes.AWS_S3 || ActnPath.StorageType == SPIEnums.StorageTypes.Azure || ActnPath.StorageType == SPIEnums.StorageTypes.MCSP), m_DestinationPathInfo))
                         {
-                            RequestInfo.EventCategory = MELRADEXBase.EventCategory.FILE_SECURITY;
+                            RequestInfo.EventCategory = SPIBase.EventCategory.FILE_SECURITY;
                         }
                         // Cleared so that a later close does not apply this descriptor again.
                         m_RestoreSecurityDescriptor = null;
@@ -491,19 +491,19 @@ namespace GalveZo
                 {
                     // With no explicit descriptor, the destination takes inherited permissions.
                     // The exception is when in-line security was already copied during replace.
-                    if ((m_FileRequest2.Flags & MELRADEX_File_Request_Flags2.IN_LINE_SECURITY) == 0 || (m_FileRequest2.Flags & MELRADEX_File_Request_Flags2.REPLACE_EXISTING) == 0)
+                    if ((m_FileRequest2.Flags & SPI_File_Request_Flags2.IN_LINE_SECURITY) == 0 || (m_FileRequest2.Flags & SPI_File_Request_Flags2.REPLACE_EXISTING) == 0)
                     {
                         bool IsFileDir = false;
-                        if ((RequestInfo.Flags & MELRADEXFileUtility.FileUtilityFlags.EXTRACTOPEN) != 0)
+                        if ((RequestInfo.Flags & SPIFileUtility.FileUtilityFlags.EXTRACTOPEN) != 0)
                         {
-                            MELRADEXEnums.ArchInternalTypes ArchType = ArchiveExtractType(m_DestinationPathInfo.FileNameAndExt);
-                            if (ArchType == MELRADEXEnums.ArchInternalTypes.ZIP || ArchType == MELRADEXEnums.ArchInternalTypes.ZIP64)
+                            SPIEnums.ArchInternalTypes ArchType = ArchiveExtractType(m_DestinationPathInfo.FileNameAndExt);
+                            if (ArchType == SPIEnums.ArchInternalTypes.ZIP || ArchType == SPIEnums.ArchInternalTypes.ZIP64)
                                 IsFileDir = true;
                         }
-                        SetInheritPermissions(m_DestinationPathInfo, (ActnPath.StorageType == MELRADEXEnums.StorageTypes.AWS_S3 || ActnPath.StorageType == MELRADEXEnums.StorageTypes.Azure || ActnPath.StorageType == MELRADEXEnums.StorageTypes.MCSP), IsFileDir);
+                        SetInheritPermissions(m_DestinationPathInfo, (ActnPath.StorageType == SPIEnums.StorageTypes.AWS_S3 || ActnPath.StorageType == SPIEnums.StorageTypes.Azure || ActnPath.StorageType == SPIEnums.StorageTypes.MCSP), IsFileDir);
                     }
                 }
-                if (m_FileRequest2 != null && MELRADEXBaseSource.cMELRADEX.IsMFT && ActnPath != null && !ActnPath.IsSourcePath)
+                if (m_FileRequest2 != null && SPIBaseSource.cSPI.IsMFT && ActnPath != null && !ActnPath.IsSourcePath)
                 {
                     if ((ActnPath.Flags & (JalmeDor.ActionPath.ActionPathFlags.SECURITY_SOURCE_1 | JalmeDor.ActionPath.ActionPathFlags.SECURITY_SOURCE_2)) != 0)
                     {
@@ -517,8 +517,8 @@ namespace GalveZo
                             FileSecInfo.FilePath = m_DestinationPathInfo;
                             if (!GetSecurityDescriptor(FileSecInfo, false, true))
                             {
-                                if (MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.LogIsActive)
-                                    MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.InsertMsg($"GetSecurityDescriptor for archive security failed with error={FileSecInfo.ErrorCode}", true, true);
+                                if (SPIBaseSource.cSPI.cSPILog.LogIsActive)
+                                    SPIBaseSource.cSPI.cSPILog.InsertMsg($"GetSecurityDescriptor for archive security failed with error={FileSecInfo.ErrorCode}", true, true);
                             }
                             else
                             {
@@ -536,12 +536,12 @@ namespace GalveZo
                 if (UseVirtual)
                 {
                     //Since file likely has archive set it has already been modified. Don't write file again
-                    m_FileHandle = ExecuteCreateFile(m_DestinationPathInfo.InternalPath(false), MELRADEXEnums.AccessFlags.GENERIC_WRITE | MELRADEXEnums.AccessFlags.GENERIC_READ, MELRADEXEnums.ShareFlags.FILE_SHARE_READ | MELRADEXEnums.ShareFlags.FILE_SHARE_WRITE, IntPtr.Zero, MELRADEXEnums.CreationFlags.OPEN_EXISTING, (int)MELRADEXEnums.AttributeFlags.BACKUP_SEMANTICS, IntPtr.Zero);
+                    m_FileHandle = ExecuteCreateFile(m_DestinationPathInfo.InternalPath(false), SPIEnums.AccessFlags.GENERIC_WRITE | SPIEnums.AccessFlags.GENERIC_READ, SPIEnums.ShareFlags.FILE_SHARE_READ | SPIEnums.ShareFlags.FILE_SHARE_WRITE, IntPtr.Zero, SPIEnums.CreationFlags.OPEN_EXISTING, (int)SPIEnums.AttributeFlags.BACKUP_SEMANTICS, IntPtr.Zero);
                     if (m_FileHandle.IsInvalid)
                     {
                         m_LastError = (WinAPIs.APIErrors)Marshal.GetLastWin32Error();
-                        if (MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.LogIsActive)
-                            MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.InsertMsg(String.Format("MELRADEXFileIO::SetFileAttributes Unable to open file to set Compression. error={0} {1}", m_LastError, MELRADEXBaseW.DecodeAPIError((int)m_LastError)), true, true);
+                        if (SPIBaseSource.cSPI.cSPILog.LogIsActive)
+                            SPIBaseSource.cSPI.cSPILog.InsertMsg(String.Format("MELRADEXFileIO::SetFileAttributes Unable to open file to set Compression. error={0} {1}", m_LastError, SPIBaseW.DecodeAPIError((int)m_LastError)), true, true);
                     }
                     else
                     {
@@ -557,7 +557,7 @@ namespace GalveZo
                 if (Res != 0)
                 {
                     m_LastError = (WinAPIs.APIErrors)Res;
-                    RequestInfo.EventCategory = MELRADEXBase.EventCategory.FILE_TIMESTAMPS;
+                    RequestInfo.EventCategory = SPIBase.EventCategory.FILE_TIMESTAMPS;
                 }
                 #endregion
                 #region Set File Attributes
@@ -567,12 +567,12 @@ namespace GalveZo
                 if (!WinAPIs.SetFileAttributes(m_DestinationPathInfo.InternalPath(false), m_FileRequest2.NewIOAttributes))
                 {
                     m_LastError = (WinAPIs.APIErrors)Marshal.GetLastWin32Error();
-                    RequestInfo.EventCategory = MELRADEXBase.EventCategory.FILEIO_FILEASSIGN_I;
+                    RequestInfo.EventCategory = SPIBase.EventCategory.FILEIO_FILEASSIGN_I;
                 }
                 else
                 {
-                    if (MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.LogIsActive)
-                        MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.InsertMsg("SetFileAttributes successful on destination file.", true, true);
+                    if (SPIBaseSource.cSPI.cSPILog.LogIsActive)
+                        SPIBaseSource.cSPI.cSPILog.InsertMsg("SetFileAttributes successful on destination file.", true, true);
                 }
                 #endregion
                 retval = (m_LastError == 0);
@@ -582,8 +582,8 @@ namespace GalveZo
                 m_LastError = WinAPIs.APIErrors.ERROR_CANCELLED;
                 if (!disposedValue)
                 {
-                    MELRADEXBaseSource.MELRADEX_AssertErrAttach(CSmoEx);
-                    MELRADEXException CSPIErr = MELRADEXBaseSource.cMELRADEX.MELRADEXErr_LastException;
+                    SPIBaseSource.SPI_AssertErrAttach(CSmoEx);
+                    SPIException CSPIErr = SPIBaseSource.cSPI.SPIErr_LastException;
                     if (AddAzureStorageExceptionData(CSmoEx, CSPIErr))
                         throw CSPIErr;
                     throw;
@@ -595,7 +595,7 @@ namespace GalveZo
                 m_LastError = WinAPIs.APIErrors.ERROR_CANCELLED;
                 if (!disposedValue)
                 {
-                    MELRADEXBaseSource.MELRADEX_AssertErrAttach(ex);
+                    SPIBaseSource.SPI_AssertErrAttach(ex);
                     throw;
                 }
                 retval = false;
@@ -603,8 +603,8 @@ namespace GalveZo
             finally
             {
                 RequestInfo.ErrorCode = (int)m_LastError;
-                MELRADEXBaseSource.cMELRADEX.MELRADEXExit(Now);
-                MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.BufferedLinesMax = TimeOut;
+                SPIBaseSource.cSPI.SPIExit(Now);
+                SPIBaseSource.cSPI.cSPILog.BufferedLinesMax = TimeOut;
             }
             Done:
             return retval;
@@ -613,32 +613,32 @@ namespace GalveZo
         /// Copies the hash and the byte counts for the data stream and for all streams into the
         /// request. Returns false only if copying failed after disposal.
         /// </summary>
-        bool GetStatistics(MELRADEXFileUtility RequestInfo)
+        bool GetStatistics(SPIFileUtility RequestInfo)
         {
             bool retval = false;
             int Now = 0;
             retval = false;
             try
             {
-                Now = MELRADEXBaseSource.cMELRADEX.MELRADEXEnter(ModuleName + ".GetStatistics", MELRADEXBase.EnterExitTraceLevels.Entry);
+                Now = SPIBaseSource.cSPI.SPIEnter(ModuleName + ".GetStatistics", SPIBase.EnterExitTraceLevels.Entry);
                 RequestInfo.HashValue = HashValue;
                 RequestInfo.cbDataStream = m_DataStreamBytesWritten;
                 RequestInfo.cbAllStreams = m_AllStreamsBytesWritten;
-                if (MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.LogIsActive)
-                    MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.InsertMsg($"HashValue={HashValueString}, DataStreamSum={m_DataStreamBytesWritten:n0}, AllStreamSum={m_AllStreamsBytesWritten:n0}", true, true);
+                if (SPIBaseSource.cSPI.cSPILog.LogIsActive)
+                    SPIBaseSource.cSPI.cSPILog.InsertMsg($"HashValue={HashValueString}, DataStreamSum={m_DataStreamBytesWritten:n0}, AllStreamSum={m_AllStreamsBytesWritten:n0}", true, true);
                 retval = true;
             }
             catch (Exception ex)
             {
                 if (!disposedValue)
                 {
-                    MELRADEXBaseSource.MELRADEX_AssertErrAttach(ex);
+                    SPIBaseSource.SPI_AssertErrAttach(ex);
                     throw;
                 }
             }
             finally
             {
-                MELRADEXBaseSource.cMELRADEX.MELRADEXExit(Now);
+                SPIBaseSource.cSPI.SPIExit(Now);
             }
             return retval;
         }

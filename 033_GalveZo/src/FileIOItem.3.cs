@@ -11,25 +11,25 @@ using System.Threading;
 using Microsoft.Win32.SafeHandles;
 using Rebex.Net;
 using MELRADEXBrowseLib;
-using MELRADEXComConfigLib;
+using SPIComConfigLib;
 using ZalveDorLib;
 using JalmeDor;
 using MELRADEXComServiceBaseLib;
-using MELRADEXCryptoLib;
+using SPICryptoLib;
 using VelvaTec;
 using MELRADEXServiceBusLib;
 using LandaRia;
-using MELRADEXStdBaseWLib;
-using MELRADEXStdEnumLib;
+using SPIStdBaseWLib;
+using SPIStdEnumLib;
 using MELRADEXSqlLib;
 using JalviLia;
 using MELRADEXVssLibInterface;
 using static JalmeDor.MELRADEXSecurityDescriptor;
-using static MELRADEXStdEnumLib.MELRADEXEnums;
-using static MELRADEXStdEnumLib.WinAPIs;
+using static SPIStdEnumLib.SPIEnums;
+using static SPIStdEnumLib.WinAPIs;
 using Directory = System.IO.Directory;
 using File = System.IO.File;
-using FileAttributes = MELRADEXStdEnumLib.WinAPIs.FileAttributes;
+using FileAttributes = SPIStdEnumLib.WinAPIs.FileAttributes;
 using FileInfo = System.IO.FileInfo;
 
 namespace GalveZo
@@ -74,8 +74,8 @@ namespace GalveZo
         /// </summary>
         static SemaphoreSlim s_LimitOpenCloses = new SemaphoreSlim(30, 30);
         private static bool m_RDCSupported = true;
-        private static MELRADEXCrypto.Hash.Provider _BestHashProvider =
-            MELRADEXCrypto.Hash.Provider.MicrosoftCryptoAPIProviderHash;
+        private static SPICrypto.Hash.Provider _BestHashProvider =
+            SPICrypto.Hash.Provider.MicrosoftCryptoAPIProviderHash;
         private static Dictionary<string, double> s_DestThrottles = new Dictionary<string, double>();
 
 
@@ -90,7 +90,7 @@ namespace GalveZo
         internal class WriteResult
         {
             public bool Success { get; set; }
-            public MELRADEXException MELRADEXEx { get; set; }
+            public SPIException MELRADEXEx { get; set; }
             public int NumBytesWritten { get; set; }
             public int DataBytesWritten { get; set; }
         }
@@ -257,7 +257,7 @@ namespace GalveZo
                     if (Mask == "*.*")
                         Mask = "*";
 
-                    if (MELRADEXBase.MELRADEXLike(FileNameUpper, Mask))
+                    if (SPIBase.SPILike(FileNameUpper, Mask))
                         bOK = !FileMask.Exclude;
                 }
                 if (!bOK)
@@ -283,12 +283,12 @@ namespace GalveZo
                 // appended "*"; otherwise the path must match the mask exactly.
                 if (Rule.ProcessSubfolders)
                 {
-                    if (MELRADEXBase.MELRADEXLike(SubfolderToTest, Subfolder.SubfolderMask + "*"))
+                    if (SPIBase.SPILike(SubfolderToTest, Subfolder.SubfolderMask + "*"))
                         retVal = !Subfolder.Exclude;
                 }
                 else
                 {
-                    if (MELRADEXBase.MELRADEXLike(SubfolderToTest, Subfolder.SubfolderMask))
+                    if (SPIBase.SPILike(SubfolderToTest, Subfolder.SubfolderMask))
                         retVal = !Subfolder.Exclude;
                 }
             }
@@ -305,10 +305,10 @@ namespace GalveZo
 
             try
             {
-                id = MELRADEXBaseSource.cMELRADEX.MELRADEXEnter(ModuleName + ".SetInheritPermissions", MELRADEXBase.EnterExitTraceLevels.Default);
+                id = SPIBaseSource.cSPI.SPIEnter(ModuleName + ".SetInheritPermissions", SPIBase.EnterExitTraceLevels.Default);
 
-                if (MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.LogIsActive)
-                    MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.InsertMsg($"Setting Inherit permissions on {FilePath.FullPath}");
+                if (SPIBaseSource.cSPI.cSPILog.LogIsActive)
+                    SPIBaseSource.cSPI.cSPILog.InsertMsg($"Setting Inherit permissions on {FilePath.FullPath}");
 
                 MELRADEXSecurityDescriptor TSD = new MELRADEXSecurityDescriptor();
 
@@ -326,19 +326,19 @@ namespace GalveZo
 
                 // The error text reports m_DestinationPathInfo rather than FilePath, and uses
                 // m_LastError as left by SetSecurityDescriptor.
-                if (!SetSecurityDescriptor(TSD, IsFolder, IsCloudPath) && MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.LogIsActive)
-                    MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.InsertMsg(string.Format("Unable to set Inherit permissions on '{0}'. {3}Error=0x{1:x}, {2}", m_DestinationPathInfo.InternalPath(false), m_LastError, MELRADEXBaseW.DecodeAPIError((int) m_LastError), Environment.NewLine));
+                if (!SetSecurityDescriptor(TSD, IsFolder, IsCloudPath) && SPIBaseSource.cSPI.cSPILog.LogIsActive)
+                    SPIBaseSource.cSPI.cSPILog.InsertMsg(string.Format("Unable to set Inherit permissions on '{0}'. {3}Error=0x{1:x}, {2}", m_DestinationPathInfo.InternalPath(false), m_LastError, SPIBaseW.DecodeAPIError((int) m_LastError), Environment.NewLine));
             }
             catch (Exception E)
             {
-                MELRADEXBaseSource.MELRADEX_AssertErrAttach(E);
+                SPIBaseSource.SPI_AssertErrAttach(E);
             }
             finally
             {
                 // m_LastError is cleared on every path so a failure here does not leak into the
                 // caller's error handling.
                 m_LastError = APIErrors.S_OK;
-                MELRADEXBaseSource.cMELRADEX.MELRADEXExit(id);
+                SPIBaseSource.cSPI.SPIExit(id);
             }
         }
         /// <summary>
@@ -347,10 +347,10 @@ namespace GalveZo
         /// </summary>
         private SafeFileHandle ExecuteCreateFile(
             string lpFileName,
-            MELRADEXEnums.AccessFlags dwDesiredAccess,
-            MELRADEXEnums.ShareFlags dwShareMode,
+            SPIEnums.AccessFlags dwDesiredAccess,
+            SPIEnums.ShareFlags dwShareMode,
             IntPtr lpSecurityAttributes,
-            MELRADEXEnums.CreationFlags dwCreationDisposition,
+            SPIEnums.CreationFlags dwCreationDisposition,
             int dwFlagsAndAttributes,
             IntPtr hTemplateFile)
         {
@@ -359,8 +359,8 @@ namespace GalveZo
             s_LimitOpenCloses.Wait();
             Interlocked.Increment(ref m_NumActiveFileOpens);
 
-            if (MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.LogIsActive)
-                MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.InsertMsg($"Incremented open m_NumActiveFileOpens={m_NumActiveFileOpens:n0}, m_NumActiveFileCloses={m_NumActiveFileCloses:n0}");
+            if (SPIBaseSource.cSPI.cSPILog.LogIsActive)
+                SPIBaseSource.cSPI.cSPILog.InsertMsg($"Incremented open m_NumActiveFileOpens={m_NumActiveFileOpens:n0}, m_NumActiveFileCloses={m_NumActiveFileCloses:n0}");
 
             SafeFileHandle Handle;
 
@@ -374,8 +374,8 @@ namespace GalveZo
             s_LimitOpenCloses.Release();
             Interlocked.Decrement(ref m_NumActiveFileOpens);
 
-            if (MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.LogIsActive)
-                MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.InsertMsg($"Decremented open m_NumActiveFileOpens={m_NumActiveFileOpens:n0}, m_NumActiveFileCloses={m_NumActiveFileCloses:n0}");
+            if (SPIBaseSource.cSPI.cSPILog.LogIsActive)
+                SPIBaseSource.cSPI.cSPILog.InsertMsg($"Decremented open m_NumActiveFileOpens={m_NumActiveFileOpens:n0}, m_NumActiveFileCloses={m_NumActiveFileCloses:n0}");
 
             return Handle;
         }

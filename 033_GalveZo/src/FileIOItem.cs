@@ -4,19 +4,19 @@ using System.Runtime.InteropServices;
 using System.Security.AccessControl;
 using Microsoft.Win32.SafeHandles;
 using LandaRia;
-using MELRADEXStdBaseWLib;
-using MELRADEXStdEnumLib;
-using MELRADEXStdEnumLib.MELRADEXEnums;
+using SPIStdBaseWLib;
+using SPIStdEnumLib;
+using SPIStdEnumLib.SPIEnums;
 using JalmeDor;
 using VelvaTec;
 using MELRADEXServiceBusLib;
-using static LandaRia.MELRADEXBase;
-using static MELRADEXStdEnumLib.WinAPIs;
+using static LandaRia.SPIBase;
+using static SPIStdEnumLib.WinAPIs;
 using FileAttributes = System.IO.FileAttributes;
 
 namespace GalveZo
 {
-    using static MELRADEXBaseSource;
+    using static SPIBaseSource;
 
     /// <summary>
     /// Class to encapsulate file i/o activities
@@ -33,13 +33,13 @@ namespace GalveZo
         public bool CloseFile(JalmeDor.CopyStats CopyStats, bool DeleteFile = false, JalmeDor.ActionPath ActnPath = null!)
         {
             int result = 0;
-            int oldBufferMaxSize = cMELRADEX.cMELRADEXLog.BufferedLinesMax;
+            int oldBufferMaxSize = cSPI.cSPILog.BufferedLinesMax;
             bool closeActivityWaitIncrement = false;
 
             try
             {
-                cMELRADEX.cMELRADEXLog.BufferedLinesMax = ServiceBus.DefaultBufferedLinesMax;
-                result = cMELRADEX.MELRADEXEnter(ModuleName + "." + nameof(CloseFile));
+                cSPI.cSPILog.BufferedLinesMax = ServiceBus.DefaultBufferedLinesMax;
+                result = cSPI.SPIEnter(ModuleName + "." + nameof(CloseFile));
                 m_LastError = 0;
 
                 // Allow close on valid FileStream
@@ -84,20 +84,20 @@ namespace GalveZo
                 s_LimitOpenCloses.Wait();
                 Interlocked.Increment(ref m_NumActiveFileOpens);
 
-                if (cMELRADEX.cMELRADEXLog.LogIsActive)
+                if (cSPI.cSPILog.LogIsActive)
                 {
-                    cMELRADEX.cMELRADEXLog.InsertMsg($"Incremented close {nameof(m_NumActiveFileOpens)}={String.Format("{0:n0}", m_NumActiveFileOpens)}, {nameof(m_NumActiveFileCloses)}={String.Format("{0:n0}", m_NumActiveFileCloses)}");
+                    cSPI.cSPILog.InsertMsg($"Incremented close {nameof(m_NumActiveFileOpens)}={String.Format("{0:n0}", m_NumActiveFileOpens)}, {nameof(m_NumActiveFileCloses)}={String.Format("{0:n0}", m_NumActiveFileCloses)}");
                 }
 
                 #region Security stream debug trace
                 if (m_SecurityStream != null)
                 {
-                    if (cMELRADEX.cMELRADEXLog.LogIsActive)
+                    if (cSPI.cSPILog.LogIsActive)
                     {
                         byte[] securityStreamNoHeader;
 
                         // debug, will provide description of security descriptor on stream close
-                        if ((cMELRADEX.cMELRADEXLog.DetailLevel & 128) != 0 ||
+                        if ((cSPI.cSPILog.DetailLevel & 128) != 0 ||
                             ActnPath != null && ((int)ActnPath.Flags & 524288) != 0)
                         {
                             // The stored stream starts with a header of
@@ -111,7 +111,7 @@ namespace GalveZo
 
                             CommonSecurityDescriptor sec = new CommonSecurityDescriptor(false, false, securityStreamNoHeader, 0);
                             securityStreamNoHeader = new byte[0];
-                            cMELRADEX.cMELRADEXLog.InsertMsg("Security stream copied inside file: " + Environment.NewLine + MELRADEXSecurityDescriptor.TraceSecurityDescriptor(sec));
+                            cSPI.cSPILog.InsertMsg("Security stream copied inside file: " + Environment.NewLine + MELRADEXSecurityDescriptor.TraceSecurityDescriptor(sec));
                         }
                     }
 
@@ -120,18 +120,18 @@ namespace GalveZo
                     // still goes on.
                     if (m_CopySecurity && m_BackupSecurity && m_UseBackupWrite)
                     {
-                        if (cMELRADEX.cMELRADEXLog.LogIsActive)
+                        if (cSPI.cSPILog.LogIsActive)
                         {
-                            cMELRADEX.cMELRADEXLog.InsertMsg($"Writing original security stream of {String.Format("{0:n0}", m_SecurityStream.Length)} bytes");
+                            cSPI.cSPILog.InsertMsg($"Writing original security stream of {String.Format("{0:n0}", m_SecurityStream.Length)} bytes");
                         }
 
                         bool success = WriteBlockInternal(m_SecurityStream, 0, m_SecurityStream.Length, false, true);
 
                         if (!success)
                         {
-                            if (cMELRADEX.cMELRADEXLog.LogIsActive)
+                            if (cSPI.cSPILog.LogIsActive)
                             {
-                                cMELRADEX.cMELRADEXLog.InsertMsg("Error writing security.");
+                                cSPI.cSPILog.InsertMsg("Error writing security.");
                             }
                         }
                     }
@@ -152,7 +152,7 @@ namespace GalveZo
                         {
                             #region
                             // new for deflate....
-                            cMELRADEX.cMELRADEXLog.InsertMsg("Starting FileStream Flush");
+                            cSPI.cSPILog.InsertMsg("Starting FileStream Flush");
                             // Flush(true) also flushes the operating system buffers to disk. Other
                             // stream types, such as a compression wrapper, get only a plain Flush.
                             if (m_FileStream is System.IO.FileStream)
@@ -164,7 +164,7 @@ namespace GalveZo
                                 m_FileStream.Flush();
                             }
 
-                            cMELRADEX.cMELRADEXLog.InsertMsg("Starting FileStream Close");
+                            cSPI.cSPILog.InsertMsg("Starting FileStream Close");
                             m_FileStream.Close();
 
                             m_FileStream = null!;
@@ -177,10 +177,10 @@ namespace GalveZo
                     {
                         if (!m_FileHandle.IsClosed)
                         {
-                            cMELRADEX.cMELRADEXLog.InsertMsg("Closing Handle");
+                            cSPI.cSPILog.InsertMsg("Closing Handle");
                             m_FileHandle.Close();
                         }
-                        cMELRADEX.cMELRADEXLog.InsertMsg("Disposing Handle");
+                        cSPI.cSPILog.InsertMsg("Disposing Handle");
                         m_FileHandle.Dispose();
                         m_FileHandle = null!;
                     }
@@ -193,8 +193,8 @@ namespace GalveZo
                     // could be attached to it.
                     if (disposedValue == false)
                     {
-                        MELRADEXBaseSource.MELRADEX_AssertErrAttach(ex);
-                        MELRADEXException exception = cMELRADEX.MELRADEXErr_LastException;
+                        SPIBaseSource.SPI_AssertErrAttach(ex);
+                        SPIException exception = cSPI.SPIErr_LastException;
 
                         if (AddAzureStorageExceptionData(ex, exception))
                         {
@@ -208,7 +208,7 @@ namespace GalveZo
                 }
                 catch (Exception ex)
                 {
-                    MELRADEXBaseSource.MELRADEX_AssertErrAttach(ex);
+                    SPIBaseSource.SPI_AssertErrAttach(ex);
                     throw;
                 }
 
@@ -226,15 +226,15 @@ namespace GalveZo
                 // that was in effect before it.
                 m_FilePathInfo = m_FilePathInfo_PreVSS;
 
-                if (cMELRADEX.cMELRADEXLog.LogIsActive)
+                if (cSPI.cSPILog.LogIsActive)
                 {
                     if (m_TotalWrites == 0)
                     {
-                        cMELRADEX.cMELRADEXLog.InsertMsg($"TotalReads={String.Format("{0:n0}", m_TotalReads)}, IO Duration={TimeSpan.FromMilliseconds(m_TotalIOMilliSeconds)}, Repositions={String.Format("{0:n0}", m_TotalRepositions)}, Bytes Read={String.Format("{0:n0}", m_TotalReadBytes)}");
+                        cSPI.cSPILog.InsertMsg($"TotalReads={String.Format("{0:n0}", m_TotalReads)}, IO Duration={TimeSpan.FromMilliseconds(m_TotalIOMilliSeconds)}, Repositions={String.Format("{0:n0}", m_TotalRepositions)}, Bytes Read={String.Format("{0:n0}", m_TotalReadBytes)}");
                     }
                     else
                     {
-                        cMELRADEX.cMELRADEXLog.InsertMsg($"TotalWrites={String.Format("{0:n0}", m_TotalWrites)}, IO Duration={TimeSpan.FromMilliseconds(m_TotalIOMilliSeconds)}, Repositions={String.Format("{0:n0}", m_TotalRepositions)}, Bytes Written={String.Format("{0:n0}", m_AllStreamsBytesWritten)}");
+                        cSPI.cSPILog.InsertMsg($"TotalWrites={String.Format("{0:n0}", m_TotalWrites)}, IO Duration={TimeSpan.FromMilliseconds(m_TotalIOMilliSeconds)}, Repositions={String.Format("{0:n0}", m_TotalRepositions)}, Bytes Written={String.Format("{0:n0}", m_AllStreamsBytesWritten)}");
                     }
                 }
 
@@ -273,8 +273,8 @@ namespace GalveZo
             {
                 if (disposedValue == false)
                 {
-                    MELRADEXBaseSource.MELRADEX_AssertErrAttach(ex);
-                    MELRADEXException exception = cMELRADEX.MELRADEXErr_LastException;
+                    SPIBaseSource.SPI_AssertErrAttach(ex);
+                    SPIException exception = cSPI.SPIErr_LastException;
 
                     if (AddAzureStorageExceptionData(ex, exception))
                     {
@@ -290,7 +290,7 @@ namespace GalveZo
             {
                 if (disposedValue == false)
                 {
-                    MELRADEXBaseSource.MELRADEX_AssertErrAttach(ex);
+                    SPIBaseSource.SPI_AssertErrAttach(ex);
                     throw;
                 }
             }
@@ -325,16 +325,16 @@ namespace GalveZo
                 {
                     s_LimitOpenCloses.Release();
                     Interlocked.Decrement(ref m_NumActiveFileOpens);
-                    if (cMELRADEX.cMELRADEXLog.LogIsActive)
+                    if (cSPI.cSPILog.LogIsActive)
                     {
-                        cMELRADEX.cMELRADEXLog.InsertMsg($"Decremented close {nameof(m_NumActiveFileOpens)}={String.Format("{0:n0}", m_NumActiveFileOpens)}, {nameof(m_NumActiveFileCloses)}={String.Format("{0:n0}", m_NumActiveFileCloses)}");
+                        cSPI.cSPILog.InsertMsg($"Decremented close {nameof(m_NumActiveFileOpens)}={String.Format("{0:n0}", m_NumActiveFileOpens)}, {nameof(m_NumActiveFileCloses)}={String.Format("{0:n0}", m_NumActiveFileCloses)}");
                     }
                 }
 
-                cMELRADEX.MELRADEXExit(result);
+                cSPI.SPIExit(result);
                 // The log buffer size is put back last, after the exit trace has been written with
                 // the default size that was set at entry.
-                cMELRADEX.cMELRADEXLog.BufferedLinesMax = oldBufferMaxSize;
+                cSPI.cSPILog.BufferedLinesMax = oldBufferMaxSize;
             }
 
             // This is reached only when an exception was swallowed because the object had already
@@ -357,7 +357,7 @@ namespace GalveZo
             success = false;
             try
             {
-                result = cMELRADEX.MELRADEXEnter(ModuleName + "." + nameof(SetNTFSCompression));
+                result = cSPI.SPIEnter(ModuleName + "." + nameof(SetNTFSCompression));
 
                 int compressionSetting = 0;
 
@@ -381,9 +381,9 @@ namespace GalveZo
                     // other call can overwrite it. On failure the method returns false without
                     // throwing.
                     m_LastError = (APIErrors)Marshal.GetLastWin32Error();
-                    if (cMELRADEX.cMELRADEXLog.LogIsActive)
+                    if (cSPI.cSPILog.LogIsActive)
                     {
-                        cMELRADEX.cMELRADEXLog.InsertMsg($"MELRADEXFileIO::SetNTFSCompression DeviceIoControl FSCTL_SET_COMPRESSION error={m_LastError} {MELRADEXBaseW.DecodeAPIError((int)m_LastError)}");
+                        cSPI.cSPILog.InsertMsg($"MELRADEXFileIO::SetNTFSCompression DeviceIoControl FSCTL_SET_COMPRESSION error={m_LastError} {SPIBaseW.DecodeAPIError((int)m_LastError)}");
                     }
 
                     return success;
@@ -394,7 +394,7 @@ namespace GalveZo
             {
                 if (disposedValue == false)
                 {
-                    MELRADEXBaseSource.MELRADEX_AssertErrAttach(ex);
+                    SPIBaseSource.SPI_AssertErrAttach(ex);
                     throw;
                 }
             }
@@ -404,7 +404,7 @@ namespace GalveZo
                 {
                     FileIOGlobals.g_cBaseW.MELRADEX_MemoryFree(ref compressionPtr);
                 }
-                cMELRADEX.MELRADEXExit(result);
+                cSPI.SPIExit(result);
             }
 
             return success;
@@ -422,13 +422,13 @@ namespace GalveZo
             int result = 0;
             // One 5000 ms deadline covers every retry and wait in this call, so the total time
             // spent is capped no matter how many times the loop repeats.
-            double timeLimit = MELRADEXBaseW.HighResTimer() + 5000.0d;
+            double timeLimit = SPIBaseW.HighResTimer() + 5000.0d;
             bool repeatUntilTimeLimit = false;
             SuccessDueToNotFound = false;
 
             try
             {
-                result = cMELRADEX.MELRADEXEnter(ModuleName + "." + nameof(DeleteFile));
+                result = cSPI.SPIEnter(ModuleName + "." + nameof(DeleteFile));
                 bool deallyOnce = false;
 
                 do
@@ -436,17 +436,17 @@ namespace GalveZo
                     repeatUntilTimeLimit = false;
                     m_LastError = 0;
 
-                    if (cMELRADEX.cMELRADEXLog.LogIsActive)
+                    if (cSPI.cSPILog.LogIsActive)
                     {
-                        cMELRADEX.cMELRADEXLog.InsertMsg($"Issuing DeleteFile for {FilePath.InternalPath(false)}");
+                        cSPI.cSPILog.InsertMsg($"Issuing DeleteFile for {FilePath.InternalPath(false)}");
                     }
 
                     if (false == WinAPIs.DeleteFile(FilePath.InternalPath(false)))
                     {
                         m_LastError = (APIErrors)Marshal.GetLastWin32Error();
-                        if (cMELRADEX.cMELRADEXLog.LogIsActive)
+                        if (cSPI.cSPILog.LogIsActive)
                         {
-                            cMELRADEX.cMELRADEXLog.InsertMsg($"Error attempting delete. Error={m_LastError} {MELRADEXBaseW.DecodeAPIError((int)m_LastError)}, Path={FilePath.InternalPath(false)}");
+                            cSPI.cSPILog.InsertMsg($"Error attempting delete. Error={m_LastError} {SPIBaseW.DecodeAPIError((int)m_LastError)}, Path={FilePath.InternalPath(false)}");
                         }
 
                         switch (m_LastError)
@@ -455,9 +455,9 @@ namespace GalveZo
                             case APIErrors.ERROR_FILE_NOT_FOUND:
                                 // Ignore if the file to delete isn't there
                                 // Take quiet success if the scope is already gone
-                                if (cMELRADEX.cMELRADEXLog.LogIsActive)
+                                if (cSPI.cSPILog.LogIsActive)
                                 {
-                                    cMELRADEX.cMELRADEXLog.InsertMsg($"Attempted to delete a file that no longer exists.");
+                                    cSPI.cSPILog.InsertMsg($"Attempted to delete a file that no longer exists.");
                                 }
                                 // A path or file that is not found counts as success. Callers can
                                 // tell this case apart through SuccessDueToNotFound, and
@@ -467,7 +467,7 @@ namespace GalveZo
                                 break;
 
                             case APIErrors.ERROR_IO_PENDING:
-                                if (MELRADEXBaseW.HighResTimer() < timeLimit)
+                                if (SPIBaseW.HighResTimer() < timeLimit)
                                 {
                                     Thread.Sleep(100);
                                     repeatUntilTimeLimit = true;
@@ -491,7 +491,7 @@ namespace GalveZo
                                 }
                                 else
                                 {
-                                    if (MELRADEXBaseW.HighResTimer() < timeLimit)
+                                    if (SPIBaseW.HighResTimer() < timeLimit)
                                     {
                                         Thread.Sleep(100);
                                         repeatUntilTimeLimit = true;
@@ -501,7 +501,7 @@ namespace GalveZo
 
                                 WinAPIs.SetFileAttributes(FilePath.InternalPath(false), 0);
 
-                                if (MELRADEXBaseW.HighResTimer() < timeLimit)
+                                if (SPIBaseW.HighResTimer() < timeLimit)
                                 {
                                     Thread.Sleep(100);
                                     repeatUntilTimeLimit = true;
@@ -529,13 +529,13 @@ namespace GalveZo
                         {
                             if (firstTime == false)
                             {
-                                if (cMELRADEX.cMELRADEXLog.LogIsActive)
+                                if (cSPI.cSPILog.LogIsActive)
                                 {
-                                    cMELRADEX.cMELRADEXLog.InsertMsg($"Had to wait for file to finish being deleted. ");
+                                    cSPI.cSPILog.InsertMsg($"Had to wait for file to finish being deleted. ");
                                 }
                                 firstTime = true;
                             }
-                            if (MELRADEXBaseW.HighResTimer() >= timeLimit)
+                            if (SPIBaseW.HighResTimer() >= timeLimit)
                             {
                                 break;
                             }
@@ -557,8 +557,8 @@ namespace GalveZo
             {
                 if (disposedValue == false)
                 {
-                    MELRADEXBaseSource.MELRADEX_AssertErrAttach(ex);
-                    MELRADEXException exception = cMELRADEX.MELRADEXErr_LastException;
+                    SPIBaseSource.SPI_AssertErrAttach(ex);
+                    SPIException exception = cSPI.SPIErr_LastException;
 
                     if (AddAzureStorageExceptionData(ex, exception))
                     {
@@ -574,13 +574,13 @@ namespace GalveZo
             {
                 if (disposedValue == false)
                 {
-                    MELRADEXBaseSource.MELRADEX_AssertErrAttach(ex);
+                    SPIBaseSource.SPI_AssertErrAttach(ex);
                     throw;
                 }
             }
             finally
             {
-                cMELRADEX.MELRADEXExit(result);
+                cSPI.SPIExit(result);
             }
             return success;
         }
@@ -598,7 +598,7 @@ namespace GalveZo
 
             try
             {
-                result = cMELRADEX.MELRADEXEnter(ModuleName + "." + nameof(RenameFile));
+                result = cSPI.SPIEnter(ModuleName + "." + nameof(RenameFile));
                 m_LastError = APIErrors.ERROR_SUCCESS;
 
                 System.Runtime.InteropServices.ComTypes.FILETIME lpCreationTime = new System.Runtime.InteropServices.ComTypes.FILETIME();
@@ -627,9 +627,9 @@ namespace GalveZo
                     {
                         PreserveDates = false;
                         int lastError = Marshal.GetLastWin32Error();
-                        if (cMELRADEX.cMELRADEXLog.LogIsActive)
+                        if (cSPI.cSPILog.LogIsActive)
                         {
-                            cMELRADEX.cMELRADEXLog.InsertMsg($"CreateFile failed trying to re-open old file name to time-stamp. Error={lastError} {MELRADEXBaseW.DecodeAPIError(lastError)}");
+                            cSPI.cSPILog.InsertMsg($"CreateFile failed trying to re-open old file name to time-stamp. Error={lastError} {SPIBaseW.DecodeAPIError(lastError)}");
                         }
                     }
                     else
@@ -639,9 +639,9 @@ namespace GalveZo
                             out lpCreationTime, out lpLastAccessTime, out lpLastWriteTime);
                         if (gotFileTimes)
                         {
-                            if (cMELRADEX.cMELRADEXLog.LogIsActive)
+                            if (cSPI.cSPILog.LogIsActive)
                             {
-                                cMELRADEX.cMELRADEXLog.InsertMsg($"GetFileTime successful on old file name.");
+                                cSPI.cSPILog.InsertMsg($"GetFileTime successful on old file name.");
                             }
                             HandleToFileForPreValue.Close();
                             HandleToFileForPreValue = null!;
@@ -650,10 +650,10 @@ namespace GalveZo
                         {
                             PreserveDates = false;
                             int lastError = Marshal.GetLastWin32Error();
-                            if (cMELRADEX.cMELRADEXLog.LogIsActive)
+                            if (cSPI.cSPILog.LogIsActive)
                             {
-                                cMELRADEX.cMELRADEXLog.InsertMsg(
-                                    $"GetFileTime failed. Error=0x{lastError:x} {MELRADEXBaseW.DecodeAPIError(lastError)}");
+                                cSPI.cSPILog.InsertMsg(
+                                    $"GetFileTime failed. Error=0x{lastError:x} {SPIBaseW.DecodeAPIError(lastError)}");
                             }
                         }
                     }
@@ -673,9 +673,9 @@ namespace GalveZo
                             bool ret = MoveToBackupFolder(BackupFolderPath, ref BkupCreateDate);
                             if (!ret)
                             {
-                                if (cMELRADEX.cMELRADEXLog.LogIsActive)
+                                if (cSPI.cSPILog.LogIsActive)
                                 {
-                                    cMELRADEX.cMELRADEXLog.InsertMsg($"Unable to save the original file to the backup folder. ");
+                                    cSPI.cSPILog.InsertMsg($"Unable to save the original file to the backup folder. ");
                                 }
                             }
                             else
@@ -726,9 +726,9 @@ namespace GalveZo
                 // error from the last try.
                 for (int iii = 0; iii <= 2; iii++)
                 {
-                    if (cMELRADEX.cMELRADEXLog.LogIsActive)
+                    if (cSPI.cSPILog.LogIsActive)
                     {
-                        cMELRADEX.cMELRADEXLog.InsertMsg($"Renaming file from '{ExistingFileName.InternalPath(false)}' to '{NewFileName.InternalPath(false)}'. ");
+                        cSPI.cSPILog.InsertMsg($"Renaming file from '{ExistingFileName.InternalPath(false)}' to '{NewFileName.InternalPath(false)}'. ");
                     }
 
                     // MoveFile without replace flags fails if the target still exists, which is
@@ -736,9 +736,9 @@ namespace GalveZo
                     if (false == WinAPIs.MoveFile(ExistingFileName.InternalPath(false), NewFileName.InternalPath(false)))
                     {
                         m_LastError = (APIErrors)Marshal.GetLastWin32Error();
-                        if (cMELRADEX.cMELRADEXLog.LogIsActive)
+                        if (cSPI.cSPILog.LogIsActive)
                         {
-                            cMELRADEX.cMELRADEXLog.InsertMsg($"Rename error={m_LastError} {MELRADEXBaseW.DecodeAPIError((int)m_LastError)}");
+                            cSPI.cSPILog.InsertMsg($"Rename error={m_LastError} {SPIBaseW.DecodeAPIError((int)m_LastError)}");
                         }
                         Thread.Sleep(1000);
                     }
@@ -763,39 +763,39 @@ namespace GalveZo
                             {
                                 int lastError = Marshal.GetLastWin32Error();
 
-                                if (cMELRADEX.cMELRADEXLog.LogIsActive)
+                                if (cSPI.cSPILog.LogIsActive)
                                 {
-                                    cMELRADEX.cMELRADEXLog.InsertMsg($"CreateFile failed trying to re-open new file name to time-stamp. Error={lastError} {MELRADEXBaseW.DecodeAPIError(lastError)}");
+                                    cSPI.cSPILog.InsertMsg($"CreateFile failed trying to re-open new file name to time-stamp. Error={lastError} {SPIBaseW.DecodeAPIError(lastError)}");
                                 }
                             }
                             else
                             {
                                 if (WinAPIs.SetFileTime(HandleToFileForPreserveDate, ref lpCreationTime, ref lpLastAccessTime, ref lpLastWriteTime))
                                 {
-                                    if (cMELRADEX.cMELRADEXLog.LogIsActive)
+                                    if (cSPI.cSPILog.LogIsActive)
                                     {
-                                        cMELRADEX.cMELRADEXLog.InsertMsg($"SetFileTime successful on new file name.");
+                                        cSPI.cSPILog.InsertMsg($"SetFileTime successful on new file name.");
                                     }
                                 }
                                 else
                                 {
                                     int lastError = Marshal.GetLastWin32Error();
 
-                                    if (cMELRADEX.cMELRADEXLog.LogIsActive)
+                                    if (cSPI.cSPILog.LogIsActive)
                                     {
-                                        cMELRADEX.cMELRADEXLog.InsertMsg($"SetFileTime failed. Error=0x{lastError:x} {MELRADEXBaseW.DecodeAPIError((int)lastError)}");
+                                        cSPI.cSPILog.InsertMsg($"SetFileTime failed. Error=0x{lastError:x} {SPIBaseW.DecodeAPIError((int)lastError)}");
                                     }
                                 }
 
                                 // The file ID is read from the renamed file; the high and low
                                 // index words are joined into FRN1, and FRN2 is always 0.
-                                if (cMELRADEX.IsMFT)
+                                if (cSPI.IsMFT)
                                 {
                                     WinAPIs.BY_HANDLE_FILE_INFORMATION fileData = new WinAPIs.BY_HANDLE_FILE_INFORMATION();
 
                                     if (WinAPIs.GetFileInformationByHandle(HandleToFileForPreserveDate, ref fileData))
                                     {
-                                        FileFRN.FRN1 = MELRADEXBase.MELRADEX_IntegersToLong(
+                                        FileFRN.FRN1 = SPIBase.SPI_IntegersToLong(
                                             fileData.nFileIndexHigh, fileData.nFileIndexLow);
                                         FileFRN.FRN2 = 0;
                                     }
@@ -807,7 +807,7 @@ namespace GalveZo
                         }
                         else
                         {
-                            if (cMELRADEX.IsMFT)
+                            if (cSPI.IsMFT)
                             {
                                 SafeFileHandle HandleToFileTouchMFT = ExecuteCreateFile(
                                     NewFileName.InternalPath(false),
@@ -828,7 +828,7 @@ namespace GalveZo
                                 WinAPIs.BY_HANDLE_FILE_INFORMATION fileData = new WinAPIs.BY_HANDLE_FILE_INFORMATION();
                                 if (WinAPIs.GetFileInformationByHandle(HandleToFileTouchMFT, ref fileData))
                                 {
-                                    FileFRN.FRN1 = MELRADEXBase.MELRADEX_IntegersToLong(
+                                    FileFRN.FRN1 = SPIBase.SPI_IntegersToLong(
                                         fileData.nFileIndexHigh, fileData.nFileIndexLow);
                                     FileFRN.FRN2 = 0;
                                 }
@@ -848,8 +848,8 @@ namespace GalveZo
             {
                 if (disposedValue == false)
                 {
-                    MELRADEXBaseSource.MELRADEX_AssertErrAttach(ex);
-                    MELRADEXException exception = cMELRADEX.MELRADEXErr_LastException;
+                    SPIBaseSource.SPI_AssertErrAttach(ex);
+                    SPIException exception = cSPI.SPIErr_LastException;
 
                     if (AddAzureStorageExceptionData(ex, exception))
                     {
@@ -865,13 +865,13 @@ namespace GalveZo
             {
                 if (disposedValue == false)
                 {
-                    MELRADEXBaseSource.MELRADEX_AssertErrAttach(ex);
+                    SPIBaseSource.SPI_AssertErrAttach(ex);
                     throw;
                 }
             }
             finally
             {
-                cMELRADEX.MELRADEXExit(result);
+                cSPI.SPIExit(result);
             }
             return success;
         }

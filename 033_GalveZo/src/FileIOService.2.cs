@@ -6,13 +6,13 @@ using System.Threading;
 using System.Threading.Tasks;
 using System.ServiceModel;
 using LandaRia;
-using MELRADEXStdEnumLib;
+using SPIStdEnumLib;
 using JalmeDor;
 using VelvaTec;
 using MELRADEXComServiceBaseLib;
 using ZalveDor;
-using MELRADEXComConfigLib;
-using MELRADEXComServiceSetLib;
+using SPIComConfigLib;
+using SPIComServiceSetLib;
 using MELRADEXBrowseLib;
 using MELRADEXSqlLib;
 using MELRADEXServiceBusLib;
@@ -22,7 +22,7 @@ using ProtoBuf;
 
 namespace GalveZo
 {
-  public partial class FileIOService : MELRADEXServiceBase, IFileIOService, IDisposable, IUdpFileIOService {
+  public partial class FileIOService : SPIServiceBase, IFileIOService, IDisposable, IUdpFileIOService {
 
     #region Service Hub Request
 
@@ -40,16 +40,16 @@ namespace GalveZo
       try {
         // Set before MELRADEXEnter so the entry line is written under the service task id; the job
         // branch below may replace it with the job's display id.
-        cMELRADEX.LogTaskId = FileIOGlobals.g_ServiceLogTaskId;
-        iTrace = cMELRADEX.MELRADEXEnter(ModuleName + ".ProcessExecuteRequest");
+        cSPI.LogTaskId = FileIOGlobals.g_ServiceLogTaskId;
+        iTrace = cSPI.SPIEnter(ModuleName + ".ProcessExecuteRequest");
         string sUserId = "";
         string sMachine = "";
         Guid udSourceId = Guid.Empty;
 
         ExtractHeaderValues(ref udSourceId, ref sUserId, ref sMachine, Context);
 
-        if (cMELRADEX.cMELRADEXLog.LogIsActive)
-          cMELRADEX.cMELRADEXLog.InsertMsg(string.Format("SourceMachine={0}, SourceId={1}, SessionId={2}",
+        if (cSPI.cSPILog.LogIsActive)
+          cSPI.cSPILog.InsertMsg(string.Format("SourceMachine={0}, SourceId={1}, SessionId={2}",
                                                 sMachine, udSourceId, sUserId) + Environment.NewLine
                                                 + Request.ToString());
 
@@ -59,8 +59,8 @@ namespace GalveZo
         if (ServiceSet.TraceRetention != Request.TraceRetention) {
           ServiceSet.TraceRetention = Request.TraceRetention;
 
-          if (ServiceSet.TraceRetention == 0 || string.IsNullOrEmpty(cMELRADEX.cMELRADEXLog.LogFolder))
-            m_NextTracePurge = MELRADEXBase.DBDateSafeMax;
+          if (ServiceSet.TraceRetention == 0 || string.IsNullOrEmpty(cSPI.cSPILog.LogFolder))
+            m_NextTracePurge = SPIBase.DBDateSafeMax;
           else
             m_NextTracePurge = DateTime.UtcNow.AddMinutes(10);
         }
@@ -69,7 +69,7 @@ namespace GalveZo
         Request.TraceFolder = (Request.TraceFolder ?? "");
 
         if ((Request.TraceFolder ?? String.Empty).Length > 0)
-          Request.TraceFolder = cMELRADEX.MELRADEX_BackslashAtEnd(Request.TraceFolder);
+          Request.TraceFolder = cSPI.SPI_BackslashAtEnd(Request.TraceFolder);
 
         // Both a JobId and a JobDisplayId are required to route the request to a job trace; with
         // only one of them the request is handled as a service trace request.
@@ -88,38 +88,38 @@ namespace GalveZo
           // Service may have timed out the job trace, so we may be trying to start trace from hub service
           // after it has stopped. Just ignore...
           if (Request.RequestType == RequestTrace.RequestTypes.TraceStop && cJobState == null) {
-            cMELRADEX.cMELRADEXLog.InsertMsg("Ignoring request because JobId is not active. ");
+            cSPI.cSPILog.InsertMsg("Ignoring request because JobId is not active. ");
             return cMELRADEXExceptionDataRet;
           }
 
           if (cJobState != null) {
             // A known job keeps its own stored display id and is marked as referenced now; an
             // unknown job falls back to the display id carried by the request.
-            cMELRADEX.LogTaskId = cJobState.JobDisplayId;
+            cSPI.LogTaskId = cJobState.JobDisplayId;
             cJobState.TraceRequestReceived = true;
             cJobState.LastJobReference = DateTime.UtcNow;
           } else
-            cMELRADEX.LogTaskId = Request.JobDisplayId;
+            cSPI.LogTaskId = Request.JobDisplayId;
 
 
           // Job trace files are named from the task id instead of starting with a date, so every
           // file for a job groups under "<JobDisplayId> FileIO".
-          cMELRADEX.cMELRADEXLog.StartFileNameWithDate = false;
-          cMELRADEX.cMELRADEXLog.LogFileNamePrefix = cMELRADEX.LogTaskId + " FileIO";
+          cSPI.cSPILog.StartFileNameWithDate = false;
+          cSPI.cSPILog.LogFileNamePrefix = cSPI.LogTaskId + " FileIO";
 
           // always tunr on the service trace options.
           Request.LogDetailLevel |= m_ServiceTraceFlags;
 
           // only have hubservice trace flags in managed file transfer today.
           // until there is a FileIO trace logger in managed file transfer.
-          if (cMELRADEX.IsMFT)
+          if (cSPI.IsMFT)
             Request.TraceFolder = "";
         }
-        else if (cMELRADEX.ProductCategory == MELRADEXBase.ProductCategories.SPISDMSDK && Context != null) {
+        else if (cSPI.ProductCategory == SPIBase.ProductCategories.SPISDMSDK && Context != null) {
           // if trace start or stop request is issued from a FileIO client context, ignore it, 
           // because the SDK is taking care of its own trace for File Transfer Jobs.
-          if (cMELRADEX.cMELRADEXLog.LogIsActive)
-            cMELRADEX.cMELRADEXLog.InsertMsg("Ignoring service trace request that is not from the hub service. ");
+          if (cSPI.cSPILog.LogIsActive)
+            cSPI.cSPILog.InsertMsg("Ignoring service trace request that is not from the hub service. ");
 
           // Returns null, so the caller sees the ignored request as a success.
           return cMELRADEXExceptionDataRet;
@@ -132,24 +132,24 @@ namespace GalveZo
           // serializer's size tracing; clearing it turns all three off.
           m_ServiceUsingWrapTrace = (Request.RequestType == RequestTrace.RequestTypes.TraceStartWrap);
 
-          if ((Request.LogDetailLevel & MELRADEXEnums.LogDetailLevels.Memory) != 0)
-            m_ServiceTraceFlags |= MELRADEXEnums.LogDetailLevels.Memory;
+          if ((Request.LogDetailLevel & SPIEnums.LogDetailLevels.Memory) != 0)
+            m_ServiceTraceFlags |= SPIEnums.LogDetailLevels.Memory;
           else
-            m_ServiceTraceFlags &= ~MELRADEXEnums.LogDetailLevels.Memory;
+            m_ServiceTraceFlags &= ~SPIEnums.LogDetailLevels.Memory;
 
-          if ((Request.LogDetailLevel & MELRADEXEnums.LogDetailLevels.Serializing) != 0) {
-            m_ServiceTraceFlags |= MELRADEXEnums.LogDetailLevels.Serializing | MELRADEXEnums.LogDetailLevels.BlockTransferIndividual;
+          if ((Request.LogDetailLevel & SPIEnums.LogDetailLevels.Serializing) != 0) {
+            m_ServiceTraceFlags |= SPIEnums.LogDetailLevels.Serializing | SPIEnums.LogDetailLevels.BlockTransferIndividual;
             SerializeHelper.TraceSerializedSizes = true;
           }
           else {
-            m_ServiceTraceFlags &= ~(MELRADEXEnums.LogDetailLevels.Serializing | MELRADEXEnums.LogDetailLevels.BlockTransferIndividual);
+            m_ServiceTraceFlags &= ~(SPIEnums.LogDetailLevels.Serializing | SPIEnums.LogDetailLevels.BlockTransferIndividual);
             SerializeHelper.TraceSerializedSizes = false;
           }
 
           Request.LogDetailLevel |= m_ServiceTraceFlags;
         }
-        else if (Request.RequestType == RequestTrace.RequestTypes.TraceStop && cMELRADEX.cMELRADEXLog.LogIsActive)
-          m_ServiceTraceFlags &= ~MELRADEXEnums.LogDetailLevels.Memory;
+        else if (Request.RequestType == RequestTrace.RequestTypes.TraceStop && cSPI.cSPILog.LogIsActive)
+          m_ServiceTraceFlags &= ~SPIEnums.LogDetailLevels.Memory;
 
         // Job requests also reach this switch, so a job TraceStop still stops the log and its
         // memory stats.
@@ -161,80 +161,80 @@ namespace GalveZo
               if (!String.IsNullOrEmpty(Request.TraceFolder)) {
                 // Folders are compared without case and without the trailing backslash, so "C:\T"
                 // and "c:\t\" count as the same folder and the running log is not stopped.
-                if ((cMELRADEX.cMELRADEXLog.LogFolder??"").TrimEnd('\\').ToUpperInvariant() != Request.TraceFolder.TrimEnd('\\').ToUpperInvariant())
-                  cMELRADEX.cMELRADEXLog.LogStop();
-                cMELRADEX.cMELRADEXLog.LogFolder = Request.TraceFolder;
+                if ((cSPI.cSPILog.LogFolder??"").TrimEnd('\\').ToUpperInvariant() != Request.TraceFolder.TrimEnd('\\').ToUpperInvariant())
+                  cSPI.cSPILog.LogStop();
+                cSPI.cSPILog.LogFolder = Request.TraceFolder;
               }
-              cMELRADEX.cMELRADEXLog.Title = Request.TraceTitle;
-              cMELRADEX.cMELRADEXLog.DetailLevel = (int) Request.LogDetailLevel;
-              if ((Request.LogDetailLevel & MELRADEXEnums.LogDetailLevels.MemoryStats) != 0
-                || (m_ServiceTraceFlags & MELRADEXEnums.LogDetailLevels.MemoryStats) != 0)
-                cMELRADEX.cMELRADEXLog.MemoryStatsStart();
+              cSPI.cSPILog.Title = Request.TraceTitle;
+              cSPI.cSPILog.DetailLevel = (int) Request.LogDetailLevel;
+              if ((Request.LogDetailLevel & SPIEnums.LogDetailLevels.MemoryStats) != 0
+                || (m_ServiceTraceFlags & SPIEnums.LogDetailLevels.MemoryStats) != 0)
+                cSPI.cSPILog.MemoryStatsStart();
               // The last argument is 0 here and 1000 for the wrap start; that value is the only
               // difference between the two LogStart calls.
-              cMELRADEX.cMELRADEXLog.LogStart(true, true, 0);
-              cMELRADEX.cMELRADEXLog.InsertMsg("Full trace started: " + Request.ToString());
+              cSPI.cSPILog.LogStart(true, true, 0);
+              cSPI.cSPILog.InsertMsg("Full trace started: " + Request.ToString());
 
               break;
             }
 
           case RequestTrace.RequestTypes.TraceStartWrap: {
 
-              cMELRADEX.cMELRADEXLog.Title = Request.TraceTitle;
-              cMELRADEX.cMELRADEXLog.DetailLevel = (int) Request.LogDetailLevel;
-              if ((Request.LogDetailLevel & MELRADEXEnums.LogDetailLevels.MemoryStats) != 0
-                || (m_ServiceTraceFlags & MELRADEXEnums.LogDetailLevels.MemoryStats) != 0)
-                cMELRADEX.cMELRADEXLog.MemoryStatsStart();
-              cMELRADEX.cMELRADEXLog.LogStart(true, true, 1000);
-              cMELRADEX.cMELRADEXLog.InsertMsg("Wrap trace started: " + Request.ToString());
+              cSPI.cSPILog.Title = Request.TraceTitle;
+              cSPI.cSPILog.DetailLevel = (int) Request.LogDetailLevel;
+              if ((Request.LogDetailLevel & SPIEnums.LogDetailLevels.MemoryStats) != 0
+                || (m_ServiceTraceFlags & SPIEnums.LogDetailLevels.MemoryStats) != 0)
+                cSPI.cSPILog.MemoryStatsStart();
+              cSPI.cSPILog.LogStart(true, true, 1000);
+              cSPI.cSPILog.InsertMsg("Wrap trace started: " + Request.ToString());
 
               break;
             }
           case RequestTrace.RequestTypes.TraceStop: {
 
               if ((Request.RequestorUserId ?? String.Empty).Length > 0)
-                cMELRADEX.cMELRADEXLog.InsertMsg(string.Format("Trace Stop received from '{0}' on {1}. ",
+                cSPI.cSPILog.InsertMsg(string.Format("Trace Stop received from '{0}' on {1}. ",
                                                               Request.RequestorUserId,
                                                               Request.RequestorMachine));
 
-              cMELRADEX.cMELRADEXLog.LogStop();
-              cMELRADEX.cMELRADEXLog.MemoryStatsStop();
+              cSPI.cSPILog.LogStop();
+              cSPI.cSPILog.MemoryStatsStop();
               break;
             }
           case RequestTrace.RequestTypes.TraceSplit: {
 
                 if ((Request.RequestorUserId??String.Empty).Length > 0)
-                cMELRADEX.cMELRADEXLog.InsertMsg(string.Format("Trace Split received from '{0}' on {1}. ",
+                cSPI.cSPILog.InsertMsg(string.Format("Trace Split received from '{0}' on {1}. ",
                                                               Request.RequestorUserId,
                                                               Request.RequestorMachine));
 
               // The open state is read before stopping, so a split only starts a new file when a
               // trace was running; a closed log just takes the new folder, title and level for a
               // later start.
-              bool bLogIsOpen = cMELRADEX.cMELRADEXLog.LogIsOpen();
+              bool bLogIsOpen = cSPI.cSPILog.LogIsOpen();
 
               if (bLogIsOpen)
-                cMELRADEX.cMELRADEXLog.LogStop();
+                cSPI.cSPILog.LogStop();
 
               if ((Request.TraceFolder??String.Empty).Length > 0)
-                cMELRADEX.cMELRADEXLog.LogFolder = Request.TraceFolder;
+                cSPI.cSPILog.LogFolder = Request.TraceFolder;
 
               if ((Request.TraceTitle??String.Empty).Length > 0)
-                cMELRADEX.cMELRADEXLog.Title = Request.TraceTitle;
+                cSPI.cSPILog.Title = Request.TraceTitle;
 
-              cMELRADEX.cMELRADEXLog.DetailLevel = (int) Request.LogDetailLevel;
+              cSPI.cSPILog.DetailLevel = (int) Request.LogDetailLevel;
 
-              if ((Request.LogDetailLevel & MELRADEXEnums.LogDetailLevels.MemoryStats) != 0
-                || (m_ServiceTraceFlags & MELRADEXEnums.LogDetailLevels.MemoryStats) != 0)
-                cMELRADEX.cMELRADEXLog.MemoryStatsStart();
+              if ((Request.LogDetailLevel & SPIEnums.LogDetailLevels.MemoryStats) != 0
+                || (m_ServiceTraceFlags & SPIEnums.LogDetailLevels.MemoryStats) != 0)
+                cSPI.cSPILog.MemoryStatsStart();
 
               if (bLogIsOpen) {
-                cMELRADEX.cMELRADEXLog.LogStart(true, true, 0);
+                cSPI.cSPILog.LogStart(true, true, 0);
 
                 // Writes the requestor line again so it also appears at the top of the new file
                 // after the split.
                 if ((Request.RequestorUserId??String.Empty).Length > 0)
-                  cMELRADEX.cMELRADEXLog.InsertMsg(string.Format("Trace Split received from '{0}' on {1}. ",
+                  cSPI.cSPILog.InsertMsg(string.Format("Trace Split received from '{0}' on {1}. ",
                     Request.RequestorUserId, Request.RequestorMachine));
               }
 
@@ -243,13 +243,13 @@ namespace GalveZo
           case RequestTrace.RequestTypes.TraceDump:
           case RequestTrace.RequestTypes.TraceStopDump: {
 
-              cMELRADEX.cMELRADEXLog.InsertMsg("TraceDumpWrap received: " + Request.ToString());
+              cSPI.cSPILog.InsertMsg("TraceDumpWrap received: " + Request.ToString());
 
               if ((Request.TraceFolder??String.Empty).Length > 0)
-                cMELRADEX.cMELRADEXLog.LogFolder = Request.TraceFolder;
+                cSPI.cSPILog.LogFolder = Request.TraceFolder;
 
               // Both dump types share this case; only TraceStopDump passes true.
-              cMELRADEX.cMELRADEXLog.DumpWrapTrace(Request.RequestType == RequestTrace.RequestTypes.TraceStopDump);
+              cSPI.cSPILog.DumpWrapTrace(Request.RequestType == RequestTrace.RequestTypes.TraceStopDump);
               break;
             }
           default:
@@ -257,13 +257,13 @@ namespace GalveZo
             throw new ApplicationException("Unrecognized Request Type=" + (int)Request.RequestType);
         }
       } catch (Exception eOuter) {
-        MELRADEX_AssertErrAttach(eOuter);
+        SPI_AssertErrAttach(eOuter);
 
         cMELRADEXExceptionDataRet = new MELRADEXExceptionData(eOuter);
         cMELRADEXExceptionDataRet.Message = "Trace request failed. " + Environment.NewLine + cMELRADEXExceptionDataRet.ToString();
 
       } finally {
-        cMELRADEX.MELRADEXExit(iTrace);
+        cSPI.SPIExit(iTrace);
       }
 
       return cMELRADEXExceptionDataRet;
@@ -281,14 +281,14 @@ namespace GalveZo
       int iTrace = 0;
       // The buffered line limit is swapped for the bus default during the cancel and restored in
       // finally, even when the cancel fails.
-      var lTraceEntryLen = cMELRADEX.cMELRADEXLog.BufferedLinesMax;
+      var lTraceEntryLen = cSPI.cSPILog.BufferedLinesMax;
 
       try {
-        cMELRADEX.cMELRADEXLog.BufferedLinesMax = ServiceBus.DefaultBufferedLinesMax;
-        iTrace = cMELRADEX.MELRADEXEnter(ModuleName + ".CancelJobTasks");
+        cSPI.cSPILog.BufferedLinesMax = ServiceBus.DefaultBufferedLinesMax;
+        iTrace = cSPI.SPIEnter(ModuleName + ".CancelJobTasks");
 
-        if (cMELRADEX.cMELRADEXLog.LogIsActive)
-          cMELRADEX.cMELRADEXLog.InsertMsg(String.Format("JobId={0}, SourceId={1}", JobId, SourceId));
+        if (cSPI.cSPILog.LogIsActive)
+          cSPI.cSPILog.InsertMsg(String.Format("JobId={0}, SourceId={1}", JobId, SourceId));
 
         JobStateItem cJobState = null;
 
@@ -329,20 +329,20 @@ namespace GalveZo
           if (cFileTaskToCancel == null)
             break;
 
-          if (cMELRADEX.cMELRADEXLog.LogIsActive)
-            cMELRADEX.cMELRADEXLog.InsertMsg(string.Format("Creating task to cancel TaskId={0}",
+          if (cSPI.cSPILog.LogIsActive)
+            cSPI.cSPILog.InsertMsg(string.Format("Creating task to cancel TaskId={0}",
                                                   cFileTaskToCancel.TaskId));
           bCancelTaskExecuted = true;
 
           FileTask LocalFileTaskToCancel = cFileTaskToCancel;
           // The task id is captured here so the cancel thread logs under the caller's task id,
           // because LogTaskId is set for each thread.
-          var LogTaskId = cMELRADEX.LogTaskId;
+          var LogTaskId = cSPI.LogTaskId;
 
           // LongRunning gives each cancel its own thread, so a CancelActions call that blocks does
           // not hold up pool threads or the loop.
-          cMELRADEX.StartNewTask(() => {
-            cMELRADEX.LogTaskId = LogTaskId;
+          cSPI.StartNewTask(() => {
+            cSPI.LogTaskId = LogTaskId;
             LocalFileTaskToCancel.CancelActions();
           }, TaskCreationOptions.LongRunning);
         }
@@ -362,11 +362,11 @@ namespace GalveZo
         if (cJobState != null && !bSetAllToAbort)
           FileIOItem.ReleaseFileIOForJob(cJobState);
       } catch (Exception eOuter) {
-        MELRADEX_AssertErrAttach(eOuter);
+        SPI_AssertErrAttach(eOuter);
       } finally {
-        cMELRADEX.MELRADEXExit(iTrace);
+        cSPI.SPIExit(iTrace);
         // Put back after MELRADEXExit so the exit line is still written under the temporary limit.
-        cMELRADEX.cMELRADEXLog.BufferedLinesMax = lTraceEntryLen;
+        cSPI.cSPILog.BufferedLinesMax = lTraceEntryLen;
       }
     }
 
@@ -382,7 +382,7 @@ namespace GalveZo
       int iTrace = 0;
 
       try {
-        iTrace = cMELRADEX.MELRADEXEnter(ModuleName + ".CancelRequest");
+        iTrace = cSPI.SPIEnter(ModuleName + ".CancelRequest");
 
         FileTask cFileTaskToCancel = null;
 
@@ -398,31 +398,31 @@ namespace GalveZo
         }
 
         if (cFileTaskToCancel == null) {
-          if (cMELRADEX.cMELRADEXLog.LogIsActive)
-            cMELRADEX.cMELRADEXLog.InsertMsg(string.Format("Failed to find RequestId={0} to cancel.",
+          if (cSPI.cSPILog.LogIsActive)
+            cSPI.cSPILog.InsertMsg(string.Format("Failed to find RequestId={0} to cancel.",
                                                   RequestId));
           return;
         }
 
 
-        if (cMELRADEX.cMELRADEXLog.LogIsActive)
-          cMELRADEX.cMELRADEXLog.InsertMsg(string.Format("Starting cancel of RequestId={0}",
+        if (cSPI.cSPILog.LogIsActive)
+          cSPI.cSPILog.InsertMsg(string.Format("Starting cancel of RequestId={0}",
                                                 RequestId));
 
         // The cancel thread runs after the lock is released, so the task may already have moved on
         // to another request by then.
         FileTask LocalFileTaskToCancel = cFileTaskToCancel;
-        var LogTaskId = cMELRADEX.LogTaskId;
+        var LogTaskId = cSPI.LogTaskId;
 
-        cMELRADEX.StartNewTask(() => {
-          cMELRADEX.LogTaskId = LogTaskId;
+        cSPI.StartNewTask(() => {
+          cSPI.LogTaskId = LogTaskId;
           LocalFileTaskToCancel.CancelActions();
         }, TaskCreationOptions.LongRunning);
 
       } catch (Exception eOuter) {
-        MELRADEX_AssertErrAttach(eOuter);
+        SPI_AssertErrAttach(eOuter);
       } finally {
-        cMELRADEX.MELRADEXExit(iTrace);
+        cSPI.SPIExit(iTrace);
       }
     }
 
@@ -438,7 +438,7 @@ namespace GalveZo
       try {
         m_ServiceSet.FileIORequestAborted(RequestId);
       } catch (Exception eOuter) {
-        MELRADEX_AssertErrAttach(eOuter);
+        SPI_AssertErrAttach(eOuter);
       }
     }
 
@@ -455,7 +455,7 @@ namespace GalveZo
       // OperationContext.Current is tied to the calling thread, so it is captured here and passed
       // into the task explicitly.
       var Context = OperationContext.Current;
-      return cMELRADEX.RunAsTask<FileActionStatus[]>(() => ProcessGetCopyProgress(CopyProgressRequest, Context));
+      return cSPI.RunAsTask<FileActionStatus[]>(() => ProcessGetCopyProgress(CopyProgressRequest, Context));
     }
 
     #endregion
@@ -478,22 +478,22 @@ namespace GalveZo
         if (disposing) {
 
           // dispose non-managed objects
-          if (IsMELRADEXCommonInitialized) {
+          if (IsSPICommonInitialized) {
             int iTrace = 0;
 
-            string sCurrTaskId = cMELRADEX.LogTaskId;
+            string sCurrTaskId = cSPI.LogTaskId;
 
             try {
-              cMELRADEX.LogTaskId = FileIOGlobals.g_ServiceLogTaskId;
-              iTrace = cMELRADEX.MELRADEXEnter(ModuleName + ".Dispose");
+              cSPI.LogTaskId = FileIOGlobals.g_ServiceLogTaskId;
+              iTrace = cSPI.SPIEnter(ModuleName + ".Dispose");
               // Set before the host is aborted and the threads are terminated, so running loops
               // can see that the program is ending.
-              cMELRADEX.MELRADEX_TerminateProgram = true;
+              cSPI.SPI_TerminateProgram = true;
 
               if (ServiceHost != null
                 && ServiceHost.State == System.ServiceModel.CommunicationState.Opened) {
 
-                cMELRADEX.cMELRADEXLog.InsertMsg("Executing ServiceHost.Abort");
+                cSPI.cSPILog.InsertMsg("Executing ServiceHost.Abort");
                 ServiceHost.Abort();
 
               }
@@ -509,7 +509,7 @@ namespace GalveZo
               ThreadPoolItem.TerminateAllThreads(lJobStates);
               DateTime dtEnd = DateTime.UtcNow.AddSeconds(30);
 
-              cMELRADEX.cMELRADEXLog.InsertMsg("Waiting for file tasks to terminate.");
+              cSPI.cSPILog.InsertMsg("Waiting for file tasks to terminate.");
 
               // Polls every 500 ms; the lock is taken for each check, so tasks can still remove
               // themselves from the pool between polls.
@@ -539,7 +539,7 @@ namespace GalveZo
                     oSB.Append(cFileTaskReview.CurrentFileTaskRequest.ToString());
                   }
 
-                  cMELRADEX.cMELRADEXLog.InsertMsg(oSB.ToString());
+                  cSPI.cSPILog.InsertMsg(oSB.ToString());
                 }
 
               }
@@ -575,18 +575,18 @@ namespace GalveZo
               }
 
             } catch (Exception eOuter) {
-              MELRADEX_AssertErrAttach(eOuter);
+              SPI_AssertErrAttach(eOuter);
             } finally {
 
-              cMELRADEX.MELRADEXExit(iTrace);
+              cSPI.SPIExit(iTrace);
 
               // Runs after MELRADEXExit so the exit line still goes to the service log before it
               // is closed.
-              cMELRADEX.LogTaskIdClose();
+              cSPI.LogTaskIdClose();
             }
 
             // go back to current task id for rest of dispose..
-            cMELRADEX.LogTaskId = sCurrTaskId;
+            cSPI.LogTaskId = sCurrTaskId;
           }
         }
       }

@@ -14,13 +14,13 @@ using System.Threading.Tasks;
 using System.Timers;
 using ZalveDor;
 using JalmeDor;
-using SPIComServiceBaseLib;
+using MELRADEXComServiceBaseLib;
 using SPIComServiceSetLib;
-using SPIBrowseLib;
+using MELRADEXBrowseLib;
 using SPIComConfigLib;
 using SPICryptoLib;
 using VelvaTec;
-using SPISqlLib;
+using MELRADEXSqlLib;
 using LandaRia;
 using SPIStdBaseWLib;
 using SPIStdEnumLib;
@@ -119,7 +119,7 @@ namespace GalveZo
 
 											ActionStatus.RequestId = Task.CurrentFileTaskRequest.RequestId;
 
-											TransmissionStatistics TransmissionStatistics = SPIThrottle.cSPIThrottle.StatisticsForTask(Task.TaskId, Task.JobState.JobId);
+											TransmissionStatistics TransmissionStatistics = MELRADEXThrottle.cMELRADEXThrottle.StatisticsForTask(Task.TaskId, Task.JobState.JobId);
 
 											ActionStatus.BytesTransmitted = checked(TransmissionStatistics.ReadEncodedBytes + TransmissionStatistics.WriteEncodedBytes);                                    
 
@@ -346,7 +346,7 @@ namespace GalveZo
                     if (Request.RequestType == BrowseRequest.RequestTypes.BrowseFiles)
                     {
                         SPIBase basBrowse = cSPI;
-                        BrowseItm.BrowseCls = new SPIBrowseLib.Browse(ref basBrowse, ReturnBrowseRequest);
+                        BrowseItm.BrowseCls = new MELRADEXBrowseLib.Browse(ref basBrowse, ReturnBrowseRequest);
                         cSPI = basBrowse;
 
                         Request.BrowseClassId = BrowseItm.BrowseCls.BrowseId;
@@ -374,7 +374,7 @@ namespace GalveZo
 
                     if (BrowseItm == null)
                     {
-                        Request.ExceptionData = new JalmeDor.SPIExceptionData(0, "Desired browse class no longer exists.",
+                        Request.ExceptionData = new JalmeDor.MELRADEXExceptionData(0, "Desired browse class no longer exists.",
                                                                                         SPIBase.EventSeverity.Error, SPIBase.EventCategory.FileList);
                         ReturnBrowseRequest(Request);
 
@@ -407,7 +407,7 @@ namespace GalveZo
 			{
 				SPI_AssertErrAttach(e, "", "");
 				
-				Request.ExceptionData = new JalmeDor.SPIExceptionData(e);
+				Request.ExceptionData = new JalmeDor.MELRADEXExceptionData(e);
 
 				ReturnBrowseRequest(Request);
 			}
@@ -510,7 +510,7 @@ namespace GalveZo
 
 				int MinimumRDCVersion = Status.MinimumRDCVersion;
 
-				Status.RDCVersion = VelvaTec.SPIServerInfo.RDCVersion(ref MinimumRDCVersion);
+				Status.RDCVersion = VelvaTec.MELRADEXServerInfo.RDCVersion(ref MinimumRDCVersion);
 
 				Status.MinimumRDCVersion = MinimumRDCVersion;
 

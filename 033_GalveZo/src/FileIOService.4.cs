@@ -9,20 +9,20 @@ using Microsoft.Win32;
 using Ionic.Zlib;
 
 using LandaRia;
-using MELRADEXStdBaseWLib;
-using MELRADEXStdEnumLib;
+using SPIStdBaseWLib;
+using SPIStdEnumLib;
 
-using MELRADEXComServiceSetLib;
+using SPIComServiceSetLib;
 using MELRADEXComServiceBaseLib;
 using MELRADEXCloudServices;
 using JalmeDor;
-using MELRADEXCryptoLib;
+using SPICryptoLib;
 using ZalveDor;
 using JalviLia;
 
 namespace GalveZo
 {
-    public partial class FileIOService: MELRADEXServiceBase, IFileIOService, IUdpFileIOService, IDisposable
+    public partial class FileIOService: SPIServiceBase, IFileIOService, IUdpFileIOService, IDisposable
     {
         /// <summary>
         /// Probes the registry once per service lifetime and caches the answer. Only the existence
@@ -47,7 +47,7 @@ namespace GalveZo
 
             try
             {
-                iMELRADEXEnter = cMELRADEX.MELRADEXEnter(ModuleName + ".IsLockingDriverPresent", MELRADEXBase.EnterExitTraceLevels.Standard);
+                iMELRADEXEnter = cSPI.SPIEnter(ModuleName + ".IsLockingDriverPresent", SPIBase.EnterExitTraceLevels.Standard);
 
                 cRegKey = Registry.LocalMachine.OpenSubKey(@"SYSTEM\CurrentControlSet\Services\SPIMFltr", false);
                 if (cRegKey != null)
@@ -59,14 +59,14 @@ namespace GalveZo
             }
             catch (Exception ex)
             {
-                MELRADEX_AssertErrAttach(ex);
+                SPI_AssertErrAttach(ex);
             }
             finally
             {
                 // Copying from the cached field in finally returns the same answer on success,
                 // failure or exception.
                 IsLockingDriverPresent = IsLockingDriverPresent_LockingPresent;
-                cMELRADEX.MELRADEXExit(iMELRADEXEnter);
+                cSPI.SPIExit(iMELRADEXEnter);
             }
 
             return IsLockingDriverPresent;
@@ -90,11 +90,11 @@ namespace GalveZo
 
             try
             {
-                iMELRADEXEnter = cMELRADEX.MELRADEXEnter(ModuleName + ".EnablePrivilege", MELRADEXBase.EnterExitTraceLevels.Standard);
+                iMELRADEXEnter = cSPI.SPIEnter(ModuleName + ".EnablePrivilege", SPIBase.EnterExitTraceLevels.Standard);
 
-                if (cMELRADEX.cMELRADEXLog.LogIsActive == true)
+                if (cSPI.cSPILog.LogIsActive == true)
                 {
-                    cMELRADEX.cMELRADEXLog.InsertMsg(string.Format("Enabling privilege {0} on {1}", PrivilegeName, ServerName), true, true);
+                    cSPI.cSPILog.InsertMsg(string.Format("Enabling privilege {0} on {1}", PrivilegeName, ServerName), true, true);
                 }
 
                 if (WinAPIs.OpenThreadToken(WinAPIs.GetCurrentThread(), WinAPIs.TOKEN_QUERY | WinAPIs.TOKEN_ADJUST_PRIVILEGES, true, ref hProcessToken) == false)
@@ -104,9 +104,9 @@ namespace GalveZo
                     // through to the process token; any other error aborts.
                     if (ErrNum != (int)WinAPIs.ERRORS.ERROR_NO_TOKEN)
                     {
-                        if (cMELRADEX.cMELRADEXLog.LogIsActive == true)
+                        if (cSPI.cSPILog.LogIsActive == true)
                         {
-                            cMELRADEX.cMELRADEXLog.InsertMsg(string.Format("OpentThreadToken error=0x{0:x} {1}", ErrNum, MELRADEXBaseW.DecodeAPIError(ErrNum)), true, true);
+                            cSPI.cSPILog.InsertMsg(string.Format("OpentThreadToken error=0x{0:x} {1}", ErrNum, SPIBaseW.DecodeAPIError(ErrNum)), true, true);
                         }
                         return false;
                     }
@@ -114,9 +114,9 @@ namespace GalveZo
                     if (WinAPIs.OpenProcessToken(System.Diagnostics.Process.GetCurrentProcess().Handle, WinAPIs.TOKEN_QUERY | WinAPIs.TOKEN_ADJUST_PRIVILEGES, ref hProcessToken) == false)
                     {
                         ErrNum = Marshal.GetLastWin32Error();
-                        if (cMELRADEX.cMELRADEXLog.LogIsActive == true)
+                        if (cSPI.cSPILog.LogIsActive == true)
                         {
-                            cMELRADEX.cMELRADEXLog.InsertMsg(string.Format("OpenProcessToken error=0x{0:x} {1}", ErrNum, MELRADEXBaseW.DecodeAPIError(ErrNum)), true, true);
+                            cSPI.cSPILog.InsertMsg(string.Format("OpenProcessToken error=0x{0:x} {1}", ErrNum, SPIBaseW.DecodeAPIError(ErrNum)), true, true);
                         }
                         return false;
                     }
@@ -127,9 +127,9 @@ namespace GalveZo
                 if (WinAPIs.LookupPrivilegeValue(ServerName, PrivilegeName, ref tkp.TheLuid) == false)
                 {
                     ErrNum = Marshal.GetLastWin32Error();
-                    if (cMELRADEX.cMELRADEXLog.LogIsActive == true)
+                    if (cSPI.cSPILog.LogIsActive == true)
                     {
-                        cMELRADEX.cMELRADEXLog.InsertMsg(string.Format("LookupPrivilegeValue error={0:x} {1}", ErrNum, MELRADEXBaseW.DecodeAPIError(ErrNum)), true, true);
+                        cSPI.cSPILog.InsertMsg(string.Format("LookupPrivilegeValue error={0:x} {1}", ErrNum, SPIBaseW.DecodeAPIError(ErrNum)), true, true);
                     }
                     return false;
                 }
@@ -144,9 +144,9 @@ namespace GalveZo
                 // Any nonzero code, including the not-all-assigned warning, is treated as failure.
                 if (ErrNum != 0)
                 {
-                    if (cMELRADEX.cMELRADEXLog.LogIsActive == true)
+                    if (cSPI.cSPILog.LogIsActive == true)
                     {
-                        cMELRADEX.cMELRADEXLog.InsertMsg(string.Format("AdjustTokenPrivileges error=0x{0:x} {1}", ErrNum, MELRADEXBaseW.DecodeAPIError(ErrNum)), true, true);
+                        cSPI.cSPILog.InsertMsg(string.Format("AdjustTokenPrivileges error=0x{0:x} {1}", ErrNum, SPIBaseW.DecodeAPIError(ErrNum)), true, true);
                     }
                     return false;
                 }
@@ -154,7 +154,7 @@ namespace GalveZo
             }
             catch (Exception ex)
             {
-                MELRADEX_AssertErrAttach(ex);
+                SPI_AssertErrAttach(ex);
                 throw;
             }
             finally
@@ -162,7 +162,7 @@ namespace GalveZo
                 // The token handle is closed on every path, including early returns and rethrown
                 // exceptions.
                 if (hProcessToken != IntPtr.Zero) WinAPIs.CloseHandle(hProcessToken);
-                cMELRADEX.MELRADEXExit(iMELRADEXEnter);
+                cSPI.SPIExit(iMELRADEXEnter);
             }
         } // EnablePrivilege
 
@@ -172,16 +172,16 @@ namespace GalveZo
         private void m_ServiceSet_ConnectionEstablished(ComServiceItem ServiceItem)
         {
             int                 iMELRADEXEnter = 0;
-            string              strLogTartId = cMELRADEX.LogTaskId;
+            string              strLogTartId = cSPI.LogTaskId;
 
             try
             {
-                cMELRADEX.LogTaskId = FileIOGlobals.g_ServiceLogTaskId;
-                iMELRADEXEnter = cMELRADEX.MELRADEXEnter(ModuleName + ".m_ServiceSet_ConnectionEstablished", MELRADEXBase.EnterExitTraceLevels.Standard);
+                cSPI.LogTaskId = FileIOGlobals.g_ServiceLogTaskId;
+                iMELRADEXEnter = cSPI.SPIEnter(ModuleName + ".m_ServiceSet_ConnectionEstablished", SPIBase.EnterExitTraceLevels.Standard);
 
-                if (cMELRADEX.cMELRADEXLog.LogIsActive == true)
+                if (cSPI.cSPILog.LogIsActive == true)
                 {
-                    cMELRADEX.cMELRADEXLog.InsertMsg(string.Format("Connection established to '{0}'. LimitPercentOfNet={1:n0}%", 
+                    cSPI.cSPILog.InsertMsg(string.Format("Connection established to '{0}'. LimitPercentOfNet={1:n0}%", 
                         ServiceItem.DisplayTraceName,
                         ServiceItem.LimitPercentOfNet * 100), true, true);
                 }
@@ -192,31 +192,31 @@ namespace GalveZo
             }
             catch (Exception ex)
             {
-                MELRADEX_AssertErrAttach(ex);
+                SPI_AssertErrAttach(ex);
             }
             finally
             {
-                cMELRADEX.MELRADEXExit(iMELRADEXEnter);
+                cSPI.SPIExit(iMELRADEXEnter);
                 // The caller's log task id is restored so this event handler does not retag the
                 // caller's later log lines.
-                cMELRADEX.LogTaskId = strLogTartId;
+                cSPI.LogTaskId = strLogTartId;
             }
         }
 
-        private void m_ServiceSet_ConnectionLost(ComServiceItem ServiceItem, MELRADEXException exMELRADEX, string ServiceName)
+        private void m_ServiceSet_ConnectionLost(ComServiceItem ServiceItem, SPIException exMELRADEX, string ServiceName)
         {
-            string strLogTartId = cMELRADEX.LogTaskId;
+            string strLogTartId = cSPI.LogTaskId;
 
             int                 iMELRADEXEnter = 0;
 
             try
             {
-                cMELRADEX.LogTaskId = FileIOGlobals.g_ServiceLogTaskId;
-                iMELRADEXEnter = cMELRADEX.MELRADEXEnter(ModuleName + ".m_ServiceSet_ConnectionLost", MELRADEXBase.EnterExitTraceLevels.Standard);
+                cSPI.LogTaskId = FileIOGlobals.g_ServiceLogTaskId;
+                iMELRADEXEnter = cSPI.SPIEnter(ModuleName + ".m_ServiceSet_ConnectionLost", SPIBase.EnterExitTraceLevels.Standard);
 
-                if (exMELRADEX != null && cMELRADEX.cMELRADEXLog.LogIsActive == true)
+                if (exMELRADEX != null && cSPI.cSPILog.LogIsActive == true)
                 {
-                    cMELRADEX.cMELRADEXLog.InsertMsg(string.Format("{0} {1}: ", ServiceItem.ComServerName, ServiceName) +
+                    cSPI.cSPILog.InsertMsg(string.Format("{0} {1}: ", ServiceItem.ComServerName, ServiceName) +
                         Environment.NewLine + exMELRADEX.ToString(), true, true);
                 }
 
@@ -231,7 +231,7 @@ namespace GalveZo
                         var LocalFileTaskItem = FileTaskItem;
                         // Each task is notified on its own long-running task, so a slow
                         // ConnectionLost cannot hold the pool lock or the connection thread.
-                        cMELRADEX.StartNewTask(() =>
+                        cSPI.StartNewTask(() =>
                          {
                              LocalFileTaskItem.ConnectionLost(ServiceItem.ComServerNameUpper, LocalexMELRADEX);
                          }, TaskCreationOptions.LongRunning);
@@ -248,9 +248,9 @@ namespace GalveZo
                         {   // source is remote
                             if (cb.AgentSupplyingData.ComServerNameUpper == ServiceItem.ComServerNameUpper)
                             {   // source is the link dead
-                                if (cMELRADEX.cMELRADEXLog.LogIsActive == true)
+                                if (cSPI.cSPILog.LogIsActive == true)
                                 {
-                                    cMELRADEX.cMELRADEXLog.InsertMsg(string.Format("Canceling CopyBlockTask for OriginFileTaskId={0} due to path loss for {1}", cb.OriginFileTaskId, ServiceItem.ComServerName), true, true);
+                                    cSPI.cSPILog.InsertMsg(string.Format("Canceling CopyBlockTask for OriginFileTaskId={0} due to path loss for {1}", cb.OriginFileTaskId, ServiceItem.ComServerName), true, true);
                                 }
                                 // Cancelling only sets the flag; the task stays in the dictionary
                                 // until it is terminated elsewhere.
@@ -262,29 +262,29 @@ namespace GalveZo
             }
             catch (Exception ex)
             {
-                MELRADEX_AssertErrAttach(ex);
+                SPI_AssertErrAttach(ex);
             }
             finally
             {
-                cMELRADEX.MELRADEXExit(iMELRADEXEnter);
-                cMELRADEX.LogTaskId = strLogTartId;
+                cSPI.SPIExit(iMELRADEXEnter);
+                cSPI.LogTaskId = strLogTartId;
             }
         } // m_ServiceSet_ConnectionLost
 
         private void ServiceSet_CopyBlockEvent( FileTaskRequest Request )
         {
-            string          strLogTaskId = cMELRADEX.LogTaskId;
+            string          strLogTaskId = cSPI.LogTaskId;
 
             int                 iMELRADEXEnter = 0;
 
             try
             {
-                cMELRADEX.LogTaskId = Request.JobDisplayId;
-                iMELRADEXEnter = cMELRADEX.MELRADEXEnter(ModuleName + ".ServiceSet_CopyBlockEvent", MELRADEXBase.EnterExitTraceLevels.Standard);
+                cSPI.LogTaskId = Request.JobDisplayId;
+                iMELRADEXEnter = cSPI.SPIEnter(ModuleName + ".ServiceSet_CopyBlockEvent", SPIBase.EnterExitTraceLevels.Standard);
 
-                if (cMELRADEX.cMELRADEXLog.LogIsActive == true)
+                if (cSPI.cSPILog.LogIsActive == true)
                 {
-                    cMELRADEX.cMELRADEXLog.InsertMsg("CopyBlockEvent received: " + Environment.NewLine + Request.ToString(), true, true);
+                    cSPI.cSPILog.InsertMsg("CopyBlockEvent received: " + Environment.NewLine + Request.ToString(), true, true);
                 }
 
                 // error notification requests interrupt the processing thread
@@ -314,9 +314,9 @@ namespace GalveZo
                     // shows the origin id, not the missing destination id.
                     if (!m_FileTaskPool.TryGetValue(Request.DestinationFileTaskId, out DestFileTask))
                     {
-                        if (cMELRADEX.cMELRADEXLog.LogIsActive == true)
+                        if (cSPI.cSPILog.LogIsActive == true)
                         {
-                            cMELRADEX.cMELRADEXLog.InsertMsg(string.Format("CopyBlockEvent ignored. Could not locate target FileTask {0}", Request.OriginFileTaskId), true, true);
+                            cSPI.cSPILog.InsertMsg(string.Format("CopyBlockEvent ignored. Could not locate target FileTask {0}", Request.OriginFileTaskId), true, true);
                         }
                         return;
                     }
@@ -324,9 +324,9 @@ namespace GalveZo
                     // event is dropped.
                     if (DestFileTask.CurrentFileTaskRequest == null)
                     {
-                        if (cMELRADEX.cMELRADEXLog.LogIsActive == true)
+                        if (cSPI.cSPILog.LogIsActive == true)
                         {
-                            cMELRADEX.cMELRADEXLog.InsertMsg(string.Format("CopyBlockEvent {0} ignored. CurrentFileTaskRequest is nothing", Request.OriginFileTaskId), true, true);
+                            cSPI.cSPILog.InsertMsg(string.Format("CopyBlockEvent {0} ignored. CurrentFileTaskRequest is nothing", Request.OriginFileTaskId), true, true);
                         }
                         return;
                     }
@@ -341,45 +341,45 @@ namespace GalveZo
 
                 if (OriginRequestId != Request.ParentRequestId)
                 {
-                    if (cMELRADEX.cMELRADEXLog.LogIsActive == true)
+                    if (cSPI.cSPILog.LogIsActive == true)
                     {
-                        cMELRADEX.cMELRADEXLog.InsertMsg(string.Format("CopyBlockEvent ignored. Destination FileTask {0} not processing expected request.", Request.DestinationFileTaskId), true, true);
+                        cSPI.cSPILog.InsertMsg(string.Format("CopyBlockEvent ignored. Destination FileTask {0} not processing expected request.", Request.DestinationFileTaskId), true, true);
                     }
                     return;
                 }
 
                 // start the CopyBlockEvent processing on a separate thread so failure sensing and acks are not blocked
-                cMELRADEX.StartNewTask(() =>
+                cSPI.StartNewTask(() =>
                  {
                      ProcessCopyBlockEvent(Request, DestFileTask);
                  }, TaskCreationOptions.None);
             }
             catch (Exception ex)
             {
-                MELRADEX_AssertErrAttach(ex);
+                SPI_AssertErrAttach(ex);
             }
             finally
             {
-                cMELRADEX.MELRADEXExit(iMELRADEXEnter);
-                cMELRADEX.cMELRADEXLog.FlushBufferedLines();
-                cMELRADEX.LogTaskId = strLogTaskId;
+                cSPI.SPIExit(iMELRADEXEnter);
+                cSPI.cSPILog.FlushBufferedLines();
+                cSPI.LogTaskId = strLogTaskId;
             }
         } // ServiceSet_CopyBlockEvent
 
         private void ProcessCopyBlockEvent(FileTaskRequest Request, FileTask DestFileTask)
         {
-            string          strLogTaskId = cMELRADEX.LogTaskId;
+            string          strLogTaskId = cSPI.LogTaskId;
 
             int                 iMELRADEXEnter = 0;
 
             try
             {
-                cMELRADEX.LogTaskId = Request.JobDisplayId;
-                iMELRADEXEnter = cMELRADEX.MELRADEXEnter(ModuleName + "." + System.Reflection.MethodBase.GetCurrentMethod().Name, MELRADEXBase.EnterExitTraceLevels.Standard);
+                cSPI.LogTaskId = Request.JobDisplayId;
+                iMELRADEXEnter = cSPI.SPIEnter(ModuleName + "." + System.Reflection.MethodBase.GetCurrentMethod().Name, SPIBase.EnterExitTraceLevels.Standard);
 
-                if (cMELRADEX.cMELRADEXLog.LogIsActive == true)
+                if (cSPI.cSPILog.LogIsActive == true)
                 {
-                    cMELRADEX.cMELRADEXLog.InsertMsg("Processing CopyBlockEvent: " + Environment.NewLine + Request.ToString(), true, true);
+                    cSPI.cSPILog.InsertMsg("Processing CopyBlockEvent: " + Environment.NewLine + Request.ToString(), true, true);
                 }
 
                 // Write requests resume the destination writer with this block. Error returns and
@@ -407,13 +407,13 @@ namespace GalveZo
             }
             catch (Exception ex)
             {
-                MELRADEX_AssertErrAttach(ex);
+                SPI_AssertErrAttach(ex);
             }
             finally
             {
-                cMELRADEX.MELRADEXExit(iMELRADEXEnter);
-                cMELRADEX.cMELRADEXLog.FlushBufferedLines();
-                cMELRADEX.LogTaskId = strLogTaskId;
+                cSPI.SPIExit(iMELRADEXEnter);
+                cSPI.cSPILog.FlushBufferedLines();
+                cSPI.LogTaskId = strLogTaskId;
             }
         } // ProcessCopyBlockEvent
 
@@ -434,7 +434,7 @@ namespace GalveZo
 
             try
             {
-                iMELRADEXEnter = cMELRADEX.MELRADEXEnter(ModuleName + ".TerminateCopyBlockTask", MELRADEXBase.EnterExitTraceLevels.Standard);
+                iMELRADEXEnter = cSPI.SPIEnter(ModuleName + ".TerminateCopyBlockTask", SPIBase.EnterExitTraceLevels.Standard);
 
                 CopyBlockTask CopyBlockTaskItem = null;
 
@@ -445,9 +445,9 @@ namespace GalveZo
                     if (m_CopyBlockTasksForRemotes.TryGetValue(OriginTaskId, out CopyBlockTaskItem))
                     {
                         m_CopyBlockTasksForRemotes.Remove(OriginTaskId);
-                        if (cMELRADEX.cMELRADEXLog.LogIsActive == true)
+                        if (cSPI.cSPILog.LogIsActive == true)
                         {
-                            cMELRADEX.cMELRADEXLog.InsertMsg(string.Format("Removed CopyBlockTask for OriginFileTaskId={0}, m_CopyBlockTasksForRemotes.Count={1:n0}", OriginTaskId, m_CopyBlockTasksForRemotes.Count), true, true);
+                            cSPI.cSPILog.InsertMsg(string.Format("Removed CopyBlockTask for OriginFileTaskId={0}, m_CopyBlockTasksForRemotes.Count={1:n0}", OriginTaskId, m_CopyBlockTasksForRemotes.Count), true, true);
                         }
                     }
                 }
@@ -457,11 +457,11 @@ namespace GalveZo
             }
             catch (Exception ex)
             {
-                MELRADEX_AssertErrAttach(ex);
+                SPI_AssertErrAttach(ex);
             }
             finally
             {
-                cMELRADEX.MELRADEXExit(iMELRADEXEnter);
+                cSPI.SPIExit(iMELRADEXEnter);
             }
         } // TerminateCopyBlockTask
 
@@ -478,11 +478,11 @@ namespace GalveZo
 
             try
             {
-                iMELRADEXEnter = cMELRADEX.MELRADEXEnter(ModuleName + ".TerminateCopyBlockTasksForJob", MELRADEXBase.EnterExitTraceLevels.Standard);
+                iMELRADEXEnter = cSPI.SPIEnter(ModuleName + ".TerminateCopyBlockTasksForJob", SPIBase.EnterExitTraceLevels.Standard);
 
-                if (cMELRADEX.cMELRADEXLog.LogIsActive == true)
+                if (cSPI.cSPILog.LogIsActive == true)
                 {
-                    cMELRADEX.cMELRADEXLog.InsertMsg(string.Format("Releasing CopyBlockTasks for JobDisplayId={0}, JobId={1}, SourceId={2}", JobState.JobDisplayId, JobState.JobId, SourceId), true, true);
+                    cSPI.cSPILog.InsertMsg(string.Format("Releasing CopyBlockTasks for JobDisplayId={0}, JobId={1}, SourceId={2}", JobState.JobDisplayId, JobState.JobId, SourceId), true, true);
                 }
 
                 // Each pass removes at most one task and then restarts. Removing from a Dictionary
@@ -501,9 +501,9 @@ namespace GalveZo
                                 {
                                     m_CopyBlockTasksForRemotes.Remove(cb1.OriginFileTaskId);
                                     cb = cb1;
-                                    if (cMELRADEX.cMELRADEXLog.LogIsActive == true)
+                                    if (cSPI.cSPILog.LogIsActive == true)
                                     {
-                                        cMELRADEX.cMELRADEXLog.InsertMsg(string.Format("Removed CopyBlockTask for OriginFileTaskId={0}, m_CopyBlockTasksForRemotes.Count={1:n0}", cb1.OriginFileTaskId, m_CopyBlockTasksForRemotes.Count), true, true);
+                                        cSPI.cSPILog.InsertMsg(string.Format("Removed CopyBlockTask for OriginFileTaskId={0}, m_CopyBlockTasksForRemotes.Count={1:n0}", cb1.OriginFileTaskId, m_CopyBlockTasksForRemotes.Count), true, true);
                                     }
                                     break;
                                 }
@@ -523,11 +523,11 @@ namespace GalveZo
             }
             catch (Exception ex)
             {
-                MELRADEX_AssertErrAttach(ex);
+                SPI_AssertErrAttach(ex);
             }
             finally
             {
-                cMELRADEX.MELRADEXExit(iMELRADEXEnter);
+                cSPI.SPIExit(iMELRADEXEnter);
             }
 
             return foundCopyBlockTasks;
@@ -539,23 +539,23 @@ namespace GalveZo
 
             try
             {
-                iMELRADEXEnter = cMELRADEX.MELRADEXEnter(ModuleName + ".RemoveRequestFromServiceWaitQueue", MELRADEXBase.EnterExitTraceLevels.Standard); 
+                iMELRADEXEnter = cSPI.SPIEnter(ModuleName + ".RemoveRequestFromServiceWaitQueue", SPIBase.EnterExitTraceLevels.Standard); 
 
                 m_ServiceSet.FileIORequestAborted(request.RequestId);
             }
             catch (Exception ex)
             {
-                MELRADEX_AssertErrAttach(ex);
+                SPI_AssertErrAttach(ex);
             }
             finally
             {
-                cMELRADEX.MELRADEXExit(iMELRADEXEnter);
+                cSPI.SPIExit(iMELRADEXEnter);
             }
         }
 
         private void m_FileIOTimer_Elapsed(object sender, System.Timers.ElapsedEventArgs e)
         {
-            cMELRADEX.RunAsTask<bool>(() =>
+            cSPI.RunAsTask<bool>(() =>
             {
                 ProcessFileIOTimer_Elapsed(sender, e);
                 return true;
@@ -578,21 +578,21 @@ namespace GalveZo
                     m_FileIOTimer.Interval = 30000;
             }
 
-            if (!MELRADEXBaseSource.IsMELRADEXCommonInitialized) { return; }
+            if (!SPIBaseSource.IsSPICommonInitialized) { return; }
 
             try
             {
-                cMELRADEX.LogTaskId = FileIOGlobals.g_ServiceLogTaskId;
-                iMELRADEXEnter = cMELRADEX.MELRADEXEnter(ModuleName + ".ProcessFileIOTimer_Elapsed", MELRADEXBase.EnterExitTraceLevels.Standard);
+                cSPI.LogTaskId = FileIOGlobals.g_ServiceLogTaskId;
+                iMELRADEXEnter = cSPI.SPIEnter(ModuleName + ".ProcessFileIOTimer_Elapsed", SPIBase.EnterExitTraceLevels.Standard);
 
                 // For Trace and ref log management, see if we should purge some log files
                 if (DateTime.UtcNow >= m_NextTracePurge)
                 {
                     // A retention of 0 hours, or no log folder, turns purging off: the next purge
                     // time is pushed to the maximum date.
-                    if (ServiceSet.TraceRetention == 0 || string.IsNullOrEmpty(cMELRADEX.cMELRADEXLog.LogFolder))
+                    if (ServiceSet.TraceRetention == 0 || string.IsNullOrEmpty(cSPI.cSPILog.LogFolder))
                     {
-                        m_NextTracePurge = MELRADEXBase.DBDateSafeMax;
+                        m_NextTracePurge = SPIBase.DBDateSafeMax;
                     }
                     else
                     {
@@ -600,7 +600,7 @@ namespace GalveZo
                         // the retention. For example, a retention of 72 deletes traces older than
                         // now minus 72 hours.
                         m_NextTracePurge = DateTime.UtcNow.AddHours(1);
-                        cMELRADEX.PurgeObsoleteTraces(cMELRADEX.cMELRADEXLog.LogFolder, DateTime.UtcNow.AddHours(-ServiceSet.TraceRetention));
+                        cSPI.PurgeObsoleteTraces(cSPI.cSPILog.LogFolder, DateTime.UtcNow.AddHours(-ServiceSet.TraceRetention));
                     }
                 }
 
@@ -641,18 +641,18 @@ namespace GalveZo
                             }
 
                             // DoForMeApp products never time out inactive jobs.
-                            if (cMELRADEX.ProductCategory != MELRADEXBase.ProductCategories.DoForMeApp)
+                            if (cSPI.ProductCategory != SPIBase.ProductCategories.DoForMeApp)
                             {
                                 if (cJSItem.LastJobReference < CheckTime)
                                 {
                                     cJobStateItem = cJSItem;
-                                    cMELRADEX.LogTaskId = cJSItem.JobDisplayId;
+                                    cSPI.LogTaskId = cJSItem.JobDisplayId;
                                     // The termination is logged under the job's own log task id
                                     // and again under the service log task id, so it appears in
                                     // both.
-                                    cMELRADEX.cMELRADEXLog.InsertMsg(string.Format("Inactive job to be terminated. JobDisplayId={0}, JobId={1}, LastJobReference.ToLocalTime={2:yyyy-MM-dd HH:mm:ss}", cJSItem.JobDisplayId, cJSItem.JobId, cJSItem.LastJobReference.ToLocalTime()), true, true);
-                                    cMELRADEX.LogTaskId = FileIOGlobals.g_ServiceLogTaskId;
-                                    cMELRADEX.cMELRADEXLog.InsertMsg(string.Format("Inactive job to be terminated. JobDisplayId={0}, JobId={1}, LastJobReference.ToLocalTime={2:yyyy-MM-dd HH:mm:ss}", cJSItem.JobDisplayId, cJSItem.JobId, cJSItem.LastJobReference.ToLocalTime()), true, true);
+                                    cSPI.cSPILog.InsertMsg(string.Format("Inactive job to be terminated. JobDisplayId={0}, JobId={1}, LastJobReference.ToLocalTime={2:yyyy-MM-dd HH:mm:ss}", cJSItem.JobDisplayId, cJSItem.JobId, cJSItem.LastJobReference.ToLocalTime()), true, true);
+                                    cSPI.LogTaskId = FileIOGlobals.g_ServiceLogTaskId;
+                                    cSPI.cSPILog.InsertMsg(string.Format("Inactive job to be terminated. JobDisplayId={0}, JobId={1}, LastJobReference.ToLocalTime={2:yyyy-MM-dd HH:mm:ss}", cJSItem.JobDisplayId, cJSItem.JobId, cJSItem.LastJobReference.ToLocalTime()), true, true);
                                     break;
                                 }
                             }
@@ -680,7 +680,7 @@ namespace GalveZo
                     CopyBlockTaskItem.InactivityCheck();
                 }
 
-                cMELRADEX.LogTaskId = FileIOGlobals.g_ServiceLogTaskId;
+                cSPI.LogTaskId = FileIOGlobals.g_ServiceLogTaskId;
 
                 List<JobStateItem> JobStates = null;
 
@@ -693,18 +693,18 @@ namespace GalveZo
             }
             catch (Exception ex)
             {
-                MELRADEX_AssertErrAttach(ex);
+                SPI_AssertErrAttach(ex);
             }
             finally
             {
-                cMELRADEX.LogTaskId = FileIOGlobals.g_ServiceLogTaskId;
+                cSPI.LogTaskId = FileIOGlobals.g_ServiceLogTaskId;
 
                 lock (m_FileIOTimer)
                 {
                     m_FileIOTimer.Enabled = true;
                 }
 
-                cMELRADEX.MELRADEXExit(iMELRADEXEnter);
+                cSPI.SPIExit(iMELRADEXEnter);
             }
 
         }
@@ -715,9 +715,9 @@ namespace GalveZo
         /// </summary>
         internal void TerminateFileTasksForJob(JobStateItem JobState)
         {
-            if (cMELRADEX.cMELRADEXLog.LogIsActive == true)
+            if (cSPI.cSPILog.LogIsActive == true)
             {
-                cMELRADEX.cMELRADEXLog.InsertMsg(string.Format("TerminateFileTasksForJob JobDisplayId={0}, JobId={1}", JobState.JobDisplayId, JobState.JobId), true, true);
+                cSPI.cSPILog.InsertMsg(string.Format("TerminateFileTasksForJob JobDisplayId={0}, JobId={1}", JobState.JobDisplayId, JobState.JobId), true, true);
             }
 
             var FileTasksCanceled = new List<Guid>();

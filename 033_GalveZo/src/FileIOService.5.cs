@@ -9,8 +9,8 @@ using System.ServiceModel;
 using System.ServiceModel.Channels;
 using System.Threading;
 using LandaRia;
-using MELRADEXStdEnumLib;
-using MELRADEXStdBaseWLib;
+using SPIStdEnumLib;
+using SPIStdBaseWLib;
 using JalmeDor;
 using MELRADEXComServiceBaseLib;
 using MELRADEXServiceBusLib;
@@ -21,18 +21,18 @@ using MELRADEXCloudServices;
 
 
 namespace GalveZo {
-	public partial class FileIOService : MELRADEXServiceBase, ZalveDor.IFileIOService, ZalveDor.IUdpFileIOService, IDisposable {
+	public partial class FileIOService : SPIServiceBase, ZalveDor.IFileIOService, ZalveDor.IUdpFileIOService, IDisposable {
 		/// <summary>
 		/// Normalizes an incoming request, drops recently seen RequestIds, refreshes the job state,
 		/// returns routing errors to the caller, and then either queues the request or holds it
 		/// back when the copy limit is reached.
 		/// </summary>
 		public void QueueReceivedRequest(FileTaskRequest Request) {
-			cMELRADEX.LogTaskId = Request.JobDisplayId;
+			cSPI.LogTaskId = Request.JobDisplayId;
 			if (Request.ActionPaths == null)
 				Request.ActionPaths = new ActionPath[0];
 			if (Request.exData != null) {
-				Request.ex = Request.exData.CreateMELRADEXException(cMELRADEX);
+				Request.ex = Request.exData.CreateMELRADEXException(cSPI);
 				Request.exData = null;
 			}
 			string sLocalComputerName = MachineName.LocalMachine.ComputerNameUpper;
@@ -48,7 +48,7 @@ namespace GalveZo {
 						// Records the agent version of remote servers only. A version of 0 is
 						// never recorded.
 						if (ap.AgentVersion != 0 && ap.ComServerNameUpper != sLocalComputerName) {
-							this.ServiceSet.FindOrCreateServiceItem(ap.ComServerNameUpper, ap.ComServiceAccessName, MELRADEXStdEnumLib.MFTEnums.AgentConfig_Flags.Version19).SetAgentVersion(ap.AgentVersion);
+							this.ServiceSet.FindOrCreateServiceItem(ap.ComServerNameUpper, ap.ComServiceAccessName, SPIStdEnumLib.MFTEnums.AgentConfig_Flags.Version19).SetAgentVersion(ap.AgentVersion);
 						}
 						if (ap.IdxPath != idx)
 							bifNeededToConvert = true;
@@ -58,7 +58,7 @@ namespace GalveZo {
 						// set.
 						ap.OpenFlags &= ~MELRADEXFileRequest.MELRADEX_File_Request_Flags.UseCallerACLs;
 						if (ap.ResultExData != null) {
-							ap.ResultEx = ap.ResultExData.CreateMELRADEXException(cMELRADEX);
+							ap.ResultEx = ap.ResultExData.CreateMELRADEXException(cSPI);
 							ap.ResultExData = null;
 						}
 						// A request-level exception is pushed down to each still-active path as
@@ -94,8 +94,8 @@ namespace GalveZo {
 				// if not LastBlock then make sure we clear ForceQueueHeader option
 				Request.Flags &= ~FileTaskRequest.RequestFlags.ForceQueueHeader;
 			}
-			if (cMELRADEX.cMELRADEXLog.LogIsActive) {
-				cMELRADEX.cMELRADEXLog.InsertMsg("QueueReceivedRequest RequestId=" + Request.RequestId.ToString() + Environment.NewLine +
+			if (cSPI.cSPILog.LogIsActive) {
+				cSPI.cSPILog.InsertMsg("QueueReceivedRequest RequestId=" + Request.RequestId.ToString() + Environment.NewLine +
 					$"OriginComServerName={Request.OriginComServerName}, SourceId={Request.SourceId}" + Environment.NewLine +
 					$"WhenToProcess.ToLocalTime={Request.WhenToProcess.ToLocalTime():yyyy-MM-dd HH:mm:ss}, RequestOrder={Request.RequestOrder:n0}");
 			}
@@ -108,8 +108,8 @@ namespace GalveZo {
 				if ((Request.Flags2 & FileTaskRequest.RequestFlags2.MayHaveDupRequestId) != 0) {
 					foreach (Guid rId in m_RecentRequestIds) {
 						if (Request.RequestId == rId) {
-							if (cMELRADEX.cMELRADEXLog.LogIsActive) {
-								cMELRADEX.cMELRADEXLog.InsertMsg("Duplicate RequestId is being ignored. ");
+							if (cSPI.cSPILog.LogIsActive) {
+								cSPI.cSPILog.InsertMsg("Duplicate RequestId is being ignored. ");
 							}
 							return;     // ignore request
 						}
@@ -125,8 +125,8 @@ namespace GalveZo {
 			JobStateItem jobstate = GetOrCreateJobState(Request);
 			if (jobstate.CancelException != null) {
 				// we stored an exception in jobstate - probably due to cancel action being received before work was queued
-				if (cMELRADEX.cMELRADEXLog.LogIsActive) {
-					cMELRADEX.cMELRADEXLog.InsertMsg("Changing request to pass saved CancelException:" + Environment.NewLine + jobstate.CancelException.ToString());
+				if (cSPI.cSPILog.LogIsActive) {
+					cSPI.cSPILog.InsertMsg("Changing request to pass saved CancelException:" + Environment.NewLine + jobstate.CancelException.ToString());
 				}
 				// A saved cancel turns this request into a cancel for its JobId and SourceId.
 				// Subfolder is emptied so it is not read as a list of JobIds. The exception is
@@ -140,11 +140,11 @@ namespace GalveZo {
 			// Callback and destination checks apply only to requests that carry a SourceId.
 			if (Request.SourceId != Guid.Empty) {
 				FileTaskRequest errorReturnRequest=null;
-				MELRADEXComServiceSetLib.ComServiceItem ComVSLocalItem=(MELRADEXComServiceSetLib.ComServiceItem)Request.ServiceItem;
+				SPIComServiceSetLib.ComServiceItem ComVSLocalItem=(SPIComServiceSetLib.ComServiceItem)Request.ServiceItem;
 				if (!ComVSLocalItem.FileIOAnyCallbackConnections(Request.SourceId)) {
-					Request.ex=new MELRADEXException(cMELRADEX,true,null,0,
+					Request.ex=new SPIException(cSPI,true,null,0,
 						$"No available callback connection exists for '{ComVSLocalItem.DisplayName(false)}', " +
-						$"SourceId={Request.SourceId}. FileIOConnectToService was not received. ", MELRADEXBase.EventSeverity.Error, MELRADEXBase.EventCategory.Map,"");
+						$"SourceId={Request.SourceId}. FileIOConnectToService was not received. ", SPIBase.EventSeverity.Error, SPIBase.EventCategory.Map,"");
 					CancelJobTasks(Request.JobId,Request.SourceId);
 					errorReturnRequest= Request;
 				}
@@ -154,10 +154,10 @@ namespace GalveZo {
 					Request.ComServerNameUpper != MachineName.LocalMachineClusterName.ToUpperInvariant()) {
 					string errormsg="An agent request was received that was intended for a different machine. "+
 						$"Expected destination={Request.ComServerName}, received by={MachineName.LocalMachine.ComputerName}";
-					if (cMELRADEX.cMELRADEXLog.LogIsActive) {
-						cMELRADEX.cMELRADEXLog.InsertMsg(errormsg + Environment.NewLine + Request.ToString());
+					if (cSPI.cSPILog.LogIsActive) {
+						cSPI.cSPILog.InsertMsg(errormsg + Environment.NewLine + Request.ToString());
 					}
-					Request.ex=new MELRADEXException(cMELRADEX,true,null,0,errormsg, MELRADEXBase.EventSeverity.ErrMajor, MELRADEXBase.EventCategory.Map,"");
+					Request.ex=new SPIException(cSPI,true,null,0,errormsg, SPIBase.EventSeverity.ErrMajor, SPIBase.EventCategory.Map,"");
 					errorReturnRequest= Request;
 				}
 				if (errorReturnRequest != null) {
@@ -175,8 +175,8 @@ namespace GalveZo {
 				// BlockSequenceKeyValue until QueueDelayedFileCopies moves them.
 				if (Request.IsCopyAction && NumActiveFileCopies >= MaxActiveFileCopies) {
 					m_DelayedFileCopies.Enqueue(Request);
-					if (cMELRADEX.cMELRADEXLog.LogIsActive) {
-						cMELRADEX.cMELRADEXLog.InsertMsg($"QueueReceivedRequest to m_DelayedFileCopies RequestId={Request.RequestId}, " +
+					if (cSPI.cSPILog.LogIsActive) {
+						cSPI.cSPILog.InsertMsg($"QueueReceivedRequest to m_DelayedFileCopies RequestId={Request.RequestId}, " +
 							$"NumActiveFileCopies={NumActiveFileCopies:n0}{Environment.NewLine}" +
 							$"MaxActiveFileCopies={MaxActiveFileCopies:n0}, DelayedFileCopies.Count={m_DelayedFileCopies.Count:n0}");
 					}
@@ -186,14 +186,14 @@ namespace GalveZo {
 				// A request whose BlockSequenceKeyValue is already queued is dropped without a
 				// reply.
 				if (m_ReceivedRequestQueue.ContainsKey(Request.BlockSequenceKeyValue)) {
-					if (cMELRADEX.cMELRADEXLog.LogIsActive) {
-						cMELRADEX.cMELRADEXLog.InsertMsg($"Ignoring duplicate RequestId={Request.RequestId}");
+					if (cSPI.cSPILog.LogIsActive) {
+						cSPI.cSPILog.InsertMsg($"Ignoring duplicate RequestId={Request.RequestId}");
 					}
 					return;     // ignore request
 				}
 				m_ReceivedRequestQueue.Add(Request.BlockSequenceKeyValue, Request);
-				if (cMELRADEX.cMELRADEXLog.LogIsActive) {
-					cMELRADEX.cMELRADEXLog.InsertMsg($"m_ReceivedRequestQueue.Count={m_ReceivedRequestQueue.Count():n0}");
+				if (cSPI.cSPILog.LogIsActive) {
+					cSPI.cSPILog.InsertMsg($"m_ReceivedRequestQueue.Count={m_ReceivedRequestQueue.Count():n0}");
 				}
 				// The event is set under the queue lock, and the consumer resets it only under the
 				// same lock when it finds the queue empty, so a set cannot be lost.
@@ -210,14 +210,14 @@ namespace GalveZo {
 				int availableFileCopies = MaxActiveFileCopies-NumActiveFileCopies;
 				while (m_DelayedFileCopies.Count > 0 && availableFileCopies > 0) {
 					FileTaskRequest Request = m_DelayedFileCopies.Dequeue();
-					if (cMELRADEX.cMELRADEXLog.LogIsActive) {
-						cMELRADEX.cMELRADEXLog.InsertMsg($"QueueDelayedFileCopies RequestId={Request.RequestId}, " +
+					if (cSPI.cSPILog.LogIsActive) {
+						cSPI.cSPILog.InsertMsg($"QueueDelayedFileCopies RequestId={Request.RequestId}, " +
 							$"WhenToProcess.ToLocalTime={Request.WhenToProcess.ToLocalTime():yyyy-MM-dd HH:mm:ss}, RequestOrder={Request.RequestOrder:n0}, " +
 							$"DelayedFileCopies.Count={m_DelayedFileCopies.Count:n0}");
 					}
 					if (m_ReceivedRequestQueue.ContainsKey(Request.BlockSequenceKeyValue)) {
-						if (cMELRADEX.cMELRADEXLog.LogIsActive) {
-							cMELRADEX.cMELRADEXLog.InsertMsg($"Ignoring duplicate RequestId={Request.RequestId}");
+						if (cSPI.cSPILog.LogIsActive) {
+							cSPI.cSPILog.InsertMsg($"Ignoring duplicate RequestId={Request.RequestId}");
 						}
 					}
 					else {
@@ -249,8 +249,8 @@ namespace GalveZo {
 					jobstate.PeakBandwidth = Request.PeakBandwidth;
 					boolSaveJobAndUserToSqlDatabase = true;
 					m_JobStates.Add(Request.JobId, jobstate);
-					if (cMELRADEX.cMELRADEXLog.LogIsActive) {
-						cMELRADEX.cMELRADEXLog.InsertMsg($"GetOrCreateJobState Created new JobState. m_JobStates.Count={m_JobStates.Count:n0}" +
+					if (cSPI.cSPILog.LogIsActive) {
+						cSPI.cSPILog.InsertMsg($"GetOrCreateJobState Created new JobState. m_JobStates.Count={m_JobStates.Count:n0}" +
 							Environment.NewLine + jobstate.ToString());
 					}
 				}
@@ -285,14 +285,14 @@ namespace GalveZo {
 				Thread.CurrentThread.Name = "FileIOReceiveRequest";
 			}
 			try {
-				cMELRADEX.LogTaskId = FileIOGlobals.g_ServiceLogTaskId;
-				nEnterVar = cMELRADEX.MELRADEXEnter(ModuleName + ".ReceiveRequestThread",MELRADEXBase.EnterExitTraceLevels.Intermediate);
+				cSPI.LogTaskId = FileIOGlobals.g_ServiceLogTaskId;
+				nEnterVar = cSPI.SPIEnter(ModuleName + ".ReceiveRequestThread",SPIBase.EnterExitTraceLevels.Intermediate);
 				while (true) {
 					try {
-						cMELRADEX.LogTaskId = FileIOGlobals.g_ServiceLogTaskId;
-						cMELRADEX.cMELRADEXLog.FlushBufferedLines();
+						cSPI.LogTaskId = FileIOGlobals.g_ServiceLogTaskId;
+						cSPI.cSPILog.FlushBufferedLines();
 						m_ReceviedRequestAvailable.WaitOne();
-						if (cMELRADEX.MELRADEX_TerminateProgram) {
+						if (cSPI.SPI_TerminateProgram) {
 							break;
 						}
 						NextRequest = null;
@@ -311,17 +311,17 @@ namespace GalveZo {
 						ProcessReceivedRequest(NextRequest);
 					}
 					catch (Exception ex6b) {
-						MELRADEX_AssertErrAttach(ex6b,"");
+						SPI_AssertErrAttach(ex6b,"");
 					}
 				}//END LOOP
 				return;
 			}
 			catch (Exception ex6a) {
-				MELRADEX_AssertErrAttach(ex6a,"");
+				SPI_AssertErrAttach(ex6a,"");
 				return;
 			}
 			finally {
-				cMELRADEX.MELRADEXExit(nEnterVar);
+				cSPI.SPIExit(nEnterVar);
 			}
 		}
 		/// <summary>
@@ -330,17 +330,17 @@ namespace GalveZo {
 		/// </summary>
 		private void ProcessReceivedRequest(FileTaskRequest NextRequest) {
 			int nEnterVar = 0;
-			string sSavedLogTaskId = cMELRADEX.LogTaskId;
+			string sSavedLogTaskId = cSPI.LogTaskId;
 			try {
-				cMELRADEX.LogTaskId = NextRequest.JobDisplayId;
-				cMELRADEX.cMELRADEXLog.BufferedLinesMax = ServiceBus.DefaultBufferedLinesMax;
-				nEnterVar = cMELRADEX.MELRADEXEnter(ModuleName + "." + System.Reflection.MethodBase.GetCurrentMethod().Name,MELRADEXBase.EnterExitTraceLevels.Intermediate);
-				if (cMELRADEX.cMELRADEXLog.LogIsActive) {
-					cMELRADEX.cMELRADEXLog.InsertMsg($"m_ReceivedRequestQueue dequeued RequestId={NextRequest.RequestId}, " +
+				cSPI.LogTaskId = NextRequest.JobDisplayId;
+				cSPI.cSPILog.BufferedLinesMax = ServiceBus.DefaultBufferedLinesMax;
+				nEnterVar = cSPI.SPIEnter(ModuleName + "." + System.Reflection.MethodBase.GetCurrentMethod().Name,SPIBase.EnterExitTraceLevels.Intermediate);
+				if (cSPI.cSPILog.LogIsActive) {
+					cSPI.cSPILog.InsertMsg($"m_ReceivedRequestQueue dequeued RequestId={NextRequest.RequestId}, " +
 						$"WhenToProcess.ToLocalTime={NextRequest.WhenToProcess.ToLocalTime():yyyy-MM-dd HH:mm:ss}, RequestOrder={NextRequest.RequestOrder:n0}");
 				}
 				if (NextRequest.FileAction == FileTaskRequest.ActionRequests.CancelCallerTasks) {
-					if (cMELRADEX.IsMFT) {
+					if (cSPI.IsMFT) {
 						// Subfolder holds comma-separated JobIds. A value that is not a Guid makes
 						// the Guid constructor throw, which skips the remaining ids.
 						if ((NextRequest.Subfolder??string.Empty).Length > 0) {
@@ -352,7 +352,7 @@ namespace GalveZo {
 								}
 							}
 							catch (Exception ex6b) {
-								MELRADEX_AssertErrAttach(ex6b,"");
+								SPI_AssertErrAttach(ex6b,"");
 							}
 							return;
 						}
@@ -367,9 +367,9 @@ namespace GalveZo {
 					// The job state may have been removed after queueing; such requests are
 					// dropped without a reply.
 					if (!m_JobStates.TryGetValue(NextRequest.JobId,out jobstate)) {
-						if (cMELRADEX.cMELRADEXLog.LogIsActive){
-							cMELRADEX.cMELRADEXLog.InsertMsg("JobState not found.  Request ignored. " + Environment.NewLine + NextRequest.ToString());
-							cMELRADEX.cMELRADEXLog.DumpWrapTrace(false);
+						if (cSPI.cSPILog.LogIsActive){
+							cSPI.cSPILog.InsertMsg("JobState not found.  Request ignored. " + Environment.NewLine + NextRequest.ToString());
+							cSPI.cSPILog.DumpWrapTrace(false);
 						}
 						return;
 					}
@@ -392,8 +392,8 @@ namespace GalveZo {
 				}
 
 				if (NextRequest.FileAction == FileTaskRequest.ActionRequests.ResumeWrites || NextRequest.FileAction == FileTaskRequest.ActionRequests.RepeatLastBlock) {
-					if (cMELRADEX.cMELRADEXLog.LogIsActive) {
-						cMELRADEX.cMELRADEXLog.InsertMsg($"Received Request: m_ReceivedRequestQueue={m_ReceivedRequestQueue.Count():n0}"  +
+					if (cSPI.cSPILog.LogIsActive) {
+						cSPI.cSPILog.InsertMsg($"Received Request: m_ReceivedRequestQueue={m_ReceivedRequestQueue.Count():n0}"  +
                             Environment.NewLine + NextRequest.ToString());
 					}
 					CopyBlockTask cbTask=null;
@@ -408,7 +408,7 @@ namespace GalveZo {
 						ServiceSet.ReleaseBuffers(NextRequest);
 						FileTaskRequest ftr = NextRequest.Clone(false,true,false);
 						ftr.RequestId=NextRequest.RequestId;
-						MELRADEXException ex = new MELRADEXException(cMELRADEX,true,null,0,MELRADEX_Msg(5792), MELRADEXBase.EventSeverity.Warning, MELRADEXBase.EventCategory.Service,"");
+						SPIException ex = new SPIException(cSPI,true,null,0,SPI_Msg(5792), SPIBase.EventSeverity.Warning, SPIBase.EventCategory.Service,"");
 						foreach (var ap in ftr.ActionPaths.Where(ap => ap != null)) {
 							if (ap.ActionResult == ActionPath.ActionResults.Active) {
 								ap.ActionResult = ActionPath.ActionResults.OrigContentMissing;
@@ -430,8 +430,8 @@ namespace GalveZo {
 				// or on the request named as parent.
 				if (NextRequest.DestinationFileTaskId != Guid.Empty && NextRequest.FileAction != FileTaskRequest.ActionRequests.SetOption) {
 					// these are intertask requests to an existing task
-					if (cMELRADEX.cMELRADEXLog.LogIsActive) {
-						cMELRADEX.cMELRADEXLog.InsertMsg("Received DestTask Request: " + NextRequest.ToString());
+					if (cSPI.cSPILog.LogIsActive) {
+						cSPI.cSPILog.InsertMsg("Received DestTask Request: " + NextRequest.ToString());
 					}
 					FileTask destFileTask = null;
 					lock (LockFileTaskPool) {
@@ -439,17 +439,17 @@ namespace GalveZo {
 						m_FileTaskPool.TryGetValue(NextRequest.DestinationFileTaskId,out destFileTask);
 					}
 					if (destFileTask == null) {
-                        NextRequest.ex = new MELRADEXException(cMELRADEX,null,0,"Unable to locate destination FileTask", MELRADEXBase.EventSeverity.Error, MELRADEXBase.EventCategory.IOHelper,"");
+                        NextRequest.ex = new SPIException(cSPI,null,0,"Unable to locate destination FileTask", SPIBase.EventSeverity.Error, SPIBase.EventCategory.IOHelper,"");
                     }
                     else if (NextRequest.ParentRequestId != destFileTask.CurrentFileTaskRequest.ParentRequestId && NextRequest.ParentRequestId != destFileTask.CurrentFileTaskRequest.RequestId) {
 						// received RequestId is not supported in the existing Task
 						// and not resume or pause writes for current RequestId
-                        NextRequest.ex = new MELRADEXException(cMELRADEX,null,0,"Destination FileTask not processing expected request.", MELRADEXBase.EventSeverity.Error, MELRADEXBase.EventCategory.IOHelper,"");
+                        NextRequest.ex = new SPIException(cSPI,null,0,"Destination FileTask not processing expected request.", SPIBase.EventSeverity.Error, SPIBase.EventCategory.IOHelper,"");
                     }
                     else {
 						// start the next phase of this request when possible
-						if (cMELRADEX.cMELRADEXLog.LogIsActive) {
-							cMELRADEX.cMELRADEXLog.InsertMsg("Processing request on destination FileTask");
+						if (cSPI.cSPILog.LogIsActive) {
+							cSPI.cSPILog.InsertMsg("Processing request on destination FileTask");
 						}
 						if (NextRequest.FileAction == FileTaskRequest.ActionRequests.PauseDestWrites || NextRequest.FileAction == FileTaskRequest.ActionRequests.ResumeDestWrites) {
 							// manage destination flow
@@ -482,7 +482,7 @@ namespace GalveZo {
 					}
 				}
 				if (NextRequest.FileAction == FileTaskRequest.ActionRequests.FileEnumerateStart) {
-					MELRADEXFindData searchInfo = NextRequest.FindData;
+					SPIFindData searchInfo = NextRequest.FindData;
 					if (string.IsNullOrEmpty(searchInfo.PathUserName) == false && searchInfo.FtpProperties == null && string.IsNullOrEmpty(searchInfo.SearchPath.RootPath(false)) == false) {
 						NextRequest.FileActnFlags |= FileTaskRequest.FileActionsFlags.VerifyMFTMediaProcessing;
                         NextRequest.ex = ConnectToPath(ProcessValue(searchInfo.PathUserName), ProcessValue(searchInfo.PathPassword), searchInfo.SearchPath.RootPath(false), jobstate);
@@ -512,21 +512,21 @@ namespace GalveZo {
 				lock (LockFileTaskPool) {
 					newFileTask = new FileTask(jobstate);
 					m_FileTaskPool.Add(newFileTask.TaskId,newFileTask);
-					if (cMELRADEX.cMELRADEXLog.LogIsActive) {
-						cMELRADEX.cMELRADEXLog.InsertMsg($"New FileTaskPool item. JobDisplayId={NextRequest.JobDisplayId}, m_FileTaskPool.Count={m_FileTaskPool.Count:n0}");
+					if (cSPI.cSPILog.LogIsActive) {
+						cSPI.cSPILog.InsertMsg($"New FileTaskPool item. JobDisplayId={NextRequest.JobDisplayId}, m_FileTaskPool.Count={m_FileTaskPool.Count:n0}");
 					}
 				}//END LOCK
 				newFileTask.StartFileTaskWorker(NextRequest);
 				return;
 			}
 			catch (Exception ex3a) {
-				MELRADEX_AssertErrAttach(ex3a,"");
+				SPI_AssertErrAttach(ex3a,"");
 				throw;
 			}
 			finally {
-				cMELRADEX.MELRADEXExit(nEnterVar);
-				cMELRADEX.cMELRADEXLog.BufferedLinesMax = 0;
-				cMELRADEX.LogTaskId = sSavedLogTaskId;
+				cSPI.SPIExit(nEnterVar);
+				cSPI.cSPILog.BufferedLinesMax = 0;
+				cSPI.LogTaskId = sSavedLogTaskId;
 			}
 		}
 		internal void ReleaseUNCThreadConnectionsForJobId(Guid JobId) {

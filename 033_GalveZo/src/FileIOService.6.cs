@@ -8,16 +8,16 @@ using System.Threading.Tasks;
 using System.Runtime;
 using System.Runtime.CompilerServices;
 using LandaRia;
-using MELRADEXStdBaseWLib;
-using MELRADEXStdEnumLib;
+using SPIStdBaseWLib;
+using SPIStdEnumLib;
 using JalmeDor;
-using MELRADEXComConfigLib;
-using MELRADEXComServiceSetLib;
+using SPIComConfigLib;
+using SPIComServiceSetLib;
 using VelvaTec;
 using MELRADEXBrowseLib;
 using JalviLia;
 using MELRADEXServiceBusLib;
-using MELRADEXCryptoLib;
+using SPICryptoLib;
 using MELRADEXComServiceBaseLib;
 using ZalveDor;
 using MELRADEXCloudServices;
@@ -41,14 +41,14 @@ using GalveZo;
 
 using System.Data.SqlClient;
 
-using static GalveZo.MELRADEXBaseSource;
-using static MELRADEXStdEnumLib.MELRADEXEnums;
-using static MELRADEXStdEnumLib.MFTEnums;
+using static GalveZo.SPIBaseSource;
+using static SPIStdEnumLib.SPIEnums;
+using static SPIStdEnumLib.MFTEnums;
 
 
 namespace GalveZo
 {
-    public partial class FileIOService : MELRADEXServiceBase, IFileIOService, IUdpFileIOService, IDisposable
+    public partial class FileIOService : SPIServiceBase, IFileIOService, IUdpFileIOService, IDisposable
     {
         // Internal Services
         internal void ReleaseUNCThreadConnections( JobStateItem JobState)   // Called by ThreadPools
@@ -57,7 +57,7 @@ namespace GalveZo
 
             try
             {
-                iCPos = cMELRADEX.MELRADEXEnter(ModuleName + ".ReleaseUNCThreadConnections" );
+                iCPos = cSPI.SPIEnter(ModuleName + ".ReleaseUNCThreadConnections" );
                 m_LockUNCPathConnections.WaitOne();
                 int iThreadID = Thread.CurrentThread.ManagedThreadId;
 
@@ -71,15 +71,15 @@ namespace GalveZo
 
                     if (UNCPathItem.ThreadIds.Remove(iThreadID))
                     {
-                        if(cMELRADEX.cMELRADEXLog.LogIsActive)
-                            cMELRADEX.cMELRADEXLog.InsertMsg(string.Format("ReleaseThreadConnections UNC Connection={0}, removed ThreadId={1}, JobKeys=({2}), ThreadIds=({3})", UNCPathItem.PathKey, iThreadID, MELRADEXBase.DisplayIEnumerable(UNCPathItem.JobIds, true), MELRADEXBase.DisplayIEnumerable(UNCPathItem.ThreadIds, true)));
+                        if(cSPI.cSPILog.LogIsActive)
+                            cSPI.cSPILog.InsertMsg(string.Format("ReleaseThreadConnections UNC Connection={0}, removed ThreadId={1}, JobKeys=({2}), ThreadIds=({3})", UNCPathItem.PathKey, iThreadID, SPIBase.DisplayIEnumerable(UNCPathItem.JobIds, true), SPIBase.DisplayIEnumerable(UNCPathItem.ThreadIds, true)));
                             
                         // A job is only unlinked from a path once no thread still holds that path.
                         // While other threads remain, the short-circuit leaves JobIds untouched.
                         if(UNCPathItem.ThreadIds.Count <= 0 && UNCPathItem.JobIds.Remove(JobState.JobId))
                         {
-                            if(cMELRADEX.cMELRADEXLog.LogIsActive)
-                                cMELRADEX.cMELRADEXLog.InsertMsg(string.Format("ReleaseThreadConnections UNC Connection={0} released from JobId={1}, JobKeys.Count={2}", UNCPathItem.PathKey, JobState.JobId, UNCPathItem.JobIds.Count));
+                            if(cSPI.cSPILog.LogIsActive)
+                                cSPI.cSPILog.InsertMsg(string.Format("ReleaseThreadConnections UNC Connection={0} released from JobId={1}, JobKeys.Count={2}", UNCPathItem.PathKey, JobState.JobId, UNCPathItem.JobIds.Count));
 
                             JobState.HasUNCConnections = false;
 
@@ -103,14 +103,14 @@ namespace GalveZo
             }
             catch(Exception ex)
             {
-                MELRADEXBaseSource.MELRADEX_AssertErrAttach(ex, "");
+                SPIBaseSource.SPI_AssertErrAttach(ex, "");
                 throw;
             }
             finally
             {
                 // A Mutex belongs to the thread that waited on it, so it must be released here on
                 // the same thread.
-                cMELRADEX.MELRADEXExit(iCPos);
+                cSPI.SPIExit(iCPos);
                 m_LockUNCPathConnections.ReleaseMutex();
             }
         }
@@ -121,24 +121,24 @@ namespace GalveZo
             int iCPos = 0;
             try
             {
-                iCPos = cMELRADEX.MELRADEXEnter(ModuleName + ".AddCopyBlockTask");
+                iCPos = cSPI.SPIEnter(ModuleName + ".AddCopyBlockTask");
                 lock(m_CopyBlockTasksForRemotes)
                 {
                     // Add on a dictionary throws if a task for the same OriginFileTaskId already
                     // exists. The error is attached and rethrown.
                     m_CopyBlockTasksForRemotes.Add(CopyTask.OriginFileTaskId, CopyTask);
-                    if(cMELRADEX.cMELRADEXLog.LogIsActive)
-                        cMELRADEX.cMELRADEXLog.InsertMsg(string.Format("Created new CopyBlockTask for FileTaskId={0}, m_CopyBlockTasksForRemotes.Count={1:n0}", CopyTask.OriginFileTaskId, m_CopyBlockTasksForRemotes.Count));
+                    if(cSPI.cSPILog.LogIsActive)
+                        cSPI.cSPILog.InsertMsg(string.Format("Created new CopyBlockTask for FileTaskId={0}, m_CopyBlockTasksForRemotes.Count={1:n0}", CopyTask.OriginFileTaskId, m_CopyBlockTasksForRemotes.Count));
                 }
             }
             catch(Exception ex)
             {
-                MELRADEXBaseSource.MELRADEX_AssertErrAttach(ex, "");
+                SPIBaseSource.SPI_AssertErrAttach(ex, "");
                 throw;
             }
             finally
             {
-                cMELRADEX.MELRADEXExit(iCPos);
+                cSPI.SPIExit(iCPos);
             }
         }
 
@@ -149,29 +149,29 @@ namespace GalveZo
             blockTask = null;
             try
             {
-                iCPos = cMELRADEX.MELRADEXEnter(ModuleName + ".GetCopyBlockTask");
+                iCPos = cSPI.SPIEnter(ModuleName + ".GetCopyBlockTask");
                 lock(m_CopyBlockTasksForRemotes)
                 {
                     CopyBlockTask kResult = null;
                     if(m_CopyBlockTasksForRemotes.TryGetValue(OriginTaskId, out kResult))
                     {
                         blockTask =  kResult;
-                        if(cMELRADEX.cMELRADEXLog.LogIsActive)
-                            cMELRADEX.cMELRADEXLog.InsertMsg(string.Format("Returning CopyBlockTask for {0}", OriginTaskId));
+                        if(cSPI.cSPILog.LogIsActive)
+                            cSPI.cSPILog.InsertMsg(string.Format("Returning CopyBlockTask for {0}", OriginTaskId));
                     }
-                    else if(cMELRADEX.cMELRADEXLog.LogIsActive)
-                        cMELRADEX.cMELRADEXLog.InsertMsg(string.Format("CopyBlockTask for {0} not found", OriginTaskId));
+                    else if(cSPI.cSPILog.LogIsActive)
+                        cSPI.cSPILog.InsertMsg(string.Format("CopyBlockTask for {0} not found", OriginTaskId));
                 }
 
             }
             catch(Exception ex)
             {
-                MELRADEXBaseSource.MELRADEX_AssertErrAttach(ex, "");
+                SPIBaseSource.SPI_AssertErrAttach(ex, "");
                 throw;
             }
             finally
             {
-                cMELRADEX.MELRADEXExit(iCPos);
+                cSPI.SPIExit(iCPos);
             }
             return(blockTask);
         }
@@ -193,8 +193,8 @@ namespace GalveZo
                                              null, Request.JobId, JobState, Request);
 
                 m_CopyBlockTasksForRemotes.Add(Request.OriginFileTaskId, CopyTask);
-                if(cMELRADEX.cMELRADEXLog.LogIsActive)
-                    cMELRADEX.cMELRADEXLog.InsertMsg(string.Format("CreateAnyNeededCopyBlockTask created new CopyBlockTask for OriginFileTaskId={0}, m_CopyBlockTasksForRemotes.Count={1:n0}", Request.OriginFileTaskId, m_CopyBlockTasksForRemotes.Count));
+                if(cSPI.cSPILog.LogIsActive)
+                    cSPI.cSPILog.InsertMsg(string.Format("CreateAnyNeededCopyBlockTask created new CopyBlockTask for OriginFileTaskId={0}, m_CopyBlockTasksForRemotes.Count={1:n0}", Request.OriginFileTaskId, m_CopyBlockTasksForRemotes.Count));
             }
         }
 
@@ -210,14 +210,14 @@ namespace GalveZo
                     if(m_FileTaskPool.TryGetValue(TaskId, out fileTask))
                     {
                         m_FileTaskPool.Remove(TaskId);
-                        if (cMELRADEX.cMELRADEXLog.LogIsActive)
-                            cMELRADEX.cMELRADEXLog.InsertMsg(string.Format("Released FileTaskPool item. m_FileTaskPool.Count={0:n0}", m_FileTaskPool.Count));
+                        if (cSPI.cSPILog.LogIsActive)
+                            cSPI.cSPILog.InsertMsg(string.Format("Released FileTaskPool item. m_FileTaskPool.Count={0:n0}", m_FileTaskPool.Count));
                     }
                 }
             }
             catch(Exception ex)
             {
-                MELRADEXBaseSource.MELRADEX_AssertErrAttach(ex, "");
+                SPIBaseSource.SPI_AssertErrAttach(ex, "");
             }
         }
 
@@ -226,7 +226,7 @@ namespace GalveZo
             // OperationContext.Current gets lost when running under task, so I get it here and pass it in.
             OperationContext Context = OperationContext.Current;
             // The reply is always null; the request is only queued.
-            return cMELRADEX.RunAsTask<FileTaskRequestReply>( () =>
+            return cSPI.RunAsTask<FileTaskRequestReply>( () =>
             {
                 ProcessFileIOResponseViaService(Request, false, Context);
                 return null;
@@ -238,7 +238,7 @@ namespace GalveZo
         {
             // OperationContext.Current gets lost when running under task, so I get it here and pass it in.
             OperationContext Context = OperationContext.Current;
-            cMELRADEX.RunAsTask<bool>( () =>
+            cSPI.RunAsTask<bool>( () =>
             {
                 ProcessFileIOResponseViaService(Request, true, Context);
                 return true;
@@ -256,7 +256,7 @@ namespace GalveZo
                     Request.RequestOrder  = Interlocked.Increment(ref FileTaskRequest.s_RequestOrder);
                     Request.WhenToProcess = DateTime.UtcNow;
                 }
-                cMELRADEX.LogTaskId = Request.JobDisplayId;
+                cSPI.LogTaskId = Request.JobDisplayId;
 
                 string strSourceMachine = "";
                 string strSessionId = "";
@@ -266,10 +266,10 @@ namespace GalveZo
                 ExtractHeaderValues(ref remoteAgentId, ref strSessionId, ref strSourceMachine, Context);
                 Request.SourceId = remoteAgentId;
 
-                if(cMELRADEX.cMELRADEXLog.LogIsActive)
-                    cMELRADEX.cMELRADEXLog.InsertMsg(string.Format("SourceMachine={0}, SourceId={1}, SessionId={2}, RequestId={3}", strSourceMachine, Request.SourceId, strSessionId, Request.RequestId));
+                if(cSPI.cSPILog.LogIsActive)
+                    cSPI.cSPILog.InsertMsg(string.Format("SourceMachine={0}, SourceId={1}, SessionId={2}, RequestId={3}", strSourceMachine, Request.SourceId, strSessionId, Request.RequestId));
 
-                cMELRADEX.TraceCPUUsageForProcess();
+                cSPI.TraceCPUUsageForProcess();
 
                 // Only known jobs are refreshed; requests for unknown jobs are still queued.
                 lock(m_JobStates) // if we have talked to that computer about that job (maybe they sent a ping), then we know this is the right one.
@@ -284,7 +284,7 @@ namespace GalveZo
             catch(Exception ex)
             {
                 // Errors are recorded and swallowed, so one-way callers never see them.
-                MELRADEXBaseSource.MELRADEX_AssertErrAttach(ex, "");
+                SPIBaseSource.SPI_AssertErrAttach(ex, "");
             }
          }
 
@@ -292,7 +292,7 @@ namespace GalveZo
         {
             bool bResult = false;
 
-            using(new MELRADEXMutexWait(GarbageCollect_LockGarbageCollect))
+            using(new SPIMutexWait(GarbageCollect_LockGarbageCollect))
             {
                 bResult = false;
                 // Checks run at most once every 30 seconds, and the mutex lets only one thread
@@ -317,8 +317,8 @@ namespace GalveZo
                         // The next collection waits until memory grows 50 MB (52,428,800 bytes)
                         // past what survived. If 400 MB remain, the trigger becomes 450 MB.
                         GarbageCollect_GarbageTrigger = lMemoryEnd + (50 * 1024 *1024);
-                        if(cMELRADEX.cMELRADEXLog.LogIsActive)
-                            cMELRADEX.cMELRADEXLog.InsertMsg(string.Format("---- Garbage collected {0:n0}K, Total Managed Memory={1:n0}K, WorkingSet={2:n0}K",
+                        if(cSPI.cSPILog.LogIsActive)
+                            cSPI.cSPILog.InsertMsg(string.Format("---- Garbage collected {0:n0}K, Total Managed Memory={1:n0}K, WorkingSet={2:n0}K",
                                                                  (lMemoryEnd - lMemoryStart) / 1024, lMemoryEnd / 1024, Environment.WorkingSet / 1024));
 
                         // Check memory at or above a warning level
@@ -326,19 +326,19 @@ namespace GalveZo
                         // The L suffix keeps the multiplication in 64 bits; 8 * 1000000000 as int
                         // would overflow. The limits are decimal, so 8L * 1000000000 is
                         // 8,000,000,000 bytes, and 3,000,000,000 when IsMFT.
-                        if(lMemoryEnd >= lWarningMemoryMax || (cMELRADEX.IsMFT && lMemoryEnd >= 3L * 1000000000))    // 3 GB for MFT
+                        if(lMemoryEnd >= lWarningMemoryMax || (cSPI.IsMFT && lMemoryEnd >= 3L * 1000000000))    // 3 GB for MFT
                         {
                             // Escalation only happens with an open log. It starts a full trace,
                             // raises detail, writes an Error event and asks the local service for
                             // journal and status traces.
-                            if(cMELRADEX.cMELRADEXLog.LogIsOpen())
+                            if(cSPI.cSPILog.LogIsOpen())
                             {
-                                cMELRADEX.cMELRADEXLog.LogStart(true, true);
-                                cMELRADEX.cMELRADEXLog.MemoryStatsStart();
-                                cMELRADEX.cMELRADEXLog.DetailLevel |= (uint)LogDetailLevels.ldlDetailModerate;
+                                cSPI.cSPILog.LogStart(true, true);
+                                cSPI.cSPILog.MemoryStatsStart();
+                                cSPI.cSPILog.DetailLevel |= (uint)LogDetailLevels.ldlDetailModerate;
 
-                                FileIOGlobals.g_cBaseW.MELRADEX_LogEvent("Excessive memory usage detected by the SureSync agent. " 
-                                                               + cMELRADEX.MELRADEX_FormatByteCount(lMemoryEnd) + " in use. "
+                                FileIOGlobals.g_cBaseW.SPI_LogEvent("Excessive memory usage detected by the SureSync agent. " 
+                                                               + cSPI.SPI_FormatByteCount(lMemoryEnd) + " in use. "
                                                                + "A full trace log has been started. ", EventLogEntryType.Error);
                                 
                                 m_ServiceUsingWrapTrace = false;
@@ -379,7 +379,7 @@ namespace GalveZo
             // OperationContext.Current gets lost when running under task, so I get it here and pass it in.
             OperationContext Context = OperationContext.Current;
             // The reply is always null; the status is only logged.
-            return cMELRADEX.RunAsTask<ConnectionStatus>( () =>
+            return cSPI.RunAsTask<ConnectionStatus>( () =>
             {
                 ProcessSendConnectionStatus(ConnectionStatus, false, Context);
                 return null;
@@ -390,7 +390,7 @@ namespace GalveZo
         {
             // OperationContext.Current gets lost when running under task, so I get it here and pass it in.
             OperationContext Context = OperationContext.Current;
-            cMELRADEX.RunAsTask<bool>( () =>
+            cSPI.RunAsTask<bool>( () =>
             {
                 ProcessSendConnectionStatus(ConnectionStatus, true, Context);
                 return true;
@@ -403,8 +403,8 @@ namespace GalveZo
 
             try
             {
-                cMELRADEX.LogTaskId = FileIOGlobals.g_ServiceLogTaskId;
-                iCPos = cMELRADEX.MELRADEXEnter(ModuleName + ".ProcessSendConnectionStatus");
+                cSPI.LogTaskId = FileIOGlobals.g_ServiceLogTaskId;
+                iCPos = cSPI.SPIEnter(ModuleName + ".ProcessSendConnectionStatus");
 
                 string strSourceMachine = "";
                 string strSessionId = "";
@@ -413,8 +413,8 @@ namespace GalveZo
                 ExtractHeaderValues(ref remoteAgentId, ref strSessionId, ref strSourceMachine, Context);
 
                 // The status is only written to the log; nothing is stored or acted on.
-                if(cMELRADEX.cMELRADEXLog.LogIsActive)
-                    cMELRADEX.cMELRADEXLog.InsertMsg(
+                if(cSPI.cSPILog.LogIsActive)
+                    cSPI.cSPILog.InsertMsg(
                     string.Format("SourceMachine={0}, SourceId={1}, SessionId={2}", strSourceMachine, remoteAgentId, strSessionId)
                     + Environment.NewLine
                     + ConnectionStatus.ToString()
@@ -422,11 +422,11 @@ namespace GalveZo
             }
             catch(Exception ex)
             {
-                MELRADEXBaseSource.MELRADEX_AssertErrAttach(ex, "");
+                SPIBaseSource.SPI_AssertErrAttach(ex, "");
             }
             finally
             {
-                cMELRADEX.MELRADEXExit(iCPos);
+                cSPI.SPIExit(iCPos);
             }
         }
 
@@ -447,20 +447,20 @@ namespace GalveZo
                     CopyBlockTask copyBlockTask = null;
                     if(m_CopyBlockTasksForRemotes.TryGetValue(TaskId, out copyBlockTask))
                     {
-                        cMELRADEX.LogTaskId = copyBlockTask.JobState.JobDisplayId;
+                        cSPI.LogTaskId = copyBlockTask.JobState.JobDisplayId;
                         
                         // The task and its job are stamped with the same instant.
                         copyBlockTask.LastActivityTime = DateTime.UtcNow;
                         copyBlockTask.JobState.LastJobReference = copyBlockTask.LastActivityTime;
 
-                        if(cMELRADEX.cMELRADEXLog.LogIsActive)
-                            cMELRADEX.cMELRADEXLog.InsertMsg(string.Format("m_ServiceSet_PingCopyBlockTask TaskId={0}, ComService={1}",
+                        if(cSPI.cSPILog.LogIsActive)
+                            cSPI.cSPILog.InsertMsg(string.Format("m_ServiceSet_PingCopyBlockTask TaskId={0}, ComService={1}",
                                                                   TaskId.ToString(),
                                                                   ServiceItem.DisplayName(false)));
                     }
                     else
-                        if(cMELRADEX.cMELRADEXLog.LogIsActive)
-                            cMELRADEX.cMELRADEXLog.InsertMsg(string.Format("m_ServiceSet_PingCopyBlockTask failed to find TaskId={0}, ComService={1}",
+                        if(cSPI.cSPILog.LogIsActive)
+                            cSPI.cSPILog.InsertMsg(string.Format("m_ServiceSet_PingCopyBlockTask failed to find TaskId={0}, ComService={1}",
                                                                   TaskId.ToString(),
                                                                   ServiceItem.DisplayName(false)));
                 }
@@ -468,13 +468,13 @@ namespace GalveZo
             }
             catch(Exception ex)
             {
-                MELRADEXBaseSource.MELRADEX_AssertErrAttach(ex, "");
+                SPIBaseSource.SPI_AssertErrAttach(ex, "");
             }
         }
 
 
-        private bool IsServiceConnected(FileTaskRequest Request, Guid ParentSourceId, MELRADEXComServiceSetLib.ComServiceItem ParentSourceAgent,
-                                        ref MELRADEXComServiceSetLib.ComServiceItem ServiceForSending, bool ForwardingRequest, ref string DestServerName)
+        private bool IsServiceConnected(FileTaskRequest Request, Guid ParentSourceId, SPIComServiceSetLib.ComServiceItem ParentSourceAgent,
+                                        ref SPIComServiceSetLib.ComServiceItem ServiceForSending, bool ForwardingRequest, ref string DestServerName)
         {
             bool bIsServiceConnected = false;
             string strDestAccessName = "";
@@ -503,8 +503,8 @@ namespace GalveZo
                     // direct connect uses the Id of the connection 0 as the SourceId of the service
                     bIsServiceConnected = true;
 
-                    if(cMELRADEX.cMELRADEXLog.LogIsActive)
-                        cMELRADEX.cMELRADEXLog.InsertMsg(string.Format("{0} connection to {1}, SourceId={2}, IsServiceConnected={3}",
+                    if(cSPI.cSPILog.LogIsActive)
+                        cSPI.cSPILog.InsertMsg(string.Format("{0} connection to {1}, SourceId={2}, IsServiceConnected={3}",
                                                     Request.SourceId != Guid.Empty || ServiceForSending.ClientCreatesConnection
                                                     ? "Callback": "Direct", ServiceForSending.ComServerName, Request.SourceId, bIsServiceConnected));
                     return(bIsServiceConnected);
@@ -519,8 +519,8 @@ namespace GalveZo
                        return(bIsServiceConnected);
                     if(bIsServiceConnected)
                     {
-                        if(cMELRADEX.cMELRADEXLog.LogIsActive)
-                            cMELRADEX.cMELRADEXLog.InsertMsg(string.Format("Callback connection to {0}, SourceId={1}, IsServiceConnected={2}",
+                        if(cSPI.cSPILog.LogIsActive)
+                            cSPI.cSPILog.InsertMsg(string.Format("Callback connection to {0}, SourceId={1}, IsServiceConnected={2}",
                                 ServiceForSending.ComServerName, Request.SourceId, bIsServiceConnected));
                         return(bIsServiceConnected);
                     }
@@ -538,8 +538,8 @@ namespace GalveZo
             if(ServiceForSending != null && !ServiceForSending.UseDirectConnection && ServiceForSending.FileIOConnected)
             {
                 bIsServiceConnected = true;
-                if(cMELRADEX.cMELRADEXLog.LogIsActive)
-                    cMELRADEX.cMELRADEXLog.InsertMsg(string.Format("{0} connection to {1}, SourceId={2}, IsServiceConnected={3}",
+                if(cSPI.cSPILog.LogIsActive)
+                    cSPI.cSPILog.InsertMsg(string.Format("{0} connection to {1}, SourceId={2}, IsServiceConnected={3}",
                                                 Request.SourceId != Guid.Empty || !ServiceForSending.ClientCreatesConnection
                                                 ? "Callback": "Direct", ServiceForSending.ComServerName, Request.SourceId, bIsServiceConnected));
                 return(bIsServiceConnected);
@@ -549,7 +549,7 @@ namespace GalveZo
             
             if(bIsServiceConnected)
             {
-                cMELRADEX.cMELRADEXLog.InsertMsg("Direct connection available to " + ServiceForSending.DisplayName(false));
+                cSPI.cSPILog.InsertMsg("Direct connection available to " + ServiceForSending.DisplayName(false));
                 // Have a direct connection
                 return(bIsServiceConnected);
             }
@@ -561,7 +561,7 @@ namespace GalveZo
                 // Reaching this point with an untracked JobId throws to the caller, because this
                 // method has no catch.
                 if(!m_JobStates.TryGetValue(Request.JobId, out stateItem))
-                    throw new MELRADEXException(cMELRADEX, (Exception)null, 0, string.Format("JobState not found for JobId={0}.", Request.JobId), MELRADEXBase.EventSeverity.Error, MELRADEXBase.EventCategory.Stats);
+                    throw new SPIException(cSPI, (Exception)null, 0, string.Format("JobState not found for JobId={0}.", Request.JobId), SPIBase.EventSeverity.Error, SPIBase.EventCategory.Stats);
             }
 
             // Connect directly ourselves when forwarding, when there is no parent, or when the
@@ -576,7 +576,7 @@ namespace GalveZo
                  {
                     // The exception slot is copied to a local because the connect call takes it by
                     // ref. Any error it sets is stored back on the request.
-                    MELRADEXException ex = Request.ex;
+                    SPIException ex = Request.ex;
                     ServiceForSending.FileIOConnectToService(Guid.Empty, ref ex, Request.JobId, Request.JobDisplayId, false);
                     Request.ex = ex;
                  }
@@ -597,11 +597,11 @@ namespace GalveZo
                     // receipent is our original source, we are just another server in case something fails
                     Request.ForwardedFileAction = Request.FileAction;       // Save the original action
                     Request.FileAction = FileTaskRequest.ActionRequests.ffTransferWithForwarding;
-                    cMELRADEX.cMELRADEXLog.InsertMsg("Changing request to forward via Computer=" + ServiceForSending.ComServerName);
+                    cSPI.cSPILog.InsertMsg("Changing request to forward via Computer=" + ServiceForSending.ComServerName);
                 }
                 else
                 {
-                    cMELRADEX.cMELRADEXLog.InsertMsg("Using callback to job for destination: " + DestServerName);
+                    cSPI.cSPILog.InsertMsg("Using callback to job for destination: " + DestServerName);
                 }
             }
 
@@ -613,19 +613,19 @@ namespace GalveZo
             else
                 bIsServiceConnected = ServiceForSending.FileIOAnyCallbackConnections(Request.SourceId);
 
-            if(cMELRADEX.cMELRADEXLog.LogIsActive)
-                cMELRADEX.cMELRADEXLog.InsertMsg(string.Format("Using connection to {0}, SourceId={1}, IsServiceConnected={2}",
+            if(cSPI.cSPILog.LogIsActive)
+                cSPI.cSPILog.InsertMsg(string.Format("Using connection to {0}, SourceId={1}, IsServiceConnected={2}",
                     ServiceForSending.ComServerName, Request.SourceId, bIsServiceConnected));
 
             return(bIsServiceConnected);
         }
 
-        private MELRADEXException CreateDroppedConnectionException(Exception ex, string ServerName, string AccessName,
-                            int TimeoutSeconds = 0, bool ViaCallback = true, MELRADEXComServiceSetLib.ComServiceItem ForwardedThru = null,
+        private SPIException CreateDroppedConnectionException(Exception ex, string ServerName, string AccessName,
+                            int TimeoutSeconds = 0, bool ViaCallback = true, SPIComServiceSetLib.ComServiceItem ForwardedThru = null,
                             string SuffixMsg = "")
         {
             // This diagnostic message informs how long a diconnect can take. We report a severe error for that.
-            MELRADEXException ex2;
+            SPIException ex2;
             string strMsg;
             string strCallBackMsg;
             bool bSevere = false;
@@ -638,12 +638,12 @@ namespace GalveZo
 
             if(ex is EndpointNotFoundException || ex is CommunicationObjectFaultedException)
             {
-                strCallBackMsg = MELRADEXBaseSource.MELRADEX_Msg(5777);
+                strCallBackMsg = SPIBaseSource.SPI_Msg(5777);
                 bSevere = true;
             }
             else if (ex is CommunicationObjectAbortedException)
             {
-                strCallBackMsg = MELRADEXBaseSource.MELRADEX_Msg(5793);
+                strCallBackMsg = SPIBaseSource.SPI_Msg(5793);
                 bSevere = true;
             }
             else if (ex is TimeoutException || TimeoutSeconds > 0)
@@ -652,11 +652,11 @@ namespace GalveZo
                 // From 120 seconds on, the wait is given in whole minutes (150 gives 2). Zero uses
                 // the message without a duration, and 1 to 119 give seconds.
                 if(TimeoutSeconds >= 120)
-                    strCallBackMsg = string.Format(MELRADEXBaseSource.MELRADEX_Msg(5778), TimeoutSeconds / 60);
+                    strCallBackMsg = string.Format(SPIBaseSource.SPI_Msg(5778), TimeoutSeconds / 60);
                 else if(TimeoutSeconds == 0)
-                    strCallBackMsg = MELRADEXBaseSource.MELRADEX_Msg(5779);
+                    strCallBackMsg = SPIBaseSource.SPI_Msg(5779);
                 else
-                    strCallBackMsg = string.Format(MELRADEXBaseSource.MELRADEX_Msg(5780), TimeoutSeconds);
+                    strCallBackMsg = string.Format(SPIBaseSource.SPI_Msg(5780), TimeoutSeconds);
             }
             else
                 strCallBackMsg = "";
@@ -668,20 +668,20 @@ namespace GalveZo
             if(ForwardedThru != null)
                 strCallBackMsg += string.Format("Messages are forwarded through '{0}'. ", ForwardedThru.DisplayName(false));
 
-            if(cMELRADEX.cMELRADEXLog.LogIsActive)
+            if(cSPI.cSPILog.LogIsActive)
             {
-                strMsg = string.Format(MELRADEXBaseSource.MELRADEX_Msg(5794),
+                strMsg = string.Format(SPIBaseSource.SPI_Msg(5794),
                   ServiceSet.LocalServiceItem.DisplayName(false), strServerName) + strCallBackMsg;
 
                 // Log exception. We don't throw it, because we are just logging.
-                LandaRia.MELRADEXException ex3 = new MELRADEXException(cMELRADEX, MELRADEXBase.EventSeverity.Warning, MELRADEXBase.EventCategory.Network, strMsg, 0, "", true, ex);
+                LandaRia.SPIException ex3 = new SPIException(cSPI, SPIBase.EventSeverity.Warning, SPIBase.EventCategory.Network, strMsg, 0, "", true, ex);
             }
                 
             // An existing MELRADEXException is reused. The text is added only if not already
             // present, so repeated calls do not stack it.
-            if(ex is MELRADEXException)
+            if(ex is SPIException)
             {
-                ex2 = (MELRADEXException)ex;
+                ex2 = (SPIException)ex;
                 if((strCallBackMsg?? string.Empty).Length > 0 && !ex2.Message.Contains(strCallBackMsg))
                     ex2.AddMessage(strCallBackMsg);
             }
@@ -692,10 +692,10 @@ namespace GalveZo
                 if(bSevere)
                     ex = null;
 
-                strMsg = string.Format(MELRADEXBaseSource.MELRADEX_Msg(5782),
+                strMsg = string.Format(SPIBaseSource.SPI_Msg(5782),
                   ServiceSet.LocalServiceItem.DisplayName(false), strServerName) + strCallBackMsg;
 
-                ex2 = new MELRADEXException(cMELRADEX, false, ex, 0, strMsg, MELRADEXBase.EventSeverity.Warning, MELRADEXBase.EventCategory.Network);
+                ex2 = new SPIException(cSPI, false, ex, 0, strMsg, SPIBase.EventSeverity.Warning, SPIBase.EventCategory.Network);
             }
             return(ex2);
         }
@@ -710,15 +710,15 @@ namespace GalveZo
             {
                 if(m_JobStates.TryGetValue(JobId, out JobToRelease))
                 {
-                    if(cMELRADEX.cMELRADEXLog.LogIsActive)
+                    if(cSPI.cSPILog.LogIsActive)
                     {
                         // The line is written twice: once to the job's log and once to the log
                         // that was active before.
-                        string strLogTask = cMELRADEX.LogTaskId;
-                        cMELRADEX.LogTaskId = JobToRelease.JobDisplayId;
-                        cMELRADEX.cMELRADEXLog.InsertMsg(string.Format("DropJobStateFromList Dropping JobState for JobId={0}", JobId));
-                        cMELRADEX.LogTaskId = strLogTask;
-                        cMELRADEX.cMELRADEXLog.InsertMsg(string.Format("DropJobStateFromList Dropping JobState for JobId={0}", JobId));
+                        string strLogTask = cSPI.LogTaskId;
+                        cSPI.LogTaskId = JobToRelease.JobDisplayId;
+                        cSPI.cSPILog.InsertMsg(string.Format("DropJobStateFromList Dropping JobState for JobId={0}", JobId));
+                        cSPI.LogTaskId = strLogTask;
+                        cSPI.cSPILog.InsertMsg(string.Format("DropJobStateFromList Dropping JobState for JobId={0}", JobId));
                     }
                     
                     m_JobStates.Remove(JobId);	// Remove it from our list
@@ -743,39 +743,39 @@ namespace GalveZo
                 if(DisposeJob)
                 {
                     // This was choking and generating a deadlock....
-                    if(cMELRADEX.cMELRADEXLog.LogIsActive)
-                        cMELRADEX.cMELRADEXLog.InsertMsg(string.Format("Starting dispose of JobState on worker Task."));
+                    if(cSPI.cSPILog.LogIsActive)
+                        cSPI.cSPILog.InsertMsg(string.Format("Starting dispose of JobState on worker Task."));
 
                     // The captured log id is restored inside the task so its messages land in the
                     // same log.
-                    string strLogTaskTE = cMELRADEX.LogTaskId;
-                    cMELRADEX.StartNewTask( () =>
+                    string strLogTaskTE = cSPI.LogTaskId;
+                    cSPI.StartNewTask( () =>
                     {
-                        cMELRADEX.LogTaskId = strLogTaskTE;
-                        if(cMELRADEX.cMELRADEXLog.LogIsActive)
-                            cMELRADEX.cMELRADEXLog.InsertMsg(string.Format("Disposing of JobState on worker Task."));
-                        cMELRADEX.PauseForceGCWait(5000, true);
+                        cSPI.LogTaskId = strLogTaskTE;
+                        if(cSPI.cSPILog.LogIsActive)
+                            cSPI.cSPILog.InsertMsg(string.Format("Disposing of JobState on worker Task."));
+                        cSPI.PauseForceGCWait(5000, true);
 
                         JobToRelease.DisposeJobState(); // This was choking and generating a deadlock.....
 
-                        if(cMELRADEX.cMELRADEXLog.LogIsActive)
-                            cMELRADEX.cMELRADEXLog.InsertMsg(string.Format("Completed disposing of JobState on worker Task."));
+                        if(cSPI.cSPILog.LogIsActive)
+                            cSPI.cSPILog.InsertMsg(string.Format("Completed disposing of JobState on worker Task."));
                     }, TaskCreationOptions.None);
                 }
 
                 string strLogTask;
                 // Close inactive logs
-                foreach(string strTaskId in cMELRADEX.InactiveLogTaskIds(DateTime.UtcNow.AddHours(-8)))
+                foreach(string strTaskId in cSPI.InactiveLogTaskIds(DateTime.UtcNow.AddHours(-8)))
                 {
                     
                     if(strTaskId.Contains(" FileIO ") || strTaskId.Contains(" Jrnl "))
                     {
-                        strLogTask = cMELRADEX.LogTaskId;
-                        cMELRADEX.LogTaskId = strTaskId;
-                        cMELRADEX.cMELRADEXLog.InsertMsg("Closing log due to inactivity. ");
-                        cMELRADEX.LogTaskIdClose(strTaskId);
+                        strLogTask = cSPI.LogTaskId;
+                        cSPI.LogTaskId = strTaskId;
+                        cSPI.cSPILog.InsertMsg("Closing log due to inactivity. ");
+                        cSPI.LogTaskIdClose(strTaskId);
 
-                        cMELRADEX.LogTaskId = strLogTask;
+                        cSPI.LogTaskId = strLogTask;
                     }
                 }
             }
@@ -787,7 +787,7 @@ namespace GalveZo
         {
             // OperationContext.Current gets lost when running under task, so I get it here and pass it in.
             OperationContext Context = OperationContext.Current;
-            cMELRADEX.RunAsTask<bool>( () =>
+            cSPI.RunAsTask<bool>( () =>
             {
                 ProcessPingCopyBlockTask(TaskId, Context);
                 return true;
@@ -810,31 +810,31 @@ namespace GalveZo
                     CopyBlockTask CopyTask = null;
                     if(m_CopyBlockTasksForRemotes.TryGetValue(TaskId, out CopyTask))
                     {
-                        cMELRADEX.LogTaskId = CopyTask.JobState.JobDisplayId;
+                        cSPI.LogTaskId = CopyTask.JobState.JobDisplayId;
                         
                         CopyTask.LastActivityTime = DateTime.UtcNow;
                         CopyTask.JobState.LastJobReference = CopyTask.LastActivityTime;
 
-                        if(cMELRADEX.cMELRADEXLog.LogIsActive)
-                            cMELRADEX.cMELRADEXLog.InsertMsg(string.Format("ProcessPingCopyBlockTask SourceMachine={0}, SourceId={1}, SessionId={2}, TaskId={3}",
+                        if(cSPI.cSPILog.LogIsActive)
+                            cSPI.cSPILog.InsertMsg(string.Format("ProcessPingCopyBlockTask SourceMachine={0}, SourceId={1}, SessionId={2}, TaskId={3}",
                                                                   strSourceMachine, remoteAgentId, strSessionId, TaskId));
                     }
                     else
                     {
                         // Unknown tasks and errors are logged under the service log id, not a
                         // job's.
-                        cMELRADEX.LogTaskId = FileIOGlobals.g_ServiceLogTaskId;
+                        cSPI.LogTaskId = FileIOGlobals.g_ServiceLogTaskId;
 
-                        if(cMELRADEX.cMELRADEXLog.LogIsActive)
-                            cMELRADEX.cMELRADEXLog.InsertMsg(string.Format("ProcessPingCopyBlockTask failed to find TaskId={0}", TaskId.ToString()));
+                        if(cSPI.cSPILog.LogIsActive)
+                            cSPI.cSPILog.InsertMsg(string.Format("ProcessPingCopyBlockTask failed to find TaskId={0}", TaskId.ToString()));
                     }
                 }
 
             }
             catch(Exception ex)
             {
-                cMELRADEX.LogTaskId = FileIOGlobals.g_ServiceLogTaskId;
-                MELRADEXBaseSource.MELRADEX_AssertErrAttach(ex, "");
+                cSPI.LogTaskId = FileIOGlobals.g_ServiceLogTaskId;
+                SPIBaseSource.SPI_AssertErrAttach(ex, "");
             }
         }
     }

@@ -2,7 +2,7 @@ using System;
 using System.ServiceModel;
 using System.ServiceModel.Channels;
 using GalveZo;
-using SPIComServiceBaseLib;
+using MELRADEXComServiceBaseLib;
 using JalmeDor;
 using System.Data;
 using SPIComServiceSetLib;
@@ -20,7 +20,7 @@ using LandaRia;
 using SPIStdBaseWLib;
 using SPIStdEnumLib;
 using SPICryptoLib;
-using SPIServiceBusLib;
+using MELRADEXServiceBusLib;
 using static LandaRia.SPIBase;
 
 namespace GalveZo
@@ -177,8 +177,8 @@ namespace GalveZo
                 // The public certificate is sent only when a private key is loaded and the local
                 // machine name matches the cluster name, compared case-insensitively. Otherwise
                 // PublicCert stays empty.
-                if ((SPIComServiceBaseLib.SPIServiceBase.ServerCertPrivateKey ?? "").Length > 0 && MachineName.LocalMachineName.ToUpperInvariant() == MachineName.LocalMachineClusterName.ToUpperInvariant()) {
-                    Response.PublicCert = SPIComServiceBaseLib.SPIServiceBase.ServerCertPublicKey;
+                if ((MELRADEXComServiceBaseLib.SPIServiceBase.ServerCertPrivateKey ?? "").Length > 0 && MachineName.LocalMachineName.ToUpperInvariant() == MachineName.LocalMachineClusterName.ToUpperInvariant()) {
+                    Response.PublicCert = MELRADEXComServiceBaseLib.SPIServiceBase.ServerCertPublicKey;
                 }
 
                 // The sender address is validated only when the remote address is known. It needs
@@ -297,7 +297,7 @@ namespace GalveZo
                 // LogNewJobState is set only in the default branch, where JobState has been
                 // assigned. This runs outside the m_JobStates lock.
                 if (LogNewJobState) {
-                    SPIThrottle.cSPIThrottle.SaveJobInfo(JobId, JobDisplayId, 0d, (double)JobState.MaxNetLoad / 100d);
+                    MELRADEXThrottle.cMELRADEXThrottle.SaveJobInfo(JobId, JobDisplayId, 0d, (double)JobState.MaxNetLoad / 100d);
                 }
 
                 //Cleanup any old job that has the same key but new job id
@@ -319,7 +319,7 @@ namespace GalveZo
             }
             catch (Exception ex2) {
                 SPIBaseSource.SPI_AssertErrAttach(ex2);
-                Response.ExData = new SPIExceptionData(ex2);
+                Response.ExData = new MELRADEXExceptionData(ex2);
                 Response.ExData.ErrNumber = 1010;
                 Response.ExData.EventSeverity = EventSeverity.Error;
                 Response.ExData.EventCategory = EventCategory.FileIOService;
@@ -347,7 +347,7 @@ namespace GalveZo
             if (((Item ?? "").Length < 3) || !Item.StartsWith("*7")) {
                 return Item;
             }
-            if (string.IsNullOrEmpty(SPIComServiceBaseLib.SPIServiceBase.ServerCertPrivateKey)) {
+            if (string.IsNullOrEmpty(MELRADEXComServiceBaseLib.SPIServiceBase.ServerCertPrivateKey)) {
                 throw new InvalidOperationException(SPIBaseSource.SPI_Msg(5796));
             }
             // Decrypted results are cached by the marked input string. Each hit pushes the expiry
@@ -364,7 +364,7 @@ namespace GalveZo
                     Etn = SPIBaseSource.cSPI.SPIEnter(ModuleName + "." + MethodInfo.GetCurrentMethod().Name);
                     SPICrypto.Data DecryptData = new SPICrypto.Data { Base64 = Item.Substring(2) };
                     using (SPICrypto.Asymmetric EncryCrypto = new SPICrypto.Asymmetric()) {
-                        RetVal = EncryCrypto.Decrypt(DecryptData, SPIComServiceBaseLib.SPIServiceBase.ServerCertPrivateKey).Text;
+                        RetVal = EncryCrypto.Decrypt(DecryptData, MELRADEXComServiceBaseLib.SPIServiceBase.ServerCertPrivateKey).Text;
                         deSaveObj = new EKeySave();
                         deSaveObj.ExpireTime = DateTime.UtcNow.AddMinutes(4d);
                         deSaveObj.Result = RetVal;
@@ -413,13 +413,13 @@ namespace GalveZo
                     SavedKey.ExpireTime = DateTime.UtcNow.AddMinutes(4d);
                     return SavedKey.SymKeyData;
                 }
-                if (string.IsNullOrEmpty(SPIComServiceBaseLib.SPIServiceBase.ServerCertPrivateKey)) {
+                if (string.IsNullOrEmpty(MELRADEXComServiceBaseLib.SPIServiceBase.ServerCertPrivateKey)) {
                     throw new InvalidOperationException(SPIBaseSource.SPI_Msg(5796));
                 }
                 var decryptSymData = new SPICrypto.Data();
                 decryptSymData.Base64 = EncryptedSymKey;
                 using (SPICrypto.Asymmetric decr = new SPICrypto.Asymmetric()) {
-                    RetVal = decr.Decrypt(decryptSymData, SPIComServiceBaseLib.SPIServiceBase.ServerCertPrivateKey);
+                    RetVal = decr.Decrypt(decryptSymData, MELRADEXComServiceBaseLib.SPIServiceBase.ServerCertPrivateKey);
                     SavedKey = new KeySave { ExpireTime = DateTime.UtcNow.AddMinutes(4d), SymKeyData = RetVal };
                     GetSymKey_SavedKeys.Add(EncryptedSymKey, SavedKey);
                 }
@@ -437,7 +437,7 @@ namespace GalveZo
             return RetVal;
         }
 
-        public SPIExceptionData SetCredentials(SPICredentials Credentials)
+        public MELRADEXExceptionData SetCredentials(MELRADEXCredentials Credentials)
         {
             OperationContext Context = OperationContext.Current;
             return SPIBaseSource.cSPI.RunAsTask(() => ProcessSetCredentials(Credentials, Context));
@@ -447,9 +447,9 @@ namespace GalveZo
         /// Returns null on success, or exception data whose message starts with "SetCredentials
         /// request failed.". A null Credentials ends up in the catch like any other failure.
         /// </summary>
-        private SPIExceptionData ProcessSetCredentials(SPICredentials Credentials, OperationContext Context)
+        private MELRADEXExceptionData ProcessSetCredentials(MELRADEXCredentials Credentials, OperationContext Context)
         {
-            SPIExceptionData SetCredentials_ExData = null;
+            MELRADEXExceptionData SetCredentials_ExData = null;
             int Etn = 0;
             int OrigBufferedLinesMax = 0;
             try {
@@ -493,7 +493,7 @@ namespace GalveZo
 
                     // This applies the same identity rules as ConnectToService: the account is
                     // dropped on rejection or on error, and the name is logged either way.
-                    if ((Credentials.Flags & SPICredentials.CredentialFlags.AddFileIOAccount) != SPICredentials.CredentialFlags.None) {
+                    if ((Credentials.Flags & MELRADEXCredentials.CredentialFlags.AddFileIOAccount) != MELRADEXCredentials.CredentialFlags.None) {
                         string UserIdName = "(not allowed)";
                         TheJob.UseWindowsCredential = true;
                         TheJob.UseLocalSystemCredential = false;
@@ -523,7 +523,7 @@ namespace GalveZo
                     }
 
                     if (Credentials.Credentials != null) {
-                        foreach (SPICredential Cred in Credentials.Credentials) {
+                        foreach (MELRADEXCredential Cred in Credentials.Credentials) {
                             if (Cred.MachineNameUpper == MachineName.LocalMachine.ComputerNameUpper) {
                                 break;
                             }
@@ -532,7 +532,7 @@ namespace GalveZo
                 }
             } catch (Exception ex5) {
                 SPIBaseSource.SPI_AssertErrAttach(ex5);
-                SetCredentials_ExData = new SPIExceptionData(ex5);
+                SetCredentials_ExData = new MELRADEXExceptionData(ex5);
                 SetCredentials_ExData.Message = "SetCredentials request failed. " + SetCredentials_ExData.Message;
             } finally {
                 SPIBaseSource.cSPI.SPIExit(Etn);

@@ -9,20 +9,20 @@ using UploadSize = System.Int32;
 using DownloadSize = System.Int64;
 
 using LandaRia;
-using MELRADEXStdBaseWLib;
-using MELRADEXStdEnumLib;
+using SPIStdBaseWLib;
+using SPIStdEnumLib;
 using MELRADEXBrowseLib;
 using VelvaTec;
-using MELRADEXCryptoLib;
-using MELRADEXComConfigLib;
+using SPICryptoLib;
+using SPIComConfigLib;
 using JalmeDor;
 using MELRADEXComServiceBaseLib;
-using MELRADEXComServiceSetLib;
+using SPIComServiceSetLib;
 using ZalveDor;
 
 namespace GalveZo
 {
-    public partial class FileIOService : MELRADEXServiceBase, IFileIOService, IUdpFileIOService, IDisposable
+    public partial class FileIOService : SPIServiceBase, IFileIOService, IUdpFileIOService, IDisposable
     {
         #region Disk Access Throttling
 
@@ -53,14 +53,14 @@ namespace GalveZo
             if (NewLogicalDrive)
             {
                 var ExtractedDiskThrottleInfo = LocalInfo;
-                string LocalLogTaskId = cMELRADEX.LogTaskId;
+                string LocalLogTaskId = cSPI.LogTaskId;
 
                 // Only the caller that added the entry starts initialization, and it runs on its
                 // own task. The log task id is read here on the calling thread and set again
                 // inside the task so that its log lines stay with the same task.
-                cMELRADEX.StartNewTask(() =>
+                cSPI.StartNewTask(() =>
                {
-                   cMELRADEX.LogTaskId = LocalLogTaskId;
+                   cSPI.LogTaskId = LocalLogTaskId;
                    InitializeDiskThrottling(Drive.ToUpperInvariant(), ExtractedDiskThrottleInfo);
                });
             }
@@ -83,7 +83,7 @@ namespace GalveZo
                 LocalInfo.DataBytesInInterval += DataBytes;
                 DataBytesInInterval = LocalInfo.DataBytesInInterval;
 
-                double Now = MELRADEXBaseW.HighResTimer();
+                double Now = SPIBaseW.HighResTimer();
                 IntervalDurationMs = Now - LocalInfo.IntervalStart;
                 // Only the caller that crosses the 2 second mark refreshes, because the counters
                 // are reset under the lock. Other callers use the DesiredMsPerIO from the last
@@ -156,8 +156,8 @@ namespace GalveZo
                 }
                 catch (Exception Ex)
                 {
-                    cMELRADEX.MELRADEX_ErrAttach(0, "Unable to get performance counter value. ", false, -1, false,
-                        default(MELRADEXBase.EventSeverity), default(MELRADEXBase.EventCategory), Ex, "");
+                    cSPI.SPI_ErrAttach(0, "Unable to get performance counter value. ", false, -1, false,
+                        default(SPIBase.EventSeverity), default(SPIBase.EventCategory), Ex, "");
                     // IntervalStart 0 makes every later call return at the IntervalStart check, so
                     // a counter that fails once turns throttling off for this drive. This method
                     // never sets IntervalStart back from zero.
@@ -165,11 +165,11 @@ namespace GalveZo
                     LocalInfo.DesiredMsPerIO = 0;
                 }
 
-                if (cMELRADEX.cMELRADEXLog.LogIsActive)
+                if (cSPI.cSPILog.LogIsActive)
                 {
                     if (LocalInfo.DesiredMsPerIO > 0)
                     {
-                        cMELRADEX.cMELRADEXLog.InsertMsg(string.Format(
+                        cSPI.cSPILog.InsertMsg(string.Format(
                             "{0} DiskQueueLength={1:n0}, msPerTransfer={2:n1}, DiskBytesPerSecond={3:n0}, IntervalDuration={4:n2}", Drive,
                             LocalInfo.DiskQueueLength, LocalInfo.AvgDiskSecsPerTransfer * 1000, LocalDiskBytesPerSec,
                             IntervalDurationMs) +
@@ -181,7 +181,7 @@ namespace GalveZo
                     }
                     else
                     {
-                        cMELRADEX.cMELRADEXLog.InsertMsg(string.Format(
+                        cSPI.cSPILog.InsertMsg(string.Format(
                             "{0} DiskQueueLength={1:n0}, msPerTransfer={2:n1}, DiskBytesPerSecond={3:n0}, IntervalDuration={4:n2}", Drive,
                             LocalInfo.DiskQueueLength, LocalInfo.AvgDiskSecsPerTransfer * 1000, LocalDiskBytesPerSec,
                             IntervalDurationMs) +
@@ -195,27 +195,27 @@ namespace GalveZo
 
             if (LocalInfo.DesiredMsPerIO > 0)
             {
-                double ExecuteStartTime = MELRADEXBaseW.HighResTimer();
+                double ExecuteStartTime = SPIBaseW.HighResTimer();
                 // Delayed IOs on one drive run one at a time, and each sleeps while holding the
                 // lock. Concurrent callers queue behind it, so the waits add up across threads
                 // instead of overlapping.
-                using (var _EntryDrive = new MELRADEXMutexWait(LocalInfo.LockDrive))
+                using (var _EntryDrive = new SPIMutexWait(LocalInfo.LockDrive))
                 {
                     // The time spent waiting for the drive lock counts as part of the IO. With
                     // DesiredMsPerIO 4.44, IODuration 1.0 and 0.5 ms spent waiting, the extra
                     // sleep is 4.44 - 1.5 = 2.94 ms.
-                    double DelayDuration = IODuration + (MELRADEXBaseW.HighResTimer() - ExecuteStartTime);
+                    double DelayDuration = IODuration + (SPIBaseW.HighResTimer() - ExecuteStartTime);
                     if (LocalInfo.DesiredMsPerIO > IODuration)
                     {
                         double SleepMilliseconds = LocalInfo.DesiredMsPerIO - DelayDuration;
                         // One IO waits at most 1 second, not the whole 2 second interval.
                         if (SleepMilliseconds > 1000) SleepMilliseconds = 1000; // Only wait 1 second max, not the whole 2 seconds
 
-                        if (cMELRADEX.cMELRADEXLog.LogIsActive)
+                        if (cSPI.cSPILog.LogIsActive)
                         {
-                            cMELRADEX.cMELRADEXLog.InsertMsg(string.Format("IODuration={0:n3}, additional wait={1:n3}", DelayDuration, SleepMilliseconds), true, true);
+                            cSPI.cSPILog.InsertMsg(string.Format("IODuration={0:n3}, additional wait={1:n3}", DelayDuration, SleepMilliseconds), true, true);
                         }
-                        MELRADEXBaseW.SleepHighRes(SleepMilliseconds, false);
+                        SPIBaseW.SleepHighRes(SleepMilliseconds, false);
                     }
                 }
             }
@@ -243,9 +243,9 @@ namespace GalveZo
             {
                 AvgDiskSecsPerTransfer = DiskInfo.AvgDiskSecsPerTransfer;
 
-                if (cMELRADEX.cMELRADEXLog.LogIsActive)
+                if (cSPI.cSPILog.LogIsActive)
                 {
-                    cMELRADEX.cMELRADEXLog.InsertMsg(string.Format("NeedDiskFlush {0} DiskQueueLength={1:n0}, MSPerTransfer={2:n1}, MaxTransfersPerSec={3:n0}", Drive,
+                    cSPI.cSPILog.InsertMsg(string.Format("NeedDiskFlush {0} DiskQueueLength={1:n0}, MSPerTransfer={2:n1}, MaxTransfersPerSec={3:n0}", Drive,
                         DiskInfo.DiskQueueLength,
                         DiskInfo.AvgDiskSecsPerTransfer * 1000,
                         DiskInfo.MaxTransfersPerSec), true, true);
@@ -284,7 +284,7 @@ namespace GalveZo
                 // The flags start empty so the config is not rebuilt. An agent adds
                 // RunningAsAgent.
                 MFTEnums.Server_ServiceConfigsFlags extraction = (MFTEnums.Server_ServiceConfigsFlags)0; // by default, do not rebuild
-                if (cMELRADEX.ProductCategory == MELRADEXBase.ProductCategories.Agent) extraction |= MFTEnums.Server_ServiceConfigsFlags.RunningAsAgent;
+                if (cSPI.ProductCategory == SPIBase.ProductCategories.Agent) extraction |= MFTEnums.Server_ServiceConfigsFlags.RunningAsAgent;
 
                 ServiceItem = m_ServiceSet.FindOrCreateServiceItem(SourceMachine, extraction, "", MFTEnums.AgentConfig_Flags.ForceDiskCounterRefresh /*If agent, force refresh of disk queue info */);
                 
@@ -310,7 +310,7 @@ namespace GalveZo
             int TraceId = 0;
             try
             {
-                TraceId = cMELRADEX.MELRADEXEnter(ModuleName + ".ConnectToPaths", MELRADEXBase.EnterExitTraceLevels.Normal);
+                TraceId = cSPI.SPIEnter(ModuleName + ".ConnectToPaths", SPIBase.EnterExitTraceLevels.Normal);
 
                 if (Request.FindData != null)
                 {
@@ -321,9 +321,9 @@ namespace GalveZo
 
                     if (!string.IsNullOrEmpty(Request.FindData.PathUserName))
                     {
-                        if (cMELRADEX.cMELRADEXLog.LogIsActive)
+                        if (cSPI.cSPILog.LogIsActive)
                         {
-                            cMELRADEX.cMELRADEXLog.InsertMsg(string.Format("Verifying connection for RequestId={0}, Path={1}", Request.RequestId, Request.FindData.SearchPath.DriveOrShare(false)), true, true);
+                            cSPI.cSPILog.InsertMsg(string.Format("Verifying connection for RequestId={0}, Path={1}", Request.RequestId, Request.FindData.SearchPath.DriveOrShare(false)), true, true);
                         }
 
                         ConnectToPath(ProcessValue(Request.FindData.PathUserName), ProcessValue(Request.FindData.PathPassword), Request.FindData.SearchPath.DriveOrShare(false), JobState);
@@ -357,9 +357,9 @@ namespace GalveZo
                             if (!string.IsNullOrEmpty(EachPath.PathUserId) && !string.IsNullOrEmpty(PathToConnect)
                                 && !EachPath.IsSQLDb)
                             {
-                                if (cMELRADEX.cMELRADEXLog.LogIsActive)
+                                if (cSPI.cSPILog.LogIsActive)
                                 {
-                                    cMELRADEX.cMELRADEXLog.InsertMsg(string.Format("Verifying connection for RequestId={0}, RootPath={1}", Request.RequestId, PathToConnect), true, true);
+                                    cSPI.cSPILog.InsertMsg(string.Format("Verifying connection for RequestId={0}, RootPath={1}", Request.RequestId, PathToConnect), true, true);
                                 }
 
                                 ConnectionRequested = true;
@@ -376,12 +376,12 @@ namespace GalveZo
             }
             catch (Exception ex)
             {
-                MELRADEX_AssertErrAttach(ex, "", "");
+                SPI_AssertErrAttach(ex, "", "");
                 return false;
             }
             finally
             {
-                cMELRADEX.MELRADEXExit(TraceId);
+                cSPI.SPIExit(TraceId);
             }
         }// ConnectToPaths
 
@@ -390,9 +390,9 @@ namespace GalveZo
         /// characters or does not start with \\, as in \\a\b. A null result also means success. A
         /// non-null result is the error.
         /// </summary>
-        private MELRADEXException ConnectToPath(string Reg1, string Reg2, string RootPath, JobStateItem JobState)
+        private SPIException ConnectToPath(string Reg1, string Reg2, string RootPath, JobStateItem JobState)
         {
-            MELRADEXException Return = null;
+            SPIException Return = null;
             Return = null;
             if ((Reg2 ?? string.Empty).Length == 0 || (Reg1 ?? string.Empty).Length == 0) return Return;
             if ((RootPath ?? string.Empty).Length < 5 || !RootPath.StartsWith(@"\\")) return Return;
@@ -401,10 +401,10 @@ namespace GalveZo
             UNCPathConnection Connection = null;
             try
             {
-                TraceId = cMELRADEX.MELRADEXEnter(ModuleName + ".ConnectToPath", MELRADEXBase.EnterExitTraceLevels.Normal);
+                TraceId = cSPI.SPIEnter(ModuleName + ".ConnectToPath", SPIBase.EnterExitTraceLevels.Normal);
 
-                var clear1 = MELRADEXCrypto.Symmetric.TranslateFrom(FileIOGlobals.g_cFileIOService.ProcessValue(Reg1), MELRADEXCrypto.Symmetric.enSymSource.PerRestore);
-                var clear2 = MELRADEXCrypto.Symmetric.TranslateFrom(FileIOGlobals.g_cFileIOService.ProcessValue(Reg2), MELRADEXCrypto.Symmetric.enSymSource.HardCoded);
+                var clear1 = SPICrypto.Symmetric.TranslateFrom(FileIOGlobals.g_cFileIOService.ProcessValue(Reg1), SPICrypto.Symmetric.enSymSource.PerRestore);
+                var clear2 = SPICrypto.Symmetric.TranslateFrom(FileIOGlobals.g_cFileIOService.ProcessValue(Reg2), SPICrypto.Symmetric.enSymSource.HardCoded);
 
                 if ((clear1 ?? string.Empty).Length == 0 || (clear2 ?? string.Empty).Length == 0) return Return;
 
@@ -413,24 +413,24 @@ namespace GalveZo
                 // Credentials are stored only in encrypted form under the UNC keys.
                 // ConnectToPathsForJobId decrypts them with the same keys, so both places must
                 // keep the same keys.
-                using(var sym=new MELRADEXCrypto.Symmetric(MELRADEXCrypto.Symmetric.Provider.AES256, true))
+                using(var sym=new SPICrypto.Symmetric(SPICrypto.Symmetric.Provider.AES256, true))
                 {
-                    sym.Key = new MELRADEXCrypto.Data("<UNC_REG1_KEY>");
-                    encReg1 = sym.Encrypt(new MELRADEXCrypto.Data(clear1)).ToBase64();
-                    sym.Key = new MELRADEXCrypto.Data("<UNC_REG2_KEY>");
-                    encReg2 = sym.Encrypt(new MELRADEXCrypto.Data(clear2)).ToBase64();
+                    sym.Key = new SPICrypto.Data("<UNC_REG1_KEY>");
+                    encReg1 = sym.Encrypt(new SPICrypto.Data(clear1)).ToBase64();
+                    sym.Key = new SPICrypto.Data("<UNC_REG2_KEY>");
+                    encReg2 = sym.Encrypt(new SPICrypto.Data(clear2)).ToBase64();
                 }
 
-                if (cMELRADEX.cMELRADEXLog.LogIsActive)
+                if (cSPI.cSPILog.LogIsActive)
                 {
-                    cMELRADEX.cMELRADEXLog.InsertMsg(string.Format("Reg1e length={0}, Reg2e length={1}", (encReg1 ?? string.Empty).Length, (encReg2 ?? string.Empty).Length), true, true);
+                    cSPI.cSPILog.InsertMsg(string.Format("Reg1e length={0}, Reg2e length={1}", (encReg1 ?? string.Empty).Length, (encReg2 ?? string.Empty).Length), true, true);
                 }
 
                 // The share root is the key, so \\srv\share\dir and \\SRV\SHARE\other map to the
                 // same entry, \\SRV\SHARE.
                 string pathKey = System.IO.Path.GetPathRoot(RootPath).ToUpperInvariant();
 
-                using (new MELRADEXMutexWait(m_LockUNCPathConnections))
+                using (new SPIMutexWait(m_LockUNCPathConnections))
                 {
                     if (m_UNCPathConnections.TryGetValue(pathKey, out Connection))
                     {
@@ -439,9 +439,9 @@ namespace GalveZo
                         // and its threads are left as they are.
                         if (encReg2 != Connection.Reg2e)
                         {
-                            Return = new MELRADEXException(cMELRADEX, null, 0,
+                            Return = new SPIException(cSPI, null, 0,
                                 "Unable to connect to the UNC share name because the credentials differ from other uses. ",
-                                MELRADEXBase.EventSeverity.Error, MELRADEXBase.EventCategory.General);
+                                SPIBase.EventSeverity.Error, SPIBase.EventCategory.General);
                             return Return;
                         }
 
@@ -450,18 +450,18 @@ namespace GalveZo
                         // Add returns false when the job is already registered for this share.
                         if (Connection.JobIds.Add(JobState.JobId))
                         {
-                            if (cMELRADEX.cMELRADEXLog.LogIsActive)
+                            if (cSPI.cSPILog.LogIsActive)
                             {
-                                cMELRADEX.cMELRADEXLog.InsertMsg(string.Format("Added JobId={0} to '{1}', JobKeys=({2}), ThreadIds=({3})", JobState.JobId, pathKey,
+                                cSPI.cSPILog.InsertMsg(string.Format("Added JobId={0} to '{1}', JobKeys=({2}), ThreadIds=({3})", JobState.JobId, pathKey,
                                     Connection.JobIds.DisplayIEnumerable(true),
                                     Connection.ThreadIds.DisplayIEnumerable(true)), true, true);
                             }
                         }
                         else
                         {
-                            if (cMELRADEX.cMELRADEXLog.LogIsActive)
+                            if (cSPI.cSPILog.LogIsActive)
                             {
-                                cMELRADEX.cMELRADEXLog.InsertMsg(
+                                cSPI.cSPILog.InsertMsg(
                                     string.Format("JobId={0} is already connected to '{1}', JobKeys=({2}), ThreadIds=({3})", JobState.JobId, pathKey,
                                     Connection.JobIds.DisplayIEnumerable(true),
                                     Connection.ThreadIds.DisplayIEnumerable(true)), true, true);
@@ -482,9 +482,9 @@ namespace GalveZo
 
                         if (Connection.JobIds.Add(JobState.JobId))
                         {
-                            if (cMELRADEX.cMELRADEXLog.LogIsActive)
+                            if (cSPI.cSPILog.LogIsActive)
                             {
-                                cMELRADEX.cMELRADEXLog.InsertMsg(
+                                cSPI.cSPILog.InsertMsg(
                                     string.Format("UNC Connection={0}, JobKeys={1:n0}, ThreadIds={2:n0}",
                                     Connection.PathKey, Connection.JobIds.Count, Connection.ThreadIds.Count), true, true);
                             }
@@ -496,16 +496,16 @@ namespace GalveZo
                     // Marks the job as holding UNC connections.
                     JobState.HasUNCConnections = true;
 
-                    cMELRADEX.cMELRADEXLog.InsertMsg(string.Format("Successfully connected to Path={0}", pathKey), true, true);
+                    cSPI.cSPILog.InsertMsg(string.Format("Successfully connected to Path={0}", pathKey), true, true);
                 }
  
                 return Return;
             }
             catch (Exception ex)
             {
-                Return = new MELRADEXException(cMELRADEX, ex, 0,
+                Return = new SPIException(cSPI, ex, 0,
                     "Unable to connect to the UNC share name. ",
-                    MELRADEXBase.EventSeverity.Error, MELRADEXBase.EventCategory.General);
+                    SPIBase.EventSeverity.Error, SPIBase.EventCategory.General);
                 // The failure is recorded on the entry, so later threads of the job skip it
                 // instead of retrying.
                 if (Connection != null) Connection.ConnectionResult = Return;
@@ -513,7 +513,7 @@ namespace GalveZo
             }
             finally
             {
-                cMELRADEX.MELRADEXExit(TraceId);
+                cSPI.SPIExit(TraceId);
             }
         }// ConnectToPath
 
@@ -523,14 +523,14 @@ namespace GalveZo
         /// means all succeeded or there was nothing to do. Several failures are merged into the
         /// first exception.
         /// </summary>
-        internal MELRADEXException ConnectToPathsForJobId(Guid JobId)
+        internal SPIException ConnectToPathsForJobId(Guid JobId)
         {
-            MELRADEXException Return = null;
+            SPIException Return = null;
             int TraceId = 0;
 
             try
             {
-                TraceId = cMELRADEX.MELRADEXEnter(ModuleName + ".ConnectToPathsForJobId", MELRADEXBase.EnterExitTraceLevels.Normal);
+                TraceId = cSPI.SPIEnter(ModuleName + ".ConnectToPathsForJobId", SPIBase.EnterExitTraceLevels.Normal);
 
                 // Identify all UNC shares for this jobid that haven't be connected from this thread.
                 m_LockUNCPathConnections.WaitOne();
@@ -545,10 +545,10 @@ namespace GalveZo
                         {
                             if (pair.ConnectionResult != null)
                             {
-                                if (cMELRADEX.cMELRADEXLog.LogIsActive)
+                                if (cSPI.cSPILog.LogIsActive)
                                 {
-                                    cMELRADEX.cMELRADEXLog.InsertMsg(string.Format("Prior connection to '{0}' Failed.", pair.PathKey) + Environment.NewLine +
-                                            MELRADEXException.MELRADEX_ExceptionMessage(pair.ConnectionResult), true, true);
+                                    cSPI.cSPILog.InsertMsg(string.Format("Prior connection to '{0}' Failed.", pair.PathKey) + Environment.NewLine +
+                                            SPIException.SPI_ExceptionMessage(pair.ConnectionResult), true, true);
                                 }
                             }
                             else
@@ -562,9 +562,9 @@ namespace GalveZo
                             }
                         }
 
-                        if (cMELRADEX.cMELRADEXLog.LogIsActive)
+                        if (cSPI.cSPILog.LogIsActive)
                         {
-                            cMELRADEX.cMELRADEXLog.InsertMsg(string.Format("UNC NewThread={0}, Connection={1}, JobKeys=({2}), ThreadIds=({3})", NewConnectThread, pair.PathKey,
+                            cSPI.cSPILog.InsertMsg(string.Format("UNC NewThread={0}, Connection={1}, JobKeys=({2}), ThreadIds=({3})", NewConnectThread, pair.PathKey,
                                     pair.JobIds.DisplayIEnumerable(true),
                                     pair.ThreadIds.DisplayIEnumerable(true)), true, true);
                         }
@@ -579,23 +579,23 @@ namespace GalveZo
                     // With no stored credentials the connect is made with empty strings.
                     if ((pair.Reg1e ?? string.Empty).Length > 0 || (pair.Reg2e ?? string.Empty).Length > 0)
                     {
-                        if (cMELRADEX.cMELRADEXLog.LogIsActive)
+                        if (cSPI.cSPILog.LogIsActive)
                         {
-                            cMELRADEX.cMELRADEXLog.InsertMsg(string.Format("Reg1e length={0}, Reg2e length={1}", (pair.Reg1e ?? string.Empty).Length, (pair.Reg2e ?? string.Empty).Length), true, true);
+                            cSPI.cSPILog.InsertMsg(string.Format("Reg1e length={0}, Reg2e length={1}", (pair.Reg1e ?? string.Empty).Length, (pair.Reg2e ?? string.Empty).Length), true, true);
                         }
 
-                        using (var decrypt = new MELRADEXCrypto.Symmetric(MELRADEXCrypto.Symmetric.Provider.AES256, true))
+                        using (var decrypt = new SPICrypto.Symmetric(SPICrypto.Symmetric.Provider.AES256, true))
                         {
                             if ((pair.Reg1e ?? string.Empty).Length > 0)
                             {
-                                decrypt.Key = new MELRADEXCrypto.Data("<UNC_REG1_KEY>");
-                                clear1 = decrypt.Decrypt(new MELRADEXCrypto.Data() { Base64 = pair.Reg1e }).ToString();
+                                decrypt.Key = new SPICrypto.Data("<UNC_REG1_KEY>");
+                                clear1 = decrypt.Decrypt(new SPICrypto.Data() { Base64 = pair.Reg1e }).ToString();
                             }
 
                             if ((pair.Reg2e ?? string.Empty).Length > 0)
                             {
-                                decrypt.Key = new MELRADEXCrypto.Data("<UNC_REG2_KEY>");
-                                clear2 = decrypt.Decrypt(new MELRADEXCrypto.Data() { Base64 = pair.Reg2e }).ToString();
+                                decrypt.Key = new SPICrypto.Data("<UNC_REG2_KEY>");
+                                clear2 = decrypt.Decrypt(new SPICrypto.Data() { Base64 = pair.Reg2e }).ToString();
                             }
                         }
                     }
@@ -604,15 +604,15 @@ namespace GalveZo
                     if (!newConnection.Connect(pair.PathKey, clear1, clear2, false))
                     {
                         pair.ThreadIds.Remove(threadId);
-                        if (cMELRADEX.cMELRADEXLog.LogIsActive)
+                        if (cSPI.cSPILog.LogIsActive)
                         {
-                            cMELRADEX.cMELRADEXLog.InsertMsg(string.Format("Removed ManagedThreadId={0} from connection", threadId), true, true);
+                            cSPI.cSPILog.InsertMsg(string.Format("Removed ManagedThreadId={0} from connection", threadId), true, true);
                         }
 
                         // The error code is negated when passed to the exception.
-                        MELRADEXException newResult = new MELRADEXException(cMELRADEX, true, null, 0 - newConnection.ErrorCode,
+                        SPIException newResult = new SPIException(cSPI, true, null, 0 - newConnection.ErrorCode,
                                     "Unable to connect to the UNC share name. ",
-                                    MELRADEXBase.EventSeverity.Error, MELRADEXBase.EventCategory.General);
+                                    SPIBase.EventSeverity.Error, SPIBase.EventCategory.General);
                         pair.ConnectionResult = newResult;
                         if (Return == null) Return = newResult;
                         else Return.AddMessage(newResult.Message);
@@ -620,22 +620,22 @@ namespace GalveZo
                     else
                     {
                         pair.ConnectionResult = null;
-                        cMELRADEX.cMELRADEXLog.InsertMsg(string.Format("Successfully connected to Path={0}", pair.PathKey), true, true);
+                        cSPI.cSPILog.InsertMsg(string.Format("Successfully connected to Path={0}", pair.PathKey), true, true);
                     }
 
                 }
              }
             catch (Exception ex)
             {
-                MELRADEXException newResult = new MELRADEXException(cMELRADEX, true, ex, 0,
+                SPIException newResult = new SPIException(cSPI, true, ex, 0,
                             "Unable to connect to the UNC share name. ",
-                            MELRADEXBase.EventSeverity.Error, MELRADEXBase.EventCategory.General);
+                            SPIBase.EventSeverity.Error, SPIBase.EventCategory.General);
                 if (Return == null) Return = newResult;
                 else Return.AddMessage(newResult.Message);
             }
             finally
             {
-                cMELRADEX.MELRADEXExit(TraceId);
+                cSPI.SPIExit(TraceId);
                 // Released in finally so the mutex is freed when a connect throws.
                 m_LockUNCPathConnections.ReleaseMutex();
             }
@@ -647,14 +647,14 @@ namespace GalveZo
         /// Uses the same selection and per-thread connect steps as ConnectToPathsForJobId, under
         /// the same mutex.
         /// </summary>
-        internal MELRADEXException ConnectToUNCShareForJobId(Guid JobId, string ShareNameUpper)
+        internal SPIException ConnectToUNCShareForJobId(Guid JobId, string ShareNameUpper)
         {
-            MELRADEXException Return = null;
+            SPIException Return = null;
             int TraceId = 0;
 
             try
             {
-                TraceId = cMELRADEX.MELRADEXEnter(ModuleName + ".ConnectToUNCShareForJobId", MELRADEXBase.EnterExitTraceLevels.Normal);
+                TraceId = cSPI.SPIEnter(ModuleName + ".ConnectToUNCShareForJobId", SPIBase.EnterExitTraceLevels.Normal);
 
                 // Identify all UNC shares for this jobid that haven't be connected from this thread.
                 m_LockUNCPathConnections.WaitOne();
@@ -669,10 +669,10 @@ namespace GalveZo
                         {
                             if (pair.ConnectionResult != null)
                             {
-                                if (cMELRADEX.cMELRADEXLog.LogIsActive)
+                                if (cSPI.cSPILog.LogIsActive)
                                 {
-                                    cMELRADEX.cMELRADEXLog.InsertMsg(string.Format("Prior connection to '{0}' Failed.", pair.PathKey) + Environment.NewLine +
-                                            MELRADEXException.MELRADEX_ExceptionMessage(pair.ConnectionResult), true, true);
+                                    cSPI.cSPILog.InsertMsg(string.Format("Prior connection to '{0}' Failed.", pair.PathKey) + Environment.NewLine +
+                                            SPIException.SPI_ExceptionMessage(pair.ConnectionResult), true, true);
                                 }
                             }
                             else
@@ -683,9 +683,9 @@ namespace GalveZo
                             }
                         }
 
-                        if (cMELRADEX.cMELRADEXLog.LogIsActive)
+                        if (cSPI.cSPILog.LogIsActive)
                         {
-                            cMELRADEX.cMELRADEXLog.InsertMsg(string.Format("UNC NewThread={0}, Connection={1}, JobKeys=({2}), ThreadIds=({3})", NewConnectThread, pair.PathKey,
+                            cSPI.cSPILog.InsertMsg(string.Format("UNC NewThread={0}, Connection={1}, JobKeys=({2}), ThreadIds=({3})", NewConnectThread, pair.PathKey,
                                     pair.JobIds.DisplayIEnumerable(true),
                                     pair.ThreadIds.DisplayIEnumerable(true)), true, true);
                         }
@@ -699,23 +699,23 @@ namespace GalveZo
                     string clear2 = "";
                     if ((pair.Reg1e ?? string.Empty).Length > 0 || (pair.Reg2e ?? string.Empty).Length > 0)
                     {
-                        if (cMELRADEX.cMELRADEXLog.LogIsActive)
+                        if (cSPI.cSPILog.LogIsActive)
                         {
-                            cMELRADEX.cMELRADEXLog.InsertMsg(string.Format("Reg1e length={0}, Reg2e length={1}", (pair.Reg1e ?? string.Empty).Length, (pair.Reg2e ?? string.Empty).Length), true, true);
+                            cSPI.cSPILog.InsertMsg(string.Format("Reg1e length={0}, Reg2e length={1}", (pair.Reg1e ?? string.Empty).Length, (pair.Reg2e ?? string.Empty).Length), true, true);
                         }
 
-                        using (var decrypt = new MELRADEXCrypto.Symmetric(MELRADEXCrypto.Symmetric.Provider.AES256, true))
+                        using (var decrypt = new SPICrypto.Symmetric(SPICrypto.Symmetric.Provider.AES256, true))
                         {
                             if ((pair.Reg1e ?? string.Empty).Length > 0)
                             {
-                                decrypt.Key = new MELRADEXCrypto.Data("<UNC_REG1_KEY>");
-                                clear1 = decrypt.Decrypt(new MELRADEXCrypto.Data() { Base64 = pair.Reg1e }).ToString();
+                                decrypt.Key = new SPICrypto.Data("<UNC_REG1_KEY>");
+                                clear1 = decrypt.Decrypt(new SPICrypto.Data() { Base64 = pair.Reg1e }).ToString();
                             }
 
                             if ((pair.Reg2e ?? string.Empty).Length > 0)
                             {
-                                decrypt.Key = new MELRADEXCrypto.Data("<UNC_REG2_KEY>");
-                                clear2 = decrypt.Decrypt(new MELRADEXCrypto.Data() { Base64 = pair.Reg2e }).ToString();
+                                decrypt.Key = new SPICrypto.Data("<UNC_REG2_KEY>");
+                                clear2 = decrypt.Decrypt(new SPICrypto.Data() { Base64 = pair.Reg2e }).ToString();
                             }
                         }
                     }
@@ -724,14 +724,14 @@ namespace GalveZo
                     if (!newConnection.Connect(pair.PathKey, clear1, clear2, false))
                     {
                         pair.ThreadIds.Remove(threadId);
-                        if (cMELRADEX.cMELRADEXLog.LogIsActive)
+                        if (cSPI.cSPILog.LogIsActive)
                         {
-                            cMELRADEX.cMELRADEXLog.InsertMsg(string.Format("Removed ManagedThreadId={0} from connection", threadId), true, true);
+                            cSPI.cSPILog.InsertMsg(string.Format("Removed ManagedThreadId={0} from connection", threadId), true, true);
                         }
 
-                        MELRADEXException newResult = new MELRADEXException(cMELRADEX, true, null, 0 - newConnection.ErrorCode,
+                        SPIException newResult = new SPIException(cSPI, true, null, 0 - newConnection.ErrorCode,
                                     "Unable to connect to the UNC share name. ",
-                                    MELRADEXBase.EventSeverity.Error, MELRADEXBase.EventCategory.General);
+                                    SPIBase.EventSeverity.Error, SPIBase.EventCategory.General);
                         pair.ConnectionResult = newResult;
                         if (Return == null) Return = newResult;
                         else Return.AddMessage(newResult.Message);
@@ -739,22 +739,22 @@ namespace GalveZo
                     else
                     {
                         pair.ConnectionResult = null;
-                        cMELRADEX.cMELRADEXLog.InsertMsg(string.Format("Successfully connected to Path={0}", pair.PathKey), true, true);
+                        cSPI.cSPILog.InsertMsg(string.Format("Successfully connected to Path={0}", pair.PathKey), true, true);
                     }
 
                 }
             }
             catch (Exception ex)
             {
-                MELRADEXException newResult = new MELRADEXException(cMELRADEX, true, ex, 0,
+                SPIException newResult = new SPIException(cSPI, true, ex, 0,
                             "Unable to connect to the UNC share name. ",
-                            MELRADEXBase.EventSeverity.Error, MELRADEXBase.EventCategory.General);
+                            SPIBase.EventSeverity.Error, SPIBase.EventCategory.General);
                 if (Return == null) Return = newResult;
                 else Return.AddMessage(newResult.Message);
             }
             finally
             {
-                cMELRADEX.MELRADEXExit(TraceId);
+                cSPI.SPIExit(TraceId);
                 m_LockUNCPathConnections.ReleaseMutex();
             }
 
@@ -769,7 +769,7 @@ namespace GalveZo
             // Captured on the calling thread, since OperationContext.Current is tied to the WCF
             // call's thread and is not guaranteed inside the task.
             OperationContext Context = OperationContext.Current;
-            return cMELRADEX.RunAsTask<MELRADEXExceptionData>(() =>
+            return cSPI.RunAsTask<MELRADEXExceptionData>(() =>
             {
                 return ProcessTestOutboundConnection(RequestId, JobDisplayId, DestComputerName, DestConfigId, Options, Context);
             });

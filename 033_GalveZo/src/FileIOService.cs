@@ -10,20 +10,20 @@ using Rebex.Net;
 using Rebex.Security.Cryptography;
 
 using LandaRia;
-using MELRADEXStdEnumLib;
+using SPIStdEnumLib;
 using MELRADEXBrowseLib;
 using ZalveDor;
-using MELRADEXComConfigLib;
+using SPIComConfigLib;
 using JalmeDor;
 using MELRADEXComServiceBaseLib;
-using MELRADEXComServiceSetLib;
+using SPIComServiceSetLib;
 using MELRADEXServiceBusLib;
-using MELRADEXCryptoLib;
+using SPICryptoLib;
 using JalviLia;
 
 namespace GalveZo
 {
-    public partial class FileIOService : MELRADEXServiceBase, IFileIOService, IUdpFileIOService, IDisposable
+    public partial class FileIOService : SPIServiceBase, IFileIOService, IUdpFileIOService, IDisposable
     {
         private void ProcessFileIORequest(FileTaskRequest Request, bool IsOneWay, OperationContext Context)
         {
@@ -43,13 +43,13 @@ namespace GalveZo
                     Request.WhenToProcess = DateTime.UtcNow;
                 }
 
-                MELRADEXBaseSource.cMELRADEX.LogTaskId = Request.JobDisplayId;
+                SPIBaseSource.cSPI.LogTaskId = Request.JobDisplayId;
                 // Saves the caller's buffered-line limit so the finally block can restore it
                 // whatever happens below.
-                tOrgLogLineBufferedMax = MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.BufferedLinesMax;
-                MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.BufferedLinesMax = ServiceBus.DefaultBufferedLinesMax;
+                tOrgLogLineBufferedMax = SPIBaseSource.cSPI.cSPILog.BufferedLinesMax;
+                SPIBaseSource.cSPI.cSPILog.BufferedLinesMax = ServiceBus.DefaultBufferedLinesMax;
 
-                tRetVal = MELRADEXBaseSource.cMELRADEX.MELRADEXEnter(ModuleName + ".FileIORequest", MELRADEXBase.EnterExitTraceLevels.Medium);
+                tRetVal = SPIBaseSource.cSPI.SPIEnter(ModuleName + ".FileIORequest", SPIBase.EnterExitTraceLevels.Medium);
                 String tSourceMachine = "";
                 String tSessionId = "";
                 Guid tSourceId = Request.SourceId;
@@ -62,20 +62,20 @@ namespace GalveZo
                 // that receives the reply. A null agent here means the reply is dropped there.
                 Request.ServiceItem = tSourceAgent;
 
-                if (MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.LogIsActive)
-                    MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.InsertMsg(String.Format("SourceMachine={0}, SesssionId={1}, SourceId={2}", tSourceMachine, tSessionId, Request.SourceId), true, true);
+                if (SPIBaseSource.cSPI.cSPILog.LogIsActive)
+                    SPIBaseSource.cSPI.cSPILog.InsertMsg(String.Format("SourceMachine={0}, SesssionId={1}, SourceId={2}", tSourceMachine, tSessionId, Request.SourceId), true, true);
 
-                if (MELRADEXBaseSource.cMELRADEX.ProductCategory != MELRADEXBase.ProductCategories.Client)
+                if (SPIBaseSource.cSPI.ProductCategory != SPIBase.ProductCategories.Client)
                 {
                     // Cannot call TraceCPUUsage from a client (trial user) environment because web server names may change between 
                     //    calls and use a different LogTaskId log file.
-                    string tOrgJobDisplayId = MELRADEXBaseSource.cMELRADEX.LogTaskId;
+                    string tOrgJobDisplayId = SPIBaseSource.cSPI.LogTaskId;
 
                     // LogTaskId is switched to the service log only for the CPU trace and then put
                     // back, so the rest of this request keeps logging under the job's id.
-                    MELRADEXBaseSource.cMELRADEX.LogTaskId = FileIOGlobals.g_ServiceLogTaskId;
-                    MELRADEXBaseSource.cMELRADEX.TraceCPUUsageForProcess(false);
-                    MELRADEXBaseSource.cMELRADEX.LogTaskId = tOrgJobDisplayId;
+                    SPIBaseSource.cSPI.LogTaskId = FileIOGlobals.g_ServiceLogTaskId;
+                    SPIBaseSource.cSPI.TraceCPUUsageForProcess(false);
+                    SPIBaseSource.cSPI.LogTaskId = tOrgJobDisplayId;
                 }
 
                 // The request is only queued here and the call returns, so a slow task does not
@@ -86,13 +86,13 @@ namespace GalveZo
             }
             catch (Exception ex)
             {
-                MELRADEXBaseSource.MELRADEX_AssertErrAttach(ex);
+                SPIBaseSource.SPI_AssertErrAttach(ex);
                 return;
             }
             finally
             {
-                MELRADEXBaseSource.cMELRADEX.MELRADEXExit(tRetVal);
-                MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.BufferedLinesMax = tOrgLogLineBufferedMax;
+                SPIBaseSource.cSPI.SPIExit(tRetVal);
+                SPIBaseSource.cSPI.cSPILog.BufferedLinesMax = tOrgLogLineBufferedMax;
             }
         }
         void IFileIOService.DisconnectFromService(Guid JobId)
@@ -105,7 +105,7 @@ namespace GalveZo
             // available inside the task, so it is captured first and passed in.
             OperationContext tOpContext = OperationContext.Current;
 
-            MELRADEXBaseSource.cMELRADEX.RunAsTask<bool>(() =>
+            SPIBaseSource.cSPI.RunAsTask<bool>(() =>
             {
                 ProcessDisconnectFromService(JobId, tOpContext);
                 return true;
@@ -117,25 +117,25 @@ namespace GalveZo
             int tOrgLogLineBufferedMax = 0;
             try
             {
-                MELRADEXBaseSource.cMELRADEX.LogTaskId = FileIOGlobals.g_ServiceLogTaskId;
-                tOrgLogLineBufferedMax = MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.BufferedLinesMax;
-                MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.BufferedLinesMax = ServiceBus.DefaultBufferedLinesMax;
+                SPIBaseSource.cSPI.LogTaskId = FileIOGlobals.g_ServiceLogTaskId;
+                tOrgLogLineBufferedMax = SPIBaseSource.cSPI.cSPILog.BufferedLinesMax;
+                SPIBaseSource.cSPI.cSPILog.BufferedLinesMax = ServiceBus.DefaultBufferedLinesMax;
 
-                tRetVal = MELRADEXBaseSource.cMELRADEX.MELRADEXEnter(ModuleName + ".ProcessDisconnectFromService", MELRADEXBase.EnterExitTraceLevels.Medium);
+                tRetVal = SPIBaseSource.cSPI.SPIEnter(ModuleName + ".ProcessDisconnectFromService", SPIBase.EnterExitTraceLevels.Medium);
                 String tSourceMachine = "";
                 String tSessionId = "";
                 Guid tSourceId = new Guid();
                 ComServiceItem tSourceAgent = ExtractHeaderValues(ref tSourceId, ref tSessionId, ref tSourceMachine, Context);
 
-                if (MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.LogIsActive)
-                    MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.InsertMsg(String.Format("JobId={0}, SourceMachine={1}, SourceId={2}, SessionId={3}", JobId.ToString(), tSourceMachine, tSourceId, tSessionId), true, true);
+                if (SPIBaseSource.cSPI.cSPILog.LogIsActive)
+                    SPIBaseSource.cSPI.cSPILog.InsertMsg(String.Format("JobId={0}, SourceMachine={1}, SourceId={2}, SessionId={3}", JobId.ToString(), tSourceMachine, tSourceId, tSessionId), true, true);
 
                 // Without a known source agent there is no session or connection to act on, so the
                 // request is ignored.
                 if (tSourceAgent == null)
                 {
-                    if (MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.LogIsActive)
-                        MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.InsertMsg("Ignoring request because the source agent was not found. ", true, true);
+                    if (SPIBaseSource.cSPI.cSPILog.LogIsActive)
+                        SPIBaseSource.cSPI.cSPILog.InsertMsg("Ignoring request because the source agent was not found. ", true, true);
                     return;
                 }
 
@@ -159,13 +159,13 @@ namespace GalveZo
             }
             catch (Exception ex)
             {
-                MELRADEXBaseSource.MELRADEX_AssertErrAttach(ex);
+                SPIBaseSource.SPI_AssertErrAttach(ex);
                 return;
             }
             finally
             {
-                MELRADEXBaseSource.cMELRADEX.MELRADEXExit(tRetVal);
-                MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.BufferedLinesMax = tOrgLogLineBufferedMax;
+                SPIBaseSource.cSPI.SPIExit(tRetVal);
+                SPIBaseSource.cSPI.cSPILog.BufferedLinesMax = tOrgLogLineBufferedMax;
             }
         }
 
@@ -174,7 +174,7 @@ namespace GalveZo
             int tRetVal = 0;
             try 
             {
-                tRetVal = MELRADEXBaseSource.cMELRADEX.MELRADEXEnter(ModuleName + ".QueueRequestForReturn", MELRADEXBase.EnterExitTraceLevels.Medium);
+                tRetVal = SPIBaseSource.cSPI.SPIEnter(ModuleName + ".QueueRequestForReturn", SPIBase.EnterExitTraceLevels.Medium);
 
                 // Touching LastJobReference marks the job as still in use each time a reply is
                 // queued for it.
@@ -188,8 +188,8 @@ namespace GalveZo
                 ComServiceItem tComItem = (ComServiceItem)RequestToReturn.ServiceItem;
                 if (tComItem == null)
                 {
-                    if (MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.LogIsActive)
-                        MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.InsertMsg(string.Format("Failed to find agent to use for returning message to {0}. ", RequestToReturn.ComServerName), true, true);
+                    if (SPIBaseSource.cSPI.cSPILog.LogIsActive)
+                        SPIBaseSource.cSPI.cSPILog.InsertMsg(string.Format("Failed to find agent to use for returning message to {0}. ", RequestToReturn.ComServerName), true, true);
                     return;
                 }
 
@@ -207,7 +207,7 @@ namespace GalveZo
                         tMsgControl = new ReturnMsgsControl();
                         m_ReturnMsgs.Add(tComItem.ComServerGuid, tMsgControl);
                         // Start the transmit task:
-                        tMsgControl.WorkerTask = MELRADEXBaseSource.cMELRADEX.StartNewTask(() => { ReturnRequestTask(tComItem, tMsgControl); }, TaskCreationOptions.LongRunning);
+                        tMsgControl.WorkerTask = SPIBaseSource.cSPI.StartNewTask(() => { ReturnRequestTask(tComItem, tMsgControl); }, TaskCreationOptions.LongRunning);
                     }
                 }
 
@@ -219,8 +219,8 @@ namespace GalveZo
                     // queued. If Add throws, the catch below logs it and this reply is not queued.
                     tMsgControl.RequestsToReturn.Add(RequestToReturn.BlockSequenceKeyValue, RequestToReturn);
 
-                    if (MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.LogIsActive)
-                        MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.InsertMsg(string.Format("QueueRequestForReturn RequestId={0}, WhenToProcess.ToLocalTime={4:yyyy-MM-dd HH:mm:ss}" + Environment.NewLine +
+                    if (SPIBaseSource.cSPI.cSPILog.LogIsActive)
+                        SPIBaseSource.cSPI.cSPILog.InsertMsg(string.Format("QueueRequestForReturn RequestId={0}, WhenToProcess.ToLocalTime={4:yyyy-MM-dd HH:mm:ss}" + Environment.NewLine +
                                                         "    RequestOrder={1:n0}, m_RequestsToReturnPool.Count={2:n0}, ComServerName={3}",
                         RequestToReturn.RequestId, RequestToReturn.RequestOrder, tMsgControl.RequestsToReturn.Count(), tComItem.ComServerName, RequestToReturn.WhenToProcess.ToLocalTime()), true, true);
 
@@ -233,35 +233,35 @@ namespace GalveZo
             }
             catch (Exception ex)
             {
-                MELRADEXBaseSource.MELRADEX_AssertErrAttach(ex);
+                SPIBaseSource.SPI_AssertErrAttach(ex);
                 return;
             }
             finally
             {
-                MELRADEXBaseSource.cMELRADEX.MELRADEXExit(tRetVal);
+                SPIBaseSource.cSPI.SPIExit(tRetVal);
             }
         }
 
-        internal MELRADEXException FileTaskRequestComplete(FileTaskRequest Request)
+        internal SPIException FileTaskRequestComplete(FileTaskRequest Request)
         {
-            MELRADEXException tRetVal = null;
+            SPIException tRetVal = null;
             int tSource = 0;
             tRetVal = null;
             try
             {
-                MELRADEXBaseSource.cMELRADEX.LogTaskId = Request.JobDisplayId;
-                tSource = MELRADEXBaseSource.cMELRADEX.MELRADEXEnter(ModuleName + ".FileTaskRequestComplete", MELRADEXBase.EnterExitTraceLevels.Medium);
+                SPIBaseSource.cSPI.LogTaskId = Request.JobDisplayId;
+                tSource = SPIBaseSource.cSPI.SPIEnter(ModuleName + ".FileTaskRequestComplete", SPIBase.EnterExitTraceLevels.Medium);
 
                 QueueRequestForReturn(Request);
             }
             catch (Exception ex)
             {
-                MELRADEXBaseSource.MELRADEX_AssertErrAttach(ex);
-                tRetVal = MELRADEXBaseSource.cMELRADEX.MELRADEXErr_LastException;
+                SPIBaseSource.SPI_AssertErrAttach(ex);
+                tRetVal = SPIBaseSource.cSPI.SPIErr_LastException;
             }
             finally
             {
-                MELRADEXBaseSource.cMELRADEX.MELRADEXExit(tSource);
+                SPIBaseSource.cSPI.SPIExit(tSource);
             }
 
             return tRetVal;
@@ -281,18 +281,18 @@ namespace GalveZo
                 if ((Request.JobId != Guid.Empty) && (!string.IsNullOrEmpty(Request.JobDisplayId)))
                 {
                     // Use the job display Id for the log filename.
-                    MELRADEXBaseSource.cMELRADEX.LogTaskId = Request.JobDisplayId;
-                    MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.StartFileNameWithDate = false;
-                    MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.LogFileNamePrefix = Request.JobDisplayId + " FileIO";
+                    SPIBaseSource.cSPI.LogTaskId = Request.JobDisplayId;
+                    SPIBaseSource.cSPI.cSPILog.StartFileNameWithDate = false;
+                    SPIBaseSource.cSPI.cSPILog.LogFileNamePrefix = Request.JobDisplayId + " FileIO";
                 }
                 else
                 {
-                    MELRADEXBaseSource.cMELRADEX.LogTaskId = FileIOGlobals.g_ServiceLogTaskId;
-                    MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.StartFileNameWithDate = false;
-                    MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.LogFileNamePrefix = FileIOGlobals.g_ServiceLogTaskId;
+                    SPIBaseSource.cSPI.LogTaskId = FileIOGlobals.g_ServiceLogTaskId;
+                    SPIBaseSource.cSPI.cSPILog.StartFileNameWithDate = false;
+                    SPIBaseSource.cSPI.cSPILog.LogFileNamePrefix = FileIOGlobals.g_ServiceLogTaskId;
                 }
 
-                tSource = MELRADEXBaseSource.cMELRADEX.MELRADEXEnter(ModuleName + ".SendRequestToRemotes", MELRADEXBase.EnterExitTraceLevels.Medium);
+                tSource = SPIBaseSource.cSPI.SPIEnter(ModuleName + ".SendRequestToRemotes", SPIBase.EnterExitTraceLevels.Medium);
                 // Live exception objects are turned into MELRADEXExceptionData and cleared before
                 // the request is sent, so only the data form travels with the message. The same is
                 // done for each action path below.
@@ -328,25 +328,25 @@ namespace GalveZo
                 // depending on the type of request.
                 tResponseExpected = IsResponseRequired(Request);
 
-                if (MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.LogIsActive)
-                    MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.InsertMsg(String.Format("Preparing RequestId={0}, FileAction={1}, ResponseExpected={2}", Request.RequestId, Request.FileAction, tResponseExpected), true, true);
+                if (SPIBaseSource.cSPI.cSPILog.LogIsActive)
+                    SPIBaseSource.cSPI.cSPILog.InsertMsg(String.Format("Preparing RequestId={0}, FileAction={1}, ResponseExpected={2}", Request.RequestId, Request.FileAction, tResponseExpected), true, true);
 
                 ComServiceItem tConnectOnAgent = null;
                 String tConnectToComServerName = "";
                 if (!IsServiceConnected(Request, ParentSourceId, ParentSourceAgent, ref tConnectOnAgent, ForwardingRequest, ref tConnectToComServerName))
-                    throw new MELRADEXException(MELRADEXBaseSource.cMELRADEX, null, 0, string.Format("{0} does not have a connection to '{1}'. ", m_ServiceSet.LocalServiceItem.DisplayName(false), Request.ComServerName), 
-                                           MELRADEXBase.EventSeverity.Error, MELRADEXBase.EventCategory.Unknown, "");
+                    throw new SPIException(SPIBaseSource.cSPI, null, 0, string.Format("{0} does not have a connection to '{1}'. ", m_ServiceSet.LocalServiceItem.DisplayName(false), Request.ComServerName), 
+                                           SPIBase.EventSeverity.Error, SPIBase.EventCategory.Unknown, "");
                 // If the connecting agent is the target itself, the request is sent as it is.
                 // Otherwise it travels through a relay agent and is wrapped below.
                 if (tConnectOnAgent.ComServerNameUpper == tConnectToComServerName)
                 {
-                    if (MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.LogIsActive)
-                        MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.InsertMsg(string.Format("Sending message to '{0}', ResponseExpected={1}, SourceId={2}", tConnectOnAgent.ComServerName, tResponseExpected, Request.SourceId), true, true);
+                    if (SPIBaseSource.cSPI.cSPILog.LogIsActive)
+                        SPIBaseSource.cSPI.cSPILog.InsertMsg(string.Format("Sending message to '{0}', ResponseExpected={1}, SourceId={2}", tConnectOnAgent.ComServerName, tResponseExpected, Request.SourceId), true, true);
                 }
                 else
                 {
-                    if (MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.LogIsActive)
-                        MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.InsertMsg(string.Format("Sending message to '{0}' via '{1}', ResponseExpected={2}, SourceId={3}", tConnectToComServerName, tConnectOnAgent.ComServerName, tResponseExpected, Request.SourceId), true, true);
+                    if (SPIBaseSource.cSPI.cSPILog.LogIsActive)
+                        SPIBaseSource.cSPI.cSPILog.InsertMsg(string.Format("Sending message to '{0}' via '{1}', ResponseExpected={2}, SourceId={3}", tConnectToComServerName, tConnectOnAgent.ComServerName, tResponseExpected, Request.SourceId), true, true);
 
                     // When forwarding, the real action is kept in ForwardedFileAction and the
                     // request is sent as ExecuteActionPaths. IsResponseRequired and
@@ -374,8 +374,8 @@ namespace GalveZo
                     {
                         tState.LastJobReference = DateTime.UtcNow;
                         tAllowAsync = tState.AllowAsync;
-                        if (!tAllowAsync && MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.LogIsActive)
-                            MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.InsertMsg(string.Format("AllowAsync={0} due to PeakBandwidth={1}, MaxNetLoad={2}", tAllowAsync, tState.PeakBandwidth, tState.MaxNetLoad), true, true);
+                        if (!tAllowAsync && SPIBaseSource.cSPI.cSPILog.LogIsActive)
+                            SPIBaseSource.cSPI.cSPILog.InsertMsg(string.Format("AllowAsync={0} due to PeakBandwidth={1}, MaxNetLoad={2}", tAllowAsync, tState.PeakBandwidth, tState.MaxNetLoad), true, true);
                     }
 
                     // A system limit below 1 percent overrides the job's own AllowAsync setting
@@ -384,23 +384,23 @@ namespace GalveZo
                     {
                         // Block file IO to run asynchronously when the agent is in roaming mode:
                         tAllowAsync = false;
-                        if (MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.LogIsActive)
-                            MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.InsertMsg(string.Format("AllowAsync={0} due to SystemLimitPercentOfNet={1}", tAllowAsync, m_ServiceSet.SystemLimitPercentOfNet), true, true);
+                        if (SPIBaseSource.cSPI.cSPILog.LogIsActive)
+                            SPIBaseSource.cSPI.cSPILog.InsertMsg(string.Format("AllowAsync={0} due to SystemLimitPercentOfNet={1}", tAllowAsync, m_ServiceSet.SystemLimitPercentOfNet), true, true);
                     }
                 }
                 
                 tRetVal = tConnectOnAgent.FileIOFileTaskRequest(Request, tResponseExpected, tAllowAsync, int.MaxValue);
                 return tRetVal;
             }
-            catch (MELRADEXException ex)
+            catch (SPIException ex)
             {
-                MELRADEXBaseSource.MELRADEX_AssertErrAttach(ex);
+                SPIBaseSource.SPI_AssertErrAttach(ex);
                 tRetVal.ex = ex;
                 return tRetVal;
             }
             catch (Exception ex)
             {
-                MELRADEXBaseSource.MELRADEX_AssertErrAttach(ex);
+                SPIBaseSource.SPI_AssertErrAttach(ex);
                 // Any exception that is not a MELRADEXException is reported to the caller as a
                 // dropped connection to the target server.
                 tRetVal.ex = CreateDroppedConnectionException(ex, Request.ComServerName, Request.ComServiceAccessName, 0, Request.SourceId != Guid.Empty);
@@ -408,7 +408,7 @@ namespace GalveZo
             }
             finally
             {
-                MELRADEXBaseSource.cMELRADEX.MELRADEXExit(tSource);
+                SPIBaseSource.cSPI.SPIExit(tSource);
             }
         }
         /// <summary>
@@ -460,9 +460,9 @@ namespace GalveZo
 
             try
             {
-                MELRADEXBaseSource.cMELRADEX.LogTaskId = FileIOGlobals.g_ServiceLogTaskId;
+                SPIBaseSource.cSPI.LogTaskId = FileIOGlobals.g_ServiceLogTaskId;
                 // Configure the current thread name: 
-                tSource = MELRADEXBaseSource.cMELRADEX.MELRADEXEnter(ModuleName + ".ReturnRequestTask " + ReturnService.ComServerName, MELRADEXBase.EnterExitTraceLevels.Medium);
+                tSource = SPIBaseSource.cSPI.SPIEnter(ModuleName + ".ReturnRequestTask " + ReturnService.ComServerName, SPIBase.EnterExitTraceLevels.Medium);
 
                 // The name is set only when the thread has none, because a thread's name can be
                 // assigned only once.
@@ -473,9 +473,9 @@ namespace GalveZo
                 // Note: Windows processing is a one-way request via WCF, windows cannot 
                 //       return the performance counters as part of the SendRequestToRemotes
                 //       method.
-                MELRADEXBaseSource.cMELRADEX.StartNewTask(() => 
+                SPIBaseSource.cSPI.StartNewTask(() => 
                                       {
-                                        MELRADEXBaseSource.cMELRADEX.LogTaskId = FileIOGlobals.g_ServiceLogTaskId;
+                                        SPIBaseSource.cSPI.LogTaskId = FileIOGlobals.g_ServiceLogTaskId;
                                         MELRADEXThrottle.cMELRADEXThrottle.InitializePerformanceCounters();
                                       }, TaskCreationOptions.LongRunning);
 
@@ -487,13 +487,13 @@ namespace GalveZo
                     {
                         // Wait for the return messages to become available:
                         ReturnMsgControl.RequestsAvailableForReturn.WaitOne();
-                        if (MELRADEXBaseSource.cMELRADEX.MELRADEX_TerminateProgram)
+                        if (SPIBaseSource.cSPI.SPI_TerminateProgram)
                             break;
                         lock (ReturnMsgControl.RequestsToReturn)
                         {
-                            MELRADEXBaseSource.cMELRADEX.LogTaskId = FileIOGlobals.g_ServiceLogTaskId;
-                            if (MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.LogIsActive)
-                                MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.InsertMsg(String.Format("ReturnRequestThread RequestsToReturnPool={0:n0}", ReturnMsgControl.RequestsToReturn.Count()), true, true);
+                            SPIBaseSource.cSPI.LogTaskId = FileIOGlobals.g_ServiceLogTaskId;
+                            if (SPIBaseSource.cSPI.cSPILog.LogIsActive)
+                                SPIBaseSource.cSPI.cSPILog.InsertMsg(String.Format("ReturnRequestThread RequestsToReturnPool={0:n0}", ReturnMsgControl.RequestsToReturn.Count()), true, true);
 
                             // The event is reset only while the lock is held and the queue is
                             // empty. Clearing it anywhere else could leave entries waiting with no
@@ -510,8 +510,8 @@ namespace GalveZo
                             ReturnMsgControl.RequestsToReturn.RemoveAt(0);
                         }
 
-                        if (MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.LogIsActive)
-                            MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.InsertMsg(string.Format("ReturnRequestThread dequeued RequestId={0}, WhenToProcess.ToLocalTime={4:yyyy-MM-dd HH:mm:ss}, RequestOrder={1:n0}, m_RequestsToReturnPool.Count={2:n0}, ComserverName={3}",
+                        if (SPIBaseSource.cSPI.cSPILog.LogIsActive)
+                            SPIBaseSource.cSPI.cSPILog.InsertMsg(string.Format("ReturnRequestThread dequeued RequestId={0}, WhenToProcess.ToLocalTime={4:yyyy-MM-dd HH:mm:ss}, RequestOrder={1:n0}, m_RequestsToReturnPool.Count={2:n0}, ComserverName={3}",
                                             tRetMessage.RequestId, tRetMessage.RequestOrder, ReturnMsgControl.RequestsToReturn.Count(), ReturnService.ComServerName, tRetMessage.WhenToProcess.ToLocalTime()), true, true);
 
                         // Only change the log file if a log file is currently open
@@ -519,15 +519,15 @@ namespace GalveZo
                         //        When a PowerShell command processes a long running task, it may return the response to the console complete some jobs
                         //        while the others continue.  In that case, the log filename should show the job that was dequeued.
                         //        We don't want to cause the output file to be open.
-                        MELRADEXBaseSource.cMELRADEX.LogTaskId = tRetMessage.JobDisplayId;
+                        SPIBaseSource.cSPI.LogTaskId = tRetMessage.JobDisplayId;
 
                         // The job's log is used only when it is already open. Otherwise logging
                         // returns to the service log, so no job log file is opened just for this.
-                        if (!MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.LogIsOpen())
-                            MELRADEXBaseSource.cMELRADEX.LogTaskId = FileIOGlobals.g_ServiceLogTaskId;
+                        if (!SPIBaseSource.cSPI.cSPILog.LogIsOpen())
+                            SPIBaseSource.cSPI.LogTaskId = FileIOGlobals.g_ServiceLogTaskId;
 
-                        if (MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.LogIsActive)
-                            MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.InsertMsg(string.Format("ReturnRequestThread dequeued RequestId={0}, WhenToProcess.ToLocalTime={4:yyyy-MM-dd HH:mm:ss}, RequestOrder={1:n0}, m_RequestsToReturnPool.Count={2:n0}. ComServerName={3}",
+                        if (SPIBaseSource.cSPI.cSPILog.LogIsActive)
+                            SPIBaseSource.cSPI.cSPILog.InsertMsg(string.Format("ReturnRequestThread dequeued RequestId={0}, WhenToProcess.ToLocalTime={4:yyyy-MM-dd HH:mm:ss}, RequestOrder={1:n0}, m_RequestsToReturnPool.Count={2:n0}. ComServerName={3}",
                                             tRetMessage.RequestId, tRetMessage.RequestOrder, ReturnMsgControl.RequestsToReturn.Count(), ReturnService.ComServerName, tRetMessage.WhenToProcess.ToLocalTime()), true, true);
 
                         if (tRetMessage.ex != null)
@@ -574,8 +574,8 @@ namespace GalveZo
                     }
                     catch (Exception ex)
                     {
-                        MELRADEXBaseSource.cMELRADEX.LogTaskId = FileIOGlobals.g_ServiceLogTaskId;
-                        MELRADEXBaseSource.MELRADEX_AssertErrAttach(ex);
+                        SPIBaseSource.cSPI.LogTaskId = FileIOGlobals.g_ServiceLogTaskId;
+                        SPIBaseSource.SPI_AssertErrAttach(ex);
                     }
                 }
 
@@ -583,17 +583,17 @@ namespace GalveZo
             }
             catch (Exception ex)
             {
-                MELRADEXBaseSource.cMELRADEX.LogTaskId = FileIOGlobals.g_ServiceLogTaskId;
-                MELRADEXBaseSource.MELRADEX_AssertErrAttach(ex);
+                SPIBaseSource.cSPI.LogTaskId = FileIOGlobals.g_ServiceLogTaskId;
+                SPIBaseSource.SPI_AssertErrAttach(ex);
                 return;
             }
             finally
             {
-                MELRADEXBaseSource.cMELRADEX.LogTaskId = FileIOGlobals.g_ServiceLogTaskId;
-                MELRADEXBaseSource.cMELRADEX.MELRADEXExit(tSource);
+                SPIBaseSource.cSPI.LogTaskId = FileIOGlobals.g_ServiceLogTaskId;
+                SPIBaseSource.cSPI.SPIExit(tSource);
                 // The execution context is left here because this task runs for the lifetime of
                 // the agent's queue.
-                MELRADEXBaseSource.cMELRADEX.ExitExecutionContext();
+                SPIBaseSource.cSPI.ExitExecutionContext();
             }
         }
         public JalmeDor.MELRADEXExceptionData ExecuteRequest(RequestTrace Request)
@@ -602,7 +602,7 @@ namespace GalveZo
             // DisconnectFromService.
             OperationContext tOpContext = OperationContext.Current;
 
-            return MELRADEXBaseSource.cMELRADEX.RunAsTask<MELRADEXExceptionData>(() =>
+            return SPIBaseSource.cSPI.RunAsTask<MELRADEXExceptionData>(() =>
             {
                 return ProcessExecuteRequest(Request, tOpContext);
             });

@@ -6,17 +6,17 @@ using System.Linq;
 using System.ServiceModel;
 using System.Text;
 using System.Threading;
-using MELRADEXBaseSource;
+using SPIBaseSource;
 using MELRADEXBrowseLib;
 using MELRADEXBrowseSource;
-using MELRADEXComConfigLib;
+using SPIComConfigLib;
 using ZalveDor;
 using JalmeDor;
 using MELRADEXComServiceBaseLib;
-using MELRADEXComServiceSetLib;
+using SPIComServiceSetLib;
 using LandaRia;
-using MELRADEXStdBaseWLib;
-using MELRADEXStdEnumLib;
+using SPIStdBaseWLib;
+using SPIStdEnumLib;
 using MELRADEXStorageSource;
 using WaitHandle = System.Threading.WaitHandle;
 using MELRADEXSqlLib;
@@ -31,7 +31,7 @@ using System.Threading.Tasks;
 
 namespace GalveZo
 {
-    public partial class FileIOService : MELRADEXServiceBase, IFileIOService, IUdpFileIOService, IDisposable
+    public partial class FileIOService : SPIServiceBase, IFileIOService, IUdpFileIOService, IDisposable
     {
         #region Class level variables
         internal static object LockFileTaskPool = new object();
@@ -54,14 +54,14 @@ namespace GalveZo
             try
             {
                 // Set the log task to the shared service task to be sure it separated from the normal service and query log activity
-                MELRADEXBaseSource.cMELRADEX.LogTaskId = FileIOGlobals.g_ServiceLogTaskId;
+                SPIBaseSource.cSPI.LogTaskId = FileIOGlobals.g_ServiceLogTaskId;
                 // A job display id, when one is given, replaces the shared service log task id, so
                 // the test's trace lines are grouped with that job.
                 if ((JobDisplayId??string.Empty).Length>0)
-                    MELRADEXBaseSource.cMELRADEX.LogTaskId = JobDisplayId;
+                    SPIBaseSource.cSPI.LogTaskId = JobDisplayId;
 
                 // Trace all entries into major routines or threads
-                LocalLogTaskCount = MELRADEXBaseSource.cMELRADEX.MELRADEXEnter(ModuleName + ".ProcessTestOutboundConnection");
+                LocalLogTaskCount = SPIBaseSource.cSPI.SPIEnter(ModuleName + ".ProcessTestOutboundConnection");
 
                 // What test we going to do?
                 TestConnection_Options TypedOptions = (TestConnection_Options)Options;
@@ -73,8 +73,8 @@ namespace GalveZo
                 var SourceAgent = ExtractHeaderValues(ref SourceConfigId, ref SessionId, ref SourceComputerName, Context);
 
                 // Trace
-                if (MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.LogIsActive)
-                    MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.InsertMsg(
+                if (SPIBaseSource.cSPI.cSPILog.LogIsActive)
+                    SPIBaseSource.cSPI.cSPILog.InsertMsg(
                         string.Format("SourceMachine={0}, SourceId={1}, SessionId={2}", SourceComputerName, SourceConfigId, SessionId) + Environment.NewLine +
                         string.Format("RequestId={0}, DestComputerName={1}, DestConfigId={2}, Options={3}", RequestId, DestComputerName, DestConfigId, TypedOptions));
 
@@ -82,7 +82,7 @@ namespace GalveZo
                 if ((TypedOptions & TestConnection_Options.AllConfigs) == 0 || DestConfigId != Guid.Empty)
                 {
                     // Get a copy of the current agent configuration values from the database
-                    var AgentConfigDS = m_ServiceSet.clsMELRADEXComConfig.CloneConfigDataset();
+                    var AgentConfigDS = m_ServiceSet.clsSPIComConfig.CloneConfigDataset();
 
                     // Look for a configuration for the requested machine
                     var DestComputerNameUpper = DestComputerName.ToUpperInvariant();
@@ -125,7 +125,7 @@ namespace GalveZo
                 }
 
                 // Run the status tests in a separate thread in case it takes a lot of time to connect
-                MELRADEXBaseSource.cMELRADEX.StartNewTask(
+                SPIBaseSource.cSPI.StartNewTask(
                                 () => {
                                         Guid MyRequestId = RequestId;
                                         var MyDestComputerName = DestComputerName;
@@ -138,7 +138,7 @@ namespace GalveZo
             }
             catch (Exception ex)
             {
-                MELRADEXBaseSource.MELRADEX_AssertErrAttach(ex, "", "");
+                SPIBaseSource.SPI_AssertErrAttach(ex, "", "");
 
                 // Build the complete exeception data structure and return it to the caller in the reply message
                 ExceptionData = new MELRADEXExceptionData(ex)
@@ -146,14 +146,14 @@ namespace GalveZo
                                     ErrNumber = 1010,
                                     EventSeverity = EventSeverity.ErrorImmediate,
                                     EventCategory = EventCategory.Config | EventCategory.DataAccess,
-                                    Message = string.Format("Exception caught testing connection from '{0}' to '{1}'. ", MachineName.LocalMachine.ComputerName, DestComputerName) + Environment.NewLine + MELRADEXException.MELRADEX_ExceptionMessage(ex)
+                                    Message = string.Format("Exception caught testing connection from '{0}' to '{1}'. ", MachineName.LocalMachine.ComputerName, DestComputerName) + Environment.NewLine + SPIException.SPI_ExceptionMessage(ex)
                                 };
                 return ExceptionData;
             }
             finally
             {
                 // Restore the log task id to the task that called this routine.
-                MELRADEXBaseSource.cMELRADEX.MELRADEXExit(LocalLogTaskCount);
+                SPIBaseSource.cSPI.SPIExit(LocalLogTaskCount);
             }
         }
 
@@ -176,16 +176,16 @@ namespace GalveZo
                 Status.RequestId = Guid.NewGuid();
 
             // Create an exception object that will hold the results of this process
-            var ExceptionData = new MELRADEXException(MELRADEXBaseSource.cMELRADEX, null, 0, "", EventSeverity.Information, EventCategory.Communications, "");
+            var ExceptionData = new SPIException(SPIBaseSource.cSPI, null, 0, "", EventSeverity.Information, EventCategory.Communications, "");
             var ExceptionMessage = new StringBuilder(2048);
 
             try
             {
                 // define a log task id for this operation
-                MELRADEXBaseSource.cMELRADEX.LogTaskId = JobDisplayId;
+                SPIBaseSource.cSPI.LogTaskId = JobDisplayId;
 
                 // Trace all entries into major routines or threads
-                LocalLogTaskCount = MELRADEXBaseSource.cMELRADEX.MELRADEXEnter(ModuleName + ".TestOutboundConnection2");
+                LocalLogTaskCount = SPIBaseSource.cSPI.SPIEnter(ModuleName + ".TestOutboundConnection2");
 
                 // Setup the basic connection variables
                 Status.ClientMachineName = MachineName.LocalMachine.ComputerName;
@@ -200,7 +200,7 @@ namespace GalveZo
                 // The destination is looked up or created with NoCallbackserver, so this test does
                 // not create the self-test bindings used by the real connections.
                 ComServiceItem DestService = m_ServiceSet.FindOrCreateServiceItem(DestComputerName, "", AgentConfig_Flags.NoCallbackserver);
-                MELRADEXException ResultException = null;
+                SPIException ResultException = null;
                 // RemoteEndPoint is passed by reference and can come back null even on success. A
                 // null endpoint on success is reported as a Named Pipes connection.
                 DestService.StatusTestConnection(DestConfigId, ref ResultException, ref RemoteEndPoint);
@@ -226,7 +226,7 @@ namespace GalveZo
                                                             DestComputerName.ToUpperInvariant() == RemoteEndPoint.AccessName.ToUpperInvariant() ? DestComputerName : DestComputerName + "(" + RemoteEndPoint.AccessName + ")", 
                                                             RemoteEndPoint.BindingTypeShortName, RemoteEndPoint.PortResolved, RemoteEndPoint.EncryptionTypeResolved);
                     ExceptionMessage.Append("The Communications Service may not be running, communications may be blocked, or you may have specified the DNS name or IP address incorrectly. ");
-                    ExceptionMessage.Append(Environment.NewLine + MELRADEXException.MELRADEX_ExceptionMessage(ResultException));
+                    ExceptionMessage.Append(Environment.NewLine + SPIException.SPI_ExceptionMessage(ResultException));
                     // This return still runs the finally block, so the failure text is sent back
                     // to the caller.
                     return;
@@ -271,7 +271,7 @@ namespace GalveZo
                                                             DestComputerName.ToUpperInvariant() == RemoteEndPoint.AccessName.ToUpperInvariant() ? DestComputerName : DestComputerName + "(" + RemoteEndPoint.AccessName + ")", 
                                                             RemoteEndPoint.BindingTypeShortName, RemoteEndPoint.PortResolved, RemoteEndPoint.EncryptionTypeResolved);
                     ExceptionMessage.Append("The Communications Service may not be running, communications may be blocked, or you may have specified the DNS name or IP address incorrectly. ");
-                    ExceptionMessage.Append(Environment.NewLine + MELRADEXException.MELRADEX_ExceptionMessage(ResultException));
+                    ExceptionMessage.Append(Environment.NewLine + SPIException.SPI_ExceptionMessage(ResultException));
                     return;
                 }
                 else
@@ -314,7 +314,7 @@ namespace GalveZo
                                                             DestComputerName.ToUpperInvariant() == RemoteEndPoint.AccessName.ToUpperInvariant() ? DestComputerName : DestComputerName + "(" + RemoteEndPoint.AccessName + ")", 
                                                             RemoteEndPoint.BindingTypeShortName, RemoteEndPoint.PortResolved, RemoteEndPoint.EncryptionTypeResolved);
                     ExceptionMessage.Append("The Communications Service may not be running, communications may be blocked, or you may have specified the DNS name or IP address incorrectly. ");
-                    ExceptionMessage.Append(Environment.NewLine + MELRADEXException.MELRADEX_ExceptionMessage(ResultException));
+                    ExceptionMessage.Append(Environment.NewLine + SPIException.SPI_ExceptionMessage(ResultException));
                     return;
                 }
                 else
@@ -337,7 +337,7 @@ namespace GalveZo
             }
             catch (Exception ex)
             {
-                MELRADEXBaseSource.MELRADEX_AssertErrAttach(ex, "", "");
+                SPIBaseSource.SPI_AssertErrAttach(ex, "", "");
 
                 // Set the base exception data
                 ExceptionData.EventSeverity = EventSeverity.ErrorImmediate;
@@ -345,7 +345,7 @@ namespace GalveZo
                 // Append the annotative and specific error test (if any)
                 if (ExceptionMessage.Length > 0)
                     ExceptionMessage.Append(Environment.NewLine);
-                ExceptionMessage.Append(MELRADEXException.MELRADEX_ExceptionMessage(ex));
+                ExceptionMessage.Append(SPIException.SPI_ExceptionMessage(ex));
                 return;
             }
             finally
@@ -380,8 +380,8 @@ namespace GalveZo
                         Context.Channel.OperationTimeout = TimeSpan.FromSeconds(ServiceSet.LocalServiceItem.ResolvedTimeoutSeconds);
 
                         // Trace
-                        if (MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.LogIsActive)
-                            MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.InsertMsg(
+                        if (SPIBaseSource.cSPI.cSPILog.LogIsActive)
+                            SPIBaseSource.cSPI.cSPILog.InsertMsg(
                                 string.Format("Response test to {0}, RequestId={1}", DestComputerName, RequestId) + Environment.NewLine + Status);
 
                         // Send the status message back
@@ -390,11 +390,11 @@ namespace GalveZo
                 }
                 catch (Exception ex)
                 {
-                    MELRADEXBaseSource.MELRADEX_AssertErrAttach(ex, "", "");
+                    SPIBaseSource.SPI_AssertErrAttach(ex, "", "");
                 }
 
                 // Restore the log task id to the task that called this routine
-                MELRADEXBaseSource.cMELRADEX.MELRADEXExit(LocalLogTaskCount);
+                SPIBaseSource.cSPI.SPIExit(LocalLogTaskCount);
             }
         }
         #endregion
@@ -417,13 +417,13 @@ namespace GalveZo
             public HashSet<int> ThreadIds { get; set; } = new HashSet<int>();
             public string Reg1e { get; set; }
             public string Reg2e { get; set; }
-            public MELRADEXException ConnectionResult { get; set; }
+            public SPIException ConnectionResult { get; set; }
         }
 
         private class BrowseItem
         {
             public Browse BrowseCls { get; set; }
-            public MELRADEXSql SQLCls { get; set; }
+            public SPISql SQLCls { get; set; }
         }
         #endregion
 
@@ -494,10 +494,10 @@ namespace GalveZo
                 var LocalInfo = Info;
                 // The log task id is captured here and set again inside the task, because the new
                 // task would otherwise log under whatever task id its thread happens to carry.
-                var LocalLogTaskId = MELRADEXBaseSource.cMELRADEX.LogTaskId;
-                MELRADEXBaseSource.cMELRADEX.StartNewTask(() =>
+                var LocalLogTaskId = SPIBaseSource.cSPI.LogTaskId;
+                SPIBaseSource.cSPI.StartNewTask(() =>
                              {
-                                 MELRADEXBaseSource.cMELRADEX.LogTaskId = LocalLogTaskId;
+                                 SPIBaseSource.cSPI.LogTaskId = LocalLogTaskId;
                                  InitializeDiskThrottling(Drive.ToUpperInvariant(), LocalInfo);
                              }, TaskCreationOptions.None);
             }
@@ -511,14 +511,14 @@ namespace GalveZo
         /// </summary>
         internal static void ThrottleCPUUsage(int MaxDelaySeconds)
         {
-            double CpuTimeMs = MELRADEXBaseSource.cMELRADEX.TraceCPUUsageForProcess(false);
+            double CpuTimeMs = SPIBaseSource.cSPI.TraceCPUUsageForProcess(false);
 
             // Skip if we are using less than 80% overall CPU time or this process has low CPU usage (under 20%)
-            if (MELRADEXBaseSource.cMELRADEX.MachineCPUPercent <= 80 || CpuTimeMs < 20)
+            if (SPIBaseSource.cSPI.MachineCPUPercent <= 80 || CpuTimeMs < 20)
                 return;
 
-            if (MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.LogIsActive)
-                MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.InsertMsg("Delaying processing because of high CPU usage.");
+            if (SPIBaseSource.cSPI.cSPILog.LogIsActive)
+                SPIBaseSource.cSPI.cSPILog.InsertMsg("Delaying processing because of high CPU usage.");
 
             // Figure out how many seconds can have throttling applied
             var LimitTime = DateTime.UtcNow.AddSeconds(MaxDelaySeconds);
@@ -530,9 +530,9 @@ namespace GalveZo
                 Thread.Sleep(1000);
 
                 // Check again to see if we should exit throttling mode
-                CpuTimeMs = MELRADEXBaseSource.cMELRADEX.TraceCPUUsageForProcess(true);
+                CpuTimeMs = SPIBaseSource.cSPI.TraceCPUUsageForProcess(true);
                 
-            } while (MELRADEXBaseSource.cMELRADEX.MachineCPUPercent > 80 && DateTime.UtcNow < LimitTime);
+            } while (SPIBaseSource.cSPI.MachineCPUPercent > 80 && DateTime.UtcNow < LimitTime);
         }
         #endregion
         #endregion
@@ -557,7 +557,7 @@ namespace GalveZo
         /// </summary>
         private void CreateOutboundConnectionsToHubs()
         {
-            MELRADEXBaseSource.cMELRADEX.LogTaskId = FileIOGlobals.g_ServiceLogTaskId;
+            SPIBaseSource.cSPI.LogTaskId = FileIOGlobals.g_ServiceLogTaskId;
 
             // Check if our Client is configured to connect to the Hub, and if not, bail
             if (!m_ServiceSet.LocalServiceItem.ClientCreatesConnection)
@@ -569,10 +569,10 @@ namespace GalveZo
             try
             {
                 // Trace all entries into major routines or threads
-                LocalLogTaskCount = MELRADEXBaseSource.cMELRADEX.MELRADEXEnter(ModuleName + "." + System.Reflection.MethodBase.GetCurrentMethod().Name);
+                LocalLogTaskCount = SPIBaseSource.cSPI.SPIEnter(ModuleName + "." + System.Reflection.MethodBase.GetCurrentMethod().Name);
 
                 // Get a copy of the current agent configuration values from the database
-                var AgentConfigDS = m_ServiceSet.clsMELRADEXComConfig.CloneConfigDataset();
+                var AgentConfigDS = m_ServiceSet.clsSPIComConfig.CloneConfigDataset();
                 foreach (var ServiceConfig in AgentConfigDS.ServiceConfigs)
                 {
                     // Skip if the service config item is the same as this machine
@@ -581,7 +581,7 @@ namespace GalveZo
                         continue;
 
                     // Get a hold of the connection
-                    MELRADEXException ExceptionData = null;
+                    SPIException ExceptionData = null;
                     var RemoteEndPoint = m_ServiceSet.FindOrCreateServiceItem(ServiceConfig.ComputerName, "", AgentConfig_Flags.NoCallbackserver);
 
                     // Create the connections synchronously to prevent another request from getting there first and instantiating multiple connections
@@ -595,11 +595,11 @@ namespace GalveZo
             {
                 // An error ends the loop, so machines after the failing one are not connected in
                 // this pass.
-                MELRADEXBaseSource.MELRADEX_AssertErrAttach(ex, "", "");
+                SPIBaseSource.SPI_AssertErrAttach(ex, "", "");
             }
             finally
             {
-                MELRADEXBaseSource.cMELRADEX.MELRADEXExit(LocalLogTaskCount);
+                SPIBaseSource.cSPI.SPIExit(LocalLogTaskCount);
             }
         }
 
@@ -616,7 +616,7 @@ namespace GalveZo
 
         private class KeySave
         {
-            public MELRADEXCrypto.Data SymKeyData { get; set; }
+            public SPICrypto.Data SymKeyData { get; set; }
             public DateTime ExpireTime { get; set; }
         }
 

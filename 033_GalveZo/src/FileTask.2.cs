@@ -8,10 +8,10 @@ using System.Security.Principal;
 using System.Text;
 using System.Threading.Tasks;
 
-using MELRADEXBaseSource = LandaRia.MELRADEXBase;
+using SPIBaseSource = LandaRia.SPIBase;
 using SPIIOHelperSource = VelvaTec.SPIIOHelper;
-using MELRADEXWinAPIsSource = MELRADEXStdEnumLib.WinAPIs;
-using MELRADEXStdStringsSource = MELRADEXStdBaseWLib.MELRADEXStrings;
+using MELRADEXWinAPIsSource = SPIStdEnumLib.WinAPIs;
+using MELRADEXStdStringsSource = SPIStdBaseWLib.MELRADEXStrings;
 using SPIVSSSource = MELRADEXVssLibInterface.SPIVSS;
 using MELRADEXBrowseSource = MELRADEXBrowseLib.MELRADEXBrowse;
 using MELRADEXThrottleSource = JalviLia.MELRADEXThrottle;
@@ -41,11 +41,11 @@ using uddtRequestFlags = JalmeDor.FileTaskRequest.RequestFlags;
 
 using ComHelpers = MELRADEXComServiceBaseLib.Helpers;
 using ComService = MELRADEXComServiceBaseLib.ComService;
-using ComSets = MELRADEXComServiceSetLib.ComSets;
-using ComServiceItem = MELRADEXComServiceSetLib.ComServiceItem;
-using CommMechanism = MELRADEXComServiceSetLib.ComSets.CommMechanism;
+using ComSets = SPIComServiceSetLib.ComSets;
+using ComServiceItem = SPIComServiceSetLib.ComServiceItem;
+using CommMechanism = SPIComServiceSetLib.ComSets.CommMechanism;
 
-using MELRADEXComSetHelpers = MELRADEXComServiceSetLib.MELRADEXSetHelpers;
+using MELRADEXComSetHelpers = SPIComServiceSetLib.MELRADEXSetHelpers;
 using AgentMechanism = ZalveDorLib.ICommMechanism.OpenInterface.OpenInterfaceType;
 
 namespace GalveZo
@@ -59,7 +59,7 @@ namespace GalveZo
       FileIOItem FileIO = null;
       try
       {
-        ModuleTraceLevel = MELRADEXBaseSource.cMELRADEX.MELRADEXEnter(ModuleName + ".ProcessAlter");
+        ModuleTraceLevel = SPIBaseSource.cSPI.SPIEnter(ModuleName + ".ProcessAlter");
 
         for (var i = 0; i < m_TaskRequest.ActionPaths.Length; i++)
         {
@@ -76,11 +76,11 @@ namespace GalveZo
                 {
                   if (m_TaskRequest.IsFolder)
                   {
-                    CreatePathEvent(m_CurActionPath, MELRADEXBaseSource.EventSeverity.Information, MELRADEXBaseSource.EventCategory.UserRequest, String.Format(MELRADEXBaseSource.MELRADEX_Msg(4984), MELRADEXBaseSource.cMELRADEX.MELRADEX_GetFileFromPath(m_CurActionPath.NewFileName)));
+                    CreatePathEvent(m_CurActionPath, SPIBaseSource.EventSeverity.Information, SPIBaseSource.EventCategory.UserRequest, String.Format(SPIBaseSource.SPI_Msg(4984), SPIBaseSource.cSPI.SPI_GetFileFromPath(m_CurActionPath.NewFileName)));
                   }
                   else
                   {
-                    CreatePathEvent(m_CurActionPath, MELRADEXBaseSource.EventSeverity.Information, MELRADEXBaseSource.EventCategory.UserRequest, String.Format(MELRADEXBaseSource.MELRADEX_Msg(4985), MELRADEXBaseSource.cMELRADEX.MELRADEX_GetFileFromPath(m_CurActionPath.NewFileName)));
+                    CreatePathEvent(m_CurActionPath, SPIBaseSource.EventSeverity.Information, SPIBaseSource.EventCategory.UserRequest, String.Format(SPIBaseSource.SPI_Msg(4985), SPIBaseSource.cSPI.SPI_GetFileFromPath(m_CurActionPath.NewFileName)));
                   }
                 }
               }
@@ -118,14 +118,14 @@ namespace GalveZo
                   }
                   else
                   {
-                    m_CurActionPath.ResultEx.AddMessagePrefix(MELRADEXBaseSource.MELRADEX_Msg(450, m_CurActionPath.NewFileName));
+                    m_CurActionPath.ResultEx.AddMessagePrefix(SPIBaseSource.SPI_Msg(450, m_CurActionPath.NewFileName));
                     continue;
                   }
                 }
 
                 if (!RenameFile(new VelvaTec.MELRADEXPathInfo(FullPath(m_CurActionPath), false, false, 0, false, 0, ""), new VelvaTec.MELRADEXPathInfo(m_CurActionPath.RootPath + m_CurActionPath.NewFileName, false, false, 0, false, 0, ""), m_CurActionPath))
                 {
-                  m_CurActionPath.ResultEx.AddMessagePrefix(String.Format(MELRADEXBaseSource.MELRADEX_Msg(2893), m_CurActionPath.NewFileName));
+                  m_CurActionPath.ResultEx.AddMessagePrefix(String.Format(SPIBaseSource.SPI_Msg(2893), m_CurActionPath.NewFileName));
                   continue;
                 }
                 else
@@ -135,11 +135,11 @@ namespace GalveZo
                   Source = new VelvaTec.MELRADEXPathInfo(m_CurActionPath.RootPath + m_CurActionPath.NewFileName, false, false, 0, false, 0, "");
                   if (m_TaskRequest.IsFolder)
                   {
-                    msg.Append(String.Format(MELRADEXBaseSource.MELRADEX_Msg(4984), MELRADEXBaseSource.cMELRADEX.MELRADEX_GetFileFromPath(m_CurActionPath.NewFileName)));
+                    msg.Append(String.Format(SPIBaseSource.SPI_Msg(4984), SPIBaseSource.cSPI.SPI_GetFileFromPath(m_CurActionPath.NewFileName)));
                   }
                   else
                   {
-                    msg.Append(String.Format(MELRADEXBaseSource.MELRADEX_Msg(4985), MELRADEXBaseSource.cMELRADEX.MELRADEX_GetFileFromPath(m_CurActionPath.NewFileName)));
+                    msg.Append(String.Format(SPIBaseSource.SPI_Msg(4985), SPIBaseSource.cSPI.SPI_GetFileFromPath(m_CurActionPath.NewFileName)));
                   }
                 }
               }
@@ -154,7 +154,7 @@ namespace GalveZo
                   }
                   else
                   {
-                    m_CurActionPath.ResultEx.AddMessagePrefix(String.Format(MELRADEXBaseSource.MELRADEX_Msg(4320), Source));
+                    m_CurActionPath.ResultEx.AddMessagePrefix(String.Format(SPIBaseSource.SPI_Msg(4320), Source));
                     continue;
                   }
                 }
@@ -162,7 +162,7 @@ namespace GalveZo
                 {
                   continue;
                 }
-                msg.Append(MELRADEXBaseSource.MELRADEX_Msg(4986));
+                msg.Append(SPIBaseSource.SPI_Msg(4986));
               }
 
               if ((m_CurActionPath.SuperOpenParams.Flags & MELRADEXWinAPIsSource.dwOF.cFlag_FILE_ATTRIBUTE_NOT_CONTENT_INDEXED) != 0)
@@ -171,7 +171,7 @@ namespace GalveZo
                 // request, except at the root, which has no parent to inherit from.
                 if (Source.Directory != "\\")
                 {
-                  FileAttributes DirAttributes = (FileAttributes)MELRADEXWinAPIsSource.GetFileAttributes(MELRADEXBaseSource.cMELRADEX.MELRADEX_GetDirFromPath(Source.InternalPath(false), false));
+                  FileAttributes DirAttributes = (FileAttributes)MELRADEXWinAPIsSource.GetFileAttributes(SPIBaseSource.cSPI.SPI_GetDirFromPath(Source.InternalPath(false), false));
                   m_CurActionPath.SuperOpenParams.NewIOAttributes &= ~FileAttributes.NotContentIndexed;
                   m_CurActionPath.SuperOpenParams.NewIOAttributes |= DirAttributes & FileAttributes.NotContentIndexed;
                 }
@@ -181,7 +181,7 @@ namespace GalveZo
               {
                 if (!AlterFileAttributes(Source, m_CurActionPath.SuperOpenParams.NewIOAttributes, m_CurActionPath, ((m_CurActionPath.Flags & FileOpHelper.ActionModifierFlags.RecurseFolders) != 0)))
                 {
-                  m_CurActionPath.ResultEx.AddMessagePrefix(MELRADEXBaseSource.MELRADEX_Msg(4321) + " " + msg.ToString());
+                  m_CurActionPath.ResultEx.AddMessagePrefix(SPIBaseSource.SPI_Msg(4321) + " " + msg.ToString());
                   continue;
                 }
                 else
@@ -189,14 +189,14 @@ namespace GalveZo
                   String NewIOAttributes = MELRADEXWinAPIsSource.MELRADEX_FormatFileAttr(m_CurActionPath.SuperOpenParams.NewIOAttributes);
                   if (NewIOAttributes != LogCurFileAttr)
                   {
-                    msg.Append(String.Format(MELRADEXBaseSource.MELRADEX_Msg(4987), LogCurFileAttr, NewIOAttributes));
+                    msg.Append(String.Format(SPIBaseSource.SPI_Msg(4987), LogCurFileAttr, NewIOAttributes));
                   }
                 }
               }
 
               // DBDateZero in NewCreateDate means the creation date is left unchanged; the
               // modification date is changed only when it differs.
-              if (m_CurActionPath.SuperOpenParams.NewCreateDate != MELRADEXBaseSource.DBDateZero ||
+              if (m_CurActionPath.SuperOpenParams.NewCreateDate != SPIBaseSource.DBDateZero ||
                   m_CurActionPath.SuperOpenParams.CurModificationDate != m_CurActionPath.SuperOpenParams.NewModificationDate)
               {
                 // FileIO is reassigned on every path that changes times, and only the last
@@ -205,13 +205,13 @@ namespace GalveZo
                 int Ret = FileIO.SetFileTimes(Source, m_CurActionPath.SuperOpenParams);
                 if (Ret != 0)
                 {
-                  MELRADEXBaseSource.cMELRADEX.MELRADEX_ErrAttach(0, "", false, Ret, false, MELRADEXBaseSource.EventSeverity.Unknown, MELRADEXBaseSource.EventCategory.Undefined, null, "");
-                  CreatePathEvent(m_CurActionPath, MELRADEXBaseSource.EventSeverity.StatusError, MELRADEXBaseSource.EventCategory.CriticalFileError, "", MELRADEXBaseSource.cMELRADEX.MELRADEXErr_LastException);
+                  SPIBaseSource.cSPI.SPI_ErrAttach(0, "", false, Ret, false, SPIBaseSource.EventSeverity.Unknown, SPIBaseSource.EventCategory.Undefined, null, "");
+                  CreatePathEvent(m_CurActionPath, SPIBaseSource.EventSeverity.StatusError, SPIBaseSource.EventCategory.CriticalFileError, "", SPIBaseSource.cSPI.SPIErr_LastException);
                   continue;
                 }
                 else
                 {
-                  if (m_CurActionPath.SuperOpenParams.NewCreateDate != MELRADEXBaseSource.DBDateZero)
+                  if (m_CurActionPath.SuperOpenParams.NewCreateDate != SPIBaseSource.DBDateZero)
                   {
                     msg.Append("Create date altered. ");
                   }
@@ -223,7 +223,7 @@ namespace GalveZo
               }
 
               //--// Log any success messages if we got this far against this file path 
-              CreatePathEvent(m_CurActionPath, MELRADEXBaseSource.EventSeverity.Information, MELRADEXBaseSource.EventCategory.UserRequest, msg.ToString());
+              CreatePathEvent(m_CurActionPath, SPIBaseSource.EventSeverity.Information, SPIBaseSource.EventCategory.UserRequest, msg.ToString());
             }
           }
         } // foreach-Path
@@ -241,7 +241,7 @@ namespace GalveZo
           FileIO.Dispose();
           FileIO = null;
         }
-        MELRADEXBaseSource.cMELRADEX.MELRADEXExit(ModuleTraceLevel);
+        SPIBaseSource.cSPI.SPIExit(ModuleTraceLevel);
       }
     }
 
@@ -250,7 +250,7 @@ namespace GalveZo
       int ModuleTraceLevel = 0;
       try
       {
-        ModuleTraceLevel = MELRADEXBaseSource.cMELRADEX.MELRADEXEnter(ModuleName + ".SplitCopyRequest");
+        ModuleTraceLevel = SPIBaseSource.cSPI.SPIEnter(ModuleName + ".SplitCopyRequest");
         // m_LockCopyDests is taken for the whole method and released in finally. A cancel also
         // goes through finally, so the mutex is still released.
         m_LockCopyDests.WaitOne();
@@ -361,7 +361,7 @@ namespace GalveZo
         // The agent version threshold is built from these four bytes by BytesToInt; any remote
         // destination whose agent reports a lower version forces the FIPS180 hash provider for the
         // whole copy.
-        int DBOOUTOFDATE10 = MELRADEXBaseSource.cMELRADEX.BytesToInt(new byte[] { 7, 1, 13, 0 });
+        int DBOOUTOFDATE10 = SPIBaseSource.cSPI.BytesToInt(new byte[] { 7, 1, 13, 0 });
         foreach (FileTaskRequest r in m_CopyRemoteDests.Values)
         {
           ComServiceItem si = FileIOGlobals.g_cFileIOService.ServiceSet.FindServiceByComputerName(r.ComServerNameUpper);
@@ -369,26 +369,26 @@ namespace GalveZo
           // remote below the threshold and no later remote can change the provider.
           if (si.AgentVersion < DBOOUTOFDATE10)
           {
-            m_HashProvider = MELRADEXCryptoLib.MELRADEXCrypto.Hash.Provider.FIPS180;
+            m_HashProvider = SPICryptoLib.SPICrypto.Hash.Provider.FIPS180;
             break;
           }
           else if ((si.OSVersionString ?? String.Empty).Length == 0 || si.OSVersionString.StartsWith("5"))
           {
-            m_HashProvider = MELRADEXCryptoLib.MELRADEXCrypto.Hash.Provider.NetFramework;
+            m_HashProvider = SPICryptoLib.SPICrypto.Hash.Provider.NetFramework;
           }
         }
 
-        if (MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.LogIsActive && m_HashProvider != MELRADEXCryptoLib.MELRADEXCrypto.Hash.Provider.CloudAgent)
+        if (SPIBaseSource.cSPI.cSPILog.LogIsActive && m_HashProvider != SPICryptoLib.SPICrypto.Hash.Provider.CloudAgent)
         {
-          MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.InsertMsg(String.Format("Using HashProvider={0}", m_HashProvider), true, true);
+          SPIBaseSource.cSPI.cSPILog.InsertMsg(String.Format("Using HashProvider={0}", m_HashProvider), true, true);
         }
 
         lock (m_LockFileCopyStatus)
         {
           m_FileCopyStatus.DestRoots = DestRoots.ToArray();
-          if (MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.LogIsActive)
+          if (SPIBaseSource.cSPI.cSPILog.LogIsActive)
           {
-            MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.InsertMsg(String.Format(@"FileCopyStatus: {0}", m_FileCopyStatus.ToString()), true, true);
+            SPIBaseSource.cSPI.cSPILog.InsertMsg(String.Format(@"FileCopyStatus: {0}", m_FileCopyStatus.ToString()), true, true);
           }
         }
       }
@@ -399,7 +399,7 @@ namespace GalveZo
       finally
       {
         m_LockCopyDests.ReleaseMutex();
-        MELRADEXBaseSource.cMELRADEX.MELRADEXExit(ModuleTraceLevel);
+        SPIBaseSource.cSPI.SPIExit(ModuleTraceLevel);
       }
     }
 
@@ -411,7 +411,7 @@ namespace GalveZo
 
       try
       {
-        ModuleTraceLevel = MELRADEXBaseSource.cMELRADEX.MELRADEXEnter(ModuleName + ".OpenDestinations");
+        ModuleTraceLevel = SPIBaseSource.cSPI.SPIEnter(ModuleName + ".OpenDestinations");
 
         m_LockCopyDests.WaitOne();
 
@@ -440,9 +440,9 @@ namespace GalveZo
           }
         }
 
-        if (MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.LogIsActive)
+        if (SPIBaseSource.cSPI.cSPILog.LogIsActive)
         {
-          MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.InsertMsg(String.Format(@"m_BlocksBeforeAck={0:n0}", m_BlocksBeforeAck), true, true);
+          SPIBaseSource.cSPI.cSPILog.InsertMsg(String.Format(@"m_BlocksBeforeAck={0:n0}", m_BlocksBeforeAck), true, true);
         }
 
         foreach (FileTaskRequest RemoteRequest in m_CopyRemoteDests.Values)
@@ -453,11 +453,11 @@ namespace GalveZo
           //--// Let's start the request to send each request to the remote servers in a separate thread
           RemoteRequest.RequestId = Guid.NewGuid();
           RemoteRequest.Flags &= (~(uddtRequestFlags.HashProviderNative | uddtRequestFlags.HashProvider2008));
-          if (m_HashProvider == MELRADEXCryptoLib.MELRADEXCrypto.Hash.Provider.CloudAgent)
+          if (m_HashProvider == SPICryptoLib.SPICrypto.Hash.Provider.CloudAgent)
           {
             RemoteRequest.Flags |= uddtRequestFlags.HashProviderNative;
           }
-          else if (m_HashProvider == MELRADEXCryptoLib.MELRADEXCrypto.Hash.Provider.NetFramework)
+          else if (m_HashProvider == SPICryptoLib.SPICrypto.Hash.Provider.NetFramework)
           {
             RemoteRequest.Flags |= uddtRequestFlags.HashProvider2008;
           }
@@ -482,14 +482,14 @@ namespace GalveZo
           // The display id is copied into a local first, so the lambda sets the log task id from a
           // value captured for this request, on the worker thread that runs it.
           string LocalLogTaskid = RemoteRequest.JobDisplayId;
-          t = MELRADEXBaseSource.cMELRADEX.StartNewTaskWithResult<FileTaskRequest>(() =>
+          t = SPIBaseSource.cSPI.StartNewTaskWithResult<FileTaskRequest>(() =>
           {
-            MELRADEXBaseSource.cMELRADEX.LogTaskId = LocalLogTaskid; // Associate Log File with Correct Job
+            SPIBaseSource.cSPI.LogTaskId = LocalLogTaskid; // Associate Log File with Correct Job
             return FileIOGlobals.g_cFileIOService.SendRequestToRemotes(RemoteRequest, m_ParentSourceId, m_ParentSourceAgent, false);
           }, TaskCreationOptions.LongRunning);
-          if (MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.LogIsActive)
+          if (SPIBaseSource.cSPI.cSPILog.LogIsActive)
           {
-            MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.InsertMsg(String.Format("Starting TaskId={0} for OpenFile request(s) to {1} for {2}, RequestId={3}",
+            SPIBaseSource.cSPI.cSPILog.InsertMsg(String.Format("Starting TaskId={0} for OpenFile request(s) to {1} for {2}, RequestId={3}",
               t.Id, RemoteRequest.ComServerName, m_TaskRequest.Subfolder + m_TaskRequest.PrimaryFileName, RemoteRequest.RequestId), true, true);
           }
           tasks.Add(t);
@@ -499,11 +499,11 @@ namespace GalveZo
         {
           //--// Now that we've prepped the remotes servers let's signal them and start sending the files in workers
           m_CopyLocalDest.Flags &= (~(uddtRequestFlags.HashProviderNative | uddtRequestFlags.HashProvider2008));
-          if (m_HashProvider == MELRADEXCryptoLib.MELRADEXCrypto.Hash.Provider.CloudAgent)
+          if (m_HashProvider == SPICryptoLib.SPICrypto.Hash.Provider.CloudAgent)
           {
             m_CopyLocalDest.Flags |= uddtRequestFlags.HashProviderNative;
           }
-          else if (m_HashProvider == MELRADEXCryptoLib.MELRADEXCrypto.Hash.Provider.NetFramework)
+          else if (m_HashProvider == SPICryptoLib.SPICrypto.Hash.Provider.NetFramework)
           {
             m_CopyLocalDest.Flags |= uddtRequestFlags.HashProvider2008;
           }
@@ -559,8 +559,8 @@ namespace GalveZo
                 //--// Just like batch fallback, let's formulate an error and proceed
                 if (!cDest.IsSourcePath && cDest.ActionResult == ActionPath.ActionResults.Unknown)
                 {
-                  MELRADEXBaseSource.cMELRADEX.MELRADEX_ErrAttach(0, "", false, (int)MELRADEXBaseSource.MELRADEXExceptionCodes.OperationAbortedException, false, MELRADEXBaseSource.EventSeverity.Unknown, MELRADEXBaseSource.EventCategory.Undefined, null, "");
-                  InvalidateFileCopy(cDest, String.Format(MELRADEXBaseSource.MELRADEX_Msg(5814), ttw.TotalMinutes, cDest.ComServerName, rRequest.FileAction));
+                  SPIBaseSource.cSPI.SPI_ErrAttach(0, "", false, (int)SPIBaseSource.MELRADEXExceptionCodes.OperationAbortedException, false, SPIBaseSource.EventSeverity.Unknown, SPIBaseSource.EventCategory.Undefined, null, "");
+                  InvalidateFileCopy(cDest, String.Format(SPIBaseSource.SPI_Msg(5814), ttw.TotalMinutes, cDest.ComServerName, rRequest.FileAction));
                   cDest.ActionResult = ActionPath.ActionResults.FailureFileCanBeRetried;
                   m_TaskRequest.ActionPaths[cDest.IdxPath] = cDest.Clone();
 
@@ -580,9 +580,9 @@ namespace GalveZo
             if (tn_Result.ex != null)
             {
               rRequest.ex = tn_Result.ex;
-              if (MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.LogIsActive)
+              if (SPIBaseSource.cSPI.cSPILog.LogIsActive)
               {
-                MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.InsertMsg(String.Format("SendToRemote failed.  Ex={0}", rRequest.ex), true, true);
+                SPIBaseSource.cSPI.cSPILog.InsertMsg(String.Format("SendToRemote failed.  Ex={0}", rRequest.ex), true, true);
               }
               foreach (ActionPath tn_Destination in tn_Result.ActionPaths.Where(ap => ap != null))
               {
@@ -591,7 +591,7 @@ namespace GalveZo
                   HadError = true;
                   tn_Destination.ActionResult = ActionPath.ActionResults.FailureParentSystem;
                   tn_Destination.ResultEx = tn_Result.ex;
-                  if (tn_Result.ex.EventCategory != MELRADEXBaseSource.EventCategory.ParentActionFailed)
+                  if (tn_Result.ex.EventCategory != SPIBaseSource.EventCategory.ParentActionFailed)
                   {
                     tn_Destination.ActionResult = ActionPath.ActionResults.FailureParentSystem;
                   }
@@ -612,9 +612,9 @@ namespace GalveZo
                 if (tn_Destination.FileIOGuid == Guid.Empty && tn_Destination.ActionResult != ActionPath.ActionResults.FailureParentSystem && tn_Destination.ResultEx == null)
                 {
                   tn_Destination.ActionResult = ActionPath.ActionResults.FailureOtherError;
-                  tn_Destination.ResultEx = new LandaRia.MELRADEXException(MELRADEXBaseSource.cMELRADEX, true, null, 0,
-                    MELRADEXBaseSource.MELRADEX_Msg(4990) + String.Format("FileIOGuid not returned for open for path={0}", tn_Result.FullPath(tn_Destination.IdxPath, false)),
-                    MELRADEXBaseSource.EventSeverity.Diagnostic, MELRADEXBaseSource.EventCategory.FileOpenError);
+                  tn_Destination.ResultEx = new LandaRia.SPIException(SPIBaseSource.cSPI, true, null, 0,
+                    SPIBaseSource.SPI_Msg(4990) + String.Format("FileIOGuid not returned for open for path={0}", tn_Result.FullPath(tn_Destination.IdxPath, false)),
+                    SPIBaseSource.EventSeverity.Diagnostic, SPIBaseSource.EventCategory.FileOpenError);
                 }
 
                 //--// Rezero the failures because we can try the fallback so we can actually unset this
@@ -668,7 +668,7 @@ namespace GalveZo
       finally
       {
         m_RemoteRequestIsBusy = false;
-        MELRADEXBaseSource.cMELRADEX.MELRADEXExit(ModuleTraceLevel);
+        SPIBaseSource.cSPI.SPIExit(ModuleTraceLevel);
         // The mutex is released last, after the busy flag is cleared, so any other holder of the
         // lock never sees the flag still set from this call.
         m_LockCopyDests.ReleaseMutex();

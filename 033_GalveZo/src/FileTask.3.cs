@@ -4,11 +4,11 @@ using System.Linq;
 using System.Threading.Tasks;
 using ZalveDorLib;
 using JalmeDor;
-using MELRADEXComServiceSetLib;
+using SPIComServiceSetLib;
 using LandaRia;
-using static GalveZo.MELRADEXBaseSource;
+using static GalveZo.SPIBaseSource;
 using ErrorHandler = LandaRia.ErrorHandler;
-using EventCategory = LandaRia.MELRADEXBase.EventCategory;
+using EventCategory = LandaRia.SPIBase.EventCategory;
 
 namespace GalveZo
 {
@@ -23,10 +23,10 @@ namespace GalveZo
 
             try
             {
-                LogEnter = cMELRADEX.MELRADEXEnter(ModuleName + ".PrepareToCopy");
+                LogEnter = cSPI.SPIEnter(ModuleName + ".PrepareToCopy");
 
-                MELRADEXFileUtility FileUtility = new MELRADEXFileUtility();
-                FileUtility.Request = MELRADEXFileUtility.MELRADEX_File_Utility_Req.REQ_OPEN_LOCAL_COPY;
+                SPIFileUtility FileUtility = new SPIFileUtility();
+                FileUtility.Request = SPIFileUtility.SPI_File_Utility_Req.REQ_OPEN_LOCAL_COPY;
                 FileUtility.FileOffset = ResumeOffset;
                 foreach (FileTaskRequest RemoteRequest in m_CopyRemoteDests.Values)
                 {
@@ -44,16 +44,16 @@ namespace GalveZo
                         // destination's id, not whatever RemoteRequest holds by the time the task
                         // runs.
                         string LocalLogTaskid = RemoteRequest.JobDisplayId;
-                        Task<FileTaskRequest> task = cMELRADEX.StartNewTaskWithResult(
+                        Task<FileTaskRequest> task = cSPI.StartNewTaskWithResult(
                             () =>
                             {
-                                cMELRADEX.LogTaskId = LocalLogTaskid;
+                                cSPI.LogTaskId = LocalLogTaskid;
                                 return FileIOGlobals.g_cFileIOService.SendRequestToRemotes(RemoteRequest, m_ParentSourceId, m_ParentSourceAgent);
                             }, TaskCreationOptions.LongRunning
                             );
-                        if (cMELRADEX.cMELRADEXLog.LogIsActive)
+                        if (cSPI.cSPILog.LogIsActive)
                         {
-                            cMELRADEX.cMELRADEXLog.InsertMsg(string.Format("Starting TaskId={0} for SendRequestToRemotes for RequestId={1}, FileAction={2}",
+                            cSPI.cSPILog.InsertMsg(string.Format("Starting TaskId={0} for SendRequestToRemotes for RequestId={1}, FileAction={2}",
                                 task.Id, RemoteRequest.RequestId, RemoteRequest.FileAction), true);
                         }
                         TaskList.Add(task);
@@ -72,13 +72,13 @@ namespace GalveZo
                                 if (actionPath.CopyStats == null)
                                     actionPath.CopyStats = new CopyStats();
                                 var prevFileIOGuid = Guid.Empty;
-                                using (MELRADEXReaderWriterWait RdLock = MELRADEXReaderWriterWait.CreateReadLock(m_LockCopyLocalFileIOItems))
+                                using (SPIReaderWriterWait RdLock = SPIReaderWriterWait.CreateReadLock(m_LockCopyLocalFileIOItems))
                                 {
                                     if (m_CopyLocalFileIOItems.TryGetValue(actionPath.FileIOGuid, out fIO) == false)
                                     {
-                                        if (cMELRADEX.cMELRADEXLog.LogIsActive)
-                                            cMELRADEX.cMELRADEXLog.InsertMsg(string.Format("FileIOItem {0} not found for FileIOItem {1}", actionPath.FileIOGuid, FullPath(actionPath)), true);
-                                        InvalidateFileCopy(actionPath, "", new MELRADEXException(cMELRADEX, null, 0, "FileIOItem not found.", LandaRia.MELRADEXBase.EventSeverity.APPLICATION_ERROR, EventCategory.FILE_IN_USE));
+                                        if (cSPI.cSPILog.LogIsActive)
+                                            cSPI.cSPILog.InsertMsg(string.Format("FileIOItem {0} not found for FileIOItem {1}", actionPath.FileIOGuid, FullPath(actionPath)), true);
+                                        InvalidateFileCopy(actionPath, "", new SPIException(cSPI, null, 0, "FileIOItem not found.", LandaRia.SPIBase.EventSeverity.APPLICATION_ERROR, EventCategory.FILE_IN_USE));
                                         actionPath.ActionResult = ActionPath.ActionResults.RESULT_ERROR;
                                         // For a non-copy action the FileIOGuid is kept aside so
                                         // the item can be disposed below. For a copy action it
@@ -108,12 +108,12 @@ namespace GalveZo
                                     }
                                     catch (Exception e)
                                     {
-                                        MELRADEXBaseSource.MELRADEX_AssertErrAttach(e);
+                                        SPIBaseSource.SPI_AssertErrAttach(e);
                                         fIO.CloseFile(actionPath.CopyStats, ResumeOffset != 0);
                                         // The item is removed under the write lock before being
                                         // disposed, so other threads holding the read lock never
                                         // get a disposed FileIOItem from the dictionary.
-                                        using (MELRADEXReaderWriterWait RdLock = MELRADEXReaderWriterWait.CreateWriteLock(m_LockCopyLocalFileIOItems))
+                                        using (SPIReaderWriterWait RdLock = SPIReaderWriterWait.CreateWriteLock(m_LockCopyLocalFileIOItems))
                                         {
                                             m_CopyLocalFileIOItems.Remove(fIO.FileIOGuid);
                                         }
@@ -127,8 +127,8 @@ namespace GalveZo
                                         }
                                         actionPath.FileIOGuid = Guid.Empty;
                                         ActionPath actionClone = actionPath;
-                                        MELRADEXException ftpex = new MELRADEXException(MELRADEX_Msg(4991), e);
-                                        InvalidateFileCopy(actionClone, MELRADEX_Msg(4992), ftpex);
+                                        SPIException ftpex = new SPIException(SPI_Msg(4991), e);
+                                        InvalidateFileCopy(actionClone, SPI_Msg(4992), ftpex);
                                         m_TaskRequest.ActionPaths[actionPath.IdxPath] = actionPath;
 
                                         LClearMsg = true;
@@ -138,14 +138,14 @@ namespace GalveZo
                                 else if (fIO.SetFilePosition(ResumeOffset, System.IO.SeekOrigin.Begin) == false)
                                 {
                                     fIO.CloseFile(actionPath.CopyStats, ResumeOffset != 0);
-                                    using (MELRADEXReaderWriterWait RdLock = MELRADEXReaderWriterWait.CreateWriteLock(m_LockCopyLocalFileIOItems))
+                                    using (SPIReaderWriterWait RdLock = SPIReaderWriterWait.CreateWriteLock(m_LockCopyLocalFileIOItems))
                                     {
                                         m_CopyLocalFileIOItems.Remove(fIO.FileIOGuid);
                                     }
                                     var id = fIO.FileIOGuid;
                                     FileIOItem.DisposeFileIOClass(ref id);
                                     actionPath.FileIOGuid = Guid.Empty;
-                                    InvalidateFileCopy(actionPath, "", new MELRADEXException(cMELRADEX, null, 0, "Error repositioning file.", LandaRia.MELRADEXBase.EventSeverity.EVENT_ERROR, EventCategory.FILE_IN_USE));
+                                    InvalidateFileCopy(actionPath, "", new SPIException(cSPI, null, 0, "Error repositioning file.", LandaRia.SPIBase.EventSeverity.EVENT_ERROR, EventCategory.FILE_IN_USE));
                                     m_TaskRequest.ActionPaths[actionPath.IdxPath] = actionPath;
 
                                     LClearMsg = true;
@@ -179,7 +179,7 @@ namespace GalveZo
                                 {
                                     // The message shows the timeout in seconds, so the 5 minute
                                     // wait is reported as 300.
-                                    InvalidateFileCopy(actionPath, "", new MELRADEXException(cMELRADEX, null, 0, string.Format(MELRADEX_Msg(5815), TimeToWait.TotalSeconds, actionPath.ComServerName), LandaRia.MELRADEXBase.EventSeverity.EVENT_ERROR, EventCategory.COM_COMMUNICATION));
+                                    InvalidateFileCopy(actionPath, "", new SPIException(cSPI, null, 0, string.Format(SPI_Msg(5815), TimeToWait.TotalSeconds, actionPath.ComServerName), LandaRia.SPIBase.EventSeverity.EVENT_ERROR, EventCategory.COM_COMMUNICATION));
                                     actionPath.ActionResult = ActionPath.ActionResults.RESULT_ERROR_TIMEOUT;
                                     m_TaskRequest.ActionPaths[actionPath.IdxPath] = actionPath;
                                     LClearMsg = true;
@@ -228,7 +228,7 @@ namespace GalveZo
                 // This is cleared in finally so a thrown exception or a timeout never leaves the
                 // busy flag set.
                 m_RemoteRequestIsBusy = false;
-                cMELRADEX.MELRADEXExit(LogEnter);
+                cSPI.SPIExit(LogEnter);
             }
         }
 
@@ -238,11 +238,11 @@ namespace GalveZo
             bool ExitReadLoop = false;
             try
             {
-                LogEnter = cMELRADEX.MELRADEXEnter(ModuleName + ".WriteToDestinations");
+                LogEnter = cSPI.SPIEnter(ModuleName + ".WriteToDestinations");
 
                 FileIOGlobals.g_cFileIOService.GarbageCollect();
 
-                if (cMELRADEX.cMELRADEXLog.LogIsActive) cMELRADEX.cMELRADEXLog.InsertMsg("Writing: " + FileBuffer.ToString(), true);
+                if (cSPI.cSPILog.LogIsActive) cSPI.cSPILog.InsertMsg("Writing: " + FileBuffer.ToString(), true);
 
                 // The mutex is held until finally, so the destination lists cannot change while
                 // requests are built and queued.
@@ -274,15 +274,15 @@ namespace GalveZo
 
                     m_RemoteRequestIsBusy = true;
                     string LocalLogTaskid = RemoteRequest.JobDisplayId;
-                    Task<FileTaskRequest> task = cMELRADEX.StartNewTaskWithResult(
+                    Task<FileTaskRequest> task = cSPI.StartNewTaskWithResult(
                         () =>
                         {
-                            cMELRADEX.LogTaskId = LocalLogTaskid;
+                            cSPI.LogTaskId = LocalLogTaskid;
                             return FileIOGlobals.g_cFileIOService.SendRequestToRemotes(RemoteRequest, m_ParentSourceId, m_ParentSourceAgent);
                         }, TaskCreationOptions.LongRunning);
-                    if (cMELRADEX.cMELRADEXLog.LogIsActive)
+                    if (cSPI.cSPILog.LogIsActive)
                     {
-                        cMELRADEX.cMELRADEXLog.InsertMsg(string.Format("Starting TaskId={0} for SendRequestToRemotes for RequestId={1}, FileAction={2}",
+                        cSPI.cSPILog.InsertMsg(string.Format("Starting TaskId={0} for SendRequestToRemotes for RequestId={1}, FileAction={2}",
                                           task.Id, RemoteRequest.RequestId, RemoteRequest.FileAction), true);
                     }
                     m_RemoteWriteTaskList.Add(task);
@@ -343,7 +343,7 @@ namespace GalveZo
             finally
             {
                 m_LockCopyDests.ReleaseMutex();
-                cMELRADEX.MELRADEXExit(LogEnter);
+                cSPI.SPIExit(LogEnter);
             }
         }
 
@@ -356,7 +356,7 @@ namespace GalveZo
             bool ExitReadLoop = false;
             try
             {
-                LogEnter = cMELRADEX.MELRADEXEnter(ModuleName + ".WaitForDestWrites");
+                LogEnter = cSPI.SPIEnter(ModuleName + ".WaitForDestWrites");
                 // 1.
                 if (m_CopyLocalDest != null)
                 {
@@ -372,7 +372,7 @@ namespace GalveZo
 
                         foreach (var actionPath in m_CopyLocalDest.ActionPaths.Where(ap => ap != null))
                         {
-                            InvalidateFileCopy(actionPath, "", new MELRADEXException(cMELRADEX, null, 0, string.Format(MELRADEX_Msg(5816), TimeToWait.TotalSeconds, m_CopyLocalDest.FullPath(actionPath.IdxPath, false)), LandaRia.MELRADEXBase.EventSeverity.EVENT_ERROR, EventCategory.FILE_IN_USE));
+                            InvalidateFileCopy(actionPath, "", new SPIException(cSPI, null, 0, string.Format(SPI_Msg(5816), TimeToWait.TotalSeconds, m_CopyLocalDest.FullPath(actionPath.IdxPath, false)), LandaRia.SPIBase.EventSeverity.EVENT_ERROR, EventCategory.FILE_IN_USE));
                             m_TaskRequest.ActionPaths[actionPath.IdxPath] = actionPath.Clone();
                             ExitReadLoop = true;
                         }
@@ -408,9 +408,9 @@ namespace GalveZo
                                     // message; otherwise the event carries the request's own
                                     // exception.
                                     if (RemoteRequest.ex == null)
-                                        CreatePathEvent(actionPath, LandaRia.MELRADEXBase.EventSeverity.EVENT_ERROR, EventCategory.COM_COMMUNICATION, string.Format(MELRADEX_Msg(5817), TimeToWait.TotalSeconds, actionPath.ComServerName));
+                                        CreatePathEvent(actionPath, LandaRia.SPIBase.EventSeverity.EVENT_ERROR, EventCategory.COM_COMMUNICATION, string.Format(SPI_Msg(5817), TimeToWait.TotalSeconds, actionPath.ComServerName));
                                     else
-                                        CreatePathEvent(actionPath, LandaRia.MELRADEXBase.EventSeverity.EVENT_ERROR, EventCategory.COM_COMMUNICATION, "", RemoteRequest.ex);
+                                        CreatePathEvent(actionPath, LandaRia.SPIBase.EventSeverity.EVENT_ERROR, EventCategory.COM_COMMUNICATION, "", RemoteRequest.ex);
                                     actionPath.ActionResult = ActionPath.ActionResults.RESULT_ERROR_TIMEOUT;
                                     m_TaskRequest.ActionPaths[actionPath.IdxPath] = actionPath.Clone();
                                     FileIOGlobals.g_cFileIOService.RemoveRequestFromServiceWaitQueue(RemoteRequest);
@@ -460,14 +460,14 @@ namespace GalveZo
             }
             catch (Exception e)
             {
-                MELRADEXBaseSource.MELRADEX_AssertErrAttach(e);
+                SPIBaseSource.SPI_AssertErrAttach(e);
                 ExitReadLoop = true;
                 return false;
             }
             finally
             {
                 m_RemoteRequestIsBusy = false;
-                cMELRADEX.MELRADEXExit(LogEnter);
+                cSPI.SPIExit(LogEnter);
             }
             // This is reached only when no exception was thrown. Any local or remote timeout
             // recorded above makes it false.
@@ -498,8 +498,8 @@ namespace GalveZo
 
                             if (taskPath.CopyStats != returnPath.CopyStats)
                             {
-                                if (cMELRADEX.cMELRADEXLog.LogIsActive) 
-                                    cMELRADEX.cMELRADEXLog.InsertMsg(string.Format("MergeCompletitionIntoOriginalRequest ReturnedRequest.FileAction={0}, IdxPath={1:0}, FromCopyWithDeltas={2}",
+                                if (cSPI.cSPILog.LogIsActive) 
+                                    cSPI.cSPILog.InsertMsg(string.Format("MergeCompletitionIntoOriginalRequest ReturnedRequest.FileAction={0}, IdxPath={1:0}, FromCopyWithDeltas={2}",
                                          ReturnedRequest.FileAction, returnPath.IdxPath, FromCopyWithDeltas) + Environment.NewLine +
                                         "Old: " + taskPath.CopyStats.ToString() + Environment.NewLine +
                                         Environment.NewLine +"New Updates: " + returnPath.CopyStats.ToString()
@@ -531,7 +531,7 @@ namespace GalveZo
                                     }
                                 }
                             }
-                            else if (cMELRADEX.cMELRADEXLog.LogIsActive) cMELRADEX.cMELRADEXLog.InsertMsg(string.Format("MergeCompletitionIntoOriginalRequest Same Stats Object ReturnedRequest.FileAction={0}, IdxPath={1:0}", ReturnedRequest.FileAction, returnPath.IdxPath), true);
+                            else if (cSPI.cSPILog.LogIsActive) cSPI.cSPILog.InsertMsg(string.Format("MergeCompletitionIntoOriginalRequest Same Stats Object ReturnedRequest.FileAction={0}, IdxPath={1:0}", ReturnedRequest.FileAction, returnPath.IdxPath), true);
                         }
                     }
                     if (returnPath.ResultEx == null && ReturnedRequest.ex != null)

@@ -4,7 +4,7 @@ namespace GalveZo
 	using System.Collections.Generic;
 	using System.Linq;
 	using System.Threading.Tasks;
-	using static GalveZo.MELRADEXBaseSource;
+	using static GalveZo.SPIBaseSource;
 
 	#region FileTask Class
 	// The class that does file I/O tasks ie its a file copier task
@@ -57,7 +57,7 @@ namespace GalveZo
 
 			try
 			{
-				MELRADEXRtn = cMELRADEX.MELRADEXEnter(ModuleName + ".CloseDestinations", LandaRia.MELRADEXBase.EnterExitTraceLevels.Verbose);
+				MELRADEXRtn = cSPI.SPIEnter(ModuleName + ".CloseDestinations", LandaRia.SPIBase.EnterExitTraceLevels.Verbose);
 
 				// The mutex is held until the finally block. That covers both sending the remote
 				// close requests and reading their results, so the set of remote destinations
@@ -92,18 +92,18 @@ namespace GalveZo
 					// in parallel and do not take thread-pool threads. LogTaskId is set inside the
 					// lambda because the task runs on another thread. The value is captured in a
 					// local before the task starts.
-					var theTask = cMELRADEX.StartNewTaskWithResult(() =>
+					var theTask = cSPI.StartNewTaskWithResult(() =>
 					{
-						cMELRADEX.LogTaskId = LocalLogTaskid;
+						cSPI.LogTaskId = LocalLogTaskid;
 						return FileIOGlobals.g_cFileIOService.SendRequestToRemotes(RemoteRequest, m_ParentSourceId, m_ParentSourceAgent, false);
 					}, TaskCreationOptions.LongRunning);
-					if (cMELRADEX.cMELRADEXLog.LogIsActive)
-						cMELRADEX.cMELRADEXLog.InsertMsg($"Starting TaskId={theTask.Id} for SendRequestToRemotes for RequestId={RemoteRequest.RequestId}, FileAction={RemoteRequest.FileAction}");
+					if (cSPI.cSPILog.LogIsActive)
+						cSPI.cSPILog.InsertMsg($"Starting TaskId={theTask.Id} for SendRequestToRemotes for RequestId={RemoteRequest.RequestId}, FileAction={RemoteRequest.FileAction}");
 
 					WaitingTasks.Add(theTask);
 				}
 
-				LandaRia.MELRADEXBase.EventCategory evCat;
+				LandaRia.SPIBase.EventCategory evCat;
 				if (m_CopyLocalDest != null)
 				{
 					foreach (var apath in from ap in m_CopyLocalDest.ActionPaths where ap != null select ap)
@@ -113,7 +113,7 @@ namespace GalveZo
 							if (apath.ActionResult == JalmeDor.ActionPath.ActionResults.Success)
 							{
 								FileIOItem ioItem;
-								using (LandaRia.MELRADEXReaderWriterWait.CreateReadLock(m_LockCopyLocalFileIOItems))
+								using (LandaRia.SPIReaderWriterWait.CreateReadLock(m_LockCopyLocalFileIOItems))
 								{
 									// If no FileIOItem is registered for the path, there is no
 									// open file to close. The path is counted as a failure and
@@ -121,8 +121,8 @@ namespace GalveZo
 									if (!m_CopyLocalFileIOItems.TryGetValue(apath.FileIOGuid, out ioItem))
 									{
 										// Not found
-										if (cMELRADEX.cMELRADEXLog.LogIsActive)
-										cMELRADEX.cMELRADEXLog.InsertMsg($"FileIOItem {apath.FileIOGuid} not found for path {FullPath(apath)}");
+										if (cSPI.cSPILog.LogIsActive)
+										cSPI.cSPILog.InsertMsg($"FileIOItem {apath.FileIOGuid} not found for path {FullPath(apath)}");
 										CloseDestSuccess = true;
 										continue;
 									}
@@ -145,26 +145,26 @@ namespace GalveZo
 											// A full-copy restart is not a failure of this close.
 											// The loop moves on without marking the path failed or
 											// setting CloseDestSuccess.
-											case LandaRia.MELRADEXBase.EventCategory.CopyRestartFullCopy:
+											case LandaRia.SPIBase.EventCategory.CopyRestartFullCopy:
 												// continue processing
 												continue;
-											case LandaRia.MELRADEXBase.EventCategory.CopyStartNextSourceIndex:
+											case LandaRia.SPIBase.EventCategory.CopyStartNextSourceIndex:
 												// These error numbers are reported as an
 												// exclusive-access violation rather than as a
 												// destination-start failure, so the user does not
 												// treat them as temporary and retry.
-												if (cMELRADEX.MELRADEXErr_Number == -5 || cMELRADEX.MELRADEXErr_Number == -32 || cMELRADEX.MELRADEXErr_Number == -33)
+												if (cSPI.SPIErr_Number == -5 || cSPI.SPIErr_Number == -32 || cSPI.SPIErr_Number == -33)
 												{
 													// We want to return an Access denied or Access violation to the user so they recognize and don't treat as a temporary error to try again
-													apath.ResultEx.EventCategory = LandaRia.MELRADEXBase.EventCategory.CopyFailExclusiveAccessViolation;
-													apath.ResultEx.AddMessagePrefix(cMELRADEX.MELRADEXErr_Description + Environment.NewLine + "Failed to complete the file copy because the destination file appears to be open in another process or is locked. ");
+													apath.ResultEx.EventCategory = LandaRia.SPIBase.EventCategory.CopyFailExclusiveAccessViolation;
+													apath.ResultEx.AddMessagePrefix(cSPI.SPIErr_Description + Environment.NewLine + "Failed to complete the file copy because the destination file appears to be open in another process or is locked. ");
 												}
 												else
 												{
-													apath.ResultEx.AddMessagePrefix(MELRADEX_Msg(486, m_TaskRequest.FullPath(apath.IdxPath))); // Copy failed because the destination file is invalid or corrupt
+													apath.ResultEx.AddMessagePrefix(SPI_Msg(486, m_TaskRequest.FullPath(apath.IdxPath))); // Copy failed because the destination file is invalid or corrupt
 												}
 
-												if (cMELRADEX.MELRADEXErr_Number == -183)
+												if (cSPI.SPIErr_Number == -183)
 												{
 													// For short temporary names this error is allowed.
 													// For example, in "ABCDEF~1.TMP" (12 characters) the
@@ -181,20 +181,20 @@ namespace GalveZo
 
 												apath.ActionResult = JalmeDor.ActionPath.ActionResults.Failure;
 												break;
-											case LandaRia.MELRADEXBase.EventCategory.CopyFailDiskSpace:
-											case LandaRia.MELRADEXBase.EventCategory.CopyFailLongPathNoDir:
-												apath.ResultEx.AddMessagePrefix(MELRADEX_Msg(515));
+											case LandaRia.SPIBase.EventCategory.CopyFailDiskSpace:
+											case LandaRia.SPIBase.EventCategory.CopyFailLongPathNoDir:
+												apath.ResultEx.AddMessagePrefix(SPI_Msg(515));
 												break;
-											case LandaRia.MELRADEXBase.EventCategory.CopyFailFileData:
-												apath.ResultEx.AddMessagePrefix(MELRADEX_Msg(456));
+											case LandaRia.SPIBase.EventCategory.CopyFailFileData:
+												apath.ResultEx.AddMessagePrefix(SPI_Msg(456));
 												break;
 
-											case LandaRia.MELRADEXBase.EventCategory.CopyFailDiskQuota:
-												apath.ResultEx.AddMessagePrefix(MELRADEX_Msg(3480));
+											case LandaRia.SPIBase.EventCategory.CopyFailDiskQuota:
+												apath.ResultEx.AddMessagePrefix(SPI_Msg(3480));
 												break;
 											default:
-												apath.ResultEx.EventCategory = LandaRia.MELRADEXBase.EventCategory.CopyFailFinalizeDest;
-												apath.ResultEx.AddMessagePrefix(MELRADEX_Msg(431)); // Copy failed in finalization. 
+												apath.ResultEx.EventCategory = LandaRia.SPIBase.EventCategory.CopyFailFinalizeDest;
+												apath.ResultEx.AddMessagePrefix(SPI_Msg(431)); // Copy failed in finalization. 
 												break;
 										}
 										// A clone is stored so that later changes to apath do not
@@ -272,7 +272,7 @@ namespace GalveZo
 								{
 									if (apath.ActionResult == JalmeDor.ActionPath.ActionResults.Success)
 									{
-										CreatePathEvent(apath, LandaRia.MELRADEXBase.EventSeverity.Error, LandaRia.MELRADEXBase.EventCategory.CopyFailFinalizeDestTimeout, string.Format(MELRADEX_Msg(5818), timeout.TotalMinutes, apath.ComServerName), null);
+										CreatePathEvent(apath, LandaRia.SPIBase.EventSeverity.Error, LandaRia.SPIBase.EventCategory.CopyFailFinalizeDestTimeout, string.Format(SPI_Msg(5818), timeout.TotalMinutes, apath.ComServerName), null);
 										apath.ActionResult = JalmeDor.ActionPath.ActionResults.SendingFailed;
 										m_TaskRequest.ActionPaths[apath.IdxPath] = apath.Clone();
 										CloseDestSuccess = true;
@@ -367,7 +367,7 @@ namespace GalveZo
 				// The busy flag and the mutex are released on every exit, including after an
 				// exception.
 				m_RemoteRequestIsBusy = false;
-				cMELRADEX.MELRADEXExit(MELRADEXRtn);
+				cSPI.SPIExit(MELRADEXRtn);
 				m_LockCopyDests.ReleaseMutex();
 			}
 
@@ -391,8 +391,8 @@ namespace GalveZo
 			_OpenDestination = false;
 			try
 			{
-				cMELRADEX.LogTaskId = m_TaskRequest.JobDisplayId;
-				MELRADEXRtn = cMELRADEX.MELRADEXEnter($"{ModuleName}.OpenDestination", LandaRia.MELRADEXBase.EnterExitTraceLevels.Verbose);
+				cSPI.LogTaskId = m_TaskRequest.JobDisplayId;
+				MELRADEXRtn = cSPI.SPIEnter($"{ModuleName}.OpenDestination", LandaRia.SPIBase.EnterExitTraceLevels.Verbose);
 				// An archived path writes to a versioned name instead of the live file name.
 				if ((ActnPath.Flags & JalmeDor.ActionPath.ActionPathFlags.IsArchived) != 0)
 				{
@@ -402,8 +402,8 @@ namespace GalveZo
 						// Make folders
 						if (!MakeNestedDirs(ActnPath, ref DestPathChangeNeeded, ref ExceptionOccurred, null))
 						{
-							CreatePathEvent(ActnPath, LandaRia.MELRADEXBase.EventSeverity.Warning, LandaRia.MELRADEXBase.EventCategory.CopyFailDestMakeDir,
-								string.Format(MELRADEX_Msg(4975), FullPath(ActnPath)), null);
+							CreatePathEvent(ActnPath, LandaRia.SPIBase.EventSeverity.Warning, LandaRia.SPIBase.EventCategory.CopyFailDestMakeDir,
+								string.Format(SPI_Msg(4975), FullPath(ActnPath)), null);
 						}
 						if ((ActnPath.Flags & JalmeDor.ActionPath.ActionPathFlags.IsTruncated) == 0)
 						{
@@ -411,10 +411,10 @@ namespace GalveZo
 							// MFT mode builds archive names with the Record internal type.
 							// Otherwise MetaData is used. The same choice is repeated wherever an
 							// archive name is built.
-							var archVerInternalType = MELRADEXStdEnumLib.MELRADEXEnums.ArchInternalTypes.MetaData;
-							if (cMELRADEX.IsMFT)
+							var archVerInternalType = SPIStdEnumLib.SPIEnums.ArchInternalTypes.MetaData;
+							if (cSPI.IsMFT)
 							{
-								archVerInternalType = MELRADEXStdEnumLib.MELRADEXEnums.ArchInternalTypes.Record;
+								archVerInternalType = SPIStdEnumLib.SPIEnums.ArchInternalTypes.Record;
 							}
 							var fullPathName = FullPath(ActnPath);
 							var archInternalType = archVerInternalType;
@@ -428,10 +428,10 @@ namespace GalveZo
 						}
 						else
 						{
-							MELRADEXStdEnumLib.MELRADEXEnums.ArchInternalTypes archVerInternalType = MELRADEXStdEnumLib.MELRADEXEnums.ArchInternalTypes.MetaData;
-							if (cMELRADEX.IsMFT)
+							SPIStdEnumLib.SPIEnums.ArchInternalTypes archVerInternalType = SPIStdEnumLib.SPIEnums.ArchInternalTypes.MetaData;
+							if (cSPI.IsMFT)
 							{
-								archVerInternalType = MELRADEXStdEnumLib.MELRADEXEnums.ArchInternalTypes.Record;
+								archVerInternalType = SPIStdEnumLib.SPIEnums.ArchInternalTypes.Record;
 							}
 							oDestPath = new VelvaTec.MELRADEXPathInfo(ArchiveBuildName(FullPath(ActnPath), ActnPath.ArchiveVersion,
 								archVerInternalType), false, false, ActnPath.RootPath.Length, false);
@@ -443,10 +443,10 @@ namespace GalveZo
 						VelvaTec.MELRADEXPathInfo oArchivePath = null; // We create it from the org name, but we'll re-use it due to the expensive GetFileCreateDates call
 						if ((ActnPath.Flags & JalmeDor.ActionPath.ActionPathFlags.IsTruncated) == 0)
 						{
-							MELRADEXStdEnumLib.MELRADEXEnums.ArchInternalTypes archVerInternalType = MELRADEXStdEnumLib.MELRADEXEnums.ArchInternalTypes.MetaData;
-							if (cMELRADEX.IsMFT)
+							SPIStdEnumLib.SPIEnums.ArchInternalTypes archVerInternalType = SPIStdEnumLib.SPIEnums.ArchInternalTypes.MetaData;
+							if (cSPI.IsMFT)
 							{
-								archVerInternalType = MELRADEXStdEnumLib.MELRADEXEnums.ArchInternalTypes.Record;
+								archVerInternalType = SPIStdEnumLib.SPIEnums.ArchInternalTypes.Record;
 							}
 							var archiveVer = ActnPath.ArchiveVersion;
 							var fullPathName = FullPath(ActnPath);
@@ -457,10 +457,10 @@ namespace GalveZo
 							ActnPath.Flags |= JalmeDor.ActionPath.ActionPathFlags.IsTruncated; // Only calculate this once, every other iteration will have the archive version already
 						}
 
-						if (cMELRADEX.IsMFT)
+						if (cSPI.IsMFT)
 						{
 							if (oArchivePath == null)
-								oDestPath = new VelvaTec.MELRADEXPathInfo(ArchiveBuildName(FullPath(ActnPath), ActnPath.ArchiveVersion, MELRADEXStdEnumLib.MELRADEXEnums.ArchInternalTypes.Record), false, false, ActnPath.RootPath.Length, false);
+								oDestPath = new VelvaTec.MELRADEXPathInfo(ArchiveBuildName(FullPath(ActnPath), ActnPath.ArchiveVersion, SPIStdEnumLib.SPIEnums.ArchInternalTypes.Record), false, false, ActnPath.RootPath.Length, false);
 							else
 								oDestPath = oArchivePath; // With MFT the destination name is calculated differently
 						}
@@ -479,34 +479,34 @@ namespace GalveZo
 
 				DestFileFlags = ActnPath.OpenFlags;
 				DestFileFlags |= JalmeDor.MELRADEXFileRequest.MELRADEX_File_Request_Flags.MELRADEX_File_ReadWrite_Open;
-				var dwOpenFileDisposition = MELRADEXStdEnumLib.MELRADEXEnums.CreationFlags.CreateAlways;
+				var dwOpenFileDisposition = SPIStdEnumLib.SPIEnums.CreationFlags.CreateAlways;
 				if ((DestFileFlags & JalmeDor.MELRADEXFileRequest.MELRADEX_File_Request_Flags.MELRADEX_File_Block_Read) == 0)
 				{
 					// Overwrite keeps owner, auditing and security
 					DestFileFlags |= JalmeDor.MELRADEXFileRequest.MELRADEX_File_Request_Flags.MELRADEX_File_Overwrite; // If file exists, open it in overwrite mode
 					                                                                                             // FILE_FLAG_BACKUP_SEMANTICS is needed to not sent the seclabel on the temp file prior to overwriting
-					dwOpenFileDisposition = MELRADEXStdEnumLib.MELRADEXEnums.CreationFlags.OpenAlways; // Create_Always cannot be used with FILE_FLAG_BACKUP_SEMANTICS
+					dwOpenFileDisposition = SPIStdEnumLib.SPIEnums.CreationFlags.OpenAlways; // Create_Always cannot be used with FILE_FLAG_BACKUP_SEMANTICS
 				}
 				else
 				{
-					dwOpenFileDisposition = MELRADEXStdEnumLib.MELRADEXEnums.CreationFlags.OpenAlways;
+					dwOpenFileDisposition = SPIStdEnumLib.SPIEnums.CreationFlags.OpenAlways;
 					// Block reads need the source path's open flags on the destination create.
 					// SourcePathIdx is used without a range check here.
 					DestFileFlags |= m_TaskRequest.ActionPaths[m_TaskRequest.SourcePathIdx].OpenFlags; // Carry the source path's open flags to the file create task
 				}
 				// BackupSemantics is always added and ReadOnly is always cleared, whatever
 				// NewIOAttributes requested, so the destination can be written.
-				var dwFlagsAndAttributes = (ActnPath.SuperOpenParams.NewIOAttributes | MELRADEXStdEnumLib.MELRADEXEnums.FileFlags.BackupSemantics) & ~MELRADEXStdEnumLib.MELRADEXEnums.FileFlags.ReadOnly; // backup semantics flag - required to not have security descriptor sent to dest, read-only is cleared
+				var dwFlagsAndAttributes = (ActnPath.SuperOpenParams.NewIOAttributes | SPIStdEnumLib.SPIEnums.FileFlags.BackupSemantics) & ~SPIStdEnumLib.SPIEnums.FileFlags.ReadOnly; // backup semantics flag - required to not have security descriptor sent to dest, read-only is cleared
 				var DeltaDestFileName = "";
 				// An archived delta copy is based on the prior archive version, so the delta
 				// source name uses ArchiveVersionPrior rather than the current version.
 				if ((ActnPath.Flags & JalmeDor.ActionPath.ActionPathFlags.IsArchived) != 0 && (DestFileFlags & JalmeDor.MELRADEXFileRequest.MELRADEX_File_Request_Flags.MELRADEX_File_Delta_CreateIfNoSource) != 0)
 				{
 					DestFileFlags |= JalmeDor.MELRADEXFileRequest.MELRADEX_File_Request_Flags.MELRADEX_File_Request_Delta;
-					MELRADEXStdEnumLib.MELRADEXEnums.ArchInternalTypes archVerInternalType = MELRADEXStdEnumLib.MELRADEXEnums.ArchInternalTypes.MetaData;
-					if (cMELRADEX.IsMFT)
+					SPIStdEnumLib.SPIEnums.ArchInternalTypes archVerInternalType = SPIStdEnumLib.SPIEnums.ArchInternalTypes.MetaData;
+					if (cSPI.IsMFT)
 					{
-						archVerInternalType = MELRADEXStdEnumLib.MELRADEXEnums.ArchInternalTypes.Record;
+						archVerInternalType = SPIStdEnumLib.SPIEnums.ArchInternalTypes.Record;
 					}
 					DeltaDestFileName = ArchiveBuildName(FullPath(ActnPath), ActnPath.ArchiveVersionPrior, archVerInternalType);
 				}
@@ -521,15 +521,15 @@ namespace GalveZo
 
 				ioItem = FileIOItem.CreateFileIOItem(JobState, OriginFileTaskId, DataBlockSize, ThreadPoolClass);
 				ioItem.TraceLogId = m_TaskRequest.JobDisplayId;
-				var dwDesiredAccess = MELRADEXStdEnumLib.MELRADEXEnums.AccessFlags.GenericWrite;
-				var dwShareMode = MELRADEXStdEnumLib.MELRADEXEnums.ShareFlags.ShareNone; // Other readers while we have a lock will be denied
+				var dwDesiredAccess = SPIStdEnumLib.SPIEnums.AccessFlags.GenericWrite;
+				var dwShareMode = SPIStdEnumLib.SPIEnums.ShareFlags.ShareNone; // Other readers while we have a lock will be denied
 				// Block file I/O needs read access, and it allows other readers. Otherwise the
 				// destination is opened write-only and is not shared.
 				if ((ActnPath.OpenFlags & JalmeDor.MELRADEXFileRequest.MELRADEX_File_Request_Flags.MELRADEX_File_Block_Read) != 0)
 				{
 					// We need read access to do block file I/O
-					dwDesiredAccess = MELRADEXStdEnumLib.MELRADEXEnums.AccessFlags.GenericRead;
-					dwShareMode = MELRADEXStdEnumLib.MELRADEXEnums.ShareFlags.FileShareRead;
+					dwDesiredAccess = SPIStdEnumLib.SPIEnums.AccessFlags.GenericRead;
+					dwShareMode = SPIStdEnumLib.SPIEnums.ShareFlags.FileShareRead;
 				}
 
 				var MFTSourceFileId = 0L;
@@ -537,7 +537,7 @@ namespace GalveZo
 				var MFTDestFileId = 0L;
 				// MFT ids are passed only when SourcePathIdx points to a non-null entry inside the
 				// array. Otherwise all three stay 0.
-				if (cMELRADEX.IsMFT && m_TaskRequest.SourcePathIdx >= 0 && m_TaskRequest.SourcePathIdx <= m_TaskRequest.ActionPaths.GetUpperBound(0) && m_TaskRequest.ActionPaths[m_TaskRequest.SourcePathIdx] != null)
+				if (cSPI.IsMFT && m_TaskRequest.SourcePathIdx >= 0 && m_TaskRequest.SourcePathIdx <= m_TaskRequest.ActionPaths.GetUpperBound(0) && m_TaskRequest.ActionPaths[m_TaskRequest.SourcePathIdx] != null)
 				{
 					MFTSourceFileId = m_TaskRequest.ActionPaths[m_TaskRequest.SourcePathIdx].FileId;
 					MFTSourceInstanceId = m_TaskRequest.ActionPaths[m_TaskRequest.SourcePathIdx].InstanceId;
@@ -554,7 +554,7 @@ namespace GalveZo
 				do
 				{
 					LoopAgain = false;
-					MELRADEXStdBaseWLib.MELRADEXBaseW.HighResTimer();
+					SPIStdBaseWLib.SPIBaseW.HighResTimer();
 					var FileRecoverLastWriteTime = ActnPath.FileRecoveryLastWriteTime;
 					var FileRecoverSize = ActnPath.FileRecoverySize;
 					var NumStreams = 0;
@@ -581,8 +581,8 @@ namespace GalveZo
 						}
 						else if ((DestFileFlags & JalmeDor.MELRADEXFileRequest.MELRADEX_File_Request_Flags.MELRADEX_File_Create_Only) != 0)
 						{
-							CreatePathEvent(ActnPath, LandaRia.MELRADEXBase.EventSeverity.Alert, LandaRia.MELRADEXBase.EventCategory.CopyRestartFullCopy,
-								MELRADEX_Msg(4996), null);
+							CreatePathEvent(ActnPath, LandaRia.SPIBase.EventSeverity.Alert, LandaRia.SPIBase.EventCategory.CopyRestartFullCopy,
+								SPI_Msg(4996), null);
 							// Create-only failed because data already exists. Conflict lets the
 							// remaining data still be sent while the path is skipped.
 							ActnPath.ActionResult = JalmeDor.ActionPath.ActionResults.Conflict; // Cannot set to 2 since there is already data on this bk, we have to summarize and say conflict so driver still sends remaining data
@@ -598,9 +598,9 @@ namespace GalveZo
 							// is marked Conflict.
 							if (fileUtils.FileNameAndExt.Contains("~") && fileUtils.FileNameAndExt.Length == 12)
 							{
-								Msg2 += MELRADEX_Msg(470, cMELRADEX.MELRADEXErr_Description);
+								Msg2 += SPI_Msg(470, cSPI.SPIErr_Description);
 							}
-							CreatePathEvent(ActnPath, LandaRia.MELRADEXBase.EventSeverity.Alert, LandaRia.MELRADEXBase.EventCategory.RevertPrevExists, Msg2, null);
+							CreatePathEvent(ActnPath, LandaRia.SPIBase.EventSeverity.Alert, LandaRia.SPIBase.EventCategory.RevertPrevExists, Msg2, null);
 							if (!fileUtils.FileNameAndExt.Contains("~") || fileUtils.FileNameAndExt.Length != 12)
 							{
 								ActnPath.ActionResult = JalmeDor.ActionPath.ActionResults.Conflict; // Don't let them get into the database, skip this path
@@ -609,7 +609,7 @@ namespace GalveZo
 						}
 						else
 						{
-							var ExMsg = MELRADEX_Msg(2465);
+							var ExMsg = SPI_Msg(2465);
 							InvalidateFileCopy(ActnPath, ExMsg);
 							return _OpenDestination;
 						}
@@ -628,13 +628,13 @@ namespace GalveZo
 			}
 			catch (Exception e)
 			{
-				CreatePathEvent(ActnPath, LandaRia.MELRADEXBase.EventSeverity.Alert, LandaRia.MELRADEXBase.EventCategory.ExceptionInCatchBlock, "", e, int.MinValue);
+				CreatePathEvent(ActnPath, LandaRia.SPIBase.EventSeverity.Alert, LandaRia.SPIBase.EventCategory.ExceptionInCatchBlock, "", e, int.MinValue);
 			}
 			finally
 			{
 				// Remember the path info we used so we can use for deletes, verifies and other requests -- preserve SQL prefix name if it exists
 				//Second check is for when FileIOItem is nothing
-				using (LandaRia.MELRADEXReaderWriterWait.CreateWriteLock(m_LockCopyLocalFileIOItems))
+				using (LandaRia.SPIReaderWriterWait.CreateWriteLock(m_LockCopyLocalFileIOItems))
 				{
 					// The FileIOItem is registered only after a successful open, under the write
 					// lock. CloseDestinations later finds it by FileIOGuid. On failure the item is
@@ -652,7 +652,7 @@ namespace GalveZo
 					FileIOItem.DisposeFileIOClass(ref ioItem);
 				}
 
-				cMELRADEX.MELRADEXExit(MELRADEXRtn);
+				cSPI.SPIExit(MELRADEXRtn);
 			}
 			return _OpenDestination;
 		}
@@ -663,30 +663,30 @@ namespace GalveZo
 		/// The shorter overloads fill in defaults and forward to the full overload. TotalDataBytes
 		/// and EAStreams go to discarded locals, and the MFT ids are 0 when not given.
 		/// </summary>
-		private bool OpenFile(FileIOItem FileIO, JalmeDor.ActionPath ActionPath, VelvaTec.MELRADEXPathInfo DestFilePath, MELRADEXStdEnumLib.MELRADEXEnums.AccessFlags dwDesiredAccess, IntPtr hTemplate, ref DateTime FileLastWriteTime, MELRADEXStdEnumLib.MELRADEXEnums.ShareFlags dwShareMode, MELRADEXStdEnumLib.MELRADEXEnums.CreationFlags dwCreationDisposition, MELRADEXStdEnumLib.MELRADEXEnums.FileFlags dwFlagsAndAttributes, ref JalmeDor.MELRADEXFileRequest.MELRADEX_File_Request_Flags Flags, string DeltaFileName, ref long FileRecoverSize, ref int NumStreams, ref bool HasNonDataStreams)
+		private bool OpenFile(FileIOItem FileIO, JalmeDor.ActionPath ActionPath, VelvaTec.MELRADEXPathInfo DestFilePath, SPIStdEnumLib.SPIEnums.AccessFlags dwDesiredAccess, IntPtr hTemplate, ref DateTime FileLastWriteTime, SPIStdEnumLib.SPIEnums.ShareFlags dwShareMode, SPIStdEnumLib.SPIEnums.CreationFlags dwCreationDisposition, SPIStdEnumLib.SPIEnums.FileFlags dwFlagsAndAttributes, ref JalmeDor.MELRADEXFileRequest.MELRADEX_File_Request_Flags Flags, string DeltaFileName, ref long FileRecoverSize, ref int NumStreams, ref bool HasNonDataStreams)
 		{
 			var EAStreams = false;
 			var TotalDataBytes = default(long);
 			return OpenFile(FileIO, ActionPath, DestFilePath, dwDesiredAccess, hTemplate, ref FileLastWriteTime, dwShareMode, dwCreationDisposition, dwFlagsAndAttributes, ref Flags, DeltaFileName, ref FileRecoverSize, ref NumStreams, ref HasNonDataStreams, ref EAStreams, ref TotalDataBytes, 0, 0, 0);
 		}
 
-		private bool OpenFile(FileIOItem FileIO, JalmeDor.ActionPath ActionPath, VelvaTec.MELRADEXPathInfo DestFilePath, MELRADEXStdEnumLib.MELRADEXEnums.AccessFlags dwDesiredAccess, IntPtr hTemplate, ref DateTime FileLastWriteTime, MELRADEXStdEnumLib.MELRADEXEnums.ShareFlags dwShareMode, MELRADEXStdEnumLib.MELRADEXEnums.CreationFlags dwCreationDisposition, MELRADEXStdEnumLib.MELRADEXEnums.FileFlags dwFlagsAndAttributes, ref JalmeDor.MELRADEXFileRequest.MELRADEX_File_Request_Flags Flags, string DeltaFileName, ref long FileRecoverSize, ref int NumStreams, ref bool HasNonDataStreams, ref bool EAStreams)
+		private bool OpenFile(FileIOItem FileIO, JalmeDor.ActionPath ActionPath, VelvaTec.MELRADEXPathInfo DestFilePath, SPIStdEnumLib.SPIEnums.AccessFlags dwDesiredAccess, IntPtr hTemplate, ref DateTime FileLastWriteTime, SPIStdEnumLib.SPIEnums.ShareFlags dwShareMode, SPIStdEnumLib.SPIEnums.CreationFlags dwCreationDisposition, SPIStdEnumLib.SPIEnums.FileFlags dwFlagsAndAttributes, ref JalmeDor.MELRADEXFileRequest.MELRADEX_File_Request_Flags Flags, string DeltaFileName, ref long FileRecoverSize, ref int NumStreams, ref bool HasNonDataStreams, ref bool EAStreams)
 		{
 			var TotalDataBytes = default(long);
 			return OpenFile(FileIO, ActionPath, DestFilePath, dwDesiredAccess, hTemplate, ref FileLastWriteTime, dwShareMode, dwCreationDisposition, dwFlagsAndAttributes, ref Flags, DeltaFileName, ref FileRecoverSize, ref NumStreams, ref HasNonDataStreams, ref EAStreams, ref TotalDataBytes, 0, 0, 0);
 		}
 
-		private bool OpenFile(FileIOItem FileIO, JalmeDor.ActionPath ActionPath, VelvaTec.MELRADEXPathInfo DestFilePath, MELRADEXStdEnumLib.MELRADEXEnums.AccessFlags dwDesiredAccess, IntPtr hTemplate, ref DateTime FileLastWriteTime, MELRADEXStdEnumLib.MELRADEXEnums.ShareFlags dwShareMode, MELRADEXStdEnumLib.MELRADEXEnums.CreationFlags dwCreationDisposition, MELRADEXStdEnumLib.MELRADEXEnums.FileFlags dwFlagsAndAttributes, ref JalmeDor.MELRADEXFileRequest.MELRADEX_File_Request_Flags Flags, string DeltaFileName, ref long FileRecoverSize, ref int NumStreams, ref bool HasNonDataStreams, ref bool EAStreams, ref long TotalDataBytes)
+		private bool OpenFile(FileIOItem FileIO, JalmeDor.ActionPath ActionPath, VelvaTec.MELRADEXPathInfo DestFilePath, SPIStdEnumLib.SPIEnums.AccessFlags dwDesiredAccess, IntPtr hTemplate, ref DateTime FileLastWriteTime, SPIStdEnumLib.SPIEnums.ShareFlags dwShareMode, SPIStdEnumLib.SPIEnums.CreationFlags dwCreationDisposition, SPIStdEnumLib.SPIEnums.FileFlags dwFlagsAndAttributes, ref JalmeDor.MELRADEXFileRequest.MELRADEX_File_Request_Flags Flags, string DeltaFileName, ref long FileRecoverSize, ref int NumStreams, ref bool HasNonDataStreams, ref bool EAStreams, ref long TotalDataBytes)
 		{
 			return OpenFile(FileIO, ActionPath, DestFilePath, dwDesiredAccess, hTemplate, ref FileLastWriteTime, dwShareMode, dwCreationDisposition, dwFlagsAndAttributes, ref Flags, DeltaFileName, ref FileRecoverSize, ref NumStreams, ref HasNonDataStreams, ref EAStreams, ref TotalDataBytes, 0, 0, 0);
 		}
 
-		private bool OpenFile(FileIOItem FileIO, JalmeDor.ActionPath ActionPath, VelvaTec.MELRADEXPathInfo DestFilePath, MELRADEXStdEnumLib.MELRADEXEnums.AccessFlags dwDesiredAccess, IntPtr hTemplate, ref DateTime FileLastWriteTime, MELRADEXStdEnumLib.MELRADEXEnums.ShareFlags dwShareMode, MELRADEXStdEnumLib.MELRADEXEnums.CreationFlags dwCreationDisposition, MELRADEXStdEnumLib.MELRADEXEnums.FileFlags dwFlagsAndAttributes, ref JalmeDor.MELRADEXFileRequest.MELRADEX_File_Request_Flags Flags, string DeltaFileName, ref long FileRecoverSize, ref int NumStreams, ref bool HasNonDataStreams, ref bool EAStreams, ref long TotalDataBytes, long MFTSourceFileId)
+		private bool OpenFile(FileIOItem FileIO, JalmeDor.ActionPath ActionPath, VelvaTec.MELRADEXPathInfo DestFilePath, SPIStdEnumLib.SPIEnums.AccessFlags dwDesiredAccess, IntPtr hTemplate, ref DateTime FileLastWriteTime, SPIStdEnumLib.SPIEnums.ShareFlags dwShareMode, SPIStdEnumLib.SPIEnums.CreationFlags dwCreationDisposition, SPIStdEnumLib.SPIEnums.FileFlags dwFlagsAndAttributes, ref JalmeDor.MELRADEXFileRequest.MELRADEX_File_Request_Flags Flags, string DeltaFileName, ref long FileRecoverSize, ref int NumStreams, ref bool HasNonDataStreams, ref bool EAStreams, ref long TotalDataBytes, long MFTSourceFileId)
 		{
 			return OpenFile(FileIO, ActionPath, DestFilePath, dwDesiredAccess, hTemplate, ref FileLastWriteTime, dwShareMode, dwCreationDisposition, dwFlagsAndAttributes, ref Flags, DeltaFileName, ref FileRecoverSize, ref NumStreams, ref HasNonDataStreams, ref EAStreams, ref TotalDataBytes, MFTSourceFileId, 0, 0);
 		}
 
-		private bool OpenFile(FileIOItem FileIO, JalmeDor.ActionPath ActionPath, VelvaTec.MELRADEXPathInfo DestFilePath, MELRADEXStdEnumLib.MELRADEXEnums.AccessFlags dwDesiredAccess, IntPtr hTemplate, ref DateTime FileLastWriteTime, MELRADEXStdEnumLib.MELRADEXEnums.ShareFlags dwShareMode, MELRADEXStdEnumLib.MELRADEXEnums.CreationFlags dwCreationDisposition, MELRADEXStdEnumLib.MELRADEXEnums.FileFlags dwFlagsAndAttributes, ref JalmeDor.MELRADEXFileRequest.MELRADEX_File_Request_Flags Flags, string DeltaFileName, ref long FileRecoverSize, ref int NumStreams, ref bool HasNonDataStreams, ref bool EAStreams, ref long TotalDataBytes, long MFTSourceFileId, long MFTSourceInstanceId)
+		private bool OpenFile(FileIOItem FileIO, JalmeDor.ActionPath ActionPath, VelvaTec.MELRADEXPathInfo DestFilePath, SPIStdEnumLib.SPIEnums.AccessFlags dwDesiredAccess, IntPtr hTemplate, ref DateTime FileLastWriteTime, SPIStdEnumLib.SPIEnums.ShareFlags dwShareMode, SPIStdEnumLib.SPIEnums.CreationFlags dwCreationDisposition, SPIStdEnumLib.SPIEnums.FileFlags dwFlagsAndAttributes, ref JalmeDor.MELRADEXFileRequest.MELRADEX_File_Request_Flags Flags, string DeltaFileName, ref long FileRecoverSize, ref int NumStreams, ref bool HasNonDataStreams, ref bool EAStreams, ref long TotalDataBytes, long MFTSourceFileId, long MFTSourceInstanceId)
 		{
 			return OpenFile(FileIO, ActionPath, DestFilePath, dwDesiredAccess, hTemplate, ref FileLastWriteTime, dwShareMode, dwCreationDisposition, dwFlagsAndAttributes, ref Flags, DeltaFileName, ref FileRecoverSize, ref NumStreams, ref HasNonDataStreams, ref EAStreams, ref TotalDataBytes, MFTSourceFileId, MFTSourceInstanceId, 0);
 		}

@@ -2,7 +2,7 @@ using MELRADEXCloudServices;
 using JalmeDor;
 using VelvaTec;
 using LandaRia;
-using MELRADEXStdEnumLib;
+using SPIStdEnumLib;
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -10,7 +10,7 @@ using System.Linq;
 using System.Reflection;
 using System.Threading;
 using System.Threading.Tasks;
-using static GalveZo.MELRADEXBaseSource;
+using static GalveZo.SPIBaseSource;
 
 namespace GalveZo
 {
@@ -22,17 +22,17 @@ namespace GalveZo
     /// </summary>
     private bool CalculateFileHash()
     {
-      MELRADEXFileUtility FileUtility;
+      SPIFileUtility FileUtility;
       int RtnCode = 0;
       List<Task<FileTaskRequest>> RemoteTaskList = new List<Task<FileTaskRequest>>();
       List<Task<bool>> LocalTaskList = new List<Task<bool>>();
       List<ActionPath> LocalListActDest = new List<ActionPath>();
-      Dictionary<Guid, MELRADEXFileUtility> FileUtilityByGuid = new Dictionary<Guid, MELRADEXFileUtility>();
+      Dictionary<Guid, SPIFileUtility> FileUtilityByGuid = new Dictionary<Guid, SPIFileUtility>();
       bool Failed = false;
       try
       {
-        cMELRADEX.LogTaskId = m_TaskRequest.JobDisplayId;
-        RtnCode = cMELRADEX.MELRADEXEnter(ModuleName + ".CalculateFileHash", MELRADEXBase.EnterExitTraceLevels.Detailed);
+        cSPI.LogTaskId = m_TaskRequest.JobDisplayId;
+        RtnCode = cSPI.SPIEnter(ModuleName + ".CalculateFileHash", SPIBase.EnterExitTraceLevels.Detailed);
         #region Init FileCopyStatus Class
         lock (m_LockFileCopyStatus)
         {
@@ -62,9 +62,9 @@ namespace GalveZo
         }
         #endregion
         // Set Copy Remote Request FileAction
-        FileUtility = new MELRADEXFileUtility();
-        FileUtility.Request = (MELRADEXFileUtility.MELRADEX_File_Utility_Req.CalculateHashForName);
-        FileUtility.Flags = (MELRADEXFileUtility.MELRADEX_File_Utility_Flags.MELRADEX_FileUtil_Calc_Hash_Forcefully);
+        FileUtility = new SPIFileUtility();
+        FileUtility.Request = (SPIFileUtility.SPI_File_Utility_Req.CalculateHashForName);
+        FileUtility.Flags = (SPIFileUtility.SPI_File_Utility_Flags.MELRADEX_FileUtil_Calc_Hash_Forcefully);
         foreach (FileTaskRequest RemoteRequest in m_CopyRemoteDests.Values)
         {
           RemoteRequest.FileAction = FileTaskRequest.ActionRequests.RemoteCalcHashOnly;
@@ -77,9 +77,9 @@ namespace GalveZo
           m_RemoteRequestIsBusy = true;
           // Copied to a local so each task logs under its own request's job id.
           string LocalLogTaskid = RemoteRequest.JobDisplayId;
-          Task<FileTaskRequest> RTask = cMELRADEX.StartNewTaskWithResult(() =>
+          Task<FileTaskRequest> RTask = cSPI.StartNewTaskWithResult(() =>
                                                                            {
-                                                                             cMELRADEX.LogTaskId = LocalLogTaskid;
+                                                                             cSPI.LogTaskId = LocalLogTaskid;
 
                                                                              //*******************************************************************************
                                                                              return FileIOGlobals.g_cFileIOService.SendRequestToRemotes(RemoteRequest, m_ParentSourceId, m_ParentSourceAgent);
@@ -87,7 +87,7 @@ namespace GalveZo
 
                                                                            }, TaskCreationOptions.LongRunning);
           //*******************************************************************************
-          if (cMELRADEX.cMELRADEXLog.LogIsActive) cMELRADEX.cMELRADEXLog.InsertMsg(string.Format("Starting TaskId={0} for SendRequestToRemotes for RequestId={1}, FileAction={2}", RTask.Id, RemoteRequest.RequestId, RemoteRequest.FileAction));
+          if (cSPI.cSPILog.LogIsActive) cSPI.cSPILog.InsertMsg(string.Format("Starting TaskId={0} for SendRequestToRemotes for RequestId={1}, FileAction={2}", RTask.Id, RemoteRequest.RequestId, RemoteRequest.FileAction));
           RemoteTaskList.Add(RTask);
         }
         if (m_CopyLocalDest != null)
@@ -101,9 +101,9 @@ namespace GalveZo
               {
                 if (!m_CopyLocalFileIOItems.TryGetValue(ActDest.FileIOGuid, out DestFileIo))
                 {
-                  if (cMELRADEX.cMELRADEXLog.LogIsActive)
-                    cMELRADEX.cMELRADEXLog.InsertMsg(string.Format("FileIOItem {0} not found for path {1}", ActDest.FileIOGuid, FullPath(ActDest)));
-                  InvalidateFileCopy(ActDest, "", new MELRADEXException(cMELRADEX, null, 0, "FileIOItem not found.", MELRADEXBase.EventSeverity.Warning, MELRADEXBase.EventCategory.Process_Other, ""));
+                  if (cSPI.cSPILog.LogIsActive)
+                    cSPI.cSPILog.InsertMsg(string.Format("FileIOItem {0} not found for path {1}", ActDest.FileIOGuid, FullPath(ActDest)));
+                  InvalidateFileCopy(ActDest, "", new SPIException(cSPI, null, 0, "FileIOItem not found.", SPIBase.EventSeverity.Warning, SPIBase.EventCategory.Process_Other, ""));
                   ActDest.ActionResult = ActionPath.ActionResults.Failed;
                   Failed = true;
                   continue;
@@ -111,30 +111,30 @@ namespace GalveZo
               }
               DestFileIo.TraceLogId = m_CopyLocalDest.JobDisplayId;
               // Set Copy local Request FileAction
-              FileUtility = new MELRADEXFileUtility();
-              FileUtility.Request = (MELRADEXFileUtility.MELRADEX_File_Utility_Req.CalculateHashForName);
-              FileUtility.Flags = (MELRADEXFileUtility.MELRADEX_File_Utility_Flags.MELRADEX_FileUtil_Calc_Hash_Forcefully);
+              FileUtility = new SPIFileUtility();
+              FileUtility.Request = (SPIFileUtility.SPI_File_Utility_Req.CalculateHashForName);
+              FileUtility.Flags = (SPIFileUtility.SPI_File_Utility_Flags.MELRADEX_FileUtil_Calc_Hash_Forcefully);
               // Keyed by FileIOGuid so the result phase can read each destination's hash and error
               // code; Add throws if two pending destinations share a guid.
               FileUtilityByGuid.Add(DestFileIo.FileIOGuid, FileUtility);
               // Separate locals are captured so each task sees its own utility and stats, not the
               // shared FileUtility variable reassigned in the loop.
-              MELRADEXFileUtility DestFileUtility = FileUtility;
+              SPIFileUtility DestFileUtility = FileUtility;
               CopyStats LocalCopyStats = ActDest.CopyStats;
-              Task<bool> LTask = cMELRADEX.StartNewTaskWithResult(() =>
+              Task<bool> LTask = cSPI.StartNewTaskWithResult(() =>
                 {
-                  cMELRADEX.LogTaskId = m_CopyLocalDest.JobDisplayId;
+                  cSPI.LogTaskId = m_CopyLocalDest.JobDisplayId;
                   //*******************************************************************************
                   return DestFileIo.ExecuteFileUtility(DestFileUtility, LocalCopyStats, m_HashProvider, FileCopyStatus);
                   //*******************************************************************************
                 }, TaskCreationOptions.None);
-              if (cMELRADEX.cMELRADEXLog.LogIsActive) cMELRADEX.cMELRADEXLog.InsertMsg(string.Format("Starting TaskId={0} for ExecuteFileUtility. Request={1} ", LTask.Id, FileUtility.Request));
+              if (cSPI.cSPILog.LogIsActive) cSPI.cSPILog.InsertMsg(string.Format("Starting TaskId={0} for ExecuteFileUtility. Request={1} ", LTask.Id, FileUtility.Request));
               LocalTaskList.Add(LTask);
               LocalListActDest.Add(ActDest);
             }
           }
         }
-        if (cMELRADEX.cMELRADEXLog.LogIsActive) cMELRADEX.cMELRADEXLog.InsertMsg(string.Format("RemoteTaskList.Count={0:n0}, LocalTaskList.Count={1:n0}", RemoteTaskList.Count, LocalTaskList.Count));
+        if (cSPI.cSPILog.LogIsActive) cSPI.cSPILog.InsertMsg(string.Format("RemoteTaskList.Count={0:n0}, LocalTaskList.Count={1:n0}", RemoteTaskList.Count, LocalTaskList.Count));
         #region Process Localcopy
         if (LocalTaskList.Count > 0)
         {
@@ -173,7 +173,7 @@ namespace GalveZo
             // Task completion messages
             if (!LocalCopyTask.IsCompleted)
             {
-              InvalidateFileCopy(LocalDest, "", new MELRADEXException(cMELRADEX, null, 0, string.Format(MELRADEX_Msg(4964), LocalDest.ComServerName), MELRADEXBase.EventSeverity.Error, MELRADEXBase.EventCategory.Process_Other, ""));
+              InvalidateFileCopy(LocalDest, "", new SPIException(cSPI, null, 0, string.Format(SPI_Msg(4964), LocalDest.ComServerName), SPIBase.EventSeverity.Error, SPIBase.EventCategory.Process_Other, ""));
               m_TaskRequest.ActionPaths[LocalDest.IdxPath] = LocalDest;
               Failed = true;
             }
@@ -187,10 +187,10 @@ namespace GalveZo
                 // reused instead of attaching a new one from LastError.
                 if (FileUtility.ErrorCode != 996 && LocalDestFileIO.LastMELRADEXException == null)
                 {
-                  cMELRADEX.MELRADEX_ErrAttach(0, "", false, LocalDestFileIO.LastError, false, MELRADEXBase.EventSeverity.NA, MELRADEXBase.EventCategory.NA, null, "");
-                  LocalDestFileIO.LastMELRADEXException = cMELRADEX.MELRADEXErr_LastException;
+                  cSPI.SPI_ErrAttach(0, "", false, LocalDestFileIO.LastError, false, SPIBase.EventSeverity.NA, SPIBase.EventCategory.NA, null, "");
+                  LocalDestFileIO.LastMELRADEXException = cSPI.SPIErr_LastException;
                 }
-                CreatePathEvent(LocalDest, MELRADEXBase.EventSeverity.Error, MELRADEXBase.EventCategory.Process_Other, "", LocalDestFileIO.LastMELRADEXException, int.MinValue);
+                CreatePathEvent(LocalDest, SPIBase.EventSeverity.Error, SPIBase.EventCategory.Process_Other, "", LocalDestFileIO.LastMELRADEXException, int.MinValue);
               }
               LocalDest.ActionResult = ActionPath.ActionResults.Abandoned;
               m_TaskRequest.ActionPaths[LocalDest.IdxPath] = LocalDest;
@@ -238,7 +238,7 @@ namespace GalveZo
                 }
                 if (ActPath.ActionResult == ActionPath.ActionResults.Pending)
                 {
-                  CreatePathEvent(ActPath, MELRADEXBase.EventSeverity.Error, MELRADEXBase.EventCategory.Process_Copy, string.Format(MELRADEX_Msg(4998), ActPath.ComServerName), null);
+                  CreatePathEvent(ActPath, SPIBase.EventSeverity.Error, SPIBase.EventCategory.Process_Copy, string.Format(SPI_Msg(4998), ActPath.ComServerName), null);
                   // Pending remote paths of an unfinished request are set to WaitingOnAgent rather
                   // than Failed.
                   ActPath.ActionResult = ActionPath.ActionResults.WaitingOnAgent;
@@ -258,15 +258,15 @@ namespace GalveZo
       }
       catch (Exception ex)
       {
-        MELRADEX_AssertErrAttach(ex, "", "");
+        SPI_AssertErrAttach(ex, "", "");
         Failed = true;
-        CreatePathEvent(m_CurActionPath, MELRADEXBase.EventSeverity.Error, MELRADEXBase.EventCategory.Process_Other, "", ex);
+        CreatePathEvent(m_CurActionPath, SPIBase.EventSeverity.Error, SPIBase.EventCategory.Process_Other, "", ex);
         return false;
       }
       finally
       {
         m_RemoteRequestIsBusy = false;
-        cMELRADEX.MELRADEXExit(RtnCode);
+        cSPI.SPIExit(RtnCode);
       }
     }
     /// <summary>
@@ -281,7 +281,7 @@ namespace GalveZo
       MELRADEXFindDataMember PathFindData = null;
       try
       {
-        RtnCode = cMELRADEX.MELRADEXEnter(ModuleName + ".ValidateFileAttributes", MELRADEXBase.EnterExitTraceLevels.Detailed);
+        RtnCode = cSPI.SPIEnter(ModuleName + ".ValidateFileAttributes", SPIBase.EnterExitTraceLevels.Detailed);
         // m_CurActionPath is swapped for the duration of the check because GetFileFindData and
         // CreatePathEvent work on it; the finally restores the previous value only when there was
         // one.
@@ -321,12 +321,12 @@ namespace GalveZo
       }
       catch (Exception Ex)
       {
-        CreatePathEvent(m_CurActionPath, MELRADEXBase.EventSeverity.Error, MELRADEXBase.EventCategory.Process_Other, "", Ex);
+        CreatePathEvent(m_CurActionPath, SPIBase.EventSeverity.Error, SPIBase.EventCategory.Process_Other, "", Ex);
       }
       finally
       {
         if (TmpActionPath != null) m_CurActionPath = TmpActionPath;
-        cMELRADEX.MELRADEXExit(RtnCode);
+        cSPI.SPIExit(RtnCode);
       }
       return ret;
     }
@@ -389,7 +389,7 @@ namespace GalveZo
     }
     private void MarkAllBusyPathsAction(ActionPath.ActionResults withAction)
     {
-      int RtnCode = cMELRADEX.MELRADEXEnter(ModuleName + ".MarkAllBusyPathsAction " + withAction.ToString(), MELRADEXBase.EnterExitTraceLevels.Detailed);
+      int RtnCode = cSPI.SPIEnter(ModuleName + ".MarkAllBusyPathsAction " + withAction.ToString(), SPIBase.EnterExitTraceLevels.Detailed);
       if (m_TaskRequest.ActionPaths != null)
       {
         foreach (ActionPath ActPath in m_TaskRequest.ActionPaths.Where(ap => ap != null))
@@ -400,23 +400,23 @@ namespace GalveZo
           }
         }
       }
-      cMELRADEX.MELRADEXExit(RtnCode);
+      cSPI.SPIExit(RtnCode);
     }
     // *** This routine is to create a unique filename for the named destination.
     // ***  addes the numbers to the filenames name.
     // *** The versions only apply to the destroot if has archive is not turned off.
-    private string ArchiveBuildUniqueName(ActionPath ActnPath, string FullPath, MELRADEXEnums.ArchInternalTypes ArchiveType, ref int NewVersionNum)
+    private string ArchiveBuildUniqueName(ActionPath ActnPath, string FullPath, SPIEnums.ArchInternalTypes ArchiveType, ref int NewVersionNum)
     {
       string ret = null;
       ret = "";    // Default returned Name
       int RtnCode = 0;
       try
       {
-        RtnCode = cMELRADEX.MELRADEXEnter(ModuleName + "." + MethodBase.GetCurrentMethod().Name, MELRADEXBase.EnterExitTraceLevels.Detailed);
+        RtnCode = cSPI.SPIEnter(ModuleName + "." + MethodBase.GetCurrentMethod().Name, SPIBase.EnterExitTraceLevels.Detailed);
         // 9999 matches the four-digit D4 field in ArchiveBuildName; the MFT case lifts the limit,
         // so numbers can grow past four digits there.
         int MaxVersions = 9999; // Default
-        if (cMELRADEX.IsMFT)
+        if (cSPI.IsMFT)
         {
           MaxVersions = int.MaxValue;
         }
@@ -427,10 +427,10 @@ namespace GalveZo
           var Profile = new MELRADEXCloudServices.AzureStorageAccountProfile();
           Profile.AccessName = ActnPath.ServerName;
           Profile.AccountName = "";
-          Profile.AccountType = MELRADEXEnums.AzureStorageAcctTypes.Storage;
+          Profile.AccountType = SPIEnums.AzureStorageAcctTypes.Storage;
           Profile.Reg1 = FileIOGlobals.g_cFileIOService.ProcessValue(ActnPath.PathUserId);
           Profile.Reg2 = FileIOGlobals.g_cFileIOService.ProcessValue(ActnPath.PathPassword);
-          g_CurAzureStorage = new AzureBlobStorage(cMELRADEX, Profile);
+          g_CurAzureStorage = new AzureBlobStorage(cSPI, Profile);
         }
         else if (ActnPath.StorageType == 6) // Amazon S3
         {
@@ -438,7 +438,7 @@ namespace GalveZo
           Profile.AccessKey = FileIOGlobals.g_cFileIOService.ProcessValue(ActnPath.PathPassword);
           Profile.AccessKeyId = FileIOGlobals.g_cFileIOService.ProcessValue(ActnPath.PathUserId);
           Profile.RegionName = ActnPath.AmazonRegionName;
-          g_CurS3Storage = new AmazonS3(Profile, cMELRADEX);
+          g_CurS3Storage = new AmazonS3(Profile, cSPI);
         }
 
         while (true)
@@ -449,7 +449,7 @@ namespace GalveZo
           // * Have we now checked all the versions
           if (ActnPath.ArchiveVersion == NewVersionNum)
           {
-            CreatePathEvent(m_CurActionPath, MELRADEXBase.EventSeverity.Error, MELRADEXBase.EventCategory.Process_Archive, MELRADEX_Msg(2473, MaxVersions.ToString()));
+            CreatePathEvent(m_CurActionPath, SPIBase.EventSeverity.Error, SPIBase.EventCategory.Process_Archive, SPI_Msg(2473, MaxVersions.ToString()));
             return ret;
           }
           ret = ArchiveBuildName(FullPath, NewVersionNum, ArchiveType);
@@ -508,7 +508,7 @@ namespace GalveZo
             }
             catch (Exception Ex)
             {
-              MELRADEX_AssertErrAttach(Ex, "", "");
+              SPI_AssertErrAttach(Ex, "", "");
             }
             finally
             {
@@ -522,12 +522,12 @@ namespace GalveZo
       }
       catch (Exception Ex)
       {
-        MELRADEX_AssertErrAttach(Ex, "", "");
+        SPI_AssertErrAttach(Ex, "", "");
         throw;
       }
       finally
       {
-        cMELRADEX.MELRADEXExit(RtnCode);
+        cSPI.SPIExit(RtnCode);
       }
       return ret;
     }
@@ -538,33 +538,33 @@ namespace GalveZo
     /// <param name="Version"></param>
     /// <param name="ArchiveCode"></param>
     /// <returns></returns>
-    public static string ArchiveBuildName(string FileName, int Version, MELRADEXEnums.ArchInternalTypes ArchiveCode)
+    public static string ArchiveBuildName(string FileName, int Version, SPIEnums.ArchInternalTypes ArchiveCode)
     {
       string s = "";
       switch (ArchiveCode)
       {
-        case MELRADEXEnums.ArchInternalTypes.Arch_FileTransfer:
+        case SPIEnums.ArchInternalTypes.Arch_FileTransfer:
           s = MFTEnums.ArchFT_File;
           break;
-        case MELRADEXEnums.ArchInternalTypes.Arch_MediaAttributes:
+        case SPIEnums.ArchInternalTypes.Arch_MediaAttributes:
           s = MFTEnums.ArchFT_Attr;
           break;
-        case MELRADEXEnums.ArchInternalTypes.Arch_MediaDelete:
+        case SPIEnums.ArchInternalTypes.Arch_MediaDelete:
           s = MFTEnums.ArchFT_Delete;
           break;
-        case MELRADEXEnums.ArchInternalTypes.Arch_MediaDirAdd:
+        case SPIEnums.ArchInternalTypes.Arch_MediaDirAdd:
           s = MFTEnums.ArchFT_DirAdd;
           break;
-        case MELRADEXEnums.ArchInternalTypes.Arch_MediaDirDel:
+        case SPIEnums.ArchInternalTypes.Arch_MediaDirDel:
           s = MFTEnums.ArchFT_DirDel;
           break;
-        case MELRADEXEnums.ArchInternalTypes.Arch_MediaAttributesCreate:
+        case SPIEnums.ArchInternalTypes.Arch_MediaAttributesCreate:
           s = MFTEnums.ArchFT_AttrCr;
           break;
-        case MELRADEXEnums.ArchInternalTypes.Arch_MediaDirAddCreate:
+        case SPIEnums.ArchInternalTypes.Arch_MediaDirAddCreate:
           s = MFTEnums.ArchFT_DirAddCr;
           break;
-        case MELRADEXEnums.ArchInternalTypes.Arch_MediaFileCreate:
+        case SPIEnums.ArchInternalTypes.Arch_MediaFileCreate:
           s = MFTEnums.ArchFT_FileCr;
           break;
       }
@@ -584,13 +584,13 @@ namespace GalveZo
 
       try
       {
-        cMELRADEX.LogTaskId = JobState.JobDisplayId;
-        RtnCode = cMELRADEX.MELRADEXEnter(ModuleName + ".CancelActions", MELRADEXBase.EnterExitTraceLevels.Detailed);
+        cSPI.LogTaskId = JobState.JobDisplayId;
+        RtnCode = cSPI.SPIEnter(ModuleName + ".CancelActions", SPIBase.EnterExitTraceLevels.Detailed);
         CancelAction = true;
         // Runs before the disposed check so an active SQL task is cancelled even after disposal.
         if (m_MELRADEXSql != null)
         {
-          MELRADEXException Ex = null;
+          SPIException Ex = null;
           m_MELRADEXSql.CancelActiveTask(ref Ex);
         }
         // Disposal may happen on another thread while this runs, so it is checked again before
@@ -676,12 +676,12 @@ namespace GalveZo
       }
       catch (Exception Ex)
       {
-        cMELRADEX.MELRADEX_ErrAttach(0, "", false, -1, false, MELRADEXBase.EventSeverity.NA, MELRADEXBase.EventCategory.NA, Ex);
+        cSPI.SPI_ErrAttach(0, "", false, -1, false, SPIBase.EventSeverity.NA, SPIBase.EventCategory.NA, Ex);
       }
       finally
       {
         m_RemoteRequestIsBusy = false;
-        cMELRADEX.MELRADEXExit(RtnCode);
+        cSPI.SPIExit(RtnCode);
       }
     }
     #endregion

@@ -1,12 +1,12 @@
 #nullable disable
 using JalmeDor;
-using MELRADEXComServiceSetLib;
+using SPIComServiceSetLib;
 using LandaRia;
 using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
-using static GalveZo.MELRADEXBaseSource;
+using static GalveZo.SPIBaseSource;
 
 namespace GalveZo;
 
@@ -26,7 +26,7 @@ internal partial class FileTask : IDisposable
         try
         {
             // Log
-            trcEnter = cMELRADEX.MELRADEXEnter(ModuleName + ".CopyWithDeltas", MELRADEXBase.EnterExitTraceLevels.Flows);
+            trcEnter = cSPI.SPIEnter(ModuleName + ".CopyWithDeltas", SPIBase.EnterExitTraceLevels.Flows);
             lock (m_LockFileCopyStatus)
             {
                 if (m_FileCopyStatus != null)
@@ -76,13 +76,13 @@ internal partial class FileTask : IDisposable
             m_CancelThreads = false;
             // The helper tasks start before signature generation, so inter-task requests and delta
             // needs can be handled as soon as the generator produces them.
-            m_InterTaskQueueTask = cMELRADEX.StartNewTask(() =>
+            m_InterTaskQueueTask = cSPI.StartNewTask(() =>
             {
                 InterTaskQueueTask();
             }, TaskCreationOptions.LongRunning);
 
             // Start a new task to read the queued Delta Needs
-            m_DeltaNeedsTask = cMELRADEX.StartNewTask(() =>
+            m_DeltaNeedsTask = cSPI.StartNewTask(() =>
             {
                 DeltaNeedsTask();
             }, TaskCreationOptions.LongRunning);
@@ -140,17 +140,17 @@ internal partial class FileTask : IDisposable
                 string LocalLogTaskid = RemoteRequest.JobDisplayId;
                 // LocalLogTaskid is copied into a local so each send task logs with its own
                 // request's job id, not the last value of the loop.
-                Task<FileTaskRequest> SendTask = cMELRADEX.StartNewTaskWithResult(() =>
+                Task<FileTaskRequest> SendTask = cSPI.StartNewTaskWithResult(() =>
                 {
-                    cMELRADEX.LogTaskId = LocalLogTaskid;
+                    cSPI.LogTaskId = LocalLogTaskid;
                     // Monitor is false because this task is the caller that waits for the reply.
                     return FileIOGlobals.g_cFileIOService.SendRequestToRemotes(RemoteRequest, m_ParentSourceId, m_ParentSourceAgent,
                         // Not Monitoring - we are acting as the caller via this task
                         Monitor: false);
                 }, TaskCreationOptions.LongRunning);
-                if (cMELRADEX.cMELRADEXLog.LogIsActive)
+                if (cSPI.cSPILog.LogIsActive)
                 {
-                    cMELRADEX.cMELRADEXLog.InsertMsg($"Starting TaskId={SendTask.Id} for SendRequestToRemotes for RequestId={RemoteRequest.RequestId}, FileAction={RemoteRequest.FileAction}", true, true);
+                    cSPI.cSPILog.InsertMsg($"Starting TaskId={SendTask.Id} for SendRequestToRemotes for RequestId={RemoteRequest.RequestId}, FileAction={RemoteRequest.FileAction}", true, true);
                 }
                 RunningTasks.Add(SendTask);
             }
@@ -159,11 +159,11 @@ internal partial class FileTask : IDisposable
             // using the same header buffer.
             if (m_CopyLocalDest != null)
             {
-                if (cMELRADEX.cMELRADEXLog.LogIsActive)
+                if (cSPI.cSPILog.LogIsActive)
                 {
-                    cMELRADEX.cMELRADEXLog.InsertMsg($"Starting AsyncProcessDeltaCopy", true, true);
+                    cSPI.cSPILog.InsertMsg($"Starting AsyncProcessDeltaCopy", true, true);
                 }
-                AsyncProcessDeltaCopy = cMELRADEX.StartNewTask(() =>
+                AsyncProcessDeltaCopy = cSPI.StartNewTask(() =>
                 {
                     ProcessDeltaCopy(SourceFileIO, HdrBuffer);
                 }, TaskCreationOptions.LongRunning);
@@ -194,7 +194,7 @@ internal partial class FileTask : IDisposable
                         //   The tasks are in parallel with the m_CopyRemoteDests values
                         foreach (ActionPath Sap in from ap in m_CopyRemoteDests.Values.ElementAt(RNIndex).ActionPaths where ap != null && ap.IsSourcePath == false && ap.ActionResult == ActionPath.ActionResults.NeedsAction select ap)
                         {
-                            CreatePathEvent(Sap, MELRADEXBase.EventSeverity.Error, MELRADEXBase.EventCategory.ItemSpecific, string.Format(MELRADEX_Msg(4962), Sap.ComServerName), null, int.MinValue);
+                            CreatePathEvent(Sap, SPIBase.EventSeverity.Error, SPIBase.EventCategory.ItemSpecific, string.Format(SPI_Msg(4962), Sap.ComServerName), null, int.MinValue);
                             // The remote request was sent but never completed, so its open
                             // destination paths are closed as failed. Otherwise they would stay at
                             // NeedsAction.
@@ -206,9 +206,9 @@ internal partial class FileTask : IDisposable
                     else
                     {
                         RemoteComplete = Tn.Result;
-                        if (cMELRADEX.cMELRADEXLog.LogIsActive)
+                        if (cSPI.cSPILog.LogIsActive)
                         {
-                            cMELRADEX.cMELRADEXLog.InsertMsg(RemoteComplete.ToString(), true, true);
+                            cSPI.cSPILog.InsertMsg(RemoteComplete.ToString(), true, true);
                         }
                         // The results of a finished remote request are merged back into the
                         // original request's action paths.
@@ -273,7 +273,7 @@ internal partial class FileTask : IDisposable
                 m_DeltaNeedsTask = null;
             }
             // Logging exit
-            cMELRADEX.MELRADEXExit(trcEnter);
+            cSPI.SPIExit(trcEnter);
         }
     }
 }

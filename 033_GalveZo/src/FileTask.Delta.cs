@@ -14,16 +14,16 @@ using System.Diagnostics;
 
 using Azure.Storage.Blobs;
 using LandaRia;
-using MELRADEXStdBaseWLib;
-using MELRADEXStdEnumLib;
+using SPIStdBaseWLib;
+using SPIStdEnumLib;
 using JalmeDor;
-using MELRADEXCryptoLib;
-using MELRADEXComServiceSetLib;
+using SPICryptoLib;
+using SPIComServiceSetLib;
 using VelvaTec;
 using ZalveDorLib;
 
 using GalveZo;
-using static GalveZo.MELRADEXBaseSource;
+using static GalveZo.SPIBaseSource;
 
 namespace GalveZo
 {
@@ -61,12 +61,12 @@ namespace GalveZo
             {
                 // Set before the enter trace, so that everything logged for this copy is tagged
                 // with the job.
-                cMELRADEX.LogTaskId = m_TaskRequest.JobDisplayId;
+                cSPI.LogTaskId = m_TaskRequest.JobDisplayId;
 
                 // Enter
                 // .............................
 
-                iTraceId = cMELRADEX.MELRADEXEnter(ModuleName + ".ProcessDeltaCopy", MELRADEXBase.EnterExitTraceLevels.Mid);
+                iTraceId = cSPI.SPIEnter(ModuleName + ".ProcessDeltaCopy", SPIBase.EnterExitTraceLevels.Mid);
 
 
                 // If this hasn't got a signature header, then we can't perform a delta copy
@@ -74,11 +74,11 @@ namespace GalveZo
 
                 if ((HeaderBuffer.BlockType & FileBuffer.sectDescFlags.HeaderBuffer) == 0)
                 {
-                    MELRADEXException MELRADEXEx;
+                    SPIException MELRADEXEx;
 
                     // TempUnavailable rather than Error. A buffer without signature headers is
                     // treated as a condition that may clear, not as a fault in the configuration.
-                    MELRADEXEx = new MELRADEXException(cMELRADEX, null, 0, "FileBuffer does not contain signature headers.", MELRADEXBase.EventSeverity.TempUnavailable, MELRADEXBase.EventCategory.InvalidRequest);
+                    MELRADEXEx = new SPIException(cSPI, null, 0, "FileBuffer does not contain signature headers.", SPIBase.EventSeverity.TempUnavailable, SPIBase.EventCategory.InvalidRequest);
                     CreateTaskException(MELRADEXEx);
                     // Busy paths would otherwise stay busy forever, because nothing else in this
                     // method will finish them.
@@ -165,7 +165,7 @@ namespace GalveZo
                 // Select a local seed
                 // .............................
 
-                using (MELRADEXReaderWriterWait.CreateReadLock(m_LockCopyLocalFileIOItems))
+                using (SPIReaderWriterWait.CreateReadLock(m_LockCopyLocalFileIOItems))
                 {
                     // Find seeds 
                     foreach (FileIOItem FIO in m_CopyLocalFileIOItems.Values)
@@ -261,9 +261,9 @@ namespace GalveZo
                 // before anything is sent.
                 if (string.IsNullOrEmpty(SubTaskRequest.ComServerName) && SubTaskRequest.DestinationFileTaskId != TaskId)
                 {
-                    MELRADEXException MELRADEXEx;
+                    SPIException MELRADEXEx;
 
-                    MELRADEXEx = new MELRADEXException(cMELRADEX, null, 0, MELRADEX_Msg(3476), MELRADEXBase.EventSeverity.Error, MELRADEXBase.EventCategory.Configuration);
+                    MELRADEXEx = new SPIException(cSPI, null, 0, SPI_Msg(3476), SPIBase.EventSeverity.Error, SPIBase.EventCategory.Configuration);
                     CreateTaskException(MELRADEXEx);
                     return;
                 }
@@ -314,8 +314,8 @@ namespace GalveZo
                     if (SubTaskRequest.ex != null)
                     {
                         // log the reason
-                        SubTaskRequest.ex.EventSeverity = MELRADEXBase.EventSeverity.Error;
-                        SubTaskRequest.ex.EventCategory = MELRADEXBase.EventCategory.Configuration;
+                        SubTaskRequest.ex.EventSeverity = SPIBase.EventSeverity.Error;
+                        SubTaskRequest.ex.EventCategory = SPIBase.EventCategory.Configuration;
                         CreateTaskException(SubTaskRequest.ex);
 
                         // The destination file may be in an indeterminate state now.  We do not Cancel or Dispose anything here.
@@ -558,9 +558,9 @@ namespace GalveZo
 
                         // Create and send the Needs Request to our source with CurrentSignatureLevel=0 to indicate a real set of needs
                         // If the source is ourself then we do what a data pump but only send the requests until the desintation says we're done
-                        if (cMELRADEX.cMELRADEXLog.LogIsActive)
+                        if (cSPI.cSPILog.LogIsActive)
                         {
-                            cMELRADEX.cMELRADEXLog.InsertMsg(String.Format("Processing {0:n0} Needs. {1:n0} are Source Needs, representing {2:n0} bytes to come from the source.", Needs.Count, iTotalDataNeeds, lTotalDataBytes) + Environment.NewLine +
+                            cSPI.cSPILog.InsertMsg(String.Format("Processing {0:n0} Needs. {1:n0} are Source Needs, representing {2:n0} bytes to come from the source.", Needs.Count, iTotalDataNeeds, lTotalDataBytes) + Environment.NewLine +
                                                    String.Format("CurrentSignatureLevel={0}", CurrentSignatureLevel), true, true);
                         }
                         int iNextNeed = 0;
@@ -573,7 +573,7 @@ namespace GalveZo
                             }
 
                             int iNeedsSize = (iCurNumberInRequest) * 16;
-                            if (cMELRADEX.cMELRADEXLog.LogIsActive)
+                            if (cSPI.cSPILog.LogIsActive)
                             {
                                 // When the batch includes the header need, one slot is not a
                                 // DataNeeds entry, so the last index is one lower. A batch of 2 or
@@ -595,7 +595,7 @@ namespace GalveZo
                                         LastNeed = DataNeeds[iNextNeed + iCurNumberInRequest - 1];
                                     }
 
-                                    cMELRADEX.cMELRADEXLog.InsertMsg(String.Format("Batch First Need Offset={0:n0}, Length={1:n0}, Last Need Offset={2:n0}, Length={3:n0}, NeedsAlreadyProcessed={4:n0}, NeedsInBatch={5:n0}, NeedForHeaderRequired={6}",
+                                    cSPI.cSPILog.InsertMsg(String.Format("Batch First Need Offset={0:n0}, Length={1:n0}, Last Need Offset={2:n0}, Length={3:n0}, NeedsAlreadyProcessed={4:n0}, NeedsInBatch={5:n0}, NeedForHeaderRequired={6}",
                                                                          FirstNeed.fileOffset, FirstNeed.blockLength, LastNeed.fileOffset, LastNeed.blockLength, iNextNeed, iCurNumberInRequest, bNeedsFirstSourceSignature), true, true);
                                 }
                             }
@@ -685,8 +685,8 @@ namespace GalveZo
                                 if (SubTaskRequest.ex != null)
                                 {
                                     // log the reason
-                                    SubTaskRequest.ex.EventSeverity = MELRADEXBase.EventSeverity.Error;
-                                    SubTaskRequest.ex.EventCategory = MELRADEXBase.EventCategory.Configuration;
+                                    SubTaskRequest.ex.EventSeverity = SPIBase.EventSeverity.Error;
+                                    SubTaskRequest.ex.EventCategory = SPIBase.EventCategory.Configuration;
                                     CreateTaskException(SubTaskRequest.ex);
                                     return;
                                 }
@@ -727,7 +727,7 @@ namespace GalveZo
                         // arrives.
                         m_SeedBufferCanAdd = new ManualResetEvent(true);
 
-                        SeedDataTask = cMELRADEX.StartNewTask(() => { ReadDeltaSeedData(SeedNeeds); }, TaskCreationOptions.LongRunning);
+                        SeedDataTask = cSPI.StartNewTask(() => { ReadDeltaSeedData(SeedNeeds); }, TaskCreationOptions.LongRunning);
                     }
 
                     while (Needs.Count > 0)
@@ -747,9 +747,9 @@ namespace GalveZo
                         Need = Needs.Dequeue();
                         CurrentNeedCount++;
 
-                        if (cMELRADEX.cMELRADEXLog.LogIsActive)
+                        if (cSPI.cSPILog.LogIsActive)
                         {
-                            cMELRADEX.cMELRADEXLog.InsertMsg(String.Format("Processing need for level={0:n0}, NeedNumber={1:n0} of {2:n0}, type={3}, offset={4:n0}, length={5:n0}", CurrentSignatureLevel, CurrentNeedCount, TotalNeeds, Need.blockType, Need.fileOffset, Need.blockLength), true, true);
+                            cSPI.cSPILog.InsertMsg(String.Format("Processing need for level={0:n0}, NeedNumber={1:n0} of {2:n0}, type={3}, offset={4:n0}, length={5:n0}", CurrentSignatureLevel, CurrentNeedCount, TotalNeeds, Need.blockType, Need.fileOffset, Need.blockLength), true, true);
                         }
 
                         // Skip source offset needs.  The dest already has this data, so we'll just copy an internal DestBuffer to CpyBuffer
@@ -1131,7 +1131,7 @@ namespace GalveZo
 
                 // Exit
                 // .............................
-                cMELRADEX.MELRADEXExit(iTraceId);
+                cSPI.SPIExit(iTraceId);
             }
         }
     }

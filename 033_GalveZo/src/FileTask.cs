@@ -4,7 +4,7 @@ using Microsoft.SqlServer.Management.Common;
 using LandaRia;
 using JalmeDor;
 using VelvaTec;
-using MELRADEXStdEnumLib;
+using SPIStdEnumLib;
 
 namespace GalveZo
 {
@@ -27,7 +27,7 @@ namespace GalveZo
             SuccessDueToNotFound = false;
             try
             {
-                LocalEntryID = MELRADEXBase.cMELRADEX.MELRADEXEnter(ModuleName + ".RemoveDirectory");
+                LocalEntryID = SPIBase.cSPI.SPIEnter(ModuleName + ".RemoveDirectory");
                 fileIOItem = FileIOItem.CreateFileIOItem(JobState, this.m_TaskId, DataBlockSize);
                 var DirSpec = new MELRADEXPathInfo(this.FullPath(this.m_CurActionPath));
 
@@ -47,7 +47,7 @@ namespace GalveZo
                 else if (m_CurActionPath.StorageType == PathStorageTypes.AmazonS3)
                 {
                     var AmazonProfile = new MELRADEXCloudServices.AmazonS3Profile{AccessKey = FileIOGlobals.g_cFileIOService.ProcessValue(m_CurActionPath.PathPassword), AccessKeyId = FileIOGlobals.g_cFileIOService.ProcessValue(m_CurActionPath.PathUserId), RegionName = this.m_CurActionPath.AmazonRegionName };
-                    MELRADEXCloudServices.AmazonS3 amazonS3 = new MELRADEXCloudServices.AmazonS3(AmazonProfile, MELRADEXBase.cMELRADEX);
+                    MELRADEXCloudServices.AmazonS3 amazonS3 = new MELRADEXCloudServices.AmazonS3(AmazonProfile, SPIBase.cSPI);
                     string BucketName = "";
                     // The bucket name is the root up to the first backslash, so a root of
                     // "bucket:\data" gives "bucket:", and the trailing colon is trimmed on the
@@ -72,7 +72,7 @@ namespace GalveZo
                     AccountProfile.AccountType = MELRADEXCloudServices.AzureStorageAccountProfile.AccountTypes.BlobStore;
                     AccountProfile.Reg1 = FileIOGlobals.g_cFileIOService.ProcessValue(m_CurActionPath.PathUserId);
                     AccountProfile.Reg2 = FileIOGlobals.g_cFileIOService.ProcessValue(m_CurActionPath.PathPassword);
-                    var AzureInterface = new MELRADEXCloudServices.AzureBlobStorage(MELRADEXBase.cMELRADEX, AccountProfile);
+                    var AzureInterface = new MELRADEXCloudServices.AzureBlobStorage(SPIBase.cSPI, AccountProfile);
                     string StorageAccountName = "";
                     int PathSepIndex = this.m_CurActionPath.RootPath.IndexOf('\\');
                     if (PathSepIndex == -1)
@@ -86,7 +86,7 @@ namespace GalveZo
                     AzureInterface.DeleteBlobsInFolder(StorageAccountName, m_TaskRequest.Subfolder, ref DeleteTimeAllowedReached);
                     if (DeleteTimeAllowedReached)
                     {
-                        this.CreatePathEvent(this.m_CurActionPath, MELRADEXBase.EventSeverity.LogEntryWarn, MELRADEXBase.EventCategory.ERR_RUNTIME, "Truncate delete interrupted due to long duration. ", null);
+                        this.CreatePathEvent(this.m_CurActionPath, SPIBase.EventSeverity.LogEntryWarn, SPIBase.EventCategory.ERR_RUNTIME, "Truncate delete interrupted due to long duration. ", null);
                         RetVal = false;
                         this.m_CurActionPath.ActionResult = ActionPath.ActionResults.Failure;
                     }
@@ -115,7 +115,7 @@ namespace GalveZo
 
                     if (ExceededTimeraLimit)
                     {
-                        this.CreatePathEvent(this.m_CurActionPath, MELRADEXBase.EventSeverity.LogEntryWarn, MELRADEXBase.EventCategory.ERR_RUNTIME, "Truncate delete interrupted due to long duration. ", null);
+                        this.CreatePathEvent(this.m_CurActionPath, SPIBase.EventSeverity.LogEntryWarn, SPIBase.EventCategory.ERR_RUNTIME, "Truncate delete interrupted due to long duration. ", null);
                         RetVal = false;
                         this.m_CurActionPath.ActionResult = ActionPath.ActionResults.Failure;
                     }
@@ -128,8 +128,8 @@ namespace GalveZo
                             fileIOItem.LastError == MELRADEXExceptionCode.PATH_NOT_FOUND
                             )
                         {
-                            if (MELRADEXBase.cMELRADEX.cMELRADEXLog.LogIsActive)
-                                MELRADEXBase.cMELRADEX.cMELRADEXLog.InsertMsg("Folder was not deleted because it no longer exists. ", true);
+                            if (SPIBase.cSPI.cSPILog.LogIsActive)
+                                SPIBase.cSPI.cSPILog.InsertMsg("Folder was not deleted because it no longer exists. ", true);
                             SuccessDueToNotFound = true;
                             RetVal = true;
                             this.m_CurActionPath.ActionResult = ActionPath.ActionResults.Success;
@@ -140,13 +140,13 @@ namespace GalveZo
                             // other errors; both end as a Failure result with an ERR_DELETE event.
                             if (fileIOItem.LastError == MELRADEXExceptionCode.DIR_NOT_EMPTY)
                             {
-                                MELRADEXBase.cMELRADEX.MELRADEX_ErrAttach(0, MELRADEXBase.MELRADEX_Msg(5812), false, fileIOItem.LastError);
+                                SPIBase.cSPI.SPI_ErrAttach(0, SPIBase.SPI_Msg(5812), false, fileIOItem.LastError);
                             }
                             else
                             {
-                                MELRADEXBase.cMELRADEX.MELRADEX_ErrAttach(0, MELRADEXBase.MELRADEX_Msg(5813), false, fileIOItem.LastError);
+                                SPIBase.cSPI.SPI_ErrAttach(0, SPIBase.SPI_Msg(5813), false, fileIOItem.LastError);
                             }
-                            this.CreatePathEvent(this.m_CurActionPath, MELRADEXBase.EventSeverity.MessageBoxError, MELRADEXBase.EventCategory.ERR_DELETE, "", MELRADEXBase.cMELRADEX.MELRADEXErr_LastException);
+                            this.CreatePathEvent(this.m_CurActionPath, SPIBase.EventSeverity.MessageBoxError, SPIBase.EventCategory.ERR_DELETE, "", SPIBase.cSPI.SPIErr_LastException);
                             RetVal = false;
                             this.m_CurActionPath.ActionResult = ActionPath.ActionResults.Failure;
                         }
@@ -155,7 +155,7 @@ namespace GalveZo
             }
             catch (Exception Ex)
             {
-                this.CreatePathEvent(this.m_CurActionPath, MELRADEXBase.EventSeverity.Critical, MELRADEXBase.EventCategory.ProgrammingBug, "", Ex);
+                this.CreatePathEvent(this.m_CurActionPath, SPIBase.EventSeverity.Critical, SPIBase.EventCategory.ProgrammingBug, "", Ex);
             }
             finally
             {
@@ -163,7 +163,7 @@ namespace GalveZo
                 // disposed, even when the delete throws.
                 if (ftpClient != null) MELRADEXFtp.ReleaseFTPConnection(ftpClient);
                 FileIOItem.DisposeFileIOClass(ref fileIOItem);
-                MELRADEXBase.cMELRADEX.MELRADEXExit(LocalEntryID);
+                SPIBase.cSPI.SPIExit(LocalEntryID);
             }
 
             return RetVal;
@@ -185,8 +185,8 @@ namespace GalveZo
             {
                 // The log task id is set before entering, so the trace lines for this call carry
                 // the job's display id.
-                MELRADEXBase.cMELRADEX.LogTaskId = m_TaskRequest.JobDisplayId;
-                LocalEntryID = MELRADEXBase.cMELRADEX.MELRADEXEnter(ModuleName + ".FolderExists");
+                SPIBase.cSPI.LogTaskId = m_TaskRequest.JobDisplayId;
+                LocalEntryID = SPIBase.cSPI.SPIEnter(ModuleName + ".FolderExists");
                 if (ActnPath.IsFTP)
                 {
                     ftpClient = MELRADEXFtp.GetFTPConnection(ActnPath.FtpProperties);
@@ -211,9 +211,9 @@ namespace GalveZo
                                 case MELRADEXExceptionCode.INVALID_NAME:
                                     break;
                                 default:
-                                    MELRADEXBase.cMELRADEX.MELRADEX_ErrAttach(0, "", false, fileIOItem.LastError);
-                                    CreatePathEvent(ActnPath, MELRADEXBase.EventSeverity.Critical, MELRADEXBase.EventCategory.ERR_FOLDER, "Error trying to find folder. " +
-                                                                    $"ErrorCode=0x{fileIOItem.LastError:x} {MELRADEXBase.DecodeAPIError(fileIOItem.LastError)}"
+                                    SPIBase.cSPI.SPI_ErrAttach(0, "", false, fileIOItem.LastError);
+                                    CreatePathEvent(ActnPath, SPIBase.EventSeverity.Critical, SPIBase.EventCategory.ERR_FOLDER, "Error trying to find folder. " +
+                                                                    $"ErrorCode=0x{fileIOItem.LastError:x} {SPIBase.DecodeAPIError(fileIOItem.LastError)}"
                                                    );
                                     break;
                             }
@@ -232,12 +232,12 @@ namespace GalveZo
             }
             catch (Exception Ex)
             {
-                this.CreatePathEvent(ActnPath, MELRADEXBase.EventSeverity.Critical, MELRADEXBase.EventCategory.ProgrammingBug, "", Ex);
+                this.CreatePathEvent(ActnPath, SPIBase.EventSeverity.Critical, SPIBase.EventCategory.ProgrammingBug, "", Ex);
             }
             finally
             {
                 if (ftpClient != null) MELRADEXFtp.ReleaseFTPConnection(ftpClient);
-                MELRADEXBase.cMELRADEX.MELRADEXExit(LocalEntryID);
+                SPIBase.cSPI.SPIExit(LocalEntryID);
             }
             return RetVal;
         }
@@ -259,7 +259,7 @@ namespace GalveZo
 
             try
             {
-                ProcessEntryID = MELRADEXBase.cMELRADEX.MELRADEXEnter($"{ModuleName}.ProcessRename");
+                ProcessEntryID = SPIBase.cSPI.SPIEnter($"{ModuleName}.ProcessRename");
                 fileIOItem = FileIOItem.CreateFileIOItem(this.JobState, this.m_TaskId, DataBlockSize);
                 for (int I = 0; I < this.m_TaskRequest.ActionPaths.Length; I++)
                 {
@@ -279,7 +279,7 @@ namespace GalveZo
 
                         if (String.IsNullOrEmpty(ExistingFolderName.FullPath))
                         {
-                            this.CreatePathEvent(this.m_CurActionPath, MELRADEXBase.EventSeverity.Critical, MELRADEXBase.EventCategory.ERR_PATH, MELRADEXBase.MELRADEX_Msg(4313));
+                            this.CreatePathEvent(this.m_CurActionPath, SPIBase.EventSeverity.Critical, SPIBase.EventCategory.ERR_PATH, SPIBase.SPI_Msg(4313));
                         }
                         else
                         {
@@ -289,7 +289,7 @@ namespace GalveZo
                                 // rejected, and the path's result stays Incomplete.
                                 if (String.Compare(ExistingFolderName.FileNameAndExt, NewFolderName.FileNameAndExt, StringComparison.OrdinalIgnoreCase) != 0)
                                 {
-                                    this.CreatePathEvent(this.m_CurActionPath, MELRADEXBase.EventSeverity.Critical, MELRADEXBase.EventCategory.ERR_PATH, MELRADEXBase.MELRADEX_Msg(4314) + MELRADEXBase.MELRADEX_Msg(4315));
+                                    this.CreatePathEvent(this.m_CurActionPath, SPIBase.EventSeverity.Critical, SPIBase.EventCategory.ERR_PATH, SPIBase.SPI_Msg(4314) + SPIBase.SPI_Msg(4315));
                                     continue;
                                 }
                             }
@@ -315,7 +315,7 @@ namespace GalveZo
                                                     continue;   // folder no longer exists so complete folder rename no longer possible   
                                                 }
                                                 // must check for existence of both before failure
-                                                this.CreatePathEvent(this.m_CurActionPath, MELRADEXBase.EventSeverity.MessageBoxError, MELRADEXBase.EventCategory.ERR_FILE, $"Unable to rename folder because the New folder name already exists. Path={NewFolderName.FullPath}");
+                                                this.CreatePathEvent(this.m_CurActionPath, SPIBase.EventSeverity.MessageBoxError, SPIBase.EventCategory.ERR_FILE, $"Unable to rename folder because the New folder name already exists. Path={NewFolderName.FullPath}");
                                                 m_CurActionPath.ActionResult = ActionPath.ActionResults.Failure;
                                                 continue;
                                             }
@@ -330,7 +330,7 @@ namespace GalveZo
                                                     continue;   // file no longer exists so complete file rename no longer possible   
                                                 }
                                                 // must check for existence of both before failure
-                                                this.CreatePathEvent(this.m_CurActionPath, MELRADEXBase.EventSeverity.MessageBoxError, MELRADEXBase.EventCategory.ERR_FILE, $"Unable to rename file because the New file name already exists. Path={NewFolderName.FullPath}");
+                                                this.CreatePathEvent(this.m_CurActionPath, SPIBase.EventSeverity.MessageBoxError, SPIBase.EventCategory.ERR_FILE, $"Unable to rename file because the New file name already exists. Path={NewFolderName.FullPath}");
                                                 m_CurActionPath.ActionResult = ActionPath.ActionResults.Failure;
                                                 continue;
                                             }
@@ -348,7 +348,7 @@ namespace GalveZo
                                         // The read-only flag could not be cleared, so the rename
                                         // is skipped and the new path is added to the result
                                         // message.
-                                        m_CurActionPath.ResultEx.AddMessagePrefix(MELRADEXBase.MELRADEX_Msg(450, NewFolderName.FullPath));
+                                        m_CurActionPath.ResultEx.AddMessagePrefix(SPIBase.SPI_Msg(450, NewFolderName.FullPath));
                                         continue;   //cant alter attributes on existing folder so cant rename  
                                     }
                                 }
@@ -356,13 +356,13 @@ namespace GalveZo
                             //proceed with rename
                             if (this.RenameFile(ExistingFolderName, NewFolderName, this.m_CurActionPath))
                             {
-                                if (m_TaskRequest.IsFolder) this.CreatePathEvent(this.m_CurActionPath, MELRADEXBase.EventSeverity.ReportingOnly, MELRADEXBase.EventCategory.ERR_FILE, string.Format(MELRADEXBase.MELRADEX_Msg(4979), NewFolderName.FullPath));
-                                else this.CreatePathEvent(this.m_CurActionPath, MELRADEXBase.EventSeverity.ReportingOnly, MELRADEXBase.EventCategory.ERR_FILE, string.Format(MELRADEXBase.MELRADEX_Msg(4980), NewFolderName.FullPath));
+                                if (m_TaskRequest.IsFolder) this.CreatePathEvent(this.m_CurActionPath, SPIBase.EventSeverity.ReportingOnly, SPIBase.EventCategory.ERR_FILE, string.Format(SPIBase.SPI_Msg(4979), NewFolderName.FullPath));
+                                else this.CreatePathEvent(this.m_CurActionPath, SPIBase.EventSeverity.ReportingOnly, SPIBase.EventCategory.ERR_FILE, string.Format(SPIBase.SPI_Msg(4980), NewFolderName.FullPath));
                                 if ((this.m_CurActionPath.SuperOpenParams.CurIOAttributes & FileAttributes.ReadOnly) != 0)
                                 {
                                     if (!this.AlterFileAttributes(NewFolderName, this.m_CurActionPath.SuperOpenParams.CurIOAttributes, this.m_CurActionPath))
                                     {
-                                        this.m_CurActionPath.ResultEx.AddMessagePrefix(string.Format(MELRADEXBase.MELRADEX_Msg(4317), NewFolderName));   //cant alter attributes on new folder 
+                                        this.m_CurActionPath.ResultEx.AddMessagePrefix(string.Format(SPIBase.SPI_Msg(4317), NewFolderName));   //cant alter attributes on new folder 
                                     }
                                 }
                             }
@@ -372,12 +372,12 @@ namespace GalveZo
             }
             catch (Exception Ex)
             {
-                this.CreatePathEvent(this.m_CurActionPath, MELRADEXBase.EventSeverity.Critical, MELRADEXBase.EventCategory.ProgrammingBug, "", Ex);
+                this.CreatePathEvent(this.m_CurActionPath, SPIBase.EventSeverity.Critical, SPIBase.EventCategory.ProgrammingBug, "", Ex);
             }
             finally
             {
                 FileIOItem.DisposeFileIOClass(ref fileIOItem);
-                MELRADEXBase.cMELRADEX.MELRADEXExit(ProcessEntryID);
+                SPIBase.cSPI.SPIExit(ProcessEntryID);
             }
         }
 
@@ -395,14 +395,14 @@ namespace GalveZo
             RetVal = false;
             try
             {
-                ProcessEntryID = MELRADEXBase.cMELRADEX.MELRADEXEnter($"{ModuleName}.RenameFile");
+                ProcessEntryID = SPIBase.cSPI.SPIEnter($"{ModuleName}.RenameFile");
                 if (ActnPath.CopyStats == null) ActnPath.CopyStats = new CopyStats();
                 if (ActnPath.IsFTP)
                 {
                     ftpClient = MELRADEXFtp.GetFTPConnection(ActnPath.FtpProperties);
                     if (!ftpClient.RenameFile(ExistingName.FullPath, NewName.FullPath, this.JobState))
                     {
-                        this.CreatePathEvent(ActnPath, MELRADEXBase.EventSeverity.Critical, MELRADEXBase.EventCategory.ERR_FTPCOM, MELRADEXBase.MELRADEX_Msg(4981));
+                        this.CreatePathEvent(ActnPath, SPIBase.EventSeverity.Critical, SPIBase.EventCategory.ERR_FTPCOM, SPIBase.SPI_Msg(4981));
                     }
                     else
                     {
@@ -413,10 +413,10 @@ namespace GalveZo
                 {
                     // since you cant rename a blob, this not only renames the blob to the new name but also renames all the blobs inside this blob
                     // hence need a async call
-                    LocalLogTaskId = MELRADEXBase.cMELRADEX.LogTaskId;
-                    if (MELRADEXBase.cMELRADEX.ExecuteAsyncFunction<bool>(() =>
+                    LocalLogTaskId = SPIBase.cSPI.LogTaskId;
+                    if (SPIBase.cSPI.ExecuteAsyncFunction<bool>(() =>
                                                                 {
-                                                                    MELRADEXBase.cMELRADEX.LogTaskId = LocalLogTaskId;
+                                                                    SPIBase.cSPI.LogTaskId = LocalLogTaskId;
                                                                     return ProcessAzureBlobRenameAsync(ExistingName, NewName, ActnPath);
                                                                 }
                                                                 ))
@@ -425,7 +425,7 @@ namespace GalveZo
                     }
                     else
                     {
-                        this.CreatePathEvent(ActnPath, MELRADEXBase.EventSeverity.Critical, MELRADEXBase.EventCategory.ERR_FTPCOM, $"Rename of Azure blob failed. ");
+                        this.CreatePathEvent(ActnPath, SPIBase.EventSeverity.Critical, SPIBase.EventCategory.ERR_FTPCOM, $"Rename of Azure blob failed. ");
                     }
                     RetVal = true;
                 }
@@ -442,14 +442,14 @@ namespace GalveZo
                     {
                         fileIOItem = FileIOItem.CreateFileIOItem(this.JobState, this.m_TaskId, DataBlockSize);
                         // moves a file of any attributes; this may change atttibutes such as ReadOnly
-                        var MoveOptions = MELRADEXStdEnumLib.WinAPIs.MoveFileOptions.MOVEFILE_REPLACE_EXISTING;
+                        var MoveOptions = SPIStdEnumLib.WinAPIs.MoveFileOptions.MOVEFILE_REPLACE_EXISTING;
                         // For a directory no move options are passed, because the layer below does
                         // its own directory rename and replace-existing is only meant for files.
                         if ((ActnPath.SuperOpenParams.CurAttributes & FileAttributes.Directory) != 0)
                         {
                             //the underlying abse impl checks if this is true and does a dir rename using movefile
                             //so we we, do not specify any options if its a folder being renamed
-                            MoveOptions = MELRADEXStdEnumLib.WinAPIs.MoveFileOptions.None;
+                            MoveOptions = SPIStdEnumLib.WinAPIs.MoveFileOptions.None;
                         }
                         ExistsInCmprFldr = false;
                         WasDir = false;
@@ -463,15 +463,15 @@ namespace GalveZo
 
                             ActnPath.SuperOpenParams.BkupFileCreateDate = DateCreated;
                             ActnPath.FRN = frnFile;
-                            MELRADEXBase.cMELRADEX.MELRADEX_ErrAttach(0, "", false, fileIOItem.LastError);
+                            SPIBase.cSPI.SPI_ErrAttach(0, "", false, fileIOItem.LastError);
                             bool AlreadyRenamed = false;
                             // SOURCE_EQ_DEST can also come from a rename that was already carried
                             // out. If the old name is gone and the new one exists, the error is
                             // dropped; otherwise the saved exception is attached again so the
                             // checks below see it.
-                            if (MELRADEXBase.cMELRADEX.MELRADEXErr_Number == MELRADEXExceptionCode.SOURCE_EQ_DEST)
+                            if (SPIBase.cSPI.SPIErr_Number == MELRADEXExceptionCode.SOURCE_EQ_DEST)
                             {
-                                MELRADEXException ExToAttach = MELRADEXBase.cMELRADEX.MELRADEXErr_LastException;
+                                SPIException ExToAttach = SPIBase.cSPI.SPIErr_LastException;
                                 if (m_TaskRequest.IsFolder == true)
                                 {
                                     //do extra checks to prevent the wrapping of error by the caller
@@ -479,7 +479,7 @@ namespace GalveZo
                                     //by doing the recheck we can later contiue execution going forward
                                     if (fileIOItem.FolderExists(ExistingName) == false && fileIOItem.FolderExists(NewName) == true)
                                     {
-                                        MELRADEXBase.cMELRADEX.cMELRADEXLog.InsertMsg($"Ignoring error on rename because the folder appears to already have been renamed. ", true);
+                                        SPIBase.cSPI.cSPILog.InsertMsg($"Ignoring error on rename because the folder appears to already have been renamed. ", true);
                                         AlreadyRenamed = true;
                                     }
                                 }
@@ -487,31 +487,31 @@ namespace GalveZo
                                 {
                                     if(fileIOItem.FileExists(ExistingName) == false && fileIOItem.FileExists(NewName) == true)
                                     {
-                                        MELRADEXBase.cMELRADEX.cMELRADEXLog.InsertMsg($"Ignoring error on rename because the folder appears to already have been renamed. ", true);
+                                        SPIBase.cSPI.cSPILog.InsertMsg($"Ignoring error on rename because the folder appears to already have been renamed. ", true);
                                         AlreadyRenamed = true;
                                     }
                                 }
                                 if (!AlreadyRenamed)
-                                    MELRADEXBase.cMELRADEX.MELRADEX_ErrAttach(0, "", false, -1, false, default(MELRADEXBase.EventSeverity), default(MELRADEXBase.EventCategory), ExToAttach);
+                                    SPIBase.cSPI.SPI_ErrAttach(0, "", false, -1, false, default(SPIBase.EventSeverity), default(SPIBase.EventCategory), ExToAttach);
                             }
                             if (!AlreadyRenamed)
                             {
                                 // Blocked or invalid names give Failure_FilenameBlocked. Other
                                 // errors only raise events here and leave ActionResult for the
                                 // caller.
-                                if (MELRADEXBase.cMELRADEX.MELRADEXErr_Number == MELRADEXExceptionCode.NO_FILE_EXTENSION_ALLOWED ||
-                                    MELRADEXBase.cMELRADEX.MELRADEXErr_Number == MELRADEXExceptionCode.FILENAME_NOT_COMPLETELY_VALID)
+                                if (SPIBase.cSPI.SPIErr_Number == MELRADEXExceptionCode.NO_FILE_EXTENSION_ALLOWED ||
+                                    SPIBase.cSPI.SPIErr_Number == MELRADEXExceptionCode.FILENAME_NOT_COMPLETELY_VALID)
                                 {
-                                    this.CreatePathEvent(ActnPath, MELRADEXBase.EventSeverity.MessageBoxError, MELRADEXBase.EventCategory.ERR_UNDEMUX, MELRADEXBase.MELRADEX_Msg(4982), MELRADEXBase.cMELRADEX.MELRADEXErr_LastException);
+                                    this.CreatePathEvent(ActnPath, SPIBase.EventSeverity.MessageBoxError, SPIBase.EventCategory.ERR_UNDEMUX, SPIBase.SPI_Msg(4982), SPIBase.cSPI.SPIErr_LastException);
                                     ActnPath.ActionResult = ActionPath.ActionResults.Failure_FilenameBlocked;
                                 }
-                                else if (MELRADEXBase.cMELRADEX.MELRADEXErr_Number == MELRADEXExceptionCode.ACCESS_DENIED)
+                                else if (SPIBase.cSPI.SPIErr_Number == MELRADEXExceptionCode.ACCESS_DENIED)
                                 {
-                                    this.CreatePathEvent(ActnPath, MELRADEXBase.EventSeverity.Critical, MELRADEXBase.EventCategory.ProgrammingBug, MELRADEXBase.MELRADEX_Msg(4983), MELRADEXBase.cMELRADEX.MELRADEXErr_LastException);
+                                    this.CreatePathEvent(ActnPath, SPIBase.EventSeverity.Critical, SPIBase.EventCategory.ProgrammingBug, SPIBase.SPI_Msg(4983), SPIBase.cSPI.SPIErr_LastException);
                                 }
                                 else
                                 {
-                                    this.CreatePathEvent(ActnPath, MELRADEXBase.EventSeverity.Critical, MELRADEXBase.EventCategory.ProgrammingBug, "", MELRADEXBase.cMELRADEX.MELRADEXErr_LastException);
+                                    this.CreatePathEvent(ActnPath, SPIBase.EventSeverity.Critical, SPIBase.EventCategory.ProgrammingBug, "", SPIBase.cSPI.SPIErr_LastException);
                                 }
                                 ProcessingDone = true;
                             }
@@ -537,12 +537,12 @@ namespace GalveZo
             }
             catch (Exception Ex)
             {
-                this.CreatePathEvent(ActnPath, MELRADEXBase.EventSeverity.Critical, MELRADEXBase.EventCategory.ProgrammingBug, "", Ex);
+                this.CreatePathEvent(ActnPath, SPIBase.EventSeverity.Critical, SPIBase.EventCategory.ProgrammingBug, "", Ex);
             }
             finally
             {
                 if (ftpClient != null) MELRADEXFtp.ReleaseFTPConnection(ftpClient);
-                MELRADEXBase.cMELRADEX.MELRADEXExit(ProcessEntryID);
+                SPIBase.cSPI.SPIExit(ProcessEntryID);
             }
             return RetVal;
         }

@@ -1,9 +1,9 @@
 using JalmeDor;
 using SPIComConfigLib;
 using ZalveDor;
-using SPIComServiceBaseLib;
+using MELRADEXComServiceBaseLib;
 using SPIComServiceSetLib;
-using SPIServiceBusLib;
+using MELRADEXServiceBusLib;
 using LandaRia;
 using SPIStdBaseWLib;
 using SPIStdEnumLib;
@@ -33,7 +33,7 @@ namespace SPIFileJrnlLib
         internal static Boolean ServiceCreatesConnection;                       // True if service will create connection to mirror and hub service.
 
         private Dictionary<String, Volume> m_Volumes;                           // List of volumes being journaled.
-        private SPIMutexTraced m_LockJrnlVolumes;                               // Lock for accessing volume list.
+        private MELRADEXMutexTraced m_LockJrnlVolumes;                               // Lock for accessing volume list.
         private SPIComConfig m_clsSPIComConfig;                                 // Reference to Service mode Configuration.
         internal ComServiceSet m_ServiceSet;                                    // Reference to the ServiceSet class configuration
         private DateTime m_ServiceStartTime;                                    // Time the ISrvHost.StartService Method was invoked.
@@ -54,15 +54,15 @@ namespace SPIFileJrnlLib
 
         // ISPIFileJrnl
 
-        public SPIExceptionData QueueRequest(RequestMonitor Request)
+        public MELRADEXExceptionData QueueRequest(RequestMonitor Request)
         {
             OperationContext Context = OperationContext.Current;
 
-            return cSPI.RunAsTask<SPIExceptionData>(() =>
+            return cSPI.RunAsTask<MELRADEXExceptionData>(() =>
             { return ProcessQueueRequest(Request, Context); });
         }
 
-        private SPIExceptionData ProcessQueueRequest(RequestMonitor Request, OperationContext Context)
+        private MELRADEXExceptionData ProcessQueueRequest(RequestMonitor Request, OperationContext Context)
         {
             Int32 EnterId = 0;
 
@@ -102,7 +102,7 @@ namespace SPIFileJrnlLib
                             cSPI.cSPILog.InsertMsg(String.Format("QueueRequest from {0}:{1}", remoteIpAdress, remoteIP.Port), true, true);
 
                         // Get machine name from the header.
-                        String remoteMachineName = (SPIMsgHeader<String>.ValueFromHeaders(Context.IncomingMessageHeaders, "SourceMachine") ?? "").ToUpperInvariant();
+                        String remoteMachineName = (MELRADEXMsgHeader<String>.ValueFromHeaders(Context.IncomingMessageHeaders, "SourceMachine") ?? "").ToUpperInvariant();
 
                         // Validate remote machine identification
                         if (String.IsNullOrEmpty(remoteMachineName))
@@ -235,7 +235,7 @@ namespace SPIFileJrnlLib
             {
                 // Trace Exception.
                 SPIBaseSource.SPI_AssertErrAttach(taskEx);
-                SPIExceptionData response = new SPIExceptionData(taskEx);
+                MELRADEXExceptionData response = new MELRADEXExceptionData(taskEx);
                 return response;
             }
             finally
@@ -332,7 +332,7 @@ namespace SPIFileJrnlLib
         public SPIFileJrnl(RequestTrace.RequestTypes ServiceTrace, SPIEnums.LogDetailLevels ServiceTraceFlags, SPIComConfig clsSPIComConfig, Boolean TraceMemory, SPIBase CallersSPICommon, SPIBaseW clsSPIW, ComServiceSet clsServiceSet)
         {
             m_Volumes = new Dictionary<string, Volume>(32, StringComparer.Ordinal);
-            m_LockJrnlVolumes = new SPIMutexTraced("m_LockJrnlVolumes");
+            m_LockJrnlVolumes = new MELRADEXMutexTraced("m_LockJrnlVolumes");
 
             m_ServiceStartTime = DateTime.UtcNow;
 
@@ -466,13 +466,13 @@ namespace SPIFileJrnlLib
 
                 // SPIEBUSLib.SPIJrnlBus class
 
-                SPIJrnlBus.ptrExchangeLockLists = new SPIJrnlBus.ExchangeLockListsDelegate(ExchangeLockLists);
-                SPIJrnlBus.ptrExecuteRequest = new SPIJrnlBus.ExecuteRequestDelegate(ExecuteRequest);
-                SPIJrnlBus.ptrGetServiceStatus = new SPIJrnlBus.GetServiceStatusDelegate(GetServiceStatus);
-                SPIJrnlBus.ptrQueueRequest = new SPIJrnlBus.QueueRequestDelegate(QueueRequest);
+                MELRADEXJrnlBus.ptrExchangeLockLists = new MELRADEXJrnlBus.ExchangeLockListsDelegate(ExchangeLockLists);
+                MELRADEXJrnlBus.ptrExecuteRequest = new MELRADEXJrnlBus.ExecuteRequestDelegate(ExecuteRequest);
+                MELRADEXJrnlBus.ptrGetServiceStatus = new MELRADEXJrnlBus.GetServiceStatusDelegate(GetServiceStatus);
+                MELRADEXJrnlBus.ptrQueueRequest = new MELRADEXJrnlBus.QueueRequestDelegate(QueueRequest);
 
-                SPIJrnlBus.ptrGetJournalOperationContext = new SPIJrnlBus.GetServiceOperationContextDelegate(GetJrnlOperationContext);
-                SPIJrnlBus.ptrReleaseDestinationFileLock = new SPIJrnlBus.ReleaseDestinationFileLockDelegate(LockManager.LockManagerInstance.ReleaseDestinationFileLock);
+                MELRADEXJrnlBus.ptrGetJournalOperationContext = new MELRADEXJrnlBus.GetServiceOperationContextDelegate(GetJrnlOperationContext);
+                MELRADEXJrnlBus.ptrReleaseDestinationFileLock = new MELRADEXJrnlBus.ReleaseDestinationFileLockDelegate(LockManager.LockManagerInstance.ReleaseDestinationFileLock);
 
                 // To prevent the service status task from appearing to be stuck.
                 // Not clear why status response can take so much time.
@@ -603,15 +603,15 @@ namespace SPIFileJrnlLib
             GC.SuppressFinalize(this);
         }
 
-        public SPIExceptionData ExecuteRequest(RequestTrace Request)
+        public MELRADEXExceptionData ExecuteRequest(RequestTrace Request)
         {
             OperationContext Context = OperationContext.Current;
             
-            return cSPI.RunAsTask<SPIExceptionData>(() =>
+            return cSPI.RunAsTask<MELRADEXExceptionData>(() =>
             { return ProcessExecuteRequest(Request, Context); });
         }
 
-        private SPIExceptionData ProcessExecuteRequest(RequestTrace Request, OperationContext Context)
+        private MELRADEXExceptionData ProcessExecuteRequest(RequestTrace Request, OperationContext Context)
         {
             Int32 EnterId = 0;
             try
@@ -893,7 +893,7 @@ namespace SPIFileJrnlLib
             {
                 // Trace Exception.
                 SPIBaseSource.SPI_AssertErrAttach(taskEx);
-                SPIExceptionData serviceException = new SPIExceptionData(taskEx);
+                MELRADEXExceptionData serviceException = new MELRADEXExceptionData(taskEx);
                 serviceException.Message = "Trace request failed. " +
                     Environment.NewLine +
                     serviceException.ToString();
@@ -1092,7 +1092,7 @@ namespace SPIFileJrnlLib
                 {
                     String machineName = MachineName.LocalMachine.ComputerNameUpper;
                     if (Context != null)
-                        machineName = (SPIMsgHeader<String>.ValueFromHeaders(Context.IncomingMessageHeaders, "SourceMachine") ?? "").ToUpperInvariant();
+                        machineName = (MELRADEXMsgHeader<String>.ValueFromHeaders(Context.IncomingMessageHeaders, "SourceMachine") ?? "").ToUpperInvariant();
                     if (cSPI.cSPILog.LogIsActive)
                         cSPI.cSPILog.InsertMsg(String.Format("ClientVersionString is missing. ClientMustUpgrade. SourceMachine={0}", machineName), true, true);
 
@@ -1270,13 +1270,13 @@ namespace SPIFileJrnlLib
             }
         }
 
-        internal void PassLockExceptionToJobs(SPIException SPIEx)
+        internal void PassLockExceptionToJobs(SPIException MELRADEXEx)
         {
             using (SPIReaderWriterWait lock1 = SPIReaderWriterWait.CreateWriteLock(m_LockJobs))
             {
                 foreach (Job clsJob in m_Jobs.Values)
                 {
-                    clsJob.LockException = SPIEx;
+                    clsJob.LockException = MELRADEXEx;
                 }
             }
         }
@@ -1321,12 +1321,12 @@ namespace SPIFileJrnlLib
 
         public Boolean MonitorEvents(ResponseMonitorEvents ResponseMon)
         {
-            return SPIJrnlBus.MonitorEvents(ResponseMon);
+            return MELRADEXJrnlBus.MonitorEvents(ResponseMon);
         }
 
         public void QueryJournal(ResponseQueryJournal ResponseQuery)
         {
-            cSPI.StartNewTask(new Action(() => { SPIJrnlBus.QueryMonitor(ResponseQuery); }), TaskCreationOptions.None);
+            cSPI.StartNewTask(new Action(() => { MELRADEXJrnlBus.QueryMonitor(ResponseQuery); }), TaskCreationOptions.None);
         }
 
         public String QueryJournalWithReply(ResponseQueryJournal ResponseQuery)
@@ -1336,7 +1336,7 @@ namespace SPIFileJrnlLib
 
         public void Response(ResponseToRequest ResponseReq)
         {
-            cSPI.StartNewTask(new Action(() => { SPIJrnlBus.Response(ResponseReq); }), TaskCreationOptions.None);
+            cSPI.StartNewTask(new Action(() => { MELRADEXJrnlBus.Response(ResponseReq); }), TaskCreationOptions.None);
         }
 
         public String ResponseWithReply(ResponseToRequest ResponseReq)
@@ -1346,7 +1346,7 @@ namespace SPIFileJrnlLib
 
         public void LockList(LockList LockList)
         {
-            cSPI.StartNewTask(new Action(() => { SPIJrnlBus.LockList(LockList); }), TaskCreationOptions.None);
+            cSPI.StartNewTask(new Action(() => { MELRADEXJrnlBus.LockList(LockList); }), TaskCreationOptions.None);
         }
 
         public String LockListWithReply(LockList LockList)
@@ -1354,12 +1354,12 @@ namespace SPIFileJrnlLib
             throw new NotSupportedException();
         }
 
-        public void SendSPISerialized(SPISerialized SPISerialized)
+        public void SendMELRADEXSerialized(MELRADEXSerialized MELRADEXSerialized)
         {
             throw new NotSupportedException();
         }
 
-        public SPIExceptionData SendSPISerializedWithReply(SPISerialized SPISerialized)
+        public MELRADEXExceptionData SendMELRADEXSerializedWithReply(MELRADEXSerialized MELRADEXSerialized)
         {
             throw new NotSupportedException();
         }

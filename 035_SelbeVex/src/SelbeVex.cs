@@ -1,5 +1,5 @@
 using LandaRia;
-using MELRADEXStdBaseWLib;
+using SPIStdBaseWLib;
 using SPIWPFLib;
 using System;
 using System.Diagnostics;
@@ -25,17 +25,17 @@ namespace SelbeVex
          int iMelradexRet = 0;
          int lFileCopyCount = 0;
          const string sOwner = "MELRADEX";
-         MELRADEXBase.ProductIds lProductId = MELRADEXBase.ProductIds.MELRADEXBase;
-         string sAssemblyFileVersion = MELRADEXBaseSource.MELRADEX_AssemblyFileVersion();
+         SPIBase.ProductIds lProductId = SPIBase.ProductIds.SPIBase;
+         string sAssemblyFileVersion = SPIBaseSource.SPI_AssemblyFileVersion();
 
          // Perform Constructor
-         MELRADEXBaseSource.cMELRADEX = new(sOwner, lProductId, MELRADEXBaseSource.MELRADEX_ProductVersion(), sAssemblyFileVersion, false, 0);
-         MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.LogFileNamePrefix = ModuleName;
+         SPIBaseSource.cSPI = new(sOwner, lProductId, SPIBaseSource.SPI_ProductVersion(), sAssemblyFileVersion, false, 0);
+         SPIBaseSource.cSPI.cSPILog.LogFileNamePrefix = ModuleName;
 
          try
          {
             // Perform Enter Procedure
-            iMelradexRet = MELRADEXBaseSource.cMELRADEX.MELRADEXEnter("SelbeVex.Main");
+            iMelradexRet = SPIBaseSource.cSPI.SPIEnter("SelbeVex.Main");
 
             if (!ProcessCommandLine())
                return;
@@ -49,8 +49,8 @@ namespace SelbeVex
                   // sessions do not block this one.
                   if (runningProcess.Id != process.Id && runningProcess.SessionId == process.SessionId)
                   {
-                     if (MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.LogIsActive)
-                        MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.InsertMsg($"{ModuleName} is already running with ProcessId={runningProcess.Id}", true, true);
+                     if (SPIBaseSource.cSPI.cSPILog.LogIsActive)
+                        SPIBaseSource.cSPI.cSPILog.InsertMsg($"{ModuleName} is already running with ProcessId={runningProcess.Id}", true, true);
                      return;
                   }
                }
@@ -61,8 +61,8 @@ namespace SelbeVex
             if (!ServiceStop())
             {
                // Unable to stop the service
-               using MELRADEXBaseW oMELRADEXBaseW = new(MELRADEXBaseSource.cMELRADEX);
-               _ = oMELRADEXBaseW.MELRADEX_LogEvent("Unable to stop service. Processing has been terminated. ", EventLogEntryType.Error);
+               using SPIBaseW oMELRADEXBaseW = new(SPIBaseSource.cSPI);
+               _ = oMELRADEXBaseW.SPI_LogEvent("Unable to stop service. Processing has been terminated. ", EventLogEntryType.Error);
                // ESCAPE TRY - Process may not continue until the service can be stopped
                return;
             }
@@ -131,7 +131,7 @@ namespace SelbeVex
                         }
                         catch (Exception ex)
                         {
-                           MELRADEXBaseSource.MELRADEX_AssertErrAttach(ex);
+                           SPIBaseSource.SPI_AssertErrAttach(ex);
 
                            // A locked file is retried once a second until the shared deadline; the
                            // rethrow leaves the copy loop, skips the restart steps, and reaches
@@ -152,10 +152,10 @@ namespace SelbeVex
                   }
                }
 
-               if (!MELRADEXBaseSource.cMELRADEX.NoUserInterface)
+               if (!SPIBaseSource.cSPI.NoUserInterface)
                {
                   // Display a dialog
-                  WPFTheme themeObj = new(MELRADEXBaseSource.cMELRADEX, System.Windows.Application.Current);
+                  WPFTheme themeObj = new(SPIBaseSource.cSPI, System.Windows.Application.Current);
                   _ = themeObj.DisplayAlert($"{lFileCopyCount} files copied. ");
                }
             }
@@ -175,13 +175,13 @@ namespace SelbeVex
                string sCmdLine = Environment.CommandLine;
                // The first token of the command line is the executable path; what remains in
                // sCmdLine after parsing is passed on as the arguments.
-               string sFileName = Convert.ToString(MELRADEXBaseSource.cMELRADEX.MELRADEX_ParseDelimitedString(ref sCmdLine, " ")).Trim(' ');
+               string sFileName = Convert.ToString(SPIBaseSource.cSPI.SPI_ParseDelimitedString(ref sCmdLine, " ")).Trim(' ');
 
                using Process proc = new();
                proc.StartInfo.FileName = sFileName;
                proc.StartInfo.Arguments = sCmdLine;
-               if (MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.LogIsActive)
-                  MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.InsertMsg(string.Format("Starting Process: " + proc.StartInfo.FileName + " " + proc.StartInfo.Arguments), true, true);
+               if (SPIBaseSource.cSPI.cSPILog.LogIsActive)
+                  SPIBaseSource.cSPI.cSPILog.InsertMsg(string.Format("Starting Process: " + proc.StartInfo.FileName + " " + proc.StartInfo.Arguments), true, true);
               proc.Start();
             }
             else
@@ -189,19 +189,19 @@ namespace SelbeVex
                if (!ServiceStart())
                {
                   // Unable to start the service
-                  using MELRADEXBaseW oMELRADEXBaseW = new(MELRADEXBaseSource.cMELRADEX);
-                  _ = oMELRADEXBaseW.MELRADEX_LogEvent("Unable to start service. ", EventLogEntryType.Error);
+                  using SPIBaseW oMELRADEXBaseW = new(SPIBaseSource.cSPI);
+                  _ = oMELRADEXBaseW.SPI_LogEvent("Unable to start service. ", EventLogEntryType.Error);
                }
             }
          }
          catch (Exception ex)
          {
-            MELRADEXBaseSource.MELRADEX_AssertErrAttach(ex);
+            SPIBaseSource.SPI_AssertErrAttach(ex);
          }
          finally
          {
             // Perform exit procedure
-            MELRADEXBaseSource.cMELRADEX.MELRADEXExit(iMelradexRet);
+            SPIBaseSource.cSPI.SPIExit(iMelradexRet);
          }
       }  //  end of main
 
@@ -226,24 +226,24 @@ namespace SelbeVex
          try
          {
             // Enter
-            iMelradexRet = MELRADEXBaseSource.cMELRADEX.MELRADEXEnter("SelbeVex.ProcessCommandLine");
+            iMelradexRet = SPIBaseSource.cSPI.SPIEnter("SelbeVex.ProcessCommandLine");
 
             // Process Command Line Parameters
             sCommandLine = Environment.CommandLine;
             // Drops the executable path so the loop sees only the switches.
-            sFileName = Convert.ToString(MELRADEXBaseSource.cMELRADEX.MELRADEX_ParseDelimitedString(ref sCommandLine, " ")).Trim(' ');
+            sFileName = Convert.ToString(SPIBaseSource.cSPI.SPI_ParseDelimitedString(ref sCommandLine, " ")).Trim(' ');
             while ((sCommandLine ?? "").Length > 0)
             {
-               sFileName = Convert.ToString(MELRADEXBaseSource.cMELRADEX.MELRADEX_ParseDelimitedString(ref sCommandLine, " ")).Trim(' ');
+               sFileName = Convert.ToString(SPIBaseSource.cSPI.SPI_ParseDelimitedString(ref sCommandLine, " ")).Trim(' ');
 
                if ((sFileName ?? "").Length > 0)
                {
                   // Switch names are compared upper-cased, so /c and /C are the same.
-                  sParameter = (LandaRia.MELRADEXBase.Left(sFileName, 2) ?? "").ToUpper();
+                  sParameter = (LandaRia.SPIBase.Left(sFileName, 2) ?? "").ToUpper();
                   if ((sFileName ?? "").Length > 2)
                   {
-                     string sParsePart = LandaRia.MELRADEXBase.Mid(sFileName, 3);
-                     sParameterValue = Convert.ToString(MELRADEXBaseSource.cMELRADEX.MELRADEX_ParseDelimitedString(ref sParsePart, " ")).Trim(' ');
+                     string sParsePart = LandaRia.SPIBase.Mid(sFileName, 3);
+                     sParameterValue = Convert.ToString(SPIBaseSource.cSPI.SPI_ParseDelimitedString(ref sParsePart, " ")).Trim(' ');
                   }
                   else
                   {
@@ -253,36 +253,36 @@ namespace SelbeVex
                   switch (sParameter)
                   {
                      case "/?":
-                        MELRADEXBaseSource.cMELRADEX.NoUserInterface = false;
+                        SPIBaseSource.cSPI.NoUserInterface = false;
 
-                        sErrMsg = $"{string.Format(MELRADEXBaseSource.MELRADEX_Msg(2810), MELRADEXBaseSource.cMELRADEX.MELRADEX_ProgramName)}{Environment.NewLine}";
+                        sErrMsg = $"{string.Format(SPIBaseSource.SPI_Msg(2810), SPIBaseSource.cSPI.SPI_ProgramName)}{Environment.NewLine}";
 
-                        sErrMsg += MELRADEXBaseSource.MELRADEX_Msg(2831);
-                        sErrMsg += MELRADEXBaseSource.MELRADEX_Msg(2811);
-                        sErrMsg += MELRADEXBaseSource.MELRADEX_Msg(2812);
+                        sErrMsg += SPIBaseSource.SPI_Msg(2831);
+                        sErrMsg += SPIBaseSource.SPI_Msg(2811);
+                        sErrMsg += SPIBaseSource.SPI_Msg(2812);
 
-                        sErrMsg += MELRADEXBaseSource.MELRADEX_Msg(2813);
+                        sErrMsg += SPIBaseSource.SPI_Msg(2813);
 
-                        sErrMsg += MELRADEXBaseSource.MELRADEX_Msg(2814) + Environment.NewLine + Environment.NewLine;
+                        sErrMsg += SPIBaseSource.SPI_Msg(2814) + Environment.NewLine + Environment.NewLine;
 
-                        sErrMsg += "/?\t" + MELRADEXBaseSource.MELRADEX_Msg(2815) + Environment.NewLine;
-                        sErrMsg += "\t" + MELRADEXBaseSource.MELRADEX_Msg(2816) + Environment.NewLine;
-                        sErrMsg += "/V\t" + MELRADEXBaseSource.MELRADEX_Msg(3786) + Environment.NewLine;
+                        sErrMsg += "/?\t" + SPIBaseSource.SPI_Msg(2815) + Environment.NewLine;
+                        sErrMsg += "\t" + SPIBaseSource.SPI_Msg(2816) + Environment.NewLine;
+                        sErrMsg += "/V\t" + SPIBaseSource.SPI_Msg(3786) + Environment.NewLine;
                         sErrMsg += "/C\"ComputerName\"";
-                        sErrMsg += "\t" + MELRADEXBaseSource.MELRADEX_Msg(3787) + Environment.NewLine;
-                        sErrMsg += "\t\t" + MELRADEXBaseSource.MELRADEX_Msg(3788) + Environment.NewLine;
+                        sErrMsg += "\t" + SPIBaseSource.SPI_Msg(3787) + Environment.NewLine;
+                        sErrMsg += "\t\t" + SPIBaseSource.SPI_Msg(3788) + Environment.NewLine;
                         sErrMsg += "/N\"ServiceNames\"";
-                        sErrMsg += "\t" + MELRADEXBaseSource.MELRADEX_Msg(3811) + Environment.NewLine;
-                        sErrMsg += "\t\t" + MELRADEXBaseSource.MELRADEX_Msg(3790) + Environment.NewLine;
-                        sErrMsg += MELRADEXBaseSource.MELRADEX_Msg(3791);
-                        sErrMsg += "\t" + MELRADEXBaseSource.MELRADEX_Msg(3792) + Environment.NewLine;
-                        sErrMsg += "\t\t" + MELRADEXBaseSource.MELRADEX_Msg(3793) + Environment.NewLine;
-                        sErrMsg += "\t\t" + MELRADEXBaseSource.MELRADEX_Msg(3794) + Environment.NewLine;
-                        sErrMsg += MELRADEXBaseSource.MELRADEX_Msg(3795);
-                        sErrMsg += "\t" + MELRADEXBaseSource.MELRADEX_Msg(3796) + Environment.NewLine;
-                        sErrMsg += "\t\t" + MELRADEXBaseSource.MELRADEX_Msg(3797) + Environment.NewLine;
+                        sErrMsg += "\t" + SPIBaseSource.SPI_Msg(3811) + Environment.NewLine;
+                        sErrMsg += "\t\t" + SPIBaseSource.SPI_Msg(3790) + Environment.NewLine;
+                        sErrMsg += SPIBaseSource.SPI_Msg(3791);
+                        sErrMsg += "\t" + SPIBaseSource.SPI_Msg(3792) + Environment.NewLine;
+                        sErrMsg += "\t\t" + SPIBaseSource.SPI_Msg(3793) + Environment.NewLine;
+                        sErrMsg += "\t\t" + SPIBaseSource.SPI_Msg(3794) + Environment.NewLine;
+                        sErrMsg += SPIBaseSource.SPI_Msg(3795);
+                        sErrMsg += "\t" + SPIBaseSource.SPI_Msg(3796) + Environment.NewLine;
+                        sErrMsg += "\t\t" + SPIBaseSource.SPI_Msg(3797) + Environment.NewLine;
 
-                        new WPFTheme(MELRADEXBaseSource.cMELRADEX, System.Windows.Application.Current).DisplayAlert(sErrMsg);
+                        new WPFTheme(SPIBaseSource.cSPI, System.Windows.Application.Current).DisplayAlert(sErrMsg);
 
                         // Help returns false so Main stops without touching any service.
                         return bReturn;
@@ -293,24 +293,24 @@ namespace SelbeVex
                            // Logging starts at once for /T W as well as after the loop, so
                            // messages raised while parsing the remaining switches can already be
                            // logged.
-                           MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.LogStart(true, true, 1000);
+                           SPIBaseSource.cSPI.cSPILog.LogStart(true, true, 1000);
                         }
                         else if (sParameterValue.Length == 0)
                             bLogThreadEnabled = true;
                         else
-                            sErrMsg += string.Format(MELRADEXBaseSource.MELRADEX_Msg(2825), sParameter, sParameterValue) + Environment.NewLine;
+                            sErrMsg += string.Format(SPIBaseSource.SPI_Msg(2825), sParameter, sParameterValue) + Environment.NewLine;
                         break;
                      case "/P":
                         if ((sLogFolder ?? "").Length > 0)
-                           sErrMsg += string.Format(MELRADEXBaseSource.MELRADEX_Msg(2838), sParameter) + Environment.NewLine;
+                           sErrMsg += string.Format(SPIBaseSource.SPI_Msg(2838), sParameter) + Environment.NewLine;
                         else
                            sLogFolder = sParameterValue;
                         break;
                      case "/V":
                         if (sParameterValue.Length == 0)
-                           MELRADEXBaseSource.cMELRADEX.NoUserInterface = false;
+                           SPIBaseSource.cSPI.NoUserInterface = false;
                         else
-                           sErrMsg += $"{string.Format(MELRADEXBaseSource.MELRADEX_Msg(2825), sParameter, sParameterValue)}{Environment.NewLine}";
+                           sErrMsg += $"{string.Format(SPIBaseSource.SPI_Msg(2825), sParameter, sParameterValue)}{Environment.NewLine}";
                         break;
                      case "/W":
                         // A failed parse also leaves DelaySeconds at 0, so the delay is skipped
@@ -322,13 +322,13 @@ namespace SelbeVex
                         break;
                      case "/C":
                         if ((paramComputerName ?? "").Length > 0)
-                           sErrMsg += $"{string.Format(MELRADEXBaseSource.MELRADEX_Msg(2838), sParameter)}{Environment.NewLine}";
+                           sErrMsg += $"{string.Format(SPIBaseSource.SPI_Msg(2838), sParameter)}{Environment.NewLine}";
                         else
                            paramComputerName = sParameterValue;
                         break;
                      case "/N":
                         if (ServiceNames != null)
-                            sErrMsg += $"{string.Format(MELRADEXBaseSource.MELRADEX_Msg(2838), sParameter)}{Environment.NewLine}";
+                            sErrMsg += $"{string.Format(SPIBaseSource.SPI_Msg(2838), sParameter)}{Environment.NewLine}";
                         else
                         {
                             // The name spiagent6 is a shorthand that expands to a fixed list of
@@ -344,7 +344,7 @@ namespace SelbeVex
                         break;
                      case "/U":
                         if ((paramUpdatePath ?? "").Length > 0)
-                           sErrMsg += $"{string.Format(MELRADEXBaseSource.MELRADEX_Msg(2838), sParameter)}{Environment.NewLine}";
+                           sErrMsg += $"{string.Format(SPIBaseSource.SPI_Msg(2838), sParameter)}{Environment.NewLine}";
                         else
                            paramUpdatePath = sParameterValue;
                         break;
@@ -352,17 +352,17 @@ namespace SelbeVex
                      // folder, so the two uses share one switch.
                      case "/D":
                         if ((sParameterValue ?? "").Length == 0)
-                           MELRADEXBaseSource.cMELRADEX.DebugMode = true;
+                           SPIBaseSource.cSPI.DebugMode = true;
                         else
                         {
                            if ((paramDestPath ?? "").Length > 0)
-                              sErrMsg += $"{string.Format(MELRADEXBaseSource.MELRADEX_Msg(2838), sParameter)}{Environment.NewLine}";
+                              sErrMsg += $"{string.Format(SPIBaseSource.SPI_Msg(2838), sParameter)}{Environment.NewLine}";
                            else
                               paramDestPath = sParameterValue;
                         }
                         break;
                      default:
-                        sErrMsg += $"{string.Format(MELRADEXBaseSource.MELRADEX_Msg(2841), sFileName)}{Environment.NewLine}";
+                        sErrMsg += $"{string.Format(SPIBaseSource.SPI_Msg(2841), sFileName)}{Environment.NewLine}";
                         break;
                   }
 
@@ -371,13 +371,13 @@ namespace SelbeVex
             }
 
             // Start Logging
-            MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.LogFolder = sLogFolder;
+            SPIBaseSource.cSPI.cSPILog.LogFolder = sLogFolder;
             // Logging starts only after every switch is parsed so that a /P log folder appearing
             // after /T still applies.
             if (bLogSynchronous)
-               MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.LogStart(true, true, 1000);
+               SPIBaseSource.cSPI.cSPILog.LogStart(true, true, 1000);
             else if (bLogThreadEnabled)
-               MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.LogStart(true, true, 0);
+               SPIBaseSource.cSPI.cSPILog.LogStart(true, true, 0);
 
             // Apply defaults for parameters not entered 
             if ((paramComputerName ?? "").Length == 0)
@@ -403,13 +403,13 @@ namespace SelbeVex
 
                if (paramUpdatePath.Length == 0)
                {
-                  sErrMsg += MELRADEXBaseSource.MELRADEX_Msg(3799) + Environment.NewLine;
+                  sErrMsg += SPIBaseSource.SPI_Msg(3799) + Environment.NewLine;
                }
                else
                {
                   if (!Directory.Exists(paramUpdatePath))
                   {
-                     sErrMsg += MELRADEXBaseSource.MELRADEX_Msg(3800) + "\r\n";
+                     sErrMsg += SPIBaseSource.SPI_Msg(3800) + "\r\n";
                   }
                }
 
@@ -418,13 +418,13 @@ namespace SelbeVex
 
                if ((paramDestPath ?? "").Length == 0)
                {
-                  sErrMsg += MELRADEXBaseSource.MELRADEX_Msg(3801) + Environment.NewLine;
+                  sErrMsg += SPIBaseSource.SPI_Msg(3801) + Environment.NewLine;
                }
                else
                {
                   if (!Directory.Exists(paramDestPath))
                   {
-                     sErrMsg += MELRADEXBaseSource.MELRADEX_Msg(3802) + "\r\n";
+                     sErrMsg += SPIBaseSource.SPI_Msg(3802) + "\r\n";
                   }
                }
             }
@@ -433,9 +433,9 @@ namespace SelbeVex
             {
                // Log the error information
 
-               using (MELRADEXBaseW oMELRADEXBaseW = new(MELRADEXBaseSource.cMELRADEX))
+               using (SPIBaseW oMELRADEXBaseW = new(SPIBaseSource.cSPI))
                {
-                  _ = oMELRADEXBaseW.MELRADEX_LogEvent(sErrMsg, System.Diagnostics.EventLogEntryType.Error);
+                  _ = oMELRADEXBaseW.SPI_LogEvent(sErrMsg, System.Diagnostics.EventLogEntryType.Error);
                }
                return bReturn;
             }
@@ -447,13 +447,13 @@ namespace SelbeVex
          }
          catch (Exception ex)
          {
-            MELRADEXBaseSource.MELRADEX_AssertErrAttach(ex);
+            SPIBaseSource.SPI_AssertErrAttach(ex);
             throw;
          }
          finally
          {
             // Exit 
-            MELRADEXBaseSource.cMELRADEX.MELRADEXExit(iMelradexRet);
+            SPIBaseSource.cSPI.SPIExit(iMelradexRet);
          }
       } // End of ProcessCommandLine
 
@@ -471,7 +471,7 @@ namespace SelbeVex
          try
          {
             // Enter
-            iMelradexRet = MELRADEXBaseSource.cMELRADEX.MELRADEXEnter("SelbeVex.ServiceStart");
+            iMelradexRet = SPIBaseSource.cSPI.SPIEnter("SelbeVex.ServiceStart");
 
             // One controller is reused for every service; setting MachineName and ServiceName and
             // calling Refresh rebinds it each time.
@@ -488,8 +488,8 @@ namespace SelbeVex
                      ctl.ServiceName = sName;
                      ctl.Refresh();
 
-                     if (MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.LogIsActive)
-                        MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.InsertMsg(string.Format("Initial Service Status={0} for {1} on {2}", ctl.Status, ctl.ServiceName, ctl.MachineName), true, true);
+                     if (SPIBaseSource.cSPI.cSPILog.LogIsActive)
+                        SPIBaseSource.cSPI.cSPILog.InsertMsg(string.Format("Initial Service Status={0} for {1} on {2}", ctl.Status, ctl.ServiceName, ctl.MachineName), true, true);
 
                      if (ctl.Status == System.ServiceProcess.ServiceControllerStatus.Paused)
                      {
@@ -505,8 +505,8 @@ namespace SelbeVex
                         // So report that with a message and end
                         bReturn = false;
 
-                        using MELRADEXBaseW oMELRADEXBaseW = new(MELRADEXBaseSource.cMELRADEX);
-                        _ = oMELRADEXBaseW.MELRADEX_LogEvent($"The {sName} service is not in a state that can execute a Start command. ", EventLogEntryType.Error);
+                        using SPIBaseW oMELRADEXBaseW = new(SPIBaseSource.cSPI);
+                        _ = oMELRADEXBaseW.SPI_LogEvent($"The {sName} service is not in a state that can execute a Start command. ", EventLogEntryType.Error);
                      }
                      else
                      {
@@ -514,7 +514,7 @@ namespace SelbeVex
                         // Attempt to start it
                         DateTime dTimeout = DateTime.UtcNow.AddMinutes(5);
                         // The zero date makes the first pass send Start at once.
-                        DateTime dRetryWait = MELRADEXBase.DBDateZero;
+                        DateTime dRetryWait = SPIBase.DBDateZero;
                         int lRetryWaitSeconds = 0;
                         bool bStarted = false;
                         do
@@ -533,14 +533,14 @@ namespace SelbeVex
                            if (DateTime.UtcNow >= dRetryWait)
                            {
                               // Report the Start command
-                              if (MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.LogIsActive)
-                                 MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.InsertMsg(string.Format("Attempting start of {0} on {1}, Status={2}", ctl.ServiceName, ctl.MachineName, ctl.Status), true, true);
+                              if (SPIBaseSource.cSPI.cSPILog.LogIsActive)
+                                 SPIBaseSource.cSPI.cSPILog.InsertMsg(string.Format("Attempting start of {0} on {1}, Status={2}", ctl.ServiceName, ctl.MachineName, ctl.Status), true, true);
 
                               // Start is not repeated while the service reports StartPending, as a
                               // second Start on a starting service would fail.
                               if (ctl.Status != System.ServiceProcess.ServiceControllerStatus.StartPending)
                               {
-                                 if (MELRADEXBaseSource.cMELRADEX.DebugMode)
+                                 if (SPIBaseSource.cSPI.DebugMode)
                                  {
                                     string[] arrDebugLog = { "/D" };
                                     ctl.Start(arrDebugLog);
@@ -560,14 +560,14 @@ namespace SelbeVex
                         while (DateTime.UtcNow <= dTimeout);
 
                         if (!bStarted)
-                           throw new Exception(string.Format(MELRADEXBaseSource.MELRADEX_Msg(3803), sName));
+                           throw new Exception(string.Format(SPIBaseSource.SPI_Msg(3803), sName));
                      }
                   }
                   catch (Exception ex)
                   {
                      // A failure on one service is recorded and the loop continues with the next,
                      // so one bad name does not stop the others.
-                     _ = MELRADEXBaseSource.cMELRADEX.MELRADEX_ErrAttach(0, "", false, -1, false, 0, 0, ex);
+                     _ = SPIBaseSource.cSPI.SPI_ErrAttach(0, "", false, -1, false, 0, 0, ex);
                   }
                }
             }
@@ -576,13 +576,13 @@ namespace SelbeVex
          }
          catch (Exception ex)
          {
-            MELRADEXBaseSource.MELRADEX_AssertErrAttach(ex);
+            SPIBaseSource.SPI_AssertErrAttach(ex);
             return false;
          }
          finally
          {
             // Exit
-            MELRADEXBaseSource.cMELRADEX.MELRADEXExit(iMelradexRet);
+            SPIBaseSource.cSPI.SPIExit(iMelradexRet);
          }
       }  // End of ServiceStart
 
@@ -601,7 +601,7 @@ namespace SelbeVex
          try
          {
             // Enter
-            iMelradexRet = MELRADEXBaseSource.cMELRADEX.MELRADEXEnter("SelbeVex.ServiceStop");
+            iMelradexRet = SPIBaseSource.cSPI.SPIEnter("SelbeVex.ServiceStop");
 
             using (System.ServiceProcess.ServiceController ctl = new())
             {
@@ -616,8 +616,8 @@ namespace SelbeVex
                      ctl.ServiceName = sName;
                      ctl.Refresh();
 
-                     if (MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.LogIsActive)
-                        MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.InsertMsg(string.Format("Initial Service Status={0} for {1} on {2}", ctl.Status, ctl.ServiceName, ctl.MachineName), true, true);
+                     if (SPIBaseSource.cSPI.cSPILog.LogIsActive)
+                        SPIBaseSource.cSPI.cSPILog.InsertMsg(string.Format("Initial Service Status={0} for {1} on {2}", ctl.Status, ctl.ServiceName, ctl.MachineName), true, true);
 
                      if (ctl.Status == System.ServiceProcess.ServiceControllerStatus.Stopped)
                      {
@@ -626,9 +626,9 @@ namespace SelbeVex
                      else if (!ctl.CanStop)
                      {
                         // The service is not configured to accept a Stop request
-                        using (MELRADEXBaseW oMELRADEXBaseW = new(MELRADEXBaseSource.cMELRADEX))
+                        using (SPIBaseW oMELRADEXBaseW = new(SPIBaseSource.cSPI))
                         {
-                           _ = oMELRADEXBaseW.MELRADEX_LogEvent(string.Format("The {0} service on {1} is not configured to allow a user Stop. ", sName, paramComputerName), System.Diagnostics.EventLogEntryType.Error);
+                           _ = oMELRADEXBaseW.SPI_LogEvent(string.Format("The {0} service on {1} is not configured to allow a user Stop. ", sName, paramComputerName), System.Diagnostics.EventLogEntryType.Error);
                         }
 
                         bReturn = false;
@@ -638,7 +638,7 @@ namespace SelbeVex
                         // Setup to wait 3 minutes
                         DateTime dTimeout = DateTime.UtcNow.AddMinutes(3);
                         // The zero date makes the first pass issue Stop immediately.
-                        DateTime dRetryWait = MELRADEXBase.DBDateZero;
+                        DateTime dRetryWait = SPIBase.DBDateZero;
                         while (true)
                         {
                            ctl.Refresh();
@@ -655,16 +655,16 @@ namespace SelbeVex
                               if (ctl.Status != System.ServiceProcess.ServiceControllerStatus.StopPending)
                               {
                                  // Report the Stop command
-                                 if (MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.LogIsActive)
-                                    MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.InsertMsg(string.Format("Attempting stop of {0} on {1}", ctl.ServiceName, ctl.MachineName), true, true);
+                                 if (SPIBaseSource.cSPI.cSPILog.LogIsActive)
+                                    SPIBaseSource.cSPI.cSPILog.InsertMsg(string.Format("Attempting stop of {0} on {1}", ctl.ServiceName, ctl.MachineName), true, true);
 
                                  ctl.Stop();
                               }
                               else
                               {
                                  // The service is already stopping, report its status
-                                 if (MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.LogIsActive)
-                                    MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.InsertMsg(string.Format("Service Status={0} for {1} on {2}", ctl.Status, ctl.ServiceName, ctl.MachineName), true, true);
+                                 if (SPIBaseSource.cSPI.cSPILog.LogIsActive)
+                                    SPIBaseSource.cSPI.cSPILog.InsertMsg(string.Format("Service Status={0} for {1} on {2}", ctl.Status, ctl.ServiceName, ctl.MachineName), true, true);
                               }
 
                               dRetryWait = DateTime.UtcNow.AddSeconds(10);
@@ -675,7 +675,7 @@ namespace SelbeVex
                               // A service that is still not Stopped after three minutes is
                               // reported through the per-service catch, so processing continues
                               // with the next name.
-                              throw new Exception(string.Format(MELRADEXBaseSource.MELRADEX_Msg(3806), sName));
+                              throw new Exception(string.Format(SPIBaseSource.SPI_Msg(3806), sName));
                            }
 
                            Thread.Sleep(500);
@@ -684,7 +684,7 @@ namespace SelbeVex
                   }
                   catch (Exception ex)
                   {
-                     _ = MELRADEXBaseSource.cMELRADEX.MELRADEX_ErrAttach(0, "", false, -1, false, 0, 0, ex);
+                     _ = SPIBaseSource.cSPI.SPI_ErrAttach(0, "", false, -1, false, 0, 0, ex);
                   }
 
                }
@@ -698,13 +698,13 @@ namespace SelbeVex
          }
          catch (Exception ex)
          {
-            MELRADEXBaseSource.MELRADEX_AssertErrAttach(ex);
+            SPIBaseSource.SPI_AssertErrAttach(ex);
             return false;
          }
          finally
          {
             // Exit
-            MELRADEXBaseSource.cMELRADEX.MELRADEXExit(iMelradexRet);
+            SPIBaseSource.cSPI.SPIExit(iMelradexRet);
          }
       }  // End of ServiceStop
 

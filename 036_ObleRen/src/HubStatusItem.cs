@@ -68,8 +68,8 @@ namespace ObleRen
                     _HubQueuedFolderScans = value;
                     // {1:n0} uses the current culture with group separators and no decimals, so
                     // 1234567 is logged as 1,234,567 under en-US.
-                    if (MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.LogIsActive)
-                        MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.InsertMsg(string.Format("HubName={0}, HubQueuedFolderScans={1:n0}", HubName, _HubQueuedFolderScans), true, true);
+                    if (SPIBaseSource.cSPI.cSPILog.LogIsActive)
+                        SPIBaseSource.cSPI.cSPILog.InsertMsg(string.Format("HubName={0}, HubQueuedFolderScans={1:n0}", HubName, _HubQueuedFolderScans), true, true);
 
                     OnPropertyChanged("HubQueuedFolderScans");
                 }
@@ -89,8 +89,8 @@ namespace ObleRen
                 if (value != _HubQueuedStateScans)
                 {
                     _HubQueuedStateScans = value;
-                    if (MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.LogIsActive)
-                        MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.InsertMsg(string.Format("HubName={0}, HubQueuedStateScans={1:n0}", HubName, _HubQueuedStateScans), true, true);
+                    if (SPIBaseSource.cSPI.cSPILog.LogIsActive)
+                        SPIBaseSource.cSPI.cSPILog.InsertMsg(string.Format("HubName={0}, HubQueuedStateScans={1:n0}", HubName, _HubQueuedStateScans), true, true);
 
                     OnPropertyChanged("HubQueuedStateScans");
                 }
@@ -112,8 +112,8 @@ namespace ObleRen
                     _HubActiveActions = value;
                     // Reads the property rather than the field, which returns the value just
                     // stored.
-                    if (MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.LogIsActive)
-                        MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.InsertMsg(string.Format("HubName={0}, HubActiveActions={1:n0}", HubName, HubActiveActions), true, true);
+                    if (SPIBaseSource.cSPI.cSPILog.LogIsActive)
+                        SPIBaseSource.cSPI.cSPILog.InsertMsg(string.Format("HubName={0}, HubActiveActions={1:n0}", HubName, HubActiveActions), true, true);
 
                     OnPropertyChanged("HubActiveActions");
                 }
@@ -133,8 +133,8 @@ namespace ObleRen
                 if (value != _HubActionsQueued)
                 {
                     _HubActionsQueued = value;
-                    if (MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.LogIsActive)
-                        MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.InsertMsg(string.Format("HubName={0}, HubActionsQueued={1:n0}", HubName, _HubActionsQueued), true, true);
+                    if (SPIBaseSource.cSPI.cSPILog.LogIsActive)
+                        SPIBaseSource.cSPI.cSPILog.InsertMsg(string.Format("HubName={0}, HubActionsQueued={1:n0}", HubName, _HubActionsQueued), true, true);
 
                     OnPropertyChanged("HubActionsQueued");
                 }
@@ -154,8 +154,8 @@ namespace ObleRen
                 if (value != _HubLockCount)
                 {
                     _HubLockCount = value;
-                    if (MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.LogIsActive)
-                        MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.InsertMsg(string.Format("HubName={0}, HubLockCount={1:n0}", HubName, _HubLockCount), true, true);
+                    if (SPIBaseSource.cSPI.cSPILog.LogIsActive)
+                        SPIBaseSource.cSPI.cSPILog.InsertMsg(string.Format("HubName={0}, HubLockCount={1:n0}", HubName, _HubLockCount), true, true);
 
                     OnPropertyChanged("HubLockCount");
                 }
@@ -176,8 +176,8 @@ namespace ObleRen
                 {
                     _HubSystemAlerts = value;
 
-                    if (MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.LogIsActive)
-                        MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.InsertMsg(string.Format("HubName={0}, HubSystemAlerts={1:n0}", HubName, _HubSystemAlerts), true, true);
+                    if (SPIBaseSource.cSPI.cSPILog.LogIsActive)
+                        SPIBaseSource.cSPI.cSPILog.InsertMsg(string.Format("HubName={0}, HubSystemAlerts={1:n0}", HubName, _HubSystemAlerts), true, true);
 
                     OnPropertyChanged("HubSystemAlerts");
                 }
@@ -201,8 +201,8 @@ namespace ObleRen
                 if (value != _HubDestBytesQueued)
                 {
                     _HubDestBytesQueued = value;
-                    if (MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.LogIsActive)
-                        MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.InsertMsg(string.Format("HubName={0}, HubDestBytesQueued={1:n0}", HubName, _HubDestBytesQueued), true, true);
+                    if (SPIBaseSource.cSPI.cSPILog.LogIsActive)
+                        SPIBaseSource.cSPI.cSPILog.InsertMsg(string.Format("HubName={0}, HubDestBytesQueued={1:n0}", HubName, _HubDestBytesQueued), true, true);
 
                     OnPropertyChanged("HubDestBytesQueued");
                 }
@@ -216,7 +216,7 @@ namespace ObleRen
         {
             get
             {
-                return MELRADEXBaseSource.cMELRADEX.MELRADEX_FormatByteCount(HubDestBytesQueued);
+                return SPIBaseSource.cSPI.SPI_FormatByteCount(HubDestBytesQueued);
             }
         }        
 
@@ -234,8 +234,8 @@ namespace ObleRen
                 {
                     _HubActiveFolderScans = value;
 
-                    if (MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.LogIsActive)
-                        MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.InsertMsg(string.Format("HubName={0}, HubActiveFolderScans={1:n0}", HubName, _HubActiveFolderScans), true, true);
+                    if (SPIBaseSource.cSPI.cSPILog.LogIsActive)
+                        SPIBaseSource.cSPI.cSPILog.InsertMsg(string.Format("HubName={0}, HubActiveFolderScans={1:n0}", HubName, _HubActiveFolderScans), true, true);
 
                     OnPropertyChanged("HubActiveFolderScans");
                 }
@@ -256,8 +256,8 @@ namespace ObleRen
                 {
                     _HubActiveStateScans = value;
 
-                    if (MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.LogIsActive)
-                        MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.InsertMsg(string.Format("HubName={0}, HubActiveStateScans={1:n0}", HubName, _HubActiveStateScans), true, true);
+                    if (SPIBaseSource.cSPI.cSPILog.LogIsActive)
+                        SPIBaseSource.cSPI.cSPILog.InsertMsg(string.Format("HubName={0}, HubActiveStateScans={1:n0}", HubName, _HubActiveStateScans), true, true);
 
                     OnPropertyChanged("HubActiveStateScans");
                 }

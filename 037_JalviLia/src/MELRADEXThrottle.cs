@@ -9,8 +9,8 @@ using System.Linq;
 using System.Threading.Tasks;
 
 using LandaRia;
-using MELRADEXStdBaseWLib;
-using MELRADEXStdEnumLib;
+using SPIStdBaseWLib;
+using SPIStdEnumLib;
 using JalmeDor;
 
 // MELRADEX.Net client performance throttling support classes
@@ -120,7 +120,7 @@ public class MELRADEXThrottle
     
     // Class private variables
     private static            MELRADEXThrottle         _cMELRADEXThrottle = null;
-    private static            MELRADEXBase.EnterExitTraceLevels _RoutineTraceLevel = MELRADEXBase.EnterExitTraceLevels.Off;
+    private static            SPIBase.EnterExitTraceLevels _RoutineTraceLevel = SPIBase.EnterExitTraceLevels.Off;
     /// <summary>
     /// This is the floor for every dynamic limit, in bytes per millisecond: 62.5 × 8 = 500 Kbps.
     /// </summary>
@@ -146,7 +146,7 @@ public class MELRADEXThrottle
 
     // Class private properties
     public  static            MELRADEXThrottle         cMELRADEXThrottle { get { return _cMELRADEXThrottle; } }
-    public  static            MELRADEXBase.EnterExitTraceLevels RoutineTraceLevel { get { return _RoutineTraceLevel; } }
+    public  static            SPIBase.EnterExitTraceLevels RoutineTraceLevel { get { return _RoutineTraceLevel; } }
     
 
 
@@ -178,12 +178,12 @@ public class MELRADEXThrottle
                 }
             }
 
-            if (MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.LogIsActive) MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.InsertMsg(
+            if (SPIBaseSource.cSPI.cSPILog.LogIsActive) SPIBaseSource.cSPI.cSPILog.InsertMsg(
                     $"MELRADEXThrottle.ReleaseJob complete for JobId={JobId}", true, true);
         }
         catch(Exception ex)
         {
-            MELRADEXBaseSource.cMELRADEX.MELRADEX_ErrAttach(0, "", false, -1, false, default(MELRADEXBase.EventSeverity), default(MELRADEXBase.EventCategory), ex, "");
+            SPIBaseSource.cSPI.SPI_ErrAttach(0, "", false, -1, false, default(SPIBase.EventSeverity), default(SPIBase.EventCategory), ex, "");
             throw;
         }
     }
@@ -206,12 +206,12 @@ public class MELRADEXThrottle
 
             }
 
-            if (MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.LogIsActive) MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.InsertMsg(
+            if (SPIBaseSource.cSPI.cSPILog.LogIsActive) SPIBaseSource.cSPI.cSPILog.InsertMsg(
                     $"MELRADEXThrottle.ReleaseTask complete for JobId={JobId}, TaskId={TaskId}", true, true);
         }
         catch(Exception ex)
         {
-            MELRADEXBaseSource.cMELRADEX.MELRADEX_ErrAttach(0, "", false, -1, false, default(MELRADEXBase.EventSeverity), default(MELRADEXBase.EventCategory), ex, "");
+            SPIBaseSource.cSPI.SPI_ErrAttach(0, "", false, -1, false, default(SPIBase.EventSeverity), default(SPIBase.EventCategory), ex, "");
             throw;
         }
     }
@@ -238,23 +238,23 @@ public class MELRADEXThrottle
 
         try
         {
-            RoutineEntryExitHandle = MELRADEXBaseSource.cMELRADEX.MELRADEXEnter(ModuleName + ".InitializePerformanceCounters", MELRADEXBase.EnterExitTraceLevels.On);
-            if (MELRADEXBaseSource.cMELRADEX.DebugMode)
+            RoutineEntryExitHandle = SPIBaseSource.cSPI.SPIEnter(ModuleName + ".InitializePerformanceCounters", SPIBase.EnterExitTraceLevels.On);
+            if (SPIBaseSource.cSPI.DebugMode)
             {
-                MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.DetailLevel |= (int)MELRADEXEnums.LogDetailLevels.DebugFlow;
-                _RoutineTraceLevel = MELRADEXBase.EnterExitTraceLevels.On;
+                SPIBaseSource.cSPI.cSPILog.DetailLevel |= (int)SPIEnums.LogDetailLevels.DebugFlow;
+                _RoutineTraceLevel = SPIBase.EnterExitTraceLevels.On;
             }
 
-            if (MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.LogIsActive)
+            if (SPIBaseSource.cSPI.cSPILog.LogIsActive)
             {
-                MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.InsertMsg(string.Format("DebugMode={0}, DetailLevel={1}", 
-                        MELRADEXBaseSource.cMELRADEX.DebugMode, (MELRADEXEnums.LogDetailLevels)MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.DetailLevel).ToString(), 
+                SPIBaseSource.cSPI.cSPILog.InsertMsg(string.Format("DebugMode={0}, DetailLevel={1}", 
+                        SPIBaseSource.cSPI.DebugMode, (SPIEnums.LogDetailLevels)SPIBaseSource.cSPI.cSPILog.DetailLevel).ToString(), 
                         true, true);
             }
         }
         catch(Exception ex)
         {
-            MELRADEXBaseSource.MELRADEX_AssertErrAttach(ex, "Performance Counters are probably corrupted. ", "");
+            SPIBaseSource.SPI_AssertErrAttach(ex, "Performance Counters are probably corrupted. ", "");
         }
         finally
         {
@@ -262,32 +262,32 @@ public class MELRADEXThrottle
             // failure in the logging setup above does not stop it.
             lock (m_LockObj)
             {
-                if (m_TimerTask == null) m_TimerTask = MELRADEXBaseSource.cMELRADEX.StartNewTask(() => TimerTask(), 
+                if (m_TimerTask == null) m_TimerTask = SPIBaseSource.cSPI.StartNewTask(() => TimerTask(), 
                         TaskCreationOptions.LongRunning);
                 // This sets the start of the first timer interval.
-                m_LastTimerStart = MELRADEXBaseW.HighResTimer();
+                m_LastTimerStart = SPIBaseW.HighResTimer();
             }
 
-            MELRADEXBaseSource.cMELRADEX.MELRADEXExit(RoutineEntryExitHandle);
+            SPIBaseSource.cSPI.SPIExit(RoutineEntryExitHandle);
         }
     }
 
 
     internal void InitForClient()
     {
-        if (MELRADEXBaseSource.cMELRADEX.DebugMode)
+        if (SPIBaseSource.cSPI.DebugMode)
         {
-            MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.DetailLevel |= (int)MELRADEXEnums.LogDetailLevels.DebugFlow;
+            SPIBaseSource.cSPI.cSPILog.DetailLevel |= (int)SPIEnums.LogDetailLevels.DebugFlow;
         }
 
         // Routine tracing is enabled only when debug mode and the TraceThrottle detail bit are
         // both set.
-        if (MELRADEXBaseSource.cMELRADEX.DebugMode 
-                    && ((int)MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.DetailLevel & (int)MELRADEXEnums.LogDetailLevels.TraceThrottle) > 0) _RoutineTraceLevel = MELRADEXBase.EnterExitTraceLevels.On;
+        if (SPIBaseSource.cSPI.DebugMode 
+                    && ((int)SPIBaseSource.cSPI.cSPILog.DetailLevel & (int)SPIEnums.LogDetailLevels.TraceThrottle) > 0) _RoutineTraceLevel = SPIBase.EnterExitTraceLevels.On;
     }
 
 
-    public static void CreateThrottleClass(MELRADEXBase clsMELRADEX)
+    public static void CreateThrottleClass(SPIBase clsSPI)
     {
         lock (m_LockObj)
         {
@@ -300,16 +300,16 @@ public class MELRADEXThrottle
                 // in the system-level throttle traces.
                 _cMELRADEXThrottle.m_TransStatsForSystem.TransStats.URIPath = "System";
 
-                MELRADEXBaseSource.cMELRADEX = clsMELRADEX;
-                BaseLogTaskId = MELRADEXBaseSource.cMELRADEX.LogTaskId;
-                MELRADEXBaseSource.cMELRADEX.TraceDLLVersion();
+                SPIBaseSource.cSPI = clsSPI;
+                BaseLogTaskId = SPIBaseSource.cSPI.LogTaskId;
+                SPIBaseSource.cSPI.TraceDLLVersion();
             }
         }
     }
 
 
     // Throttling support 
-    internal void SaveReadStatistics(int EncodedBytesRead, Message Message, ref StringBuilder TraceMsg, ref MELRADEXEnums.LogDetailLevels LogDetailLevel, 
+    internal void SaveReadStatistics(int EncodedBytesRead, Message Message, ref StringBuilder TraceMsg, ref SPIEnums.LogDetailLevels LogDetailLevel, 
             ref CountingEncoderBindingElement.ServiceTypes ServiceType)
     // Use JobId if asogin to a job, further specify with a TaskId, allow for SourceMachine to be specfied(no distinction btw job or task support)
     {
@@ -328,7 +328,7 @@ public class MELRADEXThrottle
             TransmissionStatistics   transStatsForTask = null;
             TransmissionStats   transStatsForEndpoint = null;
             bool                timedBlockPresent = false;
-            string              LogTaskId = MELRADEXBaseSource.cMELRADEX.LogTaskId;
+            string              LogTaskId = SPIBaseSource.cSPI.LogTaskId;
 
             lock (m_LockObj)
             {
@@ -352,8 +352,8 @@ public class MELRADEXThrottle
                     // The Job and Database Manager programs log in as one job program. Their log
                     // task id is switched to the job's display or journal id, so each line appears
                     // under the correct job.
-                    if (MELRADEXBaseSource.cMELRADEX.MELRADEXProgramId == MELRADEXBase.MELRADEXProgramIds.MELRADEXModuleJobManager 
-                                || MELRADEXBaseSource.cMELRADEX.MELRADEXProgramId == MELRADEXBase.MELRADEXProgramIds.MELRADEXModuleDatabaseManager)
+                    if (SPIBaseSource.cSPI.SPIProgramId == SPIBase.SPIProgramIds.MELRADEXModuleJobManager 
+                                || SPIBaseSource.cSPI.SPIProgramId == SPIBase.SPIProgramIds.MELRADEXModuleDatabaseManager)
                     // For the JobManager and the DatabaseManager, it logs in as the Job program, but the right log task for the job/task should appear. 
                     {
                         // Both of these checks use the service type the caller gives. If a job has
@@ -469,19 +469,19 @@ public class MELRADEXThrottle
 
             if ((LogTaskId ?? "").Length > 0)
             {
-                MELRADEXBaseSource.cMELRADEX.LogTaskId = LogTaskId;
-                if (MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.LogIsActive)
+                SPIBaseSource.cSPI.LogTaskId = LogTaskId;
+                if (SPIBaseSource.cSPI.cSPILog.LogIsActive)
                 {
                     TraceMsg = new StringBuilder(2048);
-                    LogDetailLevel = (MELRADEXEnums.LogDetailLevels)MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.DetailLevel;
+                    LogDetailLevel = (SPIEnums.LogDetailLevels)SPIBaseSource.cSPI.cSPILog.DetailLevel;
                 }
             }
             else
             {
-                if (MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.LogIsActive)
+                if (SPIBaseSource.cSPI.cSPILog.LogIsActive)
                 {
                     TraceMsg = new StringBuilder(2048);
-                    LogDetailLevel = (MELRADEXEnums.LogDetailLevels)MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.DetailLevel;
+                    LogDetailLevel = (SPIEnums.LogDetailLevels)SPIBaseSource.cSPI.cSPILog.DetailLevel;
                 }
             }
 
@@ -498,7 +498,7 @@ public class MELRADEXThrottle
                             jobId.ToString(),
                             EncodedBytesRead,
                             transStatsForJob.TransStats.ReadCount,
-                            MELRADEXBaseSource.cMELRADEX.MELRADEX_FormatByteCount(transStatsForJob.TransStats.ReadEncodedBytes, false, false, false));
+                            SPIBaseSource.cSPI.SPI_FormatByteCount(transStatsForJob.TransStats.ReadEncodedBytes, false, false, false));
                 }
 
                 if (transStatsForTask != null)
@@ -512,7 +512,7 @@ public class MELRADEXThrottle
                             taskId.ToString(),
                             EncodedBytesRead,
                             transStatsForTask.ReadCount,
-                            MELRADEXBaseSource.cMELRADEX.MELRADEX_FormatByteCount(transStatsForTask.ReadEncodedBytes, false, false, false));
+                            SPIBaseSource.cSPI.SPI_FormatByteCount(transStatsForTask.ReadEncodedBytes, false, false, false));
                 }
 
                 if (transStatsForEndpoint != null)
@@ -526,7 +526,7 @@ public class MELRADEXThrottle
                             sourceMachine,
                             EncodedBytesRead,
                             transStatsForEndpoint.TransStats.ReadCount,
-                            MELRADEXBaseSource.cMELRADEX.MELRADEX_FormatByteCount(transStatsForEndpoint.TransStats.ReadEncodedBytes, false, false, false));
+                            SPIBaseSource.cSPI.SPI_FormatByteCount(transStatsForEndpoint.TransStats.ReadEncodedBytes, false, false, false));
                 }
 
                 if (TraceMsg.Length > 0) TraceMsg.Append("\r\n");
@@ -537,7 +537,7 @@ public class MELRADEXThrottle
                                 + ", TransStatsByJob.Count={3:n0}",
                         EncodedBytesRead,
                         m_TransStatsForSystem.TransStats.ReadCount,
-                        MELRADEXBaseSource.cMELRADEX.MELRADEX_FormatByteCount(m_TransStatsForSystem.TransStats.ReadEncodedBytes, false, false, false),
+                        SPIBaseSource.cSPI.SPI_FormatByteCount(m_TransStatsForSystem.TransStats.ReadEncodedBytes, false, false, false),
                         m_TransStatsByJob.Count);
             }
 
@@ -547,9 +547,9 @@ public class MELRADEXThrottle
         catch (Exception ex)
         {
             // Read failures also switch on debug mode and logging, and then rethrow.
-            MELRADEXBaseSource.cMELRADEX.DebugMode = true;
-            MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.LogStart(true, true, 0);
-            MELRADEXBaseSource.cMELRADEX.MELRADEX_ErrAttach(0, "", false, -1, false, default(MELRADEXBase.EventSeverity), default(MELRADEXBase.EventCategory), ex, "");
+            SPIBaseSource.cSPI.DebugMode = true;
+            SPIBaseSource.cSPI.cSPILog.LogStart(true, true, 0);
+            SPIBaseSource.cSPI.SPI_ErrAttach(0, "", false, -1, false, default(SPIBase.EventSeverity), default(SPIBase.EventCategory), ex, "");
             throw;
         }
         finally
@@ -560,7 +560,7 @@ public class MELRADEXThrottle
 
 
 
-    private void ProcessTimedBlock(TransmissionStats EndpointStats, Message Message, StringBuilder TraceMsg, MELRADEXEnums.LogDetailLevels LogDetailLevel,
+    private void ProcessTimedBlock(TransmissionStats EndpointStats, Message Message, StringBuilder TraceMsg, SPIEnums.LogDetailLevels LogDetailLevel,
             int EncodedBytesRead)
     {
         // Must be called with lock!!
@@ -576,7 +576,7 @@ public class MELRADEXThrottle
             // session completes the measurement. Earlier or foreign acks leave the timer running.
             if (neededValue < EndpointStats.TimedMsgNumber || sessionId != EndpointStats.TimedMsgSessionId) return;
 
-            double    duration = MELRADEXBaseW.HighResTimer() - EndpointStats.TimedMsgStart;
+            double    duration = SPIBaseW.HighResTimer() - EndpointStats.TimedMsgStart;
 
             // Discard results when too many messages are missed
             if (LowMsgNum > EndpointStats.TimedMsgNumber || duration > 1000) // This MsgNums aren't nec. updated when intervening messages are discarded!
@@ -598,7 +598,7 @@ public class MELRADEXThrottle
                 EndpointStats.MaxBytesPerMS = newBytesPerMS;
 
                 // Trace high water mark only
-                if (TraceMsg != null && (((int)LogDetailLevel & (int)MELRADEXEnums.LogDetailLevels.DebugFlow) > 0))
+                if (TraceMsg != null && (((int)LogDetailLevel & (int)SPIEnums.LogDetailLevels.DebugFlow) > 0))
                 {
                     TraceMsg.Append("\r\n");
                     TraceMsg.AppendFormat("TimedBlock New MaxKbps={0:n0}"
@@ -613,7 +613,7 @@ public class MELRADEXThrottle
             }
                  else
             {
-                if (TraceMsg != null && (((int)LogDetailLevel & (int)MELRADEXEnums.LogDetailLevels.DebugFlow) > 0))
+                if (TraceMsg != null && (((int)LogDetailLevel & (int)SPIEnums.LogDetailLevels.DebugFlow) > 0))
                 {
                     TraceMsg.Append("\r\n");
                     TraceMsg.AppendFormat("TimedBlock Kbps={0:n0}"
@@ -634,7 +634,7 @@ public class MELRADEXThrottle
             {
                 m_TransStatsForSystem.MaxBytesPerMS = newBytesPerMS;
 
-                if (TraceMsg != null && (((int)LogDetailLevel & (int)MELRADEXEnums.LogDetailLevels.DebugFlow) > 0))
+                if (TraceMsg != null && (((int)LogDetailLevel & (int)SPIEnums.LogDetailLevels.DebugFlow) > 0))
                 {
                     TraceMsg.Append("\r\n");
                     TraceMsg.AppendFormat("TimedBlock New System MaxKbps={0:n0}", m_TransStatsForSystem.MaxBytesPerMS * 8);
@@ -643,7 +643,7 @@ public class MELRADEXThrottle
         }
         catch (Exception ex)
         {
-            MELRADEXBaseSource.cMELRADEX.MELRADEX_ErrAttach(0, "Unexpected error in MELRADEXThrottle.ProcessTimedBlock", false, -1, false, default(MELRADEXBase.EventSeverity), default(MELRADEXBase.EventCategory), ex, "");
+            SPIBaseSource.cSPI.SPI_ErrAttach(0, "Unexpected error in MELRADEXThrottle.ProcessTimedBlock", false, -1, false, default(SPIBase.EventSeverity), default(SPIBase.EventCategory), ex, "");
         }
         finally
         {
@@ -655,7 +655,7 @@ public class MELRADEXThrottle
     }
 
 
-    internal void SaveWriteStatistics(int EncodedBytesWritten, Message Message, int UnencodedLength, ref StringBuilder TraceMsg, ref MELRADEXEnums.LogDetailLevels LogDetailLevel,
+    internal void SaveWriteStatistics(int EncodedBytesWritten, Message Message, int UnencodedLength, ref StringBuilder TraceMsg, ref SPIEnums.LogDetailLevels LogDetailLevel,
             ref CountingEncoderBindingElement.ServiceTypes ServiceType, int MaxMessageSize)
     // Use JobId if asogin to a job, further specify with a TaskId, allow for DestMachine to be specfied(no distinction btw job or task support)
     {
@@ -678,8 +678,8 @@ public class MELRADEXThrottle
             bool                isNewTask = false;
             TransmissionStats   transStatsForEndpoint = null;
             double              sleepInterval = 0;
-            double              Now = MELRADEXBaseW.HighResTimer();
-            string              LogTaskId = MELRADEXBaseSource.cMELRADEX.LogTaskId;
+            double              Now = SPIBaseW.HighResTimer();
+            string              LogTaskId = SPIBaseSource.cSPI.LogTaskId;
 
             lock (m_LockObj)
             {
@@ -701,8 +701,8 @@ public class MELRADEXThrottle
                     transStats.WriteCount += 1;
                     transStats.WriteEncodedBytes += EncodedBytesWritten;
                     transStats.WriteDataBytes += UnencodedLength;
-                    if (MELRADEXBaseSource.cMELRADEX.MELRADEXProgramId == MELRADEXBase.MELRADEXProgramIds.MELRADEXModuleJobManager 
-                                || MELRADEXBaseSource.cMELRADEX.MELRADEXProgramId == MELRADEXBase.MELRADEXProgramIds.MELRADEXModuleDatabaseManager)
+                    if (SPIBaseSource.cSPI.SPIProgramId == SPIBase.SPIProgramIds.MELRADEXModuleJobManager 
+                                || SPIBaseSource.cSPI.SPIProgramId == SPIBase.SPIProgramIds.MELRADEXModuleDatabaseManager)
                     // For the JobManager and the DatabaseManager, it logs in as the Job program, but the right log task for the job/task should appear. 
                     {
                         if (ServiceType == CountingEncoderBindingElement.ServiceTypes.JobService)   // Database manager
@@ -822,19 +822,19 @@ public class MELRADEXThrottle
 
             if ((LogTaskId ?? "").Length > 0)
             {
-                MELRADEXBaseSource.cMELRADEX.LogTaskId = LogTaskId;
-                if (MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.LogIsActive)
+                SPIBaseSource.cSPI.LogTaskId = LogTaskId;
+                if (SPIBaseSource.cSPI.cSPILog.LogIsActive)
                 {
                     TraceMsg = new StringBuilder(2048);
-                    LogDetailLevel = (MELRADEXEnums.LogDetailLevels)MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.DetailLevel;
+                    LogDetailLevel = (SPIEnums.LogDetailLevels)SPIBaseSource.cSPI.cSPILog.DetailLevel;
                 }
             }
             else
             {
-                if (MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.LogIsActive)
+                if (SPIBaseSource.cSPI.cSPILog.LogIsActive)
                 {
                     TraceMsg = new StringBuilder(2048);
-                    LogDetailLevel = (MELRADEXEnums.LogDetailLevels)MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.DetailLevel;
+                    LogDetailLevel = (SPIEnums.LogDetailLevels)SPIBaseSource.cSPI.cSPILog.DetailLevel;
                 }
             }
 
@@ -843,14 +843,14 @@ public class MELRADEXThrottle
             if (EncodedBytesWritten > MaxMessageSize)
             {
                 if (TraceMsg == null) TraceMsg = new StringBuilder(2048);
-                MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.DetailLevel |= (int)MELRADEXEnums.LogDetailLevels.TraceThrottle;
-                if (!MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.LogIsActive)
+                SPIBaseSource.cSPI.cSPILog.DetailLevel |= (int)SPIEnums.LogDetailLevels.TraceThrottle;
+                if (!SPIBaseSource.cSPI.cSPILog.LogIsActive)
                 {
-                    MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.LogStart(true, true, 1000);
+                    SPIBaseSource.cSPI.cSPILog.LogStart(true, true, 1000);
                 }
                 TraceMsg.Append(Environment.NewLine);
                 TraceMsg.AppendFormat("*** _Warning: MaxMessageSize={0:n0} Exceeded", MaxMessageSize);
-                MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.DumpWrapTrace(false);
+                SPIBaseSource.cSPI.cSPILog.DumpWrapTrace(false);
             }
 
             if (transStatsForJob != null)
@@ -925,7 +925,7 @@ public class MELRADEXThrottle
                             jobId.ToString(),
                             EncodedBytesWritten,
                             transStatsForJob.TransStats.WriteCount,
-                            MELRADEXBaseSource.cMELRADEX.MELRADEX_FormatByteCount(transStatsForJob.TransStats.WriteEncodedBytes, false, false, false),
+                            SPIBaseSource.cSPI.SPI_FormatByteCount(transStatsForJob.TransStats.WriteEncodedBytes, false, false, false),
                             transStatsForJob.TransStatsByTask.Count);
                 }
 
@@ -945,7 +945,7 @@ public class MELRADEXThrottle
                             taskId.ToString(),
                             EncodedBytesWritten,
                             transStatsForTask.WriteCount,
-                            MELRADEXBaseSource.cMELRADEX.MELRADEX_FormatByteCount(transStatsForTask.WriteEncodedBytes, false, false, false));
+                            SPIBaseSource.cSPI.SPI_FormatByteCount(transStatsForTask.WriteEncodedBytes, false, false, false));
                 }
 
                 if (transStatsForEndpoint != null)
@@ -960,7 +960,7 @@ public class MELRADEXThrottle
                             destMachine,
                             EncodedBytesWritten,
                             transStatsForEndpoint.TransStats.WriteCount,
-                            MELRADEXBaseSource.cMELRADEX.MELRADEX_FormatByteCount(transStatsForEndpoint.TransStats.WriteEncodedBytes, false, false, false),
+                            SPIBaseSource.cSPI.SPI_FormatByteCount(transStatsForEndpoint.TransStats.WriteEncodedBytes, false, false, false),
                             msgNumber);
                 }
 
@@ -972,20 +972,20 @@ public class MELRADEXThrottle
                                 + ", TransStatsByJob.Count={3:n0}",
                         EncodedBytesWritten,
                         m_TransStatsForSystem.TransStats.WriteCount,
-                        MELRADEXBaseSource.cMELRADEX.MELRADEX_FormatByteCount(m_TransStatsForSystem.TransStats.WriteEncodedBytes, false, false, false),
+                        SPIBaseSource.cSPI.SPI_FormatByteCount(m_TransStatsForSystem.TransStats.WriteEncodedBytes, false, false, false),
                         m_TransStatsByJob.Count);
             }
 
             // Finally throttle the outgoing stream based upon System | Job | Endpoint level limits.
-            MELRADEXBaseW.SleepHighRes(sleepInterval, false);
+            SPIBaseW.SleepHighRes(sleepInterval, false);
         }
         catch (Exception ex)
         {
             // Any failure forces debug mode and starts logging so that the error is recorded. The
             // exception is then rethrown to the channel.
-            MELRADEXBaseSource.cMELRADEX.DebugMode = true;
-            MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.LogStart(true, true, 0);
-            MELRADEXBaseSource.cMELRADEX.MELRADEX_ErrAttach(0, "", false, -1, false, default(MELRADEXBase.EventSeverity), default(MELRADEXBase.EventCategory), ex, "");
+            SPIBaseSource.cSPI.DebugMode = true;
+            SPIBaseSource.cSPI.cSPILog.LogStart(true, true, 0);
+            SPIBaseSource.cSPI.SPI_ErrAttach(0, "", false, -1, false, default(SPIBase.EventSeverity), default(SPIBase.EventCategory), ex, "");
             throw;
         }
         finally
@@ -998,7 +998,7 @@ public class MELRADEXThrottle
     
     
     internal void IncrementWriteStreamCounters(Guid JobId, Guid TaskId, string DestMachine, int EncodedBytesWritten,
-            MELRADEXEnums.LogDetailLevels LogDetailLevel, StringBuilder TraceMsg)
+            SPIEnums.LogDetailLevels LogDetailLevel, StringBuilder TraceMsg)
     {
     }
 
@@ -1042,18 +1042,18 @@ public class MELRADEXThrottle
         }
         catch(Exception ex)
         {
-            MELRADEXBaseSource.cMELRADEX.MELRADEX_ErrAttach(0, "", false, -1, false, default(MELRADEXBase.EventSeverity), default(MELRADEXBase.EventCategory), ex, "");
+            SPIBaseSource.cSPI.SPI_ErrAttach(0, "", false, -1, false, default(SPIBase.EventSeverity), default(SPIBase.EventCategory), ex, "");
             throw;
         }
         finally
         {
-            if (MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.LogIsActive)
+            if (SPIBaseSource.cSPI.cSPILog.LogIsActive)
             {
                 if(JobId == Guid.Empty)
-                    MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.InsertMsg(
+                    SPIBaseSource.cSPI.cSPILog.InsertMsg(
                             $"StatisticsForSystem: {transmissionStats}", true, true);
                     else
-                    MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.InsertMsg(
+                    SPIBaseSource.cSPI.cSPILog.InsertMsg(
                             $"StatisticsForJob: {transmissionStats}", true, true);
             }
         }
@@ -1071,7 +1071,7 @@ public class MELRADEXThrottle
         
         try
         {
-            ENTHandle = MELRADEXBaseSource.cMELRADEX.MELRADEXEnter("MELRADEXThrottle.StatisticsForEndpoint", MELRADEXBase.EnterExitTraceLevels.On);
+            ENTHandle = SPIBaseSource.cSPI.SPIEnter("MELRADEXThrottle.StatisticsForEndpoint", SPIBase.EnterExitTraceLevels.On);
 
             // This throws if MachineName is null. It is upper-cased to match the keys that
             // SaveConnectionInfo stores.
@@ -1100,19 +1100,19 @@ public class MELRADEXThrottle
                 }
             }
 
-            if (MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.LogIsActive
-                        && (MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.DetailLevel & (int)MELRADEXEnums.LogDetailLevels.DebugFlow) > 0) 
-                    MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.InsertMsg(
+            if (SPIBaseSource.cSPI.cSPILog.LogIsActive
+                        && (SPIBaseSource.cSPI.cSPILog.DetailLevel & (int)SPIEnums.LogDetailLevels.DebugFlow) > 0) 
+                    SPIBaseSource.cSPI.cSPILog.InsertMsg(
                             $"StatisticsForEndpoint: {transmissionStats}", true, true);
         }
         catch(Exception ex)
         {
-            MELRADEXBaseSource.cMELRADEX.MELRADEX_ErrAttach(0, "", false, -1, false, default(MELRADEXBase.EventSeverity), default(MELRADEXBase.EventCategory), ex, "");
+            SPIBaseSource.cSPI.SPI_ErrAttach(0, "", false, -1, false, default(SPIBase.EventSeverity), default(SPIBase.EventCategory), ex, "");
             throw;
         }
         finally
         {
-            MELRADEXBaseSource.cMELRADEX.MELRADEXExit(ENTHandle);
+            SPIBaseSource.cSPI.SPIExit(ENTHandle);
         }
 
         return transmissionStats;
@@ -1154,14 +1154,14 @@ public class MELRADEXThrottle
         }
         catch(Exception ex)
         {
-            MELRADEXBaseSource.cMELRADEX.MELRADEX_ErrAttach(0, "", false, -1, false, default(MELRADEXBase.EventSeverity), default(MELRADEXBase.EventCategory), ex, "");
+            SPIBaseSource.cSPI.SPI_ErrAttach(0, "", false, -1, false, default(SPIBase.EventSeverity), default(SPIBase.EventCategory), ex, "");
             throw;
         }
         finally
         {
-            if (MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.LogIsActive
-                        && (MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.DetailLevel & (int)MELRADEXEnums.LogDetailLevels.DebugFlow) > 0) 
-                MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.InsertMsg(
+            if (SPIBaseSource.cSPI.cSPILog.LogIsActive
+                        && (SPIBaseSource.cSPI.cSPILog.DetailLevel & (int)SPIEnums.LogDetailLevels.DebugFlow) > 0) 
+                SPIBaseSource.cSPI.cSPILog.InsertMsg(
                         $"StatisticsForTask: {transmissionStats}", true, true);
         }
 
@@ -1205,16 +1205,16 @@ public class MELRADEXThrottle
                     if (transStatsForJob.LimitPercentOfNet == 0) transStatsForJob.LimitPercentOfNet = 1;
                  }
 
-            if (MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.LogIsActive)
+            if (SPIBaseSource.cSPI.cSPILog.LogIsActive)
             {
-                MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.InsertMsg(
+                SPIBaseSource.cSPI.cSPILog.InsertMsg(
                             "SaveJobInfo: " + transStatsForJob + "\r\n" +
-                            $"LogDetailLevels={(MELRADEXEnums.LogDetailLevels)MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.DetailLevel}", true, true);
+                            $"LogDetailLevels={(SPIEnums.LogDetailLevels)SPIBaseSource.cSPI.cSPILog.DetailLevel}", true, true);
             }
         }
         catch(Exception ex)
         {
-            MELRADEXBaseSource.cMELRADEX.MELRADEX_ErrAttach(0, "", false, -1, false, default(MELRADEXBase.EventSeverity), default(MELRADEXBase.EventCategory), ex, "");
+            SPIBaseSource.cSPI.SPI_ErrAttach(0, "", false, -1, false, default(SPIBase.EventSeverity), default(SPIBase.EventCategory), ex, "");
             throw;
         }
     }
@@ -1228,13 +1228,13 @@ public class MELRADEXThrottle
         
         try
         {
-            entHandle = MELRADEXBaseSource.cMELRADEX.MELRADEXEnter("MELRADEXThrottle." + System.Reflection.MethodBase.GetCurrentMethod().Name, MELRADEXBase.EnterExitTraceLevels.On);
+            entHandle = SPIBaseSource.cSPI.SPIEnter("MELRADEXThrottle." + System.Reflection.MethodBase.GetCurrentMethod().Name, SPIBase.EnterExitTraceLevels.On);
 
             // An empty JobId is logged and ignored here. This differs from SaveJobInfo, which
             // treats it as the system entry.
             if (JobId == Guid.Empty)
             {
-                if (MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.LogIsActive) MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.InsertMsg("JobId was not supplied.", true, true);
+                if (SPIBaseSource.cSPI.cSPILog.LogIsActive) SPIBaseSource.cSPI.cSPILog.InsertMsg("JobId was not supplied.", true, true);
                 return;
             }
 
@@ -1248,11 +1248,11 @@ public class MELRADEXThrottle
                         transStatsForJob.TransStats.JobId = JobId;
                         // The current log task id is used as the display id only when the job does
                         // not exist yet. An existing display id is kept.
-                        transStatsForJob.TransStats.JobDisplayId = MELRADEXBaseSource.cMELRADEX.LogTaskId;
+                        transStatsForJob.TransStats.JobDisplayId = SPIBaseSource.cSPI.LogTaskId;
                         transStatsForJob.JobEndpointDict = new Dictionary<string, EndpointStatsForJob>(256, StringComparer.OrdinalIgnoreCase);
                         m_TransStatsByJob.Add(JobId, transStatsForJob);
                     }
-                    transStatsForJob.TransStats.JobJournalLogTaskId = MELRADEXBaseSource.cMELRADEX.LogTaskId;
+                    transStatsForJob.TransStats.JobJournalLogTaskId = SPIBaseSource.cSPI.LogTaskId;
                     // Journal registration removes any static limit and percentage limit from the
                     // job.
                     transStatsForJob.LimitBytesPerMS = 0;
@@ -1260,21 +1260,21 @@ public class MELRADEXThrottle
                     if (transStatsForJob.LimitPercentOfNet == 0) transStatsForJob.LimitPercentOfNet = 1;
                  }
 
-            if (MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.LogIsActive)
+            if (SPIBaseSource.cSPI.cSPILog.LogIsActive)
             {
-                MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.InsertMsg(
+                SPIBaseSource.cSPI.cSPILog.InsertMsg(
                             "SaveJobInfo: " + transStatsForJob + "\r\n" +
-                            $"LogDetailLevels={(MELRADEXEnums.LogDetailLevels)MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.DetailLevel}", true, true);
+                            $"LogDetailLevels={(SPIEnums.LogDetailLevels)SPIBaseSource.cSPI.cSPILog.DetailLevel}", true, true);
             }
         }
         catch(Exception ex)
         {
-            MELRADEXBaseSource.MELRADEX_AssertErrAttach(ex, "", "");
+            SPIBaseSource.SPI_AssertErrAttach(ex, "", "");
             throw;
         }
         finally
         {
-            MELRADEXBaseSource.cMELRADEX.MELRADEXExit(entHandle);
+            SPIBaseSource.cSPI.SPIExit(entHandle);
         }
     }
 
@@ -1311,15 +1311,15 @@ public class MELRADEXThrottle
                     if (transStatsForMachine.LimitPercentOfNet == 0) transStatsForMachine.LimitPercentOfNet = 1;
             }
 
-            if (MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.LogIsActive)
+            if (SPIBaseSource.cSPI.cSPILog.LogIsActive)
             {
-                MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.InsertMsg(
+                SPIBaseSource.cSPI.cSPILog.InsertMsg(
                             "SaveConnectionInfo: " + transStatsForMachine, true, true);
             }
         }
         catch(Exception ex)
         {
-            MELRADEXBaseSource.cMELRADEX.MELRADEX_ErrAttach(0, "", false, -1, false, default(MELRADEXBase.EventSeverity), default(MELRADEXBase.EventCategory), ex, "");
+            SPIBaseSource.cSPI.SPI_ErrAttach(0, "", false, -1, false, default(SPIBase.EventSeverity), default(SPIBase.EventCategory), ex, "");
             throw;
         }
     }
@@ -1330,7 +1330,7 @@ public class MELRADEXThrottle
     // Throttling support 
     private void ThrottleWrite(int EncodedBytesWritten, double EndpointLimitBytesPerMS, 
             double EndpointLimitDynBytesPerMS, ref double EndpointLastWriteStartTime, ref long EndpointLastWriteReadBytes, double EndpointBytesInInterval,
-            Guid JobId, string EndpointName, StringBuilder TraceMsg, MELRADEXEnums.LogDetailLevels LogDetailLevel,
+            Guid JobId, string EndpointName, StringBuilder TraceMsg, SPIEnums.LogDetailLevels LogDetailLevel,
             double CurrentTimer, ref double SleepInterval)
     {
         // A level with neither a static nor a dynamic limit is skipped entirely. Its last-write
@@ -1409,7 +1409,7 @@ public class MELRADEXThrottle
 
                 if (newSleepInterval > 0)
                 {
-                    if (TraceMsg != null && (((int)LogDetailLevel & (int)MELRADEXEnums.LogDetailLevels.DebugFlow) > 0))
+                    if (TraceMsg != null && (((int)LogDetailLevel & (int)SPIEnums.LogDetailLevels.DebugFlow) > 0))
                     {
                         TraceMsg.Append("\r\n");
                         if (JobId == Guid.Empty)
@@ -1430,7 +1430,7 @@ public class MELRADEXThrottle
                 }
                     else
                 {
-                    if (TraceMsg != null && (((int)LogDetailLevel & (int)MELRADEXEnums.LogDetailLevels.DebugFlow) > 0))
+                    if (TraceMsg != null && (((int)LogDetailLevel & (int)SPIEnums.LogDetailLevels.DebugFlow) > 0))
                     {
                         TraceMsg.Append("\r\n");
                         if (JobId == Guid.Empty)
@@ -1457,29 +1457,29 @@ public class MELRADEXThrottle
     private void TimerTask()
     {
         int             RoutineEntryExitHandle = 0;
-        string          LogTaskId = MELRADEXBaseSource.cMELRADEX.LogTaskId;
+        string          LogTaskId = SPIBaseSource.cSPI.LogTaskId;
         // The timer logs under the base log task id. The caller's id is restored in the finally
         // block.
-        MELRADEXBaseSource.cMELRADEX.LogTaskId = BaseLogTaskId;
+        SPIBaseSource.cSPI.LogTaskId = BaseLogTaskId;
         
         try
         {
-            RoutineEntryExitHandle = MELRADEXBaseSource.cMELRADEX.MELRADEXEnter(ModuleName + ".TimerTask", RoutineTraceLevel);
+            RoutineEntryExitHandle = SPIBaseSource.cSPI.SPIEnter(ModuleName + ".TimerTask", RoutineTraceLevel);
 
             // The loop runs until the program is told to terminate. An exception ends the timer
             // for good after it is logged.
-            while (MELRADEXBaseSource.cMELRADEX.MELRADEX_TerminateProgram == false)
+            while (SPIBaseSource.cSPI.SPI_TerminateProgram == false)
             {
                 // The statistics are recomputed about once a second. The wait handle could wake
                 // the loop early if it is signalled.
                 int delayTime = 1000;
                 m_TimerWait.WaitOne(delayTime);
-                if (MELRADEXBaseSource.cMELRADEX.MELRADEX_TerminateProgram) break;
+                if (SPIBaseSource.cSPI.SPI_TerminateProgram) break;
                 
-                double    Now = MELRADEXBaseW.HighResTimer();
+                double    Now = SPIBaseW.HighResTimer();
                 double    durationMS = Now - m_LastTimerStart;
                 StringBuilder TraceMsg = null;
-                if(MELRADEXBaseSource.cMELRADEX != null && MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.LogIsActive) TraceMsg = new StringBuilder(4096);
+                if(SPIBaseSource.cSPI != null && SPIBaseSource.cSPI.cSPILog.LogIsActive) TraceMsg = new StringBuilder(4096);
 
                 lock (m_LockObj)
                 {
@@ -1543,7 +1543,7 @@ public class MELRADEXThrottle
                             transStatsForEndpoint.LimitDynBytesPerMS = 0;
                         }
 
-                        if (TraceMsg != null && (MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.DetailLevel & (int)MELRADEXEnums.LogDetailLevels.DebugFlow) > 0)
+                        if (TraceMsg != null && (SPIBaseSource.cSPI.cSPILog.DetailLevel & (int)SPIEnums.LogDetailLevels.DebugFlow) > 0)
                         {
                             if (TraceMsg.Length > 0) TraceMsg.Append("\r\n");
                             TraceMsg.AppendFormat("m_Timer MachineName={0}, CurrentKbps={1:n0}, MaxKbps={2:n0}, LimitKbps={3:n0}, LimitDynKbps={4:n0}, SureSyncKbps={5:n0}", 
@@ -1597,7 +1597,7 @@ public class MELRADEXThrottle
                         m_TransStatsForSystem.LimitDynBytesPerMS = 0;
                     }
 
-                    if (TraceMsg != null && (MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.DetailLevel & (int)MELRADEXEnums.LogDetailLevels.DebugFlow) > 0)
+                    if (TraceMsg != null && (SPIBaseSource.cSPI.cSPILog.DetailLevel & (int)SPIEnums.LogDetailLevels.DebugFlow) > 0)
                     {
                         if (TraceMsg.Length > 0) TraceMsg.Append("\r\n");
                         TraceMsg.AppendFormat("m_Timer System CurrentKbps={0:n0}, MaxKbps={1:n0}, LimitKbps={2:n0}, LimitDynKbps={3:n0}, SureSyncKbps={4:n0}",
@@ -1640,7 +1640,7 @@ public class MELRADEXThrottle
                                     }
                                 }
 
-                                if (TraceMsg != null && (MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.DetailLevel & (int)MELRADEXEnums.LogDetailLevels.DebugFlow) > 0)
+                                if (TraceMsg != null && (SPIBaseSource.cSPI.cSPILog.DetailLevel & (int)SPIEnums.LogDetailLevels.DebugFlow) > 0)
                                 {
                                     double pctSyncLoadOfCurrent = 0;
                                     if (endpointStatsForJob.EndpointData.CurrentBytesPerMS > 0) pctSyncLoadOfCurrent = endpointSyncLoad * 100 / endpointStatsForJob.EndpointData.CurrentBytesPerMS;
@@ -1674,7 +1674,7 @@ public class MELRADEXThrottle
                     }
                 }
 
-                if (TraceMsg != null && TraceMsg.Length > 0) MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.InsertMsg(TraceMsg.ToString(), true, true);
+                if (TraceMsg != null && TraceMsg.Length > 0) SPIBaseSource.cSPI.cSPILog.InsertMsg(TraceMsg.ToString(), true, true);
                 // This is set after the lock is released and after tracing. The next tick and
                 // ThrottleWrite measure their intervals from this point.
                 m_LastTimerStart = Now;
@@ -1682,12 +1682,12 @@ public class MELRADEXThrottle
         }
         catch(Exception ex)
         {
-            MELRADEXBaseSource.cMELRADEX.MELRADEX_ErrAttach(0, "", false, -1, false, default(MELRADEXBase.EventSeverity), default(MELRADEXBase.EventCategory), ex, "");
+            SPIBaseSource.cSPI.SPI_ErrAttach(0, "", false, -1, false, default(SPIBase.EventSeverity), default(SPIBase.EventCategory), ex, "");
         }
         finally
         {
-            MELRADEXBaseSource.cMELRADEX.MELRADEXExit(RoutineEntryExitHandle);
-            MELRADEXBaseSource.cMELRADEX.LogTaskId = LogTaskId;
+            SPIBaseSource.cSPI.SPIExit(RoutineEntryExitHandle);
+            SPIBaseSource.cSPI.LogTaskId = LogTaskId;
         }
     }
 
@@ -1789,11 +1789,11 @@ public class MELRADEXThrottle
 
 
 
-    private void TraceMessageHeaders(Message Message, StringBuilder TraceMsg, MELRADEXEnums.LogDetailLevels LogDetailLevel, string Prefix)
+    private void TraceMessageHeaders(Message Message, StringBuilder TraceMsg, SPIEnums.LogDetailLevels LogDetailLevel, string Prefix)
     {
         if (TraceMsg == null) return;
         // Header tracing needs both a buffer and the TraceThrottle detail bit.
-        if (((int)LogDetailLevel & (int)MELRADEXEnums.LogDetailLevels.TraceThrottle) == 0) return;
+        if (((int)LogDetailLevel & (int)SPIEnums.LogDetailLevels.TraceThrottle) == 0) return;
 
         try
         {
@@ -1822,7 +1822,7 @@ public class MELRADEXThrottle
             TraceMsg.Length -= 2;
 
             // The full header dump below also needs the DumpHeaders bit.
-            if (((int)LogDetailLevel & (int)MELRADEXEnums.LogDetailLevels.DumpHeaders) == 0) return;
+            if (((int)LogDetailLevel & (int)SPIEnums.LogDetailLevels.DumpHeaders) == 0) return;
             if (Message.Headers == null)
             {
                 TraceMsg.Append("\r\n");
@@ -1869,7 +1869,7 @@ public class MELRADEXThrottle
                         // trace lines bounded.
                         if ((headerReader.Value ?? "").Length > 300)
                          {
-                             Value = (MELRADEXBase.Left(headerReader.Value ?? "", 300) + "... ");
+                             Value = (SPIBase.Left(headerReader.Value ?? "", 300) + "... ");
                          }
                          else
                              Value = headerReader.Value;
@@ -1885,7 +1885,7 @@ public class MELRADEXThrottle
                                 if (Indent > 0) TraceMsg.Append("".PadRight(Indent));
                                     if ((headerReader.Value ?? "").Length > 300)
                                     {
-                                        Value = (MELRADEXBase.Left(headerReader.Value ?? "", 300) + "... ");
+                                        Value = (SPIBase.Left(headerReader.Value ?? "", 300) + "... ");
                                     }
                                         else
                                     Value = headerReader.Value;
@@ -1902,7 +1902,7 @@ public class MELRADEXThrottle
                         
                             if ((headerReader.Value ?? "").Length > 300)
                                 {
-                                    Value = (MELRADEXBase.Left(headerReader.Value ?? "", 300) + "... ");
+                                    Value = (SPIBase.Left(headerReader.Value ?? "", 300) + "... ");
                                 }
                                     else
                                 Value = headerReader.Value;
@@ -1920,7 +1920,7 @@ public class MELRADEXThrottle
                     default:
                         if ((headerReader.Value ?? "").Length > 300)
                         {
-                            Value = (MELRADEXBase.Left(headerReader.Value ?? "", 300) + "... ");
+                            Value = (SPIBase.Left(headerReader.Value ?? "", 300) + "... ");
                         }
                              else
                             Value = headerReader.Value;
@@ -1934,7 +1934,7 @@ public class MELRADEXThrottle
 
                                 if ((headerReader.Value ?? "").Length > 300)
                                     {
-                                        Value = (MELRADEXBase.Left(headerReader.Value ?? "", 300) + "... ");
+                                        Value = (SPIBase.Left(headerReader.Value ?? "", 300) + "... ");
                                     }
                                     else
                                     Value = headerReader.Value;
@@ -1947,7 +1947,7 @@ public class MELRADEXThrottle
         }
         catch (Exception ex)
         {
-            MELRADEXBaseSource.cMELRADEX.MELRADEX_ErrAttach(0, "", false, -1, false, default(MELRADEXBase.EventSeverity), default(MELRADEXBase.EventCategory), ex, "");
+            SPIBaseSource.cSPI.SPI_ErrAttach(0, "", false, -1, false, default(SPIBase.EventSeverity), default(SPIBase.EventCategory), ex, "");
         }
     }
 

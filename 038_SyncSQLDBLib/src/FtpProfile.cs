@@ -86,7 +86,7 @@ namespace SyncSQLDBLib
             lsb.AppendFormat(", UseClearCommandChannel={0}", UseClearCommandChannel);
             lsb.AppendFormat(", SSHFingerPrint={0}", SSHFingerPrint);
             // Only Flags is decoded to enum names; Flags2 is printed as a plain number.
-            lsb.AppendFormat(", Flags={0}",(SPIFtpProperties.SPIFtpProperties_Flags)Flags);
+            lsb.AppendFormat(", Flags={0}",(MELRADEXFtpProperties.MELRADEXFtpProperties_Flags)Flags);
             lsb.Append(Environment.NewLine + "    ");
 
             lsb.AppendFormat("Flags2={0}", Flags2);

@@ -30,7 +30,7 @@ namespace SyncSQLDBLib
       // The seconds are added to a base date and only the time part is shown, using the culture's
       // long time pattern. A value of 86400 or more rolls into the next day, so for 90000 only the
       // time of day after the rollover is shown.
-      get { return String.Format( "{0:T}", MELRADEXBase.DBDateZero.AddSeconds( StartTime ) ); }
+      get { return String.Format( "{0:T}", SPIBase.DBDateZero.AddSeconds( StartTime ) ); }
     }
 
     /// <summary>Gets or sets time of day to end of interval, in seconds</summary>
@@ -41,7 +41,7 @@ namespace SyncSQLDBLib
     {
       // Uses the same conversion as StartTimeText, so both ends of the interval are shown in the
       // same form.
-      get { return String.Format( "{0:T}", MELRADEXBase.DBDateZero.AddSeconds( EndTime ) ); }
+      get { return String.Format( "{0:T}", SPIBase.DBDateZero.AddSeconds( EndTime ) ); }
     }
 
     /// <summary>Gets or sets minimum priority to monitor during interval</summary>

@@ -3,8 +3,8 @@ using System.Data.Entity;
 using System.Data.Entity.Infrastructure;
 using System.Linq;
 using System.Text;
-using MELRADEXEnums = MELRADEXStdEnumLib.MELRADEXEnums;
-using SureSyncEnums = MELRADEXStdEnumLib.SureSyncEnums;
+using SPIEnums = SPIStdEnumLib.SPIEnums;
+using SureSyncEnums = SPIStdEnumLib.SureSyncEnums;
 
 namespace SyncSQLDBLib
 {
@@ -107,7 +107,7 @@ namespace SyncSQLDBLib
 
             sb.Append(Environment.NewLine); sb.Append("    ");
             sb.AppendFormat("ArchiveType={0}",
-                (MELRADEXEnums.ArchInternalTypes)this.ArchiveType);
+                (SPIEnums.ArchInternalTypes)this.ArchiveType);
             sb.AppendFormat(", ArchiveFileVerNum={0:n0}", this.ArchiveFileVerNum);
             sb.AppendFormat(", ArchiveSelVerNum={0:n0}", this.ArchiveSelVerNum);
             sb.AppendFormat(", ArchiveVerPrior={0:n0}", this.ArchiveVerPrior);

@@ -4,9 +4,9 @@ using System.Data.Entity;
 using System.Data.Entity.Infrastructure;
 using System.Linq;
 using System.Text;
-using MELRADEXEnums = MELRADEXStdEnumLib.MELRADEXEnums;
-using SureSyncEnums = MELRADEXStdEnumLib.SureSyncEnums;
-using MFTEnums = MELRADEXStdEnumLib.MFTEnums;
+using SPIEnums = SPIStdEnumLib.SPIEnums;
+using SureSyncEnums = SPIStdEnumLib.SureSyncEnums;
+using MFTEnums = SPIStdEnumLib.MFTEnums;
 
 namespace SyncSQLDBLib
 {

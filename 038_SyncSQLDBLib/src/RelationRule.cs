@@ -3,8 +3,8 @@ using System.Data.Entity;
 using System.Data.Entity.Infrastructure;
 using System.Linq;
 using System.Text;
-using MELRADEXEnums = MELRADEXStdEnumLib.MELRADEXEnums;
-using SureSyncEnums = MELRADEXStdEnumLib.SureSyncEnums;
+using SPIEnums = SPIStdEnumLib.SPIEnums;
+using SureSyncEnums = SPIStdEnumLib.SureSyncEnums;
 
 namespace SyncSQLDBLib
 {

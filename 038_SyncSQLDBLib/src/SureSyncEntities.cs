@@ -58,7 +58,7 @@ namespace SyncSQLDBLib
         public virtual DbSet<SecurityDefn> SecurityDefns { get; set; }
         public virtual DbSet<Server> Servers { get; set; }
         public virtual DbSet<SmtpProfile> SmtpProfiles { get; set; }
-        public virtual DbSet<MELRADEX_Control> MELRADEX_Controls { get; set; }
+        public virtual DbSet<SPI_Control> SPI_Controls { get; set; }
         public virtual DbSet<Schedule> Schedules { get; set; }
         public virtual DbSet<RootPath> RootPaths { get; set; }
         public virtual DbSet<Alert> Alerts { get; set; }

@@ -28,9 +28,9 @@ namespace SyncSQLDBLib
             // The number is never reset, so the third wrapper created traces as
             // "SureSyncEntitiesWrapper.3".
             int iInstance = System.Threading.Interlocked.Increment(ref s_InstanceCount);
-            m_RoutineIdx = MELRADEXBaseSource.cMELRADEX.MELRADEXEnter(
+            m_RoutineIdx = SPIBaseSource.cSPI.SPIEnter(
                 string.Format("SureSyncEntitiesWrapper.{0}", iInstance),
-                LandaRia.MELRADEXBase.EnterExitTraceLevels.eetNormal);
+                LandaRia.SPIBase.EnterExitTraceLevels.eetNormal);
 
             _SureSyncEntities = new SureSyncEntities(ConnectionString);
             System.Threading.Interlocked.Increment(ref _NumActiveContexts);
@@ -60,15 +60,15 @@ namespace SyncSQLDBLib
                         SureSyncEntities.Dispose();
                         _SureSyncEntities = null;
 
-                        if (MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.LogIsActive)
+                        if (SPIBaseSource.cSPI.cSPILog.LogIsActive)
                         {
-                            MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.InsertMsg($"Disposed SureSyncEntitiesWrapper. " +
+                            SPIBaseSource.cSPI.cSPILog.InsertMsg($"Disposed SureSyncEntitiesWrapper. " +
                                 $"NumActiveContexts={NumActiveContexts:n0}, MaxNumActiveContexts={MaxNumActiveContexts:n0}", true, true);
                         }
 
                         // Exit takes the index returned by Enter in the constructor, so each
                         // wrapper closes its own trace entry.
-                        MELRADEXBaseSource.cMELRADEX.MELRADEXExit(m_RoutineIdx);
+                        SPIBaseSource.cSPI.SPIExit(m_RoutineIdx);
                     }
                 }
 

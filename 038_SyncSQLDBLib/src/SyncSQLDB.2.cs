@@ -75,7 +75,7 @@ namespace SyncSQLDBLib
 
             // A static setting: the value from the most recent context creation is the one in
             // force.
-            SPIEntityConfiguration.SuspendExecutionStrategy = SuspendExecutionStrategy;
+            MELRADEXEntityConfiguration.SuspendExecutionStrategy = SuspendExecutionStrategy;
 
             if (SPIBaseSource.cSPI.cSPILog.LogIsActive)
                 SPIBaseSource.cSPI.cSPILog.InsertMsg(
@@ -137,7 +137,7 @@ namespace SyncSQLDBLib
             if (IsolationLevel != System.Data.IsolationLevel.ReadCommitted)
                 SetIsolationLevel(IsolationLevel, ReturnEntitiesContext.SureSyncEntities);
 
-            SPIEntityConfiguration.SuspendExecutionStrategy = SuspendExecutionStrategy;
+            MELRADEXEntityConfiguration.SuspendExecutionStrategy = SuspendExecutionStrategy;
 
             if (SPIBaseSource.cSPI.cSPILog.LogIsActive)
                 SPIBaseSource.cSPI.cSPILog.InsertMsg(string.Format(

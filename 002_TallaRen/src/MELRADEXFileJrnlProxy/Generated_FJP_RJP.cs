@@ -1,4 +1,4 @@
-namespace TallaRen.MELRADEXFileJrnlProxy {
+namespace TallaRen.SPIFileJrnlProxy {
     [System.CodeDom.Compiler.GeneratedCodeAttribute("System.ServiceModel", "4.0.0.0")]
     [System.ServiceModel.ServiceContractAttribute(Namespace="http://BravaDor.com/MELRADEXFileJrnl", ConfigurationName="MELRADEXFileJrnl.ISPIFileJrnl", CallbackContract=typeof(ISPIFileJrnlCallback))]
     internal interface ISPIFileJrnl {

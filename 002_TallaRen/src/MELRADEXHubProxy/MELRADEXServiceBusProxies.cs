@@ -83,9 +83,9 @@ namespace TallaRen.MELRADEXHubProxy {
     }
 }
 
-namespace TallaRen.MELRADEXStatusProxy {
+namespace TallaRen.SPIStatusProxy {
     [System.CodeDom.Compiler.GeneratedCodeAttribute("System.ServiceModel", "4.0.0.0")]
-    [System.ServiceModel.ServiceContractAttribute(Namespace="http://vendor.example/MELRADEXStatus", ConfigurationName="MELRADEXStatus.ISPIStatus", CallbackContract=typeof(TallaRen.MELRADEXStatusProxy.ISPIStatusCallback))]
+    [System.ServiceModel.ServiceContractAttribute(Namespace="http://vendor.example/MELRADEXStatus", ConfigurationName="MELRADEXStatus.ISPIStatus", CallbackContract=typeof(TallaRen.SPIStatusProxy.ISPIStatusCallback))]
     internal interface ISPIStatus {
         
         [System.ServiceModel.OperationContractAttribute(Action="http://vendor.example/MELRADEXStatus/ISPIStatus/Publish", ReplyAction="http://vendor.example/MELRADEXStatus/ISPIStatus/PublishResponse")]

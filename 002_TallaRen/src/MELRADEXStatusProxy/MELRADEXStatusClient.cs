@@ -1,4 +1,4 @@
-namespace TallaRen.MELRADEXStatusProxy {
+namespace TallaRen.SPIStatusProxy {
     using System;
     
     

@@ -76,17 +76,17 @@ namespace TallaRen.SPIFileJrnlProxy {
         
         private System.Threading.SendOrPostCallback onLockListWithReplyCompletedDelegate;
         
-        private System.ServiceModel.ClientBase<TallaRen.SPIFileJrnlProxy.ISPIFileJrnl>.BeginOperationDelegate onBeginSendSPISerializedDelegate;
+        private System.ServiceModel.ClientBase<TallaRen.SPIFileJrnlProxy.ISPIFileJrnl>.BeginOperationDelegate onBeginSendMELRADEXSerializedDelegate;
         
-        private System.ServiceModel.ClientBase<TallaRen.SPIFileJrnlProxy.ISPIFileJrnl>.EndOperationDelegate onEndSendSPISerializedDelegate;
+        private System.ServiceModel.ClientBase<TallaRen.SPIFileJrnlProxy.ISPIFileJrnl>.EndOperationDelegate onEndSendMELRADEXSerializedDelegate;
         
-        private System.Threading.SendOrPostCallback onSendSPISerializedCompletedDelegate;
+        private System.Threading.SendOrPostCallback onSendMELRADEXSerializedCompletedDelegate;
         
-        private System.ServiceModel.ClientBase<TallaRen.SPIFileJrnlProxy.ISPIFileJrnl>.BeginOperationDelegate onBeginSendSPISerializedWithReplyDelegate;
+        private System.ServiceModel.ClientBase<TallaRen.SPIFileJrnlProxy.ISPIFileJrnl>.BeginOperationDelegate onBeginSendMELRADEXSerializedWithReplyDelegate;
         
-        private System.ServiceModel.ClientBase<TallaRen.SPIFileJrnlProxy.ISPIFileJrnl>.EndOperationDelegate onEndSendSPISerializedWithReplyDelegate;
+        private System.ServiceModel.ClientBase<TallaRen.SPIFileJrnlProxy.ISPIFileJrnl>.EndOperationDelegate onEndSendMELRADEXSerializedWithReplyDelegate;
         
-        private System.Threading.SendOrPostCallback onSendSPISerializedWithReplyCompletedDelegate;
+        private System.Threading.SendOrPostCallback onSendMELRADEXSerializedWithReplyCompletedDelegate;
         
         public SPIFileJrnlClient(System.ServiceModel.InstanceContext callbackInstance) : 
                 base(callbackInstance) {
@@ -132,11 +132,11 @@ namespace TallaRen.SPIFileJrnlProxy {
         
         public event System.EventHandler<LockListWithReplyCompletedEventArgs> LockListWithReplyCompleted;
         
-        public event System.EventHandler<System.ComponentModel.AsyncCompletedEventArgs> SendSPISerializedCompleted;
+        public event System.EventHandler<System.ComponentModel.AsyncCompletedEventArgs> SendMELRADEXSerializedCompleted;
         
-        public event System.EventHandler<SendSPISerializedWithReplyCompletedEventArgs> SendSPISerializedWithReplyCompleted;
+        public event System.EventHandler<SendMELRADEXSerializedWithReplyCompletedEventArgs> SendMELRADEXSerializedWithReplyCompleted;
         
-        public JalmeDor.SPIExceptionData QueueRequest(JalmeDor.RequestMonitor Request) {
+        public JalmeDor.MELRADEXExceptionData QueueRequest(JalmeDor.RequestMonitor Request) {
             return base.Channel.QueueRequest(Request);
         }
         
@@ -146,7 +146,7 @@ namespace TallaRen.SPIFileJrnlProxy {
         }
         
         [System.ComponentModel.EditorBrowsableAttribute(System.ComponentModel.EditorBrowsableState.Advanced)]
-        public JalmeDor.SPIExceptionData EndQueueRequest(System.IAsyncResult result) {
+        public JalmeDor.MELRADEXExceptionData EndQueueRequest(System.IAsyncResult result) {
             return base.Channel.EndQueueRequest(result);
         }
         
@@ -156,7 +156,7 @@ namespace TallaRen.SPIFileJrnlProxy {
         }
         
         private object[] OnEndQueueRequest(System.IAsyncResult result) {
-            JalmeDor.SPIExceptionData retVal = this.EndQueueRequest(result);
+            JalmeDor.MELRADEXExceptionData retVal = this.EndQueueRequest(result);
             return new object[] {
                     retVal};
         }
@@ -285,7 +285,7 @@ namespace TallaRen.SPIFileJrnlProxy {
                         LockList}, this.onEndExchangeLockListsWithReplyDelegate, this.onExchangeLockListsWithReplyCompletedDelegate, userState);
         }
 
-        public JalmeDor.SPIExceptionData ExecuteRequest(JalmeDor.RequestTrace Request) {
+        public JalmeDor.MELRADEXExceptionData ExecuteRequest(JalmeDor.RequestTrace Request) {
             return base.Channel.ExecuteRequest(Request);
         }
         
@@ -295,7 +295,7 @@ namespace TallaRen.SPIFileJrnlProxy {
         }
         
         [System.ComponentModel.EditorBrowsableAttribute(System.ComponentModel.EditorBrowsableState.Advanced)]
-        public JalmeDor.SPIExceptionData EndExecuteRequest(System.IAsyncResult result) {
+        public JalmeDor.MELRADEXExceptionData EndExecuteRequest(System.IAsyncResult result) {
             return base.Channel.EndExecuteRequest(result);
         }
         
@@ -305,7 +305,7 @@ namespace TallaRen.SPIFileJrnlProxy {
         }
         
         private object[] OnEndExecuteRequest(System.IAsyncResult result) {
-            JalmeDor.SPIExceptionData retVal = this.EndExecuteRequest(result);
+            JalmeDor.MELRADEXExceptionData retVal = this.EndExecuteRequest(result);
             return new object[] {
                     retVal};
         }
@@ -736,103 +736,103 @@ namespace TallaRen.SPIFileJrnlProxy {
                         LockList}, this.onEndLockListWithReplyDelegate, this.onLockListWithReplyCompletedDelegate, userState);
         }
         
-        public void SendSPISerialized(JalmeDor.SPISerialized SPISerialized) {
-            base.Channel.SendSPISerialized(SPISerialized);
+        public void SendMELRADEXSerialized(JalmeDor.MELRADEXSerialized MELRADEXSerialized) {
+            base.Channel.SendMELRADEXSerialized(MELRADEXSerialized);
         }
         
         [System.ComponentModel.EditorBrowsableAttribute(System.ComponentModel.EditorBrowsableState.Advanced)]
-        public System.IAsyncResult BeginSendSPISerialized(JalmeDor.SPISerialized SPISerialized, System.AsyncCallback callback, object asyncState) {
-            return base.Channel.BeginSendSPISerialized(SPISerialized, callback, asyncState);
+        public System.IAsyncResult BeginSendMELRADEXSerialized(JalmeDor.MELRADEXSerialized MELRADEXSerialized, System.AsyncCallback callback, object asyncState) {
+            return base.Channel.BeginSendMELRADEXSerialized(MELRADEXSerialized, callback, asyncState);
         }
         
         [System.ComponentModel.EditorBrowsableAttribute(System.ComponentModel.EditorBrowsableState.Advanced)]
-        public void EndSendSPISerialized(System.IAsyncResult result) {
-            base.Channel.EndSendSPISerialized(result);
+        public void EndSendMELRADEXSerialized(System.IAsyncResult result) {
+            base.Channel.EndSendMELRADEXSerialized(result);
         }
 
-        private System.IAsyncResult OnBeginSendSPISerialized(object[] inValues, System.AsyncCallback callback, object asyncState) {
-            JalmeDor.SPISerialized SPISerialized = ((JalmeDor.SPISerialized)(inValues[0]));
-            return this.BeginSendSPISerialized(SPISerialized, callback, asyncState);
+        private System.IAsyncResult OnBeginSendMELRADEXSerialized(object[] inValues, System.AsyncCallback callback, object asyncState) {
+            JalmeDor.MELRADEXSerialized MELRADEXSerialized = ((JalmeDor.MELRADEXSerialized)(inValues[0]));
+            return this.BeginSendMELRADEXSerialized(MELRADEXSerialized, callback, asyncState);
         }
         
-        private object[] OnEndSendSPISerialized(System.IAsyncResult result) {
-            this.EndSendSPISerialized(result);
+        private object[] OnEndSendMELRADEXSerialized(System.IAsyncResult result) {
+            this.EndSendMELRADEXSerialized(result);
             return null;
         }
         
-        private void OnSendSPISerializedCompleted(object state) {
-            if ((this.SendSPISerializedCompleted != null)) {
+        private void OnSendMELRADEXSerializedCompleted(object state) {
+            if ((this.SendMELRADEXSerializedCompleted != null)) {
                 System.ServiceModel.ClientBase<TallaRen.SPIFileJrnlProxy.ISPIFileJrnl>.InvokeAsyncCompletedEventArgs e = ((System.ServiceModel.ClientBase<TallaRen.SPIFileJrnlProxy.ISPIFileJrnl>.InvokeAsyncCompletedEventArgs)(state));
-                this.SendSPISerializedCompleted(this, new System.ComponentModel.AsyncCompletedEventArgs(e.Error, e.Cancelled, e.UserState));
+                this.SendMELRADEXSerializedCompleted(this, new System.ComponentModel.AsyncCompletedEventArgs(e.Error, e.Cancelled, e.UserState));
             }
         }
         
-        public void SendSPISerializedAsync(JalmeDor.SPISerialized SPISerialized) {
-            this.SendSPISerializedAsync(SPISerialized, null);
+        public void SendMELRADEXSerializedAsync(JalmeDor.MELRADEXSerialized MELRADEXSerialized) {
+            this.SendMELRADEXSerializedAsync(MELRADEXSerialized, null);
         }
         
-        public void SendSPISerializedAsync(JalmeDor.SPISerialized SPISerialized, object userState) {
-            if ((this.onBeginSendSPISerializedDelegate == null)) {
-                this.onBeginSendSPISerializedDelegate = new System.ServiceModel.ClientBase<TallaRen.SPIFileJrnlProxy.ISPIFileJrnl>.BeginOperationDelegate(this.OnBeginSendSPISerialized);
+        public void SendMELRADEXSerializedAsync(JalmeDor.MELRADEXSerialized MELRADEXSerialized, object userState) {
+            if ((this.onBeginSendMELRADEXSerializedDelegate == null)) {
+                this.onBeginSendMELRADEXSerializedDelegate = new System.ServiceModel.ClientBase<TallaRen.SPIFileJrnlProxy.ISPIFileJrnl>.BeginOperationDelegate(this.OnBeginSendMELRADEXSerialized);
             }
-            if ((this.onEndSendSPISerializedDelegate == null)) {
-                this.onEndSendSPISerializedDelegate = new System.ServiceModel.ClientBase<TallaRen.SPIFileJrnlProxy.ISPIFileJrnl>.EndOperationDelegate(this.OnEndSendSPISerialized);
+            if ((this.onEndSendMELRADEXSerializedDelegate == null)) {
+                this.onEndSendMELRADEXSerializedDelegate = new System.ServiceModel.ClientBase<TallaRen.SPIFileJrnlProxy.ISPIFileJrnl>.EndOperationDelegate(this.OnEndSendMELRADEXSerialized);
             }
-            if ((this.onSendSPISerializedCompletedDelegate == null)) {
-                this.onSendSPISerializedCompletedDelegate = new System.Threading.SendOrPostCallback(this.OnSendSPISerializedCompleted);
+            if ((this.onSendMELRADEXSerializedCompletedDelegate == null)) {
+                this.onSendMELRADEXSerializedCompletedDelegate = new System.Threading.SendOrPostCallback(this.OnSendMELRADEXSerializedCompleted);
             }
-            base.InvokeAsync(this.onBeginSendSPISerializedDelegate, new object[] {
-                        SPISerialized}, this.onEndSendSPISerializedDelegate, this.onSendSPISerializedCompletedDelegate, userState);
+            base.InvokeAsync(this.onBeginSendMELRADEXSerializedDelegate, new object[] {
+                        MELRADEXSerialized}, this.onEndSendMELRADEXSerializedDelegate, this.onSendMELRADEXSerializedCompletedDelegate, userState);
         }
         
-        public JalmeDor.SPIExceptionData SendSPISerializedWithReply(JalmeDor.SPISerialized SPISerialized) {
-            return base.Channel.SendSPISerializedWithReply(SPISerialized);
+        public JalmeDor.MELRADEXExceptionData SendMELRADEXSerializedWithReply(JalmeDor.MELRADEXSerialized MELRADEXSerialized) {
+            return base.Channel.SendMELRADEXSerializedWithReply(MELRADEXSerialized);
         }
         
         [System.ComponentModel.EditorBrowsableAttribute(System.ComponentModel.EditorBrowsableState.Advanced)]
-        public System.IAsyncResult BeginSendSPISerializedWithReply(JalmeDor.SPISerialized SPISerialized, System.AsyncCallback callback, object asyncState) {
-            return base.Channel.BeginSendSPISerializedWithReply(SPISerialized, callback, asyncState);
+        public System.IAsyncResult BeginSendMELRADEXSerializedWithReply(JalmeDor.MELRADEXSerialized MELRADEXSerialized, System.AsyncCallback callback, object asyncState) {
+            return base.Channel.BeginSendMELRADEXSerializedWithReply(MELRADEXSerialized, callback, asyncState);
         }
         
         [System.ComponentModel.EditorBrowsableAttribute(System.ComponentModel.EditorBrowsableState.Advanced)]
-        public JalmeDor.SPIExceptionData EndSendSPISerializedWithReply(System.IAsyncResult result) {
-            return base.Channel.EndSendSPISerializedWithReply(result);
+        public JalmeDor.MELRADEXExceptionData EndSendMELRADEXSerializedWithReply(System.IAsyncResult result) {
+            return base.Channel.EndSendMELRADEXSerializedWithReply(result);
         }
         
-        private System.IAsyncResult OnBeginSendSPISerializedWithReply(object[] inValues, System.AsyncCallback callback, object asyncState) {
-            JalmeDor.SPISerialized SPISerialized = ((JalmeDor.SPISerialized)(inValues[0]));
-            return this.BeginSendSPISerializedWithReply(SPISerialized, callback, asyncState);
+        private System.IAsyncResult OnBeginSendMELRADEXSerializedWithReply(object[] inValues, System.AsyncCallback callback, object asyncState) {
+            JalmeDor.MELRADEXSerialized MELRADEXSerialized = ((JalmeDor.MELRADEXSerialized)(inValues[0]));
+            return this.BeginSendMELRADEXSerializedWithReply(MELRADEXSerialized, callback, asyncState);
         }
         
-        private object[] OnEndSendSPISerializedWithReply(System.IAsyncResult result) {
-            JalmeDor.SPIExceptionData retVal = this.EndSendSPISerializedWithReply(result);
+        private object[] OnEndSendMELRADEXSerializedWithReply(System.IAsyncResult result) {
+            JalmeDor.MELRADEXExceptionData retVal = this.EndSendMELRADEXSerializedWithReply(result);
             return new object[] {
                     retVal};
         }
         
-        private void OnSendSPISerializedWithReplyCompleted(object state) {
-            if ((this.SendSPISerializedWithReplyCompleted != null)) {
+        private void OnSendMELRADEXSerializedWithReplyCompleted(object state) {
+            if ((this.SendMELRADEXSerializedWithReplyCompleted != null)) {
                 System.ServiceModel.ClientBase<TallaRen.SPIFileJrnlProxy.ISPIFileJrnl>.InvokeAsyncCompletedEventArgs e = ((System.ServiceModel.ClientBase<TallaRen.SPIFileJrnlProxy.ISPIFileJrnl>.InvokeAsyncCompletedEventArgs)(state));
-                this.SendSPISerializedWithReplyCompleted(this, new SendSPISerializedWithReplyCompletedEventArgs(e.Results, e.Error, e.Cancelled, e.UserState));
+                this.SendMELRADEXSerializedWithReplyCompleted(this, new SendMELRADEXSerializedWithReplyCompletedEventArgs(e.Results, e.Error, e.Cancelled, e.UserState));
             }
         }
         
-        public void SendSPISerializedWithReplyAsync(JalmeDor.SPISerialized SPISerialized) {
-            this.SendSPISerializedWithReplyAsync(SPISerialized, null);
+        public void SendMELRADEXSerializedWithReplyAsync(JalmeDor.MELRADEXSerialized MELRADEXSerialized) {
+            this.SendMELRADEXSerializedWithReplyAsync(MELRADEXSerialized, null);
         }
         
-        public void SendSPISerializedWithReplyAsync(JalmeDor.SPISerialized SPISerialized, object userState) {
-            if ((this.onBeginSendSPISerializedWithReplyDelegate == null)) {
-                this.onBeginSendSPISerializedWithReplyDelegate = new System.ServiceModel.ClientBase<TallaRen.SPIFileJrnlProxy.ISPIFileJrnl>.BeginOperationDelegate(this.OnBeginSendSPISerializedWithReply);
+        public void SendMELRADEXSerializedWithReplyAsync(JalmeDor.MELRADEXSerialized MELRADEXSerialized, object userState) {
+            if ((this.onBeginSendMELRADEXSerializedWithReplyDelegate == null)) {
+                this.onBeginSendMELRADEXSerializedWithReplyDelegate = new System.ServiceModel.ClientBase<TallaRen.SPIFileJrnlProxy.ISPIFileJrnl>.BeginOperationDelegate(this.OnBeginSendMELRADEXSerializedWithReply);
             }
-            if ((this.onEndSendSPISerializedWithReplyDelegate == null)) {
-                this.onEndSendSPISerializedWithReplyDelegate = new System.ServiceModel.ClientBase<TallaRen.SPIFileJrnlProxy.ISPIFileJrnl>.EndOperationDelegate(this.OnEndSendSPISerializedWithReply);
+            if ((this.onEndSendMELRADEXSerializedWithReplyDelegate == null)) {
+                this.onEndSendMELRADEXSerializedWithReplyDelegate = new System.ServiceModel.ClientBase<TallaRen.SPIFileJrnlProxy.ISPIFileJrnl>.EndOperationDelegate(this.OnEndSendMELRADEXSerializedWithReply);
             }
-            if ((this.onSendSPISerializedWithReplyCompletedDelegate == null)) {
-                this.onSendSPISerializedWithReplyCompletedDelegate = new System.Threading.SendOrPostCallback(this.OnSendSPISerializedWithReplyCompleted);
+            if ((this.onSendMELRADEXSerializedWithReplyCompletedDelegate == null)) {
+                this.onSendMELRADEXSerializedWithReplyCompletedDelegate = new System.Threading.SendOrPostCallback(this.OnSendMELRADEXSerializedWithReplyCompleted);
             }
-            base.InvokeAsync(this.onBeginSendSPISerializedWithReplyDelegate, new object[] {
-                        SPISerialized}, this.onEndSendSPISerializedWithReplyDelegate, this.onSendSPISerializedWithReplyCompletedDelegate, userState);
+            base.InvokeAsync(this.onBeginSendMELRADEXSerializedWithReplyDelegate, new object[] {
+                        MELRADEXSerialized}, this.onEndSendMELRADEXSerializedWithReplyDelegate, this.onSendMELRADEXSerializedWithReplyCompletedDelegate, userState);
         }
     }
 }

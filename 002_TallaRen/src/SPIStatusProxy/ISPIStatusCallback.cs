@@ -113,39 +113,39 @@ namespace TallaRen.SPIStatusProxy {
         
         [System.ServiceModel.OperationContractAttribute(Action="http://BravaDor.com/SPIStatus/ISPIStatus/MergeConfigCallback", ReplyAction="http://BravaDor.com/SPIStatus/ISPIStatus/MergeConfigCallbackResponse")]
         [ProtoBuf.ServiceModel.ProtoBehaviorAttribute()]
-        JalmeDor.SPIExceptionData MergeConfigCallback(string ConnectionDB, string JobDisplayId, int Options);
+        JalmeDor.MELRADEXExceptionData MergeConfigCallback(string ConnectionDB, string JobDisplayId, int Options);
         
         [System.ServiceModel.OperationContractAttribute(AsyncPattern=true, Action="http://BravaDor.com/SPIStatus/ISPIStatus/MergeConfigCallback", ReplyAction="http://BravaDor.com/SPIStatus/ISPIStatus/MergeConfigCallbackResponse")]
         System.IAsyncResult BeginMergeConfigCallback(string ConnectionDB, string JobDisplayId, int Options, System.AsyncCallback callback, object asyncState);
         
-        JalmeDor.SPIExceptionData EndMergeConfigCallback(System.IAsyncResult result);
+        JalmeDor.MELRADEXExceptionData EndMergeConfigCallback(System.IAsyncResult result);
         
         [System.ServiceModel.OperationContractAttribute(IsOneWay=true, Action="http://BravaDor.com/SPIStatus/ISPIStatus/CallbackSPISerialized")]
-        void CallbackSPISerialized(JalmeDor.SPISerialized SPISerialized);
+        void CallbackMELRADEXSerialized(JalmeDor.MELRADEXSerialized MELRADEXSerialized);
         
         [System.ServiceModel.OperationContractAttribute(IsOneWay=true, AsyncPattern=true, Action="http://BravaDor.com/SPIStatus/ISPIStatus/CallbackSPISerialized")]
-        System.IAsyncResult BeginCallbackSPISerialized(JalmeDor.SPISerialized SPISerialized, System.AsyncCallback callback, object asyncState);
+        System.IAsyncResult BeginCallbackMELRADEXSerialized(JalmeDor.MELRADEXSerialized MELRADEXSerialized, System.AsyncCallback callback, object asyncState);
         
-        void EndCallbackSPISerialized(System.IAsyncResult result);
+        void EndCallbackMELRADEXSerialized(System.IAsyncResult result);
         
         [System.ServiceModel.OperationContractAttribute(Action="http://BravaDor.com/SPIStatus/ISPIStatus/CallbackSPISerializedWithReply", ReplyAction="http://BravaDor.com/SPIStatus/ISPIStatus/CallbackSPISerializedWithReplyRespo" +
             "nse")]
-        JalmeDor.SPISerialized CallbackSPISerializedWithReply(JalmeDor.SPISerialized SPISerialized);
+        JalmeDor.MELRADEXSerialized CallbackMELRADEXSerializedWithReply(JalmeDor.MELRADEXSerialized MELRADEXSerialized);
         
         [System.ServiceModel.OperationContractAttribute(AsyncPattern=true, Action="http://BravaDor.com/SPIStatus/ISPIStatus/CallbackSPISerializedWithReply", ReplyAction="http://BravaDor.com/SPIStatus/ISPIStatus/CallbackSPISerializedWithReplyRespo" +
             "nse")]
-        System.IAsyncResult BeginCallbackSPISerializedWithReply(JalmeDor.SPISerialized SPISerialized, System.AsyncCallback callback, object asyncState);
+        System.IAsyncResult BeginCallbackMELRADEXSerializedWithReply(JalmeDor.MELRADEXSerialized MELRADEXSerialized, System.AsyncCallback callback, object asyncState);
         
-        JalmeDor.SPISerialized EndCallbackSPISerializedWithReply(System.IAsyncResult result);
+        JalmeDor.MELRADEXSerialized EndCallbackMELRADEXSerializedWithReply(System.IAsyncResult result);
         
         [System.ServiceModel.OperationContractAttribute(Action="http://BravaDor.com/SPIStatus/ISPIStatus/CallbackTraceRequest", ReplyAction="http://BravaDor.com/SPIStatus/ISPIStatus/CallbackTraceRequestResponse")]
         [ProtoBuf.ServiceModel.ProtoBehaviorAttribute()]
-        JalmeDor.SPIExceptionData CallbackTraceRequest(JalmeDor.RequestTrace Request);
+        JalmeDor.MELRADEXExceptionData CallbackTraceRequest(JalmeDor.RequestTrace Request);
         
         [System.ServiceModel.OperationContractAttribute(AsyncPattern=true, Action="http://BravaDor.com/SPIStatus/ISPIStatus/CallbackTraceRequest", ReplyAction="http://BravaDor.com/SPIStatus/ISPIStatus/CallbackTraceRequestResponse")]
         System.IAsyncResult BeginCallbackTraceRequest(JalmeDor.RequestTrace Request, System.AsyncCallback callback, object asyncState);
         
-        JalmeDor.SPIExceptionData EndCallbackTraceRequest(System.IAsyncResult result);
+        JalmeDor.MELRADEXExceptionData EndCallbackTraceRequest(System.IAsyncResult result);
         
         [System.ServiceModel.OperationContractAttribute(Action="http://BravaDor.com/SPIStatus/ISPIStatus/CallbackGetServiceStatus", ReplyAction="http://BravaDor.com/SPIStatus/ISPIStatus/CallbackGetServiceStatusResponse")]
         [ProtoBuf.ServiceModel.ProtoBehaviorAttribute()]

@@ -1,4 +1,4 @@
-namespace NorriVik.MELRADEXLicServ {
+namespace NorriVik.SPILicServ {
     using System.Runtime.Serialization;
     using System;
     using System.Diagnostics;
@@ -86,7 +86,7 @@ namespace NorriVik.MELRADEXLicServ {
 
     [System.Diagnostics.DebuggerStepThroughAttribute()]
     [System.CodeDom.Compiler.GeneratedCodeAttribute("Microsoft.Tools.ServiceModel.Svcutil", "2.1.0")]
-    public partial class MELRADEXLicenseServiceSoapClient : System.ServiceModel.ClientBase<NorriVik.MELRADEXLicServ.MELRADEXLicenseServiceSoap>, NorriVik.MELRADEXLicServ.MELRADEXLicenseServiceSoap {
+    public partial class MELRADEXLicenseServiceSoapClient : System.ServiceModel.ClientBase<NorriVik.SPILicServ.MELRADEXLicenseServiceSoap>, NorriVik.SPILicServ.MELRADEXLicenseServiceSoap {
         
         /// <summary>
         /// Implement this partial method to configure the service endpoint.
@@ -127,11 +127,11 @@ namespace NorriVik.MELRADEXLicServ {
         
         /// <remarks/>
         [System.ComponentModel.EditorBrowsableAttribute(System.ComponentModel.EditorBrowsableState.Advanced)]
-        SelectKeySizesResponse NorriVik.MELRADEXLicServ.MELRADEXLicenseServiceSoap.SelectKeySizes(SelectKeySizesRequest request) {
+        SelectKeySizesResponse NorriVik.SPILicServ.MELRADEXLicenseServiceSoap.SelectKeySizes(SelectKeySizesRequest request) {
             return base.Channel.SelectKeySizes(request);
         }
         
-        public bool SelectKeySizes(int AsymKeySizeMin, int AsymKeySizeStep, ref int AsymKeySize, NorriVik.MELRADEXLicServ.Provider SymmetricProvider, int SymmetricKeySizeMin, int SymmetricKeySizeStep, ref int SymmetricKeySize) {
+        public bool SelectKeySizes(int AsymKeySizeMin, int AsymKeySizeStep, ref int AsymKeySize, NorriVik.SPILicServ.Provider SymmetricProvider, int SymmetricKeySizeMin, int SymmetricKeySizeStep, ref int SymmetricKeySize) {
             SelectKeySizesRequest inValue = new SelectKeySizesRequest();
             inValue.AsymKeySizeMin = AsymKeySizeMin;
             inValue.AsymKeySizeStep = AsymKeySizeStep;
@@ -140,7 +140,7 @@ namespace NorriVik.MELRADEXLicServ {
             inValue.SymmetricKeySizeMin = SymmetricKeySizeMin;
             inValue.SymmetricKeySizeStep = SymmetricKeySizeStep;
             inValue.SymmetricKeySize = SymmetricKeySize;
-            SelectKeySizesResponse retVal = ((NorriVik.MELRADEXLicServ.MELRADEXLicenseServiceSoap)(this)).SelectKeySizes(inValue);
+            SelectKeySizesResponse retVal = ((NorriVik.SPILicServ.MELRADEXLicenseServiceSoap)(this)).SelectKeySizes(inValue);
             AsymKeySize = retVal.AsymKeySize;
             SymmetricKeySize = retVal.SymmetricKeySize;
             return retVal.SelectKeySizesResult;
@@ -160,70 +160,70 @@ namespace NorriVik.MELRADEXLicServ {
         
         /// <remarks/>
         [System.ComponentModel.EditorBrowsableAttribute(System.ComponentModel.EditorBrowsableState.Advanced)]
-        MELRADEXLicenseServicePublicKeyResponse NorriVik.MELRADEXLicServ.MELRADEXLicenseServiceSoap.MELRADEXLicenseServicePublicKey(MELRADEXLicenseServicePublicKeyRequest request) {
+        MELRADEXLicenseServicePublicKeyResponse NorriVik.SPILicServ.MELRADEXLicenseServiceSoap.MELRADEXLicenseServicePublicKey(MELRADEXLicenseServicePublicKeyRequest request) {
             return base.Channel.MELRADEXLicenseServicePublicKey(request);
         }
         
         public string MELRADEXLicenseServicePublicKey() {
             MELRADEXLicenseServicePublicKeyRequest inValue = new MELRADEXLicenseServicePublicKeyRequest();
             inValue.Body = new MELRADEXLicenseServicePublicKeyRequestBody();
-            return ((NorriVik.MELRADEXLicServ.MELRADEXLicenseServiceSoap)(this)).MELRADEXLicenseServicePublicKey(inValue).Body.MELRADEXLicenseServicePublicKeyResult;
+            return ((NorriVik.SPILicServ.MELRADEXLicenseServiceSoap)(this)).MELRADEXLicenseServicePublicKey(inValue).Body.MELRADEXLicenseServicePublicKeyResult;
         }
         
         /// <remarks/>
         [System.ComponentModel.EditorBrowsableAttribute(System.ComponentModel.EditorBrowsableState.Advanced)]
-        System.Threading.Tasks.Task<MELRADEXLicenseServicePublicKeyResponse> NorriVik.MELRADEXLicServ.MELRADEXLicenseServiceSoap.MELRADEXLicenseServicePublicKeyAsync(MELRADEXLicenseServicePublicKeyRequest request) {
+        System.Threading.Tasks.Task<MELRADEXLicenseServicePublicKeyResponse> NorriVik.SPILicServ.MELRADEXLicenseServiceSoap.MELRADEXLicenseServicePublicKeyAsync(MELRADEXLicenseServicePublicKeyRequest request) {
             return base.Channel.MELRADEXLicenseServicePublicKeyAsync(request);
         }
         
         public System.Threading.Tasks.Task<MELRADEXLicenseServicePublicKeyResponse> MELRADEXLicenseServicePublicKeyAsync() {
             MELRADEXLicenseServicePublicKeyRequest inValue = new MELRADEXLicenseServicePublicKeyRequest();
             inValue.Body = new MELRADEXLicenseServicePublicKeyRequestBody();
-            return ((NorriVik.MELRADEXLicServ.MELRADEXLicenseServiceSoap)(this)).MELRADEXLicenseServicePublicKeyAsync(inValue);
+            return ((NorriVik.SPILicServ.MELRADEXLicenseServiceSoap)(this)).MELRADEXLicenseServicePublicKeyAsync(inValue);
         }
         
         /// <remarks/>
         [System.ComponentModel.EditorBrowsableAttribute(System.ComponentModel.EditorBrowsableState.Advanced)]
-        LicenseRequestResponse NorriVik.MELRADEXLicServ.MELRADEXLicenseServiceSoap.LicenseRequest(LicenseRequestRequest request) {
+        LicenseRequestResponse NorriVik.SPILicServ.MELRADEXLicenseServiceSoap.LicenseRequest(LicenseRequestRequest request) {
             return base.Channel.LicenseRequest(request);
         }
         
-        public byte[] LicenseRequest(MELRADEXEncryptedMessage EncryptedRequest) {
+        public byte[] LicenseRequest(SPIEncryptedMessage EncryptedRequest) {
             LicenseRequestRequest inValue = new LicenseRequestRequest();
             inValue.Body = new LicenseRequestRequestBody();
             inValue.Body.EncryptedRequest = EncryptedRequest;
-            return ((NorriVik.MELRADEXLicServ.MELRADEXLicenseServiceSoap)(this)).LicenseRequest(inValue).Body.LicenseRequestResult;
+            return ((NorriVik.SPILicServ.MELRADEXLicenseServiceSoap)(this)).LicenseRequest(inValue).Body.LicenseRequestResult;
         }
         
         /// <remarks/>
         [System.ComponentModel.EditorBrowsableAttribute(System.ComponentModel.EditorBrowsableState.Advanced)]
-        System.Threading.Tasks.Task<LicenseRequestResponse> NorriVik.MELRADEXLicServ.MELRADEXLicenseServiceSoap.LicenseRequestAsync(LicenseRequestRequest request) {
+        System.Threading.Tasks.Task<LicenseRequestResponse> NorriVik.SPILicServ.MELRADEXLicenseServiceSoap.LicenseRequestAsync(LicenseRequestRequest request) {
             return base.Channel.LicenseRequestAsync(request);
         }
         
-        public System.Threading.Tasks.Task<LicenseRequestResponse> LicenseRequestAsync(MELRADEXEncryptedMessage EncryptedRequest) {
+        public System.Threading.Tasks.Task<LicenseRequestResponse> LicenseRequestAsync(SPIEncryptedMessage EncryptedRequest) {
             LicenseRequestRequest inValue = new LicenseRequestRequest();
             inValue.Body = new LicenseRequestRequestBody();
             inValue.Body.EncryptedRequest = EncryptedRequest;
-            return ((NorriVik.MELRADEXLicServ.MELRADEXLicenseServiceSoap)(this)).LicenseRequestAsync(inValue);
+            return ((NorriVik.SPILicServ.MELRADEXLicenseServiceSoap)(this)).LicenseRequestAsync(inValue);
         }
         
         /// <remarks/>
         [System.ComponentModel.EditorBrowsableAttribute(System.ComponentModel.EditorBrowsableState.Advanced)]
-        GetProductVersionsResponse NorriVik.MELRADEXLicServ.MELRADEXLicenseServiceSoap.GetProductVersions(GetProductVersionsRequest request) {
+        GetProductVersionsResponse NorriVik.SPILicServ.MELRADEXLicenseServiceSoap.GetProductVersions(GetProductVersionsRequest request) {
             return base.Channel.GetProductVersions(request);
         }
         
-        public System.Collections.Generic.List<NorriVik.MELRADEXLicServ.ProductVersionInfo> GetProductVersions(int ProductIntId) {
+        public System.Collections.Generic.List<NorriVik.SPILicServ.ProductVersionInfo> GetProductVersions(int ProductIntId) {
             GetProductVersionsRequest inValue = new GetProductVersionsRequest();
             inValue.Body = new GetProductVersionsRequestBody();
             inValue.Body.ProductIntId = ProductIntId;
-            return ((NorriVik.MELRADEXLicServ.MELRADEXLicenseServiceSoap)(this)).GetProductVersions(inValue).Body.GetProductVersionsResult;
+            return ((NorriVik.SPILicServ.MELRADEXLicenseServiceSoap)(this)).GetProductVersions(inValue).Body.GetProductVersionsResult;
         }
         
         /// <remarks/>
         [System.ComponentModel.EditorBrowsableAttribute(System.ComponentModel.EditorBrowsableState.Advanced)]
-        System.Threading.Tasks.Task<GetProductVersionsResponse> NorriVik.MELRADEXLicServ.MELRADEXLicenseServiceSoap.GetProductVersionsAsync(GetProductVersionsRequest request) {
+        System.Threading.Tasks.Task<GetProductVersionsResponse> NorriVik.SPILicServ.MELRADEXLicenseServiceSoap.GetProductVersionsAsync(GetProductVersionsRequest request) {
             return base.Channel.GetProductVersionsAsync(request);
         }
         
@@ -231,7 +231,7 @@ namespace NorriVik.MELRADEXLicServ {
             GetProductVersionsRequest inValue = new GetProductVersionsRequest();
             inValue.Body = new GetProductVersionsRequestBody();
             inValue.Body.ProductIntId = ProductIntId;
-            return ((NorriVik.MELRADEXLicServ.MELRADEXLicenseServiceSoap)(this)).GetProductVersionsAsync(inValue);
+            return ((NorriVik.SPILicServ.MELRADEXLicenseServiceSoap)(this)).GetProductVersionsAsync(inValue);
         }
         
         public virtual System.Threading.Tasks.Task OpenAsync() {

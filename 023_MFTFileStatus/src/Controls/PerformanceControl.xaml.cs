@@ -1,5 +1,5 @@
 using MFTUIDialogsLib;
-using MELRADEXBaseSource;
+using SPIBaseSource;
 using LandaRia;
 using System;
 using System.Windows;
@@ -33,7 +33,7 @@ namespace MFTFileStatus.Controls
 
             try
             {
-                Level = cMELRADEX.MELRADEXEnter("PerformanceControl.PerformanceControl_Loaded", MELRADEXBase.EnterExitTraceLevels.NormalEnterTrace);
+                Level = cSPI.SPIEnter("PerformanceControl.PerformanceControl_Loaded", SPIBase.EnterExitTraceLevels.NormalEnterTrace);
                 
                 // m_ControlLoaded is set once on the first Loaded event, and only when the theme
                 // object exists.
@@ -48,7 +48,7 @@ namespace MFTFileStatus.Controls
             }
             finally
             {
-                cMELRADEX.MELRADEXExit(Level);
+                cSPI.SPIExit(Level);
             }
         }
 
@@ -58,7 +58,7 @@ namespace MFTFileStatus.Controls
 
             try
             {
-                Level = cMELRADEX.MELRADEXEnter("PerformanceControl.btnSystemAlerts_Click", MELRADEXBase.EnterExitTraceLevels.NormalEnterTrace);
+                Level = cSPI.SPIEnter("PerformanceControl.btnSystemAlerts_Click", SPIBase.EnterExitTraceLevels.NormalEnterTrace);
 
                 // Always reuses the first saved query and overwrites its filters, so
                 // SavedQueryList must hold at least one entry; an empty list throws here and is
@@ -71,8 +71,8 @@ namespace MFTFileStatus.Controls
                 CurQuery.AlertTypes = "";
                 // The date range is left wide open, and NumDays = 5 is the filter meant to limit
                 // results to the last five days.
-                CurQuery.DateHigh = MELRADEXBase.DBDateSafeMax;
-                CurQuery.DateLow = MELRADEXBase.DBDateZero;
+                CurQuery.DateHigh = SPIBase.DBDateSafeMax;
+                CurQuery.DateLow = SPIBase.DBDateZero;
                 CurQuery.FileId = 0;
                 // Flags and the zero or empty ids are written together on every click, so values
                 // from an earlier query never leak into this one.
@@ -96,7 +96,7 @@ namespace MFTFileStatus.Controls
             }
             finally
             {
-                cMELRADEX.MELRADEXExit(Level);
+                cSPI.SPIExit(Level);
             }
         }
 
@@ -107,7 +107,7 @@ namespace MFTFileStatus.Controls
 
             try
             {
-                Level = cMELRADEX.MELRADEXEnter("PerformanceControl.gridPerformance_ElementExporting", MELRADEXBase.EnterExitTraceLevels.AllMethodTrace);
+                Level = cSPI.SPIEnter("PerformanceControl.gridPerformance_ElementExporting", SPIBase.EnterExitTraceLevels.AllMethodTrace);
 
                 // The exact type check means only a plain TextBlock is swapped for its Text;
                 // subclasses and other elements are exported unchanged.
@@ -122,7 +122,7 @@ namespace MFTFileStatus.Controls
             }
             finally
             {
-                cMELRADEX.MELRADEXExit(Level);
+                cSPI.SPIExit(Level);
             }
         }
 

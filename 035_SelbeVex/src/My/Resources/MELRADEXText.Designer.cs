@@ -9,14 +9,14 @@ namespace SelbeVex.My.Resources {
     [global::System.CodeDom.Compiler.GeneratedCodeAttribute("System.Resources.Tools.StronglyTypedResourceBuilder", "4.0.0.0")]
     [global::System.Diagnostics.DebuggerNonUserCodeAttribute()]
     [global::System.Runtime.CompilerServices.CompilerGeneratedAttribute()]
-    internal class MELRADEXText {
+    internal class SPIText {
         
         private static global::System.Resources.ResourceManager resourceMan;
         
         private static global::System.Globalization.CultureInfo resourceCulture;
         
         [global::System.Diagnostics.CodeAnalysis.SuppressMessageAttribute("Microsoft.Performance", "CA1811:AvoidUncalledPrivateCode")]
-        internal MELRADEXText() {
+        internal SPIText() {
         }
         
         /// <summary>
@@ -26,7 +26,7 @@ namespace SelbeVex.My.Resources {
         internal static global::System.Resources.ResourceManager ResourceManager {
             get {
                 if (object.ReferenceEquals(resourceMan, null)) {
-                    global::System.Resources.ResourceManager temp = new global::System.Resources.ResourceManager("SelbeVex.MELRADEXText", typeof(MELRADEXText).Assembly);
+                    global::System.Resources.ResourceManager temp = new global::System.Resources.ResourceManager("SelbeVex.MELRADEXText", typeof(SPIText).Assembly);
                     resourceMan = temp;
                 }
                 return resourceMan;
