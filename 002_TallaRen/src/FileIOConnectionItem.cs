@@ -429,7 +429,7 @@ namespace TallaRen
                         };
                         if (DropOldCallbacks)
                         {
-                            Data.Flags |= FileIOConnectData.ConnectFlags.KillCallbacks;
+                            Data.Flags |= FileIOConnectData.ConnectFlags.DropOldCallbacks;
                         }
                         if (SPIBaseSource.cSPI.SPIProgramId == SPIBase.SPIProgramIds.TODA && m_ConnectorSet.clsSPIComConfig.ProductCategory == SPIBase.ProductCategories.Agent && m_Connector.OnLocalMachine)
                         {

@@ -248,7 +248,7 @@ namespace TallaRen
 						{
 							// Query for the connection being in a valid state and for the agent's version number. 
 							JalmeDor.JrnlServiceStatus JrnlServiceStatus = await this.JrnlGetServiceStatusAsync(JrnlClient, true, RetryTimeouts);
-							if ((JrnlServiceStatus.Flags & JalmeDor.JrnlServiceStatus.FlagsEnum.ProtocolVersionNotSupported) != 0)
+							if ((JrnlServiceStatus.Flags & JalmeDor.JrnlServiceStatus.JrnlStatus_Flags.ProtocolVersionNotSupported) != 0)
 							{
 								ConnectToServiceResponse.MELRADEXEx = new SPIException(SPIBaseSource.cSPI, null, 0, String.Format("The communications service on '{0}' is at version level {1} and does not support this client program version of {2}. ", this.m_Connector.DisplayTraceName, JrnlServiceStatus.ServiceVersionString, SPIBaseSource.SPI_AssemblyFileVersion()), SPIBase.EventSeverity.Warning, SPIBase.EventCategory.Fault, "");
 								

@@ -264,7 +264,7 @@ namespace TallaRen
                     // failure paths have already returned.
                     if (!(clsEx == null))
                     {
-                        if (Request.RequestType == RequestTrace.RequestTypes.StopTrace)
+                        if (Request.RequestType == RequestTrace.RequestTypes.TraceStop)
                         {
                             // A failed stop still forgets the job, so it is not retransmitted as
                             // active after reconnect.
@@ -283,7 +283,7 @@ namespace TallaRen
                     // Do not retransmit stop trace when peer reconnects
                     // Don't add stop trace request, 
 
-                    if (Request.RequestType != RequestTrace.RequestTypes.StopTrace)
+                    if (Request.RequestType != RequestTrace.RequestTypes.TraceStop)
                     {
                         // Removing first means this Add never meets an existing key. The newest
                         // request for a job replaces the old one.
@@ -318,7 +318,7 @@ namespace TallaRen
                     (
                     (!(clsEx == null))
                     &&
-                    (Request.RequestType != RequestTrace.RequestTypes.StopTrace)
+                    (Request.RequestType != RequestTrace.RequestTypes.TraceStop)
                     )
                 {
                     // A failed non-stop request drops the journal connection so the next call
@@ -352,10 +352,10 @@ namespace TallaRen
             {
                 RoutineIdx = cSPI.SPIEnter(ModuleName + ".JrnlTraceStartStopAsync", SPIBase.EnterExitTraceLevels.MethodDetail);
 
-                if (RequestType == RequestTrace.RequestTypes.NotInitialized)
+                if (RequestType == RequestTrace.RequestTypes.None)
                 {
                     // An unset request type is treated as a stop.
-                    RequestType = RequestTrace.RequestTypes.StopTrace;
+                    RequestType = RequestTrace.RequestTypes.TraceStop;
                 }
 
 
@@ -363,7 +363,7 @@ namespace TallaRen
                 // reported as done without sending anything.
                 if ((ComputerConfig.ServiceConfigsFlags & ComputerConfig.ComFlags.TraceAllJobsJrnl) != 0)
                 {
-                    if (RequestType == RequestTrace.RequestTypes.StopTrace)
+                    if (RequestType == RequestTrace.RequestTypes.TraceStop)
                     {
                         if (cSPI.cSPILog.LogIsActive == true)
                         {

@@ -132,7 +132,7 @@ namespace TallaRen
                     {
                         CommandRequest.SegmentNumber = 1;
                         CommandRequest.NumberOfSegments = 1;
-                        CommandRequest.Flags &= ~CommandRequest.CommandFlags.MoreCommandDataAvailable;
+                        CommandRequest.Flags &= ~CommandRequest.CommandFlags.MoreData;
                         CommandRequest.ViaServiceBus = true;
 
                         if (cSPI.cSPILog.LogIsActive)
@@ -203,9 +203,9 @@ namespace TallaRen
                                 CommandRequest.StatusAlerts = Segment;
 
                                 if (CommandRequest.SegmentNumber == CommandRequest.NumberOfSegments)
-                                    CommandRequest.Flags = CommandRequest.Flags & ~CommandRequest.CommandFlags.MoreCommandDataAvailable;
+                                    CommandRequest.Flags = CommandRequest.Flags & ~CommandRequest.CommandFlags.MoreData;
                                 else
-                                    CommandRequest.Flags = CommandRequest.Flags | CommandRequest.CommandFlags.MoreCommandDataAvailable;
+                                    CommandRequest.Flags = CommandRequest.Flags | CommandRequest.CommandFlags.MoreData;
 
                                 if (cSPI.cSPILog.LogIsActive)
                                 {
@@ -279,9 +279,9 @@ namespace TallaRen
                                 CommandRequest.LogRecords = Segment.ToArray();
 
                                 if (CommandRequest.SegmentNumber == CommandRequest.NumberOfSegments)
-                                    CommandRequest.Flags = CommandRequest.Flags & ~CommandRequest.CommandFlags.MoreCommandDataAvailable;
+                                    CommandRequest.Flags = CommandRequest.Flags & ~CommandRequest.CommandFlags.MoreData;
                                 else
-                                    CommandRequest.Flags = CommandRequest.Flags | CommandRequest.CommandFlags.MoreCommandDataAvailable;
+                                    CommandRequest.Flags = CommandRequest.Flags | CommandRequest.CommandFlags.MoreData;
 
                                 if (cSPI.cSPILog.LogIsActive)
                                 {
@@ -338,7 +338,7 @@ namespace TallaRen
                                     // this is not the last segment
                                     CommandRequest.CommandText = SendCommandText.Substring(0, 20000);
                                     SendCommandText = SendCommandText.Substring(20000);
-                                    CommandRequest.Flags = CommandRequest.Flags | CommandRequest.CommandFlags.MoreCommandDataAvailable;
+                                    CommandRequest.Flags = CommandRequest.Flags | CommandRequest.CommandFlags.MoreData;
                                 }
                                 else
                                 {
@@ -347,7 +347,7 @@ namespace TallaRen
                                     // Setting the remainder to "" ends the do-while after this
                                     // segment.
                                     SendCommandText = "";
-                                    CommandRequest.Flags = CommandRequest.Flags & ~CommandRequest.CommandFlags.MoreCommandDataAvailable;
+                                    CommandRequest.Flags = CommandRequest.Flags & ~CommandRequest.CommandFlags.MoreData;
                                 }
                                 if (cSPI.cSPILog.LogIsActive)
                                 {

@@ -565,7 +565,7 @@ namespace TallaRen
                                 }
                             }
                         }
-                        else if (Request.FileAction == FileTaskRequest.ActionRequests.DeleteFile && Request.IsFolder == true)
+                        else if (Request.FileAction == FileTaskRequest.ActionRequests.Delete && Request.IsFolder == true)
                         {
                             // Folder delete recursion depth and breadth can get large with open files.
                             // Time waits until all sub files are deleted, so take awhile,
@@ -733,7 +733,7 @@ namespace TallaRen
                                     // failures.
                                     if (OtherConnector.OnLocalMachine || !object.ReferenceEquals(OtherConnector, m_Connector))
                                     {
-                                        AP.ActionResult = ActionPath.ActionResults.NotAttempted;
+                                        AP.ActionResult = ActionPath.ActionResults.NoAction;
                                         AP.ResultEx.EventCategory = SPIBase.EventCategory.CommunicationDisabled;
                                     }
                                     else

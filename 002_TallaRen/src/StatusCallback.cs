@@ -465,7 +465,7 @@ namespace TallaRen
 
                    StatusPackages = (JalmeDor.StatusPackages)SerializeHelper.Deserialize<JalmeDor.StatusPackages>(MELRADEXSerialized.SerializedData);
 
-                   if (MELRADEXSerialized.Method == MELRADEXSerialized.Methods.Callback)
+                   if (MELRADEXSerialized.Method == MELRADEXSerialized.Methods.CallbackStatusPackages)
                    {
                        // CallbackStatusPackages starts its own task again, so the handler runs on
                        // a further task and not on this one.

@@ -3,7 +3,7 @@ using System.Data;
 using System.Text;
 using System.Threading;
 using System.Transactions;
-using Microsoft.Data.SqlClient;
+using System.Data.SqlClient;
 using System.Data.OleDb;
 using LandaRia;
 using static SPIBaseSource;

@@ -366,7 +366,33 @@ namespace JalmeDor
             PathLost,
             Failure,
             PathOffline,
-            ReevaluateRule
+            ReevaluateRule,
+            Abandoned,
+            Cancelled,
+            Conflict,
+            ConnectionPending,
+            Discarded,
+            Exception,
+            FailedOnGenSignature,
+            FailureParentSystem,
+            Failure_DirNotEmpty,
+            Failure_FilenameBlocked,
+            FileException,
+            Incomplete,
+            Initialized,
+            NeedsAction,
+            Network,
+            NotFound,
+            OrigContentMissing,
+            Pending,
+            RESULT_ERROR_TIMEOUT,
+            RESULT_NEEDCOPY,
+            RESULT_REMOTE_EXCEPTION,
+            SendingDone,
+            SendingFailed,
+            Skipped,
+            Software,
+            WaitingOnAgent,
         }
         [Flags]
         public enum DestinationTypeFlags
@@ -408,7 +434,16 @@ namespace JalmeDor
             TraceSecurity = 0x80000,
             UseLocalSystemForIO = 0x100000,
             FailedSetOwner = 0x200000,
-            FailedSetSecurity = 0x400000
+            FailedSetSecurity = 0x400000,
+            IN_LINE_SECURITY = 0x800000,
+            IsArchived = 0x1000000,
+            IsTruncated = 0x2000000,
+            NoFastFileWrite = 0x4000000,
+            SECURITY_SOURCE_1 = 0x8000000,
+            SECURITY_SOURCE_2 = 0x10000000,
+            VerifyAfterCopy = 0x20000000,
+            AlterSACLs = 0x40000000,
+            RecurseFolders = 1 << 31,
         }
 
         [Flags]

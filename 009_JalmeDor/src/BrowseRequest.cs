@@ -82,7 +82,11 @@ namespace JalmeDor
             CloseSQLDbEnumeration,
             StartSQLStagingPathEnumeration,
             ContinueSQLStagingPathEnumeration,
-            CloseSQLStagingPathEnumeration
+            CloseSQLStagingPathEnumeration,
+            BrowseDone,
+            BrowseFiles,
+            TreeDoneError,
+            TreeEnumerationDone,
         }
 
         [Flags]
@@ -93,7 +97,8 @@ namespace JalmeDor
             UseSQLAuthorization = 0x2,
             SQLBrowseLocalServersOnly = 0x4,
             ReturnFiles = 8,
-            ProcessingFindData = 0x10
+            ProcessingFindData = 0x10,
+            ReturnedMoreThanRequested = 0x20,
         }
 
         /// <summary>

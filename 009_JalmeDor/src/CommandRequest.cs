@@ -201,6 +201,8 @@ public partial class CommandRequest
         FindJobByName = 0x800,              // Instead of finding jobs by job id, find jobs by job name
         FindByGroupName = 0x1000,           // Instead of finding jobs by folder id, find jobs by group name
         ForceStateScans = 0x2000,           // Instead of returning state result, force a scan first
+        DoStateCompare = 0x4000,
+        MultiPartMessage = 0x8000,
     }
 
     /// <summary>
@@ -506,6 +508,16 @@ public partial class CommandRequest
         ResetRuleSetStatistics,
         PingScheduler,
         RescanStates,
+        ComToConnector = 35,
+        GetSchProgramStatus = 36,
+        MelradexCommandShutdown = 37,
+        NewWorldOrder_ComToConnector = 38,
+        SetJobDisable = 39,
+        SetJobEnable = 40,
+        SetJobGroupDisable = 41,
+        SetJobGroupEnable = 42,
+        SetTriggerDisable = 43,
+        SetTriggerEnable = 44,
     }
 
     [Flags]

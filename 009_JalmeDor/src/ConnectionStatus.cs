@@ -44,7 +44,8 @@ public partial class ConnectionStatus
         /// <summary>
         /// A test response, meaning the remote has received everything
         /// </summary>
-        TestConnectionResponse = 0x20
+        TestConnectionResponse = 0x20,
+        InProcess = 0x40,
     }
 
     /// <summary>

@@ -18,7 +18,10 @@ namespace JalmeDor
 			NotSet = 0,
 			SignatureRequest = 1,
 			FileDataRequest = 2,
-			StatusUpdate = 3
+			StatusUpdate = 3,
+			DeltaRequestParallel = 4,
+			DeltaRequestSequential = 5,
+			DeltaResponse = 6,
 		}
 
 		/// <summary>
@@ -41,7 +44,9 @@ namespace JalmeDor
 			ReadFromSeed = 0x04, // 4
 			ReadingHeaderOnly = 0x08, // 8
 			SQLVerifyStatus = 0x10, // 16
-			SQLRestoreStatus = 0x20 // 32
+			SQLRestoreStatus = 0x20, // 32
+			NoCopy = 0x40,
+			ReturnSignature = 0x80,
 		}
 
 		[DataMember(Order = 2)]

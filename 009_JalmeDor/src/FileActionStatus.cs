@@ -25,7 +25,11 @@ namespace JalmeDor
 			DeltaStatus = 0x40,
 			IncompleteCopyProgress = 0x80,
 			IsFolder = 0x100,
-			VSSOpenInProgress = 0x200
+			VSSOpenInProgress = 0x200,
+			DelayedCopyReturn = 0x400,
+			DeltaCopyRequested = 0x800,
+			DeltaSourceSignaturePreparing = 0x1000,
+			GetAgain = 0x2000,
 		}
 
 		[DataMember(Order = 1)]

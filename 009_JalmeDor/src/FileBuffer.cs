@@ -39,7 +39,14 @@ namespace JalmeDor
 			LastOfSequence = 0x40000,
 			ReplyNeeded = 0x80000,
 			IsReply = 0x100000,
-			Encrypted = 0x200000
+			Encrypted = 0x200000,
+			DeltaBlockNumberReset = 0x400000,
+			EndCopyOnFile = 0x800000,
+			FirstSourceSignature = 0x1000000,
+			IsCommandBlockFollows = 0x2000000,
+			IsDataSinkResume = 0x4000000,
+			IsWriteComplete = 0x8000000,
+			UseBytesProcessed = 0x10000000,
 		}
 
 		[DataMember(Order = 1)]

@@ -27,7 +27,10 @@ namespace JalmeDor
 			/// This flag is sent by the client when it wants to get rid of all connected callbacks that are already associated with it.  The service will
 			/// drop call out to flush all existing connections so that the next query for callbacks will have all its need callbacks
 			/// </summary>
-			DropOldCallbacks = 0x8
+			DropOldCallbacks = 0x8,
+			GoodCertificate = 0x10,
+			NotAnMFTService = 0x20,
+			SendPublicCert = 0x40,
 		}
         /// <summary>
         /// ExData carries error details back to the connecting side. It is printed only when

@@ -40,6 +40,14 @@ namespace JalmeDor
         /// </summary>
         public static long s_RequestOrder = 0L;
 
+        /// <summary>
+        /// File I/O type of a request, as the file task code names it by alias.
+        /// </summary>
+        public enum FileIOTypeTypes
+        {
+            None = 0
+        }
+
         public enum ActionRequests
         {
             // server commands
@@ -93,7 +101,77 @@ namespace JalmeDor
             DeleteTempFiles = 49,
             CancelRequest = 50,
             ArchiveDeleteDir = 51,
-            ArchiveAlterDir = 52
+            ArchiveAlterDir = 52,
+            AddItemsToHashList = 53,
+            BackupSQLTransactionLog = 54,
+            Browse = 55,
+            BufferResendRequest = 56,
+            CHECK_DEST_BEFORE_COPY = 57,
+            CSendAndReceiveFile = 58,
+            CancelCallerTasks = 59,
+            CancelCopyBlockTasks = 60,
+            CancelCopyToRemote = 61,
+            CleanupOldCopies = 62,
+            CloseDestDelete = 63,
+            Connect = 64,
+            ConnectUser = 65,
+            Content = 66,
+            CopyCancelUrgent = 67,
+            CopyFileFromAgent = 68,
+            CopyFileRequest = 69,
+            CopyFileToAgent = 70,
+            CopyThenLoadRequest = 71,
+            CopyToSQL = 72,
+            CopyToSQLStage2 = 73,
+            CreatePath = 74,
+            DataSinkResume = 75,
+            DeltaRequestInProgress = 76,
+            DisconnectUser = 77,
+            ExecSQLText = 78,
+            ExecuteActionPaths = 79,
+            FileBufferDiscarded = 80,
+            FileErrorReturnCMD = 81,
+            FileInfo = 82,
+            FileTrans = 83,
+            FolderPermissions = 84,
+            GetChildren = 85,
+            GetProperties = 86,
+            GetVersion = 87,
+            IndexFilesInArchive = 88,
+            IsBackupMode = 89,
+            IsRestoreMode = 90,
+            JobSearch = 91,
+            Join = 92,
+            KillTask = 93,
+            ListPathAndSQLText = 94,
+            OpenDest = 95,
+            PauseDestWrites = 96,
+            Ping = 97,
+            RemoteCalcHashOnly = 98,
+            RemoteCopy = 99,
+            RemoveItemsFromHashList = 100,
+            RepeatLastBlock = 101,
+            ReportProgress = 102,
+            ReportProgressForAllJobs = 103,
+            ResendStreamBlock = 104,
+            ResumeDestWrites = 105,
+            ResumeWrites = 106,
+            ServiceTaskNotification = 107,
+            SetActTask = 108,
+            SetOption = 109,
+            Sleep = 110,
+            SourceClient = 111,
+            StreamFile = 112,
+            TestPath = 113,
+            Transfer = 114,
+            TreeBuildRequest = 115,
+            ValidateSQLDatabase = 116,
+            WRITE_COPY_BLOCK = 117,
+            WriteBlockBackRequest = 118,
+            WriteDataToFileWithOffset = 119,
+            WriteErrorReturned = 120,
+            ZipFileCreate = 121,
+            ffTransferWithForwarding = 122,
         }
 
         [Flags]
@@ -120,10 +198,11 @@ namespace JalmeDor
             /// includes it is negative.
             /// </summary>
             Folder2 = 1 << 31, // -2.147.483.648
+            VerifyMFTMediaProcessing = 32,
         }
 
         [Flags]
-        public enum RequestFlags : int
+        public enum RequestFlags : long
         {
             None = 0,
             CompareOneCRC = 1,
@@ -194,7 +273,22 @@ namespace JalmeDor
             /// 1 &lt;&lt; 31 is the sign bit of the int, so Flags becomes negative when this is
             /// set.
             /// </summary>
-            ForArchiveThin = 1 << 31,
+            ForArchiveThin = 1L << 31,
+            AddAnItemOnly = 1L << 32,
+            AsyncProcessedAndReturnToSource = 1L << 33,
+            Asynchronous = 1L << 34,
+            CloseWithDeleteSrc = 1L << 35,
+            CopyServerMachine = 1L << 36,
+            FileActionProgramRequest = 1L << 37,
+            FileActionUserRequest = 1L << 38,
+            ForceQueueHeader = 1L << 39,
+            Forwarded = 1L << 40,
+            IsAbort = 1L << 41,
+            LastBlock = 1L << 42,
+            ProcessReceivedResultFromRemoteHost = 1L << 43,
+            RobocopyServerMachine = 1L << 44,
+            HashProviderNative = 1L << 45,
+            HashProvider2008 = 1L << 46,
         }
 
         [Flags]
@@ -203,7 +297,9 @@ namespace JalmeDor
             None = 0,
             PossibleDuplicate = 1,
             ReturnSubfolders = 2,
-            UseLocalSystemForIO = 4
+            UseLocalSystemForIO = 4,
+            MELRADEXResend = 8,
+            PreferComClient = 16,
         }
 
 

@@ -55,6 +55,7 @@ namespace JalmeDor
 			None = 0,
 			LockingInstalled = 0x1,
 			DelayFileCopies = 0x2,
+			MaxActiveCopiesReached = 0x4,
 		};
 
 		[DataMember(Order = 8)]

@@ -4,7 +4,6 @@ using System.Runtime.Serialization;
 using System.Text;
 using LandaRia;
 using SPIStdEnumLib;
-using SPIStdEnumLib.Extensions;
 using System.Xml.Serialization;
 
 namespace JalmeDor

@@ -24,7 +24,10 @@ namespace JalmeDor
          None = 0,
          ClientMustUpgrade = 1,
          ClientUpgradeRecommended = 2,
-         FullStatus = 4
+         FullStatus = 4,
+         RequestTransactionMonitorInfo = 8,
+         ReturnListOfHandles = 16,
+         ProtocolVersionNotSupported = 32,
       }
 
       #region Properties and Datamembers

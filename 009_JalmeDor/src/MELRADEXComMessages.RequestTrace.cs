@@ -39,7 +39,23 @@ namespace JalmeDor
             ///<summary>
             /// Causes the trace buffer to be dumped to the trace file and then the trace will be re-opened to continue further log entries
             ///</summary>
-            TraceDumpWrapAndContinue = 6
+            TraceDumpWrapAndContinue = 6,
+            DisableTracing = 7,
+            ExternalService = 8,
+            FromAgent = 9,
+            FromHubService = 10,
+            FromProgram = 11,
+            Journal = 12,
+            LocksOnly = 13,
+            MelradexServiceTraceClear = 14,
+            MelradexServiceTraceOnce = 15,
+            MelradexServiceTraceStop = 16,
+            MelradexServiceTraceUpdate = 17,
+            RequestGroupDetails = 18,
+            RequestGroupList = 19,
+            RequestStatsData = 20,
+            ServiceAndService = 21,
+            TraceStopDump = 22,
         }
 
         ///<summary>

@@ -29,11 +29,11 @@ namespace JalmeDor
         {
             m_FileName = WinFindData.cFileName;
             m_FileAttributes = WinFindData.dwFileAttributes;
-            m_CreationTime = WinFindData.ftCreationTime;
-            m_LastAccessTime = WinFindData.ftLastAccessTime;
-            m_LastWriteTime = WinFindData.ftLastWriteTime;
+            m_CreationTime = SPIBase.SPI_IntegersToLong(WinFindData.ftCreationTime.dwHighDateTime, WinFindData.ftCreationTime.dwLowDateTime);
+            m_LastAccessTime = SPIBase.SPI_IntegersToLong(WinFindData.ftLastAccessTime.dwHighDateTime, WinFindData.ftLastAccessTime.dwLowDateTime);
+            m_LastWriteTime = SPIBase.SPI_IntegersToLong(WinFindData.ftLastWriteTime.dwHighDateTime, WinFindData.ftLastWriteTime.dwLowDateTime);
             // The size arrives as two 32-bit halves and is joined into one 64-bit value.
-            FileSize = SPIBase.SPI_IntegersToLong(WinFindData.nFileSizeHigh, WinFindData.nFileSizeLow);
+            FileSize = SPIBase.SPI_IntegersToLong((int)WinFindData.nFileSizeHigh, (int)WinFindData.nFileSizeLow);
             // This must run before the time conversion so that out-of-range FILETIMEs are clamped
             // before DateTime.FromFileTime sees them.
             FixBadDates();
@@ -50,10 +50,10 @@ namespace JalmeDor
         public MELRADEXFindDataMember(SPIStdEnumLib.WinAPIs.WIN32_FILE_ATTRIBUTE_DATA WinFindData, bool ConvertToUTC = false, bool FixZone = false)
         {
             m_FileAttributes = WinFindData.dwFileAttributes;
-            m_CreationTime = WinFindData.ftCreationTime;
-            m_LastAccessTime = WinFindData.ftLastAccessTime;
-            m_LastWriteTime = WinFindData.ftLastWriteTime;
-            FileSize = SPIBase.SPI_IntegersToLong(WinFindData.nFileSizeHigh, WinFindData.nFileSizeLow);
+            m_CreationTime = SPIBase.SPI_IntegersToLong(WinFindData.ftCreationTime.dwHighDateTime, WinFindData.ftCreationTime.dwLowDateTime);
+            m_LastAccessTime = SPIBase.SPI_IntegersToLong(WinFindData.ftLastAccessTime.dwHighDateTime, WinFindData.ftLastAccessTime.dwLowDateTime);
+            m_LastWriteTime = SPIBase.SPI_IntegersToLong(WinFindData.ftLastWriteTime.dwHighDateTime, WinFindData.ftLastWriteTime.dwLowDateTime);
+            FileSize = SPIBase.SPI_IntegersToLong((int)WinFindData.nFileSizeHigh, (int)WinFindData.nFileSizeLow);
             FixBadDates();
 
             if (ConvertToUTC)

@@ -45,6 +45,7 @@ namespace JalmeDor
 			TriggerAction,
 			TriggerEventGroup,
 			TriggerEvent,
+			Hub_LogTestConnection = 27,
 		}
 		#endregion
 
@@ -54,6 +55,7 @@ namespace JalmeDor
 		{
 			None = 0,
 			Delete = 1,
+			ApplyUpdateToHubOnly = 2,
 		}
 		#endregion
 

@@ -19,6 +19,9 @@ namespace JalmeDor
 			None = 0,
 			LicensesUpdated = 1,
 			SecurityTableChanged = 2,
+			NotAnEcho = 4,
+			SyncronizeNow = 8,
+			UpdateSecurityRights = 16,
 		}
 		#endregion
 

@@ -57,7 +57,22 @@ namespace JalmeDor
                     
       HubData                            = 48,
       HubRefreshRuleSets                 = 49,
-      ScanStates                         = 50
+      ScanStates                         = 50,
+      AddVolume = 51,
+      DetailedStatus = 52,
+      DisableActions = 53,
+      DisableRootPathBlockActions = 54,
+      DisableServerActions = 55,
+      GetStatus = 57,
+      HistoryChanged = 58,
+      None = 0,
+      SetJobDisable = 59,
+      SetJobEnable = 60,
+      SetJobGroupDisable = 61,
+      SetJobGroupEnable = 62,
+      SetTriggerDisable = 63,
+      SetTriggerEnable = 64,
+      SetVolumeSettings = 65,
       }
 
 

@@ -77,6 +77,8 @@ namespace JalmeDor
             ClientMustUpgrade = 0x00000001,
             ClientUpgradeRecommended = 0x00000002,
             NeedLicenseExchange = 0x00000004,
+            SPICommOutdated = 0x8,
+            SvrStatusInUse = 0x10,
         }
 
         [Flags]

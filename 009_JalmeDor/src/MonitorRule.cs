@@ -3,7 +3,7 @@ using System.Text;
 
 using System.IO;
 using System.Runtime.Serialization;
-using SPIStdEnumLib.WinAPIs;
+using static SPIStdEnumLib.WinAPIs;
 
 
 namespace JalmeDor
@@ -81,10 +81,10 @@ namespace JalmeDor
         /// <summary>
         /// Same stored value seen as the System.IO type; setting either property changes both.
         /// </summary>
-        public System.IO.FileAttributes IncludeIOAttr { get { return IncludeAttr; } set { IncludeAttr = value; } }
+        public System.IO.FileAttributes IncludeIOAttr { get { return (System.IO.FileAttributes)IncludeAttr; } set { IncludeAttr = (SPIStdEnumLib.WinAPIs.FileAttributes)value; } }
         [DataMember(Order = 4)]
         public SPIStdEnumLib.WinAPIs.FileAttributes ExcludeAttr { get; set; }
-        public System.IO.FileAttributes ExcludeIOAttr { get { return ExcludeAttr; } set { ExcludeAttr = value; } }
+        public System.IO.FileAttributes ExcludeIOAttr { get { return (System.IO.FileAttributes)ExcludeAttr; } set { ExcludeAttr = (SPIStdEnumLib.WinAPIs.FileAttributes)value; } }
 
         [DataMember(Order = 5)]
         public TFileMask[] FileMasks { get; set; }

@@ -124,6 +124,7 @@ namespace JalmeDor
             /// 0x3FFF). If a flag is added, All must be widened to include it.
             /// </summary>
             All = 0x3FFF,
+            MultiStatusPublish = 0x4000,
         }
         //********************************************************
         public PublisherInfo Clone(StatusChangeFlags StatusNeeded)

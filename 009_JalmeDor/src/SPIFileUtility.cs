@@ -48,6 +48,7 @@ namespace JalmeDor
             ioDontReposition = 0x10,
             ioCloseSuccess = 0x40,
             ioIsArchiveFile = 0x100,
+            MELRADEX_FileUtil_Calc_Hash_Forcefully = 0x200,
         }
 
         /// <summary>
@@ -61,6 +62,8 @@ namespace JalmeDor
             ioReqSetDates = 0x3,
             ioReqGetStatstics = 0x4, // 4
             ioReqReComputeCRC = 0x6,
+            CalculateHashForName = 7,
+            REQ_OPEN_LOCAL_COPY = 8,
         }
 
 

@@ -34,6 +34,7 @@ namespace JalmeDor
             , GroupStatus               = 256
             , InMFTScheduledGroup = 512
             , DeletingRoots = 1024
+            , HistoryDeleteActive = 2048
         }
         /// <summary>
         /// Cached byte estimate; zero means not yet computed, so ClassSize recomputes it on next

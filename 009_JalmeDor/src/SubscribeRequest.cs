@@ -80,6 +80,9 @@ namespace JalmeDor
 
             /// a request will be relayed "as received" and not with computer info before it going out
             RelayedRequest  = 0x10000,
+            JobStatus = 0x20000,
+            MelradexSubscriptionSaveForRestore = 0x40000,
+            SendChangesOnly = 0x80000,
 
         }
 

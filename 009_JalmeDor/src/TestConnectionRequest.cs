@@ -27,6 +27,9 @@ namespace JalmeDor
         /// <summary>
         /// Order starts at 2. Order values only need to be ascending, not contiguous.
         /// </summary>
+        [DataMember(Order = 1)]
+        public MELRADEXMessageHeader MsgHeader { get; set; }
+
         [DataMember(Order = 2)]
         public string JobDisplayId { get; set; } // job's display Id
 

@@ -396,7 +396,8 @@ namespace JalmeDor
             SHDID_COMPUTER_IMAGING = 18,
             SHDID_COMPUTER_AUDIO = 19,
             SHDID_COMPUTER_SHAREDDOCS = 20,
-            SHDID_MOBILE_DEVICE = 21
+            SHDID_MOBILE_DEVICE = 21,
+            COLLECTION = 22,
         }
     }
 
@@ -945,7 +946,7 @@ namespace JalmeDor
         /// ioDelta".
         /// </summary>
         [Flags]
-        public enum MELRADEX_File_Request_Flags
+        public enum MELRADEX_File_Request_Flags : long
         {
             None = 0,
             ioUseBackupRead = 1,
@@ -975,7 +976,16 @@ namespace JalmeDor
             ioBackupReadNotSupported = 16777216,
             ioDeltaForce = 33554432,
             ioUsedOpenFile = 67108864,
-            ioUsedOldSnapshot = 134217728
+            ioUsedOldSnapshot = 134217728,
+            MELRADEX_File_Block_Read = 268435456,
+            MELRADEX_File_Create_Only = 536870912,
+            MELRADEX_File_Dedupe_Restore = 1073741824,
+            MELRADEX_File_Delta_CreateIfNoSource = 1L << 31,
+            MELRADEX_File_Overwrite = 1L << 32,
+            MELRADEX_File_ReadWrite_Open = 1L << 33,
+            MELRADEX_File_Request_Delta = 1L << 34,
+            PATH_SET_TARGET_FORCED = 1L << 35,
+            UseCallerACLs = 1L << 36,
         }
     }
 }

@@ -30,6 +30,7 @@ namespace StatusWebConfigurationLib
         private string _EntraTenantId;
         private string _GraphClientSecret;
         private string _GraphClientCertThumbprint;
+        private bool _EncryptData;
 
         public string TraceFolder
         {
@@ -111,6 +112,18 @@ namespace StatusWebConfigurationLib
             set
             {
                 if ((value ?? "") != (_GraphClientCertThumbprint ?? "")) { _GraphClientCertThumbprint = value; OnPropertyChanged(); }
+            }
+        }
+        /// <summary>
+        /// When true, the names and folders StatusWebConfig keeps in its own settings are stored
+        /// encrypted.
+        /// </summary>
+        public bool EncryptData
+        {
+            get => _EncryptData;
+            set
+            {
+                if (value != _EncryptData) { _EncryptData = value; OnPropertyChanged(); }
             }
         }
 

@@ -18,6 +18,7 @@ using System.IO;
 using WelreRix;
 
 using LandaRia;
+using static LandaRia.SPIBase;
 
 using SPIStdBaseWLib;
 using System.ComponentModel;
@@ -815,9 +816,8 @@ namespace MFTDbHistoryLib
       }
 
       /// <summary>
-      /// The entity connection string is cached until DBProviderConnectionString changes. This
-      /// variant uses the MFTHistoryModel metadata names, while the wrapper variant uses
-      /// MftDbHistoryModel. Whichever runs first fills the shared cache.
+      /// The entity connection string is cached until DBProviderConnectionString changes. Both
+      /// this and the wrapper variant use the MFTHistoryModel metadata names.
       /// </summary>
       public MFTHistoryEntities CreateMFTHistoryEntitiesContext(IsolationLevel IsolationLevel = IsolationLevel.ReadCommitted, bool SuspendExecutionStrategy = false)
       {
@@ -876,7 +876,7 @@ namespace MFTDbHistoryLib
             // Build the entity framework connection string.
 
             EntityConnectionStringBuilder entityBuilder = new EntityConnectionStringBuilder();
-            entityBuilder.Metadata = @"res://*/MftDbHistoryModel.csdl|res://*/MftDbHistoryModel.ssdl|res://*/MftDbHistoryModel.msl";
+            entityBuilder.Metadata = @"res://*/MFTHistoryModel.csdl|res://*/MFTHistoryModel.ssdl|res://*/MFTHistoryModel.msl";
             entityBuilder.Provider = DBProviderName;
             entityBuilder.ProviderConnectionString = DBProviderConnectionString;
 
@@ -1846,12 +1846,12 @@ namespace MFTDbHistoryLib
                         StringValue = "",
                      };
                      HistContext.HistoryControls.Add(HistControl);
-                     decimal? DecimalBigIntValue = HistControl.BigIntValue;
+                     decimal? AddedBigIntValue = HistControl.BigIntValue;
 
                      // Prevent the increment from resulting in a number that exceeds
                      // the 32 bit signed value limit.
 
-                     if (DecimalBigIntValue >= (int.MaxValue - Increment))
+                     if (AddedBigIntValue >= (int.MaxValue - Increment))
                      {
                         HistControl.BigIntValue = 1;
                      }

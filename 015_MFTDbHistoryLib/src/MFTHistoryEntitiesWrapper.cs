@@ -91,7 +91,7 @@ namespace MFTDbHistoryLib
                         {
                             // Counts are read after the decrement, so they show the contexts still
                             // open.
-                            SPIBaseSource.cSPI.cSPILog.InsertMsg(string.Format("Disposed MFTHistoryEntities. NumActiveContexts={0:n0}, MaxNumActiveContexts={1:n0}", NumActiveContexts, MaxNumActiveContexts), updsum: true, silent: true); /* DEBUG INSTRUMENTATION */
+                            SPIBaseSource.cSPI.cSPILog.InsertMsg(string.Format("Disposed MFTHistoryEntities. NumActiveContexts={0:n0}, MaxNumActiveContexts={1:n0}", NumActiveContexts, MaxNumActiveContexts), true, true); /* DEBUG INSTRUMENTATION */
                         }
                         // Closes the trace entry opened in the constructor, so the traced routine
                         // spans the wrapper's whole lifetime rather than one call.

@@ -15,7 +15,7 @@ using static LandaRia.SPIBase;
 using static SPIStdBaseWLib.SPIBaseW;
 using static SPIStdEnumLib.SPIEnums;
 using static SPIStdEnumLib.WinAPIs;
-using static VelvaTec.SPIBaseSource;
+using static SPIBaseSource;
 
 namespace VelvaTec
 {
@@ -1038,7 +1038,7 @@ EndOfProc: ;
       }
       catch (Exception e)
       {
-        cSPI.SPI_ErrAttach(0, "Remote Differential Compression (RDC) is not installed or supported. Delta processing cannot be performed. ", ExError: e);
+        cSPI.SPI_ErrAttach(0, "Remote Differential Compression (RDC) is not installed or supported. Delta processing cannot be performed. ", Exception: e);
         // Setting zero here marks RDC as unavailable and stops the check from running again.
         m_RDCVersion = 0;
         return m_RDCVersion;

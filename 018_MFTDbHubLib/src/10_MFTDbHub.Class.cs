@@ -14,7 +14,7 @@ using LandaRia;
 using WelreRix;
 using SPIComConfigLib;
 using IxlaLia;
-using MftDBHistoryLib;
+using MFTDbHistoryLib;
 
 namespace MFTDbHubLib
 {

@@ -14,7 +14,6 @@ using System.Threading;
 using System.Threading.Tasks;
 using System.Transactions;
 using MFTDbHistoryLib;
-using MFTDbHubLib.Models;
 using SPICryptoLib;
 using SPIComConfigLib;
 using LandaRia;

@@ -13,23 +13,15 @@ using System.Security.Cryptography.X509Certificates;
 using System.Security.Cryptography;
 using System.Data;
 using SPICryptoLib;
-using MFTDbDataLib;
 using SPIStdBaseWLib;
 using SPIComConfigLib;
 
-using RuleSetItem = MFTEntities.RuleSet;
-using CustomQueryRow = MftDBConfig.CustomQueryRow;
 using MFTDbHistoryLib;
 
 namespace MFTDbHubLib
 {
 public partial class MFTDbHub
 {
-    public class InitializeHubDBResponse
-    {
-        public SPIException MELRADEXEx = null;
-    }
-
     public async Task<InitializeHubDBResponse> InitializeHubDBAsync( DbMRUItem MRUItem, InitializeHubDBOptions Options )
     {
         // This is kept so it can be restored in the finally block if opening fails.

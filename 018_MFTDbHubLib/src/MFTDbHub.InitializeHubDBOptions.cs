@@ -22,6 +22,7 @@ public enum InitializeHubDBOptions : int
     EncryptConnectionMandatory = 8,
     EncryptConnectionStrict    = 16,
     RetryFailedDBOpen          = 32,
+    ReplaceExistingHubRecord   = 64,
     }   // End Enum MFTDbHub.InitializeHubDBOptions
 
 //-----------------------------

@@ -4,7 +4,6 @@ namespace MFTDbHubLib
     using System;
     using System.Threading.Tasks;
     using LandaRia;
-    using MftGlobal;
     using System.Data.Entity;
     using System.Data;
     using System.Linq;
@@ -16,9 +15,7 @@ namespace MFTDbHubLib
     using System.Security.Cryptography;
     using SPIStdBaseWLib;
     using WelreRix;
-    using Exceptions;
     using MFTDbHistoryLib;
-    using MFTActionInterpreter;
     using IxlaLia;
     using System.Data.SqlClient;
     public partial class MFTDbHub
@@ -49,14 +46,6 @@ namespace MFTDbHubLib
             public bool DBUpgraded { get; set; }
             public bool AllHistoryDatabasesInitialized { get; set; }
             public Dictionary<int, SPIException> HistoryErrors { get; set; } = new Dictionary<int, SPIException>();
-        }
-
-        public class ChangeHubAssignmentResponse
-        {
-            public bool NoLongerHub { get; set; }
-            public bool HasBusyHub { get; set; }
-            public short HubIdAssigned { get; set; }
-            public SPIException MELRADEXEx { get; set; }
         }
 
         public class DeleteResponse

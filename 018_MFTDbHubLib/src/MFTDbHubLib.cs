@@ -17,7 +17,6 @@ using System.Data.SqlClient;
 using System.IO;
 using SPICryptoLib;
 using System.Security.Cryptography;
-using static IxlaLia.SPIDBHelpers;
 using static LandaRia.SPIBase;
 
 

@@ -9,9 +9,7 @@ using SPIStdBaseWLib;
 using SPIStdEnumLib;
 
 using MFTDbHubLib;
-using static MFTDbHubLib.MFTHubDbFactory;
 using static SPIStdEnumLib.MFTEnums;
-using static LandaRia.StdUtils;
 
 namespace MFTDbHubLib {
   public partial class Server : IIdentifier<int> {

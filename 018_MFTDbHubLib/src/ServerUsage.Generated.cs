@@ -5,9 +5,7 @@ using SPIStdBaseWLib;
 using SPIStdEnumLib;
 
 using MFTDbHubLib;
-using static MFTDbHubLib.MFTHubDbFactory;
 using static SPIStdEnumLib.MFTEnums;
-using static LandaRia.StdUtils;
 
 namespace MFTDbHubLib {
   public partial class ServerUsage : IIdentifier<(System.DateTime, string)> {

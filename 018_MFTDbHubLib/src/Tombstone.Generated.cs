@@ -6,9 +6,7 @@ using SPIStdBaseWLib;
 using SPIStdEnumLib;
 
 using MFTDbHubLib;
-using static MFTDbHubLib.MFTHubDbFactory;
 using static SPIStdEnumLib.MFTEnums;
-using static LandaRia.StdUtils;
 
 namespace MFTDbHubLib {
   public partial class Tombstone : IIdentifier<System.Guid> {

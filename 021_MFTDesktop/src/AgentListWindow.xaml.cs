@@ -519,7 +519,7 @@ namespace MFTDesktop
                      // m_HubIsActive was read in ValidateChangesAsync, so the notice depends on
                      // the hub state at validation time. Updates use the same change type as adds;
                      // deletes are told apart only by the KeyIsDeleted flag.
-                     Globals.SendDbUpdateToHub(new MFTDBUpdate() { ChangeId=Guid.NewGuid(), ChangeType=MFTDBUpdate.MFTDBUpdate_Types.AgentAdded, Flags=0, KeyLong=AgentItem.ServerId });
+                     Globals.SendDbUpdateToHub(new MFTDBUpdate() { ChangeId=Guid.NewGuid(), ChangeType=MFTDBUpdate.MFTDBUpdate_Types.Server, Flags=0, KeyLong=AgentItem.ServerId });
                     }
 
                  //+++ Done +++
@@ -546,7 +546,7 @@ namespace MFTDesktop
              //++++++++++++++++++++++++++
              // Load our IDX value
              //++++++++++++++++++++++++++
-             MFTHubRequest HubRequest = new MFTHubRequest() { RequestType = MFTHubRequest.RequestTypes.RangeItemIDX, DBGuid=Globals.g_cMFTDb.HubDBGuid };
+             MFTHubRequest HubRequest = new MFTHubRequest() { RequestType = MFTHubRequest.RequestTypes.NewServerId, DBGuid=Globals.g_cMFTDb.HubDBGuid };
              // The new ServerId comes from the hub, which is why ValidateChangesAsync refuses to
              // add agents unless the hub is connected.
              MFTHubResponse HubResponse = Globals.HubConnector.HubRequest(HubRequest);
@@ -658,7 +658,7 @@ namespace MFTDesktop
              //+++ Do we need to notify our Agent? +++
              if (m_HubIsActive)
                {
-                Globals.SendDbUpdateToHub(new MFTDBUpdate(){ChangeId=Guid.NewGuid(), ChangeType = MFTDBUpdate.MFTDBUpdate_Types.AgentAdded, Flags=0, KeyLong = NewServerRecord.ServerId});
+                Globals.SendDbUpdateToHub(new MFTDBUpdate(){ChangeId=Guid.NewGuid(), ChangeType = MFTDBUpdate.MFTDBUpdate_Types.Server, Flags=0, KeyLong = NewServerRecord.ServerId});
                }
 
 
@@ -689,7 +689,7 @@ namespace MFTDesktop
              if (m_HubIsActive)
                {
                 // Deletes reuse the AgentAdded change type with the KeyIsDeleted flag.
-                Globals.SendDbUpdateToHub(new MFTDBUpdate(){ChangeId=Guid.NewGuid(), ChangeType = MFTDBUpdate.MFTDBUpdate_Types.AgentAdded, Flags=MFTDBUpdate.MFTDBUpdate_Flags.KeyIsDeleted, KeyLong=AgentItem.ServerId});
+                Globals.SendDbUpdateToHub(new MFTDBUpdate(){ChangeId=Guid.NewGuid(), ChangeType = MFTDBUpdate.MFTDBUpdate_Types.Server, Flags=MFTDBUpdate.MFTDBUpdate_Flags.Delete, KeyLong=AgentItem.ServerId});
                }
 
              //+++ Done +++

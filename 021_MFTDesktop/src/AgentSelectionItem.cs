@@ -7,7 +7,7 @@ using System.Reflection;
 using System.Windows;
 using MFTCommonLib;
 using MFTObjSecurityLib;
-using MftDbLib;
+using MFTDbHubLib;
 using SPIBaseSource;
 using WelreRix;
 using LandaRia;
@@ -65,7 +65,7 @@ namespace MFTDesktop
             // Clear the list
             AgentList.Clear();
 
-            using (MftDbLib.MFTEntitiesWrapper EntitiesWrapper = MFTDesktop.Globals.g_cMFTDb.CreateMftEntitiesWrapper(System.Data.IsolationLevel.ReadCommitted, 0, false))
+            using (MFTDbHubLib.MFTEntitiesWrapper EntitiesWrapper = MFTDesktop.Globals.g_cMFTDb.CreateMftEntitiesWrapper(System.Data.IsolationLevel.ReadCommitted, 0, false))
             {
                MftEntities EntitiesContext = EntitiesWrapper.MFTEntities;
 

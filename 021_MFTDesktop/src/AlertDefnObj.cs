@@ -6,7 +6,7 @@ using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
 using LandaRia;
-using MftDbLib;
+using MFTDbHubLib;
 using MFTCommonLib;
 using MFTObjSecurityLib;
 using MFTConnectorLib;
@@ -23,7 +23,7 @@ namespace MFTDesktop
 
         private const string ModuleName = "AlertDefnObj";
         private ObservableCollection<AlertFilterObject> m_AlertFilters = new ObservableCollection<AlertFilterObject>();
-        private MftDbLib.AlertDefn m_AlertDefnEntity;
+        private MFTDbHubLib.AlertDefn m_AlertDefnEntity;
         private Guid m_RuleSetId = Guid.Empty;
         private ObservableCollection<AlertDefn> m_PossibleAlertDefnsForFilter = new ObservableCollection<AlertDefn>();
         private WizardWindow m_WizardWindow;
@@ -49,7 +49,7 @@ namespace MFTDesktop
         /// entity must not be null. The query uses AsNoTracking, so the result is not tied to the
         /// disposed context.
         /// </summary>
-        public void RefreshAlertDefnEntity(MftDbLib.AlertDefn NewEntitry = null)
+        public void RefreshAlertDefnEntity(MFTDbHubLib.AlertDefn NewEntitry = null)
         {
             if (NewEntitry != null) {
                 m_AlertDefnEntity = NewEntitry;
@@ -88,7 +88,7 @@ namespace MFTDesktop
             get { return m_AlertDefnEntity.AlertDefnId; }
         }
 
-        public MftDbLib.AlertDefn AlertDefnEntity
+        public MFTDbHubLib.AlertDefn AlertDefnEntity
         {
             get { return m_AlertDefnEntity; }
         }
@@ -170,7 +170,7 @@ namespace MFTDesktop
 
                 using (var Wrapper = Globals.g_cMFTDb.CreateMftEntitiesWrapper(IsolationLevel.ReadCommitted)) {
                     var EntitiesContext = Wrapper.MFTEntities;
-                    foreach (MftDbLib.AlertDefn AlertDefn in EntityHelper.ExecuteLinqQuery(() => {
+                    foreach (MFTDbHubLib.AlertDefn AlertDefn in EntityHelper.ExecuteLinqQuery(() => {
                         return EntitiesContext.AlertDefns.AsNoTracking().OrderBy(a => a.AlertName).ToList();
                     }, "AlertDefnList")) {
                         m_PossibleAlertDefnsForFilter.Add(AlertDefn);
@@ -218,7 +218,7 @@ namespace MFTDesktop
             }
         }
 
-        public override void ApplyUpdates(MftDbLib.MftEntities PassedContext = null)
+        public override void ApplyUpdates(MFTDbHubLib.MftEntities PassedContext = null)
         {
             int methodTrackId = 0;
             MFTEntitiesWrapper Wrapper = null;
@@ -228,7 +228,7 @@ namespace MFTDesktop
                 // A context passed in belongs to the caller and is not disposed here. Only a
                 // wrapper created in this method is disposed in finally. SaveChanges runs on
                 // either context.
-                MftDbLib.MftEntities EntitiesContext = PassedContext;
+                MFTDbHubLib.MftEntities EntitiesContext = PassedContext;
                 if (EntitiesContext == null) {
                     Wrapper = Globals.g_cMFTDb.CreateMftEntitiesWrapper(IsolationLevel.ReadCommitted);
                     EntitiesContext = Wrapper.MFTEntities;
@@ -347,7 +347,7 @@ namespace MFTDesktop
             return _CreateWithWizard;
         }
 
-        public override bool DeleteItem(MftDbLib.MftEntities PassedContext = null)
+        public override bool DeleteItem(MFTDbHubLib.MftEntities PassedContext = null)
         {
             bool _DeleteItem = false;
             int methodTrackId = 0;
@@ -381,7 +381,7 @@ namespace MFTDesktop
                     if (RuleSetItem.IsEnabled) {
                         MFTDBUpdate DBUpdate = new MFTDBUpdate();
                         DBUpdate.ChangeId = Guid.NewGuid();
-                        DBUpdate.ChangeType = MFTDBUpdate.MFTDBUpdate_Types.Alert;
+                        DBUpdate.ChangeType = MFTDBUpdate.MFTDBUpdate_Types.AlertDefn;
                         DBUpdate.Flags = MFTDBUpdate.MFTDBUpdate_Flags.None;
                         DBUpdate.KeyGUID = RuleSetItem.RuleSetId;
                         Globals.SendDbUpdateToHub(DBUpdate);
@@ -550,7 +550,7 @@ namespace MFTDesktop
                 // Store Into List
                 using (var Wrapper = Globals.g_cMFTDb.CreateMftEntitiesWrapper(IsolationLevel.ReadCommitted)) {
                     var EntitiesContext = Wrapper.MFTEntities;
-                    foreach (MftDbLib.AlertFilter AlertFilter in EntityHelper.ExecuteLinqQuery(() => {
+                    foreach (MFTDbHubLib.AlertFilter AlertFilter in EntityHelper.ExecuteLinqQuery(() => {
                         return EntitiesContext.AlertFilters.AsNoTracking().Where(af => af.AlertDefnId == m_AlertDefnEntity.AlertDefnId && af.RuleSetId == m_RuleSetId).OrderBy(af => af.FilterType).ToList();
                     }, "AlertFilters")) {
                         m_AlertFilters.Add(new AlertFilterObject(AlertFilter, this));

@@ -1,4 +1,4 @@
-using MftDbLib;
+using MFTDbHubLib;
 using MFTConnectorLib;
 using MFTCommonLib;
 using WelreRix;
@@ -37,7 +37,7 @@ namespace MFTDesktop
     private const string ModuleName = "AlertFilterObject";
 
 
-    MftDbLib.AlertFilter m_AlertFilterEntity = null;
+    MFTDbHubLib.AlertFilter m_AlertFilterEntity = null;
 
     private Guid m_ParentRuleSetId = Guid.Empty;
 
@@ -162,7 +162,7 @@ namespace MFTDesktop
       SetUIProperties();
     }
 
-    public AlertFilterObject(MftDbLib.AlertFilter AlertFilterEntity, MFTObject ParentObj)
+    public AlertFilterObject(MFTDbHubLib.AlertFilter AlertFilterEntity, MFTObject ParentObj)
     {
       m_AlertFilterEntity = AlertFilterEntity;
       this.ParentObject = ParentObj;
@@ -663,7 +663,7 @@ namespace MFTDesktop
     /// Appends AlertFilter changes to database
     /// </summary>
     /// <remarks></remarks>
-    public override void ApplyUpdates(MftDbLib.MftEntities PassedContext = null)
+    public override void ApplyUpdates(MFTDbHubLib.MftEntities PassedContext = null)
     {
       int hEnter = 0;
       RuleSet ruleSet = null;
@@ -756,7 +756,7 @@ namespace MFTDesktop
             Globals.SendDbUpdateToHub(new MFTDBUpdate()
             {
               ChangeId = Guid.NewGuid(),
-              ChangeType = MFTDBUpdate.MFTDBUpdate_Types.eRuleSetUpdate,
+              ChangeType = MFTDBUpdate.MFTDBUpdate_Types.RuleSet,
               Flags = MFTDBUpdate.MFTDBUpdate_Flags.None,
               KeyGUID = m_ParentRuleSetId
             });
@@ -886,7 +886,7 @@ namespace MFTDesktop
     /// </summary>
     /// <returns></returns>
     /// <remarks>Returns true if the alert filter was deleted</remarks>
-    public override bool DeleteItem(MftDbLib.MftEntities PassedContext = null)
+    public override bool DeleteItem(MFTDbHubLib.MftEntities PassedContext = null)
     {
       bool functionReturnValue = false;
       int hEnter = 0;
@@ -929,7 +929,7 @@ namespace MFTDesktop
               Globals.SendDbUpdateToHub(new MFTDBUpdate()
               {
                 ChangeId = Guid.NewGuid(),
-                ChangeType = MFTDBUpdate.MFTDBUpdate_Types.eRuleSetUpdate,
+                ChangeType = MFTDBUpdate.MFTDBUpdate_Types.RuleSet,
                 Flags = MFTDBUpdate.MFTDBUpdate_Flags.None,
                 KeyGUID = ruleSet.RuleSetId
               });

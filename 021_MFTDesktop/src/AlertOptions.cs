@@ -33,7 +33,7 @@ namespace MFTDesktop
         private string m_SMTPUserName = "";
         private string m_SMTPPassword = "";
         private Guid m_SelectedSMTPProfileId = Guid.Empty;
-        private MftDbLib.SmtpProfile m_SMTPProfile = null;
+        private MFTDbHubLib.SmtpProfile m_SMTPProfile = null;
         private bool m_SMTPProfileIsNew = false;
         private Guid m_SavedSelectedSMTPProfileId = Guid.Empty;
         private Guid m_SelectedAlertDefnId = Guid.Empty;
@@ -41,7 +41,7 @@ namespace MFTDesktop
         private string m_AlertDefnAlertName = "";
         private string m_AlertDefnAlertAddress = "";
         private Guid m_AlertDefnSmtpProfileId = Guid.Empty;
-        private MftDbLib.AlertDefn m_AlertDfn = null;
+        private MFTDbHubLib.AlertDefn m_AlertDfn = null;
         private bool m_AlertDfnIsNew = false;
         private MFTEnums.AlertDefn_Flags m_AlertDefnFlags = MFTEnums.AlertDefn_Flags.None;
         private ObservableCollection<AlertFilterObject> m_DefaultAlertFilters = new ObservableCollection<AlertFilterObject>();
@@ -248,16 +248,16 @@ namespace MFTDesktop
         /// Reads from the database on every get, so raising a change for "SMTPProfiles" makes the
         /// bound list re-query.
         /// </summary>
-        public List<MftDbLib.SmtpProfile> SMTPProfiles
+        public List<MFTDbHubLib.SmtpProfile> SMTPProfiles
         {
             get
             {
-                List<MftDbLib.SmtpProfile> DbItems = null;
+                List<MFTDbHubLib.SmtpProfile> DbItems = null;
 
-                DbItems = new List<MftDbLib.SmtpProfile>();
-                using (MftDbLib.MFTEntitiesWrapper Wrapper = Globals.g_cMFTDb.CreateMftEntitiesWrapper(IsolationLevel.ReadCommitted))
+                DbItems = new List<MFTDbHubLib.SmtpProfile>();
+                using (MFTDbHubLib.MFTEntitiesWrapper Wrapper = Globals.g_cMFTDb.CreateMftEntitiesWrapper(IsolationLevel.ReadCommitted))
                 {
-                    MftDbLib.MftEntities EntitiesContext = Wrapper.MFTEntities;
+                    MFTDbHubLib.MftEntities EntitiesContext = Wrapper.MFTEntities;
                     DbItems.AddRange(EntitiesContext.SmtpProfiles);
                 }
                 return DbItems;
@@ -310,7 +310,7 @@ namespace MFTDesktop
         /// Assigning a profile reloads every SMTP field from it and resets the change and error
         /// tracking. Any unsaved edits to the previous profile are dropped.
         /// </summary>
-        public MftDbLib.SmtpProfile SelectedSMTPProfile
+        public MFTDbHubLib.SmtpProfile SelectedSMTPProfile
         {
             get { return m_SMTPProfile; }
             set
@@ -452,7 +452,7 @@ namespace MFTDesktop
         /// Assigning a definition reloads the alert fields and resets the change tracking for the
         /// whole view. That includes the SMTP fields, which are reloaded from the current profile.
         /// </summary>
-        public MftDbLib.AlertDefn SelectedAlertDefn
+        public MFTDbHubLib.AlertDefn SelectedAlertDefn
         {
             get { return m_AlertDfn; }
             set
@@ -467,16 +467,16 @@ namespace MFTDesktop
             }
         }
 
-        public List<MftDbLib.AlertDefn> AlertDefinitions
+        public List<MFTDbHubLib.AlertDefn> AlertDefinitions
         {
             get
             {
-                List<MftDbLib.AlertDefn> DbItems = null;
+                List<MFTDbHubLib.AlertDefn> DbItems = null;
 
-                DbItems = new List<MftDbLib.AlertDefn>();
-                using (MftDbLib.MFTEntitiesWrapper Wrapper = Globals.g_cMFTDb.CreateMftEntitiesWrapper(IsolationLevel.ReadCommitted))
+                DbItems = new List<MFTDbHubLib.AlertDefn>();
+                using (MFTDbHubLib.MFTEntitiesWrapper Wrapper = Globals.g_cMFTDb.CreateMftEntitiesWrapper(IsolationLevel.ReadCommitted))
                 {
-                    MftDbLib.MftEntities EntitiesContext = Wrapper.MFTEntities;
+                    MFTDbHubLib.MftEntities EntitiesContext = Wrapper.MFTEntities;
                     DbItems.AddRange(EntitiesContext.AlertDefns);
                 }
                 return DbItems;
@@ -537,7 +537,7 @@ namespace MFTDesktop
         /// fields, then stamp audit fields, then save, then reset, and notify the hub last. The hub
         /// is told only after SaveChanges has succeeded. Exceptions are reported and rethrown.
         /// </summary>
-        public override void ApplyUpdates(MftDbLib.MftEntities PassedContext = null)
+        public override void ApplyUpdates(MFTDbHubLib.MftEntities PassedContext = null)
         {
             int Lvl = 0;
             bool SentSmtpUpdate = false;
@@ -571,9 +571,9 @@ namespace MFTDesktop
                     }
                 }
 
-                using (MftDbLib.MFTEntitiesWrapper Wrapper = Globals.g_cMFTDb.CreateMftEntitiesWrapper(IsolationLevel.ReadCommitted))
+                using (MFTDbHubLib.MFTEntitiesWrapper Wrapper = Globals.g_cMFTDb.CreateMftEntitiesWrapper(IsolationLevel.ReadCommitted))
                 {
-                    MftDbLib.MftEntities EntitiesContext = Wrapper.MFTEntities;
+                    MFTDbHubLib.MftEntities EntitiesContext = Wrapper.MFTEntities;
 
                     if (m_SMTPProfile != null)
                     {
@@ -733,7 +733,7 @@ namespace MFTDesktop
                     Globals.SendDbUpdateToHub(new MFTDBUpdate()
                     {
                         ChangeId = Guid.NewGuid(),
-                        ChangeType = MFTDBUpdate.MFTDBUpdate_Types.AlertDefnUpdate,
+                        ChangeType = MFTDBUpdate.MFTDBUpdate_Types.AlertDefn,
                         KeyGUID = m_AlertDfn.AlertDefnId
                     });
                 }
@@ -742,7 +742,7 @@ namespace MFTDesktop
                     Globals.SendDbUpdateToHub(new MFTDBUpdate()
                     {
                         ChangeId = Guid.NewGuid(),
-                        ChangeType = MFTDBUpdate.MFTDBUpdate_Types.SMTPProfileUpdate,
+                        ChangeType = MFTDBUpdate.MFTDBUpdate_Types.SMTPProfile,
                         KeyGUID = m_SMTPProfile.SMTPProfileId
                     });
                 }
@@ -826,7 +826,7 @@ namespace MFTDesktop
             throw new NotSupportedException();
         }
 
-        public override bool DeleteItem(MftDbLib.MftEntities PassedContext = null)
+        public override bool DeleteItem(MFTDbHubLib.MftEntities PassedContext = null)
         {
             bool ret = false;
             int Lvl = 0;
@@ -1016,7 +1016,7 @@ namespace MFTDesktop
                 OnPropertyChanged("AsWizard", true, false);
                 m_SavedSelectedSMTPProfileId = m_SelectedSMTPProfileId;
                 SelectedSMTPProfileId = Guid.Empty;
-                m_SMTPProfile = new MftDbLib.SmtpProfile();
+                m_SMTPProfile = new MFTDbHubLib.SmtpProfile();
 
                 m_SMTPProfile.ProfileName = "new";
                 m_SMTPProfile.SMTPProfileId = Guid.NewGuid();
@@ -1063,9 +1063,9 @@ namespace MFTDesktop
                 SPIBaseSource.cSPI.SPIEnter("AlertOptions.DeleteSMTPProfile");
 
                 Guid DeletedSmtpId = m_SMTPProfile.SMTPProfileId;
-                using (MftDbLib.MFTEntitiesWrapper Wrapper = Globals.g_cMFTDb.CreateMftEntitiesWrapper(IsolationLevel.ReadCommitted))
+                using (MFTDbHubLib.MFTEntitiesWrapper Wrapper = Globals.g_cMFTDb.CreateMftEntitiesWrapper(IsolationLevel.ReadCommitted))
                 {
-                    MftDbLib.MftEntities EntitiesContext = Wrapper.MFTEntities;
+                    MFTDbHubLib.MftEntities EntitiesContext = Wrapper.MFTEntities;
                     if (m_SMTPProfile != null &&
                         Globals.g_WPFThemes.DisplayConfirm(string.Format("Are you sure you want to delete SMTP Profile {0}?  All Alert Profiles that reference this profile will also be deleted.",
                             m_SMTPProfile.ProfileName), null, null, WindowStartupLocation.CenterOwner, null, 400))
@@ -1087,7 +1087,7 @@ namespace MFTDesktop
                     Globals.SendDbUpdateToHub(new MFTDBUpdate()
                     {
                         ChangeId = Guid.NewGuid(),
-                        ChangeType = MFTDBUpdate.MFTDBUpdate_Types.SMTPProfileUpdate,
+                        ChangeType = MFTDBUpdate.MFTDBUpdate_Types.SMTPProfile,
                         KeyGUID = DeletedSmtpId
                     });
                 }
@@ -1115,7 +1115,7 @@ namespace MFTDesktop
                 OnPropertyChanged("AsWizard", true, false);
                 m_SaveSelectedAlertDefnId = m_SelectedAlertDefnId;
                 SelectedAlertDefnId = Guid.Empty;
-                m_AlertDfn = new MftDbLib.AlertDefn();
+                m_AlertDfn = new MFTDbHubLib.AlertDefn();
 
                 m_AlertDfn.AlertAddress = "";
                 m_AlertDfn.AlertDefnId = Guid.NewGuid();
@@ -1149,9 +1149,9 @@ namespace MFTDesktop
                 SPIBaseSource.cSPI.SPIEnter("AlertOptions.DeleteAlertDefn");
 
                 Guid DeletedAlertDefinitionId = m_AlertDfn.AlertDefnId;
-                using (MftDbLib.MFTEntitiesWrapper Wrapper = Globals.g_cMFTDb.CreateMftEntitiesWrapper(IsolationLevel.ReadCommitted))
+                using (MFTDbHubLib.MFTEntitiesWrapper Wrapper = Globals.g_cMFTDb.CreateMftEntitiesWrapper(IsolationLevel.ReadCommitted))
                 {
-                    MftDbLib.MftEntities EntitiesContext = Wrapper.MFTEntities;
+                    MFTDbHubLib.MftEntities EntitiesContext = Wrapper.MFTEntities;
 
                     if (m_AlertDfn != null &&
                         Globals.g_WPFThemes.DisplayConfirm(string.Format("Are you sure you want to delete Alert Profile {0}?",
@@ -1176,7 +1176,7 @@ namespace MFTDesktop
                 Globals.SendDbUpdateToHub(new MFTDBUpdate()
                 {
                     ChangeId = Guid.NewGuid(),
-                    ChangeType = MFTDBUpdate.MFTDBUpdate_Types.AlertDefnUpdate,
+                    ChangeType = MFTDBUpdate.MFTDBUpdate_Types.AlertDefn,
                     KeyGUID = DeletedAlertDefinitionId
                 });
 
@@ -1197,7 +1197,7 @@ namespace MFTDesktop
         /// and nothing is saved here. The caller commits everything with a single SaveChanges call.
         /// Errors are reported and swallowed.
         /// </summary>
-        private void DeleteAlertDefsBySmtpId(Guid SmtpId, MftDbLib.MftEntities EntitiesContext)
+        private void DeleteAlertDefsBySmtpId(Guid SmtpId, MFTDbHubLib.MftEntities EntitiesContext)
         {
             try
             {
@@ -1209,7 +1209,7 @@ namespace MFTDesktop
                          orderby a.AlertName
                          select a
                          ).ToList(), "DefnList");
-                foreach (MftDbLib.AlertDefn AlertDfn in DefnList)
+                foreach (MFTDbHubLib.AlertDefn AlertDfn in DefnList)
                 {
                     DeleteAlertFiltersByAlertDefId(AlertDfn.AlertDefnId, EntitiesContext);
                     EntitiesContext.AlertDefns.Attach(AlertDfn);
@@ -1217,7 +1217,7 @@ namespace MFTDesktop
                     Globals.SendDbUpdateToHub(new MFTDBUpdate()
                     {
                         ChangeId = Guid.NewGuid(),
-                        ChangeType = MFTDBUpdate.MFTDBUpdate_Types.AlertDefnUpdate,
+                        ChangeType = MFTDBUpdate.MFTDBUpdate_Types.AlertDefn,
                         KeyGUID = AlertDfn.AlertDefnId
                     });
                 }
@@ -1233,7 +1233,7 @@ namespace MFTDesktop
         /// removed. Rule set ids are collected without duplicates, so each affected rule set gets
         /// exactly one hub update even when it has several filters.
         /// </summary>
-        private void DeleteAlertFiltersByAlertDefId(Guid AlertDefId, MftDbLib.MftEntities EntitiesContext)
+        private void DeleteAlertFiltersByAlertDefId(Guid AlertDefId, MFTDbHubLib.MftEntities EntitiesContext)
         {
             try
             {
@@ -1244,7 +1244,7 @@ namespace MFTDesktop
                      orderby a.FilterType
                      select a
                      ).ToList(), "FilterList");
-                foreach (MftDbLib.AlertFilter Flt in FilterList)
+                foreach (MFTDbHubLib.AlertFilter Flt in FilterList)
                 {
                     if (!RuleSetIds.Contains(Flt.RuleSetId))
                     {
@@ -1259,7 +1259,7 @@ namespace MFTDesktop
                     Globals.SendDbUpdateToHub(new MFTDBUpdate()
                         {
                             ChangeId = Guid.NewGuid(),
-                            ChangeType = MFTDBUpdate.MFTDBUpdate_Types.RuleSetUpdate,
+                            ChangeType = MFTDBUpdate.MFTDBUpdate_Types.RuleSet,
                             Flags = MFTDBUpdate.MFTDBUpdate_Flags.None,
                             KeyGUID = RsId
                         });
@@ -1313,9 +1313,9 @@ namespace MFTDesktop
                 {
                     if (m_ChangedHash.Contains("SMTPProfileName"))
                     {
-                        using (MftDbLib.MFTEntitiesWrapper Wrapper = Globals.g_cMFTDb.CreateMftEntitiesWrapper(IsolationLevel.ReadCommitted))
+                        using (MFTDbHubLib.MFTEntitiesWrapper Wrapper = Globals.g_cMFTDb.CreateMftEntitiesWrapper(IsolationLevel.ReadCommitted))
                         {
-                            MftDbLib.MftEntities EntitiesContext = Wrapper.MFTEntities;
+                            MFTDbHubLib.MftEntities EntitiesContext = Wrapper.MFTEntities;
                             if (WelreRix.EntityHelper.ExecuteLinqQuery(() =>
                             (from a in EntitiesContext.SmtpProfiles.AsNoTracking()
                              where a.ProfileName == m_SMTPProfileName
@@ -1475,9 +1475,9 @@ namespace MFTDesktop
                 {
                     if (m_ChangedHash.Contains("AlertDefnAlertName"))
                     {
-                        using (MftDbLib.MFTEntitiesWrapper Wrapper = Globals.g_cMFTDb.CreateMftEntitiesWrapper(IsolationLevel.ReadCommitted))
+                        using (MFTDbHubLib.MFTEntitiesWrapper Wrapper = Globals.g_cMFTDb.CreateMftEntitiesWrapper(IsolationLevel.ReadCommitted))
                         {
-                            MftDbLib.MftEntities EntitiesContext = Wrapper.MFTEntities;
+                            MFTDbHubLib.MftEntities EntitiesContext = Wrapper.MFTEntities;
                             if (WelreRix.EntityHelper.ExecuteLinqQuery(() =>
                             (from a in EntitiesContext.AlertDefns.AsNoTracking()
                              where a.AlertName == m_AlertDefnAlertName
@@ -1572,16 +1572,16 @@ namespace MFTDesktop
                     return;
                 }
 
-                using (MftDbLib.MFTEntitiesWrapper Wrapper = Globals.g_cMFTDb.CreateMftEntitiesWrapper(IsolationLevel.ReadCommitted))
+                using (MFTDbHubLib.MFTEntitiesWrapper Wrapper = Globals.g_cMFTDb.CreateMftEntitiesWrapper(IsolationLevel.ReadCommitted))
                 {
-                    MftDbLib.MftEntities EntitiesContext = Wrapper.MFTEntities;
+                    MFTDbHubLib.MftEntities EntitiesContext = Wrapper.MFTEntities;
                     var FilterList = WelreRix.EntityHelper.ExecuteLinqQuery(() =>
                         (from a in EntitiesContext.AlertFilters.AsNoTracking()
                          where a.AlertDefnId == m_DefaultAlertDfnId && a.RuleSetId == Guid.Empty
                          orderby a.FilterType
                          select a
                          ).ToList(), "FilterList");
-                    foreach (MftDbLib.AlertFilter Flt in FilterList)
+                    foreach (MFTDbHubLib.AlertFilter Flt in FilterList)
                     {
                         m_DefaultAlertFilters.Add(new AlertFilterObject(Flt, this));
                     }

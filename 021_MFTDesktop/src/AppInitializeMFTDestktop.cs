@@ -25,7 +25,7 @@ using System.Runtime.CompilerServices;
 using SPIWPFLib;
 using SPIStdBaseWLib;
 using LandaRia;
-using MftDbLib;
+using MFTDbHubLib;
 using SPIComConfigLib;
 using SPIComServiceSetLib;
 using SPIStdEnumLib;
@@ -636,7 +636,7 @@ namespace MFTDesktop
 				RoutineIdx = SPIBaseSource.cSPI.SPIEnter( "AppInitializeMFTDestktop.InitializeDatabaseAsync" );
 
 				// MftDb is constructed before validation so that its MRU list can be inspected.
-				Globals.g_cMFTDb = new MftDb( SPIBaseSource.cSPI, clsSPIComConfig, Globals.g_WPFThemes, "");
+				Globals.g_cMFTDb = new MFTDbHub( SPIBaseSource.cSPI, clsSPIComConfig, Globals.g_WPFThemes, "");
 
 				// Is there a database name to open with URI runtime arguments?
 				//
@@ -648,13 +648,13 @@ namespace MFTDesktop
 				if ( Globals.g_cMFTDb.DbMRUList.Count == 0 )
 				{
 					// Just peek. User must open a database from the file Menu.
-					exc = await Globals.g_cMFTDb.ValidateDBAsync( MftDb.ValidateDB_Options.FullValidation,
+					exc = await Globals.g_cMFTDb.ValidateDBAsync( MFTDbHub.ValidateDB_Options.FullValidation,
 								null, null );
 				}
 				else
 				{
 					// Open MRU DB and connect service.
-					exc = await Globals.g_cMFTDb.ValidateDBAsync( MftDb.ValidateDB_Options.FullValidation,
+					exc = await Globals.g_cMFTDb.ValidateDBAsync( MFTDbHub.ValidateDB_Options.FullValidation,
 								null, null );
 
 					if ( exc == null )
@@ -668,7 +668,7 @@ namespace MFTDesktop
 					else
 					{
 						// Open failed! Validate service config or attempt to create DB.
-						exc = await Globals.g_cMFTDb.ValidateDBAsync( MftDb.ValidateDB_Options.ValidateConfig,
+						exc = await Globals.g_cMFTDb.ValidateDBAsync( MFTDbHub.ValidateDB_Options.ValidateConfig,
 									null, null );
 					}
 				}
@@ -710,7 +710,7 @@ namespace MFTDesktop
 				if ( Globals.g_DBHubId <= 0 )
 				{
 					// Open a DB.
-					exc = await Globals.g_cMFTDb.ValidateDBAsync( MftDb.ValidateDB_Options.FullValidation,
+					exc = await Globals.g_cMFTDb.ValidateDBAsync( MFTDbHub.ValidateDB_Options.FullValidation,
 								null, null );
 					if ( exc != null )
 					{

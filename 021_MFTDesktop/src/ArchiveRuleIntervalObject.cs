@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using SPIStdEnumLib;
-using MftDbLib;
+using MFTDbHubLib;
 using System.Data;
 
 namespace MFTDesktop

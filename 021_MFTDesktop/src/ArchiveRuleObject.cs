@@ -1,7 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using MftDbLib;
+using MFTDbHubLib;
 using System.Collections.ObjectModel;
 using System.Data;
 using MFTCommonLib;
@@ -298,7 +298,7 @@ namespace MFTDesktop
                 Globals.SendDbUpdateToHub(new MFTConnectorLib.MFTDBUpdate()
                 {
                     ChangeId = Guid.NewGuid(),
-                    ChangeType = MFTConnectorLib.MFTDBUpdate.MFTDBUpdate_Types.DbUpdate_Types_ArchiveRules,
+                    ChangeType = MFTConnectorLib.MFTDBUpdate.MFTDBUpdate_Types.ArchiveRule,
                     KeyGUID = m_ArchiveRule.ArchiveRuleId
                 });
 
@@ -420,7 +420,7 @@ namespace MFTDesktop
                 Globals.SendDbUpdateToHub(new MFTConnectorLib.MFTDBUpdate()
                 {
                     ChangeId = Guid.NewGuid(),
-                    ChangeType = MFTConnectorLib.MFTDBUpdate.MFTDBUpdate_Types.DbUpdate_Types_ArchiveRules,
+                    ChangeType = MFTConnectorLib.MFTDBUpdate.MFTDBUpdate_Types.ArchiveRule,
                     KeyGUID = m_ArchiveRule.ArchiveRuleId
                 });
 
@@ -576,7 +576,7 @@ namespace MFTDesktop
                 Globals.SendDbUpdateToHub(new MFTConnectorLib.MFTDBUpdate()
                 {
                     ChangeId = Guid.NewGuid(),
-                    ChangeType = MFTConnectorLib.MFTDBUpdate.MFTDBUpdate_Types.DbUpdate_Types_ArchiveRules,
+                    ChangeType = MFTConnectorLib.MFTDBUpdate.MFTDBUpdate_Types.ArchiveRule,
                     KeyGUID = m_ArchiveRule.ArchiveRuleId
                 });              // notify system update is complete
 

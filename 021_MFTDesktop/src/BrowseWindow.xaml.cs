@@ -21,15 +21,16 @@ using System.Windows.Threading;
 using MFTDesktop.ServiceConfig;
 using SPIComServiceSetLib;
 using WelreRix;
-using SPIFileIOShared;
+using JalmeDor;
 using VelvaTec;
 using LandaRia;
 using SPIStdBaseWLib;
 using SPIStdEnumLib;
 using SPIWPFLib;
-using MftDbLib;
+using MFTDbHubLib;
 using MFTObjSecurityLib;
 using Telerik.Windows.Controls;
+using SPIFileIOShared = JalmeDor;
 
 namespace MFTDesktop
 {
@@ -496,7 +497,7 @@ namespace MFTDesktop
                 {
                     if (m_BrowseRequest.RequestId != Guid.Empty)
                     {
-                        m_BrowseRequest.RequestType = BrowseRequest.RequestTypes.Close;
+                        m_BrowseRequest.RequestType = BrowseRequest.RequestTypes.CloseEnumeration;
                         // Cleared so the close request carries no enumeration results.
                         m_BrowseRequest.EnumeratedObjects = null;
 
@@ -727,8 +728,8 @@ namespace MFTDesktop
                                 TI.Items.SortDescriptions.Add(new System.ComponentModel.SortDescription
                                 { PropertyName = "DisplayName", Direction = ListSortDirection.Ascending });
                             else if (cshO.DescriptionId == ShellObject.SHDID.COLLECTION ||
-                                    cshO.DescriptionId == ShellObject.SHDID.FS_FILE ||
-                                     cshO.DescriptionId == ShellObject.SHDID.FS_NODE)
+                                    cshO.DescriptionId == ShellObject.SHDID.SHDID_FS_FILE ||
+                                     cshO.DescriptionId == ShellObject.SHDID.SHDID_FS_DIRECTORY)
                             {
                                 // IsFile ascending puts folders (false) before files (true), and
                                 // each group is sorted by DisplayName.
@@ -750,9 +751,9 @@ namespace MFTDesktop
                     if (SelectedStorage.StorageType == (int)MFTEnums.StorageTypes.Azure)
                     {
                         var csdo = (SPIFileIOShared.CloudObject)(TI.Item);
-                        if (csdo.ObjType == (int)SPIFileIOShared.CloudObject.CloudObjectType.CloudStoragePseudoFolder)
+                        if (csdo.ObjType == (int)SPIFileIOShared.CloudObject.ObjTypes.AzureFolder)
                             TI.IsLoadOnDemandEnabled = true;
-                        else if (csdo.ObjType == (int)SPIFileIOShared.CloudObject.CloudObjectType.CloudStorageBlobFile)
+                        else if (csdo.ObjType == (int)SPIFileIOShared.CloudObject.ObjTypes.AzureBlob)
                             TI.IsLoadOnDemandEnabled = csdo.Name.Contains('\\'); //if the file has a backslash, show it. shouldn't happen
                         else
                             TI.IsLoadOnDemandEnabled = true;
@@ -762,7 +763,7 @@ namespace MFTDesktop
                     {
                         var csdo = (SPIFileIOShared.CloudObject)(TI.Item);
                         // Amazon objects are leaves; every other Amazon type can be expanded.
-                        if (csdo.ObjType == (int)SPIFileIOShared.CloudObject.CloudObjectType.CloudStorageObject)
+                        if (csdo.ObjType == (int)SPIFileIOShared.CloudObject.ObjTypes.AmazonFile)
                             TI.IsLoadOnDemandEnabled = false;
                         else
                             TI.IsLoadOnDemandEnabled = true;
@@ -1029,7 +1030,7 @@ namespace MFTDesktop
                 br.Path = PathToEnumerate;
                 br.PidlFromDesktop = PidlFromDesktop;
 
-                br.RequestType = BrowseRequest.RequestTypes.Browse;
+                br.RequestType = BrowseRequest.RequestTypes.StartEnumeration;
                 br.AgentReg1 = AgentServer.AgentReg1;
                 br.AgentReg2 = AgentServer.AgentReg2;
 
@@ -1107,10 +1108,10 @@ namespace MFTDesktop
 
 
                     //tell them they can send us the Handle to the next enumeration thing
-                    br.RequestType = BrowseRequest.RequestTypes.Next;
+                    br.RequestType = BrowseRequest.RequestTypes.ContinueEnumeration;
                     br.EnumeratedObjects = null; //free up our memory
 
-                } while ((br.Flags & BrowseRequest.BrowseFlags.IsRequestComplete) == 0);
+                } while ((br.Flags & BrowseRequest.BrowseFlags.EndOfEnumeration) == 0);
 
                 br = null;
             }
@@ -1180,7 +1181,7 @@ namespace MFTDesktop
                         // An account path gets a colon and a trailing backslash, for example
                         // "acct" becomes "acct:\". When the path already ends with a colon, the
                         // text box is left unchanged.
-                        if (shO.ObjType == (int)SPIFileIOShared.CloudObject.CloudObjectType.CloudStorageAccount)
+                        if (shO.ObjType == (int)SPIFileIOShared.CloudObject.ObjTypes.AzureContainer)
                         {
                             if (shO.FullPath.EndsWith(":") == false)
                             {
@@ -1188,7 +1189,7 @@ namespace MFTDesktop
                                 txtPath.Text = SPIBaseSource.cSPI.SPI_BackslashAtEnd(FullPath.Replace('/', '\\'), @"\");
                             }
                         }
-                        else if (shO.ObjType == (int)SPIFileIOShared.CloudObject.CloudObjectType.CloudStorageBlobFile)
+                        else if (shO.ObjType == (int)SPIFileIOShared.CloudObject.ObjTypes.AzureBlob)
                         {
                             // A blob file path also ends with a backslash.
                             txtPath.Text = SPIBaseSource.cSPI.SPI_BackslashAtEnd(shO.FullPath.Replace('/', '\\'), @"\");
@@ -1325,7 +1326,7 @@ namespace MFTDesktop
 
                 m_BrowseRequest.PidlFromDesktop = null;
 
-                m_BrowseRequest.RequestType = BrowseRequest.RequestTypes.Browse;
+                m_BrowseRequest.RequestType = BrowseRequest.RequestTypes.StartEnumeration;
                 m_BrowseRequest.AgentReg1 = "";
                 m_BrowseRequest.AgentReg2 = "";
                 // Storage credentials travel in the SQLReg fields; the AgentReg fields are left
@@ -1426,10 +1427,10 @@ namespace MFTDesktop
 
                     // Results are cleared before the Next request so earlier pages are not sent
                     // back.
-                    m_BrowseRequest.RequestType = BrowseRequest.RequestTypes.Next;
+                    m_BrowseRequest.RequestType = BrowseRequest.RequestTypes.ContinueEnumeration;
                     m_BrowseRequest.EnumeratedObjects = null; //free up our memory
 
-                } while ((m_BrowseRequest.Flags & BrowseRequest.BrowseFlags.IsRequestComplete) == 0);
+                } while ((m_BrowseRequest.Flags & BrowseRequest.BrowseFlags.EndOfEnumeration) == 0);
             }
             catch (Exception ex)
             {
@@ -1484,7 +1485,7 @@ namespace MFTDesktop
 
                 br.PidlFromDesktop = null;
 
-                br.RequestType = BrowseRequest.RequestTypes.Browse;
+                br.RequestType = BrowseRequest.RequestTypes.StartEnumeration;
                 br.AgentReg1 = "";
                 br.AgentReg2 = "";
                 br.SQLReg1 = SelectedStorage.AgentReg1;
@@ -1572,10 +1573,10 @@ namespace MFTDesktop
                         }
                     }
 
-                    br.RequestType = BrowseRequest.RequestTypes.Next;
+                    br.RequestType = BrowseRequest.RequestTypes.ContinueEnumeration;
                     br.EnumeratedObjects = null; //free up our memory
 
-                } while ((br.Flags & BrowseRequest.BrowseFlags.IsRequestComplete) == 0);
+                } while ((br.Flags & BrowseRequest.BrowseFlags.EndOfEnumeration) == 0);
 
                 br = null;
             }
@@ -1800,7 +1801,7 @@ namespace MFTDesktop
                                 br.IsFolder = true;
 
                                 var ap = br.ActionPaths[0];
-                                ap.ActionResult = ActionPath.ActionResults.ActionPending;
+                                ap.ActionResult = ActionPath.ActionResults.Pending;
                                 ap.AgentReg1 = serv.AgentReg1;
                                 ap.AgentReg2 = serv.AgentReg2;
                                 ap.ComServerName = cmSrv.ComServerName;
@@ -1820,7 +1821,7 @@ namespace MFTDesktop
                                 var IsUNC = pip.IsUNC;
                                 var rrpath = cmSrv.FileIOFileTaskRequest(br);
                                 // Only an ActionSuccessfulExit result adds the root.
-                                if (rrpath.ActionPaths[0].ActionResult == ActionPath.ActionResults.ActionSuccessfulExit)
+                                if (rrpath.ActionPaths[0].ActionResult == ActionPath.ActionResults.Success)
                                 {
                                     //add a ShellObject that represents a root
                                     var shO = new ShellObject();

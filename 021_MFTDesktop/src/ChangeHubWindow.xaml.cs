@@ -1,4 +1,4 @@
-using MftDbLib;
+using MFTDbHubLib;
 using WelreRix;
 using SPIStdBaseWLib;
 using SPIWPFLib;
@@ -22,14 +22,14 @@ namespace MFTDesktop
 
 		private ObservableCollection<Server> m_Servers = new ObservableCollection<Server>();
 		private ObservableCollection<Server> m_Hubs = new ObservableCollection<Server>();
-		private MftDbLib.Server m_FromServer;
-		private MftDbLib.Server m_ToServer;
+		private MFTDbHubLib.Server m_FromServer;
+		private MFTDbHubLib.Server m_ToServer;
 		private bool EventsSubscribed;
 
 		public ObservableCollection<Server> Servers { get => m_Servers; }
 		public ObservableCollection<Server> Hubs { get => m_Hubs; }
-		public MftDbLib.Server FromServer { get => m_FromServer; set => m_FromServer = value; }
-		public MftDbLib.Server ToServer { get => m_ToServer; set => m_ToServer = value; }
+		public MFTDbHubLib.Server FromServer { get => m_FromServer; set => m_FromServer = value; }
+		public MFTDbHubLib.Server ToServer { get => m_ToServer; set => m_ToServer = value; }
 
 		public ChangeHubWindow()
 		{

@@ -13,7 +13,7 @@ using System.Windows.Input;
 using MFTCommonLib;
 using MFTDesktop;
 using MFTObjSecurityLib;
-using MftDbLib;
+using MFTDbHubLib;
 using MFTLicenseLib;
 using MFTConnectorLib;
 using SPIBaseSource;
@@ -393,13 +393,13 @@ namespace MFTDesktop
             // servers whose StorageType is not 0 are never offered as a destination.
             get
             {
-                List<MftDbLib.Server> NewList = null;
+                List<MFTDbHubLib.Server> NewList = null;
 
-                NewList = new List<MftDbLib.Server>();
+                NewList = new List<MFTDbHubLib.Server>();
 
                 using (MFTEntitiesWrapper CurEntitiesWrapper = Globals.g_cMFTDb.CreateMftEntitiesWrapper(System.Data.IsolationLevel.ReadCommitted))
                 {
-                    foreach (MftDbLib.Server srvr in CurEntitiesWrapper.MFTEntities.Servers.OrderBy(fn => fn.ServerName))
+                    foreach (MFTDbHubLib.Server srvr in CurEntitiesWrapper.MFTEntities.Servers.OrderBy(fn => fn.ServerName))
                     {
                         if (srvr.ServerId != m_SourceAgentId && srvr.ServerId != 0 && srvr.StorageType == 0)
                         {
@@ -607,8 +607,8 @@ namespace MFTDesktop
                 Globals.SendDbUpdateToHub(new MFTConnectorLib.MFTDBUpdate()
                 {
                     ChangeId = Guid.NewGuid(),
-                    ChangeType = MFTDBUpdate.MFTDBUpdate_Types.dbut_AgentConnectionChanged,
-                    Flags = MFTDBUpdate.MFTDBUpdate_Flags.dbuf_None,
+                    ChangeType = MFTDBUpdate.MFTDBUpdate_Types.AgentConnection,
+                    Flags = MFTDBUpdate.MFTDBUpdate_Flags.None,
                     KeyGUID = Guid.Empty,
                     KeyLong = (long)m_SourceAgentId
                 });
@@ -771,8 +771,8 @@ namespace MFTDesktop
                 Globals.SendDbUpdateToHub(new MFTConnectorLib.MFTDBUpdate()
                 {
                     ChangeId = Guid.NewGuid(),
-                    ChangeType = MFTDBUpdate.MFTDBUpdate_Types.dbut_AgentConnectionChanged,
-                    Flags = MFTDBUpdate.MFTDBUpdate_Flags.dbuf_None,
+                    ChangeType = MFTDBUpdate.MFTDBUpdate_Types.AgentConnection,
+                    Flags = MFTDBUpdate.MFTDBUpdate_Flags.None,
                     KeyGUID = Guid.Empty,
                     KeyLong = m_SourceAgentId
                 });

@@ -1,4 +1,4 @@
-using MftDbLib;
+using MFTDbHubLib;
 using MFTCommonLib;
 using MFTConnectorLib;
 using MFTLicenseLib;
@@ -385,7 +385,7 @@ namespace MFTDesktop
 				    Globals.g_MFTDesktopRoots.AddDesktopTreeNode(RuleSetObject, MFTTreeNode.MFTNodeType.RuleSet, true);
 
                     Globals.SendDbUpdateToHub(new MFTDBUpdate { ChangeId = Guid.NewGuid(), 
-						                                            ChangeType = MFTDBUpdate.MFTDBUpdate_Types.MALRuleSetAdd, 
+						                                            ChangeType = MFTDBUpdate.MFTDBUpdate_Types.RuleSet, 
 						                                            Flags = MFTDBUpdate.MFTDBUpdate_Flags.ApplyUpdateToHubOnly,
 						                                            KeyLong = 0, KeyGUID = RuleSetObject.RuleSetEntity.RuleSetId
 					    });

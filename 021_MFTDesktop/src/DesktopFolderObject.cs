@@ -5,7 +5,7 @@ using System.Data.Entity;
 using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
-using MftDbLib;
+using MFTDbHubLib;
 using MFTEvents;
 using MFTConnectorLib;
 using LandaRia;

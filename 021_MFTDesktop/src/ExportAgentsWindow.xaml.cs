@@ -316,13 +316,13 @@ namespace MFTDesktop
                     // The StringBuilder is reused for every row and cleared before each one.
                     sw.WriteLine(sb.ToString());
 
-                    using (MftDbLib.MFTEntitiesWrapper rpt = Globals.g_cMFTDb.CreateMftEntitiesWrapper(System.Data.IsolationLevel.ReadCommitted, 0))
+                    using (MFTDbHubLib.MFTEntitiesWrapper rpt = Globals.g_cMFTDb.CreateMftEntitiesWrapper(System.Data.IsolationLevel.ReadCommitted, 0))
                     {
                         // These filters must match the ones used for the listening and outbound
                         // files: StorageType 0, ProductUse bit 4, and not ServerId 0 or this
                         // database's hub. This query has no orderby, so row order here is not
                         // guaranteed to match the other two files.
-                        IQueryable<MftDbLib.Server> agents = from s in rpt.MFTEntities.Servers.AsNoTracking() where s.StorageType == 0 && (s.ProductUse & 4) != 0 && s.ServerId != 0 && s.HubId != Globals.g_DBHubId select s;
+                        IQueryable<MFTDbHubLib.Server> agents = from s in rpt.MFTEntities.Servers.AsNoTracking() where s.StorageType == 0 && (s.ProductUse & 4) != 0 && s.ServerId != 0 && s.HubId != Globals.g_DBHubId select s;
                         // The query runs only when enumerated, so this loop must stay inside the
                         // using block of rpt.
                         foreach (var ServerItem in agents)
@@ -454,7 +454,7 @@ namespace MFTDesktop
                     sb.Append("Default Access Name");
                     sw.WriteLine(sb.ToString());
 
-                    using (MftDbLib.MFTEntitiesWrapper rpt = Globals.g_cMFTDb.CreateMftEntitiesWrapper(System.Data.IsolationLevel.ReadCommitted, 0))
+                    using (MFTDbHubLib.MFTEntitiesWrapper rpt = Globals.g_cMFTDb.CreateMftEntitiesWrapper(System.Data.IsolationLevel.ReadCommitted, 0))
                     {
                         var servers = WelreRix.EntityHelper.ExecuteLinqQuery(() => (from s in rpt.MFTEntities.Servers.AsNoTracking() where s.StorageType == 0 && (s.ProductUse & 4) != 0 orderby s.ServerName select s).ToList(), "AgentList");
                         foreach (var ServerItem in servers)
@@ -540,7 +540,7 @@ namespace MFTDesktop
                     sb.Append("Compress");
                     sw.WriteLine(sb.ToString());
 
-                    using (MftDbLib.MFTEntitiesWrapper rpt = Globals.g_cMFTDb.CreateMftEntitiesWrapper(System.Data.IsolationLevel.ReadCommitted, 0))
+                    using (MFTDbHubLib.MFTEntitiesWrapper rpt = Globals.g_cMFTDb.CreateMftEntitiesWrapper(System.Data.IsolationLevel.ReadCommitted, 0))
                     {
                         var servers = WelreRix.EntityHelper.ExecuteLinqQuery(() => (from s in rpt.MFTEntities.Servers.AsNoTracking() where s.StorageType == 0 && (s.ProductUse & 4) != 0 orderby s.ServerName select s).ToList(), "AgentList");
                         foreach (var ServerItem in servers)

@@ -6,13 +6,14 @@ using System.Data;
 using System.Collections.ObjectModel;
 using WelreRix;
 using MFTConnectorLib;
-using MftDbLib;
+using MFTDbHubLib;
 using Rebex.Net;
 using LandaRia;
 using SPIStdBaseWLib;
 using System.Linq;
 using System.Linq.Expressions;
 using SPIBaseSource;  
+using SPIFileIOShared = JalmeDor;
 
 namespace MFTDesktop
 {
@@ -38,8 +39,8 @@ namespace MFTDesktop
         /// restore the selection and DeleteItem can name the removed row in the hub notification.
         /// </summary>
         private Guid m_SavedFtpProfileId = Guid.Empty;
-        private ObservableCollection<MftDbLib.FtpProfile> m_FtpProfiles = new ObservableCollection<MftDbLib.FtpProfile>();
-        private MftDbLib.FtpProfile m_FtpProfile;
+        private ObservableCollection<MFTDbHubLib.FtpProfile> m_FtpProfiles = new ObservableCollection<MFTDbHubLib.FtpProfile>();
+        private MFTDbHubLib.FtpProfile m_FtpProfile;
         private SPIFileIOShared.MELRADEXFtpProperties.ConnectionType m_ConnectionType;
         private int m_PortNumber;
         private int m_FtpSecurity;
@@ -587,7 +588,7 @@ namespace MFTDesktop
         /// Assigning a different profile reloads every field from it and resets the change
         /// tracking, so unsaved edits to the old profile are discarded.
         /// </summary>
-        public MftDbLib.FtpProfile SelectedFtpProfile
+        public MFTDbHubLib.FtpProfile SelectedFtpProfile
         {
             get { return m_FtpProfile; }
             set
@@ -777,7 +778,7 @@ namespace MFTDesktop
                 MFTDBUpdate DBUpdate = new MFTDBUpdate()
                 {
                     ChangeId = Guid.NewGuid(),
-                    ChangeType = MFTDBUpdate.MFTDBUpdate_Types.TableRecordUpdated,
+                    ChangeType = MFTDBUpdate.MFTDBUpdate_Types.FTPProfile,
                     KeyGUID = m_FtpProfile.FtpProfileId
                 };
                 Globals.SendDbUpdateToHub(DBUpdate);
@@ -904,7 +905,7 @@ namespace MFTDesktop
                 MFTDBUpdate DBUpdate = new MFTDBUpdate()
                 {
                     ChangeId = Guid.NewGuid(),
-                    ChangeType = MFTDBUpdate.MFTDBUpdate_Types.TableRecordUpdated,
+                    ChangeType = MFTDBUpdate.MFTDBUpdate_Types.FTPProfile,
                     KeyGUID = m_SavedFtpProfileId
                 };
                 Globals.SendDbUpdateToHub(DBUpdate);

@@ -1,5 +1,5 @@
 using Microsoft.Win32;
-using MftDbLib;
+using MFTDbHubLib;
 using MFTLicenseLib;
 using WelreRix;
 using LandaRia;

@@ -1,5 +1,5 @@
 using Microsoft.Win32;
-using MftDbLib;
+using MFTDbHubLib;
 using MFTLicenseLib;
 using LandaRia;
 using SPIStdBaseWLib;
@@ -326,7 +326,7 @@ namespace MFTDesktop
                 SetOriginalValues();
 
                 // A fresh ChangeId is sent for every save, so each notification is distinct.
-                Globals.SendDbUpdateToHub(new MFTConnectorLib.MFTDBUpdate() { ChangeId = Guid.NewGuid(), ChangeType = MFTConnectorLib.MFTDBUpdate.MFTDBUpdate_Types.GeneralOptionsUpdated });
+                Globals.SendDbUpdateToHub(new MFTConnectorLib.MFTDBUpdate() { ChangeId = Guid.NewGuid(), ChangeType = MFTConnectorLib.MFTDBUpdate.MFTDBUpdate_Types.Options });
             }
             catch (Exception tmpException)
             {

@@ -1,4 +1,4 @@
-using MftDbLib;
+using MFTDbHubLib;
 using LandaRia;
 using System;
 using System.Collections.Generic;

@@ -11,6 +11,7 @@ using System.Windows.Controls;
 using System.Windows.Threading;
 
 using MFTEnums = SPIStdEnumLib.MFTEnums; // MFT Standard Enums
+using SPIFileIOShared = JalmeDor;
 
 namespace MFTDesktop
 {
@@ -27,11 +28,11 @@ namespace MFTDesktop
 
         internal static bool g_DisplayAlphaFeatures;
 
-        internal static List<MftDbLib.Security> g_SecurityTable = null;
+        internal static List<MFTDbHubLib.Security> g_SecurityTable = null;
 
         internal static SPIWPFLib.WPFTheme g_WPFThemes = null;
         internal static string g_HelpTopicId = "";
-        internal static MftDbLib.MftDb g_cMFTDb = null;
+        internal static MFTDbHubLib.MFTDbHub g_cMFTDb = null;
         internal static MFTDesktopRoots g_MFTDesktopRoots = null;
         internal static MainWindow.SelectedTabType g_SelectedRibbonTab = MainWindow.SelectedTabType.GettingStarted;
         internal static MainWindow g_MainWindow = null;
@@ -144,7 +145,7 @@ namespace MFTDesktop
             // each read after a drop reopens a database context.
             get
             {   if (_HubComService == null || !_HubComService.StatusConnected)
-                {   using (MftDbLib.MftEntities EntitiesContext = g_cMFTDb.CreateMftEntitiesContext(System.Data.IsolationLevel.ReadCommitted, 0, false))
+                {   using (MFTDbHubLib.MftEntities EntitiesContext = g_cMFTDb.CreateMftEntitiesContext(System.Data.IsolationLevel.ReadCommitted, 0, false))
                     {
                         // The first choice is an active hub row's own server name. The next is the
                         // server joined by ServerId from any hub row, active or not. The last is
@@ -179,7 +180,7 @@ namespace MFTDesktop
                 // HubConnected and creates the connector through ConnectorSet.
                 if (_HubConnector == null || !_HubConnector.HubConnected)
                 {
-                    using (MftDbLib.MftEntities EntitiesContext = g_cMFTDb.CreateMftEntitiesContext(System.Data.IsolationLevel.ReadCommitted, 0, false))
+                    using (MFTDbHubLib.MftEntities EntitiesContext = g_cMFTDb.CreateMftEntitiesContext(System.Data.IsolationLevel.ReadCommitted, 0, false))
                     {
                         var HubServerName = EntitiesContext.HubControls
                             .Where(h => h.IsHub && h.IsActive)
@@ -259,7 +260,7 @@ namespace MFTDesktop
                 {   SPIFileIOShared.StatusPackage Status = StatusPackages[0];
                     g_MainWindow.NumSystemAlerts = Status.NumSystemAlerts;
                     // set some status messages.
-                    if ((Status.Flags & SPIFileIOShared.StatusPackage.StatusPackageFlags.HistoryDeleteActive) != 0) g_MainWindow.StatusMessage = "History deleting active. ";
+                    if ((Status.Flags & SPIFileIOShared.StatusPackage.StatusPkg_Flags.HistoryDeleteActive) != 0) g_MainWindow.StatusMessage = "History deleting active. ";
                     else g_MainWindow.StatusMessage = "";
                 }
 
@@ -434,7 +435,7 @@ namespace MFTDesktop
             try
             {   PerfHandle = SPIBaseSource.cSPI.SPIEnter(ModuleName + "." + MethodBase.GetCurrentMethod().Name);
 
-                using (MftDbLib.MFTEntitiesWrapper EntitiesWrapper = g_cMFTDb.CreateMftEntitiesWrapper(System.Data.IsolationLevel.ReadCommitted, 0, false))
+                using (MFTDbHubLib.MFTEntitiesWrapper EntitiesWrapper = g_cMFTDb.CreateMftEntitiesWrapper(System.Data.IsolationLevel.ReadCommitted, 0, false))
                 {   var _entities = EntitiesWrapper.MFTEntities;
 
                     g_SecurityTable = WelreRix.EntityHelper.ExecuteLinqQuery(() => _entities.Securities
@@ -445,9 +446,9 @@ namespace MFTDesktop
                     if (g_SecurityTable.Count() == 0)
                     {   foreach (var SecType in Enum.GetValues(typeof(MFTEnums.DesktopRootNodeTypes)).Cast<int>())
                         {   if (SecType != (int)MFTEnums.DesktopRootNodeTypes.None)
-                            {   List<MftDbLib.Security> NewSecurities = g_ObjSecurity.CreateDefaultSecurity((MFTEnums.DesktopRootNodeTypes)SecType, Guid.Empty, Guid.Empty, Guid.Empty, Guid.Empty, Guid.Empty, 0);
+                            {   List<MFTDbHubLib.Security> NewSecurities = g_ObjSecurity.CreateDefaultSecurity((MFTEnums.DesktopRootNodeTypes)SecType, Guid.Empty, Guid.Empty, Guid.Empty, Guid.Empty, Guid.Empty, 0);
                                 if (NewSecurities.Count() > 0)
-                                {   foreach (MftDbLib.Security Sec in NewSecurities) _entities.Securities.Add(Sec);
+                                {   foreach (MFTDbHubLib.Security Sec in NewSecurities) _entities.Securities.Add(Sec);
                                 }
                                 g_cMFTDb.SaveChanges(_entities);
                             }

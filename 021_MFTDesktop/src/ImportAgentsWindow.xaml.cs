@@ -1,9 +1,9 @@
-using MftDbLib;
+using MFTDbHubLib;
 using SPIStdEnumLib.MFTEnums;
 using MELRADEXCloudServices;
 using SPIComServiceSetLib;
 using SPICryptoLib;
-using SPIFileIOShared;
+using JalmeDor;
 using VelvaTec;
 using LandaRia;
 using SPIStdBaseWLib;

@@ -5,7 +5,7 @@ using System.Windows.Controls;
 using LandaRia;
 using SPIStdEnumLib;
 using WelreRix;
-using MftDbLib;
+using MFTDbHubLib;
 using System.Data;
 using SPIWPFLib;
 

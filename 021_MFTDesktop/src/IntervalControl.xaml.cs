@@ -1,5 +1,5 @@
 using System;
-using MftDbLib;
+using MFTDbHubLib;
 using MFTCommonLib;
 
 

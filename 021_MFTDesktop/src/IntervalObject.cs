@@ -5,7 +5,7 @@ using System.Linq;
 using System.ServiceProcess;
 using System.Timers;
 using SPIStdBaseWLib;
-using SPIFileIOShared;
+using JalmeDor;
 using VelvaTec;
 using System.Net.NetworkInformation;
 using System.Runtime.InteropServices;
@@ -28,7 +28,7 @@ using Telerik.Windows.Data;
 using System.Data.Entity;
 using System.Globalization;
 using System.IO;
-using MftDbLib;
+using MFTDbHubLib;
 using MFTLicenseLib;
 using SPIComServiceSetLib;
 using NorriVik;
@@ -45,7 +45,7 @@ namespace MFTDesktop
         //################################################################################################################################################
         private const string ModuleName = "IntervalObject";
 
-        private MftDbLib.Interval m_IntervalEntity = null;
+        private MFTDbHubLib.Interval m_IntervalEntity = null;
 
         private DateTime m_StartTime = SPIBase.DBDateZero;
         private DateTime m_EndTime = SPIBase.DBDateZero;
@@ -69,7 +69,7 @@ namespace MFTDesktop
         private ObservableCollection<IntervalSizeFilterObject> m_FileSizeFilters = new ObservableCollection<IntervalSizeFilterObject>();
 
         //################################################################################################################################################
-        public IntervalObject(MftDbLib.Interval IntervalEntity, Guid ParentIntervalSetId)
+        public IntervalObject(MFTDbHubLib.Interval IntervalEntity, Guid ParentIntervalSetId)
         {
             m_IntervalEntity = IntervalEntity;
             m_ParentIntervalSetId = ParentIntervalSetId;
@@ -98,7 +98,7 @@ namespace MFTDesktop
         }
 
         //################################################################################################################################################
-        public void RefreshIntervalEntity(MftDbLib.Interval NewEntity = null)
+        public void RefreshIntervalEntity(MFTDbHubLib.Interval NewEntity = null)
         {
             if(NewEntity != null)
             {
@@ -407,11 +407,11 @@ namespace MFTDesktop
                 try
                 {
                     m_FileSizeFilters.Clear();
-                    using (MftDbLib.MFTEntitiesWrapper w = Globals.g_cMFTDb.CreateMftEntitiesWrapper())
+                    using (MFTDbHubLib.MFTEntitiesWrapper w = Globals.g_cMFTDb.CreateMftEntitiesWrapper())
                     {
                         // The filters are ordered by size and then by Flags, so the list order is
                         // stable between reloads.
-                        foreach (MftDbLib.IntervalSizeFilter f in w.MFTEntities.IntervalSizeFilters
+                        foreach (MFTDbHubLib.IntervalSizeFilter f in w.MFTEntities.IntervalSizeFilters
                             .Where(f => f.IntervalId == m_IntervalEntity.IntervalId)
                             .OrderBy(f => f.FilterFileSize)
                             .ThenBy(f => f.Flags)
@@ -431,7 +431,7 @@ namespace MFTDesktop
         }
 
         //########################################################################################################################################
-        public override void ApplyUpdates(MftDbLib.MftEntities PassedContext = null)
+        public override void ApplyUpdates(MFTDbHubLib.MftEntities PassedContext = null)
         {
             int jj = 0;
             try
@@ -679,7 +679,7 @@ namespace MFTDesktop
         }
 
         //################################################################################################################################################
-        public override bool DeleteItem(MftDbLib.MftEntities PassedContext = null)
+        public override bool DeleteItem(MFTDbHubLib.MftEntities PassedContext = null)
         {
             bool rValue = false;
             int jj = 0;
@@ -1031,7 +1031,7 @@ namespace MFTDesktop
             try
             {
                 // A new interval defaults to every day with start and end at 0 and no throttle.
-                m_IntervalEntity = new MftDbLib.Interval();
+                m_IntervalEntity = new MFTDbHubLib.Interval();
                 m_IntervalEntity.IntervalId = Guid.NewGuid();
                 m_IntervalEntity.IntervalSetId = m_ParentIntervalSetId;
                 m_IntervalEntity.FilterFileSize = 0;
@@ -1186,7 +1186,7 @@ namespace MFTDesktop
             {
                 jj = SPIBaseSource.cSPI.SPIEnter(ModuleName + ".IntervalsOverlap");
 
-                List<MftDbLib.Interval> IntervalList = null;
+                List<MFTDbHubLib.Interval> IntervalList = null;
                 using (MFTEntitiesWrapper w = Globals.g_cMFTDb.CreateMftEntitiesWrapper())
                 {
                     MftEntities EntitiesContext = w.MFTEntities;
@@ -1212,7 +1212,7 @@ namespace MFTDesktop
                 }
                 mesg = "The following intervals have overlapping time periods:" + Environment.NewLine;
 
-                foreach (MftDbLib.Interval r in IntervalList)
+                foreach (MFTDbHubLib.Interval r in IntervalList)
                 {
                     // The rows come from a new no-tracking query, so none of them is
                     // reference-equal to m_IntervalEntity. In practice every row is checked,

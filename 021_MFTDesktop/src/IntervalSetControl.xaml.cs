@@ -151,7 +151,7 @@ namespace MFTDesktop
                     //
                     // Get selected item
                     //
-                    MftDbLib.Interval Selected = (MftDbLib.Interval)gvIntervals.SelectedItem;
+                    MFTDbHubLib.Interval Selected = (MFTDbHubLib.Interval)gvIntervals.SelectedItem;
 
                     //
                     // Edit the object
@@ -165,7 +165,7 @@ namespace MFTDesktop
 
                         // The edited interval is tied to the owning set's IntervalSetId so the
                         // wizard saves it back into this set.
-                        IntervalObject IntervalItem = new IntervalObject(Selected, ((MftDbLib.IntervalSet)ISE.BindingObject).IntervalSetId);
+                        IntervalObject IntervalItem = new IntervalObject(Selected, ((MFTDbHubLib.IntervalSet)ISE.BindingObject).IntervalSetId);
 
                         // WizardOptionFlags.None opens the wizard with no extra options for
                         // editing an existing interval.
@@ -222,7 +222,7 @@ namespace MFTDesktop
                     // Deleting passes Guid.Empty as the set id, so the delete path does not use
                     // the owning set; the selected item must be a MftDbLib.Interval or the cast
                     // throws.
-                    new IntervalObject((MftDbLib.Interval)gvIntervals.SelectedItem, Guid.Empty).DeleteItem(null);
+                    new IntervalObject((MFTDbHubLib.Interval)gvIntervals.SelectedItem, Guid.Empty).DeleteItem(null);
                 }
             }
             catch (Exception ex)

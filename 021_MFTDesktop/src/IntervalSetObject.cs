@@ -1,4 +1,4 @@
-using MftDbLib;
+using MFTDbHubLib;
 using SPIBaseW;
 using SPIException;
 using LandaRia;
@@ -11,7 +11,7 @@ using System.Linq;
 using System.Runtime.CompilerServices;
 using System.Windows;
 using System.Windows.Controls;
-using static MftDbLib.Enums;
+using static MFTDbHubLib.Enums;
 using static WelreRix.EntityHelper;
 using static LandaRia.SPIExceptions;
 using static SPIStdEnumLib.SPIEnums;
@@ -29,7 +29,7 @@ namespace MFTDesktop
         private const string ModuleName = "IntervalSetObject";
         #endregion
         #region fields
-        private MftDbLib.IntervalSet m_IntervalSetEntity = null;
+        private MFTDbHubLib.IntervalSet m_IntervalSetEntity = null;
         private string m_IntervalSetName = "";
         private System.Collections.ObjectModel.ObservableCollection<ScheduleReference> m_ScheduleReferences = new ObservableCollection<ScheduleReference>();
         private WizardWindow m_WizardWindow;
@@ -269,7 +269,7 @@ namespace MFTDesktop
                 Globals.SendDbUpdateToHub(new MFTConnectorLib.MFTDBUpdate
                 {
                     ChangeId = Guid.NewGuid(),
-                    ChangeType = MFTConnectorLib.MFTDBUpdate.MFTDBUpdate_Types.IntervalSetChange,
+                    ChangeType = MFTConnectorLib.MFTDBUpdate.MFTDBUpdate_Types.IntervalSet,
                     Flags = MFTConnectorLib.MFTDBUpdate.MFTDBUpdate_Flags.None,
                     KeyGUID = m_IntervalSetEntity.IntervalSetId
                 });
@@ -631,7 +631,7 @@ namespace MFTDesktop
                         Globals.SendDbUpdateToHub(new MFTConnectorLib.MFTDBUpdate
                         {
                             ChangeId = Guid.NewGuid(),
-                            ChangeType = MFTConnectorLib.MFTDBUpdate.MFTDBUpdate_Types.IntervalSetChange,
+                            ChangeType = MFTConnectorLib.MFTDBUpdate.MFTDBUpdate_Types.IntervalSet,
                             Flags = MFTConnectorLib.MFTDBUpdate.MFTDBUpdate_Flags.None,
                             KeyGUID = m_IntervalSetEntity.IntervalSetId
                         });

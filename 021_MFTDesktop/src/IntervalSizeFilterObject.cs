@@ -5,7 +5,7 @@ using System.Collections.Generic;
 using Telerik.Windows.Controls;
 using SPIStdBaseWLib;
 using LandaRia;
-using MftDbLib;
+using MFTDbHubLib;
 using Telerik.Windows.Data;
 using SPIStdEnumLib;
 using System.IO;
@@ -19,7 +19,7 @@ namespace MFTDesktop
     {
         private const string ModuleName = "IntervalSizeFilterObject";
 
-        private MftDbLib.IntervalSizeFilter m_IntervalSizeFilter = null;
+        private MFTDbHubLib.IntervalSizeFilter m_IntervalSizeFilter = null;
         private IntervalObject m_ParentInterval = null;
 
         private WizardWindow m_WizardWindow = null;
@@ -46,7 +46,7 @@ namespace MFTDesktop
         /// Constructs a new instance of the IntervalSizeFilterObject class.
         /// </summary>
         /// <param name="IntervalSizeFilter">Optional populated client interval file size filter.</param>
-        public IntervalSizeFilterObject(MftDbLib.IntervalSizeFilter IntervalSizeFilter, IntervalObject ParentInterval)
+        public IntervalSizeFilterObject(MFTDbHubLib.IntervalSizeFilter IntervalSizeFilter, IntervalObject ParentInterval)
         {
             try
             {
@@ -621,7 +621,7 @@ namespace MFTDesktop
         {
             try
             {
-                m_IntervalSizeFilter = new MftDbLib.IntervalSizeFilter();
+                m_IntervalSizeFilter = new MFTDbHubLib.IntervalSizeFilter();
                 // The default of 20480 bytes shows as 20 in the editor once SetOriginalValues
                 // converts it.
                 m_IntervalSizeFilter.FilterFileSize = 20480;

@@ -15,7 +15,7 @@ using SPIStdBaseWLib;
 
 using SPIBaseSource = LandaRia.PublicSource;
 
-using MftDbLib;
+using MFTDbHubLib;
 
 using SPIStdEnumLib;
 
@@ -576,7 +576,7 @@ namespace MFTDesktop
                     Globals.SendDbUpdateToHub(new MFTDBUpdate
                     {
                         ChangeId = Guid.NewGuid(),
-                        ChangeType = MFTDBUpdate.MFTDBUpdate_Types.AgentAddressConfigChanged,
+                        ChangeType = MFTDBUpdate.MFTDBUpdate_Types.AgentConfig,
                         KeyGUID = Guid.Empty,
                         KeyLong = m_AgentId
                     });
@@ -740,7 +740,7 @@ namespace MFTDesktop
                 Globals.SendDbUpdateToHub(new MFTDBUpdate
                 {
                     ChangeId = Guid.NewGuid(),
-                    ChangeType = MFTDBUpdate.MFTDBUpdate_Types.AgentAddressConfigChanged,
+                    ChangeType = MFTDBUpdate.MFTDBUpdate_Types.AgentConfig,
                     KeyGUID = Guid.Empty,
                     KeyLong = m_AgentId
                 });
@@ -1193,8 +1193,8 @@ namespace MFTDesktop
                 Globals.g_cMFTDb.BuildDBConfigDataset();
 
 
-                MftDbLib.Server SourceServer = null;
-                MftDbLib.Server DestServer = null;
+                MFTDbHubLib.Server SourceServer = null;
+                MFTDbHubLib.Server DestServer = null;
                 using (var wrapper = Globals.g_cMFTDb.CreateMftEntitiesWrapper(IsolationLevel.ReadCommitted))
                 {
                     MftEntities EntitiesContext = wrapper.MFTEntities; /* make Linq less verbose */

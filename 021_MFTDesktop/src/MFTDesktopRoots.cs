@@ -6,14 +6,14 @@ using System.Data;
 using System.Linq;
 using System.Reflection;
 using System.Collections.ObjectModel;
-using MftDbLib;
+using MFTDbHubLib;
 using MFTConnectorLib;
 using System.Data.Entity;
 using System.Data.Entity.Core.EntityClient;
 using LandaRia;
 using SPIStdEnumLib;
 using System.Windows.Controls;
-using SPIFileIOShared;
+using JalmeDor;
 using System.Windows;
 using System.Security.Principal;
 using System.Runtime.InteropServices;
@@ -1288,7 +1288,7 @@ namespace MFTDesktop
                                 // The query has no AsNoTracking, so the context tracks each
                                 // RuleNumber change and the single SaveChanges below writes them
                                 // all. It runs only after DeleteItem returned true.
-                                foreach (MftDbLib.Rule EntityRule in EntitiesContext.Rules.Where(fn => fn.RuleSetId == RuleSetItem.RuleSetId).OrderBy(fn => fn.RuleNumber))
+                                foreach (MFTDbHubLib.Rule EntityRule in EntitiesContext.Rules.Where(fn => fn.RuleSetId == RuleSetItem.RuleSetId).OrderBy(fn => fn.RuleNumber))
                                 {
                                     EntityRule.RuleNumber = NewRuleNumber;
                                     NewRuleNumber++;
@@ -1315,8 +1315,8 @@ namespace MFTDesktop
                         MFTTreeNode ParentNode3 = DesktopFolderItem.ParentNode;
                         RootPathObject PathItem = (RootPathObject)DesktopFolderItem.NodeObject;
 
-                        MftDbLib.Volume VolumeEntity = null;
-                        MftDbLib.RulePath[] RulePathEntities = null;
+                        MFTDbHubLib.Volume VolumeEntity = null;
+                        MFTDbHubLib.RulePath[] RulePathEntities = null;
 
                         MFTTreeNode StorageTreeItem;
                         using (MFTEntitiesWrapper MFTEntitiesContext = Globals.g_cMFTDb.CreateMftEntitiesWrapper())
@@ -2751,7 +2751,7 @@ namespace MFTDesktop
                 {
                     if (RulesNode.ChildrenLoaded == true)
                     {
-                        Dictionary<Guid, MftDbLib.Rule> RuleDictionary = null;
+                        Dictionary<Guid, MFTDbHubLib.Rule> RuleDictionary = null;
                         using (MFTEntitiesWrapper MFTEntitiesContext = Globals.g_cMFTDb.CreateMftEntitiesWrapper())
                         {
                             MftEntities EntitiesContext = MFTEntitiesContext.MFTEntities;
@@ -2777,7 +2777,7 @@ namespace MFTDesktop
                             RuleObject CurrentRuleItem = (RuleObject)RuleNode.NodeObject;
 
                             // See if the Rule is still in the config
-                            MftDbLib.Rule DbRuleItem = null;
+                            MFTDbHubLib.Rule DbRuleItem = null;
                             if (!RuleDictionary.TryGetValue(CurrentRuleItem.RuleId, out DbRuleItem))
                             {
                                 // Not found, so remove it.
@@ -2793,7 +2793,7 @@ namespace MFTDesktop
 
                         // Any items left in the dictionary have to be added nodes to the tree
 
-                        foreach (MftDbLib.Rule NewRule in RuleDictionary.Values)
+                        foreach (MFTDbHubLib.Rule NewRule in RuleDictionary.Values)
                         {
                             // Instantiate or retrieve from the dictionary the root path item
 

@@ -1,11 +1,11 @@
 using MFTCommonLib;
 using MFTConnectorLib;
 using Microsoft.Win32;
-using MftDbLib;
+using MFTDbHubLib;
 using SPIComConfigLib;
 using SPIComServiceSetLib;
 using SPIEMailLib;
-using SPIFileIOShared;
+using JalmeDor;
 using LandaRia;
 using SPIStdEnumLib;
 using SPIWPFLib;
@@ -319,14 +319,14 @@ namespace MFTDesktop
 						if (ObjectChange.NewStatus != JobObjectStatus.Undefined)
 						{
 							Globals.g_MFTDesktopRoots.UpdateObjectState(ObjectChange);
-							if ((int) (ObjectChange.Flags & ObjectChange.ObjChangeFlags.StatusOnly) != 0 || (int) (ObjectChange.Flags & (ObjectChange.ObjChangeFlags.Restored | ObjectChange.ObjChangeFlags.Created)) == 0) continue;
+							if ((int) (ObjectChange.Flags & ObjectChange.ObjChangeFlags.OnlyRunStatusChanged) != 0 || (int) (ObjectChange.Flags & (ObjectChange.ObjChangeFlags.Restore | ObjectChange.ObjChangeFlags.NewObj)) == 0) continue;
 						}
 
 						if (ObjectChange.PropertyType == PropertyPageTypes.RuleSet) // Applies to RuleSet
 						{
 							// Created is checked before Restored, so a change with both flags adds
 							// the node instead of removing it.
-							if ((int) (ObjectChange.Flags & ObjectChange.ObjChangeFlags.Created) != 0) // Is new or restored
+							if ((int) (ObjectChange.Flags & ObjectChange.ObjChangeFlags.NewObj) != 0) // Is new or restored
 							{
 								using (MFTEntitiesWrapper MFTEntitiesWrapper = Globals.g_cMFTDb.CreateMftEntitiesWrapper(System.Data.IsolationLevel.ReadCommitted))
 								{
@@ -346,7 +346,7 @@ namespace MFTDesktop
 									}
 								}
 							}
-							else if ((int) (ObjectChange.Flags & ObjectChange.ObjChangeFlags.Restored) != 0)
+							else if ((int) (ObjectChange.Flags & ObjectChange.ObjChangeFlags.Restore) != 0)
 							{
 								// For a rule set, Restored without Created removes its node from
 								// the tree.
@@ -366,7 +366,7 @@ namespace MFTDesktop
 						}
 						else if (ObjectChange.PropertyType == PropertyPageTypes.DesktopFolderGroup)
 						{
-							if ((int) (ObjectChange.Flags & ObjectChange.ObjChangeFlags.Created) != 0) // Is new or restored
+							if ((int) (ObjectChange.Flags & ObjectChange.ObjChangeFlags.NewObj) != 0) // Is new or restored
 							{
 								using (MFTEntitiesWrapper MFTEntitiesWrapper = Globals.g_cMFTDb.CreateMftEntitiesWrapper(System.Data.IsolationLevel.ReadCommitted))
 								{
@@ -461,7 +461,7 @@ namespace MFTDesktop
 				SubscribeRequest Subscription = new SubscribeRequest();
 				Subscription.RequestId = Guid.NewGuid();
 				Subscription.DBGuid = Globals.g_cMFTDb.DBGuid;
-				Subscription.DetailsNeeded = SubscribeRequest.StatusDetailFlags.JobStatus | SubscribeRequest.StatusDetailFlags.ObjectChanges;
+				Subscription.DetailsNeeded = SubscribeRequest.StatusDetailFlags.JobStatus | SubscribeRequest.StatusDetailFlags.ObjChanges;
 				Subscription.JobId = Guid.Empty;
 				Subscription.RequesterGroups = Globals.CurUserSecurityGroupsEncrypted;
 				// Each call has its own try so a failed subscribe does not skip the status

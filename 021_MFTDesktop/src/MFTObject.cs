@@ -8,7 +8,7 @@ using System.IO;
 using System.Linq;
 using System.Text;
 using System.Windows;
-using MftDbLib;
+using MFTDbHubLib;
 using WelreRix;
 using LandaRia;
 using SPIStdBaseWLib;
@@ -70,9 +70,9 @@ namespace MFTDesktop
         #region abstract Method definitions 
         public abstract string ObjectName { get; set; }
         public abstract string ObjectTypeName { get; }
-        public abstract void ApplyUpdates(MftDbLib.MftEntities PassedContext = null);
+        public abstract void ApplyUpdates(MFTDbHubLib.MftEntities PassedContext = null);
         public abstract void CancelUpdates();
-        public abstract bool DeleteItem(MftDbLib.MftEntities PassedContext = null);
+        public abstract bool DeleteItem(MFTDbHubLib.MftEntities PassedContext = null);
         protected abstract void SetUIProperties();
         public abstract bool CreateWithWizard(WizardOptionFlags WizardOptions = WizardOptionFlags.None);
         public abstract PropTabItem RunWizard(ref WizardNavigation WizNav);

@@ -6,7 +6,7 @@ using System.Collections.ObjectModel;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
-using MftDbLib;
+using MFTDbHubLib;
 using MFTObjSecurityLib;
 using WelreRix;
 using System.Data.Entity;

@@ -1,6 +1,6 @@
 using Microsoft.Win32;
 using MFTCommonLib;
-using MftDbLib;
+using MFTDbHubLib;
 using MFTLicenseLib;
 using MFTObjSecurityLib;
 using MFTConnectorLib;
@@ -281,7 +281,7 @@ namespace MFTDesktop
                                 }
                             }
                         }
-                        MftDb.MftDbClientStatus MftStatus = await Globals.g_cMFTDb.ValidateDBAsync(MftDb.ValidateDB_Options.UseSpecificDb, SelectedItem, this);
+                        MFTDbHub.MftDbClientStatus MftStatus = await Globals.g_cMFTDb.ValidateDBAsync(MFTDbHub.ValidateDB_Options.UseSpecificDb, SelectedItem, this);
                         // A null status means validation succeeded; any non-null status leaves the
                         // cached dictionaries and tree from the previous database in place.
                         if (MftStatus == null)
@@ -305,7 +305,7 @@ namespace MFTDesktop
                         }
                         break;
                     case "existing":
-                        MftStatus = await Globals.g_cMFTDb.ValidateDBAsync(MftDb.ValidateDB_Options.UseExistingDBConfig, null, this);
+                        MftStatus = await Globals.g_cMFTDb.ValidateDBAsync(MFTDbHub.ValidateDB_Options.UseExistingDBConfig, null, this);
                         if (MftStatus == null)
                         {
                             Globals.g_DBHubId = Globals.g_cMFTDb.HubId;

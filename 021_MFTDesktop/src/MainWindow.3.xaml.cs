@@ -11,7 +11,7 @@ using SPIStdEnumLib;
 using SPIStdEnumLib.MFTEnums;
 using SPIStdEnumLib.SPIEnums;
 using WelreRix;
-using MftDbLib;
+using MFTDbHubLib;
 using MFTConnectorLib;
 using LandaRia;
 using SPIComServiceSetLib;
@@ -22,6 +22,7 @@ using SPIStdBaseWLib;
 using SPIWPFLib;
 using SPIEMailLib;
 using SPIEMailLib.Xoauth2;
+using SPIFileIOShared = JalmeDor;
 
 namespace MFTDesktop
 {

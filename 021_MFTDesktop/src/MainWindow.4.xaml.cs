@@ -16,16 +16,16 @@ using System.Data;
 using System.Data.Entity;
 using System.Threading;
 
-using MftDbLib;
+using MFTDbHubLib;
 using LandaRia;
-using SPIFileIOShared;
+using JalmeDor;
 using WelreRix;
 using SPIWPFLib;
 using MFTLicenseLib;
 using static LandaRia.SPIBase;
 using System.Threading.Tasks;
 using System.Diagnostics.Eventing.Reader;
-using FileFlags = MftDbLib.FileId.FileFlags;
+using FileFlags = MFTDbHubLib.FileId.FileFlags;
 
 namespace MFTDesktop
 {
@@ -207,7 +207,7 @@ namespace MFTDesktop
                 CommandRequest Command = new CommandRequest();
                 Command.RequestId = Guid.NewGuid();
                 Command.CommandText = "";
-                Command.CommandType = CommandRequest.CommandTypes.StartSchedule;
+                Command.CommandType = CommandRequest.CommandTypes.ScheduleStart;
                 Command.DBGuid = Globals.g_cMFTDb.DBGuid;
                 Command.DesktopFolderId = GroupId;
                 Command.JobId = RuleSetId;
@@ -256,7 +256,7 @@ namespace MFTDesktop
                 CommandRequest Command = new CommandRequest();
                 Command.RequestId = Guid.NewGuid();
                 Command.CommandText = "";
-                Command.CommandType = CommandRequest.CommandTypes.ScanJob;
+                Command.CommandType = CommandRequest.CommandTypes.RescanFiles;
                 Command.DBGuid = Globals.g_cMFTDb.DBGuid;
                 Command.FolderId = 0;
                 Command.JobId = RuleSetItem.RuleSetId;
@@ -310,7 +310,7 @@ namespace MFTDesktop
                 CommandRequest Command = new CommandRequest();
                 Command.RequestId = Guid.NewGuid();
                 Command.CommandText = "";
-                Command.CommandType = CommandRequest.CommandTypes.QueueStateScan;
+                Command.CommandType = CommandRequest.CommandTypes.RescanStates;
                 Command.DBGuid = Globals.g_cMFTDb.DBGuid;
                 Command.FolderId = 0;
                 Command.JobId = RuleSetItem.RuleSetId;

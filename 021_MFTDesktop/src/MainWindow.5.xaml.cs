@@ -18,7 +18,7 @@ using System.Windows.Threading;
 using MFTConnectorLib;
 using MFTCommonLib;
 using MFTLicenseLib;
-using MftDbLib;
+using MFTDbHubLib;
 using WelreRix;
 using SPIBaseSource = LandaRia.SPIBaseSource;
 using SPIBase = LandaRia.SPIBase;
@@ -26,6 +26,7 @@ using SPIEnums = SPIStdEnumLib.SPIEnums;
 using MFTEnums = SPIStdEnumLib.MFTEnums;
 
 using MFTDesktop.HubComService;
+using SPIFileIOShared = JalmeDor;
 
 namespace MFTDesktop
 {

@@ -25,7 +25,7 @@ using MFTCommonLib;
 using MFTLicenseLib;
 using System.Windows.Controls;
 using Telerik.Windows.Data;
-using MftDbLib;
+using MFTDbHubLib;
 
 namespace MFTDesktop
 {

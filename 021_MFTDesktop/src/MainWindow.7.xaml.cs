@@ -10,7 +10,7 @@ using System.Windows.Documents;
 using Telerik.Windows.Controls;
 using Telerik.Windows.Controls.Navigation;
 
-using MftDbLib;
+using MFTDbHubLib;
 using MFTCommonLib;
 using MFTConnectorLib;
 using LandaRia;
@@ -49,7 +49,7 @@ using static VelvaTec.Copy;
 
 using static SPIWPFLib.WPFController;
 using static MFTDesktop.Common.Common;
-using static MftDbLib.MftClasses;
+using static MFTDbHubLib.MftClasses;
 using static MFTCommonLib.Controller;
 
 namespace MFTDesktop

@@ -15,7 +15,7 @@ using System.Diagnostics;
 using System.Linq;
 using System.Data.Entity;
 using LandaRia;
-using MftDbLib;
+using MFTDbHubLib;
 using SPIWPFLib;
 using Microsoft.Win32;
 using System.IO;

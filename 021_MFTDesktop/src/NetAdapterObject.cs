@@ -7,7 +7,7 @@ namespace MFTDesktop {
     using System.Net.NetworkInformation;
     using System.Text;
     using System.Windows;
-    using MftDbLib;
+    using MFTDbHubLib;
     using WelreRix;
     using LandaRia;
     using SPIStdBaseWLib;
@@ -28,7 +28,7 @@ namespace MFTDesktop {
             }
         }
 
-        private MftDbLib.AgentAdapter m_AgentAdapter;
+        private MFTDbHubLib.AgentAdapter m_AgentAdapter;
         /// <summary>
         /// Both statics are shared by every instance and replaced on each AllAdapters call, so
         /// selection changes always act on the most recently built list.
@@ -41,7 +41,7 @@ namespace MFTDesktop {
         /// row reuses the stored AgentAdapter when its AdapterId matches and otherwise gets a new,
         /// unsaved one.
         /// </summary>
-        public static ObservableCollection<NetAdapterObject> AllAdapters(int AgentId, ListenObject ListenObject, MftDbLib.MftEntities EntitiesContext) {
+        public static ObservableCollection<NetAdapterObject> AllAdapters(int AgentId, ListenObject ListenObject, MFTDbHubLib.MftEntities EntitiesContext) {
 
             ObservableCollection<NetAdapterObject> NetAdapterList = null;
             int nEntryId = 0;
@@ -233,7 +233,7 @@ namespace MFTDesktop {
             }
         }
 
-        public NetAdapterObject(MftDbLib.AgentAdapter AgentAdapter, bool FromDB) { 
+        public NetAdapterObject(MFTDbHubLib.AgentAdapter AgentAdapter, bool FromDB) { 
             m_AgentAdapter = AgentAdapter;
             // Snapshot of the loaded selection. ApplyChanges compares against it to find rows that
             // need writing.
@@ -270,7 +270,7 @@ namespace MFTDesktop {
         /// <summary>
         /// After the options window is set with the adapter selections and the user clicks the apply button, this call puts the changes into the database. 
         /// </summary>
-        static public void ApplyChanges(int AgentId, MftDbLib.MftEntities EntitiesContext) {
+        static public void ApplyChanges(int AgentId, MFTDbHubLib.MftEntities EntitiesContext) {
             
             // Returns without change if AllAdapters has not run. Inserts and deletes are only
             // staged on EntitiesContext, and nothing is saved here.

@@ -7,7 +7,7 @@ using System.Text;
 using System.Collections.ObjectModel;
 using System.Windows;
 
-using MftDbLib;
+using MFTDbHubLib;
 using MFTConnectorLib;
 using WelreRix;
 using SPIWPFLib;
@@ -123,7 +123,7 @@ namespace MFTDesktop
 			try
 			{
 				// load up server list
-				using (MftDbLib.MFTEntitiesWrapper wEntities = Globals.g_cMFTDb.CreateMftEntitiesWrapper(IsolationLevel.ReadCommitted))
+				using (MFTDbHubLib.MFTEntitiesWrapper wEntities = Globals.g_cMFTDb.CreateMftEntitiesWrapper(IsolationLevel.ReadCommitted))
 				{
 					// ServerId 0 is excluded from both lists, so it can never be chosen as source
 					// or destination.

@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
-using MftDbLib;
+using MFTDbHubLib;
 using WelreRix;
 using SPIStdEnumLib;
 using MFTCommonLib;

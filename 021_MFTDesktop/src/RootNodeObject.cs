@@ -4,7 +4,7 @@ using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media.Animation;
-using MftDbLib;
+using MFTDbHubLib;
 using MFTConnectorLib;
 using MFTDesktop.ApplicationClasses;
 using SPIStdEnumLib;
@@ -168,7 +168,7 @@ namespace MFTDesktop
                     Globals.SendDbUpdateToHub(new MFTDBUpdate
                     {
                         ChangeId = Guid.NewGuid(),
-                        ChangeType = MFTDBUpdate.MFTDBUpdate_Types.UpdateSecurity,
+                        ChangeType = MFTDBUpdate.MFTDBUpdate_Types.Security,
                         Flags = MFTDBUpdate.MFTDBUpdate_Flags.None,
                         KeyGUID = Guid.Empty
                     });

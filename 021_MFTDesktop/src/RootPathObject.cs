@@ -11,8 +11,8 @@ using LandaRia;
 using VelvaTec;
 using System.Text;
 using WelreRix;
-using MftDbLib;
-using SPIFileIOShared;
+using MFTDbHubLib;
+using JalmeDor;
 using System.Security.Cryptography.X509Certificates;
 using SPIStdEnumLib;
 
@@ -32,7 +32,7 @@ namespace MFTDesktop
       /// Entity being edited. Most public properties hold working copies of its values, loaded by
       /// SetOriginalValues, so changing a property does not change this entity.
       /// </summary>
-      private MftDbLib.RootPath m_RootPathEntity;
+      private MFTDbHubLib.RootPath m_RootPathEntity;
       private Volume m_Volume;
       private List<FtpProfile> m_FtpProfiles = new List<FtpProfile>();
       private string m_Path = "";
@@ -1748,9 +1748,9 @@ namespace MFTDesktop
       /// Builds a transient root with defaults. It is not added to any context. When
       /// SetAsRootPathEntity is false, the caller decides what to do with the result.
       /// </summary>
-      public MftDbLib.RootPath CreateNewRootPath(bool SetAsRootPathEntity = false)
+      public MFTDbHubLib.RootPath CreateNewRootPath(bool SetAsRootPathEntity = false)
       {
-         var newEntity = new MftDbLib.RootPath();
+         var newEntity = new MFTDbHubLib.RootPath();
 
          try
          {
@@ -2211,7 +2211,7 @@ namespace MFTDesktop
             Globals.SendDbUpdateToHub(new MFTConnectorLib.MFTDBUpdate()
             {
                ChangeId = Guid.NewGuid(),
-               ChangeType = MFTConnectorLib.MFTDBUpdate.MFTDBUpdate_Types.MFT_DBCT_DeleteRootPath,
+               ChangeType = MFTConnectorLib.MFTDBUpdate.MFTDBUpdate_Types.RootPath,
                Flags = MFTConnectorLib.MFTDBUpdate.MFTDBUpdate_Flags.None,
                KeyGUID = m_RootPathEntity.RuleSetId
             });
@@ -2228,7 +2228,7 @@ namespace MFTDesktop
          return bRet;
       }
 
-      private void DeleteRootPath(MftDbLib.RootPath Root, MftEntities EntitiesContext)
+      private void DeleteRootPath(MFTDbHubLib.RootPath Root, MftEntities EntitiesContext)
       {
          try
          {
@@ -2463,7 +2463,7 @@ namespace MFTDesktop
 
             var retResult = m_ServiceItem.FileIOFileTaskRequest(fileTaskRequest, true, 60000);
 
-            bExists = (retResult.ActionPaths[0].ActionResult == ActionPath.ActionResults.Succeeded);
+            bExists = (retResult.ActionPaths[0].ActionResult == ActionPath.ActionResults.Success);
 
             if (!bExists)
                UpdatePropertyError("Path","Root Path does Not exist.");
@@ -2969,7 +2969,7 @@ namespace MFTDesktop
             {
                // Generate a new volumeid
                MFTConnectorLib.MFTHubRequest VolumeRangeHubRequest = new MFTConnectorLib.MFTHubRequest()
-               { RequestType = MFTConnectorLib.MFTHubRequest.RequestTypes.GetIdRangeBlock };
+               { RequestType = MFTConnectorLib.MFTHubRequest.RequestTypes.NewVolumeId };
                var VolumeRangeRespond = Globals.HubConnector.HubRequest(VolumeRangeHubRequest);
                if (VolumeRangeRespond.IsWarning)
                   throw new SPIException(SPIBaseSource.cSPI, null, 0, VolumeRangeRespond.Message, SPIBase.EventSeverity.Fatal, (SPIBase.EventCategory)108);

@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Windows;
-using MftDbLib;
+using MFTDbHubLib;
 using MFTCommonLib;
 using WelreRix;
 using System.Windows.Controls;
@@ -24,7 +24,7 @@ namespace MFTDesktop
     {
         #region Local variables...
         private const string ModuleName = "RuleObject";
-        private MftDbLib.Rule m_RuleEntity = null;
+        private MFTDbHubLib.Rule m_RuleEntity = null;
         private RuleSetObject m_ParentRuleSet = null;
         private ObservableCollection<RuleType> m_RuleTypes = new ObservableCollection<RuleType>();
         private ObservableCollection<RuleAttribute> m_FileAttributes = new ObservableCollection<RuleAttribute>();
@@ -143,7 +143,7 @@ namespace MFTDesktop
             get { return m_HasMultiwayPaths; }
         }
 
-        public RuleObject(MftDbLib.Rule RuleEntity, RuleSetObject ParentRuleSet, SPIEnums.PermissionGrantedFlags PermissionsGranted, short RuleNumber = 0)
+        public RuleObject(MFTDbHubLib.Rule RuleEntity, RuleSetObject ParentRuleSet, SPIEnums.PermissionGrantedFlags PermissionsGranted, short RuleNumber = 0)
         {
             int TraceID = 0;
 
@@ -181,7 +181,7 @@ namespace MFTDesktop
             }
         }
 
-        public void RefreshRuleEntity(MftDbLib.Rule NewEntity = null)
+        public void RefreshRuleEntity(MFTDbHubLib.Rule NewEntity = null)
         {
             if (NewEntity != null)
             {
@@ -194,7 +194,7 @@ namespace MFTDesktop
                     MftEntities EntitiesContext = MFTDBEntityWrapper.MFTEntities;
                     // If the row is gone, this returns null, and RefreshRule then skips loading
                     // and only rebuilds the tabs.
-                    m_RuleEntity = EntityHelper.ExecuteLinqQuery<MftDbLib.Rule>(() => EntitiesContext.Rules.AsNoTracking().Where(r => r.RuleId == m_RuleEntity.RuleId).FirstOrDefault(), "m_RuleEntity");
+                    m_RuleEntity = EntityHelper.ExecuteLinqQuery<MFTDbHubLib.Rule>(() => EntitiesContext.Rules.AsNoTracking().Where(r => r.RuleId == m_RuleEntity.RuleId).FirstOrDefault(), "m_RuleEntity");
                 }
             }
             RefreshRule(true);
@@ -213,7 +213,7 @@ namespace MFTDesktop
             SetTabVisibility();
         }
 
-        public MftDbLib.Rule RuleEntity
+        public MFTDbHubLib.Rule RuleEntity
         {
             get { return m_RuleEntity; }
         }
@@ -1515,7 +1515,7 @@ namespace MFTDesktop
             try
             {
                 TraceID = SPIBaseSource.cSPI.SPIEnter("RuleObject.CreateNewRule");
-                m_RuleEntity = new MftDbLib.Rule();
+                m_RuleEntity = new MFTDbHubLib.Rule();
                 m_RuleEntity.ArchiveRuleId = Guid.Empty;
                 m_RuleEntity.DateHigh = SPIBase.DBDateZero;
                 m_RuleEntity.DateLow = SPIBase.DBDateZero;
@@ -1569,7 +1569,7 @@ namespace MFTDesktop
             int TraceID = 0;
             bool bolOverallRescan = false;
             bool bolArchiveRescan = false;
-            MftDbLib.RuleSet RuleSetItem = null;
+            MFTDbHubLib.RuleSet RuleSetItem = null;
             bool MtdHasBeenChanged = false;
             MFTEntitiesWrapper MFTDBEntityWrapper = null;
 
@@ -2093,7 +2093,7 @@ namespace MFTDesktop
                     // Archive path roots are left out of the overall rescan. The archive-only
                     // branch below selects ArchiveRoot roots that are not also ArchivePath roots.
                     var RootPathList = EntitiesContext.RootPaths.Where(rp => rp.RuleSetId == m_RuleEntity.RuleSetId && (rp.Flags & (int)RootPath_Flags.ArchivePath) == 0).ToList();
-                    foreach (MftDbLib.RootPath rp in RootPathList)
+                    foreach (MFTDbHubLib.RootPath rp in RootPathList)
                     {
                         rp.Flags |= (int)RootPath_Flags.NeedsScan;
                         if (SPIBaseSource.cSPI.cSPILog.LogIsActive)
@@ -2105,7 +2105,7 @@ namespace MFTDesktop
                 else if (bolArchiveRescan)
                 {
                     var RootPathList = EntitiesContext.RootPaths.Where(r => r.RuleSetId == m_RuleEntity.RuleSetId && (r.Flags & (int)RootPath_Flags.ArchiveRoot) != 0 && (r.Flags & (int)RootPath_Flags.ArchivePath) == 0).ToList();
-                    foreach (MftDbLib.RootPath rp in RootPathList)
+                    foreach (MFTDbHubLib.RootPath rp in RootPathList)
                     {
                         rp.Flags |= (int)RootPath_Flags.NeedsScan;
                         if (SPIBaseSource.cSPI.cSPILog.LogIsActive)
@@ -2143,7 +2143,7 @@ namespace MFTDesktop
                     // save.
                     if (RuleSetObj.DesktopFolderId == Guid.Empty)
                     {
-                        RuleSetObj.Flags &= ~(int)MftDbLib.RuleSet_Flags.ExportAsArchive;
+                        RuleSetObj.Flags &= ~(int)MFTDbHubLib.RuleSet_Flags.ExportAsArchive;
                         if (SPIBaseSource.cSPI.cSPILog.LogIsActive)
                         {
                             SPIBaseSource.cSPI.cSPILog.InsertMsg("Updating: " + RuleSetObj.ToString(), true, true);
@@ -2178,7 +2178,7 @@ namespace MFTDesktop
                         MFTDBUpdate DBUpdateObj = new MFTDBUpdate()
                         {
                             ChangeId = System.Guid.NewGuid(),
-                            ChangeType = MFTDBUpdate.MFTDBUpdate_Types.UpdatedParentRuleSetRequest,
+                            ChangeType = MFTDBUpdate.MFTDBUpdate_Types.RuleSet,
                             Flags = MFTDBUpdate.MFTDBUpdate_Flags.None,
                             KeyGUID = RuleSetItem.RuleSetId
                         };
@@ -2366,7 +2366,7 @@ namespace MFTDesktop
             ItemWasDeleted = false;
             try
             {
-                MftDbLib.MftEntities EntitiesContext;
+                MFTDbHubLib.MftEntities EntitiesContext;
                 TraceID = SPIBaseSource.cSPI.SPIEnter("RuleObject." + System.Reflection.MethodBase.GetCurrentMethod().Name);
 
                 EntitiesContext = PassedContext;
@@ -2375,7 +2375,7 @@ namespace MFTDesktop
                     MFTDBEntityWrapper = Globals.g_cMFTDb.CreateMftEntitiesWrapper(System.Data.IsolationLevel.ReadCommitted);
                     EntitiesContext = MFTDBEntityWrapper.MFTEntities;
                 }
-                var RuleSetItem = EntityHelper.ExecuteLinqQuery<MftDbLib.RuleSet>(() => EntitiesContext.RuleSets.AsNoTracking().Where(r => r.RuleSetId == m_RuleEntity.RuleSetId).FirstOrDefault(), "RuleSetItem");
+                var RuleSetItem = EntityHelper.ExecuteLinqQuery<MFTDbHubLib.RuleSet>(() => EntitiesContext.RuleSets.AsNoTracking().Where(r => r.RuleSetId == m_RuleEntity.RuleSetId).FirstOrDefault(), "RuleSetItem");
                 // If the rule set is not found, this line throws and the catch returns false.
                 if (RuleSetItem.IsEnabled)
                 {
@@ -2393,8 +2393,8 @@ namespace MFTDesktop
                 EntitiesContext.Rules.Remove(m_RuleEntity);
                 // The root paths are read with AsNoTracking, so setting NeedsScan on them below is
                 // not written by SaveChanges.
-                var RootPaths = EntityHelper.ExecuteLinqQuery<List<MftDbLib.RootPath>>(() => EntitiesContext.RootPaths.AsNoTracking().Where(r => r.RuleSetId == m_RuleEntity.RuleSetId && (r.Flags & (int)RootPath_Flags.ArchivePath) == 0).ToList(), "RootList");
-                foreach (MftDbLib.RootPath RootItem in RootPaths)
+                var RootPaths = EntityHelper.ExecuteLinqQuery<List<MFTDbHubLib.RootPath>>(() => EntitiesContext.RootPaths.AsNoTracking().Where(r => r.RuleSetId == m_RuleEntity.RuleSetId && (r.Flags & (int)RootPath_Flags.ArchivePath) == 0).ToList(), "RootList");
+                foreach (MFTDbHubLib.RootPath RootItem in RootPaths)
                 {
                     RootItem.Flags |= (int)RootPath_Flags.NeedsScan;
                 }
@@ -2404,7 +2404,7 @@ namespace MFTDesktop
                     MFTDBUpdate DBUpdateObj = new MFTDBUpdate()
                     {
                         ChangeId = System.Guid.NewGuid(),
-                        ChangeType = MFTDBUpdate.MFTDBUpdate_Types.UpdatedParentRuleSetRequest,
+                        ChangeType = MFTDBUpdate.MFTDBUpdate_Types.RuleSet,
                         Flags = MFTDBUpdate.MFTDBUpdate_Flags.None,
                         KeyGUID = m_RuleEntity.RuleSetId
                     };
@@ -3115,7 +3115,7 @@ namespace MFTDesktop
                     else
                     {
                         var RulePaths = EntitiesContext.RootPaths.AsNoTracking().Where(rp => rp.RuleSetId == m_RuleEntity.RuleSetId && (rp.Flags & (int)RootPath_Flags.ArchivePath) == 0).ToList();
-                        foreach (MftDbLib.RootPath rp in RulePaths)
+                        foreach (MFTDbHubLib.RootPath rp in RulePaths)
                         {
                             RootPathObject RootPathObj = null;
                             // Root objects are shared through the global dictionary, so each root
@@ -3220,8 +3220,8 @@ namespace MFTDesktop
                     // Methods other than RecentMaster, DifferingMaster and Mirror are flagged.
                     // Only the first conflict is reported, and the error stays until the next
                     // method change clears it.
-                    var RuleSet = EntityHelper.ExecuteLinqQuery<List<MftDbLib.Rule>>(() => EntitiesContext.Rules.AsNoTracking().Where(r => r.RuleSetId == m_RuleEntity.RuleSetId).ToList(), "RuleList");
-                    foreach (MftDbLib.Rule rule in RuleSet)
+                    var RuleSet = EntityHelper.ExecuteLinqQuery<List<MFTDbHubLib.Rule>>(() => EntitiesContext.Rules.AsNoTracking().Where(r => r.RuleSetId == m_RuleEntity.RuleSetId).ToList(), "RuleList");
+                    foreach (MFTDbHubLib.Rule rule in RuleSet)
                     {
                         if (rule.RuleId != m_RuleEntity.RuleId)
                         {
@@ -3322,7 +3322,7 @@ namespace MFTDesktop
             {
                 TraceID = SPIBaseSource.cSPI.SPIEnter("RuleObject.BrowseForSubdirsNew");
                 List<RootPathObject> RootPathsToUse = new List<RootPathObject>();
-                Dictionary<int, MftDbLib.Server> ServerDictionary = new Dictionary<int, MftDbLib.Server>();
+                Dictionary<int, MFTDbHubLib.Server> ServerDictionary = new Dictionary<int, MFTDbHubLib.Server>();
                 List<RulePathObject> LocalRootCheckList = new List<RulePathObject>();
                 if (m_OneWaySourceRoot != null)
                 {
@@ -3349,7 +3349,7 @@ namespace MFTDesktop
                                         // a UNC server, is skipped. Its server is never added, so
                                         // if only such roots exist the browse ends with no
                                         // browsable roots.
-                                        if (RootToUse.Volume.Server.HubId == 0 && (RootToUse.Volume.Server.Flags & (int)MftDbLib.Server_Flags.IsUnc) == 0)
+                                        if (RootToUse.Volume.Server.HubId == 0 && (RootToUse.Volume.Server.Flags & (int)MFTDbHubLib.Server_Flags.IsUnc) == 0)
                                         {
                                             continue;       // skip local tree on hub system, only check for agent roots.
                                         }
@@ -3377,7 +3377,7 @@ namespace MFTDesktop
                                     {
                                         // In the wizard path, only UNC servers are added to the
                                         // browse list.
-                                        if ((ServerToUse.Flags & (int)MftDbLib.Server_Flags.IsUnc) != 0)
+                                        if ((ServerToUse.Flags & (int)MFTDbHubLib.Server_Flags.IsUnc) != 0)
                                         {
                                             ServerDictionary.Add(ServerToUse.ServerId, ServerToUse);
                                         }

@@ -12,11 +12,11 @@ namespace MFTDesktop
 
         private const string ModuleName = "RulePathObject";
 
-        private MftDbLib.RulePath m_RulePathItem;
+        private MFTDbHubLib.RulePath m_RulePathItem;
 
         private RuleObject m_ParentRuleObj;
 
-        public RulePathObject(MftDbLib.RulePath RulePathItem, System.Guid RootPathId, string RootPathName, RuleObject ParentRuleObj)
+        public RulePathObject(MFTDbHubLib.RulePath RulePathItem, System.Guid RootPathId, string RootPathName, RuleObject ParentRuleObj)
         {
             try
             {
@@ -40,7 +40,7 @@ namespace MFTDesktop
             }
         }
 
-        public MftDbLib.RulePath RulePath => m_RulePathItem;
+        public MFTDbHubLib.RulePath RulePath => m_RulePathItem;
 
         public System.Guid RootPathId => m_RootPathId;
 
@@ -65,10 +65,10 @@ namespace MFTDesktop
             }
         }
 
-        public override void ApplyUpdates(MftDbLib.MftEntities PassedContext = null)
+        public override void ApplyUpdates(MFTDbHubLib.MftEntities PassedContext = null)
         {
             int StackKey = 0;
-            MftDbLib.MFTEntitiesWrapper cEntitiesWrapper = null;
+            MFTDbHubLib.MFTEntitiesWrapper cEntitiesWrapper = null;
 
             try
             {
@@ -99,7 +99,7 @@ namespace MFTDesktop
                                 // link is never duplicated.
                                 if (m_RulePathItem == null)
                                 {
-                                    m_RulePathItem = new MftDbLib.RulePath();
+                                    m_RulePathItem = new MFTDbHubLib.RulePath();
                                     m_RulePathItem.RootPathId = m_RootPathId;
                                     m_RulePathItem.RuleId = m_RuleItemId;
                                     m_RulePathItem.Flags = 0;
@@ -187,7 +187,7 @@ namespace MFTDesktop
             throw new System.NotSupportedException();
         }
 
-        public override bool DeleteItem(MftDbLib.MftEntities PassedContext = null)
+        public override bool DeleteItem(MFTDbHubLib.MftEntities PassedContext = null)
         {
             throw new System.NotSupportedException();
         }

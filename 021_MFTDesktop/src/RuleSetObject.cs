@@ -10,7 +10,7 @@ using System.Windows;
 using MFTCommonLib;
 using MFTConnectorLib;
 using MFTDesktop;
-using MftDbLib;
+using MFTDbHubLib;
 using WelreRix;
 using LandaRia;
 using SPIStdBaseWLib;
@@ -1477,7 +1477,7 @@ namespace MFTDesktop
                     // local.
                     if (EnablingChanged || this.m_IsEnabled || AsWizard)
                     {
-                        Globals.SendDbUpdateToHub(new MFTDBUpdate() { ChangeId = Guid.NewGuid(), ChangeType = MFTDBUpdate.MFTDBUpdate_Types.RuleSetUpdated, Flags = MFTDBUpdate.MFTDBUpdate_Flags.None, KeyGUID = m_RuleSetEntity.RuleSetId });
+                        Globals.SendDbUpdateToHub(new MFTDBUpdate() { ChangeId = Guid.NewGuid(), ChangeType = MFTDBUpdate.MFTDBUpdate_Types.RuleSet, Flags = MFTDBUpdate.MFTDBUpdate_Flags.None, KeyGUID = m_RuleSetEntity.RuleSetId });
                     }
                 }
 
@@ -1640,7 +1640,7 @@ namespace MFTDesktop
                         Globals.g_MFTDesktopRoots.RefreshVolume(rootpath.VolumeId);
                     }
                     m_WizardRootPaths.Clear();
-                    Globals.SendDbUpdateToHub(new MFTDBUpdate() { ChangeId = Guid.NewGuid(), ChangeType = MFTDBUpdate.MFTDBUpdate_Types.RuleSetUpdated, Flags = MFTDBUpdate.MFTDBUpdate_Flags.None, KeyGUID = m_RuleSetEntity.RuleSetId });
+                    Globals.SendDbUpdateToHub(new MFTDBUpdate() { ChangeId = Guid.NewGuid(), ChangeType = MFTDBUpdate.MFTDBUpdate_Types.RuleSet, Flags = MFTDBUpdate.MFTDBUpdate_Flags.None, KeyGUID = m_RuleSetEntity.RuleSetId });
 
 	                boolReturn = true;
                 }
@@ -1709,7 +1709,7 @@ namespace MFTDesktop
                 Globals.g_cMFTDb.SaveChanges(EntitiesContext);
                 DeleteSuccessful = true;
                 // The hub is notified only after a successful save.
-                Globals.SendDbUpdateToHub(new MFTDBUpdate() { ChangeId = Guid.NewGuid(), ChangeType = MFTDBUpdate.MFTDBUpdate_Types.RuleSetUpdated, Flags = MFTDBUpdate.MFTDBUpdate_Flags.None, KeyGUID = m_RuleSetEntity.RuleSetId });
+                Globals.SendDbUpdateToHub(new MFTDBUpdate() { ChangeId = Guid.NewGuid(), ChangeType = MFTDBUpdate.MFTDBUpdate_Types.RuleSet, Flags = MFTDBUpdate.MFTDBUpdate_Flags.None, KeyGUID = m_RuleSetEntity.RuleSetId });
             }
             catch (Exception exc)
             {
@@ -2299,7 +2299,7 @@ namespace MFTDesktop
 
                 // Insert after selected node
                 Globals.g_MFTDesktopRoots.AddDesktopTreeNode(NewRule, MFTTreeNode.MFTNodeType.Rule, true);
-                Globals.SendDbUpdateToHub(new MFTDBUpdate() { ChangeId = Guid.NewGuid(), ChangeType = MFTDBUpdate.MFTDBUpdate_Types.RuleSetUpdated, Flags = MFTDBUpdate.MFTDBUpdate_Flags.None, KeyGUID = m_RuleSetEntity.RuleSetId });
+                Globals.SendDbUpdateToHub(new MFTDBUpdate() { ChangeId = Guid.NewGuid(), ChangeType = MFTDBUpdate.MFTDBUpdate_Types.RuleSet, Flags = MFTDBUpdate.MFTDBUpdate_Flags.None, KeyGUID = m_RuleSetEntity.RuleSetId });
             }
             catch (Exception exc)
             {
@@ -2321,7 +2321,7 @@ namespace MFTDesktop
                 intTraceLevel = SPIBaseSource.cSPI.SPIEnter((this.ModuleName + ".CreateNewRootPath"), SPIBase.EnterExitTraceLevels.AppLevel);
                 RootPathObject NewRoot = new RootPathObject(null, m_RuleSetEntity.RuleSetId, this);
                 NewRoot.CreateWithWizard();
-                Globals.SendDbUpdateToHub(new MFTDBUpdate() { ChangeId = Guid.NewGuid(), ChangeType = MFTDBUpdate.MFTDBUpdate_Types.RuleSetUpdated, Flags = MFTDBUpdate.MFTDBUpdate_Flags.None, KeyGUID = m_RuleSetEntity.RuleSetId });
+                Globals.SendDbUpdateToHub(new MFTDBUpdate() { ChangeId = Guid.NewGuid(), ChangeType = MFTDBUpdate.MFTDBUpdate_Types.RuleSet, Flags = MFTDBUpdate.MFTDBUpdate_Flags.None, KeyGUID = m_RuleSetEntity.RuleSetId });
             }
             catch (Exception exc)
             {
@@ -3085,7 +3085,7 @@ namespace MFTDesktop
                     ApplyUpdates();
                     Globals.g_MFTDesktopRoots.SelectedTreeItem.ParentNode.Children.Remove(Globals.g_MFTDesktopRoots.SelectedTreeItem);
                     Globals.g_MFTDesktopRoots.AddDesktopTreeNode(this, MFTTreeNode.MFTNodeType.RuleSet, true);
-                    Globals.SendDbUpdateToHub(new MFTDBUpdate() { ChangeId = Guid.NewGuid(), ChangeType = MFTDBUpdate.MFTDBUpdate_Types.RuleSetUpdated, Flags = MFTDBUpdate.MFTDBUpdate_Flags.None, KeyGUID = m_RuleSetEntity.RuleSetId });
+                    Globals.SendDbUpdateToHub(new MFTDBUpdate() { ChangeId = Guid.NewGuid(), ChangeType = MFTDBUpdate.MFTDBUpdate_Types.RuleSet, Flags = MFTDBUpdate.MFTDBUpdate_Flags.None, KeyGUID = m_RuleSetEntity.RuleSetId });
                 }
             }
             catch (Exception exc)

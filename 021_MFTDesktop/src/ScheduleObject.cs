@@ -1,4 +1,4 @@
-using MftDbLib;
+using MFTDbHubLib;
 
 using WelreRix;
 using LandaRia;
@@ -58,7 +58,7 @@ namespace MFTDesktop
 
         private const string ModuleName = "ScheduleObject";
         #region Fields
-        private MftDbLib.Schedule m_ScheduleEntity = null;
+        private MFTDbHubLib.Schedule m_ScheduleEntity = null;
         private string m_ScheduleName = "";
         private string m_Description = "";
         private int m_EventLogLevel = 0;
@@ -137,7 +137,7 @@ namespace MFTDesktop
         #endregion Fields
 
         #region Constructor
-        public ScheduleObject(MftDbLib.Schedule ScheduleEntity)
+        public ScheduleObject(MFTDbHubLib.Schedule ScheduleEntity)
         {
             try
             {
@@ -185,12 +185,12 @@ namespace MFTDesktop
         {
             using (MFTEntitiesWrapper cWrapper = Globals.g_cMFTDb.CreateMftEntitiesWrapper(IsolationLevel.ReadCommitted))
             {
-                MftDbLib.MftEntities ec = cWrapper.MFTEntities;
+                MFTDbHubLib.MftEntities ec = cWrapper.MFTEntities;
 
                 // The reload uses a no-tracking query, so the entity is detached. ApplyUpdates and
                 // DeleteItem attach it to their own context. FirstOrDefault yields null if the row
                 // was deleted.
-                this.m_ScheduleEntity = EntityHelper.ExecuteLinqQuery<MftDbLib.Schedule>(() => ec.Schedules.AsNoTracking().Where(s => s.ScheduleId == this.m_ScheduleEntity.ScheduleId).FirstOrDefault(), "m_ScheduleEntity");
+                this.m_ScheduleEntity = EntityHelper.ExecuteLinqQuery<MFTDbHubLib.Schedule>(() => ec.Schedules.AsNoTracking().Where(s => s.ScheduleId == this.m_ScheduleEntity.ScheduleId).FirstOrDefault(), "m_ScheduleEntity");
             }
 
             // RefreshSchedule tolerates a null entity from the query above: values and permissions
@@ -1266,7 +1266,7 @@ namespace MFTDesktop
 
                 using (MFTEntitiesWrapper cWrapper = Globals.g_cMFTDb.CreateMftEntitiesWrapper(IsolationLevel.ReadCommitted))
                 {
-                    MftDbLib.MftEntities ec = cWrapper.MFTEntities;
+                    MFTDbHubLib.MftEntities ec = cWrapper.MFTEntities;
                     // Editing attaches the existing entity as unchanged, so only properties
                     // assigned below are marked modified. The wizard path adds a brand new entity
                     // instead.
@@ -1651,14 +1651,14 @@ namespace MFTDesktop
                 {
                     using (MFTEntitiesWrapper cWrapper = Globals.g_cMFTDb.CreateMftEntitiesWrapper(IsolationLevel.ReadCommitted))
                     {
-                        MftDbLib.MftEntities ec = cWrapper.MFTEntities;
+                        MFTDbHubLib.MftEntities ec = cWrapper.MFTEntities;
 
                         //[RootPath] [RuleSet] [DesktopFolder]
-                        List<MftDbLib.RootPath> rootPathsToDisable = new List<MftDbLib.RootPath>();
-                        List<MftDbLib.RootPath> rootPathsToUnlink = new List<MftDbLib.RootPath>();
+                        List<MFTDbHubLib.RootPath> rootPathsToDisable = new List<MFTDbHubLib.RootPath>();
+                        List<MFTDbHubLib.RootPath> rootPathsToUnlink = new List<MFTDbHubLib.RootPath>();
                         // Flag bit 4194304 excludes those root paths from both blocking and
                         // unlinking.
-                        foreach (MftDbLib.RootPath rp in EntityHelper.ExecuteLinqQuery<List<MftDbLib.RootPath>>(() => ec.RootPaths.AsNoTracking().Where(r => r.ScheduleId == m_ScheduleEntity.ScheduleId && (r.Flags & 4194304) == 0).ToList(), "RootList"))
+                        foreach (MFTDbHubLib.RootPath rp in EntityHelper.ExecuteLinqQuery<List<MFTDbHubLib.RootPath>>(() => ec.RootPaths.AsNoTracking().Where(r => r.ScheduleId == m_ScheduleEntity.ScheduleId && (r.Flags & 4194304) == 0).ToList(), "RootList"))
                         {
                             // Enabled dependents block deletion. Disabled ones are listed and
                             // unlinked after confirmation.
@@ -1675,7 +1675,7 @@ namespace MFTDesktop
                         if (rootPathsToDisable.Count() > 0)
                         {
                             AlertText = "The following Root Paths must be disabled before deleting this Schedule:" + Environment.NewLine;
-                            foreach (MftDbLib.RootPath rp in rootPathsToDisable)
+                            foreach (MFTDbHubLib.RootPath rp in rootPathsToDisable)
                             {
                                 string VolumePath = "";
                                 string ServerName = "";
@@ -1702,9 +1702,9 @@ namespace MFTDesktop
                         {
 
                             //RuleSets//
-                            List<MftDbLib.RuleSet> ruleSetsToDisable = new List<MftDbLib.RuleSet>();
-                            List<MftDbLib.RuleSet> ruleSetsToUnlink = new List<MftDbLib.RuleSet>();
-                            foreach (MftDbLib.RuleSet rs in EntityHelper.ExecuteLinqQuery<List<MftDbLib.RuleSet>>(() => ec.RuleSets.AsNoTracking().Where(s => s.ScheduleId == m_ScheduleEntity.ScheduleId).ToList(), "RuleSetList"))
+                            List<MFTDbHubLib.RuleSet> ruleSetsToDisable = new List<MFTDbHubLib.RuleSet>();
+                            List<MFTDbHubLib.RuleSet> ruleSetsToUnlink = new List<MFTDbHubLib.RuleSet>();
+                            foreach (MFTDbHubLib.RuleSet rs in EntityHelper.ExecuteLinqQuery<List<MFTDbHubLib.RuleSet>>(() => ec.RuleSets.AsNoTracking().Where(s => s.ScheduleId == m_ScheduleEntity.ScheduleId).ToList(), "RuleSetList"))
                             {
                                 if (rs.IsEnabled == true)
                                 {
@@ -1718,7 +1718,7 @@ namespace MFTDesktop
                             if (ruleSetsToDisable.Count() > 0)
                             {
                                 AlertText = "The following Jobs must be disabled before deleting this Schedule:" + Environment.NewLine;
-                                foreach (MftDbLib.RuleSet rs in ruleSetsToDisable)
+                                foreach (MFTDbHubLib.RuleSet rs in ruleSetsToDisable)
                                 {
                                     AlertText += rs.RuleSetName + Environment.NewLine;
                                 }
@@ -1730,9 +1730,9 @@ namespace MFTDesktop
 
                                 //Desktop Folders
 
-                                List<MftDbLib.DesktopFolder> desktopFoldersToDisable = new List<MftDbLib.DesktopFolder>();
-                                List<MftDbLib.DesktopFolder> desktopFoldersToUnlink = new List<MftDbLib.DesktopFolder>();
-                                foreach (MftDbLib.DesktopFolder df in EntityHelper.ExecuteLinqQuery<List<MftDbLib.DesktopFolder>>(() => ec.DesktopFolders.AsNoTracking().Where(s => s.ScheduleId == m_ScheduleEntity.ScheduleId).ToList(), "GroupList"))
+                                List<MFTDbHubLib.DesktopFolder> desktopFoldersToDisable = new List<MFTDbHubLib.DesktopFolder>();
+                                List<MFTDbHubLib.DesktopFolder> desktopFoldersToUnlink = new List<MFTDbHubLib.DesktopFolder>();
+                                foreach (MFTDbHubLib.DesktopFolder df in EntityHelper.ExecuteLinqQuery<List<MFTDbHubLib.DesktopFolder>>(() => ec.DesktopFolders.AsNoTracking().Where(s => s.ScheduleId == m_ScheduleEntity.ScheduleId).ToList(), "GroupList"))
                                 {
                                     // Non-category folders block deletion, and category folders
                                     // are unlinked. Unlike root paths and jobs, the enabled state
@@ -1749,7 +1749,7 @@ namespace MFTDesktop
                                 if (desktopFoldersToDisable.Count() > 0)
                                 {
                                     AlertText = "The following Job Groups must be disabled before deleting this Schedule:" + Environment.NewLine;
-                                    foreach (MftDbLib.DesktopFolder df in desktopFoldersToDisable)
+                                    foreach (MFTDbHubLib.DesktopFolder df in desktopFoldersToDisable)
                                     {
                                         AlertText += df.FolderName + Environment.NewLine;
                                     }
@@ -1764,7 +1764,7 @@ namespace MFTDesktop
                                     if (rootPathsToUnlink.Count() > 0)
                                     {
                                         AlertText = AlertText + "The following Root Paths will have their reference to the Schedule removed:" + Environment.NewLine;
-                                        foreach (MftDbLib.RootPath rp in rootPathsToUnlink)
+                                        foreach (MFTDbHubLib.RootPath rp in rootPathsToUnlink)
                                         {
                                             string VolumePath = "";
                                             string ServerName = "";
@@ -1789,7 +1789,7 @@ namespace MFTDesktop
                                     if (ruleSetsToUnlink.Count() > 0)
                                     {
                                         AlertText = AlertText + "The following Jobs will have their reference to the Schedule removed:" + Environment.NewLine;
-                                        foreach (MftDbLib.RuleSet rs in ruleSetsToUnlink)
+                                        foreach (MFTDbHubLib.RuleSet rs in ruleSetsToUnlink)
                                         {
                                             AlertText = AlertText + rs.RuleSetName + Environment.NewLine;
                                         }
@@ -1798,7 +1798,7 @@ namespace MFTDesktop
                                     if (desktopFoldersToUnlink.Count() > 0)
                                     {
                                         AlertText = AlertText + "The following Job Groups will have their reference to the Schedule removed:" + Environment.NewLine;
-                                        foreach (MftDbLib.DesktopFolder df in desktopFoldersToUnlink)
+                                        foreach (MFTDbHubLib.DesktopFolder df in desktopFoldersToUnlink)
                                         {
                                             AlertText = AlertText + df.FolderName + Environment.NewLine;
                                         }
@@ -1816,15 +1816,15 @@ namespace MFTDesktop
                                         // The dependents came from no-tracking queries, so these
                                         // assignments are not tracked by the context, and
                                         // SaveChanges may not persist them.
-                                        foreach (MftDbLib.RootPath rp in rootPathsToUnlink)
+                                        foreach (MFTDbHubLib.RootPath rp in rootPathsToUnlink)
                                         {
                                             rp.ScheduleId = System.Guid.Empty;
                                         }
-                                        foreach (MftDbLib.RuleSet rs in ruleSetsToUnlink)
+                                        foreach (MFTDbHubLib.RuleSet rs in ruleSetsToUnlink)
                                         {
                                             rs.ScheduleId = System.Guid.Empty;
                                         }
-                                        foreach (MftDbLib.DesktopFolder df in desktopFoldersToUnlink)
+                                        foreach (MFTDbHubLib.DesktopFolder df in desktopFoldersToUnlink)
                                         {
                                             df.ScheduleId = System.Guid.Empty;
                                         }
@@ -2253,7 +2253,7 @@ namespace MFTDesktop
                         {
                             using (MFTEntitiesWrapper cWrapper = Globals.g_cMFTDb.CreateMftEntitiesWrapper(IsolationLevel.ReadCommitted))
                             {
-                                MftDbLib.MftEntities ec = cWrapper.MFTEntities;
+                                MFTDbHubLib.MftEntities ec = cWrapper.MFTEntities;
                                 if (EntityHelper.ExecuteLinqQuery<bool>(() => ec.Schedules.AsNoTracking().Where(s => s.ScheduleName == m_ScheduleName && s.ScheduleId != this.ScheduleId).Select(s => true).FirstOrDefault(), "AlreadyExists"))
                                 {
                                     this.UpdatePropertyError("ObjectName", "Your new Schedule name is already in use. You must choose a different name or cancel your changes. ");
@@ -2277,7 +2277,7 @@ namespace MFTDesktop
         {
             try
             {
-                m_ScheduleEntity = new MftDbLib.Schedule();
+                m_ScheduleEntity = new MFTDbHubLib.Schedule();
                 m_ScheduleEntity.Description = "";
                 m_ScheduleEntity.FilterFileSize = 0;
                 // New schedules start inheriting security, so LoadSecurity pulls in the
@@ -2560,13 +2560,13 @@ namespace MFTDesktop
 
                 // This reads the cached global security table rather than the database.
                 // ApplyUpdates calls RefreshSecurityTable before reloading.
-                List<MftDbLib.Security> secList = Globals.g_SecurityTable.Where(s => s.ScheduleId == m_ScheduleEntity.ScheduleId).OrderBy(fn => fn.GroupName).ToList();
+                List<MFTDbHubLib.Security> secList = Globals.g_SecurityTable.Where(s => s.ScheduleId == m_ScheduleEntity.ScheduleId).OrderBy(fn => fn.GroupName).ToList();
                 if (this.SecurityIsInherited == true)
                 {
-                    List<MftDbLib.Security> parentSecList = Globals.g_SecurityTable.Where(s => s.DesktopFolderId == System.Guid.Empty && s.DesktopRootNodeType == (int)MFTEnums.DesktopRootNodeTypes.SiteGlobalSchedule).OrderBy(fn => fn.GroupName).ToList();
+                    List<MFTDbHubLib.Security> parentSecList = Globals.g_SecurityTable.Where(s => s.DesktopFolderId == System.Guid.Empty && s.DesktopRootNodeType == (int)MFTEnums.DesktopRootNodeTypes.SiteGlobalSchedule).OrderBy(fn => fn.GroupName).ToList();
                     secList.AddRange(parentSecList);
                 }
-                foreach (MftDbLib.Security se in secList.OrderBy(fn => fn.GroupName))
+                foreach (MFTDbHubLib.Security se in secList.OrderBy(fn => fn.GroupName))
                 {
                     // Items with an empty ScheduleId come from the site-global list and are marked
                     // inherited.
@@ -2598,9 +2598,9 @@ namespace MFTDesktop
                     //Add all root and schedule related security items that is not already there.
                     using (MFTEntitiesWrapper cWrapper = Globals.g_cMFTDb.CreateMftEntitiesWrapper(IsolationLevel.ReadCommitted))
                     {
-                        MftDbLib.MftEntities ec = cWrapper.MFTEntities;
-                        List<MftDbLib.Security> inheritedSecurity = EntityHelper.ExecuteLinqQuery<List<MftDbLib.Security>>(() => ec.Securities.AsNoTracking().Where(s => s.DesktopFolderId == System.Guid.Empty && s.DesktopRootNodeType == (int)MFTEnums.DesktopRootNodeTypes.SiteGlobalSchedule).ToList(), "InheritedSecuriy");
-                        List<MftDbLib.Security> ScheduleSecrity = EntityHelper.ExecuteLinqQuery<List<MftDbLib.Security>>(() => ec.Securities.AsNoTracking().Where(s => s.ScheduleId == m_ScheduleEntity.ScheduleId).ToList(), "ScheduleSecurity");
+                        MFTDbHubLib.MftEntities ec = cWrapper.MFTEntities;
+                        List<MFTDbHubLib.Security> inheritedSecurity = EntityHelper.ExecuteLinqQuery<List<MFTDbHubLib.Security>>(() => ec.Securities.AsNoTracking().Where(s => s.DesktopFolderId == System.Guid.Empty && s.DesktopRootNodeType == (int)MFTEnums.DesktopRootNodeTypes.SiteGlobalSchedule).ToList(), "InheritedSecuriy");
+                        List<MFTDbHubLib.Security> ScheduleSecrity = EntityHelper.ExecuteLinqQuery<List<MFTDbHubLib.Security>>(() => ec.Securities.AsNoTracking().Where(s => s.ScheduleId == m_ScheduleEntity.ScheduleId).ToList(), "ScheduleSecurity");
                         inheritedSecurity.AddRange(ScheduleSecrity);
                         List<SecurityItem> sourSec = this.m_SecurityItems.Where(si => si.IsInherited == false).ToList();
                         foreach (SecurityItem SecItem in sourSec)
@@ -2618,7 +2618,7 @@ namespace MFTDesktop
                         {
                             sourSec.Remove(sec);
                         }
-                        foreach (MftDbLib.Security se in inheritedSecurity)
+                        foreach (MFTDbHubLib.Security se in inheritedSecurity)
                         {
                             sourSec.Add(new SecurityItem(se, true, false, this));
                         }
@@ -2747,9 +2747,9 @@ namespace MFTDesktop
             {
                 using (MFTEntitiesWrapper cWrapper = Globals.g_cMFTDb.CreateMftEntitiesWrapper(IsolationLevel.ReadCommitted))
                 {
-                    MftDbLib.MftEntities ec = cWrapper.MFTEntities;
+                    MFTDbHubLib.MftEntities ec = cWrapper.MFTEntities;
 
-                    foreach (MftDbLib.DesktopFolder folder in EntityHelper.ExecuteLinqQuery<List<MftDbLib.DesktopFolder>>(() => ec.DesktopFolders.AsNoTracking().Where(gp => gp.ScheduleId == this.m_ScheduleEntity.ScheduleId).OrderBy(gp => gp.FolderName).ToList(), "GroupReferences"))
+                    foreach (MFTDbHubLib.DesktopFolder folder in EntityHelper.ExecuteLinqQuery<List<MFTDbHubLib.DesktopFolder>>(() => ec.DesktopFolders.AsNoTracking().Where(gp => gp.ScheduleId == this.m_ScheduleEntity.ScheduleId).OrderBy(gp => gp.FolderName).ToList(), "GroupReferences"))
                     {
                         ScheduleReference sr = new ScheduleReference();
                         sr.DisplayName = folder.FolderName;
@@ -2758,7 +2758,7 @@ namespace MFTDesktop
                         sr.IconDescription = iconDesc;
                         references.Add(sr);
                     }
-                    foreach (MftDbLib.RuleSet ruleSet in EntityHelper.ExecuteLinqQuery<List<MftDbLib.RuleSet>>(() => ec.RuleSets.AsNoTracking().Where(gp => gp.ScheduleId == this.m_ScheduleEntity.ScheduleId).OrderBy(gp => gp.RuleSetName).ToList(), "RsRefs"))
+                    foreach (MFTDbHubLib.RuleSet ruleSet in EntityHelper.ExecuteLinqQuery<List<MFTDbHubLib.RuleSet>>(() => ec.RuleSets.AsNoTracking().Where(gp => gp.ScheduleId == this.m_ScheduleEntity.ScheduleId).OrderBy(gp => gp.RuleSetName).ToList(), "RsRefs"))
                     {
                         ScheduleReference sr = new ScheduleReference();
                         sr.DisplayName = ruleSet.RuleSetName;
@@ -2768,7 +2768,7 @@ namespace MFTDesktop
                         references.Add(sr);
                     }
 
-                    foreach (RootPathRef rootPathRef in MftDbLib.ScheduleReferencesController.GetRootPathReferences(ec, this.m_ScheduleEntity.ScheduleId))
+                    foreach (RootPathRef rootPathRef in MFTDbHubLib.ScheduleReferencesController.GetRootPathReferences(ec, this.m_ScheduleEntity.ScheduleId))
                     {
                         ScheduleReference sr = new ScheduleReference();
                         sr.DisplayName = rootPathRef.RootPathDisplayText;

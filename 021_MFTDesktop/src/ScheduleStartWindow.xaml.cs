@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.Windows;
 using System.Windows.Forms;
-using MftDbLib;
+using MFTDbHubLib;
 using Telerik.Windows.Controls;
 
 namespace MFTDesktop

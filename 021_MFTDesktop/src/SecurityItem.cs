@@ -6,8 +6,9 @@ using System.Linq;
 using System.Runtime.CompilerServices;
 using System.Windows.Forms;
 using MFTCommonLib;
-using MftDbLib;
+using MFTDbHubLib;
 using SPIStdEnumLib;
+using SPIFileIOShared = JalmeDor;
 
 namespace MFTDesktop
 {
@@ -20,7 +21,7 @@ namespace MFTDesktop
     {
         private const string ModuleName = "SecurityItem";
 
-        private MftDbLib.Security m_SecurityEntity;
+        private MFTDbHubLib.Security m_SecurityEntity;
         private SPIStdEnumLib.SPIEnums.PermissionGrantedFlags m_PermissionFlags;
         private bool m_IsInherited;
         private string m_GroupName;
@@ -81,7 +82,7 @@ namespace MFTDesktop
         /// ParentObj is allowed and gives ParentFolderType None.
         /// </summary>
         public SecurityItem(
-            MftDbLib.Security SecurityEntity, bool IsInherited, bool IsNew, MFTObject ParentObj)
+            MFTDbHubLib.Security SecurityEntity, bool IsInherited, bool IsNew, MFTObject ParentObj)
         {
             this.m_SecurityEntity = SecurityEntity;
             this.m_PermissionFlags = (SPIEnums.PermissionGrantedFlags)m_SecurityEntity.Permissions;
@@ -94,7 +95,7 @@ namespace MFTDesktop
             SetPermissions();
         }
 
-        internal MftDbLib.Security SecurityEntity
+        internal MFTDbHubLib.Security SecurityEntity
         {
             get
             {
@@ -784,7 +785,7 @@ namespace MFTDesktop
             spilocalvar_RetVal = null;
             try
             {
-                MftDbLib.Security NewSecurityEntity = new MftDbLib.Security();
+                MFTDbHubLib.Security NewSecurityEntity = new MFTDbHubLib.Security();
                 NewSecurityEntity.DesktopRootNodeType = (int)RootNodeType;
                 NewSecurityEntity.ServerId = ServerId;
                 NewSecurityEntity.DesktopFolderId = DesktopFolderId;

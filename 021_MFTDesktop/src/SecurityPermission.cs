@@ -27,7 +27,7 @@ namespace MFTDesktop
 
     public class RootPathRef
     {
-        public MftDbLib.RootPath RootPathReference { get; set; } = null;
+        public MFTDbHubLib.RootPath RootPathReference { get; set; } = null;
 
         public string VolumePath { get; set; } = null;
 
@@ -41,8 +41,8 @@ namespace MFTDesktop
             {
                 string spilocalvarRetVal = null;
                 string serverName = "";
-                if (this.RootPathReference.StorageType == (int)MftDbLib.RootPathDefs.RootPathStorageType.FTP
-                    || this.RootPathReference.StorageType == (int)MftDbLib.RootPathDefs.RootPathStorageType.FTPS)
+                if (this.RootPathReference.StorageType == (int)MFTDbHubLib.RootPathDefs.RootPathStorageType.FTP
+                    || this.RootPathReference.StorageType == (int)MFTDbHubLib.RootPathDefs.RootPathStorageType.FTPS)
                 {
                     // The agent is shown only when it differs from the server name.
                     if (this.AgentName != this.ServerName)

@@ -1,4 +1,4 @@
-using MftDbLib;
+using MFTDbHubLib;
 using MFTCommonLib;
 using MFTConnectorLib;
 using WelreRix;
@@ -21,7 +21,7 @@ namespace MFTDesktop
         private const int InheritSecurityFlag = 1;
         private const int RootFolderFlag = 2;
 
-        private MftDbLib.ServerFolder m_ServerFolderEntity = null;
+        private MFTDbHubLib.ServerFolder m_ServerFolderEntity = null;
         private string m_FolderName = "";
         private string m_FolderDescription = "";
         private ObservableCollection<AgentSelectionItem> m_MachinesInFolder = new ObservableCollection<AgentSelectionItem>();
@@ -29,7 +29,7 @@ namespace MFTDesktop
 
         private WizardWindow m_WizardWindow = null;
 
-        public ServerFolderObject(MftDbLib.ServerFolder ServerFolderEntity)
+        public ServerFolderObject(MFTDbHubLib.ServerFolder ServerFolderEntity)
         {
             try
             {
@@ -48,7 +48,7 @@ namespace MFTDesktop
         {
             // The context is created per call and the query is untracked, so the returned entity
             // is detached and can later be attached to a fresh context for saving or deleting.
-            using (MftDbLib.MFTEntitiesWrapper cMFTEw = Globals.g_cMFTDb.CreateMftEntitiesWrapper())
+            using (MFTDbHubLib.MFTEntitiesWrapper cMFTEw = Globals.g_cMFTDb.CreateMftEntitiesWrapper())
             {
                 MftEntities EntitiesContext = cMFTEw.MFTEntities;
 
@@ -238,7 +238,7 @@ namespace MFTDesktop
         {
             try
             {
-                m_ServerFolderEntity = new MftDbLib.ServerFolder();
+                m_ServerFolderEntity = new MFTDbHubLib.ServerFolder();
 
                 m_ServerFolderEntity.FolderName = "Computer Group";
                 m_ServerFolderEntity.FolderType = (byte)MFTEnums.ServerFolder_Types.ClientGroup;
@@ -314,7 +314,7 @@ namespace MFTDesktop
 
                 bool HubListUpdated = false;
 
-                using (MftDbLib.MFTEntitiesWrapper cMFTEw = Globals.g_cMFTDb.CreateMftEntitiesWrapper())
+                using (MFTDbHubLib.MFTEntitiesWrapper cMFTEw = Globals.g_cMFTDb.CreateMftEntitiesWrapper())
                 {
                     MftEntities EntitiesContext = cMFTEw.MFTEntities;
 
@@ -440,7 +440,7 @@ namespace MFTDesktop
                 Globals.SendDbUpdateToHub(new MFTDBUpdate()
                 {
                     ChangeId = Guid.NewGuid(),
-                    ChangeType = MFTDBUpdate.MFTDBUpdate_Types.Folder,
+                    ChangeType = MFTDBUpdate.MFTDBUpdate_Types.ServerFolder,
                     KeyGUID = m_ServerFolderEntity.ServerFolderId
                 });
 
@@ -728,7 +728,7 @@ namespace MFTDesktop
                             }
                             else if (m_ChangedHash.ContainsKey("ObjectName"))
                             {
-                                using (MftDbLib.MFTEntitiesWrapper cMFTEw = Globals.g_cMFTDb.CreateMftEntitiesWrapper())
+                                using (MFTDbHubLib.MFTEntitiesWrapper cMFTEw = Globals.g_cMFTDb.CreateMftEntitiesWrapper())
                                 {
                                     MftEntities EntitiesContext = cMFTEw.MFTEntities;
 
@@ -782,7 +782,7 @@ namespace MFTDesktop
                     return Success;
                 }
 
-                using (MftDbLib.MFTEntitiesWrapper cMFTEw = Globals.g_cMFTDb.CreateMftEntitiesWrapper())
+                using (MFTDbHubLib.MFTEntitiesWrapper cMFTEw = Globals.g_cMFTDb.CreateMftEntitiesWrapper())
                 {
                     MftEntities EntitiesContext = cMFTEw.MFTEntities;
 
@@ -815,7 +815,7 @@ namespace MFTDesktop
                 Globals.SendDbUpdateToHub(new MFTDBUpdate()
                 {
                     ChangeId = Guid.NewGuid(),
-                    ChangeType = MFTDBUpdate.MFTDBUpdate_Types.Folder,
+                    ChangeType = MFTDBUpdate.MFTDBUpdate_Types.ServerFolder,
                     KeyGUID = m_ServerFolderEntity.ServerFolderId
                 });
             }
@@ -901,7 +901,7 @@ namespace MFTDesktop
 
                 // Security is read from the cached global table for the server root node, not per
                 // folder, and every row is loaded as inherited.
-                foreach (MftDbLib.Security SecRow in
+                foreach (MFTDbHubLib.Security SecRow in
                 (
                     from s in Globals.g_SecurityTable
                     where
@@ -941,11 +941,11 @@ namespace MFTDesktop
                 // setting check now - add parent's security 
                 if (IsNowInherited)
                 {
-                    using (MftDbLib.MFTEntitiesWrapper cMFTEw = Globals.g_cMFTDb.CreateMftEntitiesWrapper())
+                    using (MFTDbHubLib.MFTEntitiesWrapper cMFTEw = Globals.g_cMFTDb.CreateMftEntitiesWrapper())
                     {
                         MftEntities EntitiesContext = cMFTEw.MFTEntities;
 
-                        List<MftDbLib.Security> InheritedSecurityItems = WelreRix.EntityHelper.ExecuteLinqQuery(() =>
+                        List<MFTDbHubLib.Security> InheritedSecurityItems = WelreRix.EntityHelper.ExecuteLinqQuery(() =>
                         {
                             return
                             (
@@ -972,7 +972,7 @@ namespace MFTDesktop
                         // list of scopes, if they do then mark them as deleted and add to deleted list
                         foreach (SecurityItem SecItem in OldSettings)
                         {
-                            MftDbLib.Security objFound =
+                            MFTDbHubLib.Security objFound =
                             (
                                 from fn in InheritedSecurityItems
                                 where fn.GroupName == SecItem.GroupName
@@ -992,7 +992,7 @@ namespace MFTDesktop
                         }
 
                         // now add all entity security (which is the inherited security) 
-                        foreach (MftDbLib.Security SecRow in InheritedSecurityItems)
+                        foreach (MFTDbHubLib.Security SecRow in InheritedSecurityItems)
                         {
                             OldSettings.Add(new SecurityItem(SecRow, true, false, this));
                         }

@@ -9,7 +9,7 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Threading;
 
-using MftDbLib;
+using MFTDbHubLib;
 using LandaRia;
 using SPIStdBaseWLib;
 using SPIStdEnumLib;
@@ -29,14 +29,14 @@ using VelvaTec;
 using System.Data.Entity;
 using System.Security.Policy;
 using System.Security.Principal;
-using SPIFileIOShared;
+using JalmeDor;
 
 namespace MFTDesktop
 {
 
     public class ServerObject : MFTObject
     {
-        private MftDbLib.Server m_ServerEntity;
+        private MFTDbHubLib.Server m_ServerEntity;
         private WizardWindow m_WizardWindow;
         private bool m_IsHubServer;
         private int m_ServerId;
@@ -115,9 +115,9 @@ namespace MFTDesktop
         /// Maps a UNC path to its Server row, creating and saving one when none exists. Returns
         /// null when the path is not in \\server\share form or when an error is reported.
         /// </summary>
-        public static MftDbLib.Server FindOrCreateServer(string Path, string AgentServerName)
+        public static MFTDbHubLib.Server FindOrCreateServer(string Path, string AgentServerName)
         {
-            MftDbLib.Server funcResult = null;
+            MFTDbHubLib.Server funcResult = null;
             int TraceMethIdx = 0;
             funcResult = null;
             try
@@ -128,7 +128,7 @@ namespace MFTDesktop
 
                 string ServerName = "";
                 int Pos = 0;
-                MftDbLib.Server AgentServer = null;
+                MFTDbHubLib.Server AgentServer = null;
 
                 // Only UNC paths are accepted. A path such as \\host\share\x gives "host" from
                 // SPIBase.Mid, which is 1-based.
@@ -149,7 +149,7 @@ namespace MFTDesktop
                     goto Cleanup;
                 }
 
-                MftDbLib.Server CurEntity = null;
+                MFTDbHubLib.Server CurEntity = null;
                 if (ServerName.Length > 0)
                 {
                     using (MFTEntitiesWrapper MftEntitiesWrapper = Globals.g_cMFTDb.CreateMftEntitiesWrapper())
@@ -315,7 +315,7 @@ namespace MFTDesktop
             }
         }
 
-        public ServerObject(MftDbLib.Server ServerEntity, MftEntities EntitiesContext)
+        public ServerObject(MFTDbHubLib.Server ServerEntity, MftEntities EntitiesContext)
         {
             m_ServerEntity = ServerEntity;
             // RefreshServer may show a dialog and write to the database when it finds a hub marked
@@ -361,7 +361,7 @@ namespace MFTDesktop
         /// Passing null reloads the row by the current id. If the row is gone, m_ServerEntity
         /// becomes null.
         /// </summary>
-        public void RefreshServerEntity(MftDbLib.Server NewEntity = null)
+        public void RefreshServerEntity(MFTDbHubLib.Server NewEntity = null)
         {
             if (NewEntity != null)
                 m_ServerEntity = NewEntity;
@@ -461,7 +461,7 @@ namespace MFTDesktop
             }
         }
 
-        public MftDbLib.Server ServerEntity
+        public MFTDbHubLib.Server ServerEntity
         {
             get
             {
@@ -567,11 +567,11 @@ namespace MFTDesktop
             }
         }
 
-        public List<MftDbLib.Server> AvailableServers
+        public List<MFTDbHubLib.Server> AvailableServers
         {
             get
             {
-                List<MftDbLib.Server> funcResult = null;
+                List<MFTDbHubLib.Server> funcResult = null;
 
                 using (MFTEntitiesWrapper MftEntitiesWrapper = Globals.g_cMFTDb.CreateMftEntitiesWrapper())
                 {
@@ -1746,7 +1746,7 @@ namespace MFTDesktop
                 var l = EntityHelper.ExecuteLinqQuery("FTPProfileList", () => EntitiesContext.FtpProfiles
                             .Where(s => s.FtpProfileId != Guid.Empty)
                             .AsNoTracking().ToList());
-                foreach (MftDbLib.FtpProfile FTPP in l)
+                foreach (MFTDbHubLib.FtpProfile FTPP in l)
                 {
                     m_FtpProfiles.Add(new FtpProfileObject(FTPP));
                 }
@@ -2458,15 +2458,15 @@ namespace MFTDesktop
                                 TraceRequest.LogDetailLevel |= SPIEnums.LogDetailLevels.HubService;
                                 if (!TraceHubService && !TraceHubServiceWrap)
                                 {
-                                    TraceRequest.RequestType =  MFTTraceRequest.RequestTypes.Off;
+                                    TraceRequest.RequestType =  MFTTraceRequest.RequestTypes.TraceStop;
                                 }
                                 else if (TraceHubServiceWrap)
                                 {
-                                    TraceRequest.RequestType = MFTTraceRequest.RequestTypes.TraceWrap;
+                                    TraceRequest.RequestType = MFTTraceRequest.RequestTypes.TraceStartWrap;
                                 }
                                 else
                                 {
-                                    TraceRequest.RequestType = MFTTraceRequest.RequestTypes.Trace;
+                                    TraceRequest.RequestType = MFTTraceRequest.RequestTypes.TraceStart;
                                 }
                                 SPIException Exc = Globals.HubConnector.HubTraceRequest(TraceRequest);
                                 if (Exc != null && Exc.EventSeverity >= SPIBase.EventSeverity.ErrMsgBox)
@@ -2490,15 +2490,15 @@ namespace MFTDesktop
                                     }
                                     if (!TraceIOService && !TraceIOServiceWrap)
                                     {
-                                        TraceRequest.RequestType = MFTTraceRequest.RequestTypes.Off;
+                                        TraceRequest.RequestType = MFTTraceRequest.RequestTypes.TraceStop;
                                     }
                                     else if (TraceIOServiceWrap)
                                     {
-                                        TraceRequest.RequestType = MFTTraceRequest.RequestTypes.TraceWrap;
+                                        TraceRequest.RequestType = MFTTraceRequest.RequestTypes.TraceStartWrap;
                                     }
                                     else
                                     {
-                                        TraceRequest.RequestType = MFTTraceRequest.RequestTypes.Trace;
+                                        TraceRequest.RequestType = MFTTraceRequest.RequestTypes.TraceStart;
                                     }
                                     SPIException Exc = Globals.HubConnector.HubTraceRequest(TraceRequest);
                                     if (Exc != null && Exc.EventSeverity >= SPIBase.EventSeverity.ErrMsgBox)
@@ -2523,15 +2523,15 @@ namespace MFTDesktop
                                     }
                                     if (!TraceJrnlService && !TraceJrnlServiceWrap)
                                     {
-                                        TraceRequest.RequestType = MFTTraceRequest.RequestTypes.Off;
+                                        TraceRequest.RequestType = MFTTraceRequest.RequestTypes.TraceStop;
                                     }
                                     else if (TraceJrnlServiceWrap)
                                     {
-                                        TraceRequest.RequestType = MFTTraceRequest.RequestTypes.TraceWrap;
+                                        TraceRequest.RequestType = MFTTraceRequest.RequestTypes.TraceStartWrap;
                                     }
                                     else
                                     {
-                                        TraceRequest.RequestType = MFTTraceRequest.RequestTypes.Trace;
+                                        TraceRequest.RequestType = MFTTraceRequest.RequestTypes.TraceStart;
                                     }
                                     SPIException Exc = Globals.HubConnector.HubTraceRequest(TraceRequest);
                                     if (Exc != null && Exc.EventSeverity >= SPIBase.EventSeverity.ErrMsgBox)
@@ -2552,15 +2552,15 @@ namespace MFTDesktop
                                     }
                                     if (!TraceStatusService && !TraceStatusServiceWrap)
                                     {
-                                        TraceRequest.RequestType = MFTTraceRequest.RequestTypes.Off;
+                                        TraceRequest.RequestType = MFTTraceRequest.RequestTypes.TraceStop;
                                     }
                                     else if (TraceStatusServiceWrap)
                                     {
-                                        TraceRequest.RequestType = MFTTraceRequest.RequestTypes.TraceWrap;
+                                        TraceRequest.RequestType = MFTTraceRequest.RequestTypes.TraceStartWrap;
                                     }
                                     else
                                     {
-                                        TraceRequest.RequestType = MFTTraceRequest.RequestTypes.Trace;
+                                        TraceRequest.RequestType = MFTTraceRequest.RequestTypes.TraceStart;
                                     }
                                     SPIException Exc = Globals.HubConnector.HubTraceRequest(TraceRequest);
                                     if (Exc != null && Exc.EventSeverity >= SPIBase.EventSeverity.ErrMsgBox)
@@ -2578,11 +2578,11 @@ namespace MFTDesktop
                                     TraceRequest.LogDetailLevel |= SPIEnums.LogDetailLevels.JournalDriver;
                                     if (!TraceDriver)
                                     {
-                                        TraceRequest.RequestType = MFTTraceRequest.RequestTypes.Off;
+                                        TraceRequest.RequestType = MFTTraceRequest.RequestTypes.TraceStop;
                                     }
                                     else
                                     {
-                                        TraceRequest.RequestType = MFTTraceRequest.RequestTypes.Trace;
+                                        TraceRequest.RequestType = MFTTraceRequest.RequestTypes.TraceStart;
                                     }
                                     SPIException Exc = Globals.HubConnector.HubTraceRequest(TraceRequest);
                                     if (Exc != null && Exc.EventSeverity >= SPIBase.EventSeverity.ErrMsgBox)
@@ -2799,7 +2799,7 @@ namespace MFTDesktop
 
                 // The new server id comes from a range held by the hub, so ids do not clash across
                 // hubs. checked throws if the range value does not fit in an int.
-                MFTHubRequest HubRequest = new MFTHubRequest() { RequestType = MFTHubRequest.RequestTypes.RequestRangeValue };
+                MFTHubRequest HubRequest = new MFTHubRequest() { RequestType = MFTHubRequest.RequestTypes.NewServerId };
                 MFTHubResponse HubResponse = Globals.HubConnector.HubRequest(HubRequest);
                 if (HubResponse.IsWarning)
                     throw new SPIException(Globals.cSPI, null, 0, HubResponse.Message, SPIBase.EventSeverity.ErrMsgBox, SPIBase.EventCategory.Unknown);
@@ -2807,7 +2807,7 @@ namespace MFTDesktop
                 //*****
                 int NewId = checked((int)HubResponse.RangeNext);
 
-                m_ServerEntity = new MftDbLib.Server();
+                m_ServerEntity = new MFTDbHubLib.Server();
                 m_ServerEntity.ServerId = NewId;
                 m_ServerEntity.ServerName = "";
                 m_ServerEntity.SV_Type = 0;
@@ -3832,8 +3832,8 @@ Cleanup:;
                 //******
                 TraceMethIdx = Globals.cSPI.SPIEnter(ModuleName + ".TestConnection", SPIBase.EnterExitTraceLevels.Low);
                 //******
-                MftDbLib.Server DestServer = null;
-                MftDbLib.Server SourceServer = null;
+                MFTDbHubLib.Server DestServer = null;
+                MFTDbHubLib.Server SourceServer = null;
                 ValidateByTab(PropTabItem.UIPropertyTabs.ServerOptions);
                 if (HasErrors)
                 {
@@ -3903,8 +3903,8 @@ Cleanup:;
                 //******
                 TraceMethIdx = Globals.cSPI.SPIEnter(ModuleName + ".TestConnections", SPIBase.EnterExitTraceLevels.Low);
                 //******
-                MftDbLib.Server DestServer = null;
-                MftDbLib.Server SourceServer = null;
+                MFTDbHubLib.Server DestServer = null;
+                MFTDbHubLib.Server SourceServer = null;
                 ValidateByTab(PropTabItem.UIPropertyTabs.ServerGeneral);
                 if (HasErrors)
                 {
@@ -4362,7 +4362,7 @@ Cleanup:;
 
                 // Reads the cached security table, not the database. Call
                 // Globals.RefreshSecurityTable first to pick up saved changes.
-                List<MftDbLib.Security> src = Globals.g_SecurityTable.Where((s) => s.ServerId == m_ServerEntity.ServerId).OrderBy((s) => s.GroupName).ToList();
+                List<MFTDbHubLib.Security> src = Globals.g_SecurityTable.Where((s) => s.ServerId == m_ServerEntity.ServerId).OrderBy((s) => s.GroupName).ToList();
                 if (SecurityIsInherited)
                 {
                     //we now have Security records for the machine AND for the Servers folder for security inherited hence the filter. 

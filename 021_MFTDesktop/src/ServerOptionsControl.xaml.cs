@@ -4,7 +4,7 @@ using System.Windows.Controls;
 
 using Telerik.Windows.Controls;
 
-using MftDbLib;
+using MFTDbHubLib;
 
 using SPIBaseSource=LandaRia.SPIBase;
 

@@ -4,7 +4,7 @@ using System.Windows.Controls;
 using Telerik.Windows.Controls;
 using SPIBaseSource=LandaRia.SPIBase;
 
-using MftDbLib;
+using MFTDbHubLib;
 using Telerik.Windows.Controls.GridView;
 using SPIEMailLib;
 

@@ -1,6 +1,6 @@
 using Microsoft.Win32;
 using MFTCommonLib;
-using MftDbLib;
+using MFTDbHubLib;
 using MFTConnectorLib;
 using LandaRia;
 using SPIEMailLib;
@@ -36,7 +36,7 @@ namespace MFTDesktop
 
         #region Class Variables
 
-        private MftDbLib.SmtpProfile m_SMTPProfile;
+        private MFTDbHubLib.SmtpProfile m_SMTPProfile;
         private WizardWindow m_WizardWindow;
 
         #endregion
@@ -47,7 +47,7 @@ namespace MFTDesktop
         /// ExistingProfile may be null. Original values and UI properties are loaded only for a
         /// non-null profile; for a new one, CreateSMTPProfile supplies the entity later.
         /// </summary>
-        public SmtpProfileObject(MftDbLib.SmtpProfile ExistingProfile)
+        public SmtpProfileObject(MFTDbHubLib.SmtpProfile ExistingProfile)
         {
             m_SMTPProfile = ExistingProfile;
             SetObjectImageName();
@@ -198,7 +198,7 @@ namespace MFTDesktop
         /// throwing, and the finally block leaves AsWizard unchanged, so the edit can be corrected
         /// and retried.
         /// </summary>
-        public override void ApplyUpdates(MftDbLib.MftEntities PassedContext = null)
+        public override void ApplyUpdates(MFTDbHubLib.MftEntities PassedContext = null)
         {
             int Depth = 0;
             MFTEntitiesWrapper EntitiesWrapper = null;
@@ -295,7 +295,7 @@ namespace MFTDesktop
                 Globals.SendDbUpdateToHub(new MFTDBUpdate
                 {
                     ChangeId = Guid.NewGuid(),
-                    ChangeType = MFTDBUpdate.MFTDBUpdate_Types.SMTP_UPDATE,
+                    ChangeType = MFTDBUpdate.MFTDBUpdate_Types.SMTPProfile,
                     KeyGUID = m_SMTPProfile.SMTPProfileId,
                 });
 
@@ -456,7 +456,7 @@ namespace MFTDesktop
                     Globals.SendDbUpdateToHub(new MFTDBUpdate
                     {
                         ChangeId = Guid.NewGuid(),
-                        ChangeType = MFTDBUpdate.MFTDBUpdate_Types.SMTP_UPDATE,
+                        ChangeType = MFTDBUpdate.MFTDBUpdate_Types.SMTPProfile,
                         Flags = MFTDBUpdate.MFTDBUpdate_Flags.None,
                         KeyGUID = m_SMTPProfile.SMTPProfileId,
                     });
@@ -480,7 +480,7 @@ namespace MFTDesktop
             return WizardComplete;
         }
 
-        public override bool DeleteItem(MftDbLib.MftEntities PassedContext = null)
+        public override bool DeleteItem(MFTDbHubLib.MftEntities PassedContext = null)
         {
             bool Deleted = false;
             int Depth = 0;
@@ -520,7 +520,7 @@ namespace MFTDesktop
                         Globals.SendDbUpdateToHub(new MFTDBUpdate
                         {
                             ChangeId = Guid.NewGuid(),
-                            ChangeType = MFTDBUpdate.MFTDBUpdate_Types.SMTP_UPDATE,
+                            ChangeType = MFTDBUpdate.MFTDBUpdate_Types.SMTPProfile,
                             KeyGUID = SMTPProfileDeleteId,
                         });
                     }

@@ -1,4 +1,4 @@
-using MftDbLib;
+using MFTDbHubLib;
 using WelreRix;
 using LandaRia;
 using SPIStdBaseWLib;
@@ -371,7 +371,7 @@ namespace MFTDesktop
                     using (MFTEntitiesWrapper ew = Globals.g_cMFTDb.CreateMftEntitiesWrapper(IsolationLevel.ReadCommitted, 0, false))
                     {
 
-                        List<MftDbLib.Server> AgentList = (from fn in ew.MFTEntities.Servers
+                        List<MFTDbHubLib.Server> AgentList = (from fn in ew.MFTEntities.Servers
                                                              where
                                                              (
                                                                  (fn.StorageType == 0)
@@ -380,7 +380,7 @@ namespace MFTDesktop
                                                              )
                                                              orderby fn.ServerName
                                                              select fn).ToList();
-                        foreach (MftDbLib.Server fn in AgentList)
+                        foreach (MFTDbHubLib.Server fn in AgentList)
                         {
                             if (fn.ServerId != 0)
                             {
@@ -537,7 +537,7 @@ namespace MFTDesktop
                     Globals.SendDbUpdateToHub(new MFTConnectorLib.MFTDBUpdate
                     {
                         ChangeId = Guid.NewGuid(),
-                        ChangeType = MFTConnectorLib.MFTDBUpdate.MFTDBUpdate_Types.TriggerActionConfig,
+                        ChangeType = MFTConnectorLib.MFTDBUpdate.MFTDBUpdate_Types.TriggerAction,
                         Flags = MFTConnectorLib.MFTDBUpdate.MFTDBUpdate_Flags.None,
                         KeyGUID = m_TriggerActionEntity.TriggerId
                     });
@@ -694,7 +694,7 @@ namespace MFTDesktop
                     Globals.SendDbUpdateToHub(new MFTConnectorLib.MFTDBUpdate
                     {
                         ChangeId = Guid.NewGuid(),
-                        ChangeType = MFTConnectorLib.MFTDBUpdate.MFTDBUpdate_Types.TriggerActionConfig,
+                        ChangeType = MFTConnectorLib.MFTDBUpdate.MFTDBUpdate_Types.TriggerAction,
                         Flags = MFTConnectorLib.MFTDBUpdate.MFTDBUpdate_Flags.None,
                         KeyGUID = m_TriggerActionEntity.TriggerActionId
                     });

@@ -5,7 +5,7 @@ using LandaRia;
 using WelreRix;
 using MFTObjSecurityLib;
 using SPIWPFLib;
-using MftDbLib;
+using MFTDbHubLib;
 using MFTCommonLib;
 using MFTLicenseLib;
 using SPIComConfigLib;

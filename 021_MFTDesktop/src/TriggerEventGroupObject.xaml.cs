@@ -1,7 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using MftDbLib;
+using MFTDbHubLib;
 using System.Windows;
 using System.Windows.Controls;
 using System.Data.Entity;
@@ -23,7 +23,7 @@ namespace MFTDesktop
     {
 
         private const string ModuleName = "TriggerEventGroupObject";
-        private MftDbLib.TriggerEventGroup m_TriggerEventGroupEntity;
+        private MFTDbHubLib.TriggerEventGroup m_TriggerEventGroupEntity;
         private bool m_ANDLogic;
         private bool m_ORLogic;
 
@@ -59,7 +59,7 @@ namespace MFTDesktop
         private string m_GroupName = "";
         private string m_GroupDescription = "";
 
-        public TriggerEventGroupObject(MftDbLib.TriggerEventGroup TriggerEventGroupEntity)
+        public TriggerEventGroupObject(MFTDbHubLib.TriggerEventGroup TriggerEventGroupEntity)
         {
             m_TriggerEventGroupEntity = TriggerEventGroupEntity;
             SetObjectImageName();
@@ -325,8 +325,8 @@ namespace MFTDesktop
                     Globals.SendDbUpdateToHub(new MFTDBUpdate()
                     {
                         ChangeId = (Guid.NewGuid()),
-                        ChangeType = (MFTDBUpdate.MFTDBUpdate_Types.DBUPDATEPUB_TRIGGEREVENT),
-                        Flags = MFTDBUpdate.MFTDBUpdate_Flags.NONE,
+                        ChangeType = (MFTDBUpdate.MFTDBUpdate_Types.TriggerEventGroup),
+                        Flags = MFTDBUpdate.MFTDBUpdate_Flags.None,
                         KeyGUID = this.m_TriggerEventGroupEntity.TriggerEventGroupId,
                     });
                     m_DeletedSecurityItems.Clear();
@@ -498,8 +498,8 @@ namespace MFTDesktop
                     Globals.SendDbUpdateToHub(new MFTDBUpdate()
                     {
                         ChangeId = (Guid.NewGuid()),
-                        ChangeType = (MFTDBUpdate.MFTDBUpdate_Types.DBUPDATEPUB_TRIGGEREVENT),
-                        Flags = MFTDBUpdate.MFTDBUpdate_Flags.NONE,
+                        ChangeType = (MFTDBUpdate.MFTDBUpdate_Types.TriggerEventGroup),
+                        Flags = MFTDBUpdate.MFTDBUpdate_Flags.None,
                         KeyGUID = this.m_TriggerEventGroupEntity.TriggerEventGroupId,
                     });
                 }
@@ -782,7 +782,7 @@ namespace MFTDesktop
            try
             {
                 // So we don't get errors for required fields, fill in the following, and update them when saving.
-                m_TriggerEventGroupEntity = new MftDbLib.TriggerEventGroup();
+                m_TriggerEventGroupEntity = new MFTDbHubLib.TriggerEventGroup();
                 m_TriggerEventGroupEntity.TriggerEventGroupId = System.Guid.NewGuid();
                 m_TriggerEventGroupEntity.GroupName = "";
                 m_TriggerEventGroupEntity.GroupDescription = "";

@@ -1,6 +1,6 @@
 using MFTCommonLib;
 using MFTConnectorLib;
-using MftDbLib;
+using MFTDbHubLib;
 using MFTLicenseLib;
 using MftObjSecurityLib;
 using Rebex.Net;
@@ -530,7 +530,7 @@ namespace MFTDesktop
         #endregion
 
         #region Public methods
-        public override void ApplyUpdates(MftDbLib.MftEntities PassedContext = null)
+        public override void ApplyUpdates(MFTDbHubLib.MftEntities PassedContext = null)
         {
             int Lvl = 0;
             MFTEntitiesWrapper localWrapper = null;
@@ -662,8 +662,8 @@ namespace MFTDesktop
                     Globals.SendDbUpdateToHub(new MFTDBUpdate
                     {
                         ChangeId = Guid.NewGuid(),
-                        ChangeType = MFTDBUpdate.MFTDBUpdate_Types.MFTDBUT_TriggerEvent,
-                        Flags = MFTDBUpdate.MFTDBUpdate_Flags.MFTUF_None,
+                        ChangeType = MFTDBUpdate.MFTDBUpdate_Types.TriggerEvent,
+                        Flags = MFTDBUpdate.MFTDBUpdate_Flags.None,
                         KeyGUID = m_TriggerEventEntity.TriggerEventId,
                     });
                     m_DeletedSecurityItems.Clear();
@@ -815,8 +815,8 @@ namespace MFTDesktop
                     Globals.SendDbUpdateToHub(new MFTDBUpdate
                     {
                         ChangeId = Guid.NewGuid(),
-                        ChangeType = MFTDBUpdate.MFTDBUpdate_Types.MFTDBUT_TriggerEvent,
-                        Flags = MFTDBUpdate.MFTDBUpdate_Flags.MFTUF_None,
+                        ChangeType = MFTDBUpdate.MFTDBUpdate_Types.TriggerEvent,
+                        Flags = MFTDBUpdate.MFTDBUpdate_Flags.None,
                         KeyGUID = m_TriggerEventEntity.TriggerEventId,
                     });
                 }

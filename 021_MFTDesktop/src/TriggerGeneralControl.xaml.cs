@@ -4,7 +4,7 @@ using Telerik.Windows.Controls;
 using LandaRia;
 using MFTObjSecurityLib;
 using SPIWPFLib;
-using MftDbLib;
+using MFTDbHubLib;
 using MFTCommonLib;
 using MFTLicenseLib;
 using SPIComConfigLib;

@@ -1,7 +1,7 @@
 using MFTCommonLib;
 using MFTConnectorLib;
 using MFTObjSecurityLib;
-using MftDbLib;
+using MFTDbHubLib;
 using WelreRix;
 using LandaRia;
 using SPIStdBaseWLib;
@@ -334,7 +334,7 @@ namespace MFTDesktop
                     Globals.RefreshSecurityTable();
                     LoadSecurity();
                     // Send Updates to Connector
-                    Globals.SendDbUpdateToHub(new MFTDBUpdate() { ChangeId = Guid.NewGuid(), ChangeType = MFTDBUpdate.MFTDBUpdate_Types.ChgTrigger, Flags = 0, KeyGUID = m_TriggerEntity.TriggerId });
+                    Globals.SendDbUpdateToHub(new MFTDBUpdate() { ChangeId = Guid.NewGuid(), ChangeType = MFTDBUpdate.MFTDBUpdate_Types.Trigger, Flags = 0, KeyGUID = m_TriggerEntity.TriggerId });
                     m_DeletedSecurityItems.Clear();
                 }
 
@@ -493,7 +493,7 @@ namespace MFTDesktop
                     bSuccess = true;
 
                     // Send Updates to Connector
-                    Globals.SendDbUpdateToHub(new MFTDBUpdate() { ChangeId = Guid.NewGuid(), ChangeType = MFTDBUpdate.MFTDBUpdate_Types.ChgTrigger, Flags = 0, KeyGUID = m_TriggerEntity.TriggerId });
+                    Globals.SendDbUpdateToHub(new MFTDBUpdate() { ChangeId = Guid.NewGuid(), ChangeType = MFTDBUpdate.MFTDBUpdate_Types.Trigger, Flags = 0, KeyGUID = m_TriggerEntity.TriggerId });
                 }
             }
             catch (Exception e)
@@ -913,7 +913,7 @@ namespace MFTDesktop
                 SetOriginalValues();
                 LoadSecurity();
                 // Send Updates to Connector
-                Globals.SendDbUpdateToHub(new MFTDBUpdate() { ChangeId = Guid.NewGuid(), ChangeType = MFTDBUpdate.MFTDBUpdate_Types.ChgTrigger, Flags = 0, KeyGUID = m_TriggerEntity.TriggerId });
+                Globals.SendDbUpdateToHub(new MFTDBUpdate() { ChangeId = Guid.NewGuid(), ChangeType = MFTDBUpdate.MFTDBUpdate_Types.Trigger, Flags = 0, KeyGUID = m_TriggerEntity.TriggerId });
 
                 Globals.g_MFTDesktopRoots.AddDesktopTreeNode(TriggerAction, MFTTreeNode.MFTNodeType.TriggerAction, true);
             }

@@ -3,7 +3,7 @@ using System.Linq;
 using System.Windows;
 using MFTConnectorLib;
 using MFTLicenseLib;
-using MftDbLib;
+using MFTDbHubLib;
 using SPIBaseSource;
 using WelreRix;
 using SPIStdEnumLib;
@@ -78,7 +78,7 @@ namespace MFTDesktop
             {
                 using (MFTEntitiesWrapper mftEntitiesWrapper = Globals.g_cMFTDb.CreateMftEntitiesWrapper(System.Data.IsolationLevel.ReadCommitted))
                 {
-                    MftDbLib.MftEntities EntitiesContext = mftEntitiesWrapper.MFTEntities;
+                    MFTDbHubLib.MftEntities EntitiesContext = mftEntitiesWrapper.MFTEntities;
 
                     // Reloads by the current VolumeId without tracking; if the row is gone the
                     // entity becomes null and the RefreshVolume below will fail on it.
@@ -138,7 +138,7 @@ namespace MFTDesktop
 
         #region Configuration support
 
-        public override void ApplyUpdates(MftDbLib.MftEntities PassedContext = null)
+        public override void ApplyUpdates(MFTDbHubLib.MftEntities PassedContext = null)
         {
             int SpiEnter = 0;
             try
@@ -219,7 +219,7 @@ namespace MFTDesktop
             throw new NotSupportedException();
         }
 
-        public override bool DeleteItem(MftDbLib.MftEntities PassedContext = null)
+        public override bool DeleteItem(MFTDbHubLib.MftEntities PassedContext = null)
         {
             // Volumes cannot be deleted from the console; false tells the caller nothing was
             // removed.

@@ -1375,7 +1375,7 @@ namespace MFTFileStatus
                 // The dialog decides the actual request type. Unassigned means the user cancelled.
                 // bPreservehLocks comes back through the ref parameter.
                 MFTHubRequest.RequestTypes ReqType = RuleSetEnableDisable.DisplayEnableDisableDialog(bIsRemoving, RuleSetStatus.JobType, eStatus, ref bPreservehLocks, RuleSetStatus.ObjectName, 1, 1, Globals.g_MainWindow.Icon);
-                if (ReqType == MFTHubRequest.RequestTypes.Unassigned)
+                if (ReqType == MFTHubRequest.RequestTypes.None)
                     return;
                 MFTHubRequest Request = new MFTHubRequest();
                 Request.RequestType = ReqType;
@@ -1434,7 +1434,7 @@ namespace MFTFileStatus
                 bool bIsRemoving = ((RuleSetStatus.MFTRuleSetStatus.RuleSetFlags & MFTRuleSet.RuleSetFlags.RemoveThisRuleSet) != 0);
                 SPIStdEnumLib.SPIEnums.JobObjectStatus eStatus = RuleSetStatus.ObjectStatus;
                 MFTHubRequest.RequestTypes ReqType = RuleSetEnableDisable.DisplayEnableDisableDialog(bIsRemoving, RuleSetStatus.JobType, eStatus, ref bPreservehLocks, RuleSetStatus.ObjectName, 1, 1, Globals.g_MainWindow.Icon);
-                if (ReqType == MFTHubRequest.RequestTypes.Unassigned)
+                if (ReqType == MFTHubRequest.RequestTypes.None)
                     return;
                 MFTHubRequest Request = new MFTHubRequest();
                 Request.RequestType = ReqType;

@@ -1539,7 +1539,7 @@ namespace MFTLicenseLib
                             SPIBaseSource.cSPI.LogTaskId = CurrentLTI;
 
                             FileTaskRequest cTaskRequest = new FileTaskRequest(0);
-                            cTaskRequest.FileAction = FileTaskRequest.ActionRequests.GetSPIServerInfo;
+                            cTaskRequest.FileAction = FileTaskRequest.ActionRequests.ServerInfo;
                             cTaskRequest.ComServerName = ComService.ComServerName;
                             cTaskRequest.ComServiceAccessName = ComService.AccessName;
                             cTaskRequest.AgentReg1 = AgentReg1;

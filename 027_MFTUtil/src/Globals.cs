@@ -1,4 +1,4 @@
-using MftDbLib;
+using MFTDbHubLib;
 using SPICryptoLib;
 using IxlaLia;
 using LandaRia;
@@ -34,7 +34,7 @@ namespace MFTUtil
         /// <summary>
         /// The product database.
         /// </summary>
-        internal static MftDb g_cMFTDb = null;
+        internal static MFTDbHub g_cMFTDb = null;
 
         /// <summary>
         /// The main window, so that it's accessible by any code.

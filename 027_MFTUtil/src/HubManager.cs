@@ -20,7 +20,7 @@ namespace MFTUtil
         static string ModuleName = "HubManager";
 
         public static System.Threading.Mutex m_LockHubRecord = new System.Threading.Mutex(false);
-        public static MftDbLib.HubControl m_HubControl;
+        public static MFTDbHubLib.HubControl m_HubControl;
         static Guid _JournalJobKey = Guid.Empty;
 
         internal static short HubId
@@ -90,7 +90,7 @@ namespace MFTUtil
                 iFn = cSPI.SPIEnter(ModuleName + "." + MethodBase.GetCurrentMethod().Name, LandaRia.SPIBase.EnterExitTraceLevels.Tracelevel1);
 
 
-                using (MftDbLib.MFTEntitiesWrapper cEntitiesWrapper = Globals.g_cMFTDb.CreateMftEntitiesWrapper(System.Data.IsolationLevel.ReadCommitted))
+                using (MFTDbHubLib.MFTEntitiesWrapper cEntitiesWrapper = Globals.g_cMFTDb.CreateMftEntitiesWrapper(System.Data.IsolationLevel.ReadCommitted))
                 {
                     var cEntitiesContext = cEntitiesWrapper.MFTEntities;
 
@@ -133,7 +133,7 @@ namespace MFTUtil
                             MaxCompletionId = Group.Max(x => x.CompletionIdLast)
                             }).FirstOrDefault();
 
-                        m_HubControl = new MftDbLib.HubControl();
+                        m_HubControl = new MFTDbHubLib.HubControl();
                         m_HubControl.AlterDate = System.DateTime.UtcNow;
                         m_HubControl.HubId = 0;
                         m_HubControl.HubDBGuid = Globals.g_cMFTDb.DBGuid;
@@ -184,7 +184,7 @@ namespace MFTUtil
 
                     if (m_HubControl == null)
                     {   // We need to create the Hub record for this machine/service
-                        m_HubControl = new MftDbLib.HubControl();
+                        m_HubControl = new MFTDbHubLib.HubControl();
                         m_HubControl.AlterDate = System.DateTime.UtcNow;
                         m_HubControl.HubId =  cServerInfo.HubId;
                         m_HubControl.HubDBGuid = Globals.g_cMFTDb.DBGuid;
@@ -257,7 +257,7 @@ namespace MFTUtil
                 // touched when the block runs out, not on every call.
                 if (m_HubControl.FileIdNext >= GetNewFileId_EndOfRange)
                 {
-                    using (MftDbLib.MFTEntitiesWrapper cEntitiesWrapper = Globals.g_cMFTDb.CreateMftEntitiesWrapper(System.Data.IsolationLevel.ReadCommitted))
+                    using (MFTDbHubLib.MFTEntitiesWrapper cEntitiesWrapper = Globals.g_cMFTDb.CreateMftEntitiesWrapper(System.Data.IsolationLevel.ReadCommitted))
                     {
                         var cEntitiesContext = cEntitiesWrapper.MFTEntities;
 
@@ -298,7 +298,7 @@ namespace MFTUtil
             return iFileId;
         }
 
-        static private void GetNewFileIdRange(MftDbLib.MftEntities EntitiesContext)
+        static private void GetNewFileIdRange(MFTDbHubLib.MftEntities EntitiesContext)
         {
             Int64 iFileIdRangeBase;
             Int64 iFileIdRangeLast;
@@ -337,7 +337,7 @@ namespace MFTUtil
                 // and a new range of 10000 is claimed when fewer than 200 ids remain.
                 if (m_HubControl.CompletionIdNext >= GetNewCompletionId_EndOfRange)
                 {
-                    using (MftDbLib.MFTEntitiesWrapper cEntitiesWrapper = Globals.g_cMFTDb.CreateMftEntitiesWrapper(System.Data.IsolationLevel.ReadCommitted))
+                    using (MFTDbHubLib.MFTEntitiesWrapper cEntitiesWrapper = Globals.g_cMFTDb.CreateMftEntitiesWrapper(System.Data.IsolationLevel.ReadCommitted))
                     {
                         var cEntitiesContext = cEntitiesWrapper.MFTEntities;
 
@@ -370,7 +370,7 @@ namespace MFTUtil
             return iCompletionId;
         }
 
-        static private void GetNewCompletionIdRange(MftDbLib.MftEntities EntitiesContext)
+        static private void GetNewCompletionIdRange(MFTDbHubLib.MftEntities EntitiesContext)
         {
             Int64 iCompletionIdRangeBase;
             Int64 iCompletionIdRangeLast;
@@ -392,7 +392,7 @@ namespace MFTUtil
 
 
 
-        internal static void GetNewExecIdRange(MftDbLib.MftEntities EntitiesContext)
+        internal static void GetNewExecIdRange(MFTDbHubLib.MftEntities EntitiesContext)
         {
             Int64 iCompletionIdRangeBase;
             Int64 iCompletionIdRangeLast;
@@ -420,7 +420,7 @@ namespace MFTUtil
 
             using (SPIMutexWait cMutexWait = new SPIMutexWait(m_LockHubRecord))
             {
-                using (MftDbLib.MFTEntitiesWrapper cEntitiesWrapper = Globals.g_cMFTDb.CreateMftEntitiesWrapper(System.Data.IsolationLevel.ReadCommitted))
+                using (MFTDbHubLib.MFTEntitiesWrapper cEntitiesWrapper = Globals.g_cMFTDb.CreateMftEntitiesWrapper(System.Data.IsolationLevel.ReadCommitted))
                 {
                     var cEntitiesContext = cEntitiesWrapper.MFTEntities;
 
@@ -449,7 +449,7 @@ namespace MFTUtil
             return iServerId;
         }
 
-        static private void GetNewServerIdRange(MftDbLib.MftEntities EntitiesContext)
+        static private void GetNewServerIdRange(MFTDbHubLib.MftEntities EntitiesContext)
         {
             Int32 iIdRangeBase;
             Int32 iIdRangeLast;
@@ -476,7 +476,7 @@ namespace MFTUtil
 
             using (SPIMutexWait cMutexWait = new SPIMutexWait(m_LockHubRecord))
             {
-                using (MftDbLib.MFTEntitiesWrapper cEntitiesWrapper = Globals.g_cMFTDb.CreateMftEntitiesWrapper(System.Data.IsolationLevel.ReadCommitted))
+                using (MFTDbHubLib.MFTEntitiesWrapper cEntitiesWrapper = Globals.g_cMFTDb.CreateMftEntitiesWrapper(System.Data.IsolationLevel.ReadCommitted))
                 {
                     var cEntitiesContext = cEntitiesWrapper.MFTEntities;
 
@@ -505,7 +505,7 @@ namespace MFTUtil
             return iVolumeId;
         }
 
-        static private void GetNewVolumeIdRange(MftDbLib.MftEntities EntitiesContext)
+        static private void GetNewVolumeIdRange(MFTDbHubLib.MftEntities EntitiesContext)
         {
             Int32 iIdRangeBase;
             Int32 iIdRangeLast;
@@ -533,7 +533,7 @@ namespace MFTUtil
 
             using (SPIMutexWait cMutexWait = new SPIMutexWait(m_LockHubRecord))
             {
-                using (MftDbLib.MFTEntitiesWrapper cEntitiesWrapper = Globals.g_cMFTDb.CreateMftEntitiesWrapper(System.Data.IsolationLevel.ReadCommitted))
+                using (MFTDbHubLib.MFTEntitiesWrapper cEntitiesWrapper = Globals.g_cMFTDb.CreateMftEntitiesWrapper(System.Data.IsolationLevel.ReadCommitted))
                 {
                     var cEntitiesContext = cEntitiesWrapper.MFTEntities;
 
@@ -572,7 +572,7 @@ namespace MFTUtil
             {
                 iFn = cSPI.SPIEnter(ModuleName + "." + MethodBase.GetCurrentMethod().Name, LandaRia.SPIBase.EnterExitTraceLevels.Tracelevel1);
 
-                using (MftDbLib.MFTEntitiesWrapper cEntitiesWrapper = Globals.g_cMFTDb.CreateMftEntitiesWrapper(System.Data.IsolationLevel.ReadCommitted))
+                using (MFTDbHubLib.MFTEntitiesWrapper cEntitiesWrapper = Globals.g_cMFTDb.CreateMftEntitiesWrapper(System.Data.IsolationLevel.ReadCommitted))
                 {
                     var cEntitiesContext = cEntitiesWrapper.MFTEntities;
 

@@ -1,4 +1,4 @@
-using MftDbLib;
+using MFTDbHubLib;
 using Microsoft.VisualBasic;
 using MFTObjSecurityLib;
 using IxlaLia;

@@ -1,6 +1,6 @@
 using Microsoft.VisualBasic;
 using Microsoft.Win32;
-using MftDbLib;
+using MFTDbHubLib;
 using MFTEnums;
 using MFTFileInfo;
 using MFTObjSecurityCommonLib;
@@ -9,7 +9,7 @@ using MFTSecurityCommonLib;
 using MFTUpgrade;
 using SPIComConfigLib;
 using SPICryptoLib;
-using SPIEntityHelper;
+using WelreRix;
 using VelvaTec;
 using LandaRia;
 using SPIStdEnumLib;
@@ -28,7 +28,7 @@ using System.Windows;
 using System.Windows.Documents;
 using System.Windows.Threading;
 using static SPIBaseSource;
-using MFTEntitiesWrapper = MftDbLib.MFTEntitiesWrapper; 
+using MFTEntitiesWrapper = MFTDbHubLib.MFTEntitiesWrapper; 
 using QueryOptions = MFTObjSecurityCommonLib.QueryOptions; 
 
 

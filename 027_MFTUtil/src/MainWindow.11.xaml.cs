@@ -13,7 +13,7 @@ using System.Xml.XPath;
 using System.Linq;
 using Microsoft.VisualBasic;
 
-using MftDbLib;
+using MFTDbHubLib;
 using SyncDBLib;
 using SyncSQLDBLib;
 
@@ -431,7 +431,7 @@ namespace MFTUtil
                     // it by hand.
                     if (crArchiveRuleId != Guid.Empty)
                     {
-                        MftDbLib.ArchiveRule arTmp = null;
+                        MFTDbHubLib.ArchiveRule arTmp = null;
                         if (m_MigratedV9ArchiveRules.TryGetValue(crArchiveRuleId, out arTmp) == false)
                         {
                             //
@@ -515,7 +515,7 @@ namespace MFTUtil
                         Copy_TestCancel(100);
 
                         // Root paths for Source and End users and all other paths where Action > 0.
-                        MftDbLib.RootPath rtp = null;
+                        MFTDbHubLib.RootPath rtp = null;
                         if (m_MigratedV9RootPaths.TryGetValue(rp.RootPathId, out rtp) == false)
                         {
                             //
@@ -659,7 +659,7 @@ namespace MFTUtil
                             continue;
                         }
 
-                        List<MftDbLib.Security> securities = objSecurity.CreateDefaultSecurity(n);
+                        List<MFTDbHubLib.Security> securities = objSecurity.CreateDefaultSecurity(n);
                         if (securities.Count > 0)
                         {
                             m_MigratedSecurity.AddRange(securities);
@@ -772,7 +772,7 @@ namespace MFTUtil
                         continue;
                     }
 
-                    MftDbLib.SPI_Control sc = new MftDbLib.SPI_Control();
+                    MFTDbHubLib.SPI_Control sc = new MFTDbHubLib.SPI_Control();
                     if(tName == "PurgeLogInterval")
                     {
                         sc.ItemName = "LogRetention";

@@ -4,7 +4,7 @@ using System.Linq;
 using System.Security;
 using System.Windows;
 using System.Windows.Controls;
-using MftDbLib;
+using MFTDbHubLib;
 using System.Reflection;
 using System.Runtime.InteropServices; // DllImport
 using System.Security.Principal;
@@ -98,10 +98,10 @@ namespace MFTUtil
                 // If no dB active create and activate a new dB
                 SPIComConfigLib.SPIComConfig cSPIComConfig = new SPIComConfigLib.SPIComConfig(SPIBaseSource.cSPI);
 
-                Globals.g_cMFTDb = new MftDbLib.MftDb(SPIBaseSource.cSPI, cSPIComConfig, Globals.g_WPFThemes, "");
+                Globals.g_cMFTDb = new MFTDbHubLib.MFTDbHub(SPIBaseSource.cSPI, cSPIComConfig, Globals.g_WPFThemes, "");
                 // A non-null result from ValidateDBAsync means validation or creation did not
                 // succeed, so the handler stops before touching the entities or the hub.
-                if (await Globals.g_cMFTDb.ValidateDBAsync(MftDbLib.MftDb.ValidateDB_Options.ValidateOrCreateBase) != null)
+                if (await Globals.g_cMFTDb.ValidateDBAsync(MFTDbHubLib.MFTDbHub.ValidateDB_Options.ValidateOrCreateBase) != null)
                 {
                     return;
                 }

@@ -6,7 +6,7 @@ using System.Data.OleDb;
 using System.Data.SqlClient;
 using System.Windows;
 using Microsoft.VisualBasic.FileIO;
-using MftDbLib;
+using MFTDbHubLib;
 using VelvaTec;
 using LandaRia;
 using SPIStdBaseWLib;

@@ -1,7 +1,7 @@
 using Microsoft.VisualBasic;
 using Microsoft.Win32;
 using MFTCommonLib;
-using MftDbLib;
+using MFTDbHubLib;
 using MFTObjSecurityLib;
 using SPICryptoLib;
 using IxlaLia;

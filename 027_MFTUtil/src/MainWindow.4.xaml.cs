@@ -1,4 +1,4 @@
-using MftDbLib;
+using MFTDbHubLib;
 using Microsoft.Win32;
 using SPIBaseSource;
 using SPICryptoLib;

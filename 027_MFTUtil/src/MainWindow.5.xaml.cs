@@ -11,7 +11,7 @@ using LandaRia;
 using SPIWPFLib;
 using IxlaLia;
 using SPICryptoLib;
-using MftDbLib;
+using MFTDbHubLib;
 using SQLDBDefs = SyncSQLDBLib.SQLDBDefs;
 using SPIStdBaseWLib;
 using SPIStdEnumLib;

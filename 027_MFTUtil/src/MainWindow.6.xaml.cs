@@ -11,7 +11,7 @@ using System.Windows;
 using Microsoft.VisualBasic;
 using Microsoft.Win32;
 
-using MftDbLib;
+using MFTDbHubLib;
 
 using MftCommonLib.Database;
 using SPICryptoLib;
@@ -70,7 +70,7 @@ namespace MFTUtil
                 {
                     Copy_TestCancel();
 
-                    MftDbLib.Security NewSecurity = new MftDbLib.Security();
+                    MFTDbHubLib.Security NewSecurity = new MFTDbHubLib.Security();
                     NewSecurity.DesktopRootNodeType = (int)NewDesktopRootNodeType;
                     NewSecurity.DesktopFolderId = NewDesktopFolderId;
                     NewSecurity.ScheduleId = NewScheduleId;
@@ -107,7 +107,7 @@ namespace MFTUtil
                     // Rows that match on every key column and on GroupName are merged. The last
                     // permissions read win, so repeated old rows never make duplicate security
                     // entries.
-                    MftDbLib.Security existingRec = m_MigratedSecurity.Where(fn => fn.DesktopFolderId == NewSecurity.DesktopFolderId && fn.ServerFolderId == NewSecurity.ServerFolderId && fn.DesktopRootNodeType == NewSecurity.DesktopRootNodeType && fn.RootPathId == NewSecurity.RootPathId && fn.ServerId == NewSecurity.ServerId && fn.RuleSetId == NewSecurity.RuleSetId && fn.GroupName == NewSecurity.GroupName).FirstOrDefault();
+                    MFTDbHubLib.Security existingRec = m_MigratedSecurity.Where(fn => fn.DesktopFolderId == NewSecurity.DesktopFolderId && fn.ServerFolderId == NewSecurity.ServerFolderId && fn.DesktopRootNodeType == NewSecurity.DesktopRootNodeType && fn.RootPathId == NewSecurity.RootPathId && fn.ServerId == NewSecurity.ServerId && fn.RuleSetId == NewSecurity.RuleSetId && fn.GroupName == NewSecurity.GroupName).FirstOrDefault();
                     if (existingRec != null)
                     {
                         if (existingRec.Permissions != NewSecurity.Permissions)
@@ -645,10 +645,10 @@ namespace MFTUtil
 
                 // Volumes are matched per server by path, without regard to case, so "C:\" and
                 // "c:\" share one volume.
-                MftDbLib.Volume volume = m_MigratedVolumes.Values.Where(v => v.ServerId == ServerId && v.VolumePath.ToUpperInvariant() == DriveOrShare.ToUpperInvariant()).FirstOrDefault();
+                MFTDbHubLib.Volume volume = m_MigratedVolumes.Values.Where(v => v.ServerId == ServerId && v.VolumePath.ToUpperInvariant() == DriveOrShare.ToUpperInvariant()).FirstOrDefault();
                 if (volume == null)
                 {
-                    volume = new MftDbLib.Volume();
+                    volume = new MFTDbHubLib.Volume();
                     volume.VolumeId = HubManager.GetNewVolumeId();
                     volume.AgentId = AgentId;
                     volume.ServerId = ServerId;

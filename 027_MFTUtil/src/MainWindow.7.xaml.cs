@@ -9,7 +9,7 @@ using System.Data.SqlClient;
 using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
-using MftDbLib;
+using MFTDbHubLib;
 using LandaRia;
 using SPIStdBaseWLib;
 using SPIStdEnumLib;

@@ -13,7 +13,7 @@ using System.Windows.Controls.Primitives;
 using System.Windows.Documents;
 using System.Windows.Forms;
 using System.Windows.Media;
-using MftDbLib;
+using MFTDbHubLib;
 using WelreRix;
 using LandaRia;
 using SPIWPFLib;

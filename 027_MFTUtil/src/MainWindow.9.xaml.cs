@@ -7,7 +7,7 @@ using System.Windows;
 using Telerik.Windows.Controls.ScheduleView;
 using Telerik.Windows.Controls.ScheduleView.ICalendar;
 using SPIStdEnumLib;
-using EntityClass = MftDbLib;
+using EntityClass = MFTDbHubLib;
 
 
 namespace MFTUtil

@@ -8,12 +8,12 @@ using System.Linq;
 using System.Windows;
 using System.Reflection;
 
-using MftDbLib;
+using MFTDbHubLib;
 using MFTCommonLib;
 using MFTObjSecurityLib;
 using SPIBaseSource = LandaRia.SPIBase;
 using SPIWindowsSource = SPIStdBaseWLib.SPIWindows;
-using SPIEntityHelperSource = WelreRix.SPIEntityHelper;
+using SPIEntityHelperSource = WelreRix.EntityHelper;
 
 using DateTime = System.DateTime;
 using SureSyncEnums = SPIStdEnumLib.SureSyncEnums;

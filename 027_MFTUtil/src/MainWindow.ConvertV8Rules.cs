@@ -6,12 +6,12 @@ using System.Data.SqlClient;
 using System.Linq;
 using System.Windows;
 
-using MftDbLib;
+using MFTDbHubLib;
 using MFTCommonLib;
 using MFTObjSecurityLib;
 using SPIBaseSource = LandaRia.SPIBase;
 using SPIWindowsSource = SPIStdBaseWLib.SPIWindows;
-using SPIEntityHelperSource = WelreRix.SPIEntityHelper;
+using SPIEntityHelperSource = WelreRix.EntityHelper;
 
 using DateTime = System.DateTime;
 using TimeSpan = System.TimeSpan;
@@ -556,7 +556,7 @@ namespace MFTUtil
                         // left empty.
                         if (nOldArchiveRuleId != 0)
                         {
-                            if (m_MigratedV8ArchiveRules.TryGetValue(nOldArchiveRuleId, out MftDbLib.ArchiveRule InArchiveRule) == false)
+                            if (m_MigratedV8ArchiveRules.TryGetValue(nOldArchiveRuleId, out MFTDbHubLib.ArchiveRule InArchiveRule) == false)
                             {
                                 string strMsg = string.Format("Archive Rule not found for SureSync ArchiveRuleId={0}. You must set your Archive Rule manually. ", nOldArchiveRuleId);
 

@@ -1047,7 +1047,7 @@ namespace BraleLix
                         && Response.FileAction != JalmeDor.FileTaskRequest.ActionRequests.IsBackupMode
                         && Response.FileAction != JalmeDor.FileTaskRequest.ActionRequests.IsRestoreMode
                         && Response.FileAction != JalmeDor.FileTaskRequest.ActionRequests.ServiceTaskNotification
-                        && Response.FileAction != JalmeDor.FileTaskRequest.ActionRequests.ForwardedRequest
+                        && Response.FileAction != JalmeDor.FileTaskRequest.ActionRequests.ForwardRequest
                         )
                     {
                         LandaRia.SPIException spie = new LandaRia.SPIException(SPIBaseSource.cSPI, true, null, 0, "Callback response failed to match any outstanding request. ");
@@ -1074,13 +1074,13 @@ namespace BraleLix
                         // Work arriving from another machine is rewritten as ForwardedRequest,
                         // with the first action kept in ForwardedFileAction. A request already
                         // marked as forwarded is left as it is.
-                        if (ComService.OnLocalMachine == false && Response.FileAction != JalmeDor.FileTaskRequest.ActionRequests.ForwardedRequest)
+                        if (ComService.OnLocalMachine == false && Response.FileAction != JalmeDor.FileTaskRequest.ActionRequests.ForwardRequest)
                         {
                             // Translate to a new request format, so shared services can determine where their request is from
                             Response.ForwardedFileAction = Response.FileAction;
-                            Response.FileAction = JalmeDor.FileTaskRequest.ActionRequests.ForwardedRequest;
+                            Response.FileAction = JalmeDor.FileTaskRequest.ActionRequests.ForwardRequest;
                         }
-                        if (Response.FileAction == JalmeDor.FileTaskRequest.ActionRequests.ForwardedRequest)
+                        if (Response.FileAction == JalmeDor.FileTaskRequest.ActionRequests.ForwardRequest)
                         {
                             // Forwarded requests carry the connector they came from, so the
                             // handler can reply over it.

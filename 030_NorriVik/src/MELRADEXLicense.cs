@@ -41,7 +41,21 @@ namespace NorriVik
          SaveRecord = 0x04,
          MachineActivationRequired = 0x08,
          FromTrial = 0x10,
-         FromServerLicense = 0x20
+         FromServerLicense = 0x20,
+         Expired = 0x40,
+         TestWebCon = 0x80,
+         // the names the licence forms use for the flags above
+         ActivationNeeded = ActivationRequest,
+         DeactivationRequested = DeActivationRequest,
+         PendingActivation = MachineActivationRequired,
+         Demo = FromTrial
+      }
+      /// <summary>
+      /// Licence date options, tested against a summary's LicOptions bits.
+      /// </summary>
+      public static class LicDate_Option
+      {
+         public const LicenseOptions NoGrace = (LicenseOptions)8;
       }
       // -----------------------------------------------------------------------------
       public enum SystemIdTypes : short
@@ -1401,19 +1415,19 @@ namespace NorriVik
       private MELRADEXLicenseServiceSoapClient ConnectToLicenseService()
       {
          MELRADEXLicenseServiceSoapClient Client = null;
-         string[] ServiceUrls = new string[] { "https://license.service.example/", "http://license.service.example/" };
+         string[] ServiceUrls = new string[] { Settings.Default.NorriVik4_SPILicServ_SPILicenseService };
          int UrlIdx = 0;
          for (UrlIdx = 0; UrlIdx < ServiceUrls.Length; UrlIdx++)
          {
             try
             {
-               string ServiceUrl = ServiceUrls[UrlIdx] + "MELRADEXLicenseService.asmx";
+               string ServiceUrl = ServiceUrls[UrlIdx];
                BasicHttpBinding ServiceBinding = new BasicHttpBinding();
                ServiceBinding.MaxBufferSize = int.MaxValue;
                ServiceBinding.ReaderQuotas = XmlDictionaryReaderQuotas.Max;
                ServiceBinding.MaxReceivedMessageSize = int.MaxValue;
                ServiceBinding.AllowCookies = true;
-               ServiceBinding.Security.Mode = BasicHttpSecurityMode.Transport;
+               ServiceBinding.Security.Mode = ServiceUrl.StartsWith("https:", StringComparison.OrdinalIgnoreCase) ? BasicHttpSecurityMode.Transport : BasicHttpSecurityMode.None;
                ServiceBinding.UseDefaultWebProxy = true;
                TimeSpan ServiceTimeout = SPIBaseSource.cSPI.DebugMode ? TimeSpan.MaxValue : TimeSpan.FromSeconds(30);
                ServiceBinding.OpenTimeout = ServiceTimeout;
@@ -1431,7 +1445,7 @@ namespace NorriVik
             break;
          }
 
-         if (UrlIdx >= ServiceUrls.Length - 1)
+         if (UrlIdx >= ServiceUrls.Length)
          {
             SPIBaseSource.cSPI.SPI_ErrRaise();
          }

@@ -7,7 +7,7 @@ using System.Linq;
 
 using System.Threading;
 
-using SPIBaseSource;
+using static LandaRia.SPIBaseSource;
 
 namespace LandaRia
 {

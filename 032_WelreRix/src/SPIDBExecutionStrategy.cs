@@ -32,7 +32,7 @@ namespace WelreRix {
         protected override bool ShouldRetryOn(Exception exception) {
             int iTrace = 0;
             try {
-                iTrace = SPIBaseSource.cSPI.SPIEnter(ModuleName + ".ShouldRetryOn", LandaRia.SPIBase.EnterExitTraceLevels.MethodEnterExit);
+                iTrace = SPIBaseSource.cSPI.SPIEnter(ModuleName + ".ShouldRetryOn", LandaRia.SPIBase.EnterExitTraceLevels.Normal);
 
                 // Sqlexception 
                 SqlException sqlException = EntityHelper.FindSQLException(exception);

@@ -745,7 +745,7 @@ namespace GalveZo
 						// A UDP gap starts the missing-block timer, which requests resends. For
 						// example, after block 5 is queued and block 8 arrives, the lowest missing
 						// block becomes 6 and block 8 is parked.
-						if ((FileBuf.BlockType & FileBuffer.sectDescFlags.IsUdpTransport) != 0)
+						if ((FileBuf.BlockType & FileBuffer.sectDescFlags.UdpTransmission) != 0)
 						{
 							if (m_LowestMissingSequenceNumber < LastSequenceNumberQueued)
 							{
@@ -1618,13 +1618,13 @@ namespace GalveZo
 				ResendRequest.UseUdpTransport = false;
 				ResendRequest.FileBuffers = null;
 				ResendRequest.Buffer = new FileBuffer();
-				ResendRequest.Buffer.BlockType = FileBuffer.sectDescFlags.IsResendRequest;
+				ResendRequest.Buffer.BlockType = FileBuffer.sectDescFlags.ResendBlock;
 				ResendRequest.Buffer.BlockOffset = 0;
 				ResendRequest.Buffer.BytesProcessed = 0;
 				ResendRequest.Buffer.SequenceNumber = m_LowestMissingSequenceNumber;
 				if(ResendAll)
 				{
-					ResendRequest.Buffer.BlockType = FileBuffer.sectDescFlags.IsResendRequestAll;
+					ResendRequest.Buffer.BlockType = FileBuffer.sectDescFlags.ResendAllBlocks;
 				}
 				ResendRequest.FileAction = FileTaskRequest.ActionRequests.BufferResendRequest;
 				ResendRequest.ActionPaths = null;

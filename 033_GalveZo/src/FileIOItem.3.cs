@@ -313,7 +313,7 @@ namespace GalveZo
                 MELRADEXSecurityDescriptor TSD = new MELRADEXSecurityDescriptor();
 
                 TSD.FilePath = FilePath;
-                TSD.Flags = MELRADEXSecurityDescriptor.MELRADEX_SecurityDescriptor_Flags.MELRADEX_SecurityDescriptor_Flags_None;
+                TSD.Flags = MELRADEXSecurityDescriptor.MELRADEX_SecurityDescriptor_Flags.None;
                 TSD.NetType = 0;
                 TSD.SecInfo = SECURITY_INFORMATION.DACL_SECURITY_INFORMATION;
 

@@ -240,7 +240,7 @@ namespace GalveZo
 
               break;
             }
-          case RequestTrace.RequestTypes.TraceDump:
+          case RequestTrace.RequestTypes.TraceDumpWrap:
           case RequestTrace.RequestTypes.TraceStopDump: {
 
               cSPI.cSPILog.InsertMsg("TraceDumpWrap received: " + Request.ToString());

@@ -524,7 +524,7 @@ namespace GalveZo
 
 				if (IsLockingDriverPresent())
 				{
-					Status.SystemFeatureFlags |= IOServiceStatus.SystemFeatures.LockingDriverPresent;
+					Status.SystemFeatureFlags |= IOServiceStatus.SystemFeatures.LockingInstalled;
 				}
 
 				if (NumActiveFileCopies >= MaxActiveFileCopies)

@@ -290,7 +290,7 @@ namespace GalveZo
                 // error notification requests interrupt the processing thread
                 if (Request.FileAction == FileTaskRequest.ActionRequests.FileErrorReturnCMD)
                 {   // ping/stop fileblock should be processed immediately rather than sandwitched 
-                    if ((Request.Flags & FileTaskRequest.RequestFlags.IsReply) != 0x0)
+                    if ((Request.Flags & FileTaskRequest.RequestFlags.IsResponse) != 0x0)
                     {
                         // A reply is turned back into the action it answers and marked Forwarded
                         // and IsAbort before being returned to its sender.
@@ -385,7 +385,7 @@ namespace GalveZo
                 // Write requests resume the destination writer with this block. Error returns and
                 // resend requests call their own handlers, and everything else goes through the
                 // inter-task queue.
-                if (Request.FileAction == FileTaskRequest.ActionRequests.WriteBlockRequest ||
+                if (Request.FileAction == FileTaskRequest.ActionRequests.WriteFileBlock ||
                     Request.FileAction == FileTaskRequest.ActionRequests.WriteBlockBackRequest)
                 {
                     DestFileTask.PauseOrResumeDestWriter(Request, false);
@@ -394,7 +394,7 @@ namespace GalveZo
                 {
                     DestFileTask.CopyBlockErrorReturned(Request);
                 }
-                else if (Request.FileAction == FileTaskRequest.ActionRequests.ReSendBlockRequest)
+                else if (Request.FileAction == FileTaskRequest.ActionRequests.ResendBlock)
                 {
                     // A resend is keyed by block sequence number and upper-case server name. The
                     // PartOfZipBytes bit selects compressed block handling.

@@ -63,7 +63,7 @@ namespace GalveZo {
 						}
 						// A request-level exception is pushed down to each still-active path as
 						// OrigContentMissing, and each path gets its own clone.
-						if (Request.ex != null && ap.ResultEx == null && ap.ActionResult == ActionPath.ActionResults.Active) {
+						if (Request.ex != null && ap.ResultEx == null && ap.ActionResult == ActionPath.ActionResults.Busy) {
 							ap.ResultEx = Request.ex.Clone();
 							ap.ActionResult = ActionPath.ActionResults.OrigContentMissing;
 						}
@@ -105,7 +105,7 @@ namespace GalveZo {
 			// Every RequestId is recorded, but it is compared against the list only when
 			// MayHaveDupRequestId is set. The list keeps the last 10 ids.
 			lock (recentRequestIds) {
-				if ((Request.Flags2 & FileTaskRequest.RequestFlags2.MayHaveDupRequestId) != 0) {
+				if ((Request.Flags2 & FileTaskRequest.RequestFlags2.PossibleDuplicate) != 0) {
 					foreach (Guid rId in m_RecentRequestIds) {
 						if (Request.RequestId == rId) {
 							if (cSPI.cSPILog.LogIsActive) {
@@ -410,7 +410,7 @@ namespace GalveZo {
 						ftr.RequestId=NextRequest.RequestId;
 						SPIException ex = new SPIException(cSPI,true,null,0,SPI_Msg(5792), SPIBase.EventSeverity.Warning, SPIBase.EventCategory.Service,"");
 						foreach (var ap in ftr.ActionPaths.Where(ap => ap != null)) {
-							if (ap.ActionResult == ActionPath.ActionResults.Active) {
+							if (ap.ActionResult == ActionPath.ActionResults.Busy) {
 								ap.ActionResult = ActionPath.ActionResults.OrigContentMissing;
 								ap.ResultEx = ex;
 							}
@@ -481,7 +481,7 @@ namespace GalveZo {
 						NextRequest.FileActnFlags|=FileTaskRequest.FileActionsFlags.VerifyMFTMediaProcessing;
 					}
 				}
-				if (NextRequest.FileAction == FileTaskRequest.ActionRequests.FileEnumerateStart) {
+				if (NextRequest.FileAction == FileTaskRequest.ActionRequests.FindData) {
 					SPIFindData searchInfo = NextRequest.FindData;
 					if (string.IsNullOrEmpty(searchInfo.PathUserName) == false && searchInfo.FtpProperties == null && string.IsNullOrEmpty(searchInfo.SearchPath.RootPath(false)) == false) {
 						NextRequest.FileActnFlags |= FileTaskRequest.FileActionsFlags.VerifyMFTMediaProcessing;
@@ -495,7 +495,7 @@ namespace GalveZo {
 						}
 					}
 				}
-				else if (NextRequest.FileAction == FileTaskRequest.ActionRequests.VGValidateDriveInfo) {
+				else if (NextRequest.FileAction == FileTaskRequest.ActionRequests.VolumeInfo) {
 					if ((NextRequest.VolumeInfo.AgentReg1 ?? string.Empty).Length > 0) {
 						NextRequest.FileActnFlags|=FileTaskRequest.FileActionsFlags.VerifyMFTMediaProcessing;
 						NextRequest.ex = this.ConnectToPath(NextRequest.VolumeInfo.AgentReg1, NextRequest.VolumeInfo.AgentReg2, NextRequest.VolumeInfo.Path, jobstate);;

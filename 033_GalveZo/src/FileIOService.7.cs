@@ -251,7 +251,7 @@ namespace GalveZo
                                     // accounts are discarded, which leaves WinId null. Any failure
                                     // reading the identity also leaves it null and does not fail
                                     // the connect.
-                                    if ((ClientData.Flags & FileIOConnectData.ConnectFlags.UseWindowsIdentity) != FileIOConnectData.ConnectFlags.None) {
+                                    if ((ClientData.Flags & FileIOConnectData.ConnectFlags.UseWindowsCredential) != FileIOConnectData.ConnectFlags.None) {
                                         JobState.UseWindowsCredential = true;
                                         JobState.UseLocalSystemCredential = false;
                                         UserIdName = "(not available)";

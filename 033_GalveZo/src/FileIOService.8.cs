@@ -337,7 +337,7 @@ namespace GalveZo
                     {
                         // Only in-process, non-FTP paths on the request's primary server are
                         // connected.
-                        if (EachPath.ActionResult == ActionPath.ActionResults.InProcess
+                        if (EachPath.ActionResult == ActionPath.ActionResults.Busy
                             && !EachPath.IsFTP
                             && EachPath.ComServerNameUpper == Request.ComServerNameUpper    // Connect to Primary location
                             )

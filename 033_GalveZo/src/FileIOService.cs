@@ -430,13 +430,13 @@ namespace GalveZo
                     // reply. Earlier blocks are sent without waiting for one.
                     tRetVal = (Request.Buffer.BlockType & BlockType.CloseAfterSendingBlock) == BlockType.CloseAfterSendingBlock;
                     break;
-                case FileTaskRequest.ActionRequests.BackupSQLDatabase:
+                case FileTaskRequest.ActionRequests.SQLBackupDb:
                 case FileTaskRequest.ActionRequests.BackupSQLTransactionLog:
                 case FileTaskRequest.ActionRequests.CopyToSQL:
                 case FileTaskRequest.ActionRequests.CopyToSQLStage2:
                 case FileTaskRequest.ActionRequests.ReportProgress:       // Server side FileIO calls this just to report progress
                 case FileTaskRequest.ActionRequests.ReportProgressForAllJobs:           // Server side FileIO calls this just to report progress
-                case FileTaskRequest.ActionRequests.RestoreSQLDatabase:
+                case FileTaskRequest.ActionRequests.SQLRestoreDb:
                 case FileTaskRequest.ActionRequests.ValidateSQLDatabase:
                     tRetVal = false;
                     break;

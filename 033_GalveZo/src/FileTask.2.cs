@@ -65,7 +65,7 @@ namespace GalveZo
         {
           m_CurActionPath = m_TaskRequest.ActionPaths[i];
 
-          if (m_CurActionPath != null && !m_CurActionPath.IsSourcePath && m_CurActionPath.ActionResult == ActionPath.ActionResults.Unknown)
+          if (m_CurActionPath != null && !m_CurActionPath.IsSourcePath && m_CurActionPath.ActionResult == ActionPath.ActionResults.NoAction)
           {
             Source = new VelvaTec.MELRADEXPathInfo(FullPath(m_CurActionPath), false, false, 0, false, 0, "");
             if (m_CurActionPath.IsFTP)
@@ -86,7 +86,7 @@ namespace GalveZo
               }
               else
               {
-                m_CurActionPath.ActionResult = ActionPath.ActionResults.Okay;
+                m_CurActionPath.ActionResult = ActionPath.ActionResults.Success;
               }
             }
             else
@@ -144,7 +144,7 @@ namespace GalveZo
                 }
               }
 
-              if ((m_CurActionPath.Flags & FileOpHelper.ActionModifierFlags.AlterSACLs) != 0 && m_CurActionPath.SuperOpenParams.SecurityDescriptor != null)
+              if ((m_CurActionPath.Flags & ActionPath.ActionPathFlags.AlterSACLs) != 0 && m_CurActionPath.SuperOpenParams.SecurityDescriptor != null)
               {
                 if ((m_CurActionPath.SuperOpenParams.CurIOAttributes & FileAttributes.ReadOnly) != 0)
                 {
@@ -179,7 +179,7 @@ namespace GalveZo
 
               if (m_CurActionPath.SuperOpenParams.CurIOAttributes != m_CurActionPath.SuperOpenParams.NewIOAttributes)
               {
-                if (!AlterFileAttributes(Source, m_CurActionPath.SuperOpenParams.NewIOAttributes, m_CurActionPath, ((m_CurActionPath.Flags & FileOpHelper.ActionModifierFlags.RecurseFolders) != 0)))
+                if (!AlterFileAttributes(Source, m_CurActionPath.SuperOpenParams.NewIOAttributes, m_CurActionPath, ((m_CurActionPath.Flags & ActionPath.ActionPathFlags.RecurseFolders) != 0)))
                 {
                   m_CurActionPath.ResultEx.AddMessagePrefix(SPIBaseSource.SPI_Msg(4321) + " " + msg.ToString());
                   continue;
@@ -268,11 +268,11 @@ namespace GalveZo
         m_NumberOfDestinations = 0;
         foreach (ActionPath Dest in m_TaskRequest.ActionPaths.Where(ap => ap != null))
         {
-          if (!Dest.IsSourcePath && Dest.ActionResult == ActionPath.ActionResults.Unknown)
+          if (!Dest.IsSourcePath && Dest.ActionResult == ActionPath.ActionResults.NoAction)
           {
             // With MustSupportStreams set, a destination is taken only if it uses streams, or if
             // AllowStreamsForCloud is set and its storage type is one of the listed values.
-            if (MustSupportStreams == false || ((Dest.OpenFlags & FileOpHelper.ClientServerCopyFlags.UseStreams) != 0) || (AllowStreamsForCloud && (Dest.StorageType == 2
+            if (MustSupportStreams == false || ((Dest.OpenFlags & JalmeDor.MELRADEXFileRequest.MELRADEX_File_Request_Flags.ioStreamsSupport) != 0) || (AllowStreamsForCloud && (Dest.StorageType == 2
               || Dest.StorageType == 6 || Dest.StorageType == 8
               || Dest.StorageType == 1)))
             {
@@ -329,7 +329,7 @@ namespace GalveZo
               {
                 // Only pending paths are kept; any path that already has a result is removed from
                 // the cloned request by setting its slot to null.
-                if (cPath.ActionResult != ActionPath.ActionResults.Unknown)
+                if (cPath.ActionResult != ActionPath.ActionResults.NoAction)
                 {
                   DestRequest.ActionPaths[cPath.IdxPath] = null;
                   continue;
@@ -512,7 +512,7 @@ namespace GalveZo
           {
             if (!LocalDest.IsSourcePath)
             {
-              if (LocalDest.ActionResult == ActionPath.ActionResults.Unknown)
+              if (LocalDest.ActionResult == ActionPath.ActionResults.NoAction)
               {
                 if (!OpenDestination(LocalDest, SourceHandle, m_CopyLocalDest.OriginFileTaskId))
                 {
@@ -557,11 +557,11 @@ namespace GalveZo
               foreach (ActionPath cDest in rRequest.ActionPaths.Where(ap => ap != null))
               {
                 //--// Just like batch fallback, let's formulate an error and proceed
-                if (!cDest.IsSourcePath && cDest.ActionResult == ActionPath.ActionResults.Unknown)
+                if (!cDest.IsSourcePath && cDest.ActionResult == ActionPath.ActionResults.NoAction)
                 {
                   SPIBaseSource.cSPI.SPI_ErrAttach(0, "", false, (int)SPIBaseSource.MELRADEXExceptionCodes.OperationAbortedException, false, SPIBaseSource.EventSeverity.Unknown, SPIBaseSource.EventCategory.Undefined, null, "");
                   InvalidateFileCopy(cDest, String.Format(SPIBaseSource.SPI_Msg(5814), ttw.TotalMinutes, cDest.ComServerName, rRequest.FileAction));
-                  cDest.ActionResult = ActionPath.ActionResults.FailureFileCanBeRetried;
+                  cDest.ActionResult = ActionPath.ActionResults.NeedsRetry;
                   m_TaskRequest.ActionPaths[cDest.IdxPath] = cDest.Clone();
 
                   HadError = true;
@@ -586,7 +586,7 @@ namespace GalveZo
               }
               foreach (ActionPath tn_Destination in tn_Result.ActionPaths.Where(ap => ap != null))
               {
-                if (tn_Destination.ActionResult == ActionPath.ActionResults.Unknown && tn_Destination.IsSourcePath == false)
+                if (tn_Destination.ActionResult == ActionPath.ActionResults.NoAction && tn_Destination.IsSourcePath == false)
                 {
                   HadError = true;
                   tn_Destination.ActionResult = ActionPath.ActionResults.FailureParentSystem;
@@ -611,18 +611,18 @@ namespace GalveZo
                 //--// Catch only those defaults that are possible
                 if (tn_Destination.FileIOGuid == Guid.Empty && tn_Destination.ActionResult != ActionPath.ActionResults.FailureParentSystem && tn_Destination.ResultEx == null)
                 {
-                  tn_Destination.ActionResult = ActionPath.ActionResults.FailureOtherError;
+                  tn_Destination.ActionResult = ActionPath.ActionResults.Failure;
                   tn_Destination.ResultEx = new LandaRia.SPIException(SPIBaseSource.cSPI, true, null, 0,
                     SPIBaseSource.SPI_Msg(4990) + String.Format("FileIOGuid not returned for open for path={0}", tn_Result.FullPath(tn_Destination.IdxPath, false)),
                     SPIBaseSource.EventSeverity.Diagnostic, SPIBaseSource.EventCategory.FileOpenError);
                 }
 
                 //--// Rezero the failures because we can try the fallback so we can actually unset this
-                if (tn_Destination.ActionResult == ActionPath.ActionResults.Okay)
+                if (tn_Destination.ActionResult == ActionPath.ActionResults.Success)
                 {
-                  tn_Destination.ActionResult = ActionPath.ActionResults.Unknown;
+                  tn_Destination.ActionResult = ActionPath.ActionResults.NoAction;
                 }
-                else if (tn_Destination.ActionResult != ActionPath.ActionResults.Unknown)
+                else if (tn_Destination.ActionResult != ActionPath.ActionResults.NoAction)
                 {
                   //--// Set to first cause of the error we encountered and this would then be
                   //--// the error we display to the user in the main log

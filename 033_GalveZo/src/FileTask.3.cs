@@ -79,7 +79,7 @@ namespace GalveZo
                                         if (cSPI.cSPILog.LogIsActive)
                                             cSPI.cSPILog.InsertMsg(string.Format("FileIOItem {0} not found for FileIOItem {1}", actionPath.FileIOGuid, FullPath(actionPath)), true);
                                         InvalidateFileCopy(actionPath, "", new SPIException(cSPI, null, 0, "FileIOItem not found.", LandaRia.SPIBase.EventSeverity.APPLICATION_ERROR, EventCategory.FILE_IN_USE));
-                                        actionPath.ActionResult = ActionPath.ActionResults.RESULT_ERROR;
+                                        actionPath.ActionResult = ActionPath.ActionResults.Failure;
                                         // For a non-copy action the FileIOGuid is kept aside so
                                         // the item can be disposed below. For a copy action it
                                         // stays Guid.Empty, and the loop moves on to the next
@@ -193,9 +193,9 @@ namespace GalveZo
 
                             foreach (var actionPath in Results.ActionPaths.Where(ap => ap != null))
                             {
-                                if (actionPath.ActionResult != ActionPath.ActionResults.RESULT_UNDEFINED && actionPath.IsSourcePath == false)
+                                if (actionPath.ActionResult != ActionPath.ActionResults.NoAction && actionPath.IsSourcePath == false)
                                 {
-                                    if (actionPath.ActionResult == ActionPath.ActionResults.RESULT_OK)
+                                    if (actionPath.ActionResult == ActionPath.ActionResults.Success)
                                         actionPath.ActionResult = ActionPath.ActionResults.RESULT_NEEDCOPY; // copy from source with full resume offset
 
                                     if (actionPath.ActionResult == ActionPath.ActionResults.RESULT_REMOTE_EXCEPTION)
@@ -263,7 +263,7 @@ namespace GalveZo
                     {
                         // UDP blocks are kept by sequence number until end of stream, so a block
                         // can be sent again. A duplicate sequence number keeps the first buffer.
-                        RemoteRequest.Buffer.BlockType |= FileBuffer.sectDescFlags.SBF_UDP_DATA_BLOCK;
+                        RemoteRequest.Buffer.BlockType |= FileBuffer.sectDescFlags.UdpTransmission;
                         lock (m_UdpCopyBlocks)
                         {
                             if (m_UdpCopyBlocks.ContainsKey(RemoteRequest.Buffer.SequenceNumber) == false)
@@ -317,7 +317,7 @@ namespace GalveZo
                     }
                     // The event is reset before the end-of-stream buffer is queued, so the wait in
                     // WaitForDestWrites cannot see a signal left over from an earlier file.
-                    if ((LocalCopyBuffer.BlockType & FileBuffer.sectDescFlags.SBF_END_OF_STREAM) != 0)
+                    if ((LocalCopyBuffer.BlockType & FileBuffer.sectDescFlags.StreamEOF) != 0)
                         m_WaitForLocalEOFWrite.Reset();
 
                     // Only the current file is cloned into the request handed to the local writer
@@ -443,10 +443,10 @@ namespace GalveZo
 
                             // Results are merged into the original request only at end of stream,
                             // so per-block replies never overwrite the final stats.
-                            if ((FileBuffer.BlockType & FileBuffer.sectDescFlags.SBF_END_OF_STREAM) != 0)
+                            if ((FileBuffer.BlockType & FileBuffer.sectDescFlags.StreamEOF) != 0)
                             {
                                 MergeCompletitionIntoOriginalRequest(Results);
-                                if ((FileBuffer.BlockType & FileBuffer.sectDescFlags.SBF_UDP_DATA_BLOCK) != 0)
+                                if ((FileBuffer.BlockType & FileBuffer.sectDescFlags.UdpTransmission) != 0)
                                 {
                                     // Once the last block has arrived, retained UDP blocks are no
                                     // longer needed for resending.
@@ -485,10 +485,10 @@ namespace GalveZo
             bool LClearMsg = false;
             foreach (var returnPath in ReturnedRequest.ActionPaths.Where(ap => ap != null))
             {
-                if (returnPath.ActionResult != ActionPath.ActionResults.RESULT_UNDEFINED && returnPath.IsSourcePath == false)
+                if (returnPath.ActionResult != ActionPath.ActionResults.NoAction && returnPath.IsSourcePath == false)
                 {
                     ActionPath taskPath = m_TaskRequest.ActionPaths[returnPath.IdxPath];
-                    if (returnPath.ActionResult == ActionPath.ActionResults.RESULT_OK || returnPath.ActionResult == ActionPath.ActionResults.RESULT_NEEDCOPY)
+                    if (returnPath.ActionResult == ActionPath.ActionResults.Success || returnPath.ActionResult == ActionPath.ActionResults.RESULT_NEEDCOPY)
                     {
                         returnPath.ActionResult = ActionPath.ActionResults.RESULT_NEEDCOPY;
                         if (taskPath.CopyStats != null)

@@ -68,7 +68,7 @@ namespace GalveZo
 				{
 					var RemoteRequest = _FileTask;
 					if (CloseSuccess)
-						RemoteRequest.FileAction = JalmeDor.FileTaskRequest.ActionRequests.CloseDest;
+						RemoteRequest.FileAction = JalmeDor.FileTaskRequest.ActionRequests.CloseFile;
 					else
 						RemoteRequest.FileAction = JalmeDor.FileTaskRequest.ActionRequests.CloseDestDelete;
 					// When DeleteFiles is set, the CloseWithDeleteSrc flag is added on top of the

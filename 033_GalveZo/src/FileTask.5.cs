@@ -104,7 +104,7 @@ namespace GalveZo
                   if (cSPI.cSPILog.LogIsActive)
                     cSPI.cSPILog.InsertMsg(string.Format("FileIOItem {0} not found for path {1}", ActDest.FileIOGuid, FullPath(ActDest)));
                   InvalidateFileCopy(ActDest, "", new SPIException(cSPI, null, 0, "FileIOItem not found.", SPIBase.EventSeverity.Warning, SPIBase.EventCategory.Process_Other, ""));
-                  ActDest.ActionResult = ActionPath.ActionResults.Failed;
+                  ActDest.ActionResult = ActionPath.ActionResults.Failure;
                   Failed = true;
                   continue;
                 }
@@ -308,7 +308,7 @@ namespace GalveZo
             {
               // Update Saved Time
               m_CurActionPath.SuperOpenParams.CurLastWriteTime = SavedTime;
-              m_CurActionPath.ActionResult = ActionPath.ActionResults.Failed;
+              m_CurActionPath.ActionResult = ActionPath.ActionResults.Failure;
             }
             else
             {

@@ -100,7 +100,7 @@ internal partial class FileTask : IDisposable
                 {
                     if (apn.ActionResult == ActionPath.ActionResults.NeedsAction)
                     {
-                        apn.ActionResult = ActionPath.ActionResults.Failed;
+                        apn.ActionResult = ActionPath.ActionResults.Failure;
                         apn.ResultEx = SourceFileIO.DeltaClass.GenerateSignatureError;
                     }
                 }
@@ -126,7 +126,7 @@ internal partial class FileTask : IDisposable
             {
                 FileTaskRequest RemoteRequest = Rf;
                 // Set up the proper request type on the remote
-                RemoteRequest.FileAction = FileTaskRequest.ActionRequests.DeltaCopy;
+                RemoteRequest.FileAction = FileTaskRequest.ActionRequests.StartDeltaCopy;
                 // Set the buffer to the first delta signature buffer - it goes before the C/U/D's
                 HdrBuffer.StreamId = SourceFileIO.CurrentStreamId;
                 HdrBuffer.StreamName = SourceFileIO.CurrentStreamName;

@@ -72,7 +72,7 @@ namespace GalveZo
                 // If this hasn't got a signature header, then we can't perform a delta copy
                 // .............................
 
-                if ((HeaderBuffer.BlockType & FileBuffer.sectDescFlags.HeaderBuffer) == 0)
+                if ((HeaderBuffer.BlockType & FileBuffer.sectDescFlags.DeltaHeaders) == 0)
                 {
                     SPIException MELRADEXEx;
 
@@ -82,7 +82,7 @@ namespace GalveZo
                     CreateTaskException(MELRADEXEx);
                     // Busy paths would otherwise stay busy forever, because nothing else in this
                     // method will finish them.
-                    MarkAllBusyPathsAction(ActionPath.ActionResults.Failed);
+                    MarkAllBusyPathsAction(ActionPath.ActionResults.Failure);
                     return;
                 }
 
@@ -420,7 +420,7 @@ namespace GalveZo
                         {
                             if (AP.ActionResult == ActionPath.ActionResults.Busy)
                             {
-                                AP.ActionResult = ActionPath.ActionResults.Failed;
+                                AP.ActionResult = ActionPath.ActionResults.Failure;
                                 AP.ResultEx = m_CopyDeltaSeed.DeltaClass.GenerateSignatureError;
                             }
                         }
@@ -764,7 +764,7 @@ namespace GalveZo
                                 if (m_CopyDeltaSeed.DeltaClass.CopySeedSignaturesForNeed(CurrentSignatureLevel, Need.fileOffset, Need.blockLength, Needs.Count == 0) == false)
                                 {
                                     CreateTaskException(m_CopyDeltaSeed.DeltaClass.GenerateSignatureError);
-                                    MarkAllBusyPathsAction(ActionPath.ActionResults.Failed);
+                                    MarkAllBusyPathsAction(ActionPath.ActionResults.Failure);
                                     return;
                                 }
                             }
@@ -791,7 +791,7 @@ namespace GalveZo
                                     // FirstSourceSignature is reused as an end-of-copy marker. It
                                     // is set only on the last buffer of the last need and cleared
                                     // on every other buffer.
-                                    if ((DestBuffer.BlockType & FileBuffer.sectDescFlags.LastBuffer) != 0 && Needs.Count == 0)
+                                    if ((DestBuffer.BlockType & FileBuffer.sectDescFlags.LastOfSequence) != 0 && Needs.Count == 0)
                                     {
                                         DestBuffer.BlockType |= FileBuffer.sectDescFlags.FirstSourceSignature;
                                     }
@@ -854,7 +854,7 @@ namespace GalveZo
 
                                     iBlockType++;
 
-                                } while ((DestBuffer.BlockType & FileBuffer.sectDescFlags.LastBuffer) == 0);
+                                } while ((DestBuffer.BlockType & FileBuffer.sectDescFlags.LastOfSequence) == 0);
 
                                 // Update stats
                                 IncrementLocalBytesCopied(Need.blockLength);
@@ -889,7 +889,7 @@ namespace GalveZo
                                         m_DeltaProgress.DeltaRequest.ActivityCounter++;
                                     }
 
-                                    bLastBuffer = (DeltaDataBuffer.BlockType & FileBuffer.sectDescFlags.LastBuffer) != 0;
+                                    bLastBuffer = (DeltaDataBuffer.BlockType & FileBuffer.sectDescFlags.LastOfSequence) != 0;
                                     // The sender can restart block numbering within a level, and
                                     // the local counters have to restart with it.
                                     if ((DeltaDataBuffer.BlockType & FileBuffer.sectDescFlags.DeltaBlockNumberReset) != 0)
@@ -951,7 +951,7 @@ namespace GalveZo
                                     DeltaDataBuffer.BlockOffset = 0;
                                     DeltaDataBuffer.SequenceNumber = iBlockType;
 
-                                    bLastBuffer = (DeltaDataBuffer.BlockType & FileBuffer.sectDescFlags.LastBuffer) != 0;
+                                    bLastBuffer = (DeltaDataBuffer.BlockType & FileBuffer.sectDescFlags.LastOfSequence) != 0;
                                     // When UseBytesProcessed is set, BytesProcessed is used
                                     // instead of DataInBuffer as the amount of source data this
                                     // buffer covers.

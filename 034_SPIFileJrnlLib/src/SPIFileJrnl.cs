@@ -115,8 +115,8 @@ namespace SPIFileJrnlLib
                 }
 
                 // Verify mandatory fields in the request object for specified request type.
-                if (Request.RequestType != RequestMonitor.RequestTypes.PauseTransfers &&
-                    Request.RequestType != RequestMonitor.RequestTypes.StopMonitoring)
+                if (Request.RequestType != RequestMonitor.RequestTypes.PauseJournal &&
+                    Request.RequestType != RequestMonitor.RequestTypes.StopMonitor)
                 {
                     if ((Request.RootPath ?? string.Empty).Length < 2)
                         throw new ApplicationException("Missing Root Path specification. ");
@@ -129,7 +129,7 @@ namespace SPIFileJrnlLib
 
 
                 // Check for a reset of the existing job
-                if (Request.RequestType == RequestMonitor.RequestTypes.StartMonitoring &&
+                if (Request.RequestType == RequestMonitor.RequestTypes.StartMonitor &&
                     ((Int32)Request.Flags & (Int32)MFTEnums.JobRootPathFlags.ResetTransferJob) != 0)
                 {
                     using (SPIReaderWriterWait lock1 = SPIReaderWriterWait.CreateWriteLock(m_LockJobs))
@@ -166,7 +166,7 @@ namespace SPIFileJrnlLib
                     if (!m_Jobs.TryGetValue(Request.JobKey, out clsJob1))
                     {
                         // Ignore Stop Monitoring command if job not found
-                        if (Request.RequestType == RequestMonitor.RequestTypes.StopMonitoring)
+                        if (Request.RequestType == RequestMonitor.RequestTypes.StopMonitor)
                         {
                             if (cSPI.cSPILog.LogIsActive)
                                 cSPI.cSPILog.InsertMsg(String.Format("Ignoring request because job does not exist. JobId={0}, RequestType={1}", Request.JobId, Request.RequestType.ToString()), true, true);
@@ -870,8 +870,8 @@ namespace SPIFileJrnlLib
 
                             break;
 
-                        case RequestTrace.RequestTypes.TraceDumpIgnoringWrap:
-                        case RequestTrace.RequestTypes.TraceDumpSaveWrap:
+                        case RequestTrace.RequestTypes.TraceDumpWrap:
+                        case RequestTrace.RequestTypes.TraceDumpWrapAndContinue:
 
                             // Adjust file name
                             TraceSetNewTracePath(Request.TraceFolder);
@@ -879,7 +879,7 @@ namespace SPIFileJrnlLib
 
                             // The code in LogDump will open and close trace file so that
                             //  the service does not leave it open if people forget to stop trace.
-                            cSPI.cSPILog.DumpWrapTrace(Request.RequestType == RequestTrace.RequestTypes.TraceDumpSaveWrap);
+                            cSPI.cSPILog.DumpWrapTrace(Request.RequestType == RequestTrace.RequestTypes.TraceDumpWrapAndContinue);
                             break;
 
                         default:

@@ -1,6 +1,6 @@
 using System;
 using System.Windows;
-using SPIEntityHelper;
+using WelreRix;
 using WelreRix;
 using LandaRia;
 using System.ComponentModel;

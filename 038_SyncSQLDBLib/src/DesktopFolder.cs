@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Text;
 
-using SPIStdEnumLib.MFTEnums;
+using static SPIStdEnumLib.MFTEnums;
 
 namespace SyncSQLDBLib
 {

@@ -4,7 +4,7 @@ using System.Linq;
 using System.Text;
 
 using JalmeDor;
-using SPIStdEnumLib.SureSyncEnums;
+using static SPIStdEnumLib.SureSyncEnums;
 
 namespace SyncSQLDBLib
 {

@@ -2,7 +2,7 @@ using System;
 using System.Linq;
 using System.Text;
 
-using SPIStdEnumLib.SureSyncEnums;
+using static SPIStdEnumLib.SureSyncEnums;
 using JalmeDor;
 
 namespace SyncSQLDBLib

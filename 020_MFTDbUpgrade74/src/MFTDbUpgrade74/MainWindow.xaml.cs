@@ -8,7 +8,7 @@ using System.Collections.Generic;
 using System.Threading.Tasks;
 using System.Reflection;
 using System.Diagnostics;
-using MftDbLib;
+using MFTDbHubLib;
 
 namespace MFTDbUpgrade74
 {
@@ -19,7 +19,7 @@ namespace MFTDbUpgrade74
     {
         private string ModuleName = "MainWindow";
         private SPIWPFLib.WPFTheme g_WPFThemes;
-        private MftDbLib.MftDb g_cMFTDb;
+        private MFTDbHubLib.MFTDbHub g_cMFTDb;
         Stopwatch m_Stopwatch = new Stopwatch();
         private string m_EstimatedCompletionMsg = "";
         private string m_PriorMessage = "";
@@ -83,8 +83,8 @@ namespace MFTDbUpgrade74
                 await DisplayStatusAsync();
 
                 SPIComConfigLib.SPIComConfig cConfigs = new SPIComConfigLib.SPIComConfig(SPIBaseSource.cSPI);
-                g_cMFTDb = new MftDbLib.MftDb(SPIBaseSource.cSPI, cConfigs, g_WPFThemes);
-                LandaRia.SPIException cExcept = await g_cMFTDb.ValidateDBAsync(MftDb.ValidateDB_Options.NoParams, null, this);
+                g_cMFTDb = new MFTDbHubLib.MFTDbHub(SPIBaseSource.cSPI, cConfigs, g_WPFThemes);
+                LandaRia.SPIException cExcept = await g_cMFTDb.ValidateDBAsync(MFTDbHub.ValidateDB_Options.NoParams, null, this);
 
                 if (cExcept != null)
                 {
@@ -381,7 +381,7 @@ namespace MFTDbUpgrade74
             try
             {
                 RoutineIdx = SPIBaseSource.cSPI.SPIEnter(ModuleName + ".ConvertPart1");
-                using (MftDbLib.MFTEntitiesWrapper EntitiesWrapper = g_cMFTDb.CreateMftEntitiesWrapper())
+                using (MFTDbHubLib.MFTEntitiesWrapper EntitiesWrapper = g_cMFTDb.CreateMftEntitiesWrapper())
                 {
                     MftEntities EntitiesContext = EntitiesWrapper.MFTEntities;
                     EntitiesContext.Database.CommandTimeout = 120000; // Long commands possible
@@ -788,7 +788,7 @@ namespace MFTDbUpgrade74
                 {
                     m_UpgradeCheckpoint = -1;
                     g_cMFTDb.ControlValueSet("UpgradeCheckpoint", m_UpgradeCheckpoint);
-                    using (MftDbLib.MFTEntitiesWrapper EntitiesWrapper = g_cMFTDb.CreateMftEntitiesWrapper())
+                    using (MFTDbHubLib.MFTEntitiesWrapper EntitiesWrapper = g_cMFTDb.CreateMftEntitiesWrapper())
                     {
                         MftEntities EntitiesContext = EntitiesWrapper.MFTEntities;
                         EntitiesContext.Database.CommandTimeout = 120000; // Long commands possible
@@ -866,7 +866,7 @@ namespace MFTDbUpgrade74
                             for(int ParentNdx = FilesToCopy.Count - 1; ParentNdx >= 0; --ParentNdx)
                             {
                                 FileIdDefinitionConvert FileDefn = FilesToCopy[ParentNdx];      // Solidify for Lambda use below
-                                MftDbLib.FileIdDefinition NewFileIdRecord = new MftDbLib.FileIdDefinition
+                                MFTDbHubLib.FileIdDefinition NewFileIdRecord = new MFTDbHubLib.FileIdDefinition
                                 {
                                     FileId = GetNewFileId(EntitiesContext),
                                     Flags = FileDefn.Flags,
@@ -893,7 +893,7 @@ namespace MFTDbUpgrade74
                                 var ExistingStates = g_cMFTDb.SqlQuery<FileStateConvert>(EntitiesContext, "Select * from FileStates Where FileId=@P0 ", FileDefn.FileId);
                                 foreach (var StateConvert in ExistingStates)
                                 {
-                                    MftDbLib.FileState NewState = StateConvert.Clone();
+                                    MFTDbHubLib.FileState NewState = StateConvert.Clone();
                                     NewState.FileId = NewFileIdRecord.FileId;
                                     NewState.ParentFolderId = NewFileIdRecord.ParentFolderId.GetValueOrDefault();
                                     NewState.FileInstanceId = GetNewFileInstanceId(EntitiesContext);
@@ -906,7 +906,7 @@ namespace MFTDbUpgrade74
                                 }
 
                                 // We also need to fix the RootPath for this root is pointing to updated record
-                                foreach (MftDbLib.RootPath rp in EntitiesContext.RootPaths
+                                foreach (MFTDbHubLib.RootPath rp in EntitiesContext.RootPaths
                                         .Where(rp => rp.Path.ToUpper() == NewFileIdRecord.FullPathUpper + "\\" && rp.VolumeId == root.VolumeId)
                                         .ToList())
                                 {
@@ -1014,7 +1014,7 @@ namespace MFTDbUpgrade74
                         lblDetailMsg.Text = "";
                         await DisplayStatusAsync();
 
-                        using (MftDbLib.MFTEntitiesWrapper EntitiesWrapper = g_cMFTDb.CreateMftEntitiesWrapper())
+                        using (MFTDbHubLib.MFTEntitiesWrapper EntitiesWrapper = g_cMFTDb.CreateMftEntitiesWrapper())
                         {
                             MftEntities EntitiesContext = EntitiesWrapper.MFTEntities;
                             EntitiesContext.Database.CommandTimeout = 120000; // Long commands possible
@@ -1126,7 +1126,7 @@ namespace MFTDbUpgrade74
                 m_UpgradeCheckpoint = -1;
                 g_cMFTDb.ControlValueSet("UpgradeCheckpoint", m_UpgradeCheckpoint);
 
-                using (MftDbLib.MFTEntitiesWrapper EntitiesWrapper = g_cMFTDb.CreateMftEntitiesWrapper())
+                using (MFTDbHubLib.MFTEntitiesWrapper EntitiesWrapper = g_cMFTDb.CreateMftEntitiesWrapper())
                 {
                     MftEntities EntitiesContext = EntitiesWrapper.MFTEntities;
                     EntitiesContext.Database.CommandTimeout = 120000; // Long commands possible
@@ -1258,7 +1258,7 @@ namespace MFTDbUpgrade74
                     lblDetailMsg.Text = "Updating QueuedFolderScans...";
                     await DisplayStatusAsync();
                     // Fix the QueuedFolderScans Records to relate to a RootGroup instead so they are unmounted when needed.
-                    foreach (var ScanItem in WelreRix.EntityHelper.ExecuteLinqQuery<List<MftDbLib.QueuedFolderScan>>(
+                    foreach (var ScanItem in WelreRix.EntityHelper.ExecuteLinqQuery<List<MFTDbHubLib.QueuedFolderScan>>(
                                                                                 () => (from m in EntitiesContext.QueuedFolderScans select m).ToList(), "FolderScanList"))
                     {
                         // A queued scan takes the group of the first root on its volume whose path

@@ -1,4 +1,4 @@
-using MftDbLib;
+using MFTDbHubLib;
 using LandaRia;
 using WelreRix;
 using System;

@@ -1,5 +1,5 @@
 using SPIComServiceSetLib;
-using SPIFileIOShared;
+using JalmeDor;
 using LandaRia;
 using SPIStdEnumLib;
 using SPIStdBaseWLib;
@@ -78,11 +78,11 @@ namespace MFTEntStatus
                 // alone still fails the check below.
                 if (chkTraceWrap.IsChecked.GetValueOrDefault())
                 {
-                    cTrace.RequestType = RequestTrace.RequestTypes.StartWithWrap;
+                    cTrace.RequestType = RequestTrace.RequestTypes.TraceStartWrap;
                 }
                 else
                 {
-                    cTrace.RequestType = RequestTrace.RequestTypes.StartWithoutWrap;
+                    cTrace.RequestType = RequestTrace.RequestTypes.TraceStart;
                 }
                 if (chkTraceJob.IsChecked.GetValueOrDefault())
                 {
@@ -173,7 +173,7 @@ namespace MFTEntStatus
                 // Memory checkbox does not count for a stop request.
                 RequestTrace cTrace = m_Command.RequestTrace;
                 cTrace.LogDetailLevel = 0;
-                cTrace.RequestType = RequestTrace.RequestTypes.Stop;
+                cTrace.RequestType = RequestTrace.RequestTypes.TraceStop;
                 if (chkTraceJob.IsChecked.GetValueOrDefault())
                 {
                     cTrace.LogDetailLevel |= SPIStdEnumLib.SPIEnums.LogDetailLevels.Job;

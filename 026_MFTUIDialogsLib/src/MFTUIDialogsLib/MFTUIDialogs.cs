@@ -65,7 +65,7 @@ namespace MFTUIDialogsLib
                 g_WPFThemes.DebugNotify(ex, ParentWindow);
                 // On any failure the caller gets HubQueryRetrieve, the same value as a cancelled
                 // dialog, so no change request is sent.
-                return MFTHubRequest.RequestTypes.HubQueryRetrieve;
+                return MFTHubRequest.RequestTypes.None;
             }
             finally
             {
@@ -163,7 +163,7 @@ namespace MFTUIDialogsLib
             catch (Exception ex)
             {
                 g_WPFThemes.DebugNotify(ex, ParentWindow);
-                return MFTHubRequest.RequestTypes.HubQueryRetrieve;
+                return MFTHubRequest.RequestTypes.None;
             }
             finally
             {
@@ -192,7 +192,7 @@ namespace MFTUIDialogsLib
             catch (Exception ex)
             {
                 g_WPFThemes.DebugNotify(ex, ParentWindow);
-                return MFTHubRequest.RequestTypes.HubQueryRetrieve;
+                return MFTHubRequest.RequestTypes.None;
             }
             finally
             {

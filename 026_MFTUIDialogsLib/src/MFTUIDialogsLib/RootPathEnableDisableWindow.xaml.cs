@@ -18,7 +18,7 @@ namespace MFTUIDialogsLib
         /// Stays HubQueryRetrieve unless a button handler sets it, so closing with Cancel or the
         /// title bar means no change.
         /// </summary>
-        internal MFTHubRequest.RequestTypes DialogResponse = MFTHubRequest.RequestTypes.HubQueryRetrieve;
+        internal MFTHubRequest.RequestTypes DialogResponse = MFTHubRequest.RequestTypes.None;
         internal bool IsEnabledState;
         internal bool ActionsAreBlocked;
         private bool EventsSubscribed = false;

@@ -84,7 +84,7 @@ namespace MFTUIDialogsLib
             {
                 hTrace = cSPI.SPIEnter(ModuleName + "." + System.Reflection.MethodInfo.GetCurrentMethod().Name);
 
-                Response = JalmeDor.MFTHubRequest.RequestTypes.Disable;
+                Response = JalmeDor.MFTHubRequest.RequestTypes.DisableRuleSet;
                 Close();
             }
             catch (Exception ex)
@@ -196,7 +196,7 @@ namespace MFTUIDialogsLib
             {
                 hTrace = cSPI.SPIEnter(ModuleName + "." + System.Reflection.MethodInfo.GetCurrentMethod().Name);
 
-                Response = MFTHubRequest.RequestTypes.Enable;
+                Response = MFTHubRequest.RequestTypes.EnableRuleSet;
                 Close();
             }
             catch (Exception ex)
@@ -217,7 +217,7 @@ namespace MFTUIDialogsLib
                 hTrace = cSPI.SPIEnter(ModuleName + "." + System.Reflection.MethodInfo.GetCurrentMethod().Name);
 
                 // Hold maps to HaltSchedule, not to a disable request.
-                Response = MFTHubRequest.RequestTypes.HaltSchedule;       // Hold a schedule
+                Response = MFTHubRequest.RequestTypes.ScheduleHold;       // Hold a schedule
                 Close();
             }
             catch (Exception ex)
@@ -239,7 +239,7 @@ namespace MFTUIDialogsLib
                 hTrace = cSPI.SPIEnter(ModuleName + "." + System.Reflection.MethodInfo.GetCurrentMethod().Name);
 
                 // Start maps to UnhaltSchedule, resuming a held schedule.
-                Response = MFTHubRequest.RequestTypes.UnhaltSchedule;       // Unhalt a schedule
+                Response = MFTHubRequest.RequestTypes.ScheduleStart;       // Unhalt a schedule
                 Close();
             }
             catch (Exception ex)
@@ -261,7 +261,7 @@ namespace MFTUIDialogsLib
                 hTrace = cSPI.SPIEnter(ModuleName + "." + System.Reflection.MethodInfo.GetCurrentMethod().Name);
 
                 // Skip step maps to InterruptSchedule.
-                Response = MFTHubRequest.RequestTypes.InterruptSchedule;      // Skip a schedule step
+                Response = MFTHubRequest.RequestTypes.ScheduleSkipStep;      // Skip a schedule step
                 Close();
             }
             catch (Exception ex)

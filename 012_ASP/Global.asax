@@ -1,0 +1,1 @@
+<%@ Application ClassName="StatusWebApplication" Inherits="ASP.global_asax" Language="C#" %>
