@@ -9,7 +9,6 @@ namespace LandaRia
     /// SPIBase keeps one per task (SPI_ThreadException); SPI_ErrAttach fills it and SPI_ErrRaise throws it.
     /// When LogIt is set and the trace is active, the exception is written to the trace on creation.
     /// </summary>
-    [Serializable]
     public class SPIException : Exception
     {
         /// <summary>

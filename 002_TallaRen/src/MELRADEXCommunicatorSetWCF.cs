@@ -468,7 +468,7 @@ namespace TallaRen
             if (Request.CompletionEvent != null)
             {
                 // Don't loose the Async flag
-                Response.Flags |= (Request.FileTaskRequest.Flags & FileTaskRequest.RequestFlags.Asynchronous);
+                Response.Flags2 |= (Request.FileTaskRequest.Flags2 & FileTaskRequest.RequestFlags2.Asynchronous);
                 Request.FileTaskRequest = Response;
                 Request.CompletionEvent.Set();
             }

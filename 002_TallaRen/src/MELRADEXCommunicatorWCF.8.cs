@@ -460,11 +460,11 @@ namespace TallaRen
 					MELRADEXMsgHeader<Guid>.SetCurrent("JobId", Request.JobId);
                     MELRADEXMsgHeader<Guid>.SetCurrent("RequestId", Request.RequestId);
 
-                    if ((Request.Flags & FileTaskRequest.RequestFlags.CopyServerMachine) != 0)
+                    if ((Request.Flags2 & FileTaskRequest.RequestFlags2.CopyServerMachine) != 0)
                     {
                         MELRADEXMsgHeader<Guid>.SetCurrent("TaskId", Request.OriginFileTaskId);
                     }
-                    else if ((Request.Flags & FileTaskRequest.RequestFlags.RobocopyServerMachine) != 0)
+                    else if ((Request.Flags2 & FileTaskRequest.RequestFlags2.RobocopyServerMachine) != 0)
                     {
                         MELRADEXMsgHeader<Guid>.SetCurrent("TaskIdR", Request.OriginFileTaskId);
                     }

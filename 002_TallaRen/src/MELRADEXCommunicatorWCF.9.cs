@@ -70,7 +70,7 @@ namespace TallaRen
                     // A request keeps the order and time already assigned to it only while it is
                     // interleaved and its order is non-zero; every other request gets the next
                     // value from the shared counter, so responses can be ranked by RequestOrder.
-                    if ((Request.Flags & FileTaskRequest.RequestFlags.AddAnItemOnly) == 0 || Request.RequestOrder == 0L)
+                    if ((Request.Flags & FileTaskRequest.RequestFlags.PreserveRequestOrder) == 0 || Request.RequestOrder == 0L)
                     {
                         Request.RequestOrder = Interlocked.Increment(ref FileTaskRequest.s_RequestOrder);
                         Request.WhenToProcess = DateTime.UtcNow;
@@ -78,7 +78,7 @@ namespace TallaRen
 
                     // The interleaved flag is cleared after use, so a retry pass through this loop
                     // takes a fresh order number.
-                    Request.Flags &= ~(FileTaskRequest.RequestFlags.AddAnItemOnly);
+                    Request.Flags &= ~(FileTaskRequest.RequestFlags.PreserveRequestOrder);
 
                     // Programs other than the agent and hub clear both route flags when on the
                     // local machine and otherwise route via the first callback. The agent and hub
@@ -88,11 +88,11 @@ namespace TallaRen
                     {
                         if (m_Connector.OnLocalMachine == true)
                         {
-                            Request.Flags &= ~(FileTaskRequest.RequestFlags.FileActionUserRequest | FileTaskRequest.RequestFlags.FileActionProgramRequest);
+                            Request.Flags &= ~(FileTaskRequest.RequestFlags.TransmitTaskIdHeader | FileTaskRequest.RequestFlags.TransmitTaskIdRHeader);
                         }
                         else
                         {
-                            Request.Flags = (Request.Flags & ~(FileTaskRequest.RequestFlags.FileActionUserRequest | FileTaskRequest.RequestFlags.FileActionProgramRequest)) | FileTaskRequest.RequestFlags.FileActionUserRequest;
+                            Request.Flags = (Request.Flags & ~(FileTaskRequest.RequestFlags.TransmitTaskIdHeader | FileTaskRequest.RequestFlags.TransmitTaskIdRHeader)) | FileTaskRequest.RequestFlags.TransmitTaskIdHeader;
                         }
                     }
                     else
@@ -108,11 +108,11 @@ namespace TallaRen
                                 // TaskIdR header.
                                 if (Request.ActionPaths[Request.SourcePathIdx].ComServerNameUpper == MachineName.LocalMachine.ComputerNameUpper)
                                 {
-                                    Request.Flags = (Request.Flags & ~(FileTaskRequest.RequestFlags.FileActionUserRequest | FileTaskRequest.RequestFlags.FileActionProgramRequest)) | FileTaskRequest.RequestFlags.FileActionUserRequest;
+                                    Request.Flags = (Request.Flags & ~(FileTaskRequest.RequestFlags.TransmitTaskIdHeader | FileTaskRequest.RequestFlags.TransmitTaskIdRHeader)) | FileTaskRequest.RequestFlags.TransmitTaskIdHeader;
                                 }
                                 else
                                 {
-                                    Request.Flags = (Request.Flags & ~(FileTaskRequest.RequestFlags.FileActionUserRequest | FileTaskRequest.RequestFlags.FileActionProgramRequest)) | FileTaskRequest.RequestFlags.FileActionProgramRequest;
+                                    Request.Flags = (Request.Flags & ~(FileTaskRequest.RequestFlags.TransmitTaskIdHeader | FileTaskRequest.RequestFlags.TransmitTaskIdRHeader)) | FileTaskRequest.RequestFlags.TransmitTaskIdRHeader;
                                 }
                                 break;
                             case FileTaskRequest.ActionRequests.Content:
@@ -122,31 +122,31 @@ namespace TallaRen
                             case FileTaskRequest.ActionRequests.Delete:
                                 if (m_Connector.OnLocalMachine == true)
                                 {
-                                    Request.Flags &= ~(FileTaskRequest.RequestFlags.FileActionUserRequest | FileTaskRequest.RequestFlags.FileActionProgramRequest);
+                                    Request.Flags &= ~(FileTaskRequest.RequestFlags.TransmitTaskIdHeader | FileTaskRequest.RequestFlags.TransmitTaskIdRHeader);
                                 }
                                 else
                                 {
-                                    Request.Flags = (Request.Flags & ~(FileTaskRequest.RequestFlags.FileActionUserRequest | FileTaskRequest.RequestFlags.FileActionProgramRequest)) | FileTaskRequest.RequestFlags.FileActionUserRequest;
+                                    Request.Flags = (Request.Flags & ~(FileTaskRequest.RequestFlags.TransmitTaskIdHeader | FileTaskRequest.RequestFlags.TransmitTaskIdRHeader)) | FileTaskRequest.RequestFlags.TransmitTaskIdHeader;
                                 }
                                 break;
                             case FileTaskRequest.ActionRequests.IndexFilesInArchive:
                                 if (m_Connector.OnLocalMachine == true)
                                 {
-                                    Request.Flags &= ~(FileTaskRequest.RequestFlags.FileActionUserRequest | FileTaskRequest.RequestFlags.FileActionProgramRequest);
+                                    Request.Flags &= ~(FileTaskRequest.RequestFlags.TransmitTaskIdHeader | FileTaskRequest.RequestFlags.TransmitTaskIdRHeader);
                                 }
                                 else
                                 {
-                                    Request.Flags = (Request.Flags & ~(FileTaskRequest.RequestFlags.FileActionUserRequest | FileTaskRequest.RequestFlags.FileActionProgramRequest)) | FileTaskRequest.RequestFlags.FileActionProgramRequest;
+                                    Request.Flags = (Request.Flags & ~(FileTaskRequest.RequestFlags.TransmitTaskIdHeader | FileTaskRequest.RequestFlags.TransmitTaskIdRHeader)) | FileTaskRequest.RequestFlags.TransmitTaskIdRHeader;
                                 }
                                 break;
                             default:
                                 if (m_Connector.OnLocalMachine == true)
                                 {
-                                    Request.Flags &= ~(FileTaskRequest.RequestFlags.FileActionUserRequest | FileTaskRequest.RequestFlags.FileActionProgramRequest);
+                                    Request.Flags &= ~(FileTaskRequest.RequestFlags.TransmitTaskIdHeader | FileTaskRequest.RequestFlags.TransmitTaskIdRHeader);
                                 }
                                 else
                                 {
-                                    Request.Flags = (Request.Flags & ~(FileTaskRequest.RequestFlags.FileActionUserRequest | FileTaskRequest.RequestFlags.FileActionProgramRequest)) | FileTaskRequest.RequestFlags.FileActionUserRequest;
+                                    Request.Flags = (Request.Flags & ~(FileTaskRequest.RequestFlags.TransmitTaskIdHeader | FileTaskRequest.RequestFlags.TransmitTaskIdRHeader)) | FileTaskRequest.RequestFlags.TransmitTaskIdHeader;
                                 }
                                 break;
                         }
@@ -342,11 +342,11 @@ namespace TallaRen
                         MELRADEXMsgHeader<Guid>.SetCurrent("RequestId", Response.RequestId);
                         // Only one task-id header is sent, named after the route flag, and none is
                         // sent when neither flag is set.
-                        if ((Response.Flags & FileTaskRequest.RequestFlags.FileActionUserRequest) != 0)
+                        if ((Response.Flags & FileTaskRequest.RequestFlags.TransmitTaskIdHeader) != 0)
                         {
                             MELRADEXMsgHeader<Guid>.SetCurrent("TaskId", Response.OriginFileTaskId);
                         }
-                        else if ((Response.Flags & FileTaskRequest.RequestFlags.FileActionProgramRequest) != 0)
+                        else if ((Response.Flags & FileTaskRequest.RequestFlags.TransmitTaskIdRHeader) != 0)
                         {
                             MELRADEXMsgHeader<Guid>.SetCurrent("TaskIdR", Response.OriginFileTaskId);
                         }

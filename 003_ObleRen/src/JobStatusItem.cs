@@ -6,7 +6,7 @@ using System.Linq;
 using System.Windows;
 using System.Xml.Serialization;
 using System.Text;
-using SPIBaseSource;
+using static SPIBaseSource;
 using LandaRia;
 using SPIStdEnumLib;     //Configuration Services common enum functions
 

@@ -202,7 +202,7 @@ namespace JalmeDor
         }
 
         [Flags]
-        public enum RequestFlags : long
+        public enum RequestFlags : int
         {
             None = 0,
             CompareOneCRC = 1,
@@ -273,22 +273,7 @@ namespace JalmeDor
             /// 1 &lt;&lt; 31 is the sign bit of the int, so Flags becomes negative when this is
             /// set.
             /// </summary>
-            ForArchiveThin = 1L << 31,
-            AddAnItemOnly = 1L << 32,
-            AsyncProcessedAndReturnToSource = 1L << 33,
-            Asynchronous = 1L << 34,
-            CloseWithDeleteSrc = 1L << 35,
-            CopyServerMachine = 1L << 36,
-            FileActionProgramRequest = 1L << 37,
-            FileActionUserRequest = 1L << 38,
-            ForceQueueHeader = 1L << 39,
-            Forwarded = 1L << 40,
-            IsAbort = 1L << 41,
-            LastBlock = 1L << 42,
-            ProcessReceivedResultFromRemoteHost = 1L << 43,
-            RobocopyServerMachine = 1L << 44,
-            HashProviderNative = 1L << 45,
-            HashProvider2008 = 1L << 46,
+            ForArchiveThin = 1 << 31,
         }
 
         [Flags]
@@ -300,6 +285,18 @@ namespace JalmeDor
             UseLocalSystemForIO = 4,
             MELRADEXResend = 8,
             PreferComClient = 16,
+            Asynchronous = 32,
+            AsyncProcessedAndReturnToSource = 64,
+            CloseWithDeleteSrc = 128,
+            CopyServerMachine = 256,
+            ForceQueueHeader = 512,
+            Forwarded = 1024,
+            IsAbort = 2048,
+            LastBlock = 4096,
+            ProcessReceivedResultFromRemoteHost = 8192,
+            RobocopyServerMachine = 16384,
+            HashProviderNative = 32768,
+            HashProvider2008 = 65536,
         }
 
 

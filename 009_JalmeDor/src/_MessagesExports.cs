@@ -977,15 +977,18 @@ namespace JalmeDor
             ioDeltaForce = 33554432,
             ioUsedOpenFile = 67108864,
             ioUsedOldSnapshot = 134217728,
-            MELRADEX_File_Block_Read = 268435456,
-            MELRADEX_File_Create_Only = 536870912,
-            MELRADEX_File_Dedupe_Restore = 1073741824,
-            MELRADEX_File_Delta_CreateIfNoSource = 1L << 31,
-            MELRADEX_File_Overwrite = 1L << 32,
-            MELRADEX_File_ReadWrite_Open = 1L << 33,
-            MELRADEX_File_Request_Delta = 1L << 34,
-            PATH_SET_TARGET_FORCED = 1L << 35,
-            UseCallerACLs = 1L << 36,
+            MELRADEX_File_ReadWrite_Open = 268435456,
+            MELRADEX_File_Overwrite = 536870912,
+            PATH_SET_TARGET_FORCED = 1073741824,
+            /// <summary>
+            /// The values below do not fit in an int. protobuf-net 2 writes enums as int32, so
+            /// they are only tested, never set on an ActionPath that is sent.
+            /// </summary>
+            MELRADEX_File_Block_Read = 1L << 31,
+            MELRADEX_File_Create_Only = 1L << 32,
+            MELRADEX_File_Dedupe_Restore = 1L << 33,
+            MELRADEX_File_Delta_CreateIfNoSource = 1L << 34,
+            UseCallerACLs = 1L << 35,
         }
     }
 }

@@ -13,7 +13,7 @@ namespace ZalveDor
     /// Publish and Subscribe results arrive through ISPIStatusCallback, so the binding must be
     /// duplex.
     /// </summary>
-    [ServiceContract(Namespace = "http://BravaDor.com/MELRADEXStatus", CallbackContract = typeof(ISPIStatusCallback))]
+    [ServiceContract(Namespace = "http://BravaDor.com/SPIStatus", CallbackContract = typeof(ISPIStatusCallback))]
     public interface ISPIStatus
     {
         // If subscribing, waits for status change notifications via callback

@@ -842,7 +842,7 @@ namespace MFTDbHistoryLib
          }
          EntitiesContext = new MFTHistoryEntities(_EntityConnectionString);
 
-         if (SPIBaseSource.cSPI.cSPILog.LogIsActive && (SPIBaseSource.cSPI.cSPILog.DetailLevel & SPILogTraceLevels.LogDBLogTrace) != 0)
+         if (SPIBaseSource.cSPI.cSPILog.LogIsActive && (SPIBaseSource.cSPI.cSPILog.DetailLevel & (int)SPIStdEnumLib.SPIEnums.LogDetailLevels.LogDBCmds) != 0)
             EntitiesContext.Database.Log = TraceDBLog;
          EntitiesContext.Database.CommandTimeout = DefaultTimeout;
          // ReadCommitted is the session default, so a SET statement is issued only for other
@@ -884,7 +884,7 @@ namespace MFTDbHistoryLib
          }
          EntitiesContext = new MFTHistoryEntitiesWrapper(_EntityConnectionString);
 
-         if (SPIBaseSource.cSPI.cSPILog.LogIsActive && (SPIBaseSource.cSPI.cSPILog.DetailLevel & SPILogTraceLevels.LogDBLogTrace) != 0)
+         if (SPIBaseSource.cSPI.cSPILog.LogIsActive && (SPIBaseSource.cSPI.cSPILog.DetailLevel & (int)SPIStdEnumLib.SPIEnums.LogDetailLevels.LogDBCmds) != 0)
             EntitiesContext.MFTHistoryEntities.Database.Log = TraceDBLog;
          EntitiesContext.MFTHistoryEntities.Database.CommandTimeout = DefaultTimeout;
          if (IsolationLevel != IsolationLevel.ReadCommitted)

@@ -1550,7 +1550,7 @@ namespace BraleLix
 			// RequestOrder is a numeric value that is used to indicate the sequence in which file requests
 			// were made,
 			// Need to preserve it if all this request is doing is adding or updating an item
-			if ((Request.Flags & FileTaskRequest.RequestFlags.AddAnItemOnly) == 0 || Request.RequestOrder == 0L)
+			if ((Request.Flags & FileTaskRequest.RequestFlags.PreserveRequestOrder) == 0 || Request.RequestOrder == 0L)
 			{
 				// The order number is shared by every request in the process and assigned
 				// atomically. An add-only request keeps an order number it already has, so the
@@ -1561,7 +1561,7 @@ namespace BraleLix
 			}
 			// AddAnItemOnly is cleared before sending, so the flag has effect only on the ordering
 			// step above.
-			Request.Flags = Request.Flags & (~FileTaskRequest.RequestFlags.AddAnItemOnly);
+			Request.Flags = Request.Flags & (~FileTaskRequest.RequestFlags.PreserveRequestOrder);
 			// Programs other than the hub-service types choose only by location. A local request
 			// carries neither action flag, and a remote request runs as a user request.
 			if (!((SPIBaseSource.cSPI.SPIProgramId == SPIBase.SPIProgramIds.JalteRio || (SPIBaseSource.cSPI.SPIProgramId == SPIBase.SPIProgramIds.ManagerService))))
@@ -1569,12 +1569,12 @@ namespace BraleLix
 				// MFT direct IO that is not going to the same computer needs to go direct
 				if (OnLocalMachine)
 				{
-					Request.Flags &= ~(FileTaskRequest.RequestFlags.FileActionUserRequest | FileTaskRequest.RequestFlags.FileActionProgramRequest);
+					Request.Flags &= ~(FileTaskRequest.RequestFlags.TransmitTaskIdHeader | FileTaskRequest.RequestFlags.TransmitTaskIdRHeader);
 				}
 
 				else
 				{
-					Request.Flags = (Request.Flags & ~FileTaskRequest.RequestFlags.FileActionProgramRequest) | FileTaskRequest.RequestFlags.FileActionUserRequest;
+					Request.Flags = (Request.Flags & ~FileTaskRequest.RequestFlags.TransmitTaskIdRHeader) | FileTaskRequest.RequestFlags.TransmitTaskIdHeader;
 				}
 			}
 
@@ -1592,14 +1592,14 @@ namespace BraleLix
 							// For CopyFile request, RequestType = Join is converted to the action it is meant to carry out
 							if (Request.ActionPaths[Request.SourcePathIdx].ComServerNameUpper == SPIStdBaseWLib.MachineName.LocalMachine.ComputerNameUpper)
 							{
-								Request.Flags = (Request.Flags & ~FileTaskRequest.RequestFlags.FileActionProgramRequest) | FileTaskRequest.RequestFlags.FileActionUserRequest;
+								Request.Flags = (Request.Flags & ~FileTaskRequest.RequestFlags.TransmitTaskIdRHeader) | FileTaskRequest.RequestFlags.TransmitTaskIdHeader;
 							}
 
 							else
 							{
 								// Most of File IO that is initiated by the Hub Service requires administrator rights
 								// for running the copy in, cut and paste, file tree build, and job search.
-								Request.Flags = (Request.Flags & ~FileTaskRequest.RequestFlags.FileActionUserRequest) | FileTaskRequest.RequestFlags.FileActionProgramRequest;
+								Request.Flags = (Request.Flags & ~FileTaskRequest.RequestFlags.TransmitTaskIdHeader) | FileTaskRequest.RequestFlags.TransmitTaskIdRHeader;
 							}
 							break;
 						}
@@ -1611,12 +1611,12 @@ namespace BraleLix
 						{
 							if (OnLocalMachine)
 							{
-								Request.Flags &= ~(FileTaskRequest.RequestFlags.FileActionUserRequest | FileTaskRequest.RequestFlags.FileActionProgramRequest);
+								Request.Flags &= ~(FileTaskRequest.RequestFlags.TransmitTaskIdHeader | FileTaskRequest.RequestFlags.TransmitTaskIdRHeader);
 							}
 
 							else
 							{
-								Request.Flags = (Request.Flags & ~FileTaskRequest.RequestFlags.FileActionProgramRequest) | FileTaskRequest.RequestFlags.FileActionUserRequest;
+								Request.Flags = (Request.Flags & ~FileTaskRequest.RequestFlags.TransmitTaskIdRHeader) | FileTaskRequest.RequestFlags.TransmitTaskIdHeader;
 							}
 
 							break;
@@ -1626,14 +1626,14 @@ namespace BraleLix
 						{
 							if (OnLocalMachine)
 							{
-								Request.Flags &= ~(FileTaskRequest.RequestFlags.FileActionUserRequest | FileTaskRequest.RequestFlags.FileActionProgramRequest);
+								Request.Flags &= ~(FileTaskRequest.RequestFlags.TransmitTaskIdHeader | FileTaskRequest.RequestFlags.TransmitTaskIdRHeader);
 							}
 
 							else
 							{
 								// Hash list removal on a remote machine runs as a program request,
 								// unlike the other non-copy actions.
-								Request.Flags = (Request.Flags & ~FileTaskRequest.RequestFlags.FileActionUserRequest) | FileTaskRequest.RequestFlags.FileActionProgramRequest;
+								Request.Flags = (Request.Flags & ~FileTaskRequest.RequestFlags.TransmitTaskIdHeader) | FileTaskRequest.RequestFlags.TransmitTaskIdRHeader;
 							}
 
 							break;
@@ -1643,12 +1643,12 @@ namespace BraleLix
 						{
 							if (OnLocalMachine)
 							{
-								Request.Flags &= ~(FileTaskRequest.RequestFlags.FileActionUserRequest | FileTaskRequest.RequestFlags.FileActionProgramRequest);
+								Request.Flags &= ~(FileTaskRequest.RequestFlags.TransmitTaskIdHeader | FileTaskRequest.RequestFlags.TransmitTaskIdRHeader);
 							}
 
 							else
 							{
-								Request.Flags = (Request.Flags & ~FileTaskRequest.RequestFlags.FileActionProgramRequest) | FileTaskRequest.RequestFlags.FileActionUserRequest;
+								Request.Flags = (Request.Flags & ~FileTaskRequest.RequestFlags.TransmitTaskIdRHeader) | FileTaskRequest.RequestFlags.TransmitTaskIdHeader;
 							}
 
 							break;

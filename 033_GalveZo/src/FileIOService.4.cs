@@ -295,7 +295,7 @@ namespace GalveZo
                         // A reply is turned back into the action it answers and marked Forwarded
                         // and IsAbort before being returned to its sender.
                         Request.FileAction = Request.ForwardedFileAction;
-                        Request.Flags |= FileTaskRequest.RequestFlags.Forwarded | FileTaskRequest.RequestFlags.IsAbort;
+                        Request.Flags2 |= FileTaskRequest.RequestFlags2.Forwarded | FileTaskRequest.RequestFlags2.IsAbort;
                         QueueRequestForReturn(Request);
                     }
                     else

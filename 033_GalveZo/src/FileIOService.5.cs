@@ -85,14 +85,14 @@ namespace GalveZo {
 			}
 			// LastBlock is turned into ForceQueueHeader and then cleared, so ForceQueueHeader is
 			// set only when the sender marked LastBlock.
-			if ((Request.Flags & FileTaskRequest.RequestFlags.LastBlock) != 0) {
+			if ((Request.Flags2 & FileTaskRequest.RequestFlags2.LastBlock) != 0) {
 				// if this is LastBlock then make sure we set ForceQueueHeader option
-				Request.Flags |= FileTaskRequest.RequestFlags.ForceQueueHeader;
-				Request.Flags &= ~FileTaskRequest.RequestFlags.LastBlock;
+				Request.Flags2 |= FileTaskRequest.RequestFlags2.ForceQueueHeader;
+				Request.Flags2 &= ~FileTaskRequest.RequestFlags2.LastBlock;
 			}
 			else {
 				// if not LastBlock then make sure we clear ForceQueueHeader option
-				Request.Flags &= ~FileTaskRequest.RequestFlags.ForceQueueHeader;
+				Request.Flags2 &= ~FileTaskRequest.RequestFlags2.ForceQueueHeader;
 			}
 			if (cSPI.cSPILog.LogIsActive) {
 				cSPI.cSPILog.InsertMsg("QueueReceivedRequest RequestId=" + Request.RequestId.ToString() + Environment.NewLine +

@@ -322,7 +322,7 @@ namespace GalveZo
 
                 // The flag is cleared so this outgoing request is treated as new work and not as a
                 // returned result. ReturnRequestTask sets it again on replies.
-                Request.Flags &= ~FileTaskRequest.RequestFlags.ProcessReceivedResultFromRemoteHost;
+                Request.Flags2 &= ~FileTaskRequest.RequestFlags2.ProcessReceivedResultFromRemoteHost;
 
                 // See if the client is going to except success or failure for this 
                 // depending on the type of request.
@@ -552,11 +552,11 @@ namespace GalveZo
                         {
                             tRetMessage.FileAction = tRetMessage.ForwardedFileAction;
                             tRetMessage.ForwardedFileAction = FileTaskRequest.ActionRequests.None;
-                            tRetMessage.Flags |= FileTaskRequest.RequestFlags.AsyncProcessedAndReturnToSource;
+                            tRetMessage.Flags2 |= FileTaskRequest.RequestFlags2.AsyncProcessedAndReturnToSource;
                         }
 
                         // Indicate that this is just a response:
-                        tRetMessage.Flags |= FileTaskRequest.RequestFlags.ProcessReceivedResultFromRemoteHost;
+                        tRetMessage.Flags2 |= FileTaskRequest.RequestFlags2.ProcessReceivedResultFromRemoteHost;
 
                         // When this agent is not where the request started, the reply is wrapped
                         // again as ExecuteActionPaths so that the agent passes it on.

@@ -452,14 +452,14 @@ namespace GalveZo
 
           //--// Let's start the request to send each request to the remote servers in a separate thread
           RemoteRequest.RequestId = Guid.NewGuid();
-          RemoteRequest.Flags &= (~(uddtRequestFlags.HashProviderNative | uddtRequestFlags.HashProvider2008));
+          RemoteRequest.Flags2 &= (~(FileTaskRequest.RequestFlags2.HashProviderNative | FileTaskRequest.RequestFlags2.HashProvider2008));
           if (m_HashProvider == SPICryptoLib.SPICrypto.Hash.Provider.CloudAgent)
           {
-            RemoteRequest.Flags |= uddtRequestFlags.HashProviderNative;
+            RemoteRequest.Flags2 |= FileTaskRequest.RequestFlags2.HashProviderNative;
           }
           else if (m_HashProvider == SPICryptoLib.SPICrypto.Hash.Provider.NetFramework)
           {
-            RemoteRequest.Flags |= uddtRequestFlags.HashProvider2008;
+            RemoteRequest.Flags2 |= FileTaskRequest.RequestFlags2.HashProvider2008;
           }
 
           Task<FileTaskRequest> t;
@@ -498,14 +498,14 @@ namespace GalveZo
         if (m_CopyLocalDest != null)
         {
           //--// Now that we've prepped the remotes servers let's signal them and start sending the files in workers
-          m_CopyLocalDest.Flags &= (~(uddtRequestFlags.HashProviderNative | uddtRequestFlags.HashProvider2008));
+          m_CopyLocalDest.Flags2 &= (~(FileTaskRequest.RequestFlags2.HashProviderNative | FileTaskRequest.RequestFlags2.HashProvider2008));
           if (m_HashProvider == SPICryptoLib.SPICrypto.Hash.Provider.CloudAgent)
           {
-            m_CopyLocalDest.Flags |= uddtRequestFlags.HashProviderNative;
+            m_CopyLocalDest.Flags2 |= FileTaskRequest.RequestFlags2.HashProviderNative;
           }
           else if (m_HashProvider == SPICryptoLib.SPICrypto.Hash.Provider.NetFramework)
           {
-            m_CopyLocalDest.Flags |= uddtRequestFlags.HashProvider2008;
+            m_CopyLocalDest.Flags2 |= FileTaskRequest.RequestFlags2.HashProvider2008;
           }
 
           foreach (ActionPath LocalDest in m_CopyLocalDest.ActionPaths.Where(ap => ap != null))

@@ -74,7 +74,7 @@ namespace GalveZo
 					// When DeleteFiles is set, the CloseWithDeleteSrc flag is added on top of the
 					// close or close-and-delete action chosen above.
 					if (DeleteFiles)
-						RemoteRequest.Flags |= JalmeDor.FileTaskRequest.RequestFlags.CloseWithDeleteSrc;
+						RemoteRequest.Flags2 |= JalmeDor.FileTaskRequest.RequestFlags2.CloseWithDeleteSrc;
 					// Clearing the buffers keeps file data out of the close request. The close
 					// needs only the action and the paths.
 					RemoteRequest.Buffer = null;
@@ -502,7 +502,7 @@ namespace GalveZo
 				// source name uses ArchiveVersionPrior rather than the current version.
 				if ((ActnPath.Flags & JalmeDor.ActionPath.ActionPathFlags.IsArchived) != 0 && (DestFileFlags & JalmeDor.MELRADEXFileRequest.MELRADEX_File_Request_Flags.MELRADEX_File_Delta_CreateIfNoSource) != 0)
 				{
-					DestFileFlags |= JalmeDor.MELRADEXFileRequest.MELRADEX_File_Request_Flags.MELRADEX_File_Request_Delta;
+					DestFileFlags |= JalmeDor.MELRADEXFileRequest.MELRADEX_File_Request_Flags.ioDelta;
 					SPIStdEnumLib.SPIEnums.ArchInternalTypes archVerInternalType = SPIStdEnumLib.SPIEnums.ArchInternalTypes.MetaData;
 					if (cSPI.IsMFT)
 					{
@@ -513,7 +513,7 @@ namespace GalveZo
 				else if (!string.IsNullOrEmpty(ActnPath.SQLSeedFileName))
 				{
 					// Used when deltas only to a SQL Hybrid seed device, 
-					DestFileFlags |= JalmeDor.MELRADEXFileRequest.MELRADEX_File_Request_Flags.MELRADEX_File_Request_Delta;
+					DestFileFlags |= JalmeDor.MELRADEXFileRequest.MELRADEX_File_Request_Flags.ioDelta;
 					// The seed file name is made by plain concatenation, so RootPath and Subfolder
 					// must already end in separators.
 					DeltaDestFileName = ActnPath.RootPath + m_TaskRequest.Subfolder + ActnPath.SQLSeedFileName;

@@ -55,5 +55,11 @@ namespace SPIStdEnumLib
     {
       public const SPIEnums.PermissionGrantedFlags Edit = SPIEnums.PermissionGrantedFlags.WriteACL;
     }
+
+    /// <summary>Tree node types passed as the int node type of the security calls.</summary>
+    public static class DesktopTreeNodeType
+    {
+      public const int DT_NONE = 0;
+    }
   }
 }

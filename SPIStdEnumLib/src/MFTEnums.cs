@@ -250,12 +250,6 @@ namespace SPIStdEnumLib
       eTrigger = 32
     }
 
-    /// <summary>Values of DesktopTreeNodeType.</summary>
-    public enum DesktopTreeNodeType
-    {
-      DT_NONE = 0
-    }
-
     /// <summary>Values of EncryptionTypes.</summary>
     public enum EncryptionTypes
     {

@@ -3,7 +3,7 @@ using System;
 namespace SPIStdEnumLib
 {
   /// <summary>
-  /// Job status helpers and file masks shared with the enumerations.
+  /// Job status helpers, storage type numbers and file masks shared with the enumerations.
   /// </summary>
   public static partial class SPIEnums
   {
@@ -49,6 +49,20 @@ namespace SPIStdEnumLib
     public static string StatusIconInfo(SyncObjectTypes ObjectType, JobObjectStatus Status, LicenseStatuses LicenseStatus, bool UsesLocking, bool IsSQLProtect, bool IsEndpoint, ref string Description)
     {
       return StatusIconInfo(ObjectType, Status, LicenseStatus == LicenseStatuses.Licensed, IsSQLProtect, IsEndpoint, ref Description);
+    }
+
+    /// <summary>Storage type numbers of an action path (ActionPath.StorageType is an int), as in MFTEnums.StorageTypes.</summary>
+    public static class StorageTypes
+    {
+      public const int UnknownStorageType = -1;
+      public const int FileSystem = 0;
+      public const int FTP = 1;
+      public const int Azure = 2;
+      public const int Google = 3;
+      public const int FileCatalyst = 4;
+      public const int AWS_S3 = 6;
+      public const int S3 = 6;
+      public const int MCSP = 8;
     }
   }
 }

@@ -390,20 +390,6 @@ namespace SPIStdEnumLib
     {
     }
 
-    /// <summary>Kind of storage of an action path, numbered as MFTEnums.StorageTypes.</summary>
-    public enum StorageTypes
-    {
-      UnknownStorageType = -1,
-      FileSystem = 0,
-      FTP = 1,
-      Azure = 2,
-      Google = 3,
-      FileCatalyst = 4,
-      AWS_S3 = 6,
-      S3 = 6,
-      MCSP = 8
-    }
-
     /// <summary>Values of SyncObjectTypes.</summary>
     public enum SyncObjectTypes
     {

@@ -76,15 +76,23 @@ namespace JalmeDor.Tests
         }
 
         [Fact]
-        public void FileTaskRequestFlagsAboveBit31SurviveBothSerializers()
+        public void FileTaskRequestFlagsAndOpenFlagsSurviveBothSerializers()
         {
-            var flags = FileTaskRequest.RequestFlags.ForArchiveThin
-                        | FileTaskRequest.RequestFlags.FileActionUserRequest
-                        | FileTaskRequest.RequestFlags.IsResponse;
-            var request = new FileTaskRequest { Flags = flags };
+            var openFlags = MELRADEXFileRequest.MELRADEX_File_Request_Flags.MELRADEX_File_ReadWrite_Open
+                            | MELRADEXFileRequest.MELRADEX_File_Request_Flags.ioDelta;
+            var request = new FileTaskRequest
+            {
+                Flags = FileTaskRequest.RequestFlags.ForArchiveThin | FileTaskRequest.RequestFlags.TransmitTaskIdHeader,
+                Flags2 = FileTaskRequest.RequestFlags2.Forwarded | FileTaskRequest.RequestFlags2.IsAbort,
+                ActionPaths = new[] { new ActionPath { OpenFlags = openFlags } },
+            };
 
-            Assert.Equal(flags, ThroughDataContractSerializer(request).Flags);
-            Assert.Equal(flags, ThroughProtobuf(request).Flags);
+            foreach (FileTaskRequest copy in new[] { ThroughDataContractSerializer(request), ThroughProtobuf(request) })
+            {
+                Assert.Equal(request.Flags, copy.Flags);
+                Assert.Equal(request.Flags2, copy.Flags2);
+                Assert.Equal(openFlags, copy.ActionPaths[0].OpenFlags);
+            }
         }
     }
 }

@@ -18,7 +18,7 @@ public class SPIBaseTests
         Assert.False(SPIBase.SPILike("data.txt", "*.log"));
     }
 
-    [Fact(Skip = "SPIBase's constructor checks LandaRia.dll's public key token (SPI_MsgToken); an unsigned build fails it.")]
+    [Fact]
     public void CommandLineIsParsedAndErrorsAttach()
     {
         var cSPI = new SPIBase("LandaRiaTests", SPIBase.ProductIds.MFTServer, "9.0.0", "9.0.0.0", false);

@@ -5,105 +5,105 @@ namespace TallaRen.MELRADEXFileIOProxy {
     
     
     [System.CodeDom.Compiler.GeneratedCodeAttribute("System.ServiceModel", "4.0.0.0")]
-    [System.ServiceModel.ServiceContractAttribute(Namespace="http://vendor.example/FileIOService", ConfigurationName="FileIOService.IFileIOService", CallbackContract=typeof(IFileIOServiceCallback))]
+    [System.ServiceModel.ServiceContractAttribute(Namespace="http://BravaDor.com/FileIOService", ConfigurationName="FileIOService.IFileIOService", CallbackContract=typeof(IFileIOServiceCallback))]
     internal interface IFileIOService {
         
-        [System.ServiceModel.OperationContractAttribute(Action="http://vendor.example/FileIOService/IFileIOService/ConnectToService", ReplyAction="http://vendor.example/FileIOService/IFileIOService/ConnectToServiceResponse" +
+        [System.ServiceModel.OperationContractAttribute(Action="http://BravaDor.com/FileIOService/IFileIOService/ConnectToService", ReplyAction="http://BravaDor.com/FileIOService/IFileIOService/ConnectToServiceResponse" +
             "")]
         JalmeDor.FileIOConnectData ConnectToService(int Type, string AccessName, System.Guid JobId, string JobDisplayId, JalmeDor.FileIOConnectData ClientData);
         
-        [System.ServiceModel.OperationContractAttribute(AsyncPattern=true, Action="http://vendor.example/FileIOService/IFileIOService/ConnectToService", ReplyAction="http://vendor.example/FileIOService/IFileIOService/ConnectToServiceResponse" +
+        [System.ServiceModel.OperationContractAttribute(AsyncPattern=true, Action="http://BravaDor.com/FileIOService/IFileIOService/ConnectToService", ReplyAction="http://BravaDor.com/FileIOService/IFileIOService/ConnectToServiceResponse" +
             "")]
         System.IAsyncResult BeginConnectToService(int Type, string AccessName, System.Guid JobId, string JobDisplayId, JalmeDor.FileIOConnectData ClientData, System.AsyncCallback callback, object asyncState);
         
         JalmeDor.FileIOConnectData EndConnectToService(System.IAsyncResult result);
         
-        [System.ServiceModel.OperationContractAttribute(Action="http://vendor.example/FileIOService/IFileIOService/DisconnectFromService", ReplyAction="http://vendor.example/FileIOService/IFileIOService/DisconnectFromServiceResponse" +
+        [System.ServiceModel.OperationContractAttribute(Action="http://BravaDor.com/FileIOService/IFileIOService/DisconnectFromService", ReplyAction="http://BravaDor.com/FileIOService/IFileIOService/DisconnectFromServiceResponse" +
             "")]
         void DisconnectFromService(System.Guid JobId);
         
-        [System.ServiceModel.OperationContractAttribute(AsyncPattern=true, Action="http://vendor.example/FileIOService/IFileIOService/DisconnectFromService", ReplyAction="http://vendor.example/FileIOService/IFileIOService/DisconnectFromServiceResponse" +
+        [System.ServiceModel.OperationContractAttribute(AsyncPattern=true, Action="http://BravaDor.com/FileIOService/IFileIOService/DisconnectFromService", ReplyAction="http://BravaDor.com/FileIOService/IFileIOService/DisconnectFromServiceResponse" +
             "")]
         System.IAsyncResult BeginDisconnectFromService(System.Guid JobId, System.AsyncCallback callback, object asyncState);
         
         void EndDisconnectFromService(System.IAsyncResult result);
         
-        [System.ServiceModel.OperationContractAttribute(IsOneWay=true, Action="http://vendor.example/FileIOService/IFileIOService/FileIOResponseViaService")]
+        [System.ServiceModel.OperationContractAttribute(IsOneWay=true, Action="http://BravaDor.com/FileIOService/IFileIOService/FileIOResponseViaService")]
         [ProtoBehavior()]
         void FileIOResponseViaService(JalmeDor.FileTaskRequest Request);
         
-        [System.ServiceModel.OperationContractAttribute(IsOneWay=true, AsyncPattern=true, Action="http://vendor.example/FileIOService/IFileIOService/FileIOResponseViaService")]
+        [System.ServiceModel.OperationContractAttribute(IsOneWay=true, AsyncPattern=true, Action="http://BravaDor.com/FileIOService/IFileIOService/FileIOResponseViaService")]
         System.IAsyncResult BeginFileIOResponseViaService(JalmeDor.FileTaskRequest Request, System.AsyncCallback callback, object asyncState);
         
         void EndFileIOResponseViaService(System.IAsyncResult result);
         
-        [System.ServiceModel.OperationContractAttribute(Action="http://vendor.example/FileIOService/IFileIOService/FileIOResponseViaServiceWit" +
-            "hReply", ReplyAction="http://vendor.example/FileIOService/IFileIOService/FileIOResponseViaServiceWit" +
+        [System.ServiceModel.OperationContractAttribute(Action="http://BravaDor.com/FileIOService/IFileIOService/FileIOResponseViaServiceWit" +
+            "hReply", ReplyAction="http://BravaDor.com/FileIOService/IFileIOService/FileIOResponseViaServiceWit" +
             "hReplyResponse")]
         [ProtoBehavior()]
         JalmeDor.FileTaskRequestReply FileIOResponseViaServiceWithReply(JalmeDor.FileTaskRequest Request);
         
-        [System.ServiceModel.OperationContractAttribute(AsyncPattern=true, Action="http://vendor.example/FileIOService/IFileIOService/FileIOResponseViaServiceWit" +
-            "hReply", ReplyAction="http://vendor.example/FileIOService/IFileIOService/FileIOResponseViaServiceWit" +
+        [System.ServiceModel.OperationContractAttribute(AsyncPattern=true, Action="http://BravaDor.com/FileIOService/IFileIOService/FileIOResponseViaServiceWit" +
+            "hReply", ReplyAction="http://BravaDor.com/FileIOService/IFileIOService/FileIOResponseViaServiceWit" +
             "hReplyResponse")]
         System.IAsyncResult BeginFileIOResponseViaServiceWithReply(JalmeDor.FileTaskRequest Request, System.AsyncCallback callback, object asyncState);
         
         JalmeDor.FileTaskRequestReply EndFileIOResponseViaServiceWithReply(System.IAsyncResult result);
         
-        [System.ServiceModel.OperationContractAttribute(IsOneWay=true, Action="http://vendor.example/FileIOService/IFileIOService/FileIORequest")]
+        [System.ServiceModel.OperationContractAttribute(IsOneWay=true, Action="http://BravaDor.com/FileIOService/IFileIOService/FileIORequest")]
         [ProtoBehavior()]
         void FileIORequest(JalmeDor.FileTaskRequest Request);
         
-        [System.ServiceModel.OperationContractAttribute(IsOneWay=true, AsyncPattern=true, Action="http://vendor.example/FileIOService/IFileIOService/FileIORequest")]
+        [System.ServiceModel.OperationContractAttribute(IsOneWay=true, AsyncPattern=true, Action="http://BravaDor.com/FileIOService/IFileIOService/FileIORequest")]
         System.IAsyncResult BeginFileIORequest(JalmeDor.FileTaskRequest Request, System.AsyncCallback callback, object asyncState);
         
         void EndFileIORequest(System.IAsyncResult result);
         
-        [System.ServiceModel.OperationContractAttribute(Action="http://vendor.example/FileIOService/IFileIOService/FileIORequestWithReply", ReplyAction="http://vendor.example/FileIOService/IFileIOService/FileIORequestWithReplyR" +
+        [System.ServiceModel.OperationContractAttribute(Action="http://BravaDor.com/FileIOService/IFileIOService/FileIORequestWithReply", ReplyAction="http://BravaDor.com/FileIOService/IFileIOService/FileIORequestWithReplyR" +
             "esponse")]
         [ProtoBehavior()]
         JalmeDor.FileTaskRequestReply FileIORequestWithReply(JalmeDor.FileTaskRequest Request);
         
-        [System.ServiceModel.OperationContractAttribute(AsyncPattern=true, Action="http://vendor.example/FileIOService/IFileIOService/FileIORequestWithReply", ReplyAction="http://vendor.example/FileIOService/IFileIOService/FileIORequestWithReplyR" +
+        [System.ServiceModel.OperationContractAttribute(AsyncPattern=true, Action="http://BravaDor.com/FileIOService/IFileIOService/FileIORequestWithReply", ReplyAction="http://BravaDor.com/FileIOService/IFileIOService/FileIORequestWithReplyR" +
             "esponse")]
         System.IAsyncResult BeginFileIORequestWithReply(JalmeDor.FileTaskRequest Request, System.AsyncCallback callback, object asyncState);
         
         JalmeDor.FileTaskRequestReply EndFileIORequestWithReply(System.IAsyncResult result);
         
-        [System.ServiceModel.OperationContractAttribute(Action="http://vendor.example/FileIOService/IFileIOService/ExecuteRequest", ReplyAction="http://vendor.example/FileIOService/IFileIOService/ExecuteRequestResponse" +
+        [System.ServiceModel.OperationContractAttribute(Action="http://BravaDor.com/FileIOService/IFileIOService/ExecuteRequest", ReplyAction="http://BravaDor.com/FileIOService/IFileIOService/ExecuteRequestResponse" +
             "")]
         [ProtoBehavior()]
         JalmeDor.MELRADEXExceptionData ExecuteRequest(JalmeDor.RequestTrace Request);
         
-        [System.ServiceModel.OperationContractAttribute(AsyncPattern=true, Action="http://vendor.example/FileIOService/IFileIOService/ExecuteRequest", ReplyAction="http://vendor.example/FileIOService/IFileIOService/ExecuteRequestResponse" +
+        [System.ServiceModel.OperationContractAttribute(AsyncPattern=true, Action="http://BravaDor.com/FileIOService/IFileIOService/ExecuteRequest", ReplyAction="http://BravaDor.com/FileIOService/IFileIOService/ExecuteRequestResponse" +
             "")]
         System.IAsyncResult BeginExecuteRequest(JalmeDor.RequestTrace Request, System.AsyncCallback callback, object asyncState);
         
         JalmeDor.MELRADEXExceptionData EndExecuteRequest(System.IAsyncResult result);
         
-        [System.ServiceModel.OperationContractAttribute(Action="http://vendor.example/FileIOService/IFileIOService/GetServiceStatus", ReplyAction="http://vendor.example/FileIOService/IFileIOService/GetServiceStatusResp" +
+        [System.ServiceModel.OperationContractAttribute(Action="http://BravaDor.com/FileIOService/IFileIOService/GetServiceStatus", ReplyAction="http://BravaDor.com/FileIOService/IFileIOService/GetServiceStatusResp" +
             "onse")]
         [ProtoBehavior()]
         JalmeDor.IOServiceStatus GetServiceStatus(System.Guid JobId, int ProgramType, string RequestorMachine);
         
-        [System.ServiceModel.OperationContractAttribute(AsyncPattern=true, Action="http://vendor.example/FileIOService/IFileIOService/GetServiceStatus", ReplyAction="http://vendor.example/FileIOService/IFileIOService/GetServiceStatusResp" +
+        [System.ServiceModel.OperationContractAttribute(AsyncPattern=true, Action="http://BravaDor.com/FileIOService/IFileIOService/GetServiceStatus", ReplyAction="http://BravaDor.com/FileIOService/IFileIOService/GetServiceStatusResp" +
             "onse")]
         System.IAsyncResult BeginGetServiceStatus(System.Guid JobId, int ProgramType, string RequestorMachine, System.AsyncCallback callback, object asyncState);
         
         JalmeDor.IOServiceStatus EndGetServiceStatus(System.IAsyncResult result);
         
-        [System.ServiceModel.OperationContractAttribute(Action="http://vendor.example/FileIOService/IFileIOService/GetCopyProgress", ReplyAction="http://vendor.example/FileIOService/IFileIOService/GetCopyProgressRespo" +
+        [System.ServiceModel.OperationContractAttribute(Action="http://BravaDor.com/FileIOService/IFileIOService/GetCopyProgress", ReplyAction="http://BravaDor.com/FileIOService/IFileIOService/GetCopyProgressRespo" +
             "nse")]
         [ProtoBehavior()]
         JalmeDor.FileActionStatus[] GetCopyProgress(JalmeDor.CopyProgressRequest CopyProgressRequest);
         
-        [System.ServiceModel.OperationContractAttribute(AsyncPattern=true, Action="http://vendor.example/FileIOService/IFileIOService/GetCopyProgress", ReplyAction="http://vendor.example/FileIOService/IFileIOService/GetCopyProgressRespo" +
+        [System.ServiceModel.OperationContractAttribute(AsyncPattern=true, Action="http://BravaDor.com/FileIOService/IFileIOService/GetCopyProgress", ReplyAction="http://BravaDor.com/FileIOService/IFileIOService/GetCopyProgressRespo" +
             "nse")]
         System.IAsyncResult BeginGetCopyProgress(JalmeDor.CopyProgressRequest CopyProgressRequest, System.AsyncCallback callback, object asyncState);
         
         JalmeDor.FileActionStatus[] EndGetCopyProgress(System.IAsyncResult result);
         
-        [System.ServiceModel.OperationContractAttribute(IsOneWay=true, Action="http://vendor.example/FileIOService/IFileIOService/Browse")]
+        [System.ServiceModel.OperationContractAttribute(IsOneWay=true, Action="http://BravaDor.com/FileIOService/IFileIOService/Browse")]
         [System.ServiceModel.ServiceKnownTypeAttribute(typeof(System.Collections.Generic.Dictionary<string, float>))]
         [System.ServiceModel.ServiceKnownTypeAttribute(typeof(string[]))]
         [System.ServiceModel.ServiceKnownTypeAttribute(typeof(object[]))]
@@ -197,12 +197,12 @@ namespace TallaRen.MELRADEXFileIOProxy {
         [System.ServiceModel.ServiceKnownTypeAttribute(typeof(JalmeDor.MELRADEXSerialized.MELRADEXSerialized_Flags))]
         void Browse(JalmeDor.BrowseRequest BrowseRequest);
         
-        [System.ServiceModel.OperationContractAttribute(IsOneWay=true, AsyncPattern=true, Action="http://vendor.example/FileIOService/IFileIOService/Browse")]
+        [System.ServiceModel.OperationContractAttribute(IsOneWay=true, AsyncPattern=true, Action="http://BravaDor.com/FileIOService/IFileIOService/Browse")]
         System.IAsyncResult BeginBrowse(JalmeDor.BrowseRequest BrowseRequest, System.AsyncCallback callback, object asyncState);
         
         void EndBrowse(System.IAsyncResult result);
         
-        [System.ServiceModel.OperationContractAttribute(Action="http://vendor.example/FileIOService/IFileIOService/BrowseWithReply", ReplyAction="http://vendor.example/FileIOService/IFileIOService/BrowseWithReplyRe" +
+        [System.ServiceModel.OperationContractAttribute(Action="http://BravaDor.com/FileIOService/IFileIOService/BrowseWithReply", ReplyAction="http://BravaDor.com/FileIOService/IFileIOService/BrowseWithReplyRe" +
             "sponse")]
         [System.ServiceModel.ServiceKnownTypeAttribute(typeof(System.Collections.Generic.Dictionary<string, float>))]
         [System.ServiceModel.ServiceKnownTypeAttribute(typeof(string[]))]
@@ -297,84 +297,84 @@ namespace TallaRen.MELRADEXFileIOProxy {
         [System.ServiceModel.ServiceKnownTypeAttribute(typeof(JalmeDor.MELRADEXSerialized.MELRADEXSerialized_Flags))]
         JalmeDor.FileTaskRequestReply BrowseWithReply(JalmeDor.BrowseRequest BrowseRequest);
         
-        [System.ServiceModel.OperationContractAttribute(AsyncPattern=true, Action="http://vendor.example/FileIOService/IFileIOService/BrowseWithReply", ReplyAction="http://vendor.example/FileIOService/IFileIOService/BrowseWithReplyRe" +
+        [System.ServiceModel.OperationContractAttribute(AsyncPattern=true, Action="http://BravaDor.com/FileIOService/IFileIOService/BrowseWithReply", ReplyAction="http://BravaDor.com/FileIOService/IFileIOService/BrowseWithReplyRe" +
             "sponse")]
         System.IAsyncResult BeginBrowseWithReply(JalmeDor.BrowseRequest BrowseRequest, System.AsyncCallback callback, object asyncState);
         
         JalmeDor.FileTaskRequestReply EndBrowseWithReply(System.IAsyncResult result);
         
-        [System.ServiceModel.OperationContractAttribute(IsOneWay=true, Action="http://vendor.example/FileIOService/IFileIOService/SendConnectionStatus")]
+        [System.ServiceModel.OperationContractAttribute(IsOneWay=true, Action="http://BravaDor.com/FileIOService/IFileIOService/SendConnectionStatus")]
         [ProtoBehavior()]
         void SendConnectionStatus(JalmeDor.ConnectionStatus ConnectionStatus);
         
-        [System.ServiceModel.OperationContractAttribute(IsOneWay=true, AsyncPattern=true, Action="http://vendor.example/FileIOService/IFileIOService/SendConnectionStatus")]
+        [System.ServiceModel.OperationContractAttribute(IsOneWay=true, AsyncPattern=true, Action="http://BravaDor.com/FileIOService/IFileIOService/SendConnectionStatus")]
         System.IAsyncResult BeginSendConnectionStatus(JalmeDor.ConnectionStatus ConnectionStatus, System.AsyncCallback callback, object asyncState);
         
         void EndSendConnectionStatus(System.IAsyncResult result);
         
-        [System.ServiceModel.OperationContractAttribute(Action="http://vendor.example/FileIOService/IFileIOService/SendConnectionStatusWithRe" +
-            "ply", ReplyAction="http://vendor.example/FileIOService/IFileIOService/SendConnectionStatusWithRe" +
+        [System.ServiceModel.OperationContractAttribute(Action="http://BravaDor.com/FileIOService/IFileIOService/SendConnectionStatusWithRe" +
+            "ply", ReplyAction="http://BravaDor.com/FileIOService/IFileIOService/SendConnectionStatusWithRe" +
             "plyResponse")]
         [ProtoBehavior()]
         JalmeDor.ConnectionStatus SendConnectionStatusWithReply(JalmeDor.ConnectionStatus ConnectionStatus);
         
-        [System.ServiceModel.OperationContractAttribute(AsyncPattern=true, Action="http://vendor.example/FileIOService/IFileIOService/SendConnectionStatusWithRe" +
-            "ply", ReplyAction="http://vendor.example/FileIOService/IFileIOService/SendConnectionStatusWithRe" +
+        [System.ServiceModel.OperationContractAttribute(AsyncPattern=true, Action="http://BravaDor.com/FileIOService/IFileIOService/SendConnectionStatusWithRe" +
+            "ply", ReplyAction="http://BravaDor.com/FileIOService/IFileIOService/SendConnectionStatusWithRe" +
             "plyResponse")]
         System.IAsyncResult BeginSendConnectionStatusWithReply(JalmeDor.ConnectionStatus ConnectionStatus, System.AsyncCallback callback, object asyncState);
         
         JalmeDor.ConnectionStatus EndSendConnectionStatusWithReply(System.IAsyncResult result);
         
-        [System.ServiceModel.OperationContractAttribute(Action="http://vendor.example/FileIOService/IFileIOService/PingCopyBlockTask", ReplyAction="http://vendor.example/FileIOService/IFileIOService/PingCopyBlockTaskRespo" +
+        [System.ServiceModel.OperationContractAttribute(Action="http://BravaDor.com/FileIOService/IFileIOService/PingCopyBlockTask", ReplyAction="http://BravaDor.com/FileIOService/IFileIOService/PingCopyBlockTaskRespo" +
             "nse")]
         void PingCopyBlockTask(System.Guid TaskId);
         
-        [System.ServiceModel.OperationContractAttribute(AsyncPattern=true, Action="http://vendor.example/FileIOService/IFileIOService/PingCopyBlockTask", ReplyAction="http://vendor.example/FileIOService/IFileIOService/PingCopyBlockTaskRespo" +
+        [System.ServiceModel.OperationContractAttribute(AsyncPattern=true, Action="http://BravaDor.com/FileIOService/IFileIOService/PingCopyBlockTask", ReplyAction="http://BravaDor.com/FileIOService/IFileIOService/PingCopyBlockTaskRespo" +
             "nse")]
         System.IAsyncResult BeginPingCopyBlockTask(System.Guid TaskId, System.AsyncCallback callback, object asyncState);
         
         void EndPingCopyBlockTask(System.IAsyncResult result);
         
-        [System.ServiceModel.OperationContractAttribute(Action="http://vendor.example/FileIOService/IFileIOService/SetCredentials", ReplyAction="http://vendor.example/FileIOService/IFileIOService/SetCredentialsResponse" +
+        [System.ServiceModel.OperationContractAttribute(Action="http://BravaDor.com/FileIOService/IFileIOService/SetCredentials", ReplyAction="http://BravaDor.com/FileIOService/IFileIOService/SetCredentialsResponse" +
             "")]
         JalmeDor.MELRADEXExceptionData SetCredentials(JalmeDor.MELRADEXCredentials Credentials);
         
-        [System.ServiceModel.OperationContractAttribute(AsyncPattern=true, Action="http://vendor.example/FileIOService/IFileIOService/SetCredentials", ReplyAction="http://vendor.example/FileIOService/IFileIOService/SetCredentialsResponse" +
+        [System.ServiceModel.OperationContractAttribute(AsyncPattern=true, Action="http://BravaDor.com/FileIOService/IFileIOService/SetCredentials", ReplyAction="http://BravaDor.com/FileIOService/IFileIOService/SetCredentialsResponse" +
             "")]
         System.IAsyncResult BeginSetCredentials(JalmeDor.MELRADEXCredentials Credentials, System.AsyncCallback callback, object asyncState);
         
         JalmeDor.MELRADEXExceptionData EndSetCredentials(System.IAsyncResult result);
         
-        [System.ServiceModel.OperationContractAttribute(Action="http://vendor.example/FileIOService/IFileIOService/TestOutboundConnection", ReplyAction="http://vendor.example/FileIOService/IFileIOService/TestOutboundConnectionR" +
+        [System.ServiceModel.OperationContractAttribute(Action="http://BravaDor.com/FileIOService/IFileIOService/TestOutboundConnection", ReplyAction="http://BravaDor.com/FileIOService/IFileIOService/TestOutboundConnectionR" +
             "esponse")]
         [ProtoBehavior()]
         JalmeDor.MELRADEXExceptionData TestOutboundConnection(System.Guid RequestId, string JobDisplayId, string DestComputerName, System.Guid DestConfigId, int Options);
         
-        [System.ServiceModel.OperationContractAttribute(AsyncPattern=true, Action="http://vendor.example/FileIOService/IFileIOService/TestOutboundConnection", ReplyAction="http://vendor.example/FileIOService/IFileIOService/TestOutboundConnectionR" +
+        [System.ServiceModel.OperationContractAttribute(AsyncPattern=true, Action="http://BravaDor.com/FileIOService/IFileIOService/TestOutboundConnection", ReplyAction="http://BravaDor.com/FileIOService/IFileIOService/TestOutboundConnectionR" +
             "esponse")]
         System.IAsyncResult BeginTestOutboundConnection(System.Guid RequestId, string JobDisplayId, string DestComputerName, System.Guid DestConfigId, int Options, System.AsyncCallback callback, object asyncState);
         
         JalmeDor.MELRADEXExceptionData EndTestOutboundConnection(System.IAsyncResult result);
         
-        [System.ServiceModel.OperationContractAttribute(IsOneWay=true, Action="http://vendor.example/FileIOService/IFileIOService/SendMELRADEXSerialized")]
+        [System.ServiceModel.OperationContractAttribute(IsOneWay=true, Action="http://BravaDor.com/FileIOService/IFileIOService/SendMELRADEXSerialized")]
         void SendMELRADEXSerialized(JalmeDor.MELRADEXSerialized MELRADEXSerialized);
         
-        [System.ServiceModel.OperationContractAttribute(IsOneWay=true, AsyncPattern=true, Action="http://vendor.example/FileIOService/IFileIOService/SendMELRADEXSerialized")]
+        [System.ServiceModel.OperationContractAttribute(IsOneWay=true, AsyncPattern=true, Action="http://BravaDor.com/FileIOService/IFileIOService/SendMELRADEXSerialized")]
         System.IAsyncResult BeginSendMELRADEXSerialized(JalmeDor.MELRADEXSerialized MELRADEXSerialized, System.AsyncCallback callback, object asyncState);
         
         void EndSendMELRADEXSerialized(System.IAsyncResult result);
         
-        [System.ServiceModel.OperationContractAttribute(Action="http://vendor.example/FileIOService/IFileIOService/SendMELRADEXSerializedWithReply", ReplyAction="http://vendor.example/FileIOService/IFileIOService/SendMELRADEXSerializedWithReplyRes" +
+        [System.ServiceModel.OperationContractAttribute(Action="http://BravaDor.com/FileIOService/IFileIOService/SendMELRADEXSerializedWithReply", ReplyAction="http://BravaDor.com/FileIOService/IFileIOService/SendMELRADEXSerializedWithReplyRes" +
             "ponse")]
         JalmeDor.MELRADEXSerialized SendMELRADEXSerializedWithReply(JalmeDor.MELRADEXSerialized MELRADEXSerialized);
         
-        [System.ServiceModel.OperationContractAttribute(AsyncPattern=true, Action="http://vendor.example/FileIOService/IFileIOService/SendMELRADEXSerializedWithReply", ReplyAction="http://vendor.example/FileIOService/IFileIOService/SendMELRADEXSerializedWithReplyRes" +
+        [System.ServiceModel.OperationContractAttribute(AsyncPattern=true, Action="http://BravaDor.com/FileIOService/IFileIOService/SendMELRADEXSerializedWithReply", ReplyAction="http://BravaDor.com/FileIOService/IFileIOService/SendMELRADEXSerializedWithReplyRes" +
             "ponse")]
         System.IAsyncResult BeginSendMELRADEXSerializedWithReply(JalmeDor.MELRADEXSerialized MELRADEXSerialized, System.AsyncCallback callback, object asyncState);
         
         JalmeDor.MELRADEXSerialized EndSendMELRADEXSerializedWithReply(System.IAsyncResult result);
         
-        [System.ServiceModel.OperationContractAttribute(Action="http://vendor.example/FileIOService/IFileIOService/BrowseResponseDirect", ReplyAction="http://vendor.example/FileIOService/IFileIOService/BrowseResponseDirectRe" +
+        [System.ServiceModel.OperationContractAttribute(Action="http://BravaDor.com/FileIOService/IFileIOService/BrowseResponseDirect", ReplyAction="http://BravaDor.com/FileIOService/IFileIOService/BrowseResponseDirectRe" +
             "sponse")]
         [System.ServiceModel.ServiceKnownTypeAttribute(typeof(System.Collections.Generic.Dictionary<string, float>))]
         [System.ServiceModel.ServiceKnownTypeAttribute(typeof(string[]))]
@@ -469,7 +469,7 @@ namespace TallaRen.MELRADEXFileIOProxy {
         [System.ServiceModel.ServiceKnownTypeAttribute(typeof(JalmeDor.MELRADEXSerialized.MELRADEXSerialized_Flags))]
         JalmeDor.FileTaskRequestReply BrowseResponseDirect(JalmeDor.BrowseRequest BrowseRequest);
         
-        [System.ServiceModel.OperationContractAttribute(AsyncPattern=true, Action="http://vendor.example/FileIOService/IFileIOService/BrowseResponseDirect", ReplyAction="http://vendor.example/FileIOService/IFileIOService/BrowseResponseDirectRe" +
+        [System.ServiceModel.OperationContractAttribute(AsyncPattern=true, Action="http://BravaDor.com/FileIOService/IFileIOService/BrowseResponseDirect", ReplyAction="http://BravaDor.com/FileIOService/IFileIOService/BrowseResponseDirectRe" +
             "sponse")]
         System.IAsyncResult BeginBrowseResponseDirect(JalmeDor.BrowseRequest BrowseRequest, System.AsyncCallback callback, object asyncState);
         

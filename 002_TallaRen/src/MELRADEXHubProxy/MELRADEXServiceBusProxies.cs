@@ -85,108 +85,108 @@ namespace TallaRen.MELRADEXHubProxy {
 
 namespace TallaRen.SPIStatusProxy {
     [System.CodeDom.Compiler.GeneratedCodeAttribute("System.ServiceModel", "4.0.0.0")]
-    [System.ServiceModel.ServiceContractAttribute(Namespace="http://vendor.example/MELRADEXStatus", ConfigurationName="MELRADEXStatus.ISPIStatus", CallbackContract=typeof(TallaRen.SPIStatusProxy.ISPIStatusCallback))]
+    [System.ServiceModel.ServiceContractAttribute(Namespace="http://BravaDor.com/SPIStatus", ConfigurationName="MELRADEXStatus.ISPIStatus", CallbackContract=typeof(TallaRen.SPIStatusProxy.ISPIStatusCallback))]
     internal interface ISPIStatus {
         
-        [System.ServiceModel.OperationContractAttribute(Action="http://vendor.example/MELRADEXStatus/ISPIStatus/Publish", ReplyAction="http://vendor.example/MELRADEXStatus/ISPIStatus/PublishResponse")]
+        [System.ServiceModel.OperationContractAttribute(Action="http://BravaDor.com/SPIStatus/ISPIStatus/Publish", ReplyAction="http://BravaDor.com/SPIStatus/ISPIStatus/PublishResponse")]
         [ProtoBuf.ServiceModel.ProtoBehaviorAttribute()]
         JalmeDor.MELRADEXExceptionData Publish(JalmeDor.PublisherInfo PublisherInfo);
         
-        [System.ServiceModel.OperationContractAttribute(AsyncPattern=true, Action="http://vendor.example/MELRADEXStatus/ISPIStatus/Publish", ReplyAction="http://vendor.example/MELRADEXStatus/ISPIStatus/PublishResponse")]
+        [System.ServiceModel.OperationContractAttribute(AsyncPattern=true, Action="http://BravaDor.com/SPIStatus/ISPIStatus/Publish", ReplyAction="http://BravaDor.com/SPIStatus/ISPIStatus/PublishResponse")]
         System.IAsyncResult BeginPublish(JalmeDor.PublisherInfo PublisherInfo, System.AsyncCallback callback, object asyncState);
         
         JalmeDor.MELRADEXExceptionData EndPublish(System.IAsyncResult result);
         
-        [System.ServiceModel.OperationContractAttribute(Action="http://vendor.example/MELRADEXStatus/ISPIStatus/Subscribe", ReplyAction="http://vendor.example/MELRADEXStatus/ISPIStatus/SubscribeResponse")]
+        [System.ServiceModel.OperationContractAttribute(Action="http://BravaDor.com/SPIStatus/ISPIStatus/Subscribe", ReplyAction="http://BravaDor.com/SPIStatus/ISPIStatus/SubscribeResponse")]
         [ProtoBuf.ServiceModel.ProtoBehaviorAttribute()]
         JalmeDor.MELRADEXExceptionData Subscribe(JalmeDor.SubscribeRequest Request);
         
-        [System.ServiceModel.OperationContractAttribute(AsyncPattern=true, Action="http://vendor.example/MELRADEXStatus/ISPIStatus/Subscribe", ReplyAction="http://vendor.example/MELRADEXStatus/ISPIStatus/SubscribeResponse")]
+        [System.ServiceModel.OperationContractAttribute(AsyncPattern=true, Action="http://BravaDor.com/SPIStatus/ISPIStatus/Subscribe", ReplyAction="http://BravaDor.com/SPIStatus/ISPIStatus/SubscribeResponse")]
         System.IAsyncResult BeginSubscribe(JalmeDor.SubscribeRequest Request, System.AsyncCallback callback, object asyncState);
         
         JalmeDor.MELRADEXExceptionData EndSubscribe(System.IAsyncResult result);
         
-        [System.ServiceModel.OperationContractAttribute(Action="http://vendor.example/MELRADEXStatus/ISPIStatus/SendCommand", ReplyAction="http://vendor.example/MELRADEXStatus/ISPIStatus/SendCommandResponse")]
+        [System.ServiceModel.OperationContractAttribute(Action="http://BravaDor.com/SPIStatus/ISPIStatus/SendCommand", ReplyAction="http://BravaDor.com/SPIStatus/ISPIStatus/SendCommandResponse")]
         [ProtoBuf.ServiceModel.ProtoBehaviorAttribute()]
         JalmeDor.MELRADEXExceptionData SendCommand(JalmeDor.CommandRequest CommandRequest);
         
-        [System.ServiceModel.OperationContractAttribute(AsyncPattern=true, Action="http://vendor.example/MELRADEXStatus/ISPIStatus/SendCommand", ReplyAction="http://vendor.example/MELRADEXStatus/ISPIStatus/SendCommandResponse")]
+        [System.ServiceModel.OperationContractAttribute(AsyncPattern=true, Action="http://BravaDor.com/SPIStatus/ISPIStatus/SendCommand", ReplyAction="http://BravaDor.com/SPIStatus/ISPIStatus/SendCommandResponse")]
         System.IAsyncResult BeginSendCommand(JalmeDor.CommandRequest CommandRequest, System.AsyncCallback callback, object asyncState);
         
         JalmeDor.MELRADEXExceptionData EndSendCommand(System.IAsyncResult result);
         
-        [System.ServiceModel.OperationContractAttribute(Action="http://vendor.example/MELRADEXStatus/ISPIStatus/SendCommandCompletion", ReplyAction="http://vendor.example/MELRADEXStatus/ISPIStatus/SendCommandCompletionResponse")]
+        [System.ServiceModel.OperationContractAttribute(Action="http://BravaDor.com/SPIStatus/ISPIStatus/SendCommandCompletion", ReplyAction="http://BravaDor.com/SPIStatus/ISPIStatus/SendCommandCompletionResponse")]
         [ProtoBuf.ServiceModel.ProtoBehaviorAttribute()]
         JalmeDor.MELRADEXExceptionData SendCommandCompletion(JalmeDor.CommandRequest CommandResponse);
         
-        [System.ServiceModel.OperationContractAttribute(AsyncPattern=true, Action="http://vendor.example/MELRADEXStatus/ISPIStatus/SendCommandCompletion", ReplyAction="http://vendor.example/MELRADEXStatus/ISPIStatus/SendCommandCompletionResponse")]
+        [System.ServiceModel.OperationContractAttribute(AsyncPattern=true, Action="http://BravaDor.com/SPIStatus/ISPIStatus/SendCommandCompletion", ReplyAction="http://BravaDor.com/SPIStatus/ISPIStatus/SendCommandCompletionResponse")]
         System.IAsyncResult BeginSendCommandCompletion(JalmeDor.CommandRequest CommandResponse, System.AsyncCallback callback, object asyncState);
         
         JalmeDor.MELRADEXExceptionData EndSendCommandCompletion(System.IAsyncResult result);
         
-        [System.ServiceModel.OperationContractAttribute(Action="http://vendor.example/MELRADEXStatus/ISPIStatus/TraceRequest", ReplyAction="http://vendor.example/MELRADEXStatus/ISPIStatus/TraceRequestResponse")]
+        [System.ServiceModel.OperationContractAttribute(Action="http://BravaDor.com/SPIStatus/ISPIStatus/TraceRequest", ReplyAction="http://BravaDor.com/SPIStatus/ISPIStatus/TraceRequestResponse")]
         [ProtoBuf.ServiceModel.ProtoBehaviorAttribute()]
         JalmeDor.MELRADEXExceptionData TraceRequest(JalmeDor.RequestTrace Request);
         
-        [System.ServiceModel.OperationContractAttribute(AsyncPattern=true, Action="http://vendor.example/MELRADEXStatus/ISPIStatus/TraceRequest", ReplyAction="http://vendor.example/MELRADEXStatus/ISPIStatus/TraceRequestResponse")]
+        [System.ServiceModel.OperationContractAttribute(AsyncPattern=true, Action="http://BravaDor.com/SPIStatus/ISPIStatus/TraceRequest", ReplyAction="http://BravaDor.com/SPIStatus/ISPIStatus/TraceRequestResponse")]
         System.IAsyncResult BeginTraceRequest(JalmeDor.RequestTrace Request, System.AsyncCallback callback, object asyncState);
         
         JalmeDor.MELRADEXExceptionData EndTraceRequest(System.IAsyncResult result);
         
-        [System.ServiceModel.OperationContractAttribute(Action="http://vendor.example/MELRADEXStatus/ISPIStatus/GetServiceStatus", ReplyAction="http://vendor.example/MELRADEXStatus/ISPIStatus/GetServiceStatusResponse")]
+        [System.ServiceModel.OperationContractAttribute(Action="http://BravaDor.com/SPIStatus/ISPIStatus/GetServiceStatus", ReplyAction="http://BravaDor.com/SPIStatus/ISPIStatus/GetServiceStatusResponse")]
         [ProtoBuf.ServiceModel.ProtoBehaviorAttribute()]
         JalmeDor.StatusServiceStatus GetServiceStatus(System.Guid JobId, int ProgramType, string RequestorMachine, string ClientVersionString, int ClientFlags);
         
-        [System.ServiceModel.OperationContractAttribute(AsyncPattern=true, Action="http://vendor.example/MELRADEXStatus/ISPIStatus/GetServiceStatus", ReplyAction="http://vendor.example/MELRADEXStatus/ISPIStatus/GetServiceStatusResponse")]
+        [System.ServiceModel.OperationContractAttribute(AsyncPattern=true, Action="http://BravaDor.com/SPIStatus/ISPIStatus/GetServiceStatus", ReplyAction="http://BravaDor.com/SPIStatus/ISPIStatus/GetServiceStatusResponse")]
         System.IAsyncResult BeginGetServiceStatus(System.Guid JobId, int ProgramType, string RequestorMachine, string ClientVersionString, int ClientFlags, System.AsyncCallback callback, object asyncState);
         
         JalmeDor.StatusServiceStatus EndGetServiceStatus(System.IAsyncResult result);
         
-        [System.ServiceModel.OperationContractAttribute(Action="http://vendor.example/MELRADEXStatus/ISPIStatus/SendConfiguration", ReplyAction="http://vendor.example/MELRADEXStatus/ISPIStatus/SendConfigurationResponse")]
+        [System.ServiceModel.OperationContractAttribute(Action="http://BravaDor.com/SPIStatus/ISPIStatus/SendConfiguration", ReplyAction="http://BravaDor.com/SPIStatus/ISPIStatus/SendConfigurationResponse")]
         JalmeDor.MELRADEXExceptionData SendConfiguration(string Config);
         
-        [System.ServiceModel.OperationContractAttribute(AsyncPattern=true, Action="http://vendor.example/MELRADEXStatus/ISPIStatus/SendConfiguration", ReplyAction="http://vendor.example/MELRADEXStatus/ISPIStatus/SendConfigurationResponse")]
+        [System.ServiceModel.OperationContractAttribute(AsyncPattern=true, Action="http://BravaDor.com/SPIStatus/ISPIStatus/SendConfiguration", ReplyAction="http://BravaDor.com/SPIStatus/ISPIStatus/SendConfigurationResponse")]
         System.IAsyncResult BeginSendConfiguration(string Config, System.AsyncCallback callback, object asyncState);
         
         JalmeDor.MELRADEXExceptionData EndSendConfiguration(System.IAsyncResult result);
         
-        [System.ServiceModel.OperationContractAttribute(Action="http://vendor.example/MELRADEXStatus/ISPIStatus/GetConfiguration", ReplyAction="http://vendor.example/MELRADEXStatus/ISPIStatus/GetConfigurationResponse")]
+        [System.ServiceModel.OperationContractAttribute(Action="http://BravaDor.com/SPIStatus/ISPIStatus/GetConfiguration", ReplyAction="http://BravaDor.com/SPIStatus/ISPIStatus/GetConfigurationResponse")]
         string GetConfiguration(int Options);
         
-        [System.ServiceModel.OperationContractAttribute(AsyncPattern=true, Action="http://vendor.example/MELRADEXStatus/ISPIStatus/GetConfiguration", ReplyAction="http://vendor.example/MELRADEXStatus/ISPIStatus/GetConfigurationResponse")]
+        [System.ServiceModel.OperationContractAttribute(AsyncPattern=true, Action="http://BravaDor.com/SPIStatus/ISPIStatus/GetConfiguration", ReplyAction="http://BravaDor.com/SPIStatus/ISPIStatus/GetConfigurationResponse")]
         System.IAsyncResult BeginGetConfiguration(int Options, System.AsyncCallback callback, object asyncState);
         
         string EndGetConfiguration(System.IAsyncResult result);
         
-        [System.ServiceModel.OperationContractAttribute(Action="http://vendor.example/MELRADEXStatus/ISPIStatus/RestartService", ReplyAction="http://vendor.example/MELRADEXStatus/ISPIStatus/RestartServiceResponse")]
+        [System.ServiceModel.OperationContractAttribute(Action="http://BravaDor.com/SPIStatus/ISPIStatus/RestartService", ReplyAction="http://BravaDor.com/SPIStatus/ISPIStatus/RestartServiceResponse")]
         void RestartService(string AuthKey);
         
-        [System.ServiceModel.OperationContractAttribute(AsyncPattern=true, Action="http://vendor.example/MELRADEXStatus/ISPIStatus/RestartService", ReplyAction="http://vendor.example/MELRADEXStatus/ISPIStatus/RestartServiceResponse")]
+        [System.ServiceModel.OperationContractAttribute(AsyncPattern=true, Action="http://BravaDor.com/SPIStatus/ISPIStatus/RestartService", ReplyAction="http://BravaDor.com/SPIStatus/ISPIStatus/RestartServiceResponse")]
         System.IAsyncResult BeginRestartService(string AuthKey, System.AsyncCallback callback, object asyncState);
         
         void EndRestartService(System.IAsyncResult result);
         
-        [System.ServiceModel.OperationContractAttribute(Action="http://vendor.example/MELRADEXStatus/ISPIStatus/MergeConfig", ReplyAction="http://vendor.example/MELRADEXStatus/ISPIStatus/MergeConfigResponse")]
+        [System.ServiceModel.OperationContractAttribute(Action="http://BravaDor.com/SPIStatus/ISPIStatus/MergeConfig", ReplyAction="http://BravaDor.com/SPIStatus/ISPIStatus/MergeConfigResponse")]
         [ProtoBuf.ServiceModel.ProtoBehaviorAttribute()]
         JalmeDor.MELRADEXExceptionData MergeConfig(string ConnectionDB, string JobDisplayId, int Options);
         
-        [System.ServiceModel.OperationContractAttribute(AsyncPattern=true, Action="http://vendor.example/MELRADEXStatus/ISPIStatus/MergeConfig", ReplyAction="http://vendor.example/MELRADEXStatus/ISPIStatus/MergeConfigResponse")]
+        [System.ServiceModel.OperationContractAttribute(AsyncPattern=true, Action="http://BravaDor.com/SPIStatus/ISPIStatus/MergeConfig", ReplyAction="http://BravaDor.com/SPIStatus/ISPIStatus/MergeConfigResponse")]
         System.IAsyncResult BeginMergeConfig(string ConnectionDB, string JobDisplayId, int Options, System.AsyncCallback callback, object asyncState);
         
         JalmeDor.MELRADEXExceptionData EndMergeConfig(System.IAsyncResult result);
         
-        [System.ServiceModel.OperationContractAttribute(IsOneWay=true, Action="http://vendor.example/MELRADEXStatus/ISPIStatus/SendMELRADEXSerialized")]
+        [System.ServiceModel.OperationContractAttribute(IsOneWay=true, Action="http://BravaDor.com/SPIStatus/ISPIStatus/SendMELRADEXSerialized")]
         void SendMELRADEXSerialized(JalmeDor.MELRADEXSerialized MELRADEXSerialized);
         
-        [System.ServiceModel.OperationContractAttribute(IsOneWay=true, AsyncPattern=true, Action="http://vendor.example/MELRADEXStatus/ISPIStatus/SendMELRADEXSerialized")]
+        [System.ServiceModel.OperationContractAttribute(IsOneWay=true, AsyncPattern=true, Action="http://BravaDor.com/SPIStatus/ISPIStatus/SendMELRADEXSerialized")]
         System.IAsyncResult BeginSendMELRADEXSerialized(JalmeDor.MELRADEXSerialized MELRADEXSerialized, System.AsyncCallback callback, object asyncState);
         
         void EndSendMELRADEXSerialized(System.IAsyncResult result);
         
-        [System.ServiceModel.OperationContractAttribute(Action="http://vendor.example/MELRADEXStatus/ISPIStatus/SendMELRADEXSerializedWithReply", ReplyAction="http://vendor.example/MELRADEXStatus/ISPIStatus/SendMELRADEXSerializedWithReplyResponse")]
+        [System.ServiceModel.OperationContractAttribute(Action="http://BravaDor.com/SPIStatus/ISPIStatus/SendMELRADEXSerializedWithReply", ReplyAction="http://BravaDor.com/SPIStatus/ISPIStatus/SendMELRADEXSerializedWithReplyResponse")]
         JalmeDor.MELRADEXSerialized SendMELRADEXSerializedWithReply(JalmeDor.MELRADEXSerialized MELRADEXSerialized);
         
-        [System.ServiceModel.OperationContractAttribute(AsyncPattern=true, Action="http://vendor.example/MELRADEXStatus/ISPIStatus/SendMELRADEXSerializedWithReply", ReplyAction="http://vendor.example/MELRADEXStatus/ISPIStatus/SendMELRADEXSerializedWithReplyResponse")]
+        [System.ServiceModel.OperationContractAttribute(AsyncPattern=true, Action="http://BravaDor.com/SPIStatus/ISPIStatus/SendMELRADEXSerializedWithReply", ReplyAction="http://BravaDor.com/SPIStatus/ISPIStatus/SendMELRADEXSerializedWithReplyResponse")]
         System.IAsyncResult BeginSendMELRADEXSerializedWithReply(JalmeDor.MELRADEXSerialized MELRADEXSerialized, System.AsyncCallback callback, object asyncState);
         
         JalmeDor.MELRADEXSerialized EndSendMELRADEXSerializedWithReply(System.IAsyncResult result);

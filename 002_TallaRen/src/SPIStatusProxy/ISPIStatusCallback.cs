@@ -120,19 +120,19 @@ namespace TallaRen.SPIStatusProxy {
         
         JalmeDor.MELRADEXExceptionData EndMergeConfigCallback(System.IAsyncResult result);
         
-        [System.ServiceModel.OperationContractAttribute(IsOneWay=true, Action="http://BravaDor.com/SPIStatus/ISPIStatus/CallbackSPISerialized")]
+        [System.ServiceModel.OperationContractAttribute(IsOneWay=true, Action="http://BravaDor.com/SPIStatus/ISPIStatus/CallbackMELRADEXSerialized")]
         void CallbackMELRADEXSerialized(JalmeDor.MELRADEXSerialized MELRADEXSerialized);
         
-        [System.ServiceModel.OperationContractAttribute(IsOneWay=true, AsyncPattern=true, Action="http://BravaDor.com/SPIStatus/ISPIStatus/CallbackSPISerialized")]
+        [System.ServiceModel.OperationContractAttribute(IsOneWay=true, AsyncPattern=true, Action="http://BravaDor.com/SPIStatus/ISPIStatus/CallbackMELRADEXSerialized")]
         System.IAsyncResult BeginCallbackMELRADEXSerialized(JalmeDor.MELRADEXSerialized MELRADEXSerialized, System.AsyncCallback callback, object asyncState);
         
         void EndCallbackMELRADEXSerialized(System.IAsyncResult result);
         
-        [System.ServiceModel.OperationContractAttribute(Action="http://BravaDor.com/SPIStatus/ISPIStatus/CallbackSPISerializedWithReply", ReplyAction="http://BravaDor.com/SPIStatus/ISPIStatus/CallbackSPISerializedWithReplyRespo" +
+        [System.ServiceModel.OperationContractAttribute(Action="http://BravaDor.com/SPIStatus/ISPIStatus/CallbackMELRADEXSerializedWithReply", ReplyAction="http://BravaDor.com/SPIStatus/ISPIStatus/CallbackMELRADEXSerializedWithReplyRespo" +
             "nse")]
         JalmeDor.MELRADEXSerialized CallbackMELRADEXSerializedWithReply(JalmeDor.MELRADEXSerialized MELRADEXSerialized);
         
-        [System.ServiceModel.OperationContractAttribute(AsyncPattern=true, Action="http://BravaDor.com/SPIStatus/ISPIStatus/CallbackSPISerializedWithReply", ReplyAction="http://BravaDor.com/SPIStatus/ISPIStatus/CallbackSPISerializedWithReplyRespo" +
+        [System.ServiceModel.OperationContractAttribute(AsyncPattern=true, Action="http://BravaDor.com/SPIStatus/ISPIStatus/CallbackMELRADEXSerializedWithReply", ReplyAction="http://BravaDor.com/SPIStatus/ISPIStatus/CallbackMELRADEXSerializedWithReplyRespo" +
             "nse")]
         System.IAsyncResult BeginCallbackMELRADEXSerializedWithReply(JalmeDor.MELRADEXSerialized MELRADEXSerialized, System.AsyncCallback callback, object asyncState);
         
