@@ -525,7 +525,7 @@ namespace TallaRen
                 // SubFileErr means the error came from the IOSvc's interface and 
                 // not from within SQL...
                 //
-                if ((int)(FileStatus.Flags & FileActionStatus.StatusFlags.SubFileErr) != 0)
+                if ((int)(FileStatus.Flags & FileActionStatus.FileActionFlags.SubFileErr) != 0)
                     reqItem.LastFileCopyBytesTransmitted = -1;
 
                 if (SPIBaseSource.cSPI.cSPILog.LogIsActive)

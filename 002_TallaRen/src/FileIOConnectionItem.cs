@@ -774,11 +774,11 @@ namespace TallaRen
                     {
                         MELRADEXMsgHeader<Guid>.SetCurrent("JobId", Request.JobId);
                         MELRADEXMsgHeader<Guid>.SetCurrent("RequestId", Request.RequestId);
-                        if ((Request.Flags & FileTaskRequest.FileTaskRequestFlags.IsResponse) != 0)
+                        if ((Request.Flags & FileTaskRequest.RequestFlags.IsResponse) != 0)
                         {
                             MELRADEXMsgHeader<Guid>.SetCurrent("TaskId", Request.OriginFileTaskId);
                         }
-                        else if ((Request.Flags & FileTaskRequest.FileTaskRequestFlags.IsPullResponse) != 0)
+                        else if ((Request.Flags2 & FileTaskRequest.RequestFlags2.IsPullResponse) != 0)
                         {
                             MELRADEXMsgHeader<Guid>.SetCurrent("TaskIdR", Request.OriginFileTaskId);
                         }
@@ -1111,11 +1111,11 @@ namespace TallaRen
                 {
                     MELRADEXMsgHeader<Guid>.SetCurrent("JobId", Response.JobId);
                     MELRADEXMsgHeader<Guid>.SetCurrent("RequestId", Response.RequestId);
-                    if ((Response.Flags & FileTaskRequest.FileTaskRequestFlags.IsResponse) != 0)
+                    if ((Response.Flags & FileTaskRequest.RequestFlags.IsResponse) != 0)
                     {
                         MELRADEXMsgHeader<Guid>.SetCurrent("TaskId", Response.OriginFileTaskId);
                     }
-                    else if ((Response.Flags & FileTaskRequest.FileTaskRequestFlags.IsPullResponse) != 0)
+                    else if ((Response.Flags2 & FileTaskRequest.RequestFlags2.IsPullResponse) != 0)
                     {
                         MELRADEXMsgHeader<Guid>.SetCurrent("TaskIdR", Response.OriginFileTaskId);
                     }

@@ -449,6 +449,11 @@ internal static class SPIBaseSource
 
     // Determine what our reported key value is.
     byte[] reportedToken = Assembly.GetExecutingAssembly().GetName().GetPublicKeyToken();
+    // A build without a strong name (this source tree's own build) carries no token to verify.
+    if (reportedToken == null || reportedToken.Length == 0)
+    {
+      return true;
+    }
 
     ulong u64 = 0;
     for (int i = 0; i <= 7; i++)

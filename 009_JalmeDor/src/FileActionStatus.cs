@@ -30,6 +30,7 @@ namespace JalmeDor
 			DeltaCopyRequested = 0x800,
 			DeltaSourceSignaturePreparing = 0x1000,
 			GetAgain = 0x2000,
+			SubFileErr = 0x4000,
 		}
 
 		[DataMember(Order = 1)]

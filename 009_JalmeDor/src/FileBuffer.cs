@@ -47,6 +47,7 @@ namespace JalmeDor
 			IsDataSinkResume = 0x4000000,
 			IsWriteComplete = 0x8000000,
 			UseBytesProcessed = 0x10000000,
+			Error = 0x20000000,
 		}
 
 		[DataMember(Order = 1)]

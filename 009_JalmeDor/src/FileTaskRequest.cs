@@ -297,6 +297,8 @@ namespace JalmeDor
             RobocopyServerMachine = 16384,
             HashProviderNative = 32768,
             HashProvider2008 = 65536,
+            IsPullResponse = 131072,
+            UseMD5ToHashFile = 262144,
         }
 
 

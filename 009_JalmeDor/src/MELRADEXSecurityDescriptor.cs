@@ -38,6 +38,8 @@ namespace JalmeDor
                                                // and Ids are sent as StringSecurityDescriptors (for Linux systems).
             MELRADEXSecurFlag_MELRADEX_DestSD = 0x020, // Destinatin SecurityDescriptor,
             MELRADEXSecurFlag_Trace = 0x040, // Create a log file of the MELRADEXSecurityDescritor processing.
+            READONLY = 0x080,
+            READONLY_FOLDER = 0x100,
         }
 
         public int ErrorCode { get; set; }

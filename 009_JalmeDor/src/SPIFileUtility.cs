@@ -49,6 +49,9 @@ namespace JalmeDor
             ioCloseSuccess = 0x40,
             ioIsArchiveFile = 0x100,
             MELRADEX_FileUtil_Calc_Hash_Forcefully = 0x200,
+            REMOTE_SAVE = 0x400,
+            OVERWRITE_REMOTE_INVALID_FILE = 0x800,
+            EXTRACTOPEN = 0x1000,
         }
 
         /// <summary>

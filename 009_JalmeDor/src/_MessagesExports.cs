@@ -556,7 +556,8 @@ namespace JalmeDor
         public enum CredentialsFlags
         {
             None = 0,
-            UseWindowsCredential = 1
+            UseWindowsCredential = 1,
+            AddFileIOAccount = 2
         }
     }
 

@@ -1,6 +1,6 @@
 using Google.Protobuf;
 using Google.Protobuf.Reflection;
-using JalmeDor.MFTServerStatus;
+using static JalmeDor.MFTServerStatus;
 using LandaRia;
 using System;
 using System.CodeDom.Compiler;

@@ -2030,7 +2030,18 @@ namespace MFTDbHistoryLib
          TrustServerCertificate = 0x02,
          EncryptConnectionOptional = 0x04,
          EncryptConnectionMandatory = 0x08,
-         EncryptConnectionStrict = 0x10
+         EncryptConnectionStrict = 0x10,
+         VerifyOnlyIfConnected = 0x20,
+         LoadDatabaseCreds = 0x40
+      }
+      /// <summary>
+      /// Second argument of SPICrypto.Symmetric.TranslateTo/TranslateFrom for the history database's
+      /// stored account (DBReg1) and password (DBReg2).
+      /// </summary>
+      public enum EncryptKey
+      {
+         Private = 1,
+         PrivatePwd = 2
       }
       public class InitializeHistoryDBResponse
       {

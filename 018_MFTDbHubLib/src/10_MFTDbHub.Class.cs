@@ -73,7 +73,7 @@ namespace MFTDbHubLib
 					var ServerItems = await EntityHelper.ExecuteLinqQueryAsync(() => (from t in EntitiesContext.Servers select t).ToListAsync(), "ServerItems");
 					if (ForClient)
 					{
-						var RoutingServers = await EntityHelper.ExecuteLinqQueryAsync(() => (from t in EntitiesContext.Servers where (t.ServerFlags & ServerFlagBitValues.IsRoutingServer) != 0 select t).ToListAsync(), "RoutingServers");
+						var RoutingServers = await EntityHelper.ExecuteLinqQueryAsync(() => (from t in EntitiesContext.Servers where (t.Flags & (int)SPIStdEnumLib.MFTEnums.Server_Flags.IsRoutingServer) != 0 select t).ToListAsync(), "RoutingServers");
 
 						// Add RoutingServers server to ServerItems if not already there
 						foreach (Server RoutingServer in RoutingServers)
@@ -131,7 +131,7 @@ namespace MFTDbHubLib
 					foreach (Server ServerItem in ServerItems)
 					{
 						ServiceConfigId = BuildDBConfigDataset_SavedServiceConfigIds[ServerItem.ServerId];
-						var ConfigItems = await EntityHelper.ExecuteLinqQueryAsync(() => (from t in EntitiesContext.AgentConfigs where t.ServerId == ServerItem.ServerId select t).ToListAsync(), $"ConfigItems for {ServerItem.ServerName}");
+						var ConfigItems = await EntityHelper.ExecuteLinqQueryAsync(() => (from t in EntitiesContext.AgentConfigs where t.AgentId == ServerItem.ServerId select t).ToListAsync(), $"ConfigItems for {ServerItem.ServerName}");
 						foreach (AgentConfig ConfigItem in ConfigItems)
 						{
 							DBAgentConfig.AgentConfigsRow ACRow = ImportDB.AgentConfigs.NewAgentConfigsRow();

@@ -18,6 +18,11 @@ namespace MFTDbHubLib
         public bool IsGroupMaster { get; set; }
         public bool IsHub { get; set; } // We can have other hub types later
         public bool IsActive { get; set; }
+
+        // Not columns: the server-list queries (GetServerListAsync...) read these as their filter,
+        // the agent whose view is built and whether it is for a client.
+        public int SourceAgentId { get; set; }
+        public bool ForClient { get; set; }
         public int ServerId { get; set; }
         public string ServerName { get; set; } // This is a MFT.Server Identifier
         public int ServerIdNext { get; set; }

@@ -788,7 +788,7 @@ namespace MFTDbHubLib
                              "Unexpected error while opening History databases. " ,
                              SPIBase.EventSeverity.Critical ,
                              SPIBase.EventCategory
-                                    .ExecutingApplicationError ,
+                                    .InternalError ,
                              ""
                          ) ;
 

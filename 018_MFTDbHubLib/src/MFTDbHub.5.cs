@@ -5,6 +5,7 @@ using System.Data.Entity;
 using System.Linq;
 using System.Threading.Tasks;
 using LandaRia;
+using static SPIBaseSource;
 
 namespace MFTDbHubLib
 {

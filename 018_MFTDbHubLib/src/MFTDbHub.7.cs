@@ -28,7 +28,7 @@ public partial class MFTDbHub
         String PriorConnectionString = DBProviderConnectionString ?? "";
         InitializeHubDBResponse IHR = new InitializeHubDBResponse();
         bool UpgradeFlagSet = false;
-        SPITrace iTrace = SPIBaseSource.cSPI.SPIEnter(ModuleName + ".InitializeHubDBAsync");
+        int iTrace = SPIBaseSource.cSPI.SPIEnter(ModuleName + ".InitializeHubDBAsync");
 
         try
         {

@@ -9,6 +9,8 @@ using SPIComConfigLib;
 using WelreRix;
 using SPIStdBaseWLib;
 using SPIStdEnumLib;
+using static LandaRia.SPIBase;
+using static SPIStdBaseWLib.SPIBaseW;
 
 namespace MFTDbHubLib;
 
@@ -103,7 +105,7 @@ public async Task SetHubIdForNewDatabaseAsync(MftEntities EntitiesContext,
             {
             AgentConfigId = Guid.NewGuid(),
             AgentId = mServerObj.ServerId,
-            BindingType = (int)BindingType.BindByIpHostName,
+            BindingType = (int)MFTEnums.BindingTypes.Tcp,
             EncryptionType = (int)MFTEnums.AgentConfig_EncryptionType.No,
             Flags = 0,
             PortNumber = 7033,
@@ -120,7 +122,7 @@ public async Task SetHubIdForNewDatabaseAsync(MftEntities EntitiesContext,
             {
             AgentConfigId = Guid.NewGuid(),
             AgentId = mServerObj.ServerId,
-            BindingType = (int)BindingType.BindByIpHostName,
+            BindingType = (int)MFTEnums.BindingTypes.Tcp,
             EncryptionType = (int)ConnectionConfig.DefaultConfigEncryptionType,
             Flags = (int)MFTEnums.AgentConfig_Flags.IsEncryptionDefault,
             PortNumber = 7033,

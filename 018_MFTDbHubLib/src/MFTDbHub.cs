@@ -257,7 +257,7 @@ namespace MFTDbHubLib
 
             if (SPIBaseSource.cSPI.cSPILog.LogIsActive)
             {
-                if (((uint)SPIBaseSource.cSPI.cSPILog.DetailLevel & (uint)SPIBase.SPILogDetailLevel.verbose4) != 0)
+                if (((uint)SPIBaseSource.cSPI.cSPILog.DetailLevel & (uint)SPIStdEnumLib.SPIEnums.LogDetailLevels.LogDBCmds) != 0)
                     rVal.Database.Log = TraceDBLog;
             }
 
@@ -307,7 +307,7 @@ namespace MFTDbHubLib
 
             if (SPIBaseSource.cSPI.cSPILog.LogIsActive)
             {
-                if (((uint)SPIBaseSource.cSPI.cSPILog.DetailLevel & (uint)SPIBase.SPILogDetailLevel.verbose4) != 0)
+                if (((uint)SPIBaseSource.cSPI.cSPILog.DetailLevel & (uint)SPIStdEnumLib.SPIEnums.LogDetailLevels.LogDBCmds) != 0)
                     rVal.MFTEntities.Database.Log = TraceDBLog;
             }
 

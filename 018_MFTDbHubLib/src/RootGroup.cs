@@ -20,6 +20,9 @@ public int VolumeId { get; set; }
 
 #region Flags
 public int Flags { get; set; }
+
+/// <summary>Flags bits this library sets: Deleted marks a group whose last root path was deleted.</summary>
+public enum FlagValues { Deleted = 0x1 }
 #endregion Flags
 
 #region AlterHubId

@@ -46,6 +46,9 @@ namespace MFTDbHubLib
         public long LastRootScanNumFiles { get; set; }
         public long LastRootScanNumFolders { get; set; }
         public int Flags { get; set; }
+
+        /// <summary>Flags bits this library sets: Deleting marks a root path whose delete is under way.</summary>
+        public enum FlagValues { Deleting = (int)MFTEnums.RootPath_Flags.DeleteFromDB }
         public System.DateTime AlterDate { get; set; }
         public string AlterUser { get; set; }
         public int RootPathIdx { get; set; }

@@ -45,7 +45,7 @@ static class SPIBaseSource
             if ( value == null || _cSPI == null ) _cSPI = value;
             else if ( value != _cSPI )
             {
-                _cSPI.cSPILog.InsertMsg("Attempt to change instance of SPIBase from Instance={0} to {1} ignored. ".Fmt(
+                _cSPI.cSPILog.InsertMsg(string.Format("Attempt to change instance of SPIBase from Instance={0} to {1} ignored. ",
                     _cSPI.InstanceId.ToString(), value.InstanceId.ToString()) + "\r\n" + SPIBase.StackTrace(true), true, true);
                         // keeps the old SPIBase
             }

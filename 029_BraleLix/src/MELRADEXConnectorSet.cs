@@ -123,7 +123,7 @@ namespace BraleLix
                     );
 
                     //MachineLocal can figure out who to connect to...
-                    if (SPIBaseSource.cSPI.SPIProgramId == SPIBaseSource.SPIProgramIds.MachineLocal_Service)
+                    if (SPIBaseSource.cSPI.SPIProgramId == SPIBase.SPIProgramIds.MachineLocal_Service)
                     {
                         // Only the MachineLocal service marks the local connector for direct
                         // connect.
@@ -182,7 +182,7 @@ namespace BraleLix
             get
             {
                 // False only in the HubService. See TimerTask for how this limits pings.
-                return SPIBaseSource.cSPI.SPIProgramId != SPIBaseSource.SPIProgramIds.HubService;
+                return SPIBaseSource.cSPI.SPIProgramId != SPIBase.SPIProgramIds.HubService;
             }
         }
         // Which service module needs to handle communications.
@@ -751,15 +751,15 @@ namespace BraleLix
         public void TraceToAgent(bool SkipMFT = false)
         {
             // With SkipMFT set, Fsp products leave the log task id as it is.
-            if (SkipMFT && SPIBaseSource.cSPI.ProductCategory == SPIBaseSource.ProductCategories.Fsp)
+            if (SkipMFT && SPIBaseSource.cSPI.ProductCategory == SPIBase.ProductCategories.Fsp)
             {
                 return;
             }
 
             // Only the agent services switch to ServiceLogTaskId. Other programs keep their
             // current log task id.
-            if (SPIBaseSource.cSPI.SPIProgramId == SPIBaseSource.SPIProgramIds.AgentService
-                || SPIBaseSource.cSPI.SPIProgramId == SPIBaseSource.SPIProgramIds.AgentService2)
+            if (SPIBaseSource.cSPI.SPIProgramId == SPIBase.SPIProgramIds.AgentService
+                || SPIBaseSource.cSPI.SPIProgramId == SPIBase.SPIProgramIds.AgentService2)
             {
                 SPIBaseSource.cSPI.LogTaskId = ServiceLogTaskId;
             }
@@ -975,8 +975,8 @@ namespace BraleLix
             {
                 // In the agent services, the log task id is switched to the job's display id
                 // before the routine is entered, so the whole call logs under that job.
-                if (SPIBaseSource.cSPI.SPIProgramId == SPIBaseSource.SPIProgramIds.AgentService
-                    || SPIBaseSource.cSPI.SPIProgramId == SPIBaseSource.SPIProgramIds.AgentService2)
+                if (SPIBaseSource.cSPI.SPIProgramId == SPIBase.SPIProgramIds.AgentService
+                    || SPIBaseSource.cSPI.SPIProgramId == SPIBase.SPIProgramIds.AgentService2)
                 {
                     SPIBaseSource.cSPI.LogTaskId = Response.JobDisplayId;
                 }
@@ -1050,7 +1050,7 @@ namespace BraleLix
                         && Response.FileAction != JalmeDor.FileTaskRequest.ActionRequests.ForwardRequest
                         )
                     {
-                        LandaRia.SPIException spie = new LandaRia.SPIException(SPIBaseSource.cSPI, true, null, 0, "Callback response failed to match any outstanding request. ");
+                        LandaRia.SPIException spie = new LandaRia.SPIException(SPIBaseSource.cSPI, true, null, 0, "Callback response failed to match any outstanding request. ", SPIBase.EventSeverity.Event_None, SPIBase.EventCategory.None);
                         if (SPIBaseSource.cSPI.cSPILog.LogIsActive)
                         {
                             SPIBaseSource.cSPI.cSPILog.InsertMsg(Response.ToString(), true, true);

@@ -797,7 +797,7 @@ namespace BraleLix
 			DropConnection(false, false);
 		}
 
-		public void DropConnection(bool AlreadyDropped, bool AllowRecovery)
+		public void DropConnection(bool AlreadyDropped = false, bool AllowRecovery = false)
 		{
 			m_Communicator.DropConnection(AlreadyDropped, AllowRecovery);
 		}
@@ -821,12 +821,12 @@ namespace BraleLix
 			return SPIBaseSource.cSPI.ExecuteAsyncFunction(() => HubGetServiceStatusAsync(SkipConnect, RetryTimeouts, ClientFlags));
 		}
 
-		public async Task<MFTServiceStatus> HubGetServiceStatusAsync(bool SkipConnect, bool RetryTimeouts, MFTServiceStatus.Status_Flags ClientFlags)
+		public async Task<MFTServiceStatus> HubGetServiceStatusAsync(bool SkipConnect = false, bool RetryTimeouts = true, MFTServiceStatus.Status_Flags ClientFlags = MFTServiceStatus.Status_Flags.None)
 		{
 			return await this.m_Communicator.HubGetServiceStatusAsync(SkipConnect, RetryTimeouts, ClientFlags);
 		}
 
-		public void SignalConnectionLost(SPIException exMELRADEX, OperationContext Context)
+		public void SignalConnectionLost(SPIException exMELRADEX, OperationContext Context = null)
 		{
 			// Does nothing unless ReportConnectionLost has been set, and the check runs before any
 			// trace entry is made.

@@ -392,11 +392,11 @@ namespace GalveZo
 												CopyStateAdd.Stats = new CopyStats();
 												// SHA256 takes precedence over MD5, and SHA1 is the
 												// default when neither flag is set.
-												if ((Request.Flags & FileTaskRequest.FileTaskSendFlags.UseSHA256ToHashFile) != 0)
+												if ((Request.Flags & FileTaskRequest.RequestFlags.HashSHA256Crypto) != 0)
 												{
 													CopyStateAdd.HashProvider = SPICrypto.Hash.Provider.SHA256;
 												}
-												else if ((Request.Flags & FileTaskRequest.FileTaskSendFlags.UseMD5ToHashFile) != 0)
+												else if ((Request.Flags2 & FileTaskRequest.RequestFlags2.UseMD5ToHashFile) != 0)
 												{
 													CopyStateAdd.HashProvider = SPICrypto.Hash.Provider.MD5;
 												}
@@ -454,7 +454,7 @@ namespace GalveZo
 								// Only file-data blocks with a non-empty payload are decrypted,
 								// and only when the request has a key and the PayloadIsEncrypted
 								// flag is set. Headers and command blocks pass through unchanged.
-								if ((Request.SymKey ?? string.Empty).Length > 0 && (Request.Flags & FileTaskRequest.FileTaskSendFlags.PayloadIsEncrypted) != 0 && (FileBuf.BlockType & FileBuffer.sectDescFlags.FileData) != 0
+								if ((Request.SymKey ?? string.Empty).Length > 0 && (Request.Flags & FileTaskRequest.RequestFlags.SymKeyForDecryt) != 0 && (FileBuf.BlockType & FileBuffer.sectDescFlags.FileData) != 0
 									&& FileBuf.Buffer != null && FileBuf.DataInBuffer > 0)
 								{
 									if ((object)m_SymCrypto == null)
@@ -462,6 +462,7 @@ namespace GalveZo
 										m_SymCrypto = new SPICrypto.Symmetric(Request.SymKeyType, true);
 									}
 									var SymKey = FileIOGlobals.g_cFileIOService.GetSymKey(Request.SymKey);
+									m_SymCrypto.Key = SymKey;
 									byte[] DataInIdx = null;
 									SPICrypto.Data CryptoDataIN;
 									// When the payload fills the whole array from offset 0, the

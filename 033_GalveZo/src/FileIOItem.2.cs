@@ -161,12 +161,12 @@ namespace GalveZo
                     goto Done;
                 }
 
-                bool IsCloud = ((RequestInfo.Flags & SPIFileUtility.FileUtilityFlags.REMOTE_SAVE) != 0);
+                bool IsCloud = ((RequestInfo.Flags & SPIFileUtility.SPI_File_Utility_Flags.REMOTE_SAVE) != 0);
 
                 CloseFile(CopyStats, IsCloud);
                 // The OVERWRITE_REMOTE_INVALID_FILE request ends here with failure even when the
                 // close itself worked.
-                if (m_LastError != 0 || (RequestInfo.Flags & SPIFileUtility.FileUtilityFlags.OVERWRITE_REMOTE_INVALID_FILE) != 0)
+                if (m_LastError != 0 || (RequestInfo.Flags & SPIFileUtility.SPI_File_Utility_Flags.OVERWRITE_REMOTE_INVALID_FILE) != 0)
                 {
                     retval = false;
                     goto Done;
@@ -278,7 +278,7 @@ namespace GalveZo
                         bool IsFileDir = false;
                         // Only ZIP and ZIP64 extract targets are handled as directories for
                         // security.
-                        if ((RequestInfo.Flags & SPIFileUtility.FileUtilityFlags.EXTRACTOPEN) != 0)  //Only expand archives should receive no access security
+                        if ((RequestInfo.Flags & SPIFileUtility.SPI_File_Utility_Flags.EXTRACTOPEN) != 0)  //Only expand archives should receive no access security
                         {
                             SPIEnums.ArchInternalTypes ArchType = ArchiveExtractType(m_DestinationPathInfo.FileNameAndExt);
                             if (ArchType == SPIEnums.ArchInternalTypes.ZIP || ArchType == SPIEnums.ArchInternalTypes.ZIP64)
@@ -331,7 +331,7 @@ namespace GalveZo
                 {
                     ActnPath.SuperOpenParams.BkupFileCreateDate = TmpFileCreateDate;
                     ActnPath.FRN = CurFRN;
-                    if (( RequestInfo.Flags & SPIFileUtility.FileUtilityFlags.EXTRACTOPEN)!= 0)
+                    if (( RequestInfo.Flags & SPIFileUtility.SPI_File_Utility_Flags.EXTRACTOPEN)!= 0)
                     {
                         // For extract targets that are denied access or shared, open handles on
                         // the destination are force-closed. Read-only is cleared again, and the
@@ -406,7 +406,7 @@ namespace GalveZo
                 }
                 #endregion
                 #region Validate or Set Archive dates if there's an archive
-                if ((RequestInfo.Flags & SPIFileUtility.FileUtilityFlags.EXTRACTOPEN) != 0)
+                if ((RequestInfo.Flags & SPIFileUtility.SPI_File_Utility_Flags.EXTRACTOPEN) != 0)
                 {
                     SPIEnums.ArchInternalTypes ArchType = ArchiveExtractType(m_DestinationPathInfo.FileNameAndExt);
                     if (ArchType == SPIEnums.ArchInternalTypes.ZIP || ArchType == SPIEnums.ArchInternalTypes.ZIP64 || ArchType == SPIEnums.ArchInternalTypes.RAXOL)
@@ -447,7 +447,7 @@ namespace GalveZo
                 {
                     // EFS files with a read-only security flag do not get security applied. The
                     // call is marked failed with a FILE_SECURITY category.
-                    if (IsEFS && (m_FileRequest2.SecFlags & (JalmeDor.SPIFileRequest2.FileSecurityFlags.READONLY | JalmeDor.SPIFileRequest2.FileSecurityFlags.READONLY_FOLDER)) != 0)
+                    if (IsEFS && (m_FileRequest2.SecFlags & (JalmeDor.MELRADEXSecurityDescriptor.MELRADEX_SecurityDescriptor_Flags.READONLY | JalmeDor.MELRADEXSecurityDescriptor.MELRADEX_SecurityDescriptor_Flags.READONLY_FOLDER)) != 0)
                     {
                         m_LastError = WinAPIs.APIErrors.Unknown;
                         RequestInfo.EventCategory = SPIBase.EventCategory.FILE_SECURITY;
@@ -455,7 +455,7 @@ namespace GalveZo
                     else
                     {
                         bool IsFileDir = false;
-                        if ((RequestInfo.Flags & SPIFileUtility.FileUtilityFlags.EXTRACTOPEN ) != 0)
+                        if ((RequestInfo.Flags & SPIFileUtility.SPI_File_Utility_Flags.EXTRACTOPEN ) != 0)
                         {
                             SPIEnums.ArchInternalTypes ArchType = ArchiveExtractType(m_DestinationPathInfo.FileNameAndExt);
                             if (ArchType == SPIEnums.ArchInternalTypes.ZIP || ArchType == SPIEnums.ArchInternalTypes.ZIP64)
@@ -494,7 +494,7 @@ namespace GalveZo
                     if ((m_FileRequest2.Flags & SPI_File_Request_Flags2.IN_LINE_SECURITY) == 0 || (m_FileRequest2.Flags & SPI_File_Request_Flags2.REPLACE_EXISTING) == 0)
                     {
                         bool IsFileDir = false;
-                        if ((RequestInfo.Flags & SPIFileUtility.FileUtilityFlags.EXTRACTOPEN) != 0)
+                        if ((RequestInfo.Flags & SPIFileUtility.SPI_File_Utility_Flags.EXTRACTOPEN) != 0)
                         {
                             SPIEnums.ArchInternalTypes ArchType = ArchiveExtractType(m_DestinationPathInfo.FileNameAndExt);
                             if (ArchType == SPIEnums.ArchInternalTypes.ZIP || ArchType == SPIEnums.ArchInternalTypes.ZIP64)

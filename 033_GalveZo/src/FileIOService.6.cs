@@ -484,7 +484,7 @@ namespace GalveZo
 
             // Forwarded files are addressed to their origin, with the server name upper-cased to
             // match the lookup.
-            if((Request.Flags & FileTaskRequest.RequestFile_Flags.rfForwardedFile) != 0)
+            if((Request.Flags2 & FileTaskRequest.RequestFlags2.Forwarded) != 0)
             {
                 // Take from request if available
                 strDestAccessName = Request.OriginServiceAccessName;

@@ -493,7 +493,7 @@ namespace GalveZo
 
                     // This applies the same identity rules as ConnectToService: the account is
                     // dropped on rejection or on error, and the name is logged either way.
-                    if ((Credentials.Flags & MELRADEXCredentials.CredentialFlags.AddFileIOAccount) != MELRADEXCredentials.CredentialFlags.None) {
+                    if ((Credentials.Flags & MELRADEXCredentials.CredentialsFlags.AddFileIOAccount) != MELRADEXCredentials.CredentialsFlags.None) {
                         string UserIdName = "(not allowed)";
                         TheJob.UseWindowsCredential = true;
                         TheJob.UseLocalSystemCredential = false;

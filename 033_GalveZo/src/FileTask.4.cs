@@ -397,7 +397,7 @@ namespace GalveZo
 				if ((ActnPath.Flags & JalmeDor.ActionPath.ActionPathFlags.IsArchived) != 0)
 				{
 					// Set the destination path to the archive version ie filename.ext_1 or filename.ext_1_1 or filename.ext_2_1
-					if (ActnPath.StorageType == JalmeDor.ActionPath.Storage.Standard)
+					if (ActnPath.StorageType == (int)SPIStdEnumLib.MFTEnums.StorageTypes.File)
 					{
 						// Make folders
 						if (!MakeNestedDirs(ActnPath, ref DestPathChangeNeeded, ref ExceptionOccurred, null))

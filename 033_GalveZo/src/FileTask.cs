@@ -39,7 +39,7 @@ namespace GalveZo
                     ftpClient = MELRADEXFtp.GetFTPConnection(this.m_CurActionPath.FtpProperties);
                     // A false return from the FTP delete is always recorded as
                     // Failure_DirNotEmpty, whatever the server's reason was.
-                    if (ftpClient.RemoveDirectory(FullPath(this.m_CurActionPath), (this.m_CurActionPath.Flags & ActionPath.PathFlags.CascadingDelete) != 0, m_CurActionPath.CopyStats, JobState))
+                    if (ftpClient.RemoveDirectory(FullPath(this.m_CurActionPath), (this.m_CurActionPath.Flags & ActionPath.ActionPathFlags.DeleteContents) != 0, m_CurActionPath.CopyStats, JobState))
                         this.m_CurActionPath.ActionResult = ActionPath.ActionResults.Success;
                     else
                         this.m_CurActionPath.ActionResult = ActionPath.ActionResults.Failure_DirNotEmpty;
@@ -61,7 +61,7 @@ namespace GalveZo
                     // The folder key is the task's subfolder with leading backslashes stripped, so
                     // "\a\b" is sent as "a\b"; the cascading flag decides whether content under it
                     // is deleted too.
-                    amazonS3.DeleteFolder(BucketName, this.m_TaskRequest.Subfolder.TrimStart('\\'), (this.m_CurActionPath.Flags & ActionPath.PathFlags.CascadingDelete) != 0);
+                    amazonS3.DeleteFolder(BucketName, this.m_TaskRequest.Subfolder.TrimStart('\\'), (this.m_CurActionPath.Flags & ActionPath.ActionPathFlags.DeleteContents) != 0);
 
                 }
                 else if (m_CurActionPath.StorageType == PathStorageTypes.AzureBlobStorage)
@@ -103,7 +103,7 @@ namespace GalveZo
                     DateTime DirectoryProcessThresholdTime = DateTime.UtcNow.AddMinutes(5);
                     bool isLongPathFilename = (this.m_TaskRequest.FileActnFlags & TaskRequest.FileActionOptions.IsLongPathFileName) != 0;
                     RetVal = fileIOItem.RemoveDirectory(DirSpec,
-                                                        (this.m_CurActionPath.Flags & ActionPath.PathFlags.CascadingDelete) != 0,
+                                                        (this.m_CurActionPath.Flags & ActionPath.ActionPathFlags.DeleteContents) != 0,
                                                         this.m_CurActionPath.CopyStats,
                                                         ref ExceededTimeraLimit,
                                                         DirectoryProcessThresholdTime,

@@ -325,10 +325,14 @@ namespace SPIStdEnumLib
       IsDeterminedCaching = 0x10
     }
 
-    /// <summary>Values of RuleMethods.</summary>
+    /// <summary>Methods of MFT rules (Rules.Method).</summary>
     public enum RuleMethods
     {
-      GRANT_COPY = 0
+      GRANT_COPY = 1,
+      METHOD_BACKUP = 2,
+      METHOD_COPY = 3,
+      METHOD_ENCRYPT_PGP = 4,
+      METHOD_MOVE = 5
     }
 
     /// <summary>Flag bits of RuleSetFlags2Keys.</summary>

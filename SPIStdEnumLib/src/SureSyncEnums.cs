@@ -86,19 +86,15 @@ namespace SPIStdEnumLib
       GetRefreshOnly = 5,
       GetUpdate = 6,
       LookFor = 7,
-      METHOD_BACKUP = 8,
-      METHOD_COPY = 9,
-      METHOD_ENCRYPT_PGP = 10,
-      METHOD_MOVE = 11,
-      Mirror = 12,
-      MirrorDelete = 13,
-      MirrorStorageOnce = 14,
-      Move = 15,
-      OpenPGP_ONLY = 16,
-      PutStorage = 17,
-      PutUpdate = 18,
-      Synchronize = 19,
-      SynchronizeDate = 20
+      Mirror = 8,
+      MirrorDelete = 9,
+      MirrorStorageOnce = 10,
+      Move = 11,
+      OpenPGP_ONLY = 12,
+      PutStorage = 13,
+      PutUpdate = 14,
+      Synchronize = 15,
+      SynchronizeDate = 16
     }
 
     /// <summary>Flag bits of RulesFlags.</summary>

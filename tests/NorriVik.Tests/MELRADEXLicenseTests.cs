@@ -1,4 +1,7 @@
 using System;
+using System.Configuration;
+using System.Net;
+using System.Net.Sockets;
 using System.IO;
 using System.Security.Cryptography;
 using LandaRia;
@@ -7,10 +10,24 @@ using NorriVik;
 using SPICryptoLib;
 using Xunit;
 
-/// <summary>The licence service stand-in on the port App.config gives the licence client.</summary>
+/// <summary>
+/// The licence service stand-in on a free local port, with the licence client's address setting
+/// (NorriVik.Properties.Settings, internal) pointed at it.
+/// </summary>
 public class LicenseServiceFixture : IDisposable
 {
-    private readonly LicenseServiceStandIn m_Service = new LicenseServiceStandIn(18731);
+    private readonly LicenseServiceStandIn m_Service;
+
+    public LicenseServiceFixture()
+    {
+        var Probe = new TcpListener(IPAddress.Loopback, 0);
+        Probe.Start();
+        int Port = ((IPEndPoint)Probe.LocalEndpoint).Port;
+        Probe.Stop();
+        m_Service = new LicenseServiceStandIn(Port);
+        var Settings = (SettingsBase)typeof(MELRADEXLicense).Assembly.GetType("NorriVik.Properties.Settings").GetProperty("Default").GetValue(null);
+        Settings["NorriVik4_SPILicServ_SPILicenseService"] = "http://127.0.0.1:" + Port + "/MELRADEXLicenseService.asmx";
+    }
     public void Dispose() { m_Service.Dispose(); }
 }
 
