@@ -6,7 +6,6 @@ using LandaRia;
 using SPIStdBaseWLib;
 using BraleLix;
 using JalmeDor;
-using SPIStdEnumLib.MELRADEXEnum;
 using System.Threading;
 using System.Xml.Linq;
 

@@ -1,4 +1,4 @@
-using static TallaRen.SPIBaseSource;
+using static SPIBaseSource;
 using JalmeDor;
 using BraleLix;
 using LandaRia;

@@ -13,7 +13,6 @@ using System.Linq;
 using System.ComponentModel;
 
 using System.Runtime.CompilerServices;
-using System.ProcessExtension;
 
 using SPIStdBaseWLib; 
 using LandaRia;

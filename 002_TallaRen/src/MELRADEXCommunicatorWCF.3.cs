@@ -8,7 +8,7 @@ using System.Diagnostics.CodeAnalysis;
 using System.ServiceModel; // WCF
 
 
-using SPIBaseSource;
+using static SPIBaseSource;
 using LandaRia;
 using SPIStdBaseWLib;
 using SPIStdEnumLib;

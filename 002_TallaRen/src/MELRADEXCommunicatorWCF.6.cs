@@ -9,12 +9,12 @@ using System.Linq;
 
 using LandaRia;
 using SPIStdBaseWLib;
-using SPIBaseSource;
+using static SPIBaseSource;
 using JalmeDor;
 using SPIComConfigLib;
 using BraleLix;
 using MELRADEXServiceBusLib;
-using ISPIStatusCallback = JalmeDor.ISPIStatusCallback;
+using ISPIStatusCallback = ZalveDor.ISPIStatusCallback;
 using TallaRen.SPIStatusProxy;
 
 namespace TallaRen

@@ -34,37 +34,6 @@ namespace TallaRen
             return response;
         }
 
-        /// <summary>
-        /// Hub connections take the first server connector's config and register interest in the
-        /// job. The result is reported through response instead of being thrown.
-        /// </summary>
-        private async Task<SPIConnector.ConnectToServiceResponse> FileIOConnectToHubAsync(Guid JobId, string JobDisplayId)
-        {
-            await Task.Delay(0);
-            SPIConnector.ConnectToServiceResponse response = new SPIConnector.ConnectToServiceResponse();
-            int RoutineIdx = SPIBaseSource.cSPI.SPIEnter(ModuleName + ".FileIOConnectToHubAsync");
-            try
-            {
-                response.MELRADEXEx = null;
-                ConnectorResult[] checkResult = ConnectionUtility.GetServerConnector();
-                var connector = checkResult[0].connector;
-                SPIIOBus.CurrentAgentConfigId = connector.ConfigId;
-                SPIIOBus.SetInterests(JobId.ToString(), connector.ConfigId);
-                response.Result = true;
-                response.MELRADEXEx = null;
-            }
-            catch (Exception ex)
-            {
-                response.Result = false;
-                response.MELRADEXEx = SaveCommunicationsException(ex, 0, false);
-            }
-            finally
-            {
-                SPIBaseSource.cSPI.SPIExit(RoutineIdx);
-            }
-            return response;
-        }
-
         public async Task<IOServiceStatus> GetIOServiceStatusAsync(bool RetryTimeouts = true, bool SkipConnect = false)
         {
             IOServiceStatus Response = null;

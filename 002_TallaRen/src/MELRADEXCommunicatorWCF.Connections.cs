@@ -19,7 +19,7 @@ using System.ServiceModel.Description;
 using System.Security.Principal;
 using System.ServiceModel.Security;
 using System.Runtime.CompilerServices;
-using static TallaRen.SPIBaseSource;
+using static SPIBaseSource;
 using static LandaRia.SPIBase;
 using static SPIStdEnumLib.MFTEnums;
 

@@ -9,9 +9,7 @@ using JalmeDor;
 using ProtoBuf;
 using ProtoBuf.Meta;
 
-using LandaRia.MELRADEXStdBaseServices;
 
-using SPIStdEnumLib.MELRADEXStdBaseWrapperServices;
 
 using MELRADEXServiceBusLib;
 

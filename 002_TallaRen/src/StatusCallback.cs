@@ -9,8 +9,7 @@ using JalmeDor;
 using System.ServiceModel;
 
 using TraceFlags = LandaRia.SPIBase.EnterExitTraceLevels;
-using EventLogEntryType = LandaRia.SPILog.eTypeLogEntry;
-using MELRADEXInternal_ConstantsStrings_Lib;
+using EventLogEntryType = System.Diagnostics.EventLogEntryType;
 using SPIStdBaseWLib;
 using MELRADEXServiceBusLib;
 using BraleLix;

@@ -736,8 +736,8 @@ namespace SPICommunicatorgRPCLib
         // caller as a Configuration exception.
         throw new LandaRia.SPIException(SPIBaseSource.cSPI, true
           , e, 0, "Error creating connection configuration. "
-          , SPIBaseSource.EventSeverity.Response
-          , SPIBaseSource.EventCategory.Configuration
+          , LandaRia.SPIBase.EventSeverity.Response
+          , LandaRia.SPIBase.EventCategory.Configuration
           );
       }
       finally
@@ -931,8 +931,8 @@ namespace SPICommunicatorgRPCLib
         ErrMsg = string.Format("Unexpected error when transmitting from {0} to {1}. ", SPIStdBaseWLib.MachineName.LocalMachine.ComputerName, ComputerName) + SuffixMsg2;
 
         return new LandaRia.SPIException(SPIBaseSource.cSPI, null, 0, ErrMsg
-          , SPIBaseSource.EventSeverity.Error
-          , SPIBaseSource.EventCategory.Configuration
+          , LandaRia.SPIBase.EventSeverity.Error
+          , LandaRia.SPIBase.EventCategory.Configuration
           );
       }
 
@@ -950,8 +950,8 @@ namespace SPICommunicatorgRPCLib
       ExConnect = null;
       ExConnect = new LandaRia.SPIException(SPIBaseSource.cSPI, MoreEx
           , 0, ""
-          , SPIBaseSource.EventSeverity.Error
-          , SPIBaseSource.EventCategory.Configuration
+          , LandaRia.SPIBase.EventSeverity.Error
+          , LandaRia.SPIBase.EventCategory.Configuration
           );
       {
         var withBlock = ExConnect;
@@ -1228,8 +1228,8 @@ namespace SPICommunicatorgRPCLib
       {
         return new LandaRia.SPIException(SPIBaseSource.cSPI, ex
           , 0, ""
-          , SPIBaseSource.EventSeverity.Error
-          , SPIBaseSource.EventCategory.Configuration
+          , LandaRia.SPIBase.EventSeverity.Error
+          , LandaRia.SPIBase.EventCategory.Configuration
           );
       }
       finally

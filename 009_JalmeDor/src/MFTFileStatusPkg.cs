@@ -38,6 +38,7 @@ namespace JalmeDor
             FilteredByRootPath = 0x10,
             FilteredByServer = 0x20,
             DeletingRoots = 0x40,
+            HistoryDeleteActive = 0x80,
         }
         /// <summary>
         /// This field has no DataMember attribute, so it is not serialized and never reaches the

@@ -19,11 +19,11 @@ namespace JalmeDor
             None            = 0
             , ClientMustUpgrade         = 1
             , ClientUpgradeRecommended  = 2
-            , NeedLicenseExchange       = 4,
-            Flag1 = 8,
-            GetMachineInfo = 16,
-            VersionMismatch = 32,
-            VolumeStats = 64,
+            , NeedLicenseExchange       = 4
+            , Flag1                     = 8
+            , GetMachineInfo            = 16
+            , VersionMismatch           = 32
+            , VolumeStats               = 64
         }
 
         [Flags]

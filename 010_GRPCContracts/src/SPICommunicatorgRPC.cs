@@ -195,7 +195,7 @@ namespace GRPCContracts {
 
     /// <summary>Field number for the "GuidListG" field.</summary>
     public const int GuidListGFieldNumber = 22;
-    private static readonly pb::FieldCodec<string> _repeated_guidListG__codec
+    private static readonly pb::FieldCodec<string> _repeated_guidListG_codec
         = pb::FieldCodec.ForString(178);
     private readonly pbc::RepeatedField<string> guidListG_ = new pbc::RepeatedField<string>();
     [global::System.Diagnostics.DebuggerNonUserCodeAttribute]
@@ -527,7 +527,7 @@ namespace GRPCContracts {
         output.WriteRawTag(162, 1);
         output.WriteMessage(DateFilterG);
       }
-      guidListG_.WriteTo(ref output, _repeated_guidListG__codec);
+      guidListG_.WriteTo(ref output, _repeated_guidListG_codec);
       if (CommandText.Length != 0) {
         output.WriteRawTag(186, 1);
         output.WriteString(CommandText);
@@ -628,7 +628,7 @@ namespace GRPCContracts {
       if (dateFilterG_ != null) {
         size += 2 + pb::CodedOutputStream.ComputeMessageSize(DateFilterG);
       }
-      size += guidListG_.CalculateSize(_repeated_guidListG__codec);
+      size += guidListG_.CalculateSize(_repeated_guidListG_codec);
       if (CommandText.Length != 0) {
         size += 2 + pb::CodedOutputStream.ComputeStringSize(CommandText);
       }
@@ -830,7 +830,7 @@ namespace GRPCContracts {
             break;
           }
           case 178: {
-            guidListG_.AddEntriesFrom(ref input, _repeated_guidListG__codec);
+            guidListG_.AddEntriesFrom(ref input, _repeated_guidListG_codec);
             break;
           }
           case 186: {
@@ -1090,7 +1090,7 @@ namespace GRPCContracts {
 
     /// <summary>Field number for the "GuidListStrings" field.</summary>
     public const int GuidListStringsFieldNumber = 23;
-    private static readonly pb::FieldCodec<string> _repeated_guidListStrings__codec
+    private static readonly pb::FieldCodec<string> _repeated_guidListStrings_codec
         = pb::FieldCodec.ForString(186);
     private readonly pbc::RepeatedField<string> guidListStrings_ = new pbc::RepeatedField<string>();
     [global::System.Diagnostics.DebuggerNonUserCodeAttribute]
@@ -1101,7 +1101,7 @@ namespace GRPCContracts {
 
     /// <summary>Field number for the "LongList" field.</summary>
     public const int LongListFieldNumber = 24;
-    private static readonly pb::FieldCodec<long> _repeated_longList__codec
+    private static readonly pb::FieldCodec<long> _repeated_longList_codec
         = pb::FieldCodec.ForInt64(194);
     private readonly pbc::RepeatedField<long> longList_ = new pbc::RepeatedField<long>();
     [global::System.Diagnostics.DebuggerNonUserCodeAttribute]
@@ -1237,8 +1237,8 @@ namespace GRPCContracts {
         output.WriteRawTag(178, 1);
         output.WriteString(ReplyGuid2String);
       }
-      guidListStrings_.WriteTo(ref output, _repeated_guidListStrings__codec);
-      longList_.WriteTo(ref output, _repeated_longList__codec);
+      guidListStrings_.WriteTo(ref output, _repeated_guidListStrings_codec);
+      longList_.WriteTo(ref output, _repeated_longList_codec);
       if (MasterHubName.Length != 0) {
         output.WriteRawTag(202, 1);
         output.WriteString(MasterHubName);
@@ -1285,8 +1285,8 @@ namespace GRPCContracts {
       if (ReplyGuid2String.Length != 0) {
         size += 2 + pb::CodedOutputStream.ComputeStringSize(ReplyGuid2String);
       }
-      size += guidListStrings_.CalculateSize(_repeated_guidListStrings__codec);
-      size += longList_.CalculateSize(_repeated_longList__codec);
+      size += guidListStrings_.CalculateSize(_repeated_guidListStrings_codec);
+      size += longList_.CalculateSize(_repeated_longList_codec);
       if (MasterHubName.Length != 0) {
         size += 2 + pb::CodedOutputStream.ComputeStringSize(MasterHubName);
       }
@@ -1407,12 +1407,12 @@ namespace GRPCContracts {
             break;
           }
           case 186: {
-            guidListStrings_.AddEntriesFrom(ref input, _repeated_guidListStrings__codec);
+            guidListStrings_.AddEntriesFrom(ref input, _repeated_guidListStrings_codec);
             break;
           }
           case 192:
           case 194: {
-            longList_.AddEntriesFrom(ref input, _repeated_longList__codec);
+            longList_.AddEntriesFrom(ref input, _repeated_longList_codec);
             break;
           }
           case 202: {
@@ -3411,7 +3411,7 @@ namespace GRPCContracts {
 
     /// <summary>Field number for the "SortFieldList" field.</summary>
     public const int SortFieldListFieldNumber = 44;
-    private static readonly pb::FieldCodec<global::GRPCContracts.SortFieldEntry> _repeated_sortFieldList__codec
+    private static readonly pb::FieldCodec<global::GRPCContracts.SortFieldEntry> _repeated_sortFieldList_codec
         = pb::FieldCodec.ForMessage(354, global::GRPCContracts.SortFieldEntry.Parser);
     private readonly pbc::RepeatedField<global::GRPCContracts.SortFieldEntry> sortFieldList_ = new pbc::RepeatedField<global::GRPCContracts.SortFieldEntry>();
     [global::System.Diagnostics.DebuggerNonUserCodeAttribute]
@@ -3671,7 +3671,7 @@ namespace GRPCContracts {
         output.WriteRawTag(218, 2);
         output.WriteString(AlteredBy);
       }
-      sortFieldList_.WriteTo(ref output, _repeated_sortFieldList__codec);
+      sortFieldList_.WriteTo(ref output, _repeated_sortFieldList_codec);
       if (GroupIdString.Length != 0) {
         output.WriteRawTag(234, 2);
         output.WriteString(GroupIdString);
@@ -3772,7 +3772,7 @@ namespace GRPCContracts {
       if (AlteredBy.Length != 0) {
         size += 2 + pb::CodedOutputStream.ComputeStringSize(AlteredBy);
       }
-      size += sortFieldList_.CalculateSize(_repeated_sortFieldList__codec);
+      size += sortFieldList_.CalculateSize(_repeated_sortFieldList_codec);
       if (GroupIdString.Length != 0) {
         size += 2 + pb::CodedOutputStream.ComputeStringSize(GroupIdString);
       }
@@ -4020,7 +4020,7 @@ namespace GRPCContracts {
             break;
           }
           case 354: {
-            sortFieldList_.AddEntriesFrom(ref input, _repeated_sortFieldList__codec);
+            sortFieldList_.AddEntriesFrom(ref input, _repeated_sortFieldList_codec);
             break;
           }
           case 362: {

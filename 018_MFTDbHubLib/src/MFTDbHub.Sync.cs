@@ -12,6 +12,9 @@ namespace MFTDbHubLib
         /// <summary>The hub database's "DatabaseGuid" control value.</summary>
         public Guid DBGuid => HubDBGuid;
 
+        /// <summary>The options-first form callers use; opens MRUItem as InitializeHubDBAsync(MRUItem, Options) does.</summary>
+        public Task<InitializeHubDBResponse> InitializeHubDBAsync(InitializeHubDBOptions Options, DbMRUItem MRUItem = null) => InitializeHubDBAsync(MRUItem, Options);
+
         public bool BuildDBConfigDataset(bool ForClient = false, int SourceAgentId = 0) => Wait(() => BuildDBConfigDatasetAsync(ForClient, SourceAgentId));
 
         /// <summary>Makes the server a hub (IsHub) or no longer one; returns the HubId assigned, 0 when removed.

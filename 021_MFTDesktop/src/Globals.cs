@@ -297,7 +297,7 @@ namespace MFTDesktop
                 // is always rewritten, and cleared when history deletion is inactive.
                 if (FileStatusPkg.SystemStatistics != null) g_MainWindow.NumSystemAlerts = FileStatusPkg.SystemStatistics.UnresolvedAlerts;
                 // set some status messages.
-                if ((FileStatusPkg.Flags & MFTConnectorLib.MFTFileStatusPkg.StatusPackageFlags.HistoryDeleteActive) != 0) g_MainWindow.StatusMessage = "History deleting active. ";
+                if ((FileStatusPkg.Flags & MFTConnectorLib.MFTFileStatusPkg.MFTFileStatusPkg_Flags.HistoryDeleteActive) != 0) g_MainWindow.StatusMessage = "History deleting active. ";
                 else g_MainWindow.StatusMessage = "";
             }
             catch (Exception ex) { g_WPFThemes.DebugNotify(ex, g_MainWindow); }

@@ -6,7 +6,7 @@ using Microsoft.Win32.SafeHandles;
 using LandaRia;
 using SPIStdBaseWLib;
 using SPIStdEnumLib;
-using SPIStdEnumLib.SPIEnums;
+using static SPIStdEnumLib.SPIEnums;
 using JalmeDor;
 using VelvaTec;
 using MELRADEXServiceBusLib;

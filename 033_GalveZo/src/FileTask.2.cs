@@ -9,7 +9,7 @@ using System.Text;
 using System.Threading.Tasks;
 
 using SPIBaseSource = LandaRia.SPIBase;
-using SPIIOHelperSource = VelvaTec.SPIIOHelper;
+using SPIIOHelperSource = VelvaTec.IOHelper;
 using MELRADEXWinAPIsSource = SPIStdEnumLib.WinAPIs;
 using MELRADEXStdStringsSource = SPIStdBaseWLib.MELRADEXStrings;
 using SPIVSSSource = MELRADEXVssLibInterface.SPIVSS;

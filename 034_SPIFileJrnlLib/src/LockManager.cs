@@ -107,12 +107,6 @@ namespace SPIFileJrnlLib
             }
         }
 
-        internal Int32 LocksHeld(Guid JobKey)
-        {
-            lock (m_Locks)
-                return m_Locks.TryGetValue(JobKey, out Dictionary<Guid, LockStatus> JobLocks) ? JobLocks.Count : 0;
-        }
-
         /// <summary>
         /// The lock driver is a Windows file system filter: its trace is noted in the log only.
         /// </summary>

@@ -286,7 +286,7 @@ namespace SPIFileJrnlLib
                     Int32 iVolumeSerialNumber = 0;
                     Int32 iMaxNameLength = 0;
                     WinAPIs.FileSystemFeature iFileSysFlags = 0;
-                    if (!WinAPIs.GetVolumeInformation(DriveLetterUpper + ":\\", sbVolumeName, 260, ref iVolumeSerialNumber, ref iMaxNameLength, ref iFileSysFlags, sbFileSysName, 260))
+                    if (!ChangeJournal.UsnJournal.GetVolumeInformation(DriveLetterUpper + ":\\", sbVolumeName, 260, ref iVolumeSerialNumber, ref iMaxNameLength, ref iFileSysFlags, sbFileSysName, 260))
                     {
                         // Log Timer Disposed in error
                         Int32 NTStatus = Marshal.GetLastWin32Error();

@@ -12,6 +12,7 @@ using LandaRia;
 using SPIStdBaseWLib;
 using SPIStdEnumLib;
 using JalmeDor;
+using SPIComConfigLib;
 
 // MELRADEX.Net client performance throttling support classes
 namespace JalviLia

@@ -183,14 +183,14 @@ namespace SyncSQLDBLib
 
         public int ExecuteSqlCommand(SureSyncEntities EntitiesContext, string sql, params object[] parameters)
         {
-            var CallingModule = SPIBase.StackFrame();
+            var CallingModule = SPIBase.StackFrame(true);
             return EntityHelper.ExecuteSqlCommand(EntitiesContext, sql, DBProviderConnectionString, CallingModule, parameters);
         }
 
         public async Task<int> ExecuteSqlCommandAsync(SureSyncEntities EntitiesContext, string sql, params object[] parameters)
         {
 
-            var CallingModule = SPIBase.StackFrame();
+            var CallingModule = SPIBase.StackFrame(true);
             return await EntityHelper.ExecuteSqlCommandAsync(EntitiesContext, sql, DBProviderConnectionString, CallingModule, parameters);
         }
 

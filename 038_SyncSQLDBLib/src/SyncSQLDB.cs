@@ -648,13 +648,13 @@ namespace SyncSQLDBLib
         /// <returns></returns>
         public int SaveChanges(SureSyncEntities EntitiesContext)
         {
-            var CallingModule = SPIBase.StackFrame();
+            var CallingModule = SPIBase.StackFrame(true);
             return EntityHelper.SaveChanges(EntitiesContext, DBProviderConnectionString, CallingModule);
         }
 
         public async Task<int> SaveChangesAsync(SureSyncEntities EntitiesContext)
         {
-            var CallingModule = SPIBase.StackFrame();
+            var CallingModule = SPIBase.StackFrame(true);
             return await EntityHelper.SaveChangesAsync(EntitiesContext, DBProviderConnectionString, CallingModule);
         }
 

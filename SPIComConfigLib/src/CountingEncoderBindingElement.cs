@@ -6,6 +6,7 @@ using System.ServiceModel.Channels;
 using System.Text;
 using LandaRia;
 using SPIStdEnumLib;
+using BufferManager = System.ServiceModel.Channels.BufferManager;
 
 namespace SPIComConfigLib
 {

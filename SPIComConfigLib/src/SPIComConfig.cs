@@ -26,6 +26,8 @@ namespace SPIComConfigLib
         public const int DefaultPort = 8022;
 
         private readonly SPIBase cSPI;
+        /// <summary>The SPIBase this configuration traces through.</summary>
+        public SPIBase Spi => cSPI;
         private readonly object m_Lock = new object();
         private readonly Dictionary<string, ComputerConfig> m_ComputerConfigs = new Dictionary<string, ComputerConfig>(StringComparer.OrdinalIgnoreCase);
         private List<ServiceConfig> m_ServiceConfigList;

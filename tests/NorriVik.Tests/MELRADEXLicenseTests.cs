@@ -56,7 +56,7 @@ public class MELRADEXLicenseTests : IClassFixture<LicenseServiceFixture>, IDispo
     {
         string Xml = LicenseXml((Guid.NewGuid(), false, SPIBase.DBDateZero, (short)0));
         string Signed = new SPICrypto.Signing().SignXmlDocument(Xml, new RSACryptoServiceProvider().ToXmlString(true));
-        Assert.ThrowsAny<Exception>(() => m_Lic.LoadLicenseString(Signed));
+        Assert.Throws<SPIException>(() => m_Lic.LoadLicenseString(Signed));
         Assert.Empty(m_Lic.LicenseSummaries);
     }
 
@@ -83,15 +83,15 @@ public class MELRADEXLicenseTests : IClassFixture<LicenseServiceFixture>, IDispo
         string Primary = LicenseXml((Trial, true, DateTime.Today.AddDays(20), (short)0), (Capped, false, SPIBase.DBDateZero, (short)3),
             (Expired, false, DateTime.Today.AddDays(-1), (short)0));
         // Refused, as it is not the vendor's; the code still makes its temporary licence from it.
-        Assert.ThrowsAny<Exception>(() => m_Lic.LoadLicenseString(Primary));
+        Assert.Throws<SPIException>(() => m_Lic.LoadLicenseString(Primary));
         m_Lic.CreateTempLicenseDB("");
         string Temp = m_Lic.TempLicenseXML();
 
         using (var Lic = new MELRADEXLicense(m_cSPI))
         {
-            Assert.ThrowsAny<Exception>(() => Lic.LoadLicenseString(Primary));
+            Assert.Throws<SPIException>(() => Lic.LoadLicenseString(Primary));
             // Changed after the code signed it: refused.
-            Assert.ThrowsAny<Exception>(() => Lic.LoadLicenseString(Temp.Replace(">Org<", ">Other<"), true));
+            Assert.Throws<SPIException>(() => Lic.LoadLicenseString(Temp.Replace(">Org<", ">Other<"), true));
             Assert.True(Lic.LoadLicenseString(Temp, true));
             Assert.Equal(DateTime.Today.AddDays(3), Lic.LicenseSummary(Product).Expiration);
             var DB = new DBLicense();

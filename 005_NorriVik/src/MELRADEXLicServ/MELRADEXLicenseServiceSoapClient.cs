@@ -269,10 +269,10 @@ namespace NorriVik.SPILicServ {
         
         private static System.ServiceModel.EndpointAddress GetEndpointAddress(MELRADEXLicenseServiceSoapClient.EndpointConfiguration endpointConfiguration) {
             if ((endpointConfiguration == MELRADEXLicenseServiceSoapClient.EndpointConfiguration.MELRADEXLicenseServiceSoap)) {
-                return new System.ServiceModel.EndpointAddress("https://licserv.vendor.example/MELRADEXLicenseService.asmx");
+                return new System.ServiceModel.EndpointAddress(NorriVik.Properties.Settings.Default.NorriVik4_SPILicServ_SPILicenseService);
             }
             if ((endpointConfiguration == MELRADEXLicenseServiceSoapClient.EndpointConfiguration.MELRADEXLicenseServiceSoap12)) {
-                return new System.ServiceModel.EndpointAddress("https://licserv.vendor.example/MELRADEXLicenseService.asmx");
+                return new System.ServiceModel.EndpointAddress(NorriVik.Properties.Settings.Default.NorriVik4_SPILicServ_SPILicenseService);
             }
             throw new System.InvalidOperationException(string.Format("Could not find endpoint with name \'{0}\'.", endpointConfiguration));
         }

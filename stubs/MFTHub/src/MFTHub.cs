@@ -1,0 +1,213 @@
+// Stand-in for the hub engine (MFTHubLib.MFTHub). The real hub is not in the commit and commands
+// other machines; this one only answers the gRPC-Web requests the project's clients send.
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Net;
+using System.Net.Security;
+using System.Net.Sockets;
+using System.Security.Authentication;
+using System.Security.Cryptography;
+using System.Security.Cryptography.X509Certificates;
+using System.Text;
+using System.Threading;
+
+namespace MFTHubLib
+{
+    /// <summary>
+    /// Stand-in hub: hosts the SPIAgent_gRPC service over gRPC-Web (HTTP/1.1 over TLS, as the gRPC
+    /// communicator connects with https) on one port, with a self-signed certificate for localhost.
+    /// </summary>
+    public class MFTHub : IDisposable
+    {
+        private readonly TcpListener m_Listener;
+        private readonly X509Certificate2 m_Certificate;
+        private readonly SPIAgentService m_Service = new SPIAgentService();
+        private bool m_Disposed;
+
+        public MFTHub(int GrpcPort)
+        {
+            m_Certificate = CreateCertificate();
+            m_Listener = new TcpListener(IPAddress.Any, GrpcPort);
+            m_Listener.Start();
+            new Thread(AcceptLoop) { IsBackground = true, Name = "MFTHub" }.Start();
+        }
+
+        /// <summary>The port the gRPC-Web service listens on (the one asked for, or the one given for 0).</summary>
+        public int GrpcPort { get { return ((IPEndPoint)m_Listener.LocalEndpoint).Port; } }
+
+        /// <summary>The last request the service received.</summary>
+        public Google.Protobuf.IMessage LastRequest { get { return m_Service.LastRequest; } }
+
+        private void AcceptLoop()
+        {
+            while (!m_Disposed)
+            {
+                TcpClient Client;
+                try { Client = m_Listener.AcceptTcpClient(); }
+                catch (Exception) { return; }
+                ThreadPool.QueueUserWorkItem(_ => Serve(Client));
+            }
+        }
+
+        /// <summary>
+        /// Answers the requests of one kept-alive connection: request line and headers, a body of
+        /// Content-Length or chunked, then one gRPC-Web reply each.
+        /// </summary>
+        private void Serve(TcpClient Client)
+        {
+            try
+            {
+                using (Client)
+                using (var Ssl = new SslStream(Client.GetStream(), false))
+                {
+                    Ssl.AuthenticateAsServer(m_Certificate, false, SslProtocols.Tls12, false);
+                    while (true)
+                    {
+                        string RequestLine = ReadLine(Ssl);
+                        if (string.IsNullOrEmpty(RequestLine)) return;
+                        var Headers = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
+                        for (string Line = ReadLine(Ssl); !string.IsNullOrEmpty(Line); Line = ReadLine(Ssl))
+                        {
+                            int Colon = Line.IndexOf(':');
+                            if (Colon > 0) Headers[Line.Substring(0, Colon).Trim()] = Line.Substring(Colon + 1).Trim();
+                        }
+                        string Value;
+                        if (Headers.TryGetValue("Expect", out Value) && Value.Equals("100-continue", StringComparison.OrdinalIgnoreCase))
+                            Write(Ssl, Encoding.ASCII.GetBytes("HTTP/1.1 100 Continue\r\n\r\n"));
+                        byte[] Body = ReadBody(Ssl, Headers);
+                        string ContentType;
+                        Headers.TryGetValue("Content-Type", out ContentType);
+                        bool Text = (ContentType ?? "").StartsWith("application/grpc-web-text", StringComparison.OrdinalIgnoreCase);
+                        if (Text) Body = Convert.FromBase64String(Encoding.ASCII.GetString(Body));
+
+                        // Path: /GRPCContracts.SPIAgent_gRPC/<Method>
+                        string Path = RequestLine.Split(' ')[1];
+                        string Method = Path.Substring(Path.LastIndexOf('/') + 1);
+                        byte[] Message = Body.Length >= 5 ? SubArray(Body, 5, Body.Length - 5) : new byte[0];
+                        byte[] Reply = m_Service.Answer(Method, Message);
+
+                        var Out = new MemoryStream();
+                        if (Reply != null) WriteFrame(Out, 0x00, Reply);
+                        WriteFrame(Out, 0x80, Encoding.ASCII.GetBytes(Reply != null
+                            ? "grpc-status: 0\r\ngrpc-message: \r\n"
+                            : "grpc-status: 12\r\ngrpc-message: Method not found\r\n"));
+                        byte[] ResponseBody = Out.ToArray();
+                        if (Text) ResponseBody = Encoding.ASCII.GetBytes(Convert.ToBase64String(ResponseBody));
+                        Write(Ssl, Encoding.ASCII.GetBytes(string.Format(
+                            "HTTP/1.1 200 OK\r\nContent-Type: {0}\r\nContent-Length: {1}\r\n\r\n",
+                            Text ? "application/grpc-web-text+proto" : "application/grpc-web+proto", ResponseBody.Length)));
+                        Write(Ssl, ResponseBody);
+                    }
+                }
+            }
+            catch (Exception)
+            {
+                // The client went away; its connection is closed.
+            }
+        }
+
+        private static byte[] ReadBody(Stream S, Dictionary<string, string> Headers)
+        {
+            string Value;
+            if (Headers.TryGetValue("Content-Length", out Value))
+                return ReadExactly(S, int.Parse(Value));
+            var Body = new MemoryStream();
+            if (Headers.TryGetValue("Transfer-Encoding", out Value) && Value.IndexOf("chunked", StringComparison.OrdinalIgnoreCase) >= 0)
+            {
+                while (true)
+                {
+                    int Size = Convert.ToInt32(ReadLine(S).Split(';')[0].Trim(), 16);
+                    if (Size == 0)
+                    {
+                        while (!string.IsNullOrEmpty(ReadLine(S))) { }
+                        break;
+                    }
+                    byte[] Chunk = ReadExactly(S, Size);
+                    Body.Write(Chunk, 0, Chunk.Length);
+                    ReadLine(S);
+                }
+            }
+            return Body.ToArray();
+        }
+
+        private static string ReadLine(Stream S)
+        {
+            var Line = new StringBuilder();
+            int B;
+            while ((B = S.ReadByte()) >= 0)
+            {
+                if (B == '\n') return Line.ToString().TrimEnd('\r');
+                Line.Append((char)B);
+            }
+            return Line.Length > 0 ? Line.ToString() : null;
+        }
+
+        private static byte[] ReadExactly(Stream S, int Count)
+        {
+            byte[] Buffer = new byte[Count];
+            int Done = 0;
+            while (Done < Count)
+            {
+                int N = S.Read(Buffer, Done, Count - Done);
+                if (N <= 0) throw new EndOfStreamException();
+                Done += N;
+            }
+            return Buffer;
+        }
+
+        private static void WriteFrame(Stream S, byte Flags, byte[] Data)
+        {
+            S.WriteByte(Flags);
+            S.WriteByte((byte)(Data.Length >> 24));
+            S.WriteByte((byte)(Data.Length >> 16));
+            S.WriteByte((byte)(Data.Length >> 8));
+            S.WriteByte((byte)Data.Length);
+            S.Write(Data, 0, Data.Length);
+        }
+
+        private static void Write(Stream S, byte[] Data)
+        {
+            S.Write(Data, 0, Data.Length);
+            S.Flush();
+        }
+
+        private static byte[] SubArray(byte[] Data, int Start, int Count)
+        {
+            byte[] Result = new byte[Count];
+            Array.Copy(Data, Start, Result, 0, Count);
+            return Result;
+        }
+
+        /// <summary>
+        /// A self-signed certificate for localhost with its private key, made at start through
+        /// Mono.Security (Mono's runtime has no CertificateRequest).
+        /// </summary>
+        private static X509Certificate2 CreateCertificate()
+        {
+            RSA Key = new RSACryptoServiceProvider(2048);
+            var Builder = new Mono.Security.X509.X509CertificateBuilder(3)
+            {
+                SerialNumber = Guid.NewGuid().ToByteArray(),
+                IssuerName = "CN=localhost",
+                SubjectName = "CN=localhost",
+                SubjectPublicKey = Key,
+                NotBefore = DateTime.UtcNow.AddDays(-1),
+                NotAfter = DateTime.UtcNow.AddYears(1),
+                Hash = "SHA256"
+            };
+            byte[] Der = Builder.Sign(Key);
+            var Pfx = new Mono.Security.X509.PKCS12() { Password = "" };
+            Pfx.AddCertificate(new Mono.Security.X509.X509Certificate(Der));
+            Pfx.AddPkcs8ShroudedKeyBag(Key);
+            return new X509Certificate2(Pfx.GetBytes(), "", X509KeyStorageFlags.Exportable);
+        }
+
+        public void Dispose()
+        {
+            if (m_Disposed) return;
+            m_Disposed = true;
+            m_Listener.Stop();
+        }
+    }
+}
