@@ -1,5 +1,6 @@
 using static SPIBaseSource;
 using JalmeDor;
+using TallaRen.MELRADEXHubProxy;
 using BraleLix;
 using LandaRia;
 using SPIStdEnumLib;

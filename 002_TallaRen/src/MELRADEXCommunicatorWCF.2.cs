@@ -25,6 +25,7 @@ using SPIComConfigLib;
 using JalmeDor;
 using MELRADEXServiceBusLib;
 using BraleLix;
+using ISPIFileJrnlCallback = ZalveDor.ISPIFileJrnlCallback;
 
 namespace TallaRen
 {

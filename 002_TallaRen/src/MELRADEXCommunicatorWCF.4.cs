@@ -16,6 +16,8 @@ using JalmeDor;
 using SPIComConfigLib;
 using LandaRia;
 using SPIStdBaseWLib;
+using ISPIFileJrnlCallback = ZalveDor.ISPIFileJrnlCallback;
+using ISPIStatusCallback = ZalveDor.ISPIStatusCallback;
 
 namespace TallaRen
 {
@@ -235,7 +237,7 @@ namespace TallaRen
 				else
 				{
 					StatusAbortClient();
-					AsyncCommand.Ex = new LandaRia.SPIException(SPIBaseSource.cSPI, true, null,0 ,m_Connector.TimeoutMessage(StartTime) + "Service=Status Service. ", SPIBase.EventSeverity.esFatal, SPIBase.EventCategory.ecNetwork, "");
+					AsyncCommand.Ex = new LandaRia.SPIException(SPIBaseSource.cSPI, true, null,0 ,m_Connector.TimeoutMessage(StartTime, true) + "Service=Status Service. ", SPIBase.EventSeverity.esFatal, SPIBase.EventCategory.ecNetwork, "");
 				}
 			}
 		}
@@ -271,7 +273,7 @@ namespace TallaRen
 		/// If the connection is already dropped and we need to tear down the client.
 		/// The client has to be torndown to reset software state regarding the closed connection.
 		/// </param>
-		private void StatusDropConnection(bool AlreadyDropped)
+		private void StatusDropConnection(bool AlreadyDropped = false)
 		{
 			// A null lock is tolerated only for a hub service; that case still reaches WaitOne
 			// below.

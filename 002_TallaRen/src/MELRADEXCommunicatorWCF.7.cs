@@ -18,6 +18,7 @@ using JalviLia;
 using LandaRia;
 using SPIStdEnumLib;
 using SPIStdBaseWLib;
+using IFileIOCallback = ZalveDor.IFileIOCallback;
 
 namespace TallaRen
 {
@@ -223,7 +224,7 @@ namespace TallaRen
             m_Connector.RDCVersion = ServiceStatus.RDCVersion;
             m_Connector.MinimumRDCVersion = ServiceStatus.MinimumRDCVersion;
             // Copies are delayed whenever the service reports the NoFastFileWrite feature flag.
-            m_Connector.DelayFileCopies = (ServiceStatus.SystemFeatureFlags & AgentConfig.AgentFeatureFlags.NoFastFileWrite) == AgentConfig.AgentFeatureFlags.NoFastFileWrite;
+            m_Connector.DelayFileCopies = (ServiceStatus.SystemFeatureFlags & IOServiceStatus.SystemFeatures.DelayFileCopies) == IOServiceStatus.SystemFeatures.DelayFileCopies;
 
             if (ServiceStatus.ConnectionsLatency != null)
             {
@@ -660,7 +661,7 @@ namespace TallaRen
 
                     // The copy-delay setting follows the flag on the latest response, so it can be
                     // switched both on and off.
-                    m_Connector.DelayFileCopies = (FileTaskRequestEx.Flags & ActionPath.ActionPathFlags.NoFastFileWrite) == ActionPath.ActionPathFlags.NoFastFileWrite;
+                    m_Connector.DelayFileCopies = ((ActionPath.ActionPathFlags)FileTaskRequestEx.Flags & ActionPath.ActionPathFlags.NoFastFileWrite) == ActionPath.ActionPathFlags.NoFastFileWrite;
                 }
             }
             catch (Exception ex2)

@@ -13,6 +13,7 @@ using BraleLix;
 using VelvaTec;
 using LandaRia;
 using SPIStdBaseWLib;
+using IFileIOCallback = ZalveDor.IFileIOCallback;
 
 namespace TallaRen
 {

@@ -18,6 +18,7 @@ using VelvaTec;
 using static LandaRia.SPIBase;
 using static BraleLix.SPIConnector;
 using System.Linq;
+using IFileIOCallback = ZalveDor.IFileIOCallback;
 
 namespace TallaRen
 {
@@ -598,63 +599,6 @@ namespace TallaRen
             }
         }
         #endregion
-
-        /// <summary>
-        /// This resolves the service by discovery and then connects. Lookup errors and the
-        /// design-time hub case come back inside the response's exception instead of being thrown.
-        /// </summary>
-        public async Task<ConnectToServiceResponse> FileIOConnectAsync(bool TestConnect, Guid JobId, string JobDisplayId, Guid AgentConfigId, bool RetryTimeouts, bool FromHubService)
-        {
-            int OldTraceLevel = 0;
-
-            ConnectToServiceResponse Response;
-            try
-            {
-                OldTraceLevel = SPIBaseSource.cSPI.SPIEnter($"{this.ModuleName}.{nameof(FileIOConnectAsync)}");
-
-                if (SPIBaseSource.cSPI.cSPILog.LogIsActive)
-                {
-                    SPIBaseSource.cSPI.cSPILog.InsertMsg($"SourceId={m_ConnectorSet.SourceId}", true, true);
-                }
-
-                if (FromHubService == false)
-                {
-                    var response = LookupService(m_Connector.ServiceName, JobId);
-                    // An empty discovery result on a non-hub connector during a real connect
-                    // returns the design-time-hub information only when invalidating the session
-                    // fails. When it succeeds, control falls through to the generic failure below.
-                    if (TestConnect == false && (string.IsNullOrEmpty(response.DiscoveryXML) && !m_Connector.IsHubService))
-                    {
-                        if (InvalidateAgentManagerSessionv2() == false)
-                        {
-                            Response = new ConnectToServiceResponse();
-                            Response.MELRADEXEx = new SPIException(SPIBaseSource.cSPI, null, 0, null, EventSeverity.Information, EventCategory.Common_AgentDesignTimeHub);
-                            return Response;
-                        }
-                    }
-                    else if (response.ExData != null)
-                    {
-                        Response = new ConnectToServiceResponse();
-                        Response.MELRADEXEx = response.ExData.CreateMELRADEXException(SPIBaseSource.cSPI);
-                        return Response;
-                    }
-                    else
-                    {
-                        return await ConnectUsingDiscoveryInfoAsync(JobId, JobDisplayId, TestConnect, response.DiscoveryXML, RetryTimeouts);
-                    }
-                }
-            }
-            finally
-            {
-                SPIBaseSource.cSPI.SPIExit(OldTraceLevel);
-            }
-
-            // This point is reached when FromHubService is true or after a successful session
-            // invalidation, and both cases report a connect failure.
-            Response = new ConnectToServiceResponse();
-            Response.MELRADEXEx = new SPIException(SPIBaseSource.cSPI, null, 0, "Failed to connect to file I/O service.");
-            return Response;
-        }
 
         public void Dispose()
         {

@@ -376,7 +376,7 @@ namespace TallaRen
         /// the await on the service status; both are released only at the end. DropConnection takes
         /// the same two in the reverse order, so its wait for the hub lock is kept to 15 ms.
         /// </summary>
-        public async Task<LandaRia.SPIException> HubConnectToServiceAsync(Guid AgentConfigId, bool RetryTimeouts = true)
+        public async Task<LandaRia.SPIException> HubConnectToServiceAsync(Guid AgentConfigId = default, bool RetryTimeouts = true)
         {
 
             SPIException ReturnedEx = null;
@@ -544,7 +544,7 @@ namespace TallaRen
                     ReturnedEx = null;
                     ReturnValue = true;
 
-                    this.cSPI.cSPILog.InsertMsg("HubConnectToService successfully connected. ", true, true);
+                    cSPI.cSPILog.InsertMsg("HubConnectToService successfully connected. ", true, true);
                     // The configured timeout applies only after the status check has succeeded;
                     // the status call itself runs with the binding's own timeout. For example,
                     // ResolvedTimeoutSeconds = 60 gives a one-minute limit per call.

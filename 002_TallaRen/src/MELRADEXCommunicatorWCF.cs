@@ -709,6 +709,7 @@ namespace TallaRen
                 m_Connector = Connector;
                 m_ConnectorSet = ConnectorSet;
                 clsSPIComConfig = ComConfig;
+                FileIOConnectionSet = new FileIOConnectionSet(Connector, ConnectorSet, this);
                 m_LockHubClient.MutexName = "m_LockHubClient." + ComputerName;
                 // Turns on the certificate validation policy named "SureSyncSSL" before any
                 // channel is opened.

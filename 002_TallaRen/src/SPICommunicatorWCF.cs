@@ -25,7 +25,7 @@ namespace TallaRen
 {
     public partial class SPICommunicatorWCF : ISPICommunicator, IDisposable
     {
-        public async Task<MFTServiceStatus> HubGetServiceStatusAsync(bool SkipConnect, bool RetryTimeouts, MFTServiceStatus.Status_Flags ClientFlags)
+        public async Task<MFTServiceStatus> HubGetServiceStatusAsync(bool SkipConnect, bool RetryTimeouts, MFTServiceStatus.Status_Flags ClientFlags = default)
         {
             string Source = ModuleName + ".HubGetServiceStatusAsync";
             // Task.Delay(0) returns a completed task, so this await does not yield.

@@ -299,6 +299,7 @@ namespace JalmeDor
             HashProvider2008 = 65536,
             IsPullResponse = 131072,
             UseMD5ToHashFile = 262144,
+            OriginComServerName = 524288,
         }
 
 

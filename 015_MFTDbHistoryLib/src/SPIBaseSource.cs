@@ -2,585 +2,475 @@ using System;
 using System.Diagnostics;
 using System.Globalization;
 using System.Linq;
-using System.Net.NetworkInformation;
 using System.Reflection;
 using System.Resources;
-using LandaRia;
+using System.Security.Cryptography;
+using System.Text;
+using Microsoft.Win32.SafeHandles;
 using SPIStdEnumLib;
+using LandaRia;
 
-/// <summary>
-/// Lazily creates and holds the single shared SPIBase, the text resource manager and the install
-/// path for the calling assemblies.
-/// </summary>
+// Common Source code inserted into all assemblies to provide common functionality for Msg and SPIBase Framework operation
+
 internal static class SPIBaseSource
 {
-  private static ResourceManager m_TextResourceMgr;
-  private static bool m_MsgInit;
-  private static SPIBase _cSPI = null;
+	/// <summary>
+	/// Backing field for cSPI. Null means not yet bootstrapped, which IsSPICommonInitialized tests
+	/// without creating an instance.
+	/// </summary>
+	private static SPIBase _cSPI = null;
 
-  internal static SPIBase cSPI
-  {
-    get
-    {
-      if (_cSPI == null)
-      {
-        // If SPIBase has not been setup during program initiation, set it up using the current thread ID, product & product assemblie names & versions.
-        _cSPI = new SPIBase("SPI", default(SPIBase.ProductIds), SPI_ProductVersion(), SPI_AssemblyFileVersion(), false, default(SPIBase.SPIProgramIds));
-        // Note that the SPI version format differs from the Product version format.
-        // SPI version format: SPIProductFilterVersion SPIMajorVersion.SPIMinorVersion.SPIBuild
-        // Product version format: Major.Minor.Build.Revision
-      }
-      return _cSPI;
-    }
+	internal static SPIBase cSPI
+	{// Application global configuration settings
+		get {
+			if (_cSPI == null) {
+				// Bootstrap it when this object is first used.  However it can never be recreated since list of Public Subscribers are statically stored in it.
+				_cSPI = new SPIBase("SPI", default(SPIBase.ProductIds), SPI_ProductVersion(), SPI_AssemblyFileVersion(), false); // .psdscriptconvert{ internal_spi = true, productid = '.Disabled.', }
+			}
+			return _cSPI;
+		}
+		set {
+			// Assigning null clears the instance, and any value is accepted while none exists.
+			// Once set, only the same instance is accepted silently.
+			if (value == null || _cSPI == null) {
+				_cSPI = value;
+			} else if (value != _cSPI) {
+				// A different instance is rejected by logging with a stack trace instead of
+				// replacing the one already in use.
+				_cSPI.cSPILog.InsertMsg(string.Format("Attempt to change instance of SPIBase from Instance={0} to {1} ignored. ", _cSPI.InstanceId.ToString(), value.InstanceId.ToString()) + Environment.NewLine + SPIBase.StackTrace(true, 1), true, true);
+			}
+		}
+	}
+	/// <summary>
+	/// Checks the backing field directly so that callers can test initialization without triggering
+	/// the bootstrap in the cSPI getter.
+	/// </summary>
+	internal static bool IsSPICommonInitialized { // .psdscriptconvert{ internal_spi = true, }
+		get {
+			return(_cSPI != null);
+		}
+	}
 
-    set
-    {
+	// --  Message Functions an entire family of functions used to lookup text entries for an assembly
+	private static readonly object m_LockTextResourceMgr = new object();
+	private static ResourceManager m_TextResourceMgr;
+	private static bool m_SPI_MsgEnabled = true;
+	private static readonly CultureInfo m_EnglishCultureInfo = new CultureInfo("en-US"); // .psdscriptconvert{internal_spi = true, textfile='spi_source.cs',  define = 'm_EnglishCultureInfo'}
+	private static bool m_MsgInit = false;
 
-      // If first time always set; otherwise, only set if matches current value to avoid unintended instantiation by some assembly.
-      if (value == null || _cSPI == null)
-      {
-        _cSPI = value;
-      }
-      else if (!ReferenceEquals(value, _cSPI))
-      {
-        LandaRia.SPILog cLog = _cSPI.cSPILog;
-        cLog.InsertMsg(string.Format("Attempt to change instance of SPIBase from Instance={0} to {1} ignored. ", _cSPI.InstanceId.ToString(), value.InstanceId.ToString()) + Environment.NewLine + SPIBase.StackTrace(true, 1), true, true);
-      }
-    }
-  }
+	/// <summary>
+	/// Finds and caches the ResourceManager for the first manifest resource ending in
+	/// ".spitext.resources". ForceInit discards the cached manager and searches again.
+	/// </summary>
+	internal static ResourceManager TextResourceMgr(bool ForceInit = false)
+	{ // Do not convert this if statement 
+		lock (m_LockTextResourceMgr)
+		{
+			// After the first call the cached result is returned even when it is null, so a
+			// missing resource is searched for only once unless ForceInit is passed.
+			if (m_MsgInit)
+			{
+				if (ForceInit)
+				{
+					m_TextResourceMgr = null;
+				}
+				else
+				{
+					return m_TextResourceMgr;
+				}
+			}
+			// The flag is set before the search so that an assembly with no matching resource is
+			// not rescanned on every call.
+			m_MsgInit = true;
+			if (m_TextResourceMgr == null)
+			{
+				foreach (string res in Assembly.GetCallingAssembly().GetManifestResourceNames())
+				{
+					if (res.ToLower().EndsWith(".spitext.resources"))
+					{
+						// Removes the ".resources" suffix, which is 10 characters, because
+						// ResourceManager expects the base name. For example
+						// "App.SpiText.resources" becomes "App.SpiText".
+						m_TextResourceMgr = new ResourceManager(res.Substring(0, res.Length - 10), Assembly.GetCallingAssembly());
+						break;
+					}
+				}
+			}
+		}
+		// This runs outside the lock. Setting SPI_MsgEnabled calls no lookup, but SPI_Msg below
+		// calls back into this method, and that call takes the cached path because m_MsgInit is
+		// already true.
+		if (m_TextResourceMgr == null)
+		{
+			SPI_MsgEnabled = false;
+		}
+		else
+		{
+			SPI_Msg("xlxll"); // Add text message as a low level debugging check for text message timing detection.
+		}
+		return m_TextResourceMgr;
+	}
 
-  internal static bool IsSPICommonInitialized
-  {
-    get
-    {
-      return _cSPI != null;
-    }
-  }
+	internal static bool SPI_MsgEnabled
+	{ // .psdscriptconvert{ internal_spi = true,  define = 'm_EnglishCultureInfo', }
+		get {
+			if (TextResourceMgr() == null)
+			{
+				m_SPI_MsgEnabled = false;
+			}
+			return m_SPI_MsgEnabled;
+		}
+		set {
+			m_SPI_MsgEnabled = value;
+		}
+	}
 
+	/// <summary>
+	/// Returns the text for Key in the current UI culture, or "Undefined Msg: Key" when it is
+	/// missing or the lookup fails. This method never throws to the caller.
+	/// </summary>
+	internal static string SPI_Msg(string Key)
+	{ // .psdscriptconvert{ internal_spi = true, textfile = 'spi_source.cs', define = 'm_EnglishCultureInfo', }
+	  // -- Usually used for formatted messages
+		string MsgValue = null;
 
-  /// <summary>
-  /// Returns the text resource manager, locating it once from the calling assembly's manifest
-  /// resources. Returns null when no resource ending in ".spitext.resources" exists, and messages
-  /// are then disabled.
-  /// </summary>
-  internal static ResourceManager TextResourceMgr(bool ForceInit = false)
-  {
-    lock (m_LockTextResourceMgr)
-    {
-      // Attempt to get resource text only once, to avoid performance overhead.
+		try
+		{
+			var tempVar = TextResourceMgr();
+			if (tempVar != null)
+			{
+				MsgValue = TextResourceMgr().GetString(Key);
+			}
+			if (MsgValue == null)
+			{
+				MsgValue = "Undefined Msg: " + Key;
+			}
+			else if (! CultureInfo.CurrentUICulture.Name.StartsWith("en-"))
+			{ // Not English based language check cache in the backup language
+				// The _cSPI null check comes first so that a lookup during cSPI bootstrap does not
+				// recursively construct SPIBase through the getter.
+				if (_cSPI != null && cSPI.cSPILog.LogIsActive)
+				{ // Avoid entering this loop and creating class references while still initializing cSPI.
+					string tempVar2 = tempVar.GetString(Key, m_EnglishCultureInfo);
+					// For non-English UI cultures, the English text is logged alongside so that
+					// logs stay readable when it differs from the localized text.
+					if (tempVar2 != MsgValue)
+					{
+						_cSPI.cSPILog.InsertMsg("SPI_Msg " + Key + "=" + tempVar2.ToString());
+					}
+				}
+			}
+		}
+		catch (MissingManifestResourceException ex)
+		{
+			// Errors are reported only once cSPI exists, because SPI_AssertErrAttach would
+			// otherwise bootstrap SPIBase from inside a message lookup.
+			if (IsSPICommonInitialized)
+			{
+				SPI_AssertErrAttach(ex);
+			}
+			SPI_MsgEnabled = false;
+			MsgValue = "Undefined Msg: " + Key;
+		}
+		catch (Exception ex)
+		{
+			if (IsSPICommonInitialized)
+			{
+				SPI_AssertErrAttach(ex);
+			}
+			MsgValue = "Undefined Msg: " + Key;
+		}
 
-      // !!! IMPORTANT: Do NOT use any other SPI methods to create log lines within this method, as that would include additional msgs. 
-      // Any additional Msgs would potially return a different resource manager from that expected as this function could be called through a reentrant call.
+		return MsgValue;
+	}
 
-      if (m_MsgInit)
-      {
-        // ForceInit discards the cached manager so the resource search runs again; without it
-        // every later call returns the first result, even a null one.
-        if (ForceInit)
-        {
-          m_TextResourceMgr = null;
-        }
-        else
-        {
-          return m_TextResourceMgr;
-        }
+	/// <summary>
+	/// Same as SPI_Msg(Key), but looks the text up in the given culture instead of the current UI
+	/// culture.
+	/// </summary>
+	internal static string SPI_Msg(string Key, CultureInfo CultureInfo)
+	{ // .psdscriptconvert{ internal_spi = true, }
+		string MsgValue = null;
 
-      }
+		try
+		{
+			var tempVar = TextResourceMgr();
+			if (tempVar != null)
+			{
+				MsgValue = TextResourceMgr().GetString(Key, CultureInfo);
+			}
+			if (MsgValue == null)
+			{
+				MsgValue = "Undefined Msg: " + Key;
+			}
+			else if (! CultureInfo.CurrentUICulture.Name.StartsWith("en-"))
+			{ // Not English based language check cache in the backup language
+				if (_cSPI != null && cSPI.cSPILog.LogIsActive)
+				{
+					string tempVar2 = tempVar.GetString(Key, m_EnglishCultureInfo);
+					if (tempVar2 != MsgValue)
+					{
+						_cSPI.cSPILog.InsertMsg("SPI_Msg " + Key + "=" + tempVar2.ToString());
+					}
+				}
+			}
+		}
+		catch (MissingManifestResourceException ex)
+		{
+			if (IsSPICommonInitialized)
+			{
+				SPI_AssertErrAttach(ex);
+			}
+			SPI_MsgEnabled = false;
+			MsgValue = "Undefined Msg: " + Key;
+		}
+		catch (Exception ex)
+		{
+			if (IsSPICommonInitialized)
+			{
+				SPI_AssertErrAttach(ex);
+			}
+			MsgValue = "Undefined Msg: " + Key;
+		}
 
-      // Set before the search so that a reentrant call returns the cached value instead of loading
-      // a second resource set.
-      m_MsgInit = true;  // Ensure that we do not attempt to initialize again, to avoid another resource bundle being loaded and obliterating previously loaded assembly.
+		return MsgValue;
+	}
 
-      // Create new resource manager & set it to English with US locale.
-      if (m_TextResourceMgr == null)
-      {
-        // GetCallingAssembly is evaluated here and again in the constructor below; both must
-        // resolve to the same assembly for the base name to match its resources.
-        foreach (var m_RM in Assembly.GetCallingAssembly().GetManifestResourceNames())
-        {
+	/// <summary>
+	/// Looks up message number MsgNumber and applies Inserts. The returned text is localized, and
+	/// the English form, when fetched, is only logged, in the finally block.
+	/// </summary>
+	internal static string SPI_Msg(int MsgNumber, params string[] Inserts)
+	{ // .psdscriptconvert{ internal_spi = true, textfile = 'spi_source.cs', define = 'm_EnglishCultureInfo', }
+		string MsgValue = "";
+		string MsgValueE = "";
 
-          // List of available cultures: https://learn.microsoft.com/en-us/dotnet/api/system.globalization.cultureinfo.getcultures?view=net-7.0#system-globalization-cultureinfo-getcultures(system-globalization-culturetypes)
+		try
+		{
+			var segResource = TextResourceMgr();
+			if (segResource != null)
+			{
+				MsgValueE = TextResourceMgr().GetString(MsgNumber.ToString());
+			}
+			if (MsgValueE == null)
+			{
+				MsgValueE = "Undefined Msg: " + MsgNumber.ToString();
+			}
+			else if (! CultureInfo.CurrentUICulture.Name.StartsWith("en-"))
+			{ // Not English based language check cache in the backup language
+				if (_cSPI != null && cSPI.cSPILog.LogIsActive)
+				{ // Avoid entering this loop and creating class references while still initializing cSPI.
+					MsgValue = segResource.GetString(MsgNumber.ToString(), m_EnglishCultureInfo);
+				}
+			}
 
-          // Specific cultures begin with something like en-US, uz-Cryl-UZ  ".spitext.fr-FR.resources"
-          // Neutral cultures begin with just en, uz-Cryl   ".spitext.fr.resources"
+			// With placeholders, Inserts are formatted into them. Without any, they are appended
+			// separated by spaces. For example, "Copy failed" with ("a","b") gives "Copy failed a
+			// b".
+			if (Inserts.Length > 0)
+			{
+				if (MsgValueE.IndexOf('{') >= 0)
+				{
+					MsgValueE = string.Format(MsgValueE, Inserts);
+					if (string.IsNullOrWhiteSpace(MsgValue) == false)
+					{
+						MsgValue = string.Format(MsgValue, Inserts);
+					}
+				}
+				else
+				{ // No indexes -- just append explicit inserts entries as free format at end of message
+					MsgValueE += " " + string.Join(" ", Inserts);
+					if (string.IsNullOrWhiteSpace(MsgValue) == false)
+					{
+						MsgValue += " " + string.Join(" ", Inserts);
+					}
+				}
+			}
+		}
+		catch (FormatException ex)
+		{ // This usage pattern is used by SPIBase Sources so we must deliveron this usecase by allowing the apps to open the inserts four times.
+			int iINS = 0;
+			string sAddl = "";
+			string sRet = null;
+			foreach (string sINS in Inserts) // .psdscriptconvert{psproprecharfind='Inserts'}
+			{
+				sRet = MsgValueE.Replace("{" + iINS.ToString() + "}", sINS);
+				if (sRet == MsgValueE)
+				{
+					sAddl += " " + sRet;
+				}
+				else
+				{
+					MsgValueE = sRet;
+				}
+				if (string.IsNullOrWhiteSpace(MsgValue) == false)
+				{
+					sRet = MsgValue.Replace("{" + iINS.ToString() + "}", sINS);
+					if (sRet == MsgValue)
+					{
+						sAddl += " " + sRet;
+					}
+					else
+					{
+						MsgValue = sRet;
+					}
+				}
+				iINS++;
+			}
+			MsgValueE += sAddl;
+			if (string.IsNullOrWhiteSpace(MsgValue) == false)
+			{
+				MsgValue += sAddl;
+			}
+		}
+		catch (MissingManifestResourceException ex)
+		{
+			if (IsSPICommonInitialized)
+			{
+				SPI_AssertErrAttach(ex);
+			}
+			SPI_MsgEnabled = false;
+			MsgValueE = "Undefined Msg: " + MsgNumber.ToString();
+		}
+		catch (Exception ex)
+		{
+			if (IsSPICommonInitialized)
+			{
+				SPI_AssertErrAttach(ex);
+			}
+			MsgValueE = "Undefined Msg: " + MsgNumber.ToString();
+		}
+		finally
+		{
+			// Logging happens in finally so that the English form is recorded even when formatting
+			// failed.
+			if (string.IsNullOrWhiteSpace(MsgValue) == false && _cSPI != null && cSPI.cSPILog.LogIsActive)
+			{
+				_cSPI.cSPILog.InsertMsg(MsgValue);
+			}
+		}
 
-          // The resource files generally have an entry with the last 3 parts as the resources part 
-          // suffix like fr-FR.resources, fr.resources, fr-CA.resources, es-ES.resources, es.resources, en-US.resources
+		return MsgValueE;
+	}
 
-          if (m_RM.ToLower().EndsWith(".spitext.resources"))
-          {
-            // Create Resource Manager to deal with SPITextXX.resourceds files that are part of EXE assembly.
-            // Format of m_RM as stored in assembly can differ between environments running so we need to handle that by not assuming the namespace of the main MFTWPFLib progid.
+	/// <summary>
+	/// Compares the first 8 bytes of this assembly's public key token, read big-endian, with Token.
+	/// An unsigned assembly has an empty token, so indexing it throws instead of returning false.
+	/// </summary>
+	internal static bool SPI_MsgToken(ulong Token, bool RaiseError = true)
+	{
+		var sba = Assembly.GetExecutingAssembly().GetName().GetPublicKeyToken();
+		ulong ArTok = 0;
+		for (int iA = 0; iA <= 7; iA++)
+		{ // Manual encoding for port to COM.  No BitCoverter.Tolong(sba, index)
+			ArTok = (ArTok << 8) | sba[iA];
+		}
 
-            // Because there is a potential for reentrance (due to this function performing some functions), need to store result into local object first.
+		if (ArTok != Token)
+		{
+			if (RaiseError)
+			{
+				throw new ApplicationException("Assembly has invalid signature. ");
+			}
+			else
+			{
+				return false;
+			}
+		}
+		return true;
+	}
 
-            m_TextResourceMgr = new ResourceManager(m_RM.Substring(0, m_RM.Length - 10), Assembly.GetCallingAssembly());
-            // Only the first matching resource is used. The Substring drops the 10 characters of
-            // ".resources", so "X.spitext.resources" becomes base name "X.spitext".
-            break;
-          }
-        }
-      }
-    }
+	internal static string SPI_ProductVersion()
+	{
+		string sPV = null;
 
-    // Always test item which also does set of m_TextResourceMgr to a valid object.
-    if (m_TextResourceMgr == null)
-    {
-      // This runs outside the lock, so the property setter only stores the flag and must not call
-      // back into this method.
-      SPI_MsgEnabled = false;
-    }
-    else
-    {
-      // Looks up a key that is not expected to exist, only to run SPI_Msg once after a manager has
-      // been found; the returned text is discarded.
-      SPI_Msg("xlxll"); // Alas but a dirty trick because SPI_Msg depends on TextResourceMgr() being called and if there, etc. but it enables it to be active so set to false in SPI_Msg.
-    }
+		try
+		{
+			sPV = FileVersionInfo.GetVersionInfo(Assembly.GetCallingAssembly().Location).ProductVersion;
+			// Removes any "+..." suffix from the product version. For example "9.1.0+branch"
+			// becomes "9.1.0". A '+' at index 0 is kept.
+			var iPlus = sPV.LastIndexOf("+");
+			if (iPlus > 0)
+			{ // directory/branch information
+				sPV = sPV.Substring(0, iPlus);
+			}
+		}
+		catch (Exception ex)
+		{
+			if (_cSPI != null)
+			{
+				_cSPI.SPI_ErrAttach(0, "", RaiseIt: false, Exception: ex, Suffix: "");
+			}
+			// Any failure, including a null ProductVersion, yields "(Unknown)" so that SPIBase
+			// construction can still proceed.
+			sPV = "(Unknown)";
+		}
 
-    return m_TextResourceMgr;
-  }
+		return sPV;
+	}
 
-  private static readonly object m_LockTextResourceMgr = new object();
+	internal static string SPI_AssemblyFileVersion()
+	{
+		try
+		{
+			return FileVersionInfo.GetVersionInfo(Assembly.GetExecutingAssembly().Location).FileVersion;
+		}
+		catch (Exception ex)
+		{
+			if (_cSPI != null)
+			{
+				_cSPI.SPI_ErrAttach(0, "", RaiseIt: false, Exception: ex, Suffix: "");
+			}
+			return "";
+		}
+	}
+	/// <summary>
+	/// Attaches Exception to the current thread's SPIException. At Error severity or above,
+	/// buffered log lines for all threads are flushed so the failure is persisted promptly.
+	/// </summary>
+	internal static LandaRia.SPIException SPI_AssertErrAttach(Exception Exception, string Desc = "", string Suffix = "")
+	{
+		cSPI.SPI_ErrAttach(0, Desc, RaiseIt: false, Exception: Exception, Suffix: Suffix);
+		var SPIException = cSPI.SPI_ThreadException;
+		if ((int)(SPIException.EventSeverity) >= (int)LandaRia.SPIBase.EventSeverity.Error)
+		{
+			cSPI.cSPILog.FlushBufferedLinesAllThreads();
+		}
+		return SPIException ;
+	}
 
-  private static bool m_SPI_MsgEnabled = true;
-
-  private static readonly CultureInfo m_EnglishCultureInfo = new CultureInfo("en-US");
-
-  internal static bool SPI_MsgEnabled
-  {
-    get
-    {
-      // Reading the flag forces resource initialization, so a missing resource manager always
-      // reads as disabled even after it was set to true.
-      if (TextResourceMgr() == null)
-      {
-        m_SPI_MsgEnabled = false;
-      }
-      return m_SPI_MsgEnabled;
-    }
-
-    set
-    {
-      m_SPI_MsgEnabled = value;
-    }
-  }
-
-  /// <summary>
-  /// Returns the text for Key in the current UI culture, or "Undefined Msg: Key" when there is no
-  /// manager, no entry or a lookup failure. It never throws.
-  /// </summary>
-  internal static string SPI_Msg(string Key)
-  {
-    // Make sure TextResourceMgr has been initialized if not already.
-    // This return TextResourceMgr as well. If not able to initialize, disable messages.
-    // Example: TextResourceMgr().GetString(Key2) 
-
-    string ret = null;
-    try
-    {
-      // Try to get the English text in all cases which is also held as part of the build as the fall back message in cse we do not have a translated variant.
-      ResourceManager TRM = TextResourceMgr();
-      if (TRM != null)
-      {
-        ret = TextResourceMgr().GetString(Key);
-      }
-
-      if (ret == null)
-      {
-        ret = "Undefined Msg: " + Key;
-      }
-      else
-      {
-
-        // If our current culture is not English-US and we are logging English-US entries then log the English equivalent.
-        if (!CultureInfo.CurrentUICulture.Name.StartsWith("en-"))
-        {
-          // The English form is written to the log only when the UI culture is not "en-*", the log
-          // is active and the text differs from the translated text.
-          if (_cSPI != null && cSPI.cSPILog.LogIsActive)
-          {
-
-            // Fetch english / native msg text to also show in log file.
-            string EnglishMsg = TRM.GetString(Key, m_EnglishCultureInfo);
-
-            if (EnglishMsg != ret)
-            {
-              _cSPI.cSPILog.InsertMsg("SPI_Msg " + Key + "=" + EnglishMsg.ToString(), true, true);
-            }
-          }
-        }
-      }
-    }
-    // Catch case of missing assemblies. Do not attempt SPI_AssertErrAttach if SPI has not been initialized from SPI_MsgEnabled where it is not initialized.
-    catch (MissingManifestResourceException Ex)
-    {
-      // A missing resource assembly disables every later message lookup, not just this key.
-      if (IsSPICommonInitialized)
-      {
-        SPI_AssertErrAttach(Ex);
-      }
-      SPI_MsgEnabled = false;
-      ret = "Undefined Msg: " + Key;
-    }
-    catch (Exception Ex)
-    {
-
-      if (IsSPICommonInitialized)
-      {
-        SPI_AssertErrAttach(Ex);
-      }
-      ret = "Undefined Msg: " + Key;
-    }
-    return ret;
-  }
-
-  /// <summary>
-  /// Same as SPI_Msg(Key), except the lookup uses the given culture. The English log comparison
-  /// still depends on the current UI culture, not on the culture passed in.
-  /// </summary>
-  internal static string SPI_Msg(string Key, CultureInfo CultureInfo)
-  {
-
-    string ret = null;
-    try
-    {
-
-      ResourceManager TRM = TextResourceMgr();
-      if (TRM != null)
-      {
-        ret = TextResourceMgr().GetString(Key, CultureInfo);
-      }
-
-      if (ret == null)
-      {
-        ret = "Undefined Msg: " + Key;
-      }
-      else
-      {
-
-        // If our current culture is not English-US and we are logging English-US entries then log the English equivalent.
-        if (!CultureInfo.CurrentUICulture.Name.StartsWith("en-"))
-        {
-          if (_cSPI != null && cSPI.cSPILog.LogIsActive)
-          {
-
-            // Fetch english / native msg text to also show in log file.
-            string EnglishMsg = TRM.GetString(Key, m_EnglishCultureInfo);
-
-            if (EnglishMsg != ret)
-            {
-              _cSPI.cSPILog.InsertMsg("SPI_Msg " + Key + "=" + EnglishMsg.ToString(), true, true);
-            }
-          }
-        }
-      }
-    }
-    catch (MissingManifestResourceException Ex)
-    {
-      if (IsSPICommonInitialized)
-      {
-        SPI_AssertErrAttach(Ex);
-      }
-      SPI_MsgEnabled = false;
-      ret = "Undefined Msg: " + Key;
-    }
-    catch (Exception Ex)
-    {
-
-      // SPIStdLib does not have to be initialized for message to be located.
-      if (IsSPICommonInitialized)
-      {
-        SPI_AssertErrAttach(Ex);
-      }
-      ret = "Undefined Msg: " + Key;
-    }
-    return ret;
-  }
-
-  /// <summary>
-  /// Looks up the message whose key is MsgNumber as text and fills it with Inserts. Example:
-  /// "Copied {0} of {1}" with ("3", "5") gives "Copied 3 of 5". A text without "{" gets the inserts
-  /// appended, separated by spaces.
-  /// </summary>
-  internal static string SPI_Msg(int MsgNumber, params string[] Inserts)
-  {
-    // Use Params argument so allow list of strings separated by commas in a method call instead of having to format them ourselves using Arrays.
-    string MsgEnglish = "";
-    string X = "";
-    try
-    {
-      ResourceManager TRM = TextResourceMgr();
-      if (TRM != null)
-      {
-        X = TextResourceMgr().GetString(MsgNumber.ToString());
-      }
-
-      if (X == null)
-      {
-        X = "Undefined Msg: " + MsgNumber.ToString();
-      }
-      else
-      {
-
-        // If our current culture is not English-US and we are logging English-US entries then log the English equivalent.
-        if (CultureInfo.CurrentUICulture.Name.StartsWith("en-") == false)
-        {
-          // Check that we are ready to log as well, to save effort.
-          if (_cSPI != null && cSPI.cSPILog.LogIsActive)
-          {
-            // Fetch english / native msg text to also show in log file.
-            MsgEnglish = TRM.GetString(MsgNumber.ToString(), m_EnglishCultureInfo);
-          }
-        }
-      }
-
-      // Replace {n} insert strings with inserts provided using Params string.
-      // If all Insert entries cannot be found substitute them all at the end so that that there are no missing entries if they get it wrong.
-      if (Inserts.Length > 0)
-      {
-        // Crosscheck that we actually have inserts to look for. 
-        if (X.IndexOf('{') >= 0)
-        {
-          // Perform String.Format equivalent where {0}, {1} etc. are inserted into string.
-          X = string.Format(X, Inserts);
-
-          // The English text is formatted with the same inserts so that both forms agree in the
-          // log.
-          if (string.IsNullOrWhiteSpace(MsgEnglish) == false)
-          {
-            MsgEnglish = string.Format(MsgEnglish, Inserts);
-          }
-        }
-        else
-        {
-          X = X + " " + string.Join(" ", Inserts);
-          if (string.IsNullOrWhiteSpace(MsgEnglish) == false)
-          {
-            MsgEnglish = MsgEnglish + " " + string.Join(" ", Inserts);
-          }
-        }
-      }
-    }
-    // Most likely string.Format exception where number of inserts does not match actual inserts required.
-    catch (FormatException)
-    {
-      // Fallback when the placeholders do not match the inserts. Each "{i}" is replaced by hand,
-      // and any insert with no matching placeholder is appended at the end, so no value is lost.
-      int i = 0;
-      string Y = "";
-      string Z = null;
-      foreach (var u in Inserts)
-      {
-        Z = X.Replace("{" + i.ToString() + "}", u);
-        if (Z == X)
-        {
-          // Store strings not inserted somewhere to show to indicate what was missed if all of the inserts missed. either because the users language has not been updated or through an implementation error on our part.
-          Y = Y + " " + Z;
-        }
-        else
-        {
-          X = Z;
-        }
-
-        if (string.IsNullOrWhiteSpace(MsgEnglish) == false)
-        {
-          Z = MsgEnglish.Replace("{" + i.ToString() + "}", u);
-          if (Z == MsgEnglish)
-          {
-            // Store strings not inserted somewhere to show to indicate what was missed if all of the inserts missed. either because the users language has not been updated or through an implementation error on our part.
-            Y = Y + " " + Z;
-          }
-          else
-          {
-            MsgEnglish = Z;
-          }
-        }
-
-        i += 1;
-      }
-      X = X + Y;
-      if (string.IsNullOrWhiteSpace(MsgEnglish) == false)
-      {
-        MsgEnglish = MsgEnglish + Y;
-      }
-    }
-    // Catch case of missing assemblies. Do not attempt SPI_AssertErrAttach if SPI has not been initialized from SPI_MsgEnabled where it is not initialized.
-    catch (MissingManifestResourceException Ex)
-    {
-      if (IsSPICommonInitialized)
-      {
-        SPI_AssertErrAttach(Ex);
-      }
-      SPI_MsgEnabled = false;
-      X = "Undefined Msg: " + MsgNumber.ToString();
-    }
-    catch (Exception Ex)
-    {
-      // SPIStdLib does not necessarily need to be initialized for this to work.
-      if (IsSPICommonInitialized)
-      {
-        SPI_AssertErrAttach(Ex);
-      }
-      X = "Undefined Msg: " + MsgNumber.ToString();
-    }
-    finally
-    {
-      // Runs after every path, including failures, so that the English form of a message already
-      // looked up is still logged.
-      if (string.IsNullOrWhiteSpace(MsgEnglish) == false && _cSPI != null && cSPI.cSPILog.LogIsActive)
-      {
-        _cSPI.cSPILog.InsertMsg(MsgEnglish, true, true);
-      }
-    }
-    return X;
-  }
-
-  /// <summary>
-  /// Packs the first 8 bytes of this assembly's public key token into a ulong, most significant
-  /// byte first, and compares it with Token. Example: bytes 01 02 .. 08 give 0x0102030405060708. An
-  /// unsigned assembly has a token shorter than 8 bytes, and then the indexing throws.
-  /// </summary>
-  internal static bool SPI_MsgToken(ulong Token, bool RaiseError = true)
-  {
-    // Verifies that this assembly is actually our assembly by checking token value of self.
-
-    // Our token is a ulong created from the first 8 byte values of our public key token.
-    // Our public key generates the token which is used to sign our Assemblies.
-
-    // Determine what our reported key value is.
-    byte[] reportedToken = Assembly.GetExecutingAssembly().GetName().GetPublicKeyToken();
-
-    ulong u64 = 0;
-    for (int i = 0; i <= 7; i++)
-    {
-      u64 <<= 8;
-      u64 |= reportedToken[i];
-    }
-
-    // Verify our assembly is the assembly we say it is.
-    if (u64 != Token)
-    {
-      if (RaiseError)
-      {
-        throw new ApplicationException("Assembly has invalid signature. ");
-      }
-      else
-      {
-        return false;
-      }
-    }
-    return true;
-  }
+	
+	private static string _AppPath = null;
+	public static string AppPath
+	{
+		get {
+			// Cached after the first non-blank result. A blank path from SPI_GetAppPath is queried
+			// again on the next access.
+			if (string.IsNullOrWhiteSpace(_AppPath))
+			{
+				_AppPath = cSPI.SPI_GetAppPath();
+				// In debug mode, known product ids are redirected to fixed install folders. Other
+				// ids keep the path reported by SPIBase.
+				if (cSPI.DebugMode)
+				{
+					switch (cSPI.SPI_ProductId)
+					{
+						case SPIBase.ProductIds.SPISSMFT:
+						case SPIBase.ProductIds.SPIMFTMFT:
+							_AppPath = @"C:\Program Files (x86)\BravaDor\SureSync MFT\";
+							break;
+						case SPIBase.ProductIds.SPISS9Spn:
+						case SPIBase.ProductIds.SPIMFT9Spn:
+						case SPIBase.ProductIds.SPIBUN9Spn:
+							_AppPath = @"C:\Program Files (x86)\BravaDor\SureSync 9\";
+							break;
+					}
+				}
+			}
+			return _AppPath;
+				
+		}
+	}
 
 
-  /// <summary>
-  /// Product version of the calling assembly with any "+build" suffix removed; for example
-  /// "9.1.2+abc" becomes "9.1.2". Returns "(Unknown)" on failure.
-  /// </summary>
-  internal static string SPI_ProductVersion()
-  {
-    string X;
-
-    try
-    {
-      // Do not cache this item as it is not expensive and some assemblies are capable of changing their version based on external configurations. This way avoids versions being obtained too early which would not update.
-
-      // Always use the calling assembly to return our desired calling assembly version, since note getting base lib version.
-      X = FileVersionInfo.GetVersionInfo(Assembly.GetCallingAssembly().Location).ProductVersion;
-
-      // Always strip build details post + sign if any.
-      int i = X.LastIndexOf("+");
-      // Uses i > 0 so that a leading "+" is left untouched.
-      if (i > 0)
-      {
-        X = X.Substring(0, i);
-      }
-
-    }
-    catch (System.Exception Ex1)
-    {
-      if (_cSPI != null)
-      {
-        _cSPI.SPI_ErrAttach(0, "", false, -1, false, SPIBase.EventSeverity.None, SPIBase.EventCategory.None, Ex1, "");
-      }
-      X = "(Unknown)";
-    }
-    return X;
-  }
-
-  /// <summary>
-  /// File version of this assembly itself, not of the caller. Returns an empty string on failure.
-  /// </summary>
-  internal static string SPI_AssemblyFileVersion()
-  {
-    try
-    {
-      // Always use the calling assembly to return our desired calling assembly version, since we do not 
-      // call this assembly from ANY product circumstances.
-      return FileVersionInfo.GetVersionInfo(Assembly.GetExecutingAssembly().Location).FileVersion;
-    }
-    catch (System.Exception Ex1)
-    {
-      if (_cSPI != null)
-      {
-        _cSPI.SPI_ErrAttach(0, "", false, -1, false, SPIBase.EventSeverity.None, SPIBase.EventCategory.None, Ex1, "");
-      }
-      return "";
-    }
-  }
-
-  /// <summary>
-  /// Attaches the exception to the current thread's error state and returns it. Buffered log lines
-  /// from all threads are flushed when the severity is Normal or higher, so that serious errors
-  /// reach the log.
-  /// </summary>
-  internal static SPIException SPI_AssertErrAttach(Exception Exception, string Desc = "", string Suffix = "")
-  {
-    cSPI.SPI_ErrAttach(0, Desc, false, -1, false, SPIBase.EventSeverity.None, SPIBase.EventCategory.None, Exception, Suffix);
-
-    var errorObj = cSPI.SPI_ThreadException;
-    if ((int)errorObj.EventSeverity >= (int)SPIBase.EventSeverity.Normal)
-    {
-      cSPI.cSPILog.FlushBufferedLinesAllThreads();
-    }
-    return errorObj;
-  }
-
-  private static string _AppPath;
-  public static string AppPath
-  {
-    // This generally calls the SPI MFTWPFLib and other components version to fetch the location.
-    get
-    {
-      // Cached after the first non-blank result. In debug mode the path is replaced by a fixed
-      // install folder for the product IDs listed; other products keep the path returned by
-      // SPI_GetAppPath.
-      if (string.IsNullOrWhiteSpace(_AppPath))
-      {
-        _AppPath = cSPI.SPI_GetAppPath();
-
-        if (cSPI.DebugMode)
-        {
-          switch (cSPI.SPI_ProductId)
-          {
-            case LandaRia.SPIBase.ProductIds.SPISS9Spn:
-            case LandaRia.SPIBase.ProductIds.SPIMFT9Spn:
-            case LandaRia.SPIBase.ProductIds.SPIBUN9Spn:
-              {
-                _AppPath = @"C:\Program Files (x86)\Northwind Labs\SureSync 9\";
-                break;
-              }
-
-            case LandaRia.SPIBase.ProductIds.SPISSMFT:
-            case LandaRia.SPIBase.ProductIds.SPIMFTMFT:
-              {
-                _AppPath = @"C:\Program Files (x86)\Northwind Labs\SureSync MFT\";
-                break;
-              }
-          }
-        }
-      }
-      return _AppPath;
-    }
-  }
 }

@@ -19,6 +19,15 @@ namespace MFTDbHubLib
             ValidateOrCreateBase = 0x10
         }
 
+        /// <summary>
+        /// The form the programs construct it with: their WPF theme and a blank name are for the
+        /// prompts of the UI library, as this library does not prompt; both are unused here.
+        /// </summary>
+        public MFTDbHub(SPIBase clsSPI, SPIComConfigLib.SPIComConfig clsSPIComConfig, object WPFThemes, string Unused = "")
+            : this(clsSPI, clsSPIComConfig)
+        {
+        }
+
         /// <summary>The failure ValidateDBAsync returns: the open's SPIException with its severity and category.</summary>
         public class MftDbClientStatus : SPIException
         {

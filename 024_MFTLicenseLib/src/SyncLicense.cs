@@ -1226,6 +1226,38 @@ namespace MFTLicenseLib
             }
         }
 
+        /// <summary>
+        /// GetLicensesAsync for callers that wait: Message gets its returned message text.
+        /// </summary>
+        public void GetLicenses(ref string Message, bool ForceScan = false, bool DisplayLicenses = false, List<int> ServerIdsToValidate = null, Window ParentForm = null)
+        {
+            Message = SPIBaseSource.cSPI.ExecuteAsyncFunction(() => GetLicensesAsync(ForceScan, DisplayLicenses, ServerIdsToValidate, ParentForm));
+        }
+
+        /// <summary>
+        /// VerifyLicenseAsync for callers that wait.
+        /// </summary>
+        public bool VerifyLicense(bool ForceScan, List<int> ServerIdsToValidate = null, MftEntities EntitiesContext = null)
+        {
+            return SPIBaseSource.cSPI.ExecuteAsyncFunction(() => VerifyLicenseAsync(ForceScan, ServerIdsToValidate, EntitiesContext));
+        }
+
+        /// <summary>
+        /// SaveLicenseChangesAsync with the licenses refreshed.
+        /// </summary>
+        public Task<SaveLicenseChangeResponse> SaveLicenseChangesAsync(bool ForceWrite)
+        {
+            return SaveLicenseChangesAsync(ForceWrite, true);
+        }
+
+        /// <summary>
+        /// UseServer outside a job.
+        /// </summary>
+        public SPIException UseServer(ComServiceItem ComService, string AgentReg1, string AgentReg2, Server ServerEntity, ref bool NeedLicenseUpdate)
+        {
+            return UseServer(ComService, AgentReg1, AgentReg2, ServerEntity, ref NeedLicenseUpdate, Guid.Empty, "");
+        }
+
         #region "IDisposable"
         public void Dispose()
         {

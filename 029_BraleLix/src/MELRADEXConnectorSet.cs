@@ -63,7 +63,7 @@ namespace BraleLix
         public ConcurrentDictionary<Guid, SPIConnector> ConnectorsById = new ConcurrentDictionary<Guid, SPIConnector>();
         private Guid _SourceId;
         // CommunicatorFactory
-        internal ISPICommunicatorFactory CommunicatorFactory;
+        public ISPICommunicatorFactory CommunicatorFactory;
         // Main connection configuration.
         public SPIComConfigLib.SPIComConfig clsSPIComConfig { get; set; }
         // Minimum supported agent version (used to inform users if service needs upgrade)
@@ -1066,7 +1066,7 @@ namespace BraleLix
                         string ComputerName = Response.OriginComServerName;
                         // OriginComServerName is used only when its flag bit is set. Otherwise the
                         // response is routed by ComServerName.
-                        if ((Response.Flags & SPIBaseSource.FileTaskFlags.OriginComServerName) == 0)
+                        if ((Response.Flags2 & JalmeDor.FileTaskRequest.RequestFlags2.OriginComServerName) == 0)
                         {
                             ComputerName = Response.ComServerName;
                         }

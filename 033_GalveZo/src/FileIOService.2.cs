@@ -18,6 +18,7 @@ using MELRADEXSqlLib;
 using MELRADEXServiceBusLib;
 using System.Collections.Generic;
 using ProtoBuf;
+using static GalveZo.SPIBaseSource;
 
 
 namespace GalveZo

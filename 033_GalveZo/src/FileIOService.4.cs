@@ -19,6 +19,7 @@ using JalmeDor;
 using SPICryptoLib;
 using ZalveDor;
 using JalviLia;
+using static GalveZo.SPIBaseSource;
 
 namespace GalveZo
 {

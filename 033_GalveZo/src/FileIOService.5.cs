@@ -18,6 +18,7 @@ using VelvaTec;
 using MELRADEXBrowseLib;
 using MELRADEXSqlLib;
 using MELRADEXCloudServices;
+using static GalveZo.SPIBaseSource;
 
 
 namespace GalveZo {

@@ -19,6 +19,7 @@ using JalmeDor;
 using MELRADEXComServiceBaseLib;
 using SPIComServiceSetLib;
 using ZalveDor;
+using static GalveZo.SPIBaseSource;
 
 namespace GalveZo
 {

@@ -5,6 +5,7 @@ using LandaRia;
 using JalmeDor;
 using VelvaTec;
 using SPIStdEnumLib;
+using static GalveZo.SPIBaseSource;
 
 namespace GalveZo
 {

@@ -272,9 +272,10 @@ namespace SPIComConfigLib
 
         /// <summary>
         /// The service configuration of a computer; a new one is added with one listening
-        /// configuration from the given binding, encryption and port (0 = default port).
+        /// configuration from the given access name (the computer name when empty), binding,
+        /// encryption and port (0 = default port).
         /// </summary>
-        public ServiceConfig FindOrCreateServiceConfig(string ComputerName, string ServiceName, MFTEnums.AgentConfig_Flags ConfigFlags = MFTEnums.AgentConfig_Flags.None,
+        public ServiceConfig FindOrCreateServiceConfig(string ComputerName, string AccessName, MFTEnums.AgentConfig_Flags ConfigFlags = MFTEnums.AgentConfig_Flags.None,
             MFTEnums.BindingTypes BindingType = MFTEnums.BindingTypes.TCP, MFTEnums.EncryptionTypes EncryptionType = MFTEnums.EncryptionTypes.Unknown, int PortNumber = 0,
             MFTEnums.Server_ServiceConfigsFlags lFlags = MFTEnums.Server_ServiceConfigsFlags.None)
         {
@@ -292,9 +293,9 @@ namespace SPIComConfigLib
                     Row.SendIPAddress = "";
                     Row.SystemLimitPercentOfNet = 1;
                     DB.ServiceConfigs.AddServiceConfigsRow(Row);
-                    AddAgentConfigRow(Row.ServiceConfigId, ComputerName, BindingType, EncryptionType, PortNumber, (int)ConfigFlags);
+                    AddAgentConfigRow(Row.ServiceConfigId, (AccessName ?? "").Length > 0 ? AccessName : ComputerName, BindingType, EncryptionType, PortNumber, (int)ConfigFlags);
                 }
-                return new ServiceConfig(this, Row, ServiceName);
+                return new ServiceConfig(this, Row, AccessName);
             }
         }
 
@@ -309,7 +310,7 @@ namespace SPIComConfigLib
         {
             lock (m_Lock)
             {
-                ServiceConfig SC = FindOrCreateServiceConfig(ComputerName, "", ConfigFlags, BindingType, EncryptionType, PortNumber);
+                ServiceConfig SC = FindOrCreateServiceConfig(ComputerName, AccessName, ConfigFlags, BindingType, EncryptionType, PortNumber);
                 bool Exists = DB.AgentConfigs.Any(a => a.RowState != DataRowState.Deleted && a.ServiceConfigId == SC.ServiceConfigId
                     && string.Equals(a.AccessName, AccessName, StringComparison.OrdinalIgnoreCase) && a.BindingType == (int)BindingType && a.PortNumber == PortNumber);
                 if (!Exists) AddAgentConfigRow(SC.ServiceConfigId, AccessName, BindingType, EncryptionType, PortNumber, (int)ConfigFlags);
@@ -376,12 +377,8 @@ namespace SPIComConfigLib
                         break;
                     }
                 case MFTEnums.BindingTypes.UDP:
-                    {
-                        var Udp = new UdpBinding { MaxReceivedMessageSize = MaxBuffSize, MaxBufferPoolSize = MaxBuffSize };
-                        Udp.ReaderQuotas.MaxArrayLength = MaxBuffSize;
-                        B = Udp;
-                        break;
-                    }
+                    B = CreateUdpBinding(MaxBuffSize);
+                    break;
                 default:
                     throw new ApplicationException("Invalid BindingType=" + BindingType.ToString());
             }
@@ -390,6 +387,15 @@ namespace SPIComConfigLib
             B.OpenTimeout = Timeout;
             B.CloseTimeout = Timeout;
             return B;
+        }
+
+        /// <summary>UdpBinding lives in its own assembly (System.ServiceModel.Channels), loaded only when UDP is used.</summary>
+        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+        private static Binding CreateUdpBinding(int MaxBuffSize)
+        {
+            var Udp = new UdpBinding { MaxReceivedMessageSize = MaxBuffSize, MaxBufferPoolSize = MaxBuffSize };
+            Udp.ReaderQuotas.MaxArrayLength = MaxBuffSize;
+            return Udp;
         }
 
         /// <summary>Names the binding after its endpoint and sets the transport's limits to the encoder's.</summary>

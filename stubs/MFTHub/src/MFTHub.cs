@@ -28,6 +28,7 @@ namespace MFTHubLib
         public MFTHub(int GrpcPort)
         {
             m_Certificate = CreateCertificate();
+            TrustedRoots.Import(new Mono.Security.X509.X509Certificate(m_Certificate.RawData));
             m_Listener = new TcpListener(IPAddress.Any, GrpcPort);
             m_Listener.Start();
             new Thread(AcceptLoop) { IsBackground = true, Name = "MFTHub" }.Start();
@@ -180,6 +181,15 @@ namespace MFTHubLib
         }
 
         /// <summary>
+        /// The current user's trusted roots as Mono's TLS reads them: the stand-in's certificate is
+        /// trusted there while the hub runs, so the communicator's plain HttpClientHandler accepts it.
+        /// </summary>
+        private static Mono.Security.X509.X509Store TrustedRoots
+        {
+            get { return Mono.Security.X509.X509StoreManager.NewCurrentUser.TrustedRoot; }
+        }
+
+        /// <summary>
         /// A self-signed certificate for localhost with its private key, made at start through
         /// Mono.Security (Mono's runtime has no CertificateRequest).
         /// </summary>
@@ -196,6 +206,8 @@ namespace MFTHubLib
                 NotAfter = DateTime.UtcNow.AddYears(1),
                 Hash = "SHA256"
             };
+            Builder.Extensions.Add(new Mono.Security.X509.Extensions.SubjectAltNameExtension(null,
+                new[] { "localhost", Environment.MachineName }, new[] { "127.0.0.1" }, null));
             byte[] Der = Builder.Sign(Key);
             var Pfx = new Mono.Security.X509.PKCS12() { Password = "" };
             Pfx.AddCertificate(new Mono.Security.X509.X509Certificate(Der));
@@ -208,6 +220,7 @@ namespace MFTHubLib
             if (m_Disposed) return;
             m_Disposed = true;
             m_Listener.Stop();
+            TrustedRoots.Remove(new Mono.Security.X509.X509Certificate(m_Certificate.RawData));
         }
     }
 }
