@@ -89,6 +89,7 @@ namespace VelvaTec
     {
       SPI_Server_Info_Flag_None,
       MELRADEX_Server_Info_Flag_IsServer,
+      Server = MELRADEX_Server_Info_Flag_IsServer,
     }
   }
 

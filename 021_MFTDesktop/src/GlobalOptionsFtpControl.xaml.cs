@@ -9,7 +9,6 @@ using SPIWPFLib;
 using MFTObjSecurityLib;
 using SPIBaseSource = LandaRia;
 using SPIStdEnum = SPIStdEnumLib.SPIEnums;
-using MFTcEnums = MFTCommonLib.Enums;
 
 namespace MFTDesktop
 {

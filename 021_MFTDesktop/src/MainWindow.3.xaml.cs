@@ -21,7 +21,6 @@ using System.Windows.Input;
 using SPIStdBaseWLib;
 using SPIWPFLib;
 using SPIEMailLib;
-using SPIEMailLib.Xoauth2;
 using SPIFileIOShared = JalmeDor;
 
 namespace MFTDesktop

@@ -25,7 +25,6 @@ using MFTDesktop.Dialogs;
 using System.Windows.Controls.Primitives;
 using System.Windows.Forms;
 using VelvaTec;
-using SPIEMailLib.Classes;
 using System.Data;
 using MFTDesktop.UserControls;
 using SPIWPFLib;
@@ -39,7 +38,6 @@ using Telerik.Windows.Data;
 using Telerik.Windows.Controls.RibbonView;
 using MFTDesktop.UserControls.Outsourcing;
 
-using static SPIEMailLib.Classes.SenderModel;
 using static MFTConnectorLib.MFTEnums;
 using static MFTLicenseLib.License;
 using static SPIStdEnumLib.MFTEnums;
@@ -47,10 +45,8 @@ using static SPIStdEnumLib.MFTEnums.User_AccessType;
 using static SPIStdEnumLib.Schedule;
 using static VelvaTec.Copy;
 
-using static SPIWPFLib.WPFController;
 using static MFTDesktop.Common.Common;
 using static MFTDbHubLib.MftClasses;
-using static MFTCommonLib.Controller;
 
 namespace MFTDesktop
 {

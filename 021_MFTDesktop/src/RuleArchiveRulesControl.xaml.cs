@@ -5,8 +5,6 @@ using MFTDesktop;
 using PrivFramework;
 using MFTCommonLib;
 using MFTDesktopClientComponents;
-using SPIGUIWPFShared;
-using SPIWPFUtils;
 using Telerik.Windows.Controls;
 
 

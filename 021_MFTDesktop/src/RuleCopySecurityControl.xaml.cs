@@ -4,8 +4,6 @@ using System.Windows.Controls;
 using MFTDesktop;
 using MFTCommonLib;
 using MFTDesktopClientComponents;
-using SPIGUIWPFShared;
-using SPIWPFUtils;
 
 namespace MFTDesktop
 {

@@ -1,7 +1,5 @@
 using MFTDesktop;
 using MFTDesktopClientComponents;
-using SPIGUIWPFShared;
-using SPIWPFUtils;
 using System.Globalization;
 using System.Windows;
 using System.Windows.Controls;

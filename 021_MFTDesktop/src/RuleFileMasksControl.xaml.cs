@@ -3,8 +3,6 @@ using System.Windows.Controls;
 using MFTDesktop;
 using MFTCommonLib;
 using MFTDesktopClientComponents;
-using SPIGUIWPFShared;
-using SPIWPFUtils;
 using Telerik.Windows.Controls;
 
 namespace MFTDesktop

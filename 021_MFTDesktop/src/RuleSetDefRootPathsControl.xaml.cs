@@ -10,11 +10,10 @@ using System.Windows.Controls;
 using System.Windows.Input;
 using System.Windows.Media.Animation;
 using Telerik.Windows.Controls.ChromelessWindow;
-using MELRADEXEmailLib;
 using MFTMainVMs;
 using MFTMainIScript;
 using Telerik.Windows.Controls.GridView;
-using MftConnectorLib;
+using MFTConnectorLib;
 
 namespace MFTDesktop
 {

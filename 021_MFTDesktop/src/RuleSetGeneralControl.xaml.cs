@@ -9,10 +9,9 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media.Animation;
 using Telerik.Windows.Controls.ChromelessWindow;
-using MELRADEXEmailLib;
 using MFTMainVMs;
 using MFTMainIScript;
-using MftConnectorLib;
+using MFTConnectorLib;
 
 namespace MFTDesktop
 {

@@ -153,7 +153,7 @@ namespace MFTLicenseLib
 
                 // The pending activation request is kept under the control key "TempLicense"; an
                 // empty value means there is nothing to export and false is returned.
-                string tempLicense = await SyncLicense.g_cMftDb.ControlValueGetAsync("TempLicense");
+                string tempLicense = await SyncLicense.g_cMftDb.ControlValueGetAsync("TempLicense", "");
                 if (!string.IsNullOrEmpty(tempLicense))
                 {
                     File.WriteAllText(Path, tempLicense);

@@ -223,9 +223,9 @@ namespace MFTLicenseLib
 
                 // The current permanent and temporary licenses are copied to "-1" keys before the
                 // new one is applied, so the previous values survive an import that goes wrong.
-                var value = await SyncLicense.g_cMftDb.ControlValueGetAsync("PermLicense");
+                var value = await SyncLicense.g_cMftDb.ControlValueGetAsync("PermLicense", "");
                 await SyncLicense.g_cMftDb.ControlValueSetAsync("PermLicense-1", value);
-                var value2 = await SyncLicense.g_cMftDb.ControlValueGetAsync("TempLicense");
+                var value2 = await SyncLicense.g_cMftDb.ControlValueGetAsync("TempLicense", "");
                 await SyncLicense.g_cMftDb.ControlValueSetAsync("TempLicense-1", value2);
 
                 // A null or empty result means success; any text is an error, shown inside message

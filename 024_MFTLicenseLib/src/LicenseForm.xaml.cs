@@ -419,10 +419,10 @@ namespace MFTLicenseLib
                 StringBuilder sbActivationsList = new StringBuilder(512);
                 sbActivationsList.Append(m_cSyncLicense.MachineList(
                     intProductId,
-                    bolSortByMachineName: true,
-                    bolIndicatePrimaryGroupServer: true,
-                    bolIndicatePraetorianLimit1Limit: true,
-                    bolIndicateSecureDataPortal: true
+                    ReturnLicensed: true,
+                    ReturnUnlicensed: true,
+                    ReturnDeactivated: true,
+                    ReturnExpiring: true
                     ));
                 // An empty machine list is replaced by a message naming the product.
                 if ((sbActivationsList.Length == 0))

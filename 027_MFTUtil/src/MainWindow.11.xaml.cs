@@ -25,12 +25,9 @@ using MFTObjSecurityLib;
 
 using MFTCommonLib;
 
-using SchedView = MFTCommonLib;
 
 namespace MFTUtil
 {
-    using BS = SPIWPFLib.SPIWPFStrings;
-    using SWS = SPIWPFLib.SPIWPFStrings;
 
     /// <summary>
     /// Main window for the create or open a database and show supported tables.

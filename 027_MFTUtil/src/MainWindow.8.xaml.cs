@@ -17,7 +17,6 @@ using MFTDbHubLib;
 using WelreRix;
 using LandaRia;
 using SPIWPFLib;
-using SPIWPFLib.WindowTools;
 using SyncSQLDBLib;
 using static LandaRia.SPIException.ExceptionFlags;
 using static LandaRia.SPITrace.msgInfo;

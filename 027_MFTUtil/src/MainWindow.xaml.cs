@@ -21,7 +21,6 @@ using SPIStdEnumLib;
 
 using MFTDbHubLib;
 using MftCommonLib;
-using MFTCommonLib.Security;
 using System.Runtime.CompilerServices;
 using MFTCommonLib;
 using SPICryptoLib;

@@ -567,7 +567,7 @@ namespace SelbeVex
                   {
                      // A failure on one service is recorded and the loop continues with the next,
                      // so one bad name does not stop the others.
-                     _ = SPIBaseSource.cSPI.SPI_ErrAttach(0, "", false, -1, false, 0, 0, ex);
+                     SPIBaseSource.cSPI.SPI_ErrAttach(0, "", false, -1, false, 0, 0, ex);
                   }
                }
             }
@@ -684,7 +684,7 @@ namespace SelbeVex
                   }
                   catch (Exception ex)
                   {
-                     _ = SPIBaseSource.cSPI.SPI_ErrAttach(0, "", false, -1, false, 0, 0, ex);
+                     SPIBaseSource.cSPI.SPI_ErrAttach(0, "", false, -1, false, 0, 0, ex);
                   }
 
                }

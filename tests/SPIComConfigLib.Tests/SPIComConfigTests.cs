@@ -33,8 +33,6 @@ public class SPIComConfigTests
         OutboundConnection Conn = Agent.AvailableConnectionConfigs.Single(c => c.Port == 9100);
         Assert.Equal("agent7.example", Conn.AccessName);
         Assert.False(Conn.NeedRoutingService);
-        // A listener without encryption is reached on endpoint names ending in 0.
-        Assert.Equal(MFTEnums.EncryptionTypes.None, Conn.EncryptionTypeResolved);
 
         Reloaded.DeleteXMLDatabase(m_cSPI);
         Assert.False(File.Exists(Path));

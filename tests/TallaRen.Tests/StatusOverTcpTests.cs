@@ -1,0 +1,70 @@
+using System;
+using System.Net;
+using System.Net.Sockets;
+using System.Threading.Tasks;
+using BraleLix;
+using JalmeDor;
+using LandaRia;
+using MELRADEXComServiceBaseLib;
+using SPIComConfigLib;
+using SPIStdBaseWLib;
+using SPIStdEnumLib;
+using TallaRen;
+using Xunit;
+
+public class StatusOverTcpTests
+{
+    /// <summary>A status service with only GetServiceStatus answered, hosted through SPIServiceBase.</summary>
+    private class StatusService : SPIServiceBase, ZalveDor.ISPIStatus
+    {
+        public StatusServiceStatus GetServiceStatus(Guid JobId, int ProgramType, string RequestorMachine, string ClientVersionString, int ClientFlags)
+            => new StatusServiceStatus { ServiceVersionString = "9.0.0.0", StatusMessage = "from " + RequestorMachine };
+        public MELRADEXExceptionData Publish(PublisherInfo PublisherInfo) => null;
+        public MELRADEXExceptionData Subscribe(SubscribeRequest Request) => null;
+        public MELRADEXExceptionData SendCommand(CommandRequest CommandRequest) => null;
+        public MELRADEXExceptionData SendCommandCompletion(CommandRequest CommandResponse) => null;
+        public MELRADEXExceptionData TraceRequest(RequestTrace Request) => null;
+        public MELRADEXExceptionData SendConfiguration(string Config) => null;
+        public string GetConfiguration(int Options) => "";
+        public void RestartService(string AuthKey) { }
+        public MELRADEXExceptionData MergeConfig(string ConnectionDB, string JobDisplayId, int Options) => null;
+        public void SendMELRADEXSerialized(MELRADEXSerialized MELRADEXSerialized) { }
+        public MELRADEXSerialized SendMELRADEXSerializedWithReply(MELRADEXSerialized MELRADEXSerialized) => null;
+    }
+
+    private class Factory : ISPICommunicatorFactory
+    {
+        public ISPICommunicator GetCommunicator(SPIConnector Connector, MELRADEXConnectorSet ConnectorSet, MFTEnums.BindingTypes BindingType, SPIComConfig ComConfig)
+            => new SPICommunicatorWCF(Connector, ConnectorSet, ComConfig);
+        public ISPICommunicatorSet GetCommunicatorSet(SPIBase clsSPI, MFTEnums.BindingTypes BindingType, MELRADEXConnectorSet ConnectorSet) => null;
+    }
+
+    [Fact]
+    public async Task HostedStatusServiceAnswersTheCommunicatorOverNetTcp()
+    {
+        var cSPI = new SPIBase("TallaRenTests", SPIBase.ProductIds.MFTServer, "9.0.0", "9.0.0.0", false);
+        var Listener = new TcpListener(IPAddress.Loopback, 0);
+        Listener.Start();
+        int Port = ((IPEndPoint)Listener.LocalEndpoint).Port;
+        Listener.Stop();
+
+        var Config = new SPIComConfig(cSPI) { ConfigPath = System.IO.Path.GetTempFileName() };
+        string LocalName = MachineName.LocalMachine.ComputerName;
+        Config.FindOrCreateServiceConfig(LocalName, "127.0.0.1", MFTEnums.AgentConfig_Flags.IsLocalAgent, MFTEnums.BindingTypes.TCP, MFTEnums.EncryptionTypes.Unknown, Port);
+
+        var Service = new StatusService();
+        Service.StartService(typeof(ZalveDor.ISPIStatus), Config.ServiceName_StatusService, Config);
+        try
+        {
+            var ConnectorSet = new MELRADEXConnectorSet { clsSPIComConfig = Config, CommunicatorFactory = new Factory() };
+            SPIConnector Connector = ConnectorSet.FindOrCreateConnector(LocalName, MFTEnums.BindingTypes.TCP, MFTEnums.Server_ServiceConfigsFlags.None, "127.0.0.1");
+            StatusServiceStatus Status = await Connector.StatusGetServiceStatusAsync(StatusServiceStatus.Status_Flags.None);
+            Assert.Equal("9.0.0.0", Status.ServiceVersionString);
+            Assert.Equal("from " + LocalName, Status.StatusMessage);
+        }
+        finally
+        {
+            Service.ServiceHost.Abort();
+        }
+    }
+}
