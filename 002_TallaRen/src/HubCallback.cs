@@ -5,7 +5,6 @@ using JalmeDor;
 
 using MELRADEXServiceBusLib;
 
-using MELRADEXServiceBusLib.MELRADEXHubProxyServer;
 
 namespace TallaRen
 {

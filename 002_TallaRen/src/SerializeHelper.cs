@@ -13,7 +13,6 @@ using ProtoBuf.Meta;
 
 using MELRADEXServiceBusLib;
 
-using MELRADEXServiceBusLib.MELRADEXHubProxyServer;
 using ProtoBuf.Serializers;
 
 namespace TallaRen

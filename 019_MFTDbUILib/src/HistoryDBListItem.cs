@@ -9,7 +9,6 @@ using MFTDbHubLib;
 using MFTDbHistoryLib;
 using SPIWPFLib;
 using System.Data.Entity;
-using MELRADEXStdBaseW;
 
 namespace MFTDbUILib
 {
@@ -108,7 +107,7 @@ namespace MFTDbUILib
 
 					HistoryDBList.Add(NewDBItem);
 
-					NewDBItem.cHistDB = new MFTDBHistory(SPIBaseSource.cSPI, MFTDbUI.g_MFTDBHub.HubId, MFTDbUI.g_MFTDBHub.HubDBGuid);
+					NewDBItem.cHistDB = new MFTDBHistory(SPIBaseSource.cSPI, MFTDbUI.g_MFTDBHub.HubId, MFTDbUI.g_MFTDBHub.HubDBGuid, 0);
 					// Unlike the extra databases, this has no local catch. A failure here, or
 					// while loading its jobs, ends the whole load with false.
 					await NewDBItem.cHistDB.InitializeHistoryDBAsync(MFTDBHistory.InitializeHistoryDBOptions.LoadDatabaseCreds, cSqlCSB.DataSource, cSqlCSB.FailoverPartner, cSqlCSB.InitialCatalog, cSqlCSB.UserID, cSqlCSB.Password);

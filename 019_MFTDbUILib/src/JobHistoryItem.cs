@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using SPIBaseSource = LandaRia.SPIBase;
 using MFTDbHubLib;
 using WelreRix;
 

@@ -7,6 +7,7 @@ using System.Windows.Controls;
 using SPIWPFLib;
 using LandaRia;
 using static LandaRia.SPIBase;
+using static SPIBaseSource;
 using System.Threading;
 using System.IO;
 using System.Diagnostics;
@@ -45,7 +46,7 @@ namespace MFTDbUILib
 
             catch (Exception ex)
             {
-                SPIBase.SPI_AssertErrAttach(ex);
+                SPIBaseSource.SPI_AssertErrAttach(ex);
                 throw;
             }
 
@@ -72,8 +73,8 @@ namespace MFTDbUILib
                 string LangId = Thread.CurrentThread.CurrentUICulture.TwoLetterISOLanguageName.ToLower();
                 // Looks for a help file for the UI language first, for example "fr\MFT.fr.chm",
                 // and falls back to "MFT.chm" in the application folder.
-                string ChmPath = SPIBase.AppPath + LangId + "\\MFT." + LangId + ".chm";
-                if (!File.Exists(ChmPath)) ChmPath = SPIBase.AppPath + "MFT.chm";
+                string ChmPath = SPIBaseSource.AppPath + LangId + "\\MFT." + LangId + ".chm";
+                if (!File.Exists(ChmPath)) ChmPath = SPIBaseSource.AppPath + "MFT.chm";
 
                 // Specify the current folder for the help system.
                 Environment.CurrentDirectory = cSPI.SPI_GetDirFromPath(ChmPath);
@@ -134,7 +135,7 @@ namespace MFTDbUILib
                     // Return an exception if the user canceled the dialog.
                     if (newOpenDatabaseWindow.DialogResult == false)
                     {
-                        Response.MELRADEXEx = new SPIException(cSPI, null, HelpContext: 0, "Database open dialog was canceled. ",
+                        Response.MELRADEXEx = new SPIException(cSPI, null, ExErrNum: 0, "Database open dialog was canceled. ",
                             EventSeverity.Warning, EventCategory.UserInput);
                         return Response;
                     }
@@ -214,7 +215,7 @@ namespace MFTDbUILib
                 // dialog opens.
                 if(IsAnyHubBusy() == true)
                 {
-                    Response.MELRADEXEx = new SPIException(cSPI, null, HelpContext: 0, "A Hub service is active. ", EventSeverity.Warning, EventCategory.UserInput);
+                    Response.MELRADEXEx = new SPIException(cSPI, null, ExErrNum: 0, "A Hub service is active. ", EventSeverity.Warning, EventCategory.UserInput);
                     return Response;
                 }
                 // The HistoryUpdate mark is set to this machine's name before the dialog opens and
@@ -240,7 +241,7 @@ namespace MFTDbUILib
                 // Return an exception if the user canceled the dialog.
                 if (newCreateHistoryDBWindow.DialogResult == false)
                 {
-                    Response.MELRADEXEx = new SPIException(cSPI, null, HelpContext: 0, "Database open dialog was canceled. ",
+                    Response.MELRADEXEx = new SPIException(cSPI, null, ExErrNum: 0, "Database open dialog was canceled. ",
                         EventSeverity.Warning, EventCategory.UserInput);
                     return Response;
                 }
@@ -277,7 +278,7 @@ namespace MFTDbUILib
 
                 if (IsAnyHubBusy() == true)
                 {
-                    Response.MELRADEXEx = new SPIException(cSPI, null, HelpContext: 0, "A Hub service is active. ", EventSeverity.Warning, EventCategory.UserInput);
+                    Response.MELRADEXEx = new SPIException(cSPI, null, ExErrNum: 0, "A Hub service is active. ", EventSeverity.Warning, EventCategory.UserInput);
                     return Response;
                 }
                 _ = cSPI.ExecuteAsyncFunction<bool>(() => g_MFTDBHub.ControlValueSetAsync("HistoryUpdate", MachineName.LocalMachine.ComputerNameUpper));
@@ -300,7 +301,7 @@ namespace MFTDbUILib
                 // Return an exception if the user canceled the dialog.
                 if (newUpdateDBHistoryWindow.DialogResult == false)
                 {
-                    Response.MELRADEXEx = new SPIException(cSPI, null, HelpContext: 0, 
+                    Response.MELRADEXEx = new SPIException(cSPI, null, ExErrNum: 0, 
                         "Dialog was canceled. ",
                         EventSeverity.Warning, EventCategory.UserInput);
                     return Response;
@@ -434,7 +435,7 @@ namespace MFTDbUILib
             }
             catch (Exception ex)
             {
-                SPIBase.SPI_AssertErrAttach(ex);
+                SPIBaseSource.SPI_AssertErrAttach(ex);
                 throw;
             }
             finally

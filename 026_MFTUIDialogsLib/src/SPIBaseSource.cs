@@ -45,7 +45,7 @@ static internal class SPIBaseSource
             else if (!ReferenceEquals(value, _cSPI))
             {
                 // HANDLE GRACEFULLY, WE WENT THROUGH LOG FILES WITH LOTS OF EXCEPTIONS DETECTED
-                cSPI.cSPILog.InsertMsg($"Attempt to change instance of SPIBase from Instance={_cSPI.InstanceId.ToString()} to {value.InstanceId.ToString()} ignored. " + Environment.NewLine + SPIBase.StackTrace(), true, true);
+                cSPI.cSPILog.InsertMsg($"Attempt to change instance of SPIBase from Instance={_cSPI.InstanceId.ToString()} to {value.InstanceId.ToString()} ignored. " + Environment.NewLine + SPIBase.StackTrace(true), true, true);
             }
         }
     }

@@ -658,7 +658,7 @@ namespace GalveZo
 		/// </summary>
 		public void EnqueueBuffer(
 			JalmeDor.FileTaskRequest Request
-			, bool FromLocal
+			, bool FromLocal = false
 			)
 		{
 			int EnterTicks = 0;

@@ -10,5 +10,6 @@ namespace GalveZo
         internal static FileIOService g_cFileIOService;                         // The running file I/O service.
         internal static string g_ServiceLogTaskId;                              // Log task id of the service itself.
         internal static SPIBaseW g_cBaseW;                                      // SPIBaseW of the hosting program.
+        internal static MELRADEXVssLibInterface.SPIVSS g_cVssFunctions;         // Shadow copy functions, when started.
     }
 }

@@ -343,7 +343,7 @@ namespace GalveZo
                 {
                     BrowseItm = new BrowseItem();
 
-                    if (Request.RequestType == BrowseRequest.RequestTypes.BrowseFiles)
+                    if (Request.RequestType == BrowseRequest.RequestTypes.StartEnumeration)
                     {
                         SPIBase basBrowse = cSPI;
                         BrowseItm.BrowseCls = new MELRADEXBrowseLib.Browse(ref basBrowse, ReturnBrowseRequest);

@@ -6,7 +6,6 @@ using System.Threading.Tasks;
 using System.ServiceModel;
 
 using Microsoft.Win32;
-using Ionic.Zlib;
 
 using LandaRia;
 using SPIStdBaseWLib;

@@ -35,7 +35,6 @@ using System.Diagnostics;
 using System.Resources;
 
 using System.Data;
-using Microsoft.SqlServer.Management.Smo;
 
 using GalveZo;
 

@@ -6,8 +6,6 @@ using System.Threading;
 using System.Threading.Tasks;
 using System.ServiceModel;
 
-using Rebex.Net;
-using Rebex.Security.Cryptography;
 
 using LandaRia;
 using SPIStdEnumLib;

@@ -13,11 +13,8 @@ using SPIIOHelperSource = VelvaTec.IOHelper;
 using MELRADEXWinAPIsSource = SPIStdEnumLib.WinAPIs;
 using MELRADEXStdStringsSource = SPIStdBaseWLib.MELRADEXStrings;
 using SPIVSSSource = MELRADEXVssLibInterface.SPIVSS;
-using MELRADEXBrowseSource = MELRADEXBrowseLib.MELRADEXBrowse;
 using MELRADEXThrottleSource = JalviLia.MELRADEXThrottle;
 
-using cRC = MELRADEXSqlLib.cRecordConstants;
-using uddtFileSelectionStatus = MELRADEXSqlLib.FileSelection.FileSelectionStatus;
 
 using ComMessages = JalmeDor.ComMessages;
 using ComPath = JalmeDor.ComPath;
@@ -39,14 +36,8 @@ using BackupDetailInfo = JalmeDor.BackupDetailInfo;
 using uddtFileIOType = JalmeDor.FileTaskRequest.FileIOTypeTypes;
 using uddtRequestFlags = JalmeDor.FileTaskRequest.RequestFlags;
 
-using ComHelpers = MELRADEXComServiceBaseLib.Helpers;
-using ComService = MELRADEXComServiceBaseLib.ComService;
-using ComSets = SPIComServiceSetLib.ComSets;
 using ComServiceItem = SPIComServiceSetLib.ComServiceItem;
-using CommMechanism = SPIComServiceSetLib.ComSets.CommMechanism;
 
-using MELRADEXComSetHelpers = SPIComServiceSetLib.MELRADEXSetHelpers;
-using AgentMechanism = ZalveDorLib.ICommMechanism.OpenInterface.OpenInterfaceType;
 
 namespace GalveZo
 {

@@ -2,12 +2,10 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
-using ZalveDorLib;
 using JalmeDor;
 using SPIComServiceSetLib;
 using LandaRia;
 using static GalveZo.SPIBaseSource;
-using ErrorHandler = LandaRia.ErrorHandler;
 using EventCategory = LandaRia.SPIBase.EventCategory;
 
 namespace GalveZo

@@ -146,7 +146,7 @@ internal partial class FileTask : IDisposable
                     // Monitor is false because this task is the caller that waits for the reply.
                     return FileIOGlobals.g_cFileIOService.SendRequestToRemotes(RemoteRequest, m_ParentSourceId, m_ParentSourceAgent,
                         // Not Monitoring - we are acting as the caller via this task
-                        Monitor: false);
+                        false);
                 }, TaskCreationOptions.LongRunning);
                 if (cSPI.cSPILog.LogIsActive)
                 {

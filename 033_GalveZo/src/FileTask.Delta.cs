@@ -20,7 +20,6 @@ using JalmeDor;
 using SPICryptoLib;
 using SPIComServiceSetLib;
 using VelvaTec;
-using ZalveDorLib;
 
 using GalveZo;
 using static GalveZo.SPIBaseSource;

@@ -1,11 +1,11 @@
 using System;
 using System.IO;
-using Microsoft.SqlServer.Management.Common;
 using LandaRia;
 using JalmeDor;
 using VelvaTec;
 using SPIStdEnumLib;
 using static GalveZo.SPIBaseSource;
+using SPIBase = GalveZo.SPIBaseSource;
 
 namespace GalveZo
 {

@@ -12,10 +12,13 @@ namespace GalveZo
 {
 /// <summary>
 /// Lazily creates and holds the single shared SPIBase, the text resource manager and the install
-/// path for the calling assemblies.
+/// path for the calling assemblies. It derives from SPIBase so that the callers' SPIBaseSource.EventSeverity,
+/// SPIBaseSource.DBDateZero and the like name SPIBase's own; it is never instantiated.
 /// </summary>
-internal static class SPIBaseSource
+internal class SPIBaseSource : SPIBase
 {
+  private SPIBaseSource() : base(null, default(SPIBase.ProductIds), null, null) { }
+
   private static ResourceManager m_TextResourceMgr;
   private static bool m_MsgInit;
   private static SPIBase _cSPI = null;

@@ -155,8 +155,7 @@ namespace SelbeVex
                if (!SPIBaseSource.cSPI.NoUserInterface)
                {
                   // Display a dialog
-                  WPFTheme themeObj = new(SPIBaseSource.cSPI, System.Windows.Application.Current);
-                  _ = themeObj.DisplayAlert($"{lFileCopyCount} files copied. ");
+                  _ = DisplayAlert($"{lFileCopyCount} files copied. ");
                }
             }
 
@@ -282,7 +281,7 @@ namespace SelbeVex
                         sErrMsg += "\t" + SPIBaseSource.SPI_Msg(3796) + Environment.NewLine;
                         sErrMsg += "\t\t" + SPIBaseSource.SPI_Msg(3797) + Environment.NewLine;
 
-                        new WPFTheme(SPIBaseSource.cSPI, System.Windows.Application.Current).DisplayAlert(sErrMsg);
+                        DisplayAlert(sErrMsg);
 
                         // Help returns false so Main stops without touching any service.
                         return bReturn;
@@ -456,6 +455,16 @@ namespace SelbeVex
             SPIBaseSource.cSPI.SPIExit(iMelradexRet);
          }
       } // End of ProcessCommandLine
+
+      /// <summary>
+      /// Shows Msg in the WPF alert dialog; kept in its own method so that Main and
+      /// ProcessCommandLine still compile where WPF is absent (Mono) and fail only when a dialog is shown.
+      /// </summary>
+      [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+      private static bool DisplayAlert(string Msg)
+      {
+         return new WPFTheme(SPIBaseSource.cSPI, System.Windows.Application.Current).DisplayAlert(Msg);
+      }
 
       /// <summary>
       /// Starts or resumes each listed service and waits up to five minutes for Running; returns

@@ -32,6 +32,7 @@ namespace MFTConnectorLib
             this.JobId = JobId;
             this.ThemesClass = ThemesClass;
             CommunicatorFactory = new SPICommunicatorFactory();
+            CommunicatorSet = CommunicatorFactory.GetCommunicatorSet(clsSPI, BindingTypes.TCPBinding, this);
             base.ConnectionEstablished += Connector => ConnectionEstablished?.Invoke(ConnectorOf(Connector));
             base.ConnectionLost += (Connector, Ex) => ConnectionLost?.Invoke(ConnectorOf(Connector), Ex);
         }

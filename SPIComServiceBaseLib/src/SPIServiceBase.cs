@@ -69,7 +69,8 @@ namespace MELRADEXComServiceBaseLib
                     ComConfig.UpdateBinding(Binding, Listen.BindingType, EndPointName);
                     for (int I = 0; I < Binding.Elements.Count; I++)
                     {
-                        if (Binding.Elements[I] is MessageEncodingBindingElement Encoder)
+                        // Mono's net.tcp/pipe framing knows only its own encoders, so a wrapped one is not counted there.
+                        if (Binding.Elements[I] is MessageEncodingBindingElement Encoder && (Listen.BindingType == MFTEnums.BindingTypes.UDP || Type.GetType("Mono.Runtime") == null))
                             Binding.Elements[I] = new CountingEncoderBindingElement(cSPI, Encoder, new Uri(Address).Authority, ServiceName, MaxBuffSize);
                     }
                     m_ServiceHost.AddServiceEndpoint(ContractType, Binding, Address);

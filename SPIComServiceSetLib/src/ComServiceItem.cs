@@ -8,6 +8,8 @@ using JalmeDor;
 using LandaRia;
 using SPIComConfigLib;
 using SPICryptoLib;
+using SPIStdBaseWLib;
+using VelvaTec;
 using ZalveDor;
 using static LandaRia.SPIBase;
 
@@ -40,9 +42,11 @@ namespace SPIComServiceSetLib
         {
             m_ServiceSet = ServiceSet;
             this.Connector = Connector;
+            MachineName = new MachineName(Connector.ComputerName);
         }
 
         #region Properties
+        public MachineName MachineName { get; }
         public string ComServerName => Connector.ComputerName;
         public string ComServerNameUpper => Connector.ComputerNameUpper;
         public Guid ComServerGuid => Connector.ComServerGuid;
@@ -119,6 +123,36 @@ namespace SPIComServiceSetLib
             return ExConnect == null;
         }
 
+        /// <summary>Connects to the computer's status service; a failure comes back in TestEx.</summary>
+        public void EstablishStatusChannel(out SPIException TestEx)
+        {
+            TestEx = null;
+            StatusConnectToService(ref TestEx);
+        }
+
+        // Test connections through one listening configuration (DestConfigId) of the computer;
+        // RemoteEndPoint is the connection used.
+        public void StatusTestConnection(Guid DestConfigId, ref SPIException ResultException, ref OutboundConnection RemoteEndPoint)
+        {
+            SPIConnector.ConnectToServiceResponse R = Connector.StatusTestConnection(DestConfigId);
+            ResultException = R.MELRADEXEx;
+            RemoteEndPoint = R.DestConnection;
+        }
+
+        public void JrnlTestConnection(Guid DestConfigId, ref SPIException ResultException, ref OutboundConnection RemoteEndPoint)
+        {
+            SPIConnector.ConnectToServiceResponse R = Connector.JrnlTestConnection(DestConfigId);
+            ResultException = R.MELRADEXEx;
+            RemoteEndPoint = R.DestConnection;
+        }
+
+        public void FileIOTestConnection(Guid DestConfigId, ref SPIException ResultException, ref OutboundConnection RemoteEndPoint, Guid JobId, string JobDisplayId)
+        {
+            SPIConnector.ConnectToServiceResponse R = Connector.FileIOConnectToService(DestConfigId, JobId, JobDisplayId, true, true);
+            ResultException = R.MELRADEXEx;
+            RemoteEndPoint = R.DestConnection;
+        }
+
         /// <summary>Drops this computer's connections; AllowRecovery lets them reconnect later.</summary>
         public void DropConnections(bool LeaveRegistered = false, bool AlreadyDropped = false, bool AllowRecovery = false, string LogTaskId = "")
         {
@@ -147,6 +181,28 @@ namespace SPIComServiceSetLib
         public FileTaskRequest FileIOFileTaskRequest(FileTaskRequest Request, bool ResponseExpected, int TimeOut)
         {
             return Connector.FileIOFileTaskRequest(Request, ResponseExpected, true, TimeOut);
+        }
+
+        /// <summary>
+        /// Asks this computer's file I/O service about a server (a ServerInfo request, 20 s);
+        /// a failure comes back in Ex with an empty ServerInfo.
+        /// </summary>
+        public ServerInfo GetServerInfo(string ServerName, string AgentReg1, string AgentReg2, SPIStdEnumLib.SPIEnums.TokenPrivileges RequiredPrivileges, ref SPIException Ex)
+        {
+            var Request = new FileTaskRequest(0)
+            {
+                FileAction = FileTaskRequest.ActionRequests.ServerInfo,
+                ComServerName = ComServerName,
+                ComServiceAccessName = AccessName,
+                AgentReg1 = AgentReg1,
+                AgentReg2 = AgentReg2,
+                JobId = m_ServiceSet.JobId,
+                JobDisplayId = m_ServiceSet.JobDisplayId,
+                ServerInfo = new ServerInfo { ServerName = ServerName, RequiredPrivileges = RequiredPrivileges }
+            };
+            Request = FileIOFileTaskRequest(Request, true, true, 20000);
+            Ex = Request.ex;
+            return Request.ex != null ? new ServerInfo() : Request.ServerInfo;
         }
 
         /// <summary>

@@ -42,6 +42,7 @@ namespace SPIComServiceSetLib
             m_cSPI = clsSPI;
             this.clsSPIComConfig = clsSPIComConfig;
             CommunicatorFactory = new SPICommunicatorFactory();
+            CommunicatorSet = CommunicatorFactory.GetCommunicatorSet(clsSPI, BindingTypes.TCPBinding, this);
             base.ConnectionLost += (Connector, Ex) => ConnectionLost?.Invoke(ItemOf(Connector), Ex, "");
             base.SessionDropped += (Connector, Ex, ServiceName, SessionId) => ConnectionLost?.Invoke(ItemOf(Connector), Ex, ServiceName);
             base.ConnectionEstablished += Connector => ConnectionEstablished?.Invoke(ItemOf(Connector));

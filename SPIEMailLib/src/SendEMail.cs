@@ -76,7 +76,9 @@ namespace SPIEMailLib
             }
             catch (SmtpException Exc)
             {
-                GlobalError = (int)Exc.StatusCode;
+                // Several refused recipients come as one exception whose inner ones carry the status.
+                SmtpFailedRecipientException[] lInner = (Exc as SmtpFailedRecipientsException)?.InnerExceptions;
+                GlobalError = (int)(lInner != null && lInner.Length > 0 ? lInner[0].StatusCode : Exc.StatusCode);
                 Err = SPIException.SPI_ExceptionMessage(Exc);
                 return false;
             }

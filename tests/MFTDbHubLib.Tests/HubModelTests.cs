@@ -5,6 +5,7 @@ using System.Data.Entity.Core.Metadata.Edm;
 using System.Data.Entity.Core.Objects;
 using System.IO;
 using System.Linq;
+using LandaRia;
 using MFTDbHubLib;
 using Xunit;
 
@@ -34,33 +35,43 @@ public class HubModelTests
         }
     }
 
-    /// <summary>The MRU file as SaveMFTDbConfig writes it (no schema) and LoadMFTDbConfig reads it (Auto).</summary>
+    /// <summary>SaveMFTDbConfig writes the MRU file only when every new row has Register1; a new hub's DbMRUList reads it back newest first.</summary>
     [Fact]
-    public void MruConfigurationFileIsWrittenAndReadBack()
+    public void MruListIsSavedAndReadBackNewestFirst()
     {
-        string path = Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".xml");
-        var written = new MftDBConfig();
-        var row = written.DBConfig.NewDBConfigRow();
-        row.DBConfigId = Guid.NewGuid();
-        row.SQLInstanceName = @"HOST\SQL";
-        row.DatabaseName = "MFTHub";
-        row.HubId = 1000;
-        row.LastAccess = new DateTime(2026, 1, 2, 3, 4, 5, DateTimeKind.Utc);
-        written.DBConfig.AddDBConfigRow(row);
-        written.WriteXml(path, XmlWriteMode.IgnoreSchema);
+        string dir = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"));
+        Directory.CreateDirectory(dir);
+        Environment.SetEnvironmentVariable("PUBLIC", Path.Combine(dir, "p"));
         try
         {
-            var read = new MftDBConfig();
-            read.ReadXml(path, XmlReadMode.Auto);
-            var back = read.DBConfig.FindByDBConfigId(row.DBConfigId);
-            Assert.Equal(@"HOST\SQL", back.SQLInstanceName);
-            Assert.Equal((short)1000, back.HubId);
-            Assert.Equal(row.LastAccess, back.LastAccess);
-            Assert.True(back.IsFlagsNull() && back.IsSqlOnlyForHubNull());
+            var cSPI = new SPIBase("MFTDbHubLibTests", SPIBase.ProductIds.MFTServer, "9.0.0", "9.0.0.0", false);
+            var hub = new MFTDbHub(cSPI, null);
+            Assert.Empty(hub.DbMRUList);
+            var rows = hub.MftDBDataSet.DBConfig;
+            foreach (var name in new[] { "OLD", "NEW" })
+            {
+                var row = rows.NewDBConfigRow();
+                row.DBConfigId = Guid.NewGuid();
+                row.SQLInstanceName = name;
+                row.DatabaseName = "MFTHub";
+                row.Register2 = "";
+                row.LastAccess = name == "NEW" ? DateTime.UtcNow : DateTime.UtcNow.AddDays(-1);
+                rows.AddDBConfigRow(row);
+            }
+            hub.SaveMFTDbConfig();
+            Assert.False(File.Exists(hub.MftDBConfigPath));
+
+            foreach (var row in rows) row.Register1 = "r";
+            hub.SaveMFTDbConfig();
+            var back = new MFTDbHub(cSPI, null).DbMRUList;
+            Assert.Equal(new[] { "NEW", "OLD" }, back.Select(m => m.SQLInstanceName));
+            Assert.Equal(new[] { 1, 2 }, back.Select(m => m.Ordinal));
+            Assert.True(back[0].SqlOnlyForHub);
         }
         finally
         {
-            File.Delete(path);
+            Environment.SetEnvironmentVariable("PUBLIC", null);
+            Directory.Delete(dir, true);
         }
     }
 }

@@ -101,4 +101,14 @@ public class MELRADEXLicenseTests : IClassFixture<LicenseServiceFixture>, IDispo
             Assert.Equal((int)MELRADEXLicense.LicenseType.Temporary, DB.Licenses.FindByLicenseId(Capped).LicenseType);
         }
     }
+
+    [Fact]
+    public void LegacySerialCheck_WithoutItsExclusionFile_IsRefused()
+    {
+        string Serial = "123456-12345-123456-12345-12345", Reason = "";
+        int ProductId = 0, Sequence = 0, LicOptions = 0, Servers = 0, Clients = 0;
+        DateTime Expire = DateTime.MinValue;
+        Assert.False(m_Lic.MELRADEX_InitV(ref Serial, ref ProductId, ref Sequence, ref Expire, ref LicOptions, ref Servers, ref Clients, "", ref Reason));
+        Assert.Equal("MELRADEXInit5A.bin was not found. ", Reason);
+    }
 }

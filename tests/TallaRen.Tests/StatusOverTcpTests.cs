@@ -36,7 +36,8 @@ public class StatusOverTcpTests
     {
         public ISPICommunicator GetCommunicator(SPIConnector Connector, MELRADEXConnectorSet ConnectorSet, MFTEnums.BindingTypes BindingType, SPIComConfig ComConfig)
             => new SPICommunicatorWCF(Connector, ConnectorSet, ComConfig);
-        public ISPICommunicatorSet GetCommunicatorSet(SPIBase clsSPI, MFTEnums.BindingTypes BindingType, MELRADEXConnectorSet ConnectorSet) => null;
+        public ISPICommunicatorSet GetCommunicatorSet(SPIBase clsSPI, MFTEnums.BindingTypes BindingType, MELRADEXConnectorSet ConnectorSet)
+            => new MELRADEXCommunicatorSetWCF(clsSPI, ConnectorSet);
     }
 
     [Fact]
@@ -57,6 +58,7 @@ public class StatusOverTcpTests
         try
         {
             var ConnectorSet = new MELRADEXConnectorSet { clsSPIComConfig = Config, CommunicatorFactory = new Factory() };
+            ConnectorSet.CommunicatorSet = ConnectorSet.CommunicatorFactory.GetCommunicatorSet(cSPI, MFTEnums.BindingTypes.TCP, ConnectorSet);
             SPIConnector Connector = ConnectorSet.FindOrCreateConnector(LocalName, MFTEnums.BindingTypes.TCP, MFTEnums.Server_ServiceConfigsFlags.None, "127.0.0.1");
             StatusServiceStatus Status = await Connector.StatusGetServiceStatusAsync(StatusServiceStatus.Status_Flags.None);
             Assert.Equal("9.0.0.0", Status.ServiceVersionString);

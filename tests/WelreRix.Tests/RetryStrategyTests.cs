@@ -37,7 +37,7 @@ public class RetryStrategyTests
         return (SqlException)create.Invoke(null, new object[] { errors, "" });
     }
 
-    [Theory(Skip = NeedsSPIBase)]
+    [Theory]
     [InlineData(1205, true)]   // deadlock victim
     [InlineData(-2, true)]     // timeout
     [InlineData(547, false)]   // constraint violation
@@ -47,13 +47,13 @@ public class RetryStrategyTests
         Assert.Equal(expected, new Strategy().Retries(new EntityCommandExecutionException("x", SqlEx(number, 13))));
     }
 
-    [Fact(Skip = NeedsSPIBase)]
+    [Fact]
     public void ExceptionWithoutSqlErrorIsNotRetried()
     {
         Assert.False(new Strategy().Retries(new InvalidOperationException("x", new TimeoutException())));
     }
 
-    [Fact(Skip = NeedsSPIBase)]
+    [Fact]
     public void CommitFailureIsRecordedForTheThread()
     {
         int id = Thread.CurrentThread.ManagedThreadId;

@@ -4,7 +4,7 @@ using System.Windows;
 using System.Windows.Controls;
 using Telerik.Windows.Controls;
 
-using MFTUIDialogs;
+using static MFTUIDialogsLib.MFTUIDialogs;
 using LandaRia;
 using SPIWPFLib;
 using static SPIBaseSource;

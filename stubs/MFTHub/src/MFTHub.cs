@@ -1,6 +1,7 @@
 // Stand-in for the hub engine (MFTHubLib.MFTHub). The real hub is not in the commit and commands
-// other machines; this one only answers the gRPC-Web requests the project's clients send.
+// other machines; this one only answers the gRPC-Web and WCF requests the project's clients send.
 using System;
+using System.Collections;
 using System.Collections.Generic;
 using System.IO;
 using System.Net;
@@ -10,28 +11,45 @@ using System.Security.Authentication;
 using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
 using System.Text;
+using System.ServiceModel;
 using System.Threading;
+using System.Threading.Tasks;
+using JalmeDor;
+using MELRADEXComServiceBaseLib;
+using SPIComConfigLib;
 
 namespace MFTHubLib
 {
     /// <summary>
     /// Stand-in hub: hosts the SPIAgent_gRPC service over gRPC-Web (HTTP/1.1 over TLS, as the gRPC
-    /// communicator connects with https) on one port, with a self-signed certificate for localhost.
+    /// communicator connects with https) on one port, with a self-signed certificate for localhost,
+    /// and ISPIHub over WCF on this computer's configured endpoints.
     /// </summary>
-    public class MFTHub : IDisposable
+    [ServiceBehavior(InstanceContextMode = InstanceContextMode.Single, ConcurrencyMode = ConcurrencyMode.Multiple)]
+    public class MFTHub : SPIServiceBase, ISPIHub, IDisposable
     {
         private readonly TcpListener m_Listener;
         private readonly X509Certificate2 m_Certificate;
         private readonly SPIAgentService m_Service = new SPIAgentService();
+        private readonly DateTime m_StartTime = DateTime.UtcNow;
         private bool m_Disposed;
 
         public MFTHub(int GrpcPort)
         {
             m_Certificate = CreateCertificate();
+            // One left by a stand-in that was killed before Dispose is dropped first.
+            foreach (Mono.Security.X509.X509Certificate Old in new ArrayList(TrustedRoots.Certificates))
+                if (Old.SubjectName == new Mono.Security.X509.X509Certificate(m_Certificate.RawData).SubjectName) TrustedRoots.Remove(Old);
             TrustedRoots.Import(new Mono.Security.X509.X509Certificate(m_Certificate.RawData));
             m_Listener = new TcpListener(IPAddress.Any, GrpcPort);
             m_Listener.Start();
             new Thread(AcceptLoop) { IsBackground = true, Name = "MFTHub" }.Start();
+        }
+
+        /// <summary>Also hosts ISPIHub as the hub service on the listening configurations of ComConfig.</summary>
+        public MFTHub(SPIComConfig ComConfig, int GrpcPort) : this(GrpcPort)
+        {
+            StartService(typeof(ISPIHub), ComConfig.ServiceName_HubService, ComConfig);
         }
 
         /// <summary>The port the gRPC-Web service listens on (the one asked for, or the one given for 0).</summary>
@@ -184,6 +202,8 @@ namespace MFTHubLib
         /// The current user's trusted roots as Mono's TLS reads them: the stand-in's certificate is
         /// trusted there while the hub runs, so the communicator's plain HttpClientHandler accepts it.
         /// </summary>
+        private const string SubjectName = "CN=localhost, O=MFTHub stand-in";
+
         private static Mono.Security.X509.X509Store TrustedRoots
         {
             get { return Mono.Security.X509.X509StoreManager.NewCurrentUser.TrustedRoot; }
@@ -199,8 +219,8 @@ namespace MFTHubLib
             var Builder = new Mono.Security.X509.X509CertificateBuilder(3)
             {
                 SerialNumber = Guid.NewGuid().ToByteArray(),
-                IssuerName = "CN=localhost",
-                SubjectName = "CN=localhost",
+                IssuerName = SubjectName,
+                SubjectName = SubjectName,
                 SubjectPublicKey = Key,
                 NotBefore = DateTime.UtcNow.AddDays(-1),
                 NotAfter = DateTime.UtcNow.AddYears(1),
@@ -215,10 +235,45 @@ namespace MFTHubLib
             return new X509Certificate2(Pfx.GetBytes(), "", X509KeyStorageFlags.Exportable);
         }
 
+        public MELRADEXExceptionData TraceRequest(MFTTraceRequest Request) { return null; }
+
+        public MELRADEXExceptionData FileStatusRequest(MFTFileStatusRequest Request) { return null; }
+
+        public MELRADEXExceptionData UIUpdates(MFTDBUpdates MFTDBUpdates) { return null; }
+
+        public MFTServiceStatus GetServiceStatus(Guid JobId, int RequesterProgramType, string RequesterMachine, string ClientVersionString, int ClientFlags)
+        {
+            return new MFTServiceStatus
+            {
+                ServiceVersionString = typeof(MFTHub).Assembly.GetName().Version.ToString(),
+                CurrentUTCTime = DateTime.UtcNow,
+                ServiceStartTime = m_StartTime
+            };
+        }
+
+        /// <summary>
+        /// Accepts the request (a null reply) and answers it on the caller's callback with a response
+        /// carrying its request id, as the connector waits for.
+        /// </summary>
+        public MELRADEXExceptionData HubRequest(MFTHubRequest Request)
+        {
+            ISPIHubCallback Callback = OperationContext.Current.GetCallbackChannel<ISPIHubCallback>();
+            Task.Run(() => Callback.CallbackHubResponse(new MFTHubResponse
+            {
+                RequestId = Request.RequestId,
+                RequestType = Request.RequestType,
+                RequesterConnectorId = Request.RequesterConnectorId,
+                HubVersionString = typeof(MFTHub).Assembly.GetName().Version.ToString(),
+                Message = ""
+            }));
+            return null;
+        }
+
         public void Dispose()
         {
             if (m_Disposed) return;
             m_Disposed = true;
+            if (m_ServiceHost != null) m_ServiceHost.Abort();
             m_Listener.Stop();
             TrustedRoots.Remove(new Mono.Security.X509.X509Certificate(m_Certificate.RawData));
         }

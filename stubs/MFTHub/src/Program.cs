@@ -1,17 +1,28 @@
 // Stand-in for the hub engine (MFTHubLib.MFTHub): runs the stand-in hub on its own.
 using System;
 using System.Threading;
+using LandaRia;
+using SPIComConfigLib;
 
 namespace MFTHubLib
 {
     /// <summary>
-    /// mono MFTHubLib.exe [port]: serves the stand-in hub's gRPC-Web service until stopped.
+    /// mono MFTHubLib.exe [grpcPort [comConfig.xml]]: serves the stand-in hub's gRPC-Web service
+    /// (default port 8022) and, given a communication configuration file, ISPIHub over WCF on this
+    /// computer's listening configurations there, until stopped.
     /// </summary>
     internal static class Program
     {
         private static void Main(string[] args)
         {
-            using (var Hub = new MFTHub(args.Length > 0 ? int.Parse(args[0]) : 8022))
+            int Port = args.Length > 0 ? int.Parse(args[0]) : SPIComConfig.DefaultPort;
+            SPIComConfig ComConfig = null;
+            if (args.Length > 1)
+            {
+                ComConfig = new SPIComConfig(new SPIBase("MFTHub", SPIBase.ProductIds.MFTServer, "", "", false)) { ConfigPath = args[1] };
+                ComConfig.InitServiceConfig2(true, true);
+            }
+            using (var Hub = ComConfig == null ? new MFTHub(Port) : new MFTHub(ComConfig, Port))
             {
                 Console.WriteLine("MFTHub stand-in: gRPC-Web on https://localhost:{0}", Hub.GrpcPort);
                 Thread.Sleep(Timeout.Infinite);

@@ -1,6 +1,7 @@
 // Stands in for RDCInterop's IRdcLibrary/RdcLibrary (the COM interop of Windows Remote
 // Differential Compression, msrdc.dll), which cannot be had here. Plain: it reports the RDC
-// version only; the rest of the library is added by the callers that need it.
+// version, and a needs list (RdcNeed) always names the whole file as data from the source, so a
+// delta copy sends the whole file.
 namespace RDCInterop
 {
   /// <summary>
@@ -21,5 +22,25 @@ namespace RDCInterop
       currentVersion = 0x010000;
       minimumCompatibleAppVersion = 0x010000;
     }
+  }
+
+  /// <summary>
+  /// Where the bytes of a need come from: data from the source, or a range of the seed file.
+  /// </summary>
+  public enum RdcNeedType
+  {
+    data = 0,
+    target = 1,
+    sourceOffset = 2
+  }
+
+  /// <summary>
+  /// One entry of a needs list: a block of the file to build and where its bytes come from.
+  /// </summary>
+  public struct RdcNeed
+  {
+    public RdcNeedType blockType;
+    public ulong fileOffset;
+    public ulong blockLength;
   }
 }

@@ -1,0 +1,68 @@
+using System;
+using System.Collections.Concurrent;
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using BraleLix;
+using JalmeDor;
+using LandaRia;
+using MELRADEXServiceBusLib;
+using SPIComConfigLib;
+using SPIComServiceSetLib;
+using SPIFileJrnlLib;
+using SPIStdBaseWLib;
+using SPIStdEnumLib;
+using Xunit;
+
+public class SPIFileJrnlTests
+{
+    // A monitor request from an in-process client (the service bus path) is answered, and a file
+    // written in the watched folder comes back as a monitor event.
+    [Fact]
+    public void MonitorRequestAnsweredWithEventsForChangedFile()
+    {
+        var cSPI = new SPIBase("SPIFileJrnlTests", SPIBase.ProductIds.MFTServer, "9.0.0", "9.0.0.0", false);
+        var Listener = new TcpListener(IPAddress.Loopback, 0);
+        Listener.Start();
+        int Port = ((IPEndPoint)Listener.LocalEndpoint).Port;
+        Listener.Stop();
+        var Config = new SPIComConfig(cSPI) { ConfigPath = Path.GetTempFileName() };
+        Config.FindOrCreateServiceConfig(MachineName.LocalMachine.ComputerName, "127.0.0.1", MFTEnums.AgentConfig_Flags.IsLocalAgent, MFTEnums.BindingTypes.TCP, MFTEnums.EncryptionTypes.Unknown, Port);
+        string Folder = Path.Combine(Path.GetTempPath(), "JrnlTest" + Guid.NewGuid().ToString("N"));
+        Directory.CreateDirectory(Path.Combine(Folder, "Sub"));
+
+        var Responses = new BlockingCollection<ResponseToRequest>();
+        var Events = new BlockingCollection<MonitorEvent>();
+        var Clients = new MELRADEXConnectorSet();
+        Clients.Response += Response => Responses.Add(Response);
+        Clients.MonitorEvents += (ResponseMonitorEvents Response, ref bool SendMore) => { foreach (MonitorEvent Event in Response.Events) Events.Add(Event); };
+
+        using (new ServiceBus(Clients))
+        using (var Jrnl = new SPIFileJrnl(RequestTrace.RequestTypes.None, SPIEnums.LogDetailLevels.NoDetail, Config, false, cSPI, new SPIBaseW(cSPI), new ComServiceSet(cSPI, Config)))
+        {
+            // Off Windows the journal stand-in maps drive "C:" onto "/".
+            string RootPath = Path.DirectorySeparatorChar == '/' ? "C:" + Folder.Replace('/', '\\') : Folder;
+            var Request = new RequestMonitor
+            {
+                RequestId = Guid.NewGuid(), JobId = Guid.NewGuid(), JobKey = Guid.NewGuid(), JobDisplayId = "JrnlTest",
+                RequestType = RequestMonitor.RequestTypes.StartMonitor, RelationId = 1, RootPath = RootPath,
+                RequestorMachine = "HUB", ViaServiceBus = true
+            };
+            Assert.Null(Jrnl.QueueRequest(Request));
+            Assert.True(Responses.TryTake(out ResponseToRequest Started, 10000));
+            Assert.Equal(Request.RequestId, Started.RequestId);
+            Assert.Null(Started.ExData);
+
+            File.WriteAllText(Path.Combine(Folder, "Sub", "changed.txt"), "new content");
+
+            MonitorEvent Found = null;
+            while (Found == null && Events.TryTake(out MonitorEvent Event, 10000))
+                if (Event.FileName == "changed.txt") Found = Event;
+            Assert.NotNull(Found);
+            Assert.Equal("Sub", Found.Subfolder);
+            Assert.Equal(1, Found.RelationId);
+        }
+        Directory.Delete(Folder, true);
+    }
+}

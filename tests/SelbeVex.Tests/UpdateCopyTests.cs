@@ -1,0 +1,34 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using Xunit;
+
+public class UpdateCopyTests
+{
+    [Fact]
+    public void UpdateCopiesChangedAndNewFilesAndSkipsMatchingTimes()
+    {
+        string root = Path.Combine(Path.GetTempPath(), "SelbeVexTest" + Guid.NewGuid().ToString("N"));
+        string upd = Path.Combine(root, "U"), dest = Path.Combine(root, "D");
+        Directory.CreateDirectory(Path.Combine(upd, "sub"));
+        Directory.CreateDirectory(Path.Combine(dest, "sub"));
+        DateTime old = new DateTime(2020, 1, 1, 0, 0, 0, DateTimeKind.Utc);
+        void Write(string path, string text, DateTime time) { File.WriteAllText(path, text); File.SetLastWriteTimeUtc(path, time); }
+        Write(Path.Combine(upd, "changed.txt"), "new", DateTime.UtcNow);
+        Write(Path.Combine(dest, "changed.txt"), "old", old);
+        Write(Path.Combine(upd, "same.txt"), "update", old);
+        Write(Path.Combine(dest, "same.txt"), "installed", old);
+        Write(Path.Combine(upd, "sub", "added.txt"), "added", old);
+
+        string exe = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "SelbeVex.exe");
+        bool mono = Type.GetType("Mono.Runtime") != null;
+        var psi = new ProcessStartInfo(mono ? "mono" : exe, (mono ? $"\"{exe}\" " : "") + $"/U{upd} /D{dest}") { UseShellExecute = false };
+        using (Process p = Process.Start(psi))
+            Assert.True(p.WaitForExit(60000));
+
+        Assert.Equal("new", File.ReadAllText(Path.Combine(dest, "changed.txt")));
+        Assert.Equal("installed", File.ReadAllText(Path.Combine(dest, "same.txt")));
+        Assert.Equal("added", File.ReadAllText(Path.Combine(dest, "sub", "added.txt")));
+        Directory.Delete(root, true);
+    }
+}
