@@ -66,7 +66,9 @@ public class ScriptRunnerTests
         DbInterception.Add(rec);
         try
         {
-            // An ambient transaction keeps EF from beginning its own on the unopened connection.
+            // An ambient transaction keeps EF from beginning its own on the unopened connection; the
+            // retrying strategy refuses one, so it is suspended through the code's own switch.
+            WelreRix.MELRADEXEntityConfiguration.SuspendExecutionStrategy = true;
             using (new TransactionScope(TransactionScopeAsyncFlowOption.Enabled))
             using (var ctx = new MftEntities(csb.ConnectionString))
             {
