@@ -17,7 +17,7 @@ namespace MELRADEXComServiceBaseLib
     /// </summary>
     public abstract class SPIServiceBase
     {
-        private const string ModuleName = "SPIServiceBase";
+        public string ModuleName { get; protected set; } = "SPIServiceBase";
 
         /// <summary>The certificate keys of this server, used to decrypt what clients encrypt for it; empty when none.</summary>
         public static string ServerCertPrivateKey { get; set; } = "";
