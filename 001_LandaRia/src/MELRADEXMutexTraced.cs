@@ -90,6 +90,10 @@ namespace LandaRia
             : base(LockName, recursionPolicy)
         {
         }
+
+        public SPIReaderWriterWait CreateReadLock() => SPIReaderWriterWait.CreateReadLock(this);
+
+        public SPIReaderWriterWait CreateWriteLock() => SPIReaderWriterWait.CreateWriteLock(this);
     }
 
     /// <summary>

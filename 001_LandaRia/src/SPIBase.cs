@@ -944,6 +944,24 @@ namespace LandaRia
             return Environment.UserName;
         }
 
+        public static long SPI_IntegersToLong(uint HighInt, uint LowInt)
+        {
+            return ((long)HighInt << 32) | LowInt;
+        }
+
+        /// <summary>
+        /// Waits Milliseconds, then (when ForceGC) collects garbage and waits for the finalizers.
+        /// </summary>
+        public void PauseForceGCWait(int Milliseconds, bool ForceGC)
+        {
+            System.Threading.Thread.Sleep(Milliseconds);
+            if (ForceGC)
+            {
+                GC.Collect();
+                GC.WaitForPendingFinalizers();
+            }
+        }
+
         public static long SPI_IntegersToLong(int HighInt, int LowInt)
         {
             // Determine Low Int value and bias as appropriate. 
@@ -2950,6 +2968,11 @@ namespace LandaRia
         {
             get { return m_NoUserInterface; }
             set { m_NoUserInterface = value; }
+        }
+
+        public enum MELRADEXExceptionCodes
+        {
+            OperationAbortedException = 1067
         }
 
         public enum SPIErrCodes

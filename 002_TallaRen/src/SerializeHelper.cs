@@ -18,7 +18,7 @@ using ProtoBuf.Serializers;
 namespace TallaRen
 {
     //not to be exposed to DLL user
-    class SerializeHelper
+    public class SerializeHelper
     {
         static public bool TraceSerializedSizes;
 

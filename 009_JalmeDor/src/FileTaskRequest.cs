@@ -193,6 +193,8 @@ namespace JalmeDor
             SkipHiddenSystemFiles =  1 << 15,  //32,768
             IsRestoreCopyAction = 1 << 16,     // 65,536
             UsesUNCConnection = 1 << 17,     // 131,072
+            IsLongPathFileName = 1 << 18,
+            ForceMaxPathToLongPathFileName = 1 << 19,
             /// <summary>
             /// 1 &lt;&lt; 31 is the int sign bit (-2147483648), so any FileActnFlags value that
             /// includes it is negative.

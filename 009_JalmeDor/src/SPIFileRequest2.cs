@@ -300,6 +300,16 @@ namespace JalmeDor
             ioReq2_NTFSCompressNever = 0x8000, // 32768
             ioReq2_CreateFolders = 0x10000, // 65536
             ioReq2_InheritIndexing = 0x20000, // 131072
+            TIMESTAMPS_ONLY = 0x40000,
+            COMPRESSED = 0x80000,
+            RECOVERY = 0x100000,
+            EFS = 0x200000,
+            UPDATE_LAST_ACCESS_TIME = 0x400000,
+            INCREMENTAL = 0x800000,
+            INHERIT_ATTRIBUTES = 0x1000000,
+            REPLACE_EXISTING = 0x2000000,
+            ASYNCHRONOUS = 0x4000000,
+            IN_LINE_SECURITY = 0x8000000,
         }
 
         public override string ToString()

@@ -990,6 +990,7 @@ namespace JalmeDor
             MELRADEX_File_Dedupe_Restore = 1L << 33,
             MELRADEX_File_Delta_CreateIfNoSource = 1L << 34,
             UseCallerACLs = 1L << 35,
+            OpenStreamForWriting = 1L << 36,
         }
     }
 }

@@ -336,10 +336,10 @@ namespace MFTAgent
                                     case "JS":
                                         // Flags below are OR-ed in and never cleared, so repeated
                                         // /T operands add to one another.
-                                        m_TraceJrnlServices = RequestTypes.NoData;
+                                        m_TraceJrnlServices = RequestTypes.TraceStart;
                                         break;
                                     case "JSW":
-                                        m_TraceJrnlServices = RequestTypes.Data;
+                                        m_TraceJrnlServices = RequestTypes.TraceStartWrap;
                                         break;
                                     case "JJ":
                                         //FORCE JSON DETAIL LOG ENTRY EVEN IF NOT STANDALONE
@@ -348,10 +348,10 @@ namespace MFTAgent
 
                                     //HANDLE IO SERVICES
                                     case "IS":
-                                        m_TraceIOServices = RequestTypes.NoData;
+                                        m_TraceIOServices = RequestTypes.TraceStart;
                                         break;
                                     case "ISW":
-                                        m_TraceIOServices = RequestTypes.Data;
+                                        m_TraceIOServices = RequestTypes.TraceStartWrap;
                                         break;
                                     case "IJ":
                                         //FORCE JSON DETAIL LOG ENTRY EVEN IF NOT STANDALONE
@@ -360,43 +360,43 @@ namespace MFTAgent
 
                                     //HANDLE STATUS SERVICES
                                     case "SS":
-                                        m_TraceStatusServices = RequestTypes.NoData;
+                                        m_TraceStatusServices = RequestTypes.TraceStart;
                                         break;
                                     case "SSW":
-                                        m_TraceStatusServices = RequestTypes.Data;
+                                        m_TraceStatusServices = RequestTypes.TraceStartWrap;
                                         break;
 
                                     //HANDLE HUB SERVICES
                                     case "H":
-                                        m_TraceHubServices = SPIHubRequest.RequestTypes.NoData;
+                                        m_TraceHubServices = SPIHubRequest.RequestTypes.TraceStart;
                                         break;
                                     case "HW":
-                                        m_TraceHubServices = SPIHubRequest.RequestTypes.Data;
+                                        m_TraceHubServices = SPIHubRequest.RequestTypes.TraceStartWrap;
                                         break;
 
                                     //HANDLE ALL SERVICES
                                     case "A":
                                     case "":
                                         //trace all without data - also when /T was requested without specifying a filter
-                                        m_TraceJrnlServices = RequestTypes.NoData;
+                                        m_TraceJrnlServices = RequestTypes.TraceStart;
 
-                                        m_TraceIOServices = RequestTypes.NoData;
+                                        m_TraceIOServices = RequestTypes.TraceStart;
 
-                                        m_TraceStatusServices = RequestTypes.NoData;
+                                        m_TraceStatusServices = RequestTypes.TraceStart;
 
-                                        m_TraceHubServices = SPIHubRequest.RequestTypes.NoData;
+                                        m_TraceHubServices = SPIHubRequest.RequestTypes.TraceStart;
 
                                         m_TraceRequestFlags |= LogDetailLevels.LogTraceJsonAll | LogDetailLevels.LogTraceJsonIO;
                                         break;
                                     case "AW":
                                         //trace all as data
-                                        m_TraceJrnlServices = RequestTypes.Data;
+                                        m_TraceJrnlServices = RequestTypes.TraceStartWrap;
 
-                                        m_TraceIOServices = RequestTypes.Data;
+                                        m_TraceIOServices = RequestTypes.TraceStartWrap;
 
-                                        m_TraceStatusServices = RequestTypes.Data;
+                                        m_TraceStatusServices = RequestTypes.TraceStartWrap;
 
-                                        m_TraceHubServices = SPIHubRequest.RequestTypes.Data;
+                                        m_TraceHubServices = SPIHubRequest.RequestTypes.TraceStartWrap;
 
                                         m_TraceRequestFlags |= LogDetailLevels.LogTraceJsonAll | LogDetailLevels.LogTraceJsonIO;
                                         break;
@@ -494,14 +494,14 @@ namespace MFTAgent
                     SPIBaseSource.cSPI.cSPILog.LogFolder = LogFolderPath;
 
                 //CONDITIONALLY - START LOGGING
-                if (m_TraceIOServices == RequestTypes.NoData || m_TraceJrnlServices == RequestTypes.NoData || m_TraceStatusServices == RequestTypes.NoData || m_TraceHubServices == SPIHubRequest.RequestTypes.NoData)
+                if (m_TraceIOServices == RequestTypes.TraceStart || m_TraceJrnlServices == RequestTypes.TraceStart || m_TraceStatusServices == RequestTypes.TraceStart || m_TraceHubServices == SPIHubRequest.RequestTypes.TraceStart)
                 {
                     // NoData is tested first. If any service traces without data, the buffer is 0
                     // even when another service traces with data, as with "/TJSW /TIS".
                     SPIBaseSource.cSPI.cSPILog.LogStart(createFile: true, AppendToFile: true, 0);
                     m_KeepTraceStart = true;
                 }
-                else if (m_TraceIOServices == RequestTypes.Data || m_TraceJrnlServices == RequestTypes.Data || m_TraceStatusServices == RequestTypes.Data || m_TraceHubServices == SPIHubRequest.RequestTypes.Data)
+                else if (m_TraceIOServices == RequestTypes.TraceStartWrap || m_TraceJrnlServices == RequestTypes.TraceStartWrap || m_TraceStatusServices == RequestTypes.TraceStartWrap || m_TraceHubServices == SPIHubRequest.RequestTypes.TraceStartWrap)
                 {
                     // Reached only when no service uses NoData and at least one uses Data.
                     SPIBaseSource.cSPI.cSPILog.LogStart(createFile: true, AppendToFile: true, 1000);   //HUGE BUFFER

@@ -1,5 +1,4 @@
 using MFTRulesLib;
-using MFTWPF;
 using SPICryptoLib;
 using LandaRia;
 using SPIWPFLib;

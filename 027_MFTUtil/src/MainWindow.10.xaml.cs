@@ -13,7 +13,6 @@ using WelreRix;
 using VelvaTec;
 using LandaRia;
 using SPIStdEnumLib;
-using SPIWPFControlsLib;
 using SPIWPFLib;
 using System;
 using System.Collections.Generic;

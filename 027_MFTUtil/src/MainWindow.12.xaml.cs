@@ -10,7 +10,6 @@ using System.Runtime.InteropServices; // DllImport
 using System.Security.Principal;
 using MFTServiceSource;
 using LandaRia;
-using SPIWPFGridLib;
 using SPIWPFLib;
 using MFTCommonLib;
 using SyncSQLDBLib;

@@ -13,7 +13,6 @@ using Microsoft.Win32;
 
 using MFTDbHubLib;
 
-using MftCommonLib.Database;
 using SPICryptoLib;
 using IxlaLia;
 using LandaRia;

@@ -20,7 +20,6 @@ using Telerik.Windows.Controls;
 using SPIStdEnumLib;
 
 using MFTDbHubLib;
-using MftCommonLib;
 using System.Runtime.CompilerServices;
 using MFTCommonLib;
 using SPICryptoLib;

@@ -334,7 +334,7 @@ namespace GalveZo
                             {
                                 cSPI.cSPILog.LogStart(true, true);
                                 cSPI.cSPILog.MemoryStatsStart();
-                                cSPI.cSPILog.DetailLevel |= (uint)LogDetailLevels.ldlDetailModerate;
+                                cSPI.cSPILog.DetailLevel |= (int)LogDetailLevels.ldlDetailModerate;
 
                                 FileIOGlobals.g_cBaseW.SPI_LogEvent("Excessive memory usage detected by the SureSync agent. " 
                                                                + cSPI.SPI_FormatByteCount(lMemoryEnd) + " in use. "
@@ -492,7 +492,7 @@ namespace GalveZo
 
 
             // Request already has a SourceId and a ServiceItem. So we don't have to search for them
-            ServiceForSending = Request.ServiceItem;
+            ServiceForSending = (ComServiceItem)Request.ServiceItem;
             if(ServiceForSending != null)
             {
                 // A request with no SourceId and an open FileIO connection is taken as direct at

@@ -156,7 +156,7 @@ namespace GalveZo
                 msg.Append(SPIBaseSource.SPI_Msg(4986));
               }
 
-              if ((m_CurActionPath.SuperOpenParams.Flags & MELRADEXWinAPIsSource.dwOF.cFlag_FILE_ATTRIBUTE_NOT_CONTENT_INDEXED) != 0)
+              if (((int)m_CurActionPath.SuperOpenParams.Flags & (int)MELRADEXWinAPIsSource.dwOF.cFlag_FILE_ATTRIBUTE_NOT_CONTENT_INDEXED) != 0)
               {
                 // NotContentIndexed is copied from the parent directory rather than taken from the
                 // request, except at the root, which has no parent to inherit from.

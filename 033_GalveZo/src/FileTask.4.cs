@@ -496,7 +496,7 @@ namespace GalveZo
 				}
 				// BackupSemantics is always added and ReadOnly is always cleared, whatever
 				// NewIOAttributes requested, so the destination can be written.
-				var dwFlagsAndAttributes = (ActnPath.SuperOpenParams.NewIOAttributes | SPIStdEnumLib.SPIEnums.FileFlags.BackupSemantics) & ~SPIStdEnumLib.SPIEnums.FileFlags.ReadOnly; // backup semantics flag - required to not have security descriptor sent to dest, read-only is cleared
+				var dwFlagsAndAttributes = ((SPIStdEnumLib.SPIEnums.FileFlags)ActnPath.SuperOpenParams.NewIOAttributes | SPIStdEnumLib.SPIEnums.FileFlags.BackupSemantics) & ~SPIStdEnumLib.SPIEnums.FileFlags.ReadOnly; // backup semantics flag - required to not have security descriptor sent to dest, read-only is cleared
 				var DeltaDestFileName = "";
 				// An archived delta copy is based on the prior archive version, so the delta
 				// source name uses ArchiveVersionPrior rather than the current version.

@@ -427,7 +427,7 @@ namespace GalveZo
           var Profile = new MELRADEXCloudServices.AzureStorageAccountProfile();
           Profile.AccessName = ActnPath.ServerName;
           Profile.AccountName = "";
-          Profile.AccountType = SPIEnums.AzureStorageAcctTypes.Storage;
+          Profile.AccountType = (MELRADEXCloudServices.AzureStorageAccountProfile.AccountTypes)SPIEnums.AzureStorageAcctTypes.Storage;
           Profile.Reg1 = FileIOGlobals.g_cFileIOService.ProcessValue(ActnPath.PathUserId);
           Profile.Reg2 = FileIOGlobals.g_cFileIOService.ProcessValue(ActnPath.PathPassword);
           g_CurAzureStorage = new AzureBlobStorage(cSPI, Profile);

@@ -494,7 +494,7 @@ namespace GalveZo
                         {
                             if (AP.IsSourcePath == false)
                             {
-                                if (AP.ActionResult == ActionPath.ActionResults.Busy && (AP.OpenFlags & FileActionParameters.OpenFlags.OpenStreamForWriting) != 0)
+                                if (AP.ActionResult == ActionPath.ActionResults.Busy && (AP.OpenFlags & MELRADEXFileRequest.MELRADEX_File_Request_Flags.OpenStreamForWriting) != 0)
                                 {
                                     if (Needs.Count > 0)
                                     {
@@ -527,7 +527,7 @@ namespace GalveZo
                     }).ToList();
 
                     int iTotalDataNeeds = DataNeeds.Count;
-                    long lTotalDataBytes = DataNeeds.Sum(u => u.blockLength);
+                    long lTotalDataBytes = DataNeeds.Sum(u => (long)u.blockLength);
 
                     if (bNeedsFirstSourceSignature)
                     {

@@ -102,13 +102,13 @@ namespace GalveZo
                     // The local delete is given five minutes from now; a tree that takes longer
                     // stops partway and is reported as a failure below rather than as success.
                     DateTime DirectoryProcessThresholdTime = DateTime.UtcNow.AddMinutes(5);
-                    bool isLongPathFilename = (this.m_TaskRequest.FileActnFlags & TaskRequest.FileActionOptions.IsLongPathFileName) != 0;
+                    bool isLongPathFilename = (this.m_TaskRequest.FileActnFlags & FileTaskRequest.FileActionsFlags.IsLongPathFileName) != 0;
                     RetVal = fileIOItem.RemoveDirectory(DirSpec,
                                                         (this.m_CurActionPath.Flags & ActionPath.ActionPathFlags.DeleteContents) != 0,
                                                         this.m_CurActionPath.CopyStats,
                                                         ref ExceededTimeraLimit,
                                                         DirectoryProcessThresholdTime,
-                                                        (this.m_TaskRequest.FileActnFlags & TaskRequest.FileActionOptions.ForceMaxPathToLongPathFileName) != 0,
+                                                        (this.m_TaskRequest.FileActnFlags & FileTaskRequest.FileActionsFlags.ForceMaxPathToLongPathFileName) != 0,
                                                         isLongPathFilename,
                                                         false,
                                                         m_CurActionPath,
@@ -446,7 +446,7 @@ namespace GalveZo
                         var MoveOptions = SPIStdEnumLib.WinAPIs.MoveFileOptions.MOVEFILE_REPLACE_EXISTING;
                         // For a directory no move options are passed, because the layer below does
                         // its own directory rename and replace-existing is only meant for files.
-                        if ((ActnPath.SuperOpenParams.CurAttributes & FileAttributes.Directory) != 0)
+                        if ((ActnPath.SuperOpenParams.CurIOAttributes & FileAttributes.Directory) != 0)
                         {
                             //the underlying abse impl checks if this is true and does a dir rename using movefile
                             //so we we, do not specify any options if its a folder being renamed

@@ -68,11 +68,11 @@ namespace GalveZo
         {
             Needs = new System.Collections.Generic.Queue<RDCInterop.RdcNeed>();
             if (m_SourceLength > 0)
-                Needs.Enqueue(new RDCInterop.RdcNeed() { blockType = RDCInterop.RdcNeedType.data, fileOffset = 0, blockLength = (ulong)m_SourceLength });
+                Needs.Enqueue(new RDCInterop.RdcNeed() { blockType = RDCInterop.RdcNeedType.data, fileOffset = 0, blockLength = m_SourceLength });
             return true;
         }
 
-        internal bool CopySeedSignaturesForNeed(int SignatureLevel, ulong FileOffset, ulong BlockLength, bool LastNeed)
+        internal bool CopySeedSignaturesForNeed(int SignatureLevel, long FileOffset, long BlockLength, bool LastNeed)
         {
             return true;
         }

@@ -40,7 +40,7 @@ namespace RDCInterop
   public struct RdcNeed
   {
     public RdcNeedType blockType;
-    public ulong fileOffset;
-    public ulong blockLength;
+    public long fileOffset;
+    public long blockLength;
   }
 }

@@ -1,0 +1,72 @@
+using System;
+using System.Linq;
+
+using LandaRia;
+using SPIStdBaseWLib;
+
+using static SPIStdEnumLib.MFTEnums;
+using static SPIStdEnumLib.SPIEnums;
+
+namespace MFTAgent
+{
+    public partial class MFTAgentService
+    {
+        /// <summary>
+        /// Runs once on its own task after OnStart. Loads this computer's communication
+        /// configuration, then creates and opens, in this order, the service set (the services
+        /// below take it), the file journal, file I/O and status services with the trace options
+        /// of the command line, the service bus (it takes the service set and the file I/O
+        /// service), and the hub, whose services the service set then connects to. Any failure
+        /// stops the service, so OnStop disposes what was already opened.
+        /// </summary>
+        private void StartupThread()
+        {
+            int Lvl = 0;
+            try
+            {
+                //INITIALIZE
+                SPIBaseSource.cSPI.LogTaskId = ModuleName;
+
+                //PROCESS
+                Lvl = SPIBaseSource.cSPI.SPIEnter(ModuleName + ".StartupThread", SPIBase.EnterExitTraceLevels.Low);   //SPIEnter/Exit
+
+                //LOAD THIS COMPUTER'S CONFIGURATION (CREATED WHEN MISSING)
+                var ComConfig = new SPIComConfigLib.SPIComConfig(SPIBaseSource.cSPI);
+                ComConfig.InitServiceConfig2(true, true);
+                m_Config = ComConfig.FindOrCreateServiceConfig(MachineName.LocalMachine.ComputerName, "", AgentConfig_Flags.IsLocalAgent);
+
+                bool TraceMemory = (m_TraceRequestFlags & LogDetailLevels.LogMemBeg) != 0;
+
+                //SERVICE SET - CONNECTIONS TO THE SERVICES OF OTHER COMPUTERS
+                m_ServiceSet = new SPIServiceSetLib(SPIBaseSource.cSPI, ComConfig);
+
+                //SERVICES
+                m_FileJrnl = new SPIJrnlLib(m_TraceJrnlServices, m_TraceRequestFlags, ComConfig, TraceMemory, SPIBaseSource.cSPI, cSPIW, m_ServiceSet);
+                m_FileIOService = new SPIFileIOLib(m_TraceIOServices, m_TraceRequestFlags, ComConfig, TraceMemory, SPIBaseSource.cSPI, cSPIW, m_ServiceSet);
+                m_StatusService = new SPIStatusSvc(m_TraceStatusServices, m_TraceRequestFlags, ComConfig, TraceMemory, SPIBaseSource.cSPI, cSPIW);
+
+                //SERVICE BUS - IN-PROCESS PATH BETWEEN THE SERVICE SET AND THE SERVICES
+                m_ServiceBus = new SPIBusLib(m_ServiceSet, m_FileIOService);
+
+                //HUB - ITS gRPC PORT IS THAT OF A gRPC LISTENING CONFIGURATION (0 = ANY FREE PORT)
+                int GrpcPort = m_Config.DestinationConfigs.Where(c => c.BindingType == BindingTypes.Grpc).Select(c => c.Port).FirstOrDefault();
+                m_HubService = new SPIHubHelperLib(ComConfig, GrpcPort);
+                ConnectToEndpointHub(m_Config.ComputerName);
+
+                if (SPIBaseSource.cSPI.cSPILog.LogIsActive)
+                    SPIBaseSource.cSPI.cSPILog.InsertMsg("Services started on " + m_Config.ComputerName, true, true);
+            }
+            catch (Exception Excep)
+            {
+                SPIBaseSource.SPI_AssertErrAttach(Excep);     //SAVE EXCEPTION
+
+                //STOP
+                Stop();
+            }
+            finally
+            {
+                SPIBaseSource.cSPI.SPIExit(Lvl);                               //SPIEnter/Exit
+            }
+        }
+    }
+}
