@@ -582,7 +582,7 @@ namespace MFTDesktop
                                                 ServiceVersion = "",
                                                 SendIPAddress = "",
                                                 ClientId = "",
-                                                CertFindType =(int)SPIComConfigLib.clsSPIComConfig.CertMatchWhere.SubjectName,
+                                                CertFindType =(int)SPIComConfigLib.SPIComConfig.CertMatchWhere.SubjectName,
                                                 CertMatchValue = "",
                                                 LicensedUse = 0,
                                                 DestLimitBytesPerMS = 0,

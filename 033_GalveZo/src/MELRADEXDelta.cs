@@ -40,10 +40,10 @@ namespace GalveZo
             }
             catch (Exception ex)
             {
-                GenerateSignatureError = new SPIException(ex);
+                GenerateSignatureError = new SPIException(SPIBaseSource.cSPI, ex);
                 return null;
             }
-            return new FileBuffer() { BlockType = FileBuffer.sectDescFlags.DeltaHeaders | FileBuffer.sectDescFlags.FirstSourceSignature, Buffer = BitConverter.GetBytes(m_SourceLength), BufferLength = 8 };
+            return new FileBuffer() { BlockType = FileBuffer.sectDescFlags.DeltaHeaders | FileBuffer.sectDescFlags.FirstSourceSignature, Buffer = BitConverter.GetBytes(m_SourceLength), DataInBuffer = 8 };
         }
 
         /// <summary>
@@ -51,14 +51,14 @@ namespace GalveZo
         /// </summary>
         internal int SetSourceSignatures(FileBuffer HeaderBuffer, FileTask Task)
         {
-            if (HeaderBuffer != null && HeaderBuffer.Buffer != null && HeaderBuffer.BufferLength >= 8)
+            if (HeaderBuffer != null && HeaderBuffer.Buffer != null && HeaderBuffer.DataInBuffer >= 8)
                 m_SourceLength = BitConverter.ToInt64(HeaderBuffer.Buffer, 0);
             return 0;
         }
 
         internal int ReceiveSourceSignatures(FileBuffer Buffer)
         {
-            return Buffer == null ? 0 : Buffer.BufferLength;
+            return Buffer == null ? 0 : Buffer.DataInBuffer;
         }
 
         /// <summary>

@@ -80,7 +80,7 @@ namespace MELRADEXSqlLib
             }
             catch (Exception e)
             {
-                Ex = new SPIException(e);
+                Ex = new SPIException(m_cSPI, e);
             }
         }
     }

@@ -41,6 +41,9 @@ namespace SPIComConfigLib
         /// <summary>Name of the configuration element of the communication server.</summary>
         public string ComServerConfigName => "ComServer";
 
+        /// <summary>How a server's certificate is looked up (the X509FindType values stored as CertFindType).</summary>
+        public enum CertMatchWhere { SubjectName = System.Security.Cryptography.X509Certificates.X509FindType.FindBySubjectName }
+
         public int DefaultTCPPort => DefaultPort;
         public string PortDescription => string.Format("Default TCP port is {0}.", DefaultTCPPort);
         public int DefaultMaxBuffSize => 4 * 1024 * 1024;

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using LandaRia;
 using SPIStdEnumLib;
 
 namespace SPIComConfigLib
@@ -25,6 +26,17 @@ namespace SPIComConfigLib
         public string ComputerName => Row.ComputerName;
         public string ComputerNameUpper => Row.ComputerName.ToUpperInvariant();
         public string ServiceName { get; }
+
+        /// <summary>What a server reports of its product service (a configuration request's reply).</summary>
+        public SPIBase.ProductIds ProductId { get; set; }
+        public string ServiceFolderName { get; set; } = "";
+        public string ServiceDataFolderName { get; set; } = "";
+        public bool IncludeStandAloneJobs { get; set; }
+        public int EncryptionKeyIndex { get; set; }
+
+        /// <summary>Binding and encryption of the first listening configuration (TCP and unspecified when none).</summary>
+        public MFTEnums.BindingTypes BindingType => DestinationConfigs.Select(c => c.BindingType).DefaultIfEmpty(MFTEnums.BindingTypes.TCP).First();
+        public MFTEnums.EncryptionTypes EncryptionType => DestinationConfigs.Select(c => c.EncryptionType).DefaultIfEmpty(MFTEnums.EncryptionTypes.Unknown).First();
 
         public MFTEnums.Server_ServiceConfigsFlags Flags
         {

@@ -37,7 +37,7 @@ namespace MELRADEXComServiceBaseLib
             try
             {
                 string LocalName = MachineName.LocalMachine.ComputerName;
-                ServiceConfig LocalConfig = ComConfig.FindOrCreateServiceConfig(LocalName, ServiceName, MFTEnums.AgentConfig_Flags.IsLocalAgent);
+                ServiceConfig LocalConfig = ComConfig.FindOrCreateServiceConfig(LocalName, "", MFTEnums.AgentConfig_Flags.IsLocalAgent);
                 ComputerConfig = ComConfig.FindOrCreateComputerConfig(LocalName);
 
                 m_ServiceHost = new ServiceHost(this);

@@ -57,7 +57,7 @@ public class StatusOverTcpTests
         Service.StartService(typeof(ZalveDor.ISPIStatus), Config.ServiceName_StatusService, Config);
         try
         {
-            var ConnectorSet = new MELRADEXConnectorSet { clsSPIComConfig = Config, CommunicatorFactory = new Factory() };
+            var ConnectorSet = new MELRADEXConnectorSet { clsSPIComConfig = Config, CommunicatorFactory = new Factory(), ConnectionsLatency = new System.Collections.Generic.Dictionary<string, float>() };
             ConnectorSet.CommunicatorSet = ConnectorSet.CommunicatorFactory.GetCommunicatorSet(cSPI, MFTEnums.BindingTypes.TCP, ConnectorSet);
             SPIConnector Connector = ConnectorSet.FindOrCreateConnector(LocalName, MFTEnums.BindingTypes.TCP, MFTEnums.Server_ServiceConfigsFlags.None, "127.0.0.1");
             StatusServiceStatus Status = await Connector.StatusGetServiceStatusAsync(StatusServiceStatus.Status_Flags.None);

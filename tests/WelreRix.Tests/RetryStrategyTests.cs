@@ -10,10 +10,6 @@ using Xunit;
 
 public class RetryStrategyTests
 {
-    // The strategy traces through SPIBase, whose constructor checks LandaRia.dll's public key token
-    // (SPI_MsgToken); an unsigned build fails it, so these wait for a constructible SPIBase.
-    const string NeedsSPIBase = "SPIBase cannot be constructed from an unsigned LandaRia.dll (SPI_MsgToken).";
-
     class Strategy : SPIDBExecutionStrategy
     {
         public bool Retries(Exception ex) => ShouldRetryOn(ex);
@@ -42,9 +38,10 @@ public class RetryStrategyTests
     [InlineData(-2, true)]     // timeout
     [InlineData(547, false)]   // constraint violation
     [InlineData(2627, false)]  // duplicate key
-    public void RetriesOnlyDeadlocksAndTimeouts(int number, bool expected)
+    [InlineData(50000, true, "The wait operation timed out.")]
+    public void RetriesOnlyDeadlocksAndTimeouts(int number, bool expected, string message = "error")
     {
-        Assert.Equal(expected, new Strategy().Retries(new EntityCommandExecutionException("x", SqlEx(number, 13))));
+        Assert.Equal(expected, new Strategy().Retries(new EntityCommandExecutionException("x", SqlEx(number, 13, message))));
     }
 
     [Fact]
@@ -60,6 +57,22 @@ public class RetryStrategyTests
         lock (EntityHelper.s_TransactionCommitErrors) EntityHelper.s_TransactionCommitErrors.Remove(id);
         new Strategy().Retries(new CommitFailedException("x", SqlEx(-2, 11)));
         lock (EntityHelper.s_TransactionCommitErrors) Assert.True(EntityHelper.s_TransactionCommitErrors.ContainsKey(id));
+    }
+
+    [Fact]
+    public void SevereErrorReachesTheHostsCallback()
+    {
+        string got = null;
+        EntityHelper.SevereDBErrorCallback = m => got = m;
+        try
+        {
+            Assert.False(new Strategy().Retries(new EntityCommandExecutionException("x", SqlEx(4060, 20, "Cannot open database"))));
+        }
+        finally
+        {
+            EntityHelper.SevereDBErrorCallback = null;
+        }
+        Assert.Contains("Cannot open database", got);
     }
 
     [Fact]
