@@ -300,6 +300,8 @@ namespace LandaRia
                     return ProductCategories.MFTClient;
                 case ProductIds.MFTHub:
                     return ProductCategories.MFTHub;
+                case ProductIds.SureMFT | ProductIds.SureSync:
+                    return ProductCategories.Agent;
                 case ProductIds.SPISyncWeb:
                     return ProductCategories.SPISyncWeb;
                 default:
@@ -4049,7 +4051,8 @@ namespace LandaRia
             SentinelSureSyncV8 = 161,
             ServiceNt = 162,
             StatusWeb = 163,
-            SureMFT = 164,
+            // A bit of its own: the agent service runs as SureMFT | SureSync.
+            SureMFT = 256,
             SureSpan = 165,
             SureSyncHub = 166,
             SureSyncMFTX64 = 167,

@@ -410,7 +410,7 @@ namespace StatusWebConfig
                 if (ConfigGlobals.g_StatusWebConfiguration.TraceApp)
                     SPIBaseSource.cSPI.cSPILog.LogStart(true, true, 0);
                 if (SPIBaseSource.cSPI.cSPILog.LogIsActive)
-                    SPIBaseSource.cSPI.cSPILog.InsertMsg("Loaded: " + ConfigGlobals.g_StatusWebConfiguration.ToString(), lInsertHeader: true);
+                    SPIBaseSource.cSPI.cSPILog.InsertMsg("Loaded: " + ConfigGlobals.g_StatusWebConfiguration.ToString());
 
                 // Runs after the stored trace settings. A /P folder therefore replaces
                 // TraceFolder, while /T or /TW start the log only if none is open yet.
@@ -602,7 +602,7 @@ namespace StatusWebConfig
                 tabOptions.DataContext = ConfigGlobals.g_StatusWebConfiguration;
 
                 if (SPIBaseSource.cSPI.cSPILog.LogIsActive)
-                    SPIBaseSource.cSPI.cSPILog.InsertMsg("Loaded: " + ConfigGlobals.g_StatusWebConfiguration.ToString(), lInsertHeader: true);
+                    SPIBaseSource.cSPI.cSPILog.InsertMsg("Loaded: " + ConfigGlobals.g_StatusWebConfiguration.ToString());
 
                 SetButtonStates();
             }
@@ -737,6 +737,7 @@ namespace StatusWebConfig
                     "", SPIStdEnumLib.MFTEnums.AgentConfig_Flags.IsLocalAgent,
                     SPIStdEnumLib.MFTEnums.BindingTypes.Use_Net_Tcp, SPIStdEnumLib.MFTEnums.EncryptionTypes.DefaultLevel, 0,
                     SPIStdEnumLib.MFTEnums.Server_ServiceConfigsFlags.None);
+                chkDiscoverOtherServices.IsChecked = m_LocalService.DiscoverOtherServices;
 
                 // With no server selected the method stops here. The finally block still binds the
                 // tabs and refreshes the buttons.
@@ -803,7 +804,7 @@ namespace StatusWebConfig
                     m_LastAgentConfig = null;
                     if (SPIBaseSource.cSPI.cSPILog.LogIsActive)
                         SPIBaseSource.cSPI.cSPILog.InsertMsg(
-                            string.Format("No connection selected for {0}", comboMachineName.Text), lInsertHeader: true);
+                            string.Format("No connection selected for {0}", comboMachineName.Text));
                 }
                 else
                 {
@@ -811,7 +812,7 @@ namespace StatusWebConfig
                     if (SPIBaseSource.cSPI.cSPILog.LogIsActive)
                         SPIBaseSource.cSPI.cSPILog.InsertMsg(
                            string.Format("Selected connection for {0}:", comboMachineName.Text) + "\r\n" +
-                           m_LastAgentConfig.ToString(), lInsertHeader: true);
+                           m_LastAgentConfig.ToString());
                 }
 
                 LoadOutboundConnDisplay();
@@ -933,12 +934,12 @@ namespace StatusWebConfig
                     if (SPIBaseSource.cSPI.cSPILog.LogIsActive)
                         SPIBaseSource.cSPI.cSPILog.InsertMsg(
                             string.Format("Saving changed connection for {0}:", comboMachineName.Text) + "\r\n" +
-                            m_LastAgentConfig.ToString(), lInsertHeader: true);
+                            m_LastAgentConfig.ToString());
 
                     // The connection's UserChanged bit is cleared and the server is marked
                     // CommUserConnChanged. That is one of the two flags that keep a server in
                     // LoadServersList.
-                    m_LastAgentConfig.Flags &= ~(SPIStdEnumLib.MFTEnums.AgentConfig_Flags.UserChanged);
+                    m_LastAgentConfig.Flags &= ~(ConnectionConfig.ExFlags)(SPIStdEnumLib.MFTEnums.AgentConfig_Flags.UserChanged);
 
                     ((SchedulerServiceItem)(comboMachineName.SelectedItem)).ServiceConfig.Flags |=
                         SPIStdEnumLib.MFTEnums.Server_ServiceConfigsFlags.CommUserConnChanged;
@@ -1127,14 +1128,14 @@ namespace StatusWebConfig
                 if (comboMachineName.SelectedIndex == -1)
                 {
                     if (SPIBaseSource.cSPI.cSPILog.LogIsActive)
-                        SPIBaseSource.cSPI.cSPILog.InsertMsg("No machine selected.", lInsertHeader: true);
+                        SPIBaseSource.cSPI.cSPILog.InsertMsg("No machine selected.");
                     SetButtonStates();
                 }
                 else
                 {
                     if (SPIBaseSource.cSPI.cSPILog.LogIsActive)
                         SPIBaseSource.cSPI.cSPILog.InsertMsg(
-                            string.Format("Selecting {0}", comboMachineName.Text), lInsertHeader: true);
+                            string.Format("Selecting {0}", comboMachineName.Text));
                     LoadConfigValuesOntoForm();
                 }
             }
@@ -1584,7 +1585,7 @@ namespace StatusWebConfig
                         SPIBaseSource.cSPI.cSPILog.LogStart(true, true, 0);
                 }
 
-                SPIBaseSource.cSPI.cSPILog.InsertMsg("Command Line: " + lUnmodifiedCmdLine, lInsertHeader: true);
+                SPIBaseSource.cSPI.cSPILog.InsertMsg("Command Line: " + lUnmodifiedCmdLine);
 
                 if (sbMessage.Length > 0)
                 {
@@ -1829,7 +1830,7 @@ namespace StatusWebConfig
                     ConfigGlobals.g_StatusWebConfiguration.SaveConfiguration(SPIBaseSource.cSPI.SharedDataFolderForProductVersion);
 
                     if (SPIBaseSource.cSPI.cSPILog.LogIsActive)
-                        SPIBaseSource.cSPI.cSPILog.InsertMsg("Saved: " + ConfigGlobals.g_StatusWebConfiguration.ToString(), lInsertHeader: true);
+                        SPIBaseSource.cSPI.cSPILog.InsertMsg("Saved: " + ConfigGlobals.g_StatusWebConfiguration.ToString());
                 }
                 if (ConfigGlobals.g_CurServiceSet != null)
                 {
@@ -2291,7 +2292,7 @@ namespace StatusWebConfig
         public void StartProcessForUrl(string url)
         {
             if (SPIBaseSource.cSPI.cSPILog.LogIsActive)
-                SPIBaseSource.cSPI.cSPILog.InsertMsg(string.Format("StartProcessForUrl url={0}", url), lInsertHeader: true);
+                SPIBaseSource.cSPI.cSPILog.InsertMsg(string.Format("StartProcessForUrl url={0}", url));
 
             // Windows needs UseShellExecute for a URL to open in the default browser. Linux and
             // macOS use xdg-open and open. Any other platform throws.

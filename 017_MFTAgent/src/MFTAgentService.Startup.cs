@@ -38,19 +38,19 @@ namespace MFTAgent
                 bool TraceMemory = (m_TraceRequestFlags & LogDetailLevels.LogMemBeg) != 0;
 
                 //SERVICE SET - CONNECTIONS TO THE SERVICES OF OTHER COMPUTERS
-                m_ServiceSet = new SPIServiceSetLib(SPIBaseSource.cSPI, ComConfig);
+                m_ServiceSet = new SPIComServiceSetLib.ComServiceSet(SPIBaseSource.cSPI, ComConfig);
 
                 //SERVICES
-                m_FileJrnl = new SPIJrnlLib(m_TraceJrnlServices, m_TraceRequestFlags, ComConfig, TraceMemory, SPIBaseSource.cSPI, cSPIW, m_ServiceSet);
-                m_FileIOService = new SPIFileIOLib(m_TraceIOServices, m_TraceRequestFlags, ComConfig, TraceMemory, SPIBaseSource.cSPI, cSPIW, m_ServiceSet);
-                m_StatusService = new SPIStatusSvc(m_TraceStatusServices, m_TraceRequestFlags, ComConfig, TraceMemory, SPIBaseSource.cSPI, cSPIW);
+                m_FileJrnl = new SPIFileJrnlLib.SPIFileJrnl(m_TraceJrnlServices, m_TraceRequestFlags, ComConfig, TraceMemory, SPIBaseSource.cSPI, cSPIW, m_ServiceSet);
+                m_FileIOService = new GalveZo.FileIOService(m_TraceIOServices, m_TraceRequestFlags, ComConfig, TraceMemory, SPIBaseSource.cSPI, cSPIW, m_ServiceSet);
+                m_StatusService = new SPIStatusLib.SPIStatus(m_TraceStatusServices, m_TraceRequestFlags, ComConfig, TraceMemory, SPIBaseSource.cSPI, cSPIW);
 
                 //SERVICE BUS - IN-PROCESS PATH BETWEEN THE SERVICE SET AND THE SERVICES
-                m_ServiceBus = new SPIBusLib(m_ServiceSet, m_FileIOService);
+                m_ServiceBus = new MELRADEXServiceBusLib.ServiceBus(m_ServiceSet, m_FileIOService);
 
                 //HUB - ITS gRPC PORT IS THAT OF A gRPC LISTENING CONFIGURATION (0 = ANY FREE PORT)
                 int GrpcPort = m_Config.DestinationConfigs.Where(c => c.BindingType == BindingTypes.Grpc).Select(c => c.Port).FirstOrDefault();
-                m_HubService = new SPIHubHelperLib(ComConfig, GrpcPort);
+                m_HubService = new MFTHubLib.MFTHub(ComConfig, GrpcPort);
                 ConnectToEndpointHub(m_Config.ComputerName);
 
                 if (SPIBaseSource.cSPI.cSPILog.LogIsActive)
@@ -59,6 +59,7 @@ namespace MFTAgent
             catch (Exception Excep)
             {
                 SPIBaseSource.SPI_AssertErrAttach(Excep);     //SAVE EXCEPTION
+System.IO.File.AppendAllText("/tmp/agentdbg.txt", Excep.ToString()); //DBGTMP
 
                 //STOP
                 Stop();
@@ -66,6 +67,22 @@ namespace MFTAgent
             finally
             {
                 SPIBaseSource.cSPI.SPIExit(Lvl);                               //SPIEnter/Exit
+            }
+        }
+
+        /// <summary>
+        /// Asks the service control manager for more time. Mono's ServiceBase (mono-service) has no
+        /// control manager to ask and throws NotImplementedException; there the request is skipped.
+        /// </summary>
+        private new void RequestAdditionalTime(int milliseconds)
+        {
+            try
+            {
+                base.RequestAdditionalTime(milliseconds);
+            }
+            catch (NotImplementedException)
+            {
+                //NOT AVAILABLE UNDER mono-service
             }
         }
     }

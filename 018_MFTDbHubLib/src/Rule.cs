@@ -10,6 +10,26 @@ namespace MFTDbHubLib
 {
     public class Rule : IIdentifier<Guid>
     {
+        /// <summary>Rule option bits of the older product, read when its rules are converted.</summary>
+        [Flags]
+        public enum OptionFlags
+        {
+            ALLOW_SHARE_DELETES = 0x1, ARCHIVE_DATED = 0x2, ARCHIVE_DATED_SUB_KILL = 0x4, ARCHIVE_OVERWRITE_OLDEST = 0x8,
+            COPY_NEWER_SECURITY = 0x10, CREATE_EMPTY_FOLDERS = 0x20, DELETE_EMPTY_FOLDERS = 0x40, DO_SELECTIVE_BACKUP = 0x80,
+            DROP_FIRST_BACKUP_LEVEL = 0x100, INTERVALS_IGNORE_ALL_PACKAGES = 0x200, PRESERVE_TIMESTAMPS = 0x400, RESTORE_DATE = 0x800,
+            RUN_JOB_ON_ALL_CHANGES = 0x1000, RUN_JOB_ON_CHANGE = 0x2000, RUN_JOB_ON_CHANGE_ONLY = 0x4000, RUN_JOB_ON_DELETE = 0x8000,
+            RUN_JOB_ON_FILE_TYPE = 0x10000, RUN_JOB_ON_INSERT = 0x20000, RUN_JOB_ON_START = 0x40000, RUN_JOB_ON_STOP = 0x80000,
+            SCRIPT_HIDDEN = 0x100000, SCRIPT_IS_SHELL_EXEC = 0x200000, SCRIPT_SKIP_IF_CHANGE = 0x400000, SCRIPT_SKIP_IF_NO_CHANGE = 0x800000,
+            SHADOW_COPY_ENABLE = 0x1000000, SKIP_FILES_IF_BACKUP_NEWER = 0x2000000, SKIP_HIDDEN_FILES = 0x4000000,
+            SKIP_SYSTEM_FILES = 0x8000000, VERIFY_COPY = 0x10000000
+        }
+        [Flags]
+        public enum OptionFlags2
+        {
+            COPY_CHANGED_HEADER = 0x1, COPY_ONWRITE_SECURITY = 0x2, COPY_SECURITY_ACCESS = 0x4, COPY_SECURITY_ONCE = 0x8,
+            CRYPT_ASCII_ARMOR = 0x10, CRYPT_CHECK_SIZE = 0x20, CRYPT_COMPRESS = 0x40, CRYPT_HEADER = 0x80, CRYPT_SIGN = 0x100,
+            FOLDER_LFN_PATH = 0x200, USE_METADATA = 0x400, USE_METADATA_ANY_TIME = 0x800
+        }
         public Rule()
         {
             // The collection starts empty rather than null, so links can be added to a new rule at

@@ -345,7 +345,7 @@ static class SPIBaseSource
 		{
 			// The cSPI getter calls this method, so it must not touch cSPI; it only uses _cSPI
 			// when one already exists.
-			if (_cSPI != null) _cSPI.SPI_ErrAttach(Exc: Exc);
+			if (_cSPI != null) _cSPI.SPI_ErrAttach(Exception: Exc);
 
 			FileVersion = "(Unknown)";
 		}
@@ -362,7 +362,7 @@ static class SPIBaseSource
 		{
 			// Returns an empty string rather than throwing, since this feeds the SPIBase
 			// constructor.
-			if (_cSPI != null) _cSPI.SPI_ErrAttach(Exc: Exc);
+			if (_cSPI != null) _cSPI.SPI_ErrAttach(Exception: Exc);
 			return "";
 		} // catch
 	} // SPI_AssemblyFileVersion()

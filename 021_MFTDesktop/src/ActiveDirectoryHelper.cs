@@ -16,9 +16,6 @@ using System.Windows.Media.Animation;
 using System.Threading;
 using System.Windows.Threading;
 
-using SPIServices;
-using MFTSecurity.MFTCommonLic.API;
-using MFTSecurity.MFTData.DBServices;
 using System.DirectoryServices.ActiveDirectory;
 
 

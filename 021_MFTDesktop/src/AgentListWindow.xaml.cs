@@ -635,7 +635,7 @@ namespace MFTDesktop
                                                           AgentId=IDX,
                                                           BindingType=(int)ConnectionConfig.ListenBindingType.WCF,
                                                           EncryptionType=(int)ConnectionConfig.DefaultConfigEncryptionType,
-                                                          Flags=(int)AgentConfigFlags.SecureWCF,
+                                                          Flags=(int)SPIStdEnumLib.MFTEnums.AgentConfig_Flags.SecureWCF,
                                                           PortNumber=Globals.ConnectorSet.clsSPIComConfig.DefaultTCPPort,
                                                           ListenAccessName = AgentItem.AgentAccessName,
                                                           AlterDate = DateTime.UtcNow,
@@ -1061,7 +1061,7 @@ namespace MFTDesktop
                               if (string.IsNullOrEmpty(BulkUserName) || string.IsNullOrEmpty(_BulkPassword1))
                                 {
                                  Globals.DisplayAlert("You must specify a user name a password when " +
-                                                   "adding a new agent. ", width: 400);
+                                                   "adding a new agent. ", Width: 400);
                                  return false;
                                 }
 
@@ -1071,7 +1071,7 @@ namespace MFTDesktop
                               if (AgentList.Where(a=> a.AgentNameUpper==AgentItem.AgentNameUpper && a.ServerId!=AgentItem.ServerId).Select(a => true).FirstOrDefault())
                                 {
                                  Globals.DisplayAlert($"You cannot add the agent '{AgentItem.AgentName}' because it already exists. "
-                                         + "The duplicate name is being removed from your list. ", width: 400);
+                                         + "The duplicate name is being removed from your list. ", Width: 400);
                                  // Remove the duplicate now that the user is aware ...
                                  AgentList.Remove(AgentItem);
                                  return false;

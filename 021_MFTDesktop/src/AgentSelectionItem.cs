@@ -8,7 +8,7 @@ using System.Windows;
 using MFTCommonLib;
 using MFTObjSecurityLib;
 using MFTDbHubLib;
-using SPIBaseSource;
+using static SPIBaseSource;
 using WelreRix;
 using LandaRia;
 using SPIStdEnumLib;

@@ -10,6 +10,7 @@ using MFTDbHubLib;
 using MFTCommonLib;
 using MFTObjSecurityLib;
 using MFTConnectorLib;
+using JalmeDor;
 using System.Collections.ObjectModel;
 using WelreRix;
 using SPIStdEnumLib;

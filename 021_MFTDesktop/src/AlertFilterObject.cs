@@ -1,5 +1,6 @@
 using MFTDbHubLib;
 using MFTConnectorLib;
+using JalmeDor;
 using MFTCommonLib;
 using WelreRix;
 using LandaRia;
@@ -785,7 +786,7 @@ namespace MFTDesktop
         }
         // RaiseHasChanges runs in finally, so listeners are refreshed even when the save throws.
         // The exception is still rethrown to the caller.
-        MFTObject.RaiseHasChanges();
+        RaiseHasChanges();
         SPIBaseSource.cSPI.SPIExit(hEnter);
       }
     }
@@ -809,7 +810,7 @@ namespace MFTDesktop
         m_ChangedHash.Clear();
         ClearPropertyErrors();
         SetOriginalValues(false, true);
-        MFTObject.RaiseHasChanges();
+        RaiseHasChanges();
         // this resets the error stuff
         OnPropertyChanged("HasErrors", true);
       }

@@ -5,6 +5,7 @@ using System.Data;
 using System.Collections.ObjectModel;
 using System.Windows;
 using MFTConnectorLib;
+using JalmeDor;
 using MFTObjSecurityLib;
 using LandaRia;
 using SPIStdEnumLib;

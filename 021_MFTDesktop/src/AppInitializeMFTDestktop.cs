@@ -677,7 +677,7 @@ namespace MFTDesktop
 				if ( exc != null )
 				{
 					// Update failed! Report it
-					if ( exc.EventSeverity == 90 && exc.EventCategory == 17 )
+					if ( (int)exc.EventSeverity == 90 && (int)exc.EventCategory == 17 )
 					{
 						// Inconsistent DB Version found!
 						string sDisplayMsg=Globals.g_cMFTDb.ControlValueGet("UpgradeStatusMsg", "") ;
@@ -701,7 +701,7 @@ namespace MFTDesktop
 				// ==============================================================
 				// 2. Load global shared objects with data set options.
 				// ==============================================================
-				Globals.g_cMFTDb.BuildDBConfigDataset(StartupTraceActive: false);
+				Globals.g_cMFTDb.BuildDBConfigDataset();
 
 				// Obtain connect software generated HubId!
 				Globals.g_DBHubId = Globals.g_cMFTDb.HubId;

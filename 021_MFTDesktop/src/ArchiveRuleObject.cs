@@ -295,10 +295,10 @@ namespace MFTDesktop
                 // The hub is notified only after the save and the reset have both succeeded,
                 // because an exception skips this call.
                 SetOriginalValues();
-                Globals.SendDbUpdateToHub(new MFTConnectorLib.MFTDBUpdate()
+                Globals.SendDbUpdateToHub(new JalmeDor.MFTDBUpdate()
                 {
                     ChangeId = Guid.NewGuid(),
-                    ChangeType = MFTConnectorLib.MFTDBUpdate.MFTDBUpdate_Types.ArchiveRule,
+                    ChangeType = JalmeDor.MFTDBUpdate.MFTDBUpdate_Types.ArchiveRule,
                     KeyGUID = m_ArchiveRule.ArchiveRuleId
                 });
 
@@ -417,10 +417,10 @@ namespace MFTDesktop
                 }
                 bRet = true;
 
-                Globals.SendDbUpdateToHub(new MFTConnectorLib.MFTDBUpdate()
+                Globals.SendDbUpdateToHub(new JalmeDor.MFTDBUpdate()
                 {
                     ChangeId = Guid.NewGuid(),
-                    ChangeType = MFTConnectorLib.MFTDBUpdate.MFTDBUpdate_Types.ArchiveRule,
+                    ChangeType = JalmeDor.MFTDBUpdate.MFTDBUpdate_Types.ArchiveRule,
                     KeyGUID = m_ArchiveRule.ArchiveRuleId
                 });
 
@@ -573,10 +573,10 @@ namespace MFTDesktop
                 SelectedArchiveRuleInterval = null;
 
                 // The hub is notified even when the delete was cancelled or failed.
-                Globals.SendDbUpdateToHub(new MFTConnectorLib.MFTDBUpdate()
+                Globals.SendDbUpdateToHub(new JalmeDor.MFTDBUpdate()
                 {
                     ChangeId = Guid.NewGuid(),
-                    ChangeType = MFTConnectorLib.MFTDBUpdate.MFTDBUpdate_Types.ArchiveRule,
+                    ChangeType = JalmeDor.MFTDBUpdate.MFTDBUpdate_Types.ArchiveRule,
                     KeyGUID = m_ArchiveRule.ArchiveRuleId
                 });              // notify system update is complete
 

@@ -1,7 +1,6 @@
 using Microsoft.Win32;
 using MFTCommonLib;
 using MFTConnectorLib;
-using MFTDesktop.Code;
 using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
@@ -18,7 +17,6 @@ using System.Windows.Data;
 using System.Windows.Input;
 using System.Windows.Media;
 using System.Windows.Threading;
-using MFTDesktop.ServiceConfig;
 using SPIComServiceSetLib;
 using WelreRix;
 using JalmeDor;

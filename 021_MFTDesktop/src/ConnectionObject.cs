@@ -16,7 +16,8 @@ using MFTObjSecurityLib;
 using MFTDbHubLib;
 using MFTLicenseLib;
 using MFTConnectorLib;
-using SPIBaseSource;
+using JalmeDor;
+using static SPIBaseSource;
 using SPIStdEnumLib;
 using WelreRix;
 using Telerik.Windows.Controls;
@@ -604,7 +605,7 @@ namespace MFTDesktop
 
                 //Send a db update notification to all connected agents...
 
-                Globals.SendDbUpdateToHub(new MFTConnectorLib.MFTDBUpdate()
+                Globals.SendDbUpdateToHub(new JalmeDor.MFTDBUpdate()
                 {
                     ChangeId = Guid.NewGuid(),
                     ChangeType = MFTDBUpdate.MFTDBUpdate_Types.AgentConnection,
@@ -768,7 +769,7 @@ namespace MFTDesktop
 
                 //Send a db update notification to all connected agents...
 
-                Globals.SendDbUpdateToHub(new MFTConnectorLib.MFTDBUpdate()
+                Globals.SendDbUpdateToHub(new JalmeDor.MFTDBUpdate()
                 {
                     ChangeId = Guid.NewGuid(),
                     ChangeType = MFTDBUpdate.MFTDBUpdate_Types.AgentConnection,

@@ -1,6 +1,7 @@
 using MFTDbHubLib;
 using MFTCommonLib;
 using MFTConnectorLib;
+using JalmeDor;
 using MFTLicenseLib;
 using MFTObjSecurityLib;
 using Microsoft.Win32;

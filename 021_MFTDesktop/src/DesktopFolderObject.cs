@@ -6,8 +6,8 @@ using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
 using MFTDbHubLib;
-using MFTEvents;
 using MFTConnectorLib;
+using JalmeDor;
 using LandaRia;
 using SPIWPFLib;
 using MFTCommonLib;
@@ -15,6 +15,7 @@ using SPIStdEnumLib;
 using SPIStdBaseWLib;
 using WelreRix;
 using static SPIStdEnumLib.SPIEnums;
+using static SPIStdEnumLib.MFTEnums;
 
 namespace MFTDesktop
 {
@@ -295,7 +296,7 @@ namespace MFTDesktop
         }
         public bool InheritSecurity
         {
-            get { return (m_DesktopFolderEntity.Flags & DesktopFolder.DesktopFolder_Flags.DontInheritSecurity) != 0; }
+            get { return (m_DesktopFolderEntity.Flags & (int)SPIStdEnumLib.MFTEnums.DesktopFolder_Flags.DontInheritSecurity) != 0; }
         }
         public Guid JobKeyForStatus
         {
@@ -320,7 +321,7 @@ namespace MFTDesktop
                         {
                             break;
                         }
-                        if ((ParentGroup.Flags & DesktopFolder.DesktopFolder_Flags.UsesSchedule) != 0)
+                        if ((ParentGroup.Flags & (int)SPIStdEnumLib.MFTEnums.DesktopFolder_Flags.UsesSchedule) != 0)
                             Key = ParentGroup.DesktopFolderId;
                         ParentGroupId = ParentGroup.ParentFolderId;
                     }
@@ -350,7 +351,7 @@ namespace MFTDesktop
 
                 // The group's own UsesSchedule flag short-circuits before any database query is
                 // made.
-                if ((m_DesktopFolderEntity.Flags & DesktopFolder.DesktopFolder_Flags.UsesSchedule) != 0)
+                if ((m_DesktopFolderEntity.Flags & (int)SPIStdEnumLib.MFTEnums.DesktopFolder_Flags.UsesSchedule) != 0)
                     return true;
                 usesSchedule = false;
 
@@ -367,7 +368,7 @@ namespace MFTDesktop
                         {
                             break;
                         }
-                        if ((ParentGroup.Flags & DesktopFolder.DesktopFolder_Flags.UsesSchedule) != 0)
+                        if ((ParentGroup.Flags & (int)SPIStdEnumLib.MFTEnums.DesktopFolder_Flags.UsesSchedule) != 0)
                             return true;
                         ParentGroupId = ParentGroup.ParentFolderId;
                     }
@@ -535,7 +536,7 @@ namespace MFTDesktop
                 m_DesktopFolderEntity = DesktopFolderEntity;
 
                 // Figure out if this is an endpoint group
-                IsEndpointGroup = (m_DesktopFolderEntity.Flags & DesktopFolder.DesktopFolder_Flags.EndpointGroup) != 0;
+                IsEndpointGroup = (m_DesktopFolderEntity.Flags & (int)SPIStdEnumLib.MFTEnums.DesktopFolder_Flags.EndpointGroup) != 0;
                 if (IsEndpointGroup == true)
                 { 
                     // Get endpoint group info. 
@@ -552,7 +553,7 @@ namespace MFTDesktop
                             if (SPIBaseSource.cSPI.cSPILog.LogIsActive)
                                 SPIBaseSource.cSPI.cSPILog.InsertMsg("EndpointRootPath not found for group.", true, true);
                             IsEndpointGroup = false;
-                            m_DesktopFolderEntity.Flags &= ~DesktopFolder.DesktopFolder_Flags.EndpointGroup;
+                            m_DesktopFolderEntity.Flags &= ~(int)SPIStdEnumLib.MFTEnums.DesktopFolder_Flags.EndpointGroup;
                         } 
                         else
                         {
@@ -567,7 +568,7 @@ namespace MFTDesktop
                             // setting archive true forces destination on and source off.
                             EndpointServerIsDestination = m_EndpointRootPathEntity.IsDestination;
                             EndpointServerIsSource = m_EndpointRootPathEntity.IsSource;
-                            EndpointServerIsArchive = (m_EndpointRootPathEntity.Flags & EndpointRootPath.EndpointRootPath_Flags.IsArchive) == EndpointRootPath.EndpointRootPath_Flags.IsArchive;
+                            EndpointServerIsArchive = (m_EndpointRootPathEntity.Flags & (int)SPIStdEnumLib.MFTEnums.EndpointRootPath_Flags.IsArchive) == (int)SPIStdEnumLib.MFTEnums.EndpointRootPath_Flags.IsArchive;
                             EndpointServerAgent = AgentList.Where(a => a.ServerEntity != null && a.ServerEntity.ServerId == m_EndpointRootPathEntity.AgentId).FirstOrDefault();
                         }
                     }
@@ -596,10 +597,10 @@ namespace MFTDesktop
                     ObjectStatus = JobObjectStatus.Green;
                     // Both a schedule id and UsesSchedule are needed for the clock. An inherited
                     // schedule does not change this group's icon.
-                    if (m_DesktopFolderEntity.ScheduleId != Guid.Empty && (m_DesktopFolderEntity.Flags & DesktopFolder.DesktopFolder_Flags.UsesSchedule) != 0)
+                    if (m_DesktopFolderEntity.ScheduleId != Guid.Empty && (m_DesktopFolderEntity.Flags & (int)SPIStdEnumLib.MFTEnums.DesktopFolder_Flags.UsesSchedule) != 0)
                     {
                         ObjectStatus = JobObjectStatus.Clock;
-                        if ((m_DesktopFolderEntity.Flags & DesktopFolder.DesktopFolder_Flags.HoldSchedule) != 0)
+                        if ((m_DesktopFolderEntity.Flags & (int)SPIStdEnumLib.MFTEnums.DesktopFolder_Flags.HoldSchedule) != 0)
                         {
                             ObjectStatus = JobObjectStatus.Hand;
                         }
@@ -787,24 +788,24 @@ namespace MFTDesktop
                             break;
                         case "PromptForEnableComment":
                             if (m_PromptForEnableComment)
-                                m_DesktopFolderEntity.Flags |= DesktopFolder.DesktopFolder_Flags.PromptForEnableComment;
+                                m_DesktopFolderEntity.Flags |= (int)SPIStdEnumLib.MFTEnums.DesktopFolder_Flags.PromptForEnableComment;
                             else
-                                m_DesktopFolderEntity.Flags &= ~DesktopFolder.DesktopFolder_Flags.PromptForEnableComment;
+                                m_DesktopFolderEntity.Flags &= ~(int)SPIStdEnumLib.MFTEnums.DesktopFolder_Flags.PromptForEnableComment;
                             break;
                         case "PromptForDisableComment":
                             if (m_PromptForDisableComment)
-                                m_DesktopFolderEntity.Flags |= DesktopFolder.DesktopFolder_Flags.PromptForDisableComment;
+                                m_DesktopFolderEntity.Flags |= (int)SPIStdEnumLib.MFTEnums.DesktopFolder_Flags.PromptForDisableComment;
                             else
-                                m_DesktopFolderEntity.Flags &= ~DesktopFolder.DesktopFolder_Flags.PromptForDisableComment;
+                                m_DesktopFolderEntity.Flags &= ~(int)SPIStdEnumLib.MFTEnums.DesktopFolder_Flags.PromptForDisableComment;
                             break;
                         case "SecurityIsInherited":
                             // This mirrors SetOriginalValues: a true m_SecurityIsInherited sets
                             // DontInheritSecurity. Changing one side without the other flips the
                             // stored meaning.
                             if (m_SecurityIsInherited)
-                                m_DesktopFolderEntity.Flags |= DesktopFolder.DesktopFolder_Flags.DontInheritSecurity;
+                                m_DesktopFolderEntity.Flags |= (int)SPIStdEnumLib.MFTEnums.DesktopFolder_Flags.DontInheritSecurity;
                             else
-                                m_DesktopFolderEntity.Flags &= ~DesktopFolder.DesktopFolder_Flags.DontInheritSecurity;
+                                m_DesktopFolderEntity.Flags &= ~(int)SPIStdEnumLib.MFTEnums.DesktopFolder_Flags.DontInheritSecurity;
                             break;
                         case "ScheduleId":
                             m_DesktopFolderEntity.ScheduleId = m_ScheduleId;
@@ -813,28 +814,28 @@ namespace MFTDesktop
                             // HoldSchedule, while a schedule sets UsesSchedule and leaves
                             // HoldSchedule to its own case.
                             if (m_SelectedSchedObj.IsIntervalSet)
-                                m_DesktopFolderEntity.Flags &= ~(DesktopFolder.DesktopFolder_Flags.UsesSchedule | DesktopFolder.DesktopFolder_Flags.HoldSchedule);
+                                m_DesktopFolderEntity.Flags &= ~((int)SPIStdEnumLib.MFTEnums.DesktopFolder_Flags.UsesSchedule | (int)SPIStdEnumLib.MFTEnums.DesktopFolder_Flags.HoldSchedule);
                             else
-                                m_DesktopFolderEntity.Flags |= DesktopFolder.DesktopFolder_Flags.UsesSchedule;
+                                m_DesktopFolderEntity.Flags |= (int)SPIStdEnumLib.MFTEnums.DesktopFolder_Flags.UsesSchedule;
                             break;
                         case "HoldSchedule":
                             // For an interval set, hold is always cleared whatever HoldSchedule
                             // says. This also relies on a selected schedule object.
                             if (m_SelectedSchedObj.IsIntervalSet)
-                                m_DesktopFolderEntity.Flags &= ~DesktopFolder.DesktopFolder_Flags.HoldSchedule;
+                                m_DesktopFolderEntity.Flags &= ~(int)SPIStdEnumLib.MFTEnums.DesktopFolder_Flags.HoldSchedule;
                             else
                             {
                                 if (m_HoldSchedule)
-                                    m_DesktopFolderEntity.Flags |= DesktopFolder.DesktopFolder_Flags.HoldSchedule;
+                                    m_DesktopFolderEntity.Flags |= (int)SPIStdEnumLib.MFTEnums.DesktopFolder_Flags.HoldSchedule;
                                 else
-                                    m_DesktopFolderEntity.Flags &= ~DesktopFolder.DesktopFolder_Flags.HoldSchedule;
+                                    m_DesktopFolderEntity.Flags &= ~(int)SPIStdEnumLib.MFTEnums.DesktopFolder_Flags.HoldSchedule;
                             }
                             break;
                         case "IsDisabled":
                             if (m_IsDisabled)
-                                m_DesktopFolderEntity.Flags |= DesktopFolder.DesktopFolder_Flags.Disabled;
+                                m_DesktopFolderEntity.Flags |= (int)SPIStdEnumLib.MFTEnums.DesktopFolder_Flags.Disabled;
                             else
-                                m_DesktopFolderEntity.Flags &= ~DesktopFolder.DesktopFolder_Flags.Disabled;
+                                m_DesktopFolderEntity.Flags &= ~(int)SPIStdEnumLib.MFTEnums.DesktopFolder_Flags.Disabled;
                             break;
                         case "EndpointServerAgentId":
                             if (m_EndpointRootPathEntity == null)
@@ -858,9 +859,9 @@ namespace MFTDesktop
                             if (m_EndpointRootPathEntity == null)
                                 break;
                             if (m_EndpointServerIsArchive)
-                                m_EndpointRootPathEntity.Flags |= EndpointRootPath.EndpointRootPath_Flags.IsArchive;
+                                m_EndpointRootPathEntity.Flags |= (int)SPIStdEnumLib.MFTEnums.EndpointRootPath_Flags.IsArchive;
                             else
-                                m_EndpointRootPathEntity.Flags &= ~EndpointRootPath.EndpointRootPath_Flags.IsArchive;
+                                m_EndpointRootPathEntity.Flags &= ~(int)SPIStdEnumLib.MFTEnums.EndpointRootPath_Flags.IsArchive;
                             break;
                         case "EndpointServerIsSource":
                             if (m_EndpointRootPathEntity == null)
@@ -1101,7 +1102,7 @@ namespace MFTDesktop
                 m_DesktopFolderEntity.FolderName = "Job Group";
                 // New groups start with DontInheritSecurity set, which SetOriginalValues reads
                 // back as SecurityIsInherited = true.
-                m_DesktopFolderEntity.Flags = DesktopFolder.DesktopFolder_Flags.DontInheritSecurity;
+                m_DesktopFolderEntity.Flags = (int)SPIStdEnumLib.MFTEnums.DesktopFolder_Flags.DontInheritSecurity;
                 m_DesktopFolderEntity.ParentFolderId = m_ParentFolderId;
                 m_DesktopFolderEntity.ScheduleId = Guid.Empty;
 
@@ -1110,7 +1111,7 @@ namespace MFTDesktop
                     m_DesktopFolderEntity.FolderName = "Endpoint Group";
                     // A new endpoint group is saved disabled, so it does not take part until it is
                     // enabled explicitly.
-                    m_DesktopFolderEntity.Flags |= DesktopFolder.DesktopFolder_Flags.EndpointGroup | DesktopFolder.DesktopFolder_Flags.Disabled;
+                    m_DesktopFolderEntity.Flags |= (int)SPIStdEnumLib.MFTEnums.DesktopFolder_Flags.EndpointGroup | (int)SPIStdEnumLib.MFTEnums.DesktopFolder_Flags.Disabled;
 
                     // Create Endpoint Root Path
                     m_EndpointRootPathEntity = new EndpointRootPath();
@@ -1293,24 +1294,24 @@ namespace MFTDesktop
                 CacheOriginalPropertyValue("ObjectName", RaiseChangeEvents);
                 m_FolderDescription = m_DesktopFolderEntity.FolderDescription;
                 CacheOriginalPropertyValue("FolderDescription", RaiseChangeEvents);
-                m_PromptForEnableComment = (m_DesktopFolderEntity.Flags & DesktopFolder.DesktopFolder_Flags.PromptForEnableComment) != 0;
+                m_PromptForEnableComment = (m_DesktopFolderEntity.Flags & (int)SPIStdEnumLib.MFTEnums.DesktopFolder_Flags.PromptForEnableComment) != 0;
                 CacheOriginalPropertyValue("PromptForEnableComment", RaiseChangeEvents);
-                m_PromptForDisableComment = (m_DesktopFolderEntity.Flags & DesktopFolder.DesktopFolder_Flags.PromptForDisableComment) != 0;
+                m_PromptForDisableComment = (m_DesktopFolderEntity.Flags & (int)SPIStdEnumLib.MFTEnums.DesktopFolder_Flags.PromptForDisableComment) != 0;
                 CacheOriginalPropertyValue("PromptForDisableComment", RaiseChangeEvents);
 
                 // m_SecurityIsInherited is set from the DontInheritSecurity bit as the code
                 // stands. ApplyUpdates writes it back the same way ("SecurityIsInherited" sets the
                 // bit when true), so the read and the write must stay mirrored.
-                m_SecurityIsInherited = (m_DesktopFolderEntity.Flags & DesktopFolder.DesktopFolder_Flags.DontInheritSecurity) != 0;
+                m_SecurityIsInherited = (m_DesktopFolderEntity.Flags & (int)SPIStdEnumLib.MFTEnums.DesktopFolder_Flags.DontInheritSecurity) != 0;
                 CacheOriginalPropertyValue("SecurityIsInherited", RaiseChangeEvents);
 
                 m_ParentFolderId = m_DesktopFolderEntity.ParentFolderId;
                 CacheOriginalPropertyValue("ParentFolderId", RaiseChangeEvents);
                 m_ScheduleId = m_DesktopFolderEntity.ScheduleId;
                 CacheOriginalPropertyValue("ScheduleId", RaiseChangeEvents);
-                m_HoldSchedule = (m_DesktopFolderEntity.Flags & DesktopFolder.DesktopFolder_Flags.HoldSchedule) != 0;
+                m_HoldSchedule = (m_DesktopFolderEntity.Flags & (int)SPIStdEnumLib.MFTEnums.DesktopFolder_Flags.HoldSchedule) != 0;
                 CacheOriginalPropertyValue("HoldSchedule", RaiseChangeEvents);
-                m_IsDisabled = (m_DesktopFolderEntity.Flags & DesktopFolder.DesktopFolder_Flags.Disabled) != 0;
+                m_IsDisabled = (m_DesktopFolderEntity.Flags & (int)SPIStdEnumLib.MFTEnums.DesktopFolder_Flags.Disabled) != 0;
                 CacheOriginalPropertyValue("IsDisabled", RaiseChangeEvents);
 
                 // The endpoint fields are cached only once EndpointServerRootPath has been
@@ -1323,7 +1324,7 @@ namespace MFTDesktop
                     CacheOriginalPropertyValue("EndpointServerIsDestination", RaiseChangeEvents);
                     m_EndpointServerIsSource = m_EndpointRootPathEntity.IsSource;
                     CacheOriginalPropertyValue("EndpointServerIsSource", RaiseChangeEvents);
-                    m_EndpointServerIsArchive = (m_EndpointRootPathEntity.Flags & EndpointRootPath.EndpointRootPath_Flags.IsArchive) == EndpointRootPath.EndpointRootPath_Flags.IsArchive;
+                    m_EndpointServerIsArchive = (m_EndpointRootPathEntity.Flags & (int)SPIStdEnumLib.MFTEnums.EndpointRootPath_Flags.IsArchive) == (int)SPIStdEnumLib.MFTEnums.EndpointRootPath_Flags.IsArchive;
                     CacheOriginalPropertyValue("EndpointServerIsArchive", RaiseChangeEvents);
                     m_EndpointServerAgentId = m_EndpointRootPathEntity.AgentId;
                     CacheOriginalPropertyValue("EndpointServerAgentId", RaiseChangeEvents);
@@ -1736,7 +1737,7 @@ namespace MFTDesktop
                 // The recursion continues upward only while each ancestor has the
                 // DontInheritSecurity bit set, the same bit this class reads as
                 // SecurityIsInherited.
-                if ((ParentFolder.DesktopFolderEntity.Flags & DesktopFolder.DesktopFolder_Flags.DontInheritSecurity) != 0)
+                if ((ParentFolder.DesktopFolderEntity.Flags & (int)SPIStdEnumLib.MFTEnums.DesktopFolder_Flags.DontInheritSecurity) != 0)
                 {
                     if (ParentFolder.ParentFolderId != Guid.Empty)
                     {

@@ -6,7 +6,7 @@ using System.Text;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
-using SPIBaseSource;
+using static SPIBaseSource;
 using LandaRia;
 using SPIWPFLib;
 using Telerik.Windows.Controls;
@@ -414,7 +414,7 @@ namespace MFTDesktop
             {
                 // The exception is annotated and rethrown, so btnExport_Click reports it. A partly
                 // written file is left behind.
-                SPI.SPI_AssertErrAttach(ex);
+                SPIBaseSource.SPI_AssertErrAttach(ex);
                 throw;
             }
             finally
@@ -494,7 +494,7 @@ namespace MFTDesktop
             }
             catch (Exception ex)
             {
-                SPI.SPI_AssertErrAttach(ex);
+                SPIBaseSource.SPI_AssertErrAttach(ex);
                 throw;
             }
             finally
@@ -601,7 +601,7 @@ namespace MFTDesktop
             }
             catch (Exception ex)
             {
-                SPI.SPI_AssertErrAttach(ex);
+                SPIBaseSource.SPI_AssertErrAttach(ex);
                 throw;
             }
             finally

@@ -6,13 +6,14 @@ using System.Data;
 using System.Collections.ObjectModel;
 using WelreRix;
 using MFTConnectorLib;
+using JalmeDor;
 using MFTDbHubLib;
 using Rebex.Net;
 using LandaRia;
 using SPIStdBaseWLib;
 using System.Linq;
 using System.Linq.Expressions;
-using SPIBaseSource;  
+using static SPIBaseSource;  
 using SPIFileIOShared = JalmeDor;
 
 namespace MFTDesktop
@@ -1135,7 +1136,7 @@ namespace MFTDesktop
                 m_FtpProfile.AlterHubId = Globals.g_DBHubId;
                 m_FtpProfile.TlsProtocols = 0;
                 m_FtpProfile.TlsCipherSuites = 0;
-                m_FtpProfile.FtpSecurity = Convert.ToInt32(JalmeDor.None);
+                m_FtpProfile.FtpSecurity = Convert.ToInt32(SPIStdEnumLib.SPIEnums.SslMode.None);
                 m_FtpProfile.UseClearCommandChannel = false;
                 m_FtpProfile.ProxyType = 0;
                 m_FtpProfile.ProxyName = "127.0.0.1";

@@ -326,7 +326,7 @@ namespace MFTDesktop
                 SetOriginalValues();
 
                 // A fresh ChangeId is sent for every save, so each notification is distinct.
-                Globals.SendDbUpdateToHub(new MFTConnectorLib.MFTDBUpdate() { ChangeId = Guid.NewGuid(), ChangeType = MFTConnectorLib.MFTDBUpdate.MFTDBUpdate_Types.Options });
+                Globals.SendDbUpdateToHub(new JalmeDor.MFTDBUpdate() { ChangeId = Guid.NewGuid(), ChangeType = JalmeDor.MFTDBUpdate.MFTDBUpdate_Types.Options });
             }
             catch (Exception tmpException)
             {

@@ -7,7 +7,6 @@ using Telerik.Windows.Controls.Input;
 
 using SPIWPFLib;
 using SPICryptoLib;
-using SPIBaseSource = LandaRia;
 
 namespace MFTDesktop
 {

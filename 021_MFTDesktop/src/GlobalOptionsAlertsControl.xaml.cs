@@ -4,7 +4,6 @@ using System.Windows.Controls;
 using Telerik.Windows.Controls;
 
 using SPIWPFLib;
-using SPIBaseSource = LandaRia;
 
 namespace MFTDesktop
 {

@@ -4,7 +4,6 @@ using System.Windows.Controls;
 using System.Windows.Input;
 using Telerik.Windows.Controls;
 
-using SPIBaseSource = LandaRia;
 using SPIWPFLib;
 
 /// <summary>

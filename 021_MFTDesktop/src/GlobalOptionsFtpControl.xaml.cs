@@ -7,7 +7,6 @@ using Telerik.Windows.Controls.Input;
 
 using SPIWPFLib;
 using MFTObjSecurityLib;
-using SPIBaseSource = LandaRia;
 using SPIStdEnum = SPIStdEnumLib.SPIEnums;
 
 namespace MFTDesktop

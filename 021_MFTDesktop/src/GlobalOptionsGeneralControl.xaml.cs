@@ -6,7 +6,6 @@ using Telerik.Windows.Controls;
 using Telerik.Windows.Controls.Input;
 
 using SPIWPFLib;
-using SPIBaseSource = LandaRia;
 using MFTObjSecurityLib;
 
 namespace MFTDesktop

@@ -43,8 +43,8 @@ namespace MFTDesktop
                 // theme is applied only on the first pass.
                 if (!m_ControlLoaded)
                 {
-                    global::Globals.g_WPFThemes.SetControlToTheme(this as Control, null, null, null, true);
-                    global::Globals.g_WPFThemes.SetPanelToTheme(panelPage, null, null, null, true, true, false);
+                    global::MFTDesktop.Globals.g_WPFThemes.SetControlToTheme(this as Control, null, null, null, true);
+                    global::MFTDesktop.Globals.g_WPFThemes.SetPanelToTheme(panelPage, null, null, null, true, true, false);
                     m_ControlLoaded = true;
                 }
             }
@@ -52,7 +52,7 @@ namespace MFTDesktop
             {
                 // Theming failures are reported but not rethrown, so a theme problem does not stop
                 // the page from showing.
-                global::Globals.g_WPFThemes.DebugNotify(ex, this);
+                global::MFTDesktop.Globals.g_WPFThemes.DebugNotify(ex, this);
             }
 
             return;
@@ -72,7 +72,7 @@ namespace MFTDesktop
             }
             catch (Exception ex)
             {
-                global::Globals.g_WPFThemes.DebugNotify(ex, this);
+                global::MFTDesktop.Globals.g_WPFThemes.DebugNotify(ex, this);
             }
             return;
         }
@@ -87,7 +87,7 @@ namespace MFTDesktop
             }
             catch (Exception ex)
             {
-                global::Globals.g_WPFThemes.DebugNotify(ex, this);
+                global::MFTDesktop.Globals.g_WPFThemes.DebugNotify(ex, this);
             }
             return;
         }
@@ -102,7 +102,7 @@ namespace MFTDesktop
             }
             catch (Exception ex)
             {
-                global::Globals.g_WPFThemes.DebugNotify(ex, this);
+                global::MFTDesktop.Globals.g_WPFThemes.DebugNotify(ex, this);
             }
             return;
         }

@@ -38,6 +38,10 @@ namespace MFTDesktop
         internal static MainWindow g_MainWindow = null;
         internal static Splash g_SplashWindow = null;
 
+        // The shared SPIBase and this machine's name, as the editors read them through Globals.
+        internal static LandaRia.SPIBase cSPI => SPIBaseSource.cSPI;
+        internal static string CurMachineName => SPIStdBaseWLib.MachineName.LocalMachineName;
+
         internal static MFTObjSecurityLib.MFTObjSecurity g_ObjSecurity = null;
 
         internal static Dictionary<Guid, RootPathObject> g_RootPathDictionary = new Dictionary<Guid, RootPathObject>();
@@ -211,13 +215,13 @@ namespace MFTDesktop
                 // The alert is shown directly on the UI thread and marshalled with a blocking
                 // Invoke from any other thread. Every failure is swallowed, so a missing
                 // dispatcher or theme shows nothing.
-                if (Thread.CurrentThread == Application.Current.Dispatcher.Thread) g_WPFThemes.DisplayAlert(Message, Owner, IconContent, DialogStartupLocation, Header, Width);
-                else Application.Current.Dispatcher.Invoke(DispatcherPriority.Normal, new Action(() => g_WPFThemes.DisplayAlert(Message, Owner, IconContent, DialogStartupLocation, Header, Width)));
+                if (Thread.CurrentThread == Application.Current.Dispatcher.Thread) g_WPFThemes.DisplayAlert(Message, Owner, Header, DialogStartupLocation, null, Width);
+                else Application.Current.Dispatcher.Invoke(DispatcherPriority.Normal, new Action(() => g_WPFThemes.DisplayAlert(Message, Owner, Header, DialogStartupLocation, null, Width)));
             }
             catch (Exception) { }
         }
 
-        internal static void SendDbUpdateToHub(MFTConnectorLib.MFTDBUpdate Update)
+        internal static void SendDbUpdateToHub(JalmeDor.MFTDBUpdate Update)
         {   int PerfHandle = 0;
             try
             {   PerfHandle = SPIBaseSource.cSPI.SPIEnter(ModuleName + "." + MethodBase.GetCurrentMethod().Name);
@@ -228,14 +232,14 @@ namespace MFTDesktop
                 g_MainWindow.MFTMainControl.ConnectToHubStatusService();
                 if (!HubConnector.HubConnected) return;
 
-                List<MFTConnectorLib.MFTDBUpdate> DBUpdateLst = new List<MFTConnectorLib.MFTDBUpdate>();
+                List<JalmeDor.MFTDBUpdate> DBUpdateLst = new List<JalmeDor.MFTDBUpdate>();
                 DBUpdateLst.Add(Update);
 
-                MFTConnectorLib.MFTDBUpdates Updates = new MFTConnectorLib.MFTDBUpdates();
+                JalmeDor.MFTDBUpdates Updates = new JalmeDor.MFTDBUpdates();
                 Updates.DBUpdates = DBUpdateLst;
                 // Each update goes out alone, in a one-item list with a new RequestId, flagged
                 // NotAnEcho.
-                Updates.Flags = MFTConnectorLib.MFTDBUpdates.MFTDBUpdates_Flags.NotAnEcho;
+                Updates.Flags = JalmeDor.MFTDBUpdates.MFTDBUpdates_Flags.NotAnEcho;
                 Updates.RequestId = Guid.NewGuid();
 
                 SPIFileIOShared.MELRADEXExceptionData ExData = HubConnector.HubUIUpdates(Updates);
@@ -274,7 +278,7 @@ namespace MFTDesktop
             }
         }
 
-        private static void ConnectorSet_HubDBUpdates(MFTConnectorLib.MFTDBUpdates MFTDBUpdates)
+        private static void ConnectorSet_HubDBUpdates(JalmeDor.MFTDBUpdates MFTDBUpdates)
         {   int PerfHandle = 0;
             try
             {
@@ -288,7 +292,7 @@ namespace MFTDesktop
             }
         }
 
-        private static void ConnectorSet_HubStatuses(MFTConnectorLib.MFTFileStatusPkg FileStatusPkg)
+        private static void ConnectorSet_HubStatuses(JalmeDor.MFTFileStatusPkg FileStatusPkg)
         {   int PerfHandle = 0;
             try
             {   PerfHandle = SPIBaseSource.cSPI.SPIEnter(ModuleName + "." + MethodBase.GetCurrentMethod().Name);
@@ -297,7 +301,7 @@ namespace MFTDesktop
                 // is always rewritten, and cleared when history deletion is inactive.
                 if (FileStatusPkg.SystemStatistics != null) g_MainWindow.NumSystemAlerts = FileStatusPkg.SystemStatistics.UnresolvedAlerts;
                 // set some status messages.
-                if ((FileStatusPkg.Flags & MFTConnectorLib.MFTFileStatusPkg.MFTFileStatusPkg_Flags.HistoryDeleteActive) != 0) g_MainWindow.StatusMessage = "History deleting active. ";
+                if ((FileStatusPkg.Flags & JalmeDor.MFTFileStatusPkg.MFTFileStatusPkg_Flags.HistoryDeleteActive) != 0) g_MainWindow.StatusMessage = "History deleting active. ";
                 else g_MainWindow.StatusMessage = "";
             }
             catch (Exception ex) { g_WPFThemes.DebugNotify(ex, g_MainWindow); }

@@ -36,9 +36,9 @@ namespace MFTDesktop
             // panel.
             if (!m_ControlLoaded)
             {
-                global::Globals.g_WPFThemes.SetControlToTheme(this as Control, null, null, null, true);
-                global::Globals.g_WPFThemes.SetPanelToTheme(panelPage, null, null, null, true, true, false);
-                global::Globals.g_WPFThemes.SetPanelToTheme(panelOptions, null, null, null, true, true, false);
+                global::MFTDesktop.Globals.g_WPFThemes.SetControlToTheme(this as Control, null, null, null, true);
+                global::MFTDesktop.Globals.g_WPFThemes.SetPanelToTheme(panelPage, null, null, null, true, true, false);
+                global::MFTDesktop.Globals.g_WPFThemes.SetPanelToTheme(panelOptions, null, null, null, true, true, false);
                 m_ControlLoaded = true;
             }
             return;
@@ -58,7 +58,7 @@ namespace MFTDesktop
             }
             catch (Exception ex)
             {
-                global::Globals.g_WPFThemes.DebugNotify(ex, this);
+                global::MFTDesktop.Globals.g_WPFThemes.DebugNotify(ex, this);
             }
             return;
         }

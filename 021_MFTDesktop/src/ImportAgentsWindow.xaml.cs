@@ -1,5 +1,5 @@
 using MFTDbHubLib;
-using SPIStdEnumLib.MFTEnums;
+using static SPIStdEnumLib.MFTEnums;
 using MELRADEXCloudServices;
 using SPIComServiceSetLib;
 using SPICryptoLib;
@@ -266,7 +266,7 @@ namespace MFTDesktop
 					var EntitiesContext = wrapper.MFTEntities;
 					var RootVolIds = EntityHelper.ExecuteLinqQuery(() => (from rp in EntitiesContext.RootPaths.AsNoTracking()
 																												  join vol in EntitiesContext.Volumes.AsNoTracking() on rp.VolumeId equals vol.VolumeId
-																												  where vol.AgentId != 0 && (vol.Flags & (int)VolumeFlags.VolumeDisabled) == 0 && (rp.Flags & (int)RootFlags.RootConnectionError) == 0
+																												  where vol.AgentId != 0 && (vol.Flags & (int)VolumeFlags.VolumeDisabled) == 0 && (rp.Flags & (int)RootPath_Flags.RootConnectionError) == 0
 																												  select vol).Distinct().Select(v => v.AgentId).ToList(), "NeedToSetAgentRunning");
 					foreach (Server servItem in EntityHelper.ExecuteLinqQuery(() => EntitiesContext.Servers.AsNoTracking().Where(s => s.StorageType == (int)StorageTypes.WindowsSystem && s.ServerId != 0 && s.HubId != 0 && (s.ServiceConfigFlags & (int)AgentConfig_Flags.AgentNotUsedInFilesTab) == 0).ToList(), "ServerList"))
 					{
@@ -389,7 +389,7 @@ namespace MFTDesktop
 						ServerItem.SV_Type = (int)UsefulServerInfo.SV_Type;
 						// Inverse mapping: a server reporting the high-cost type has
 						// HighCostChanges cleared, and every other server has it set.
-						if ((UsefulServerInfo.Flags & SPIStdEnumLib.WinAPIs.ServerInfoFlags.SV_TYPE_SERVER_HIGHCOST) != 0)
+						if (((int)UsefulServerInfo.Flags & (int)SPIStdEnumLib.WinAPIs.ServerInfoFlags.SV_TYPE_SERVER_HIGHCOST) != 0)
 							ServerItem.Flags = (short)(ServerItem.Flags & ~((int)ServerFlags.HighCostChanges));
 						else ServerItem.Flags |= (short)(ServerFlags.HighCostChanges);
 						ServerItem.ServiceVersion = SvcGeneric.FileSvcDLLVersion;

@@ -41,9 +41,9 @@ namespace MFTDesktop
         {
             if (!m_ControlLoaded)
             {
-                global::Globals.g_WPFThemes.SetControlToTheme(this as Control, null, null, null, true);
-                global::Globals.g_WPFThemes.SetPanelToTheme(panelPage, null, null, null, true, true, false);
-                global::Globals.g_WPFThemes.SetPanelToTheme(panelDays, null, null, null, true, true, false);
+                global::MFTDesktop.Globals.g_WPFThemes.SetControlToTheme(this as Control, null, null, null, true);
+                global::MFTDesktop.Globals.g_WPFThemes.SetPanelToTheme(panelPage, null, null, null, true, true, false);
+                global::MFTDesktop.Globals.g_WPFThemes.SetPanelToTheme(panelDays, null, null, null, true, true, false);
                 m_ControlLoaded = true;
             }
             return;
@@ -84,7 +84,7 @@ namespace MFTDesktop
             }
             catch (Exception ex)
             {
-                global::Globals.g_WPFThemes.DebugNotify(ex, this);
+                global::MFTDesktop.Globals.g_WPFThemes.DebugNotify(ex, this);
             }
             return;
         }
@@ -106,7 +106,7 @@ namespace MFTDesktop
             }
             catch (Exception ex)
             {
-                global::Globals.g_WPFThemes.DebugNotify(ex, this);
+                global::MFTDesktop.Globals.g_WPFThemes.DebugNotify(ex, this);
             }
             return;
         }

@@ -50,8 +50,8 @@ namespace MFTDesktop
         {
             if (!m_ControlLoaded)
             {
-                global::Globals.g_WPFThemes.SetControlToTheme(this as Control, null, null, null, true);
-                global::Globals.g_WPFThemes.SetPanelToTheme(panelPage, null, null, null, true, true, false);
+                global::MFTDesktop.Globals.g_WPFThemes.SetControlToTheme(this as Control, null, null, null, true);
+                global::MFTDesktop.Globals.g_WPFThemes.SetPanelToTheme(panelPage, null, null, null, true, true, false);
                 m_ControlLoaded = true;
             }
             return;
@@ -75,7 +75,7 @@ namespace MFTDesktop
             }
             catch (Exception ex)
             {
-                global::Globals.g_WPFThemes.DebugNotify(ex, this);
+                global::MFTDesktop.Globals.g_WPFThemes.DebugNotify(ex, this);
             }
             return;
         }
@@ -93,7 +93,7 @@ namespace MFTDesktop
             }
             catch (Exception ex)
             {
-                global::Globals.g_WPFThemes.DebugNotify(ex, this);
+                global::MFTDesktop.Globals.g_WPFThemes.DebugNotify(ex, this);
             }
             return;
         }
@@ -117,7 +117,7 @@ namespace MFTDesktop
             }
             catch (Exception ex)
             {
-                global::Globals.g_WPFThemes.DebugNotify(ex, this);
+                global::MFTDesktop.Globals.g_WPFThemes.DebugNotify(ex, this);
             }
             return;
         }
@@ -135,7 +135,7 @@ namespace MFTDesktop
             }
             catch (Exception ex)
             {
-                global::Globals.g_WPFThemes.DebugNotify(ex, this);
+                global::MFTDesktop.Globals.g_WPFThemes.DebugNotify(ex, this);
             }
             return;
         }

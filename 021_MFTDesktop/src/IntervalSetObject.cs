@@ -1,6 +1,4 @@
 using MFTDbHubLib;
-using SPIBaseW;
-using SPIException;
 using LandaRia;
 using SPIStdEnumLib;
 using System;
@@ -11,9 +9,7 @@ using System.Linq;
 using System.Runtime.CompilerServices;
 using System.Windows;
 using System.Windows.Controls;
-using static MFTDbHubLib.Enums;
 using static WelreRix.EntityHelper;
-using static LandaRia.SPIExceptions;
 using static SPIStdEnumLib.SPIEnums;
 
 namespace MFTDesktop
@@ -266,11 +262,11 @@ namespace MFTDesktop
                 SetOriginalValues(false, false);
 
                 //Have the service do deferred updates
-                Globals.SendDbUpdateToHub(new MFTConnectorLib.MFTDBUpdate
+                Globals.SendDbUpdateToHub(new JalmeDor.MFTDBUpdate
                 {
                     ChangeId = Guid.NewGuid(),
-                    ChangeType = MFTConnectorLib.MFTDBUpdate.MFTDBUpdate_Types.IntervalSet,
-                    Flags = MFTConnectorLib.MFTDBUpdate.MFTDBUpdate_Flags.None,
+                    ChangeType = JalmeDor.MFTDBUpdate.MFTDBUpdate_Types.IntervalSet,
+                    Flags = JalmeDor.MFTDBUpdate.MFTDBUpdate_Flags.None,
                     KeyGUID = m_IntervalSetEntity.IntervalSetId
                 });
 
@@ -628,11 +624,11 @@ namespace MFTDesktop
                         Globals.g_cMFTDb.SaveChanges(EntitiesContext);
 
                         //Notify the service of the change.
-                        Globals.SendDbUpdateToHub(new MFTConnectorLib.MFTDBUpdate
+                        Globals.SendDbUpdateToHub(new JalmeDor.MFTDBUpdate
                         {
                             ChangeId = Guid.NewGuid(),
-                            ChangeType = MFTConnectorLib.MFTDBUpdate.MFTDBUpdate_Types.IntervalSet,
-                            Flags = MFTConnectorLib.MFTDBUpdate.MFTDBUpdate_Flags.None,
+                            ChangeType = JalmeDor.MFTDBUpdate.MFTDBUpdate_Types.IntervalSet,
+                            Flags = JalmeDor.MFTDBUpdate.MFTDBUpdate_Flags.None,
                             KeyGUID = m_IntervalSetEntity.IntervalSetId
                         });
                     }

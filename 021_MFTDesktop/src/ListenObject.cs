@@ -13,13 +13,13 @@ using LandaRia;
 
 using SPIStdBaseWLib;
 
-using SPIBaseSource = LandaRia.PublicSource;
 
 using MFTDbHubLib;
 
 using SPIStdEnumLib;
 
 using MFTConnectorLib;
+using JalmeDor;
 
 using MFTObjSecurityLib;
 
@@ -327,7 +327,7 @@ namespace MFTDesktop
 
                 // Binding Network TCP/IP
                 BindingTypeObj binding = new BindingTypeObj();
-                binding.BindingType = (int)AgentConfig.BindingTypes.NetTcpBinding;
+                binding.BindingType = (int)SPIStdEnumLib.MFTEnums.BindingTypes.NetTcpBinding;
                 List.Add(binding);
 
                 // MFTIP
@@ -335,7 +335,7 @@ namespace MFTDesktop
                 if (Globals.g_DisplayAlphaFeatures) // Temporarily turn on as alpha feature
                 {
                     binding = new BindingTypeObj();
-                    binding.BindingType = (int)AgentConfig.BindingTypes.UtpListenerAgent;
+                    binding.BindingType = (int)SPIStdEnumLib.MFTEnums.BindingTypes.UtpListenerAgent;
                     List.Add(binding);
                 }
                 #endregion
@@ -355,7 +355,7 @@ namespace MFTDesktop
                     m_Protocol = value;
                     // Selecting UDP also sets OmitAsDefaultConnection, and that setter records its
                     // own change. Switching back to another protocol leaves the flag as it is.
-                    if (m_Protocol == (int)AgentConfig.BindingTypes.UtpListenerAgent)
+                    if (m_Protocol == (int)SPIStdEnumLib.MFTEnums.BindingTypes.UtpListenerAgent)
                     {
                         OmitAsDefaultConnection = true; /* UDP connections are not supported as default connections */
                     }
@@ -372,7 +372,7 @@ namespace MFTDesktop
         // Provided to allow property grids to hide control values they do not support.
         public Visibility HideForUDP
         {
-            get { return (m_Protocol == (int)AgentConfig.BindingTypes.UtpListenerAgent) ? Visibility.Collapsed : Visibility.Visible; }
+            get { return (m_Protocol == (int)SPIStdEnumLib.MFTEnums.BindingTypes.UtpListenerAgent) ? Visibility.Collapsed : Visibility.Visible; }
         }
 
 
@@ -518,11 +518,11 @@ namespace MFTDesktop
                             {
                                 // Each boolean option is one bit in Flags. Setting or clearing one
                                 // bit leaves the other flag bits intact.
-                                m_AgentConfigEntity.Flags = m_AgentConfigEntity.Flags | (int)AgentConfig.AgentConfigFlags.AnnounceToDiscovery;
+                                m_AgentConfigEntity.Flags = m_AgentConfigEntity.Flags | (int)SPIStdEnumLib.MFTEnums.AgentConfig_Flags.AnnounceToDiscovery;
                             }
                             else
                             {
-                                m_AgentConfigEntity.Flags = m_AgentConfigEntity.Flags & ~((int)AgentConfig.AgentConfigFlags.AnnounceToDiscovery);
+                                m_AgentConfigEntity.Flags = m_AgentConfigEntity.Flags & ~((int)SPIStdEnumLib.MFTEnums.AgentConfig_Flags.AnnounceToDiscovery);
                             }
                         break;
 
@@ -530,11 +530,11 @@ namespace MFTDesktop
                         case nameof(OmitAsDefaultConnection):
                             if (m_OmitAsDefaultConnection == true)
                             {
-                                m_AgentConfigEntity.Flags = m_AgentConfigEntity.Flags | (int)AgentConfig.AgentConfigFlags.OmitAsDefaultConnection;
+                                m_AgentConfigEntity.Flags = m_AgentConfigEntity.Flags | (int)SPIStdEnumLib.MFTEnums.AgentConfig_Flags.OmitAsDefaultConnection;
                             }
                             else
                             {
-                                m_AgentConfigEntity.Flags = m_AgentConfigEntity.Flags & ~((int)AgentConfig.AgentConfigFlags.OmitAsDefaultConnection);
+                                m_AgentConfigEntity.Flags = m_AgentConfigEntity.Flags & ~((int)SPIStdEnumLib.MFTEnums.AgentConfig_Flags.OmitAsDefaultConnection);
                             }
                         break;
 
@@ -542,11 +542,11 @@ namespace MFTDesktop
                         case nameof(UseForConfiguration):
                             if (m_UseForConfiguration == true)
                             {
-                                m_AgentConfigEntity.Flags = m_AgentConfigEntity.Flags | (int)AgentConfig.AgentConfigFlags.UseForConfiguration;
+                                m_AgentConfigEntity.Flags = m_AgentConfigEntity.Flags | (int)SPIStdEnumLib.MFTEnums.AgentConfig_Flags.UseForConfiguration;
                             }
                             else
                             {
-                                m_AgentConfigEntity.Flags = m_AgentConfigEntity.Flags & ~((int)AgentConfig.AgentConfigFlags.UseForConfiguration);
+                                m_AgentConfigEntity.Flags = m_AgentConfigEntity.Flags & ~((int)SPIStdEnumLib.MFTEnums.AgentConfig_Flags.UseForConfiguration);
                             }
                         break;
 
@@ -935,13 +935,13 @@ namespace MFTDesktop
                 CacheOriginalPropertyValue(nameof(EncryptionType), RaiseChangeEvents);
 
 
-                m_AnnounceToDiscovery = (m_AgentConfigEntity.Flags & (int)AgentConfig.AgentConfigFlags.AnnounceToDiscovery) != 0;
+                m_AnnounceToDiscovery = (m_AgentConfigEntity.Flags & (int)SPIStdEnumLib.MFTEnums.AgentConfig_Flags.AnnounceToDiscovery) != 0;
                 CacheOriginalPropertyValue(nameof(AnnounceToDiscovery), RaiseChangeEvents);
 
-                m_OmitAsDefaultConnection = (m_AgentConfigEntity.Flags & (int)AgentConfig.AgentConfigFlags.OmitAsDefaultConnection) != 0;
+                m_OmitAsDefaultConnection = (m_AgentConfigEntity.Flags & (int)SPIStdEnumLib.MFTEnums.AgentConfig_Flags.OmitAsDefaultConnection) != 0;
                 CacheOriginalPropertyValue(nameof(OmitAsDefaultConnection), RaiseChangeEvents);
 
-                m_UseForConfiguration = (m_AgentConfigEntity.Flags & (int)AgentConfig.AgentConfigFlags.UseForConfiguration) != 0;
+                m_UseForConfiguration = (m_AgentConfigEntity.Flags & (int)SPIStdEnumLib.MFTEnums.AgentConfig_Flags.UseForConfiguration) != 0;
                 CacheOriginalPropertyValue(nameof(UseForConfiguration), RaiseChangeEvents);
 
                 /* Admin or AccessGW or Hub */
@@ -1143,7 +1143,7 @@ namespace MFTDesktop
                 {
                     AgentConfigId = Guid.NewGuid(), // Set the GUID
                     AgentId = m_AgentId,            // This is our "NodeId" for listener configurations, set in StartCreateWizard
-                    BindingType = (int)(AgentConfig.BindingTypes.NetTcpBinding),
+                    BindingType = (int)(SPIStdEnumLib.MFTEnums.BindingTypes.NetTcpBinding),
                     EncryptionType = (int)MFTEnums.EncryptionTypes.AES256,
                     Flags = 0,
                     PortNumber = 7033,
@@ -1265,13 +1265,13 @@ namespace MFTDesktop
 
                     // Do a valdation to make sure that at least one TCP/IP listener exists 
                     // for this AGent...
-                    if (m_Protocol == (int)AgentConfig.BindingTypes.UtpListenerAgent)
+                    if (m_Protocol == (int)SPIStdEnumLib.MFTEnums.BindingTypes.UtpListenerAgent)
                     {
                         // FirstOrDefault on a projection to true yields false when there are no
                         // rows, so HasListeners is true only if a TCP listener for this agent is
                         // already stored.
                         bool HasListeners = EntityHelper.ExecuteLinqQuery(
-                            () => EntitiesContext.AgentConfigs.AsNoTracking().Where(s => (s.AgentId == m_AgentId) && (s.BindingType == (int)AgentConfig.BindingTypes.NetTcpBinding)).Select(s => true).FirstOrDefault(),
+                            () => EntitiesContext.AgentConfigs.AsNoTracking().Where(s => (s.AgentId == m_AgentId) && (s.BindingType == (int)SPIStdEnumLib.MFTEnums.BindingTypes.NetTcpBinding)).Select(s => true).FirstOrDefault(),
                             nameof(HasListeners));
 
                         if (!HasListeners)
@@ -1314,15 +1314,15 @@ namespace MFTDesktop
                 get
                 {
                     string Name = null;
-                    if (BindingType == (int)AgentConfig.BindingTypes.NetTcpBinding)
+                    if (BindingType == (int)SPIStdEnumLib.MFTEnums.BindingTypes.NetTcpBinding)
                     {
                         Name = "TCP";
                     }
-                    else if (BindingType == (int)AgentConfig.BindingTypes.UtpListenerAgent)
+                    else if (BindingType == (int)SPIStdEnumLib.MFTEnums.BindingTypes.UtpListenerAgent)
                     {
                         Name = "UDP";
                     }
-                    else if (BindingType == (int)AgentConfig.BindingTypes.HttpTcpBinding)
+                    else if (BindingType == (int)SPIStdEnumLib.MFTEnums.BindingTypes.HttpTcpBinding)
                     {
                         Name = "Http";
                     }
@@ -1340,15 +1340,15 @@ namespace MFTDesktop
                 get
                 {
                     string Name = null;
-                    if (BindingType == (int)AgentConfig.BindingTypes.NetTcpBinding)
+                    if (BindingType == (int)SPIStdEnumLib.MFTEnums.BindingTypes.NetTcpBinding)
                     {
                         Name = "";
                     }
-                    else if (BindingType == (int)AgentConfig.BindingTypes.UtpListenerAgent)
+                    else if (BindingType == (int)SPIStdEnumLib.MFTEnums.BindingTypes.UtpListenerAgent)
                     {
                         Name = "UDP connections are only used to transmit file data. The connection cannot be used as a default connection and there must be at least one TCP listener defined.";
                     }
-                    else if (BindingType == (int)AgentConfig.BindingTypes.HttpTcpBinding)
+                    else if (BindingType == (int)SPIStdEnumLib.MFTEnums.BindingTypes.HttpTcpBinding)
                     {
                         Name = "";
                     }

@@ -396,7 +396,7 @@ namespace MFTDesktop
 				{
 					// Job status is applied only for folder groups or packages flagged with a
 					// group id; other job status is not shown here.
-					if ((StatusPackage.JobStatus.JobType == SyncObjectTypes.DesktopFolderGroup) || ((StatusPackage.Flags & DBStatus.StatusPackageFlags.GroupId) != 0))
+					if ((StatusPackage.JobStatus.JobType == SyncObjectTypes.DesktopFolderGroup) || ((StatusPackage.Flags & StatusPackage.StatusPkg_Flags.GroupStatus) != 0))
 					{
 						// A synthetic change is built so job status goes through the same
 						// UpdateObjectState path as hub object changes. Flags of 0 mark it as

@@ -269,7 +269,7 @@ namespace MFTDesktop
         /// </summary>
         /// <param name="PropName">The Unique name of the property.  Should be the name of the property that will receive the error condition</param>
         /// <param name="ErrMsg">the error message</param>
-        protected void UpdatePropertyError(string PropName, string ErrMsg)
+        protected void UpdatePropertyError(string PropName, string ErrMsg = null)
         {
             try
             {
@@ -570,7 +570,7 @@ namespace MFTDesktop
         /// raised, and the exception is only passed to DebugNotify. Display-only properties pass
         /// true so they never enter m_ChangedHash.
         /// </summary>
-        protected void OnPropertyChanged(string propname, bool JustRaisePropertyChanged = false, bool SkipRaisePropertyChanged = false)
+        protected void OnPropertyChanged([System.Runtime.CompilerServices.CallerMemberName] string propname = "", bool JustRaisePropertyChanged = false, bool SkipRaisePropertyChanged = false)
         {
             try
             {

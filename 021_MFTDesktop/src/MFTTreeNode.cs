@@ -7,6 +7,8 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
 using MFTDbHubLib;
+using Trigger = MFTDbHubLib.Trigger;
+using TriggerAction = MFTDbHubLib.TriggerAction;
 using MFTObjSecurityLib;
 using WelreRix;
 using System.Data.Entity;
@@ -2641,7 +2643,7 @@ namespace MFTDesktop
                         EntitiesContext.RootPaths.AsNoTracking()
                         .Where(rp => rp.RuleSetId == RuleSetObj.RuleSetId)
                         .OrderBy(rp => rp.Flags)
-                        .ThenBy(rp => rp.LocalRootPath)
+                        .ThenBy(rp => rp.Path)
                         .ToList(), "DbRootPaths");
 
                     ListOfRules = EntityHelper.ExecuteLinqQuery(() =>

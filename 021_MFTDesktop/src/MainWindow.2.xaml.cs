@@ -24,7 +24,6 @@ using System.Windows.Media;
 using System.Xml.Serialization;
 using MFTDesktop;
 using System.Runtime.CompilerServices;
-using MFTDesktop.Properties;
 using Telerik.Windows.Controls;
 using Telerik.Windows.Controls.GridView;
 

@@ -8,11 +8,12 @@ using System.Windows;
 using Telerik.Windows.Controls;
 using Telerik.Windows.Data;
 using SPIStdEnumLib;
-using SPIStdEnumLib.MFTEnums;
-using SPIStdEnumLib.SPIEnums;
+using static SPIStdEnumLib.MFTEnums;
+using static SPIStdEnumLib.SPIEnums;
 using WelreRix;
 using MFTDbHubLib;
 using MFTConnectorLib;
+using JalmeDor;
 using LandaRia;
 using SPIComServiceSetLib;
 using SPIComConfigLib;
@@ -171,7 +172,7 @@ namespace MFTDesktop
                 if (Globals.g_MFTDesktopRoots.SelectedTreeItem != null)
                 {
                     MFTTreeNode n = null;
-                    StorageTypes et = StorageTypes.FileSystem;
+                    MFTEnums.StorageTypes et = MFTEnums.StorageTypes.FileSystem;
 
                     if (Globals.g_MFTDesktopRoots.SelectedTreeItem.NodeType == MFTTreeNode.MFTNodeType.ServerFolder)
                     {
@@ -525,25 +526,25 @@ namespace MFTDesktop
                        ((RootNodeObject)Globals.g_MFTDesktopRoots.SelectedTreeItem.NodeObject).RootNode.NodeType == RootNode.RootNodeTypes.GoogleStorage ||
                        ((RootNodeObject)Globals.g_MFTDesktopRoots.SelectedTreeItem.NodeObject).RootNode.NodeType == RootNode.RootNodeTypes.FTP ))))
                 {
-                    StorageTypes et = StorageTypes.UnknownStorageType;
+                    MFTEnums.StorageTypes et = MFTEnums.StorageTypes.UnknownStorageType;
                     // The command parameter is matched case-sensitively against these lowercase
                     // strings. A null or unknown parameter is logged and returns without a wizard.
                     switch (e.Parameter == null ? null : Convert.ToString(e.Parameter))
                     {
                         case "azurestorage":
-                            et = StorageTypes.Azure;
+                            et = MFTEnums.StorageTypes.Azure;
                             break;
                         case "amazonstorage":
-                            et = StorageTypes.S3;
+                            et = MFTEnums.StorageTypes.S3;
                             break;
                         case "googlestorage":
-                            et = StorageTypes.Google;
+                            et = MFTEnums.StorageTypes.Google;
                             break;
                         case "ftp":
-                            et = StorageTypes.FTP;
+                            et = MFTEnums.StorageTypes.FTP;
                             break;
                         case "filecatalyst":
-                            et = StorageTypes.FileCatalyst;
+                            et = MFTEnums.StorageTypes.FileCatalyst;
                             break;
                         default:
                             if (SPIBaseSource.cSPI.cSPILog.LogIsActive)

@@ -1,4 +1,5 @@
 using System;
+using static SPIBaseSource;
 using System.Text;
 using System.ComponentModel;
 using System.Collections.Generic;
@@ -25,7 +26,6 @@ using MFTLicenseLib;
 using static LandaRia.SPIBase;
 using System.Threading.Tasks;
 using System.Diagnostics.Eventing.Reader;
-using FileFlags = MFTDbHubLib.FileId.FileFlags;
 
 namespace MFTDesktop
 {
@@ -162,7 +162,7 @@ namespace MFTDesktop
                     MftEntities EntitiesContext = MFTEWrapper.MFTEntities;
 
                     RootsWithSchedule = EntityHelper.ExecuteLinqQuery<List<RootPath>>(() => EntitiesContext.RootPaths.AsNoTracking()
-                                                        .Where(rp => rp.RuleSetId == RuleSetEntity.RuleSetId && rp.ScheduleId != Guid.Empty && (rp.Flags & (int)RootPath.RootFlags.Disabled) == 0)
+                                                        .Where(rp => rp.RuleSetId == RuleSetEntity.RuleSetId && rp.ScheduleId != Guid.Empty && (rp.Flags & (int)SPIStdEnumLib.MFTEnums.RootPath_Flags.Disabled) == 0)
                                                         .ToList(), "RootsWithSchedule");
                 }
 

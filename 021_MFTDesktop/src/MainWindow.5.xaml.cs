@@ -16,16 +16,15 @@ using System.Windows.Input;
 using System.Windows.Threading;
 
 using MFTConnectorLib;
+using JalmeDor;
 using MFTCommonLib;
 using MFTLicenseLib;
 using MFTDbHubLib;
 using WelreRix;
-using SPIBaseSource = LandaRia.SPIBaseSource;
 using SPIBase = LandaRia.SPIBase;
 using SPIEnums = SPIStdEnumLib.SPIEnums;
 using MFTEnums = SPIStdEnumLib.MFTEnums;
 
-using MFTDesktop.HubComService;
 using SPIFileIOShared = JalmeDor;
 
 namespace MFTDesktop

@@ -17,36 +17,24 @@ using LandaRia;
 using SPIEMailLib;
 using SPIComConfigLib;
 using WelreRix;
-using SPIEntityRltnl;
 using MFTLicenseLib;
-using MFTDesktop.Classes.Workflows;
-using MFTDesktop.Classes;
-using MFTDesktop.Dialogs;
 using System.Windows.Controls.Primitives;
 using System.Windows.Forms;
 using VelvaTec;
 using System.Data;
-using MFTDesktop.UserControls;
 using SPIWPFLib;
 using NorriVik;
-using WelreRix.Queries;
-using MFTDesktop.UserControls.Schedules;
 using SPIStdEnumLib;
 using MELRADEXCloudServices;
 using System.Data.Entity;
 using Telerik.Windows.Data;
 using Telerik.Windows.Controls.RibbonView;
-using MFTDesktop.UserControls.Outsourcing;
 
-using static MFTConnectorLib.MFTEnums;
-using static MFTLicenseLib.License;
+using static SPIStdEnumLib.MFTEnums;
 using static SPIStdEnumLib.MFTEnums;
 using static SPIStdEnumLib.MFTEnums.User_AccessType;
-using static SPIStdEnumLib.Schedule;
 using static VelvaTec.Copy;
 
-using static MFTDesktop.Common.Common;
-using static MFTDbHubLib.MftClasses;
 
 namespace MFTDesktop
 {

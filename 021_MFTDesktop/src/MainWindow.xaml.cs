@@ -177,7 +177,7 @@ namespace MFTDesktop
             // create an SPIBaseW object
             //
 
-            Globals.g_cSPIW = new SPIBaseW(SPIBaseSource.cSPI);
+            Globals.g_cSPIW = new SPIStdBaseWLib.SPIBaseW(SPIBaseSource.cSPI);
             IOHelper.SetSPIBase(SPIBaseSource.cSPI, Globals.g_cSPIW);
 
             //

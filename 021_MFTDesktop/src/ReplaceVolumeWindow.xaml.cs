@@ -9,6 +9,7 @@ using System.Windows;
 
 using MFTDbHubLib;
 using MFTConnectorLib;
+using JalmeDor;
 using WelreRix;
 using SPIWPFLib;
 using SPIStdBaseWLib;

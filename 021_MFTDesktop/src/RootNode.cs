@@ -4,6 +4,7 @@ using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
 using MFTDbHubLib;
+using Trigger = MFTDbHubLib.Trigger;
 using WelreRix;
 using SPIStdEnumLib;
 using MFTCommonLib;
@@ -22,6 +23,7 @@ namespace MFTDesktop
         /// </summary>
         public enum RootNodeTypes
         {
+            Undefined = 0,
             ComputersAndStorage = 1,
             RuleSets,
             Schedules,

@@ -1,4 +1,5 @@
 using System;
+using static SPIBaseSource;
 using System.Data;
 using System.Linq;
 using System.Windows;
@@ -6,7 +7,7 @@ using System.Windows.Controls;
 using System.Windows.Media.Animation;
 using MFTDbHubLib;
 using MFTConnectorLib;
-using MFTDesktop.ApplicationClasses;
+using JalmeDor;
 using SPIStdEnumLib;
 using System.Reflection;
 

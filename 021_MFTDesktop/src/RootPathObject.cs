@@ -1713,6 +1713,11 @@ namespace MFTDesktop
       /// Discards edits by clearing change tracking and reloading from the entity. AgentId and
       /// ServerId are zeroed first, so their setters do not fire for the reloaded values.
       /// </summary>
+      public override void ApplyUpdates(MftEntities PassedContext = null)
+      {
+         throw new NotImplementedException();
+      }
+
       public override void CancelUpdates()
       {
          try
@@ -2078,9 +2083,9 @@ namespace MFTDesktop
             this.LoadSchedulingObjects();
             BindingObject = this;
             // Start the child with first property tab.
-            SPIWPFLib.WizardNavigation wizNav = new SPIWPFLib.WizardNavigation()
+            WizardNavigation wizNav = new WizardNavigation()
             {
-               NextOperation = SPIWPFLib.WizardNavigation.Direction.Start
+               NextOperation = WizardNavigation.Direction.Start
             };
             WizardFormTitle = "Create Root Path";
             m_WizardWindow = new WizardWindow(ref wizNav, this);
@@ -2141,9 +2146,9 @@ namespace MFTDesktop
 
             this.BindingObject = this;
             // Start the child with first property tab.
-            SPIWPFLib.WizardNavigation wizNav = new SPIWPFLib.WizardNavigation()
+            WizardNavigation wizNav = new WizardNavigation()
             {
-               NextOperation = SPIWPFLib.WizardNavigation.Direction.Start
+               NextOperation = WizardNavigation.Direction.Start
             };
             WizardFormTitle = "Edit Root Path";
             m_WizardWindow = new WizardWindow(ref wizNav, this);
@@ -2208,11 +2213,11 @@ namespace MFTDesktop
 
             } // End of wrapper.
 
-            Globals.SendDbUpdateToHub(new MFTConnectorLib.MFTDBUpdate()
+            Globals.SendDbUpdateToHub(new JalmeDor.MFTDBUpdate()
             {
                ChangeId = Guid.NewGuid(),
-               ChangeType = MFTConnectorLib.MFTDBUpdate.MFTDBUpdate_Types.RootPath,
-               Flags = MFTConnectorLib.MFTDBUpdate.MFTDBUpdate_Flags.None,
+               ChangeType = JalmeDor.MFTDBUpdate.MFTDBUpdate_Types.RootPath,
+               Flags = JalmeDor.MFTDBUpdate.MFTDBUpdate_Flags.None,
                KeyGUID = m_RootPathEntity.RuleSetId
             });
          }
@@ -2968,15 +2973,15 @@ namespace MFTDesktop
             if (VolEntity is null)
             {
                // Generate a new volumeid
-               MFTConnectorLib.MFTHubRequest VolumeRangeHubRequest = new MFTConnectorLib.MFTHubRequest()
-               { RequestType = MFTConnectorLib.MFTHubRequest.RequestTypes.NewVolumeId };
+               JalmeDor.MFTHubRequest VolumeRangeHubRequest = new JalmeDor.MFTHubRequest()
+               { RequestType = JalmeDor.MFTHubRequest.RequestTypes.NewVolumeId };
                var VolumeRangeRespond = Globals.HubConnector.HubRequest(VolumeRangeHubRequest);
                if (VolumeRangeRespond.IsWarning)
                   throw new SPIException(SPIBaseSource.cSPI, null, 0, VolumeRangeRespond.Message, SPIBase.EventSeverity.Fatal, (SPIBase.EventCategory)108);
                // Only the next id of the block from the hub is used.
                newVolumeId = (int)VolumeRangeRespond.RangeNext;
 
-               MFTConnectorLib.MFTVolumeModel VolModel = new MFTConnectorLib.MFTVolumeModel();
+               JalmeDor.MFTVolumeModel VolModel = new JalmeDor.MFTVolumeModel();
                VolModel.VolumeId = newVolumeId;
                VolModel.AgentId = AgentId;
                VolModel.ComputerId = ServerId;
@@ -2985,8 +2990,8 @@ namespace MFTDesktop
                VolModel.MaxFileCopies = 0;
 
                // Create volume in hub and client.
-               MFTConnectorLib.MFTHubRequest VolumeHubRequest = new MFTConnectorLib.MFTHubRequest();
-               VolumeHubRequest.RequestType = MFTConnectorLib.MFTHubRequest.RequestTypes.AddVolume;
+               JalmeDor.MFTHubRequest VolumeHubRequest = new JalmeDor.MFTHubRequest();
+               VolumeHubRequest.RequestType = JalmeDor.MFTHubRequest.RequestTypes.AddVolume;
                VolumeHubRequest.VolumeId = VolModel.VolumeId;
                VolumeHubRequest.VolumeModel = VolModel;
 

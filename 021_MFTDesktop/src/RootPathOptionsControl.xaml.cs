@@ -1,9 +1,7 @@
 using System;
 using System.Windows;
 using System.Windows.Controls;
-using PrivFramework;
 using MFTCommonLib;
-using MFTDesktopClientComponents;
 
 namespace MFTDesktop
 {

@@ -1,8 +1,6 @@
 using System.Windows;
 using System.Windows.Controls;
-using PrivFramework;
 using MFTCommonLib;
-using MFTDesktopClientComponents;
 using Telerik.Windows.Controls;
 
 namespace MFTDesktop

@@ -2,9 +2,7 @@ using System;
 using System.Windows;
 using System.Windows.Controls;
 using MFTDesktop;
-using PrivFramework;
 using MFTCommonLib;
-using MFTDesktopClientComponents;
 using Telerik.Windows.Controls;
 
 

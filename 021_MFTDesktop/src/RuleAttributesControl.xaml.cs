@@ -3,7 +3,6 @@ using System.Windows;
 using System.Windows.Controls;
 using MFTDesktop;
 using MFTCommonLib;
-using MFTDesktopClientComponents;
 using Telerik.Windows.Controls;
 
 

@@ -1,5 +1,4 @@
 using MFTDesktop;
-using MFTDesktopClientComponents;
 using System.Globalization;
 using System.Windows;
 using System.Windows.Controls;

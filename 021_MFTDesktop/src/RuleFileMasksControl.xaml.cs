@@ -2,7 +2,6 @@ using System.Windows;
 using System.Windows.Controls;
 using MFTDesktop;
 using MFTCommonLib;
-using MFTDesktopClientComponents;
 using Telerik.Windows.Controls;
 
 namespace MFTDesktop

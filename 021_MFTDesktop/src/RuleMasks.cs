@@ -1,8 +1,8 @@
-using MFTRulesLib;
 using SPICryptoLib;
 using LandaRia;
 using SPIWPFLib;
 using System;
+using static SPIBaseSource;
 using System.IO.Ports;
 using System.Windows;
 using System.Windows.Controls;

@@ -7,6 +7,7 @@ using MFTCommonLib;
 using WelreRix;
 using System.Windows.Controls;
 using MFTConnectorLib;
+using JalmeDor;
 using System.Collections.ObjectModel;
 using System.Timers;
 using SPIStdEnumLib;
@@ -14,6 +15,8 @@ using LandaRia;
 using SPIStdBaseWLib;
 using System.Data.Entity;
 using Rule_Methods = SPIStdEnumLib.MFTEnums.Rule_Methods;
+using Rule2_Flags = SPIStdEnumLib.MFTEnums.Rule_Flags2;
+using static SPIStdEnumLib.MFTEnums;
 
 namespace MFTDesktop
 {
@@ -2143,7 +2146,7 @@ namespace MFTDesktop
                     // save.
                     if (RuleSetObj.DesktopFolderId == Guid.Empty)
                     {
-                        RuleSetObj.Flags &= ~(int)MFTDbHubLib.RuleSet_Flags.ExportAsArchive;
+                        RuleSetObj.Flags &= ~(int)SPIStdEnumLib.MFTEnums.RuleSet_Flags.ExportAsArchive;
                         if (SPIBaseSource.cSPI.cSPILog.LogIsActive)
                         {
                             SPIBaseSource.cSPI.cSPILog.InsertMsg("Updating: " + RuleSetObj.ToString(), true, true);
@@ -3349,7 +3352,7 @@ namespace MFTDesktop
                                         // a UNC server, is skipped. Its server is never added, so
                                         // if only such roots exist the browse ends with no
                                         // browsable roots.
-                                        if (RootToUse.Volume.Server.HubId == 0 && (RootToUse.Volume.Server.Flags & (int)MFTDbHubLib.Server_Flags.IsUnc) == 0)
+                                        if (RootToUse.Volume.Server.HubId == 0 && (RootToUse.Volume.Server.Flags & (int)SPIStdEnumLib.MFTEnums.Server_Flags.IsUnc) == 0)
                                         {
                                             continue;       // skip local tree on hub system, only check for agent roots.
                                         }
@@ -3377,7 +3380,7 @@ namespace MFTDesktop
                                     {
                                         // In the wizard path, only UNC servers are added to the
                                         // browse list.
-                                        if ((ServerToUse.Flags & (int)MFTDbHubLib.Server_Flags.IsUnc) != 0)
+                                        if ((ServerToUse.Flags & (int)SPIStdEnumLib.MFTEnums.Server_Flags.IsUnc) != 0)
                                         {
                                             ServerDictionary.Add(ServerToUse.ServerId, ServerToUse);
                                         }

@@ -1,14 +1,11 @@
 using Telerik.Windows.Controls;
 using Rebex.Net;
 using Rebex.IO;
-using MELRADEXSimpleQueue;
 using System.Security.Principal;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media.Animation;
 using Telerik.Windows.Controls.ChromelessWindow;
-using MFTMainVMs;
-using MFTMainIScript;
 using MFTConnectorLib;
 
 namespace MFTDesktop

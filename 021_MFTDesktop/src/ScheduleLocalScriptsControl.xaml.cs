@@ -1,10 +1,9 @@
 using System;
 using System.Windows;
 using System.Windows.Controls;
-using SPIBaseSource;
+using static SPIBaseSource;
 using SPIWPFLib;
 using Microsoft.Win32;
-using MFTSchedulerTaskLayer;
 using MFTObjSecurityLib;
 using System.Data.SqlClient;
 using MFTCommonLib;

@@ -14,7 +14,7 @@ using System.Linq;
 using System.Windows;
 using Telerik.Windows.Controls.ScheduleView;
 using Telerik.Windows.Controls.ScheduleView.ICalendar;
-using Hub = MFTConnectorLib.MFTDBUpdate.MFTDBUpdate_Types;
+using Hub = JalmeDor.MFTDBUpdate.MFTDBUpdate_Types;
 
 namespace MFTDesktop
 {
@@ -1527,7 +1527,7 @@ namespace MFTDesktop
                 SetObjectImageName();
                 // Other clients are notified by schedule id, after the database save has
                 // succeeded.
-                Globals.SendDbUpdateToHub(new MFTConnectorLib.MFTDBUpdate()
+                Globals.SendDbUpdateToHub(new JalmeDor.MFTDBUpdate()
                 {
                     ChangeId = Guid.NewGuid(),
                     ChangeType = Hub.MFTDB_Update_Schedule_Updated,
@@ -1830,7 +1830,7 @@ namespace MFTDesktop
                                         }
                                         Globals.g_cMFTDb.SaveChanges(ec);
                                         retval = true;
-                                        Globals.SendDbUpdateToHub(new MFTConnectorLib.MFTDBUpdate()
+                                        Globals.SendDbUpdateToHub(new JalmeDor.MFTDBUpdate()
                                         {
                                             ChangeId = Guid.NewGuid(),
                                             ChangeType = Hub.MFTDB_Update_Schedule_Updated,

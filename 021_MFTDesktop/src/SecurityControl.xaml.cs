@@ -1,7 +1,7 @@
 using System;
 using System.Windows;
 using System.Windows.Controls;
-using SPIBaseSource;
+using static SPIBaseSource;
 using LandaRia;
 using Telerik.Windows.Controls;
 

@@ -51,8 +51,8 @@ namespace MFTDesktop
                 // With no hub connection nothing is sent, and nothing here retries later.
                 if (Globals.HubConnector.HubConnected == true)
                 {
-                    MFTConnectorLib.MFTDBUpdates Updates = new MFTConnectorLib.MFTDBUpdates();
-                    Updates.Flags = MFTConnectorLib.MFTDBUpdates.MFTDBUpdates_Flags.UpdateSecurityRights;
+                    JalmeDor.MFTDBUpdates Updates = new JalmeDor.MFTDBUpdates();
+                    Updates.Flags = JalmeDor.MFTDBUpdates.MFTDBUpdates_Flags.UpdateSecurityRights;
                     // Each notification carries its own new RequestId.
                     Updates.RequestId = Guid.NewGuid();
 

@@ -1,6 +1,7 @@
 using MFTDbHubLib;
 using MFTCommonLib;
 using MFTConnectorLib;
+using JalmeDor;
 using WelreRix;
 using LandaRia;
 using SPIStdBaseWLib;

@@ -155,7 +155,7 @@ namespace MFTDesktop
                     using (MFTEntitiesWrapper MftEntitiesWrapper = Globals.g_cMFTDb.CreateMftEntitiesWrapper())
                     {
                         MftEntities EntitiesContext = MftEntitiesWrapper.MFTEntities;
-                        CurEntity = EntityHelper.ExecuteLinqQuery("ServerEntity", () => EntitiesContext.Servers
+                        CurEntity = EntityHelper.ExecuteLinqQuery(TraceInfo: "ServerEntity", query: () => EntitiesContext.Servers
                             .AsNoTracking().Where(s => s.ServerName.ToUpper() == ServerName.ToUpper()).FirstOrDefault());
                         if (CurEntity != null)
                         {
@@ -163,7 +163,7 @@ namespace MFTDesktop
                             goto Cleanup;
                         }
 
-                        AgentServer = EntityHelper.ExecuteLinqQuery("AgentServerEntity", () =>  EntitiesContext.Servers
+                        AgentServer = EntityHelper.ExecuteLinqQuery(TraceInfo: "AgentServerEntity", query: () =>  EntitiesContext.Servers
                                                       .AsNoTracking()
                                                       .Where(s => s.ServerName.ToUpper() == AgentServerName.ToUpper())
                                                       .FirstOrDefault());
@@ -206,7 +206,7 @@ namespace MFTDesktop
                     MftEntities EntitiesContext = MftEntitiesWrapper.MFTEntities;
                     // The name comparison ignores case, so two spellings of one host never create
                     // two rows.
-                    CurEntity = EntityHelper.ExecuteLinqQuery("ServerEntity", () => EntitiesContext.Servers
+                    CurEntity = EntityHelper.ExecuteLinqQuery(TraceInfo: "ServerEntity", query: () => EntitiesContext.Servers
                         .AsNoTracking().Where(s => s.ServerName.ToUpper() == ServerName.ToUpper()).FirstOrDefault());
                     if (CurEntity != null)
                     {
@@ -370,7 +370,7 @@ namespace MFTDesktop
                 using (MFTEntitiesWrapper MftEntitiesWrapper = Globals.g_cMFTDb.CreateMftEntitiesWrapper())
                 {
                     MftEntities EntitiesContext = MftEntitiesWrapper.MFTEntities;
-                    m_ServerEntity = EntityHelper.ExecuteLinqQuery("m_ServerEntity", () => EntitiesContext.Servers
+                    m_ServerEntity = EntityHelper.ExecuteLinqQuery(TraceInfo: "m_ServerEntity", query: () => EntitiesContext.Servers
                         .AsNoTracking().Where(s => s.ServerId == m_ServerEntity.ServerId).FirstOrDefault());
                 }
 			}
@@ -578,7 +578,7 @@ namespace MFTDesktop
                     MftEntities EntitiesContext = MftEntitiesWrapper.MFTEntities;
                     // Candidate destinations exclude this machine and any machine that does not
                     // run an agent or has no listener.
-                    funcResult = EntityHelper.ExecuteLinqQuery("AvailableServers", () => EntitiesContext.Servers
+                    funcResult = EntityHelper.ExecuteLinqQuery(TraceInfo: "AvailableServers", query: () => EntitiesContext.Servers
                             .AsNoTracking()
                             .Where(s => s.ServerId != m_ServerEntity.ServerId && (s.ProductUse & (int)MFTEnums.ProductFlags.SupportsAgent) != 0 && s.AgentConfigs.Count > 0)
                             .OrderBy(s => s.ServerName).ToList());
@@ -1743,7 +1743,7 @@ namespace MFTDesktop
             using (MFTEntitiesWrapper MftEntitiesWrapper = Globals.g_cMFTDb.CreateMftEntitiesWrapper())
             {
                 MftEntities EntitiesContext = MftEntitiesWrapper.MFTEntities;
-                var l = EntityHelper.ExecuteLinqQuery("FTPProfileList", () => EntitiesContext.FtpProfiles
+                var l = EntityHelper.ExecuteLinqQuery(TraceInfo: "FTPProfileList", query: () => EntitiesContext.FtpProfiles
                             .Where(s => s.FtpProfileId != Guid.Empty)
                             .AsNoTracking().ToList());
                 foreach (MFTDbHubLib.FtpProfile FTPP in l)
@@ -2277,14 +2277,14 @@ namespace MFTDesktop
                 }
 
                 //**********************
-                if (m_ServerEntity.IsEnabled && EntityHelper.ExecuteLinqQuery("HasRoots", () => (from v in EntitiesContext.Volumes
+                if (m_ServerEntity.IsEnabled && EntityHelper.ExecuteLinqQuery(TraceInfo: "HasRoots", query: () => (from v in EntitiesContext.Volumes
                                                                                                 join rp in EntitiesContext.RootPaths on v.VolumeId equals rp.VolumeId
                                                                                                 where v.ServerId == m_ServerEntity.ServerId && rp.IsEnabled && (v.Flags & (int)MFTEnums.Volume_Flags.Deleted) == 0
                                                                                                         && (rp.Flags & (int)MFTEnums.RootPath_Flags.DeleteFromDB) == 0
                                                                                                 select true).FirstOrDefault()))
                 {
                     bCallLicenseCheck = true;
-                    var CurEntity = EntityHelper.ExecuteLinqQuery("CurEntity", () => EntitiesContext.Servers.AsNoTracking().Where(s => s.ServerId == m_ServerEntity.ServerId).FirstOrDefault());
+                    var CurEntity = EntityHelper.ExecuteLinqQuery(TraceInfo: "CurEntity", query: () => EntitiesContext.Servers.AsNoTracking().Where(s => s.ServerId == m_ServerEntity.ServerId).FirstOrDefault());
                     // License and OS fields are taken from the stored row, not from the edits.
                     // Values typed in this session cannot grant a license.
                     m_ServerEntity.ProductUse = CurEntity.ProductUse;
@@ -2360,8 +2360,8 @@ namespace MFTDesktop
                     }
                 }
                 //******  Listens
-                var ListenConnections = EntityHelper.ExecuteLinqQuery("ListenConnections", () => EntitiesContext.AgentConfigs.Where(ac => ac.AgentId == m_ServerId).ToList());
-                var OutboundConnections = EntityHelper.ExecuteLinqQuery("OutboundConnections", () => EntitiesContext.AgentConnections.Where(c => c.DestAgentId == m_ServerId || c.SourceAgentId == m_ServerId || c.RoutingAgentId == m_ServerId).ToList());
+                var ListenConnections = EntityHelper.ExecuteLinqQuery(TraceInfo: "ListenConnections", query: () => EntitiesContext.AgentConfigs.Where(ac => ac.AgentId == m_ServerId).ToList());
+                var OutboundConnections = EntityHelper.ExecuteLinqQuery(TraceInfo: "OutboundConnections", query: () => EntitiesContext.AgentConnections.Where(c => c.DestAgentId == m_ServerId || c.SourceAgentId == m_ServerId || c.RoutingAgentId == m_ServerId).ToList());
                 if (ListenConnections.Count > 0 || OutboundConnections.Count > 0)
                 {
                     // Without hub-initiated connections, or without an agent, every listener and
@@ -2744,6 +2744,13 @@ namespace MFTDesktop
         Cleanup:
 
             return funcResult;
+        }
+
+        public override bool DeleteItem(MftEntities PassedContext = null)
+        {
+            // Computers are not deleted from the console tree; false tells the caller nothing was
+            // removed.
+            return false;
         }
 
         public override string ObjectName
@@ -3511,7 +3518,7 @@ namespace MFTDesktop
                     using (MFTEntitiesWrapper MftEntitiesWrapper = Globals.g_cMFTDb.CreateMftEntitiesWrapper())
                     {
                         MftEntities EntitiesContext = MftEntitiesWrapper.MFTEntities;
-                        if (EntityHelper.ExecuteLinqQuery("AlreadyExists", () => (from s in EntitiesContext.Servers where s.ServerName == m_ServerName && s.ServerId != ServerId
+                        if (EntityHelper.ExecuteLinqQuery(TraceInfo: "AlreadyExists", query: () => (from s in EntitiesContext.Servers where s.ServerName == m_ServerName && s.ServerId != ServerId
                                                                                   select true).FirstOrDefault()))
                         {
                             UpdatePropertyError(nameof(ObjectName), "A Server with the same name is already defined. You must choose a different Server or cancel your changes. ");
@@ -3741,7 +3748,7 @@ namespace MFTDesktop
                         MftEntities EntitiesContext = MftEntitiesWrapper.MFTEntities;
                         // The && !HubCanInitiate term is false inside this branch, so the listener
                         // error is never raised here.
-                        if (!EntityHelper.ExecuteLinqQuery("AlreadyExists", () => (from s in EntitiesContext.AgentConfigs where s.AgentId == m_ServerId
+                        if (!EntityHelper.ExecuteLinqQuery(TraceInfo: "AlreadyExists", query: () => (from s in EntitiesContext.AgentConfigs where s.AgentId == m_ServerId
                                                                                    select true).FirstOrDefault()) && !HubCanInitiate)
                         {
                             UpdatePropertyError(nameof(IsEnabled), "You must define the listener configuration in order for the hub to initiate direct connections.");
@@ -3772,7 +3779,7 @@ namespace MFTDesktop
                 //******
                 TraceMethIdx = Globals.cSPI.SPIEnter(ModuleName + "." + System.Reflection.MethodBase.GetCurrentMethod().Name, SPIBase.EnterExitTraceLevels.Low);
                 //******
-                if (EntityHelper.ExecuteLinqQuery("HasConnections", () => EntitiesContext.AgentConfigs.Where(ac => ac.AgentId == m_ServerId).Select(ac => true).FirstOrDefault()))
+                if (EntityHelper.ExecuteLinqQuery(TraceInfo: "HasConnections", query: () => EntitiesContext.AgentConfigs.Where(ac => ac.AgentId == m_ServerId).Select(ac => true).FirstOrDefault()))
                 {
                     if (Globals.cSPI.cSPILog.LogIsActive)
                     {
@@ -3856,9 +3863,9 @@ Cleanup:;
                 using (MFTEntitiesWrapper MftEntitiesWrapper = Globals.g_cMFTDb.CreateMftEntitiesWrapper())
                 {
                     MftEntities EntitiesContext = MftEntitiesWrapper.MFTEntities;
-                    SourceServer = EntityHelper.ExecuteLinqQuery("SourceServer", () => EntitiesContext.Servers
+                    SourceServer = EntityHelper.ExecuteLinqQuery(TraceInfo: "SourceServer", query: () => EntitiesContext.Servers
                             .AsNoTracking().Where(s => s.ServerId == ServerId).FirstOrDefault());
-                    DestServer = EntityHelper.ExecuteLinqQuery("DestServer", () => EntitiesContext.Servers
+                    DestServer = EntityHelper.ExecuteLinqQuery(TraceInfo: "DestServer", query: () => EntitiesContext.Servers
                             .AsNoTracking().Where(s => s.ServerId == DestAgentId).FirstOrDefault());
                 }
                 if (SourceServer == null)
@@ -3940,14 +3947,14 @@ Cleanup:;
                 using (MFTEntitiesWrapper MftEntitiesWrapper = Globals.g_cMFTDb.CreateMftEntitiesWrapper())
                 {
                     MftEntities EntitiesContext = MftEntitiesWrapper.MFTEntities;
-                    SourceServer = EntityHelper.ExecuteLinqQuery("SourceServer", () => EntitiesContext.Servers
+                    SourceServer = EntityHelper.ExecuteLinqQuery(TraceInfo: "SourceServer", query: () => EntitiesContext.Servers
                             .AsNoTracking().Where(s => s.HubId == Globals.g_DBHubId).FirstOrDefault());
                     if (SourceServer == null)
                     {
                         Globals.g_WPFThemes.DisplayAlert("The Server definition for the Hub machine was not found. ");
                         return;
                     }
-                    DestServer = EntityHelper.ExecuteLinqQuery("DestServer", () => EntitiesContext.Servers
+                    DestServer = EntityHelper.ExecuteLinqQuery(TraceInfo: "DestServer", query: () => EntitiesContext.Servers
                             .AsNoTracking().Where(s => s.ServerId == ServerId).FirstOrDefault());
                 }
                 if (AsWizard)
@@ -4178,7 +4185,7 @@ Cleanup:;
                     using (MFTEntitiesWrapper MftEntitiesWrapper = Globals.g_cMFTDb.CreateMftEntitiesWrapper())
                     {
                         MftEntities EntitiesContext = MftEntitiesWrapper.MFTEntities;
-                        List<ServerUsageItem> UsageItems = EntityHelper.ExecuteLinqQuery("UsageItems", () => (from RootPath r in EntitiesContext.RootPaths
+                        List<ServerUsageItem> UsageItems = EntityHelper.ExecuteLinqQuery(TraceInfo: "UsageItems", query: () => (from RootPath r in EntitiesContext.RootPaths
                                     join v in EntitiesContext.Volumes on r.VolumeId equals v.VolumeId
                                     join s in EntitiesContext.Servers on v.ServerId equals s.ServerId
                                     join rs1 in EntitiesContext.RuleSets on r.RuleSetId equals rs1.RuleSetId
@@ -4315,14 +4322,14 @@ Cleanup:;
                 using (MFTEntitiesWrapper MftEntitiesWrapper = Globals.g_cMFTDb.CreateMftEntitiesWrapper())
                 {
                     MftEntities EntitiesContext = MftEntitiesWrapper.MFTEntities;
-                    var VolList = EntityHelper.ExecuteLinqQuery("VolList", () => (from v in EntitiesContext.Volumes.AsNoTracking()
+                    var VolList = EntityHelper.ExecuteLinqQuery(TraceInfo: "VolList", query: () => (from v in EntitiesContext.Volumes.AsNoTracking()
                             join rp in EntitiesContext.RootPaths on v.VolumeId equals rp.VolumeId
                             where v.ServerId == m_ServerEntity.ServerId && (v.Flags & (int)MFTEnums.Volume_Flags.Deleted) == 0
                                 && (rp.Flags & (int)MFTEnums.RootPath_Flags.DeleteFromDB) == 0
                             select rp).ToList());
                     foreach (RootPath RootPath in VolList)
                     {
-                        RuleSet RootRuleSet = EntityHelper.ExecuteLinqQuery("RootRuleSet", () => EntitiesContext.RuleSets
+                        RuleSet RootRuleSet = EntityHelper.ExecuteLinqQuery(TraceInfo: "RootRuleSet", query: () => EntitiesContext.RuleSets
                                .AsNoTracking().Where(v => v.RuleSetId == RootPath.RuleSetId).FirstOrDefault());
                         // The name is read through the lazy navigation property, while the enabled
                         // flag comes from a separate query. A missing ruleset row throws and
@@ -4402,7 +4409,7 @@ Cleanup:;
                     using (MFTEntitiesWrapper MftEntitiesWrapper = Globals.g_cMFTDb.CreateMftEntitiesWrapper())
                     {
                         MftEntities EntitiesContext = MftEntitiesWrapper.MFTEntities;
-                        var SecurityRefresh = EntityHelper.ExecuteLinqQuery("InheritedSecuriy", () => EntitiesContext.Securities
+                        var SecurityRefresh = EntityHelper.ExecuteLinqQuery(TraceInfo: "InheritedSecuriy", query: () => EntitiesContext.Securities
                             .AsNoTracking().Where(v => v.DesktopRootNodeType == (int)MFTEnums.DesktopRootNodeTypes.Servers && v.RuleSetId == Guid.Empty).OrderBy(v => v.GroupName).ToList());
                         // Explicit entries whose group also appears in the inherited set are
                         // marked deleted, so the inherited entry takes their place on save.

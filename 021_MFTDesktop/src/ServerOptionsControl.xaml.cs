@@ -6,7 +6,6 @@ using Telerik.Windows.Controls;
 
 using MFTDbHubLib;
 
-using SPIBaseSource=LandaRia.SPIBase;
 
 namespace MFTDesktop {
     public partial class ServerOptionsControl: UserControl
@@ -43,7 +42,7 @@ namespace MFTDesktop {
 
             try {
                 // lTrace stays 0 if SPIEnter throws, and SPIExit is then called with 0.
-                lTrace = SPIBaseSource.cSPI.SPIEnter(ModuleName + ".btnUpdate_Click", SPIBaseSource.EnterExitTraceLevels.mptlHigh);
+                lTrace = SPIBaseSource.cSPI.SPIEnter(ModuleName + ".btnUpdate_Click", LandaRia.SPIBase.EnterExitTraceLevels.mptlHigh);
 
                 // Restarting makes active jobs error until the restart completes, so the user must
                 // confirm first. Declining returns here, but the finally block still calls
@@ -73,7 +72,7 @@ namespace MFTDesktop {
             int lTrace = 0;
 
             try {
-                lTrace = SPIBaseSource.cSPI.SPIEnter(ModuleName + ".btnTestConnection_Click", SPIBaseSource.EnterExitTraceLevels.mptlHigh);
+                lTrace = SPIBaseSource.cSPI.SPIEnter(ModuleName + ".btnTestConnection_Click", LandaRia.SPIBase.EnterExitTraceLevels.mptlHigh);
 
                 var lvmSchema = (ServerObject)DataContext;
                 lvmSchema.TestDestConnection();
@@ -92,7 +91,7 @@ namespace MFTDesktop {
             int lTrace = 0;
 
             try {
-                lTrace = SPIBaseSource.cSPI.SPIEnter(ModuleName + "." + System.Reflection.MethodBase.GetCurrentMethod().Name, SPIBaseSource.EnterExitTraceLevels.mptlHigh);
+                lTrace = SPIBaseSource.cSPI.SPIEnter(ModuleName + "." + System.Reflection.MethodBase.GetCurrentMethod().Name, LandaRia.SPIBase.EnterExitTraceLevels.mptlHigh);
 
                 var lvmSchema = (ServerObject)DataContext;
                 lvmSchema.SendConfigurationToAgent(false);

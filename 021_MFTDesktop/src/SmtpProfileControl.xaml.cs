@@ -2,7 +2,6 @@ using System.Windows;
 using System.Windows.Controls;
 
 using Telerik.Windows.Controls;
-using SPIBaseSource=LandaRia.SPIBase;
 
 using MFTDbHubLib;
 using Telerik.Windows.Controls.GridView;

@@ -2,6 +2,7 @@ using Microsoft.Win32;
 using MFTCommonLib;
 using MFTDbHubLib;
 using MFTConnectorLib;
+using JalmeDor;
 using LandaRia;
 using SPIEMailLib;
 using SPIStdBaseWLib;
@@ -185,7 +186,7 @@ namespace MFTDesktop
         #region General Overrides
 
         public override bool HasChanges { get { return base.HasChanges; } }
-        public override string ObjectName { get { return ""; } }
+        public override string ObjectName { get { return ""; } set { } }
         public override string ObjectTypeName { get { return "Smtp Profile"; } }
         public override string TreeNodeText { get { return ObjectName; } }
 
@@ -620,6 +621,65 @@ namespace MFTDesktop
             finally
             {
                 OnPropertyChanged("EnableSMTPDetailGrid", true);
+                cSPI.SPIExit(Depth);
+            }
+        }
+
+        /// <summary>
+        /// The one SMTP profile tab, shown both as property sheet and as the wizard's only step.
+        /// </summary>
+        protected override void SetUIProperties()
+        {
+            UIPropertyControls.Clear();
+            PropTabItem propItem = new PropTabItem(PropTabItem.UIPropertyTabs.SmtpProfile);
+            propItem.IsSelected = true;
+            propItem.MFTObject = this;
+            UIPropertyControls.Add(propItem);
+        }
+
+        /// <summary>
+        /// Steps the one-page wizard: Start shows the profile tab; Finish validates it and ends navigation.
+        /// </summary>
+        public override PropTabItem RunWizard(ref WizardNavigation WizNav)
+        {
+            int Depth = 0;
+            try
+            {
+                Depth = cSPI.SPIEnter(ModuleName + ".RunWizard", SPIBase.EnterExitTraceLevels.L2);
+                WizNav.HasErrors = false;
+                switch (WizNav.NextOperation)
+                {
+                    case WizardNavigation.Direction.Start:
+                        WizPropertyIdx = 0;
+                        break;
+                    case WizardNavigation.Direction.Cancel:
+                        WizPropertyIdx = -1;
+                        UIPropertyControls.Clear();
+                        return null;
+                    case WizardNavigation.Direction.Finish:
+                        ValidateSMTPProfile();
+                        if (HasErrors)
+                        {
+                            Globals.g_WPFThemes.DisplayAlert(string.Format("Following errors must be fixed before proceeding: {0}{1}", Environment.NewLine, Error), m_WizardWindow);
+                            WizNav.HasErrors = true;
+                            this.RaisePropChngOnChangedPropertyErrors();
+                        }
+                        else
+                        {
+                            WizPropertyIdx = -1;
+                        }
+                        return null;
+                    default:
+                        throw new ArgumentException("Invalid NextOperation passed.");
+                }
+
+                WizNav.HasNext = false;
+                WizNav.HasPrevious = false;
+                WizardHeader = "Define Smtp Profile";
+                return UIPropertyControls[WizPropertyIdx];
+            }
+            finally
+            {
                 cSPI.SPIExit(Depth);
             }
         }

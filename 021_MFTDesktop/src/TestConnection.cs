@@ -353,9 +353,9 @@ namespace MFTDesktop
                             // feature flag the destination reports, so a server that has lost the
                             // service is marked as such.
                             if (((int)DestServerSvcItem.GetIOServiceStatus().SystemFeatureFlags & (int)SystemFeatureFlags.MFTService) == 0)
-                                Flags &= ~((int)Server.Server_Flags.IsAgentSoftwareInstalled);
+                                Flags &= ~((int)SPIStdEnumLib.MFTEnums.Server_Flags.IsAgentSoftwareInstalled);
                             else
-                                Flags |= (int)Server.Server_Flags.IsAgentSoftwareInstalled;
+                                Flags |= (int)SPIStdEnumLib.MFTEnums.Server_Flags.IsAgentSoftwareInstalled;
                             if (Flags != DestServer.Flags)
                             {
                                 DestServer.Flags = Flags;
@@ -459,7 +459,7 @@ namespace MFTDesktop
                     }
                 }
                 // License check
-                bool LicenseNeedsCheck = ((DestServer.Flags & (int)Server.Server_Flags.ConnectionBroken) == 0);
+                bool LicenseNeedsCheck = ((DestServer.Flags & (int)SPIStdEnumLib.MFTEnums.Server_Flags.ConnectionBroken) == 0);
                 using (MFTEntitiesWrapper cEW = Globals.g_cMFTDb.CreateMftEntitiesWrapper(IsolationLevel.ReadCommitted, 0, false))
                 {
                     MftEntities cMFT = cEW.MFTEntities;
@@ -484,7 +484,7 @@ namespace MFTDesktop
                         Globals.g_cSyncLicense.VerifyLicense(true, lstServerIds, cMFT);
                         ReloadTree = true;
                     }
-                    bool ServerNowBroken = ((DestServer.Flags & (int)Server.Server_Flags.ConnectionBroken) != 0);
+                    bool ServerNowBroken = ((DestServer.Flags & (int)SPIStdEnumLib.MFTEnums.Server_Flags.ConnectionBroken) != 0);
                     // The tree is reloaded whenever ConnectionBroken changed state: it was clear
                     // and is now set, or it was set and is now clear.
                     if ((LicenseNeedsCheck && ServerNowBroken) || (!LicenseNeedsCheck && !ServerNowBroken))

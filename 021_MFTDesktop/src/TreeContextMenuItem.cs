@@ -7,13 +7,13 @@ namespace MFTDesktop
 {
     public class TreeContextMenuItem
     {
-        public TreeContextMenuItem(string Key, string Text, string ImageResourceName, bool IsSeparator, Visibility Visiblity, RoutedUICommand Command)
+        public TreeContextMenuItem(string Key, string Text, string ImageName, bool IsSeparator, Visibility ItemVisibility, RoutedUICommand Command)
         {
             this.Key = Key;
             this.Text = Text;
-            this.ImageResourceName = ImageResourceName;
+            this.ImageResourceName = ImageName;
             this.IsSeparator = IsSeparator;
-            this.Visibility = Visiblity;
+            this.Visibility = ItemVisibility;
             this.IsEnabled = true;
             this.Command = Command;
         }

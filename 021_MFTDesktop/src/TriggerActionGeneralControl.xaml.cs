@@ -4,7 +4,6 @@ using System.Windows.Controls;
 
 using Telerik.Windows.Controls;
 
-using SPIBaseSource=LandaRia.SPIBase;
 
 using SPIEMailLib;
 

@@ -1,4 +1,5 @@
 using MFTDbHubLib;
+using TriggerAction = MFTDbHubLib.TriggerAction;
 using WelreRix;
 using LandaRia;
 using SPIStdBaseWLib;
@@ -534,11 +535,11 @@ namespace MFTDesktop
                     LoadSecurity();
                     // The notice is keyed on the parent TriggerId so the hub reloads the whole
                     // trigger with its actions.
-                    Globals.SendDbUpdateToHub(new MFTConnectorLib.MFTDBUpdate
+                    Globals.SendDbUpdateToHub(new JalmeDor.MFTDBUpdate
                     {
                         ChangeId = Guid.NewGuid(),
-                        ChangeType = MFTConnectorLib.MFTDBUpdate.MFTDBUpdate_Types.TriggerAction,
-                        Flags = MFTConnectorLib.MFTDBUpdate.MFTDBUpdate_Flags.None,
+                        ChangeType = JalmeDor.MFTDBUpdate.MFTDBUpdate_Types.TriggerAction,
+                        Flags = JalmeDor.MFTDBUpdate.MFTDBUpdate_Flags.None,
                         KeyGUID = m_TriggerActionEntity.TriggerId
                     });
                     m_DeletedSecurityItems.Clear();
@@ -691,11 +692,11 @@ namespace MFTDesktop
                     }
                     Deleted = true;
 
-                    Globals.SendDbUpdateToHub(new MFTConnectorLib.MFTDBUpdate
+                    Globals.SendDbUpdateToHub(new JalmeDor.MFTDBUpdate
                     {
                         ChangeId = Guid.NewGuid(),
-                        ChangeType = MFTConnectorLib.MFTDBUpdate.MFTDBUpdate_Types.TriggerAction,
-                        Flags = MFTConnectorLib.MFTDBUpdate.MFTDBUpdate_Flags.None,
+                        ChangeType = JalmeDor.MFTDBUpdate.MFTDBUpdate_Types.TriggerAction,
+                        Flags = JalmeDor.MFTDBUpdate.MFTDBUpdate_Flags.None,
                         KeyGUID = m_TriggerActionEntity.TriggerActionId
                     });
 

@@ -1,4 +1,5 @@
 using System;
+using static SPIBaseSource;
 using System.Collections.Generic;
 using System.Linq;
 using MFTDbHubLib;
@@ -11,6 +12,7 @@ using System.Linq.Expressions;
 using System.Data.Entity.Core.Objects;
 using System.Data.Entity.Infrastructure;
 using MFTConnectorLib;
+using JalmeDor;
 using Telerik.Windows.Controls;
 using SPIStdEnumLib;
 using LandaRia;

@@ -1,10 +1,13 @@
 using MFTCommonLib;
 using MFTConnectorLib;
+using JalmeDor;
 using MFTDbHubLib;
+using Trigger = MFTDbHubLib.Trigger;
+using TriggerAction = MFTDbHubLib.TriggerAction;
 using MFTLicenseLib;
-using MftObjSecurityLib;
+using MFTObjSecurityLib;
 using Rebex.Net;
-using SPIBaseSource;
+using static SPIBaseSource;
 using MELRADEXCloudServices;
 using SPIComConfigLib;
 using SPIEMailLib;

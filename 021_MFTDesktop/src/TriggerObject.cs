@@ -1,5 +1,6 @@
 using MFTCommonLib;
 using MFTConnectorLib;
+using JalmeDor;
 using MFTObjSecurityLib;
 using MFTDbHubLib;
 using WelreRix;

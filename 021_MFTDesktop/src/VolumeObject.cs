@@ -2,9 +2,10 @@ using System;
 using System.Linq;
 using System.Windows;
 using MFTConnectorLib;
+using JalmeDor;
 using MFTLicenseLib;
 using MFTDbHubLib;
-using SPIBaseSource;
+using static SPIBaseSource;
 using WelreRix;
 using SPIStdEnumLib;
 using System.Data.Entity;
@@ -164,7 +165,7 @@ namespace MFTDesktop
 
                 var request = new MFTHubRequest
                 {
-                    RequestType = MFTConnectorLib.MFTHubRequest.RequestTypes.SetVolumeSettings,
+                    RequestType = JalmeDor.MFTHubRequest.RequestTypes.SetVolumeSettings,
                     VolumeId = m_VolumeEntity.VolumeId,
                     VolumeModel = model
                 };

@@ -18,6 +18,8 @@ namespace MFTFileStatus
     using System.Windows.Input;
     using Microsoft.Win32;
     using MFTConnectorLib;
+    using JalmeDor;
+    using MFTUIDialogsLib;
     using LandaRia;
     using Telerik.Windows;
     using Telerik.Windows.Controls;

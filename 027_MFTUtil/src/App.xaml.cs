@@ -39,5 +39,14 @@ namespace MFTUtil
             }
             base.OnStartup(e);
         }
+
+        /// <summary>
+        /// Releases the hub that the MFT base database step initialized, if any.
+        /// </summary>
+        protected override void OnExit(ExitEventArgs e)
+        {
+            HubManager.ShutdownHub();
+            base.OnExit(e);
+        }
     }
  }

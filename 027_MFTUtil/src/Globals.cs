@@ -43,13 +43,13 @@ namespace MFTUtil
 
         internal static DateTime g_DBCopyStart = SPIBase.DBDateZero;
 
-        internal static Schedule g_ManualStartSchedule = null;
+        internal static MFTDbHubLib.Schedule g_ManualStartSchedule = null;
 
         internal static Guid g_AlwaysOnIntervalSetId = Guid.Empty;
 
         internal static int g_OldServerIdOfNewHubServer = 0;
 
-        internal static Server g_Hubserver = null;
+        internal static MFTDbHubLib.Server g_Hubserver = null;
 
         internal static DatabaseMethod UserMethod;
 

@@ -1,7 +1,6 @@
 using WelreRix;
 using LandaRia;
 using SPIStdBaseWLib;
-using MELRADEXStdGlobalLib;
 using System;
 using System.Diagnostics.CodeAnalysis;
 using System.Linq;

@@ -1,12 +1,8 @@
 using Microsoft.VisualBasic;
 using Microsoft.Win32;
 using MFTDbHubLib;
-using MFTEnums;
-using MFTFileInfo;
-using MFTObjSecurityCommonLib;
+using static SPIStdEnumLib.MFTEnums;
 using MFTObjSecurityLib;
-using MFTSecurityCommonLib;
-using MFTUpgrade;
 using SPIComConfigLib;
 using SPICryptoLib;
 using WelreRix;
@@ -28,7 +24,6 @@ using System.Windows.Documents;
 using System.Windows.Threading;
 using static SPIBaseSource;
 using MFTEntitiesWrapper = MFTDbHubLib.MFTEntitiesWrapper; 
-using QueryOptions = MFTObjSecurityCommonLib.QueryOptions; 
 
 
 namespace MFTUtil
@@ -310,21 +305,21 @@ namespace MFTUtil
                     // definition or schedule, Flags2 keeps its default.
                     if (existingJobs.Count > 0 && existingSchedule != null)
                     {
-                        if ((existingSchedule.Flags & (int)SyncSQLDBLib.Schedule.ScheduleFlags.Debug) != 0)
+                        if ((existingSchedule.Flags & (int)SureSyncEnums.SchedulesFlags.Debug) != 0)
                             targetRelRoot.Flags2 |= (int)RuleSetFlags2.debugLogging;
-                        if ((existingSchedule.Flags & (int)SyncSQLDBLib.Schedule.ScheduleFlags.LogMissing) != 0)
+                        if ((existingSchedule.Flags & (int)SureSyncEnums.SchedulesFlags.LogMissing) != 0)
                             targetRelRoot.Flags2 |= (int)RuleSetFlags2.logReadOnlyLastSeenOnly;
-                        if ((existingSchedule.Flags & (int)SyncSQLDBLib.Schedule.ScheduleFlags.LogSummary) != 0)
+                        if ((existingSchedule.Flags & (int)SureSyncEnums.SchedulesFlags.LogSummary) != 0)
                             targetRelRoot.Flags2 |= (int)RuleSetFlags2.logDetailChanges;
-                        if ((existingSchedule.Flags & (int)SyncSQLDBLib.Schedule.ScheduleFlags.LogActivity) != 0)
+                        if ((existingSchedule.Flags & (int)SureSyncEnums.SchedulesFlags.LogActivity) != 0)
                             targetRelRoot.Flags2 |= (int)RuleSetFlags2.logScanDetailChanges;
-                        if ((existingSchedule.Flags & (int)SyncSQLDBLib.Schedule.ScheduleFlags.LogFilteredItems) != 0)
+                        if ((existingSchedule.Flags & (int)SureSyncEnums.SchedulesFlags.LogFilteredItems) != 0)
                             targetRelRoot.Flags2 |= (int)RuleSetFlags2.logFullFilteredItems;
-                        if ((existingSchedule.Flags & (int)SyncSQLDBLib.Schedule.ScheduleFlags.ShortLog) != 0)
+                        if ((existingSchedule.Flags & (int)SureSyncEnums.SchedulesFlags.ShortLog) != 0)
                             targetRelRoot.Flags2 |= (int)RuleSetFlags2.logScansMinimal;
-                        if ((existingSchedule.Flags & (int)SyncSQLDBLib.Schedule.ScheduleFlags.LogReadonlyItems) != 0)
+                        if ((existingSchedule.Flags & (int)SureSyncEnums.SchedulesFlags.LogReadonlyItems) != 0)
                             targetRelRoot.Flags2 |= (int)RuleSetFlags2.luaReadOnlyItemActivity;
-                        if ((existingSchedule.Flags & (int)SyncSQLDBLib.Schedule.ScheduleFlags.SaveReadonlyForward) != 0)
+                        if ((existingSchedule.Flags & (int)SureSyncEnums.SchedulesFlags.SaveReadonlyForward) != 0)
                             targetRelRoot.Flags |= (int)RuleSetFlags.saveRollRoForward;
                     }
 
@@ -710,9 +705,9 @@ namespace MFTUtil
                                     //clone the storage account so it can accommodate the other FTP profile
                                     var newFtpStorageAct = targetSA.Clone();
 
-                                    using (MFTEntitiesWrapper entities = Globals.g_cMFTDb.CreateMftEntitiesWrapper(IsolationLevel.ReadCommitted, 0, false))
+                                    using (MFTEntitiesWrapper entities = Globals.g_cMFTDb.CreateMftEntitiesWrapper(IsolationLevel.ReadCommitted, false))
                                     {
-                                        MFTDbEntities mftDb = entities.MFTEntities;
+                                        MftEntities mftDb = entities.MFTEntities;
                                         var hubId = Globals.g_cMFTDb.HubId;
                                         newFtpStorageAct.ServerId = HubManager.GetNewServerId();
                                     }

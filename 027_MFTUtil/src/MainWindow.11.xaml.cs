@@ -14,6 +14,8 @@ using System.Linq;
 using Microsoft.VisualBasic;
 
 using MFTDbHubLib;
+using Rule = MFTDbHubLib.Rule;
+using RuleMethods = SPIStdEnumLib.SPIEnums.RuleMethods;
 using SyncDBLib;
 using SyncSQLDBLib;
 
@@ -647,7 +649,7 @@ namespace MFTUtil
                 // block is saved through it here.
                 using (MFTEntitiesWrapper wrapper = Globals.g_cMFTDb.CreateMftEntitiesWrapper())
                 {
-                    MFTEntities entities = wrapper.MFTEntities;
+                    MftEntities entities = wrapper.MFTEntities;
 
                     foreach (MFTEnums.DesktopRootNodeTypes n in ((MFTEnums.DesktopRootNodeTypes[])Enum.GetValues(typeof(MFTEnums.DesktopRootNodeTypes))).Cast<MFTEnums.DesktopRootNodeTypes>())
                     {
@@ -656,7 +658,7 @@ namespace MFTUtil
                             continue;
                         }
 
-                        List<MFTDbHubLib.Security> securities = objSecurity.CreateDefaultSecurity(n);
+                        List<MFTDbHubLib.Security> securities = objSecurity.CreateDefaultSecurity(n, Guid.Empty, Guid.Empty, Guid.Empty, Guid.Empty, Guid.Empty, 0);
                         if (securities.Count > 0)
                         {
                             m_MigratedSecurity.AddRange(securities);

@@ -11,7 +11,6 @@ using VelvaTec;
 using LandaRia;
 using SPIStdBaseWLib;
 using static SPIBaseSource;
-using static SPICryptoBaseSource;
 using SPIComConfigLib;
 
 namespace MFTUtil

@@ -177,7 +177,7 @@ namespace MFTUtil
                         if (!clearInsert)
                         {
                             using (MFTEntitiesWrapper mftEntitiesWrapper = Globals.g_cMFTDb.CreateMftEntitiesWrapper(
-                                IsolationLevel.ReadCommitted, 0, false))
+                                IsolationLevel.ReadCommitted, false))
                             {
                                 MftEntities mftEntities = mftEntitiesWrapper.MFTEntities;
 

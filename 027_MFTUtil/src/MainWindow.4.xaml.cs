@@ -1,17 +1,11 @@
 using MFTDbHubLib;
 using Microsoft.Win32;
-using SPIBaseSource;
+using static SPIBaseSource;
 using SPICryptoLib;
-using SPIDBCommon;
 using LandaRia;
 using SPIStdEnumLib;
 using SPIWPFLib;
 using SyncDBLib;
-using SyncDBServiceSource.Database;
-using SyncDBServiceSource.Operations;
-using SyncDBServiceSource.Operations.Objects;
-using SyncDBServiceSource.Operations.Security;
-using SyncSqlDBLib;
 using System;
 using System.Collections.Generic;
 using System.ComponentModel;
@@ -563,7 +557,7 @@ namespace MFTUtil
             }
             catch (Exception ex)
             {
-                cSPI.SPI_AssertErrAttach(ex, "", "");
+                SPI_AssertErrAttach(ex, "", "");
                 throw;
             }
             finally
@@ -712,7 +706,7 @@ namespace MFTUtil
             }
             catch (Exception ex)
             {
-                cSPI.SPI_AssertErrAttach(ex, "", "");
+                SPI_AssertErrAttach(ex, "", "");
                 throw;
             }
             finally

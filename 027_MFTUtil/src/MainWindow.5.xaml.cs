@@ -12,7 +12,6 @@ using SPIWPFLib;
 using IxlaLia;
 using SPICryptoLib;
 using MFTDbHubLib;
-using SQLDBDefs = SyncSQLDBLib.SQLDBDefs;
 using SPIStdBaseWLib;
 using SPIStdEnumLib;
 using System.Security.AccessControl;
@@ -52,7 +51,7 @@ namespace MFTUtil
             {
                 #region Get RootPaths
 
-                SPIProcCurrentStage = SPIBaseSource.cSPI.SPIEnter("MainWindow.ConvertV8RootPaths", SPIBase.SPIEnterTraceActivate);
+                SPIProcCurrentStage = SPIBaseSource.cSPI.SPIEnter("MainWindow.ConvertV8RootPaths", SPIBase.EnterExitTraceLevels.ForceTracing);
                 BusyTaskMessage = "Converting RootPaths...";
                 Copy_ResetCounter();
 
@@ -320,7 +319,7 @@ namespace MFTUtil
 						// The path is rebuilt from the directory and file name, with a trailing
 						// backslash added.
 						newRootPath.Path = SPIBaseSource.cSPI.SPI_BackslashAtEnd(pinfo.Directory + pinfo.FileNameAndExt, "\\");
-						UncDrive = pinfo.DriveOrShare(useUncName: false);
+						UncDrive = pinfo.DriveOrShare(Suffixed: false);
 					}
 					else
 					{
@@ -399,9 +398,9 @@ namespace MFTUtil
 								{
 									// Create a new account
 									Server newAcc = StorageAccount.Clone();
-									using (MFTEntitiesWrapper MftEntitiesWrapper = Globals.g_cMFTDb.CreateMftEntitiesWrapper(IsolationLevel.ReadCommitted, HubId: 0))
+									using (MFTEntitiesWrapper MftEntitiesWrapper = Globals.g_cMFTDb.CreateMftEntitiesWrapper(IsolationLevel.ReadCommitted))
 									{
-										MFTEntities dbMDb = MftEntitiesWrapper.MFTEntities;
+										MftEntities dbMDb = MftEntitiesWrapper.MFTEntities;
 										var dbHub = Globals.g_cMFTDb.HubId;
 										// The cloned account needs its own ServerId, otherwise it
 										// would collide with the account it was copied from.

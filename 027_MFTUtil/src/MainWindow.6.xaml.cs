@@ -21,6 +21,7 @@ using SPIStdEnumLib;
 using SyncDBLib;
 
 using SyncSQLDBLib;
+using SPI_Control = MFTDbHubLib.SPI_Control;
 
 using Telerik.Windows.Controls;
 
@@ -1022,7 +1023,7 @@ namespace MFTUtil
 
                 // ValidateDB returns an exception object rather than throwing. Any non-null result
                 // means the database is rejected.
-                var ex = Globals.g_Sync9DBAccess.ValidateDB(SyncSQLDB.ValidateDB_Options.OpenExisting, databaseobj_mru);
+                var ex = Globals.g_Sync9DBAccess.ValidateDB(SyncSQLDB.ValidateDB_Options.None, databaseobj_mru);
                 if (ex is object)
                 {
                     Globals.g_WPFThemes.DisplayAlert("Your database was not recognized as a valid SureSync 9 database. " + Environment.NewLine + SPIException.SPI_ExceptionMessage(ex));

@@ -15,7 +15,7 @@ using SPIStdBaseWLib;
 using SPIStdEnumLib;
 using SPIWPFLib;
 using SyncDBLib;
-using SyncSQLDBLib;
+using SyncSQLDB = SyncSQLDBLib.SyncSQLDB;
 using Telerik.Windows.Controls;
 using static SPIStdEnumLib.MFTEnums;
 using static LandaRia.SPIBase;
@@ -41,7 +41,7 @@ namespace MFTUtil
                 SetStatusMessage("Database conversion started.");
 
                 // Code is written to migrate a V9 SureSync database into a new MFT MtfDB database.
-                using (var ctx = Globals.g_cMFTDb.CreateMftEntitiesWrapper(System.Data.IsolationLevel.ReadCommitted, 0, false))
+                using (var ctx = Globals.g_cMFTDb.CreateMftEntitiesWrapper(System.Data.IsolationLevel.ReadCommitted, false))
                 {
                     var mftEnt = ctx.MFTEntities;
                     // Remove old default groups. For now, we'll just delete.
@@ -50,7 +50,7 @@ namespace MFTUtil
                 // Must run before anything else is read, because m_DefaultDesktopFolderList is
                 // taken from the first folder it migrates.
                 ConvertV9DesktopFolders();
-                using (var ctx = Globals.g_cMFTDb.CreateMftEntitiesWrapper(System.Data.IsolationLevel.ReadCommitted, 0, false))
+                using (var ctx = Globals.g_cMFTDb.CreateMftEntitiesWrapper(System.Data.IsolationLevel.ReadCommitted, false))
                 {
                     var mftEnt = ctx.MFTEntities;
                     // Both lookups must finish before ConvertV9Servers and ConvertV9AgentConfigs.
@@ -95,7 +95,7 @@ namespace MFTUtil
                 BusyTaskMessage = "Saving MFT database records...";
                 BusyProgressMessage = "";
 
-                using (var ctx = Globals.g_cMFTDb.CreateMftEntitiesWrapper(System.Data.IsolationLevel.ReadCommitted, 0, false))
+                using (var ctx = Globals.g_cMFTDb.CreateMftEntitiesWrapper(System.Data.IsolationLevel.ReadCommitted, false))
                 {
                     var mftEnt = ctx.MFTEntities;
                     // Each entity set is added and saved before the next one, in a fixed order:
@@ -290,7 +290,7 @@ namespace MFTUtil
                 {
                     // Called once per row so the user can cancel during a long read. Any exception
                     // it raises goes through the catch and is rethrown.
-                    Copy_TestCancel(catalogIsLength: 100);
+                    Copy_TestCancel(100);
 
                     int unusedFlags = rs.GetInt32(orderFlags);
                     // A row is skipped when it has bit 1 or bit 64 set. For example, Flags 64 or
@@ -450,7 +450,7 @@ namespace MFTUtil
                 Server ser = null;
                 while (rs.Read())
                 {
-                    Copy_TestCancel(catalogIsLength: 100);
+                    Copy_TestCancel(100);
 
                     ParentId = rs.GetInt32(orderId);
                     var serverName = rs.GetString(orderName);
@@ -634,7 +634,7 @@ namespace MFTUtil
                 AgentConfig ac = null;
                 while (rs.Read())
                 {
-                    Copy_TestCancel(catalogIsLength: 100);
+                    Copy_TestCancel(100);
 
                     ac = new AgentConfig()
                     {
@@ -760,7 +760,7 @@ namespace MFTUtil
                 int orderAlterUser = rs.GetOrdinal("AlterUser");
                 while (rs.Read())
                 {
-                    Copy_TestCancel(catalogIsLength: 100);
+                    Copy_TestCancel(100);
 
                     var agadp = new AgentAdapter()
                     {

@@ -17,9 +17,10 @@ using MFTDbHubLib;
 using WelreRix;
 using LandaRia;
 using SPIWPFLib;
-using SyncSQLDBLib;
+using SyncSQLDB = SyncSQLDBLib.SyncSQLDB;
+using SureSyncEntities = SyncSQLDBLib.SureSyncEntities;
+using Schedule = SyncSQLDBLib.Schedule;
 using static LandaRia.SPIException.ExceptionFlags;
-using static LandaRia.SPITrace.msgInfo;
 using Telerik.Windows.Controls;
 using MessageBox = System.Windows.MessageBox;
 using MessageBoxButton = System.Windows.MessageBoxButton;
@@ -723,7 +724,7 @@ namespace MFTUtil
                 // queries while the reader is open.
                 List<Schedule> allSchedules = null;
 
-                using (SureSyncEntities ctx = Globals.g_Sync9DBAccess.CreateDBContext(connectionCount: 0))
+                using (SureSyncEntities ctx = Globals.g_Sync9DBAccess.CreateDBContext())
                 {
                     allSchedules = ctx.Schedules.Select(s => s).ToList();
                 }

@@ -11,7 +11,6 @@ using System.Reflection;
 using MFTDbHubLib;
 using MFTCommonLib;
 using MFTObjSecurityLib;
-using SPIBaseSource = LandaRia.SPIBase;
 using SPIWindowsSource = SPIStdBaseWLib.SPIWindows;
 using SPIEntityHelperSource = WelreRix.EntityHelper;
 
@@ -51,7 +50,7 @@ namespace MFTUtil
                 //FIRST PART --- DEFAULT SECURITY
                 MFTObjSecurity cMFTObjSec = new MFTObjSecurity(SPIBaseSource.cSPI, Globals.g_cSPIW, Globals.g_cMFTDb);
 
-                using (MFTEntitiesWrapper cMFTEW = Globals.g_cMFTDb.CreateMftEntitiesWrapper(System.Data.IsolationLevel.ReadCommitted, 0, false))
+                using (MFTEntitiesWrapper cMFTEW = Globals.g_cMFTDb.CreateMftEntitiesWrapper(System.Data.IsolationLevel.ReadCommitted, false))
                 {
                     // The property is read here only so the entity context is created inside this
                     // wrapper before default security is built.
@@ -147,7 +146,7 @@ namespace MFTUtil
             }
             finally
             {
-                _ = SPIBaseSource.cSPI.SPIExit(EnterExitDepth);
+                SPIBaseSource.cSPI.SPIExit(EnterExitDepth);
             }
         }
 
@@ -162,7 +161,7 @@ namespace MFTUtil
             DbDataReader cReader = null;
             try
             {
-                EnterExitDepth = LandaRia.SPIBase.cSPI.SPIEnter("MainWindow.ConvertSecurityForANode", (LandaRia.SPIBase.EnterExitTraceLevels.PublicClass));
+                EnterExitDepth = SPIBaseSource.cSPI.SPIEnter("MainWindow.ConvertSecurityForANode", (LandaRia.SPIBase.EnterExitTraceLevels.PublicClass));
                 //Version 5 and up applies
                 if (m_SourceDBVersion < 50)
                 {
@@ -207,7 +206,7 @@ namespace MFTUtil
 
                 while (cReader.Read())
                 {
-                    _ = Copy_TestCancel(100);
+                    Copy_TestCancel(100);
 
                     Security NewSecurity = new Security
                     {
@@ -228,7 +227,7 @@ namespace MFTUtil
                     string[] aSIDParts = Microsoft.VisualBasic.Strings.Split(NewSecurity.SID, "|");
                     string strAccountUserAlone = aSIDParts[1];
 
-                    strAccountUserAlone = UpgradeTranslations(strAccountUserAlone, (int)Labels.ItemTypes.IsGroup);
+                    strAccountUserAlone = UpgradeTranslations(strAccountUserAlone, (int)SPICryptoLib.SPICrypto.Symmetric.eKeyType.kUserId);
 
                     NewSecurity.SID = aSIDParts[0] + "|" + strAccountUserAlone;
 
@@ -277,7 +276,7 @@ namespace MFTUtil
                 }
 
 
-                _ = SPIBaseSource.cSPI.SPIExit(EnterExitDepth);
+                SPIBaseSource.cSPI.SPIExit(EnterExitDepth);
             }
         }
         

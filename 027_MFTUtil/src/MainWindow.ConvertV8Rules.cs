@@ -7,9 +7,9 @@ using System.Linq;
 using System.Windows;
 
 using MFTDbHubLib;
+using Rule = MFTDbHubLib.Rule;
 using MFTCommonLib;
 using MFTObjSecurityLib;
-using SPIBaseSource = LandaRia.SPIBase;
 using SPIWindowsSource = SPIStdBaseWLib.SPIWindows;
 using SPIEntityHelperSource = WelreRix.EntityHelper;
 
@@ -59,7 +59,7 @@ namespace MFTUtil
 
             try
             {
-                EnterExitDepth = LandaRia.SPIBase.cSPI.SPIEnter("MainWindow.ConvertV8Rules", (LandaRia.SPIBase.EnterExitTraceLevels.PublicClass));
+                EnterExitDepth = SPIBaseSource.cSPI.SPIEnter("MainWindow.ConvertV8Rules", (LandaRia.SPIBase.EnterExitTraceLevels.PublicClass));
 
                 BusyTaskMessage = "Converting RelationRules...";
                 Copy_ResetCounter();
@@ -89,7 +89,7 @@ namespace MFTUtil
                     if (nRecs > 0)
                     {
                         string strMsg = string.Format("Deleted {0:n0} orphaned RelationRules records due to RelationId.", nRecs);
-                        _ = LandaRia.SPIBase.cSPI.cSPILog.InsertMsg(strMsg, true, true);
+                        SPIBaseSource.cSPI.cSPILog.InsertMsg(strMsg, true, true);
                     }
 
                 }
@@ -195,7 +195,7 @@ namespace MFTUtil
 
                 while (cReader.Read())
                 {
-                    _ = Copy_TestCancel(100);
+                    Copy_TestCancel(100);
 
                     int nOldRelationId = cReader.GetInt32(nRelationIdIdx);
                     Int16 nRuleNumber = cReader.GetInt16(nRuleNumberIdx);
@@ -212,9 +212,9 @@ namespace MFTUtil
                     {
                         string strMsg = string.Format("Could not find MFT Job for SureSync RelationId={0}. Rule skipped. ", nOldRelationId);
 
-                        if (LandaRia.SPIBase.cSPI.cSPILog.LogIsActive)
+                        if (SPIBaseSource.cSPI.cSPILog.LogIsActive)
                         {
-                            _ = LandaRia.SPIBase.cSPI.cSPILog.InsertMsg(strMsg, true, true);
+                            SPIBaseSource.cSPI.cSPILog.InsertMsg(strMsg, true, true);
                         }
 
                         SetStatusMessage(strMsg);
@@ -252,9 +252,9 @@ namespace MFTUtil
                         default:
                             string strMsg = string.Format("Unsupported rule method {0}. Rule skipped. ", enMethod);
 
-                            if (LandaRia.SPIBase.cSPI.cSPILog.LogIsActive)
+                            if (SPIBaseSource.cSPI.cSPILog.LogIsActive)
                             {
-                                _ = LandaRia.SPIBase.cSPI.cSPILog.InsertMsg(strMsg, true, true);
+                                SPIBaseSource.cSPI.cSPILog.InsertMsg(strMsg, true, true);
                             }
 
                             SetStatusMessage(strMsg);
@@ -560,9 +560,9 @@ namespace MFTUtil
                             {
                                 string strMsg = string.Format("Archive Rule not found for SureSync ArchiveRuleId={0}. You must set your Archive Rule manually. ", nOldArchiveRuleId);
 
-                                if (LandaRia.SPIBase.cSPI.cSPILog.LogIsActive)
+                                if (SPIBaseSource.cSPI.cSPILog.LogIsActive)
                                 {
-                                    _ = LandaRia.SPIBase.cSPI.cSPILog.InsertMsg(strMsg, true, true);
+                                    SPIBaseSource.cSPI.cSPILog.InsertMsg(strMsg, true, true);
                                 }
 
                                 SetStatusMessage(strMsg);
@@ -776,7 +776,7 @@ namespace MFTUtil
 
                     while (cReaderSubs.Read())
                     {
-                        _ = Copy_TestCancel(100);
+                        Copy_TestCancel(100);
 
                         int nRootNumber = cReaderSubs.GetInt16(nRootNumberIdx);
                         int nFlagsRulePath = cReaderSubs.GetInt32(nFlagsIdx);
@@ -790,9 +790,9 @@ namespace MFTUtil
                         {
                             string strMsg = string.Format("Root path for RelationId={0}, RuleNumber={1}, RootNumber={2} was not found. RulePath was Not migrated.", nOldRelationId, nRuleNumber, nRootNumber);
 
-                            if (LandaRia.SPIBase.cSPI.cSPILog.LogIsActive)
+                            if (SPIBaseSource.cSPI.cSPILog.LogIsActive)
                             {
-                                _ = LandaRia.SPIBase.cSPI.cSPILog.InsertMsg(strMsg, true, true);
+                                SPIBaseSource.cSPI.cSPILog.InsertMsg(strMsg, true, true);
                             }
 
                             SetStatusMessage(strMsg);
@@ -868,7 +868,7 @@ namespace MFTUtil
             }
             catch (Exception InnerException)
             {
-                _ = LandaRia.SPIBase.SPI_AssertErrAttach(InnerException, "", "");
+                _ = SPIBaseSource.SPI_AssertErrAttach(InnerException, "", "");
                 // Any failure is attached to the error log and rethrown, so the upgrade stops. The
                 // finally block still closes readers and connections.
                 throw;
@@ -901,7 +901,7 @@ namespace MFTUtil
                     cSQLDBConnSubs = null;
                 }
 
-                _ = LandaRia.SPIBase.cSPI.SPIExit(EnterExitDepth);
+                SPIBaseSource.cSPI.SPIExit(EnterExitDepth);
             }
         }
 

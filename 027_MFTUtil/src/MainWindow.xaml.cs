@@ -10,7 +10,6 @@ using System.Windows.Controls;
 
 using System.Reflection;
 
-using SPIBaseSource = LandaRia.SPIBase;
 using LandaRia;
 using SPIStdBaseWLib;
 using SPIWPFLib;

@@ -5,7 +5,6 @@ using System.Windows.Controls;
 using System.Windows.Input;
 using System.Windows.Shapes;
 using Microsoft.Win32;
-using SPIBaseSource = SPIStdBaseWLib;
 using SPIO = VelvaTec;
 using SPIException = LandaRia.SPIException;
 using MFTCommonLib;
@@ -438,7 +437,7 @@ namespace MFTUtil
                 {
                     txtDbPath.Text = txtDbPath.Text + SPIBaseSource.cSPI.ProductName + ".mdb";
                 }
-                cdlg.InitialDirectory = SPIBaseSource.cSPI.SPI_GetDirFromPath(txtDbPath.Text, addNBS: true);
+                cdlg.InitialDirectory = SPIBaseSource.cSPI.SPI_GetDirFromPath(txtDbPath.Text, BackSlashAtEnd: true);
                 cdlg.FileName = SPIBaseSource.cSPI.SPI_GetFileFromPath(txtDbPath.Text);
 
                 if (rbExistingAccess.IsChecked == true)

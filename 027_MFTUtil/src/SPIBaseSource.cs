@@ -11,9 +11,11 @@ using static LandaRia.SPIBase;
 /// <summary>
 /// MFTUtil code that references SPI base library code creates implicit dependencies that are difficult to locate, 
 /// so related class constructors and methods were moved here to become explicit dependencies.
+/// It derives from SPIBase so that the callers' SPIBaseSource.EventSeverity and the like name SPIBase's own; it is never instantiated.
 /// </summary>
-internal static class SPIBaseSource
+internal class SPIBaseSource : SPIBase
 {
+    private SPIBaseSource() : base(null, default(SPIBase.ProductIds), null, null) { }
     /// <summary>
     /// Guards the one-time search for the message resources; a forced rebuild takes the same lock.
     /// </summary>

@@ -1229,7 +1229,7 @@ namespace BraleLix
 			return await this.m_Communicator.JrnlTestConnectionAsync(AgentConfigId);
 		}
 
-		internal DBAgentConfig StatusGetConfigDB(CommandRequest.GetConfigurationOptions Options)
+		public DBAgentConfig StatusGetConfigDB(CommandRequest.GetConfigurationOptions Options)
 		{
 			return SPIBaseSource.cSPI.ExecuteAsyncFunction(() => StatusGetConfigDBAsync(Options));
 		}

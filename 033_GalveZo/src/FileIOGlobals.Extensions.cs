@@ -1,6 +1,9 @@
 global using SerializeHelper = TallaRen.SerializeHelper;
 using System.Collections.Generic;
+using System.Runtime.CompilerServices;
 using LandaRia;
+
+[assembly: InternalsVisibleTo("GalveZo.Tests")]
 
 namespace GalveZo
 {

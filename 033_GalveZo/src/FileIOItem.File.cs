@@ -44,7 +44,7 @@ namespace GalveZo
                 bool ForWrite = (DesiredAccess & SPIEnums.AccessFlags.GENERIC_WRITE) != 0;
                 FileMode Mode = !ForWrite ? FileMode.Open : CreationDisposition == SPIEnums.CreationFlags.CreateAlways ? FileMode.Create : CreationDisposition == SPIEnums.CreationFlags.OpenAlways ? FileMode.OpenOrCreate : FileMode.Open;
                 FileShare Share = (ShareMode & SPIEnums.ShareFlags.FILE_SHARE_WRITE) != 0 ? FileShare.ReadWrite : (ShareMode & SPIEnums.ShareFlags.FILE_SHARE_READ) != 0 || !ForWrite ? FileShare.Read : FileShare.None;
-                FileStream Fs = new FileStream(FilePath.InternalPath(false), Mode, ForWrite ? FileAccess.ReadWrite : FileAccess.Read, Share, m_DataBlockSize > 0 ? m_DataBlockSize : 4096);
+                FileStream Fs = new FileStream(FilePath.FullPath, Mode, ForWrite ? FileAccess.ReadWrite : FileAccess.Read, Share, m_DataBlockSize > 0 ? m_DataBlockSize : 4096);
                 m_FileStream = Fs;
                 m_FileHandle = Fs.SafeFileHandle;
                 m_TimeOfOpen = SPIStdBaseWLib.SPIBaseW.HighResTimer();
@@ -56,7 +56,7 @@ namespace GalveZo
             {
                 m_LastError = ex is FileNotFoundException ? WinAPIs.APIErrors.ERROR_FILE_NOT_FOUND : (WinAPIs.APIErrors)(System.Runtime.InteropServices.Marshal.GetHRForException(ex) & 0xFFFF);
                 SPI_AssertErrAttach(ex);
-                LastMELRADEXException = new SPIException(cSPI, ex, (int)m_LastError, FilePath.InternalPath(false));
+                LastMELRADEXException = new SPIException(cSPI, ex, (int)m_LastError, FilePath.FullPath);
                 return false;
             }
             finally
@@ -189,7 +189,7 @@ namespace GalveZo
         {
             try
             {
-                string Path = FilePath.InternalPath(false);
+                string Path = FilePath.FullPath;
                 bool IsDir = Directory.Exists(Path);
                 if (FileRequest.NewCreationTime != 0)
                 {
@@ -224,8 +224,8 @@ namespace GalveZo
             if (IsCloudPath) return true;
             try
             {
-                File.SetCreationTimeUtc(FilePath.InternalPath(false), CreateDate);
-                File.SetLastWriteTimeUtc(FilePath.InternalPath(false), EventDate);
+                File.SetCreationTimeUtc(FilePath.FullPath, CreateDate);
+                File.SetLastWriteTimeUtc(FilePath.FullPath, EventDate);
                 return true;
             }
             catch (Exception ex)
@@ -284,9 +284,9 @@ namespace GalveZo
         {
             try
             {
-                string Existing = m_DestinationPathInfo.InternalPath(false);
-                Directory.CreateDirectory(BackupFolderPath.InternalPath(false));
-                string Target = Path.Combine(BackupFolderPath.InternalPath(false), Path.GetFileName(Existing));
+                string Existing = m_DestinationPathInfo.FullPath;
+                Directory.CreateDirectory(BackupFolderPath.FullPath);
+                string Target = Path.Combine(BackupFolderPath.FullPath, Path.GetFileName(Existing));
                 BkupCreateDate = File.GetCreationTimeUtc(Existing).ToFileTimeUtc();
                 if (File.Exists(Target)) File.Delete(Target);
                 File.Move(Existing, Target);
@@ -330,7 +330,7 @@ namespace GalveZo
                     case SPIFileUtility.SPI_File_Utility_Req.CalculateHashForName:
                     case SPIFileUtility.SPI_File_Utility_Req.ioReqReComputeCRC:
                         InitializeNewHash(HashProvider);
-                        using (FileStream Fs = new FileStream(m_FilePathInfo.InternalPath(false), FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
+                        using (FileStream Fs = new FileStream(m_FilePathInfo.FullPath, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
                             HashValue = m_Hash.ComputeHash(Fs);
                         FileUtility.HashValue = HashValue;
                         if (CopyStats != null) CopyStats.HashValue = HashValue;

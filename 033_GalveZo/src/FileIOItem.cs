@@ -181,7 +181,7 @@ namespace GalveZo
                             m_FileHandle.Close();
                         }
                         cSPI.cSPILog.InsertMsg("Disposing Handle");
-                        m_FileHandle.Dispose();
+                        if (!m_FileHandle.IsClosed) m_FileHandle.Dispose();  // Mono throws on disposing a handle already closed
                         m_FileHandle = null!;
                     }
                     #endregion
@@ -301,7 +301,7 @@ namespace GalveZo
                 // S3AbortUpload.
                 if (m_FileHandle != null)
                 {
-                    m_FileHandle.Dispose();
+                    if (!m_FileHandle.IsClosed) m_FileHandle.Dispose();  // Mono throws on disposing a handle already closed
                     m_FileHandle = null!;
                 }
                 m_SecurityStream = null!;

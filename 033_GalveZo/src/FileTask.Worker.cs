@@ -62,6 +62,9 @@ namespace GalveZo
                     case FileTaskRequest.ActionRequests.Delete:
                         ProcessDelete();
                         break;
+                    case FileTaskRequest.ActionRequests.Copy:
+                        ProcessCopy();
+                        break;
                     case FileTaskRequest.ActionRequests.FileUtility:
                         CalculateFileHash();
                         break;

@@ -14,6 +14,8 @@ namespace SyncSQLDBLib
     /// </summary>
     public class RelationRulePath
     {
+        [Flags]
+        public enum RelationRulePathFlags { DestinationOption = 0x1 }
         public int RelationId { get; set; }
         public System.Guid RootPathId { get; set; }
         public short RuleNumber { get; set; }

@@ -86,10 +86,7 @@ namespace SPIComConfigLib
 
         public override MessageVersion MessageVersion { get => m_Inner.MessageVersion; set => m_Inner.MessageVersion = value; }
         public override BindingElement Clone() => new CountingEncoderBindingElement(this);
-        /// <summary>Mono's net.tcp framing accepts only its own binary and text encoders, so there the inner encoder is used uncounted.</summary>
-        private static readonly bool s_OnMono = Type.GetType("Mono.Runtime") != null;
-
-        public override MessageEncoderFactory CreateMessageEncoderFactory() => s_OnMono ? m_Inner.CreateMessageEncoderFactory() : new CountingEncoderFactory(this, m_Inner.CreateMessageEncoderFactory());
+        public override MessageEncoderFactory CreateMessageEncoderFactory() => new CountingEncoderFactory(this, m_Inner.CreateMessageEncoderFactory());
         public override T GetProperty<T>(BindingContext context) => m_Inner.GetProperty<T>(context) ?? context.GetInnerProperty<T>();
 
         public override IChannelFactory<TChannel> BuildChannelFactory<TChannel>(BindingContext context)

@@ -73,7 +73,10 @@ namespace MELRADEXComServiceBaseLib
                         if (Binding.Elements[I] is MessageEncodingBindingElement Encoder && (Listen.BindingType == MFTEnums.BindingTypes.UDP || Type.GetType("Mono.Runtime") == null))
                             Binding.Elements[I] = new CountingEncoderBindingElement(cSPI, Encoder, new Uri(Address).Authority, ServiceName, MaxBuffSize);
                     }
-                    m_ServiceHost.AddServiceEndpoint(ContractType, Binding, Address);
+                    ServiceEndpoint Endpoint = m_ServiceHost.AddServiceEndpoint(ContractType, Binding, Address);
+                    // Mono has no Net.TCP Port Sharing Service: its stand-in shares the port among this process's hosts.
+                    if (Listen.BindingType == MFTEnums.BindingTypes.TCP && Type.GetType("Mono.Runtime") != null)
+                        Endpoint.ListenUri = NetTcpPortSharing.PortSharing.Share(new Uri(Address));
                     if (cSPI.cSPILog.LogIsActive) cSPI.cSPILog.InsertMsg("Listening on " + Address, true, true);
                 }
                 m_ServiceHost.Open();

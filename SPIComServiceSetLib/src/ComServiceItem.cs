@@ -21,7 +21,7 @@ namespace SPIComServiceSetLib
     /// side it also keeps the callback channels that the computer's clients opened here, by
     /// session, so replies can go back over them.
     /// </summary>
-    public class ComServiceItem
+    public partial class ComServiceItem
     {
         /// <summary>A client's callback channel: its session, source id and context.</summary>
         private class CallbackItem
@@ -61,7 +61,7 @@ namespace SPIComServiceSetLib
         public double LimitPercentOfNet => Connector.LimitPercentOfNet;
         public string FileSvcDLLVersion => Connector.FileSvcDLLVersion;
         public string OSVersionString => Connector.OSVersionString;
-        public double Latency => Connector.Latency;
+        public double Latency { get => Connector.Latency; set => Connector.Latency = value; }
         public int ResolvedTimeoutSeconds => Connector.ResolvedTimeoutSeconds;
         public string DisplayTraceName => Connector.DisplayTraceName;
         public ComputerConfig ComputerConfig => Connector.ComputerConfig;
@@ -120,6 +120,12 @@ namespace SPIComServiceSetLib
         public bool FileIOConnectToService(ref SPIException ExConnect)
         {
             ExConnect = Connector.FileIOConnectToService(Guid.Empty, m_ServiceSet.JobId, m_ServiceSet.JobDisplayId).MELRADEXEx;
+            return ExConnect == null;
+        }
+
+        public bool FileIOConnectToService(Guid AgentConfigId, ref SPIException ExConnect, Guid JobId, string JobDisplayId, bool RetryTimeouts)
+        {
+            ExConnect = Connector.FileIOConnectToService(AgentConfigId, JobId, JobDisplayId, RetryTimeouts).MELRADEXEx;
             return ExConnect == null;
         }
 

@@ -46,7 +46,11 @@ namespace SPIStdEnumLib
       Version19 = 0x40000,
       WebServiceQueue = 0x80000,
       Workstation = 0x100000,
-      afWorkingService = 0x200000
+      afWorkingService = 0x200000,
+      AnnounceToDiscovery = 0x400000,
+      OmitAsDefaultConnection = 0x800000,
+      UseForConfiguration = 0x1000000,
+      SecureWCF = 0x2000000
     }
 
     /// <summary>Flag bits of AgentConnnection_Flags.</summary>
@@ -148,7 +152,10 @@ namespace SPIStdEnumLib
       Bind_NamedPipeAndHTTPS = 6,
       Bind_NamedPipeHttpsHubToClient = 7,
       Host = 8,
-      InterProcess = 9
+      InterProcess = 9,
+      NetTcpBinding = 1,
+      HttpTcpBinding = 3,
+      UtpListenerAgent = 10
     }
 
     /// <summary>Flag bits of ChangeLog_Flags.</summary>
@@ -186,7 +193,14 @@ namespace SPIStdEnumLib
     [Flags]
     public enum DesktopFolder_Flags
     {
-      IsConfiguratorAdmin = 0x1
+      IsConfiguratorAdmin = 0x1,
+      Disabled = 0x2,
+      DontInheritSecurity = 0x4,
+      EndpointGroup = 0x8,
+      HoldSchedule = 0x10,
+      PromptForDisableComment = 0x20,
+      PromptForEnableComment = 0x40,
+      UsesSchedule = 0x80
     }
 
     /// <summary>Flag bits of DesktopFolders_Flags.</summary>
@@ -281,6 +295,7 @@ namespace SPIStdEnumLib
     [Flags]
     public enum EndpointRootPath_Flags
     {
+      IsArchive = 0x1
     }
 
     /// <summary>Flag bits of FileIdDefinition_Flags.</summary>
@@ -492,7 +507,9 @@ namespace SPIStdEnumLib
       IsPartiallyDisabled = 0x10000,
       NeedsScan = 0x20000,
       RemoveDuplicateAttributes = 0x40000,
-      ScheduleHold = 0x80000
+      ScheduleHold = 0x80000,
+      Disabled = 0x100000,
+      RootConnectionError = 0x200000
     }
 
     /// <summary>Values of RuleMethods.</summary>
@@ -527,6 +544,7 @@ namespace SPIStdEnumLib
     [Flags]
     public enum RuleSet_Flags
     {
+      ExportAsArchive = 0x2000
     }
 
     /// <summary>Flag bits of RuleSet_Flags2.</summary>
@@ -569,6 +587,17 @@ namespace SPIStdEnumLib
     [Flags]
     public enum Rule_Flags2
     {
+      NoMoveAttempts = 0x1,
+      CopyIndexStateAttr = 0x2,
+      SkipOldUnixStreams = 0x4,
+      Method_IndexSensitive = 0x8,
+      MethodMirror = 0x10,
+      MethodMaster = 0x20,
+      MethodFMaster = 0x40,
+      MethodBMaster = 0x80,
+      MethodXMirror = 0x100,
+      MethodMWay = 0x200,
+      MethodMasksMask = MethodMirror | MethodMaster | MethodFMaster | MethodBMaster | MethodXMirror | MethodMWay
     }
 
     /// <summary>Values of Rule_Methods.</summary>
@@ -709,7 +738,10 @@ namespace SPIStdEnumLib
       enableAgentTasks = 0x800,
       enableShellNotify = 0x1000,
       MFTCompressTransmissions = 0x4000,
-      PartialDisable = 0x10000
+      PartialDisable = 0x10000,
+      ConnectionBroken = 0x20000,
+      IsAgentSoftwareInstalled = 0x40000,
+      IsUnc = 0x80000
     }
 
     /// <summary>Bits of Servers.SV_Flags.</summary>

@@ -392,6 +392,7 @@ namespace SPIStdEnumLib
     /// <summary>Values of SslMode.</summary>
     public enum SslMode
     {
+      None = 0
     }
 
     /// <summary>Values of SyncObjectTypes.</summary>

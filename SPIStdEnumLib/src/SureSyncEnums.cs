@@ -146,7 +146,15 @@ namespace SPIStdEnumLib
       SparseFlag = 0x4000,
       UseReplicationMode = 0x8000,
       UseSharedOptions = 0x10000,
-      UsesFilterBackups = 0x20000
+      UsesFilterBackups = 0x20000,
+      Debug = 0x40000,
+      LogActivity = 0x80000,
+      LogFilteredItems = 0x100000,
+      LogMissing = 0x200000,
+      LogReadonlyItems = 0x400000,
+      LogSummary = 0x800000,
+      SaveReadonlyForward = 0x1000000,
+      ShortLog = 0x2000000
     }
 
     /// <summary>Values of SchedulesRepeatValues.</summary>

@@ -3,12 +3,14 @@ using System.Data;
 using System.Data.Entity.Core.EntityClient;
 using System.Data.Entity.Core.Metadata.Edm;
 using System.Data.Entity.Core.Objects;
+using System.Data.Entity.Infrastructure;
 using System.IO;
 using System.Linq;
 using LandaRia;
 using MFTDbHubLib;
 using Xunit;
 
+[Collection("MFTDbHub")]
 public class HubModelTests
 {
     [Fact]
@@ -20,9 +22,9 @@ public class HubModelTests
             Provider = "System.Data.SqlClient",
             ProviderConnectionString = "Data Source=127.0.0.1;Initial Catalog=MFTHub;Integrated Security=true"
         };
-        using (var oc = new ObjectContext(new EntityConnection(csb.ConnectionString)) { DefaultContainerName = nameof(MftEntities) })
+        using (var db = new MftEntities(csb.ConnectionString))
         {
-            oc.MetadataWorkspace.LoadFromAssembly(typeof(MftEntities).Assembly);
+            var oc = ((IObjectContextAdapter)db).ObjectContext;
             var sets = typeof(MftEntities).GetProperties().Where(p => p.PropertyType.IsGenericType).ToList();
             foreach (var p in sets)
             {

@@ -12,6 +12,7 @@ using MFTDbHubLib;
 using Xunit;
 using C = System.Data.Entity.Infrastructure.Interception.DbConnectionInterceptionContext;
 
+[Collection("MFTDbHub")]
 public class ScriptRunnerTests
 {
     /// <summary>With no server here: the connection only seems to open, and each command EF would send is recorded, not sent.</summary>

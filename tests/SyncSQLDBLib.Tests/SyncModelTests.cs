@@ -1,3 +1,4 @@
+using System;
 using System.Data.Entity.Core.EntityClient;
 using System.Data.Entity.Core.Metadata.Edm;
 using System.Data.Entity.Core.Objects;
@@ -7,6 +8,11 @@ using Xunit;
 
 public class SyncModelTests
 {
+    /// <summary>
+    /// The model, its store schema and mapping load from the embedded resources, and each DbSet's class
+    /// has every model property with its type. EF's own class loading (LoadFromAssembly) reads every
+    /// type of the assembly, its WPF windows too, which Mono cannot load; so the classes are compared here.
+    /// </summary>
     [Fact]
     public void SyncDBModelMapsEveryDbSetAndGivesACreateScript()
     {
@@ -18,12 +24,19 @@ public class SyncModelTests
         };
         using (var oc = new ObjectContext(new EntityConnection(csb.ConnectionString)) { DefaultContainerName = nameof(SureSyncEntities) })
         {
-            oc.MetadataWorkspace.LoadFromAssembly(typeof(SureSyncEntities).Assembly);
+            var ws = oc.MetadataWorkspace;
+            var sets = ws.GetEntityContainer(nameof(SureSyncEntities), DataSpace.CSpace).BaseEntitySets;
             foreach (var p in typeof(SureSyncEntities).GetProperties().Where(p => p.PropertyType.IsGenericType))
             {
-                var ospace = oc.MetadataWorkspace.GetItem<EntityType>(p.PropertyType.GetGenericArguments()[0].FullName, DataSpace.OSpace);
-                Assert.Equal(ospace.Name, oc.MetadataWorkspace.GetEdmSpaceType(ospace).Name);
+                var clr = p.PropertyType.GetGenericArguments()[0];
+                Assert.Equal(clr.Name, sets[p.Name].ElementType.Name);
+                foreach (var prop in ws.GetItem<EntityType>("SyncDBModel." + clr.Name, DataSpace.CSpace).Properties)
+                {
+                    var clrType = clr.GetProperty(prop.Name)?.PropertyType;
+                    Assert.Equal(((PrimitiveType)prop.TypeUsage.EdmType).ClrEquivalentType, Nullable.GetUnderlyingType(clrType) ?? clrType);
+                }
             }
+            ws.GetItemCollection(DataSpace.CSSpace);
             Assert.Contains("create table [dbo].[FileActions]", oc.CreateDatabaseScript());
         }
     }

@@ -248,7 +248,7 @@ namespace MFTDbUpgrade74
                     cLogString += m_PriorProgress;
                     cLogString += Environment.NewLine;
                     cLogString += m_PriorDetailMsg;
-                    SPIBaseSource.cSPI.cSPILog.InsertMsg(cLogString, LogInsertInPlace: true);
+                    SPIBaseSource.cSPI.cSPILog.InsertMsg(cLogString, true);
                 } // End of Logging changes only
             } // End of If Log is Active
             // This yields to the dispatcher so the label changes made just before the call are
@@ -363,6 +363,48 @@ namespace MFTDbUpgrade74
             }
         } // End Of ConvertDatabase73to74
 
+        /// <summary>
+        /// Fills Params.RootsList (roots on MFT volumes first, then by volume and path, so nested roots
+        /// follow each other) and the record totals. A resumed run reads back the RootGroupId that
+        /// part 1 stored in RootPaths.
+        /// </summary>
+        private async Task<bool> ConvertPrepare(ConvertParameters Params)
+        {
+            int RoutineIdx = 0;
+            try
+            {
+                RoutineIdx = SPIBaseSource.cSPI.SPIEnter(ModuleName + ".ConvertPrepare");
+                using (MFTDbHubLib.MFTEntitiesWrapper EntitiesWrapper = g_cMFTDb.CreateMftEntitiesWrapper())
+                {
+                    MftEntities EntitiesContext = EntitiesWrapper.MFTEntities;
+                    EntitiesContext.Database.CommandTimeout = 120000; // Long commands possible
+                    lblDetailMsg.Text = "Reading Root Paths...";
+                    await DisplayStatusAsync();
+                    // The RootGroupId column exists only once part 1 has passed checkpoint 1.5.
+                    string RootGroupColumn = (m_UpgradeCheckpoint >= 1.5) ? "isnull(rp.RootGroupId, 0)" : "0";
+                    Params.RootsList = await g_cMFTDb.SqlQueryAsync<ConvertDatabase73to74RootInfo>(EntitiesContext,
+                        "Select rp.RootPathId, rp.Path, upper(rp.Path) as PathUpper, rp.VolumeId, isnull(s.ServerName, '') as ServerName, " +
+                        "isnull(v.VolumePath, '') as VolumePath, cast(0 as bit) as IsOverlapping, rp.FileId, " + RootGroupColumn + " as RootGroupId " +
+                        "from RootPaths as rp left join Volumes as v on v.VolumeId = rp.VolumeId left join Servers as s on s.ServerId = v.ServerId " +
+                        "order by case when rp.FileId >= 0 then 0 else 1 end, rp.VolumeId, upper(rp.Path) ");
+                    lblDetailMsg.Text = "Counting files to convert...";
+                    await DisplayStatusAsync();
+                    Params.TotalDefnToUpdate = (await g_cMFTDb.SqlQueryAsync<int>(EntitiesContext, "Select count(*) from FileIdDefinitions ")).FirstOrDefault();
+                    Params.TotalFileStatesToUpdate = (await g_cMFTDb.SqlQueryAsync<int>(EntitiesContext, "Select count(*) from FileStates ")).FirstOrDefault();
+                }
+                return true;
+            }
+            catch (Exception cExcept)
+            {
+                SPIBaseSource.SPI_AssertErrAttach(cExcept);
+                throw;
+            }
+            finally
+            {
+                SPIBaseSource.cSPI.SPIExit(RoutineIdx);
+            }
+        } // End Of ConvertPrepare
+
         private class FileIdInfo
         {
             public long FileId { get; set; }
@@ -437,7 +479,7 @@ namespace MFTDbUpgrade74
 
                             if (SPIBaseSource.cSPI.cSPILog.LogIsActive)
                             {
-                                SPIBaseSource.cSPI.cSPILog.InsertMsg(sb.ToString(), LogInsertInPlace: true);
+                                SPIBaseSource.cSPI.cSPILog.InsertMsg(sb.ToString(), true);
                             }
 
                             // Now we can start making changes to our records

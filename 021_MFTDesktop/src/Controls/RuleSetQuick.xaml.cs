@@ -1,7 +1,6 @@
 using System.Windows;
 using System.Windows.Controls;
 using MFTCommonLib;
-using MFTLicenseLib.Globals;
 using Telerik.Windows.Controls;
 
 namespace MFTDesktop.Controls;

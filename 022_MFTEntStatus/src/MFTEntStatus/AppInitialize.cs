@@ -32,7 +32,7 @@ namespace MFTEntStatus
                 // mode are already set up by the time it is created.
                 if (ProcessCommandLine() == false)
                 {
-                    SPIBaseSource.cSPI.cSPILog.InsertMsg("Command line not valid", flushNeeded: true, isNote: true);
+                    SPIBaseSource.cSPI.cSPILog.InsertMsg("Command line not valid", flushNeeded: true);
                     // The jump lands after the finally block, but the finally still runs first, so
                     // SPIExit is called on this path as well.
                     goto HandleExit;

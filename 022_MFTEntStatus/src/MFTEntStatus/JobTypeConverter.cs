@@ -3,7 +3,7 @@ using System.Linq;
 using System.Windows;
 using System.Windows.Data;
 
-using SPIStdEnumLib.SPIEnums;
+using SPIStdEnumLib;
 using System.Globalization;
 
 namespace MFTEntStatus

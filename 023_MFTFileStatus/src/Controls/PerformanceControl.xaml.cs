@@ -1,5 +1,5 @@
 using MFTUIDialogsLib;
-using SPIBaseSource;
+using static SPIBaseSource;
 using LandaRia;
 using System;
 using System.Windows;

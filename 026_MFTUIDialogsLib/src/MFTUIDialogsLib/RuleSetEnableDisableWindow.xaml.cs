@@ -22,7 +22,7 @@ namespace MFTUIDialogsLib
     /// <para> Disable Actions</para>
     /// <para> Cancel</para>
     /// </remarks>
-    internal partial class RuleSetEnableDisableWindow : Window
+    public partial class RuleSetEnableDisableWindow : Window
     {
         /// <summary>
         /// Trace label passed to SPIEnter so each handler's entry and exit are logged as
@@ -273,6 +273,19 @@ namespace MFTUIDialogsLib
                 SPIBaseSource.cSPI.SPIExit(hTrace);
             }
         }
+        /// <summary>
+        /// Shows the enable/disable choices for a job in ObjectStatus over this window's Owner and
+        /// returns the request chosen (None when cancelled); PreserveLocks returns the locks choice.
+        /// The dialog logic is MFTUIDialogs.DisplayRuleSetEnableDisableDialog's.
+        /// </summary>
+        public MFTHubRequest.RequestTypes DisplayEnableDisableDialog(bool UsesLocking, SPIStdEnumLib.SPIEnums.SyncObjectTypes ObjectType,
+            SPIStdEnumLib.SPIEnums.JobObjectStatus ObjectStatus, ref bool PreserveLocks, string JobName, int NumSteps, int CurStep,
+            System.Windows.Media.ImageSource WindowIcon)
+        {
+            return new MFTUIDialogs(cSPI, g_WPFThemes).DisplayRuleSetEnableDisableDialog(UsesLocking, ObjectType, ObjectStatus,
+                ref PreserveLocks, JobName, NumSteps, CurStep, Owner);
+        }
+
         public RuleSetEnableDisableWindow()
         {
             InitializeComponent();
