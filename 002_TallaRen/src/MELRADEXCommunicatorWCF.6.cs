@@ -878,5 +878,41 @@ namespace TallaRen
             }
             return ReturnMELRADEXException;
         }
+
+        /// <summary>
+        /// Asks the status service of the computer to restart its services (RestartService, or
+        /// CallbackRestartService over a callback link); no result comes back beyond a failure to
+        /// send.
+        /// </summary>
+        public async Task<SPIException> StatusRestartServicesAsync()
+        {
+            await Task.Delay(0);
+            try
+            {
+                if (!StatusConnected())
+                {
+                    return new SPIException(cSPI, null, 0, $"{MachineName.LocalMachine.ComputerName} is not connected to the status service on {ComputerName}. ", SPIBase.EventSeverity.Error, SPIBase.EventCategory.CommunicationClient);
+                }
+                if (m_Connector.UseDirectConnection == false)
+                {
+                    OperationContext LocalContext = MELRADEXStatusBus.GetServiceOperationContext(m_Connector.ComputerNameUpper, m_ConnectorSet.SourceId);
+                    LocalContext?.GetCallbackChannel<ISPIStatusCallback>().CallbackRestartService("");
+                    return null;
+                }
+                using (new OperationContextScope((IContextChannel)m_StatusClient.InnerChannel))
+                {
+                    MELRADEXMsgHeader<String>.SetCurrent("Action", "RestartService");
+                    MELRADEXMsgHeader<String>.SetCurrent("DestMachine", m_Connector.ComputerNameUpper);
+                    MELRADEXMsgHeader<String>.SetCurrent("SourceMachine", MachineName.LocalMachine.ComputerNameUpper);
+                    MELRADEXMsgHeader<Guid>.SetCurrent("SourceId", m_ConnectorSet.SourceId);
+                    m_StatusClient.RestartService("");
+                }
+                return null;
+            }
+            catch (Exception ex)
+            {
+                return SaveCommunicationsException(ex, 0, false, "Error while restarting services. ");
+            }
+        }
     }
 }

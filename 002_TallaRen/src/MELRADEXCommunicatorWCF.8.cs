@@ -656,5 +656,87 @@ namespace TallaRen
             }
             return true;
         }
+
+        /// <summary>
+        /// Browses on the computer over a direct file I/O connection. The service answers through
+        /// the callback (ProcessFileIOCallback_BrowseResponseReceived), and that reply is returned
+        /// in place of the request; a failure or timeout is thrown.
+        /// </summary>
+        public async Task<BrowseRequest> FileIOBrowseAsync(BrowseRequest Request)
+        {
+            await Task.Delay(0);
+            int RoutineIdx = 0;
+            SPIException Ex = null;
+            FileIOConnectionItem TargetService = null;
+            AsyncRequestItem AsyncReqItem = null;
+            try
+            {
+                RoutineIdx = SPIBaseSource.cSPI.SPIEnter(ModuleName + ".FileIOBrowseAsync");
+                TargetService = FileIOConnectionSet.FindDirectConnection("", m_ConnectorSet.JobId, false);
+                if (TargetService == null)
+                {
+                    throw new SPIException(SPIBaseSource.cSPI, null, 0, $"No direct connection is available from {MachineName.LocalMachine.ComputerName} to {ComputerName}. ", SPIBase.EventSeverity.MELRADEX_Error, SPIBase.EventCategory.MELRADEX_Connection);
+                }
+                if (Request.RequestId == Guid.Empty)
+                {
+                    Request.RequestId = Guid.NewGuid();
+                }
+                AsyncReqItem = new AsyncRequestItem(m_Connector, this, m_ConnectorSet, AsyncRequestItem.ServiceTypes.FileIOService, Request.RequestId);
+                TargetService.FileIOBrowse(Request);
+                // The same five minutes a file task request waits by default.
+                FileIOWait(AsyncReqItem, DateTime.UtcNow.AddMinutes(5));
+                Ex = AsyncReqItem.Ex;
+                if (Ex == null && AsyncReqItem.BrowseRequest != null)
+                {
+                    Request = AsyncReqItem.BrowseRequest;
+                }
+            }
+            catch (SPIException Rethrow)
+            {
+                Ex = Rethrow;
+            }
+            catch (Exception ex)
+            {
+                Ex = SaveCommunicationsException(ex, 0, false);
+            }
+            finally
+            {
+                if (TargetService != null)
+                {
+                    FileIOConnectionSet.ReleaseBusyDirectConnection(TargetService, Ex == null);
+                }
+                AsyncReqItem?.Dispose();
+                SPIBaseSource.cSPI.SPIExit(RoutineIdx);
+            }
+            if (Ex != null)
+            {
+                throw Ex;
+            }
+            return Request;
+        }
+
+        /// <summary>
+        /// Asks the file I/O service of the computer to test its outbound connection to another
+        /// computer; the service's answer (or the failure) is returned.
+        /// </summary>
+        public async Task<SPIException> FileIOTestOutboundConnectionAsync(string DestComputerName, Guid DestConfigId, SPIStdEnumLib.MFTEnums.TestConnection_Options Options)
+        {
+            await Task.Delay(0);
+            FileIOConnectionItem TargetService = FileIOConnectionSet.FindDirectConnection("", m_ConnectorSet.JobId, false);
+            if (TargetService == null)
+            {
+                return new SPIException(SPIBaseSource.cSPI, null, 0, $"No direct connection is available from {MachineName.LocalMachine.ComputerName} to {ComputerName}. ", SPIBase.EventSeverity.MELRADEX_Error, SPIBase.EventCategory.MELRADEX_Connection);
+            }
+            SPIException Ex = null;
+            try
+            {
+                Ex = TargetService.FileIOTestOutboundConnection(Guid.NewGuid(), DestComputerName, DestConfigId, Options);
+            }
+            finally
+            {
+                FileIOConnectionSet.ReleaseBusyDirectConnection(TargetService, TargetService.FileIOConnected);
+            }
+            return Ex;
+        }
     }
 }

@@ -358,7 +358,8 @@ namespace TallaRen
                 // binding only when an encoder element is found.
                 for (int I = 0, loopTo = CustomBindingLocal.Elements.Count - 1; I <= loopTo; I++)
                 {
-                    if (CustomBindingLocal.Elements[I] is MessageEncodingBindingElement)
+                    // Mono's net.tcp/pipe framing knows only its own encoders (as the services do there).
+                    if (CustomBindingLocal.Elements[I] is MessageEncodingBindingElement && (BindingType == MFTEnums.BindingTypes.UDP || Type.GetType("Mono.Runtime") == null))
                     {
                         // Every switch branch above either assigns EndPoint or throws, so EndPoint
                         // is set here. Its Uri.Authority is host:port, or just the host for a

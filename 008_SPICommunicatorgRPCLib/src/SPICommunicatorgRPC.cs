@@ -1411,6 +1411,21 @@ namespace SPICommunicatorgRPCLib
     {
       throw new NotSupportedException();
     }
+
+    public System.Threading.Tasks.Task<JalmeDor.BrowseRequest> FileIOBrowseAsync(JalmeDor.BrowseRequest Request)
+    {
+      throw new NotSupportedException();
+    }
+
+    public System.Threading.Tasks.Task<LandaRia.SPIException> FileIOTestOutboundConnectionAsync(string DestComputerName, Guid DestConfigId, SPIStdEnumLib.MFTEnums.TestConnection_Options Options)
+    {
+      throw new NotSupportedException();
+    }
+
+    public System.Threading.Tasks.Task<LandaRia.SPIException> StatusRestartServicesAsync()
+    {
+      throw new NotSupportedException();
+    }
     #endregion
   }
 }

@@ -56,6 +56,7 @@ namespace JalmeDor
 			LockingInstalled = 0x1,
 			DelayFileCopies = 0x2,
 			MaxActiveCopiesReached = 0x4,
+			MFTService = 0x8,
 		};
 
 		[DataMember(Order = 8)]

@@ -59,7 +59,6 @@ namespace MFTAgent
             catch (Exception Excep)
             {
                 SPIBaseSource.SPI_AssertErrAttach(Excep);     //SAVE EXCEPTION
-System.IO.File.AppendAllText("/tmp/agentdbg.txt", Excep.ToString()); //DBGTMP
 
                 //STOP
                 Stop();

@@ -393,6 +393,13 @@ namespace MFTDbHubLib {
         public virtual DbSet<RootPath> RootPaths { get; set; }
         public virtual DbSet<Alert> Alerts { get; set; }
         public virtual DbSet<FtpProfile> FtpProfiles { get; set; }
+        public virtual DbSet<Setup> Setups { get; set; }
+        public virtual DbSet<MftMachineSetting> MftMachineSettings { get; set; }
+        public virtual DbSet<ComputerJobAssociation> ComputerJobAssociations { get; set; }
+        public virtual DbSet<FileState> FileStates { get; set; }
+        public virtual DbSet<Listener> Listeners { get; set; }
+        public virtual DbSet<StandardRoot> StandardRoots { get; set; }
+        public virtual DbSet<JobStatistic> JobStatistics { get; set; }
     }
 
     /// <summary>

@@ -53,6 +53,8 @@ namespace MFTDbHubLib
         public string AlterUser { get; set; }
         public int RootPathIdx { get; set; }
         public int RootGroupId { get; set; }
+        public string OutboundServerList { get; set; }
+        public string ForwardServerList { get; set; }
     
         public virtual RuleSet RuleSet { get; set; }
         public virtual Volume Volume { get; set; }

@@ -671,7 +671,7 @@ namespace MFTDesktop
                 Permissions = Globals.g_ObjSecurity.EffectiveRights(m_DesktopFolderEntity.DesktopFolderId, Guid.Empty, RootType, 0, Guid.Empty, Guid.Empty, Globals.CurUserSecurityGroups);
                 // Inheritance can only be toggled by users who hold ManagePermissions on this
                 // folder.
-                InheritSecurityIsEnabled = (Permissions & SecurityItem.SecurityPermissions.ManagePermissions) != 0;
+                InheritSecurityIsEnabled = (Permissions & SPIStdEnumLib.SPIEnums.PermissionGrantedFlags.WriteACL) != 0;
                 SetUIProperties();
             }
             catch (Exception ex)
@@ -1634,7 +1634,7 @@ namespace MFTDesktop
                     // Both branches copy back whatever GetFolder left in ServerId and ServerPath,
                     // so the result is applied whether or not the browse succeeded. Setting the id
                     // here does not update EndpointServerAgent, which ApplyUpdates uses.
-                    if (bw.GetFolder(ref ServerId, ref ServerPath, HubPathsProviders))
+                    if (bw.GetFolder(ref ServerId, ref ServerPath, HubPathsProviders, null, false))
                     {
                         EndpointServerRootPath = ServerPath;
                         EndpointServerAgentId = ServerId;

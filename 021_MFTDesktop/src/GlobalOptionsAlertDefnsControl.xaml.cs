@@ -63,7 +63,7 @@ namespace MFTDesktop
         if (AO.HasChanges)
           AO.ApplyUpdates();
         // The test object is built with Guid.Empty instead of a real identifier.
-        AlertDefnObj ADO = new AlertDefnObj(AO.SelectedAlertDefn, Guid.Empty);
+        AlertDefnObj ADO = new AlertDefnObj(AO.SelectedAlertDefn, Guid.Empty, AO.Permissions, AO);
         ADO.SendTestMsg();
       }
       catch (Exception E) { Globals.g_WPFThemes.DebugNotify(E); }

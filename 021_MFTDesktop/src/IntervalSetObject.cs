@@ -35,7 +35,7 @@ namespace MFTDesktop
         /// Constructor for a Interval Set object. 
         /// </summary>
         /// <param name="IntervalSet">Interval Set to roll up to the MFT Profile tree.</param>
-        public IntervalSetObject(IntervalSet IntervalSet)
+        public IntervalSetObject(IntervalSet IntervalSet = null)
         {
             //set the image name that represents this object on the UI
             m_IntervalSetEntity = IntervalSet;
@@ -1037,19 +1037,7 @@ namespace MFTDesktop
                     functionReturnValue.Add(newScheduleReference);
                 }
 
-                foreach (RootPathRef fn in ExecuteLinqQuery(() => EntitiesContext.RootPaths.AsNoTracking().Where(rp => rp.IntervalSetId == this.m_IntervalSetEntity.IntervalSetId).Select(rp => new RootPathRef
-                {
-                    RootPathId = rp.RootPathId,
-                    Path = rp.Path,
-                    VolumeId = (rp.Volume == null) ? Guid.Empty : rp.Volume.VolumeId,
-                    VolumeName = (rp.Volume == null) ? string.Empty : rp.Volume.VolumeName,
-                    VolumePath = ((rp.Volume == null) ? string.Empty : rp.Volume.VolumePath) + rp.Path,
-                    RootPathDisplayText = ((rp.Volume == null) ? string.Empty : (((rp.Volume.VolumeName ?? string.Empty) == string.Empty) ? rp.Volume.VolumePath.Replace(@"\", string.Empty) + "_" : rp.Volume.VolumeName) + "_") + ((rp.Path.Length == 0 || rp.Path == @"\") ? @"\" : rp.Path.Substring(rp.Path.LastIndexOf(@"\") + 1)),
-                    ServerName = ((rp.Volume == null || rp.Volume.Server == null) ? string.Empty : rp.Volume.Server.ServerName),
-                    ServerId = ((rp.Volume == null || rp.Volume.Server == null) ? Guid.Empty : rp.Volume.Server.ServerId),
-                    Flags = (int)rp.Flags,
-                    IntervalSetId = rp.IntervalSetId
-                }).OrderBy(rp => rp.VolumePath).ToList(), "RootPathRefs"))
+                foreach (RootPathRef fn in MFTDbHubLib.ScheduleReferencesController.GetIntervalSetRootPathReferences(EntitiesContext, this.m_IntervalSetEntity.IntervalSetId))
                 {
                     ScheduleReference newScheduleReference = new ScheduleReference();
                     newScheduleReference.DisplayName = fn.RootPathDisplayText;

@@ -680,7 +680,7 @@ namespace MFTDesktop
                         // The tree node is added only after ApplyUpdates returns. A failed save
                         // throws into the catch below, so no node is created for an unsaved
                         // configuration.
-                        Globals.g_MFTDesktopRoots.AddDesktopTreeNode(this, MFTTreeNode.MFTNodeType.ListenConfig, FocusOnNewNode: true);
+                        Globals.g_MFTDesktopRoots.AddDesktopTreeNode(this, MFTTreeNode.MFTNodeType.ListenConfig, SelectNode: true);
                     }
                     bSuccess = true;
                 }

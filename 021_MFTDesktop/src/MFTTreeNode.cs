@@ -3299,6 +3299,7 @@ namespace MFTDesktop
         /// </summary>
         public enum MFTNodeType : int
         {
+            None = 0,
             Root = 1,
             ServerFolder = 2,
             Computer = 3,

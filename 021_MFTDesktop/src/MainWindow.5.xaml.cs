@@ -134,7 +134,7 @@ namespace MFTDesktop
                 // even if the method returns early.
                 e.Handled = true;
 
-                RuleSetEnableDisableWindow af = new RuleSetEnableDisableWindow();
+                MFTUIDialogsLib.RuleSetEnableDisableWindow af = new MFTUIDialogsLib.RuleSetEnableDisableWindow();
                 af.Owner = this;
                 bool DisableAll = false;
                 bool FileLocking = false;

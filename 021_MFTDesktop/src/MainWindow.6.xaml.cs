@@ -224,6 +224,7 @@ namespace MFTDesktop
 		/// </summary>
 		private class QueryFileState
 		{
+			public long FileId { get; set; }
 			public long FileInstanceId { get; set; }
 			public DateTime EventDate { get; set; }
 			public int ArchiveNumber { get; set; }

@@ -104,7 +104,7 @@ namespace MFTDesktop
       /// ParentRuleSet is null, it falls back to the global rule set dictionary, and the lookup may
       /// still leave it null.
       /// </summary>
-      public RootPathObject(RootPath RootPathEntity, Guid ParentRuleSetId, RuleSetObject ParentRuleSet)
+      public RootPathObject(RootPath RootPathEntity, Guid ParentRuleSetId, RuleSetObject ParentRuleSet = null)
       {
          int intLogRet = 0;
 
@@ -1713,9 +1713,146 @@ namespace MFTDesktop
       /// Discards edits by clearing change tracking and reloading from the entity. AgentId and
       /// ServerId are zeroed first, so their setters do not fire for the reloaded values.
       /// </summary>
+      /// <summary>
+      /// Validates the root path, then writes the edited values and flags to its entity (added when
+      /// new, attached otherwise), the backup root it adds or drops and the changed security items,
+      /// saves them in PassedContext or a context of its own, and tells the hub about the job.
+      /// </summary>
       public override void ApplyUpdates(MftEntities PassedContext = null)
       {
-         throw new NotImplementedException();
+         int intLogRet = 0;
+         MFTEntitiesWrapper wrapper = null;
+         try
+         {
+            intLogRet = SPIBaseSource.cSPI.SPIEnter(ModuleName + ".ApplyUpdates");
+
+            ValidateByTab(PropTabItem.UIPropertyTabs.None);
+            if (this.HasErrors)
+            {
+               Globals.g_WPFThemes.DisplayAlert(string.Format("Following errors must be fixed before saving changes: {0}{1}", Environment.NewLine, Error));
+               this.RaisePropChngOnChangedPropertyErrors();
+               return;
+            }
+
+            MftEntities EntitiesContext = PassedContext;
+            if (EntitiesContext == null)
+            {
+               wrapper = Globals.g_cMFTDb.CreateMftEntitiesWrapper();
+               EntitiesContext = wrapper.MFTEntities;
+            }
+
+            bool IsNew = !EntitiesContext.RootPaths.AsNoTracking().Any(r => r.RootPathId == m_RootPathEntity.RootPathId);
+            if (IsNew)
+               EntitiesContext.RootPaths.Add(m_RootPathEntity);
+            else
+               EntitiesContext.Entry(m_RootPathEntity).State = System.Data.Entity.EntityState.Modified;
+
+            // The volume path is kept on the volume; the root keeps the rest, as SetOriginalValues reads it.
+            string EntityPath = m_Path ?? "";
+            if (m_Volume is object && (m_StorageType == 0 || (int)m_StorageType == 6 || (int)m_StorageType == 2)
+               && EntityPath.StartsWith(m_Volume.VolumePath ?? "", StringComparison.InvariantCultureIgnoreCase))
+               EntityPath = EntityPath.Substring((m_Volume.VolumePath ?? "").Length);
+            if ((int)m_StorageType == 1 || (int)m_StorageType == 8)
+               EntityPath = EntityPath.Replace(@"/", @"\");
+
+            m_RootPathEntity.VolumeId = m_VolumeId;
+            m_RootPathEntity.FileId = m_FileId;
+            m_RootPathEntity.Path = EntityPath;
+            m_RootPathEntity.FtpProfileId = m_FtpProfileId;
+            m_RootPathEntity.FtpRegister1 = m_FtpRegister1;
+            m_RootPathEntity.FtpRegister2 = m_FtpRegister2;
+            m_RootPathEntity.IsEnabled = m_IsEnabled || m_IsPartiallyDisabled;
+            m_RootPathEntity.IsSource = m_IsSource;
+            m_RootPathEntity.IsDestination = m_IsDestination;
+            m_RootPathEntity.RuleSetId = m_RuleSetId;
+            m_RootPathEntity.IntervalSetId = m_IntervalSetId;
+            m_RootPathEntity.ScheduleId = m_ScheduleId;
+            m_RootPathEntity.PriorityAdjust = m_PriorityAdjust;
+            m_RootPathEntity.StorageType = (short)m_StorageType;
+            m_RootPathEntity.BackupRootPathId = m_BackupRootPathId;
+
+            int Flags = m_RootPathEntity.Flags;
+            Flags = SetRootFlag(Flags, MFTEnums.RootPath_Flags.IsPartiallyDisabled, m_IsPartiallyDisabled);
+            Flags = SetRootFlag(Flags, MFTEnums.RootPath_Flags.CreateRootIfMissing, m_CreateRoot);
+            Flags = SetRootFlag(Flags, MFTEnums.RootPath_Flags.CopyCreationTime, m_CopyCreated);
+            Flags = SetRootFlag(Flags, MFTEnums.RootPath_Flags.RemoveDuplicateAttributes, m_RemoveDupAttrs);
+            Flags = SetRootFlag(Flags, MFTEnums.RootPath_Flags.CopyPermissions, m_CopyPermissions);
+            Flags = SetRootFlag(Flags, MFTEnums.RootPath_Flags.IsArchiveRoot, m_IsArchivePath);
+            Flags = SetRootFlag(Flags, MFTEnums.RootPath_Flags.DisableFolderMonitoring, !m_EnableMonitoring);
+            Flags = SetRootFlag(Flags, MFTEnums.RootPath_Flags.DontScanDuringStartingJob, !m_ScanEachStart);
+            Flags = SetRootFlag(Flags, MFTEnums.RootPath_Flags.IgnoreCaseDifferences, m_IgnoreCase);
+            Flags = SetRootFlag(Flags, MFTEnums.RootPath_Flags.FtpPathIsAbsolute, m_FtpPathIsAbsolute);
+            Flags = SetRootFlag(Flags, MFTEnums.RootPath_Flags.ScheduleHold, _ScheduleHold && m_ScheduleId != Guid.Empty);
+            Flags = SetRootFlag(Flags, MFTEnums.RootPath_Flags.FirstUse, m_FirstUse);
+            Flags = SetRootFlag(Flags, MFTEnums.RootPath_Flags.InheritSecurity, m_SecurityIsInherited);
+            Flags = SetRootFlag(Flags, MFTEnums.RootPath_Flags.ClientMachineVariableSubstituted, m_ClientMachineVariableSubstituted);
+            m_RootPathEntity.Flags = Flags;
+
+            m_RootPathEntity.AlterDate = DateTime.UtcNow;
+            m_RootPathEntity.AlterUser = SPIStdBaseWLib.SPIBaseW.UserAndMachineNames;
+            m_RootPathEntity.AlterHubId = Globals.g_DBHubId;
+
+            if (m_BackupRootPathToDelete is object)
+            {
+               EntitiesContext.Entry(m_BackupRootPathToDelete).State = System.Data.Entity.EntityState.Deleted;
+            }
+            if (m_BackupRootPathIsNew && m_BackupRootPath is object)
+            {
+               m_BackupRootPath.BackupRetention = m_BackupRetention;
+               EntitiesContext.RootPaths.Add(m_BackupRootPath);
+            }
+            else if (m_BackupRootPath is object && m_BackupRootPath.BackupRetention != m_BackupRetention)
+            {
+               m_BackupRootPath.BackupRetention = m_BackupRetention;
+               EntitiesContext.Entry(m_BackupRootPath).State = System.Data.Entity.EntityState.Modified;
+            }
+
+            if (SecurityItemsHasChanges)
+            {
+               foreach (SecurityItem SecItem in m_DeletedSecurityItems)
+                  SecItem.ApplyUpdates(EntitiesContext);
+               foreach (SecurityItem SecItem in m_SecurityItems)
+               {
+                  if (SecItem.HasChanges)
+                     SecItem.ApplyUpdates(EntitiesContext);
+               }
+            }
+
+            if (PassedContext == null)
+               Globals.g_cMFTDb.SaveChanges(EntitiesContext);
+
+            m_ChangedHash.Clear();
+            ClearPropertyErrors();
+            SetOriginalValues(false, false);
+
+            Globals.SendDbUpdateToHub(new JalmeDor.MFTDBUpdate()
+            {
+               ChangeId = Guid.NewGuid(),
+               ChangeType = JalmeDor.MFTDBUpdate.MFTDBUpdate_Types.RootPath,
+               Flags = JalmeDor.MFTDBUpdate.MFTDBUpdate_Flags.None,
+               KeyGUID = m_RootPathEntity.RuleSetId
+            });
+
+            Globals.g_MFTDesktopRoots.UpdateTreeNodeDisplay(MFTTreeNode.MFTNodeType.RootPath);
+         }
+         catch (Exception e)
+         {
+            Globals.g_WPFThemes.DebugNotify(e);
+            throw;
+         }
+         finally
+         {
+            if (wrapper != null)
+               wrapper.Dispose();
+            OnPropertyChanged("HasChanges", true);
+            SPIBaseSource.cSPI.SPIExit(intLogRet);
+         }
+      }
+
+      /// <summary>Sets or clears one RootPath_Flags bit in a root's flags.</summary>
+      private static int SetRootFlag(int Flags, MFTEnums.RootPath_Flags Flag, bool IsSet)
+      {
+         return IsSet ? (Flags | (int)Flag) : (Flags & ~(int)Flag);
       }
 
       public override void CancelUpdates()

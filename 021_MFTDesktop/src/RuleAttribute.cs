@@ -27,6 +27,7 @@ namespace MFTDesktop
 			Offline = 7,
 			SymLink = 8,
 			Folder = 9,
+			Directory = 16,
 		}
 		#endregion
 
@@ -59,7 +60,7 @@ namespace MFTDesktop
 		/// ParentRule must not be null, because every include, exclude and force accessor reads or
 		/// writes its masks.
 		/// </summary>
-		public RuleAttribute(RuleObject ParentRule, RuleAttrs AttrType, bool IsForFolders)
+		public RuleAttribute(RuleObject ParentRule, RuleAttrs AttrType, bool IsForFolders = false)
 		{
 			m_ParentRule = ParentRule;
 

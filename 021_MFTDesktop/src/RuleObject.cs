@@ -3345,7 +3345,7 @@ namespace MFTDesktop
                                 RootPath RootToUse = EntityHelper.ExecuteLinqQuery<RootPath>(() => EntitiesContext.RootPaths.AsNoTracking().Where(r => r.RootPathId == RulePath.RootPathId).FirstOrDefault(), "RootToUse");
                                 if (RootToUse != null)
                                 {
-                                    RootPathsToUse.Add(new RootPathObject(RootToUse, m_ParentRuleSet.RuleSetId));
+                                    RootPathsToUse.Add(new RootPathObject(RootToUse, m_ParentRuleSet.RuleSetId, m_ParentRuleSet));
                                     if (!ServerDictionary.ContainsKey(RootToUse.Volume.Server.ServerId))
                                     {
                                         // A local root on the hub system, with HubId 0 and not on

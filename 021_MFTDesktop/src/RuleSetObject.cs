@@ -76,7 +76,7 @@ namespace MFTDesktop
 
 		#endregion Private Variables
 
-		public RuleSetObject(RuleSet RuleSetEntity, Guid ParentDesktopFolderId, DesktopFolderObject ParentObject)
+		public RuleSetObject(RuleSet RuleSetEntity, Guid ParentDesktopFolderId, DesktopFolderObject ParentObject = null)
         {
             int intTraceLevel = 0;
             intTraceLevel = SPIBaseSource.cSPI.SPIEnter((this.ModuleName + ".New") , SPIBase.EnterExitTraceLevels.AppLevel);
@@ -1349,7 +1349,7 @@ namespace MFTDesktop
                 // are then return an error telling the user to please wait until this has completed before enabling a job at that root
                 if (!IsEnabled && m_RuleSetEntity.IsEnabled)
                 {
-                    List<Int64> DeletingRootGroupIds = EntityHelper.ExecuteLinqQuery(() => EntitiesContext.Tombstones.Where(t => t.DeleteType == (int)Tombstone.DeleteTypes.RootGroup).Select(t => t.BigIntKey2).ToList(), "DeletingRootGroupIds");
+                    List<Int64> DeletingRootGroupIds = EntityHelper.ExecuteLinqQuery(() => EntitiesContext.Tombstones.Where(t => t.DeleteType == (int)SPIStdEnumLib.MFTEnums.Tombstone_DeleteTypes.RootGroup).Select(t => t.BigIntKey2).ToList(), "DeletingRootGroupIds");
                     if (DeletingRootGroupIds.Count > 0)
                     {
                         // A wait is needed only when one of this job's live root paths belongs to

@@ -137,7 +137,7 @@ namespace MFTDesktop
         #endregion Fields
 
         #region Constructor
-        public ScheduleObject(MFTDbHubLib.Schedule ScheduleEntity)
+        public ScheduleObject(MFTDbHubLib.Schedule ScheduleEntity = null)
         {
             try
             {
@@ -1530,7 +1530,7 @@ namespace MFTDesktop
                 Globals.SendDbUpdateToHub(new JalmeDor.MFTDBUpdate()
                 {
                     ChangeId = Guid.NewGuid(),
-                    ChangeType = Hub.MFTDB_Update_Schedule_Updated,
+                    ChangeType = Hub.Schedule,
                     KeyGUID = m_ScheduleEntity.ScheduleId
                 });
 
@@ -1833,7 +1833,7 @@ namespace MFTDesktop
                                         Globals.SendDbUpdateToHub(new JalmeDor.MFTDBUpdate()
                                         {
                                             ChangeId = Guid.NewGuid(),
-                                            ChangeType = Hub.MFTDB_Update_Schedule_Updated,
+                                            ChangeType = Hub.Schedule,
                                             KeyGUID = m_ScheduleEntity.ScheduleId
                                         });
                                         Globals.g_MFTDesktopRoots.UpdateScheduleDisplayObjects();

@@ -45,7 +45,7 @@ namespace MFTDesktop
                 spilocalvar_SPIEnter_Result = SPIBaseSource.cSPI.SPIEnter(ModuleName + "." + System.Reflection.MethodBase.GetCurrentMethod().Name,
                         LandaRia.SPIBase.EnterExitTraceLevels.Normal);
 
-                Globals.g_ObjSecurity.NeedReloadOfTables(true);
+                Globals.g_ObjSecurity.NeedReloadOfTables(true, false);
                 Globals.g_MainWindow.MFTMainControl.ConnectToHubStatusService();
 
                 // With no hub connection nothing is sent, and nothing here retries later.

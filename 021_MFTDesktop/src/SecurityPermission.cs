@@ -41,8 +41,8 @@ namespace MFTDesktop
             {
                 string spilocalvarRetVal = null;
                 string serverName = "";
-                if (this.RootPathReference.StorageType == (int)MFTDbHubLib.RootPathDefs.RootPathStorageType.FTP
-                    || this.RootPathReference.StorageType == (int)MFTDbHubLib.RootPathDefs.RootPathStorageType.FTPS)
+                if (this.RootPathReference.StorageType == (int)SPIStdEnumLib.MFTEnums.StorageTypes.FTP
+                    || this.RootPathReference.StorageType == (int)SPIStdEnumLib.MFTEnums.StorageTypes.FTPS)
                 {
                     // The agent is shown only when it differs from the server name.
                     if (this.AgentName != this.ServerName)

@@ -30,7 +30,7 @@ namespace MFTDesktop
 
         private WizardWindow m_WizardWindow = null;
 
-        public ServerFolderObject(MFTDbHubLib.ServerFolder ServerFolderEntity)
+        public ServerFolderObject(MFTDbHubLib.ServerFolder ServerFolderEntity = null)
         {
             try
             {

@@ -432,7 +432,7 @@ namespace MFTDesktop
             {
                 Permissions = Globals.g_ObjSecurity.EffectiveRights(Guid.Empty, Guid.Empty, DesktopRootNodeType, m_ServerEntity.ServerId, Guid.Empty, Guid.Empty, Globals.CurUserSecurityGroups);
                 // Only users with Modify rights may toggle inheritance.
-                InheritSecurityIsEnabled = ((Permissions & DesktopFolderObject.UserRights.Modify) != 0);
+                InheritSecurityIsEnabled = ((Permissions & SPIStdEnumLib.SPIEnums.PermissionGrantedFlags.Modify) != 0);
             }
             SetUIProperties();
         }
@@ -3674,7 +3674,7 @@ namespace MFTDesktop
             try
             {
         //************
-                m_WizardListenObj = new ListenObject(null, m_ServerId);
+                m_WizardListenObj = new ListenObject(null, m_ServerId, Permissions);
                 // Runs nested inside the server wizard. When it is cancelled, no listener object
                 // is kept.
                 funcResult = m_WizardListenObj.CreateWithWizard(MFTObject.WizardOptionFlags.IsNested); //Enable listen page
@@ -4189,7 +4189,7 @@ Cleanup:;
                                     join v in EntitiesContext.Volumes on r.VolumeId equals v.VolumeId
                                     join s in EntitiesContext.Servers on v.ServerId equals s.ServerId
                                     join rs1 in EntitiesContext.RuleSets on r.RuleSetId equals rs1.RuleSetId
-                                    where (v.ServerId == m_ServerId || r.OutboundServerList.Contains(m_DisplayName) || r.ForwardServerList.Contains(m_DisplayName)) && (v.Flags & (int)MFTEnums.Volume_Flags.Deleted) == 0
+                                    where (v.ServerId == m_ServerId || r.OutboundServerList.Contains(m_ServerName) || r.ForwardServerList.Contains(m_ServerName)) && (v.Flags & (int)MFTEnums.Volume_Flags.Deleted) == 0
                                         && (r.Flags & (int)MFTEnums.RootPath_Flags.DeleteFromDB) == 0 && (r.Flags & (int)MFTEnums.RootPath_Flags.HasErrors) == 0
                                     select new
                                     {

@@ -352,7 +352,7 @@ namespace MFTDesktop
                             // The installed-software flag is set or cleared from the MFTService
                             // feature flag the destination reports, so a server that has lost the
                             // service is marked as such.
-                            if (((int)DestServerSvcItem.GetIOServiceStatus().SystemFeatureFlags & (int)SystemFeatureFlags.MFTService) == 0)
+                            if (((int)DestServerSvcItem.GetIOServiceStatus().SystemFeatureFlags & (int)IOServiceStatus.SystemFeatures.MFTService) == 0)
                                 Flags &= ~((int)SPIStdEnumLib.MFTEnums.Server_Flags.IsAgentSoftwareInstalled);
                             else
                                 Flags |= (int)SPIStdEnumLib.MFTEnums.Server_Flags.IsAgentSoftwareInstalled;

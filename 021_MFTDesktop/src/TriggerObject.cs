@@ -70,9 +70,9 @@ namespace MFTDesktop
                 // Rights are asked for the Trigger root node type with every id empty, so all
                 // triggers share the same effective permissions; the entity's own id plays no
                 // part.
-                Permissions = Globals.g_ObjSecurity.EffectiveRights(Guid.Empty, Guid.Empty, DesktopRootNodeTypes.Trigger, 0, Guid.Empty, Guid.Empty, Globals.CurUserSecurityGroups);
+                Permissions = Globals.g_ObjSecurity.EffectiveRights(Guid.Empty, Guid.Empty, MFTEnums.DesktopRootNodeTypes.Trigger, 0, Guid.Empty, Guid.Empty, Globals.CurUserSecurityGroups);
                 // Only an owner may change whether security is inherited.
-                InheritSecurityIsEnabled = ((Permissions & DesktopPermissionFlags.IsOwner) != 0);
+                InheritSecurityIsEnabled = ((Permissions & SPIEnums.PermissionGrantedFlags.WriteOwner) != 0);
             }
             SetUIProperties();
         }
@@ -217,7 +217,7 @@ namespace MFTDesktop
         public override void ApplyUpdates(MftEntities PassedContext = null)
         {
             int nLen = 0;
-            MftEntitiesWrapper w = null;
+            MFTEntitiesWrapper w = null;
             try
             {
                 nLen = SPIBaseSource.cSPI.SPIEnter("TriggerObject.ApplyUpdates");
@@ -748,7 +748,7 @@ namespace MFTDesktop
                 // Rows are chosen by root node type with an empty folder id, so every trigger
                 // loads the same shared security list.
                 var SecurityInfo = from SecTab in Globals.g_SecurityTable
-                              where SecTab.DesktopFolderId == Guid.Empty && SecTab.DesktopRootNodeType == (short)DesktopRootNodeTypes.Trigger
+                              where SecTab.DesktopFolderId == Guid.Empty && SecTab.DesktopRootNodeType == (short)MFTEnums.DesktopRootNodeTypes.Trigger
                               orderby SecTab.GroupName ascending
                               select SecTab;
                 foreach (Security security in SecurityInfo.ToList())
@@ -814,7 +814,7 @@ namespace MFTDesktop
                     var ActionList = EntityHelper.ExecuteLinqQuery<List<TriggerAction>>(() => GetEntityDataDelegate().ToList(), "ActionList");
                     foreach (TriggerAction Action in ActionList)
                     {
-                        m_Actions.Add(new TriggerActionObject(Action, m_TriggerEntity.TriggerId));
+                        m_Actions.Add(new TriggerActionObject(Action, m_TriggerEntity.TriggerId, Action.ActionSeq));
                     }
                 }
                 m_Actions.CollectionChanged += m_ActionsCollection_Changed;

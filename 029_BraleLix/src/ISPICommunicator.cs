@@ -75,5 +75,9 @@ namespace BraleLix
         Task<FileTaskRequest> FileIOFileTaskRequestAsync(FileTaskRequest Request, bool ResponseExpected, bool AllowAsync = true, int TimeOut = int.MaxValue, bool FromHubService = false);
         Task<bool> FileIOPingCopyBlockTaskAsync(Guid TaskId, Guid JobId, Guid SourceId);
         Task<bool> FileIOResponseAsync(FileTaskRequest Request);
+        /// <summary>The reply to a browse request, which replaces the request.</summary>
+        Task<BrowseRequest> FileIOBrowseAsync(BrowseRequest Request);
+        Task<SPIException> FileIOTestOutboundConnectionAsync(string DestComputerName, Guid DestConfigId, MFTEnums.TestConnection_Options Options);
+        Task<SPIException> StatusRestartServicesAsync();
     }
 }

@@ -31,7 +31,7 @@ namespace BraleLix
         /// </summary>
         private readonly ManualResetEvent m_TimerWait = new ManualResetEvent(false);
         private Task m_TimerTask = null;
-        private int m_TimerConnectInterval = 0;
+        private int m_TimerConnectInterval = 5000;
         private Queue<SPIConnector> m_PingQueue = new Queue<SPIConnector>();
         /// <summary>
         /// The maximum count of 1 limits the number of pings in flight to one. See PingQueueTask
@@ -134,7 +134,7 @@ namespace BraleLix
                 return _LocalServiceItem;
             }
         }
-        public Dictionary<string, float> ConnectionsLatency { get; set; }
+        public Dictionary<string, float> ConnectionsLatency { get; set; } = new Dictionary<string, float>();
         private Guid _JobKey = System.Guid.Empty;
         public Guid JobKey
         {
@@ -167,6 +167,15 @@ namespace BraleLix
             }
         }
         public Guid JobId { get; set; }
+        /// <summary>
+        /// Gives the set its own source id and starts the timer task (pings, loss and reconnect
+        /// signalling) that Dispose stops.
+        /// </summary>
+        public MELRADEXConnectorSet()
+        {
+            _SourceId = Guid.NewGuid();
+            m_TimerTask = SPIBaseSource.cSPI.StartNewTask(TimerTask, TaskCreationOptions.LongRunning);
+        }
         // Shared IDs...which shared services need to be able to distinguish incoming requests as to source.
         public Guid SourceId
         {

@@ -1680,6 +1680,21 @@ namespace BraleLix
 			return await m_Communicator.FileIOResponseAsync(Request);
 		}
 
+		public BrowseRequest FileIOBrowse(BrowseRequest Request)
+		{
+			return SPIBaseSource.cSPI.ExecuteAsyncFunction(() => m_Communicator.FileIOBrowseAsync(Request));
+		}
+
+		public SPIException FileIOTestOutboundConnection(string DestComputerName, Guid DestConfigId, MFTEnums.TestConnection_Options Options)
+		{
+			return SPIBaseSource.cSPI.ExecuteAsyncFunction(() => m_Communicator.FileIOTestOutboundConnectionAsync(DestComputerName, DestConfigId, Options));
+		}
+
+		public SPIException StatusRestartServices()
+		{
+			return SPIBaseSource.cSPI.ExecuteAsyncFunction(() => m_Communicator.StatusRestartServicesAsync());
+		}
+
 		#region IDisposable Support
 
 		public void Dispose()

@@ -1,9 +1,6 @@
 global using SerializeHelper = TallaRen.SerializeHelper;
 using System.Collections.Generic;
-using System.Runtime.CompilerServices;
 using LandaRia;
-
-[assembly: InternalsVisibleTo("GalveZo.Tests")]
 
 namespace GalveZo
 {

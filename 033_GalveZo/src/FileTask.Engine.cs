@@ -74,7 +74,10 @@ namespace GalveZo
                     return;
                 if (!PrepareToCopy(0)) return;
                 int SequenceNumber = 1;
-                CopySuccess = CopyFileBlocks(SourceFileIO, ref SequenceNumber, 0, 0, false, false, true);
+                if (SourceFileIO.DeltaClass != null && m_CopyLocalFileIOItems.Values.Any(f => f.DeltaClass != null))
+                    CopySuccess = CopyWithDeltas(SourceFileIO);
+                else
+                    CopySuccess = CopyFileBlocks(SourceFileIO, ref SequenceNumber, 0, 0, false, false, true);
             }
             catch (Exception ex)
             {
@@ -101,6 +104,29 @@ namespace GalveZo
                         Dest.ActionResult = CopySuccess ? ActionPath.ActionResults.Success : ActionPath.ActionResults.Failure;
                 }
                 cSPI.SPIExit(EnterId);
+            }
+        }
+
+        /// <summary>
+        /// Opens the file of each local path waiting for its hash (Pending), so CalculateFileHash
+        /// finds it among the local destinations.
+        /// </summary>
+        private void PrepareFileHash()
+        {
+            m_ParentSourceAgent = m_TaskRequest.ServiceItem as ComServiceItem;
+            m_ParentSourceId = m_TaskRequest.SourceId;
+            foreach (ActionPath Dest in m_TaskRequest.ActionPaths.Where(ap => ap != null && !ap.IsSourcePath && ap.ActionResult == ActionPath.ActionResults.Pending && ap.ComServerNameUpper == m_TaskRequest.ComServerNameUpper))
+            {
+                if (m_CopyLocalDest == null) m_CopyLocalDest = m_TaskRequest.Clone(false, true, true);
+                FileIOItem Item = FileIOItem.CreateFileIOItem(JobState, m_TaskId, DataBlockSize, ThreadPoolClass);
+                if (Item.OpenFile(new MELRADEXPathInfo(FullPath(Dest)), SPIEnums.AccessFlags.GenericRead, SPIEnums.ShareFlags.FileShareRead | SPIEnums.ShareFlags.FILE_SHARE_WRITE, SPIEnums.CreationFlags.OPEN_EXISTING, 0, Dest))
+                {
+                    m_CopyLocalDest.ActionPaths[Dest.IdxPath].FileIOGuid = Item.FileIOGuid;
+                    using (SPIReaderWriterWait.CreateWriteLock(m_LockCopyLocalFileIOItems))
+                        m_CopyLocalFileIOItems.Add(Item.FileIOGuid, Item);
+                }
+                else
+                    FileIOItem.DisposeFileIOClass(ref Item);
             }
         }
 
@@ -253,8 +279,7 @@ namespace GalveZo
                 ActionPath.ResultEx = FileIO.LastMELRADEXException;
                 return false;
             }
-            if ((Flags & MELRADEXFileRequest.MELRADEX_File_Request_Flags.ioDelta) == 0)
-                FileIO.FileStream.SetLength(0);
+            FileIO.FileStream.SetLength(0);                                     // Plain deltas need no seed data: the whole file comes from the source.
             FileIO.InitializeNewHash(m_HashProvider);
             NumStreams = 1;
             TotalDataBytes = FileIO.FileStream.Length;
@@ -423,7 +448,10 @@ namespace GalveZo
                 }
                 switch (Request.FileAction)
                 {
+                    case FileTaskRequest.ActionRequests.DeltaRequestInProgress when Request.DeltaRequest?.RequestType == DeltaRequest.RequestTypes.DeltaResponse:
+                        break;
                     case FileTaskRequest.ActionRequests.DeltaRequest:
+                    case FileTaskRequest.ActionRequests.DeltaRequestInProgress:
                         lock (m_DeltaNeedsQueue)
                         {
                             m_DeltaNeedsQueue.Enqueue(Request);
@@ -485,6 +513,7 @@ namespace GalveZo
                         FileBuffer Block = new FileBuffer() { BlockType = FileBuffer.sectDescFlags.FileData, SequenceNumber = BlockNumber++, BlockOffset = Offset, DataInBuffer = Num, Buffer = Buffer, StreamId = WinAPIs.StreamIds.BACKUP_DATA };
                         Offset += Num;
                         if (Length <= 0) Block.BlockType |= FileBuffer.sectDescFlags.LastOfSequence;
+                        if (m_CopyDeltaSource.EndOfStream) Block.BlockType |= FileBuffer.sectDescFlags.StreamEOF | FileBuffer.sectDescFlags.EndCopyOnFile | FileBuffer.sectDescFlags.IsWriteComplete;
                         ReturnDeltaBlock(Request, Block);
                     }
                 }

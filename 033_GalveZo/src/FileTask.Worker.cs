@@ -66,7 +66,9 @@ namespace GalveZo
                         ProcessCopy();
                         break;
                     case FileTaskRequest.ActionRequests.FileUtility:
+                        PrepareFileHash();
                         CalculateFileHash();
+                        FileIOItem.ReleaseFileIOForFileTaskId(m_TaskId);
                         break;
                     default:
                         throw new ApplicationException("Unsupported FileAction=" + m_TaskRequest.FileAction.ToString());

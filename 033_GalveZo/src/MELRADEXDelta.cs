@@ -47,13 +47,13 @@ namespace GalveZo
         }
 
         /// <summary>
-        /// Takes the source's header; the signature level is 0 (file data, no signature levels).
+        /// Takes the source's header; one signature level (its needs list is the data at level 0).
         /// </summary>
         internal int SetSourceSignatures(FileBuffer HeaderBuffer, FileTask Task)
         {
             if (HeaderBuffer != null && HeaderBuffer.Buffer != null && HeaderBuffer.DataInBuffer >= 8)
                 m_SourceLength = BitConverter.ToInt64(HeaderBuffer.Buffer, 0);
-            return 0;
+            return 1;
         }
 
         internal int ReceiveSourceSignatures(FileBuffer Buffer)

@@ -34,6 +34,7 @@ namespace SPIFileJrnlLib
 
         private Dictionary<String, Volume> m_Volumes;                           // List of volumes being journaled.
         private MELRADEXMutexTraced m_LockJrnlVolumes;                               // Lock for accessing volume list.
+        private SPIBase m_clsSPI;                                               // The caller's SPIBase, set on construction.
         private SPIComConfig m_clsSPIComConfig;                                 // Reference to Service mode Configuration.
         internal ComServiceSet m_ServiceSet;                                    // Reference to the ServiceSet class configuration
         private DateTime m_ServiceStartTime;                                    // Time the ISrvHost.StartService Method was invoked.

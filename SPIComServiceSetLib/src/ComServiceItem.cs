@@ -62,6 +62,8 @@ namespace SPIComServiceSetLib
         public string FileSvcDLLVersion => Connector.FileSvcDLLVersion;
         public string OSVersionString => Connector.OSVersionString;
         public double Latency { get => Connector.Latency; set => Connector.Latency = value; }
+        /// <summary>Latency of each computer's connection, by upper-case name, shared by the whole set.</summary>
+        public Dictionary<string, float> ConnectionsLatency => m_ServiceSet.ConnectionsLatency;
         public int ResolvedTimeoutSeconds => Connector.ResolvedTimeoutSeconds;
         public string DisplayTraceName => Connector.DisplayTraceName;
         public ComputerConfig ComputerConfig => Connector.ComputerConfig;
@@ -123,6 +125,12 @@ namespace SPIComServiceSetLib
             return ExConnect == null;
         }
 
+        public bool FileIOConnectToService(Guid AgentConfigId, ref SPIException ExConnect)
+        {
+            ExConnect = Connector.FileIOConnectToService(AgentConfigId, m_ServiceSet.JobId, m_ServiceSet.JobDisplayId).MELRADEXEx;
+            return ExConnect == null;
+        }
+
         public bool FileIOConnectToService(Guid AgentConfigId, ref SPIException ExConnect, Guid JobId, string JobDisplayId, bool RetryTimeouts)
         {
             ExConnect = Connector.FileIOConnectToService(AgentConfigId, JobId, JobDisplayId, RetryTimeouts).MELRADEXEx;
@@ -173,6 +181,8 @@ namespace SPIComServiceSetLib
         public void StatusMergeConfig(string ConnectionDB, string JobDisplayId, int Options = 0) { Connector.StatusMergeConfig(ConnectionDB, JobDisplayId, Options); }
         public StatusServiceStatus StatusGetServiceStatus(StatusServiceStatus.Status_Flags ClientFlags = StatusServiceStatus.Status_Flags.None) { return Connector.StatusGetServiceStatus(ClientFlags); }
         public SPIException StatusTraceRequest(RequestTrace Request) { return Connector.StatusTraceRequest(Request); }
+        /// <summary>Asks this computer's status service to restart its services; null when the request was sent.</summary>
+        public SPIException RestartServices() { return Connector.StatusRestartServices(); }
         #endregion
 
         #region Journal and file I/O
@@ -209,6 +219,42 @@ namespace SPIComServiceSetLib
             Request = FileIOFileTaskRequest(Request, true, true, 20000);
             Ex = Request.ex;
             return Request.ex != null ? new ServerInfo() : Request.ServerInfo;
+        }
+
+        /// <summary>
+        /// Asks this computer's file I/O service to parse a path (a PathInfo request, 20 s); the
+        /// flags follow MELRADEXPathInfo's constructor. A failure comes back in Ex with null.
+        /// RequiredPrivileges has no place in the request (every caller asks for none).
+        /// </summary>
+        public MELRADEXPathInfo GetFilePathInfo(string FilePath, bool ExpandVariables, bool SetServerName, bool SetUNCPath, int RootPathLength, int NetType, string ServerName, SPIStdEnumLib.SPIEnums.TokenPrivileges RequiredPrivileges, string AgentReg1, string AgentReg2, ref SPIException Ex)
+        {
+            var Flags = MELRADEXPathRequest.MELRADEX_PathParts_Flags.None;
+            if (ExpandVariables) Flags |= MELRADEXPathRequest.MELRADEX_PathParts_Flags.MELRADEX_PathParts_Flag_Expand;
+            if (SetServerName) Flags |= MELRADEXPathRequest.MELRADEX_PathParts_Flags.MELRADEX_PathParts_Flag_SetServer;
+            if (SetUNCPath) Flags |= MELRADEXPathRequest.MELRADEX_PathParts_Flags.MELRADEX_PathParts_Flag_MakeUNC;
+            var Request = new FileTaskRequest(0)
+            {
+                FileAction = FileTaskRequest.ActionRequests.PathInfo,
+                ComServerName = ComServerName,
+                ComServiceAccessName = AccessName,
+                AgentReg1 = AgentReg1,
+                AgentReg2 = AgentReg2,
+                JobId = m_ServiceSet.JobId,
+                JobDisplayId = m_ServiceSet.JobDisplayId,
+                PathRequest = new MELRADEXPathRequest { FilePath = FilePath, Flags = Flags, RootPathLength = RootPathLength, NetType = NetType, ServerName = ServerName }
+            };
+            Request = FileIOFileTaskRequest(Request, true, true, 20000);
+            Ex = Request.ex;
+            return Request.ex != null ? null : Request.PathRequest?.FilePathInfo;
+        }
+
+        /// <summary>Browses on this computer; the reply replaces the request.</summary>
+        public void FileIOBrowse(ref BrowseRequest Request) { Request = Connector.FileIOBrowse(Request); }
+
+        /// <summary>Asks this computer's file I/O service to test its outbound connection to another computer.</summary>
+        public SPIException FileIOTestOutboundConnection(string DestComputerName, Guid DestConfigId, SPIStdEnumLib.MFTEnums.TestConnection_Options Options)
+        {
+            return Connector.FileIOTestOutboundConnection(DestComputerName, DestConfigId, Options);
         }
 
         /// <summary>

@@ -877,6 +877,7 @@ namespace SPIStdEnumLib
     /// <summary>Values of Tombstone_DeleteTypes.</summary>
     public enum Tombstone_DeleteTypes
     {
+      RootGroup = 1
     }
 
     /// <summary>Flag bits of Tombstone_Flags.</summary>

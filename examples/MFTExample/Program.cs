@@ -1,5 +1,5 @@
 // Example: connects to a computer's services by name and port through the service set (as the
-// programs do), reads the status of its status and file I/O services, copies a folder and browses one.
+// programs do), reads the status of its status and file I/O services and copies a folder of files.
 using System;
 using System.IO;
 using JalmeDor;
@@ -14,7 +14,7 @@ internal static class Program
     {
         if (args.Length < 2)
         {
-            Console.WriteLine("mono MFTExample.exe computer port [source-folder destination-folder] [browse-folder]");
+            Console.WriteLine("mono MFTExample.exe computer port [source-folder destination-folder]");
             return 2;
         }
         string Computer = args[0];
@@ -29,6 +29,28 @@ internal static class Program
         Console.WriteLine("Status service: version {0}, {1}", Status.ServiceVersionString, Status.StatusMessage);
         IOServiceStatus IOStatus = Agent.GetIOServiceStatus();
         Console.WriteLine("File I/O service: version {0}, started {1:u}, {2}", IOStatus.ServiceVersionString, IOStatus.ServiceStartTime, IOStatus.OSVersionString);
+        if (args.Length >= 4)
+            CopyFolder(Agent, args[2].TrimEnd('/') + "/", args[3].TrimEnd('/') + "/", "");
         return 0;
+    }
+
+    /// <summary>Creates the folder on the destination, then copies its files and subfolders, one file task request each.</summary>
+    private static void CopyFolder(ComServiceItem Agent, string SourceRoot, string DestRoot, string Subfolder)
+    {
+        Copy(Agent, SourceRoot, DestRoot, Subfolder, "", true);
+        foreach (string File in Directory.GetFiles(SourceRoot + Subfolder))
+            Copy(Agent, SourceRoot, DestRoot, Subfolder, Path.GetFileName(File), false);
+        foreach (string Folder in Directory.GetDirectories(SourceRoot + Subfolder))
+            CopyFolder(Agent, SourceRoot, DestRoot, Subfolder + Path.GetFileName(Folder) + "/");
+    }
+
+    private static void Copy(ComServiceItem Agent, string SourceRoot, string DestRoot, string Subfolder, string FileName, bool IsFolder)
+    {
+        var Request = new FileTaskRequest(2) { RequestId = Guid.NewGuid(), JobId = Guid.NewGuid(), JobDisplayId = "MFTExample", FileAction = FileTaskRequest.ActionRequests.Copy, IsFolder = IsFolder, Subfolder = Subfolder, SourcePathIdx = 0 };
+        Request.ActionPaths[0] = new ActionPath { IdxPath = 0, IsSourcePath = true, ServerName = Agent.ComServerName, RootPath = SourceRoot, FileName = FileName };
+        Request.ActionPaths[1] = new ActionPath { IdxPath = 1, ServerName = Agent.ComServerName, RootPath = DestRoot, FileName = FileName };
+        FileTaskRequest Reply = Agent.FileIOFileTaskRequest(Request, true, 60000);
+        ActionPath Dest = Reply.ActionPaths[1];
+        Console.WriteLine("Copy {0}{1}: {2}, {3} bytes{4}", Subfolder, FileName, Dest.ActionResult, Dest.CopyStats?.BytesCopied ?? 0, Dest.ResultEx == null ? "" : ", " + Dest.ResultEx.Message);
     }
 }

@@ -14,8 +14,8 @@ using SPIStdBaseWLib;
 using SPIStdEnumLib;
 using Xunit;
 
-// The file I/O service as the agent hosts it (listening on a free local port); each request runs
-// on a file task of the service, and its action paths carry the results back.
+// The file I/O service as the agent hosts it (listening on a free local port, throttle created);
+// requests come in through FileIORequest and their action paths carry the results back.
 public class FileIOServiceFixture : IDisposable
 {
     public FileIOServiceFixture()
@@ -27,6 +27,7 @@ public class FileIOServiceFixture : IDisposable
         Listener.Stop();
         var Config = new SPIComConfig(cSPI) { ConfigPath = Path.GetTempFileName() };
         Config.FindOrCreateServiceConfig(MachineName.LocalMachine.ComputerName, "127.0.0.1", MFTEnums.AgentConfig_Flags.IsLocalAgent, MFTEnums.BindingTypes.TCP, MFTEnums.EncryptionTypes.Unknown, Port);
+        JalviLia.MELRADEXThrottle.CreateThrottleClass(cSPI);
         Service = new FileIOService(RequestTrace.RequestTypes.None, SPIEnums.LogDetailLevels.NoDetail, Config, false, cSPI, new SPIBaseW(cSPI), new ComServiceSet(cSPI, Config));
         Folder = Path.Combine(Path.GetTempPath(), "GalveZoTest" + Guid.NewGuid().ToString("N")) + "/";
         Directory.CreateDirectory(Folder);
@@ -62,14 +63,12 @@ public class FileIOServiceTests : IClassFixture<FileIOServiceFixture>
         return Request;
     }
 
-    // Runs the request on a file task of the service and waits for its destination's result.
-    private static ActionPath Run(FileTaskRequest Request, ActionPath.ActionResults Pending)
+    // Sends the request to the service as an in-process caller and waits for its reply.
+    private ActionPath Run(FileTaskRequest Request)
     {
-        var Job = new JobStateItem(Request.JobId) { JobDisplayId = Request.JobDisplayId };
-        new FileTask(Job).StartFileTaskWorker(Request);
-        ActionPath.ActionResults[] Busy = { Pending, ActionPath.ActionResults.Initialized, ActionPath.ActionResults.RESULT_NEEDCOPY, ActionPath.ActionResults.Busy };
-        Assert.True(SpinWait.SpinUntil(() => !Busy.Contains(Request.ActionPaths[1].ActionResult) && Job.NumActiveFileIOClasses == 0, 30000));
-        Thread.Sleep(200);
+        Request.OriginComServerName = Request.ComServerName;
+        m_Fx.Service.FileIORequest(Request);
+        Assert.True(SpinWait.SpinUntil(() => (Request.Flags2 & FileTaskRequest.RequestFlags2.ProcessReceivedResultFromRemoteHost) != 0, 30000));
         return Request.ActionPaths[1];
     }
 
@@ -81,14 +80,14 @@ public class FileIOServiceTests : IClassFixture<FileIOServiceFixture>
         File.WriteAllText(Src + "a.txt", "alpha");
         File.WriteAllBytes(Src + "b.bin", Enumerable.Range(0, 200000).Select(i => (byte)i).ToArray());
 
-        ActionPath Folder = Run(NewRequest(FileTaskRequest.ActionRequests.Copy, m_Fx.Folder, m_Fx.Folder, "dst", true, ActionPath.ActionResults.NoAction), ActionPath.ActionResults.NoAction);
+        ActionPath Folder = Run(NewRequest(FileTaskRequest.ActionRequests.Copy, m_Fx.Folder, m_Fx.Folder, "dst", true, ActionPath.ActionResults.NoAction));
         Assert.Equal(ActionPath.ActionResults.Success, Folder.ActionResult);
         Assert.Equal(1, Folder.CopyStats.NumFolders);
         Assert.True(Directory.Exists(Dst));
 
         foreach (string Name in new[] { "a.txt", "b.bin" })
         {
-            ActionPath Dest = Run(NewRequest(FileTaskRequest.ActionRequests.Copy, Src, Dst, Name, false, ActionPath.ActionResults.NoAction), ActionPath.ActionResults.NoAction);
+            ActionPath Dest = Run(NewRequest(FileTaskRequest.ActionRequests.Copy, Src, Dst, Name, false, ActionPath.ActionResults.NoAction));
             Assert.Equal(ActionPath.ActionResults.Success, Dest.ActionResult);
             Assert.Equal(File.ReadAllBytes(Src + Name), File.ReadAllBytes(Dst + Name));
             Assert.Equal(new FileInfo(Src + Name).Length, Dest.CopyStats.BytesCopied);
@@ -97,9 +96,34 @@ public class FileIOServiceTests : IClassFixture<FileIOServiceFixture>
     }
 
     [Fact]
+    public void DeltaCopyOverLongerSeedYieldsSourceFile()
+    {
+        string Src = m_Fx.Folder + "ds/", Dst = m_Fx.Folder + "dd/";
+        Directory.CreateDirectory(Src);
+        Directory.CreateDirectory(Dst);
+        File.WriteAllBytes(Src + "x.bin", Enumerable.Range(0, 150000).Select(i => (byte)(i * 7)).ToArray());
+        File.WriteAllBytes(Dst + "x.bin", Enumerable.Range(0, 300000).Select(i => (byte)i).ToArray());
+        var Request = NewRequest(FileTaskRequest.ActionRequests.Copy, Src, Dst, "x.bin", false, ActionPath.ActionResults.NoAction);
+        Request.ActionPaths[0].OpenFlags = Request.ActionPaths[1].OpenFlags = MELRADEXFileRequest.MELRADEX_File_Request_Flags.ioDelta;
+        ActionPath Dest = Run(Request);
+        Assert.Equal(ActionPath.ActionResults.Success, Dest.ActionResult);
+        Assert.Equal(File.ReadAllBytes(Src + "x.bin"), File.ReadAllBytes(Dst + "x.bin"));
+    }
+
+    [Fact]
+    public void HashRequestReturnsFileHash()
+    {
+        File.WriteAllText(m_Fx.Folder + "h.txt", "hash me");
+        ActionPath Dest = Run(NewRequest(FileTaskRequest.ActionRequests.FileUtility, m_Fx.Folder, m_Fx.Folder, "h.txt", false, ActionPath.ActionResults.Pending));
+        Assert.Equal(ActionPath.ActionResults.Success, Dest.ActionResult);
+        using (var Sha1 = System.Security.Cryptography.SHA1.Create())
+            Assert.Equal(Sha1.ComputeHash(File.ReadAllBytes(m_Fx.Folder + "h.txt")), Dest.CopyStats.HashValue);
+    }
+
+    [Fact]
     public void CopyOfMissingSourceFails()
     {
-        ActionPath Dest = Run(NewRequest(FileTaskRequest.ActionRequests.Copy, m_Fx.Folder, m_Fx.Folder + "out/", "none.txt", false, ActionPath.ActionResults.NoAction), ActionPath.ActionResults.NoAction);
+        ActionPath Dest = Run(NewRequest(FileTaskRequest.ActionRequests.Copy, m_Fx.Folder, m_Fx.Folder + "out/", "none.txt", false, ActionPath.ActionResults.NoAction));
         Assert.Equal(ActionPath.ActionResults.Failure, Dest.ActionResult);
         Assert.False(File.Exists(m_Fx.Folder + "out/none.txt"));
     }
@@ -112,7 +136,7 @@ public class FileIOServiceTests : IClassFixture<FileIOServiceFixture>
         File.WriteAllText(Target + "sub/c.txt", "c");
         var Request = NewRequest(FileTaskRequest.ActionRequests.Delete, m_Fx.Folder, m_Fx.Folder, "gone", true, ActionPath.ActionResults.NoAction);
         Request.ActionPaths[1].Flags |= ActionPath.ActionPathFlags.DeleteContents;
-        ActionPath Dest = Run(Request, ActionPath.ActionResults.NoAction);
+        ActionPath Dest = Run(Request);
         Assert.Equal(ActionPath.ActionResults.Success, Dest.ActionResult);
         Assert.False(Directory.Exists(Target));
     }
@@ -125,8 +149,9 @@ public class FileIOServiceTests : IClassFixture<FileIOServiceFixture>
         var Request = NewRequest(FileTaskRequest.ActionRequests.Rename, m_Fx.Folder, m_Fx.Folder, "old.txt", false, ActionPath.ActionResults.Incomplete);
         Request.ActionPaths[1].NewFileName = "taken.txt";
         Request.TaskQueueTime = DateTime.UtcNow.AddMinutes(-1);
-        ActionPath Dest = Run(Request, ActionPath.ActionResults.Incomplete);
+        ActionPath Dest = Run(Request);
         Assert.Equal(ActionPath.ActionResults.Failure, Dest.ActionResult);
+        Assert.Equal(SPIBase.EventCategory.ERR_FILE, Dest.ResultExData.EventCategory);
         Assert.Equal("old", File.ReadAllText(m_Fx.Folder + "old.txt"));
         Assert.Equal("taken", File.ReadAllText(m_Fx.Folder + "taken.txt"));
     }

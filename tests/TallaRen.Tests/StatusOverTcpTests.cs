@@ -55,9 +55,10 @@ public class StatusOverTcpTests
 
         var Service = new StatusService();
         Service.StartService(typeof(ZalveDor.ISPIStatus), Config.ServiceName_StatusService, Config);
+        MELRADEXConnectorSet ConnectorSet = null;
         try
         {
-            var ConnectorSet = new MELRADEXConnectorSet { clsSPIComConfig = Config, CommunicatorFactory = new Factory(), ConnectionsLatency = new System.Collections.Generic.Dictionary<string, float>() };
+            ConnectorSet = new MELRADEXConnectorSet { clsSPIComConfig = Config, CommunicatorFactory = new Factory(), ConnectionsLatency = new System.Collections.Generic.Dictionary<string, float>() };
             ConnectorSet.CommunicatorSet = ConnectorSet.CommunicatorFactory.GetCommunicatorSet(cSPI, MFTEnums.BindingTypes.TCP, ConnectorSet);
             SPIConnector Connector = ConnectorSet.FindOrCreateConnector(LocalName, MFTEnums.BindingTypes.TCP, MFTEnums.Server_ServiceConfigsFlags.None, "127.0.0.1");
             StatusServiceStatus Status = await Connector.StatusGetServiceStatusAsync(StatusServiceStatus.Status_Flags.None);
@@ -66,7 +67,9 @@ public class StatusOverTcpTests
         }
         finally
         {
+            ConnectorSet?.Dispose();
             Service.ServiceHost.Abort();
+            cSPI.Dispose();
         }
     }
 }
