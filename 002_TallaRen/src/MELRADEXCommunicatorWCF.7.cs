@@ -31,7 +31,7 @@ namespace TallaRen
             await Task.Delay(0);
             SPIConnector.ConnectToServiceResponse response = null;
 
-            response = await FileIOConnectToHubAsync(JobId, JobDisplayId);
+            response = await FileIOConnectToServiceAsync(JobId, JobDisplayId, TestConnect, AgentConfigId, RetryTimeouts, FromHubService);
             return response;
         }
 
