@@ -4009,7 +4009,8 @@ namespace LandaRia
             MELRADEXCryptLock = 119,
             MELRADEXStore = 120,
             MFTEnt = 121,
-            MFTServerOIS = 122,
+            // The MFT server's agent (it runs as SureMFT | SureSync), the service an MFT client accepts.
+            MFTServerOIS = SureMFT | SureSync,
             MFTSvc = 123,
             MonTrayNt = 124,
             NONE = 125,

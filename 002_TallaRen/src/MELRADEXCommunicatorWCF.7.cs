@@ -31,7 +31,12 @@ namespace TallaRen
             await Task.Delay(0);
             SPIConnector.ConnectToServiceResponse response = null;
 
-            response = await FileIOConnectToServiceAsync(JobId, JobDisplayId, TestConnect, AgentConfigId, RetryTimeouts, FromHubService);
+            // The in-process bus serves only this computer's service when it runs in this process;
+            // any other service is reached over the network.
+            if (m_Connector.OnLocalMachine && SPIIOBus.ptrFileIOService != null)
+                response = await FileIOConnectToHubAsync(JobId, JobDisplayId);
+            else
+                response = await FileIOConnectToServiceAsync(JobId, JobDisplayId, TestConnect, AgentConfigId, RetryTimeouts, FromHubService);
             return response;
         }
 

@@ -40,7 +40,11 @@ namespace MFTAgent
                 //SERVICE SET - CONNECTIONS TO THE SERVICES OF OTHER COMPUTERS
                 m_ServiceSet = new SPIComServiceSetLib.ComServiceSet(SPIBaseSource.cSPI, ComConfig);
 
-                //SERVICES
+                //SEVERE DATABASE ERRORS RESTART THE SERVICE
+                WelreRix.EntityHelper.SevereDBErrorCallback = ProcessDBSevereError;
+
+                //SERVICES (THE FILE I/O SERVICE'S REQUESTS USE THE SHARED THROTTLE)
+                JalviLia.MELRADEXThrottle.CreateThrottleClass(SPIBaseSource.cSPI);
                 m_FileJrnl = new SPIFileJrnlLib.SPIFileJrnl(m_TraceJrnlServices, m_TraceRequestFlags, ComConfig, TraceMemory, SPIBaseSource.cSPI, cSPIW, m_ServiceSet);
                 m_FileIOService = new GalveZo.FileIOService(m_TraceIOServices, m_TraceRequestFlags, ComConfig, TraceMemory, SPIBaseSource.cSPI, cSPIW, m_ServiceSet);
                 m_StatusService = new SPIStatusLib.SPIStatus(m_TraceStatusServices, m_TraceRequestFlags, ComConfig, TraceMemory, SPIBaseSource.cSPI, cSPIW);

@@ -168,12 +168,14 @@ namespace BraleLix
         }
         public Guid JobId { get; set; }
         /// <summary>
-        /// Gives the set its own source id and starts the timer task (pings, loss and reconnect
+        /// Gives the set its own source id and client version (this library's file version) and starts the timer task (pings, loss and reconnect
         /// signalling) that Dispose stops.
         /// </summary>
         public MELRADEXConnectorSet()
         {
             _SourceId = Guid.NewGuid();
+            ClientVersion = SPIBaseSource.cSPI.ParseVersionString(SPIBaseSource.SPI_AssemblyFileVersion());
+            ClientVersionInt = SPIBaseSource.cSPI.BytesToInt(SPIBaseSource.cSPI.ParseVersionString(SPIBaseSource.SPI_AssemblyFileVersion()));
             m_TimerTask = SPIBaseSource.cSPI.StartNewTask(TimerTask, TaskCreationOptions.LongRunning);
         }
         // Shared IDs...which shared services need to be able to distinguish incoming requests as to source.

@@ -521,6 +521,8 @@ namespace GalveZo
 				Status.ServiceRelease = FileVersionInfo.GetVersionInfo(System.Reflection.Assembly.GetExecutingAssembly().Location).FileMinorPart;
 
 				Status.SystemFeatureFlags = IOServiceStatus.SystemFeatures.None;
+				// This file I/O service is the MFT agent's own (a test connection reads the flag as the agent software installed).
+				Status.SystemFeatureFlags |= IOServiceStatus.SystemFeatures.MFTService;
 
 				if (IsLockingDriverPresent())
 				{

@@ -70,6 +70,17 @@ namespace GalveZo
                         CalculateFileHash();
                         FileIOItem.ReleaseFileIOForFileTaskId(m_TaskId);
                         break;
+                    case FileTaskRequest.ActionRequests.PathInfo:
+                        MELRADEXPathRequest PathRequest = m_TaskRequest.PathRequest;
+                        PathRequest.FilePathInfo = new MELRADEXPathInfo(PathRequest.FilePath, (PathRequest.Flags & MELRADEXPathRequest.MELRADEX_PathParts_Flags.MELRADEX_PathParts_Flag_Expand) != 0,
+                            (PathRequest.Flags & MELRADEXPathRequest.MELRADEX_PathParts_Flags.MELRADEX_PathParts_Flag_SetServer) != 0, PathRequest.RootPathLength,
+                            (PathRequest.Flags & MELRADEXPathRequest.MELRADEX_PathParts_Flags.MELRADEX_PathParts_Flag_MakeUNC) != 0, PathRequest.NetType, PathRequest.ServerName);
+                        break;
+                    case FileTaskRequest.ActionRequests.ServerInfo:
+                        MELRADEXServerInfo SvrInfo = new MELRADEXServerInfo();
+                        SvrInfo.ServerName = m_TaskRequest.ServerInfo.ServerName;
+                        m_TaskRequest.ServerInfo = SvrInfo.ServerInfo;
+                        break;
                     default:
                         throw new ApplicationException("Unsupported FileAction=" + m_TaskRequest.FileAction.ToString());
                 }

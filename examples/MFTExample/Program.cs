@@ -1,7 +1,9 @@
 // Example: connects to a computer's services by name and port through the service set (as the
-// programs do), reads the status of its status and file I/O services and copies a folder of files.
+// programs do), reads the status of its status, file I/O and journal services, copies a folder of
+// files and browses the copy.
 using System;
 using System.IO;
+using System.Linq;
 using JalmeDor;
 using LandaRia;
 using SPIComConfigLib;
@@ -29,9 +31,35 @@ internal static class Program
         Console.WriteLine("Status service: version {0}, {1}", Status.ServiceVersionString, Status.StatusMessage);
         IOServiceStatus IOStatus = Agent.GetIOServiceStatus();
         Console.WriteLine("File I/O service: version {0}, started {1:u}, {2}", IOStatus.ServiceVersionString, IOStatus.ServiceStartTime, IOStatus.OSVersionString);
+        SPIException JrnlEx = null;
+        Agent.JrnlConnectToService(ref JrnlEx);
+        JrnlServiceStatus JrnlStatus = JrnlEx == null ? Agent.Connector.JrnlGetServiceStatus() : null;
+        Console.WriteLine("File journal service: {0}", JrnlEx == null ? "version " + JrnlStatus?.ServiceVersionString : JrnlEx.Message);
         if (args.Length >= 4)
+        {
             CopyFolder(Agent, args[2].TrimEnd('/') + "/", args[3].TrimEnd('/') + "/", "");
+            Browse(Agent, args[3].TrimEnd('/') + "/");
+        }
         return 0;
+    }
+
+    /// <summary>Lists a folder on the computer, page by page, as the desktop's browse window does.</summary>
+    private static void Browse(ComServiceItem Agent, string Folder)
+    {
+        var Request = new BrowseRequest { RequestId = Guid.NewGuid(), RequestType = BrowseRequest.RequestTypes.StartEnumeration, Flags = BrowseRequest.BrowseFlags.ReturnFiles, NumberToReturn = 20, Path = Folder };
+        do
+        {
+            Agent.FileIOBrowse(ref Request);
+            if (Request.ExceptionData != null)
+            {
+                Console.WriteLine("Browse {0}: {1}", Folder, Request.ExceptionData.Message);
+                return;
+            }
+            foreach (ShellObject Item in (Request.EnumeratedObjects ?? new object[0]).Cast<ShellObject>())
+                Console.WriteLine("Browse {0}: {1}{2}", Folder, Item.DisplayName, Item.IsFile ? "" : "/");
+            Request.RequestType = BrowseRequest.RequestTypes.ContinueEnumeration;
+            Request.EnumeratedObjects = null;
+        } while ((Request.Flags & BrowseRequest.BrowseFlags.EndOfEnumeration) == 0);
     }
 
     /// <summary>Creates the folder on the destination, then copies its files and subfolders, one file task request each.</summary>
@@ -47,10 +75,11 @@ internal static class Program
     private static void Copy(ComServiceItem Agent, string SourceRoot, string DestRoot, string Subfolder, string FileName, bool IsFolder)
     {
         var Request = new FileTaskRequest(2) { RequestId = Guid.NewGuid(), JobId = Guid.NewGuid(), JobDisplayId = "MFTExample", FileAction = FileTaskRequest.ActionRequests.Copy, IsFolder = IsFolder, Subfolder = Subfolder, SourcePathIdx = 0 };
-        Request.ActionPaths[0] = new ActionPath { IdxPath = 0, IsSourcePath = true, ServerName = Agent.ComServerName, RootPath = SourceRoot, FileName = FileName };
-        Request.ActionPaths[1] = new ActionPath { IdxPath = 1, ServerName = Agent.ComServerName, RootPath = DestRoot, FileName = FileName };
+        Request.ActionPaths[0] = new ActionPath { IdxPath = 0, IsSourcePath = true, ComServerName = Agent.ComServerName, ServerName = Agent.ComServerName, RootPath = SourceRoot, FileName = FileName, SuperOpenParams = new SPIFileRequest2() };
+        Request.ActionPaths[1] = new ActionPath { IdxPath = 1, ComServerName = Agent.ComServerName, ServerName = Agent.ComServerName, RootPath = DestRoot, FileName = FileName, SuperOpenParams = new SPIFileRequest2() };
+        Request.PrimaryFileName = FileName;
         FileTaskRequest Reply = Agent.FileIOFileTaskRequest(Request, true, 60000);
         ActionPath Dest = Reply.ActionPaths[1];
-        Console.WriteLine("Copy {0}{1}: {2}, {3} bytes{4}", Subfolder, FileName, Dest.ActionResult, Dest.CopyStats?.BytesCopied ?? 0, Dest.ResultEx == null ? "" : ", " + Dest.ResultEx.Message);
+        Console.WriteLine("Copy {0}{1}: {2}, {3} bytes{4}", Subfolder, FileName, Dest.ActionResult, Dest.CopyStats?.BytesCopied ?? 0, (Dest.ResultEx ?? Reply.ex) == null ? "" : ", " + (Dest.ResultEx ?? Reply.ex).Message);
     }
 }

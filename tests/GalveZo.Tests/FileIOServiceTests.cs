@@ -157,6 +157,16 @@ public class FileIOServiceTests : IClassFixture<FileIOServiceFixture>
     }
 
     [Fact]
+    public void PathInfoRequestReturnsParsedPath()
+    {
+        var Request = NewRequest(FileTaskRequest.ActionRequests.PathInfo, m_Fx.Folder, m_Fx.Folder, "", false, ActionPath.ActionResults.NoAction);
+        Request.PathRequest = new MELRADEXPathRequest { FilePath = m_Fx.Folder + "p.txt" };
+        Run(Request);
+        Assert.Null(Request.ex);
+        Assert.Equal(m_Fx.Folder + "p.txt", Request.PathRequest.FilePathInfo.FullPath);
+    }
+
+    [Fact]
     public void BrowseReplyListsFolderPageByPage()
     {
         string Dir = m_Fx.Folder + "browse/";
