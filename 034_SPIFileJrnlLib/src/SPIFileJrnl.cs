@@ -883,6 +883,12 @@ namespace SPIFileJrnlLib
                             cSPI.cSPILog.DumpWrapTrace(Request.RequestType == RequestTrace.RequestTypes.TraceDumpWrapAndContinue);
                             break;
 
+                        // A client's request on connecting names only who sends it (logged above); it carries no trace action.
+                        case RequestTrace.RequestTypes.FromHubService:
+                        case RequestTrace.RequestTypes.FromAgent:
+                        case RequestTrace.RequestTypes.FromProgram:
+                            break;
+
                         default:
                             throw new ApplicationException("Unrecognized Request Type=" + ((Int32)Request.RequestType).ToString());
                     }

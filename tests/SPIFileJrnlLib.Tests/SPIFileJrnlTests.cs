@@ -65,4 +65,22 @@ public class SPIFileJrnlTests
         }
         Directory.Delete(Folder, true);
     }
+    // The trace request a client sends on connecting names only its sender (agent, hub service or
+    // program): the journal service accepts it; a type it does not know is still refused.
+    [Fact]
+    public void ConnectTraceRequestFromAgentAccepted()
+    {
+        var cSPI = new SPIBase("SPIFileJrnlTests", SPIBase.ProductIds.MFTServer, "9.0.0", "9.0.0.0", false);
+        var Listener = new TcpListener(IPAddress.Loopback, 0);
+        Listener.Start();
+        int Port = ((IPEndPoint)Listener.LocalEndpoint).Port;
+        Listener.Stop();
+        var Config = new SPIComConfig(cSPI) { ConfigPath = Path.GetTempFileName() };
+        Config.FindOrCreateServiceConfig(MachineName.LocalMachine.ComputerName, "127.0.0.1", MFTEnums.AgentConfig_Flags.IsLocalAgent, MFTEnums.BindingTypes.TCP, MFTEnums.EncryptionTypes.Unknown, Port);
+        using (var Jrnl = new SPIFileJrnl(RequestTrace.RequestTypes.None, SPIEnums.LogDetailLevels.NoDetail, Config, false, cSPI, new SPIBaseW(cSPI), new ComServiceSet(cSPI, Config)))
+        {
+            Assert.Null(Jrnl.ExecuteRequest(new RequestTrace { RequestType = RequestTrace.RequestTypes.FromAgent, RequestorMachine = "AGENT" }));
+            Assert.NotNull(Jrnl.ExecuteRequest(new RequestTrace { RequestType = RequestTrace.RequestTypes.RequestStatsData }));
+        }
+    }
 }
