@@ -3,7 +3,7 @@
 # Debian's xsp4 (4.2) does not start under Debian's Mono 6.8 (it needs Mono.Security TLS types
 # that Mono 6 removed), so Debian's fastcgi-mono-server4 runs the application behind nginx.
 # jQuery is Debian's libjs-jquery. The configuration is read from StatusWebConfiguration.json in
-# StatusWebConfig's folder: $PUBLIC/BravaDor/StatusWeb/ ($PUBLIC unset: /usr/share).
+# StatusWebConfig's folder: $PUBLIC/BravaDor/StatusWeb<major version>/ ($PUBLIC unset: /usr/share).
 # Usage: bash 012_ASP/serve.sh [address] [port]
 SITE=$(cd "$(dirname "$0")" && pwd)
 ADDR=${1:-127.0.0.1}

@@ -391,6 +391,10 @@ namespace MFTDbHubLib {
         public virtual DbSet<HistoryDatabase> HistoryDatabases { get; set; }
         public virtual DbSet<RootGroup> RootGroups { get; set; }
         public virtual DbSet<RootPath> RootPaths { get; set; }
+        public virtual DbSet<FileIdDefinition> FileIdDefinitions { get; set; }
+        public virtual DbSet<VolumeCheckpoint> VolumeCheckpoints { get; set; }
+        public virtual DbSet<RootCheckpoint> RootCheckpoints { get; set; }
+        public virtual DbSet<QueuedFolderScan> QueuedFolderScans { get; set; }
         public virtual DbSet<Alert> Alerts { get; set; }
         public virtual DbSet<FtpProfile> FtpProfiles { get; set; }
         public virtual DbSet<Setup> Setups { get; set; }

@@ -15,9 +15,10 @@ public class HomePageTests
     [InlineData(false, false)]
     public void HomePage_ShowsTheLoginLinksTheConfigurationAllows(bool allowEntraId, bool allowWindows)
     {
-        // StatusWebConfig's folder is $PUBLIC\BravaDor\StatusWeb\; PUBLIC points at a temp folder.
+        // StatusWebConfig's folder is $PUBLIC\BravaDor\StatusWeb<major version>\; PUBLIC points at a temp folder.
         string lPublic = Path.Combine(Path.GetTempPath(), "swweb" + Guid.NewGuid().ToString("N"));
-        string lFolder = Path.Combine(lPublic, "BravaDor", "StatusWeb");
+        int lMajor = typeof(StatusWebConfiguration).Assembly.GetName().Version.Major;
+        string lFolder = Path.Combine(lPublic, "BravaDor", "StatusWeb" + (lMajor == 0 ? "" : lMajor.ToString()));
         Directory.CreateDirectory(lFolder);
         var lConfig = StatusWebConfiguration.LoadOrCreateConfiguration(lFolder);
         lConfig.AllowEntraIdLogin = allowEntraId;
