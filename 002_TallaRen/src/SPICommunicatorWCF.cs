@@ -358,8 +358,7 @@ namespace TallaRen
                 // binding only when an encoder element is found.
                 for (int I = 0, loopTo = CustomBindingLocal.Elements.Count - 1; I <= loopTo; I++)
                 {
-                    // Mono's net.tcp/pipe framing knows only its own encoders (as the services do there).
-                    if (CustomBindingLocal.Elements[I] is MessageEncodingBindingElement && (BindingType == MFTEnums.BindingTypes.UDP || Type.GetType("Mono.Runtime") == null))
+                    if (CustomBindingLocal.Elements[I] is MessageEncodingBindingElement && CountingEncoderBindingElement.CanWrap(BindingType))
                     {
                         // Every switch branch above either assigns EndPoint or throws, so EndPoint
                         // is set here. Its Uri.Authority is host:port, or just the host for a

@@ -38,6 +38,15 @@ namespace SPIComConfigLib
         public ServiceTypes ServiceType { get; }
         public EndpointAddress Endpoint { get; set; }
 
+        /// <summary>
+        /// Whether a binding of this type may carry the counting encoder: Mono's net.tcp/pipe framing
+        /// knows only its own encoders, so there only UDP is counted.
+        /// </summary>
+        public static bool CanWrap(MFTEnums.BindingTypes BindingType)
+        {
+            return BindingType == MFTEnums.BindingTypes.UDP || Type.GetType("Mono.Runtime") == null;
+        }
+
         public CountingEncoderBindingElement(SPIBase clsSPI, MessageEncodingBindingElement InnerElement, string Authority, string ServiceName, int MaxBuffPoolSize)
         {
             m_cSPI = clsSPI;

@@ -69,8 +69,7 @@ namespace MELRADEXComServiceBaseLib
                     ComConfig.UpdateBinding(Binding, Listen.BindingType, EndPointName);
                     for (int I = 0; I < Binding.Elements.Count; I++)
                     {
-                        // Mono's net.tcp/pipe framing knows only its own encoders, so a wrapped one is not counted there.
-                        if (Binding.Elements[I] is MessageEncodingBindingElement Encoder && (Listen.BindingType == MFTEnums.BindingTypes.UDP || Type.GetType("Mono.Runtime") == null))
+                        if (Binding.Elements[I] is MessageEncodingBindingElement Encoder && CountingEncoderBindingElement.CanWrap(Listen.BindingType))
                             Binding.Elements[I] = new CountingEncoderBindingElement(cSPI, Encoder, new Uri(Address).Authority, ServiceName, MaxBuffSize);
                     }
                     ServiceEndpoint Endpoint = m_ServiceHost.AddServiceEndpoint(ContractType, Binding, Address);
