@@ -21,7 +21,7 @@ public class SPIBaseTests
     [Fact]
     public void CommandLineIsParsedAndErrorsAttach()
     {
-        var cSPI = new SPIBase("LandaRiaTests", SPIBase.ProductIds.MFTServer, "9.0.0", "9.0.0.0", false);
+        using var cSPI = new SPIBase("LandaRiaTests", SPIBase.ProductIds.MFTServer, "9.0.0", "9.0.0.0", false);
         string CmdLine = "\"C:\\My Folder\" /T";
         Assert.Equal("C:\\My Folder", cSPI.SPI_ParseDelimitedString(ref CmdLine, " "));
         Assert.Equal("/T", CmdLine);
