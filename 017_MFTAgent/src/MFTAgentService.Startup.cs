@@ -16,7 +16,8 @@ namespace MFTAgent
         /// configuration, then creates and opens, in this order, the service set (the services
         /// below take it), the file journal, file I/O and status services with the trace options
         /// of the command line, the service bus (it takes the service set and the file I/O
-        /// service), and the hub, whose services the service set then connects to. Any failure
+        /// service), and the hub, whose services the service set then connects to; a computer that
+        /// discovers other services then listens for hubs' announcements. Any failure
         /// stops the service, so OnStop disposes what was already opened.
         /// </summary>
         private void StartupThread()
@@ -56,6 +57,10 @@ namespace MFTAgent
                 int GrpcPort = m_Config.DestinationConfigs.Where(c => c.BindingType == BindingTypes.Grpc).Select(c => c.Port).FirstOrDefault();
                 m_HubService = new MFTHubLib.MFTHub(ComConfig, GrpcPort);
                 ConnectToEndpointHub(m_Config.ComputerName);
+
+                //DISCOVERY - HUBS' ANNOUNCEMENTS, WHEN THIS COMPUTER DISCOVERS OTHER SERVICES (THE FIND WAITS ON ITS OWN TASK)
+                if (m_Config.DiscoverOtherServices)
+                    SPIBaseSource.cSPI.StartNewTask(() => m_ServiceSet.CommunicatorSet.ListenForAnnouncements(), System.Threading.Tasks.TaskCreationOptions.LongRunning);
 
                 if (SPIBaseSource.cSPI.cSPILog.LogIsActive)
                     SPIBaseSource.cSPI.cSPILog.InsertMsg("Services started on " + m_Config.ComputerName, true, true);

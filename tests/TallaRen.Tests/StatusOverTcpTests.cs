@@ -32,7 +32,7 @@ public class StatusOverTcpTests
         public MELRADEXSerialized SendMELRADEXSerializedWithReply(MELRADEXSerialized MELRADEXSerialized) => null;
     }
 
-    private class Factory : ISPICommunicatorFactory
+    internal class Factory : ISPICommunicatorFactory
     {
         public ISPICommunicator GetCommunicator(SPIConnector Connector, MELRADEXConnectorSet ConnectorSet, MFTEnums.BindingTypes BindingType, SPIComConfig ComConfig)
             => new SPICommunicatorWCF(Connector, ConnectorSet, ComConfig);

@@ -1,5 +1,5 @@
 // Stand-in for the hub engine (MFTHubLib.MFTHub). The real hub is not in the commit and commands
-// other machines; this one only answers the gRPC-Web and WCF requests the project's clients send.
+// other machines; this one only answers the gRPC-Web and WCF requests the project's clients send and announces itself by WS-Discovery.
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -11,12 +11,18 @@ using System.Security.Authentication;
 using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
 using System.Text;
+using System.Linq;
 using System.ServiceModel;
+using System.ServiceModel.Description;
+using System.ServiceModel.Discovery;
 using System.Threading;
 using System.Threading.Tasks;
 using JalmeDor;
 using MELRADEXComServiceBaseLib;
 using SPIComConfigLib;
+using SPIStdBaseWLib;
+using SPIStdEnumLib;
+using System.Xml.Linq;
 
 namespace MFTHubLib
 {
@@ -33,6 +39,8 @@ namespace MFTHubLib
         private readonly SPIAgentService m_Service = new SPIAgentService();
         private readonly DateTime m_StartTime = DateTime.UtcNow;
         private bool m_Disposed;
+        private EndpointDiscoveryMetadata m_Announced;
+        private DiscoveryResponder m_Responder;
 
         public MFTHub(int GrpcPort)
         {
@@ -50,6 +58,36 @@ namespace MFTHubLib
         public MFTHub(SPIComConfig ComConfig, int GrpcPort) : this(GrpcPort)
         {
             StartService(typeof(ISPIHub), ComConfig.ServiceName_HubService, ComConfig);
+            ServiceEndpoint Endpoint = m_ServiceHost.Description.Endpoints.FirstOrDefault();
+            if (Endpoint == null) return;
+            m_Announced = Announcement(ComConfig, Endpoint);
+            m_Responder = new DiscoveryResponder(m_Announced);
+            using (var Client = new AnnouncementClient(new UdpAnnouncementEndpoint())) Client.AnnounceOnline(m_Announced);
+        }
+
+        /// <summary>
+        /// What the hub announces of its first WCF endpoint (online at start, offline at Dispose, and
+        /// in answer to probes for ISPIHub): the extension elements the communicator set reads.
+        /// </summary>
+        private static EndpointDiscoveryMetadata Announcement(SPIComConfig ComConfig, ServiceEndpoint Endpoint)
+        {
+            ServiceConfig Local = ComConfig.FindOrCreateServiceConfig(MachineName.LocalMachine.ComputerName, "", MFTEnums.AgentConfig_Flags.IsLocalAgent);
+            ConnectionConfig Listen = Local.DestinationConfigs.First(c => c.BindingType == MFTEnums.BindingTypes.TCP || c.BindingType == MFTEnums.BindingTypes.NamedPipe);
+            var Metadata = new EndpointDiscoveryMetadata { Address = Endpoint.Address };
+            Metadata.ContractTypeNames.Add(new System.Xml.XmlQualifiedName(Endpoint.Contract.Name, Endpoint.Contract.Namespace));
+            // One extension element: the communicator set reads the elements within it.
+            Metadata.Extensions.Add(new XElement("HubService",
+                new XElement("ComServerName", Local.ComputerName),
+                new XElement("AccessName", Listen.AccessName),
+                new XElement("BindingType", Listen.BindingType),
+                new XElement("EncryptionType", Listen.EncryptionTypeResolved),
+                new XElement("Port", Listen.PortResolved),
+                new XElement("ServiceConfigFlags", Local.Flags | MFTEnums.Server_ServiceConfigsFlags.MFTHub),
+                new XElement("AssemblyVersion", typeof(MFTHub).Assembly.GetName().Version),
+                new XElement("ProductId", LandaRia.SPIBase.ProductIds.IMSvrBrkr),
+                new XElement("AgentConfigFlags", MFTEnums.AgentConfig_Flags.NotSet),
+                new XElement("LocalMachineSid", "")));
+            return Metadata;
         }
 
         /// <summary>The port the gRPC-Web service listens on (the one asked for, or the one given for 0).</summary>
@@ -273,6 +311,11 @@ namespace MFTHubLib
         {
             if (m_Disposed) return;
             m_Disposed = true;
+            if (m_Announced != null)
+            {
+                m_Responder.Dispose();
+                using (var Client = new AnnouncementClient(new UdpAnnouncementEndpoint())) Client.AnnounceOffline(m_Announced);
+            }
             if (m_ServiceHost != null) m_ServiceHost.Abort();
             m_Listener.Stop();
             TrustedRoots.Remove(new Mono.Security.X509.X509Certificate(m_Certificate.RawData));
