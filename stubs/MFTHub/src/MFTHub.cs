@@ -17,12 +17,12 @@ using System.ServiceModel.Description;
 using System.ServiceModel.Discovery;
 using System.Threading;
 using System.Threading.Tasks;
+using System.Xml.Linq;
 using JalmeDor;
 using MELRADEXComServiceBaseLib;
 using SPIComConfigLib;
 using SPIStdBaseWLib;
 using SPIStdEnumLib;
-using System.Xml.Linq;
 
 namespace MFTHubLib
 {

@@ -1,6 +1,5 @@
 // Stand-in for System.ServiceModel.Discovery (see ServiceModelDiscovery.csproj): finding endpoints by
 // a multicast Probe, and answering probes for an endpoint.
-using System.Collections.Generic;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
@@ -88,8 +87,10 @@ namespace System.ServiceModel.Discovery
                     byte[] Datagram = m_Client.Receive(ref Sender);
                     XElement Envelope = DiscoveryMessages.Read(Datagram, Datagram.Length);
                     if (Envelope == null || DiscoveryMessages.Header(Envelope, DiscoveryMessages.Wsa + "Action") != DiscoveryMessages.ProbeAction) continue;
-                    List<System.Xml.XmlQualifiedName> Wanted = DiscoveryMessages.ReadTypes(DiscoveryMessages.Body(Envelope)?.Element(DiscoveryMessages.Disc + "Types")).ToList();
-                    if (!Wanted.All(m_Metadata.ContractTypeNames.Contains)) continue;
+                    var Wanted = new FindCriteria();
+                    foreach (System.Xml.XmlQualifiedName TypeName in DiscoveryMessages.ReadTypes(DiscoveryMessages.Body(Envelope)?.Element(DiscoveryMessages.Disc + "Types")))
+                        Wanted.ContractTypeNames.Add(TypeName);
+                    if (!Wanted.IsMatch(m_Metadata)) continue;
                     byte[] Reply = DiscoveryMessages.Create(DiscoveryMessages.ProbeMatchesAction,
                         new XElement(DiscoveryMessages.Disc + "ProbeMatches", DiscoveryMessages.Write(DiscoveryMessages.Disc + "ProbeMatch", m_Metadata)),
                         "urn:uuid:" + Guid.NewGuid(), DiscoveryMessages.Header(Envelope, DiscoveryMessages.Wsa + "MessageID"));

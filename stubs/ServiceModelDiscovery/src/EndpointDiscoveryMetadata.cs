@@ -19,6 +19,9 @@ namespace System.ServiceModel.Discovery
     /// <summary>The endpoints a probe looks for: those with all these contract names.</summary>
     public class FindCriteria
     {
+        /// <summary>Criteria with the contract names a received probe asks for.</summary>
+        internal FindCriteria() { }
+
         public FindCriteria(Type contractType)
         {
             ContractDescription Contract = ContractDescription.GetContract(contractType);

@@ -121,14 +121,14 @@ namespace System.ServiceModel.Discovery
                 UdpReceiveResult Datagram;
                 try
                 {
+                    TimeSpan Left = Deadline == DateTime.MaxValue ? Timeout.InfiniteTimeSpan : Deadline - DateTime.UtcNow;
+                    Task<UdpReceiveResult> Receiving = Pending();
+                    if (Left < TimeSpan.Zero || !Receiving.Wait(Left)) return false;
+                    Datagram = Receiving.Result;
                     lock (m_Client)
                     {
-                        if (m_Pending == null) m_Pending = m_Client.ReceiveAsync();
+                        if (m_Pending == Receiving) m_Pending = null;
                     }
-                    TimeSpan Left = Deadline == DateTime.MaxValue ? Timeout.InfiniteTimeSpan : Deadline - DateTime.UtcNow;
-                    if (Left < TimeSpan.Zero || !m_Pending.Wait(Left)) return false;
-                    Datagram = m_Pending.Result;
-                    m_Pending = null;
                 }
                 catch (Exception ex) when (ex is AggregateException || ex is ObjectDisposedException || ex is SocketException)
                 {
@@ -148,6 +148,16 @@ namespace System.ServiceModel.Discovery
             }
         }
 
+        /// <summary>The receive under way, started when there is none: a datagram no wait took is kept for the next.</summary>
+        private Task<UdpReceiveResult> Pending()
+        {
+            lock (m_Client)
+            {
+                if (m_Pending == null) m_Pending = m_Client.ReceiveAsync();
+                return m_Pending;
+            }
+        }
+
         public Message Receive(TimeSpan timeout)
         {
             Message Message;
@@ -159,11 +169,7 @@ namespace System.ServiceModel.Discovery
 
         public bool WaitForMessage(TimeSpan timeout)
         {
-            lock (m_Client)
-            {
-                if (m_Pending == null) m_Pending = m_Client.ReceiveAsync();
-            }
-            try { return m_Pending.Wait(timeout); }
+            try { return Pending().Wait(timeout); }
             catch (AggregateException) { return true; }
         }
 
