@@ -6782,7 +6782,7 @@ namespace LandaRia
                 }
 
                 // The path is cached after the first successful call.
-                SPI_GetAppPath_ApplPath = SPI_BackslashAtEnd(Path.GetDirectoryName((Process.GetCurrentProcess().MainModule.FileName)), @"\");
+                SPI_GetAppPath_ApplPath = SPI_BackslashAtEnd(AppDomain.CurrentDomain.BaseDirectory, @"\");
             }
             catch (Exception exc)
             {

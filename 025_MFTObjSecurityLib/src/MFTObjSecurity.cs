@@ -79,6 +79,7 @@ namespace MFTObjSecurityLib
                 LockShared.WaitOne();
                 SecuritiesList = null;
                 DesktopFolderDictionary = null;
+                EffectiveRights_LastEffectiveRights = SPIEnums.PermissionGrantedFlags.NotSet;
             }
             catch(System.Exception ex)
             {
@@ -904,10 +905,13 @@ namespace MFTObjSecurityLib
                 var retGroups = new StringBuilder(512);
                 string DomainName = WinId.Name.Split(new char[] { '\\' })[0].ToUpperInvariant();
                 retGroups.Append(WinId.Name.Replace('\\', '/'));
+                IdentityReferenceCollection UserGroups;
+                try { UserGroups = WinId.Groups; }
+                catch (NotImplementedException) { UserGroups = new IdentityReferenceCollection(); } // the runtime can't list them (Mono): the user alone
                 if (SPIBaseSource.cSPI.cSPILog.LogIsActive)
-                    SPIBaseSource.cSPI.cSPILog.InsertMsg($"{WinId.Groups.Count:n0} Groups found");
+                    SPIBaseSource.cSPI.cSPILog.InsertMsg($"{UserGroups.Count:n0} Groups found");
 
-                foreach (var CurIdentityRef in WinId.Groups)
+                foreach (var CurIdentityRef in UserGroups)
                 {
                     try
                     {

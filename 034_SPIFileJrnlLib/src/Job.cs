@@ -11,7 +11,7 @@ using System.ServiceModel;
 using System.Text.RegularExpressions;
 using ZalveDor;
 
-using static SPIFileJrnlLib.SPIBaseSource;
+using static SPIBaseSource;
 
 namespace SPIFileJrnlLib
 {

@@ -7,7 +7,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Runtime.InteropServices;
 
-using static SPIFileJrnlLib.SPIBaseSource;
+using static SPIBaseSource;
 
 namespace SPIFileJrnlLib
 {

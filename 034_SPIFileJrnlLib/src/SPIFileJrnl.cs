@@ -19,7 +19,7 @@ using System.ServiceModel.Channels;
 using System.Text;
 using System.Threading.Tasks;
 
-using static SPIFileJrnlLib.SPIBaseSource;
+using static SPIBaseSource;
 
 namespace SPIFileJrnlLib
 {

@@ -12,7 +12,7 @@ using SPIStdEnumLib;
 /// Lazily creates and holds the single shared SPIBase, the text resource manager and the install
 /// path for the calling assemblies.
 /// </summary>
-internal static class SPIBaseSource
+internal static partial class SPIBaseSource
 {
   private static ResourceManager m_TextResourceMgr;
   private static bool m_MsgInit;

@@ -52,7 +52,8 @@ namespace SPIComConfigLib
         public int DBSchemaVersion => 93;
 
         public SPIBase.ProductIds ProductId { get; set; }
-        public SPIBase.ProductCategories ProductCategory { get; set; }
+        /// <summary>The program's category, read when asked: SPIBase throws for ids outside its list (MFT, StatusWeb).</summary>
+        public SPIBase.ProductCategories ProductCategory => cSPI.ProductCategory;
         /// <summary>The XML file of the configuration database.</summary>
         public string ConfigPath { get; set; }
 
@@ -60,7 +61,6 @@ namespace SPIComConfigLib
         {
             cSPI = clsSPI;
             this.ProductId = ProductId != SPIBase.ProductIds.None ? ProductId : clsSPI.SPI_ProductId;
-            ProductCategory = clsSPI.ProductCategory;
             ConfigPath = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "SPI", "SPIComConfig.xml");
         }
 

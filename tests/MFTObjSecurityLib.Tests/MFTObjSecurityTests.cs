@@ -19,9 +19,10 @@ public class MFTObjSecurityTests
         new Security { SecurityId = Guid.NewGuid(), GroupName = group, SID = sid, Permissions = (int)permissions, DesktopRootNodeType = (int)node, RuleSetId = ruleSetId, AlterDate = new DateTime(2026, 3, 4) };
 
     /// <summary>The object with the hub's Security rows as LoadSecurityAndDesktopFolderRecords would have cached them (no server here).</summary>
-    static MFTObjSecurity WithRows(params Security[] rows)
+    static MFTObjSecurity WithRows(params Security[] rows) => Cached(new MFTObjSecurity(cSPI, new SPIBaseW(cSPI), null), rows);
+
+    static MFTObjSecurity Cached(MFTObjSecurity sec, params Security[] rows)
     {
-        var sec = new MFTObjSecurity(cSPI, new SPIBaseW(cSPI), null);
         var flags = BindingFlags.NonPublic | BindingFlags.Instance;
         typeof(MFTObjSecurity).GetProperty("SecuritiesList", flags).SetValue(sec, new List<Security>(rows));
         typeof(MFTObjSecurity).GetProperty("DesktopFolderDictionary", flags).SetValue(sec, new Dictionary<Guid, DesktopFolder>());
@@ -43,6 +44,16 @@ public class MFTObjSecurityTests
     public void EffectiveRightsCombineTheUsersGroups(string groups, P expected)
     {
         Assert.Equal(expected, Hub().EffectiveRights(Guid.Empty, RuleSetId, MFTEnums.DesktopRootNodeTypes.Jobs, 0, Guid.Empty, Guid.Empty, groups));
+    }
+
+    [Fact]
+    public void ReloadOfTablesDropsTheLastAnswer()
+    {
+        var sec = Hub();
+        Assert.Equal(P.Write | P.Edit | P.ViewStatus, sec.EffectiveRights(Guid.Empty, RuleSetId, MFTEnums.DesktopRootNodeTypes.Jobs, 0, Guid.Empty, Guid.Empty, "HOST/USERS"));
+        sec.NeedReloadOfTables(true, true);
+        Cached(sec, Row("HOST/Users", "S-1-5-32-545", P.ViewStatus, ruleSetId: RuleSetId));   // the rows as reloaded
+        Assert.Equal(P.ViewStatus, sec.EffectiveRights(Guid.Empty, RuleSetId, MFTEnums.DesktopRootNodeTypes.Jobs, 0, Guid.Empty, Guid.Empty, "HOST/USERS"));
     }
 
     [Fact]

@@ -17,6 +17,17 @@ public class SPIComConfigTests
     }
 
     [Fact]
+    public void StatusProgramsProductId_LoadsTheConfiguration()
+    {
+        using (var cSPI = new SPIBase("SPIComConfigTests", SPIBase.ProductIds.MFT, "9.0.0", "9.0.0.0", false))
+        {
+            var Config = new SPIComConfig(cSPI) { ConfigPath = System.IO.Path.Combine(System.IO.Path.GetTempPath(), Guid.NewGuid() + ".xml") };   // as MFTEntStatus starts
+            Config.InitServiceConfig2(false, false);
+            Assert.NotEmpty(Config.ServiceConfigList());
+        }
+    }
+
+    [Fact]
     public void WrittenConfigurationReloadsWithItsConnections()
     {
         string Path = System.IO.Path.Combine(System.IO.Path.GetTempPath(), Guid.NewGuid().ToString("N"), "ComConfig.xml");
