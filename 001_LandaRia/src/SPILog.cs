@@ -233,24 +233,6 @@ namespace LandaRia
             m_MemoryStats = false;
         }
 
-        /// <summary>
-        /// EventLogEntryType bits of the entries logged from this severity on: Error from Event_JobFail,
-        /// Warning from Event_Warning and Information below.
-        /// </summary>
-        public static int ConvertSeverityToEventLogMask(SPIBase.EventSeverity EventSeverity)
-        {
-            int Mask = (int)EventLogEntryType.Error;
-            if (EventSeverity < SPIBase.EventSeverity.Event_JobFail)
-            {
-                Mask |= (int)EventLogEntryType.Warning;
-            }
-            if (EventSeverity < SPIBase.EventSeverity.Event_Warning)
-            {
-                Mask |= (int)EventLogEntryType.Information;
-            }
-            return Mask;
-        }
-
         public void Dispose()
         {
             LogStop();

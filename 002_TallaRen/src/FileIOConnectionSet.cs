@@ -178,22 +178,6 @@ namespace TallaRen
             }
         }
 
-        /// <summary>Records a callback connection the agent opened to this computer under its source id.</summary>
-        internal CallbackStatus AddCallbackConnection(Guid SourceId, OperationContext OperationContext, int ClientVersion, string SessionId)
-        {
-            lock (m_Lock)
-            {
-                if (!m_CallbackSets.TryGetValue(SourceId, out CallbackConnectionSet Set))
-                {
-                    Set = new CallbackConnectionSet { SourceId = SourceId };
-                    m_CallbackSets.Add(SourceId, Set);
-                }
-                var Status = new CallbackStatus(m_Connector, m_ConnectorSet, Set, OperationContext, ClientVersion, SessionId);
-                Status.CallbackListNode = Set.Connections.AddLast(Status);
-                return Status;
-            }
-        }
-
         /// <summary>
         /// The least recently used callback connection of the source id (any source for
         /// Guid.Empty), moved to the end of its list; null when there is none.

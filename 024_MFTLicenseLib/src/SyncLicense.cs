@@ -8,6 +8,7 @@ using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Windows;
+using System.Windows.Threading;
 using MFTDbHubLib;
 using SPICryptoLib;
 using WelreRix;
@@ -1231,7 +1232,7 @@ namespace MFTLicenseLib
         /// </summary>
         public void GetLicenses(ref string Message, bool ForceScan = false, bool DisplayLicenses = false, List<int> ServerIdsToValidate = null, Window ParentForm = null)
         {
-            Message = SPIBaseSource.cSPI.ExecuteAsyncFunction(() => GetLicensesAsync(ForceScan, DisplayLicenses, ServerIdsToValidate, ParentForm));
+            Message = WaitOnDispatcher(GetLicensesAsync(ForceScan, DisplayLicenses, ServerIdsToValidate, ParentForm));
         }
 
         /// <summary>
@@ -1239,7 +1240,19 @@ namespace MFTLicenseLib
         /// </summary>
         public bool VerifyLicense(bool ForceScan, List<int> ServerIdsToValidate = null, MftEntities EntitiesContext = null)
         {
-            return SPIBaseSource.cSPI.ExecuteAsyncFunction(() => VerifyLicenseAsync(ForceScan, ServerIdsToValidate, EntitiesContext));
+            return WaitOnDispatcher(VerifyLicenseAsync(ForceScan, ServerIdsToValidate, EntitiesContext));
+        }
+
+        /// <summary>
+        /// Waits for a call begun on the caller's (UI) thread while that thread's dispatcher runs,
+        /// so the licence form and the alerts it shows open on it.
+        /// </summary>
+        private static T WaitOnDispatcher<T>(Task<T> Call)
+        {
+            var Frame = new DispatcherFrame();
+            Call.ContinueWith(t => Frame.Continue = false, TaskScheduler.Default);
+            Dispatcher.PushFrame(Frame);
+            return Call.GetAwaiter().GetResult();
         }
 
         /// <summary>

@@ -17,16 +17,6 @@ namespace MELRADEXServiceBusLib
         public static FileIORequestViaCallbackDelegate ptrFileIORequestViaCallback;
         public static FileIOResponseDelegate ptrFileIOResponse;
 
-        // Agent configuration the in-process client connected with, and the jobs it follows.
-        public static Guid CurrentAgentConfigId;
-        public static string InterestJobIds = "";
-
-        public static void SetInterests(string JobIds, Guid AgentConfigId)
-        {
-            InterestJobIds = JobIds;
-            CurrentAgentConfigId = AgentConfigId;
-        }
-
         private static IFileIOService Service
         {
             get

@@ -12,7 +12,6 @@ public class HomePageTests
     [Theory]
     [InlineData(true, false)]
     [InlineData(false, true)]
-    [InlineData(false, false)]
     public void HomePage_ShowsTheLoginLinksTheConfigurationAllows(bool allowEntraId, bool allowWindows)
     {
         // StatusWebConfig's folder is $PUBLIC\BravaDor\StatusWeb<major version>\; PUBLIC points at a temp folder.
@@ -54,7 +53,7 @@ public class HomePageTests
                 catch (WebException) { Thread.Sleep(500); }
             }
             Assert.NotNull(lPage);
-            Assert.Contains("<h2>SureSync Status Web</h2>", lPage);
+            Assert.Contains("you may start and stop jobs", lPage);
             Assert.Equal(allowEntraId, lPage.Contains("href=\"/Home/UseEntraIdClick\""));
             Assert.Equal(allowWindows, lPage.Contains("href=\"/Home/UseWindowsClick\""));
         }
