@@ -151,6 +151,9 @@ namespace MFTDesktop
 					Globals.ServiceSet.JobId,
 					Globals.g_WPFThemes);
 
+				// The job dialogs of MFTUIDialogsLib (enable/disable) show with this program's theme.
+				new MFTUIDialogsLib.MFTUIDialogs( SPIBaseSource.cSPI, Globals.g_WPFThemes );
+
 
 
 				// ============================================================
@@ -694,7 +697,13 @@ namespace MFTDesktop
 							WindowStartupLocation.CenterOwner,
 							null );
 					}
-					return false;
+
+					// Let the user open or create a hub database in the open-database dialog, then
+					// validate the one now most recently used; a canceled dialog ends start-up.
+					MFTDbUILib.MFTDbUI.OpenDatabaseResponse OpenResponse = await new MFTDbUILib.MFTDbUI( SPIBaseSource.cSPI, Globals.g_WPFThemes, Globals.g_cMFTDb )
+						.DisplayOpenDatabaseDialogAsync( MFTDbUILib.MFTDbUI.OpenDatabaseOptions.UpdateMRUList, Globals.g_SplashWindow );
+					if ( OpenResponse.MELRADEXEx != null || await Globals.g_cMFTDb.ValidateDBAsync( MFTDbHub.ValidateDB_Options.FullValidation, null, null ) != null )
+						return false;
 				}
 
 

@@ -304,6 +304,11 @@ namespace MFTDesktop
                         }
                         break;
                     case "existing":
+                        // The user opens or creates a database in the open-database dialog; the one
+                        // now most recently used is validated. A canceled dialog keeps the open one.
+                        if ((await new MFTDbUILib.MFTDbUI(SPIBaseSource.cSPI, Globals.g_WPFThemes, Globals.g_cMFTDb).DisplayOpenDatabaseDialogAsync(
+                            MFTDbUILib.MFTDbUI.OpenDatabaseOptions.UpdateMRUList, this)).MELRADEXEx != null)
+                            break;
                         MftStatus = await Globals.g_cMFTDb.ValidateDBAsync(MFTDbHub.ValidateDB_Options.UseExistingDBConfig, null, this);
                         if (MftStatus == null)
                         {

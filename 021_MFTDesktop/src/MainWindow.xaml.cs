@@ -209,10 +209,15 @@ namespace MFTDesktop
                 Globals.g_MainWindow = this;
                 Visibility = Visibility.Collapsed;
                 AppInitializeMFTDestktop mftDesktopAppinit = new AppInitializeMFTDestktop();
-                // The constructor blocks on the async app init with .Result, so initialization
-                // finishes before the window exists to the user; the window stays collapsed until
-                // the splash hands over in Loaded.
-                bool appInitSucceeded = mftDesktopAppinit.AppInitAsync().Result;
+                // The constructor waits for the async app init, so initialization finishes before
+                // the window exists to the user; the window stays collapsed until the splash hands
+                // over in Loaded. The init's awaits continue on this thread, so the wait runs a
+                // nested dispatcher frame (as a modal dialog does) instead of blocking the thread.
+                Task<bool> appInitTask = mftDesktopAppinit.AppInitAsync();
+                DispatcherFrame appInitFrame = new DispatcherFrame();
+                appInitTask.ContinueWith(t => appInitFrame.Continue = false, TaskScheduler.Default);
+                Dispatcher.PushFrame(appInitFrame);
+                bool appInitSucceeded = appInitTask.Result;
 
                 // When init fails the splash is closed first and the window closes itself; Loaded
                 // and ContentRendered then never run, which is why Closed guards against a null
