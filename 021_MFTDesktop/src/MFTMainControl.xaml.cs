@@ -175,6 +175,8 @@ namespace MFTDesktop
 				MethodDepth = SPIBaseSource.cSPI.SPIEnter("MFTMainControl.treeObjects_SelectionChanged");
 				
 				MFTTreeNode SelectedTreeObj = (MFTTreeNode)treeObjects.SelectedItem;
+				// The selected node becomes the roots' selection, which opens its property sheet.
+				Globals.g_MFTDesktopRoots.SelectedTreeItem = SelectedTreeObj;
 				ScrollTreeNodeIntoView(SelectedTreeObj);
 				Globals.g_MainWindow.RaisePropChangeOnCanShowCreateRule();
 				Globals.g_MainWindow.RaisePropChangeOnCanShowCreateTriggerAction();
