@@ -4,6 +4,7 @@ using LandaRia;
 using MFTConnectorLib;
 using SPIComConfigLib;
 using SPIComServiceSetLib;
+using SPIStdEnumLib;
 
 namespace MFTFileStatus
 {
@@ -23,7 +24,9 @@ namespace MFTFileStatus
             {
                 RoutineIdx = SPIBaseSource.cSPI.SPIEnter(ModuleName + ".AppInit");
                 string HubName = "";
-                if (!ProcessCommandLine(ref HubName))
+                string HubAccessName = "";
+                string HubConnection = "";
+                if (!ProcessCommandLine(ref HubName, ref HubAccessName, ref HubConnection))
                     return false;
 
                 SPIComConfig ComConfig = new SPIComConfig(SPIBaseSource.cSPI, SPIBase.ProductIds.MFT);
@@ -34,7 +37,12 @@ namespace MFTFileStatus
                 new MFTUIDialogsLib.MFTUIDialogs(SPIBaseSource.cSPI, Globals.g_WPFThemes);
                 if (HubName.Length > 0)
                 {
-                    Globals.g_HubFromInit = new HubStatus(Globals.ConnectorSet.FindOrCreateMFTConnector(HubName));
+                    // The desktop passes its hub's connection as <binding>!<encryption>!<port>!<unused>.
+                    string[] Connection = HubConnection.Split('!');
+                    if (Connection.Length >= 3)
+                        ComConfig.AddConnection(HubName, HubAccessName, MFTEnums.AgentConfig_Flags.None, (MFTEnums.BindingTypes)Convert.ToInt32(Connection[0]),
+                            (MFTEnums.EncryptionTypes)Convert.ToInt32(Connection[1]), Convert.ToInt32(Connection[2]));
+                    Globals.g_HubFromInit = new HubStatus(Globals.ConnectorSet.FindOrCreateMFTConnector(HubName, HubAccessName));
                 }
                 return true;
             }
@@ -52,9 +60,11 @@ namespace MFTFileStatus
 
         /// <summary>
         /// Operands: /T trace, /TW wrapped trace, /TTB and /TTH trace detail, /P trace folder,
-        /// /D debug mode, /H hub to show, /E started from an endpoint, /L open the actions log.
+        /// /D debug mode, /H or /8 hub to show, /9 its access name, /5 its connection, /L open the
+        /// actions log, /E or /G open the actions log of a job run or a job group (as the desktop
+        /// starts this program for File Status and Display Job Log).
         /// </summary>
-        private bool ProcessCommandLine(ref string HubName)
+        private bool ProcessCommandLine(ref string HubName, ref string HubAccessName, ref string HubConnection)
         {
             int RoutineIdx = 0;
             StringBuilder Msg = new StringBuilder();
@@ -86,16 +96,26 @@ namespace MFTFileStatus
                             SPIBaseSource.cSPI.DebugMode = true;
                             break;
                         case "/H":
+                        case "/8":
                             HubName = OpValue;
                             break;
+                        case "/9":
+                            HubAccessName = OpValue;
+                            break;
+                        case "/5":
+                            HubConnection = OpValue;
+                            break;
                         case "/E":
-                            Globals.g_FromEndpoint = true;
+                            Globals.g_StartupLogQuery = new QueryDB.ActionsQueriesRow() { ExecId = Convert.ToInt64(OpValue), NumDays = 0 };
+                            break;
+                        case "/G":
+                            Globals.g_StartupLogQuery = new QueryDB.ActionsQueriesRow() { GroupId = new Guid(OpValue), NumDays = 0 };
                             break;
                         case "/L":
                             Globals.g_StartupLogQuery = new QueryDB.ActionsQueriesRow();
                             break;
                         case "/?":
-                            Globals.g_WPFThemes.DisplayAlert("/T  /TW  /TTB  /TTH  /P<trace folder>  /D  /H<hub>  /E  /L");
+                            Globals.g_WPFThemes.DisplayAlert("/T  /TW  /TTB  /TTH  /P<trace folder>  /D  /H<hub>  /8<hub>  /9<access name>  /5<binding>!<encryption>!<port>!  /E<run id>  /G<job group id>  /L");
                             return false;
                         default:
                             Msg.AppendLine(string.Format(SPIBaseSource.SPI_Msg(2841), Operand));

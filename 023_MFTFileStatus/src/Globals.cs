@@ -31,12 +31,12 @@ namespace MFTFileStatus
 
         /// <summary>The hubs identified in the connection configuration (LoadHubServers).</summary>
         internal static ObservableCollection<HubStatus> g_HubServers = new ObservableCollection<HubStatus>();
-        /// <summary>A hub named on the command line (/H), added to g_HubServers when the window loads.</summary>
+        /// <summary>A hub named on the command line (/H or /8), added to g_HubServers when the window loads.</summary>
         internal static HubStatus g_HubFromInit;
         internal static string g_LastHubServerNameUpper;
-        /// <summary>Set when the program is started from an endpoint (/E): Identify Hubs is hidden.</summary>
+        /// <summary>Set when the program is started from an endpoint (no operand sets it): Identify Hubs is hidden.</summary>
         internal static bool g_FromEndpoint;
-        /// <summary>An actions log query given on the command line, run once the first hub is loaded.</summary>
+        /// <summary>An actions log query given on the command line (/L, /E, /G), run once the first hub is loaded.</summary>
         internal static QueryDB.ActionsQueriesRow g_StartupLogQuery;
         internal static readonly object g_LockStatusItems = new object();
         /// <summary>Exports of the actions log are truncated to this many records.</summary>

@@ -64,6 +64,8 @@ namespace MFTFileStatus
                 Request.VolumeId = SelectedQuery.VolumeId;
                 Request.ParentFolderId = SelectedQuery.FolderId;
                 Request.FileId = SelectedQuery.FileId;
+                Request.ExecId = SelectedQuery.ExecId;
+                Request.GroupId = SelectedQuery.GroupId;
                 Request.LowDate = (SelectedQuery.NumDays > 0 || SelectedQuery.NumHours > 0) ?
                     DateTime.UtcNow.AddDays(-SelectedQuery.NumDays).AddHours(-SelectedQuery.NumHours) : SelectedQuery.DateLow;
                 Request.HighDate = SelectedQuery.DateHigh;

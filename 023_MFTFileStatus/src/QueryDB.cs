@@ -21,6 +21,9 @@ namespace MFTFileStatus
             public long FolderId { get; set; }
             public long FileId { get; set; }
             public int Flags { get; set; }
+            /// <summary>A run of a job (its ExecId) or a job group whose actions are listed, as the desktop names them.</summary>
+            public long ExecId { get; set; }
+            public Guid GroupId { get; set; }
         }
 
         /// <summary>Filters of an alerts query.</summary>
