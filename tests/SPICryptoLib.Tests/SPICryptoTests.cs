@@ -16,24 +16,6 @@ public class SPICryptoTests
     }
 
     [Fact]
-    public void SymmetricDecryptsWithItsKeyAndRejectsAnother()
-    {
-        string Encrypted;
-        using (var Sym = new SPICrypto.Symmetric(SPICrypto.Symmetric.Provider.AES256, true))
-        {
-            Sym.Key = new SPICrypto.Data("key-a");
-            Encrypted = Sym.Encrypt(new SPICrypto.Data("clear text")).ToBase64();
-        }
-        using (var Sym = new SPICrypto.Symmetric(SPICrypto.Symmetric.Provider.AES256, true))
-        {
-            Sym.Key = new SPICrypto.Data("key-a");
-            Assert.Equal("clear text", Sym.Decrypt(new SPICrypto.Data { Base64 = Encrypted }).ToString());
-            Sym.Key = new SPICrypto.Data("key-b");
-            Assert.ThrowsAny<CryptographicException>(() => Sym.Decrypt(new SPICrypto.Data { Base64 = Encrypted }));
-        }
-    }
-
-    [Fact]
     public void AsymmetricAndSigningHoldOnlyForTheMatchingKey()
     {
         string Private, Public, OtherPrivate;

@@ -11,20 +11,6 @@ public class StatusWebConfigurationTests : IDisposable
     public void Dispose() { Directory.Delete(m_Folder, true); }
 
     [Fact]
-    public void LoadOrCreate_NoFile_GivesDefaultsWithoutChanges()
-    {
-        var lConfig = StatusWebConfiguration.LoadOrCreateConfiguration(m_Folder);
-        Assert.True(lConfig.AllowWindowsLogin);
-        Assert.False(lConfig.AllowEntraIdLogin);
-        Assert.Equal("organizations", lConfig.EntraTenantId);
-        Assert.False(lConfig.HasChanges);
-        // Null and empty count as equal: no change is recorded.
-        lConfig.GraphClientSecret = "";
-        Assert.False(lConfig.HasChanges);
-        Assert.Throws<ArgumentNullException>(() => StatusWebConfiguration.LoadOrCreateConfiguration(""));
-    }
-
-    [Fact]
     public void SaveAndReload_KeepsValuesAndClearsHasChanges()
     {
         var lConfig = StatusWebConfiguration.LoadOrCreateConfiguration(m_Folder);

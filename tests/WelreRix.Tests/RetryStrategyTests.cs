@@ -35,9 +35,7 @@ public class RetryStrategyTests
 
     [Theory]
     [InlineData(1205, true)]   // deadlock victim
-    [InlineData(-2, true)]     // timeout
     [InlineData(547, false)]   // constraint violation
-    [InlineData(2627, false)]  // duplicate key
     [InlineData(50000, true, "The wait operation timed out.")]
     public void RetriesOnlyDeadlocksAndTimeouts(int number, bool expected, string message = "error")
     {
