@@ -1,3 +1,4 @@
+using System;
 using System.Windows;
 using System.Windows.Controls;
 
@@ -39,6 +40,20 @@ namespace MFTDesktop {
             EventsSubscribed = true;
 
             Loaded += SmtpProfileControl_Loaded;
+            cmdSMTPServerCredentials.Click += cmdSMTPServerCredentials_Click;
+        }
+
+        private void cmdSMTPServerCredentials_Click(object sender, RoutedEventArgs e)
+        {
+            try {
+                if (DataContext == null) {
+                    return;
+                }
+                ((SmtpProfileObject)DataContext).SetSMTPServerCredentials();
+            }
+            catch (Exception ex) {
+                Globals.g_WPFThemes.DebugNotify(ex, this);
+            }
         }
     }
 

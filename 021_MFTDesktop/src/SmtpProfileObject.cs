@@ -95,6 +95,19 @@ namespace MFTDesktop
             }
         }
 
+        public string SMTPAddress
+        {
+            get { return m_SMTPAddress; }
+            set
+            {
+                if ((value ?? string.Empty).Trim(' ') != m_SMTPAddress)
+                {
+                    m_SMTPAddress = (value ?? string.Empty).Trim(' ');
+                    OnPropertyChanged("SMTPAddress");
+                }
+            }
+        }
+
         public int SMTPPort
         {
             get { return m_SMTPPort; }
@@ -186,7 +199,7 @@ namespace MFTDesktop
         #region General Overrides
 
         public override bool HasChanges { get { return base.HasChanges; } }
-        public override string ObjectName { get { return ""; } set { } }
+        public override string ObjectName { get { return m_SMTPProfileName; } set { SMTPProfileName = value; } }
         public override string ObjectTypeName { get { return "Smtp Profile"; } }
         public override string TreeNodeText { get { return ObjectName; } }
 

@@ -145,6 +145,25 @@ namespace Telerik.Windows.Controls
         }
     }
 
+    /// <summary>A combo box column: the cell's selected value is bound through DataMemberBinding, its choices through ItemsSourceBinding.</summary>
+    public class GridViewComboBoxColumn : GridViewBoundColumnBase
+    {
+        /// <summary>The binding of the cell's choices to the row item.</summary>
+        public BindingBase ItemsSourceBinding { get; set; }
+        public string DisplayMemberPath { get; set; }
+        public string SelectedValueMemberPath { get; set; }
+
+        protected override FrameworkElement CreateValueElement(bool editing)
+        {
+            var combo = new ComboBox { DisplayMemberPath = DisplayMemberPath, SelectedValuePath = SelectedValueMemberPath, IsHitTestVisible = editing };
+            if (ItemsSourceBinding != null)
+                combo.SetBinding(ItemsControl.ItemsSourceProperty, ItemsSourceBinding);
+            if (DataMemberBinding != null)
+                combo.SetBinding(System.Windows.Controls.Primitives.Selector.SelectedValueProperty, DataMemberBinding);
+            return combo;
+        }
+    }
+
     /// <summary>What starts a cell edit.</summary>
     [Flags]
     public enum GridViewEditTriggers { None = 0, CellClick = 1, Default = 2 }

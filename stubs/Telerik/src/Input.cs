@@ -72,6 +72,13 @@ namespace Telerik.Windows.Controls
     /// <summary>Date and time picker.</summary>
     public class RadDateTimePicker : Control
     {
+        public static readonly DependencyProperty SelectedValueProperty =
+            DependencyProperty.Register(nameof(SelectedValue), typeof(DateTime?), typeof(RadDateTimePicker),
+                new FrameworkPropertyMetadata(null, FrameworkPropertyMetadataOptions.BindsTwoWayByDefault));
+
+        /// <summary>The date and time picked, or null.</summary>
+        public DateTime? SelectedValue { get { return (DateTime?)GetValue(SelectedValueProperty); } set { SetValue(SelectedValueProperty, value); } }
+
         /// <summary>The culture whose formats the picker shows.</summary>
         public CultureInfo Culture { get; set; } = CultureInfo.CurrentCulture;
     }
