@@ -296,7 +296,7 @@ namespace MFTDbHistoryLib
                SQLconnStrBldr.TrustServerCertificate = ((Options & InitializeHistoryDBOptions.TrustServerCertificate) != 0);
             }
             SQLconnStrBldr.MaxPoolSize = 1000;
-            SQLconnStrBldr.TransparentNetworkIPResolution = false;
+            EntityHelper.DisableTransparentNetworkIPResolution(SQLconnStrBldr);
 
             // SQL authentication is used only when a second credential is present. Otherwise
             // Windows authentication is used, and Register1 is ignored.
@@ -475,7 +475,7 @@ namespace MFTDbHistoryLib
                SQLconnStrBldr.TrustServerCertificate = ((Options & InitializeHistoryDBOptions.TrustServerCertificate) != 0);
             }
             SQLconnStrBldr.MaxPoolSize = 1000;
-            SQLconnStrBldr.TransparentNetworkIPResolution = false;
+            EntityHelper.DisableTransparentNetworkIPResolution(SQLconnStrBldr);
 
             if (!string.IsNullOrEmpty(Register2))
             {
@@ -508,7 +508,7 @@ namespace MFTDbHistoryLib
                   SQLconnStrBldr2.ConnectRetryCount = 2;
                   SQLconnStrBldr2.ConnectTimeout = 30;
                   SQLconnStrBldr2.MaxPoolSize = 1000;
-                  SQLconnStrBldr2.TransparentNetworkIPResolution = false;
+                  EntityHelper.DisableTransparentNetworkIPResolution(SQLconnStrBldr2);
 
                   if ((Register2 ?? "").Length > 0)
                   {

@@ -204,7 +204,7 @@ public partial class MFTDbHub
 
             // A large pool limit and disabled TNIR apply on every attempt.
             connectionStringBuilder.MaxPoolSize = 1000;
-            connectionStringBuilder.TransparentNetworkIPResolution = false;
+            EntityHelper.DisableTransparentNetworkIPResolution(connectionStringBuilder);
 
             // A non-empty password selects SQL authentication. An empty one, whether no
             // credentials were stored or decryption produced nothing, selects Windows integrated

@@ -408,7 +408,7 @@ namespace MFTDbHubLib
                 }
                 
                 SCSB.MaxPoolSize = 1000;
-                SCSB.TransparentNetworkIPResolution = false;
+                EntityHelper.DisableTransparentNetworkIPResolution(SCSB);
                 // A non-empty Register2 selects SQL login with Register1 and Register2. Otherwise
                 // Windows authentication is used.
                 if ((Register2 ?? string.Empty).Length > 0)
@@ -441,7 +441,7 @@ namespace MFTDbHubLib
                         SCSB2.ConnectRetryCount = 2;
                         SCSB2.ConnectTimeout = 30;
                         SCSB2.MaxPoolSize = 1000;
-                        SCSB2.TransparentNetworkIPResolution = false;
+                        EntityHelper.DisableTransparentNetworkIPResolution(SCSB2);
                         if ((Register2 ?? string.Empty).Length > 0)
                         {
                             SCSB2.IntegratedSecurity = false;

@@ -36,6 +36,19 @@ namespace WelreRix {
         }
 
         /// <summary>
+        /// Turns off transparent network IP resolution where the runtime has the setting; Mono's
+        /// SqlConnectionStringBuilder throws NotImplementedException for it, and the rest of the
+        /// connection string still serves there.
+        /// </summary>
+        public static void DisableTransparentNetworkIPResolution(SqlConnectionStringBuilder Builder) {
+            try {
+                Builder.TransparentNetworkIPResolution = false;
+            }
+            catch (NotImplementedException) {
+            }
+        }
+
+        /// <summary>
         /// The first SqlException in the exception's inner chain (aggregates included), or null.
         /// </summary>
         public static SqlException FindSQLException(Exception exception) {

@@ -914,7 +914,7 @@ namespace SyncSQLDBLib
                 ConnectionString.AsynchronousProcessing = true;
                 ConnectionString.ConnectRetryCount = 2;
                 ConnectionString.MaxPoolSize = 200;
-                ConnectionString.TransparentNetworkIPResolution = false;
+                EntityHelper.DisableTransparentNetworkIPResolution(ConnectionString);
                 if ((Register2 ?? string.Empty).Length > 0)
                 {
                     ConnectionString.IntegratedSecurity = false;
@@ -944,7 +944,7 @@ namespace SyncSQLDBLib
                         MasterConnectionString.AsynchronousProcessing = true;
                         MasterConnectionString.ConnectRetryCount = 2;
                         MasterConnectionString.MaxPoolSize = 200;
-                        MasterConnectionString.TransparentNetworkIPResolution = false;
+                        EntityHelper.DisableTransparentNetworkIPResolution(MasterConnectionString);
                         if ((Register2 ?? string.Empty).Length > 0)
                         {
                             MasterConnectionString.IntegratedSecurity = false;

@@ -1133,7 +1133,7 @@ namespace SyncSQLDBLib
                     ConnectionString.AsynchronousProcessing = true;
                     ConnectionString.ConnectRetryCount = 2;
                     ConnectionString.MaxPoolSize = 200;
-                    ConnectionString.TransparentNetworkIPResolution = false;
+                    EntityHelper.DisableTransparentNetworkIPResolution(ConnectionString);
                     // An empty password selects Windows integrated security, even when a user name
                     // is present.
                     if ((Password ?? string.Empty).Length > 0)
