@@ -371,6 +371,20 @@ namespace MFTDbHubLib
         public string HubName => _HubName;
 
         /// <summary>
+        /// The hub model's create script without the history tables (FileIdDefinitions, FileStates,
+        /// JobStatistics, QueuedFolderScans, RootCheckpoints): CreateHubDatabaseAsync then creates
+        /// the hub's history in the same database, which creates them and refuses a database that
+        /// already has them.
+        /// </summary>
+        private static string HubCreateTableScript(System.Data.Entity.Core.Objects.ObjectContext HubContext)
+        {
+            string[] HistoryTables = { "FileIdDefinitions", "FileStates", "JobStatistics", "QueuedFolderScans", "RootCheckpoints" };
+            // The script holds one "create table [dbo].[Name] (...);" statement per table.
+            return string.Join("create table ", HubContext.CreateDatabaseScript().Split(new[] { "create table " }, StringSplitOptions.None)
+                .Where(Table => !HistoryTables.Any(Name => Table.StartsWith("[dbo].[" + Name + "] "))));
+        }
+
+        /// <summary>
         /// Creates and seeds a hub database, then creates the matching history database. Errors are
         /// returned in the response rather than thrown.
         /// </summary>
@@ -500,7 +514,7 @@ namespace MFTDbHubLib
                     using (SqlConnection SQLconn = new SqlConnection(DBProviderConnectionString))
                     {
                         var objectContext = (EntitiesContext as System.Data.Entity.Infrastructure.IObjectContextAdapter).ObjectContext;
-                        string CreateTableScript = objectContext.CreateDatabaseScript();
+                        string CreateTableScript = HubCreateTableScript(objectContext);
                         await SQLconn.OpenAsync();
                         if (SPIBaseSource.cSPI.cSPILog.LogIsActive)
                             SPIBaseSource.cSPI.cSPILog.InsertMsg("Creating tables:" + Environment.NewLine + CreateTableScript, true, true);

@@ -6,6 +6,7 @@ using System.Data.Entity.Core.Objects;
 using System.Data.Entity.Infrastructure;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using LandaRia;
 using MFTDbHubLib;
 using Xunit;
@@ -31,10 +32,21 @@ public class HubModelTests
                 var ospace = oc.MetadataWorkspace.GetItem<EntityType>(p.PropertyType.GetGenericArguments()[0].FullName, DataSpace.OSpace);
                 Assert.Equal(ospace.Name, oc.MetadataWorkspace.GetEdmSpaceType(ospace).Name);
             }
-            string script = oc.CreateDatabaseScript();
+            // The hub's own create script: the history tables are left to the history created after it.
+            string script = (string)typeof(MFTDbHub).GetMethod("HubCreateTableScript", BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, new object[] { oc });
+            Assert.StartsWith("create table [dbo].[AccessKeys]", script);
             Assert.Contains("create table [dbo].[SPI_Control]", script);
             Assert.Contains("create table [dbo].[Security]", script);
+            foreach (var history in new[] { "FileIdDefinitions", "FileStates", "JobStatistics", "QueuedFolderScans", "RootCheckpoints" })
+                Assert.DoesNotContain("[dbo].[" + history + "]", script);
         }
+    }
+
+    /// <summary>The history created with a new hub database has the DbId its opening (OpenAllHistoryDatabasesAsync) checks for: 0.</summary>
+    [Fact]
+    public void NewHubHistoryHasTheDbIdItIsOpenedWith()
+    {
+        Assert.Equal(0, typeof(MFTDbHub).Assembly.GetType("MFTDbHubLib.HubModel").GetField("hubN", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null));
     }
 
     /// <summary>SaveMFTDbConfig writes the MRU file only when every new row has Register1; a new hub's DbMRUList reads it back newest first.</summary>
