@@ -84,7 +84,9 @@ namespace MFTDbUpgrade74
 
                 SPIComConfigLib.SPIComConfig cConfigs = new SPIComConfigLib.SPIComConfig(SPIBaseSource.cSPI);
                 g_cMFTDb = new MFTDbHubLib.MFTDbHub(SPIBaseSource.cSPI, cConfigs, g_WPFThemes);
-                LandaRia.SPIException cExcept = await g_cMFTDb.ValidateDBAsync(MFTDbHub.ValidateDB_Options.NoParams, null, this);
+                // The version 73 database this program converts opens only with AcceptPriorVersion,
+                // which leaves it at 73 for the conversion below.
+                LandaRia.SPIException cExcept = (await g_cMFTDb.InitializeHubDBAsync(MFTDbHub.InitializeHubDBOptions.AcceptPriorVersion)).MELRADEXEx;
 
                 if (cExcept != null)
                 {
