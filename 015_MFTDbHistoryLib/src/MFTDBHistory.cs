@@ -2030,9 +2030,7 @@ namespace MFTDbHistoryLib
          TrustServerCertificate = 0x02,
          EncryptConnectionOptional = 0x04,
          EncryptConnectionMandatory = 0x08,
-         EncryptConnectionStrict = 0x10,
-         VerifyOnlyIfConnected = 0x20,
-         LoadDatabaseCreds = 0x40
+         EncryptConnectionStrict = 0x10
       }
       /// <summary>
       /// Second argument of SPICrypto.Symmetric.TranslateTo/TranslateFrom for the history database's

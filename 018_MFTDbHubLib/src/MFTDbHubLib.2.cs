@@ -160,7 +160,7 @@ namespace MFTDbHubLib
                 // returned without initialization and without any check that the database exists.
                 if (DbId == 0)
                 {
-                    InitResponse = await cDBHist.InitializeHistoryDBAsync(MFTDBHistory.InitializeHistoryDBOptions.VerifyOnlyIfConnected, "", "", "", "", "");
+                    InitResponse = await cDBHist.InitializeHistoryDBAsync(MFTDBHistory.InitializeHistoryDBOptions.None, "", "", "", "", "");
                 }
 
                 // Did something bad happen?
@@ -277,7 +277,7 @@ namespace MFTDbHubLib
                                 UserName = SPICrypto.Symmetric.TranslateFrom(HistDBRecord.DBReg1, (int)MFTDBHistory.EncryptKey.Private);
                                 Password = SPICrypto.Symmetric.TranslateFrom(HistDBRecord.DBReg2, (int)MFTDBHistory.EncryptKey.PrivatePwd);
                             }
-                            var InitStatus = await clsHistory.InitializeHistoryDBAsync(MFTDBHistory.InitializeHistoryDBOptions.VerifyOnlyIfConnected,
+                            var InitStatus = await clsHistory.InitializeHistoryDBAsync(MFTDBHistory.InitializeHistoryDBOptions.None,
                                 HistDBRecord.DBServer, HistDBRecord.DBFailoverServer, HistDBRecord.DBDatabase, UserName, Password);
                             // A history connection failure does not stop the delete: the error is
                             // kept in HistorySPIEx, SPIEx stays null, and the history rows for
@@ -505,7 +505,7 @@ namespace MFTDbHubLib
                     ServerName = SPICrypto.Symmetric.TranslateFrom(HistDBRecord.DBReg1, (int)MFTDBHistory.EncryptKey.Private);
                     Password = SPICrypto.Symmetric.TranslateFrom(HistDBRecord.DBReg2, (int)MFTDBHistory.EncryptKey.PrivatePwd);
                 }
-                var InitStatus = await clsHistory.InitializeHistoryDBAsync(MFTDBHistory.InitializeHistoryDBOptions.VerifyOnlyIfConnected,
+                var InitStatus = await clsHistory.InitializeHistoryDBAsync(MFTDBHistory.InitializeHistoryDBOptions.None,
                     HistDBRecord.DBServer, HistDBRecord.DBFailoverServer, HistDBRecord.DBDatabase, ServerName, Password);
                 // Initialization errors are dropped here; the caller sees only a null result and
                 // cannot tell a missing record from a failed connection.

@@ -110,7 +110,7 @@ namespace MFTDbUILib
 					NewDBItem.cHistDB = new MFTDBHistory(SPIBaseSource.cSPI, MFTDbUI.g_MFTDBHub.HubId, MFTDbUI.g_MFTDBHub.HubDBGuid, 0);
 					// Unlike the extra databases, this has no local catch. A failure here, or
 					// while loading its jobs, ends the whole load with false.
-					await NewDBItem.cHistDB.InitializeHistoryDBAsync(MFTDBHistory.InitializeHistoryDBOptions.LoadDatabaseCreds, cSqlCSB.DataSource, cSqlCSB.FailoverPartner, cSqlCSB.InitialCatalog, cSqlCSB.UserID, cSqlCSB.Password);
+					await NewDBItem.cHistDB.InitializeHistoryDBAsync(MFTDBHistory.InitializeHistoryDBOptions.None, cSqlCSB.DataSource, cSqlCSB.FailoverPartner, cSqlCSB.InitialCatalog, cSqlCSB.UserID, cSqlCSB.Password);
 					using (var HistWrapper = NewDBItem.cHistDB.CreateMFTHistoryEntitiesWrapper(System.Data.IsolationLevel.ReadCommitted, false))
 					{
 						var HistContext = HistWrapper.MFTHistoryEntities;
@@ -152,7 +152,7 @@ namespace MFTDbUILib
 							NewDBItem.cHistDB = new MFTDBHistory(SPIBaseSource.cSPI, MFTDbUI.g_MFTDBHub.HubId, MFTDbUI.g_MFTDBHub.HubDBGuid, DBHist.DbId);
 							var UsrName = SPICryptoLib.SPICrypto.Symmetric.TranslateFrom(DBHist.DBReg1, 1);
 							var Pwd = SPICryptoLib.SPICrypto.Symmetric.TranslateFrom(DBHist.DBReg2, 2);
-							await NewDBItem.cHistDB.InitializeHistoryDBAsync(MFTDBHistory.InitializeHistoryDBOptions.LoadDatabaseCreds, DBHist.DBServer, DBHist.DBFailoverServer, DBHist.DBDatabase, UsrName, Pwd);
+							await NewDBItem.cHistDB.InitializeHistoryDBAsync(MFTDBHistory.InitializeHistoryDBOptions.None, DBHist.DBServer, DBHist.DBFailoverServer, DBHist.DBDatabase, UsrName, Pwd);
 
 							using (var HistWrapper = NewDBItem.cHistDB.CreateMFTHistoryEntitiesWrapper(System.Data.IsolationLevel.ReadCommitted, false))
 							{
