@@ -1030,6 +1030,19 @@ namespace MFTUtil
                     return;
                 }
 
+                // "Create MFT Database" reads the source's DBVersion through cAdoNet, so this path
+                // opens the source there too, as the older database's path does.
+                if (Globals.cAdoNet != null)
+                {
+                    Globals.cAdoNet.CloseDB(false);
+                    Globals.cAdoNet.Dispose();
+                }
+                Globals.cAdoNet = new MELRADEXAdoNet(SPIBaseSource.cSPI) { Register1 = databaseobj_mru.Register1, Register2 = databaseobj_mru.Register2 };
+                Globals.cSyncDBAccess = new SyncDBAccess(SPIBaseSource.cSPI, Globals.cAdoNet);
+                Globals.cAdoNet.SaveConnectionInfo("", databaseobj_mru.SQLFailoverPartner, "", databaseobj_mru.SQLInstanceName, databaseobj_mru.DatabaseName);
+                bool bConnected = false;
+                Globals.cAdoNet.OpenDatabase("", ref bConnected);
+
                 SureSyncDBName = string.Format("{0} on {1}", databaseobj_mru.DatabaseName, databaseobj_mru.SQLInstanceName);
                 panelOpenSureSyncDB.Visibility = System.Windows.Visibility.Collapsed;
                 grpMFTDB.Visibility = System.Windows.Visibility.Visible;
