@@ -57,9 +57,9 @@ public partial class MFTDbHub
                     if (SPIBaseSource.cSPI.cSPILog.LogIsActive)
                         SPIBaseSource.cSPI.cSPILog.InsertMsg(String.Format("MRUItem.DBConfigId={0} was not found in the database configuration file. ", MRUItem.DBConfigId), true);
 
-                    // An MRU item missing from the config file still opens through a new,
-                    // unattached row built from the item. It uses the default machine-certificate
-                    // lookup.
+                    // An MRU item missing from the config file opens through a new row built
+                    // from the item, added to the file once the open succeeds. It uses the
+                    // default machine-certificate lookup.
                     DBConfigRow = MftDBDataSet.DBConfig.NewDBConfigRow(); 
                     DBConfigRow.CertFindType = (int)X509FindType.FindBySubjectDistinguishedName;
                     DBConfigRow.CertMatchValue = String.Format("CN={0}, O=Example Vendor","SPIMFT-" + MachineName.LocalMachine.ComputerName);
@@ -542,6 +542,11 @@ public partial class MFTDbHub
                 if (!await OpenAllHistoryDatabasesAsync(IHR, Options, DBConfigRow, m_RegisterKey, varDBUser, varDBPwd))
                     return IHR;
             }
+
+            // A row built from an MRU item missing from the configuration file joins it once the
+            // database has opened, so the MRU list and the saved file include it.
+            if (DBConfigRow.RowState == DataRowState.Detached)
+                MftDBDataSet.DBConfig.AddDBConfigRow(DBConfigRow);
 
             DateTime ExpireMRUDate = DateTime.UtcNow.AddYears(-1);
 

@@ -153,8 +153,8 @@ namespace MFTDbUILib
                         SqlOnlyForHub = ConfigRow.SqlOnlyForHub
                     };
 
-                    // A newly created database needs no further initialization.
-                    if (CreateDB == false)
+                    // A newly created database is opened too, so that it joins the configuration
+                    // file and the MRU list as a chosen one does.
                     {
                         MFTDbHubLib.MFTDbHub.InitializeHubDBOptions AnsFlags = 0;
                         // An existing hub record for this database is replaced instead of causing

@@ -95,8 +95,16 @@ namespace MFTUtil
 
                 Globals.g_cMFTDb = new MFTDbHubLib.MFTDbHub(SPIBaseSource.cSPI, cSPIComConfig, Globals.g_WPFThemes, "");
                 // A non-null result from ValidateDBAsync means validation or creation did not
-                // succeed, so the handler stops before touching the entities or the hub.
-                if (await Globals.g_cMFTDb.ValidateDBAsync(MFTDbHubLib.MFTDbHub.ValidateDB_Options.ValidateOrCreateBase) != null)
+                // succeed, so the handler stops before touching the entities or the hub. With no
+                // database configured on this machine, the database dialog opens or creates one
+                // first, and the validation runs again.
+                MFTDbHubLib.MFTDbHub.MftDbClientStatus cStatus = await Globals.g_cMFTDb.ValidateDBAsync(MFTDbHubLib.MFTDbHub.ValidateDB_Options.ValidateOrCreateBase);
+                if (cStatus != null && Globals.g_cMFTDb.DbMRUList.Count == 0 &&
+                    (await new MFTDbUILib.MFTDbUI(SPIBaseSource.cSPI, Globals.g_WPFThemes, Globals.g_cMFTDb).DisplayOpenDatabaseDialogAsync(MFTDbUILib.MFTDbUI.OpenDatabaseOptions.UpdateMRUList, this)).HubDBOpened)
+                {
+                    cStatus = await Globals.g_cMFTDb.ValidateDBAsync(MFTDbHubLib.MFTDbHub.ValidateDB_Options.ValidateOrCreateBase);
+                }
+                if (cStatus != null)
                 {
                     return;
                 }
