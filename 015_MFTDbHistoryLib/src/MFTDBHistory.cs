@@ -296,7 +296,7 @@ namespace MFTDbHistoryLib
                SQLconnStrBldr.TrustServerCertificate = ((Options & InitializeHistoryDBOptions.TrustServerCertificate) != 0);
             }
             SQLconnStrBldr.MaxPoolSize = 1000;
-            SQLconnStrBldr.TransparentNetworkIPResolution = false;
+            EntityHelper.DisableTransparentNetworkIPResolution(SQLconnStrBldr);
 
             // SQL authentication is used only when a second credential is present. Otherwise
             // Windows authentication is used, and Register1 is ignored.
@@ -475,7 +475,7 @@ namespace MFTDbHistoryLib
                SQLconnStrBldr.TrustServerCertificate = ((Options & InitializeHistoryDBOptions.TrustServerCertificate) != 0);
             }
             SQLconnStrBldr.MaxPoolSize = 1000;
-            SQLconnStrBldr.TransparentNetworkIPResolution = false;
+            EntityHelper.DisableTransparentNetworkIPResolution(SQLconnStrBldr);
 
             if (!string.IsNullOrEmpty(Register2))
             {
@@ -508,7 +508,7 @@ namespace MFTDbHistoryLib
                   SQLconnStrBldr2.ConnectRetryCount = 2;
                   SQLconnStrBldr2.ConnectTimeout = 30;
                   SQLconnStrBldr2.MaxPoolSize = 1000;
-                  SQLconnStrBldr2.TransparentNetworkIPResolution = false;
+                  EntityHelper.DisableTransparentNetworkIPResolution(SQLconnStrBldr2);
 
                   if ((Register2 ?? "").Length > 0)
                   {
@@ -2030,9 +2030,7 @@ namespace MFTDbHistoryLib
          TrustServerCertificate = 0x02,
          EncryptConnectionOptional = 0x04,
          EncryptConnectionMandatory = 0x08,
-         EncryptConnectionStrict = 0x10,
-         VerifyOnlyIfConnected = 0x20,
-         LoadDatabaseCreds = 0x40
+         EncryptConnectionStrict = 0x10
       }
       /// <summary>
       /// Second argument of SPICrypto.Symmetric.TranslateTo/TranslateFrom for the history database's
