@@ -20,7 +20,7 @@ public class SyncModelTests
         {
             Metadata = "res://*/SyncDBModel.csdl|res://*/SyncDBModel.ssdl|res://*/SyncDBModel.msl",
             Provider = "System.Data.SqlClient",
-            ProviderConnectionString = "Data Source=127.0.0.1;Initial Catalog=SureSync;Integrated Security=true"
+            ProviderConnectionString = "Data Source=127.0.0.1;Initial Catalog=SyncDB;Integrated Security=true"
         };
         using (var oc = new ObjectContext(new EntityConnection(csb.ConnectionString)) { DefaultContainerName = nameof(SureSyncEntities) })
         {
