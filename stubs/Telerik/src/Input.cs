@@ -72,6 +72,20 @@ namespace Telerik.Windows.Controls
     /// <summary>Date and time picker.</summary>
     public class RadDateTimePicker : Control
     {
+        public static readonly DependencyProperty SelectedValueProperty = DependencyProperty.Register(nameof(SelectedValue), typeof(DateTime?), typeof(RadDateTimePicker),
+            new FrameworkPropertyMetadata(null, FrameworkPropertyMetadataOptions.BindsTwoWayByDefault));
+        public static readonly DependencyProperty SelectedDateProperty = DependencyProperty.Register(nameof(SelectedDate), typeof(DateTime?), typeof(RadDateTimePicker),
+            new FrameworkPropertyMetadata(null, FrameworkPropertyMetadataOptions.BindsTwoWayByDefault));
+        public static readonly DependencyProperty SelectedTimeProperty = DependencyProperty.Register(nameof(SelectedTime), typeof(TimeSpan?), typeof(RadDateTimePicker),
+            new FrameworkPropertyMetadata(null, FrameworkPropertyMetadataOptions.BindsTwoWayByDefault));
+
+        /// <summary>The date and time chosen.</summary>
+        public DateTime? SelectedValue { get { return (DateTime?)GetValue(SelectedValueProperty); } set { SetValue(SelectedValueProperty, value); } }
+        /// <summary>The date chosen.</summary>
+        public DateTime? SelectedDate { get { return (DateTime?)GetValue(SelectedDateProperty); } set { SetValue(SelectedDateProperty, value); } }
+        /// <summary>The time of day chosen.</summary>
+        public TimeSpan? SelectedTime { get { return (TimeSpan?)GetValue(SelectedTimeProperty); } set { SetValue(SelectedTimeProperty, value); } }
+
         /// <summary>The culture whose formats the picker shows.</summary>
         public CultureInfo Culture { get; set; } = CultureInfo.CurrentCulture;
     }
