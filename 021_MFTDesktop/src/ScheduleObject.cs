@@ -2105,9 +2105,12 @@ namespace MFTDesktop
                 //Recurrence Controls..
                 m_RecurrencePatternString = m_ScheduleEntity.Recurrence;
                 CacheOriginalPropertyValue("RecurrencePatternString", RaiseChangeEvents);
-                // The return value of TryParse is ignored. The Frequency and other reads below
-                // assume it produced a pattern.
-                RecurrencePatternHelper.TryParseRecurrencePattern(m_RecurrencePatternString, out m_RecurrencePattern);
+                // An empty Recurrence (the Manual Start schedule) reads as a pattern with no
+                // frequency, the manual (Custom) type.
+                if (!RecurrencePatternHelper.TryParseRecurrencePattern(m_RecurrencePatternString, out m_RecurrencePattern))
+                {
+                    m_RecurrencePattern = new RecurrencePattern(null, RecurrenceDays.None, RecurrenceFrequency.None, 1, null, null, null, null);
+                }
 
                 m_RecurrenceFrequency = m_RecurrencePattern.Frequency;
                 CacheOriginalPropertyValue("RecurrenceFrequency", RaiseChangeEvents);
@@ -2328,11 +2331,14 @@ namespace MFTDesktop
         {
             try
             {
-                // The type is cleared first so that a frequency missing from the switch (Hourly,
-                // None) leaves type 0 rather than the previous type.
+                // The type is cleared first so that a frequency missing from the switch (Hourly)
+                // leaves type 0 rather than the previous type.
                 this.m_RecurrenceType = 0;
                 switch (this.RecurrenceFrequency)
                 {
+                    case RecurrenceFrequency.None: // manual start, the reverse of Custom
+                        m_RecurrenceType = RecurrenceType.Custom;
+                        break;
                     case RecurrenceFrequency.Daily: //Every Weekday
                         m_RecurrenceType = RecurrenceType.Daily;
                         // A daily or weekly pattern whose mask is exactly WeekDays is shown as the
