@@ -49,6 +49,9 @@ namespace TallaRen
             bool TryAgain;
             int RetryCount = 0;
             string SaveLogTaskId = SPIBaseSource.cSPI.LogTaskId;
+            // The hub, and this computer's service when it runs in this process, answer through the
+            // in-process bus, as FileIOConnectToServiceAsync connects them.
+            bool ViaServiceBus = m_Connector.IsHubService || (m_Connector.OnLocalMachine && SPIIOBus.ptrFileIOService != null);
 
             do
             {
@@ -78,7 +81,7 @@ namespace TallaRen
                             }
                         }
                     }
-                    else if (!m_Connector.IsHubService && m_Connector.UseDirectConnection && !FileIOConnectionSet.FileIOAnyDirectConnections())
+                    else if (!ViaServiceBus && m_Connector.UseDirectConnection && !FileIOConnectionSet.FileIOAnyDirectConnections())
                     {
                         string msg = $"{MachineName.LocalMachine.ComputerName} does not have a direct connection with the Communications Agent I/O Service on '{m_Connector.DisplayTraceName}'. ";
                         throw new SPIException(SPIBaseSource.cSPI, false, null, 0, msg, SPIBase.EventSeverity.Error, SPIBase.EventCategory.CommunicationClient);
@@ -86,7 +89,7 @@ namespace TallaRen
 
                     if (MELRADEXEx == null)
                     {
-                        if (m_Connector.IsHubService)
+                        if (ViaServiceBus)
                         {
                             Response = SPIIOBus.GetServiceStatus(m_ConnectorSet.JobId, (int)SPIBaseSource.cSPI.SPIProgramId, MachineName.LocalMachine.ComputerName);
                             // The hub call can change the log task id, so it is restored straight
