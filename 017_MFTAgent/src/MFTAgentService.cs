@@ -243,6 +243,7 @@ namespace MFTAgent
                 if (m_FileJrnl != null) { m_FileJrnl.Dispose(); m_FileJrnl = null; }
                 if (m_FileIOService != null) { m_FileIOService.Dispose(); m_FileIOService = null; }
                 if (m_StatusService != null) { m_StatusService.Dispose(); m_StatusService = null; }
+                if (m_ServiceBus != null) { m_ServiceBus.Dispose(); m_ServiceBus = null; }
 
                 // The service set is disposed after the individual services.
                 if (m_ServiceSet != null) { m_ServiceSet.Dispose(); m_ServiceSet = null; }
@@ -566,6 +567,7 @@ namespace MFTAgent
                 if (m_FileIOService != null) { m_FileIOService.Dispose(); m_FileIOService = null; }
                 if (m_FileJrnl != null) { m_FileJrnl.Dispose(); m_FileJrnl = null; }
                 if (m_StatusService != null) { m_StatusService.Dispose(); m_StatusService = null; }
+                if (m_ServiceBus != null) { m_ServiceBus.Dispose(); m_ServiceBus = null; }
 
                 if (m_ServiceSet != null) { m_ServiceSet.Dispose(); m_ServiceSet = null; }
             }
