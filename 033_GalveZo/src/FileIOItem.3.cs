@@ -362,15 +362,19 @@ namespace GalveZo
 
             SafeFileHandle Handle;
 
-            // The returned handle may be invalid; callers must check it, as no error is raised
-            // here.
-            Handle = CreateFile(lpFileName, dwDesiredAccess, dwShareMode, lpSecurityAttributes, dwCreationDisposition, dwFlagsAndAttributes, hTemplateFile);
-
-            // The slot is freed as soon as the open completes, not when the handle is closed, so
-            // this limits concurrent open calls rather than open handles. If CreateFile throws,
-            // the slot is never released and the count stays raised.
-            s_LimitOpenCloses.Release();
-            Interlocked.Decrement(ref m_NumActiveFileOpens);
+            try
+            {
+                // The returned handle may be invalid; callers must check it, as no error is raised
+                // here.
+                Handle = CreateFile(lpFileName, dwDesiredAccess, dwShareMode, lpSecurityAttributes, dwCreationDisposition, dwFlagsAndAttributes, hTemplateFile);
+            }
+            finally
+            {
+                // The slot is freed as soon as the open completes or throws, not when the handle
+                // is closed, so this limits concurrent open calls rather than open handles.
+                s_LimitOpenCloses.Release();
+                Interlocked.Decrement(ref m_NumActiveFileOpens);
+            }
 
             if (SPIBaseSource.cSPI.cSPILog.LogIsActive)
                 SPIBaseSource.cSPI.cSPILog.InsertMsg($"Decremented open m_NumActiveFileOpens={m_NumActiveFileOpens:n0}, m_NumActiveFileCloses={m_NumActiveFileCloses:n0}");

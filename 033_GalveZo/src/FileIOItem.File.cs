@@ -301,6 +301,60 @@ namespace GalveZo
         }
 
         /// <summary>
+        /// Deletes the file with kernel32's DeleteFile on Windows, elsewhere with the framework's
+        /// call; false with LastError set (ERROR_FILE_NOT_FOUND when there is no such file).
+        /// </summary>
+        private bool DeleteFileByName(MELRADEXPathInfo FilePath)
+        {
+            if (SPIBase.IsWindows)
+            {
+                if (WinAPIs.DeleteFile(FilePath.InternalPath(false))) return true;
+                m_LastError = (WinAPIs.APIErrors)System.Runtime.InteropServices.Marshal.GetLastWin32Error();
+                return false;
+            }
+            try
+            {
+                if (!File.Exists(FilePath.FullPath))
+                {
+                    m_LastError = WinAPIs.APIErrors.ERROR_FILE_NOT_FOUND;
+                    return false;
+                }
+                File.Delete(FilePath.FullPath);
+                return true;
+            }
+            catch (Exception ex)
+            {
+                m_LastError = (WinAPIs.APIErrors)(System.Runtime.InteropServices.Marshal.GetHRForException(ex) & 0xFFFF);
+                return false;
+            }
+        }
+
+        /// <summary>
+        /// Renames a file or folder with kernel32's MoveFile on Windows, elsewhere with the
+        /// framework's calls; neither replaces an existing new name. False with LastError set.
+        /// </summary>
+        private bool MoveFileByName(MELRADEXPathInfo ExistingFileName, MELRADEXPathInfo NewFileName)
+        {
+            if (SPIBase.IsWindows)
+            {
+                if (WinAPIs.MoveFile(ExistingFileName.InternalPath(false), NewFileName.InternalPath(false))) return true;
+                m_LastError = (WinAPIs.APIErrors)System.Runtime.InteropServices.Marshal.GetLastWin32Error();
+                return false;
+            }
+            try
+            {
+                if (Directory.Exists(ExistingFileName.FullPath)) Directory.Move(ExistingFileName.FullPath, NewFileName.FullPath);
+                else File.Move(ExistingFileName.FullPath, NewFileName.FullPath);
+                return true;
+            }
+            catch (Exception ex)
+            {
+                m_LastError = (WinAPIs.APIErrors)(System.Runtime.InteropServices.Marshal.GetHRForException(ex) & 0xFFFF);
+                return false;
+            }
+        }
+
+        /// <summary>
         /// Carries out a file utility request on the open file: position, close, set dates,
         /// statistics (sizes and hash), or the hash of the named file.
         /// </summary>

@@ -441,9 +441,8 @@ namespace GalveZo
                         cSPI.cSPILog.InsertMsg($"Issuing DeleteFile for {FilePath.InternalPath(false)}");
                     }
 
-                    if (false == WinAPIs.DeleteFile(FilePath.InternalPath(false)))
+                    if (false == DeleteFileByName(FilePath))
                     {
-                        m_LastError = (APIErrors)Marshal.GetLastWin32Error();
                         if (cSPI.cSPILog.LogIsActive)
                         {
                             cSPI.cSPILog.InsertMsg($"Error attempting delete. Error={m_LastError} {SPIBaseW.DecodeAPIError((int)m_LastError)}, Path={FilePath.InternalPath(false)}");
@@ -499,7 +498,10 @@ namespace GalveZo
                                     break;
                                 }
 
-                                WinAPIs.SetFileAttributes(FilePath.InternalPath(false), 0);
+                                // Off Windows a read-only file does not stop its delete, so
+                                // there is no attribute to clear.
+                                if (IsWindows)
+                                    WinAPIs.SetFileAttributes(FilePath.InternalPath(false), 0);
 
                                 if (SPIBaseW.HighResTimer() < timeLimit)
                                 {
@@ -605,6 +607,14 @@ namespace GalveZo
                 System.Runtime.InteropServices.ComTypes.FILETIME lpLastAccessTime = new System.Runtime.InteropServices.ComTypes.FILETIME();
                 System.Runtime.InteropServices.ComTypes.FILETIME lpLastWriteTime = new System.Runtime.InteropServices.ComTypes.FILETIME();
 
+                // Off Windows the handle calls below (CreateFile, GetFileTime, SetFileTime,
+                // GetFileInformationByHandle) can't run: there the framework's rename keeps the
+                // dates itself, and the file ID is not read.
+                if (!IsWindows)
+                {
+                    PreserveDates = false;
+                }
+
                 #region
                 // The timestamps are read before the rename so they can be put back on the new
                 // name afterwards. If the file cannot be opened or read, PreserveDates is turned
@@ -690,10 +700,10 @@ namespace GalveZo
                         {
                             if (!DeleteFile(NewFileName, CopyStats, out SuccessDueToNotFound))	// make sure we delete it
                             {
-                                // After ACCESS_DENIED, opening the target exclusively records a
-                                // more specific error, such as a sharing violation, when the open
-                                // fails.
-                                if (m_LastError == APIErrors.ERROR_ACCESS_DENIED)
+                                // On Windows, after ACCESS_DENIED, opening the target exclusively
+                                // records a more specific error, such as a sharing violation, when
+                                // the open fails.
+                                if (m_LastError == APIErrors.ERROR_ACCESS_DENIED && IsWindows)
                                 {
                                     SafeFileHandle HandleToFileForDeleteError = ExecuteCreateFile(
                                         NewFileName.InternalPath(false),
@@ -733,9 +743,8 @@ namespace GalveZo
 
                     // MoveFile without replace flags fails if the target still exists, which is
                     // why the target was cleared above.
-                    if (false == WinAPIs.MoveFile(ExistingFileName.InternalPath(false), NewFileName.InternalPath(false)))
+                    if (false == MoveFileByName(ExistingFileName, NewFileName))
                     {
-                        m_LastError = (APIErrors)Marshal.GetLastWin32Error();
                         if (cSPI.cSPILog.LogIsActive)
                         {
                             cSPI.cSPILog.InsertMsg($"Rename error={m_LastError} {SPIBaseW.DecodeAPIError((int)m_LastError)}");
@@ -807,7 +816,7 @@ namespace GalveZo
                         }
                         else
                         {
-                            if (cSPI.IsMFT)
+                            if (cSPI.IsMFT && IsWindows)
                             {
                                 SafeFileHandle HandleToFileTouchMFT = ExecuteCreateFile(
                                     NewFileName.InternalPath(false),
