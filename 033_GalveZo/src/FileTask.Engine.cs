@@ -115,6 +115,7 @@ namespace GalveZo
         {
             m_ParentSourceAgent = m_TaskRequest.ServiceItem as ComServiceItem;
             m_ParentSourceId = m_TaskRequest.SourceId;
+            m_HashProvider = RequestHashProvider();
             foreach (ActionPath Dest in m_TaskRequest.ActionPaths.Where(ap => ap != null && !ap.IsSourcePath && ap.ActionResult == ActionPath.ActionResults.Pending && ap.ComServerNameUpper == m_TaskRequest.ComServerNameUpper))
             {
                 if (m_CopyLocalDest == null) m_CopyLocalDest = m_TaskRequest.Clone(false, true, true);
@@ -126,8 +127,28 @@ namespace GalveZo
                         m_CopyLocalFileIOItems.Add(Item.FileIOGuid, Item);
                 }
                 else
+                {
+                    // The open's error (a missing file, say) is the path's result, as in the other
+                    // actions; the path is no longer waiting for its hash.
+                    CreatePathEvent(Dest, SPIBase.EventSeverity.Error, SPIBase.EventCategory.ERR_FILE, "", Item.LastMELRADEXException, Item.LastError);
+                    Dest.ActionResult = ActionPath.ActionResults.Failure;
+                    m_CopyLocalDest.ActionPaths[Dest.IdxPath].ActionResult = ActionPath.ActionResults.Failure;
                     FileIOItem.DisposeFileIOClass(ref Item);
+                }
             }
+        }
+
+        /// <summary>
+        /// The hash the request asks for, SHA-256 before MD5 as the copy block task's copy state
+        /// takes it; else the task's own provider.
+        /// </summary>
+        private SPICryptoLib.SPICrypto.Hash.Provider RequestHashProvider()
+        {
+            if ((m_TaskRequest.Flags & FileTaskRequest.RequestFlags.HashSHA256Crypto) != 0)
+                return SPICryptoLib.SPICrypto.Hash.Provider.SHA256;
+            if ((m_TaskRequest.Flags2 & FileTaskRequest.RequestFlags2.UseMD5ToHashFile) != 0)
+                return SPICryptoLib.SPICrypto.Hash.Provider.MD5;
+            return m_HashProvider;
         }
 
         /// <summary>
@@ -280,7 +301,7 @@ namespace GalveZo
                 return false;
             }
             FileIO.FileStream.SetLength(0);                                     // Plain deltas need no seed data: the whole file comes from the source.
-            FileIO.InitializeNewHash(m_HashProvider);
+            FileIO.InitializeNewHash(RequestHashProvider());
             NumStreams = 1;
             TotalDataBytes = FileIO.FileStream.Length;
             ActionPath.ActionResult = ActionPath.ActionResults.Initialized;
