@@ -1689,10 +1689,12 @@ namespace LandaRia
                         shownProgflow.Append(Environment.NewLine);
                         shownProgflow.Append("ProgFlow: ");
 
-                        foreach (ProgFlowStackEntry EntryInList in ts.ProgFlow)
+                        // A snapshot, as another thread of the task can change ProgFlow meanwhile
+                        // (a slot it is clearing can show as null).
+                        foreach (ProgFlowStackEntry EntryInList in ts.ProgFlow.ToArray())
                         {
                             shownProgflow.Append(Environment.NewLine);
-                            shownProgflow.AppendFormat("    {0}", EntryInList.RoutineName);
+                            shownProgflow.AppendFormat("    {0}", EntryInList?.RoutineName);
                         }
                     }
                     cSPILog.InsertMsg(
@@ -5463,6 +5465,11 @@ namespace LandaRia
         {
             if (!IsWindows)
             {
+                // There is no Application event log here: what it would show goes to the trace.
+                if (AllowTrace)
+                {
+                    cSPILog.InsertMsg("SPI_LogEvent: EventType=" + EventType.ToString() + ", EventId=" + EventID.ToString() + ", Message=" + $"{SPI_ProgramName} ({AssemblyVersion}): " + Environment.NewLine + LogMessage, lockIt: true, flushNeeded: true);
+                }
                 return;
             }
 
