@@ -26,7 +26,7 @@ namespace SelbeVex.My.Resources {
         internal static global::System.Resources.ResourceManager ResourceManager {
             get {
                 if (object.ReferenceEquals(resourceMan, null)) {
-                    global::System.Resources.ResourceManager temp = new global::System.Resources.ResourceManager("SelbeVex.MELRADEXText", typeof(SPIText).Assembly);
+                    global::System.Resources.ResourceManager temp = new global::System.Resources.ResourceManager("SelbeVex.SPIText", typeof(SPIText).Assembly);
                     resourceMan = temp;
                 }
                 return resourceMan;
