@@ -18,9 +18,10 @@ namespace MFTAgent
         /// of the command line, the service bus (it takes the service set and the file I/O
         /// service), and the hub, whose services the service set then connects to; a computer that
         /// discovers other services then listens for hubs' announcements. Any failure
-        /// stops the service, so OnStop disposes what was already opened.
+        /// stops the service, so OnStop disposes what was already opened. ComConfigPath, when
+        /// given (a test's own file), replaces this computer's configuration file.
         /// </summary>
-        private void StartupThread()
+        internal void StartupThread(string ComConfigPath = null)
         {
             int Lvl = 0;
             try
@@ -33,6 +34,8 @@ namespace MFTAgent
 
                 //LOAD THIS COMPUTER'S CONFIGURATION (CREATED WHEN MISSING)
                 var ComConfig = new SPIComConfigLib.SPIComConfig(SPIBaseSource.cSPI);
+                if (ComConfigPath != null)
+                    ComConfig.ConfigPath = ComConfigPath;
                 ComConfig.InitServiceConfig2(true, true);
                 m_Config = ComConfig.FindOrCreateServiceConfig(MachineName.LocalMachine.ComputerName, "", AgentConfig_Flags.IsLocalAgent);
 
