@@ -24,9 +24,14 @@ namespace SPICommunicatorgRPCLib
       return _HubClientState;
     }
 
+    /// <summary>
+    /// gRPC-Web holds no channel state, so this is the outcome of the last connect or call:
+    /// Opened after a successful connect, Faulted after a communications failure, Closed once
+    /// the connection is dropped.
+    /// </summary>
     public bool HubConnected()
     {
-      return true;
+      return _HubClientState == System.ServiceModel.CommunicationState.Opened;
     }
 
     internal string ComputerName
@@ -81,28 +86,7 @@ namespace SPICommunicatorgRPCLib
         // The computer name in the mutex name keeps traces of different connectors apart.
         m_LockClient.MutexName = "m_LockClient." + ComputerName;
 
-        string CombinedAccessName = Connector.AccessName;
-        if (SPIBaseSource.cSPI.DebugMode)
-        {
-          if (Connector.ComputerNameUpper == SPIStdBaseWLib.MachineName.LocalMachine.ComputerNameUpper)
-          {
-            CombinedAccessName = "https://localhost:5001";
-          }
-        }
-               
-        // On .NET Framework, HttpClientHandler cannot do HTTP/2, so calls go through gRPC-Web over
-        // HTTP/1.1.
-        var httpHandler = new Grpc.Net.Client.Web.GrpcWebHandler(new System.Net.Http.HttpClientHandler());
-        GrpcChannelOptions channelOptions = new Grpc.Net.Client.GrpcChannelOptions
-        {
-          HttpHandler = httpHandler
-        };
-
-        m_Channel = Grpc.Net.Client.GrpcChannel.ForAddress(
-          string.Format("https://{0}:{1}", CombinedAccessName, Connector.ResolvedPortNumber(SPIStdEnumLib.MFTEnums.BindingTypes.TCP, Connector.PortNumber)),channelOptions);
-
-        m_Client = new GRPCContracts.SPIAgent_gRPC.SPIAgent_gRPCClient(m_Channel);
-
+        CreateChannel();
       }
       catch (System.Exception e)
       {
@@ -113,6 +97,35 @@ namespace SPICommunicatorgRPCLib
       {
         SPIBaseSource.cSPI.SPIExit(RoundLevel);
       }
+    }
+
+    /// <summary>
+    /// The channel and client to the connector's access name and port: made by the constructor,
+    /// and again by the connect that follows a DropConnection, which disposes the channel.
+    /// </summary>
+    private void CreateChannel()
+    {
+      string CombinedAccessName = m_Connector.AccessName;
+      if (SPIBaseSource.cSPI.DebugMode)
+      {
+        if (m_Connector.ComputerNameUpper == SPIStdBaseWLib.MachineName.LocalMachine.ComputerNameUpper)
+        {
+          CombinedAccessName = "https://localhost:5001";
+        }
+      }
+             
+      // On .NET Framework, HttpClientHandler cannot do HTTP/2, so calls go through gRPC-Web over
+      // HTTP/1.1.
+      var httpHandler = new Grpc.Net.Client.Web.GrpcWebHandler(new System.Net.Http.HttpClientHandler());
+      GrpcChannelOptions channelOptions = new Grpc.Net.Client.GrpcChannelOptions
+      {
+        HttpHandler = httpHandler
+      };
+
+      m_Channel = Grpc.Net.Client.GrpcChannel.ForAddress(
+        string.Format("https://{0}:{1}", CombinedAccessName, m_Connector.ResolvedPortNumber(SPIStdEnumLib.MFTEnums.BindingTypes.TCP, m_Connector.PortNumber)),channelOptions);
+
+      m_Client = new GRPCContracts.SPIAgent_gRPC.SPIAgent_gRPCClient(m_Channel);
     }
 
     ///<summary>
@@ -258,6 +271,7 @@ namespace SPICommunicatorgRPCLib
         // While dropping, DBDateSafeMax plus DroppingConnections and PingBusy keep other paths
         // from treating the connector as live.
         m_Connector.HubLastMsgTime = LandaRia.SPIBase.DBDateSafeMax;
+        _HubClientState = System.ServiceModel.CommunicationState.Closed;
         if (!AllowRecovery) m_Connector.HubConnectionWasAttempted = false;
 
         //Locking the client should be ok since we are either getting a new client or are closing the old one for good.
@@ -337,10 +351,9 @@ namespace SPICommunicatorgRPCLib
     /// </returns>
     public bool HubConnectToService(ref LandaRia.SPIException returnedEx, Guid AgentConfigId, bool RetryTimeouts=true)
     {
-      System.ServiceModel.EndpointAddress Endpoint = null;
-
       bool Result = false;
       int RoutineIdx = 0;
+      int RetryCount = 0;
 
       Result = false;
       RoutineIdx = SPIBaseSource.cSPI.SPIEnter(ModuleName + ".HubConnectToService", EnterExitTraceLevels.Detail);
@@ -388,7 +401,9 @@ namespace SPICommunicatorgRPCLib
             if (m_Connector.HubLastMsgTime == LandaRia.SPIBase.DBDateSafeMax)
               m_Connector.HubLastMsgTime = System.DateTime.UtcNow.AddMinutes(2);
           }
-          SPIBaseSource.cSPI.cSPILog.InsertMsg("Creating Hub client for: " + Endpoint.Uri.ToString(), true, true);
+          if (m_Channel == null)
+            CreateChannel();
+          SPIBaseSource.cSPI.cSPILog.InsertMsg("Creating Hub client for: " + m_Channel.Target, true, true);
 
           var Status = HubGetServiceStatus(true, RetryTimeouts, 0);
 
@@ -422,12 +437,15 @@ namespace SPICommunicatorgRPCLib
           returnedEx = null;
           Result = true;
           SPIBaseSource.cSPI.cSPILog.InsertMsg("HubConnectToService successfully connected. ", true, true);
+          _HubClientState = System.ServiceModel.CommunicationState.Opened;
           m_Connector.HubLastMsgTime = System.DateTime.UtcNow;
           goto Done;
         }
         catch (System.Exception e)
         {
           returnedEx = SaveCommunicationsException(e,m_ConnectorSet.clsSPIComConfig.ServiceName_HubService,0,false, "Error occurred while trying to create a connection. ");
+          // Retried up to three times; a failure that is not retried signals the loss.
+          ReTry = ShouldTransmissionBeRetried(ref returnedEx, ref RetryCount, m_ConnectorSet.clsSPIComConfig.ServiceName_HubService);
           goto Done;
         }
         finally
@@ -437,7 +455,7 @@ namespace SPICommunicatorgRPCLib
       Done:
         if (!ReTry && !Result)
           m_Connector.MarkConnectionAsFailed();
-      } while (ReTry || !Result);
+      } while (ReTry);
       if (Result)
       {
         m_Connector.HadSuccessfulConnect = true;
@@ -497,11 +515,10 @@ namespace SPICommunicatorgRPCLib
           m_LockClient.ReleaseMutex();
           ServiceChannelExceptionCaught = false;
           string Ver = SPIBaseSource.SPI_AssemblyFileVersion();
+          Response = m_Client.GetServiceStatus(GRPCContracts.StatusRequest.CreateStatusRequest(m_ConnectorSet.JobId, SPIBaseSource.cSPI.SPIProgramId,
+            SPIStdBaseWLib.MachineName.LocalMachine.ComputerName, Ver, (JalmeDor.MFTServerStatus.MFTServerStatus_Flags)ClientFlags, GRPCContracts.RequestType.QueryHubservicestatus)).CreateMFTServiceStatus();
           if (!SkipConnect)
             m_Connector.ComputePingTime(ClientCallStart);
-
-          if (Response == null)
-            throw new System.ApplicationException("You appear to have forgotten to update the Hub client references with <ProtoBuf.ServiceModel.ProtoBehavior()>.");
 
           double RoundTripMS = SPIStdBaseWLib.SPIBaseW.HighResTimer() - ClientCallStart;
           // Server time minus the local midpoint of the call. E.g. a 200 ms round trip ending at
@@ -961,6 +978,8 @@ namespace SPICommunicatorgRPCLib
           return withBlock;
         }
 
+        // A communications failure leaves the hub not connected, so the next call reconnects.
+        _HubClientState = System.ServiceModel.CommunicationState.Faulted;
         // Every communications exception starts at category 149. The branches below may replace it
         // with Networking, Timeout or Call, which changes how ShouldTransmissionBeRetried treats
         // it.
@@ -1158,9 +1177,13 @@ namespace SPICommunicatorgRPCLib
       try
       {
         RoutineIdx = SPIBaseSource.cSPI.SPIEnter(ModuleName + ".HubFileStatusRequestAsync", EnterExitTraceLevels.Detail);
+        LandaRia.SPIException ExConnect = null;
+        if (!HubConnected() && !HubConnectToService(ref ExConnect, Guid.Empty, true))
+          throw (ExConnect);
 
         var FileStatusRequest = GRPCContracts.FileStatusRequest.CreateFileStatusRequest(Request);
         var ResponseEx= await m_Client.MFTFileStatusRequestAsync(FileStatusRequest);
+        m_Connector.HubLastMsgTime = System.DateTime.UtcNow;
         // Severity None is the remote side's signal for success and maps to null.
         if (ResponseEx.EventSeverity==LandaRia.SPIBase.EventSeverity.None)
         {
@@ -1171,7 +1194,7 @@ namespace SPICommunicatorgRPCLib
       catch (Exception ex)
       {
         // Local failures are returned in the result, not thrown, the same as remote errors.
-        return new JalmeDor.MELRADEXExceptionData(ex);
+        return new JalmeDor.MELRADEXExceptionData(HubCallFailed(ex));
       }
       finally
       {
@@ -1185,9 +1208,13 @@ namespace SPICommunicatorgRPCLib
       try
       {
         RoutineIdx = SPIBaseSource.cSPI.SPIEnter(ModuleName + ".HubUIUpdatesAsync", EnterExitTraceLevels.Detail);
+        LandaRia.SPIException ExConnect = null;
+        if (!HubConnected() && !HubConnectToService(ref ExConnect, Guid.Empty, true))
+          throw (ExConnect);
 
         var DBUpdates = GRPCContracts.DBUpdates.CreateDBUpdates(MFTDBUpdates);
         var ResponseEx = await m_Client.MFTUIUpdatesAsync(DBUpdates);
+        m_Connector.HubLastMsgTime = System.DateTime.UtcNow;
         if (ResponseEx.EventSeverity == LandaRia.SPIBase.EventSeverity.None)
         {
           return null;
@@ -1196,7 +1223,7 @@ namespace SPICommunicatorgRPCLib
       }
       catch (Exception ex)
       {
-        return new JalmeDor.MELRADEXExceptionData(ex);
+        return new JalmeDor.MELRADEXExceptionData(HubCallFailed(ex));
       }
       finally
       {
@@ -1215,9 +1242,13 @@ namespace SPICommunicatorgRPCLib
       try
       {
         RoutineIdx = SPIBaseSource.cSPI.SPIEnter(ModuleName + ".HubTraceRequestAsync", EnterExitTraceLevels.Detail);
+        LandaRia.SPIException ExConnect = null;
+        if (!HubConnected() && !HubConnectToService(ref ExConnect, Guid.Empty, true))
+          throw (ExConnect);
 
         var TraceRequest = GRPCContracts.TraceRequest.CreateTraceRequest(Request);
         var ResponseEx = await m_Client.MFTTraceRequestAsync(TraceRequest);
+        m_Connector.HubLastMsgTime = System.DateTime.UtcNow;
         if (ResponseEx.EventSeverity == LandaRia.SPIBase.EventSeverity.None)
         {
           return null;
@@ -1226,11 +1257,7 @@ namespace SPICommunicatorgRPCLib
       }
       catch (Exception ex)
       {
-        return new LandaRia.SPIException(SPIBaseSource.cSPI, ex
-          , 0, ""
-          , LandaRia.SPIBase.EventSeverity.Error
-          , LandaRia.SPIBase.EventCategory.Configuration
-          );
+        return HubCallFailed(ex);
       }
       finally
       {
@@ -1238,6 +1265,19 @@ namespace SPICommunicatorgRPCLib
       }
     }
     #endregion
+
+    /// <summary>
+    /// A failed hub call's error. A communications failure has marked the hub not connected
+    /// (SaveCommunicationsException), so the next call reconnects, and is signalled as a lost
+    /// connection through the connector.
+    /// </summary>
+    private LandaRia.SPIException HubCallFailed(Exception ex)
+    {
+      LandaRia.SPIException ExConnect = SaveCommunicationsException(ex, m_ConnectorSet.clsSPIComConfig.ServiceName_HubService);
+      if (IsCommunicationsException(ExConnect))
+        m_Connector.SignalConnectionLost(ExConnect, null);
+      return ExConnect;
+    }
 
 
     /// <summary>
@@ -1248,37 +1288,50 @@ namespace SPICommunicatorgRPCLib
     /// the normal retry logic.
     /// </param>
     /// <returns>
-    /// Currently completes immediately and returns null.
+    /// The error that kept the connect from completing, or null once connected.
     /// </returns>
     public async System.Threading.Tasks.Task<LandaRia.SPIException> HubConnectToServiceAsync(Guid AgentConfigId, bool RetryTimeouts=true)
     {
-      // Completes at once with null. No connection is attempted.
+      // Task.Delay(0) has completed, so the connect runs on the caller's thread, as the locks it
+      // takes require.
       await System.Threading.Tasks.Task.Delay(0);
-      return null;
+      LandaRia.SPIException ExConnect = null;
+      HubConnectToService(ref ExConnect, AgentConfigId, RetryTimeouts);
+      return ExConnect;
     }
 
-    public System.Threading.Tasks.Task<JalmeDor.MFTServiceStatus> HubGetServiceStatusAsync(bool SkipConnect, bool RetryTimeouts, JalmeDor.MFTServiceStatus.Status_Flags ClientFlags)
+    public async System.Threading.Tasks.Task<JalmeDor.MFTServiceStatus> HubGetServiceStatusAsync(bool SkipConnect, bool RetryTimeouts, JalmeDor.MFTServiceStatus.Status_Flags ClientFlags)
     {
-      throw new NotSupportedException();
+      await System.Threading.Tasks.Task.Delay(0);
+      return HubGetServiceStatus(SkipConnect, RetryTimeouts, ClientFlags);
     }
 
     public async System.Threading.Tasks.Task<JalmeDor.MFTHubResponse> HubRequestAsync(JalmeDor.MFTHubRequest Request)
     {
       int RoutineIdx = 0;
+      JalmeDor.MFTHubResponse ClientResponse = new JalmeDor.MFTHubResponse()
+        { RequestId = Request.RequestId, RequesterConnectorId = m_Connector.ConnectorId };
       try
       {
         RoutineIdx = SPIBaseSource.cSPI.SPIEnter(ModuleName + ".HubRequestAsync", EnterExitTraceLevels.Detail);
+        LandaRia.SPIException ExConnect = null;
+        if (!HubConnected() && !HubConnectToService(ref ExConnect, Guid.Empty, true))
+          throw (ExConnect);
 
         var HubRequest = GRPCContracts.HubRequest.CreateHubRequest(Request);
-        await m_Client.MFTHubRequestAsync(HubRequest);
-        return null;
+        var ResponseEx = await m_Client.MFTHubRequestAsync(HubRequest);
+        m_Connector.HubLastMsgTime = System.DateTime.UtcNow;
+        // The hub's reply carries its message; a severity of warning or above makes it a warning.
+        ClientResponse.Message = ResponseEx.Message;
+        ClientResponse.IsWarning = ResponseEx.EventSeverity >= LandaRia.SPIBase.EventSeverity.Warning;
+        return ClientResponse;
       }
       catch (Exception ex)
       {
-        SPIBaseSource.SPI_AssertErrAttach(ex);
-        // Unlike the other async requests, failures here are rethrown to the caller. On success
-        // the result is always null.
-        throw;
+        // As in HubRequest, a failure comes back in the response's message as a warning.
+        ClientResponse.Message = LandaRia.SPIException.SPI_ExceptionMessage(HubCallFailed(ex));
+        ClientResponse.IsWarning = true;
+        return ClientResponse;
       }
       finally
       {

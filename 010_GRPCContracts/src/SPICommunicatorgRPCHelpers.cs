@@ -162,6 +162,31 @@ namespace GRPCContracts
     }
 
     /// <summary>
+    /// The status query's reply as the communicator returns it. A time the reply leaves unset
+    /// stays at DBDateZero.
+    /// </summary>
+    public sealed partial class ServiceStatus
+    {
+        public MFTServiceStatus CreateMFTServiceStatus()
+        {
+            MFTServiceStatus result = new MFTServiceStatus()
+            {
+                ServiceVersionString = ServiceVersionString,
+                ServiceVersion = ServiceVersion,
+                ServiceRelease = ServiceRelease,
+                TimeZoneUtcOffset = TimeZoneUtcOffset,
+                StatusMessage = StatusMessage,
+                Flags = (MFTServiceStatus.Status_Flags)Flags,
+                JobRequestDelay = JobRequestDelay
+            };
+            if (CurrentUTCTime != null) result.CurrentUTCTime = CurrentUTCTime.ToDateTime();
+            if (DBDateZero != null) result.DBDateZero = DBDateZero.ToDateTime();
+            if (ServiceStartTime != null) result.ServiceStartTime = ServiceStartTime.ToDateTime();
+            return result;
+        }
+    }
+
+    /// <summary>
     /// The reply of every request but the status query. Severity None means the request succeeded.
     /// </summary>
     public sealed partial class ExceptionData
