@@ -34,10 +34,10 @@ namespace BraleLix
         private int m_TimerConnectInterval = 5000;
         private Queue<SPIConnector> m_PingQueue = new Queue<SPIConnector>();
         /// <summary>
-        /// The maximum count of 1 limits the number of pings in flight to one. See PingQueueTask
-        /// and PingServices.
+        /// The maximum count of 1 limits the number of pings in flight to one; it starts free, so
+        /// the first queued ping runs. See PingQueueTask and PingServices.
         /// </summary>
-        private Semaphore m_PingQueueSemaphore = new Semaphore(0, 1);
+        private Semaphore m_PingQueueSemaphore = new Semaphore(1, 1);
         private Task m_PingTask = null;
         // for services to block outgoing pings, so our own messages flow in and our own connection
         // status does not get set offline. Subscribers should set to current time, when Subscribe is processed.

@@ -26,10 +26,12 @@ namespace BraleLix
 		private MELRADEXConnectorSet m_ConnectorSet;
 		public int ActiveRequestCount;
 		/// <summary>
-		/// The last-message times start at the safe maximum date, which marks that no message has
-		/// been seen yet.
+		/// The hub's last-message time starts at the zero date, so the connector set's timer pings
+		/// a new connector (a time at the safe maximum date is never pinged). The other
+		/// last-message times start at the safe maximum date, which marks that no message has been
+		/// seen yet.
 		/// </summary>
-		private DateTime _HubLastMsgTime = SPIBase.DBDateSafeMax;
+		private DateTime _HubLastMsgTime = SPIBase.DBDateZero;
 		private Guid _ComServerGuid = Guid.NewGuid();
 		public Dictionary<Guid, RequestTrace> JrnlTraceRequests = new Dictionary<Guid, RequestTrace>();
 		public Dictionary<Guid, RequestTrace> StatusTraceRequests = new Dictionary<Guid, RequestTrace>();
@@ -881,7 +883,7 @@ namespace BraleLix
 			// Matches on event category, on exception type names inside the message text, and on
 			// the inner exception type. Any match rewrites the category to SPI_UnableToConnect, so
 			// later handlers see one uniform category.
-			bool bResult = ExConnect.EventCategory==SPIBase.EventCategory.SPI_UnableToConnect || ExConnect.EventCategory == SPIBase.EventCategory.SPI_EndpointUnreachable || ExConnect.EventCategory==SPIBase.EventCategory.SPI_CommunicationObjectAbortedException || ExConnect.Message.Contains("System.TimeoutException") || ExConnect.Message.Contains("CommunicationObjectAbortedException") || ExConnect.Message.Contains("CommunicationException") || ExConnect.Message.Contains("EndpointNotFoundException") || (ExConnect.InnerException != null && ((ExConnect.InnerException is TimeoutException) || (ExConnect.InnerException is CommunicationObjectAbortedException) || (ExConnect.InnerException is CommunicationException)));
+			bool bResult = ExConnect.EventCategory==SPIBase.EventCategory.SPI_UnableToConnect || ExConnect.EventCategory == SPIBase.EventCategory.SPI_EndpointUnreachable || ExConnect.EventCategory==SPIBase.EventCategory.SPI_CommunicationObjectAbortedException || ExConnect.Message.Contains("System.TimeoutException") || ExConnect.Message.Contains("CommunicationObjectAbortedException") || ExConnect.Message.Contains("CommunicationException") || ExConnect.Message.Contains("EndpointNotFoundException") || ExConnect.Message.Contains("IOException") || ExConnect.Message.Contains("SocketException") || (ExConnect.InnerException != null && ((ExConnect.InnerException is TimeoutException) || (ExConnect.InnerException is CommunicationObjectAbortedException) || (ExConnect.InnerException is CommunicationException) || (ExConnect.InnerException is System.IO.IOException) || (ExConnect.InnerException is System.Net.Sockets.SocketException)));
 			if (bResult)
 			{
 				ExConnect.EventCategory = SPIBase.EventCategory.SPI_UnableToConnect;
