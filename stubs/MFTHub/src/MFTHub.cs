@@ -44,13 +44,13 @@ namespace MFTHubLib
 
         public MFTHub(int GrpcPort)
         {
-            m_Certificate = CreateCertificate();
-            // One left by a stand-in that was killed before Dispose is dropped first.
+            m_Listener = new TcpListener(IPAddress.Any, GrpcPort);
+            m_Listener.Start();
+            m_Certificate = CreateCertificate(this.GrpcPort);
+            // One left by a stand-in on this port that was killed before Dispose is dropped first.
             foreach (Mono.Security.X509.X509Certificate Old in new ArrayList(TrustedRoots.Certificates))
                 if (Old.SubjectName == new Mono.Security.X509.X509Certificate(m_Certificate.RawData).SubjectName) TrustedRoots.Remove(Old);
             TrustedRoots.Import(new Mono.Security.X509.X509Certificate(m_Certificate.RawData));
-            m_Listener = new TcpListener(IPAddress.Any, GrpcPort);
-            m_Listener.Start();
             new Thread(AcceptLoop) { IsBackground = true, Name = "MFTHub" }.Start();
         }
 
@@ -93,9 +93,6 @@ namespace MFTHubLib
         /// <summary>The port the gRPC-Web service listens on (the one asked for, or the one given for 0).</summary>
         public int GrpcPort { get { return ((IPEndPoint)m_Listener.LocalEndpoint).Port; } }
 
-        /// <summary>The last request the service received.</summary>
-        public Google.Protobuf.IMessage LastRequest { get { return m_Service.LastRequest; } }
-
         private void AcceptLoop()
         {
             while (!m_Disposed)
@@ -122,7 +119,8 @@ namespace MFTHubLib
                     while (true)
                     {
                         string RequestLine = ReadLine(Ssl);
-                        if (string.IsNullOrEmpty(RequestLine)) return;
+                        // A disposed hub answers no more requests on the connections it kept.
+                        if (string.IsNullOrEmpty(RequestLine) || m_Disposed) return;
                         var Headers = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
                         for (string Line = ReadLine(Ssl); !string.IsNullOrEmpty(Line); Line = ReadLine(Ssl))
                         {
@@ -239,8 +237,9 @@ namespace MFTHubLib
         /// <summary>
         /// The current user's trusted roots as Mono's TLS reads them: the stand-in's certificate is
         /// trusted there while the hub runs, so the communicator's plain HttpClientHandler accepts it.
+        /// Its subject names the port, so each running stand-in has its own.
         /// </summary>
-        private const string SubjectName = "CN=localhost, O=MFTHub stand-in";
+        private const string SubjectName = "CN=localhost, O=MFTHub stand-in, OU=port {0}";
 
         private static Mono.Security.X509.X509Store TrustedRoots
         {
@@ -251,14 +250,14 @@ namespace MFTHubLib
         /// A self-signed certificate for localhost with its private key, made at start through
         /// Mono.Security (Mono's runtime has no CertificateRequest).
         /// </summary>
-        private static X509Certificate2 CreateCertificate()
+        private static X509Certificate2 CreateCertificate(int Port)
         {
             RSA Key = new RSACryptoServiceProvider(2048);
             var Builder = new Mono.Security.X509.X509CertificateBuilder(3)
             {
                 SerialNumber = Guid.NewGuid().ToByteArray(),
-                IssuerName = SubjectName,
-                SubjectName = SubjectName,
+                IssuerName = string.Format(SubjectName, Port),
+                SubjectName = string.Format(SubjectName, Port),
                 SubjectPublicKey = Key,
                 NotBefore = DateTime.UtcNow.AddDays(-1),
                 NotAfter = DateTime.UtcNow.AddYears(1),

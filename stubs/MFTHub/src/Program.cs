@@ -1,7 +1,8 @@
 // Stand-in for the hub engine (MFTHubLib.MFTHub): runs the stand-in hub on its own.
 using System;
-using System.Threading;
 using LandaRia;
+using Mono.Unix;
+using Mono.Unix.Native;
 using SPIComConfigLib;
 
 namespace MFTHubLib
@@ -9,7 +10,8 @@ namespace MFTHubLib
     /// <summary>
     /// mono MFTHubLib.exe [grpcPort [comConfig.xml]]: serves the stand-in hub's gRPC-Web service
     /// (default port 8022) and, given a communication configuration file, ISPIHub over WCF on this
-    /// computer's listening configurations there, until stopped.
+    /// computer's listening configurations there, until SIGTERM or SIGINT stops it: then it is
+    /// disposed, so it announces itself offline (Bye) and its certificate leaves the trusted roots.
     /// </summary>
     internal static class Program
     {
@@ -25,7 +27,7 @@ namespace MFTHubLib
             using (var Hub = ComConfig == null ? new MFTHub(Port) : new MFTHub(ComConfig, Port))
             {
                 Console.WriteLine("MFTHub stand-in: gRPC-Web on https://localhost:{0}", Hub.GrpcPort);
-                Thread.Sleep(Timeout.Infinite);
+                UnixSignal.WaitAny(new[] { new UnixSignal(Signum.SIGTERM), new UnixSignal(Signum.SIGINT) });
             }
         }
     }

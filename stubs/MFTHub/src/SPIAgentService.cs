@@ -9,13 +9,11 @@ namespace MFTHubLib
 {
     /// <summary>
     /// The SPIAgent_gRPC methods: the status query gets this stand-in's status, every other request
-    /// an ExceptionData of severity none (success).
+    /// an ExceptionData of severity none (success), a hub request's with a message naming it.
     /// </summary>
     internal class SPIAgentService
     {
         private readonly DateTime m_StartTime = DateTime.UtcNow;
-
-        internal IMessage LastRequest { get; private set; }
 
         /// <summary>The reply message's bytes, or null for a method the service does not have.</summary>
         internal byte[] Answer(string Method, byte[] Request)
@@ -23,7 +21,7 @@ namespace MFTHubLib
             switch (Method)
             {
                 case "GetServiceStatus":
-                    LastRequest = StatusRequest.Parser.ParseFrom(Request);
+                    StatusRequest.Parser.ParseFrom(Request);
                     return new ServiceStatus()
                     {
                         ServiceVersionString = typeof(SPIAgentService).Assembly.GetName().Version.ToString(),
@@ -31,19 +29,18 @@ namespace MFTHubLib
                         ServiceStartTime = Timestamp.FromDateTime(m_StartTime)
                     }.ToByteArray();
                 case "MFTHubRequest":
-                    LastRequest = HubRequest.Parser.ParseFrom(Request);
-                    break;
+                    return new ExceptionData() { Message = string.Format("Request {0} accepted. ", HubRequest.Parser.ParseFrom(Request).RequestIdString) }.ToByteArray();
                 case "MFTHubRequestCallback":
-                    LastRequest = HubResponse.Parser.ParseFrom(Request);
+                    HubResponse.Parser.ParseFrom(Request);
                     break;
                 case "MFTUIUpdates":
-                    LastRequest = DBUpdates.Parser.ParseFrom(Request);
+                    DBUpdates.Parser.ParseFrom(Request);
                     break;
                 case "MFTTraceRequest":
-                    LastRequest = TraceRequest.Parser.ParseFrom(Request);
+                    TraceRequest.Parser.ParseFrom(Request);
                     break;
                 case "MFTFileStatusRequest":
-                    LastRequest = FileStatusRequest.Parser.ParseFrom(Request);
+                    FileStatusRequest.Parser.ParseFrom(Request);
                     break;
                 default:
                     return null;
