@@ -262,7 +262,8 @@ namespace TallaRen
                 Connector = m_ConnectorSet.FindConnectorByComputerName(HostName.ToUpperInvariant());
                 if (Connector == null)
                 {
-                    m_ConnectorSet.clsSPIComConfig.FindOrCreateServiceConfig(HostName, AccessName, MFTEnums.AgentConfig_Flags.Announced | AgentConfigsFlags, BindingType, EncryptionType, PortNumber);
+                    // AddConnection keeps the announced port also when the computer is configured already.
+                    m_ConnectorSet.clsSPIComConfig.AddConnection(HostName, AccessName, MFTEnums.AgentConfig_Flags.Announced | AgentConfigsFlags, BindingType, EncryptionType, PortNumber);
                     Connector = m_ConnectorSet.FindOrCreateConnector(HostName, BindingType);
                 }
                 else
