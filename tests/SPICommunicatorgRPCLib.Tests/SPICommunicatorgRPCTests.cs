@@ -1,8 +1,9 @@
 using System;
-using System.Threading.Tasks;
+using System.Threading;
 using BraleLix;
 using JalmeDor;
 using LandaRia;
+using MFTConnectorLib;
 using SPIComConfigLib;
 using SPICommunicatorFactoryLib;
 using SPICommunicatorgRPCLib;
@@ -22,20 +23,32 @@ public class SPICommunicatorgRPCTests
     }
 
     [Fact]
-    public async Task HubRequestOverGrpcWebReachesTheHubAndItsReplyComesBack()
+    public void HubRepliesComeBackThroughTheConnectorSetAndStoppingTheHubSignalsTheLoss()
     {
-        using (var Hub = new MFTHubLib.MFTHub(0))
+        var Hub = new MFTHubLib.MFTHub(0);
+        string Computer = SPIStdBaseWLib.MachineName.LocalMachine.ComputerName;
+        var ComConfig = new SPIComConfig(m_cSPI);
+        ComConfig.AddConnection(Computer, "localhost", MFTEnums.AgentConfig_Flags.None, MFTEnums.BindingTypes.BindBasicGrpcBinding, MFTEnums.EncryptionTypes.None, Hub.GrpcPort);
+        using (var Lost = new ManualResetEventSlim())
+        using (var Set = new MFTConnectorSet(m_cSPI, ComConfig, Guid.Empty, null))
         {
-            var Set = NewConnectorSet(Hub.GrpcPort);
-            SPIConnector Connector = Set.FindOrCreateConnector("localhost", MFTEnums.BindingTypes.BindBasicGrpcBinding, MFTEnums.Server_ServiceConfigsFlags.None, "localhost");
-            var Request = new MFTHubRequest { RequesterGroups = "Users", CommandText = "Rescan" };
+            try
+            {
+                Set.ConnectionLost += (Connector, Ex) => Lost.Set();
+                var Request = new MFTHubRequest { CommandText = "Rescan" };
 
-            await Connector.HubRequestAsync(Request);
+                MFTHubResponse Response = Set.FindOrCreateMFTConnector(Computer).HubRequest(Request);
 
-            var Received = Assert.IsType<GRPCContracts.HubRequest>(Hub.LastRequest);
-            Assert.Equal(Request.RequestId.ToString(), Received.RequestIdString);
-            Assert.Equal("Rescan", Received.CommandText);
-            Assert.Null(await Connector.HubFileStatusRequestAsync(new MFTFileStatusRequest { RequesterGroups = "Users" }));
+                Assert.Equal(Request.RequestId, Response.RequestId);
+                Assert.Equal(string.Format("Request {0} accepted. ", Request.RequestId), Response.Message);
+                Hub.Dispose();
+                // The connector set's timer (first pass after 30 s) pings the quiet hub and signals the loss.
+                Assert.True(Lost.Wait(TimeSpan.FromSeconds(60)));
+            }
+            finally
+            {
+                Hub.Dispose();
+            }
         }
     }
 
