@@ -128,7 +128,9 @@ namespace TallaRen
 
                 if (ServiceName == m_ConnectorSet.clsSPIComConfig.ServiceName_HubService)
                 {
+                    // As for FileIO, the loss is signalled once the connection is dropped.
                     DropConnection(false, true);
+                    m_ConnectorSet.SignalConnectionLost(m_Connector, exMELRADEX);
                     return;
                 }
 
