@@ -25,14 +25,13 @@ public class SPICommunicatorgRPCTests
     [Fact]
     public void HubRepliesComeBackThroughTheConnectorSetAndStoppingTheHubSignalsTheLoss()
     {
-        var Hub = new MFTHubLib.MFTHub(0);
         string Computer = SPIStdBaseWLib.MachineName.LocalMachine.ComputerName;
-        var ComConfig = new SPIComConfig(m_cSPI);
-        ComConfig.AddConnection(Computer, "localhost", MFTEnums.AgentConfig_Flags.None, MFTEnums.BindingTypes.BindBasicGrpcBinding, MFTEnums.EncryptionTypes.None, Hub.GrpcPort);
+        using (var Hub = new MFTHubLib.MFTHub(0))
         using (var Lost = new ManualResetEventSlim())
-        using (var Set = new MFTConnectorSet(m_cSPI, ComConfig, Guid.Empty, null))
         {
-            try
+            var ComConfig = new SPIComConfig(m_cSPI);
+            ComConfig.AddConnection(Computer, "localhost", MFTEnums.AgentConfig_Flags.None, MFTEnums.BindingTypes.BindBasicGrpcBinding, MFTEnums.EncryptionTypes.None, Hub.GrpcPort);
+            using (var Set = new MFTConnectorSet(m_cSPI, ComConfig, Guid.Empty, null))
             {
                 Set.ConnectionLost += (Connector, Ex) => Lost.Set();
                 var Request = new MFTHubRequest { CommandText = "Rescan" };
@@ -44,10 +43,6 @@ public class SPICommunicatorgRPCTests
                 Hub.Dispose();
                 // The connector set's timer (first pass after 30 s) pings the quiet hub and signals the loss.
                 Assert.True(Lost.Wait(TimeSpan.FromSeconds(60)));
-            }
-            finally
-            {
-                Hub.Dispose();
             }
         }
     }
