@@ -304,6 +304,9 @@ namespace LandaRia
                     return ProductCategories.Agent;
                 case ProductIds.SPISyncWeb:
                     return ProductCategories.SPISyncWeb;
+                case ProductIds.MFT:
+                case ProductIds.StatusWeb:
+                    return ProductCategories.MFT;
                 default:
                     // Ids not listed here throw.
                     throw new ApplicationException($"Unrecognized ProductId={_ProductId.ToString()}");

@@ -43,7 +43,8 @@ public class StatusOverTcpTests
     [Fact]
     public async Task HostedStatusServiceAnswersTheCommunicatorOverNetTcp()
     {
-        var cSPI = new SPIBase("TallaRenTests", SPIBase.ProductIds.MFTServer, "9.0.0", "9.0.0.0", false);
+        // The product id MFTEntStatus and MFTFileStatus start with; StatusWebConfig's (StatusWeb) takes the same category.
+        var cSPI = new SPIBase("TallaRenTests", SPIBase.ProductIds.MFT, "9.0.0", "9.0.0.0", false);
         var Listener = new TcpListener(IPAddress.Loopback, 0);
         Listener.Start();
         int Port = ((IPEndPoint)Listener.LocalEndpoint).Port;
