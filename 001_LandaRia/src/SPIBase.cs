@@ -305,6 +305,7 @@ namespace LandaRia
                 case ProductIds.SPISyncWeb:
                     return ProductCategories.SPISyncWeb;
                 case ProductIds.MFT:
+                case ProductIds.SureSyncMFT:
                 case ProductIds.StatusWeb:
                     return ProductCategories.MFT;
                 default:
