@@ -73,8 +73,20 @@ namespace TallaRen
                 s_CommunicatorSet = this;
                 m_ConnectorSet = ConnectorSet;
                 m_HubCallback = new HubCallback();
+                // The journal and status callbacks are passed on to the service set's events of the same name.
                 m_JrnlCallback = new MELRADEXFileJrnlCallback();
+                m_JrnlCallback.LockListFromService += m_ConnectorSet.SignalLockListFromService;
+                m_JrnlCallback.MonitorEvents += m_ConnectorSet.SignalMonitorEvents;
+                m_JrnlCallback.QueryJournal += m_ConnectorSet.SignalQueryJournal;
+                m_JrnlCallback.Response += m_ConnectorSet.SignalResponse;
                 m_StatusCallback = new StatusCallback(m_ConnectorSet);
+                m_StatusCallback.StatusObjectChange += m_ConnectorSet.SignalStatusObjectChange;
+                m_StatusCallback.StatusPackagesEvent += m_ConnectorSet.SignalStatusPackagesEvent;
+                m_StatusCallback.StatusPublisherRequest += m_ConnectorSet.SignalStatusPublisherRequest;
+                m_StatusCallback.StatusCommand += m_ConnectorSet.SignalStatusCommand;
+                m_StatusCallback.StatusLicenseUpdate += m_ConnectorSet.SignalStatusLicenseUpdate;
+                // A command's completion ends the StatusSendCommand waiting for it.
+                m_StatusCallback.StatusCommandCompleted += (CommandRequest, ComServiceId) => AsyncCommand.SignalCompetion(CommandRequest);
             }
             catch (Exception ex) { SPI_AssertErrAttach(ex); throw; }
             finally { SPIBaseSource.cSPI.SPIExit(indent); }
