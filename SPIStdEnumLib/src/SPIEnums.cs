@@ -470,9 +470,34 @@ namespace SPIStdEnumLib
       RESOURCETYPE_DISK = 1
     }
 
-    /// <summary>Values of USN_ReasonCodes.</summary>
+    /// <summary>Change journal reason bits (winioctl.h USN_REASON_*). Monitor events carry them
+    /// over WCF, where a value the enum does not define cannot be serialized.</summary>
+    [Flags]
     public enum USN_ReasonCodes
     {
+      USN_REASON_DATA_OVERWRITE = 0x1,
+      USN_REASON_DATA_EXTEND = 0x2,
+      USN_REASON_DATA_TRUNCATION = 0x4,
+      USN_REASON_NAMED_DATA_OVERWRITE = 0x10,
+      USN_REASON_NAMED_DATA_EXTEND = 0x20,
+      USN_REASON_NAMED_DATA_TRUNCATION = 0x40,
+      USN_REASON_FILE_CREATE = 0x100,
+      USN_REASON_FILE_DELETE = 0x200,
+      USN_REASON_EA_CHANGE = 0x400,
+      USN_REASON_SECURITY_CHANGE = 0x800,
+      USN_REASON_RENAME_OLD_NAME = 0x1000,
+      USN_REASON_RENAME_NEW_NAME = 0x2000,
+      USN_REASON_INDEXABLE_CHANGE = 0x4000,
+      USN_REASON_BASIC_INFO_CHANGE = 0x8000,
+      USN_REASON_HARD_LINK_CHANGE = 0x10000,
+      USN_REASON_COMPRESSION_CHANGE = 0x20000,
+      USN_REASON_ENCRYPTION_CHANGE = 0x40000,
+      USN_REASON_OBJECT_ID_CHANGE = 0x80000,
+      USN_REASON_REPARSE_POINT_CHANGE = 0x100000,
+      USN_REASON_STREAM_CHANGE = 0x200000,
+      USN_REASON_TRANSACTED_CHANGE = 0x400000,
+      USN_REASON_INTEGRITY_CHANGE = 0x800000,
+      USN_REASON_CLOSE = unchecked((int)0x80000000)
     }
 
     /// <summary>Flag bits of VolumeFlags.</summary>
