@@ -249,6 +249,17 @@ namespace SPIFileJrnlLib
         }
 
         /// <summary>
+        /// Sends a lock list the way the job's requester asked: over the service bus or its callback connection.
+        /// </summary>
+        internal void SendLockList(LockList LockList)
+        {
+            if (LockList.ViaServiceBus)
+                MELRADEXJrnlBus.LockList(LockList);
+            else if (m_CallbackContext != null)
+                m_CallbackContext.GetCallbackChannel<ISPIFileJrnlCallback>().CallbackLockList(LockList);
+        }
+
+        /// <summary>
         /// Applies a trace request to the job's trace.
         /// </summary>
         internal void QueueTraceRequest(RequestTrace Request)

@@ -1,6 +1,5 @@
 using JalmeDor;
 using LandaRia;
-using MELRADEXServiceBusLib;
 using SPIStdEnumLib;
 using System;
 using System.Collections.Generic;
@@ -56,10 +55,12 @@ namespace SPIFileJrnlLib
 
         /// <summary>
         /// Takes a job's lock list: a complete list replaces the job's locks, released locks are dropped.
+        /// A requested reply goes back the way the job's requester asked.
         /// </summary>
-        internal void ProcessLockListFromJob(LockList JobLockList, Guid JobKey)
+        internal void ProcessLockListFromJob(LockList JobLockList, Job clsJob)
         {
             Int32 EnterId = 0;
+            Guid JobKey = clsJob.JobKey;
             try
             {
                 EnterId = cSPI.SPIEnter("LockManager.ProcessLockListFromJob", SPIBase.EnterExitTraceLevels.VBMethod);
@@ -83,8 +84,8 @@ namespace SPIFileJrnlLib
                             Locks = m_Locks.Where(kv => kv.Key != JobKey).SelectMany(kv => kv.Value.Values).Select(l => l.Clone()).ToList() };
                     }
                 }
-                if (Reply != null && Reply.ViaServiceBus)
-                    MELRADEXJrnlBus.LockList(Reply);
+                if (Reply != null)
+                    clsJob.SendLockList(Reply);
             }
             finally
             {

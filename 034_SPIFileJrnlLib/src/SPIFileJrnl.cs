@@ -1408,7 +1408,7 @@ namespace SPIFileJrnlLib
                 if (JobLockList.BlockNumber == clsJob.ExpectedLockListBlockNumber)
                 {
                     // Process message we are waiting for
-                    LockManager.LockManagerInstance.ProcessLockListFromJob(JobLockList, clsJob.JobKey);
+                    LockManager.LockManagerInstance.ProcessLockListFromJob(JobLockList, clsJob);
 
 
                     // Increment expected value
@@ -1446,7 +1446,7 @@ namespace SPIFileJrnlLib
                     while (clsJob.LockListQueue.Count > 0 &&
                           ((clsJob.LockListQueue.Keys.ElementAtOrDefault(0))) == clsJob.ExpectedLockListBlockNumber)
                     {
-                        LockManager.LockManagerInstance.ProcessLockListFromJob(clsJob.LockListQueue.Values.ElementAtOrDefault(0), clsJob.JobKey);
+                        LockManager.LockManagerInstance.ProcessLockListFromJob(clsJob.LockListQueue.Values.ElementAtOrDefault(0), clsJob);
 
                         if (cSPI.cSPILog.LogIsActive)
                         {
@@ -1472,7 +1472,7 @@ namespace SPIFileJrnlLib
 
                         for (Int32 i = 0; i < clsJob.LockListQueue.Count; i++)
                         {
-                            LockManager.LockManagerInstance.ProcessLockListFromJob(clsJob.LockListQueue.Values.ElementAtOrDefault(i), clsJob.JobKey);
+                            LockManager.LockManagerInstance.ProcessLockListFromJob(clsJob.LockListQueue.Values.ElementAtOrDefault(i), clsJob);
                         }
 
                         clsJob.LockListQueue.Clear();

@@ -65,6 +65,58 @@ public class SPIFileJrnlTests
         }
         Directory.Delete(Folder, true);
     }
+    // Over WCF (the journal service's callbacks to a client's service set): a monitor request is
+    // answered, a lock list that asks for the other jobs' locks gets them back, and a file written
+    // in the watched folder comes back as a monitor event.
+    [Fact]
+    public void MonitorEventsAndLockListReachAClientOverWcf()
+    {
+        var cSPI = new SPIBase("SPIFileJrnlTests", SPIBase.ProductIds.MFTServer, "9.0.0", "9.0.0.0", false);
+        var Listener = new TcpListener(IPAddress.Loopback, 0);
+        Listener.Start();
+        int Port = ((IPEndPoint)Listener.LocalEndpoint).Port;
+        Listener.Stop();
+        var Config = new SPIComConfig(cSPI) { ConfigPath = Path.GetTempFileName() };
+        string LocalName = MachineName.LocalMachine.ComputerName;
+        Config.FindOrCreateServiceConfig(LocalName, "127.0.0.1", MFTEnums.AgentConfig_Flags.IsLocalAgent, MFTEnums.BindingTypes.TCP, MFTEnums.EncryptionTypes.Unknown, Port);
+        string Folder = Path.Combine(Path.GetTempPath(), "JrnlTest" + Guid.NewGuid().ToString("N"));
+        Directory.CreateDirectory(Folder);
+
+        using (var Jrnl = new SPIFileJrnl(RequestTrace.RequestTypes.None, SPIEnums.LogDetailLevels.NoDetail, Config, false, cSPI, new SPIBaseW(cSPI), new ComServiceSet(cSPI, Config)))
+        using (var Clients = new ComServiceSet(cSPI, Config))
+        {
+            var Responses = new BlockingCollection<ResponseToRequest>();
+            var LockLists = new BlockingCollection<LockList>();
+            var Events = new BlockingCollection<MonitorEvent>();
+            Clients.Response += Response => Responses.Add(Response);
+            Clients.LockListFromService += LockList => LockLists.Add(LockList);
+            Clients.MonitorEvents += (ResponseMonitorEvents Response, ref bool SendMore) => { foreach (MonitorEvent Event in Response.Events) Events.Add(Event); };
+            SPIConnector Connector = Clients.FindOrCreateServiceItem(LocalName, "127.0.0.1").Connector;
+
+            // Off Windows the journal stand-in maps drive "C:" onto "/".
+            string RootPath = Path.DirectorySeparatorChar == '/' ? "C:" + Folder.Replace('/', '\\') : Folder;
+            Guid JobKey = Guid.NewGuid();
+            Connector.JrnlQueueMonRequest(new RequestMonitor
+            {
+                RequestId = Guid.NewGuid(), JobId = Guid.NewGuid(), JobKey = JobKey, JobDisplayId = "JrnlTest",
+                RequestType = RequestMonitor.RequestTypes.StartMonitor, RelationId = 1, RootPath = RootPath, RequestorMachine = LocalName
+            });
+            Assert.True(Responses.TryTake(out ResponseToRequest Started, 10000));
+            Assert.Null(Started.ExData);
+
+            Connector.JrnlSendLockList(new LockList { JobKey = JobKey, Flags = LockList.LockList_Flags.StartOfCompleteList | LockList.LockList_Flags.EndOfCompleteList | LockList.LockList_Flags.ReturnLockList });
+            Assert.True(LockLists.TryTake(out LockList Reply, 10000));
+            Assert.True((Reply.Flags & LockList.LockList_Flags.LocksFromService) != 0);
+
+            File.WriteAllText(Path.Combine(Folder, "changed.txt"), "new content");
+            MonitorEvent Found = null;
+            while (Found == null && Events.TryTake(out MonitorEvent Event, 10000))
+                if (Event.FileName == "changed.txt") Found = Event;
+            Assert.NotNull(Found);
+        }
+        Directory.Delete(Folder, true);
+    }
+
     // The trace request a client sends on connecting names only its sender (agent, hub service or
     // program): the journal service accepts it; a type it does not know is still refused.
     [Fact]
