@@ -45,6 +45,7 @@ namespace SPIStatusLib
         private readonly Dictionary<Guid, StatusPackage> m_LastStatus = new Dictionary<Guid, StatusPackage>();
         // Callback contexts of connected clients, by computer and source id.
         private readonly Dictionary<string, OperationContext> m_OpContexts = new Dictionary<string, OperationContext>(StringComparer.OrdinalIgnoreCase);
+        private readonly DateTime m_ServiceStartTime = DateTime.UtcNow;
         private bool disposedValue;
 
         internal static string ServiceLogTaskId;
@@ -53,11 +54,13 @@ namespace SPIStatusLib
 
         /// <summary>
         /// Takes the caller's SPIBase, sets up the trace as requested, registers on the status bus
-        /// and opens the service on the local computer's listening configurations.
+        /// and opens the service on the local computer's listening configurations. The caller's
+        /// log task is restored on return.
         /// </summary>
         public SPIStatus(RequestTrace.RequestTypes ServiceTrace, SPIEnums.LogDetailLevels ServiceTraceFlags, SPIComConfig clsSPIComConfig, bool TraceMemory, SPIBase CallersSPICommon, SPIBaseW clsSPIW)
         {
             int EnterId = 0;
+            string CallersLogTaskId = CallersSPICommon.LogTaskId;
             try
             {
                 SPIBaseSource.cSPI = CallersSPICommon;
@@ -90,6 +93,7 @@ namespace SPIStatusLib
             finally
             {
                 cSPI.SPIExit(EnterId);
+                cSPI.LogTaskId = CallersLogTaskId;
             }
         }
 
@@ -268,7 +272,11 @@ namespace SPIStatusLib
             SaveCaller(RequestorMachine);
             return new StatusServiceStatus
             {
-                ServiceVersionString = SPIBaseSource.SPI_AssemblyFileVersion()
+                CurrentUTCTime = DateTime.UtcNow,
+                DBDateZero = SPIBase.DBDateZero,
+                ServiceStartTime = m_ServiceStartTime,
+                ServiceVersionString = SPIBaseSource.SPI_AssemblyFileVersion(),
+                TimeZoneUtcOffset = Convert.ToInt32(TimeZoneInfo.Local.BaseUtcOffset.TotalMinutes)
             };
         }
 
@@ -317,12 +325,12 @@ namespace SPIStatusLib
 
         public void SendMELRADEXSerialized(MELRADEXSerialized MELRADEXSerialized)
         {
-            throw new NotImplementedException();
+            throw new NotSupportedException();
         }
 
         public MELRADEXSerialized SendMELRADEXSerializedWithReply(MELRADEXSerialized MELRADEXSerialized)
         {
-            throw new NotImplementedException();
+            throw new NotSupportedException();
         }
         #endregion
 
