@@ -438,13 +438,9 @@ namespace TallaRen
 				}
 				else
 				{
-					// Close can throw on a faulted channel, so Abort is used as the fallback to
-					// release it.
-					try	{if (JrnlClient != null) {JrnlClient.Close();}}
-					catch (Exception) 
-					{
-						JrnlClient.Abort();
-					} 
+					// Abort the client that was only used to test: Mono's Close of a duplex channel
+					// waits out the whole close timeout.
+					if (JrnlClient != null) {JrnlClient.Abort();}
 				}
 				
 				if (ConnectToServiceResponse.MELRADEXEx != null)

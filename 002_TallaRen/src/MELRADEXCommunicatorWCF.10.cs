@@ -369,21 +369,13 @@ namespace TallaRen
             }
             else
             {
-                // Close the proxy that was only used to collect data.
-                try
-                {
-                    // Close can throw on a faulted channel. Abort then tears the channel down
-                    // without a graceful close.
-                    if (try0 != null)
-                    {
-                        try0.Close();
-                        try0 = null;
-                    };
-                }
-                catch (Exception)
+                // Abort the proxy that was only used to collect data: Mono's Close of a duplex
+                // channel waits out the whole close timeout.
+                if (try0 != null)
                 {
                     try0.Abort();
-                }
+                    try0 = null;
+                };
             }
 
 
