@@ -4058,7 +4058,8 @@ namespace LandaRia
             SureSyncHub = 166,
             SureSyncMFTX64 = 167,
             SureSyncMgr = 168,
-            TODA = 169,
+            // The agent service as its peer agents accept it (the same SureMFT | SureSync).
+            TODA = SureMFT | SureSync,
             TODAOIS = 170,
             TODAServer = 171,
             TrakV2 = 172,

@@ -26,7 +26,8 @@ namespace GalveZo
         /// <summary>
         /// Opens FilePath: for reading when DesiredAccess has no GENERIC_WRITE, else created or
         /// opened for writing as CreationDisposition says. An ioDelta open also loads the file's
-        /// delta signatures. False with LastError set when the file can not be opened.
+        /// delta signatures; opened for writing, the file there is set aside (".~seed") as the
+        /// seed of the delta copy. False with LastError set when the file can not be opened.
         /// </summary>
         internal bool OpenFile(MELRADEXPathInfo FilePath, SPIEnums.AccessFlags DesiredAccess, SPIEnums.ShareFlags ShareMode, SPIEnums.CreationFlags CreationDisposition,
             MELRADEXFileRequest.MELRADEX_File_Request_Flags Flags, ActionPath ActnPath)
@@ -44,12 +45,27 @@ namespace GalveZo
                 bool ForWrite = (DesiredAccess & SPIEnums.AccessFlags.GENERIC_WRITE) != 0;
                 FileMode Mode = !ForWrite ? FileMode.Open : CreationDisposition == SPIEnums.CreationFlags.CreateAlways ? FileMode.Create : CreationDisposition == SPIEnums.CreationFlags.OpenAlways ? FileMode.OpenOrCreate : FileMode.Open;
                 FileShare Share = (ShareMode & SPIEnums.ShareFlags.FILE_SHARE_WRITE) != 0 ? FileShare.ReadWrite : (ShareMode & SPIEnums.ShareFlags.FILE_SHARE_READ) != 0 || !ForWrite ? FileShare.Read : FileShare.None;
+                string SeedPath = FilePath.FullPath + ".~seed";
+                bool HasSeed = ForWrite && (Flags & MELRADEXFileRequest.MELRADEX_File_Request_Flags.ioDelta) != 0 && File.Exists(FilePath.FullPath);
+                if (HasSeed)
+                {
+                    File.Delete(SeedPath);
+                    File.Move(FilePath.FullPath, SeedPath);
+                }
                 FileStream Fs = new FileStream(FilePath.FullPath, Mode, ForWrite ? FileAccess.ReadWrite : FileAccess.Read, Share, m_DataBlockSize > 0 ? m_DataBlockSize : 4096);
                 m_FileStream = Fs;
                 m_FileHandle = Fs.SafeFileHandle;
                 m_TimeOfOpen = SPIStdBaseWLib.SPIBaseW.HighResTimer();
                 if ((Flags & MELRADEXFileRequest.MELRADEX_File_Request_Flags.ioDelta) != 0)
-                    m_MELRADEXDelta = new MELRADEXDelta(this);
+                {
+                    FileIOItem Seed = this;
+                    if (HasSeed)
+                    {
+                        Seed = CreateFileIOItem(JobState, m_FileTaskId, m_DataBlockSize, m_ThreadPool);
+                        Seed.OpenFile(new MELRADEXPathInfo(SeedPath), SPIEnums.AccessFlags.GenericRead, SPIEnums.ShareFlags.FileShareRead, SPIEnums.CreationFlags.OPEN_EXISTING, 0, null);
+                    }
+                    m_MELRADEXDelta = new MELRADEXDelta(Seed);
+                }
                 return true;
             }
             catch (Exception ex)

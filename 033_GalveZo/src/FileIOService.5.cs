@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.Linq;
+using System.Net;
 using System.Runtime.Remoting;
 using System.Security.Cryptography;
 using System.Security.Principal;
@@ -152,7 +153,8 @@ namespace GalveZo {
 				else if (Request.ComServerNameUpper != m_ServiceSet.LocalServiceItem.ComServerNameUpper &&
 					Request.FileAction != FileTaskRequest.ActionRequests.SetOption &&
 					Request.FileAction != FileTaskRequest.ActionRequests.CancelCallerTasks &&
-					Request.ComServerNameUpper != MachineName.LocalMachineClusterName.ToUpperInvariant()) {
+					Request.ComServerNameUpper != MachineName.LocalMachineClusterName.ToUpperInvariant() &&
+					!IsLoopbackName(Request.ComServerName)) {
 					string errormsg="An agent request was received that was intended for a different machine. "+
 						$"Expected destination={Request.ComServerName}, received by={MachineName.LocalMachine.ComputerName}";
 					if (cSPI.cSPILog.LogIsActive) {
@@ -427,6 +429,20 @@ namespace GalveZo {
 					}
 					return;
 				}
+				// A block of a remote source goes to the writer of the files its OpenDest opened
+				// here. The writer answers the file's last block once it is written; the others
+				// are answered now.
+				if (NextRequest.FileAction == FileTaskRequest.ActionRequests.WRITE_COPY_BLOCK) {
+					CreateAnyNeededCopyBlockTask(NextRequest,jobstate);
+					foreach (var ap in NextRequest.ActionPaths.Where(ap => ap != null && !ap.IsSourcePath && ap.FileIOGuid != Guid.Empty && ap.ActionResult == ActionPath.ActionResults.NoAction)) {
+						ap.ActionResult = ActionPath.ActionResults.Initialized;
+					}
+					FindCopyBlockTask(NextRequest.OriginFileTaskId).EnqueueBuffer(NextRequest);
+					if ((NextRequest.Buffer.BlockType & FileBuffer.sectDescFlags.EndCopyOnFile) == 0) {
+						ReturnWithoutData(NextRequest);
+					}
+					return;
+				}
 				// Intertask request. The destination must be working on the same parent request,
 				// or on the request named as parent.
 				if (NextRequest.DestinationFileTaskId != Guid.Empty && NextRequest.FileAction != FileTaskRequest.ActionRequests.SetOption) {
@@ -465,6 +481,8 @@ namespace GalveZo {
                         else {
 							destFileTask.EnqueInterTaskRequest(NextRequest);
 						}
+						// The sending task waits for a reply.
+						ReturnWithoutData(NextRequest);
 						return;
 					}
                     // Reached only from the two error branches above. A request that finds its
@@ -529,6 +547,26 @@ namespace GalveZo {
 				cSPI.cSPILog.BufferedLinesMax = 0;
 				cSPI.LogTaskId = sSavedLogTaskId;
 			}
+		}
+		/// <summary>
+		/// Answers a request whose data the receiver keeps: the reply is a copy without its block
+		/// and delta needs, as the reply's buffers are released once it is sent.
+		/// </summary>
+		private void ReturnWithoutData(FileTaskRequest Request) {
+			FileTaskRequest reply = Request.Clone(false,true,true);
+			reply.RequestId = Request.RequestId;
+			reply.Buffer = null;
+			reply.DeltaRequest = null;
+			QueueRequestForReturn(reply);
+		}
+		/// <summary>
+		/// A computer name this service set reaches at a loopback address (another name for this
+		/// computer in the configuration) is this computer too.
+		/// </summary>
+		private bool IsLoopbackName(string ComputerName) {
+			IPAddress address;
+			string accessName = ServiceSet.FindServiceByComputerName(ComputerName)?.AccessName ?? "";
+			return string.Equals(accessName, "localhost", StringComparison.OrdinalIgnoreCase) || (IPAddress.TryParse(accessName, out address) && IPAddress.IsLoopback(address));
 		}
 		internal void ReleaseUNCThreadConnectionsForJobId(Guid JobId) {
 			JobStateItem jobstate=null;

@@ -355,7 +355,7 @@ namespace GalveZo
         int DBOOUTOFDATE10 = SPIBaseSource.cSPI.BytesToInt(new byte[] { 7, 1, 13, 0 });
         foreach (FileTaskRequest r in m_CopyRemoteDests.Values)
         {
-          ComServiceItem si = FileIOGlobals.g_cFileIOService.ServiceSet.FindServiceByComputerName(r.ComServerNameUpper);
+          ComServiceItem si = FileIOGlobals.g_cFileIOService.ServiceSet.FindOrCreateServiceItem(r.ComServerNameUpper, r.ComServiceAccessName, SPIStdEnumLib.MFTEnums.AgentConfig_Flags.afWorkingService);
           // FIPS180 takes precedence over every other choice, so the loop stops at the first
           // remote below the threshold and no later remote can change the provider.
           if (si.AgentVersion < DBOOUTOFDATE10)

@@ -223,6 +223,7 @@ internal partial class FileTask : IDisposable
                 // The local copy gets at most five minutes after the remote work ends. If it has
                 // not finished by then, the method goes on to return without it.
                 _ = AsyncProcessDeltaCopy.Wait(TimeSpan.FromMinutes(5));
+                SetDeltaCopyStats();
             }
             // RetVal is set to true only when a remote task was still running after the wait loop
             // and its pending destination paths were marked failed. Inverting it returns false in

@@ -789,10 +789,11 @@ namespace GalveZo
                                     DestBuffer.BlockType &= ~FileBuffer.sectDescFlags.FirstSourceSignature;
                                     // FirstSourceSignature is reused as an end-of-copy marker. It
                                     // is set only on the last buffer of the last need and cleared
-                                    // on every other buffer.
+                                    // on every other buffer. That buffer also ends the file for the
+                                    // writer, as the source's last data block does.
                                     if ((DestBuffer.BlockType & FileBuffer.sectDescFlags.LastOfSequence) != 0 && Needs.Count == 0)
                                     {
-                                        DestBuffer.BlockType |= FileBuffer.sectDescFlags.FirstSourceSignature;
+                                        DestBuffer.BlockType |= FileBuffer.sectDescFlags.FirstSourceSignature | FileBuffer.sectDescFlags.StreamEOF | FileBuffer.sectDescFlags.EndCopyOnFile | FileBuffer.sectDescFlags.IsWriteComplete;
                                     }
 
                                     // if our destination is the remote destination, we need to return this buffer to the remote source

@@ -74,7 +74,8 @@ namespace GalveZo
                     return;
                 if (!PrepareToCopy(0)) return;
                 int SequenceNumber = 1;
-                if (SourceFileIO.DeltaClass != null && m_CopyLocalFileIOItems.Values.Any(f => f.DeltaClass != null))
+                if (SourceFileIO.DeltaClass != null && SourceFileIO.FileStream.Length > 0 && (m_CopyLocalFileIOItems.Values.Any(f => f.DeltaClass != null)
+                    || m_CopyRemoteDests.Values.Any(r => r.ActionPaths.Any(ap => ap != null && !ap.IsSourcePath && (ap.OpenFlags & MELRADEXFileRequest.MELRADEX_File_Request_Flags.ioDelta) != 0))))
                     CopySuccess = CopyWithDeltas(SourceFileIO);
                 else
                     CopySuccess = CopyFileBlocks(SourceFileIO, ref SequenceNumber, 0, 0, false, false, true);
@@ -474,8 +475,8 @@ namespace GalveZo
         }
 
         /// <summary>
-        /// Answers delta requests from the source file: a signature request gets one (empty) last
-        /// signature block, a needs list gets the needed ranges as data blocks, numbered from 1.
+        /// Answers delta requests from the source file: a signature request gets the signatures of
+        /// the source's blocks, a needs list gets the needed ranges as data blocks, numbered from 1.
         /// </summary>
         private void DeltaNeedsTask()
         {
@@ -496,7 +497,8 @@ namespace GalveZo
                 int BlockNumber = 1;
                 if ((Delta.Flags & DeltaRequest.DeltaRequestFlags.ReturnSignature) != 0)
                 {
-                    ReturnDeltaBlock(Request, new FileBuffer() { BlockType = FileBuffer.sectDescFlags.DeltaSignatures | FileBuffer.sectDescFlags.FirstSourceSignature | FileBuffer.sectDescFlags.LastOfSequence, SequenceNumber = BlockNumber, Buffer = new byte[4] });
+                    foreach (FileBuffer Signatures in m_CopyDeltaSource.DeltaClass.GetSourceSignatures(DataBlockSize))
+                        ReturnDeltaBlock(Request, Signatures);
                     continue;
                 }
                 for (int i = 0; i < Delta.NeedsCount && Delta.Needs != null && !CancelAction; i++)
@@ -521,11 +523,12 @@ namespace GalveZo
         }
 
         /// <summary>
-        /// Hands a delta block to the task that asked for it: this one, or the remote destination.
+        /// Hands a delta block to the task that asked for it: this one, or the remote destination,
+        /// which is sent it on the server it asked from.
         /// </summary>
         private void ReturnDeltaBlock(FileTaskRequest Request, FileBuffer Block)
         {
-            if (Request.OriginFileTaskId == TaskId || Request.DestinationFileTaskId == TaskId)
+            if (Request.OriginFileTaskId == TaskId)
             {
                 lock (m_DeltaBlocks)
                 {
@@ -537,9 +540,30 @@ namespace GalveZo
             FileTaskRequest Reply = Request.Clone(false, true, false);
             Reply.FileAction = FileTaskRequest.ActionRequests.ReturningDeltas;
             Reply.DestinationFileTaskId = Request.OriginFileTaskId;
+            Reply.ComServerName = Request.OriginComServerName;
+            Reply.ComServiceAccessName = Request.OriginServiceAccessName;
+            Reply.SourceId = Guid.Empty;
+            Reply.ServiceItem = null;
             Reply.Buffer = Block;
             Reply.RequestId = Guid.NewGuid();
             FileIOGlobals.g_cFileIOService.SendRequestToRemotes(Reply, m_ParentSourceId, m_ParentSourceAgent, false);
+        }
+
+        /// <summary>
+        /// Puts the figures of the delta copy in the statistics of the paths it wrote: the bytes
+        /// and blocks that came from the source (DeltaBytes, DeltaBlocks) and the bytes that came
+        /// from the seed (BytesFromLocal).
+        /// </summary>
+        private void SetDeltaCopyStats()
+        {
+            MELRADEXDelta Delta = m_CopyDeltaSeed?.DeltaClass;
+            if (Delta == null) return;
+            foreach (ActionPath Dest in m_TaskRequest.ActionPaths.Where(ap => ap != null && !ap.IsSourcePath && ap.CopyStats != null && m_CopyLocalFileIOItems.ContainsKey(ap.FileIOGuid)))
+            {
+                Dest.CopyStats.DeltaBytes = Delta.DeltaBytes;
+                Dest.CopyStats.DeltaBlocks = Delta.DeltaBlocks;
+                Dest.CopyStats.BytesFromLocal = Delta.BytesFromLocal;
+            }
         }
 
         /// <summary>

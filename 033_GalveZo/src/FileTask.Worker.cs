@@ -6,6 +6,7 @@ using System.Threading;
 using System.Threading.Tasks;
 using JalmeDor;
 using LandaRia;
+using SPIComServiceSetLib;
 using SPIStdEnumLib;
 using VelvaTec;
 using static GalveZo.SPIBaseSource;
@@ -65,7 +66,47 @@ namespace GalveZo
                     case FileTaskRequest.ActionRequests.Copy:
                         ProcessCopy();
                         break;
+                    case FileTaskRequest.ActionRequests.OpenDest:
+                        foreach (ActionPath Dest in m_TaskRequest.ActionPaths.Where(ap => ap != null && !ap.IsSourcePath && ap.ActionResult == ActionPath.ActionResults.NoAction))
+                        {
+                            if (OpenDestination(Dest, IntPtr.Zero, m_TaskRequest.OriginFileTaskId))
+                                Dest.ActionResult = ActionPath.ActionResults.Success;
+                        }
+                        break;
+                    case FileTaskRequest.ActionRequests.CHECK_DEST_BEFORE_COPY:
+                        TakeOpenedDestinations(ActionPath.ActionResults.RESULT_NEEDCOPY);
+                        PrepareToCopy(m_TaskRequest.FileUtility.FileOffset);
+                        foreach (ActionPath Dest in m_CopyLocalDest.ActionPaths.Where(ap => ap != null && ap.ActionResult == ActionPath.ActionResults.RESULT_NEEDCOPY))
+                            m_TaskRequest.ActionPaths[Dest.IdxPath].ActionResult = ActionPath.ActionResults.Success;
+                        break;
+                    case FileTaskRequest.ActionRequests.StartDeltaCopy:
+                        // The delta requests go back to the source's agent over a connection of this one.
+                        m_ParentSourceAgent = (ComServiceItem)m_TaskRequest.ServiceItem;
+                        m_ParentServerName = m_ParentSourceAgent.ComServerName;
+                        SPIException ConnectEx = null;
+                        if (!m_ParentSourceAgent.FileIOConnected && !m_ParentSourceAgent.FileIOConnectToService(Guid.Empty, ref ConnectEx, m_TaskRequest.JobId, m_TaskRequest.JobDisplayId, false))
+                            throw ConnectEx;
+                        TakeOpenedDestinations(ActionPath.ActionResults.Initialized);
+                        m_CancelThreads = false;
+                        m_InterTaskQueueTask = cSPI.StartNewTask(InterTaskQueueTask, TaskCreationOptions.LongRunning);
+                        ProcessDeltaCopy(null, m_TaskRequest.Buffer);
+                        SetDeltaCopyStats();
+                        break;
+                    case FileTaskRequest.ActionRequests.CloseFile:
+                    case FileTaskRequest.ActionRequests.CloseDestDelete:
+                        foreach (ActionPath Dest in m_TaskRequest.ActionPaths.Where(ap => ap != null && !ap.IsSourcePath && ap.FileIOGuid != Guid.Empty))
+                        {
+                            FileIOItem DestFileIO = FileIOItem.GetFileIOClass(Dest.FileIOGuid, null);
+                            if (DestFileIO != null)
+                                Dest.ActionResult = CloseFile(ref DestFileIO, Dest, (m_TaskRequest.Flags2 & FileTaskRequest.RequestFlags2.CloseWithDeleteSrc) != 0, m_TaskRequest.FileAction == FileTaskRequest.ActionRequests.CloseFile) ? ActionPath.ActionResults.Success : ActionPath.ActionResults.Failure;
+                        }
+                        FileIOGlobals.g_cFileIOService.TerminateCopyBlockTask(m_TaskRequest.OriginFileTaskId);
+                        break;
+                    case FileTaskRequest.ActionRequests.CancelCopyToRemote:
+                        FileIOGlobals.g_cFileIOService.TerminateCopyBlockTask(m_TaskRequest.OriginFileTaskId);
+                        break;
                     case FileTaskRequest.ActionRequests.FileUtility:
+                    case FileTaskRequest.ActionRequests.RemoteCalcHashOnly:
                         PrepareFileHash();
                         CalculateFileHash();
                         FileIOItem.ReleaseFileIOForFileTaskId(m_TaskId);
@@ -96,6 +137,23 @@ namespace GalveZo
                 FileIOGlobals.g_cFileIOService.FileTaskRequestComplete(m_TaskRequest);
                 FileIOGlobals.g_cFileIOService.FileTaskDisposed(m_TaskId);
                 Dispose();
+            }
+        }
+
+        /// <summary>
+        /// The destinations a remote source's OpenDest opened here, found by the FileIOGuid of
+        /// each path, become this task's local destinations with the given result.
+        /// </summary>
+        private void TakeOpenedDestinations(ActionPath.ActionResults Result)
+        {
+            m_CopyLocalDest = m_TaskRequest.Clone(false, true, true);
+            foreach (ActionPath Dest in m_CopyLocalDest.ActionPaths.Where(ap => ap != null && !ap.IsSourcePath && ap.FileIOGuid != Guid.Empty))
+            {
+                FileIOItem DestFileIO = FileIOItem.GetFileIOClass(Dest.FileIOGuid, null);
+                if (DestFileIO == null) continue;
+                Dest.ActionResult = Result;
+                using (SPIReaderWriterWait.CreateWriteLock(m_LockCopyLocalFileIOItems))
+                    m_CopyLocalFileIOItems.Add(DestFileIO.FileIOGuid, DestFileIO);
             }
         }
 

@@ -15,24 +15,28 @@ using SPIStdEnumLib;
 using Xunit;
 
 // The file I/O service as the agent hosts it (listening on a free local port, throttle created);
-// requests come in through FileIORequest and their action paths carry the results back.
+// requests come in through FileIORequest and their action paths carry the results back. A second
+// computer entry, LOOPBACK, reaches the same service at 127.0.0.1: a destination there is remote,
+// written through the network.
 public class FileIOServiceFixture : IDisposable
 {
     public FileIOServiceFixture()
     {
-        cSPI = new SPIBase("GalveZoTests", SPIBase.ProductIds.MFTServer, "9.0.0", "9.0.0.0", false);
+        cSPI = new SPIBase("GalveZoTests", SPIBase.ProductIds.SureMFT | SPIBase.ProductIds.SureSync, "9.0.0", "9.0.0.0", false);
         var Listener = new TcpListener(IPAddress.Loopback, 0);
         Listener.Start();
         int Port = ((IPEndPoint)Listener.LocalEndpoint).Port;
         Listener.Stop();
         var Config = new SPIComConfig(cSPI) { ConfigPath = Path.GetTempFileName() };
         Config.FindOrCreateServiceConfig(MachineName.LocalMachine.ComputerName, "127.0.0.1", MFTEnums.AgentConfig_Flags.IsLocalAgent, MFTEnums.BindingTypes.TCP, MFTEnums.EncryptionTypes.Unknown, Port);
+        Config.FindOrCreateServiceConfig(RemoteName, "127.0.0.1", MFTEnums.AgentConfig_Flags.None, MFTEnums.BindingTypes.TCP, MFTEnums.EncryptionTypes.Unknown, Port);
         JalviLia.MELRADEXThrottle.CreateThrottleClass(cSPI);
         Service = new FileIOService(RequestTrace.RequestTypes.None, SPIEnums.LogDetailLevels.NoDetail, Config, false, cSPI, new SPIBaseW(cSPI), new ComServiceSet(cSPI, Config));
         Folder = Path.Combine(Path.GetTempPath(), "GalveZoTest" + Guid.NewGuid().ToString("N")) + "/";
         Directory.CreateDirectory(Folder);
     }
 
+    public const string RemoteName = "LOOPBACK";
     public SPIBase cSPI { get; }
     public FileIOService Service { get; }
     public string Folder { get; }
@@ -93,6 +97,43 @@ public class FileIOServiceTests : IClassFixture<FileIOServiceFixture>
             Assert.Equal(new FileInfo(Src + Name).Length, Dest.CopyStats.BytesCopied);
             Assert.Equal(1, Dest.CopyStats.NumFiles);
         }
+    }
+
+    [Fact]
+    public void CopyToRemoteDestinationGoesThroughTheNetwork()
+    {
+        string Src = m_Fx.Folder + "rs/", Dst = m_Fx.Folder + "rd/";
+        Directory.CreateDirectory(Src);
+        Directory.CreateDirectory(Dst);
+        File.WriteAllBytes(Src + "r.bin", Enumerable.Range(0, 300000).Select(i => (byte)(i * 3)).ToArray());
+        var Request = NewRequest(FileTaskRequest.ActionRequests.Copy, Src, Dst, "r.bin", false, ActionPath.ActionResults.NoAction);
+        Request.ActionPaths[1].ComServerName = Request.ActionPaths[1].ServerName = FileIOServiceFixture.RemoteName;
+        ActionPath Dest = Run(Request);
+        Assert.Equal(ActionPath.ActionResults.Success, Dest.ActionResult);
+        Assert.Equal(File.ReadAllBytes(Src + "r.bin"), File.ReadAllBytes(Dst + "r.bin"));
+    }
+
+    [Fact]
+    public void RemoteDeltaCopySendsOnlyTheBlockThatDiffers()
+    {
+        string Src = m_Fx.Folder + "es/", Dst = m_Fx.Folder + "ed/";
+        Directory.CreateDirectory(Src);
+        Directory.CreateDirectory(Dst);
+        byte[] Source = Enumerable.Range(0, 10 * 4096 + 100).Select(i => (byte)(i * 13 + i / 4096)).ToArray();
+        byte[] Seed = (byte[])Source.Clone();
+        Seed[5 * 4096 + 7] ^= 0xFF;
+        File.WriteAllBytes(Src + "e.bin", Source);
+        File.WriteAllBytes(Dst + "e.bin", Seed);
+        var Request = NewRequest(FileTaskRequest.ActionRequests.Copy, Src, Dst, "e.bin", false, ActionPath.ActionResults.NoAction);
+        Request.ActionPaths[1].ComServerName = Request.ActionPaths[1].ServerName = FileIOServiceFixture.RemoteName;
+        Request.ActionPaths[0].OpenFlags = Request.ActionPaths[1].OpenFlags = MELRADEXFileRequest.MELRADEX_File_Request_Flags.ioDelta;
+        ActionPath Dest = Run(Request);
+        Assert.Equal(ActionPath.ActionResults.Success, Dest.ActionResult);
+        Assert.Equal(Source, File.ReadAllBytes(Dst + "e.bin"));
+        Assert.Equal(4096, Dest.CopyStats.DeltaBytes);
+        Assert.Equal(1, Dest.CopyStats.DeltaBlocks);
+        Assert.Equal(Source.Length - 4096, Dest.CopyStats.BytesFromLocal);
+        Assert.False(File.Exists(Dst + "e.bin.~seed"));
     }
 
     [Fact]

@@ -1,7 +1,9 @@
 // Stands in for RDCInterop's IRdcLibrary/RdcLibrary (the COM interop of Windows Remote
 // Differential Compression, msrdc.dll), which cannot be had here. Plain: it reports the RDC
-// version, and a needs list (RdcNeed) always names the whole file as data from the source, so a
-// delta copy sends the whole file.
+// version and holds the needs list's types (RdcNeed). The signatures and needs lists themselves are
+// GalveZo's MELRADEXDelta: the MD5 hash of each fixed-size block (4 KB) of the file; a block of the
+// source that the seed (the destination's former file) also has is a need from the seed
+// (sourceOffset), any other a need of data from the source.
 namespace RDCInterop
 {
   /// <summary>
