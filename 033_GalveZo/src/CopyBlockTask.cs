@@ -951,6 +951,9 @@ namespace GalveZo
 							ResumeRequest.FileAction = FileTaskRequest.ActionRequests.DataSinkResume;
 							ResumeRequest.ActionPaths = null;
 							ResumeRequest.TaskQueueTime = DateTime.UtcNow;
+							// The resume waits for return beside the block's own reply, which is keyed
+							// by the same order, so it takes an order of its own.
+							ResumeRequest.RequestOrder = System.Threading.Interlocked.Increment(ref FileTaskRequest.s_RequestOrder);
 							ResumeRequest.DestinationFileTaskId = ResumeRequest.OriginFileTaskId;
 
 							if (cSPI.cSPILog.LogIsActive)

@@ -1,6 +1,7 @@
 // Example: connects to a computer's services by name and port through the service set (as the
 // programs do), reads the status of its status, file I/O and journal services, copies a folder of
-// files and browses the copy.
+// files and browses the copy. The copies may go to another computer of the agent's configuration
+// (a destination there is written through the network), and may be delta copies.
 using System;
 using System.IO;
 using System.Linq;
@@ -16,7 +17,7 @@ internal static class Program
     {
         if (args.Length < 2)
         {
-            Console.WriteLine("mono MFTExample.exe computer port [source-folder destination-folder]");
+            Console.WriteLine("mono MFTExample.exe computer port [source-folder destination-folder [destination-computer [delta]]]");
             return 2;
         }
         string Computer = args[0];
@@ -37,11 +38,16 @@ internal static class Program
         Console.WriteLine("File journal service: {0}", JrnlEx == null ? "version " + JrnlStatus?.ServiceVersionString : JrnlEx.Message);
         if (args.Length >= 4)
         {
+            DestComputer = args.Length >= 5 ? args[4] : Agent.ComServerName;
+            Delta = args.Length >= 6 && args[5] == "delta";
             CopyFolder(Agent, args[2].TrimEnd('/') + "/", args[3].TrimEnd('/') + "/", "");
             Browse(Agent, args[3].TrimEnd('/') + "/");
         }
         return 0;
     }
+
+    private static string DestComputer;                                     // Computer of the destination paths.
+    private static bool Delta;                                              // Copies send only the blocks the destination's file lacks.
 
     /// <summary>Lists a folder on the computer, page by page, as the desktop's browse window does.</summary>
     private static void Browse(ComServiceItem Agent, string Folder)
@@ -76,10 +82,14 @@ internal static class Program
     {
         var Request = new FileTaskRequest(2) { RequestId = Guid.NewGuid(), JobId = Guid.NewGuid(), JobDisplayId = "MFTExample", FileAction = FileTaskRequest.ActionRequests.Copy, IsFolder = IsFolder, Subfolder = Subfolder, SourcePathIdx = 0 };
         Request.ActionPaths[0] = new ActionPath { IdxPath = 0, IsSourcePath = true, ComServerName = Agent.ComServerName, ServerName = Agent.ComServerName, RootPath = SourceRoot, FileName = FileName, SuperOpenParams = new SPIFileRequest2() };
-        Request.ActionPaths[1] = new ActionPath { IdxPath = 1, ComServerName = Agent.ComServerName, ServerName = Agent.ComServerName, RootPath = DestRoot, FileName = FileName, SuperOpenParams = new SPIFileRequest2() };
+        Request.ActionPaths[1] = new ActionPath { IdxPath = 1, ComServerName = DestComputer, ServerName = DestComputer, RootPath = DestRoot, FileName = FileName, SuperOpenParams = new SPIFileRequest2() };
+        if (Delta)
+            Request.ActionPaths[0].OpenFlags = Request.ActionPaths[1].OpenFlags = MELRADEXFileRequest.MELRADEX_File_Request_Flags.ioDelta;
         Request.PrimaryFileName = FileName;
         FileTaskRequest Reply = Agent.FileIOFileTaskRequest(Request, true, 60000);
         ActionPath Dest = Reply.ActionPaths[1];
-        Console.WriteLine("Copy {0}{1}: {2}, {3} bytes{4}", Subfolder, FileName, Dest.ActionResult, Dest.CopyStats?.BytesCopied ?? 0, (Dest.ResultEx ?? Reply.ex) == null ? "" : ", " + (Dest.ResultEx ?? Reply.ex).Message);
+        Console.WriteLine("Copy {0}{1} to {2}: {3}, {4} bytes{5}{6}", Subfolder, FileName, DestComputer, Dest.ActionResult, Dest.CopyStats?.BytesCopied ?? 0,
+            Delta && !IsFolder ? string.Format(" ({0} bytes in {1} blocks from the source, {2} from the destination's file)", Dest.CopyStats?.DeltaBytes ?? 0, Dest.CopyStats?.DeltaBlocks ?? 0, Dest.CopyStats?.BytesFromLocal ?? 0) : "",
+            (Dest.ResultEx ?? Reply.ex) == null ? "" : ", " + (Dest.ResultEx ?? Reply.ex).Message);
     }
 }

@@ -106,11 +106,15 @@ public class FileIOServiceTests : IClassFixture<FileIOServiceFixture>
         Directory.CreateDirectory(Src);
         Directory.CreateDirectory(Dst);
         File.WriteAllBytes(Src + "r.bin", Enumerable.Range(0, 300000).Select(i => (byte)(i * 3)).ToArray());
-        var Request = NewRequest(FileTaskRequest.ActionRequests.Copy, Src, Dst, "r.bin", false, ActionPath.ActionResults.NoAction);
-        Request.ActionPaths[1].ComServerName = Request.ActionPaths[1].ServerName = FileIOServiceFixture.RemoteName;
-        ActionPath Dest = Run(Request);
-        Assert.Equal(ActionPath.ActionResults.Success, Dest.ActionResult);
-        Assert.Equal(File.ReadAllBytes(Src + "r.bin"), File.ReadAllBytes(Dst + "r.bin"));
+        File.WriteAllText(Src + "s.txt", "one block");
+        foreach (string Name in new[] { "r.bin", "s.txt" })
+        {
+            var Request = NewRequest(FileTaskRequest.ActionRequests.Copy, Src, Dst, Name, false, ActionPath.ActionResults.NoAction);
+            Request.ActionPaths[1].ComServerName = Request.ActionPaths[1].ServerName = FileIOServiceFixture.RemoteName;
+            ActionPath Dest = Run(Request);
+            Assert.Equal(ActionPath.ActionResults.Success, Dest.ActionResult);
+            Assert.Equal(File.ReadAllBytes(Src + Name), File.ReadAllBytes(Dst + Name));
+        }
     }
 
     [Fact]
