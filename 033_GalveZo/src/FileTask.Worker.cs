@@ -80,8 +80,11 @@ namespace GalveZo
                             m_TaskRequest.ActionPaths[Dest.IdxPath].ActionResult = ActionPath.ActionResults.Success;
                         break;
                     case FileTaskRequest.ActionRequests.StartDeltaCopy:
-                        // The delta requests go back to the source's agent over a connection of this one.
+                        // The delta requests go back to the source's agent over a connection of this one;
+                        // when that agent is this computer, over the name of it the request came to.
                         m_ParentSourceAgent = (ComServiceItem)m_TaskRequest.ServiceItem;
+                        if (m_ParentSourceAgent == FileIOGlobals.g_cFileIOService.ServiceSet.LocalServiceItem)
+                            m_ParentSourceAgent = FileIOGlobals.g_cFileIOService.ServiceSet.FindServiceByComputerName(m_TaskRequest.ComServerName);
                         m_ParentServerName = m_ParentSourceAgent.ComServerName;
                         SPIException ConnectEx = null;
                         if (!m_ParentSourceAgent.FileIOConnected && !m_ParentSourceAgent.FileIOConnectToService(Guid.Empty, ref ConnectEx, m_TaskRequest.JobId, m_TaskRequest.JobDisplayId, false))

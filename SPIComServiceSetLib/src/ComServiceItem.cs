@@ -273,7 +273,7 @@ namespace SPIComServiceSetLib
         /// <summary>Returns a browse reply over the callback channel of the browsing client.</summary>
         public void FileIOBrowseResponse(BrowseRequest BrowseRequest)
         {
-            CallbackItem Callback = OpenCallback(Guid.Empty);
+            CallbackItem Callback = OpenCallback(BrowseRequest.SourceId);
             if (Callback == null)
                 throw new SPIException(m_ServiceSet.cSPI, null, 0, string.Format("{0} has no callback channel for the browse reply. ", ComServerName), EventSeverity.Error, EventCategory.CommunicationClient);
             Callback.Context.GetCallbackChannel<IFileIOCallback>().BrowseResponse(BrowseRequest);
