@@ -301,7 +301,7 @@ namespace GalveZo
                 ActionPath.ResultEx = FileIO.LastMELRADEXException;
                 return false;
             }
-            FileIO.FileStream.SetLength(0);                                     // Plain deltas need no seed data: the whole file comes from the source.
+            FileIO.FileStream.SetLength(0);
             FileIO.InitializeNewHash(RequestHashProvider());
             NumStreams = 1;
             TotalDataBytes = FileIO.FileStream.Length;
