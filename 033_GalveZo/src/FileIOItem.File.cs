@@ -6,7 +6,7 @@ using LandaRia;
 using SPICryptoLib;
 using SPIStdEnumLib;
 using VelvaTec;
-using static GalveZo.SPIBaseSource;
+using static SPIBaseSource;
 
 namespace GalveZo
 {

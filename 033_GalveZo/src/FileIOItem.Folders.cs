@@ -3,7 +3,7 @@ using System.IO;
 using JalmeDor;
 using SPIStdEnumLib;
 using VelvaTec;
-using static GalveZo.SPIBaseSource;
+using static SPIBaseSource;
 
 namespace GalveZo
 {

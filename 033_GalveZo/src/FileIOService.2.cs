@@ -18,7 +18,7 @@ using MELRADEXSqlLib;
 using MELRADEXServiceBusLib;
 using System.Collections.Generic;
 using ProtoBuf;
-using static GalveZo.SPIBaseSource;
+using static SPIBaseSource;
 
 
 namespace GalveZo

@@ -25,7 +25,7 @@ using LandaRia;
 using SPIStdBaseWLib;
 using SPIStdEnumLib;
 using JalviLia;
-using static GalveZo.SPIBaseSource;
+using static SPIBaseSource;
 
 namespace GalveZo
 {

@@ -18,7 +18,7 @@ using JalmeDor;
 using SPICryptoLib;
 using ZalveDor;
 using JalviLia;
-using static GalveZo.SPIBaseSource;
+using static SPIBaseSource;
 
 namespace GalveZo
 {

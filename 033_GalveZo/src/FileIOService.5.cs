@@ -19,7 +19,7 @@ using VelvaTec;
 using MELRADEXBrowseLib;
 using MELRADEXSqlLib;
 using MELRADEXCloudServices;
-using static GalveZo.SPIBaseSource;
+using static SPIBaseSource;
 
 
 namespace GalveZo {

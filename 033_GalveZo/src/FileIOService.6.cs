@@ -40,7 +40,7 @@ using GalveZo;
 
 using System.Data.SqlClient;
 
-using static GalveZo.SPIBaseSource;
+using static SPIBaseSource;
 using static SPIStdEnumLib.SPIEnums;
 using static SPIStdEnumLib.MFTEnums;
 

@@ -19,7 +19,7 @@ using JalmeDor;
 using MELRADEXComServiceBaseLib;
 using SPIComServiceSetLib;
 using ZalveDor;
-using static GalveZo.SPIBaseSource;
+using static SPIBaseSource;
 
 namespace GalveZo
 {

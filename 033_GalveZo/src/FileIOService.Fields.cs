@@ -10,7 +10,7 @@ using SPIComServiceSetLib;
 using SPIStdBaseWLib;
 using SPIStdEnumLib;
 using ZalveDor;
-using static GalveZo.SPIBaseSource;
+using static SPIBaseSource;
 
 namespace GalveZo
 {

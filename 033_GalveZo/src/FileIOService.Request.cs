@@ -1,6 +1,6 @@
 using System.ServiceModel;
 using JalmeDor;
-using static GalveZo.SPIBaseSource;
+using static SPIBaseSource;
 
 namespace GalveZo
 {

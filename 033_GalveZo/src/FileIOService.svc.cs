@@ -6,7 +6,7 @@ using System.Linq;
 using System.ServiceModel;
 using System.Text;
 using System.Threading;
-using static GalveZo.SPIBaseSource;
+using static SPIBaseSource;
 using MELRADEXBrowseLib;
 using SPIComConfigLib;
 using ZalveDor;

@@ -8,7 +8,7 @@ using System.Security.Principal;
 using System.Text;
 using System.Threading.Tasks;
 
-using SPIBaseSource = LandaRia.SPIBase;
+using LandaRia;
 using SPIIOHelperSource = VelvaTec.IOHelper;
 using MELRADEXWinAPIsSource = SPIStdEnumLib.WinAPIs;
 using MELRADEXStdStringsSource = SPIStdBaseWLib.MELRADEXStrings;
@@ -67,11 +67,11 @@ namespace GalveZo
                 {
                   if (m_TaskRequest.IsFolder)
                   {
-                    CreatePathEvent(m_CurActionPath, SPIBaseSource.EventSeverity.Information, SPIBaseSource.EventCategory.UserRequest, String.Format(SPIBaseSource.SPI_Msg(4984), SPIBaseSource.cSPI.SPI_GetFileFromPath(m_CurActionPath.NewFileName)));
+                    CreatePathEvent(m_CurActionPath, SPIBase.EventSeverity.Information, SPIBase.EventCategory.UserRequest, String.Format(SPIBaseSource.SPI_Msg(4984), SPIBaseSource.cSPI.SPI_GetFileFromPath(m_CurActionPath.NewFileName)));
                   }
                   else
                   {
-                    CreatePathEvent(m_CurActionPath, SPIBaseSource.EventSeverity.Information, SPIBaseSource.EventCategory.UserRequest, String.Format(SPIBaseSource.SPI_Msg(4985), SPIBaseSource.cSPI.SPI_GetFileFromPath(m_CurActionPath.NewFileName)));
+                    CreatePathEvent(m_CurActionPath, SPIBase.EventSeverity.Information, SPIBase.EventCategory.UserRequest, String.Format(SPIBaseSource.SPI_Msg(4985), SPIBaseSource.cSPI.SPI_GetFileFromPath(m_CurActionPath.NewFileName)));
                   }
                 }
               }
@@ -187,7 +187,7 @@ namespace GalveZo
 
               // DBDateZero in NewCreateDate means the creation date is left unchanged; the
               // modification date is changed only when it differs.
-              if (m_CurActionPath.SuperOpenParams.NewCreateDate != SPIBaseSource.DBDateZero ||
+              if (m_CurActionPath.SuperOpenParams.NewCreateDate != SPIBase.DBDateZero ||
                   m_CurActionPath.SuperOpenParams.CurModificationDate != m_CurActionPath.SuperOpenParams.NewModificationDate)
               {
                 // FileIO is reassigned on every path that changes times, and only the last
@@ -196,13 +196,13 @@ namespace GalveZo
                 int Ret = FileIO.SetFileTimes(Source, m_CurActionPath.SuperOpenParams);
                 if (Ret != 0)
                 {
-                  SPIBaseSource.cSPI.SPI_ErrAttach(0, "", false, Ret, false, SPIBaseSource.EventSeverity.Unknown, SPIBaseSource.EventCategory.Undefined, null, "");
-                  CreatePathEvent(m_CurActionPath, SPIBaseSource.EventSeverity.StatusError, SPIBaseSource.EventCategory.CriticalFileError, "", SPIBaseSource.cSPI.SPIErr_LastException);
+                  SPIBaseSource.cSPI.SPI_ErrAttach(0, "", false, Ret, false, SPIBase.EventSeverity.Unknown, SPIBase.EventCategory.Undefined, null, "");
+                  CreatePathEvent(m_CurActionPath, SPIBase.EventSeverity.StatusError, SPIBase.EventCategory.CriticalFileError, "", SPIBaseSource.cSPI.SPIErr_LastException);
                   continue;
                 }
                 else
                 {
-                  if (m_CurActionPath.SuperOpenParams.NewCreateDate != SPIBaseSource.DBDateZero)
+                  if (m_CurActionPath.SuperOpenParams.NewCreateDate != SPIBase.DBDateZero)
                   {
                     msg.Append("Create date altered. ");
                   }
@@ -214,7 +214,7 @@ namespace GalveZo
               }
 
               //--// Log any success messages if we got this far against this file path 
-              CreatePathEvent(m_CurActionPath, SPIBaseSource.EventSeverity.Information, SPIBaseSource.EventCategory.UserRequest, msg.ToString());
+              CreatePathEvent(m_CurActionPath, SPIBase.EventSeverity.Information, SPIBase.EventCategory.UserRequest, msg.ToString());
             }
           }
         } // foreach-Path
@@ -550,7 +550,7 @@ namespace GalveZo
                 //--// Just like batch fallback, let's formulate an error and proceed
                 if (!cDest.IsSourcePath && cDest.ActionResult == ActionPath.ActionResults.NoAction)
                 {
-                  SPIBaseSource.cSPI.SPI_ErrAttach(0, "", false, (int)SPIBaseSource.MELRADEXExceptionCodes.OperationAbortedException, false, SPIBaseSource.EventSeverity.Unknown, SPIBaseSource.EventCategory.Undefined, null, "");
+                  SPIBaseSource.cSPI.SPI_ErrAttach(0, "", false, (int)SPIBase.MELRADEXExceptionCodes.OperationAbortedException, false, SPIBase.EventSeverity.Unknown, SPIBase.EventCategory.Undefined, null, "");
                   InvalidateFileCopy(cDest, String.Format(SPIBaseSource.SPI_Msg(5814), ttw.TotalMinutes, cDest.ComServerName, rRequest.FileAction));
                   cDest.ActionResult = ActionPath.ActionResults.NeedsRetry;
                   m_TaskRequest.ActionPaths[cDest.IdxPath] = cDest.Clone();
@@ -582,7 +582,7 @@ namespace GalveZo
                   HadError = true;
                   tn_Destination.ActionResult = ActionPath.ActionResults.FailureParentSystem;
                   tn_Destination.ResultEx = tn_Result.ex;
-                  if (tn_Result.ex.EventCategory != SPIBaseSource.EventCategory.ParentActionFailed)
+                  if (tn_Result.ex.EventCategory != SPIBase.EventCategory.ParentActionFailed)
                   {
                     tn_Destination.ActionResult = ActionPath.ActionResults.FailureParentSystem;
                   }
@@ -605,7 +605,7 @@ namespace GalveZo
                   tn_Destination.ActionResult = ActionPath.ActionResults.Failure;
                   tn_Destination.ResultEx = new LandaRia.SPIException(SPIBaseSource.cSPI, true, null, 0,
                     SPIBaseSource.SPI_Msg(4990) + String.Format("FileIOGuid not returned for open for path={0}", tn_Result.FullPath(tn_Destination.IdxPath, false)),
-                    SPIBaseSource.EventSeverity.Diagnostic, SPIBaseSource.EventCategory.FileOpenError);
+                    SPIBase.EventSeverity.Diagnostic, SPIBase.EventCategory.FileOpenError);
                 }
 
                 //--// Rezero the failures because we can try the fallback so we can actually unset this

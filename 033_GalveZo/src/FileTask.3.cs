@@ -5,7 +5,7 @@ using System.Threading.Tasks;
 using JalmeDor;
 using SPIComServiceSetLib;
 using LandaRia;
-using static GalveZo.SPIBaseSource;
+using static SPIBaseSource;
 using EventCategory = LandaRia.SPIBase.EventCategory;
 
 namespace GalveZo

@@ -4,7 +4,7 @@ namespace GalveZo
 	using System.Collections.Generic;
 	using System.Linq;
 	using System.Threading.Tasks;
-	using static GalveZo.SPIBaseSource;
+	using static global::SPIBaseSource;
 
 	#region FileTask Class
 	// The class that does file I/O tasks ie its a file copier task

@@ -22,7 +22,7 @@ using SPIComServiceSetLib;
 using VelvaTec;
 
 using GalveZo;
-using static GalveZo.SPIBaseSource;
+using static SPIBaseSource;
 
 namespace GalveZo
 {

@@ -9,7 +9,7 @@ using LandaRia;
 using SPIComServiceSetLib;
 using SPIStdEnumLib;
 using VelvaTec;
-using static GalveZo.SPIBaseSource;
+using static SPIBaseSource;
 
 namespace GalveZo
 {

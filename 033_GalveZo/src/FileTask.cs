@@ -4,8 +4,7 @@ using LandaRia;
 using JalmeDor;
 using VelvaTec;
 using SPIStdEnumLib;
-using static GalveZo.SPIBaseSource;
-using SPIBase = GalveZo.SPIBaseSource;
+using static SPIBaseSource;
 
 namespace GalveZo
 {
@@ -28,7 +27,7 @@ namespace GalveZo
             SuccessDueToNotFound = false;
             try
             {
-                LocalEntryID = SPIBase.cSPI.SPIEnter(ModuleName + ".RemoveDirectory");
+                LocalEntryID = SPIBaseSource.cSPI.SPIEnter(ModuleName + ".RemoveDirectory");
                 fileIOItem = FileIOItem.CreateFileIOItem(JobState, this.m_TaskId, DataBlockSize);
                 var DirSpec = new MELRADEXPathInfo(this.FullPath(this.m_CurActionPath));
 
@@ -48,7 +47,7 @@ namespace GalveZo
                 else if (m_CurActionPath.StorageType == PathStorageTypes.AmazonS3)
                 {
                     var AmazonProfile = new MELRADEXCloudServices.AmazonS3Profile{AccessKey = FileIOGlobals.g_cFileIOService.ProcessValue(m_CurActionPath.PathPassword), AccessKeyId = FileIOGlobals.g_cFileIOService.ProcessValue(m_CurActionPath.PathUserId), RegionName = this.m_CurActionPath.AmazonRegionName };
-                    MELRADEXCloudServices.AmazonS3 amazonS3 = new MELRADEXCloudServices.AmazonS3(AmazonProfile, SPIBase.cSPI);
+                    MELRADEXCloudServices.AmazonS3 amazonS3 = new MELRADEXCloudServices.AmazonS3(AmazonProfile, SPIBaseSource.cSPI);
                     string BucketName = "";
                     // The bucket name is the root up to the first backslash, so a root of
                     // "bucket:\data" gives "bucket:", and the trailing colon is trimmed on the
@@ -73,7 +72,7 @@ namespace GalveZo
                     AccountProfile.AccountType = MELRADEXCloudServices.AzureStorageAccountProfile.AccountTypes.BlobStore;
                     AccountProfile.Reg1 = FileIOGlobals.g_cFileIOService.ProcessValue(m_CurActionPath.PathUserId);
                     AccountProfile.Reg2 = FileIOGlobals.g_cFileIOService.ProcessValue(m_CurActionPath.PathPassword);
-                    var AzureInterface = new MELRADEXCloudServices.AzureBlobStorage(SPIBase.cSPI, AccountProfile);
+                    var AzureInterface = new MELRADEXCloudServices.AzureBlobStorage(SPIBaseSource.cSPI, AccountProfile);
                     string StorageAccountName = "";
                     int PathSepIndex = this.m_CurActionPath.RootPath.IndexOf('\\');
                     if (PathSepIndex == -1)
@@ -129,8 +128,8 @@ namespace GalveZo
                             fileIOItem.LastError == MELRADEXExceptionCode.PATH_NOT_FOUND
                             )
                         {
-                            if (SPIBase.cSPI.cSPILog.LogIsActive)
-                                SPIBase.cSPI.cSPILog.InsertMsg("Folder was not deleted because it no longer exists. ", true);
+                            if (SPIBaseSource.cSPI.cSPILog.LogIsActive)
+                                SPIBaseSource.cSPI.cSPILog.InsertMsg("Folder was not deleted because it no longer exists. ", true);
                             SuccessDueToNotFound = true;
                             RetVal = true;
                             this.m_CurActionPath.ActionResult = ActionPath.ActionResults.Success;
@@ -141,13 +140,13 @@ namespace GalveZo
                             // other errors; both end as a Failure result with an ERR_DELETE event.
                             if (fileIOItem.LastError == MELRADEXExceptionCode.DIR_NOT_EMPTY)
                             {
-                                SPIBase.cSPI.SPI_ErrAttach(0, SPIBase.SPI_Msg(5812), false, fileIOItem.LastError);
+                                SPIBaseSource.cSPI.SPI_ErrAttach(0, SPIBaseSource.SPI_Msg(5812), false, fileIOItem.LastError);
                             }
                             else
                             {
-                                SPIBase.cSPI.SPI_ErrAttach(0, SPIBase.SPI_Msg(5813), false, fileIOItem.LastError);
+                                SPIBaseSource.cSPI.SPI_ErrAttach(0, SPIBaseSource.SPI_Msg(5813), false, fileIOItem.LastError);
                             }
-                            this.CreatePathEvent(this.m_CurActionPath, SPIBase.EventSeverity.MessageBoxError, SPIBase.EventCategory.ERR_DELETE, "", SPIBase.cSPI.SPIErr_LastException);
+                            this.CreatePathEvent(this.m_CurActionPath, SPIBase.EventSeverity.MessageBoxError, SPIBase.EventCategory.ERR_DELETE, "", SPIBaseSource.cSPI.SPIErr_LastException);
                             RetVal = false;
                             this.m_CurActionPath.ActionResult = ActionPath.ActionResults.Failure;
                         }
@@ -164,7 +163,7 @@ namespace GalveZo
                 // disposed, even when the delete throws.
                 if (ftpClient != null) MELRADEXFtp.ReleaseFTPConnection(ftpClient);
                 FileIOItem.DisposeFileIOClass(ref fileIOItem);
-                SPIBase.cSPI.SPIExit(LocalEntryID);
+                SPIBaseSource.cSPI.SPIExit(LocalEntryID);
             }
 
             return RetVal;
@@ -186,8 +185,8 @@ namespace GalveZo
             {
                 // The log task id is set before entering, so the trace lines for this call carry
                 // the job's display id.
-                SPIBase.cSPI.LogTaskId = m_TaskRequest.JobDisplayId;
-                LocalEntryID = SPIBase.cSPI.SPIEnter(ModuleName + ".FolderExists");
+                SPIBaseSource.cSPI.LogTaskId = m_TaskRequest.JobDisplayId;
+                LocalEntryID = SPIBaseSource.cSPI.SPIEnter(ModuleName + ".FolderExists");
                 if (ActnPath.IsFTP)
                 {
                     ftpClient = MELRADEXFtp.GetFTPConnection(ActnPath.FtpProperties);
@@ -212,7 +211,7 @@ namespace GalveZo
                                 case MELRADEXExceptionCode.INVALID_NAME:
                                     break;
                                 default:
-                                    SPIBase.cSPI.SPI_ErrAttach(0, "", false, fileIOItem.LastError);
+                                    SPIBaseSource.cSPI.SPI_ErrAttach(0, "", false, fileIOItem.LastError);
                                     CreatePathEvent(ActnPath, SPIBase.EventSeverity.Critical, SPIBase.EventCategory.ERR_FOLDER, "Error trying to find folder. " +
                                                                     $"ErrorCode=0x{fileIOItem.LastError:x} {SPIBase.DecodeAPIError(fileIOItem.LastError)}"
                                                    );
@@ -238,7 +237,7 @@ namespace GalveZo
             finally
             {
                 if (ftpClient != null) MELRADEXFtp.ReleaseFTPConnection(ftpClient);
-                SPIBase.cSPI.SPIExit(LocalEntryID);
+                SPIBaseSource.cSPI.SPIExit(LocalEntryID);
             }
             return RetVal;
         }
@@ -260,7 +259,7 @@ namespace GalveZo
 
             try
             {
-                ProcessEntryID = SPIBase.cSPI.SPIEnter($"{ModuleName}.ProcessRename");
+                ProcessEntryID = SPIBaseSource.cSPI.SPIEnter($"{ModuleName}.ProcessRename");
                 fileIOItem = FileIOItem.CreateFileIOItem(this.JobState, this.m_TaskId, DataBlockSize);
                 for (int I = 0; I < this.m_TaskRequest.ActionPaths.Length; I++)
                 {
@@ -280,7 +279,7 @@ namespace GalveZo
 
                         if (String.IsNullOrEmpty(ExistingFolderName.FullPath))
                         {
-                            this.CreatePathEvent(this.m_CurActionPath, SPIBase.EventSeverity.Critical, SPIBase.EventCategory.ERR_PATH, SPIBase.SPI_Msg(4313));
+                            this.CreatePathEvent(this.m_CurActionPath, SPIBase.EventSeverity.Critical, SPIBase.EventCategory.ERR_PATH, SPIBaseSource.SPI_Msg(4313));
                         }
                         else
                         {
@@ -290,7 +289,7 @@ namespace GalveZo
                                 // rejected, and the path's result stays Incomplete.
                                 if (String.Compare(ExistingFolderName.FileNameAndExt, NewFolderName.FileNameAndExt, StringComparison.OrdinalIgnoreCase) != 0)
                                 {
-                                    this.CreatePathEvent(this.m_CurActionPath, SPIBase.EventSeverity.Critical, SPIBase.EventCategory.ERR_PATH, SPIBase.SPI_Msg(4314) + SPIBase.SPI_Msg(4315));
+                                    this.CreatePathEvent(this.m_CurActionPath, SPIBase.EventSeverity.Critical, SPIBase.EventCategory.ERR_PATH, SPIBaseSource.SPI_Msg(4314) + SPIBaseSource.SPI_Msg(4315));
                                     continue;
                                 }
                             }
@@ -349,7 +348,7 @@ namespace GalveZo
                                         // The read-only flag could not be cleared, so the rename
                                         // is skipped and the new path is added to the result
                                         // message.
-                                        m_CurActionPath.ResultEx.AddMessagePrefix(SPIBase.SPI_Msg(450, NewFolderName.FullPath));
+                                        m_CurActionPath.ResultEx.AddMessagePrefix(SPIBaseSource.SPI_Msg(450, NewFolderName.FullPath));
                                         continue;   //cant alter attributes on existing folder so cant rename  
                                     }
                                 }
@@ -357,13 +356,13 @@ namespace GalveZo
                             //proceed with rename
                             if (this.RenameFile(ExistingFolderName, NewFolderName, this.m_CurActionPath))
                             {
-                                if (m_TaskRequest.IsFolder) this.CreatePathEvent(this.m_CurActionPath, SPIBase.EventSeverity.ReportingOnly, SPIBase.EventCategory.ERR_FILE, string.Format(SPIBase.SPI_Msg(4979), NewFolderName.FullPath));
-                                else this.CreatePathEvent(this.m_CurActionPath, SPIBase.EventSeverity.ReportingOnly, SPIBase.EventCategory.ERR_FILE, string.Format(SPIBase.SPI_Msg(4980), NewFolderName.FullPath));
+                                if (m_TaskRequest.IsFolder) this.CreatePathEvent(this.m_CurActionPath, SPIBase.EventSeverity.ReportingOnly, SPIBase.EventCategory.ERR_FILE, string.Format(SPIBaseSource.SPI_Msg(4979), NewFolderName.FullPath));
+                                else this.CreatePathEvent(this.m_CurActionPath, SPIBase.EventSeverity.ReportingOnly, SPIBase.EventCategory.ERR_FILE, string.Format(SPIBaseSource.SPI_Msg(4980), NewFolderName.FullPath));
                                 if ((this.m_CurActionPath.SuperOpenParams.CurIOAttributes & FileAttributes.ReadOnly) != 0)
                                 {
                                     if (!this.AlterFileAttributes(NewFolderName, this.m_CurActionPath.SuperOpenParams.CurIOAttributes, this.m_CurActionPath))
                                     {
-                                        this.m_CurActionPath.ResultEx.AddMessagePrefix(string.Format(SPIBase.SPI_Msg(4317), NewFolderName));   //cant alter attributes on new folder 
+                                        this.m_CurActionPath.ResultEx.AddMessagePrefix(string.Format(SPIBaseSource.SPI_Msg(4317), NewFolderName));   //cant alter attributes on new folder 
                                     }
                                 }
                             }
@@ -378,7 +377,7 @@ namespace GalveZo
             finally
             {
                 FileIOItem.DisposeFileIOClass(ref fileIOItem);
-                SPIBase.cSPI.SPIExit(ProcessEntryID);
+                SPIBaseSource.cSPI.SPIExit(ProcessEntryID);
             }
         }
 
@@ -396,14 +395,14 @@ namespace GalveZo
             RetVal = false;
             try
             {
-                ProcessEntryID = SPIBase.cSPI.SPIEnter($"{ModuleName}.RenameFile");
+                ProcessEntryID = SPIBaseSource.cSPI.SPIEnter($"{ModuleName}.RenameFile");
                 if (ActnPath.CopyStats == null) ActnPath.CopyStats = new CopyStats();
                 if (ActnPath.IsFTP)
                 {
                     ftpClient = MELRADEXFtp.GetFTPConnection(ActnPath.FtpProperties);
                     if (!ftpClient.RenameFile(ExistingName.FullPath, NewName.FullPath, this.JobState))
                     {
-                        this.CreatePathEvent(ActnPath, SPIBase.EventSeverity.Critical, SPIBase.EventCategory.ERR_FTPCOM, SPIBase.SPI_Msg(4981));
+                        this.CreatePathEvent(ActnPath, SPIBase.EventSeverity.Critical, SPIBase.EventCategory.ERR_FTPCOM, SPIBaseSource.SPI_Msg(4981));
                     }
                     else
                     {
@@ -414,10 +413,10 @@ namespace GalveZo
                 {
                     // since you cant rename a blob, this not only renames the blob to the new name but also renames all the blobs inside this blob
                     // hence need a async call
-                    LocalLogTaskId = SPIBase.cSPI.LogTaskId;
-                    if (SPIBase.cSPI.ExecuteAsyncFunction<bool>(() =>
+                    LocalLogTaskId = SPIBaseSource.cSPI.LogTaskId;
+                    if (SPIBaseSource.cSPI.ExecuteAsyncFunction<bool>(() =>
                                                                 {
-                                                                    SPIBase.cSPI.LogTaskId = LocalLogTaskId;
+                                                                    SPIBaseSource.cSPI.LogTaskId = LocalLogTaskId;
                                                                     return ProcessAzureBlobRenameAsync(ExistingName, NewName, ActnPath);
                                                                 }
                                                                 ))
@@ -464,15 +463,15 @@ namespace GalveZo
 
                             ActnPath.SuperOpenParams.BkupFileCreateDate = DateCreated;
                             ActnPath.FRN = frnFile;
-                            SPIBase.cSPI.SPI_ErrAttach(0, "", false, fileIOItem.LastError);
+                            SPIBaseSource.cSPI.SPI_ErrAttach(0, "", false, fileIOItem.LastError);
                             bool AlreadyRenamed = false;
                             // SOURCE_EQ_DEST can also come from a rename that was already carried
                             // out. If the old name is gone and the new one exists, the error is
                             // dropped; otherwise the saved exception is attached again so the
                             // checks below see it.
-                            if (SPIBase.cSPI.SPIErr_Number == MELRADEXExceptionCode.SOURCE_EQ_DEST)
+                            if (SPIBaseSource.cSPI.SPIErr_Number == MELRADEXExceptionCode.SOURCE_EQ_DEST)
                             {
-                                SPIException ExToAttach = SPIBase.cSPI.SPIErr_LastException;
+                                SPIException ExToAttach = SPIBaseSource.cSPI.SPIErr_LastException;
                                 if (m_TaskRequest.IsFolder == true)
                                 {
                                     //do extra checks to prevent the wrapping of error by the caller
@@ -480,7 +479,7 @@ namespace GalveZo
                                     //by doing the recheck we can later contiue execution going forward
                                     if (fileIOItem.FolderExists(ExistingName) == false && fileIOItem.FolderExists(NewName) == true)
                                     {
-                                        SPIBase.cSPI.cSPILog.InsertMsg($"Ignoring error on rename because the folder appears to already have been renamed. ", true);
+                                        SPIBaseSource.cSPI.cSPILog.InsertMsg($"Ignoring error on rename because the folder appears to already have been renamed. ", true);
                                         AlreadyRenamed = true;
                                     }
                                 }
@@ -488,31 +487,31 @@ namespace GalveZo
                                 {
                                     if(fileIOItem.FileExists(ExistingName) == false && fileIOItem.FileExists(NewName) == true)
                                     {
-                                        SPIBase.cSPI.cSPILog.InsertMsg($"Ignoring error on rename because the folder appears to already have been renamed. ", true);
+                                        SPIBaseSource.cSPI.cSPILog.InsertMsg($"Ignoring error on rename because the folder appears to already have been renamed. ", true);
                                         AlreadyRenamed = true;
                                     }
                                 }
                                 if (!AlreadyRenamed)
-                                    SPIBase.cSPI.SPI_ErrAttach(0, "", false, -1, false, default(SPIBase.EventSeverity), default(SPIBase.EventCategory), ExToAttach);
+                                    SPIBaseSource.cSPI.SPI_ErrAttach(0, "", false, -1, false, default(SPIBase.EventSeverity), default(SPIBase.EventCategory), ExToAttach);
                             }
                             if (!AlreadyRenamed)
                             {
                                 // Blocked or invalid names give Failure_FilenameBlocked. Other
                                 // errors only raise events here and leave ActionResult for the
                                 // caller.
-                                if (SPIBase.cSPI.SPIErr_Number == MELRADEXExceptionCode.NO_FILE_EXTENSION_ALLOWED ||
-                                    SPIBase.cSPI.SPIErr_Number == MELRADEXExceptionCode.FILENAME_NOT_COMPLETELY_VALID)
+                                if (SPIBaseSource.cSPI.SPIErr_Number == MELRADEXExceptionCode.NO_FILE_EXTENSION_ALLOWED ||
+                                    SPIBaseSource.cSPI.SPIErr_Number == MELRADEXExceptionCode.FILENAME_NOT_COMPLETELY_VALID)
                                 {
-                                    this.CreatePathEvent(ActnPath, SPIBase.EventSeverity.MessageBoxError, SPIBase.EventCategory.ERR_UNDEMUX, SPIBase.SPI_Msg(4982), SPIBase.cSPI.SPIErr_LastException);
+                                    this.CreatePathEvent(ActnPath, SPIBase.EventSeverity.MessageBoxError, SPIBase.EventCategory.ERR_UNDEMUX, SPIBaseSource.SPI_Msg(4982), SPIBaseSource.cSPI.SPIErr_LastException);
                                     ActnPath.ActionResult = ActionPath.ActionResults.Failure_FilenameBlocked;
                                 }
-                                else if (SPIBase.cSPI.SPIErr_Number == MELRADEXExceptionCode.ACCESS_DENIED)
+                                else if (SPIBaseSource.cSPI.SPIErr_Number == MELRADEXExceptionCode.ACCESS_DENIED)
                                 {
-                                    this.CreatePathEvent(ActnPath, SPIBase.EventSeverity.Critical, SPIBase.EventCategory.ProgrammingBug, SPIBase.SPI_Msg(4983), SPIBase.cSPI.SPIErr_LastException);
+                                    this.CreatePathEvent(ActnPath, SPIBase.EventSeverity.Critical, SPIBase.EventCategory.ProgrammingBug, SPIBaseSource.SPI_Msg(4983), SPIBaseSource.cSPI.SPIErr_LastException);
                                 }
                                 else
                                 {
-                                    this.CreatePathEvent(ActnPath, SPIBase.EventSeverity.Critical, SPIBase.EventCategory.ProgrammingBug, "", SPIBase.cSPI.SPIErr_LastException);
+                                    this.CreatePathEvent(ActnPath, SPIBase.EventSeverity.Critical, SPIBase.EventCategory.ProgrammingBug, "", SPIBaseSource.cSPI.SPIErr_LastException);
                                 }
                                 ProcessingDone = true;
                             }
@@ -543,7 +542,7 @@ namespace GalveZo
             finally
             {
                 if (ftpClient != null) MELRADEXFtp.ReleaseFTPConnection(ftpClient);
-                SPIBase.cSPI.SPIExit(ProcessEntryID);
+                SPIBaseSource.cSPI.SPIExit(ProcessEntryID);
             }
             return RetVal;
         }

@@ -3,7 +3,7 @@ using JalmeDor;
 using LandaRia;
 using Rebex.IO;
 using Rebex.Net;
-using static GalveZo.SPIBaseSource;
+using static SPIBaseSource;
 
 namespace GalveZo
 {
