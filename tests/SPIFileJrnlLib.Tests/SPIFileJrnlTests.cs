@@ -17,18 +17,25 @@ using Xunit;
 
 public class SPIFileJrnlTests
 {
-    // A monitor request from an in-process client (the service bus path) is answered, and a file
-    // written in the watched folder comes back as a monitor event.
-    [Fact]
-    public void MonitorRequestAnsweredWithEventsForChangedFile()
+    /// <summary>A configuration whose local computer listens on a free loopback port.</summary>
+    private static SPIComConfig LocalConfig(SPIBase cSPI)
     {
-        var cSPI = new SPIBase("SPIFileJrnlTests", SPIBase.ProductIds.MFTServer, "9.0.0", "9.0.0.0", false);
         var Listener = new TcpListener(IPAddress.Loopback, 0);
         Listener.Start();
         int Port = ((IPEndPoint)Listener.LocalEndpoint).Port;
         Listener.Stop();
         var Config = new SPIComConfig(cSPI) { ConfigPath = Path.GetTempFileName() };
         Config.FindOrCreateServiceConfig(MachineName.LocalMachine.ComputerName, "127.0.0.1", MFTEnums.AgentConfig_Flags.IsLocalAgent, MFTEnums.BindingTypes.TCP, MFTEnums.EncryptionTypes.Unknown, Port);
+        return Config;
+    }
+
+    // A monitor request from an in-process client (the service bus path) is answered, and a file
+    // written in the watched folder comes back as a monitor event.
+    [Fact]
+    public void MonitorRequestAnsweredWithEventsForChangedFile()
+    {
+        var cSPI = new SPIBase("SPIFileJrnlTests", SPIBase.ProductIds.MFTServer, "9.0.0", "9.0.0.0", false);
+        var Config = LocalConfig(cSPI);
         string Folder = Path.Combine(Path.GetTempPath(), "JrnlTest" + Guid.NewGuid().ToString("N"));
         Directory.CreateDirectory(Path.Combine(Folder, "Sub"));
 
@@ -72,13 +79,8 @@ public class SPIFileJrnlTests
     public void MonitorEventsAndLockListReachAClientOverWcf()
     {
         var cSPI = new SPIBase("SPIFileJrnlTests", SPIBase.ProductIds.MFTServer, "9.0.0", "9.0.0.0", false);
-        var Listener = new TcpListener(IPAddress.Loopback, 0);
-        Listener.Start();
-        int Port = ((IPEndPoint)Listener.LocalEndpoint).Port;
-        Listener.Stop();
-        var Config = new SPIComConfig(cSPI) { ConfigPath = Path.GetTempFileName() };
+        var Config = LocalConfig(cSPI);
         string LocalName = MachineName.LocalMachine.ComputerName;
-        Config.FindOrCreateServiceConfig(LocalName, "127.0.0.1", MFTEnums.AgentConfig_Flags.IsLocalAgent, MFTEnums.BindingTypes.TCP, MFTEnums.EncryptionTypes.Unknown, Port);
         string Folder = Path.Combine(Path.GetTempPath(), "JrnlTest" + Guid.NewGuid().ToString("N"));
         Directory.CreateDirectory(Folder);
 
@@ -123,12 +125,7 @@ public class SPIFileJrnlTests
     public void ConnectTraceRequestFromAgentAccepted()
     {
         var cSPI = new SPIBase("SPIFileJrnlTests", SPIBase.ProductIds.MFTServer, "9.0.0", "9.0.0.0", false);
-        var Listener = new TcpListener(IPAddress.Loopback, 0);
-        Listener.Start();
-        int Port = ((IPEndPoint)Listener.LocalEndpoint).Port;
-        Listener.Stop();
-        var Config = new SPIComConfig(cSPI) { ConfigPath = Path.GetTempFileName() };
-        Config.FindOrCreateServiceConfig(MachineName.LocalMachine.ComputerName, "127.0.0.1", MFTEnums.AgentConfig_Flags.IsLocalAgent, MFTEnums.BindingTypes.TCP, MFTEnums.EncryptionTypes.Unknown, Port);
+        var Config = LocalConfig(cSPI);
         using (var Jrnl = new SPIFileJrnl(RequestTrace.RequestTypes.None, SPIEnums.LogDetailLevels.NoDetail, Config, false, cSPI, new SPIBaseW(cSPI), new ComServiceSet(cSPI, Config)))
         {
             Assert.Null(Jrnl.ExecuteRequest(new RequestTrace { RequestType = RequestTrace.RequestTypes.FromAgent, RequestorMachine = "AGENT" }));
