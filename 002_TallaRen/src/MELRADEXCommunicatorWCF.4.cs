@@ -294,6 +294,9 @@ namespace TallaRen
 				m_Connector.RetrievedSchedulerList = false;
 				if (StatusConnected() && ! AlreadyDropped)
 				{
+					// The unsubscribe and the trace request run on another task that takes
+					// m_LockStatusClient, so this thread lets it go until they return.
+					m_LockStatusClient.ReleaseMutex();
 					// The unsubscribe is sent only when no request is in flight, so it does not
 					// run on a channel another call is using.
 					if (m_ActiveRequestCount == 0)
@@ -326,6 +329,7 @@ namespace TallaRen
 							m_Connector.StatusTracingService = JalmeDor.RequestTrace.RequestTypes.ExternalService;
 						}
 					}
+					m_LockStatusClient.WaitOne();
 				}
 				// Don't try to abort a subhub client connection.
 				if (!m_Connector.IsHubService)

@@ -128,8 +128,9 @@ namespace TallaRen
 
                 if (ServiceName == m_ConnectorSet.clsSPIComConfig.ServiceName_HubService)
                 {
-                    // As for FileIO, the loss is signalled once the connection is dropped.
-                    DropConnection(false, true);
+                    // As for FileIO, the loss is signalled once the connection is dropped. The
+                    // channel failed, so it is aborted: a Close waits out its close timeout.
+                    DropConnection(true, true);
                     m_ConnectorSet.SignalConnectionLost(m_Connector, exMELRADEX);
                     return;
                 }
