@@ -52,6 +52,8 @@ namespace MFTAgent
                 m_FileJrnl = new SPIFileJrnlLib.SPIFileJrnl(m_TraceJrnlServices, m_TraceRequestFlags, ComConfig, TraceMemory, SPIBaseSource.cSPI, cSPIW, m_ServiceSet);
                 m_FileIOService = new GalveZo.FileIOService(m_TraceIOServices, m_TraceRequestFlags, ComConfig, TraceMemory, SPIBaseSource.cSPI, cSPIW, m_ServiceSet);
                 m_StatusService = new SPIStatusLib.SPIStatus(m_TraceStatusServices, m_TraceRequestFlags, ComConfig, TraceMemory, SPIBaseSource.cSPI, cSPIW);
+                // The journal and file I/O services leave their own log task set: start-up logs under its own again.
+                SPIBaseSource.cSPI.LogTaskId = ModuleName;
 
                 //SERVICE BUS - IN-PROCESS PATH BETWEEN THE SERVICE SET AND THE SERVICES
                 m_ServiceBus = new MELRADEXServiceBusLib.ServiceBus(m_ServiceSet, m_FileIOService);
