@@ -13,6 +13,7 @@ using SPIStdEnumLib;
 using TallaRen;
 using Xunit;
 
+[Collection("Hub")]
 public class ConnectionLostTests
 {
     // Stopping the hub the agent starts raises the connector set's ConnectionLost: the set's timer
