@@ -10,7 +10,6 @@ using MFTHubLib;
 using SPIComConfigLib;
 using SPIStdBaseWLib;
 using SPIStdEnumLib;
-using TallaRen;
 using Xunit;
 
 [Collection("Hub")]
