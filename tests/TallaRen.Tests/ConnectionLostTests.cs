@@ -12,7 +12,6 @@ using SPIStdBaseWLib;
 using SPIStdEnumLib;
 using Xunit;
 
-[Collection("Hub")]
 public class ConnectionLostTests
 {
     // Stopping the hub the agent starts raises the connector set's ConnectionLost: the set's timer
@@ -21,13 +20,8 @@ public class ConnectionLostTests
     public async Task StoppingTheHubRaisesConnectionLost()
     {
         var cSPI = new SPIBase("TallaRenTests", SPIBase.ProductIds.MFTServer, "9.0.0", "9.0.0.0", false);
-        var Listener = new TcpListener(IPAddress.Loopback, 0);
-        Listener.Start();
-        int Port = ((IPEndPoint)Listener.LocalEndpoint).Port;
-        Listener.Stop();
-        var Config = new SPIComConfig(cSPI) { ConfigPath = Path.GetTempFileName() };
+        var Config = StatusOverTcpTests.LocalConfig(cSPI);
         string LocalName = MachineName.LocalMachine.ComputerName;
-        Config.FindOrCreateServiceConfig(LocalName, "127.0.0.1", MFTEnums.AgentConfig_Flags.IsLocalAgent, MFTEnums.BindingTypes.TCP, MFTEnums.EncryptionTypes.Unknown, Port);
         // Under Mono a call to a stopped hub fails only at its timeout: 10 s instead of 60 s.
         Config.FindOrCreateComputerConfig(LocalName).TimeoutSeconds = 10;
 

@@ -13,7 +13,6 @@ using TallaRen;
 using Xunit;
 
 // One collection with ConnectionLostTests: each starts a hub on the one WS-Discovery group.
-[Collection("Hub")]
 public class DiscoveryTests
 {
     [Fact]

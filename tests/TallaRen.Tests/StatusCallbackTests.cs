@@ -21,13 +21,8 @@ public class StatusCallbackTests
     public async Task PublishedStatusReachesTheSubscribersServiceSetEvent()
     {
         var cSPI = new SPIBase("TallaRenTests", SPIBase.ProductIds.MFTServer, "9.0.0", "9.0.0.0", false);
-        var Listener = new TcpListener(IPAddress.Loopback, 0);
-        Listener.Start();
-        int Port = ((IPEndPoint)Listener.LocalEndpoint).Port;
-        Listener.Stop();
-        var Config = new SPIComConfig(cSPI) { ConfigPath = Path.GetTempFileName() };
+        var Config = StatusOverTcpTests.LocalConfig(cSPI);
         string LocalName = MachineName.LocalMachine.ComputerName;
-        Config.FindOrCreateServiceConfig(LocalName, "127.0.0.1", MFTEnums.AgentConfig_Flags.IsLocalAgent, MFTEnums.BindingTypes.TCP, MFTEnums.EncryptionTypes.Unknown, Port);
 
         var Packages = new BlockingCollection<StatusPackage>();
         var ConnectorSet = new MELRADEXConnectorSet { clsSPIComConfig = Config, CommunicatorFactory = new StatusOverTcpTests.Factory(), ConnectionsLatency = new Dictionary<string, float>() };

@@ -12,6 +12,10 @@ using SPIStdEnumLib;
 using TallaRen;
 using Xunit;
 
+// The tests host services and hubs in one process, the hubs answering on the one WS-Discovery
+// group; run side by side, a status package was seen to miss its subscriber: they run one at a time.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
 public class StatusOverTcpTests
 {
     /// <summary>A status service with only GetServiceStatus answered, hosted through SPIServiceBase.</summary>
@@ -40,19 +44,25 @@ public class StatusOverTcpTests
             => new MELRADEXCommunicatorSetWCF(clsSPI, ConnectorSet);
     }
 
+    /// <summary>A configuration whose local computer listens on a free loopback port.</summary>
+    internal static SPIComConfig LocalConfig(SPIBase cSPI)
+    {
+        var Listener = new TcpListener(IPAddress.Loopback, 0);
+        Listener.Start();
+        int Port = ((IPEndPoint)Listener.LocalEndpoint).Port;
+        Listener.Stop();
+        var Config = new SPIComConfig(cSPI) { ConfigPath = System.IO.Path.GetTempFileName() };
+        Config.FindOrCreateServiceConfig(MachineName.LocalMachine.ComputerName, "127.0.0.1", MFTEnums.AgentConfig_Flags.IsLocalAgent, MFTEnums.BindingTypes.TCP, MFTEnums.EncryptionTypes.Unknown, Port);
+        return Config;
+    }
+
     [Fact]
     public async Task HostedStatusServiceAnswersTheCommunicatorOverNetTcp()
     {
         // The product id MFTEntStatus and MFTFileStatus start with; StatusWebConfig's (StatusWeb) takes the same category.
         var cSPI = new SPIBase("TallaRenTests", SPIBase.ProductIds.MFT, "9.0.0", "9.0.0.0", false);
-        var Listener = new TcpListener(IPAddress.Loopback, 0);
-        Listener.Start();
-        int Port = ((IPEndPoint)Listener.LocalEndpoint).Port;
-        Listener.Stop();
-
-        var Config = new SPIComConfig(cSPI) { ConfigPath = System.IO.Path.GetTempFileName() };
+        var Config = LocalConfig(cSPI);
         string LocalName = MachineName.LocalMachine.ComputerName;
-        Config.FindOrCreateServiceConfig(LocalName, "127.0.0.1", MFTEnums.AgentConfig_Flags.IsLocalAgent, MFTEnums.BindingTypes.TCP, MFTEnums.EncryptionTypes.Unknown, Port);
 
         var Service = new StatusService();
         Service.StartService(typeof(ZalveDor.ISPIStatus), Config.ServiceName_StatusService, Config);
