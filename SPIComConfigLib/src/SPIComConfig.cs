@@ -52,7 +52,7 @@ namespace SPIComConfigLib
         public int DBSchemaVersion => 93;
 
         public SPIBase.ProductIds ProductId { get; set; }
-        /// <summary>The program's category, read when asked: SPIBase throws for ids outside its list (MFT, StatusWeb).</summary>
+        /// <summary>The program's category, read when asked: SPIBase throws for ids outside its list.</summary>
         public SPIBase.ProductCategories ProductCategory => cSPI.ProductCategory;
         /// <summary>The XML file of the configuration database.</summary>
         public string ConfigPath { get; set; }
