@@ -905,9 +905,9 @@ namespace MFTObjSecurityLib
                 var retGroups = new StringBuilder(512);
                 string DomainName = WinId.Name.Split(new char[] { '\\' })[0].ToUpperInvariant();
                 retGroups.Append(WinId.Name.Replace('\\', '/'));
-                IdentityReferenceCollection UserGroups;
+                ICollection<IdentityReference> UserGroups;
                 try { UserGroups = WinId.Groups; }
-                catch (NotImplementedException) { UserGroups = new IdentityReferenceCollection(); } // the runtime can't list them (Mono): the user alone
+                catch (NotImplementedException) { UserGroups = new IdentityReference[0]; } // the runtime can't list them (Mono): the user alone
                 if (SPIBaseSource.cSPI.cSPILog.LogIsActive)
                     SPIBaseSource.cSPI.cSPILog.InsertMsg($"{UserGroups.Count:n0} Groups found");
 

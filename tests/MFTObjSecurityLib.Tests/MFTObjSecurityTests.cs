@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Reflection;
+using System.Security.Principal;
 using LandaRia;
 using MFTDbHubLib;
 using MFTObjSecurityLib;
@@ -54,6 +55,14 @@ public class MFTObjSecurityTests
         sec.NeedReloadOfTables(true, true);
         Cached(sec, Row("HOST/Users", "S-1-5-32-545", P.ViewStatus, ruleSetId: RuleSetId));   // the rows as reloaded
         Assert.Equal(P.ViewStatus, sec.EffectiveRights(Guid.Empty, RuleSetId, MFTEnums.DesktopRootNodeTypes.Jobs, 0, Guid.Empty, Guid.Empty, "HOST/USERS"));
+    }
+
+    // Under Mono WindowsIdentity.Groups can't be listed: the user's own name still stands.
+    [Fact]
+    public void CurrentUserKeptWhenTheRuntimeCannotListGroups()
+    {
+        WindowsIdentity Me = WindowsIdentity.GetCurrent();
+        Assert.StartsWith(Me.Name.Replace('\\', '/').ToUpperInvariant(), WithRows().GetUserGroupsForWindowsId(Me));
     }
 
     [Fact]

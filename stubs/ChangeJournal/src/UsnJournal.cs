@@ -2,6 +2,8 @@
 // with FSCTL_QUERY_USN_JOURNAL / FSCTL_READ_USN_JOURNAL, and GetVolumeInformation), Windows
 // facilities that cannot be had here. Plain: the changes FileSystemWatcher sees under the watched
 // folders are kept as numbered USN records; a drive-letter path "X:\a\b" names "/a/b" off Windows.
+// GetVolumeInformation reports the real file system there, which the journal service refuses
+// unless it is NTFS or ReFS.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -67,16 +69,16 @@ namespace ChangeJournal
       return "/" + WindowsPath.Substring(2).Replace('\\', '/').Trim('/');
     }
 
-    /// <summary>GetVolumeInformation's answer: the real one on Windows, NTFS for a mapped drive elsewhere.</summary>
+    /// <summary>GetVolumeInformation's answer: the real one on Windows, elsewhere the label and file system DriveInfo reports for the mapped folder.</summary>
     public static bool GetVolumeInformation(string lpRootPathName, StringBuilder lpVolumeNameBuffer, int nVolumeNameSize, ref int lpVolumeSerialNumber, ref int lpMaximumComponentLength, ref WinAPIs.FileSystemFeature lpFileSystemFlags, StringBuilder lpFileSystemNameBuffer, int nFileSystemNameSize)
     {
       if (Path.DirectorySeparatorChar == '\\')
         return WinAPIs.GetVolumeInformation(lpRootPathName, lpVolumeNameBuffer, nVolumeNameSize, ref lpVolumeSerialNumber, ref lpMaximumComponentLength, ref lpFileSystemFlags, lpFileSystemNameBuffer, nFileSystemNameSize);
       if (!Directory.Exists(LocalPath(lpRootPathName)))
         return false;
-      lpVolumeSerialNumber = lpRootPathName.ToUpperInvariant()[0];
-      lpMaximumComponentLength = 255;
-      lpFileSystemNameBuffer.Append("NTFS");
+      DriveInfo Drive = new DriveInfo(LocalPath(lpRootPathName));
+      lpVolumeNameBuffer.Append(Drive.VolumeLabel);
+      lpFileSystemNameBuffer.Append(Drive.DriveFormat);
       return true;
     }
 
