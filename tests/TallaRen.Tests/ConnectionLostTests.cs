@@ -1,13 +1,9 @@
 using System.Collections.Generic;
-using System.IO;
-using System.Net;
-using System.Net.Sockets;
 using System.Threading;
 using System.Threading.Tasks;
 using BraleLix;
 using LandaRia;
 using MFTHubLib;
-using SPIComConfigLib;
 using SPIStdBaseWLib;
 using SPIStdEnumLib;
 using Xunit;

@@ -1,13 +1,9 @@
 using System.Collections.Concurrent;
 using System.Collections.Generic;
-using System.IO;
-using System.Net;
-using System.Net.Sockets;
 using System.Threading.Tasks;
 using BraleLix;
 using JalmeDor;
 using LandaRia;
-using SPIComConfigLib;
 using SPIStatusLib;
 using SPIStdBaseWLib;
 using SPIStdEnumLib;
