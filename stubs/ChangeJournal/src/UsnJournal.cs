@@ -74,9 +74,10 @@ namespace ChangeJournal
     {
       if (Path.DirectorySeparatorChar == '\\')
         return WinAPIs.GetVolumeInformation(lpRootPathName, lpVolumeNameBuffer, nVolumeNameSize, ref lpVolumeSerialNumber, ref lpMaximumComponentLength, ref lpFileSystemFlags, lpFileSystemNameBuffer, nFileSystemNameSize);
-      if (!Directory.Exists(LocalPath(lpRootPathName)))
+      string Folder = LocalPath(lpRootPathName);
+      if (!Directory.Exists(Folder))
         return false;
-      DriveInfo Drive = new DriveInfo(LocalPath(lpRootPathName));
+      DriveInfo Drive = new DriveInfo(Folder);
       lpVolumeNameBuffer.Append(Drive.VolumeLabel);
       lpFileSystemNameBuffer.Append(Drive.DriveFormat);
       return true;
