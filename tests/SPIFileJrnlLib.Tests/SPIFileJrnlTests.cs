@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Concurrent;
 using System.IO;
+using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using BraleLix;
@@ -28,67 +29,94 @@ public class SPIFileJrnlTests
         return Config;
     }
 
-    // A monitor request from an in-process client (the service bus path) is answered. Off Windows the
-    // journal stand-in reports the real file system of the folder's volume, and the service refuses
-    // any but NTFS and ReFS: the answer carries that journal refusal.
+    // A monitor request from an in-process client (the service bus path) is answered, and a file
+    // written in the watched folder comes back as a monitor event.
     [Fact]
-    public void MonitorRequestAnsweredWithTheRefusalOfTheVolumesFileSystem()
+    public void MonitorRequestAnsweredWithEventsForChangedFile()
     {
         var cSPI = new SPIBase("SPIFileJrnlTests", SPIBase.ProductIds.MFTServer, "9.0.0", "9.0.0.0", false);
         var Config = LocalConfig(cSPI);
+        string Folder = Path.Combine(Path.GetTempPath(), "JrnlTest" + Guid.NewGuid().ToString("N"));
+        Directory.CreateDirectory(Path.Combine(Folder, "Sub"));
+
         var Responses = new BlockingCollection<ResponseToRequest>();
+        var Events = new BlockingCollection<MonitorEvent>();
         var Clients = new MELRADEXConnectorSet();
         Clients.Response += Response => Responses.Add(Response);
+        Clients.MonitorEvents += (ResponseMonitorEvents Response, ref bool SendMore) => { foreach (MonitorEvent Event in Response.Events) Events.Add(Event); };
 
         using (new ServiceBus(Clients))
         using (var Jrnl = new SPIFileJrnl(RequestTrace.RequestTypes.None, SPIEnums.LogDetailLevels.NoDetail, Config, false, cSPI, new SPIBaseW(cSPI), new ComServiceSet(cSPI, Config)))
         {
+            // Off Windows the journal stand-in maps drive "C:" onto "/".
+            string RootPath = Path.DirectorySeparatorChar == '/' ? "C:" + Folder.Replace('/', '\\') : Folder;
             var Request = new RequestMonitor
             {
                 RequestId = Guid.NewGuid(), JobId = Guid.NewGuid(), JobKey = Guid.NewGuid(), JobDisplayId = "JrnlTest",
-                RequestType = RequestMonitor.RequestTypes.StartMonitor, RelationId = 1, RootPath = "C:" + Path.GetTempPath().Replace('/', '\\'),
+                RequestType = RequestMonitor.RequestTypes.StartMonitor, RelationId = 1, RootPath = RootPath,
                 RequestorMachine = "HUB", ViaServiceBus = true
             };
             Assert.Null(Jrnl.QueueRequest(Request));
             Assert.True(Responses.TryTake(out ResponseToRequest Started, 10000));
             Assert.Equal(Request.RequestId, Started.RequestId);
-            Assert.NotNull(Started.ExData);
-            Assert.Equal(SPIBase.EventCategory.MFTJournal, Started.ExData.EventCategory);
+            Assert.Null(Started.ExData);
+
+            File.WriteAllText(Path.Combine(Folder, "Sub", "changed.txt"), "new content");
+
+            MonitorEvent Found = null;
+            while (Found == null && Events.TryTake(out MonitorEvent Event, 10000))
+                if (Event.FileName == "changed.txt") Found = Event;
+            Assert.NotNull(Found);
+            Assert.Equal("Sub", Found.Subfolder);
+            Assert.Equal(1, Found.RelationId);
         }
+        Directory.Delete(Folder, true);
     }
     // Over WCF (the journal service's callbacks to a client's service set): a monitor request is
-    // answered with the refusal, and a lock list that asks for the other jobs' locks gets them back.
+    // answered, a lock list that asks for the other jobs' locks gets them back, and a file written
+    // in the watched folder comes back as a monitor event.
     [Fact]
-    public void MonitorAnswerAndLockListReachAClientOverWcf()
+    public void MonitorEventsAndLockListReachAClientOverWcf()
     {
         var cSPI = new SPIBase("SPIFileJrnlTests", SPIBase.ProductIds.MFTServer, "9.0.0", "9.0.0.0", false);
         var Config = LocalConfig(cSPI);
         string LocalName = MachineName.LocalMachine.ComputerName;
+        string Folder = Path.Combine(Path.GetTempPath(), "JrnlTest" + Guid.NewGuid().ToString("N"));
+        Directory.CreateDirectory(Folder);
 
         using (var Jrnl = new SPIFileJrnl(RequestTrace.RequestTypes.None, SPIEnums.LogDetailLevels.NoDetail, Config, false, cSPI, new SPIBaseW(cSPI), new ComServiceSet(cSPI, Config)))
         using (var Clients = new ComServiceSet(cSPI, Config))
         {
             var Responses = new BlockingCollection<ResponseToRequest>();
             var LockLists = new BlockingCollection<LockList>();
+            var Events = new BlockingCollection<MonitorEvent>();
             Clients.Response += Response => Responses.Add(Response);
             Clients.LockListFromService += LockList => LockLists.Add(LockList);
+            Clients.MonitorEvents += (ResponseMonitorEvents Response, ref bool SendMore) => { foreach (MonitorEvent Event in Response.Events) Events.Add(Event); };
             SPIConnector Connector = Clients.FindOrCreateServiceItem(LocalName, "127.0.0.1").Connector;
 
+            // Off Windows the journal stand-in maps drive "C:" onto "/".
+            string RootPath = Path.DirectorySeparatorChar == '/' ? "C:" + Folder.Replace('/', '\\') : Folder;
             Guid JobKey = Guid.NewGuid();
-            Guid RequestId = Guid.NewGuid();
             Connector.JrnlQueueMonRequest(new RequestMonitor
             {
-                RequestId = RequestId, JobId = Guid.NewGuid(), JobKey = JobKey, JobDisplayId = "JrnlTest",
-                RequestType = RequestMonitor.RequestTypes.StartMonitor, RelationId = 1, RootPath = "C:\\", RequestorMachine = LocalName
+                RequestId = Guid.NewGuid(), JobId = Guid.NewGuid(), JobKey = JobKey, JobDisplayId = "JrnlTest",
+                RequestType = RequestMonitor.RequestTypes.StartMonitor, RelationId = 1, RootPath = RootPath, RequestorMachine = LocalName
             });
             Assert.True(Responses.TryTake(out ResponseToRequest Started, 10000));
-            Assert.Equal(RequestId, Started.RequestId);
-            Assert.NotNull(Started.ExData);
+            Assert.Null(Started.ExData);
 
             Connector.JrnlSendLockList(new LockList { JobKey = JobKey, Flags = LockList.LockList_Flags.StartOfCompleteList | LockList.LockList_Flags.EndOfCompleteList | LockList.LockList_Flags.ReturnLockList });
             Assert.True(LockLists.TryTake(out LockList Reply, 10000));
             Assert.True((Reply.Flags & LockList.LockList_Flags.LocksFromService) != 0);
+
+            File.WriteAllText(Path.Combine(Folder, "changed.txt"), "new content");
+            MonitorEvent Found = null;
+            while (Found == null && Events.TryTake(out MonitorEvent Event, 10000))
+                if (Event.FileName == "changed.txt") Found = Event;
+            Assert.NotNull(Found);
         }
+        Directory.Delete(Folder, true);
     }
 
     // The trace request a client sends on connecting names only its sender (agent, hub service or

@@ -2,8 +2,7 @@
 // with FSCTL_QUERY_USN_JOURNAL / FSCTL_READ_USN_JOURNAL, and GetVolumeInformation), Windows
 // facilities that cannot be had here. Plain: the changes FileSystemWatcher sees under the watched
 // folders are kept as numbered USN records; a drive-letter path "X:\a\b" names "/a/b" off Windows.
-// GetVolumeInformation reports the real file system there, which the journal service refuses
-// unless it is NTFS or ReFS.
+// Off Windows GetVolumeInformation answers as the NTFS volume whose journal this provides.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -69,17 +68,16 @@ namespace ChangeJournal
       return "/" + WindowsPath.Substring(2).Replace('\\', '/').Trim('/');
     }
 
-    /// <summary>GetVolumeInformation's answer: the real one on Windows, elsewhere the label and file system DriveInfo reports for the mapped folder.</summary>
+    /// <summary>GetVolumeInformation's answer: the real one on Windows, elsewhere that of the NTFS volume whose journal this provides.</summary>
     public static bool GetVolumeInformation(string lpRootPathName, StringBuilder lpVolumeNameBuffer, int nVolumeNameSize, ref int lpVolumeSerialNumber, ref int lpMaximumComponentLength, ref WinAPIs.FileSystemFeature lpFileSystemFlags, StringBuilder lpFileSystemNameBuffer, int nFileSystemNameSize)
     {
       if (Path.DirectorySeparatorChar == '\\')
         return WinAPIs.GetVolumeInformation(lpRootPathName, lpVolumeNameBuffer, nVolumeNameSize, ref lpVolumeSerialNumber, ref lpMaximumComponentLength, ref lpFileSystemFlags, lpFileSystemNameBuffer, nFileSystemNameSize);
-      string Folder = LocalPath(lpRootPathName);
-      if (!Directory.Exists(Folder))
+      if (!Directory.Exists(LocalPath(lpRootPathName)))
         return false;
-      DriveInfo Drive = new DriveInfo(Folder);
-      lpVolumeNameBuffer.Append(Drive.VolumeLabel);
-      lpFileSystemNameBuffer.Append(Drive.DriveFormat);
+      lpVolumeSerialNumber = lpRootPathName.ToUpperInvariant()[0];
+      lpMaximumComponentLength = 255;
+      lpFileSystemNameBuffer.Append("NTFS");
       return true;
     }
 
