@@ -254,13 +254,15 @@ namespace MFTDesktop
                         DbMRUItem SelectedItem = null;
                         // A ribbon MRU button carries its DbMRUItem as DataContext, so the id
                         // string is ignored in that case and only used for other sources such as
-                        // keyboard or code.
+                        // keyboard or code. The button takes the click from its list entry, so the
+                        // entry is selected here too, for Remove From List.
                         if (e.OriginalSource is RadRibbonButton)
                         {
                             var ctl = (RadRibbonButton)e.OriginalSource;
                             if (ctl.DataContext != null && ctl.DataContext is DbMRUItem)
                             {
                                 SelectedItem = (DbMRUItem)ctl.DataContext;
+                                lbMRUList.SelectedItem = SelectedItem;
                             }
                         }
                         else

@@ -172,8 +172,19 @@ namespace Telerik.Windows.Controls
     public class GridViewColumnCollection : ObservableCollection<GridViewColumn>
     {
         private readonly ObservableCollection<DataGridColumn> m_GridColumns;
+        private bool m_Copying;
 
-        internal GridViewColumnCollection(ObservableCollection<DataGridColumn> gridColumns) { m_GridColumns = gridColumns; }
+        internal GridViewColumnCollection(ObservableCollection<DataGridColumn> gridColumns)
+        {
+            m_GridColumns = gridColumns;
+            // The columns the grid generates or drops itself (AutoGenerateColumns) are in this collection too, as in Telerik's grid.
+            m_GridColumns.CollectionChanged += (s, e) => Copy(() =>
+            {
+                Clear();
+                foreach (GridViewColumn column in m_GridColumns.OfType<GridViewColumn>())
+                    Add(column);
+            });
+        }
 
         /// <summary>The column with this UniqueName, or null.</summary>
         public GridViewColumn this[string uniqueName] { get { return this.FirstOrDefault(c => c.UniqueName == uniqueName); } }
@@ -181,9 +192,28 @@ namespace Telerik.Windows.Controls
         protected override void OnCollectionChanged(NotifyCollectionChangedEventArgs e)
         {
             base.OnCollectionChanged(e);
-            m_GridColumns.Clear();
-            foreach (GridViewColumn column in this)
-                m_GridColumns.Add(column);
+            Copy(() =>
+            {
+                m_GridColumns.Clear();
+                foreach (GridViewColumn column in this)
+                    m_GridColumns.Add(column);
+            });
+        }
+
+        /// <summary>Copies one collection into the other, not back again.</summary>
+        private void Copy(Action copy)
+        {
+            if (m_Copying)
+                return;
+            m_Copying = true;
+            try
+            {
+                copy();
+            }
+            finally
+            {
+                m_Copying = false;
+            }
         }
     }
 
@@ -291,6 +321,20 @@ namespace Telerik.Windows.Controls
         }
 
         protected override DependencyObject GetContainerForItemOverride() { return new GridViewRow(); }
+
+        /// <summary>A generated column is a data column bound to its property, as Telerik's are.</summary>
+        protected override void OnAutoGeneratingColumn(DataGridAutoGeneratingColumnEventArgs e)
+        {
+            e.Column = new GridViewDataColumn
+            {
+                Header = e.Column.Header,
+                UniqueName = e.PropertyName,
+                DataMemberBinding = new Binding(e.PropertyName),
+                IsReadOnly = e.Column.IsReadOnly,
+                SortMemberPath = e.PropertyName
+            };
+            base.OnAutoGeneratingColumn(e);
+        }
 
         protected override void OnRowEditEnding(DataGridRowEditEndingEventArgs e)
         {

@@ -3,6 +3,7 @@
 using System;
 using System.Windows;
 using System.Windows.Controls;
+using System.Windows.Data;
 using System.Windows.Markup;
 using Telerik.Windows.Controls.RibbonView;
 
@@ -17,7 +18,11 @@ namespace Telerik.Windows.Controls
     /// <summary>Window that hosts a RadRibbonView.</summary>
     public class RadRibbonWindow : Window { }
 
-    /// <summary>Ribbon: a tab control of RadRibbonTab items with a backstage and a help button.</summary>
+    /// <summary>
+    /// Ribbon: a tab control of RadRibbonTab items with a backstage and a help button. Its first tab is the application
+    /// button: selecting it opens the backstage (IsBackstageOpen), shown as that tab's content, so the backstage is in the
+    /// window's logical tree and its bindings and commands reach the window; closing it goes back to the last ribbon tab.
+    /// </summary>
     public class RadRibbonView : RadTabControlBase
     {
         public static readonly DependencyProperty ApplicationNameProperty =
@@ -26,12 +31,28 @@ namespace Telerik.Windows.Controls
             DependencyProperty.Register(nameof(ApplicationButtonContent), typeof(object), typeof(RadRibbonView), new PropertyMetadata(null));
         public static readonly DependencyProperty HelpButtonVisibilityProperty =
             DependencyProperty.Register(nameof(HelpButtonVisibility), typeof(Visibility), typeof(RadRibbonView), new PropertyMetadata(Visibility.Collapsed));
-        public static readonly DependencyProperty BackstageProperty =
-            DependencyProperty.Register(nameof(Backstage), typeof(RadRibbonBackstage), typeof(RadRibbonView), new PropertyMetadata(null));
-        public static readonly DependencyProperty IsBackstageOpenProperty =
-            DependencyProperty.Register(nameof(IsBackstageOpen), typeof(bool), typeof(RadRibbonView), new PropertyMetadata(false));
+        public static readonly DependencyProperty BackstageProperty = DependencyProperty.Register(nameof(Backstage), typeof(RadRibbonBackstage), typeof(RadRibbonView),
+            new PropertyMetadata(null, (d, e) => ((RadRibbonView)d).m_ApplicationTab.Content = e.NewValue));
+        public static readonly DependencyProperty IsBackstageOpenProperty = DependencyProperty.Register(nameof(IsBackstageOpen), typeof(bool), typeof(RadRibbonView),
+            new PropertyMetadata(false, (d, e) => ((RadRibbonView)d).OnIsBackstageOpenChanged((bool)e.NewValue)));
         public static readonly RoutedEvent HelpRequestedEvent = EventManager.RegisterRoutedEvent(
             "HelpRequested", RoutingStrategy.Bubble, typeof(EventHandler<RadRoutedEventArgs>), typeof(RadRibbonView));
+
+        private readonly RadTabItem m_ApplicationTab = new RadTabItem();
+        private object m_LastTab;
+
+        static RadRibbonView()
+        {
+            // The backstage's page changes bubble up as the same event: the ribbon's handlers get only its own tabs' changes.
+            EventManager.RegisterClassHandler(typeof(RadRibbonView), SelectionChangedEvent,
+                new RadSelectionChangedEventHandler((sender, e) => e.Handled |= e.Source != sender));
+        }
+
+        public RadRibbonView()
+        {
+            m_ApplicationTab.SetBinding(HeaderedContentControl.HeaderProperty, new Binding(nameof(ApplicationButtonContent)) { Source = this, TargetNullValue = "File" });
+            Items.Add(m_ApplicationTab);
+        }
 
         public string ApplicationName { get { return (string)GetValue(ApplicationNameProperty); } set { SetValue(ApplicationNameProperty, value); } }
         public object ApplicationButtonContent { get { return GetValue(ApplicationButtonContentProperty); } set { SetValue(ApplicationButtonContentProperty, value); } }
@@ -46,6 +67,30 @@ namespace Telerik.Windows.Controls
         {
             add { AddHandler(HelpRequestedEvent, value); }
             remove { RemoveHandler(HelpRequestedEvent, value); }
+        }
+
+        protected override void OnInitialized(EventArgs e)
+        {
+            base.OnInitialized(e);
+            // The backstage starts closed, on the first ribbon tab.
+            if (SelectedIndex < 0 && Items.Count > 1)
+                SelectedIndex = 1;
+        }
+
+        protected override void OnSelectionChanged(SelectionChangedEventArgs e)
+        {
+            base.OnSelectionChanged(e);
+            if (SelectedItem != m_ApplicationTab)
+                m_LastTab = SelectedItem;
+            SetCurrentValue(IsBackstageOpenProperty, SelectedItem == m_ApplicationTab);
+        }
+
+        private void OnIsBackstageOpenChanged(bool open)
+        {
+            if (open)
+                SelectedItem = m_ApplicationTab;
+            else if (SelectedItem == m_ApplicationTab)
+                SelectedItem = m_LastTab;
         }
     }
 
