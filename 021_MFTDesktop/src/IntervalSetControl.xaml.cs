@@ -159,13 +159,13 @@ namespace MFTDesktop
                     if (gvIntervals.DataContext != null)
                     {
                         // The cast uses this control's DataContext, though the guard above tests
-                        // the grid's; both must hold an IntervalSetObject whose BindingObject is a
-                        // MftDbLib.IntervalSet or the cast throws into the catch below.
+                        // the grid's; both must hold an IntervalSetObject or the cast throws into
+                        // the catch below.
                         ISE = (IntervalSetObject)this.DataContext;
 
                         // The edited interval is tied to the owning set's IntervalSetId so the
                         // wizard saves it back into this set.
-                        IntervalObject IntervalItem = new IntervalObject(Selected, ((MFTDbHubLib.IntervalSet)ISE.BindingObject).IntervalSetId);
+                        IntervalObject IntervalItem = new IntervalObject(Selected, ISE.IntervalSetId);
 
                         // WizardOptionFlags.None opens the wizard with no extra options for
                         // editing an existing interval.

@@ -3,6 +3,7 @@ namespace MFTDesktop
     using LandaRia;
     using System;
     using System.Diagnostics;
+    using System.Linq;
     using System.Reflection;
     using System.Windows;
     using System.Windows.Controls;
@@ -41,6 +42,9 @@ namespace MFTDesktop
             // The named panels and btnTestConnection are created here; subscribing before this
             // would dereference a null button.
             InitializeComponent();
+
+            // The encryption choices are the enum's values; its aliases of 0 are listed once.
+            comboEncryption.ItemsSource = Enum.GetValues(typeof(SPIStdEnumLib.MFTEnums.EncryptionTypes)).Cast<SPIStdEnumLib.MFTEnums.EncryptionTypes>().Distinct().ToList();
 
             // Subscribe to control level events
             SubscribeToEvents();

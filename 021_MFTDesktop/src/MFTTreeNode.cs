@@ -2756,7 +2756,7 @@ namespace MFTDesktop
 
                 Dictionary<Guid, MFTTreeNode> AlertFilterDictionaryBeforeRefresh = new Dictionary<Guid, MFTTreeNode>();
                 if (RuleSetAlertsNode.ChildrenLoaded)
-                    AlertFilterDictionaryBeforeRefresh = RuleSetAlertsNode.Children.ToDictionary(fn => ((AlertFilterObject)fn.NodeObject).AlertDfnId);
+                    AlertFilterDictionaryBeforeRefresh = RuleSetAlertsNode.Children.ToDictionary(fn => ((AlertDefnObj)fn.NodeObject).AlertDefnId);
 
                 foreach (AlertDefn adEntity in ListOfAlertDefns)
                 {

@@ -182,6 +182,19 @@ namespace MFTDesktop
                 if (RequestType == MFTHubRequest.RequestTypes.None)
                     return;
 
+                // The dialog answers Enable/DisableRuleSet: a scheduled job or group is enabled or
+                // disabled through its trigger, otherwise the group or the job itself is.
+                if (RequestType == MFTHubRequest.RequestTypes.EnableRuleSet || RequestType == MFTHubRequest.RequestTypes.DisableRuleSet)
+                {
+                    bool Enable = RequestType == MFTHubRequest.RequestTypes.EnableRuleSet;
+                    if (ObjectType == SPIEnums.SyncObjectTypes.Schedule)
+                        RequestType = Enable ? MFTHubRequest.RequestTypes.SetTriggerEnable : MFTHubRequest.RequestTypes.SetTriggerDisable;
+                    else if (DesktopFolderId != Guid.Empty)
+                        RequestType = Enable ? MFTHubRequest.RequestTypes.SetJobGroupEnable : MFTHubRequest.RequestTypes.SetJobGroupDisable;
+                    else
+                        RequestType = Enable ? MFTHubRequest.RequestTypes.SetJobEnable : MFTHubRequest.RequestTypes.SetJobDisable;
+                }
+
                 SPIFileIOShared.CommandRequest Command = new SPIFileIOShared.CommandRequest();
                 Command.RequestId = Guid.NewGuid();
                 Command.CommandText = "";

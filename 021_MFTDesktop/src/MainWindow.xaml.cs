@@ -290,10 +290,31 @@ namespace MFTDesktop
 
         private void RefreshCommand_CanExecute(object sender, CanExecuteRoutedEventArgs e)
         {
+            // Enabled once Loaded has built the tree's roots.
+            e.CanExecute = Globals.g_MFTDesktopRoots != null;
         }   // RefreshCommand_CanExecute()
 
         private void RefreshCommand_Executed(object sender, ExecutedRoutedEventArgs e)
         {
+            int zEnterExitDepth = 0;
+
+            try
+            {
+                zEnterExitDepth = SPIBaseSource.cSPI.SPIEnter(ModuleName + "." + MethodBase.GetCurrentMethod().Name,
+                    SPIBase.EnterExitTraceLevels.CalledProcedures);
+
+                // The roots are rebuilt as a database switch rebuilds them.
+                Globals.g_MFTDesktopRoots.BuildRootCollection();
+                Globals.g_MFTDesktopRoots.SelectSavedTreeNode();
+            }
+            catch (Exception mzException)
+            {
+                Globals.g_WPFThemes.DebugNotify(mzException, this);
+            }
+            finally
+            {
+                SPIBaseSource.cSPI.SPIExit(zEnterExitDepth);
+            }
         }
 
 

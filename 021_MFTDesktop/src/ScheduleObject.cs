@@ -1021,7 +1021,17 @@ namespace MFTDesktop
             {
                 m_RecurrenceDaysOfMonth = value;
                 OnPropertyChanged("RecurrenceDaysOfMonth");
+                OnPropertyChanged("RecurrenceDayOfMonth", true);
             }
+        }
+        /// <summary>
+        /// The day of the month the Monthly and Yearly types run on, held as the one day of
+        /// RecurrenceDaysOfMonth. Setting it sets a new one-day array through that setter.
+        /// </summary>
+        public int RecurrenceDayOfMonth
+        {
+            get { return (m_RecurrenceDaysOfMonth != null && m_RecurrenceDaysOfMonth.Length > 0) ? m_RecurrenceDaysOfMonth[0] : 1; }
+            set { RecurrenceDaysOfMonth = new int[] { value }; }
         }
         /// <summary>
         /// Month of year selected
@@ -2139,6 +2149,7 @@ namespace MFTDesktop
 
                 m_RecurrenceDaysOfMonth = m_RecurrencePattern.DaysOfMonth;
                 CacheOriginalPropertyValue("RecurrenceDaysOfMonth", RaiseChangeEvents);
+                this.OnPropertyChanged("RecurrenceDayOfMonth", true);
              
                 SetRecurrenceTypeFromFrequency();
 
