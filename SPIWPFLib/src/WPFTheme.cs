@@ -210,6 +210,10 @@ namespace SPIWPFLib
             WindowStartupLocation showWindowStartupLocation = WindowStartupLocation.CenterOwner, double? Height = null,
             double width = 400, int timeoutInMs = 0)
         {
+            // Called from a worker thread, the message is shown on the application's dispatcher.
+            Dispatcher lDispatcher = Application.Current?.Dispatcher;
+            if (lDispatcher != null && !lDispatcher.CheckAccess())
+                return lDispatcher.Invoke(() => DisplayAlert(Msg, parent, Title, showWindowStartupLocation, Height, width, timeoutInMs));
             int Depth = 0;
             try
             {
@@ -227,6 +231,10 @@ namespace SPIWPFLib
             WindowStartupLocation showWindowStartupLocation = WindowStartupLocation.CenterOwner, double? Height = null,
             double width = 400, bool defaultValue = true)
         {
+            // Called from a worker thread, the question is asked on the application's dispatcher.
+            Dispatcher lDispatcher = Application.Current?.Dispatcher;
+            if (lDispatcher != null && !lDispatcher.CheckAccess())
+                return lDispatcher.Invoke(() => DisplayConfirm(Msg, parent, Title, showWindowStartupLocation, Height, width, defaultValue));
             int Depth = 0;
             try
             {

@@ -101,8 +101,9 @@ namespace MFTDbUpgrade74
                     MftEntities EntitiesContext = EntitiesWrapper.MFTEntities;
 
                     // Version 74 is written only after all four parts have returned, so a partly
-                    // converted database still passes this check and can be resumed.
-                    if (g_cMFTDb.ControlValueGet("MftDBVersion", 0) == 74)
+                    // converted database still passes this check and can be resumed. The opening
+                    // above lifts a converted database past 74, so 74 and later count as converted.
+                    if (g_cMFTDb.ControlValueGet("MftDBVersion", 0) >= 74)
                     {
                         lblMessage.Text = "Processing Aborted. ";
                         g_WPFThemes.DisplayAlert("Your database has already been converted. ");

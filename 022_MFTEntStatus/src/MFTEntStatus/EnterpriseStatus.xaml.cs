@@ -40,7 +40,8 @@ namespace MFTEntStatus
         /// </summary>
         public EnterpriseStatus()
         {
-            SPIBaseSource.cSPI = new SPIBase("MFT", SPIBase.ProductIds.MFT, SPIBaseSource.SPI_ProductVersion(),
+            // The product name names the registry key shared with MFTDesktop and MFTFileStatus.
+            SPIBaseSource.cSPI = new SPIBase("SureSync MFT", SPIBase.ProductIds.MFT, SPIBaseSource.SPI_ProductVersion(),
                 SPIBaseSource.SPI_AssemblyFileVersion(), true, SPIBase.SPIProgramIds.MFTStatus);
             SPIBaseSource.cSPI.cSPILog.StartFileNameWithDate = false;
             SPIBaseSource.cSPI.cSPILog.LogFileNamePrefix = SPIBaseSource.cSPI.ProductTracePrefix + "EntStatus";

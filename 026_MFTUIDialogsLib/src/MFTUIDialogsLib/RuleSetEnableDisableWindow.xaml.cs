@@ -276,14 +276,22 @@ namespace MFTUIDialogsLib
         /// <summary>
         /// Shows the enable/disable choices for a job in ObjectStatus over this window's Owner and
         /// returns the request chosen (None when cancelled); PreserveLocks returns the locks choice.
-        /// The dialog logic is MFTUIDialogs.DisplayRuleSetEnableDisableDialog's.
+        /// The dialog logic is MFTUIDialogs.DisplayRuleSetEnableDisableDialog's. This window, never
+        /// shown, is closed on return, so it does not keep the program running.
         /// </summary>
         public MFTHubRequest.RequestTypes DisplayEnableDisableDialog(bool UsesLocking, SPIStdEnumLib.SPIEnums.SyncObjectTypes ObjectType,
             SPIStdEnumLib.SPIEnums.JobObjectStatus ObjectStatus, ref bool PreserveLocks, string JobName, int NumSteps, int CurStep,
             System.Windows.Media.ImageSource WindowIcon)
         {
-            return new MFTUIDialogs(cSPI, g_WPFThemes).DisplayRuleSetEnableDisableDialog(UsesLocking, ObjectType, ObjectStatus,
-                ref PreserveLocks, JobName, NumSteps, CurStep, Owner);
+            try
+            {
+                return new MFTUIDialogs(cSPI, g_WPFThemes).DisplayRuleSetEnableDisableDialog(UsesLocking, ObjectType, ObjectStatus,
+                    ref PreserveLocks, JobName, NumSteps, CurStep, Owner);
+            }
+            finally
+            {
+                Close();
+            }
         }
 
         public RuleSetEnableDisableWindow()
