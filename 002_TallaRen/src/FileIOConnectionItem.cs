@@ -565,6 +565,22 @@ namespace TallaRen
                 catch (Exception ex)
                 {
                     Response.MELRADEXEx = m_Communicator.SaveCommunicationsException(ex, 0, false, "Error occurred while trying to create a connection. ");
+                    // Under Mono a failed connect leaves the client Created or Opening rather than
+                    // Faulted, which the next pass would take for connected: the client is let go.
+                    // Where the connect failed making its channel, Abort (and removing the
+                    // handlers) makes it again and throws.
+                    if (m_FileIOClient != null)
+                    {
+                        try
+                        {
+                            m_FileIOClient.Abort();
+                            m_FileSvcClientICom = null;
+                        }
+                        catch (Exception)
+                        {
+                        }
+                        m_FileIOClient = null;
+                    }
                 }
                 finally
                 {

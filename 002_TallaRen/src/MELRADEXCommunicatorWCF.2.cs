@@ -168,9 +168,10 @@ namespace TallaRen
 			}
 			else
 			{
-				// Only the FileIO service keeps its connection after a final failure; every other
-				// service drops this one connection.
-				if (ServiceName != m_ConnectorSet.clsSPIComConfig.ServiceName_FileIOService)
+				// Every other service drops this one connection after a final failure. The FileIO
+				// service keeps its connections unless the failure is a dropped connection (Mono
+				// leaves such a channel open), so the next call connects again.
+				if (ServiceName != m_ConnectorSet.clsSPIComConfig.ServiceName_FileIOService || m_Connector.IsDroppedConnection(MELRADEXEx))
 					DropSingleConnection(MELRADEXEx, ServiceName);
 				return false;
 			}

@@ -875,7 +875,7 @@ namespace BraleLix
 			}
 		}
 
-		private bool IsDroppedConnection(SPIException ExConnect)
+		public bool IsDroppedConnection(SPIException ExConnect)
 		{
 			// A null exception counts as a dropped connection.
 			if (ExConnect is null)
