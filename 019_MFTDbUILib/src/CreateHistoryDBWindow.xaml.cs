@@ -92,8 +92,8 @@ namespace MFTDbUILib
                     MFTDBHistory cHistDB = new MFTDBHistory(SPIBaseSource.cSPI, MFTDbUI.g_MFTDBHub.HubId, MFTDbUI.g_MFTDBHub.HubDBGuid, lDbId);
                     // The SQL login is given in plain; CredentialsWindow returns it encrypted (kept so in the entry).
                     MFTDBHistory.CreateHistoryDatabaseResponse lCreated = await cHistDB.CreateHistoryDatabaseAsync(MFTDBHistory.InitializeHistoryDBOptions.None,
-                        lInstance, lDatabase, (txtDatabasePath.Text ?? "").Trim(), SPICryptoLib.SPICrypto.Symmetric.TranslateFrom(lCreds.DBReg1, 1),
-                        SPICryptoLib.SPICrypto.Symmetric.TranslateFrom(lCreds.DBReg2, 2), lFailover);
+                        lInstance, lDatabase, (txtDatabasePath.Text ?? "").Trim(), SPICryptoLib.SPICrypto.Symmetric.TranslateFrom(lCreds.DBReg1, SPICryptoLib.SPICrypto.Symmetric.eKeyType.kUserId),
+                        SPICryptoLib.SPICrypto.Symmetric.TranslateFrom(lCreds.DBReg2, SPICryptoLib.SPICrypto.Symmetric.eKeyType.kPassword), lFailover);
                     m_Response.MELRADEXEx = lCreated.MELRADEXEx;
                     if (lCreated.MELRADEXEx != null)
                     {

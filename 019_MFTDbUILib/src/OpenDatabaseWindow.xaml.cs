@@ -141,8 +141,8 @@ namespace MFTDbUILib
                     IsEnabled = false;
                     // The SQL login is given in plain; CredentialsWindow returns it encrypted (kept so in the entry).
                     MFTDbHub.CreateHubDatabaseResponse lCreated = await m_HubDB.CreateHubDatabaseAsync(MFTDbHub.InitializeHubDBOptions.None,
-                        lInstance, lDatabase, (txtDatabasePath.Text ?? "").Trim(), SPICryptoLib.SPICrypto.Symmetric.TranslateFrom(lCreds.DBReg1, 1),
-                        SPICryptoLib.SPICrypto.Symmetric.TranslateFrom(lCreds.DBReg2, 2), lFailover,
+                        lInstance, lDatabase, (txtDatabasePath.Text ?? "").Trim(), SPICryptoLib.SPICrypto.Symmetric.TranslateFrom(lCreds.DBReg1, SPICryptoLib.SPICrypto.Symmetric.eKeyType.kUserId),
+                        SPICryptoLib.SPICrypto.Symmetric.TranslateFrom(lCreds.DBReg2, SPICryptoLib.SPICrypto.Symmetric.eKeyType.kPassword), lFailover,
                         lAgentReg1, lAgentReg2, lAgentFindType, lAgentMatch);
                     IsEnabled = true;
                     if (lCreated.MELRADEXEx != null)

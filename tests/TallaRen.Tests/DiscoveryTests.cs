@@ -12,7 +12,6 @@ using SPIStdEnumLib;
 using TallaRen;
 using Xunit;
 
-// One collection with ConnectionLostTests: each starts a hub on the one WS-Discovery group.
 public class DiscoveryTests
 {
     [Fact]
