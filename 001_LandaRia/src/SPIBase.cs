@@ -879,7 +879,7 @@ namespace LandaRia
                 }
             }
 
-            string Data = Mid(InputStr, 1, Loop - 1);
+            string Data = Left(InputStr, Loop - 1);
 
             // When no delimiter was found, the whole input is the value and the remainder becomes
             // empty.
@@ -939,7 +939,7 @@ namespace LandaRia
             }
             else
             {
-                SPI_Round = (decimal)(Convert.ToInt32((double)Value / Math.Pow(10.0, Decimals)) * Math.Pow(10.0, Decimals));
+                SPI_Round = (decimal)(Convert.ToInt32((double)Value / Math.Pow(10.0, -Decimals)) * Math.Pow(10.0, -Decimals));
             }
 
             return SPI_Round;
@@ -1779,6 +1779,9 @@ namespace LandaRia
             // This is for DumpMemory.
             public int ManagedThreadId { get; set; }
 
+            // Thread id as reported by SPIThreadId, compared with the process's threads.
+            public int OSThreadId { get; set; }
+
             // These are re-set when a thread goes to service another request.
             public string LogTaskId { get; set; }
 
@@ -1835,6 +1838,7 @@ namespace LandaRia
                                 {
                                     TaskKey = TaskKey,
                                     ManagedThreadId = Thread.CurrentThread.ManagedThreadId,
+                                    OSThreadId = SPIThreadId,
                                     cSPILog = null,
                                     LogTaskId = "",
                                 };
@@ -1847,8 +1851,9 @@ namespace LandaRia
                             {
                                 // The thread id is refreshed on every access because a task can
                                 // resume on a different thread. ReleaseInactiveThreads compares
-                                // this id with the process's live threads.
+                                // the OS thread id with the process's live threads.
                                 TaskStatus.ManagedThreadId = Thread.CurrentThread.ManagedThreadId;
+                                TaskStatus.OSThreadId = SPIThreadId;
                             }
                         }
                     }
@@ -1977,7 +1982,7 @@ namespace LandaRia
                             TaskStatus ts = pair.Value;
                             // An entry whose recorded thread id is not among the process's current
                             // threads counts as dead and is removed.
-                            if (!AssignedManagedThreadIds.Contains(ts.ManagedThreadId))
+                            if (!AssignedManagedThreadIds.Contains(ts.OSThreadId))
                             {
                                 ThreadsToRemove.Add(pair.Key);
 
@@ -2517,7 +2522,7 @@ namespace LandaRia
                         TaskStatus.cSPILog = tls.cSPILog;
 
                         tls.LogTaskId_LastAccess = DateTime.UtcNow;
-                        tls.TaskKeysUsingLog.Add(value);
+                        tls.TaskKeysUsingLog.Add(TaskStatus.TaskKey);
                     }
                 }
                 else if (!string.IsNullOrWhiteSpace(TaskStatus.LogTaskId))
@@ -5377,6 +5382,11 @@ namespace LandaRia
             stringBuilder.Replace(".", @"\.");
             stringBuilder.Replace("(", @"\(");
             stringBuilder.Replace(")", @"\)");
+            stringBuilder.Replace("[", @"\[");
+            stringBuilder.Replace("]", @"\]");
+            stringBuilder.Replace("{", @"\{");
+            stringBuilder.Replace("}", @"\}");
+            stringBuilder.Replace("|", @"\|");
 
             // Escaping must precede these replacements; "*.txt" becomes the regex ^.*\.txt$,
             // matched without regard to case.
@@ -6441,7 +6451,7 @@ namespace LandaRia
 
         public string[] SPI_MarshalMultiString(IntPtr ptrBuffer, int BufferSize)
         {
-            string sData = Marshal.PtrToStringUni(ptrBuffer, BufferSize);
+            string sData = Marshal.PtrToStringUni(ptrBuffer, BufferSize / 2);
             string[] Array = new string[0];
             int BeginIndex, EndIndex;
             BeginIndex = 1;
