@@ -22,7 +22,7 @@ namespace TallaRen
             string PriorLogTaskId = SPIBaseSource.cSPI.LogTaskId;
 
             SPIBaseSource.cSPI.LogTaskId = CertLogTaskId;
-            acceptCertificate = (SSLError == SslPolicyErrors.None) || (cert.Subject == m_SubjectName);
+            acceptCertificate = (SSLError == SslPolicyErrors.None);
             if (SPIBaseSource.cSPI.cSPILog.LogIsActive)
             {
                 SPIBaseSource.cSPI.cSPILog.InsertMsg(string.Format(
