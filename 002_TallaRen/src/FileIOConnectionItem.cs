@@ -893,7 +893,7 @@ namespace TallaRen
                 }
                 if (fioEx is object)
                 {
-                    return;
+                    throw fioEx;
                 }
                 if (FileIOConnected)
                 {
