@@ -443,7 +443,7 @@ namespace TallaRen
 					if (JrnlClient != null) {JrnlClient.Abort();}
 				}
 				
-				if (ConnectToServiceResponse.MELRADEXEx != null)
+				if (ConnectToServiceResponse.MELRADEXEx == null)
 				{
 					this.m_Connector.JrnlConnectionDropEventNeeded = true;
 				}
