@@ -196,27 +196,27 @@ namespace TallaRen
                     return;
                 }
 
-                String HostName = Metadata.Extensions.Elements("ComServerName").FirstOrDefault().Value;
+                String HostName = Metadata.Extensions.Elements("ComServerName").FirstOrDefault()?.Value;
                 MFTEnums.BindingTypes BindingType = MFTEnums.BindingTypes.TCP;
-                Enum.TryParse<MFTEnums.BindingTypes>(Metadata.Extensions.Elements("BindingType").FirstOrDefault().Value, out BindingType);
+                Enum.TryParse<MFTEnums.BindingTypes>(Metadata.Extensions.Elements("BindingType").FirstOrDefault()?.Value, out BindingType);
                 MFTEnums.EncryptionTypes EncryptionType = MFTEnums.EncryptionTypes.NotSet;
-                Enum.TryParse<MFTEnums.EncryptionTypes>(Metadata.Extensions.Elements("EncryptionType").FirstOrDefault().Value, out EncryptionType);
+                Enum.TryParse<MFTEnums.EncryptionTypes>(Metadata.Extensions.Elements("EncryptionType").FirstOrDefault()?.Value, out EncryptionType);
                 int PortNumber = Metadata.Address.Uri.Port;
-                if (Metadata.Extensions.Elements("Port").FirstOrDefault().Value.Length > 0)
+                if (!string.IsNullOrEmpty(Metadata.Extensions.Elements("Port").FirstOrDefault()?.Value))
                 {
                     PortNumber = Convert.ToInt32(Metadata.Extensions.Elements("Port").FirstOrDefault().Value);
                 }
-                string AccessName = Metadata.Extensions.Elements("AccessName").FirstOrDefault().Value;
+                string AccessName = Metadata.Extensions.Elements("AccessName").FirstOrDefault()?.Value;
                 if (string.IsNullOrEmpty(AccessName))
                 {
                     AccessName = Metadata.Address.Uri.DnsSafeHost;
                 }
                 MFTEnums.Server_ServiceConfigsFlags ServiceConfigsFlags = MFTEnums.Server_ServiceConfigsFlags.NotSet;
-                if (Metadata.Extensions.Elements("ServiceConfigFlags").FirstOrDefault().Value.Length > 0)
+                if (!string.IsNullOrEmpty(Metadata.Extensions.Elements("ServiceConfigFlags").FirstOrDefault()?.Value))
                 {
                     Enum.TryParse<MFTEnums.Server_ServiceConfigsFlags>(Metadata.Extensions.Elements("ServiceConfigFlags").FirstOrDefault().Value, out ServiceConfigsFlags);
                 }
-                string AgentVersion = Metadata.Extensions.Elements("AssemblyVersion").FirstOrDefault().Value;
+                string AgentVersion = Metadata.Extensions.Elements("AssemblyVersion").FirstOrDefault()?.Value;
 
                 if (string.IsNullOrEmpty(AccessName) || (HostName ?? string.Empty).Length == 0)
                 {
@@ -233,7 +233,7 @@ namespace TallaRen
                 // If the target computer is not one of our supported products then ignore, but be sure to reverse the logic if remote agent will be supported.
                 SPIBase.ProductIds ProductId = SPIBase.ProductIds.ProIM1;
                 MFTEnums.AgentConfig_Flags AgentConfigsFlags = MFTEnums.AgentConfig_Flags.NotSet;                
-                if (Metadata.Extensions.Elements("ProductId").FirstOrDefault().Value.Length > 0)
+                if (!string.IsNullOrEmpty(Metadata.Extensions.Elements("ProductId").FirstOrDefault()?.Value))
                 {
                     try
                     {
