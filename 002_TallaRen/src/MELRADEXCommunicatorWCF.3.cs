@@ -509,11 +509,17 @@ namespace TallaRen
 
 
 
-                    // The connection is re-established while the mutex is held, so only one sender
-                    // reconnects at a time.
+                    // The mutex is released across the reconnect await, because the continuation
+                    // may run on another thread, and is taken again once it completes.
                     if (JrnlConnected() == false)
                     {
+                        m_LockJrnlClient.ReleaseMutex();
+                        ClientLocked = false;
+
                         clsReturn = await JrnlConnectToServiceAsync(Guid.Empty, true);
+
+                        m_LockJrnlClient.WaitOne();
+                        ClientLocked = true;
 
                         if (clsReturn.MELRADEXEx != null)
                         {
@@ -856,7 +862,6 @@ namespace TallaRen
                     cSPI.LogTaskId = SaveLogTaskId;
                     clsExConnect = SaveCommunicationsException(ex, 0, false, "");
 
-                    return false;
                 }
                 finally
                 {
