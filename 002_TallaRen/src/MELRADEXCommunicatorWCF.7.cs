@@ -709,7 +709,7 @@ namespace TallaRen
                                     // or by the local machine, is marked NotAttempted. Only paths
                                     // on this connector's own remote server are marked as Network
                                     // failures.
-                                    if (OtherConnector.OnLocalMachine || !object.ReferenceEquals(OtherConnector, m_Connector))
+                                    if (OtherConnector == null || OtherConnector.OnLocalMachine || !object.ReferenceEquals(OtherConnector, m_Connector))
                                     {
                                         AP.ActionResult = ActionPath.ActionResults.NoAction;
                                         AP.ResultEx.EventCategory = SPIBase.EventCategory.CommunicationDisabled;
