@@ -578,8 +578,8 @@ namespace TallaRen
                                 throw new SPIException(SPIBaseSource.cSPI, null, 0, $"No callback connection is available from {MachineName.LocalMachine.ComputerName} to {ComputerName}. ", SPIBase.EventSeverity.MELRADEX_Error, SPIBase.EventCategory.MELRADEX_Connection);
                             }
 
-                            // Counted here but decremented in the finally even when no callback
-                            // was found; the counter can drop by one on that path.
+                            // Counted here and decremented in the finally only when a callback
+                            // was found, so the counter stays balanced.
                             this.FileIOConnectionSet.FileIOIncrementTotalActiveRequests();
 
                             using (new OperationContextScope(CallbackStatus.OperationContext))
@@ -611,13 +611,15 @@ namespace TallaRen
                         {
                             SPIBaseSource.cSPI.LogTaskId = OldLogTaskId;
                             Ex = SaveCommunicationsException(ex, 0, CallbackStatus != null);
-                            // The return value is set here, but the finally still runs and can
-                            // decide to retry, which starts the loop again.
-                            return false;
+                            // The error is kept here; the finally decides whether to retry, and
+                            // the error is thrown after the loop when no retry follows.
                         }
                         finally
                         {
-                            this.FileIOConnectionSet.FileIODecrementTotalActiveRequests();
+                            if (CallbackStatus != null)
+                            {
+                                this.FileIOConnectionSet.FileIODecrementTotalActiveRequests();
+                            }
                             AsyncRequestItem AsyncReq = null;
                             DoRetryFileIORequest = ShouldTransmissionBeRetried(ref Ex, ref AsyncReq, ref RetryCount, m_ConnectorSet.clsSPIComConfig.ServiceName_FileIOService, CallbackStatus != null);
                             if (CallbackStatus != null)
