@@ -156,7 +156,7 @@ namespace TallaRen
         private void JrnlDropConnection(bool AlreadyDropped = false)
         {
             int r1 = 0;
-            if (m_LockJrnlClient == null && !m_Connector.IsHubService)
+            if (m_LockJrnlClient == null)
                 return;
             if (!m_LockJrnlClient.WaitOne(250))
                 return;
@@ -581,7 +581,7 @@ namespace TallaRen
                     m_Connector.MarkConnectionAsFailed();
                 }
 
-            } while ((BindingObject != null) && ((NeedRetry) || (!ReturnValue)));
+            } while ((BindingObject != null) && (NeedRetry) && (!ReturnValue));
 
 
             if (ReturnValue)
