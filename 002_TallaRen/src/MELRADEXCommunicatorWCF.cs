@@ -48,7 +48,7 @@ namespace TallaRen
             }
             // Results are cached per input under the lock so the same plain value always maps to
             // the same ciphertext and the asymmetric encryption runs once per value. Keys are
-            // compared case-insensitively, so "abc" and "ABC" share one entry.
+            // compared by exact ordinal match, so "abc" and "ABC" get separate entries.
             lock (m_ProcessedValues)
             {
                 ResultsValue = "";
@@ -432,7 +432,14 @@ namespace TallaRen
             {
                 try
                 {
-                    ProcessRequestCompletionEvent(sender, e, "Publisher Request", e.Result);
+                    if (e.Error != null || e.Cancelled)
+                    {
+                        ProcessRequestCompletionEvent(sender, e, "Publisher Request");
+                    }
+                    else
+                    {
+                        ProcessRequestCompletionEvent(sender, e, "Publisher Request", e.Result);
+                    }
                 }
                 catch (Exception Ex)
                 {
@@ -668,7 +675,7 @@ namespace TallaRen
         /// Cache for ProcessValue, shared by all threads and guarded by locking on the dictionary
         /// itself.
         /// </summary>
-        private Dictionary<String, String> m_ProcessedValues = new Dictionary<string, string>(256, StringComparer.OrdinalIgnoreCase);
+        private Dictionary<String, String> m_ProcessedValues = new Dictionary<string, string>(256, StringComparer.Ordinal);
         internal Dictionary<String, String> ProcessedValues = new Dictionary<string, string>(256, StringComparer.OrdinalIgnoreCase);
         private SPIConnector m_Connector;
         private MELRADEXConnectorSet m_ConnectorSet;
