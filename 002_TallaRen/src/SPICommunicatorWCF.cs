@@ -685,11 +685,11 @@ namespace TallaRen
             {
                 if (ex is TimeoutException)
                 {
-                    ExConnect.EventCategory = SPIBase.EventCategory.Authorization;
+                    ExConnect.EventCategory = SPIBase.EventCategory.Timeout;
                 }
                 else
                 {
-                    ExConnect.EventCategory = SPIBase.EventCategory.Security;
+                    ExConnect.EventCategory = SPIBase.EventCategory.Timeout;
                 }
                 // Minutes use integer division, so 300 s reads "5 minutes" and 150 s reads "2
                 // minutes". Below 120 s it reads in seconds, for example "90 seconds".
