@@ -202,12 +202,13 @@ namespace IxlaLia
                     }
                     if (m_UseTransactionScope)
                     {
-                        // In TransactionScope mode the index drops before Complete, so a failure
-                        // in Complete or Dispose has already moved the level down once.
-                        m_TransNestIndex -= 1;
-                        TransactionScope TransScope = m_TransactionScope.Pop();
+                        // In TransactionScope mode the scope stays on the stack and the index stays
+                        // put until Complete and Dispose have both succeeded.
+                        TransactionScope TransScope = m_TransactionScope.Peek();
                         TransScope.Complete();
                         TransScope.Dispose();
+                        m_TransactionScope.Pop();
+                        m_TransNestIndex -= 1;
                     }
                     else if (!(m_SQLServer))
                     {
@@ -264,9 +265,7 @@ namespace IxlaLia
                         SPI_AssertErrAttach(e2);
                     }
                 }
-                // The level is lowered again even though the TransactionScope branch already
-                // lowered it before failing. A failed scope commit can therefore drop the index by
-                // two.
+                // The level that failed is lowered here once.
                 m_TransNestIndex -= 1;
                 SPI_AssertErrAttach(ex);
                 throw;
@@ -350,12 +349,12 @@ namespace IxlaLia
                     }
                     else
                     {
-                        // The OLE DB rollback lowers the index before the call. A failure here
-                        // means the catch lowers it once more.
-                        m_TransNestIndex -= 1;
+                        // The OLE DB rollback lowers the index after the call. A failure here
+                        // means the catch lowers it instead.
                         OleDbTransaction TransOleDb = m_OLETransaction.Pop();
                         TransOleDb.Rollback();
                         TransOleDb.Dispose();
+                        m_TransNestIndex -= 1;
                     }
                 } while (m_TransNestIndex >= 0 & RollbackAll);
                 /// Check for final completion of rollback.
@@ -415,9 +414,9 @@ namespace IxlaLia
                 int i = 0;
                 int j = 0;
                 // A parameter name ends at the first of these characters or at the end of the
-                // text. Characters such as ';', '=', '+' or a tab are not in the list, so a name
-                // that runs into one of them picks it up and the lookup fails.
-                char[] ArrSpecChars = new char[] {' ', ',', '.', ':', '(', ')', '[', ']' };
+                // text. Characters such as '+' are not in the list, so a name that runs into one
+                // of them picks it up and the lookup fails.
+                char[] ArrSpecChars = new char[] {' ', ',', '.', ':', '(', ')', '[', ']', ';', '=', '\t', '\n' };
                 System.Text.StringBuilder SB= new System.Text.StringBuilder();
                 // Existing parameters are cleared, because their positions must line up with the
                 // newly emitted markers.
