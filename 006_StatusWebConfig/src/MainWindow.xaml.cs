@@ -670,9 +670,9 @@ namespace StatusWebConfig
         private void SetButtonStates()
         {
 
-            // Expects m_LocalService and g_StatusWebConfiguration to be set. The local computer
-            // gets the named-pipe panel and other servers get the editable connection panel. Names
-            // are compared in upper case.
+            // Expects g_StatusWebConfiguration to be set; m_LocalService may still be null. The
+            // local computer gets the named-pipe panel and other servers get the editable connection
+            // panel. Names are compared in upper case.
             if (comboMachineName.SelectedItem == null)
             {
                 stackConnections.Visibility = Visibility.Collapsed;
@@ -695,7 +695,7 @@ namespace StatusWebConfig
             }
 
             // While discovery cannot be changed, it is held at false in m_LocalService.
-            if (chkDiscoverOtherServices.IsEnabled == false)
+            if (chkDiscoverOtherServices.IsEnabled == false && m_LocalService != null)
                 m_LocalService.DiscoverOtherServices = false;
 
             // Connection and adapter Save and Cancel share one dirty flag, DBHasChanges, because
@@ -712,7 +712,7 @@ namespace StatusWebConfig
             // The options buttons also light up when the discovery check box differs from the
             // stored value.
             stackOptionButtons.IsEnabled = stackIdButtons.IsEnabled
-                    || chkDiscoverOtherServices.IsChecked != m_LocalService.DiscoverOtherServices;
+                    || (m_LocalService != null && chkDiscoverOtherServices.IsChecked != m_LocalService.DiscoverOtherServices);
 
             // Remove needs a selected connection.
             btnConfigRemove.IsEnabled = (comboListeners.SelectedIndex >= 0);
@@ -1067,9 +1067,11 @@ namespace StatusWebConfig
                     return;
 
                 SchedulerServiceItem lServerItem = (SchedulerServiceItem)(comboMachineName.SelectedItem);
+                ConnectionConfig lRemoveConfig = m_LastAgentConfig;
+                m_LastAgentConfig = null;
                 comboListeners.SelectedIndex = -1;
                 comboListeners.SelectedValue = null;
-                lServerItem.ServiceConfig.DeleteConnection(m_LastAgentConfig.AgentConfigId);
+                lServerItem.ServiceConfig.DeleteConnection(lRemoveConfig.AgentConfigId);
                 m_LastAgentConfig = null;
 
             }
