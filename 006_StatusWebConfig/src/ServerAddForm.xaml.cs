@@ -94,7 +94,11 @@ namespace StatusWebConfig
                 // setting gives "".
                 lProgDataPath = ConfigGlobals.g_WPFThemes.ModuleSettings.GetSetting(WPFTheme.LastRemoteServiceDataDirSetting) ?? "";
                 lProgPath = ConfigGlobals.g_WPFThemes.ModuleSettings.GetSetting(WPFTheme.LastRemoteServiceProgDirSetting) ?? "";
-                txtComputerName.Text = ConfigGlobals.g_WPFThemes.ModuleSettings.GetSetting(WPFTheme.LastRemoteServiceNameSettings) ?? "";
+                string lSavedName = ConfigGlobals.g_WPFThemes.ModuleSettings.GetSetting(WPFTheme.LastRemoteServiceNameSettings) ?? "";
+                if (ConfigGlobals.g_StatusWebConfiguration.EncryptData && lSavedName.Length > 0)
+                    txtComputerName.Text = SPIBaseSource.cSPI.DecryptData(lSavedName);
+                else
+                    txtComputerName.Text = lSavedName;
                 lRuntimeInstalled = false;
 
                 this.ShowDialog();
@@ -327,7 +331,7 @@ namespace StatusWebConfig
                 }
 
                 ServiceConfig lConfig = ConfigGlobals.g_CurServiceSet.clsSPIComConfig.FindOrCreateServiceConfig(lSvcConfig.ComputerName, lSvcConfig.ServiceName,
-                    MFTEnums.AgentConfig_Flags.None, lSvcConfig.BindingType, lSvcConfig.EncryptionType, lSvcConfig.EncryptionKeyIndex, lFlags: MFTEnums.Server_ServiceConfigsFlags.RuntimeEntry & MFTEnums.Server_ServiceConfigsFlags.ShowOnLauncher);
+                    MFTEnums.AgentConfig_Flags.None, lSvcConfig.BindingType, lSvcConfig.EncryptionType, lSvcConfig.EncryptionKeyIndex, lFlags: MFTEnums.Server_ServiceConfigsFlags.RuntimeEntry | MFTEnums.Server_ServiceConfigsFlags.ShowOnLauncher);
 
 
 
@@ -407,8 +411,11 @@ namespace StatusWebConfig
 
                 lValidated = true;
 
-                // The name returned is the text box content as typed, untrimmed.
-                lServerName = txtComputerName.Text;
+                // For a remote host the name returned is the text box content as typed, untrimmed.
+                if (radioLocalHost.IsChecked == true)
+                    lServerName = MachineName.LocalMachine.ComputerName;
+                else
+                    lServerName = txtComputerName.Text;
                 Close();
             }
             catch (Exception ex)
