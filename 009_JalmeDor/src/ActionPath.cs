@@ -397,12 +397,12 @@ namespace JalmeDor
         [Flags]
         public enum DestinationTypeFlags
         {
-            None,
-            IsEFS,
-            IsDeltas,
-            IsCompressed,
-            IsArchive,
-            IsSlow
+            None = 0,
+            IsEFS = 1,
+            IsDeltas = 2,
+            IsCompressed = 4,
+            IsArchive = 8,
+            IsSlow = 0x10
         }
         /// <summary>
         /// Bit values are fixed. With [Flags], ToString joins the set names with commas, e.g. 0x30
