@@ -96,7 +96,7 @@ public partial class DBConnectInfo
         if (PermissionsGroups != null)
         {
             // PermissionsGranted is resized to the group count, so it stays parallel to
-            // PermissionsGroups; extra granted entries would throw in the copy loop.
+            // PermissionsGroups; extra granted entries are dropped in the copy loop.
             Result.PermissionsGroups = new string[PermissionsGroups.GetUpperBound(0) + 1];
             Result.PermissionsGranted = new MsgEnums.PermissionGrantedFlags[PermissionsGroups.GetUpperBound(0) + 1];
             Array.Copy(PermissionsGroups, Result.PermissionsGroups, PermissionsGroups.Length);
@@ -104,7 +104,7 @@ public partial class DBConnectInfo
             // sized to the groups.
             if (PermissionsGranted != null)
             {
-                for (int i = 0; i < PermissionsGranted.Length; i++)
+                for (int i = 0; i < PermissionsGranted.Length && i < Result.PermissionsGranted.Length; i++)
                 {
                     Result.PermissionsGranted[i] = PermissionsGranted[i];
                 }
