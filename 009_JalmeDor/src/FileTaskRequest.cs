@@ -1206,6 +1206,7 @@ namespace JalmeDor
             if (Buffer != null)
             {
                 Copy.Buffer = Buffer.Clone();
+                Buffer.CloneReferences(Copy.Buffer);
             }
 
             if (this.DeltaRequest != null)
@@ -1219,7 +1220,9 @@ namespace JalmeDor
 
                 foreach (FileBuffer buf in this.FileBuffers)
                 {
-                    Copy.FileBuffers.Add(buf.Clone());
+                    FileBuffer BufCopy = buf.Clone();
+                    buf.CloneReferences(BufCopy);
+                    Copy.FileBuffers.Add(BufCopy);
                 }
             }
 
