@@ -230,6 +230,7 @@ namespace JalmeDor
                             {
                                 if (pCurrentAce.AceFlags == pCurrentAce2.AceFlags &&
                                 pCurrentAce.AceType == pCurrentAce2.AceType &&
+                                pCurrentAce.AccessMask == pCurrentAce2.AccessMask &&
                                 pCurrentAce.PropagationFlags == pCurrentAce2.PropagationFlags &&
                                 pCurrentAce.AuditFlags == pCurrentAce2.AuditFlags &&
                                 pCurrentAce.SecurityIdentifier.Value == pCurrentAce2.SecurityIdentifier.Value)
