@@ -295,9 +295,9 @@ namespace JalmeDor
 			MFTFileStatus returnFileStatus = null;
 
 			returnFileStatus = (MFTFileStatus)this.MemberwiseClone();
-			// A null or empty dictionary is not rebuilt, so the copy shares that same instance
-			// with the original.
-			if (ActionsQueued != null && ActionsQueued.Count > 0)
+			// A null dictionary is not rebuilt, so the copy's stays null
+			// as well.
+			if (ActionsQueued != null)
 			{
 				returnFileStatus.ActionsQueued = new Dictionary<byte, MFTActionsQueued>();
 				foreach (MFTActionsQueued aAction in ActionsQueued.Values)
