@@ -762,12 +762,17 @@ namespace VelvaTec
                     if (info3.NumberOfStorages == 1)
                     {
                         WinAPIs.DFS_STORAGE_INFO storage = (WinAPIs.DFS_STORAGE_INFO)Marshal.PtrToStructure(info3.Storages, typeof(WinAPIs.DFS_STORAGE_INFO));
+                        string dfsShare = @"\\" + storage.ServerName + @"\" + storage.ShareName;
+                        string dfsPath = pszDFSRest.Length > 0 ? dfsShare + pszDFSRest : dfsShare;
+                        int rootLen = m_RootPathLen;
+                        m_RootPathLen = 0;
+                        FullPath = dfsPath;
+                        m_RootPathLen = rootLen;
+                        m_TestedDFS = true;
                         m_IsDFS = true;
                         m_ServerName = storage.ServerName;
-                        m_UNCPath = @"\\" + storage.ServerName + @"\" + storage.ShareName;
-                        m_DriveOrShare = m_UNCPath;
-                        if (pszDFSRest.Length > 0) m_UNCPath += pszDFSRest;
-                        m_FullPath = m_UNCPath;
+                        m_UNCPath = dfsPath;
+                        m_DriveOrShare = dfsShare;
                     }
                     // Free the buffers
                     WinAPIs.NetApiBufferFree(poolinfo);
