@@ -474,6 +474,7 @@ namespace JalmeDor
                         ChangeStatusRemainder.Add(ObjectChangeList[i]);
                     }
                     ObjectChangeList = ChangeStatusRemainder;
+                    this.StatusChange |= StatusChangeFlags.ObjectChange;
                 }
             }
 
