@@ -415,6 +415,7 @@ namespace JalmeDor
             // so later sections are measured against what remains. For example, BytesAvail 1000
             // with a 240-byte header leaves 760.
             BytesAvail              -= Results.ClassSize;
+            int HeaderBytesAvail    = BytesAvail;
             _ClassSize              = 0;
 
             // The following so that the clinets list is always presented at the start - simplifies status detail writing.
@@ -577,10 +578,10 @@ namespace JalmeDor
             {
 
                 int FASLen = 0;
-                // Measured as a whole. If the set is larger than any budget, it stays here every
-                // call and ChangesPending stays true.
+                // Measured as a whole. If the set does not fit even when no section has been moved
+                // yet, it is sent anyway so the split always makes progress.
                 for (int i = 0; i <= FileActionStatuses.GetUpperBound(0); ++i) { FASLen += FileActionStatuses[i].ClassSize; }
-                if (FASLen < BytesAvail)
+                if (FASLen < BytesAvail || BytesAvail == HeaderBytesAvail)
                 {
                     Results.FileActionStatuses = FileActionStatuses;
                     Results.StatusChange |= PublisherInfo.StatusChangeFlags.FileActionStatuses;
