@@ -20,10 +20,10 @@ namespace JalmeDor
         {
             StringBuilder Results = new StringBuilder();
             Results.AppendFormat("{0} ", nameof(StatusPackagesResponse));
-            // A null StatusPackageList throws here.
-            Results.AppendFormat("StatusPackageList.Count={0:n0}", StatusPackageList.Count);
+            // A null StatusPackageList is logged as a count of zero.
+            Results.AppendFormat("StatusPackageList.Count={0:n0}", StatusPackageList?.Count ?? 0);
 
-            foreach(StatusPackage SP in StatusPackageList)
+            foreach(StatusPackage SP in StatusPackageList ?? new List<StatusPackage>())
             {
                 Results.Append(Environment.NewLine);
                 Results.Append(Environment.NewLine);
