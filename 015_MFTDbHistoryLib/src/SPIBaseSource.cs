@@ -291,13 +291,14 @@ internal static class SPIBaseSource
 		{ // This usage pattern is used by SPIBase Sources so we must deliveron this usecase by allowing the apps to open the inserts four times.
 			int iINS = 0;
 			string sAddl = "";
+			string sAddlL = "";
 			string sRet = null;
 			foreach (string sINS in Inserts) // .psdscriptconvert{psproprecharfind='Inserts'}
 			{
 				sRet = MsgValueE.Replace("{" + iINS.ToString() + "}", sINS);
 				if (sRet == MsgValueE)
 				{
-					sAddl += " " + sRet;
+					sAddl += " " + sINS;
 				}
 				else
 				{
@@ -308,7 +309,7 @@ internal static class SPIBaseSource
 					sRet = MsgValue.Replace("{" + iINS.ToString() + "}", sINS);
 					if (sRet == MsgValue)
 					{
-						sAddl += " " + sRet;
+						sAddlL += " " + sINS;
 					}
 					else
 					{
@@ -320,7 +321,7 @@ internal static class SPIBaseSource
 			MsgValueE += sAddl;
 			if (string.IsNullOrWhiteSpace(MsgValue) == false)
 			{
-				MsgValue += sAddl;
+				MsgValue += sAddlL;
 			}
 		}
 		catch (MissingManifestResourceException ex)
