@@ -50,6 +50,8 @@ namespace VelvaTec
         bool m_EFSReturnedTimeout;  // True if waiting on m_EFSReturned timed out
         bool m_ReturnToEFSTimeout;  // True if waiting on m_ReturnToEFS timed out
         bool m_EFSIOExitedTimeout;  // True if waiting on m_EFSIOExited timed out
+        bool m_Closing;             // True once the end marker is sent or a read is stopped early
+        Exception m_WriteFailure;   // Failure of the raw import, reported by Dispose
         SPIException m_Exception;
         string m_LogId = "";
         const string ModuleName = "SPIEFSStream";
@@ -369,6 +371,10 @@ namespace VelvaTec
 
                     // Set back to non-signalled state
                     m_ReturnToEFS.Reset();
+
+                    // Dispose releases the callback early to end the export.
+                    if (m_Closing)
+                        lRtn = (WinAPIs.APIErrors)ERROR_INVALID_FUNCTION;
                     }
                 }
             catch (Exception ex)
@@ -422,7 +428,7 @@ namespace VelvaTec
                     {
 
                     // The last write never updated the length of the buffer so we need to do that now in case IO did not end yet.
-                    if (m_NextEFSByte != IntPtr.Zero)
+                    if (m_NextEFSByte != IntPtr.Zero || m_IOStarted)
                         {
                         // If no callback has been released yet, only the flag is set, and the code
                         // waits for the first callback below.
@@ -447,6 +453,7 @@ namespace VelvaTec
                         m_EFSReturned.Reset();
                         }
                     // Tell EFS that we are done with the IO.
+                    m_Closing = true;
                     m_EFSBufferLength = 0;
                     m_ReturnToEFS.Set();
                     return;
@@ -548,7 +555,11 @@ namespace VelvaTec
                 m_EFSIOExited.Reset();
 
                 // This call will block while the write is taking place.
-                WinAPIs.WriteEncryptedFileRaw(this.EFSWriteCallback, IntPtr.Zero, this.m_pvEFSContext);
+                int APIReturn = (int)WinAPIs.WriteEncryptedFileRaw(this.EFSWriteCallback, IntPtr.Zero, this.m_pvEFSContext);
+                if (APIReturn != 0)  // ERROR_SUCCESS
+                    {
+                    throw new SPIException(SPIBaseSource.cSPI, string.Format("WriteEncryptedFileRaw completed with error code:{0}", APIReturn), APIReturn);
+                    }
 
                 // A nonzero last length means EFS stopped without the zero-length end callback.
                 // This case is only logged.
@@ -565,6 +576,7 @@ namespace VelvaTec
                 }
             catch (Exception ex)
                 {
+                m_WriteFailure = ex;
                 SPIBaseSource.SPI_AssertErrAttach(ex, "", "");
                 }
             finally
@@ -676,6 +688,27 @@ namespace VelvaTec
                     // Check timeout value to ensure that we wait for the I/O thread to exit before closing the file.
                     TimeSpan IOTimeOut = TimeSpan.FromSeconds(60.0);
 
+                    if (m_pvEFSContext != IntPtr.Zero)
+                        {
+                        if (this.CanWrite)
+                            {
+                            // If the writer has not finished, the zero-count Write sends the end
+                            // marker, which releases the parked callback.
+                            if (m_EOF == false && m_Closing == false && (m_IOStarted == false || m_EFSIOExited.WaitOne(0) == false))
+                                {
+                                // Write the EOF indication.
+                                byte[] b0 = new byte[1];
+                                Write(b0, 0, 0);
+                                }
+                            }
+                        else if (m_IOStarted && m_EOF == false)
+                            {
+                            // A reader that stopped early releases the parked callback.
+                            m_Closing = true;
+                            m_ReturnToEFS.Set();
+                            }
+                        }
+
                     // Block here while waiting for the last write (or read) operation to return.
 
                     // Check for timeout
@@ -689,17 +722,6 @@ namespace VelvaTec
 
                     if (m_pvEFSContext != IntPtr.Zero)
                         {
-                        if (this.CanWrite)
-                            {
-                            // If the writer has not finished, the zero-count Write sends the end
-                            // marker, which releases the parked callback.
-                            if (m_EOF == false)
-                                {
-                                // Write the EOF indication.
-                                byte[] b0 = new byte[1];
-                                Write(b0, 0, 0);
-                                }
-                            }
                         // The raw context is closed only once, and is cleared so a second Dispose
                         // skips this step.
                         WinAPIs.CloseEncryptedFileRaw(m_pvEFSContext);
@@ -754,6 +776,12 @@ namespace VelvaTec
                         m_EFSIOExited = null;
                         }
                     m_Exception = null;
+
+                    // A failed import is reported once the file and events have been released.
+                    Exception WriteFailure = m_WriteFailure;
+                    m_WriteFailure = null;
+                    if (WriteFailure != null)
+                        throw WriteFailure;
 
                     }
                 catch (Exception ex)
