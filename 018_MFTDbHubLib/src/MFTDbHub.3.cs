@@ -18,6 +18,9 @@ namespace MFTDbHubLib
 {
   public partial class MFTDbHub
   {
+    private readonly System.Threading.SemaphoreSlim ControlNumIncrement_LockTask =
+        new System.Threading.SemaphoreSlim ( 1 , 1 ) ;
+
     private async Task ExecuteSQLScriptAsync ( string SQLScript ,
         MftEntities EntitiesContext )
     {
@@ -143,10 +146,10 @@ namespace MFTDbHubLib
 
       try
       {
-        // The mutex serializes allocation inside this process and is released in finally on every
+        // The semaphore serializes allocation inside this process and is released in finally on every
         // path, including the early return. Across processes the conditional update below does the
         // guarding.
-        ControlNumIncrement_LockDB.WaitOne() ;
+        await ControlNumIncrement_LockTask.WaitAsync() ;
 
         RoutineIdx =
             SPIBaseSource.cSPI.SPIEnter ( ModuleName +
@@ -322,7 +325,7 @@ namespace MFTDbHubLib
         }
 
         SPIBaseSource.cSPI.SPIExit ( RoutineIdx ) ;
-        ControlNumIncrement_LockDB.ReleaseMutex() ;
+        ControlNumIncrement_LockTask.Release() ;
       }
 
       return Response ;
@@ -367,6 +370,7 @@ namespace MFTDbHubLib
       try
       {
         ControlNumIncrement_LockDB.WaitOne() ;
+        ControlNumIncrement_LockTask.Wait() ;
 
         RoutineIdx =
             SPIBaseSource.cSPI
@@ -517,6 +521,7 @@ namespace MFTDbHubLib
         }
 
         SPIBaseSource.cSPI.SPIExit ( RoutineIdx ) ;
+        ControlNumIncrement_LockTask.Release() ;
         ControlNumIncrement_LockDB.ReleaseMutex() ;
       }
 
