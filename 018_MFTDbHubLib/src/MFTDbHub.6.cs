@@ -129,6 +129,19 @@ namespace MFTDbHubLib {
                                 break;
                             }
                         }
+                        if(DBConfigRow == null) { // the mru is not in the dbconfig table, so build a detached row from the mru connection information. 
+                            DBConfigRow = MftDBDataSet.DBConfig.NewDBConfigRow();
+                            DBConfigRow.ItemId = 0;
+                            DBConfigRow.DatabaseName = ConnectionStringMRUCatalog;
+                            DBConfigRow.DatabaseLocation = ConnectionStringMRULocation;
+                            DBConfigRow.UseAccessTokenAuth = HubConfig.UseAccessTokenAuth;
+                            DBConfigRow.AccessToken = HubConfig.AccessToken;
+                            DBConfigRow.AuthenticationMethod = "Integrated";
+                            DBConfigRow.ConnectionString = CreateDBConnectionString(ConnectionStringMRUCatalog, ConnectionStringMRULocation);
+                            DBConfigRow.UseHCI = HubConfig.UseHCI;
+                            MFTEntities = new MftEntities(DBConfigRow.ConnectionString);
+                            UpdateEntitiesConnection();
+                        }
                     } else { // No current mru was passed in to this function. Use default information from HubConfig file. 
                         var RefreshCode = HubConfig.Refresh();
                         if(RefreshCode != HubConfig.RCodes.Success) {
