@@ -254,6 +254,7 @@ public partial class MFTDbHub
             {
                 ConnectionEx = new SPIException(SPIBaseSource.cSPI, OpenEx, 0, "Unable to open database.",
                                                  SPIBase.EventSeverity.ErrorCritical, SPIBase.EventCategory.Data);
+                RetryOpenDB = false;
             }
 
             if (!ConnectionWarmedUp) 
@@ -552,7 +553,7 @@ public partial class MFTDbHub
 
             // Eliminate the SPIMFT Hub config file when SPIMFT A9S config file is opened
             
-            var List3 = MftDBDataSet.DBConfig.Where(m => m.SqlOnlyForHub == true).ToList();
+            var List3 = MftDBDataSet.DBConfig.Where(m => m.SqlOnlyForHub == true && m != DBConfigRow).ToList();
 
             if (List3.Count > 0)
             {
