@@ -454,6 +454,8 @@ namespace MFTDbHubLib
                         SCSB2.AsynchronousProcessing = true;
                         SCSB2.ConnectRetryCount = 2;
                         SCSB2.ConnectTimeout = 30;
+                        SCSB2.Encrypt = SCSB.Encrypt;
+                        SCSB2.TrustServerCertificate = SCSB.TrustServerCertificate;
                         SCSB2.MaxPoolSize = 1000;
                         EntityHelper.DisableTransparentNetworkIPResolution(SCSB2);
                         if ((Register2 ?? string.Empty).Length > 0)
