@@ -132,8 +132,8 @@ namespace MFTDbUpgrade74
                     UpgradeStartTime = g_cMFTDb.ControlValueGet("UpgradeStartTime", UpgradeStartTime);
                     m_UpgradeCheckpoint = g_cMFTDb.ControlValueGet("UpgradeCheckpoint", m_UpgradeCheckpoint);
 
-                    // UpgradeStartTime is set before conversion and reset to DBDateZero in
-                    // ConvertDatabase73to74's finally block. A non-zero value therefore means an
+                    // UpgradeStartTime is set before conversion and reset to DBDateZero by
+                    // ConvertDatabase73to74 unless it stopped at a negative checkpoint. A non-zero value therefore means an
                     // earlier run is still active or ended without reaching that reset.
                     if (UpgradeStartTime != LandaRia.SPIBase.DBDateZero)
                     {
@@ -347,6 +347,7 @@ namespace MFTDbUpgrade74
                 // The version is written only after every part has succeeded, so the start
                 // handler's "already converted" check never passes for a partial conversion.
                 g_cMFTDb.ControlValueSet("MftDBVersion", 74);
+                g_cMFTDb.ControlValueSet("UpgradeStartTime", LandaRia.SPIBase.DBDateZero);
                 return null;
             }
             catch (Exception cExcept)
@@ -357,10 +358,11 @@ namespace MFTDbUpgrade74
             }
             finally
             {
-                // This runs whether the conversion succeeded or failed, so a later start sees no
-                // active run. Whether that run can be resumed is then decided by the
-                // UpgradeCheckpoint value alone.
-                g_cMFTDb.ControlValueSet("UpgradeStartTime", LandaRia.SPIBase.DBDateZero);
+                // A run that stopped at a resumable checkpoint is cleared, so a later start sees
+                // no active run. A negative checkpoint keeps the start time, so a later start
+                // refuses to continue.
+                if (m_UpgradeCheckpoint >= 0.0)
+                    g_cMFTDb.ControlValueSet("UpgradeStartTime", LandaRia.SPIBase.DBDateZero);
                 m_EstimatedCompletionMsg = "";
                 SPIBaseSource.cSPI.SPIExit(RoutineIdx);
             }
