@@ -710,6 +710,19 @@ namespace MFTDesktop
           // With a context that was passed in, this removal is not saved here. It is saved only
           // when the caller saves that context.
           EntitiesContext.AlertFilters.Remove(m_AlertFilterEntity);
+          if (PassedContext == null)
+          {
+            Globals.g_cMFTDb.SaveChanges(EntitiesContext);
+            ruleSet = EntityHelper.ExecuteLinqQuery(() => EntitiesContext.RuleSets.AsNoTracking().Where(r => r.RuleSetId == m_ParentRuleSetId).FirstOrDefault(), "ParentRuleSet");
+            if (ruleSet != null && ruleSet.IsEnabled)
+              Globals.SendDbUpdateToHub(new MFTDBUpdate()
+              {
+                ChangeId = Guid.NewGuid(),
+                ChangeType = MFTDBUpdate.MFTDBUpdate_Types.RuleSet,
+                Flags = MFTDBUpdate.MFTDBUpdate_Flags.None,
+                KeyGUID = m_ParentRuleSetId
+              });
+          }
           m_IsNewObj = true;
           m_ChangedHash.Clear();
           ClearPropertyErrors();
@@ -761,6 +774,7 @@ namespace MFTDesktop
               Flags = MFTDBUpdate.MFTDBUpdate_Flags.None,
               KeyGUID = m_ParentRuleSetId
             });
+          m_IsNewObj = false;
           m_ChangedHash.Clear();
           ClearPropertyErrors();
           SetOriginalValues();
