@@ -542,6 +542,7 @@ namespace MFTDesktop
         {
             int Lvl = 0;
             bool SentSmtpUpdate = false;
+            bool Saved = false;
             bool SentAlertUpdate = false;
 
             try
@@ -607,6 +608,9 @@ namespace MFTDesktop
                     // columns keep their stored values.
                     foreach (string ChangedProperty in m_ChangedHash.Keys.Cast<string>())
                     {
+                        // SMTP fields edited while no profile is loaded have no entity to go to.
+                        if (m_SMTPProfile == null && ChangedProperty.StartsWith("SMTP"))
+                            continue;
                         switch (ChangedProperty)
                         {
                             // The default profile is held as a control value rather than on an
@@ -625,9 +629,7 @@ namespace MFTDesktop
                                     }
                                 }
                                 break;
-                            // An edit that reaches this point implies m_SMTPProfile is set,
-                            // because the SMTP fields are only cached as originals when a profile
-                            // is loaded.
+                            // An SMTP edit that reaches this point implies m_SMTPProfile is set.
                             case "SMTPProfileName":
                                 m_SMTPProfile.ProfileName = m_SMTPProfileName;
                                 break;
@@ -718,6 +720,7 @@ namespace MFTDesktop
                     }
                     Globals.g_cMFTDb.SaveChanges(EntitiesContext);
                 }
+                Saved = true;
 
                 //
                 // reset state
@@ -759,7 +762,7 @@ namespace MFTDesktop
                 // This runs only on success. The saved ids are parked and the current selections
                 // cleared, so the lists re-query and then re-select the saved items through the
                 // one-shot getters.
-                if (!HasErrors)
+                if (!HasErrors && Saved)
                 {
                     AsWizard = false;
                     if (m_SMTPProfile != null)
