@@ -215,6 +215,7 @@ namespace MFTDesktop
             // created the context is it saved, and the hub notified, here.
             int TraceValue = 0;
             MFTEntitiesWrapper EntitiesWrapper = null;
+            bool bApplied = false;
 
             try
             {
@@ -289,6 +290,7 @@ namespace MFTDesktop
                 {
                     Globals.g_cMFTDb.SaveChanges(Context);
                 }
+                bApplied = true;
 
                 m_ChangedHash.Clear();
                 ClearPropertyErrors();
@@ -315,9 +317,9 @@ namespace MFTDesktop
                     EntitiesWrapper.Dispose();
                     EntitiesWrapper = null;
                 }
-                // Wizard mode is kept while validation errors remain, so the next attempt still
-                // adds the new rule instead of attaching it.
-                if (HasErrors==false)
+                // Wizard mode is kept while validation errors remain or the save failed, so the
+                // next attempt still adds the new rule instead of attaching it.
+                if (HasErrors==false && bApplied)
                 {
                     AsWizard = false;
                 }
@@ -343,7 +345,7 @@ namespace MFTDesktop
         /// <returns>True if wizard has completed successfully.</returns>
         public override bool CreateWithWizard(WizardOptionFlags WizardOptions = WizardOptionFlags.None)
         {
-            // The method always returns false, even when it succeeds. Setting ArchiveRuleName
+            // The method returns true when it succeeds. Setting ArchiveRuleName
             // after the originals are cached marks it as changed, so it is written on the first
             // save.
             bool bRet = false;
@@ -359,6 +361,7 @@ namespace MFTDesktop
                 SetOriginalValues();   // copy new values to original
 
                 this.ArchiveRuleName = "New Rule";
+                bRet = true;
             }
             catch (Exception Ex)
             {
