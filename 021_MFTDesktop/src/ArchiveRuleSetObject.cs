@@ -234,10 +234,11 @@ namespace MFTDesktop
                 functionReturnValue = SPIBaseSource.cSPI.SPIEnter(ModuleName + ".CreateNewArchiveRule", SPIBase.EnterExitTraceLevels.Full);
 
                 // A null entity marks a new rule; it is only added to the list and selected after
-                // its wizard call returns without throwing.
+                // its wizard call returns true.
                 ArchiveRuleObject arg = new ArchiveRuleObject(null, this);
 
-                arg.CreateWithWizard();
+                if (!arg.CreateWithWizard())
+                    return;
 
                 m_ArchiveRules.Add(arg);
 
