@@ -41,6 +41,7 @@ namespace MFTDesktop
 
         ComServiceItem m_AgentService;
         BrowseRequest m_BrowseRequest;
+        readonly object m_BrowseRequestLock = new object();
         ObservableCollection<object> m_EnumeratedObjects = new ObservableCollection<object>();
         bool m_DoSubs;
         RuleMasks m_clsRuleMasks;
@@ -384,7 +385,7 @@ namespace MFTDesktop
             // Called on a pool thread from ServerChanged and on the UI thread from
             // rtvFolders_LoadOnDemand and FindShellObj. It connects if needed and then hands the
             // browse to EnumObjectWorker on its own task. On a failed connection it returns
-            // without starting the worker, so m_EnumCompleteEvent is not set on that path.
+            // without starting the worker and sets m_EnumCompleteEvent itself.
             int nSPIEnterLevel = 0;
 
             try
@@ -419,6 +420,7 @@ namespace MFTDesktop
                                                         WindowStartupLocation.CenterOwner, null, 400);
 
                             BusyMessage = "";
+                            m_EnumCompleteEvent.Set();
                             return;
                         }
                     }
@@ -607,14 +609,16 @@ namespace MFTDesktop
                     TmpEnumObj.TreeItem = null;
                     TmpEnumObj.ShellObj = StartingRoot;
 
-                    // Set to a non-null collection before enumerating, so EnumObjectWorker adds
-                    // through the dispatcher instead of building and attaching its own collection.
-                    StartingRoot.Children = new ObservableCollection<object>();
                     // Reset before the enumeration starts so that a set left over from an earlier
                     // worker cannot end the wait early.
                     m_EnumCompleteEvent.Reset();
                     EnumerateShellInBackground(TmpEnumObj);
                     m_EnumCompleteEvent.WaitOne();
+
+                    // Left null while enumerating, so EnumObjectWorker builds and attaches its own
+                    // collection without the dispatcher. Set here when nothing was attached.
+                    if (StartingRoot.Children == null)
+                        StartingRoot.Children = new ObservableCollection<object>();
 
                     if (StartingRoot.Children.Count == 0) return null;
                 }
@@ -1274,6 +1278,7 @@ namespace MFTDesktop
             // every tree change is made on the UI thread.
             int nSPIEnterLevel = 0;
             SPIException nSPIException_Err;
+            bool BrowseLockTaken = false;
 
 
 
@@ -1307,6 +1312,9 @@ namespace MFTDesktop
                     }
                 }
 
+
+                // Azure enumerations take turns, since they all use the one shared request.
+                Monitor.Enter(m_BrowseRequestLock, ref BrowseLockTaken);
 
                 // One request is kept for the life of the window, so all Azure pages share a
                 // RequestId and Ok_Click can close it.
@@ -1437,6 +1445,8 @@ namespace MFTDesktop
             finally
             {
                 BusyMessage = "";
+                if (BrowseLockTaken)
+                    Monitor.Exit(m_BrowseRequestLock);
                 SPIBaseSource.cSPI.SPIExit(nSPIEnterLevel);
             }
         }
