@@ -284,7 +284,7 @@ namespace MFTDesktop
                 RuleSetObject.ObjectName = m_DestinationGroup.ObjectName + "\\" + SelectedAgent.ServerEntity.ServerName;
                 RuleSetObject.AsWizard = true;
 
-                RuleSetObject.RuleSetEntity.IsEnabled = m_DestinationGroup.IsDisabled;
+                RuleSetObject.RuleSetEntity.IsEnabled = !m_DestinationGroup.IsDisabled;
 
                 // Create a rule for this ruleset.
                 RuleObject RuleObject = new RuleObject(null, RuleSetObject, m_DestinationGroup.Permissions);
