@@ -279,7 +279,7 @@ namespace MFTDesktop
                 // key clears the credential in the same way.
                 if (string.IsNullOrEmpty(txtUserName.Text) && string.IsNullOrEmpty(txtPassword.Password))
                 {
-                    if (m_ObjectType == MFTTreeNode.MFTNodeType.Computer || m_ObjectType == MFTTreeNode.MFTNodeType.StorageAccount || m_ObjectType == MFTTreeNode.MFTNodeType.RootPath)
+                    if (m_ObjectType == MFTTreeNode.MFTNodeType.Computer || m_ObjectType == MFTTreeNode.MFTNodeType.StorageAccount || m_ObjectType == MFTTreeNode.MFTNodeType.RootPath || m_ObjectType == MFTTreeNode.MFTNodeType.SMTPServer)
                     {
                         DialogResult = true;
                         return;
