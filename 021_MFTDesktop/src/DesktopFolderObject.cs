@@ -840,10 +840,9 @@ namespace MFTDesktop
                         case "EndpointServerAgentId":
                             if (m_EndpointRootPathEntity == null)
                                 break;
-                            // Takes the id from the selected agent object rather than from
-                            // m_EndpointServerAgentId. EndpointServerAgent must therefore be
-                            // non-null when this key has changed.
-                            m_EndpointRootPathEntity.AgentId = EndpointServerAgent.ServerEntity.ServerId;
+                            // Takes the id from m_EndpointServerAgentId, which both the agent
+                            // selection and a browse keep current.
+                            m_EndpointRootPathEntity.AgentId = m_EndpointServerAgentId;
                             break;
                         case "EndpointServerRootPath":
                             if (m_EndpointRootPathEntity == null)
@@ -1519,7 +1518,7 @@ namespace MFTDesktop
                         InheritedSecurityList = EntityHelper.ExecuteLinqQuery(() => EntitiesContext.Securities.AsNoTracking().Where(s => s.DesktopFolderId == Guid.Empty && s.DesktopRootNodeType == (byte)MFTEnums.DesktopRootNodeTypes.ParentSubtree)
                                                                         .OrderBy(s => s.GroupName).ToList(), "InheritedSecuriy");
 
-                        List<Security> GroupSecurityList = EntityHelper.ExecuteLinqQuery(() => EntitiesContext.Securities.AsNoTracking().Where(s => s.DesktopFolderId == m_DesktopFolderEntity.DesktopFolderId)
+                        List<Security> GroupSecurityList = EntityHelper.ExecuteLinqQuery(() => EntitiesContext.Securities.AsNoTracking().Where(s => m_DesktopFolderEntity.ParentFolderId != Guid.Empty && s.DesktopFolderId == m_DesktopFolderEntity.ParentFolderId)
                                                                                 .OrderBy(s => s.GroupName).ToList(), "GroupSecurity");
 
                         // Group rows are appended after the top-level inherited rows. The loop
@@ -1633,7 +1632,7 @@ namespace MFTDesktop
                     string ServerPath = EndpointServerRootPath;
                     // Both branches copy back whatever GetFolder left in ServerId and ServerPath,
                     // so the result is applied whether or not the browse succeeded. Setting the id
-                    // here does not update EndpointServerAgent, which ApplyUpdates uses.
+                    // here does not update EndpointServerAgent.
                     if (bw.GetFolder(ref ServerId, ref ServerPath, HubPathsProviders, null, false))
                     {
                         EndpointServerRootPath = ServerPath;
