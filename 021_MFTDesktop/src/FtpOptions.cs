@@ -885,9 +885,9 @@ namespace MFTDesktop
                 using (MFTEntitiesWrapper EntitiesWrapper = Globals.g_cMFTDb.CreateMftEntitiesWrapper(IsolationLevel.ReadCommitted))
                 {
                     MftEntities AgentEntities = EntitiesWrapper.MFTEntities;
-                    // The id is read before the null check, so m_FtpProfile must be set when this
-                    // runs.
-                    m_SavedFtpProfileId = m_FtpProfile.FtpProfileId;
+                    // The id is read before the null check; with no profile selected it is
+                    // Guid.Empty.
+                    m_SavedFtpProfileId = (m_FtpProfile != null) ? m_FtpProfile.FtpProfileId : Guid.Empty;
                     if (m_FtpProfile != null)
                     {
                         // The prompt warns that root paths referencing the profile are deleted
