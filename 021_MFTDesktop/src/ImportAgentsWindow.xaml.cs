@@ -2084,14 +2084,11 @@ namespace MFTDesktop
 								using (var wrapper = Globals.g_cMFTDb.CreateMftEntitiesWrapper(IsolationLevel.ReadCommitted))
 								{
 									var EntitiesContext = wrapper.MFTEntities;
-									// Deletes every connection in which this server is source,
-									// destination or routing agent, the first time it appears in
-									// consecutive rows. A connection added earlier in this file
-									// that points at this server is removed too. For example, with
-									// rows B→A then A→C, reaching A deletes the B→A row just
-									// inserted. Rows for one source computer must also be
-									// adjacent, or a later group wipes the earlier one.
-									RowsAdded += Globals.g_cMFTDb.ExecuteSqlCommand(EntitiesContext, "Delete from AgentConnections Where SourceAgentId={0} OR DestAgentId={0} OR RoutingAgentId={0}", ServerItem.ServerId);
+									// Deletes every connection in which this server is the
+									// source, the first time it appears in consecutive rows. Rows
+									// for one source computer must be adjacent, or a later group
+									// wipes the earlier one.
+									RowsAdded += Globals.g_cMFTDb.ExecuteSqlCommand(EntitiesContext, "Delete from AgentConnections Where SourceAgentId={0}", ServerItem.ServerId);
 								}
 							}
 							var NewConnection = new AgentConnection();
