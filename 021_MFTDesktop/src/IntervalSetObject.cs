@@ -618,7 +618,25 @@ namespace MFTDesktop
                         //remove the reference from all root paths
                         foreach (RootPath rp in RootPathListNotEnabled)
                         {
-                            rp.IntervalSetId = Guid.Empty;
+                            RootPath trackedRp = EntitiesContext.RootPaths.Find(rp.RootPathId);
+                            if (trackedRp != null)
+                            {
+                                trackedRp.IntervalSetId = Guid.Empty;
+                            }
+                        }
+
+                        //remove the reference from all disabled jobs
+                        foreach (RuleSet rs in RuleSetListNotEnabled)
+                        {
+                            EntitiesContext.RuleSets.Attach(rs);
+                            rs.ScheduleId = Guid.Empty;
+                        }
+
+                        //remove the reference from all disabled job groups
+                        foreach (DesktopFolder df in GroupListNotEnabled)
+                        {
+                            EntitiesContext.DesktopFolders.Attach(df);
+                            df.ScheduleId = Guid.Empty;
                         }
 
                         Globals.g_cMFTDb.SaveChanges(EntitiesContext);
@@ -927,7 +945,7 @@ namespace MFTDesktop
                             //These should only run if the user attempted to change the property
                             //otherwise don't care about error state since value is not in the
                             //edit state.
-                            if (!m_ChangedHash.ContainsKey("ObjectName"))
+                            if (!AsWizard && !m_ChangedHash.ContainsKey("ObjectName"))
                             {
                                 break;
                             }
