@@ -1097,7 +1097,7 @@ namespace MFTDesktop
                                 // A match needs both the access name (ignoring case) and the
                                 // effective port to match. Stopping at the first match reports a
                                 // single conflicting server and skips the syntax check.
-                                if ((ListenerConfig.ListenAccessName.ToUpperInvariant() == ListenAccessName.ToUpperInvariant())
+                                if (((ListenerConfig.ListenAccessName ?? "").ToUpperInvariant() == ListenAccessName.ToUpperInvariant())
                                     &&
                                    (iPort == iListenPort))
                                 {
@@ -1187,6 +1187,10 @@ namespace MFTDesktop
                 // The configuration is saved and the local dataset rebuilt before the test, so the
                 // connection under test matches the stored configuration.
                 ApplyUpdates();
+                if (HasErrors == true)
+                {
+                    return;
+                }
 
 
                 // Refresh our config local dataset.
