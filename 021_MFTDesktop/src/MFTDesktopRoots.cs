@@ -1360,9 +1360,9 @@ namespace MFTDesktop
                                                                     break;
                                                                 }
                                                             }
+                                                            Node2.Children.Remove(StorageTreeItem);
+                                                            break;
                                                         }
-                                                        Node2.Children.Remove(StorageTreeItem);
-                                                        break;
                                                     }
                                                     break;
                                                 }
@@ -1637,7 +1637,7 @@ namespace MFTDesktop
                                 foreach (MFTTreeNode SubTree in treeNode.Children)
                                 {
                                     // See if this is the server node that was selected
-                                    if (((ServerObject)SubTree.NodeObject).ServerId == Volumes.ServerId)
+                                    if (SubTree.NodeType == MFTTreeNode.MFTNodeType.Computer && ((ServerObject)SubTree.NodeObject).ServerId == Volumes.ServerId)
                                     {
                                         // Find the volumes and shared node
                                         foreach (MFTTreeNode ServerNode in SubTree.Children)
