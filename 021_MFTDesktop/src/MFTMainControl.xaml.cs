@@ -86,13 +86,13 @@ namespace MFTDesktop
 				{
 					base.DataContext = Globals.g_MFTDesktopRoots;  // bind data		
 					Globals.g_WPFThemes.SetControlToTheme(this as Control);
+
+					// Like the binding above, the processor loop and the hub subscription
+					// start only on the first pass.
+					Task.Factory.StartNew(() => { ObjectChangeProcessor(); }); 
+					ConnectToHubStatusService();
 				}
 				m_ControlLoaded = true;
-
-				// Unlike the binding above, this runs on every Loaded, so each reload starts
-				// another processor loop and subscribes again.
-				Task.Factory.StartNew(() => { ObjectChangeProcessor(); }); 
-				ConnectToHubStatusService();
 			}
 			catch (System.Exception SysException)
 			{
