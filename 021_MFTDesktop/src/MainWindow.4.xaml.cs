@@ -178,9 +178,10 @@ namespace MFTDesktop
             }
             catch (Exception ex)
             { 
-	            // Errors here are only shown as debug notices and null is still returned, so
-	            // StartSchedule will report the request as sent.
+	            // Errors here are shown as debug notices and then passed on, so StartSchedule
+	            // reports the request as failed.
 	            Globals.g_WPFThemes.DebugNotify(ex, this); 
+	            throw;
             }
             finally
             {
@@ -225,9 +226,10 @@ namespace MFTDesktop
             }
             catch (Exception ex) 
             { 
-	            // Transport exceptions are swallowed here and null is returned, so the caller
-	            // reports success.
+	            // Transport exceptions are noted here and passed on, so the caller reports
+	            // failure.
 	            Globals.g_WPFThemes.DebugNotify(ex, this); 
+	            throw;
             }
             finally
             {
@@ -441,7 +443,7 @@ namespace MFTDesktop
                 base.Cursor = Cursors.Wait;
 
                 // Only the backstage or the selected tab is turned off, depending on what is open.
-                // DesktopBusyEnd turns the backstage and main control back on but never the tab.
+                // DesktopBusyEnd turns the backstage, main control and selected tab back on.
                 if (ribbonBar.IsBackstageOpen)
                     ribbonBar.Backstage.IsEnabled = false;
                 else
@@ -470,6 +472,8 @@ namespace MFTDesktop
                 this.BusyTaskMessage = "";
                 base.Cursor = null;
                 ribbonBar.Backstage.IsEnabled = true;
+                if (ribbonBar.SelectedTab != null)
+                    ribbonBar.SelectedTab.IsEnabled = true;
                 MFTMainControl.IsEnabled = true;
             }
         }
