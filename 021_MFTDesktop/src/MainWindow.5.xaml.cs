@@ -746,6 +746,7 @@ namespace MFTDesktop
                     if (SPIBaseSource.cSPI.cSPILog.LogIsActive == true)
                         SPIBaseSource.cSPI.cSPILog.InsertMsg(BusyProgressMessage, true, true);
                     Int32 TotalDeletedForThisFile = 0;
+                    int SkipCount = 0;
                     // The loop runs once per batch of up to 1000 rows for this file. Deleted rows
                     // drop out of the next query, so each pass sees the rows that are left. It
                     // stops when a query returns fewer than 1000 rows, meaning nothing beyond this
@@ -761,6 +762,7 @@ namespace MFTDesktop
                             // A new context is created for each batch, so entities from earlier
                             // batches are not tracked across the whole run.
                             int LastArchiveNumber = int.MaxValue;
+                            int KeptCount = 0;
                             var LatestStates = EntityHelper.ExecuteLinqQuery(
                                 () =>
                                 {
@@ -779,7 +781,7 @@ namespace MFTDesktop
                                                     EventDate = fs.EventDate,
                                                     ArchiveNumber = fs.ArchiveNumber
                                                 };
-                                    return query.Take(1000).ToList();
+                                    return query.Skip(SkipCount).Take(1000).ToList();
                                 }, "States");
 
                             foreach (var states in LatestStates)
@@ -794,6 +796,7 @@ namespace MFTDesktop
                                 {
                                     LastEventDate = Date;
                                     LastArchiveNumber = ArchiveNum;
+                                    KeptCount++;
                                     continue;
                                 }
                                 // Only FileInstanceIds collected by this loop go into the IN list.
@@ -835,6 +838,7 @@ namespace MFTDesktop
                             }
                             // Exactly 1000 rows means there may be more, so the loop queries
                             // again. Any rows already deleted are gone by then.
+                            SkipCount += KeptCount - 1;
                             if (LatestStates.Count < 1000)
                                 break;
                         }
