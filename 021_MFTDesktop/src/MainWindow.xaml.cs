@@ -771,7 +771,7 @@ namespace MFTDesktop
                     do
                     {
                         Thread.Sleep(5000);
-                    } while (this.Visibility != Visibility.Visible);
+                    } while (this.Dispatcher.Invoke((Func<Visibility>)(() => this.Visibility)) != Visibility.Visible);
 
                     this.Dispatcher.BeginInvoke((Action)(() =>
                     {
