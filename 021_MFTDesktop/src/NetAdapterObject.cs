@@ -115,7 +115,7 @@ namespace MFTDesktop {
                         ExistingAdapter.AlterDate = DateTime.UtcNow;
                         ExistingAdapter.AlterHubId = 0;
                         ExistingAdapter.AlterUser = SPIBaseW.UserAndMachineNames;
-                        ExistingAdapter.Flags = (int)NetAdapterConfig.NetAdapter_Flags.Adapter_Type;
+                        ExistingAdapter.Flags = 0;
                         ExistingAdapter.NetworkInterfaceType = (int)Adapter.NetworkInterfaceType;
                     } else {
                         bIsFromDatabase = true;
