@@ -195,7 +195,7 @@ namespace MFTDesktop
 				{
 					var VolumesToAlter = EntityHelper.ExecuteLinqQuery(() =>
 						wEntities.MFTEntities.Volumes
-						.Where(v => v.ServerId == this.FromServer.ServerId && (v.Flags & 256) == 0)
+						.Where(v => (v.ServerId == this.FromServer.ServerId || v.AgentId == this.FromServer.ServerId) && (v.Flags & 256) == 0)
 						.ToDictionary(fn => fn.VolumeId)
 					, "VolumesToAlter");
 
@@ -271,7 +271,6 @@ namespace MFTDesktop
 							// the volume keeps its id and root paths.
 							Volume.AlterUser = SPIStdBaseWLib.SPIBaseW.UserAndMachineNames;
 							++volumesAltered;
-							Globals.g_cMFTDb.SaveChanges(wEntities.MFTEntities);
 						}
 						else
 						{
@@ -314,8 +313,8 @@ namespace MFTDesktop
 								}
 								// The new VolumeId comes from the hub's range (RangeNext), not
 								// from the database, so the hub must be reachable before any
-								// insert. Earlier volumes in the loop may already have been saved
-								// when this returns.
+								// insert. Nothing in the loop has been saved yet when this
+								// returns.
 								MFTHubRequest req = new MFTHubRequest() { RequestType = MFTHubRequest.RequestTypes.HistoryChanged };
 								MFTHubResponse res = Globals.HubConnector.HubRequest(req);
 								if (res.IsWarning)
@@ -377,15 +376,15 @@ namespace MFTDesktop
 									}
 								}
 								// Counts only volumes that had roots to move. A newly added volume
-								// with no roots is still saved by the next line.
+								// with no roots is still saved after the loop.
 								++volumesAltered;
 							}
-							// Saves per volume rather than once at the end, so a return or
-							// exception partway through leaves the earlier volumes committed.
-							Globals.g_cMFTDb.SaveChanges(wEntities.MFTEntities);
 
 						}
 					}
+					// Saves once after every volume is converted, so a return or exception
+					// partway through leaves nothing committed.
+					Globals.g_cMFTDb.SaveChanges(wEntities.MFTEntities);
 				}
 
 				if (movedSourceRootPaths.Count != 0)
