@@ -1549,8 +1549,8 @@ namespace MFTDesktop
          }, "RootQuery");
 
          // RootItem is null when the job has no non-backup roots left. GroupBy then yields no
-         // group, and this line throws.
-         if (RootItem.NumDests == 0)
+         // group, and the job is treated as having no destinations.
+         if (RootItem is null || RootItem.NumDests == 0)
          {
             Globals.g_WPFThemes.DisplayAlert("WARNING: Your Job does not contain any destination Root Paths. You must add at least one destination. ");
             return;
@@ -3942,7 +3942,20 @@ namespace MFTDesktop
                return;
             }
 
-            // m_Volume must be loaded, otherwise this throws and the error is only notified.
+            // m_Volume is loaded from the current VolumeId when it is not loaded yet.
+            if (m_Volume is null)
+            {
+               using (MFTEntitiesWrapper wrapper = Globals.g_cMFTDb.CreateMftEntitiesWrapper())
+               {
+                  var EntitiesContext = wrapper.MFTEntities;
+                  m_Volume = EntitiesContext.Volumes.AsNoTracking().FirstOrDefault(v => v.VolumeId == m_VolumeId);
+               }
+            }
+            if (m_Volume is null)
+            {
+               UpdatePropertyError("BackupPath", "The root path must be set and validated before a backup path can be set.");
+               return;
+            }
             if (sTemp.StartsWith(m_Volume.VolumePath, StringComparison.InvariantCultureIgnoreCase) == false)
             {
                UpdatePropertyError("BackupPath", $"The backup destination must reside on the same Volume ({m_Volume.VolumePath}) as the Root Path.");
