@@ -719,7 +719,7 @@ namespace MFTDesktop
                 {
                     if (IndexValue.SPILike(pDirMasks[i].SubDirMask))
                     {
-                        WeAreInside = !pDirMasks[i].Exclude;
+                        WeAreInside = !pDirMasks[i].Exclude && (ProcessSubDirs || !RuleIsSkip);
                     }
                 }
                 else
