@@ -111,6 +111,7 @@ namespace MFTDesktop
                                 if (m_RulePathItem != null)
                                 {
                                     Context.RulePaths.Remove(m_RulePathItem);
+                                    m_RulePathItem = null;
                                 }
                             }
                             break;
