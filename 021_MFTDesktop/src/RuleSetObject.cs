@@ -993,6 +993,7 @@ namespace MFTDesktop
                 // m_RuleSetEntity.IsEnabled still holds the value from before the save, until the
                 // enabling case runs.
                 bool IsEnabled = (this.m_IsEnabled || this.m_IsPartiallyDisabled);
+                bool WasEnabled = m_RuleSetEntity.IsEnabled;
                 //If a passed context was not supplied, we must create our own and save changes.
                 //This is mostly done for us since we can call this from a wizard
 
@@ -1347,7 +1348,7 @@ namespace MFTDesktop
 
                 // Check to make sure there are no rules on the hub for deleting groups that we selected. If there
                 // are then return an error telling the user to please wait until this has completed before enabling a job at that root
-                if (!IsEnabled && m_RuleSetEntity.IsEnabled)
+                if (IsEnabled && !WasEnabled)
                 {
                     List<Int64> DeletingRootGroupIds = EntityHelper.ExecuteLinqQuery(() => EntitiesContext.Tombstones.Where(t => t.DeleteType == (int)SPIStdEnumLib.MFTEnums.Tombstone_DeleteTypes.RootGroup).Select(t => t.BigIntKey2).ToList(), "DeletingRootGroupIds");
                     if (DeletingRootGroupIds.Count > 0)
@@ -1370,7 +1371,7 @@ namespace MFTDesktop
                 if (bCacheChanged == true)
                 {
                     int CachingPathsCount = 0;
-                    List<RootPath> RootList = EntityHelper.ExecuteLinqQuery(() => EntitiesContext.RootPaths.AsNoTracking().Where(rp => rp.RuleSetId == this.m_RuleSetEntity.RuleSetId && (rp.Flags & (int)RootPathFlagsKeys.DeletedOnFileSystem) == 0).ToList(), "RootList");
+                    List<RootPath> RootList = EntityHelper.ExecuteLinqQuery(() => EntitiesContext.RootPaths.Where(rp => rp.RuleSetId == this.m_RuleSetEntity.RuleSetId && (rp.Flags & (int)RootPathFlagsKeys.DeletedOnFileSystem) == 0).ToList(), "RootList");
                     foreach (RootPath rp in RootList)
                     {
                         if( 0 != (rp.Flags & ((int)RootPathFlagsKeys.IsDeterminedCaching + (int)RootPathFlagsKeys.CachingPath) )) { CachingPathsCount++;  }
