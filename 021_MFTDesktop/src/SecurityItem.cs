@@ -300,7 +300,15 @@ namespace MFTDesktop
                             }
                             else
                             {
-                                removeFlags |= SPIEnums.PermissionGrantedFlags.Deleted;
+                                removeFlags |=
+                                    SPIEnums.PermissionGrantedFlags.Read
+                                    | SPIEnums.PermissionGrantedFlags.Edit
+                                    | SPIEnums.PermissionGrantedFlags.Modify
+                                    | SPIEnums.PermissionGrantedFlags.Execute
+                                    | SPIEnums.PermissionGrantedFlags.ViewStatus
+                                    | SPIEnums.PermissionGrantedFlags.ProcessAlerts
+                                    | SPIEnums.PermissionGrantedFlags.AllowRestores
+                                    | SPIEnums.PermissionGrantedFlags.Deleted;
                             }
                         }
                         else
