@@ -721,9 +721,9 @@ namespace MFTDesktop
                             // longer blocks saving.
                             UpdatePropertyError("ObjectName", null);
 
-                            // The empty check reads the entity's stored name, not the edited
-                            // ObjectName; the uniqueness query below uses the edited m_FolderName.
-                            if (string.IsNullOrEmpty(m_ServerFolderEntity.FolderName))
+                            // The empty check and the uniqueness query below both use the edited
+                            // m_FolderName.
+                            if (string.IsNullOrEmpty(m_FolderName))
                             {
                                 UpdatePropertyError("ObjectName", "You must specify a name for your Folder. ");
                             }
