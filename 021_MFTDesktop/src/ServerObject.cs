@@ -3183,10 +3183,9 @@ namespace MFTDesktop
                 
                 m_AgentReg1 = m_ServerEntity.AgentReg1;
                 CacheOriginalPropertyValue("AgentReg1", RaiseChangeEvents);
-                // StorageType is still the previous value at this point, because m_StorageType is
-                // reloaded further down. A freshly loaded object decodes only if its type was
-                // already set.
-                if (StorageType == MFTEnums.StorageTypes.Blob)
+                // The storage type is read from the entity here, because m_StorageType is
+                // reloaded further down.
+                if ((MFTEnums.StorageTypes)m_ServerEntity.StorageType == MFTEnums.StorageTypes.Blob)
                 {
                     // Only values starting with "*" are decoded. Otherwise the cloud field keeps
                     // its previous content.
@@ -3194,7 +3193,7 @@ namespace MFTDesktop
                         _StorageAccountName =  SPICryptoLib.SPICrypto.Symmetric.TranslateFrom(m_AgentReg1, 1).ToLowerInvariant();
                     OnPropertyChanged("StorageAccountName", true);
                 }
-                else if (StorageType == MFTEnums.StorageTypes.AmazonStorage)
+                else if ((MFTEnums.StorageTypes)m_ServerEntity.StorageType == MFTEnums.StorageTypes.AmazonStorage)
                 {
                     if (m_AgentReg1.StartsWith("*"))
                         _AmazonAPIKeyId = SPICryptoLib.SPICrypto.Symmetric.TranslateFrom(m_AgentReg1, 1);
