@@ -466,6 +466,8 @@ namespace MFTDesktop
                         ApplyUpdates(MFTDBContext);
                         Globals.g_cMFTDb.SaveChanges(MFTDBContext);
                     }
+                    if (HasErrors)
+                        return false;
                     // Send MFTDBUpdate to Hub.
                     Globals.SendDbUpdateToHub(new MFTDBUpdate
                     {
