@@ -697,7 +697,7 @@ namespace MFTDesktop
                         ChangeId = Guid.NewGuid(),
                         ChangeType = JalmeDor.MFTDBUpdate.MFTDBUpdate_Types.TriggerAction,
                         Flags = JalmeDor.MFTDBUpdate.MFTDBUpdate_Flags.None,
-                        KeyGUID = m_TriggerActionEntity.TriggerActionId
+                        KeyGUID = m_TriggerActionEntity.TriggerId
                     });
 
                     ValidateName = false;
