@@ -542,6 +542,8 @@ namespace MFTDesktop
                 // flags give an AND group that inherits security.
                 this.CreateNewGroup();
                 this.SetOriginalValues();
+                // A new group must always have its name checked, even if it is never typed.
+                this.ValidateName = true;
 
                 this.BindingObject = this;
 
@@ -563,6 +565,15 @@ namespace MFTDesktop
                         this.ApplyUpdates(BackEndConfiguration);
                         Globals.g_cMFTDb.SaveChanges(BackEndConfiguration);
                     }
+                    m_ChangedHash.Clear();
+                    this.SetOriginalValues();
+                    Globals.SendDbUpdateToHub(new MFTDBUpdate()
+                    {
+                        ChangeId = (Guid.NewGuid()),
+                        ChangeType = (MFTDBUpdate.MFTDBUpdate_Types.TriggerEventGroup),
+                        Flags = MFTDBUpdate.MFTDBUpdate_Flags.None,
+                        KeyGUID = this.m_TriggerEventGroupEntity.TriggerEventGroupId,
+                    });
                     // The node is added only when the dialog returned true; a cancelled wizard
                     // leaves no tree node.
                     Globals.g_MFTDesktopRoots.AddDesktopTreeNode(this, MFTTreeNode.MFTNodeType.TriggerEventGroup, true);
