@@ -1077,7 +1077,7 @@ namespace MFTDesktop
             {
                 UpdatePropertyError("TriggerEventType", null);
                 // The error is cleared first, so a type whose selection is now valid drops its old
-                // message. Types 0, 4 and 5 have no case, so they always pass validation.
+                // message. Types 0 and 5 have no case, so they always pass validation.
                 switch (m_TriggerEventType)
                 {
                     case 6:
@@ -1102,6 +1102,12 @@ namespace MFTDesktop
                         if (m_TriggerId == Guid.Empty)
                         {
                             UpdatePropertyError("TriggerEventType", "You must select the a trigger to use as a trigger event.");
+                        }
+                        break;
+                    case 4:
+                        if (m_TriggerActionId == Guid.Empty)
+                        {
+                            UpdatePropertyError("TriggerEventType", "You must select the a trigger action to use as a trigger event.");
                         }
                         break;
                 }
