@@ -465,8 +465,8 @@ namespace MFTDesktop
             finally
             {
                 // Runs even when loading fails, so a name that was only loaded never fires the
-                // duplicate check. CreateWithWizard sets the flag before calling this, so it is
-                // cleared there too, and a new trigger's name is checked again only after an edit.
+                // duplicate check. CreateWithWizard sets the flag after calling this, so a new
+                // trigger's name is always checked.
                 ValidateName = false;
                 SPIBaseSource.cSPI.SPIExit(nLen);
             }
@@ -526,10 +526,10 @@ namespace MFTDesktop
                 // AsWizard is already true, so only the General tab is built.
                 SetUIProperties();
                 CreateNewTrigger();
-                // Set before SetOriginalValues, which clears it again, so only a later edit of the
-                // name fires the uniqueness check.
-                ValidateName = true;
+                // Set after SetOriginalValues, which would clear it, so the new trigger's name is
+                // always checked.
                 SetOriginalValues();
+                ValidateName = true;
 
                 BindingObject = this;
 
@@ -546,10 +546,15 @@ namespace MFTDesktop
                         MftEntities Context = EntitiesWrapper.MFTEntities;
                         // ApplyUpdates gets a context and therefore does not save it; the save
                         // happens on the next line. The hub notice and change cleanup inside
-                        // ApplyUpdates are skipped on this path.
+                        // ApplyUpdates are skipped there and done after the save.
                         ApplyUpdates(Context);
                         Globals.g_cMFTDb.SaveChanges(Context);
                     }
+                    m_ChangedHash.Clear();
+                    ClearPropertyErrors();
+                    SetOriginalValues();
+                    // Send Updates to Connector
+                    Globals.SendDbUpdateToHub(new MFTDBUpdate() { ChangeId = Guid.NewGuid(), ChangeType = MFTDBUpdate.MFTDBUpdate_Types.Trigger, Flags = 0, KeyGUID = m_TriggerEntity.TriggerId });
                     Globals.g_MFTDesktopRoots.AddDesktopTreeNode(this, MFTTreeNode.MFTNodeType.Trigger, true);
                     LoadSecurity();
                     bSuccess = true;
