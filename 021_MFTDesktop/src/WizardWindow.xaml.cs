@@ -246,23 +246,26 @@ namespace MFTDesktop
                 Action action = () => 
                 { 
                     PropTabItem NewContent = null;
+                    bool Failed = false;
                     try
                     {
                         NewContent = m_MFTObject.RunWizard(ref m_WizNav); 
                     }
                     catch (Exception ex)
                     {
+                        Failed = true;
                         Globals.g_WPFThemes.DebugNotify(ex, this);
                     }
                     finally
                     {
-                        // Always returns to the UI thread, even after an exception, so the buttons
-                        // are brought up to date; NewContent is then null.
-                        Application.Current.Dispatcher.Invoke(System.Windows.Threading.DispatcherPriority.Normal, new Action(() => { SetNewContent(NewContent); }));  // Back on the UI thread.
+                        // Always returns to the UI thread, even after an exception, so Next is
+                        // enabled again; after an exception the current page stays.
+                        Application.Current.Dispatcher.Invoke(System.Windows.Threading.DispatcherPriority.Normal, new Action(() => { if (Failed) { btnNext.IsEnabled = true; } else { SetNewContent(NewContent); } }));  // Back on the UI thread.
                     }
                 } ; 
                 // RunWizard runs off the UI thread so the busy indicator can update during long
-                // steps; the window stays responsive, so further clicks are possible meanwhile.
+                // steps; the window stays responsive, and Next is disabled until the step returns.
+                btnNext.IsEnabled = false;
                 Task.Factory.StartNew(action);
             }
             catch (Exception ex)
@@ -279,6 +282,7 @@ namespace MFTDesktop
         {
             try
             {
+                btnNext.IsEnabled = true;
                 if (!m_WizNav.HasErrors)
                 {
                     // A null page with no errors clears the content area.
@@ -331,8 +335,8 @@ namespace MFTDesktop
             int SpiEnter = cSPI.SPIEnter("WizardWindow.WizardWindow_Closing");
             try
             {
-                // Closing after a successful Finish must not run the cancel step.
-                if (this.DialogResult == true)
+                // Closing after Finish or Cancel has set the result must not run the cancel step.
+                if (this.DialogResult != null)
                     return;
 
                 if (this.DataContext == null)
