@@ -287,20 +287,20 @@ namespace MFTEntStatus
                     goto HandleExit;
                 }
 
-                // OpenSubKey returns null if the key is missing. In that case the GetValue calls
-                // throw, and the catch below makes the method return false.
+                // OpenSubKey returns null if the key is missing. In that case the values are read
+                // as empty and the defaults apply.
                 using (RegistryKey subKey = Registry.CurrentUser.OpenSubKey(SPIBaseSource.cSPI.ProductRegBaseKeyWithVer + "\\MFTDesktop"))
                 {
                     // The registry folder is applied first. A /P folder set further down
                     // overwrites it.
-                    string uiTraceFolder = Convert.ToString(subKey.GetValue("UITraceFolder")) ?? "";
+                    string uiTraceFolder = Convert.ToString(subKey?.GetValue("UITraceFolder")) ?? "";
                     SPIBaseSource.cSPI.cSPILog.LogFolder = uiTraceFolder;
                     bool traceUserInterface = false;
-                    bool.TryParse(Convert.ToString(subKey.GetValue("TraceUserInterface")), out traceUserInterface);
+                    bool.TryParse(Convert.ToString(subKey?.GetValue("TraceUserInterface")), out traceUserInterface);
                     if (traceUserInterface == true)
                     {
                         bool traceUserInterfaceWrap = false;
-                        bool.TryParse(Convert.ToString(subKey.GetValue("UITraceWrap")), out traceUserInterfaceWrap);
+                        bool.TryParse(Convert.ToString(subKey?.GetValue("UITraceWrap")), out traceUserInterfaceWrap);
                         // The registry's wrap setting applies only when no plain "/T" was given on
                         // the command line. A full trace requested there stays unwrapped.
                         if (traceUserInterfaceWrap == true && TraceLogIsOn == false)
