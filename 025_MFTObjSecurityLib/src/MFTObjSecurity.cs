@@ -531,7 +531,7 @@ namespace MFTObjSecurityLib
                     var EntitiesContext = EntitiesWrapper.MFTEntities;
                     
                     //Add the security entry for the current user
-                    var response = SecurityRecordExists(CurrentUser, AllAccess, DesktopFolderId, ServerFolderId, EntitiesContext, RuleSetId, (int)RootNodeType, RootPathId, ServerId);
+                    var response = SecurityRecordExists(CurrentUser, AllAccess, DesktopFolderId, ServerFolderId, EntitiesContext, RuleSetId, (int)RootNodeType, RootPathId, ServerId, ScheduleId);
                     if (!response.RecordExists)
                     {
                         Security NewSecurityEntity = new Security
@@ -559,7 +559,7 @@ namespace MFTObjSecurityLib
                     }
                     if (AdministratorGroupAccount.Length > 0)
                     {
-                        response = SecurityRecordExists(AdministratorGroupAccount, AllAccess, DesktopFolderId, ServerFolderId, EntitiesContext, RuleSetId, (int)RootNodeType, RootPathId, ServerId);
+                        response = SecurityRecordExists(AdministratorGroupAccount, AllAccess, DesktopFolderId, ServerFolderId, EntitiesContext, RuleSetId, (int)RootNodeType, RootPathId, ServerId, ScheduleId);
                         if (!response.RecordExists)
                         {
                             Security NewSecurityEntity = new Security
@@ -588,7 +588,7 @@ namespace MFTObjSecurityLib
                     }
                     if (DomainAdminGroupAccount.Length > 0)
                     {
-                        response = SecurityRecordExists(DomainAdminGroupAccount, AllAccess, DesktopFolderId, ServerFolderId, EntitiesContext, RuleSetId, (int)RootNodeType, RootPathId, ServerId);
+                        response = SecurityRecordExists(DomainAdminGroupAccount, AllAccess, DesktopFolderId, ServerFolderId, EntitiesContext, RuleSetId, (int)RootNodeType, RootPathId, ServerId, ScheduleId);
                         if (!response.RecordExists)
                         {
                             Security NewSecurityEntity = new Security
@@ -621,7 +621,7 @@ namespace MFTObjSecurityLib
                         EveryoneAccount = "Everyone";
                         if (EveryoneAccount.Length > 0)
                         {
-                            response = SecurityRecordExists(EveryoneAccount, AllAccess, DesktopFolderId, ServerFolderId, EntitiesContext, RuleSetId, (int)RootNodeType, RootPathId, ServerId);
+                            response = SecurityRecordExists(EveryoneAccount, AllAccess, DesktopFolderId, ServerFolderId, EntitiesContext, RuleSetId, (int)RootNodeType, RootPathId, ServerId, ScheduleId);
                             if (!response.RecordExists)
                             {
                                 Security NewSecurityEntity = new Security
@@ -673,7 +673,8 @@ namespace MFTObjSecurityLib
             Guid RuleSetId, 
             int DesktopRootNodeType, 
             Guid RootPathId, 
-            int ServerId)
+            int ServerId,
+            Guid ScheduleId)
         {
             var RetValue = new SecurityRecordExistsResponse();
             try
@@ -682,7 +683,7 @@ namespace MFTObjSecurityLib
                     where fn.DesktopFolderId == DesktopFolderId && fn.ServerFolderId == ServerFolderId &&
                           fn.DesktopRootNodeType == DesktopRootNodeType &&
                           fn.RootPathId == RootPathId && fn.ServerId == ServerId && fn.RuleSetId == RuleSetId &&
-                          fn.GroupName == GroupName
+                          fn.ScheduleId == ScheduleId && fn.GroupName == GroupName
                     select fn).FirstOrDefault(), (string)null);
                 if (SecurityEntity != null)
                 {
