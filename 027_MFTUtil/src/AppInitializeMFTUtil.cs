@@ -65,7 +65,7 @@ namespace MFTUtil
             string e = null;
             string OperandKeyword = null;
             string OperandVal = null;
-            bool TraceFlag = true;
+            bool TraceFlag = false;
             string paramTraceDir = "";
             StringBuilder Msg = new StringBuilder(512);
             int s = 0;
