@@ -196,9 +196,9 @@ namespace MFTUtil
                     if ((BcFlags & (int)JobDefinitionFlags.isServerSync) != 0)
                         targetRelRoot.Flags |= (int)RuleSetFlags.onlyRunOnSync;
                     if ((BcFlags & (int)JobDefinitionFlags.isEncrypted) != 0)
-                        targetRelRoot.Flags |= (int)RuleSetFlags.compressFiles;
-                    if ((BcFlags & (int)JobDefinitionFlags.isCompressed) != 0)
                         targetRelRoot.Flags |= (int)RuleSetFlags.encryptFiles;
+                    if ((BcFlags & (int)JobDefinitionFlags.isCompressed) != 0)
+                        targetRelRoot.Flags |= (int)RuleSetFlags.compressFiles;
 
                     // A RuleSetSeq of 100 is kept only when no JobDefinition references this
                     // relation. Otherwise the first definition's JobStep replaces it.
@@ -222,7 +222,7 @@ namespace MFTUtil
 
                         // A job reached through a migrated schedule or monitor folder inherits its
                         // timing from that folder, so ScheduleId stays empty.
-                        if (this.m_DesktopFoldersFromSchedules.TryGetValue(existingSchedule.ScheduleId, out dFolder))
+                        if (existingSchedule != null && this.m_DesktopFoldersFromSchedules.TryGetValue(existingSchedule.ScheduleId, out dFolder))
                         {
                             targetRelRoot.DesktopFolderId = dFolder.DesktopFolderId;
                             targetRelRoot.ScheduleId = Guid.Empty; //monitors and schedules are assigned through a folder. Do not assign schedule to job.
@@ -231,7 +231,7 @@ namespace MFTUtil
                         {
                             if (cSPI.cSPILog.LogIsActive)
                             {
-                                cSPI.cSPILog.InsertMsg(String.Format("Failed to find DesktopFolder for ScheduleId={0:n0}", existingSchedule.ScheduleId), true, true);
+                                cSPI.cSPILog.InsertMsg(String.Format("Failed to find DesktopFolder for ScheduleId={0:n0}", oldJobDef.ScheduleId), true, true);
                             }
                         }
                     }
@@ -723,6 +723,10 @@ namespace MFTUtil
                                     // clone is stored under its own key in m_MigratedServers.
                                     this.m_MigratedServers.Add(ConvertV9RootPaths_NextStorageAcctId, newFtpStorageAct);
                                     --ConvertV9RootPaths_NextStorageAcctId;
+                                }
+                                else
+                                {
+                                    targetAgent = existingFtpStorageAct;
                                 }
                             }
                         }
