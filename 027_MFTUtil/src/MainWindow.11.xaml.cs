@@ -528,15 +528,15 @@ namespace MFTUtil
                                 SPIBaseSource.cSPI.cSPILog.InsertMsg(tmpStr1, true, true);
                             }
                             SetStatusMessage(tmpStr1);
-                            // Leaving with break abandons every remaining RelationRulePath for
-                            // this rule, not just this one. The rule itself stays in
+                            // Only this RelationRulePath is skipped; the remaining ones for this
+                            // rule are still processed. The rule itself stays in
                             // m_MigratedRelationRules.
-                            break;
+                            continue;
                         }
 
 
-                        // A destination path only marks its RootPath and then leaves the loop, so
-                        // it never gets a RulePath row. The RootPath object comes from the shared
+                        // A destination path only marks its RootPath and then moves to the next
+                        // path, so it never gets a RulePath row. The RootPath object comes from the shared
                         // m_MigratedV9RootPaths map, so IsDestination and IsSource persist for
                         // every rule that uses that root.
                         if ((rp.Flags & (int)RelationRulePath.RelationRulePathFlags.DestinationOption) > 0)
@@ -555,18 +555,18 @@ namespace MFTUtil
                                 }
                                 rtp.IsSource = true;
                             }
-                            // This break ends the path loop for the whole rule. Any paths listed
-                            // after the first destination are not visited.
-                            break;
+                            // This continue skips only this path. Any paths listed after the
+                            // destination are still visited.
+                            continue;
                         }
 
-                        // End-user paths are marked as source and then end the loop in the same
+                        // End-user paths are marked as source and then skipped in the same
                         // way. Only paths with neither the destination flag nor the EndUser action
                         // reach the RulePath creation below.
                         if (rp.Action == (short)SureSyncEnums.SourceDestAction.EndUser)
                         {
                             rtp.IsSource = true;
-                            break;
+                            continue;
                         }
 
 
