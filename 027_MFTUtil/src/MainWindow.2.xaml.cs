@@ -724,9 +724,9 @@ namespace MFTUtil
                                 TimeoutSeconds = checked((short)iTimeout)
                             };
 
-                            // These connections are collected in a local list that nothing else in
-                            // this method reads.
+                            // These connections are migrated with the others, keyed by their new id.
                             createdServers.Add(newAgentConnection);
+                            m_MigratedV8AgentConnections.Add(newAgentConnection.ConnectionId.ToString(), newAgentConnection);
                         }
 
                         // A config without bit 64 gets a sibling that has the same port and access
@@ -817,9 +817,27 @@ namespace MFTUtil
 
                     var newAgentAdapter = new AgentAdapter();
                     newAgentAdapter.AgentAdapterId = Guid.NewGuid();
-                    // The AgentId is copied as the old id and is not looked up in the migrated
-                    // servers.
-                    newAgentAdapter.AgentId = sqlReader.GetInt32(cgIndexAgentId);
+                    // The old AgentId is looked up in the migrated servers, or maps to the hub. An
+                    // adapter for a server that was not migrated is logged and skipped.
+                    var cgursAgentId = sqlReader.GetInt32(cgIndexAgentId);
+                    Server serverToSet = null;
+                    if (cgursAgentId == Globals.g_OldServerIdOfNewHubServer)
+                    {
+                        serverToSet = Globals.g_Hubserver;
+                    }
+
+                    if (serverToSet == null && !m_MigratedServers.TryGetValue(cgursAgentId, out serverToSet))
+                    {
+                        var sMsg = $"Could not find MFT agent for AgentId={cgursAgentId}. Adapter skipped.";
+                        if (cSPI.cSPILog.LogIsActive)
+                        {
+                            cSPI.cSPILog.InsertMsg(sMsg, true, true);
+                        }
+
+                        continue;
+                    }
+
+                    newAgentAdapter.AgentId = serverToSet.ServerId;
                     newAgentAdapter.AdapterName = sqlReader.GetString(cgIndexAdapterName);
                     newAgentAdapter.AdapterId = sqlReader.GetString(cgIndexAdapterId);
                     newAgentAdapter.NetworkInterfaceType = sqlReader.GetInt32(cgIndexNetworkInterfaceType);
