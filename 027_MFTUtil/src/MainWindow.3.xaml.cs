@@ -479,8 +479,9 @@ namespace MFTUtil
                 }
                 else
                 {
-                    // Below version 50 only the name ordinal is set. The id ordinal stays 0, so
-                    // the key read later comes from column 0 of the row.
+                    // Below version 50 the ProfileID column also supplies both the name and the
+                    // lookup key.
+                    fieldOrdinalProfileId = dataReader.GetOrdinal("ProfileID");  // v8 field name
                     fieldOrdinalProfileName = dataReader.GetOrdinal("ProfileID");  // v8 field name
                 }
 
