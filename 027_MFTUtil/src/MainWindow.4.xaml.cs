@@ -158,6 +158,10 @@ namespace MFTUtil
                         JobKey_Index = recTable.GetOrdinal("JobKey");
                     }
                 }
+                else
+                {
+                    Interval_Index = recTable.GetOrdinal("Interval");
+                }
                 while (recTable.Read())
                 {
                     Copy_TestCancel();
@@ -181,7 +185,7 @@ namespace MFTUtil
                     var ScheduleFlags = (SureSyncEnums.SchedulesFlags)recTable.GetInt32(Flags_Index);
                     var Status = recTable.GetString(Status_Index);
                     var szName = recTable.GetString(ScheduleName_Index);
-                    var SchedInterval = recTable.GetByte(SchedInterval_Index);
+                    var SchedInterval = m_SourceDBVersion >= 50 ? recTable.GetByte(SchedInterval_Index) : Convert.ToByte(recTable.GetValue(Interval_Index));
 
                     var scriptOnStart = "";
                     if (!recTable.IsDBNull(ScriptOnStart_Index))
@@ -291,9 +295,9 @@ namespace MFTUtil
                     NewDesktopFolderRec.AlterUser = "Upgrade";
                     NewDesktopFolderRec.DesktopFolderId = System.Guid.NewGuid();
                     NewDesktopFolderRec.Flags = bSrcDesktopFolderFlags;
-                    // GetString throws on a DBNull description here, whereas the Schedule record
-                    // below replaces a DBNull description with an empty string.
-                    NewDesktopFolderRec.FolderDescription = recTable.GetString(Description_Index);
+                    // A DBNull description is replaced with an empty string here, as in the
+                    // Schedule record below.
+                    NewDesktopFolderRec.FolderDescription = recTable.IsDBNull(Description_Index) ? "" : recTable.GetString(Description_Index);
                     NewDesktopFolderRec.FolderName = szName;
                     NewDesktopFolderRec.ParentFolderId = parentDesktopFolderId;
                     NewDesktopFolderRec.ScheduleId = NewIntervalSetId;
@@ -365,7 +369,8 @@ namespace MFTUtil
                     // column. It throws if the value is DBNull or does not fit in 16 bits.
                     rec.LocalScriptOnFinishMaxError = Convert.ToInt16(recTable.GetValue(MaxErrorForScript_Index));
 
-                    rec.RemoteScriptOnFinish = rec.LocalScriptOnFinish;
+                    if ((intFlags & (Int32)SureSyncEnums.SchedulesFlags.RUN_SCRIPT_REMOTE) == 0)
+                        rec.RemoteScriptOnFinish = rec.LocalScriptOnFinish;
 
                     string days = recTable.GetString(Days_Index);
                     string weeks = recTable.GetString(Weeks_Index);
