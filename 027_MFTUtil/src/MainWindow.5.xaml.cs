@@ -251,8 +251,8 @@ namespace MFTUtil
 					if (DoesRootUseFtp)
 						newRootPath.StorageType = (short)MFTEnums.StorageTypes.VendorFTP;
                     
-					int AgentServerId = drdr.GetInt32(AgentId);
-					int EnclosureServerId = drdr.GetInt32(ServerId);
+					int AgentServerId = m_SourceDBVersion > 32 ? drdr.GetInt32(AgentId) : 0;
+					int EnclosureServerId = m_SourceDBVersion > 32 ? drdr.GetInt32(ServerId) : 0;
 
 					Server NewAgentSrvr = null;
 	                Server NewServsvr = null;
@@ -414,6 +414,10 @@ namespace MFTUtil
 									// New Server entry. Negative mapping
 									m_MigratedServers.Add(ConvertV8RootPaths_NextStorageAcctId, newAcc);
 									ConvertV8RootPaths_NextStorageAcctId--;
+								}
+								else
+								{
+									NewServsvr = MatchingCreds;
 								}
 							}
 						}
