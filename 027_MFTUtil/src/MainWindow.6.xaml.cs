@@ -794,7 +794,7 @@ namespace MFTUtil
 
 
                 // ' Ensure the database version is 9 or less and it is either at version v6-8 or at version 9.0 and 9.1.
-                if (Globals.cAdoNet.ControlValueGet("DBVersion", 0) >= 9.2d)
+                if (m_SourceDBVersion >= 92)
                 {
                     Globals.g_WPFThemes.DisplayAlert("Your database was not recognized as a valid database for the migration to V9.");
                     return;
@@ -871,7 +871,7 @@ namespace MFTUtil
                 SPIBaseSource.cSPI.SPIExit(nDbg);
             }
         }
-        private void cmdConvert_Click(object sender, RoutedEventArgs e)
+        private async void cmdConvert_Click(object sender, RoutedEventArgs e)
         {
             int nDbg = 0;
             try
@@ -896,13 +896,13 @@ namespace MFTUtil
 
                 if (m_SourceDBVersion >= 90)
                 {
-                    // This task is not awaited, so exceptions thrown by the converter here never
-                    // reach this handler.
-                    System.Threading.Tasks.Task.Factory.StartNew(() => ConvertV9Database(), System.Threading.Tasks.TaskCreationOptions.LongRunning);
+                    // This task is awaited, so exceptions thrown by the converter here reach the
+                    // catch below.
+                    await System.Threading.Tasks.Task.Factory.StartNew(() => ConvertV9Database(), System.Threading.Tasks.TaskCreationOptions.LongRunning);
                 }
                 else
                 {
-                    System.Threading.Tasks.Task.Factory.StartNew(() => ConvertV8Database(), System.Threading.Tasks.TaskCreationOptions.LongRunning);
+                    await System.Threading.Tasks.Task.Factory.StartNew(() => ConvertV8Database(), System.Threading.Tasks.TaskCreationOptions.LongRunning);
                 }
 
 
@@ -952,7 +952,7 @@ namespace MFTUtil
                     if (intVer == 0)
                     {
                         // ' Old versioning was number which should be multiplied by 10 to ensure between 34 thru 80. (e.g. 7.9 -> 79)
-                        intVer = Convert.ToInt32(Convert.ToDouble(Globals.cSyncDBAccess.ControlValueGet("DBVersion", 1.0m)) * 10d);
+                        intVer = Convert.ToInt32(Convert.ToDouble(Globals.cSyncDBAccess.ControlValueGet("DBVersion", 0m)) * 10d);
                     }
                 }
                 catch (Exception ex)
