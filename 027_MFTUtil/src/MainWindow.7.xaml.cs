@@ -731,8 +731,8 @@ namespace MFTUtil
         }
 
         /// <summary>
-        /// Copies adapters with their source Guid and the source AgentId unchanged. AgentId is not
-        /// remapped to the new ServerId values assigned in ConvertV9Servers.
+        /// Copies adapters with their source Guid. AgentId is remapped to the new ServerId values
+        /// assigned in ConvertV9Servers, and rows whose agent was not migrated are skipped and logged.
         /// </summary>
         private void ConvertV9AgentAdapters()
         {
@@ -762,12 +762,27 @@ namespace MFTUtil
                 {
                     Copy_TestCancel(100);
 
+                    int agentId = rs.GetInt32(orderAgentId);
+                    Server agent = null;
+                    if (agentId == Globals.g_OldServerIdOfNewHubServer)
+                    {
+                        agent = Globals.g_Hubserver;
+                    }
+                    if (agent == null && !m_MigratedServers.TryGetValue(agentId, out agent))
+                    {
+                        string msg = string.Format("Could not find MFT agent for SureSync AgentId={0}.  Adapter skipped.", agentId);
+                        if (SPIBaseSource.cSPI.cSPILog.LogIsActive)
+                        {
+                            SPIBaseSource.cSPI.cSPILog.InsertMsg(msg, true, true);
+                        }
+                        continue;
+                    }
                     var agadp = new AgentAdapter()
                     {
                         AgentAdapterId = rs.GetGuid(orderId),
                         AdapterId = rs.GetString(orderAdapterId),
                         AdapterName = rs.GetString(orderAdapterName),
-                        AgentId = rs.GetInt32(orderAgentId),
+                        AgentId = agent.ServerId,
                         NetworkInterfaceType = rs.GetInt32(orderInterfaceType),
                         Flags = rs.GetInt32(orderFlags)
                     };
