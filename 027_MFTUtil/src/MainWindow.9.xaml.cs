@@ -274,7 +274,7 @@ namespace MFTUtil
                     _NewSchedule.RemoteScriptOnFinish = "";
                     if ((_ScriptOnFinish ?? string.Empty).Length > 0)
                     {
-                        if ((_OldFlags & (int)SureSyncEnums.SchedulesFlags.IsRemoteStartScript) != 0)
+                        if ((_OldFlags & (int)SureSyncEnums.SchedulesFlags.IsRemoteFinishScript) != 0)
                         {
                             _NewSchedule.RemoteScriptOnFinish = MaxTextValue(_ScriptOnFinish, "Ending Script for: " + _NewSchedule.ScheduleName, false);
                         }
@@ -286,7 +286,10 @@ namespace MFTUtil
                     // GetInt16 requires MaxErrorForScript to be a smallint. A NULL in this or any
                     // other column read without an IsDBNull check throws here.
                     _NewSchedule.LocalScriptOnFinishMaxError = _DbReader.GetInt16(_FO_MaxErrorForScript);
-                    _NewSchedule.RemoteScriptOnFinish = _NewSchedule.LocalScriptOnFinish;
+                    if (string.IsNullOrEmpty(_NewSchedule.RemoteScriptOnFinish))
+                    {
+                        _NewSchedule.RemoteScriptOnFinish = _NewSchedule.LocalScriptOnFinish;
+                    }
                     String _Days = _DbReader.GetString(_FO_Days);
                     String _Weeks = _DbReader.GetString(_FO_Weeks);
                     String _Months = _DbReader.GetString(_FO_Months);
