@@ -397,8 +397,8 @@ namespace MFTUtil
                     {
                         // The manual-start schedule was read from the MFT database at the start,
                         // so any entry with its ScheduleId is left out rather than inserted again.
-                        // This needs g_ManualStartSchedule to have been found above.
-                        var SchedulesToSave = m_MigratedSchedules.Values.Where(s => s.ScheduleId != Globals.g_ManualStartSchedule.ScheduleId).ToList();
+                        // When g_ManualStartSchedule was not found above, no entry is left out.
+                        var SchedulesToSave = m_MigratedSchedules.Values.Where(s => Globals.g_ManualStartSchedule == null || s.ScheduleId != Globals.g_ManualStartSchedule.ScheduleId).ToList();
 
                         if (SchedulesToSave.Count > 0)
                         {
