@@ -185,7 +185,7 @@ internal class SPIBaseSource : SPIBase
     internal static string SPI_Msg(int MsgNumber, params string[] Inserts)
     {
         string EnglishMessage = "";
-        string s = "";
+        string s = null;
         try
         {
             // The key is the number as text, e.g. 1234 looks up "1234".
