@@ -377,7 +377,7 @@ namespace BraleLix
                     {
                         SPIBaseSource.cSPI.cSPILog.InsertMsg("Running as a system account.", true, true);
                     }
-                    sbRet.Append("System");
+                    sbRet.Append(",System");
                 }
                 else
                 {
