@@ -742,12 +742,15 @@ namespace LandaRia
                 }
 
                 // free up next waiting task
-                if (m_LockObject.RecursiveWriteCount == 1 && !m_LockObject.IsUpgradeableReadLockHeld)
+                lock (this.m_WaitingTasks)
                 {
-                    ReleaseNextWaitingTask();
-                }
+                    if (m_LockObject.RecursiveWriteCount == 1 && !m_LockObject.IsUpgradeableReadLockHeld)
+                    {
+                        ReleaseNextWaitingTask();
+                    }
 
-                m_LockObject.ExitWriteLock();
+                    m_LockObject.ExitWriteLock();
+                }
 
             }
 
