@@ -429,13 +429,13 @@ namespace GalveZo
 								ReplyFileTaskRequest.FileBuffers = null;
 								ReplyFileTaskRequest.FileAction = FileTaskRequest.ActionRequests.FileBufferDiscarded;
 								ReplyFileTaskRequest.DestinationFileTaskId = ReplyFileTaskRequest.OriginFileTaskId;
-								foreach (ActionPath acntPath in ReplyFileTaskRequest.ActionPaths.Where(ap => ap != null))
+								foreach (ActionPath acntPath in ReplyFileTaskRequest.ActionPaths.Where(ap => ap != null).ToList())
 								{
 									if(acntPath.ActionResult != ActionPath.ActionResults.Discarded && acntPath.ActionResult != ActionPath.ActionResults.FileException)
 									{
-										// Paths that did not fail are nulled in the original
-										// request, not in the reply being sent.
-										Request.ActionPaths[acntPath.IdxPath] = null;
+										// Paths that did not fail are nulled in the reply being
+										// sent, not in the original request.
+										ReplyFileTaskRequest.ActionPaths[acntPath.IdxPath] = null;
 									}
 								}
 								m_RequestComplete(ReplyFileTaskRequest);
@@ -474,7 +474,7 @@ namespace GalveZo
 									}
 									else
 									{
-										DataInIdx = BufferManager.GetBuffer(FileBuf.DataInBuffer - 1);
+										DataInIdx = BufferManager.GetBuffer(FileBuf.DataInBuffer);
 										System.Array.Copy(FileBuf.Buffer, FileBuf.BufferOffset, DataInIdx, 0, FileBuf.DataInBuffer);
 										CryptoDataIN = new SPICrypto.Data(DataInIdx);
 									}
@@ -748,7 +748,7 @@ namespace GalveZo
 						// block becomes 6 and block 8 is parked.
 						if ((FileBuf.BlockType & FileBuffer.sectDescFlags.UdpTransmission) != 0)
 						{
-							if (m_LowestMissingSequenceNumber < LastSequenceNumberQueued)
+							if (m_LowestMissingSequenceNumber <= LastSequenceNumberQueued)
 							{
 								m_LowestMissingSequenceNumber = LastSequenceNumberQueued + 1;
 							}
