@@ -79,7 +79,10 @@ namespace GalveZo
 
 				lock (m_DelayedCopyProgress)
 				{
-					m_DelayedCopyProgress.Remove(RequestIds);
+					if (m_DelayedCopyProgress.TryGetValue(RequestIds, out CurrentCopyProgress))
+					{
+						m_DelayedCopyProgress.Remove(RequestIds);
+					}
 				}
 
 				if (CurrentCopyProgress == null)
