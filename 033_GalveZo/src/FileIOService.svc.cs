@@ -478,7 +478,7 @@ namespace GalveZo
                     // Indicate we need to initialize this volume later
                     Initializing = true;
                     Info = new DiskThrottleInfo();
-                    m_LogicalDriveThrottles.Add(Drive, Info);
+                    m_LogicalDriveThrottles.Add(Drive.ToUpperInvariant(), Info);
                 }
 
                 // Validate the parameter and set it
