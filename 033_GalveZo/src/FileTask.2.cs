@@ -103,7 +103,7 @@ namespace GalveZo
                 // clear it again.
                 if ((m_CurActionPath.SuperOpenParams.CurIOAttributes & FileAttributes.ReadOnly) != 0)
                 {
-                  if (AlterFileAttributes(new VelvaTec.MELRADEXPathInfo(m_CurActionPath.NewFileName, false, false, 0, false, 0, ""), m_CurActionPath.SuperOpenParams.CurIOAttributes & ~FileAttributes.ReadOnly, m_CurActionPath, false))
+                  if (AlterFileAttributes(Source, m_CurActionPath.SuperOpenParams.CurIOAttributes & ~FileAttributes.ReadOnly, m_CurActionPath, false))
                   {
                     m_CurActionPath.SuperOpenParams.CurIOAttributes &= ~FileAttributes.ReadOnly;
                   }
