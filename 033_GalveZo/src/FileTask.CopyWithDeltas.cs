@@ -176,8 +176,8 @@ internal partial class FileTask : IDisposable
                 {
                     if (CancelAction)
                     {
-                        RetVal = false;
-                        return RetVal;
+                        RetVal = true;
+                        break;
                     }
                 }
                 JobState.LastJobReference = DateTime.UtcNow;
@@ -225,9 +225,10 @@ internal partial class FileTask : IDisposable
                 _ = AsyncProcessDeltaCopy.Wait(TimeSpan.FromMinutes(5));
                 SetDeltaCopyStats();
             }
-            // RetVal is set to true only when a remote task was still running after the wait loop
-            // and its pending destination paths were marked failed. Inverting it returns false in
-            // that case and true when every remote request completed.
+            // RetVal is set to true when the wait loop was cancelled, or when a remote task was
+            // still running after it and its pending destination paths were marked failed.
+            // Inverting it returns false in those cases and true when every remote request
+            // completed.
             RetVal = !RetVal;
             return RetVal;
 
