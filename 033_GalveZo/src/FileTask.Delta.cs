@@ -182,17 +182,16 @@ namespace GalveZo
                             }
                             else if (FIO.DeltaPath.IsUNC == true)
                             {
-                                // This branch replaces the seed only when one is already chosen. A
-                                // seed that is still null stays null, and SetSourceSignatures
-                                // below would then throw into the catch block.
-                                if (m_CopyDeltaSeed != null)
+                                // This branch takes the seed when none is chosen yet, or when the
+                                // chosen one is an FTP path.
+                                if (m_CopyDeltaSeed == null || m_CopyDeltaSeed.DeltaPath.IsFTP == true)
                                 {
                                     m_CopyDeltaSeed = FIO;
                                 }
                             }
                             else
                             {
-                                if (m_CopyDeltaSeed != null)
+                                if (m_CopyDeltaSeed == null)
                                 {
                                     m_CopyDeltaSeed = FIO;
                                 }
