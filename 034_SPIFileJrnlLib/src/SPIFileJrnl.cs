@@ -1037,7 +1037,10 @@ namespace SPIFileJrnlLib
 
 
                 // Hand off to job and return response back to calling process
-                ProcessLockListForJob(clsJob, JobLockList);
+                lock (clsJob)
+                {
+                    ProcessLockListForJob(clsJob, JobLockList);
+                }
 
                 return;
             }
@@ -1104,7 +1107,7 @@ namespace SPIFileJrnlLib
                         cSPI.cSPILog.InsertMsg(String.Format("ClientVersionString is missing. ClientMustUpgrade. SourceMachine={0}", machineName), true, true);
 
                     RetVal.Flags |= JrnlServiceStatus.JrnlStatus_Flags.ClientMustUpgrade;
-                    return null;
+                    return RetVal;
                 }
 
 
@@ -1112,7 +1115,7 @@ namespace SPIFileJrnlLib
                 if (ClientVersionString.Split('.').Length != 4)
                 {
                     RetVal.Flags |= JrnlServiceStatus.JrnlStatus_Flags.ClientMustUpgrade;
-                    return null;
+                    return RetVal;
                 }
 
                 // Check minimum version
@@ -1122,7 +1125,7 @@ namespace SPIFileJrnlLib
                 if (ServerVersion < MinVersion)
                 {
                     RetVal.Flags |= JrnlServiceStatus.JrnlStatus_Flags.ClientMustUpgrade;
-                    return null;
+                    return RetVal;
                 }
 
 
