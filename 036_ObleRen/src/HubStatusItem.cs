@@ -205,6 +205,7 @@ namespace ObleRen
                         SPIBaseSource.cSPI.cSPILog.InsertMsg(string.Format("HubName={0}, HubDestBytesQueued={1:n0}", HubName, _HubDestBytesQueued), true, true);
 
                     OnPropertyChanged("HubDestBytesQueued");
+                    OnPropertyChanged("HubDestBytesQueuedFormatted");
                 }
             }
         }
