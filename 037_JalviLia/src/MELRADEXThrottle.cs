@@ -418,10 +418,11 @@ public class MELRADEXThrottle
                         {
                             transStats.LastWriteReadBytes += EncodedBytesRead;
                             timedBlockPresent = true;
+                            ProcessTimedBlock(transStats, Message, TraceMsg, LogDetailLevel, EncodedBytesRead);
                         }
                     }
-                    // This return leaves inside the lock, so the log task id, the trace lines and
-                    // ProcessTimedBlock below are skipped for this kind of read.
+                    // This return leaves inside the lock, so the log task id and the trace lines
+                    // below are skipped for this kind of read.
                     return;
                 }
                 else
@@ -565,6 +566,7 @@ public class MELRADEXThrottle
             int EncodedBytesRead)
     {
         // Must be called with lock!!
+        bool awaitingAck = false;
         try
         {
             // The bytes read while the timed message is outstanding count toward the measured
@@ -574,10 +576,10 @@ public class MELRADEXThrottle
             long LowMsgNum = 0;
             long neededValue = GetSeqAck(Message, ref LowMsgNum, ref sessionId, "r:");
             // Only an acknowledgement that reaches the timed message number in the same reliable
-            // session completes the measurement. Earlier or foreign acks leave the timer running.
-            if (neededValue < EndpointStats.TimedMsgNumber || sessionId != EndpointStats.TimedMsgSessionId) return;
-
+            // session completes the measurement. Earlier or foreign acks leave the timer running
+            // until it is past the 1000 ms limit below.
             double    duration = SPIBaseW.HighResTimer() - EndpointStats.TimedMsgStart;
+            if ((neededValue < EndpointStats.TimedMsgNumber || sessionId != EndpointStats.TimedMsgSessionId) && duration <= 1000) { awaitingAck = true; return; }
 
             // Discard results when too many messages are missed
             if (LowMsgNum > EndpointStats.TimedMsgNumber || duration > 1000) // This MsgNums aren't nec. updated when intervening messages are discarded!
@@ -648,10 +650,11 @@ public class MELRADEXThrottle
         }
         finally
         {
-            // Every path out clears the timed message, including a mismatch or an error. So each
+            // Every path out except an earlier or foreign ack clears the timed message, including
+            // a discard or an error. So each
             // timed message yields at most one sample, and the next large write can start a new
             // one.
-            EndpointStats.TimedMsgNumber = 0;
+            if (!awaitingAck) EndpointStats.TimedMsgNumber = 0;
         }
     }
 
@@ -854,6 +857,8 @@ public class MELRADEXThrottle
                 SPIBaseSource.cSPI.cSPILog.DumpWrapTrace(false);
             }
 
+            lock (m_LockObj)
+            {
             if (transStatsForJob != null)
             {
                 // Extra code for dynamic limit driven by an endpoint
@@ -910,6 +915,7 @@ public class MELRADEXThrottle
                     m_TransStatsForSystem.TransStats.JobId, m_TransStatsForSystem.TransStats.URIPath, TraceMsg, LogDetailLevel, Now, ref sleepInterval);
             m_TransStatsForSystem.LastWriteReadBytes = lastWriteReadBytes2;
             m_TransStatsForSystem.LastWriteStartTime = lastWriteStartTime2;
+            }
 
             
             if (TraceMsg != null)
