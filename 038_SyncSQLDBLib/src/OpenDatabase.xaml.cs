@@ -636,6 +636,7 @@ namespace SyncSQLDBLib
                BusyTaskMessage = "Initializing an existing database...";
             }
 
+            m_BusyCancelRequested = false;
             if (m_CreatingDB || m_InitDb)
             {
                // The text is copied into locals because the worker runs off the UI thread and
@@ -811,7 +812,10 @@ namespace SyncSQLDBLib
             // Set when the worker failed. The window stays open so the user can correct the input
             // and try again.
             if (m_BusyCancelRequested)
+            {
+               m_ConfigToReturn = null;
                return;
+            }
             m_ConfigToReturn = m_SyncDb.SyncDBConfig.DBConfig.Where( c => c.SQLInstanceName.ToUpperInvariant() == txtServerName.Text.ToUpperInvariant() &&
                                                                           c.DatabaseName.ToUpperInvariant() == txtDbName.Text.ToUpperInvariant() ).FirstOrDefault();
             if (m_ConfigToReturn == null)
