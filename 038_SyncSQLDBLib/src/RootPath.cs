@@ -225,10 +225,10 @@ namespace SyncSQLDBLib
 
         public RootPath Clone()
         {
-            // MemberwiseClone is shallow: strings, Guids and the RelationRulePaths collection are
-            // shared with the source, so adding to that collection on the copy also changes the
-            // original.
+            // MemberwiseClone is shallow: strings and Guids are shared with the source; the copy
+            // gets its own empty RelationRulePaths collection so editing it leaves the original alone.
             RootPath R = ( RootPath )MemberwiseClone();
+            R.RelationRulePaths = new HashSet<RelationRulePath>();
             // Single-object links are cleared so the copy can be attached or saved without pulling
             // the source's related records along with it.
             R.RootCheckpoint = null;
