@@ -356,15 +356,16 @@ public class Schedule
 
   public Schedule Clone()
   {
-  // Shallow copy: string fields and MonitorIntervals1 are still shared with the source.
+  // Shallow copy: string fields are still shared with the source.
   Schedule oRecord = (Schedule)this.MemberwiseClone();
 
   // The folder link is cleared, and the job and monitor sets are replaced with fresh empty ones,
-  // so the copy carries none of those children. MonitorIntervals1 is not reset and still points at
-  // the source's set.
+  // so the copy carries none of those children. MonitorIntervals1 is also replaced with a fresh
+  // empty set.
   oRecord.DesktopFolder = null;
   oRecord.JobDefinitions = new HashSet<JobDefinition>();
   oRecord.MonitorIntervals = new HashSet<MonitorInterval>();
+  oRecord.MonitorIntervals1 = new HashSet<MonitorInterval>();
   return oRecord;
   }
   #endregion
