@@ -1342,6 +1342,8 @@ namespace SyncSQLDBLib
                     // -------------------------------
 
                     ConfigRow.LastAccess = DateTime.UtcNow;
+                    if (ConfigRow.RowState == DataRowState.Detached)
+                        SyncDBConfig.DBConfig.Rows.Add(ConfigRow);
                     // Remember the row actually opened, then persist it. This save may write a
                     // backup of the configuration if connection settings changed.
                     m_LastConfigOpened = ConfigRow;
@@ -2163,6 +2165,7 @@ namespace SyncSQLDBLib
                         if (SPIBaseSource.cSPI.SPI_TerminateProgram)
                             return ReturnEx;
 
+                        if (!(PreserveFolders))
                         using (SureSyncEntitiesWrapper ContextWrapper = CreateSureSyncEntitiesWrapper())
                         {
                             SureSyncEntities EntitiesContext = ContextWrapper.SureSyncEntities;
@@ -2732,11 +2735,15 @@ namespace SyncSQLDBLib
 
                     long? LastParentId = 0;
                     string LastFileNameKey = "";
+                    long LastFileId = 0;
                     // Rows arrive grouped by parent and name key. The first row of each group is
                     // skipped, and every following row in the group is deleted, its FileHistories
                     // rows first so none is left referring to a removed FileId.
                     foreach (var Dupe in DupeRecords)
                     {
+                        if (Dupe.FileId == LastFileId)
+                            continue;
+                        LastFileId = Dupe.FileId;
                         if (Dupe.ParentFileId != LastParentId || Dupe.FileNameKey != LastFileNameKey)
                         {
                             LastParentId = Dupe.ParentFileId;
