@@ -797,19 +797,22 @@ namespace LandaRia
                 }
 
                 // free up next waiting task
-                m_UpgradeLockOwnerId = 0;
-                if (m_LockObject.CurrentReadCount <= 1 || m_ReadEventInWaitingTasks) // okay to release next task
+                lock (this.m_WaitingTasks)
                 {
-                    // Nested upgradeable exits do not release a waiter; only the outermost one
-                    // does.
-                    if (m_LockObject.RecursiveUpgradeCount == 1)
+                    m_UpgradeLockOwnerId = 0;
+                    if (m_LockObject.CurrentReadCount <= 1 || m_ReadEventInWaitingTasks) // okay to release next task
                     {
-                        ReleaseNextWaitingTask();
+                        // Nested upgradeable exits do not release a waiter; only the outermost one
+                        // does.
+                        if (m_LockObject.RecursiveUpgradeCount == 1)
+                        {
+                            ReleaseNextWaitingTask();
+                        }
                     }
+
+
+                    m_LockObject.ExitUpgradeableReadLock();
                 }
-
-
-                m_LockObject.ExitUpgradeableReadLock();
 
             }
 
@@ -858,17 +861,20 @@ namespace LandaRia
                 // The next waiter is released only by the last reader out, or when a read entry is
                 // queued. This stops every exiting reader from waking a writer while other readers
                 // still hold the lock.
-                if (m_LockObject.CurrentReadCount <= 1 || m_ReadEventInWaitingTasks) // okay to call ReleaseNextWaitingTask
+                lock (this.m_WaitingTasks)
                 {
-                    if (m_LockObject.RecursiveReadCount <= 1)
+                    if (m_LockObject.CurrentReadCount <= 1 || m_ReadEventInWaitingTasks) // okay to call ReleaseNextWaitingTask
                     {
-                        ReleaseNextWaitingTask();
+                        if (m_LockObject.RecursiveReadCount <= 1)
+                        {
+                            ReleaseNextWaitingTask();
+                        }
                     }
-                }
 
-                // The release happens before the underlying exit, while the monitor is still held,
-                // so the woken thread's EnterXxx call is what actually waits for this exit.
-                m_LockObject.ExitReadLock();
+                    // The release happens before the underlying exit, while the monitor is still held,
+                    // so the woken thread's EnterXxx call is what actually waits for this exit.
+                    m_LockObject.ExitReadLock();
+                }
 
                 // Each exit either releases a semaphore slot or pays back one skipped Wait, so
                 // Release calls never exceed the Wait calls that were made.
