@@ -462,7 +462,7 @@ public class MELRADEXThrottle
                             endpointStatsForJob.BytesInInterval += EncodedBytesRead;
                             endpointStatsForJob.LastWriteReadBytes += EncodedBytesRead;
                         }
-                        // The timed block is processed after the lock is released, using this
+                        // The timed block is processed below, under the lock again, using this
                         // endpoint's stats.
                         if (transStatsForEndpoint.TimedMsgNumber > 0) timedBlockPresent = true;
                     }
@@ -544,7 +544,7 @@ public class MELRADEXThrottle
             }
 
             // The endpoint passed here is the one found for the source machine.
-            if (timedBlockPresent) ProcessTimedBlock(transStatsForEndpoint, Message, TraceMsg, LogDetailLevel, EncodedBytesRead);
+            if (timedBlockPresent) lock (m_LockObj) { ProcessTimedBlock(transStatsForEndpoint, Message, TraceMsg, LogDetailLevel, EncodedBytesRead); }
         }
         catch (Exception ex)
         {
