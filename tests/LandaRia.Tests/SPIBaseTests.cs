@@ -19,6 +19,23 @@ public class SPIBaseTests
     }
 
     [Fact]
+    public void LikeTakesBracketsLiterally()
+    {
+        Assert.True(SPIBase.SPILike("Report[1].txt", "Report[1].*"));
+        Assert.False(SPIBase.SPILike("Report1.txt", "Report[1].*"));
+    }
+
+    [Fact]
+    public void EmptyFieldParsesAsEmpty()
+    {
+        using var cSPI = new SPIBase("LandaRiaTests", SPIBase.ProductIds.MFTServer, "9.0.0", "9.0.0.0", false);
+        string List = "a,,b";
+        Assert.Equal("a", cSPI.SPI_ParseDelimitedString(ref List));
+        Assert.Equal("", cSPI.SPI_ParseDelimitedString(ref List));
+        Assert.Equal("b", List);
+    }
+
+    [Fact]
     public void CommandLineIsParsedAndErrorsAttach()
     {
         using var cSPI = new SPIBase("LandaRiaTests", SPIBase.ProductIds.MFTServer, "9.0.0", "9.0.0.0", false);
