@@ -344,28 +344,28 @@ namespace TallaRen
                     return;
                 }
 
-                string LocalMachineSid = Metadata.Extensions.Elements("LocalMachineSid").FirstOrDefault().Value;
-                String HostName = Metadata.Extensions.Elements("ComServerName").FirstOrDefault().Value;
+                string LocalMachineSid = Metadata.Extensions.Elements("LocalMachineSid").FirstOrDefault()?.Value;
+                String HostName = Metadata.Extensions.Elements("ComServerName").FirstOrDefault()?.Value;
                 MFTEnums.BindingTypes BindingType = MFTEnums.BindingTypes.TCP;
-                Enum.TryParse<MFTEnums.BindingTypes>(Metadata.Extensions.Elements("BindingType").FirstOrDefault().Value, out BindingType);
+                Enum.TryParse<MFTEnums.BindingTypes>(Metadata.Extensions.Elements("BindingType").FirstOrDefault()?.Value, out BindingType);
                 MFTEnums.EncryptionTypes EncryptionType = MFTEnums.EncryptionTypes.NotSet;
-                Enum.TryParse<MFTEnums.EncryptionTypes>(Metadata.Extensions.Elements("EncryptionType").FirstOrDefault().Value, out EncryptionType);
+                Enum.TryParse<MFTEnums.EncryptionTypes>(Metadata.Extensions.Elements("EncryptionType").FirstOrDefault()?.Value, out EncryptionType);
                 int PortNumber = Metadata.Address.Uri.Port;
-                if (Metadata.Extensions.Elements("Port").FirstOrDefault().Value.Length > 0)
+                if (!string.IsNullOrEmpty(Metadata.Extensions.Elements("Port").FirstOrDefault()?.Value))
                 {
                     PortNumber = Convert.ToInt32(Metadata.Extensions.Elements("Port").FirstOrDefault().Value);
                 }
-                string AccessName = Metadata.Extensions.Elements("AccessName").FirstOrDefault().Value;
+                string AccessName = Metadata.Extensions.Elements("AccessName").FirstOrDefault()?.Value;
                 if (string.IsNullOrEmpty(AccessName))
                 {
                     AccessName = Metadata.Address.Uri.DnsSafeHost;
                 }
                 MFTEnums.Server_ServiceConfigsFlags ServiceConfigsFlags = MFTEnums.Server_ServiceConfigsFlags.NotSet;
-                if (Metadata.Extensions.Elements("ServiceConfigFlags").FirstOrDefault().Value.Length > 0)
+                if (!string.IsNullOrEmpty(Metadata.Extensions.Elements("ServiceConfigFlags").FirstOrDefault()?.Value))
                 {
                     Enum.TryParse<MFTEnums.Server_ServiceConfigsFlags>(Metadata.Extensions.Elements("ServiceConfigFlags").FirstOrDefault().Value, out ServiceConfigsFlags);
                 }
-                string AgentVersion = Metadata.Extensions.Elements("AssemblyVersion").FirstOrDefault().Value;
+                string AgentVersion = Metadata.Extensions.Elements("AssemblyVersion").FirstOrDefault()?.Value;
                                 
                 // Find the existing connector.
                 SPIConnector ServiceItem = m_ConnectorSet.FindConnectorByComputerName(HostName);
