@@ -132,4 +132,22 @@ public class SPIFileJrnlTests
             Assert.NotNull(Jrnl.ExecuteRequest(new RequestTrace { RequestType = RequestTrace.RequestTypes.RequestStatsData }));
         }
     }
+
+    // A client whose version string is missing, malformed or too old gets a status back that
+    // tells it to upgrade.
+    [Fact]
+    public void OldClientVersionToldToUpgrade()
+    {
+        var cSPI = new SPIBase("SPIFileJrnlTests", SPIBase.ProductIds.MFTServer, "9.0.0", "9.0.0.0", false);
+        var Config = LocalConfig(cSPI);
+        using (var Jrnl = new SPIFileJrnl(RequestTrace.RequestTypes.None, SPIEnums.LogDetailLevels.NoDetail, Config, false, cSPI, new SPIBaseW(cSPI), new ComServiceSet(cSPI, Config)))
+        {
+            foreach (string Version in new[] { "", "8.0", "7.0.0.0" })
+            {
+                JrnlServiceStatus Status = Jrnl.GetServiceStatus(Guid.Empty, 0, "CLIENT", Version, 0);
+                Assert.NotNull(Status);
+                Assert.True((Status.Flags & JrnlServiceStatus.JrnlStatus_Flags.ClientMustUpgrade) != 0);
+            }
+        }
+    }
 }
