@@ -202,6 +202,21 @@ public class FileIOServiceTests : IClassFixture<FileIOServiceFixture>
     }
 
     [Fact]
+    public void AlterRenamesReadOnlyFile()
+    {
+        File.WriteAllText(m_Fx.Folder + "ro.txt", "ro");
+        File.SetAttributes(m_Fx.Folder + "ro.txt", FileAttributes.ReadOnly);
+        var Request = NewRequest(FileTaskRequest.ActionRequests.Alter, m_Fx.Folder, m_Fx.Folder, "ro.txt", false, ActionPath.ActionResults.NoAction);
+        Request.ActionPaths[1].NewFileName = "ro2.txt";
+        Request.ActionPaths[1].SuperOpenParams.CurIOAttributes = FileAttributes.ReadOnly;
+        Request.ActionPaths[1].SuperOpenParams.NewIOAttributes = FileAttributes.Normal;
+        ActionPath Dest = Run(Request);
+        Assert.NotEqual(ActionPath.ActionResults.Failure, Dest.ActionResult);
+        Assert.False(File.Exists(m_Fx.Folder + "ro.txt"));
+        Assert.Equal("ro", File.ReadAllText(m_Fx.Folder + "ro2.txt"));
+    }
+
+    [Fact]
     public void PathInfoRequestReturnsParsedPath()
     {
         var Request = NewRequest(FileTaskRequest.ActionRequests.PathInfo, m_Fx.Folder, m_Fx.Folder, "", false, ActionPath.ActionResults.NoAction);
