@@ -507,6 +507,8 @@ namespace MFTDbHistoryLib
                   SQLconnStrBldr2.AsynchronousProcessing = true;
                   SQLconnStrBldr2.ConnectRetryCount = 2;
                   SQLconnStrBldr2.ConnectTimeout = 30;
+                  SQLconnStrBldr2.Encrypt = SQLconnStrBldr.Encrypt;
+                  SQLconnStrBldr2.TrustServerCertificate = SQLconnStrBldr.TrustServerCertificate;
                   SQLconnStrBldr2.MaxPoolSize = 1000;
                   EntityHelper.DisableTransparentNetworkIPResolution(SQLconnStrBldr2);
 
