@@ -368,6 +368,7 @@ internal static partial class SPIBaseSource
       // and any insert with no matching placeholder is appended at the end, so no value is lost.
       int i = 0;
       string Y = "";
+      string YE = "";
       string Z = null;
       foreach (var u in Inserts)
       {
@@ -375,7 +376,7 @@ internal static partial class SPIBaseSource
         if (Z == X)
         {
           // Store strings not inserted somewhere to show to indicate what was missed if all of the inserts missed. either because the users language has not been updated or through an implementation error on our part.
-          Y = Y + " " + Z;
+          Y = Y + " " + u;
         }
         else
         {
@@ -388,7 +389,7 @@ internal static partial class SPIBaseSource
           if (Z == MsgEnglish)
           {
             // Store strings not inserted somewhere to show to indicate what was missed if all of the inserts missed. either because the users language has not been updated or through an implementation error on our part.
-            Y = Y + " " + Z;
+            YE = YE + " " + u;
           }
           else
           {
@@ -401,7 +402,7 @@ internal static partial class SPIBaseSource
       X = X + Y;
       if (string.IsNullOrWhiteSpace(MsgEnglish) == false)
       {
-        MsgEnglish = MsgEnglish + Y;
+        MsgEnglish = MsgEnglish + YE;
       }
     }
     // Catch case of missing assemblies. Do not attempt SPI_AssertErrAttach if SPI has not been initialized from SPI_MsgEnabled where it is not initialized.
