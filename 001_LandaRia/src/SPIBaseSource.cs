@@ -370,6 +370,7 @@ namespace LandaRia
         // and any insert with no matching placeholder is appended at the end, so no value is lost.
         int i = 0;
         string Y = "";
+        string YE = "";
         string Z = null;
         foreach (var u in Inserts)
         {
@@ -377,7 +378,7 @@ namespace LandaRia
           if (Z == X)
           {
             // Store strings not inserted somewhere to show to indicate what was missed if all of the inserts missed. either because the users language has not been updated or through an implementation error on our part.
-            Y = Y + " " + Z;
+            Y = Y + " " + u;
           }
           else
           {
@@ -390,7 +391,7 @@ namespace LandaRia
             if (Z == MsgEnglish)
             {
               // Store strings not inserted somewhere to show to indicate what was missed if all of the inserts missed. either because the users language has not been updated or through an implementation error on our part.
-              Y = Y + " " + Z;
+              YE = YE + " " + u;
             }
             else
             {
@@ -403,7 +404,7 @@ namespace LandaRia
         X = X + Y;
         if (string.IsNullOrWhiteSpace(MsgEnglish) == false)
         {
-          MsgEnglish = MsgEnglish + Y;
+          MsgEnglish = MsgEnglish + YE;
         }
       }
       // Catch case of missing assemblies. Do not attempt SPI_AssertErrAttach if SPI has not been initialized from SPI_MsgEnabled where it is not initialized.
