@@ -352,13 +352,14 @@ internal static class SPIBaseSource
             // instead of being lost.
             int iInsert = 0;
             string sMsgInserts = "";
+            string sEnMsgInserts = "";
             string sInsert = null;
             foreach (string str in Inserts)
             {
                 sInsert = sMsg.Replace("{" + iInsert.ToString() + "}", str); // Try the native form of the message first
                 if ((sInsert == sMsg))
                 {
-                    sMsgInserts = sMsgInserts + " " + sInsert;
+                    sMsgInserts = sMsgInserts + " " + str;
                 }
                 else
                 {
@@ -369,7 +370,7 @@ internal static class SPIBaseSource
                     sInsert = sEnMsg.Replace("{" + iInsert.ToString() + "}", str);
                     if ((sInsert == sEnMsg))
                     {
-                        sMsgInserts = sMsgInserts + " " + sInsert;
+                        sEnMsgInserts = sEnMsgInserts + " " + str;
                     }
                     else
                     {
@@ -381,7 +382,7 @@ internal static class SPIBaseSource
             sMsg += sMsgInserts;
             if (!string.IsNullOrWhiteSpace(sEnMsg))
             {
-                sEnMsg += sMsgInserts;
+                sEnMsg += sEnMsgInserts;
             }
         }
         // Not much can be done at this point.
