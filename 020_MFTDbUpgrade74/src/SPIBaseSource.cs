@@ -260,13 +260,14 @@ static class SPIBaseSource
 			// placeholder are appended at the end.
 			int I = 0;
 			string Inp = "";
+			string InpE = "";
 			string Out = null;
 			foreach (string items in Inserts)
 			{
 				Out = Msg.Replace("{" + I.ToString() + "}", items);
 				if (Out == Msg)
 				{
-					Inp += " " + Out;
+					Inp += " " + items;
 				}
 				else Msg = Out;
 				if (!string.IsNullOrWhiteSpace(EnglishMsg))
@@ -274,7 +275,7 @@ static class SPIBaseSource
 					Out = EnglishMsg.Replace("{" + I.ToString() + "}", items);
 					if (Out == EnglishMsg)
 					{
-						Inp += " " + Out;
+						InpE += " " + items;
 					}
 					else EnglishMsg = Out;
 				} // if
@@ -282,7 +283,7 @@ static class SPIBaseSource
 			} // foreach
 			Msg += Inp;
 			if (!string.IsNullOrWhiteSpace(EnglishMsg))
-				EnglishMsg += Inp;
+				EnglishMsg += InpE;
 		} // catch
 		catch (MissingManifestResourceException Exc)
 		{ // Debug code
