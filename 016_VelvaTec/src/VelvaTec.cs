@@ -425,12 +425,13 @@ internal static class SPIBaseSource
       // appended at the end.
       int num = 0;
       string str3 = "";
+      string str5 = "";
       foreach (string withStr in Inserts)
       {
         string str4 = str2.Replace("{" + num.ToString() + "}", withStr);
         if (str4 == str2)
         {
-          str3 = str3 + " " + str4;
+          str3 = str3 + " " + withStr;
         }
         else
         {
@@ -441,7 +442,7 @@ internal static class SPIBaseSource
           str4 = str1.Replace("{" + num.ToString() + "}", withStr);
           if (str4 == str1)
           {
-            str3 = str3 + " " + str4;
+            str5 = str5 + " " + withStr;
           }
           else
           {
@@ -452,7 +453,7 @@ internal static class SPIBaseSource
       }
       str2 += str3;
       if (!string.IsNullOrWhiteSpace(str1))
-        str1 += str3;
+        str1 += str5;
     }
     catch (MissingManifestResourceException ex)
     {
