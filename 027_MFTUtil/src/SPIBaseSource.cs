@@ -223,19 +223,20 @@ internal class SPIBaseSource : SPIBase
             // {k} is then replaced literally, in order.
             int k = 0;
             string mark = "";
+            string markE = "";
             string r = null;
             foreach (string iv in Inserts)
             {
                 r = s.Replace("{" + k.ToString() + "}", iv);
                 if ((r == s))
-                    mark = mark + " " + r;
+                    mark = mark + " " + iv;
                 else
                     s = r;
                 if (!string.IsNullOrWhiteSpace(EnglishMessage))
                 {
                     r = EnglishMessage.Replace("{" + k.ToString() + "}", iv);
                     if ((r == EnglishMessage))
-                        mark = mark + " " + r;
+                        markE = markE + " " + iv;
                     else
                         EnglishMessage = r;
                 }
@@ -243,7 +244,7 @@ internal class SPIBaseSource : SPIBase
             }
             s = s + mark;
             if (!string.IsNullOrWhiteSpace(EnglishMessage))
-                EnglishMessage = EnglishMessage + mark;
+                EnglishMessage = EnglishMessage + markE;
         }
         catch (MissingManifestResourceException err)
         {
