@@ -274,13 +274,14 @@ internal static class SPIBaseSource
         {
             int IX = 0;
             string IgnoredInserts = "";
+            string IgnoredInsertsL = "";
             string NewMsg = null;
             foreach (string Insert in Inserts)
             {
                 NewMsg = EnglishMsg.Replace("{" + IX.ToString() + "}", Insert);
                 if (NewMsg == EnglishMsg)
                 {
-                    IgnoredInserts += " " + NewMsg;
+                    IgnoredInserts += " " + Insert;
                 }
                 else
                 {
@@ -292,7 +293,7 @@ internal static class SPIBaseSource
                     NewMsg = MsgOut.Replace("{" + IX.ToString() + "}", Insert);
                     if (NewMsg == MsgOut)
                     {
-                        IgnoredInserts += " " + NewMsg;
+                        IgnoredInsertsL += " " + Insert;
                     }
                     else
                     {
@@ -303,7 +304,7 @@ internal static class SPIBaseSource
             }
 
             EnglishMsg += IgnoredInserts;
-            if (!string.IsNullOrWhiteSpace(MsgOut)) MsgOut += IgnoredInserts;
+            if (!string.IsNullOrWhiteSpace(MsgOut)) MsgOut += IgnoredInsertsL;
         }
         catch (MissingManifestResourceException MRMEx)
         {
