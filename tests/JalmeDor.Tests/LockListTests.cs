@@ -26,3 +26,36 @@ public class LockListTests
         Assert.Empty(Source.Locks);
     }
 }
+
+public class StatusSplitTests
+{
+    [Fact]
+    public void StatusPackageSendsAFileActionSetLargerThanTheBudget()
+    {
+        var Source = new StatusPackage { StatusChange = PublisherInfo.StatusChangeFlags.FileActionStatuses,
+            FileActionStatuses = new[] { new FileActionStatus(), new FileActionStatus(), new FileActionStatus() } };
+        int Budget = new StatusPackage().ClassSize + Source.FileActionStatuses[0].ClassSize;
+
+        StatusPackage Piece = Source.MoveStatus(Budget);
+        for (int i = 0; i < 5 && Source.ChangesPending; i++)
+            Source.MoveStatus(Budget);
+
+        Assert.Equal(3, Piece.FileActionStatuses.Length);
+        Assert.False(Source.ChangesPending);
+    }
+
+    [Fact]
+    public void PublisherInfoKeepsTheObjectChangeBitWhileListItemsRemain()
+    {
+        var Source = new PublisherInfo { StatusChange = PublisherInfo.StatusChangeFlags.ObjectChange, ObjectChange = new ObjectChange(),
+            ObjectChangeList = new System.Collections.Generic.List<ObjectChange> { new ObjectChange(), new ObjectChange(), new ObjectChange() } };
+        int OneChange = new ObjectChange().ClassSize;
+
+        // Room for the single change and one list item.
+        PublisherInfo Piece = Source.MoveStatus(new PublisherInfo().ClassSize + 2 * OneChange + 10, null, false);
+
+        Assert.Single(Piece.ObjectChangeList);
+        Assert.Equal(2, Source.ObjectChangeList.Count);
+        Assert.NotEqual(0, (int)(Source.StatusChange & PublisherInfo.StatusChangeFlags.ObjectChange));
+    }
+}
