@@ -873,6 +873,16 @@ namespace MFTDesktop
                         Globals.g_cMFTDb.SaveChanges(EntitiesContext);
                         //Please note:  The EntitiesContext is no longer good and cannot be used after this point.
                     }
+                    m_ChangedHash.Clear();
+                    ClearPropertyErrors();
+                    SetOriginalValues();
+                    Globals.SendDbUpdateToHub(new MFTDBUpdate
+                    {
+                        ChangeId = Guid.NewGuid(),
+                        ChangeType = MFTDBUpdate.MFTDBUpdate_Types.TriggerEvent,
+                        Flags = MFTDBUpdate.MFTDBUpdate_Flags.None,
+                        KeyGUID = m_TriggerEventEntity.TriggerEventId,
+                    });
                     //Please note: The LoadSecurity function sets original values again as well. We have to do it twice
                     //there so the security values are properly set. SetOriginalValues needs to be called again when returning form 
                     //wizard.
