@@ -751,6 +751,16 @@ namespace MFTDesktop
                             ApplyUpdates(EntitiesContext);
                             Globals.g_cMFTDb.SaveChanges(EntitiesContext);
                         }
+                        m_ChangedHash.Clear();
+                        ClearPropertyErrors();
+                        SetOriginalValues();
+                        Globals.SendDbUpdateToHub(new JalmeDor.MFTDBUpdate
+                        {
+                            ChangeId = Guid.NewGuid(),
+                            ChangeType = JalmeDor.MFTDBUpdate.MFTDBUpdate_Types.TriggerAction,
+                            Flags = JalmeDor.MFTDBUpdate.MFTDBUpdate_Flags.None,
+                            KeyGUID = m_TriggerActionEntity.TriggerId
+                        });
                         Globals.g_MFTDesktopRoots.AddDesktopTreeNode(this, MFTTreeNode.MFTNodeType.TriggerAction, true);
 
                         LoadSecurity();
