@@ -303,7 +303,7 @@ internal static class SPIBaseSource
     {
         // Starts as "" so the finally block has nothing to log unless an English form was found.
         string sEnMsg = "";
-        string sMsg = "";
+        string sMsg = null;
         try
         {
             ResourceManager rManager = TextResourceMgr();
