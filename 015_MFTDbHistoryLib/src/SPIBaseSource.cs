@@ -243,7 +243,7 @@ internal static class SPIBaseSource
 	internal static string SPI_Msg(int MsgNumber, params string[] Inserts)
 	{ // .psdscriptconvert{ internal_spi = true, textfile = 'spi_source.cs', define = 'm_EnglishCultureInfo', }
 		string MsgValue = "";
-		string MsgValueE = "";
+		string MsgValueE = null;
 
 		try
 		{
