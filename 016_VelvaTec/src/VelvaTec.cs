@@ -388,7 +388,7 @@ internal static class SPIBaseSource
   internal static string SPI_Msg(int MsgNumber, params string[] Inserts)
   {
     string str1 = "";
-    string str2 = "";
+    string str2 = null;
     try
     {
       ResourceManager spiTextResourceMgr = SPIBaseSource.TextResourceMgr(false);
