@@ -218,7 +218,7 @@ static class SPIBaseSource
 	// Implements the Microsoft interface for Session Localization.
 	internal static string SPI_Msg(int MsgNumber, params string[] Inserts)
 	{
-		string Msg = "";
+		string Msg = null;
 		string EnglishMsg = "";
 		try
 		{
