@@ -233,7 +233,7 @@ internal static class SPIBaseSource
     internal static string SPI_Msg(int MsgNumber, params string[] Inserts)
     {
         string MsgOut = "";
-        string EnglishMsg = "";
+        string EnglishMsg = null;
         try
         {
             ResourceManager objLocMgr = TextResourceMgr(false);
