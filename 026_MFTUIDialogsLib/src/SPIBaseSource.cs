@@ -249,7 +249,7 @@ static internal class SPIBaseSource
     static internal string SPI_Msg(int MsgNumber, params string[] Inserts)
     {
         string Result_EN = "";              // We will only log English Text if we are not running on English
-        string Result = "";                 // Default to check for no text and return "Undefined Msg" at end
+        string Result = null;               // Default to check for no text and return "Undefined Msg" at end
 
         try
         {
