@@ -306,7 +306,7 @@ internal static partial class SPIBaseSource
   {
     // Use Params argument so allow list of strings separated by commas in a method call instead of having to format them ourselves using Arrays.
     string MsgEnglish = "";
-    string X = "";
+    string X = null;
     try
     {
       ResourceManager TRM = TextResourceMgr();
