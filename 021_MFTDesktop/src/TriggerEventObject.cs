@@ -873,6 +873,16 @@ namespace MFTDesktop
                         Globals.g_cMFTDb.SaveChanges(EntitiesContext);
                         //Please note:  The EntitiesContext is no longer good and cannot be used after this point.
                     }
+                    m_ChangedHash.Clear();
+                    ClearPropertyErrors();
+                    SetOriginalValues();
+                    Globals.SendDbUpdateToHub(new MFTDBUpdate
+                    {
+                        ChangeId = Guid.NewGuid(),
+                        ChangeType = MFTDBUpdate.MFTDBUpdate_Types.TriggerEvent,
+                        Flags = MFTDBUpdate.MFTDBUpdate_Flags.None,
+                        KeyGUID = m_TriggerEventEntity.TriggerEventId,
+                    });
                     //Please note: The LoadSecurity function sets original values again as well. We have to do it twice
                     //there so the security values are properly set. SetOriginalValues needs to be called again when returning form 
                     //wizard.
@@ -1077,7 +1087,7 @@ namespace MFTDesktop
             {
                 UpdatePropertyError("TriggerEventType", null);
                 // The error is cleared first, so a type whose selection is now valid drops its old
-                // message. Types 0, 4 and 5 have no case, so they always pass validation.
+                // message. Types 0 and 5 have no case, so they always pass validation.
                 switch (m_TriggerEventType)
                 {
                     case 6:
@@ -1102,6 +1112,12 @@ namespace MFTDesktop
                         if (m_TriggerId == Guid.Empty)
                         {
                             UpdatePropertyError("TriggerEventType", "You must select the a trigger to use as a trigger event.");
+                        }
+                        break;
+                    case 4:
+                        if (m_TriggerActionId == Guid.Empty)
+                        {
+                            UpdatePropertyError("TriggerEventType", "You must select the a trigger action to use as a trigger event.");
                         }
                         break;
                 }
