@@ -516,7 +516,7 @@ namespace TallaRen
                 //
                 // Remember progress...
                 // 
-                reqItem.LastFileCopyBytesTransmitted = (long)(FileStatus.BytesTransmitted + FileStatus.BytesCopied);
+                reqItem.LastFileCopyBytesTransmitted = FileStatus.BytesTransmitted + FileStatus.BytesCopied;
 
                 reqItem.LastSQLActionActivityCheck = System.DateTime.UtcNow;
 
@@ -524,7 +524,7 @@ namespace TallaRen
                 // SubFileErr means the error came from the IOSvc's interface and 
                 // not from within SQL...
                 //
-                if ((int)(FileStatus.Flags & FileActionStatus.FileActionFlags.SubFileErr) != 0)
+                if ((FileStatus.Flags & FileActionStatus.FileActionFlags.SubFileErr) != 0)
                     reqItem.LastFileCopyBytesTransmitted = -1;
 
                 if (SPIBaseSource.cSPI.cSPILog.LogIsActive)

@@ -117,7 +117,7 @@ namespace TallaRen
 					if (!(SPIBaseSource.cSPI.IsMFT))
 					{
 						JobLockList.BlockNumber = m_NextLockListBlockNumber;
-						m_NextLockListBlockNumber = (long)(m_NextLockListBlockNumber + 1);
+						m_NextLockListBlockNumber = m_NextLockListBlockNumber + 1;
 						JobLockList.JobKey = m_ConnectorSet.JobKey;
 					}
 					if (m_Connector.IsHubService)
@@ -486,7 +486,7 @@ namespace TallaRen
 						// Bit 1 of the options sets flag bit 8 on every agent config row.
 						if ((Convert.ToInt32(Options) & 1) != 0)
 						{
-							foreach (DBAgentConfig.AgentConfigsRow ac in ((SPIComConfigLib.DBAgentConfig.AgentConfigsDataTable) tempStatusGetConfigDB.AgentConfigs).Rows)
+							foreach (DBAgentConfig.AgentConfigsRow ac in tempStatusGetConfigDB.AgentConfigs.Rows)
 							{
 								ac.Flags |= 8;
 							}

@@ -214,7 +214,7 @@ namespace TallaRen
                                 // The headers are set inside a fresh OperationContextScope for
                                 // each segment, so every message carries the JobId, RequestId and
                                 // routing headers.
-                                using (new OperationContextScope((IContextChannel)LocalStatusClient.InnerChannel))
+                                using (new OperationContextScope(LocalStatusClient.InnerChannel))
                                 {
                                     MELRADEXMsgHeader<Guid>.SetCurrent("JobId", m_ConnectorSet.JobId);
                                     MELRADEXMsgHeader<Guid>.SetCurrent("RequestId", CommandRequest.RequestId);
@@ -287,7 +287,7 @@ namespace TallaRen
                                 {
                                     cSPI.cSPILog.InsertMsg(CommandRequest.ToString(), true);
                                 }
-                                using (new OperationContextScope((IContextChannel)LocalStatusClient.InnerChannel))
+                                using (new OperationContextScope(LocalStatusClient.InnerChannel))
                                 {
                                     MELRADEXMsgHeader<Guid>.SetCurrent("JobId", m_ConnectorSet.JobId);
                                     MELRADEXMsgHeader<Guid>.SetCurrent("RequestId", CommandRequest.RequestId);
@@ -353,7 +353,7 @@ namespace TallaRen
                                 {
                                     cSPI.cSPILog.InsertMsg(CommandRequest.ToString(), true);
                                 }
-                                using (new OperationContextScope((IContextChannel)LocalStatusClient.InnerChannel))
+                                using (new OperationContextScope(LocalStatusClient.InnerChannel))
                                 {
                                     MELRADEXMsgHeader<Guid>.SetCurrent("JobId", m_ConnectorSet.JobId);
                                     MELRADEXMsgHeader<Guid>.SetCurrent("RequestId", CommandRequest.RequestId);
@@ -538,7 +538,7 @@ namespace TallaRen
                             {
                                 ISPIStatusCallback Client = LocalContext.GetCallbackChannel<ISPIStatusCallback>();
 
-                                using (new OperationContextScope((IContextChannel)m_StatusClient.InnerChannel))
+                                using (new OperationContextScope(m_StatusClient.InnerChannel))
                                 {
                                     MELRADEXMsgHeader<Guid>.SetCurrent("JobId", Request.JobId);
                                     MELRADEXMsgHeader<Guid>.SetCurrent("RequestId", Request.RequestId);
@@ -559,7 +559,7 @@ namespace TallaRen
                         }
                         else
                         {
-                            using (new OperationContextScope((IContextChannel)m_StatusClient.InnerChannel))
+                            using (new OperationContextScope(m_StatusClient.InnerChannel))
                             {
                                 MELRADEXMsgHeader<Guid>.SetCurrent("JobId", Request.JobId);
                                 MELRADEXMsgHeader<Guid>.SetCurrent("RequestId", Request.RequestId);
@@ -809,7 +809,7 @@ namespace TallaRen
                         m_LockStatusClient.ReleaseMutex();
                         HaveClientLock = false;
 
-                        using (new OperationContextScope((IContextChannel)LocalStatusClient.InnerChannel))
+                        using (new OperationContextScope(LocalStatusClient.InnerChannel))
                         {
                             MELRADEXMsgHeader<Guid>.SetCurrent("JobId", m_ConnectorSet.JobId);
                             MELRADEXMsgHeader<Guid>.SetCurrent("RequestId", SubscribeRequest.RequestId);
@@ -899,7 +899,7 @@ namespace TallaRen
                     LocalContext?.GetCallbackChannel<ISPIStatusCallback>().CallbackRestartService("");
                     return null;
                 }
-                using (new OperationContextScope((IContextChannel)m_StatusClient.InnerChannel))
+                using (new OperationContextScope(m_StatusClient.InnerChannel))
                 {
                     MELRADEXMsgHeader<String>.SetCurrent("Action", "RestartService");
                     MELRADEXMsgHeader<String>.SetCurrent("DestMachine", m_Connector.ComputerNameUpper);

@@ -82,7 +82,7 @@ namespace TallaRen
                     string LocalVersion = SPIBaseSource.SPI_AssemblyFileVersion();
                     // Headers set inside this scope go only on the outgoing message of the call
                     // made within it.
-                    using (new OperationContextScope((IContextChannel)LocalhubClient.InnerChannel))
+                    using (new OperationContextScope(LocalhubClient.InnerChannel))
                     {
                         MELRADEXMsgHeader<Guid>.SetCurrent("JobId", m_ConnectorSet.JobId);
                         MELRADEXMsgHeader<string>.SetCurrent("Action", "GetServiceStatus");
@@ -498,7 +498,7 @@ namespace TallaRen
                     }
                     AsyncReq = new AsyncRequestItem(m_Connector, this, m_ConnectorSet, AsyncRequestItem.ServiceTypes.SPIHub, Request.RequestId);
                     AsyncReq.CanDisposeEvent = true;
-                    using (new OperationContextScope((IContextChannel)LocalhubClient.InnerChannel))
+                    using (new OperationContextScope(LocalhubClient.InnerChannel))
                     {
                         MELRADEXMsgHeader<Guid>.SetCurrent("JobId", m_ConnectorSet.JobId);
                         MELRADEXMsgHeader<Guid>.SetCurrent("RequestId", Request.RequestId);
@@ -642,7 +642,7 @@ namespace TallaRen
             if (ReferenceEquals(ex, null))
             {
                 string FullMsg = string.Format("Unexpected error when transmitting from {0} to {1}. ", MachineName.LocalMachine.ComputerName, ComputerName) + MsgText;
-                return new SPIException(SPIBaseSource.cSPI, (Exception)null, 0, FullMsg, SPIBase.EventSeverity.Error, SPIBase.EventCategory.Communications);
+                return new SPIException(SPIBaseSource.cSPI, null, 0, FullMsg, SPIBase.EventSeverity.Error, SPIBase.EventCategory.Communications);
             }
 
             SPIException ExConnect = null;

@@ -31,7 +31,7 @@ namespace TallaRen
             {
                 // Size is found by serializing fully into memory, so the cost matches a real
                 // serialization of the message.
-                ProtoBuf.Serializer.Serialize<T>((Stream)mMemStream, MsgItem);
+                ProtoBuf.Serializer.Serialize<T>(mMemStream, MsgItem);
                 lResult = mMemStream.Length;
             }
             return lResult;
@@ -43,7 +43,7 @@ namespace TallaRen
             
             using (MemoryStream pMemStream = new MemoryStream())
             {
-                ProtoBuf.Serializer.Serialize<T>((Stream)pMemStream, SourceObject);
+                ProtoBuf.Serializer.Serialize<T>(pMemStream, SourceObject);
                 pMemStream.Flush();
                 // ToArray copies only the written bytes, not the stream's spare buffer capacity.
                 DestinationBytes = pMemStream.ToArray();

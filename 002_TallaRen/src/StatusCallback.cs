@@ -462,7 +462,7 @@ namespace TallaRen
                {
                    StatusPackages StatusPackages = null;
 
-                   StatusPackages = (JalmeDor.StatusPackages)SerializeHelper.Deserialize<JalmeDor.StatusPackages>(MELRADEXSerialized.SerializedData);
+                   StatusPackages = SerializeHelper.Deserialize<JalmeDor.StatusPackages>(MELRADEXSerialized.SerializedData);
 
                    if (MELRADEXSerialized.Method == MELRADEXSerialized.Methods.CallbackStatusPackages)
                    {
