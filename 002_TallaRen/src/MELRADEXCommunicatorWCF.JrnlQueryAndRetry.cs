@@ -400,7 +400,7 @@ namespace TallaRen
 				}
 				else if (e.Error != null)
 				{
-					SPIBaseSource.cSPI.SPI_ErrAttach(0, "", false, -1, false, (SPIBase.EventSeverity)0, (SPIBase.EventCategory)0, e.Error);
+					SPIBaseSource.cSPI.SPI_ErrAttach(0, "", false, -1, false, SPIBase.EventSeverity.None, SPIBase.EventCategory.None, e.Error);
 				}
 			}
 			catch (Exception e1)
