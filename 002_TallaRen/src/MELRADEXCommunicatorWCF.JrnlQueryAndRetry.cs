@@ -424,8 +424,7 @@ namespace TallaRen
 				category = SPIBase.EventCategory.CommSendRequest;
 			else if (ex is System.TimeoutException)
 				category = SPIBase.EventCategory.CommSocketTimedout;
-			LandaRia.SPIException rspie1 = new LandaRia.SPIException(SPIBaseSource.cSPI, true, ex, 0, string.Format("Error from {0} on {1}. ", SourceDesc, this.m_Connector.DisplayTraceName), SPIBase.EventSeverity.Err, category);
-			return rspie1;
+			return new LandaRia.SPIException(SPIBaseSource.cSPI, true, ex, 0, string.Format("Error from {0} on {1}. ", SourceDesc, this.m_Connector.DisplayTraceName), SPIBase.EventSeverity.Err, category);
 		}
 
 		public async Task<JrnlServiceStatus> JrnlGetServiceStatusAsync(bool SkipConnect = false, bool RetryTimeouts = true)

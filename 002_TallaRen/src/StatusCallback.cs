@@ -209,8 +209,7 @@ namespace TallaRen
             // OperationContext.Current is thread-bound and would not be visible inside the task.
             return SPIBaseSource.cSPI.RunAsTask(() =>
             {
-                MELRADEXExceptionData MELRADEXExData = ProcessMergeConfigCallback(ConnectionDB, JobDisplayId, Options, Context); 
-                return MELRADEXExData;  
+                return ProcessMergeConfigCallback(ConnectionDB, JobDisplayId, Options, Context);
             });
         }
 
