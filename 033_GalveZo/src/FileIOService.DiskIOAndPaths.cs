@@ -284,7 +284,7 @@ namespace GalveZo
 
                 // The flags start empty so the config is not rebuilt. An agent adds
                 // RunningAsAgent.
-                MFTEnums.Server_ServiceConfigsFlags extraction = (MFTEnums.Server_ServiceConfigsFlags)0; // by default, do not rebuild
+                MFTEnums.Server_ServiceConfigsFlags extraction = MFTEnums.Server_ServiceConfigsFlags.None; // by default, do not rebuild
                 if (cSPI.ProductCategory == SPIBase.ProductCategories.Agent) extraction |= MFTEnums.Server_ServiceConfigsFlags.RunningAsAgent;
 
                 ServiceItem = m_ServiceSet.FindOrCreateServiceItem(SourceMachine, extraction, "", MFTEnums.AgentConfig_Flags.ForceDiskCounterRefresh /*If agent, force refresh of disk queue info */);
