@@ -457,7 +457,7 @@ namespace GalveZo
 								if ((Request.SymKey ?? string.Empty).Length > 0 && (Request.Flags & FileTaskRequest.RequestFlags.SymKeyForDecryt) != 0 && (FileBuf.BlockType & FileBuffer.sectDescFlags.FileData) != 0
 									&& FileBuf.Buffer != null && FileBuf.DataInBuffer > 0)
 								{
-									if ((object)m_SymCrypto == null)
+									if (m_SymCrypto == null)
 									{
 										m_SymCrypto = new SPICrypto.Symmetric(Request.SymKeyType, true);
 									}

@@ -792,7 +792,7 @@ namespace GalveZo
 
                                     if (cSPI.cSPILog.LogIsActive)
                                     {
-                                        cSPI.cSPILog.InsertMsg($"SetFileTime failed. Error=0x{lastError:x} {SPIBaseW.DecodeAPIError((int)lastError)}");
+                                        cSPI.cSPILog.InsertMsg($"SetFileTime failed. Error=0x{lastError:x} {SPIBaseW.DecodeAPIError(lastError)}");
                                     }
                                 }
 

@@ -297,7 +297,7 @@ namespace GalveZo
                 // LogNewJobState is set only in the default branch, where JobState has been
                 // assigned. This runs outside the m_JobStates lock.
                 if (LogNewJobState) {
-                    MELRADEXThrottle.cMELRADEXThrottle.SaveJobInfo(JobId, JobDisplayId, 0d, (double)JobState.MaxNetLoad / 100d);
+                    MELRADEXThrottle.cMELRADEXThrottle.SaveJobInfo(JobId, JobDisplayId, 0d, JobState.MaxNetLoad / 100d);
                 }
 
                 //Cleanup any old job that has the same key but new job id

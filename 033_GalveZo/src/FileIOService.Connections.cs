@@ -560,7 +560,7 @@ namespace GalveZo
                 // Reaching this point with an untracked JobId throws to the caller, because this
                 // method has no catch.
                 if(!m_JobStates.TryGetValue(Request.JobId, out stateItem))
-                    throw new SPIException(cSPI, (Exception)null, 0, string.Format("JobState not found for JobId={0}.", Request.JobId), SPIBase.EventSeverity.Error, SPIBase.EventCategory.Stats);
+                    throw new SPIException(cSPI, null, 0, string.Format("JobState not found for JobId={0}.", Request.JobId), SPIBase.EventSeverity.Error, SPIBase.EventCategory.Stats);
             }
 
             // Connect directly ourselves when forwarding, when there is no parent, or when the

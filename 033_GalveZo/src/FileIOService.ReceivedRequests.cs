@@ -476,7 +476,7 @@ namespace GalveZo {
 							destFileTask.CopyBlockErrorReturned(NextRequest);
 						}
                         else if (NextRequest.FileAction == FileTaskRequest.ActionRequests.ResendStreamBlock) {
-                            destFileTask.ResendFileBlock(NextRequest.Buffer.SequenceNumber, NextRequest.ComServerNameUpper.ToUpperInvariant(), (((FileBuffer.sectDescFlags)NextRequest.Buffer.BlockType) & FileBuffer.sectDescFlags.Error) != 0);
+                            destFileTask.ResendFileBlock(NextRequest.Buffer.SequenceNumber, NextRequest.ComServerNameUpper.ToUpperInvariant(), (NextRequest.Buffer.BlockType & FileBuffer.sectDescFlags.Error) != 0);
                         }
                         else {
 							destFileTask.EnqueInterTaskRequest(NextRequest);

@@ -526,7 +526,7 @@ namespace GalveZo
                     }).ToList();
 
                     int iTotalDataNeeds = DataNeeds.Count;
-                    long lTotalDataBytes = DataNeeds.Sum(u => (long)u.blockLength);
+                    long lTotalDataBytes = DataNeeds.Sum(u => u.blockLength);
 
                     if (bNeedsFirstSourceSignature)
                     {
@@ -539,7 +539,7 @@ namespace GalveZo
                         // compute the number of requests we'll make to the source
                         int iNeedsPerRequest = DataBlockSize / 16;
                         int iRequests = iTotalDataNeeds / iNeedsPerRequest;
-                        int iNumberInLastRequest = (int)(iTotalDataNeeds % iNeedsPerRequest);
+                        int iNumberInLastRequest = iTotalDataNeeds % iNeedsPerRequest;
 
                         if (iNumberInLastRequest > 0)
                         {
@@ -567,7 +567,7 @@ namespace GalveZo
                             int iCurNumberInRequest = iNeedsPerRequest;
                             if (iCurReq == iRequests && iNumberInLastRequest > 0)
                             {
-                                iCurNumberInRequest = (int)iNumberInLastRequest;
+                                iCurNumberInRequest = iNumberInLastRequest;
                             }
 
                             int iNeedsSize = (iCurNumberInRequest) * 16;
