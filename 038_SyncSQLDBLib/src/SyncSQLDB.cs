@@ -588,7 +588,7 @@ namespace SyncSQLDBLib
             // − 9 = 2, so the result is 132. Input 0 yields 19. Bases whose check digit would be
             // 10 or 11 are skipped, so consecutive results can jump by more than 10.
             long Result = 0;
-            long WithoutCheckDigit = (long)(WithCheckDigit / 10);
+            long WithoutCheckDigit = WithCheckDigit / 10;
 
             for (WithoutCheckDigit += 1; WithoutCheckDigit < long.MaxValue; WithoutCheckDigit += 1)
             {
@@ -618,7 +618,7 @@ namespace SyncSQLDBLib
 
             i = WithoutCheckDigit;
             CheckDigit = 2;
-            Sum = (long)0;
+            Sum = 0;
             while (i != 0)
             {
                 Digit = i % 10;
@@ -626,7 +626,7 @@ namespace SyncSQLDBLib
                 ++CheckDigit;
                 if (CheckDigit > 9)
                     CheckDigit = 2;
-                i = (long)(i / 10);
+                i = i / 10;
             }
             // A remainder of 0 or 1 produces 11 or 10, neither of which is a single digit, so the
             // number is rejected with 0.
