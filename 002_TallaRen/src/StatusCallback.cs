@@ -209,8 +209,7 @@ namespace TallaRen
             // OperationContext.Current is thread-bound and would not be visible inside the task.
             return SPIBaseSource.cSPI.RunAsTask(() =>
             {
-                MELRADEXExceptionData MELRADEXExData = ProcessMergeConfigCallback(ConnectionDB, JobDisplayId, Options, Context); 
-                return MELRADEXExData;  
+                return ProcessMergeConfigCallback(ConnectionDB, JobDisplayId, Options, Context);
             });
         }
 
@@ -462,7 +461,7 @@ namespace TallaRen
                {
                    StatusPackages StatusPackages = null;
 
-                   StatusPackages = (JalmeDor.StatusPackages)SerializeHelper.Deserialize<JalmeDor.StatusPackages>(MELRADEXSerialized.SerializedData);
+                   StatusPackages = SerializeHelper.Deserialize<JalmeDor.StatusPackages>(MELRADEXSerialized.SerializedData);
 
                    if (MELRADEXSerialized.Method == MELRADEXSerialized.Methods.CallbackStatusPackages)
                    {

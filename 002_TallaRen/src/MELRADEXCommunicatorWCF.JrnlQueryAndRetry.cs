@@ -400,7 +400,7 @@ namespace TallaRen
 				}
 				else if (e.Error != null)
 				{
-					SPIBaseSource.cSPI.SPI_ErrAttach(0, "", false, -1, false, (SPIBase.EventSeverity)0, (SPIBase.EventCategory)0, e.Error);
+					SPIBaseSource.cSPI.SPI_ErrAttach(0, "", false, -1, false, SPIBase.EventSeverity.None, SPIBase.EventCategory.None, e.Error);
 				}
 			}
 			catch (Exception e1)
@@ -424,8 +424,7 @@ namespace TallaRen
 				category = SPIBase.EventCategory.CommSendRequest;
 			else if (ex is System.TimeoutException)
 				category = SPIBase.EventCategory.CommSocketTimedout;
-			LandaRia.SPIException rspie1 = new LandaRia.SPIException(SPIBaseSource.cSPI, true, ex, 0, string.Format("Error from {0} on {1}. ", SourceDesc, this.m_Connector.DisplayTraceName), SPIBase.EventSeverity.Err, category);
-			return rspie1;
+			return new LandaRia.SPIException(SPIBaseSource.cSPI, true, ex, 0, string.Format("Error from {0} on {1}. ", SourceDesc, this.m_Connector.DisplayTraceName), SPIBase.EventSeverity.Err, category);
 		}
 
 		public async Task<JrnlServiceStatus> JrnlGetServiceStatusAsync(bool SkipConnect = false, bool RetryTimeouts = true)
