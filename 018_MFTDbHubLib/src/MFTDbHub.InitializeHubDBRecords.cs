@@ -1,4 +1,4 @@
-// MFTDbHubLib.MFTDbHub.InitializeHubDBRecordsAsync.cs
+// MFTDbHubLib.MFTDbHub.InitializeHubDBRecords.cs
 
 using System;
 using System.Data.Entity;
