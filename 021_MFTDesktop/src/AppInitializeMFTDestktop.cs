@@ -193,7 +193,7 @@ namespace MFTDesktop
 								fn => fn.RuleSetId == Guid.Empty  &&
 								fn.DesktopFolderId == Guid.Empty  &&
 								fn.DesktopRootNodeType == EnumValue  &&
-								fn.ServerId == (int)0  &&
+								fn.ServerId == 0  &&
 								fn.ServerFolderId == Guid.Empty  &&
 								fn.RootPathId == Guid.Empty ).FirstOrDefault(),
 							"DefaultSecurity" );
@@ -208,7 +208,7 @@ namespace MFTDesktop
 								Guid.Empty,
 								Guid.Empty,
 								Guid.Empty,
-								(int)0 );
+								0 );
 
 							if ( lsDefaultSecurities.Count > 0 )
 							{
