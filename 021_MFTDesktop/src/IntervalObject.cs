@@ -1120,7 +1120,6 @@ namespace MFTDesktop
         public IntervalSizeFilterObject GetNewSizeFilter()
         {
             IntervalSizeFilterObject NewFilter = null;
-            NewFilter = null;
 
             try
             {

@@ -112,7 +112,6 @@ namespace MFTDesktop
             get
             {
                 List<Interval> results = null;
-                results = null;
                 MFTEntitiesWrapper entityWrapper = null;
                 try
                 {

@@ -3143,7 +3143,6 @@ namespace MFTDesktop
             // Seek the list for the next folder level
 
             MFTTreeNode retVal = null;
-            retVal = null;
             foreach (MFTTreeNode Node in ParentFolderNode.Children)
             {
                 if (Node.NodeType == MFTTreeNode.MFTNodeType.ServerFolder)

@@ -472,7 +472,6 @@ namespace MFTDesktop
             get
             {
                 string retVal = null;
-                retVal = null;
 
                 if ((LastStarted <= SPIBase.DBDateZero) || (LastStarted == SPIBase.DBDateSafeMax))  //DBDateZero is stored when item is never enabled or disabled
                     return retVal;

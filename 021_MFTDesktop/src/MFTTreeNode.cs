@@ -2181,7 +2181,6 @@ namespace MFTDesktop
             get
             {
                 bool CanCreate = false;
-                CanCreate = false;
                 if ((SPIEnums.PermissionGrantedFlags.PermissionWrite & this.Permissions) == 0)
                     return (false);
 
@@ -2345,7 +2344,6 @@ namespace MFTDesktop
             get
             {
                 bool Display = false;
-                Display = false;
                 Int64 ExecId = 0;
                 RuleSetObject jobObject = null;
                 DesktopFolderObject folder = null;
@@ -2426,7 +2424,6 @@ namespace MFTDesktop
             get
             {
                 bool Has = false;
-                Has = false;
                 if (NodeType == MFTNodeType.RuleSet)
                 {
                     RuleSetObject RuleSetItem = (RuleSetObject)this.NodeObject;

@@ -713,7 +713,6 @@ namespace MFTDesktop
             get
             {
                 bool bRetVal = false;
-                bRetVal = false;
                 if (Globals.g_MFTDesktopRoots != null && Globals.g_MFTDesktopRoots.SelectedTreeItem != null)
                 {
                     if ((Globals.g_MFTDesktopRoots.SelectedTreeItem.Permissions & SPIEnums.MFTTreeNode.MFTNodePermissions.TREEPERMISSION_ALLOW_WRITE) != SPIEnums.MFTTreeNode.MFTNodePermissions.TREEPERMISSION_ALLOW_WRITE)

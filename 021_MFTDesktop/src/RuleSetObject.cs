@@ -330,7 +330,6 @@ namespace MFTDesktop
 	        get
 	        {
 		        Visibility ResVisibility = Visibility.Visible;
-		        ResVisibility = Visibility.Visible;
 		        if (this.IsRestore == false)
 		        {
 			        ResVisibility = Visibility.Collapsed;
@@ -344,7 +343,6 @@ namespace MFTDesktop
 	        get
 	        {
 		        Visibility ResVisibility = Visibility.Visible;
-		        ResVisibility = Visibility.Visible;
 		        if (this.IsRestore == true)
 		        {
 			        ResVisibility = Visibility.Collapsed;

@@ -113,7 +113,6 @@ namespace MFTDesktop
             get
             {
                 MFTTreeNode.MFTNodeType parentFolderType = MFTTreeNode.MFTNodeType.None;
-                parentFolderType = MFTTreeNode.MFTNodeType.None;
                 if (this.m_ParentObject != null)
                 {
                     if (this.m_ParentObject is DesktopFolderObject)
@@ -790,7 +789,6 @@ namespace MFTDesktop
             Guid RootPathId, Guid ScheduleId)
         {
             SecurityItem spilocalvar_RetVal = null;
-            spilocalvar_RetVal = null;
             try
             {
                 MFTDbHubLib.Security NewSecurityEntity = new MFTDbHubLib.Security();

@@ -3668,7 +3668,6 @@ namespace MFTDesktop
         public bool WizardDefineListener()
         {
             bool funcResult = false;
-            funcResult = false;
         //************ 
             try
             {
