@@ -237,7 +237,7 @@ namespace MFTUtil
                                 sqlReader.GetString(cgAgentAccessName);
                             }
                             newServer.Provider = sqlReader.GetString(cgProvider);
-                            newServer.NetType = (short)sqlReader.GetInt16(cgNetType);
+                            newServer.NetType = sqlReader.GetInt16(cgNetType);
                             newServer.NetSubType = sqlReader.GetInt32(cgNetSubType);
                             newServer.SV_Type = sqlReader.GetInt32(cgSV_Type);
                             newServer.VersionMajor = sqlReader.GetInt32(cgVersionMajor);
@@ -410,19 +410,19 @@ namespace MFTUtil
 
                         if (m_SourceDBVersion >= 84)
                         {
-                            newServer.TimeoutSeconds = (short)sqlReader.GetInt16(cgTimeoutSeconds);
+                            newServer.TimeoutSeconds = sqlReader.GetInt16(cgTimeoutSeconds);
                         }
 
                         if (m_SourceDBVersion >= 80)
                         {
-                            newServer.StorageType = (short)sqlReader.GetInt16(cgStorageType);
+                            newServer.StorageType = sqlReader.GetInt16(cgStorageType);
                             newServer.StorageAccessName = sqlReader.GetString(cgStorageAccessName);
                             newServer.SendIPAddress = sqlReader.GetString(cgSendIPAddress);
                             newServer.AgentOptions = sqlReader.GetInt32(cgAgentOptions);
                             newServer.AlterDate = DateTime.UtcNow;
                             newServer.AlterUser = "Upgrade";
                             newServer.IsEnabled = sqlReader.GetBoolean(cgIsEnabled);
-                            newServer.PriorityAdjust = (short)sqlReader.GetInt16(cgPriorityAdjust);
+                            newServer.PriorityAdjust = sqlReader.GetInt16(cgPriorityAdjust);
                             newServer.DBReg1 = sqlReader.GetString(cgDBReg1);
                             newServer.DBReg2 = sqlReader.GetString(cgDBReg2);
                             newServer.CertFindType = sqlReader.GetInt32(cgCertFindType);
@@ -436,7 +436,7 @@ namespace MFTUtil
                                 }
                             }
                             newServer.CertMatchValue = sqlReader.GetString(cgCertMatchValue);
-                            newServer.MaxFileCopies = (short)sqlReader.GetInt16(cgMaxFileCopies);
+                            newServer.MaxFileCopies = sqlReader.GetInt16(cgMaxFileCopies);
                             newServer.MaxDiskBusy = sqlReader.GetFloat(cgMaxDiskBusy);
                         }
                         else
@@ -494,7 +494,7 @@ namespace MFTUtil
                         // Keyed by the old ServerId. Before release 33 cgOldServerId is never
                         // read, so it stays 0 and a second row would throw on the duplicate key. A
                         // duplicate old id in the source also throws and aborts the whole step.
-                        m_MigratedServers.Add((int)cgOldServerId, newServer);
+                        m_MigratedServers.Add(cgOldServerId, newServer);
                     }
                 }
 
@@ -642,15 +642,15 @@ namespace MFTUtil
                     }
 
                     newAgentConfig.AgentId = serverToSet.ServerId;
-                    newAgentConfig.PortNumber = (int)sqlReader.GetInt32(cgIndexPortNumber);
+                    newAgentConfig.PortNumber = sqlReader.GetInt32(cgIndexPortNumber);
                     // Before release 80, port 9033 is stored as 0. The value 0 is kept as it is.
                     if (m_SourceDBVersion < 80 && newAgentConfig.PortNumber == 9033)
                     {
                         newAgentConfig.PortNumber = 0;
                     }
-                    newAgentConfig.BindingType = (int)sqlReader.GetInt32(cgIndexBindingType);
-                    newAgentConfig.EncryptionType = (int)sqlReader.GetInt32(cgIndexEncryptionType);
-                    newAgentConfig.Flags = (int)sqlReader.GetInt32(cgIndexFlags);
+                    newAgentConfig.BindingType = sqlReader.GetInt32(cgIndexBindingType);
+                    newAgentConfig.EncryptionType = sqlReader.GetInt32(cgIndexEncryptionType);
+                    newAgentConfig.Flags = sqlReader.GetInt32(cgIndexFlags);
 
                     // Before release 80, a config already using the default encryption type is
                     // marked with Flags bit 64. This stops the loop below from generating a
@@ -678,7 +678,7 @@ namespace MFTUtil
                         var iTimeout = 0;
                         if (m_SourceDBVersion >= 74)
                         {
-                            iTimeout = (int)sqlReader.GetInt32(cgIndexTimeoutSeconds);
+                            iTimeout = sqlReader.GetInt32(cgIndexTimeoutSeconds);
                         }
 
                         double catbvi_LimitBytesPerMS = 0;
@@ -971,7 +971,7 @@ namespace MFTUtil
                         newRoutingId = newRoutingServer.ServerId;
                     }
 
-                    var cgursOldConfigId = (string)sqlReader.GetString(cgIndexAgentConfigId);
+                    var cgursOldConfigId = sqlReader.GetString(cgIndexAgentConfigId);
                     AgentConfig newConfig = null;
                     if (!m_MigratedV8AgentConfigs.TryGetValue(cgursOldConfigId, out newConfig))
                     {

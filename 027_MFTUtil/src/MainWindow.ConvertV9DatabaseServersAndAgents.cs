@@ -70,7 +70,7 @@ namespace MFTUtil
                     var intervalSet = mftEnt.IntervalSets.Where(fn => fn.IntervalSetId != Guid.Empty).FirstOrDefault();
                     if (intervalSet != null)
                     {
-                        Globals.g_AlwaysOnIntervalSetId = (Guid)intervalSet.IntervalSetId;
+                        Globals.g_AlwaysOnIntervalSetId = intervalSet.IntervalSetId;
                     }
                 }
                 // These steps depend on each other through shared state. ConvertV9Servers sets
@@ -328,7 +328,7 @@ namespace MFTUtil
                             0,
                             0,
                             DesktopRootNodeTypes.NoSpecialNode,
-                            (Guid)desf.DesktopFolderId,
+                            desf.DesktopFolderId,
                             Guid.Empty,
                             0,
                             Guid.Empty,
