@@ -377,11 +377,11 @@ namespace MFTDesktop
       {
          get
          {
-            // Browsing is offered only for Windows file system paths and storage types 2 and 6,
+            // Browsing is offered only for Windows file system, Azure and Amazon paths,
             // and only while root properties may be changed.
             bool bValue = AllowRootPropertyChange && (m_StorageType == MFTEnums.StorageTypes.Windows_FileSystem
-               || m_StorageType == (MFTEnums.StorageTypes)2
-               || m_StorageType == (MFTEnums.StorageTypes)6);
+               || m_StorageType == MFTEnums.StorageTypes.Azure
+               || m_StorageType == MFTEnums.StorageTypes.Amazon);
             return bValue;
          }
       }
@@ -1749,7 +1749,7 @@ namespace MFTDesktop
 
             // The volume path is kept on the volume; the root keeps the rest, as SetOriginalValues reads it.
             string EntityPath = m_Path ?? "";
-            if (m_Volume is object && (m_StorageType == 0 || (int)m_StorageType == 6 || (int)m_StorageType == 2)
+            if (m_Volume is object && (m_StorageType == MFTEnums.StorageTypes.Windows_FileSystem || m_StorageType == MFTEnums.StorageTypes.Amazon || m_StorageType == MFTEnums.StorageTypes.Azure)
                && EntityPath.StartsWith(m_Volume.VolumePath ?? "", StringComparison.InvariantCultureIgnoreCase))
                EntityPath = EntityPath.Substring((m_Volume.VolumePath ?? "").Length);
             if ((int)m_StorageType == 1 || (int)m_StorageType == 8)
