@@ -13,7 +13,7 @@ using SPIStdBaseWLib;
 using SPIStdEnumLib;
 using Xunit;
 
-// Job A1: the agent's start-up (StartupThread) on a configuration file of its own, listening on a
+// The agent's start-up (StartupThread) on a configuration file of its own, listening on a
 // free local port, opens services that answer; OnStop (Stop under Mono) disposes them.
 public class AgentStartupTests
 {
