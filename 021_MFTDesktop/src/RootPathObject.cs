@@ -1749,10 +1749,10 @@ namespace MFTDesktop
 
             // The volume path is kept on the volume; the root keeps the rest, as SetOriginalValues reads it.
             string EntityPath = m_Path ?? "";
-            if (m_Volume is object && (m_StorageType == 0 || (int)m_StorageType == 6 || (int)m_StorageType == 2)
+            if (m_Volume is object && (m_StorageType == MFTEnums.StorageTypes.Windows_FileSystem || m_StorageType == MFTEnums.StorageTypes.AmazonS3 || m_StorageType == MFTEnums.StorageTypes.AzureBlob)
                && EntityPath.StartsWith(m_Volume.VolumePath ?? "", StringComparison.InvariantCultureIgnoreCase))
                EntityPath = EntityPath.Substring((m_Volume.VolumePath ?? "").Length);
-            if ((int)m_StorageType == 1 || (int)m_StorageType == 8)
+            if (m_StorageType == MFTEnums.StorageTypes.FTP || (int)m_StorageType == 8)
                EntityPath = EntityPath.Replace(@"/", @"\");
 
             m_RootPathEntity.VolumeId = m_VolumeId;
