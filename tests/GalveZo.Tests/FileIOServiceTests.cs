@@ -49,11 +49,11 @@ public class FileIOServiceFixture : IDisposable
 
 public class FileIOServiceTests : IClassFixture<FileIOServiceFixture>
 {
-    private readonly FileIOServiceFixture m_Fx;
+    private readonly FileIOServiceFixture m_Fixture;
 
-    public FileIOServiceTests(FileIOServiceFixture Fx)
+    public FileIOServiceTests(FileIOServiceFixture Fixture)
     {
-        m_Fx = Fx;
+        m_Fixture = Fixture;
     }
 
     // A request with a source path (index 0) and one destination path (index 1).
@@ -71,7 +71,7 @@ public class FileIOServiceTests : IClassFixture<FileIOServiceFixture>
     private ActionPath Run(FileTaskRequest Request)
     {
         Request.OriginComServerName = Request.ComServerName;
-        m_Fx.Service.FileIORequest(Request);
+        m_Fixture.Service.FileIORequest(Request);
         Assert.True(SpinWait.SpinUntil(() => (Request.Flags2 & FileTaskRequest.RequestFlags2.ProcessReceivedResultFromRemoteHost) != 0, 30000));
         return Request.ActionPaths[1];
     }
@@ -79,12 +79,12 @@ public class FileIOServiceTests : IClassFixture<FileIOServiceFixture>
     [Fact]
     public void FolderCopyWritesEveryFileWithStatistics()
     {
-        string Src = m_Fx.Folder + "src/", Dst = m_Fx.Folder + "dst/";
+        string Src = m_Fixture.Folder + "src/", Dst = m_Fixture.Folder + "dst/";
         Directory.CreateDirectory(Src);
         File.WriteAllText(Src + "a.txt", "alpha");
         File.WriteAllBytes(Src + "b.bin", Enumerable.Range(0, 200000).Select(i => (byte)i).ToArray());
 
-        ActionPath Folder = Run(NewRequest(FileTaskRequest.ActionRequests.Copy, m_Fx.Folder, m_Fx.Folder, "dst", true, ActionPath.ActionResults.NoAction));
+        ActionPath Folder = Run(NewRequest(FileTaskRequest.ActionRequests.Copy, m_Fixture.Folder, m_Fixture.Folder, "dst", true, ActionPath.ActionResults.NoAction));
         Assert.Equal(ActionPath.ActionResults.Success, Folder.ActionResult);
         Assert.Equal(1, Folder.CopyStats.NumFolders);
         Assert.True(Directory.Exists(Dst));
@@ -102,7 +102,7 @@ public class FileIOServiceTests : IClassFixture<FileIOServiceFixture>
     [Fact]
     public void CopyToRemoteDestinationGoesThroughTheNetwork()
     {
-        string Src = m_Fx.Folder + "rs/", Dst = m_Fx.Folder + "rd/";
+        string Src = m_Fixture.Folder + "rs/", Dst = m_Fixture.Folder + "rd/";
         Directory.CreateDirectory(Src);
         Directory.CreateDirectory(Dst);
         File.WriteAllBytes(Src + "r.bin", Enumerable.Range(0, 300000).Select(i => (byte)(i * 3)).ToArray());
@@ -120,7 +120,7 @@ public class FileIOServiceTests : IClassFixture<FileIOServiceFixture>
     [Fact]
     public void RemoteDeltaCopySendsOnlyTheBlockThatDiffers()
     {
-        string Src = m_Fx.Folder + "es/", Dst = m_Fx.Folder + "ed/";
+        string Src = m_Fixture.Folder + "es/", Dst = m_Fixture.Folder + "ed/";
         Directory.CreateDirectory(Src);
         Directory.CreateDirectory(Dst);
         byte[] Source = Enumerable.Range(0, 10 * 4096 + 100).Select(i => (byte)(i * 13 + i / 4096)).ToArray();
@@ -143,7 +143,7 @@ public class FileIOServiceTests : IClassFixture<FileIOServiceFixture>
     [Fact]
     public void DeltaCopyOverLongerSeedYieldsSourceFile()
     {
-        string Src = m_Fx.Folder + "ds/", Dst = m_Fx.Folder + "dd/";
+        string Src = m_Fixture.Folder + "ds/", Dst = m_Fixture.Folder + "dd/";
         Directory.CreateDirectory(Src);
         Directory.CreateDirectory(Dst);
         File.WriteAllBytes(Src + "x.bin", Enumerable.Range(0, 150000).Select(i => (byte)(i * 7)).ToArray());
@@ -158,28 +158,28 @@ public class FileIOServiceTests : IClassFixture<FileIOServiceFixture>
     [Fact]
     public void HashRequestReturnsFileHash()
     {
-        File.WriteAllText(m_Fx.Folder + "h.txt", "hash me");
-        ActionPath Dest = Run(NewRequest(FileTaskRequest.ActionRequests.FileUtility, m_Fx.Folder, m_Fx.Folder, "h.txt", false, ActionPath.ActionResults.Pending));
+        File.WriteAllText(m_Fixture.Folder + "h.txt", "hash me");
+        ActionPath Dest = Run(NewRequest(FileTaskRequest.ActionRequests.FileUtility, m_Fixture.Folder, m_Fixture.Folder, "h.txt", false, ActionPath.ActionResults.Pending));
         Assert.Equal(ActionPath.ActionResults.Success, Dest.ActionResult);
         using (var Sha1 = System.Security.Cryptography.SHA1.Create())
-            Assert.Equal(Sha1.ComputeHash(File.ReadAllBytes(m_Fx.Folder + "h.txt")), Dest.CopyStats.HashValue);
+            Assert.Equal(Sha1.ComputeHash(File.ReadAllBytes(m_Fixture.Folder + "h.txt")), Dest.CopyStats.HashValue);
     }
 
     [Fact]
     public void CopyOfMissingSourceFails()
     {
-        ActionPath Dest = Run(NewRequest(FileTaskRequest.ActionRequests.Copy, m_Fx.Folder, m_Fx.Folder + "out/", "none.txt", false, ActionPath.ActionResults.NoAction));
+        ActionPath Dest = Run(NewRequest(FileTaskRequest.ActionRequests.Copy, m_Fixture.Folder, m_Fixture.Folder + "out/", "none.txt", false, ActionPath.ActionResults.NoAction));
         Assert.Equal(ActionPath.ActionResults.Failure, Dest.ActionResult);
-        Assert.False(File.Exists(m_Fx.Folder + "out/none.txt"));
+        Assert.False(File.Exists(m_Fixture.Folder + "out/none.txt"));
     }
 
     [Fact]
     public void DeleteRequestRemovesFolderAndContents()
     {
-        string Target = m_Fx.Folder + "gone/";
+        string Target = m_Fixture.Folder + "gone/";
         Directory.CreateDirectory(Target + "sub");
         File.WriteAllText(Target + "sub/c.txt", "c");
-        var Request = NewRequest(FileTaskRequest.ActionRequests.Delete, m_Fx.Folder, m_Fx.Folder, "gone", true, ActionPath.ActionResults.NoAction);
+        var Request = NewRequest(FileTaskRequest.ActionRequests.Delete, m_Fixture.Folder, m_Fixture.Folder, "gone", true, ActionPath.ActionResults.NoAction);
         Request.ActionPaths[1].Flags |= ActionPath.ActionPathFlags.DeleteContents;
         ActionPath Dest = Run(Request);
         Assert.Equal(ActionPath.ActionResults.Success, Dest.ActionResult);
@@ -189,50 +189,50 @@ public class FileIOServiceTests : IClassFixture<FileIOServiceFixture>
     [Fact]
     public void RenameRequestRefusedWhenNewNameExists()
     {
-        File.WriteAllText(m_Fx.Folder + "old.txt", "old");
-        File.WriteAllText(m_Fx.Folder + "taken.txt", "taken");
-        var Request = NewRequest(FileTaskRequest.ActionRequests.Rename, m_Fx.Folder, m_Fx.Folder, "old.txt", false, ActionPath.ActionResults.Incomplete);
+        File.WriteAllText(m_Fixture.Folder + "old.txt", "old");
+        File.WriteAllText(m_Fixture.Folder + "taken.txt", "taken");
+        var Request = NewRequest(FileTaskRequest.ActionRequests.Rename, m_Fixture.Folder, m_Fixture.Folder, "old.txt", false, ActionPath.ActionResults.Incomplete);
         Request.ActionPaths[1].NewFileName = "taken.txt";
         Request.TaskQueueTime = DateTime.UtcNow.AddMinutes(-1);
         ActionPath Dest = Run(Request);
         Assert.Equal(ActionPath.ActionResults.Failure, Dest.ActionResult);
         Assert.Equal(SPIBase.EventCategory.ERR_FILE, Dest.ResultExData.EventCategory);
-        Assert.Equal("old", File.ReadAllText(m_Fx.Folder + "old.txt"));
-        Assert.Equal("taken", File.ReadAllText(m_Fx.Folder + "taken.txt"));
+        Assert.Equal("old", File.ReadAllText(m_Fixture.Folder + "old.txt"));
+        Assert.Equal("taken", File.ReadAllText(m_Fixture.Folder + "taken.txt"));
     }
 
     [Fact]
     public void AlterRenamesReadOnlyFile()
     {
-        File.WriteAllText(m_Fx.Folder + "ro.txt", "ro");
-        File.SetAttributes(m_Fx.Folder + "ro.txt", FileAttributes.ReadOnly);
-        var Request = NewRequest(FileTaskRequest.ActionRequests.Alter, m_Fx.Folder, m_Fx.Folder, "ro.txt", false, ActionPath.ActionResults.NoAction);
+        File.WriteAllText(m_Fixture.Folder + "ro.txt", "ro");
+        File.SetAttributes(m_Fixture.Folder + "ro.txt", FileAttributes.ReadOnly);
+        var Request = NewRequest(FileTaskRequest.ActionRequests.Alter, m_Fixture.Folder, m_Fixture.Folder, "ro.txt", false, ActionPath.ActionResults.NoAction);
         Request.ActionPaths[1].NewFileName = "ro2.txt";
         Request.ActionPaths[1].SuperOpenParams.CurIOAttributes = FileAttributes.ReadOnly;
         Request.ActionPaths[1].SuperOpenParams.NewIOAttributes = FileAttributes.Normal;
         ActionPath Dest = Run(Request);
         Assert.NotEqual(ActionPath.ActionResults.Failure, Dest.ActionResult);
-        Assert.False(File.Exists(m_Fx.Folder + "ro.txt"));
-        Assert.Equal("ro", File.ReadAllText(m_Fx.Folder + "ro2.txt"));
+        Assert.False(File.Exists(m_Fixture.Folder + "ro.txt"));
+        Assert.Equal("ro", File.ReadAllText(m_Fixture.Folder + "ro2.txt"));
     }
 
     [Fact]
     public void PathInfoRequestReturnsParsedPath()
     {
-        var Request = NewRequest(FileTaskRequest.ActionRequests.PathInfo, m_Fx.Folder, m_Fx.Folder, "", false, ActionPath.ActionResults.NoAction);
-        Request.PathRequest = new MELRADEXPathRequest { FilePath = m_Fx.Folder + "p.txt" };
+        var Request = NewRequest(FileTaskRequest.ActionRequests.PathInfo, m_Fixture.Folder, m_Fixture.Folder, "", false, ActionPath.ActionResults.NoAction);
+        Request.PathRequest = new MELRADEXPathRequest { FilePath = m_Fixture.Folder + "p.txt" };
         Run(Request);
         Assert.Null(Request.ex);
-        Assert.Equal(m_Fx.Folder + "p.txt", Request.PathRequest.FilePathInfo.FullPath);
+        Assert.Equal(m_Fixture.Folder + "p.txt", Request.PathRequest.FilePathInfo.FullPath);
     }
 
     [Fact]
     public void BrowseReplyListsFolderPageByPage()
     {
-        string Dir = m_Fx.Folder + "browse/";
+        string Dir = m_Fixture.Folder + "browse/";
         Directory.CreateDirectory(Dir + "child");
         File.WriteAllText(Dir + "f.txt", "f");
-        SPIBase cSPI = m_Fx.cSPI;
+        SPIBase cSPI = m_Fixture.cSPI;
         BrowseRequest Reply = null;
         var Browse = new MELRADEXBrowseLib.Browse(ref cSPI, r => Reply = r);
 
