@@ -1752,7 +1752,7 @@ namespace MFTDesktop
             if (m_Volume is object && (m_StorageType == MFTEnums.StorageTypes.Windows_FileSystem || m_StorageType == MFTEnums.StorageTypes.Amazon || m_StorageType == MFTEnums.StorageTypes.Azure)
                && EntityPath.StartsWith(m_Volume.VolumePath ?? "", StringComparison.InvariantCultureIgnoreCase))
                EntityPath = EntityPath.Substring((m_Volume.VolumePath ?? "").Length);
-            if ((int)m_StorageType == 1 || (int)m_StorageType == 8)
+            if (m_StorageType == MFTEnums.StorageTypes.FTP || (int)m_StorageType == 8)
                EntityPath = EntityPath.Replace(@"/", @"\");
 
             m_RootPathEntity.VolumeId = m_VolumeId;
