@@ -25,14 +25,14 @@ public class HomePageTests
         lConfig.SaveConfiguration(lFolder);
 
         string lSite = AppDomain.CurrentDomain.BaseDirectory;
-        while (!File.Exists(Path.Combine(lSite, "012_ASP", "serve.sh")))
+        while (!File.Exists(Path.Combine(lSite, "StatusWeb", "serve.sh")))
             lSite = Path.GetDirectoryName(lSite.TrimEnd('/'));
         var lListener = new TcpListener(IPAddress.Loopback, 0);
         lListener.Start();
         int lPort = ((IPEndPoint)lListener.LocalEndpoint).Port;
         lListener.Stop();
 
-        var lStart = new ProcessStartInfo("bash", $"\"{Path.Combine(lSite, "012_ASP", "serve.sh")}\" 127.0.0.1 {lPort}")
+        var lStart = new ProcessStartInfo("bash", $"\"{Path.Combine(lSite, "StatusWeb", "serve.sh")}\" 127.0.0.1 {lPort}")
         {
             UseShellExecute = false,
             RedirectStandardOutput = true,
