@@ -39,7 +39,7 @@ namespace MFTDesktop
         {
             get
             {
-                string spilocalvarRetVal = null;
+                string RetVal = null;
                 string serverName = "";
                 if (this.RootPathReference.StorageType == (int)SPIStdEnumLib.MFTEnums.StorageTypes.FTP
                     || this.RootPathReference.StorageType == (int)SPIStdEnumLib.MFTEnums.StorageTypes.FTPS)
@@ -50,8 +50,8 @@ namespace MFTDesktop
                     else
                         serverName = string.Format("ftp://{0}", this.ServerName);
 
-                    spilocalvarRetVal = string.Format("{0}{1}{2}", serverName, this.VolumePath, this.RootPathReference.Path);
-                    spilocalvarRetVal = spilocalvarRetVal.Replace("\\", "/");
+                    RetVal = string.Format("{0}{1}{2}", serverName, this.VolumePath, this.RootPathReference.Path);
+                    RetVal = RetVal.Replace("\\", "/");
                 }
                 else
                 {
@@ -60,9 +60,9 @@ namespace MFTDesktop
                     else
                         serverName = string.Format("[{0}]", this.ServerName);
 
-                    spilocalvarRetVal = string.Format("{0} {1}{2}", serverName, this.VolumePath, this.RootPathReference.Path);
+                    RetVal = string.Format("{0} {1}{2}", serverName, this.VolumePath, this.RootPathReference.Path);
                 }
-                return spilocalvarRetVal;
+                return RetVal;
             }
 
         }

@@ -81,10 +81,10 @@ namespace MFTDesktop
         {
             // Starts at 0 so the finally block still has a value to pass to SPIExit if SPIEnter
             // throws.
-            int spilocalvar_SPIEnter_Result = 0;
+            int RoutineIdx = 0;
             try
             {
-                spilocalvar_SPIEnter_Result = SPIBaseSource.cSPI.SPIEnter(ModuleName + ".ScheduleStartWindow_Loaded", LandaRia.SPIBase.EnterExitTraceLevels.Normal);
+                RoutineIdx = SPIBaseSource.cSPI.SPIEnter(ModuleName + ".ScheduleStartWindow_Loaded", LandaRia.SPIBase.EnterExitTraceLevels.Normal);
 
                 Icon = Globals.g_MainWindow.Icon;
 
@@ -103,7 +103,7 @@ namespace MFTDesktop
             }
             finally
             {
-                SPIBaseSource.cSPI.SPIExit(spilocalvar_SPIEnter_Result);
+                SPIBaseSource.cSPI.SPIExit(RoutineIdx);
             }
         }
         #region Button Clicks

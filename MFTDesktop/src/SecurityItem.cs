@@ -39,10 +39,10 @@ namespace MFTDesktop
         /// </summary>
         public static void SignalSecurityChange()
         {
-            int spilocalvar_SPIEnter_Result = 0;
+            int RoutineIdx = 0;
             try
             {
-                spilocalvar_SPIEnter_Result = SPIBaseSource.cSPI.SPIEnter(ModuleName + "." + System.Reflection.MethodBase.GetCurrentMethod().Name,
+                RoutineIdx = SPIBaseSource.cSPI.SPIEnter(ModuleName + "." + System.Reflection.MethodBase.GetCurrentMethod().Name,
                         LandaRia.SPIBase.EnterExitTraceLevels.Normal);
 
                 Globals.g_ObjSecurity.NeedReloadOfTables(true, false);
@@ -71,7 +71,7 @@ namespace MFTDesktop
             }
             finally
             {
-                SPIBaseSource.cSPI.SPIExit(spilocalvar_SPIEnter_Result);
+                SPIBaseSource.cSPI.SPIExit(RoutineIdx);
             }
 
         }
@@ -698,9 +698,9 @@ namespace MFTDesktop
         {
             try
             {
-                using (MFTEntitiesWrapper spilocalvar_MftEntitiesWrapper = Globals.g_cMFTDb.CreateMftEntitiesWrapper(IsolationLevel.ReadCommitted, 0, false))
+                using (MFTEntitiesWrapper wrapper = Globals.g_cMFTDb.CreateMftEntitiesWrapper(IsolationLevel.ReadCommitted, 0, false))
                 {
-                    MftEntities context = spilocalvar_MftEntitiesWrapper.MFTEntities;
+                    MftEntities context = wrapper.MFTEntities;
 
                     // The entity comes from outside this context, so it must be attached before
                     // Entity Framework will remove it.
@@ -725,10 +725,10 @@ namespace MFTDesktop
         /// </summary>
         public void ApplyUpdates(MftEntities PassedContext)
         {
-            int spilocalvar_SPIEnter_Result = 0;
+            int RoutineIdx = 0;
             try
             {
-                spilocalvar_SPIEnter_Result = SPIBaseSource.cSPI.SPIEnter(ModuleName + "." + System.Reflection.MethodBase.GetCurrentMethod().Name,
+                RoutineIdx = SPIBaseSource.cSPI.SPIEnter(ModuleName + "." + System.Reflection.MethodBase.GetCurrentMethod().Name,
                     LandaRia.SPIBase.EnterExitTraceLevels.Normal);
 
                 // The item was added and then deleted before saving, so there is no stored row and
@@ -773,7 +773,7 @@ namespace MFTDesktop
             }
             finally
             {
-                SPIBaseSource.cSPI.SPIExit(spilocalvar_SPIEnter_Result);
+                SPIBaseSource.cSPI.SPIExit(RoutineIdx);
             }
         }
 
@@ -788,7 +788,7 @@ namespace MFTDesktop
             Guid DesktopFolderId, Guid ServerFolderId, Guid RuleSetId,
             Guid RootPathId, Guid ScheduleId)
         {
-            SecurityItem spilocalvar_RetVal = null;
+            SecurityItem RetVal = null;
             try
             {
                 MFTDbHubLib.Security NewSecurityEntity = new MFTDbHubLib.Security();
@@ -816,14 +816,14 @@ namespace MFTDesktop
                 // The clone keeps this item's parent object, so its ParentFolderType and
                 // permission rows follow the source's parent rather than the object named by the
                 // ids.
-                spilocalvar_RetVal = new SecurityItem(NewSecurityEntity, false, true, this.m_ParentObject);
+                RetVal = new SecurityItem(NewSecurityEntity, false, true, this.m_ParentObject);
             }
             catch (Exception ex)
             {
                 Globals.g_WPFThemes.DebugNotify(ex);
             }
 
-            return spilocalvar_RetVal;
+            return RetVal;
         }
     }
 
