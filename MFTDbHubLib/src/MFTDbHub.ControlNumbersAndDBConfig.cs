@@ -18,9 +18,6 @@ namespace MFTDbHubLib
 {
   public partial class MFTDbHub
   {
-    private readonly System.Threading.SemaphoreSlim ControlNumIncrement_LockTask =
-        new System.Threading.SemaphoreSlim ( 1 , 1 ) ;
-
     private async Task ExecuteSQLScriptAsync ( string SQLScript ,
         MftEntities EntitiesContext )
     {
@@ -149,7 +146,7 @@ namespace MFTDbHubLib
         // The semaphore serializes allocation inside this process and is released in finally on every
         // path, including the early return. Across processes the conditional update below does the
         // guarding.
-        await ControlNumIncrement_LockTask.WaitAsync() ;
+        await ControlNumIncrement_LockDB.WaitAsync() ;
 
         RoutineIdx =
             SPIBaseSource.cSPI.SPIEnter ( ModuleName +
@@ -325,7 +322,7 @@ namespace MFTDbHubLib
         }
 
         SPIBaseSource.cSPI.SPIExit ( RoutineIdx ) ;
-        ControlNumIncrement_LockTask.Release() ;
+        ControlNumIncrement_LockDB.Release() ;
       }
 
       return Response ;
@@ -369,8 +366,7 @@ namespace MFTDbHubLib
 
       try
       {
-        ControlNumIncrement_LockDB.WaitOne() ;
-        ControlNumIncrement_LockTask.Wait() ;
+        ControlNumIncrement_LockDB.Wait() ;
 
         RoutineIdx =
             SPIBaseSource.cSPI
@@ -521,8 +517,7 @@ namespace MFTDbHubLib
         }
 
         SPIBaseSource.cSPI.SPIExit ( RoutineIdx ) ;
-        ControlNumIncrement_LockTask.Release() ;
-        ControlNumIncrement_LockDB.ReleaseMutex() ;
+        ControlNumIncrement_LockDB.Release() ;
       }
 
       return Response ;

@@ -29,7 +29,7 @@ namespace MFTDbHubLib
         private string ModuleName = "MFTDbHub";
 
         public Dictionary<int, MFTDBHistory> MFTDbHistoryDictionary = new Dictionary<int, MFTDBHistory>();
-        private Mutex ControlNumIncrement_LockDB = new Mutex();
+        private SemaphoreSlim ControlNumIncrement_LockDB = new SemaphoreSlim(1, 1);
         private Dictionary<long, Guid> BuildDBConfigDataset_SavedServiceConfigIds = new Dictionary<long, Guid>();
 
         private string DBProviderName { get; set; } = "System.Data.SqlClient";
