@@ -683,14 +683,7 @@ namespace TallaRen
 
             else if (ex is TimeoutException | TimeoutSeconds > 0)
             {
-                if (ex is TimeoutException)
-                {
-                    ExConnect.EventCategory = SPIBase.EventCategory.Timeout;
-                }
-                else
-                {
-                    ExConnect.EventCategory = SPIBase.EventCategory.Timeout;
-                }
+                ExConnect.EventCategory = SPIBase.EventCategory.Timeout;
                 // Minutes use integer division, so 300 s reads "5 minutes" and 150 s reads "2
                 // minutes". Below 120 s it reads in seconds, for example "90 seconds".
                 if (TimeoutSeconds >= 2 * 60)
