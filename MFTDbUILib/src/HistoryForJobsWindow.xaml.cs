@@ -1556,6 +1556,12 @@ namespace MFTDbUILib
                {
                   return false;
                }
+               // DelayedStateScans are found through their QueuedStateScans, so they go first.
+               m_BusyAction = string.Format("Deleting DelayedStateScans from {0} database for {1}...", DBDescription, JobName);
+               UpdateProgressMessage(0, Guid.Empty);
+               await cHistDB.ExecuteSqlCommandAsync(HistContext,
+                  "Delete ds from DelayedStateScans as ds left join QueuedStateScans as qss on ds.StateScanId = qss.StateScanId Where qss.RuleSetId=@P0 ",
+                  RuleSetId);
                m_BusyAction = string.Format("Deleting QueuedStateScans from {0} database for {1}...", DBDescription, JobName);
                UpdateProgressMessage(0, Guid.Empty);
                await cHistDB.ExecuteSqlCommandAsync(HistContext, "Delete QueuedStateScans Where RuleSetId=@P0 ", RuleSetId);
@@ -1566,11 +1572,6 @@ namespace MFTDbUILib
                {
                   return false;
                }
-               m_BusyAction = string.Format("Deleting DelayedStateScans from {0} database for {1}...", DBDescription, JobName);
-               UpdateProgressMessage(0, Guid.Empty);
-               await cHistDB.ExecuteSqlCommandAsync(HistContext,
-                  "Delete ds from DelayedStateScans as ds left join QueuedStateScans as qss on ds.StateScanId = qss.StateScanId Where qss.RuleSetId=@P0 ",
-                  RuleSetId);
                foreach (var RootPathId in RootPathIdsForJob)
                {
                   if (m_BusyCancelRequested || cSPI.SPI_TerminateProgram)
