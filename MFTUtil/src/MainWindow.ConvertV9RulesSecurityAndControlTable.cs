@@ -159,13 +159,14 @@ namespace MFTUtil
                     tr.RuleId = Guid.NewGuid();
                     tr.RuleSetId = rs.RuleSetId;
                     tr.RuleNumber = trn.OldRuleNumber;
-                    // Method mapping: the Put and Get variants all become COPY, Move, Backup and
-                    // OpenPGP_ONLY map one to one, and anything else is logged and the rule
-                    // dropped before any fields are read.
+                    // Method mapping: the Put and Get variants and MirrorStorageOnce all become COPY,
+                    // Move, Backup and OpenPGP_ONLY map one to one, and anything else is logged and
+                    // the rule dropped before any fields are read.
                     switch(hMethod)
                     {
                         case SureSyncEnums.RuleMethods.PutStorage:
                         case SureSyncEnums.RuleMethods.PutUpdate:
+                        case SureSyncEnums.RuleMethods.MirrorStorageOnce:
                         case SureSyncEnums.RuleMethods.GetBackup:
                         case SureSyncEnums.RuleMethods.GetUpdate:
                         case SureSyncEnums.RuleMethods.GetRefreshOnly:
@@ -216,9 +217,6 @@ namespace MFTUtil
                     bool newUseRightsFile = false;
                     bool newPreserveLocalAccess = false;
 
-                    // MirrorStorageOnce is tested here, but the method switch above sends it to
-                    // the default branch and continues. So this branch and the PutUpdate-style
-                    // handling below never run for it in this loop.
                     if(hMethod == SureSyncEnums.RuleMethods.GetUpdate)
                     {
                         tr.Flags2 |= (int)Rule.OptionFlags2.USE_METADATA;
