@@ -228,15 +228,13 @@ namespace MFTUtil
                         RuleNumber = nRuleNumber
                     };
 
-                    // The old Synchronize method has no case in this switch, so it falls to the
-                    // default branch and is skipped. Because of that, the Synchronize branches
-                    // further down are never reached in this method.
                     switch (enMethod)
                     {
                         case SureSyncEnums.RuleMethods.Mirror:
                         case SureSyncEnums.RuleMethods.Backup:
                         case SureSyncEnums.RuleMethods.Move:
                         case SureSyncEnums.RuleMethods.LookFor:
+                        case SureSyncEnums.RuleMethods.Synchronize:
                         case SureSyncEnums.RuleMethods.MirrorDelete:
                             NewRule.Method = (short)MFTEnums.RuleMethods.Transfer;
                             break;
