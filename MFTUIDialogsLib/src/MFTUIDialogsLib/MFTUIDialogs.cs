@@ -121,13 +121,13 @@ namespace MFTUIDialogsLib
                         }
                         break;
 
-                    case SPIEnums.JobObjectStatus.Disabled:
+                    case SPIEnums.JobObjectStatus.ActionsAreBlocked:
                         mb.EnableVisibility = System.Windows.Visibility.Visible;
                         mb.btnDisable.IsDefault = false;
                         mb.DisableActionsVisibility = System.Windows.Visibility.Collapsed;
                         break;
 
-                    case SPIEnums.JobObjectStatus.ActionsAreBlocked:
+                    case SPIEnums.JobObjectStatus.Disabled:
                         mb.DisableVisibility = System.Windows.Visibility.Collapsed;
                         mb.EnableVisibility = System.Windows.Visibility.Visible;
                         mb.btnDisableActions.Content = "Enable, but block actions";
