@@ -31,13 +31,13 @@ namespace MFTUIDialogsLib
         private const string ModuleName = "RuleSetEnableDisableWindow";
 
         internal string StatusIconName { get; set; }
-        internal string StatusDescription { get; set; }
+        public string StatusDescription { get; set; }
         /// <summary>
         /// Looks up a resource named by StatusIconName in the application resources; null or empty
         /// name gives null, so the header shows no icon. A name that is not a Viewbox resource
         /// makes the cast throw.
         /// </summary>
-        internal Viewbox StatusImage
+        public Viewbox StatusImage
         {
             get
             {
