@@ -289,8 +289,8 @@ namespace MFTDesktop
         /// <summary>
         /// Effective rights of the current user for this node, cached until EntityUpdated clears
         /// _PermissionsSet. Most node types copy their parent's rights, so computing them walks up
-        /// the tree, and every such node needs a parent. A node type with no branch below keeps
-        /// whatever _Permissions already holds, which is no rights on a fresh node.
+        /// the tree, and every such node needs a parent. A node type with no branch below has no
+        /// rights.
         /// </summary>
         public SPIEnums.PermissionGrantedFlags Permissions
         {
@@ -298,6 +298,9 @@ namespace MFTDesktop
             {
                 if (!_PermissionsSet) 
                 {
+                    // Each computation starts from no rights, so a right revoked since the last
+                    // one is not ORed back in by the branches below.
+                    _Permissions = SPIEnums.PermissionGrantedFlags.None;
                     // Root nodes of the listed categories have their own security entry. Any other
                     // root, such as the RootPaths, Rules or AlertFilters roots under a job, or the
                     // volume and connection roots under a computer, takes its parent's rights.
