@@ -948,9 +948,14 @@ namespace MFTDesktop
 					sc.ServiceName = ServiceName;
 
 					// Status is refreshed on each pass. Continue and Start only send a request,
-					// and the next pass checks the result.
+					// and the next pass checks the result after a pause. A service not running
+					// within five minutes ends the attempt with false.
+					DateTime dTimeout = DateTime.UtcNow.AddMinutes( 5 );
 					while( true )
 					{
+						if ( DateTime.UtcNow > dTimeout )
+							return bSuccess;
+
 						sc.Refresh();
 
 						try
@@ -993,6 +998,7 @@ namespace MFTDesktop
 							// with false.
 							return bSuccess;
 						}
+						Thread.Sleep(500);
 					} 
 				}
 				// This is reached only by the break on Running, so true means the service was seen
