@@ -232,6 +232,7 @@ namespace MFTDesktop
             // here.
             int TraceValue = 0;
             MFTEntitiesWrapper EntitiesWrapper = null;
+            bool bApplied = false;
 
             try 
             {
@@ -325,6 +326,7 @@ namespace MFTDesktop
                 {
                     Globals.g_cMFTDb.SaveChanges(Context);
                 }
+                bApplied = true;
 
                 // Re-reading from the entity normalises the edited values through the seconds
                 // conversion, so the object now matches what was stored.
@@ -345,9 +347,12 @@ namespace MFTDesktop
                     EntitiesWrapper.Dispose();
                     EntitiesWrapper = null;
                 }
-                // Cleared even when the save throws, so a retry attaches the entity instead of
-                // adding it a second time.
-                AsWizard = false;
+                // Wizard mode is kept while validation errors remain or the save failed, so the
+                // next attempt still adds the new interval instead of attaching it.
+                if (HasErrors==false && bApplied)
+                {
+                    AsWizard = false;
+                }
                 OnPropertyChanged("HasChanges",true);
                 SPIBaseSource.cSPI.SPIExit(TraceValue);
             }
