@@ -1226,26 +1226,27 @@ namespace MFTDesktop
                             // Each branch below compares end times against 86400 seconds, one full
                             // day, to tell intervals that run past midnight from those that end on
                             // their start day. A stored end time of 93600 means 02:00 on the
-                            // following day.
-                            if (m_EndTime.TimeOfDay.TotalSeconds > 86400 && r.EndTime > 86400)
+                            // following day. This interval's end is counted from DBDateZero, as
+                            // ApplyUpdates stores it, since its time of day never reaches 86400.
+                            if ((m_EndTime - SPIBase.DBDateZero).TotalSeconds > 86400 && r.EndTime > 86400)
                             {
                                 overlap = true;  //overlaps since they both count past midnight
                             } 
-                            else if (m_EndTime.TimeOfDay.TotalSeconds > 86400 && r.EndTime <= 86400)
+                            else if ((m_EndTime - SPIBase.DBDateZero).TotalSeconds > 86400 && r.EndTime <= 86400)
                             {
                                 if ((float)m_StartTime.TimeOfDay.TotalSeconds < r.EndTime)
                                 {
                                     overlap = true; 
                                 }
                             }
-                            else if (m_EndTime.TimeOfDay.TotalSeconds <= 86400 && r.EndTime > 86400)
+                            else if ((m_EndTime - SPIBase.DBDateZero).TotalSeconds <= 86400 && r.EndTime > 86400)
                             {
-                                if ((float)m_EndTime.TimeOfDay.TotalSeconds > r.StartTime)
+                                if ((float)(m_EndTime - SPIBase.DBDateZero).TotalSeconds > r.StartTime)
                                 {
                                     overlap = true; 
                                 }
                             }
-                            else if (m_EndTime.TimeOfDay.TotalSeconds <= 86400 && r.EndTime <= 86400)
+                            else if ((m_EndTime - SPIBase.DBDateZero).TotalSeconds <= 86400 && r.EndTime <= 86400)
                             {
                                 // These three tests cover, in order: this interval starts inside
                                 // the other, this interval ends inside the other, and this
@@ -1255,11 +1256,11 @@ namespace MFTDesktop
                                 {
                                     overlap = true; //overlaps since startTime is between r.StartTime and r.EndTime
                                 }
-                                else if (((float)m_EndTime.TimeOfDay.TotalSeconds > r.StartTime) && ((float)m_EndTime.TimeOfDay.TotalSeconds <= r.EndTime))
+                                else if (((float)(m_EndTime - SPIBase.DBDateZero).TotalSeconds > r.StartTime) && ((float)(m_EndTime - SPIBase.DBDateZero).TotalSeconds <= r.EndTime))
                                 {
                                     overlap = true; //ovelaps since m_EndTime is between r.StartTime and r.EndTime
                                 }
-                                else if (((float)m_StartTime.TimeOfDay.TotalSeconds <= r.StartTime) && ((float)m_EndTime.TimeOfDay.TotalSeconds >= r.EndTime))
+                                else if (((float)m_StartTime.TimeOfDay.TotalSeconds <= r.StartTime) && ((float)(m_EndTime - SPIBase.DBDateZero).TotalSeconds >= r.EndTime))
                                 {
                                     overlap = true; //overlaps since m_Starttime and m_Endtime are outside of temp range
                                 }
@@ -1297,12 +1298,12 @@ namespace MFTDesktop
                             // past midnight is compared with the other interval's start on the
                             // following weekday.
                             if (((m_UseOnSunday && r.UseOnMonday) || (m_UseOnMonday && r.UseOnTuesday) || (m_UseOnTuesday && r.UseOnWednesday) || (m_UseOnWednesday && r.UseOnThursday) || (m_UseOnThursday && r.UseOnFriday) || (m_UseOnFriday && r.UseOnSaturday) || (m_UseOnSaturday && r.UseOnSunday))
-                                && (m_EndTime.TimeOfDay.TotalSeconds >= 86400))
+                                && ((m_EndTime - SPIBase.DBDateZero).TotalSeconds >= 86400))
                             {
                                 // Subtracting 86400 gives how far this interval reaches into the
                                 // next day. That is compared with the other interval's start on
                                 // that day.
-                                if (((float)m_EndTime.TimeOfDay.TotalSeconds - 86400) > r.StartTime)
+                                if (((float)(m_EndTime - SPIBase.DBDateZero).TotalSeconds - 86400) > r.StartTime)
                                 {
                                     overlap = true; //overlaps
                                 }
@@ -1334,7 +1335,7 @@ namespace MFTDesktop
                             // An interval counts as "(All the Time)" when it starts at midnight
                             // and ends at midnight, at 23:59:59 (86399) or at a full 86400
                             // seconds.
-                            if ((((m_StartTime == SPIBase.DBDateZero) && (m_EndTime == SPIBase.DBDateZero)) || ((m_StartTime == SPIBase.DBDateZero) && (m_EndTime.TimeOfDay.TotalSeconds == 86399))) || ((m_StartTime == SPIBase.DBDateZero) && (m_EndTime.TimeOfDay.TotalSeconds == 86400)))
+                            if ((((m_StartTime == SPIBase.DBDateZero) && (m_EndTime == SPIBase.DBDateZero)) || ((m_StartTime == SPIBase.DBDateZero) && ((m_EndTime - SPIBase.DBDateZero).TotalSeconds == 86399))) || ((m_StartTime == SPIBase.DBDateZero) && ((m_EndTime - SPIBase.DBDateZero).TotalSeconds == 86400)))
                             {
                                 tOther = "(All the Time)";
                             }
