@@ -2394,9 +2394,9 @@ namespace MFTDesktop
                 // or was created in memory.
                 EntitiesContext.Rules.Attach(m_RuleEntity);
                 EntitiesContext.Rules.Remove(m_RuleEntity);
-                // The root paths are read with AsNoTracking, so setting NeedsScan on them below is
-                // not written by SaveChanges.
-                var RootPaths = EntityHelper.ExecuteLinqQuery<List<MFTDbHubLib.RootPath>>(() => EntitiesContext.RootPaths.AsNoTracking().Where(r => r.RuleSetId == m_RuleEntity.RuleSetId && (r.Flags & (int)RootPath_Flags.ArchivePath) == 0).ToList(), "RootList");
+                // The root paths are read tracked, so the NeedsScan set on them below is written
+                // by the same SaveChanges as the delete.
+                var RootPaths = EntityHelper.ExecuteLinqQuery<List<MFTDbHubLib.RootPath>>(() => EntitiesContext.RootPaths.Where(r => r.RuleSetId == m_RuleEntity.RuleSetId && (r.Flags & (int)RootPath_Flags.ArchivePath) == 0).ToList(), "RootList");
                 foreach (MFTDbHubLib.RootPath RootItem in RootPaths)
                 {
                     RootItem.Flags |= (int)RootPath_Flags.NeedsScan;
