@@ -1308,17 +1308,18 @@ namespace MFTDesktop
 
                             case "TermTime":
                             // TermTime is persisted only while DailyTerm is set. Clearing
-                            // DailyTerm stores 0 regardless of the chosen time. The
-                            // SchedOptDayTerm flag read in SetOriginalValues is not written by
-                            // this switch.
+                            // DailyTerm stores 0 regardless of the chosen time. DailyTerm itself
+                            // is the SchedOptDayTerm flag read in SetOriginalValues.
                             case "DailyTerm": // both use the same thing.
                                 if (m_DailyTerm == true)
                                 {
                                     m_ScheduleEntity.TermTime = Convert.ToInt32(this.m_TermTime.TimeOfDay.TotalSeconds);
+                                    m_ScheduleEntity.Flags |= (int)MFTEnums.SyncScheduleSettingFlags.SchedOptDayTerm;
                                 }
                                 else
                                 {
                                     m_ScheduleEntity.TermTime = 0;
+                                    m_ScheduleEntity.Flags &= ~(int)MFTEnums.SyncScheduleSettingFlags.SchedOptDayTerm;
                                 }
                                 break;
 
