@@ -53,9 +53,9 @@ namespace JalmeDor
 		[DataMember(Order = 22)]
 		public string SchedulerName { get; set; }
 
-		public JobStatistics Clone()
+		public JobGroupStatus Clone()
 		{
-			return (JobStatistics)MemberwiseClone();
+			return (JobGroupStatus)MemberwiseClone();
 		}
 
 		public override string ToString()

@@ -77,9 +77,9 @@ namespace JalmeDor
 		#endregion
 
 		#region Clone Method
-		public MFTServerStatus Clone()
+		public MFTComputerGroup Clone()
 		{
-			return (MFTServerStatus)this.MemberwiseClone();
+			return (MFTComputerGroup)this.MemberwiseClone();
 		}
 		#endregion
 

@@ -198,9 +198,9 @@ namespace JalmeDor
     /// <summary>
     /// Creates a new class that has distinct copy of just their own fields.
     /// </summary>
-    public MFTRuleSetStatus Clone()
+    public MFTJobStatistics Clone()
       {
-      return (MFTRuleSetStatus)this.MemberwiseClone();
+      return (MFTJobStatistics)this.MemberwiseClone();
       }
 
     #endregion Cloning Methods
