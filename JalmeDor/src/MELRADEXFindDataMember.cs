@@ -98,14 +98,14 @@ namespace JalmeDor
         }
 
         /// <summary>
-        /// Subtracts the base UTC offset converted to milliseconds (minutes * 60000), not to 100 ns
-        /// FILETIME ticks. Daylight saving is not taken into account.
+        /// Subtracts the base UTC offset in 100 ns FILETIME ticks. Daylight saving is not taken into
+        /// account.
         /// </summary>
         private void FixTimeZone()
         {
-            m_LastWriteTime = Convert.ToInt64(m_LastWriteTime - (TimeZoneInfo.Local.BaseUtcOffset.TotalMinutes * 60000d));
-            m_CreationTime = Convert.ToInt64(m_CreationTime - (TimeZoneInfo.Local.BaseUtcOffset.TotalMinutes * 60000d));
-            m_LastAccessTime = Convert.ToInt64(m_LastAccessTime - (TimeZoneInfo.Local.BaseUtcOffset.TotalMinutes * 60000d));
+            m_LastWriteTime = Convert.ToInt64(m_LastWriteTime - TimeZoneInfo.Local.BaseUtcOffset.Ticks);
+            m_CreationTime = Convert.ToInt64(m_CreationTime - TimeZoneInfo.Local.BaseUtcOffset.Ticks);
+            m_LastAccessTime = Convert.ToInt64(m_LastAccessTime - TimeZoneInfo.Local.BaseUtcOffset.Ticks);
         }
 
 

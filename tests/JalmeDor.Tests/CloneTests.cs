@@ -1,5 +1,6 @@
 using System;
 using JalmeDor;
+using SPIStdEnumLib;
 using Xunit;
 
 public class CloneTests
@@ -21,5 +22,37 @@ public class CloneTests
         Assert.Equal(Computers.ServerFolderId, ComputersCopy.ServerFolderId);
         Assert.NotSame(Run, RunCopy);
         Assert.Equal(42L, RunCopy.ExecId);
+    }
+}
+
+public class FindDataMemberTests
+{
+    [Fact]
+    public void FixZoneShiftsTheFileTimesByTheWholeZoneOffset()
+    {
+        string SavedTZ = Environment.GetEnvironmentVariable("TZ");
+        try
+        {
+            // A zone nine hours ahead of UTC and without daylight saving.
+            Environment.SetEnvironmentVariable("TZ", "Asia/Tokyo");
+            TimeZoneInfo.ClearCachedData();
+            long WriteTime = new DateTime(2024, 1, 15, 12, 0, 0, DateTimeKind.Utc).ToFileTimeUtc();
+            var FindData = new WinAPIs.WIN32_FIND_DATA { cFileName = "a.txt" };
+            FindData.ftLastWriteTime.dwHighDateTime = (int)(WriteTime >> 32);
+            FindData.ftLastWriteTime.dwLowDateTime = (int)(WriteTime & 0xFFFFFFFF);
+            FindData.ftCreationTime = FindData.ftLastWriteTime;
+            FindData.ftLastAccessTime = FindData.ftLastWriteTime;
+
+            var Member = new MELRADEXFindDataMember(FindData, false, true);
+
+            Assert.Equal(new DateTime(2024, 1, 15, 3, 0, 0), Member.ModificationDate);
+            Assert.Equal(new DateTime(2024, 1, 15, 3, 0, 0), Member.CreateTime);
+            Assert.Equal(new DateTime(2024, 1, 15, 3, 0, 0), Member.AccessTime);
+        }
+        finally
+        {
+            Environment.SetEnvironmentVariable("TZ", SavedTZ);
+            TimeZoneInfo.ClearCachedData();
+        }
     }
 }
