@@ -105,7 +105,7 @@ namespace SPICommunicatorgRPCLib
     /// </summary>
     private void CreateChannel()
     {
-      string CombinedAccessName = m_Connector.AccessName;
+      string CombinedAccessName = string.Format("https://{0}:{1}", m_Connector.AccessName, m_Connector.ResolvedPortNumber(SPIStdEnumLib.MFTEnums.BindingTypes.TCP, m_Connector.PortNumber));
       if (SPIBaseSource.cSPI.DebugMode)
       {
         if (m_Connector.ComputerNameUpper == SPIStdBaseWLib.MachineName.LocalMachine.ComputerNameUpper)
@@ -123,7 +123,7 @@ namespace SPICommunicatorgRPCLib
       };
 
       m_Channel = Grpc.Net.Client.GrpcChannel.ForAddress(
-        string.Format("https://{0}:{1}", CombinedAccessName, m_Connector.ResolvedPortNumber(SPIStdEnumLib.MFTEnums.BindingTypes.TCP, m_Connector.PortNumber)),channelOptions);
+        CombinedAccessName,channelOptions);
 
       m_Client = new GRPCContracts.SPIAgent_gRPC.SPIAgent_gRPCClient(m_Channel);
     }

@@ -1,4 +1,5 @@
 using System;
+using System.Reflection;
 using System.Threading;
 using BraleLix;
 using JalmeDor;
@@ -44,6 +45,27 @@ public class SPICommunicatorgRPCTests
                 // The connector set's timer (first pass after 30 s) pings the quiet hub and signals the loss.
                 Assert.True(Lost.Wait(TimeSpan.FromSeconds(60)));
             }
+        }
+    }
+
+    [Fact]
+    public void DebugModeChannelToThisComputerGoesToTheLocalDebugAddress()
+    {
+        var Set = NewConnectorSet(8022);
+        SPIConnector Connector = Set.FindOrCreateConnector(SPIStdBaseWLib.MachineName.LocalMachine.ComputerName, MFTEnums.BindingTypes.BindBasicGrpcBinding);
+        // The communicator traces and reads DebugMode through its own assembly's shared SPIBase.
+        var Common = (SPIBase)typeof(SPICommunicatorgRPC).Assembly.GetType("SPIBaseSource").GetProperty("cSPI", BindingFlags.Static | BindingFlags.NonPublic).GetValue(null);
+        Common.DebugMode = true;
+        try
+        {
+            var Communicator = new SPICommunicatorgRPC(Connector, Set, Set.clsSPIComConfig);
+            var Channel = (Grpc.Net.Client.GrpcChannel)typeof(SPICommunicatorgRPC).GetField("m_Channel", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(Communicator);
+
+            Assert.Equal("localhost:5001", Channel.Target);
+        }
+        finally
+        {
+            Common.DebugMode = false;
         }
     }
 
