@@ -564,8 +564,8 @@ namespace GalveZo
 
         /// <summary>
         /// The timer is disabled while one pass runs so passes never overlap, and the finally block
-        /// re-enables it. The interval is forced to 30 seconds, which also replaces any shorter
-        /// first interval.
+        /// (or the early return before common initialization) re-enables it. The interval is forced
+        /// to 30 seconds, which also replaces any shorter first interval.
         /// </summary>
         private void ProcessFileIOTimer_Elapsed(object sender, System.Timers.ElapsedEventArgs e)
         {
@@ -578,7 +578,7 @@ namespace GalveZo
                     m_FileIOTimer.Interval = 30000;
             }
 
-            if (!SPIBaseSource.IsSPICommonInitialized) { return; }
+            if (!SPIBaseSource.IsSPICommonInitialized) { lock (m_FileIOTimer) { m_FileIOTimer.Enabled = true; } return; }
 
             try
             {
