@@ -59,6 +59,7 @@ namespace TallaRen
                     // it held.
                     m_LockStatusClient.WaitOne();
                     ClientLocked = true;
+                    Interlocked.Increment(ref m_ActiveRequestCount);
 
                     MELRADEXStatusClient LocalClient = null;
                     OperationContext StatusOpContext = null;
@@ -92,8 +93,6 @@ namespace TallaRen
                     }
                     else
                     {
-                        Interlocked.Increment(ref m_ActiveRequestCount);
-
                         // The third argument differs from StatusPublishAsync, which passes false
                         // here.
                         if (!StatusConnected())
