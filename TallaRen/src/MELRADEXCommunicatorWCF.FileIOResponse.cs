@@ -537,7 +537,8 @@ namespace TallaRen
                 m_ServiceBusIOCallback = new FileIOCallback(m_ConnectorSet, m_Connector);
                 
                 // Both bus delegates are wired before ConnectToService, so any request or response
-                // arriving during the connect has a handler.
+                // arriving during the connect has a handler. A connect that fails clears the
+                // response pointer again, so the next call connects anew.
                 SPIIOBus.ptrFileIORequestViaCallback = m_ServiceBusIOCallback.FileIORequestViaCallback;
                 SPIIOBus.ptrFileIOResponse = m_ServiceBusIOCallback.ProcessFileIOResponse;
                 FileIOConnectData ConnectData = new FileIOConnectData
@@ -564,6 +565,7 @@ namespace TallaRen
                 }
                 if (ConnectToServiceResponse.ExData != null)
                 {
+                    SPIIOBus.ptrFileIOResponse = null;
                     Response.MELRADEXEx = ConnectToServiceResponse.ExData.CreateMELRADEXException(SPIBaseSource.cSPI);
                     return Response;
                 }
@@ -588,6 +590,7 @@ namespace TallaRen
             }
             catch (Exception ex)
             {
+                SPIIOBus.ptrFileIOResponse = null;
                 SPIBaseSource.cSPI.LogTaskId = LogTaskId;
                 Response.MELRADEXEx = SaveCommunicationsException(ex, 0, false, "Error occurred while trying to create a connection. ");
                 return Response;

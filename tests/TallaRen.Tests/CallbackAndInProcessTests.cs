@@ -47,4 +47,37 @@ public class CallbackAndInProcessTests
             cSPI.Dispose();
         }
     }
+
+    // The in-process connect to the file I/O service fails while that service does not run in this
+    // process; the next connect tries again and fails again instead of answering as connected.
+    [Fact]
+    public async Task FailedInProcessFileIOConnectIsNotTakenForAConnectionNextTime()
+    {
+        var cSPI = new SPIBase("TallaRenTests", SPIBase.ProductIds.MFTServer, "9.0.0", "9.0.0.0", false);
+        var Config = StatusOverTcpTests.LocalConfig(cSPI);
+        string LocalName = MachineName.LocalMachine.ComputerName;
+        var ConnectorSet = new MELRADEXConnectorSet { clsSPIComConfig = Config, CommunicatorFactory = new StatusOverTcpTests.Factory(), ConnectionsLatency = new Dictionary<string, float>() };
+        var SavedService = SPIIOBus.ptrFileIOService;
+        var SavedResponse = SPIIOBus.ptrFileIOResponse;
+        var SavedRequest = SPIIOBus.ptrFileIORequestViaCallback;
+        SPIIOBus.ptrFileIOService = null;
+        SPIIOBus.ptrFileIOResponse = null;
+        try
+        {
+            ConnectorSet.CommunicatorSet = ConnectorSet.CommunicatorFactory.GetCommunicatorSet(cSPI, MFTEnums.BindingTypes.TCP, ConnectorSet);
+            ConnectorSet.FindOrCreateConnector(LocalName, MFTEnums.BindingTypes.TCP, MFTEnums.Server_ServiceConfigsFlags.None, "127.0.0.1");
+            var Communicator = (SPICommunicatorWCF)ConnectorSet.FindCommunicatorByComputerName(LocalName);
+
+            Assert.NotNull((await Communicator.FileIOConnectToHubAsync(Guid.NewGuid(), "Job 1")).MELRADEXEx);
+            Assert.NotNull((await Communicator.FileIOConnectToHubAsync(Guid.NewGuid(), "Job 1")).MELRADEXEx);
+        }
+        finally
+        {
+            SPIIOBus.ptrFileIOService = SavedService;
+            SPIIOBus.ptrFileIOResponse = SavedResponse;
+            SPIIOBus.ptrFileIORequestViaCallback = SavedRequest;
+            ConnectorSet.Dispose();
+            cSPI.Dispose();
+        }
+    }
 }
