@@ -389,7 +389,7 @@ namespace TallaRen
                         // WebHttpBinding uses Certificate Encryption
                         m_FileIOClient.ClientCredentials.Windows.AllowedImpersonationLevel = System.Security.Principal.TokenImpersonationLevel.Anonymous;
                         // The service certificate must chain to a trusted root and is checked for
-                        // revocation, as the status and journal clients check the same agent's.
+                        // revocation, as the status client's default checks the same agent's.
                         m_FileIOClient.ClientCredentials.ServiceCertificate.Authentication.CertificateValidationMode = System.ServiceModel.Security.X509CertificateValidationMode.ChainTrust;
                         m_FileIOClient.ClientCredentials.ServiceCertificate.Authentication.RevocationMode = System.Security.Cryptography.X509Certificates.X509RevocationMode.Online;
                     }
