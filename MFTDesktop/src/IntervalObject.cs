@@ -1210,6 +1210,9 @@ namespace MFTDesktop
                     return (rValue);
                 }
                 mesg = "The following intervals have overlapping time periods:" + Environment.NewLine;
+                // This interval's end in seconds from DBDateZero, as ApplyUpdates stores it: an end
+                // past midnight falls on the next day, so its time of day never reaches 86400.
+                double EndSeconds = (m_EndTime - SPIBase.DBDateZero).TotalSeconds;
 
                 foreach (MFTDbHubLib.Interval r in IntervalList)
                 {
@@ -1226,27 +1229,26 @@ namespace MFTDesktop
                             // Each branch below compares end times against 86400 seconds, one full
                             // day, to tell intervals that run past midnight from those that end on
                             // their start day. A stored end time of 93600 means 02:00 on the
-                            // following day. This interval's end is counted from DBDateZero, as
-                            // ApplyUpdates stores it, since its time of day never reaches 86400.
-                            if ((m_EndTime - SPIBase.DBDateZero).TotalSeconds > 86400 && r.EndTime > 86400)
+                            // following day.
+                            if (EndSeconds > 86400 && r.EndTime > 86400)
                             {
                                 overlap = true;  //overlaps since they both count past midnight
                             } 
-                            else if ((m_EndTime - SPIBase.DBDateZero).TotalSeconds > 86400 && r.EndTime <= 86400)
+                            else if (EndSeconds > 86400 && r.EndTime <= 86400)
                             {
                                 if ((float)m_StartTime.TimeOfDay.TotalSeconds < r.EndTime)
                                 {
                                     overlap = true; 
                                 }
                             }
-                            else if ((m_EndTime - SPIBase.DBDateZero).TotalSeconds <= 86400 && r.EndTime > 86400)
+                            else if (EndSeconds <= 86400 && r.EndTime > 86400)
                             {
-                                if ((float)(m_EndTime - SPIBase.DBDateZero).TotalSeconds > r.StartTime)
+                                if ((float)EndSeconds > r.StartTime)
                                 {
                                     overlap = true; 
                                 }
                             }
-                            else if ((m_EndTime - SPIBase.DBDateZero).TotalSeconds <= 86400 && r.EndTime <= 86400)
+                            else if (EndSeconds <= 86400 && r.EndTime <= 86400)
                             {
                                 // These three tests cover, in order: this interval starts inside
                                 // the other, this interval ends inside the other, and this
@@ -1256,11 +1258,11 @@ namespace MFTDesktop
                                 {
                                     overlap = true; //overlaps since startTime is between r.StartTime and r.EndTime
                                 }
-                                else if (((float)(m_EndTime - SPIBase.DBDateZero).TotalSeconds > r.StartTime) && ((float)(m_EndTime - SPIBase.DBDateZero).TotalSeconds <= r.EndTime))
+                                else if (((float)EndSeconds > r.StartTime) && ((float)EndSeconds <= r.EndTime))
                                 {
                                     overlap = true; //ovelaps since m_EndTime is between r.StartTime and r.EndTime
                                 }
-                                else if (((float)m_StartTime.TimeOfDay.TotalSeconds <= r.StartTime) && ((float)(m_EndTime - SPIBase.DBDateZero).TotalSeconds >= r.EndTime))
+                                else if (((float)m_StartTime.TimeOfDay.TotalSeconds <= r.StartTime) && ((float)EndSeconds >= r.EndTime))
                                 {
                                     overlap = true; //overlaps since m_Starttime and m_Endtime are outside of temp range
                                 }
@@ -1298,12 +1300,12 @@ namespace MFTDesktop
                             // past midnight is compared with the other interval's start on the
                             // following weekday.
                             if (((m_UseOnSunday && r.UseOnMonday) || (m_UseOnMonday && r.UseOnTuesday) || (m_UseOnTuesday && r.UseOnWednesday) || (m_UseOnWednesday && r.UseOnThursday) || (m_UseOnThursday && r.UseOnFriday) || (m_UseOnFriday && r.UseOnSaturday) || (m_UseOnSaturday && r.UseOnSunday))
-                                && ((m_EndTime - SPIBase.DBDateZero).TotalSeconds >= 86400))
+                                && (EndSeconds >= 86400))
                             {
                                 // Subtracting 86400 gives how far this interval reaches into the
                                 // next day. That is compared with the other interval's start on
                                 // that day.
-                                if (((float)(m_EndTime - SPIBase.DBDateZero).TotalSeconds - 86400) > r.StartTime)
+                                if (((float)EndSeconds - 86400) > r.StartTime)
                                 {
                                     overlap = true; //overlaps
                                 }
@@ -1335,7 +1337,7 @@ namespace MFTDesktop
                             // An interval counts as "(All the Time)" when it starts at midnight
                             // and ends at midnight, at 23:59:59 (86399) or at a full 86400
                             // seconds.
-                            if ((((m_StartTime == SPIBase.DBDateZero) && (m_EndTime == SPIBase.DBDateZero)) || ((m_StartTime == SPIBase.DBDateZero) && ((m_EndTime - SPIBase.DBDateZero).TotalSeconds == 86399))) || ((m_StartTime == SPIBase.DBDateZero) && ((m_EndTime - SPIBase.DBDateZero).TotalSeconds == 86400)))
+                            if ((((m_StartTime == SPIBase.DBDateZero) && (m_EndTime == SPIBase.DBDateZero)) || ((m_StartTime == SPIBase.DBDateZero) && (EndSeconds == 86399))) || ((m_StartTime == SPIBase.DBDateZero) && (EndSeconds == 86400)))
                             {
                                 tOther = "(All the Time)";
                             }
