@@ -326,9 +326,8 @@ namespace MFTDesktop
 
 						if (ObjectChange.PropertyType == PropertyPageTypes.RuleSet) // Applies to RuleSet
 						{
-							// Created is checked before Restored, so a change with both flags adds
-							// the node instead of removing it.
-							if ((int) (ObjectChange.Flags & ObjectChange.ObjChangeFlags.NewObj) != 0) // Is new or restored
+							// Created or Restored adds the node; Deleted removes it.
+							if ((int) (ObjectChange.Flags & (ObjectChange.ObjChangeFlags.NewObj | ObjectChange.ObjChangeFlags.Restore)) != 0) // Is new or restored
 							{
 								using (MFTEntitiesWrapper MFTEntitiesWrapper = Globals.g_cMFTDb.CreateMftEntitiesWrapper(System.Data.IsolationLevel.ReadCommitted))
 								{
@@ -348,10 +347,8 @@ namespace MFTDesktop
 									}
 								}
 							}
-							else if ((int) (ObjectChange.Flags & ObjectChange.ObjChangeFlags.Restore) != 0)
+							else if ((int) (ObjectChange.Flags & ObjectChange.ObjChangeFlags.Deleted) != 0)
 							{
-								// For a rule set, Restored without Created removes its node from
-								// the tree.
 								Globals.g_MFTDesktopRoots.RemoveRuleSetNode(ObjectChange.RuleSetId);
 							}
 							else
