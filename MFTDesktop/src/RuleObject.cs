@@ -2034,13 +2034,12 @@ namespace MFTDesktop
                         case "RestoreDate":
                         case "RestoreMostRecent":
                         case "RestoreToPointInTime":
-                            // Most recent is saved as DBDateMax. On load, only DBDateSafeMax is
-                            // recognised as most recent, so a saved DBDateMax is converted to
-                            // local time and reads back as a point in time. Point in time is
-                            // stored in UTC.
+                            // Most recent is saved as DBDateSafeMax, the sentinel that a new
+                            // rule starts with and that load recognises as most recent. Point in
+                            // time is stored in UTC.
                             if (m_RestoreMostRecent == true)
                             {
-                                m_RuleEntity.RestoreDate = SPIBase.DBDateMax;
+                                m_RuleEntity.RestoreDate = SPIBase.DBDateSafeMax;
                             }
                             else
                             {
