@@ -1669,7 +1669,7 @@ namespace MFTDesktop
                         List<MFTDbHubLib.RootPath> rootPathsToUnlink = new List<MFTDbHubLib.RootPath>();
                         // Flag bit 4194304 excludes those root paths from both blocking and
                         // unlinking.
-                        foreach (MFTDbHubLib.RootPath rp in EntityHelper.ExecuteLinqQuery<List<MFTDbHubLib.RootPath>>(() => ec.RootPaths.AsNoTracking().Where(r => r.ScheduleId == m_ScheduleEntity.ScheduleId && (r.Flags & 4194304) == 0).ToList(), "RootList"))
+                        foreach (MFTDbHubLib.RootPath rp in EntityHelper.ExecuteLinqQuery<List<MFTDbHubLib.RootPath>>(() => ec.RootPaths.Where(r => r.ScheduleId == m_ScheduleEntity.ScheduleId && (r.Flags & 4194304) == 0).ToList(), "RootList"))
                         {
                             // Enabled dependents block deletion. Disabled ones are listed and
                             // unlinked after confirmation.
@@ -1715,7 +1715,7 @@ namespace MFTDesktop
                             //RuleSets//
                             List<MFTDbHubLib.RuleSet> ruleSetsToDisable = new List<MFTDbHubLib.RuleSet>();
                             List<MFTDbHubLib.RuleSet> ruleSetsToUnlink = new List<MFTDbHubLib.RuleSet>();
-                            foreach (MFTDbHubLib.RuleSet rs in EntityHelper.ExecuteLinqQuery<List<MFTDbHubLib.RuleSet>>(() => ec.RuleSets.AsNoTracking().Where(s => s.ScheduleId == m_ScheduleEntity.ScheduleId).ToList(), "RuleSetList"))
+                            foreach (MFTDbHubLib.RuleSet rs in EntityHelper.ExecuteLinqQuery<List<MFTDbHubLib.RuleSet>>(() => ec.RuleSets.Where(s => s.ScheduleId == m_ScheduleEntity.ScheduleId).ToList(), "RuleSetList"))
                             {
                                 if (rs.IsEnabled == true)
                                 {
@@ -1743,7 +1743,7 @@ namespace MFTDesktop
 
                                 List<MFTDbHubLib.DesktopFolder> desktopFoldersToDisable = new List<MFTDbHubLib.DesktopFolder>();
                                 List<MFTDbHubLib.DesktopFolder> desktopFoldersToUnlink = new List<MFTDbHubLib.DesktopFolder>();
-                                foreach (MFTDbHubLib.DesktopFolder df in EntityHelper.ExecuteLinqQuery<List<MFTDbHubLib.DesktopFolder>>(() => ec.DesktopFolders.AsNoTracking().Where(s => s.ScheduleId == m_ScheduleEntity.ScheduleId).ToList(), "GroupList"))
+                                foreach (MFTDbHubLib.DesktopFolder df in EntityHelper.ExecuteLinqQuery<List<MFTDbHubLib.DesktopFolder>>(() => ec.DesktopFolders.Where(s => s.ScheduleId == m_ScheduleEntity.ScheduleId).ToList(), "GroupList"))
                                 {
                                     // Non-category folders block deletion, and category folders
                                     // are unlinked. Unlike root paths and jobs, the enabled state
@@ -1824,9 +1824,8 @@ namespace MFTDesktop
                                         ec.Schedules.Attach(m_ScheduleEntity);
                                         ec.Schedules.Remove(m_ScheduleEntity);
 
-                                        // The dependents came from no-tracking queries, so these
-                                        // assignments are not tracked by the context, and
-                                        // SaveChanges may not persist them.
+                                        // The dependents were read tracked by this context, so
+                                        // SaveChanges writes these unlinks with the delete.
                                         foreach (MFTDbHubLib.RootPath rp in rootPathsToUnlink)
                                         {
                                             rp.ScheduleId = System.Guid.Empty;
