@@ -454,8 +454,9 @@ namespace MFTDesktop
                     MftEntities EntitiesContext = w.MFTEntities;
 
                     // m_WizardWindow is set only while CreateWithWizard is running. So the wizard
-                    // path inserts the entity, while property-page edits attach an existing row.
-                    if (m_WizardWindow != null)
+                    // inserts an interval not yet stored, while its Edit path and property-page
+                    // edits attach the existing row.
+                    if (m_WizardWindow != null && EntityHelper.ExecuteLinqQuery(() => EntitiesContext.Intervals.AsNoTracking().Any(i => i.IntervalId == m_IntervalEntity.IntervalId), "IntervalExists") == false)
                     {
                         EntitiesContext.Intervals.Add(m_IntervalEntity);
                     }
