@@ -1375,10 +1375,11 @@ namespace MFTDesktop
                                 m_ScheduleEntity.LocalScriptWait = Convert.ToInt16(this.m_LocalScriptWait.TimeOfDay.TotalSeconds);
                                 break;
                             case "LocalScriptWaitForFinish":
-                                // Waiting for the script to finish is encoded as a wait of 0. If
-                                // both this case and LocalScriptWait appear in m_ChangedHash,
-                                // whichever key is enumerated last wins.
-                                m_ScheduleEntity.LocalScriptWait = 0;
+                                // Waiting for the script to finish is encoded as a wait of 0; a
+                                // switch to a timed wait stores the wait time. If the flag is set
+                                // and LocalScriptWait also appears in m_ChangedHash, whichever key
+                                // is enumerated last wins.
+                                m_ScheduleEntity.LocalScriptWait = this.m_LocalScriptWaitForFinish ? (short)0 : Convert.ToInt16(this.m_LocalScriptWait.TimeOfDay.TotalSeconds);
                                 break;
 
                             case "LocalScriptOnFinishMaxError":
@@ -1395,7 +1396,7 @@ namespace MFTDesktop
                                 m_ScheduleEntity.RemoteScriptWait = Convert.ToInt16(this.m_RemoteScriptWait.TimeOfDay.TotalSeconds);
                                 break;
                             case "RemoteScriptWaitForFinish":
-                                m_ScheduleEntity.RemoteScriptWait = 0;
+                                m_ScheduleEntity.RemoteScriptWait = this.m_RemoteScriptWaitForFinish ? (short)0 : Convert.ToInt16(this.m_RemoteScriptWait.TimeOfDay.TotalSeconds);
                                 break;
                             case "RemoteScriptOnFinishMaxError":
                                 m_ScheduleEntity.RemoteScriptOnFinishMaxError = Convert.ToInt16(this.m_RemoteScriptOnFinishMaxError);
