@@ -326,7 +326,7 @@ namespace MFTDesktop
 
 						if (ObjectChange.PropertyType == PropertyPageTypes.RuleSet) // Applies to RuleSet
 						{
-							// Created or Restored adds the node; Deleted removes it.
+							// Created or Restored adds the node.
 							if ((int) (ObjectChange.Flags & (ObjectChange.ObjChangeFlags.NewObj | ObjectChange.ObjChangeFlags.Restore)) != 0) // Is new or restored
 							{
 								using (MFTEntitiesWrapper MFTEntitiesWrapper = Globals.g_cMFTDb.CreateMftEntitiesWrapper(System.Data.IsolationLevel.ReadCommitted))
@@ -347,7 +347,7 @@ namespace MFTDesktop
 									}
 								}
 							}
-							else if ((int) (ObjectChange.Flags & ObjectChange.ObjChangeFlags.Deleted) != 0)
+							else if ((int) (ObjectChange.Flags & ObjectChange.ObjChangeFlags.Restore) != 0)
 							{
 								Globals.g_MFTDesktopRoots.RemoveRuleSetNode(ObjectChange.RuleSetId);
 							}
