@@ -421,7 +421,8 @@ namespace TallaRen
                 bool Retry = false;
                 var RetryCount = 0;
                 var LogTaskId = SPIBaseSource.cSPI.LogTaskId;
-                if (m_Connector.UseDirectConnection == false)
+                // The hub sends over its service bus whether or not it uses direct connections.
+                if (m_Connector.UseDirectConnection == false && m_Connector.IsHubService == false)
                 {
                     throw new NotImplementedException("FileIOReturnResponseViaServiceClient is not supported when using callbacks. ");
                 }
