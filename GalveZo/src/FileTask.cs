@@ -270,6 +270,7 @@ namespace GalveZo
                         NewFolderName = new MELRADEXPathInfo($"{this.m_CurActionPath.RootPath}{this.m_CurActionPath.NewFileName}");
                         // The comparison ignores case, so a rename that only changes letter case
                         // is treated as renaming the item to itself.
+                        FolderToBeRenamedToSameName = false;
                         if (String.Compare(ExistingFolderName.FullPath, NewFolderName.FullPath, StringComparison.OrdinalIgnoreCase) == 0)
                         {
                             //the check to see if the folder exists will fail if the 

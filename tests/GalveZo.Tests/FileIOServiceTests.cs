@@ -191,10 +191,18 @@ public class FileIOServiceTests : IClassFixture<FileIOServiceFixture>
     {
         File.WriteAllText(m_Fixture.Folder + "old.txt", "old");
         File.WriteAllText(m_Fixture.Folder + "taken.txt", "taken");
-        var Request = NewRequest(FileTaskRequest.ActionRequests.Rename, m_Fixture.Folder, m_Fixture.Folder, "old.txt", false, ActionPath.ActionResults.Incomplete);
-        Request.ActionPaths[1].NewFileName = "taken.txt";
+        // A first path whose rename only changes letter case must not spare the second its check.
+        Directory.CreateDirectory(m_Fixture.Folder + "case/");
+        File.WriteAllText(m_Fixture.Folder + "case/old.txt", "case");
+        var Request = NewRequest(FileTaskRequest.ActionRequests.Rename, m_Fixture.Folder + "case/", m_Fixture.Folder, "old.txt", false, ActionPath.ActionResults.Incomplete);
+        Request.ActionPaths = new[] { Request.ActionPaths[0], Request.ActionPaths[1].Clone(), Request.ActionPaths[1] };
+        Request.ActionPaths[1].RootPath = m_Fixture.Folder + "case/";
+        Request.ActionPaths[1].NewFileName = "OLD.txt";
+        Request.ActionPaths[2].IdxPath = 2;
+        Request.ActionPaths[2].NewFileName = "taken.txt";
         Request.TaskQueueTime = DateTime.UtcNow.AddMinutes(-1);
-        ActionPath Dest = Run(Request);
+        Run(Request);
+        ActionPath Dest = Request.ActionPaths[2];
         Assert.Equal(ActionPath.ActionResults.Failure, Dest.ActionResult);
         Assert.Equal(SPIBase.EventCategory.ERR_FILE, Dest.ResultExData.EventCategory);
         Assert.Equal("old", File.ReadAllText(m_Fixture.Folder + "old.txt"));
