@@ -450,7 +450,7 @@ namespace GalveZo
           if (ActnPath.ArchiveVersion == NewVersionNum)
           {
             CreatePathEvent(m_CurActionPath, SPIBase.EventSeverity.Error, SPIBase.EventCategory.Process_Archive, SPI_Msg(2473, MaxVersions.ToString()));
-            return ret;
+            return "";
           }
           ret = ArchiveBuildName(FullPath, NewVersionNum, ArchiveType);
           if (g_CurAzureStorage != null)
@@ -509,6 +509,7 @@ namespace GalveZo
             catch (Exception Ex)
             {
               SPI_AssertErrAttach(Ex, "", "");
+              throw;
             }
             finally
             {

@@ -166,6 +166,24 @@ public class FileIOServiceTests : IClassFixture<FileIOServiceFixture>
     }
 
     [Fact]
+    public void ArchivedCopyWithEveryVersionTakenOverwritesNone()
+    {
+        string Src = m_Fixture.Folder + "as/", Dst = m_Fixture.Folder + "ad/";
+        Directory.CreateDirectory(Src);
+        Directory.CreateDirectory(Dst);
+        File.WriteAllText(Src + "v.txt", "new");
+        // Every version made empty by one touch: under MONO_IOMAP each new name scans the folder.
+        using (var Touch = System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("touch", string.Join(" ", Enumerable.Range(1, 9999).Select(v => $"v.txt~{v:D4}.~~A"))) { WorkingDirectory = Dst, UseShellExecute = false }))
+            Touch.WaitForExit();
+        var Request = NewRequest(FileTaskRequest.ActionRequests.Copy, Src, Dst, "v.txt", false, ActionPath.ActionResults.NoAction);
+        Request.ActionPaths[1].Flags |= ActionPath.ActionPathFlags.IsArchived;
+        Request.ActionPaths[1].ArchiveVersion = 5;
+        ActionPath Dest = Run(Request);
+        Assert.NotEqual(ActionPath.ActionResults.Success, Dest.ActionResult);
+        Assert.Equal(0, new FileInfo(Dst + "v.txt~0004.~~A").Length);
+    }
+
+    [Fact]
     public void CopyOfMissingSourceFails()
     {
         ActionPath Dest = Run(NewRequest(FileTaskRequest.ActionRequests.Copy, m_Fixture.Folder, m_Fixture.Folder + "out/", "none.txt", false, ActionPath.ActionResults.NoAction));
