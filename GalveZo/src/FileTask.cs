@@ -39,7 +39,8 @@ namespace GalveZo
                     ftpClient = MELRADEXFtp.GetFTPConnection(this.m_CurActionPath.FtpProperties);
                     // A false return from the FTP delete is always recorded as
                     // Failure_DirNotEmpty, whatever the server's reason was.
-                    if (ftpClient.RemoveDirectory(FullPath(this.m_CurActionPath), (this.m_CurActionPath.Flags & ActionPath.ActionPathFlags.DeleteContents) != 0, m_CurActionPath.CopyStats, JobState))
+                    RetVal = ftpClient.RemoveDirectory(FullPath(this.m_CurActionPath), (this.m_CurActionPath.Flags & ActionPath.ActionPathFlags.DeleteContents) != 0, m_CurActionPath.CopyStats, JobState);
+                    if (RetVal)
                         this.m_CurActionPath.ActionResult = ActionPath.ActionResults.Success;
                     else
                         this.m_CurActionPath.ActionResult = ActionPath.ActionResults.Failure_DirNotEmpty;
@@ -62,6 +63,7 @@ namespace GalveZo
                     // "\a\b" is sent as "a\b"; the cascading flag decides whether content under it
                     // is deleted too.
                     amazonS3.DeleteFolder(BucketName, this.m_TaskRequest.Subfolder.TrimStart('\\'), (this.m_CurActionPath.Flags & ActionPath.ActionPathFlags.DeleteContents) != 0);
+                    RetVal = true;
 
                 }
                 else if (m_CurActionPath.StorageType == PathStorageTypes.AzureBlobStorage)
