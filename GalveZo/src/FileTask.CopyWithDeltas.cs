@@ -220,9 +220,9 @@ internal partial class FileTask : IDisposable
             // Wait for the Local Thread if required
             if (AsyncProcessDeltaCopy != null)
             {
-                // The local copy gets at most five minutes after the remote work ends. If it has
-                // not finished by then, the method goes on to return without it.
-                _ = AsyncProcessDeltaCopy.Wait(TimeSpan.FromMinutes(5));
+                // The local copy shares the source, the header buffer and the helper tasks stopped
+                // below, so it is waited for to its end; it ends by itself on a cancel.
+                AsyncProcessDeltaCopy.Wait();
                 SetDeltaCopyStats();
             }
             // RetVal is set to true when the wait loop was cancelled, or when a remote task was
