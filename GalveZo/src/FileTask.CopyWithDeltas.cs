@@ -70,6 +70,7 @@ internal partial class FileTask : IDisposable
                         AutoReset = false,
                         Enabled = true
                     };
+                    m_CopyBlockPingTimer.Elapsed += m_CopyBlockPingTimer_Elapsed;
                 }
             }
             // Start inter-task queue handling
@@ -276,6 +277,28 @@ internal partial class FileTask : IDisposable
             }
             // Logging exit
             cSPI.SPIExit(trcEnter);
+        }
+    }
+
+    // Pings the copy block task on each remote destination's service, so its inactivity check
+    // does not end it while the delta copy runs, then starts the single shot timer again.
+    private void m_CopyBlockPingTimer_Elapsed(object sender, System.Timers.ElapsedEventArgs e)
+    {
+        try
+        {
+            lock (m_CopyBlockServicesToPing)
+            {
+                foreach (CopyBlockServiceToPing ccp in m_CopyBlockServicesToPing.Values.Where(c => c.ComService != null))
+                {
+                    ccp.ComService.Connector.FileIOPingCopyBlockTask(m_TaskId, m_TaskRequest.JobId, ccp.SourceId);
+                }
+            }
+            // The finally block of CopyWithDeltas stops and clears the timer when the copy ends.
+            m_CopyBlockPingTimer?.Start();
+        }
+        catch (Exception ex)
+        {
+            SPI_AssertErrAttach(ex);
         }
     }
 }

@@ -154,6 +154,7 @@ namespace GalveZo
                 // .............................
 
                 m_ProgressTimer = new System.Timers.Timer();
+                m_ProgressTimer.Elapsed += m_ProgressTimer_Elapsed;
                 // AutoReset is false, so the timer fires only once unless its handler enables it
                 // again.
                 m_ProgressTimer.Interval = 2000; // check every 2 seconds
@@ -1131,6 +1132,37 @@ namespace GalveZo
                 // Exit
                 // .............................
                 cSPI.SPIExit(iTraceId);
+            }
+        }
+
+        /// <summary>
+        /// Sends the progress record, with its ActivityCounter heartbeat, to the task that asked for
+        /// the delta copy the same way the delta requests go, then starts the timer again while the
+        /// copy runs.
+        /// </summary>
+        private void m_ProgressTimer_Elapsed(object sender, ElapsedEventArgs e)
+        {
+            try
+            {
+                FileTaskRequest Progress;
+                lock (m_DeltaProgressLock)
+                {
+                    // A null record means the copy has ended and its timer is gone.
+                    if (m_DeltaProgress == null) return;
+                    Progress = m_DeltaProgress.CloneExact();
+                }
+                if (Progress.DestinationFileTaskId == TaskId)
+                    EnqueInterTaskRequest(Progress);
+                else
+                    FileIOGlobals.g_cFileIOService.SendRequestToRemotes(Progress, m_ParentSourceId, m_ParentSourceAgent, false);
+                lock (m_DeltaProgressLock)
+                {
+                    if (m_ProgressTimer != null) m_ProgressTimer.Enabled = true;
+                }
+            }
+            catch (Exception ex)
+            {
+                SPI_AssertErrAttach(ex);
             }
         }
     }
