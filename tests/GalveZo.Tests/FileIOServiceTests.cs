@@ -166,6 +166,24 @@ public class FileIOServiceTests : IClassFixture<FileIOServiceFixture>
     }
 
     [Fact]
+    public void ArchivedCopyWithEveryVersionTakenOverwritesNone()
+    {
+        string Src = m_Fixture.Folder + "as/", Dst = m_Fixture.Folder + "ad/";
+        Directory.CreateDirectory(Src);
+        Directory.CreateDirectory(Dst);
+        File.WriteAllText(Src + "v.txt", "new");
+        // Every version made empty by one touch: under MONO_IOMAP each new name scans the folder.
+        using (var Touch = System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("touch", string.Join(" ", Enumerable.Range(1, 9999).Select(v => $"v.txt~{v:D4}.~~A"))) { WorkingDirectory = Dst, UseShellExecute = false }))
+            Touch.WaitForExit();
+        var Request = NewRequest(FileTaskRequest.ActionRequests.Copy, Src, Dst, "v.txt", false, ActionPath.ActionResults.NoAction);
+        Request.ActionPaths[1].Flags |= ActionPath.ActionPathFlags.IsArchived;
+        Request.ActionPaths[1].ArchiveVersion = 5;
+        ActionPath Dest = Run(Request);
+        Assert.NotEqual(ActionPath.ActionResults.Success, Dest.ActionResult);
+        Assert.Equal(0, new FileInfo(Dst + "v.txt~0004.~~A").Length);
+    }
+
+    [Fact]
     public void CopyOfMissingSourceFails()
     {
         ActionPath Dest = Run(NewRequest(FileTaskRequest.ActionRequests.Copy, m_Fixture.Folder, m_Fixture.Folder + "out/", "none.txt", false, ActionPath.ActionResults.NoAction));
@@ -191,10 +209,18 @@ public class FileIOServiceTests : IClassFixture<FileIOServiceFixture>
     {
         File.WriteAllText(m_Fixture.Folder + "old.txt", "old");
         File.WriteAllText(m_Fixture.Folder + "taken.txt", "taken");
-        var Request = NewRequest(FileTaskRequest.ActionRequests.Rename, m_Fixture.Folder, m_Fixture.Folder, "old.txt", false, ActionPath.ActionResults.Incomplete);
-        Request.ActionPaths[1].NewFileName = "taken.txt";
+        // A first path whose rename only changes letter case must not spare the second its check.
+        Directory.CreateDirectory(m_Fixture.Folder + "case/");
+        File.WriteAllText(m_Fixture.Folder + "case/old.txt", "case");
+        var Request = NewRequest(FileTaskRequest.ActionRequests.Rename, m_Fixture.Folder + "case/", m_Fixture.Folder, "old.txt", false, ActionPath.ActionResults.Incomplete);
+        Request.ActionPaths = new[] { Request.ActionPaths[0], Request.ActionPaths[1].Clone(), Request.ActionPaths[1] };
+        Request.ActionPaths[1].RootPath = m_Fixture.Folder + "case/";
+        Request.ActionPaths[1].NewFileName = "OLD.txt";
+        Request.ActionPaths[2].IdxPath = 2;
+        Request.ActionPaths[2].NewFileName = "taken.txt";
         Request.TaskQueueTime = DateTime.UtcNow.AddMinutes(-1);
-        ActionPath Dest = Run(Request);
+        Run(Request);
+        ActionPath Dest = Request.ActionPaths[2];
         Assert.Equal(ActionPath.ActionResults.Failure, Dest.ActionResult);
         Assert.Equal(SPIBase.EventCategory.ERR_FILE, Dest.ResultExData.EventCategory);
         Assert.Equal("old", File.ReadAllText(m_Fixture.Folder + "old.txt"));
