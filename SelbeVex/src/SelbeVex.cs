@@ -125,6 +125,9 @@ namespace SelbeVex
                            if (File.Exists(sDestName))
                               File.SetAttributes(sDestName, File.GetAttributes(sDestName) & ~FileAttributes.ReadOnly);
 
+                           // A subfolder new in the update is created in the destination first
+                           Directory.CreateDirectory(Path.GetDirectoryName(sDestName));
+
                            // Do the copy
                            File.Copy(fiSource.FullName, sDestName, true);
                            lFileCopyCount++;
@@ -134,8 +137,9 @@ namespace SelbeVex
                            SPIBaseSource.SPI_AssertErrAttach(ex);
 
                            // A locked file is retried once a second until the shared deadline; the
-                           // rethrow leaves the copy loop, skips the restart steps, and reaches
-                           // the outer catch with some files already replaced.
+                           // rethrow leaves the copy loop, skips the /W delay, and reaches the
+                           // outer catch, which starts the services again, with some files
+                           // already replaced.
                            if (DateTime.UtcNow >= dCountdownStart)
                            {
                               // 30 seconds of retrying have passed
@@ -196,6 +200,8 @@ namespace SelbeVex
          catch (Exception ex)
          {
             SPIBaseSource.SPI_AssertErrAttach(ex);
+            // A failed update must not leave the stopped services down
+            _ = ServiceStart();
          }
          finally
          {

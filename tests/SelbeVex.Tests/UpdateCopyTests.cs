@@ -1,6 +1,7 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
 using Xunit;
 
 public class UpdateCopyTests
@@ -29,6 +30,36 @@ public class UpdateCopyTests
         Assert.Equal("new", File.ReadAllText(Path.Combine(dest, "changed.txt")));
         Assert.Equal("installed", File.ReadAllText(Path.Combine(dest, "same.txt")));
         Assert.Equal("added", File.ReadAllText(Path.Combine(dest, "sub", "added.txt")));
+        Directory.Delete(root, true);
+    }
+
+    [Fact]
+    public void UpdateCreatesNewSubfolderAndStartsServicesAfterFailedCopy()
+    {
+        string root = Path.Combine(Path.GetTempPath(), "SelbeVexTest" + Guid.NewGuid().ToString("N"));
+        string upd = Path.Combine(root, "U"), dest = Path.Combine(root, "D"), log = Path.Combine(root, "L");
+        Directory.CreateDirectory(Path.Combine(upd, "newsub"));
+        Directory.CreateDirectory(dest);
+        Directory.CreateDirectory(log);
+        File.WriteAllText(Path.Combine(upd, "newsub", "n.txt"), "n");
+        string exe = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "SelbeVex.exe");
+        bool mono = Type.GetType("Mono.Runtime") != null;
+        void Run(string args)
+        {
+            var psi = new ProcessStartInfo(mono ? "mono" : exe, (mono ? $"\"{exe}\" " : "") + args) { UseShellExecute = false };
+            using (Process p = Process.Start(psi))
+                Assert.True(p.WaitForExit(60000));
+        }
+
+        Run($"/U{upd} /D{dest}");
+        Assert.Equal("n", File.ReadAllText(Path.Combine(dest, "newsub", "n.txt")));
+
+        // A file in the way of a folder fails the copy until the deadline.
+        Directory.CreateDirectory(Path.Combine(upd, "blk"));
+        File.WriteAllText(Path.Combine(upd, "blk", "y.txt"), "y");
+        File.WriteAllText(Path.Combine(dest, "blk"), "file");
+        Run($"/T /P{log} /U{upd} /D{dest}");
+        Assert.Contains("Enter SelbeVex.ServiceStart", File.ReadAllText(Directory.GetFiles(log).Single()));
         Directory.Delete(root, true);
     }
 }
