@@ -35,7 +35,7 @@ namespace JalmeDor
             // The size arrives as two 32-bit halves and is joined into one 64-bit value.
             FileSize = SPIBase.SPI_IntegersToLong((int)WinFindData.nFileSizeHigh, (int)WinFindData.nFileSizeLow);
             // This must run before the time conversion so that out-of-range FILETIMEs are clamped
-            // before DateTime.FromFileTime sees them.
+            // before DateTime.FromFileTimeUtc sees them.
             FixBadDates();
 
             if (ConvertToUTC)
@@ -84,15 +84,15 @@ namespace JalmeDor
         /// </summary>
         private void ConvertTimeToUTC()
         {
-            DateTime dt = DateTime.FromFileTime(m_LastWriteTime);
+            DateTime dt = DateTime.SpecifyKind(DateTime.FromFileTimeUtc(m_LastWriteTime), DateTimeKind.Local);
             dt = dt.ToUniversalTime();
             m_LastWriteTime = dt.ToFileTimeUtc();
 
-            dt = DateTime.FromFileTime(m_CreationTime);
+            dt = DateTime.SpecifyKind(DateTime.FromFileTimeUtc(m_CreationTime), DateTimeKind.Local);
             dt = dt.ToUniversalTime();
             m_CreationTime = dt.ToFileTimeUtc();
 
-            dt = DateTime.FromFileTime(m_LastAccessTime);
+            dt = DateTime.SpecifyKind(DateTime.FromFileTimeUtc(m_LastAccessTime), DateTimeKind.Local);
             dt = dt.ToUniversalTime();
             m_LastAccessTime = dt.ToFileTimeUtc();
         }

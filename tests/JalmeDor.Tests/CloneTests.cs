@@ -28,7 +28,7 @@ public class CloneTests
 public class FindDataMemberTests
 {
     [Fact]
-    public void FixZoneShiftsTheFileTimesByTheWholeZoneOffset()
+    public void FixZoneAndConvertToUTCReadTheFileTimesAsLocalTime()
     {
         string SavedTZ = Environment.GetEnvironmentVariable("TZ");
         try
@@ -48,6 +48,10 @@ public class FindDataMemberTests
             Assert.Equal(new DateTime(2024, 1, 15, 3, 0, 0), Member.ModificationDate);
             Assert.Equal(new DateTime(2024, 1, 15, 3, 0, 0), Member.CreateTime);
             Assert.Equal(new DateTime(2024, 1, 15, 3, 0, 0), Member.AccessTime);
+
+            Member = new MELRADEXFindDataMember(FindData, true);
+            Assert.Equal(new DateTime(2024, 1, 15, 3, 0, 0), Member.ModificationDate);
+            Assert.Equal(new DateTime(2024, 1, 15, 3, 0, 0), Member.CreateTime);
         }
         finally
         {
