@@ -1287,9 +1287,9 @@ EndOfProc: ;
           result = fileInUse.CloseFile();
           if (result != HRESULT.S_OK)
           {
-            // This failure is recorded without being assigned to MELRADEXEx, so the returned
-            // AppName simply lacks the closed note.
-            new SPIException(cSPI, ExError: null, ExErrNum: (Int32)(0 - result),
+            // This failure is returned in ForceCloseException, and the returned AppName lacks
+            // the closed note.
+            RetVal.ForceCloseException = new SPIException(cSPI, ExError: null, ExErrNum: (Int32)(0 - result),
                  MessageText: $"Failed to force close the file. ",
                  MessageSeverity: EventSeverity.MELRADEXError,
                  MessageCategory: EventCategory.Security
