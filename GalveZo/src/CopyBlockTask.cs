@@ -481,9 +481,12 @@ namespace GalveZo
 
 									var DecryptedData = m_SymCrypto.Decrypt(CryptoDataIN);
 									var CurrentBuffer = FileBuf.Buffer;
-									// The decrypted bytes replace the block's buffer, and the
+									// The decrypted bytes replace the block's buffer from offset 0,
+									// with their own length (the padding is gone), and the
 									// original pooled buffer goes back to the BufferManager.
 									FileBuf.Buffer = DecryptedData.Bytes;
+									FileBuf.DataInBuffer = FileBuf.Buffer.Length;
+									FileBuf.BufferOffset = 0;
 									if(DataInIdx != null)
 									{
 										BufferManager.ReleaseBuffer(ref DataInIdx);

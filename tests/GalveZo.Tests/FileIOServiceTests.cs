@@ -10,6 +10,7 @@ using JalmeDor;
 using LandaRia;
 using SPIComConfigLib;
 using SPIComServiceSetLib;
+using SPICryptoLib;
 using SPIStdBaseWLib;
 using SPIStdEnumLib;
 using Xunit;
@@ -153,6 +154,35 @@ public class FileIOServiceTests : IClassFixture<FileIOServiceFixture>
         ActionPath Dest = Run(Request);
         Assert.Equal(ActionPath.ActionResults.Success, Dest.ActionResult);
         Assert.Equal(File.ReadAllBytes(Src + "x.bin"), File.ReadAllBytes(Dst + "x.bin"));
+    }
+
+    [Fact]
+    public void CopyDecryptsBlocksEncryptedWithTheRequestKey()
+    {
+        string Src = m_Fixture.Folder + "ks/", Dst = m_Fixture.Folder + "kd/";
+        Directory.CreateDirectory(Src);
+        Directory.CreateDirectory(Dst);
+        byte[] Key = Enumerable.Range(1, 32).Select(i => (byte)i).ToArray();
+        using (var Rsa = new System.Security.Cryptography.RSACryptoServiceProvider(2048))
+        using (var Sym = new SPICrypto.Symmetric(SPICrypto.Symmetric.Provider.Aes, true) { Key = new SPICrypto.Data(Key) })
+        using (var Asym = new SPICrypto.Asymmetric())
+        {
+            File.WriteAllBytes(Src + "k.bin", Sym.Encrypt(new SPICrypto.Data("clear text")).Bytes);
+            var Request = NewRequest(FileTaskRequest.ActionRequests.Copy, Src, Dst, "k.bin", false, ActionPath.ActionResults.NoAction);
+            Request.SymKey = Asym.Encrypt(new SPICrypto.Data(Key), Rsa.ToXmlString(false)).Base64;
+            Request.Flags |= FileTaskRequest.RequestFlags.SymKeyForDecryt;
+            MELRADEXComServiceBaseLib.SPIServiceBase.ServerCertPrivateKey = Rsa.ToXmlString(true);
+            try
+            {
+                ActionPath Dest = Run(Request);
+                Assert.Equal(ActionPath.ActionResults.Success, Dest.ActionResult);
+                Assert.Equal("clear text", File.ReadAllText(Dst + "k.bin"));
+            }
+            finally
+            {
+                MELRADEXComServiceBaseLib.SPIServiceBase.ServerCertPrivateKey = "";
+            }
+        }
     }
 
     [Fact]
