@@ -622,11 +622,11 @@ namespace GalveZo
                 if (PreserveDates == true)
                 {
                     // FILE_FLAG_BACKUP_SEMANTICS also lets this open a directory, and opening with
-                    // only FILE_WRITE_ATTRIBUTES access keeps the time read and the time write
+                    // only READ_ATTRIBUTES access, which GetFileTime needs, keeps the time read
                     // light.
                     SafeFileHandle HandleToFileForPreValue = ExecuteCreateFile(
                         ExistingFileName.InternalPath(false),
-                        AccessFlags.FILE_WRITE_ATTRIBUTES,
+                        AccessFlags.READ_ATTRIBUTES,
                         ShareFlags.FILE_SHARE_READ,
                         System.IntPtr.Zero,
                         CreationFlags.OPEN_EXISTING,
