@@ -3,6 +3,9 @@ using JalmeDor;
 using SPIStdEnumLib;
 using Xunit;
 
+// FindDataMemberTests sets TZ, and a setenv beside another thread's getenv can crash the process.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
 public class CloneTests
 {
     [Fact]
