@@ -347,10 +347,6 @@ namespace MFTDesktop
 									}
 								}
 							}
-							else if ((int) (ObjectChange.Flags & ObjectChange.ObjChangeFlags.Restore) != 0)
-							{
-								Globals.g_MFTDesktopRoots.RemoveRuleSetNode(ObjectChange.RuleSetId);
-							}
 							else
 							{
 								Globals.g_MFTDesktopRoots.RefreshRuleSet(ObjectChange.RuleSetId);

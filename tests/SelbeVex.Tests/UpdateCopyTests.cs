@@ -6,6 +6,16 @@ using Xunit;
 
 public class UpdateCopyTests
 {
+    // Runs SelbeVex.exe with these arguments, under mono where the tests run on it.
+    static void Run(string args)
+    {
+        string exe = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "SelbeVex.exe");
+        bool mono = Type.GetType("Mono.Runtime") != null;
+        var psi = new ProcessStartInfo(mono ? "mono" : exe, (mono ? $"\"{exe}\" " : "") + args) { UseShellExecute = false };
+        using (Process p = Process.Start(psi))
+            Assert.True(p.WaitForExit(60000));
+    }
+
     [Fact]
     public void UpdateCopiesChangedAndNewFilesAndSkipsMatchingTimes()
     {
@@ -21,11 +31,7 @@ public class UpdateCopyTests
         Write(Path.Combine(dest, "same.txt"), "installed", old);
         Write(Path.Combine(upd, "sub", "added.txt"), "added", old);
 
-        string exe = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "SelbeVex.exe");
-        bool mono = Type.GetType("Mono.Runtime") != null;
-        var psi = new ProcessStartInfo(mono ? "mono" : exe, (mono ? $"\"{exe}\" " : "") + $"/U{upd} /D{dest}") { UseShellExecute = false };
-        using (Process p = Process.Start(psi))
-            Assert.True(p.WaitForExit(60000));
+        Run($"/U{upd} /D{dest}");
 
         Assert.Equal("new", File.ReadAllText(Path.Combine(dest, "changed.txt")));
         Assert.Equal("installed", File.ReadAllText(Path.Combine(dest, "same.txt")));
@@ -42,15 +48,6 @@ public class UpdateCopyTests
         Directory.CreateDirectory(dest);
         Directory.CreateDirectory(log);
         File.WriteAllText(Path.Combine(upd, "newsub", "n.txt"), "n");
-        string exe = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "SelbeVex.exe");
-        bool mono = Type.GetType("Mono.Runtime") != null;
-        void Run(string args)
-        {
-            var psi = new ProcessStartInfo(mono ? "mono" : exe, (mono ? $"\"{exe}\" " : "") + args) { UseShellExecute = false };
-            using (Process p = Process.Start(psi))
-                Assert.True(p.WaitForExit(60000));
-        }
-
         Run($"/U{upd} /D{dest}");
         Assert.Equal("n", File.ReadAllText(Path.Combine(dest, "newsub", "n.txt")));
 
