@@ -653,8 +653,6 @@ namespace GalveZo
                             {
                                 cSPI.cSPILog.InsertMsg($"GetFileTime successful on old file name.");
                             }
-                            HandleToFileForPreValue.Close();
-                            HandleToFileForPreValue = null!;
                         }
                         else
                         {
@@ -666,6 +664,8 @@ namespace GalveZo
                                     $"GetFileTime failed. Error=0x{lastError:x} {SPIBaseW.DecodeAPIError(lastError)}");
                             }
                         }
+                        HandleToFileForPreValue.Close();
+                        HandleToFileForPreValue = null!;
                     }
                 }
                 #endregion

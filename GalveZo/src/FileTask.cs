@@ -424,13 +424,12 @@ namespace GalveZo
                                                                 }
                                                                 ))
                     {
-                        //success
+                        RetVal = true;
                     }
                     else
                     {
                         this.CreatePathEvent(ActnPath, SPIBase.EventSeverity.Critical, SPIBase.EventCategory.ERR_FTPCOM, $"Rename of Azure blob failed. ");
                     }
-                    RetVal = true;
                 }
                 else
                 {

@@ -1095,6 +1095,12 @@ namespace MFTDesktop
                             // time.
                             EndTime = m_EndTime.AddDays(1);
                         }
+                        else if (m_EndTime > m_StartTime.AddDays(1))
+                        {
+                            // An end on the next day that would leave more than a day after the
+                            // new start moves back a day, so the interval stays within 24 hours.
+                            EndTime = m_EndTime.AddDays(-1);
+                        }
                         break;
                     case "EndTime":
                         m_EndTime = SPIBase.DBDateZero.Date + m_EndTime.TimeOfDay;

@@ -3012,13 +3012,12 @@ namespace MFTDesktop
                         }
                         else if (FolderObj.FolderType == MFTEnums.ServerFolder_Types.Normal)
                         {
-                            // FolderObj.ServerFolderId is the same for every row, so rows match
-                            // only when this folder's own id is Guid.Empty.
+                            // Non-source servers without a hub whose folder id is this group's.
                             ListOfServers = EntityHelper.ExecuteLinqQuery(() => EntitiesContext.Servers.AsNoTracking()
                                                                         .Where(s => 
                                                                             (s.Flags & (short)MFTEnums.ServerFlags.SourceServer) == 0 && 
                                                                             (s.HubId == 0 &&
-                                                                             FolderObj.ServerFolderId == Guid.Empty && s.ServerFolderId == Guid.Empty &&
+                                                                             s.ServerFolderId == FolderObj.ServerFolderId &&
                                                                              s.ServerId != 0))
                                                                         .OrderBy(s => s.ServerName)
                                                                         .ToList(), "DbServerEntities");

@@ -2613,13 +2613,11 @@ namespace MFTDesktop
                 hTrx = SPIBaseSource.cSPI.SPIEnter("ScheduleObject.InheritSecurityChanged", SPIBase.EnterExitTraceLevels.DebugInfo);
                 if (IsNowInherited == true)
                 {
-                    //Add all root and schedule related security items that is not already there.
+                    //Add all root security items that is not already there.
                     using (MFTEntitiesWrapper cWrapper = Globals.g_cMFTDb.CreateMftEntitiesWrapper(IsolationLevel.ReadCommitted))
                     {
                         MFTDbHubLib.MftEntities ec = cWrapper.MFTEntities;
                         List<MFTDbHubLib.Security> inheritedSecurity = EntityHelper.ExecuteLinqQuery<List<MFTDbHubLib.Security>>(() => ec.Securities.AsNoTracking().Where(s => s.DesktopFolderId == System.Guid.Empty && s.DesktopRootNodeType == (int)MFTEnums.DesktopRootNodeTypes.SiteGlobalSchedule).ToList(), "InheritedSecuriy");
-                        List<MFTDbHubLib.Security> ScheduleSecrity = EntityHelper.ExecuteLinqQuery<List<MFTDbHubLib.Security>>(() => ec.Securities.AsNoTracking().Where(s => s.ScheduleId == m_ScheduleEntity.ScheduleId).ToList(), "ScheduleSecurity");
-                        inheritedSecurity.AddRange(ScheduleSecrity);
                         List<SecurityItem> sourSec = this.m_SecurityItems.Where(si => si.IsInherited == false).ToList();
                         foreach (SecurityItem SecItem in sourSec)
                         {
