@@ -134,9 +134,11 @@ namespace SPICommunicatorgRPCLib
     public JalmeDor.MELRADEXExceptionData HubFileStatusRequest(JalmeDor.MFTFileStatusRequest Request)
     {
       JalmeDor.MELRADEXExceptionData ReturnedEx=null;
+      int RoutineIdx = 0;
       bool ConnectOk = HubConnected(); //this does a HubLastMsgTime update
 
       LandaRia.SPIException ExConnect=null;
+      bool bHasMutex = false;
 
       bool retryConnecting = true;
       string SavedLogTaskId = SPIBaseSource.cSPI.LogTaskId;
@@ -150,15 +152,17 @@ namespace SPICommunicatorgRPCLib
         ReturnedEx = null;
         try
         {
-          SPIBaseSource.cSPI.SPIEnter(ModuleName + ".HubFileStatusRequest", EnterExitTraceLevels.Detail);
+          RoutineIdx = SPIBaseSource.cSPI.SPIEnter(ModuleName + ".HubFileStatusRequest", EnterExitTraceLevels.Detail);
           if (SPIBaseSource.cSPI.cSPILog.LogIsActive)
             SPIBaseSource.cSPI.cSPILog.InsertMsg(Request.ToString(), true, true);
 
           m_LockClient.WaitOne();
+          bHasMutex = true;
           System.Threading.Interlocked.Increment(ref m_ActiveRequestCount);
           if (!HubConnected() && !HubConnectToService(ref ExConnect, Guid.Empty, true))
             throw (ExConnect);
           m_LockClient.ReleaseMutex();
+          bHasMutex = false;
 
         }
         catch (Exception e)
@@ -169,6 +173,17 @@ namespace SPICommunicatorgRPCLib
           Exception ex = e;
           string moduleName = SPIBaseSource.SPI_Msg(5774);
           ExConnect = SaveCommunicationsException(ex, m_ConnectorSet.clsSPIComConfig.ServiceName_HubService, 0, false, moduleName);
+          ReturnedEx = new JalmeDor.MELRADEXExceptionData(ExConnect);
+        }
+        finally
+        {
+          System.Threading.Interlocked.Decrement(ref m_ActiveRequestCount);
+          SPIBaseSource.cSPI.SPIExit(RoutineIdx);
+          if (bHasMutex)
+          {
+            m_LockClient.ReleaseMutex();
+            bHasMutex = false;
+          }
         }
       } while (retryConnecting);
       return ReturnedEx;
@@ -176,8 +191,10 @@ namespace SPICommunicatorgRPCLib
     public JalmeDor.MELRADEXExceptionData HubUIUpdates(JalmeDor.MFTDBUpdates MFTDBUpdates)
     {
       JalmeDor.MELRADEXExceptionData ReturnedEx = null;
+      int RoutineIdx = 0;
       HubConnected(); //this does a HubLastMsgTime update
       LandaRia.SPIException ExConnect = null;
+      bool bHasMutex = false;
 
       bool retryConnecting = true;
       string SavedLogTaskId = SPIBaseSource.cSPI.LogTaskId;
@@ -189,13 +206,15 @@ namespace SPICommunicatorgRPCLib
         retryConnecting = false;
         try
         {
-          SPIBaseSource.cSPI.SPIEnter(ModuleName + ".HubUIUpdates", EnterExitTraceLevels.Detail);
+          RoutineIdx = SPIBaseSource.cSPI.SPIEnter(ModuleName + ".HubUIUpdates", EnterExitTraceLevels.Detail);
 
           m_LockClient.WaitOne();
+          bHasMutex = true;
           System.Threading.Interlocked.Increment(ref m_ActiveRequestCount);
           if (!HubConnected() && !HubConnectToService(ref ExConnect, Guid.Empty, true))
             throw (ExConnect);
           m_LockClient.ReleaseMutex();
+          bHasMutex = false;
 
           if (SPIBaseSource.cSPI.cSPILog.LogIsActive)
             SPIBaseSource.cSPI.cSPILog.InsertMsg(MFTDBUpdates.ToString(), true, true);
@@ -207,6 +226,17 @@ namespace SPICommunicatorgRPCLib
           Exception ex = e;
           string moduleName = SPIBaseSource.SPI_Msg(5774);
           ExConnect = SaveCommunicationsException(ex, m_ConnectorSet.clsSPIComConfig.ServiceName_HubService, 0, false, moduleName);
+          ReturnedEx = new JalmeDor.MELRADEXExceptionData(ExConnect);
+        }
+        finally
+        {
+          System.Threading.Interlocked.Decrement(ref m_ActiveRequestCount);
+          SPIBaseSource.cSPI.SPIExit(RoutineIdx);
+          if (bHasMutex)
+          {
+            m_LockClient.ReleaseMutex();
+            bHasMutex = false;
+          }
         }
       } while (retryConnecting);
       return ReturnedEx;

@@ -70,6 +70,23 @@ public class SPICommunicatorgRPCTests
     }
 
     [Fact]
+    public void FailedConnectIsReturnedAndLeavesTheClientLockFreeForAnotherThread()
+    {
+        var Set = NewConnectorSet(1);
+        SPIConnector Connector = Set.FindOrCreateConnector(SPIStdBaseWLib.MachineName.LocalMachine.ComputerName, MFTEnums.BindingTypes.BindBasicGrpcBinding);
+        var Communicator = new SPICommunicatorgRPC(Connector, Set, Set.clsSPIComConfig);
+        MELRADEXExceptionData Updates = null;
+        var Done = new ManualResetEventSlim();
+
+        // Nothing listens on port 1, so both connects fail; the second call waits on the client lock the first one took.
+        Assert.NotNull(Communicator.HubFileStatusRequest(new MFTFileStatusRequest()));
+        System.Threading.Tasks.Task.Run(() => { Updates = Communicator.HubUIUpdates(new MFTDBUpdates()); Done.Set(); });
+        // This thread stays alive in the wait, so a lock it kept is not freed as abandoned.
+        Assert.True(Done.Wait(TimeSpan.FromSeconds(10)));
+        Assert.NotNull(Updates);
+    }
+
+    [Fact]
     public void FactoryGivesTheCommunicatorOfTheBindingType()
     {
         var Set = NewConnectorSet(1);
