@@ -45,9 +45,10 @@ namespace SelbeVex
                Process process = Process.GetCurrentProcess();
                foreach (var runningProcess in Process.GetProcessesByName(process.ProcessName))
                {
-                  // Only a copy in the same session counts as a duplicate, so instances in other
-                  // sessions do not block this one.
-                  if (runningProcess.Id != process.Id && runningProcess.SessionId == process.SessionId)
+                  // Only a copy in the same session that does not exit within ten seconds counts as
+                  // a duplicate, so instances in other sessions do not block this one, nor does the
+                  // parent that relaunched this process and is exiting.
+                  if (runningProcess.Id != process.Id && runningProcess.SessionId == process.SessionId && !runningProcess.WaitForExit(10000))
                   {
                      if (SPIBaseSource.cSPI.cSPILog.LogIsActive)
                         SPIBaseSource.cSPI.cSPILog.InsertMsg($"{ModuleName} is already running with ProcessId={runningProcess.Id}", true, true);
@@ -602,9 +603,9 @@ namespace SelbeVex
       }  // End of ServiceStart
 
       /// <summary>
-      /// Stops each listed service and waits up to three minutes for each; returns false only when
-      /// a service refuses Stop requests, while timeouts and other errors are logged per service
-      /// and leave the result true.
+      /// Stops each listed service and waits up to three minutes for each; returns false when a
+      /// service refuses Stop requests or is not Stopped in time, while other errors are logged
+      /// per service and leave the result true.
       /// </summary>
       public static bool ServiceStop()
       {
@@ -687,9 +688,10 @@ namespace SelbeVex
 
                            if (DateTime.UtcNow > dTimeout)
                            {
-                              // A service that is still not Stopped after three minutes is
-                              // reported through the per-service catch, so processing continues
-                              // with the next name.
+                              // A service that is still not Stopped after three minutes fails
+                              // the result and is reported through the per-service catch, so
+                              // processing continues with the next name.
+                              bReturn = false;
                               throw new Exception(string.Format(SPIBaseSource.SPI_Msg(3806), sName));
                            }
 
