@@ -29,6 +29,7 @@ namespace MELRADEXServiceBusLib
         }
 
         public static MELRADEXExceptionData Publish(PublisherInfo PublisherInfo) { return Service.Publish(PublisherInfo); }
+        public static MELRADEXExceptionData MergeConfig(string ConnectionDB, string JobDisplayId, int Options) { return Service.MergeConfig(ConnectionDB, JobDisplayId, Options); }
         public static MELRADEXExceptionData Subscribe(SubscribeRequest Request) { return Service.Subscribe(Request); }
         public static MELRADEXExceptionData SendCommand(CommandRequest CommandRequest) { return Service.SendCommand(CommandRequest); }
         public static MELRADEXExceptionData TraceRequest(RequestTrace Request) { return Service.TraceRequest(Request); }

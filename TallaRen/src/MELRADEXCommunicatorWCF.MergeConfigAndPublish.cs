@@ -104,12 +104,22 @@ namespace TallaRen
                             }
                         }
 
-                        // For a hub service LocalClient stays null. The direct-connection sends
-                        // below use LocalClient.InnerChannel.
-                        if (!m_Connector.IsHubService)
+                        // A hub service has no status client: the whole configuration goes over
+                        // the service bus in one call. The finally block releases the lock.
+                        if (m_Connector.IsHubService)
                         {
-                            LocalClient = m_StatusClient;
+                            MELRADEXExceptionData clsMELRADEXExceptionData = MELRADEXStatusBus.MergeConfig(ConnectionDB, JobDisplayId, Options);
+                            if (clsMELRADEXExceptionData != null)
+                            {
+                                ExConnect = clsMELRADEXExceptionData.CreateMELRADEXException(SPIBaseSource.cSPI);
+                                continue;
+                            }
+                            m_Connector.StatusLastMsgTime = DateTime.UtcNow;
+                            m_Connector.NeedToSendConfiguration = false;
+                            continue;
                         }
+
+                        LocalClient = m_StatusClient;
                     }//!m_Connector.UseDirectConnection
 
                     m_LockStatusClient.ReleaseMutex();
